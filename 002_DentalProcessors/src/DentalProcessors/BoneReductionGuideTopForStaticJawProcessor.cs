@@ -1,0 +1,16 @@
+namespace DentalProcessors
+{
+	/// <summary>
+	/// Serves the lower jaw when a case holds both jaws.
+	/// </summary>
+	public class BoneReductionGuideTopForStaticJawProcessor : BoneReductionGuideTopProcessor
+	{
+		public override DentalData.JawType UsedForJawInDualJawCase
+		{
+			get
+			{
+				return DentalData.JawType.Lower;
+			}
+		}
+	}
+}

@@ -1,0 +1,319 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using DentalBase;
+using DentalBaseDotNet;
+using DentalConfig;
+using DentalData;
+using DentalData.Config;
+using DentalHelperLib;
+using DentalNesting;
+using DentalServices;
+
+namespace DentalProcessors
+{
+    public partial class FreeformMergedProcessor : FreeformProcessor
+    {
+        private bool freeformOnlyEmergenceProfile;
+
+        private bool emergenceProfileFreeformed;
+
+        private bool _canFreeformEmergenceProfile;
+
+        private readonly Dictionary<ToothPart, FeatureLabel> staticFeatureBackup;
+
+        private FeatureLabel _NotEmergenceProfileFeatureLabel;
+
+        private unsafe RestrictFreeformEmergence* _restrictFreeformEmergence;
+
+        public List<ToothPart> AdditionalMergedPartsThatWereUpdatedInFinalizeAction;
+
+        public bool FreeformOnlyEmergenceProfile
+        {
+            [return: MarshalAs(UnmanagedType.U1)]
+            get
+            {
+                return freeformOnlyEmergenceProfile;
+            }
+        }
+
+        public unsafe FreeformMergedProcessor()
+        {
+            freeformOnlyEmergenceProfile = false;
+            emergenceProfileFreeformed = false;
+            _canFreeformEmergenceProfile = false;
+            staticFeatureBackup = new Dictionary<ToothPart, FeatureLabel>();
+            _NotEmergenceProfileFeatureLabel = FeatureLabel.Custom6;
+            _restrictFreeformEmergence = null;
+        }
+
+        /// <summary>
+        /// Rebuilds implant-bottom markers on teeth whose ProstheticBase or DiscusRimlock was
+        /// freeformed, then runs the base finalize. After that it re-applies thickness to other
+        /// merged parts and invalidates the surface lists of merged meshes.
+        /// </summary>
+        public override unsafe void FinalizeAction()
+        {
+            freeformOnlyEmergenceProfile = false;
+            List<Tooth> val = new List<Tooth>();
+            if (AdditionalMergedPartsThatWereUpdatedInFinalizeAction == null)
+            {
+                AdditionalMergedPartsThatWereUpdatedInFinalizeAction = new List<ToothPart>();
+            }
+            bool flag = false;
+            List<Tooth> applicableTeeth = ApplicableTeeth;
+            foreach (Tooth val2 in applicableTeeth)
+            {
+                ToothPart partToModify = GetPartToModify(val2);
+                if (partToModify == null)
+                {
+                    continue;
+                }
+                if (val2[ToothPartType.TotalProsthesisTooth] != null)
+                {
+                    flag = true;
+                }
+
+                // ImplantAbutmentProtection parts never get the marker update, even when flagged.
+                if (DoesPartRequireFreeformFinalizationUpdate(partToModify) && partToModify.PartType != ToothPartType.ImplantAbutmentProtection)
+                {
+                    if (partToModify.PartType == ToothPartType.ProstheticBase || partToModify.PartType == ToothPartType.DiscusRimlock)
+                    {
+                        ToothPart val5 = val2[ToothPartType.Crown];
+                        // With a crown present, the crown is backed up for undo and flagged for
+                        // bottom processing, and the tooth is queued for the second pass. Without
+                        // a crown, only an emergence-profile freeform triggers the rebuild, with
+                        // no check part type.
+                        if (val5 != null || emergenceProfileFreeformed)
+                        {
+                            Nullable<ToothPartType> implantBottomUpdatedCheckPartType = new Nullable<ToothPartType>();
+                            if (val5 != null)
+                            {
+                                UndoActionStoreBackupForAdditionalPartInExistingToothBackup(val2, val5, false);
+                                val5.SetMeshData_Int("BottomProcessorRequiresUpdate", 1);
+                                implantBottomUpdatedCheckPartType = new Nullable<ToothPartType>(partToModify.PartType);
+                                val.Add(val2);
+                            }
+                            // The old ImplantBottom is removed before MakeMarker builds a new one.
+                            val2.RemovePartByType(ToothPartType.ImplantBottom);
+                            AsyncOperationWatchDog val11 = WatchDog;
+                            ToothProcessorException val12 = ProcessorException;
+                            Nullable<bool> val13 = default(Nullable<bool>);
+                            ToothPart val4 = MinThicknessMarkerMaker.MakeMarker(val2, val12, implantBottomUpdatedCheckPartType, val13, val11);
+                            // On cancel, the half-built marker is removed before breaking off, so
+                            // it is not left on the tooth.
+                            if (WatchDog != null && WatchDog.CancellationPending)
+                            {
+                                if (val4 != null)
+                                {
+                                    val4.RemovePart();
+                                }
+                                throw new UserBreakException();
+                            }
+                            // The marker is added only if MakeMarker did not already attach it to
+                            // the tooth.
+                            if (val4 != null && !val2.IsPart(val4))
+                            {
+                                val2.AddPart(val4);
+                            }
+                        }
+                    }
+                }
+            }
+
+            // A non-null setting decides on its own. When it is null, the once-per-part mode turns
+            // on only if some applicable tooth has a TotalProsthesisTooth. Only the exact
+            // FreeformProcessor or FreeformMergedProcessor types change the mode; subclasses do
+            // not.
+            if (ApplicationSettings.FreeformProcessorFinalizeActionForToothCallOnlyOncePerFirstApplicableToothOfModifiedPart ?? flag)
+            {
+                Type typeFromHandle = typeof(FreeformProcessor);
+                Type mergedTypeFromHandle = typeof(FreeformMergedProcessor);
+                if (GetType() == typeFromHandle || GetType() == mergedTypeFromHandle)
+                {
+                    FinalizeActionForToothCallOnlyOncePerFirstApplicableToothOfModifiedPart = GetPartToModifyIsConsistentForEachToothOfTheToothPart(ApplicableTeeth);
+                }
+            }
+            base.FinalizeAction();
+
+            // Second pass after the base finalize: bottoms of the queued crown teeth are rebuilt
+            // together in one multithreaded call.
+            if (val.Count > 0)
+            {
+                foreach (Tooth val10 in val)
+                {
+                    val10.RemovePartByType(ToothPartType.ImplantBottom);
+                }
+                AsyncOperationWatchDog val14 = WatchDog;
+                MinThicknessMarkerMaker.PrepareMarkerForTeethWithMultiThreading(val, ProcessorException, val14);
+                if (WatchDog != null && WatchDog.CancellationPending)
+                {
+                    // On cancel, the bottoms of every queued tooth are removed.
+                    foreach (Tooth val15 in val)
+                    {
+                        val15.RemovePartByType(ToothPartType.ImplantBottom);
+                    }
+                    throw new UserBreakException();
+                }
+                List<Tooth> val16 = new List<Tooth>();
+                List<ToothPart> val7 = new List<ToothPart>();
+                foreach (Tooth val6 in val)
+                {
+                    ToothPart val4 = val6[ToothPartType.ImplantBottom];
+                    bool flag2 = false;
+                    // Any merged part other than ProstheticBase marks the tooth as handled. When a
+                    // bottom exists, each such part is backed up and thickened once, even if
+                    // several teeth share it. The public list collects these parts across calls
+                    // without duplicates.
+                    foreach (ToothPart val5 in val6.GetAllPartsByType(ToothPartTypeCollection.MergedParts))
+                    {
+                        if (val5.PartType != ToothPartType.ProstheticBase)
+                        {
+                            flag2 = true;
+                            if (val4 != null)
+                            {
+                                UndoActionStoreBackupForAdditionalPartInExistingToothBackup(val6, val5, false);
+                                if (!val7.Contains(val5))
+                                {
+                                    if (!AdditionalMergedPartsThatWereUpdatedInFinalizeAction.Contains(val5))
+                                    {
+                                        AdditionalMergedPartsThatWereUpdatedInFinalizeAction.Add(val5);
+                                    }
+                                    val7.Add(val5);
+                                    AsyncOperationWatchDog val17 = WatchDog;
+                                    MinThicknessMarkerMaker.AssureThickness(val5, val4, val17, (ICrownDesignService)null);
+                                    if (WatchDog != null && WatchDog.CancellationPending)
+                                    {
+                                        val4.RemovePart();
+                                        throw new UserBreakException();
+                                    }
+                                }
+                            }
+                        }
+                    }
+                    if (flag2)
+                    {
+                        continue;
+                    }
+                    // Crown teeth whose only merged parts are ProstheticBase get their bottoms
+                    // updated through InsertionDirectionProcessor instead.
+                    if (val6[ToothPartType.Crown] != null)
+                    {
+                        val16.Add(val6);
+                    }
+                }
+                if (val16.Count > 0)
+                {
+                    InsertionDirectionProcessor.UpdateBottomsOfTeeth(this, val16, new List<Tooth>());
+                }
+            }
+
+            List<ToothPart> allPartsToModify = GetAllPartsToModify(true);
+            if (allPartsToModify != null && allPartsToModify.Count > 0)
+            {
+                foreach (ToothPart val3 in allPartsToModify)
+                {
+                    // Only merged parts have their surface lists invalidated.
+                    if (!ToothPartTypeCollection.MergedParts.Contains(val3.PartType))
+                    {
+                        continue;
+                    }
+                    IMesh* mesh = (IMesh*)val3.GetMesh();
+                    if (mesh != null)
+                    {
+                        Module1.InvalidateSurfaceLists(mesh, false);
+                    }
+                }
+            }
+            GC.KeepAlive(this);
+        }
+
+        private void DisposeManagedResources()
+        {
+            ReleaseNativeResources();
+        }
+
+        public override ReconstructionTypeCollection GetForbiddenReconstructionType()
+        {
+            return null;
+        }
+
+        public override unsafe ToothPartTypeCollection GetModifiedParts()
+        {
+            // Merged parts plus TotalProsthesisBlockOut. TotalProsthesisToothAfterMillingToBase is
+            // dropped unless the setting allows freeform on it.
+            ToothPartTypeCollection val = ToothPartTypeCollection.MergedParts.Join(ToothPartType.TotalProsthesisBlockOut);
+            if (!ApplicationSettings.TotalProsthesisProstheticToothFreeformOnProstheticBaseWithTeeth)
+            {
+                val.Remove(ToothPartType.TotalProsthesisToothAfterMillingToBase);
+            }
+            GC.KeepAlive(this);
+            return val;
+        }
+
+        public override ToothPartTypeCollection GetForbiddenParts()
+        {
+            ToothPartTypeCollection none = ToothPartTypeCollection.None;
+            GC.KeepAlive(this);
+            return none;
+        }
+
+        public override ToothPartTypeCollection GetInputParts()
+        {
+            // Input parts are always the same as the modified parts.
+            return GetModifiedParts();
+        }
+
+        public override ConstructionParam GetConstructionParam(SliderType type)
+        {
+            // The first tooth with ABUTMENTPOSTERIOR or WAXUPOCCLUSION decides. Strength and Size
+            // get the abutment freeform values, and any other slider gets the abutment default.
+            foreach (Tooth tooth in ApplicableTeeth)
+            {
+                if (tooth.ReconstructionType == ReconstructionType.ABUTMENTPOSTERIOR || tooth.ReconstructionType == ReconstructionType.WAXUPOCCLUSION)
+                {
+                    switch (type)
+                    {
+                        case SliderType.Strength:
+                            GC.KeepAlive(this);
+                            return ConstructionParam.AbutmentFreeformStrength;
+                        case SliderType.Size:
+                            GC.KeepAlive(this);
+                            return ConstructionParam.AbutmentFreeformSize;
+                    }
+                    GC.KeepAlive(this);
+                    return ConstructionParam.AbutmentFreeformDefault;
+                }
+            }
+            return base.GetConstructionParam(type);
+        }
+
+        /// <summary>
+        /// The disposing path returns from inside try, so ReleaseNativeResources in the second
+        /// block runs only when disposing is false.
+        /// </summary>
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+            if (disposing)
+            {
+                try
+                {
+                    DisposeManagedResources();
+                    return;
+                }
+                finally
+                {
+                    base.Dispose(true);
+                }
+            }
+            try
+            {
+                ReleaseNativeResources();
+            }
+            finally
+            {
+                base.Dispose(false);
+            }
+        }
+    }
+}

@@ -1,0 +1,568 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using DentalBaseDotNet;
+using DentalConfig;
+using DentalConstruction;
+using DentalData;
+using DentalData.SurgicalGuide;
+using DentalServices;
+
+namespace DentalProcessors
+{
+	public unsafe partial class SurgicalGuideSleeveEditInterface : BasicEditInterface
+	{
+    // Fields
+    private ViewerObject _draggObject;
+    private List<ViewerObject> transformableObjects;
+    private List<ViewerObject> _otherObjects;
+    private List<ViewerObject.DisappearLock> tmpDissapearLocks;
+    private double _opacityBackup;
+    private bool _OpacityChanged;
+    private int cachedLocation;
+    private float cachedHeight;
+    private float cachedRotation;
+    private bool _sleeveMovableElseImplant;
+    private bool _disableRotationWhenImplantAndSleeveHaveMarker;
+    private bool _alwaysShowImplantConnectionMeasurementIfApplicable;
+    private bool _showDistanceBetweenImplantConnectionAndDrillStopElseBoneLevel;
+    private int _connectionMeasurementIndex;
+    private int _boneLevelMeasurementIndex;
+    private int _drillHeightMeasurementIndex;
+    private Sleeve _sleeve;
+    private Kit _kit;
+    private ImplantConfig _implantConfig;
+    public bool ShowMeasurements;
+
+    // Events
+    // - SleevePropertyChanged
+    public event PropertyChangedEventHandler SleevePropertyChanged;
+
+    protected void raise_SleevePropertyChanged(object value0, PropertyChangedEventArgs value1)
+    {
+        PropertyChangedEventHandler hFn =
+            this.SleevePropertyChanged;
+        if (hFn != null)
+        {
+            hFn(value0, value1);
+        }
+    }
+
+    // - OnUnsignedDoNotUse
+    public event EventHandler OnUnsignedDoNotUse;
+
+    protected void raise_OnUnsignedDoNotUse(object value0, EventArgs value1)
+    {
+        EventHandler hFn =
+            this.OnUnsignedDoNotUse;
+        if (hFn != null)
+        {
+            hFn(value0, value1);
+        }
+    }
+
+
+			public void InitMatrixToWorld(ViewerObject otherObject)
+		{
+			// Without the 3D edit object nothing is moved, resized or measured.
+			SurgicalGuideSleeveEditObject* ptr = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
+			if (ptr != null)
+			{
+				// When the sleeve is the movable part, positions are refreshed before the matrix
+				// is built. Otherwise they are refreshed after it, so they see the new
+				// MatrixToWorld.
+				if (this._sleeveMovableElseImplant)
+				{
+					this.UpdatePositions();
+				}
+				Matrix4 matrix = Matrix4.Identity;
+				base.MatrixToWorld = matrix;
+				Matrix4? matrix2;
+				if (this._sleeveMovableElseImplant)
+				{
+					// The implant matrix comes from the dragged object when the sleeve is movable,
+					// and from otherObject otherwise.
+					matrix2 = this._draggObject.GetMeshData_Matrix4("ImplantMatrixLibrary");
+				}
+				else
+				{
+					matrix2 = otherObject.GetMeshData_Matrix4("ImplantMatrixLibrary");
+				}
+				if (this._sleeveMovableElseImplant)
+				{
+					// Matrix products do not commute, so keep this order: rotation, then height
+					// offset, then the implant matrix at the end.
+					Matrix4 matrix3 = Matrix4.Rotation(Vec3.AxisZ, -(double)this.cachedRotation);
+					matrix = base.MatrixToWorld * matrix3;
+					base.MatrixToWorld = matrix;
+					Matrix4 matrix4 = Matrix4.Translation(Vec3.AxisZ * (-(double)this.cachedHeight));
+					matrix = base.MatrixToWorld * matrix4;
+					base.MatrixToWorld = matrix;
+				}
+				else if (this._sleeve.RotationMarkerAngleSpecified && !double.IsNaN(this._implantConfig.SelectedRotationMarkerToReferenceOffset))
+				{
+					// The angle is in degrees: marker-to-reference offset plus reference offset
+					// minus the sleeve marker angle. For example, 30 + 0 - 90 gives -60°, and the
+					// inverse turns the sleeve by +60°.
+					double num = this._implantConfig.SelectedRotationMarkerToReferenceOffset + this._implantConfig.SelectedReferenceRotationOffset - (double)this._sleeve.RotationMarkerAngle.Value;
+					Matrix4 matrix5 = Matrix4.Rotation(Vec3.AxisZ, num / 180.0 * 3.1415926535897931).Inverse();
+					matrix = base.MatrixToWorld * matrix5;
+					base.MatrixToWorld = matrix;
+				}
+				// With no implant matrix, identity is used and the sleeve keeps the local
+				// transform built above.
+				matrix = base.MatrixToWorld * matrix2.GetValueOrDefault(Matrix4.Identity);
+				base.MatrixToWorld = matrix;
+				if (!this._sleeveMovableElseImplant)
+				{
+					this.UpdatePositions();
+				}
+				this.UpdateCacheAndViewerAndNotify();
+				if (otherObject != null)
+				{
+					// The reference size is the larger XY extent of otherObject's oriented box
+					// about the edit object's Z axis. For example, extents of 6.2 and 4.8 give
+					// 6.2.
+					OBox3 boundingBox = otherObject.GetBoundingBoxO_XY(base.MatrixToWorld.MultDirMatrix(Vec3.AxisZ));
+					double num2 = boundingBox.AxisLengths[1];
+					double num3 = boundingBox.AxisLengths[0];
+					SurgicalGuideSleeveEditObject.SetReferenceSize(ptr, (float)((num3 > num2) ? num3 : num2));
+				}
+				this.SetMeasurementPoints();
+			}
+		}
+
+				private void Destroy()
+    {
+        this._FinalizerCore();
+    }
+
+
+				private void _FinalizerCore()
+		{
+			ViewerObject draggObject = this._draggObject;
+			if (draggObject != null)
+			{
+				ViewerObject viewerObject = draggObject;
+				// A new delegate still removes the earlier subscription, because delegate equality
+				// compares target and method.
+				OnMouseMoveOverObjectEvent value = new OnMouseMoveOverObjectEvent(this.OnOnMouseMoveOverObject);
+				viewerObject.OnMouseMoveOverObject -= value;
+				ViewerObject draggObject2 = this._draggObject;
+				OnMouseLeaveObjectEvent value2 = new OnMouseLeaveObjectEvent(this.OnOnMouseLeaveObject);
+				draggObject2.OnMouseLeaveObject -= value2;
+				ViewerObject draggObject3 = this._draggObject;
+				OnVisibilityChangedEvent value3 = new OnVisibilityChangedEvent(this.OnVisibilityChangedHandler);
+				draggObject3.OnVisibilityChanged -= value3;
+			}
+			base.EditActionStepEvent -= new BasicEditInterface.EditActionEventHandler(this.OnEditActionStepEvent);
+			base.EditActionFinishedEvent -= new BasicEditInterface.EditActionEventHandler(this.OnEditActionFinished);
+			base.FocusedTagChanged -= new BasicEditInterface.EditActionEventHandler(this.FocusedTagChangedHandler);
+			Sleeve sleeve = this._sleeve;
+			if (sleeve != null)
+			{
+				Sleeve sleeve2 = sleeve;
+				PropertyChangedEventHandler value4 = new PropertyChangedEventHandler(this.OnSleeveChanged);
+				sleeve2.PropertyChanged -= value4;
+				if (this._sleeve.Tooth != null)
+				{
+					Tooth tooth = this._sleeve.Tooth;
+					ToothPartChangedEventHandler value5 = new ToothPartChangedEventHandler(this.OnOnChanged);
+					tooth.OnChanged -= value5;
+				}
+			}
+			// The edit interface is marked as out of the viewer only after every handler has been
+			// detached.
+			base.IsAddedToViewer = false;
+		}
+
+		public void SetSleevePosition(PositionProperty pos)
+		{
+			if (pos != null)
+			{
+				SurgicalGuideSleeveEditObject* ptr = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
+				if (ptr != null)
+				{
+					// A requested position is matched by drill length and handle keyword. The
+					// index passed to the edit object is its index in this list.
+					IList<PositionProperty> possiblePositions = this._sleeve.GetPossiblePositions((this._kit != null) ? this._kit.KitKeyword : null, this._implantConfig);
+					for (int i = 0; i < possiblePositions.Count; i++)
+					{
+						PositionProperty positionProperty = possiblePositions[i];
+						if (positionProperty != null && positionProperty.DrillLengthKeyword == pos.DrillLengthKeyword && positionProperty.DrillHandleKeyword == pos.DrillHandleKeyword)
+						{
+							SurgicalGuideSleeveEditObject.SetPositionIndex(ptr, i);
+							base.raise_EditActionFinishedEvent(this);
+							GC.KeepAlive(this);
+							return;
+						}
+					}
+					// With no keyword match, the closest bone-level offset from the same list is
+					// tried. With no offset given, nothing changes and no finished event is
+					// raised.
+					if (pos.OffsetSleeveReferenceToImplantBoneLevelSpecified)
+					{
+						float? offsetSleeveReferenceToImplantBoneLevel = pos.OffsetSleeveReferenceToImplantBoneLevel;
+						PositionProperty positionProperty2 = Sleeve.PositionWithSimilarOffset(possiblePositions, offsetSleeveReferenceToImplantBoneLevel.Value);
+						if (positionProperty2 != null)
+						{
+							this.SetSleevePosition(positionProperty2);
+						}
+					}
+				}
+			}
+		}
+
+		public Kit GetKit()
+		{
+			return this._kit;
+		}
+
+		public Sleeve GetSleeve()
+		{
+			return this._sleeve;
+		}
+
+		public ImplantConfig GetImplantConfig()
+		{
+			return this._implantConfig;
+		}
+
+		public List<ViewerObject> GetTransformableObjects()
+		{
+			return this.transformableObjects;
+		}
+
+		public bool AreMeasurementsVisible()
+		{
+			SurgicalGuideSleeveEditObject* value = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
+			bool result;
+			if (value == null)
+			{
+				result = false;
+			}
+			else
+			{
+				result = SurgicalGuideSleeveEditObject.AreMeasurementsVisible(value, true);
+			}
+			return result;
+		}
+
+		public bool RotateSleeveAndImplant
+		{
+			get
+			{
+				// The imported planning flag counts as false when it is unset.
+				return !this._disableRotationWhenImplantAndSleeveHaveMarker && this._sleeve.RotationMarkerAngleSpecified && !double.IsNaN(this._implantConfig.SelectedRotationMarkerToReferenceOffset) && this._sleeve != null && this._sleeve.Tooth != null && this._sleeve.Tooth.Jaw != null && !this._sleeve.Tooth.Jaw.HasImportedImplantPlanningInformationWithPreciseRegistration.GetValueOrDefault(false);
+			}
+		}
+
+		public bool HeightChangePossible
+		{
+			get
+			{
+				if (!this.IsPositionChangeAllowed)
+				{
+					return false;
+				}
+				IList<PositionProperty> possiblePositions = this._sleeve.GetPossiblePositions((this._kit != null) ? this._kit.KitKeyword : null, this._implantConfig);
+				// An empty or null position list leaves height free. Exactly one position locks
+				// it.
+				if (possiblePositions != null && possiblePositions.Count > 0)
+				{
+					bool result = possiblePositions.Count > 1;
+					return result;
+				}
+				return true;
+			}
+		}
+
+				public float HeightFromBoneLevel
+		{
+			get
+			{
+				SurgicalGuideSleeveEditObject* value = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
+				float result;
+				if (value == null)
+				{
+					result = float.NaN;
+				}
+				else
+				{
+					int boneLevelMeasurementIndex = this._boneLevelMeasurementIndex;
+					// A negative index means the measurement was not set up, and NaN is returned.
+					if (boneLevelMeasurementIndex < 0)
+					{
+						result = float.NaN;
+					}
+					else
+					{
+						float num = SurgicalGuideSleeveEditObject.GetMeasurementValue(value, boneLevelMeasurementIndex, false);
+						result = num;
+					}
+				}
+				return result;
+			}
+		}
+
+		public float HeightFromApicalPeak
+		{
+			get
+			{
+				SurgicalGuideSleeveEditObject* value = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
+				float result;
+				if (value == null)
+				{
+					result = float.NaN;
+				}
+				else
+				{
+					int drillHeightMeasurementIndex = this._drillHeightMeasurementIndex;
+					if (drillHeightMeasurementIndex < 0)
+					{
+						result = float.NaN;
+					}
+					else
+					{
+						float num = SurgicalGuideSleeveEditObject.GetMeasurementValue(value, drillHeightMeasurementIndex, false);
+						result = num;
+					}
+				}
+				return result;
+			}
+		}
+
+		public bool HeightFromApicalPeakAvailable
+		{
+			get
+			{
+				bool result;
+				// An infinite measurement counts as unavailable, the same as NaN.
+				if (!double.IsNaN((double)this.HeightFromApicalPeak) && !double.IsInfinity((double)this.HeightFromApicalPeak))
+				{
+					result = true;
+				}
+				else
+				{
+					result = false;
+				}
+				return result;
+			}
+		}
+
+		public float HeightFromConnection
+		{
+			get
+			{
+				SurgicalGuideSleeveEditObject* value = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
+				if (value == null)
+				{
+					return float.NaN;
+				}
+				// Without a connection measurement, the bone-level measurement is used alone.
+				int num = this._connectionMeasurementIndex;
+				if (num < 0)
+				{
+					num = this._boneLevelMeasurementIndex;
+					if (num < 0)
+					{
+						return float.NaN;
+					}
+				}
+				float result;
+				if (num == this._boneLevelMeasurementIndex)
+				{
+					float num4 = SurgicalGuideSleeveEditObject.GetMeasurementValue(value, num, true);
+					result = num4;
+				}
+				else
+				{
+					// The connection measurement is added to the bone-level height. For example,
+					// 3.5 plus 1.2 gives 4.7.
+					double num3 = (double)SurgicalGuideSleeveEditObject.GetMeasurementValue(value, num, true);
+					float num2 = (float)((double)this.HeightFromBoneLevel + num3);
+					result = num2;
+				}
+				return result;
+			}
+		}
+
+		public float Angle
+		{
+			set
+			{
+				SurgicalGuideSleeveEditObject* ptr = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
+				if (ptr != null && this.CanBeRotated)
+				{
+					// Degrees are converted to radians, so 90 becomes about 1.5708. The value is
+					// ignored when rotation is not allowed.
+					AngleEditObject.SetAngle((AngleEditObject*)ptr, (float)(value / 180.0 * 3.1415927410125732));
+					base.raise_EditActionFinishedEvent(this);
+				}
+			}
+		}
+
+        private void OnVisibilityChangedHandler(ViewerObject sender)
+		{
+			if (sender != null && !sender.IsDisposedViewerObject)
+			{
+				// The edit handle follows the visibility of the object it is attached to.
+				base.Visible = sender.Visible;
+			}
+			GC.KeepAlive(this);
+		}
+
+		private void OnEditActionFinished(BasicEditInterface sender)
+		{
+			this.UpdatePositions();
+			this.UpdateCacheAndViewerAndNotify();
+		}
+
+				private void FocusedTagChangedHandler(BasicEditInterface sender)
+		{
+			SurgicalGuideSleeveEditObject* ptr = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
+			if (ptr != null)
+			{
+				bool flag = SurgicalGuideSleeveEditObject.IsDragging(ptr);
+				if (!flag)
+				{
+					flag = SurgicalGuideSleeveEditObject.IsFocused(ptr);
+				}
+				// Once the sleeve is neither dragged nor focused, all disappear locks are released
+				// and any changed opacity is restored.
+				if (!flag)
+				{
+					using (List<ViewerObject.DisappearLock>.Enumerator enumerator = this.tmpDissapearLocks.GetEnumerator())
+					{
+						while (enumerator.MoveNext())
+						{
+							IDisposable disposable = enumerator.Current;
+							if (disposable != null)
+							{
+								disposable.Dispose();
+							}
+						}
+					}
+					this.tmpDissapearLocks.Clear();
+					if (this._OpacityChanged)
+					{
+						this._draggObject.Opacity = this._opacityBackup;
+					}
+					this._OpacityChanged = false;
+				}
+				else if (this.tmpDissapearLocks.Count == 0)
+				{
+					int num = 1;
+					int num2 = this.transformableObjects.Count - 1;
+					// Index 0 is skipped. Only objects that are not disposed and have triangles
+					// get a lock.
+					for (int i = num; i <= num2; i++)
+					{
+						ViewerObject viewerObject = this.transformableObjects[i];
+						if (viewerObject != null && !viewerObject.IsDisposedViewerObject && viewerObject.TriangleCount > 0)
+						{
+							this.tmpDissapearLocks.Add(viewerObject.AcquireDisappearLock());
+						}
+					}
+					// The opacity backup is taken once, while dragging, so repeated events cannot
+					// overwrite it with 0.5.
+					if (SurgicalGuideSleeveEditObject.IsDragging(ptr) && !this._OpacityChanged)
+					{
+						this._opacityBackup = this._draggObject.Opacity;
+						this._draggObject.Opacity = 0.5;
+						this._OpacityChanged = true;
+					}
+				}
+			}
+		}
+
+				private void OnOnMouseMoveOverObject(ViewerMouseEventArgs argsMayBeNull)
+		{
+			if (base.Visible)
+			{
+				SurgicalGuideSleeveEditObject* ptr = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
+				if (ptr != null)
+				{
+					// Hover focus is set only when not dragging and neither the left nor the right
+					// button is held.
+					if (!SurgicalGuideSleeveEditObject.IsDragging(ptr) && argsMayBeNull.Button != System.Windows.Forms.MouseButtons.Left && argsMayBeNull.Button != System.Windows.Forms.MouseButtons.Right)
+					{
+						SurgicalGuideSleeveEditObject.SetFocused(ptr);
+						base.raise_FocusedTagChanged(this);
+						return;
+					}
+				}
+                GC.KeepAlive(this);
+			}
+		}
+
+		private void OnOnMouseLeaveObject(ViewerMouseEventArgs argsMayBeNull)
+		{
+			SurgicalGuideSleeveEditObject* ptr = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
+			if (ptr != null)
+			{
+				SurgicalGuideSleeveEditObject.ClearFocus(ptr);
+				base.raise_FocusedTagChanged(this);
+			}
+		}
+
+		private void OnSleeveChanged(object sender, PropertyChangedEventArgs args)
+		{
+			this.raise_SleevePropertyChanged(sender, args);
+		}
+
+		private void OnOnChanged(object sender, ChangedEventArgs e)
+		{
+			if (e.Part != null && e.WasAdded != null)
+			{
+				int? meshData_Int = e.Part.GetMeshData_Int("DrillHandlePart");
+				// Only parts with a positive DrillHandlePart value are tracked. The Contains
+				// checks keep the list free of duplicates.
+				if (meshData_Int.GetValueOrDefault(0) > 0)
+				{
+					bool value = e.WasAdded.Value;
+					if (value)
+					{
+						if (!this.transformableObjects.Contains(e.Part))
+						{
+							this.transformableObjects.Add(e.Part);
+						}
+					}
+					else if (this.transformableObjects.Contains(e.Part))
+					{
+						this.transformableObjects.Remove(e.Part);
+					}
+				}
+			}
+		}
+
+				protected override void Dispose(bool disposing)
+		{
+			if (disposing)
+			{
+				try
+				{
+					// Both paths run the same unsubscription. The finally block makes the base
+					// dispose run even if it throws.
+					this.Destroy();
+				}
+				finally
+				{
+					base.Dispose(true);
+				}
+			}
+			else
+			{
+				try
+				{
+					this._FinalizerCore();
+				}
+				finally
+				{
+					base.Dispose(false);
+				}
+			}
+		}
+	}
+}

@@ -1,0 +1,9 @@
+public class GenerateCopyAndPasteModelService : DentalProcessors.IGenerateCopyAndPasteModelService
+{
+    /// <summary>
+    /// Has no state to set up.
+    /// </summary>
+    public GenerateCopyAndPasteModelService()
+    {
+    }
+}
