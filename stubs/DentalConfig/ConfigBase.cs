@@ -1,0 +1,9 @@
+// Stand-in for the CAD host's DentalConfig.ConfigBase (global configuration access); not the host's code.
+namespace DentalConfig
+{
+    public static class ConfigBase
+    {
+        /// <summary>The translation table of the current language.</summary>
+        public static Translation Translation { get; } = new Translation();
+    }
+}
