@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalHelperLib;
 
 namespace DentalProcessors;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using DentalHelperLib;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalData.ProstheticToothPreset;
 
 namespace DentalProcessors

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalData.ImplantPlanning;
 using DentalHelperLib;
 using DentalServices;

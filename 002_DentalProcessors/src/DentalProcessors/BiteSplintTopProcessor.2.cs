@@ -6,7 +6,7 @@ using System.Threading;
 using DentalBase;
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalHelperLib;
 
 namespace DentalProcessors;

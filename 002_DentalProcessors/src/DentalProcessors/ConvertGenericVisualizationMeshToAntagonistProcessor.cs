@@ -16,7 +16,7 @@ using System.Windows.Threading;
 using DentalBaseDotNet;
 using DentalConfig;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalGUIHelper;
 using DentalHelperLib;
 

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 
 namespace DentalProcessors
 {

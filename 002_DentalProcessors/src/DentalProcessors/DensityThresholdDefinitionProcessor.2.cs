@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Threading;
 using DentalHelperLib;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalBaseDotNet;
 
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalData.Support;
 using DentalHelperLib;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DentalBase;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalProcessorContracts;
 // ReSharper disable UseObjectOrCollectionInitializer
 // ReSharper disable MergeConditionalExpression

@@ -1,6 +1,6 @@
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalData.Conversion;
 using DentalData.Model;
 using DentalHelperLib.Config;

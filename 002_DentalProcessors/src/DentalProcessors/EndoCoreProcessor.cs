@@ -1,7 +1,7 @@
 using DentalBaseDotNet;
 using DentalConfig;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalProcessors.Service;
 using System;
 using System.Collections.Generic;

@@ -6,7 +6,7 @@ using DentalBaseDotNet;
 using DentalConfig;
 using DentalData;
 using DentalData.Command;
-using DentalData.Config;
+using static DentalData.Config;
 
 namespace DentalProcessors
 {

@@ -5,7 +5,7 @@ using DentalBase;
 using DentalBaseDotNet;
 using DentalConfig;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalHelperLib;
 using DentalNesting;
 using DentalServices;

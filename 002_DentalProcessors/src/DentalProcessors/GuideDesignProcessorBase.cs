@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalData.SurgicalGuideData;
 using DentalHelperLib;
 using System.Windows;

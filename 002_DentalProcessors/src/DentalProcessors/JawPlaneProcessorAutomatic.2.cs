@@ -7,7 +7,7 @@ using System.Windows.Threading;
 using System.Windows.Media.Media3D;
 using DentalHelperLib;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalBaseDotNet;
 using DentalData.ImplantPlanning;
 

@@ -1,6 +1,6 @@
 using DentalData;
 using DentalHelperLib;
-using DentalData.Config;
+using static DentalData.Config;
 using System.Collections.Generic;
 using DentalBaseDotNet;
 

@@ -10,7 +10,7 @@
 using DentalBaseDotNet;
 using DentalConfig;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalHelperLib;
 using System.Collections.Generic;
 

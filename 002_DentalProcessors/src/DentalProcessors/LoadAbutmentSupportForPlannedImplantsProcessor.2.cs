@@ -4,7 +4,7 @@ using System.Windows;
 using DentalBaseDotNet;
 using DentalConfig;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalData.ImplantLibraryUtility;
 using DentalGUIHelper;
 using DentalHelperLib;

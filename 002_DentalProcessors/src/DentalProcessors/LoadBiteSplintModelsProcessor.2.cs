@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using DentalBaseDotNet;
 using DentalBaseDotNet.Exceptions;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalData;
 
 namespace DentalProcessors

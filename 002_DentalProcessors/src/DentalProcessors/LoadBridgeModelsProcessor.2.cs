@@ -6,7 +6,7 @@ using DentalBaseDotNet;
 using DentalConfig;
 using DentalServices;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalHelperLib;
 using DentalNesting;
 

@@ -8,7 +8,7 @@ namespace DentalProcessors
     using DentalBaseDotNet;
     using DentalConfig;
     using DentalData;
-    using DentalData.Config;
+    using static DentalData.Config;
     using DentalHelperLib;
     
     public class MeasuringPointsProcessor : IProcessor

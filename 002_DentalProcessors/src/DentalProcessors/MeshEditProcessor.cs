@@ -11,7 +11,7 @@ namespace DentalProcessors
     using DentalProcessors.Models.Operations.Filling;
     using DentalConfig;
     using DentalProcessors.Models.Interface.Services;
-    using DentalData.Config;
+    using static DentalData.Config;
     using DentalProcessors.Models.Operations.Depth;
 
     /// <summary>

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 
 using DentalHelperLib;
 using DentalBaseDotNet;

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 
 namespace DentalProcessors
 {

@@ -2,7 +2,7 @@ namespace DentalProcessors
 {
     using System.Collections.Generic;
     using DentalData;
-    using DentalData.Config;
+    using static DentalData.Config;
     
     /// <summary>
     /// Builds the digital waxup model with antagonist from virtually prepared teeth. For each tooth

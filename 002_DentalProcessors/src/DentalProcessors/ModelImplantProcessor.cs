@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using DentalProcessors;
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalConfig;
 using System.Windows;
 using System.Windows.Media;

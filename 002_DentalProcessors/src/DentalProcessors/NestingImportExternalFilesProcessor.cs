@@ -1,4 +1,4 @@
-using DentalData.Config;
+using static DentalData.Config;
 using DentalHelperLib;
 using DentalConfig;
 using DentalData;

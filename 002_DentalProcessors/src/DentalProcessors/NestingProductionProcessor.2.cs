@@ -2,7 +2,7 @@ using DentalBaseDotNet;
 using DentalBaseDotNet.Geometry;
 using DentalConfig;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalHelperLib;
 using System;
 using System.Collections.Generic;

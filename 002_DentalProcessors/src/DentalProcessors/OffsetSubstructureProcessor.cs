@@ -10,7 +10,7 @@
 using DentalConfig;
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using System;
 using System.Collections.Generic;
 using System.Threading;

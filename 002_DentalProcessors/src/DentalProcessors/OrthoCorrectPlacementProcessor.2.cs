@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalActions;
 using DentalBaseDotNet;
 using DentalHelperLib;

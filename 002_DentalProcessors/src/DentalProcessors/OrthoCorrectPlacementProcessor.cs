@@ -4,7 +4,7 @@
  * teeth the base class accepts to sessions where ortho setups are enabled.
  */
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalHelperLib;
 using System;
 using System.Collections.Generic;

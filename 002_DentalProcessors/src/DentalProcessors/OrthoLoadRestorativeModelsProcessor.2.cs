@@ -4,7 +4,7 @@ using System.Linq;
 using DentalData;
 using DentalBaseDotNet;
 using DentalActions;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalVisual;
 using DentalSTL;
 using DentalHelperLib;

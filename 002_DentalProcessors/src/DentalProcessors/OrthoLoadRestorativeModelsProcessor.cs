@@ -8,7 +8,7 @@ using DentalBaseDotNet;
 using System.Linq;
 using DentalProcessors.Models.Interface.Services;
 using DentalServices;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalProcessors;
 
 

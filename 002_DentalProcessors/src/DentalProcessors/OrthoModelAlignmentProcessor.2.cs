@@ -9,7 +9,7 @@ using DentalData;
 using DentalActions;
 using DentalProcessorControls;
 using DentalVisual;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalHelperLib.Ortho;
 using DentalPlugin;
 using DentalRenderer;

@@ -5,7 +5,7 @@ using DentalData;
 using DentalProcessors.Models.Interface;
 using DentalConfig.Ioc;
 using DentalProcessors.Models.Interface.Services;
-using DentalData.Config;
+using static DentalData.Config;
 
 namespace DentalProcessors
 {

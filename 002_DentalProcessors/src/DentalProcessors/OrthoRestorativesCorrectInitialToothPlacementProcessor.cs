@@ -6,7 +6,7 @@
  * base class according to which ortho restorative models exist.
  */
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalHelperLib;
 using System;
 using System.Collections.Generic;

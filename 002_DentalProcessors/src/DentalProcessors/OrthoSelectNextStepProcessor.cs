@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using DentalBaseDotNet;
 using DentalConfig;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalHelperLib;
 using DentalServices.BackEndConnector.BackEndEnums;
 

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 
 /// <summary>
 /// Segments teeth for the ortho and exo-ortho workflows. The wizard priority depends on whether

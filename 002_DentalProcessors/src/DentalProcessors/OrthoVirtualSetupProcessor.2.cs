@@ -24,7 +24,7 @@ using WpfTaskDialog.Structs;
 using DentalServices.GenericTools;
 using System.Linq;
 
-using DentalData.Config;
+using static DentalData.Config;
 
 using Вектор = DentalBaseDotNet.Vector;
 

@@ -6,7 +6,7 @@ using System.Windows.Forms;
 using DentalBaseDotNet;
 using DentalConfig;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalHelperLib;
 
 namespace DentalProcessors

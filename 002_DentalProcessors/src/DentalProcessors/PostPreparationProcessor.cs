@@ -3,7 +3,7 @@ namespace DentalProcessors
 	using System.Collections.Generic;
 	using System.Windows.Media.Media3D;
 	using DentalData;
-	using DentalData.Config;
+	using static DentalData.Config;
 	using DentalConfig;
 	using DentalBaseDotNet;
 	using DentalHelperLib;

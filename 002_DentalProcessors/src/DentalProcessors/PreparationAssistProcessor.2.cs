@@ -9,7 +9,7 @@ using System.Windows;
 using System.Runtime.InteropServices;
 using DentalConfig;
 using System.Drawing;
-using DentalData.Config;
+using static DentalData.Config;
 
 namespace DentalProcessors
 {

@@ -5,7 +5,7 @@ using System.Linq;
 using DentalBaseDotNet;
 using DentalData;
 using DentalData.Commands;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalData.ModelBuilding;
 using DentalData.Support;
 using DentalHelperLib;

@@ -8,7 +8,7 @@ using DentalBaseDotNet;
 using DentalConfig;
 using DentalHelperLib;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 namespace DentalProcessors
 {
 	public class ProstheticToothModelEditor : IProcessor

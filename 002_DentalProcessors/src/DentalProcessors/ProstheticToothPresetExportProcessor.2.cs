@@ -8,7 +8,7 @@ using DentalGUIHelper;
 using DentalConfig.GenericLibrary;
 using DentalConfig.Utils;
 using System.IO;
-using DentalData.Config;
+using static DentalData.Config;
 
 namespace DentalProcessors
 {

@@ -4,7 +4,7 @@ using DentalConfig;
 using DentalData;
 using DentalHelperLib;
 using System.Collections.Generic;
-using DentalData.Config;
+using static DentalData.Config;
 
 namespace DentalProcessors
 {

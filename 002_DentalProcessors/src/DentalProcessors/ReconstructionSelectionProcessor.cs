@@ -1,5 +1,6 @@
 using DentalBaseDotNet;
 using DentalData;
+using DentalHelperLib;
 using System;
 using System.Collections.Generic;
 

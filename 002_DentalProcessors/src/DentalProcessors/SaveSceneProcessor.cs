@@ -4,7 +4,7 @@ public class SaveSceneProcessor : DentalHelperLib.IProcessor
 {
 	public delegate string GetCustomBackupFileNameDelegate(DentalData.Jaw jaw, string proposedFileName);
 
-	public static DentalHelperLib.SaveMainSceneToFileHandler SaveHandler;
+	public static SaveMainSceneToFileHandler SaveHandler;
 
 	/// <summary>
 	/// Accepting this step leaves the jaw's need-save-scene flag unset.

@@ -6,7 +6,7 @@ namespace DentalProcessors
     using DentalBaseDotNet;
     using DentalConfig;
     using DentalData;
-    using DentalData.Config;
+    using static DentalData.Config;
     using DentalHelperLib.WorkflowTasks;
     using DentalProcessors.Models.Interface.Services;
 

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalData.ImplantPlanning;
 using DentalHelperLib;
 

@@ -1,12 +1,8 @@
 using DentalBaseDotNet;
 using DentalConfig;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalHelperLib;
-using DentalNesting;
-using DentalServices.BackEndConnector;
-using DentalServices.BackEndConnector.BackEndEnums;
-using DentalServices.BackEndConnector.Utils;
 using System;
 using System.Collections.Generic;
 using System.Resources;

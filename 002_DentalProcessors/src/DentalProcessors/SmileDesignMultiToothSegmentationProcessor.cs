@@ -1,6 +1,6 @@
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DentalHelperLib;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalBaseDotNet;
 
 namespace DentalProcessors

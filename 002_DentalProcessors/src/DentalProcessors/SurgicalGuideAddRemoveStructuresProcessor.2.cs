@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 using DentalHelperLib;
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using System.Collections.Generic;
 using SurgicalGuideWorkflows = DentalData.SurgicalGuideData.SurgicalGuideWorkflows;
 

@@ -1,5 +1,5 @@
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using System.Collections.Generic;
 
 namespace DentalProcessors

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using DentalBase;
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalHelperLib;
 using ErrorParameters;
 using static DentalData.SurgicalGuideData;

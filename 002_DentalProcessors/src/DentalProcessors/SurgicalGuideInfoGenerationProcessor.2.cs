@@ -4,7 +4,7 @@ using System.Linq;
 using DentalBaseDotNet;
 using DentalConfig;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalData.ImplantPlanning;
 using DentalHelperLib;
 using DentalHelperLib.SurgicalGuide;

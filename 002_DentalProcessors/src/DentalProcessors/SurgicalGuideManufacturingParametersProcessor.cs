@@ -6,7 +6,7 @@ using System.Runtime.ExceptionServices;
 using DentalBaseDotNet;
 using DentalHelperLib;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalConstruction;
 
 namespace DentalProcessors

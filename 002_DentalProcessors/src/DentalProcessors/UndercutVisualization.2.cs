@@ -5,7 +5,7 @@ using System.Windows;
 using System.Runtime.InteropServices;
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 
 namespace DentalProcessors
 {

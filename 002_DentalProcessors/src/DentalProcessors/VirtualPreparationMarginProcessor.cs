@@ -13,7 +13,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalConfig;
 using DentalHelperLib.Ortho;
 

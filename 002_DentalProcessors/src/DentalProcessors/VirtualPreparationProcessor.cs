@@ -5,7 +5,7 @@ namespace DentalProcessors
 {
     using DentalBaseDotNet;
     using DentalData;
-    using DentalData.Config;
+    using static DentalData.Config;
     using DentalHelperLib;
     using DentalHelperLib.Ortho;
 

@@ -5,7 +5,7 @@ using System.Threading;
 using DentalBaseDotNet;
 using DentalConfig;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalHelperLib;
 
 namespace DentalProcessors

@@ -7,7 +7,7 @@ using DentalBase;
 using DentalBaseDotNet;
 using DentalConfig;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalHelperLib;
 using DentalProcessors.Models.Interface;
 

@@ -6,7 +6,7 @@ using DentalBaseDotNet.GraphicsAndImageProcessing;
 using DentalProcessors.ModelGeneratorProcessors;
 using DentalData;
 using DentalData.BaseClasses;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalConfig;
 
 namespace DentalProcessors

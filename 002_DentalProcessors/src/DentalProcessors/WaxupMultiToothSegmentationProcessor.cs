@@ -10,7 +10,7 @@
 using System.Collections.Generic;
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalHelperLib;
 
 namespace DentalProcessors

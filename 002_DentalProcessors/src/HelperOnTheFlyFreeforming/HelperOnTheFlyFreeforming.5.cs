@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Microsoft.Win32;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalBaseDotNet;
 using DentalHelperLib;
 

@@ -1,0 +1,76 @@
+// Stand-in for the CAD host's 4x4 transformation matrix (DentalBaseDotNet.Matrix4); not the host's code.
+// Row-major; a point is transformed as a column vector (M * p), so A * B applies B first.
+using System;
+
+namespace DentalBaseDotNet
+{
+    public struct Matrix4
+    {
+        // Never changed after construction, so copies may share it; the default matrix is the identity.
+        private readonly double[] m_Values;
+
+        private double[] Values => m_Values ?? IdentityValues();
+
+        public Matrix4(double m00, double m01, double m02, double m03,
+                       double m10, double m11, double m12, double m13,
+                       double m20, double m21, double m22, double m23,
+                       double m30, double m31, double m32, double m33)
+        {
+            m_Values = new[] { m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33 };
+        }
+
+        private Matrix4(double[] values)
+        {
+            m_Values = values;
+        }
+
+        private static double[] IdentityValues() => new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
+
+        public double this[int row, int column] => Values[row * 4 + column];
+
+        public static Matrix4 Identity => new Matrix4(1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1);
+
+        public static Matrix4 Translation(Vec3 t)
+        {
+            return new Matrix4(1, 0, 0, t.x, 0, 1, 0, t.y, 0, 0, 1, t.z, 0, 0, 0, 1);
+        }
+
+        /// <summary>Rotation by angle (radians) about an axis through the origin (Rodrigues).</summary>
+        public static Matrix4 Rotation(Vec3 axis, double angle)
+        {
+            Vec3 a = axis.GetNormalized();
+            double c = Math.Cos(angle), s = Math.Sin(angle), t = 1 - c;
+            return new Matrix4(
+                t * a.x * a.x + c, t * a.x * a.y - s * a.z, t * a.x * a.z + s * a.y, 0,
+                t * a.x * a.y + s * a.z, t * a.y * a.y + c, t * a.y * a.z - s * a.x, 0,
+                t * a.x * a.z - s * a.y, t * a.y * a.z + s * a.x, t * a.z * a.z + c, 0,
+                0, 0, 0, 1);
+        }
+
+        public static Matrix4 operator *(Matrix4 a, Matrix4 b)
+        {
+            var r = new double[16];
+            for (int i = 0; i < 4; i++)
+                for (int j = 0; j < 4; j++)
+                    for (int k = 0; k < 4; k++)
+                        r[i * 4 + j] += a[i, k] * b[k, j];
+            return new Matrix4(r);
+        }
+
+        /// <summary>Transforms a point (translation included).</summary>
+        public Vec3 Mult(Vec3 p)
+        {
+            double w = this[3, 0] * p.x + this[3, 1] * p.y + this[3, 2] * p.z + this[3, 3];
+            var r = new Vec3(
+                this[0, 0] * p.x + this[0, 1] * p.y + this[0, 2] * p.z + this[0, 3],
+                this[1, 0] * p.x + this[1, 1] * p.y + this[1, 2] * p.z + this[1, 3],
+                this[2, 0] * p.x + this[2, 1] * p.y + this[2, 2] * p.z + this[2, 3]);
+            return w != 0 && w != 1 ? r / w : r;
+        }
+
+        public override string ToString()
+        {
+            return string.Join(" ", Values);
+        }
+    }
+}

@@ -1,0 +1,43 @@
+// Stand-in for the CAD host's 3D vector (DentalBaseDotNet.Vec3); not the host's code.
+using System;
+
+namespace DentalBaseDotNet
+{
+    public struct Vec3
+    {
+        public double x;
+        public double y;
+        public double z;
+
+        public Vec3(double x, double y, double z)
+        {
+            this.x = x;
+            this.y = y;
+            this.z = z;
+        }
+
+        public static Vec3 Zero => new Vec3(0, 0, 0);
+
+        public double GetLength()
+        {
+            return Math.Sqrt(x * x + y * y + z * z);
+        }
+
+        /// <summary>The vector scaled to length one; a zero vector stays zero.</summary>
+        public Vec3 GetNormalized()
+        {
+            double length = GetLength();
+            return length > 0 ? this / length : this;
+        }
+
+        public static Vec3 operator +(Vec3 a, Vec3 b) => new Vec3(a.x + b.x, a.y + b.y, a.z + b.z);
+
+        public static Vec3 operator -(Vec3 a, Vec3 b) => new Vec3(a.x - b.x, a.y - b.y, a.z - b.z);
+
+        public static Vec3 operator *(Vec3 a, double f) => new Vec3(a.x * f, a.y * f, a.z * f);
+
+        public static Vec3 operator /(Vec3 a, double f) => new Vec3(a.x / f, a.y / f, a.z / f);
+
+        public override string ToString() => $"({x}, {y}, {z})";
+    }
+}

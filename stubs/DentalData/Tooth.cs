@@ -1,0 +1,92 @@
+// Stand-in for the CAD host's tooth (DentalData.Tooth): number, reconstruction, parts and
+// construction parameters; not the host's code.
+using System.Collections.Generic;
+using System.Linq;
+
+namespace DentalData
+{
+    public class Tooth
+    {
+        private readonly Dictionary<ConstructionParam, double> m_ConstructionParams = new Dictionary<ConstructionParam, double>();
+
+        public Tooth(int toothNumber)
+        {
+            ToothNumber = toothNumber;
+        }
+
+        /// <summary>FDI number (11-48); 0 for the tooth that stands for the whole jaw.</summary>
+        public int ToothNumber { get; set; }
+
+        public Jaw Jaw { get; set; }
+
+        public ReconstructionType ReconstructionType { get; set; }
+
+        public ImplantType ImplantType { get; set; }
+
+        public ImplantType? RemovedImplantType { get; set; }
+
+        public List<ToothPart> Parts { get; } = new List<ToothPart>();
+
+        /// <summary>FDI quadrants 1 and 2 are upper, 3 and 4 lower; null for tooth 0.</summary>
+        public bool? IsUpper
+        {
+            get
+            {
+                int quadrant = ToothNumber / 10;
+                if (quadrant < 1 || quadrant > 4)
+                    return null;
+                return quadrant <= 2;
+            }
+        }
+
+        /// <summary>The first part of the given type, or null.</summary>
+        public ToothPart this[ToothPartType type] => Parts.FirstOrDefault(p => p.PartType == type);
+
+        /// <summary>The first part whose type is in the collection, or null.</summary>
+        public ToothPart GetPartByType(ToothPartTypeCollection types)
+        {
+            return Parts.FirstOrDefault(p => types.Contains(p.PartType));
+        }
+
+        public List<ToothPart> GetAllPartsByType(ToothPartType type)
+        {
+            return Parts.Where(p => p.PartType == type).ToList();
+        }
+
+        public List<ToothPart> GetAllPartsByType(ToothPartTypeCollection types)
+        {
+            return Parts.Where(p => types.Contains(p.PartType)).ToList();
+        }
+
+        public void AddPart(ToothPart part)
+        {
+            if (!Parts.Contains(part))
+                Parts.Add(part);
+            if (!part.Teeth.Contains(this))
+                part.Teeth.Add(this);
+        }
+
+        public void RemovePart(ToothPart part)
+        {
+            Parts.Remove(part);
+            part.Teeth.Remove(this);
+        }
+
+        /// <summary>The parameter's value; 0 when it was never set.</summary>
+        public double GetConstructionParam(ConstructionParam param)
+        {
+            double value;
+            return m_ConstructionParams.TryGetValue(param, out value) ? value : 0.0;
+        }
+
+        public void SetConstructionParam(ConstructionParam param, double value)
+        {
+            m_ConstructionParams[param] = value;
+        }
+
+        public override string ToString()
+        {
+            return $"tooth {ToothNumber} ({ReconstructionType})";
+        }
+    }
+}

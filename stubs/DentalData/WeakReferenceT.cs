@@ -1,0 +1,15 @@
+// Stand-in for the CAD host's typed weak reference (DentalData.WeakReferenceT<T>); not the host's code.
+using System;
+
+namespace DentalData
+{
+    public class WeakReferenceT<T> where T : class
+    {
+        private readonly WeakReference<T> m_Reference;
+
+        public WeakReferenceT(T target)
+        {
+            m_Reference = new WeakReference<T>(target);
+        }
+    }
+}

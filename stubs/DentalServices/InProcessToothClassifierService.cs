@@ -1,0 +1,7 @@
+// Stand-in for the CAD host's in-process tooth classifier (DentalServices.InProcessToothClassifierService); not the host's code.
+namespace DentalServices
+{
+    public class InProcessToothClassifierService : IToothClassifierService
+    {
+    }
+}
