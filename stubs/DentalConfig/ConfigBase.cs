@@ -5,5 +5,8 @@ namespace DentalConfig
     {
         /// <summary>The translation table of the current language.</summary>
         public static Translation Translation { get; } = new Translation();
+
+        /// <summary>The running application's settings provider.</summary>
+        public static UserSettings ApplicationSettings { get; } = new UserSettings();
     }
 }
