@@ -372,7 +372,7 @@ namespace DentalConfigControl
 			try
 			{
 				bool reqRestart = false;
-				DentalConfig.Setting.ApplySettings(_Settings, out reqRestart);
+				DentalConfigControl.Setting.ApplySettings(_Settings, out reqRestart);
 				if (reqRestart)
 				{
 					string msg = "You have to restart application to apply changes.";
