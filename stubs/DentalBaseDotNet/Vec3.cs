@@ -30,6 +30,11 @@ namespace DentalBaseDotNet
             return length > 0 ? this / length : this;
         }
 
+        public Vec3 Cross(Vec3 b)
+        {
+            return new Vec3(y * b.z - z * b.y, z * b.x - x * b.z, x * b.y - y * b.x);
+        }
+
         public static Vec3 operator +(Vec3 a, Vec3 b) => new Vec3(a.x + b.x, a.y + b.y, a.z + b.z);
 
         public static Vec3 operator -(Vec3 a, Vec3 b) => new Vec3(a.x - b.x, a.y - b.y, a.z - b.z);

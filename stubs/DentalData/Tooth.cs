@@ -17,6 +17,9 @@ namespace DentalData
         /// <summary>FDI number (11-48); 0 for the tooth that stands for the whole jaw.</summary>
         public int ToothNumber { get; set; }
 
+        /// <summary>The number as shown to the user (FDI here).</summary>
+        public int ToothNumberForDisplay => ToothNumber;
+
         public Jaw Jaw { get; set; }
 
         public ReconstructionType ReconstructionType { get; set; }

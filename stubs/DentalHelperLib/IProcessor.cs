@@ -21,7 +21,7 @@ namespace DentalHelperLib
         public string ControlTypeName;
 
         /// <summary>The licence module this processor needs; 0 when it needs none.</summary>
-        public int m_DongleModuleID;
+        public uint m_DongleModuleID;
 
         public bool AllowZeroToothNumber;
 

@@ -29,9 +29,30 @@ namespace DentalProcessors
             }
         }
 
-        public void SaveMesh(ViewerObject mesh, string path)
+        /// <summary>
+        /// Writes the mesh to path as ASCII STL, one facet per triangle with its normal.
+        /// </summary>
+        public unsafe void SaveMesh(ViewerObject mesh, string path)
         {
-
+            DentalBase.IMesh* m = mesh.GetMesh();
+            using (var writer = new System.IO.StreamWriter(path))
+            {
+                writer.WriteLine("solid " + mesh.Name);
+                for (int i = 0; m != null && i < m->TriangleCount; i++)
+                {
+                    Vec3 a = m->GetVertex(m->Triangles[3 * i]);
+                    Vec3 b = m->GetVertex(m->Triangles[3 * i + 1]);
+                    Vec3 c = m->GetVertex(m->Triangles[3 * i + 2]);
+                    Vec3 n = (b - a).Cross(c - a).GetNormalized();
+                    writer.WriteLine(System.FormattableString.Invariant($"facet normal {n.x} {n.y} {n.z}"));
+                    writer.WriteLine("outer loop");
+                    foreach (Vec3 p in new[] { a, b, c })
+                        writer.WriteLine(System.FormattableString.Invariant($"vertex {p.x} {p.y} {p.z}"));
+                    writer.WriteLine("endloop");
+                    writer.WriteLine("endfacet");
+                }
+                writer.WriteLine("endsolid " + mesh.Name);
+            }
         }
 
         /// <summary>

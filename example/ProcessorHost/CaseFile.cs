@@ -1,0 +1,161 @@
+// Reads and writes the start's case files: a plain text list of teeth and their parts, each part
+// with a mesh in an OBJ file beside the case file.
+//
+//   setting <ApplicationSettings name> <value>
+//   tooth <number> <ReconstructionType> [<ImplantType>]
+//   part <ToothPartType> <mesh.obj> [<number of another tooth that shares the part> ...]
+//
+// A part belongs to the tooth line above it. Blank lines and lines starting with # are skipped.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using DentalBase;
+using DentalData;
+
+namespace ProcessorHost
+{
+    public static class CaseFile
+    {
+        public static Scene Load(string path)
+        {
+            if (!File.Exists(path))
+                throw new FileNotFoundException($"Case file not found: {path}", path);
+            var scene = new Scene();
+            Jaw jaw = scene.Jaw;
+            jaw.ProjectName = Path.GetFileNameWithoutExtension(path);
+            jaw.ProjectDir = Path.GetDirectoryName(Path.GetFullPath(path));
+            Tooth tooth = null;
+            int lineNumber = 0;
+            foreach (string rawLine in File.ReadAllLines(path))
+            {
+                lineNumber++;
+                string line = rawLine.Trim();
+                if (line.Length == 0 || line.StartsWith("#"))
+                    continue;
+                string[] f = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                try
+                {
+                    switch (f[0])
+                    {
+                        case "setting":
+                            SetSetting(f[1], f[2]);
+                            break;
+                        case "tooth":
+                            tooth = new Tooth(int.Parse(f[1], CultureInfo.InvariantCulture));
+                            tooth.ReconstructionType = Parse<ReconstructionType>(f[2]);
+                            if (f.Length > 3)
+                                tooth.ImplantType = Parse<ImplantType>(f[3]);
+                            jaw.AddTooth(tooth);
+                            break;
+                        case "part":
+                            if (tooth == null)
+                                throw new FormatException("a part needs a tooth line above it");
+                            var part = new ToothPart(Parse<ToothPartType>(f[1]), scene);
+                            part.FileName = Path.Combine(jaw.ProjectDir, f[2]);
+                            LoadObj(part);
+                            tooth.AddPart(part);
+                            foreach (string other in f.Skip(3))
+                                jaw.Teeth.First(t => t.ToothNumber == int.Parse(other, CultureInfo.InvariantCulture)).AddPart(part);
+                            scene.AddObject(part);
+                            break;
+                        default:
+                            throw new FormatException($"unknown line kind '{f[0]}'");
+                    }
+                }
+                catch (Exception e) when (!(e is FileNotFoundException))
+                {
+                    throw new FormatException($"{path}({lineNumber}): {e.Message}", e);
+                }
+            }
+            return scene;
+        }
+
+        private static T Parse<T>(string name) where T : struct
+        {
+            T value;
+            if (!Enum.TryParse(name, out value))
+                throw new FormatException($"'{name}' is no {typeof(T).Name}");
+            return value;
+        }
+
+        private static void SetSetting(string name, string value)
+        {
+            var property = typeof(Config.ApplicationSettings).GetProperty(name);
+            if (property == null)
+                throw new FormatException($"no setting '{name}'");
+            property.SetValue(null, Convert.ChangeType(value, property.PropertyType, CultureInfo.InvariantCulture));
+        }
+
+        /// <summary>Reads the part's OBJ file (v and f lines; faces are split into triangles).</summary>
+        private static unsafe void LoadObj(ToothPart part)
+        {
+            if (!File.Exists(part.FileName))
+                throw new FileNotFoundException($"Mesh file not found: {part.FileName}", part.FileName);
+            var vertices = new List<double>();
+            var triangles = new List<int>();
+            foreach (string rawLine in File.ReadAllLines(part.FileName))
+            {
+                string[] f = rawLine.Trim().Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                if (f.Length == 0)
+                    continue;
+                if (f[0] == "v")
+                    vertices.AddRange(f.Skip(1).Take(3).Select(s => double.Parse(s, CultureInfo.InvariantCulture)));
+                else if (f[0] == "f")
+                {
+                    int[] corners = f.Skip(1).Select(s => int.Parse(s.Split('/')[0], CultureInfo.InvariantCulture) - 1).ToArray();
+                    for (int i = 1; i + 1 < corners.Length; i++)
+                        triangles.AddRange(new[] { corners[0], corners[i], corners[i + 1] });
+                }
+            }
+            IMesh* mesh = IMesh.Create(vertices.Count / 3, triangles.Count / 3);
+            for (int i = 0; i < vertices.Count; i++)
+                mesh->Vertices[i] = vertices[i];
+            for (int i = 0; i < triangles.Count; i++)
+                mesh->Triangles[i] = triangles[i];
+            part.SetMesh(mesh);
+        }
+
+        /// <summary>Writes the case: every tooth with its parts, each mesh as OBJ beside the case file.</summary>
+        public static unsafe void Save(Jaw jaw, string path)
+        {
+            string dir = Path.GetDirectoryName(Path.GetFullPath(path));
+            Directory.CreateDirectory(dir);
+            string name = Path.GetFileNameWithoutExtension(path);
+            var lines = new List<string>();
+            var written = new Dictionary<ToothPart, string>();
+            foreach (Tooth t in jaw.Teeth)
+            {
+                lines.Add($"tooth {t.ToothNumber} {t.ReconstructionType} {t.ImplantType}");
+                foreach (ToothPart p in t.Parts)
+                {
+                    if (written.ContainsKey(p))
+                        continue;
+                    string meshFile = $"{name}.{written.Count}.{p.PartType}.obj";
+                    written[p] = meshFile;
+                    WriteObj(p.GetMesh(), Path.Combine(dir, meshFile));
+                    string sharedWith = string.Join(" ", p.Teeth.Where(o => o != t).Select(o => o.ToothNumber));
+                    lines.Add($"part {p.PartType} {meshFile} {sharedWith}".TrimEnd());
+                }
+            }
+            File.WriteAllLines(path, lines);
+        }
+
+        private static unsafe void WriteObj(IMesh* mesh, string path)
+        {
+            using (var w = new StreamWriter(path))
+            {
+                if (mesh == null)
+                    return;
+                for (int i = 0; i < mesh->VertexCount; i++)
+                {
+                    var v = mesh->GetVertex(i);
+                    w.WriteLine(string.Format(CultureInfo.InvariantCulture, "v {0} {1} {2}", v.x, v.y, v.z));
+                }
+                for (int i = 0; i < mesh->TriangleCount; i++)
+                    w.WriteLine($"f {mesh->Triangles[3 * i] + 1} {mesh->Triangles[3 * i + 1] + 1} {mesh->Triangles[3 * i + 2] + 1}");
+            }
+        }
+    }
+}

@@ -1,0 +1,180 @@
+// The start: does the CAD host's part for one processor or service, as the host does it.
+//
+//   mono ProcessorHost.exe <ProcessorOrServiceClassName> <case file> [--undo] [--out <dir>]
+//
+// It reads the case, creates the processor by its class name, asks its licence question (the
+// processor's own DongleModuleCheckDirect, else its m_DongleModuleID against the activated licence
+// modules), finds the applicable teeth, calls PrepareAction, FinalizeActionForTooth for each
+// applicable tooth and FinalizeAction (and UndoAction with --undo), and prints the teeth's parts
+// afterwards. A service factory is created by its class name too and asked for each service.
+// Exit codes: 0 done, 1 the processor failed, 2 wrong call or case, 3 licence refused.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using DentalData;
+using DentalHelperLib;
+using DentalProcessors;
+using DentalServices;
+
+namespace ProcessorHost
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            return Run(args, Console.Out);
+        }
+
+        public static int Run(string[] args, TextWriter output)
+        {
+            if (args.Length < 2)
+            {
+                output.WriteLine("usage: ProcessorHost <ProcessorOrServiceClassName> <case file> [--undo] [--out <dir>]");
+                return 2;
+            }
+            bool undo = args.Contains("--undo");
+            int outIndex = Array.IndexOf(args, "--out");
+            string outDir = outIndex >= 0 && outIndex + 1 < args.Length ? args[outIndex + 1] : Path.GetTempPath();
+            Type type = FindType(args[0]);
+            if (type == null)
+            {
+                output.WriteLine($"No processor or service class named '{args[0]}'.");
+                return 2;
+            }
+            Scene scene;
+            try
+            {
+                scene = CaseFile.Load(args[1]);
+            }
+            catch (Exception e) when (e is IOException || e is FormatException)
+            {
+                output.WriteLine($"Cannot read the case: {e.Message}");
+                return 2;
+            }
+            // The host's save function, which the save step calls through SaveSceneProcessor.SaveHandler.
+            SaveSceneProcessor.SaveHandler = file =>
+            {
+                CaseFile.Save(scene.Jaw, file ?? Path.Combine(outDir, scene.Jaw.ProjectName + ".saved.case"));
+                return true;
+            };
+            object instance = Activator.CreateInstance(type, true);
+            if (instance is IProcessor processor)
+            {
+                using (processor)
+                    return RunProcessor(processor, scene, undo, outDir, output);
+            }
+            if (instance is IDentalServiceFactory factory)
+                return RunServiceFactory(factory, output);
+            output.WriteLine($"{type.FullName} is no processor or service factory.");
+            return 2;
+        }
+
+        /// <summary>Finds the class as the host does: by its full name, else in the processors' namespace.</summary>
+        public static Type FindType(string name)
+        {
+            Assembly processors = typeof(SaveSceneProcessor).Assembly;
+            return processors.GetType(name) ?? processors.GetType("DentalProcessors." + name);
+        }
+
+        private static int RunProcessor(IProcessor processor, Scene scene, bool undo, string outDir, TextWriter output)
+        {
+            Jaw jaw = scene.Jaw;
+            output.WriteLine($"Processor {processor.GetType().FullName} on case {jaw.ProjectName}");
+            HashSet<int> activated = DongleChecks.ActivatedModules;
+            bool? direct = processor.DongleModuleCheckDirect(activated);
+            bool licensed = direct ?? (processor.m_DongleModuleID == 0 || activated.Contains((int)processor.m_DongleModuleID));
+            if (!licensed)
+            {
+                DongleChecks.ReportMissingLicense((int)processor.m_DongleModuleID);
+                output.WriteLine(direct.HasValue
+                    ? "Refused: the processor's licence check refuses it."
+                    : $"Refused: licence module {processor.m_DongleModuleID} is not activated.");
+                return 3;
+            }
+            int priority = 0;
+            processor.ApplicableTeeth = processor.GetApplicableTeeth(jaw.Teeth, ref priority);
+            output.WriteLine($"Applicable teeth (priority {priority}): {string.Join(" ", processor.ApplicableTeeth.Select(t => t.ToothNumber))}");
+            string before = Describe(jaw);
+            try
+            {
+                processor.PrepareAction();
+                foreach (Tooth t in processor.ApplicableTeeth.ToList())
+                    processor.FinalizeActionForTooth(t);
+                processor.FinalizeAction();
+                RunHostPart(processor, jaw, outDir, output);
+                if (undo)
+                {
+                    processor.UndoAction();
+                    output.WriteLine("Undone.");
+                }
+            }
+            catch (Exception e)
+            {
+                output.WriteLine($"The processor failed: {e.GetType().Name}: {e.Message}");
+                return 1;
+            }
+            string after = Describe(jaw);
+            output.WriteLine(after);
+            output.WriteLine(before == after ? "Nothing changed." : "Changed.");
+            foreach (var queued in processor.QueuedToothPartMeshModifiedEvents)
+                output.WriteLine($"Mesh-modified event queued for {(queued.Key == null ? "no part" : queued.Key.PartType.ToString())}.");
+            return 0;
+        }
+
+        /// <summary>What the host (or the processor's control) does with a step's result.</summary>
+        private static void RunHostPart(IProcessor processor, Jaw jaw, string outDir, TextWriter output)
+        {
+            if (processor is SaveSceneProcessor)
+            {
+                string proposed = Path.Combine(outDir, jaw.ProjectName + ".saved.case");
+                string file = SaveSceneProcessor.GetCustomBackupFileNameHandler?.Invoke(jaw, proposed) ?? proposed;
+                bool saved = SaveSceneProcessor.SaveHandler(file);
+                output.WriteLine(saved ? $"Scene saved to {file}." : "The scene was not saved.");
+            }
+            else if (processor is ExportToothPartProcessor export)
+            {
+                foreach (Tooth t in processor.ApplicableTeeth)
+                    foreach (ToothPart part in t.Parts)
+                    {
+                        string file = Path.Combine(outDir, $"{jaw.ProjectName}.{t.ToothNumber}.{part.PartType}.stl");
+                        export.SaveMesh(part, file);
+                        output.WriteLine($"Exported {part.PartType} of tooth {t.ToothNumber} to {file}.");
+                    }
+            }
+        }
+
+        private static int RunServiceFactory(IDentalServiceFactory factory, TextWriter output)
+        {
+            output.WriteLine($"Service factory {factory.GetType().FullName}");
+            foreach (MethodInfo create in typeof(IDentalServiceFactory).GetMethods())
+            {
+                try
+                {
+                    object service = create.Invoke(factory, null);
+                    output.WriteLine($"{create.Name}: {(service == null ? "none" : service.GetType().Name)}");
+                }
+                catch (TargetInvocationException e)
+                {
+                    output.WriteLine($"{create.Name}: {e.InnerException.GetType().Name}: {e.InnerException.Message}");
+                }
+            }
+            (factory as IDisposable)?.Dispose();
+            return 0;
+        }
+
+        /// <summary>Each tooth with its reconstruction and its parts (type, vertices, triangles).</summary>
+        public static string Describe(Jaw jaw)
+        {
+            var lines = new List<string>();
+            foreach (Tooth t in jaw.Teeth)
+            {
+                lines.Add($"Tooth {t.ToothNumber} ({t.ReconstructionType}):");
+                foreach (ToothPart p in t.Parts)
+                    lines.Add($"  {p.PartType}: {p.VertexCount} vertices, {p.TriangleCount} triangles{(p.Visible ? "" : ", hidden")}");
+            }
+            return string.Join(Environment.NewLine, lines);
+        }
+    }
+}

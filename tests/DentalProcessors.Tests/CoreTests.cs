@@ -1,0 +1,154 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using DentalBase;
+using DentalBaseDotNet;
+using DentalData;
+using DentalHelperLib;
+using Xunit;
+
+namespace DentalProcessors.Tests
+{
+    /// <summary>Jobs P1-P3: the start, reconstruction choice, save and export.</summary>
+    public class CoreTests
+    {
+        [Fact]
+        public void P1_StartRunsAProcessorByClassName()
+        {
+            var (exit, output) = Start.Run("SelectNextStepProcessor", Start.CrownCase);
+            Assert.Equal(0, exit);
+            // A merged part on tooth 0 raises the priority for every tooth.
+            Assert.Contains("Applicable teeth (priority 100): 0 11 12", output);
+            Assert.Contains("AnatomicPart: 8 vertices, 12 triangles", output);
+        }
+
+        [Fact]
+        public void P1_StartRefusesUnlicensedProcessorAndReportsBadCalls()
+        {
+            var refused = Start.Run("ReconstructionSelectionProcessor", Start.CrownCase);
+            Assert.Equal(3, refused.Exit);
+            Assert.Contains("licence module 1 is not activated", refused.Output);
+
+            var missing = Start.Run("SaveSceneProcessor", "no/such.case");
+            Assert.Equal(2, missing.Exit);
+            Assert.Contains("Case file not found", missing.Output);
+
+            Assert.Equal(2, Start.Run("NoSuchProcessor", Start.CrownCase).Exit);
+        }
+
+        [Fact]
+        public void P1_ServiceFactoryHandsOutOnlyInProcessServices()
+        {
+            var (exit, output) = Start.Run("InProcessServiceFactory", Start.CrownCase);
+            Assert.Equal(0, exit);
+            Assert.Contains("CreateBiteSplintService: InProcessBiteSplintService", output);
+            Assert.Contains("CreateToothClassifierService: InProcessToothClassifierService", output);
+            Assert.Contains("CreateSmileVidService: NotSupportedException", output);
+        }
+
+        [Fact]
+        public unsafe void P1_NativeHandlesReleaseTheirObjectOnce()
+        {
+            IMesh* mesh = IMesh.Create(3, 1);
+            IMesh.AddRef(mesh);
+            var holder = new MeshPointerHolder(mesh);
+            holder.Dispose();
+            holder.Dispose();
+            // The holder gave back one reference only; the caller's reference is still alive.
+            Assert.Equal(1, mesh->ReferenceCount);
+            IMesh.Release(mesh);
+        }
+
+        [Fact]
+        public unsafe void P1_WideStringContextNodeMarshalsTheString()
+        {
+            char* text;
+            using (var node = new msclr.interop.wide_string_context_node(&text, "Zahn 11"))
+                Assert.Equal("Zahn 11", new string(text));
+            using (var node = new msclr.interop.wide_string_context_node(&text, null))
+                Assert.True(text == null);
+        }
+
+        [Fact]
+        public void P1_RandomTransformStaysWithinTheTranslationBound()
+        {
+            Matrix4 m = UnitTestHelper.GenerateRandomMatrixTransformed(10);
+            for (int row = 0; row < 3; row++)
+            {
+                Assert.InRange(m[row, 3], -10, 10);
+                var axis = new Vec3(m[row, 0], m[row, 1], m[row, 2]);
+                Assert.Equal(1.0, axis.GetLength(), 6);
+            }
+        }
+
+        [Fact]
+        public void P2_ReconstructionSelectionTakesTheScannedToothZeroFirst()
+        {
+            var scene = ProcessorHost.CaseFile.Load(Start.CrownCase);
+            var processor = new ReconstructionSelectionProcessor();
+            int priority = -1;
+            List<Tooth> teeth = processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority);
+            Assert.Equal(new[] { 0 }, teeth.Select(t => t.ToothNumber));
+            Assert.Equal(IProcessor.HighPriority, priority);
+
+            // Without the scan, tooth 0 is only offered once it was applicable before.
+            scene.Jaw.Teeth[0].RemovePart(scene.Jaw.Teeth[0][ToothPartType.TOOTH_PART_ORIGINAL_MESH]);
+            Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            processor.LastTooth0WhereThisWasApplicable = scene.Jaw.Teeth[0];
+            Assert.Equal(new[] { 0 }, processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority).Select(t => t.ToothNumber));
+        }
+
+        [Fact]
+        public void P2_ToothColorSelectionNeedsAPartOfExactlyOneTooth()
+        {
+            var scene = ProcessorHost.CaseFile.Load(Start.CrownCase);
+            var processor = new ToothColorSelectionProcessor();
+            Tooth crown = scene.Jaw.Teeth.Single(t => t.ToothNumber == 11);
+            Tooth pontic = scene.Jaw.Teeth.Single(t => t.ToothNumber == 12);
+            int priority = 0;
+            Assert.True(processor.IsApplicableTooth(crown, new List<Tooth>(), ref priority));
+            // A bridge part held by two teeth is no single tooth's colour.
+            pontic.AddPart(crown[ToothPartType.AnatomicPart]);
+            Assert.False(processor.IsApplicableTooth(crown, new List<Tooth>(), ref priority));
+        }
+
+        [Fact]
+        public void P2_SelectNextStepUndoRestoresTheWorkflowFlags()
+        {
+            var scene = ProcessorHost.CaseFile.Load(Start.CrownCase);
+            var processor = new SelectNextStepProcessor { ApplicableTeeth = scene.Jaw.Teeth.ToList() };
+            scene.Jaw.ModelBuildingRequired = true;
+            scene.Jaw.OrthoWorkflowTriggeredByUser = false;
+            processor.UndoActionStoreBackup(false);
+            scene.Jaw.OrthoWorkflowTriggeredByUser = true;
+            scene.Jaw.ModelBuildingRequired = false;
+            processor.UndoAction();
+            Assert.False(scene.Jaw.OrthoWorkflowTriggeredByUser);
+            Assert.True(scene.Jaw.ModelBuildingRequired);
+        }
+
+        [Fact]
+        public void P3_SaveSceneWritesACaseThatLoadsAgain()
+        {
+            string dir = Start.NewTempDir();
+            var (exit, output) = Start.Run("SaveSceneProcessor", Start.CrownCase, "--out", dir);
+            Assert.Equal(0, exit);
+            var saved = ProcessorHost.CaseFile.Load(Path.Combine(dir, "crown.saved.case"));
+            var original = ProcessorHost.CaseFile.Load(Start.CrownCase);
+            Assert.Equal(ProcessorHost.Program.Describe(original.Jaw), ProcessorHost.Program.Describe(saved.Jaw));
+        }
+
+        [Fact]
+        public void P3_ExportWritesEachPartAsStl()
+        {
+            string dir = Start.NewTempDir();
+            var (exit, output) = Start.Run("ExportToothPartProcessor", Start.CrownCase, "--out", dir);
+            Assert.Equal(0, exit);
+            string[] stl = File.ReadAllLines(Path.Combine(dir, "crown.11.AnatomicPart.stl"));
+            Assert.Equal(12, stl.Count(l => l.StartsWith("facet normal")));
+            // The cube's bottom face (z = 0) points down.
+            Assert.Contains("facet normal 0 0 -1", stl);
+        }
+    }
+}
