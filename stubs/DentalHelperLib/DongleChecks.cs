@@ -24,10 +24,16 @@ namespace DentalHelperLib
             return ActivatedModules.Contains(moduleId);
         }
 
+        /// <summary>Whether the licence grants the named feature: never.</summary>
+        public static bool IsFeatureLicensed(string feature)
+        {
+            return false;
+        }
+
         /// <summary>What a failed check does: it reports the missing licence.</summary>
         public static void ReportMissingLicense(int moduleId)
         {
-            Console.Error.WriteLine($"Licence module {moduleId} is not activated.");
+            Console.Error.WriteLine(moduleId == 0 ? "A licence module is not activated." : $"Licence module {moduleId} is not activated.");
         }
     }
 }

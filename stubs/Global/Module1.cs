@@ -37,4 +37,28 @@ public static unsafe class Module1
         if (node != null)
             *(void**)((byte*)node + 8) = parent;
     }
+
+    /// <summary>The licence question for a module: handed on to DongleChecks, which refuses.</summary>
+    public static bool DongleActivatorCheckSyncT(int moduleId, int flags)
+    {
+        return DentalHelperLib.DongleChecks.DongleActivatorCheckSyncT(moduleId, flags);
+    }
+
+    /// <summary>What a failed licence check calls: it reports the missing licence and returns.</summary>
+    public static void OnDongleCheckFailed()
+    {
+        DentalHelperLib.DongleChecks.ReportMissingLicense(0);
+    }
+
+    // The three-state licence checks that processors keep here: 0 not asked yet, 1 being asked
+    // (or refused), 2 granted.
+    public static int DongleCheckState;
+
+    public static int ApplicableTeethDongleCheckState;
+
+    public static int ApplicableTeethLicenseCheckState;
+
+    public static int ForbiddenPartsDongleCheckState;
+
+    public static int ForbiddenPartsLicenseCheckState;
 }
