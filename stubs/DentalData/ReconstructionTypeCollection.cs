@@ -9,5 +9,9 @@ namespace DentalData
             : base(types)
         {
         }
+
+        /// <summary>Teeth that are missing or carry no reconstruction.</summary>
+        public static ReconstructionTypeCollection TeethMissingOrWithoutReconstruction => new ReconstructionTypeCollection(
+            ReconstructionType.None, ReconstructionType.Missing, ReconstructionType.MissingTooth, ReconstructionType.AlreadyExtracted);
     }
 }

@@ -91,5 +91,18 @@ namespace DentalData
         {
             return $"tooth {ToothNumber} ({ReconstructionType})";
         }
+
+        /// <summary>The tooth at the same place in the other quadrant of the same jaw (11 and 21, 36 and 46), or null.</summary>
+        public Tooth ToothInOpposedQuadrant
+        {
+            get
+            {
+                int quadrant = ToothNumber / 10;
+                if (quadrant < 1 || quadrant > 4 || Jaw == null)
+                    return null;
+                int opposed = (quadrant % 2 == 1 ? quadrant + 1 : quadrant - 1) * 10 + ToothNumber % 10;
+                return Jaw.Teeth.FirstOrDefault(t => t.ToothNumber == opposed);
+            }
+        }
     }
 }

@@ -69,5 +69,11 @@ namespace DentalData
 
         /// <summary>The colour is chosen for the restoration's outer shapes: anatomic, pontic and merged parts.</summary>
         public static ToothPartTypeCollection PartsThatAreUsedForColorSelectionTool => Named("Anatomic", "Pontic", "Merged");
+
+        /// <summary>A single type stands for the set that holds only it.</summary>
+        public static implicit operator ToothPartTypeCollection(ToothPartType type)
+        {
+            return new ToothPartTypeCollection(type);
+        }
     }
 }

@@ -244,5 +244,8 @@ namespace DentalHelperLib
                 m_Meshes.Clear();
             }
         }
+
+        /// <summary>Whether the step may work on several dies of one tooth at once.</summary>
+        public bool AllowMultiDie = true;
     }
 }

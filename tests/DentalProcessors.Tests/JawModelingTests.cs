@@ -1,0 +1,53 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using DentalData;
+using Xunit;
+
+namespace DentalProcessors.Tests
+{
+    /// <summary>Jobs P33-P34: jaw modelling, tooth replacement, mirroring healthy teeth, the tooth bow.</summary>
+    public class JawModelingTests
+    {
+        public static string ToothBowCase => Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cases", "toothbow", "toothbow.case");
+
+        [Fact]
+        public void P34_SaveToothBowRunsOnTheFullArch()
+        {
+            var (exit, output) = Start.Run("SaveToothBowProcessor", ToothBowCase);
+            Assert.Equal(0, exit);
+            // 17 is missing, so it is no anatomic crown of the bow.
+            Assert.Contains("Applicable teeth (priority 0): 11 12 13 14 15 16 21 22 23 24 25 26 27", output);
+        }
+
+        [Fact]
+        public void P34_SaveToothBowWantsExactly14Or16Teeth()
+        {
+            var scene = ProcessorHost.CaseFile.Load(ToothBowCase);
+            var processor = new SaveToothBowProcessor();
+            int priority = 0;
+            List<Tooth> teeth = scene.Jaw.Teeth;
+            Assert.Equal(13, processor.GetApplicableTeeth(teeth, ref priority).Count);
+            Assert.Empty(processor.GetApplicableTeeth(teeth.Take(13).ToList(), ref priority));
+            Assert.Empty(processor.GetApplicableTeeth(new List<Tooth>(), ref priority));
+        }
+
+        [Fact]
+        public void P34_MirrorHealthyToSituNeedsAHealthyOpposedTooth()
+        {
+            var (exit, output) = Start.Run("MirrorHealthyToSituProcessor", ToothBowCase);
+            Assert.Equal(0, exit);
+            // 27's counterpart 17 is missing; 17 itself mirrors 27.
+            Assert.Contains("Applicable teeth (priority 0): 11 12 13 14 15 16 17 21 22 23 24 25 26", output);
+
+            var scene = ProcessorHost.CaseFile.Load(ToothBowCase);
+            Tooth t21 = scene.Jaw.Teeth.Single(t => t.ToothNumber == 21);
+            t21.AddPart(new ToothPart(ToothPartType.WaxMirroring, scene));
+            int priority = 0;
+            List<Tooth> applicable = new MirrorHealthyToSituProcessor().GetApplicableTeeth(scene.Jaw.Teeth, ref priority);
+            // 21 was mirrored already, so 11 is not offered again.
+            Assert.DoesNotContain(applicable, t => t.ToothNumber == 11);
+            Assert.Contains(applicable, t => t.ToothNumber == 21);
+        }
+    }
+}
