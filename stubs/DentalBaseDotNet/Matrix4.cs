@@ -1,6 +1,7 @@
 // Stand-in for the CAD host's 4x4 transformation matrix (DentalBaseDotNet.Matrix4); not the host's code.
 // Row-major; a point is transformed as a column vector (M * p), so A * B applies B first.
 using System;
+using System.Linq;
 
 namespace DentalBaseDotNet
 {
@@ -71,6 +72,77 @@ namespace DentalBaseDotNet
         public override string ToString()
         {
             return string.Join(" ", Values);
+        }
+
+        /// <summary>Scaling by the factors of s about the center point.</summary>
+        public static Matrix4 Scaling(Vec3 s, Vec3 center)
+        {
+            return new Matrix4(s.x, 0, 0, center.x * (1 - s.x), 0, s.y, 0, center.y * (1 - s.y), 0, 0, s.z, center.z * (1 - s.z), 0, 0, 0, 1);
+        }
+
+        /// <summary>From coordinates in the system (axes x, y, z at origin) to world coordinates.</summary>
+        public static Matrix4 TransformationToCoordinateSystem(Vec3 x, Vec3 y, Vec3 z, Vec3 origin)
+        {
+            return new Matrix4(x.x, y.x, z.x, origin.x, x.y, y.y, z.y, origin.y, x.z, y.z, z.z, origin.z, 0, 0, 0, 1);
+        }
+
+        public static Matrix4 TransformationToCoordinateSystem(Vec3 x, Vec3 y, Vec3 z)
+        {
+            return TransformationToCoordinateSystem(x, y, z, Vec3.Zero);
+        }
+
+        /// <summary>From world coordinates to coordinates in the system: the inverse of TransformationToCoordinateSystem.</summary>
+        public static Matrix4 TransformationFromCoordinateSystem(Vec3 x, Vec3 y, Vec3 z, Vec3 origin)
+        {
+            return TransformationToCoordinateSystem(x, y, z, origin).Inverse();
+        }
+
+        /// <summary>Transforms a direction: the linear part only, no translation.</summary>
+        public Vec3 MultDirMatrix(Vec3 d)
+        {
+            return new Vec3(
+                this[0, 0] * d.x + this[0, 1] * d.y + this[0, 2] * d.z,
+                this[1, 0] * d.x + this[1, 1] * d.y + this[1, 2] * d.z,
+                this[2, 0] * d.x + this[2, 1] * d.y + this[2, 2] * d.z);
+        }
+
+        /// <summary>The inverse matrix (Gauss-Jordan with partial pivoting); a singular matrix gives all NaN.</summary>
+        public Matrix4 Inverse()
+        {
+            var a = (double[])Values.Clone();
+            var r = IdentityValues();
+            for (int c = 0; c < 4; c++)
+            {
+                int p = c;
+                for (int i = c + 1; i < 4; i++)
+                    if (Math.Abs(a[i * 4 + c]) > Math.Abs(a[p * 4 + c]))
+                        p = i;
+                if (a[p * 4 + c] == 0)
+                    return new Matrix4(Enumerable.Repeat(double.NaN, 16).ToArray());
+                for (int j = 0; j < 4; j++)
+                {
+                    double t = a[c * 4 + j]; a[c * 4 + j] = a[p * 4 + j]; a[p * 4 + j] = t;
+                    t = r[c * 4 + j]; r[c * 4 + j] = r[p * 4 + j]; r[p * 4 + j] = t;
+                }
+                double d = a[c * 4 + c];
+                for (int j = 0; j < 4; j++)
+                {
+                    a[c * 4 + j] /= d;
+                    r[c * 4 + j] /= d;
+                }
+                for (int i = 0; i < 4; i++)
+                {
+                    double f = a[i * 4 + c];
+                    if (i == c || f == 0)
+                        continue;
+                    for (int j = 0; j < 4; j++)
+                    {
+                        a[i * 4 + j] -= f * a[c * 4 + j];
+                        r[i * 4 + j] -= f * r[c * 4 + j];
+                    }
+                }
+            }
+            return new Matrix4(r);
         }
     }
 }

@@ -44,5 +44,11 @@ namespace DentalBaseDotNet
         public static Vec3 operator /(Vec3 a, double f) => new Vec3(a.x / f, a.y / f, a.z / f);
 
         public override string ToString() => $"({x}, {y}, {z})";
+
+        /// <summary>Scales this vector to length one; a zero vector stays zero.</summary>
+        public void Normalize()
+        {
+            this = GetNormalized();
+        }
     }
 }

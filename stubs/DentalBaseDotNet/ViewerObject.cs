@@ -63,5 +63,25 @@ namespace DentalBaseDotNet
             Dispose(true);
             GC.SuppressFinalize(this);
         }
+
+        /// <summary>The viewer that shows this object, or null.</summary>
+        public Viewer Viewer { get; set; }
+
+        public bool IsAddedToViewer => Viewer != null;
+
+        /// <summary>The center of the mesh's bounding box, in world coordinates (through MatrixToWorld).</summary>
+        public Vec3 GetCenter()
+        {
+            if (m_Mesh == null || m_Mesh->VertexCount == 0)
+                return MatrixToWorld.Mult(Vec3.Zero);
+            Vec3 min = m_Mesh->GetVertex(0), max = min;
+            for (int i = 1; i < m_Mesh->VertexCount; i++)
+            {
+                Vec3 v = m_Mesh->GetVertex(i);
+                min = new Vec3(Math.Min(min.x, v.x), Math.Min(min.y, v.y), Math.Min(min.z, v.z));
+                max = new Vec3(Math.Max(max.x, v.x), Math.Max(max.y, v.y), Math.Max(max.z, v.z));
+            }
+            return MatrixToWorld.Mult((min + max) / 2);
+        }
     }
 }

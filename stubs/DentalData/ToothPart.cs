@@ -57,5 +57,11 @@ namespace DentalData
         {
             return $"{PartType} ({VertexCount} vertices, {TriangleCount} triangles)";
         }
+
+        /// <summary>The tooth's occlusal direction.</summary>
+        public Vec3 AxisOcclusal { get; set; } = new Vec3(0, 0, 1);
+
+        /// <summary>The tooth's mesial direction.</summary>
+        public Vec3 AxisMesial { get; set; } = new Vec3(1, 0, 0);
     }
 }

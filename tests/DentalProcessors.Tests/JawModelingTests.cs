@@ -1,7 +1,9 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using DentalBaseDotNet;
 using DentalData;
+using JawModelingToothReplacement;
 using Xunit;
 
 namespace DentalProcessors.Tests
@@ -48,6 +50,36 @@ namespace DentalProcessors.Tests
             // 21 was mirrored already, so 11 is not offered again.
             Assert.DoesNotContain(applicable, t => t.ToothNumber == 11);
             Assert.Contains(applicable, t => t.ToothNumber == 21);
+        }
+
+        [Fact]
+        public void P34_ToothReplacementChoosesTheFitByToothPosition()
+        {
+            var rti = new ReplaceToothInfo();
+            Assert.IsType<IncisorReplaceToothInfo>(rti.GetReplaceInfoAccordingToTooth(new Tooth(13)));
+            Assert.IsType<PremolarReplaceToothInfo>(rti.GetReplaceInfoAccordingToTooth(new Tooth(24)));
+            Assert.IsType<PremolarReplaceToothInfo>(rti.GetReplaceInfoAccordingToTooth(new Tooth(35)));
+            Assert.IsType<MolarReplaceToothInfo>(rti.GetReplaceInfoAccordingToTooth(new Tooth(46)));
+        }
+
+        [Fact]
+        public void P34_MolarReplacementScalesTheNewToothOntoTheReferenceContacts()
+        {
+            var scene = new Scene();
+            var reference = new MolarReplaceToothInfo();
+            reference.m_featurePoints = new List<Vec3> { new Vec3(-5, 0, 0), new Vec3(5, 0, 0), Vec3.Zero, new Vec3(1, 0, 0), new Vec3(0, 1, 0) };
+            var loaded = new MolarReplaceToothInfo { GeneratedForTP = new ToothPart(ToothPartType.AnatomicPart, scene) };
+            loaded.m_featurePoints = reference.m_featurePoints.Select(v => v * 0.5).ToList();
+
+            Matrix4 result = reference.FitTeethUsingReplaceToothInfo(reference, loaded);
+
+            Assert.Equal(Matrix4.Identity.ToString(), result.ToString());
+            // The new tooth is twice as wide now: its contacts lie on the reference's.
+            Assert.Equal(-5, loaded.ContactPoints[0].x, 9);
+            Assert.Equal(5, loaded.ContactPoints[1].x, 9);
+            Assert.Equal(5, loaded.GeneratedForTP.MatrixToWorld.Mult(new Vec3(2.5, 0, 0)).x, 9);
+            // Fewer than two points give no contacts.
+            Assert.Null(new MolarReplaceToothInfo().ContactPoints);
         }
     }
 }

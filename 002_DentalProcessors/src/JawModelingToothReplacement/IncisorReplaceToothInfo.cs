@@ -9,14 +9,6 @@
 namespace JawModelingToothReplacement
 {
     using System;
-    using _3DTools;
-    using DentalFramework;
-    using DentalOperations;
-    using DentalProcessors.Models.Interface.Treatment.TreatmentHelpers;
-    using DentalProcessors.TreatmentObjects;
-    using DentalTools;
-    using JawArch = _3DCommonUtils.JawArch;
-    using Output = _3DCommonUtils.Output;
     using System.Runtime.InteropServices;
     
     

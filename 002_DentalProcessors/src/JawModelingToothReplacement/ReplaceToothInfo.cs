@@ -13,9 +13,9 @@ namespace JawModelingToothReplacement
 	public class ReplaceToothInfo : IDisposable
 	{
 
-		protected ToothPart m_ForTP;
-		protected List<Vec3> m_featurePoints;
-		protected Matrix4 m_relTransformation;
+		protected internal ToothPart m_ForTP;
+		protected internal List<Vec3> m_featurePoints;
+		protected internal Matrix4 m_relTransformation;
 		protected ViewerObject m_refVO;
 		public ReplaceToothInfo()
 		{

@@ -1,0 +1,23 @@
+// Stand-in for the CAD host's oriented box (DentalBaseDotNet.OBox3); not the host's code.
+namespace DentalBaseDotNet
+{
+    public class OBox3
+    {
+        /// <summary>A box at center with its three half axes.</summary>
+        public OBox3(Vec3 center, Vec3 halfAxisX, Vec3 halfAxisY, Vec3 halfAxisZ)
+        {
+            Center = center;
+            HalfAxisX = halfAxisX;
+            HalfAxisY = halfAxisY;
+            HalfAxisZ = halfAxisZ;
+        }
+
+        public Vec3 Center { get; }
+
+        public Vec3 HalfAxisX { get; }
+
+        public Vec3 HalfAxisY { get; }
+
+        public Vec3 HalfAxisZ { get; }
+    }
+}

@@ -1,0 +1,20 @@
+// Stand-in for the CAD host's 3D viewer (DentalBaseDotNet.Viewer); not the host's code.
+// Keeps the objects shown in it; draws nothing.
+using System.Collections.Generic;
+
+namespace DentalBaseDotNet
+{
+    public class Viewer
+    {
+        public List<ViewerObject> Objects { get; } = new List<ViewerObject>();
+
+        /// <summary>Takes the object out of the viewer, and disposes it when asked to.</summary>
+        public void RemoveObject(ViewerObject obj, bool dispose)
+        {
+            Objects.Remove(obj);
+            obj.Viewer = null;
+            if (dispose)
+                obj.Dispose();
+        }
+    }
+}
