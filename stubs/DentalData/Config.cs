@@ -16,6 +16,13 @@ namespace DentalData
             public static bool PreoperativeRestorativeTreatmentPlanningMode { get; set; }
 
             public static bool ExoOrthoMode { get; set; }
+
+            /// <summary>Full denture presets can be exported.</summary>
+            public static bool TotalProsthesisPresetsEnabled { get; set; } = true;
+
+            public static string TotalProsthesisPresetExportDefaultPresetName { get; set; } = "Preset";
+
+            public static bool TotalProsthesisPresetsEmbedPreviewImagesInXML { get; set; }
         }
     }
 }

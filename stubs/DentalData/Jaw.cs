@@ -55,5 +55,11 @@ namespace DentalData
         {
             return AllParts.Where(p => types.Contains(p.PartType) && (upper == null || p.Teeth.Any(t => t.IsUpper == upper))).ToList();
         }
+
+        /// <summary>A full denture case of one arch only.</summary>
+        public bool IsSingleArchDentureCase { get; set; }
+
+        /// <summary>The scene file last loaded, or null.</summary>
+        public string LastSceneLoadedFileName { get; set; }
     }
 }

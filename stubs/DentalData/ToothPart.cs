@@ -63,5 +63,8 @@ namespace DentalData
 
         /// <summary>The tooth's mesial direction.</summary>
         public Vec3 AxisMesial { get; set; } = new Vec3(1, 0, 0);
+
+        /// <summary>The name of the library tooth set a prosthetic tooth was taken from, or null.</summary>
+        public string ToothSetName { get; set; }
     }
 }

@@ -75,5 +75,9 @@ namespace DentalData
         {
             return new ToothPartTypeCollection(type);
         }
+
+        public static ToothPartTypeCollection None => new ToothPartTypeCollection();
+
+        public static ToothPartTypeCollection All => new ToothPartTypeCollection(Enum.GetValues(typeof(ToothPartType)).Cast<ToothPartType>().Distinct());
     }
 }

@@ -247,5 +247,14 @@ namespace DentalHelperLib
 
         /// <summary>Whether the step may work on several dies of one tooth at once.</summary>
         public bool AllowMultiDie = true;
+
+        /// <summary>Whether the step needs the user (a dialog or the viewer).</summary>
+        public bool InteractivityRequired = true;
+
+        /// <summary>The licence question for a module: handed on to DongleChecks, which refuses.</summary>
+        public static bool DongleActivatorCheckSyncT(uint moduleId, uint flags)
+        {
+            return DongleChecks.DongleActivatorCheckSyncT((int)moduleId, (int)flags);
+        }
     }
 }

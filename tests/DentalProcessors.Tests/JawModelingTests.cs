@@ -81,5 +81,21 @@ namespace DentalProcessors.Tests
             // Fewer than two points give no contacts.
             Assert.Null(new MolarReplaceToothInfo().ContactPoints);
         }
+
+        [Fact]
+        public void P33_PresetExportStopsAtItsLicence()
+        {
+            var (exit, output) = Start.Run("ProstheticToothPresetExportProcessor", ToothBowCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 3 is not activated", output);
+            // Behind the refused licence every part is forbidden, so no tooth is offered either.
+            var scene = ProcessorHost.CaseFile.Load(ToothBowCase);
+            scene.Jaw.Teeth[0].AddPart(new ToothPart(ToothPartType.TOOTH_PART_PROSTHETIC_TOOTH, scene));
+            scene.Jaw.Teeth[0].ReconstructionType = ReconstructionType.RECONSTRUCTION_TYPE_NATURAL;
+            var processor = new ProstheticToothPresetExportProcessor();
+            Assert.Contains(ToothPartType.TOOTH_PART_PROSTHETIC_TOOTH, processor.GetForbiddenParts());
+            int priority = 0;
+            Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+        }
     }
 }

@@ -7,7 +7,6 @@ using DentalConfig;
 using DentalData;
 using DentalGUIHelper;
 using DentalHelperLib;
-using DentalConfig.Language;
 
 namespace DentalProcessors
 {
