@@ -13,6 +13,7 @@ namespace DentalBaseDotNet
         {
             Objects.Remove(obj);
             obj.Viewer = null;
+            obj.IsAddedToViewer = false;
             if (dispose)
                 obj.Dispose();
         }

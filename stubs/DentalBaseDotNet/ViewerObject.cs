@@ -67,7 +67,8 @@ namespace DentalBaseDotNet
         /// <summary>The viewer that shows this object, or null.</summary>
         public Viewer Viewer { get; set; }
 
-        public bool IsAddedToViewer => Viewer != null;
+        /// <summary>Whether the object is shown in the viewer.</summary>
+        public bool IsAddedToViewer { get; set; }
 
         /// <summary>The center of the mesh's bounding box, in world coordinates (through MatrixToWorld).</summary>
         public Vec3 GetCenter()

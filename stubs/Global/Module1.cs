@@ -61,4 +61,27 @@ public static unsafe class Module1
     public static int ForbiddenPartsDongleCheckState;
 
     public static int ForbiddenPartsLicenseCheckState;
+
+    /// <summary>Switches a symmetry plane's edit object on or off; a null object is ignored.</summary>
+    public static void awnp(DentalBase.JawModeling.SymmetryPlaneEditObject* editObject, bool enabled)
+    {
+        if (editObject != null)
+            editObject->Enabled = enabled;
+    }
+
+    /// <summary>Sets the size of a symmetry plane's disk; a null object is ignored.</summary>
+    public static void awno(DentalBase.JawModeling.SymmetryPlaneEditObject* editObject, float x, float y)
+    {
+        if (editObject == null)
+            return;
+        editObject->DiskDimensionX = x;
+        editObject->DiskDimensionY = y;
+    }
+
+    /// <summary>Sets the opacity of a symmetry plane's occluded controls; a null object is ignored.</summary>
+    public static void awnn(DentalBase.JawModeling.SymmetryPlaneEditObject* editObject, float opacity)
+    {
+        if (editObject != null)
+            editObject->OccludedControlsOpacity = opacity;
+    }
 }
