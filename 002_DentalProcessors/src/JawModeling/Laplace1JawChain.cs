@@ -185,7 +185,7 @@ namespace JawModeling
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
-		public override unsafe bool ReactToToothPartTransformation(ToothPart tp, Matrix4* mat)
+		public override bool ReactToToothPartTransformation(ToothPart tp, ref Matrix4 mat)
 		{
 			return false;
 		}

@@ -76,7 +76,7 @@ namespace JawModeling
         }
 
 
-        public override unsafe bool ReactToToothPartTransformation(ToothPart tp, Matrix4* mat)
+        public override bool ReactToToothPartTransformation(ToothPart tp, ref Matrix4 mat)
         {
             return false;
         }
