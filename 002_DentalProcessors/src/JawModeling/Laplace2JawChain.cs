@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using DentalBase;
 using DentalBaseDotNet;
 using DentalData;
-using DentalNesting;
 namespace JawModeling
 {
 	public partial class Laplace2JawChain : JawChain

@@ -6,7 +6,6 @@ using System.Windows.Forms;
 
 using DentalBase;
 using DentalBaseDotNet;
-using DentalConfigDotNet;
 using DentalData;
 using DentalHelperLib;
 

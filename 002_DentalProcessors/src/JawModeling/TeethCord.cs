@@ -4,13 +4,9 @@ using System;
 using System.Runtime.InteropServices;
 
 using DentalBaseDotNet;
-using DentalConfig.Configuration;
-using DentalConstruction;
 using DentalData;
 using DentalGUIHelper;
 using DentalHelperLib;
-using DentalNesting;
-using DentalServices.Services;
 
 namespace JawModeling
 {
