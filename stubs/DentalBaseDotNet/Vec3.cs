@@ -50,5 +50,28 @@ namespace DentalBaseDotNet
         {
             this = GetNormalized();
         }
+
+        /// <summary>The vector with every coordinate NaN, for "no point".</summary>
+        public static Vec3 NaN => new Vec3(double.NaN, double.NaN, double.NaN);
+
+        public bool isNaN => double.IsNaN(x) || double.IsNaN(y) || double.IsNaN(z);
+
+        public bool isNaN_Or_Infinity => isNaN || double.IsInfinity(x) || double.IsInfinity(y) || double.IsInfinity(z);
+
+        public double Length => GetLength();
+
+        public double Dot(Vec3 b)
+        {
+            return x * b.x + y * b.y + z * b.z;
+        }
+
+        /// <summary>Coordinate-wise equality as double.Equals has it (so NaN equals NaN).</summary>
+        public static bool operator ==(Vec3 a, Vec3 b) => a.x.Equals(b.x) && a.y.Equals(b.y) && a.z.Equals(b.z);
+
+        public static bool operator !=(Vec3 a, Vec3 b) => !(a == b);
+
+        public override bool Equals(object obj) => obj is Vec3 v && this == v;
+
+        public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() * 397) ^ (z.GetHashCode() * 7919);
     }
 }

@@ -17,5 +17,10 @@ namespace DentalBaseDotNet
             if (dispose)
                 obj.Dispose();
         }
+
+        /// <summary>Reads the colour under the mouse into the picking buffer; nothing is drawn here, so there is nothing to read.</summary>
+        public void OGL_readPixelAtMousePos()
+        {
+        }
     }
 }

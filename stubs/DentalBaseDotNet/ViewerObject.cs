@@ -84,5 +84,48 @@ namespace DentalBaseDotNet
             }
             return MatrixToWorld.Mult((min + max) / 2);
         }
+
+        public System.Drawing.Color ColorAmbient { get; set; }
+
+        public System.Drawing.Color ColorDiffuse { get; set; }
+
+        public System.Drawing.Color ColorSpecular { get; set; }
+
+        public double ColorShininess { get; set; }
+
+        public void SetColorDiffuseAndSpecular(System.Drawing.Color color)
+        {
+            ColorDiffuse = color;
+            ColorSpecular = color;
+        }
+
+        /// <summary>How the mouse hits the object.</summary>
+        public MouseColliderState IsMouseCollider { get; set; }
+
+        /// <summary>Raised when the mouse is pressed on the object.</summary>
+        public event OnMouseDownObjectEvent OnMouseDownObject;
+
+        /// <summary>What the viewer does when the mouse is pressed on the object: it tells the handlers.</summary>
+        public void RaiseMouseDownObject(OnMouseDownObjectArgs args)
+        {
+            OnMouseDownObject?.Invoke(this, args);
+        }
+
+        private readonly System.Collections.Generic.Dictionary<string, Vec3> m_MeshDataDirections = new System.Collections.Generic.Dictionary<string, Vec3>();
+
+        /// <summary>Stores a direction with the mesh under the key (in the mesh's own coordinates).</summary>
+        public void SetMeshData_Direction(string key, Vec3 direction)
+        {
+            m_MeshDataDirections[key] = direction;
+        }
+
+        /// <summary>The direction stored under the key, in world coordinates when asked; null when none is stored.</summary>
+        public Vec3? GetMeshData_Direction(string key, bool inWorldCoordinates)
+        {
+            Vec3 direction;
+            if (!m_MeshDataDirections.TryGetValue(key, out direction))
+                return null;
+            return inWorldCoordinates ? MatrixToWorld.MultDirMatrix(direction) : direction;
+        }
     }
 }

@@ -23,6 +23,9 @@ namespace DentalData
             public static string TotalProsthesisPresetExportDefaultPresetName { get; set; } = "Preset";
 
             public static bool TotalProsthesisPresetsEmbedPreviewImagesInXML { get; set; }
+
+            /// <summary>The program runs as implant planning.</summary>
+            public static bool ImplantPlanningMode { get; set; }
         }
     }
 }

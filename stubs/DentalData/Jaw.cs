@@ -61,5 +61,11 @@ namespace DentalData
 
         /// <summary>The scene file last loaded, or null.</summary>
         public string LastSceneLoadedFileName { get; set; }
+
+        /// <summary>The tooth with the number, or null.</summary>
+        public Tooth this[int toothNumber] => Teeth.FirstOrDefault(t => t.ToothNumber == toothNumber);
+
+        /// <summary>Whether the scans are oriented as in the articulator; null when unknown.</summary>
+        public bool? HasArticulatorOrientation { get; set; }
     }
 }

@@ -26,5 +26,39 @@ namespace DentalData
         {
             ViewerObjects.Remove(obj);
         }
+
+        /// <summary>Removes the object, and disposes it when asked to.</summary>
+        public void RemoveObject(ViewerObject obj, bool dispose)
+        {
+            RemoveObject(obj);
+            if (dispose)
+                obj.Dispose();
+        }
+
+        /// <summary>The viewer that shows the scene.</summary>
+        public Viewer Viewer { get; } = new Viewer();
+
+        public Viewer getViewerNative()
+        {
+            return Viewer;
+        }
+
+        /// <summary>The objects under the mouse cursor, nearest first.</summary>
+        public List<ObjectUnderCursor> ObjectsUnderCursor { get; } = new List<ObjectUnderCursor>();
+
+        /// <summary>From world to screen coordinates.</summary>
+        public Matrix4 ScreenMatrix { get; set; } = Matrix4.Identity;
+
+        /// <summary>The mouse position on the screen.</summary>
+        public System.Drawing.Point MousePosition { get; private set; }
+
+        public void SetMousePositionDirectlyByRenderer(System.Drawing.Point position)
+        {
+            MousePosition = position;
+        }
+
+        public event System.Windows.Forms.MouseEventHandler MouseUp;
+
+        public event System.Windows.Forms.KeyEventHandler OnViewerKeyDown;
     }
 }

@@ -104,5 +104,39 @@ namespace DentalData
                 return Jaw.Teeth.FirstOrDefault(t => t.ToothNumber == opposed);
             }
         }
+
+        /// <summary>FDI quadrants 3 and 4 are lower, 1 and 2 upper; null for tooth 0.</summary>
+        public bool? IsLower => IsUpper.HasValue ? !IsUpper : null;
+
+        /// <summary>Whether the number is an FDI tooth number (quadrant 1-4, position 1-8).</summary>
+        public static bool ValidToothNumber(int number)
+        {
+            return number / 10 >= 1 && number / 10 <= 4 && number % 10 >= 1 && number % 10 <= 8;
+        }
+
+        /// <summary>The tooth's place along its arch from the patient's right (1-8 right side, 9-16 left side; lower jaw 101-116).</summary>
+        public static int ArchPosition(int number)
+        {
+            int quadrant = number / 10, position = number % 10;
+            int place = quadrant == 1 || quadrant == 4 ? 9 - position : 8 + position;
+            return quadrant <= 2 ? place : 100 + place;
+        }
+
+        /// <summary>The number of the tooth that meets this one in the other jaw (16 and 46, 21 and 31).</summary>
+        public int ToothNumberInAntagonistJaw => (5 - ToothNumber / 10) * 10 + ToothNumber % 10;
+
+        /// <summary>The next tooth toward the patient's left in the same jaw, or null.</summary>
+        public Tooth LeftNeighbor => Neighbor(1);
+
+        /// <summary>The next tooth toward the patient's right in the same jaw, or null.</summary>
+        public Tooth RightNeighbor => Neighbor(-1);
+
+        private Tooth Neighbor(int step)
+        {
+            if (Jaw == null || !ValidToothNumber(ToothNumber))
+                return null;
+            int place = ArchPosition(ToothNumber) + step;
+            return Jaw.Teeth.FirstOrDefault(t => ValidToothNumber(t.ToothNumber) && ArchPosition(t.ToothNumber) == place);
+        }
     }
 }

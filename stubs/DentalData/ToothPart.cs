@@ -66,5 +66,10 @@ namespace DentalData
 
         /// <summary>The name of the library tooth set a prosthetic tooth was taken from, or null.</summary>
         public string ToothSetName { get; set; }
+
+        /// <summary>Whether the user may move and deform the part.</summary>
+        public bool FreeformingAllowed { get; set; } = true;
+
+        public bool? IsLower => Tooth?.IsLower;
     }
 }

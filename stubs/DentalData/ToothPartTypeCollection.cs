@@ -79,5 +79,8 @@ namespace DentalData
         public static ToothPartTypeCollection None => new ToothPartTypeCollection();
 
         public static ToothPartTypeCollection All => new ToothPartTypeCollection(Enum.GetValues(typeof(ToothPartType)).Cast<ToothPartType>().Distinct());
+
+        /// <summary>The scanned data of a jaw: every type named for a scan.</summary>
+        public static ToothPartTypeCollection ScanDataOfJaw => Named("Scan");
     }
 }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using DentalBaseDotNet;
 using DentalData;
+using JawModelingHelper;
 using JawModelingToothReplacement;
 using Xunit;
 
@@ -96,6 +97,99 @@ namespace DentalProcessors.Tests
             Assert.Contains(ToothPartType.TOOTH_PART_PROSTHETIC_TOOTH, processor.GetForbiddenParts());
             int priority = 0;
             Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+        }
+
+        private static ToothPart Crown(Scene scene, int toothNumber)
+        {
+            return scene.Jaw.Teeth.Single(t => t.ToothNumber == toothNumber)[ToothPartType.AnatomicPart];
+        }
+
+        private static double CenterX(ToothPart part) => part.GetCenter().x;
+
+        [Fact]
+        public void P33_MovedToothPushesItsNeighbourAway()
+        {
+            var scene = ProcessorHost.CaseFile.Load(ToothBowCase);
+            ToothPart t11 = Crown(scene, 11), t21 = Crown(scene, 21), t12 = Crown(scene, 12);
+            using (var helper = new HelperAntagonistNeighborsReaction(scene))
+            {
+                Assert.True(helper.Init(new List<ToothPart> { t11, t21, t12 }));
+                helper.ReactionTypeNeighbors = NeighborsReactionType.AvoidCollision;
+                helper.AllowedInterToothReactionOffset = 0.5;
+                double x21 = CenterX(t21), x12 = CenterX(t12);
+                // 11 is moved 1 mm into 21: 21 gives way until the gap is the allowed offset; 12 on the other side stays.
+                t11.MatrixToWorld = Matrix4.Translation(new Vec3(1, 0, 0));
+                helper.FreeformTP(t11, t11.MatrixToWorld);
+                Assert.Equal(x21 + 1.5, CenterX(t21), 6);
+                Assert.Equal(x12, CenterX(t12), 6);
+            }
+        }
+
+        [Fact]
+        public void P33_NeighbourSticksToTheMovedToothOnlyWhenAsked()
+        {
+            var scene = ProcessorHost.CaseFile.Load(ToothBowCase);
+            ToothPart t11 = Crown(scene, 11), t21 = Crown(scene, 21);
+            using (var helper = new HelperAntagonistNeighborsReaction(scene))
+            {
+                Assert.True(helper.Init(new List<ToothPart> { t11, t21 }));
+                helper.AllowedInterToothReactionOffset = 0.25;
+                double x21 = CenterX(t21);
+                // 11 moves 2 mm away from 21.
+                t11.MatrixToWorld = Matrix4.Translation(new Vec3(-2, 0, 0));
+                helper.ReactionTypeNeighbors = NeighborsReactionType.AvoidCollision;
+                helper.FreeformTP(t11, t11.MatrixToWorld);
+                Assert.Equal(x21, CenterX(t21), 6);
+                helper.ReactionTypeNeighbors = NeighborsReactionType.StickTo;
+                helper.FreeformTP(t11, t11.MatrixToWorld);
+                Assert.Equal(x21 - 1.75, CenterX(t21), 6);
+                // A part that may not be freeformed is not moved.
+                t21.MatrixToWorld = Matrix4.Identity;
+                t21.FreeformingAllowed = false;
+                helper.FreeformTP(t11, t11.MatrixToWorld);
+                Assert.Equal(x21, CenterX(t21), 6);
+            }
+        }
+
+        [Fact]
+        public unsafe void P33_ToothRisesOutOfItsAntagonist()
+        {
+            var scene = ProcessorHost.CaseFile.Load(ToothBowCase);
+            ToothPart t11 = Crown(scene, 11);
+            // A lower scan under 11, reaching 1 mm into it (11 spans z -8..0 and hangs down from the upper jaw).
+            var lower = new Tooth(41);
+            scene.Jaw.AddTooth(lower);
+            var scan = new ToothPart(ToothPartType.LowerScan, scene);
+            scan.SetMesh(DentalBase.IMesh.Copy(t11.GetMesh()));
+            scan.MatrixToWorld = Matrix4.Translation(new Vec3(0, 0, -7));
+            lower.AddPart(scan);
+            using (var helper = new HelperAntagonistNeighborsReaction(scene))
+            {
+                Assert.True(helper.Init(new List<ToothPart> { t11 }));
+                Assert.True(helper.ReInitAntagonistParts());
+                helper.ReactionTypeAntagonist = AntagonistReactionType.AvoidCollision;
+                helper.AllowedAntagonistReactionOffset = 0.25;
+                helper.FreeformTP(t11, Matrix4.Identity);
+                // 11 goes up until 0.25 mm lie between it and the scan.
+                Assert.Equal(1.25, t11.MatrixToWorld.Mult(Vec3.Zero).z, 6);
+            }
+        }
+
+        [Fact]
+        public void P33_BackCorrectionTakesBackAMoveWithoutActingPoint()
+        {
+            var scene = ProcessorHost.CaseFile.Load(ToothBowCase);
+            ToothPart t11 = Crown(scene, 11);
+            using (var helper = new HelperAntagonistNeighborsReaction(scene))
+            {
+                Assert.True(helper.Init(new List<ToothPart> { t11 }));
+                helper.ReactionTypeAntagonist = AntagonistReactionType.AvoidCollisionWithBackCorrection;
+                Matrix4 move = Matrix4.Translation(new Vec3(0, 0, 2));
+                t11.MatrixToWorld = move;
+                // No mouse press gave an acting point: the move is undone and nothing else reacts.
+                helper.FreeformTP(t11, move);
+                Assert.Equal(0, t11.MatrixToWorld.Mult(Vec3.Zero).z, 9);
+            }
         }
     }
 }

@@ -29,6 +29,11 @@ namespace JawModelingHelper
             ReleaseResources();
         }
 
+        private void ReleaseResources()
+        {
+            aups();
+        }
+
         public DentalData.ToothPart ForToothPart
         {
             get

@@ -1,0 +1,22 @@
+// Stand-in for the CAD host's sphere shown in the viewer (DentalBaseDotNet.SphereObject); not the host's code.
+// Keeps its center and radius; draws nothing.
+using DentalData;
+
+namespace DentalBaseDotNet
+{
+    public class SphereObject : ViewerObject
+    {
+        public SphereObject(Scene scene, Vec3 center, double radius, bool animate)
+        {
+            Scene = scene;
+            Center = center;
+            Radius = radius;
+        }
+
+        public Scene Scene { get; }
+
+        public Vec3 Center { get; set; }
+
+        public double Radius { get; set; }
+    }
+}
