@@ -72,5 +72,42 @@ namespace DentalBaseDotNet
         {
             return string.Join(" ", Values);
         }
+
+        /// <summary>The inverse matrix (Gauss-Jordan with pivoting); a singular matrix gives NaN entries.</summary>
+        public Matrix4 Inverse()
+        {
+            var a = (double[])Values.Clone();
+            var r = IdentityValues();
+            for (int c = 0; c < 4; c++)
+            {
+                int p = c;
+                for (int i = c + 1; i < 4; i++)
+                    if (Math.Abs(a[i * 4 + c]) > Math.Abs(a[p * 4 + c]))
+                        p = i;
+                for (int j = 0; j < 4; j++)
+                {
+                    double t = a[c * 4 + j]; a[c * 4 + j] = a[p * 4 + j]; a[p * 4 + j] = t;
+                    t = r[c * 4 + j]; r[c * 4 + j] = r[p * 4 + j]; r[p * 4 + j] = t;
+                }
+                double d = a[c * 4 + c];
+                for (int j = 0; j < 4; j++)
+                {
+                    a[c * 4 + j] /= d;
+                    r[c * 4 + j] /= d;
+                }
+                for (int i = 0; i < 4; i++)
+                {
+                    double f = a[i * 4 + c];
+                    if (i == c || f == 0)
+                        continue;
+                    for (int j = 0; j < 4; j++)
+                    {
+                        a[i * 4 + j] -= f * a[c * 4 + j];
+                        r[i * 4 + j] -= f * r[c * 4 + j];
+                    }
+                }
+            }
+            return new Matrix4(r);
+        }
     }
 }

@@ -63,5 +63,38 @@ namespace DentalBaseDotNet
             Dispose(true);
             GC.SuppressFinalize(this);
         }
+
+        /// <summary>The render effect the object is drawn with (e.g. "IntersectionLine"), or null.</summary>
+        public string RenderEffect { get; private set; }
+
+        public System.Drawing.Color ColorDiffuse { get; set; }
+
+        public System.Drawing.Color ColorSpecular { get; set; }
+
+        public void SetRenderEffect(string effect)
+        {
+            RenderEffect = effect;
+        }
+
+        public void SetColorDiffuseAndSpecular(System.Drawing.Color color)
+        {
+            ColorDiffuse = color;
+            ColorSpecular = color;
+        }
+
+        private readonly System.Collections.Generic.Dictionary<string, object> m_MeshData = new System.Collections.Generic.Dictionary<string, object>();
+
+        /// <summary>Stores a named number with the object's mesh data.</summary>
+        public void SetMeshData_Double(string name, double? value)
+        {
+            m_MeshData[name] = value;
+        }
+
+        /// <summary>The named number of the mesh data, or null when it was never set.</summary>
+        public double? GetMeshData_Double(string name)
+        {
+            object value;
+            return m_MeshData.TryGetValue(name, out value) ? value as double? : null;
+        }
     }
 }

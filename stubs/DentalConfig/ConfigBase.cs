@@ -8,5 +8,8 @@ namespace DentalConfig
 
         /// <summary>The running application's settings provider.</summary>
         public static UserSettings ApplicationSettings { get; } = new UserSettings();
+
+        /// <summary>The icons by name.</summary>
+        public static IconTable Icon { get; } = new IconTable();
     }
 }

@@ -17,5 +17,14 @@ namespace DentalData
 
             public static bool ExoOrthoMode { get; set; }
         }
+
+        /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>
+        public static class ColorParams
+        {
+            public static System.Drawing.Color GetColor(string name)
+            {
+                return System.Drawing.Color.Empty;
+            }
+        }
     }
 }

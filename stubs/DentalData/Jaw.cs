@@ -55,5 +55,14 @@ namespace DentalData
         {
             return AllParts.Where(p => types.Contains(p.PartType) && (upper == null || p.Teeth.Any(t => t.IsUpper == upper))).ToList();
         }
+
+        /// <summary>The implant planning data of the case, or null when the case has no implant planning.</summary>
+        public ImplantPlanningData ImplantPlanningData { get; set; }
+
+        /// <summary>The parts of the given types, of both jaws.</summary>
+        public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types)
+        {
+            return AllPartsOfType(types, null);
+        }
     }
 }

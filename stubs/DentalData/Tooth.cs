@@ -91,5 +91,12 @@ namespace DentalData
         {
             return $"tooth {ToothNumber} ({ReconstructionType})";
         }
+
+        /// <summary>Takes every part of the given type off the tooth.</summary>
+        public void RemovePartByType(ToothPartType type)
+        {
+            foreach (ToothPart part in GetAllPartsByType(type))
+                RemovePart(part);
+        }
     }
 }

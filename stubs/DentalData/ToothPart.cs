@@ -57,5 +57,10 @@ namespace DentalData
         {
             return $"{PartType} ({VertexCount} vertices, {TriangleCount} triangles)";
         }
+
+        public bool? IsLower => IsUpper.HasValue ? !IsUpper : null;
+
+        /// <summary>The jaw of the part's first tooth: upper, lower, or none for a part of tooth 0.</summary>
+        public JawType JawType => IsUpper == true ? JawType.Upper : IsUpper == false ? JawType.Lower : JawType.None;
     }
 }

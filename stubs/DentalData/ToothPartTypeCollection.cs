@@ -69,5 +69,49 @@ namespace DentalData
 
         /// <summary>The colour is chosen for the restoration's outer shapes: anatomic, pontic and merged parts.</summary>
         public static ToothPartTypeCollection PartsThatAreUsedForColorSelectionTool => Named("Anatomic", "Pontic", "Merged");
+
+        /// <summary>The types that are in both collections.</summary>
+        public ToothPartTypeCollection Intersection(ToothPartTypeCollection other)
+        {
+            return new ToothPartTypeCollection(this.Where(other.Contains));
+        }
+
+        public static ToothPartTypeCollection ImplantPlanningNerveToothParts => Named("Nerve");
+
+        // The implant planning sets below are named after what the parts do, not after a word in
+        // their type names, so they list their types.
+
+        /// <summary>Parts that enter the bone: implants and anchor pins.</summary>
+        public static ToothPartTypeCollection InvasiveImplantPlanningParts => new ToothPartTypeCollection(ToothPartType.Implant, ToothPartType.ImplantPlanningImplant, ToothPartType.AnchorPin);
+
+        /// <summary>Parts that stay outside the bone: the guide sleeves.</summary>
+        public static ToothPartTypeCollection NonInvasiveImplantPlanningParts => new ToothPartTypeCollection(ToothPartType.ImplantPlanningSleeveNonInvasive, ToothPartType.ImplantPlanningSleeveNonInvasiveMetalFlange);
+
+        /// <summary>The non-invasive parts that are tested against each other.</summary>
+        public static ToothPartTypeCollection ImplantPlanningNonInvasivePartCollision => NonInvasiveImplantPlanningParts;
+
+        /// <summary>The non-invasive parts whose collision may be one with a base mesh the user can accept: the sleeves.</summary>
+        public static ToothPartTypeCollection ImplantPlanningNonInvasivePartCollisionPossibleBaseMeshCollision => NonInvasiveImplantPlanningParts;
+
+        /// <summary>Everything the implant planning tests for collisions: invasive parts, nerves, sinus segmentations, generic collision objects.</summary>
+        public static ToothPartTypeCollection TestForCollisionsInImplantPlanning => InvasiveImplantPlanningParts.Join(ImplantPlanningNerveToothParts)
+            .Join(new ToothPartTypeCollection(ToothPartType.ImplantPlanningSinusSegmentationObject, ToothPartType.ImplantPlanningGenericCollisionObject));
+
+        /// <summary>Parts whose collisions the user can accept or postpone: invasive parts, nerves and sinus segmentations.</summary>
+        public static ToothPartTypeCollection CollisionsCanBeAcceptedOrPostponedBeforeImplantPlanningOutputGeneration => InvasiveImplantPlanningParts.Join(ImplantPlanningNerveToothParts)
+            .Join(ToothPartType.ImplantPlanningSinusSegmentationObject);
+
+        /// <summary>Parts whose accepted collisions still count as accepted for the output: invasive parts and sinus segmentations (nerve collisions are only postponed).</summary>
+        public static ToothPartTypeCollection CollisionsCanBeAcceptedForImplantPlanningOutputGeneration => InvasiveImplantPlanningParts.Join(ToothPartType.ImplantPlanningSinusSegmentationObject);
+
+        public static ToothPartTypeCollection Pontics => Named("Pontic");
+
+        /// <summary>The minimal thickness markers of every kind.</summary>
+        public static ToothPartTypeCollection MinThicknessMarkers => Named("MinThicknessMarker");
+
+        /// <summary>The bottoms (preparations and the parts a restoration sits on) that a minimal thickness marker can be made on, the first found first.</summary>
+        public static ToothPartTypeCollection MinThicknessMarkerPossibleBottomsToGenerateOn => new ToothPartTypeCollection(ToothPartType.WaxupBottom, ToothPartType.CrownBottom,
+            ToothPartType.InlayBottom, ToothPartType.PreparationBottom, ToothPartType.MergedPreparationBottom, ToothPartType.MergedCrownSupport, ToothPartType.WaxupCrownSupport,
+            ToothPartType.Preparation, ToothPartType.MergedPreparation, ToothPartType.AbutmentMount, ToothPartType.Abutment);
     }
 }

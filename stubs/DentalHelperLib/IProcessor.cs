@@ -35,7 +35,7 @@ namespace DentalHelperLib
 
         public List<Tooth> ApplicableTeeth = new List<Tooth>();
 
-        public Exception ProcessorException;
+        public ToothProcessorException ProcessorException;
 
         private List<ToothBackup> m_UndoActionBackup;
 

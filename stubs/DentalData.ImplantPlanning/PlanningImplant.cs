@@ -1,0 +1,14 @@
+// Stand-in for the CAD host's DentalData.ImplantPlanning.PlanningImplant (a planned implant); not the host's code.
+namespace DentalData.ImplantPlanning
+{
+    public class PlanningImplant : ImplantPlanningToothPart
+    {
+        public PlanningImplant(Scene scene)
+            : base(ToothPartType.Implant, scene)
+        {
+        }
+
+        /// <summary>The zone around the implant that other parts must keep clear of, or null.</summary>
+        public ImplantPlanningToothPart SafetyDistanceObject { get; set; }
+    }
+}

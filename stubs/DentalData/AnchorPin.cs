@@ -1,0 +1,14 @@
+// Stand-in for the CAD host's DentalData.AnchorPin (an anchor pin of a surgical guide); not the host's code.
+namespace DentalData
+{
+    public class AnchorPin : ImplantPlanningToothPart
+    {
+        public AnchorPin(Scene scene)
+            : base(ToothPartType.AnchorPin, scene)
+        {
+        }
+
+        /// <summary>The zone around the pin that other parts must keep clear of, or null.</summary>
+        public ImplantPlanningToothPart SafetyDistanceObject { get; set; }
+    }
+}

@@ -1,0 +1,125 @@
+using System.Collections.Generic;
+using System.Linq;
+using DentalBase;
+using DentalBaseDotNet;
+using DentalData;
+using DentalData.ImplantPlanning;
+using Xunit;
+
+namespace DentalProcessors.Tests
+{
+    /// <summary>Jobs P30-P32: occlusion adjustment, situation and antagonist correction, collision detection and minimal thickness.</summary>
+    public class OcclusionCollisionTests
+    {
+        /// <summary>A part with the given corners (x, y, z each) and triangles (three corner indices each) on the tooth.</summary>
+        private static unsafe T Part<T>(T part, Tooth tooth, double[] corners, params int[] triangles) where T : ToothPart
+        {
+            IMesh* mesh = IMesh.Create(corners.Length / 3, triangles.Length / 3);
+            for (int i = 0; i < corners.Length; i++)
+                mesh->Vertices[i] = corners[i];
+            for (int i = 0; i < triangles.Length; i++)
+                mesh->Triangles[i] = triangles[i];
+            part.SetMesh(mesh);
+            tooth?.AddPart(part);
+            return part;
+        }
+
+        /// <summary>A flat triangle at height z, lying over the square 0..4 in x and y.</summary>
+        private static ToothPart Flat(Tooth tooth, ToothPartType type, double z, Scene scene)
+        {
+            return Part(new ToothPart(type, scene), tooth, new double[] { 0, 0, z, 4, 0, z, 0, 4, z }, 0, 1, 2);
+        }
+
+        [Fact]
+        public void P32_PartsCollideWhenTheyCrossOrComeCloserThanTheSafetyDistance()
+        {
+            var scene = new Scene();
+            ToothPart floor = Flat(null, ToothPartType.Implant, 0, scene);
+            ToothPart above = Flat(null, ToothPartType.AnchorPin, 0.5, scene);
+            // An upright triangle that pierces the floor.
+            ToothPart crossing = Part(new ToothPart(ToothPartType.AnchorPin, scene), null, new double[] { 1, 1, -1, 2, 1, -1, 1, 1, 1 }, 0, 1, 2);
+
+            Assert.True(CollisionDetectionService.DoToothPartsCollide(floor, crossing, 0));
+            Assert.False(CollisionDetectionService.DoToothPartsCollide(floor, above, 0));
+            Assert.False(CollisionDetectionService.DoToothPartsCollide(floor, above, 0.4));
+            Assert.True(CollisionDetectionService.DoToothPartsCollide(floor, above, 0.5));
+            // The world position counts: moved away, the crossing part is clear.
+            crossing.MatrixToWorld = Matrix4.Translation(new Vec3(10, 0, 0));
+            Assert.False(CollisionDetectionService.DoToothPartsCollide(floor, crossing, 1));
+            Assert.False(CollisionDetectionService.DoToothPartsCollide(floor, floor, 1));
+        }
+
+        [Fact]
+        public void P32_ImplantAndAnchorPinOfOneJawAreAnUnacceptableCollision()
+        {
+            var scene = new Scene();
+            Jaw jaw = scene.Jaw;
+            var t36 = new Tooth(36);
+            var t46 = new Tooth(46);
+            jaw.AddTooth(t36);
+            jaw.AddTooth(t46);
+            var implant = Part(new PlanningImplant(scene), t36, new double[] { 0, 0, 0, 4, 0, 0, 0, 4, 0 }, 0, 1, 2);
+            var pin = Part(new AnchorPin(scene), t46, new double[] { 0, 0, 1.2, 4, 0, 1.2, 0, 4, 1.2 }, 0, 1, 2);
+
+            // Without implant planning data nothing is tested.
+            Assert.Empty(CollisionDetectionService.GetUnacceptableCollisions(jaw, scene, false, false));
+
+            // Pin and implant keep both safety zones apart: 0.5 + 1.0 = 1.5 > 1.2.
+            jaw.ImplantPlanningData = new ImplantPlanningData();
+            List<ToothPart> colliding = CollisionDetectionService.GetUnacceptableCollisions(jaw, scene, false, false);
+            Assert.Equal(new ToothPart[] { implant, pin }.OrderBy(p => p.ViewerObjectID), colliding.OrderBy(p => p.ViewerObjectID));
+            Assert.Equal(CollisionDetectionService.ImplantPlanningCollisionDetectionResult.CollisionsDetectedIncludingCollisionsWithAnchorPinsAndImplants,
+                CollisionDetectionService.GetCollisionDetectionResult(jaw, scene, ToothPartTypeCollection.TestForCollisionsInImplantPlanning));
+            Assert.True(implant.IsColliding && pin.IsColliding);
+
+            // Smaller zones clear the pair.
+            jaw.ImplantPlanningData.SafetyDistanceInvasiveParts = 0.5;
+            Assert.False(CollisionDetectionService.AreThereAnyUnacceptableCollisions(jaw, scene, false));
+        }
+
+        [Fact]
+        public void P32_NerveTouchingABoneReductionProfileIsReported()
+        {
+            var scene = new Scene();
+            Jaw jaw = scene.Jaw;
+            var t36 = new Tooth(36);
+            jaw.AddTooth(t36);
+            jaw.ImplantPlanningData = new ImplantPlanningData();
+            ToothPart nerve = Flat(t36, ToothPartType.ImplantPlanningInferiorNerveObject, 0, scene);
+            ToothPart profile = Part(new ToothPart(ToothPartType.ImplantPlanningBonePillarObject, scene), t36, new double[] { 1, 1, -1, 2, 1, -1, 1, 1, 1 }, 0, 1, 2);
+
+            Assert.Equal(new[] { nerve }, CollisionDetectionService.GetNervePartsCollidingWithBoneReductionProfiles(jaw, scene));
+            profile.MatrixToWorld = Matrix4.Translation(new Vec3(0, 0, 5));
+            Assert.Empty(CollisionDetectionService.GetNervePartsCollidingWithBoneReductionProfiles(jaw, scene));
+        }
+
+        [Fact]
+        public unsafe void P32_MarkerLiesTheMinimalThicknessAboveTheBottomAndPushesTheCrownOut()
+        {
+            var scene = new Scene();
+            var tooth = new Tooth(16);
+            scene.Jaw.AddTooth(tooth);
+            tooth.SetConstructionParam(ConstructionParam.MinThickness, 0.6);
+            ToothPart bottom = Flat(tooth, ToothPartType.CrownBottom, 0, scene);
+            // A crown surface with one corner only 0.2 above the bottom.
+            ToothPart crown = Part(new ToothPart(ToothPartType.AnatomicPart, scene), tooth, new double[] { 1, 1, 0.2, 3, 0, 2, 0, 3, 2 }, 0, 1, 2);
+
+            ToothPart marker = MinThicknessMarkerMaker.GetMarker(tooth);
+            Assert.Equal(ToothPartType.MinThicknessMarker, marker.PartType);
+            Assert.Same(marker, tooth[ToothPartType.MinThicknessMarker]);
+            Assert.False(marker.Visible);
+            Assert.Equal(0.6, marker.GetMesh()->GetVertex(0).z, 9);
+            // A second ask finds the marker made before.
+            Assert.Same(marker, MinThicknessMarkerMaker.GetMarker(tooth, null, null));
+            Assert.True(double.IsNaN(MinThicknessMarkerMaker.GetLastAssureThicknessRemainingError(crown)));
+
+            MinThicknessMarkerMaker.AssureThickness(crown, marker);
+            Assert.Equal(0.6, crown.GetMesh()->GetVertex(0).z, 9);
+            Assert.Equal(2, crown.GetMesh()->GetVertex(1).z, 9);
+            Assert.Equal(0, MinThicknessMarkerMaker.GetLastAssureThicknessRemainingError(crown), 9);
+
+            // A pontic sits on no bottom, so it has no marker type.
+            Assert.Equal(ToothPartType.Undefined, MinThicknessMarkerMaker.GetMinThicknessMarkerTypeForCrownType(tooth, ToothPartType.PonticPart));
+        }
+    }
+}
