@@ -4,6 +4,8 @@
 //   setting <ApplicationSettings name> <value>
 //   tooth <number> <ReconstructionType> [<ImplantType>]
 //   part <ToothPartType> <mesh.obj> [<number of another tooth that shares the part> ...]
+//   param <ConstructionParam> <value>          (a construction parameter of the tooth above)
+//   move <dx> <dy> <dz>                         (the part above was moved there by the user: its matrix)
 //
 // A part belongs to the tooth line above it. Blank lines and lines starting with # are skipped.
 using System;
@@ -27,6 +29,7 @@ namespace ProcessorHost
             jaw.ProjectName = Path.GetFileNameWithoutExtension(path);
             jaw.ProjectDir = Path.GetDirectoryName(Path.GetFullPath(path));
             Tooth tooth = null;
+            ToothPart placed = null;
             int lineNumber = 0;
             foreach (string rawLine in File.ReadAllLines(path))
             {
@@ -59,6 +62,13 @@ namespace ProcessorHost
                             foreach (string other in f.Skip(3))
                                 jaw.Teeth.First(t => t.ToothNumber == int.Parse(other, CultureInfo.InvariantCulture)).AddPart(part);
                             scene.AddObject(part);
+                            placed = part;
+                            break;
+                        case "param":
+                            tooth.SetConstructionParam(Parse<ConstructionParam>(f[1]), double.Parse(f[2], CultureInfo.InvariantCulture));
+                            break;
+                        case "move":
+                            placed.MatrixToWorld = DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(double.Parse(f[1], CultureInfo.InvariantCulture), double.Parse(f[2], CultureInfo.InvariantCulture), double.Parse(f[3], CultureInfo.InvariantCulture)));
                             break;
                         default:
                             throw new FormatException($"unknown line kind '{f[0]}'");

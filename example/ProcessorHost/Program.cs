@@ -172,9 +172,27 @@ namespace ProcessorHost
             {
                 lines.Add($"Tooth {t.ToothNumber} ({t.ReconstructionType}):");
                 foreach (ToothPart p in t.Parts)
-                    lines.Add($"  {p.PartType}: {p.VertexCount} vertices, {p.TriangleCount} triangles{(p.Visible ? "" : ", hidden")}");
+                    lines.Add($"  {p.PartType}: {p.VertexCount} vertices, {p.TriangleCount} triangles{Centre(p)}{(p.Visible ? "" : ", hidden")}");
             }
             return string.Join(Environment.NewLine, lines);
+        }
+
+        /// <summary>The mean of the part's mesh corners (where its mesh moves show), and whether the part is placed elsewhere by its matrix.</summary>
+        private static unsafe string Centre(ToothPart p)
+        {
+            DentalBase.IMesh* mesh = p.GetMesh();
+            if (mesh == null || mesh->VertexCount == 0)
+                return "";
+            double x = 0, y = 0, z = 0;
+            for (int i = 0; i < mesh->VertexCount; i++)
+            {
+                x += mesh->Vertices[3 * i];
+                y += mesh->Vertices[3 * i + 1];
+                z += mesh->Vertices[3 * i + 2];
+            }
+            int n = mesh->VertexCount;
+            bool moved = p.MatrixToWorld.ToString() != DentalBaseDotNet.Matrix4.Identity.ToString();
+            return FormattableString.Invariant($", centre ({x / n:0.###}, {y / n:0.###}, {z / n:0.###})") + (moved ? ", moved" : "");
         }
     }
 }

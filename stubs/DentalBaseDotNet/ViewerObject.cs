@@ -96,5 +96,17 @@ namespace DentalBaseDotNet
             object value;
             return m_MeshData.TryGetValue(name, out value) ? value as double? : null;
         }
+
+        public void SetMeshData_Int(string name, int? value)
+        {
+            m_MeshData[name] = value;
+        }
+
+        /// <summary>The named whole number of the mesh data, or null when it was never set.</summary>
+        public int? GetMeshData_Int(string name)
+        {
+            object value;
+            return m_MeshData.TryGetValue(name, out value) ? value as int? : null;
+        }
     }
 }

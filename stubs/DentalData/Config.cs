@@ -16,6 +16,13 @@ namespace DentalData
             public static bool PreoperativeRestorativeTreatmentPlanningMode { get; set; }
 
             public static bool ExoOrthoMode { get; set; }
+
+            /// <summary>The situation correction step is offered in the wizard.</summary>
+            public static bool ShowCorrectSituInWizard { get; set; } = true;
+
+            public static bool ShowCorrectSituInWizardForProvisionalCrownSitus { get; set; }
+
+            public static bool DentalProjectLoadToothModelsSuppressCorrectSitu { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

@@ -62,5 +62,13 @@ namespace DentalData
 
         /// <summary>The jaw of the part's first tooth: upper, lower, or none for a part of tooth 0.</summary>
         public JawType JawType => IsUpper == true ? JawType.Upper : IsUpper == false ? JawType.Lower : JawType.None;
+
+        /// <summary>Moves the mesh to where the part was placed (its matrix) and resets the matrix.</summary>
+        public unsafe void ApplyTransformationToMeshUsingJawMatrix()
+        {
+            if (GetMesh() != null)
+                DentalBase.IMesh.Transform(GetMesh(), MatrixToWorld);
+            MatrixToWorld = Matrix4.Identity;
+        }
     }
 }

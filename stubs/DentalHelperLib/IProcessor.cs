@@ -92,19 +92,7 @@ namespace DentalHelperLib
         /// </summary>
         public virtual bool? IsApplicableTooth(Tooth t, List<Tooth> tryTeeth, ref int toothPriority)
         {
-            if (t.ToothNumber == 0 && !AllowZeroToothNumber)
-                return false;
-            ReconstructionTypeCollection required = GetRequiredReconstructionType();
-            if (required.Count > 0 && !required.Contains(t.ReconstructionType))
-                return false;
-            if (GetForbiddenReconstructionType().Contains(t.ReconstructionType))
-                return false;
-            ToothPartTypeCollection requiredParts = GetRequiredParts();
-            if (requiredParts.Count > 0 && t.GetPartByType(requiredParts) == null)
-                return false;
-            if (t.GetPartByType(GetForbiddenParts()) != null)
-                return false;
-            return true;
+            return IsApplicableToothByDefault(t);
         }
 
         public virtual List<Tooth> GetApplicableTeeth(List<Tooth> tryTeeth, ref int priority)
@@ -112,7 +100,8 @@ namespace DentalHelperLib
             var result = new List<Tooth>();
             foreach (Tooth t in tryTeeth)
             {
-                if (IsApplicableTooth(t, result, ref priority) == true)
+                bool? applicable = IsApplicableTooth(t, result, ref priority);
+                if (applicable == true || applicable == null && IsApplicableToothWhenTheProcessorDoesNotKnow(t))
                     result.Add(t);
             }
             return result;
@@ -243,6 +232,34 @@ namespace DentalHelperLib
                     DentalBase.IMesh.Release((DentalBase.IMesh*)mesh);
                 m_Meshes.Clear();
             }
+        }
+
+        /// <summary>
+        /// The host's answer for a tooth the processor answers null for ("don't know"): the default
+        /// rule of IsApplicableTooth, and the tooth holds an input part when the processor names any.
+        /// </summary>
+        private bool IsApplicableToothWhenTheProcessorDoesNotKnow(Tooth t)
+        {
+            ToothPartTypeCollection input = GetInputParts();
+            return IsApplicableToothByDefault(t) && (input.Count == 0 || t.GetPartByType(input) != null);
+        }
+
+        /// <summary>The default rule of IsApplicableTooth.</summary>
+        private bool IsApplicableToothByDefault(Tooth t)
+        {
+            if (t.ToothNumber == 0 && !AllowZeroToothNumber)
+                return false;
+            ReconstructionTypeCollection required = GetRequiredReconstructionType();
+            if (required.Count > 0 && !required.Contains(t.ReconstructionType))
+                return false;
+            if (GetForbiddenReconstructionType().Contains(t.ReconstructionType))
+                return false;
+            ToothPartTypeCollection requiredParts = GetRequiredParts();
+            if (requiredParts.Count > 0 && t.GetPartByType(requiredParts) == null)
+                return false;
+            if (t.GetPartByType(GetForbiddenParts()) != null)
+                return false;
+            return true;
         }
     }
 }

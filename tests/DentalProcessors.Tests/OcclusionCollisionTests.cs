@@ -11,6 +11,8 @@ namespace DentalProcessors.Tests
     /// <summary>Jobs P30-P32: occlusion adjustment, situation and antagonist correction, collision detection and minimal thickness.</summary>
     public class OcclusionCollisionTests
     {
+        private static string SituCase => System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cases", "situ", "situ.case");
+
         /// <summary>A part with the given corners (x, y, z each) and triangles (three corner indices each) on the tooth.</summary>
         private static unsafe T Part<T>(T part, Tooth tooth, double[] corners, params int[] triangles) where T : ToothPart
         {
@@ -120,6 +122,37 @@ namespace DentalProcessors.Tests
 
             // A pontic sits on no bottom, so it has no marker type.
             Assert.Equal(ToothPartType.Undefined, MinThicknessMarkerMaker.GetMinThicknessMarkerTypeForCrownType(tooth, ToothPartType.PonticPart));
+        }
+
+        [Fact]
+        public void P31_CorrectSituBakesTheUsersPlacementIntoTheSituation()
+        {
+            var (exit, output) = Start.Run("CorrectSituProcessor", SituCase);
+            Assert.Equal(0, exit);
+            // Only the tooth with a situation scan; the scan moved down by 1 mm stays where the user put it.
+            Assert.Contains("Applicable teeth (priority 0): 46" + System.Environment.NewLine, output);
+            Assert.Contains("Situ: 5 vertices, 4 triangles, centre (0, 0, 8.8)" + System.Environment.NewLine, output);
+            // The waxup is another step's part and keeps its placement.
+            Assert.Contains("Waxup: 5 vertices, 6 triangles, centre (0, 0, 1.2), moved", output);
+        }
+
+        [Fact]
+        public void P31_SituPriorityDropsForProvisionalCrownSitusUnlessShown()
+        {
+            var scene = ProcessorHost.CaseFile.Load(SituCase);
+            Tooth t46 = scene.Jaw.Teeth[0];
+            var processor = new CorrectSituProcessor();
+            int priority = 100;
+            Assert.Null(processor.IsApplicableTooth(t46, new List<Tooth>(), ref priority));
+            Assert.Equal(100, priority);
+            t46[ToothPartType.Situ].SetMeshData_Int("CreatedByProvisionalCrown", 1);
+            processor.IsApplicableTooth(t46, new List<Tooth>(), ref priority);
+            Assert.Equal(0, priority);
+            // A second situation scan on the tooth leaves the priority alone.
+            priority = 100;
+            t46.AddPart(new ToothPart(ToothPartType.Situ, scene));
+            processor.IsApplicableTooth(t46, new List<Tooth>(), ref priority);
+            Assert.Equal(100, priority);
         }
     }
 }
