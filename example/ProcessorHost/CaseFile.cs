@@ -55,6 +55,9 @@ namespace ProcessorHost
                             var part = new ToothPart(Parse<ToothPartType>(f[1]), scene);
                             part.FileName = Path.Combine(jaw.ProjectDir, f[2]);
                             LoadObj(part);
+                            // The host marks scans whose file name says they still have to be registered.
+                            if (part.IsUnregisteredFilename(true))
+                                part.IsUnregistered = true;
                             tooth.AddPart(part);
                             foreach (string other in f.Skip(3))
                                 jaw.Teeth.First(t => t.ToothNumber == int.Parse(other, CultureInfo.InvariantCulture)).AddPart(part);

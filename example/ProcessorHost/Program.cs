@@ -96,6 +96,12 @@ namespace ProcessorHost
             int priority = 0;
             processor.ApplicableTeeth = processor.GetApplicableTeeth(jaw.Teeth, ref priority);
             output.WriteLine($"Applicable teeth (priority {priority}): {string.Join(" ", processor.ApplicableTeeth.Select(t => t.ToothNumber))}");
+            if (processor.ApplicableTeeth.Count == 0)
+            {
+                // The host offers no step without applicable teeth.
+                output.WriteLine("Not applicable to this case.");
+                return 0;
+            }
             string before = Describe(jaw);
             try
             {
@@ -142,6 +148,13 @@ namespace ProcessorHost
                         export.SaveMesh(part, file);
                         output.WriteLine($"Exported {part.PartType} of tooth {t.ToothNumber} to {file}.");
                     }
+            }
+            else if (processor is JawRegistrationProcessor registration)
+            {
+                // The registration control shows which scans were registered onto which.
+                output.WriteLine($"Registration: {string.Join(", ", registration.CurrentFromParts.Select(p => p.PartType))} onto {string.Join(", ", registration.CurrentToParts.Select(p => p.PartType))}.");
+                foreach (ToothPart p in registration.CurrentFromParts)
+                    output.WriteLine($"  {p.PartType}: {(p.IsUnregistered == true ? "unregistered" : "registered")}, file {Path.GetFileName(p.FileName)}");
             }
         }
 

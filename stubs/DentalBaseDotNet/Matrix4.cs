@@ -72,5 +72,80 @@ namespace DentalBaseDotNet
         {
             return string.Join(" ", Values);
         }
+
+        /// <summary>Whether any entry is NaN or infinite.</summary>
+        public bool isNaN_Or_Infinity
+        {
+            get
+            {
+                foreach (double v in Values)
+                    if (double.IsNaN(v) || double.IsInfinity(v))
+                        return true;
+                return false;
+            }
+        }
+
+        /// <summary>Whether every entry is zero.</summary>
+        public bool isZero
+        {
+            get
+            {
+                foreach (double v in Values)
+                    if (v != 0)
+                        return false;
+                return true;
+            }
+        }
+
+        /// <summary>The matrix with every entry zero.</summary>
+        public static Matrix4 Zero => new Matrix4(new double[16]);
+
+        /// <summary>The inverse (Gauss-Jordan with pivoting); a singular matrix gives NaN entries.</summary>
+        public Matrix4 Inverse()
+        {
+            var a = (double[])Values.Clone();
+            var r = IdentityValues();
+            for (int c = 0; c < 4; c++)
+            {
+                int pivot = c;
+                for (int i = c + 1; i < 4; i++)
+                    if (Math.Abs(a[i * 4 + c]) > Math.Abs(a[pivot * 4 + c]))
+                        pivot = i;
+                for (int j = 0; j < 4; j++)
+                {
+                    double t = a[c * 4 + j]; a[c * 4 + j] = a[pivot * 4 + j]; a[pivot * 4 + j] = t;
+                    t = r[c * 4 + j]; r[c * 4 + j] = r[pivot * 4 + j]; r[pivot * 4 + j] = t;
+                }
+                double d = a[c * 4 + c];
+                if (d == 0)
+                    d = double.NaN;
+                for (int j = 0; j < 4; j++)
+                {
+                    a[c * 4 + j] /= d;
+                    r[c * 4 + j] /= d;
+                }
+                for (int i = 0; i < 4; i++)
+                {
+                    if (i == c)
+                        continue;
+                    double f = a[i * 4 + c];
+                    for (int j = 0; j < 4; j++)
+                    {
+                        a[i * 4 + j] -= f * a[c * 4 + j];
+                        r[i * 4 + j] -= f * r[c * 4 + j];
+                    }
+                }
+            }
+            return new Matrix4(r);
+        }
+
+        /// <summary>Whether every entry differs from the other's by at most 1e-9.</summary>
+        public bool isAlmostEqual(Matrix4 other)
+        {
+            for (int i = 0; i < 16; i++)
+                if (Math.Abs(Values[i] - other.Values[i]) > 1e-9)
+                    return false;
+            return true;
+        }
     }
 }

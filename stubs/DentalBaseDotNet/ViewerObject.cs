@@ -63,5 +63,90 @@ namespace DentalBaseDotNet
             Dispose(true);
             GC.SuppressFinalize(this);
         }
+        private readonly System.Collections.Generic.Dictionary<string, object> m_MeshData = new System.Collections.Generic.Dictionary<string, object>();
+
+        // Named values kept with the part's mesh (the host saves them with it); null removes one.
+        private T? GetMeshData<T>(string key) where T : struct
+        {
+            object value;
+            return m_MeshData.TryGetValue(key, out value) ? (T?)value : null;
+        }
+
+        private void SetMeshData<T>(string key, T? value) where T : struct
+        {
+            if (value.HasValue)
+                m_MeshData[key] = value.Value;
+            else
+                m_MeshData.Remove(key);
+        }
+
+        public int? GetMeshData_Int(string key) => GetMeshData<int>(key);
+
+        public void SetMeshData_Int(string key, int? value) => SetMeshData(key, value);
+
+        public Matrix4? GetMeshData_Matrix4(string key) => GetMeshData<Matrix4>(key);
+
+        public void SetMeshData_Matrix4(string key, Matrix4? value) => SetMeshData(key, value);
+
+        public void ClearMeshData(string key)
+        {
+            m_MeshData.Remove(key);
+        }
+
+        private readonly System.Collections.Generic.Dictionary<int, ITexture> m_Textures = new System.Collections.Generic.Dictionary<int, ITexture>();
+
+        private readonly System.Collections.Generic.Dictionary<int, TextureMaterialMode> m_TextureMaterialModes = new System.Collections.Generic.Dictionary<int, TextureMaterialMode>();
+
+        /// <summary>The texture in the slot, or null.</summary>
+        public ITexture GetTexture(int slot)
+        {
+            ITexture texture;
+            return m_Textures.TryGetValue(slot, out texture) ? texture : null;
+        }
+
+        /// <summary>Puts the texture in the slot (null empties it).</summary>
+        public void SetTexture(int slot, bool enable, ITexture texture)
+        {
+            if (texture == null)
+                m_Textures.Remove(slot);
+            else
+                m_Textures[slot] = texture;
+        }
+
+        public void SetTextureMaterialMode(int slot, TextureMaterialMode mode)
+        {
+            m_TextureMaterialModes[slot] = mode;
+        }
+
+        public TextureMaterialMode GetTextureMaterialMode(int slot)
+        {
+            TextureMaterialMode mode;
+            return m_TextureMaterialModes.TryGetValue(slot, out mode) ? mode : TextureMaterialMode.Diffuse;
+        }
+
+        /// <summary>Whether the texture's material replaces the object's (drawing only).</summary>
+        public void SetMaterialOverrideForTextures(int slot, bool overrideMaterial)
+        {
+        }
+
+        /// <summary>Empties the slot and forgets its material mode.</summary>
+        public void ResetTextureState(int slot)
+        {
+            m_Textures.Remove(slot);
+            m_TextureMaterialModes.Remove(slot);
+        }
+
+        public bool FreeformingAllowed { get; set; }
+
+        public RenderMaterial RenderMaterial { get; set; }
+
+        /// <summary>The material while freeforming is allowed.</summary>
+        public RenderMaterial RenderMaterial_FreeformingAllowed { get; set; }
+
+        /// <summary>The per-vertex data that a backup of the mesh keeps besides the positions.</summary>
+        public AdditionalVertexDataFlags Backup_AdditionalVertexDataFlagsToStore { get; set; }
+
+        /// <summary>The viewer that shows the object.</summary>
+        public Viewer Viewer { get; } = new Viewer();
     }
 }

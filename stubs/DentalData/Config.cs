@@ -16,6 +16,18 @@ namespace DentalData
             public static bool PreoperativeRestorativeTreatmentPlanningMode { get; set; }
 
             public static bool ExoOrthoMode { get; set; }
+
+            /// <summary>The articulator workflow may skip the bite registration otherwise enforced.</summary>
+            public static bool JawRegistrationProcessorArtiregisterWorkflowSkipOtherwiseEnforceBiteregistrationAllowed { get; set; }
+
+            /// <summary>The wizard asks for bite registration files while unregistered scans exist.</summary>
+            public static bool LoadBiteRegisterFilesAskUserForWizardWorkflowIfUnregisteredExists { get; set; }
+
+            /// <summary>The transfer of surface geometry redraws the target scan while it calculates (may be unstable).</summary>
+            public static bool TransferSurfaceProcessorInteractiveButDangerousVisualizationWhileCalculating { get; set; }
+
+            /// <summary>The duplicate denture workflow skips the step that checks the jaw alignment.</summary>
+            public static bool DuplicateDentureHideVerifyJawAlignment { get; set; }
         }
     }
 }

@@ -55,5 +55,97 @@ namespace DentalData
         {
             return AllParts.Where(p => types.Contains(p.PartType) && (upper == null || p.Teeth.Any(t => t.IsUpper == upper))).ToList();
         }
+
+        public AntagonistType AntagonistType { get; set; }
+
+        /// <summary>Raised by RaiseOnAntagonistTypeChanged after the antagonist type was changed.</summary>
+        public event System.EventHandler OnAntagonistTypeChanged;
+
+        public void RaiseOnAntagonistTypeChanged()
+        {
+            OnAntagonistTypeChanged?.Invoke(this, System.EventArgs.Empty);
+        }
+
+        /// <summary>Set when the jaws have to be tilted into the occlusal plane; null when not known.</summary>
+        public bool? TiltProjectRequired { get; set; }
+
+        public bool BiteRegistrationRequired { get; set; }
+
+        public List<ToothPart> AllPartsOfTypes(ToothPartType type)
+        {
+            return AllPartsOfType(type);
+        }
+
+        /// <summary>The parts of the given types, of both jaws.</summary>
+        public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types)
+        {
+            return AllPartsOfType(types, null);
+        }
+
+        public List<ToothPart> AllPartsOfTypes(ToothPartType type, bool? upper)
+        {
+            return AllPartsOfType(new ToothPartTypeCollection(type), upper);
+        }
+
+        public List<ToothPart> AllPartsOfType(ToothPartType type, bool? upper)
+        {
+            return AllPartsOfType(new ToothPartTypeCollection(type), upper);
+        }
+
+        public List<ToothPart> AllPartsOfType(ToothPartTypeCollection types)
+        {
+            return AllPartsOfType(types, null);
+        }
+
+        /// <summary>Takes every part of the type off its teeth.</summary>
+        public void RemoveParts(ToothPartType type)
+        {
+            foreach (ToothPart part in AllPartsOfType(type))
+                part.RemovePart();
+        }
+
+        /// <summary>The tilt that brought the case into the occlusal plane (the product of every TiltProject).</summary>
+        public DentalBaseDotNet.Matrix4 TiltProjectMatrix { get; set; } = DentalBaseDotNet.Matrix4.Identity;
+
+        /// <summary>The occlusal axis of the case: the z axis of the tilted case.</summary>
+        public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; } = new DentalBaseDotNet.Vec3(0, 0, 1);
+
+        /// <summary>Tilts the whole case: every part is moved by the matrix, which is added to TiltProjectMatrix.</summary>
+        public void TiltProject(DentalBaseDotNet.Matrix4 tilt, string reason)
+        {
+            foreach (ToothPart part in AllParts)
+                part.MatrixToWorld = tilt * part.MatrixToWorld;
+            TiltProjectMatrix = tilt * TiltProjectMatrix;
+        }
+
+        /// <summary>The occlusal axis after a tilt: the z axis moved by the tilt.</summary>
+        public void SetAxisOcclusalAfterTiltProject()
+        {
+            DentalBaseDotNet.Vec3 origin = TiltProjectMatrix.Mult(DentalBaseDotNet.Vec3.Zero);
+            AxisOcclusal = (TiltProjectMatrix.Mult(new DentalBaseDotNet.Vec3(0, 0, 1)) - origin).GetNormalized();
+        }
+
+        /// <summary>The markup objects of the teeth (labels, axes); the stand-in has none to move.</summary>
+        public void MarkupObjectsTransformAllToothRelated(DentalBaseDotNet.Matrix4 m)
+        {
+        }
+
+        /// <summary>The DICOM head scans of the case; the stand-in has none to move.</summary>
+        public void TransformDicomHeadScans(DentalBaseDotNet.Matrix4 m)
+        {
+        }
+
+        /// <summary>The nasal axis, when one was stored; the stand-in stores none.</summary>
+        public void TransformAxisNasalIfStored(DentalBaseDotNet.Matrix4 m)
+        {
+        }
+
+        /// <summary>The smile design helpers of the teeth; the stand-in has none to move.</summary>
+        public void SmileDesignHelpersTransformAllToothRelated(DentalBaseDotNet.Matrix4 m)
+        {
+        }
+
+        /// <summary>The cut view of the case, or null when none is open.</summary>
+        public CutViewController CutViewController { get; set; }
     }
 }

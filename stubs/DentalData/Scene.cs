@@ -26,5 +26,10 @@ namespace DentalData
         {
             ViewerObjects.Remove(obj);
         }
+
+        /// <summary>The views the user saved; the stand-in has none to move.</summary>
+        public void CustomViewsTransformByMatrix(Matrix4 m)
+        {
+        }
     }
 }

@@ -91,5 +91,12 @@ namespace DentalData
         {
             return $"tooth {ToothNumber} ({ReconstructionType})";
         }
+
+        public bool? IsLower => IsUpper.HasValue ? !IsUpper : null;
+
+        public bool IsPart(ToothPart part)
+        {
+            return Parts.Contains(part);
+        }
     }
 }

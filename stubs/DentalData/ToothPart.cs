@@ -57,5 +57,93 @@ namespace DentalData
         {
             return $"{PartType} ({VertexCount} vertices, {TriangleCount} triangles)";
         }
+
+        /// <summary>A part whose mesh is in the file; the viewer loads it when it is shown.</summary>
+        public ToothPart(ToothPartType partType, Scene scene, string fileName)
+            : this(partType, scene)
+        {
+            FileName = fileName;
+        }
+
+        public bool? IsLower => IsUpper.HasValue ? !IsUpper : null;
+
+        /// <summary>Whether the part is shown in the scene's viewer; setting it adds or removes it there.</summary>
+        public bool IsAddedToViewer
+        {
+            get { return Scene != null && Scene.ViewerObjects.Contains(this); }
+            set
+            {
+                if (value)
+                    Scene?.AddObject(this);
+                else
+                    Scene?.RemoveObject(this);
+            }
+        }
+
+        public bool FlatShadingOnly { get; set; }
+
+        /// <summary>Whether a processor of the type has worked on this part.</summary>
+        public bool GetProcessorsUsed(Type processorType)
+        {
+            return m_ProcessorsUsed.ContainsKey(processorType);
+        }
+
+        public void SetProcessorsUsed(Type processorType)
+        {
+            int count;
+            m_ProcessorsUsed.TryGetValue(processorType, out count);
+            m_ProcessorsUsed[processorType] = count + 1;
+        }
+
+        /// <summary>The processors that worked on the part, with how often (for the processor's undo backup).</summary>
+        internal Dictionary<Type, int> ProcessorsUsed => m_ProcessorsUsed;
+
+        /// <summary>The mark in the file name of a scan that still has to be registered.</summary>
+        public const string UnregisteredFileNameMark = "_unregistered";
+
+        /// <summary>Whether the part's file name carries the unregistered mark.</summary>
+        public bool IsUnregisteredFilename(bool ignoreCase)
+        {
+            return FileName != null && FileName.IndexOf(UnregisteredFileNameMark, ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal) >= 0;
+        }
+
+        /// <summary>Moves the mesh's vertices by the part's placement and resets the placement to identity.</summary>
+        public unsafe void ApplyTransformationToMesh()
+        {
+            if (GetMesh() != null)
+                DentalBase.IMesh.Transform(GetMesh(), MatrixToWorld);
+            MatrixToWorld = DentalBaseDotNet.Matrix4.Identity;
+        }
+
+        /// <summary>The stand-in keeps the jaw's placement in the part's own, so this bakes that one.</summary>
+        public void ApplyTransformationToMeshUsingJawMatrix()
+        {
+            ApplyTransformationToMesh();
+        }
+
+        /// <summary>The search structures over the mesh; the stand-in searches the mesh itself, so there is nothing to build.</summary>
+        public void InitMeshAccelerators()
+        {
+        }
+
+        /// <summary>Colours are the viewer's; nothing is drawn here.</summary>
+        public void SetColorAndOpacityByType()
+        {
+        }
+
+        /// <summary>How often a processor of the type has worked on this part.</summary>
+        public int GetProcessorsUsedCount(Type processorType)
+        {
+            int count;
+            return m_ProcessorsUsed.TryGetValue(processorType, out count) ? count : 0;
+        }
+
+        /// <summary>Raised when the part's mesh was changed.</summary>
+        public event EventHandler<OnToothPartChangedEventArgs> OnToothPartMeshModified;
+
+        public void RaiseOnToothPartMeshModified(OnToothPartChangedEventArgs args)
+        {
+            OnToothPartMeshModified?.Invoke(this, args);
+        }
     }
 }

@@ -69,5 +69,41 @@ namespace DentalData
 
         /// <summary>The colour is chosen for the restoration's outer shapes: anatomic, pontic and merged parts.</summary>
         public static ToothPartTypeCollection PartsThatAreUsedForColorSelectionTool => Named("Anatomic", "Pontic", "Merged");
+
+        public ToothPartTypeCollection(ToothPartType type, ToothPartTypeCollection more)
+            : base(new[] { type }.Concat(more))
+        {
+        }
+
+        /// <summary>A copy that keeps the first of each type.</summary>
+        public ToothPartTypeCollection CreateListWithDuplicatesRemoved()
+        {
+            return new ToothPartTypeCollection(this.Distinct());
+        }
+
+        /// <summary>Every part type.</summary>
+        public static ToothPartTypeCollection All => new ToothPartTypeCollection(Enum.GetValues(typeof(ToothPartType)).Cast<ToothPartType>().Distinct());
+
+        public static ToothPartTypeCollection ScanData => Named("Scan");
+
+        public static ToothPartTypeCollection ScanDataAll => ScanData;
+
+        /// <summary>The scan bodies and connector markers shown on implants.</summary>
+        public static ToothPartTypeCollection ImplantDecorators => Named("ScanBody", "ImplantConnectorMarker");
+
+        public static ToothPartTypeCollection AttachedToImplants => Named("Abutment");
+
+        public static ToothPartTypeCollection ImportedMarginsOfAllTypes => Named("ImportedMargin");
+
+        public static ToothPartTypeCollection BarParts => Named("Bar");
+
+        /// <summary>The waxups, then the reduced parts.</summary>
+        public static ToothPartTypeCollection ReducedPartsWaxupsFirst => Named("Waxup").Join(ReducedParts).CreateListWithDuplicatesRemoved();
+
+        /// <summary>The waxups, the reduced ones first.</summary>
+        public static ToothPartTypeCollection WaxupsReducedFirst => new ToothPartTypeCollection(Named("Waxup").OrderBy(t => t.ToString().IndexOf("Reduce", StringComparison.OrdinalIgnoreCase) < 0));
+
+        /// <summary>The scans of a whole jaw.</summary>
+        public static ToothPartTypeCollection ScanDataOfJaw => Named("JawScan", "Jaw_Scan", "LowerScan", "UpperScan", "ScanDataOfJaw");
     }
 }

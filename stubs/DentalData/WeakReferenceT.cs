@@ -11,5 +11,15 @@ namespace DentalData
         {
             m_Reference = new WeakReference<T>(target);
         }
+
+        /// <summary>The object, or null once it was collected.</summary>
+        public T Target
+        {
+            get
+            {
+                T target;
+                return m_Reference.TryGetTarget(out target) ? target : null;
+            }
+        }
     }
 }

@@ -154,6 +154,7 @@ namespace DentalHelperLib
                 return;
             DisposeUndoActionBackup();
             m_UndoActionBackup = ApplicableTeeth.Select(t => new ToothBackup(t)).ToList();
+            UndoActionBackup.StoreProcessorAppliedFlags(ApplicableTeeth.SelectMany(t => t.Parts));
         }
 
         /// <summary>Puts the applicable teeth's parts, types and meshes back as the backup holds them.</summary>
@@ -243,6 +244,79 @@ namespace DentalHelperLib
                     DentalBase.IMesh.Release((DentalBase.IMesh*)mesh);
                 m_Meshes.Clear();
             }
+        }
+
+        /// <summary>Where the user started the step (the part clicked), or null.</summary>
+        public DentalBaseDotNet.ObjectPartInfo StartLocationInfo;
+
+        /// <summary>Set while the wizard asks for the applicable teeth; null when nobody said.</summary>
+        public bool? CalculateApplicableTeethForWizard;
+
+        /// <summary>What the processor's undo needs besides the parts' meshes: the processors-used marks.</summary>
+        public ProcessorUndoBackup UndoActionBackup { get; } = new ProcessorUndoBackup();
+
+        /// <summary>Logs that the step is being prepared (to the trace).</summary>
+        public void LogPrepareActionCall()
+        {
+            System.Diagnostics.Trace.WriteLine(GetType().Name + ".PrepareAction");
+        }
+
+        /// <summary>Whether attaching this processor again would first undo it; null leaves it to the host.</summary>
+        public virtual bool? WouldReattachExistingProcessorCallUndoAction()
+        {
+            return null;
+        }
+
+        public virtual ToothPartTypeCollection GetModifiedPartsIndirectly()
+        {
+            return new ToothPartTypeCollection();
+        }
+
+        /// <summary>The parts of the input types on the applicable teeth, each once.</summary>
+        public List<ToothPart> GetAllPartsForInput(bool showErrorMessageWhenFails = false)
+        {
+            return ApplicableTeeth.SelectMany(GetAllPartsForInput).Distinct().ToList();
+        }
+
+        /// <summary>The tooth's parts of the input types.</summary>
+        public List<ToothPart> GetAllPartsForInput(Tooth t)
+        {
+            return t.GetAllPartsByType(GetInputParts());
+        }
+
+        /// <summary>The parts of the modified types on the applicable teeth, each once.</summary>
+        public virtual List<ToothPart> GetAllPartsToModify(bool showErrorMessageWhenFails)
+        {
+            ToothPartTypeCollection types = GetModifiedParts();
+            return ApplicableTeeth.SelectMany(t => t.GetAllPartsByType(types)).Distinct().ToList();
+        }
+
+        /// <summary>When set, GetAllPartsForInput also finds parts that are held only in this processor's backup.</summary>
+        public bool _GetPartForInputShouldIncludePartsFromCurrentProcessorBackup;
+
+        /// <summary>When set, GetAllPartsToModify also finds parts that are held only in this processor's backup.</summary>
+        public bool _GetPartToModifyShouldIncludePartsFromCurrentProcessorBackup;
+
+        /// <summary>The step needs the user (it cannot run unattended).</summary>
+        public bool InteractivityRequired;
+
+        public ProcessorAsyncSettings AsyncSettings { get; } = new ProcessorAsyncSettings();
+
+        /// <summary>The parts to modify together with the parts of the indirectly modified types on the applicable teeth, each once.</summary>
+        public List<ToothPart> GetAllPartsToModifyIncludingGetModifiedPartsIndirectly()
+        {
+            ToothPartTypeCollection indirect = GetModifiedPartsIndirectly();
+            return GetAllPartsToModify(false).Concat(ApplicableTeeth.SelectMany(t => t.GetAllPartsByType(indirect))).Distinct().ToList();
+        }
+
+        /// <summary>Brings the colours and textures of the parts to modify into the form merging keeps; the stand-in's meshes carry none.</summary>
+        public void PrepareColorsAndTexturesForMerging()
+        {
+        }
+
+        /// <summary>Clears what the user marked with the brush on the step's parts; the stand-in draws no marks.</summary>
+        public void MarkNone()
+        {
         }
     }
 }

@@ -61,4 +61,13 @@ public static unsafe class Module1
     public static int ForbiddenPartsDongleCheckState;
 
     public static int ForbiddenPartsLicenseCheckState;
+
+    /// <summary>
+    /// The file of the bite decoration (the bite registration's contact areas) of the lower or upper
+    /// jaw, or null when the case has none: the host keeps it beside the case; nothing here has one.
+    /// </summary>
+    public static string GetBiteDecorationFileName(bool lower)
+    {
+        return null;
+    }
 }

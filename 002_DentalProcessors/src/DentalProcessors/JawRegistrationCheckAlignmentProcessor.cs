@@ -89,7 +89,7 @@ namespace DentalProcessors
                 bool bUpper = false;
                 bool bLower = false;                
                 bool bContainsJawRegistrationProcessor = false;
-                foreach (ToothPart match in JawRegistrationProcessor.GetJawMatchData(jaw))
+                foreach (ToothPart match in JawRegistrationProcessor.GetJawMatchData(jaw, null, null))
                 {
 					// One unregistered match clears both flags and ends the loop, so the step is
 					// hidden no matter what the other matches hold.

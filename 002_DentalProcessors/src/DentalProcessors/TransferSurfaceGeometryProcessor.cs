@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Linq;
 
 using DentalBaseDotNet;
-using DentalBaseDotNet.DotNetVectors;
 using DentalData;
 using DentalHelperLib;
 

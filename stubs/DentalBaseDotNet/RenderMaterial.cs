@@ -1,0 +1,14 @@
+// Stand-in for the CAD host's DentalBaseDotNet.RenderMaterial (the material an object is drawn
+// with); not the host's code. Nothing is drawn, so it holds only its name.
+namespace DentalBaseDotNet
+{
+    public class RenderMaterial
+    {
+        public RenderMaterial(string name)
+        {
+            Name = name;
+        }
+
+        public string Name { get; }
+    }
+}

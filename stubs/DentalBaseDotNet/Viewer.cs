@@ -1,0 +1,18 @@
+// Stand-in for the CAD host's 3D viewer (DentalBaseDotNet.Viewer) as the objects reach it; not the
+// host's code. Nothing is drawn; calls are run on the calling thread, which is the viewer's here.
+using System;
+
+namespace DentalBaseDotNet
+{
+    public class Viewer
+    {
+        /// <summary>Whether a call must be posted to the viewer's thread: never, the caller's thread is it.</summary>
+        public bool InvokeRequired => false;
+
+        /// <summary>Runs the call (on the calling thread) and returns its result.</summary>
+        public object BeginInvoke(Delegate method, object[] args)
+        {
+            return method.DynamicInvoke(args);
+        }
+    }
+}

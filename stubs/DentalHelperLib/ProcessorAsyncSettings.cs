@@ -1,0 +1,10 @@
+// Stand-in for the CAD host's settings of a processor's background run (the object behind
+// IProcessor.AsyncSettings); not the host's code. Plain settings the host reads while the step runs.
+namespace DentalHelperLib
+{
+    public class ProcessorAsyncSettings
+    {
+        /// <summary>The viewer draws copies of the modified parts while the step calculates.</summary>
+        public bool RenderCopiesForModifiedParts { get; set; } = true;
+    }
+}

@@ -1,0 +1,38 @@
+// Stand-in for the CAD host's processor undo backup (the object behind IProcessor.UndoActionBackup);
+// not the host's code. It keeps the processors-used marks of the parts as they were when the
+// processor stored its backup, and puts them back on undo.
+using System;
+using System.Collections.Generic;
+using DentalData;
+
+namespace DentalHelperLib
+{
+    public class ProcessorUndoBackup
+    {
+        private readonly Dictionary<ToothPart, Dictionary<Type, int>> m_ProcessorsUsed = new Dictionary<ToothPart, Dictionary<Type, int>>();
+
+        /// <summary>When set, parts the step made and did not use are disposed instead of being kept for undo.</summary>
+        public bool ForceDisposeOfUnusedPartsInsteadOfRegistering { get; set; }
+
+        /// <summary>Records the parts' processors-used marks; a part recorded before keeps its first record.</summary>
+        public void StoreProcessorAppliedFlags(IEnumerable<ToothPart> parts)
+        {
+            foreach (ToothPart part in parts)
+            {
+                if (!m_ProcessorsUsed.ContainsKey(part))
+                    m_ProcessorsUsed[part] = new Dictionary<Type, int>(part.ProcessorsUsed);
+            }
+        }
+
+        /// <summary>Puts the recorded processors-used marks back.</summary>
+        public void UndoProcessorAppliedFlags()
+        {
+            foreach (KeyValuePair<ToothPart, Dictionary<Type, int>> entry in m_ProcessorsUsed)
+            {
+                entry.Key.ProcessorsUsed.Clear();
+                foreach (KeyValuePair<Type, int> used in entry.Value)
+                    entry.Key.ProcessorsUsed[used.Key] = used.Value;
+            }
+        }
+    }
+}

@@ -1,0 +1,124 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using DentalBaseDotNet;
+using DentalData;
+using DentalHelperLib;
+using Xunit;
+
+namespace DentalProcessors.Tests
+{
+    /// <summary>Jobs P25-P29: scan data, registrations, model builder, tooth segmentation, measuring.</summary>
+    public class ModelsScansTests
+    {
+        private static string Case(string name) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", name, name + ".case");
+
+        private static Scene Load(string name) => ProcessorHost.CaseFile.Load(Case(name));
+
+        private static ToothPart Part(Scene scene, ToothPartType type) => scene.Jaw.AllPartsOfType(type).Single();
+
+        [Fact]
+        public void P26_StartRegistersTheUnregisteredAdditionalScan()
+        {
+            var (exit, output) = Start.Run("AdditionalScanRegistrationProcessor", Case("registration"));
+            Assert.Equal(0, exit);
+            Assert.Contains("Applicable teeth (priority 100): 16", output);
+            Assert.Contains("Registration: UpperJaw onto Waxup.", output);
+            Assert.Contains("UpperJaw: registered, file extra.obj", output);
+        }
+
+        [Fact]
+        public void P26_JawRegistrationPairsTheClickedUpperScanWithTheLowerScans()
+        {
+            Scene scene = Load("registration");
+            var processor = new JawRegistrationProcessor();
+            int priority = 0;
+            processor.ApplicableTeeth = processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority);
+            Assert.Equal(4, processor.ApplicableTeeth.Count);
+
+            // A second upper scan: the one the user clicked is the source.
+            var clicked = new ToothPart(ToothPartType.UpperScan, scene);
+            scene.Jaw.Teeth.Single(t => t.ToothNumber == 26).AddPart(clicked);
+            processor.StartLocationInfo = new ObjectPartInfo(clicked);
+            processor.PrepareAction();
+            Assert.Same(clicked, processor.CurrentFromParts.Single());
+            Assert.Equal(new[] { ToothPartType.LowerScan }, processor.CurrentToParts.Select(p => p.PartType).ToArray());
+            Assert.True(processor.IsExtraBiteScanRegistration);
+        }
+
+        [Fact]
+        public void P26_JawRegistrationNeedsLowerScansAndTeethOfBothJaws()
+        {
+            var processor = new JawRegistrationProcessor();
+            int priority = 0;
+            Scene scene = Load("registration");
+            scene.Jaw.RemoveParts(ToothPartType.LowerScan);
+            Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+
+            // The lower scan held by an upper tooth, and no lower teeth.
+            scene = Load("registration");
+            scene.Jaw.Teeth.Single(t => t.ToothNumber == 26).AddPart(Part(scene, ToothPartType.LowerScan));
+            scene.Jaw.Teeth.RemoveAll(t => t.IsLower == true);
+            Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+        }
+
+        [Fact]
+        public void P26_JawRegistrationWithoutAnyPairThrows()
+        {
+            Scene scene = Load("registration");
+            scene.Jaw.RemoveParts(ToothPartType.UpperScan);
+            scene.Jaw.RemoveParts(ToothPartType.LowerScan);
+            var processor = new JawRegistrationProcessor { ApplicableTeeth = scene.Jaw.Teeth.ToList() };
+            var e = Assert.Throws<ToothProcessorException>(() => processor.CalculateFromToParts(true));
+            Assert.Equal("NoRegistrationParts", e.Message);
+        }
+
+        [Fact]
+        public void P26_AdditionalScanRegistrationRefusesAnInvalidMatrixAndUndoesTheFlags()
+        {
+            Scene scene = Load("registration");
+            ToothPart extra = Part(scene, ToothPartType.UpperJaw);
+            var processor = new AdditionalScanRegistrationProcessor();
+            int priority = 0;
+            processor.ApplicableTeeth = processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority);
+            processor.PrepareAction();
+            processor.m_RegistrationMatrix = Matrix4.Zero;
+            Assert.Throws<ToothProcessorException>(() => processor.FinalizeAction());
+            // The source is marked before the matrix is checked; undo puts the flag back.
+            Assert.False(extra.IsUnregistered);
+            processor.UndoAction();
+            Assert.True(extra.IsUnregistered);
+        }
+
+        [Fact]
+        public void P26_AdditionalScanRegistrationMovesTheSourceByTheMatrix()
+        {
+            Scene scene = Load("registration");
+            ToothPart extra = Part(scene, ToothPartType.UpperJaw);
+            var processor = new AdditionalScanRegistrationProcessor();
+            int priority = 0;
+            processor.ApplicableTeeth = processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority);
+            processor.PrepareAction();
+            processor.m_RegistrationMatrix = Matrix4.Translation(new Vec3(-2, -2, -2));
+            processor.FinalizeAction();
+            unsafe
+            {
+                Vec3 first = extra.GetMesh()->GetVertex(0);
+                Assert.Equal(new Vec3(20, 0, 10).ToString(), first.ToString());
+            }
+        }
+
+        [Fact]
+        public void P26_JawMatchDataDropsAPreAlignedBiteScanOfJawScannedTeeth()
+        {
+            Scene scene = Load("registration");
+            Tooth tooth = scene.Jaw.Teeth.Single(t => t.ToothNumber == 16);
+            var bite = new ToothPart(ToothPartType.BiteScanPreAlignedUpper, scene);
+            tooth.AddPart(bite);
+            Assert.Contains(bite, JawRegistrationProcessor.GetJawMatchData(scene.Jaw, true, null));
+            tooth.AddPart(new ToothPart(ToothPartType.JawRegSrc, scene));
+            Assert.DoesNotContain(bite, JawRegistrationProcessor.GetJawMatchData(scene.Jaw, true, null));
+        }
+    }
+}
