@@ -19,6 +19,18 @@ namespace DentalProcessors.Tests
         private static ToothPart Part(Scene scene, ToothPartType type) => scene.Jaw.AllPartsOfType(type).Single();
 
         [Fact]
+        public void P25_ProcessorFactoryCreatesLicensedProcessorsWithTheirTeeth()
+        {
+            Scene scene = ProcessorHost.CaseFile.Load(Start.CrownCase);
+            IProcessor next = ProcessorFactory.CreateProcessor(typeof(SelectNextStepProcessor), scene.Jaw.Teeth, null);
+            Assert.Equal(new[] { 0, 11, 12 }, next.ApplicableTeeth.Select(t => t.ToothNumber).ToArray());
+            // Licence module 1 is not activated: nothing is created.
+            IProcessor refused = new SaveSceneProcessor();
+            Assert.Null(ProcessorFactory.CreateControlAndProcessor(ref refused, typeof(ReconstructionSelectionProcessor), scene.Jaw.Teeth, null, true));
+            Assert.Null(refused);
+        }
+
+        [Fact]
         public void P26_StartRegistersTheUnregisteredAdditionalScan()
         {
             var (exit, output) = Start.Run("AdditionalScanRegistrationProcessor", Case("registration"));
