@@ -109,5 +109,41 @@ namespace DentalBaseDotNet
             }
             return new Matrix4(r);
         }
+
+        /// <summary>Whether any entry is NaN or infinite.</summary>
+        public bool isNaN_Or_Infinity
+        {
+            get
+            {
+                foreach (double v in Values)
+                    if (double.IsNaN(v) || double.IsInfinity(v))
+                        return true;
+                return false;
+            }
+        }
+
+        /// <summary>Whether every entry is zero.</summary>
+        public bool isZero
+        {
+            get
+            {
+                foreach (double v in Values)
+                    if (v != 0)
+                        return false;
+                return true;
+            }
+        }
+
+        /// <summary>The matrix with every entry zero.</summary>
+        public static Matrix4 Zero => new Matrix4(new double[16]);
+
+        /// <summary>Whether every entry differs from the other's by at most 1e-9.</summary>
+        public bool isAlmostEqual(Matrix4 other)
+        {
+            for (int i = 0; i < 16; i++)
+                if (Math.Abs(Values[i] - other.Values[i]) > 1e-9)
+                    return false;
+            return true;
+        }
     }
 }

@@ -98,5 +98,12 @@ namespace DentalData
             foreach (ToothPart part in GetAllPartsByType(type))
                 RemovePart(part);
         }
+
+        public bool? IsLower => IsUpper.HasValue ? !IsUpper : null;
+
+        public bool IsPart(ToothPart part)
+        {
+            return Parts.Contains(part);
+        }
     }
 }
