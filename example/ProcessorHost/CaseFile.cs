@@ -2,10 +2,11 @@
 // with a mesh in an OBJ file beside the case file.
 //
 //   setting <ApplicationSettings name> <value>
-//   tooth <number> <ReconstructionType> [<ImplantType>]
+//   tooth <number> <ReconstructionType> [<ImplantType>]   (a tooth with an implant type gets an implant configuration)
+//   param <ConstructionParam> <value>
 //   part <ToothPartType> <mesh.obj> [<number of another tooth that shares the part> ...]
 //
-// A part belongs to the tooth line above it. Blank lines and lines starting with # are skipped.
+// A param or part belongs to the tooth line above it. Blank lines and lines starting with # are skipped.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -47,7 +48,14 @@ namespace ProcessorHost
                             tooth.ReconstructionType = Parse<ReconstructionType>(f[2]);
                             if (f.Length > 3)
                                 tooth.ImplantType = Parse<ImplantType>(f[3]);
+                            if (tooth.ImplantType != ImplantType.None)
+                                tooth.ImplantConfig = new ImplantConfig();
                             jaw.AddTooth(tooth);
+                            break;
+                        case "param":
+                            if (tooth == null)
+                                throw new FormatException("a param needs a tooth line above it");
+                            tooth.SetConstructionParam(Parse<ConstructionParam>(f[1]), double.Parse(f[2], CultureInfo.InvariantCulture));
                             break;
                         case "part":
                             if (tooth == null)

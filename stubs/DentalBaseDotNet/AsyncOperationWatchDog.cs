@@ -3,5 +3,8 @@ namespace DentalBaseDotNet
 {
     public class AsyncOperationWatchDog
     {
+
+        /// <summary>Set when the user asked to cancel the operation.</summary>
+        public bool CancellationPending { get; set; }
     }
 }

@@ -72,5 +72,53 @@ namespace DentalBaseDotNet
         {
             return string.Join(" ", Values);
         }
+
+        /// <summary>Transforms a direction (the translation is left out).</summary>
+        public Vec3 MultDirMatrix(Vec3 d)
+        {
+            return new Vec3(
+                this[0, 0] * d.x + this[0, 1] * d.y + this[0, 2] * d.z,
+                this[1, 0] * d.x + this[1, 1] * d.y + this[1, 2] * d.z,
+                this[2, 0] * d.x + this[2, 1] * d.y + this[2, 2] * d.z);
+        }
+
+        public static Vec3 operator *(Matrix4 m, Vec3 p) => m.Mult(p);
+
+        /// <summary>The inverse (Gauss-Jordan elimination); a singular matrix gives NaN values.</summary>
+        public Matrix4 Inverse()
+        {
+            var a = (double[])Values.Clone();
+            var r = IdentityValues();
+            for (int c = 0; c < 4; c++)
+            {
+                int pivot = c;
+                for (int row = c + 1; row < 4; row++)
+                    if (Math.Abs(a[row * 4 + c]) > Math.Abs(a[pivot * 4 + c]))
+                        pivot = row;
+                for (int k = 0; k < 4; k++)
+                {
+                    double t = a[c * 4 + k]; a[c * 4 + k] = a[pivot * 4 + k]; a[pivot * 4 + k] = t;
+                    t = r[c * 4 + k]; r[c * 4 + k] = r[pivot * 4 + k]; r[pivot * 4 + k] = t;
+                }
+                double d = a[c * 4 + c];
+                for (int k = 0; k < 4; k++)
+                {
+                    a[c * 4 + k] /= d;
+                    r[c * 4 + k] /= d;
+                }
+                for (int row = 0; row < 4; row++)
+                {
+                    if (row == c)
+                        continue;
+                    double f = a[row * 4 + c];
+                    for (int k = 0; k < 4; k++)
+                    {
+                        a[row * 4 + k] -= f * a[c * 4 + k];
+                        r[row * 4 + k] -= f * r[c * 4 + k];
+                    }
+                }
+            }
+            return new Matrix4(r);
+        }
     }
 }

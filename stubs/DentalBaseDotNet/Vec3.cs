@@ -44,5 +44,38 @@ namespace DentalBaseDotNet
         public static Vec3 operator /(Vec3 a, double f) => new Vec3(a.x / f, a.y / f, a.z / f);
 
         public override string ToString() => $"({x}, {y}, {z})";
+
+        public static Vec3 NaN => new Vec3(double.NaN, double.NaN, double.NaN);
+
+        public static Vec3 AxisX => new Vec3(1, 0, 0);
+
+        public static Vec3 AxisY => new Vec3(0, 1, 0);
+
+        public static Vec3 AxisZ => new Vec3(0, 0, 1);
+
+        public bool isNaN_Or_Infinity => double.IsNaN(x) || double.IsNaN(y) || double.IsNaN(z) || double.IsInfinity(x) || double.IsInfinity(y) || double.IsInfinity(z);
+
+        public bool isZeroVector => x == 0 && y == 0 && z == 0;
+
+        public double Length => GetLength();
+
+        public double Dot(Vec3 b)
+        {
+            return x * b.x + y * b.y + z * b.z;
+        }
+
+        public double distanceTo(Vec3 b)
+        {
+            return (this - b).GetLength();
+        }
+
+        /// <summary>The angle between the two vectors in radians (0 to pi).</summary>
+        public double CalculateInnerAngle(Vec3 b)
+        {
+            double cos = GetNormalized().Dot(b.GetNormalized());
+            return Math.Acos(Math.Max(-1.0, Math.Min(1.0, cos)));
+        }
+
+        public static Vec3 operator -(Vec3 a) => new Vec3(-a.x, -a.y, -a.z);
     }
 }

@@ -63,5 +63,27 @@ namespace DentalBaseDotNet
             Dispose(true);
             GC.SuppressFinalize(this);
         }
+
+        /// <summary>The object's origin in world coordinates; setting it moves the object there.</summary>
+        public Vec3 Location
+        {
+            get { return MatrixToWorld.Mult(Vec3.Zero); }
+            set { MatrixToWorld = Matrix4.Translation(value - Location) * MatrixToWorld; }
+        }
+
+        /// <summary>Releases the mesh; the object stays, empty.</summary>
+        public void ClearMesh()
+        {
+            SetMesh(null);
+        }
+
+        /// <summary>The mesh's vertices in world coordinates (MatrixToWorld applied).</summary>
+        public Vec3[] GetVerticesInWorld()
+        {
+            var result = new Vec3[VertexCount];
+            for (int i = 0; i < result.Length; i++)
+                result[i] = MatrixToWorld.Mult(m_Mesh->GetVertex(i));
+            return result;
+        }
     }
 }

@@ -16,6 +16,9 @@ namespace DentalData
             public static bool PreoperativeRestorativeTreatmentPlanningMode { get; set; }
 
             public static bool ExoOrthoMode { get; set; }
+
+            /// <summary>A separate waxup scan counts for every reconstruction type, not only for waxups.</summary>
+            public static bool DentalProjectSeparateWaxupScanConsiderForAllReconstructionTypes { get; set; }
         }
     }
 }

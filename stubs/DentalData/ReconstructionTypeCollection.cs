@@ -1,5 +1,6 @@
 // Stand-in for the CAD host's set of reconstruction types (DentalData.ReconstructionTypeCollection); not the host's code.
 using System.Collections.Generic;
+using System.Linq;
 
 namespace DentalData
 {
@@ -9,5 +10,14 @@ namespace DentalData
             : base(types)
         {
         }
+
+        /// <summary>Every reconstruction type whose name contains one of the words.</summary>
+        private static ReconstructionTypeCollection Named(params string[] words)
+        {
+            return new ReconstructionTypeCollection(System.Enum.GetValues(typeof(ReconstructionType)).Cast<ReconstructionType>().Distinct()
+                .Where(t => words.Any(w => t.ToString().IndexOf(w, System.StringComparison.OrdinalIgnoreCase) >= 0)).ToArray());
+        }
+
+        public static ReconstructionTypeCollection Waxups => Named("Waxup");
     }
 }

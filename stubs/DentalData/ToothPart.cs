@@ -57,5 +57,67 @@ namespace DentalData
         {
             return $"{PartType} ({VertexCount} vertices, {TriangleCount} triangles)";
         }
+
+        private readonly Dictionary<string, object> m_MeshData = new Dictionary<string, object>();
+
+        private DentalBaseDotNet.Vec3? m_AxisOcclusal;
+
+        /// <summary>The part's occlusal axis; unless set, the z axis of its placement.</summary>
+        public DentalBaseDotNet.Vec3 AxisOcclusal
+        {
+            get { return m_AxisOcclusal ?? MatrixToWorld.MultDirMatrix(DentalBaseDotNet.Vec3.AxisZ); }
+            set { m_AxisOcclusal = value; }
+        }
+
+        /// <summary>Whether a processor of the type has worked on this part.</summary>
+        public bool GetProcessorsUsed(Type processorType)
+        {
+            return m_ProcessorsUsed.ContainsKey(processorType);
+        }
+
+        public void SetProcessorsUsed(Type processorType)
+        {
+            int count;
+            m_ProcessorsUsed.TryGetValue(processorType, out count);
+            m_ProcessorsUsed[processorType] = count + 1;
+        }
+
+        // Named values kept with the part's mesh (the host saves them with it); null removes one.
+        private T? GetMeshData<T>(string key) where T : struct
+        {
+            object value;
+            return m_MeshData.TryGetValue(key, out value) ? (T?)value : null;
+        }
+
+        private void SetMeshData<T>(string key, T? value) where T : struct
+        {
+            if (value.HasValue)
+                m_MeshData[key] = value.Value;
+            else
+                m_MeshData.Remove(key);
+        }
+
+        public int? GetMeshData_Int(string key) => GetMeshData<int>(key);
+
+        public void SetMeshData_Int(string key, int? value) => SetMeshData(key, value);
+
+        public double? GetMeshData_Double(string key) => GetMeshData<double>(key);
+
+        public void SetMeshData_Double(string key, double? value) => SetMeshData(key, value);
+
+        public DentalBaseDotNet.Vec3? GetMeshData_Direction(string key, bool inWorldCoordinates) => GetMeshData<DentalBaseDotNet.Vec3>(key);
+
+        public void SetMeshData_Direction(string key, DentalBaseDotNet.Vec3? value, bool inWorldCoordinates, bool normalize)
+        {
+            SetMeshData(key, normalize && value.HasValue ? value.Value.GetNormalized() : value);
+        }
+
+        public DentalBaseDotNet.Vec3? GetMeshData_Point(string key, bool inWorldCoordinates) => GetMeshData<DentalBaseDotNet.Vec3>(key);
+
+        public void SetMeshData_Point(string key, DentalBaseDotNet.Vec3? value, bool inWorldCoordinates) => SetMeshData(key, value);
+
+        public DentalBaseDotNet.Matrix4? GetMeshData_Matrix4(string key) => GetMeshData<DentalBaseDotNet.Matrix4>(key);
+
+        public void SetMeshData_Matrix4(string key, DentalBaseDotNet.Matrix4? value) => SetMeshData(key, value);
     }
 }

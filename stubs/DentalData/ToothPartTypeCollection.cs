@@ -69,5 +69,8 @@ namespace DentalData
 
         /// <summary>The colour is chosen for the restoration's outer shapes: anatomic, pontic and merged parts.</summary>
         public static ToothPartTypeCollection PartsThatAreUsedForColorSelectionTool => Named("Anatomic", "Pontic", "Merged");
+
+        /// <summary>Every part type.</summary>
+        public static ToothPartTypeCollection All => new ToothPartTypeCollection(Enum.GetValues(typeof(ToothPartType)).Cast<ToothPartType>().Distinct());
     }
 }

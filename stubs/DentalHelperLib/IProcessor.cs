@@ -87,7 +87,7 @@ namespace DentalHelperLib
 
         /// <summary>
         /// A tooth is applicable when its number is valid (or 0 is allowed), its reconstruction type
-        /// is required (if any is) and not forbidden, it holds a required part (if any is) and no
+        /// is required (if any is) and not forbidden, so is its implant type, it holds a required part (if any is) and no
         /// forbidden part.
         /// </summary>
         public virtual bool? IsApplicableTooth(Tooth t, List<Tooth> tryTeeth, ref int toothPriority)
@@ -98,6 +98,9 @@ namespace DentalHelperLib
             if (required.Count > 0 && !required.Contains(t.ReconstructionType))
                 return false;
             if (GetForbiddenReconstructionType().Contains(t.ReconstructionType))
+                return false;
+            ImplantTypeCollection requiredImplants = GetRequiredImplantTypes();
+            if ((requiredImplants.Count > 0 && !requiredImplants.Contains(t.ImplantType)) || GetForbiddenImplantTypes().Contains(t.ImplantType))
                 return false;
             ToothPartTypeCollection requiredParts = GetRequiredParts();
             if (requiredParts.Count > 0 && t.GetPartByType(requiredParts) == null)
@@ -243,6 +246,18 @@ namespace DentalHelperLib
                     DentalBase.IMesh.Release((DentalBase.IMesh*)mesh);
                 m_Meshes.Clear();
             }
+        }
+
+        /// <summary>The implant types a tooth must have (none: any).</summary>
+        public virtual ImplantTypeCollection GetRequiredImplantTypes()
+        {
+            return new ImplantTypeCollection();
+        }
+
+        /// <summary>The implant types a tooth must not have.</summary>
+        public virtual ImplantTypeCollection GetForbiddenImplantTypes()
+        {
+            return new ImplantTypeCollection();
         }
     }
 }

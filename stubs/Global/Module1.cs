@@ -61,4 +61,14 @@ public static unsafe class Module1
     public static int ForbiddenPartsDongleCheckState;
 
     public static int ForbiddenPartsLicenseCheckState;
+
+    // Three-state licence checks of single processors under the native module's own names: 0 not
+    // asked yet, 1 being asked (or refused), 2 granted.
+    public static int rkv;
+
+    /// <summary>What a failed licence check calls (the native module's own name): it reports the missing licence and returns.</summary>
+    public static void auog()
+    {
+        OnDongleCheckFailed();
+    }
 }

@@ -1,0 +1,153 @@
+using System;
+using System.IO;
+using System.Linq;
+using DentalBaseDotNet;
+using DentalData;
+using Xunit;
+
+namespace DentalProcessors.Tests
+{
+    /// <summary>Jobs P14-P17: abutments, scan-abutment markers and implants, screw channels and emergence profiles, bars.</summary>
+    public class ImplantsAbutmentsBarsTests
+    {
+        private static string AbutmentCase => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", "abutment", "abutment.case");
+
+        private static Tooth LoadTooth(string caseFile, int number)
+        {
+            return ProcessorHost.CaseFile.Load(caseFile).Jaw.Teeth.Single(t => t.ToothNumber == number);
+        }
+
+        [Fact]
+        public void P14_AbutmentEditStopsAtItsLicenceAndBehindItBuildsTheBottomWithTheScrewChannel()
+        {
+            var (exit, output) = Start.Run("AbutmentEditProcessor", AbutmentCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 2 is not activated", output);
+
+            Tooth t = LoadTooth(AbutmentCase, 36);
+            using (var processor = new AbutmentEditProcessor { ApplicableTeeth = { t } })
+            {
+                processor.PrepareAction();
+                processor.FinalizeActionForTooth(t);
+                processor.FinalizeAction();
+                // The support's 48 triangles less the two centre fans inside the 2 mm channel.
+                Assert.Equal(36, t[ToothPartType.AbutmentBottom].TriangleCount);
+                Assert.Equal(0, t[ToothPartType.AbutmentBottom].GetMeshData_Int("AbutmentBottomNeedsDesignUpdate"));
+                processor.UndoAction();
+                Assert.Null(t[ToothPartType.AbutmentBottom]);
+            }
+        }
+
+        [Fact]
+        public void P14_AbutmentEditIsRefusedForEveryToothWhileTheLicenceIsMissing()
+        {
+            Tooth t = LoadTooth(AbutmentCase, 36);
+            int priority = 0;
+            Assert.NotEqual(true, new AbutmentEditProcessor().IsApplicableTooth(t, new System.Collections.Generic.List<Tooth>(), ref priority));
+            // The bottom step itself (no licence gate of its own here) takes the custom abutment only.
+            Assert.Equal(true, new AbutmentBottomProcessor().IsApplicableTooth(t, new System.Collections.Generic.List<Tooth>(), ref priority));
+            t.ImplantType = ImplantType.ScrewedImplant;
+            Assert.Equal(false, new AbutmentBottomProcessor().IsApplicableTooth(t, new System.Collections.Generic.List<Tooth>(), ref priority));
+        }
+
+        [Fact]
+        public void P16_DefaultScrewChannelFollowsTheAbutmentTopWithinTheImplantsAngleRange()
+        {
+            Tooth t = LoadTooth(AbutmentCase, 36);
+            Assert.True(AbutmentBottomProcessor.SetScrewChannelDirectionToDefault(t));
+            Assert.False(AbutmentBottomProcessor.HasAngulatedScrewChannel(t));
+            Assert.Equal(0.0, AbutmentBottomProcessor.GetCurrentScrewChannelAngulationInDegrees(t), 6);
+
+            // The abutment top leans 30 degrees; the implant allows 20 at most.
+            t.AxisAbutmentTop = Matrix4.Rotation(Vec3.AxisX, 30 * Math.PI / 180).MultDirMatrix(Vec3.AxisZ);
+            t.ImplantConfig.SelectedAxisScrewChannelMaxUserAngle = 20;
+            Assert.True(AbutmentBottomProcessor.SetScrewChannelDirectionToDefault(t));
+            Assert.True(AbutmentBottomProcessor.HasAngulatedScrewChannel(t));
+            Assert.Equal(20.0, AbutmentBottomProcessor.GetCurrentScrewChannelAngulationInDegrees(t), 6);
+            Assert.Single(t.GetAllPartsByType(ToothPartType.ScrewChannel));
+            Vec3 axis;
+            Assert.Equal(30.0, AbutmentBottomProcessor.GetCurrentAbutmentTopToAbutmentBottomAngulationInDegrees(t, null, out axis, true), 6);
+            // Custom abutments with crown are screw-retained: measured only when enforced.
+            t.ImplantType = ImplantType.CustomAbutmentWithCrown;
+            Assert.True(double.IsNaN(AbutmentBottomProcessor.GetCurrentAbutmentTopToAbutmentBottomAngulationInDegrees(t, null, out axis, false)));
+
+            // Without a diameter no channel is made.
+            Tooth natural = LoadTooth(AbutmentCase, 46);
+            Assert.False(AbutmentBottomProcessor.SetScrewChannelDirectionToDefault(natural));
+        }
+
+        [Fact]
+        public void P16_ScrewChannelWallIsKeptAtTheMinimalThicknessAndUpdatesOnlyMarkedBottoms()
+        {
+            Tooth t = LoadTooth(AbutmentCase, 36);
+            Assert.False(AbutmentBottomProcessor.UpdateExistingAbutmentBottomAfterAbutmentSupportChanged(t, false, null));
+            AbutmentBottomProcessor.SetScrewChannelDirectionToDefault(t);
+            ToothPart support = t[ToothPartType.AbutmentSupport];
+            AbutmentBottomProcessor.UpdateScrewChannelMinThicknessMarker(support, true, null);
+            // The inner rings (0.5 mm from the axis) are inside the 1 mm channel plus 0.4 mm wall.
+            Assert.NotNull(t[ToothPartType.MinThicknessMarker]);
+            AbutmentBottomProcessor.AssureMinThicknessToScrewChannels(support, FeatureLabel.None, null);
+            double nearest = support.GetVerticesInWorld().Min(v => Math.Sqrt(v.x * v.x + v.y * v.y));
+            Assert.Equal(1.4, nearest, 2);
+            AbutmentBottomProcessor.UpdateScrewChannelMinThicknessMarker(support, true, null);
+            Assert.Null(t[ToothPartType.MinThicknessMarker]);
+
+            var processor = new AbutmentBottomProcessor { ApplicableTeeth = { t } };
+            processor.FinalizeActionForTooth(t);
+            ToothPart bottom = t[ToothPartType.AbutmentBottom];
+            int built = bottom.TriangleCount;
+            bottom.ClearMesh();
+            Assert.False(AbutmentBottomProcessor.UpdateExistingAbutmentBottomAfterAbutmentSupportChanged(t, true, null));
+            bottom.SetMeshData_Int("AbutmentBottomNeedsDesignUpdate", 1);
+            Assert.True(AbutmentBottomProcessor.UpdateExistingAbutmentBottomAfterAbutmentSupportChanged(t, true, null));
+            Assert.Equal(built, bottom.TriangleCount);
+        }
+
+        /// <summary>An open abutment top: rings of radius 1.5 (z 0, the margin), 1 (z 1.5, a waist) and 2 (z 3), closed on top.</summary>
+        private static unsafe ToothPart WaistedAbutmentTop()
+        {
+            const int n = 6;
+            double[] radii = { 1.5, 1, 2 };
+            DentalBase.IMesh* mesh = DentalBase.IMesh.Create(3 * n + 1, 4 * n + n);
+            for (int ring = 0; ring < 3; ring++)
+                for (int i = 0; i < n; i++)
+                    mesh->SetVertex(ring * n + i, new Vec3(radii[ring] * Math.Cos(2 * Math.PI * i / n), radii[ring] * Math.Sin(2 * Math.PI * i / n), 1.5 * ring));
+            mesh->SetVertex(3 * n, new Vec3(0, 0, 3));
+            int k = 0;
+            for (int ring = 0; ring < 2; ring++)
+                for (int i = 0; i < n; i++)
+                    foreach (int c in new[] { ring * n + i, ring * n + (i + 1) % n, (ring + 1) * n + (i + 1) % n, ring * n + i, (ring + 1) * n + (i + 1) % n, (ring + 1) * n + i })
+                        mesh->Triangles[k++] = c;
+            for (int i = 0; i < n; i++)
+                foreach (int c in new[] { 2 * n + i, 2 * n + (i + 1) % n, 3 * n })
+                    mesh->Triangles[k++] = c;
+            var part = new ToothPart(ToothPartType.AbutmentTop, null);
+            part.SetMesh(mesh);
+            return part;
+        }
+
+        private static double RadiusAt(ToothPart part, double z)
+        {
+            return part.GetVerticesInWorld().Where(v => Math.Abs(v.z - z) < 1e-9).Max(v => Math.Sqrt(v.x * v.x + v.y * v.y));
+        }
+
+        [Fact]
+        public void P16_BlockOutFillsTheUndercutOfAnAbutmentTopOrASocket()
+        {
+            ToothPart top = WaistedAbutmentTop();
+            // Inserted from above: the waist lies under the wider top and is filled out; the margin stays.
+            Assert.Equal(RetVal.OK, AbutmentBottomProcessor.BlockOutAbutmentTop(top, Vec3.AxisZ, false, true, null));
+            Assert.Equal(2.0, RadiusAt(top, 1.5), 6);
+            Assert.Equal(1.5, RadiusAt(top, 0), 6);
+            Assert.Equal(RetVal.OK, AbutmentBottomProcessor.BlockOutAbutmentTop(top, Vec3.AxisZ, false, false, null));
+            Assert.Equal(2.0, RadiusAt(top, 0), 6);
+
+            // As a socket opening upwards, the chamber below the waist is filled in to the waist.
+            ToothPart socket = WaistedAbutmentTop();
+            Assert.Equal(RetVal.OK, AbutmentBottomProcessor.BlockOutAbutmentTop(socket, -Vec3.AxisZ, true, false, null));
+            Assert.Equal(1.0, RadiusAt(socket, 0), 6);
+            Assert.Equal(1.0, RadiusAt(socket, 1.5), 6);
+            Assert.Equal(RetVal.INVALID_PARAMS, AbutmentBottomProcessor.BlockOutAbutmentTop(socket, Vec3.NaN, true, false, null));
+        }
+    }
+}
