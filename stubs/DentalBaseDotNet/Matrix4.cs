@@ -145,5 +145,16 @@ namespace DentalBaseDotNet
                     return false;
             return true;
         }
+
+        /// <summary>Transforms a direction (the translation is left out).</summary>
+        public Vec3 MultDirMatrix(Vec3 d)
+        {
+            return new Vec3(
+                this[0, 0] * d.x + this[0, 1] * d.y + this[0, 2] * d.z,
+                this[1, 0] * d.x + this[1, 1] * d.y + this[1, 2] * d.z,
+                this[2, 0] * d.x + this[2, 1] * d.y + this[2, 2] * d.z);
+        }
+
+        public static Vec3 operator *(Matrix4 m, Vec3 p) => m.Mult(p);
     }
 }

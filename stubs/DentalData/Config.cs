@@ -35,6 +35,9 @@ namespace DentalData
 
             /// <summary>The duplicate denture workflow skips the step that checks the jaw alignment.</summary>
             public static bool DuplicateDentureHideVerifyJawAlignment { get; set; }
+
+            /// <summary>A separate waxup scan counts for every reconstruction type, not only for waxups.</summary>
+            public static bool DentalProjectSeparateWaxupScanConsiderForAllReconstructionTypes { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

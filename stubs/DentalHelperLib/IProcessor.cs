@@ -336,5 +336,17 @@ namespace DentalHelperLib
         public void MarkNone()
         {
         }
+
+        /// <summary>The implant types a tooth must have (none: any).</summary>
+        public virtual ImplantTypeCollection GetRequiredImplantTypes()
+        {
+            return new ImplantTypeCollection();
+        }
+
+        /// <summary>The implant types a tooth must not have.</summary>
+        public virtual ImplantTypeCollection GetForbiddenImplantTypes()
+        {
+            return new ImplantTypeCollection();
+        }
     }
 }
