@@ -1,6 +1,7 @@
 // Stand-in for the CAD host's 4x4 transformation matrix (DentalBaseDotNet.Matrix4); not the host's code.
 // Row-major; a point is transformed as a column vector (M * p), so A * B applies B first.
 using System;
+using System.Linq;
 
 namespace DentalBaseDotNet
 {
@@ -156,5 +157,28 @@ namespace DentalBaseDotNet
         }
 
         public static Vec3 operator *(Matrix4 m, Vec3 p) => m.Mult(p);
+
+        /// <summary>Scaling by the factors of s about the center point.</summary>
+        public static Matrix4 Scaling(Vec3 s, Vec3 center)
+        {
+            return new Matrix4(s.x, 0, 0, center.x * (1 - s.x), 0, s.y, 0, center.y * (1 - s.y), 0, 0, s.z, center.z * (1 - s.z), 0, 0, 0, 1);
+        }
+
+        /// <summary>From coordinates in the system (axes x, y, z at origin) to world coordinates.</summary>
+        public static Matrix4 TransformationToCoordinateSystem(Vec3 x, Vec3 y, Vec3 z, Vec3 origin)
+        {
+            return new Matrix4(x.x, y.x, z.x, origin.x, x.y, y.y, z.y, origin.y, x.z, y.z, z.z, origin.z, 0, 0, 0, 1);
+        }
+
+        public static Matrix4 TransformationToCoordinateSystem(Vec3 x, Vec3 y, Vec3 z)
+        {
+            return TransformationToCoordinateSystem(x, y, z, Vec3.Zero);
+        }
+
+        /// <summary>From world coordinates to coordinates in the system: the inverse of TransformationToCoordinateSystem.</summary>
+        public static Matrix4 TransformationFromCoordinateSystem(Vec3 x, Vec3 y, Vec3 z, Vec3 origin)
+        {
+            return TransformationToCoordinateSystem(x, y, z, origin).Inverse();
+        }
     }
 }

@@ -38,6 +38,13 @@ namespace DentalData
 
             /// <summary>A separate waxup scan counts for every reconstruction type, not only for waxups.</summary>
             public static bool DentalProjectSeparateWaxupScanConsiderForAllReconstructionTypes { get; set; }
+
+            /// <summary>Full denture presets can be exported.</summary>
+            public static bool TotalProsthesisPresetsEnabled { get; set; } = true;
+
+            public static string TotalProsthesisPresetExportDefaultPresetName { get; set; } = "Preset";
+
+            public static bool TotalProsthesisPresetsEmbedPreviewImagesInXML { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

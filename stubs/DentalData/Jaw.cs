@@ -150,5 +150,11 @@ namespace DentalData
 
         /// <summary>The cut view of the case, or null when none is open.</summary>
         public CutViewController CutViewController { get; set; }
+
+        /// <summary>A full denture case of one arch only.</summary>
+        public bool IsSingleArchDentureCase { get; set; }
+
+        /// <summary>The scene file last loaded, or null.</summary>
+        public string LastSceneLoadedFileName { get; set; }
     }
 }

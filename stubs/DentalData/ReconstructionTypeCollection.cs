@@ -19,5 +19,9 @@ namespace DentalData
         }
 
         public static ReconstructionTypeCollection Waxups => Named("Waxup");
+
+        /// <summary>Teeth that are missing or carry no reconstruction.</summary>
+        public static ReconstructionTypeCollection TeethMissingOrWithoutReconstruction => new ReconstructionTypeCollection(
+            ReconstructionType.None, ReconstructionType.Missing, ReconstructionType.MissingTooth, ReconstructionType.AlreadyExtracted);
     }
 }

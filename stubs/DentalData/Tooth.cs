@@ -117,5 +117,18 @@ namespace DentalData
 
         /// <summary>Set when the tooth's screw channel is defined by hand instead of from the implant library.</summary>
         public bool ImplantTypeForManualScrewChannelDefinition { get; set; }
+
+        /// <summary>The tooth at the same place in the other quadrant of the same jaw (11 and 21, 36 and 46), or null.</summary>
+        public Tooth ToothInOpposedQuadrant
+        {
+            get
+            {
+                int quadrant = ToothNumber / 10;
+                if (quadrant < 1 || quadrant > 4 || Jaw == null)
+                    return null;
+                int opposed = (quadrant % 2 == 1 ? quadrant + 1 : quadrant - 1) * 10 + ToothNumber % 10;
+                return Jaw.Teeth.FirstOrDefault(t => t.ToothNumber == opposed);
+            }
+        }
     }
 }

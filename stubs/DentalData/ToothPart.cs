@@ -205,5 +205,14 @@ namespace DentalData
         public DentalBaseDotNet.Matrix4? GetMeshData_Matrix4(string key) => GetMeshData<DentalBaseDotNet.Matrix4>(key);
 
         public void SetMeshData_Matrix4(string key, DentalBaseDotNet.Matrix4? value) => SetMeshData(key, value);
+
+        /// <summary>The tooth's occlusal direction.</summary>
+        public Vec3 AxisOcclusal { get; set; } = new Vec3(0, 0, 1);
+
+        /// <summary>The tooth's mesial direction.</summary>
+        public Vec3 AxisMesial { get; set; } = new Vec3(1, 0, 0);
+
+        /// <summary>The name of the library tooth set a prosthetic tooth was taken from, or null.</summary>
+        public string ToothSetName { get; set; }
     }
 }

@@ -154,5 +154,7 @@ namespace DentalData
 
         /// <summary>The scans of a whole jaw.</summary>
         public static ToothPartTypeCollection ScanDataOfJaw => Named("JawScan", "Jaw_Scan", "LowerScan", "UpperScan", "ScanDataOfJaw");
+
+        public static ToothPartTypeCollection None => new ToothPartTypeCollection();
     }
 }

@@ -348,5 +348,14 @@ namespace DentalHelperLib
         {
             return new ImplantTypeCollection();
         }
+
+        /// <summary>Whether the step may work on several dies of one tooth at once.</summary>
+        public bool AllowMultiDie = true;
+
+        /// <summary>The licence question for a module: handed on to DongleChecks, which refuses.</summary>
+        public static bool DongleActivatorCheckSyncT(uint moduleId, uint flags)
+        {
+            return DongleChecks.DongleActivatorCheckSyncT((int)moduleId, (int)flags);
+        }
     }
 }
