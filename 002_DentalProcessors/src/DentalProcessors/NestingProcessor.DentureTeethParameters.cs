@@ -1,7 +1,6 @@
 using System;
 using DentalConfig;
 using DentalHelperLib;
-using VectOp = DentalHelperLib.clsVectorOperations;
 
 namespace DentalProcessors
 {
