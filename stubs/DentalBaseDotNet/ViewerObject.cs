@@ -97,18 +97,6 @@ namespace DentalBaseDotNet
             return m_MeshData.TryGetValue(name, out value) ? value as double? : null;
         }
 
-        public void SetMeshData_Int(string name, int? value)
-        {
-            m_MeshData[name] = value;
-        }
-
-        /// <summary>The named whole number of the mesh data, or null when it was never set.</summary>
-        public int? GetMeshData_Int(string name)
-        {
-            object value;
-            return m_MeshData.TryGetValue(name, out value) ? value as int? : null;
-        }
-
         // Named values kept with the part's mesh (the host saves them with it); null removes one.
         private T? GetMeshData<T>(string key) where T : struct
         {
@@ -191,7 +179,7 @@ namespace DentalBaseDotNet
         public AdditionalVertexDataFlags Backup_AdditionalVertexDataFlagsToStore { get; set; }
 
         /// <summary>The viewer that shows the object.</summary>
-        public Viewer Viewer { get; } = new Viewer();
+        public Viewer Viewer { get; set; } = new Viewer();
 
         /// <summary>The object's origin in world coordinates; setting it moves the object there.</summary>
         public Vec3 Location

@@ -54,6 +54,12 @@ namespace DentalData
             {
                 return System.Drawing.Color.Empty;
             }
+
+            /// <summary>The material a part of the type is drawn with while it is freeformed (named after the type).</summary>
+            public static DentalBaseDotNet.RenderMaterial GetFreeformRenderMaterial(ToothPartType type)
+            {
+                return new DentalBaseDotNet.RenderMaterial("Freeform" + type);
+            }
         }
     }
 }

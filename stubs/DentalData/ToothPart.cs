@@ -126,12 +126,6 @@ namespace DentalData
             MatrixToWorld = DentalBaseDotNet.Matrix4.Identity;
         }
 
-        /// <summary>The stand-in keeps the jaw's placement in the part's own, so this bakes that one.</summary>
-        public void ApplyTransformationToMeshUsingJawMatrix()
-        {
-            ApplyTransformationToMesh();
-        }
-
         /// <summary>The search structures over the mesh; the stand-in searches the mesh itself, so there is nothing to build.</summary>
         public void InitMeshAccelerators()
         {
@@ -205,9 +199,6 @@ namespace DentalData
         public DentalBaseDotNet.Matrix4? GetMeshData_Matrix4(string key) => GetMeshData<DentalBaseDotNet.Matrix4>(key);
 
         public void SetMeshData_Matrix4(string key, DentalBaseDotNet.Matrix4? value) => SetMeshData(key, value);
-
-        /// <summary>The tooth's occlusal direction.</summary>
-        public Vec3 AxisOcclusal { get; set; } = new Vec3(0, 0, 1);
 
         /// <summary>The tooth's mesial direction.</summary>
         public Vec3 AxisMesial { get; set; } = new Vec3(1, 0, 0);

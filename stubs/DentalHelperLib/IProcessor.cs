@@ -87,7 +87,7 @@ namespace DentalHelperLib
 
         /// <summary>
         /// A tooth is applicable when its number is valid (or 0 is allowed), its reconstruction type
-        /// is required (if any is) and not forbidden, it holds a required part (if any is) and no
+        /// is required (if any is) and not forbidden, so is its implant type, it holds a required part (if any is) and no
         /// forbidden part.
         /// </summary>
         public virtual bool? IsApplicableTooth(Tooth t, List<Tooth> tryTeeth, ref int toothPriority)
@@ -254,6 +254,9 @@ namespace DentalHelperLib
                 return false;
             if (GetForbiddenReconstructionType().Contains(t.ReconstructionType))
                 return false;
+            ImplantTypeCollection requiredImplants = GetRequiredImplantTypes();
+            if ((requiredImplants.Count > 0 && !requiredImplants.Contains(t.ImplantType)) || GetForbiddenImplantTypes().Contains(t.ImplantType))
+                return false;
             ToothPartTypeCollection requiredParts = GetRequiredParts();
             if (requiredParts.Count > 0 && t.GetPartByType(requiredParts) == null)
                 return false;
@@ -261,8 +264,6 @@ namespace DentalHelperLib
                 return false;
             return true;
         }
-
-        public Exception ProcessorException;
 
         /// <summary>Where the user started the step (the part clicked), or null.</summary>
         public DentalBaseDotNet.ObjectPartInfo StartLocationInfo;
