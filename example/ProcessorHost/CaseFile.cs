@@ -2,10 +2,12 @@
 // with a mesh in an OBJ file beside the case file.
 //
 //   setting <ApplicationSettings name> <value>
-//   tooth <number> <ReconstructionType> [<ImplantType>]
+//   tooth <number> <ReconstructionType> [<ImplantType>]   (a tooth with an implant type gets an implant configuration)
 //   part <ToothPartType> <mesh.obj> [<number of another tooth that shares the part> ...]
+//   param <ConstructionParam> <value>          (a construction parameter of the tooth above)
+//   move <dx> <dy> <dz>                         (the part above was moved there by the user: its matrix)
 //
-// A part belongs to the tooth line above it. Blank lines and lines starting with # are skipped.
+// A param or part belongs to the tooth line above it. Blank lines and lines starting with # are skipped.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -27,6 +29,7 @@ namespace ProcessorHost
             jaw.ProjectName = Path.GetFileNameWithoutExtension(path);
             jaw.ProjectDir = Path.GetDirectoryName(Path.GetFullPath(path));
             Tooth tooth = null;
+            ToothPart placed = null;
             int lineNumber = 0;
             foreach (string rawLine in File.ReadAllLines(path))
             {
@@ -47,7 +50,14 @@ namespace ProcessorHost
                             tooth.ReconstructionType = Parse<ReconstructionType>(f[2]);
                             if (f.Length > 3)
                                 tooth.ImplantType = Parse<ImplantType>(f[3]);
+                            if (tooth.ImplantType != ImplantType.None)
+                                tooth.ImplantConfig = new ImplantConfig();
                             jaw.AddTooth(tooth);
+                            break;
+                        case "param":
+                            if (tooth == null)
+                                throw new FormatException("a param needs a tooth line above it");
+                            tooth.SetConstructionParam(Parse<ConstructionParam>(f[1]), double.Parse(f[2], CultureInfo.InvariantCulture));
                             break;
                         case "part":
                             if (tooth == null)
@@ -55,10 +65,17 @@ namespace ProcessorHost
                             var part = new ToothPart(Parse<ToothPartType>(f[1]), scene);
                             part.FileName = Path.Combine(jaw.ProjectDir, f[2]);
                             LoadObj(part);
+                            // The host marks scans whose file name says they still have to be registered.
+                            if (part.IsUnregisteredFilename(true))
+                                part.IsUnregistered = true;
                             tooth.AddPart(part);
                             foreach (string other in f.Skip(3))
                                 jaw.Teeth.First(t => t.ToothNumber == int.Parse(other, CultureInfo.InvariantCulture)).AddPart(part);
                             scene.AddObject(part);
+                            placed = part;
+                            break;
+                        case "move":
+                            placed.MatrixToWorld = DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(double.Parse(f[1], CultureInfo.InvariantCulture), double.Parse(f[2], CultureInfo.InvariantCulture), double.Parse(f[3], CultureInfo.InvariantCulture)));
                             break;
                         default:
                             throw new FormatException($"unknown line kind '{f[0]}'");

@@ -97,7 +97,7 @@ namespace DentalBaseDotNet
             return TransformationToCoordinateSystem(x, y, z, origin).Inverse();
         }
 
-        /// <summary>Transforms a direction: the linear part only, no translation.</summary>
+        /// <summary>Transforms a direction (the translation is left out).</summary>
         public Vec3 MultDirMatrix(Vec3 d)
         {
             return new Vec3(
@@ -106,7 +106,7 @@ namespace DentalBaseDotNet
                 this[2, 0] * d.x + this[2, 1] * d.y + this[2, 2] * d.z);
         }
 
-        /// <summary>The inverse matrix (Gauss-Jordan with partial pivoting); a singular matrix gives all NaN.</summary>
+        /// <summary>The inverse matrix (Gauss-Jordan with pivoting); a singular matrix gives NaN entries.</summary>
         public Matrix4 Inverse()
         {
             var a = (double[])Values.Clone();
@@ -117,8 +117,6 @@ namespace DentalBaseDotNet
                 for (int i = c + 1; i < 4; i++)
                     if (Math.Abs(a[i * 4 + c]) > Math.Abs(a[p * 4 + c]))
                         p = i;
-                if (a[p * 4 + c] == 0)
-                    return new Matrix4(Enumerable.Repeat(double.NaN, 16).ToArray());
                 for (int j = 0; j < 4; j++)
                 {
                     double t = a[c * 4 + j]; a[c * 4 + j] = a[p * 4 + j]; a[p * 4 + j] = t;
@@ -155,5 +153,43 @@ namespace DentalBaseDotNet
                 return Identity;
             return Translation(pivot) * Rotation(axis, angle) * Translation(pivot * -1);
         }
+
+        /// <summary>Whether any entry is NaN or infinite.</summary>
+        public bool isNaN_Or_Infinity
+        {
+            get
+            {
+                foreach (double v in Values)
+                    if (double.IsNaN(v) || double.IsInfinity(v))
+                        return true;
+                return false;
+            }
+        }
+
+        /// <summary>Whether every entry is zero.</summary>
+        public bool isZero
+        {
+            get
+            {
+                foreach (double v in Values)
+                    if (v != 0)
+                        return false;
+                return true;
+            }
+        }
+
+        /// <summary>The matrix with every entry zero.</summary>
+        public static Matrix4 Zero => new Matrix4(new double[16]);
+
+        /// <summary>Whether every entry differs from the other's by at most 1e-9.</summary>
+        public bool isAlmostEqual(Matrix4 other)
+        {
+            for (int i = 0; i < 16; i++)
+                if (Math.Abs(Values[i] - other.Values[i]) > 1e-9)
+                    return false;
+            return true;
+        }
+
+        public static Vec3 operator *(Matrix4 m, Vec3 p) => m.Mult(p);
     }
 }

@@ -51,12 +51,11 @@ namespace DentalBaseDotNet
             this = GetNormalized();
         }
 
-        /// <summary>The vector with every coordinate NaN, for "no point".</summary>
         public static Vec3 NaN => new Vec3(double.NaN, double.NaN, double.NaN);
 
         public bool isNaN => double.IsNaN(x) || double.IsNaN(y) || double.IsNaN(z);
 
-        public bool isNaN_Or_Infinity => isNaN || double.IsInfinity(x) || double.IsInfinity(y) || double.IsInfinity(z);
+        public bool isNaN_Or_Infinity => double.IsNaN(x) || double.IsNaN(y) || double.IsNaN(z) || double.IsInfinity(x) || double.IsInfinity(y) || double.IsInfinity(z);
 
         public double Length => GetLength();
 
@@ -73,5 +72,27 @@ namespace DentalBaseDotNet
         public override bool Equals(object obj) => obj is Vec3 v && this == v;
 
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() * 397) ^ (z.GetHashCode() * 7919);
+
+        public static Vec3 AxisX => new Vec3(1, 0, 0);
+
+        public static Vec3 AxisY => new Vec3(0, 1, 0);
+
+        public static Vec3 AxisZ => new Vec3(0, 0, 1);
+
+        public bool isZeroVector => x == 0 && y == 0 && z == 0;
+
+        public double distanceTo(Vec3 b)
+        {
+            return (this - b).GetLength();
+        }
+
+        /// <summary>The angle between the two vectors in radians (0 to pi).</summary>
+        public double CalculateInnerAngle(Vec3 b)
+        {
+            double cos = GetNormalized().Dot(b.GetNormalized());
+            return Math.Acos(Math.Max(-1.0, Math.Min(1.0, cos)));
+        }
+
+        public static Vec3 operator -(Vec3 a) => new Vec3(-a.x, -a.y, -a.z);
     }
 }

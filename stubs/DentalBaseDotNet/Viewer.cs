@@ -1,6 +1,7 @@
 // Stand-in for the CAD host's 3D viewer (DentalBaseDotNet.Viewer); not the host's code.
 // Keeps the objects shown in it; draws nothing.
 using System.Collections.Generic;
+using System;
 
 namespace DentalBaseDotNet
 {
@@ -21,6 +22,15 @@ namespace DentalBaseDotNet
         /// <summary>Reads the colour under the mouse into the picking buffer; nothing is drawn here, so there is nothing to read.</summary>
         public void OGL_readPixelAtMousePos()
         {
+        }
+
+        /// <summary>Whether a call must be posted to the viewer's thread: never, the caller's thread is it.</summary>
+        public bool InvokeRequired => false;
+
+        /// <summary>Runs the call (on the calling thread) and returns its result.</summary>
+        public object BeginInvoke(Delegate method, object[] args)
+        {
+            return method.DynamicInvoke(args);
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the CAD host's library of prosthetic tooth sets (DentalData.ProstheticToothSet); not the host's code.
+// Stand-in for the CAD host's prosthetic tooth sets (DentalData.ProstheticToothSet); not the host's code.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -6,6 +6,17 @@ namespace DentalData
 {
     public class ProstheticToothSet
     {
+        /// <summary>
+        /// Whether the teeth are made in the duplicate denture workflow: a tooth is reconstructed as
+        /// a duplicate denture (tooth); null for no teeth.
+        /// </summary>
+        public static bool? UseDuplicateDentureToothWorkflow(List<Tooth> teeth)
+        {
+            if (teeth == null || teeth.Count == 0)
+                return null;
+            return teeth.Exists(t => t.ReconstructionType == ReconstructionType.DuplicateDenture || t.ReconstructionType == ReconstructionType.DuplicateDentureTooth);
+        }
+
         /// <summary>The tooth sets installed in the library, by name.</summary>
         public static List<string> Library { get; } = new List<string>();
 

@@ -60,5 +60,10 @@ namespace DentalData
         public event System.Windows.Forms.MouseEventHandler MouseUp;
 
         public event System.Windows.Forms.KeyEventHandler OnViewerKeyDown;
+
+        /// <summary>The views the user saved; the stand-in has none to move.</summary>
+        public void CustomViewsTransformByMatrix(Matrix4 m)
+        {
+        }
     }
 }

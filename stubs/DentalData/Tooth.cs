@@ -105,7 +105,6 @@ namespace DentalData
             }
         }
 
-        /// <summary>FDI quadrants 3 and 4 are lower, 1 and 2 upper; null for tooth 0.</summary>
         public bool? IsLower => IsUpper.HasValue ? !IsUpper : null;
 
         /// <summary>Whether the number is an FDI tooth number (quadrant 1-4, position 1-8).</summary>
@@ -138,5 +137,29 @@ namespace DentalData
             int place = ArchPosition(ToothNumber) + step;
             return Jaw.Teeth.FirstOrDefault(t => ValidToothNumber(t.ToothNumber) && ArchPosition(t.ToothNumber) == place);
         }
+
+        /// <summary>Takes every part of the given type off the tooth.</summary>
+        public void RemovePartByType(ToothPartType type)
+        {
+            foreach (ToothPart part in GetAllPartsByType(type))
+                RemovePart(part);
+        }
+
+        public bool IsPart(ToothPart part)
+        {
+            return Parts.Contains(part);
+        }
+
+        /// <summary>The implant chosen for this tooth, or null when it has none.</summary>
+        public ImplantConfig ImplantConfig { get; set; }
+
+        public DentalBaseDotNet.Vec3 AxisInsertion { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        public DentalBaseDotNet.Vec3 AxisAbutmentTop { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>Set when the tooth's screw channel is defined by hand instead of from the implant library.</summary>
+        public bool ImplantTypeForManualScrewChannelDefinition { get; set; }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the CAD host's notification popup (DentalGUIHelper.ExoNotification); not the host's code.
 // Shows nothing: prints the notification.
 using System;
+using System.Windows;
 
 namespace DentalGUIHelper
 {
@@ -9,6 +10,11 @@ namespace DentalGUIHelper
         public static void Show(string message, string title, bool skipDispatcherInvoke)
         {
             Console.WriteLine(title + " " + message);
+        }
+
+        public static void Show(string message, string caption, MessageBoxImage image, bool keepOpen)
+        {
+            Console.WriteLine(caption + ": " + message);
         }
     }
 }
