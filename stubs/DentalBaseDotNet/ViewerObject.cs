@@ -105,27 +105,11 @@ namespace DentalBaseDotNet
         /// <summary>Raised when the mouse is pressed on the object.</summary>
         public event OnMouseDownObjectEvent OnMouseDownObject;
 
-        /// <summary>What the viewer does when the mouse is pressed on the object: it tells the handlers.</summary>
-        public void RaiseMouseDownObject(OnMouseDownObjectArgs args)
-        {
-            OnMouseDownObject?.Invoke(this, args);
-        }
-
-        private readonly System.Collections.Generic.Dictionary<string, Vec3> m_MeshDataDirections = new System.Collections.Generic.Dictionary<string, Vec3>();
-
-        /// <summary>Stores a direction with the mesh under the key (in the mesh's own coordinates).</summary>
-        public void SetMeshData_Direction(string key, Vec3 direction)
-        {
-            m_MeshDataDirections[key] = direction;
-        }
-
-        /// <summary>The direction stored under the key, in world coordinates when asked; null when none is stored.</summary>
+        /// <summary>The direction kept with the mesh data under the key (in the mesh's coordinates), in world coordinates when asked; null when none is kept.</summary>
         public Vec3? GetMeshData_Direction(string key, bool inWorldCoordinates)
         {
-            Vec3 direction;
-            if (!m_MeshDataDirections.TryGetValue(key, out direction))
-                return null;
-            return inWorldCoordinates ? MatrixToWorld.MultDirMatrix(direction) : direction;
+            Vec3? direction = GetMeshData<Vec3>(key);
+            return direction.HasValue && inWorldCoordinates ? MatrixToWorld.MultDirMatrix(direction.Value) : direction;
         }
 
         /// <summary>The render effect the object is drawn with (e.g. "IntersectionLine"), or null.</summary>
