@@ -1,5 +1,6 @@
 // Stand-in for the CAD host's 4x4 transformation matrix (DentalBaseDotNet.Matrix4); not the host's code.
-// Row-major; a point is transformed as a column vector (M * p), so A * B applies B first.
+// Row-major; a point is transformed as a column vector (M * p). As the code's comments say of
+// the host's matrices, A * B applies A first, then B (the product B·A of linear algebra).
 using System;
 using System.Linq;
 
@@ -48,13 +49,14 @@ namespace DentalBaseDotNet
                 0, 0, 0, 1);
         }
 
+        /// <summary>The transformation that applies a first, then b.</summary>
         public static Matrix4 operator *(Matrix4 a, Matrix4 b)
         {
             var r = new double[16];
             for (int i = 0; i < 4; i++)
                 for (int j = 0; j < 4; j++)
                     for (int k = 0; k < 4; k++)
-                        r[i * 4 + j] += a[i, k] * b[k, j];
+                        r[i * 4 + j] += b[i, k] * a[k, j];
             return new Matrix4(r);
         }
 
@@ -151,7 +153,7 @@ namespace DentalBaseDotNet
             double angle = Math.Atan2(axis.GetLength(), a.Dot(b));
             if (axis.GetLength() == 0)
                 return Identity;
-            return Translation(pivot) * Rotation(axis, angle) * Translation(pivot * -1);
+            return Translation(pivot * -1) * Rotation(axis, angle) * Translation(pivot);
         }
 
         /// <summary>Whether any entry is NaN or infinite.</summary>

@@ -220,7 +220,7 @@ namespace DentalBaseDotNet
         public Vec3 Location
         {
             get { return MatrixToWorld.Mult(Vec3.Zero); }
-            set { MatrixToWorld = Matrix4.Translation(value - Location) * MatrixToWorld; }
+            set { MatrixToWorld = MatrixToWorld * Matrix4.Translation(value - Location); }
         }
 
         /// <summary>Releases the mesh; the object stays, empty.</summary>

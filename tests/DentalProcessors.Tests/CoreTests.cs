@@ -74,9 +74,10 @@ namespace DentalProcessors.Tests
         public void P1_RandomTransformStaysWithinTheTranslationBound()
         {
             Matrix4 m = UnitTestHelper.GenerateRandomMatrixTransformed(10);
+            // Each translation component lies in [-10, 10]; the rotation keeps lengths.
+            Assert.InRange(m.Mult(Vec3.Zero).GetLength(), 0, 10 * Math.Sqrt(3) + 1e-9);
             for (int row = 0; row < 3; row++)
             {
-                Assert.InRange(m[row, 3], -10, 10);
                 var axis = new Vec3(m[row, 0], m[row, 1], m[row, 2]);
                 Assert.Equal(1.0, axis.GetLength(), 6);
             }
