@@ -44,5 +44,25 @@ namespace DentalBaseDotNet
         public static Vec3 operator /(Vec3 a, double f) => new Vec3(a.x / f, a.y / f, a.z / f);
 
         public override string ToString() => $"({x}, {y}, {z})";
+
+        /// <summary>The undefined vector (every coordinate NaN).</summary>
+        public static Vec3 NaN => new Vec3(double.NaN, double.NaN, double.NaN);
+
+        public bool isNaN_Or_Infinity => double.IsNaN(x) || double.IsNaN(y) || double.IsNaN(z) || double.IsInfinity(x) || double.IsInfinity(y) || double.IsInfinity(z);
+
+        public bool isZeroVector => x == 0 && y == 0 && z == 0;
+
+        public double Dot(Vec3 b)
+        {
+            return x * b.x + y * b.y + z * b.z;
+        }
+
+        /// <summary>Scales the vector to length one in place; a zero vector stays zero.</summary>
+        public void Normalize()
+        {
+            this = GetNormalized();
+        }
+
+        public static Vec3 operator -(Vec3 a) => new Vec3(-a.x, -a.y, -a.z);
     }
 }

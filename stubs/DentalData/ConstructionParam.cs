@@ -770,5 +770,11 @@ namespace DentalData
         WizardMode,
         WritePontic,
         XVirtualFreeformOfferedWithPercentageOfParentValue,
+        // The crown bottom processor's own border and block-out parameters, which its derived processors replace.
+        CrownBorderHorizontalSize,
+        CrownBorderVerticalSize,
+        CrownBorderAngledSize,
+        CrownBorderAngle,
+        AdditionalBlockOutAngleAfterCementGap,
     }
 }

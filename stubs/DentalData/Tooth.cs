@@ -91,5 +91,24 @@ namespace DentalData
         {
             return $"tooth {ToothNumber} ({ReconstructionType})";
         }
+
+        /// <summary>The tooth's occlusal axis; NaN until the case defines it.</summary>
+        public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>The direction the restoration is inserted along; NaN until defined.</summary>
+        public DentalBaseDotNet.Vec3 AxisInsertion { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        public void RemovePartByType(ToothPartType type)
+        {
+            foreach (ToothPart part in GetAllPartsByType(type))
+                RemovePart(part);
+        }
+
+        /// <summary>The parameter's value, or null when it was never set.</summary>
+        public double? GetConstructionParamOrNullIfNotDefined(ConstructionParam param)
+        {
+            double value;
+            return m_ConstructionParams.TryGetValue(param, out value) ? value : (double?)null;
+        }
     }
 }

@@ -57,5 +57,22 @@ namespace DentalData
         {
             return $"{PartType} ({VertexCount} vertices, {TriangleCount} triangles)";
         }
+
+        /// <summary>The part's own axis (for a bottom: the direction it was made along); NaN until set.</summary>
+        public Vec3 AxisOcclusal { get; set; } = Vec3.NaN;
+
+        /// <summary>Whether a processor of exactly this type worked on the part.</summary>
+        public bool GetProcessorsUsed(Type processorType)
+        {
+            return m_ProcessorsUsed.ContainsKey(processorType);
+        }
+
+        /// <summary>Records that a processor of this type worked on the part (counting the runs).</summary>
+        public void SetProcessorsUsed(Type processorType)
+        {
+            int count;
+            m_ProcessorsUsed.TryGetValue(processorType, out count);
+            m_ProcessorsUsed[processorType] = count + 1;
+        }
     }
 }

@@ -95,9 +95,14 @@ namespace DentalHelperLib
             if (t.ToothNumber == 0 && !AllowZeroToothNumber)
                 return false;
             ReconstructionTypeCollection required = GetRequiredReconstructionType();
-            if (required.Count > 0 && !required.Contains(t.ReconstructionType))
+            if (required != null && required.Count > 0 && !required.Contains(t.ReconstructionType))
                 return false;
-            if (GetForbiddenReconstructionType().Contains(t.ReconstructionType))
+            if (GetForbiddenReconstructionType()?.Contains(t.ReconstructionType) == true)
+                return false;
+            ImplantTypeCollection requiredImplants = GetRequiredImplantTypes();
+            if (requiredImplants != null && requiredImplants.Count > 0 && !requiredImplants.Contains(t.ImplantType))
+                return false;
+            if (GetForbiddenImplantTypes()?.Contains(t.ImplantType) == true)
                 return false;
             ToothPartTypeCollection requiredParts = GetRequiredParts();
             if (requiredParts.Count > 0 && t.GetPartByType(requiredParts) == null)
@@ -137,6 +142,8 @@ namespace DentalHelperLib
         public virtual void PrepareAction()
         {
             UndoActionStoreBackup(false);
+            foreach (Tooth t in ApplicableTeeth.ToList())
+                PrepareActionForTooth(t);
         }
 
         public virtual void FinalizeActionForTooth(Tooth t)
@@ -150,7 +157,7 @@ namespace DentalHelperLib
         /// <summary>Stores the parts (with copies of their meshes) of the applicable teeth, unless a backup exists and is kept.</summary>
         public virtual unsafe void UndoActionStoreBackup(bool overWriteExisting)
         {
-            if (m_UndoActionBackup != null && !overWriteExisting)
+            if (IsTemporaryProcessorSoDontStoreBackupsAtAll || (m_UndoActionBackup != null && !overWriteExisting))
                 return;
             DisposeUndoActionBackup();
             m_UndoActionBackup = ApplicableTeeth.Select(t => new ToothBackup(t)).ToList();
@@ -243,6 +250,83 @@ namespace DentalHelperLib
                     DentalBase.IMesh.Release((DentalBase.IMesh*)mesh);
                 m_Meshes.Clear();
             }
+
+            public Tooth Tooth => m_Tooth;
+        }
+
+        /// <summary>A processor that another one runs for a moment stores no undo backup.</summary>
+        public bool IsTemporaryProcessorSoDontStoreBackupsAtAll;
+
+        /// <summary>The teeth the processor works on (its applicable teeth).</summary>
+        public List<Tooth> Teeth
+        {
+            get { return ApplicableTeeth; }
+            set { ApplicableTeeth = value; }
+        }
+
+        public virtual ToothPartTypeCollection GetModifiedPartsIndirectly()
+        {
+            return new ToothPartTypeCollection();
+        }
+
+        /// <summary>The implant types a tooth must have; null or empty for any.</summary>
+        public virtual ImplantTypeCollection GetRequiredImplantTypes()
+        {
+            return null;
+        }
+
+        public virtual ImplantTypeCollection GetForbiddenImplantTypes()
+        {
+            return null;
+        }
+
+        /// <summary>The first part of the tooth of a type this processor reads, or null.</summary>
+        public virtual ToothPart GetPartForInput(Tooth t)
+        {
+            return t.GetPartByType(GetInputParts());
+        }
+
+        /// <summary>Called by PrepareAction for each applicable tooth.</summary>
+        public virtual void PrepareActionForTooth(Tooth t)
+        {
+        }
+
+        /// <summary>Called while the processor's control changes a setting between prepare and finalize.</summary>
+        public virtual void UpdateAction()
+        {
+        }
+
+        /// <summary>Maps a base parameter to the derived processor's own one that stands for it; null when there is none.</summary>
+        public virtual IReadOnlyDictionary<ConstructionParam, ConstructionParam> DerivedProcessorConstructionParamDictionary => null;
+
+        /// <summary>
+        /// Makes sure the undo backup holds the tooth (with every part, its type and a copy of its
+        /// mesh), so a part changed outside the modified parts is put back too.
+        /// </summary>
+        public void UndoActionStoreBackupForAdditionalPartInExistingToothBackup(Tooth t, ToothPart part, bool overWriteExisting)
+        {
+            if (IsTemporaryProcessorSoDontStoreBackupsAtAll || part == null)
+                return;
+            if (m_UndoActionBackup == null)
+                m_UndoActionBackup = new List<ToothBackup>();
+            ToothBackup existing = m_UndoActionBackup.FirstOrDefault(b => b.Tooth == t);
+            if (existing != null && !overWriteExisting)
+                return;
+            if (existing != null)
+            {
+                existing.Dispose();
+                m_UndoActionBackup.Remove(existing);
+            }
+            m_UndoActionBackup.Add(new ToothBackup(t));
+        }
+
+        /// <summary>
+        /// Runs the function on the calling thread: no window whose hang detection could fire is
+        /// open here, so the caller does the work itself (false).
+        /// </summary>
+        public bool TryRunFunctionWithArgumentsAvoidWindowsHangDetection<T>(Action<T> function, T argument)
+        {
+            return false;
         }
     }
 }
