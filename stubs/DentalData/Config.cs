@@ -16,6 +16,50 @@ namespace DentalData
             public static bool PreoperativeRestorativeTreatmentPlanningMode { get; set; }
 
             public static bool ExoOrthoMode { get; set; }
+
+            /// <summary>The situation correction step is offered in the wizard.</summary>
+            public static bool ShowCorrectSituInWizard { get; set; } = true;
+
+            public static bool ShowCorrectSituInWizardForProvisionalCrownSitus { get; set; }
+
+            public static bool DentalProjectLoadToothModelsSuppressCorrectSitu { get; set; }
+
+            /// <summary>The articulator workflow may skip the bite registration otherwise enforced.</summary>
+            public static bool JawRegistrationProcessorArtiregisterWorkflowSkipOtherwiseEnforceBiteregistrationAllowed { get; set; }
+
+            /// <summary>The wizard asks for bite registration files while unregistered scans exist.</summary>
+            public static bool LoadBiteRegisterFilesAskUserForWizardWorkflowIfUnregisteredExists { get; set; }
+
+            /// <summary>The transfer of surface geometry redraws the target scan while it calculates (may be unstable).</summary>
+            public static bool TransferSurfaceProcessorInteractiveButDangerousVisualizationWhileCalculating { get; set; }
+
+            /// <summary>The duplicate denture workflow skips the step that checks the jaw alignment.</summary>
+            public static bool DuplicateDentureHideVerifyJawAlignment { get; set; }
+
+            /// <summary>A separate waxup scan counts for every reconstruction type, not only for waxups.</summary>
+            public static bool DentalProjectSeparateWaxupScanConsiderForAllReconstructionTypes { get; set; }
+
+            /// <summary>Full denture presets can be exported.</summary>
+            public static bool TotalProsthesisPresetsEnabled { get; set; } = true;
+
+            public static string TotalProsthesisPresetExportDefaultPresetName { get; set; } = "Preset";
+
+            public static bool TotalProsthesisPresetsEmbedPreviewImagesInXML { get; set; }
+        }
+
+        /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>
+        public static class ColorParams
+        {
+            public static System.Drawing.Color GetColor(string name)
+            {
+                return System.Drawing.Color.Empty;
+            }
+
+            /// <summary>The material a part of the type is drawn with while it is freeformed (named after the type).</summary>
+            public static DentalBaseDotNet.RenderMaterial GetFreeformRenderMaterial(ToothPartType type)
+            {
+                return new DentalBaseDotNet.RenderMaterial("Freeform" + type);
+            }
         }
     }
 }
