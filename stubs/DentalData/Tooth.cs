@@ -161,5 +161,12 @@ namespace DentalData
 
         /// <summary>Set when the tooth's screw channel is defined by hand instead of from the implant library.</summary>
         public bool ImplantTypeForManualScrewChannelDefinition { get; set; }
+
+        /// <summary>The parameter's value, or null when it was never set.</summary>
+        public double? GetConstructionParamOrNullIfNotDefined(ConstructionParam param)
+        {
+            double value;
+            return m_ConstructionParams.TryGetValue(param, out value) ? value : (double?)null;
+        }
     }
 }

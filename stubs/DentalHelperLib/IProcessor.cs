@@ -126,6 +126,8 @@ namespace DentalHelperLib
         public virtual void PrepareAction()
         {
             UndoActionStoreBackup(false);
+            foreach (Tooth t in ApplicableTeeth.ToList())
+                PrepareActionForTooth(t);
         }
 
         public virtual void FinalizeActionForTooth(Tooth t)
@@ -139,7 +141,7 @@ namespace DentalHelperLib
         /// <summary>Stores the parts (with copies of their meshes) of the applicable teeth, unless a backup exists and is kept.</summary>
         public virtual unsafe void UndoActionStoreBackup(bool overWriteExisting)
         {
-            if (m_UndoActionBackup != null && !overWriteExisting)
+            if (IsTemporaryProcessorSoDontStoreBackupsAtAll || (m_UndoActionBackup != null && !overWriteExisting))
                 return;
             DisposeUndoActionBackup();
             m_UndoActionBackup = ApplicableTeeth.Select(t => new ToothBackup(t)).ToList();
@@ -232,6 +234,8 @@ namespace DentalHelperLib
                     DentalBase.IMesh.Release((DentalBase.IMesh*)mesh);
                 m_Meshes.Clear();
             }
+
+            public Tooth Tooth => m_Tooth;
         }
 
         /// <summary>
@@ -250,12 +254,12 @@ namespace DentalHelperLib
             if (t.ToothNumber == 0 && !AllowZeroToothNumber)
                 return false;
             ReconstructionTypeCollection required = GetRequiredReconstructionType();
-            if (required.Count > 0 && !required.Contains(t.ReconstructionType))
+            if (required?.Count > 0 && !required.Contains(t.ReconstructionType))
                 return false;
-            if (GetForbiddenReconstructionType().Contains(t.ReconstructionType))
+            if (GetForbiddenReconstructionType()?.Contains(t.ReconstructionType) == true)
                 return false;
             ImplantTypeCollection requiredImplants = GetRequiredImplantTypes();
-            if ((requiredImplants.Count > 0 && !requiredImplants.Contains(t.ImplantType)) || GetForbiddenImplantTypes().Contains(t.ImplantType))
+            if ((requiredImplants?.Count > 0 && !requiredImplants.Contains(t.ImplantType)) || GetForbiddenImplantTypes()?.Contains(t.ImplantType) == true)
                 return false;
             ToothPartTypeCollection requiredParts = GetRequiredParts();
             if (requiredParts.Count > 0 && t.GetPartByType(requiredParts) == null)
@@ -357,6 +361,65 @@ namespace DentalHelperLib
         public static bool DongleActivatorCheckSyncT(uint moduleId, uint flags)
         {
             return DongleChecks.DongleActivatorCheckSyncT((int)moduleId, (int)flags);
+        }
+
+        /// <summary>A processor that another one runs for a moment stores no undo backup.</summary>
+        public bool IsTemporaryProcessorSoDontStoreBackupsAtAll;
+
+        /// <summary>The teeth the processor works on (its applicable teeth).</summary>
+        public List<Tooth> Teeth
+        {
+            get { return ApplicableTeeth; }
+            set { ApplicableTeeth = value; }
+        }
+
+        /// <summary>The first part of the tooth of a type this processor reads, or null.</summary>
+        public virtual ToothPart GetPartForInput(Tooth t)
+        {
+            return t.GetPartByType(GetInputParts());
+        }
+
+        /// <summary>Called by PrepareAction for each applicable tooth.</summary>
+        public virtual void PrepareActionForTooth(Tooth t)
+        {
+        }
+
+        /// <summary>Called while the processor's control changes a setting between prepare and finalize.</summary>
+        public virtual void UpdateAction()
+        {
+        }
+
+        /// <summary>Maps a base parameter to the derived processor's own one that stands for it; null when there is none.</summary>
+        public virtual IReadOnlyDictionary<ConstructionParam, ConstructionParam> DerivedProcessorConstructionParamDictionary => null;
+
+        /// <summary>
+        /// Makes sure the undo backup holds the tooth (with every part, its type and a copy of its
+        /// mesh), so a part changed outside the modified parts is put back too.
+        /// </summary>
+        public void UndoActionStoreBackupForAdditionalPartInExistingToothBackup(Tooth t, ToothPart part, bool overWriteExisting)
+        {
+            if (IsTemporaryProcessorSoDontStoreBackupsAtAll || part == null)
+                return;
+            if (m_UndoActionBackup == null)
+                m_UndoActionBackup = new List<ToothBackup>();
+            ToothBackup existing = m_UndoActionBackup.FirstOrDefault(b => b.Tooth == t);
+            if (existing != null && !overWriteExisting)
+                return;
+            if (existing != null)
+            {
+                existing.Dispose();
+                m_UndoActionBackup.Remove(existing);
+            }
+            m_UndoActionBackup.Add(new ToothBackup(t));
+        }
+
+        /// <summary>
+        /// Runs the function on the calling thread: no window whose hang detection could fire is
+        /// open here, so the caller does the work itself (false).
+        /// </summary>
+        public bool TryRunFunctionWithArgumentsAvoidWindowsHangDetection<T>(Action<T> function, T argument)
+        {
+            return false;
         }
     }
 }
