@@ -109,5 +109,11 @@ namespace DentalBaseDotNet
             }
             return new Matrix4(r);
         }
+
+        public static Matrix4 Zero => new Matrix4(new double[16]);
+
+        public bool isZero => Array.TrueForAll(Values, v => v == 0);
+
+        public bool isNaN_Or_Infinity => Array.Exists(Values, v => double.IsNaN(v) || double.IsInfinity(v));
     }
 }

@@ -44,5 +44,11 @@ namespace DentalBaseDotNet
         public static Vec3 operator /(Vec3 a, double f) => new Vec3(a.x / f, a.y / f, a.z / f);
 
         public override string ToString() => $"({x}, {y}, {z})";
+
+        public static Vec3 NaN => new Vec3(double.NaN, double.NaN, double.NaN);
+
+        public bool isNaN_Or_Infinity => double.IsNaN(x) || double.IsNaN(y) || double.IsNaN(z) || double.IsInfinity(x) || double.IsInfinity(y) || double.IsInfinity(z);
+
+        public bool isZeroVector => x == 0 && y == 0 && z == 0;
     }
 }

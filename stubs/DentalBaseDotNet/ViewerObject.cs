@@ -108,5 +108,52 @@ namespace DentalBaseDotNet
             object value;
             return m_MeshData.TryGetValue(name, out value) ? value as int? : null;
         }
+
+        public string GetMeshData_String(string name)
+        {
+            object value;
+            return m_MeshData.TryGetValue(name, out value) ? value as string : null;
+        }
+
+        public Matrix4? GetMeshData_Matrix4(string name)
+        {
+            object value;
+            return m_MeshData.TryGetValue(name, out value) ? value as Matrix4? : null;
+        }
+
+        /// <summary>The viewer that shows the object, or null.</summary>
+        public Viewer Viewer { get; set; }
+
+        /// <summary>The centre of the mesh's bounding box in world coordinates; NaN without a mesh.</summary>
+        public Vec3 GetCenter()
+        {
+            if (VertexCount == 0)
+                return Vec3.NaN;
+            Vec3 min = MatrixToWorld.Mult(m_Mesh->GetVertex(0)), max = min;
+            for (int i = 1; i < VertexCount; i++)
+            {
+                Vec3 v = MatrixToWorld.Mult(m_Mesh->GetVertex(i));
+                min = new Vec3(Math.Min(min.x, v.x), Math.Min(min.y, v.y), Math.Min(min.z, v.z));
+                max = new Vec3(Math.Max(max.x, v.x), Math.Max(max.y, v.y), Math.Max(max.z, v.z));
+            }
+            return (min + max) / 2;
+        }
+
+        /// <summary>Where the object is: the centre of its mesh in world coordinates.</summary>
+        public Vec3 Location => GetCenter();
+
+        private readonly System.Collections.Generic.Dictionary<int, FeatureLabel> m_VertexFeatureLabels = new System.Collections.Generic.Dictionary<int, FeatureLabel>();
+
+        /// <summary>The feature label of the mesh corner; None while it has none.</summary>
+        public FeatureLabel GetVertexFeatureLabel(int index)
+        {
+            FeatureLabel label;
+            return m_VertexFeatureLabels.TryGetValue(index, out label) ? label : FeatureLabel.None;
+        }
+
+        public void SetVertexFeatureLabel(int index, FeatureLabel label)
+        {
+            m_VertexFeatureLabels[index] = label;
+        }
     }
 }

@@ -23,6 +23,34 @@ namespace DentalData
             public static bool ShowCorrectSituInWizardForProvisionalCrownSitus { get; set; }
 
             public static bool DentalProjectLoadToothModelsSuppressCorrectSitu { get; set; }
+
+            public static bool FreeformAdaptOcclusionAndApproximalShouldDirectlyAssureMinimumThickness { get; set; }
+
+            public static bool FreeformAdaptOcclusionAndApproximalShouldDirectlyAssureMinimumThicknessOldStyle { get; set; }
+
+            public static bool FreeformAdaptOcclusionAndApproximalShouldDirectlyAssureMinimumThicknessEnforceDraw { get; set; }
+
+            public static bool OrthoFreeformAllowOcclusalAdaptation { get; set; }
+
+            public static bool OrthoFreeformAllowApproximalAdaptation { get; set; }
+
+            public static bool OrthoMode { get; set; }
+
+            public static bool AdjustingOcclusionsDoNotAllowBar { get; set; }
+
+            public static bool AdaptApproximalAlwaysAllowReduced { get; set; }
+
+            public static bool TotalProsthesisProstheticToothFreeformDisableShapePreserving { get; set; }
+
+            public static bool TotalProsthesisProstheticToothFreeformBlankHolderAlignmentMatrixChecksRequireBlankHolderIdentifier { get; set; }
+
+            public static bool TotalProsthesisProstheticToothFreeformDisableApproximalAdaptationConstructionParamIgnoreForTeethWithoutBlankHolderAlignmentMatrix { get; set; }
+
+            public static bool TotalProsthesisProstheticToothFreeformIgnoreDisableApproximalAdaptationConstructionParam { get; set; }
+
+            public static bool TotalProsthesisProstheticToothFreeformIgnoreDisableApproximalAdaptationConstructionParamIgnoreForScalableTeeth { get; set; }
+
+            public static bool TotalProsthesisProstheticToothFreeformIgnoreDisableApproximalAdaptationConstructionParamIgnoreForTeethWithoutBlankHolderAlignmentMatrix { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

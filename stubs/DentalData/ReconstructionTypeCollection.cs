@@ -1,5 +1,6 @@
 // Stand-in for the CAD host's set of reconstruction types (DentalData.ReconstructionTypeCollection); not the host's code.
 using System.Collections.Generic;
+using System.Linq;
 
 namespace DentalData
 {
@@ -9,5 +10,46 @@ namespace DentalData
             : base(types)
         {
         }
+
+        public ReconstructionTypeCollection(IEnumerable<ReconstructionType> types)
+            : base(types)
+        {
+        }
+
+        public static implicit operator ReconstructionTypeCollection(ReconstructionType type)
+        {
+            return new ReconstructionTypeCollection(type);
+        }
+
+        public ReconstructionTypeCollection Join(ReconstructionTypeCollection other)
+        {
+            AddRange(other);
+            return this;
+        }
+
+        public ReconstructionTypeCollection Minus(ReconstructionTypeCollection other)
+        {
+            RemoveAll(other.Contains);
+            return this;
+        }
+
+        /// <summary>Every reconstruction type whose name contains one of the words.</summary>
+        private static ReconstructionTypeCollection Named(params string[] words)
+        {
+            return new ReconstructionTypeCollection(System.Enum.GetValues(typeof(ReconstructionType)).Cast<ReconstructionType>().Distinct()
+                .Where(t => words.Any(w => t.ToString().IndexOf(w, System.StringComparison.OrdinalIgnoreCase) >= 0)));
+        }
+
+        public static ReconstructionTypeCollection All => Named("");
+
+        public static ReconstructionTypeCollection Crowns => Named("Crown");
+
+        public static ReconstructionTypeCollection BiteSplints => Named("BiteSplint");
+
+        public static ReconstructionTypeCollection Pontics => Named("Pontic");
+
+        /// <summary>Teeth that carry no restoration: none, missing, natural, antagonist, model.</summary>
+        public static ReconstructionTypeCollection TeethWithoutReconstruction => new ReconstructionTypeCollection(ReconstructionType.None, ReconstructionType.NoReconstruction,
+            ReconstructionType.Missing, ReconstructionType.MissingTooth, ReconstructionType.Natural, ReconstructionType.NaturalTooth, ReconstructionType.Antagonist, ReconstructionType.Model);
     }
 }

@@ -26,5 +26,10 @@ namespace DentalData
         {
             ViewerObjects.Remove(obj);
         }
+
+        /// <summary>Draws the scene now: nothing is drawn here.</summary>
+        public void EnforceDrawNow()
+        {
+        }
     }
 }

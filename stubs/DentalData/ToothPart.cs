@@ -70,5 +70,59 @@ namespace DentalData
                 DentalBase.IMesh.Transform(GetMesh(), MatrixToWorld);
             MatrixToWorld = Matrix4.Identity;
         }
+
+        private static int s_LastBackupID;
+
+        private double[] m_BackupVertices;
+
+        /// <summary>The id of the part's stored backup, -1 while none is stored.</summary>
+        public int Backup_FindBackupID()
+        {
+            return BackupID;
+        }
+
+        private int BackupID { get; set; } = -1;
+
+        /// <summary>Stores each part's mesh corners as its backup, under one new id for all of them.</summary>
+        public static unsafe void Backup_StoreData_And_Synchronize(List<ToothPart> parts)
+        {
+            int id = System.Threading.Interlocked.Increment(ref s_LastBackupID);
+            foreach (ToothPart part in parts)
+            {
+                DentalBase.IMesh* mesh = part.GetMesh();
+                part.m_BackupVertices = new double[mesh == null ? 0 : mesh->VertexCount * 3];
+                for (int i = 0; i < part.m_BackupVertices.Length; i++)
+                    part.m_BackupVertices[i] = mesh->Vertices[i];
+                part.BackupID = id;
+            }
+        }
+
+        /// <summary>Whether the processor was used on the part.</summary>
+        public bool GetProcessorsUsed(Type processorType)
+        {
+            return GetProcessorsUsedCount(processorType) > 0;
+        }
+
+        public int GetProcessorsUsedCount(Type processorType)
+        {
+            int count;
+            return m_ProcessorsUsed.TryGetValue(processorType, out count) ? count : 0;
+        }
+
+        /// <summary>Redraws the part from its data: nothing is drawn here.</summary>
+        public void Refresh(bool mesh, bool colors, bool normals, bool textures, bool now)
+        {
+        }
+
+        /// <summary>Applies the render effect again at the next draw: nothing is drawn here.</summary>
+        public void ReapplyRenderEffectOnNextDraw()
+        {
+        }
+
+        /// <summary>The part's occlusal axis; the zero vector while it is not defined.</summary>
+        public Vec3 AxisOcclusal { get; set; }
+
+        /// <summary>The numbers of the teeth that hold the part, e.g. "11, 12".</summary>
+        public string ToothNumberString => string.Join(", ", Teeth.ConvertAll(t => t.ToothNumberForDisplay));
     }
 }

@@ -118,5 +118,27 @@ namespace DentalData
         {
             return new ToothPartTypeCollection(type);
         }
+
+        public ToothPartTypeCollection(IEnumerable<ToothPartType> types, params ToothPartType[] more)
+            : base(types.Concat(more))
+        {
+        }
+
+        /// <summary>No part type.</summary>
+        public static ToothPartTypeCollection None => new ToothPartTypeCollection();
+
+        /// <summary>Every part type.</summary>
+        public static ToothPartTypeCollection All => new ToothPartTypeCollection(Enum.GetValues(typeof(ToothPartType)).Cast<ToothPartType>().Distinct());
+
+        public static ToothPartTypeCollection Unsegmented => Named("Unsegmented");
+
+        public static ToothPartTypeCollection VirtualPreparationAdaptedToothModelParts => Named("VirtualPreparationAdapted");
+
+        public static ToothPartTypeCollection MergedBridgesOrWaxups => Named("MergedBridge", "MergedWaxup");
+
+        public static ToothPartTypeCollection OrthoParts => Named("Ortho", "Aligner", "AcceptedBase", "AcceptedAlignment");
+
+        /// <summary>The parts of a restoration: crowns, pontics, inlays, onlays, veneers, anatomic and reduced shapes.</summary>
+        public static ToothPartTypeCollection Reconstructions => Named("Crown", "Pontic", "Inlay", "Onlay", "Veneer", "Anatomic", "Reduced");
     }
 }

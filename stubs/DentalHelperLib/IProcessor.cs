@@ -87,8 +87,8 @@ namespace DentalHelperLib
 
         /// <summary>
         /// A tooth is applicable when its number is valid (or 0 is allowed), its reconstruction type
-        /// is required (if any is) and not forbidden, it holds a required part (if any is) and no
-        /// forbidden part.
+        /// is required (if any is) and not forbidden, it holds a required part (if any is), no
+        /// forbidden part, and an input part (if the processor names any).
         /// </summary>
         public virtual bool? IsApplicableTooth(Tooth t, List<Tooth> tryTeeth, ref int toothPriority)
         {
@@ -101,7 +101,7 @@ namespace DentalHelperLib
             foreach (Tooth t in tryTeeth)
             {
                 bool? applicable = IsApplicableTooth(t, result, ref priority);
-                if (applicable == true || applicable == null && IsApplicableToothWhenTheProcessorDoesNotKnow(t))
+                if (applicable == true || applicable == null && IsApplicableToothByDefault(t))
                     result.Add(t);
             }
             return result;
@@ -234,17 +234,7 @@ namespace DentalHelperLib
             }
         }
 
-        /// <summary>
-        /// The host's answer for a tooth the processor answers null for ("don't know"): the default
-        /// rule of IsApplicableTooth, and the tooth holds an input part when the processor names any.
-        /// </summary>
-        private bool IsApplicableToothWhenTheProcessorDoesNotKnow(Tooth t)
-        {
-            ToothPartTypeCollection input = GetInputParts();
-            return IsApplicableToothByDefault(t) && (input.Count == 0 || t.GetPartByType(input) != null);
-        }
-
-        /// <summary>The default rule of IsApplicableTooth.</summary>
+        /// <summary>The default rule of IsApplicableTooth; also the host's answer for a tooth the processor answers null for ("don't know").</summary>
         private bool IsApplicableToothByDefault(Tooth t)
         {
             if (t.ToothNumber == 0 && !AllowZeroToothNumber)
@@ -259,7 +249,27 @@ namespace DentalHelperLib
                 return false;
             if (t.GetPartByType(GetForbiddenParts()) != null)
                 return false;
-            return true;
+            ToothPartTypeCollection input = GetInputParts();
+            return input.Count == 0 || t.GetPartByType(input) != null;
+        }
+
+        /// <summary>The part to modify of each applicable tooth, each part once (the flag is the host's; the stand-in lists the same parts either way).</summary>
+        public List<ToothPart> GetAllPartsToModify(bool flag)
+        {
+            return ApplicableTeeth.Select(GetPartToModify).Where(p => p != null).Distinct().ToList();
+        }
+
+        /// <summary>The first part of the tooth of a type this processor takes as input, or null.</summary>
+        public virtual ToothPart GetPartForInput(Tooth t)
+        {
+            return t.GetPartByType(GetInputParts());
+        }
+
+        /// <summary>Sets the construction parameter on each of the teeth.</summary>
+        public void SetCommonParameterForTeeth(List<Tooth> teeth, ConstructionParam param, double value)
+        {
+            foreach (Tooth t in teeth)
+                t.SetConstructionParam(param, value);
         }
     }
 }

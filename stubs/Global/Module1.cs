@@ -61,4 +61,13 @@ public static unsafe class Module1
     public static int ForbiddenPartsDongleCheckState;
 
     public static int ForbiddenPartsLicenseCheckState;
+
+    // The licence check state of the dynamic occlusions (0 not asked yet, 1 being asked or refused, 2 granted).
+    public static int sny;
+
+    /// <summary>What the failed licence check of the dynamic occlusions calls: it reports the missing licence and returns.</summary>
+    public static void auog()
+    {
+        DentalHelperLib.DongleChecks.ReportMissingLicense(1);
+    }
 }

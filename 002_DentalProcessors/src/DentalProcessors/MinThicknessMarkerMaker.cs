@@ -5,6 +5,7 @@ using DentalBase;
 using DentalBaseDotNet;
 using DentalData;
 using DentalHelperLib;
+using DentalOcclusion;
 using DentalServices;
 
 namespace DentalProcessors
@@ -127,21 +128,19 @@ namespace DentalProcessors
         {
             if (part == null || marker == null || part.GetMesh() == null)
                 return;
-            List<Vec3[]> markerTriangles = GetWorldTriangles(marker);
+            List<Vec3[]> markerTriangles = CollisionDetectionService.GetWorldTriangles(marker);
             IMesh* mesh = part.GetMesh();
             Matrix4 toPart = part.MatrixToWorld.Inverse();
-            for (int i = 0; i < mesh->VertexCount && markerTriangles.Count > 0; i++)
+            foreach (CVertexExtended v in Occlusions.Measure(GetWorldCorners(part), markerTriangles).Vertices)
             {
                 if (watchDog?.CancellationPending == true)
                     break;
-                Vec3 v = part.MatrixToWorld.Mult(mesh->GetVertex(i));
-                Vec3 onMarker;
-                if (DepthInside(v, markerTriangles, out onMarker) > 0)
-                    mesh->SetVertex(i, toPart.Mult(onMarker));
+                if (v.Distance < 0)
+                    mesh->SetVertex(v.Index, toPart.Mult(v.OnAntagonist));
             }
             double remaining = 0;
-            for (int i = 0; i < mesh->VertexCount && markerTriangles.Count > 0; i++)
-                remaining = Math.Max(remaining, DepthInside(part.MatrixToWorld.Mult(mesh->GetVertex(i)), markerTriangles, out _));
+            foreach (CVertexExtended v in Occlusions.Measure(GetWorldCorners(part), markerTriangles).Vertices)
+                remaining = Math.Max(remaining, -v.Distance);
             part.SetMeshData_Double(RemainingErrorKey, remaining);
             if (marker.Tooth != null)
                 part.SetMeshData_Double(RemainingErrorKey + "_" + marker.Tooth.ToothNumber, remaining);
@@ -224,36 +223,10 @@ namespace DentalProcessors
             return normals.Select(n => n.GetNormalized()).ToArray();
         }
 
-        private static unsafe List<Vec3[]> GetWorldTriangles(ToothPart part)
+        private static unsafe Vec3[] GetWorldCorners(ToothPart part)
         {
-            var triangles = new List<Vec3[]>();
             IMesh* mesh = part.GetMesh();
-            for (int i = 0; mesh != null && i < mesh->TriangleCount; i++)
-                triangles.Add(Enumerable.Range(0, 3).Select(k => part.MatrixToWorld.Mult(mesh->GetVertex(mesh->Triangles[3 * i + k]))).ToArray());
-            return triangles;
-        }
-
-        /// <summary>
-        /// How far the point lies inside (behind) the marker surface at its nearest point, 0 when
-        /// it lies on or outside; onMarker is that nearest point.
-        /// </summary>
-        private static double DepthInside(Vec3 p, List<Vec3[]> triangles, out Vec3 onMarker)
-        {
-            double best = double.MaxValue, depth = 0;
-            onMarker = p;
-            foreach (Vec3[] t in triangles)
-            {
-                Vec3 q = CollisionDetectionService.ClosestPointOnTriangle(p, t);
-                double d = (p - q).GetLength();
-                if (d >= best)
-                    continue;
-                best = d;
-                onMarker = q;
-                Vec3 n = (t[1] - t[0]).Cross(t[2] - t[0]).GetNormalized();
-                double side = (p.x - q.x) * n.x + (p.y - q.y) * n.y + (p.z - q.z) * n.z;
-                depth = side < 0 ? d : 0;
-            }
-            return depth;
+            return Enumerable.Range(0, mesh->VertexCount).Select(i => part.MatrixToWorld.Mult(mesh->GetVertex(i))).ToArray();
         }
     }
 }
