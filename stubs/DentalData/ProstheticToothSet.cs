@@ -1,4 +1,6 @@
 // Stand-in for the CAD host's DentalData.ProstheticToothSet (a set of prosthetic teeth of a denture); not the host's code.
+using System.Collections.Generic;
+using System.Linq;
 namespace DentalData
 {
     public class ProstheticToothSet
@@ -7,6 +9,27 @@ namespace DentalData
         public static bool IsProstheticToothScalingAllowed(ToothPart part)
         {
             return (part?.GetMeshData_Int("ProstheticToothScalingAllowed") ?? 0) > 0;
+        }
+
+        /// <summary>
+        /// Whether the teeth are made in the duplicate denture workflow: a tooth is reconstructed as
+        /// a duplicate denture (tooth); null for no teeth.
+        /// </summary>
+        public static bool? UseDuplicateDentureToothWorkflow(List<Tooth> teeth)
+        {
+            if (teeth == null || teeth.Count == 0)
+                return null;
+            return teeth.Exists(t => t.ReconstructionType == ReconstructionType.DuplicateDenture || t.ReconstructionType == ReconstructionType.DuplicateDentureTooth);
+        }
+
+        /// <summary>The tooth sets installed in the library, by name.</summary>
+        public static List<string> Library { get; } = new List<string>();
+
+        /// <summary>The names of the tooth sets that the scene's prosthetic teeth use and the library (or the given names) lacks.</summary>
+        public static List<string> GetMissingToothSetsInScene(Jaw jaw, IEnumerable<string> available)
+        {
+            var known = new HashSet<string>(available ?? Library);
+            return jaw.AllParts.Select(p => p.ToothSetName).Where(n => n != null && !known.Contains(n)).Distinct().ToList();
         }
     }
 }

@@ -37,7 +37,7 @@ namespace DentalData
         private static ReconstructionTypeCollection Named(params string[] words)
         {
             return new ReconstructionTypeCollection(System.Enum.GetValues(typeof(ReconstructionType)).Cast<ReconstructionType>().Distinct()
-                .Where(t => words.Any(w => t.ToString().IndexOf(w, System.StringComparison.OrdinalIgnoreCase) >= 0)));
+                .Where(t => words.Any(w => t.ToString().IndexOf(w, System.StringComparison.OrdinalIgnoreCase) >= 0)).ToArray());
         }
 
         public static ReconstructionTypeCollection All => Named("");
@@ -51,5 +51,11 @@ namespace DentalData
         /// <summary>Teeth that carry no restoration: none, missing, natural, antagonist, model.</summary>
         public static ReconstructionTypeCollection TeethWithoutReconstruction => new ReconstructionTypeCollection(ReconstructionType.None, ReconstructionType.NoReconstruction,
             ReconstructionType.Missing, ReconstructionType.MissingTooth, ReconstructionType.Natural, ReconstructionType.NaturalTooth, ReconstructionType.Antagonist, ReconstructionType.Model);
+
+        public static ReconstructionTypeCollection Waxups => Named("Waxup");
+
+        /// <summary>Teeth that are missing or carry no reconstruction.</summary>
+        public static ReconstructionTypeCollection TeethMissingOrWithoutReconstruction => new ReconstructionTypeCollection(
+            ReconstructionType.None, ReconstructionType.Missing, ReconstructionType.MissingTooth, ReconstructionType.AlreadyExtracted);
     }
 }

@@ -31,5 +31,10 @@ namespace DentalData
         public void EnforceDrawNow()
         {
         }
+
+        /// <summary>The views the user saved; the stand-in has none to move.</summary>
+        public void CustomViewsTransformByMatrix(Matrix4 m)
+        {
+        }
     }
 }

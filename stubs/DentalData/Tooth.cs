@@ -109,8 +109,7 @@ namespace DentalData
         /// <summary>The tooth's centre when it is known (from its model), else null.</summary>
         public DentalBaseDotNet.Vec3? Center { get; set; }
 
-        /// <summary>The tooth's insertion axis; the zero vector while it is not defined.</summary>
-        public DentalBaseDotNet.Vec3 AxisInsertion { get; set; }
+        public DentalBaseDotNet.Vec3 AxisInsertion { get; set; } = DentalBaseDotNet.Vec3.NaN;
 
         /// <summary>The neighbour towards the midline (FDI: the same quadrant one number lower, or the first tooth across the midline).</summary>
         public Tooth MesialNeighbor => Neighbor(ToothNumber % 10 == 1 ? (ToothNumber / 10 % 2 == 1 ? ToothNumber + 10 : ToothNumber - 10) : ToothNumber - 1);
@@ -126,6 +125,36 @@ namespace DentalData
         public List<ToothPart> GetPartsOfTypes(ToothPartTypeCollection types)
         {
             return GetAllPartsByType(types);
+        }
+
+        public bool? IsLower => IsUpper.HasValue ? !IsUpper : null;
+
+        public bool IsPart(ToothPart part)
+        {
+            return Parts.Contains(part);
+        }
+
+        /// <summary>The implant chosen for this tooth, or null when it has none.</summary>
+        public ImplantConfig ImplantConfig { get; set; }
+
+        public DentalBaseDotNet.Vec3 AxisAbutmentTop { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>Set when the tooth's screw channel is defined by hand instead of from the implant library.</summary>
+        public bool ImplantTypeForManualScrewChannelDefinition { get; set; }
+
+        /// <summary>The tooth at the same place in the other quadrant of the same jaw (11 and 21, 36 and 46), or null.</summary>
+        public Tooth ToothInOpposedQuadrant
+        {
+            get
+            {
+                int quadrant = ToothNumber / 10;
+                if (quadrant < 1 || quadrant > 4 || Jaw == null)
+                    return null;
+                int opposed = (quadrant % 2 == 1 ? quadrant + 1 : quadrant - 1) * 10 + ToothNumber % 10;
+                return Jaw.Teeth.FirstOrDefault(t => t.ToothNumber == opposed);
+            }
         }
     }
 }

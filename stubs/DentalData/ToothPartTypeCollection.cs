@@ -124,7 +124,6 @@ namespace DentalData
         {
         }
 
-        /// <summary>No part type.</summary>
         public static ToothPartTypeCollection None => new ToothPartTypeCollection();
 
         /// <summary>Every part type.</summary>
@@ -140,5 +139,38 @@ namespace DentalData
 
         /// <summary>The parts of a restoration: crowns, pontics, inlays, onlays, veneers, anatomic and reduced shapes.</summary>
         public static ToothPartTypeCollection Reconstructions => Named("Crown", "Pontic", "Inlay", "Onlay", "Veneer", "Anatomic", "Reduced");
+
+        public ToothPartTypeCollection(ToothPartType type, ToothPartTypeCollection more)
+            : base(new[] { type }.Concat(more))
+        {
+        }
+
+        /// <summary>A copy that keeps the first of each type.</summary>
+        public ToothPartTypeCollection CreateListWithDuplicatesRemoved()
+        {
+            return new ToothPartTypeCollection(this.Distinct());
+        }
+
+        public static ToothPartTypeCollection ScanData => Named("Scan");
+
+        public static ToothPartTypeCollection ScanDataAll => ScanData;
+
+        /// <summary>The scan bodies and connector markers shown on implants.</summary>
+        public static ToothPartTypeCollection ImplantDecorators => Named("ScanBody", "ImplantConnectorMarker");
+
+        public static ToothPartTypeCollection AttachedToImplants => Named("Abutment");
+
+        public static ToothPartTypeCollection ImportedMarginsOfAllTypes => Named("ImportedMargin");
+
+        public static ToothPartTypeCollection BarParts => Named("Bar");
+
+        /// <summary>The waxups, then the reduced parts.</summary>
+        public static ToothPartTypeCollection ReducedPartsWaxupsFirst => Named("Waxup").Join(ReducedParts).CreateListWithDuplicatesRemoved();
+
+        /// <summary>The waxups, the reduced ones first.</summary>
+        public static ToothPartTypeCollection WaxupsReducedFirst => new ToothPartTypeCollection(Named("Waxup").OrderBy(t => t.ToString().IndexOf("Reduce", StringComparison.OrdinalIgnoreCase) < 0));
+
+        /// <summary>The scans of a whole jaw.</summary>
+        public static ToothPartTypeCollection ScanDataOfJaw => Named("JawScan", "Jaw_Scan", "LowerScan", "UpperScan", "ScanDataOfJaw");
     }
 }

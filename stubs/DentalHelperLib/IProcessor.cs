@@ -87,8 +87,8 @@ namespace DentalHelperLib
 
         /// <summary>
         /// A tooth is applicable when its number is valid (or 0 is allowed), its reconstruction type
-        /// is required (if any is) and not forbidden, it holds a required part (if any is), no
-        /// forbidden part, and an input part (if the processor names any).
+        /// is required (if any is) and not forbidden, so is its implant type, it holds a required part (if any is) and no
+        /// forbidden part.
         /// </summary>
         public virtual bool? IsApplicableTooth(Tooth t, List<Tooth> tryTeeth, ref int toothPriority)
         {
@@ -101,7 +101,7 @@ namespace DentalHelperLib
             foreach (Tooth t in tryTeeth)
             {
                 bool? applicable = IsApplicableTooth(t, result, ref priority);
-                if (applicable == true || applicable == null && IsApplicableToothByDefault(t))
+                if (applicable == true || applicable == null && IsApplicableToothWhenTheProcessorDoesNotKnow(t))
                     result.Add(t);
             }
             return result;
@@ -234,7 +234,17 @@ namespace DentalHelperLib
             }
         }
 
-        /// <summary>The default rule of IsApplicableTooth; also the host's answer for a tooth the processor answers null for ("don't know").</summary>
+        /// <summary>
+        /// The host's answer for a tooth the processor answers null for ("don't know"): the default
+        /// rule of IsApplicableTooth, and the tooth holds an input part when the processor names any.
+        /// </summary>
+        private bool IsApplicableToothWhenTheProcessorDoesNotKnow(Tooth t)
+        {
+            ToothPartTypeCollection input = GetInputParts();
+            return IsApplicableToothByDefault(t) && (input.Count == 0 || t.GetPartByType(input) != null);
+        }
+
+        /// <summary>The default rule of IsApplicableTooth.</summary>
         private bool IsApplicableToothByDefault(Tooth t)
         {
             if (t.ToothNumber == 0 && !AllowZeroToothNumber)
@@ -244,19 +254,109 @@ namespace DentalHelperLib
                 return false;
             if (GetForbiddenReconstructionType().Contains(t.ReconstructionType))
                 return false;
+            ImplantTypeCollection requiredImplants = GetRequiredImplantTypes();
+            if ((requiredImplants.Count > 0 && !requiredImplants.Contains(t.ImplantType)) || GetForbiddenImplantTypes().Contains(t.ImplantType))
+                return false;
             ToothPartTypeCollection requiredParts = GetRequiredParts();
             if (requiredParts.Count > 0 && t.GetPartByType(requiredParts) == null)
                 return false;
             if (t.GetPartByType(GetForbiddenParts()) != null)
                 return false;
-            ToothPartTypeCollection input = GetInputParts();
-            return input.Count == 0 || t.GetPartByType(input) != null;
+            return true;
         }
 
-        /// <summary>The part to modify of each applicable tooth, each part once (the flag is the host's; the stand-in lists the same parts either way).</summary>
-        public List<ToothPart> GetAllPartsToModify(bool flag)
+        /// <summary>Where the user started the step (the part clicked), or null.</summary>
+        public DentalBaseDotNet.ObjectPartInfo StartLocationInfo;
+
+        /// <summary>Set while the wizard asks for the applicable teeth; null when nobody said.</summary>
+        public bool? CalculateApplicableTeethForWizard;
+
+        /// <summary>What the processor's undo needs besides the parts' meshes: the processors-used marks.</summary>
+        public ProcessorUndoBackup UndoActionBackup { get; } = new ProcessorUndoBackup();
+
+        /// <summary>Logs that the step is being prepared (to the trace).</summary>
+        public void LogPrepareActionCall()
         {
-            return ApplicableTeeth.Select(GetPartToModify).Where(p => p != null).Distinct().ToList();
+            System.Diagnostics.Trace.WriteLine(GetType().Name + ".PrepareAction");
+        }
+
+        /// <summary>Whether attaching this processor again would first undo it; null leaves it to the host.</summary>
+        public virtual bool? WouldReattachExistingProcessorCallUndoAction()
+        {
+            return null;
+        }
+
+        public virtual ToothPartTypeCollection GetModifiedPartsIndirectly()
+        {
+            return new ToothPartTypeCollection();
+        }
+
+        /// <summary>The parts of the input types on the applicable teeth, each once.</summary>
+        public List<ToothPart> GetAllPartsForInput(bool showErrorMessageWhenFails = false)
+        {
+            return ApplicableTeeth.SelectMany(GetAllPartsForInput).Distinct().ToList();
+        }
+
+        /// <summary>The tooth's parts of the input types.</summary>
+        public List<ToothPart> GetAllPartsForInput(Tooth t)
+        {
+            return t.GetAllPartsByType(GetInputParts());
+        }
+
+        /// <summary>The parts of the modified types on the applicable teeth, each once.</summary>
+        public virtual List<ToothPart> GetAllPartsToModify(bool showErrorMessageWhenFails)
+        {
+            ToothPartTypeCollection types = GetModifiedParts();
+            return ApplicableTeeth.SelectMany(t => t.GetAllPartsByType(types)).Distinct().ToList();
+        }
+
+        /// <summary>When set, GetAllPartsForInput also finds parts that are held only in this processor's backup.</summary>
+        public bool _GetPartForInputShouldIncludePartsFromCurrentProcessorBackup;
+
+        /// <summary>When set, GetAllPartsToModify also finds parts that are held only in this processor's backup.</summary>
+        public bool _GetPartToModifyShouldIncludePartsFromCurrentProcessorBackup;
+
+        /// <summary>The step needs the user (it cannot run unattended).</summary>
+        public bool InteractivityRequired;
+
+        public ProcessorAsyncSettings AsyncSettings { get; } = new ProcessorAsyncSettings();
+
+        /// <summary>The parts to modify together with the parts of the indirectly modified types on the applicable teeth, each once.</summary>
+        public List<ToothPart> GetAllPartsToModifyIncludingGetModifiedPartsIndirectly()
+        {
+            ToothPartTypeCollection indirect = GetModifiedPartsIndirectly();
+            return GetAllPartsToModify(false).Concat(ApplicableTeeth.SelectMany(t => t.GetAllPartsByType(indirect))).Distinct().ToList();
+        }
+
+        /// <summary>Brings the colours and textures of the parts to modify into the form merging keeps; the stand-in's meshes carry none.</summary>
+        public void PrepareColorsAndTexturesForMerging()
+        {
+        }
+
+        /// <summary>Clears what the user marked with the brush on the step's parts; the stand-in draws no marks.</summary>
+        public void MarkNone()
+        {
+        }
+
+        /// <summary>The implant types a tooth must have (none: any).</summary>
+        public virtual ImplantTypeCollection GetRequiredImplantTypes()
+        {
+            return new ImplantTypeCollection();
+        }
+
+        /// <summary>The implant types a tooth must not have.</summary>
+        public virtual ImplantTypeCollection GetForbiddenImplantTypes()
+        {
+            return new ImplantTypeCollection();
+        }
+
+        /// <summary>Whether the step may work on several dies of one tooth at once.</summary>
+        public bool AllowMultiDie = true;
+
+        /// <summary>The licence question for a module: handed on to DongleChecks, which refuses.</summary>
+        public static bool DongleActivatorCheckSyncT(uint moduleId, uint flags)
+        {
+            return DongleChecks.DongleActivatorCheckSyncT((int)moduleId, (int)flags);
         }
 
         /// <summary>The first part of the tooth of a type this processor takes as input, or null.</summary>

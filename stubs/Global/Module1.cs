@@ -65,9 +65,45 @@ public static unsafe class Module1
     // The licence check state of the dynamic occlusions (0 not asked yet, 1 being asked or refused, 2 granted).
     public static int sny;
 
-    /// <summary>What the failed licence check of the dynamic occlusions calls: it reports the missing licence and returns.</summary>
+    /// <summary>What a failed licence check calls (the native module's own name): it reports the missing licence and returns.</summary>
     public static void auog()
     {
-        DentalHelperLib.DongleChecks.ReportMissingLicense(1);
+        OnDongleCheckFailed();
+    }
+
+    /// <summary>
+    /// The file of the bite decoration (the bite registration's contact areas) of the lower or upper
+    /// jaw, or null when the case has none: the host keeps it beside the case; nothing here has one.
+    /// </summary>
+    public static string GetBiteDecorationFileName(bool lower)
+    {
+        return null;
+    }
+
+    // Three-state licence checks of single processors under the native module's own names: 0 not
+    // asked yet, 1 being asked (or refused), 2 granted.
+    public static int rkv;
+
+    /// <summary>Switches a symmetry plane's edit object on or off; a null object is ignored.</summary>
+    public static void awnp(DentalBase.JawModeling.SymmetryPlaneEditObject* editObject, bool enabled)
+    {
+        if (editObject != null)
+            editObject->Enabled = enabled;
+    }
+
+    /// <summary>Sets the size of a symmetry plane's disk; a null object is ignored.</summary>
+    public static void awno(DentalBase.JawModeling.SymmetryPlaneEditObject* editObject, float x, float y)
+    {
+        if (editObject == null)
+            return;
+        editObject->DiskDimensionX = x;
+        editObject->DiskDimensionY = y;
+    }
+
+    /// <summary>Sets the opacity of a symmetry plane's occluded controls; a null object is ignored.</summary>
+    public static void awnn(DentalBase.JawModeling.SymmetryPlaneEditObject* editObject, float opacity)
+    {
+        if (editObject != null)
+            editObject->OccludedControlsOpacity = opacity;
     }
 }

@@ -12,6 +12,7 @@ using DentalBaseDotNet;
 using DentalConfig;
 using DentalConstruction;
 using DentalData;
+using DentalGUIHelper;
 using DentalHelperLib;
 using System;
 using System.Collections.Generic;
