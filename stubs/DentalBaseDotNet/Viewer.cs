@@ -32,5 +32,10 @@ namespace DentalBaseDotNet
         {
             return method.DynamicInvoke(args);
         }
+
+        /// <summary>Draws the viewer's objects now: nothing is drawn here.</summary>
+        public void EnforceDrawNow()
+        {
+        }
     }
 }

@@ -65,5 +65,10 @@ namespace DentalData
         public void CustomViewsTransformByMatrix(Matrix4 m)
         {
         }
+
+        /// <summary>Draws the scene now: nothing is drawn here.</summary>
+        public void EnforceDrawNow()
+        {
+        }
     }
 }

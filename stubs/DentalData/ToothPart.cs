@@ -208,5 +208,44 @@ namespace DentalData
         public DentalBaseDotNet.Matrix4? GetMeshData_Matrix4(string key) => GetMeshData<DentalBaseDotNet.Matrix4>(key);
 
         public void SetMeshData_Matrix4(string key, DentalBaseDotNet.Matrix4? value) => SetMeshData(key, value);
+
+        private static int s_LastBackupID;
+
+        private double[] m_BackupVertices;
+
+        /// <summary>The id of the part's stored backup, -1 while none is stored.</summary>
+        public int Backup_FindBackupID()
+        {
+            return BackupID;
+        }
+
+        private int BackupID { get; set; } = -1;
+
+        /// <summary>Stores each part's mesh corners as its backup, under one new id for all of them.</summary>
+        public static unsafe void Backup_StoreData_And_Synchronize(List<ToothPart> parts)
+        {
+            int id = System.Threading.Interlocked.Increment(ref s_LastBackupID);
+            foreach (ToothPart part in parts)
+            {
+                DentalBase.IMesh* mesh = part.GetMesh();
+                part.m_BackupVertices = new double[mesh == null ? 0 : mesh->VertexCount * 3];
+                for (int i = 0; i < part.m_BackupVertices.Length; i++)
+                    part.m_BackupVertices[i] = mesh->Vertices[i];
+                part.BackupID = id;
+            }
+        }
+
+        /// <summary>Redraws the part from its data: nothing is drawn here.</summary>
+        public void Refresh(bool mesh, bool colors, bool normals, bool textures, bool now)
+        {
+        }
+
+        /// <summary>Applies the render effect again at the next draw: nothing is drawn here.</summary>
+        public void ReapplyRenderEffectOnNextDraw()
+        {
+        }
+
+        /// <summary>The numbers of the teeth that hold the part, e.g. "11, 12".</summary>
+        public string ToothNumberString => string.Join(", ", Teeth.ConvertAll(t => t.ToothNumberForDisplay));
     }
 }

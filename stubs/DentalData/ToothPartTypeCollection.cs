@@ -158,5 +158,21 @@ namespace DentalData
 
         /// <summary>The waxups, the reduced ones first.</summary>
         public static ToothPartTypeCollection WaxupsReducedFirst => new ToothPartTypeCollection(Named("Waxup").OrderBy(t => t.ToString().IndexOf("Reduce", StringComparison.OrdinalIgnoreCase) < 0));
+
+        public ToothPartTypeCollection(IEnumerable<ToothPartType> types, params ToothPartType[] more)
+            : base(types.Concat(more))
+        {
+        }
+
+        public static ToothPartTypeCollection Unsegmented => Named("Unsegmented");
+
+        public static ToothPartTypeCollection VirtualPreparationAdaptedToothModelParts => Named("VirtualPreparationAdapted");
+
+        public static ToothPartTypeCollection MergedBridgesOrWaxups => Named("MergedBridge", "MergedWaxup");
+
+        public static ToothPartTypeCollection OrthoParts => Named("Ortho", "Aligner", "AcceptedBase", "AcceptedAlignment");
+
+        /// <summary>The parts of a restoration: crowns, pontics, inlays, onlays, veneers, anatomic and reduced shapes.</summary>
+        public static ToothPartTypeCollection Reconstructions => Named("Crown", "Pontic", "Inlay", "Onlay", "Veneer", "Anatomic", "Reduced");
     }
 }

@@ -421,5 +421,12 @@ namespace DentalHelperLib
         {
             return false;
         }
+
+        /// <summary>Sets the construction parameter on each of the teeth.</summary>
+        public void SetCommonParameterForTeeth(List<Tooth> teeth, ConstructionParam param, double value)
+        {
+            foreach (Tooth t in teeth)
+                t.SetConstructionParam(param, value);
+        }
     }
 }
