@@ -2,7 +2,6 @@ using DentalBaseDotNet;
 using DentalConfig;
 using DentalData;
 using DentalHelperLib;
-using JawModeling;
 using System;
 using System.Windows;
 using System.Windows.Forms;

@@ -8,11 +8,9 @@ namespace DentalProcessors
     using DentalData;
     using DentalHelperLib;
 
-    using DentalProcessors.Models.Operations.Filling;
     using DentalConfig;
     using DentalProcessors.Models.Interface.Services;
     using static DentalData.Config;
-    using DentalProcessors.Models.Operations.Depth;
 
     /// <summary>
     /// Base mesh editor. Which mesh types it edits depends on the part the user started on.
