@@ -63,7 +63,39 @@ namespace DentalBaseDotNet
             Dispose(true);
             GC.SuppressFinalize(this);
         }
+
+        /// <summary>The render effect the object is drawn with (e.g. "IntersectionLine"), or null.</summary>
+        public string RenderEffect { get; private set; }
+
+        public System.Drawing.Color ColorDiffuse { get; set; }
+
+        public System.Drawing.Color ColorSpecular { get; set; }
+
+        public void SetRenderEffect(string effect)
+        {
+            RenderEffect = effect;
+        }
+
+        public void SetColorDiffuseAndSpecular(System.Drawing.Color color)
+        {
+            ColorDiffuse = color;
+            ColorSpecular = color;
+        }
+
         private readonly System.Collections.Generic.Dictionary<string, object> m_MeshData = new System.Collections.Generic.Dictionary<string, object>();
+
+        /// <summary>Stores a named number with the object's mesh data.</summary>
+        public void SetMeshData_Double(string name, double? value)
+        {
+            m_MeshData[name] = value;
+        }
+
+        /// <summary>The named number of the mesh data, or null when it was never set.</summary>
+        public double? GetMeshData_Double(string name)
+        {
+            object value;
+            return m_MeshData.TryGetValue(name, out value) ? value as double? : null;
+        }
 
         // Named values kept with the part's mesh (the host saves them with it); null removes one.
         private T? GetMeshData<T>(string key) where T : struct
@@ -147,6 +179,46 @@ namespace DentalBaseDotNet
         public AdditionalVertexDataFlags Backup_AdditionalVertexDataFlagsToStore { get; set; }
 
         /// <summary>The viewer that shows the object.</summary>
-        public Viewer Viewer { get; } = new Viewer();
+        public Viewer Viewer { get; set; } = new Viewer();
+
+        /// <summary>The object's origin in world coordinates; setting it moves the object there.</summary>
+        public Vec3 Location
+        {
+            get { return MatrixToWorld.Mult(Vec3.Zero); }
+            set { MatrixToWorld = Matrix4.Translation(value - Location) * MatrixToWorld; }
+        }
+
+        /// <summary>Releases the mesh; the object stays, empty.</summary>
+        public void ClearMesh()
+        {
+            SetMesh(null);
+        }
+
+        /// <summary>The mesh's vertices in world coordinates (MatrixToWorld applied).</summary>
+        public Vec3[] GetVerticesInWorld()
+        {
+            var result = new Vec3[VertexCount];
+            for (int i = 0; i < result.Length; i++)
+                result[i] = MatrixToWorld.Mult(m_Mesh->GetVertex(i));
+            return result;
+        }
+
+        /// <summary>Whether the object is shown in the viewer.</summary>
+        public bool IsAddedToViewer { get; set; }
+
+        /// <summary>The center of the mesh's bounding box, in world coordinates (through MatrixToWorld).</summary>
+        public Vec3 GetCenter()
+        {
+            if (m_Mesh == null || m_Mesh->VertexCount == 0)
+                return MatrixToWorld.Mult(Vec3.Zero);
+            Vec3 min = m_Mesh->GetVertex(0), max = min;
+            for (int i = 1; i < m_Mesh->VertexCount; i++)
+            {
+                Vec3 v = m_Mesh->GetVertex(i);
+                min = new Vec3(Math.Min(min.x, v.x), Math.Min(min.y, v.y), Math.Min(min.z, v.z));
+                max = new Vec3(Math.Max(max.x, v.x), Math.Max(max.y, v.y), Math.Max(max.z, v.z));
+            }
+            return MatrixToWorld.Mult((min + max) / 2);
+        }
     }
 }

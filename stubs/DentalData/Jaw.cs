@@ -56,6 +56,15 @@ namespace DentalData
             return AllParts.Where(p => types.Contains(p.PartType) && (upper == null || p.Teeth.Any(t => t.IsUpper == upper))).ToList();
         }
 
+        /// <summary>The implant planning data of the case, or null when the case has no implant planning.</summary>
+        public ImplantPlanningData ImplantPlanningData { get; set; }
+
+        /// <summary>The parts of the given types, of both jaws.</summary>
+        public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types)
+        {
+            return AllPartsOfType(types, null);
+        }
+
         public AntagonistType AntagonistType { get; set; }
 
         /// <summary>Raised by RaiseOnAntagonistTypeChanged after the antagonist type was changed.</summary>
@@ -74,12 +83,6 @@ namespace DentalData
         public List<ToothPart> AllPartsOfTypes(ToothPartType type)
         {
             return AllPartsOfType(type);
-        }
-
-        /// <summary>The parts of the given types, of both jaws.</summary>
-        public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types)
-        {
-            return AllPartsOfType(types, null);
         }
 
         public List<ToothPart> AllPartsOfTypes(ToothPartType type, bool? upper)
@@ -147,5 +150,11 @@ namespace DentalData
 
         /// <summary>The cut view of the case, or null when none is open.</summary>
         public CutViewController CutViewController { get; set; }
+
+        /// <summary>A full denture case of one arch only.</summary>
+        public bool IsSingleArchDentureCase { get; set; }
+
+        /// <summary>The scene file last loaded, or null.</summary>
+        public string LastSceneLoadedFileName { get; set; }
     }
 }

@@ -35,7 +35,7 @@ namespace DentalHelperLib
 
         public List<Tooth> ApplicableTeeth = new List<Tooth>();
 
-        public Exception ProcessorException;
+        public ToothProcessorException ProcessorException;
 
         private List<ToothBackup> m_UndoActionBackup;
 
@@ -87,24 +87,12 @@ namespace DentalHelperLib
 
         /// <summary>
         /// A tooth is applicable when its number is valid (or 0 is allowed), its reconstruction type
-        /// is required (if any is) and not forbidden, it holds a required part (if any is) and no
+        /// is required (if any is) and not forbidden, so is its implant type, it holds a required part (if any is) and no
         /// forbidden part.
         /// </summary>
         public virtual bool? IsApplicableTooth(Tooth t, List<Tooth> tryTeeth, ref int toothPriority)
         {
-            if (t.ToothNumber == 0 && !AllowZeroToothNumber)
-                return false;
-            ReconstructionTypeCollection required = GetRequiredReconstructionType();
-            if (required.Count > 0 && !required.Contains(t.ReconstructionType))
-                return false;
-            if (GetForbiddenReconstructionType().Contains(t.ReconstructionType))
-                return false;
-            ToothPartTypeCollection requiredParts = GetRequiredParts();
-            if (requiredParts.Count > 0 && t.GetPartByType(requiredParts) == null)
-                return false;
-            if (t.GetPartByType(GetForbiddenParts()) != null)
-                return false;
-            return true;
+            return IsApplicableToothByDefault(t);
         }
 
         public virtual List<Tooth> GetApplicableTeeth(List<Tooth> tryTeeth, ref int priority)
@@ -112,7 +100,8 @@ namespace DentalHelperLib
             var result = new List<Tooth>();
             foreach (Tooth t in tryTeeth)
             {
-                if (IsApplicableTooth(t, result, ref priority) == true)
+                bool? applicable = IsApplicableTooth(t, result, ref priority);
+                if (applicable == true || applicable == null && IsApplicableToothWhenTheProcessorDoesNotKnow(t))
                     result.Add(t);
             }
             return result;
@@ -154,7 +143,6 @@ namespace DentalHelperLib
                 return;
             DisposeUndoActionBackup();
             m_UndoActionBackup = ApplicableTeeth.Select(t => new ToothBackup(t)).ToList();
-            UndoActionBackup.StoreProcessorAppliedFlags(ApplicableTeeth.SelectMany(t => t.Parts));
         }
 
         /// <summary>Puts the applicable teeth's parts, types and meshes back as the backup holds them.</summary>
@@ -246,6 +234,37 @@ namespace DentalHelperLib
             }
         }
 
+        /// <summary>
+        /// The host's answer for a tooth the processor answers null for ("don't know"): the default
+        /// rule of IsApplicableTooth, and the tooth holds an input part when the processor names any.
+        /// </summary>
+        private bool IsApplicableToothWhenTheProcessorDoesNotKnow(Tooth t)
+        {
+            ToothPartTypeCollection input = GetInputParts();
+            return IsApplicableToothByDefault(t) && (input.Count == 0 || t.GetPartByType(input) != null);
+        }
+
+        /// <summary>The default rule of IsApplicableTooth.</summary>
+        private bool IsApplicableToothByDefault(Tooth t)
+        {
+            if (t.ToothNumber == 0 && !AllowZeroToothNumber)
+                return false;
+            ReconstructionTypeCollection required = GetRequiredReconstructionType();
+            if (required.Count > 0 && !required.Contains(t.ReconstructionType))
+                return false;
+            if (GetForbiddenReconstructionType().Contains(t.ReconstructionType))
+                return false;
+            ImplantTypeCollection requiredImplants = GetRequiredImplantTypes();
+            if ((requiredImplants.Count > 0 && !requiredImplants.Contains(t.ImplantType)) || GetForbiddenImplantTypes().Contains(t.ImplantType))
+                return false;
+            ToothPartTypeCollection requiredParts = GetRequiredParts();
+            if (requiredParts.Count > 0 && t.GetPartByType(requiredParts) == null)
+                return false;
+            if (t.GetPartByType(GetForbiddenParts()) != null)
+                return false;
+            return true;
+        }
+
         /// <summary>Where the user started the step (the part clicked), or null.</summary>
         public DentalBaseDotNet.ObjectPartInfo StartLocationInfo;
 
@@ -317,6 +336,27 @@ namespace DentalHelperLib
         /// <summary>Clears what the user marked with the brush on the step's parts; the stand-in draws no marks.</summary>
         public void MarkNone()
         {
+        }
+
+        /// <summary>The implant types a tooth must have (none: any).</summary>
+        public virtual ImplantTypeCollection GetRequiredImplantTypes()
+        {
+            return new ImplantTypeCollection();
+        }
+
+        /// <summary>The implant types a tooth must not have.</summary>
+        public virtual ImplantTypeCollection GetForbiddenImplantTypes()
+        {
+            return new ImplantTypeCollection();
+        }
+
+        /// <summary>Whether the step may work on several dies of one tooth at once.</summary>
+        public bool AllowMultiDie = true;
+
+        /// <summary>The licence question for a module: handed on to DongleChecks, which refuses.</summary>
+        public static bool DongleActivatorCheckSyncT(uint moduleId, uint flags)
+        {
+            return DongleChecks.DongleActivatorCheckSyncT((int)moduleId, (int)flags);
         }
     }
 }
