@@ -83,5 +83,22 @@ namespace DentalBaseDotNet
         {
             this = GetNormalized();
         }
+
+        /// <summary>The coordinate 0 (x), 1 (y) or 2 (z).</summary>
+        public double this[int index]
+        {
+            get { return index == 0 ? x : index == 1 ? y : index == 2 ? z : throw new IndexOutOfRangeException(); }
+            set
+            {
+                if (index == 0)
+                    x = value;
+                else if (index == 1)
+                    y = value;
+                else if (index == 2)
+                    z = value;
+                else
+                    throw new IndexOutOfRangeException();
+            }
+        }
     }
 }

@@ -27,5 +27,11 @@ namespace DentalBaseDotNet
             if (dispose)
                 obj.Dispose();
         }
+
+        /// <summary>A text label at the position (drawn nowhere; it keeps what it shows).</summary>
+        public TextObject AddTextMarker(Vec3 position, string text, double size, System.Drawing.Color color)
+        {
+            return new TextObject(position, text, size, color);
+        }
     }
 }

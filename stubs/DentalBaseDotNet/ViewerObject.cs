@@ -203,8 +203,8 @@ namespace DentalBaseDotNet
             return result;
         }
 
-        /// <summary>Whether the object is shown in the viewer.</summary>
-        public bool IsAddedToViewer { get; set; }
+        /// <summary>Whether the object is shown in the viewer (a tooth part answers from its scene).</summary>
+        public virtual bool IsAddedToViewer { get; set; }
 
         /// <summary>The center of the mesh's bounding box, in world coordinates (through MatrixToWorld).</summary>
         public Vec3 GetCenter()
@@ -219,6 +219,44 @@ namespace DentalBaseDotNet
                 max = new Vec3(Math.Max(max.x, v.x), Math.Max(max.y, v.y), Math.Max(max.z, v.z));
             }
             return MatrixToWorld.Mult((min + max) / 2);
+        }
+
+        private readonly System.Collections.Generic.Dictionary<int, Vertex> m_Vertices = new System.Collections.Generic.Dictionary<int, Vertex>();
+
+        /// <summary>The vertex of the mesh at the index, with the data the host keeps per vertex.</summary>
+        public Vertex GetVertexAt(int index)
+        {
+            Vertex vertex;
+            if (!m_Vertices.TryGetValue(index, out vertex))
+                m_Vertices[index] = vertex = new Vertex(this, index);
+            return vertex;
+        }
+
+        public DrawStyle3D DrawStyle3D { get; set; }
+
+        /// <summary>Set for helper objects that are not saved with the case.</summary>
+        public bool SerializationDisabled { get; set; }
+
+        public MouseColliderState IsMouseCollider { get; set; }
+
+        public bool Lighting { get; set; } = true;
+
+        /// <summary>The axis-aligned box around the mesh in world coordinates; around the origin of an object without mesh.</summary>
+        public unsafe ABox3 BoundingBox
+        {
+            get
+            {
+                if (m_Mesh == null || m_Mesh->VertexCount == 0)
+                    return new ABox3(Location, Location);
+                Vec3 min = new Vec3(double.MaxValue, double.MaxValue, double.MaxValue), max = -min;
+                for (int i = 0; i < m_Mesh->VertexCount; i++)
+                {
+                    Vec3 v = MatrixToWorld.Mult(m_Mesh->GetVertex(i));
+                    min = new Vec3(Math.Min(min.x, v.x), Math.Min(min.y, v.y), Math.Min(min.z, v.z));
+                    max = new Vec3(Math.Max(max.x, v.x), Math.Max(max.y, v.y), Math.Max(max.z, v.z));
+                }
+                return new ABox3(min, max);
+            }
         }
     }
 }

@@ -31,5 +31,35 @@ namespace DentalData
         public void CustomViewsTransformByMatrix(Matrix4 m)
         {
         }
+
+        /// <summary>A sphere marker (an octahedron of the radius about the center), added to the scene.</summary>
+        public unsafe ViewerObject AddSphereMarker(Vec3 center, double radius, System.Drawing.Color color, bool highlighted = false)
+        {
+            var marker = new ViewerObject { ColorDiffuse = color };
+            DentalBase.IMesh* mesh = DentalBase.IMesh.Create(6, 8);
+            Vec3[] corners = { Vec3.AxisX, -Vec3.AxisX, Vec3.AxisY, -Vec3.AxisY, Vec3.AxisZ, -Vec3.AxisZ };
+            for (int i = 0; i < 6; i++)
+                mesh->SetVertex(i, corners[i] * radius);
+            int[] triangles = { 0, 2, 4, 2, 1, 4, 1, 3, 4, 3, 0, 4, 2, 0, 5, 1, 2, 5, 3, 1, 5, 0, 3, 5 };
+            for (int i = 0; i < triangles.Length; i++)
+                mesh->Triangles[i] = triangles[i];
+            marker.SetMesh(mesh);
+            marker.MatrixToWorld = Matrix4.Translation(center);
+            AddObject(marker);
+            return marker;
+        }
+
+        /// <summary>An arrow marker from one point to the other, added to the scene.</summary>
+        public ArrowObject AddArrowMarker(Vec3 from, Vec3 to, System.Drawing.Color color)
+        {
+            var arrow = new ArrowObject(from, to) { ColorDiffuse = color };
+            AddObject(arrow);
+            return arrow;
+        }
+
+        /// <summary>Draws the scene at once; nothing is drawn here.</summary>
+        public void EnforceDrawNow()
+        {
+        }
     }
 }

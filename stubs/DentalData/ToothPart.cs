@@ -79,7 +79,7 @@ namespace DentalData
         }
 
         /// <summary>Whether the part is shown in the scene's viewer; setting it adds or removes it there.</summary>
-        public bool IsAddedToViewer
+        public override bool IsAddedToViewer
         {
             get { return Scene != null && Scene.ViewerObjects.Contains(this); }
             set

@@ -156,5 +156,8 @@ namespace DentalData
         public static ToothPartTypeCollection ScanDataOfJaw => Named("JawScan", "Jaw_Scan", "LowerScan", "UpperScan", "ScanDataOfJaw");
 
         public static ToothPartTypeCollection None => new ToothPartTypeCollection();
+
+        /// <summary>The point clouds measured on a model: measuring points and implant axis points.</summary>
+        public static ToothPartTypeCollection MeasuringPoints => new ToothPartTypeCollection(ToothPartType.Magnetpunkte, ToothPartType.ImplantAxis);
     }
 }

@@ -358,5 +358,11 @@ namespace DentalHelperLib
         {
             return DongleChecks.DongleActivatorCheckSyncT((int)moduleId, (int)flags);
         }
+
+        /// <summary>The first part of the tooth of an input type, or null.</summary>
+        public virtual ToothPart GetPartForInput(Tooth t)
+        {
+            return t.GetPartByType(GetInputParts());
+        }
     }
 }

@@ -132,5 +132,46 @@ namespace DentalProcessors.Tests
             tooth.AddPart(new ToothPart(ToothPartType.JawRegSrc, scene));
             Assert.DoesNotContain(bite, JawRegistrationProcessor.GetJawMatchData(scene.Jaw, true, null));
         }
+        [Fact]
+        public void P29_StartStopsMeasuringPointsAtTheLicence()
+        {
+            var (exit, output) = Start.Run("MeasuringPointsProcessor", Case("measuring"));
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 2 is not activated", output);
+        }
+
+        [Fact]
+        public void P29_MeasuringPointsTypeTheImplantAxisPoints()
+        {
+            Scene scene = Load("measuring");
+            ToothPart axis = Part(scene, ToothPartType.ImplantAxis);
+            axis.MatrixToWorld = Matrix4.Translation(new Vec3(0, 0, 100));
+            var processor = new MeasuringPointsProcessor { ApplicableTeeth = scene.Jaw.Teeth.ToList() };
+            processor.PrepareAction();
+            Assert.Equal(new[]
+            {
+                MeasuringPointType.RegistrationSphere, MeasuringPointType.RegistrationSphere, MeasuringPointType.RegistrationSphere,
+                MeasuringPointType.ImplantCenter, MeasuringPointType.ImplantAxisPoint, MeasuringPointType.ImplantCenter, MeasuringPointType.ImplantAxisPoint,
+            }, processor.MeasuringPoints.Select(p => p.Type).ToArray());
+            // Positions are in world coordinates; numbers shown start at 1.
+            Assert.Equal(108, processor.MeasuringPoints[4].Z);
+            Assert.Equal(5, processor.MeasuringPoints[4].IdPlusOne);
+            Assert.True(axis.GetMeshData_Matrix4("MeasuringPointsMatrixOnFileLoad").Value.isAlmostEqual(Matrix4.Identity));
+        }
+
+        [Fact]
+        public void P29_MeasuringPointsKeepRegistrationTargetsOnlyWhenPreparedAgain()
+        {
+            Scene scene = Load("measuring");
+            var processor = new MeasuringPointsProcessor { ApplicableTeeth = scene.Jaw.Teeth.ToList() };
+            processor.PrepareAction();
+            processor.MeasuringPoints[0].RegistrationTarget = new Vec3(1, 2, 3);
+            processor.PrepareAction();
+            Assert.Equal(2, processor.MeasuringPoints[0].RegistrationTarget.y);
+
+            var fresh = new MeasuringPointsProcessor { ApplicableTeeth = scene.Jaw.Teeth.ToList() };
+            fresh.PrepareAction();
+            Assert.True(fresh.MeasuringPoints[0].RegistrationTarget.isNaN_Or_Infinity);
+        }
     }
 }

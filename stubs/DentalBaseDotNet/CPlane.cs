@@ -1,0 +1,24 @@
+// Stand-in for the CAD host's plane (DentalBaseDotNet.CPlane); not the host's code.
+namespace DentalBaseDotNet
+{
+    public struct CPlane
+    {
+        /// <summary>The plane with the normal through the point.</summary>
+        public CPlane(Vec3 normal, Vec3 point)
+        {
+            Normal = normal.GetNormalized();
+            Point = point;
+        }
+
+        public Vec3 Normal { get; }
+
+        public Vec3 Point { get; }
+
+        /// <summary>The point moved along the normal onto the plane.</summary>
+        public Vec3 projectPoint(Vec3 p)
+        {
+            Vec3 d = p - Point;
+            return p - Normal * (d.x * Normal.x + d.y * Normal.y + d.z * Normal.z);
+        }
+    }
+}

@@ -1,0 +1,26 @@
+// Stand-in for the CAD host's vertex of a viewer object's mesh (DentalBaseDotNet.Vertex); not the
+// host's code. Its position is the mesh's; the data the host keeps per vertex (surface type,
+// texture coordinate, deformation vector) is kept here.
+namespace DentalBaseDotNet
+{
+    public class Vertex
+    {
+        private readonly ViewerObject m_Owner;
+        private readonly int m_Index;
+
+        internal Vertex(ViewerObject owner, int index)
+        {
+            m_Owner = owner;
+            m_Index = index;
+        }
+
+        /// <summary>The position in the object's own coordinates.</summary>
+        public unsafe Vec3 Position => m_Owner.GetMesh()->GetVertex(m_Index);
+
+        public SurfaceType SurfaceType { get; set; }
+
+        public Vec3 TextureCoord { get; set; }
+
+        public Vec3 DeformationVector { get; set; }
+    }
+}

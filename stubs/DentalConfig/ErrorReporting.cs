@@ -1,0 +1,14 @@
+// Stand-in for the CAD host's error reporting (DentalConfig.ErrorReporting); not the host's code.
+// The host sends the report; here it is printed.
+using System;
+
+namespace DentalConfig
+{
+    public static class ErrorReporting
+    {
+        public static void HandleException(Exception e)
+        {
+            Console.Error.WriteLine("Error report: " + e);
+        }
+    }
+}
