@@ -109,6 +109,7 @@ namespace ProcessorHost
                 foreach (Tooth t in processor.ApplicableTeeth.ToList())
                     processor.FinalizeActionForTooth(t);
                 processor.FinalizeAction();
+                processor.MarkProcessorUsed();
                 RunHostPart(processor, jaw, outDir, output);
                 if (undo)
                 {

@@ -23,5 +23,8 @@ namespace DentalData
         /// <summary>Teeth that are missing or carry no reconstruction.</summary>
         public static ReconstructionTypeCollection TeethMissingOrWithoutReconstruction => new ReconstructionTypeCollection(
             ReconstructionType.None, ReconstructionType.Missing, ReconstructionType.MissingTooth, ReconstructionType.AlreadyExtracted);
+
+        /// <summary>Every reconstruction type.</summary>
+        public static ReconstructionTypeCollection All => new ReconstructionTypeCollection(((ReconstructionType[])System.Enum.GetValues(typeof(ReconstructionType))).Distinct().ToArray());
     }
 }

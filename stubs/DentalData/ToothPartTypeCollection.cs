@@ -159,5 +159,8 @@ namespace DentalData
 
         /// <summary>The point clouds measured on a model: measuring points and implant axis points.</summary>
         public static ToothPartTypeCollection MeasuringPoints => new ToothPartTypeCollection(ToothPartType.Magnetpunkte, ToothPartType.ImplantAxis);
+
+        /// <summary>What the model builder made: its results, built models and base structures.</summary>
+        public static ToothPartTypeCollection ModelBuilderResults => Named("ModelBuilderResult", "ModelBuilderModel", "ModelBuilderBase");
     }
 }

@@ -364,5 +364,12 @@ namespace DentalHelperLib
         {
             return t.GetPartByType(GetInputParts());
         }
+
+        /// <summary>What the host does when the step is accepted: the parts to modify are marked as worked on by this processor.</summary>
+        public virtual void MarkProcessorUsed()
+        {
+            foreach (ToothPart part in GetAllPartsToModify(false))
+                part.SetProcessorsUsed(GetType());
+        }
     }
 }

@@ -173,5 +173,16 @@ namespace DentalProcessors.Tests
             fresh.PrepareAction();
             Assert.True(fresh.MeasuringPoints[0].RegistrationTarget.isNaN_Or_Infinity);
         }
+        [Fact]
+        public void P27_ModelFinishedBeforeDesignTagsTheModelBuilderResults()
+        {
+            Scene scene = Load("registration");
+            Tooth tooth = scene.Jaw.Teeth.Single(t => t.ToothNumber == 36);
+            Assert.False(ModelFinishedBeforeDesignProcessor.ModelBuilderFinishedBeforeDesignWasUsed(scene.Jaw));
+            tooth.AddPart(new ToothPart(ToothPartType.ModelBuilderModel, scene));
+            var processor = new ModelFinishedBeforeDesignProcessor { ApplicableTeeth = new List<Tooth> { tooth } };
+            processor.MarkProcessorUsed();
+            Assert.True(ModelFinishedBeforeDesignProcessor.ModelBuilderFinishedBeforeDesignWasUsed(scene.Jaw));
+        }
     }
 }
