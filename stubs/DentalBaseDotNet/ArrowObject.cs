@@ -23,5 +23,16 @@ namespace DentalBaseDotNet
 
         /// <summary>Radius of the body over its length.</summary>
         public double BodyRadiusToLengthRatio { get; set; }
+
+        public ArrowObject(Vec3 from, Vec3 to)
+        {
+            From = from;
+            To = to;
+            MatrixToWorld = Matrix4.Translation(from);
+        }
+
+        public Vec3 From { get; }
+
+        public Vec3 To { get; }
     }
 }

@@ -5,5 +5,9 @@ namespace DentalBaseDotNet
     {
         None,
         UseMesh,
+
+        Auto,
+
+        MouseNoCollider,
     }
 }

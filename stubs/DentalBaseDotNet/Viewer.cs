@@ -37,5 +37,11 @@ namespace DentalBaseDotNet
         public void EnforceDrawNow()
         {
         }
+
+        /// <summary>A text label at the position (drawn nowhere; it keeps what it shows).</summary>
+        public TextObject AddTextMarker(Vec3 position, string text, double size, System.Drawing.Color color)
+        {
+            return new TextObject(position, text, size, color);
+        }
     }
 }

@@ -87,19 +87,6 @@ namespace DentalData
             FileName = fileName;
         }
 
-        /// <summary>Whether the part is shown in the scene's viewer; setting it adds or removes it there.</summary>
-        public bool IsAddedToViewer
-        {
-            get { return Scene != null && Scene.ViewerObjects.Contains(this); }
-            set
-            {
-                if (value)
-                    Scene?.AddObject(this);
-                else
-                    Scene?.RemoveObject(this);
-            }
-        }
-
         public bool FlatShadingOnly { get; set; }
 
         /// <summary>Whether a processor of the type has worked on this part.</summary>
@@ -247,5 +234,18 @@ namespace DentalData
 
         /// <summary>The numbers of the teeth that hold the part, e.g. "11, 12".</summary>
         public string ToothNumberString => string.Join(", ", Teeth.ConvertAll(t => t.ToothNumberForDisplay));
+
+        /// <summary>Whether the part is shown in the scene's viewer; setting it adds or removes it there.</summary>
+        public override bool IsAddedToViewer
+        {
+            get { return Scene != null && Scene.ViewerObjects.Contains(this); }
+            set
+            {
+                if (value)
+                    Scene?.AddObject(this);
+                else
+                    Scene?.RemoveObject(this);
+            }
+        }
     }
 }

@@ -174,5 +174,11 @@ namespace DentalData
 
         /// <summary>The parts of a restoration: crowns, pontics, inlays, onlays, veneers, anatomic and reduced shapes.</summary>
         public static ToothPartTypeCollection Reconstructions => Named("Crown", "Pontic", "Inlay", "Onlay", "Veneer", "Anatomic", "Reduced");
+
+        /// <summary>The point clouds measured on a model: measuring points and implant axis points.</summary>
+        public static ToothPartTypeCollection MeasuringPoints => new ToothPartTypeCollection(ToothPartType.Magnetpunkte, ToothPartType.ImplantAxis);
+
+        /// <summary>What the model builder made: its results, built models and base structures.</summary>
+        public static ToothPartTypeCollection ModelBuilderResults => Named("ModelBuilderResult", "ModelBuilderModel", "ModelBuilderBase");
     }
 }
