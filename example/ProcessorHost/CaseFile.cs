@@ -4,9 +4,10 @@
 //   setting <ApplicationSettings name> <value>
 //   tooth <number> <ReconstructionType> [<ImplantType>]   (a tooth with an implant type gets an implant configuration)
 //   param <ConstructionParam> <value>
+//   implant <ImplantConfig property> <value>
 //   part <ToothPartType> <mesh.obj> [<number of another tooth that shares the part> ...]
 //
-// A param or part belongs to the tooth line above it. Blank lines and lines starting with # are skipped.
+// A param, implant or part line belongs to the tooth line above it. Blank lines and lines starting with # are skipped.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -57,6 +58,11 @@ namespace ProcessorHost
                                 throw new FormatException("a param needs a tooth line above it");
                             tooth.SetConstructionParam(Parse<ConstructionParam>(f[1]), double.Parse(f[2], CultureInfo.InvariantCulture));
                             break;
+                        case "implant":
+                            if (tooth?.ImplantConfig == null)
+                                throw new FormatException("an implant line needs a tooth with an implant type above it");
+                            SetProperty(tooth.ImplantConfig, f[1], f[2]);
+                            break;
                         case "part":
                             if (tooth == null)
                                 throw new FormatException("a part needs a tooth line above it");
@@ -94,6 +100,15 @@ namespace ProcessorHost
             if (property == null)
                 throw new FormatException($"no setting '{name}'");
             property.SetValue(null, Convert.ChangeType(value, property.PropertyType, CultureInfo.InvariantCulture));
+        }
+
+        private static void SetProperty(object target, string name, string value)
+        {
+            var property = target.GetType().GetProperty(name);
+            if (property == null)
+                throw new FormatException($"no property '{name}'");
+            Type type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
+            property.SetValue(target, Convert.ChangeType(value, type, CultureInfo.InvariantCulture));
         }
 
         /// <summary>Reads the part's OBJ file (v and f lines; faces are split into triangles).</summary>

@@ -6,7 +6,8 @@
 // processor's own DongleModuleCheckDirect, else its m_DongleModuleID against the activated licence
 // modules), finds the applicable teeth, calls PrepareAction, FinalizeActionForTooth for each
 // applicable tooth and FinalizeAction (and UndoAction with --undo), and prints the teeth's parts
-// afterwards. A service factory is created by its class name too and asked for each service.
+// afterwards. A service factory is created by its class name too and asked for each service; a
+// service of DentalProcessors.Service is handed the teeth.
 // Exit codes: 0 done, 1 the processor failed, 2 wrong call or case, 3 licence refused.
 using System;
 using System.Collections.Generic;
@@ -67,15 +68,17 @@ namespace ProcessorHost
             }
             if (instance is IDentalServiceFactory factory)
                 return RunServiceFactory(factory, output);
+            if (type.Namespace == "DentalProcessors.Service")
+                return RunToothService(instance, scene, output);
             output.WriteLine($"{type.FullName} is no processor or service factory.");
             return 2;
         }
 
-        /// <summary>Finds the class as the host does: by its full name, else in the processors' namespace.</summary>
+        /// <summary>Finds the class as the host does: by its full name, else in the processors' (or their services') namespace.</summary>
         public static Type FindType(string name)
         {
             Assembly processors = typeof(SaveSceneProcessor).Assembly;
-            return processors.GetType(name) ?? processors.GetType("DentalProcessors." + name);
+            return processors.GetType(name) ?? processors.GetType("DentalProcessors." + name) ?? processors.GetType("DentalProcessors.Service." + name);
         }
 
         private static int RunProcessor(IProcessor processor, Scene scene, bool undo, string outDir, TextWriter output)
@@ -161,6 +164,42 @@ namespace ProcessorHost
                 }
             }
             (factory as IDisposable)?.Dispose();
+            return 0;
+        }
+
+        /// <summary>
+        /// A service that processors hand the teeth on to: each of its own public methods that takes a
+        /// tooth (called for every tooth) or the list of teeth first is called, the other arguments
+        /// left at their defaults; the teeth's parts are printed afterwards.
+        /// </summary>
+        private static int RunToothService(object service, Scene scene, TextWriter output)
+        {
+            output.WriteLine($"Service {service.GetType().FullName} on case {scene.Jaw.ProjectName}");
+            string before = Describe(scene.Jaw);
+            foreach (MethodInfo method in service.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
+            {
+                ParameterInfo[] parameters = method.GetParameters();
+                if (parameters.Length == 0 || (parameters[0].ParameterType != typeof(Tooth) && parameters[0].ParameterType != typeof(List<Tooth>)))
+                    continue;
+                object[] args = parameters.Select(p => p.ParameterType.IsValueType && Nullable.GetUnderlyingType(p.ParameterType) == null ? Activator.CreateInstance(p.ParameterType) : null).ToArray();
+                try
+                {
+                    foreach (object teeth in parameters[0].ParameterType == typeof(Tooth) ? scene.Jaw.Teeth.Cast<object>() : new object[] { scene.Jaw.Teeth.ToList() })
+                    {
+                        args[0] = teeth;
+                        method.Invoke(service, args);
+                    }
+                    output.WriteLine($"{method.Name}: done");
+                }
+                catch (TargetInvocationException e)
+                {
+                    output.WriteLine($"{method.Name}: {e.InnerException.GetType().Name}: {e.InnerException.Message}");
+                    return 1;
+                }
+            }
+            string after = Describe(scene.Jaw);
+            output.WriteLine(after);
+            output.WriteLine(before == after ? "Nothing changed." : "Changed.");
             return 0;
         }
 

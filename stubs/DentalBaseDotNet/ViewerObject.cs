@@ -85,5 +85,35 @@ namespace DentalBaseDotNet
                 result[i] = MatrixToWorld.Mult(m_Mesh->GetVertex(i));
             return result;
         }
+
+        /// <summary>
+        /// Colours the object by its distances to the other object (nothing is drawn here) and
+        /// returns the mean distance of its vertices to the nearest vertex of the other, each at most
+        /// maxDist; NaN when either has no vertices.
+        /// </summary>
+        public static double VisualizeDistancesWithFalseColorsInTexture(ViewerObject visualize, ViewerObject distanceTo, int textureID, double maxDist)
+        {
+            Vec3[] from = visualize.GetVerticesInWorld(), to = distanceTo.GetVerticesInWorld();
+            if (from.Length == 0 || to.Length == 0)
+                return double.NaN;
+            double sum = 0;
+            foreach (Vec3 p in from)
+            {
+                double nearest = maxDist;
+                foreach (Vec3 q in to)
+                    nearest = Math.Min(nearest, p.distanceTo(q));
+                sum += nearest;
+            }
+            return sum / from.Length;
+        }
+
+        /// <summary>Whether the object is shown in the viewer (kept, nothing is drawn).</summary>
+        public bool IsAddedToViewer { get; set; }
+
+        /// <summary>After how many milliseconds the viewer takes the object away again; 0 or less: never.</summary>
+        public int NumberOfMillisecondsUntilObjectIsRemovedFromViewer { get; set; }
+
+        /// <summary>The viewer that shows the object.</summary>
+        public Viewer Viewer { get; set; }
     }
 }

@@ -12,5 +12,20 @@ namespace DentalData
 
         /// <summary>Whether the chosen abutment is milled from a premilled blank.</summary>
         public bool SelectedContainsPremill { get; set; }
+
+        /// <summary>The library entry chosen (the innermost one of a nested choice); null when none is.</summary>
+        public IImplantLibraryEntry SelectedLibraryEntry { get; set; }
+
+        /// <summary>Chooses the entry (with its nested choices, which the stand-in's entries do not have).</summary>
+        public void SetSelectedRecursive(IImplantLibraryEntry entry)
+        {
+            SelectedLibraryEntry = entry;
+        }
+
+        /// <summary>The implant type chosen (the library level above the entry); null when none is.</summary>
+        public IImplantLibraryEntry SelectedType { get; set; }
+
+        /// <summary>The implant subtype chosen; null when none is.</summary>
+        public IImplantLibraryEntry SelectedSubtype { get; set; }
     }
 }

@@ -115,5 +115,16 @@ namespace DentalData
 
         /// <summary>Set when the tooth's screw channel is defined by hand instead of from the implant library.</summary>
         public bool ImplantTypeForManualScrewChannelDefinition { get; set; }
+
+        /// <summary>A permanent tooth's FDI number: quadrant 1 to 4, position 1 to 8.</summary>
+        public bool HasValidToothNumber => ToothNumber / 10 >= 1 && ToothNumber / 10 <= 4 && ToothNumber % 10 >= 1 && ToothNumber % 10 <= 8;
+
+        public List<ToothPart> GetPartsOfTypes(ToothPartTypeCollection types)
+        {
+            return GetAllPartsByType(types);
+        }
+
+        /// <summary>FDI quadrants 3 and 4 are lower, 1 and 2 upper; null for tooth 0.</summary>
+        public bool? IsLower => IsUpper.HasValue ? !IsUpper.Value : (bool?)null;
     }
 }

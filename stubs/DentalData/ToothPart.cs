@@ -105,19 +105,127 @@ namespace DentalData
 
         public void SetMeshData_Double(string key, double? value) => SetMeshData(key, value);
 
-        public DentalBaseDotNet.Vec3? GetMeshData_Direction(string key, bool inWorldCoordinates) => GetMeshData<DentalBaseDotNet.Vec3>(key);
+        // Directions and points are kept in the mesh's coordinates, so that they move with the mesh.
+        private sealed class MeshDirection
+        {
+            public DentalBaseDotNet.Vec3 Value;
+        }
+
+        private sealed class MeshPoint
+        {
+            public DentalBaseDotNet.Vec3 Value;
+        }
+
+        public DentalBaseDotNet.Vec3? GetMeshData_Direction(string key, bool inWorldCoordinates)
+        {
+            object value;
+            if (!m_MeshData.TryGetValue(key, out value) || !(value is MeshDirection))
+                return null;
+            DentalBaseDotNet.Vec3 d = ((MeshDirection)value).Value;
+            return inWorldCoordinates ? MatrixToWorld.MultDirMatrix(d) : d;
+        }
 
         public void SetMeshData_Direction(string key, DentalBaseDotNet.Vec3? value, bool inWorldCoordinates, bool normalize)
         {
-            SetMeshData(key, normalize && value.HasValue ? value.Value.GetNormalized() : value);
+            if (!value.HasValue)
+            {
+                m_MeshData.Remove(key);
+                return;
+            }
+            DentalBaseDotNet.Vec3 d = normalize ? value.Value.GetNormalized() : value.Value;
+            m_MeshData[key] = new MeshDirection { Value = inWorldCoordinates ? MatrixToWorld.Inverse().MultDirMatrix(d) : d };
         }
 
-        public DentalBaseDotNet.Vec3? GetMeshData_Point(string key, bool inWorldCoordinates) => GetMeshData<DentalBaseDotNet.Vec3>(key);
+        public DentalBaseDotNet.Vec3? GetMeshData_Point(string key, bool inWorldCoordinates)
+        {
+            object value;
+            if (!m_MeshData.TryGetValue(key, out value) || !(value is MeshPoint))
+                return null;
+            DentalBaseDotNet.Vec3 p = ((MeshPoint)value).Value;
+            return inWorldCoordinates ? MatrixToWorld.Mult(p) : p;
+        }
 
-        public void SetMeshData_Point(string key, DentalBaseDotNet.Vec3? value, bool inWorldCoordinates) => SetMeshData(key, value);
+        public void SetMeshData_Point(string key, DentalBaseDotNet.Vec3? value, bool inWorldCoordinates)
+        {
+            if (!value.HasValue)
+                m_MeshData.Remove(key);
+            else
+                m_MeshData[key] = new MeshPoint { Value = inWorldCoordinates ? MatrixToWorld.Inverse().Mult(value.Value) : value.Value };
+        }
 
         public DentalBaseDotNet.Matrix4? GetMeshData_Matrix4(string key) => GetMeshData<DentalBaseDotNet.Matrix4>(key);
 
         public void SetMeshData_Matrix4(string key, DentalBaseDotNet.Matrix4? value) => SetMeshData(key, value);
+
+        /// <summary>As ApplyTransformationToMesh: the jaw has no matrix of its own here.</summary>
+        public unsafe void ApplyTransformationToMeshUsingJawMatrix()
+        {
+            ApplyTransformationToMesh();
+        }
+
+        /// <summary>Moves the mesh's vertices, and the directions and points kept with it, to where the part's matrix puts them, and resets the matrix.</summary>
+        public unsafe void ApplyTransformationToMesh()
+        {
+            DentalBaseDotNet.Matrix4 m = MatrixToWorld;
+            // The part stays where it is in the world, and so does its occlusal axis.
+            m_AxisOcclusal = AxisOcclusal;
+            if (GetMesh() != null)
+                DentalBase.IMesh.Transform(GetMesh(), m);
+            foreach (object value in m_MeshData.Values)
+            {
+                if (value is MeshDirection)
+                    ((MeshDirection)value).Value = m.MultDirMatrix(((MeshDirection)value).Value);
+                else if (value is MeshPoint)
+                    ((MeshPoint)value).Value = m.Mult(((MeshPoint)value).Value);
+            }
+            MatrixToWorld = DentalBaseDotNet.Matrix4.Identity;
+        }
+
+        /// <summary>
+        /// Appends the source's mesh to this part's mesh: its vertices go where they are in the world
+        /// (inWorldCoordinates, else as the source holds them), into this part's coordinates. The
+        /// feature labels name vertices to leave out; the meshes hold no labels here.
+        /// </summary>
+        public unsafe void CopyIntoMesh(ToothPart source, bool inWorldCoordinates, DentalBaseDotNet.FeatureLabel includeLabels, DentalBaseDotNet.FeatureLabel excludeLabels)
+        {
+            DentalBase.IMesh* add = source.GetMesh();
+            if (add == null)
+                return;
+            DentalBase.IMesh* own = GetMesh();
+            int vertices = own == null ? 0 : own->VertexCount, triangles = own == null ? 0 : own->TriangleCount;
+            DentalBase.IMesh* merged = DentalBase.IMesh.Create(vertices + add->VertexCount, triangles + add->TriangleCount);
+            DentalBaseDotNet.Matrix4 toHere = MatrixToWorld.Inverse() * (inWorldCoordinates ? source.MatrixToWorld : DentalBaseDotNet.Matrix4.Identity);
+            for (int i = 0; i < vertices; i++)
+                merged->SetVertex(i, own->GetVertex(i));
+            for (int i = 0; i < 3 * triangles; i++)
+                merged->Triangles[i] = own->Triangles[i];
+            for (int i = 0; i < add->VertexCount; i++)
+                merged->SetVertex(vertices + i, toHere.Mult(add->GetVertex(i)));
+            for (int i = 0; i < 3 * add->TriangleCount; i++)
+                merged->Triangles[3 * triangles + i] = vertices + add->Triangles[i];
+            SetMesh(merged);
+        }
+
+        /// <summary>The vertex nearest to the point (world coordinates) within the distance, or null. Labels and normal do not narrow the search here.</summary>
+        public DentalBaseDotNet.ObjectPartInfo findNearestPoint(DentalBaseDotNet.Vec3 pos, float maxDistance, DentalBaseDotNet.FeatureLabel includeLabels, DentalBaseDotNet.FeatureLabel excludeLabels, DentalBaseDotNet.Vec3 normal)
+        {
+            DentalBaseDotNet.Vec3[] vertices = GetVerticesInWorld();
+            int nearest = -1;
+            for (int i = 0; i < vertices.Length; i++)
+                if (vertices[i].distanceTo(pos) <= maxDistance && (nearest < 0 || vertices[i].distanceTo(pos) < vertices[nearest].distanceTo(pos)))
+                    nearest = i;
+            if (nearest < 0)
+                return null;
+            return new DentalBaseDotNet.ObjectPartInfo(this) { VertexID = nearest, Vertex = new DentalBaseDotNet.Vertex { Position = vertices[nearest] } };
+        }
+
+        /// <summary>The part's mesial axis; NaN until set.</summary>
+        public DentalBaseDotNet.Vec3 AxisMesial { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>Removes the named value kept with the mesh.</summary>
+        public void ClearMeshData(string key)
+        {
+            m_MeshData.Remove(key);
+        }
     }
 }

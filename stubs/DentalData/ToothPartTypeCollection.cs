@@ -72,5 +72,27 @@ namespace DentalData
 
         /// <summary>Every part type.</summary>
         public static ToothPartTypeCollection All => new ToothPartTypeCollection(Enum.GetValues(typeof(ToothPartType)).Cast<ToothPartType>().Distinct());
+
+        /// <summary>The parts an implant library entry brings: abutment support and its static view, screw channel, implant and screw.</summary>
+        public static ToothPartTypeCollection ImplantPartsToLoadFromLibrary => new ToothPartTypeCollection(ToothPartType.AbutmentSupport, ToothPartType.AbutmentStaticView, ToothPartType.ScrewChannel, ToothPartType.Implant, ToothPartType.ImplantScrew);
+
+        /// <summary>The display helpers that move with an implant: its axis, centre line and label.</summary>
+        public static ToothPartTypeCollection ImplantDecorators => new ToothPartTypeCollection(ToothPartType.ImplantAxis, ToothPartType.ImplantCenterLine, ToothPartType.ImplantLabel);
+
+        public static ToothPartTypeCollection Unsegmented => Named("Unsegmented");
+
+        public static ToothPartTypeCollection AbutmentParts => Named("Abutment");
+
+        /// <summary>The collection holding just the type.</summary>
+        public static explicit operator ToothPartTypeCollection(ToothPartType type)
+        {
+            return new ToothPartTypeCollection(type);
+        }
+
+        /// <summary>The types of both collections.</summary>
+        public ToothPartTypeCollection(ToothPartTypeCollection first, ToothPartTypeCollection second)
+            : base(first.Concat(second))
+        {
+        }
     }
 }

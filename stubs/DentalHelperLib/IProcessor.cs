@@ -115,7 +115,8 @@ namespace DentalHelperLib
             var result = new List<Tooth>();
             foreach (Tooth t in tryTeeth)
             {
-                if (IsApplicableTooth(t, result, ref priority) == true)
+                // Null is no objection: the tooth is applicable unless a rule says false.
+                if (IsApplicableTooth(t, result, ref priority) != false)
                     result.Add(t);
             }
             return result;
@@ -258,6 +259,31 @@ namespace DentalHelperLib
         public virtual ImplantTypeCollection GetForbiddenImplantTypes()
         {
             return new ImplantTypeCollection();
+        }
+
+        /// <summary>Whether other components (in the background) may add parts while this step runs.</summary>
+        public bool AddingPartsByOtherBackgroundComponentsIsAllowed = true;
+
+        /// <summary>The wizard offers the step only at high priority or when exactly one tooth is applicable.</summary>
+        public bool ShowOnlyIfHighPriorityOrExactlyOneToothIsApplicable;
+
+        /// <summary>The tooth's parts of the input types (the flag asks the host to report when there are none).</summary>
+        public List<ToothPart> GetAllPartsForInput(Tooth t, bool showErrorMessageWhenFails)
+        {
+            return t.GetAllPartsByType(GetInputParts());
+        }
+
+        /// <summary>Logs that the step is being prepared (to the trace).</summary>
+        public void LogPrepareActionCall()
+        {
+            System.Diagnostics.Trace.WriteLine(GetType().Name + ".PrepareAction");
+        }
+
+        /// <summary>The parts of the modified types on the applicable teeth, each once.</summary>
+        public virtual List<ToothPart> GetAllPartsToModify(bool showErrorMessageWhenFails)
+        {
+            ToothPartTypeCollection types = GetModifiedParts();
+            return ApplicableTeeth.SelectMany(t => t.GetAllPartsByType(types)).Distinct().ToList();
         }
     }
 }

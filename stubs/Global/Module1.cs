@@ -71,4 +71,11 @@ public static unsafe class Module1
     {
         OnDongleCheckFailed();
     }
+
+    public static int wxy;
+
+    public static bool DongleActivatorCheckSyncT(int moduleId, long flags)
+    {
+        return DongleActivatorCheckSyncT(moduleId, (int)flags);
+    }
 }

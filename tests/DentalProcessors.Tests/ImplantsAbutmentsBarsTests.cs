@@ -149,5 +149,59 @@ namespace DentalProcessors.Tests
             Assert.Equal(1.0, RadiusAt(socket, 1.5), 6);
             Assert.Equal(RetVal.INVALID_PARAMS, AbutmentBottomProcessor.BlockOutAbutmentTop(socket, Vec3.NaN, true, false, null));
         }
+
+        [Fact]
+        public void P15_ImplantReferenceKeepsTheAxesOfTheMovedReferenceAndMarksItPlaced()
+        {
+            Assert.Equal(3, Start.Run("ImplantReferenceProcessor", AbutmentCase).Exit);
+
+            var scene = ProcessorHost.CaseFile.Load(AbutmentCase);
+            using (var processor = new ImplantReferenceProcessor())
+            {
+                // Behind the licence (which forbids every part here), the host hands over the tooth.
+                int priority = 0;
+                Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+                processor.ApplicableTeeth.Add(scene.Jaw.Teeth.Single(t => t.ToothNumber == 35));
+                ToothPart reference = processor.ApplicableTeeth[0][ToothPartType.MESHCONNECTION];
+                processor.PrepareAction();
+                // The user turns the reference a quarter turn about x.
+                reference.MatrixToWorld = Matrix4.Rotation(Vec3.AxisX, Math.PI / 2);
+                processor.FinalizeAction();
+                Assert.Equal(0.0, reference.AxisOcclusal.distanceTo(new Vec3(0, -1, 0)), 9);
+                Assert.Equal(0.0, reference.MatrixToWorld.Mult(new Vec3(1, 2, 3)).distanceTo(new Vec3(1, 2, 3)), 9);
+                Assert.Null(reference.GetMeshData_Direction("OcclusalDirection", true));
+
+                Assert.True(reference.GetProcessorsUsed(typeof(ImplantReferenceProcessor)));
+            }
+        }
+
+        [Fact]
+        public void P16_ScrewChannelServiceShowsTheDefaultChannelOfAnImplantThatWantsAnAngle()
+        {
+            var (exit, output) = Start.Run("AbutmentScrewChannelVisualisationService", AbutmentCase);
+            Assert.Equal(0, exit);
+            Assert.Contains("ScrewChannel: 50 vertices, 96 triangles", output);
+
+            // Without a wanted angle and with a straight channel nothing is shown.
+            Tooth t = LoadTooth(AbutmentCase, 36);
+            t.ImplantConfig.SelectedAxisScrewChannelMinUserAngle = null;
+            new Service.AbutmentScrewChannelVisualisationService().DisplayDefaultScrewChannelIfAngulated(t);
+            Assert.Null(t[ToothPartType.ScrewChannel]);
+        }
+
+        [Fact]
+        public unsafe void P23_PillarWindowRotationStaysWithinItsSymmetricRange()
+        {
+            var editObject = new DentalConstruction.RotationPillarWindowEditObject();
+            using (var edit = new RotationPillarWindowEditInterface { _rotationPillarWindowEditObject = &editObject })
+            {
+                edit.setAngleFromRotationPillarWindowEditObject(45);
+                Assert.Equal(45, editObject.AngleEdit.Angle);
+                edit.setMaxAngle(30);
+                Assert.Equal(30, editObject.AngleEdit.Angle);
+                edit.setAngleFromRotationPillarWindowEditObject(-50);
+                Assert.Equal(-30, editObject.AngleEdit.Angle);
+            }
+        }
     }
 }

@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using DentalBaseDotNet;
 using DentalData;
 using DentalConfig;
-using DentalNesting;
 using DentalServices;
 using DentalHelperLib;
 using DentalProcessors.Models.Interface;

@@ -9,12 +9,12 @@ namespace DentalProcessors.Service
   {
     public virtual void DisplayDefaultScrewChannelIfAngulated(Tooth currentTooth)
     {
-      // Acts only when angled screw channels are allowed and the big screw geometry exists. The
-      // small geometry is always removed first.
+      // Acts only when angled screw channels are allowed and the abutment support exists. The
+      // screw channel is always removed first.
       if (Config.ApplicationSettings.ImplantLibraryAllowScrewChannelAngles &&
-          currentTooth[ToothPartType.ScrewBigGeometry] != null)
+          currentTooth[ToothPartType.AbutmentSupport] != null)
       {
-        currentTooth.RemovePartByType(ToothPartType.ScrewSmallGeometry);
+        currentTooth.RemovePartByType(ToothPartType.ScrewChannel);
 
         // A null minimum user angle counts as unset, and exactly 0.0 counts as not angled.
         if (AbutmentBottomProcessor.HasAngulatedScrewChannel(currentTooth) ||
@@ -23,11 +23,10 @@ namespace DentalProcessors.Service
         {
           if (AbutmentBottomProcessor.SetScrewChannelDirectionToDefault(currentTooth))
           {
-            // Reads the small screw geometry again, so it relies on the default reset having
-            // recreated the part removed above.
-            var scrocchDir = currentTooth[ToothPartType.ScrewSmallGeometry].AxisOcclusal;
+            // Reads the screw channel that the default reset made anew.
+            var scrocchDir = currentTooth[ToothPartType.ScrewChannel].AxisOcclusal;
 
-            currentTooth[ToothPartType.ScrewBigGeometry].SetMeshData_Direction(
+            currentTooth[ToothPartType.AbutmentSupport].SetMeshData_Direction(
               "ScrewChannelDirectionSetFromCode", scrocchDir, true, true);
           }
         }

@@ -1,0 +1,28 @@
+// Stand-in for the CAD host's editable viewer object (DentalBaseDotNet.BasicEditInterface); not the host's code.
+// Holds the native edit object (Object3D) that its subclasses read and write; draws nothing.
+namespace DentalBaseDotNet
+{
+    public unsafe class BasicEditInterface : ViewerObject
+    {
+        private void* m_Object3D;
+
+        /// <summary>The native edit object, or null.</summary>
+        public void* GetObject3D()
+        {
+            return m_Object3D;
+        }
+
+        protected void SetObject3D(void* object3D)
+        {
+            m_Object3D = object3D;
+        }
+
+        /// <summary>Raised when the user finished an edit with the object's controls.</summary>
+        public event EditActionEventHandler EditActionFinishedEvent;
+
+        protected void raise_EditActionFinishedEvent(BasicEditInterface sender)
+        {
+            EditActionFinishedEvent?.Invoke(sender);
+        }
+    }
+}

@@ -1,0 +1,21 @@
+// Stand-in for the CAD host's licence modules under the name DongleModule; not the host's code.
+// A thin name: the module numbers the processors ask DentalHelperLib.DongleChecks about.
+namespace DentalData
+{
+    public static class DongleModule
+    {
+        /// <summary>The three-state licence check of the scan-abutment matching: 0 not asked yet, 1 being asked (or refused), 2 granted.</summary>
+        public static int DongleCheckState;
+
+        public static bool DongleActivatorCheckSyncT(int moduleId, int flags)
+        {
+            return DentalHelperLib.DongleChecks.DongleActivatorCheckSyncT(moduleId, flags);
+        }
+
+        /// <summary>What a failed check calls: it reports the missing licence and returns.</summary>
+        public static void ReportDongleMissing()
+        {
+            DentalHelperLib.DongleChecks.ReportMissingLicense(0);
+        }
+    }
+}
