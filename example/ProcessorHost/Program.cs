@@ -99,6 +99,12 @@ namespace ProcessorHost
             int priority = 0;
             processor.ApplicableTeeth = processor.GetApplicableTeeth(jaw.Teeth, ref priority);
             output.WriteLine($"Applicable teeth (priority {priority}): {string.Join(" ", processor.ApplicableTeeth.Select(t => t.ToothNumber))}");
+            if (processor.ApplicableTeeth.Count == 0)
+            {
+                // The host offers no step without applicable teeth.
+                output.WriteLine("Not applicable to this case.");
+                return 0;
+            }
             string before = Describe(jaw);
             try
             {
@@ -145,6 +151,13 @@ namespace ProcessorHost
                         export.SaveMesh(part, file);
                         output.WriteLine($"Exported {part.PartType} of tooth {t.ToothNumber} to {file}.");
                     }
+            }
+            else if (processor is JawRegistrationProcessor registration)
+            {
+                // The registration control shows which scans were registered onto which.
+                output.WriteLine($"Registration: {string.Join(", ", registration.CurrentFromParts.Select(p => p.PartType))} onto {string.Join(", ", registration.CurrentToParts.Select(p => p.PartType))}.");
+                foreach (ToothPart p in registration.CurrentFromParts)
+                    output.WriteLine($"  {p.PartType}: {(p.IsUnregistered == true ? "unregistered" : "registered")}, file {Path.GetFileName(p.FileName)}");
             }
         }
 
@@ -211,9 +224,27 @@ namespace ProcessorHost
             {
                 lines.Add($"Tooth {t.ToothNumber} ({t.ReconstructionType}):");
                 foreach (ToothPart p in t.Parts)
-                    lines.Add($"  {p.PartType}: {p.VertexCount} vertices, {p.TriangleCount} triangles{(p.Visible ? "" : ", hidden")}");
+                    lines.Add($"  {p.PartType}: {p.VertexCount} vertices, {p.TriangleCount} triangles{Centre(p)}{(p.Visible ? "" : ", hidden")}");
             }
             return string.Join(Environment.NewLine, lines);
+        }
+
+        /// <summary>The mean of the part's mesh corners (where its mesh moves show), and whether the part is placed elsewhere by its matrix.</summary>
+        private static unsafe string Centre(ToothPart p)
+        {
+            DentalBase.IMesh* mesh = p.GetMesh();
+            if (mesh == null || mesh->VertexCount == 0)
+                return "";
+            double x = 0, y = 0, z = 0;
+            for (int i = 0; i < mesh->VertexCount; i++)
+            {
+                x += mesh->Vertices[3 * i];
+                y += mesh->Vertices[3 * i + 1];
+                z += mesh->Vertices[3 * i + 2];
+            }
+            int n = mesh->VertexCount;
+            bool moved = p.MatrixToWorld.ToString() != DentalBaseDotNet.Matrix4.Identity.ToString();
+            return FormattableString.Invariant($", centre ({x / n:0.###}, {y / n:0.###}, {z / n:0.###})") + (moved ? ", moved" : "");
         }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the CAD host's 4x4 transformation matrix (DentalBaseDotNet.Matrix4); not the host's code.
 // Row-major; a point is transformed as a column vector (M * p), so A * B applies B first.
 using System;
+using System.Linq;
 
 namespace DentalBaseDotNet
 {
@@ -84,37 +85,37 @@ namespace DentalBaseDotNet
 
         public static Vec3 operator *(Matrix4 m, Vec3 p) => m.Mult(p);
 
-        /// <summary>The inverse (Gauss-Jordan elimination); a singular matrix gives NaN values.</summary>
+        /// <summary>The inverse matrix (Gauss-Jordan with pivoting); a singular matrix gives NaN entries.</summary>
         public Matrix4 Inverse()
         {
             var a = (double[])Values.Clone();
             var r = IdentityValues();
             for (int c = 0; c < 4; c++)
             {
-                int pivot = c;
-                for (int row = c + 1; row < 4; row++)
-                    if (Math.Abs(a[row * 4 + c]) > Math.Abs(a[pivot * 4 + c]))
-                        pivot = row;
-                for (int k = 0; k < 4; k++)
+                int p = c;
+                for (int i = c + 1; i < 4; i++)
+                    if (Math.Abs(a[i * 4 + c]) > Math.Abs(a[p * 4 + c]))
+                        p = i;
+                for (int j = 0; j < 4; j++)
                 {
-                    double t = a[c * 4 + k]; a[c * 4 + k] = a[pivot * 4 + k]; a[pivot * 4 + k] = t;
-                    t = r[c * 4 + k]; r[c * 4 + k] = r[pivot * 4 + k]; r[pivot * 4 + k] = t;
+                    double t = a[c * 4 + j]; a[c * 4 + j] = a[p * 4 + j]; a[p * 4 + j] = t;
+                    t = r[c * 4 + j]; r[c * 4 + j] = r[p * 4 + j]; r[p * 4 + j] = t;
                 }
                 double d = a[c * 4 + c];
-                for (int k = 0; k < 4; k++)
+                for (int j = 0; j < 4; j++)
                 {
-                    a[c * 4 + k] /= d;
-                    r[c * 4 + k] /= d;
+                    a[c * 4 + j] /= d;
+                    r[c * 4 + j] /= d;
                 }
-                for (int row = 0; row < 4; row++)
+                for (int i = 0; i < 4; i++)
                 {
-                    if (row == c)
+                    double f = a[i * 4 + c];
+                    if (i == c || f == 0)
                         continue;
-                    double f = a[row * 4 + c];
-                    for (int k = 0; k < 4; k++)
+                    for (int j = 0; j < 4; j++)
                     {
-                        a[row * 4 + k] -= f * a[c * 4 + k];
-                        r[row * 4 + k] -= f * r[c * 4 + k];
+                        a[i * 4 + j] -= f * a[c * 4 + j];
+                        r[i * 4 + j] -= f * r[c * 4 + j];
                     }
                 }
             }
@@ -134,6 +135,65 @@ namespace DentalBaseDotNet
                 axis = a.Cross(Math.Abs(a.x) < 0.9 ? new Vec3(1, 0, 0) : new Vec3(0, 1, 0));
             }
             return Translation(center) * Rotation(axis, angle) * Translation(-center);
+        }
+
+        /// <summary>Whether any entry is NaN or infinite.</summary>
+        public bool isNaN_Or_Infinity
+        {
+            get
+            {
+                foreach (double v in Values)
+                    if (double.IsNaN(v) || double.IsInfinity(v))
+                        return true;
+                return false;
+            }
+        }
+
+        /// <summary>Whether every entry is zero.</summary>
+        public bool isZero
+        {
+            get
+            {
+                foreach (double v in Values)
+                    if (v != 0)
+                        return false;
+                return true;
+            }
+        }
+
+        /// <summary>The matrix with every entry zero.</summary>
+        public static Matrix4 Zero => new Matrix4(new double[16]);
+
+        /// <summary>Whether every entry differs from the other's by at most 1e-9.</summary>
+        public bool isAlmostEqual(Matrix4 other)
+        {
+            for (int i = 0; i < 16; i++)
+                if (Math.Abs(Values[i] - other.Values[i]) > 1e-9)
+                    return false;
+            return true;
+        }
+
+        /// <summary>Scaling by the factors of s about the center point.</summary>
+        public static Matrix4 Scaling(Vec3 s, Vec3 center)
+        {
+            return new Matrix4(s.x, 0, 0, center.x * (1 - s.x), 0, s.y, 0, center.y * (1 - s.y), 0, 0, s.z, center.z * (1 - s.z), 0, 0, 0, 1);
+        }
+
+        /// <summary>From coordinates in the system (axes x, y, z at origin) to world coordinates.</summary>
+        public static Matrix4 TransformationToCoordinateSystem(Vec3 x, Vec3 y, Vec3 z, Vec3 origin)
+        {
+            return new Matrix4(x.x, y.x, z.x, origin.x, x.y, y.y, z.y, origin.y, x.z, y.z, z.z, origin.z, 0, 0, 0, 1);
+        }
+
+        public static Matrix4 TransformationToCoordinateSystem(Vec3 x, Vec3 y, Vec3 z)
+        {
+            return TransformationToCoordinateSystem(x, y, z, Vec3.Zero);
+        }
+
+        /// <summary>From world coordinates to coordinates in the system: the inverse of TransformationToCoordinateSystem.</summary>
+        public static Matrix4 TransformationFromCoordinateSystem(Vec3 x, Vec3 y, Vec3 z, Vec3 origin)
+        {
+            return TransformationToCoordinateSystem(x, y, z, origin).Inverse();
         }
     }
 }

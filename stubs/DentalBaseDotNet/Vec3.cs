@@ -77,5 +77,11 @@ namespace DentalBaseDotNet
         }
 
         public static Vec3 operator -(Vec3 a) => new Vec3(-a.x, -a.y, -a.z);
+
+        /// <summary>Scales this vector to length one; a zero vector stays zero.</summary>
+        public void Normalize()
+        {
+            this = GetNormalized();
+        }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the CAD host's 3D viewer (DentalBaseDotNet.Viewer); not the host's code.
 // Keeps the objects shown in it; draws nothing.
 using System.Collections.Generic;
+using System;
 
 namespace DentalBaseDotNet
 {
@@ -25,6 +26,15 @@ namespace DentalBaseDotNet
         public void EnforceDrawLater()
         {
             DrawRequests++;
+        }
+
+        /// <summary>Whether a call must be posted to the viewer's thread: never, the caller's thread is it.</summary>
+        public bool InvokeRequired => false;
+
+        /// <summary>Runs the call (on the calling thread) and returns its result.</summary>
+        public object BeginInvoke(Delegate method, object[] args)
+        {
+            return method.DynamicInvoke(args);
         }
     }
 }

@@ -106,7 +106,7 @@ namespace DentalData
             return Parts.Contains(part);
         }
 
-        /// <summary>Takes every part of the type off this tooth.</summary>
+        /// <summary>Takes every part of the given type off the tooth.</summary>
         public void RemovePartByType(ToothPartType type)
         {
             foreach (ToothPart part in GetAllPartsByType(type))
@@ -124,7 +124,19 @@ namespace DentalData
             return GetAllPartsByType(types);
         }
 
-        /// <summary>FDI quadrants 3 and 4 are lower, 1 and 2 upper; null for tooth 0.</summary>
-        public bool? IsLower => IsUpper.HasValue ? !IsUpper.Value : (bool?)null;
+        public bool? IsLower => IsUpper.HasValue ? !IsUpper : null;
+
+        /// <summary>The tooth at the same place in the other quadrant of the same jaw (11 and 21, 36 and 46), or null.</summary>
+        public Tooth ToothInOpposedQuadrant
+        {
+            get
+            {
+                int quadrant = ToothNumber / 10;
+                if (quadrant < 1 || quadrant > 4 || Jaw == null)
+                    return null;
+                int opposed = (quadrant % 2 == 1 ? quadrant + 1 : quadrant - 1) * 10 + ToothNumber % 10;
+                return Jaw.Teeth.FirstOrDefault(t => t.ToothNumber == opposed);
+            }
+        }
     }
 }

@@ -219,13 +219,80 @@ namespace DentalData
             return new DentalBaseDotNet.ObjectPartInfo(this) { VertexID = nearest, Vertex = new DentalBaseDotNet.Vertex { Position = vertices[nearest] } };
         }
 
-        /// <summary>The part's mesial axis; NaN until set.</summary>
-        public DentalBaseDotNet.Vec3 AxisMesial { get; set; } = DentalBaseDotNet.Vec3.NaN;
-
         /// <summary>Removes the named value kept with the mesh.</summary>
         public void ClearMeshData(string key)
         {
             m_MeshData.Remove(key);
         }
+
+        public bool? IsLower => IsUpper.HasValue ? !IsUpper : null;
+
+        /// <summary>The jaw of the part's first tooth: upper, lower, or none for a part of tooth 0.</summary>
+        public JawType JawType => IsUpper == true ? JawType.Upper : IsUpper == false ? JawType.Lower : JawType.None;
+
+        /// <summary>A part whose mesh is in the file; the viewer loads it when it is shown.</summary>
+        public ToothPart(ToothPartType partType, Scene scene, string fileName)
+            : this(partType, scene)
+        {
+            FileName = fileName;
+        }
+
+        /// <summary>Whether the part is shown in the scene's viewer; setting it adds or removes it there.</summary>
+        public bool IsAddedToViewer
+        {
+            get { return Scene != null && Scene.ViewerObjects.Contains(this); }
+            set
+            {
+                if (value)
+                    Scene?.AddObject(this);
+                else
+                    Scene?.RemoveObject(this);
+            }
+        }
+
+        public bool FlatShadingOnly { get; set; }
+
+        /// <summary>The processors that worked on the part, with how often (for the processor's undo backup).</summary>
+        internal Dictionary<Type, int> ProcessorsUsed => m_ProcessorsUsed;
+
+        /// <summary>The mark in the file name of a scan that still has to be registered.</summary>
+        public const string UnregisteredFileNameMark = "_unregistered";
+
+        /// <summary>Whether the part's file name carries the unregistered mark.</summary>
+        public bool IsUnregisteredFilename(bool ignoreCase)
+        {
+            return FileName != null && FileName.IndexOf(UnregisteredFileNameMark, ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal) >= 0;
+        }
+
+        /// <summary>The search structures over the mesh; the stand-in searches the mesh itself, so there is nothing to build.</summary>
+        public void InitMeshAccelerators()
+        {
+        }
+
+        /// <summary>Colours are the viewer's; nothing is drawn here.</summary>
+        public void SetColorAndOpacityByType()
+        {
+        }
+
+        /// <summary>How often a processor of the type has worked on this part.</summary>
+        public int GetProcessorsUsedCount(Type processorType)
+        {
+            int count;
+            return m_ProcessorsUsed.TryGetValue(processorType, out count) ? count : 0;
+        }
+
+        /// <summary>Raised when the part's mesh was changed.</summary>
+        public event EventHandler<OnToothPartChangedEventArgs> OnToothPartMeshModified;
+
+        public void RaiseOnToothPartMeshModified(OnToothPartChangedEventArgs args)
+        {
+            OnToothPartMeshModified?.Invoke(this, args);
+        }
+
+        /// <summary>The tooth's mesial direction.</summary>
+        public Vec3 AxisMesial { get; set; } = new Vec3(1, 0, 0);
+
+        /// <summary>The name of the library tooth set a prosthetic tooth was taken from, or null.</summary>
+        public string ToothSetName { get; set; }
     }
 }

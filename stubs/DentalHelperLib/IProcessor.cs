@@ -35,8 +35,6 @@ namespace DentalHelperLib
 
         public List<Tooth> ApplicableTeeth = new List<Tooth>();
 
-        public Exception ProcessorException;
-
         private List<ToothBackup> m_UndoActionBackup;
 
         private readonly List<KeyValuePair<ToothPart, OnToothPartChangedEventArgs>> m_QueuedToothPartMeshModifiedEvents = new List<KeyValuePair<ToothPart, OnToothPartChangedEventArgs>>();
@@ -92,22 +90,7 @@ namespace DentalHelperLib
         /// </summary>
         public virtual bool? IsApplicableTooth(Tooth t, List<Tooth> tryTeeth, ref int toothPriority)
         {
-            if (t.ToothNumber == 0 && !AllowZeroToothNumber)
-                return false;
-            ReconstructionTypeCollection required = GetRequiredReconstructionType();
-            if (required.Count > 0 && !required.Contains(t.ReconstructionType))
-                return false;
-            if (GetForbiddenReconstructionType().Contains(t.ReconstructionType))
-                return false;
-            ImplantTypeCollection requiredImplants = GetRequiredImplantTypes();
-            if ((requiredImplants.Count > 0 && !requiredImplants.Contains(t.ImplantType)) || GetForbiddenImplantTypes().Contains(t.ImplantType))
-                return false;
-            ToothPartTypeCollection requiredParts = GetRequiredParts();
-            if (requiredParts.Count > 0 && t.GetPartByType(requiredParts) == null)
-                return false;
-            if (t.GetPartByType(GetForbiddenParts()) != null)
-                return false;
-            return true;
+            return IsApplicableToothByDefault(t);
         }
 
         public virtual List<Tooth> GetApplicableTeeth(List<Tooth> tryTeeth, ref int priority)
@@ -115,8 +98,8 @@ namespace DentalHelperLib
             var result = new List<Tooth>();
             foreach (Tooth t in tryTeeth)
             {
-                // Null is no objection: the tooth is applicable unless a rule says false.
-                if (IsApplicableTooth(t, result, ref priority) != false)
+                bool? applicable = IsApplicableTooth(t, result, ref priority);
+                if (applicable == true || applicable == null && IsApplicableToothWhenTheProcessorDoesNotKnow(t))
                     result.Add(t);
             }
             return result;
@@ -284,6 +267,108 @@ namespace DentalHelperLib
         {
             ToothPartTypeCollection types = GetModifiedParts();
             return ApplicableTeeth.SelectMany(t => t.GetAllPartsByType(types)).Distinct().ToList();
+        }
+
+        public ToothProcessorException ProcessorException;
+
+        /// <summary>
+        /// The host's answer for a tooth the processor answers null for ("don't know"): the default
+        /// rule of IsApplicableTooth, and the tooth holds an input part when the processor names any.
+        /// </summary>
+        private bool IsApplicableToothWhenTheProcessorDoesNotKnow(Tooth t)
+        {
+            ToothPartTypeCollection input = GetInputParts();
+            return IsApplicableToothByDefault(t) && (input.Count == 0 || t.GetPartByType(input) != null);
+        }
+
+        /// <summary>The default rule of IsApplicableTooth.</summary>
+        private bool IsApplicableToothByDefault(Tooth t)
+        {
+            if (t.ToothNumber == 0 && !AllowZeroToothNumber)
+                return false;
+            ReconstructionTypeCollection required = GetRequiredReconstructionType();
+            if (required.Count > 0 && !required.Contains(t.ReconstructionType))
+                return false;
+            if (GetForbiddenReconstructionType().Contains(t.ReconstructionType))
+                return false;
+            ImplantTypeCollection requiredImplants = GetRequiredImplantTypes();
+            if ((requiredImplants.Count > 0 && !requiredImplants.Contains(t.ImplantType)) || GetForbiddenImplantTypes().Contains(t.ImplantType))
+                return false;
+            ToothPartTypeCollection requiredParts = GetRequiredParts();
+            if (requiredParts.Count > 0 && t.GetPartByType(requiredParts) == null)
+                return false;
+            if (t.GetPartByType(GetForbiddenParts()) != null)
+                return false;
+            return true;
+        }
+
+        /// <summary>Where the user started the step (the part clicked), or null.</summary>
+        public DentalBaseDotNet.ObjectPartInfo StartLocationInfo;
+
+        /// <summary>Set while the wizard asks for the applicable teeth; null when nobody said.</summary>
+        public bool? CalculateApplicableTeethForWizard;
+
+        /// <summary>What the processor's undo needs besides the parts' meshes: the processors-used marks.</summary>
+        public ProcessorUndoBackup UndoActionBackup { get; } = new ProcessorUndoBackup();
+
+        /// <summary>Whether attaching this processor again would first undo it; null leaves it to the host.</summary>
+        public virtual bool? WouldReattachExistingProcessorCallUndoAction()
+        {
+            return null;
+        }
+
+        public virtual ToothPartTypeCollection GetModifiedPartsIndirectly()
+        {
+            return new ToothPartTypeCollection();
+        }
+
+        /// <summary>The parts of the input types on the applicable teeth, each once.</summary>
+        public List<ToothPart> GetAllPartsForInput(bool showErrorMessageWhenFails = false)
+        {
+            return ApplicableTeeth.SelectMany(GetAllPartsForInput).Distinct().ToList();
+        }
+
+        /// <summary>The tooth's parts of the input types.</summary>
+        public List<ToothPart> GetAllPartsForInput(Tooth t)
+        {
+            return t.GetAllPartsByType(GetInputParts());
+        }
+
+        /// <summary>When set, GetAllPartsForInput also finds parts that are held only in this processor's backup.</summary>
+        public bool _GetPartForInputShouldIncludePartsFromCurrentProcessorBackup;
+
+        /// <summary>When set, GetAllPartsToModify also finds parts that are held only in this processor's backup.</summary>
+        public bool _GetPartToModifyShouldIncludePartsFromCurrentProcessorBackup;
+
+        /// <summary>The step needs the user (it cannot run unattended).</summary>
+        public bool InteractivityRequired;
+
+        public ProcessorAsyncSettings AsyncSettings { get; } = new ProcessorAsyncSettings();
+
+        /// <summary>The parts to modify together with the parts of the indirectly modified types on the applicable teeth, each once.</summary>
+        public List<ToothPart> GetAllPartsToModifyIncludingGetModifiedPartsIndirectly()
+        {
+            ToothPartTypeCollection indirect = GetModifiedPartsIndirectly();
+            return GetAllPartsToModify(false).Concat(ApplicableTeeth.SelectMany(t => t.GetAllPartsByType(indirect))).Distinct().ToList();
+        }
+
+        /// <summary>Brings the colours and textures of the parts to modify into the form merging keeps; the stand-in's meshes carry none.</summary>
+        public void PrepareColorsAndTexturesForMerging()
+        {
+        }
+
+        /// <summary>Clears what the user marked with the brush on the step's parts; the stand-in draws no marks.</summary>
+        public void MarkNone()
+        {
+        }
+
+        /// <summary>Whether the step may work on several dies of one tooth at once.</summary>
+        public bool AllowMultiDie = true;
+
+        /// <summary>The licence question for a module: handed on to DongleChecks, which refuses.</summary>
+        public static bool DongleActivatorCheckSyncT(uint moduleId, uint flags)
+        {
+            return DongleChecks.DongleActivatorCheckSyncT((int)moduleId, (int)flags);
         }
     }
 }
