@@ -6,8 +6,9 @@
 //   part <ToothPartType> <mesh.obj> [<number of another tooth that shares the part> ...]
 //   param <ConstructionParam> <value>          (a construction parameter of the tooth above)
 //   move <dx> <dy> <dz>                         (the part above was moved there by the user: its matrix)
+//   implant <ImplantConfig property> <value>   (of the implant configuration of the tooth above)
 //
-// A param or part belongs to the tooth line above it. Blank lines and lines starting with # are skipped.
+// A param, implant or part line belongs to the tooth line above it. Blank lines and lines starting with # are skipped.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -59,6 +60,11 @@ namespace ProcessorHost
                                 throw new FormatException("a param needs a tooth line above it");
                             tooth.SetConstructionParam(Parse<ConstructionParam>(f[1]), double.Parse(f[2], CultureInfo.InvariantCulture));
                             break;
+                        case "implant":
+                            if (tooth?.ImplantConfig == null)
+                                throw new FormatException("an implant line needs a tooth with an implant type above it");
+                            SetProperty(tooth.ImplantConfig, f[1], f[2]);
+                            break;
                         case "part":
                             if (tooth == null)
                                 throw new FormatException("a part needs a tooth line above it");
@@ -103,6 +109,15 @@ namespace ProcessorHost
             if (property == null)
                 throw new FormatException($"no setting '{name}'");
             property.SetValue(null, Convert.ChangeType(value, property.PropertyType, CultureInfo.InvariantCulture));
+        }
+
+        private static void SetProperty(object target, string name, string value)
+        {
+            var property = target.GetType().GetProperty(name);
+            if (property == null)
+                throw new FormatException($"no property '{name}'");
+            Type type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
+            property.SetValue(target, Convert.ChangeType(value, type, CultureInfo.InvariantCulture));
         }
 
         /// <summary>Reads the part's OBJ file (v and f lines; faces are split into triangles).</summary>

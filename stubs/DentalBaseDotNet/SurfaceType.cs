@@ -21,5 +21,7 @@ namespace DentalBaseDotNet
         STUMP,
         UpperRestorationBackDesignSurface,
         View,
+
+        None = 0,
     }
 }

@@ -43,5 +43,14 @@ namespace DentalBaseDotNet
         {
             return new TextObject(position, text, size, color);
         }
+
+        /// <summary>How many redraws were asked for (nothing is drawn here).</summary>
+        public int DrawRequests { get; private set; }
+
+        /// <summary>Asks for a redraw once the current work is done.</summary>
+        public void EnforceDrawLater()
+        {
+            DrawRequests++;
+        }
     }
 }

@@ -215,5 +215,8 @@ namespace DentalData
                 default: return 24 + position;
             }
         }
+
+        /// <summary>A permanent tooth's FDI number: quadrant 1 to 4, position 1 to 8.</summary>
+        public bool HasValidToothNumber => ToothNumber / 10 >= 1 && ToothNumber / 10 <= 4 && ToothNumber % 10 >= 1 && ToothNumber % 10 <= 8;
     }
 }

@@ -180,5 +180,16 @@ namespace DentalData
 
         /// <summary>What the model builder made: its results, built models and base structures.</summary>
         public static ToothPartTypeCollection ModelBuilderResults => Named("ModelBuilderResult", "ModelBuilderModel", "ModelBuilderBase");
+
+        /// <summary>The parts an implant library entry brings: abutment support and its static view, screw channel, implant and screw.</summary>
+        public static ToothPartTypeCollection ImplantPartsToLoadFromLibrary => new ToothPartTypeCollection(ToothPartType.AbutmentSupport, ToothPartType.AbutmentStaticView, ToothPartType.ScrewChannel, ToothPartType.Implant, ToothPartType.ImplantScrew);
+
+        public static ToothPartTypeCollection AbutmentParts => Named("Abutment");
+
+        /// <summary>The types of both collections.</summary>
+        public ToothPartTypeCollection(ToothPartTypeCollection first, ToothPartTypeCollection second)
+            : base(first.Concat(second))
+        {
+        }
     }
 }

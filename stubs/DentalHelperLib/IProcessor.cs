@@ -435,5 +435,17 @@ namespace DentalHelperLib
             foreach (ToothPart part in GetAllPartsToModify(false))
                 part.SetProcessorsUsed(GetType());
         }
+
+        /// <summary>Whether other components (in the background) may add parts while this step runs.</summary>
+        public bool AddingPartsByOtherBackgroundComponentsIsAllowed = true;
+
+        /// <summary>The wizard offers the step only at high priority or when exactly one tooth is applicable.</summary>
+        public bool ShowOnlyIfHighPriorityOrExactlyOneToothIsApplicable;
+
+        /// <summary>The tooth's parts of the input types (the flag asks the host to report when there are none).</summary>
+        public List<ToothPart> GetAllPartsForInput(Tooth t, bool showErrorMessageWhenFails)
+        {
+            return t.GetAllPartsByType(GetInputParts());
+        }
     }
 }
