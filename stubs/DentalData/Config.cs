@@ -16,6 +16,12 @@ namespace DentalData
             public static bool PreoperativeRestorativeTreatmentPlanningMode { get; set; }
 
             public static bool ExoOrthoMode { get; set; }
+
+            /// <summary>The application runs as the implant planning program.</summary>
+            public static bool ImplantPlanningMode { get; set; }
+
+            /// <summary>The application may listen for HTTP requests (implant positions from outside).</summary>
+            public static bool HttpdListenSupported { get; set; }
         }
     }
 }

@@ -57,5 +57,25 @@ namespace DentalData
         {
             return $"{PartType} ({VertexCount} vertices, {TriangleCount} triangles)";
         }
+
+        /// <summary>Whether the processor has been used on this part.</summary>
+        public bool GetProcessorsUsed(Type processorType)
+        {
+            int count;
+            return m_ProcessorsUsed.TryGetValue(processorType, out count) && count > 0;
+        }
+
+        /// <summary>Counts one more use of the processor on this part.</summary>
+        public void SetProcessorsUsed(Type processorType)
+        {
+            int count;
+            m_ProcessorsUsed.TryGetValue(processorType, out count);
+            m_ProcessorsUsed[processorType] = count + 1;
+        }
+
+        public void SetProcessorsUsedCount(Type processorType, int count)
+        {
+            m_ProcessorsUsed[processorType] = count;
+        }
     }
 }

@@ -69,5 +69,14 @@ namespace DentalData
 
         /// <summary>The colour is chosen for the restoration's outer shapes: anatomic, pontic and merged parts.</summary>
         public static ToothPartTypeCollection PartsThatAreUsedForColorSelectionTool => Named("Anatomic", "Pontic", "Merged");
+
+        /// <summary>Every part type.</summary>
+        public static ToothPartTypeCollection All => new ToothPartTypeCollection(Enum.GetValues(typeof(ToothPartType)).Cast<ToothPartType>().Distinct());
+
+        /// <summary>No part type.</summary>
+        public static ToothPartTypeCollection None => new ToothPartTypeCollection();
+
+        /// <summary>The step that chooses how the DICOM volume is aligned shows the scans it is aligned to.</summary>
+        public static ToothPartTypeCollection VisibleInSelectDICOMAlignmentWorkflowProcessor => Named("Scan");
     }
 }

@@ -87,8 +87,8 @@ namespace DentalHelperLib
 
         /// <summary>
         /// A tooth is applicable when its number is valid (or 0 is allowed), its reconstruction type
-        /// is required (if any is) and not forbidden, it holds a required part (if any is) and no
-        /// forbidden part.
+        /// is required (if any is) and not forbidden, its implant type is required (if any is), it
+        /// holds a required part (if any is) and no forbidden part.
         /// </summary>
         public virtual bool? IsApplicableTooth(Tooth t, List<Tooth> tryTeeth, ref int toothPriority)
         {
@@ -98,6 +98,9 @@ namespace DentalHelperLib
             if (required.Count > 0 && !required.Contains(t.ReconstructionType))
                 return false;
             if (GetForbiddenReconstructionType().Contains(t.ReconstructionType))
+                return false;
+            ImplantTypeCollection requiredImplantTypes = GetRequiredImplantTypes();
+            if (requiredImplantTypes.Count > 0 && !requiredImplantTypes.Contains(t.ImplantType))
                 return false;
             ToothPartTypeCollection requiredParts = GetRequiredParts();
             if (requiredParts.Count > 0 && t.GetPartByType(requiredParts) == null)
@@ -243,6 +246,12 @@ namespace DentalHelperLib
                     DentalBase.IMesh.Release((DentalBase.IMesh*)mesh);
                 m_Meshes.Clear();
             }
+        }
+
+        /// <summary>The implant types a tooth must have for this processor; empty when any will do.</summary>
+        public virtual ImplantTypeCollection GetRequiredImplantTypes()
+        {
+            return new ImplantTypeCollection();
         }
     }
 }

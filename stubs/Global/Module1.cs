@@ -61,4 +61,10 @@ public static unsafe class Module1
     public static int ForbiddenPartsDongleCheckState;
 
     public static int ForbiddenPartsLicenseCheckState;
+
+    /// <summary>A failed licence check's handler under its obfuscated name: it reports the missing licence and returns.</summary>
+    public static void auog()
+    {
+        OnDongleCheckFailed();
+    }
 }

@@ -20,7 +20,7 @@ using DentalConfig;
 using DentalConfig.Utils;
 using DentalConfig.WindowsApi;
 using DentalData;
-using DentalData.ImplantPlanning;
+using static DentalData.ImplantPlanning;
 using DentalData.Log;
 using DentalHelperLib;
 using ImplantPlanningInfoFile;

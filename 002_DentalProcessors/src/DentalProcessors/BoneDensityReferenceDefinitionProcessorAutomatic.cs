@@ -9,7 +9,7 @@ using DentalData;
 using DentalBaseDotNet;
 using DentalConfig;
 using ImplantPlanningInfoFile;
-using DentalData.ImplantPlanning;
+using static DentalData.ImplantPlanning;
 
 namespace DentalProcessors
 {

@@ -2,7 +2,7 @@ using DentalBase;
 using DentalBaseDotNet;
 using DentalData;
 using DentalData.DicomTreatmentProvider;
-using DentalData.ImplantPlanning;
+using static DentalData.ImplantPlanning;
 using DentalHelperLib;
 using System;
 using System.Collections.Generic;

@@ -8,7 +8,7 @@ using DentalBase;
 using DentalBaseDotNet;
 using DentalHelperLib;
 using DentalData;
-using DentalData.ImplantPlanning;
+using static DentalData.ImplantPlanning;
 
 namespace DentalProcessors;
 

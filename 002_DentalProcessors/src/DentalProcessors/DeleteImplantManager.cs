@@ -8,7 +8,7 @@ using DentalData.ImplantLibrary;
 using DentalData.ToothPartCollisionDetectionData;
 using DentalHelperLib;
 using DentalData.ImplantConfigData;
-using DentalData.ImplantPlanning;
+using static DentalData.ImplantPlanning;
 using System.Diagnostics;
 using System.Windows;
 

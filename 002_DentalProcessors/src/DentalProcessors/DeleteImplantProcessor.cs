@@ -13,7 +13,7 @@ using System.Windows.Media;
 using DentalBaseDotNet;
 using DentalConfig;
 using DentalData;
-using DentalData.ImplantPlanning;
+using static DentalData.ImplantPlanning;
 using DentalHelperLib;
 
 namespace DentalProcessors

@@ -10,7 +10,7 @@
  */
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.ImplantPlanning;
+using static DentalData.ImplantPlanning;
 using DentalData.SurgicalGuide;
 using DentalHelperLib;
 using System;

@@ -1,19 +1,14 @@
 using DentalBase;
 using DentalBaseDotNet;
-using DentalBaseLibrary;
 using DentalConfig;
 using DentalData;
-using DentalData.ImplantPlanning;
-using DentalData.ImplantPlanning.Stackable;
-using DentalData.Matcher;
-using DentalData.SurgicalGuides;
+using static DentalData.ImplantPlanning;
 using DentalHelperLib;
 using System;
 using System.Collections.Generic;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Drawing;
-using DentalData.Bone;
 using Color = System.Windows.Media.Color;
 
 namespace DentalProcessors

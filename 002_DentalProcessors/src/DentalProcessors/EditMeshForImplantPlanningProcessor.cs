@@ -4,7 +4,7 @@ using System.Diagnostics;
 using DentalBaseDotNet;
 using DentalConfig;
 using DentalData;
-using DentalData.ImplantPlanning;
+using static DentalData.ImplantPlanning;
 using DentalData.Queries;
 using DentalHelperLib;
 using DentalServices;

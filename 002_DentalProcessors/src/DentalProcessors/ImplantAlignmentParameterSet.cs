@@ -1,6 +1,6 @@
 using DentalBaseDotNet;
 using DentalBaseDotNet.Collections;
-using DentalData.ImplantPlanning;
+using static DentalData.ImplantPlanning;
 using System.Collections.Generic;
 
 namespace DentalProcessors

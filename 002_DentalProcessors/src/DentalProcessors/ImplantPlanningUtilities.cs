@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.ImplantPlanning;
+using static DentalData.ImplantPlanning;
 using DentalHelperLib;
 
 

@@ -11,7 +11,7 @@ using DentalBaseDotNet;
 using DentalData;
 using DentalData.ImplantLibraryUtility;
 using DentalData.SurgicalGuide;
-using DentalData.ImplantPlanning;
+using static DentalData.ImplantPlanning;
 
 namespace DentalProcessors
 {

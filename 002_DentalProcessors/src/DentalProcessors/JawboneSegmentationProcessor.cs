@@ -10,7 +10,7 @@ using DentalBaseDotNet;
 using DentalConfig;
 
 using DentalData;
-using DentalData.ImplantPlanning;
+using static DentalData.ImplantPlanning;
 using DentalHelperLib;
 
 using DentalNesting;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.ImplantPlanning;
+using static DentalData.ImplantPlanning;
 
 
 namespace DentalProcessors

@@ -19,7 +19,7 @@ using DentalBase;
 using DentalBaseDotNet;
 using DentalConfig;
 using DentalData;
-using DentalData.ImplantPlanning;
+using static DentalData.ImplantPlanning;
 using DentalHelperLib;
 using DentalNesting;
 

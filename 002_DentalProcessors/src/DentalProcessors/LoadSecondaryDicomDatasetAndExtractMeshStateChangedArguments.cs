@@ -1,9 +1,6 @@
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.SurgicalGuideData;
 using DentalHelperLib;
-using DentalLib.GraphicalUserControls;
-using static DentalLib.GraphicalUserControls.LoadSecondaryDicomDatasetAndExtractMeshState;
 
 namespace DentalProcessors
 {

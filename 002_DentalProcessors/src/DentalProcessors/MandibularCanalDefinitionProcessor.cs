@@ -4,7 +4,7 @@ using DentalBaseDotNet;
 using DentalBaseDotNet.VoxelationObject;
 using DentalConfig;
 using DentalData;
-using DentalData.ImplantPlanning;
+using static DentalData.ImplantPlanning;
 using DentalHelperLib;
 using System;
 using System.Collections.Generic;

@@ -3,7 +3,7 @@ using System.Windows;
 using DentalData;
 using DentalBaseDotNet;
 using DentalBaseDotNet.Geometry;
-using DentalData.ImplantPlanning;
+using static DentalData.ImplantPlanning;
 using DentalHelperLib;
 using DentalNesting;
 

@@ -3,7 +3,7 @@ using System.Windows;
 using DentalBaseDotNet;
 using DentalData;
 using DentalHelperLib;
-using DentalData.ImplantPlanning;
+using static DentalData.ImplantPlanning;
 
 namespace DentalProcessors
 {    
@@ -96,7 +96,7 @@ namespace DentalProcessors
         /// <summary>
         /// This step has to run without a head scan, since that is the case it reminds about.
         /// </summary>
-        protected override bool DicomObjectRequiredForProcessor
+        public override bool DicomObjectRequiredForProcessor
         {
             get {return false;}
         }

@@ -3,7 +3,7 @@ using System.Windows;
 using DentalBaseDotNet;
 using DentalHelperLib;
 using DentalData;
-using DentalData.ImplantPlanning;
+using static DentalData.ImplantPlanning;
 
 namespace DentalProcessors
 {   
@@ -162,7 +162,7 @@ namespace DentalProcessors
             }
         }
 
-        public override ToothPartTypeCollection SurgicalGuideToothPartsToBeDeletedIfOutputDataIsDeleted
+        protected override ToothPartTypeCollection SurgicalGuideToothPartsToBeDeletedIfOutputDataIsDeleted
         {
             get
             {

@@ -96,7 +96,7 @@ namespace DentalProcessors
 
         public override bool DicomObjectRequiredForProcessor => false;
 
-        public override bool LoadImplantPlanningViewUserArrangementsInBaseClass
+        protected override bool LoadImplantPlanningViewUserArrangementsInBaseClass
         {
             get
             {

@@ -1,0 +1,30 @@
+// Stand-in for the CAD host's DICOM volume of a case (DentalData.DicomScan); not the host's code.
+// A voxel grid (see VoxelationObject) that a case file can describe, with the count of uses by each
+// processor, as ToothPart keeps it.
+using System;
+using System.Collections.Generic;
+using DentalBaseDotNet;
+
+namespace DentalData
+{
+    public class DicomScan : VoxelationObject
+    {
+        private readonly Dictionary<Type, int> m_ProcessorsUsed = new Dictionary<Type, int>();
+
+        public DicomScan()
+        {
+        }
+
+        public DicomScan(int sizeX, int sizeY, int sizeZ, double voxelSize, Vec3 origin)
+            : base(sizeX, sizeY, sizeZ, voxelSize, origin)
+        {
+        }
+
+        /// <summary>Whether the processor has been used on this volume.</summary>
+        public bool GetProcessorUsed(Type processorType)
+        {
+            int count;
+            return m_ProcessorsUsed.TryGetValue(processorType, out count) && count > 0;
+        }
+    }
+}

@@ -1,0 +1,66 @@
+// Stand-in for the CAD host's base of the implant planning processors
+// (DentalHelperLib.ImplantPlanningProcessorBase); not the host's code.
+// It adds to IProcessor the case's DICOM volume, the jaw's inspection mode and what a planning step
+// shows (presets, visible parts and objects: kept, not drawn). A step that needs the DICOM volume
+// (DicomObjectRequiredForProcessor) finds no applicable teeth while the case has none.
+using System.Collections.Generic;
+using System.Linq;
+using DentalData;
+using static DentalData.ImplantPlanning;
+
+namespace DentalHelperLib
+{
+    public class ImplantPlanningProcessorBase : IProcessor
+    {
+        /// <summary>The step waits for the user; false for steps that run on their own.</summary>
+        public bool InteractivityRequired = true;
+
+        /// <summary>The DICOM volume the step works on: the jaw's first head scan, or null.</summary>
+        public DicomScan DicomObject => GetJaw()?.DicomHeadScans.FirstOrDefault();
+
+        /// <summary>Whether the step's result feeds the output data (so that redoing it deletes that data).</summary>
+        public virtual bool IsCriticallyInfluencingOutputData => true;
+
+        /// <summary>Whether the step needs a DICOM volume; without one it finds no applicable teeth.</summary>
+        public virtual bool DicomObjectRequiredForProcessor => true;
+
+        /// <summary>Whether this base loads the user's arrangement of the planning views.</summary>
+        protected virtual bool LoadImplantPlanningViewUserArrangementsInBaseClass => true;
+
+        protected virtual ImplantPlanningVisualizationPreset DefaultVisualizationPreset => ImplantPlanningVisualizationPreset.StandardCAD;
+
+        protected virtual ToothPartTypeCollection DefaultToothPartVisibilities => ToothPartTypeCollection.All;
+
+        protected virtual ViewerObjectVisibilities DefaultViewerObjectVisibilities => ViewerObjectVisibilities.None;
+
+        /// <summary>The surgical guide parts deleted together with the output data.</summary>
+        protected virtual ToothPartTypeCollection SurgicalGuideToothPartsToBeDeletedIfOutputDataIsDeleted => new ToothPartTypeCollection();
+
+        public override bool IsAvailableInImplantPlanning => true;
+
+        /// <summary>The jaw's inspection mode; None without a jaw or planning data.</summary>
+        public InspectionModeState GetCurrentInspectionModeState(Jaw jaw)
+        {
+            return jaw?.ImplantPlanningData?.InspectionModeState ?? InspectionModeState.None;
+        }
+
+        /// <summary>The inspection mode of the step's jaw; setting it needs the jaw's planning data.</summary>
+        public InspectionModeState CurrentInspectionModeState
+        {
+            get => GetCurrentInspectionModeState(GetJaw());
+            set
+            {
+                ImplantPlanningData data = GetJaw()?.ImplantPlanningData;
+                if (data != null)
+                    data.InspectionModeState = value;
+            }
+        }
+
+        public override List<Tooth> GetApplicableTeeth(List<Tooth> tryTeeth, ref int priority)
+        {
+            if (DicomObjectRequiredForProcessor && (tryTeeth.Count == 0 || tryTeeth[0].Jaw == null || tryTeeth[0].Jaw.DicomHeadScans.Count == 0))
+                return new List<Tooth>();
+            return base.GetApplicableTeeth(tryTeeth, ref priority);
+        }
+    }
+}
