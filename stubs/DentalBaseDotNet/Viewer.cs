@@ -1,0 +1,31 @@
+// Stand-in for the CAD host's 3D viewer (DentalBaseDotNet.Viewer) as the objects reach it; not the
+// host's code. Nothing is drawn; calls are run on the calling thread, which is the viewer's here.
+using System;
+using System.Collections.Generic;
+
+namespace DentalBaseDotNet
+{
+    public class Viewer
+    {
+        /// <summary>Whether a call must be posted to the viewer's thread: never, the caller's thread is it.</summary>
+        public bool InvokeRequired => false;
+
+        /// <summary>Runs the call (on the calling thread) and returns its result.</summary>
+        public object BeginInvoke(Delegate method, object[] args)
+        {
+            return method.DynamicInvoke(args);
+        }
+
+        public List<ViewerObject> Objects { get; } = new List<ViewerObject>();
+
+        /// <summary>Takes the object out of the viewer, and disposes it when asked to.</summary>
+        public void RemoveObject(ViewerObject obj, bool dispose)
+        {
+            Objects.Remove(obj);
+            obj.Viewer = null;
+            obj.IsAddedToViewer = false;
+            if (dispose)
+                obj.Dispose();
+        }
+    }
+}

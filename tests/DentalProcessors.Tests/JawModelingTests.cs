@@ -1,0 +1,101 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using DentalBaseDotNet;
+using DentalData;
+using JawModelingToothReplacement;
+using Xunit;
+
+namespace DentalProcessors.Tests
+{
+    /// <summary>Jobs P33-P34: jaw modelling, tooth replacement, mirroring healthy teeth, the tooth bow.</summary>
+    public class JawModelingTests
+    {
+        public static string ToothBowCase => Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cases", "toothbow", "toothbow.case");
+
+        [Fact]
+        public void P34_SaveToothBowRunsOnTheFullArch()
+        {
+            var (exit, output) = Start.Run("SaveToothBowProcessor", ToothBowCase);
+            Assert.Equal(0, exit);
+            // 17 is missing, so it is no anatomic crown of the bow.
+            Assert.Contains("Applicable teeth (priority 0): 11 12 13 14 15 16 21 22 23 24 25 26 27", output);
+        }
+
+        [Fact]
+        public void P34_SaveToothBowWantsExactly14Or16Teeth()
+        {
+            var scene = ProcessorHost.CaseFile.Load(ToothBowCase);
+            var processor = new SaveToothBowProcessor();
+            int priority = 0;
+            List<Tooth> teeth = scene.Jaw.Teeth;
+            Assert.Equal(13, processor.GetApplicableTeeth(teeth, ref priority).Count);
+            Assert.Empty(processor.GetApplicableTeeth(teeth.Take(13).ToList(), ref priority));
+            Assert.Empty(processor.GetApplicableTeeth(new List<Tooth>(), ref priority));
+        }
+
+        [Fact]
+        public void P34_MirrorHealthyToSituNeedsAHealthyOpposedTooth()
+        {
+            var (exit, output) = Start.Run("MirrorHealthyToSituProcessor", ToothBowCase);
+            Assert.Equal(0, exit);
+            // 27's counterpart 17 is missing; 17 itself mirrors 27.
+            Assert.Contains("Applicable teeth (priority 0): 11 12 13 14 15 16 17 21 22 23 24 25 26", output);
+
+            var scene = ProcessorHost.CaseFile.Load(ToothBowCase);
+            Tooth t21 = scene.Jaw.Teeth.Single(t => t.ToothNumber == 21);
+            t21.AddPart(new ToothPart(ToothPartType.WaxMirroring, scene));
+            int priority = 0;
+            List<Tooth> applicable = new MirrorHealthyToSituProcessor().GetApplicableTeeth(scene.Jaw.Teeth, ref priority);
+            // 21 was mirrored already, so 11 is not offered again.
+            Assert.DoesNotContain(applicable, t => t.ToothNumber == 11);
+            Assert.Contains(applicable, t => t.ToothNumber == 21);
+        }
+
+        [Fact]
+        public void P34_ToothReplacementChoosesTheFitByToothPosition()
+        {
+            var rti = new ReplaceToothInfo();
+            Assert.IsType<IncisorReplaceToothInfo>(rti.GetReplaceInfoAccordingToTooth(new Tooth(13)));
+            Assert.IsType<PremolarReplaceToothInfo>(rti.GetReplaceInfoAccordingToTooth(new Tooth(24)));
+            Assert.IsType<PremolarReplaceToothInfo>(rti.GetReplaceInfoAccordingToTooth(new Tooth(35)));
+            Assert.IsType<MolarReplaceToothInfo>(rti.GetReplaceInfoAccordingToTooth(new Tooth(46)));
+        }
+
+        [Fact]
+        public void P34_MolarReplacementScalesTheNewToothOntoTheReferenceContacts()
+        {
+            var scene = new Scene();
+            var reference = new MolarReplaceToothInfo();
+            reference.m_featurePoints = new List<Vec3> { new Vec3(-5, 0, 0), new Vec3(5, 0, 0), Vec3.Zero, new Vec3(1, 0, 0), new Vec3(0, 1, 0) };
+            var loaded = new MolarReplaceToothInfo { GeneratedForTP = new ToothPart(ToothPartType.AnatomicPart, scene) };
+            loaded.m_featurePoints = reference.m_featurePoints.Select(v => v * 0.5).ToList();
+
+            Matrix4 result = reference.FitTeethUsingReplaceToothInfo(reference, loaded);
+
+            Assert.Equal(Matrix4.Identity.ToString(), result.ToString());
+            // The new tooth is twice as wide now: its contacts lie on the reference's.
+            Assert.Equal(-5, loaded.ContactPoints[0].x, 9);
+            Assert.Equal(5, loaded.ContactPoints[1].x, 9);
+            Assert.Equal(5, loaded.GeneratedForTP.MatrixToWorld.Mult(new Vec3(2.5, 0, 0)).x, 9);
+            // Fewer than two points give no contacts.
+            Assert.Null(new MolarReplaceToothInfo().ContactPoints);
+        }
+
+        [Fact]
+        public void P33_PresetExportStopsAtItsLicence()
+        {
+            var (exit, output) = Start.Run("ProstheticToothPresetExportProcessor", ToothBowCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 3 is not activated", output);
+            // Behind the refused licence every part is forbidden, so no tooth is offered either.
+            var scene = ProcessorHost.CaseFile.Load(ToothBowCase);
+            scene.Jaw.Teeth[0].AddPart(new ToothPart(ToothPartType.TOOTH_PART_PROSTHETIC_TOOTH, scene));
+            scene.Jaw.Teeth[0].ReconstructionType = ReconstructionType.RECONSTRUCTION_TYPE_NATURAL;
+            var processor = new ProstheticToothPresetExportProcessor();
+            Assert.Contains(ToothPartType.TOOTH_PART_PROSTHETIC_TOOTH, processor.GetForbiddenParts());
+            int priority = 0;
+            Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+        }
+    }
+}
