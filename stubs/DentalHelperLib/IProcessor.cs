@@ -35,7 +35,7 @@ namespace DentalHelperLib
 
         public List<Tooth> ApplicableTeeth = new List<Tooth>();
 
-        public Exception ProcessorException;
+        public ToothProcessorException ProcessorException;
 
         private List<ToothBackup> m_UndoActionBackup;
 
@@ -87,27 +87,12 @@ namespace DentalHelperLib
 
         /// <summary>
         /// A tooth is applicable when its number is valid (or 0 is allowed), its reconstruction type
-        /// is required (if any is) and not forbidden, its implant type is required (if any is), it
-        /// holds a required part (if any is) and no forbidden part.
+        /// is required (if any is) and not forbidden, so is its implant type, it holds a required part (if any is) and no
+        /// forbidden part.
         /// </summary>
         public virtual bool? IsApplicableTooth(Tooth t, List<Tooth> tryTeeth, ref int toothPriority)
         {
-            if (t.ToothNumber == 0 && !AllowZeroToothNumber)
-                return false;
-            ReconstructionTypeCollection required = GetRequiredReconstructionType();
-            if (required.Count > 0 && !required.Contains(t.ReconstructionType))
-                return false;
-            if (GetForbiddenReconstructionType().Contains(t.ReconstructionType))
-                return false;
-            ImplantTypeCollection requiredImplantTypes = GetRequiredImplantTypes();
-            if (requiredImplantTypes.Count > 0 && !requiredImplantTypes.Contains(t.ImplantType))
-                return false;
-            ToothPartTypeCollection requiredParts = GetRequiredParts();
-            if (requiredParts.Count > 0 && t.GetPartByType(requiredParts) == null)
-                return false;
-            if (t.GetPartByType(GetForbiddenParts()) != null)
-                return false;
-            return true;
+            return IsApplicableToothByDefault(t);
         }
 
         public virtual List<Tooth> GetApplicableTeeth(List<Tooth> tryTeeth, ref int priority)
@@ -115,7 +100,8 @@ namespace DentalHelperLib
             var result = new List<Tooth>();
             foreach (Tooth t in tryTeeth)
             {
-                if (IsApplicableTooth(t, result, ref priority) == true)
+                bool? applicable = IsApplicableTooth(t, result, ref priority);
+                if (applicable == true || applicable == null && IsApplicableToothWhenTheProcessorDoesNotKnow(t))
                     result.Add(t);
             }
             return result;
@@ -248,14 +234,6 @@ namespace DentalHelperLib
             }
         }
 
-        /// <summary>The implant types a tooth must have for this processor; empty when any will do.</summary>
-        public virtual ImplantTypeCollection GetRequiredImplantTypes()
-        {
-            return new ImplantTypeCollection();
-        }
-
-        public ToothProcessorException ProcessorException;
-
         /// <summary>
         /// The host's answer for a tooth the processor answers null for ("don't know"): the default
         /// rule of IsApplicableTooth, and the tooth holds an input part when the processor names any.
@@ -275,6 +253,9 @@ namespace DentalHelperLib
             if (required.Count > 0 && !required.Contains(t.ReconstructionType))
                 return false;
             if (GetForbiddenReconstructionType().Contains(t.ReconstructionType))
+                return false;
+            ImplantTypeCollection requiredImplants = GetRequiredImplantTypes();
+            if ((requiredImplants.Count > 0 && !requiredImplants.Contains(t.ImplantType)) || GetForbiddenImplantTypes().Contains(t.ImplantType))
                 return false;
             ToothPartTypeCollection requiredParts = GetRequiredParts();
             if (requiredParts.Count > 0 && t.GetPartByType(requiredParts) == null)
@@ -355,6 +336,12 @@ namespace DentalHelperLib
         /// <summary>Clears what the user marked with the brush on the step's parts; the stand-in draws no marks.</summary>
         public void MarkNone()
         {
+        }
+
+        /// <summary>The implant types a tooth must have (none: any).</summary>
+        public virtual ImplantTypeCollection GetRequiredImplantTypes()
+        {
+            return new ImplantTypeCollection();
         }
 
         /// <summary>The implant types a tooth must not have.</summary>
