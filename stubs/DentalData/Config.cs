@@ -17,12 +17,6 @@ namespace DentalData
 
             public static bool ExoOrthoMode { get; set; }
 
-            /// <summary>The application runs as the implant planning program.</summary>
-            public static bool ImplantPlanningMode { get; set; }
-
-            /// <summary>The application may listen for HTTP requests (implant positions from outside).</summary>
-            public static bool HttpdListenSupported { get; set; }
-
             /// <summary>The situation correction step is offered in the wizard.</summary>
             public static bool ShowCorrectSituInWizard { get; set; } = true;
 
@@ -51,6 +45,12 @@ namespace DentalData
             public static string TotalProsthesisPresetExportDefaultPresetName { get; set; } = "Preset";
 
             public static bool TotalProsthesisPresetsEmbedPreviewImagesInXML { get; set; }
+
+            /// <summary>The application runs as the implant planning program.</summary>
+            public static bool ImplantPlanningMode { get; set; }
+
+            /// <summary>The application may listen for HTTP requests (implant positions from outside).</summary>
+            public static bool HttpdListenSupported { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

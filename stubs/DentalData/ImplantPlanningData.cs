@@ -1,17 +1,10 @@
 // Stand-in for the CAD host's DentalData.ImplantPlanningData (the implant planning data of a case); not the host's code.
 using System.Collections.Generic;
+
 namespace DentalData
 {
     public class ImplantPlanningData
     {
-        /// <summary>The registration of the DICOM volume to the static jaw, or null.</summary>
-        public DicomRegistrationInformation RegistrationInformation { get; set; }
-
-        /// <summary>The registration of the DICOM volume to the moving jaw, or null.</summary>
-        public DicomRegistrationInformation RegistrationInformationForMovingJaw { get; set; }
-
-        public InspectionModeState InspectionModeState { get; set; }
-
         /// <summary>The safety zone around anchor pins, in mm.</summary>
         public double SafetyDistanceAnchorPins { get; set; } = 0.5;
 
@@ -20,5 +13,13 @@ namespace DentalData
 
         /// <summary>Mesh checksums of sleeves whose collision with a possible base mesh the user accepted; null while none is.</summary>
         public List<string> SleeveHasCollisionWithPossibleBaseMeshButUserProceeds { get; set; }
+
+        /// <summary>The registration of the DICOM volume to the static jaw, or null.</summary>
+        public DicomRegistrationInformation RegistrationInformation { get; set; }
+
+        /// <summary>The registration of the DICOM volume to the moving jaw, or null.</summary>
+        public DicomRegistrationInformation RegistrationInformationForMovingJaw { get; set; }
+
+        public InspectionModeState InspectionModeState { get; set; }
     }
 }

@@ -56,14 +56,8 @@ namespace DentalData
             return AllParts.Where(p => types.Contains(p.PartType) && (upper == null || p.Teeth.Any(t => t.IsUpper == upper))).ToList();
         }
 
-        /// <summary>The DICOM volumes (CT scans) of the case's head; empty when none is loaded.</summary>
-        public List<DicomScan> DicomHeadScans { get; } = new List<DicomScan>();
-
-        /// <summary>The implant planning data, or null when the case has no implant planning.</summary>
+        /// <summary>The implant planning data of the case, or null when the case has no implant planning.</summary>
         public ImplantPlanningData ImplantPlanningData { get; set; }
-
-        /// <summary>The implant positions come from outside (an external planning), not from the user.</summary>
-        public bool ImplantPositionsFromExternalSource { get; set; }
 
         /// <summary>The parts of the given types, of both jaws.</summary>
         public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types)
@@ -162,5 +156,11 @@ namespace DentalData
 
         /// <summary>The scene file last loaded, or null.</summary>
         public string LastSceneLoadedFileName { get; set; }
+
+        /// <summary>The DICOM volumes (CT scans) of the case's head; empty when none is loaded.</summary>
+        public List<DicomScan> DicomHeadScans { get; } = new List<DicomScan>();
+
+        /// <summary>The implant positions come from outside (an external planning), not from the user.</summary>
+        public bool ImplantPositionsFromExternalSource { get; set; }
     }
 }

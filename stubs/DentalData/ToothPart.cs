@@ -58,26 +58,6 @@ namespace DentalData
             return $"{PartType} ({VertexCount} vertices, {TriangleCount} triangles)";
         }
 
-        /// <summary>Whether the processor has been used on this part.</summary>
-        public bool GetProcessorsUsed(Type processorType)
-        {
-            int count;
-            return m_ProcessorsUsed.TryGetValue(processorType, out count) && count > 0;
-        }
-
-        /// <summary>Counts one more use of the processor on this part.</summary>
-        public void SetProcessorsUsed(Type processorType)
-        {
-            int count;
-            m_ProcessorsUsed.TryGetValue(processorType, out count);
-            m_ProcessorsUsed[processorType] = count + 1;
-        }
-
-        public void SetProcessorsUsedCount(Type processorType, int count)
-        {
-            m_ProcessorsUsed[processorType] = count;
-        }
-
         public bool? IsLower => IsUpper.HasValue ? !IsUpper : null;
 
         /// <summary>The jaw of the part's first tooth: upper, lower, or none for a part of tooth 0.</summary>
@@ -112,6 +92,19 @@ namespace DentalData
         }
 
         public bool FlatShadingOnly { get; set; }
+
+        /// <summary>Whether a processor of the type has worked on this part.</summary>
+        public bool GetProcessorsUsed(Type processorType)
+        {
+            return m_ProcessorsUsed.ContainsKey(processorType);
+        }
+
+        public void SetProcessorsUsed(Type processorType)
+        {
+            int count;
+            m_ProcessorsUsed.TryGetValue(processorType, out count);
+            m_ProcessorsUsed[processorType] = count + 1;
+        }
 
         /// <summary>The processors that worked on the part, with how often (for the processor's undo backup).</summary>
         internal Dictionary<Type, int> ProcessorsUsed => m_ProcessorsUsed;
@@ -212,5 +205,14 @@ namespace DentalData
 
         /// <summary>The name of the library tooth set a prosthetic tooth was taken from, or null.</summary>
         public string ToothSetName { get; set; }
+
+        /// <summary>Sets how often the processor has been used on this part; 0 clears the mark.</summary>
+        public void SetProcessorsUsedCount(Type processorType, int count)
+        {
+            if (count > 0)
+                m_ProcessorsUsed[processorType] = count;
+            else
+                m_ProcessorsUsed.Remove(processorType);
+        }
     }
 }

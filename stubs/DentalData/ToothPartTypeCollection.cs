@@ -70,15 +70,6 @@ namespace DentalData
         /// <summary>The colour is chosen for the restoration's outer shapes: anatomic, pontic and merged parts.</summary>
         public static ToothPartTypeCollection PartsThatAreUsedForColorSelectionTool => Named("Anatomic", "Pontic", "Merged");
 
-        /// <summary>Every part type.</summary>
-        public static ToothPartTypeCollection All => new ToothPartTypeCollection(Enum.GetValues(typeof(ToothPartType)).Cast<ToothPartType>().Distinct());
-
-        /// <summary>No part type.</summary>
-        public static ToothPartTypeCollection None => new ToothPartTypeCollection();
-
-        /// <summary>The step that chooses how the DICOM volume is aligned shows the scans it is aligned to.</summary>
-        public static ToothPartTypeCollection VisibleInSelectDICOMAlignmentWorkflowProcessor => Named("Scan");
-
         /// <summary>The types that are in both collections.</summary>
         public ToothPartTypeCollection Intersection(ToothPartTypeCollection other)
         {
@@ -120,9 +111,7 @@ namespace DentalData
 
         /// <summary>The bottoms (preparations and the parts a restoration sits on) that a minimal thickness marker can be made on, the first found first.</summary>
         public static ToothPartTypeCollection MinThicknessMarkerPossibleBottomsToGenerateOn => new ToothPartTypeCollection(ToothPartType.WaxupBottom, ToothPartType.CrownBottom,
-
             ToothPartType.InlayBottom, ToothPartType.PreparationBottom, ToothPartType.MergedPreparationBottom, ToothPartType.MergedCrownSupport, ToothPartType.WaxupCrownSupport,
-
             ToothPartType.Preparation, ToothPartType.MergedPreparation, ToothPartType.AbutmentMount, ToothPartType.Abutment);
 
         public static implicit operator ToothPartTypeCollection(ToothPartType type)
@@ -140,6 +129,9 @@ namespace DentalData
         {
             return new ToothPartTypeCollection(this.Distinct());
         }
+
+        /// <summary>Every part type.</summary>
+        public static ToothPartTypeCollection All => new ToothPartTypeCollection(Enum.GetValues(typeof(ToothPartType)).Cast<ToothPartType>().Distinct());
 
         public static ToothPartTypeCollection ScanData => Named("Scan");
 
@@ -162,5 +154,10 @@ namespace DentalData
 
         /// <summary>The scans of a whole jaw.</summary>
         public static ToothPartTypeCollection ScanDataOfJaw => Named("JawScan", "Jaw_Scan", "LowerScan", "UpperScan", "ScanDataOfJaw");
+
+        public static ToothPartTypeCollection None => new ToothPartTypeCollection();
+
+        /// <summary>The step that chooses how the DICOM volume is aligned shows the scans it is aligned to.</summary>
+        public static ToothPartTypeCollection VisibleInSelectDICOMAlignmentWorkflowProcessor => Named("Scan");
     }
 }

@@ -1,27 +1,16 @@
-// Stand-in for the CAD host's implant planning helpers (DentalHelperLib.ImplantPlanningHelper); not
-// the host's code. The viewer is not here: focusing and arranging views keep only what is read back.
-using DentalBaseDotNet;
-using DentalData;
+// Stand-in for the CAD host's DentalHelperLib.ImplantPlanningHelper (helpers of the implant
+// planning views); not the host's code. No implant planning view is open here; the render effects
+// are kept on the objects and nothing is drawn.
 using System.Collections.Generic;
 using System.Drawing;
 using System.Security.Cryptography;
+using DentalBaseDotNet;
+using DentalData;
 
 namespace DentalHelperLib
 {
     public static class ImplantPlanningHelper
     {
-        /// <summary>The implant types still to be placed in the planning; null when none is pending.</summary>
-        public static ImplantTypeCollection ImplantTypesToBeSet { get; set; }
-
-        /// <summary>The object the viewer was last focused on.</summary>
-        public static ViewerObject FocusedViewerObject { get; private set; }
-
-        /// <summary>Focuses the viewer on the object, with the zoom factor: here only remembered.</summary>
-        public static void FocusViewerObject(ViewerObject obj, Jaw jaw, Scene scene, double zoom)
-        {
-            FocusedViewerObject = obj;
-        }
-
         /// <summary>The implant planning views that are open.</summary>
         public static List<ImplantPlanningView> OpenedImplantPlanningViews { get; } = new List<ImplantPlanningView>();
 
@@ -56,6 +45,18 @@ namespace DentalHelperLib
             }
             using (MD5 md5 = MD5.Create())
                 return System.BitConverter.ToString(md5.ComputeHash(data.ToArray())).Replace("-", "");
+        }
+
+        /// <summary>The implant types still to be placed in the planning; null when none is pending.</summary>
+        public static ImplantTypeCollection ImplantTypesToBeSet { get; set; }
+
+        /// <summary>The object the viewer was last focused on.</summary>
+        public static ViewerObject FocusedViewerObject { get; private set; }
+
+        /// <summary>Focuses the viewer on the object, with the zoom factor: here only remembered.</summary>
+        public static void FocusViewerObject(ViewerObject obj, Jaw jaw, Scene scene, double zoom)
+        {
+            FocusedViewerObject = obj;
         }
     }
 }

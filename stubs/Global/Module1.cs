@@ -62,12 +62,6 @@ public static unsafe class Module1
 
     public static int ForbiddenPartsLicenseCheckState;
 
-    /// <summary>A failed licence check's handler under its obfuscated name: it reports the missing licence and returns.</summary>
-    public static void auog()
-    {
-        OnDongleCheckFailed();
-    }
-
     /// <summary>
     /// The file of the bite decoration (the bite registration's contact areas) of the lower or upper
     /// jaw, or null when the case has none: the host keeps it beside the case; nothing here has one.
@@ -80,6 +74,12 @@ public static unsafe class Module1
     // Three-state licence checks of single processors under the native module's own names: 0 not
     // asked yet, 1 being asked (or refused), 2 granted.
     public static int rkv;
+
+    /// <summary>What a failed licence check calls (the native module's own name): it reports the missing licence and returns.</summary>
+    public static void auog()
+    {
+        OnDongleCheckFailed();
+    }
 
     /// <summary>Switches a symmetry plane's edit object on or off; a null object is ignored.</summary>
     public static void awnp(DentalBase.JawModeling.SymmetryPlaneEditObject* editObject, bool enabled)

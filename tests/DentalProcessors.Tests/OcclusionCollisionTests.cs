@@ -3,7 +3,7 @@ using System.Linq;
 using DentalBase;
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.ImplantPlanning;
+using static DentalData.ImplantPlanning;
 using Xunit;
 
 namespace DentalProcessors.Tests

@@ -1,7 +1,7 @@
 using DentalBaseDotNet;
 using DentalConfig;
 using DentalData;
-using DentalData.ImplantPlanning;
+using static DentalData.ImplantPlanning;
 using DentalGUIHelper;
 using DentalHelperLib;
 using System;
