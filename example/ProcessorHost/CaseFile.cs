@@ -6,6 +6,10 @@
 //   part <ToothPartType> <mesh.obj> [<number of another tooth that shares the part> ...]
 //   param <ConstructionParam> <value>          (a construction parameter of the tooth above)
 //   move <dx> <dy> <dz>                         (the part above was moved there by the user: its matrix)
+//   jaw <Jaw property> <value>                  (a flag of the case)
+//   planning <ImplantPlanningData property> <value>  (the case's implant planning data, made by its first line)
+//   dicom <nx> <ny> <nz> <voxel size> <density>      (a DICOM volume, every voxel of the density in HU)
+//   voxels <i0> <j0> <k0> <i1> <j1> <k1> <density>   (a box of voxels of the volume above, corners included)
 //
 // A param or part belongs to the tooth line above it. Blank lines and lines starting with # are skipped.
 using System;
@@ -77,6 +81,28 @@ namespace ProcessorHost
                         case "move":
                             placed.MatrixToWorld = DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(double.Parse(f[1], CultureInfo.InvariantCulture), double.Parse(f[2], CultureInfo.InvariantCulture), double.Parse(f[3], CultureInfo.InvariantCulture)));
                             break;
+                        case "jaw":
+                            SetProperty(jaw, f[1], f[2]);
+                            break;
+                        case "planning":
+                            jaw.ImplantPlanningData = jaw.ImplantPlanningData ?? new ImplantPlanningData();
+                            if (f.Length > 2)
+                                SetProperty(jaw.ImplantPlanningData, f[1], f[2]);
+                            break;
+                        case "dicom":
+                            int[] n = f.Skip(1).Take(3).Select(s => int.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+                            var dicom = new DicomScan(n[0], n[1], n[2], double.Parse(f[4], CultureInfo.InvariantCulture), DentalBaseDotNet.Vec3.Zero);
+                            for (int i = 0; i < dicom.Densities.Length; i++)
+                                dicom.Densities[i] = float.Parse(f[5], CultureInfo.InvariantCulture);
+                            jaw.DicomHeadScans.Add(dicom);
+                            break;
+                        case "voxels":
+                            int[] b = f.Skip(1).Take(6).Select(s => int.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+                            for (int k = b[2]; k <= b[5]; k++)
+                                for (int j = b[1]; j <= b[4]; j++)
+                                    for (int i = b[0]; i <= b[3]; i++)
+                                        jaw.DicomHeadScans.Last()[i, j, k] = float.Parse(f[7], CultureInfo.InvariantCulture);
+                            break;
                         default:
                             throw new FormatException($"unknown line kind '{f[0]}'");
                     }
@@ -86,6 +112,9 @@ namespace ProcessorHost
                     throw new FormatException($"{path}({lineNumber}): {e.Message}", e);
                 }
             }
+            // The host's implant planning works on the case when the case has planning data.
+            if (jaw.ImplantPlanningData != null)
+                DentalHelperLib.ImplantPlanningHelper.Jaw = jaw;
             return scene;
         }
 
@@ -103,6 +132,14 @@ namespace ProcessorHost
             if (property == null)
                 throw new FormatException($"no setting '{name}'");
             property.SetValue(null, Convert.ChangeType(value, property.PropertyType, CultureInfo.InvariantCulture));
+        }
+
+        private static void SetProperty(object target, string name, string value)
+        {
+            var property = target.GetType().GetProperty(name);
+            if (property == null)
+                throw new FormatException($"no property '{name}' of {target.GetType().Name}");
+            property.SetValue(target, Convert.ChangeType(value, property.PropertyType, CultureInfo.InvariantCulture));
         }
 
         /// <summary>Reads the part's OBJ file (v and f lines; faces are split into triangles).</summary>

@@ -10,5 +10,8 @@ namespace DentalData
 
         /// <summary>The zone around the pin that other parts must keep clear of, or null.</summary>
         public ImplantPlanningToothPart SafetyDistanceObject { get; set; }
+
+        /// <summary>The pin is the one the user works on.</summary>
+        public bool IsFocused { get; set; }
     }
 }

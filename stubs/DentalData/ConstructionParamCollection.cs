@@ -9,5 +9,8 @@ namespace DentalData
             : base(parameters)
         {
         }
+
+        /// <summary>Every construction parameter.</summary>
+        public static ConstructionParamCollection All => new ConstructionParamCollection(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Cast<ConstructionParam>(System.Enum.GetValues(typeof(ConstructionParam))))));
     }
 }

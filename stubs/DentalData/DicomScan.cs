@@ -26,5 +26,11 @@ namespace DentalData
             int count;
             return m_ProcessorsUsed.TryGetValue(processorType, out count) && count > 0;
         }
+
+        /// <summary>Whether the volume holds voxels.</summary>
+        public bool IsPopulated => Densities.Length > 0;
+
+        /// <summary>Shown in the fast preview quality (while values change).</summary>
+        public bool PreviewMode { get; set; }
     }
 }

@@ -21,5 +21,17 @@ namespace DentalData
         public DicomRegistrationInformation RegistrationInformationForMovingJaw { get; set; }
 
         public InspectionModeState InspectionModeState { get; set; }
+
+        /// <summary>Implants are planned in both jaws.</summary>
+        public bool IsDualJawPlanning { get; set; }
+
+        /// <summary>The planning runs on DICOM data alone, without a CAD project (its teeth are dummy teeth).</summary>
+        public bool WorkWithoutProjectFile { get; set; }
+
+        /// <summary>The jaw ridge curve has been defined.</summary>
+        public bool JawRidgeSplineCurveAvailable { get; set; }
+
+        /// <summary>The jaw plane; not set (NaN) until it is defined.</summary>
+        public DentalBaseDotNet.CPlane JawPlane { get; set; } = DentalBaseDotNet.CPlane.NaN;
     }
 }

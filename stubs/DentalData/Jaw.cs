@@ -162,5 +162,11 @@ namespace DentalData
 
         /// <summary>The implant positions come from outside (an external planning), not from the user.</summary>
         public bool ImplantPositionsFromExternalSource { get; set; }
+
+        /// <summary>Takes the tooth out of the case; its parts stay on it.</summary>
+        public void RemoveTooth(Tooth tooth)
+        {
+            Teeth.Remove(tooth);
+        }
     }
 }

@@ -130,5 +130,11 @@ namespace DentalData
                 return Jaw.Teeth.FirstOrDefault(t => t.ToothNumber == opposed);
             }
         }
+
+        /// <summary>The parts of the tooth whose type is in the collection.</summary>
+        public List<ToothPart> GetPartsOfTypes(ToothPartTypeCollection types)
+        {
+            return GetAllPartsByType(types);
+        }
     }
 }

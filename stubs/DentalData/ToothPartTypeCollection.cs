@@ -159,5 +159,11 @@ namespace DentalData
 
         /// <summary>The step that chooses how the DICOM volume is aligned shows the scans it is aligned to.</summary>
         public static ToothPartTypeCollection VisibleInSelectDICOMAlignmentWorkflowProcessor => Named("Scan");
+
+        /// <summary>The meshes a planning without a CAD project may add to a tooth: the scans.</summary>
+        public static ToothPartTypeCollection LoadableInAddRemoveMeshProcessorForImplantPlanning => Named("Scan");
+
+        /// <summary>The step that changes implant types shows the planning's implants and the scans.</summary>
+        public static ToothPartTypeCollection VisibleInChangeImplantTypeProcessor => new ToothPartTypeCollection(ToothPartType.ImplantForImplantPlanning).Join(Named("Scan"));
     }
 }

@@ -58,5 +58,44 @@ namespace DentalHelperLib
         {
             FocusedViewerObject = obj;
         }
+
+        /// <summary>The case the implant planning works on; set by the host when the planning starts.</summary>
+        public static Jaw Jaw { get; set; }
+
+        /// <summary>The teeth of the case planned on (a new list on every read); none without a case.</summary>
+        public static List<Tooth> TeethOfJawThatIsCurrentlyPlannedOn => Jaw == null ? new List<Tooth>() : new List<Tooth>(Jaw.Teeth);
+
+        /// <summary>The teeth that a planning without a CAD project made up to hold its implants.</summary>
+        public static List<Tooth> ImplantPlanningDummyTeeth { get; } = new List<Tooth>();
+
+        /// <summary>Whether the planned case has a DICOM volume with voxels.</summary>
+        public static bool AnyDicomObjectsAvailableAndLoaded()
+        {
+            return Jaw != null && Jaw.DicomHeadScans.Exists(scan => scan.IsPopulated);
+        }
+
+        /// <summary>The object and its copies in the open planning views (none are open here).</summary>
+        public static List<ViewerObject> GetCorrespondingViewerObjects(ViewerObject obj)
+        {
+            var result = new List<ViewerObject> { obj };
+            foreach (ImplantPlanningView view in OpenedImplantPlanningViews)
+            {
+                ViewerObject secondary = view.GetSecondary(obj);
+                if (secondary != null)
+                    result.Add(secondary);
+            }
+            return result;
+        }
+
+        /// <summary>The volume is shown in its fast preview quality while values change.</summary>
+        public static void ActivateDicomPreviewMode(DicomScan dicomScan)
+        {
+            dicomScan.PreviewMode = true;
+        }
+
+        /// <summary>Redraws all views soon: nothing is drawn here.</summary>
+        public static void EnforceDrawSoonAll()
+        {
+        }
     }
 }

@@ -62,5 +62,21 @@ namespace DentalHelperLib
                 return new List<Tooth>();
             return base.GetApplicableTeeth(tryTeeth, ref priority);
         }
+
+        /// <summary>The extra planning objects that the last step showed.</summary>
+        public static ViewerObjectVisibilities CurrentViewerObjectVisibilities { get; private set; }
+
+        /// <summary>
+        /// Shows the jaw's parts whose type is in the collection and hides the others (a null
+        /// collection shows every part), and keeps which extra planning objects are shown.
+        /// </summary>
+        public static void ApplyViewerObjectVisibilityForProcessor(Jaw jaw, ToothPartTypeCollection visibleParts, ViewerObjectVisibilities viewerObjects = ViewerObjectVisibilities.None)
+        {
+            CurrentViewerObjectVisibilities = viewerObjects;
+            if (jaw == null)
+                return;
+            foreach (ToothPart part in jaw.AllParts)
+                part.Visible = visibleParts == null || visibleParts.Contains(part.PartType);
+        }
     }
 }

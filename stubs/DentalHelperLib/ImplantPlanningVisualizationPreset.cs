@@ -14,6 +14,32 @@ namespace DentalHelperLib
 
         public static ImplantPlanningVisualizationPreset StandardCAD { get; } = new ImplantPlanningVisualizationPreset(nameof(StandardCAD));
 
+        public static ImplantPlanningVisualizationPreset AnchorPinProcessorDefault { get; } = new ImplantPlanningVisualizationPreset(nameof(AnchorPinProcessorDefault));
+
+        public static ImplantPlanningVisualizationPreset ChangeImplantTypeProcessorDefaultPresetWithJawPlaneDefined { get; } = new ImplantPlanningVisualizationPreset(nameof(ChangeImplantTypeProcessorDefaultPresetWithJawPlaneDefined));
+
+        public static ImplantPlanningVisualizationPreset ChangeImplantTypeProcessorDefaultPresetWithJawRidgeDefined { get; } = new ImplantPlanningVisualizationPreset(nameof(ChangeImplantTypeProcessorDefaultPresetWithJawRidgeDefined));
+
+        public static ImplantPlanningVisualizationPreset CorrectPlacementForBackwardPlanningProcessorPreset { get; } = new ImplantPlanningVisualizationPreset(nameof(CorrectPlacementForBackwardPlanningProcessorPreset));
+
+        public static ImplantPlanningVisualizationPreset DefaultPreset { get; } = new ImplantPlanningVisualizationPreset(nameof(DefaultPreset));
+
+        public static ImplantPlanningVisualizationPreset DirectionalViewsDefault { get; } = new ImplantPlanningVisualizationPreset(nameof(DirectionalViewsDefault));
+
+        public static ImplantPlanningVisualizationPreset InspectionModeDefaultPreset { get; } = new ImplantPlanningVisualizationPreset(nameof(InspectionModeDefaultPreset));
+
+        public static ImplantPlanningVisualizationPreset JawPlaneProcessorVisualizationDefaultPreset { get; } = new ImplantPlanningVisualizationPreset(nameof(JawPlaneProcessorVisualizationDefaultPreset));
+
+        public static ImplantPlanningVisualizationPreset JawRidgeDefinitionProcessorVisualizationDefaultPreset { get; } = new ImplantPlanningVisualizationPreset(nameof(JawRidgeDefinitionProcessorVisualizationDefaultPreset));
+
+        public static ImplantPlanningVisualizationPreset LoadSecondDicomDatasetAndExtractMeshProcessorDefault { get; } = new ImplantPlanningVisualizationPreset(nameof(LoadSecondDicomDatasetAndExtractMeshProcessorDefault));
+
+        public static ImplantPlanningVisualizationPreset MandibularCanalDefinitionProcessorDefaultPreset { get; } = new ImplantPlanningVisualizationPreset(nameof(MandibularCanalDefinitionProcessorDefaultPreset));
+
+        public static ImplantPlanningVisualizationPreset RegisterDicomProcessorDefault { get; } = new ImplantPlanningVisualizationPreset(nameof(RegisterDicomProcessorDefault));
+
+        public static ImplantPlanningVisualizationPreset RegisterDicomProcessorFocusedOnMainViewerPreset { get; } = new ImplantPlanningVisualizationPreset(nameof(RegisterDicomProcessorFocusedOnMainViewerPreset));
+
         public override string ToString() => Name;
     }
 }

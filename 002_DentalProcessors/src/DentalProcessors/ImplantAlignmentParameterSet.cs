@@ -1,5 +1,4 @@
 using DentalBaseDotNet;
-using DentalBaseDotNet.Collections;
 using static DentalData.ImplantPlanning;
 using System.Collections.Generic;
 

@@ -61,7 +61,7 @@ namespace DentalProcessors
                 {
                     if (toothPart1.JawType == toothPart2.JawType && !toothPart1.Equals(toothPart2))
                     {
-                        if (ImplantPlanningUtilities.DoViewerObjectsCollide(toothPart1, toothPart2))
+                        if (CollisionDetectionService.DoToothPartsCollide(toothPart1, toothPart2, 0))
                         {
                             result.Add(toothPart1);
                             result.Add(toothPart2);

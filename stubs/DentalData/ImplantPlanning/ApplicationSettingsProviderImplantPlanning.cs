@@ -10,6 +10,9 @@ namespace DentalData
             public static ApplicationSettingsProviderImplantPlanning Instance { get; } = new ApplicationSettingsProviderImplantPlanning();
 
             public bool StartImplantPlanningInInspectionMode { get; set; }
+
+            /// <summary>Changing a safety distance shows the safety distance objects.</summary>
+            public bool ShowSafetyDistancesWhenChangingDistanceValue { get; set; } = true;
         }
     }
 }

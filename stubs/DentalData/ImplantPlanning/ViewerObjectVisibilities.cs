@@ -8,6 +8,19 @@ namespace DentalData
         {
             None,
             VisibleInSelectDICOMAlignmentWorkflowProcessor,
+            BoneDensityReferenceDefinitionProcessorVisibilities,
+            ChangeImplantTypeProcessorVisibilities,
+            CorrectPlacementForBackwardPlanningProcessorVisibilities,
+            ImplantPositioningProcessorVisibilities,
+            JawPlaneProcessorVisibilities,
+            JawRidgeDefinitionProcessorVisibilities,
+            LoadBridgeModelsForBackwardPlanningProcessorVisibilities,
+            LoadSingleToothmodelForBackwardPlanningProcessorVisibilities,
+            MandibularCanalDefinitionProcessorVisibilities,
+            RegisterDicomProcessorVisibilities,
+            VisibleInEditMeshForImplantPlanningProcessor,
+            VisibleInFreeformSurgicalGuideProcessor,
+            VisibleInVirtualToothExtractionProcessor,
         }
     }
 }

@@ -1,0 +1,41 @@
+// Stand-in for the CAD host's plane (DentalBaseDotNet.CPlane): a unit normal and a point on the
+// plane; not the host's code.
+namespace DentalBaseDotNet
+{
+    public struct CPlane
+    {
+        public Vec3 Normal;
+
+        public Vec3 Point;
+
+        /// <summary>The plane through the point with the normal (scaled to length one).</summary>
+        public CPlane(Vec3 normal, Vec3 point)
+        {
+            Normal = normal.GetNormalized();
+            Point = point;
+        }
+
+        /// <summary>A plane that is not set: normal and point are NaN.</summary>
+        public static CPlane NaN => new CPlane { Normal = Vec3.NaN, Point = Vec3.NaN };
+
+        /// <summary>Set and with a normal that is not zero.</summary>
+        public bool isValid()
+        {
+            return !Normal.isNaN_Or_Infinity && !Point.isNaN_Or_Infinity && !Normal.isZeroVector;
+        }
+
+        /// <summary>The vector without its part along the normal.</summary>
+        public Vec3 projectVector(Vec3 v)
+        {
+            return v - Normal * v.Dot(Normal);
+        }
+
+        /// <summary>The foot of the point on the plane.</summary>
+        public Vec3 projectPoint(Vec3 p)
+        {
+            return p - Normal * (p - Point).Dot(Normal);
+        }
+
+        public bool IsValid => isValid();
+    }
+}
