@@ -24,5 +24,16 @@ namespace DentalBaseDotNet
         {
             return p - Normal * (p - Point).Dot(Normal);
         }
+
+        /// <summary>A plane that is not set: normal and point are NaN.</summary>
+        public static CPlane NaN => new CPlane { Normal = Vec3.NaN, Point = Vec3.NaN };
+
+        /// <summary>Set and with a normal that is not zero.</summary>
+        public bool isValid()
+        {
+            return !Normal.isNaN_Or_Infinity && !Point.isNaN_Or_Infinity && !Normal.isZeroVector;
+        }
+
+        public bool IsValid => isValid();
     }
 }

@@ -106,6 +106,9 @@ namespace DentalData
 
             /// <summary>How long the abutment validation shows its temporary objects (milliseconds).</summary>
             public static int AbutmentValidationVisualizationMilliseconds { get; set; } = 5000;
+
+            /// <summary>The application may listen for HTTP requests (implant positions from outside).</summary>
+            public static bool HttpdListenSupported { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

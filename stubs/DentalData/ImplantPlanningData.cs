@@ -13,5 +13,25 @@ namespace DentalData
 
         /// <summary>Mesh checksums of sleeves whose collision with a possible base mesh the user accepted; null while none is.</summary>
         public List<string> SleeveHasCollisionWithPossibleBaseMeshButUserProceeds { get; set; }
+
+        /// <summary>The registration of the DICOM volume to the static jaw, or null.</summary>
+        public DicomRegistrationInformation RegistrationInformation { get; set; }
+
+        /// <summary>The registration of the DICOM volume to the moving jaw, or null.</summary>
+        public DicomRegistrationInformation RegistrationInformationForMovingJaw { get; set; }
+
+        public InspectionModeState InspectionModeState { get; set; }
+
+        /// <summary>Implants are planned in both jaws.</summary>
+        public bool IsDualJawPlanning { get; set; }
+
+        /// <summary>The planning runs on DICOM data alone, without a CAD project (its teeth are dummy teeth).</summary>
+        public bool WorkWithoutProjectFile { get; set; }
+
+        /// <summary>The jaw ridge curve has been defined.</summary>
+        public bool JawRidgeSplineCurveAvailable { get; set; }
+
+        /// <summary>The jaw plane; not set (NaN) until it is defined.</summary>
+        public DentalBaseDotNet.CPlane JawPlane { get; set; } = DentalBaseDotNet.CPlane.NaN;
     }
 }

@@ -349,5 +349,14 @@ namespace DentalData
                     Scene?.RemoveObject(this);
             }
         }
+
+        /// <summary>Sets how often the processor has been used on this part; 0 clears the mark.</summary>
+        public void SetProcessorsUsedCount(Type processorType, int count)
+        {
+            if (count > 0)
+                m_ProcessorsUsed[processorType] = count;
+            else
+                m_ProcessorsUsed.Remove(processorType);
+        }
     }
 }
