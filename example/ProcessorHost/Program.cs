@@ -143,6 +143,12 @@ namespace ProcessorHost
                         output.WriteLine($"Exported {part.PartType} of tooth {t.ToothNumber} to {file}.");
                     }
             }
+            else if (processor is ProductionBlankProcessor blanks)
+            {
+                // The processor's control places one production blank around each production unit.
+                foreach (List<ToothPart> unit in blanks.GetProductionUnits())
+                    output.WriteLine("Production unit: " + string.Join(", ", unit.Select(p => $"{p.PartType} of tooth {string.Join("/", p.Teeth.Select(t => t.ToothNumber))}")));
+            }
         }
 
         private static int RunServiceFactory(IDentalServiceFactory factory, TextWriter output)

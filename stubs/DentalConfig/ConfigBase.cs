@@ -8,5 +8,9 @@ namespace DentalConfig
 
         /// <summary>The running application's settings provider.</summary>
         public static UserSettings ApplicationSettings { get; } = new UserSettings();
-    }
+    
+
+        /// <summary>Set once the application is being shut down hard; never here.</summary>
+        public static bool HasHardShutdownStarted => false;
+}
 }

@@ -16,6 +16,42 @@ namespace DentalData
             public static bool PreoperativeRestorativeTreatmentPlanningMode { get; set; }
 
             public static bool ExoOrthoMode { get; set; }
+
+            /// <summary>Materials matching this pattern are never milled from a production blank; none when empty.</summary>
+            public static string ProductionBlankProcessorMaterialForbiddenRegEx { get; set; }
+
+            /// <summary>Only materials matching this pattern are milled from a production blank; any when empty.</summary>
+            public static string ProductionBlankProcessorMaterialAlwaysRequiredRegEx { get; set; }
+
+            /// <summary>Production blanks only after merging; unset counts as on.</summary>
+            public static bool? ProductionBlankProcessorAfterMergingOnly { get; set; }
+
+            public static bool ProductionBlankProcessorAfterMergingOnlyButAllowInExpertMode { get; set; }
+
+            public static bool ProductionBlankProcessorPreferAnatomy { get; set; }
+
+            public static bool ProductionBlankProcessorIgnorePremillAbutments { get; set; }
+
+            public static bool ProductionBlankBridgeSplitterDisconnecting { get; set; }
+
+            public static bool NestingProductionProcessorAllowPremillAbutments { get; set; }
+
+            public static bool NestingProductionProcessorInWizardTryForPartToProduce { get; set; }
+
+            public static bool NestingProductionProcessorAllowSkipAllIfFirstWizardStep { get; set; }
+
+            public static bool NestingProductionProcessorAllowSkipAllAbutmentsIfFirstWizardStep { get; set; }
+
+            public static bool NestingProductionModeAllowWizardForAlreadyProducedPartsThatMustBeProducedAgain { get; set; }
+
+            /// <summary>The production mode (a NestingProductionMode) of a tooth that has none set.</summary>
+            public static int NestingProductionModeDefault { get; set; }
+
+            /// <summary>The production mode of an abutment that has none set; unset takes NestingProductionModeDefault.</summary>
+            public static int? NestingProductionModeDefaultAbuments { get; set; }
+
+            /// <summary>The directory of the material block prototypes.</summary>
+            public static string MaterialBlockLibraryPrototypeDir { get; set; }
         }
     }
 }

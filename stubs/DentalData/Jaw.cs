@@ -55,5 +55,12 @@ namespace DentalData
         {
             return AllParts.Where(p => types.Contains(p.PartType) && (upper == null || p.Teeth.Any(t => t.IsUpper == upper))).ToList();
         }
-    }
+    
+
+        /// <summary>The parts of the given types, of both jaws.</summary>
+        public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types)
+        {
+            return AllParts.Where(p => types.Contains(p.PartType)).ToList();
+        }
+}
 }

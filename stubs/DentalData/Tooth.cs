@@ -91,5 +91,31 @@ namespace DentalData
         {
             return $"tooth {ToothNumber} ({ReconstructionType})";
         }
-    }
+    
+
+        /// <summary>The implant chosen for this tooth, or null when it has none.</summary>
+        public ImplantConfig ImplantConfig { get; set; }
+
+        /// <summary>Whether the tooth's implant type carries an abutment (its name says so).</summary>
+        public bool ImplantTypeHasAbutment => ImplantType.ToString().IndexOf("abutment", System.StringComparison.OrdinalIgnoreCase) >= 0;
+
+        /// <summary>The parameter's value; the flag (false in every caller) changes nothing here.</summary>
+        public double GetConstructionParam(ConstructionParam param, bool inherited)
+        {
+            return GetConstructionParam(param);
+        }
+
+        /// <summary>The parameter's value as the enum's member, or the default when it was never set.</summary>
+        public T GetConstructionParamAsEnum<T>(ConstructionParam param, T defaultValue) where T : struct
+        {
+            double value;
+            return m_ConstructionParams.TryGetValue(param, out value) ? (T)System.Enum.ToObject(typeof(T), (int)value) : defaultValue;
+        }
+
+        /// <summary>The first part of the given type, or null.</summary>
+        public ToothPart GetPartByType(ToothPartType type)
+        {
+            return this[type];
+        }
+}
 }

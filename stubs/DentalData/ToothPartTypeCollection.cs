@@ -69,5 +69,40 @@ namespace DentalData
 
         /// <summary>The colour is chosen for the restoration's outer shapes: anatomic, pontic and merged parts.</summary>
         public static ToothPartTypeCollection PartsThatAreUsedForColorSelectionTool => Named("Anatomic", "Pontic", "Merged");
-    }
+    
+
+        /// <summary>The types in both collections, in this one's order (a new collection).</summary>
+        public ToothPartTypeCollection Intersection(ToothPartTypeCollection other)
+        {
+            return new ToothPartTypeCollection(this.Where(other.Contains));
+        }
+
+        /// <summary>The types of the first set whose name also contains one of the words.</summary>
+        private static ToothPartTypeCollection NamedAlso(ToothPartTypeCollection set, params string[] words)
+        {
+            return new ToothPartTypeCollection(set.Where(t => words.Any(w => t.ToString().IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0)));
+        }
+
+        /// <summary>Merged parts that are bridges or waxups.</summary>
+        public static ToothPartTypeCollection MergedBridgesOrWaxups => NamedAlso(MergedParts, "Bridge", "Waxup");
+
+        public static ToothPartTypeCollection MergedPartsExcludingAbutments => MergedParts.Minus(NamedAlso(MergedParts, "Abutment"));
+
+        /// <summary>Waxups that are reduced first (waxup and reduced in the name).</summary>
+        public static ToothPartTypeCollection WaxupsReducedFirst => NamedAlso(Named("Waxup"), "Reduced");
+
+        /// <summary>No part type is saved without merging (see MergedPartsAndPartsThatAreSavedWithoutMerging).</summary>
+        public static ToothPartTypeCollection PartsThatAreSavedWithoutMerging => new ToothPartTypeCollection();
+
+        /// <summary>The restoration's outer shapes: anatomic, reduced and pontic parts.</summary>
+        public static ToothPartTypeCollection Reconstructions => Named("Anatomic", "Reduced", "Pontic");
+
+        public static ToothPartTypeCollection Bottoms => Named("Bottom");
+
+        /// <summary>The blanks that parts are milled from.</summary>
+        public static ToothPartTypeCollection ProductionBlankTypes => Named("ProductionBlank");
+
+        /// <summary>The blanks with their supports and decorations.</summary>
+        public static ToothPartTypeCollection ProductionBlankRelatedTypes => Named("ProductionBlank", "ProductionSupport", "ProductionDecoration");
+}
 }

@@ -11,5 +11,21 @@ namespace DentalData
         {
             m_Reference = new WeakReference<T>(target);
         }
-    }
+    
+
+        /// <summary>The object, or null once it was collected.</summary>
+        public T Target
+        {
+            get
+            {
+                T target;
+                return m_Reference.TryGetTarget(out target) ? target : null;
+            }
+        }
+
+        public static explicit operator T(WeakReferenceT<T> reference)
+        {
+            return reference?.Target;
+        }
+}
 }

@@ -244,5 +244,25 @@ namespace DentalHelperLib
                 m_Meshes.Clear();
             }
         }
+    
+
+        /// <summary>Where the user started the step (the part clicked), or null.</summary>
+        public DentalBaseDotNet.ObjectPartInfo StartLocationInfo;
+
+        /// <summary>Set while the wizard asks for the applicable teeth; null when nobody said.</summary>
+        public bool? CalculateApplicableTeethForWizard;
+
+        /// <summary>Whether the step applies to where the user started it; null leaves it to the applicable teeth.</summary>
+        public virtual bool? IsAdvancedApplicableForCurrentStartLocationInfo(List<Tooth> tryTeeth)
+        {
+            return null;
+        }
+
+        /// <summary>The teeth the step works on: another name of ApplicableTeeth.</summary>
+        public List<Tooth> Teeth
+        {
+            get { return ApplicableTeeth; }
+            set { ApplicableTeeth = value; }
+        }
     }
 }

@@ -17,7 +17,7 @@ namespace DentalProcessors
         {
 
             // Set after base() so this mode replaces whatever the base constructor assigned.
-            this._ProductionBlankTypeMode = ProductionBlankTypeMode.Abutments;
+            this._ProductionBlankTypeMode = DentalProcessors.ProductionBlankTypeMode.Abutments;
         }
 
         #endregion
@@ -28,7 +28,7 @@ namespace DentalProcessors
         /// Hides the base static method only to change the defaults; passing null or other modes
         /// explicitly still reaches the base unchanged.
         /// </summary>
-        public static List<List<ToothPart>> GetProductionUnits(List<Tooth> tryTeeth, bool? MergedPartsOnly = true, ProductionBlankTypeMode? ProduceAbutmentsOnlyMode = ProductionBlankTypeMode.Abutments)
+        public static List<List<ToothPart>> GetProductionUnits(List<Tooth> tryTeeth, bool? MergedPartsOnly = true, ProductionBlankTypeMode? ProduceAbutmentsOnlyMode = DentalProcessors.ProductionBlankTypeMode.Abutments)
         {
 
             return ProductionBlankProcessor.GetProductionUnits(tryTeeth, MergedPartsOnly, ProduceAbutmentsOnlyMode);

@@ -13,9 +13,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DentalHelperLib;
 using DentalData;
-using DentalConfig.Forms.GenericProcessor.WorkflowCentricUI;
 using DentalBaseDotNet;
-using DentalHelperLib.Tasks;
 using DentalConfig;
 using DentalNesting;
 

@@ -1205,7 +1205,7 @@ namespace DentalProcessors
 			{
 				for (int a = 0; a < _inputPartInfoBackup.Count; a++)
 				{
-					Tuple<DentalBaseDotNet.WeakReferenceT<ToothPart>, int, Nullable<int>> backup = _inputPartInfoBackup[a];
+					Tuple<DentalData.WeakReferenceT<ToothPart>, int, Nullable<int>> backup = _inputPartInfoBackup[a];
 					WeakReferenceT<DentalData.ToothPart> part = backup.Item1;
 					if (part != null)
 					{

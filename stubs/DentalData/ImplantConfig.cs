@@ -1,0 +1,19 @@
+// Stand-in for the CAD host's implant configuration of a tooth (DentalData.ImplantConfig): the implant
+// and abutment chosen from the implant library, with its limits; not the host's code.
+namespace DentalData
+{
+    public class ImplantConfig
+    {
+        /// <summary>The smallest screw channel angle (degrees) the user may choose; null when not limited.</summary>
+        public double? SelectedAxisScrewChannelMinUserAngle { get; set; }
+
+        /// <summary>The largest screw channel angle (degrees) the user may choose; null when not limited.</summary>
+        public double? SelectedAxisScrewChannelMaxUserAngle { get; set; }
+
+        /// <summary>Whether the chosen abutment is milled from a premilled blank.</summary>
+        public bool SelectedContainsPremill { get; set; }
+
+        /// <summary>Whether the chosen implant has an interface (a prefabricated base) for the abutment.</summary>
+        public bool SelectedIsWithInterface { get; set; }
+    }
+}

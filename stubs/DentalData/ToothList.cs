@@ -1,0 +1,23 @@
+// Stand-in for the CAD host's DentalData.ToothList (a list of teeth); not the host's code.
+using System.Collections.Generic;
+using System.Linq;
+
+namespace DentalData
+{
+    public class ToothList : List<Tooth>
+    {
+        /// <summary>
+        /// The teeth's numbers as shown to the user, separated by commas; distinct keeps each number
+        /// once, sorted orders them.
+        /// </summary>
+        public static string ToothNumbersCommaseparated(ToothList teeth, bool distinct, bool sorted)
+        {
+            IEnumerable<int> numbers = teeth.Where(t => t != null).Select(t => t.ToothNumberForDisplay);
+            if (distinct)
+                numbers = numbers.Distinct();
+            if (sorted)
+                numbers = numbers.OrderBy(n => n);
+            return string.Join(", ", numbers);
+        }
+    }
+}
