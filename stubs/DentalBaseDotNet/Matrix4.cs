@@ -1,6 +1,7 @@
 // Stand-in for the CAD host's 4x4 transformation matrix (DentalBaseDotNet.Matrix4); not the host's code.
 // Row-major; a point is transformed as a column vector (M * p), so A * B applies B first.
 using System;
+using System.Linq;
 
 namespace DentalBaseDotNet
 {
@@ -71,6 +72,113 @@ namespace DentalBaseDotNet
         public override string ToString()
         {
             return string.Join(" ", Values);
+        }
+
+        /// <summary>The inverse matrix (Gauss-Jordan with pivoting); a singular matrix gives NaN entries.</summary>
+        public Matrix4 Inverse()
+        {
+            var a = (double[])Values.Clone();
+            var r = IdentityValues();
+            for (int c = 0; c < 4; c++)
+            {
+                int p = c;
+                for (int i = c + 1; i < 4; i++)
+                    if (Math.Abs(a[i * 4 + c]) > Math.Abs(a[p * 4 + c]))
+                        p = i;
+                for (int j = 0; j < 4; j++)
+                {
+                    double t = a[c * 4 + j]; a[c * 4 + j] = a[p * 4 + j]; a[p * 4 + j] = t;
+                    t = r[c * 4 + j]; r[c * 4 + j] = r[p * 4 + j]; r[p * 4 + j] = t;
+                }
+                double d = a[c * 4 + c];
+                for (int j = 0; j < 4; j++)
+                {
+                    a[c * 4 + j] /= d;
+                    r[c * 4 + j] /= d;
+                }
+                for (int i = 0; i < 4; i++)
+                {
+                    double f = a[i * 4 + c];
+                    if (i == c || f == 0)
+                        continue;
+                    for (int j = 0; j < 4; j++)
+                    {
+                        a[i * 4 + j] -= f * a[c * 4 + j];
+                        r[i * 4 + j] -= f * r[c * 4 + j];
+                    }
+                }
+            }
+            return new Matrix4(r);
+        }
+
+        /// <summary>Whether any entry is NaN or infinite.</summary>
+        public bool isNaN_Or_Infinity
+        {
+            get
+            {
+                foreach (double v in Values)
+                    if (double.IsNaN(v) || double.IsInfinity(v))
+                        return true;
+                return false;
+            }
+        }
+
+        /// <summary>Whether every entry is zero.</summary>
+        public bool isZero
+        {
+            get
+            {
+                foreach (double v in Values)
+                    if (v != 0)
+                        return false;
+                return true;
+            }
+        }
+
+        /// <summary>The matrix with every entry zero.</summary>
+        public static Matrix4 Zero => new Matrix4(new double[16]);
+
+        /// <summary>Whether every entry differs from the other's by at most 1e-9.</summary>
+        public bool isAlmostEqual(Matrix4 other)
+        {
+            for (int i = 0; i < 16; i++)
+                if (Math.Abs(Values[i] - other.Values[i]) > 1e-9)
+                    return false;
+            return true;
+        }
+
+        /// <summary>Transforms a direction (the translation is left out).</summary>
+        public Vec3 MultDirMatrix(Vec3 d)
+        {
+            return new Vec3(
+                this[0, 0] * d.x + this[0, 1] * d.y + this[0, 2] * d.z,
+                this[1, 0] * d.x + this[1, 1] * d.y + this[1, 2] * d.z,
+                this[2, 0] * d.x + this[2, 1] * d.y + this[2, 2] * d.z);
+        }
+
+        public static Vec3 operator *(Matrix4 m, Vec3 p) => m.Mult(p);
+
+        /// <summary>Scaling by the factors of s about the center point.</summary>
+        public static Matrix4 Scaling(Vec3 s, Vec3 center)
+        {
+            return new Matrix4(s.x, 0, 0, center.x * (1 - s.x), 0, s.y, 0, center.y * (1 - s.y), 0, 0, s.z, center.z * (1 - s.z), 0, 0, 0, 1);
+        }
+
+        /// <summary>From coordinates in the system (axes x, y, z at origin) to world coordinates.</summary>
+        public static Matrix4 TransformationToCoordinateSystem(Vec3 x, Vec3 y, Vec3 z, Vec3 origin)
+        {
+            return new Matrix4(x.x, y.x, z.x, origin.x, x.y, y.y, z.y, origin.y, x.z, y.z, z.z, origin.z, 0, 0, 0, 1);
+        }
+
+        public static Matrix4 TransformationToCoordinateSystem(Vec3 x, Vec3 y, Vec3 z)
+        {
+            return TransformationToCoordinateSystem(x, y, z, Vec3.Zero);
+        }
+
+        /// <summary>From world coordinates to coordinates in the system: the inverse of TransformationToCoordinateSystem.</summary>
+        public static Matrix4 TransformationFromCoordinateSystem(Vec3 x, Vec3 y, Vec3 z, Vec3 origin)
+        {
+            return TransformationToCoordinateSystem(x, y, z, origin).Inverse();
         }
     }
 }

@@ -12,5 +12,8 @@ namespace DentalConfig
 
         /// <summary>Set once the application is being shut down hard; never here.</summary>
         public static bool HasHardShutdownStarted => false;
+
+        /// <summary>The icons by name.</summary>
+        public static IconTable Icon { get; } = new IconTable();
 }
 }

@@ -27,8 +27,8 @@ namespace DentalData
         /// <summary>Every reconstruction type whose name contains one of the words.</summary>
         private static ReconstructionTypeCollection Named(params string[] words)
         {
-            return new ReconstructionTypeCollection(Enum.GetValues(typeof(ReconstructionType)).Cast<ReconstructionType>().Distinct()
-                .Where(t => words.Any(w => t.ToString().IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0)));
+            return new ReconstructionTypeCollection(System.Enum.GetValues(typeof(ReconstructionType)).Cast<ReconstructionType>().Distinct()
+                .Where(t => words.Any(w => t.ToString().IndexOf(w, System.StringComparison.OrdinalIgnoreCase) >= 0)).ToArray());
         }
 
         /// <summary>The types of a tooth that gets no reconstruction.</summary>
@@ -37,5 +37,11 @@ namespace DentalData
         public static ReconstructionTypeCollection Reduced => Named("Reduced");
 
         public static ReconstructionTypeCollection ReducedAndOffsetSurfaces => Named("Reduced", "Offset");
-}
+
+        public static ReconstructionTypeCollection Waxups => Named("Waxup");
+
+        /// <summary>Teeth that are missing or carry no reconstruction.</summary>
+        public static ReconstructionTypeCollection TeethMissingOrWithoutReconstruction => new ReconstructionTypeCollection(
+            ReconstructionType.None, ReconstructionType.Missing, ReconstructionType.MissingTooth, ReconstructionType.AlreadyExtracted);
+    }
 }

@@ -117,5 +117,41 @@ namespace DentalData
         {
             return this[type];
         }
+
+        /// <summary>Takes every part of the given type off the tooth.</summary>
+        public void RemovePartByType(ToothPartType type)
+        {
+            foreach (ToothPart part in GetAllPartsByType(type))
+                RemovePart(part);
+        }
+
+        public bool? IsLower => IsUpper.HasValue ? !IsUpper : null;
+
+        public bool IsPart(ToothPart part)
+        {
+            return Parts.Contains(part);
+        }
+
+        public DentalBaseDotNet.Vec3 AxisInsertion { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        public DentalBaseDotNet.Vec3 AxisAbutmentTop { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>Set when the tooth's screw channel is defined by hand instead of from the implant library.</summary>
+        public bool ImplantTypeForManualScrewChannelDefinition { get; set; }
+
+        /// <summary>The tooth at the same place in the other quadrant of the same jaw (11 and 21, 36 and 46), or null.</summary>
+        public Tooth ToothInOpposedQuadrant
+        {
+            get
+            {
+                int quadrant = ToothNumber / 10;
+                if (quadrant < 1 || quadrant > 4 || Jaw == null)
+                    return null;
+                int opposed = (quadrant % 2 == 1 ? quadrant + 1 : quadrant - 1) * 10 + ToothNumber % 10;
+                return Jaw.Teeth.FirstOrDefault(t => t.ToothNumber == opposed);
+            }
+        }
 }
 }
