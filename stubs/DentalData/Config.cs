@@ -81,6 +81,45 @@ namespace DentalData
             public static string TotalProsthesisPresetExportDefaultPresetName { get; set; } = "Preset";
 
             public static bool TotalProsthesisPresetsEmbedPreviewImagesInXML { get; set; }
+
+            public static string NestingQueueDir { get; set; }
+
+            public static string MaterialBlockLibraryDir { get; set; }
+
+            public static bool ForceNesting { get; set; }
+
+            /// <summary>Model builder results are not nested.</summary>
+            public static bool NestingModelCreatorPartsDisabled { get; set; }
+
+            public static bool NestingLoadMergedPontics { get; set; }
+
+            public static bool NestingLoadMergedPonticsWhenAdaptedProstheticBaseExists { get; set; }
+
+            public static bool TotalProsthesisNestingLoadProstheticTeeth { get; set; } = true;
+
+            public static bool TotalProsthesisNestingLoadBase { get; set; } = true;
+
+            public static bool TotalProsthesisNestingLoadMonoblock { get; set; } = true;
+
+            public static bool TotalProsthesisDisableProstheticBaseProductionWhenMergedMetaDataDoesNotExist { get; set; }
+
+            /// <summary>Whether prosthetic tooth sets are only enqueued; unset follows the other parts.</summary>
+            public static bool? NestingTotalProsthesisToothSetMaterialBlockEnqueueOnlyFixup { get; set; }
+
+            public static bool NestingNeverEnqueuePartsWhereMaterialMatchesMaterial3DPrintRegex { get; set; }
+
+            public static bool NestingNeverEnqueuePartsWhereMaterialMatchesMaterial3DPrintRegexUnlessClickedDirectly { get; set; }
+
+            /// <summary>Materials that are 3D printed, not milled; none when empty.</summary>
+            public static string Material3DPrintRegex { get; set; }
+
+            /// <summary>Whether the material is 3D printed (matches Material3DPrintRegex, case ignored); null when no pattern is set.</summary>
+            public static bool? IsMaterial3DPrintRegexMatch(string material)
+            {
+                if (string.IsNullOrWhiteSpace(Material3DPrintRegex))
+                    return null;
+                return System.Text.RegularExpressions.Regex.IsMatch(material ?? "", Material3DPrintRegex, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

@@ -11,7 +11,6 @@ namespace DentalData
             : base(types)
         {
         }
-    
 
         public ReconstructionTypeCollection(IEnumerable<ReconstructionType> types)
             : base(types)
@@ -43,5 +42,8 @@ namespace DentalData
         /// <summary>Teeth that are missing or carry no reconstruction.</summary>
         public static ReconstructionTypeCollection TeethMissingOrWithoutReconstruction => new ReconstructionTypeCollection(
             ReconstructionType.None, ReconstructionType.Missing, ReconstructionType.MissingTooth, ReconstructionType.AlreadyExtracted);
+
+        /// <summary>Every reconstruction type.</summary>
+        public static ReconstructionTypeCollection All => new ReconstructionTypeCollection(Enum.GetValues(typeof(ReconstructionType)).Cast<ReconstructionType>().Distinct());
     }
 }

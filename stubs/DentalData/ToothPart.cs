@@ -57,7 +57,6 @@ namespace DentalData
         {
             return $"{PartType} ({VertexCount} vertices, {TriangleCount} triangles)";
         }
-    
 
         private readonly Dictionary<string, object> m_MeshData = new Dictionary<string, object>();
 
@@ -247,5 +246,48 @@ namespace DentalData
 
         /// <summary>The name of the library tooth set a prosthetic tooth was taken from, or null.</summary>
         public string ToothSetName { get; set; }
-}
+
+        /// <summary>When the part was last changed (ms); the host sets it on every change.</summary>
+        public long LastChangedTimeInMs { get; set; }
+
+        private readonly Dictionary<string, long> m_MeshDataInt64 = new Dictionary<string, long>();
+
+        private readonly Dictionary<string, string> m_MeshDataString = new Dictionary<string, string>();
+
+        public long? GetMeshData_Int64(string key)
+        {
+            long value;
+            return m_MeshDataInt64.TryGetValue(key, out value) ? value : (long?)null;
+        }
+
+        public void SetMeshData_Int64(string key, long? value)
+        {
+            if (value.HasValue)
+                m_MeshDataInt64[key] = value.Value;
+            else
+                m_MeshDataInt64.Remove(key);
+        }
+
+        public string GetMeshData_String(string key)
+        {
+            string value;
+            return m_MeshDataString.TryGetValue(key, out value) ? value : null;
+        }
+
+        public void SetMeshData_String(string key, string value)
+        {
+            if (value != null)
+                m_MeshDataString[key] = value;
+            else
+                m_MeshDataString.Remove(key);
+        }
+
+        /// <summary>Set when the part is not to be saved for production.</summary>
+        public bool SaveFileForProductionDisabledForThisPart { get; set; }
+
+        /// <summary>Frees the mesh's additional vertex data (colours, tangents); the stand-in's meshes have none.</summary>
+        public void ClearMeshData()
+        {
+        }
+    }
 }

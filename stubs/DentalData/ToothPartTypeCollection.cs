@@ -183,5 +183,11 @@ namespace DentalData
         public static ToothPartTypeCollection ScanDataOfJaw => Named("JawScan", "Jaw_Scan", "LowerScan", "UpperScan", "ScanDataOfJaw");
 
         public static ToothPartTypeCollection None => new ToothPartTypeCollection();
+
+        /// <summary>What the model builder made.</summary>
+        public static ToothPartTypeCollection ModelBuilderResults => Named("ModelBuilder");
+
+        /// <summary>Merged bridges or waxups that are no substructures and no other appliances.</summary>
+        public static ToothPartTypeCollection MergedBridgesOrWaxupsExcludingSubstructuresAndOtherAppliances => MergedBridgesOrWaxups.Minus(NamedAlso(MergedBridgesOrWaxups, "Substructure", "Appliance"));
     }
 }

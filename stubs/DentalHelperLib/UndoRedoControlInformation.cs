@@ -1,5 +1,9 @@
 // Stand-in for the CAD host's undo/redo state of a processor control (DentalHelperLib.UndoRedoControlInformation); not the host's code.
 using System;
+using System.Collections.Generic;
+using DentalBase;
+using DentalBaseDotNet;
+using DentalData;
 
 namespace DentalHelperLib
 {
@@ -7,6 +11,34 @@ namespace DentalHelperLib
     {
         public void Dispose()
         {
+        }
+
+        private readonly List<Tuple<ToothPart, IntPtr>> m_Parts = new List<Tuple<ToothPart, IntPtr>>();
+
+        /// <summary>Which additional vertex data a stored mesh keeps; null until set.</summary>
+        public AdditionalVertexDataFlags? AdditionalVertexDataFlagsToStore { get; set; }
+
+        public bool HasPart(ToothPart part)
+        {
+            return m_Parts.Exists(p => p.Item1 == part);
+        }
+
+        /// <summary>Stores the part (with a copy of its mesh when storeMesh is set) as the next undo step.</summary>
+        public unsafe void AddPart(ToothPart part, bool storeMesh)
+        {
+            m_Parts.Add(Tuple.Create(part, storeMesh ? (IntPtr)IMesh.Copy(part.GetMesh()) : IntPtr.Zero));
+        }
+
+        /// <summary>Undoes the last step: the part gets its stored mesh back. False when there is nothing to undo; the flag (keep a redo step) changes nothing: there is no redo here.</summary>
+        public unsafe bool UndoAction(bool keepForRedo)
+        {
+            if (m_Parts.Count == 0)
+                return false;
+            var last = m_Parts[m_Parts.Count - 1];
+            m_Parts.RemoveAt(m_Parts.Count - 1);
+            if (last.Item2 != IntPtr.Zero)
+                last.Item1.SetMesh((IMesh*)last.Item2);
+            return true;
         }
     }
 }

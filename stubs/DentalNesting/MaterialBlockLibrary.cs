@@ -27,5 +27,11 @@ namespace DentalNesting
         public void WaitLoadingAsyncToFinishIfRunning()
         {
         }
+
+        /// <summary>The entry's state, with its reconstruction.</summary>
+        public KeyValuePair<NestingQueueEntryStatus, object> NestingQueueEntryStatusQuery(NestingQueueEntry entry)
+        {
+            return new KeyValuePair<NestingQueueEntryStatus, object>(entry.Status, entry.Reconstruction);
+        }
     }
 }

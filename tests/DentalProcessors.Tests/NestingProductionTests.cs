@@ -8,8 +8,10 @@ using Xunit;
 namespace DentalProcessors.Tests
 {
     /// <summary>Jobs P41-P42: nesting parts into blanks, production blanks.</summary>
-    public class NestingProductionTests
+    public partial class NestingProductionTests
     {
+        private static string NestingCase => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", "nesting", "nesting.case");
+
         private static string ProductionCase => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", "production", "production.case");
 
         private static string Names(IEnumerable<ToothPartType> types) => string.Join(" ", types);
@@ -22,6 +24,14 @@ namespace DentalProcessors.Tests
             part.SetMesh(DentalBase.IMesh.Create(3, 1));
             tooth.AddPart(part);
             return part;
+        }
+
+        [Fact]
+        public void P41_ImportOfExternalFilesForNestingStopsAtItsLicence()
+        {
+            var (exit, output) = Start.Run("NestingImportExternalFilesProcessor", NestingCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 3 is not activated", output);
         }
 
         [Fact]

@@ -19,6 +19,7 @@ using Config = DentalData.Config;
 using System.ComponentModel;
 using System.Windows.Threading;
 using DentalNesting;
+using DentalGUIHelper;
 using DentalConfig;
 using DentalProcessors.Models.Interface;
 using System.Runtime.InteropServices;

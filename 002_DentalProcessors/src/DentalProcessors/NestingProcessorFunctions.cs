@@ -25,12 +25,11 @@ using DentalConfig.Ioc;
 
 using Config = DentalData.Config;
 using ConfigBase = DentalConfig.ConfigBase;
-using DentalProcessors.Sandbox;
 using System.Windows.Threading;
 using System.IO.IsolatedStorage;
 using DentalNesting;
+using DentalGUIHelper;
 using DentalServices;
-using DentalProcessors.Services;
 using DentalProcessors.Models.Interface;
 using DentalProcessors.Models.Interface.Services;
 
@@ -51,7 +50,7 @@ namespace DentalProcessors
 
       // With no queue and no current nesting object, nothing can be enqueued. A null request
       // becomes false (nest directly), and an explicit enqueue-only request throws.
-      if (!DentalNesting.NestingQueueProcessor.UseNestingQueue() &&
+      if (!NestingQueueProcessor.UseNestingQueue() &&
           m_NestingObject == null)
       {
         if (enqueue_only_or_nest_only_without_queue != true)
@@ -170,7 +169,7 @@ namespace DentalProcessors
 
       // Same no-queue rule as in AddReconstructions, checked here against the temporary and
       // regular queue fields.
-      if (!DentalNesting.NestingQueueProcessor.UseNestingQueue() &&
+      if (!NestingQueueProcessor.UseNestingQueue() &&
          m_TemporaryNestingQueue == null &&
          m_NestingQueue == null)
       {
@@ -275,7 +274,7 @@ namespace DentalProcessors
     /// </summary>
     public List<Reconstruction> AddReconstruction(ToothPart part, bool? enqueue_only_or_nest_only_without_queue, bool forceUsePart)
     {
-      if(!DentalNesting.NestingQueueProcessor.UseNestingQueue() &&
+      if(!NestingQueueProcessor.UseNestingQueue() &&
          m_TemporaryNestingQueue == null &&
          m_NestingQueue == null)
       {

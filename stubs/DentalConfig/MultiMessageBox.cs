@@ -1,0 +1,16 @@
+// Stand-in for the CAD host's DentalConfig.MultiMessageBox (a question with several answer buttons); not the host's
+// code. It prints the question and its buttons and returns the default answer, the first button (0).
+using System;
+using System.Windows;
+
+namespace DentalConfig
+{
+    public static class MultiMessageBox
+    {
+        public static int Show(string caption, string text, Window owner, string[] buttons)
+        {
+            Console.WriteLine(caption + ": " + text + " [" + string.Join(" | ", buttons) + "]");
+            return 0;
+        }
+    }
+}
