@@ -180,5 +180,17 @@ namespace DentalBaseDotNet
         {
             return TransformationToCoordinateSystem(x, y, z, origin).Inverse();
         }
+
+        /// <summary>Whether every element equals the other's within single precision (relative 1e-6).</summary>
+        public bool isAlmostEqual_SinglePrecision(Matrix4 other)
+        {
+            for (int i = 0; i < 16; i++)
+            {
+                double a = Values[i], b = other.Values[i];
+                if (Math.Abs(a - b) > 1e-6 * Math.Max(1.0, Math.Max(Math.Abs(a), Math.Abs(b))))
+                    return false;
+            }
+            return true;
+        }
     }
 }

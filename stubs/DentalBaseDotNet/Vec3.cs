@@ -83,5 +83,12 @@ namespace DentalBaseDotNet
         {
             this = GetNormalized();
         }
+
+        /// <summary>A unit vector at right angles to this one (built from the world axis least parallel to it).</summary>
+        public Vec3 GetOrthogonalVector()
+        {
+            Vec3 axis = Math.Abs(x) <= Math.Abs(y) && Math.Abs(x) <= Math.Abs(z) ? AxisX : Math.Abs(y) <= Math.Abs(z) ? new Vec3(0, 1, 0) : AxisZ;
+            return Cross(axis).GetNormalized();
+        }
     }
 }

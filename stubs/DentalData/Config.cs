@@ -120,6 +120,9 @@ namespace DentalData
                     return null;
                 return System.Text.RegularExpressions.Regex.IsMatch(material ?? "", Material3DPrintRegex, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             }
+
+            /// <summary>The prosthetic production blank turns only about its own axis.</summary>
+            public static bool TotalProsthesisProstheticProductionBlankRestrictRotationAroundBlankAxisOcclusal { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>
@@ -134,6 +137,12 @@ namespace DentalData
             public static DentalBaseDotNet.RenderMaterial GetFreeformRenderMaterial(ToothPartType type)
             {
                 return new DentalBaseDotNet.RenderMaterial("Freeform" + type);
+            }
+
+            /// <summary>The material a part of the type is drawn with (named after the type).</summary>
+            public static DentalBaseDotNet.RenderMaterial GetRenderMaterial(ToothPartType type)
+            {
+                return new DentalBaseDotNet.RenderMaterial(type.ToString());
             }
         }
     }

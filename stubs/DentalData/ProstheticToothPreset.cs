@@ -76,5 +76,27 @@ namespace DentalData
                 return result.Reason != null;
             }
         }
+
+        /// <summary>The alignment of a preset's production blank (the host's helpers for it).</summary>
+        public static class ProductionBlankAlignment
+        {
+            /// <summary>A licence question: handed on to the licence, which refuses; a refusal is reported when asked to.</summary>
+            public static bool? IsProductionBlankAlignmentAllowedByLicense(bool reportWhenMissing)
+            {
+                return License.IsProducionBlankAlignmentAggregateAllowedByLicense(reportWhenMissing);
+            }
+
+            /// <summary>Places the other production blank alignment parts of the aggregate's jaw as the aggregate is placed.</summary>
+            public static void PlacePresetProductionBlankAlignmentPartsAccordingToAlignmentObject(ToothPart alignmentObject)
+            {
+                if (alignmentObject?.Jaw == null)
+                    return;
+                foreach (ToothPart part in alignmentObject.Jaw.AllPartsOfType(ToothPartTypeCollection.ProstheticProductionBlankAlignmentParts, alignmentObject.IsUpper))
+                {
+                    if (part != alignmentObject)
+                        part.MatrixToWorld = alignmentObject.MatrixToWorld;
+                }
+            }
+        }
     }
 }

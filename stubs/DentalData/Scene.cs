@@ -31,5 +31,13 @@ namespace DentalData
         public void CustomViewsTransformByMatrix(Matrix4 m)
         {
         }
+
+        /// <summary>Set when the freeforming is to ignore the viewer's events until the mouse is released.</summary>
+        public bool FreeformIgnoreEventsUntilNextMouseUp { get; set; }
+
+        public void FreeformSetIgnoreEventsUntilNextMouseUp()
+        {
+            FreeformIgnoreEventsUntilNextMouseUp = true;
+        }
     }
 }

@@ -289,5 +289,11 @@ namespace DentalData
         public void ClearMeshData()
         {
         }
+
+        /// <summary>Makes the placement relative to the frame m (the frame of a parent edit handle): the world placement stays m times the new placement.</summary>
+        public void ApplyTransformationToMeshRelative(DentalBaseDotNet.Matrix4 m)
+        {
+            MatrixToWorld = m.Inverse() * MatrixToWorld;
+        }
     }
 }

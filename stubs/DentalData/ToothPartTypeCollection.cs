@@ -189,5 +189,8 @@ namespace DentalData
 
         /// <summary>Merged bridges or waxups that are no substructures and no other appliances.</summary>
         public static ToothPartTypeCollection MergedBridgesOrWaxupsExcludingSubstructuresAndOtherAppliances => MergedBridgesOrWaxups.Minus(NamedAlso(MergedBridgesOrWaxups, "Substructure", "Appliance"));
+
+        /// <summary>The parts that align a prosthetic production blank.</summary>
+        public static ToothPartTypeCollection ProstheticProductionBlankAlignmentParts => Named("ProductionBlankAlignment");
     }
 }

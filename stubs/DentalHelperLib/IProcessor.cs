@@ -137,6 +137,8 @@ namespace DentalHelperLib
         /// <summary>Stores the parts (with copies of their meshes) of the applicable teeth, unless a backup exists and is kept.</summary>
         public virtual unsafe void UndoActionStoreBackup(bool overWriteExisting)
         {
+            if (IsTemporaryProcessorSoDontStoreBackupsAtAll)
+                return;
             if (m_UndoActionBackup != null && !overWriteExisting)
                 return;
             DisposeUndoActionBackup();
@@ -372,5 +374,8 @@ namespace DentalHelperLib
         {
             return DongleChecks.DongleActivatorCheckSyncT((int)moduleId, (int)flags);
         }
+
+        /// <summary>Set by a processor that keeps its own undo: the base then stores no backups.</summary>
+        public bool IsTemporaryProcessorSoDontStoreBackupsAtAll;
     }
 }
