@@ -160,6 +160,12 @@ namespace ProcessorHost
                 foreach (ToothPart p in registration.CurrentFromParts)
                     output.WriteLine($"  {p.PartType}: {(p.IsUnregistered == true ? "unregistered" : "registered")}, file {Path.GetFileName(p.FileName)}");
             }
+            else if (processor is ProductionBlankProcessor blanks)
+            {
+                // The processor's control places one production blank around each production unit.
+                foreach (List<ToothPart> unit in blanks.GetProductionUnits())
+                    output.WriteLine("Production unit: " + string.Join(", ", unit.Select(p => $"{p.PartType} of tooth {string.Join("/", p.Teeth.Select(t => t.ToothNumber))}")));
+            }
         }
 
         private static int RunServiceFactory(IDentalServiceFactory factory, TextWriter output)

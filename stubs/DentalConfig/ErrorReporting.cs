@@ -10,5 +10,16 @@ namespace DentalConfig
         {
             Console.Error.WriteLine("Error report: " + e);
         }
+
+        public static void HandleException(Exception exception)
+        {
+            HandleException(exception, false);
+        }
+
+        /// <summary>Prints the exception; silent ones are printed too, marked so.</summary>
+        public static void HandleException(Exception exception, bool silent)
+        {
+            Console.Error.WriteLine((silent ? "Reported (silent): " : "Reported: ") + exception);
+        }
     }
 }

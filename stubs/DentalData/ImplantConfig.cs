@@ -27,5 +27,8 @@ namespace DentalData
 
         /// <summary>The implant subtype chosen; null when none is.</summary>
         public IImplantLibraryEntry SelectedSubtype { get; set; }
+
+        /// <summary>Whether the chosen implant has an interface (a prefabricated base) for the abutment.</summary>
+        public bool SelectedIsWithInterface { get; set; }
     }
 }

@@ -95,5 +95,13 @@ namespace DentalData
             AddObject(arrow);
             return arrow;
         }
+
+        /// <summary>Set when the freeforming is to ignore the viewer's events until the mouse is released.</summary>
+        public bool FreeformIgnoreEventsUntilNextMouseUp { get; set; }
+
+        public void FreeformSetIgnoreEventsUntilNextMouseUp()
+        {
+            FreeformIgnoreEventsUntilNextMouseUp = true;
+        }
     }
 }

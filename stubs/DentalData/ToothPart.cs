@@ -358,5 +358,86 @@ namespace DentalData
             else
                 m_ProcessorsUsed.Remove(processorType);
         }
+
+        /// <summary>The material the part is made of, as chosen for the tooth; null when none was chosen.</summary>
+        public string Material { get; set; }
+
+        /// <summary>The material's display name; null when none was chosen.</summary>
+        public string MaterialName { get; set; }
+
+        public bool MergedPartSourceToothPartExists(ToothPart source)
+        {
+            return MergedPartSourceToothParts.Contains(source);
+        }
+
+        public void MergedPartSourceToothPartAdd(ToothPart source)
+        {
+            if (!MergedPartSourceToothParts.Contains(source))
+                MergedPartSourceToothParts.Add(source);
+        }
+
+        /// <summary>The teeth of this part that are also in the list.</summary>
+        public List<Tooth> TeethSharedWith(List<Tooth> teeth)
+        {
+            return Teeth.FindAll(teeth.Contains);
+        }
+
+        /// <summary>Whether a processor of the named class has worked on this part (the host knows processors by class name).</summary>
+        public bool GetProcessorsUsed(string processorClassName)
+        {
+            foreach (Type type in m_ProcessorsUsed.Keys)
+                if (type.Name == processorClassName)
+                    return true;
+            return false;
+        }
+
+        /// <summary>When the part was last changed (ms); the host sets it on every change.</summary>
+        public long LastChangedTimeInMs { get; set; }
+
+        private readonly Dictionary<string, long> m_MeshDataInt64 = new Dictionary<string, long>();
+
+        private readonly Dictionary<string, string> m_MeshDataString = new Dictionary<string, string>();
+
+        public long? GetMeshData_Int64(string key)
+        {
+            long value;
+            return m_MeshDataInt64.TryGetValue(key, out value) ? value : (long?)null;
+        }
+
+        public void SetMeshData_Int64(string key, long? value)
+        {
+            if (value.HasValue)
+                m_MeshDataInt64[key] = value.Value;
+            else
+                m_MeshDataInt64.Remove(key);
+        }
+
+        public string GetMeshData_String(string key)
+        {
+            string value;
+            return m_MeshDataString.TryGetValue(key, out value) ? value : null;
+        }
+
+        public void SetMeshData_String(string key, string value)
+        {
+            if (value != null)
+                m_MeshDataString[key] = value;
+            else
+                m_MeshDataString.Remove(key);
+        }
+
+        /// <summary>Set when the part is not to be saved for production.</summary>
+        public bool SaveFileForProductionDisabledForThisPart { get; set; }
+
+        /// <summary>Frees the mesh's additional vertex data (colours, tangents); the stand-in's meshes have none.</summary>
+        public void ClearMeshData()
+        {
+        }
+
+        /// <summary>Makes the placement relative to the frame m (the frame of a parent edit handle): the world placement stays m times the new placement.</summary>
+        public void ApplyTransformationToMeshRelative(DentalBaseDotNet.Matrix4 m)
+        {
+            MatrixToWorld = m.Inverse() * MatrixToWorld;
+        }
     }
 }

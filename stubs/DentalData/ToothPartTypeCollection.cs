@@ -200,5 +200,30 @@ namespace DentalData
 
         /// <summary>The step that changes implant types shows the planning's implants and the scans.</summary>
         public static ToothPartTypeCollection VisibleInChangeImplantTypeProcessor => new ToothPartTypeCollection(ToothPartType.ImplantForImplantPlanning).Join(Named("Scan"));
+
+        /// <summary>The types of the first set whose name also contains one of the words.</summary>
+        private static ToothPartTypeCollection NamedAlso(ToothPartTypeCollection set, params string[] words)
+        {
+            return new ToothPartTypeCollection(set.Where(t => words.Any(w => t.ToString().IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0)));
+        }
+
+        public static ToothPartTypeCollection MergedPartsExcludingAbutments => MergedParts.Minus(NamedAlso(MergedParts, "Abutment"));
+
+        /// <summary>No part type is saved without merging (see MergedPartsAndPartsThatAreSavedWithoutMerging).</summary>
+        public static ToothPartTypeCollection PartsThatAreSavedWithoutMerging => new ToothPartTypeCollection();
+
+        public static ToothPartTypeCollection Bottoms => Named("Bottom");
+
+        /// <summary>The blanks that parts are milled from.</summary>
+        public static ToothPartTypeCollection ProductionBlankTypes => Named("ProductionBlank");
+
+        /// <summary>The blanks with their supports and decorations.</summary>
+        public static ToothPartTypeCollection ProductionBlankRelatedTypes => Named("ProductionBlank", "ProductionSupport", "ProductionDecoration");
+
+        /// <summary>Merged bridges or waxups that are no substructures and no other appliances.</summary>
+        public static ToothPartTypeCollection MergedBridgesOrWaxupsExcludingSubstructuresAndOtherAppliances => MergedBridgesOrWaxups.Minus(NamedAlso(MergedBridgesOrWaxups, "Substructure", "Appliance"));
+
+        /// <summary>The parts that align a prosthetic production blank.</summary>
+        public static ToothPartTypeCollection ProstheticProductionBlankAlignmentParts => Named("ProductionBlankAlignment");
     }
 }

@@ -447,5 +447,11 @@ namespace DentalHelperLib
         {
             return t.GetAllPartsByType(GetInputParts());
         }
+
+        /// <summary>Whether the step applies to where the user started it; null leaves it to the applicable teeth.</summary>
+        public virtual bool? IsAdvancedApplicableForCurrentStartLocationInfo(List<Tooth> tryTeeth)
+        {
+            return null;
+        }
     }
 }
