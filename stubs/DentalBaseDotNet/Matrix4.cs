@@ -194,21 +194,6 @@ namespace DentalBaseDotNet
 
         public static Vec3 operator *(Matrix4 m, Vec3 p) => m.Mult(p);
 
-        /// <summary>The rotation that turns direction from onto direction to, about the point center.</summary>
-        public static Matrix4 Rotation(Vec3 from, Vec3 to, Vec3 center)
-        {
-            Vec3 a = from.GetNormalized(), b = to.GetNormalized();
-            Vec3 axis = a.Cross(b);
-            double angle = Math.Acos(Math.Max(-1.0, Math.Min(1.0, a.Dot(b))));
-            if (axis.GetLength() < 1e-12)
-            {
-                if (angle < 1e-6)
-                    return Identity;
-                axis = a.Cross(Math.Abs(a.x) < 0.9 ? new Vec3(1, 0, 0) : new Vec3(0, 1, 0));
-            }
-            return Translation(center) * Rotation(axis, angle) * Translation(-center);
-        }
-
         /// <summary>Whether every element equals the other's within single precision (relative 1e-6).</summary>
         public bool isAlmostEqual_SinglePrecision(Matrix4 other)
         {
