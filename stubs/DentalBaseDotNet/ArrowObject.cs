@@ -1,4 +1,5 @@
 // Stand-in for the CAD host's arrow shown in the viewer (DentalBaseDotNet.ArrowObject); not the host's code.
+using DentalData;
 namespace DentalBaseDotNet
 {
     public class ArrowObject : ViewerObject
@@ -16,5 +17,18 @@ namespace DentalBaseDotNet
 
         /// <summary>The shaft's radius as a share of the arrow's length.</summary>
         public double BodyRadiusToLengthRatio { get; set; }
+
+        public ArrowObject(Scene scene, LineSegment segment)
+        {
+            Scene = scene;
+            Segment = segment;
+        }
+
+        public Scene Scene { get; }
+
+        public LineSegment Segment { get; set; }
+
+        /// <summary>Length of the head over the length of the body.</summary>
+        public double BodyHeadLengthRatio { get; set; }
     }
 }

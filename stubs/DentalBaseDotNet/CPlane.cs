@@ -20,5 +20,11 @@ namespace DentalBaseDotNet
             Vec3 d = p - Point;
             return p - Normal * (d.x * Normal.x + d.y * Normal.y + d.z * Normal.z);
         }
+
+        /// <summary>The vector without its part along the normal.</summary>
+        public Vec3 projectVector(Vec3 v)
+        {
+            return v - Normal * v.Dot(Normal);
+        }
     }
 }

@@ -6,5 +6,7 @@ namespace DentalBaseDotNet
         Solid,
         Wire,
         NotLit,
+
+        Normal,
     }
 }

@@ -74,6 +74,38 @@ namespace DentalBaseDotNet
             return string.Join(" ", Values);
         }
 
+        /// <summary>Scaling by the factors of s about the center point.</summary>
+        public static Matrix4 Scaling(Vec3 s, Vec3 center)
+        {
+            return new Matrix4(s.x, 0, 0, center.x * (1 - s.x), 0, s.y, 0, center.y * (1 - s.y), 0, 0, s.z, center.z * (1 - s.z), 0, 0, 0, 1);
+        }
+
+        /// <summary>From coordinates in the system (axes x, y, z at origin) to world coordinates.</summary>
+        public static Matrix4 TransformationToCoordinateSystem(Vec3 x, Vec3 y, Vec3 z, Vec3 origin)
+        {
+            return new Matrix4(x.x, y.x, z.x, origin.x, x.y, y.y, z.y, origin.y, x.z, y.z, z.z, origin.z, 0, 0, 0, 1);
+        }
+
+        public static Matrix4 TransformationToCoordinateSystem(Vec3 x, Vec3 y, Vec3 z)
+        {
+            return TransformationToCoordinateSystem(x, y, z, Vec3.Zero);
+        }
+
+        /// <summary>From world coordinates to coordinates in the system: the inverse of TransformationToCoordinateSystem.</summary>
+        public static Matrix4 TransformationFromCoordinateSystem(Vec3 x, Vec3 y, Vec3 z, Vec3 origin)
+        {
+            return TransformationToCoordinateSystem(x, y, z, origin).Inverse();
+        }
+
+        /// <summary>Transforms a direction (the translation is left out).</summary>
+        public Vec3 MultDirMatrix(Vec3 d)
+        {
+            return new Vec3(
+                this[0, 0] * d.x + this[0, 1] * d.y + this[0, 2] * d.z,
+                this[1, 0] * d.x + this[1, 1] * d.y + this[1, 2] * d.z,
+                this[2, 0] * d.x + this[2, 1] * d.y + this[2, 2] * d.z);
+        }
+
         /// <summary>The inverse matrix (Gauss-Jordan with pivoting); a singular matrix gives NaN entries.</summary>
         public Matrix4 Inverse()
         {
@@ -109,6 +141,17 @@ namespace DentalBaseDotNet
                 }
             }
             return new Matrix4(r);
+        }
+
+        /// <summary>The rotation about the pivot that turns the direction from into the direction to.</summary>
+        public static Matrix4 Rotation(Vec3 from, Vec3 to, Vec3 pivot)
+        {
+            Vec3 a = from.GetNormalized(), b = to.GetNormalized();
+            Vec3 axis = a.Cross(b);
+            double angle = Math.Atan2(axis.GetLength(), a.Dot(b));
+            if (axis.GetLength() == 0)
+                return Identity;
+            return Translation(pivot) * Rotation(axis, angle) * Translation(pivot * -1);
         }
 
         /// <summary>Whether any entry is NaN or infinite.</summary>
@@ -147,38 +190,6 @@ namespace DentalBaseDotNet
             return true;
         }
 
-        /// <summary>Transforms a direction (the translation is left out).</summary>
-        public Vec3 MultDirMatrix(Vec3 d)
-        {
-            return new Vec3(
-                this[0, 0] * d.x + this[0, 1] * d.y + this[0, 2] * d.z,
-                this[1, 0] * d.x + this[1, 1] * d.y + this[1, 2] * d.z,
-                this[2, 0] * d.x + this[2, 1] * d.y + this[2, 2] * d.z);
-        }
-
         public static Vec3 operator *(Matrix4 m, Vec3 p) => m.Mult(p);
-
-        /// <summary>Scaling by the factors of s about the center point.</summary>
-        public static Matrix4 Scaling(Vec3 s, Vec3 center)
-        {
-            return new Matrix4(s.x, 0, 0, center.x * (1 - s.x), 0, s.y, 0, center.y * (1 - s.y), 0, 0, s.z, center.z * (1 - s.z), 0, 0, 0, 1);
-        }
-
-        /// <summary>From coordinates in the system (axes x, y, z at origin) to world coordinates.</summary>
-        public static Matrix4 TransformationToCoordinateSystem(Vec3 x, Vec3 y, Vec3 z, Vec3 origin)
-        {
-            return new Matrix4(x.x, y.x, z.x, origin.x, x.y, y.y, z.y, origin.y, x.z, y.z, z.z, origin.z, 0, 0, 0, 1);
-        }
-
-        public static Matrix4 TransformationToCoordinateSystem(Vec3 x, Vec3 y, Vec3 z)
-        {
-            return TransformationToCoordinateSystem(x, y, z, Vec3.Zero);
-        }
-
-        /// <summary>From world coordinates to coordinates in the system: the inverse of TransformationToCoordinateSystem.</summary>
-        public static Matrix4 TransformationFromCoordinateSystem(Vec3 x, Vec3 y, Vec3 z, Vec3 origin)
-        {
-            return TransformationToCoordinateSystem(x, y, z, origin).Inverse();
-        }
     }
 }

@@ -5,5 +5,9 @@ namespace DentalBaseDotNet
     {
         Auto,
         MouseNoCollider,
+
+        None,
+
+        UseMesh,
     }
 }

@@ -100,5 +100,16 @@ namespace DentalBaseDotNet
                     throw new IndexOutOfRangeException();
             }
         }
+
+        public bool isNaN => double.IsNaN(x) || double.IsNaN(y) || double.IsNaN(z);
+
+        /// <summary>Coordinate-wise equality as double.Equals has it (so NaN equals NaN).</summary>
+        public static bool operator ==(Vec3 a, Vec3 b) => a.x.Equals(b.x) && a.y.Equals(b.y) && a.z.Equals(b.z);
+
+        public static bool operator !=(Vec3 a, Vec3 b) => !(a == b);
+
+        public override bool Equals(object obj) => obj is Vec3 v && this == v;
+
+        public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() * 397) ^ (z.GetHashCode() * 7919);
     }
 }

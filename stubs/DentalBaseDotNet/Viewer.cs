@@ -33,5 +33,10 @@ namespace DentalBaseDotNet
         {
             return new TextObject(position, text, size, color);
         }
+
+        /// <summary>Reads the colour under the mouse into the picking buffer; nothing is drawn here, so there is nothing to read.</summary>
+        public void OGL_readPixelAtMousePos()
+        {
+        }
     }
 }

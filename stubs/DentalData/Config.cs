@@ -48,6 +48,9 @@ namespace DentalData
 
             /// <summary>How far the implant position of the project file lies along the implant axis (mm).</summary>
             public static double ProjectFileXML_ImplantPosition_PositionOffsetInAxisDirection { get; set; }
+
+            /// <summary>The program runs as implant planning.</summary>
+            public static bool ImplantPlanningMode { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>
