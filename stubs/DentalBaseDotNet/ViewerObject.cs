@@ -159,6 +159,7 @@ namespace DentalBaseDotNet
         /// <summary>Whether the texture's material replaces the object's (drawing only).</summary>
         public void SetMaterialOverrideForTextures(int slot, bool overrideMaterial)
         {
+            m_MaterialOverrideForTextures[slot] = overrideMaterial;
         }
 
         /// <summary>Empties the slot and forgets its material mode.</summary>
@@ -271,6 +272,15 @@ namespace DentalBaseDotNet
         {
             Vec3? direction = GetMeshData<Vec3>(key);
             return direction.HasValue && inWorldCoordinates ? MatrixToWorld.MultDirMatrix(direction.Value) : direction;
+        }
+
+        private readonly System.Collections.Generic.Dictionary<int, bool> m_MaterialOverrideForTextures = new System.Collections.Generic.Dictionary<int, bool>();
+
+        /// <summary>Whether the texture's material replaces the object's in the slot (false unless set).</summary>
+        public bool GetMaterialOverrideForTextures(int slot)
+        {
+            bool overrideMaterial;
+            return m_MaterialOverrideForTextures.TryGetValue(slot, out overrideMaterial) && overrideMaterial;
         }
     }
 }

@@ -184,5 +184,19 @@ namespace DentalProcessors.Tests
             processor.MarkProcessorUsed();
             Assert.True(ModelFinishedBeforeDesignProcessor.ModelBuilderFinishedBeforeDesignWasUsed(scene.Jaw));
         }
+        [Fact]
+        public void P27_TextureModeBackupPutsTheChannelModesBackOnDispose()
+        {
+            Scene scene = Load("measuring");
+            ToothPart part = Part(scene, ToothPartType.ImplantAxis);
+            part.SetTextureMaterialMode(2, TextureMaterialMode.Diffuse);
+            using (new TextureModeBackup(new List<ToothPart> { part, null }, 2))
+            {
+                part.SetTextureMaterialMode(2, TextureMaterialMode.UsePerViewerCustomArea);
+                part.SetMaterialOverrideForTextures(2, true);
+            }
+            Assert.Equal(TextureMaterialMode.Diffuse, part.GetTextureMaterialMode(2));
+            Assert.False(part.GetMaterialOverrideForTextures(2));
+        }
     }
 }

@@ -28,6 +28,10 @@ namespace DentalProcessors
             }
         }
 
+        ~TextureModeBackup() {
+          Dispose(false);
+        }
+
         private void DisposeManaged()
         {
             RestoreTextureModes();
