@@ -10,5 +10,10 @@ namespace DentalBaseDotNet
         }
 
         public ViewerObject ViewerObject { get; set; }
+
+        /// <summary>The index of the vertex there; -1 when none.</summary>
+        public int VertexID { get; set; } = -1;
+
+        public Vertex Vertex { get; set; }
     }
 }

@@ -1,5 +1,4 @@
-// Stand-in for the CAD host's DentalBaseDotNet.SurfaceType (what a mesh vertex belongs to); not the
-// host's code. Members: every name the sources use; other values are kept as numbers.
+// Stand-in for the CAD host's DentalBaseDotNet.SurfaceType; not the host's code. Members: every name the sources use.
 namespace DentalBaseDotNet
 {
     public enum SurfaceType

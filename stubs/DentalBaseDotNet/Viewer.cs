@@ -38,5 +38,19 @@ namespace DentalBaseDotNet
         public void OGL_readPixelAtMousePos()
         {
         }
+
+        /// <summary>Draws the viewer's objects now: nothing is drawn here.</summary>
+        public void EnforceDrawNow()
+        {
+        }
+
+        /// <summary>How many redraws were asked for (nothing is drawn here).</summary>
+        public int DrawRequests { get; private set; }
+
+        /// <summary>Asks for a redraw once the current work is done.</summary>
+        public void EnforceDrawLater()
+        {
+            DrawRequests++;
+        }
     }
 }

@@ -186,7 +186,7 @@ namespace DentalBaseDotNet
         public Vec3 Location
         {
             get { return MatrixToWorld.Mult(Vec3.Zero); }
-            set { MatrixToWorld = Matrix4.Translation(value - Location) * MatrixToWorld; }
+            set { MatrixToWorld = MatrixToWorld * Matrix4.Translation(value - Location); }
         }
 
         /// <summary>Releases the mesh; the object stays, empty.</summary>
@@ -282,5 +282,49 @@ namespace DentalBaseDotNet
             bool overrideMaterial;
             return m_MaterialOverrideForTextures.TryGetValue(slot, out overrideMaterial) && overrideMaterial;
         }
+
+        public string GetMeshData_String(string name)
+        {
+            object value;
+            return m_MeshData.TryGetValue(name, out value) ? value as string : null;
+        }
+
+        private readonly System.Collections.Generic.Dictionary<int, FeatureLabel> m_VertexFeatureLabels = new System.Collections.Generic.Dictionary<int, FeatureLabel>();
+
+        /// <summary>The feature label of the mesh corner; None while it has none.</summary>
+        public FeatureLabel GetVertexFeatureLabel(int index)
+        {
+            FeatureLabel label;
+            return m_VertexFeatureLabels.TryGetValue(index, out label) ? label : FeatureLabel.None;
+        }
+
+        public void SetVertexFeatureLabel(int index, FeatureLabel label)
+        {
+            m_VertexFeatureLabels[index] = label;
+        }
+
+        /// <summary>
+        /// Colours the object by its distances to the other object (nothing is drawn here) and
+        /// returns the mean distance of its vertices to the nearest vertex of the other, each at most
+        /// maxDist; NaN when either has no vertices.
+        /// </summary>
+        public static double VisualizeDistancesWithFalseColorsInTexture(ViewerObject visualize, ViewerObject distanceTo, int textureID, double maxDist)
+        {
+            Vec3[] from = visualize.GetVerticesInWorld(), to = distanceTo.GetVerticesInWorld();
+            if (from.Length == 0 || to.Length == 0)
+                return double.NaN;
+            double sum = 0;
+            foreach (Vec3 p in from)
+            {
+                double nearest = maxDist;
+                foreach (Vec3 q in to)
+                    nearest = Math.Min(nearest, p.distanceTo(q));
+                sum += nearest;
+            }
+            return sum / from.Length;
+        }
+
+        /// <summary>After how many milliseconds the viewer takes the object away again; 0 or less: never.</summary>
+        public int NumberOfMillisecondsUntilObjectIsRemovedFromViewer { get; set; }
     }
 }

@@ -6,9 +6,15 @@ namespace DentalConfig
 {
     public static class ErrorReporting
     {
-        public static void HandleException(Exception e)
+        public static void HandleException(Exception exception)
         {
-            Console.Error.WriteLine("Error report: " + e);
+            HandleException(exception, false);
+        }
+
+        /// <summary>Prints the exception; silent ones are printed too, marked so.</summary>
+        public static void HandleException(Exception exception, bool silent)
+        {
+            Console.Error.WriteLine((silent ? "Reported (silent): " : "Reported: ") + exception);
         }
     }
 }

@@ -51,6 +51,142 @@ namespace DentalData
 
             /// <summary>The program runs as implant planning.</summary>
             public static bool ImplantPlanningMode { get; set; }
+
+            public static bool FreeformAdaptOcclusionAndApproximalShouldDirectlyAssureMinimumThickness { get; set; }
+
+            public static bool FreeformAdaptOcclusionAndApproximalShouldDirectlyAssureMinimumThicknessOldStyle { get; set; }
+
+            public static bool FreeformAdaptOcclusionAndApproximalShouldDirectlyAssureMinimumThicknessEnforceDraw { get; set; }
+
+            public static bool OrthoFreeformAllowOcclusalAdaptation { get; set; }
+
+            public static bool OrthoFreeformAllowApproximalAdaptation { get; set; }
+
+            public static bool OrthoMode { get; set; }
+
+            public static bool AdjustingOcclusionsDoNotAllowBar { get; set; }
+
+            public static bool AdaptApproximalAlwaysAllowReduced { get; set; }
+
+            public static bool TotalProsthesisProstheticToothFreeformDisableShapePreserving { get; set; }
+
+            public static bool TotalProsthesisProstheticToothFreeformBlankHolderAlignmentMatrixChecksRequireBlankHolderIdentifier { get; set; }
+
+            public static bool TotalProsthesisProstheticToothFreeformDisableApproximalAdaptationConstructionParamIgnoreForTeethWithoutBlankHolderAlignmentMatrix { get; set; }
+
+            public static bool TotalProsthesisProstheticToothFreeformIgnoreDisableApproximalAdaptationConstructionParam { get; set; }
+
+            public static bool TotalProsthesisProstheticToothFreeformIgnoreDisableApproximalAdaptationConstructionParamIgnoreForScalableTeeth { get; set; }
+
+            public static bool TotalProsthesisProstheticToothFreeformIgnoreDisableApproximalAdaptationConstructionParamIgnoreForTeethWithoutBlankHolderAlignmentMatrix { get; set; }
+
+            /// <summary>Abutment matching may run on a tooth that already has an abutment bottom.</summary>
+            public static bool AbutmentMatchingAllowWithExistingBottom { get; set; }
+
+            /// <summary>The newer scan-abutment matching step is used instead of this one.</summary>
+            public static bool AbutmentMarkerProcessorUseNewProcessor { get; set; }
+
+            /// <summary>Abutment matching may run on a tooth with a planned implant (outside implant planning).</summary>
+            public static bool AbutmentMatchingAllowedWithExistingPlanningImplant { get; set; } = true;
+
+            /// <summary>Implant library entries may have angulated screw channels.</summary>
+            public static bool ImplantLibraryAllowScrewChannelAngles { get; set; } = true;
+
+            /// <summary>The implant reference may always be registered by hand afterwards.</summary>
+            public static bool SupportImplantReferenceAlwaysAllowManualPostRegistration { get; set; }
+
+            /// <summary>The post marker step offers only implant library entries of the endo crown post type.</summary>
+            public static bool EndoCrownPostMarkerFilterImplantLibraryType { get; set; }
+
+            /// <summary>Endo crown posts may be placed from a scan marker.</summary>
+            public static bool PermitEndoCrownScanMarker { get; set; }
+
+            /// <summary>Endo crowns may be designed.</summary>
+            public static bool PermitEndoCrownDesign { get; set; }
+
+            /// <summary>How long the abutment validation shows its temporary objects (milliseconds).</summary>
+            public static int AbutmentValidationVisualizationMilliseconds { get; set; } = 5000;
+
+            /// <summary>The application may listen for HTTP requests (implant positions from outside).</summary>
+            public static bool HttpdListenSupported { get; set; }
+
+            /// <summary>Materials matching this pattern are never milled from a production blank; none when empty.</summary>
+            public static string ProductionBlankProcessorMaterialForbiddenRegEx { get; set; }
+
+            /// <summary>Only materials matching this pattern are milled from a production blank; any when empty.</summary>
+            public static string ProductionBlankProcessorMaterialAlwaysRequiredRegEx { get; set; }
+
+            /// <summary>Production blanks only after merging; unset counts as on.</summary>
+            public static bool? ProductionBlankProcessorAfterMergingOnly { get; set; }
+
+            public static bool ProductionBlankProcessorAfterMergingOnlyButAllowInExpertMode { get; set; }
+
+            public static bool ProductionBlankProcessorPreferAnatomy { get; set; }
+
+            public static bool ProductionBlankProcessorIgnorePremillAbutments { get; set; }
+
+            public static bool ProductionBlankBridgeSplitterDisconnecting { get; set; }
+
+            public static bool NestingProductionProcessorAllowPremillAbutments { get; set; }
+
+            public static bool NestingProductionProcessorInWizardTryForPartToProduce { get; set; }
+
+            public static bool NestingProductionProcessorAllowSkipAllIfFirstWizardStep { get; set; }
+
+            public static bool NestingProductionProcessorAllowSkipAllAbutmentsIfFirstWizardStep { get; set; }
+
+            public static bool NestingProductionModeAllowWizardForAlreadyProducedPartsThatMustBeProducedAgain { get; set; }
+
+            /// <summary>The production mode (a NestingProductionMode) of a tooth that has none set.</summary>
+            public static int NestingProductionModeDefault { get; set; }
+
+            /// <summary>The production mode of an abutment that has none set; unset takes NestingProductionModeDefault.</summary>
+            public static int? NestingProductionModeDefaultAbuments { get; set; }
+
+            /// <summary>The directory of the material block prototypes.</summary>
+            public static string MaterialBlockLibraryPrototypeDir { get; set; }
+
+            public static string NestingQueueDir { get; set; }
+
+            public static string MaterialBlockLibraryDir { get; set; }
+
+            public static bool ForceNesting { get; set; }
+
+            /// <summary>Model builder results are not nested.</summary>
+            public static bool NestingModelCreatorPartsDisabled { get; set; }
+
+            public static bool NestingLoadMergedPontics { get; set; }
+
+            public static bool NestingLoadMergedPonticsWhenAdaptedProstheticBaseExists { get; set; }
+
+            public static bool TotalProsthesisNestingLoadProstheticTeeth { get; set; } = true;
+
+            public static bool TotalProsthesisNestingLoadBase { get; set; } = true;
+
+            public static bool TotalProsthesisNestingLoadMonoblock { get; set; } = true;
+
+            public static bool TotalProsthesisDisableProstheticBaseProductionWhenMergedMetaDataDoesNotExist { get; set; }
+
+            /// <summary>Whether prosthetic tooth sets are only enqueued; unset follows the other parts.</summary>
+            public static bool? NestingTotalProsthesisToothSetMaterialBlockEnqueueOnlyFixup { get; set; }
+
+            public static bool NestingNeverEnqueuePartsWhereMaterialMatchesMaterial3DPrintRegex { get; set; }
+
+            public static bool NestingNeverEnqueuePartsWhereMaterialMatchesMaterial3DPrintRegexUnlessClickedDirectly { get; set; }
+
+            /// <summary>Materials that are 3D printed, not milled; none when empty.</summary>
+            public static string Material3DPrintRegex { get; set; }
+
+            /// <summary>Whether the material is 3D printed (matches Material3DPrintRegex, case ignored); null when no pattern is set.</summary>
+            public static bool? IsMaterial3DPrintRegexMatch(string material)
+            {
+                if (string.IsNullOrWhiteSpace(Material3DPrintRegex))
+                    return null;
+                return System.Text.RegularExpressions.Regex.IsMatch(material ?? "", Material3DPrintRegex, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            }
+
+            /// <summary>The prosthetic production blank turns only about its own axis.</summary>
+            public static bool TotalProsthesisProstheticProductionBlankRestrictRotationAroundBlankAxisOcclusal { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>
@@ -65,6 +201,12 @@ namespace DentalData
             public static DentalBaseDotNet.RenderMaterial GetFreeformRenderMaterial(ToothPartType type)
             {
                 return new DentalBaseDotNet.RenderMaterial("Freeform" + type);
+            }
+
+            /// <summary>The material a part of the type is drawn with (named after the type).</summary>
+            public static DentalBaseDotNet.RenderMaterial GetRenderMaterial(ToothPartType type)
+            {
+                return new DentalBaseDotNet.RenderMaterial(type.ToString());
             }
         }
     }

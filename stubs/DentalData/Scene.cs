@@ -57,7 +57,7 @@ namespace DentalData
             return arrow;
         }
 
-        /// <summary>Draws the scene at once; nothing is drawn here.</summary>
+        /// <summary>Draws the scene now: nothing is drawn here.</summary>
         public void EnforceDrawNow()
         {
         }
@@ -95,5 +95,13 @@ namespace DentalData
         public event System.Windows.Forms.MouseEventHandler MouseUp;
 
         public event System.Windows.Forms.KeyEventHandler OnViewerKeyDown;
+
+        /// <summary>Set when the freeforming is to ignore the viewer's events until the mouse is released.</summary>
+        public bool FreeformIgnoreEventsUntilNextMouseUp { get; set; }
+
+        public void FreeformSetIgnoreEventsUntilNextMouseUp()
+        {
+            FreeformIgnoreEventsUntilNextMouseUp = true;
+        }
     }
 }

@@ -182,5 +182,56 @@ namespace DentalData
             int place = ArchPosition(ToothNumber) + step;
             return Jaw.Teeth.FirstOrDefault(t => ValidToothNumber(t.ToothNumber) && ArchPosition(t.ToothNumber) == place);
         }
+
+        /// <summary>The parameter's value, or null when it was never set.</summary>
+        public double? GetConstructionParamOrNullIfNotDefined(ConstructionParam param)
+        {
+            double value;
+            return m_ConstructionParams.TryGetValue(param, out value) ? value : (double?)null;
+        }
+
+        /// <summary>The tooth's centre when it is known (from its model), else null.</summary>
+        public DentalBaseDotNet.Vec3? Center { get; set; }
+
+        /// <summary>The neighbour towards the midline (FDI: the same quadrant one number lower, or the first tooth across the midline).</summary>
+        public Tooth MesialNeighbor => NeighborByNumber(ToothNumber % 10 == 1 ? (ToothNumber / 10 % 2 == 1 ? ToothNumber + 10 : ToothNumber - 10) : ToothNumber - 1);
+
+        /// <summary>The neighbour away from the midline (FDI: the same quadrant one number higher).</summary>
+        public Tooth DistalNeighbor => ToothNumber % 10 >= 8 ? null : NeighborByNumber(ToothNumber + 1);
+
+        private Tooth NeighborByNumber(int number)
+        {
+            return ToothNumber / 10 < 1 || ToothNumber / 10 > 4 || Jaw == null ? null : Jaw.Teeth.FirstOrDefault(t => t.ToothNumber == number && t != this);
+        }
+
+        public List<ToothPart> GetPartsOfTypes(ToothPartTypeCollection types)
+        {
+            return GetAllPartsByType(types);
+        }
+
+        /// <summary>A permanent tooth's FDI number: quadrant 1 to 4, position 1 to 8.</summary>
+        public bool HasValidToothNumber => ToothNumber / 10 >= 1 && ToothNumber / 10 <= 4 && ToothNumber % 10 >= 1 && ToothNumber % 10 <= 8;
+
+        /// <summary>Whether the tooth's implant type carries an abutment (its name says so).</summary>
+        public bool ImplantTypeHasAbutment => ImplantType.ToString().IndexOf("abutment", System.StringComparison.OrdinalIgnoreCase) >= 0;
+
+        /// <summary>The parameter's value; the flag (false in every caller) changes nothing here.</summary>
+        public double GetConstructionParam(ConstructionParam param, bool inherited)
+        {
+            return GetConstructionParam(param);
+        }
+
+        /// <summary>The parameter's value as the enum's member, or the default when it was never set.</summary>
+        public T GetConstructionParamAsEnum<T>(ConstructionParam param, T defaultValue) where T : struct
+        {
+            double value;
+            return m_ConstructionParams.TryGetValue(param, out value) ? (T)System.Enum.ToObject(typeof(T), (int)value) : defaultValue;
+        }
+
+        /// <summary>The first part of the given type, or null.</summary>
+        public ToothPart GetPartByType(ToothPartType type)
+        {
+            return this[type];
+        }
     }
 }
