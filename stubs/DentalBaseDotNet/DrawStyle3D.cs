@@ -3,12 +3,10 @@ namespace DentalBaseDotNet
 {
     public enum DrawStyle3D
     {
-        Normal,
-
         Solid,
-
         Wire,
-
         NotLit,
+
+        Normal,
     }
 }

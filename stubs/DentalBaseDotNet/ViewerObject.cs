@@ -64,57 +64,22 @@ namespace DentalBaseDotNet
             GC.SuppressFinalize(this);
         }
 
-        /// <summary>The viewer that shows the object.</summary>
-        public Viewer Viewer { get; set; } = new Viewer();
-
-        /// <summary>The center of the mesh's bounding box, in world coordinates (through MatrixToWorld).</summary>
-        public Vec3 GetCenter()
-        {
-            if (m_Mesh == null || m_Mesh->VertexCount == 0)
-                return MatrixToWorld.Mult(Vec3.Zero);
-            Vec3 min = m_Mesh->GetVertex(0), max = min;
-            for (int i = 1; i < m_Mesh->VertexCount; i++)
-            {
-                Vec3 v = m_Mesh->GetVertex(i);
-                min = new Vec3(Math.Min(min.x, v.x), Math.Min(min.y, v.y), Math.Min(min.z, v.z));
-                max = new Vec3(Math.Max(max.x, v.x), Math.Max(max.y, v.y), Math.Max(max.z, v.z));
-            }
-            return MatrixToWorld.Mult((min + max) / 2);
-        }
-
-        public System.Drawing.Color ColorAmbient { get; set; }
+        /// <summary>The render effect the object is drawn with (e.g. "IntersectionLine"), or null.</summary>
+        public string RenderEffect { get; private set; }
 
         public System.Drawing.Color ColorDiffuse { get; set; }
 
         public System.Drawing.Color ColorSpecular { get; set; }
 
-        public double ColorShininess { get; set; }
+        public void SetRenderEffect(string effect)
+        {
+            RenderEffect = effect;
+        }
 
         public void SetColorDiffuseAndSpecular(System.Drawing.Color color)
         {
             ColorDiffuse = color;
             ColorSpecular = color;
-        }
-
-        /// <summary>How the mouse hits the object.</summary>
-        public MouseColliderState IsMouseCollider { get; set; }
-
-        /// <summary>Raised when the mouse is pressed on the object.</summary>
-        public event OnMouseDownObjectEvent OnMouseDownObject;
-
-        /// <summary>The direction kept with the mesh data under the key (in the mesh's coordinates), in world coordinates when asked; null when none is kept.</summary>
-        public Vec3? GetMeshData_Direction(string key, bool inWorldCoordinates)
-        {
-            Vec3? direction = GetMeshData<Vec3>(key);
-            return direction.HasValue && inWorldCoordinates ? MatrixToWorld.MultDirMatrix(direction.Value) : direction;
-        }
-
-        /// <summary>The render effect the object is drawn with (e.g. "IntersectionLine"), or null.</summary>
-        public string RenderEffect { get; private set; }
-
-        public void SetRenderEffect(string effect)
-        {
-            RenderEffect = effect;
         }
 
         private readonly System.Collections.Generic.Dictionary<string, object> m_MeshData = new System.Collections.Generic.Dictionary<string, object>();
@@ -194,6 +159,7 @@ namespace DentalBaseDotNet
         /// <summary>Whether the texture's material replaces the object's (drawing only).</summary>
         public void SetMaterialOverrideForTextures(int slot, bool overrideMaterial)
         {
+            m_MaterialOverrideForTextures[slot] = overrideMaterial;
         }
 
         /// <summary>Empties the slot and forgets its material mode.</summary>
@@ -212,6 +178,9 @@ namespace DentalBaseDotNet
 
         /// <summary>The per-vertex data that a backup of the mesh keeps besides the positions.</summary>
         public AdditionalVertexDataFlags Backup_AdditionalVertexDataFlagsToStore { get; set; }
+
+        /// <summary>The viewer that shows the object.</summary>
+        public Viewer Viewer { get; set; } = new Viewer();
 
         /// <summary>The object's origin in world coordinates; setting it moves the object there.</summary>
         public Vec3 Location
@@ -235,28 +204,23 @@ namespace DentalBaseDotNet
             return result;
         }
 
-        public string GetMeshData_String(string name)
-        {
-            object value;
-            return m_MeshData.TryGetValue(name, out value) ? value as string : null;
-        }
-
-        private readonly System.Collections.Generic.Dictionary<int, FeatureLabel> m_VertexFeatureLabels = new System.Collections.Generic.Dictionary<int, FeatureLabel>();
-
-        /// <summary>The feature label of the mesh corner; None while it has none.</summary>
-        public FeatureLabel GetVertexFeatureLabel(int index)
-        {
-            FeatureLabel label;
-            return m_VertexFeatureLabels.TryGetValue(index, out label) ? label : FeatureLabel.None;
-        }
-
-        public void SetVertexFeatureLabel(int index, FeatureLabel label)
-        {
-            m_VertexFeatureLabels[index] = label;
-        }
-
         /// <summary>Whether the object is shown in the viewer (a tooth part answers from its scene).</summary>
         public virtual bool IsAddedToViewer { get; set; }
+
+        /// <summary>The center of the mesh's bounding box, in world coordinates (through MatrixToWorld).</summary>
+        public Vec3 GetCenter()
+        {
+            if (m_Mesh == null || m_Mesh->VertexCount == 0)
+                return MatrixToWorld.Mult(Vec3.Zero);
+            Vec3 min = m_Mesh->GetVertex(0), max = min;
+            for (int i = 1; i < m_Mesh->VertexCount; i++)
+            {
+                Vec3 v = m_Mesh->GetVertex(i);
+                min = new Vec3(Math.Min(min.x, v.x), Math.Min(min.y, v.y), Math.Min(min.z, v.z));
+                max = new Vec3(Math.Max(max.x, v.x), Math.Max(max.y, v.y), Math.Max(max.z, v.z));
+            }
+            return MatrixToWorld.Mult((min + max) / 2);
+        }
 
         private readonly System.Collections.Generic.Dictionary<int, Vertex> m_Vertices = new System.Collections.Generic.Dictionary<int, Vertex>();
 
@@ -273,6 +237,8 @@ namespace DentalBaseDotNet
 
         /// <summary>Set for helper objects that are not saved with the case.</summary>
         public bool SerializationDisabled { get; set; }
+
+        public MouseColliderState IsMouseCollider { get; set; }
 
         public bool Lighting { get; set; } = true;
 
@@ -292,6 +258,49 @@ namespace DentalBaseDotNet
                 }
                 return new ABox3(min, max);
             }
+        }
+
+        public System.Drawing.Color ColorAmbient { get; set; }
+
+        public double ColorShininess { get; set; }
+
+        /// <summary>Raised when the mouse is pressed on the object.</summary>
+        public event OnMouseDownObjectEvent OnMouseDownObject;
+
+        /// <summary>The direction kept with the mesh data under the key (in the mesh's coordinates), in world coordinates when asked; null when none is kept.</summary>
+        public Vec3? GetMeshData_Direction(string key, bool inWorldCoordinates)
+        {
+            Vec3? direction = GetMeshData<Vec3>(key);
+            return direction.HasValue && inWorldCoordinates ? MatrixToWorld.MultDirMatrix(direction.Value) : direction;
+        }
+
+        private readonly System.Collections.Generic.Dictionary<int, bool> m_MaterialOverrideForTextures = new System.Collections.Generic.Dictionary<int, bool>();
+
+        /// <summary>Whether the texture's material replaces the object's in the slot (false unless set).</summary>
+        public bool GetMaterialOverrideForTextures(int slot)
+        {
+            bool overrideMaterial;
+            return m_MaterialOverrideForTextures.TryGetValue(slot, out overrideMaterial) && overrideMaterial;
+        }
+
+        public string GetMeshData_String(string name)
+        {
+            object value;
+            return m_MeshData.TryGetValue(name, out value) ? value as string : null;
+        }
+
+        private readonly System.Collections.Generic.Dictionary<int, FeatureLabel> m_VertexFeatureLabels = new System.Collections.Generic.Dictionary<int, FeatureLabel>();
+
+        /// <summary>The feature label of the mesh corner; None while it has none.</summary>
+        public FeatureLabel GetVertexFeatureLabel(int index)
+        {
+            FeatureLabel label;
+            return m_VertexFeatureLabels.TryGetValue(index, out label) ? label : FeatureLabel.None;
+        }
+
+        public void SetVertexFeatureLabel(int index, FeatureLabel label)
+        {
+            m_VertexFeatureLabels[index] = label;
         }
 
         /// <summary>

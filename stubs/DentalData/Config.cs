@@ -17,16 +17,6 @@ namespace DentalData
 
             public static bool ExoOrthoMode { get; set; }
 
-            /// <summary>Full denture presets can be exported.</summary>
-            public static bool TotalProsthesisPresetsEnabled { get; set; } = true;
-
-            public static string TotalProsthesisPresetExportDefaultPresetName { get; set; } = "Preset";
-
-            public static bool TotalProsthesisPresetsEmbedPreviewImagesInXML { get; set; }
-
-            /// <summary>The program runs as implant planning.</summary>
-            public static bool ImplantPlanningMode { get; set; }
-
             /// <summary>The situation correction step is offered in the wizard.</summary>
             public static bool ShowCorrectSituInWizard { get; set; } = true;
 
@@ -48,6 +38,19 @@ namespace DentalData
 
             /// <summary>A separate waxup scan counts for every reconstruction type, not only for waxups.</summary>
             public static bool DentalProjectSeparateWaxupScanConsiderForAllReconstructionTypes { get; set; }
+
+            /// <summary>Full denture presets can be exported.</summary>
+            public static bool TotalProsthesisPresetsEnabled { get; set; } = true;
+
+            public static string TotalProsthesisPresetExportDefaultPresetName { get; set; } = "Preset";
+
+            public static bool TotalProsthesisPresetsEmbedPreviewImagesInXML { get; set; }
+
+            /// <summary>How far the implant position of the project file lies along the implant axis (mm).</summary>
+            public static double ProjectFileXML_ImplantPosition_PositionOffsetInAxisDirection { get; set; }
+
+            /// <summary>The program runs as implant planning.</summary>
+            public static bool ImplantPlanningMode { get; set; }
 
             public static bool FreeformAdaptOcclusionAndApproximalShouldDirectlyAssureMinimumThickness { get; set; }
 
@@ -76,9 +79,6 @@ namespace DentalData
             public static bool TotalProsthesisProstheticToothFreeformIgnoreDisableApproximalAdaptationConstructionParamIgnoreForScalableTeeth { get; set; }
 
             public static bool TotalProsthesisProstheticToothFreeformIgnoreDisableApproximalAdaptationConstructionParamIgnoreForTeethWithoutBlankHolderAlignmentMatrix { get; set; }
-
-            /// <summary>How far the implant position of the project file lies along the implant axis (mm).</summary>
-            public static double ProjectFileXML_ImplantPosition_PositionOffsetInAxisDirection { get; set; }
 
             /// <summary>Abutment matching may run on a tooth that already has an abutment bottom.</summary>
             public static bool AbutmentMatchingAllowWithExistingBottom { get; set; }

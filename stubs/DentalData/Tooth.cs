@@ -92,6 +92,32 @@ namespace DentalData
             return $"tooth {ToothNumber} ({ReconstructionType})";
         }
 
+        /// <summary>Takes every part of the given type off the tooth.</summary>
+        public void RemovePartByType(ToothPartType type)
+        {
+            foreach (ToothPart part in GetAllPartsByType(type))
+                RemovePart(part);
+        }
+
+        public bool? IsLower => IsUpper.HasValue ? !IsUpper : null;
+
+        public bool IsPart(ToothPart part)
+        {
+            return Parts.Contains(part);
+        }
+
+        /// <summary>The implant chosen for this tooth, or null when it has none.</summary>
+        public ImplantConfig ImplantConfig { get; set; }
+
+        public DentalBaseDotNet.Vec3 AxisInsertion { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        public DentalBaseDotNet.Vec3 AxisAbutmentTop { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>Set when the tooth's screw channel is defined by hand instead of from the implant library.</summary>
+        public bool ImplantTypeForManualScrewChannelDefinition { get; set; }
+
         /// <summary>The tooth at the same place in the other quadrant of the same jaw (11 and 21, 36 and 46), or null.</summary>
         public Tooth ToothInOpposedQuadrant
         {
@@ -105,7 +131,26 @@ namespace DentalData
             }
         }
 
-        public bool? IsLower => IsUpper.HasValue ? !IsUpper : null;
+        /// <summary>
+        /// The tooth's place along the arches (FDI): 18..11 and 21..28 give 1..16, 48..41 and 31..38
+        /// give 17..32, so neighbours differ by one; primary teeth (51..85) take the place of the
+        /// permanent tooth; other numbers are returned as they are.
+        /// </summary>
+        public static int TOOTH_NUMBER_TO_EXTENDED(int toothNumber)
+        {
+            int quadrant = toothNumber / 10, position = toothNumber % 10;
+            if (quadrant >= 5 && quadrant <= 8)
+                quadrant -= 4;
+            if (quadrant < 1 || quadrant > 4 || position < 1 || position > 8)
+                return toothNumber;
+            switch (quadrant)
+            {
+                case 1: return 9 - position;
+                case 2: return 8 + position;
+                case 4: return 25 - position;
+                default: return 24 + position;
+            }
+        }
 
         /// <summary>Whether the number is an FDI tooth number (quadrant 1-4, position 1-8).</summary>
         public static bool ValidToothNumber(int number)
@@ -138,30 +183,6 @@ namespace DentalData
             return Jaw.Teeth.FirstOrDefault(t => ValidToothNumber(t.ToothNumber) && ArchPosition(t.ToothNumber) == place);
         }
 
-        /// <summary>Takes every part of the given type off the tooth.</summary>
-        public void RemovePartByType(ToothPartType type)
-        {
-            foreach (ToothPart part in GetAllPartsByType(type))
-                RemovePart(part);
-        }
-
-        public bool IsPart(ToothPart part)
-        {
-            return Parts.Contains(part);
-        }
-
-        /// <summary>The implant chosen for this tooth, or null when it has none.</summary>
-        public ImplantConfig ImplantConfig { get; set; }
-
-        public DentalBaseDotNet.Vec3 AxisInsertion { get; set; } = DentalBaseDotNet.Vec3.NaN;
-
-        public DentalBaseDotNet.Vec3 AxisAbutmentTop { get; set; } = DentalBaseDotNet.Vec3.NaN;
-
-        public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; } = DentalBaseDotNet.Vec3.NaN;
-
-        /// <summary>Set when the tooth's screw channel is defined by hand instead of from the implant library.</summary>
-        public bool ImplantTypeForManualScrewChannelDefinition { get; set; }
-
         /// <summary>The parameter's value, or null when it was never set.</summary>
         public double? GetConstructionParamOrNullIfNotDefined(ConstructionParam param)
         {
@@ -186,27 +207,6 @@ namespace DentalData
         public List<ToothPart> GetPartsOfTypes(ToothPartTypeCollection types)
         {
             return GetAllPartsByType(types);
-        }
-
-        /// <summary>
-        /// The tooth's place along the arches (FDI): 18..11 and 21..28 give 1..16, 48..41 and 31..38
-        /// give 17..32, so neighbours differ by one; primary teeth (51..85) take the place of the
-        /// permanent tooth; other numbers are returned as they are.
-        /// </summary>
-        public static int TOOTH_NUMBER_TO_EXTENDED(int toothNumber)
-        {
-            int quadrant = toothNumber / 10, position = toothNumber % 10;
-            if (quadrant >= 5 && quadrant <= 8)
-                quadrant -= 4;
-            if (quadrant < 1 || quadrant > 4 || position < 1 || position > 8)
-                return toothNumber;
-            switch (quadrant)
-            {
-                case 1: return 9 - position;
-                case 2: return 8 + position;
-                case 4: return 25 - position;
-                default: return 24 + position;
-            }
         }
 
         /// <summary>A permanent tooth's FDI number: quadrant 1 to 4, position 1 to 8.</summary>
