@@ -6,6 +6,7 @@
 //   part <ToothPartType> <mesh.obj> [<number of another tooth that shares the part> ...]
 //   param <ConstructionParam> <value>          (a construction parameter of the tooth above)
 //   move <dx> <dy> <dz>                         (the part above was moved there by the user: its matrix)
+//   axis <Tooth axis property> <x> <y> <z>      (an axis of the tooth above, e.g. AxisOcclusal, AxisInsertion)
 //
 // A param or part belongs to the tooth line above it. Blank lines and lines starting with # are skipped.
 using System;
@@ -73,6 +74,14 @@ namespace ProcessorHost
                                 jaw.Teeth.First(t => t.ToothNumber == int.Parse(other, CultureInfo.InvariantCulture)).AddPart(part);
                             scene.AddObject(part);
                             placed = part;
+                            break;
+                        case "axis":
+                            if (tooth == null)
+                                throw new FormatException("an axis needs a tooth line above it");
+                            var axis = typeof(Tooth).GetProperty(f[1]);
+                            if (axis == null || axis.PropertyType != typeof(DentalBaseDotNet.Vec3))
+                                throw new FormatException($"no tooth axis '{f[1]}'");
+                            axis.SetValue(tooth, new DentalBaseDotNet.Vec3(double.Parse(f[2], CultureInfo.InvariantCulture), double.Parse(f[3], CultureInfo.InvariantCulture), double.Parse(f[4], CultureInfo.InvariantCulture)));
                             break;
                         case "move":
                             placed.MatrixToWorld = DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(double.Parse(f[1], CultureInfo.InvariantCulture), double.Parse(f[2], CultureInfo.InvariantCulture), double.Parse(f[3], CultureInfo.InvariantCulture)));

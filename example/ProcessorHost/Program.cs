@@ -139,6 +139,11 @@ namespace ProcessorHost
                 bool saved = SaveSceneProcessor.SaveHandler(file);
                 output.WriteLine(saved ? $"Scene saved to {file}." : "The scene was not saved.");
             }
+            else if (processor is InsertionDirectionProcessor insertion)
+            {
+                foreach (Tooth t in processor.ApplicableTeeth)
+                    output.WriteLine($"Insertion axis of tooth {t.ToothNumber}: {(insertion.IsAxisInsertionDefined(t) ? insertion.GetAxisInsertion(t).ToString() : "none")}");
+            }
             else if (processor is ExportToothPartProcessor export)
             {
                 foreach (Tooth t in processor.ApplicableTeeth)

@@ -45,6 +45,12 @@ namespace DentalData
             public static string TotalProsthesisPresetExportDefaultPresetName { get; set; } = "Preset";
 
             public static bool TotalProsthesisPresetsEmbedPreviewImagesInXML { get; set; }
+            /// <summary>The inlay bottom step waits for the user instead of running by itself.</summary>
+            public static bool InlayBottomRequiresInteractivity { get; set; }
+
+            /// <summary>Endo crowns and posts may be designed.</summary>
+            public static bool PermitEndoCrownDesign { get; set; } = true;
+
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

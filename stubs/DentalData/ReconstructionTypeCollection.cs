@@ -23,5 +23,9 @@ namespace DentalData
         /// <summary>Teeth that are missing or carry no reconstruction.</summary>
         public static ReconstructionTypeCollection TeethMissingOrWithoutReconstruction => new ReconstructionTypeCollection(
             ReconstructionType.None, ReconstructionType.Missing, ReconstructionType.MissingTooth, ReconstructionType.AlreadyExtracted);
+
+        public static ReconstructionTypeCollection All => new ReconstructionTypeCollection(System.Enum.GetValues(typeof(ReconstructionType)).Cast<ReconstructionType>().Distinct().ToArray());
+
+        public static ReconstructionTypeCollection Inlays => Named("Inlay", "Onlay");
     }
 }

@@ -137,5 +137,33 @@ namespace DentalData
             double value;
             return m_ConstructionParams.TryGetValue(param, out value) ? value : (double?)null;
         }
+
+        /// <summary>The parameter's value when it was set on the tooth, else null (the stand-in keeps no defaults, so includeDefault changes nothing).</summary>
+        public double? GetConstructionParamIfSet(ConstructionParam param, bool includeDefault = false)
+        {
+            return GetConstructionParamOrNullIfNotDefined(param);
+        }
+
+        private readonly Dictionary<ConstructionParam, double> m_ConstructionParamMinimums = new Dictionary<ConstructionParam, double>();
+
+        public void SetConstructionParamMinimum(ConstructionParam param, double minimum)
+        {
+            m_ConstructionParamMinimums[param] = minimum;
+        }
+
+        /// <summary>The lowest value the user may choose; NaN when none was set.</summary>
+        public double GetConstructionParamMinimumOrNaN(ConstructionParam param)
+        {
+            double value;
+            return m_ConstructionParamMinimums.TryGetValue(param, out value) ? value : double.NaN;
+        }
+
+        public bool AxisInsertionDefined => !AxisInsertion.isNaN_Or_Infinity && !AxisInsertion.isZeroVector;
+
+        /// <summary>The axis of an endo crown's post; NaN until defined.</summary>
+        public DentalBaseDotNet.Vec3 AxisEndoCrownPost { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>The insertion axis of a hybrid (thimble) crown's bottom; NaN until defined.</summary>
+        public DentalBaseDotNet.Vec3 AxisHybridCrownBottom { get; set; } = DentalBaseDotNet.Vec3.NaN;
     }
 }

@@ -156,5 +156,8 @@ namespace DentalData
         public static ToothPartTypeCollection ScanDataOfJaw => Named("JawScan", "Jaw_Scan", "LowerScan", "UpperScan", "ScanDataOfJaw");
 
         public static ToothPartTypeCollection None => new ToothPartTypeCollection();
+
+        /// <summary>The merged bridges and the wax-ups.</summary>
+        public static ToothPartTypeCollection MergedBridgesOrWaxups => Named("MergedBridge", "Waxup");
     }
 }

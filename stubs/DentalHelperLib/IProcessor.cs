@@ -421,5 +421,11 @@ namespace DentalHelperLib
         {
             return false;
         }
+
+        public void SetCommonParameterForApplicableTeeth(ConstructionParam param, double value)
+        {
+            foreach (Tooth t in ApplicableTeeth)
+                t.SetConstructionParam(param, value);
+        }
     }
 }

@@ -1,6 +1,10 @@
 using System.IO;
 using System.Linq;
 
+// The start keeps process-wide state (the settings a case sets, the save handler it installs), so
+// tests run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace DentalProcessors.Tests
 {
     /// <summary>Runs the start (example/ProcessorHost) as a user would and returns its exit code and output.</summary>

@@ -92,8 +92,9 @@ namespace DentalProcessors
         public override ConstructionParamCollection GetModifiedConstructionParameters()
         {
             return new ConstructionParamCollection(
-                ConstructionParam.CementGap,
+                ConstructionParam.CementGapInsertionAxis,
                 ConstructionParam.AdditionalSpacingOcclusal,
+                ConstructionParam.AdditionalSpacingMargin,
                 CrownBorderHorizontalSizeParam(),
                 CrownBorderVerticalSizeParam(),
                 CrownBorderAngledSizeParam(),
@@ -314,14 +315,16 @@ namespace DentalProcessors
         /// <summary>
         /// A copy of the preparation's mesh with each vertex moved outward along its normal (the
         /// area-weighted mean of its triangles' normals) by the cement gap, plus the additional
-        /// spacing: all of it everywhere when the spacing is uniform, else in proportion to how far
-        /// the surface faces along the insertion axis (occlusal surfaces get all of it, walls none).
+        /// spacing: the occlusal spacing everywhere when the spacing is uniform, else the occlusal
+        /// and the margin spacing in proportion to how far the surface faces along the insertion
+        /// axis or across it (occlusal surfaces get the occlusal spacing, walls the margin spacing).
         /// With CrownAdditionalSpacingLockXY the additional spacing moves the vertex along the axis.
         /// </summary>
         private unsafe IMesh* OffsetPreparation(Tooth t, IMesh* source, Vec3 axis)
         {
-            double cementGap = GetConstructionParam(t, ConstructionParam.CementGap);
-            double spacing = GetConstructionParam(t, ConstructionParam.AdditionalSpacingOcclusal);
+            double cementGap = GetConstructionParam(t, ConstructionParam.CementGapInsertionAxis);
+            double occlusalSpacing = GetConstructionParam(t, ConstructionParam.AdditionalSpacingOcclusal);
+            double marginSpacing = GetConstructionParam(t, ConstructionParam.AdditionalSpacingMargin);
             bool axisDefined = IsDefined(axis);
             Vec3 a = axisDefined ? axis.GetNormalized() : Vec3.Zero;
             var normals = new Vec3[source->VertexCount];
@@ -338,8 +341,9 @@ namespace DentalProcessors
             for (int v = 0; v < source->VertexCount; v++)
             {
                 Vec3 n = normals[v].GetNormalized();
-                double weight = UseUniformAdditionalSpacing ? 1.0 : (axisDefined ? Math.Max(0.0, n.Dot(a)) : 0.0);
-                Vec3 extra = (CrownAdditionalSpacingLockXY == true && axisDefined ? a : n) * (spacing * weight);
+                double occlusal = UseUniformAdditionalSpacing ? 1.0 : (axisDefined ? Math.Max(0.0, n.Dot(a)) : 0.0);
+                double spacing = occlusalSpacing * occlusal + (UseUniformAdditionalSpacing ? 0.0 : marginSpacing * (1.0 - occlusal));
+                Vec3 extra = (CrownAdditionalSpacingLockXY == true && axisDefined ? a : n) * spacing;
                 mesh->SetVertex(v, source->GetVertex(v) + n * cementGap + extra);
             }
             return mesh;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using DentalHelperLib;
 using DentalData;
-using DentalProcessorDLL;
+using static DentalProcessors.DentalProcessorDLL;
 using DentalConfig;
 using DentalBaseDotNet;
 using drw = System.Drawing;

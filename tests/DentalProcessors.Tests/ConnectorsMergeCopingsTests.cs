@@ -1,0 +1,232 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using DentalBase;
+using DentalBaseDotNet;
+using DentalData;
+using Xunit;
+
+namespace DentalProcessors.Tests
+{
+    /// <summary>Jobs P9-P13: connectors, merging, copings and wax-ups, insertion directions and margins, inlays, posts, thimble crowns.</summary>
+    public class ConnectorsMergeCopingsTests
+    {
+        private static string BottomsCase => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", "bottoms", "bottoms.case");
+
+        private static Tooth LoadTooth(int number)
+        {
+            return ProcessorHost.CaseFile.Load(BottomsCase).Jaw.Teeth.Single(t => t.ToothNumber == number);
+        }
+
+        /// <summary>Runs a processor on the teeth as the host does behind its licence check.</summary>
+        private static void RunBehindLicence(DentalHelperLib.IProcessor processor, params Tooth[] teeth)
+        {
+            processor.ApplicableTeeth = teeth.ToList();
+            processor.PrepareAction();
+            foreach (Tooth t in teeth)
+                processor.FinalizeActionForTooth(t);
+            processor.FinalizeAction();
+        }
+
+        private static unsafe List<Vec3> Corners(ToothPart part)
+        {
+            IMesh* mesh = part.GetMesh();
+            return Enumerable.Range(0, mesh->VertexCount).Select(i => mesh->GetVertex(i)).ToList();
+        }
+
+        [Fact]
+        public void P12_InsertionDirectionGivesTheBridgeItsAxisAndMakesTheBottomsAgain()
+        {
+            var (exit, output) = Start.Run("ThimbleCrownInsertionDirectionProcessor", BottomsCase);
+            Assert.Equal(0, exit);
+            Assert.Contains("Applicable teeth (priority 100): 13 15", output);
+            // 15 had no axis: it takes the one of its bridge.
+            Assert.Contains("Insertion axis of tooth 15: (0, 0.6, 0.8)", output);
+            // The bottoms were made again, now with their cement gap.
+            Assert.Contains("CrownBottom: 8 vertices, 12 triangles, centre (3, 3, 2.502)", output);
+        }
+
+        [Fact]
+        public void P13_InlayBottomStopsAtItsLicenceAndBehindItOffsetsTheMarginByGapAndSpacing()
+        {
+            var (exit, output) = Start.Run("InlayBottomProcessor", BottomsCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 10 is not activated", output);
+
+            Tooth t = LoadTooth(16);
+            ToothPart margin = t[ToothPartType.MarginMerged];
+            using (var inlay = new InlayBottomProcessor())
+            {
+                RunBehindLicence(inlay, t);
+                ToothPart bottom = t[ToothPartType.Construction];
+                Assert.NotNull(bottom);
+                Assert.True(bottom.GetProcessorsUsed(typeof(InlayBottomProcessor)));
+                // The inlay's spacing is uniform: every corner moved 0.05 (gap) + 0.1 (spacing) outward.
+                List<Vec3> before = Corners(margin), after = Corners(bottom);
+                for (int i = 0; i < before.Count; i++)
+                    Assert.Equal(0.15, (after[i] - before[i]).GetLength(), 9);
+
+                inlay.UndoAction();
+                Assert.Null(t[ToothPartType.Construction]);
+            }
+        }
+
+        [Fact]
+        public void P13_InlayBottomUnattendedSetsUnsetBordersToZeroAndKeepsSetOnes()
+        {
+            Tooth t = LoadTooth(16);
+            using (var inlay = new InlayBottomProcessor())
+            {
+                t.SetConstructionParam(inlay.CrownBorderHorizontalSizeParam(), 0.3);
+                inlay.ApplicableTeeth = new List<Tooth> { t };
+                inlay.DoNonInteractivePrepareAndFinalizeAction();
+                Assert.Equal(0.3, t.GetConstructionParam(inlay.CrownBorderHorizontalSizeParam()));
+                Assert.Equal(0.0, t.GetConstructionParamOrNullIfNotDefined(inlay.CrownBorderVerticalSizeParam()));
+                Assert.Equal(0.0, t.GetConstructionParamMinimumOrNaN(inlay.CrownBorderVerticalSizeParam()));
+                Assert.NotNull(t[ToothPartType.Construction]);
+            }
+        }
+
+        [Fact]
+        public void P13_PostBottomStopsAtItsLicenceAndBehindItFollowsThePostAxis()
+        {
+            var (exit, output) = Start.Run("PostBottomProcessor", BottomsCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 32 is not activated", output);
+
+            Tooth t = LoadTooth(21);
+            using (var post = new PostBottomProcessor())
+            {
+                int priority = 0;
+                Assert.Equal(new[] { t }, post.GetApplicableTeeth(new List<Tooth> { t }, ref priority));
+                t.AxisEndoCrownPost = Vec3.NaN;
+                Assert.Empty(post.GetApplicableTeeth(new List<Tooth> { t }, ref priority));
+
+                t.AxisEndoCrownPost = new Vec3(0, 0, 1);
+                RunBehindLicence(post, t);
+                Assert.NotNull(t[ToothPartType.PostBottom]);
+                Assert.Equal(new Vec3(0, 0, 1).ToString(), t.AxisInsertion.ToString());
+            }
+        }
+
+        [Fact]
+        public void P13_CrownBottomGivesTheOcclusalSpacingToSurfacesFacingAlongTheAxisOnly()
+        {
+            Tooth t = LoadTooth(13);
+            t.RemovePartByType(ToothPartType.CrownBottom);
+            t.AxisInsertion = new Vec3(0, 0, 1);
+            t.SetConstructionParam(ConstructionParam.CementGapInsertionAxis, 0);
+            t.SetConstructionParam(ConstructionParam.AdditionalSpacingOcclusal, 0.2);
+            using (var crownBottom = new CrownBottomProcessor())
+            {
+                RunBehindLicence(crownBottom, t);
+                List<Vec3> before = Corners(t[ToothPartType.Preparation]), after = Corners(t[ToothPartType.CrownBottom]);
+                // The corners at the margin (z 0) face down and sideways: they stay; the top corners move up.
+                for (int i = 0; i < 4; i++)
+                    Assert.Equal(0.0, (after[i] - before[i]).GetLength(), 9);
+                for (int i = 4; i < 8; i++)
+                    Assert.True(after[i].z > before[i].z);
+                Assert.False(crownBottom.CrownBottomProcessorNeedsToBeRunAgain(t));
+                t.AxisInsertion = new Vec3(0, 1, 0);
+                Assert.True(crownBottom.CrownBottomProcessorNeedsToBeRunAgain(t));
+            }
+        }
+
+        [Fact]
+        public void P12_UpdatingBottomsMakesCrownBottomsAgainAndReportsTeethWithoutOne()
+        {
+            Tooth withBottom = LoadTooth(13), withoutBottom = LoadTooth(16);
+            var marker = new ToothPart(ToothPartType.MinThickness, withBottom[ToothPartType.CrownBottom].Scene);
+            withBottom.AddPart(marker);
+            var absent = new List<Tooth>();
+            InsertionDirectionProcessor.UpdateBottomsOfTeeth(null, new List<Tooth> { withBottom, withoutBottom }, absent);
+            Assert.Equal(new[] { withoutBottom }, absent);
+            Assert.True(withBottom[ToothPartType.CrownBottom].GetProcessorsUsed(typeof(CrownBottomProcessor)));
+            // The marker was made for the old bottom: it is taken off.
+            Assert.Null(withBottom[ToothPartType.MinThickness]);
+        }
+
+        [Fact]
+        public void P12_BridgeAxisAndProblematicInsertion()
+        {
+            var insertion = new InsertionDirectionProcessor();
+            Tooth a = LoadTooth(13), b = LoadTooth(15);
+            a.AxisInsertion = new Vec3(0, 0, 2);
+            b.AxisInsertion = new Vec3(0, 2, 0);
+            Vec3 common = insertion.AxisInsertionForBridge(new List<Tooth> { a, b });
+            Assert.Equal(0, common.x, 9);
+            Assert.Equal(Math.Sqrt(0.5), common.y, 9);
+            Assert.Equal(Math.Sqrt(0.5), common.z, 9);
+            // Without insertion axes the occlusal axes give the direction; without either there is none.
+            a.AxisInsertion = b.AxisInsertion = Vec3.NaN;
+            Assert.True(insertion.AxisInsertionForBridge(new List<Tooth> { a, b }).isNaN_Or_Infinity);
+            a.AxisOcclusal = new Vec3(0, 0, 1);
+            Assert.Equal(new Vec3(0, 0, 1).ToString(), insertion.AxisInsertionForBridge(new List<Tooth> { a, b }).ToString());
+
+            // A bottom without an insertion axis, or one inserted from below, is problematic.
+            Assert.True(InsertionDirectionProcessor.HasProblematicInsertion(a));
+            a.AxisInsertion = new Vec3(0, 0, -1);
+            Assert.True(InsertionDirectionProcessor.HasProblematicInsertion(a));
+            a.AxisInsertion = new Vec3(0, 0.2, 1);
+            Assert.False(InsertionDirectionProcessor.HasProblematicInsertion(a));
+            Assert.Equal(Color.Red, InsertionDirectionProcessor.GetInsertionColor(true));
+
+            // The step is urgent while a tooth has no axis (on teeth that are not merged).
+            foreach (Tooth t in new[] { a, b })
+            {
+                t.RemovePartByType(ToothPartType.MergingHelpers_MergedMainCrownTop);
+                t.RemovePartByType(ToothPartType.MergingHelpers_AlternativeMergedMainCrownTop);
+            }
+            int priority = 0;
+            insertion.GetApplicableTeeth(new List<Tooth> { a, b }, ref priority);
+            Assert.Equal(DentalHelperLib.IProcessor.HighPriority, priority);
+        }
+
+        [Fact]
+        public void P12_AxesOfDifferentTeethConflictBeyondTheInsertionLimit()
+        {
+            Tooth a = LoadTooth(13), b = LoadTooth(15);
+            a.AxisInsertion = new Vec3(0, 0, 1);
+            b.AxisInsertion = new Vec3(0, Math.Sin(Math.PI / 36), Math.Cos(Math.PI / 36)); // 5 degrees off
+            var axisA = AxisInfo3D.CreateInsertionAxisInfo3D(a, null, Vec3.Zero, 10, Color.Green);
+            var axisB = AxisInfo3D.CreateInsertionAxisInfo3D(b, null, Vec3.Zero, 10, Color.Green);
+            Assert.False(axisA.IsConflictingWithTooth(axisB));
+            b.AxisInsertion = new Vec3(0, 1, 1); // 45 degrees off
+            axisB = AxisInfo3D.CreateInsertionAxisInfo3D(b, null, Vec3.Zero, 10, Color.Green);
+            Assert.True(axisA.IsConflictingWithTooth(axisB));
+            Assert.True(axisA.IsConflictingWithAverage(axisB));
+            // The same tooth's axes never conflict with each other as teeth; without an average there is no conflict.
+            Assert.False(axisA.IsConflictingWithTooth(AxisInfo3D.CreateOcclusalAxisInfo3D(a, null, Vec3.Zero, 10, Color.Blue)));
+            Assert.False(axisA.IsConflictingWithAverage(null));
+            Assert.Equal(new Vec3(0, 0, 10).ToString(), axisA.AxisScaled.ToString());
+
+            axisA.AxisColor = Color.White;
+            axisA.IsKeepingInitialColor = true;
+            axisA.AxisColor = Color.Red;
+            Assert.Equal(Color.White, axisA.AxisColor);
+        }
+
+        [Fact]
+        public unsafe void P13_ProstheticToothLibraryModelIsAHiddenCopyMadeOnce()
+        {
+            Tooth t = LoadTooth(21);
+            Assert.Null(AdaptProstheticBaseProcessor.CreateProstheticToothLibraryModelBeforeAdaptOrFreeform(t, true));
+            var tooth = new ToothPart(ToothPartType.ProstheticTooth, t.Parts[0].Scene);
+            tooth.SetMesh(IMesh.Copy(t[ToothPartType.PostPreparation].GetMesh()));
+            t.AddPart(tooth);
+            // Not from the library and not required: none is made.
+            Assert.Null(AdaptProstheticBaseProcessor.CreateProstheticToothLibraryModelBeforeAdaptOrFreeform(t, false));
+            ToothPart model = AdaptProstheticBaseProcessor.CreateProstheticToothLibraryModelBeforeAdaptOrFreeform(t, true);
+            Assert.False(model.Visible);
+            Assert.Equal(8, model.VertexCount);
+            Assert.Same(model, AdaptProstheticBaseProcessor.CreateProstheticToothLibraryModelBeforeAdaptOrFreeform(t, true));
+
+            Assert.False(AdaptProstheticBaseProcessor.IsCustomBridgeBottomModeOn(new List<Tooth> { t }));
+            t.AddPart(new ToothPart(ToothPartType.CustomBridgeBottomOnNoPartialFramework, tooth.Scene));
+            Assert.True(AdaptProstheticBaseProcessor.IsCustomBridgeBottomModeOn(new List<Tooth> { t }));
+            Assert.True(AdaptProstheticBaseProcessor.HasUnmergedBridgeSLM(new List<Tooth> { t }));
+        }
+    }
+}
