@@ -11,6 +11,7 @@
 //   planning <ImplantPlanningData property> <value>  (the case's implant planning data, made by its first line)
 //   dicom <nx> <ny> <nz> <voxel size> <density>      (a DICOM volume, every voxel of the density in HU)
 //   voxels <i0> <j0> <k0> <i1> <j1> <k1> <density>   (a box of voxels of the volume above, corners included)
+//   axis <Tooth axis property> <x> <y> <z>      (an axis of the tooth above, e.g. AxisOcclusal, AxisInsertion)
 //
 // A param, implant or part line belongs to the tooth line above it. Blank lines and lines starting with # are skipped.
 using System;
@@ -83,6 +84,14 @@ namespace ProcessorHost
                                 jaw.Teeth.First(t => t.ToothNumber == int.Parse(other, CultureInfo.InvariantCulture)).AddPart(part);
                             scene.AddObject(part);
                             placed = part;
+                            break;
+                        case "axis":
+                            if (tooth == null)
+                                throw new FormatException("an axis needs a tooth line above it");
+                            var axis = typeof(Tooth).GetProperty(f[1]);
+                            if (axis == null || axis.PropertyType != typeof(DentalBaseDotNet.Vec3))
+                                throw new FormatException($"no tooth axis '{f[1]}'");
+                            axis.SetValue(tooth, new DentalBaseDotNet.Vec3(double.Parse(f[2], CultureInfo.InvariantCulture), double.Parse(f[3], CultureInfo.InvariantCulture), double.Parse(f[4], CultureInfo.InvariantCulture)));
                             break;
                         case "move":
                             placed.MatrixToWorld = DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(double.Parse(f[1], CultureInfo.InvariantCulture), double.Parse(f[2], CultureInfo.InvariantCulture), double.Parse(f[3], CultureInfo.InvariantCulture)));

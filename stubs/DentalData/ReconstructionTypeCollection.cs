@@ -68,5 +68,7 @@ namespace DentalData
         public static ReconstructionTypeCollection Reduced => Named("Reduced");
 
         public static ReconstructionTypeCollection ReducedAndOffsetSurfaces => Named("Reduced", "Offset");
+
+        public static ReconstructionTypeCollection Inlays => Named("Inlay", "Onlay");
     }
 }

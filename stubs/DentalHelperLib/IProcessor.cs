@@ -453,5 +453,11 @@ namespace DentalHelperLib
         {
             return null;
         }
+
+        public void SetCommonParameterForApplicableTeeth(ConstructionParam param, double value)
+        {
+            foreach (Tooth t in ApplicableTeeth)
+                t.SetConstructionParam(param, value);
+        }
     }
 }
