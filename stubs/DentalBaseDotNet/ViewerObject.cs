@@ -240,5 +240,31 @@ namespace DentalBaseDotNet
 
         /// <summary>Whether the object is shown in the viewer.</summary>
         public bool IsAddedToViewer { get; set; }
+
+        public ViewerObject(Viewer viewer)
+            : this()
+        {
+            Viewer = viewer;
+        }
+
+        /// <summary>The object is not saved with the scene.</summary>
+        public bool SerializationDisabled { get; set; }
+
+        public int RenderDepthOffset { get; set; }
+
+        public DrawStyle3D DrawStyle3D { get; set; }
+
+        public System.Drawing.Color ColorAmbient { get; set; }
+
+        public double ColorShininess { get; set; }
+
+        /// <summary>Whether the mouse is over the object; set as the mouse moves (never here).</summary>
+        public bool MouseIsOnObject { get; set; }
+
+        public event OnMeshChangedEvent OnMeshChanged;
+
+        public event OnVisibilityChangedEvent OnVisibilityChanged;
+
+        public event OnMouseInOutEvent OnMouseInOut;
     }
 }

@@ -24,6 +24,11 @@ namespace DentalData
 
             public static bool DentalProjectLoadToothModelsSuppressCorrectSitu { get; set; }
 
+            /// <summary>The distances (mm) shown in blue and in red by the tooth intersection indicator.</summary>
+            public static double TotalProsthesisToothIntersectionIndicatorFalseColorMinValue { get; set; } = 0.0;
+
+            public static double TotalProsthesisToothIntersectionIndicatorFalseColorMaxValue { get; set; } = 1.0;
+
             public static bool FreeformAdaptOcclusionAndApproximalShouldDirectlyAssureMinimumThickness { get; set; }
 
             public static bool FreeformAdaptOcclusionAndApproximalShouldDirectlyAssureMinimumThicknessOldStyle { get; set; }

@@ -156,5 +156,8 @@ namespace DentalData
 
         /// <summary>The scene file last loaded, or null.</summary>
         public string LastSceneLoadedFileName { get; set; }
+
+        /// <summary>The tooth with the number, or null.</summary>
+        public Tooth this[int toothNumber] => Teeth.FirstOrDefault(t => t.ToothNumber == toothNumber);
     }
 }

@@ -156,5 +156,14 @@ namespace DentalData
                 return Jaw.Teeth.FirstOrDefault(t => t.ToothNumber == opposed);
             }
         }
+
+        /// <summary>The neighbour on the patient's left: mesial in the right quadrants (1, 4), distal in the left ones (2, 3).</summary>
+        public Tooth LeftNeighbor => ToothNumber / 10 == 1 || ToothNumber / 10 == 4 ? MesialNeighbor : DistalNeighbor;
+
+        /// <summary>The neighbour on the patient's right.</summary>
+        public Tooth RightNeighbor => ToothNumber / 10 == 1 || ToothNumber / 10 == 4 ? DistalNeighbor : MesialNeighbor;
+
+        /// <summary>The number of the tooth that stands opposite in the other jaw (FDI: quadrant 1 faces 4, 2 faces 3); 0 for tooth 0.</summary>
+        public int ToothNumberInAntagonistJaw => ToothNumber / 10 >= 1 && ToothNumber / 10 <= 4 ? (5 - ToothNumber / 10) * 10 + ToothNumber % 10 : 0;
     }
 }

@@ -154,5 +154,27 @@ namespace DentalProcessors.Tests
             processor.IsApplicableTooth(t46, new List<Tooth>(), ref priority);
             Assert.Equal(100, priority);
         }
+
+        [Fact]
+        public void P32_IndicatorReportsIntersectingNeighboursButNotTeethThatOnlyComeClose()
+        {
+            var scene = new Scene();
+            foreach (int n in new[] { 11, 21, 41, 12 })
+                scene.Jaw.AddTooth(new Tooth(n));
+            Tooth t11 = scene.Jaw[11], t21 = scene.Jaw[21], t41 = scene.Jaw[41], t12 = scene.Jaw[12];
+            // 11 and 21 (its neighbour on the patient's left) overlap (a corner of 21 0.29 mm inside 11); 41 stands 1 mm below 11; 12 has no model.
+            Part(new ToothPart(ToothPartType.ModelBuilder, scene), t11, new double[] { 0, 0, 0, 4, 0, 0, 0, 4, 0, 0, 0, 4 }, 0, 2, 1, 0, 1, 3, 0, 3, 2, 1, 2, 3);
+            Part(new ToothPart(ToothPartType.ModelBuilder, scene), t21, new double[] { 2.5, 0.5, 0.5, 8, 0.5, 0.5, 2.5, 3, 0.5, 2.5, 0.5, 3 }, 0, 2, 1, 0, 1, 3, 0, 3, 2, 1, 2, 3);
+            Part(new ToothPart(ToothPartType.ModelBuilder, scene), t41, new double[] { 0, 0, -1, 4, 0, -1, 0, 4, -1 }, 0, 1, 2);
+
+            using (var indicator = new HeuristicNeighborAndAntagonistToothIntersectionAndDistanceIndicator(new Viewer(), new List<Tooth> { t11, t12 }, ToothPartType.ModelBuilder))
+            {
+                var intersecting = indicator.GetTeethIntersecting();
+                Assert.Single(intersecting);
+                Assert.Equal(new[] { 11, 21 }, new[] { intersecting[0].Item1.ToothNumber, intersecting[0].Item2.ToothNumber });
+                // Only intersections are kept by default: the antagonist 1 mm away is in no range.
+                Assert.Empty(indicator.GetTeethWithinThisRange(0, 10));
+            }
+        }
     }
 }

@@ -1,0 +1,8 @@
+// Stand-in for the CAD host's DentalBaseDotNet.DrawStyle3D (how an object is drawn); not the host's code.
+namespace DentalBaseDotNet
+{
+    public enum DrawStyle3D
+    {
+        Default,
+    }
+}
