@@ -1,5 +1,6 @@
 // Stand-in for the CAD host's DentalBaseDotNet.ArrowObject (an arrow shown in the viewer along a
 // segment); not the host's code. Keeps its shape settings; draws nothing.
+using DentalData;
 namespace DentalBaseDotNet
 {
     public class ArrowObject : ViewerObject
@@ -18,5 +19,28 @@ namespace DentalBaseDotNet
 
         /// <summary>Heads at both ends.</summary>
         public bool Bidirectional { get; set; }
+
+        public ArrowObject(Scene scene, LineSegment segment)
+        {
+            Scene = scene;
+            Segment = segment;
+        }
+
+        public Scene Scene { get; }
+
+        public LineSegment Segment { get; set; }
+
+        public DrawStyle3D DrawStyle3D { get; set; }
+
+        public ArrowObject(Vec3 from, Vec3 to)
+        {
+            From = from;
+            To = to;
+            MatrixToWorld = Matrix4.Translation(from);
+        }
+
+        public Vec3 From { get; }
+
+        public Vec3 To { get; }
     }
 }

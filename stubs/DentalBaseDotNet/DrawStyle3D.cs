@@ -4,5 +4,13 @@ namespace DentalBaseDotNet
     public enum DrawStyle3D
     {
         Default,
+
+        Normal,
+
+        Solid,
+
+        Wire,
+
+        NotLit,
     }
 }

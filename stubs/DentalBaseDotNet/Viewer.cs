@@ -1,12 +1,26 @@
-// Stand-in for the CAD host's 3D viewer (DentalBaseDotNet.Viewer); not the host's code. Draws nothing.
-using System;
+// Stand-in for the CAD host's 3D viewer (DentalBaseDotNet.Viewer); not the host's code.
+// Keeps the objects shown in it; draws nothing.
 using System.Collections.Generic;
+using System;
+
 namespace DentalBaseDotNet
 {
     public class Viewer
     {
-        /// <summary>Draws the viewer's objects now: nothing is drawn here.</summary>
-        public void EnforceDrawNow()
+        public List<ViewerObject> Objects { get; } = new List<ViewerObject>();
+
+        /// <summary>Takes the object out of the viewer, and disposes it when asked to.</summary>
+        public void RemoveObject(ViewerObject obj, bool dispose)
+        {
+            Objects.Remove(obj);
+            obj.Viewer = null;
+            obj.IsAddedToViewer = false;
+            if (dispose)
+                obj.Dispose();
+        }
+
+        /// <summary>Reads the colour under the mouse into the picking buffer; nothing is drawn here, so there is nothing to read.</summary>
+        public void OGL_readPixelAtMousePos()
         {
         }
 
@@ -19,16 +33,24 @@ namespace DentalBaseDotNet
             return method.DynamicInvoke(args);
         }
 
-        public List<ViewerObject> Objects { get; } = new List<ViewerObject>();
-
-        /// <summary>Takes the object out of the viewer, and disposes it when asked to.</summary>
-        public void RemoveObject(ViewerObject obj, bool dispose)
+        /// <summary>Draws the viewer's objects now: nothing is drawn here.</summary>
+        public void EnforceDrawNow()
         {
-            Objects.Remove(obj);
-            obj.Viewer = null;
-            obj.IsAddedToViewer = false;
-            if (dispose)
-                obj.Dispose();
+        }
+
+        /// <summary>A text label at the position (drawn nowhere; it keeps what it shows).</summary>
+        public TextObject AddTextMarker(Vec3 position, string text, double size, System.Drawing.Color color)
+        {
+            return new TextObject(position, text, size, color);
+        }
+
+        /// <summary>How many redraws were asked for (nothing is drawn here).</summary>
+        public int DrawRequests { get; private set; }
+
+        /// <summary>Asks for a redraw once the current work is done.</summary>
+        public void EnforceDrawLater()
+        {
+            DrawRequests++;
         }
     }
 }

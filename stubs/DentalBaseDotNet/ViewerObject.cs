@@ -125,7 +125,7 @@ namespace DentalBaseDotNet
         public Vec3 Location
         {
             get { return MatrixToWorld.Mult(Vec3.Zero); }
-            set { MatrixToWorld = Matrix4.Translation(value - Location) * MatrixToWorld; }
+            set { MatrixToWorld = MatrixToWorld * Matrix4.Translation(value - Location); }
         }
 
         private readonly System.Collections.Generic.Dictionary<int, FeatureLabel> m_VertexFeatureLabels = new System.Collections.Generic.Dictionary<int, FeatureLabel>();
@@ -238,9 +238,6 @@ namespace DentalBaseDotNet
             return result;
         }
 
-        /// <summary>Whether the object is shown in the viewer.</summary>
-        public bool IsAddedToViewer { get; set; }
-
         public ViewerObject(Viewer viewer)
             : this()
         {
@@ -266,5 +263,76 @@ namespace DentalBaseDotNet
         public event OnVisibilityChangedEvent OnVisibilityChanged;
 
         public event OnMouseInOutEvent OnMouseInOut;
+
+        /// <summary>How the mouse hits the object.</summary>
+        public MouseColliderState IsMouseCollider { get; set; }
+
+        /// <summary>Raised when the mouse is pressed on the object.</summary>
+        public event OnMouseDownObjectEvent OnMouseDownObject;
+
+        /// <summary>The direction kept with the mesh data under the key (in the mesh's coordinates), in world coordinates when asked; null when none is kept.</summary>
+        public Vec3? GetMeshData_Direction(string key, bool inWorldCoordinates)
+        {
+            Vec3? direction = GetMeshData<Vec3>(key);
+            return direction.HasValue && inWorldCoordinates ? MatrixToWorld.MultDirMatrix(direction.Value) : direction;
+        }
+
+        /// <summary>Whether the object is shown in the viewer (a tooth part answers from its scene).</summary>
+        public virtual bool IsAddedToViewer { get; set; }
+
+        private readonly System.Collections.Generic.Dictionary<int, Vertex> m_Vertices = new System.Collections.Generic.Dictionary<int, Vertex>();
+
+        /// <summary>The vertex of the mesh at the index, with the data the host keeps per vertex.</summary>
+        public Vertex GetVertexAt(int index)
+        {
+            Vertex vertex;
+            if (!m_Vertices.TryGetValue(index, out vertex))
+                m_Vertices[index] = vertex = new Vertex(this, index);
+            return vertex;
+        }
+
+        public bool Lighting { get; set; } = true;
+
+        /// <summary>The axis-aligned box around the mesh in world coordinates; around the origin of an object without mesh.</summary>
+        public unsafe ABox3 BoundingBox
+        {
+            get
+            {
+                if (m_Mesh == null || m_Mesh->VertexCount == 0)
+                    return new ABox3(Location, Location);
+                Vec3 min = new Vec3(double.MaxValue, double.MaxValue, double.MaxValue), max = -min;
+                for (int i = 0; i < m_Mesh->VertexCount; i++)
+                {
+                    Vec3 v = MatrixToWorld.Mult(m_Mesh->GetVertex(i));
+                    min = new Vec3(Math.Min(min.x, v.x), Math.Min(min.y, v.y), Math.Min(min.z, v.z));
+                    max = new Vec3(Math.Max(max.x, v.x), Math.Max(max.y, v.y), Math.Max(max.z, v.z));
+                }
+                return new ABox3(min, max);
+            }
+        }
+
+        /// <summary>
+        /// Colours the object by its distances to the other object (nothing is drawn here) and
+        /// returns the mean distance of its vertices to the nearest vertex of the other, each at most
+        /// maxDist; NaN when either has no vertices.
+        /// </summary>
+        public static double VisualizeDistancesWithFalseColorsInTexture(ViewerObject visualize, ViewerObject distanceTo, int textureID, double maxDist)
+        {
+            Vec3[] from = visualize.GetVerticesInWorld(), to = distanceTo.GetVerticesInWorld();
+            if (from.Length == 0 || to.Length == 0)
+                return double.NaN;
+            double sum = 0;
+            foreach (Vec3 p in from)
+            {
+                double nearest = maxDist;
+                foreach (Vec3 q in to)
+                    nearest = Math.Min(nearest, p.distanceTo(q));
+                sum += nearest;
+            }
+            return sum / from.Length;
+        }
+
+        /// <summary>After how many milliseconds the viewer takes the object away again; 0 or less: never.</summary>
+        public int NumberOfMillisecondsUntilObjectIsRemovedFromViewer { get; set; }
     }
 }

@@ -8,8 +8,12 @@ namespace DentalConfig
 
         /// <summary>The running application's settings provider.</summary>
         public static UserSettings ApplicationSettings { get; } = new UserSettings();
+    
+
+        /// <summary>Set once the application is being shut down hard; never here.</summary>
+        public static bool HasHardShutdownStarted => false;
 
         /// <summary>The icons by name.</summary>
         public static IconTable Icon { get; } = new IconTable();
-    }
+}
 }

@@ -159,5 +159,20 @@ namespace DentalData
 
         /// <summary>The tooth with the number, or null.</summary>
         public Tooth this[int toothNumber] => Teeth.FirstOrDefault(t => t.ToothNumber == toothNumber);
+
+        /// <summary>Whether the scans are oriented as in the articulator; null when unknown.</summary>
+        public bool? HasArticulatorOrientation { get; set; }
+
+        /// <summary>The DICOM volumes (CT scans) of the case's head; empty when none is loaded.</summary>
+        public List<DicomScan> DicomHeadScans { get; } = new List<DicomScan>();
+
+        /// <summary>The implant positions come from outside (an external planning), not from the user.</summary>
+        public bool ImplantPositionsFromExternalSource { get; set; }
+
+        /// <summary>Takes the tooth out of the case; its parts stay on it.</summary>
+        public void RemoveTooth(Tooth tooth)
+        {
+            Teeth.Remove(tooth);
+        }
     }
 }

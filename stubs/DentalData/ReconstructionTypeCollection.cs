@@ -1,6 +1,7 @@
 // Stand-in for the CAD host's set of reconstruction types (DentalData.ReconstructionTypeCollection); not the host's code.
 using System.Collections.Generic;
 using System.Linq;
+using System;
 
 namespace DentalData
 {
@@ -57,5 +58,15 @@ namespace DentalData
         /// <summary>Teeth that are missing or carry no reconstruction.</summary>
         public static ReconstructionTypeCollection TeethMissingOrWithoutReconstruction => new ReconstructionTypeCollection(
             ReconstructionType.None, ReconstructionType.Missing, ReconstructionType.MissingTooth, ReconstructionType.AlreadyExtracted);
+
+        public ReconstructionTypeCollection Join(ReconstructionType type)
+        {
+            Add(type);
+            return this;
+        }
+
+        public static ReconstructionTypeCollection Reduced => Named("Reduced");
+
+        public static ReconstructionTypeCollection ReducedAndOffsetSurfaces => Named("Reduced", "Offset");
     }
 }

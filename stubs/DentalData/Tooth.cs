@@ -99,28 +99,16 @@ namespace DentalData
                 RemovePart(part);
         }
 
-        /// <summary>The parameter's value; with useDefault false a parameter that was never set is NaN.</summary>
-        public double GetConstructionParam(ConstructionParam param, bool useDefault)
-        {
-            double value;
-            return m_ConstructionParams.TryGetValue(param, out value) ? value : useDefault ? 0.0 : double.NaN;
-        }
-
         /// <summary>The tooth's centre when it is known (from its model), else null.</summary>
         public DentalBaseDotNet.Vec3? Center { get; set; }
 
         public DentalBaseDotNet.Vec3 AxisInsertion { get; set; } = DentalBaseDotNet.Vec3.NaN;
 
         /// <summary>The neighbour towards the midline (FDI: the same quadrant one number lower, or the first tooth across the midline).</summary>
-        public Tooth MesialNeighbor => Neighbor(ToothNumber % 10 == 1 ? (ToothNumber / 10 % 2 == 1 ? ToothNumber + 10 : ToothNumber - 10) : ToothNumber - 1);
+        public Tooth MesialNeighbor => NeighborByNumber(ToothNumber % 10 == 1 ? (ToothNumber / 10 % 2 == 1 ? ToothNumber + 10 : ToothNumber - 10) : ToothNumber - 1);
 
         /// <summary>The neighbour away from the midline (FDI: the same quadrant one number higher).</summary>
-        public Tooth DistalNeighbor => ToothNumber % 10 >= 8 ? null : Neighbor(ToothNumber + 1);
-
-        private Tooth Neighbor(int number)
-        {
-            return ToothNumber / 10 < 1 || ToothNumber / 10 > 4 || Jaw == null ? null : Jaw.Teeth.FirstOrDefault(t => t.ToothNumber == number && t != this);
-        }
+        public Tooth DistalNeighbor => ToothNumber % 10 >= 8 ? null : NeighborByNumber(ToothNumber + 1);
 
         public List<ToothPart> GetPartsOfTypes(ToothPartTypeCollection types)
         {
@@ -165,5 +153,85 @@ namespace DentalData
 
         /// <summary>The number of the tooth that stands opposite in the other jaw (FDI: quadrant 1 faces 4, 2 faces 3); 0 for tooth 0.</summary>
         public int ToothNumberInAntagonistJaw => ToothNumber / 10 >= 1 && ToothNumber / 10 <= 4 ? (5 - ToothNumber / 10) * 10 + ToothNumber % 10 : 0;
+
+        /// <summary>Whether the number is an FDI tooth number (quadrant 1-4, position 1-8).</summary>
+        public static bool ValidToothNumber(int number)
+        {
+            return number / 10 >= 1 && number / 10 <= 4 && number % 10 >= 1 && number % 10 <= 8;
+        }
+
+        /// <summary>The tooth's place along its arch from the patient's right (1-8 right side, 9-16 left side; lower jaw 101-116).</summary>
+        public static int ArchPosition(int number)
+        {
+            int quadrant = number / 10, position = number % 10;
+            int place = quadrant == 1 || quadrant == 4 ? 9 - position : 8 + position;
+            return quadrant <= 2 ? place : 100 + place;
+        }
+
+        private Tooth Neighbor(int step)
+        {
+            if (Jaw == null || !ValidToothNumber(ToothNumber))
+                return null;
+            int place = ArchPosition(ToothNumber) + step;
+            return Jaw.Teeth.FirstOrDefault(t => ValidToothNumber(t.ToothNumber) && ArchPosition(t.ToothNumber) == place);
+        }
+
+        /// <summary>The parameter's value, or null when it was never set.</summary>
+        public double? GetConstructionParamOrNullIfNotDefined(ConstructionParam param)
+        {
+            double value;
+            return m_ConstructionParams.TryGetValue(param, out value) ? value : (double?)null;
+        }
+
+        private Tooth NeighborByNumber(int number)
+        {
+            return ToothNumber / 10 < 1 || ToothNumber / 10 > 4 || Jaw == null ? null : Jaw.Teeth.FirstOrDefault(t => t.ToothNumber == number && t != this);
+        }
+
+        /// <summary>
+        /// The tooth's place along the arches (FDI): 18..11 and 21..28 give 1..16, 48..41 and 31..38
+        /// give 17..32, so neighbours differ by one; primary teeth (51..85) take the place of the
+        /// permanent tooth; other numbers are returned as they are.
+        /// </summary>
+        public static int TOOTH_NUMBER_TO_EXTENDED(int toothNumber)
+        {
+            int quadrant = toothNumber / 10, position = toothNumber % 10;
+            if (quadrant >= 5 && quadrant <= 8)
+                quadrant -= 4;
+            if (quadrant < 1 || quadrant > 4 || position < 1 || position > 8)
+                return toothNumber;
+            switch (quadrant)
+            {
+                case 1: return 9 - position;
+                case 2: return 8 + position;
+                case 4: return 25 - position;
+                default: return 24 + position;
+            }
+        }
+
+        /// <summary>A permanent tooth's FDI number: quadrant 1 to 4, position 1 to 8.</summary>
+        public bool HasValidToothNumber => ToothNumber / 10 >= 1 && ToothNumber / 10 <= 4 && ToothNumber % 10 >= 1 && ToothNumber % 10 <= 8;
+
+        /// <summary>Whether the tooth's implant type carries an abutment (its name says so).</summary>
+        public bool ImplantTypeHasAbutment => ImplantType.ToString().IndexOf("abutment", System.StringComparison.OrdinalIgnoreCase) >= 0;
+
+        /// <summary>The parameter's value; the flag (false in every caller) changes nothing here.</summary>
+        public double GetConstructionParam(ConstructionParam param, bool inherited)
+        {
+            return GetConstructionParam(param);
+        }
+
+        /// <summary>The parameter's value as the enum's member, or the default when it was never set.</summary>
+        public T GetConstructionParamAsEnum<T>(ConstructionParam param, T defaultValue) where T : struct
+        {
+            double value;
+            return m_ConstructionParams.TryGetValue(param, out value) ? (T)System.Enum.ToObject(typeof(T), (int)value) : defaultValue;
+        }
+
+        /// <summary>The first part of the given type, or null.</summary>
+        public ToothPart GetPartByType(ToothPartType type)
+        {
+            return this[type];
+        }
     }
 }

@@ -58,70 +58,25 @@ namespace DentalData
             return $"{PartType} ({VertexCount} vertices, {TriangleCount} triangles)";
         }
 
+        /// <summary>The tooth's mesial direction.</summary>
+        public Vec3 AxisMesial { get; set; } = new Vec3(1, 0, 0);
+
+        /// <summary>The name of the library tooth set a prosthetic tooth was taken from, or null.</summary>
+        public string ToothSetName { get; set; }
+
+        /// <summary>Whether the user may move and deform the part.</summary>
+        public bool FreeformingAllowed { get; set; } = true;
+
         public bool? IsLower => IsUpper.HasValue ? !IsUpper : null;
 
         /// <summary>The jaw of the part's first tooth: upper, lower, or none for a part of tooth 0.</summary>
         public JawType JawType => IsUpper == true ? JawType.Upper : IsUpper == false ? JawType.Lower : JawType.None;
 
-        /// <summary>Moves the mesh to where the part was placed (its matrix) and resets the matrix.</summary>
+        /// <summary>As ApplyTransformationToMesh: the jaw has no matrix of its own here.</summary>
         public unsafe void ApplyTransformationToMeshUsingJawMatrix()
         {
-            if (GetMesh() != null)
-                DentalBase.IMesh.Transform(GetMesh(), MatrixToWorld);
-            MatrixToWorld = Matrix4.Identity;
+            ApplyTransformationToMesh();
         }
-
-        private static int s_LastBackupID;
-
-        private double[] m_BackupVertices;
-
-        /// <summary>The id of the part's stored backup, -1 while none is stored.</summary>
-        public int Backup_FindBackupID()
-        {
-            return BackupID;
-        }
-
-        private int BackupID { get; set; } = -1;
-
-        /// <summary>Stores each part's mesh corners as its backup, under one new id for all of them.</summary>
-        public static unsafe void Backup_StoreData_And_Synchronize(List<ToothPart> parts)
-        {
-            int id = System.Threading.Interlocked.Increment(ref s_LastBackupID);
-            foreach (ToothPart part in parts)
-            {
-                DentalBase.IMesh* mesh = part.GetMesh();
-                part.m_BackupVertices = new double[mesh == null ? 0 : mesh->VertexCount * 3];
-                for (int i = 0; i < part.m_BackupVertices.Length; i++)
-                    part.m_BackupVertices[i] = mesh->Vertices[i];
-                part.BackupID = id;
-            }
-        }
-
-        /// <summary>Whether a processor of the type has worked on this part.</summary>
-        public bool GetProcessorsUsed(Type processorType)
-        {
-            return m_ProcessorsUsed.ContainsKey(processorType);
-        }
-
-        /// <summary>How often a processor of the type has worked on this part.</summary>
-        public int GetProcessorsUsedCount(Type processorType)
-        {
-            int count;
-            return m_ProcessorsUsed.TryGetValue(processorType, out count) ? count : 0;
-        }
-
-        /// <summary>Redraws the part from its data: nothing is drawn here.</summary>
-        public void Refresh(bool mesh, bool colors, bool normals, bool textures, bool now)
-        {
-        }
-
-        /// <summary>Applies the render effect again at the next draw: nothing is drawn here.</summary>
-        public void ReapplyRenderEffectOnNextDraw()
-        {
-        }
-
-        /// <summary>The numbers of the teeth that hold the part, e.g. "11, 12".</summary>
-        public string ToothNumberString => string.Join(", ", Teeth.ConvertAll(t => t.ToothNumberForDisplay));
 
         /// <summary>A part whose mesh is in the file; the viewer loads it when it is shown.</summary>
         public ToothPart(ToothPartType partType, Scene scene, string fileName)
@@ -130,20 +85,13 @@ namespace DentalData
             FileName = fileName;
         }
 
-        /// <summary>Whether the part is shown in the scene's viewer; setting it adds or removes it there.</summary>
-        public bool IsAddedToViewer
-        {
-            get { return Scene != null && Scene.ViewerObjects.Contains(this); }
-            set
-            {
-                if (value)
-                    Scene?.AddObject(this);
-                else
-                    Scene?.RemoveObject(this);
-            }
-        }
-
         public bool FlatShadingOnly { get; set; }
+
+        /// <summary>Whether a processor of the type has worked on this part.</summary>
+        public bool GetProcessorsUsed(Type processorType)
+        {
+            return m_ProcessorsUsed.ContainsKey(processorType);
+        }
 
         public void SetProcessorsUsed(Type processorType)
         {
@@ -164,11 +112,21 @@ namespace DentalData
             return FileName != null && FileName.IndexOf(UnregisteredFileNameMark, ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal) >= 0;
         }
 
-        /// <summary>Moves the mesh's vertices by the part's placement and resets the placement to identity.</summary>
+        /// <summary>Moves the mesh's vertices, and the directions and points kept with it, to where the part's matrix puts them, and resets the matrix.</summary>
         public unsafe void ApplyTransformationToMesh()
         {
+            DentalBaseDotNet.Matrix4 m = MatrixToWorld;
+            // The part stays where it is in the world, and so does its occlusal axis.
+            m_AxisOcclusal = AxisOcclusal;
             if (GetMesh() != null)
-                DentalBase.IMesh.Transform(GetMesh(), MatrixToWorld);
+                DentalBase.IMesh.Transform(GetMesh(), m);
+            foreach (object value in m_MeshData.Values)
+            {
+                if (value is MeshDirection)
+                    ((MeshDirection)value).Value = m.MultDirMatrix(((MeshDirection)value).Value);
+                else if (value is MeshPoint)
+                    ((MeshPoint)value).Value = m.Mult(((MeshPoint)value).Value);
+            }
             MatrixToWorld = DentalBaseDotNet.Matrix4.Identity;
         }
 
@@ -180,6 +138,13 @@ namespace DentalData
         /// <summary>Colours are the viewer's; nothing is drawn here.</summary>
         public void SetColorAndOpacityByType()
         {
+        }
+
+        /// <summary>How often a processor of the type has worked on this part.</summary>
+        public int GetProcessorsUsedCount(Type processorType)
+        {
+            int count;
+            return m_ProcessorsUsed.TryGetValue(processorType, out count) ? count : 0;
         }
 
         /// <summary>Raised when the part's mesh was changed.</summary>
@@ -224,25 +189,243 @@ namespace DentalData
 
         public void SetMeshData_Double(string key, double? value) => SetMeshData(key, value);
 
-        public DentalBaseDotNet.Vec3? GetMeshData_Direction(string key, bool inWorldCoordinates) => GetMeshData<DentalBaseDotNet.Vec3>(key);
+        public DentalBaseDotNet.Vec3? GetMeshData_Direction(string key, bool inWorldCoordinates)
+        {
+            object value;
+            if (!m_MeshData.TryGetValue(key, out value) || !(value is MeshDirection))
+                return null;
+            DentalBaseDotNet.Vec3 d = ((MeshDirection)value).Value;
+            return inWorldCoordinates ? MatrixToWorld.MultDirMatrix(d) : d;
+        }
 
         public void SetMeshData_Direction(string key, DentalBaseDotNet.Vec3? value, bool inWorldCoordinates, bool normalize)
         {
-            SetMeshData(key, normalize && value.HasValue ? value.Value.GetNormalized() : value);
+            if (!value.HasValue)
+            {
+                m_MeshData.Remove(key);
+                return;
+            }
+            DentalBaseDotNet.Vec3 d = normalize ? value.Value.GetNormalized() : value.Value;
+            m_MeshData[key] = new MeshDirection { Value = inWorldCoordinates ? MatrixToWorld.Inverse().MultDirMatrix(d) : d };
         }
 
-        public DentalBaseDotNet.Vec3? GetMeshData_Point(string key, bool inWorldCoordinates) => GetMeshData<DentalBaseDotNet.Vec3>(key);
+        public DentalBaseDotNet.Vec3? GetMeshData_Point(string key, bool inWorldCoordinates)
+        {
+            object value;
+            if (!m_MeshData.TryGetValue(key, out value) || !(value is MeshPoint))
+                return null;
+            DentalBaseDotNet.Vec3 p = ((MeshPoint)value).Value;
+            return inWorldCoordinates ? MatrixToWorld.Mult(p) : p;
+        }
 
-        public void SetMeshData_Point(string key, DentalBaseDotNet.Vec3? value, bool inWorldCoordinates) => SetMeshData(key, value);
+        public void SetMeshData_Point(string key, DentalBaseDotNet.Vec3? value, bool inWorldCoordinates)
+        {
+            if (!value.HasValue)
+                m_MeshData.Remove(key);
+            else
+                m_MeshData[key] = new MeshPoint { Value = inWorldCoordinates ? MatrixToWorld.Inverse().Mult(value.Value) : value.Value };
+        }
 
         public DentalBaseDotNet.Matrix4? GetMeshData_Matrix4(string key) => GetMeshData<DentalBaseDotNet.Matrix4>(key);
 
         public void SetMeshData_Matrix4(string key, DentalBaseDotNet.Matrix4? value) => SetMeshData(key, value);
 
-        /// <summary>The tooth's mesial direction.</summary>
-        public Vec3 AxisMesial { get; set; } = new Vec3(1, 0, 0);
+        private static int s_LastBackupID;
 
-        /// <summary>The name of the library tooth set a prosthetic tooth was taken from, or null.</summary>
-        public string ToothSetName { get; set; }
+        private double[] m_BackupVertices;
+
+        /// <summary>The id of the part's stored backup, -1 while none is stored.</summary>
+        public int Backup_FindBackupID()
+        {
+            return BackupID;
+        }
+
+        private int BackupID { get; set; } = -1;
+
+        /// <summary>Stores each part's mesh corners as its backup, under one new id for all of them.</summary>
+        public static unsafe void Backup_StoreData_And_Synchronize(List<ToothPart> parts)
+        {
+            int id = System.Threading.Interlocked.Increment(ref s_LastBackupID);
+            foreach (ToothPart part in parts)
+            {
+                DentalBase.IMesh* mesh = part.GetMesh();
+                part.m_BackupVertices = new double[mesh == null ? 0 : mesh->VertexCount * 3];
+                for (int i = 0; i < part.m_BackupVertices.Length; i++)
+                    part.m_BackupVertices[i] = mesh->Vertices[i];
+                part.BackupID = id;
+            }
+        }
+
+        /// <summary>Redraws the part from its data: nothing is drawn here.</summary>
+        public void Refresh(bool mesh, bool colors, bool normals, bool textures, bool now)
+        {
+        }
+
+        /// <summary>Applies the render effect again at the next draw: nothing is drawn here.</summary>
+        public void ReapplyRenderEffectOnNextDraw()
+        {
+        }
+
+        /// <summary>The numbers of the teeth that hold the part, e.g. "11, 12".</summary>
+        public string ToothNumberString => string.Join(", ", Teeth.ConvertAll(t => t.ToothNumberForDisplay));
+
+        /// <summary>Whether the part is shown in the scene's viewer; setting it adds or removes it there.</summary>
+        public override bool IsAddedToViewer
+        {
+            get { return Scene != null && Scene.ViewerObjects.Contains(this); }
+            set
+            {
+                if (value)
+                    Scene?.AddObject(this);
+                else
+                    Scene?.RemoveObject(this);
+            }
+        }
+
+        // Directions and points are kept in the mesh's coordinates, so that they move with the mesh.
+        private sealed class MeshDirection
+        {
+            public DentalBaseDotNet.Vec3 Value;
+        }
+
+        private sealed class MeshPoint
+        {
+            public DentalBaseDotNet.Vec3 Value;
+        }
+
+        /// <summary>
+        /// Appends the source's mesh to this part's mesh: its vertices go where they are in the world
+        /// (inWorldCoordinates, else as the source holds them), into this part's coordinates. The
+        /// feature labels name vertices to leave out; the meshes hold no labels here.
+        /// </summary>
+        public unsafe void CopyIntoMesh(ToothPart source, bool inWorldCoordinates, DentalBaseDotNet.FeatureLabel includeLabels, DentalBaseDotNet.FeatureLabel excludeLabels)
+        {
+            DentalBase.IMesh* add = source.GetMesh();
+            if (add == null)
+                return;
+            DentalBase.IMesh* own = GetMesh();
+            int vertices = own == null ? 0 : own->VertexCount, triangles = own == null ? 0 : own->TriangleCount;
+            DentalBase.IMesh* merged = DentalBase.IMesh.Create(vertices + add->VertexCount, triangles + add->TriangleCount);
+            DentalBaseDotNet.Matrix4 toHere = MatrixToWorld.Inverse() * (inWorldCoordinates ? source.MatrixToWorld : DentalBaseDotNet.Matrix4.Identity);
+            for (int i = 0; i < vertices; i++)
+                merged->SetVertex(i, own->GetVertex(i));
+            for (int i = 0; i < 3 * triangles; i++)
+                merged->Triangles[i] = own->Triangles[i];
+            for (int i = 0; i < add->VertexCount; i++)
+                merged->SetVertex(vertices + i, toHere.Mult(add->GetVertex(i)));
+            for (int i = 0; i < 3 * add->TriangleCount; i++)
+                merged->Triangles[3 * triangles + i] = vertices + add->Triangles[i];
+            SetMesh(merged);
+        }
+
+        /// <summary>The vertex nearest to the point (world coordinates) within the distance, or null. Labels and normal do not narrow the search here.</summary>
+        public DentalBaseDotNet.ObjectPartInfo findNearestPoint(DentalBaseDotNet.Vec3 pos, float maxDistance, DentalBaseDotNet.FeatureLabel includeLabels, DentalBaseDotNet.FeatureLabel excludeLabels, DentalBaseDotNet.Vec3 normal)
+        {
+            DentalBaseDotNet.Vec3[] vertices = GetVerticesInWorld();
+            int nearest = -1;
+            for (int i = 0; i < vertices.Length; i++)
+                if (vertices[i].distanceTo(pos) <= maxDistance && (nearest < 0 || vertices[i].distanceTo(pos) < vertices[nearest].distanceTo(pos)))
+                    nearest = i;
+            if (nearest < 0)
+                return null;
+            return new DentalBaseDotNet.ObjectPartInfo(this) { VertexID = nearest, Vertex = GetVertexAt(nearest) };
+        }
+
+        /// <summary>Removes the named value kept with the mesh.</summary>
+        public void ClearMeshData(string key)
+        {
+            m_MeshData.Remove(key);
+        }
+
+
+        /// <summary>Sets how often the processor has been used on this part; 0 clears the mark.</summary>
+        public void SetProcessorsUsedCount(Type processorType, int count)
+        {
+            if (count > 0)
+                m_ProcessorsUsed[processorType] = count;
+            else
+                m_ProcessorsUsed.Remove(processorType);
+        }
+
+        /// <summary>The material the part is made of, as chosen for the tooth; null when none was chosen.</summary>
+        public string Material { get; set; }
+
+        /// <summary>The material's display name; null when none was chosen.</summary>
+        public string MaterialName { get; set; }
+
+        public bool MergedPartSourceToothPartExists(ToothPart source)
+        {
+            return MergedPartSourceToothParts.Contains(source);
+        }
+
+        public void MergedPartSourceToothPartAdd(ToothPart source)
+        {
+            if (!MergedPartSourceToothParts.Contains(source))
+                MergedPartSourceToothParts.Add(source);
+        }
+
+        /// <summary>The teeth of this part that are also in the list.</summary>
+        public List<Tooth> TeethSharedWith(List<Tooth> teeth)
+        {
+            return Teeth.FindAll(teeth.Contains);
+        }
+
+        /// <summary>Whether a processor of the named class has worked on this part (the host knows processors by class name).</summary>
+        public bool GetProcessorsUsed(string processorClassName)
+        {
+            foreach (Type type in m_ProcessorsUsed.Keys)
+                if (type.Name == processorClassName)
+                    return true;
+            return false;
+        }
+
+        /// <summary>When the part was last changed (ms); the host sets it on every change.</summary>
+        public long LastChangedTimeInMs { get; set; }
+
+        private readonly Dictionary<string, long> m_MeshDataInt64 = new Dictionary<string, long>();
+
+        private readonly Dictionary<string, string> m_MeshDataString = new Dictionary<string, string>();
+
+        public long? GetMeshData_Int64(string key)
+        {
+            long value;
+            return m_MeshDataInt64.TryGetValue(key, out value) ? value : (long?)null;
+        }
+
+        public void SetMeshData_Int64(string key, long? value)
+        {
+            if (value.HasValue)
+                m_MeshDataInt64[key] = value.Value;
+            else
+                m_MeshDataInt64.Remove(key);
+        }
+
+        public string GetMeshData_String(string key)
+        {
+            string value;
+            return m_MeshDataString.TryGetValue(key, out value) ? value : null;
+        }
+
+        public void SetMeshData_String(string key, string value)
+        {
+            if (value != null)
+                m_MeshDataString[key] = value;
+            else
+                m_MeshDataString.Remove(key);
+        }
+
+        /// <summary>Set when the part is not to be saved for production.</summary>
+        public bool SaveFileForProductionDisabledForThisPart { get; set; }
+
+        /// <summary>Frees the mesh's additional vertex data (colours, tangents); the stand-in's meshes have none.</summary>
+        public void ClearMeshData()
+        {
+        }
+
+        /// <summary>Makes the placement relative to the frame m (the frame of a parent edit handle): the world placement stays m times the new placement.</summary>
+        public void ApplyTransformationToMeshRelative(DentalBaseDotNet.Matrix4 m)
+        {
+            MatrixToWorld = m.Inverse() * MatrixToWorld;
+        }
     }
 }

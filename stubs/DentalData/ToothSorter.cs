@@ -1,4 +1,4 @@
-// Stand-in for the CAD host's DentalData.ToothSorter (orders teeth along the jaw and finds bridges); not the host's code.
+// Stand-in for the CAD host's grouping of teeth (DentalData.ToothSorter); not the host's code.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -6,6 +6,25 @@ namespace DentalData
 {
     public static class ToothSorter
     {
+        /// <summary>
+        /// The runs of teeth that stand next to each other in one jaw (11 21 22, or 36 37), each run from the
+        /// patient's right to left; connectors and reconstruction types are not asked. Single teeth form a run
+        /// of their own only when singleTeethToo is set.
+        /// </summary>
+        public static List<List<Tooth>> FindPossibleBridgesIgnoringAnyConnectorFlagsOrReconstructionTypes(List<Tooth> teeth, bool singleTeethToo)
+        {
+            var runs = new List<List<Tooth>>();
+            foreach (Tooth t in teeth.Where(t => Tooth.ValidToothNumber(t.ToothNumber)).OrderBy(t => Tooth.ArchPosition(t.ToothNumber)))
+            {
+                List<Tooth> last = runs.LastOrDefault();
+                if (last != null && last[last.Count - 1].IsUpper == t.IsUpper && Tooth.ArchPosition(t.ToothNumber) - Tooth.ArchPosition(last[last.Count - 1].ToothNumber) == 1)
+                    last.Add(t);
+                else
+                    runs.Add(new List<Tooth> { t });
+            }
+            return singleTeethToo ? runs : runs.Where(r => r.Count > 1).ToList();
+        }
+
         /// <summary>
         /// The bridges among the teeth: runs of teeth that share a part (each run once, in the
         /// teeth's order); with includeSingleTeeth a tooth that shares nothing is a run of its own.
@@ -33,6 +52,47 @@ namespace DentalData
                     bridges.Add(bridge);
             }
             return bridges;
+        }
+
+        /// <summary>Position along the arch: upper jaw from 18 to 28, then lower jaw from 38 to 48; tooth 0 first.</summary>
+        public static int ArchPosition(Tooth tooth)
+        {
+            int quadrant = tooth.ToothNumber / 10, unit = tooth.ToothNumber % 10;
+            switch (quadrant)
+            {
+                case 1: return 10 - unit;
+                case 2: return 10 + unit;
+                case 3: return 30 - unit;
+                case 4: return 30 + unit;
+                default: return 0;
+            }
+        }
+
+        /// <summary>
+        /// Groups the teeth into bridges: neighbours along the arch (of the same jaw) belong to one bridge
+        /// when a part of one of the connecting types is held by both. A tooth that holds a part of an
+        /// interrupting type (a bridge splitter) ends its bridge. Single teeth come as bridges of one when
+        /// singleTeethToo is set; tooth 0 (the whole jaw) only when includeToothZero is set.
+        /// </summary>
+        public static List<ToothList> FindBridges(List<Tooth> teeth, bool singleTeethToo, bool includeToothZero, ToothPartTypeCollection connectingTypes, ToothPartTypeCollection interruptTypes)
+        {
+            var bridges = new List<ToothList>();
+            ToothList current = null;
+            Tooth previous = null;
+            foreach (Tooth tooth in teeth.Where(t => includeToothZero || t.ToothNumber != 0).Distinct().OrderBy(ArchPosition))
+            {
+                bool connected = previous != null && previous.IsUpper == tooth.IsUpper
+                    && (interruptTypes == null || previous.GetPartByType(interruptTypes) == null)
+                    && previous.Parts.Any(p => connectingTypes.Contains(p.PartType) && p.Teeth.Contains(tooth));
+                if (!connected)
+                {
+                    current = new ToothList();
+                    bridges.Add(current);
+                }
+                current.Add(tooth);
+                previous = tooth;
+            }
+            return singleTeethToo ? bridges : bridges.Where(b => b.Count > 1).ToList();
         }
     }
 }

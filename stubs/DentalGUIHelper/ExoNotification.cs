@@ -1,6 +1,5 @@
-// Stand-in for the CAD host's DentalGUIHelper.ExoNotification (a notification shown for a while);
-// not the host's code. Shows nothing: prints the text. Its icon type is WPF's, so it is built, not
-// run, under Mono.
+// Stand-in for the CAD host's notification popup (DentalGUIHelper.ExoNotification); not the host's code.
+// Shows nothing: prints the notification.
 using System;
 using System.Windows;
 
@@ -8,6 +7,11 @@ namespace DentalGUIHelper
 {
     public static class ExoNotification
     {
+        public static void Show(string message, string title, bool skipDispatcherInvoke)
+        {
+            Console.WriteLine(title + " " + message);
+        }
+
         public static void Show(string message, string caption, MessageBoxImage image, bool keepOpen)
         {
             Console.WriteLine(caption + ": " + message);

@@ -1,5 +1,4 @@
-// Stand-in for the CAD host's DentalHelperLib.IProcessorWithWatchDog (a processor whose long
-// operations can be watched and cancelled); not the host's code.
+// Stand-in for the CAD host's interface of a processor that reports to a watchdog (DentalHelperLib.IProcessorWithWatchDog); not the host's code.
 using DentalBaseDotNet;
 
 namespace DentalHelperLib

@@ -106,4 +106,11 @@ public static unsafe class Module1
         if (editObject != null)
             editObject->OccludedControlsOpacity = opacity;
     }
+
+    public static int wxy;
+
+    public static bool DongleActivatorCheckSyncT(int moduleId, long flags)
+    {
+        return DongleActivatorCheckSyncT(moduleId, (int)flags);
+    }
 }
