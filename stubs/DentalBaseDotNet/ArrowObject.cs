@@ -28,7 +28,19 @@ namespace DentalBaseDotNet
 
         public LineSegment Segment { get; set; }
 
-        /// <summary>Length of the head over the length of the body.</summary>
         public double BodyHeadLengthRatio { get; set; }
+
+        public ArrowObject(Viewer viewer, LineSegment axis)
+            : base(viewer)
+        {
+            Axis = axis;
+        }
+
+        public LineSegment Axis { get; }
+
+        /// <summary>Heads at both ends.</summary>
+        public bool Bidirectional { get; set; }
+
+        public DrawStyle3D DrawStyle3D { get; set; }
     }
 }

@@ -8,5 +8,7 @@ namespace DentalBaseDotNet
         NotLit,
 
         Normal,
+
+        Default,
     }
 }

@@ -235,7 +235,7 @@ namespace DentalBaseDotNet
 
         public DrawStyle3D DrawStyle3D { get; set; }
 
-        /// <summary>Set for helper objects that are not saved with the case.</summary>
+        /// <summary>The object is not saved with the scene.</summary>
         public bool SerializationDisabled { get; set; }
 
         public MouseColliderState IsMouseCollider { get; set; }
@@ -326,5 +326,22 @@ namespace DentalBaseDotNet
 
         /// <summary>After how many milliseconds the viewer takes the object away again; 0 or less: never.</summary>
         public int NumberOfMillisecondsUntilObjectIsRemovedFromViewer { get; set; }
+
+        public ViewerObject(Viewer viewer)
+            : this()
+        {
+            Viewer = viewer;
+        }
+
+        public int RenderDepthOffset { get; set; }
+
+        /// <summary>Whether the mouse is over the object; set as the mouse moves (never here).</summary>
+        public bool MouseIsOnObject { get; set; }
+
+        public event OnMeshChangedEvent OnMeshChanged;
+
+        public event OnVisibilityChangedEvent OnVisibilityChanged;
+
+        public event OnMouseInOutEvent OnMouseInOut;
     }
 }

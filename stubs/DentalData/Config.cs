@@ -190,6 +190,11 @@ namespace DentalData
 
             /// <summary>The inlay bottom step waits for the user instead of running by itself.</summary>
             public static bool InlayBottomRequiresInteractivity { get; set; }
+
+            /// <summary>The distances (mm) shown in blue and in red by the tooth intersection indicator.</summary>
+            public static double TotalProsthesisToothIntersectionIndicatorFalseColorMinValue { get; set; } = 0.0;
+
+            public static double TotalProsthesisToothIntersectionIndicatorFalseColorMaxValue { get; set; } = 1.0;
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

@@ -166,14 +166,14 @@ namespace DentalData
             return quadrant <= 2 ? place : 100 + place;
         }
 
-        /// <summary>The number of the tooth that meets this one in the other jaw (16 and 46, 21 and 31).</summary>
-        public int ToothNumberInAntagonistJaw => (5 - ToothNumber / 10) * 10 + ToothNumber % 10;
+        /// <summary>The number of the tooth that stands opposite in the other jaw (FDI: quadrant 1 faces 4, 2 faces 3); 0 for tooth 0.</summary>
+        public int ToothNumberInAntagonistJaw => ToothNumber / 10 >= 1 && ToothNumber / 10 <= 4 ? (5 - ToothNumber / 10) * 10 + ToothNumber % 10 : 0;
 
-        /// <summary>The next tooth toward the patient's left in the same jaw, or null.</summary>
-        public Tooth LeftNeighbor => Neighbor(1);
+        /// <summary>The neighbour on the patient's left: mesial in the right quadrants (1, 4), distal in the left ones (2, 3).</summary>
+        public Tooth LeftNeighbor => ToothNumber / 10 == 1 || ToothNumber / 10 == 4 ? MesialNeighbor : DistalNeighbor;
 
-        /// <summary>The next tooth toward the patient's right in the same jaw, or null.</summary>
-        public Tooth RightNeighbor => Neighbor(-1);
+        /// <summary>The neighbour on the patient's right.</summary>
+        public Tooth RightNeighbor => ToothNumber / 10 == 1 || ToothNumber / 10 == 4 ? DistalNeighbor : MesialNeighbor;
 
         private Tooth Neighbor(int step)
         {
