@@ -370,5 +370,11 @@ namespace DentalHelperLib
         {
             return DongleChecks.DongleActivatorCheckSyncT((int)moduleId, (int)flags);
         }
+
+        /// <summary>The processor's own answer for where the user started the step (StartLocationInfo); null: no objection.</summary>
+        public virtual bool? IsAdvancedApplicableForCurrentStartLocationInfo(List<Tooth> tryTeeth)
+        {
+            return null;
+        }
     }
 }

@@ -203,5 +203,31 @@ namespace DentalProcessors.Tests
                 Assert.Equal(-30, editObject.AngleEdit.Angle);
             }
         }
+
+        [Fact]
+        public void P17_MinThicknessServiceMakesTheMarkerOnTheAbutment()
+        {
+            var (exit, output) = Start.Run("MinThicknessMarkerMakerService", AbutmentCase);
+            Assert.Equal(0, exit);
+            Assert.Contains("MinThicknessMarker: 26 vertices, 48 triangles, centre (0, 0, 1.5), hidden", output);
+        }
+
+        [Fact]
+        public void P16_HandDefinedScrewChannelIsSetAndMarksTheSupportAndAbutment()
+        {
+            Assert.Equal(3, Start.Run("SetScrewChannelProcessor", AbutmentCase).Exit);
+
+            Tooth t = LoadTooth(AbutmentCase, 36);
+            var processor = new SetScrewChannelProcessor();
+            int priority = 0;
+            // Only teeth whose screw channel is defined by hand.
+            Assert.Equal(false, processor.IsApplicableTooth(t, new System.Collections.Generic.List<Tooth>(), ref priority));
+            t.ImplantTypeForManualScrewChannelDefinition = true;
+            Assert.NotEqual(false, processor.IsApplicableTooth(t, new System.Collections.Generic.List<Tooth>(), ref priority));
+            processor.ApplicableTeeth.Add(t);
+            processor.FinalizeActionForTooth(t);
+            Assert.NotNull(t[ToothPartType.ScrewChannel]);
+            Assert.True(t[ToothPartType.AbutmentSupport].GetProcessorsUsed(typeof(SetScrewChannelProcessor)));
+        }
     }
 }

@@ -80,7 +80,7 @@ namespace DentalProcessors
             {
                 // The borders of the old support are segmented before any channel is rebuilt,
                 // because the channel code below works on this support.
-                ToothPart oldSupport = CurrentTooth.GetPartByType(ToothPartType.OldAbutmentTSupportImplants);
+                ToothPart oldSupport = CurrentTooth.GetPartByType(ToothPartType.AbutmentSupport);
 
                 if (oldSupport != null)
                 {
@@ -97,12 +97,12 @@ namespace DentalProcessors
                 }
 
                 //was a screw channel there?
-                bool hadImplantScrewChannel = CurrentTooth[ToothPartType.Channel]!=null;
+                bool hadImplantScrewChannel = CurrentTooth[ToothPartType.ScrewChannel]!=null;
                 // Same two-source check as for the marker: the current tooth first, then the undo
                 // backup.
                 if (!hadImplantScrewChannel)
                 {
-                    hadImplantScrewChannel = UndoActionBackup!=null && UndoActionBackup.GetPartsInThisBackupByTypeForTooth(CurrentTooth, ToothPartType.Channel).Count>0;
+                    hadImplantScrewChannel = UndoActionBackup!=null && UndoActionBackup.GetPartsInThisBackupByTypeForTooth(CurrentTooth, ToothPartType.ScrewChannel).Count>0;
                 }
 
 
@@ -111,10 +111,10 @@ namespace DentalProcessors
                 {
                     // A channel is rebuilt only when an old support exists. Without one, the
                     // existing channel is left alone.
-                    if (CurrentTooth[ToothPartType.OldAbutmentTSupportImplants] != null)
+                    if (CurrentTooth[ToothPartType.AbutmentSupport] != null)
                     {
                         //remove old channel
-                        CurrentTooth.RemovePartByType(ToothPartType.Channel);
+                        CurrentTooth.RemovePartByType(ToothPartType.ScrewChannel);
 
                         Vec3 screwChannelAxis=AbutmentBottomProcessor.GetOrCreateScrewChannelAxis(CurrentTooth);
                         // A NaN, infinite or zero axis gives no usable direction, so no new
@@ -129,7 +129,7 @@ namespace DentalProcessors
                             if (!doCreateScrewChannel)
                             {
                                 //also create a screw channel if its axis deviates from the occlusal axis of the support
-                                doCreateScrewChannel =screwChannelAxis.Dot(CurrentTooth[ToothPartType.OldAbutmentTSupportImplants].AxisOcclusal)<0.9999;
+                                doCreateScrewChannel =screwChannelAxis.Dot(CurrentTooth[ToothPartType.AbutmentSupport].AxisOcclusal)<0.9999;
                             }
                             if (doCreateScrewChannel)
                             {
@@ -154,12 +154,12 @@ namespace DentalProcessors
 
                 //mark the abutment bottom so it will be recalculated, but not re-created from
                 //the library
-                if (CurrentTooth[ToothPartType.OldAbutmentBottomImplants] != null)
+                if (CurrentTooth[ToothPartType.AbutmentBottom] != null)
                 {
                     // The flag set here is what
                     // UpdateExistingAbutmentBottomAfterAbutmentSupportChanged is meant to act on
                     // after base.FinalizeAction, so the bottom is redesigned rather than reloaded.
-                    CurrentTooth[ToothPartType.OldAbutmentBottomImplants].SetMeshData_Int("AbutmentBottomNeedsDesignUpdate", 1);
+                    CurrentTooth[ToothPartType.AbutmentBottom].SetMeshData_Int("AbutmentBottomNeedsDesignUpdate", 1);
                 }
             }
 
@@ -177,7 +177,7 @@ namespace DentalProcessors
                 }
 
                 //update an existing abutment bottom to the changed support
-                if (CurrentTooth[ToothPartType.OldAbutmentBottomImplants] != null)
+                if (CurrentTooth[ToothPartType.AbutmentBottom] != null)
                 {
                     AsyncOperationWatchDog watchDog = WatchDogOfAsyncAwaitHelperThatIsResponsibleForCurrentProcessorRun;
 
@@ -187,7 +187,7 @@ namespace DentalProcessors
 
                 // A new marker is made only when one existed before, none exists now and an
                 // abutment bottom is there to carry it.
-                if (hadMinThicknessMarker &&(CurrentTooth[ToothPartType.MinThicknessMarker] == null)&&(CurrentTooth[ToothPartType.OldAbutmentBottomImplants] != null))
+                if (hadMinThicknessMarker &&(CurrentTooth[ToothPartType.MinThicknessMarker] == null)&&(CurrentTooth[ToothPartType.AbutmentBottom] != null))
                 {
                     //the marker was there before: put a new one on
                     AsyncOperationWatchDog watchDog = WatchDogOfAsyncAwaitHelperThatIsResponsibleForCurrentProcessorRun;
@@ -210,7 +210,7 @@ namespace DentalProcessors
         //return null if nothing is modified by this processor
         public override ToothPartTypeCollection GetModifiedParts()
         {
-            return new ToothPartTypeCollection(ToothPartType.OldAbutmentTSupportImplants);
+            return new ToothPartTypeCollection(ToothPartType.AbutmentSupport);
         }
 
         //this function lists *indirectly* modified or newly created parts
@@ -255,7 +255,7 @@ namespace DentalProcessors
                 return ToothPartTypeCollection.MergedParts;
             }
 
-            return new ToothPartTypeCollection(ToothPartType.OldAbutmentBottomImplants);
+            return new ToothPartTypeCollection(ToothPartType.AbutmentBottom);
         }
 
 
@@ -371,7 +371,7 @@ namespace DentalProcessors
         /// <returns></returns>
         public ToothPartTypeCollection GetSupportPartTypes()
         {
-            return new ToothPartTypeCollection(ToothPartType.OldAbutmentTSupportImplants, ToothPartType.NewAbutmentTSupportImplants);
+            return new ToothPartTypeCollection(ToothPartType.AbutmentSupport, ToothPartType.NewAbutmentTSupportImplants);
         }
 
 
