@@ -112,6 +112,7 @@ namespace ProcessorHost
                 foreach (Tooth t in processor.ApplicableTeeth.ToList())
                     processor.FinalizeActionForTooth(t);
                 processor.FinalizeAction();
+                processor.MarkProcessorUsed();
                 RunHostPart(processor, jaw, outDir, output);
                 if (undo)
                 {
@@ -158,6 +159,12 @@ namespace ProcessorHost
                 output.WriteLine($"Registration: {string.Join(", ", registration.CurrentFromParts.Select(p => p.PartType))} onto {string.Join(", ", registration.CurrentToParts.Select(p => p.PartType))}.");
                 foreach (ToothPart p in registration.CurrentFromParts)
                     output.WriteLine($"  {p.PartType}: {(p.IsUnregistered == true ? "unregistered" : "registered")}, file {Path.GetFileName(p.FileName)}");
+            }
+            else if (processor is ProductionBlankProcessor blanks)
+            {
+                // The processor's control places one production blank around each production unit.
+                foreach (List<ToothPart> unit in blanks.GetProductionUnits())
+                    output.WriteLine("Production unit: " + string.Join(", ", unit.Select(p => $"{p.PartType} of tooth {string.Join("/", p.Teeth.Select(t => t.ToothNumber))}")));
             }
         }
 

@@ -1,5 +1,6 @@
 // Stand-in for the CAD host's 4x4 transformation matrix (DentalBaseDotNet.Matrix4); not the host's code.
-// Row-major; a point is transformed as a column vector (M * p), so A * B applies B first.
+// Row-major; a point is transformed as a column vector (M * p). As the code's comments say of
+// the host's matrices, A * B applies A first, then B (the product B·A of linear algebra).
 using System;
 using System.Linq;
 
@@ -48,13 +49,14 @@ namespace DentalBaseDotNet
                 0, 0, 0, 1);
         }
 
+        /// <summary>The transformation that applies a first, then b.</summary>
         public static Matrix4 operator *(Matrix4 a, Matrix4 b)
         {
             var r = new double[16];
             for (int i = 0; i < 4; i++)
                 for (int j = 0; j < 4; j++)
                     for (int k = 0; k < 4; k++)
-                        r[i * 4 + j] += a[i, k] * b[k, j];
+                        r[i * 4 + j] += b[i, k] * a[k, j];
             return new Matrix4(r);
         }
 
@@ -74,6 +76,29 @@ namespace DentalBaseDotNet
             return string.Join(" ", Values);
         }
 
+        /// <summary>Scaling by the factors of s about the center point.</summary>
+        public static Matrix4 Scaling(Vec3 s, Vec3 center)
+        {
+            return new Matrix4(s.x, 0, 0, center.x * (1 - s.x), 0, s.y, 0, center.y * (1 - s.y), 0, 0, s.z, center.z * (1 - s.z), 0, 0, 0, 1);
+        }
+
+        /// <summary>From coordinates in the system (axes x, y, z at origin) to world coordinates.</summary>
+        public static Matrix4 TransformationToCoordinateSystem(Vec3 x, Vec3 y, Vec3 z, Vec3 origin)
+        {
+            return new Matrix4(x.x, y.x, z.x, origin.x, x.y, y.y, z.y, origin.y, x.z, y.z, z.z, origin.z, 0, 0, 0, 1);
+        }
+
+        public static Matrix4 TransformationToCoordinateSystem(Vec3 x, Vec3 y, Vec3 z)
+        {
+            return TransformationToCoordinateSystem(x, y, z, Vec3.Zero);
+        }
+
+        /// <summary>From world coordinates to coordinates in the system: the inverse of TransformationToCoordinateSystem.</summary>
+        public static Matrix4 TransformationFromCoordinateSystem(Vec3 x, Vec3 y, Vec3 z, Vec3 origin)
+        {
+            return TransformationToCoordinateSystem(x, y, z, origin).Inverse();
+        }
+
         /// <summary>Transforms a direction (the translation is left out).</summary>
         public Vec3 MultDirMatrix(Vec3 d)
         {
@@ -82,8 +107,6 @@ namespace DentalBaseDotNet
                 this[1, 0] * d.x + this[1, 1] * d.y + this[1, 2] * d.z,
                 this[2, 0] * d.x + this[2, 1] * d.y + this[2, 2] * d.z);
         }
-
-        public static Vec3 operator *(Matrix4 m, Vec3 p) => m.Mult(p);
 
         /// <summary>The inverse matrix (Gauss-Jordan with pivoting); a singular matrix gives NaN entries.</summary>
         public Matrix4 Inverse()
@@ -122,19 +145,15 @@ namespace DentalBaseDotNet
             return new Matrix4(r);
         }
 
-        /// <summary>The rotation that turns direction from onto direction to, about the point center.</summary>
-        public static Matrix4 Rotation(Vec3 from, Vec3 to, Vec3 center)
+        /// <summary>The rotation about the pivot that turns the direction from into the direction to.</summary>
+        public static Matrix4 Rotation(Vec3 from, Vec3 to, Vec3 pivot)
         {
             Vec3 a = from.GetNormalized(), b = to.GetNormalized();
             Vec3 axis = a.Cross(b);
-            double angle = Math.Acos(Math.Max(-1.0, Math.Min(1.0, a.Dot(b))));
-            if (axis.GetLength() < 1e-12)
-            {
-                if (angle < 1e-6)
-                    return Identity;
-                axis = a.Cross(Math.Abs(a.x) < 0.9 ? new Vec3(1, 0, 0) : new Vec3(0, 1, 0));
-            }
-            return Translation(center) * Rotation(axis, angle) * Translation(-center);
+            double angle = Math.Atan2(axis.GetLength(), a.Dot(b));
+            if (axis.GetLength() == 0)
+                return Identity;
+            return Translation(pivot * -1) * Rotation(axis, angle) * Translation(pivot);
         }
 
         /// <summary>Whether any entry is NaN or infinite.</summary>
@@ -173,27 +192,33 @@ namespace DentalBaseDotNet
             return true;
         }
 
-        /// <summary>Scaling by the factors of s about the center point.</summary>
-        public static Matrix4 Scaling(Vec3 s, Vec3 center)
+        public static Vec3 operator *(Matrix4 m, Vec3 p) => m.Mult(p);
+
+        /// <summary>The rotation that turns direction from onto direction to, about the point center.</summary>
+        public static Matrix4 Rotation(Vec3 from, Vec3 to, Vec3 center)
         {
-            return new Matrix4(s.x, 0, 0, center.x * (1 - s.x), 0, s.y, 0, center.y * (1 - s.y), 0, 0, s.z, center.z * (1 - s.z), 0, 0, 0, 1);
+            Vec3 a = from.GetNormalized(), b = to.GetNormalized();
+            Vec3 axis = a.Cross(b);
+            double angle = Math.Acos(Math.Max(-1.0, Math.Min(1.0, a.Dot(b))));
+            if (axis.GetLength() < 1e-12)
+            {
+                if (angle < 1e-6)
+                    return Identity;
+                axis = a.Cross(Math.Abs(a.x) < 0.9 ? new Vec3(1, 0, 0) : new Vec3(0, 1, 0));
+            }
+            return Translation(center) * Rotation(axis, angle) * Translation(-center);
         }
 
-        /// <summary>From coordinates in the system (axes x, y, z at origin) to world coordinates.</summary>
-        public static Matrix4 TransformationToCoordinateSystem(Vec3 x, Vec3 y, Vec3 z, Vec3 origin)
+        /// <summary>Whether every element equals the other's within single precision (relative 1e-6).</summary>
+        public bool isAlmostEqual_SinglePrecision(Matrix4 other)
         {
-            return new Matrix4(x.x, y.x, z.x, origin.x, x.y, y.y, z.y, origin.y, x.z, y.z, z.z, origin.z, 0, 0, 0, 1);
-        }
-
-        public static Matrix4 TransformationToCoordinateSystem(Vec3 x, Vec3 y, Vec3 z)
-        {
-            return TransformationToCoordinateSystem(x, y, z, Vec3.Zero);
-        }
-
-        /// <summary>From world coordinates to coordinates in the system: the inverse of TransformationToCoordinateSystem.</summary>
-        public static Matrix4 TransformationFromCoordinateSystem(Vec3 x, Vec3 y, Vec3 z, Vec3 origin)
-        {
-            return TransformationToCoordinateSystem(x, y, z, origin).Inverse();
+            for (int i = 0; i < 16; i++)
+            {
+                double a = Values[i], b = other.Values[i];
+                if (Math.Abs(a - b) > 1e-6 * Math.Max(1.0, Math.Max(Math.Abs(a), Math.Abs(b))))
+                    return false;
+            }
+            return true;
         }
     }
 }

@@ -1,8 +1,27 @@
-// Stand-in for the CAD host's DentalBaseDotNet.SurfaceType (the kind of surface a vertex belongs to); not the host's code.
+// Stand-in for the CAD host's DentalBaseDotNet.SurfaceType; not the host's code. Members: every name the sources use.
 namespace DentalBaseDotNet
 {
-    public enum SurfaceType : short
+    public enum SurfaceType
     {
+        None,
+        ABUTMENT,
+        BackSurfaceOfTheRestorationMargin,
+        ConicalPostContainerOuterSurface,
+        ModelBase,
+        ModelBaseSide,
+        OutlineOfBite,
+        OverlayPreparation,
+        STAntagonist,
+        STCuttingLine,
+        STFalse4Lower,
+        STFalse5Lower,
+        STGegenbiss,
+        STRestraumDistal,
+        STStartGingivaPoints,
+        STUMP,
+        UpperRestorationBackDesignSurface,
+        View,
+
         None = 0,
     }
 }

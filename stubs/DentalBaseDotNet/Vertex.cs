@@ -1,11 +1,28 @@
-// Stand-in for the CAD host's mesh vertex (DentalBaseDotNet.Vertex): its position and surface type; not the host's code.
+// Stand-in for the CAD host's vertex of a viewer object's mesh (DentalBaseDotNet.Vertex); not the
+// host's code. Its position is the mesh's; the data the host keeps per vertex (surface type,
+// texture coordinate, deformation vector) is kept here.
 namespace DentalBaseDotNet
 {
     public class Vertex
     {
-        public Vec3 Position { get; set; }
+        private readonly ViewerObject m_Owner;
+        private readonly int m_Index;
 
-        /// <summary>The kind of surface the vertex belongs to; the meshes here hold none (None).</summary>
+        internal Vertex(ViewerObject owner, int index)
+        {
+            m_Owner = owner;
+            m_Index = index;
+        }
+
+        /// <summary>The position in the object's own coordinates.</summary>
+        public unsafe Vec3 Position => m_Owner.GetMesh()->GetVertex(m_Index);
+
         public SurfaceType SurfaceType { get; set; }
+
+        public Vec3 TextureCoord { get; set; }
+
+        public Vec3 DeformationVector { get; set; }
+
+        public Vec3 Position { get; set; }
     }
 }

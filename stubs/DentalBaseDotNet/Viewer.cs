@@ -19,13 +19,9 @@ namespace DentalBaseDotNet
                 obj.Dispose();
         }
 
-        /// <summary>How many redraws were asked for (nothing is drawn here).</summary>
-        public int DrawRequests { get; private set; }
-
-        /// <summary>Asks for a redraw once the current work is done.</summary>
-        public void EnforceDrawLater()
+        /// <summary>Reads the colour under the mouse into the picking buffer; nothing is drawn here, so there is nothing to read.</summary>
+        public void OGL_readPixelAtMousePos()
         {
-            DrawRequests++;
         }
 
         /// <summary>Whether a call must be posted to the viewer's thread: never, the caller's thread is it.</summary>
@@ -35,6 +31,26 @@ namespace DentalBaseDotNet
         public object BeginInvoke(Delegate method, object[] args)
         {
             return method.DynamicInvoke(args);
+        }
+
+        /// <summary>Draws the viewer's objects now: nothing is drawn here.</summary>
+        public void EnforceDrawNow()
+        {
+        }
+
+        /// <summary>A text label at the position (drawn nowhere; it keeps what it shows).</summary>
+        public TextObject AddTextMarker(Vec3 position, string text, double size, System.Drawing.Color color)
+        {
+            return new TextObject(position, text, size, color);
+        }
+
+        /// <summary>How many redraws were asked for (nothing is drawn here).</summary>
+        public int DrawRequests { get; private set; }
+
+        /// <summary>Asks for a redraw once the current work is done.</summary>
+        public void EnforceDrawLater()
+        {
+            DrawRequests++;
         }
     }
 }

@@ -64,74 +64,57 @@ namespace DentalBaseDotNet
             GC.SuppressFinalize(this);
         }
 
-        /// <summary>The object's origin in world coordinates; setting it moves the object there.</summary>
-        public Vec3 Location
-        {
-            get { return MatrixToWorld.Mult(Vec3.Zero); }
-            set { MatrixToWorld = Matrix4.Translation(value - Location) * MatrixToWorld; }
-        }
-
-        /// <summary>Releases the mesh; the object stays, empty.</summary>
-        public void ClearMesh()
-        {
-            SetMesh(null);
-        }
-
-        /// <summary>The mesh's vertices in world coordinates (MatrixToWorld applied).</summary>
-        public Vec3[] GetVerticesInWorld()
-        {
-            var result = new Vec3[VertexCount];
-            for (int i = 0; i < result.Length; i++)
-                result[i] = MatrixToWorld.Mult(m_Mesh->GetVertex(i));
-            return result;
-        }
-
-        /// <summary>
-        /// Colours the object by its distances to the other object (nothing is drawn here) and
-        /// returns the mean distance of its vertices to the nearest vertex of the other, each at most
-        /// maxDist; NaN when either has no vertices.
-        /// </summary>
-        public static double VisualizeDistancesWithFalseColorsInTexture(ViewerObject visualize, ViewerObject distanceTo, int textureID, double maxDist)
-        {
-            Vec3[] from = visualize.GetVerticesInWorld(), to = distanceTo.GetVerticesInWorld();
-            if (from.Length == 0 || to.Length == 0)
-                return double.NaN;
-            double sum = 0;
-            foreach (Vec3 p in from)
-            {
-                double nearest = maxDist;
-                foreach (Vec3 q in to)
-                    nearest = Math.Min(nearest, p.distanceTo(q));
-                sum += nearest;
-            }
-            return sum / from.Length;
-        }
-
-        /// <summary>Whether the object is shown in the viewer.</summary>
-        public bool IsAddedToViewer { get; set; }
-
-        /// <summary>After how many milliseconds the viewer takes the object away again; 0 or less: never.</summary>
-        public int NumberOfMillisecondsUntilObjectIsRemovedFromViewer { get; set; }
-
         /// <summary>The viewer that shows the object.</summary>
         public Viewer Viewer { get; set; } = new Viewer();
 
-        /// <summary>The render effect the object is drawn with (e.g. "IntersectionLine"), or null.</summary>
-        public string RenderEffect { get; private set; }
+        /// <summary>The center of the mesh's bounding box, in world coordinates (through MatrixToWorld).</summary>
+        public Vec3 GetCenter()
+        {
+            if (m_Mesh == null || m_Mesh->VertexCount == 0)
+                return MatrixToWorld.Mult(Vec3.Zero);
+            Vec3 min = m_Mesh->GetVertex(0), max = min;
+            for (int i = 1; i < m_Mesh->VertexCount; i++)
+            {
+                Vec3 v = m_Mesh->GetVertex(i);
+                min = new Vec3(Math.Min(min.x, v.x), Math.Min(min.y, v.y), Math.Min(min.z, v.z));
+                max = new Vec3(Math.Max(max.x, v.x), Math.Max(max.y, v.y), Math.Max(max.z, v.z));
+            }
+            return MatrixToWorld.Mult((min + max) / 2);
+        }
+
+        public System.Drawing.Color ColorAmbient { get; set; }
 
         public System.Drawing.Color ColorDiffuse { get; set; }
 
         public System.Drawing.Color ColorSpecular { get; set; }
 
-        public void SetRenderEffect(string effect)
-        {
-            RenderEffect = effect;
-        }
+        public double ColorShininess { get; set; }
 
         public void SetColorDiffuseAndSpecular(System.Drawing.Color color)
         {
             ColorDiffuse = color;
             ColorSpecular = color;
+        }
+
+        /// <summary>How the mouse hits the object.</summary>
+        public MouseColliderState IsMouseCollider { get; set; }
+
+        /// <summary>Raised when the mouse is pressed on the object.</summary>
+        public event OnMouseDownObjectEvent OnMouseDownObject;
+
+        /// <summary>The direction kept with the mesh data under the key (in the mesh's coordinates), in world coordinates when asked; null when none is kept.</summary>
+        public Vec3? GetMeshData_Direction(string key, bool inWorldCoordinates)
+        {
+            Vec3? direction = GetMeshData<Vec3>(key);
+            return direction.HasValue && inWorldCoordinates ? MatrixToWorld.MultDirMatrix(direction.Value) : direction;
+        }
+
+        /// <summary>The render effect the object is drawn with (e.g. "IntersectionLine"), or null.</summary>
+        public string RenderEffect { get; private set; }
+
+        public void SetRenderEffect(string effect)
+        {
+            RenderEffect = effect;
         }
 
         private readonly System.Collections.Generic.Dictionary<string, object> m_MeshData = new System.Collections.Generic.Dictionary<string, object>();
@@ -230,19 +213,112 @@ namespace DentalBaseDotNet
         /// <summary>The per-vertex data that a backup of the mesh keeps besides the positions.</summary>
         public AdditionalVertexDataFlags Backup_AdditionalVertexDataFlagsToStore { get; set; }
 
-        /// <summary>The center of the mesh's bounding box, in world coordinates (through MatrixToWorld).</summary>
-        public Vec3 GetCenter()
+        /// <summary>The object's origin in world coordinates; setting it moves the object there.</summary>
+        public Vec3 Location
         {
-            if (m_Mesh == null || m_Mesh->VertexCount == 0)
-                return MatrixToWorld.Mult(Vec3.Zero);
-            Vec3 min = m_Mesh->GetVertex(0), max = min;
-            for (int i = 1; i < m_Mesh->VertexCount; i++)
-            {
-                Vec3 v = m_Mesh->GetVertex(i);
-                min = new Vec3(Math.Min(min.x, v.x), Math.Min(min.y, v.y), Math.Min(min.z, v.z));
-                max = new Vec3(Math.Max(max.x, v.x), Math.Max(max.y, v.y), Math.Max(max.z, v.z));
-            }
-            return MatrixToWorld.Mult((min + max) / 2);
+            get { return MatrixToWorld.Mult(Vec3.Zero); }
+            set { MatrixToWorld = MatrixToWorld * Matrix4.Translation(value - Location); }
         }
+
+        /// <summary>Releases the mesh; the object stays, empty.</summary>
+        public void ClearMesh()
+        {
+            SetMesh(null);
+        }
+
+        /// <summary>The mesh's vertices in world coordinates (MatrixToWorld applied).</summary>
+        public Vec3[] GetVerticesInWorld()
+        {
+            var result = new Vec3[VertexCount];
+            for (int i = 0; i < result.Length; i++)
+                result[i] = MatrixToWorld.Mult(m_Mesh->GetVertex(i));
+            return result;
+        }
+
+        public string GetMeshData_String(string name)
+        {
+            object value;
+            return m_MeshData.TryGetValue(name, out value) ? value as string : null;
+        }
+
+        private readonly System.Collections.Generic.Dictionary<int, FeatureLabel> m_VertexFeatureLabels = new System.Collections.Generic.Dictionary<int, FeatureLabel>();
+
+        /// <summary>The feature label of the mesh corner; None while it has none.</summary>
+        public FeatureLabel GetVertexFeatureLabel(int index)
+        {
+            FeatureLabel label;
+            return m_VertexFeatureLabels.TryGetValue(index, out label) ? label : FeatureLabel.None;
+        }
+
+        public void SetVertexFeatureLabel(int index, FeatureLabel label)
+        {
+            m_VertexFeatureLabels[index] = label;
+        }
+
+        /// <summary>Whether the object is shown in the viewer (a tooth part answers from its scene).</summary>
+        public virtual bool IsAddedToViewer { get; set; }
+
+        private readonly System.Collections.Generic.Dictionary<int, Vertex> m_Vertices = new System.Collections.Generic.Dictionary<int, Vertex>();
+
+        /// <summary>The vertex of the mesh at the index, with the data the host keeps per vertex.</summary>
+        public Vertex GetVertexAt(int index)
+        {
+            Vertex vertex;
+            if (!m_Vertices.TryGetValue(index, out vertex))
+                m_Vertices[index] = vertex = new Vertex(this, index);
+            return vertex;
+        }
+
+        public DrawStyle3D DrawStyle3D { get; set; }
+
+        /// <summary>Set for helper objects that are not saved with the case.</summary>
+        public bool SerializationDisabled { get; set; }
+
+        public bool Lighting { get; set; } = true;
+
+        /// <summary>The axis-aligned box around the mesh in world coordinates; around the origin of an object without mesh.</summary>
+        public unsafe ABox3 BoundingBox
+        {
+            get
+            {
+                if (m_Mesh == null || m_Mesh->VertexCount == 0)
+                    return new ABox3(Location, Location);
+                Vec3 min = new Vec3(double.MaxValue, double.MaxValue, double.MaxValue), max = -min;
+                for (int i = 0; i < m_Mesh->VertexCount; i++)
+                {
+                    Vec3 v = MatrixToWorld.Mult(m_Mesh->GetVertex(i));
+                    min = new Vec3(Math.Min(min.x, v.x), Math.Min(min.y, v.y), Math.Min(min.z, v.z));
+                    max = new Vec3(Math.Max(max.x, v.x), Math.Max(max.y, v.y), Math.Max(max.z, v.z));
+                }
+                return new ABox3(min, max);
+            }
+        }
+
+        /// <summary>
+        /// Colours the object by its distances to the other object (nothing is drawn here) and
+        /// returns the mean distance of its vertices to the nearest vertex of the other, each at most
+        /// maxDist; NaN when either has no vertices.
+        /// </summary>
+        public static double VisualizeDistancesWithFalseColorsInTexture(ViewerObject visualize, ViewerObject distanceTo, int textureID, double maxDist)
+        {
+            Vec3[] from = visualize.GetVerticesInWorld(), to = distanceTo.GetVerticesInWorld();
+            if (from.Length == 0 || to.Length == 0)
+                return double.NaN;
+            double sum = 0;
+            foreach (Vec3 p in from)
+            {
+                double nearest = maxDist;
+                foreach (Vec3 q in to)
+                    nearest = Math.Min(nearest, p.distanceTo(q));
+                sum += nearest;
+            }
+            return sum / from.Length;
+        }
+
+        /// <summary>Whether the object is shown in the viewer.</summary>
+        public bool IsAddedToViewer { get; set; }
+
+        /// <summary>After how many milliseconds the viewer takes the object away again; 0 or less: never.</summary>
+        public int NumberOfMillisecondsUntilObjectIsRemovedFromViewer { get; set; }
     }
 }

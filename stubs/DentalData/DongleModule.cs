@@ -17,5 +17,8 @@ namespace DentalData
         {
             DentalHelperLib.DongleChecks.ReportMissingLicense(0);
         }
+
+        /// <summary>The implant planning module.</summary>
+        public const int ImplantPlanningCore = 11;
     }
 }

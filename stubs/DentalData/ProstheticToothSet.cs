@@ -1,11 +1,16 @@
-// Stand-in for the CAD host's prosthetic tooth sets (DentalData.ProstheticToothSet); not the host's code.
+// Stand-in for the CAD host's DentalData.ProstheticToothSet (a set of prosthetic teeth of a denture); not the host's code.
 using System.Collections.Generic;
 using System.Linq;
-
 namespace DentalData
 {
     public class ProstheticToothSet
     {
+        /// <summary>Whether the prosthetic tooth may be scaled: when its mesh data allows it ("ProstheticToothScalingAllowed" positive).</summary>
+        public static bool IsProstheticToothScalingAllowed(ToothPart part)
+        {
+            return (part?.GetMeshData_Int("ProstheticToothScalingAllowed") ?? 0) > 0;
+        }
+
         /// <summary>
         /// Whether the teeth are made in the duplicate denture workflow: a tooth is reconstructed as
         /// a duplicate denture (tooth); null for no teeth.

@@ -1,6 +1,7 @@
 // Stand-in for the CAD host's set of reconstruction types (DentalData.ReconstructionTypeCollection); not the host's code.
 using System.Collections.Generic;
 using System.Linq;
+using System;
 
 namespace DentalData
 {
@@ -11,6 +12,28 @@ namespace DentalData
         {
         }
 
+        public ReconstructionTypeCollection(IEnumerable<ReconstructionType> types)
+            : base(types)
+        {
+        }
+
+        public static implicit operator ReconstructionTypeCollection(ReconstructionType type)
+        {
+            return new ReconstructionTypeCollection(type);
+        }
+
+        public ReconstructionTypeCollection Join(ReconstructionTypeCollection other)
+        {
+            AddRange(other);
+            return this;
+        }
+
+        public ReconstructionTypeCollection Minus(ReconstructionTypeCollection other)
+        {
+            RemoveAll(other.Contains);
+            return this;
+        }
+
         /// <summary>Every reconstruction type whose name contains one of the words.</summary>
         private static ReconstructionTypeCollection Named(params string[] words)
         {
@@ -18,10 +41,32 @@ namespace DentalData
                 .Where(t => words.Any(w => t.ToString().IndexOf(w, System.StringComparison.OrdinalIgnoreCase) >= 0)).ToArray());
         }
 
+        public static ReconstructionTypeCollection All => Named("");
+
+        public static ReconstructionTypeCollection Crowns => Named("Crown");
+
+        public static ReconstructionTypeCollection BiteSplints => Named("BiteSplint");
+
+        public static ReconstructionTypeCollection Pontics => Named("Pontic");
+
+        /// <summary>Teeth that carry no restoration: none, missing, natural, antagonist, model.</summary>
+        public static ReconstructionTypeCollection TeethWithoutReconstruction => new ReconstructionTypeCollection(ReconstructionType.None, ReconstructionType.NoReconstruction,
+            ReconstructionType.Missing, ReconstructionType.MissingTooth, ReconstructionType.Natural, ReconstructionType.NaturalTooth, ReconstructionType.Antagonist, ReconstructionType.Model);
+
         public static ReconstructionTypeCollection Waxups => Named("Waxup");
 
         /// <summary>Teeth that are missing or carry no reconstruction.</summary>
         public static ReconstructionTypeCollection TeethMissingOrWithoutReconstruction => new ReconstructionTypeCollection(
             ReconstructionType.None, ReconstructionType.Missing, ReconstructionType.MissingTooth, ReconstructionType.AlreadyExtracted);
+
+        public ReconstructionTypeCollection Join(ReconstructionType type)
+        {
+            Add(type);
+            return this;
+        }
+
+        public static ReconstructionTypeCollection Reduced => Named("Reduced");
+
+        public static ReconstructionTypeCollection ReducedAndOffsetSurfaces => Named("Reduced", "Offset");
     }
 }

@@ -92,40 +92,6 @@ namespace DentalData
             return $"tooth {ToothNumber} ({ReconstructionType})";
         }
 
-        /// <summary>The implant chosen for this tooth, or null when it has none.</summary>
-        public ImplantConfig ImplantConfig { get; set; }
-
-        public DentalBaseDotNet.Vec3 AxisInsertion { get; set; } = DentalBaseDotNet.Vec3.NaN;
-
-        public DentalBaseDotNet.Vec3 AxisAbutmentTop { get; set; } = DentalBaseDotNet.Vec3.NaN;
-
-        public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; } = DentalBaseDotNet.Vec3.NaN;
-
-        public bool IsPart(ToothPart part)
-        {
-            return Parts.Contains(part);
-        }
-
-        /// <summary>Takes every part of the given type off the tooth.</summary>
-        public void RemovePartByType(ToothPartType type)
-        {
-            foreach (ToothPart part in GetAllPartsByType(type))
-                RemovePart(part);
-        }
-
-        /// <summary>Set when the tooth's screw channel is defined by hand instead of from the implant library.</summary>
-        public bool ImplantTypeForManualScrewChannelDefinition { get; set; }
-
-        /// <summary>A permanent tooth's FDI number: quadrant 1 to 4, position 1 to 8.</summary>
-        public bool HasValidToothNumber => ToothNumber / 10 >= 1 && ToothNumber / 10 <= 4 && ToothNumber % 10 >= 1 && ToothNumber % 10 <= 8;
-
-        public List<ToothPart> GetPartsOfTypes(ToothPartTypeCollection types)
-        {
-            return GetAllPartsByType(types);
-        }
-
-        public bool? IsLower => IsUpper.HasValue ? !IsUpper : null;
-
         /// <summary>The tooth at the same place in the other quadrant of the same jaw (11 and 21, 36 and 46), or null.</summary>
         public Tooth ToothInOpposedQuadrant
         {
@@ -137,6 +103,142 @@ namespace DentalData
                 int opposed = (quadrant % 2 == 1 ? quadrant + 1 : quadrant - 1) * 10 + ToothNumber % 10;
                 return Jaw.Teeth.FirstOrDefault(t => t.ToothNumber == opposed);
             }
+        }
+
+        public bool? IsLower => IsUpper.HasValue ? !IsUpper : null;
+
+        /// <summary>Whether the number is an FDI tooth number (quadrant 1-4, position 1-8).</summary>
+        public static bool ValidToothNumber(int number)
+        {
+            return number / 10 >= 1 && number / 10 <= 4 && number % 10 >= 1 && number % 10 <= 8;
+        }
+
+        /// <summary>The tooth's place along its arch from the patient's right (1-8 right side, 9-16 left side; lower jaw 101-116).</summary>
+        public static int ArchPosition(int number)
+        {
+            int quadrant = number / 10, position = number % 10;
+            int place = quadrant == 1 || quadrant == 4 ? 9 - position : 8 + position;
+            return quadrant <= 2 ? place : 100 + place;
+        }
+
+        /// <summary>The number of the tooth that meets this one in the other jaw (16 and 46, 21 and 31).</summary>
+        public int ToothNumberInAntagonistJaw => (5 - ToothNumber / 10) * 10 + ToothNumber % 10;
+
+        /// <summary>The next tooth toward the patient's left in the same jaw, or null.</summary>
+        public Tooth LeftNeighbor => Neighbor(1);
+
+        /// <summary>The next tooth toward the patient's right in the same jaw, or null.</summary>
+        public Tooth RightNeighbor => Neighbor(-1);
+
+        private Tooth Neighbor(int step)
+        {
+            if (Jaw == null || !ValidToothNumber(ToothNumber))
+                return null;
+            int place = ArchPosition(ToothNumber) + step;
+            return Jaw.Teeth.FirstOrDefault(t => ValidToothNumber(t.ToothNumber) && ArchPosition(t.ToothNumber) == place);
+        }
+
+        /// <summary>Takes every part of the given type off the tooth.</summary>
+        public void RemovePartByType(ToothPartType type)
+        {
+            foreach (ToothPart part in GetAllPartsByType(type))
+                RemovePart(part);
+        }
+
+        public bool IsPart(ToothPart part)
+        {
+            return Parts.Contains(part);
+        }
+
+        /// <summary>The implant chosen for this tooth, or null when it has none.</summary>
+        public ImplantConfig ImplantConfig { get; set; }
+
+        public DentalBaseDotNet.Vec3 AxisInsertion { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        public DentalBaseDotNet.Vec3 AxisAbutmentTop { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>Set when the tooth's screw channel is defined by hand instead of from the implant library.</summary>
+        public bool ImplantTypeForManualScrewChannelDefinition { get; set; }
+
+        /// <summary>The parameter's value, or null when it was never set.</summary>
+        public double? GetConstructionParamOrNullIfNotDefined(ConstructionParam param)
+        {
+            double value;
+            return m_ConstructionParams.TryGetValue(param, out value) ? value : (double?)null;
+        }
+
+        /// <summary>The parameter's value; with useDefault false a parameter that was never set is NaN.</summary>
+        public double GetConstructionParam(ConstructionParam param, bool useDefault)
+        {
+            double value;
+            return m_ConstructionParams.TryGetValue(param, out value) ? value : useDefault ? 0.0 : double.NaN;
+        }
+
+        /// <summary>The tooth's centre when it is known (from its model), else null.</summary>
+        public DentalBaseDotNet.Vec3? Center { get; set; }
+
+        /// <summary>The neighbour towards the midline (FDI: the same quadrant one number lower, or the first tooth across the midline).</summary>
+        public Tooth MesialNeighbor => Neighbor(ToothNumber % 10 == 1 ? (ToothNumber / 10 % 2 == 1 ? ToothNumber + 10 : ToothNumber - 10) : ToothNumber - 1);
+
+        /// <summary>The neighbour away from the midline (FDI: the same quadrant one number higher).</summary>
+        public Tooth DistalNeighbor => ToothNumber % 10 >= 8 ? null : Neighbor(ToothNumber + 1);
+
+        private Tooth Neighbor(int number)
+        {
+            return ToothNumber / 10 < 1 || ToothNumber / 10 > 4 || Jaw == null ? null : Jaw.Teeth.FirstOrDefault(t => t.ToothNumber == number && t != this);
+        }
+
+        public List<ToothPart> GetPartsOfTypes(ToothPartTypeCollection types)
+        {
+            return GetAllPartsByType(types);
+        }
+
+        /// <summary>
+        /// The tooth's place along the arches (FDI): 18..11 and 21..28 give 1..16, 48..41 and 31..38
+        /// give 17..32, so neighbours differ by one; primary teeth (51..85) take the place of the
+        /// permanent tooth; other numbers are returned as they are.
+        /// </summary>
+        public static int TOOTH_NUMBER_TO_EXTENDED(int toothNumber)
+        {
+            int quadrant = toothNumber / 10, position = toothNumber % 10;
+            if (quadrant >= 5 && quadrant <= 8)
+                quadrant -= 4;
+            if (quadrant < 1 || quadrant > 4 || position < 1 || position > 8)
+                return toothNumber;
+            switch (quadrant)
+            {
+                case 1: return 9 - position;
+                case 2: return 8 + position;
+                case 4: return 25 - position;
+                default: return 24 + position;
+            }
+        }
+
+        /// <summary>A permanent tooth's FDI number: quadrant 1 to 4, position 1 to 8.</summary>
+        public bool HasValidToothNumber => ToothNumber / 10 >= 1 && ToothNumber / 10 <= 4 && ToothNumber % 10 >= 1 && ToothNumber % 10 <= 8;
+
+        /// <summary>Whether the tooth's implant type carries an abutment (its name says so).</summary>
+        public bool ImplantTypeHasAbutment => ImplantType.ToString().IndexOf("abutment", System.StringComparison.OrdinalIgnoreCase) >= 0;
+
+        /// <summary>The parameter's value; the flag (false in every caller) changes nothing here.</summary>
+        public double GetConstructionParam(ConstructionParam param, bool inherited)
+        {
+            return GetConstructionParam(param);
+        }
+
+        /// <summary>The parameter's value as the enum's member, or the default when it was never set.</summary>
+        public T GetConstructionParamAsEnum<T>(ConstructionParam param, T defaultValue) where T : struct
+        {
+            double value;
+            return m_ConstructionParams.TryGetValue(param, out value) ? (T)System.Enum.ToObject(typeof(T), (int)value) : defaultValue;
+        }
+
+        /// <summary>The first part of the given type, or null.</summary>
+        public ToothPart GetPartByType(ToothPartType type)
+        {
+            return this[type];
         }
     }
 }

@@ -58,16 +58,34 @@ namespace DentalData
             return $"{PartType} ({VertexCount} vertices, {TriangleCount} triangles)";
         }
 
-        private readonly Dictionary<string, object> m_MeshData = new Dictionary<string, object>();
+        /// <summary>The tooth's mesial direction.</summary>
+        public Vec3 AxisMesial { get; set; } = new Vec3(1, 0, 0);
 
-        private DentalBaseDotNet.Vec3? m_AxisOcclusal;
+        /// <summary>The name of the library tooth set a prosthetic tooth was taken from, or null.</summary>
+        public string ToothSetName { get; set; }
 
-        /// <summary>The part's occlusal axis; unless set, the z axis of its placement.</summary>
-        public DentalBaseDotNet.Vec3 AxisOcclusal
+        /// <summary>Whether the user may move and deform the part.</summary>
+        public bool FreeformingAllowed { get; set; } = true;
+
+        public bool? IsLower => IsUpper.HasValue ? !IsUpper : null;
+
+        /// <summary>The jaw of the part's first tooth: upper, lower, or none for a part of tooth 0.</summary>
+        public JawType JawType => IsUpper == true ? JawType.Upper : IsUpper == false ? JawType.Lower : JawType.None;
+
+        /// <summary>As ApplyTransformationToMesh: the jaw has no matrix of its own here.</summary>
+        public unsafe void ApplyTransformationToMeshUsingJawMatrix()
         {
-            get { return m_AxisOcclusal ?? MatrixToWorld.MultDirMatrix(DentalBaseDotNet.Vec3.AxisZ); }
-            set { m_AxisOcclusal = value; }
+            ApplyTransformationToMesh();
         }
+
+        /// <summary>A part whose mesh is in the file; the viewer loads it when it is shown.</summary>
+        public ToothPart(ToothPartType partType, Scene scene, string fileName)
+            : this(partType, scene)
+        {
+            FileName = fileName;
+        }
+
+        public bool FlatShadingOnly { get; set; }
 
         /// <summary>Whether a processor of the type has worked on this part.</summary>
         public bool GetProcessorsUsed(Type processorType)
@@ -80,6 +98,72 @@ namespace DentalData
             int count;
             m_ProcessorsUsed.TryGetValue(processorType, out count);
             m_ProcessorsUsed[processorType] = count + 1;
+        }
+
+        /// <summary>The processors that worked on the part, with how often (for the processor's undo backup).</summary>
+        internal Dictionary<Type, int> ProcessorsUsed => m_ProcessorsUsed;
+
+        /// <summary>The mark in the file name of a scan that still has to be registered.</summary>
+        public const string UnregisteredFileNameMark = "_unregistered";
+
+        /// <summary>Whether the part's file name carries the unregistered mark.</summary>
+        public bool IsUnregisteredFilename(bool ignoreCase)
+        {
+            return FileName != null && FileName.IndexOf(UnregisteredFileNameMark, ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal) >= 0;
+        }
+
+        /// <summary>Moves the mesh's vertices, and the directions and points kept with it, to where the part's matrix puts them, and resets the matrix.</summary>
+        public unsafe void ApplyTransformationToMesh()
+        {
+            DentalBaseDotNet.Matrix4 m = MatrixToWorld;
+            // The part stays where it is in the world, and so does its occlusal axis.
+            m_AxisOcclusal = AxisOcclusal;
+            if (GetMesh() != null)
+                DentalBase.IMesh.Transform(GetMesh(), m);
+            foreach (object value in m_MeshData.Values)
+            {
+                if (value is MeshDirection)
+                    ((MeshDirection)value).Value = m.MultDirMatrix(((MeshDirection)value).Value);
+                else if (value is MeshPoint)
+                    ((MeshPoint)value).Value = m.Mult(((MeshPoint)value).Value);
+            }
+            MatrixToWorld = DentalBaseDotNet.Matrix4.Identity;
+        }
+
+        /// <summary>The search structures over the mesh; the stand-in searches the mesh itself, so there is nothing to build.</summary>
+        public void InitMeshAccelerators()
+        {
+        }
+
+        /// <summary>Colours are the viewer's; nothing is drawn here.</summary>
+        public void SetColorAndOpacityByType()
+        {
+        }
+
+        /// <summary>How often a processor of the type has worked on this part.</summary>
+        public int GetProcessorsUsedCount(Type processorType)
+        {
+            int count;
+            return m_ProcessorsUsed.TryGetValue(processorType, out count) ? count : 0;
+        }
+
+        /// <summary>Raised when the part's mesh was changed.</summary>
+        public event EventHandler<OnToothPartChangedEventArgs> OnToothPartMeshModified;
+
+        public void RaiseOnToothPartMeshModified(OnToothPartChangedEventArgs args)
+        {
+            OnToothPartMeshModified?.Invoke(this, args);
+        }
+
+        private readonly Dictionary<string, object> m_MeshData = new Dictionary<string, object>();
+
+        private DentalBaseDotNet.Vec3? m_AxisOcclusal;
+
+        /// <summary>The part's occlusal axis; unless set, the z axis of its placement.</summary>
+        public DentalBaseDotNet.Vec3 AxisOcclusal
+        {
+            get { return m_AxisOcclusal ?? MatrixToWorld.MultDirMatrix(DentalBaseDotNet.Vec3.AxisZ); }
+            set { m_AxisOcclusal = value; }
         }
 
         // Named values kept with the part's mesh (the host saves them with it); null removes one.
@@ -104,17 +188,6 @@ namespace DentalData
         public double? GetMeshData_Double(string key) => GetMeshData<double>(key);
 
         public void SetMeshData_Double(string key, double? value) => SetMeshData(key, value);
-
-        // Directions and points are kept in the mesh's coordinates, so that they move with the mesh.
-        private sealed class MeshDirection
-        {
-            public DentalBaseDotNet.Vec3 Value;
-        }
-
-        private sealed class MeshPoint
-        {
-            public DentalBaseDotNet.Vec3 Value;
-        }
 
         public DentalBaseDotNet.Vec3? GetMeshData_Direction(string key, bool inWorldCoordinates)
         {
@@ -157,28 +230,67 @@ namespace DentalData
 
         public void SetMeshData_Matrix4(string key, DentalBaseDotNet.Matrix4? value) => SetMeshData(key, value);
 
-        /// <summary>As ApplyTransformationToMesh: the jaw has no matrix of its own here.</summary>
-        public unsafe void ApplyTransformationToMeshUsingJawMatrix()
+        private static int s_LastBackupID;
+
+        private double[] m_BackupVertices;
+
+        /// <summary>The id of the part's stored backup, -1 while none is stored.</summary>
+        public int Backup_FindBackupID()
         {
-            ApplyTransformationToMesh();
+            return BackupID;
         }
 
-        /// <summary>Moves the mesh's vertices, and the directions and points kept with it, to where the part's matrix puts them, and resets the matrix.</summary>
-        public unsafe void ApplyTransformationToMesh()
+        private int BackupID { get; set; } = -1;
+
+        /// <summary>Stores each part's mesh corners as its backup, under one new id for all of them.</summary>
+        public static unsafe void Backup_StoreData_And_Synchronize(List<ToothPart> parts)
         {
-            DentalBaseDotNet.Matrix4 m = MatrixToWorld;
-            // The part stays where it is in the world, and so does its occlusal axis.
-            m_AxisOcclusal = AxisOcclusal;
-            if (GetMesh() != null)
-                DentalBase.IMesh.Transform(GetMesh(), m);
-            foreach (object value in m_MeshData.Values)
+            int id = System.Threading.Interlocked.Increment(ref s_LastBackupID);
+            foreach (ToothPart part in parts)
             {
-                if (value is MeshDirection)
-                    ((MeshDirection)value).Value = m.MultDirMatrix(((MeshDirection)value).Value);
-                else if (value is MeshPoint)
-                    ((MeshPoint)value).Value = m.Mult(((MeshPoint)value).Value);
+                DentalBase.IMesh* mesh = part.GetMesh();
+                part.m_BackupVertices = new double[mesh == null ? 0 : mesh->VertexCount * 3];
+                for (int i = 0; i < part.m_BackupVertices.Length; i++)
+                    part.m_BackupVertices[i] = mesh->Vertices[i];
+                part.BackupID = id;
             }
-            MatrixToWorld = DentalBaseDotNet.Matrix4.Identity;
+        }
+
+        /// <summary>Redraws the part from its data: nothing is drawn here.</summary>
+        public void Refresh(bool mesh, bool colors, bool normals, bool textures, bool now)
+        {
+        }
+
+        /// <summary>Applies the render effect again at the next draw: nothing is drawn here.</summary>
+        public void ReapplyRenderEffectOnNextDraw()
+        {
+        }
+
+        /// <summary>The numbers of the teeth that hold the part, e.g. "11, 12".</summary>
+        public string ToothNumberString => string.Join(", ", Teeth.ConvertAll(t => t.ToothNumberForDisplay));
+
+        /// <summary>Whether the part is shown in the scene's viewer; setting it adds or removes it there.</summary>
+        public override bool IsAddedToViewer
+        {
+            get { return Scene != null && Scene.ViewerObjects.Contains(this); }
+            set
+            {
+                if (value)
+                    Scene?.AddObject(this);
+                else
+                    Scene?.RemoveObject(this);
+            }
+        }
+
+        // Directions and points are kept in the mesh's coordinates, so that they move with the mesh.
+        private sealed class MeshDirection
+        {
+            public DentalBaseDotNet.Vec3 Value;
+        }
+
+        private sealed class MeshPoint
+        {
+            public DentalBaseDotNet.Vec3 Value;
         }
 
         /// <summary>
@@ -225,18 +337,6 @@ namespace DentalData
             m_MeshData.Remove(key);
         }
 
-        public bool? IsLower => IsUpper.HasValue ? !IsUpper : null;
-
-        /// <summary>The jaw of the part's first tooth: upper, lower, or none for a part of tooth 0.</summary>
-        public JawType JawType => IsUpper == true ? JawType.Upper : IsUpper == false ? JawType.Lower : JawType.None;
-
-        /// <summary>A part whose mesh is in the file; the viewer loads it when it is shown.</summary>
-        public ToothPart(ToothPartType partType, Scene scene, string fileName)
-            : this(partType, scene)
-        {
-            FileName = fileName;
-        }
-
         /// <summary>Whether the part is shown in the scene's viewer; setting it adds or removes it there.</summary>
         public bool IsAddedToViewer
         {
@@ -250,49 +350,94 @@ namespace DentalData
             }
         }
 
-        public bool FlatShadingOnly { get; set; }
-
-        /// <summary>The processors that worked on the part, with how often (for the processor's undo backup).</summary>
-        internal Dictionary<Type, int> ProcessorsUsed => m_ProcessorsUsed;
-
-        /// <summary>The mark in the file name of a scan that still has to be registered.</summary>
-        public const string UnregisteredFileNameMark = "_unregistered";
-
-        /// <summary>Whether the part's file name carries the unregistered mark.</summary>
-        public bool IsUnregisteredFilename(bool ignoreCase)
+        /// <summary>Sets how often the processor has been used on this part; 0 clears the mark.</summary>
+        public void SetProcessorsUsedCount(Type processorType, int count)
         {
-            return FileName != null && FileName.IndexOf(UnregisteredFileNameMark, ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal) >= 0;
+            if (count > 0)
+                m_ProcessorsUsed[processorType] = count;
+            else
+                m_ProcessorsUsed.Remove(processorType);
         }
 
-        /// <summary>The search structures over the mesh; the stand-in searches the mesh itself, so there is nothing to build.</summary>
-        public void InitMeshAccelerators()
+        /// <summary>The material the part is made of, as chosen for the tooth; null when none was chosen.</summary>
+        public string Material { get; set; }
+
+        /// <summary>The material's display name; null when none was chosen.</summary>
+        public string MaterialName { get; set; }
+
+        public bool MergedPartSourceToothPartExists(ToothPart source)
+        {
+            return MergedPartSourceToothParts.Contains(source);
+        }
+
+        public void MergedPartSourceToothPartAdd(ToothPart source)
+        {
+            if (!MergedPartSourceToothParts.Contains(source))
+                MergedPartSourceToothParts.Add(source);
+        }
+
+        /// <summary>The teeth of this part that are also in the list.</summary>
+        public List<Tooth> TeethSharedWith(List<Tooth> teeth)
+        {
+            return Teeth.FindAll(teeth.Contains);
+        }
+
+        /// <summary>Whether a processor of the named class has worked on this part (the host knows processors by class name).</summary>
+        public bool GetProcessorsUsed(string processorClassName)
+        {
+            foreach (Type type in m_ProcessorsUsed.Keys)
+                if (type.Name == processorClassName)
+                    return true;
+            return false;
+        }
+
+        /// <summary>When the part was last changed (ms); the host sets it on every change.</summary>
+        public long LastChangedTimeInMs { get; set; }
+
+        private readonly Dictionary<string, long> m_MeshDataInt64 = new Dictionary<string, long>();
+
+        private readonly Dictionary<string, string> m_MeshDataString = new Dictionary<string, string>();
+
+        public long? GetMeshData_Int64(string key)
+        {
+            long value;
+            return m_MeshDataInt64.TryGetValue(key, out value) ? value : (long?)null;
+        }
+
+        public void SetMeshData_Int64(string key, long? value)
+        {
+            if (value.HasValue)
+                m_MeshDataInt64[key] = value.Value;
+            else
+                m_MeshDataInt64.Remove(key);
+        }
+
+        public string GetMeshData_String(string key)
+        {
+            string value;
+            return m_MeshDataString.TryGetValue(key, out value) ? value : null;
+        }
+
+        public void SetMeshData_String(string key, string value)
+        {
+            if (value != null)
+                m_MeshDataString[key] = value;
+            else
+                m_MeshDataString.Remove(key);
+        }
+
+        /// <summary>Set when the part is not to be saved for production.</summary>
+        public bool SaveFileForProductionDisabledForThisPart { get; set; }
+
+        /// <summary>Frees the mesh's additional vertex data (colours, tangents); the stand-in's meshes have none.</summary>
+        public void ClearMeshData()
         {
         }
 
-        /// <summary>Colours are the viewer's; nothing is drawn here.</summary>
-        public void SetColorAndOpacityByType()
+        /// <summary>Makes the placement relative to the frame m (the frame of a parent edit handle): the world placement stays m times the new placement.</summary>
+        public void ApplyTransformationToMeshRelative(DentalBaseDotNet.Matrix4 m)
         {
+            MatrixToWorld = m.Inverse() * MatrixToWorld;
         }
-
-        /// <summary>How often a processor of the type has worked on this part.</summary>
-        public int GetProcessorsUsedCount(Type processorType)
-        {
-            int count;
-            return m_ProcessorsUsed.TryGetValue(processorType, out count) ? count : 0;
-        }
-
-        /// <summary>Raised when the part's mesh was changed.</summary>
-        public event EventHandler<OnToothPartChangedEventArgs> OnToothPartMeshModified;
-
-        public void RaiseOnToothPartMeshModified(OnToothPartChangedEventArgs args)
-        {
-            OnToothPartMeshModified?.Invoke(this, args);
-        }
-
-        /// <summary>The tooth's mesial direction.</summary>
-        public Vec3 AxisMesial { get; set; } = new Vec3(1, 0, 0);
-
-        /// <summary>The name of the library tooth set a prosthetic tooth was taken from, or null.</summary>
-        public string ToothSetName { get; set; }
     }
 }

@@ -70,24 +70,18 @@ namespace DentalData
         /// <summary>The colour is chosen for the restoration's outer shapes: anatomic, pontic and merged parts.</summary>
         public static ToothPartTypeCollection PartsThatAreUsedForColorSelectionTool => Named("Anatomic", "Pontic", "Merged");
 
+        public static implicit operator ToothPartTypeCollection(ToothPartType type)
+        {
+            return new ToothPartTypeCollection(type);
+        }
+
+        public static ToothPartTypeCollection None => new ToothPartTypeCollection();
+
         /// <summary>Every part type.</summary>
         public static ToothPartTypeCollection All => new ToothPartTypeCollection(Enum.GetValues(typeof(ToothPartType)).Cast<ToothPartType>().Distinct());
 
-        /// <summary>The parts an implant library entry brings: abutment support and its static view, screw channel, implant and screw.</summary>
-        public static ToothPartTypeCollection ImplantPartsToLoadFromLibrary => new ToothPartTypeCollection(ToothPartType.AbutmentSupport, ToothPartType.AbutmentStaticView, ToothPartType.ScrewChannel, ToothPartType.Implant, ToothPartType.ImplantScrew);
-
-        /// <summary>The scan bodies and connector markers shown on implants.</summary>
-        public static ToothPartTypeCollection ImplantDecorators => Named("ScanBody", "ImplantConnectorMarker");
-
-        public static ToothPartTypeCollection Unsegmented => Named("Unsegmented");
-
-        public static ToothPartTypeCollection AbutmentParts => Named("Abutment");
-
-        /// <summary>The types of both collections.</summary>
-        public ToothPartTypeCollection(ToothPartTypeCollection first, ToothPartTypeCollection second)
-            : base(first.Concat(second))
-        {
-        }
+        /// <summary>The scans of a whole jaw.</summary>
+        public static ToothPartTypeCollection ScanDataOfJaw => Named("JawScan", "Jaw_Scan", "LowerScan", "UpperScan", "ScanDataOfJaw");
 
         /// <summary>The types that are in both collections.</summary>
         public ToothPartTypeCollection Intersection(ToothPartTypeCollection other)
@@ -135,11 +129,6 @@ namespace DentalData
 
             ToothPartType.Preparation, ToothPartType.MergedPreparation, ToothPartType.AbutmentMount, ToothPartType.Abutment);
 
-        public static implicit operator ToothPartTypeCollection(ToothPartType type)
-        {
-            return new ToothPartTypeCollection(type);
-        }
-
         public ToothPartTypeCollection(ToothPartType type, ToothPartTypeCollection more)
             : base(new[] { type }.Concat(more))
         {
@@ -155,6 +144,9 @@ namespace DentalData
 
         public static ToothPartTypeCollection ScanDataAll => ScanData;
 
+        /// <summary>The scan bodies and connector markers shown on implants.</summary>
+        public static ToothPartTypeCollection ImplantDecorators => Named("ScanBody", "ImplantConnectorMarker");
+
         public static ToothPartTypeCollection AttachedToImplants => Named("Abutment");
 
         public static ToothPartTypeCollection ImportedMarginsOfAllTypes => Named("ImportedMargin");
@@ -167,9 +159,71 @@ namespace DentalData
         /// <summary>The waxups, the reduced ones first.</summary>
         public static ToothPartTypeCollection WaxupsReducedFirst => new ToothPartTypeCollection(Named("Waxup").OrderBy(t => t.ToString().IndexOf("Reduce", StringComparison.OrdinalIgnoreCase) < 0));
 
-        /// <summary>The scans of a whole jaw.</summary>
-        public static ToothPartTypeCollection ScanDataOfJaw => Named("JawScan", "Jaw_Scan", "LowerScan", "UpperScan", "ScanDataOfJaw");
+        public ToothPartTypeCollection(IEnumerable<ToothPartType> types, params ToothPartType[] more)
+            : base(types.Concat(more))
+        {
+        }
 
-        public static ToothPartTypeCollection None => new ToothPartTypeCollection();
+        public static ToothPartTypeCollection Unsegmented => Named("Unsegmented");
+
+        public static ToothPartTypeCollection VirtualPreparationAdaptedToothModelParts => Named("VirtualPreparationAdapted");
+
+        public static ToothPartTypeCollection MergedBridgesOrWaxups => Named("MergedBridge", "MergedWaxup");
+
+        public static ToothPartTypeCollection OrthoParts => Named("Ortho", "Aligner", "AcceptedBase", "AcceptedAlignment");
+
+        /// <summary>The parts of a restoration: crowns, pontics, inlays, onlays, veneers, anatomic and reduced shapes.</summary>
+        public static ToothPartTypeCollection Reconstructions => Named("Crown", "Pontic", "Inlay", "Onlay", "Veneer", "Anatomic", "Reduced");
+
+        /// <summary>The point clouds measured on a model: measuring points and implant axis points.</summary>
+        public static ToothPartTypeCollection MeasuringPoints => new ToothPartTypeCollection(ToothPartType.Magnetpunkte, ToothPartType.ImplantAxis);
+
+        /// <summary>What the model builder made: its results, built models and base structures.</summary>
+        public static ToothPartTypeCollection ModelBuilderResults => Named("ModelBuilderResult", "ModelBuilderModel", "ModelBuilderBase");
+
+        /// <summary>The parts an implant library entry brings: abutment support and its static view, screw channel, implant and screw.</summary>
+        public static ToothPartTypeCollection ImplantPartsToLoadFromLibrary => new ToothPartTypeCollection(ToothPartType.AbutmentSupport, ToothPartType.AbutmentStaticView, ToothPartType.ScrewChannel, ToothPartType.Implant, ToothPartType.ImplantScrew);
+
+        public static ToothPartTypeCollection AbutmentParts => Named("Abutment");
+
+        /// <summary>The types of both collections.</summary>
+        public ToothPartTypeCollection(ToothPartTypeCollection first, ToothPartTypeCollection second)
+            : base(first.Concat(second))
+        {
+        }
+
+        /// <summary>The step that chooses how the DICOM volume is aligned shows the scans it is aligned to.</summary>
+        public static ToothPartTypeCollection VisibleInSelectDICOMAlignmentWorkflowProcessor => Named("Scan");
+
+        /// <summary>The meshes a planning without a CAD project may add to a tooth: the scans.</summary>
+        public static ToothPartTypeCollection LoadableInAddRemoveMeshProcessorForImplantPlanning => Named("Scan");
+
+        /// <summary>The step that changes implant types shows the planning's implants and the scans.</summary>
+        public static ToothPartTypeCollection VisibleInChangeImplantTypeProcessor => new ToothPartTypeCollection(ToothPartType.ImplantForImplantPlanning).Join(Named("Scan"));
+
+        /// <summary>The types of the first set whose name also contains one of the words.</summary>
+        private static ToothPartTypeCollection NamedAlso(ToothPartTypeCollection set, params string[] words)
+        {
+            return new ToothPartTypeCollection(set.Where(t => words.Any(w => t.ToString().IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0)));
+        }
+
+        public static ToothPartTypeCollection MergedPartsExcludingAbutments => MergedParts.Minus(NamedAlso(MergedParts, "Abutment"));
+
+        /// <summary>No part type is saved without merging (see MergedPartsAndPartsThatAreSavedWithoutMerging).</summary>
+        public static ToothPartTypeCollection PartsThatAreSavedWithoutMerging => new ToothPartTypeCollection();
+
+        public static ToothPartTypeCollection Bottoms => Named("Bottom");
+
+        /// <summary>The blanks that parts are milled from.</summary>
+        public static ToothPartTypeCollection ProductionBlankTypes => Named("ProductionBlank");
+
+        /// <summary>The blanks with their supports and decorations.</summary>
+        public static ToothPartTypeCollection ProductionBlankRelatedTypes => Named("ProductionBlank", "ProductionSupport", "ProductionDecoration");
+
+        /// <summary>Merged bridges or waxups that are no substructures and no other appliances.</summary>
+        public static ToothPartTypeCollection MergedBridgesOrWaxupsExcludingSubstructuresAndOtherAppliances => MergedBridgesOrWaxups.Minus(NamedAlso(MergedBridgesOrWaxups, "Substructure", "Appliance"));
+
+        /// <summary>The parts that align a prosthetic production blank.</summary>
+        public static ToothPartTypeCollection ProstheticProductionBlankAlignmentParts => Named("ProductionBlankAlignment");
     }
 }

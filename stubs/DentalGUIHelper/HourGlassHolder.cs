@@ -4,7 +4,7 @@ using System;
 
 namespace DentalGUIHelper
 {
-    public class HourGlassHolder
+    public class HourGlassHolder : IDisposable
     {
         /// <summary>Turns the wait cursor off while it is held (for a dialog).</summary>
         public class TemporaryDisabledLock : IDisposable
@@ -12,6 +12,11 @@ namespace DentalGUIHelper
             public void Dispose()
             {
             }
+        }
+
+        /// <summary>Gives the wait cursor back: there is none here.</summary>
+        public void Dispose()
+        {
         }
     }
 }

@@ -62,21 +62,13 @@ public static unsafe class Module1
 
     public static int ForbiddenPartsLicenseCheckState;
 
-    // Three-state licence checks of single processors under the native module's own names: 0 not
-    // asked yet, 1 being asked (or refused), 2 granted.
-    public static int rkv;
+    // The licence check state of the dynamic occlusions (0 not asked yet, 1 being asked or refused, 2 granted).
+    public static int sny;
 
     /// <summary>What a failed licence check calls (the native module's own name): it reports the missing licence and returns.</summary>
     public static void auog()
     {
         OnDongleCheckFailed();
-    }
-
-    public static int wxy;
-
-    public static bool DongleActivatorCheckSyncT(int moduleId, long flags)
-    {
-        return DongleActivatorCheckSyncT(moduleId, (int)flags);
     }
 
     /// <summary>
@@ -87,6 +79,10 @@ public static unsafe class Module1
     {
         return null;
     }
+
+    // Three-state licence checks of single processors under the native module's own names: 0 not
+    // asked yet, 1 being asked (or refused), 2 granted.
+    public static int rkv;
 
     /// <summary>Switches a symmetry plane's edit object on or off; a null object is ignored.</summary>
     public static void awnp(DentalBase.JawModeling.SymmetryPlaneEditObject* editObject, bool enabled)
@@ -109,5 +105,12 @@ public static unsafe class Module1
     {
         if (editObject != null)
             editObject->OccludedControlsOpacity = opacity;
+    }
+
+    public static int wxy;
+
+    public static bool DongleActivatorCheckSyncT(int moduleId, long flags)
+    {
+        return DongleActivatorCheckSyncT(moduleId, (int)flags);
     }
 }
