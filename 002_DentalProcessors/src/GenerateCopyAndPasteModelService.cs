@@ -1,4 +1,4 @@
-public class GenerateCopyAndPasteModelService : DentalProcessors.IGenerateCopyAndPasteModelService
+public partial class GenerateCopyAndPasteModelService : DentalProcessors.IGenerateCopyAndPasteModelService
 {
     /// <summary>
     /// Has no state to set up.

@@ -20,6 +20,11 @@ namespace DentalProcessors
 			Finalise();
 		}
 
+		private void DestroyNative()
+		{
+			ReleaseNative();
+		}
+
 		public ToothPart Part
 		{
 			get { return _part; }
