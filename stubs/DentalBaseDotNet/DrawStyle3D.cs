@@ -4,5 +4,11 @@ namespace DentalBaseDotNet
     public enum DrawStyle3D
     {
         Normal,
+
+        Solid,
+
+        Wire,
+
+        NotLit,
     }
 }

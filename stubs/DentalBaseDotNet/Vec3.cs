@@ -94,5 +94,29 @@ namespace DentalBaseDotNet
         }
 
         public static Vec3 operator -(Vec3 a) => new Vec3(-a.x, -a.y, -a.z);
+
+        /// <summary>The coordinate 0 (x), 1 (y) or 2 (z).</summary>
+        public double this[int index]
+        {
+            get { return index == 0 ? x : index == 1 ? y : index == 2 ? z : throw new IndexOutOfRangeException(); }
+            set
+            {
+                if (index == 0)
+                    x = value;
+                else if (index == 1)
+                    y = value;
+                else if (index == 2)
+                    z = value;
+                else
+                    throw new IndexOutOfRangeException();
+            }
+        }
+
+        /// <summary>A unit vector at right angles to this one (built from the world axis least parallel to it).</summary>
+        public Vec3 GetOrthogonalVector()
+        {
+            Vec3 axis = Math.Abs(x) <= Math.Abs(y) && Math.Abs(x) <= Math.Abs(z) ? AxisX : Math.Abs(y) <= Math.Abs(z) ? new Vec3(0, 1, 0) : AxisZ;
+            return Cross(axis).GetNormalized();
+        }
     }
 }

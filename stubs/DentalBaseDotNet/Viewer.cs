@@ -32,5 +32,25 @@ namespace DentalBaseDotNet
         {
             return method.DynamicInvoke(args);
         }
+
+        /// <summary>Draws the viewer's objects now: nothing is drawn here.</summary>
+        public void EnforceDrawNow()
+        {
+        }
+
+        /// <summary>A text label at the position (drawn nowhere; it keeps what it shows).</summary>
+        public TextObject AddTextMarker(Vec3 position, string text, double size, System.Drawing.Color color)
+        {
+            return new TextObject(position, text, size, color);
+        }
+
+        /// <summary>How many redraws were asked for (nothing is drawn here).</summary>
+        public int DrawRequests { get; private set; }
+
+        /// <summary>Asks for a redraw once the current work is done.</summary>
+        public void EnforceDrawLater()
+        {
+            DrawRequests++;
+        }
     }
 }

@@ -67,9 +67,6 @@ namespace DentalBaseDotNet
         /// <summary>The viewer that shows the object.</summary>
         public Viewer Viewer { get; set; } = new Viewer();
 
-        /// <summary>Whether the object is shown in the viewer.</summary>
-        public bool IsAddedToViewer { get; set; }
-
         /// <summary>The center of the mesh's bounding box, in world coordinates (through MatrixToWorld).</summary>
         public Vec3 GetCenter()
         {
@@ -237,5 +234,88 @@ namespace DentalBaseDotNet
                 result[i] = MatrixToWorld.Mult(m_Mesh->GetVertex(i));
             return result;
         }
+
+        public string GetMeshData_String(string name)
+        {
+            object value;
+            return m_MeshData.TryGetValue(name, out value) ? value as string : null;
+        }
+
+        private readonly System.Collections.Generic.Dictionary<int, FeatureLabel> m_VertexFeatureLabels = new System.Collections.Generic.Dictionary<int, FeatureLabel>();
+
+        /// <summary>The feature label of the mesh corner; None while it has none.</summary>
+        public FeatureLabel GetVertexFeatureLabel(int index)
+        {
+            FeatureLabel label;
+            return m_VertexFeatureLabels.TryGetValue(index, out label) ? label : FeatureLabel.None;
+        }
+
+        public void SetVertexFeatureLabel(int index, FeatureLabel label)
+        {
+            m_VertexFeatureLabels[index] = label;
+        }
+
+        /// <summary>Whether the object is shown in the viewer (a tooth part answers from its scene).</summary>
+        public virtual bool IsAddedToViewer { get; set; }
+
+        private readonly System.Collections.Generic.Dictionary<int, Vertex> m_Vertices = new System.Collections.Generic.Dictionary<int, Vertex>();
+
+        /// <summary>The vertex of the mesh at the index, with the data the host keeps per vertex.</summary>
+        public Vertex GetVertexAt(int index)
+        {
+            Vertex vertex;
+            if (!m_Vertices.TryGetValue(index, out vertex))
+                m_Vertices[index] = vertex = new Vertex(this, index);
+            return vertex;
+        }
+
+        public DrawStyle3D DrawStyle3D { get; set; }
+
+        /// <summary>Set for helper objects that are not saved with the case.</summary>
+        public bool SerializationDisabled { get; set; }
+
+        public bool Lighting { get; set; } = true;
+
+        /// <summary>The axis-aligned box around the mesh in world coordinates; around the origin of an object without mesh.</summary>
+        public unsafe ABox3 BoundingBox
+        {
+            get
+            {
+                if (m_Mesh == null || m_Mesh->VertexCount == 0)
+                    return new ABox3(Location, Location);
+                Vec3 min = new Vec3(double.MaxValue, double.MaxValue, double.MaxValue), max = -min;
+                for (int i = 0; i < m_Mesh->VertexCount; i++)
+                {
+                    Vec3 v = MatrixToWorld.Mult(m_Mesh->GetVertex(i));
+                    min = new Vec3(Math.Min(min.x, v.x), Math.Min(min.y, v.y), Math.Min(min.z, v.z));
+                    max = new Vec3(Math.Max(max.x, v.x), Math.Max(max.y, v.y), Math.Max(max.z, v.z));
+                }
+                return new ABox3(min, max);
+            }
+        }
+
+        /// <summary>
+        /// Colours the object by its distances to the other object (nothing is drawn here) and
+        /// returns the mean distance of its vertices to the nearest vertex of the other, each at most
+        /// maxDist; NaN when either has no vertices.
+        /// </summary>
+        public static double VisualizeDistancesWithFalseColorsInTexture(ViewerObject visualize, ViewerObject distanceTo, int textureID, double maxDist)
+        {
+            Vec3[] from = visualize.GetVerticesInWorld(), to = distanceTo.GetVerticesInWorld();
+            if (from.Length == 0 || to.Length == 0)
+                return double.NaN;
+            double sum = 0;
+            foreach (Vec3 p in from)
+            {
+                double nearest = maxDist;
+                foreach (Vec3 q in to)
+                    nearest = Math.Min(nearest, p.distanceTo(q));
+                sum += nearest;
+            }
+            return sum / from.Length;
+        }
+
+        /// <summary>After how many milliseconds the viewer takes the object away again; 0 or less: never.</summary>
+        public int NumberOfMillisecondsUntilObjectIsRemovedFromViewer { get; set; }
     }
 }

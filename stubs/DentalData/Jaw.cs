@@ -162,5 +162,17 @@ namespace DentalData
 
         /// <summary>The cut view of the case, or null when none is open.</summary>
         public CutViewController CutViewController { get; set; }
+
+        /// <summary>The DICOM volumes (CT scans) of the case's head; empty when none is loaded.</summary>
+        public List<DicomScan> DicomHeadScans { get; } = new List<DicomScan>();
+
+        /// <summary>The implant positions come from outside (an external planning), not from the user.</summary>
+        public bool ImplantPositionsFromExternalSource { get; set; }
+
+        /// <summary>Takes the tooth out of the case; its parts stay on it.</summary>
+        public void RemoveTooth(Tooth tooth)
+        {
+            Teeth.Remove(tooth);
+        }
     }
 }

@@ -168,5 +168,70 @@ namespace DentalData
             double value;
             return m_ConstructionParams.TryGetValue(param, out value) ? value : (double?)null;
         }
+
+        /// <summary>The tooth's centre when it is known (from its model), else null.</summary>
+        public DentalBaseDotNet.Vec3? Center { get; set; }
+
+        /// <summary>The neighbour towards the midline (FDI: the same quadrant one number lower, or the first tooth across the midline).</summary>
+        public Tooth MesialNeighbor => NeighborByNumber(ToothNumber % 10 == 1 ? (ToothNumber / 10 % 2 == 1 ? ToothNumber + 10 : ToothNumber - 10) : ToothNumber - 1);
+
+        /// <summary>The neighbour away from the midline (FDI: the same quadrant one number higher).</summary>
+        public Tooth DistalNeighbor => ToothNumber % 10 >= 8 ? null : NeighborByNumber(ToothNumber + 1);
+
+        private Tooth NeighborByNumber(int number)
+        {
+            return ToothNumber / 10 < 1 || ToothNumber / 10 > 4 || Jaw == null ? null : Jaw.Teeth.FirstOrDefault(t => t.ToothNumber == number && t != this);
+        }
+
+        public List<ToothPart> GetPartsOfTypes(ToothPartTypeCollection types)
+        {
+            return GetAllPartsByType(types);
+        }
+
+        /// <summary>
+        /// The tooth's place along the arches (FDI): 18..11 and 21..28 give 1..16, 48..41 and 31..38
+        /// give 17..32, so neighbours differ by one; primary teeth (51..85) take the place of the
+        /// permanent tooth; other numbers are returned as they are.
+        /// </summary>
+        public static int TOOTH_NUMBER_TO_EXTENDED(int toothNumber)
+        {
+            int quadrant = toothNumber / 10, position = toothNumber % 10;
+            if (quadrant >= 5 && quadrant <= 8)
+                quadrant -= 4;
+            if (quadrant < 1 || quadrant > 4 || position < 1 || position > 8)
+                return toothNumber;
+            switch (quadrant)
+            {
+                case 1: return 9 - position;
+                case 2: return 8 + position;
+                case 4: return 25 - position;
+                default: return 24 + position;
+            }
+        }
+
+        /// <summary>A permanent tooth's FDI number: quadrant 1 to 4, position 1 to 8.</summary>
+        public bool HasValidToothNumber => ToothNumber / 10 >= 1 && ToothNumber / 10 <= 4 && ToothNumber % 10 >= 1 && ToothNumber % 10 <= 8;
+
+        /// <summary>Whether the tooth's implant type carries an abutment (its name says so).</summary>
+        public bool ImplantTypeHasAbutment => ImplantType.ToString().IndexOf("abutment", System.StringComparison.OrdinalIgnoreCase) >= 0;
+
+        /// <summary>The parameter's value; the flag (false in every caller) changes nothing here.</summary>
+        public double GetConstructionParam(ConstructionParam param, bool inherited)
+        {
+            return GetConstructionParam(param);
+        }
+
+        /// <summary>The parameter's value as the enum's member, or the default when it was never set.</summary>
+        public T GetConstructionParamAsEnum<T>(ConstructionParam param, T defaultValue) where T : struct
+        {
+            double value;
+            return m_ConstructionParams.TryGetValue(param, out value) ? (T)System.Enum.ToObject(typeof(T), (int)value) : defaultValue;
+        }
+
+        /// <summary>The first part of the given type, or null.</summary>
+        public ToothPart GetPartByType(ToothPartType type)
+        {
+            return this[type];
+        }
     }
 }

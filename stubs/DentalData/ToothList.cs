@@ -19,5 +19,12 @@ namespace DentalData
                 numbers = numbers.OrderBy(n => n);
             return string.Join(", ", numbers);
         }
+
+        public static string ToothNumbersCommaseparated(IEnumerable<Tooth> teeth, bool distinct, bool sorted)
+        {
+            var list = new ToothList();
+            list.AddRange(teeth);
+            return ToothNumbersCommaseparated(list, distinct, sorted);
+        }
     }
 }

@@ -11,6 +11,7 @@ namespace DentalData
         {
             m_Reference = new WeakReference<T>(target);
         }
+    
 
         /// <summary>The object, or null once it was collected.</summary>
         public T Target
@@ -21,5 +22,10 @@ namespace DentalData
                 return m_Reference.TryGetTarget(out target) ? target : null;
             }
         }
-    }
+
+        public static explicit operator T(WeakReferenceT<T> reference)
+        {
+            return reference?.Target;
+        }
+}
 }

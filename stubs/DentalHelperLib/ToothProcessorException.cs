@@ -27,5 +27,29 @@ namespace DentalHelperLib
             Reasons.Add(reason);
             Error = true;
         }
+
+        /// <summary>The teeth the errors were added for, in order (each once).</summary>
+        public List<DentalData.Tooth> Teeth { get; } = new List<DentalData.Tooth>();
+
+        /// <summary>The exceptions added with their keys, in order.</summary>
+        public List<KeyValuePair<string, Exception>> ErrorExceptions { get; } = new List<KeyValuePair<string, Exception>>();
+
+        public void AddError(string reason, DentalData.Tooth t)
+        {
+            AddError(reason);
+            if (t != null && !Teeth.Contains(t))
+                Teeth.Add(t);
+        }
+
+        public void AddErrorException(string key, Exception exception)
+        {
+            ErrorExceptions.Add(new KeyValuePair<string, Exception>(key, exception));
+            Error = true;
+        }
+
+        /// <summary>Releases what the exception holds; the base holds nothing.</summary>
+        public virtual void Dispose()
+        {
+        }
     }
 }
