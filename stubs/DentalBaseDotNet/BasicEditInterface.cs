@@ -16,5 +16,13 @@ namespace DentalBaseDotNet
         {
             m_Object3D = object3D;
         }
+
+        /// <summary>Raised when the user finished an edit with the object's controls.</summary>
+        public event EditActionEventHandler EditActionFinishedEvent;
+
+        protected void raise_EditActionFinishedEvent(BasicEditInterface sender)
+        {
+            EditActionFinishedEvent?.Invoke(sender);
+        }
     }
 }

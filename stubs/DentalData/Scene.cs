@@ -27,9 +27,81 @@ namespace DentalData
             ViewerObjects.Remove(obj);
         }
 
+        /// <summary>Removes the object, and disposes it when asked to.</summary>
+        public void RemoveObject(ViewerObject obj, bool dispose)
+        {
+            RemoveObject(obj);
+            if (dispose)
+                obj.Dispose();
+        }
+
+        /// <summary>The viewer that shows the scene.</summary>
+        public Viewer Viewer { get; } = new Viewer();
+
+        public Viewer getViewerNative()
+        {
+            return Viewer;
+        }
+
+        /// <summary>The objects under the mouse cursor, nearest first.</summary>
+        public List<ObjectUnderCursor> ObjectsUnderCursor { get; } = new List<ObjectUnderCursor>();
+
+        /// <summary>From world to screen coordinates.</summary>
+        public Matrix4 ScreenMatrix { get; set; } = Matrix4.Identity;
+
+        /// <summary>The mouse position on the screen.</summary>
+        public System.Drawing.Point MousePosition { get; private set; }
+
+        public void SetMousePositionDirectlyByRenderer(System.Drawing.Point position)
+        {
+            MousePosition = position;
+        }
+
+        public event System.Windows.Forms.MouseEventHandler MouseUp;
+
+        public event System.Windows.Forms.KeyEventHandler OnViewerKeyDown;
+
         /// <summary>The views the user saved; the stand-in has none to move.</summary>
         public void CustomViewsTransformByMatrix(Matrix4 m)
         {
+        }
+
+        /// <summary>Draws the scene now: nothing is drawn here.</summary>
+        public void EnforceDrawNow()
+        {
+        }
+
+        /// <summary>A sphere marker (an octahedron of the radius about the center), added to the scene.</summary>
+        public unsafe ViewerObject AddSphereMarker(Vec3 center, double radius, System.Drawing.Color color, bool highlighted = false)
+        {
+            var marker = new ViewerObject { ColorDiffuse = color };
+            DentalBase.IMesh* mesh = DentalBase.IMesh.Create(6, 8);
+            Vec3[] corners = { Vec3.AxisX, -Vec3.AxisX, Vec3.AxisY, -Vec3.AxisY, Vec3.AxisZ, -Vec3.AxisZ };
+            for (int i = 0; i < 6; i++)
+                mesh->SetVertex(i, corners[i] * radius);
+            int[] triangles = { 0, 2, 4, 2, 1, 4, 1, 3, 4, 3, 0, 4, 2, 0, 5, 1, 2, 5, 3, 1, 5, 0, 3, 5 };
+            for (int i = 0; i < triangles.Length; i++)
+                mesh->Triangles[i] = triangles[i];
+            marker.SetMesh(mesh);
+            marker.MatrixToWorld = Matrix4.Translation(center);
+            AddObject(marker);
+            return marker;
+        }
+
+        /// <summary>An arrow marker from one point to the other, added to the scene.</summary>
+        public ArrowObject AddArrowMarker(Vec3 from, Vec3 to, System.Drawing.Color color)
+        {
+            var arrow = new ArrowObject(from, to) { ColorDiffuse = color };
+            AddObject(arrow);
+            return arrow;
+        }
+
+        /// <summary>Set when the freeforming is to ignore the viewer's events until the mouse is released.</summary>
+        public bool FreeformIgnoreEventsUntilNextMouseUp { get; set; }
+
+        public void FreeformSetIgnoreEventsUntilNextMouseUp()
+        {
+            FreeformIgnoreEventsUntilNextMouseUp = true;
         }
     }
 }

@@ -422,6 +422,38 @@ namespace DentalHelperLib
             return false;
         }
 
+        /// <summary>Sets the construction parameter on each of the teeth.</summary>
+        public void SetCommonParameterForTeeth(List<Tooth> teeth, ConstructionParam param, double value)
+        {
+            foreach (Tooth t in teeth)
+                t.SetConstructionParam(param, value);
+        }
+
+        /// <summary>What the host does when the step is accepted: the parts to modify are marked as worked on by this processor.</summary>
+        public virtual void MarkProcessorUsed()
+        {
+            foreach (ToothPart part in GetAllPartsToModify(false))
+                part.SetProcessorsUsed(GetType());
+        }
+
+        /// <summary>Whether other components (in the background) may add parts while this step runs.</summary>
+        public bool AddingPartsByOtherBackgroundComponentsIsAllowed = true;
+
+        /// <summary>The wizard offers the step only at high priority or when exactly one tooth is applicable.</summary>
+        public bool ShowOnlyIfHighPriorityOrExactlyOneToothIsApplicable;
+
+        /// <summary>The tooth's parts of the input types (the flag asks the host to report when there are none).</summary>
+        public List<ToothPart> GetAllPartsForInput(Tooth t, bool showErrorMessageWhenFails)
+        {
+            return t.GetAllPartsByType(GetInputParts());
+        }
+
+        /// <summary>Whether the step applies to where the user started it; null leaves it to the applicable teeth.</summary>
+        public virtual bool? IsAdvancedApplicableForCurrentStartLocationInfo(List<Tooth> tryTeeth)
+        {
+            return null;
+        }
+
         public void SetCommonParameterForApplicableTeeth(ConstructionParam param, double value)
         {
             foreach (Tooth t in ApplicableTeeth)

@@ -1,6 +1,5 @@
 using DentalBaseDotNet;
-using DentalBaseDotNet.Collections;
-using DentalData.ImplantPlanning;
+using static DentalData.ImplantPlanning;
 using System.Collections.Generic;
 
 namespace DentalProcessors

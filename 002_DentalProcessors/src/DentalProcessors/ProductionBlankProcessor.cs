@@ -964,7 +964,7 @@ namespace DentalProcessors
 				g_MaterialBlockLibraryLoadingInBackground_PreambleThreadDone != true &&
 				g_MaterialBlockLibraryLoadingInBackgroundPreambleThread.IsAlive)
 			{
-				using (new DentalBaseDotNet.HourGlassHolder())
+				using (new DentalGUIHelper.HourGlassHolder())
 				{
 					// Polls every 100 ms under an hourglass. If this runs on the dispatcher
 					// thread, the queued main-thread step cannot run while it polls, so it is run
@@ -1187,7 +1187,7 @@ namespace DentalProcessors
 		/// </summary>
 		private static void MaterialBlockLibraryLoadingInBackground_Preamble_MustRunOnMainThread()
 		{
-			using (new DentalBaseDotNet.HourGlassHolder())
+			using (new DentalGUIHelper.HourGlassHolder())
 			{
 				_ = DentalNesting.MaterialBlockLibraryEntry.tempNesting;
 			}
@@ -1205,7 +1205,7 @@ namespace DentalProcessors
 			{
 				for (int a = 0; a < _inputPartInfoBackup.Count; a++)
 				{
-					Tuple<DentalBaseDotNet.WeakReferenceT<ToothPart>, int, Nullable<int>> backup = _inputPartInfoBackup[a];
+					Tuple<DentalData.WeakReferenceT<ToothPart>, int, Nullable<int>> backup = _inputPartInfoBackup[a];
 					WeakReferenceT<DentalData.ToothPart> part = backup.Item1;
 					if (part != null)
 					{

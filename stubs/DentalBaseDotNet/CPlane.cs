@@ -1,0 +1,39 @@
+// Stand-in for the CAD host's plane (DentalBaseDotNet.CPlane): a normal through a point; not the host's code.
+namespace DentalBaseDotNet
+{
+    public struct CPlane
+    {
+        public CPlane(Vec3 normal, Vec3 point)
+        {
+            Normal = normal.GetNormalized();
+            Point = point;
+        }
+
+        public Vec3 Normal { get; }
+
+        public Vec3 Point { get; }
+
+        /// <summary>The vector without its part along the normal.</summary>
+        public Vec3 projectVector(Vec3 v)
+        {
+            return v - Normal * v.Dot(Normal);
+        }
+
+        /// <summary>The foot of the point on the plane.</summary>
+        public Vec3 projectPoint(Vec3 p)
+        {
+            return p - Normal * (p - Point).Dot(Normal);
+        }
+
+        /// <summary>A plane that is not set: normal and point are NaN.</summary>
+        public static CPlane NaN => new CPlane(Vec3.NaN, Vec3.NaN);
+
+        /// <summary>Set and with a normal that is not zero.</summary>
+        public bool isValid()
+        {
+            return !Normal.isNaN_Or_Infinity && !Point.isNaN_Or_Infinity && !Normal.isZeroVector;
+        }
+
+        public bool IsValid => isValid();
+    }
+}
