@@ -44,5 +44,49 @@ namespace DentalBaseDotNet
             get => Densities[(k * SizeY + j) * SizeX + i];
             set => Densities[(k * SizeY + j) * SizeX + i] = value;
         }
+
+        /// <summary>
+        /// The density references of a volume. The sources name the same reference in several
+        /// spellings: those are aliases of one value.
+        /// </summary>
+        public enum density_t
+        {
+            TISSUE, denstTissue = TISSUE, softTissue = TISSUE,
+            BONE, Bone = BONE, bone = BONE, denstBone = BONE,
+            ENAMEL, denstTooth = ENAMEL,
+            THRESHOLD, denstThreshold = THRESHOLD,
+            air,
+            Hu_low,
+            Hu_mid,
+            HighDensity,
+            DENS_SINUS_CORTICAL_TUBERCLE_DELIM,
+            DENSITY_REF_HSV_MAX,
+        }
+
+        private readonly System.Collections.Generic.Dictionary<density_t, float> m_DensityReferences = new System.Collections.Generic.Dictionary<density_t, float>();
+
+        /// <summary>The density reference (HU), or null when it is not set.</summary>
+        public float? GetDensityReferenceValue(density_t type)
+        {
+            float value;
+            return m_DensityReferences.TryGetValue(type, out value) ? value : (float?)null;
+        }
+
+        /// <summary>Sets the density reference; null unsets it.</summary>
+        public void SetDensityReferenceValue(density_t type, float? value)
+        {
+            if (value.HasValue)
+                m_DensityReferences[type] = value.Value;
+            else
+                m_DensityReferences.Remove(type);
+        }
+
+        /// <summary>How often the volume's parameters were reported changed (the viewer redraws then; nothing is drawn here).</summary>
+        public int ParametersChangedCount { get; private set; }
+
+        public void NotifyParametersChanged()
+        {
+            ParametersChangedCount++;
+        }
     }
 }

@@ -15,5 +15,11 @@ namespace DentalConfig
 
         /// <summary>The icons by name.</summary>
         public static IconTable Icon { get; } = new IconTable();
+
+        /// <summary>An XML serializer for the type.</summary>
+        public static System.Xml.Serialization.XmlSerializer GetXmlSerializer(System.Type type)
+        {
+            return new System.Xml.Serialization.XmlSerializer(type);
+        }
 }
 }

@@ -22,5 +22,11 @@ namespace DentalConfig
             Console.WriteLine(caption + ": " + messageBoxText);
             return button == MessageBoxButton.YesNo || button == MessageBoxButton.YesNoCancel ? MessageBoxResult.Yes : MessageBoxResult.OK;
         }
+
+        /// <summary>The question with an icon: printed, answered as the three-argument form answers.</summary>
+        public static MessageBoxResult Show(string messageBoxText, string caption, MessageBoxButton button, MessageBoxImage icon)
+        {
+            return Show(messageBoxText, caption, button);
+        }
     }
 }

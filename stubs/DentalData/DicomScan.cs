@@ -32,5 +32,16 @@ namespace DentalData
 
         /// <summary>Shown in the fast preview quality (while values change).</summary>
         public bool PreviewMode { get; set; }
+
+        public int GetProcessorUseCount(Type processorType)
+        {
+            int count;
+            return m_ProcessorsUsed.TryGetValue(processorType, out count) ? count : 0;
+        }
+
+        public void SetProcessorUseCount(Type processorType, int count)
+        {
+            m_ProcessorsUsed[processorType] = count;
+        }
     }
 }

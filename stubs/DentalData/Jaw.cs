@@ -174,5 +174,8 @@ namespace DentalData
         {
             Teeth.Remove(tooth);
         }
+
+        /// <summary>The settings of the case's DICOM data.</summary>
+        public DicomDataSettings DicomDataSettings { get; set; } = new DicomDataSettings();
     }
 }

@@ -225,5 +225,11 @@ namespace DentalData
 
         /// <summary>The parts that align a prosthetic production blank.</summary>
         public static ToothPartTypeCollection ProstheticProductionBlankAlignmentParts => Named("ProductionBlankAlignment");
+
+        /// <summary>The density reference step shows the scans and the planning's implants.</summary>
+        public static ToothPartTypeCollection VisibleInBoneDensityReferenceDefinitionProcessor => new ToothPartTypeCollection(ToothPartType.ImplantForImplantPlanning).Join(Named("Scan"));
+
+        /// <summary>In the density reference step the mouse picks nothing of the teeth (it measures in the volume).</summary>
+        public static ToothPartTypeCollection MouseColliderInBoneDensityReferenceDefinitionProcessor => new ToothPartTypeCollection();
     }
 }

@@ -97,5 +97,8 @@ namespace DentalHelperLib
         public static void EnforceDrawSoonAll()
         {
         }
+
+        /// <summary>The XML file of the recently used density references, in the user's application data.</summary>
+        public static string DensityReferencesRecentFileNameUNC { get; set; } = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "DentalCAD", "DensityReferencesRecent.xml");
     }
 }

@@ -78,5 +78,15 @@ namespace DentalHelperLib
             foreach (ToothPart part in jaw.AllParts)
                 part.Visible = visibleParts == null || visibleParts.Contains(part.PartType);
         }
+
+        /// <summary>Whether the DICOM data is an input of the step; null when the step does not say.</summary>
+        public virtual bool? DicomDataIsInputPart => null;
+
+        protected virtual ToothPartTypeCollection DefaultToothPartMouseColliders => ToothPartTypeCollection.All;
+
+        protected virtual ViewerObjectMouseColliders DefaultViewerObjectMouseColliders => ViewerObjectMouseColliders.None;
+
+        /// <summary>The DICOM visualization modes the step disables (a bit mask; DicomVisualizationRestrictions).</summary>
+        protected virtual int DisabledDicomVisualizationTypes => DicomVisualizationRestrictions.NoRestrictions;
     }
 }

@@ -20,5 +20,8 @@ namespace DentalHelperLib
         {
             return null;
         }
+
+        /// <summary>The view's copy of the case's DICOM volume, or null when the view shows none.</summary>
+        public DicomScan DicomObject { get; set; }
     }
 }

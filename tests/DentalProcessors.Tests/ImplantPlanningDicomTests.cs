@@ -86,5 +86,83 @@ namespace DentalProcessors.Tests
                 ImplantPlanningHelper.ImplantTypesToBeSet = null;
             }
         }
+
+        [Fact]
+        public void P20_BoneDensityReferencesAreSetSavedForNextTimeAndUndone()
+        {
+            var (exit, output) = Start.Run("BoneDensityReferenceDefinitionProcessor", PlanningCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 11 is not activated", output);
+
+            Jaw jaw = LoadPlanningCase();
+            string recent = Path.Combine(Start.NewTempDir(), "DensityReferencesRecent.xml");
+            ImplantPlanningHelper.DensityReferencesRecentFileNameUNC = recent;
+            BoneDensityReferenceDefinitionProcessor.m_loadedDensityReferences = null;
+            using (var processor = new BoneDensityReferenceDefinitionProcessor())
+            {
+                int priority = 5;
+                processor.ApplicableTeeth = processor.GetApplicableTeeth(jaw.Teeth, ref priority);
+                Assert.Equal(5, priority);
+                processor.PrepareAction();
+                processor.TissueReferenceValue = 40;
+                processor.BoneReferenceValue = 650;
+                processor.ThresholdReferenceValue = 300;
+                processor.FinalizeAction();
+                // Written to the volume and the case's settings, and saved for the next case.
+                Assert.Equal(650f, jaw.DicomHeadScans[0].GetDensityReferenceValue(DentalBaseDotNet.VoxelationObject.density_t.BONE));
+                Assert.Equal(650f, jaw.DicomDataSettings.ReferenceForBone);
+                Assert.True(processor.SavedReferencesToFile);
+                Assert.Contains("650", File.ReadAllText(recent));
+                // One reference (the tooth's) is still missing: the step is offered again, at priority 0.
+                priority = 5;
+                Assert.NotEmpty(processor.GetApplicableTeeth(jaw.Teeth, ref priority));
+                Assert.Equal(0, priority);
+
+                processor.UndoAction();
+                Assert.Null(jaw.DicomDataSettings.ReferenceForBone);
+                Assert.Null(processor.BoneReferenceValue);
+            }
+
+            // The automatic step takes the saved references and the default for the missing one.
+            BoneDensityReferenceDefinitionProcessor.m_loadedDensityReferences = null;
+            jaw = LoadPlanningCase();
+            using (var automatic = new BoneDensityReferenceDefinitionProcessorAutomatic())
+            {
+                automatic.ApplicableTeeth = jaw.Teeth.Where(t => t.ToothNumber != 0).ToList();
+                automatic.FinalizeAction();
+                Assert.Equal(650f, automatic.BoneReferenceValue);
+                Assert.Equal(2000f, automatic.ToothReferenceValue);
+            }
+        }
+
+        [Fact]
+        public void P20_DensityReferencesOutOfOrderAreFlagged()
+        {
+            Jaw jaw = LoadPlanningCase();
+            using (var processor = new BoneDensityReferenceDefinitionProcessor())
+            {
+                processor.ApplicableTeeth = jaw.Teeth.Where(t => t.ToothNumber != 0).ToList();
+                Assert.Equal(0, processor.CheckReferences());
+                processor.TissueReferenceValue = 500;
+                processor.BoneReferenceValue = 300;
+                Assert.Equal(8, processor.CheckReferences());
+                processor.ToothReferenceValue = 200;
+                Assert.Equal(8 + 16 + 32, processor.CheckReferences());
+                // Equal values are in order.
+                processor.BoneReferenceValue = 500;
+                processor.ToothReferenceValue = 500;
+                Assert.Equal(0, processor.CheckReferences());
+            }
+        }
+
+        [Fact]
+        public void P20_DensityThresholdStepStopsAtItsLicence()
+        {
+            var (exit, output) = Start.Run("DensityThresholdDefinitionProcessor", PlanningCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 11 is not activated", output);
+            int priority = 0;
+            Assert.Empty(new DensityThresholdDefinitionProcessor().GetApplicableTeeth(LoadPlanningCase().Teeth, ref priority));
+        }
     }
 }

@@ -18,10 +18,8 @@ using DentalBaseDotNet;
 using static DentalBaseDotNet.VoxelationObject;
 using DentalConfig;
 using DentalConfig.Utils;
-using DentalConfig.WindowsApi;
 using DentalData;
 using static DentalData.ImplantPlanning;
-using DentalData.Log;
 using DentalHelperLib;
 using ImplantPlanningInfoFile;
 
@@ -59,6 +57,15 @@ namespace DentalProcessors
         /// the start of each run.
         /// </summary>
         private bool _savedReferencesToFile;
+
+        /// <summary>
+        /// Bit flags returned by CheckReferences. Each check sets its own bit, so several can be
+        /// combined, e.g. 8 + 32 = 40 means bone below tissue and tooth below bone.
+        /// </summary>
+        private const int CHECK_NONE = 0;
+        private const int CHECK_BONE_LOWER_THAN_TISSUE = 8;
+        private const int CHECK_TOOTH_LOWER_THAN_TISSUE = 16;
+        private const int CHECK_TOOTH_LOWER_THAN_BONE = 32;
 
         public BoneDensityReferenceDefinitionProcessor()
         {

@@ -13,6 +13,21 @@ namespace DentalData
 
             /// <summary>Changing a safety distance shows the safety distance objects.</summary>
             public bool ShowSafetyDistancesWhenChangingDistanceValue { get; set; } = true;
+
+            /// <summary>The density reference step always asks the user (no automatic step).</summary>
+            public bool AlwaysPromptForDensityReferenceDefinition { get; set; }
+
+            /// <summary>The recently used density references are suggested (and saved after the step).</summary>
+            public bool LoadRecentlyUsedDensityValuesAsSuggestedValues { get; set; } = true;
+
+            /// <summary>The suggested density references (HU) when none was used recently.</summary>
+            public double DefaultSuggestionDensityTissue { get; set; } = 50;
+
+            public double DefaultSuggestionDensityBone { get; set; } = 700;
+
+            public double DefaultSuggestionDensityEnamel { get; set; } = 2000;
+
+            public double DefaultSuggestionDensityThreshold { get; set; } = 300;
         }
     }
 }
