@@ -195,6 +195,9 @@ namespace DentalData
             public static double TotalProsthesisToothIntersectionIndicatorFalseColorMinValue { get; set; } = 0.0;
 
             public static double TotalProsthesisToothIntersectionIndicatorFalseColorMaxValue { get; set; } = 1.0;
+
+            /// <summary>The bone density reference step is not offered first.</summary>
+            public static bool SkipBoneDensityReferenceDefinitionProcessor { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>
