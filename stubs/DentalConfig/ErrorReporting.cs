@@ -16,5 +16,11 @@ namespace DentalConfig
         {
             Console.Error.WriteLine((silent ? "Reported (silent): " : "Reported: ") + exception);
         }
+
+        /// <summary>Notes an event of the session (what the host sends with a report); written to the trace.</summary>
+        public static void AddSessionEvent(string text)
+        {
+            System.Diagnostics.Trace.WriteLine("Session event: " + text);
+        }
     }
 }

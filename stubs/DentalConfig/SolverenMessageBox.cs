@@ -22,5 +22,11 @@ namespace DentalConfig
             Console.WriteLine(caption + ": " + messageBoxText);
             return button == MessageBoxButton.YesNo || button == MessageBoxButton.YesNoCancel ? MessageBoxResult.Yes : MessageBoxResult.OK;
         }
+
+        /// <summary>Prints the question and returns the default answer of its buttons, as the form without an image.</summary>
+        public static MessageBoxResult Show(string messageBoxText, string caption, MessageBoxButton button, MessageBoxImage icon)
+        {
+            return Show(messageBoxText, caption, button);
+        }
     }
 }

@@ -68,5 +68,8 @@ namespace DentalData
         public static ReconstructionTypeCollection Reduced => Named("Reduced");
 
         public static ReconstructionTypeCollection ReducedAndOffsetSurfaces => Named("Reduced", "Offset");
+
+        /// <summary>The full-contour reconstructions, with the inlays, veneers, overlay crowns and press-fit ones that switch to reduced.</summary>
+        public static ReconstructionTypeCollection Anatomic => Named("Anatomic").Join(new ReconstructionTypeCollection(ReconstructionType.Inlay, ReconstructionType.Veneer, ReconstructionType.OverlayCrown, ReconstructionType.Pressfit));
     }
 }

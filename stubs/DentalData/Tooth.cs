@@ -233,5 +233,8 @@ namespace DentalData
         {
             return this[type];
         }
+
+        /// <summary>The reconstruction type the tooth had before a switch, kept from the first switch on; null when never switched.</summary>
+        public ReconstructionType? RemovedReconstructionType { get; set; }
     }
 }

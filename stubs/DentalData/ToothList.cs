@@ -26,5 +26,11 @@ namespace DentalData
             list.AddRange(teeth);
             return ToothNumbersCommaseparated(list, distinct, sorted);
         }
+
+        /// <summary>The teeth's numbers as shown to the user, separated by commas; sorted orders them.</summary>
+        public static string ToothNumbersForDisplay(IEnumerable<Tooth> teeth, bool sorted)
+        {
+            return ToothNumbersCommaseparated(teeth, false, sorted);
+        }
     }
 }
