@@ -261,5 +261,8 @@ namespace DentalData
 
         /// <summary>The insertion axis of a hybrid (thimble) crown's bottom; NaN until defined.</summary>
         public DentalBaseDotNet.Vec3 AxisHybridCrownBottom { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>The reconstruction type the tooth had before a switch, kept from the first switch on; null when never switched.</summary>
+        public ReconstructionType? RemovedReconstructionType { get; set; }
     }
 }
