@@ -165,6 +165,11 @@ namespace ProcessorHost
                 foreach (ToothPart p in registration.CurrentFromParts)
                     output.WriteLine($"  {p.PartType}: {(p.IsUnregistered == true ? "unregistered" : "registered")}, file {Path.GetFileName(p.FileName)}");
             }
+            else if (processor is MultiDieRegistrationProcessor multiDie && multiDie.ExtraMultiDieScan != null)
+            {
+                // The registration control places the multi-die scan onto the jaw scan.
+                output.WriteLine($"Multi-die scan to register: {Path.GetFileName(multiDie.ExtraMultiDieScan.FileName)}, dies of teeth {string.Join(" ", multiDie.ExtraMultiDieScanTeethBeforeProcessor.Select(t => t.ToothNumber))}.");
+            }
             else if (processor is ProductionBlankProcessor blanks)
             {
                 // The processor's control places one production blank around each production unit.

@@ -205,5 +205,8 @@ namespace DentalBaseDotNet
             }
             return true;
         }
+
+        /// <summary>Whether the matrix is exactly the identity.</summary>
+        public bool isIdentity => Values.SequenceEqual(IdentityValues());
     }
 }

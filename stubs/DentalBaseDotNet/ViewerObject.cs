@@ -343,5 +343,55 @@ namespace DentalBaseDotNet
         public event OnVisibilityChangedEvent OnVisibilityChanged;
 
         public event OnMouseInOutEvent OnMouseInOut;
+
+        private AdditionalVertexDataFlags m_BackupAdditionalVertexDataFlags;
+
+        /// <summary>The kinds of per-vertex data the object's last backup holds.</summary>
+        public AdditionalVertexDataFlags Backup_GetAdditionalVertexDataFlags() => m_BackupAdditionalVertexDataFlags;
+
+        /// <summary>Backs up the objects' per-vertex data of the given kinds under the id (the kinds are what is kept here).</summary>
+        public static void Backup_StoreData_And_Synchronize(System.Collections.Generic.List<ViewerObject> objects, ulong id, AdditionalVertexDataFlags flags)
+        {
+            foreach (ViewerObject o in objects)
+                o.m_BackupAdditionalVertexDataFlags = flags;
+        }
+
+        // The mesh's deformation weights, one a vertex; null while all are 1.
+        private double[] m_DeformationWeights;
+
+        /// <summary>A copy of the deformation weights, one a vertex (1 where none was set).</summary>
+        public double[] GetDeformationWeights()
+        {
+            double[] weights = new double[VertexCount];
+            for (int i = 0; i < weights.Length; i++)
+                weights[i] = m_DeformationWeights != null && i < m_DeformationWeights.Length ? m_DeformationWeights[i] : 1.0;
+            return weights;
+        }
+
+        public void SetDeformationWeights(double[] weights)
+        {
+            m_DeformationWeights = (double[])weights.Clone();
+        }
+
+        /// <summary>Whether every vertex has the given deformation weight.</summary>
+        public bool IsCommonDeformationWeight(double weight)
+        {
+            return System.Array.TrueForAll(GetDeformationWeights(), w => w == weight);
+        }
+
+        /// <summary>Stores numbers (e.g. one a vertex) with the object's mesh data; null removes them.</summary>
+        public void SetMeshData_DoubleArray(string name, double[] values)
+        {
+            if (values == null)
+                m_MeshData.Remove(name);
+            else
+                m_MeshData[name] = values.Clone();
+        }
+
+        public double[] GetMeshData_DoubleArray(string name)
+        {
+            object value;
+            return m_MeshData.TryGetValue(name, out value) ? (value as double[])?.Clone() as double[] : null;
+        }
     }
 }

@@ -229,5 +229,13 @@ namespace DentalData
 
         /// <summary>In the density reference step the mouse picks nothing of the teeth (it measures in the volume).</summary>
         public static ToothPartTypeCollection MouseColliderInBoneDensityReferenceDefinitionProcessor => new ToothPartTypeCollection();
+
+        /// <summary>Removes the types of the other collection (as Minus).</summary>
+        public void RemoveCollection(ToothPartTypeCollection other)
+        {
+            RemoveAll(other.Contains);
+        }
+
+        public static ToothPartTypeCollection ProstheticGothicArchTracerParts => Named("GothicArchTracer");
     }
 }

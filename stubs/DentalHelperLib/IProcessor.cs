@@ -459,5 +459,22 @@ namespace DentalHelperLib
             foreach (Tooth t in ApplicableTeeth)
                 t.SetConstructionParam(param, value);
         }
+
+        /// <summary>Whether the processor's licence module (m_DongleModuleID) is missing: always here; the missing
+        /// licence is reported when asked to show it.</summary>
+        public bool DongleSelfCheck(bool showMessage)
+        {
+            bool missing = !DongleChecks.DongleActivatorCheckSyncT((int)m_DongleModuleID, 0);
+            if (missing && showMessage)
+                DongleChecks.ReportMissingLicense((int)m_DongleModuleID);
+            return missing;
+        }
+
+        /// <summary>Prepares each applicable tooth (PrepareActionForTooth).</summary>
+        public void PrepareActionForTeeth()
+        {
+            foreach (Tooth t in ApplicableTeeth)
+                PrepareActionForTooth(t);
+        }
     }
 }

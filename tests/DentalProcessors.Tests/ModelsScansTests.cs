@@ -198,5 +198,74 @@ namespace DentalProcessors.Tests
             Assert.Equal(TextureMaterialMode.Diffuse, part.GetTextureMaterialMode(2));
             Assert.False(part.GetMaterialOverrideForTextures(2));
         }
+
+        [Fact]
+        public void P26_StartOffersTheMultiDieScanToRegister()
+        {
+            var (exit, output) = Start.Run("MultiDieRegistrationProcessor", Case("multidie"));
+            Assert.Equal(0, exit);
+            Assert.Contains("Applicable teeth (priority 100): 15 14", output);
+            Assert.Contains("Multi-die scan to register: multidie.obj, dies of teeth 14 15.", output);
+        }
+
+        [Fact]
+        public void P26_MultiDieRegistrationWaitsForTheBiteRegistration()
+        {
+            Scene scene = Load("multidie");
+            scene.Jaw.BiteRegistrationRequired = true;
+            int priority = 0;
+            Assert.Empty(new MultiDieRegistrationProcessor().GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+        }
+
+        [Fact]
+        public void P26_StartStopsGothicArchTracerRegistrationAtTheLicence()
+        {
+            var (exit, output) = Start.Run("GothicArchTracerRegistrationProcessor", Case("multidie"));
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 9 is not activated", output);
+        }
+
+        [Fact]
+        public void P26_GothicArchTracerRegistrationBakesTheMovedPartsAndMarksThemRegistered()
+        {
+            Scene scene = Load("multidie");
+            ToothPart scan = Part(scene, ToothPartType.UpperScan), dies = Part(scene, ToothPartType.MultiDieScan);
+            scan.IsUnregistered = true;
+            var processor = new GothicArchTracerRegistrationProcessor { ApplicableTeeth = scene.Jaw.Teeth.ToList() };
+            processor.PrepareAction();
+            Assert.True(scan.GetMeshData_Matrix4(GothicArchTracerRegistrationProcessor.AestheticPlateMatrixOnLoadMetadataName).Value.isIdentity);
+            scan.MatrixToWorld = Matrix4.Translation(new Vec3(0, 0, 5));
+            dies.MatrixToWorld = Matrix4.Translation(new Vec3(1, 0, 0));
+            processor.Registered = true;
+            processor.FinalizeAction();
+            unsafe
+            {
+                Assert.Equal(15, scan.GetMesh()->GetVertex(0).z);
+            }
+            Assert.False(scan.IsUnregistered);
+            Assert.True(scan.MatrixToWorld.isIdentity);
+        }
+
+        [Fact]
+        public void P26_BrushSelectionKeepsOnlyUncommonWeightsAsMetaData()
+        {
+            Scene scene = Load("multidie");
+            ToothPart scan = Part(scene, ToothPartType.UpperScan), dies = Part(scene, ToothPartType.MultiDieScan);
+            var parts = new List<ViewerObject> { scan, dies };
+            var undo = new BrushSelectionUndoRedo();
+            dies.SetDeformationWeights(new[] { 0.5, 1, 1, 0.25 });
+            undo.StoreTempValuesBackupAsMetaData(parts);
+            dies.SetDeformationWeights(new[] { 1.0, 1, 1, 1 });
+            // The scan's weights were all 1: nothing was kept for it, so the list's restore fails, but the dies get theirs back.
+            Assert.False(undo.RestoreTempValuesBackupAsMetaData(parts));
+            Assert.Equal(new[] { 0.5, 1, 1, 0.25 }, dies.GetDeformationWeights());
+
+            // The quick backup (id 0) is what StoreTempValuesBackupAsMetaData(parts, false) keeps.
+            undo.StoreDeformWidthsOfPart(dies);
+            dies.SetDeformationWeights(new[] { 1.0, 1, 1, 1 });
+            undo.StoreTempValuesBackupAsMetaData(new List<ViewerObject> { dies }, false);
+            Assert.Equal(RetVal.Ok, undo.RestoreTempValuesBackupAsMetaData(dies));
+            Assert.Equal(0.25, dies.GetDeformationWeights()[3]);
+        }
     }
 }

@@ -3,11 +3,8 @@ using System.Collections.Generic;
 
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.Extensions;
 using DentalData.Services;
 using DentalHelperLib;
-
-using static DentalHelperLib.PrintMessage;
 
 
 namespace DentalProcessors
