@@ -17,7 +17,7 @@ namespace DentalData
                 SourceParts.Add(part);
         }
 
-        public Vec3 Axis { get; }
+        public Vec3 Axis { get; private set; }
 
         public bool IsInsertion { get; }
 
@@ -37,6 +37,39 @@ namespace DentalData
         public static AxisInfo CreateOcclusalAxis(Tooth tooth, ToothPart part)
         {
             return new AxisInfo(tooth.AxisOcclusal, false, tooth, part);
+        }
+
+        /// <summary>The normalized sum of the insertion axes of the parts' teeth (each tooth once).</summary>
+        public static AxisInfo CreateAverageInsertionAxis(List<ToothPart> parts)
+        {
+            return Average(parts, t => t.AxisInsertion, true);
+        }
+
+        /// <summary>The normalized sum of the abutment top axes of the parts' teeth (each tooth once).</summary>
+        public static AxisInfo CreateAverageAbutmentAxis(List<ToothPart> parts)
+        {
+            return Average(parts, t => t.AxisAbutmentTop, true);
+        }
+
+        private static AxisInfo Average(List<ToothPart> parts, System.Func<Tooth, Vec3> axisOf, bool isInsertion)
+        {
+            var info = new AxisInfo(Vec3.NaN, isInsertion, null, null);
+            Vec3 sum = Vec3.Zero;
+            foreach (ToothPart part in parts)
+            {
+                info.SourceParts.Add(part);
+                foreach (Tooth t in part.Teeth)
+                {
+                    if (info.SourceTeeth.Contains(t))
+                        continue;
+                    info.SourceTeeth.Add(t);
+                    Vec3 axis = axisOf(t);
+                    if (!axis.isNaN_Or_Infinity)
+                        sum += axis;
+                }
+            }
+            info.Axis = sum.isZeroVector ? Vec3.NaN : sum.GetNormalized();
+            return info;
         }
     }
 }

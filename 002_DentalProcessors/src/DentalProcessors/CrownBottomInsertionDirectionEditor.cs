@@ -530,7 +530,7 @@ namespace DentalProcessors
 
             if (isViolatingAverage)
             {
-                return InsertionLimitStatus.AverageViolation;
+                return InsertionLimitStatus.AverageBridgeViolation;
             }
 
             return InsertionLimitStatus.NoViolation;
