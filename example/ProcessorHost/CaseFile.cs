@@ -6,12 +6,12 @@
 //   part <ToothPartType> <mesh.obj> [<number of another tooth that shares the part> ...]
 //   param <ConstructionParam> <value>          (a construction parameter of the tooth above)
 //   move <dx> <dy> <dz>                         (the part above was moved there by the user: its matrix)
-//   axis <Tooth axis property> <x> <y> <z>      (an axis of the tooth above, e.g. AxisOcclusal, AxisInsertion)
 //   implant <ImplantConfig property> <value>   (of the implant configuration of the tooth above)
 //   jaw <Jaw property> <value>                  (a flag of the case)
 //   planning <ImplantPlanningData property> <value>  (the case's implant planning data, made by its first line)
 //   dicom <nx> <ny> <nz> <voxel size> <density>      (a DICOM volume, every voxel of the density in HU)
 //   voxels <i0> <j0> <k0> <i1> <j1> <k1> <density>   (a box of voxels of the volume above, corners included)
+//   axis <Tooth axis property> <x> <y> <z>      (an axis of the tooth above, e.g. AxisOcclusal, AxisInsertion)
 //
 // A param, implant or part line belongs to the tooth line above it. Blank lines and lines starting with # are skipped.
 using System;

@@ -17,16 +17,6 @@ namespace DentalData
 
             public static bool ExoOrthoMode { get; set; }
 
-            /// <summary>Full denture presets can be exported.</summary>
-            public static bool TotalProsthesisPresetsEnabled { get; set; } = true;
-
-            public static string TotalProsthesisPresetExportDefaultPresetName { get; set; } = "Preset";
-
-            public static bool TotalProsthesisPresetsEmbedPreviewImagesInXML { get; set; }
-
-            /// <summary>The program runs as implant planning.</summary>
-            public static bool ImplantPlanningMode { get; set; }
-
             /// <summary>The situation correction step is offered in the wizard.</summary>
             public static bool ShowCorrectSituInWizard { get; set; } = true;
 
@@ -48,6 +38,19 @@ namespace DentalData
 
             /// <summary>A separate waxup scan counts for every reconstruction type, not only for waxups.</summary>
             public static bool DentalProjectSeparateWaxupScanConsiderForAllReconstructionTypes { get; set; }
+
+            /// <summary>Full denture presets can be exported.</summary>
+            public static bool TotalProsthesisPresetsEnabled { get; set; } = true;
+
+            public static string TotalProsthesisPresetExportDefaultPresetName { get; set; } = "Preset";
+
+            public static bool TotalProsthesisPresetsEmbedPreviewImagesInXML { get; set; }
+
+            /// <summary>How far the implant position of the project file lies along the implant axis (mm).</summary>
+            public static double ProjectFileXML_ImplantPosition_PositionOffsetInAxisDirection { get; set; }
+
+            /// <summary>The program runs as implant planning.</summary>
+            public static bool ImplantPlanningMode { get; set; }
 
             public static bool FreeformAdaptOcclusionAndApproximalShouldDirectlyAssureMinimumThickness { get; set; }
 
@@ -76,9 +79,6 @@ namespace DentalData
             public static bool TotalProsthesisProstheticToothFreeformIgnoreDisableApproximalAdaptationConstructionParamIgnoreForScalableTeeth { get; set; }
 
             public static bool TotalProsthesisProstheticToothFreeformIgnoreDisableApproximalAdaptationConstructionParamIgnoreForTeethWithoutBlankHolderAlignmentMatrix { get; set; }
-
-            /// <summary>How far the implant position of the project file lies along the implant axis (mm).</summary>
-            public static double ProjectFileXML_ImplantPosition_PositionOffsetInAxisDirection { get; set; }
 
             /// <summary>Abutment matching may run on a tooth that already has an abutment bottom.</summary>
             public static bool AbutmentMatchingAllowWithExistingBottom { get; set; }
@@ -187,9 +187,17 @@ namespace DentalData
 
             /// <summary>The prosthetic production blank turns only about its own axis.</summary>
             public static bool TotalProsthesisProstheticProductionBlankRestrictRotationAroundBlankAxisOcclusal { get; set; }
+
             /// <summary>The inlay bottom step waits for the user instead of running by itself.</summary>
             public static bool InlayBottomRequiresInteractivity { get; set; }
 
+            /// <summary>The distances (mm) shown in blue and in red by the tooth intersection indicator.</summary>
+            public static double TotalProsthesisToothIntersectionIndicatorFalseColorMinValue { get; set; } = 0.0;
+
+            public static double TotalProsthesisToothIntersectionIndicatorFalseColorMaxValue { get; set; } = 1.0;
+
+            /// <summary>The bone density reference step is not offered first.</summary>
+            public static bool SkipBoneDensityReferenceDefinitionProcessor { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

@@ -56,18 +56,6 @@ namespace DentalData
             return AllParts.Where(p => types.Contains(p.PartType) && (upper == null || p.Teeth.Any(t => t.IsUpper == upper))).ToList();
         }
 
-        /// <summary>A full denture case of one arch only.</summary>
-        public bool IsSingleArchDentureCase { get; set; }
-
-        /// <summary>The scene file last loaded, or null.</summary>
-        public string LastSceneLoadedFileName { get; set; }
-
-        /// <summary>The tooth with the number, or null.</summary>
-        public Tooth this[int toothNumber] => Teeth.FirstOrDefault(t => t.ToothNumber == toothNumber);
-
-        /// <summary>Whether the scans are oriented as in the articulator; null when unknown.</summary>
-        public bool? HasArticulatorOrientation { get; set; }
-
         /// <summary>The implant planning data of the case, or null when the case has no implant planning.</summary>
         public ImplantPlanningData ImplantPlanningData { get; set; }
 
@@ -163,6 +151,18 @@ namespace DentalData
         /// <summary>The cut view of the case, or null when none is open.</summary>
         public CutViewController CutViewController { get; set; }
 
+        /// <summary>A full denture case of one arch only.</summary>
+        public bool IsSingleArchDentureCase { get; set; }
+
+        /// <summary>The scene file last loaded, or null.</summary>
+        public string LastSceneLoadedFileName { get; set; }
+
+        /// <summary>The tooth with the number, or null.</summary>
+        public Tooth this[int toothNumber] => Teeth.FirstOrDefault(t => t.ToothNumber == toothNumber);
+
+        /// <summary>Whether the scans are oriented as in the articulator; null when unknown.</summary>
+        public bool? HasArticulatorOrientation { get; set; }
+
         /// <summary>The DICOM volumes (CT scans) of the case's head; empty when none is loaded.</summary>
         public List<DicomScan> DicomHeadScans { get; } = new List<DicomScan>();
 
@@ -174,5 +174,8 @@ namespace DentalData
         {
             Teeth.Remove(tooth);
         }
+
+        /// <summary>The settings of the case's DICOM data.</summary>
+        public DicomDataSettings DicomDataSettings { get; set; } = new DicomDataSettings();
     }
 }

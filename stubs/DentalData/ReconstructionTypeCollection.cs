@@ -70,5 +70,8 @@ namespace DentalData
         public static ReconstructionTypeCollection ReducedAndOffsetSurfaces => Named("Reduced", "Offset");
 
         public static ReconstructionTypeCollection Inlays => Named("Inlay", "Onlay");
+
+        /// <summary>The full-contour reconstructions, with the inlays, veneers, overlay crowns and press-fit ones that switch to reduced.</summary>
+        public static ReconstructionTypeCollection Anatomic => Named("Anatomic").Join(new ReconstructionTypeCollection(ReconstructionType.Inlay, ReconstructionType.Veneer, ReconstructionType.OverlayCrown, ReconstructionType.Pressfit));
     }
 }

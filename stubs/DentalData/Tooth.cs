@@ -92,58 +92,14 @@ namespace DentalData
             return $"tooth {ToothNumber} ({ReconstructionType})";
         }
 
-        /// <summary>The tooth at the same place in the other quadrant of the same jaw (11 and 21, 36 and 46), or null.</summary>
-        public Tooth ToothInOpposedQuadrant
-        {
-            get
-            {
-                int quadrant = ToothNumber / 10;
-                if (quadrant < 1 || quadrant > 4 || Jaw == null)
-                    return null;
-                int opposed = (quadrant % 2 == 1 ? quadrant + 1 : quadrant - 1) * 10 + ToothNumber % 10;
-                return Jaw.Teeth.FirstOrDefault(t => t.ToothNumber == opposed);
-            }
-        }
-
-        public bool? IsLower => IsUpper.HasValue ? !IsUpper : null;
-
-        /// <summary>Whether the number is an FDI tooth number (quadrant 1-4, position 1-8).</summary>
-        public static bool ValidToothNumber(int number)
-        {
-            return number / 10 >= 1 && number / 10 <= 4 && number % 10 >= 1 && number % 10 <= 8;
-        }
-
-        /// <summary>The tooth's place along its arch from the patient's right (1-8 right side, 9-16 left side; lower jaw 101-116).</summary>
-        public static int ArchPosition(int number)
-        {
-            int quadrant = number / 10, position = number % 10;
-            int place = quadrant == 1 || quadrant == 4 ? 9 - position : 8 + position;
-            return quadrant <= 2 ? place : 100 + place;
-        }
-
-        /// <summary>The number of the tooth that meets this one in the other jaw (16 and 46, 21 and 31).</summary>
-        public int ToothNumberInAntagonistJaw => (5 - ToothNumber / 10) * 10 + ToothNumber % 10;
-
-        /// <summary>The next tooth toward the patient's left in the same jaw, or null.</summary>
-        public Tooth LeftNeighbor => Neighbor(1);
-
-        /// <summary>The next tooth toward the patient's right in the same jaw, or null.</summary>
-        public Tooth RightNeighbor => Neighbor(-1);
-
-        private Tooth Neighbor(int step)
-        {
-            if (Jaw == null || !ValidToothNumber(ToothNumber))
-                return null;
-            int place = ArchPosition(ToothNumber) + step;
-            return Jaw.Teeth.FirstOrDefault(t => ValidToothNumber(t.ToothNumber) && ArchPosition(t.ToothNumber) == place);
-        }
-
         /// <summary>Takes every part of the given type off the tooth.</summary>
         public void RemovePartByType(ToothPartType type)
         {
             foreach (ToothPart part in GetAllPartsByType(type))
                 RemovePart(part);
         }
+
+        public bool? IsLower => IsUpper.HasValue ? !IsUpper : null;
 
         public bool IsPart(ToothPart part)
         {
@@ -161,6 +117,71 @@ namespace DentalData
 
         /// <summary>Set when the tooth's screw channel is defined by hand instead of from the implant library.</summary>
         public bool ImplantTypeForManualScrewChannelDefinition { get; set; }
+
+        /// <summary>The tooth at the same place in the other quadrant of the same jaw (11 and 21, 36 and 46), or null.</summary>
+        public Tooth ToothInOpposedQuadrant
+        {
+            get
+            {
+                int quadrant = ToothNumber / 10;
+                if (quadrant < 1 || quadrant > 4 || Jaw == null)
+                    return null;
+                int opposed = (quadrant % 2 == 1 ? quadrant + 1 : quadrant - 1) * 10 + ToothNumber % 10;
+                return Jaw.Teeth.FirstOrDefault(t => t.ToothNumber == opposed);
+            }
+        }
+
+        /// <summary>
+        /// The tooth's place along the arches (FDI): 18..11 and 21..28 give 1..16, 48..41 and 31..38
+        /// give 17..32, so neighbours differ by one; primary teeth (51..85) take the place of the
+        /// permanent tooth; other numbers are returned as they are.
+        /// </summary>
+        public static int TOOTH_NUMBER_TO_EXTENDED(int toothNumber)
+        {
+            int quadrant = toothNumber / 10, position = toothNumber % 10;
+            if (quadrant >= 5 && quadrant <= 8)
+                quadrant -= 4;
+            if (quadrant < 1 || quadrant > 4 || position < 1 || position > 8)
+                return toothNumber;
+            switch (quadrant)
+            {
+                case 1: return 9 - position;
+                case 2: return 8 + position;
+                case 4: return 25 - position;
+                default: return 24 + position;
+            }
+        }
+
+        /// <summary>Whether the number is an FDI tooth number (quadrant 1-4, position 1-8).</summary>
+        public static bool ValidToothNumber(int number)
+        {
+            return number / 10 >= 1 && number / 10 <= 4 && number % 10 >= 1 && number % 10 <= 8;
+        }
+
+        /// <summary>The tooth's place along its arch from the patient's right (1-8 right side, 9-16 left side; lower jaw 101-116).</summary>
+        public static int ArchPosition(int number)
+        {
+            int quadrant = number / 10, position = number % 10;
+            int place = quadrant == 1 || quadrant == 4 ? 9 - position : 8 + position;
+            return quadrant <= 2 ? place : 100 + place;
+        }
+
+        /// <summary>The number of the tooth that stands opposite in the other jaw (FDI: quadrant 1 faces 4, 2 faces 3); 0 for tooth 0.</summary>
+        public int ToothNumberInAntagonistJaw => ToothNumber / 10 >= 1 && ToothNumber / 10 <= 4 ? (5 - ToothNumber / 10) * 10 + ToothNumber % 10 : 0;
+
+        /// <summary>The neighbour on the patient's left: mesial in the right quadrants (1, 4), distal in the left ones (2, 3).</summary>
+        public Tooth LeftNeighbor => ToothNumber / 10 == 1 || ToothNumber / 10 == 4 ? MesialNeighbor : DistalNeighbor;
+
+        /// <summary>The neighbour on the patient's right.</summary>
+        public Tooth RightNeighbor => ToothNumber / 10 == 1 || ToothNumber / 10 == 4 ? DistalNeighbor : MesialNeighbor;
+
+        private Tooth Neighbor(int step)
+        {
+            if (Jaw == null || !ValidToothNumber(ToothNumber))
+                return null;
+            int place = ArchPosition(ToothNumber) + step;
+            return Jaw.Teeth.FirstOrDefault(t => ValidToothNumber(t.ToothNumber) && ArchPosition(t.ToothNumber) == place);
+        }
 
         /// <summary>The parameter's value, or null when it was never set.</summary>
         public double? GetConstructionParamOrNullIfNotDefined(ConstructionParam param)
@@ -186,27 +207,6 @@ namespace DentalData
         public List<ToothPart> GetPartsOfTypes(ToothPartTypeCollection types)
         {
             return GetAllPartsByType(types);
-        }
-
-        /// <summary>
-        /// The tooth's place along the arches (FDI): 18..11 and 21..28 give 1..16, 48..41 and 31..38
-        /// give 17..32, so neighbours differ by one; primary teeth (51..85) take the place of the
-        /// permanent tooth; other numbers are returned as they are.
-        /// </summary>
-        public static int TOOTH_NUMBER_TO_EXTENDED(int toothNumber)
-        {
-            int quadrant = toothNumber / 10, position = toothNumber % 10;
-            if (quadrant >= 5 && quadrant <= 8)
-                quadrant -= 4;
-            if (quadrant < 1 || quadrant > 4 || position < 1 || position > 8)
-                return toothNumber;
-            switch (quadrant)
-            {
-                case 1: return 9 - position;
-                case 2: return 8 + position;
-                case 4: return 25 - position;
-                default: return 24 + position;
-            }
         }
 
         /// <summary>A permanent tooth's FDI number: quadrant 1 to 4, position 1 to 8.</summary>
@@ -261,5 +261,8 @@ namespace DentalData
 
         /// <summary>The insertion axis of a hybrid (thimble) crown's bottom; NaN until defined.</summary>
         public DentalBaseDotNet.Vec3 AxisHybridCrownBottom { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>The reconstruction type the tooth had before a switch, kept from the first switch on; null when never switched.</summary>
+        public ReconstructionType? RemovedReconstructionType { get; set; }
     }
 }

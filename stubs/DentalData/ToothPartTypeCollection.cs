@@ -70,19 +70,6 @@ namespace DentalData
         /// <summary>The colour is chosen for the restoration's outer shapes: anatomic, pontic and merged parts.</summary>
         public static ToothPartTypeCollection PartsThatAreUsedForColorSelectionTool => Named("Anatomic", "Pontic", "Merged");
 
-        public static implicit operator ToothPartTypeCollection(ToothPartType type)
-        {
-            return new ToothPartTypeCollection(type);
-        }
-
-        public static ToothPartTypeCollection None => new ToothPartTypeCollection();
-
-        /// <summary>Every part type.</summary>
-        public static ToothPartTypeCollection All => new ToothPartTypeCollection(Enum.GetValues(typeof(ToothPartType)).Cast<ToothPartType>().Distinct());
-
-        /// <summary>The scans of a whole jaw.</summary>
-        public static ToothPartTypeCollection ScanDataOfJaw => Named("JawScan", "Jaw_Scan", "LowerScan", "UpperScan", "ScanDataOfJaw");
-
         /// <summary>The types that are in both collections.</summary>
         public ToothPartTypeCollection Intersection(ToothPartTypeCollection other)
         {
@@ -124,10 +111,13 @@ namespace DentalData
 
         /// <summary>The bottoms (preparations and the parts a restoration sits on) that a minimal thickness marker can be made on, the first found first.</summary>
         public static ToothPartTypeCollection MinThicknessMarkerPossibleBottomsToGenerateOn => new ToothPartTypeCollection(ToothPartType.WaxupBottom, ToothPartType.CrownBottom,
-
             ToothPartType.InlayBottom, ToothPartType.PreparationBottom, ToothPartType.MergedPreparationBottom, ToothPartType.MergedCrownSupport, ToothPartType.WaxupCrownSupport,
-
             ToothPartType.Preparation, ToothPartType.MergedPreparation, ToothPartType.AbutmentMount, ToothPartType.Abutment);
+
+        public static implicit operator ToothPartTypeCollection(ToothPartType type)
+        {
+            return new ToothPartTypeCollection(type);
+        }
 
         public ToothPartTypeCollection(ToothPartType type, ToothPartTypeCollection more)
             : base(new[] { type }.Concat(more))
@@ -139,6 +129,9 @@ namespace DentalData
         {
             return new ToothPartTypeCollection(this.Distinct());
         }
+
+        /// <summary>Every part type.</summary>
+        public static ToothPartTypeCollection All => new ToothPartTypeCollection(Enum.GetValues(typeof(ToothPartType)).Cast<ToothPartType>().Distinct());
 
         public static ToothPartTypeCollection ScanData => Named("Scan");
 
@@ -159,6 +152,17 @@ namespace DentalData
         /// <summary>The waxups, the reduced ones first.</summary>
         public static ToothPartTypeCollection WaxupsReducedFirst => new ToothPartTypeCollection(Named("Waxup").OrderBy(t => t.ToString().IndexOf("Reduce", StringComparison.OrdinalIgnoreCase) < 0));
 
+        /// <summary>The scans of a whole jaw.</summary>
+        public static ToothPartTypeCollection ScanDataOfJaw => Named("JawScan", "Jaw_Scan", "LowerScan", "UpperScan", "ScanDataOfJaw");
+
+        public static ToothPartTypeCollection None => new ToothPartTypeCollection();
+
+        /// <summary>The point clouds measured on a model: measuring points and implant axis points.</summary>
+        public static ToothPartTypeCollection MeasuringPoints => new ToothPartTypeCollection(ToothPartType.Magnetpunkte, ToothPartType.ImplantAxis);
+
+        /// <summary>What the model builder made: its results, built models and base structures.</summary>
+        public static ToothPartTypeCollection ModelBuilderResults => Named("ModelBuilderResult", "ModelBuilderModel", "ModelBuilderBase");
+
         public ToothPartTypeCollection(IEnumerable<ToothPartType> types, params ToothPartType[] more)
             : base(types.Concat(more))
         {
@@ -174,12 +178,6 @@ namespace DentalData
 
         /// <summary>The parts of a restoration: crowns, pontics, inlays, onlays, veneers, anatomic and reduced shapes.</summary>
         public static ToothPartTypeCollection Reconstructions => Named("Crown", "Pontic", "Inlay", "Onlay", "Veneer", "Anatomic", "Reduced");
-
-        /// <summary>The point clouds measured on a model: measuring points and implant axis points.</summary>
-        public static ToothPartTypeCollection MeasuringPoints => new ToothPartTypeCollection(ToothPartType.Magnetpunkte, ToothPartType.ImplantAxis);
-
-        /// <summary>What the model builder made: its results, built models and base structures.</summary>
-        public static ToothPartTypeCollection ModelBuilderResults => Named("ModelBuilderResult", "ModelBuilderModel", "ModelBuilderBase");
 
         /// <summary>The parts an implant library entry brings: abutment support and its static view, screw channel, implant and screw.</summary>
         public static ToothPartTypeCollection ImplantPartsToLoadFromLibrary => new ToothPartTypeCollection(ToothPartType.AbutmentSupport, ToothPartType.AbutmentStaticView, ToothPartType.ScrewChannel, ToothPartType.Implant, ToothPartType.ImplantScrew);
@@ -225,5 +223,11 @@ namespace DentalData
 
         /// <summary>The parts that align a prosthetic production blank.</summary>
         public static ToothPartTypeCollection ProstheticProductionBlankAlignmentParts => Named("ProductionBlankAlignment");
+
+        /// <summary>The density reference step shows the scans and the planning's implants.</summary>
+        public static ToothPartTypeCollection VisibleInBoneDensityReferenceDefinitionProcessor => new ToothPartTypeCollection(ToothPartType.ImplantForImplantPlanning).Join(Named("Scan"));
+
+        /// <summary>In the density reference step the mouse picks nothing of the teeth (it measures in the volume).</summary>
+        public static ToothPartTypeCollection MouseColliderInBoneDensityReferenceDefinitionProcessor => new ToothPartTypeCollection();
     }
 }
