@@ -159,11 +159,6 @@ namespace DentalData
         /// <summary>The waxups, the reduced ones first.</summary>
         public static ToothPartTypeCollection WaxupsReducedFirst => new ToothPartTypeCollection(Named("Waxup").OrderBy(t => t.ToString().IndexOf("Reduce", StringComparison.OrdinalIgnoreCase) < 0));
 
-        public ToothPartTypeCollection(IEnumerable<ToothPartType> types, params ToothPartType[] more)
-            : base(types.Concat(more))
-        {
-        }
-
         public static ToothPartTypeCollection Unsegmented => Named("Unsegmented");
 
         public static ToothPartTypeCollection VirtualPreparationAdaptedToothModelParts => Named("VirtualPreparationAdapted");
