@@ -60,6 +60,8 @@ namespace ProcessorHost
                 CaseFile.Save(scene.Jaw, file ?? Path.Combine(outDir, scene.Jaw.ProjectName + ".saved.case"));
                 return true;
             };
+            if (type == typeof(CollisionDetectionService))
+                return RunCollisionDetection(scene, output);
             object instance = Activator.CreateInstance(type, true);
             if (instance is IProcessor processor)
             {
@@ -220,6 +222,22 @@ namespace ProcessorHost
             string after = Describe(scene.Jaw);
             output.WriteLine(after);
             output.WriteLine(before == after ? "Nothing changed." : "Changed.");
+            return 0;
+        }
+
+        /// <summary>
+        /// The collision check as the implant planning steps make and ask it (every check on): the parts
+        /// found colliding, those not acceptable, and how the planning is judged.
+        /// </summary>
+        private static int RunCollisionDetection(Scene scene, TextWriter output)
+        {
+            Jaw jaw = scene.Jaw;
+            output.WriteLine($"Service {typeof(CollisionDetectionService).FullName} on case {jaw.ProjectName}");
+            var service = new CollisionDetectionService(jaw, scene, true, true, true, true);
+            Func<IEnumerable<ToothPart>, string> names = parts => string.Join(", ", parts.Distinct().Select(p => $"{p.PartType} of {p.ToothNumberString}"));
+            output.WriteLine($"Colliding: {names(CollisionDetectionService.RunCollisionDetectionAndColorToothPartsAccordingly(ToothPartTypeCollection.TestForCollisionsInImplantPlanning, jaw, scene))}");
+            output.WriteLine($"Unacceptable: {names(service.GetUnacceptableCollisions())}");
+            output.WriteLine($"Result: {CollisionDetectionService.GetCollisionDetectionResult(jaw, scene, ToothPartTypeCollection.TestForCollisionsInImplantPlanning)}");
             return 0;
         }
 

@@ -11,6 +11,8 @@ namespace DentalProcessors.Tests
     /// <summary>Jobs P30-P32: occlusion adjustment, situation and antagonist correction, collision detection and minimal thickness.</summary>
     public class OcclusionCollisionTests
     {
+        private static string Case(string name) => System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cases", name, name + ".case");
+
         private static string SituCase => System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cases", "situ", "situ.case");
 
         /// <summary>A part with the given corners (x, y, z each) and triangles (three corner indices each) on the tooth.</summary>
@@ -45,6 +47,11 @@ namespace DentalProcessors.Tests
             Assert.False(CollisionDetectionService.DoToothPartsCollide(floor, above, 0));
             Assert.False(CollisionDetectionService.DoToothPartsCollide(floor, above, 0.4));
             Assert.True(CollisionDetectionService.DoToothPartsCollide(floor, above, 0.5));
+            // Two edges that pass 0.5 mm apart, no corner near the other part.
+            ToothPart alongX = Part(new ToothPart(ToothPartType.Implant, scene), null, new double[] { 10, 0, 0, 20, 0, 0, 15, -5, 0 }, 0, 1, 2);
+            ToothPart alongY = Part(new ToothPart(ToothPartType.AnchorPin, scene), null, new double[] { 15, 0, 0.5, 15, 10, 0.5, 15, 5, 5 }, 0, 1, 2);
+            Assert.False(CollisionDetectionService.DoToothPartsCollide(alongX, alongY, 0.4));
+            Assert.True(CollisionDetectionService.DoToothPartsCollide(alongX, alongY, 0.5));
             // The world position counts: moved away, the crossing part is clear.
             crossing.MatrixToWorld = Matrix4.Translation(new Vec3(10, 0, 0));
             Assert.False(CollisionDetectionService.DoToothPartsCollide(floor, crossing, 1));
@@ -175,6 +182,29 @@ namespace DentalProcessors.Tests
                 // Only intersections are kept by default: the antagonist 1 mm away is in no range.
                 Assert.Empty(indicator.GetTeethWithinThisRange(0, 10));
             }
+        }
+
+        [Fact]
+        public void P32_StartChecksTheImplantPlanningForCollisions()
+        {
+            var (exit, output) = Start.Run("CollisionDetectionService", Case("collision"));
+            Assert.Equal(0, exit);
+            // The pin 1 mm from the implant is within both zones (1.5 mm); the nerve 0.5 mm below 46's implant within its 1 mm.
+            Assert.Contains("Colliding: AnchorPin of 37, Implant of 36, ImplantPlanningInferiorNerveObject of 46, Implant of 46", output);
+            // A nerve collision may be resolved later; pin and implant of one jaw may not.
+            Assert.Contains("Unacceptable: AnchorPin of 37, Implant of 36" + System.Environment.NewLine, output);
+            Assert.Contains("Result: CollisionsDetectedIncludingCollisionsWithNerves", output);
+        }
+
+        [Fact]
+        public void P32_StartMakesTheMinimalThicknessMarkerOfTeethWithABottom()
+        {
+            var (exit, output) = Start.Run("MinThicknessMarkerMakerService", Case("minthickness"));
+            Assert.Equal(0, exit);
+            Assert.Contains("MakeMarker: done", output);
+            Assert.Contains("MinThicknessMarker: 8 vertices, 10 triangles, centre (0, 0, 2.392), hidden", output);
+            // 17 has no preparation: no marker.
+            Assert.Equal(1, output.Split('\n').Count(l => l.Contains("  MinThicknessMarker:")));
         }
     }
 }

@@ -15,8 +15,8 @@ namespace DentalProcessors
         /// <summary>
         /// Two parts collide when their meshes intersect or come closer than safetyDistance: a
         /// triangle of one crosses a triangle of the other, or a corner of one lies within
-        /// safetyDistance of a triangle of the other. A part never collides with itself; a part
-        /// without a mesh collides with nothing.
+        /// safetyDistance of a triangle of the other, or an edge of one within it of an edge of the
+        /// other. A part never collides with itself; a part without a mesh collides with nothing.
         /// </summary>
         public static bool DoToothPartsCollide(ToothPart tp1, ToothPart tp2, double safetyDistance)
         {
@@ -95,9 +95,56 @@ namespace DentalProcessors
                     return true;
                 if (margin > 0 && ((a[i] - ClosestPointOnTriangle(a[i], b)).GetLength() <= margin || (b[i] - ClosestPointOnTriangle(b[i], a)).GetLength() <= margin))
                     return true;
+                for (int j = 0; margin > 0 && j < 3; j++)
+                {
+                    if (SegmentDistance(a[i], a[(i + 1) % 3], b[j], b[(j + 1) % 3]) <= margin)
+                        return true;
+                }
             }
             return false;
         }
+
+        /// <summary>The distance between the segments p1-q1 and p2-q2 (their nearest points, clamped to the segments).</summary>
+        private static double SegmentDistance(Vec3 p1, Vec3 q1, Vec3 p2, Vec3 q2)
+        {
+            Vec3 d1 = q1 - p1, d2 = q2 - p2, r = p1 - p2;
+            double a = Dot(d1, d1), e = Dot(d2, d2), f = Dot(d2, r), s, t;
+            if (a <= 1e-12 && e <= 1e-12)
+                return r.GetLength();
+            if (a <= 1e-12)
+            {
+                s = 0;
+                t = Clamp(f / e);
+            }
+            else
+            {
+                double c = Dot(d1, r);
+                if (e <= 1e-12)
+                {
+                    t = 0;
+                    s = Clamp(-c / a);
+                }
+                else
+                {
+                    double b = Dot(d1, d2), denom = a * e - b * b;
+                    s = denom > 1e-12 ? Clamp((b * f - c * e) / denom) : 0;
+                    t = (b * s + f) / e;
+                    if (t < 0)
+                    {
+                        t = 0;
+                        s = Clamp(-c / a);
+                    }
+                    else if (t > 1)
+                    {
+                        t = 1;
+                        s = Clamp((b - c) / a);
+                    }
+                }
+            }
+            return ((p1 + d1 * s) - (p2 + d2 * t)).GetLength();
+        }
+
+        private static double Clamp(double x) => Math.Max(0, Math.Min(1, x));
 
         private static double Dot(Vec3 a, Vec3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
 
