@@ -1,24 +1,22 @@
-// Stand-in for the CAD host's DentalBaseDotNet.ArrowObject (an arrow shown in the viewer along a
-// segment); not the host's code. Keeps its shape settings; draws nothing.
+// Stand-in for the CAD host's arrow shown in the viewer (DentalBaseDotNet.ArrowObject); not the host's code.
 using DentalData;
 namespace DentalBaseDotNet
 {
     public class ArrowObject : ViewerObject
     {
-        public ArrowObject(Viewer viewer, LineSegment axis)
-            : base(viewer)
+        public ArrowObject(Vec3 from, Vec3 to)
         {
-            Axis = axis;
+            From = from;
+            To = to;
+            MatrixToWorld = Matrix4.Translation(from);
         }
 
-        public LineSegment Axis { get; }
+        public Vec3 From { get; }
 
+        public Vec3 To { get; }
+
+        /// <summary>The shaft's radius as a share of the arrow's length.</summary>
         public double BodyRadiusToLengthRatio { get; set; }
-
-        public double BodyHeadLengthRatio { get; set; }
-
-        /// <summary>Heads at both ends.</summary>
-        public bool Bidirectional { get; set; }
 
         public ArrowObject(Scene scene, LineSegment segment)
         {
@@ -30,17 +28,19 @@ namespace DentalBaseDotNet
 
         public LineSegment Segment { get; set; }
 
-        public DrawStyle3D DrawStyle3D { get; set; }
+        public double BodyHeadLengthRatio { get; set; }
 
-        public ArrowObject(Vec3 from, Vec3 to)
+        public ArrowObject(Viewer viewer, LineSegment axis)
+            : base(viewer)
         {
-            From = from;
-            To = to;
-            MatrixToWorld = Matrix4.Translation(from);
+            Axis = axis;
         }
 
-        public Vec3 From { get; }
+        public LineSegment Axis { get; }
 
-        public Vec3 To { get; }
+        /// <summary>Heads at both ends.</summary>
+        public bool Bidirectional { get; set; }
+
+        public DrawStyle3D DrawStyle3D { get; set; }
     }
 }

@@ -3,14 +3,12 @@ namespace DentalBaseDotNet
 {
     public enum DrawStyle3D
     {
-        Default,
+        Solid,
+        Wire,
+        NotLit,
 
         Normal,
 
-        Solid,
-
-        Wire,
-
-        NotLit,
+        Default,
     }
 }

@@ -97,51 +97,6 @@ namespace DentalBaseDotNet
             return m_MeshData.TryGetValue(name, out value) ? value as double? : null;
         }
 
-        public string GetMeshData_String(string name)
-        {
-            object value;
-            return m_MeshData.TryGetValue(name, out value) ? value as string : null;
-        }
-
-        /// <summary>The viewer that shows the object.</summary>
-        public Viewer Viewer { get; set; } = new Viewer();
-
-        /// <summary>The center of the mesh's bounding box, in world coordinates (through MatrixToWorld).</summary>
-        public Vec3 GetCenter()
-        {
-            if (m_Mesh == null || m_Mesh->VertexCount == 0)
-                return MatrixToWorld.Mult(Vec3.Zero);
-            Vec3 min = m_Mesh->GetVertex(0), max = min;
-            for (int i = 1; i < m_Mesh->VertexCount; i++)
-            {
-                Vec3 v = m_Mesh->GetVertex(i);
-                min = new Vec3(Math.Min(min.x, v.x), Math.Min(min.y, v.y), Math.Min(min.z, v.z));
-                max = new Vec3(Math.Max(max.x, v.x), Math.Max(max.y, v.y), Math.Max(max.z, v.z));
-            }
-            return MatrixToWorld.Mult((min + max) / 2);
-        }
-
-        /// <summary>The object's origin in world coordinates; setting it moves the object there.</summary>
-        public Vec3 Location
-        {
-            get { return MatrixToWorld.Mult(Vec3.Zero); }
-            set { MatrixToWorld = MatrixToWorld * Matrix4.Translation(value - Location); }
-        }
-
-        private readonly System.Collections.Generic.Dictionary<int, FeatureLabel> m_VertexFeatureLabels = new System.Collections.Generic.Dictionary<int, FeatureLabel>();
-
-        /// <summary>The feature label of the mesh corner; None while it has none.</summary>
-        public FeatureLabel GetVertexFeatureLabel(int index)
-        {
-            FeatureLabel label;
-            return m_VertexFeatureLabels.TryGetValue(index, out label) ? label : FeatureLabel.None;
-        }
-
-        public void SetVertexFeatureLabel(int index, FeatureLabel label)
-        {
-            m_VertexFeatureLabels[index] = label;
-        }
-
         // Named values kept with the part's mesh (the host saves them with it); null removes one.
         private T? GetMeshData<T>(string key) where T : struct
         {
@@ -204,6 +159,7 @@ namespace DentalBaseDotNet
         /// <summary>Whether the texture's material replaces the object's (drawing only).</summary>
         public void SetMaterialOverrideForTextures(int slot, bool overrideMaterial)
         {
+            m_MaterialOverrideForTextures[slot] = overrideMaterial;
         }
 
         /// <summary>Empties the slot and forgets its material mode.</summary>
@@ -223,6 +179,16 @@ namespace DentalBaseDotNet
         /// <summary>The per-vertex data that a backup of the mesh keeps besides the positions.</summary>
         public AdditionalVertexDataFlags Backup_AdditionalVertexDataFlagsToStore { get; set; }
 
+        /// <summary>The viewer that shows the object.</summary>
+        public Viewer Viewer { get; set; } = new Viewer();
+
+        /// <summary>The object's origin in world coordinates; setting it moves the object there.</summary>
+        public Vec3 Location
+        {
+            get { return MatrixToWorld.Mult(Vec3.Zero); }
+            set { MatrixToWorld = MatrixToWorld * Matrix4.Translation(value - Location); }
+        }
+
         /// <summary>Releases the mesh; the object stays, empty.</summary>
         public void ClearMesh()
         {
@@ -238,47 +204,23 @@ namespace DentalBaseDotNet
             return result;
         }
 
-        public ViewerObject(Viewer viewer)
-            : this()
-        {
-            Viewer = viewer;
-        }
-
-        /// <summary>The object is not saved with the scene.</summary>
-        public bool SerializationDisabled { get; set; }
-
-        public int RenderDepthOffset { get; set; }
-
-        public DrawStyle3D DrawStyle3D { get; set; }
-
-        public System.Drawing.Color ColorAmbient { get; set; }
-
-        public double ColorShininess { get; set; }
-
-        /// <summary>Whether the mouse is over the object; set as the mouse moves (never here).</summary>
-        public bool MouseIsOnObject { get; set; }
-
-        public event OnMeshChangedEvent OnMeshChanged;
-
-        public event OnVisibilityChangedEvent OnVisibilityChanged;
-
-        public event OnMouseInOutEvent OnMouseInOut;
-
-        /// <summary>How the mouse hits the object.</summary>
-        public MouseColliderState IsMouseCollider { get; set; }
-
-        /// <summary>Raised when the mouse is pressed on the object.</summary>
-        public event OnMouseDownObjectEvent OnMouseDownObject;
-
-        /// <summary>The direction kept with the mesh data under the key (in the mesh's coordinates), in world coordinates when asked; null when none is kept.</summary>
-        public Vec3? GetMeshData_Direction(string key, bool inWorldCoordinates)
-        {
-            Vec3? direction = GetMeshData<Vec3>(key);
-            return direction.HasValue && inWorldCoordinates ? MatrixToWorld.MultDirMatrix(direction.Value) : direction;
-        }
-
         /// <summary>Whether the object is shown in the viewer (a tooth part answers from its scene).</summary>
         public virtual bool IsAddedToViewer { get; set; }
+
+        /// <summary>The center of the mesh's bounding box, in world coordinates (through MatrixToWorld).</summary>
+        public Vec3 GetCenter()
+        {
+            if (m_Mesh == null || m_Mesh->VertexCount == 0)
+                return MatrixToWorld.Mult(Vec3.Zero);
+            Vec3 min = m_Mesh->GetVertex(0), max = min;
+            for (int i = 1; i < m_Mesh->VertexCount; i++)
+            {
+                Vec3 v = m_Mesh->GetVertex(i);
+                min = new Vec3(Math.Min(min.x, v.x), Math.Min(min.y, v.y), Math.Min(min.z, v.z));
+                max = new Vec3(Math.Max(max.x, v.x), Math.Max(max.y, v.y), Math.Max(max.z, v.z));
+            }
+            return MatrixToWorld.Mult((min + max) / 2);
+        }
 
         private readonly System.Collections.Generic.Dictionary<int, Vertex> m_Vertices = new System.Collections.Generic.Dictionary<int, Vertex>();
 
@@ -290,6 +232,13 @@ namespace DentalBaseDotNet
                 m_Vertices[index] = vertex = new Vertex(this, index);
             return vertex;
         }
+
+        public DrawStyle3D DrawStyle3D { get; set; }
+
+        /// <summary>The object is not saved with the scene.</summary>
+        public bool SerializationDisabled { get; set; }
+
+        public MouseColliderState IsMouseCollider { get; set; }
 
         public bool Lighting { get; set; } = true;
 
@@ -309,6 +258,49 @@ namespace DentalBaseDotNet
                 }
                 return new ABox3(min, max);
             }
+        }
+
+        public System.Drawing.Color ColorAmbient { get; set; }
+
+        public double ColorShininess { get; set; }
+
+        /// <summary>Raised when the mouse is pressed on the object.</summary>
+        public event OnMouseDownObjectEvent OnMouseDownObject;
+
+        /// <summary>The direction kept with the mesh data under the key (in the mesh's coordinates), in world coordinates when asked; null when none is kept.</summary>
+        public Vec3? GetMeshData_Direction(string key, bool inWorldCoordinates)
+        {
+            Vec3? direction = GetMeshData<Vec3>(key);
+            return direction.HasValue && inWorldCoordinates ? MatrixToWorld.MultDirMatrix(direction.Value) : direction;
+        }
+
+        private readonly System.Collections.Generic.Dictionary<int, bool> m_MaterialOverrideForTextures = new System.Collections.Generic.Dictionary<int, bool>();
+
+        /// <summary>Whether the texture's material replaces the object's in the slot (false unless set).</summary>
+        public bool GetMaterialOverrideForTextures(int slot)
+        {
+            bool overrideMaterial;
+            return m_MaterialOverrideForTextures.TryGetValue(slot, out overrideMaterial) && overrideMaterial;
+        }
+
+        public string GetMeshData_String(string name)
+        {
+            object value;
+            return m_MeshData.TryGetValue(name, out value) ? value as string : null;
+        }
+
+        private readonly System.Collections.Generic.Dictionary<int, FeatureLabel> m_VertexFeatureLabels = new System.Collections.Generic.Dictionary<int, FeatureLabel>();
+
+        /// <summary>The feature label of the mesh corner; None while it has none.</summary>
+        public FeatureLabel GetVertexFeatureLabel(int index)
+        {
+            FeatureLabel label;
+            return m_VertexFeatureLabels.TryGetValue(index, out label) ? label : FeatureLabel.None;
+        }
+
+        public void SetVertexFeatureLabel(int index, FeatureLabel label)
+        {
+            m_VertexFeatureLabels[index] = label;
         }
 
         /// <summary>
@@ -334,5 +326,22 @@ namespace DentalBaseDotNet
 
         /// <summary>After how many milliseconds the viewer takes the object away again; 0 or less: never.</summary>
         public int NumberOfMillisecondsUntilObjectIsRemovedFromViewer { get; set; }
+
+        public ViewerObject(Viewer viewer)
+            : this()
+        {
+            Viewer = viewer;
+        }
+
+        public int RenderDepthOffset { get; set; }
+
+        /// <summary>Whether the mouse is over the object; set as the mouse moves (never here).</summary>
+        public bool MouseIsOnObject { get; set; }
+
+        public event OnMeshChangedEvent OnMeshChanged;
+
+        public event OnVisibilityChangedEvent OnVisibilityChanged;
+
+        public event OnMouseInOutEvent OnMouseInOut;
     }
 }

@@ -24,10 +24,33 @@ namespace DentalData
 
             public static bool DentalProjectLoadToothModelsSuppressCorrectSitu { get; set; }
 
-            /// <summary>The distances (mm) shown in blue and in red by the tooth intersection indicator.</summary>
-            public static double TotalProsthesisToothIntersectionIndicatorFalseColorMinValue { get; set; } = 0.0;
+            /// <summary>The articulator workflow may skip the bite registration otherwise enforced.</summary>
+            public static bool JawRegistrationProcessorArtiregisterWorkflowSkipOtherwiseEnforceBiteregistrationAllowed { get; set; }
 
-            public static double TotalProsthesisToothIntersectionIndicatorFalseColorMaxValue { get; set; } = 1.0;
+            /// <summary>The wizard asks for bite registration files while unregistered scans exist.</summary>
+            public static bool LoadBiteRegisterFilesAskUserForWizardWorkflowIfUnregisteredExists { get; set; }
+
+            /// <summary>The transfer of surface geometry redraws the target scan while it calculates (may be unstable).</summary>
+            public static bool TransferSurfaceProcessorInteractiveButDangerousVisualizationWhileCalculating { get; set; }
+
+            /// <summary>The duplicate denture workflow skips the step that checks the jaw alignment.</summary>
+            public static bool DuplicateDentureHideVerifyJawAlignment { get; set; }
+
+            /// <summary>A separate waxup scan counts for every reconstruction type, not only for waxups.</summary>
+            public static bool DentalProjectSeparateWaxupScanConsiderForAllReconstructionTypes { get; set; }
+
+            /// <summary>Full denture presets can be exported.</summary>
+            public static bool TotalProsthesisPresetsEnabled { get; set; } = true;
+
+            public static string TotalProsthesisPresetExportDefaultPresetName { get; set; } = "Preset";
+
+            public static bool TotalProsthesisPresetsEmbedPreviewImagesInXML { get; set; }
+
+            /// <summary>How far the implant position of the project file lies along the implant axis (mm).</summary>
+            public static double ProjectFileXML_ImplantPosition_PositionOffsetInAxisDirection { get; set; }
+
+            /// <summary>The program runs as implant planning.</summary>
+            public static bool ImplantPlanningMode { get; set; }
 
             public static bool FreeformAdaptOcclusionAndApproximalShouldDirectlyAssureMinimumThickness { get; set; }
 
@@ -56,34 +79,6 @@ namespace DentalData
             public static bool TotalProsthesisProstheticToothFreeformIgnoreDisableApproximalAdaptationConstructionParamIgnoreForScalableTeeth { get; set; }
 
             public static bool TotalProsthesisProstheticToothFreeformIgnoreDisableApproximalAdaptationConstructionParamIgnoreForTeethWithoutBlankHolderAlignmentMatrix { get; set; }
-
-            /// <summary>The articulator workflow may skip the bite registration otherwise enforced.</summary>
-            public static bool JawRegistrationProcessorArtiregisterWorkflowSkipOtherwiseEnforceBiteregistrationAllowed { get; set; }
-
-            /// <summary>The wizard asks for bite registration files while unregistered scans exist.</summary>
-            public static bool LoadBiteRegisterFilesAskUserForWizardWorkflowIfUnregisteredExists { get; set; }
-
-            /// <summary>The transfer of surface geometry redraws the target scan while it calculates (may be unstable).</summary>
-            public static bool TransferSurfaceProcessorInteractiveButDangerousVisualizationWhileCalculating { get; set; }
-
-            /// <summary>The duplicate denture workflow skips the step that checks the jaw alignment.</summary>
-            public static bool DuplicateDentureHideVerifyJawAlignment { get; set; }
-
-            /// <summary>A separate waxup scan counts for every reconstruction type, not only for waxups.</summary>
-            public static bool DentalProjectSeparateWaxupScanConsiderForAllReconstructionTypes { get; set; }
-
-            /// <summary>Full denture presets can be exported.</summary>
-            public static bool TotalProsthesisPresetsEnabled { get; set; } = true;
-
-            public static string TotalProsthesisPresetExportDefaultPresetName { get; set; } = "Preset";
-
-            public static bool TotalProsthesisPresetsEmbedPreviewImagesInXML { get; set; }
-
-            /// <summary>The program runs as implant planning.</summary>
-            public static bool ImplantPlanningMode { get; set; }
-
-            /// <summary>How far the implant position of the project file lies along the implant axis (mm).</summary>
-            public static double ProjectFileXML_ImplantPosition_PositionOffsetInAxisDirection { get; set; }
 
             /// <summary>Abutment matching may run on a tooth that already has an abutment bottom.</summary>
             public static bool AbutmentMatchingAllowWithExistingBottom { get; set; }
@@ -192,6 +187,17 @@ namespace DentalData
 
             /// <summary>The prosthetic production blank turns only about its own axis.</summary>
             public static bool TotalProsthesisProstheticProductionBlankRestrictRotationAroundBlankAxisOcclusal { get; set; }
+
+            /// <summary>The inlay bottom step waits for the user instead of running by itself.</summary>
+            public static bool InlayBottomRequiresInteractivity { get; set; }
+
+            /// <summary>The distances (mm) shown in blue and in red by the tooth intersection indicator.</summary>
+            public static double TotalProsthesisToothIntersectionIndicatorFalseColorMinValue { get; set; } = 0.0;
+
+            public static double TotalProsthesisToothIntersectionIndicatorFalseColorMaxValue { get; set; } = 1.0;
+
+            /// <summary>The bone density reference step is not offered first.</summary>
+            public static bool SkipBoneDensityReferenceDefinitionProcessor { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

@@ -99,22 +99,6 @@ namespace DentalData
                 RemovePart(part);
         }
 
-        /// <summary>The tooth's centre when it is known (from its model), else null.</summary>
-        public DentalBaseDotNet.Vec3? Center { get; set; }
-
-        public DentalBaseDotNet.Vec3 AxisInsertion { get; set; } = DentalBaseDotNet.Vec3.NaN;
-
-        /// <summary>The neighbour towards the midline (FDI: the same quadrant one number lower, or the first tooth across the midline).</summary>
-        public Tooth MesialNeighbor => NeighborByNumber(ToothNumber % 10 == 1 ? (ToothNumber / 10 % 2 == 1 ? ToothNumber + 10 : ToothNumber - 10) : ToothNumber - 1);
-
-        /// <summary>The neighbour away from the midline (FDI: the same quadrant one number higher).</summary>
-        public Tooth DistalNeighbor => ToothNumber % 10 >= 8 ? null : NeighborByNumber(ToothNumber + 1);
-
-        public List<ToothPart> GetPartsOfTypes(ToothPartTypeCollection types)
-        {
-            return GetAllPartsByType(types);
-        }
-
         public bool? IsLower => IsUpper.HasValue ? !IsUpper : null;
 
         public bool IsPart(ToothPart part)
@@ -124,6 +108,8 @@ namespace DentalData
 
         /// <summary>The implant chosen for this tooth, or null when it has none.</summary>
         public ImplantConfig ImplantConfig { get; set; }
+
+        public DentalBaseDotNet.Vec3 AxisInsertion { get; set; } = DentalBaseDotNet.Vec3.NaN;
 
         public DentalBaseDotNet.Vec3 AxisAbutmentTop { get; set; } = DentalBaseDotNet.Vec3.NaN;
 
@@ -145,49 +131,6 @@ namespace DentalData
             }
         }
 
-        /// <summary>The neighbour on the patient's left: mesial in the right quadrants (1, 4), distal in the left ones (2, 3).</summary>
-        public Tooth LeftNeighbor => ToothNumber / 10 == 1 || ToothNumber / 10 == 4 ? MesialNeighbor : DistalNeighbor;
-
-        /// <summary>The neighbour on the patient's right.</summary>
-        public Tooth RightNeighbor => ToothNumber / 10 == 1 || ToothNumber / 10 == 4 ? DistalNeighbor : MesialNeighbor;
-
-        /// <summary>The number of the tooth that stands opposite in the other jaw (FDI: quadrant 1 faces 4, 2 faces 3); 0 for tooth 0.</summary>
-        public int ToothNumberInAntagonistJaw => ToothNumber / 10 >= 1 && ToothNumber / 10 <= 4 ? (5 - ToothNumber / 10) * 10 + ToothNumber % 10 : 0;
-
-        /// <summary>Whether the number is an FDI tooth number (quadrant 1-4, position 1-8).</summary>
-        public static bool ValidToothNumber(int number)
-        {
-            return number / 10 >= 1 && number / 10 <= 4 && number % 10 >= 1 && number % 10 <= 8;
-        }
-
-        /// <summary>The tooth's place along its arch from the patient's right (1-8 right side, 9-16 left side; lower jaw 101-116).</summary>
-        public static int ArchPosition(int number)
-        {
-            int quadrant = number / 10, position = number % 10;
-            int place = quadrant == 1 || quadrant == 4 ? 9 - position : 8 + position;
-            return quadrant <= 2 ? place : 100 + place;
-        }
-
-        private Tooth Neighbor(int step)
-        {
-            if (Jaw == null || !ValidToothNumber(ToothNumber))
-                return null;
-            int place = ArchPosition(ToothNumber) + step;
-            return Jaw.Teeth.FirstOrDefault(t => ValidToothNumber(t.ToothNumber) && ArchPosition(t.ToothNumber) == place);
-        }
-
-        /// <summary>The parameter's value, or null when it was never set.</summary>
-        public double? GetConstructionParamOrNullIfNotDefined(ConstructionParam param)
-        {
-            double value;
-            return m_ConstructionParams.TryGetValue(param, out value) ? value : (double?)null;
-        }
-
-        private Tooth NeighborByNumber(int number)
-        {
-            return ToothNumber / 10 < 1 || ToothNumber / 10 > 4 || Jaw == null ? null : Jaw.Teeth.FirstOrDefault(t => t.ToothNumber == number && t != this);
-        }
-
         /// <summary>
         /// The tooth's place along the arches (FDI): 18..11 and 21..28 give 1..16, 48..41 and 31..38
         /// give 17..32, so neighbours differ by one; primary teeth (51..85) take the place of the
@@ -207,6 +150,63 @@ namespace DentalData
                 case 4: return 25 - position;
                 default: return 24 + position;
             }
+        }
+
+        /// <summary>Whether the number is an FDI tooth number (quadrant 1-4, position 1-8).</summary>
+        public static bool ValidToothNumber(int number)
+        {
+            return number / 10 >= 1 && number / 10 <= 4 && number % 10 >= 1 && number % 10 <= 8;
+        }
+
+        /// <summary>The tooth's place along its arch from the patient's right (1-8 right side, 9-16 left side; lower jaw 101-116).</summary>
+        public static int ArchPosition(int number)
+        {
+            int quadrant = number / 10, position = number % 10;
+            int place = quadrant == 1 || quadrant == 4 ? 9 - position : 8 + position;
+            return quadrant <= 2 ? place : 100 + place;
+        }
+
+        /// <summary>The number of the tooth that stands opposite in the other jaw (FDI: quadrant 1 faces 4, 2 faces 3); 0 for tooth 0.</summary>
+        public int ToothNumberInAntagonistJaw => ToothNumber / 10 >= 1 && ToothNumber / 10 <= 4 ? (5 - ToothNumber / 10) * 10 + ToothNumber % 10 : 0;
+
+        /// <summary>The neighbour on the patient's left: mesial in the right quadrants (1, 4), distal in the left ones (2, 3).</summary>
+        public Tooth LeftNeighbor => ToothNumber / 10 == 1 || ToothNumber / 10 == 4 ? MesialNeighbor : DistalNeighbor;
+
+        /// <summary>The neighbour on the patient's right.</summary>
+        public Tooth RightNeighbor => ToothNumber / 10 == 1 || ToothNumber / 10 == 4 ? DistalNeighbor : MesialNeighbor;
+
+        private Tooth Neighbor(int step)
+        {
+            if (Jaw == null || !ValidToothNumber(ToothNumber))
+                return null;
+            int place = ArchPosition(ToothNumber) + step;
+            return Jaw.Teeth.FirstOrDefault(t => ValidToothNumber(t.ToothNumber) && ArchPosition(t.ToothNumber) == place);
+        }
+
+        /// <summary>The parameter's value, or null when it was never set.</summary>
+        public double? GetConstructionParamOrNullIfNotDefined(ConstructionParam param)
+        {
+            double value;
+            return m_ConstructionParams.TryGetValue(param, out value) ? value : (double?)null;
+        }
+
+        /// <summary>The tooth's centre when it is known (from its model), else null.</summary>
+        public DentalBaseDotNet.Vec3? Center { get; set; }
+
+        /// <summary>The neighbour towards the midline (FDI: the same quadrant one number lower, or the first tooth across the midline).</summary>
+        public Tooth MesialNeighbor => NeighborByNumber(ToothNumber % 10 == 1 ? (ToothNumber / 10 % 2 == 1 ? ToothNumber + 10 : ToothNumber - 10) : ToothNumber - 1);
+
+        /// <summary>The neighbour away from the midline (FDI: the same quadrant one number higher).</summary>
+        public Tooth DistalNeighbor => ToothNumber % 10 >= 8 ? null : NeighborByNumber(ToothNumber + 1);
+
+        private Tooth NeighborByNumber(int number)
+        {
+            return ToothNumber / 10 < 1 || ToothNumber / 10 > 4 || Jaw == null ? null : Jaw.Teeth.FirstOrDefault(t => t.ToothNumber == number && t != this);
+        }
+
+        public List<ToothPart> GetPartsOfTypes(ToothPartTypeCollection types)
+        {
+            return GetAllPartsByType(types);
         }
 
         /// <summary>A permanent tooth's FDI number: quadrant 1 to 4, position 1 to 8.</summary>
@@ -233,5 +233,36 @@ namespace DentalData
         {
             return this[type];
         }
+
+        /// <summary>The parameter's value when it was set on the tooth, else null (the stand-in keeps no defaults, so includeDefault changes nothing).</summary>
+        public double? GetConstructionParamIfSet(ConstructionParam param, bool includeDefault = false)
+        {
+            return GetConstructionParamOrNullIfNotDefined(param);
+        }
+
+        private readonly Dictionary<ConstructionParam, double> m_ConstructionParamMinimums = new Dictionary<ConstructionParam, double>();
+
+        public void SetConstructionParamMinimum(ConstructionParam param, double minimum)
+        {
+            m_ConstructionParamMinimums[param] = minimum;
+        }
+
+        /// <summary>The lowest value the user may choose; NaN when none was set.</summary>
+        public double GetConstructionParamMinimumOrNaN(ConstructionParam param)
+        {
+            double value;
+            return m_ConstructionParamMinimums.TryGetValue(param, out value) ? value : double.NaN;
+        }
+
+        public bool AxisInsertionDefined => !AxisInsertion.isNaN_Or_Infinity && !AxisInsertion.isZeroVector;
+
+        /// <summary>The axis of an endo crown's post; NaN until defined.</summary>
+        public DentalBaseDotNet.Vec3 AxisEndoCrownPost { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>The insertion axis of a hybrid (thimble) crown's bottom; NaN until defined.</summary>
+        public DentalBaseDotNet.Vec3 AxisHybridCrownBottom { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>The reconstruction type the tooth had before a switch, kept from the first switch on; null when never switched.</summary>
+        public ReconstructionType? RemovedReconstructionType { get; set; }
     }
 }

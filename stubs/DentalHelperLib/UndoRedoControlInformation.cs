@@ -13,6 +13,18 @@ namespace DentalHelperLib
         {
         }
 
+        /// <summary>How an undo treats the state not yet stored as a step.</summary>
+        public enum UndoActionStoreExistingNonSavedStateMode
+        {
+            Automatic,
+        }
+
+        /// <summary>Takes back the last recorded step; false when there is none (the stand-in records no steps).</summary>
+        public bool? UndoAction(UndoActionStoreExistingNonSavedStateMode mode)
+        {
+            return false;
+        }
+
         private readonly List<Tuple<ToothPart, IntPtr>> m_Parts = new List<Tuple<ToothPart, IntPtr>>();
 
         /// <summary>Which additional vertex data a stored mesh keeps; null until set.</summary>
