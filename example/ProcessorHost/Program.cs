@@ -150,6 +150,20 @@ namespace ProcessorHost
                 foreach (Tooth t in processor.ApplicableTeeth)
                     output.WriteLine($"Insertion axis of tooth {t.ToothNumber}: {(insertion.IsAxisInsertionDefined(t) ? insertion.GetAxisInsertion(t).ToString() : "none")}");
             }
+            else if (processor is IAdjustingOcclusionsProcessor occlusions)
+            {
+                // The step's control: it has the step find the jaw of the restorations (a member of the
+                // step's class, not of its interface), then the user adjusts the occlusion and adapts the
+                // restorations to their neighbours.
+                processor.GetType().GetMethod("InitAdaptRestorationsOnUpper")?.Invoke(processor, null);
+                if (occlusions.adjustingToOcclusionsIsExecutable)
+                {
+                    occlusions.AutoAdjustOcclusions(false);
+                    output.WriteLine($"Occlusion adjusted on the {(occlusions.isAdaptRestorationsOnUpper(false) ? "upper" : "lower")} jaw.");
+                }
+                if (occlusions.adjustingToNeighborsIsExecutable)
+                    output.WriteLine($"Adapted to the neighbours: {string.Join(" ", occlusions.AdaptApproximal(false, true, false).Select(p => $"{p.PartType} of {p.ToothNumberString}"))}.");
+            }
             else if (processor is ExportToothPartProcessor export)
             {
                 foreach (Tooth t in processor.ApplicableTeeth)

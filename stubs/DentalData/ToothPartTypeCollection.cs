@@ -221,11 +221,6 @@ namespace DentalData
         /// <summary>The parts that align a prosthetic production blank.</summary>
         public static ToothPartTypeCollection ProstheticProductionBlankAlignmentParts => Named("ProductionBlankAlignment");
 
-        public ToothPartTypeCollection(IEnumerable<ToothPartType> types, params ToothPartType[] more)
-            : base(types.Concat(more))
-        {
-        }
-
         /// <summary>The density reference step shows the scans and the planning's implants.</summary>
         public static ToothPartTypeCollection VisibleInBoneDensityReferenceDefinitionProcessor => new ToothPartTypeCollection(ToothPartType.ImplantForImplantPlanning).Join(Named("Scan"));
 
