@@ -26,7 +26,7 @@ namespace DentalBaseDotNet
         }
 
         /// <summary>A plane that is not set: normal and point are NaN.</summary>
-        public static CPlane NaN => new CPlane { Normal = Vec3.NaN, Point = Vec3.NaN };
+        public static CPlane NaN => new CPlane(Vec3.NaN, Vec3.NaN);
 
         /// <summary>Set and with a normal that is not zero.</summary>
         public bool isValid()

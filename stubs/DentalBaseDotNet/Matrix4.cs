@@ -145,17 +145,6 @@ namespace DentalBaseDotNet
             return new Matrix4(r);
         }
 
-        /// <summary>The rotation about the pivot that turns the direction from into the direction to.</summary>
-        public static Matrix4 Rotation(Vec3 from, Vec3 to, Vec3 pivot)
-        {
-            Vec3 a = from.GetNormalized(), b = to.GetNormalized();
-            Vec3 axis = a.Cross(b);
-            double angle = Math.Atan2(axis.GetLength(), a.Dot(b));
-            if (axis.GetLength() == 0)
-                return Identity;
-            return Translation(pivot * -1) * Rotation(axis, angle) * Translation(pivot);
-        }
-
         /// <summary>Whether any entry is NaN or infinite.</summary>
         public bool isNaN_Or_Infinity
         {

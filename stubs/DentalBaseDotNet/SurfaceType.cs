@@ -21,7 +21,5 @@ namespace DentalBaseDotNet
         STUMP,
         UpperRestorationBackDesignSurface,
         View,
-
-        None = 0,
     }
 }

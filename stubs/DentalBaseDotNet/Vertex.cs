@@ -22,7 +22,5 @@ namespace DentalBaseDotNet
         public Vec3 TextureCoord { get; set; }
 
         public Vec3 DeformationVector { get; set; }
-
-        public Vec3 Position { get; set; }
     }
 }

@@ -315,9 +315,6 @@ namespace DentalBaseDotNet
             return sum / from.Length;
         }
 
-        /// <summary>Whether the object is shown in the viewer.</summary>
-        public bool IsAddedToViewer { get; set; }
-
         /// <summary>After how many milliseconds the viewer takes the object away again; 0 or less: never.</summary>
         public int NumberOfMillisecondsUntilObjectIsRemovedFromViewer { get; set; }
     }

@@ -6,11 +6,6 @@ namespace DentalConfig
 {
     public static class ErrorReporting
     {
-        public static void HandleException(Exception e)
-        {
-            Console.Error.WriteLine("Error report: " + e);
-        }
-
         public static void HandleException(Exception exception)
         {
             HandleException(exception, false);

@@ -169,23 +169,22 @@ namespace DentalData
             return m_ConstructionParams.TryGetValue(param, out value) ? value : (double?)null;
         }
 
-        /// <summary>The parameter's value; with useDefault false a parameter that was never set is NaN.</summary>
-        public double GetConstructionParam(ConstructionParam param, bool useDefault)
+        /// <summary>The parameter's value; the flag (false in every caller) changes nothing here.</summary>
+        public double GetConstructionParam(ConstructionParam param, bool inherited)
         {
-            double value;
-            return m_ConstructionParams.TryGetValue(param, out value) ? value : useDefault ? 0.0 : double.NaN;
+            return GetConstructionParam(param);
         }
 
         /// <summary>The tooth's centre when it is known (from its model), else null.</summary>
         public DentalBaseDotNet.Vec3? Center { get; set; }
 
         /// <summary>The neighbour towards the midline (FDI: the same quadrant one number lower, or the first tooth across the midline).</summary>
-        public Tooth MesialNeighbor => Neighbor(ToothNumber % 10 == 1 ? (ToothNumber / 10 % 2 == 1 ? ToothNumber + 10 : ToothNumber - 10) : ToothNumber - 1);
+        public Tooth MesialNeighbor => NeighborByNumber(ToothNumber % 10 == 1 ? (ToothNumber / 10 % 2 == 1 ? ToothNumber + 10 : ToothNumber - 10) : ToothNumber - 1);
 
         /// <summary>The neighbour away from the midline (FDI: the same quadrant one number higher).</summary>
-        public Tooth DistalNeighbor => ToothNumber % 10 >= 8 ? null : Neighbor(ToothNumber + 1);
+        public Tooth DistalNeighbor => ToothNumber % 10 >= 8 ? null : NeighborByNumber(ToothNumber + 1);
 
-        private Tooth Neighbor(int number)
+        private Tooth NeighborByNumber(int number)
         {
             return ToothNumber / 10 < 1 || ToothNumber / 10 > 4 || Jaw == null ? null : Jaw.Teeth.FirstOrDefault(t => t.ToothNumber == number && t != this);
         }
@@ -221,12 +220,6 @@ namespace DentalData
 
         /// <summary>Whether the tooth's implant type carries an abutment (its name says so).</summary>
         public bool ImplantTypeHasAbutment => ImplantType.ToString().IndexOf("abutment", System.StringComparison.OrdinalIgnoreCase) >= 0;
-
-        /// <summary>The parameter's value; the flag (false in every caller) changes nothing here.</summary>
-        public double GetConstructionParam(ConstructionParam param, bool inherited)
-        {
-            return GetConstructionParam(param);
-        }
 
         /// <summary>The parameter's value as the enum's member, or the default when it was never set.</summary>
         public T GetConstructionParamAsEnum<T>(ConstructionParam param, T defaultValue) where T : struct

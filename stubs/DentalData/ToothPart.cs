@@ -328,7 +328,7 @@ namespace DentalData
                     nearest = i;
             if (nearest < 0)
                 return null;
-            return new DentalBaseDotNet.ObjectPartInfo(this) { VertexID = nearest, Vertex = new DentalBaseDotNet.Vertex { Position = vertices[nearest] } };
+            return new DentalBaseDotNet.ObjectPartInfo(this) { VertexID = nearest, Vertex = GetVertexAt(nearest) };
         }
 
         /// <summary>Removes the named value kept with the mesh.</summary>
@@ -337,18 +337,6 @@ namespace DentalData
             m_MeshData.Remove(key);
         }
 
-        /// <summary>Whether the part is shown in the scene's viewer; setting it adds or removes it there.</summary>
-        public bool IsAddedToViewer
-        {
-            get { return Scene != null && Scene.ViewerObjects.Contains(this); }
-            set
-            {
-                if (value)
-                    Scene?.AddObject(this);
-                else
-                    Scene?.RemoveObject(this);
-            }
-        }
 
         /// <summary>Sets how often the processor has been used on this part; 0 clears the mark.</summary>
         public void SetProcessorsUsedCount(Type processorType, int count)
