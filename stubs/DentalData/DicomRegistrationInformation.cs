@@ -39,5 +39,11 @@ namespace DentalData
 
         /// <summary>The alignment workflow the user chose; None until one is chosen.</summary>
         public DICOMAlignmentWorkflowOptions SelectedDICOMAlignmentWorkflowByUser { get; set; }
+
+        /// <summary>The mesh the volume is registered to, or null.</summary>
+        public ImplantPlanning.RegisterDicomProcessorRegistrationObject SelectedRegistrationObject { get; set; }
+
+        /// <summary>The registration mesh was edited after the registration.</summary>
+        public bool DicomRegistrationMeshWasEditedAfterRegistration { get; set; }
     }
 }

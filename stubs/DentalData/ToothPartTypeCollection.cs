@@ -231,5 +231,14 @@ namespace DentalData
 
         /// <summary>In the density reference step the mouse picks nothing of the teeth (it measures in the volume).</summary>
         public static ToothPartTypeCollection MouseColliderInBoneDensityReferenceDefinitionProcessor => new ToothPartTypeCollection();
+
+        /// <summary>The meshes the implant planning lets the user edit: the scans and its own edited meshes.</summary>
+        public static ToothPartTypeCollection EditableInEditMeshForImplantPlanningProcessor => Named("Scan", "EditMeshForImplantPlanningProcessor");
+
+        /// <summary>The surgical guide parts that deleting the constructed parts deletes.</summary>
+        public static ToothPartTypeCollection SurgicalGuideDesignDeleteableByDeleteConstructedPartsProcessor => Named("SurgicalGuide");
+
+        /// <summary>The library parts of a surgical guide (sleeves).</summary>
+        public static ToothPartTypeCollection SurgicalGuideRelatedLibraryParts => Named("Sleeve");
     }
 }

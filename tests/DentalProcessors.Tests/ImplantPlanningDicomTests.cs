@@ -164,5 +164,35 @@ namespace DentalProcessors.Tests
             int priority = 0;
             Assert.Empty(new DensityThresholdDefinitionProcessor().GetApplicableTeeth(LoadPlanningCase().Teeth, ref priority));
         }
+
+        [Fact]
+        public unsafe void P21_EditedPlanningMeshesAreMarkedAndTheRegistrationMeshFlagged()
+        {
+            var (exit, output) = Start.Run("EditMeshForImplantPlanningProcessor", PlanningCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 11 is not activated", output);
+
+            Jaw jaw = LoadPlanningCase();
+            ToothPart jawScan = jaw.AllPartsOfType(ToothPartType.LowerJawScan)[0];
+            ToothPart intraOral = jaw.AllPartsOfType(ToothPartType.IntraOralScanScan)[0];
+            jaw.ImplantPlanningData.RegistrationInformation = new DicomRegistrationInformation
+            {
+                SelectedRegistrationObject = new ImplantPlanning.RegisterDicomProcessorRegistrationObject { RegistrationObjectInPrimaryView = jawScan },
+            };
+            using (var processor = new EditMeshForImplantPlanningProcessor())
+            {
+                int priority = 0;
+                // The jaw's scans are on tooth 0, which this step takes.
+                processor.ApplicableTeeth = processor.GetApplicableTeeth(jaw.Teeth, ref priority);
+                Assert.Contains(jaw.Teeth[0], processor.ApplicableTeeth);
+                processor.PrepareAction();
+                // The user moves a corner of the jaw scan.
+                jawScan.GetMesh()->Vertices[2] += 1.5;
+                processor.FinalizeAction();
+            }
+            Assert.Equal(1, jawScan.GetMeshData_Int("EditMeshForImplantPlanningProcessorWasApplied"));
+            Assert.Null(intraOral.GetMeshData_Int("EditMeshForImplantPlanningProcessorWasApplied"));
+            Assert.True(jaw.ImplantPlanningData.RegistrationInformation.DicomRegistrationMeshWasEditedAfterRegistration);
+        }
     }
 }

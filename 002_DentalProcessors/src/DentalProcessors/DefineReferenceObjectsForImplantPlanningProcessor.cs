@@ -244,7 +244,7 @@ public class DefineReferenceObjectsForImplantPlanningProcessor : ImplantPlanning
 		}
 	}
 
-	public override ImplantPlanningVisualizationPreset DefaultVisualizationPreset
+	protected override ImplantPlanningVisualizationPreset DefaultVisualizationPreset
 	{
 		get
 		{

@@ -5,7 +5,6 @@ using DentalBaseDotNet;
 using DentalConfig;
 using DentalData;
 using static DentalData.ImplantPlanning;
-using DentalData.Queries;
 using DentalHelperLib;
 using DentalServices;
 
@@ -314,7 +313,7 @@ namespace DentalProcessors
         }
 
 
-        public override ToothPartTypeCollection SurgicalGuideToothPartsToBeDeletedIfOutputDataIsDeleted
+        protected override ToothPartTypeCollection SurgicalGuideToothPartsToBeDeletedIfOutputDataIsDeleted
         {
             get
             {
