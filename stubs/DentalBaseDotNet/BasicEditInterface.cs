@@ -24,5 +24,15 @@ namespace DentalBaseDotNet
         {
             EditActionFinishedEvent?.Invoke(sender);
         }
+
+        /// <summary>Raised at each step, and at the start, of the user's edit; and when the user deletes part of the shape.</summary>
+        public event EditActionEventHandler EditActionStepEvent;
+
+        public event EditActionEventHandler EditActionStartEvent;
+
+        public event EditActionEventHandler DeleteActionEvent;
+
+        /// <summary>The user can edit the object.</summary>
+        public bool IsEnabled { get; set; } = true;
     }
 }

@@ -33,5 +33,17 @@ namespace DentalData
 
         /// <summary>The jaw plane; not set (NaN) until it is defined.</summary>
         public DentalBaseDotNet.CPlane JawPlane { get; set; } = DentalBaseDotNet.CPlane.NaN;
+
+        /// <summary>The axes of the jaw's frame; not set (NaN) until the jaw plane is defined.</summary>
+        public DentalBaseDotNet.Vec3 JawAxisTop { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        public DentalBaseDotNet.Vec3 JawAxisLeft { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        public DentalBaseDotNet.Vec3 JawAxisFront { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>The user skipped the bone reduction of the jaw; null while not asked.</summary>
+        public bool? LowerJawBoneReductionWasSkippedByUser { get; set; }
+
+        public bool? UpperJawBoneReductionWasSkippedByUser { get; set; }
     }
 }

@@ -177,5 +177,22 @@ namespace DentalData
 
         /// <summary>The settings of the case's DICOM data.</summary>
         public DicomDataSettings DicomDataSettings { get; set; } = new DicomDataSettings();
+
+        /// <summary>Takes the part off every tooth of the case; a null part is ignored.</summary>
+        public void RemovePart(ToothPart part)
+        {
+            part?.RemovePart();
+        }
+
+        /// <summary>The parts of the given types, ordered as the types are listed.</summary>
+        public List<ToothPart> GetAllPartsByTypeOrderedByTypeList(ToothPartTypeCollection types)
+        {
+            return types.Distinct().SelectMany(type => AllPartsOfType(type)).Distinct().ToList();
+        }
+
+        private SurgicalGuideData m_SurgicalGuideData;
+
+        /// <summary>The case's surgical guide data.</summary>
+        public SurgicalGuideData SurgicalGuideData => m_SurgicalGuideData ?? (m_SurgicalGuideData = new SurgicalGuideData { Jaw = this });
     }
 }

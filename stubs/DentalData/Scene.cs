@@ -103,5 +103,33 @@ namespace DentalData
         {
             FreeformIgnoreEventsUntilNextMouseUp = true;
         }
+
+        /// <summary>Raised when the user has drawn a polygon while the polygon selection mode is on.</summary>
+        public event PolygonSelectionModeDoneEventHandler OnPolygonSelectionModeDone;
+
+        public PolygonSelectionMode PolygonSelectionMode { get; set; }
+
+        /// <summary>The direction the viewer looks along, and the point it looks at.</summary>
+        public Vec3 ViewDirection { get; set; } = new Vec3(0, 0, -1);
+
+        public Vec3 ViewCenter { get; set; }
+
+        /// <summary>The axis the user may rotate the view about and by how far (degrees); a zero axis lifts the limit.</summary>
+        public Vec3 LimitViewRotationAxis { get; private set; }
+
+        public double LimitViewRotationAngle { get; private set; }
+
+        public void SetLimitViewRotationToAxisAndAngle(Vec3 axis, double angle)
+        {
+            LimitViewRotationAxis = axis;
+            LimitViewRotationAngle = angle;
+        }
+
+        /// <summary>The user finishes drawing the polygon (corners in world coordinates): raised only while the mode is on.</summary>
+        public void FinishPolygonSelection(List<Vec3> polygon)
+        {
+            if (PolygonSelectionMode == PolygonSelectionMode.PolygonSelectionMode_On)
+                OnPolygonSelectionModeDone?.Invoke(polygon);
+        }
     }
 }

@@ -240,5 +240,8 @@ namespace DentalData
 
         /// <summary>The library parts of a surgical guide (sleeves).</summary>
         public static ToothPartTypeCollection SurgicalGuideRelatedLibraryParts => Named("Sleeve");
+
+        /// <summary>The risk structures a bone reduction must not reach: the nerves, sinus segmentations and generic collision objects.</summary>
+        public static ToothPartTypeCollection BlockingPartsForBoneReduction => new ToothPartTypeCollection(ToothPartType.ImplantPlanningReductionBlockingObject, ToothPartType.ImplantPlanningSinusSegmentationObject, ToothPartType.ImplantPlanningGenericCollisionObject).Join(ImplantPlanningNerveToothParts);
     }
 }

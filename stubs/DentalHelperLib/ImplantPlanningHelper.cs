@@ -100,5 +100,19 @@ namespace DentalHelperLib
 
         /// <summary>The XML file of the recently used density references, in the user's application data.</summary>
         public static string DensityReferencesRecentFileNameUNC { get; set; } = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "DentalCAD", "DensityReferencesRecent.xml");
+
+        public delegate void OnOpenImplantPlanningViewEventHandler(object sender, ImplantPlanningEventArgs e);
+
+        /// <summary>Raised when an implant planning view is opened.</summary>
+        public static event OnOpenImplantPlanningViewEventHandler OpenImplantPlanningViewEvent;
+
+        /// <summary>Takes the object's copies out of the open views; a null object is ignored.</summary>
+        public static void RemoveObjectFromViews(ViewerObject obj)
+        {
+            if (obj == null)
+                return;
+            foreach (ImplantPlanningView view in OpenedImplantPlanningViews)
+                view.RemoveObject(obj);
+        }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the CAD host's DentalHelperLib.ImplantPlanningView (a 2D/3D view of the implant
 // planning, showing its own copies, "secondaries", of the case's objects); not the host's code.
-// Nothing is shown here, so a view holds no copies.
+// Nothing is shown; a view holds the copies added to it.
+using System.Collections.Generic;
 using DentalBaseDotNet;
 using DentalData;
 
@@ -15,13 +16,41 @@ namespace DentalHelperLib
 
         public ImplantPlanningViewType ImplantPlanningViewType { get; }
 
-        /// <summary>The view's copy of the object: none here.</summary>
+        /// <summary>The view's copy of the object, or null when the view shows none.</summary>
         public ViewerObject GetSecondary(ViewerObject primary)
         {
-            return null;
+            return primary != null && m_Secondaries.TryGetValue(primary, out ViewerObject secondary) ? secondary : null;
         }
 
         /// <summary>The view's copy of the case's DICOM volume, or null when the view shows none.</summary>
         public DicomScan DicomObject { get; set; }
+
+        private readonly Dictionary<ViewerObject, ViewerObject> m_Secondaries = new Dictionary<ViewerObject, ViewerObject>();
+
+        /// <summary>Panoramic views show the case unrolled along the jaw's curve.</summary>
+        public bool IsPanoramic => ImplantPlanningViewType == ImplantPlanningViewType.Panoramic;
+
+        /// <summary>Shows the object in the view: its copy there (a copy of its mesh and placement), made once.</summary>
+        public unsafe ViewerObject AddObject(ViewerObject primary)
+        {
+            ViewerObject secondary = GetSecondary(primary);
+            if (secondary == null)
+            {
+                secondary = new ViewerObject { Name = primary.Name, MatrixToWorld = primary.MatrixToWorld };
+                secondary.SetMesh(DentalBase.IMesh.Copy(primary.GetMesh()));
+                m_Secondaries[primary] = secondary;
+            }
+            return secondary;
+        }
+
+        /// <summary>Takes the object's copy out of the view.</summary>
+        public void RemoveObject(ViewerObject primary)
+        {
+            ViewerObject secondary = GetSecondary(primary);
+            if (secondary == null)
+                return;
+            m_Secondaries.Remove(primary);
+            secondary.Dispose();
+        }
     }
 }

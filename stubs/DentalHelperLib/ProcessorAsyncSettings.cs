@@ -6,5 +6,11 @@ namespace DentalHelperLib
     {
         /// <summary>The viewer draws copies of the modified parts while the step calculates.</summary>
         public bool RenderCopiesForModifiedParts { get; set; } = true;
+
+        /// <summary>The user may cancel the step while it calculates.</summary>
+        public bool EnableCancel { get; set; }
+
+        /// <summary>A busy control is shown while the step calculates.</summary>
+        public bool ShowBusyControlWhileRunning { get; set; } = true;
     }
 }

@@ -52,5 +52,13 @@ namespace DentalHelperLib
                 last.Item1.SetMesh((IMesh*)last.Item2);
             return true;
         }
+
+        /// <summary>Forgets the undo steps of the object (a part or an edit shape).</summary>
+        public unsafe void RemovePart(ViewerObject obj)
+        {
+            foreach (Tuple<ToothPart, IntPtr> step in m_Parts.FindAll(p => p.Item1 == obj))
+                IMesh.Release((IMesh*)step.Item2);
+            m_Parts.RemoveAll(p => p.Item1 == obj);
+        }
     }
 }

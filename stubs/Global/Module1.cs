@@ -113,4 +113,16 @@ public static unsafe class Module1
     {
         return DongleActivatorCheckSyncT(moduleId, (int)flags);
     }
+
+    // The three-state licence checks of the bone reduction and reference object steps (0 not
+    // asked yet, 1 being asked or refused, 2 granted).
+    public static int BoneReductionLicenseCheckState;
+
+    public static int ReferenceObjectsLicenseCheckState;
+
+    /// <summary>What a failed licence check calls: it reports the missing licence and returns.</summary>
+    public static void ReportMissingLicense()
+    {
+        OnDongleCheckFailed();
+    }
 }

@@ -12,6 +12,21 @@ namespace DentalProcessors.Tests
     {
         private static string PlanningCase => Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cases", "implantplanning", "implantplanning.case");
 
+        /// <summary>A box part from (0, 0, 0) to (size, size, size) on the tooth (corners 0-3 at z = 0, 4-7 at z = size).</summary>
+        private static unsafe ToothPart Box(Tooth tooth, ToothPartType type, double size)
+        {
+            var part = new ToothPart(type, tooth.Jaw.Scene);
+            DentalBase.IMesh* mesh = DentalBase.IMesh.Create(8, 12);
+            for (int i = 0; i < 8; i++)
+                mesh->SetVertex(i, new DentalBaseDotNet.Vec3(i % 4 == 1 || i % 4 == 2 ? size : 0, i % 4 >= 2 ? size : 0, i >= 4 ? size : 0));
+            int[] triangles = { 0, 2, 1, 0, 3, 2, 4, 5, 6, 4, 6, 7, 0, 1, 5, 0, 5, 4, 1, 2, 6, 1, 6, 5, 2, 3, 7, 2, 7, 6, 3, 0, 4, 3, 4, 7 };
+            for (int i = 0; i < triangles.Length; i++)
+                mesh->Triangles[i] = triangles[i];
+            part.SetMesh(mesh);
+            tooth.AddPart(part);
+            return part;
+        }
+
         /// <summary>The sample case as the start reads it; the host's planning then works on it.</summary>
         private static Jaw LoadPlanningCase()
         {
@@ -193,6 +208,79 @@ namespace DentalProcessors.Tests
             Assert.Equal(1, jawScan.GetMeshData_Int("EditMeshForImplantPlanningProcessorWasApplied"));
             Assert.Null(intraOral.GetMeshData_Int("EditMeshForImplantPlanningProcessorWasApplied"));
             Assert.True(jaw.ImplantPlanningData.RegistrationInformation.DicomRegistrationMeshWasEditedAfterRegistration);
+        }
+
+        [Fact]
+        public unsafe void P22_BoneIsReducedInsideTheDrawnMaskAndTheReductionReverted()
+        {
+            var (exit, output) = Start.Run("BoneReductionProfileProcessor", PlanningCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 11 is not activated", output);
+
+            Jaw jaw = LoadPlanningCase();
+            Tooth t36 = jaw.Teeth.First(t => t.ToothNumber == 36);
+            ToothPart bone = Box(t36, ToothPartType.ImplantPlanningRidgeCurveSplineToothPart, 8);
+            using (var processor = new BoneReductionProfileProcessor())
+            {
+                processor.ApplicableTeeth = new List<Tooth> { t36 };
+                processor.PrepareAction();
+                ReductionProfileController profiles = processor.ProfileController;
+                int placed = 0;
+                profiles.MaskCubePlacementFinished += mask => placed++;
+                // Lower the bone by 2 mm: the user looks down on the bone and draws the outline.
+                profiles.SetReductionMaskOffsets(2, 1);
+                profiles.AddBoneReductionMask(bone, new DentalBaseDotNet.Vec3(0, 0, -1), new DentalBaseDotNet.Vec3(4, 4, 8));
+                Assert.True(profiles.pending());
+                jaw.Scene.FinishPolygonSelection(new List<DentalBaseDotNet.Vec3> { new DentalBaseDotNet.Vec3(-1, -1, 10), new DentalBaseDotNet.Vec3(9, -1, 10), new DentalBaseDotNet.Vec3(9, 4, 10), new DentalBaseDotNet.Vec3(-1, 4, 10) });
+                Assert.False(profiles.pending());
+                Assert.Equal(1, placed);
+                ReductionMaskCube placedMask = profiles.ReductionMasks.Single();
+                Assert.True(placedMask.is_valid());
+                // The mask's bottom plane, 2 mm below the crest, facing out of the bone.
+                DentalBaseDotNet.CPlane bottom = profiles.CreatePlanesFromReductionMasks(true).Single();
+                Assert.Equal(6, bottom.Point.z, 6);
+                Assert.Equal(1, bottom.Normal.z, 6);
+
+                Assert.Equal(DentalBaseDotNet.RetVal.OK, processor.RunReduction(bone, true, new DentalBaseDotNet.AsyncOperationWatchDog()));
+                ToothPart pillar = t36[ToothPartType.ImplantPlanningBonePillarObject];
+                Assert.NotNull(pillar);
+                // The top corners inside the outline (y = 0) are lowered to 6, the others keep their place.
+                DentalBase.IMesh* reduced = pillar.GetMesh();
+                Assert.Equal(6, reduced->GetVertex(4).z, 6);
+                Assert.Equal(6, reduced->GetVertex(5).z, 6);
+                Assert.Equal(8, reduced->GetVertex(6).z, 6);
+                Assert.Equal(0, reduced->GetVertex(0).z, 6);
+                Assert.Equal(8, bone.GetMesh()->GetVertex(4).z, 6);
+
+                processor.RevertReduction(JawType.Lower);
+                Assert.Null(t36[ToothPartType.ImplantPlanningBonePillarObject]);
+                processor.FinalizeAction();
+                Assert.Empty(profiles.ReductionMasks);
+            }
+        }
+
+        [Fact]
+        public void P22_OutlinesOfTooFewCornersPlaceNoMaskAndFlatMasksAreInvalid()
+        {
+            Jaw jaw = LoadPlanningCase();
+            using (var processor = new BoneReductionProfileProcessor())
+            {
+                processor.ApplicableTeeth = jaw.Teeth.Where(t => t.ToothNumber == 36).ToList();
+                processor.PrepareAction();
+                ReductionProfileController profiles = processor.ProfileController;
+                profiles.AddBoneReductionMask(null, new DentalBaseDotNet.Vec3(0, 0, -1), DentalBaseDotNet.Vec3.Zero);
+                jaw.Scene.FinishPolygonSelection(new List<DentalBaseDotNet.Vec3> { new DentalBaseDotNet.Vec3(0, 0, 0), new DentalBaseDotNet.Vec3(1, 0, 0) });
+                Assert.Empty(profiles.ReductionMasks);
+                // Without offsets and a part to work on, the mask has no depth: it stays, marked invalid.
+                profiles.AddBoneReductionMask(null, new DentalBaseDotNet.Vec3(0, 0, -1), DentalBaseDotNet.Vec3.Zero);
+                jaw.Scene.FinishPolygonSelection(new List<DentalBaseDotNet.Vec3> { new DentalBaseDotNet.Vec3(0, 0, 0), new DentalBaseDotNet.Vec3(1, 0, 0), new DentalBaseDotNet.Vec3(0, 1, 0) });
+                ReductionMaskCube mask = profiles.ReductionMasks.Single();
+                Assert.True(mask.IsInvalid);
+                Assert.StartsWith("\u26a0", mask.Description);
+                // Without a mask there is nothing to reduce.
+                profiles.RemoveMask(mask);
+                Assert.Equal(DentalBaseDotNet.RetVal.Aborted, processor.RunReduction(Box(jaw.Teeth[1], ToothPartType.ImplantPlanningRidgeCurveSplineToothPart, 4), true, null));
+            }
         }
     }
 }

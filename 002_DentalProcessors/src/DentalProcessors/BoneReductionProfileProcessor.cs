@@ -1,7 +1,6 @@
 using DentalBase;
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.DicomTreatmentProvider;
 using static DentalData.ImplantPlanning;
 using DentalHelperLib;
 using System;
@@ -16,7 +15,7 @@ namespace DentalProcessors;
 /// with the blocking risk structures. It is offered only in planning mode and behind licence module
 /// 11.
 /// </summary>
-public class BoneReductionProfileProcessor : ImplantPlanningProcessorBase, IReductionProfileProcessor, INotifyPropertyChanged
+public partial class BoneReductionProfileProcessor : ImplantPlanningProcessorBase, IReductionProfileProcessor, INotifyPropertyChanged
 {
 	private ReductionProfileController rpc;
 
