@@ -23,5 +23,29 @@ namespace DentalBaseDotNet
         {
             return new ITexture(1, (Color[])colors.Clone());
         }
-    }
+    
+        public string Name { get; set; }
+
+        /// <summary>The area of the texture the object maps into.</summary>
+        public ABox3 CustomUserArea { get; set; } = new ABox3(Vec3.Zero, new Vec3(1, 1, 1));
+
+        /// <summary>The second area; with a per-viewer custom area it is the same as CustomUserArea.</summary>
+        public ABox3 CustomUserArea2
+        {
+            get { return CustomUserArea; }
+            set { CustomUserArea = value; }
+        }
+
+        /// <summary>A one-dimensional ramp from the first colour to the second (one texel each).</summary>
+        public static ITexture CreateFalseColorTexture1D(Viewer viewer, bool linearFilter, Color from, Color to, int middleSteps, bool clampToEdge)
+        {
+            return new ITexture(1, new[] { from, to });
+        }
+
+        /// <summary>A one-dimensional ramp from the first colour to the second (one texel each).</summary>
+        public static ITexture CreateTwoColorTexture1D(Viewer viewer, Color from, Color to, bool linearFilter)
+        {
+            return new ITexture(1, new[] { from, to });
+        }
+}
 }

@@ -10,5 +10,7 @@ namespace DentalBaseDotNet
         }
 
         public string Name { get; }
-    }
+    
+        public System.Drawing.Color ColorDiffuse { get; set; } = System.Drawing.Color.White;
+}
 }

@@ -317,5 +317,19 @@ namespace DentalBaseDotNet
 
         /// <summary>After how many milliseconds the viewer takes the object away again; 0 or less: never.</summary>
         public int NumberOfMillisecondsUntilObjectIsRemovedFromViewer { get; set; }
-    }
+    
+        /// <summary>Whether the render effect is applied again at the next draw (nothing is drawn here).</summary>
+        public bool ReapplyRenderEffectAtNextDraw { get; private set; }
+
+        public void ReapplyRenderEffectOnNextDraw()
+        {
+            ReapplyRenderEffectAtNextDraw = true;
+        }
+
+        /// <summary>Empties the texture slot.</summary>
+        public void RemoveTexture(int slot)
+        {
+            m_Textures.Remove(slot);
+        }
+}
 }

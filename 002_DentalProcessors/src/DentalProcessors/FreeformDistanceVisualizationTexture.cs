@@ -1,9 +1,7 @@
 using DentalBaseDotNet;
 using DentalData;
-using DentalDataHelperLib;
 using DentalHelperLib;
 using DentalNesting;
-using DentalProcessorsDotNetUtilities;
 using System;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;

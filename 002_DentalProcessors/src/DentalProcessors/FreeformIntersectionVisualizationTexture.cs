@@ -4,7 +4,6 @@ using DentalBaseDotNet;
 using System.Windows.Media;
 using Color = System.Windows.Media.Color;
 using DentalData;
-using DentalData.Bone;
 
 namespace DentalProcessors
 {
@@ -53,7 +52,7 @@ namespace DentalProcessors
                 // here we call it only for one
                 var targetAndSource = this.m_parts[0];
                 // Only the first pair's target object is updated; further pairs are ignored here.
-                Update(targetAndSource.Item1, 0, 0);
+                Update(targetAndSource.Item1, null, 0);
                 GC.KeepAlive(this);
             }
             else
