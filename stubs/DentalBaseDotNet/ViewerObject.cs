@@ -343,5 +343,19 @@ namespace DentalBaseDotNet
         public event OnVisibilityChangedEvent OnVisibilityChanged;
 
         public event OnMouseInOutEvent OnMouseInOut;
+    
+        /// <summary>Whether the render effect is applied again at the next draw (nothing is drawn here).</summary>
+        public bool ReapplyRenderEffectAtNextDraw { get; private set; }
+
+        public void ReapplyRenderEffectOnNextDraw()
+        {
+            ReapplyRenderEffectAtNextDraw = true;
+        }
+
+        /// <summary>Empties the texture slot.</summary>
+        public void RemoveTexture(int slot)
+        {
+            m_Textures.Remove(slot);
+        }
     }
 }
