@@ -453,5 +453,10 @@ namespace DentalHelperLib
         {
             return null;
         }
+
+        /// <summary>Brings one applicable tooth up to date with the control's current settings (the control calls it between prepare and finalize).</summary>
+        public virtual void UpdateActionForTooth(Tooth t)
+        {
+        }
     }
 }

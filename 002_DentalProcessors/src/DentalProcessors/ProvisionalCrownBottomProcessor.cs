@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using DentalBaseDotNet;
 using DentalConfig;
 using DentalData;
-using DentalProcessorDLL;
+using static DentalProcessors.DentalProcessorDLL;
 using DentalHelperLib;
 
 namespace DentalProcessors
