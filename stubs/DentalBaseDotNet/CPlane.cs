@@ -1,8 +1,9 @@
-// Stand-in for the CAD host's plane (DentalBaseDotNet.CPlane): a normal through a point; not the host's code.
+// Stand-in for the CAD host's plane (DentalBaseDotNet.CPlane); not the host's code.
 namespace DentalBaseDotNet
 {
     public struct CPlane
     {
+        /// <summary>The plane with the normal through the point.</summary>
         public CPlane(Vec3 normal, Vec3 point)
         {
             Normal = normal.GetNormalized();
@@ -13,16 +14,17 @@ namespace DentalBaseDotNet
 
         public Vec3 Point { get; }
 
+        /// <summary>The point moved along the normal onto the plane.</summary>
+        public Vec3 projectPoint(Vec3 p)
+        {
+            Vec3 d = p - Point;
+            return p - Normal * (d.x * Normal.x + d.y * Normal.y + d.z * Normal.z);
+        }
+
         /// <summary>The vector without its part along the normal.</summary>
         public Vec3 projectVector(Vec3 v)
         {
             return v - Normal * v.Dot(Normal);
-        }
-
-        /// <summary>The foot of the point on the plane.</summary>
-        public Vec3 projectPoint(Vec3 p)
-        {
-            return p - Normal * (p - Point).Dot(Normal);
         }
 
         /// <summary>A plane that is not set: normal and point are NaN.</summary>

@@ -23,7 +23,7 @@ namespace DentalConfig
             return button == MessageBoxButton.YesNo || button == MessageBoxButton.YesNoCancel ? MessageBoxResult.Yes : MessageBoxResult.OK;
         }
 
-        /// <summary>Prints the question and returns the default answer of its buttons, as the form without an image.</summary>
+        /// <summary>The question with an icon: printed, answered as the three-argument form answers.</summary>
         public static MessageBoxResult Show(string messageBoxText, string caption, MessageBoxButton button, MessageBoxImage icon)
         {
             return Show(messageBoxText, caption, button);

@@ -458,5 +458,11 @@ namespace DentalHelperLib
         public virtual void UpdateActionForTooth(Tooth t)
         {
         }
+
+        public void SetCommonParameterForApplicableTeeth(ConstructionParam param, double value)
+        {
+            foreach (Tooth t in ApplicableTeeth)
+                t.SetConstructionParam(param, value);
+        }
     }
 }
