@@ -187,6 +187,43 @@ namespace DentalData
 
             /// <summary>The prosthetic production blank turns only about its own axis.</summary>
             public static bool TotalProsthesisProstheticProductionBlankRestrictRotationAroundBlankAxisOcclusal { get; set; }
+
+            /// <summary>The program runs for study models.</summary>
+            public static bool StudyModelMode { get; set; }
+
+            /// <summary>The smile design is offered at all (with its licence module).</summary>
+            public static bool SmileDesignEnabled { get; set; } = true;
+
+            /// <summary>The smile design may start from photos alone, without a scan of the jaw.</summary>
+            public static bool SmileDesignEnabledAllowPhotoOnly { get; set; }
+
+            public static bool SmileDesignEnabledForProstheticTooth { get; set; }
+
+            public static bool SmileDesignEnabledForDuplicateDentures { get; set; }
+
+            public static bool SmileDesignAllowImplantPlanningTooth { get; set; }
+
+            /// <summary>The smile design start is shown in the wizard.</summary>
+            public static bool SmileDesignShowInWizard { get; set; } = true;
+
+            public static bool SmileDesignShowInWizardOnlyIfSingleGroup { get; set; }
+
+            public static bool SmileDesignShowInWizardAfterMultiToothSegmentationRestorativeCopies { get; set; }
+
+            public static bool SmileDesignShowInWizardWithImportedTeeth { get; set; }
+
+            public static bool SmileDesignShowInWizardOnlyWithIncisorWaxupScan { get; set; }
+
+            public static bool SmileDesignShowInWizardOnlyWithIncisor { get; set; }
+
+            public static bool SmileDesignShowInWizardOnlyWithIncisorNeighbor { get; set; }
+
+            public static bool PreoperativeRestorativeTreatmentAlwaysAllowStartSmileCreator { get; set; }
+
+            /// <summary>The next-step choice offers the smile design; unset: in exo-ortho or planning mode.</summary>
+            public static bool? SelectNextStepAllowShowSmileCreator { get; set; }
+
+            public static bool SelectNextStepAllowShowSmileCreatorDisableWizardStep { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

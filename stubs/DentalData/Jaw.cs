@@ -174,5 +174,17 @@ namespace DentalData
         {
             Teeth.Remove(tooth);
         }
+
+        /// <summary>The types of the jaw's parts, each once.</summary>
+        public ToothPartTypeCollection AllPartTypes => new ToothPartTypeCollection(AllParts.Select(p => p.PartType).Distinct());
+
+        /// <summary>The teeth of the upper (true) or lower (false) jaw, or of both (null), whose reconstruction is of one of the types.</summary>
+        public List<Tooth> AllTeethOfTypes(ReconstructionTypeCollection types, bool? upper)
+        {
+            return Teeth.Where(t => types.Contains(t.ReconstructionType) && (upper == null || t.IsUpper == upper)).ToList();
+        }
+
+        /// <summary>The user asked to offer the smile design in the wizard whatever else holds; unset: not asked.</summary>
+        public bool? SmileDesignForceShowInWizard { get; set; }
     }
 }

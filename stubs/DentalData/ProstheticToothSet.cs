@@ -31,5 +31,11 @@ namespace DentalData
             var known = new HashSet<string>(available ?? Library);
             return jaw.AllParts.Select(p => p.ToothSetName).Where(n => n != null && !known.Contains(n)).Distinct().ToList();
         }
+
+        /// <summary>Whether the tooth is worked on in the duplicate denture workflow (as a list of one tooth).</summary>
+        public static bool? UseDuplicateDentureToothWorkflow(Tooth tooth)
+        {
+            return UseDuplicateDentureToothWorkflow(new List<Tooth> { tooth });
+        }
     }
 }

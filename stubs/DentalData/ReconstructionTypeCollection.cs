@@ -68,5 +68,8 @@ namespace DentalData
         public static ReconstructionTypeCollection Reduced => Named("Reduced");
 
         public static ReconstructionTypeCollection ReducedAndOffsetSurfaces => Named("Reduced", "Offset");
+
+        /// <summary>The reconstructions whose visible form the smile design shapes: anatomic forms, veneers, waxups, mock-ups, and implant teeth.</summary>
+        public static ReconstructionTypeCollection SmileDesignCompatible => Named("Anatomic", "Veneer", "Waxup", "Mockup").Join(ReconstructionType.Implant);
     }
 }

@@ -233,5 +233,45 @@ namespace DentalData
         {
             return this[type];
         }
+
+        /// <summary>Set for a tooth of a multi-die case (several dies of one tooth).</summary>
+        public bool IsMultidie { get; set; }
+
+        /// <summary>
+        /// Whether the other tooth stands next to this one in the same jaw (adjacent places along the arch,
+        /// across the midline too); what the flag narrows is not known here, so it changes nothing.
+        /// </summary>
+        public bool IsNeighbor(Tooth other, bool flag)
+        {
+            return other != null && other != this && ValidToothNumber(ToothNumber) && ValidToothNumber(other.ToothNumber)
+                && System.Math.Abs(ArchPosition(ToothNumber) - ArchPosition(other.ToothNumber)) == 1;
+        }
+
+        /// <summary>The kinds of teeth by their place in the quadrant.</summary>
+        public enum ToothTerminology
+        {
+            Unknown,
+            Incisors,
+            Canines,
+            Premolars,
+            Molars,
+        }
+
+        /// <summary>The tooth's kind from its FDI number (1-2 incisors, 3 canine, 4-5 premolars, 6-8 molars); Unknown for other numbers.</summary>
+        public ToothTerminology ToothTermilogy
+        {
+            get
+            {
+                if (!HasValidToothNumber)
+                    return ToothTerminology.Unknown;
+                int position = ToothNumber % 10;
+                return position <= 2 ? ToothTerminology.Incisors : position == 3 ? ToothTerminology.Canines : position <= 5 ? ToothTerminology.Premolars : ToothTerminology.Molars;
+            }
+        }
+
+        public bool ContainsPartType(ToothPartType type)
+        {
+            return this[type] != null;
+        }
     }
 }

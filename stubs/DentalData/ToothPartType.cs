@@ -2434,5 +2434,12 @@ namespace DentalData
         Zementierhilfe,
         Zero,
         ZirconOptimizedWaxup,
+        IotRestorationDesignProposal,
+        Fdi,
+        FittedConstruction,
+        RestorativeRemovableToothModel,
+        PrecisionAttachment,
+        PrecisionAttachmentRemovable,
+        ScannedWaxup,
     }
 }

@@ -225,5 +225,15 @@ namespace DentalData
 
         /// <summary>The parts that align a prosthetic production blank.</summary>
         public static ToothPartTypeCollection ProstheticProductionBlankAlignmentParts => Named("ProductionBlankAlignment");
+
+        public static ToothPartTypeCollection ToothModelToothPartTypes => Named("ToothModel");
+
+        /// <summary>The restorations' tooth models copied into the ortho plan.</summary>
+        public static ToothPartTypeCollection OrthoPlanRestorativeToothModels => Named("OrthoPlanRestorative");
+
+        public static ToothPartTypeCollection Adapted => Named("Adapted");
+
+        /// <summary>The waxups, then the anatomic parts.</summary>
+        public static ToothPartTypeCollection AnatomicPartsWaxupsFirst => Named("Waxup").Join(AnatomicParts);
     }
 }

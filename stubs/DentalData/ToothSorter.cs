@@ -94,5 +94,13 @@ namespace DentalData
             }
             return singleTeethToo ? bridges : bridges.Where(b => b.Count > 1).ToList();
         }
+
+        /// <summary>Sorts the teeth in place along the arches (ArchPosition: upper jaw from 18 to 28, then lower jaw).</summary>
+        public static void SortTeethAlongJaw(List<Tooth> teeth)
+        {
+            List<Tooth> sorted = teeth.OrderBy(ArchPosition).ToList();
+            teeth.Clear();
+            teeth.AddRange(sorted);
+        }
     }
 }

@@ -113,4 +113,79 @@ public static unsafe class Module1
     {
         return DongleActivatorCheckSyncT(moduleId, (int)flags);
     }
+
+    /// <summary>operator new: a zeroed native block of the size.</summary>
+    public static void* @new(ulong size)
+    {
+        IntPtr block = Marshal.AllocHGlobal((IntPtr)(long)size);
+        for (ulong i = 0; i < size; i++)
+            ((byte*)block)[i] = 0;
+        return (void*)block;
+    }
+
+    private static void* s_IdManager;
+    private static void* s_IdAllocator;
+
+    /// <summary>The host's native id manager (one per process; opaque here).</summary>
+    public static void* GetIdManager()
+    {
+        if (s_IdManager == null)
+            s_IdManager = @new(8);
+        return s_IdManager;
+    }
+
+    /// <summary>The host's native id allocator (one per process; opaque here).</summary>
+    public static void* GetIdAllocator()
+    {
+        if (s_IdAllocator == null)
+            s_IdAllocator = @new(8);
+        return s_IdAllocator;
+    }
+
+    /// <summary>Constructs the native ortho arch animation in its block; the stand-in keeps nothing in it (it animates nothing).</summary>
+    public static void OrthoArchAnimationInternal_Construct(void* archAnimation, int stepsPerSecond, void* idAllocator, void* idManager)
+    {
+    }
+
+    /// <summary>Prepares the native arch animation's viewer objects: the stand-in draws nothing.</summary>
+    public static void OrthoArchAnimationInternal_Prepare(void* archAnimation, bool show)
+    {
+    }
+
+    /// <summary>Ortho model edit object: computes the preview (viewer only: draws nothing).</summary>
+    public static void awdi(void* orthoModelEditObject)
+    {
+    }
+
+    /// <summary>Ortho model edit object: adjusts the margin to the scan data; the stand-in leaves it where it is.</summary>
+    public static void awdg(void* orthoModelEditObject)
+    {
+    }
+
+    /// <summary>Ortho model edit object: the estimated model height; the stand-in's edit object holds no model, so 0.</summary>
+    public static float awdf(void* orthoModelEditObject)
+    {
+        return 0f;
+    }
+
+    /// <summary>The height of a pair of ortho models (upper and lower); the stand-in's edit objects hold no model, so 0.</summary>
+    public static float awde(void* orthoModelEditObject, void* otherOrthoModelEditObject)
+    {
+        return 0f;
+    }
+
+    /// <summary>Ortho model edit object: draw the scan data (viewer only: draws nothing).</summary>
+    public static void awdd(void* orthoModelEditObject)
+    {
+    }
+
+    /// <summary>Ortho model edit object: draw the model (viewer only: draws nothing).</summary>
+    public static void awdc(void* orthoModelEditObject)
+    {
+    }
+
+    /// <summary>Ortho model edit object: follows the antagonist's model edit; the stand-in's edit objects hold no model.</summary>
+    public static void awdj(void* orthoModelEditObject)
+    {
+    }
 }

@@ -12,7 +12,7 @@ namespace DentalProcessors
     /// type.
     /// </summary>
     [Serializable]
-    public class OrthoModelEditInterface : BasicEditInterface
+    public partial class OrthoModelEditInterface : BasicEditInterface
     {
         public unsafe void compute_preview()
         {

@@ -5,6 +5,7 @@ using System.Linq;
 using DentalHelperLib;
 using static DentalData.Config;
 using DentalBaseDotNet;
+using TPT = DentalData.ToothPartType;
 
 namespace DentalProcessors
 {
