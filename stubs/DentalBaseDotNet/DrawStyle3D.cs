@@ -3,12 +3,12 @@ namespace DentalBaseDotNet
 {
     public enum DrawStyle3D
     {
+        Solid,
+        Wire,
+        NotLit,
+
         Normal,
 
-        Solid,
-
-        Wire,
-
-        NotLit,
+        Default,
     }
 }

@@ -1,13 +1,13 @@
-// Stand-in for the CAD host's DentalBaseDotNet.MouseColliderState (how the mouse hits an object); not the host's code.
+// Stand-in for the CAD host's DentalBaseDotNet.MouseColliderState (whether the mouse picks an object); not the host's code.
 namespace DentalBaseDotNet
 {
     public enum MouseColliderState
     {
-        None,
-        UseMesh,
-
         Auto,
-
         MouseNoCollider,
+
+        None,
+
+        UseMesh,
     }
 }

@@ -224,6 +224,17 @@ namespace DentalData
             public static bool? SelectNextStepAllowShowSmileCreator { get; set; }
 
             public static bool SelectNextStepAllowShowSmileCreatorDisableWizardStep { get; set; }
+
+            /// <summary>The inlay bottom step waits for the user instead of running by itself.</summary>
+            public static bool InlayBottomRequiresInteractivity { get; set; }
+
+            /// <summary>The distances (mm) shown in blue and in red by the tooth intersection indicator.</summary>
+            public static double TotalProsthesisToothIntersectionIndicatorFalseColorMinValue { get; set; } = 0.0;
+
+            public static double TotalProsthesisToothIntersectionIndicatorFalseColorMaxValue { get; set; } = 1.0;
+
+            /// <summary>The bone density reference step is not offered first.</summary>
+            public static bool SkipBoneDensityReferenceDefinitionProcessor { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

@@ -186,5 +186,8 @@ namespace DentalData
 
         /// <summary>The user asked to offer the smile design in the wizard whatever else holds; unset: not asked.</summary>
         public bool? SmileDesignForceShowInWizard { get; set; }
+
+        /// <summary>The settings of the case's DICOM data.</summary>
+        public DicomDataSettings DicomDataSettings { get; set; } = new DicomDataSettings();
     }
 }

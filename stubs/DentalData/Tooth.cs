@@ -121,14 +121,14 @@ namespace DentalData
             return quadrant <= 2 ? place : 100 + place;
         }
 
-        /// <summary>The number of the tooth that meets this one in the other jaw (16 and 46, 21 and 31).</summary>
-        public int ToothNumberInAntagonistJaw => (5 - ToothNumber / 10) * 10 + ToothNumber % 10;
+        /// <summary>The number of the tooth that stands opposite in the other jaw (FDI: quadrant 1 faces 4, 2 faces 3); 0 for tooth 0.</summary>
+        public int ToothNumberInAntagonistJaw => ToothNumber / 10 >= 1 && ToothNumber / 10 <= 4 ? (5 - ToothNumber / 10) * 10 + ToothNumber % 10 : 0;
 
-        /// <summary>The next tooth toward the patient's left in the same jaw, or null.</summary>
-        public Tooth LeftNeighbor => Neighbor(1);
+        /// <summary>The neighbour on the patient's left: mesial in the right quadrants (1, 4), distal in the left ones (2, 3).</summary>
+        public Tooth LeftNeighbor => ToothNumber / 10 == 1 || ToothNumber / 10 == 4 ? MesialNeighbor : DistalNeighbor;
 
-        /// <summary>The next tooth toward the patient's right in the same jaw, or null.</summary>
-        public Tooth RightNeighbor => Neighbor(-1);
+        /// <summary>The neighbour on the patient's right.</summary>
+        public Tooth RightNeighbor => ToothNumber / 10 == 1 || ToothNumber / 10 == 4 ? DistalNeighbor : MesialNeighbor;
 
         private Tooth Neighbor(int step)
         {
@@ -273,5 +273,36 @@ namespace DentalData
         {
             return this[type] != null;
         }
+
+        /// <summary>The parameter's value when it was set on the tooth, else null (the stand-in keeps no defaults, so includeDefault changes nothing).</summary>
+        public double? GetConstructionParamIfSet(ConstructionParam param, bool includeDefault = false)
+        {
+            return GetConstructionParamOrNullIfNotDefined(param);
+        }
+
+        private readonly Dictionary<ConstructionParam, double> m_ConstructionParamMinimums = new Dictionary<ConstructionParam, double>();
+
+        public void SetConstructionParamMinimum(ConstructionParam param, double minimum)
+        {
+            m_ConstructionParamMinimums[param] = minimum;
+        }
+
+        /// <summary>The lowest value the user may choose; NaN when none was set.</summary>
+        public double GetConstructionParamMinimumOrNaN(ConstructionParam param)
+        {
+            double value;
+            return m_ConstructionParamMinimums.TryGetValue(param, out value) ? value : double.NaN;
+        }
+
+        public bool AxisInsertionDefined => !AxisInsertion.isNaN_Or_Infinity && !AxisInsertion.isZeroVector;
+
+        /// <summary>The axis of an endo crown's post; NaN until defined.</summary>
+        public DentalBaseDotNet.Vec3 AxisEndoCrownPost { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>The insertion axis of a hybrid (thimble) crown's bottom; NaN until defined.</summary>
+        public DentalBaseDotNet.Vec3 AxisHybridCrownBottom { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>The reconstruction type the tooth had before a switch, kept from the first switch on; null when never switched.</summary>
+        public ReconstructionType? RemovedReconstructionType { get; set; }
     }
 }

@@ -58,15 +58,6 @@ namespace DentalData
             return $"{PartType} ({VertexCount} vertices, {TriangleCount} triangles)";
         }
 
-        /// <summary>The tooth's mesial direction.</summary>
-        public Vec3 AxisMesial { get; set; } = new Vec3(1, 0, 0);
-
-        /// <summary>The name of the library tooth set a prosthetic tooth was taken from, or null.</summary>
-        public string ToothSetName { get; set; }
-
-        /// <summary>Whether the user may move and deform the part.</summary>
-        public bool FreeformingAllowed { get; set; } = true;
-
         public bool? IsLower => IsUpper.HasValue ? !IsUpper : null;
 
         /// <summary>The jaw of the part's first tooth: upper, lower, or none for a part of tooth 0.</summary>
@@ -83,6 +74,19 @@ namespace DentalData
             : this(partType, scene)
         {
             FileName = fileName;
+        }
+
+        /// <summary>Whether the part is shown in the scene's viewer; setting it adds or removes it there.</summary>
+        public override bool IsAddedToViewer
+        {
+            get { return Scene != null && Scene.ViewerObjects.Contains(this); }
+            set
+            {
+                if (value)
+                    Scene?.AddObject(this);
+                else
+                    Scene?.RemoveObject(this);
+            }
         }
 
         public bool FlatShadingOnly { get; set; }
@@ -230,6 +234,15 @@ namespace DentalData
 
         public void SetMeshData_Matrix4(string key, DentalBaseDotNet.Matrix4? value) => SetMeshData(key, value);
 
+        /// <summary>The tooth's mesial direction.</summary>
+        public Vec3 AxisMesial { get; set; } = new Vec3(1, 0, 0);
+
+        /// <summary>The name of the library tooth set a prosthetic tooth was taken from, or null.</summary>
+        public string ToothSetName { get; set; }
+
+        /// <summary>Whether the user may move and deform the part.</summary>
+        public bool FreeformingAllowed { get; set; } = true;
+
         private static int s_LastBackupID;
 
         private double[] m_BackupVertices;
@@ -268,19 +281,6 @@ namespace DentalData
 
         /// <summary>The numbers of the teeth that hold the part, e.g. "11, 12".</summary>
         public string ToothNumberString => string.Join(", ", Teeth.ConvertAll(t => t.ToothNumberForDisplay));
-
-        /// <summary>Whether the part is shown in the scene's viewer; setting it adds or removes it there.</summary>
-        public override bool IsAddedToViewer
-        {
-            get { return Scene != null && Scene.ViewerObjects.Contains(this); }
-            set
-            {
-                if (value)
-                    Scene?.AddObject(this);
-                else
-                    Scene?.RemoveObject(this);
-            }
-        }
 
         // Directions and points are kept in the mesh's coordinates, so that they move with the mesh.
         private sealed class MeshDirection
