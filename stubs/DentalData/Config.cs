@@ -17,6 +17,16 @@ namespace DentalData
 
             public static bool ExoOrthoMode { get; set; }
 
+            /// <summary>Full denture presets can be exported.</summary>
+            public static bool TotalProsthesisPresetsEnabled { get; set; } = true;
+
+            public static string TotalProsthesisPresetExportDefaultPresetName { get; set; } = "Preset";
+
+            public static bool TotalProsthesisPresetsEmbedPreviewImagesInXML { get; set; }
+
+            /// <summary>The program runs as implant planning.</summary>
+            public static bool ImplantPlanningMode { get; set; }
+
             /// <summary>The situation correction step is offered in the wizard.</summary>
             public static bool ShowCorrectSituInWizard { get; set; } = true;
 
@@ -38,19 +48,6 @@ namespace DentalData
 
             /// <summary>A separate waxup scan counts for every reconstruction type, not only for waxups.</summary>
             public static bool DentalProjectSeparateWaxupScanConsiderForAllReconstructionTypes { get; set; }
-
-            /// <summary>Full denture presets can be exported.</summary>
-            public static bool TotalProsthesisPresetsEnabled { get; set; } = true;
-
-            public static string TotalProsthesisPresetExportDefaultPresetName { get; set; } = "Preset";
-
-            public static bool TotalProsthesisPresetsEmbedPreviewImagesInXML { get; set; }
-
-            /// <summary>How far the implant position of the project file lies along the implant axis (mm).</summary>
-            public static double ProjectFileXML_ImplantPosition_PositionOffsetInAxisDirection { get; set; }
-
-            /// <summary>The program runs as implant planning.</summary>
-            public static bool ImplantPlanningMode { get; set; }
 
             public static bool FreeformAdaptOcclusionAndApproximalShouldDirectlyAssureMinimumThickness { get; set; }
 
@@ -79,6 +76,9 @@ namespace DentalData
             public static bool TotalProsthesisProstheticToothFreeformIgnoreDisableApproximalAdaptationConstructionParamIgnoreForScalableTeeth { get; set; }
 
             public static bool TotalProsthesisProstheticToothFreeformIgnoreDisableApproximalAdaptationConstructionParamIgnoreForTeethWithoutBlankHolderAlignmentMatrix { get; set; }
+
+            /// <summary>How far the implant position of the project file lies along the implant axis (mm).</summary>
+            public static double ProjectFileXML_ImplantPosition_PositionOffsetInAxisDirection { get; set; }
 
             /// <summary>Abutment matching may run on a tooth that already has an abutment bottom.</summary>
             public static bool AbutmentMatchingAllowWithExistingBottom { get; set; }
@@ -187,6 +187,43 @@ namespace DentalData
 
             /// <summary>The prosthetic production blank turns only about its own axis.</summary>
             public static bool TotalProsthesisProstheticProductionBlankRestrictRotationAroundBlankAxisOcclusal { get; set; }
+
+            /// <summary>The program runs for study models.</summary>
+            public static bool StudyModelMode { get; set; }
+
+            /// <summary>The smile design is offered at all (with its licence module).</summary>
+            public static bool SmileDesignEnabled { get; set; } = true;
+
+            /// <summary>The smile design may start from photos alone, without a scan of the jaw.</summary>
+            public static bool SmileDesignEnabledAllowPhotoOnly { get; set; }
+
+            public static bool SmileDesignEnabledForProstheticTooth { get; set; }
+
+            public static bool SmileDesignEnabledForDuplicateDentures { get; set; }
+
+            public static bool SmileDesignAllowImplantPlanningTooth { get; set; }
+
+            /// <summary>The smile design start is shown in the wizard.</summary>
+            public static bool SmileDesignShowInWizard { get; set; } = true;
+
+            public static bool SmileDesignShowInWizardOnlyIfSingleGroup { get; set; }
+
+            public static bool SmileDesignShowInWizardAfterMultiToothSegmentationRestorativeCopies { get; set; }
+
+            public static bool SmileDesignShowInWizardWithImportedTeeth { get; set; }
+
+            public static bool SmileDesignShowInWizardOnlyWithIncisorWaxupScan { get; set; }
+
+            public static bool SmileDesignShowInWizardOnlyWithIncisor { get; set; }
+
+            public static bool SmileDesignShowInWizardOnlyWithIncisorNeighbor { get; set; }
+
+            public static bool PreoperativeRestorativeTreatmentAlwaysAllowStartSmileCreator { get; set; }
+
+            /// <summary>The next-step choice offers the smile design; unset: in exo-ortho or planning mode.</summary>
+            public static bool? SelectNextStepAllowShowSmileCreator { get; set; }
+
+            public static bool SelectNextStepAllowShowSmileCreatorDisableWizardStep { get; set; }
 
             /// <summary>The inlay bottom step waits for the user instead of running by itself.</summary>
             public static bool InlayBottomRequiresInteractivity { get; set; }

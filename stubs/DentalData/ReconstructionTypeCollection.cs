@@ -69,6 +69,9 @@ namespace DentalData
 
         public static ReconstructionTypeCollection ReducedAndOffsetSurfaces => Named("Reduced", "Offset");
 
+        /// <summary>The reconstructions whose visible form the smile design shapes: anatomic forms, veneers, waxups, mock-ups, and implant teeth.</summary>
+        public static ReconstructionTypeCollection SmileDesignCompatible => Named("Anatomic", "Veneer", "Waxup", "Mockup").Join(ReconstructionType.Implant);
+
         public static ReconstructionTypeCollection Inlays => Named("Inlay", "Onlay");
 
         /// <summary>The full-contour reconstructions, with the inlays, veneers, overlay crowns and press-fit ones that switch to reduced.</summary>

@@ -92,32 +92,6 @@ namespace DentalData
             return $"tooth {ToothNumber} ({ReconstructionType})";
         }
 
-        /// <summary>Takes every part of the given type off the tooth.</summary>
-        public void RemovePartByType(ToothPartType type)
-        {
-            foreach (ToothPart part in GetAllPartsByType(type))
-                RemovePart(part);
-        }
-
-        public bool? IsLower => IsUpper.HasValue ? !IsUpper : null;
-
-        public bool IsPart(ToothPart part)
-        {
-            return Parts.Contains(part);
-        }
-
-        /// <summary>The implant chosen for this tooth, or null when it has none.</summary>
-        public ImplantConfig ImplantConfig { get; set; }
-
-        public DentalBaseDotNet.Vec3 AxisInsertion { get; set; } = DentalBaseDotNet.Vec3.NaN;
-
-        public DentalBaseDotNet.Vec3 AxisAbutmentTop { get; set; } = DentalBaseDotNet.Vec3.NaN;
-
-        public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; } = DentalBaseDotNet.Vec3.NaN;
-
-        /// <summary>Set when the tooth's screw channel is defined by hand instead of from the implant library.</summary>
-        public bool ImplantTypeForManualScrewChannelDefinition { get; set; }
-
         /// <summary>The tooth at the same place in the other quadrant of the same jaw (11 and 21, 36 and 46), or null.</summary>
         public Tooth ToothInOpposedQuadrant
         {
@@ -131,26 +105,7 @@ namespace DentalData
             }
         }
 
-        /// <summary>
-        /// The tooth's place along the arches (FDI): 18..11 and 21..28 give 1..16, 48..41 and 31..38
-        /// give 17..32, so neighbours differ by one; primary teeth (51..85) take the place of the
-        /// permanent tooth; other numbers are returned as they are.
-        /// </summary>
-        public static int TOOTH_NUMBER_TO_EXTENDED(int toothNumber)
-        {
-            int quadrant = toothNumber / 10, position = toothNumber % 10;
-            if (quadrant >= 5 && quadrant <= 8)
-                quadrant -= 4;
-            if (quadrant < 1 || quadrant > 4 || position < 1 || position > 8)
-                return toothNumber;
-            switch (quadrant)
-            {
-                case 1: return 9 - position;
-                case 2: return 8 + position;
-                case 4: return 25 - position;
-                default: return 24 + position;
-            }
-        }
+        public bool? IsLower => IsUpper.HasValue ? !IsUpper : null;
 
         /// <summary>Whether the number is an FDI tooth number (quadrant 1-4, position 1-8).</summary>
         public static bool ValidToothNumber(int number)
@@ -183,6 +138,30 @@ namespace DentalData
             return Jaw.Teeth.FirstOrDefault(t => ValidToothNumber(t.ToothNumber) && ArchPosition(t.ToothNumber) == place);
         }
 
+        /// <summary>Takes every part of the given type off the tooth.</summary>
+        public void RemovePartByType(ToothPartType type)
+        {
+            foreach (ToothPart part in GetAllPartsByType(type))
+                RemovePart(part);
+        }
+
+        public bool IsPart(ToothPart part)
+        {
+            return Parts.Contains(part);
+        }
+
+        /// <summary>The implant chosen for this tooth, or null when it has none.</summary>
+        public ImplantConfig ImplantConfig { get; set; }
+
+        public DentalBaseDotNet.Vec3 AxisInsertion { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        public DentalBaseDotNet.Vec3 AxisAbutmentTop { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>Set when the tooth's screw channel is defined by hand instead of from the implant library.</summary>
+        public bool ImplantTypeForManualScrewChannelDefinition { get; set; }
+
         /// <summary>The parameter's value, or null when it was never set.</summary>
         public double? GetConstructionParamOrNullIfNotDefined(ConstructionParam param)
         {
@@ -209,6 +188,27 @@ namespace DentalData
             return GetAllPartsByType(types);
         }
 
+        /// <summary>
+        /// The tooth's place along the arches (FDI): 18..11 and 21..28 give 1..16, 48..41 and 31..38
+        /// give 17..32, so neighbours differ by one; primary teeth (51..85) take the place of the
+        /// permanent tooth; other numbers are returned as they are.
+        /// </summary>
+        public static int TOOTH_NUMBER_TO_EXTENDED(int toothNumber)
+        {
+            int quadrant = toothNumber / 10, position = toothNumber % 10;
+            if (quadrant >= 5 && quadrant <= 8)
+                quadrant -= 4;
+            if (quadrant < 1 || quadrant > 4 || position < 1 || position > 8)
+                return toothNumber;
+            switch (quadrant)
+            {
+                case 1: return 9 - position;
+                case 2: return 8 + position;
+                case 4: return 25 - position;
+                default: return 24 + position;
+            }
+        }
+
         /// <summary>A permanent tooth's FDI number: quadrant 1 to 4, position 1 to 8.</summary>
         public bool HasValidToothNumber => ToothNumber / 10 >= 1 && ToothNumber / 10 <= 4 && ToothNumber % 10 >= 1 && ToothNumber % 10 <= 8;
 
@@ -232,6 +232,46 @@ namespace DentalData
         public ToothPart GetPartByType(ToothPartType type)
         {
             return this[type];
+        }
+
+        /// <summary>Set for a tooth of a multi-die case (several dies of one tooth).</summary>
+        public bool IsMultidie { get; set; }
+
+        /// <summary>
+        /// Whether the other tooth stands next to this one in the same jaw (adjacent places along the arch,
+        /// across the midline too); what the flag narrows is not known here, so it changes nothing.
+        /// </summary>
+        public bool IsNeighbor(Tooth other, bool flag)
+        {
+            return other != null && other != this && ValidToothNumber(ToothNumber) && ValidToothNumber(other.ToothNumber)
+                && System.Math.Abs(ArchPosition(ToothNumber) - ArchPosition(other.ToothNumber)) == 1;
+        }
+
+        /// <summary>The kinds of teeth by their place in the quadrant.</summary>
+        public enum ToothTerminology
+        {
+            Unknown,
+            Incisors,
+            Canines,
+            Premolars,
+            Molars,
+        }
+
+        /// <summary>The tooth's kind from its FDI number (1-2 incisors, 3 canine, 4-5 premolars, 6-8 molars); Unknown for other numbers.</summary>
+        public ToothTerminology ToothTermilogy
+        {
+            get
+            {
+                if (!HasValidToothNumber)
+                    return ToothTerminology.Unknown;
+                int position = ToothNumber % 10;
+                return position <= 2 ? ToothTerminology.Incisors : position == 3 ? ToothTerminology.Canines : position <= 5 ? ToothTerminology.Premolars : ToothTerminology.Molars;
+            }
+        }
+
+        public bool ContainsPartType(ToothPartType type)
+        {
+            return this[type] != null;
         }
 
         /// <summary>The parameter's value when it was set on the tooth, else null (the stand-in keeps no defaults, so includeDefault changes nothing).</summary>

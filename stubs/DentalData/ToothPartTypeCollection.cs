@@ -243,5 +243,15 @@ namespace DentalData
 
         /// <summary>The risk structures a bone reduction must not reach: the nerves, sinus segmentations and generic collision objects.</summary>
         public static ToothPartTypeCollection BlockingPartsForBoneReduction => new ToothPartTypeCollection(ToothPartType.ImplantPlanningReductionBlockingObject, ToothPartType.ImplantPlanningSinusSegmentationObject, ToothPartType.ImplantPlanningGenericCollisionObject).Join(ImplantPlanningNerveToothParts);
+
+        public static ToothPartTypeCollection ToothModelToothPartTypes => Named("ToothModel");
+
+        /// <summary>The restorations' tooth models copied into the ortho plan.</summary>
+        public static ToothPartTypeCollection OrthoPlanRestorativeToothModels => Named("OrthoPlanRestorative");
+
+        public static ToothPartTypeCollection Adapted => Named("Adapted");
+
+        /// <summary>The waxups, then the anatomic parts.</summary>
+        public static ToothPartTypeCollection AnatomicPartsWaxupsFirst => Named("Waxup").Join(AnatomicParts);
     }
 }
