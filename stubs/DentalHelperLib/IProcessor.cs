@@ -476,5 +476,10 @@ namespace DentalHelperLib
             foreach (Tooth t in ApplicableTeeth)
                 PrepareActionForTooth(t);
         }
+
+        /// <summary>Brings one applicable tooth up to date with the control's current settings (the control calls it between prepare and finalize).</summary>
+        public virtual void UpdateActionForTooth(Tooth t)
+        {
+        }
     }
 }
