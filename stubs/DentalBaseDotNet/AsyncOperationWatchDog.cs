@@ -6,5 +6,18 @@ namespace DentalBaseDotNet
 
         /// <summary>Set when the user asked to cancel the operation.</summary>
         public bool CancellationPending { get; set; }
+
+        /// <summary>How many main steps the operation reports progress over.</summary>
+        public int MainStepCount { get; set; }
+
+        /// <summary>Asks the operation to stop (CancellationPending).</summary>
+        public void CancelAsync()
+        {
+            CancellationPending = true;
+        }
+
+        public void Dispose()
+        {
+        }
     }
 }

@@ -235,6 +235,15 @@ namespace DentalData
 
             /// <summary>The bone density reference step is not offered first.</summary>
             public static bool SkipBoneDensityReferenceDefinitionProcessor { get; set; }
+
+            /// <summary>Runs the tooth segmentation on the caller's thread (a debugging switch; off).</summary>
+            public static bool ProvisionalCrownNoThreadsForDebugging { get; set; }
+
+            /// <summary>The application runs the workflow by itself, without the user (off).</summary>
+            public static bool AutoRun { get; set; }
+
+            /// <summary>The application is the model creator (model builder only; off).</summary>
+            public static bool ModelCreatorMode { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

@@ -206,5 +206,8 @@ namespace DentalData
 
         /// <summary>The user asked to offer the smile design in the wizard whatever else holds; unset: not asked.</summary>
         public bool? SmileDesignForceShowInWizard { get; set; }
+
+        /// <summary>The model builder's settings of the jaw; null until a model was set up.</summary>
+        public ModelBuilderSettings ModelBuilderSettings { get; set; }
     }
 }

@@ -304,5 +304,8 @@ namespace DentalData
 
         /// <summary>The reconstruction type the tooth had before a switch, kept from the first switch on; null when never switched.</summary>
         public ReconstructionType? RemovedReconstructionType { get; set; }
+
+        /// <summary>The types of the tooth's parts.</summary>
+        public ToothPartTypeCollection ToothPartTypes => new ToothPartTypeCollection(Parts.Select(p => p.PartType));
     }
 }

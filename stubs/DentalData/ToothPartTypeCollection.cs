@@ -259,5 +259,11 @@ namespace DentalData
 
         /// <summary>The waxups, then the anatomic parts.</summary>
         public static ToothPartTypeCollection AnatomicPartsWaxupsFirst => Named("Waxup").Join(AnatomicParts);
+
+        public ToothPartTypeCollection Join(IEnumerable<ToothPartType> types)
+        {
+            AddRange(types);
+            return this;
+        }
     }
 }

@@ -201,4 +201,20 @@ public static unsafe class Module1
     public static void awdj(void* orthoModelEditObject)
     {
     }
+
+    /// <summary>Tooth segmentation debug: whether the algorithm visualizer recorded nothing (the stand-in's records nothing).</summary>
+    public static bool awog(void* algorithmVisualizer)
+    {
+        return true;
+    }
+
+    /// <summary>Tooth segmentation debug: releases what the algorithm visualizer holds (nothing here).</summary>
+    public static void awoi(void* algorithmVisualizer)
+    {
+    }
+
+    /// <summary>Tooth segmentation debug: ends the recording of the algorithm's steps (nothing is recorded here).</summary>
+    public static void awoj()
+    {
+    }
 }

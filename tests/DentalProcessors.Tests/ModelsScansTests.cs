@@ -267,5 +267,46 @@ namespace DentalProcessors.Tests
             Assert.Equal(RetVal.Ok, undo.RestoreTempValuesBackupAsMetaData(dies));
             Assert.Equal(0.25, dies.GetDeformationWeights()[3]);
         }
+
+        [Fact]
+        public void P28_StartStopsTheModelToothSegmentationAtTheLicence()
+        {
+            var (exit, output) = Start.Run("ModelToothSegmentationProcessor", Case("segmentation"));
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 18 is not activated", output);
+        }
+
+        [Fact]
+        public void P28_ModelToothSegmentationCutsTheDieToothOutOfTheScanOnce()
+        {
+            Scene scene = Load("segmentation");
+            scene.Jaw.ModelBuilderSettings = new ModelBuilderSettings { TeethWithDies = new List<int> { 14 } };
+            Tooth die = scene.Jaw[14], other = scene.Jaw[15];
+            var processor = new ModelToothSegmentationProcessor();
+            int priority = 0;
+            Assert.False(processor.IsApplicableTooth(other, scene.Jaw.Teeth, ref priority));
+            Assert.Null(processor.IsApplicableTooth(die, scene.Jaw.Teeth, ref priority));
+            Assert.Equal(IProcessor.HighPriority, priority);
+
+            // The segmentation runs on its own thread; finalizing waits for it.
+            processor.ApplicableTeeth = new List<Tooth> { die };
+            processor.PrepareAction();
+            processor.CreateMeshFromSegmentation();
+            processor.FinalizeAction();
+            ToothPart model = die[ToothPartType.ModelWithModelDies];
+            Assert.Equal(12, model.TriangleCount);
+            Assert.Null(processor.CreateSegmentError);
+            Assert.Null(processor.IsApplicableTooth(die, scene.Jaw.Teeth, ref priority));
+            Assert.Equal(0, priority);
+
+            // Next time the tooth not yet segmented is chosen.
+            processor.ApplicableTeeth = new List<Tooth> { die, other };
+            processor.PrepareAction();
+            Assert.Same(other, processor.CurrentTooth);
+
+            // A plated model has no dies.
+            scene.Jaw.ModelBuilderSettings.IsPlatedType = true;
+            Assert.False(processor.IsApplicableTooth(die, scene.Jaw.Teeth, ref priority));
+        }
     }
 }

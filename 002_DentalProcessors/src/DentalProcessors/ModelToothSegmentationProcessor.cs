@@ -6,7 +6,7 @@ using DentalConfig;
 
 namespace DentalProcessors
 {
-    public class ModelToothSegmentationProcessor : ToothSegmentationProcessor
+    public partial class ModelToothSegmentationProcessor : ToothSegmentationProcessor
     {
         public ModelToothSegmentationProcessor()
         {
@@ -92,7 +92,7 @@ namespace DentalProcessors
                 {
                     if (t.ReconstructionType != ReconstructionType.ProvisionalBridge)
                     {
-                        if (!((ApplicationSettingsProviderBase)Config.ApplicationSettings).AutoRun)
+                        if (!Config.ApplicationSettings.AutoRun)
                         {
                             // Interactive run: priority drops to 0 once this processor was used on
                             // the tooth.

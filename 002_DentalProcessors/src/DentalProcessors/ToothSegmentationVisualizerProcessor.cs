@@ -7,6 +7,7 @@ using DentalData;
 using DentalHelperLib;
 using DentalServices;
 using DentalConstruction;
+using ToothSegmentationDebug = DentalConstruction.ToothSegmentationDebug;
 
 namespace DentalProcessors
 {
@@ -25,6 +26,14 @@ namespace DentalProcessors
         {
             visualizer = null;
             ControlTypeName = "DentalProcessorControls.ToothSegmentationVisualizerControl";
+        }
+
+        /// <summary>
+        /// Finalizer path: disposes with false so the base knows no managed caller is present.
+        /// </summary>
+        ~ToothSegmentationVisualizerProcessor()
+        {
+            Dispose(false);
         }
         
         private unsafe void ReleaseResources()
