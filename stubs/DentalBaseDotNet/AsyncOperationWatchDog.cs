@@ -6,5 +6,20 @@ namespace DentalBaseDotNet
 
         /// <summary>Set when the user asked to cancel the operation.</summary>
         public bool CancellationPending { get; set; }
+
+        /// <summary>The progress shown for the operation: main steps, and sub steps of the current main step.</summary>
+        public int MainStepCount { get; set; }
+
+        public int ProgressMainStep { get; set; }
+
+        public int SubStepCount { get; set; }
+
+        public int ProgressSubStep { get; set; }
+
+        /// <summary>Asks the operation to cancel.</summary>
+        public void CancelAsync()
+        {
+            CancellationPending = true;
+        }
     }
 }

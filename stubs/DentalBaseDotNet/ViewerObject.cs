@@ -343,5 +343,12 @@ namespace DentalBaseDotNet
         public event OnVisibilityChangedEvent OnVisibilityChanged;
 
         public event OnMouseInOutEvent OnMouseInOut;
+
+        /// <summary>The mesh came in a protected format: it may only be written out forged, encrypted, or not at all.</summary>
+        public bool OutputAsForgedMeshOnly { get; set; }
+
+        public bool IsConfidential { get; set; }
+
+        public bool SaveMeshToFileAllowCryptoOnly { get; set; }
     }
 }

@@ -24,6 +24,16 @@ namespace DentalData
 
             public static bool DentalProjectLoadToothModelsSuppressCorrectSitu { get; set; }
 
+            public static bool TotalProsthesisAllowPreopAdaptation { get; set; }
+
+            public static bool TotalProsthesisAllowPreopAdaptationExpertOnly { get; set; }
+
+            public static bool AdjustingSituIgnoreCopiedRestorativeTeeth { get; set; }
+
+            public static bool AdjustingSituAllowOnLibraryModel { get; set; }
+
+            public static bool WizardTriggersFreeformAfterSituProcessor { get; set; }
+
             /// <summary>The articulator workflow may skip the bite registration otherwise enforced.</summary>
             public static bool JawRegistrationProcessorArtiregisterWorkflowSkipOtherwiseEnforceBiteregistrationAllowed { get; set; }
 

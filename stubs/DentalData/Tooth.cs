@@ -264,5 +264,8 @@ namespace DentalData
 
         /// <summary>The reconstruction type the tooth had before a switch, kept from the first switch on; null when never switched.</summary>
         public ReconstructionType? RemovedReconstructionType { get; set; }
+
+        /// <summary>The tooth is one die of a multi-die model.</summary>
+        public bool IsMultidie { get; set; }
     }
 }

@@ -427,5 +427,23 @@ namespace DentalData
         {
             MatrixToWorld = m.Inverse() * MatrixToWorld;
         }
+
+        /// <summary>The named list of numbers of the mesh data, or null when it was never set.</summary>
+        public List<int> GetMeshData_IntArray(string name)
+        {
+            object value;
+            return m_MeshData.TryGetValue(name, out value) ? value as List<int> : null;
+        }
+
+        /// <summary>Stores the part's mesh as its backup (as Backup_StoreData_And_Synchronize does for several).</summary>
+        public void Backup_StoreData(bool synchronize)
+        {
+            Backup_StoreData_And_Synchronize(new List<ToothPart> { this });
+        }
+
+        /// <summary>Redraws the part at its corners' new positions: nothing is drawn here.</summary>
+        public void RefreshPositions()
+        {
+        }
     }
 }

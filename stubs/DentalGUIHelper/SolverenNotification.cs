@@ -11,5 +11,11 @@ namespace DentalGUIHelper
         {
             Console.WriteLine(title + ": " + message);
         }
+
+        /// <summary>Shows the notification, or adds it to the one shown under the same key: printed here.</summary>
+        public static void ShowOrConsolidate(string message, string title, MessageBoxImage image, string consolidationKey)
+        {
+            Console.WriteLine(title + ": " + message);
+        }
     }
 }

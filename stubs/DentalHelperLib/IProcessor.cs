@@ -35,7 +35,8 @@ namespace DentalHelperLib
 
         public List<Tooth> ApplicableTeeth = new List<Tooth>();
 
-        public ToothProcessorException ProcessorException;
+        /// <summary>The errors of the current run (a fresh, empty one after ProcessorExceptionReset).</summary>
+        public ToothProcessorException ProcessorException = new ToothProcessorException();
 
         private List<ToothBackup> m_UndoActionBackup;
 
@@ -158,7 +159,7 @@ namespace DentalHelperLib
 
         public void ProcessorExceptionReset()
         {
-            ProcessorException = null;
+            ProcessorException = new ToothProcessorException();
         }
 
         public void EnqueueToothPartMeshModifiedEvent(ToothPart part, OnToothPartChangedEventArgs args)
@@ -458,6 +459,19 @@ namespace DentalHelperLib
         {
             foreach (Tooth t in ApplicableTeeth)
                 t.SetConstructionParam(param, value);
+        }
+
+        /// <summary>Runs the action for each tooth: one after another with numThreads 1, else on parallel threads (as many as numThreads, or as the machine has when it is not positive).</summary>
+        public static void RunOnTeeth(List<Tooth> teeth, System.Threading.ParameterizedThreadStart action, int numThreads)
+        {
+            if (numThreads == 1)
+            {
+                foreach (Tooth t in teeth)
+                    action(t);
+                return;
+            }
+            var options = new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = numThreads > 0 ? numThreads : Environment.ProcessorCount };
+            System.Threading.Tasks.Parallel.ForEach(teeth, options, t => action(t));
         }
     }
 }

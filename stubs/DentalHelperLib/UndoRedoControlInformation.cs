@@ -52,5 +52,11 @@ namespace DentalHelperLib
                 last.Item1.SetMesh((IMesh*)last.Item2);
             return true;
         }
+
+        /// <summary>Drops the backups kept for undo and redo once the step is done with them.</summary>
+        public void RemoveBackupsAfterUndoRedoControlInformationUsage()
+        {
+            Dispose();
+        }
     }
 }

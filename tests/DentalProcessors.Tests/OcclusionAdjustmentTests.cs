@@ -6,7 +6,7 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>Job P30: occlusion adjustment against antagonists and neighbours.</summary>
+    /// <summary>Jobs P30 (occlusion adjustment against antagonists and neighbours) and P31 (adjusting to the situation): the steps that wait for FreeformProcessor.</summary>
     public class OcclusionAdjustmentTests
     {
         private static string OcclusionCase => System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cases", "occlusion", "occlusion.case");
@@ -101,6 +101,41 @@ namespace DentalProcessors.Tests
             Assert.Equal(20.05, Corner(scene, 37, 1).x, 6);
             Assert.Contains(crown36, adapted);
             Assert.Equal(true, AdjustingOcclusionsProcessor.WasAdjustingToNeighborExecutedByUser(crown36));
+        }
+
+        [Fact]
+        public unsafe void P31_AdjustingSituBringsTheCrownUpToTheSituationScan()
+        {
+            Scene scene = ProcessorHost.CaseFile.Load(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cases", "adjustsitu", "adjustsitu.case"));
+            using (var processor = new AdjustingSituProcessor())
+            {
+                int priority = 0;
+                processor.ApplicableTeeth = processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority);
+                Assert.Equal(new[] { 46 }, processor.ApplicableTeeth.Select(t => t.ToothNumber));
+                processor.PrepareAction();
+                // The control's button: one run of 2 x 10 steps of 0.1 mm.
+                processor.ExecuteAdjustingTeeth(null);
+                ToothPart crown = scene.Jaw.Teeth[0][ToothPartType.CrownRaw];
+                Assert.Equal(6.5, crown.GetMesh()->GetVertex(4).z, 6);
+                // The bottom, farther than 1 mm from the scan, keeps its place.
+                Assert.Equal(0, crown.GetMesh()->GetVertex(0).z, 6);
+                Assert.Single(processor.QueuedToothPartMeshModifiedEvents);
+            }
+        }
+
+        [Fact]
+        public void P31_AdjustingSituNeedsASituationScanOnTheToothsJaw()
+        {
+            Scene scene = ProcessorHost.CaseFile.Load(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cases", "adjustsitu", "adjustsitu.case"));
+            var processor = new AdjustingSituProcessor();
+            var upper = new Tooth(16);
+            scene.Jaw.AddTooth(upper);
+            upper.AddPart(new ToothPart(ToothPartType.CrownRaw, scene));
+            int priority = 0;
+            // 16 is in the upper jaw, where there is no situation scan.
+            Assert.Equal(new[] { 46 }, processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority).Select(t => t.ToothNumber));
+            // The raw crown is no anatomic part: nothing here is close enough to offer the step first.
+            Assert.Equal(0, priority);
         }
     }
 }

@@ -704,8 +704,8 @@ namespace DentalProcessors
                         ErrorReporting.AddSessionEvent($"AdjustingSituProcessorWithConfidentialMeshAsInputDenied(Name=\"{situscan.Name}\", FileName=\"{situscan.FileName}\")");
                         const string nonModal = "AdjustingSituCopyFromThisMeshNotAllowedDueToConfidentialFormat";
                         const string messageKey = "CopyFromThisMeshNotAllowedDueToConfidentialFormat";
-                        var caption = Config.ConfigBase.Translation[$"{messageKey}.Title"];
-                        string messageET = Config.ConfigBase.Translation.StringFormat(messageKey, situscan.Name, situscan.FileName);
+                        var caption = ConfigBase.Translation[$"{messageKey}.Title"];
+                        string messageET = ConfigBase.Translation.StringFormat(messageKey, situscan.Name, situscan.FileName);
                         SolverenNotification.ShowOrConsolidate(messageET, caption, MessageBoxImage.Error, nonModal);
                     }
                     return true;

@@ -65,7 +65,7 @@ namespace DentalProcessors
             return jaw.AllPartsOfTypes(partTypes).Where(part => profiles.Any(profile => DoToothPartsCollide(part, profile, 0))).ToList();
         }
 
-        internal static unsafe List<Vec3[]> GetWorldTriangles(ToothPart part)
+        internal static unsafe List<Vec3[]> GetWorldTriangles(ViewerObject part)
         {
             var triangles = new List<Vec3[]>();
             DentalBase.IMesh* mesh = part.GetMesh();
