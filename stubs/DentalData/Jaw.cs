@@ -177,5 +177,34 @@ namespace DentalData
 
         /// <summary>The settings of the case's DICOM data.</summary>
         public DicomDataSettings DicomDataSettings { get; set; } = new DicomDataSettings();
+
+        /// <summary>Takes the part off every tooth of the case; a null part is ignored.</summary>
+        public void RemovePart(ToothPart part)
+        {
+            part?.RemovePart();
+        }
+
+        /// <summary>The parts of the given types, ordered as the types are listed.</summary>
+        public List<ToothPart> GetAllPartsByTypeOrderedByTypeList(ToothPartTypeCollection types)
+        {
+            return types.Distinct().SelectMany(type => AllPartsOfType(type)).Distinct().ToList();
+        }
+
+        private SurgicalGuideData m_SurgicalGuideData;
+
+        /// <summary>The case's surgical guide data.</summary>
+        public SurgicalGuideData SurgicalGuideData => m_SurgicalGuideData ?? (m_SurgicalGuideData = new SurgicalGuideData { Jaw = this });
+
+        /// <summary>The types of the jaw's parts, each once.</summary>
+        public ToothPartTypeCollection AllPartTypes => new ToothPartTypeCollection(AllParts.Select(p => p.PartType).Distinct());
+
+        /// <summary>The teeth of the upper (true) or lower (false) jaw, or of both (null), whose reconstruction is of one of the types.</summary>
+        public List<Tooth> AllTeethOfTypes(ReconstructionTypeCollection types, bool? upper)
+        {
+            return Teeth.Where(t => types.Contains(t.ReconstructionType) && (upper == null || t.IsUpper == upper)).ToList();
+        }
+
+        /// <summary>The user asked to offer the smile design in the wizard whatever else holds; unset: not asked.</summary>
+        public bool? SmileDesignForceShowInWizard { get; set; }
     }
 }

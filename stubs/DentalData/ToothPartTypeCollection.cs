@@ -226,5 +226,32 @@ namespace DentalData
 
         /// <summary>In the density reference step the mouse picks nothing of the teeth (it measures in the volume).</summary>
         public static ToothPartTypeCollection MouseColliderInBoneDensityReferenceDefinitionProcessor => new ToothPartTypeCollection();
+
+        public ToothPartTypeCollection(IEnumerable<ToothPartType> types, params ToothPartType[] more)
+            : base(types.Concat(more))
+        {
+        }
+
+        /// <summary>The meshes the implant planning lets the user edit: the scans and its own edited meshes.</summary>
+        public static ToothPartTypeCollection EditableInEditMeshForImplantPlanningProcessor => Named("Scan", "EditMeshForImplantPlanningProcessor");
+
+        /// <summary>The surgical guide parts that deleting the constructed parts deletes.</summary>
+        public static ToothPartTypeCollection SurgicalGuideDesignDeleteableByDeleteConstructedPartsProcessor => Named("SurgicalGuide");
+
+        /// <summary>The library parts of a surgical guide (sleeves).</summary>
+        public static ToothPartTypeCollection SurgicalGuideRelatedLibraryParts => Named("Sleeve");
+
+        /// <summary>The risk structures a bone reduction must not reach: the nerves, sinus segmentations and generic collision objects.</summary>
+        public static ToothPartTypeCollection BlockingPartsForBoneReduction => new ToothPartTypeCollection(ToothPartType.ImplantPlanningReductionBlockingObject, ToothPartType.ImplantPlanningSinusSegmentationObject, ToothPartType.ImplantPlanningGenericCollisionObject).Join(ImplantPlanningNerveToothParts);
+
+        public static ToothPartTypeCollection ToothModelToothPartTypes => Named("ToothModel");
+
+        /// <summary>The restorations' tooth models copied into the ortho plan.</summary>
+        public static ToothPartTypeCollection OrthoPlanRestorativeToothModels => Named("OrthoPlanRestorative");
+
+        public static ToothPartTypeCollection Adapted => Named("Adapted");
+
+        /// <summary>The waxups, then the anatomic parts.</summary>
+        public static ToothPartTypeCollection AnatomicPartsWaxupsFirst => Named("Waxup").Join(AnatomicParts);
     }
 }

@@ -473,5 +473,10 @@ namespace DentalHelperLib
             var options = new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = numThreads > 0 ? numThreads : Environment.ProcessorCount };
             System.Threading.Tasks.Parallel.ForEach(teeth, options, t => action(t));
         }
+
+        /// <summary>Brings one applicable tooth up to date with the control's current settings (the control calls it between prepare and finalize).</summary>
+        public virtual void UpdateActionForTooth(Tooth t)
+        {
+        }
     }
 }
