@@ -10,5 +10,8 @@ namespace DentalBaseDotNet
         Normal,
 
         Default,
+
+        /// <summary>Only the edges are drawn, as lines.</summary>
+        Lines,
     }
 }

@@ -357,5 +357,19 @@ namespace DentalBaseDotNet
         {
             m_Textures.Remove(slot);
         }
+
+        private readonly System.Collections.Generic.Dictionary<string, float> m_RenderEffectParameters = new System.Collections.Generic.Dictionary<string, float>();
+
+        /// <summary>A parameter of the object's render effect, kept for reading back.</summary>
+        public void SetRenderEffectParameter(string name, float value)
+        {
+            m_RenderEffectParameters[name] = value;
+        }
+
+        public float? GetRenderEffectParameter(string name)
+        {
+            float value;
+            return m_RenderEffectParameters.TryGetValue(name, out value) ? value : (float?)null;
+        }
     }
 }

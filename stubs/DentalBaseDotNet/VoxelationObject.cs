@@ -88,5 +88,70 @@ namespace DentalBaseDotNet
         {
             ParametersChangedCount++;
         }
+
+        /// <summary>How the volume is shown. Members: every name the sources use; Undefined (0) is none.</summary>
+        public enum VisualizationMode
+        {
+            Undefined,
+            Axial2D,
+            Autosegmentation_Axial,
+            Autosegmentation_Coronal,
+            Autosegmentation_Panoramic,
+            Autosegmentation_Sagital,
+            Axial,
+            CriticalSolid,
+            CriticalSolidPano,
+            CriticalStipple,
+            CriticalStipplePano,
+            DensityThreshold,
+            Isosurface,
+            MIP_CoronalAxialShaded,
+            MIP_Transparent,
+            Normal,
+            RayTracingAndObjects,
+            SagittalLeft_for_TMJ_cutter,
+            SolidResult,
+            SurfaceFilled,
+            TopLevelCutPlus,
+            VIS_STANDARD_XRAY,
+            VIS_XRAY_HIGHLIGHT,
+            XRayColorHighlighting,
+            isosurface,
+            model,
+            vmShade,
+            vmSurface,
+        }
+
+        /// <summary>How the volume is shown now.</summary>
+        public VisualizationMode CurrentVisualizationMode { get; set; }
+
+        /// <summary>The colours of the critical (too close) zones: red, yellow, green.</summary>
+        public System.Drawing.Color[] CriticalColors { get; private set; } = new System.Drawing.Color[3];
+
+        public void SetCriticalColorScheme(System.Drawing.Color red, System.Drawing.Color yellow, System.Drawing.Color green)
+        {
+            CriticalColors = new[] { red, yellow, green };
+        }
+
+        /// <summary>The colours of the X-ray highlighting: black, grey, white.</summary>
+        public System.Drawing.Color[] XRayHighlightColors { get; private set; } = new System.Drawing.Color[3];
+
+        public void SetXRayHighlightColorScheme(System.Drawing.Color black, System.Drawing.Color grey, System.Drawing.Color white)
+        {
+            XRayHighlightColors = new[] { black, grey, white };
+        }
+
+        /// <summary>How often the map of the segmentation shown over the volume was updated (nothing is drawn here).</summary>
+        public int SegmentationMapUpdates { get; private set; }
+
+        public void UpdateSegmentationMap()
+        {
+            SegmentationMapUpdates++;
+        }
+
+        /// <summary>The density (HU) and width of the solid highlighting of the volume.</summary>
+        public float SolidHighlightValue { get; set; }
+
+        public float SolidHighlightWidth { get; set; }
     }
 }

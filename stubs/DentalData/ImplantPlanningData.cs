@@ -45,5 +45,29 @@ namespace DentalData
         public bool? LowerJawBoneReductionWasSkippedByUser { get; set; }
 
         public bool? UpperJawBoneReductionWasSkippedByUser { get; set; }
+
+        /// <summary>The user skipped the jawbone segmentation of the jaw; null while not asked.</summary>
+        public bool? LowerJawBoneSegmentationWasSkippedByUser { get; set; }
+
+        public bool? UpperJawBoneSegmentationWasSkippedByUser { get; set; }
+
+        /// <summary>The planning has been approved (it is not changed any more).</summary>
+        public bool PlanningIsApproved { get; set; }
+
+        /// <summary>The jaw the implants are planned in; None while not chosen.</summary>
+        public JawType SelectedJawForPlanning { get; set; }
+
+        /// <summary>The inspection mode under this name: the same as InspectionModeState.</summary>
+        public InspectionModeState CurrentInspectionModeState
+        {
+            get => InspectionModeState;
+            set => InspectionModeState = value;
+        }
+
+        /// <summary>The maxillary sinus must be defined when an implant is placed, or is to be placed, in the teeth (the upper ones).</summary>
+        public static bool SinusDefinitionRequired(System.Collections.Generic.List<Tooth> teeth)
+        {
+            return teeth.Exists(tooth => tooth.ImplantType != ImplantType.None || tooth[ToothPartType.ImplantForImplantPlanning] != null);
+        }
     }
 }

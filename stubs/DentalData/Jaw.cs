@@ -206,5 +206,8 @@ namespace DentalData
 
         /// <summary>The user asked to offer the smile design in the wizard whatever else holds; unset: not asked.</summary>
         public bool? SmileDesignForceShowInWizard { get; set; }
+
+        /// <summary>Whether the case has implant planning data.</summary>
+        public bool HasImplantPlanningData => ImplantPlanningData != null;
     }
 }

@@ -427,5 +427,12 @@ namespace DentalData
         {
             MatrixToWorld = m.Inverse() * MatrixToWorld;
         }
+
+        /// <summary>Bakes the placement into the mesh (as ApplyTransformationToMesh does) and turns the part's mesial axis with it.</summary>
+        public void ApplyTransformationToMeshAndToothPartAxes()
+        {
+            AxisMesial = MatrixToWorld.MultDirMatrix(AxisMesial);
+            ApplyTransformationToMesh();
+        }
     }
 }

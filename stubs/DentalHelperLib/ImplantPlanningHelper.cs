@@ -114,5 +114,18 @@ namespace DentalHelperLib
             foreach (ImplantPlanningView view in OpenedImplantPlanningViews)
                 view.RemoveObject(obj);
         }
+
+        /// <summary>Redraws the open planning views (nothing is drawn here).</summary>
+        public static void UpdateOpenImplantPlanningViews()
+        {
+            foreach (ImplantPlanningView view in OpenedImplantPlanningViews)
+                view.UpdateView(false);
+        }
+
+        /// <summary>Whether the tooth has a planned implant.</summary>
+        public static bool HasImplant(Tooth tooth)
+        {
+            return tooth?[ToothPartType.ImplantForImplantPlanning] != null;
+        }
     }
 }

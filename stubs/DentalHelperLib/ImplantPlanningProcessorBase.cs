@@ -88,5 +88,17 @@ namespace DentalHelperLib
 
         /// <summary>The DICOM visualization modes the step disables (a bit mask; DicomVisualizationRestrictions).</summary>
         protected virtual int DisabledDicomVisualizationTypes => DicomVisualizationRestrictions.NoRestrictions;
+
+        /// <summary>The licence question for a module under this name: handed on to DongleChecks, which refuses (and the missing licence is reported).</summary>
+        public bool DongleActivatorRestrictionT(int moduleId)
+        {
+            bool licensed = DongleChecks.DongleActivatorCheckSyncT(moduleId, 0);
+            if (!licensed)
+                DongleChecks.ReportMissingLicense(moduleId);
+            return licensed;
+        }
+
+        /// <summary>The arrangements of the planning views that the step's preset buttons offer.</summary>
+        public virtual List<ImplantPlanningVisualizationPreset> DefaultArrangementPresets => new List<ImplantPlanningVisualizationPreset> { DefaultVisualizationPreset };
     }
 }

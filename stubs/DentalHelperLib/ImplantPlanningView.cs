@@ -52,5 +52,24 @@ namespace DentalHelperLib
             m_Secondaries.Remove(primary);
             secondary.Dispose();
         }
+
+        /// <summary>The ways the view shows the volume.</summary>
+        public List<VoxelationObject.VisualizationMode> VisualizationModes { get; private set; } = new List<VoxelationObject.VisualizationMode>();
+
+        public void SetVisualizationModes(List<VoxelationObject.VisualizationMode> modes)
+        {
+            VisualizationModes = new List<VoxelationObject.VisualizationMode>(modes);
+        }
+
+        /// <summary>The object the view draws its cut through the volume on.</summary>
+        public ViewerObject CutTextureObject { get; } = new ViewerObject();
+
+        /// <summary>How often the view was redrawn (nothing is drawn here).</summary>
+        public int ViewUpdates { get; private set; }
+
+        public void UpdateView(bool recalculate)
+        {
+            ViewUpdates++;
+        }
     }
 }

@@ -12,5 +12,8 @@ namespace DentalHelperLib
         }
 
         public static ImplantPlanningViewTypeCollection Panoramics => new ImplantPlanningViewTypeCollection(ImplantPlanningViewType.Panoramic);
+
+        /// <summary>The views aligned with a direction (the directional views), custom ones included.</summary>
+        public static ImplantPlanningViewTypeCollection DirectionAlignedWithCustom => new ImplantPlanningViewTypeCollection(ImplantPlanningViewType.implantPlanningViewFrontalAxial, ImplantPlanningViewType.implantPlanningViewDistalLingualOcclusalAxial);
     }
 }

@@ -201,4 +201,7 @@ public static unsafe class Module1
     public static void awdj(void* orthoModelEditObject)
     {
     }
+
+    /// <summary>The three-state licence check of the sinus segmentation step, under the native module's own name.</summary>
+    public static int mxa;
 }

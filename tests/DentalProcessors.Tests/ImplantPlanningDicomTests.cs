@@ -282,5 +282,75 @@ namespace DentalProcessors.Tests
                 Assert.Equal(DentalBaseDotNet.RetVal.Aborted, processor.RunReduction(Box(jaw.Teeth[1], ToothPartType.ImplantPlanningRidgeCurveSplineToothPart, 4), true, null));
             }
         }
+
+        [Fact]
+        public unsafe void P21_JawboneIsSegmentedAtTheThresholdAndTheToolBoxFiltersIt()
+        {
+            var (exit, output) = Start.Run("JawboneSegmentationProcessor", PlanningCase);
+            Assert.Equal(0, exit);
+            // Its licence check is in its applicable teeth: module 11 refuses, so no tooth is offered.
+            Assert.Contains("Not applicable to this case.", output);
+
+            Jaw jaw = LoadPlanningCase();
+            DicomScan volume = jaw.DicomHeadScans[0];
+            using (var processor = new JawboneSegmentationProcessor())
+            {
+                processor.ApplicableTeeth = jaw.Teeth.Where(t => t.ToothNumber == 36).ToList();
+                processor.PrepareAction();
+                // The critical colours show only the segmentation while the step runs.
+                Assert.Equal(System.Drawing.Color.Transparent, volume.CriticalColors[0]);
+                processor.CreateSegmentation(new[] { new System.ReadOnlyMemory<byte>(System.BitConverter.GetBytes(0.5f)) }, 300);
+                VoxelationDicomSegmentationDataManager data = processor.GetVoxelationDicomSegmentationDataManager();
+                DentalBase.VoxelationDicomSegmentation* segmentation = data.GetSegmentation();
+                // The block of bone: 8 x 8 x 5 voxels at 700 HU.
+                Assert.Equal(320, segmentation->CountSegmented());
+                Assert.True(data.IsCreatedAutomatically);
+                Assert.Equal(300f, data.IsosurfaceThresholdUsedForAutomaticJawboneSegmentation);
+
+                var toolBox = new CTSegmentationToolBoxProcessor(processor, ToothPartType.JawBoneSegmentation, false);
+                // A stray voxel brushed in the air goes with an opening; the block stays.
+                segmentation->Mask[segmentation->Index(9, 9, 9)] = 1;
+                toolBox.MorhologicalOpening(1);
+                Assert.Equal(320, segmentation->CountSegmented());
+                toolBox.UndoLastBrush();
+                Assert.Equal(321, segmentation->CountSegmented());
+                toolBox.ClearSegmentation();
+                Assert.Equal(0, segmentation->CountSegmented());
+                Assert.False(data.IsCreatedAutomatically);
+
+                processor.FinalizeAction();
+                Assert.False(processor.HasSegmentation());
+            }
+            // The volume's colours are as they were before the step.
+            Assert.Equal(System.Drawing.Color.Empty, volume.CriticalColors[0]);
+        }
+
+        [Fact]
+        public unsafe void P21_SinusSegmentationMarksEditedSinusMeshesAndTheVolume()
+        {
+            var (exit, output) = Start.Run("DicomSinusSegmentationProcessor", PlanningCase);
+            Assert.Equal(0, exit);
+            Assert.Contains("Not applicable to this case.", output);
+
+            Jaw jaw = LoadPlanningCase();
+            var t16 = new Tooth(16) { ReconstructionType = ReconstructionType.Implant, ImplantType = ImplantType.Front };
+            jaw.AddTooth(t16);
+            ToothPart edited = Box(t16, ToothPartType.SinusSegmentation, 4);
+            ToothPart kept = Box(t16, ToothPartType.SinusSegmentation, 2);
+            using (var processor = new DicomSinusSegmentationProcessor())
+            {
+                processor.ApplicableTeeth = new List<Tooth> { t16 };
+                processor.PrepareAction();
+                Assert.True(processor.HasValidSegmentationMesh());
+                processor.AddBox(new DentalBaseDotNet.OBox3(new DentalBaseDotNet.Vec3(5, 5, 5), DentalBaseDotNet.Vec3.AxisX, DentalBaseDotNet.Vec3.AxisY, DentalBaseDotNet.Vec3.AxisZ));
+                Assert.Equal(8, jaw.Scene.ViewerObjects.OfType<DentalBaseDotNet.BoxObject>().Single().VertexCount);
+                edited.GetMesh()->Vertices[0] -= 1;
+                processor.FinalizeAction();
+            }
+            Assert.Equal(1, edited.GetMeshData_Int("WasManuelEdited"));
+            Assert.Null(kept.GetMeshData_Int("WasManuelEdited"));
+            Assert.Equal(1, jaw.DicomHeadScans[0].GetProcessorUseCount(typeof(DicomSinusSegmentationProcessor)));
+            Assert.True(ImplantPlanningData.SinusDefinitionRequired(jaw.UpperTeeth));
+        }
     }
 }

@@ -8,7 +8,6 @@ using DentalBaseDotNet;
 
 using DentalData;
 using DentalHelperLib;
-using DentalNesting;
 
 namespace DentalProcessors;
 /// <summary>

@@ -12,7 +12,7 @@ namespace DentalProcessors
 	/// Subclasses supply the colour theme and view modes. The data manager reads these when
 	/// updating views.
 	/// </summary>
-	public abstract class DicomSegmentationProcessorBase : ImplantPlanningProcessorBase
+	public abstract partial class DicomSegmentationProcessorBase : ImplantPlanningProcessorBase
 	{
 		protected VoxelationDicomSegmentationDataManager m_voxelationDicomSegmentationDataManager;
 		VoxelationDicomSegmentationDataManager.DicomScanParameters m_OriginalDicomParams;

@@ -5,7 +5,6 @@ using DentalBaseDotNet;
 using DentalConfig;
 using DentalData;
 using DentalHelperLib;
-using DentalNesting;
 
 namespace DentalProcessors
 {

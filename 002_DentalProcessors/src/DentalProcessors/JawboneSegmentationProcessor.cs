@@ -13,12 +13,11 @@ using DentalData;
 using static DentalData.ImplantPlanning;
 using DentalHelperLib;
 
-using DentalNesting;
 
 using DentalServices;
 
 namespace DentalProcessors;
-public class JawboneSegmentationProcessor : DicomSegmentationProcessorBase
+public partial class JawboneSegmentationProcessor : DicomSegmentationProcessorBase
 {
 	public class JawboneSegmentationProcessorParameters
 	{

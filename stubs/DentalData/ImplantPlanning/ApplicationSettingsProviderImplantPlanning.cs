@@ -28,6 +28,9 @@ namespace DentalData
             public double DefaultSuggestionDensityEnamel { get; set; } = 2000;
 
             public double DefaultSuggestionDensityThreshold { get; set; } = 300;
+
+            /// <summary>The jawbone segmentation step is offered in the planning's workflow.</summary>
+            public bool EnableJawBoneSegmentationWorkflow { get; set; } = true;
         }
     }
 }
