@@ -445,5 +445,12 @@ namespace DentalData
         public void RefreshPositions()
         {
         }
+
+        /// <summary>Bakes the placement into the mesh (as ApplyTransformationToMesh does) and turns the part's mesial axis with it.</summary>
+        public void ApplyTransformationToMeshAndToothPartAxes()
+        {
+            AxisMesial = MatrixToWorld.MultDirMatrix(AxisMesial);
+            ApplyTransformationToMesh();
+        }
     }
 }
