@@ -6,6 +6,7 @@
 //   part <ToothPartType> <mesh.obj> [<number of another tooth that shares the part> ...]
 //   param <ConstructionParam> <value>          (a construction parameter of the tooth above)
 //   move <dx> <dy> <dz>                         (the part above was moved there by the user: its matrix)
+//   matrix <name> <m00> <m01> ... <m33>         (a matrix kept with the mesh data of the part above, row by row)
 //   implant <ImplantConfig property> <value>   (of the implant configuration of the tooth above)
 //   jaw <Jaw property> <value>                  (a flag of the case)
 //   planning <ImplantPlanningData property> <value>  (the case's implant planning data, made by its first line)
@@ -86,6 +87,10 @@ namespace ProcessorHost
                             break;
                         case "move":
                             placed.MatrixToWorld = DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(double.Parse(f[1], CultureInfo.InvariantCulture), double.Parse(f[2], CultureInfo.InvariantCulture), double.Parse(f[3], CultureInfo.InvariantCulture)));
+                            break;
+                        case "matrix":
+                            double[] m = f.Skip(2).Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+                            placed.SetMeshData_Matrix4(f[1], new DentalBaseDotNet.Matrix4(m[0], m[1], m[2], m[3], m[4], m[5], m[6], m[7], m[8], m[9], m[10], m[11], m[12], m[13], m[14], m[15]));
                             break;
                         case "jaw":
                             SetProperty(jaw, f[1], f[2]);

@@ -205,5 +205,35 @@ namespace DentalBaseDotNet
             }
             return true;
         }
-    }
+    
+        /// <summary>Uniform scaling by the factor about the center point.</summary>
+        public static Matrix4 Scaling(double factor, Vec3 center)
+        {
+            return Scaling(new Vec3(factor, factor, factor), center);
+        }
+
+        /// <summary>Rotation by angle (radians) about the axis through the point.</summary>
+        public static Matrix4 Rotation(Vec3 axis, double angle, Vec3 point)
+        {
+            return Translation(-point) * Rotation(axis, angle) * Translation(point);
+        }
+
+        /// <summary>
+        /// The matrix with its 3x3 part made a rotation (Gram-Schmidt on the axis columns, keeping
+        /// the handedness); the translation stays. With startWithZ the z axis is kept as it points,
+        /// else the x axis.
+        /// </summary>
+        public Matrix4 GetOrthonormalized3(bool startWithZ)
+        {
+            var x = new Vec3(this[0, 0], this[1, 0], this[2, 0]);
+            var y = new Vec3(this[0, 1], this[1, 1], this[2, 1]);
+            var z = new Vec3(this[0, 2], this[1, 2], this[2, 2]);
+            double handedness = x.Cross(y).Dot(z) < 0 ? -1 : 1;
+            Vec3 first = (startWithZ ? z : x).GetNormalized();
+            Vec3 yAxis = (y - first * y.Dot(first)).GetNormalized();
+            Vec3 third = (startWithZ ? yAxis.Cross(first) : first.Cross(yAxis)) * handedness;
+            Vec3 xAxis = startWithZ ? third : first, zAxis = startWithZ ? first : third;
+            return new Matrix4(xAxis.x, yAxis.x, zAxis.x, this[0, 3], xAxis.y, yAxis.y, zAxis.y, this[1, 3], xAxis.z, yAxis.z, zAxis.z, this[2, 3], 0, 0, 0, 1);
+        }
+}
 }

@@ -52,5 +52,30 @@ namespace DentalBaseDotNet
         {
             DrawRequests++;
         }
-    }
+    
+        public event System.Windows.Forms.KeyEventHandler OnViewerKeyDown;
+
+        public event System.Windows.Forms.KeyEventHandler OnViewerKeyUp;
+
+        public event System.Windows.Forms.MouseEventHandler MouseUp;
+
+        public event EventHandler LostFocus;
+
+        /// <summary>Raised while the user drags an object with the mouse (never here: there is no mouse).</summary>
+        public event OnViewerFreeformMovementEventHandler OnViewerFreeformMovement;
+
+        /// <summary>How the user may drag objects with the mouse now.</summary>
+        public FreeformSettings FreeformSettings { get; set; }
+
+        /// <summary>Whether the selected objects are drawn without their selection highlight.</summary>
+        public bool VisualizeSelectedDisabled { get; set; }
+
+        public void AddObject(ViewerObject obj)
+        {
+            if (!Objects.Contains(obj))
+                Objects.Add(obj);
+            obj.Viewer = this;
+            obj.IsAddedToViewer = true;
+        }
+}
 }

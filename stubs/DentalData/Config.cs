@@ -6,6 +6,9 @@ namespace DentalData
     {
         public static class ApplicationSettings
         {
+            /// <summary>The suffix that an edited library model's reduced copy gets when its name would overwrite a file it was not loaded from; empty: not set, the copy is not saved.</summary>
+            public static string SaveToothLibraryModelPreReducedAvoidUnknownOverwriteFileName { get; set; } = "";
+
             /// <summary>The reconstruction selection step is offered (with its licence module).</summary>
             public static bool ReconstructionSelectionProcessorEnabled { get; set; } = true;
 
@@ -195,6 +198,12 @@ namespace DentalData
             public static System.Drawing.Color GetColor(string name)
             {
                 return System.Drawing.Color.Empty;
+            }
+
+            /// <summary>The named colour, or the default when the table has none (always, here).</summary>
+            public static System.Drawing.Color GetColor(string name, System.Drawing.Color defaultColor)
+            {
+                return defaultColor;
             }
 
             /// <summary>The material a part of the type is drawn with while it is freeformed (named after the type).</summary>

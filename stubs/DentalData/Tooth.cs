@@ -233,5 +233,8 @@ namespace DentalData
         {
             return this[type];
         }
-    }
+    
+        /// <summary>The tooth's place along its arch, 0-15 from the patient's right; -1 for no FDI tooth number.</summary>
+        public int ToothIntervalIndex => ValidToothNumber(ToothNumber) ? ArchPosition(ToothNumber) % 100 - 1 : -1;
+}
 }

@@ -225,5 +225,11 @@ namespace DentalData
 
         /// <summary>The parts that align a prosthetic production blank.</summary>
         public static ToothPartTypeCollection ProstheticProductionBlankAlignmentParts => Named("ProductionBlankAlignment");
-    }
+    
+        /// <summary>The types of the three collections.</summary>
+        public ToothPartTypeCollection(ToothPartTypeCollection first, ToothPartTypeCollection second, ToothPartTypeCollection third)
+            : base(first.Concat(second).Concat(third))
+        {
+        }
+}
 }

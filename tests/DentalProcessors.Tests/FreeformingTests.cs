@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using DentalBase;
 using DentalBaseDotNet;
@@ -45,5 +46,104 @@ namespace DentalProcessors.Tests
             using (var unsigned = new FreeformDistanceVisualizationTexture(new Viewer(), pairs, 0, 2, 2, false))
                 Assert.Equal(new[] { 0.5, 0.0, 0.25 }, Enumerable.Range(0, 3).Select(i => points.GetVertexAt(i).TextureCoord.x));
         }
-    }
+            private static string LibraryCase => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", "library", "library.case");
+
+        [Fact]
+        public void P36_SaveToothLibraryModelWritesTheEditedModelBackToItsFile()
+        {
+            // A copy of the case, as the step writes into the library folder.
+            string dir = Start.NewTempDir();
+            foreach (string file in Directory.GetFiles(Path.GetDirectoryName(LibraryCase)))
+                File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
+            var (exit, output) = Start.Run("SaveToothLibraryModelProcessor", Path.Combine(dir, "library.case"));
+            Assert.Equal(0, exit);
+            // Only the model that keeps its initial placement is a library model being edited.
+            Assert.Contains("Applicable teeth (priority 0): 11", output);
+            string[] written = File.ReadAllLines(Path.Combine(dir, "model.obj"));
+            Assert.Equal("v 0 0 0", written[0]);
+            Assert.Equal(4, written.Count(l => l.StartsWith("f ")));
+        }
+
+        [Fact]
+        public void P36_OnlyModelsWithAValidInitialPlacementAreSaved()
+        {
+            var scene = ProcessorHost.CaseFile.Load(LibraryCase);
+            Tooth t11 = scene.Jaw.Teeth[0];
+            ToothPart model = t11.Parts[0];
+            var processor = new SaveToothLibraryModelProcessor();
+            int priority = 0;
+            Assert.Single(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            model.SetMeshData_Matrix4("ToothModelInitialMatrix", Matrix4.Zero);
+            Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            model.SetMeshData_Matrix4("ToothModelInitialMatrix", Matrix4.Translation(new Vec3(double.NaN, 0, 0)));
+            Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            Assert.Empty(processor.GetApplicableTeeth(null, ref priority));
+        }
+
+        [Fact]
+        public void P36_LibraryBowInfoNumbersTheArchAndMovesNothingWithoutALibrary()
+        {
+            Assert.Equal(7, HelperToothLibrarySwitch.ToothLibraryBowInfo.GetIDForTooth(new Tooth(11)));
+            Assert.Equal(8, HelperToothLibrarySwitch.ToothLibraryBowInfo.GetIDForTooth(new Tooth(21)));
+            Assert.Equal(0, HelperToothLibrarySwitch.ToothLibraryBowInfo.GetIDForTooth(new Tooth(48)));
+            Assert.Equal(-1, HelperToothLibrarySwitch.ToothLibraryBowInfo.GetIDForTooth(null));
+
+            var scene = new Scene();
+            using (var empty = new HelperToothLibrarySwitch.ToothLibraryBowInfo(scene, "generic", false, null))
+            {
+                Assert.True(empty.CenterAt(7).isNaN);
+                Assert.True(Matrix4.Identity.isAlmostEqual(HelperToothLibrarySwitch.ToothLibraryBowInfo.ComputeTransformationForFromTo(7, null, empty)));
+                Assert.True(Matrix4.Identity.isAlmostEqual(HelperToothLibrarySwitch.ToothLibraryBowInfo.ComputeTransformationForFromTo(16, empty, empty)));
+                // A library without data gives no usable move (NaN), not a silent identity.
+                Assert.True(HelperToothLibrarySwitch.ToothLibraryBowInfo.ComputeTransformationForFromTo(7, empty, empty).isNaN_Or_Infinity);
+            }
+        }
+
+        [Fact]
+        public void P35_GingivaFollowsTheToothModelsByDistance()
+        {
+            var scene = new Scene();
+            var t11 = new Tooth(11);
+            var t21 = new Tooth(21);
+            scene.Jaw.AddTooth(t11);
+            scene.Jaw.AddTooth(t21);
+            // Gingiva points at tooth 11's model, halfway, and at tooth 21's model.
+            ToothPart gingiva = Part(ToothPartType.MappedStoneGingiva, scene, new double[] { 0, 0, 0, 5, 0, 0, 10, 0, 0 });
+            t11.AddPart(gingiva);
+            t21.AddPart(gingiva);
+            ToothPart model11 = Part(ToothPartType.Input, scene, new double[] { 0, 0, 0 });
+            ToothPart model21 = Part(ToothPartType.Input, scene, new double[] { 10, 0, 0 });
+            t11.AddPart(model11);
+            t21.AddPart(model21);
+
+            using (var deformer = new VirtualGingivaWithToothDeformer(gingiva))
+            {
+                model11.MatrixToWorld = Matrix4.Translation(new Vec3(0, 0, 2));
+                Assert.Equal(RetVal.OK, deformer.Update(false));
+                Vec3[] moved = gingiva.GetVerticesInWorld();
+                Assert.Equal(2, moved[0].z, 9);
+                Assert.Equal(1, moved[1].z, 9);
+                Assert.Equal(0, moved[2].z, 9);
+            }
+        }
+
+        [Fact]
+        public void P35_DiscreteRotationSnapsToTheSymmetrySteps()
+        {
+            var scene = new Scene();
+            ToothPart part = Part(ToothPartType.AnatomicPart, scene, new double[] { 1, 0, 0, 0, 1, 0, 0, 0, 1 }, 0, 1, 2);
+            var viewer = new Viewer();
+            viewer.AddObject(part);
+            viewer.FreeformSettings = new FreeformSettings { type = FreeformType.RotationFixedCenterPointZ, Direction = Vec3.AxisZ, CenterPoint = Vec3.Zero };
+            using (var handler = new DentalProcessors.FreeFormSettingsChanger.DiscreteRotationHandler(part, 4))
+            {
+                handler.FFStarted();
+                // 80 degrees by the mouse snap to the quarter turn, 30 degrees back to none.
+                handler.FFMoving(part, Matrix4.Rotation(Vec3.AxisZ, 80 * Math.PI / 180), null);
+                Assert.True(Matrix4.Rotation(Vec3.AxisZ, Math.PI / 2).isAlmostEqual(part.MatrixToWorld));
+                handler.FFMoving(part, Matrix4.Rotation(Vec3.AxisZ, -50 * Math.PI / 180), null);
+                Assert.True(Matrix4.Identity.isAlmostEqual(part.MatrixToWorld));
+            }
+        }
+}
 }

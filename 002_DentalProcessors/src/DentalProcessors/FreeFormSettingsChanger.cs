@@ -94,7 +94,7 @@ namespace DentalProcessors
                 RenderMaterial freeformRenderMaterial = Config.ColorParams.GetFreeformRenderMaterial(ToothPartType.InterProxSurface);
                 vobjGhost.RenderMaterial = freeformRenderMaterial;
                 Color ghostinColor = Color.Red;
-                Color ghostColorDiffuse = ((DentalConfig.ColorProvider)Config.ColorParams).GetColor("FreeFormingGhost", ghostinColor);
+                Color ghostColorDiffuse = Config.ColorParams.GetColor("FreeFormingGhost", ghostinColor);
                 vobjGhost.ColorDiffuse = ghostColorDiffuse;
                 vobjGhost.Opacity = 0.3;
                 vobjGhost.Visible = false;

@@ -5,7 +5,6 @@ using DentalBaseDotNet;
 using DentalData;
 using DentalHelperLib;
 using DentalProcessors.Service;
-using DentalProcessors.Service.Interface;
 
 namespace DentalProcessors
 {

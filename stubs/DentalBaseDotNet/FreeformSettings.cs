@@ -1,0 +1,19 @@
+// Stand-in for the CAD host's DentalBaseDotNet.FreeformSettings (how the viewer lets the user drag
+// objects with the mouse: kind of movement, axis and centre); not the host's code. A value type: it
+// is copied on assignment.
+namespace DentalBaseDotNet
+{
+    public struct FreeformSettings
+    {
+        public FreeformType type;
+
+        /// <summary>Whether the moved objects follow the first one.</summary>
+        public bool FixedToFirstObject;
+
+        /// <summary>The axis of a restricted movement.</summary>
+        public Vec3 Direction;
+
+        /// <summary>The fixed centre of a rotation.</summary>
+        public Vec3 CenterPoint;
+    }
+}
