@@ -1,4 +1,4 @@
-// Stand-in for the CAD host's line segment (DentalBaseDotNet.LineSegment); not the host's code.
+// Stand-in for the CAD host's DentalBaseDotNet.LineSegment (a segment between two points); not the host's code.
 namespace DentalBaseDotNet
 {
     public class LineSegment
@@ -9,8 +9,8 @@ namespace DentalBaseDotNet
             End = end;
         }
 
-        public Vec3 Start { get; set; }
+        public Vec3 Start { get; }
 
-        public Vec3 End { get; set; }
+        public Vec3 End { get; }
     }
 }

@@ -56,18 +56,6 @@ namespace DentalData
             return AllParts.Where(p => types.Contains(p.PartType) && (upper == null || p.Teeth.Any(t => t.IsUpper == upper))).ToList();
         }
 
-        /// <summary>A full denture case of one arch only.</summary>
-        public bool IsSingleArchDentureCase { get; set; }
-
-        /// <summary>The scene file last loaded, or null.</summary>
-        public string LastSceneLoadedFileName { get; set; }
-
-        /// <summary>The tooth with the number, or null.</summary>
-        public Tooth this[int toothNumber] => Teeth.FirstOrDefault(t => t.ToothNumber == toothNumber);
-
-        /// <summary>Whether the scans are oriented as in the articulator; null when unknown.</summary>
-        public bool? HasArticulatorOrientation { get; set; }
-
         /// <summary>The implant planning data of the case, or null when the case has no implant planning.</summary>
         public ImplantPlanningData ImplantPlanningData { get; set; }
 
@@ -163,6 +151,18 @@ namespace DentalData
         /// <summary>The cut view of the case, or null when none is open.</summary>
         public CutViewController CutViewController { get; set; }
 
+        /// <summary>A full denture case of one arch only.</summary>
+        public bool IsSingleArchDentureCase { get; set; }
+
+        /// <summary>The scene file last loaded, or null.</summary>
+        public string LastSceneLoadedFileName { get; set; }
+
+        /// <summary>The tooth with the number, or null.</summary>
+        public Tooth this[int toothNumber] => Teeth.FirstOrDefault(t => t.ToothNumber == toothNumber);
+
+        /// <summary>Whether the scans are oriented as in the articulator; null when unknown.</summary>
+        public bool? HasArticulatorOrientation { get; set; }
+
         /// <summary>The DICOM volumes (CT scans) of the case's head; empty when none is loaded.</summary>
         public List<DicomScan> DicomHeadScans { get; } = new List<DicomScan>();
 
@@ -174,5 +174,37 @@ namespace DentalData
         {
             Teeth.Remove(tooth);
         }
+
+        /// <summary>The settings of the case's DICOM data.</summary>
+        public DicomDataSettings DicomDataSettings { get; set; } = new DicomDataSettings();
+
+        /// <summary>Takes the part off every tooth of the case; a null part is ignored.</summary>
+        public void RemovePart(ToothPart part)
+        {
+            part?.RemovePart();
+        }
+
+        /// <summary>The parts of the given types, ordered as the types are listed.</summary>
+        public List<ToothPart> GetAllPartsByTypeOrderedByTypeList(ToothPartTypeCollection types)
+        {
+            return types.Distinct().SelectMany(type => AllPartsOfType(type)).Distinct().ToList();
+        }
+
+        private SurgicalGuideData m_SurgicalGuideData;
+
+        /// <summary>The case's surgical guide data.</summary>
+        public SurgicalGuideData SurgicalGuideData => m_SurgicalGuideData ?? (m_SurgicalGuideData = new SurgicalGuideData { Jaw = this });
+
+        /// <summary>The types of the jaw's parts, each once.</summary>
+        public ToothPartTypeCollection AllPartTypes => new ToothPartTypeCollection(AllParts.Select(p => p.PartType).Distinct());
+
+        /// <summary>The teeth of the upper (true) or lower (false) jaw, or of both (null), whose reconstruction is of one of the types.</summary>
+        public List<Tooth> AllTeethOfTypes(ReconstructionTypeCollection types, bool? upper)
+        {
+            return Teeth.Where(t => types.Contains(t.ReconstructionType) && (upper == null || t.IsUpper == upper)).ToList();
+        }
+
+        /// <summary>The user asked to offer the smile design in the wizard whatever else holds; unset: not asked.</summary>
+        public bool? SmileDesignForceShowInWizard { get; set; }
     }
 }

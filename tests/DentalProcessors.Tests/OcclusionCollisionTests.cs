@@ -11,6 +11,8 @@ namespace DentalProcessors.Tests
     /// <summary>Jobs P30-P32: occlusion adjustment, situation and antagonist correction, collision detection and minimal thickness.</summary>
     public class OcclusionCollisionTests
     {
+        private static string Case(string name) => System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cases", name, name + ".case");
+
         private static string SituCase => System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cases", "situ", "situ.case");
 
         /// <summary>A part with the given corners (x, y, z each) and triangles (three corner indices each) on the tooth.</summary>
@@ -45,6 +47,11 @@ namespace DentalProcessors.Tests
             Assert.False(CollisionDetectionService.DoToothPartsCollide(floor, above, 0));
             Assert.False(CollisionDetectionService.DoToothPartsCollide(floor, above, 0.4));
             Assert.True(CollisionDetectionService.DoToothPartsCollide(floor, above, 0.5));
+            // Two edges that pass 0.5 mm apart, no corner near the other part.
+            ToothPart alongX = Part(new ToothPart(ToothPartType.Implant, scene), null, new double[] { 10, 0, 0, 20, 0, 0, 15, -5, 0 }, 0, 1, 2);
+            ToothPart alongY = Part(new ToothPart(ToothPartType.AnchorPin, scene), null, new double[] { 15, 0, 0.5, 15, 10, 0.5, 15, 5, 5 }, 0, 1, 2);
+            Assert.False(CollisionDetectionService.DoToothPartsCollide(alongX, alongY, 0.4));
+            Assert.True(CollisionDetectionService.DoToothPartsCollide(alongX, alongY, 0.5));
             // The world position counts: moved away, the crossing part is clear.
             crossing.MatrixToWorld = Matrix4.Translation(new Vec3(10, 0, 0));
             Assert.False(CollisionDetectionService.DoToothPartsCollide(floor, crossing, 1));
@@ -153,6 +160,51 @@ namespace DentalProcessors.Tests
             t46.AddPart(new ToothPart(ToothPartType.Situ, scene));
             processor.IsApplicableTooth(t46, new List<Tooth>(), ref priority);
             Assert.Equal(100, priority);
+        }
+
+        [Fact]
+        public void P32_IndicatorReportsIntersectingNeighboursButNotTeethThatOnlyComeClose()
+        {
+            var scene = new Scene();
+            foreach (int n in new[] { 11, 21, 41, 12 })
+                scene.Jaw.AddTooth(new Tooth(n));
+            Tooth t11 = scene.Jaw[11], t21 = scene.Jaw[21], t41 = scene.Jaw[41], t12 = scene.Jaw[12];
+            // 11 and 21 (its neighbour on the patient's left) overlap (a corner of 21 0.29 mm inside 11); 41 stands 1 mm below 11; 12 has no model.
+            Part(new ToothPart(ToothPartType.ModelBuilder, scene), t11, new double[] { 0, 0, 0, 4, 0, 0, 0, 4, 0, 0, 0, 4 }, 0, 2, 1, 0, 1, 3, 0, 3, 2, 1, 2, 3);
+            Part(new ToothPart(ToothPartType.ModelBuilder, scene), t21, new double[] { 2.5, 0.5, 0.5, 8, 0.5, 0.5, 2.5, 3, 0.5, 2.5, 0.5, 3 }, 0, 2, 1, 0, 1, 3, 0, 3, 2, 1, 2, 3);
+            Part(new ToothPart(ToothPartType.ModelBuilder, scene), t41, new double[] { 0, 0, -1, 4, 0, -1, 0, 4, -1 }, 0, 1, 2);
+
+            using (var indicator = new HeuristicNeighborAndAntagonistToothIntersectionAndDistanceIndicator(new Viewer(), new List<Tooth> { t11, t12 }, ToothPartType.ModelBuilder))
+            {
+                var intersecting = indicator.GetTeethIntersecting();
+                Assert.Single(intersecting);
+                Assert.Equal(new[] { 11, 21 }, new[] { intersecting[0].Item1.ToothNumber, intersecting[0].Item2.ToothNumber });
+                // Only intersections are kept by default: the antagonist 1 mm away is in no range.
+                Assert.Empty(indicator.GetTeethWithinThisRange(0, 10));
+            }
+        }
+
+        [Fact]
+        public void P32_StartChecksTheImplantPlanningForCollisions()
+        {
+            var (exit, output) = Start.Run("CollisionDetectionService", Case("collision"));
+            Assert.Equal(0, exit);
+            // The pin 1 mm from the implant is within both zones (1.5 mm); the nerve 0.5 mm below 46's implant within its 1 mm.
+            Assert.Contains("Colliding: AnchorPin of 37, Implant of 36, ImplantPlanningInferiorNerveObject of 46, Implant of 46", output);
+            // A nerve collision may be resolved later; pin and implant of one jaw may not.
+            Assert.Contains("Unacceptable: AnchorPin of 37, Implant of 36" + System.Environment.NewLine, output);
+            Assert.Contains("Result: CollisionsDetectedIncludingCollisionsWithNerves", output);
+        }
+
+        [Fact]
+        public void P32_StartMakesTheMinimalThicknessMarkerOfTeethWithABottom()
+        {
+            var (exit, output) = Start.Run("MinThicknessMarkerMakerService", Case("minthickness"));
+            Assert.Equal(0, exit);
+            Assert.Contains("MakeMarker: done", output);
+            Assert.Contains("MinThicknessMarker: 8 vertices, 10 triangles, centre (0, 0, 2.392), hidden", output);
+            // 17 has no preparation: no marker.
+            Assert.Equal(1, output.Split('\n').Count(l => l.Contains("  MinThicknessMarker:")));
         }
     }
 }
