@@ -45,17 +45,17 @@ namespace DentalBaseDotNet
 
         public override string ToString() => $"({x}, {y}, {z})";
 
+        /// <summary>Scales this vector to length one; a zero vector stays zero.</summary>
+        public void Normalize()
+        {
+            this = GetNormalized();
+        }
+
         public static Vec3 NaN => new Vec3(double.NaN, double.NaN, double.NaN);
 
-        public static Vec3 AxisX => new Vec3(1, 0, 0);
-
-        public static Vec3 AxisY => new Vec3(0, 1, 0);
-
-        public static Vec3 AxisZ => new Vec3(0, 0, 1);
+        public bool isNaN => double.IsNaN(x) || double.IsNaN(y) || double.IsNaN(z);
 
         public bool isNaN_Or_Infinity => double.IsNaN(x) || double.IsNaN(y) || double.IsNaN(z) || double.IsInfinity(x) || double.IsInfinity(y) || double.IsInfinity(z);
-
-        public bool isZeroVector => x == 0 && y == 0 && z == 0;
 
         public double Length => GetLength();
 
@@ -63,6 +63,23 @@ namespace DentalBaseDotNet
         {
             return x * b.x + y * b.y + z * b.z;
         }
+
+        /// <summary>Coordinate-wise equality as double.Equals has it (so NaN equals NaN).</summary>
+        public static bool operator ==(Vec3 a, Vec3 b) => a.x.Equals(b.x) && a.y.Equals(b.y) && a.z.Equals(b.z);
+
+        public static bool operator !=(Vec3 a, Vec3 b) => !(a == b);
+
+        public override bool Equals(object obj) => obj is Vec3 v && this == v;
+
+        public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() * 397) ^ (z.GetHashCode() * 7919);
+
+        public static Vec3 AxisX => new Vec3(1, 0, 0);
+
+        public static Vec3 AxisY => new Vec3(0, 1, 0);
+
+        public static Vec3 AxisZ => new Vec3(0, 0, 1);
+
+        public bool isZeroVector => x == 0 && y == 0 && z == 0;
 
         public double distanceTo(Vec3 b)
         {
@@ -77,12 +94,6 @@ namespace DentalBaseDotNet
         }
 
         public static Vec3 operator -(Vec3 a) => new Vec3(-a.x, -a.y, -a.z);
-
-        /// <summary>Scales this vector to length one; a zero vector stays zero.</summary>
-        public void Normalize()
-        {
-            this = GetNormalized();
-        }
 
         /// <summary>The coordinate 0 (x), 1 (y) or 2 (z).</summary>
         public double this[int index]
@@ -101,22 +112,18 @@ namespace DentalBaseDotNet
             }
         }
 
-        public bool isNaN => double.IsNaN(x) || double.IsNaN(y) || double.IsNaN(z);
-
-        /// <summary>Coordinate-wise equality as double.Equals has it (so NaN equals NaN).</summary>
-        public static bool operator ==(Vec3 a, Vec3 b) => a.x.Equals(b.x) && a.y.Equals(b.y) && a.z.Equals(b.z);
-
-        public static bool operator !=(Vec3 a, Vec3 b) => !(a == b);
-
-        public override bool Equals(object obj) => obj is Vec3 v && this == v;
-
-        public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() * 397) ^ (z.GetHashCode() * 7919);
-
         /// <summary>A unit vector at right angles to this one (built from the world axis least parallel to it).</summary>
         public Vec3 GetOrthogonalVector()
         {
             Vec3 axis = Math.Abs(x) <= Math.Abs(y) && Math.Abs(x) <= Math.Abs(z) ? AxisX : Math.Abs(y) <= Math.Abs(z) ? new Vec3(0, 1, 0) : AxisZ;
             return Cross(axis).GetNormalized();
         }
-    }
+    
+        /// <summary>The angle from this vector to b in radians (-pi to pi), positive when turning right-handed about the axis.</summary>
+        public double CalculateInnerAngleRightHandedSigned(Vec3 b, Vec3 axis)
+        {
+            double angle = CalculateInnerAngle(b);
+            return Cross(b).Dot(axis) < 0 ? -angle : angle;
+        }
+}
 }

@@ -245,6 +245,9 @@ namespace DentalData
             public static bool? SelectNextStepAllowShowSmileCreator { get; set; }
 
             public static bool SelectNextStepAllowShowSmileCreatorDisableWizardStep { get; set; }
+
+            /// <summary>The suffix that an edited library model's reduced copy gets when its name would overwrite a file it was not loaded from; empty: not set, the copy is not saved.</summary>
+            public static string SaveToothLibraryModelPreReducedAvoidUnknownOverwriteFileName { get; set; } = "";
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>
@@ -265,6 +268,12 @@ namespace DentalData
             public static DentalBaseDotNet.RenderMaterial GetRenderMaterial(ToothPartType type)
             {
                 return new DentalBaseDotNet.RenderMaterial(type.ToString());
+            }
+
+            /// <summary>The named colour, or the default when the table has none (always, here).</summary>
+            public static System.Drawing.Color GetColor(string name, System.Drawing.Color defaultColor)
+            {
+                return defaultColor;
             }
         }
     }
