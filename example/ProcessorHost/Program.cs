@@ -1,13 +1,14 @@
 // The start: does the CAD host's part for one processor or service, as the host does it.
 //
-//   mono ProcessorHost.exe <ProcessorOrServiceClassName> <case file> [--undo] [--out <dir>]
+//   mono ProcessorHost.exe <ProcessorOrServiceClassName> <case file> [--undo] [--out <dir>] [--model <file>]
 //
 // It reads the case, creates the processor by its class name, asks its licence question (the
 // processor's own DongleModuleCheckDirect, else its m_DongleModuleID against the activated licence
 // modules), finds the applicable teeth, calls PrepareAction, FinalizeActionForTooth for each
 // applicable tooth and FinalizeAction (and UndoAction with --undo), and prints the teeth's parts
 // afterwards. A service factory is created by its class name too and asked for each service; a
-// service of DentalProcessors.Service is handed the teeth.
+// service of DentalProcessors.Service is handed the teeth. --model names the model file the user
+// picks in the step's control (handed to the processor's SetOverrideFilename).
 // Exit codes: 0 done, 1 the processor failed, 2 wrong call or case, 3 licence refused.
 using System;
 using System.Collections.Generic;
@@ -32,7 +33,7 @@ namespace ProcessorHost
         {
             if (args.Length < 2)
             {
-                output.WriteLine("usage: ProcessorHost <ProcessorOrServiceClassName> <case file> [--undo] [--out <dir>]");
+                output.WriteLine("usage: ProcessorHost <ProcessorOrServiceClassName> <case file> [--undo] [--out <dir>] [--model <file>]");
                 return 2;
             }
             bool undo = args.Contains("--undo");
@@ -61,6 +62,9 @@ namespace ProcessorHost
                 return true;
             };
             object instance = Activator.CreateInstance(type, true);
+            int modelIndex = Array.IndexOf(args, "--model");
+            if (modelIndex >= 0 && modelIndex + 1 < args.Length)
+                type.GetMethod("SetOverrideFilename", new[] { typeof(string) })?.Invoke(instance, new object[] { Path.GetFullPath(args[modelIndex + 1]) });
             if (instance is IProcessor processor)
             {
                 using (processor)
@@ -128,6 +132,9 @@ namespace ProcessorHost
             string after = Describe(jaw);
             output.WriteLine(after);
             output.WriteLine(before == after ? "Nothing changed." : "Changed.");
+            // The host shows the errors the step collected for its teeth.
+            if (processor.ProcessorException?.Error == true)
+                output.WriteLine("Errors: " + string.Join("; ", processor.ProcessorException.Reasons));
             foreach (var queued in processor.QueuedToothPartMeshModifiedEvents)
                 output.WriteLine($"Mesh-modified event queued for {(queued.Key == null ? "no part" : queued.Key.PartType.ToString())}.");
             return 0;

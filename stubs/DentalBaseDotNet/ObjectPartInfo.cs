@@ -15,5 +15,27 @@ namespace DentalBaseDotNet
         public int VertexID { get; set; } = -1;
 
         public Vertex Vertex { get; set; }
+
+        /// <summary>A location on the object: whether it is valid, the point and the surface normal there (world coordinates), and the vertex and triangle there (-1: none).</summary>
+        public ObjectPartInfo(ViewerObject viewerObject, bool valid, Vec3 locationGlobal, Vec3 normalGlobal, int vertexId, int triangleId)
+            : this(viewerObject)
+        {
+            Valid = valid;
+            LocationGlobal = locationGlobal;
+            NormalGlobal = normalGlobal;
+            VertexID = vertexId;
+            TriangleID = triangleId;
+        }
+
+        public bool Valid { get; set; }
+
+        /// <summary>The point (world coordinates); NaN when not known.</summary>
+        public Vec3 LocationGlobal { get; set; } = Vec3.NaN;
+
+        /// <summary>The surface normal there (world coordinates); NaN when not known.</summary>
+        public Vec3 NormalGlobal { get; set; } = Vec3.NaN;
+
+        /// <summary>The index of the triangle there; -1 when none.</summary>
+        public int TriangleID { get; set; } = -1;
     }
 }

@@ -2,6 +2,7 @@
 // Holds a native mesh (DentalBase.IMesh) and the display state that the code reads back; draws nothing.
 using System;
 using System.Threading;
+using System.Linq;
 using DentalBase;
 
 namespace DentalBaseDotNet
@@ -343,5 +344,99 @@ namespace DentalBaseDotNet
         public event OnVisibilityChangedEvent OnVisibilityChanged;
 
         public event OnMouseInOutEvent OnMouseInOut;
+
+        /// <summary>
+        /// Reads the mesh of a text mesh file: OBJ (v and f lines) or OFF (counts, corners, faces);
+        /// faces are split into triangles. Other formats are not read here: the mesh stays as it
+        /// was and false is returned.
+        /// </summary>
+        public bool LoadMeshFromFile(string fileName)
+        {
+            if (string.IsNullOrEmpty(fileName) || !System.IO.File.Exists(fileName))
+                return false;
+            var vertices = new System.Collections.Generic.List<double>();
+            var faces = new System.Collections.Generic.List<int[]>();
+            string[] lines = System.IO.File.ReadAllLines(fileName);
+            string ext = System.IO.Path.GetExtension(fileName).ToLowerInvariant();
+            var c = System.Globalization.CultureInfo.InvariantCulture;
+            char[] blank = { ' ', '\t' };
+            if (ext == ".obj")
+            {
+                foreach (string line in lines)
+                {
+                    string[] f = line.Trim().Split(blank, StringSplitOptions.RemoveEmptyEntries);
+                    if (f.Length >= 4 && f[0] == "v")
+                        vertices.AddRange(new[] { double.Parse(f[1], c), double.Parse(f[2], c), double.Parse(f[3], c) });
+                    else if (f.Length >= 4 && f[0] == "f")
+                        faces.Add(f.Skip(1).Select(s => int.Parse(s.Split('/')[0], c) - 1).ToArray());
+                }
+            }
+            else if (ext == ".off")
+            {
+                string[][] rows = lines.Select(l => l.Split('#')[0].Trim().Split(blank, StringSplitOptions.RemoveEmptyEntries)).Where(r => r.Length > 0).ToArray();
+                if (rows.Length == 0 || rows[0][0] != "OFF")
+                    return false;
+                int nv = int.Parse(rows[1][0], c), nf = int.Parse(rows[1][1], c);
+                for (int i = 0; i < nv; i++)
+                    vertices.AddRange(rows[2 + i].Take(3).Select(s => double.Parse(s, c)));
+                for (int i = 0; i < nf; i++)
+                    faces.Add(rows[2 + nv + i].Skip(1).Take(int.Parse(rows[2 + nv + i][0], c)).Select(s => int.Parse(s, c)).ToArray());
+            }
+            else
+                return false;
+            int triangles = faces.Sum(f => Math.Max(0, f.Length - 2));
+            IMesh* mesh = IMesh.Create(vertices.Count / 3, triangles);
+            for (int i = 0; i < vertices.Count; i++)
+                mesh->Vertices[i] = vertices[i];
+            int k = 0;
+            foreach (int[] f in faces)
+                for (int i = 1; i + 1 < f.Length; i++)
+                {
+                    mesh->Triangles[k++] = f[0];
+                    mesh->Triangles[k++] = f[i];
+                    mesh->Triangles[k++] = f[i + 1];
+                }
+            SetMesh(mesh);
+            return true;
+        }
+
+        /// <summary>The extent of the mesh (world coordinates) along the direction; 0 without a mesh.</summary>
+        public double GetSizeInDirection(Vec3 direction)
+        {
+            Vec3 d = direction.GetNormalized();
+            Vec3[] corners = VertexCount == 0 ? new Vec3[0] : GetVerticesInWorld();
+            if (corners.Length == 0)
+                return 0;
+            return corners.Max(p => p.Dot(d)) - corners.Min(p => p.Dot(d));
+        }
+
+        /// <summary>
+        /// The nearest crossing of the ray with the mesh's triangles (world coordinates) whose
+        /// distance along the ray, in units of the ray's direction, lies between min and max; null
+        /// when the ray misses.
+        /// </summary>
+        public ObjectPartInfo findRayIntersection(Ray ray, double min, double max)
+        {
+            if (VertexCount == 0)
+                return null;
+            Vec3[] p = GetVerticesInWorld();
+            ObjectPartInfo best = null;
+            double bestT = double.MaxValue;
+            for (int i = 0; i < m_Mesh->TriangleCount; i++)
+            {
+                Vec3 a = p[m_Mesh->Triangles[3 * i]], b = p[m_Mesh->Triangles[3 * i + 1]], c = p[m_Mesh->Triangles[3 * i + 2]];
+                Vec3 e1 = b - a, e2 = c - a, h = ray.Direction.Cross(e2);
+                double det = e1.Dot(h);
+                if (Math.Abs(det) < 1e-12)
+                    continue;
+                Vec3 s = ray.Origin - a, q = s.Cross(e1);
+                double u = s.Dot(h) / det, v = ray.Direction.Dot(q) / det, t = e2.Dot(q) / det;
+                if (u < 0 || v < 0 || u + v > 1 || t < min || t > max || t >= bestT)
+                    continue;
+                bestT = t;
+                best = new ObjectPartInfo(this, true, ray.Origin + ray.Direction * t, e1.Cross(e2).GetNormalized(), -1, i);
+            }
+            return best;
+        }
     }
 }

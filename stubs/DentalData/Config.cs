@@ -198,6 +198,12 @@ namespace DentalData
 
             /// <summary>The bone density reference step is not offered first.</summary>
             public static bool SkipBoneDensityReferenceDefinitionProcessor { get; set; }
+
+            /// <summary>The folder of the libraries (tooth models, pontics); none set here.</summary>
+            public static string LibDir { get; set; }
+
+            /// <summary>The name of the tooth library chosen by default; none set here.</summary>
+            public static string DefaultToothLibrary { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

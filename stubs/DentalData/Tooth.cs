@@ -69,10 +69,11 @@ namespace DentalData
                 part.Teeth.Add(this);
         }
 
+        /// <summary>Takes the part off the tooth; a null part (no part of a type) is ignored.</summary>
         public void RemovePart(ToothPart part)
         {
             Parts.Remove(part);
-            part.Teeth.Remove(this);
+            part?.Teeth.Remove(this);
         }
 
         /// <summary>The parameter's value; 0 when it was never set.</summary>
@@ -264,5 +265,14 @@ namespace DentalData
 
         /// <summary>The reconstruction type the tooth had before a switch, kept from the first switch on; null when never switched.</summary>
         public ReconstructionType? RemovedReconstructionType { get; set; }
+
+        /// <summary>The tooth's mesial axis (towards the arch's middle); NaN until it is known.</summary>
+        public DentalBaseDotNet.Vec3 AxisMesial { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>The quadrant of the FDI number (1-4; 0 for the jaw's tooth).</summary>
+        public int Quadrant => ToothNumber / 10;
+
+        /// <summary>The position in the quadrant of the FDI number (1 central incisor to 8 third molar).</summary>
+        public int PositionInQuadrant => ToothNumber % 10;
     }
 }

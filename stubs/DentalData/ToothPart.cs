@@ -69,11 +69,12 @@ namespace DentalData
             ApplyTransformationToMesh();
         }
 
-        /// <summary>A part whose mesh is in the file; the viewer loads it when it is shown.</summary>
+        /// <summary>A part whose mesh is read from the file (the formats ViewerObject.LoadMeshFromFile reads; others leave it empty).</summary>
         public ToothPart(ToothPartType partType, Scene scene, string fileName)
             : this(partType, scene)
         {
             FileName = fileName;
+            LoadMeshFromFile(fileName);
         }
 
         /// <summary>Whether the part is shown in the scene's viewer; setting it adds or removes it there.</summary>
@@ -328,7 +329,7 @@ namespace DentalData
                     nearest = i;
             if (nearest < 0)
                 return null;
-            return new DentalBaseDotNet.ObjectPartInfo(this) { VertexID = nearest, Vertex = GetVertexAt(nearest) };
+            return new DentalBaseDotNet.ObjectPartInfo(this) { VertexID = nearest, Vertex = GetVertexAt(nearest), LocationGlobal = vertices[nearest] };
         }
 
         /// <summary>Removes the named value kept with the mesh.</summary>
@@ -426,6 +427,12 @@ namespace DentalData
         public void ApplyTransformationToMeshRelative(DentalBaseDotNet.Matrix4 m)
         {
             MatrixToWorld = m.Inverse() * MatrixToWorld;
+        }
+
+        /// <summary>The vertex of the part nearest to the point (world coordinates), or null without a mesh.</summary>
+        public DentalBaseDotNet.ObjectPartInfo findNearestPoint(DentalBaseDotNet.Vec3 pos)
+        {
+            return findNearestPoint(pos, float.MaxValue, default(DentalBaseDotNet.FeatureLabel), default(DentalBaseDotNet.FeatureLabel), DentalBaseDotNet.Vec3.NaN);
         }
     }
 }

@@ -35,7 +35,7 @@ namespace DentalHelperLib
 
         public List<Tooth> ApplicableTeeth = new List<Tooth>();
 
-        public ToothProcessorException ProcessorException;
+        public ToothProcessorException ProcessorException = new ToothProcessorException();
 
         private List<ToothBackup> m_UndoActionBackup;
 
@@ -464,5 +464,8 @@ namespace DentalHelperLib
             foreach (Tooth t in ApplicableTeeth)
                 t.SetConstructionParam(param, value);
         }
+
+        /// <summary>Whether the DICOM data is an input of the step; null when the step does not say.</summary>
+        public virtual bool? DicomDataIsInputPart => null;
     }
 }

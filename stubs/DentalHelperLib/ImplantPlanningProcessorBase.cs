@@ -80,7 +80,7 @@ namespace DentalHelperLib
         }
 
         /// <summary>Whether the DICOM data is an input of the step; null when the step does not say.</summary>
-        public virtual bool? DicomDataIsInputPart => null;
+        public override bool? DicomDataIsInputPart => null;
 
         protected virtual ToothPartTypeCollection DefaultToothPartMouseColliders => ToothPartTypeCollection.All;
 

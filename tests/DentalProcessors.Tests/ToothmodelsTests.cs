@@ -1,0 +1,169 @@
+using System.IO;
+using System.Linq;
+using DentalBase;
+using DentalBaseDotNet;
+using DentalData;
+using Xunit;
+
+namespace DentalProcessors.Tests
+{
+    /// <summary>Jobs P4-P8: tooth models, adaptation, pontics and conversions, virtual preparation, provisional crowns.</summary>
+    public class ToothmodelsTests
+    {
+        private static string Case(string name) => Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cases", name, name + ".case");
+
+        private static string PonticModel => Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cases", "pontic", "pontic.off");
+
+        /// <summary>A part with the given corners (x, y, z each) and triangles (three corner indices each) on the tooth.</summary>
+        private static unsafe ToothPart Part(Tooth tooth, ToothPartType type, Scene scene, double[] corners, params int[] triangles)
+        {
+            var part = new ToothPart(type, scene);
+            IMesh* mesh = IMesh.Create(corners.Length / 3, triangles.Length / 3);
+            for (int i = 0; i < corners.Length; i++)
+                mesh->Vertices[i] = corners[i];
+            for (int i = 0; i < triangles.Length; i++)
+                mesh->Triangles[i] = triangles[i];
+            part.SetMesh(mesh);
+            tooth?.AddPart(part);
+            return part;
+        }
+
+        [Fact]
+        public void P6_PlacePonticLoadsThePickedModelOntoEachGap()
+        {
+            var (exit, output) = Start.Run("PlacePonticProcessor", Case("pontic"), "--model", PonticModel);
+            Assert.Equal(0, exit);
+            Assert.Contains("Applicable teeth (priority 100): 21 22", output);
+            Assert.Equal(2, output.Split('\n').Count(l => l.Contains("Pontic: 8 vertices, 12 triangles")));
+            Assert.Contains("Changed.", output);
+        }
+
+        [Fact]
+        public void P6_PonticBottomSitsWhereTheOcclusalRayHitsTheGingivaFacet()
+        {
+            Scene scene = ProcessorHost.CaseFile.Load(Case("pontic"));
+            Tooth gap = scene.Jaw.Teeth.Single(t => t.ToothNumber == 21);
+            using (var processor = new PlacePonticProcessor())
+            {
+                processor.SetOverrideFilename(PonticModel);
+                processor.ApplicableTeeth.Add(gap);
+                processor.FinalizeActionForTooth(gap);
+                Assert.False(processor.ProcessorException.Error);
+            }
+            ToothPart pontic = gap[ToothPartType.Pontic];
+            Vec3[] corners = pontic.GetVerticesInWorld();
+            // The facet's top lies at z = 0 over x 16..24; the 6 x 6 x 5 model stands on it, centred.
+            Assert.Equal(0, corners.Min(p => p.z), 6);
+            Assert.Equal(5, corners.Max(p => p.z), 6);
+            Assert.Equal(20, corners.Average(p => p.x), 6);
+            Assert.Equal(0, corners.Average(p => p.y), 6);
+        }
+
+        [Fact]
+        public void P6_PonticApplicabilityNeedsAPonticTypeAndSomethingToStandOn()
+        {
+            var scene = new Scene();
+            var onGingiva = new Tooth(21) { ReconstructionType = ReconstructionType.Pontic };
+            var bare = new Tooth(22) { ReconstructionType = ReconstructionType.Pontic };
+            var natural = new Tooth(23) { ReconstructionType = ReconstructionType.Natural };
+            var placed = new Tooth(24) { ReconstructionType = ReconstructionType.Natural };
+            foreach (Tooth t in new[] { onGingiva, bare, natural, placed })
+                scene.Jaw.AddTooth(t);
+            Part(onGingiva, ToothPartType.GingivaFacet, scene, new double[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }, 0, 1, 2);
+            Part(natural, ToothPartType.GingivaFacet, scene, new double[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }, 0, 1, 2);
+            Part(placed, ToothPartType.Pontic, scene, new double[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }, 0, 1, 2);
+            using (var processor = new PlacePonticProcessor())
+            {
+                int priority = -1;
+                Assert.True(processor.IsApplicableTooth(onGingiva, null, ref priority));
+                Assert.Equal(DentalHelperLib.IProcessor.HighPriority, priority);
+                Assert.False(processor.IsApplicableTooth(bare, null, ref priority));
+                Assert.False(processor.IsApplicableTooth(natural, null, ref priority));
+                // A tooth that already has a pontic is offered first, whatever its type.
+                Assert.True(processor.IsApplicableTooth(placed, null, ref priority));
+                Assert.Equal(0, priority);
+            }
+        }
+
+        [Fact]
+        public void P6_ModelMovesAlongItsOcclusalAxisToTheDistanceFromTheAntagonist()
+        {
+            Scene scene = ProcessorHost.CaseFile.Load(Case("pontic"));
+            Tooth gap = scene.Jaw.Teeth.Single(t => t.ToothNumber == 21);
+            ToothPart model = new ToothPart(ToothPartType.Pontic, scene, PonticModel);
+            gap.AddPart(model);
+            // The antagonist's bottom lies at z = 9; the model's top at z = 7.
+            PlacePonticProcessor.MoveModelAgainstAntagonist(model, 0.5);
+            Assert.Equal(8.5, model.GetVerticesInWorld().Max(p => p.z), 6);
+            // Without an antagonist in the other jaw the model stays.
+            Tooth lone = new Tooth(11);
+            new Scene().Jaw.AddTooth(lone);
+            ToothPart other = new ToothPart(ToothPartType.Pontic, scene, PonticModel);
+            lone.AddPart(other);
+            PlacePonticProcessor.MoveModelAgainstAntagonist(other, 0.5);
+            Assert.Equal(7, other.GetVerticesInWorld().Max(p => p.z), 6);
+        }
+
+        [Fact]
+        public void P7_SwitchToReducedMapsEachAnatomicTypeAndKeepsTheFirstType()
+        {
+            using (var processor = new SwitchToReducedProcessor())
+            {
+                var anatomic = new Tooth(11) { ReconstructionType = ReconstructionType.Anatomic };
+                var inlay = new Tooth(12) { ReconstructionType = ReconstructionType.Inlay };
+                var veneered = new Tooth(13) { ReconstructionType = ReconstructionType.Anatomic, RemovedReconstructionType = ReconstructionType.BondedVeneering };
+                foreach (Tooth t in new[] { anatomic, inlay, veneered })
+                    processor.FinalizeActionForTooth(t);
+                Assert.Equal(ReconstructionType.Reduced, anatomic.ReconstructionType);
+                Assert.Equal(ReconstructionType.Anatomic, anatomic.RemovedReconstructionType);
+                Assert.Equal(ReconstructionType.Pressfit, inlay.ReconstructionType);
+                // A tooth that began as bonded veneering goes back to it, and keeps its first type.
+                Assert.Equal(ReconstructionType.BondedVeneering, veneered.ReconstructionType);
+                Assert.Equal(ReconstructionType.BondedVeneering, veneered.RemovedReconstructionType);
+                // Press-fit teeth are reduced already: the step is not offered for them.
+                Assert.DoesNotContain(ReconstructionType.Pressfit, processor.GetRequiredReconstructionType());
+                Assert.Contains(ReconstructionType.Veneer, processor.GetRequiredReconstructionType());
+            }
+        }
+
+        [Fact]
+        public void P7_SwitchToAnatomicRestoresAMarylandBridgeAndLeavesUnlistedTypes()
+        {
+            using (var processor = new SwitchToAnatomicProcessor())
+            {
+                var maryland = new Tooth(21) { ReconstructionType = ReconstructionType.PreparedBridgeAnatomicTemporaryCrown, RemovedReconstructionType = ReconstructionType.PreparedMarylandBridgeProcessor };
+                var bridge = new Tooth(22) { ReconstructionType = ReconstructionType.PreparedBridgeAnatomicTemporaryCrown };
+                var shoulder = new Tooth(23) { ReconstructionType = ReconstructionType.ReducedShoulderCoveringOcclusal };
+                var reduced = new Tooth(24) { ReconstructionType = ReconstructionType.Reduced };
+                foreach (Tooth t in new[] { maryland, bridge, shoulder, reduced })
+                    processor.FinalizeActionForTooth(t);
+                Assert.Equal(ReconstructionType.PreparedMarylandBridgeProcessor, maryland.ReconstructionType);
+                Assert.Equal(ReconstructionType.PreparationBridgeBridgeUltimate, bridge.ReconstructionType);
+                Assert.Equal(ReconstructionType.ReducedShoulder, shoulder.ReconstructionType);
+                Assert.Equal(ReconstructionType.Reduced, reduced.ReconstructionType);
+                Assert.Equal(ReconstructionType.Reduced, reduced.RemovedReconstructionType);
+            }
+        }
+
+        [Fact]
+        public unsafe void P8_CopyAndPasteModelIsTheScanInsideTheMargin()
+        {
+            var scene = new Scene();
+            // Two triangles of the scan: one inside the margin square 0..4, one outside it.
+            ToothPart scan = Part(null, ToothPartType.TOOTH_PART_ORIGINAL_MESH, scene,
+                new double[] { 1, 1, 0, 3, 1, 1, 1, 3, 2, 10, 10, 0, 12, 10, 0, 10, 12, 0 }, 0, 1, 2, 3, 4, 5);
+            ToothPart margin = Part(null, ToothPartType.PreparationMargin, scene, new double[] { 0, 0, 5, 4, 0, 5, 4, 4, 5, 0, 4, 5 });
+            var service = new GenerateCopyAndPasteModelService();
+            var copy = (IMesh*)service.Generate(scan, margin, new Vec3(0, 0, 1), null);
+            Assert.Equal(3, copy->VertexCount);
+            Assert.Equal(1, copy->TriangleCount);
+            Assert.Equal(2, copy->GetVertex(2).z);
+            IMesh.Release(copy);
+            // Nothing inside, or a cancelled run, gives no mesh.
+            margin.MatrixToWorld = Matrix4.Translation(new Vec3(50, 0, 0));
+            Assert.Equal((nint)0, service.Generate(scan, margin, new Vec3(0, 0, 1), null));
+            margin.MatrixToWorld = Matrix4.Identity;
+            Assert.Equal((nint)0, service.Generate(scan, margin, new Vec3(0, 0, 1), new AsyncOperationWatchDog { CancellationPending = true }));
+        }
+    }
+}
