@@ -61,6 +61,8 @@ namespace ProcessorHost
                 CaseFile.Save(scene.Jaw, file ?? Path.Combine(outDir, scene.Jaw.ProjectName + ".saved.case"));
                 return true;
             };
+            if (type == typeof(CollisionDetectionService))
+                return RunCollisionDetection(scene, output);
             object instance = Activator.CreateInstance(type, true);
             int modelIndex = Array.IndexOf(args, "--model");
             if (modelIndex >= 0 && modelIndex + 1 < args.Length)
@@ -155,6 +157,20 @@ namespace ProcessorHost
                 foreach (Tooth t in processor.ApplicableTeeth)
                     output.WriteLine($"Insertion axis of tooth {t.ToothNumber}: {(insertion.IsAxisInsertionDefined(t) ? insertion.GetAxisInsertion(t).ToString() : "none")}");
             }
+            else if (processor is IAdjustingOcclusionsProcessor occlusions)
+            {
+                // The step's control: it has the step find the jaw of the restorations (a member of the
+                // step's class, not of its interface), then the user adjusts the occlusion and adapts the
+                // restorations to their neighbours.
+                processor.GetType().GetMethod("InitAdaptRestorationsOnUpper")?.Invoke(processor, null);
+                if (occlusions.adjustingToOcclusionsIsExecutable)
+                {
+                    occlusions.AutoAdjustOcclusions(false);
+                    output.WriteLine($"Occlusion adjusted on the {(occlusions.isAdaptRestorationsOnUpper(false) ? "upper" : "lower")} jaw.");
+                }
+                if (occlusions.adjustingToNeighborsIsExecutable)
+                    output.WriteLine($"Adapted to the neighbours: {string.Join(" ", occlusions.AdaptApproximal(false, true, false).Select(p => $"{p.PartType} of {p.ToothNumberString}"))}.");
+            }
             else if (processor is ExportToothPartProcessor export)
             {
                 foreach (Tooth t in processor.ApplicableTeeth)
@@ -232,6 +248,22 @@ namespace ProcessorHost
             string after = Describe(scene.Jaw);
             output.WriteLine(after);
             output.WriteLine(before == after ? "Nothing changed." : "Changed.");
+            return 0;
+        }
+
+        /// <summary>
+        /// The collision check as the implant planning steps make and ask it (every check on): the parts
+        /// found colliding, those not acceptable, and how the planning is judged.
+        /// </summary>
+        private static int RunCollisionDetection(Scene scene, TextWriter output)
+        {
+            Jaw jaw = scene.Jaw;
+            output.WriteLine($"Service {typeof(CollisionDetectionService).FullName} on case {jaw.ProjectName}");
+            var service = new CollisionDetectionService(jaw, scene, true, true, true, true);
+            Func<IEnumerable<ToothPart>, string> names = parts => string.Join(", ", parts.Distinct().Select(p => $"{p.PartType} of {p.ToothNumberString}"));
+            output.WriteLine($"Colliding: {names(CollisionDetectionService.RunCollisionDetectionAndColorToothPartsAccordingly(ToothPartTypeCollection.TestForCollisionsInImplantPlanning, jaw, scene))}");
+            output.WriteLine($"Unacceptable: {names(service.GetUnacceptableCollisions())}");
+            output.WriteLine($"Result: {CollisionDetectionService.GetCollisionDetectionResult(jaw, scene, ToothPartTypeCollection.TestForCollisionsInImplantPlanning)}");
             return 0;
         }
 

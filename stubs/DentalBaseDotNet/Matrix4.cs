@@ -145,17 +145,6 @@ namespace DentalBaseDotNet
             return new Matrix4(r);
         }
 
-        /// <summary>The rotation about the pivot that turns the direction from into the direction to.</summary>
-        public static Matrix4 Rotation(Vec3 from, Vec3 to, Vec3 pivot)
-        {
-            Vec3 a = from.GetNormalized(), b = to.GetNormalized();
-            Vec3 axis = a.Cross(b);
-            double angle = Math.Atan2(axis.GetLength(), a.Dot(b));
-            if (axis.GetLength() == 0)
-                return Identity;
-            return Translation(pivot * -1) * Rotation(axis, angle) * Translation(pivot);
-        }
-
         /// <summary>Whether any entry is NaN or infinite.</summary>
         public bool isNaN_Or_Infinity
         {
@@ -204,6 +193,21 @@ namespace DentalBaseDotNet
                     return false;
             }
             return true;
+        }
+
+        /// <summary>The rotation that turns direction from onto direction to, about the point center.</summary>
+        public static Matrix4 Rotation(Vec3 from, Vec3 to, Vec3 center)
+        {
+            Vec3 a = from.GetNormalized(), b = to.GetNormalized();
+            Vec3 axis = a.Cross(b);
+            double angle = Math.Acos(Math.Max(-1.0, Math.Min(1.0, a.Dot(b))));
+            if (axis.GetLength() < 1e-12)
+            {
+                if (angle < 1e-6)
+                    return Identity;
+                axis = a.Cross(Math.Abs(a.x) < 0.9 ? new Vec3(1, 0, 0) : new Vec3(0, 1, 0));
+            }
+            return Translation(center) * Rotation(axis, angle) * Translation(-center);
         }
     }
 }

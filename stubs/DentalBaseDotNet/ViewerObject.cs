@@ -438,5 +438,19 @@ namespace DentalBaseDotNet
             }
             return best;
         }
+    
+        /// <summary>Whether the render effect is applied again at the next draw (nothing is drawn here).</summary>
+        public bool ReapplyRenderEffectAtNextDraw { get; private set; }
+
+        public void ReapplyRenderEffectOnNextDraw()
+        {
+            ReapplyRenderEffectAtNextDraw = true;
+        }
+
+        /// <summary>Empties the texture slot.</summary>
+        public void RemoveTexture(int slot)
+        {
+            m_Textures.Remove(slot);
+        }
     }
 }
