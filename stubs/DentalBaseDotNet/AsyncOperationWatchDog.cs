@@ -6,5 +6,11 @@ namespace DentalBaseDotNet
 
         /// <summary>Set when the user asked to cancel the operation.</summary>
         public bool CancellationPending { get; set; }
+
+        /// <summary>Asks the operation to stop: it sees CancellationPending.</summary>
+        public void CancelAsync()
+        {
+            CancellationPending = true;
+        }
     }
 }

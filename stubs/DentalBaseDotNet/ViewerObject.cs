@@ -452,5 +452,36 @@ namespace DentalBaseDotNet
         {
             m_Textures.Remove(slot);
         }
+
+        /// <summary>The object's short name as shown in lists.</summary>
+        public string NameShort { get; set; }
+
+        /// <summary>The named list of numbers kept with the mesh (a copy), or null.</summary>
+        public System.Collections.Generic.List<int> GetMeshData_IntArray(string key)
+        {
+            object value;
+            return m_MeshData.TryGetValue(key, out value) && value is int[] numbers ? numbers.ToList() : null;
+        }
+
+        /// <summary>The length of the named list of numbers kept with the mesh, or null.</summary>
+        public int? GetMeshData_IntArraySize(string key)
+        {
+            object value;
+            return m_MeshData.TryGetValue(key, out value) && value is int[] numbers ? numbers.Length : (int?)null;
+        }
+
+        /// <summary>Keeps a copy of the list of numbers with the mesh; null removes it.</summary>
+        public void SetMeshData_IntArray(string key, System.Collections.Generic.IEnumerable<int> numbers)
+        {
+            if (numbers == null)
+                m_MeshData.Remove(key);
+            else
+                m_MeshData[key] = numbers.ToArray();
+        }
+
+        /// <summary>Applies the render effect again now: nothing is drawn here.</summary>
+        public void ReapplyRenderEffect()
+        {
+        }
     }
 }

@@ -241,6 +241,16 @@ namespace DentalData
             public static bool? SelectNextStepAllowShowSmileCreator { get; set; }
 
             public static bool SelectNextStepAllowShowSmileCreatorDisableWizardStep { get; set; }
+
+            public static bool ConvertGenericVisualizationMeshToAntagonistAlwaysConvertExistingBack { get; set; }
+
+            public static bool ConvertGenericVisualizationMeshToAntagonistOnlyWhenStartInfoLocationIsKnown { get; set; }
+
+            public static bool ConvertGenericVisualizationMeshFromAntagonistUseFileName { get; set; }
+
+            public static bool ConvertGenericVisualizationMeshFromAntagonistOnlyWhenStartInfoLocationIsKnown { get; set; }
+
+            public static bool ConvertGenericVisualizationMeshFromAntagonistAlwaysAllowed { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

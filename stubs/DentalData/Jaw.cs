@@ -206,5 +206,14 @@ namespace DentalData
 
         /// <summary>The user asked to offer the smile design in the wizard whatever else holds; unset: not asked.</summary>
         public bool? SmileDesignForceShowInWizard { get; set; }
+
+        /// <summary>Whether a tooth of the upper jaw carries a reconstruction.</summary>
+        public bool HasReconstructionsInUpperJaw => UpperTeeth.Any(t => !ReconstructionTypeCollection.TeethWithoutReconstruction.Contains(t.ReconstructionType));
+
+        /// <summary>Whether a tooth of the lower jaw carries a reconstruction.</summary>
+        public bool HasReconstructionsInLowerJaw => LowerTeeth.Any(t => !ReconstructionTypeCollection.TeethWithoutReconstruction.Contains(t.ReconstructionType));
+
+        /// <summary>The dispatcher of the thread that made the jaw (its user interface thread).</summary>
+        public System.Windows.Threading.Dispatcher Dispatcher { get; } = System.Windows.Threading.Dispatcher.CurrentDispatcher;
     }
 }

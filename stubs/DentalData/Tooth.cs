@@ -65,15 +65,15 @@ namespace DentalData
         {
             if (!Parts.Contains(part))
                 Parts.Add(part);
-            if (!part.Teeth.Contains(this))
-                part.Teeth.Add(this);
+            if (!part.HeldByTeeth.Contains(this))
+                part.HeldByTeeth.Add(this);
         }
 
         /// <summary>Takes the part off the tooth; a null part (no part of a type) is ignored.</summary>
         public void RemovePart(ToothPart part)
         {
             Parts.Remove(part);
-            part?.Teeth.Remove(this);
+            part?.HeldByTeeth.Remove(this);
         }
 
         /// <summary>The parameter's value; 0 when it was never set.</summary>

@@ -26,7 +26,11 @@ namespace DentalData
         public Scene Scene { get; set; }
 
         /// <summary>The teeth that hold this part.</summary>
-        public List<Tooth> Teeth { get; } = new List<Tooth>();
+        /// <summary>The teeth that hold the part, as a new list each time (taking the part off its teeth leaves the list a caller holds as it was).</summary>
+        public List<Tooth> Teeth => new List<Tooth>(HeldByTeeth);
+
+        /// <summary>The teeth that hold the part; Tooth.AddPart and RemovePart keep it.</summary>
+        internal List<Tooth> HeldByTeeth { get; } = new List<Tooth>();
 
         /// <summary>The first tooth that holds this part, or null.</summary>
         public Tooth Tooth => Teeth.Count > 0 ? Teeth[0] : null;
@@ -433,6 +437,31 @@ namespace DentalData
         public DentalBaseDotNet.ObjectPartInfo findNearestPoint(DentalBaseDotNet.Vec3 pos)
         {
             return findNearestPoint(pos, float.MaxValue, default(DentalBaseDotNet.FeatureLabel), default(DentalBaseDotNet.FeatureLabel), DentalBaseDotNet.Vec3.NaN);
+        }
+
+        /// <summary>The name shown for the part instead of its type's, or null.</summary>
+        public string NameOverrideForDisplay { get; set; }
+
+        /// <summary>The name shown for the part: its display name, else its name.</summary>
+        public string NameOverrideForDisplayOrName => string.IsNullOrWhiteSpace(NameOverrideForDisplay) ? Name : NameOverrideForDisplay;
+
+        /// <summary>The parts ordered by the names shown for them.</summary>
+        public static IEnumerable<ToothPart> OrderByNameOverrideForDisplayOrName(IEnumerable<ToothPart> parts)
+        {
+            return System.Linq.Enumerable.OrderBy(parts, p => p.NameOverrideForDisplayOrName ?? p.PartType.ToString(), StringComparer.CurrentCulture);
+        }
+
+        /// <summary>The names shown for the parts (their type where they have none), with the separator between them.</summary>
+        public static string GenerateUserConsolidatedReadableStringForListOfToothParts(List<ToothPart> parts, string separator)
+        {
+            return string.Join(separator, parts.ConvertAll(p => p.NameOverrideForDisplayOrName ?? p.PartType.ToString()));
+        }
+
+        /// <summary>Gives the part a short name from its type when it has none.</summary>
+        public void UpdateShortName()
+        {
+            if (string.IsNullOrWhiteSpace(NameShort))
+                NameShort = PartType.ToString();
         }
     }
 }

@@ -165,5 +165,37 @@ namespace DentalProcessors.Tests
             margin.MatrixToWorld = Matrix4.Identity;
             Assert.Equal((nint)0, service.Generate(scan, margin, new Vec3(0, 0, 1), new AsyncOperationWatchDog { CancellationPending = true }));
         }
+        [Fact]
+        public void P6_SidelessVisualizationMeshIsOfferedOnlyWhileOneJawAloneHasReconstructions()
+        {
+            var scene = new Scene();
+            var jawTooth = new Tooth(0);
+            var upper = new Tooth(11) { ReconstructionType = ReconstructionType.Anatomic };
+            var lower = new Tooth(31) { ReconstructionType = ReconstructionType.Natural };
+            foreach (Tooth t in new[] { jawTooth, upper, lower })
+                scene.Jaw.AddTooth(t);
+            ToothPart mesh = Part(jawTooth, ToothPartType.GenericVisualizationMesh, scene, new double[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }, 0, 1, 2);
+            using (var processor = new ConvertGenericVisualizationMeshToAntagonistProcessor())
+            {
+                int priority = 100;
+                Assert.Equal(new[] { jawTooth }, processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+                Assert.Equal(0, priority);
+                processor.ApplicableTeeth = new System.Collections.Generic.List<Tooth> { jawTooth };
+                // Asking first (simulation) finds the one candidate and records no error.
+                Assert.Equal(new[] { mesh }, processor.ExecuteAction(true, null));
+                Assert.False(processor.ProcessorException.Error);
+                lower.ReconstructionType = ReconstructionType.Anatomic;
+                Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            }
+            // Back from antagonist: only a part the conversion marked (or any, when the setting allows it).
+            mesh.PartType = ToothPartType.AntagonistReconstructionSoft;
+            using (var back = new ConvertGenericVisualizationMeshFromAntagonistProcessor())
+            {
+                int priority = 100;
+                Assert.Empty(back.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+                mesh.SetProcessorsUsed(typeof(ConvertGenericVisualizationMeshToAntagonistProcessor));
+                Assert.Equal(new[] { jawTooth }, back.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            }
+        }
     }
 }
