@@ -248,6 +248,22 @@ namespace DentalData
 
             /// <summary>The suffix that an edited library model's reduced copy gets when its name would overwrite a file it was not loaded from; empty: not set, the copy is not saved.</summary>
             public static string SaveToothLibraryModelPreReducedAvoidUnknownOverwriteFileName { get; set; } = "";
+
+            /// <summary>The folder of the libraries (tooth models, pontics); none set here.</summary>
+            public static string LibDir { get; set; }
+
+            /// <summary>The name of the tooth library chosen by default; none set here.</summary>
+            public static string DefaultToothLibrary { get; set; }
+
+            public static bool ConvertGenericVisualizationMeshToAntagonistAlwaysConvertExistingBack { get; set; }
+
+            public static bool ConvertGenericVisualizationMeshToAntagonistOnlyWhenStartInfoLocationIsKnown { get; set; }
+
+            public static bool ConvertGenericVisualizationMeshFromAntagonistUseFileName { get; set; }
+
+            public static bool ConvertGenericVisualizationMeshFromAntagonistOnlyWhenStartInfoLocationIsKnown { get; set; }
+
+            public static bool ConvertGenericVisualizationMeshFromAntagonistAlwaysAllowed { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

@@ -478,5 +478,8 @@ namespace DentalHelperLib
         public virtual void UpdateActionForTooth(Tooth t)
         {
         }
+
+        /// <summary>Whether the DICOM data is an input of the step; null when the step does not say.</summary>
+        public virtual bool? DicomDataIsInputPart => null;
     }
 }

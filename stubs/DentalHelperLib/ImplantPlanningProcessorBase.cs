@@ -79,9 +79,6 @@ namespace DentalHelperLib
                 part.Visible = visibleParts == null || visibleParts.Contains(part.PartType);
         }
 
-        /// <summary>Whether the DICOM data is an input of the step; null when the step does not say.</summary>
-        public virtual bool? DicomDataIsInputPart => null;
-
         protected virtual ToothPartTypeCollection DefaultToothPartMouseColliders => ToothPartTypeCollection.All;
 
         protected virtual ViewerObjectMouseColliders DefaultViewerObjectMouseColliders => ViewerObjectMouseColliders.None;
@@ -100,5 +97,8 @@ namespace DentalHelperLib
 
         /// <summary>The arrangements of the planning views that the step's preset buttons offer.</summary>
         public virtual List<ImplantPlanningVisualizationPreset> DefaultArrangementPresets => new List<ImplantPlanningVisualizationPreset> { DefaultVisualizationPreset };
+
+        /// <summary>Whether the DICOM data is an input of the step; null when the step does not say.</summary>
+        public override bool? DicomDataIsInputPart => null;
     }
 }
