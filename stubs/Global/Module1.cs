@@ -114,6 +114,18 @@ public static unsafe class Module1
         return DongleActivatorCheckSyncT(moduleId, (int)flags);
     }
 
+    // The three-state licence checks of the bone reduction and reference object steps (0 not
+    // asked yet, 1 being asked or refused, 2 granted).
+    public static int BoneReductionLicenseCheckState;
+
+    public static int ReferenceObjectsLicenseCheckState;
+
+    /// <summary>What a failed licence check calls: it reports the missing licence and returns.</summary>
+    public static void ReportMissingLicense()
+    {
+        OnDongleCheckFailed();
+    }
+
     /// <summary>operator new: a zeroed native block of the size.</summary>
     public static void* @new(ulong size)
     {
@@ -124,6 +136,7 @@ public static unsafe class Module1
     }
 
     private static void* s_IdManager;
+
     private static void* s_IdAllocator;
 
     /// <summary>The host's native id manager (one per process; opaque here).</summary>
