@@ -239,5 +239,8 @@ namespace DentalBaseDotNet
             }
             return Translation(center) * Rotation(axis, angle) * Translation(-center);
         }
+
+        /// <summary>Whether the matrix is exactly the identity.</summary>
+        public bool isIdentity => Values.SequenceEqual(IdentityValues());
 }
 }

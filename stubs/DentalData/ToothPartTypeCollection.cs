@@ -259,5 +259,13 @@ namespace DentalData
 
         /// <summary>The waxups, then the anatomic parts.</summary>
         public static ToothPartTypeCollection AnatomicPartsWaxupsFirst => Named("Waxup").Join(AnatomicParts);
+
+        /// <summary>Removes the types of the other collection (as Minus).</summary>
+        public void RemoveCollection(ToothPartTypeCollection other)
+        {
+            RemoveAll(other.Contains);
+        }
+
+        public static ToothPartTypeCollection ProstheticGothicArchTracerParts => Named("GothicArchTracer");
 }
 }
