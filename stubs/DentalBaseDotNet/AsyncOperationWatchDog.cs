@@ -19,5 +19,11 @@ namespace DentalBaseDotNet
         public void Dispose()
         {
         }
+
+        public int ProgressMainStep { get; set; }
+
+        public int SubStepCount { get; set; }
+
+        public int ProgressSubStep { get; set; }
     }
 }

@@ -1,21 +1,12 @@
-// Stand-in for the CAD host's 3D viewer (DentalBaseDotNet.Viewer) as the objects reach it; not the
-// host's code. Nothing is drawn; calls are run on the calling thread, which is the viewer's here.
-using System;
+// Stand-in for the CAD host's 3D viewer (DentalBaseDotNet.Viewer); not the host's code.
+// Keeps the objects shown in it; draws nothing.
 using System.Collections.Generic;
+using System;
 
 namespace DentalBaseDotNet
 {
     public class Viewer
     {
-        /// <summary>Whether a call must be posted to the viewer's thread: never, the caller's thread is it.</summary>
-        public bool InvokeRequired => false;
-
-        /// <summary>Runs the call (on the calling thread) and returns its result.</summary>
-        public object BeginInvoke(Delegate method, object[] args)
-        {
-            return method.DynamicInvoke(args);
-        }
-
         public List<ViewerObject> Objects { get; } = new List<ViewerObject>();
 
         /// <summary>Takes the object out of the viewer, and disposes it when asked to.</summary>
@@ -28,20 +19,29 @@ namespace DentalBaseDotNet
                 obj.Dispose();
         }
 
-        /// <summary>A text label at the position (drawn nowhere; it keeps what it shows).</summary>
-        public TextObject AddTextMarker(Vec3 position, string text, double size, System.Drawing.Color color)
-        {
-            return new TextObject(position, text, size, color);
-        }
-
         /// <summary>Reads the colour under the mouse into the picking buffer; nothing is drawn here, so there is nothing to read.</summary>
         public void OGL_readPixelAtMousePos()
         {
         }
 
+        /// <summary>Whether a call must be posted to the viewer's thread: never, the caller's thread is it.</summary>
+        public bool InvokeRequired => false;
+
+        /// <summary>Runs the call (on the calling thread) and returns its result.</summary>
+        public object BeginInvoke(Delegate method, object[] args)
+        {
+            return method.DynamicInvoke(args);
+        }
+
         /// <summary>Draws the viewer's objects now: nothing is drawn here.</summary>
         public void EnforceDrawNow()
         {
+        }
+
+        /// <summary>A text label at the position (drawn nowhere; it keeps what it shows).</summary>
+        public TextObject AddTextMarker(Vec3 position, string text, double size, System.Drawing.Color color)
+        {
+            return new TextObject(position, text, size, color);
         }
 
         /// <summary>How many redraws were asked for (nothing is drawn here).</summary>
@@ -52,5 +52,30 @@ namespace DentalBaseDotNet
         {
             DrawRequests++;
         }
-    }
+    
+        public event System.Windows.Forms.KeyEventHandler OnViewerKeyDown;
+
+        public event System.Windows.Forms.KeyEventHandler OnViewerKeyUp;
+
+        public event System.Windows.Forms.MouseEventHandler MouseUp;
+
+        public event EventHandler LostFocus;
+
+        /// <summary>Raised while the user drags an object with the mouse (never here: there is no mouse).</summary>
+        public event OnViewerFreeformMovementEventHandler OnViewerFreeformMovement;
+
+        /// <summary>How the user may drag objects with the mouse now.</summary>
+        public FreeformSettings FreeformSettings { get; set; }
+
+        /// <summary>Whether the selected objects are drawn without their selection highlight.</summary>
+        public bool VisualizeSelectedDisabled { get; set; }
+
+        public void AddObject(ViewerObject obj)
+        {
+            if (!Objects.Contains(obj))
+                Objects.Add(obj);
+            obj.Viewer = this;
+            obj.IsAddedToViewer = true;
+        }
+}
 }

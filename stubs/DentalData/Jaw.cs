@@ -209,5 +209,17 @@ namespace DentalData
 
         /// <summary>The model builder's settings of the jaw; null until a model was set up.</summary>
         public ModelBuilderSettings ModelBuilderSettings { get; set; }
+
+        /// <summary>Whether the case has implant planning data.</summary>
+        public bool HasImplantPlanningData => ImplantPlanningData != null;
+
+        /// <summary>Whether a tooth of the upper jaw carries a reconstruction.</summary>
+        public bool HasReconstructionsInUpperJaw => UpperTeeth.Any(t => !ReconstructionTypeCollection.TeethWithoutReconstruction.Contains(t.ReconstructionType));
+
+        /// <summary>Whether a tooth of the lower jaw carries a reconstruction.</summary>
+        public bool HasReconstructionsInLowerJaw => LowerTeeth.Any(t => !ReconstructionTypeCollection.TeethWithoutReconstruction.Contains(t.ReconstructionType));
+
+        /// <summary>The dispatcher of the thread that made the jaw (its user interface thread).</summary>
+        public System.Windows.Threading.Dispatcher Dispatcher { get; } = System.Windows.Threading.Dispatcher.CurrentDispatcher;
     }
 }

@@ -65,14 +65,15 @@ namespace DentalData
         {
             if (!Parts.Contains(part))
                 Parts.Add(part);
-            if (!part.Teeth.Contains(this))
-                part.Teeth.Add(this);
+            if (!part.HeldByTeeth.Contains(this))
+                part.HeldByTeeth.Add(this);
         }
 
+        /// <summary>Takes the part off the tooth; a null part (no part of a type) is ignored.</summary>
         public void RemovePart(ToothPart part)
         {
             Parts.Remove(part);
-            part.Teeth.Remove(this);
+            part?.HeldByTeeth.Remove(this);
         }
 
         /// <summary>The parameter's value; 0 when it was never set.</summary>
@@ -307,5 +308,17 @@ namespace DentalData
 
         /// <summary>The types of the tooth's parts.</summary>
         public ToothPartTypeCollection ToothPartTypes => new ToothPartTypeCollection(Parts.Select(p => p.PartType));
+    
+        /// <summary>The tooth's place along its arch, 0-15 from the patient's right; -1 for no FDI tooth number.</summary>
+        public int ToothIntervalIndex => ValidToothNumber(ToothNumber) ? ArchPosition(ToothNumber) % 100 - 1 : -1;
+
+        /// <summary>The tooth's mesial axis (towards the arch's middle); NaN until it is known.</summary>
+        public DentalBaseDotNet.Vec3 AxisMesial { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>The quadrant of the FDI number (1-4; 0 for the jaw's tooth).</summary>
+        public int Quadrant => ToothNumber / 10;
+
+        /// <summary>The position in the quadrant of the FDI number (1 central incisor to 8 third molar).</summary>
+        public int PositionInQuadrant => ToothNumber % 10;
     }
 }

@@ -26,7 +26,8 @@ namespace DentalData
         public Scene Scene { get; set; }
 
         /// <summary>The teeth that hold this part.</summary>
-        public List<Tooth> Teeth { get; } = new List<Tooth>();
+        /// <summary>The teeth that hold the part, as a new list each time (taking the part off its teeth leaves the list a caller holds as it was).</summary>
+        public List<Tooth> Teeth => new List<Tooth>(HeldByTeeth);
 
         /// <summary>The first tooth that holds this part, or null.</summary>
         public Tooth Tooth => Teeth.Count > 0 ? Teeth[0] : null;
@@ -69,11 +70,12 @@ namespace DentalData
             ApplyTransformationToMesh();
         }
 
-        /// <summary>A part whose mesh is in the file; the viewer loads it when it is shown.</summary>
+        /// <summary>A part whose mesh is read from the file (the formats ViewerObject.LoadMeshFromFile reads; others leave it empty).</summary>
         public ToothPart(ToothPartType partType, Scene scene, string fileName)
             : this(partType, scene)
         {
             FileName = fileName;
+            LoadMeshFromFile(fileName);
         }
 
         /// <summary>Whether the part is shown in the scene's viewer; setting it adds or removes it there.</summary>
@@ -328,7 +330,7 @@ namespace DentalData
                     nearest = i;
             if (nearest < 0)
                 return null;
-            return new DentalBaseDotNet.ObjectPartInfo(this) { VertexID = nearest, Vertex = GetVertexAt(nearest) };
+            return new DentalBaseDotNet.ObjectPartInfo(this) { VertexID = nearest, Vertex = GetVertexAt(nearest), LocationGlobal = vertices[nearest] };
         }
 
         /// <summary>Removes the named value kept with the mesh.</summary>
@@ -426,6 +428,65 @@ namespace DentalData
         public void ApplyTransformationToMeshRelative(DentalBaseDotNet.Matrix4 m)
         {
             MatrixToWorld = m.Inverse() * MatrixToWorld;
+        }
+
+        /// <summary>The named list of numbers of the mesh data, or null when it was never set.</summary>
+        public List<int> GetMeshData_IntArray(string name)
+        {
+            object value;
+            return m_MeshData.TryGetValue(name, out value) ? value as List<int> : null;
+        }
+
+        /// <summary>Stores the part's mesh as its backup (as Backup_StoreData_And_Synchronize does for several).</summary>
+        public void Backup_StoreData(bool synchronize)
+        {
+            Backup_StoreData_And_Synchronize(new List<ToothPart> { this });
+        }
+
+        /// <summary>Redraws the part at its corners' new positions: nothing is drawn here.</summary>
+        public void RefreshPositions()
+        {
+        }
+
+        /// <summary>Bakes the placement into the mesh (as ApplyTransformationToMesh does) and turns the part's mesial axis with it.</summary>
+        public void ApplyTransformationToMeshAndToothPartAxes()
+        {
+            AxisMesial = MatrixToWorld.MultDirMatrix(AxisMesial);
+            ApplyTransformationToMesh();
+        }
+
+        /// <summary>The teeth that hold the part; Tooth.AddPart and RemovePart keep it.</summary>
+        internal List<Tooth> HeldByTeeth { get; } = new List<Tooth>();
+
+        /// <summary>The vertex of the part nearest to the point (world coordinates), or null without a mesh.</summary>
+        public DentalBaseDotNet.ObjectPartInfo findNearestPoint(DentalBaseDotNet.Vec3 pos)
+        {
+            return findNearestPoint(pos, float.MaxValue, default(DentalBaseDotNet.FeatureLabel), default(DentalBaseDotNet.FeatureLabel), DentalBaseDotNet.Vec3.NaN);
+        }
+
+        /// <summary>The name shown for the part instead of its type's, or null.</summary>
+        public string NameOverrideForDisplay { get; set; }
+
+        /// <summary>The name shown for the part: its display name, else its name.</summary>
+        public string NameOverrideForDisplayOrName => string.IsNullOrWhiteSpace(NameOverrideForDisplay) ? Name : NameOverrideForDisplay;
+
+        /// <summary>The parts ordered by the names shown for them.</summary>
+        public static IEnumerable<ToothPart> OrderByNameOverrideForDisplayOrName(IEnumerable<ToothPart> parts)
+        {
+            return System.Linq.Enumerable.OrderBy(parts, p => p.NameOverrideForDisplayOrName ?? p.PartType.ToString(), StringComparer.CurrentCulture);
+        }
+
+        /// <summary>The names shown for the parts (their type where they have none), with the separator between them.</summary>
+        public static string GenerateUserConsolidatedReadableStringForListOfToothParts(List<ToothPart> parts, string separator)
+        {
+            return string.Join(separator, parts.ConvertAll(p => p.NameOverrideForDisplayOrName ?? p.PartType.ToString()));
+        }
+
+        /// <summary>Gives the part a short name from its type when it has none.</summary>
+        public void UpdateShortName()
+        {
+            if (string.IsNullOrWhiteSpace(NameShort))
+                NameShort = PartType.ToString();
         }
     }
 }

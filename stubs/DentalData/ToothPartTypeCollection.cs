@@ -265,5 +265,11 @@ namespace DentalData
             AddRange(types);
             return this;
         }
+    
+        /// <summary>The types of the three collections.</summary>
+        public ToothPartTypeCollection(ToothPartTypeCollection first, ToothPartTypeCollection second, ToothPartTypeCollection third)
+            : base(first.Concat(second).Concat(third))
+        {
+        }
     }
 }

@@ -35,7 +35,8 @@ namespace DentalHelperLib
 
         public List<Tooth> ApplicableTeeth = new List<Tooth>();
 
-        public ToothProcessorException ProcessorException;
+        /// <summary>The errors of the current run (a fresh, empty one after ProcessorExceptionReset).</summary>
+        public ToothProcessorException ProcessorException = new ToothProcessorException();
 
         private List<ToothBackup> m_UndoActionBackup;
 
@@ -158,7 +159,7 @@ namespace DentalHelperLib
 
         public void ProcessorExceptionReset()
         {
-            ProcessorException = null;
+            ProcessorException = new ToothProcessorException();
         }
 
         public void EnqueueToothPartMeshModifiedEvent(ToothPart part, OnToothPartChangedEventArgs args)
@@ -460,6 +461,27 @@ namespace DentalHelperLib
                 t.SetConstructionParam(param, value);
         }
 
+        /// <summary>Runs the action for each tooth: one after another with numThreads 1, else on parallel threads (as many as numThreads, or as the machine has when it is not positive).</summary>
+        public static void RunOnTeeth(List<Tooth> teeth, System.Threading.ParameterizedThreadStart action, int numThreads)
+        {
+            if (numThreads == 1)
+            {
+                foreach (Tooth t in teeth)
+                    action(t);
+                return;
+            }
+            var options = new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = numThreads > 0 ? numThreads : Environment.ProcessorCount };
+            System.Threading.Tasks.Parallel.ForEach(teeth, options, t => action(t));
+        }
+
+        /// <summary>Brings one applicable tooth up to date with the control's current settings (the control calls it between prepare and finalize).</summary>
+        public virtual void UpdateActionForTooth(Tooth t)
+        {
+        }
+
+        /// <summary>Whether the DICOM data is an input of the step; null when the step does not say.</summary>
+        public virtual bool? DicomDataIsInputPart => null;
+
         /// <summary>Whether the processor's licence module (m_DongleModuleID) is missing: always here; the missing
         /// licence is reported when asked to show it.</summary>
         public bool DongleSelfCheck(bool showMessage)
@@ -475,11 +497,6 @@ namespace DentalHelperLib
         {
             foreach (Tooth t in ApplicableTeeth)
                 PrepareActionForTooth(t);
-        }
-
-        /// <summary>Brings one applicable tooth up to date with the control's current settings (the control calls it between prepare and finalize).</summary>
-        public virtual void UpdateActionForTooth(Tooth t)
-        {
         }
     }
 }

@@ -79,14 +79,26 @@ namespace DentalHelperLib
                 part.Visible = visibleParts == null || visibleParts.Contains(part.PartType);
         }
 
-        /// <summary>Whether the DICOM data is an input of the step; null when the step does not say.</summary>
-        public virtual bool? DicomDataIsInputPart => null;
-
         protected virtual ToothPartTypeCollection DefaultToothPartMouseColliders => ToothPartTypeCollection.All;
 
         protected virtual ViewerObjectMouseColliders DefaultViewerObjectMouseColliders => ViewerObjectMouseColliders.None;
 
         /// <summary>The DICOM visualization modes the step disables (a bit mask; DicomVisualizationRestrictions).</summary>
         protected virtual int DisabledDicomVisualizationTypes => DicomVisualizationRestrictions.NoRestrictions;
+
+        /// <summary>The licence question for a module under this name: handed on to DongleChecks, which refuses (and the missing licence is reported).</summary>
+        public bool DongleActivatorRestrictionT(int moduleId)
+        {
+            bool licensed = DongleChecks.DongleActivatorCheckSyncT(moduleId, 0);
+            if (!licensed)
+                DongleChecks.ReportMissingLicense(moduleId);
+            return licensed;
+        }
+
+        /// <summary>The arrangements of the planning views that the step's preset buttons offer.</summary>
+        public virtual List<ImplantPlanningVisualizationPreset> DefaultArrangementPresets => new List<ImplantPlanningVisualizationPreset> { DefaultVisualizationPreset };
+
+        /// <summary>Whether the DICOM data is an input of the step; null when the step does not say.</summary>
+        public override bool? DicomDataIsInputPart => null;
     }
 }
