@@ -1,8 +1,8 @@
-// Stand-in for the CAD host's DentalBaseDotNet.SplineCurveDrawingInterface (the viewer tool with which the
-// user draws a spline curve on a mesh); not the host's code.
+// Stand-in for the CAD host's spline curve shown and edited in the viewer
+// (DentalBaseDotNet.SplineCurveDrawingInterface); not the host's code. Draws nothing.
 namespace DentalBaseDotNet
 {
-    public class SplineCurveDrawingInterface
+    public class SplineCurveDrawingInterface : ViewerObject
     {
     }
 }
