@@ -12,5 +12,10 @@ namespace DentalConfig
             Console.WriteLine(caption + ": " + text + " [" + string.Join(" | ", buttons) + "]");
             return 0;
         }
+
+        public static int Show(string caption, string text, Window owner, MessageBoxImage icon, string[] buttons)
+        {
+            return Show(caption, text, owner, buttons);
+        }
     }
 }

@@ -235,6 +235,42 @@ namespace DentalData
 
             /// <summary>The bone density reference step is not offered first.</summary>
             public static bool SkipBoneDensityReferenceDefinitionProcessor { get; set; }
+
+            /// <summary>The ortho virtual setup may also be used for restorative cases.</summary>
+            public static bool OrthoModeAllowForRestorative { get; set; }
+
+            /// <summary>The expert tooth setup is blocked in a session that shows the initial situation only; unset: once ortho plan models exist.</summary>
+            public static bool? OrthoVirtualToothSetupAllowInExpertModeWhenTreatmentPlanOptionsAreInitialOnly { get; set; }
+
+            public static bool ExoOrthoModeAllowWithoutOrthoSegmentedTooth { get; set; }
+
+            /// <summary>Ortho plan copies of the restorations are made when the user continues with ortho in the wizard.</summary>
+            public static bool OrthoRestorativeCreateOrthoModelsInWizardNext { get; set; }
+
+            public static bool OrthoRestorativeCreateOrthoModelsAllowAskToCopyOrthoPlan { get; set; }
+
+            public static bool OrthoVirtualToothSetupGenerateOrthoPlanRestorativeToothModelsOnlyIfToothMoved { get; set; }
+
+            /// <summary>The user may move teeth by hand in the tooth setup; unset: as the software mode has it.</summary>
+            public static bool? OrthoAllowManualToothMovements { get; set; }
+
+            public static bool ExoOrthoModeToothSetupInWizardRequireSelectNextStep { get; set; }
+
+            public static bool ExoOrthoFiposProcessorAllowManualToothMovement { get; set; }
+
+            /// <summary>Exo-ortho mode has its own next-step choice.</summary>
+            public static bool ExoOrthoModeDedicatedSelectNextStep { get; set; }
+
+            public static bool ExoOrthoModeDedicatedSelectNextStepCheckSubmission { get; set; }
+
+            public static bool ExoOrthoModeDedicatedSelectNextStepCheckSubmissionUseHighPriority { get; set; }
+
+            public static int ExoOrthoModeDedicatedSelectNextStepCheckSubmissionPriority { get; set; }
+
+            public static bool ExoOrthoModeDedicatedSelectNextStepAlwaysUsePriority { get; set; }
+
+            /// <summary>The priority the dedicated next step always takes; unset: the submission check's priority.</summary>
+            public static int? ExoOrthoModeDedicatedSelectNextStepAlwaysUseThisHighPriority { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

@@ -206,5 +206,17 @@ namespace DentalData
 
         /// <summary>The user asked to offer the smile design in the wizard whatever else holds; unset: not asked.</summary>
         public bool? SmileDesignForceShowInWizard { get; set; }
+
+        /// <summary>Which plans the interactive session shows (a treatment plan case); null when the case has none.</summary>
+        public TreatmentPlanOptions TreatmentPlanOptions { get; set; }
+
+        /// <summary>Set once the smile design was started on the case.</summary>
+        public bool? SmileDesignWasStartedOnce { get; set; }
+
+        /// <summary>The smile design's settings once it made some (their content is the smile design's); null before.</summary>
+        public object smileDesignSettings;
+
+        /// <summary>The case has a planning id and a patient for the planning back end.</summary>
+        public bool PlanningIdAndPatientForBackendIsAvailable { get; set; }
     }
 }

@@ -32,5 +32,22 @@ namespace DentalData
         {
             return ToothNumbersCommaseparated(teeth, false, sorted);
         }
+
+        /// <summary>The teeth's numbers for a file name, joined by underscores; sorted orders them.</summary>
+        public static string ToothNumbersForFileNames(IEnumerable<Tooth> teeth, bool sorted)
+        {
+            IEnumerable<int> numbers = teeth.Where(t => t != null).Select(t => t.ToothNumber);
+            return string.Join("_", sorted ? numbers.OrderBy(n => n) : numbers);
+        }
+
+        public static List<Tooth> GetUpperTeeth(List<Tooth> teeth)
+        {
+            return teeth.Where(t => t.IsUpper == true).ToList();
+        }
+
+        public static List<Tooth> GetLowerTeeth(List<Tooth> teeth)
+        {
+            return teeth.Where(t => t.IsLower == true).ToList();
+        }
     }
 }

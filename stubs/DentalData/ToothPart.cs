@@ -427,5 +427,31 @@ namespace DentalData
         {
             MatrixToWorld = m.Inverse() * MatrixToWorld;
         }
+
+        /// <summary>
+        /// Makes this part a copy of the source: its type, a copy of its mesh, its placement, the data kept with
+        /// the mesh and its look (colours, opacity, material, visibility).
+        /// </summary>
+        public unsafe void CopyMeshAndAllDataAndAllMetaDataAndRenderPropertiesFrom(ToothPart source)
+        {
+            PartType = source.PartType;
+            SetMesh(DentalBase.IMesh.Copy(source.GetMesh()));
+            MatrixToWorld = source.MatrixToWorld;
+            m_MeshData.Clear();
+            foreach (KeyValuePair<string, object> data in source.m_MeshData)
+                m_MeshData[data.Key] = data.Value;
+            ColorDiffuse = source.ColorDiffuse;
+            ColorSpecular = source.ColorSpecular;
+            ColorAmbient = source.ColorAmbient;
+            Opacity = source.Opacity;
+            RenderMaterial = source.RenderMaterial;
+            Visible = source.Visible;
+        }
+
+        /// <summary>The parts for a session event: each part's type with its teeth ("OrthoPlanModel(11), ..."), or "none".</summary>
+        public static string GenerateSessionInfoConsolidatedStringForListOfToothParts(List<ToothPart> parts)
+        {
+            return parts.Count == 0 ? "none" : string.Join(", ", parts.ConvertAll(p => p.PartType + "(" + p.ToothNumberString + ")"));
+        }
     }
 }

@@ -253,5 +253,11 @@ namespace DentalData
 
         /// <summary>The waxups, then the anatomic parts.</summary>
         public static ToothPartTypeCollection AnatomicPartsWaxupsFirst => Named("Waxup").Join(AnatomicParts);
+
+        /// <summary>The restorations' tooth models as designed (restorative and pontic model), before any adaptation.</summary>
+        public static ToothPartTypeCollection RestorativeToothModelsBeforeAdaptation => new ToothPartTypeCollection(ToothPartType.RestorativeModel, ToothPartType.PonticModel);
+
+        /// <summary>The library tooth models that the smile design report lists.</summary>
+        public static ToothPartTypeCollection LibraryModelsForSmileCreatorReport => Named("Library");
     }
 }

@@ -1,5 +1,7 @@
 // Stand-in for the CAD host's DentalHelperLib.Ortho.DataManager (the ortho data of a case: planned and segmented
 // teeth); not the host's code.
+using System.Collections.Generic;
+using System.Linq;
 using DentalData;
 
 namespace DentalHelperLib.Ortho
@@ -10,6 +12,42 @@ namespace DentalHelperLib.Ortho
         public static ToothPart GetPlannedToothPartIfExistsOtherwiseSegmentedToothPart(Tooth t)
         {
             return t[ToothPartType.TT_OrthoIntermediateStepToothGingiva] ?? t[ToothPartType.TT_OrthoSegmentedTooth];
+        }
+
+        /// <summary>Whether the planned tooth was moved away from its initial place: its placement is no longer the identity; null for no part.</summary>
+        public static bool? HasOrthoToothBeenMoved(ToothPart plannedPart)
+        {
+            if (plannedPart == null)
+                return null;
+            return plannedPart.MatrixToWorld.ToString() != DentalBaseDotNet.Matrix4.Identity.ToString();
+        }
+
+        /// <summary>Whether any of the planned teeth was moved; null for no parts.</summary>
+        public static bool? HasOrthoToothBeenMoved(List<ToothPart> plannedParts)
+        {
+            if (plannedParts == null || plannedParts.Count == 0)
+                return null;
+            return plannedParts.Any(p => HasOrthoToothBeenMoved(p) == true);
+        }
+
+        /// <summary>
+        /// Takes the axes of each tooth's planned tooth (its OrthoPlanModel) from the directions kept in its meta data
+        /// ("OcclusalDirection", "MesialDirection", in world coordinates); an axis without such data stays as it is.
+        /// </summary>
+        public static void UpdateOrthoPlannedToothAxesFromMetaData(List<Tooth> teeth)
+        {
+            foreach (Tooth t in teeth)
+            {
+                ToothPart planned = t[ToothPartType.OrthoPlanModel];
+                if (planned == null)
+                    continue;
+                DentalBaseDotNet.Vec3? occlusal = planned.GetMeshData_Direction("OcclusalDirection", true);
+                DentalBaseDotNet.Vec3? mesial = planned.GetMeshData_Direction("MesialDirection", true);
+                if (occlusal.HasValue)
+                    planned.AxisOcclusal = occlusal.Value;
+                if (mesial.HasValue)
+                    planned.AxisMesial = mesial.Value;
+            }
         }
     }
 }

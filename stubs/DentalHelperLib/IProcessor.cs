@@ -464,5 +464,8 @@ namespace DentalHelperLib
             foreach (Tooth t in ApplicableTeeth)
                 t.SetConstructionParam(param, value);
         }
+
+        /// <summary>Undo backups are kept for the applicable teeth only (the stand-in's backups always are).</summary>
+        public bool UndoActionStoreBackupForApplicableTeethOnly;
     }
 }

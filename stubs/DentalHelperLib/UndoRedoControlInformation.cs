@@ -60,5 +60,13 @@ namespace DentalHelperLib
                 IMesh.Release((IMesh*)step.Item2);
             m_Parts.RemoveAll(p => p.Item1 == obj);
         }
+
+        /// <summary>Forgets every undo step (the control is done with them) and frees their stored meshes.</summary>
+        public unsafe void RemoveBackupsAfterUndoRedoControlInformationUsage()
+        {
+            foreach (Tuple<ToothPart, IntPtr> step in m_Parts)
+                IMesh.Release((IMesh*)step.Item2);
+            m_Parts.Clear();
+        }
     }
 }

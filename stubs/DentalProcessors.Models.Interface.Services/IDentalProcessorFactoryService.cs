@@ -7,5 +7,8 @@ namespace DentalProcessors.Models.Interface.Services
     public interface IDentalProcessorFactoryService
     {
         Type GetConcreteTypeOfProcessor<T>(bool throwIfNotFound);
+
+        /// <summary>A new processor of the class that stands for the processor interface T.</summary>
+        T CreateProcessor<T>(bool throwIfNotFound);
     }
 }

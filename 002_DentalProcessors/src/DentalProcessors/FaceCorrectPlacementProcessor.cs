@@ -73,7 +73,7 @@ namespace DentalProcessors
 		public override void PrepareAction()
 		{
 			base.PrepareAction();
-			foreach (ToothPart item in GetAllPartsToModify(throwExceptionWhenPartIsMissing: false))
+			foreach (ToothPart item in GetAllPartsToModify(false))
 			{
 				// Missing parts come back as null, because throwing is turned off, and are
 				// skipped.
@@ -84,7 +84,7 @@ namespace DentalProcessors
 		public override void FinalizeAction()
 		{
 			base.FinalizeAction();
-			foreach (ToothPart item in GetAllPartsToModify(throwExceptionWhenPartIsMissing: false))
+			foreach (ToothPart item in GetAllPartsToModify(false))
 			{
 				if (item != null)
 				{

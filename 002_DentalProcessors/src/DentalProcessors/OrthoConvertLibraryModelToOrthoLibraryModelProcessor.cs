@@ -327,8 +327,8 @@ namespace DentalProcessors
 
                 var intResult = MultiMessageBox.Show(DentalConfig.ConfigBase.Translation["OrthoCreateOrthoPlanRestorativeToothModels.Title"], strQuestion, owningWindow, MessageBoxImage.Question, strOptions);
 
-                // option 0 is YES, option 1 is YES with copying the alignment teeth
-                if (intResult < 0 || intResult > 2)
+                // option 0 is YES, option 1 is YES with copying the alignment teeth, option 2 is Cancel
+                if (intResult < 0 || intResult >= 2)
                 {
                     return false;
                 }

@@ -4,7 +4,6 @@ using DentalConfig;
 using DentalData;
 using static DentalData.Config;
 using DentalHelperLib;
-using DentalServices.BackEndConnector.BackEndEnums;
 
 namespace DentalProcessors
 {
