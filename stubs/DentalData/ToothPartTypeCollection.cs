@@ -267,5 +267,11 @@ namespace DentalData
         }
 
         public static ToothPartTypeCollection ProstheticGothicArchTracerParts => Named("GothicArchTracer");
+
+        /// <summary>The restorations' tooth models as designed (restorative and pontic model), before any adaptation.</summary>
+        public static ToothPartTypeCollection RestorativeToothModelsBeforeAdaptation => new ToothPartTypeCollection(ToothPartType.RestorativeModel, ToothPartType.PonticModel);
+
+        /// <summary>The library tooth models that the smile design report lists.</summary>
+        public static ToothPartTypeCollection LibraryModelsForSmileCreatorReport => Named("Library");
 }
 }

@@ -498,5 +498,8 @@ namespace DentalHelperLib
             foreach (Tooth t in ApplicableTeeth)
                 PrepareActionForTooth(t);
         }
+
+        /// <summary>Undo backups are kept for the applicable teeth only (the stand-in's backups always are).</summary>
+        public bool UndoActionStoreBackupForApplicableTeethOnly;
     }
 }
