@@ -6,11 +6,13 @@
 //   part <ToothPartType> <mesh.obj> [<number of another tooth that shares the part> ...]
 //   param <ConstructionParam> <value>          (a construction parameter of the tooth above)
 //   move <dx> <dy> <dz>                         (the part above was moved there by the user: its matrix)
+//   matrix <name> <m00> <m01> ... <m33>         (a matrix kept with the mesh data of the part above, row by row)
 //   implant <ImplantConfig property> <value>   (of the implant configuration of the tooth above)
 //   jaw <Jaw property> <value>                  (a flag of the case)
 //   planning <ImplantPlanningData property> <value>  (the case's implant planning data, made by its first line)
 //   dicom <nx> <ny> <nz> <voxel size> <density>      (a DICOM volume, every voxel of the density in HU)
 //   voxels <i0> <j0> <k0> <i1> <j1> <k1> <density>   (a box of voxels of the volume above, corners included)
+//   axis <Tooth axis property> <x> <y> <z>      (an axis of the tooth above, e.g. AxisOcclusal, AxisInsertion)
 //
 // A param, implant or part line belongs to the tooth line above it. Blank lines and lines starting with # are skipped.
 using System;
@@ -84,8 +86,20 @@ namespace ProcessorHost
                             scene.AddObject(part);
                             placed = part;
                             break;
+                        case "axis":
+                            if (tooth == null)
+                                throw new FormatException("an axis needs a tooth line above it");
+                            var axis = typeof(Tooth).GetProperty(f[1]);
+                            if (axis == null || axis.PropertyType != typeof(DentalBaseDotNet.Vec3))
+                                throw new FormatException($"no tooth axis '{f[1]}'");
+                            axis.SetValue(tooth, new DentalBaseDotNet.Vec3(double.Parse(f[2], CultureInfo.InvariantCulture), double.Parse(f[3], CultureInfo.InvariantCulture), double.Parse(f[4], CultureInfo.InvariantCulture)));
+                            break;
                         case "move":
                             placed.MatrixToWorld = DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(double.Parse(f[1], CultureInfo.InvariantCulture), double.Parse(f[2], CultureInfo.InvariantCulture), double.Parse(f[3], CultureInfo.InvariantCulture)));
+                            break;
+                        case "matrix":
+                            double[] m = f.Skip(2).Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+                            placed.SetMeshData_Matrix4(f[1], new DentalBaseDotNet.Matrix4(m[0], m[1], m[2], m[3], m[4], m[5], m[6], m[7], m[8], m[9], m[10], m[11], m[12], m[13], m[14], m[15]));
                             break;
                         case "jaw":
                             SetProperty(jaw, f[1], f[2]);

@@ -1,13 +1,14 @@
 // The start: does the CAD host's part for one processor or service, as the host does it.
 //
-//   mono ProcessorHost.exe <ProcessorOrServiceClassName> <case file> [--undo] [--out <dir>]
+//   mono ProcessorHost.exe <ProcessorOrServiceClassName> <case file> [--undo] [--out <dir>] [--model <file>]
 //
 // It reads the case, creates the processor by its class name, asks its licence question (the
 // processor's own DongleModuleCheckDirect, else its m_DongleModuleID against the activated licence
 // modules), finds the applicable teeth, calls PrepareAction, FinalizeActionForTooth for each
 // applicable tooth and FinalizeAction (and UndoAction with --undo), and prints the teeth's parts
 // afterwards. A service factory is created by its class name too and asked for each service; a
-// service of DentalProcessors.Service is handed the teeth.
+// service of DentalProcessors.Service is handed the teeth. --model names the model file the user
+// picks in the step's control (handed to the processor's SetOverrideFilename).
 // Exit codes: 0 done, 1 the processor failed, 2 wrong call or case, 3 licence refused.
 using System;
 using System.Collections.Generic;
@@ -32,7 +33,7 @@ namespace ProcessorHost
         {
             if (args.Length < 2)
             {
-                output.WriteLine("usage: ProcessorHost <ProcessorOrServiceClassName> <case file> [--undo] [--out <dir>]");
+                output.WriteLine("usage: ProcessorHost <ProcessorOrServiceClassName> <case file> [--undo] [--out <dir>] [--model <file>]");
                 return 2;
             }
             bool undo = args.Contains("--undo");
@@ -60,7 +61,12 @@ namespace ProcessorHost
                 CaseFile.Save(scene.Jaw, file ?? Path.Combine(outDir, scene.Jaw.ProjectName + ".saved.case"));
                 return true;
             };
+            if (type == typeof(CollisionDetectionService))
+                return RunCollisionDetection(scene, output);
             object instance = Activator.CreateInstance(type, true);
+            int modelIndex = Array.IndexOf(args, "--model");
+            if (modelIndex >= 0 && modelIndex + 1 < args.Length)
+                type.GetMethod("SetOverrideFilename", new[] { typeof(string) })?.Invoke(instance, new object[] { Path.GetFullPath(args[modelIndex + 1]) });
             if (instance is IProcessor processor)
             {
                 using (processor)
@@ -128,6 +134,9 @@ namespace ProcessorHost
             string after = Describe(jaw);
             output.WriteLine(after);
             output.WriteLine(before == after ? "Nothing changed." : "Changed.");
+            // The host shows the errors the step collected for its teeth.
+            if (processor.ProcessorException?.Error == true)
+                output.WriteLine("Errors: " + string.Join("; ", processor.ProcessorException.Reasons));
             foreach (var queued in processor.QueuedToothPartMeshModifiedEvents)
                 output.WriteLine($"Mesh-modified event queued for {(queued.Key == null ? "no part" : queued.Key.PartType.ToString())}.");
             return 0;
@@ -142,6 +151,25 @@ namespace ProcessorHost
                 string file = SaveSceneProcessor.GetCustomBackupFileNameHandler?.Invoke(jaw, proposed) ?? proposed;
                 bool saved = SaveSceneProcessor.SaveHandler(file);
                 output.WriteLine(saved ? $"Scene saved to {file}." : "The scene was not saved.");
+            }
+            else if (processor is InsertionDirectionProcessor insertion)
+            {
+                foreach (Tooth t in processor.ApplicableTeeth)
+                    output.WriteLine($"Insertion axis of tooth {t.ToothNumber}: {(insertion.IsAxisInsertionDefined(t) ? insertion.GetAxisInsertion(t).ToString() : "none")}");
+            }
+            else if (processor is IAdjustingOcclusionsProcessor occlusions)
+            {
+                // The step's control: it has the step find the jaw of the restorations (a member of the
+                // step's class, not of its interface), then the user adjusts the occlusion and adapts the
+                // restorations to their neighbours.
+                processor.GetType().GetMethod("InitAdaptRestorationsOnUpper")?.Invoke(processor, null);
+                if (occlusions.adjustingToOcclusionsIsExecutable)
+                {
+                    occlusions.AutoAdjustOcclusions(false);
+                    output.WriteLine($"Occlusion adjusted on the {(occlusions.isAdaptRestorationsOnUpper(false) ? "upper" : "lower")} jaw.");
+                }
+                if (occlusions.adjustingToNeighborsIsExecutable)
+                    output.WriteLine($"Adapted to the neighbours: {string.Join(" ", occlusions.AdaptApproximal(false, true, false).Select(p => $"{p.PartType} of {p.ToothNumberString}"))}.");
             }
             else if (processor is ExportToothPartProcessor export)
             {
@@ -159,6 +187,11 @@ namespace ProcessorHost
                 output.WriteLine($"Registration: {string.Join(", ", registration.CurrentFromParts.Select(p => p.PartType))} onto {string.Join(", ", registration.CurrentToParts.Select(p => p.PartType))}.");
                 foreach (ToothPart p in registration.CurrentFromParts)
                     output.WriteLine($"  {p.PartType}: {(p.IsUnregistered == true ? "unregistered" : "registered")}, file {Path.GetFileName(p.FileName)}");
+            }
+            else if (processor is MultiDieRegistrationProcessor multiDie && multiDie.ExtraMultiDieScan != null)
+            {
+                // The registration control places the multi-die scan onto the jaw scan.
+                output.WriteLine($"Multi-die scan to register: {Path.GetFileName(multiDie.ExtraMultiDieScan.FileName)}, dies of teeth {string.Join(" ", multiDie.ExtraMultiDieScanTeethBeforeProcessor.Select(t => t.ToothNumber))}.");
             }
             else if (processor is ProductionBlankProcessor blanks)
             {
@@ -220,6 +253,22 @@ namespace ProcessorHost
             string after = Describe(scene.Jaw);
             output.WriteLine(after);
             output.WriteLine(before == after ? "Nothing changed." : "Changed.");
+            return 0;
+        }
+
+        /// <summary>
+        /// The collision check as the implant planning steps make and ask it (every check on): the parts
+        /// found colliding, those not acceptable, and how the planning is judged.
+        /// </summary>
+        private static int RunCollisionDetection(Scene scene, TextWriter output)
+        {
+            Jaw jaw = scene.Jaw;
+            output.WriteLine($"Service {typeof(CollisionDetectionService).FullName} on case {jaw.ProjectName}");
+            var service = new CollisionDetectionService(jaw, scene, true, true, true, true);
+            Func<IEnumerable<ToothPart>, string> names = parts => string.Join(", ", parts.Distinct().Select(p => $"{p.PartType} of {p.ToothNumberString}"));
+            output.WriteLine($"Colliding: {names(CollisionDetectionService.RunCollisionDetectionAndColorToothPartsAccordingly(ToothPartTypeCollection.TestForCollisionsInImplantPlanning, jaw, scene))}");
+            output.WriteLine($"Unacceptable: {names(service.GetUnacceptableCollisions())}");
+            output.WriteLine($"Result: {CollisionDetectionService.GetCollisionDetectionResult(jaw, scene, ToothPartTypeCollection.TestForCollisionsInImplantPlanning)}");
             return 0;
         }
 

@@ -3,12 +3,15 @@ namespace DentalBaseDotNet
 {
     public enum DrawStyle3D
     {
+        Solid,
+        Wire,
+        NotLit,
+
         Normal,
 
-        Solid,
+        Default,
 
-        Wire,
-
-        NotLit,
+        /// <summary>Only the edges are drawn, as lines.</summary>
+        Lines,
     }
 }

@@ -3,6 +3,7 @@
 using System;
 using System.Threading;
 using DentalBase;
+using System.Linq;
 
 namespace DentalBaseDotNet
 {
@@ -64,57 +65,22 @@ namespace DentalBaseDotNet
             GC.SuppressFinalize(this);
         }
 
-        /// <summary>The viewer that shows the object.</summary>
-        public Viewer Viewer { get; set; } = new Viewer();
-
-        /// <summary>The center of the mesh's bounding box, in world coordinates (through MatrixToWorld).</summary>
-        public Vec3 GetCenter()
-        {
-            if (m_Mesh == null || m_Mesh->VertexCount == 0)
-                return MatrixToWorld.Mult(Vec3.Zero);
-            Vec3 min = m_Mesh->GetVertex(0), max = min;
-            for (int i = 1; i < m_Mesh->VertexCount; i++)
-            {
-                Vec3 v = m_Mesh->GetVertex(i);
-                min = new Vec3(Math.Min(min.x, v.x), Math.Min(min.y, v.y), Math.Min(min.z, v.z));
-                max = new Vec3(Math.Max(max.x, v.x), Math.Max(max.y, v.y), Math.Max(max.z, v.z));
-            }
-            return MatrixToWorld.Mult((min + max) / 2);
-        }
-
-        public System.Drawing.Color ColorAmbient { get; set; }
+        /// <summary>The render effect the object is drawn with (e.g. "IntersectionLine"), or null.</summary>
+        public string RenderEffect { get; private set; }
 
         public System.Drawing.Color ColorDiffuse { get; set; }
 
         public System.Drawing.Color ColorSpecular { get; set; }
 
-        public double ColorShininess { get; set; }
+        public void SetRenderEffect(string effect)
+        {
+            RenderEffect = effect;
+        }
 
         public void SetColorDiffuseAndSpecular(System.Drawing.Color color)
         {
             ColorDiffuse = color;
             ColorSpecular = color;
-        }
-
-        /// <summary>How the mouse hits the object.</summary>
-        public MouseColliderState IsMouseCollider { get; set; }
-
-        /// <summary>Raised when the mouse is pressed on the object.</summary>
-        public event OnMouseDownObjectEvent OnMouseDownObject;
-
-        /// <summary>The direction kept with the mesh data under the key (in the mesh's coordinates), in world coordinates when asked; null when none is kept.</summary>
-        public Vec3? GetMeshData_Direction(string key, bool inWorldCoordinates)
-        {
-            Vec3? direction = GetMeshData<Vec3>(key);
-            return direction.HasValue && inWorldCoordinates ? MatrixToWorld.MultDirMatrix(direction.Value) : direction;
-        }
-
-        /// <summary>The render effect the object is drawn with (e.g. "IntersectionLine"), or null.</summary>
-        public string RenderEffect { get; private set; }
-
-        public void SetRenderEffect(string effect)
-        {
-            RenderEffect = effect;
         }
 
         private readonly System.Collections.Generic.Dictionary<string, object> m_MeshData = new System.Collections.Generic.Dictionary<string, object>();
@@ -194,6 +160,7 @@ namespace DentalBaseDotNet
         /// <summary>Whether the texture's material replaces the object's (drawing only).</summary>
         public void SetMaterialOverrideForTextures(int slot, bool overrideMaterial)
         {
+            m_MaterialOverrideForTextures[slot] = overrideMaterial;
         }
 
         /// <summary>Empties the slot and forgets its material mode.</summary>
@@ -212,6 +179,9 @@ namespace DentalBaseDotNet
 
         /// <summary>The per-vertex data that a backup of the mesh keeps besides the positions.</summary>
         public AdditionalVertexDataFlags Backup_AdditionalVertexDataFlagsToStore { get; set; }
+
+        /// <summary>The viewer that shows the object.</summary>
+        public Viewer Viewer { get; set; } = new Viewer();
 
         /// <summary>The object's origin in world coordinates; setting it moves the object there.</summary>
         public Vec3 Location
@@ -235,28 +205,23 @@ namespace DentalBaseDotNet
             return result;
         }
 
-        public string GetMeshData_String(string name)
-        {
-            object value;
-            return m_MeshData.TryGetValue(name, out value) ? value as string : null;
-        }
-
-        private readonly System.Collections.Generic.Dictionary<int, FeatureLabel> m_VertexFeatureLabels = new System.Collections.Generic.Dictionary<int, FeatureLabel>();
-
-        /// <summary>The feature label of the mesh corner; None while it has none.</summary>
-        public FeatureLabel GetVertexFeatureLabel(int index)
-        {
-            FeatureLabel label;
-            return m_VertexFeatureLabels.TryGetValue(index, out label) ? label : FeatureLabel.None;
-        }
-
-        public void SetVertexFeatureLabel(int index, FeatureLabel label)
-        {
-            m_VertexFeatureLabels[index] = label;
-        }
-
         /// <summary>Whether the object is shown in the viewer (a tooth part answers from its scene).</summary>
         public virtual bool IsAddedToViewer { get; set; }
+
+        /// <summary>The center of the mesh's bounding box, in world coordinates (through MatrixToWorld).</summary>
+        public Vec3 GetCenter()
+        {
+            if (m_Mesh == null || m_Mesh->VertexCount == 0)
+                return MatrixToWorld.Mult(Vec3.Zero);
+            Vec3 min = m_Mesh->GetVertex(0), max = min;
+            for (int i = 1; i < m_Mesh->VertexCount; i++)
+            {
+                Vec3 v = m_Mesh->GetVertex(i);
+                min = new Vec3(Math.Min(min.x, v.x), Math.Min(min.y, v.y), Math.Min(min.z, v.z));
+                max = new Vec3(Math.Max(max.x, v.x), Math.Max(max.y, v.y), Math.Max(max.z, v.z));
+            }
+            return MatrixToWorld.Mult((min + max) / 2);
+        }
 
         private readonly System.Collections.Generic.Dictionary<int, Vertex> m_Vertices = new System.Collections.Generic.Dictionary<int, Vertex>();
 
@@ -271,8 +236,10 @@ namespace DentalBaseDotNet
 
         public DrawStyle3D DrawStyle3D { get; set; }
 
-        /// <summary>Set for helper objects that are not saved with the case.</summary>
+        /// <summary>The object is not saved with the scene.</summary>
         public bool SerializationDisabled { get; set; }
+
+        public MouseColliderState IsMouseCollider { get; set; }
 
         public bool Lighting { get; set; } = true;
 
@@ -292,6 +259,49 @@ namespace DentalBaseDotNet
                 }
                 return new ABox3(min, max);
             }
+        }
+
+        public System.Drawing.Color ColorAmbient { get; set; }
+
+        public double ColorShininess { get; set; }
+
+        /// <summary>Raised when the mouse is pressed on the object.</summary>
+        public event OnMouseDownObjectEvent OnMouseDownObject;
+
+        /// <summary>The direction kept with the mesh data under the key (in the mesh's coordinates), in world coordinates when asked; null when none is kept.</summary>
+        public Vec3? GetMeshData_Direction(string key, bool inWorldCoordinates)
+        {
+            Vec3? direction = GetMeshData<Vec3>(key);
+            return direction.HasValue && inWorldCoordinates ? MatrixToWorld.MultDirMatrix(direction.Value) : direction;
+        }
+
+        private readonly System.Collections.Generic.Dictionary<int, bool> m_MaterialOverrideForTextures = new System.Collections.Generic.Dictionary<int, bool>();
+
+        /// <summary>Whether the texture's material replaces the object's in the slot (false unless set).</summary>
+        public bool GetMaterialOverrideForTextures(int slot)
+        {
+            bool overrideMaterial;
+            return m_MaterialOverrideForTextures.TryGetValue(slot, out overrideMaterial) && overrideMaterial;
+        }
+
+        public string GetMeshData_String(string name)
+        {
+            object value;
+            return m_MeshData.TryGetValue(name, out value) ? value as string : null;
+        }
+
+        private readonly System.Collections.Generic.Dictionary<int, FeatureLabel> m_VertexFeatureLabels = new System.Collections.Generic.Dictionary<int, FeatureLabel>();
+
+        /// <summary>The feature label of the mesh corner; None while it has none.</summary>
+        public FeatureLabel GetVertexFeatureLabel(int index)
+        {
+            FeatureLabel label;
+            return m_VertexFeatureLabels.TryGetValue(index, out label) ? label : FeatureLabel.None;
+        }
+
+        public void SetVertexFeatureLabel(int index, FeatureLabel label)
+        {
+            m_VertexFeatureLabels[index] = label;
         }
 
         /// <summary>
@@ -317,5 +327,232 @@ namespace DentalBaseDotNet
 
         /// <summary>After how many milliseconds the viewer takes the object away again; 0 or less: never.</summary>
         public int NumberOfMillisecondsUntilObjectIsRemovedFromViewer { get; set; }
+
+        public ViewerObject(Viewer viewer)
+            : this()
+        {
+            Viewer = viewer;
+        }
+
+        public int RenderDepthOffset { get; set; }
+
+        /// <summary>Whether the mouse is over the object; set as the mouse moves (never here).</summary>
+        public bool MouseIsOnObject { get; set; }
+
+        public event OnMeshChangedEvent OnMeshChanged;
+
+        public event OnVisibilityChangedEvent OnVisibilityChanged;
+
+        public event OnMouseInOutEvent OnMouseInOut;
+
+        /// <summary>The mesh came in a protected format: it may only be written out forged, encrypted, or not at all.</summary>
+        public bool OutputAsForgedMeshOnly { get; set; }
+
+        public bool IsConfidential { get; set; }
+
+        public bool SaveMeshToFileAllowCryptoOnly { get; set; }
+    
+        /// <summary>Whether the render effect is applied again at the next draw (nothing is drawn here).</summary>
+        public bool ReapplyRenderEffectAtNextDraw { get; private set; }
+
+        public void ReapplyRenderEffectOnNextDraw()
+        {
+            ReapplyRenderEffectAtNextDraw = true;
+        }
+
+        /// <summary>Empties the texture slot.</summary>
+        public void RemoveTexture(int slot)
+        {
+            m_Textures.Remove(slot);
+        }
+
+        private readonly System.Collections.Generic.Dictionary<string, float> m_RenderEffectParameters = new System.Collections.Generic.Dictionary<string, float>();
+
+        /// <summary>A parameter of the object's render effect, kept for reading back.</summary>
+        public void SetRenderEffectParameter(string name, float value)
+        {
+            m_RenderEffectParameters[name] = value;
+        }
+
+        public float? GetRenderEffectParameter(string name)
+        {
+            float value;
+            return m_RenderEffectParameters.TryGetValue(name, out value) ? value : (float?)null;
+        }
+
+        /// <summary>
+        /// Reads the mesh of a text mesh file: OBJ (v and f lines) or OFF (counts, corners, faces);
+        /// faces are split into triangles. Other formats are not read here: the mesh stays as it
+        /// was and false is returned.
+        /// </summary>
+        public bool LoadMeshFromFile(string fileName)
+        {
+            if (string.IsNullOrEmpty(fileName) || !System.IO.File.Exists(fileName))
+                return false;
+            var vertices = new System.Collections.Generic.List<double>();
+            var faces = new System.Collections.Generic.List<int[]>();
+            string[] lines = System.IO.File.ReadAllLines(fileName);
+            string ext = System.IO.Path.GetExtension(fileName).ToLowerInvariant();
+            var c = System.Globalization.CultureInfo.InvariantCulture;
+            char[] blank = { ' ', '\t' };
+            if (ext == ".obj")
+            {
+                foreach (string line in lines)
+                {
+                    string[] f = line.Trim().Split(blank, StringSplitOptions.RemoveEmptyEntries);
+                    if (f.Length >= 4 && f[0] == "v")
+                        vertices.AddRange(new[] { double.Parse(f[1], c), double.Parse(f[2], c), double.Parse(f[3], c) });
+                    else if (f.Length >= 4 && f[0] == "f")
+                        faces.Add(f.Skip(1).Select(s => int.Parse(s.Split('/')[0], c) - 1).ToArray());
+                }
+            }
+            else if (ext == ".off")
+            {
+                string[][] rows = lines.Select(l => l.Split('#')[0].Trim().Split(blank, StringSplitOptions.RemoveEmptyEntries)).Where(r => r.Length > 0).ToArray();
+                if (rows.Length == 0 || rows[0][0] != "OFF")
+                    return false;
+                int nv = int.Parse(rows[1][0], c), nf = int.Parse(rows[1][1], c);
+                for (int i = 0; i < nv; i++)
+                    vertices.AddRange(rows[2 + i].Take(3).Select(s => double.Parse(s, c)));
+                for (int i = 0; i < nf; i++)
+                    faces.Add(rows[2 + nv + i].Skip(1).Take(int.Parse(rows[2 + nv + i][0], c)).Select(s => int.Parse(s, c)).ToArray());
+            }
+            else
+                return false;
+            int triangles = faces.Sum(f => Math.Max(0, f.Length - 2));
+            IMesh* mesh = IMesh.Create(vertices.Count / 3, triangles);
+            for (int i = 0; i < vertices.Count; i++)
+                mesh->Vertices[i] = vertices[i];
+            int k = 0;
+            foreach (int[] f in faces)
+                for (int i = 1; i + 1 < f.Length; i++)
+                {
+                    mesh->Triangles[k++] = f[0];
+                    mesh->Triangles[k++] = f[i];
+                    mesh->Triangles[k++] = f[i + 1];
+                }
+            SetMesh(mesh);
+            return true;
+        }
+
+        /// <summary>The extent of the mesh (world coordinates) along the direction; 0 without a mesh.</summary>
+        public double GetSizeInDirection(Vec3 direction)
+        {
+            Vec3 d = direction.GetNormalized();
+            Vec3[] corners = VertexCount == 0 ? new Vec3[0] : GetVerticesInWorld();
+            if (corners.Length == 0)
+                return 0;
+            return corners.Max(p => p.Dot(d)) - corners.Min(p => p.Dot(d));
+        }
+
+        /// <summary>
+        /// The nearest crossing of the ray with the mesh's triangles (world coordinates) whose
+        /// distance along the ray, in units of the ray's direction, lies between min and max; null
+        /// when the ray misses.
+        /// </summary>
+        public ObjectPartInfo findRayIntersection(Ray ray, double min, double max)
+        {
+            if (VertexCount == 0)
+                return null;
+            Vec3[] p = GetVerticesInWorld();
+            ObjectPartInfo best = null;
+            double bestT = double.MaxValue;
+            for (int i = 0; i < m_Mesh->TriangleCount; i++)
+            {
+                Vec3 a = p[m_Mesh->Triangles[3 * i]], b = p[m_Mesh->Triangles[3 * i + 1]], c = p[m_Mesh->Triangles[3 * i + 2]];
+                Vec3 e1 = b - a, e2 = c - a, h = ray.Direction.Cross(e2);
+                double det = e1.Dot(h);
+                if (Math.Abs(det) < 1e-12)
+                    continue;
+                Vec3 s = ray.Origin - a, q = s.Cross(e1);
+                double u = s.Dot(h) / det, v = ray.Direction.Dot(q) / det, t = e2.Dot(q) / det;
+                if (u < 0 || v < 0 || u + v > 1 || t < min || t > max || t >= bestT)
+                    continue;
+                bestT = t;
+                best = new ObjectPartInfo(this, true, ray.Origin + ray.Direction * t, e1.Cross(e2).GetNormalized(), -1, i);
+            }
+            return best;
+        }
+
+        /// <summary>The object's short name as shown in lists.</summary>
+        public string NameShort { get; set; }
+
+        /// <summary>The named list of numbers kept with the mesh (a copy), or null.</summary>
+        public System.Collections.Generic.List<int> GetMeshData_IntArray(string key)
+        {
+            object value;
+            return m_MeshData.TryGetValue(key, out value) && value is int[] numbers ? numbers.ToList() : null;
+        }
+
+        /// <summary>The length of the named list of numbers kept with the mesh, or null.</summary>
+        public int? GetMeshData_IntArraySize(string key)
+        {
+            object value;
+            return m_MeshData.TryGetValue(key, out value) && value is int[] numbers ? numbers.Length : (int?)null;
+        }
+
+        /// <summary>Keeps a copy of the list of numbers with the mesh; null removes it.</summary>
+        public void SetMeshData_IntArray(string key, System.Collections.Generic.IEnumerable<int> numbers)
+        {
+            if (numbers == null)
+                m_MeshData.Remove(key);
+            else
+                m_MeshData[key] = numbers.ToArray();
+        }
+
+        /// <summary>Applies the render effect again now: nothing is drawn here.</summary>
+        public void ReapplyRenderEffect()
+        {
+        }
+
+        private AdditionalVertexDataFlags m_BackupAdditionalVertexDataFlags;
+
+        /// <summary>The kinds of per-vertex data the object's last backup holds.</summary>
+        public AdditionalVertexDataFlags Backup_GetAdditionalVertexDataFlags() => m_BackupAdditionalVertexDataFlags;
+
+        /// <summary>Backs up the objects' per-vertex data of the given kinds under the id (the kinds are what is kept here).</summary>
+        public static void Backup_StoreData_And_Synchronize(System.Collections.Generic.List<ViewerObject> objects, ulong id, AdditionalVertexDataFlags flags)
+        {
+            foreach (ViewerObject o in objects)
+                o.m_BackupAdditionalVertexDataFlags = flags;
+        }
+
+        // The mesh's deformation weights, one a vertex; null while all are 1.
+        private double[] m_DeformationWeights;
+
+        /// <summary>A copy of the deformation weights, one a vertex (1 where none was set).</summary>
+        public double[] GetDeformationWeights()
+        {
+            double[] weights = new double[VertexCount];
+            for (int i = 0; i < weights.Length; i++)
+                weights[i] = m_DeformationWeights != null && i < m_DeformationWeights.Length ? m_DeformationWeights[i] : 1.0;
+            return weights;
+        }
+
+        public void SetDeformationWeights(double[] weights)
+        {
+            m_DeformationWeights = (double[])weights.Clone();
+        }
+
+        /// <summary>Whether every vertex has the given deformation weight.</summary>
+        public bool IsCommonDeformationWeight(double weight)
+        {
+            return System.Array.TrueForAll(GetDeformationWeights(), w => w == weight);
+        }
+
+        /// <summary>Stores numbers (e.g. one a vertex) with the object's mesh data; null removes them.</summary>
+        public void SetMeshData_DoubleArray(string name, double[] values)
+        {
+            if (values == null)
+                m_MeshData.Remove(name);
+            else
+                m_MeshData[name] = values.Clone();
+        }
+
+        public double[] GetMeshData_DoubleArray(string name)
+        {
+            object value;
+            return m_MeshData.TryGetValue(name, out value) ? (value as double[])?.Clone() as double[] : null;
+        }
     }
 }

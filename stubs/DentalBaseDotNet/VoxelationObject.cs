@@ -44,5 +44,114 @@ namespace DentalBaseDotNet
             get => Densities[(k * SizeY + j) * SizeX + i];
             set => Densities[(k * SizeY + j) * SizeX + i] = value;
         }
+
+        /// <summary>
+        /// The density references of a volume. The sources name the same reference in several
+        /// spellings: those are aliases of one value.
+        /// </summary>
+        public enum density_t
+        {
+            TISSUE, denstTissue = TISSUE, softTissue = TISSUE,
+            BONE, Bone = BONE, bone = BONE, denstBone = BONE,
+            ENAMEL, denstTooth = ENAMEL,
+            THRESHOLD, denstThreshold = THRESHOLD,
+            air,
+            Hu_low,
+            Hu_mid,
+            HighDensity,
+            DENS_SINUS_CORTICAL_TUBERCLE_DELIM,
+            DENSITY_REF_HSV_MAX,
+        }
+
+        private readonly System.Collections.Generic.Dictionary<density_t, float> m_DensityReferences = new System.Collections.Generic.Dictionary<density_t, float>();
+
+        /// <summary>The density reference (HU), or null when it is not set.</summary>
+        public float? GetDensityReferenceValue(density_t type)
+        {
+            float value;
+            return m_DensityReferences.TryGetValue(type, out value) ? value : (float?)null;
+        }
+
+        /// <summary>Sets the density reference; null unsets it.</summary>
+        public void SetDensityReferenceValue(density_t type, float? value)
+        {
+            if (value.HasValue)
+                m_DensityReferences[type] = value.Value;
+            else
+                m_DensityReferences.Remove(type);
+        }
+
+        /// <summary>How often the volume's parameters were reported changed (the viewer redraws then; nothing is drawn here).</summary>
+        public int ParametersChangedCount { get; private set; }
+
+        public void NotifyParametersChanged()
+        {
+            ParametersChangedCount++;
+        }
+
+        /// <summary>How the volume is shown. Members: every name the sources use; Undefined (0) is none.</summary>
+        public enum VisualizationMode
+        {
+            Undefined,
+            Axial2D,
+            Autosegmentation_Axial,
+            Autosegmentation_Coronal,
+            Autosegmentation_Panoramic,
+            Autosegmentation_Sagital,
+            Axial,
+            CriticalSolid,
+            CriticalSolidPano,
+            CriticalStipple,
+            CriticalStipplePano,
+            DensityThreshold,
+            Isosurface,
+            MIP_CoronalAxialShaded,
+            MIP_Transparent,
+            Normal,
+            RayTracingAndObjects,
+            SagittalLeft_for_TMJ_cutter,
+            SolidResult,
+            SurfaceFilled,
+            TopLevelCutPlus,
+            VIS_STANDARD_XRAY,
+            VIS_XRAY_HIGHLIGHT,
+            XRayColorHighlighting,
+            isosurface,
+            model,
+            vmShade,
+            vmSurface,
+        }
+
+        /// <summary>How the volume is shown now.</summary>
+        public VisualizationMode CurrentVisualizationMode { get; set; }
+
+        /// <summary>The colours of the critical (too close) zones: red, yellow, green.</summary>
+        public System.Drawing.Color[] CriticalColors { get; private set; } = new System.Drawing.Color[3];
+
+        public void SetCriticalColorScheme(System.Drawing.Color red, System.Drawing.Color yellow, System.Drawing.Color green)
+        {
+            CriticalColors = new[] { red, yellow, green };
+        }
+
+        /// <summary>The colours of the X-ray highlighting: black, grey, white.</summary>
+        public System.Drawing.Color[] XRayHighlightColors { get; private set; } = new System.Drawing.Color[3];
+
+        public void SetXRayHighlightColorScheme(System.Drawing.Color black, System.Drawing.Color grey, System.Drawing.Color white)
+        {
+            XRayHighlightColors = new[] { black, grey, white };
+        }
+
+        /// <summary>How often the map of the segmentation shown over the volume was updated (nothing is drawn here).</summary>
+        public int SegmentationMapUpdates { get; private set; }
+
+        public void UpdateSegmentationMap()
+        {
+            SegmentationMapUpdates++;
+        }
+
+        /// <summary>The density (HU) and width of the solid highlighting of the volume.</summary>
+        public float SolidHighlightValue { get; set; }
+
+        public float SolidHighlightWidth { get; set; }
     }
 }

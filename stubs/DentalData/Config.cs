@@ -17,22 +17,22 @@ namespace DentalData
 
             public static bool ExoOrthoMode { get; set; }
 
-            /// <summary>Full denture presets can be exported.</summary>
-            public static bool TotalProsthesisPresetsEnabled { get; set; } = true;
-
-            public static string TotalProsthesisPresetExportDefaultPresetName { get; set; } = "Preset";
-
-            public static bool TotalProsthesisPresetsEmbedPreviewImagesInXML { get; set; }
-
-            /// <summary>The program runs as implant planning.</summary>
-            public static bool ImplantPlanningMode { get; set; }
-
             /// <summary>The situation correction step is offered in the wizard.</summary>
             public static bool ShowCorrectSituInWizard { get; set; } = true;
 
             public static bool ShowCorrectSituInWizardForProvisionalCrownSitus { get; set; }
 
             public static bool DentalProjectLoadToothModelsSuppressCorrectSitu { get; set; }
+
+            public static bool TotalProsthesisAllowPreopAdaptation { get; set; }
+
+            public static bool TotalProsthesisAllowPreopAdaptationExpertOnly { get; set; }
+
+            public static bool AdjustingSituIgnoreCopiedRestorativeTeeth { get; set; }
+
+            public static bool AdjustingSituAllowOnLibraryModel { get; set; }
+
+            public static bool WizardTriggersFreeformAfterSituProcessor { get; set; }
 
             /// <summary>The articulator workflow may skip the bite registration otherwise enforced.</summary>
             public static bool JawRegistrationProcessorArtiregisterWorkflowSkipOtherwiseEnforceBiteregistrationAllowed { get; set; }
@@ -48,6 +48,19 @@ namespace DentalData
 
             /// <summary>A separate waxup scan counts for every reconstruction type, not only for waxups.</summary>
             public static bool DentalProjectSeparateWaxupScanConsiderForAllReconstructionTypes { get; set; }
+
+            /// <summary>Full denture presets can be exported.</summary>
+            public static bool TotalProsthesisPresetsEnabled { get; set; } = true;
+
+            public static string TotalProsthesisPresetExportDefaultPresetName { get; set; } = "Preset";
+
+            public static bool TotalProsthesisPresetsEmbedPreviewImagesInXML { get; set; }
+
+            /// <summary>How far the implant position of the project file lies along the implant axis (mm).</summary>
+            public static double ProjectFileXML_ImplantPosition_PositionOffsetInAxisDirection { get; set; }
+
+            /// <summary>The program runs as implant planning.</summary>
+            public static bool ImplantPlanningMode { get; set; }
 
             public static bool FreeformAdaptOcclusionAndApproximalShouldDirectlyAssureMinimumThickness { get; set; }
 
@@ -76,9 +89,6 @@ namespace DentalData
             public static bool TotalProsthesisProstheticToothFreeformIgnoreDisableApproximalAdaptationConstructionParamIgnoreForScalableTeeth { get; set; }
 
             public static bool TotalProsthesisProstheticToothFreeformIgnoreDisableApproximalAdaptationConstructionParamIgnoreForTeethWithoutBlankHolderAlignmentMatrix { get; set; }
-
-            /// <summary>How far the implant position of the project file lies along the implant axis (mm).</summary>
-            public static double ProjectFileXML_ImplantPosition_PositionOffsetInAxisDirection { get; set; }
 
             /// <summary>Abutment matching may run on a tooth that already has an abutment bottom.</summary>
             public static bool AbutmentMatchingAllowWithExistingBottom { get; set; }
@@ -187,6 +197,73 @@ namespace DentalData
 
             /// <summary>The prosthetic production blank turns only about its own axis.</summary>
             public static bool TotalProsthesisProstheticProductionBlankRestrictRotationAroundBlankAxisOcclusal { get; set; }
+
+            /// <summary>The inlay bottom step waits for the user instead of running by itself.</summary>
+            public static bool InlayBottomRequiresInteractivity { get; set; }
+
+            /// <summary>The distances (mm) shown in blue and in red by the tooth intersection indicator.</summary>
+            public static double TotalProsthesisToothIntersectionIndicatorFalseColorMinValue { get; set; } = 0.0;
+
+            public static double TotalProsthesisToothIntersectionIndicatorFalseColorMaxValue { get; set; } = 1.0;
+
+            /// <summary>The bone density reference step is not offered first.</summary>
+            public static bool SkipBoneDensityReferenceDefinitionProcessor { get; set; }
+
+            /// <summary>The program runs for study models.</summary>
+            public static bool StudyModelMode { get; set; }
+
+            /// <summary>The smile design is offered at all (with its licence module).</summary>
+            public static bool SmileDesignEnabled { get; set; } = true;
+
+            /// <summary>The smile design may start from photos alone, without a scan of the jaw.</summary>
+            public static bool SmileDesignEnabledAllowPhotoOnly { get; set; }
+
+            public static bool SmileDesignEnabledForProstheticTooth { get; set; }
+
+            public static bool SmileDesignEnabledForDuplicateDentures { get; set; }
+
+            public static bool SmileDesignAllowImplantPlanningTooth { get; set; }
+
+            /// <summary>The smile design start is shown in the wizard.</summary>
+            public static bool SmileDesignShowInWizard { get; set; } = true;
+
+            public static bool SmileDesignShowInWizardOnlyIfSingleGroup { get; set; }
+
+            public static bool SmileDesignShowInWizardAfterMultiToothSegmentationRestorativeCopies { get; set; }
+
+            public static bool SmileDesignShowInWizardWithImportedTeeth { get; set; }
+
+            public static bool SmileDesignShowInWizardOnlyWithIncisorWaxupScan { get; set; }
+
+            public static bool SmileDesignShowInWizardOnlyWithIncisor { get; set; }
+
+            public static bool SmileDesignShowInWizardOnlyWithIncisorNeighbor { get; set; }
+
+            public static bool PreoperativeRestorativeTreatmentAlwaysAllowStartSmileCreator { get; set; }
+
+            /// <summary>The next-step choice offers the smile design; unset: in exo-ortho or planning mode.</summary>
+            public static bool? SelectNextStepAllowShowSmileCreator { get; set; }
+
+            public static bool SelectNextStepAllowShowSmileCreatorDisableWizardStep { get; set; }
+
+            /// <summary>The suffix that an edited library model's reduced copy gets when its name would overwrite a file it was not loaded from; empty: not set, the copy is not saved.</summary>
+            public static string SaveToothLibraryModelPreReducedAvoidUnknownOverwriteFileName { get; set; } = "";
+
+            /// <summary>The folder of the libraries (tooth models, pontics); none set here.</summary>
+            public static string LibDir { get; set; }
+
+            /// <summary>The name of the tooth library chosen by default; none set here.</summary>
+            public static string DefaultToothLibrary { get; set; }
+
+            public static bool ConvertGenericVisualizationMeshToAntagonistAlwaysConvertExistingBack { get; set; }
+
+            public static bool ConvertGenericVisualizationMeshToAntagonistOnlyWhenStartInfoLocationIsKnown { get; set; }
+
+            public static bool ConvertGenericVisualizationMeshFromAntagonistUseFileName { get; set; }
+
+            public static bool ConvertGenericVisualizationMeshFromAntagonistOnlyWhenStartInfoLocationIsKnown { get; set; }
+
+            public static bool ConvertGenericVisualizationMeshFromAntagonistAlwaysAllowed { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>
@@ -207,6 +284,12 @@ namespace DentalData
             public static DentalBaseDotNet.RenderMaterial GetRenderMaterial(ToothPartType type)
             {
                 return new DentalBaseDotNet.RenderMaterial(type.ToString());
+            }
+
+            /// <summary>The named colour, or the default when the table has none (always, here).</summary>
+            public static System.Drawing.Color GetColor(string name, System.Drawing.Color defaultColor)
+            {
+                return defaultColor;
             }
         }
     }

@@ -65,14 +65,15 @@ namespace DentalData
         {
             if (!Parts.Contains(part))
                 Parts.Add(part);
-            if (!part.Teeth.Contains(this))
-                part.Teeth.Add(this);
+            if (!part.HeldByTeeth.Contains(this))
+                part.HeldByTeeth.Add(this);
         }
 
+        /// <summary>Takes the part off the tooth; a null part (no part of a type) is ignored.</summary>
         public void RemovePart(ToothPart part)
         {
             Parts.Remove(part);
-            part.Teeth.Remove(this);
+            part?.HeldByTeeth.Remove(this);
         }
 
         /// <summary>The parameter's value; 0 when it was never set.</summary>
@@ -92,58 +93,14 @@ namespace DentalData
             return $"tooth {ToothNumber} ({ReconstructionType})";
         }
 
-        /// <summary>The tooth at the same place in the other quadrant of the same jaw (11 and 21, 36 and 46), or null.</summary>
-        public Tooth ToothInOpposedQuadrant
-        {
-            get
-            {
-                int quadrant = ToothNumber / 10;
-                if (quadrant < 1 || quadrant > 4 || Jaw == null)
-                    return null;
-                int opposed = (quadrant % 2 == 1 ? quadrant + 1 : quadrant - 1) * 10 + ToothNumber % 10;
-                return Jaw.Teeth.FirstOrDefault(t => t.ToothNumber == opposed);
-            }
-        }
-
-        public bool? IsLower => IsUpper.HasValue ? !IsUpper : null;
-
-        /// <summary>Whether the number is an FDI tooth number (quadrant 1-4, position 1-8).</summary>
-        public static bool ValidToothNumber(int number)
-        {
-            return number / 10 >= 1 && number / 10 <= 4 && number % 10 >= 1 && number % 10 <= 8;
-        }
-
-        /// <summary>The tooth's place along its arch from the patient's right (1-8 right side, 9-16 left side; lower jaw 101-116).</summary>
-        public static int ArchPosition(int number)
-        {
-            int quadrant = number / 10, position = number % 10;
-            int place = quadrant == 1 || quadrant == 4 ? 9 - position : 8 + position;
-            return quadrant <= 2 ? place : 100 + place;
-        }
-
-        /// <summary>The number of the tooth that meets this one in the other jaw (16 and 46, 21 and 31).</summary>
-        public int ToothNumberInAntagonistJaw => (5 - ToothNumber / 10) * 10 + ToothNumber % 10;
-
-        /// <summary>The next tooth toward the patient's left in the same jaw, or null.</summary>
-        public Tooth LeftNeighbor => Neighbor(1);
-
-        /// <summary>The next tooth toward the patient's right in the same jaw, or null.</summary>
-        public Tooth RightNeighbor => Neighbor(-1);
-
-        private Tooth Neighbor(int step)
-        {
-            if (Jaw == null || !ValidToothNumber(ToothNumber))
-                return null;
-            int place = ArchPosition(ToothNumber) + step;
-            return Jaw.Teeth.FirstOrDefault(t => ValidToothNumber(t.ToothNumber) && ArchPosition(t.ToothNumber) == place);
-        }
-
         /// <summary>Takes every part of the given type off the tooth.</summary>
         public void RemovePartByType(ToothPartType type)
         {
             foreach (ToothPart part in GetAllPartsByType(type))
                 RemovePart(part);
         }
+
+        public bool? IsLower => IsUpper.HasValue ? !IsUpper : null;
 
         public bool IsPart(ToothPart part)
         {
@@ -162,36 +119,17 @@ namespace DentalData
         /// <summary>Set when the tooth's screw channel is defined by hand instead of from the implant library.</summary>
         public bool ImplantTypeForManualScrewChannelDefinition { get; set; }
 
-        /// <summary>The parameter's value, or null when it was never set.</summary>
-        public double? GetConstructionParamOrNullIfNotDefined(ConstructionParam param)
+        /// <summary>The tooth at the same place in the other quadrant of the same jaw (11 and 21, 36 and 46), or null.</summary>
+        public Tooth ToothInOpposedQuadrant
         {
-            double value;
-            return m_ConstructionParams.TryGetValue(param, out value) ? value : (double?)null;
-        }
-
-        /// <summary>The parameter's value; the flag (false in every caller) changes nothing here.</summary>
-        public double GetConstructionParam(ConstructionParam param, bool inherited)
-        {
-            return GetConstructionParam(param);
-        }
-
-        /// <summary>The tooth's centre when it is known (from its model), else null.</summary>
-        public DentalBaseDotNet.Vec3? Center { get; set; }
-
-        /// <summary>The neighbour towards the midline (FDI: the same quadrant one number lower, or the first tooth across the midline).</summary>
-        public Tooth MesialNeighbor => NeighborByNumber(ToothNumber % 10 == 1 ? (ToothNumber / 10 % 2 == 1 ? ToothNumber + 10 : ToothNumber - 10) : ToothNumber - 1);
-
-        /// <summary>The neighbour away from the midline (FDI: the same quadrant one number higher).</summary>
-        public Tooth DistalNeighbor => ToothNumber % 10 >= 8 ? null : NeighborByNumber(ToothNumber + 1);
-
-        private Tooth NeighborByNumber(int number)
-        {
-            return ToothNumber / 10 < 1 || ToothNumber / 10 > 4 || Jaw == null ? null : Jaw.Teeth.FirstOrDefault(t => t.ToothNumber == number && t != this);
-        }
-
-        public List<ToothPart> GetPartsOfTypes(ToothPartTypeCollection types)
-        {
-            return GetAllPartsByType(types);
+            get
+            {
+                int quadrant = ToothNumber / 10;
+                if (quadrant < 1 || quadrant > 4 || Jaw == null)
+                    return null;
+                int opposed = (quadrant % 2 == 1 ? quadrant + 1 : quadrant - 1) * 10 + ToothNumber % 10;
+                return Jaw.Teeth.FirstOrDefault(t => t.ToothNumber == opposed);
+            }
         }
 
         /// <summary>
@@ -215,11 +153,74 @@ namespace DentalData
             }
         }
 
+        /// <summary>Whether the number is an FDI tooth number (quadrant 1-4, position 1-8).</summary>
+        public static bool ValidToothNumber(int number)
+        {
+            return number / 10 >= 1 && number / 10 <= 4 && number % 10 >= 1 && number % 10 <= 8;
+        }
+
+        /// <summary>The tooth's place along its arch from the patient's right (1-8 right side, 9-16 left side; lower jaw 101-116).</summary>
+        public static int ArchPosition(int number)
+        {
+            int quadrant = number / 10, position = number % 10;
+            int place = quadrant == 1 || quadrant == 4 ? 9 - position : 8 + position;
+            return quadrant <= 2 ? place : 100 + place;
+        }
+
+        /// <summary>The number of the tooth that stands opposite in the other jaw (FDI: quadrant 1 faces 4, 2 faces 3); 0 for tooth 0.</summary>
+        public int ToothNumberInAntagonistJaw => ToothNumber / 10 >= 1 && ToothNumber / 10 <= 4 ? (5 - ToothNumber / 10) * 10 + ToothNumber % 10 : 0;
+
+        /// <summary>The neighbour on the patient's left: mesial in the right quadrants (1, 4), distal in the left ones (2, 3).</summary>
+        public Tooth LeftNeighbor => ToothNumber / 10 == 1 || ToothNumber / 10 == 4 ? MesialNeighbor : DistalNeighbor;
+
+        /// <summary>The neighbour on the patient's right.</summary>
+        public Tooth RightNeighbor => ToothNumber / 10 == 1 || ToothNumber / 10 == 4 ? DistalNeighbor : MesialNeighbor;
+
+        private Tooth Neighbor(int step)
+        {
+            if (Jaw == null || !ValidToothNumber(ToothNumber))
+                return null;
+            int place = ArchPosition(ToothNumber) + step;
+            return Jaw.Teeth.FirstOrDefault(t => ValidToothNumber(t.ToothNumber) && ArchPosition(t.ToothNumber) == place);
+        }
+
+        /// <summary>The parameter's value, or null when it was never set.</summary>
+        public double? GetConstructionParamOrNullIfNotDefined(ConstructionParam param)
+        {
+            double value;
+            return m_ConstructionParams.TryGetValue(param, out value) ? value : (double?)null;
+        }
+
+        /// <summary>The tooth's centre when it is known (from its model), else null.</summary>
+        public DentalBaseDotNet.Vec3? Center { get; set; }
+
+        /// <summary>The neighbour towards the midline (FDI: the same quadrant one number lower, or the first tooth across the midline).</summary>
+        public Tooth MesialNeighbor => NeighborByNumber(ToothNumber % 10 == 1 ? (ToothNumber / 10 % 2 == 1 ? ToothNumber + 10 : ToothNumber - 10) : ToothNumber - 1);
+
+        /// <summary>The neighbour away from the midline (FDI: the same quadrant one number higher).</summary>
+        public Tooth DistalNeighbor => ToothNumber % 10 >= 8 ? null : NeighborByNumber(ToothNumber + 1);
+
+        private Tooth NeighborByNumber(int number)
+        {
+            return ToothNumber / 10 < 1 || ToothNumber / 10 > 4 || Jaw == null ? null : Jaw.Teeth.FirstOrDefault(t => t.ToothNumber == number && t != this);
+        }
+
+        public List<ToothPart> GetPartsOfTypes(ToothPartTypeCollection types)
+        {
+            return GetAllPartsByType(types);
+        }
+
         /// <summary>A permanent tooth's FDI number: quadrant 1 to 4, position 1 to 8.</summary>
         public bool HasValidToothNumber => ToothNumber / 10 >= 1 && ToothNumber / 10 <= 4 && ToothNumber % 10 >= 1 && ToothNumber % 10 <= 8;
 
         /// <summary>Whether the tooth's implant type carries an abutment (its name says so).</summary>
         public bool ImplantTypeHasAbutment => ImplantType.ToString().IndexOf("abutment", System.StringComparison.OrdinalIgnoreCase) >= 0;
+
+        /// <summary>The parameter's value; the flag (false in every caller) changes nothing here.</summary>
+        public double GetConstructionParam(ConstructionParam param, bool inherited)
+        {
+            return GetConstructionParam(param);
+        }
 
         /// <summary>The parameter's value as the enum's member, or the default when it was never set.</summary>
         public T GetConstructionParamAsEnum<T>(ConstructionParam param, T defaultValue) where T : struct
@@ -233,5 +234,88 @@ namespace DentalData
         {
             return this[type];
         }
+
+        /// <summary>The parameter's value when it was set on the tooth, else null (the stand-in keeps no defaults, so includeDefault changes nothing).</summary>
+        public double? GetConstructionParamIfSet(ConstructionParam param, bool includeDefault = false)
+        {
+            return GetConstructionParamOrNullIfNotDefined(param);
+        }
+
+        private readonly Dictionary<ConstructionParam, double> m_ConstructionParamMinimums = new Dictionary<ConstructionParam, double>();
+
+        public void SetConstructionParamMinimum(ConstructionParam param, double minimum)
+        {
+            m_ConstructionParamMinimums[param] = minimum;
+        }
+
+        /// <summary>The lowest value the user may choose; NaN when none was set.</summary>
+        public double GetConstructionParamMinimumOrNaN(ConstructionParam param)
+        {
+            double value;
+            return m_ConstructionParamMinimums.TryGetValue(param, out value) ? value : double.NaN;
+        }
+
+        public bool AxisInsertionDefined => !AxisInsertion.isNaN_Or_Infinity && !AxisInsertion.isZeroVector;
+
+        /// <summary>The axis of an endo crown's post; NaN until defined.</summary>
+        public DentalBaseDotNet.Vec3 AxisEndoCrownPost { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>The insertion axis of a hybrid (thimble) crown's bottom; NaN until defined.</summary>
+        public DentalBaseDotNet.Vec3 AxisHybridCrownBottom { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>The reconstruction type the tooth had before a switch, kept from the first switch on; null when never switched.</summary>
+        public ReconstructionType? RemovedReconstructionType { get; set; }
+
+        /// <summary>The tooth is one die of a multi-die model.</summary>
+        public bool IsMultidie { get; set; }
+
+        /// <summary>
+        /// Whether the other tooth stands next to this one in the same jaw (adjacent places along the arch,
+        /// across the midline too); what the flag narrows is not known here, so it changes nothing.
+        /// </summary>
+        public bool IsNeighbor(Tooth other, bool flag)
+        {
+            return other != null && other != this && ValidToothNumber(ToothNumber) && ValidToothNumber(other.ToothNumber)
+                && System.Math.Abs(ArchPosition(ToothNumber) - ArchPosition(other.ToothNumber)) == 1;
+        }
+
+        /// <summary>The kinds of teeth by their place in the quadrant.</summary>
+        public enum ToothTerminology
+        {
+            Unknown,
+            Incisors,
+            Canines,
+            Premolars,
+            Molars,
+        }
+
+        /// <summary>The tooth's kind from its FDI number (1-2 incisors, 3 canine, 4-5 premolars, 6-8 molars); Unknown for other numbers.</summary>
+        public ToothTerminology ToothTermilogy
+        {
+            get
+            {
+                if (!HasValidToothNumber)
+                    return ToothTerminology.Unknown;
+                int position = ToothNumber % 10;
+                return position <= 2 ? ToothTerminology.Incisors : position == 3 ? ToothTerminology.Canines : position <= 5 ? ToothTerminology.Premolars : ToothTerminology.Molars;
+            }
+        }
+
+        public bool ContainsPartType(ToothPartType type)
+        {
+            return this[type] != null;
+        }
+    
+        /// <summary>The tooth's place along its arch, 0-15 from the patient's right; -1 for no FDI tooth number.</summary>
+        public int ToothIntervalIndex => ValidToothNumber(ToothNumber) ? ArchPosition(ToothNumber) % 100 - 1 : -1;
+
+        /// <summary>The tooth's mesial axis (towards the arch's middle); NaN until it is known.</summary>
+        public DentalBaseDotNet.Vec3 AxisMesial { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>The quadrant of the FDI number (1-4; 0 for the jaw's tooth).</summary>
+        public int Quadrant => ToothNumber / 10;
+
+        /// <summary>The position in the quadrant of the FDI number (1 central incisor to 8 third molar).</summary>
+        public int PositionInQuadrant => ToothNumber % 10;
     }
 }

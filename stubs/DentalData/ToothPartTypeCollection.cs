@@ -225,5 +225,47 @@ namespace DentalData
 
         /// <summary>The parts that align a prosthetic production blank.</summary>
         public static ToothPartTypeCollection ProstheticProductionBlankAlignmentParts => Named("ProductionBlankAlignment");
-    }
+    
+        /// <summary>The types of the three collections.</summary>
+        public ToothPartTypeCollection(ToothPartTypeCollection first, ToothPartTypeCollection second, ToothPartTypeCollection third)
+            : base(first.Concat(second).Concat(third))
+        {
+        }
+
+        /// <summary>The density reference step shows the scans and the planning's implants.</summary>
+        public static ToothPartTypeCollection VisibleInBoneDensityReferenceDefinitionProcessor => new ToothPartTypeCollection(ToothPartType.ImplantForImplantPlanning).Join(Named("Scan"));
+
+        /// <summary>In the density reference step the mouse picks nothing of the teeth (it measures in the volume).</summary>
+        public static ToothPartTypeCollection MouseColliderInBoneDensityReferenceDefinitionProcessor => new ToothPartTypeCollection();
+
+        /// <summary>The meshes the implant planning lets the user edit: the scans and its own edited meshes.</summary>
+        public static ToothPartTypeCollection EditableInEditMeshForImplantPlanningProcessor => Named("Scan", "EditMeshForImplantPlanningProcessor");
+
+        /// <summary>The surgical guide parts that deleting the constructed parts deletes.</summary>
+        public static ToothPartTypeCollection SurgicalGuideDesignDeleteableByDeleteConstructedPartsProcessor => Named("SurgicalGuide");
+
+        /// <summary>The library parts of a surgical guide (sleeves).</summary>
+        public static ToothPartTypeCollection SurgicalGuideRelatedLibraryParts => Named("Sleeve");
+
+        /// <summary>The risk structures a bone reduction must not reach: the nerves, sinus segmentations and generic collision objects.</summary>
+        public static ToothPartTypeCollection BlockingPartsForBoneReduction => new ToothPartTypeCollection(ToothPartType.ImplantPlanningReductionBlockingObject, ToothPartType.ImplantPlanningSinusSegmentationObject, ToothPartType.ImplantPlanningGenericCollisionObject).Join(ImplantPlanningNerveToothParts);
+
+        public static ToothPartTypeCollection ToothModelToothPartTypes => Named("ToothModel");
+
+        /// <summary>The restorations' tooth models copied into the ortho plan.</summary>
+        public static ToothPartTypeCollection OrthoPlanRestorativeToothModels => Named("OrthoPlanRestorative");
+
+        public static ToothPartTypeCollection Adapted => Named("Adapted");
+
+        /// <summary>The waxups, then the anatomic parts.</summary>
+        public static ToothPartTypeCollection AnatomicPartsWaxupsFirst => Named("Waxup").Join(AnatomicParts);
+
+        /// <summary>Removes the types of the other collection (as Minus).</summary>
+        public void RemoveCollection(ToothPartTypeCollection other)
+        {
+            RemoveAll(other.Contains);
+        }
+
+        public static ToothPartTypeCollection ProstheticGothicArchTracerParts => Named("GothicArchTracer");
+}
 }

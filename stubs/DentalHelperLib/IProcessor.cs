@@ -35,6 +35,9 @@ namespace DentalHelperLib
 
         public List<Tooth> ApplicableTeeth = new List<Tooth>();
 
+        /// <summary>The errors of the current run (a fresh, empty one after ProcessorExceptionReset).</summary>
+        public ToothProcessorException ProcessorException = new ToothProcessorException();
+
         private List<ToothBackup> m_UndoActionBackup;
 
         private readonly List<KeyValuePair<ToothPart, OnToothPartChangedEventArgs>> m_QueuedToothPartMeshModifiedEvents = new List<KeyValuePair<ToothPart, OnToothPartChangedEventArgs>>();
@@ -156,7 +159,7 @@ namespace DentalHelperLib
 
         public void ProcessorExceptionReset()
         {
-            ProcessorException = null;
+            ProcessorException = new ToothProcessorException();
         }
 
         public void EnqueueToothPartMeshModifiedEvent(ToothPart part, OnToothPartChangedEventArgs args)
@@ -236,45 +239,6 @@ namespace DentalHelperLib
             public Tooth Tooth => m_Tooth;
         }
 
-        /// <summary>The implant types a tooth must have (none: any).</summary>
-        public virtual ImplantTypeCollection GetRequiredImplantTypes()
-        {
-            return new ImplantTypeCollection();
-        }
-
-        /// <summary>The implant types a tooth must not have.</summary>
-        public virtual ImplantTypeCollection GetForbiddenImplantTypes()
-        {
-            return new ImplantTypeCollection();
-        }
-
-        /// <summary>Whether other components (in the background) may add parts while this step runs.</summary>
-        public bool AddingPartsByOtherBackgroundComponentsIsAllowed = true;
-
-        /// <summary>The wizard offers the step only at high priority or when exactly one tooth is applicable.</summary>
-        public bool ShowOnlyIfHighPriorityOrExactlyOneToothIsApplicable;
-
-        /// <summary>The tooth's parts of the input types (the flag asks the host to report when there are none).</summary>
-        public List<ToothPart> GetAllPartsForInput(Tooth t, bool showErrorMessageWhenFails)
-        {
-            return t.GetAllPartsByType(GetInputParts());
-        }
-
-        /// <summary>Logs that the step is being prepared (to the trace).</summary>
-        public void LogPrepareActionCall()
-        {
-            System.Diagnostics.Trace.WriteLine(GetType().Name + ".PrepareAction");
-        }
-
-        /// <summary>The parts of the modified types on the applicable teeth, each once.</summary>
-        public virtual List<ToothPart> GetAllPartsToModify(bool showErrorMessageWhenFails)
-        {
-            ToothPartTypeCollection types = GetModifiedParts();
-            return ApplicableTeeth.SelectMany(t => t.GetAllPartsByType(types)).Distinct().ToList();
-        }
-
-        public ToothProcessorException ProcessorException;
-
         /// <summary>
         /// The host's answer for a tooth the processor answers null for ("don't know"): the default
         /// rule of IsApplicableTooth, and the tooth holds an input part when the processor names any.
@@ -315,6 +279,12 @@ namespace DentalHelperLib
         /// <summary>What the processor's undo needs besides the parts' meshes: the processors-used marks.</summary>
         public ProcessorUndoBackup UndoActionBackup { get; } = new ProcessorUndoBackup();
 
+        /// <summary>Logs that the step is being prepared (to the trace).</summary>
+        public void LogPrepareActionCall()
+        {
+            System.Diagnostics.Trace.WriteLine(GetType().Name + ".PrepareAction");
+        }
+
         /// <summary>Whether attaching this processor again would first undo it; null leaves it to the host.</summary>
         public virtual bool? WouldReattachExistingProcessorCallUndoAction()
         {
@@ -336,6 +306,13 @@ namespace DentalHelperLib
         public List<ToothPart> GetAllPartsForInput(Tooth t)
         {
             return t.GetAllPartsByType(GetInputParts());
+        }
+
+        /// <summary>The parts of the modified types on the applicable teeth, each once.</summary>
+        public virtual List<ToothPart> GetAllPartsToModify(bool showErrorMessageWhenFails)
+        {
+            ToothPartTypeCollection types = GetModifiedParts();
+            return ApplicableTeeth.SelectMany(t => t.GetAllPartsByType(types)).Distinct().ToList();
         }
 
         /// <summary>When set, GetAllPartsForInput also finds parts that are held only in this processor's backup.</summary>
@@ -366,6 +343,18 @@ namespace DentalHelperLib
         {
         }
 
+        /// <summary>The implant types a tooth must have (none: any).</summary>
+        public virtual ImplantTypeCollection GetRequiredImplantTypes()
+        {
+            return new ImplantTypeCollection();
+        }
+
+        /// <summary>The implant types a tooth must not have.</summary>
+        public virtual ImplantTypeCollection GetForbiddenImplantTypes()
+        {
+            return new ImplantTypeCollection();
+        }
+
         /// <summary>Whether the step may work on several dies of one tooth at once.</summary>
         public bool AllowMultiDie = true;
 
@@ -373,12 +362,6 @@ namespace DentalHelperLib
         public static bool DongleActivatorCheckSyncT(uint moduleId, uint flags)
         {
             return DongleChecks.DongleActivatorCheckSyncT((int)moduleId, (int)flags);
-        }
-
-        /// <summary>The processor's own answer for where the user started the step (StartLocationInfo); null: no objection.</summary>
-        public virtual bool? IsAdvancedApplicableForCurrentStartLocationInfo(List<Tooth> tryTeeth)
-        {
-            return null;
         }
 
         /// <summary>A processor that another one runs for a moment stores no undo backup.</summary>
@@ -452,6 +435,68 @@ namespace DentalHelperLib
         {
             foreach (ToothPart part in GetAllPartsToModify(false))
                 part.SetProcessorsUsed(GetType());
+        }
+
+        /// <summary>Whether other components (in the background) may add parts while this step runs.</summary>
+        public bool AddingPartsByOtherBackgroundComponentsIsAllowed = true;
+
+        /// <summary>The wizard offers the step only at high priority or when exactly one tooth is applicable.</summary>
+        public bool ShowOnlyIfHighPriorityOrExactlyOneToothIsApplicable;
+
+        /// <summary>The tooth's parts of the input types (the flag asks the host to report when there are none).</summary>
+        public List<ToothPart> GetAllPartsForInput(Tooth t, bool showErrorMessageWhenFails)
+        {
+            return t.GetAllPartsByType(GetInputParts());
+        }
+
+        /// <summary>Whether the step applies to where the user started it; null leaves it to the applicable teeth.</summary>
+        public virtual bool? IsAdvancedApplicableForCurrentStartLocationInfo(List<Tooth> tryTeeth)
+        {
+            return null;
+        }
+
+        public void SetCommonParameterForApplicableTeeth(ConstructionParam param, double value)
+        {
+            foreach (Tooth t in ApplicableTeeth)
+                t.SetConstructionParam(param, value);
+        }
+
+        /// <summary>Runs the action for each tooth: one after another with numThreads 1, else on parallel threads (as many as numThreads, or as the machine has when it is not positive).</summary>
+        public static void RunOnTeeth(List<Tooth> teeth, System.Threading.ParameterizedThreadStart action, int numThreads)
+        {
+            if (numThreads == 1)
+            {
+                foreach (Tooth t in teeth)
+                    action(t);
+                return;
+            }
+            var options = new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = numThreads > 0 ? numThreads : Environment.ProcessorCount };
+            System.Threading.Tasks.Parallel.ForEach(teeth, options, t => action(t));
+        }
+
+        /// <summary>Brings one applicable tooth up to date with the control's current settings (the control calls it between prepare and finalize).</summary>
+        public virtual void UpdateActionForTooth(Tooth t)
+        {
+        }
+
+        /// <summary>Whether the DICOM data is an input of the step; null when the step does not say.</summary>
+        public virtual bool? DicomDataIsInputPart => null;
+
+        /// <summary>Whether the processor's licence module (m_DongleModuleID) is missing: always here; the missing
+        /// licence is reported when asked to show it.</summary>
+        public bool DongleSelfCheck(bool showMessage)
+        {
+            bool missing = !DongleChecks.DongleActivatorCheckSyncT((int)m_DongleModuleID, 0);
+            if (missing && showMessage)
+                DongleChecks.ReportMissingLicense((int)m_DongleModuleID);
+            return missing;
+        }
+
+        /// <summary>Prepares each applicable tooth (PrepareActionForTooth).</summary>
+        public void PrepareActionForTeeth()
+        {
+            foreach (Tooth t in ApplicableTeeth)
+                PrepareActionForTooth(t);
         }
     }
 }

@@ -13,6 +13,18 @@ namespace DentalHelperLib
         {
         }
 
+        /// <summary>How an undo treats the state not yet stored as a step.</summary>
+        public enum UndoActionStoreExistingNonSavedStateMode
+        {
+            Automatic,
+        }
+
+        /// <summary>Takes back the last recorded step; false when there is none (the stand-in records no steps).</summary>
+        public bool? UndoAction(UndoActionStoreExistingNonSavedStateMode mode)
+        {
+            return false;
+        }
+
         private readonly List<Tuple<ToothPart, IntPtr>> m_Parts = new List<Tuple<ToothPart, IntPtr>>();
 
         /// <summary>Which additional vertex data a stored mesh keeps; null until set.</summary>
@@ -39,6 +51,20 @@ namespace DentalHelperLib
             if (last.Item2 != IntPtr.Zero)
                 last.Item1.SetMesh((IMesh*)last.Item2);
             return true;
+        }
+
+        /// <summary>Drops the backups kept for undo and redo once the step is done with them.</summary>
+        public void RemoveBackupsAfterUndoRedoControlInformationUsage()
+        {
+            Dispose();
+        }
+
+        /// <summary>Forgets the undo steps of the object (a part or an edit shape).</summary>
+        public unsafe void RemovePart(ViewerObject obj)
+        {
+            foreach (Tuple<ToothPart, IntPtr> step in m_Parts.FindAll(p => p.Item1 == obj))
+                IMesh.Release((IMesh*)step.Item2);
+            m_Parts.RemoveAll(p => p.Item1 == obj);
         }
     }
 }
