@@ -31,5 +31,13 @@ namespace DentalBaseDotNet
         {
             Texts.Add((position, size, color, centered, text));
         }
+
+        /// <summary>The lines on the canvas, from start to end.</summary>
+        public List<(Vec3 Start, Vec3 End)> Lines { get; } = new List<(Vec3, Vec3)>();
+
+        public void AddLine(Vec3 start, Vec3 end)
+        {
+            Lines.Add((start, end));
+        }
     }
 }

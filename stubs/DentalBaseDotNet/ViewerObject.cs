@@ -371,5 +371,8 @@ namespace DentalBaseDotNet
             float value;
             return m_RenderEffectParameters.TryGetValue(name, out value) ? value : (float?)null;
         }
+
+        /// <summary>The group in the viewer's visibility selector the object belongs to.</summary>
+        public string VisibilityGroupName { get; set; }
     }
 }

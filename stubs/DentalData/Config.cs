@@ -235,6 +235,11 @@ namespace DentalData
 
             /// <summary>The bone density reference step is not offered first.</summary>
             public static bool SkipBoneDensityReferenceDefinitionProcessor { get; set; }
+
+            /// <summary>The rings and corners around of the cylinders that meshes are made of.</summary>
+            public static int AddRemoveMeshCreateCylinderStacks { get; set; } = 1;
+
+            public static int AddRemoveMeshCreateCylinderSlices { get; set; } = 16;
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

@@ -69,5 +69,10 @@ namespace DentalData
         {
             return teeth.Exists(tooth => tooth.ImplantType != ImplantType.None || tooth[ToothPartType.ImplantForImplantPlanning] != null);
         }
+
+        /// <summary>The reference directions and reference planes of the planning.</summary>
+        public System.Collections.Generic.List<ImplantPlanningReferenceDirectionObject> ReferenceDirectionObjects { get; } = new System.Collections.Generic.List<ImplantPlanningReferenceDirectionObject>();
+
+        public System.Collections.Generic.List<ImplantPlanningGeneralReferencePlane> GeneralReferencePlaneObjects { get; } = new System.Collections.Generic.List<ImplantPlanningGeneralReferencePlane>();
     }
 }

@@ -131,5 +131,11 @@ namespace DentalData
             if (PolygonSelectionMode == PolygonSelectionMode.PolygonSelectionMode_On)
                 OnPolygonSelectionModeDone?.Invoke(polygon);
         }
+
+        /// <summary>The scene as the viewer that shows it.</summary>
+        public static explicit operator Viewer(Scene scene)
+        {
+            return scene.Viewer;
+        }
     }
 }

@@ -127,5 +127,16 @@ namespace DentalHelperLib
         {
             return tooth?[ToothPartType.ImplantForImplantPlanning] != null;
         }
+
+        /// <summary>The scene of the planned case (the primary view's).</summary>
+        public static Scene ScenePrimary => Jaw?.Scene;
+
+        /// <summary>The axis line of a reference direction from start to end, shown in the viewer.</summary>
+        public static CanvasObject CreateDirectionAxis(ImplantPlanningReferenceDirectionObject directionObject, Vec3 start, Vec3 end)
+        {
+            var axis = new CanvasObject(ScenePrimary?.Viewer) { Name = directionObject.ReferenceDirectionName, IsAddedToViewer = true };
+            axis.AddLine(start, end);
+            return axis;
+        }
     }
 }

@@ -352,5 +352,41 @@ namespace DentalProcessors.Tests
             Assert.Equal(1, jaw.DicomHeadScans[0].GetProcessorUseCount(typeof(DicomSinusSegmentationProcessor)));
             Assert.True(ImplantPlanningData.SinusDefinitionRequired(jaw.UpperTeeth));
         }
+
+        [Fact]
+        public void P18_ReferenceDirectionsAreCylindersBetweenTheirHandlesAndUndoRestoresThem()
+        {
+            var (exit, output) = Start.Run("DefineReferenceObjectsForImplantPlanningProcessor", PlanningCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 11 is not activated", output);
+
+            Jaw jaw = LoadPlanningCase();
+            Tooth t36 = jaw.Teeth.First(t => t.ToothNumber == 36);
+            var start = new DentalBaseDotNet.Vec3(0, 0, 0);
+            var end = new DentalBaseDotNet.Vec3(0, 0, 10);
+            ImplantPlanningReferenceDirectionObject direction = DefineReferenceObjectsForImplantPlanningProcessor.AddReferenceObject(1.0, start, end, System.Drawing.Color.Red);
+            // A cylinder of 16 corners around, two rings and the cap centres; the factory's copy left the viewer.
+            Assert.Equal(34, direction.VertexCount);
+            Assert.Empty(jaw.Scene.Viewer.Objects);
+            Assert.Contains(direction, jaw.ImplantPlanningData.ReferenceDirectionObjects);
+            direction.ReferenceDirectionName = "occlusal";
+            // The step's control shows the direction's axis, as the undo does for the one it makes.
+            direction.axis.Add(ImplantPlanningHelper.CreateDirectionAxis(direction, start, end));
+            t36.AddPart(direction);
+            using (var processor = new DefineReferenceObjectsForImplantPlanningProcessor())
+            {
+                processor.ApplicableTeeth = new List<Tooth> { t36 };
+                processor.PrepareAction();
+                // The user drags the end handle; undo puts a direction between the old handles in its place.
+                direction.Handles = new KeyValuePair<DentalBaseDotNet.Vec3, DentalBaseDotNet.Vec3>(start, new DentalBaseDotNet.Vec3(0, 0, 20));
+                processor.UndoAction();
+            }
+            var restored = (ImplantPlanningReferenceDirectionObject)t36[ToothPartType.ImplantPlanningSlicingPlane];
+            Assert.NotSame(direction, restored);
+            Assert.Equal(10, restored.Handles.Value.z);
+            Assert.Equal("occlusal", restored.ReferenceDirectionName);
+            Assert.Contains(restored, jaw.ImplantPlanningData.ReferenceDirectionObjects);
+            Assert.False(direction.axis[0].IsAddedToViewer);
+        }
     }
 }

@@ -16,7 +16,7 @@ namespace DentalProcessors;
 /// Wizard step for reference direction objects and general reference planes. Undo rebuilds the
 /// direction objects from the handle positions saved in PrepareAction.
 /// </summary>
-public class DefineReferenceObjectsForImplantPlanningProcessor : ImplantPlanningProcessorBase, INotifyPropertyChanged
+public partial class DefineReferenceObjectsForImplantPlanningProcessor : ImplantPlanningProcessorBase, INotifyPropertyChanged
 {
 	public Dictionary<ToothPart, List<Vec3>> handles_backup;
 

@@ -31,6 +31,9 @@ namespace DentalData
 
             /// <summary>The jawbone segmentation step is offered in the planning's workflow.</summary>
             public bool EnableJawBoneSegmentationWorkflow { get; set; } = true;
+
+            /// <summary>The wizard offers the reference objects step.</summary>
+            public bool ShowDefineReferenceObjectsInWizard { get; set; } = true;
         }
     }
 }

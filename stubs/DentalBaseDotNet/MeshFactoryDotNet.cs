@@ -1,0 +1,59 @@
+// Stand-in for the CAD host's mesh factory (DentalBaseDotNet.MeshFactoryDotNet); not the host's code.
+// It makes simple meshes and shows them in the scene's viewer.
+using System;
+using DentalBase;
+
+namespace DentalBaseDotNet
+{
+    public static unsafe class MeshFactoryDotNet
+    {
+        /// <summary>
+        /// A closed cylinder of the radius and height, centred at pos along dir, with slices corners
+        /// around and stacks rings along (at least three and one); added to the scene's viewer. The
+        /// labels are the host's feature labels of its side and caps (kept nowhere here).
+        /// </summary>
+        public static ViewerObject CreateCylinder(DentalData.Scene scene, Vec3 pos, Vec3 dir, float radius, float height, int slices, int stacks, int capRings, FeatureLabel sideLabel, FeatureLabel topLabel, FeatureLabel bottomLabel)
+        {
+            slices = Math.Max(3, slices);
+            stacks = Math.Max(1, stacks);
+            Vec3 d = dir.GetNormalized();
+            Vec3 u = d.Cross(Math.Abs(d.x) < 0.9 ? Vec3.AxisX : Vec3.AxisY).GetNormalized();
+            Vec3 v = d.Cross(u);
+            int rings = stacks + 1;
+            IMesh* mesh = IMesh.Create(rings * slices + 2, 2 * stacks * slices + 2 * slices);
+            for (int r = 0; r < rings; r++)
+            {
+                Vec3 centre = pos + d * (height * ((double)r / stacks - 0.5));
+                for (int s = 0; s < slices; s++)
+                {
+                    double a = 2 * Math.PI * s / slices;
+                    mesh->SetVertex(r * slices + s, centre + u * (radius * Math.Cos(a)) + v * (radius * Math.Sin(a)));
+                }
+            }
+            int bottomCentre = rings * slices, topCentre = bottomCentre + 1;
+            mesh->SetVertex(bottomCentre, pos - d * (height / 2.0));
+            mesh->SetVertex(topCentre, pos + d * (height / 2.0));
+            int t = 0;
+            for (int r = 0; r < stacks; r++)
+                for (int s = 0; s < slices; s++)
+                {
+                    int a = r * slices + s, b = r * slices + (s + 1) % slices;
+                    int[] quad = { a, b, b + slices, a, b + slices, a + slices };
+                    foreach (int corner in quad)
+                        mesh->Triangles[t++] = corner;
+                }
+            for (int s = 0; s < slices; s++)
+            {
+                int[] caps = { bottomCentre, (s + 1) % slices, s, topCentre, stacks * slices + s, stacks * slices + (s + 1) % slices };
+                foreach (int corner in caps)
+                    mesh->Triangles[t++] = corner;
+            }
+            var cylinder = new ViewerObject();
+            cylinder.SetMesh(mesh);
+            scene.Viewer.Objects.Add(cylinder);
+            cylinder.Viewer = scene.Viewer;
+            cylinder.IsAddedToViewer = true;
+            return cylinder;
+        }
+    }
+}
