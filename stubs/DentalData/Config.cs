@@ -300,6 +300,11 @@ namespace DentalData
 
             /// <summary>The priority the dedicated next step always takes; unset: the submission check's priority.</summary>
             public static int? ExoOrthoModeDedicatedSelectNextStepAlwaysUseThisHighPriority { get; set; }
+
+            /// <summary>The rings and corners around of the cylinders that meshes are made of.</summary>
+            public static int AddRemoveMeshCreateCylinderStacks { get; set; } = 1;
+
+            public static int AddRemoveMeshCreateCylinderSlices { get; set; } = 16;
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>
