@@ -53,12 +53,6 @@ namespace DentalHelperLib
             return true;
         }
 
-        /// <summary>Drops the backups kept for undo and redo once the step is done with them.</summary>
-        public void RemoveBackupsAfterUndoRedoControlInformationUsage()
-        {
-            Dispose();
-        }
-
         /// <summary>Forgets the undo steps of the object (a part or an edit shape).</summary>
         public unsafe void RemovePart(ViewerObject obj)
         {
