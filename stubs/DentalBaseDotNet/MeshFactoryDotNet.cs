@@ -3,7 +3,7 @@ using System;
 using DentalBase;
 namespace DentalBaseDotNet
 {
-    public static class MeshFactoryDotNet
+    public static unsafe class MeshFactoryDotNet
     {
         /// <summary>
         /// Makes target (a new object when null) show the same mesh as source, at the same place,
