@@ -5,10 +5,6 @@ using DentalBaseDotNet;
 using DentalData;
 using Xunit;
 
-// The start keeps the host's save function in a static (SaveSceneProcessor.SaveHandler), so runs of
-// the start from tests of several classes at once would save each other's scene: tests run one by one.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace DentalProcessors.Tests
 {
     /// <summary>Jobs P14-P17: abutments, scan-abutment markers and implants, screw channels and emergence profiles, bars.</summary>
