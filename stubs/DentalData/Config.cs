@@ -314,6 +314,21 @@ namespace DentalData
             public static int AddRemoveMeshCreateCylinderStacks { get; set; } = 1;
 
             public static int AddRemoveMeshCreateCylinderSlices { get; set; } = 16;
+
+            /// <summary>Undercuts deeper than this (mm) are reported in the merge step (any undercut: 0).</summary>
+            public static double VisualizeUndercutsInMergeStep_UndercutStrengthThreshold { get; set; }
+
+            /// <summary>Undercuts of a larger area than this (mm²) are reported in the merge step (any undercut: 0).</summary>
+            public static double VisualizeUndercutsInMergeStep_AreaThreshold { get; set; }
+
+            /// <summary>The largest undercut distance (mm) the colour bar shows by default.</summary>
+            public static double UndercutDistanceMaximumDefault { get; set; } = 0.5;
+
+            /// <summary>A lower default cap (mm) for manually defined screw channels; NaN: none.</summary>
+            public static double UndercutDistanceMaximumDefaultForManualDefinedScrewChannel { get; set; } = double.NaN;
+
+            /// <summary>A lower default cap (mm) for secondary telescopes; NaN: none.</summary>
+            public static double UndercutDistanceMaximumDefaultForSecondaryTelescope { get; set; } = double.NaN;
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

@@ -137,5 +137,10 @@ namespace DentalData
         {
             return scene.Viewer;
         }
+
+        /// <summary>Asks for a redraw soon (nothing is drawn here).</summary>
+        public void EnforceDrawSoon()
+        {
+        }
     }
 }

@@ -514,5 +514,17 @@ namespace DentalData
         {
             return parts.Count == 0 ? "none" : string.Join(", ", parts.ConvertAll(p => p.PartType + "(" + p.ToothNumberString + ")"));
         }
+
+        /// <summary>The thickness a part shown as a line is drawn with.</summary>
+        public double LineThickness { get; set; } = 1.0;
+
+        /// <summary>The points of the curve the part shows instead of a mesh (set by SetObject3D), or null.</summary>
+        public System.Collections.Generic.List<DentalBaseDotNet.Vec3> CurvePoints { get; private set; }
+
+        /// <summary>The part shows the curve (its points are kept; the curve may be disposed afterwards).</summary>
+        public void SetObject3D(DentalBaseDotNet.MeshCurveObjectDotNet curve)
+        {
+            CurvePoints = new System.Collections.Generic.List<DentalBaseDotNet.Vec3>(curve.PointsGlobal);
+        }
     }
 }

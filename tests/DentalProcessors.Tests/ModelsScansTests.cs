@@ -308,5 +308,39 @@ namespace DentalProcessors.Tests
             scene.Jaw.ModelBuilderSettings.IsPlatedType = true;
             Assert.False(processor.IsApplicableTooth(die, scene.Jaw.Teeth, ref priority));
         }
+
+        [Fact]
+        public void P27_UndercutsAreWhatTheModelHidesFromTheInsertionAxis()
+        {
+            Scene scene = Load("segmentation");
+            ToothPart model = Part(scene, ToothPartType.UpperScan);
+            var result = UndercutVisualization.VisualizeUndercutsForTeeth(scene.Jaw.Teeth, ToothPartTypeCollection.ScanDataOfJaw, new Vec3(0, 0, 1), double.NaN);
+            // The box's bottom lies 8 mm below its top; only the bottom's two triangles are wholly hidden.
+            Assert.Equal(8, result.MaxUnderCutStrength, 6);
+            Assert.Equal(200, result.AreaWithUnderCut, 6);
+            Assert.Equal(new[] { model }, result.PartsWithUndercut);
+            // No tooth sets a maximum: the colour bar runs up to the default cap, and deeper undercuts show at its end.
+            Assert.Equal(0.5, result.FalseColorBarMaxValue);
+            Assert.Equal(1.0, model.GetVertexAt(0).TextureCoord.x);
+            Assert.Equal(0.0, model.GetVertexAt(4).TextureCoord.x);
+            UndercutVisualization.UpdateUndercutDistance(scene.Jaw.Teeth, ToothPartTypeCollection.ScanDataOfJaw, 16);
+            Assert.Equal(0.5, model.GetVertexAt(0).TextureCoord.x);
+
+            UndercutVisualization.DisableUndercutVisualizationForTeeth(scene.Jaw.Teeth, ToothPartTypeCollection.ScanDataOfJaw);
+            Assert.Null(model.GetTexture(UndercutVisualization.TextureChannelForUndercutVisualization));
+        }
+
+        [Fact]
+        public void P27_MergedUndercutResultsKeepEveryPartWithUndercut()
+        {
+            Scene scene = Load("registration");
+            ToothPart upper = Part(scene, ToothPartType.UpperScan), lower = Part(scene, ToothPartType.LowerScan);
+            var twoParts = new UndercutVisualization.UndercutResult(1.0, 2.0) { MaxUnderCutPart = upper };
+            twoParts.PartsWithUndercut.AddRange(new[] { upper, lower });
+            var merged = new UndercutVisualization.UndercutResult();
+            merged.BuildMax(twoParts);
+            Assert.Equal(new[] { upper, lower }, merged.PartsWithUndercut);
+            Assert.Same(upper, merged.MaxUnderCutPart);
+        }
     }
 }

@@ -18,7 +18,7 @@ using Config = DentalData.Config;
 
 namespace DentalProcessors
 {
-    public class UndercutVisualization
+    public partial class UndercutVisualization
     {
         /// <summary>
         /// Holds the result for one part, or the merged result for several parts; a NaN colour-bar
@@ -101,7 +101,7 @@ namespace DentalProcessors
                             {
                                 if (PartsWithUndercut.Contains(part) == false)
                                 {
-                                    PartsWithUndercut.Add(rhs.MaxUnderCutPart);
+                                    PartsWithUndercut.Add(part);
                                 }
                             }
                         }
