@@ -23,5 +23,19 @@ namespace DentalBaseDotNet
         {
             return new CPlane(normal, Center);
         }
+
+        /// <summary>The box's eight corners.</summary>
+        public System.Collections.Generic.List<Vec3> Corners
+        {
+            get
+            {
+                var corners = new System.Collections.Generic.List<Vec3>();
+                foreach (double x in new[] { Min.x, Max.x })
+                    foreach (double y in new[] { Min.y, Max.y })
+                        foreach (double z in new[] { Min.z, Max.z })
+                            corners.Add(new Vec3(x, y, z));
+                return corners;
+            }
+        }
     }
 }

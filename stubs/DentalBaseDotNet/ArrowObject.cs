@@ -42,5 +42,8 @@ namespace DentalBaseDotNet
         public bool Bidirectional { get; set; }
 
         public DrawStyle3D DrawStyle3D { get; set; }
+
+        /// <summary>The thickness the arrow is drawn with.</summary>
+        public double LineThickness { get; set; } = 1.0;
     }
 }

@@ -13,5 +13,8 @@ namespace DentalBaseDotNet
 
         /// <summary>Only the edges are drawn, as lines.</summary>
         Lines,
+
+        /// <summary>Drawn as filled surfaces.</summary>
+        Fill,
     }
 }

@@ -77,5 +77,13 @@ namespace DentalBaseDotNet
             obj.Viewer = this;
             obj.IsAddedToViewer = true;
         }
-}
+
+        /// <summary>Adds a label at the tip of the arrow (nothing is drawn here).</summary>
+        public ArrowTextObject AddArrowTextMarker(ArrowObject arrow, string text)
+        {
+            var label = new ArrowTextObject(arrow, text);
+            AddObject(label);
+            return label;
+        }
+    }
 }

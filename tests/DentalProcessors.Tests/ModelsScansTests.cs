@@ -342,5 +342,40 @@ namespace DentalProcessors.Tests
             Assert.Equal(new[] { upper, lower }, merged.PartsWithUndercut);
             Assert.Same(upper, merged.MaxUnderCutPart);
         }
+
+        [Fact]
+        public void P29_CompareMeshToolDrawsTheScaleChangeFromTheCornerNearestTheOrigin()
+        {
+            Scene scene = Load("segmentation");
+            ToothPart model = Part(scene, ToothPartType.UpperScan);
+            model.MatrixToWorld = Matrix4.Translation(new Vec3(20, 10, 0));
+            var tool = new CompareMeshToolProcessor(scene)
+            {
+                ViewerObjectToVisualize = model,
+                VisualizationObjects = new List<ViewerObject>(),
+                VisualizationObjectsScaling = new List<ViewerObject>(),
+                VisualizationObjectsTranslation = new List<ViewerObject>(),
+            };
+            // A change of at most 0.1 on every axis is not shown.
+            tool.VisualizeScaling(new Vec3(1, 1, 1), new Vec3(1.05, 0.95, 1));
+            Assert.Empty(tool.VisualizationObjects);
+
+            tool.VisualizeScaling(new Vec3(1, 1, 1), new Vec3(1.25, 1, 0.5));
+            ArrowObject[] arrows = tool.VisualizationObjectsScaling.OfType<ArrowObject>().ToArray();
+            Assert.Equal(3, arrows.Length);
+            // The box spans x 10..30, y 5..15, z 0..8: its corner nearest the origin is (10, 5, 0).
+            Assert.Equal(new Vec3(10, 5, 0), arrows[0].Axis.Start);
+            Assert.Equal(new Vec3(15, 5, 0), arrows[0].Axis.End);
+            Assert.Equal(new Vec3(10, 5, 4), arrows[2].Axis.End);
+            Assert.Equal(new[] { "X", "Y", "Z" }, tool.VisualizationObjectsScaling.OfType<ArrowTextObject>().Select(t => t.Text).ToArray());
+            Assert.Equal(6, scene.Viewer.Objects.Count);
+
+            // A move that is nowhere positive is not shown; otherwise the whole move is drawn from the centre.
+            tool.VisualizeTranslation(new Vec3(-1, 0, -2), 2);
+            Assert.Empty(tool.VisualizationObjectsTranslation);
+            tool.VisualizeTranslation(new Vec3(3, 0, -2), 0);
+            ArrowObject move = tool.VisualizationObjectsTranslation.OfType<ArrowObject>().Single();
+            Assert.Equal(new Vec3(23, 10, 2), move.Axis.End);
+        }
     }
 }
