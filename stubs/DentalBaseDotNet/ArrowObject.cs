@@ -45,5 +45,8 @@ namespace DentalBaseDotNet
 
         /// <summary>The thickness the arrow is drawn with.</summary>
         public double LineThickness { get; set; } = 1.0;
+
+        /// <summary>The head's radius as a multiple of the shaft's.</summary>
+        public double HeadRadiusToBodyRadiusRatio { get; set; }
     }
 }

@@ -16,5 +16,8 @@ namespace DentalBaseDotNet
 
         /// <summary>Drawn as filled surfaces.</summary>
         Fill,
+
+        /// <summary>Drawn opaque, without transparency.</summary>
+        Opaque3D,
     }
 }

@@ -9,5 +9,8 @@ namespace DentalBaseDotNet
         None,
 
         UseMesh,
+
+        /// <summary>The object collides with mouse clicks as objects do by default.</summary>
+        CreateDefaultMouseClickCollision,
     }
 }

@@ -19,5 +19,11 @@ namespace DentalBaseDotNet
         public Vec3 HalfAxisY { get; }
 
         public Vec3 HalfAxisZ { get; }
+
+        /// <summary>The half axis by number: 0 x, 1 y, 2 z.</summary>
+        public Vec3 GetAxis(int index)
+        {
+            return index == 0 ? HalfAxisX : index == 1 ? HalfAxisY : HalfAxisZ;
+        }
     }
 }

@@ -557,5 +557,8 @@ namespace DentalBaseDotNet
 
         /// <summary>The group in the viewer's visibility selector the object belongs to.</summary>
         public string VisibilityGroupName { get; set; }
+
+        /// <summary>The object gets no entry in the viewer's context menu.</summary>
+        public bool DontCreateContextMenuEntry { get; set; }
     }
 }

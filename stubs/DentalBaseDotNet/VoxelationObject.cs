@@ -153,5 +153,27 @@ namespace DentalBaseDotNet
         public float SolidHighlightValue { get; set; }
 
         public float SolidHighlightWidth { get; set; }
+
+        /// <summary>The box the voxels fill, in world coordinates, its axes along the grid's.</summary>
+        public OBox3 BoundingBoxO
+        {
+            get
+            {
+                Vec3 center = Origin + new Vec3(SizeX - 1, SizeY - 1, SizeZ - 1) * (VoxelSize / 2.0);
+                return new OBox3(MatrixToWorld.Mult(center),
+                    MatrixToWorld.MultDirMatrix(new Vec3(SizeX * VoxelSize / 2.0, 0, 0)),
+                    MatrixToWorld.MultDirMatrix(new Vec3(0, SizeY * VoxelSize / 2.0, 0)),
+                    MatrixToWorld.MultDirMatrix(new Vec3(0, 0, SizeZ * VoxelSize / 2.0)));
+            }
+        }
+
+        /// <summary>The centre of the volume (of the box the voxels fill), in world coordinates.</summary>
+        public new Vec3 GetCenter()
+        {
+            return BoundingBoxO.Center;
+        }
+
+        /// <summary>The density (HU) from which the volume's inner iso surface is shown.</summary>
+        public float IsoInnerThreshold { get; set; }
     }
 }

@@ -43,5 +43,11 @@ namespace DentalData
         {
             m_ProcessorsUsed[processorType] = count;
         }
+
+        /// <summary>Counts one more use of the processor on this volume.</summary>
+        public void SetProcessorUsed(Type processorType)
+        {
+            SetProcessorUseCount(processorType, GetProcessorUseCount(processorType) + 1);
+        }
     }
 }

@@ -74,5 +74,20 @@ namespace DentalData
         public System.Collections.Generic.List<ImplantPlanningReferenceDirectionObject> ReferenceDirectionObjects { get; } = new System.Collections.Generic.List<ImplantPlanningReferenceDirectionObject>();
 
         public System.Collections.Generic.List<ImplantPlanningGeneralReferencePlane> GeneralReferencePlaneObjects { get; } = new System.Collections.Generic.List<ImplantPlanningGeneralReferencePlane>();
+
+        public ImplantPlanningData()
+        {
+        }
+
+        /// <summary>The planning data of the jaw for the DICOM volume (its settings at their defaults).</summary>
+        public ImplantPlanningData(DicomScan dicomScan, Jaw jaw)
+        {
+        }
+
+        /// <summary>A point of the jaw plane; not set (NaN) until the jaw plane is defined.</summary>
+        public DentalBaseDotNet.Vec3 JawPlanePosition { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>The centre of the DICOM volume the planning is shown around; not set (NaN) until the jaw plane is defined.</summary>
+        public DentalBaseDotNet.Vec3 DicomCenter { get; set; } = DentalBaseDotNet.Vec3.NaN;
     }
 }

@@ -277,5 +277,9 @@ namespace DentalData
 
         /// <summary>The library tooth models that the smile design report lists.</summary>
         public static ToothPartTypeCollection LibraryModelsForSmileCreatorReport => Named("Library");
+
+        public static ToothPartTypeCollection VisibleInJawPlaneProcessor => Named("Scan");
+
+        public static ToothPartTypeCollection MouseColliderInJawPlaneProcessor => new ToothPartTypeCollection();
     }
 }

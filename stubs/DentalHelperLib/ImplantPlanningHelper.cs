@@ -138,5 +138,23 @@ namespace DentalHelperLib
             axis.AddLine(start, end);
             return axis;
         }
+
+        // No fields of WPF types: a class holding one cannot be loaded where WPF does not run.
+
+        /// <summary>The application's main window: none here (nothing is shown).</summary>
+        public static System.Windows.Window DentalCADWindow => null;
+
+        /// <summary>The main window's content area: none here.</summary>
+        public static System.Windows.Controls.ContentControl OverallContentContainer => null;
+
+        /// <summary>The panel holding the primary viewer: none here.</summary>
+        public static System.Windows.Controls.Panel PrimaryViewerContainer => null;
+
+        /// <summary>Starts the implant planning of the jaw in the window once: it becomes the jaw planned on (no view is opened here).</summary>
+        public static void InitializeImplantPlanningIfRequired(System.Windows.Window window, Scene scene, Jaw jaw, System.Windows.Controls.Panel viewerContainer, System.Windows.Controls.ContentControl contentContainer)
+        {
+            if (Jaw == null)
+                Jaw = jaw;
+        }
     }
 }

@@ -220,4 +220,10 @@ public static unsafe class Module1
 
     /// <summary>The three-state licence check of the sinus segmentation step, under the native module's own name.</summary>
     public static int mxa;
+
+    /// <summary>The jaw plane step's licence check of its applicable teeth: 0 not yet asked, 1 refused (or asking), 2 granted.</summary>
+    public static int nug;
+
+    /// <summary>The jaw plane step's licence check of its forbidden parts: 0 not yet asked, 1 refused (or asking), 2 granted.</summary>
+    public static int nri;
 }

@@ -377,5 +377,40 @@ namespace DentalProcessors.Tests
             ArrowObject move = tool.VisualizationObjectsTranslation.OfType<ArrowObject>().Single();
             Assert.Equal(new Vec3(23, 10, 2), move.Axis.End);
         }
+
+        [Fact]
+        public void P27_StartStopsTheJawPlaneAtTheLicence()
+        {
+            var (exit, output) = Start.Run("JawPlaneProcessorAutomatic", Case("jawplane"));
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 11 is not activated", output);
+        }
+
+        [Fact]
+        public void P27_JawPlaneKeepsTheFirstPlaneForUndoAndSetsTheIsoThreshold()
+        {
+            Scene scene = Load("jawplane");
+            ImplantPlanningData planning = scene.Jaw.ImplantPlanningData;
+            DicomScan dicom = scene.Jaw.DicomHeadScans[0];
+            planning.JawPlanePosition = new Vec3(1, 2, 3);
+            planning.JawAxisTop = new Vec3(0, 0, 1);
+            dicom.SetDensityReferenceValue(VoxelationObject.density_t.Hu_low, 300);
+            var processor = new JawPlaneProcessor { ApplicableTeeth = scene.Jaw.Teeth.ToList() };
+            processor.PrepareAction();
+            // Without a mid density reference the low one is the iso threshold.
+            Assert.Equal(300, dicom.IsoInnerThreshold);
+
+            planning.JawPlanePosition = new Vec3(9, 9, 9);
+            dicom.SetDensityReferenceValue(VoxelationObject.density_t.Hu_mid, 500);
+            processor.PrepareAction();
+            Assert.Equal(500, dicom.IsoInnerThreshold);
+            processor.FinalizeAction();
+            Assert.True(dicom.GetProcessorUsed(typeof(JawPlaneProcessor)));
+
+            // Undo goes back to the plane of the first preparation and centres the view on the volume (10 x 8 x 6 voxels of 1 mm).
+            processor.UndoAction();
+            Assert.Equal(new Vec3(1, 2, 3), planning.JawPlanePosition);
+            Assert.Equal(new Vec3(4.5, 3.5, 2.5), planning.DicomCenter);
+        }
     }
 }

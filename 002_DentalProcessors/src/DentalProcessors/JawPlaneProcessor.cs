@@ -9,7 +9,7 @@
 using System;
 using System.Collections.Generic;
 using DentalData;
-using DentalData.ImplantPlanning;
+using static DentalData.ImplantPlanning;
 using DentalHelperLib;
 using System.Drawing;
 using DentalBaseDotNet;
@@ -171,7 +171,7 @@ namespace DentalProcessors
             // drops to 0 once a valid plane exists. Only the first tooth's jaw is consulted.
             if (l_TeethToProcess[0].Jaw.ImplantPlanningData == null)
             { 
-                priority = this.HighPriority;
+                priority = HighPriority;
             }
             else
             {
@@ -182,7 +182,7 @@ namespace DentalProcessors
                 }
                 else
                 {
-                    priority = this.HighPriority;
+                    priority = HighPriority;
                 }
             }
             GC.KeepAlive(this);

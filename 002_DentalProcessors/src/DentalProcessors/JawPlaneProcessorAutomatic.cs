@@ -7,7 +7,7 @@
 using System.Collections.Generic;
 using DentalData;
 using DentalBaseDotNet;
-using DentalData.ImplantPlanning;
+using static DentalData.ImplantPlanning;
 using System.Windows;
 using System.Windows.Controls;
 using DentalHelperLib;

@@ -34,6 +34,9 @@ namespace DentalData
 
             /// <summary>The wizard offers the reference objects step.</summary>
             public bool ShowDefineReferenceObjectsInWizard { get; set; } = true;
+
+            /// <summary>The user defines the jaw plane (no automatic jaw plane in the prospective inspection mode).</summary>
+            public bool DefineJawPlaneManually { get; set; }
         }
     }
 }
