@@ -5,10 +5,6 @@ using DentalBaseDotNet;
 using DentalData;
 using Xunit;
 
-// The start keeps the host's save function in a static (SaveSceneProcessor.SaveHandler), so runs of
-// the start from tests of several classes at once would save each other's scene: tests run one by one.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace DentalProcessors.Tests
 {
     /// <summary>Jobs P14-P17: abutments, scan-abutment markers and implants, screw channels and emergence profiles, bars.</summary>
@@ -232,6 +228,80 @@ namespace DentalProcessors.Tests
             processor.FinalizeActionForTooth(t);
             Assert.NotNull(t[ToothPartType.ScrewChannel]);
             Assert.True(t[ToothPartType.AbutmentSupport].GetProcessorsUsed(typeof(SetScrewChannelProcessor)));
+        }
+
+        [Fact]
+        public unsafe void P15_ScanAbutmentMatchingRegistersTheLibraryGeometryAndExtractsTheReference()
+        {
+            var (exit, output) = Start.Run("AbutmentMarkerProcessor", AbutmentCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 2 is not activated", output);
+
+            Tooth t = LoadTooth(AbutmentCase, 36);
+            ToothPart libraryGeometry = t[ToothPartType.ImplantScanbody];
+            // The scan of the scan abutment lies 0.3 mm off in x, -0.2 in y and 0.1 up.
+            var scan = new ToothPart(ToothPartType.Pref, libraryGeometry.Scene);
+            scan.SetMesh(DentalBase.IMesh.Copy(libraryGeometry.GetMesh()));
+            scan.MatrixToWorld = Matrix4.Translation(new Vec3(0.3, -0.2, 0.1));
+            scan.IsUnregistered = false;
+            t.AddPart(scan);
+
+            Matrix4 placement = Matrix4.Identity;
+            double rms = AbutmentMarkerProcessor.Register(t, scan, libraryGeometry, 0.0, scan.Location + new Vec3(0, 0, 7), ref placement, false, 0f, false);
+            Assert.Equal(0.0, rms, 9);
+            Assert.Equal(0.0, placement.Mult(Vec3.Zero).distanceTo(new Vec3(0.3, -0.2, 0.1)), 9);
+            Assert.True(double.IsNaN(AbutmentMarkerProcessor.Register(t, null, libraryGeometry, 0.0, Vec3.Zero, ref placement, false, 0f, false)));
+
+            // Accepted: the geometry becomes the matched abutment top; the step extracts the implant reference object.
+            libraryGeometry.MatrixToWorld = placement;
+            libraryGeometry.PartType = ToothPartType.AbutmentTop;
+            using (var processor = new AbutmentMarkerProcessor { CurrentTooth = t })
+            {
+                processor.ApplicableTeeth.Add(t);
+                processor.PrepareAction();
+                processor.FinalizeActionForTooth(t);
+                processor.FinalizeAction();
+                ToothPart reference = t[ToothPartType.DevSimple];
+                Assert.Equal(libraryGeometry.TriangleCount, reference.TriangleCount);
+                Assert.Equal(0.0, reference.GetVerticesInWorld().Min(v => v.z) - 3.1, 9);
+                Assert.NotNull(t[ToothPartType.AbutmentSupport].GetMeshData_Point("AbutmentSupportBorderBottom", true));
+
+                // A new run takes the tooth off the extracted reference first.
+                processor.PrepareAction();
+                Assert.Null(t[ToothPartType.DevSimple]);
+                Assert.Equal(0, reference.TriangleCount);
+            }
+        }
+
+        [Fact]
+        public void P15_PostMarkerOffersOneToothOnlyWhenEndoCrownsArePermitted()
+        {
+            var scene = ProcessorHost.CaseFile.Load(AbutmentCase);
+            foreach (Tooth t in scene.Jaw.Teeth.Where(t => t.ToothNumber != 46))
+            {
+                t.ImplantType = ImplantType.EndoCrownPost;
+                t.AddPart(new ToothPart(ToothPartType.PostScanMarker, scene));
+                t.AddPart(new ToothPart(ToothPartType.Pref, scene));
+            }
+            var processor = new PostMarkerProcessor();
+            int priority = 0;
+            Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            Config.ApplicationSettings.PermitEndoCrownScanMarker = true;
+            Config.ApplicationSettings.PermitEndoCrownDesign = true;
+            try
+            {
+                // 35 has no abutment support yet: it comes first.
+                Assert.Equal(new[] { 35 }, processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority).Select(t => t.ToothNumber));
+                Assert.Equal(DentalHelperLib.IProcessor.HighPriority, priority);
+                // The current tooth stays chosen while it is applicable.
+                processor.CurrentTooth = scene.Jaw.Teeth.Single(t => t.ToothNumber == 36);
+                Assert.Equal(new[] { 36 }, processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority).Select(t => t.ToothNumber));
+            }
+            finally
+            {
+                Config.ApplicationSettings.PermitEndoCrownScanMarker = false;
+                Config.ApplicationSettings.PermitEndoCrownDesign = false;
+            }
         }
     }
 }

@@ -466,13 +466,13 @@ public partial class AbutmentMarkerProcessor : IProcessor, IAbutmentMarkerProces
         {
             // Any previous screw channel is removed first so a stale one never remains when no
             // default is shown.
-            CurrentTooth.RemovePartByType(ToothPartType.DevScrewChannel);
+            CurrentTooth.RemovePartByType(ToothPartType.ScrewChannel);
             double? selectedAxisScrewChannelMinUserAngle = CurrentTooth.ImplantConfig.SelectedAxisScrewChannelMinUserAngle;
             // The channel is shown for an angled channel or a nonzero minimum user angle. The
             // direction is stored only if setting the default succeeded.
             if ((AbutmentBottomProcessor.HasAngulatedScrewChannel(CurrentTooth) || (selectedAxisScrewChannelMinUserAngle.HasValue && selectedAxisScrewChannelMinUserAngle != 0.0)) && AbutmentBottomProcessor.SetScrewChannelDirectionToDefault(CurrentTooth))
             {
-                Vec3 axisOcclusal = CurrentTooth[ToothPartType.DevScrewChannel].AxisOcclusal;
+                Vec3 axisOcclusal = CurrentTooth[ToothPartType.ScrewChannel].AxisOcclusal;
                 CurrentTooth[ToothPartType.AbutmentSupport].SetMeshData_Direction("ScrewChannelDirectionSetFromCode", axisOcclusal, true, true);
             }
         }
