@@ -305,6 +305,9 @@ namespace DentalData
             public static int AddRemoveMeshCreateCylinderStacks { get; set; } = 1;
 
             public static int AddRemoveMeshCreateCylinderSlices { get; set; } = 16;
+
+            /// <summary>The abutment design's implementation version new designs use.</summary>
+            public static int AbutmentDesignImplementationVersion { get; set; } = 2;
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

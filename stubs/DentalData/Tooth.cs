@@ -317,5 +317,8 @@ namespace DentalData
 
         /// <summary>The position in the quadrant of the FDI number (1 central incisor to 8 third molar).</summary>
         public int PositionInQuadrant => ToothNumber % 10;
+
+        /// <summary>Whether the abutment top's axis was set (a direction that is not NaN and not zero).</summary>
+        public bool AxisAbutmentTopDefined => !AxisAbutmentTop.isNaN_Or_Infinity && !AxisAbutmentTop.isZeroVector;
     }
 }

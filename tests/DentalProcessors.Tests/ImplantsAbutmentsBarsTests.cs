@@ -142,11 +142,12 @@ namespace DentalProcessors.Tests
             Assert.Equal(RetVal.OK, AbutmentBottomProcessor.BlockOutAbutmentTop(top, Vec3.AxisZ, false, false, null));
             Assert.Equal(2.0, RadiusAt(top, 0), 6);
 
-            // As a socket opening upwards, the chamber below the waist is filled in to the waist.
+            // As a socket opening downwards, the chamber above the waist is filled in to the waist.
             ToothPart socket = WaistedAbutmentTop();
-            Assert.Equal(RetVal.OK, AbutmentBottomProcessor.BlockOutAbutmentTop(socket, -Vec3.AxisZ, true, false, null));
-            Assert.Equal(1.0, RadiusAt(socket, 0), 6);
+            Assert.Equal(RetVal.OK, AbutmentBottomProcessor.BlockOutAbutmentTop(socket, Vec3.AxisZ, true, false, null));
+            Assert.Equal(1.0, RadiusAt(socket, 3), 6);
             Assert.Equal(1.0, RadiusAt(socket, 1.5), 6);
+            Assert.Equal(1.5, RadiusAt(socket, 0), 6);
             Assert.Equal(RetVal.INVALID_PARAMS, AbutmentBottomProcessor.BlockOutAbutmentTop(socket, Vec3.NaN, true, false, null));
         }
 
@@ -302,6 +303,42 @@ namespace DentalProcessors.Tests
                 Config.ApplicationSettings.PermitEndoCrownScanMarker = false;
                 Config.ApplicationSettings.PermitEndoCrownDesign = false;
             }
+        }
+
+        [Fact]
+        public void P14_AbutmentInsertionDirectionSetsTheTopAxisAndBlocksOutTheSocket()
+        {
+            var (exit, output) = Start.Run("AbutmentInsertionDirectionProcessor", AbutmentCase);
+            Assert.Equal(0, exit);
+            Assert.Contains("Applicable teeth (priority 100): 45", output);
+            Assert.Contains("Insertion axis of tooth 45: (0, 0, 1)", output);
+
+            var scene = ProcessorHost.CaseFile.Load(AbutmentCase);
+            Tooth t = scene.Jaw.Teeth.Single(x => x.ToothNumber == 45);
+            using (var processor = new AbutmentInsertionDirectionProcessor { ApplicableTeeth = { t } })
+            {
+                processor.PrepareAction();
+                processor.FinalizeActionForTooth(t);
+                processor.FinalizeAction();
+                Assert.True(t.AxisAbutmentTopDefined);
+                // The socket's chamber above its narrowest place (1 mm) is filled in; the opening stays.
+                Assert.Equal(1.0, RadiusAt(t[ToothPartType.TCAbutmentSocket], 3), 6);
+                Assert.Equal(1.5, RadiusAt(t[ToothPartType.TCAbutmentSocket], 0), 6);
+                Assert.NotNull(t[ToothPartType.ImplantBase]);
+                // Once every top axis is defined the step is no longer pressing.
+                int priority = 0;
+                processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority);
+                Assert.Equal(0, priority);
+            }
+        }
+
+        [Fact]
+        public void P17_SuprastructureUpdateMakesTheCrownBottomsAgain()
+        {
+            var (exit, output) = Start.Run("UpdateSupraStructuresService", AbutmentCase);
+            Assert.Equal(0, exit);
+            // The occlusal spacing of 46 lifts its crown bottom's top.
+            Assert.Contains("CrownBottom: 8 vertices, 12 triangles, centre (0, 0, 5.003)", output);
         }
     }
 }

@@ -498,9 +498,10 @@ namespace DentalProcessors
         /// Blocks out the undercuts of an abutment top for the insertion axis. A vertex is in an
         /// undercut when the part lies above it (a ray from it along the axis meets a triangle); it is
         /// moved out from the axis through the part's centre to the farthest of the vertices above it
-        /// in its 10 degree sector (centred on multiples of 10 degrees), so the part widens downwards and a restoration slides on. For a
-        /// socket (the inside of a crown, opening against the axis) it is the other way round: seen
-        /// from the opening, covered vertices are moved in to the nearest of the vertices before them.
+        /// in its 10 degree sector (centred on multiples of 10 degrees), so the part widens downwards
+        /// and a restoration slides on. For a socket (the inside of a crown, opening against the axis)
+        /// it is the other way round: walked from the opening inwards, each vertex is moved in to the
+        /// nearest of the vertices before it, so the socket narrows inwards.
         /// With keepMargin the lowest vertices (within 0.1 mm) stay.
         /// </summary>
         public static unsafe RetVal BlockOutAbutmentTop(ToothPart part, Vec3 insertionAxis, bool partIsSocket, bool keepMargin, AsyncOperationWatchDog wd)
@@ -520,7 +521,9 @@ namespace DentalProcessors
             const int sectors = 36;
             var extreme = new double?[sectors];
             double marginHeight = world.Min(v => (v - centre).Dot(axis)) + 0.1;
-            bool[] covered = world.Select(v => RayHitsMesh(world, mesh, v, up)).ToArray();
+            // On an abutment a vertex lies in an undercut when the part is above it; in a socket every
+            // vertex beyond a narrower place (seen from the opening) does.
+            bool[] covered = world.Select(v => partIsSocket || RayHitsMesh(world, mesh, v, up)).ToArray();
             Matrix4 toLocal = part.MatrixToWorld.Inverse();
             // Walked from the top (for a socket: from the opening) on, a height at a time: only what lies strictly before counts.
             foreach (IGrouping<double, int> level in Enumerable.Range(0, world.Length).GroupBy(i => Math.Round((world[i] - centre).Dot(up), 9)).OrderByDescending(g => g.Key))

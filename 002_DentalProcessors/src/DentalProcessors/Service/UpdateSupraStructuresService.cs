@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using DentalData;
-using DentalProcessors.Service.Interface;
 
 namespace DentalProcessors.Service
 {
