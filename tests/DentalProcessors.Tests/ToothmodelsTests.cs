@@ -197,5 +197,40 @@ namespace DentalProcessors.Tests
                 Assert.Equal(new[] { jawTooth }, back.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
             }
         }
+        [Fact]
+        public void P4_JawCurveFindsTheMidlineAndTheMesialDirectionAlongTheArch()
+        {
+            Scene scene = ProcessorHost.CaseFile.Load(Case("toothbow"));
+            Tooth Tooth(int n) => scene.Jaw.Teeth.Single(t => t.ToothNumber == n);
+            using (var estimator = new MesialAxisEstimator())
+            {
+                Assert.Equal(double.NaN, estimator.GetParameterAlongJawCurve(Vec3.Zero));
+                estimator.init(scene.Jaw);
+                Assert.True(estimator.IsInitialized);
+                Assert.False(estimator.EstimateMightBeWrong);
+                Assert.Equal(13, estimator.KnownPositionsUsed);
+                Assert.True(estimator.getDentalArchMidlineCenterAndDirectionToFrontTeeth(out Vec3 centre, out Vec3 front));
+                // The arch's front lies towards -y (the case's y points to the back), its midline between 11 and 21.
+                Assert.Equal(0, centre.x, 6);
+                Assert.True(front.y < -0.99);
+                // Mesial points along the arch to the front: across it at the incisors, forwards at the molars.
+                Assert.True(estimator.getMesialEstimateForTooth(Tooth(12)).x > 0.5);
+                Assert.True(estimator.getMesialEstimateForTooth(Tooth(22)).x < -0.5);
+                Vec3 molar = estimator.getMesialEstimateForTooth(Tooth(16));
+                Assert.True(molar.Dot(front) > 0.9 && molar.x > 0);
+                var points = new System.Collections.Generic.List<Vec3> { Tooth(26)[ToothPartType.AnatomicPart].GetCenter(), Tooth(11)[ToothPartType.AnatomicPart].GetCenter(), Tooth(16)[ToothPartType.AnatomicPart].GetCenter() };
+                // Sorted along the arch from one side over the front to the other.
+                estimator.SortAlongJawCurve(points);
+                Assert.Equal(new[] { 41.0, -4.25, -41.0 }, points.Select(p => System.Math.Round(p.x, 2)));
+            }
+            // One known position only: the estimate might be wrong and is not given unless asked to ignore that.
+            using (var lone = new MesialAxisEstimator())
+            {
+                lone.init(scene.Jaw, new System.Collections.Generic.List<Tooth> { Tooth(16) });
+                Assert.True(lone.EstimateMightBeWrong);
+                Assert.True(lone.getMesialEstimateForTooth(Tooth(16), false).isNaN);
+                Assert.False(lone.getMesialEstimateForTooth(Tooth(16), true).isNaN);
+            }
+        }
     }
 }

@@ -5,9 +5,7 @@ using DentalHelperLib;
 using DentalData;
 using DentalBaseDotNet;
 using DentalBase;
-using DentalBase.Helper;
 using DentalConfig;
-using DentalBaseDotNet.Geom;
 
 namespace DentalProcessors
 {
