@@ -2,8 +2,8 @@
 // Holds a native mesh (DentalBase.IMesh) and the display state that the code reads back; draws nothing.
 using System;
 using System.Threading;
-using System.Linq;
 using DentalBase;
+using System.Linq;
 
 namespace DentalBaseDotNet
 {
@@ -345,6 +345,41 @@ namespace DentalBaseDotNet
 
         public event OnMouseInOutEvent OnMouseInOut;
 
+        /// <summary>The mesh came in a protected format: it may only be written out forged, encrypted, or not at all.</summary>
+        public bool OutputAsForgedMeshOnly { get; set; }
+
+        public bool IsConfidential { get; set; }
+
+        public bool SaveMeshToFileAllowCryptoOnly { get; set; }
+    
+        /// <summary>Whether the render effect is applied again at the next draw (nothing is drawn here).</summary>
+        public bool ReapplyRenderEffectAtNextDraw { get; private set; }
+
+        public void ReapplyRenderEffectOnNextDraw()
+        {
+            ReapplyRenderEffectAtNextDraw = true;
+        }
+
+        /// <summary>Empties the texture slot.</summary>
+        public void RemoveTexture(int slot)
+        {
+            m_Textures.Remove(slot);
+        }
+
+        private readonly System.Collections.Generic.Dictionary<string, float> m_RenderEffectParameters = new System.Collections.Generic.Dictionary<string, float>();
+
+        /// <summary>A parameter of the object's render effect, kept for reading back.</summary>
+        public void SetRenderEffectParameter(string name, float value)
+        {
+            m_RenderEffectParameters[name] = value;
+        }
+
+        public float? GetRenderEffectParameter(string name)
+        {
+            float value;
+            return m_RenderEffectParameters.TryGetValue(name, out value) ? value : (float?)null;
+        }
+
         /// <summary>
         /// Reads the mesh of a text mesh file: OBJ (v and f lines) or OFF (counts, corners, faces);
         /// faces are split into triangles. Other formats are not read here: the mesh stays as it
@@ -438,20 +473,6 @@ namespace DentalBaseDotNet
             }
             return best;
         }
-    
-        /// <summary>Whether the render effect is applied again at the next draw (nothing is drawn here).</summary>
-        public bool ReapplyRenderEffectAtNextDraw { get; private set; }
-
-        public void ReapplyRenderEffectOnNextDraw()
-        {
-            ReapplyRenderEffectAtNextDraw = true;
-        }
-
-        /// <summary>Empties the texture slot.</summary>
-        public void RemoveTexture(int slot)
-        {
-            m_Textures.Remove(slot);
-        }
 
         /// <summary>The object's short name as shown in lists.</summary>
         public string NameShort { get; set; }
@@ -482,6 +503,56 @@ namespace DentalBaseDotNet
         /// <summary>Applies the render effect again now: nothing is drawn here.</summary>
         public void ReapplyRenderEffect()
         {
+        }
+
+        private AdditionalVertexDataFlags m_BackupAdditionalVertexDataFlags;
+
+        /// <summary>The kinds of per-vertex data the object's last backup holds.</summary>
+        public AdditionalVertexDataFlags Backup_GetAdditionalVertexDataFlags() => m_BackupAdditionalVertexDataFlags;
+
+        /// <summary>Backs up the objects' per-vertex data of the given kinds under the id (the kinds are what is kept here).</summary>
+        public static void Backup_StoreData_And_Synchronize(System.Collections.Generic.List<ViewerObject> objects, ulong id, AdditionalVertexDataFlags flags)
+        {
+            foreach (ViewerObject o in objects)
+                o.m_BackupAdditionalVertexDataFlags = flags;
+        }
+
+        // The mesh's deformation weights, one a vertex; null while all are 1.
+        private double[] m_DeformationWeights;
+
+        /// <summary>A copy of the deformation weights, one a vertex (1 where none was set).</summary>
+        public double[] GetDeformationWeights()
+        {
+            double[] weights = new double[VertexCount];
+            for (int i = 0; i < weights.Length; i++)
+                weights[i] = m_DeformationWeights != null && i < m_DeformationWeights.Length ? m_DeformationWeights[i] : 1.0;
+            return weights;
+        }
+
+        public void SetDeformationWeights(double[] weights)
+        {
+            m_DeformationWeights = (double[])weights.Clone();
+        }
+
+        /// <summary>Whether every vertex has the given deformation weight.</summary>
+        public bool IsCommonDeformationWeight(double weight)
+        {
+            return System.Array.TrueForAll(GetDeformationWeights(), w => w == weight);
+        }
+
+        /// <summary>Stores numbers (e.g. one a vertex) with the object's mesh data; null removes them.</summary>
+        public void SetMeshData_DoubleArray(string name, double[] values)
+        {
+            if (values == null)
+                m_MeshData.Remove(name);
+            else
+                m_MeshData[name] = values.Clone();
+        }
+
+        public double[] GetMeshData_DoubleArray(string name)
+        {
+            object value;
+            return m_MeshData.TryGetValue(name, out value) ? (value as double[])?.Clone() as double[] : null;
         }
     }
 }

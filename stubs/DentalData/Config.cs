@@ -24,6 +24,16 @@ namespace DentalData
 
             public static bool DentalProjectLoadToothModelsSuppressCorrectSitu { get; set; }
 
+            public static bool TotalProsthesisAllowPreopAdaptation { get; set; }
+
+            public static bool TotalProsthesisAllowPreopAdaptationExpertOnly { get; set; }
+
+            public static bool AdjustingSituIgnoreCopiedRestorativeTeeth { get; set; }
+
+            public static bool AdjustingSituAllowOnLibraryModel { get; set; }
+
+            public static bool WizardTriggersFreeformAfterSituProcessor { get; set; }
+
             /// <summary>The articulator workflow may skip the bite registration otherwise enforced.</summary>
             public static bool JawRegistrationProcessorArtiregisterWorkflowSkipOtherwiseEnforceBiteregistrationAllowed { get; set; }
 
@@ -199,12 +209,6 @@ namespace DentalData
             /// <summary>The bone density reference step is not offered first.</summary>
             public static bool SkipBoneDensityReferenceDefinitionProcessor { get; set; }
 
-            /// <summary>The folder of the libraries (tooth models, pontics); none set here.</summary>
-            public static string LibDir { get; set; }
-
-            /// <summary>The name of the tooth library chosen by default; none set here.</summary>
-            public static string DefaultToothLibrary { get; set; }
-
             /// <summary>The program runs for study models.</summary>
             public static bool StudyModelMode { get; set; }
 
@@ -242,6 +246,15 @@ namespace DentalData
 
             public static bool SelectNextStepAllowShowSmileCreatorDisableWizardStep { get; set; }
 
+            /// <summary>The suffix that an edited library model's reduced copy gets when its name would overwrite a file it was not loaded from; empty: not set, the copy is not saved.</summary>
+            public static string SaveToothLibraryModelPreReducedAvoidUnknownOverwriteFileName { get; set; } = "";
+
+            /// <summary>The folder of the libraries (tooth models, pontics); none set here.</summary>
+            public static string LibDir { get; set; }
+
+            /// <summary>The name of the tooth library chosen by default; none set here.</summary>
+            public static string DefaultToothLibrary { get; set; }
+
             public static bool ConvertGenericVisualizationMeshToAntagonistAlwaysConvertExistingBack { get; set; }
 
             public static bool ConvertGenericVisualizationMeshToAntagonistOnlyWhenStartInfoLocationIsKnown { get; set; }
@@ -271,6 +284,12 @@ namespace DentalData
             public static DentalBaseDotNet.RenderMaterial GetRenderMaterial(ToothPartType type)
             {
                 return new DentalBaseDotNet.RenderMaterial(type.ToString());
+            }
+
+            /// <summary>The named colour, or the default when the table has none (always, here).</summary>
+            public static System.Drawing.Color GetColor(string name, System.Drawing.Color defaultColor)
+            {
+                return defaultColor;
             }
         }
     }

@@ -207,6 +207,9 @@ namespace DentalData
         /// <summary>The user asked to offer the smile design in the wizard whatever else holds; unset: not asked.</summary>
         public bool? SmileDesignForceShowInWizard { get; set; }
 
+        /// <summary>Whether the case has implant planning data.</summary>
+        public bool HasImplantPlanningData => ImplantPlanningData != null;
+
         /// <summary>Whether a tooth of the upper jaw carries a reconstruction.</summary>
         public bool HasReconstructionsInUpperJaw => UpperTeeth.Any(t => !ReconstructionTypeCollection.TeethWithoutReconstruction.Contains(t.ReconstructionType));
 

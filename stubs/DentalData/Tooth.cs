@@ -266,16 +266,7 @@ namespace DentalData
         /// <summary>The reconstruction type the tooth had before a switch, kept from the first switch on; null when never switched.</summary>
         public ReconstructionType? RemovedReconstructionType { get; set; }
 
-        /// <summary>The tooth's mesial axis (towards the arch's middle); NaN until it is known.</summary>
-        public DentalBaseDotNet.Vec3 AxisMesial { get; set; } = DentalBaseDotNet.Vec3.NaN;
-
-        /// <summary>The quadrant of the FDI number (1-4; 0 for the jaw's tooth).</summary>
-        public int Quadrant => ToothNumber / 10;
-
-        /// <summary>The position in the quadrant of the FDI number (1 central incisor to 8 third molar).</summary>
-        public int PositionInQuadrant => ToothNumber % 10;
-
-        /// <summary>Set for a tooth of a multi-die case (several dies of one tooth).</summary>
+        /// <summary>The tooth is one die of a multi-die model.</summary>
         public bool IsMultidie { get; set; }
 
         /// <summary>
@@ -314,5 +305,17 @@ namespace DentalData
         {
             return this[type] != null;
         }
+    
+        /// <summary>The tooth's place along its arch, 0-15 from the patient's right; -1 for no FDI tooth number.</summary>
+        public int ToothIntervalIndex => ValidToothNumber(ToothNumber) ? ArchPosition(ToothNumber) % 100 - 1 : -1;
+
+        /// <summary>The tooth's mesial axis (towards the arch's middle); NaN until it is known.</summary>
+        public DentalBaseDotNet.Vec3 AxisMesial { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>The quadrant of the FDI number (1-4; 0 for the jaw's tooth).</summary>
+        public int Quadrant => ToothNumber / 10;
+
+        /// <summary>The position in the quadrant of the FDI number (1 central incisor to 8 third molar).</summary>
+        public int PositionInQuadrant => ToothNumber % 10;
     }
 }

@@ -29,9 +29,6 @@ namespace DentalData
         /// <summary>The teeth that hold the part, as a new list each time (taking the part off its teeth leaves the list a caller holds as it was).</summary>
         public List<Tooth> Teeth => new List<Tooth>(HeldByTeeth);
 
-        /// <summary>The teeth that hold the part; Tooth.AddPart and RemovePart keep it.</summary>
-        internal List<Tooth> HeldByTeeth { get; } = new List<Tooth>();
-
         /// <summary>The first tooth that holds this part, or null.</summary>
         public Tooth Tooth => Teeth.Count > 0 ? Teeth[0] : null;
 
@@ -432,6 +429,34 @@ namespace DentalData
         {
             MatrixToWorld = m.Inverse() * MatrixToWorld;
         }
+
+        /// <summary>The named list of numbers of the mesh data, or null when it was never set.</summary>
+        public List<int> GetMeshData_IntArray(string name)
+        {
+            object value;
+            return m_MeshData.TryGetValue(name, out value) ? value as List<int> : null;
+        }
+
+        /// <summary>Stores the part's mesh as its backup (as Backup_StoreData_And_Synchronize does for several).</summary>
+        public void Backup_StoreData(bool synchronize)
+        {
+            Backup_StoreData_And_Synchronize(new List<ToothPart> { this });
+        }
+
+        /// <summary>Redraws the part at its corners' new positions: nothing is drawn here.</summary>
+        public void RefreshPositions()
+        {
+        }
+
+        /// <summary>Bakes the placement into the mesh (as ApplyTransformationToMesh does) and turns the part's mesial axis with it.</summary>
+        public void ApplyTransformationToMeshAndToothPartAxes()
+        {
+            AxisMesial = MatrixToWorld.MultDirMatrix(AxisMesial);
+            ApplyTransformationToMesh();
+        }
+
+        /// <summary>The teeth that hold the part; Tooth.AddPart and RemovePart keep it.</summary>
+        internal List<Tooth> HeldByTeeth { get; } = new List<Tooth>();
 
         /// <summary>The vertex of the part nearest to the point (world coordinates), or null without a mesh.</summary>
         public DentalBaseDotNet.ObjectPartInfo findNearestPoint(DentalBaseDotNet.Vec3 pos)
