@@ -21,5 +21,10 @@ namespace DentalBaseDotNet
         {
             CancellationPending = true;
         }
+
+        /// <summary>Ends the watchdog; it keeps nothing to free here.</summary>
+        public void Dispose()
+        {
+        }
     }
 }

@@ -77,5 +77,11 @@ namespace DentalBaseDotNet
             obj.Viewer = this;
             obj.IsAddedToViewer = true;
         }
+
+        /// <summary>Runs the method with the one argument on the viewer's thread: here at once.</summary>
+        public object BeginInvoke(Delegate method, object arg)
+        {
+            return BeginInvoke(method, new[] { arg });
+        }
 }
 }

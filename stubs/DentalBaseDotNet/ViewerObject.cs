@@ -334,7 +334,7 @@ namespace DentalBaseDotNet
             Viewer = viewer;
         }
 
-        public int RenderDepthOffset { get; set; }
+        public double RenderDepthOffset { get; set; }
 
         /// <summary>Whether the mouse is over the object; set as the mouse moves (never here).</summary>
         public bool MouseIsOnObject { get; set; }

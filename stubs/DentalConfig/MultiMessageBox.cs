@@ -12,5 +12,12 @@ namespace DentalConfig
             Console.WriteLine(caption + ": " + text + " [" + string.Join(" | ", buttons) + "]");
             return 0;
         }
+
+        /// <summary>The question without an owner window: prints it with its buttons and returns the first button (0).</summary>
+        public static int Show(string text, string[] buttons)
+        {
+            Console.WriteLine(text + " [" + string.Join(" | ", buttons) + "]");
+            return 0;
+        }
     }
 }

@@ -264,6 +264,39 @@ namespace DentalData
             public static bool ConvertGenericVisualizationMeshFromAntagonistOnlyWhenStartInfoLocationIsKnown { get; set; }
 
             public static bool ConvertGenericVisualizationMeshFromAntagonistAlwaysAllowed { get; set; }
+
+            public static bool ImplantTypeSubstructureScanVirtualGingivaBottomInWizard { get; set; }
+
+            public static bool MockupToothPostponeBottomInModelCreatorModeUntilDigitalWaxupModelIsThere { get; set; }
+
+            public static bool MockupToothPostponeBottomInModelCreatorModeUntilModelIsThere { get; set; }
+
+            public static bool ModelCreatorMode { get; set; }
+
+            public static bool OffsetCopingImplantTypeSubstructureScanSkipVirtualWaxupBottom { get; set; }
+
+            public static bool OffsetSubstructureAllowSkipGingivaDrawing { get; set; }
+
+            public static bool PartialFrameworkImportedVirtualWaxupBottomAllowWithMergedParts { get; set; }
+
+            public static bool PartialFrameworkImportedVirtualWaxupBottomIncludeAsScan { get; set; }
+
+            public static bool PartialFrameworkReconstructionTypeVirtualWaxupBottomAllowWithMergedParts { get; set; }
+
+            public static bool VirtualWaxupPonticOnlyWithoutAnyBottomRequireVirtualWaxupBottom { get; set; }
+
+            public static bool VirtualWaxupPonticOnlyWithoutAnyBottomRequireVirtualWaxupBottomConsiderPartialFramework { get; set; }
+
+            public static bool VirtualWaxupPonticWithoutWaxupScanRequireVirtualWaxupBottom { get; set; }
+
+            public static bool VirtualWaxupPonticsOnCrownAndAbutmentBottomsRequireVirtualWaxupBottom { get; set; }
+
+            /// <summary>The jaw may be moved while the virtual wax-up bottom step runs.</summary>
+            public static bool VirtualWaxupProcessorJawMovementAllowed { get; set; } = true;
+
+            public static bool WaxupBottomAllowOnBarDesign { get; set; }
+
+            public static bool WaxupBottomAllowOnBarDesignVirtualWaxupPreferBarAxis { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

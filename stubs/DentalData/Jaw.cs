@@ -218,5 +218,12 @@ namespace DentalData
 
         /// <summary>The dispatcher of the thread that made the jaw (its user interface thread).</summary>
         public System.Windows.Threading.Dispatcher Dispatcher { get; } = System.Windows.Threading.Dispatcher.CurrentDispatcher;
+
+        /// <summary>Takes each of the parts off its teeth.</summary>
+        public void RemoveParts(List<ToothPart> parts)
+        {
+            foreach (ToothPart part in parts)
+                part.RemovePart();
+        }
     }
 }

@@ -76,5 +76,8 @@ namespace DentalData
 
         /// <summary>The full-contour reconstructions, with the inlays, veneers, overlay crowns and press-fit ones that switch to reduced.</summary>
         public static ReconstructionTypeCollection Anatomic => Named("Anatomic").Join(new ReconstructionTypeCollection(ReconstructionType.Inlay, ReconstructionType.Veneer, ReconstructionType.OverlayCrown, ReconstructionType.Pressfit));
+
+        /// <summary>The reconstruction types that are a reconstruction: all but those of teeth without one.</summary>
+        public static ReconstructionTypeCollection TeethWithReconstructions => All.Minus(TeethWithoutReconstruction);
     }
 }

@@ -32,5 +32,19 @@ namespace DentalData
         {
             return ToothNumbersCommaseparated(teeth, false, sorted);
         }
+
+        /// <summary>Whether the lists hold the same teeth (ignoringOrder: in any order).</summary>
+        public static bool AreEqual(List<Tooth> a, List<Tooth> b, bool ignoringOrder)
+        {
+            if (a == null || b == null)
+                return a == b;
+            return ignoringOrder ? a.Count == b.Count && a.All(b.Contains) && b.All(a.Contains) : a.SequenceEqual(b);
+        }
+
+        /// <summary>The teeth that carry a reconstruction (not missing, natural, antagonist ...).</summary>
+        public static List<Tooth> GetTeethWithRealReconstructionTypes(List<Tooth> teeth)
+        {
+            return teeth.Where(t => !ReconstructionTypeCollection.TeethWithoutReconstruction.Contains(t.ReconstructionType)).ToList();
+        }
     }
 }

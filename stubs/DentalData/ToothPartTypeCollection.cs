@@ -267,5 +267,11 @@ namespace DentalData
         }
 
         public static ToothPartTypeCollection ProstheticGothicArchTracerParts => Named("GothicArchTracer");
+
+        /// <summary>The bar parts together with the merged parts.</summary>
+        public static ToothPartTypeCollection BarPartsWithMerged => BarParts.Join(MergedParts);
+
+        /// <summary>The part types that connect bridge members.</summary>
+        public static ToothPartTypeCollection ConnectingParts => Named("Connector");
 }
 }

@@ -102,5 +102,31 @@ namespace DentalData
             teeth.Clear();
             teeth.AddRange(sorted);
         }
+
+        /// <summary>The runs of neighbouring teeth (as the two-argument form) in which no tooth has one of the reconstruction types: such teeth end a run and are left out.</summary>
+        public static List<List<Tooth>> FindPossibleBridgesIgnoringAnyConnectorFlagsOrReconstructionTypes(List<Tooth> teeth, bool singleTeethToo, ReconstructionTypeCollection interruptingReconstructionTypes)
+        {
+            var runs = new List<List<Tooth>>();
+            foreach (List<Tooth> run in FindPossibleBridgesIgnoringAnyConnectorFlagsOrReconstructionTypes(teeth, true))
+            {
+                List<Tooth> current = null;
+                foreach (Tooth t in run)
+                {
+                    if (interruptingReconstructionTypes != null && interruptingReconstructionTypes.Contains(t.ReconstructionType))
+                        current = null;
+                    else if (current == null)
+                        runs.Add(current = new List<Tooth> { t });
+                    else
+                        current.Add(t);
+                }
+            }
+            return singleTeethToo ? runs : runs.Where(r => r.Count > 1).ToList();
+        }
+
+        /// <summary>The bridges among the teeth (as the five-argument form) with no part type interrupting them.</summary>
+        public static List<ToothList> FindBridges(List<Tooth> teeth, bool singleTeethToo, bool includeToothZero, ToothPartTypeCollection connectingTypes)
+        {
+            return FindBridges(teeth, singleTeethToo, includeToothZero, connectingTypes, null);
+        }
     }
 }

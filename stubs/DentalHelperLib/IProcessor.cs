@@ -498,5 +498,13 @@ namespace DentalHelperLib
             foreach (Tooth t in ApplicableTeeth)
                 PrepareActionForTooth(t);
         }
+
+        /// <summary>When set, the applicable teeth are not kept between questions; nothing keeps them here.</summary>
+        public bool DisableApplicableTeethCaching;
+
+        /// <summary>Forgets the applicable teeth kept from an earlier question; nothing keeps them here.</summary>
+        public void ApplicableTeethFlushCache()
+        {
+        }
     }
 }
