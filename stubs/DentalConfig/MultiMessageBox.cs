@@ -19,5 +19,10 @@ namespace DentalConfig
             Console.WriteLine(text + " [" + string.Join(" | ", buttons) + "]");
             return 0;
         }
+
+        public static int Show(string caption, string text, Window owner, MessageBoxImage icon, string[] buttons)
+        {
+            return Show(caption, text, owner, buttons);
+        }
     }
 }

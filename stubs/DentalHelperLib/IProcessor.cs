@@ -506,5 +506,8 @@ namespace DentalHelperLib
         public void ApplicableTeethFlushCache()
         {
         }
+
+        /// <summary>Undo backups are kept for the applicable teeth only (the stand-in's backups always are).</summary>
+        public bool UndoActionStoreBackupForApplicableTeethOnly;
     }
 }

@@ -53,18 +53,20 @@ namespace DentalHelperLib
             return true;
         }
 
-        /// <summary>Drops the backups kept for undo and redo once the step is done with them.</summary>
-        public void RemoveBackupsAfterUndoRedoControlInformationUsage()
-        {
-            Dispose();
-        }
-
         /// <summary>Forgets the undo steps of the object (a part or an edit shape).</summary>
         public unsafe void RemovePart(ViewerObject obj)
         {
             foreach (Tuple<ToothPart, IntPtr> step in m_Parts.FindAll(p => p.Item1 == obj))
                 IMesh.Release((IMesh*)step.Item2);
             m_Parts.RemoveAll(p => p.Item1 == obj);
+        }
+
+        /// <summary>Forgets every undo step (the control is done with them) and frees their stored meshes.</summary>
+        public unsafe void RemoveBackupsAfterUndoRedoControlInformationUsage()
+        {
+            foreach (Tuple<ToothPart, IntPtr> step in m_Parts)
+                IMesh.Release((IMesh*)step.Item2);
+            m_Parts.Clear();
         }
     }
 }
