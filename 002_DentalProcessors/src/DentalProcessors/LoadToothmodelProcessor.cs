@@ -1888,6 +1888,35 @@ namespace DentalProcessors
                 EnqueueToothPartMeshModifiedEvent(localToothPart,
                     new OnToothPartChangedEventArgs(GetType()));
         }
+		public virtual void PlaceBowModel(ToothPart p, Tooth t)
+		{
+			ToothBow toothBow;
+			// Quadrants 1 and 2 use the upper bow. Each bow file is loaded once and cached for the
+			// life of the processor.
+			if (t.Quadrant <= 2)
+			{
+				if (m_UpperToothBow == null)
+				{
+					string text = "upperjaw.xml";
+					m_UpperToothBow = ToothBow.LoadFromFile(GetBowDirectory(t) + text);
+				}
+				Console.WriteLine("Load bow: " + GetBowDirectory(t) + "\\upperjaw.xml");
+				toothBow = m_UpperToothBow;
+			}
+			else
+			{
+				if (m_LowerToothBow == null)
+				{
+					string text2 = "lowerjaw.xml";
+					m_LowerToothBow = ToothBow.LoadFromFile(GetBowDirectory(t) + text2);
+				}
+				Console.WriteLine("Load bow: " + GetBowDirectory(t) + "\\lowerjaw.xml");
+				toothBow = m_LowerToothBow;
+			}
+			PlaceBowModel(p, t, toothBow, m_selectedToothPart != null);
+			GC.KeepAlive(this);
+		}
+
         /// <summary>
         /// Null arguments throw before any placement is attempted.
         /// </summary>
