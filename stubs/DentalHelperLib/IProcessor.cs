@@ -499,6 +499,14 @@ namespace DentalHelperLib
                 PrepareActionForTooth(t);
         }
 
+        /// <summary>When set, the applicable teeth are not kept between questions; nothing keeps them here.</summary>
+        public bool DisableApplicableTeethCaching;
+
+        /// <summary>Forgets the applicable teeth kept from an earlier question; nothing keeps them here.</summary>
+        public void ApplicableTeethFlushCache()
+        {
+        }
+
         /// <summary>Undo backups are kept for the applicable teeth only (the stand-in's backups always are).</summary>
         public bool UndoActionStoreBackupForApplicableTeethOnly;
     }
