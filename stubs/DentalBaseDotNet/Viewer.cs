@@ -83,5 +83,13 @@ namespace DentalBaseDotNet
         {
             return BeginInvoke(method, new[] { arg });
         }
+
+        /// <summary>Adds a label at the tip of the arrow (nothing is drawn here).</summary>
+        public ArrowTextObject AddArrowTextMarker(ArrowObject arrow, string text)
+        {
+            var label = new ArrowTextObject(arrow, text);
+            AddObject(label);
+            return label;
+        }
 }
 }

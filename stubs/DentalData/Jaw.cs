@@ -237,5 +237,8 @@ namespace DentalData
 
         /// <summary>The case has a planning id and a patient for the planning back end.</summary>
         public bool PlanningIdAndPatientForBackendIsAvailable { get; set; }
+
+        /// <summary>The model builder's settings of the jaw; null until a model was set up.</summary>
+        public ModelBuilderSettings ModelBuilderSettings { get; set; }
     }
 }

@@ -279,5 +279,11 @@ namespace DentalData
 
         /// <summary>The library tooth models that the smile design report lists.</summary>
         public static ToothPartTypeCollection LibraryModelsForSmileCreatorReport => Named("Library");
+
+        public ToothPartTypeCollection Join(IEnumerable<ToothPartType> types)
+        {
+            AddRange(types);
+            return this;
+        }
 }
 }

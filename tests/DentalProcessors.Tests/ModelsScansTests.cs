@@ -267,5 +267,115 @@ namespace DentalProcessors.Tests
             Assert.Equal(RetVal.Ok, undo.RestoreTempValuesBackupAsMetaData(dies));
             Assert.Equal(0.25, dies.GetDeformationWeights()[3]);
         }
+
+        [Fact]
+        public void P28_StartStopsTheModelToothSegmentationAtTheLicence()
+        {
+            var (exit, output) = Start.Run("ModelToothSegmentationProcessor", Case("segmentation"));
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 18 is not activated", output);
+        }
+
+        [Fact]
+        public void P28_ModelToothSegmentationCutsTheDieToothOutOfTheScanOnce()
+        {
+            Scene scene = Load("segmentation");
+            scene.Jaw.ModelBuilderSettings = new ModelBuilderSettings { TeethWithDies = new List<int> { 14 } };
+            Tooth die = scene.Jaw[14], other = scene.Jaw[15];
+            var processor = new ModelToothSegmentationProcessor();
+            int priority = 0;
+            Assert.False(processor.IsApplicableTooth(other, scene.Jaw.Teeth, ref priority));
+            Assert.Null(processor.IsApplicableTooth(die, scene.Jaw.Teeth, ref priority));
+            Assert.Equal(IProcessor.HighPriority, priority);
+
+            // The segmentation runs on its own thread; finalizing waits for it.
+            processor.ApplicableTeeth = new List<Tooth> { die };
+            processor.PrepareAction();
+            processor.CreateMeshFromSegmentation();
+            processor.FinalizeAction();
+            ToothPart model = die[ToothPartType.ModelWithModelDies];
+            Assert.Equal(12, model.TriangleCount);
+            Assert.Null(processor.CreateSegmentError);
+            Assert.Null(processor.IsApplicableTooth(die, scene.Jaw.Teeth, ref priority));
+            Assert.Equal(0, priority);
+
+            // Next time the tooth not yet segmented is chosen.
+            processor.ApplicableTeeth = new List<Tooth> { die, other };
+            processor.PrepareAction();
+            Assert.Same(other, processor.CurrentTooth);
+
+            // A plated model has no dies.
+            scene.Jaw.ModelBuilderSettings.IsPlatedType = true;
+            Assert.False(processor.IsApplicableTooth(die, scene.Jaw.Teeth, ref priority));
+        }
+
+        [Fact]
+        public void P27_UndercutsAreWhatTheModelHidesFromTheInsertionAxis()
+        {
+            Scene scene = Load("segmentation");
+            ToothPart model = Part(scene, ToothPartType.UpperScan);
+            var result = UndercutVisualization.VisualizeUndercutsForTeeth(scene.Jaw.Teeth, ToothPartTypeCollection.ScanDataOfJaw, new Vec3(0, 0, 1), double.NaN);
+            // The box's bottom lies 8 mm below its top; only the bottom's two triangles are wholly hidden.
+            Assert.Equal(8, result.MaxUnderCutStrength, 6);
+            Assert.Equal(200, result.AreaWithUnderCut, 6);
+            Assert.Equal(new[] { model }, result.PartsWithUndercut);
+            // No tooth sets a maximum: the colour bar runs up to the default cap, and deeper undercuts show at its end.
+            Assert.Equal(0.5, result.FalseColorBarMaxValue);
+            Assert.Equal(1.0, model.GetVertexAt(0).TextureCoord.x);
+            Assert.Equal(0.0, model.GetVertexAt(4).TextureCoord.x);
+            UndercutVisualization.UpdateUndercutDistance(scene.Jaw.Teeth, ToothPartTypeCollection.ScanDataOfJaw, 16);
+            Assert.Equal(0.5, model.GetVertexAt(0).TextureCoord.x);
+
+            UndercutVisualization.DisableUndercutVisualizationForTeeth(scene.Jaw.Teeth, ToothPartTypeCollection.ScanDataOfJaw);
+            Assert.Null(model.GetTexture(UndercutVisualization.TextureChannelForUndercutVisualization));
+        }
+
+        [Fact]
+        public void P27_MergedUndercutResultsKeepEveryPartWithUndercut()
+        {
+            Scene scene = Load("registration");
+            ToothPart upper = Part(scene, ToothPartType.UpperScan), lower = Part(scene, ToothPartType.LowerScan);
+            var twoParts = new UndercutVisualization.UndercutResult(1.0, 2.0) { MaxUnderCutPart = upper };
+            twoParts.PartsWithUndercut.AddRange(new[] { upper, lower });
+            var merged = new UndercutVisualization.UndercutResult();
+            merged.BuildMax(twoParts);
+            Assert.Equal(new[] { upper, lower }, merged.PartsWithUndercut);
+            Assert.Same(upper, merged.MaxUnderCutPart);
+        }
+
+        [Fact]
+        public void P29_CompareMeshToolDrawsTheScaleChangeFromTheCornerNearestTheOrigin()
+        {
+            Scene scene = Load("segmentation");
+            ToothPart model = Part(scene, ToothPartType.UpperScan);
+            model.MatrixToWorld = Matrix4.Translation(new Vec3(20, 10, 0));
+            var tool = new CompareMeshToolProcessor(scene)
+            {
+                ViewerObjectToVisualize = model,
+                VisualizationObjects = new List<ViewerObject>(),
+                VisualizationObjectsScaling = new List<ViewerObject>(),
+                VisualizationObjectsTranslation = new List<ViewerObject>(),
+            };
+            // A change of at most 0.1 on every axis is not shown.
+            tool.VisualizeScaling(new Vec3(1, 1, 1), new Vec3(1.05, 0.95, 1));
+            Assert.Empty(tool.VisualizationObjects);
+
+            tool.VisualizeScaling(new Vec3(1, 1, 1), new Vec3(1.25, 1, 0.5));
+            ArrowObject[] arrows = tool.VisualizationObjectsScaling.OfType<ArrowObject>().ToArray();
+            Assert.Equal(3, arrows.Length);
+            // The box spans x 10..30, y 5..15, z 0..8: its corner nearest the origin is (10, 5, 0).
+            Assert.Equal(new Vec3(10, 5, 0), arrows[0].Axis.Start);
+            Assert.Equal(new Vec3(15, 5, 0), arrows[0].Axis.End);
+            Assert.Equal(new Vec3(10, 5, 4), arrows[2].Axis.End);
+            Assert.Equal(new[] { "X", "Y", "Z" }, tool.VisualizationObjectsScaling.OfType<ArrowTextObject>().Select(t => t.Text).ToArray());
+            Assert.Equal(6, scene.Viewer.Objects.Count);
+
+            // A move that is nowhere positive is not shown; otherwise the whole move is drawn from the centre.
+            tool.VisualizeTranslation(new Vec3(-1, 0, -2), 2);
+            Assert.Empty(tool.VisualizationObjectsTranslation);
+            tool.VisualizeTranslation(new Vec3(3, 0, -2), 0);
+            ArrowObject move = tool.VisualizationObjectsTranslation.OfType<ArrowObject>().Single();
+            Assert.Equal(new Vec3(23, 10, 2), move.Axis.End);
+        }
     }
 }
