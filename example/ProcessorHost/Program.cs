@@ -60,6 +60,8 @@ namespace ProcessorHost
                 CaseFile.Save(scene.Jaw, file ?? Path.Combine(outDir, scene.Jaw.ProjectName + ".saved.case"));
                 return true;
             };
+            // The host's services that processors look up.
+            DentalConfig.Ioc.DependencyLocator.Register<IEndoCrownService>(new EndoCrownService());
             if (type == typeof(CollisionDetectionService))
                 return RunCollisionDetection(scene, output);
             object instance = Activator.CreateInstance(type, true);

@@ -357,5 +357,30 @@ namespace DentalBaseDotNet
         {
             m_Textures.Remove(slot);
         }
+
+        /// <summary>Takes the mesh of the other object: the same mesh (shared) or a copy of it.</summary>
+        public void SetMeshFrom(ViewerObject source, bool shareMesh)
+        {
+            if (source == this)
+                return;
+            IMesh* mesh = source.GetMesh();
+            if (shareMesh)
+                IMesh.AddRef(mesh);
+            SetMesh(shareMesh ? mesh : IMesh.Copy(mesh));
+        }
+
+        /// <summary>Takes the other object's render effect, material, colours, opacity, visibility and draw style.</summary>
+        public void SetRenderEffectAndRenderMaterialAndAllVisualPropertiesFrom(ViewerObject source)
+        {
+            SetRenderEffect(source.RenderEffect);
+            RenderMaterial = source.RenderMaterial;
+            ColorDiffuse = source.ColorDiffuse;
+            ColorSpecular = source.ColorSpecular;
+            ColorAmbient = source.ColorAmbient;
+            ColorShininess = source.ColorShininess;
+            Opacity = source.Opacity;
+            Visible = source.Visible;
+            DrawStyle3D = source.DrawStyle3D;
+        }
     }
 }

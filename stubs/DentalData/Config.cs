@@ -235,6 +235,9 @@ namespace DentalData
 
             /// <summary>The bone density reference step is not offered first.</summary>
             public static bool SkipBoneDensityReferenceDefinitionProcessor { get; set; }
+
+            /// <summary>The margin's up and down buttons move it along the surface (geodesically) instead of along the axis.</summary>
+            public static bool PreparationMarginUpDownButtonGeodesically { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

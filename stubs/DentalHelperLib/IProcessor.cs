@@ -35,7 +35,7 @@ namespace DentalHelperLib
 
         public List<Tooth> ApplicableTeeth = new List<Tooth>();
 
-        public ToothProcessorException ProcessorException;
+        public ToothProcessorException ProcessorException = new ToothProcessorException();
 
         private List<ToothBackup> m_UndoActionBackup;
 
@@ -100,7 +100,7 @@ namespace DentalHelperLib
             var result = new List<Tooth>();
             foreach (Tooth t in tryTeeth)
             {
-                bool? applicable = IsApplicableTooth(t, result, ref priority);
+                bool? applicable = IsApplicableTooth(t, tryTeeth, ref priority);
                 if (applicable == true || applicable == null && IsApplicableToothWhenTheProcessorDoesNotKnow(t))
                     result.Add(t);
             }
@@ -158,7 +158,7 @@ namespace DentalHelperLib
 
         public void ProcessorExceptionReset()
         {
-            ProcessorException = null;
+            ProcessorException = new ToothProcessorException();
         }
 
         public void EnqueueToothPartMeshModifiedEvent(ToothPart part, OnToothPartChangedEventArgs args)

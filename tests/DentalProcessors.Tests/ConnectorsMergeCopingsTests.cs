@@ -228,5 +228,187 @@ namespace DentalProcessors.Tests
             Assert.True(AdaptProstheticBaseProcessor.IsCustomBridgeBottomModeOn(new List<Tooth> { t }));
             Assert.True(AdaptProstheticBaseProcessor.HasUnmergedBridgeSLM(new List<Tooth> { t }));
         }
+
+        private static string MarginCase => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", "margin", "margin.case");
+
+        private static Tooth LoadDie()
+        {
+            return ProcessorHost.CaseFile.Load(MarginCase).Jaw.Teeth.Single();
+        }
+
+        /// <summary>The closed margin the user draws round the die's shoulder (z 2, radius 4.5).</summary>
+        private static SplineCurveDrawingInterface ShoulderMargin()
+        {
+            var spline = new SplineCurveDrawingInterface();
+            for (int k = 0; k < 8; k++)
+                spline.Points.Add(new Vec3(4.5 * Math.Cos(k * Math.PI / 4), 4.5 * Math.Sin(k * Math.PI / 4), 2));
+            return spline;
+        }
+
+        [Fact]
+        public void P12_MarginStepMakesThePreparationInsideTheMarginOfTheScan()
+        {
+            var (exit, output) = Start.Run("CorrectPreparationMarginProcessor", MarginCase);
+            Assert.Equal(0, exit);
+            Assert.Contains("Applicable teeth (priority 0): 36", output);
+            // The detected margin is where the die scan ends: all of it is inside.
+            Assert.Contains("Preparation: 33 vertices, 56 triangles", output);
+
+            Tooth t = LoadDie();
+            using (var margin = new PreparationMarginProcessor())
+            {
+                margin.m_DrawInterfaceFreeClosed = ShoulderMargin();
+                RunBehindLicence(margin, t);
+                ToothPart preparation = t[ToothPartType.Preparation];
+                // The wall below the shoulder is cut off: the shoulder and top rings and the tip are left.
+                Assert.Equal(17, preparation.VertexCount);
+                Assert.Equal(24, preparation.TriangleCount);
+                Assert.All(Corners(preparation), p => Assert.True(p.z >= 2));
+                Assert.True(preparation.GetProcessorsUsed(typeof(PreparationMarginProcessor)));
+                // Shown again for the tooth, the margin is the preparation's border, at the shoulder.
+                margin.CurrentTooth = t;
+                Assert.Equal(8, margin.m_PreparationMargin.PointCount);
+                Assert.All(margin.m_PreparationMargin.PointsGlobal, p => Assert.Equal(2, p.z, 9));
+
+                margin.UndoAction();
+                Assert.Null(t[ToothPartType.Preparation]);
+            }
+        }
+
+        [Fact]
+        public void P12_NewPreparationMakesTheCrownBottomAgainUnlessTheStepSaysNot()
+        {
+            foreach (bool allow in new[] { true, false })
+            {
+                Tooth t = LoadDie();
+                var oldBottom = new ToothPart(ToothPartType.CrownBottom, t[ToothPartType.Prep].Scene);
+                oldBottom.SetMeshFrom(t[ToothPartType.Prep], false);
+                t.AddPart(oldBottom);
+                using (var margin = new PreparationMarginProcessor { FinalizeActionAllowUpdateCrownBottomsAndInlayBottoms = allow })
+                {
+                    margin.m_DrawInterfaceFreeClosed = ShoulderMargin();
+                    RunBehindLicence(margin, t);
+                    Assert.Equal(allow ? 17 : 33, t[ToothPartType.CrownBottom].VertexCount);
+                    Assert.Equal(allow, t[ToothPartType.CrownBottom].GetProcessorsUsed(typeof(CrownBottomProcessor)));
+                }
+            }
+        }
+
+        [Fact]
+        public void P12_MarginStepMakesNothingWithoutAMarginOrAnAxis()
+        {
+            Tooth t = LoadDie();
+            using (var margin = new PreparationMarginProcessor())
+            {
+                margin.ApplicableTeeth = new List<Tooth> { t };
+                margin.CurrentTooth = t;
+                // A margin of two points encloses nothing.
+                using (var line = new MeshCurveObjectDotNet(new[] { new Vec3(5, 0, 1), new Vec3(-5, 0, 1) }))
+                    Assert.Null(margin.GenerateToothPart(t, line, true));
+                // A margin above the whole scan leaves no triangle inside.
+                using (var high = new MeshCurveObjectDotNet(new[] { new Vec3(5, 0, 7), new Vec3(0, 5, 7), new Vec3(-5, 0, 7) }))
+                    Assert.Null(margin.GenerateToothPart(t, high, true));
+                // Without an axis there is no occlusal side.
+                t.AxisInsertion = t[ToothPartType.Prep].AxisOcclusal = Vec3.NaN;
+                using (MeshCurveObjectDotNet guessed = margin.GuessInitialMargin(t, new List<Vec3>()))
+                    Assert.Null(margin.GenerateToothPart(t, guessed, true));
+                Assert.Null(t[ToothPartType.Preparation]);
+            }
+        }
+
+        [Fact]
+        public void P12_CorrectMarginIsOfferedForOneScannedNaturalToothOnly()
+        {
+            Tooth t = LoadDie();
+            using (var correct = new CorrectPreparationMarginProcessor())
+            {
+                int priority = 0;
+                Assert.Equal(new[] { t }, correct.GetApplicableTeeth(new List<Tooth> { t }, ref priority));
+                Assert.Equal(0, priority);
+                // Several teeth tried at once: none.
+                Tooth other = LoadDie();
+                Assert.Empty(correct.GetApplicableTeeth(new List<Tooth> { t, other }, ref priority));
+                // A natural tooth with a model part is not corrected here.
+                t.AddPart(new ToothPart(ToothPartType.Model, t[ToothPartType.Prep].Scene));
+                Assert.Empty(correct.GetApplicableTeeth(new List<Tooth> { t }, ref priority));
+                // An empty scan counts as none.
+                other[ToothPartType.Prep].ClearMesh();
+                Assert.Empty(correct.GetApplicableTeeth(new List<Tooth> { other }, ref priority));
+            }
+        }
+
+        [Fact]
+        public void P13_PostPreparationStopsAtItsLicenceAndBehindItMarksThePostModelForTheBottoms()
+        {
+            bool permitted = DentalData.Config.ApplicationSettings.PermitEndoCrownDesign;
+            try
+            {
+                DentalData.Config.ApplicationSettings.PermitEndoCrownDesign = true;
+                Tooth t = LoadDie();
+                t.ReconstructionType = ReconstructionType.CROWN_MULTILAYERED;
+                t.ImplantType = ImplantType.SCREWABLE;
+                t[ToothPartType.Prep].PartType = ToothPartType.PreparationModelClean;
+                t[ToothPartType.PreparationModelClean].AxisOcclusal = new Vec3(0, 0, 1);
+                using (var post = new PostPreparationProcessor())
+                {
+                    Assert.Equal(32u, post.m_DongleModuleID);
+                    int priority = 0;
+                    Assert.Equal(new[] { t }, post.GetApplicableTeeth(new List<Tooth> { t }, ref priority));
+                    Assert.Equal(DentalHelperLib.IProcessor.HighPriority, priority);
+                    RunBehindLicence(post, t);
+                    ToothPart model = t[ToothPartType.PostPreparationModel];
+                    Assert.Equal(33, model.VertexCount);
+                    Assert.True(model.GetProcessorsUsed(typeof(CrownBottomProcessor)));
+                    Assert.True(model.GetProcessorsUsed(typeof(EndoCrownPreparationProcessor)));
+                    // Without endo crown design every part is forbidden: no tooth.
+                    DentalData.Config.ApplicationSettings.PermitEndoCrownDesign = false;
+                    Assert.Empty(post.GetApplicableTeeth(new List<Tooth> { t }, ref priority));
+                }
+            }
+            finally
+            {
+                DentalData.Config.ApplicationSettings.PermitEndoCrownDesign = permitted;
+            }
+        }
+
+        [Fact]
+        public void P13_EndoCrownPreparationWorksOnTheRegionAroundThePostCavityAndRemovesItAfterwards()
+        {
+            bool permitted = DentalData.Config.ApplicationSettings.PermitEndoCrownDesign;
+            try
+            {
+                DentalData.Config.ApplicationSettings.PermitEndoCrownDesign = true;
+                Tooth t = LoadDie();
+                t.ReconstructionType = ReconstructionType.CROWN_MULTILAYERED;
+                t.ImplantType = ImplantType.SCREWABLE;
+                ToothPart scan = t[ToothPartType.Prep];
+                scan.AxisOcclusal = new Vec3(0, 0, 1);
+                var crown = new ToothPart(ToothPartType.PrepProviCrown, scan.Scene);
+                crown.SetMeshFrom(scan, false);
+                t.AddPart(crown);
+                var segment = new ToothPart(ToothPartType.PrepProviSplindleSegment, scan.Scene);
+                segment.SetMeshFrom(scan, false);
+                t.AddPart(segment);
+                using (var endo = new EndoCrownPreparationProcessor(new EndoCrownService(), new DentalConfig.Services.UI.UIWindowsMessagingService()))
+                {
+                    int priority = 0;
+                    Assert.Equal(new[] { t }, endo.GetApplicableTeeth(new List<Tooth> { t }, ref priority));
+                    RunBehindLicence(endo, t);
+                    // The adapted segment is made inside the margin of the region; the region is gone.
+                    Assert.Equal(33, t[ToothPartType.PrepProviSplindleSegmentAdapted].VertexCount);
+                    Assert.Null(t[ToothPartType.SearchPart]);
+                    Assert.Null(endo.SearchPart);
+
+                    // Once the segment exists, extracting the crown preparation that fails is reported.
+                    crown.ClearMesh();
+                    endo.FinalizeActionForTooth(t);
+                    Assert.Contains("EndoCrownPreparationProcessor.GeneratingPreparationFailed", endo.ProcessorException.Reasons);
+                }
+            }
+            finally
+            {
+                DentalData.Config.ApplicationSettings.PermitEndoCrownDesign = permitted;
+            }
+        }
     }
 }

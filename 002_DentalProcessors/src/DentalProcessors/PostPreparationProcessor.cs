@@ -7,11 +7,8 @@ namespace DentalProcessors
 	using DentalConfig;
 	using DentalBaseDotNet;
 	using DentalHelperLib;
-    using DentalServices.BackEndConnector.BackEndEnums;
     using DentalNesting;
-    using DentalServices.BackEndConnector;
     using System.Windows;
-    using DentalServices.BackEndConnector.Utils;
 
     public class PostPreparationProcessor : EndoMarginProcessor
 	{
