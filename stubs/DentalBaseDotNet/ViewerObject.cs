@@ -3,6 +3,7 @@
 using System;
 using System.Threading;
 using DentalBase;
+using System.Linq;
 
 namespace DentalBaseDotNet
 {
@@ -381,6 +382,202 @@ namespace DentalBaseDotNet
             Opacity = source.Opacity;
             Visible = source.Visible;
             DrawStyle3D = source.DrawStyle3D;
+        }
+
+        /// <summary>The mesh came in a protected format: it may only be written out forged, encrypted, or not at all.</summary>
+        public bool OutputAsForgedMeshOnly { get; set; }
+
+        public bool IsConfidential { get; set; }
+
+        public bool SaveMeshToFileAllowCryptoOnly { get; set; }
+
+        private readonly System.Collections.Generic.Dictionary<string, float> m_RenderEffectParameters = new System.Collections.Generic.Dictionary<string, float>();
+
+        /// <summary>A parameter of the object's render effect, kept for reading back.</summary>
+        public void SetRenderEffectParameter(string name, float value)
+        {
+            m_RenderEffectParameters[name] = value;
+        }
+
+        public float? GetRenderEffectParameter(string name)
+        {
+            float value;
+            return m_RenderEffectParameters.TryGetValue(name, out value) ? value : (float?)null;
+        }
+
+        /// <summary>
+        /// Reads the mesh of a text mesh file: OBJ (v and f lines) or OFF (counts, corners, faces);
+        /// faces are split into triangles. Other formats are not read here: the mesh stays as it
+        /// was and false is returned.
+        /// </summary>
+        public bool LoadMeshFromFile(string fileName)
+        {
+            if (string.IsNullOrEmpty(fileName) || !System.IO.File.Exists(fileName))
+                return false;
+            var vertices = new System.Collections.Generic.List<double>();
+            var faces = new System.Collections.Generic.List<int[]>();
+            string[] lines = System.IO.File.ReadAllLines(fileName);
+            string ext = System.IO.Path.GetExtension(fileName).ToLowerInvariant();
+            var c = System.Globalization.CultureInfo.InvariantCulture;
+            char[] blank = { ' ', '\t' };
+            if (ext == ".obj")
+            {
+                foreach (string line in lines)
+                {
+                    string[] f = line.Trim().Split(blank, StringSplitOptions.RemoveEmptyEntries);
+                    if (f.Length >= 4 && f[0] == "v")
+                        vertices.AddRange(new[] { double.Parse(f[1], c), double.Parse(f[2], c), double.Parse(f[3], c) });
+                    else if (f.Length >= 4 && f[0] == "f")
+                        faces.Add(f.Skip(1).Select(s => int.Parse(s.Split('/')[0], c) - 1).ToArray());
+                }
+            }
+            else if (ext == ".off")
+            {
+                string[][] rows = lines.Select(l => l.Split('#')[0].Trim().Split(blank, StringSplitOptions.RemoveEmptyEntries)).Where(r => r.Length > 0).ToArray();
+                if (rows.Length == 0 || rows[0][0] != "OFF")
+                    return false;
+                int nv = int.Parse(rows[1][0], c), nf = int.Parse(rows[1][1], c);
+                for (int i = 0; i < nv; i++)
+                    vertices.AddRange(rows[2 + i].Take(3).Select(s => double.Parse(s, c)));
+                for (int i = 0; i < nf; i++)
+                    faces.Add(rows[2 + nv + i].Skip(1).Take(int.Parse(rows[2 + nv + i][0], c)).Select(s => int.Parse(s, c)).ToArray());
+            }
+            else
+                return false;
+            int triangles = faces.Sum(f => Math.Max(0, f.Length - 2));
+            IMesh* mesh = IMesh.Create(vertices.Count / 3, triangles);
+            for (int i = 0; i < vertices.Count; i++)
+                mesh->Vertices[i] = vertices[i];
+            int k = 0;
+            foreach (int[] f in faces)
+                for (int i = 1; i + 1 < f.Length; i++)
+                {
+                    mesh->Triangles[k++] = f[0];
+                    mesh->Triangles[k++] = f[i];
+                    mesh->Triangles[k++] = f[i + 1];
+                }
+            SetMesh(mesh);
+            return true;
+        }
+
+        /// <summary>The extent of the mesh (world coordinates) along the direction; 0 without a mesh.</summary>
+        public double GetSizeInDirection(Vec3 direction)
+        {
+            Vec3 d = direction.GetNormalized();
+            Vec3[] corners = VertexCount == 0 ? new Vec3[0] : GetVerticesInWorld();
+            if (corners.Length == 0)
+                return 0;
+            return corners.Max(p => p.Dot(d)) - corners.Min(p => p.Dot(d));
+        }
+
+        /// <summary>
+        /// The nearest crossing of the ray with the mesh's triangles (world coordinates) whose
+        /// distance along the ray, in units of the ray's direction, lies between min and max; null
+        /// when the ray misses.
+        /// </summary>
+        public ObjectPartInfo findRayIntersection(Ray ray, double min, double max)
+        {
+            if (VertexCount == 0)
+                return null;
+            Vec3[] p = GetVerticesInWorld();
+            ObjectPartInfo best = null;
+            double bestT = double.MaxValue;
+            for (int i = 0; i < m_Mesh->TriangleCount; i++)
+            {
+                Vec3 a = p[m_Mesh->Triangles[3 * i]], b = p[m_Mesh->Triangles[3 * i + 1]], c = p[m_Mesh->Triangles[3 * i + 2]];
+                Vec3 e1 = b - a, e2 = c - a, h = ray.Direction.Cross(e2);
+                double det = e1.Dot(h);
+                if (Math.Abs(det) < 1e-12)
+                    continue;
+                Vec3 s = ray.Origin - a, q = s.Cross(e1);
+                double u = s.Dot(h) / det, v = ray.Direction.Dot(q) / det, t = e2.Dot(q) / det;
+                if (u < 0 || v < 0 || u + v > 1 || t < min || t > max || t >= bestT)
+                    continue;
+                bestT = t;
+                best = new ObjectPartInfo(this, true, ray.Origin + ray.Direction * t, e1.Cross(e2).GetNormalized(), -1, i);
+            }
+            return best;
+        }
+
+        /// <summary>The object's short name as shown in lists.</summary>
+        public string NameShort { get; set; }
+
+        /// <summary>The named list of numbers kept with the mesh (a copy), or null.</summary>
+        public System.Collections.Generic.List<int> GetMeshData_IntArray(string key)
+        {
+            object value;
+            return m_MeshData.TryGetValue(key, out value) && value is int[] numbers ? numbers.ToList() : null;
+        }
+
+        /// <summary>The length of the named list of numbers kept with the mesh, or null.</summary>
+        public int? GetMeshData_IntArraySize(string key)
+        {
+            object value;
+            return m_MeshData.TryGetValue(key, out value) && value is int[] numbers ? numbers.Length : (int?)null;
+        }
+
+        /// <summary>Keeps a copy of the list of numbers with the mesh; null removes it.</summary>
+        public void SetMeshData_IntArray(string key, System.Collections.Generic.IEnumerable<int> numbers)
+        {
+            if (numbers == null)
+                m_MeshData.Remove(key);
+            else
+                m_MeshData[key] = numbers.ToArray();
+        }
+
+        /// <summary>Applies the render effect again now: nothing is drawn here.</summary>
+        public void ReapplyRenderEffect()
+        {
+        }
+
+        private AdditionalVertexDataFlags m_BackupAdditionalVertexDataFlags;
+
+        /// <summary>The kinds of per-vertex data the object's last backup holds.</summary>
+        public AdditionalVertexDataFlags Backup_GetAdditionalVertexDataFlags() => m_BackupAdditionalVertexDataFlags;
+
+        /// <summary>Backs up the objects' per-vertex data of the given kinds under the id (the kinds are what is kept here).</summary>
+        public static void Backup_StoreData_And_Synchronize(System.Collections.Generic.List<ViewerObject> objects, ulong id, AdditionalVertexDataFlags flags)
+        {
+            foreach (ViewerObject o in objects)
+                o.m_BackupAdditionalVertexDataFlags = flags;
+        }
+
+        // The mesh's deformation weights, one a vertex; null while all are 1.
+        private double[] m_DeformationWeights;
+
+        /// <summary>A copy of the deformation weights, one a vertex (1 where none was set).</summary>
+        public double[] GetDeformationWeights()
+        {
+            double[] weights = new double[VertexCount];
+            for (int i = 0; i < weights.Length; i++)
+                weights[i] = m_DeformationWeights != null && i < m_DeformationWeights.Length ? m_DeformationWeights[i] : 1.0;
+            return weights;
+        }
+
+        public void SetDeformationWeights(double[] weights)
+        {
+            m_DeformationWeights = (double[])weights.Clone();
+        }
+
+        /// <summary>Whether every vertex has the given deformation weight.</summary>
+        public bool IsCommonDeformationWeight(double weight)
+        {
+            return System.Array.TrueForAll(GetDeformationWeights(), w => w == weight);
+        }
+
+        /// <summary>Stores numbers (e.g. one a vertex) with the object's mesh data; null removes them.</summary>
+        public void SetMeshData_DoubleArray(string name, double[] values)
+        {
+            if (values == null)
+                m_MeshData.Remove(name);
+            else
+                m_MeshData[name] = values.Clone();
+        }
+
+        public double[] GetMeshData_DoubleArray(string name)
+        {
+            object value;
+            return m_MeshData.TryGetValue(name, out value) ? (value as double[])?.Clone() as double[] : null;
         }
     }
 }

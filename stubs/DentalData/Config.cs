@@ -238,6 +238,35 @@ namespace DentalData
 
             /// <summary>The margin's up and down buttons move it along the surface (geodesically) instead of along the axis.</summary>
             public static bool PreparationMarginUpDownButtonGeodesically { get; set; }
+
+            public static bool TotalProsthesisAllowPreopAdaptation { get; set; }
+
+            public static bool TotalProsthesisAllowPreopAdaptationExpertOnly { get; set; }
+
+            public static bool AdjustingSituIgnoreCopiedRestorativeTeeth { get; set; }
+
+            public static bool AdjustingSituAllowOnLibraryModel { get; set; }
+
+            public static bool WizardTriggersFreeformAfterSituProcessor { get; set; }
+
+            /// <summary>The suffix that an edited library model's reduced copy gets when its name would overwrite a file it was not loaded from; empty: not set, the copy is not saved.</summary>
+            public static string SaveToothLibraryModelPreReducedAvoidUnknownOverwriteFileName { get; set; } = "";
+
+            /// <summary>The folder of the libraries (tooth models, pontics); none set here.</summary>
+            public static string LibDir { get; set; }
+
+            /// <summary>The name of the tooth library chosen by default; none set here.</summary>
+            public static string DefaultToothLibrary { get; set; }
+
+            public static bool ConvertGenericVisualizationMeshToAntagonistAlwaysConvertExistingBack { get; set; }
+
+            public static bool ConvertGenericVisualizationMeshToAntagonistOnlyWhenStartInfoLocationIsKnown { get; set; }
+
+            public static bool ConvertGenericVisualizationMeshFromAntagonistUseFileName { get; set; }
+
+            public static bool ConvertGenericVisualizationMeshFromAntagonistOnlyWhenStartInfoLocationIsKnown { get; set; }
+
+            public static bool ConvertGenericVisualizationMeshFromAntagonistAlwaysAllowed { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>
@@ -258,6 +287,12 @@ namespace DentalData
             public static DentalBaseDotNet.RenderMaterial GetRenderMaterial(ToothPartType type)
             {
                 return new DentalBaseDotNet.RenderMaterial(type.ToString());
+            }
+
+            /// <summary>The named colour, or the default when the table has none (always, here).</summary>
+            public static System.Drawing.Color GetColor(string name, System.Drawing.Color defaultColor)
+            {
+                return defaultColor;
             }
         }
     }

@@ -65,14 +65,15 @@ namespace DentalData
         {
             if (!Parts.Contains(part))
                 Parts.Add(part);
-            if (!part.Teeth.Contains(this))
-                part.Teeth.Add(this);
+            if (!part.HeldByTeeth.Contains(this))
+                part.HeldByTeeth.Add(this);
         }
 
+        /// <summary>Takes the part off the tooth; a null part (no part of a type) is ignored.</summary>
         public void RemovePart(ToothPart part)
         {
             Parts.Remove(part);
-            part.Teeth.Remove(this);
+            part?.HeldByTeeth.Remove(this);
         }
 
         /// <summary>The parameter's value; 0 when it was never set.</summary>
@@ -92,6 +93,32 @@ namespace DentalData
             return $"tooth {ToothNumber} ({ReconstructionType})";
         }
 
+        /// <summary>Takes every part of the given type off the tooth.</summary>
+        public void RemovePartByType(ToothPartType type)
+        {
+            foreach (ToothPart part in GetAllPartsByType(type))
+                RemovePart(part);
+        }
+
+        public bool? IsLower => IsUpper.HasValue ? !IsUpper : null;
+
+        public bool IsPart(ToothPart part)
+        {
+            return Parts.Contains(part);
+        }
+
+        /// <summary>The implant chosen for this tooth, or null when it has none.</summary>
+        public ImplantConfig ImplantConfig { get; set; }
+
+        public DentalBaseDotNet.Vec3 AxisInsertion { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        public DentalBaseDotNet.Vec3 AxisAbutmentTop { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>Set when the tooth's screw channel is defined by hand instead of from the implant library.</summary>
+        public bool ImplantTypeForManualScrewChannelDefinition { get; set; }
+
         /// <summary>The tooth at the same place in the other quadrant of the same jaw (11 and 21, 36 and 46), or null.</summary>
         public Tooth ToothInOpposedQuadrant
         {
@@ -105,7 +132,26 @@ namespace DentalData
             }
         }
 
-        public bool? IsLower => IsUpper.HasValue ? !IsUpper : null;
+        /// <summary>
+        /// The tooth's place along the arches (FDI): 18..11 and 21..28 give 1..16, 48..41 and 31..38
+        /// give 17..32, so neighbours differ by one; primary teeth (51..85) take the place of the
+        /// permanent tooth; other numbers are returned as they are.
+        /// </summary>
+        public static int TOOTH_NUMBER_TO_EXTENDED(int toothNumber)
+        {
+            int quadrant = toothNumber / 10, position = toothNumber % 10;
+            if (quadrant >= 5 && quadrant <= 8)
+                quadrant -= 4;
+            if (quadrant < 1 || quadrant > 4 || position < 1 || position > 8)
+                return toothNumber;
+            switch (quadrant)
+            {
+                case 1: return 9 - position;
+                case 2: return 8 + position;
+                case 4: return 25 - position;
+                default: return 24 + position;
+            }
+        }
 
         /// <summary>Whether the number is an FDI tooth number (quadrant 1-4, position 1-8).</summary>
         public static bool ValidToothNumber(int number)
@@ -138,30 +184,6 @@ namespace DentalData
             return Jaw.Teeth.FirstOrDefault(t => ValidToothNumber(t.ToothNumber) && ArchPosition(t.ToothNumber) == place);
         }
 
-        /// <summary>Takes every part of the given type off the tooth.</summary>
-        public void RemovePartByType(ToothPartType type)
-        {
-            foreach (ToothPart part in GetAllPartsByType(type))
-                RemovePart(part);
-        }
-
-        public bool IsPart(ToothPart part)
-        {
-            return Parts.Contains(part);
-        }
-
-        /// <summary>The implant chosen for this tooth, or null when it has none.</summary>
-        public ImplantConfig ImplantConfig { get; set; }
-
-        public DentalBaseDotNet.Vec3 AxisInsertion { get; set; } = DentalBaseDotNet.Vec3.NaN;
-
-        public DentalBaseDotNet.Vec3 AxisAbutmentTop { get; set; } = DentalBaseDotNet.Vec3.NaN;
-
-        public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; } = DentalBaseDotNet.Vec3.NaN;
-
-        /// <summary>Set when the tooth's screw channel is defined by hand instead of from the implant library.</summary>
-        public bool ImplantTypeForManualScrewChannelDefinition { get; set; }
-
         /// <summary>The parameter's value, or null when it was never set.</summary>
         public double? GetConstructionParamOrNullIfNotDefined(ConstructionParam param)
         {
@@ -186,27 +208,6 @@ namespace DentalData
         public List<ToothPart> GetPartsOfTypes(ToothPartTypeCollection types)
         {
             return GetAllPartsByType(types);
-        }
-
-        /// <summary>
-        /// The tooth's place along the arches (FDI): 18..11 and 21..28 give 1..16, 48..41 and 31..38
-        /// give 17..32, so neighbours differ by one; primary teeth (51..85) take the place of the
-        /// permanent tooth; other numbers are returned as they are.
-        /// </summary>
-        public static int TOOTH_NUMBER_TO_EXTENDED(int toothNumber)
-        {
-            int quadrant = toothNumber / 10, position = toothNumber % 10;
-            if (quadrant >= 5 && quadrant <= 8)
-                quadrant -= 4;
-            if (quadrant < 1 || quadrant > 4 || position < 1 || position > 8)
-                return toothNumber;
-            switch (quadrant)
-            {
-                case 1: return 9 - position;
-                case 2: return 8 + position;
-                case 4: return 25 - position;
-                default: return 24 + position;
-            }
         }
 
         /// <summary>A permanent tooth's FDI number: quadrant 1 to 4, position 1 to 8.</summary>
@@ -234,7 +235,38 @@ namespace DentalData
             return this[type];
         }
 
-        /// <summary>Set for a tooth of a multi-die case (several dies of one tooth).</summary>
+        /// <summary>The parameter's value when it was set on the tooth, else null (the stand-in keeps no defaults, so includeDefault changes nothing).</summary>
+        public double? GetConstructionParamIfSet(ConstructionParam param, bool includeDefault = false)
+        {
+            return GetConstructionParamOrNullIfNotDefined(param);
+        }
+
+        private readonly Dictionary<ConstructionParam, double> m_ConstructionParamMinimums = new Dictionary<ConstructionParam, double>();
+
+        public void SetConstructionParamMinimum(ConstructionParam param, double minimum)
+        {
+            m_ConstructionParamMinimums[param] = minimum;
+        }
+
+        /// <summary>The lowest value the user may choose; NaN when none was set.</summary>
+        public double GetConstructionParamMinimumOrNaN(ConstructionParam param)
+        {
+            double value;
+            return m_ConstructionParamMinimums.TryGetValue(param, out value) ? value : double.NaN;
+        }
+
+        public bool AxisInsertionDefined => !AxisInsertion.isNaN_Or_Infinity && !AxisInsertion.isZeroVector;
+
+        /// <summary>The axis of an endo crown's post; NaN until defined.</summary>
+        public DentalBaseDotNet.Vec3 AxisEndoCrownPost { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>The insertion axis of a hybrid (thimble) crown's bottom; NaN until defined.</summary>
+        public DentalBaseDotNet.Vec3 AxisHybridCrownBottom { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>The reconstruction type the tooth had before a switch, kept from the first switch on; null when never switched.</summary>
+        public ReconstructionType? RemovedReconstructionType { get; set; }
+
+        /// <summary>The tooth is one die of a multi-die model.</summary>
         public bool IsMultidie { get; set; }
 
         /// <summary>
@@ -273,36 +305,17 @@ namespace DentalData
         {
             return this[type] != null;
         }
+    
+        /// <summary>The tooth's place along its arch, 0-15 from the patient's right; -1 for no FDI tooth number.</summary>
+        public int ToothIntervalIndex => ValidToothNumber(ToothNumber) ? ArchPosition(ToothNumber) % 100 - 1 : -1;
 
-        /// <summary>The parameter's value when it was set on the tooth, else null (the stand-in keeps no defaults, so includeDefault changes nothing).</summary>
-        public double? GetConstructionParamIfSet(ConstructionParam param, bool includeDefault = false)
-        {
-            return GetConstructionParamOrNullIfNotDefined(param);
-        }
+        /// <summary>The tooth's mesial axis (towards the arch's middle); NaN until it is known.</summary>
+        public DentalBaseDotNet.Vec3 AxisMesial { get; set; } = DentalBaseDotNet.Vec3.NaN;
 
-        private readonly Dictionary<ConstructionParam, double> m_ConstructionParamMinimums = new Dictionary<ConstructionParam, double>();
+        /// <summary>The quadrant of the FDI number (1-4; 0 for the jaw's tooth).</summary>
+        public int Quadrant => ToothNumber / 10;
 
-        public void SetConstructionParamMinimum(ConstructionParam param, double minimum)
-        {
-            m_ConstructionParamMinimums[param] = minimum;
-        }
-
-        /// <summary>The lowest value the user may choose; NaN when none was set.</summary>
-        public double GetConstructionParamMinimumOrNaN(ConstructionParam param)
-        {
-            double value;
-            return m_ConstructionParamMinimums.TryGetValue(param, out value) ? value : double.NaN;
-        }
-
-        public bool AxisInsertionDefined => !AxisInsertion.isNaN_Or_Infinity && !AxisInsertion.isZeroVector;
-
-        /// <summary>The axis of an endo crown's post; NaN until defined.</summary>
-        public DentalBaseDotNet.Vec3 AxisEndoCrownPost { get; set; } = DentalBaseDotNet.Vec3.NaN;
-
-        /// <summary>The insertion axis of a hybrid (thimble) crown's bottom; NaN until defined.</summary>
-        public DentalBaseDotNet.Vec3 AxisHybridCrownBottom { get; set; } = DentalBaseDotNet.Vec3.NaN;
-
-        /// <summary>The reconstruction type the tooth had before a switch, kept from the first switch on; null when never switched.</summary>
-        public ReconstructionType? RemovedReconstructionType { get; set; }
+        /// <summary>The position in the quadrant of the FDI number (1 central incisor to 8 third molar).</summary>
+        public int PositionInQuadrant => ToothNumber % 10;
     }
 }

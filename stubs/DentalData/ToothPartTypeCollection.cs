@@ -159,6 +159,11 @@ namespace DentalData
         /// <summary>The waxups, the reduced ones first.</summary>
         public static ToothPartTypeCollection WaxupsReducedFirst => new ToothPartTypeCollection(Named("Waxup").OrderBy(t => t.ToString().IndexOf("Reduce", StringComparison.OrdinalIgnoreCase) < 0));
 
+        public ToothPartTypeCollection(IEnumerable<ToothPartType> types, params ToothPartType[] more)
+            : base(types.Concat(more))
+        {
+        }
+
         public static ToothPartTypeCollection Unsegmented => Named("Unsegmented");
 
         public static ToothPartTypeCollection VirtualPreparationAdaptedToothModelParts => Named("VirtualPreparationAdapted");
@@ -220,17 +225,18 @@ namespace DentalData
 
         /// <summary>The parts that align a prosthetic production blank.</summary>
         public static ToothPartTypeCollection ProstheticProductionBlankAlignmentParts => Named("ProductionBlankAlignment");
+    
+        /// <summary>The types of the three collections.</summary>
+        public ToothPartTypeCollection(ToothPartTypeCollection first, ToothPartTypeCollection second, ToothPartTypeCollection third)
+            : base(first.Concat(second).Concat(third))
+        {
+        }
 
         /// <summary>The density reference step shows the scans and the planning's implants.</summary>
         public static ToothPartTypeCollection VisibleInBoneDensityReferenceDefinitionProcessor => new ToothPartTypeCollection(ToothPartType.ImplantForImplantPlanning).Join(Named("Scan"));
 
         /// <summary>In the density reference step the mouse picks nothing of the teeth (it measures in the volume).</summary>
         public static ToothPartTypeCollection MouseColliderInBoneDensityReferenceDefinitionProcessor => new ToothPartTypeCollection();
-
-        public ToothPartTypeCollection(IEnumerable<ToothPartType> types, params ToothPartType[] more)
-            : base(types.Concat(more))
-        {
-        }
 
         /// <summary>The meshes the implant planning lets the user edit: the scans and its own edited meshes.</summary>
         public static ToothPartTypeCollection EditableInEditMeshForImplantPlanningProcessor => Named("Scan", "EditMeshForImplantPlanningProcessor");
@@ -253,5 +259,13 @@ namespace DentalData
 
         /// <summary>The waxups, then the anatomic parts.</summary>
         public static ToothPartTypeCollection AnatomicPartsWaxupsFirst => Named("Waxup").Join(AnatomicParts);
-    }
+
+        /// <summary>Removes the types of the other collection (as Minus).</summary>
+        public void RemoveCollection(ToothPartTypeCollection other)
+        {
+            RemoveAll(other.Contains);
+        }
+
+        public static ToothPartTypeCollection ProstheticGothicArchTracerParts => Named("GothicArchTracer");
+}
 }

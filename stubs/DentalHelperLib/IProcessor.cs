@@ -464,5 +464,38 @@ namespace DentalHelperLib
             foreach (Tooth t in ApplicableTeeth)
                 t.SetConstructionParam(param, value);
         }
+
+        /// <summary>Runs the action for each tooth: one after another with numThreads 1, else on parallel threads (as many as numThreads, or as the machine has when it is not positive).</summary>
+        public static void RunOnTeeth(List<Tooth> teeth, System.Threading.ParameterizedThreadStart action, int numThreads)
+        {
+            if (numThreads == 1)
+            {
+                foreach (Tooth t in teeth)
+                    action(t);
+                return;
+            }
+            var options = new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = numThreads > 0 ? numThreads : Environment.ProcessorCount };
+            System.Threading.Tasks.Parallel.ForEach(teeth, options, t => action(t));
+        }
+
+        /// <summary>Whether the DICOM data is an input of the step; null when the step does not say.</summary>
+        public virtual bool? DicomDataIsInputPart => null;
+
+        /// <summary>Whether the processor's licence module (m_DongleModuleID) is missing: always here; the missing
+        /// licence is reported when asked to show it.</summary>
+        public bool DongleSelfCheck(bool showMessage)
+        {
+            bool missing = !DongleChecks.DongleActivatorCheckSyncT((int)m_DongleModuleID, 0);
+            if (missing && showMessage)
+                DongleChecks.ReportMissingLicense((int)m_DongleModuleID);
+            return missing;
+        }
+
+        /// <summary>Prepares each applicable tooth (PrepareActionForTooth).</summary>
+        public void PrepareActionForTeeth()
+        {
+            foreach (Tooth t in ApplicableTeeth)
+                PrepareActionForTooth(t);
+        }
     }
 }
