@@ -2,6 +2,7 @@
 // mesh, shown as a line); not the host's code. It keeps the way's points.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace DentalBaseDotNet
 {
@@ -18,5 +19,17 @@ namespace DentalBaseDotNet
         public void Dispose()
         {
         }
+
+        private readonly List<Vec3> m_PointsLocal;
+
+        public MeshCurveObjectDotNet(IEnumerable<Vec3> pointsLocal)
+        {
+            m_PointsLocal = pointsLocal.ToList();
+        }
+
+        public int PointCount => m_PointsLocal.Count;
+
+        /// <summary>The points in the coordinates of the mesh the curve lies on.</summary>
+        public List<Vec3> PointsLocal => new List<Vec3>(m_PointsLocal);
     }
 }

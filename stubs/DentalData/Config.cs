@@ -362,6 +362,9 @@ namespace DentalData
 
             /// <summary>A lower default cap (mm) for secondary telescopes; NaN: none.</summary>
             public static double UndercutDistanceMaximumDefaultForSecondaryTelescope { get; set; } = double.NaN;
+
+            /// <summary>The margin's up and down buttons move it along the surface (geodesically) instead of along the axis.</summary>
+            public static bool PreparationMarginUpDownButtonGeodesically { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

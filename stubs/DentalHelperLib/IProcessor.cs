@@ -101,7 +101,7 @@ namespace DentalHelperLib
             var result = new List<Tooth>();
             foreach (Tooth t in tryTeeth)
             {
-                bool? applicable = IsApplicableTooth(t, result, ref priority);
+                bool? applicable = IsApplicableTooth(t, tryTeeth, ref priority);
                 if (applicable == true || applicable == null && IsApplicableToothWhenTheProcessorDoesNotKnow(t))
                     result.Add(t);
             }
