@@ -9,9 +9,9 @@ namespace DentalBaseDotNet
             Max = max;
         }
 
-        public Vec3 Min { get; }
+        public Vec3 Min { get; private set; }
 
-        public Vec3 Max { get; }
+        public Vec3 Max { get; private set; }
 
         public Vec3 Center => (Min + Max) / 2.0;
 
@@ -22,6 +22,24 @@ namespace DentalBaseDotNet
         public CPlane GetPlane(Vec3 normal)
         {
             return new CPlane(normal, Center);
+        }
+
+        /// <summary>An empty box (it holds no point until extended).</summary>
+        public ABox3()
+            : this(new Vec3(double.MaxValue, double.MaxValue, double.MaxValue), new Vec3(double.MinValue, double.MinValue, double.MinValue))
+        {
+        }
+
+        /// <summary>Whether the box holds no point.</summary>
+        public bool IsEmpty => Min.x > Max.x || Min.y > Max.y || Min.z > Max.z;
+
+        /// <summary>Grows the box to hold the other box; an empty box adds nothing.</summary>
+        public void ExtendBy(ABox3 other)
+        {
+            if (other == null || other.IsEmpty)
+                return;
+            Min = new Vec3(System.Math.Min(Min.x, other.Min.x), System.Math.Min(Min.y, other.Min.y), System.Math.Min(Min.z, other.Min.z));
+            Max = new Vec3(System.Math.Max(Max.x, other.Max.x), System.Math.Max(Max.y, other.Max.y), System.Math.Max(Max.z, other.Max.z));
         }
     }
 }

@@ -9,5 +9,11 @@ namespace DentalBaseDotNet
         None,
 
         UseMesh,
+
+        On,
+
+        Off,
+
+        Default,
     }
 }

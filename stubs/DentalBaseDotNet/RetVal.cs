@@ -51,5 +51,6 @@ namespace DentalBaseDotNet
         WaxUpRecommendationInTooth,
         WaxUpStrategyRequired,
         YesAndSuccess,
+        NotImplemented,
     }
 }

@@ -1,8 +1,112 @@
 // Stand-in for the CAD host's spline curve shown and edited in the viewer
 // (DentalBaseDotNet.SplineCurveDrawingInterface); not the host's code. Draws nothing.
+using System.Collections.Generic;
+
 namespace DentalBaseDotNet
 {
     public class SplineCurveDrawingInterface : ViewerObject
     {
+        /// <summary>The control points, in world coordinates.</summary>
+        public List<Vec3> Points { get; } = new List<Vec3>();
+
+        public int PointCount => Points.Count;
+
+        public SplineCurveDrawingInterface()
+        {
+        }
+
+        /// <summary>A spline drawn in the scene (added to it when asked), open or closed, of the given spline kind.</summary>
+        public SplineCurveDrawingInterface(DentalData.Scene scene, bool addToScene, bool closedSpline, int splineType)
+        {
+            ClosedSpline = closedSpline;
+            SplineType = splineType;
+            if (addToScene)
+                scene?.AddObject(this);
+        }
+
+        public int SplineType { get; set; }
+
+        public bool ClosedSpline { get; set; }
+
+        public int ControlPointCount => Points.Count;
+
+        /// <summary>Whether the user can edit the spline now.</summary>
+        public bool IsActive { get; set; } = true;
+
+        public double ControlPointRadius { get; set; }
+
+        public double ControlPointRadiusNearMouse { get; set; }
+
+        public System.Drawing.Color ColorOfLine { get; set; }
+
+        public System.Drawing.Color ColorOfErrors { get; set; }
+
+        public System.Drawing.Color ColorOfControlPoints { get; set; }
+
+        public bool IgnoreMouseEventsOnHiddenControlPoints { get; set; }
+
+        public bool DisallowRemovingPointsByClickingBothButtonsWithoutHoveringOverAControlPoint { get; set; }
+
+        /// <summary>Whether the render points stay where they are instead of being projected onto the click targets.</summary>
+        public bool CurrentClickTargetObjectDoNotProjectRenderPoints { get; set; }
+
+        /// <summary>The objects the user's clicks put control points on.</summary>
+        public List<ViewerObject> CurrentClickTargetObjects { get; private set; } = new List<ViewerObject>();
+
+        public void SetCurrentClickTargetObjects(List<ViewerObject> objects)
+        {
+            CurrentClickTargetObjects = new List<ViewerObject>(objects);
+        }
+
+        /// <summary>Computes the points the curve is drawn through: its control points (nothing else is drawn here).</summary>
+        public void RecomputeRenderPoints()
+        {
+        }
+
+        public event SplineCurveDrawingInterfaceAddControlPointEventHandler OnSplineCurveDrawingInterfaceAddControlPoint;
+
+        public event SplineCurveDrawingInterfaceChangedControlPointEventHandler OnSplineCurveDrawingInterfaceChangedControlPoint;
+
+        private string m_LastContent;
+
+        private long m_LastChangeTIMEVALUE;
+
+        /// <summary>When the control points or the closing last changed (ticks); a change is seen when this is read.</summary>
+        public long LastChangeTIMEVALUE
+        {
+            get
+            {
+                string content = ClosedSpline + ":" + string.Join(";", Points);
+                if (content != m_LastContent)
+                {
+                    m_LastContent = content;
+                    m_LastChangeTIMEVALUE = System.Math.Max(System.DateTime.Now.Ticks, m_LastChangeTIMEVALUE + 1);
+                }
+                return m_LastChangeTIMEVALUE;
+            }
+        }
+
+        /// <summary>Keeps the spline (control points, closing, kind) with the part's mesh data under the key.</summary>
+        public void StoreSplineCurveToMeshMetaData(ViewerObject part, string key)
+        {
+            var coordinates = new List<double>();
+            foreach (Vec3 p in Points)
+                coordinates.AddRange(new[] { p.x, p.y, p.z });
+            part.SetMeshData_DoubleArray(key + "_Points", coordinates.ToArray());
+            part.SetMeshData_Int(key + "_closedCurve", ClosedSpline ? 1 : 0);
+            part.SetMeshData_Int(key + "_splineType", SplineType);
+        }
+
+        /// <summary>The spline kept with the part's mesh data under the key (added to the part's scene when asked), or null when none is kept.</summary>
+        public static SplineCurveDrawingInterface RestoreSplineCurveFromMeshMetaData(DentalData.ToothPart part, string key, bool addToScene)
+        {
+            double[] coordinates = part.GetMeshData_DoubleArray(key + "_Points");
+            if (coordinates == null)
+                return null;
+            var spline = new SplineCurveDrawingInterface(addToScene ? part.Jaw?.Scene : null, addToScene, ((ViewerObject)part).GetMeshData_Int(key + "_closedCurve") == 1, ((ViewerObject)part).GetMeshData_Int(key + "_splineType") ?? 0);
+            for (int i = 0; i + 2 < coordinates.Length; i += 3)
+                spline.Points.Add(new Vec3(coordinates[i], coordinates[i + 1], coordinates[i + 2]));
+            return spline;
+        }
     }
 }

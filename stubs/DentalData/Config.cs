@@ -264,6 +264,9 @@ namespace DentalData
             public static bool ConvertGenericVisualizationMeshFromAntagonistOnlyWhenStartInfoLocationIsKnown { get; set; }
 
             public static bool ConvertGenericVisualizationMeshFromAntagonistAlwaysAllowed { get; set; }
+
+            /// <summary>Turns the surgical guide design off for good; off here.</summary>
+            public static bool SurgicalGuideSupportedForceAlwaysDisabled { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

@@ -69,5 +69,8 @@ namespace DentalData
         {
             return teeth.Exists(tooth => tooth.ImplantType != ImplantType.None || tooth[ToothPartType.ImplantForImplantPlanning] != null);
         }
+
+        /// <summary>Whether the DICOM data is registered well enough to design a guide: for the planned jaw, and for the moving jaw as well when both jaws are planned.</summary>
+        public bool HasEnoughRegistrationInformationToStartSurgicalGuideWorkflow => RegistrationInformation != null && (SelectedJawForPlanning != JawType.Both || RegistrationInformationForMovingJaw != null);
     }
 }

@@ -218,5 +218,11 @@ namespace DentalData
 
         /// <summary>The dispatcher of the thread that made the jaw (its user interface thread).</summary>
         public System.Windows.Threading.Dispatcher Dispatcher { get; } = System.Windows.Threading.Dispatcher.CurrentDispatcher;
+
+        /// <summary>The parts of the given types; the case has one instance here, so the flag (only the current instance's parts) leaves out none.</summary>
+        public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types, bool onlyCurrentInstance)
+        {
+            return AllPartsOfTypes(types);
+        }
     }
 }

@@ -131,5 +131,23 @@ namespace DentalData
             if (PolygonSelectionMode == PolygonSelectionMode.PolygonSelectionMode_On)
                 OnPolygonSelectionModeDone?.Invoke(polygon);
         }
+
+        public event System.Windows.Forms.MouseEventHandler MouseClick;
+
+        public event System.Windows.Forms.MouseEventHandler MouseDoubleClick;
+
+        /// <summary>The point the view rotates about.</summary>
+        public Vec3 RotationCenter { get; private set; }
+
+        public void SetRotationCenter(Vec3 center, bool animated)
+        {
+            RotationCenter = center;
+        }
+
+        /// <summary>Zooms the view so that the box fills it: the view looks at the box's center.</summary>
+        public void ZoomToBox(ABox3 box)
+        {
+            ViewCenter = box.Center;
+        }
     }
 }

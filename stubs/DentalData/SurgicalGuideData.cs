@@ -1,9 +1,11 @@
 // Stand-in for the CAD host's DentalData.SurgicalGuideData (the surgical guide data of a case);
 // not the host's code. The sources use DentalData.SurgicalGuideData both as a namespace and as a
 // type; it is a type (as DentalData.Config is).
+using System.Collections.Generic;
+
 namespace DentalData
 {
-    public class SurgicalGuideData
+    public partial class SurgicalGuideData
     {
         /// <summary>The case the data belongs to; set by the case.</summary>
         internal Jaw Jaw { get; set; }
@@ -13,5 +15,21 @@ namespace DentalData
         {
             return Jaw?.AllPartsOfType(type).Find(part => part.JawType == workingJaw);
         }
+    
+
+        /// <summary>The guide design information of each jaw for the surgical guides.</summary>
+        public Dictionary<JawType, SurgicalGuideDesignInformation> SurgicalGuideDesignInformationForEachJaw { get; } = new Dictionary<JawType, SurgicalGuideDesignInformation>();
+
+        /// <summary>The guide design information of each jaw for the fixation guides.</summary>
+        public Dictionary<JawType, SurgicalGuideDesignInformation> FixationGuideDesignInformationForEachJaw { get; } = new Dictionary<JawType, SurgicalGuideDesignInformation>();
+
+        public SurgicalGuideDesignInformationManipulator SurgicalGuideDesignInformation => new SurgicalGuideDesignInformationManipulator(this, SurgicalGuideDesignInformationForEachJaw);
+
+        public SurgicalGuideDesignInformationManipulator FixationGuideDesignInformation => new SurgicalGuideDesignInformationManipulator(this, FixationGuideDesignInformationForEachJaw);
+
+        /// <summary>The workflow of the case (of its static jaw), null before one was chosen.</summary>
+        public SurgicalGuideWorkflows? SurgicalGuideWorkflow { get; set; }
+
+        public SurgicalGuideWorkflows? SurgicalGuideWorkflowForMovingJaw { get; set; }
     }
 }

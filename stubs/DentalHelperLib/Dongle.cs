@@ -10,5 +10,11 @@ namespace DentalHelperLib
             CrownBottomGeneration = 4,
             DeveloperInternal = 5,
         }
+
+        /// <summary>Whether the licence module is activated for good: handed on to DongleChecks, which refuses.</summary>
+        public static bool DongleModuleActivePermanently(uint moduleId)
+        {
+            return DongleChecks.DongleActivatorCheckSyncT((int)moduleId, 0);
+        }
     }
 }

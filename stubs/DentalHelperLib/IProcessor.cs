@@ -194,6 +194,7 @@ namespace DentalHelperLib
 
         public void Dispose()
         {
+            WasDisposed = true;
             Dispose(true);
             GC.SuppressFinalize(this);
         }
@@ -498,5 +499,29 @@ namespace DentalHelperLib
             foreach (Tooth t in ApplicableTeeth)
                 PrepareActionForTooth(t);
         }
+
+        /// <summary>Whether the host may keep the applicable teeth it found; the stand-in keeps none.</summary>
+        public bool DisableApplicableTeethCaching;
+
+        /// <summary>Forgets the applicable teeth the host kept: the stand-in keeps none.</summary>
+        public void ApplicableTeethFlushCache()
+        {
+        }
+
+        /// <summary>The applicable teeth of the lower jaw.</summary>
+        public List<Tooth> ApplicableTeethLower => ApplicableTeeth.Where(t => t.IsLower == true).ToList();
+
+        /// <summary>The applicable teeth of the upper jaw.</summary>
+        public List<Tooth> ApplicableTeethUpper => ApplicableTeeth.Where(t => t.IsUpper == true).ToList();
+
+        /// <summary>A tooth the step may work on as well: it joins the applicable teeth (once).</summary>
+        public void AddPossiblyApplicableTooth(Tooth t)
+        {
+            if (t != null && !ApplicableTeeth.Contains(t))
+                ApplicableTeeth.Add(t);
+        }
+
+        /// <summary>Set once the processor was disposed.</summary>
+        public bool WasDisposed { get; private set; }
     }
 }

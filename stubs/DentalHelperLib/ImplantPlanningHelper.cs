@@ -127,5 +127,25 @@ namespace DentalHelperLib
         {
             return tooth?[ToothPartType.ImplantForImplantPlanning] != null;
         }
+
+        /// <summary>Takes the object's copies out of the open views of the kinds; a null object is ignored.</summary>
+        public static void RemoveObjectFromViews(ViewerObject obj, ImplantPlanningViewTypeCollection viewTypes)
+        {
+            if (obj == null)
+                return;
+            foreach (ImplantPlanningView view in OpenedImplantPlanningViews)
+                if (viewTypes.Contains(view.ImplantPlanningViewType))
+                    view.RemoveObject(obj);
+        }
+
+        /// <summary>Shows the object in the open views of the kinds (each makes its copy once); a null object is ignored.</summary>
+        public static void AddObjectToSecondaryViews(ViewerObject obj, ImplantPlanningViewTypeCollection viewTypes)
+        {
+            if (obj == null)
+                return;
+            foreach (ImplantPlanningView view in OpenedImplantPlanningViews)
+                if (viewTypes.Contains(view.ImplantPlanningViewType))
+                    view.AddObject(obj);
+        }
     }
 }

@@ -100,5 +100,8 @@ namespace DentalHelperLib
 
         /// <summary>Whether the DICOM data is an input of the step; null when the step does not say.</summary>
         public override bool? DicomDataIsInputPart => null;
+
+        /// <summary>The jaw the step works on: that of its first applicable tooth (None without one).</summary>
+        public virtual JawType CurrentWorkingJaw => ApplicableTeeth.Count == 0 ? JawType.None : ApplicableTeeth[0].IsUpper == true ? JawType.Upper : JawType.Lower;
     }
 }

@@ -15,5 +15,8 @@ namespace DentalHelperLib
 
         /// <summary>The views aligned with a direction (the directional views), custom ones included.</summary>
         public static ImplantPlanningViewTypeCollection DirectionAlignedWithCustom => new ImplantPlanningViewTypeCollection(ImplantPlanningViewType.implantPlanningViewFrontalAxial, ImplantPlanningViewType.implantPlanningViewDistalLingualOcclusalAxial);
+
+        /// <summary>Every kind of view but the panoramic ones.</summary>
+        public static ImplantPlanningViewTypeCollection AllExceptPanoramics => new ImplantPlanningViewTypeCollection(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where((ImplantPlanningViewType[])System.Enum.GetValues(typeof(ImplantPlanningViewType)), t => t != ImplantPlanningViewType.Panoramic)));
     }
 }

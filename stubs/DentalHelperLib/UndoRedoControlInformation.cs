@@ -66,5 +66,14 @@ namespace DentalHelperLib
                 IMesh.Release((IMesh*)step.Item2);
             m_Parts.RemoveAll(p => p.Item1 == obj);
         }
+
+        private readonly List<ViewerObject> m_Objects = new List<ViewerObject>();
+
+        /// <summary>Records an edit object (e.g. a spline the user draws) whose changes the control takes back; its mesh is not stored.</summary>
+        public void AddPart(ViewerObject obj, bool storeMesh)
+        {
+            if (!m_Objects.Contains(obj))
+                m_Objects.Add(obj);
+        }
     }
 }

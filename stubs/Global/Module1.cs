@@ -204,4 +204,22 @@ public static unsafe class Module1
 
     /// <summary>The three-state licence check of the sinus segmentation step, under the native module's own name.</summary>
     public static int mxa;
+
+    // The licence check states of the surgical guide tops of the static and the moving jaw (0 not
+    // asked yet, 1 being asked or refused, 2 granted).
+    public static int xhg;
+
+    public static int DongleStateSurgicalGuideTopForMovingJaw;
+
+    /// <summary>What a failed licence check calls (the native module's own name): it reports the missing licence and returns.</summary>
+    public static void anit()
+    {
+        OnDongleCheckFailed();
+    }
+
+    /// <summary>What a failed licence check calls: it reports the missing licence and returns.</summary>
+    public static void DongleCheckFailed()
+    {
+        OnDongleCheckFailed();
+    }
 }

@@ -1,5 +1,5 @@
 using DentalData;
-using DentalData.SurgicalGuideData;
+using static DentalData.SurgicalGuideData;
 
 
 namespace DentalProcessors;

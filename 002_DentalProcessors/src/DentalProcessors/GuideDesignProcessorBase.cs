@@ -4,13 +4,13 @@ using System.Diagnostics;
 using System.Linq;
 using DentalData;
 using static DentalData.Config;
-using DentalData.SurgicalGuideData;
+using static DentalData.SurgicalGuideData;
 using DentalHelperLib;
 using System.Windows;
 
 namespace DentalProcessors
 {
-    public abstract class GuideDesignProcessorBase : ImplantPlanningProcessorBase
+    public abstract partial class GuideDesignProcessorBase : ImplantPlanningProcessorBase
     {
         /// <summary>
         /// null means no jaw is forced and the choice is made from the teeth and priorities.

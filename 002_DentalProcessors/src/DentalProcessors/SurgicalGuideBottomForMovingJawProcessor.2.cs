@@ -5,7 +5,7 @@ using DentalProcessors;
 
 namespace DentalProcessors
 {
-    public class SurgicalGuideBottomForMovingJawProcessor : SurgicalGuideBottomProcessor
+    public partial class SurgicalGuideBottomForMovingJawProcessor : SurgicalGuideBottomProcessor
     {
 		// 0: not yet checked, 1: access denied, 2: access granted
 		private static int s_applicableTeethDongleState;

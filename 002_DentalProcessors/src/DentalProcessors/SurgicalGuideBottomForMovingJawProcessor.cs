@@ -3,7 +3,7 @@ using DentalData;
 
 namespace DentalProcessors;
 
-public class SurgicalGuideBottomForMovingJawProcessor : SurgicalGuideBottomProcessor
+public partial class SurgicalGuideBottomForMovingJawProcessor : SurgicalGuideBottomProcessor
 {
     public override JawType UsedForJawInDualJawCase => JawType.MovingJaw;
 }

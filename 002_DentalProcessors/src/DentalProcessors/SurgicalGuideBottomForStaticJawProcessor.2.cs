@@ -7,7 +7,7 @@ namespace DentalProcessors
 	/////
 	/////This is the Bottom part of the Surgical Guide
 	/////
-	public class SurgicalGuideBottomForStaticJawProcessor : SurgicalGuideBottomProcessor
+	public partial class SurgicalGuideBottomForStaticJawProcessor : SurgicalGuideBottomProcessor
 	{
 
 		/// <summary>

@@ -3,7 +3,7 @@ using DentalData;
 
 namespace DentalProcessors;
 
-public class SurgicalGuideBottomForStaticJawProcessor : SurgicalGuideBottomProcessor
+public partial class SurgicalGuideBottomForStaticJawProcessor : SurgicalGuideBottomProcessor
 {
     public override JawType UsedForJawInDualJawCase => JawType.StaticJaw;
 }

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace DentalProcessors
 {
-    public class SurgicalGuideTopForMovingJawProcessor : SurgicalGuideTopProcessor
+    public partial class SurgicalGuideTopForMovingJawProcessor : SurgicalGuideTopProcessor
     {
  
 

@@ -3,7 +3,7 @@ using DentalData;
 
 namespace DentalProcessors;
 
-public class SurgicalGuideTopForMovingJawProcessor : SurgicalGuideTopProcessor
+public partial class SurgicalGuideTopForMovingJawProcessor : SurgicalGuideTopProcessor
 {
     public override JawType UsedForJawInDualJawCase => JawType.MovingJaw;
 }

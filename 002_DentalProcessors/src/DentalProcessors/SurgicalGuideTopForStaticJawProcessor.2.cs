@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace DentalProcessors
 {
-    public class SurgicalGuideTopForStaticJawProcessor : SurgicalGuideTopProcessor
+    public partial class SurgicalGuideTopForStaticJawProcessor : SurgicalGuideTopProcessor
     {
 		public override List<Tooth> GetApplicableTeeth(List<Tooth> tryTeeth, ref int priority)
 		{

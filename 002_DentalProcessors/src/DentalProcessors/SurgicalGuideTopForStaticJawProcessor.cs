@@ -3,7 +3,7 @@ using DentalData;
 
 namespace DentalProcessors;
 
-public class SurgicalGuideTopForStaticJawProcessor : SurgicalGuideTopProcessor
+public partial class SurgicalGuideTopForStaticJawProcessor : SurgicalGuideTopProcessor
 {
     public override JawType UsedForJawInDualJawCase => JawType.StaticJaw;
 }

@@ -11,7 +11,7 @@ using DentalHelperLib;
 
 namespace DentalProcessors
 {
-    public class SurgicalGuideTopProcessor : GuideDesignProcessorBase, DentalBaseDotNet.IReductionProfileProcessor
+    public partial class SurgicalGuideTopProcessor : GuideDesignProcessorBase, IReductionProfileProcessor
     {
         #region construction
 
@@ -367,9 +367,9 @@ namespace DentalProcessors
 
         #region reduction
 
-        public virtual unsafe DentalBase.RetVal CreateOrUpdateReducedGuideTopParts(DentalBase.IMesh* topMesh, ToothPartType boneReductionPartType, AsyncOperationWatchDog watchDog)
+        public virtual unsafe RetVal CreateOrUpdateReducedGuideTopParts(DentalBase.IMesh* topMesh, ToothPartType boneReductionPartType, AsyncOperationWatchDog watchDog)
         {
-            return DentalBase.RetVal.NotImplemented;
+            return RetVal.NotImplemented;
         }
 
         #endregion
