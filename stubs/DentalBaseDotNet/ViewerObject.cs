@@ -554,5 +554,8 @@ namespace DentalBaseDotNet
             object value;
             return m_MeshData.TryGetValue(name, out value) ? (value as double[])?.Clone() as double[] : null;
         }
+
+        /// <summary>The group in the viewer's visibility selector the object belongs to.</summary>
+        public string VisibilityGroupName { get; set; }
     }
 }

@@ -149,5 +149,11 @@ namespace DentalData
         {
             ViewCenter = box.Center;
         }
+
+        /// <summary>The scene as the viewer that shows it.</summary>
+        public static explicit operator Viewer(Scene scene)
+        {
+            return scene.Viewer;
+        }
     }
 }

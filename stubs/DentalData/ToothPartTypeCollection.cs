@@ -274,5 +274,11 @@ namespace DentalData
         public static ToothPartTypeCollection SurgicalGuideMergedParts => Named("SurgicalGuideMerged", "FixationGuideMerged");
 
         public static ToothPartTypeCollection BaseMeshPartTypesForBoneSupportedSurgicalGuides => Named("BoneSupportedSurgicalGuide", "BaseMeshBone");
+
+        /// <summary>The restorations' tooth models as designed (restorative and pontic model), before any adaptation.</summary>
+        public static ToothPartTypeCollection RestorativeToothModelsBeforeAdaptation => new ToothPartTypeCollection(ToothPartType.RestorativeModel, ToothPartType.PonticModel);
+
+        /// <summary>The library tooth models that the smile design report lists.</summary>
+        public static ToothPartTypeCollection LibraryModelsForSmileCreatorReport => Named("Library");
 }
 }

@@ -523,5 +523,8 @@ namespace DentalHelperLib
 
         /// <summary>Set once the processor was disposed.</summary>
         public bool WasDisposed { get; private set; }
+
+        /// <summary>Undo backups are kept for the applicable teeth only (the stand-in's backups always are).</summary>
+        public bool UndoActionStoreBackupForApplicableTeethOnly;
     }
 }

@@ -53,10 +53,12 @@ namespace DentalHelperLib
             return true;
         }
 
-        /// <summary>Drops the backups kept for undo and redo once the step is done with them.</summary>
-        public void RemoveBackupsAfterUndoRedoControlInformationUsage()
+        /// <summary>Forgets every undo step (the control is done with them) and frees their stored meshes.</summary>
+        public unsafe void RemoveBackupsAfterUndoRedoControlInformationUsage()
         {
-            Dispose();
+            foreach (Tuple<ToothPart, IntPtr> step in m_Parts)
+                IMesh.Release((IMesh*)step.Item2);
+            m_Parts.Clear();
         }
 
         /// <summary>Forgets the undo steps of the object (a part or an edit shape).</summary>
