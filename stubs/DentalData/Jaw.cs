@@ -240,5 +240,11 @@ namespace DentalData
 
         /// <summary>The model builder's settings of the jaw; null until a model was set up.</summary>
         public ModelBuilderSettings ModelBuilderSettings { get; set; }
+
+        /// <summary>The parts of the given types; the case has one instance here, so the flag (only the current instance's parts) leaves out none.</summary>
+        public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types, bool onlyCurrentInstance)
+        {
+            return AllPartsOfTypes(types);
+        }
     }
 }

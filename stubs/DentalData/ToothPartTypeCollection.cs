@@ -285,5 +285,12 @@ namespace DentalData
             AddRange(types);
             return this;
         }
+
+        /// <summary>The fixation guide's results: its top and the designed fixation guide (its bottom).</summary>
+        public static ToothPartTypeCollection FixationGuideTopBottom => new ToothPartTypeCollection(ToothPartType.FixationGuideTop, ToothPartType.DesignedFixationGuide);
+
+        public static ToothPartTypeCollection SurgicalGuideMergedParts => Named("SurgicalGuideMerged", "FixationGuideMerged");
+
+        public static ToothPartTypeCollection BaseMeshPartTypesForBoneSupportedSurgicalGuides => Named("BoneSupportedSurgicalGuide", "BaseMeshBone");
 }
 }
