@@ -1,25 +1,13 @@
-// Stand-in for the CAD host's DentalBaseDotNet.MeshCurveObjectDotNet (a curve along a way on an object's
-// mesh, shown as a line); not the host's code. It keeps the way's points.
-using System;
+// Stand-in for the CAD host's curve lying on a mesh, shown in the viewer (DentalBaseDotNet.MeshCurveObjectDotNet); not the host's code.
+// Keeps its points in the coordinates of the mesh it lies on and, through MatrixToWorld, in world
+// coordinates; draws nothing.
 using System.Collections.Generic;
 using System.Linq;
 
 namespace DentalBaseDotNet
 {
-    public class MeshCurveObjectDotNet : IDisposable
+    public class MeshCurveObjectDotNet : ViewerObject
     {
-        public MeshCurveObjectDotNet(ViewerObject obj, MeshWay way)
-        {
-            PointsGlobal = new List<Vec3>(way);
-        }
-
-        /// <summary>The curve's points in world coordinates.</summary>
-        public List<Vec3> PointsGlobal { get; }
-
-        public void Dispose()
-        {
-        }
-
         private readonly List<Vec3> m_PointsLocal;
 
         public MeshCurveObjectDotNet(IEnumerable<Vec3> pointsLocal)
@@ -27,9 +15,18 @@ namespace DentalBaseDotNet
             m_PointsLocal = pointsLocal.ToList();
         }
 
+        /// <summary>A curve along the way's points (taken as they are).</summary>
+        public MeshCurveObjectDotNet(ViewerObject obj, MeshWay way)
+            : this(way)
+        {
+        }
+
         public int PointCount => m_PointsLocal.Count;
 
         /// <summary>The points in the coordinates of the mesh the curve lies on.</summary>
         public List<Vec3> PointsLocal => new List<Vec3>(m_PointsLocal);
+
+        /// <summary>The points in world coordinates.</summary>
+        public List<Vec3> PointsGlobal => m_PointsLocal.Select(p => MatrixToWorld.Mult(p)).ToList();
     }
 }
