@@ -7,23 +7,24 @@ namespace DentalBaseDotNet
         /// <summary>Set when the user asked to cancel the operation.</summary>
         public bool CancellationPending { get; set; }
 
-        /// <summary>How many main steps the operation reports progress over.</summary>
+        /// <summary>The progress shown for the operation: main steps, and sub steps of the current main step.</summary>
         public int MainStepCount { get; set; }
-
-        /// <summary>Asks the operation to stop (CancellationPending).</summary>
-        public void CancelAsync()
-        {
-            CancellationPending = true;
-        }
-
-        public void Dispose()
-        {
-        }
 
         public int ProgressMainStep { get; set; }
 
         public int SubStepCount { get; set; }
 
         public int ProgressSubStep { get; set; }
+
+        /// <summary>Asks the operation to cancel.</summary>
+        public void CancelAsync()
+        {
+            CancellationPending = true;
+        }
+
+        /// <summary>Ends the watchdog; it keeps nothing to free here.</summary>
+        public void Dispose()
+        {
+        }
     }
 }

@@ -12,5 +12,11 @@ namespace DentalBaseDotNet
 
         /// <summary>The object collides with mouse clicks as objects do by default.</summary>
         CreateDefaultMouseClickCollision,
+
+        On,
+
+        Off,
+
+        Default,
     }
 }

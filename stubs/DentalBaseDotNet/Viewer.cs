@@ -78,6 +78,12 @@ namespace DentalBaseDotNet
             obj.IsAddedToViewer = true;
         }
 
+        /// <summary>Runs the method with the one argument on the viewer's thread: here at once.</summary>
+        public object BeginInvoke(Delegate method, object arg)
+        {
+            return BeginInvoke(method, new[] { arg });
+        }
+
         /// <summary>Adds a label at the tip of the arrow (nothing is drawn here).</summary>
         public ArrowTextObject AddArrowTextMarker(ArrowObject arrow, string text)
         {
@@ -85,5 +91,5 @@ namespace DentalBaseDotNet
             AddObject(label);
             return label;
         }
-    }
+}
 }

@@ -334,8 +334,6 @@ namespace DentalBaseDotNet
             Viewer = viewer;
         }
 
-        public int RenderDepthOffset { get; set; }
-
         /// <summary>Whether the mouse is over the object; set as the mouse moves (never here).</summary>
         public bool MouseIsOnObject { get; set; }
 
@@ -560,5 +558,32 @@ namespace DentalBaseDotNet
 
         /// <summary>The object gets no entry in the viewer's context menu.</summary>
         public bool DontCreateContextMenuEntry { get; set; }
+
+        public double RenderDepthOffset { get; set; }
+
+        /// <summary>Takes the mesh of the other object: the same mesh (shared) or a copy of it.</summary>
+        public void SetMeshFrom(ViewerObject source, bool shareMesh)
+        {
+            if (source == this)
+                return;
+            IMesh* mesh = source.GetMesh();
+            if (shareMesh)
+                IMesh.AddRef(mesh);
+            SetMesh(shareMesh ? mesh : IMesh.Copy(mesh));
+        }
+
+        /// <summary>Takes the other object's render effect, material, colours, opacity, visibility and draw style.</summary>
+        public void SetRenderEffectAndRenderMaterialAndAllVisualPropertiesFrom(ViewerObject source)
+        {
+            SetRenderEffect(source.RenderEffect);
+            RenderMaterial = source.RenderMaterial;
+            ColorDiffuse = source.ColorDiffuse;
+            ColorSpecular = source.ColorSpecular;
+            ColorAmbient = source.ColorAmbient;
+            ColorShininess = source.ColorShininess;
+            Opacity = source.Opacity;
+            Visible = source.Visible;
+            DrawStyle3D = source.DrawStyle3D;
+        }
     }
 }

@@ -17,22 +17,22 @@ namespace DentalData
 
             public static bool ExoOrthoMode { get; set; }
 
-            /// <summary>Full denture presets can be exported.</summary>
-            public static bool TotalProsthesisPresetsEnabled { get; set; } = true;
-
-            public static string TotalProsthesisPresetExportDefaultPresetName { get; set; } = "Preset";
-
-            public static bool TotalProsthesisPresetsEmbedPreviewImagesInXML { get; set; }
-
-            /// <summary>The program runs as implant planning.</summary>
-            public static bool ImplantPlanningMode { get; set; }
-
             /// <summary>The situation correction step is offered in the wizard.</summary>
             public static bool ShowCorrectSituInWizard { get; set; } = true;
 
             public static bool ShowCorrectSituInWizardForProvisionalCrownSitus { get; set; }
 
             public static bool DentalProjectLoadToothModelsSuppressCorrectSitu { get; set; }
+
+            public static bool TotalProsthesisAllowPreopAdaptation { get; set; }
+
+            public static bool TotalProsthesisAllowPreopAdaptationExpertOnly { get; set; }
+
+            public static bool AdjustingSituIgnoreCopiedRestorativeTeeth { get; set; }
+
+            public static bool AdjustingSituAllowOnLibraryModel { get; set; }
+
+            public static bool WizardTriggersFreeformAfterSituProcessor { get; set; }
 
             /// <summary>The articulator workflow may skip the bite registration otherwise enforced.</summary>
             public static bool JawRegistrationProcessorArtiregisterWorkflowSkipOtherwiseEnforceBiteregistrationAllowed { get; set; }
@@ -48,6 +48,19 @@ namespace DentalData
 
             /// <summary>A separate waxup scan counts for every reconstruction type, not only for waxups.</summary>
             public static bool DentalProjectSeparateWaxupScanConsiderForAllReconstructionTypes { get; set; }
+
+            /// <summary>Full denture presets can be exported.</summary>
+            public static bool TotalProsthesisPresetsEnabled { get; set; } = true;
+
+            public static string TotalProsthesisPresetExportDefaultPresetName { get; set; } = "Preset";
+
+            public static bool TotalProsthesisPresetsEmbedPreviewImagesInXML { get; set; }
+
+            /// <summary>How far the implant position of the project file lies along the implant axis (mm).</summary>
+            public static double ProjectFileXML_ImplantPosition_PositionOffsetInAxisDirection { get; set; }
+
+            /// <summary>The program runs as implant planning.</summary>
+            public static bool ImplantPlanningMode { get; set; }
 
             public static bool FreeformAdaptOcclusionAndApproximalShouldDirectlyAssureMinimumThickness { get; set; }
 
@@ -76,9 +89,6 @@ namespace DentalData
             public static bool TotalProsthesisProstheticToothFreeformIgnoreDisableApproximalAdaptationConstructionParamIgnoreForScalableTeeth { get; set; }
 
             public static bool TotalProsthesisProstheticToothFreeformIgnoreDisableApproximalAdaptationConstructionParamIgnoreForTeethWithoutBlankHolderAlignmentMatrix { get; set; }
-
-            /// <summary>How far the implant position of the project file lies along the implant axis (mm).</summary>
-            public static double ProjectFileXML_ImplantPosition_PositionOffsetInAxisDirection { get; set; }
 
             /// <summary>Abutment matching may run on a tooth that already has an abutment bottom.</summary>
             public static bool AbutmentMatchingAllowWithExistingBottom { get; set; }
@@ -188,6 +198,17 @@ namespace DentalData
             /// <summary>The prosthetic production blank turns only about its own axis.</summary>
             public static bool TotalProsthesisProstheticProductionBlankRestrictRotationAroundBlankAxisOcclusal { get; set; }
 
+            /// <summary>The inlay bottom step waits for the user instead of running by itself.</summary>
+            public static bool InlayBottomRequiresInteractivity { get; set; }
+
+            /// <summary>The distances (mm) shown in blue and in red by the tooth intersection indicator.</summary>
+            public static double TotalProsthesisToothIntersectionIndicatorFalseColorMinValue { get; set; } = 0.0;
+
+            public static double TotalProsthesisToothIntersectionIndicatorFalseColorMaxValue { get; set; } = 1.0;
+
+            /// <summary>The bone density reference step is not offered first.</summary>
+            public static bool SkipBoneDensityReferenceDefinitionProcessor { get; set; }
+
             /// <summary>The program runs for study models.</summary>
             public static bool StudyModelMode { get; set; }
 
@@ -224,36 +245,6 @@ namespace DentalData
             public static bool? SelectNextStepAllowShowSmileCreator { get; set; }
 
             public static bool SelectNextStepAllowShowSmileCreatorDisableWizardStep { get; set; }
-
-            /// <summary>The inlay bottom step waits for the user instead of running by itself.</summary>
-            public static bool InlayBottomRequiresInteractivity { get; set; }
-
-            /// <summary>The distances (mm) shown in blue and in red by the tooth intersection indicator.</summary>
-            public static double TotalProsthesisToothIntersectionIndicatorFalseColorMinValue { get; set; } = 0.0;
-
-            public static double TotalProsthesisToothIntersectionIndicatorFalseColorMaxValue { get; set; } = 1.0;
-
-            /// <summary>The bone density reference step is not offered first.</summary>
-            public static bool SkipBoneDensityReferenceDefinitionProcessor { get; set; }
-
-            /// <summary>Runs the tooth segmentation on the caller's thread (a debugging switch; off).</summary>
-            public static bool ProvisionalCrownNoThreadsForDebugging { get; set; }
-
-            /// <summary>The application runs the workflow by itself, without the user (off).</summary>
-            public static bool AutoRun { get; set; }
-
-            /// <summary>The application is the model creator (model builder only; off).</summary>
-            public static bool ModelCreatorMode { get; set; }
-
-            public static bool TotalProsthesisAllowPreopAdaptation { get; set; }
-
-            public static bool TotalProsthesisAllowPreopAdaptationExpertOnly { get; set; }
-
-            public static bool AdjustingSituIgnoreCopiedRestorativeTeeth { get; set; }
-
-            public static bool AdjustingSituAllowOnLibraryModel { get; set; }
-
-            public static bool WizardTriggersFreeformAfterSituProcessor { get; set; }
 
             /// <summary>The suffix that an edited library model's reduced copy gets when its name would overwrite a file it was not loaded from; empty: not set, the copy is not saved.</summary>
             public static string SaveToothLibraryModelPreReducedAvoidUnknownOverwriteFileName { get; set; } = "";
@@ -315,6 +306,48 @@ namespace DentalData
 
             public static int AddRemoveMeshCreateCylinderSlices { get; set; } = 16;
 
+            /// <summary>The abutment design's implementation version new designs use.</summary>
+            public static int AbutmentDesignImplementationVersion { get; set; } = 2;
+
+            public static bool ImplantTypeSubstructureScanVirtualGingivaBottomInWizard { get; set; }
+
+            public static bool MockupToothPostponeBottomInModelCreatorModeUntilDigitalWaxupModelIsThere { get; set; }
+
+            public static bool MockupToothPostponeBottomInModelCreatorModeUntilModelIsThere { get; set; }
+
+            public static bool ModelCreatorMode { get; set; }
+
+            public static bool OffsetCopingImplantTypeSubstructureScanSkipVirtualWaxupBottom { get; set; }
+
+            public static bool OffsetSubstructureAllowSkipGingivaDrawing { get; set; }
+
+            public static bool PartialFrameworkImportedVirtualWaxupBottomAllowWithMergedParts { get; set; }
+
+            public static bool PartialFrameworkImportedVirtualWaxupBottomIncludeAsScan { get; set; }
+
+            public static bool PartialFrameworkReconstructionTypeVirtualWaxupBottomAllowWithMergedParts { get; set; }
+
+            public static bool VirtualWaxupPonticOnlyWithoutAnyBottomRequireVirtualWaxupBottom { get; set; }
+
+            public static bool VirtualWaxupPonticOnlyWithoutAnyBottomRequireVirtualWaxupBottomConsiderPartialFramework { get; set; }
+
+            public static bool VirtualWaxupPonticWithoutWaxupScanRequireVirtualWaxupBottom { get; set; }
+
+            public static bool VirtualWaxupPonticsOnCrownAndAbutmentBottomsRequireVirtualWaxupBottom { get; set; }
+
+            /// <summary>The jaw may be moved while the virtual wax-up bottom step runs.</summary>
+            public static bool VirtualWaxupProcessorJawMovementAllowed { get; set; } = true;
+
+            public static bool WaxupBottomAllowOnBarDesign { get; set; }
+
+            public static bool WaxupBottomAllowOnBarDesignVirtualWaxupPreferBarAxis { get; set; }
+
+            /// <summary>Runs the tooth segmentation on the caller's thread (a debugging switch; off).</summary>
+            public static bool ProvisionalCrownNoThreadsForDebugging { get; set; }
+
+            /// <summary>The application runs the workflow by itself, without the user (off).</summary>
+            public static bool AutoRun { get; set; }
+
             /// <summary>Undercuts deeper than this (mm) are reported in the merge step (any undercut: 0).</summary>
             public static double VisualizeUndercutsInMergeStep_UndercutStrengthThreshold { get; set; }
 
@@ -329,6 +362,12 @@ namespace DentalData
 
             /// <summary>A lower default cap (mm) for secondary telescopes; NaN: none.</summary>
             public static double UndercutDistanceMaximumDefaultForSecondaryTelescope { get; set; } = double.NaN;
+
+            /// <summary>The margin's up and down buttons move it along the surface (geodesically) instead of along the axis.</summary>
+            public static bool PreparationMarginUpDownButtonGeodesically { get; set; }
+
+            /// <summary>Turns the surgical guide design off for good; off here.</summary>
+            public static bool SurgicalGuideSupportedForceAlwaysDisabled { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

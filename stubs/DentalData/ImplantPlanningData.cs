@@ -89,5 +89,8 @@ namespace DentalData
 
         /// <summary>The centre of the DICOM volume the planning is shown around; not set (NaN) until the jaw plane is defined.</summary>
         public DentalBaseDotNet.Vec3 DicomCenter { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>Whether the DICOM data is registered well enough to design a guide: for the planned jaw, and for the moving jaw as well when both jaws are planned.</summary>
+        public bool HasEnoughRegistrationInformationToStartSurgicalGuideWorkflow => RegistrationInformation != null && (SelectedJawForPlanning != JawType.Both || RegistrationInformationForMovingJaw != null);
     }
 }

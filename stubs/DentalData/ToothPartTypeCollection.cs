@@ -281,5 +281,18 @@ namespace DentalData
         public static ToothPartTypeCollection VisibleInJawPlaneProcessor => Named("Scan");
 
         public static ToothPartTypeCollection MouseColliderInJawPlaneProcessor => new ToothPartTypeCollection();
+
+        /// <summary>The bar parts together with the merged parts.</summary>
+        public static ToothPartTypeCollection BarPartsWithMerged => BarParts.Join(MergedParts);
+
+        /// <summary>The part types that connect bridge members.</summary>
+        public static ToothPartTypeCollection ConnectingParts => Named("Connector");
+
+        /// <summary>The fixation guide's results: its top and the designed fixation guide (its bottom).</summary>
+        public static ToothPartTypeCollection FixationGuideTopBottom => new ToothPartTypeCollection(ToothPartType.FixationGuideTop, ToothPartType.DesignedFixationGuide);
+
+        public static ToothPartTypeCollection SurgicalGuideMergedParts => Named("SurgicalGuideMerged", "FixationGuideMerged");
+
+        public static ToothPartTypeCollection BaseMeshPartTypesForBoneSupportedSurgicalGuides => Named("BoneSupportedSurgicalGuide", "BaseMeshBone");
     }
 }

@@ -142,11 +142,12 @@ namespace DentalProcessors.Tests
             Assert.Equal(RetVal.OK, AbutmentBottomProcessor.BlockOutAbutmentTop(top, Vec3.AxisZ, false, false, null));
             Assert.Equal(2.0, RadiusAt(top, 0), 6);
 
-            // As a socket opening upwards, the chamber below the waist is filled in to the waist.
+            // As a socket opening downwards, the chamber above the waist is filled in to the waist.
             ToothPart socket = WaistedAbutmentTop();
-            Assert.Equal(RetVal.OK, AbutmentBottomProcessor.BlockOutAbutmentTop(socket, -Vec3.AxisZ, true, false, null));
-            Assert.Equal(1.0, RadiusAt(socket, 0), 6);
+            Assert.Equal(RetVal.OK, AbutmentBottomProcessor.BlockOutAbutmentTop(socket, Vec3.AxisZ, true, false, null));
+            Assert.Equal(1.0, RadiusAt(socket, 3), 6);
             Assert.Equal(1.0, RadiusAt(socket, 1.5), 6);
+            Assert.Equal(1.5, RadiusAt(socket, 0), 6);
             Assert.Equal(RetVal.INVALID_PARAMS, AbutmentBottomProcessor.BlockOutAbutmentTop(socket, Vec3.NaN, true, false, null));
         }
 
@@ -228,6 +229,116 @@ namespace DentalProcessors.Tests
             processor.FinalizeActionForTooth(t);
             Assert.NotNull(t[ToothPartType.ScrewChannel]);
             Assert.True(t[ToothPartType.AbutmentSupport].GetProcessorsUsed(typeof(SetScrewChannelProcessor)));
+        }
+
+        [Fact]
+        public unsafe void P15_ScanAbutmentMatchingRegistersTheLibraryGeometryAndExtractsTheReference()
+        {
+            var (exit, output) = Start.Run("AbutmentMarkerProcessor", AbutmentCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 2 is not activated", output);
+
+            Tooth t = LoadTooth(AbutmentCase, 36);
+            ToothPart libraryGeometry = t[ToothPartType.ImplantScanbody];
+            // The scan of the scan abutment lies 0.3 mm off in x, -0.2 in y and 0.1 up.
+            var scan = new ToothPart(ToothPartType.Pref, libraryGeometry.Scene);
+            scan.SetMesh(DentalBase.IMesh.Copy(libraryGeometry.GetMesh()));
+            scan.MatrixToWorld = Matrix4.Translation(new Vec3(0.3, -0.2, 0.1));
+            scan.IsUnregistered = false;
+            t.AddPart(scan);
+
+            Matrix4 placement = Matrix4.Identity;
+            double rms = AbutmentMarkerProcessor.Register(t, scan, libraryGeometry, 0.0, scan.Location + new Vec3(0, 0, 7), ref placement, false, 0f, false);
+            Assert.Equal(0.0, rms, 9);
+            Assert.Equal(0.0, placement.Mult(Vec3.Zero).distanceTo(new Vec3(0.3, -0.2, 0.1)), 9);
+            Assert.True(double.IsNaN(AbutmentMarkerProcessor.Register(t, null, libraryGeometry, 0.0, Vec3.Zero, ref placement, false, 0f, false)));
+
+            // Accepted: the geometry becomes the matched abutment top; the step extracts the implant reference object.
+            libraryGeometry.MatrixToWorld = placement;
+            libraryGeometry.PartType = ToothPartType.AbutmentTop;
+            using (var processor = new AbutmentMarkerProcessor { CurrentTooth = t })
+            {
+                processor.ApplicableTeeth.Add(t);
+                processor.PrepareAction();
+                processor.FinalizeActionForTooth(t);
+                processor.FinalizeAction();
+                ToothPart reference = t[ToothPartType.DevSimple];
+                Assert.Equal(libraryGeometry.TriangleCount, reference.TriangleCount);
+                Assert.Equal(0.0, reference.GetVerticesInWorld().Min(v => v.z) - 3.1, 9);
+                Assert.NotNull(t[ToothPartType.AbutmentSupport].GetMeshData_Point("AbutmentSupportBorderBottom", true));
+
+                // A new run takes the tooth off the extracted reference first.
+                processor.PrepareAction();
+                Assert.Null(t[ToothPartType.DevSimple]);
+                Assert.Equal(0, reference.TriangleCount);
+            }
+        }
+
+        [Fact]
+        public void P15_PostMarkerOffersOneToothOnlyWhenEndoCrownsArePermitted()
+        {
+            var scene = ProcessorHost.CaseFile.Load(AbutmentCase);
+            foreach (Tooth t in scene.Jaw.Teeth.Where(t => t.ToothNumber != 46))
+            {
+                t.ImplantType = ImplantType.EndoCrownPost;
+                t.AddPart(new ToothPart(ToothPartType.PostScanMarker, scene));
+                t.AddPart(new ToothPart(ToothPartType.Pref, scene));
+            }
+            var processor = new PostMarkerProcessor();
+            int priority = 0;
+            Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            Config.ApplicationSettings.PermitEndoCrownScanMarker = true;
+            Config.ApplicationSettings.PermitEndoCrownDesign = true;
+            try
+            {
+                // 35 has no abutment support yet: it comes first.
+                Assert.Equal(new[] { 35 }, processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority).Select(t => t.ToothNumber));
+                Assert.Equal(DentalHelperLib.IProcessor.HighPriority, priority);
+                // The current tooth stays chosen while it is applicable.
+                processor.CurrentTooth = scene.Jaw.Teeth.Single(t => t.ToothNumber == 36);
+                Assert.Equal(new[] { 36 }, processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority).Select(t => t.ToothNumber));
+            }
+            finally
+            {
+                Config.ApplicationSettings.PermitEndoCrownScanMarker = false;
+                Config.ApplicationSettings.PermitEndoCrownDesign = false;
+            }
+        }
+
+        [Fact]
+        public void P14_AbutmentInsertionDirectionSetsTheTopAxisAndBlocksOutTheSocket()
+        {
+            var (exit, output) = Start.Run("AbutmentInsertionDirectionProcessor", AbutmentCase);
+            Assert.Equal(0, exit);
+            Assert.Contains("Applicable teeth (priority 100): 45", output);
+            Assert.Contains("Insertion axis of tooth 45: (0, 0, 1)", output);
+
+            var scene = ProcessorHost.CaseFile.Load(AbutmentCase);
+            Tooth t = scene.Jaw.Teeth.Single(x => x.ToothNumber == 45);
+            using (var processor = new AbutmentInsertionDirectionProcessor { ApplicableTeeth = { t } })
+            {
+                processor.PrepareAction();
+                processor.FinalizeActionForTooth(t);
+                processor.FinalizeAction();
+                Assert.True(t.AxisAbutmentTopDefined);
+                // The socket's chamber above its narrowest place (1 mm) is filled in; the opening stays.
+                Assert.Equal(1.0, RadiusAt(t[ToothPartType.TCAbutmentSocket], 3), 6);
+                Assert.Equal(1.5, RadiusAt(t[ToothPartType.TCAbutmentSocket], 0), 6);
+                Assert.NotNull(t[ToothPartType.ImplantBase]);
+                // Once every top axis is defined the step is no longer pressing.
+                int priority = 0;
+                processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority);
+                Assert.Equal(0, priority);
+            }
+        }
+
+        [Fact]
+        public void P17_SuprastructureUpdateMakesTheCrownBottomsAgain()
+        {
+            var (exit, output) = Start.Run("UpdateSupraStructuresService", AbutmentCase);
+            Assert.Equal(0, exit);
+            // The occlusal spacing of 46 lifts its crown bottom's top.
+            Assert.Contains("CrownBottom: 8 vertices, 12 triangles, centre (0, 0, 5.003)", output);
         }
     }
 }
