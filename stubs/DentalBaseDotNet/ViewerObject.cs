@@ -585,5 +585,12 @@ namespace DentalBaseDotNet
             Visible = source.Visible;
             DrawStyle3D = source.DrawStyle3D;
         }
+
+        /// <summary>The object gets a copy of the other's mesh, placed as the other is.</summary>
+        public void CopyMeshFrom(ViewerObject source)
+        {
+            SetMesh(DentalBase.IMesh.Copy(source.GetMesh()));
+            MatrixToWorld = source.MatrixToWorld;
+        }
     }
 }

@@ -368,6 +368,25 @@ namespace DentalData
 
             /// <summary>Turns the surgical guide design off for good; off here.</summary>
             public static bool SurgicalGuideSupportedForceAlwaysDisabled { get; set; }
+
+            /// <summary>The model digital waxup waits for the user (off: it runs by itself).</summary>
+            public static bool ModelDigitalWaxupRequiresInteractivity { get; set; }
+
+            /// <summary>The model creator is offered in the preoperative treatment planning mode (off).</summary>
+            public static bool ModelCreatorAllowInPreoperativeTreatmentPlanningMode { get; set; }
+
+            public static bool ModelCreatorAllowInPreoperativeTreatmentPlanningModeInWizard { get; set; }
+
+            /// <summary>The model creator is offered in the preoperative treatment planning mode for reduced teeth (off).</summary>
+            public static bool ModelCreatorAllowInPreoperativeTreatmentPlanningModeForReducedTeeth { get; set; }
+
+            public static bool ModelCreatorAllowInPreoperativeTreatmentPlanningModeForReducedTeethInWizard { get; set; }
+
+            /// <summary>The model alignment may be skipped in the preoperative restorative treatment planning mode (off).</summary>
+            public static bool ModelCreatorAllowSkipAlignmentInPreoperativeRestorativeTreatmentPlanningMode { get; set; }
+
+            /// <summary>The wizard offers to toggle the die types of a full model.</summary>
+            public static bool ModelCreatorShowToggleDieTypesInWizard { get; set; } = true;
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

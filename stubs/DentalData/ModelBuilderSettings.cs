@@ -14,5 +14,8 @@ namespace DentalData
 
         /// <summary>The teeth that get a die, by number, with the die's kind; or null.</summary>
         public Dictionary<int, string> TeethWithDiesExt { get; set; }
+
+        /// <summary>The model type chosen (its die style, class, planes and parameters); null until chosen.</summary>
+        public ModelType ModelType { get; set; }
     }
 }

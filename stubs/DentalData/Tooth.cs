@@ -323,5 +323,11 @@ namespace DentalData
 
         /// <summary>The types of the tooth's parts.</summary>
         public ToothPartTypeCollection ToothPartTypes => new ToothPartTypeCollection(Parts.Select(p => p.PartType));
+
+        /// <summary>The tooth's parts of the types, in the order of the type list.</summary>
+        public List<ToothPart> GetAllPartsByTypeOrderedByTypeList(ToothPartTypeCollection types)
+        {
+            return types.Distinct().SelectMany(type => Parts.Where(p => p.PartType == type)).ToList();
+        }
     }
 }

@@ -31,5 +31,10 @@ namespace DentalData
                 File.WriteAllLines(part.FileName, lines);
             }
         }
+
+        /// <summary>Turns a tooth model into a pontic shape: a kernel step; the stand-in leaves the mesh as it is.</summary>
+        public static void ToothModelToPontic(DentalBaseDotNet.ViewerObject toothModel)
+        {
+        }
     }
 }

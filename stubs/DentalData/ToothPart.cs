@@ -300,7 +300,7 @@ namespace DentalData
         /// (inWorldCoordinates, else as the source holds them), into this part's coordinates. The
         /// feature labels name vertices to leave out; the meshes hold no labels here.
         /// </summary>
-        public unsafe void CopyIntoMesh(ToothPart source, bool inWorldCoordinates, DentalBaseDotNet.FeatureLabel includeLabels, DentalBaseDotNet.FeatureLabel excludeLabels)
+        public unsafe void CopyIntoMesh(DentalBaseDotNet.ViewerObject source, bool inWorldCoordinates, DentalBaseDotNet.FeatureLabel includeLabels, DentalBaseDotNet.FeatureLabel excludeLabels)
         {
             DentalBase.IMesh* add = source.GetMesh();
             if (add == null)

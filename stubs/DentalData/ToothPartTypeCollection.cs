@@ -294,5 +294,23 @@ namespace DentalData
         public static ToothPartTypeCollection SurgicalGuideMergedParts => Named("SurgicalGuideMerged", "FixationGuideMerged");
 
         public static ToothPartTypeCollection BaseMeshPartTypesForBoneSupportedSurgicalGuides => Named("BoneSupportedSurgicalGuide", "BaseMeshBone");
+
+        /// <summary>Puts the new type where the old one stands (nothing when the old one is not in the collection).</summary>
+        public void Replace(ToothPartType oldType, ToothPartType newType)
+        {
+            int index = IndexOf(oldType);
+            if (index >= 0)
+                this[index] = newType;
+        }
+
+        /// <summary>The reduced shapes of the ortho plan.</summary>
+        public static ToothPartTypeCollection OrthoReducedParts => Named("ReducedOrtho", "OrthoReduced");
+
+        /// <summary>The virtual preparations, of the initial situation and of the ortho plan.</summary>
+        public static ToothPartTypeCollection VirtualPreparations => Named("VirtualPreparation");
+
+        public static ToothPartTypeCollection VirtualPreparationsOnlyOrtho => new ToothPartTypeCollection(VirtualPreparations.Where(t => t.ToString().IndexOf("Ortho", StringComparison.OrdinalIgnoreCase) >= 0));
+
+        public static ToothPartTypeCollection VirtualPreparationsWithoutOrtho => new ToothPartTypeCollection(VirtualPreparations.Where(t => t.ToString().IndexOf("Ortho", StringComparison.OrdinalIgnoreCase) < 0));
     }
 }

@@ -7,5 +7,11 @@ namespace DentalData
         public bool? InteractiveSessionIncludeOrthoPlans { get; set; }
 
         public bool? InteractiveSessionIncludeInitialSituation { get; set; }
+
+        public bool? InteractiveSessionIncludeRestorations { get; set; }
+
+        public bool? InteractiveSessionIncludeCrown { get; set; }
+
+        public bool? InteractiveSessionIncludeVeneer { get; set; }
     }
 }

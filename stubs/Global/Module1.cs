@@ -244,4 +244,7 @@ public static unsafe class Module1
     {
         OnDongleCheckFailed();
     }
+
+    /// <summary>The model digital waxup's licence check: 0 not yet asked, 1 refused (or asking), 2 granted.</summary>
+    public static int jtq;
 }

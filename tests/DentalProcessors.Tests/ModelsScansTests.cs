@@ -412,5 +412,55 @@ namespace DentalProcessors.Tests
             Assert.Equal(new Vec3(1, 2, 3), planning.JawPlanePosition);
             Assert.Equal(new Vec3(4.5, 3.5, 2.5), planning.DicomCenter);
         }
+
+        [Fact]
+        public void P27_StartStopsTheModelDigitalWaxupAtTheLicence()
+        {
+            var (exit, output) = Start.Run("ModelDigitalWaxupProcessorForVirtualPreparedTeeth", Case("digitalwaxup"));
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 18 is not activated", output);
+        }
+
+        [Fact]
+        public void P27_DigitalWaxupOfAVirtualPreparationTakesTheShapeTheTreatmentPlanAsksFor()
+        {
+            Scene scene = Load("digitalwaxup");
+            Tooth tooth = scene.Jaw[14];
+            var processor = new ModelDigitalWaxupProcessorForVirtualPreparedTeeth();
+            // Without treatment plan options or a preference the crown shape comes first.
+            Assert.Equal(new[] { ToothPartType.OriginalHigh }, processor.GetDigitalWaxupModelToothPartTypes(tooth).ToArray());
+            // A plan with veneers prefers the inlay shape.
+            scene.Jaw.TreatmentPlanOptions = new TreatmentPlanOptions { InteractiveSessionIncludeVeneer = true };
+            Assert.Equal(new[] { ToothPartType.OriginalLow }, processor.GetDigitalWaxupModelToothPartTypes(tooth).ToArray());
+            // With the ortho plan preferred the shapes of the ortho plan stand in; the tooth has only its reduced shape there.
+            processor.PreferOrthoParts = true;
+            Assert.Equal(new[] { ToothPartType.InitialSituationReducedOrtho }, processor.GetDigitalWaxupModelToothPartTypes(tooth).ToArray());
+            Assert.Equal(ToothPartType.InitialSituationReducedOrtho, processor.GetDigitalWaxupModelToothParts(tooth).Single().PartType);
+        }
+
+        [Fact]
+        public void P27_ToggleDieTypesIsOfferedForDieModelsWithoutResults()
+        {
+            Scene scene = Load("digitalwaxup");
+            var processor = new ModelToggleDieTypesProcessor();
+            int priority = -1;
+            Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            var modelType = new ModelType { Class = ModelType.ClassType.Full, DieStyle = ModelType.DieStyles.None };
+            scene.Jaw.ModelBuilderSettings = new ModelBuilderSettings { ModelType = modelType };
+            Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+
+            // A full model with dies that still has to be built: offered first.
+            modelType.DieStyle = ModelType.DieStyles.Die;
+            scene.Jaw.ModelBuildingRequired = true;
+            Assert.Single(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            Assert.Equal(IProcessor.HighPriority, priority);
+            // Once used on a part, it is offered without priority.
+            scene.Jaw[14].Parts[0].SetProcessorsUsed(typeof(ModelToggleDieTypesProcessor));
+            Assert.Single(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            Assert.Equal(0, priority);
+            // After the model was built it is no more offered.
+            scene.Jaw[14].AddPart(new ToothPart(ToothPartType.ModelBuilderModel, scene));
+            Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+        }
     }
 }

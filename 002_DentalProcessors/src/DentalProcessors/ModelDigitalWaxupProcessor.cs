@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
+using System.Windows;
 using DentalBaseDotNet;
+using DentalConfig;
 using DentalData;
 using DentalHelperLib;
 
@@ -48,6 +51,104 @@ namespace DentalProcessors
 			return ReconstructionTypeCollection.TeethWithoutReconstruction;
 		}
 		
+
+		public override void PrepareAction()
+		{
+			base.PrepareAction();
+
+			// ignoredFilesText is declared outside the loop, so names build up across parts. A
+			// later notification repeats the names already listed.
+			var teethPartsToPrepare = this.GetAllPartsForInput(false);
+
+			string ignoredFilesText = "";
+
+			foreach (var part in teethPartsToPrepare)
+			{
+				// The set is reset per part. This way a tooth part shared by several teeth of one
+				// Content part is merged only once.
+				var partsForAverage = new HashSet<ToothPart>();
+				// first collect all data that can be used for averaging
+				foreach (var t in part.Teeth)
+				{
+					var toothParts = this.GetDigitalWaxupModelToothParts(t);
+					foreach (var toothPart in toothParts)
+					{
+						if (!partsForAverage.Contains(toothPart))
+						{
+							int? mas = toothPart.GetMeshData_Int("IsConfidentialActivatedFlags");
+							// A part is skipped when its confidential flags are nonzero or it is
+							// output only as a forged mesh. A confidential part is still used if
+							// it has a tooth model file name.
+							if (mas.GetValueOrDefault(0) == 0 && !toothPart.OutputAsForgedMeshOnly)
+							{
+								if (!toothPart.IsConfidential || !String.IsNullOrWhiteSpace(toothPart.GetMeshData_String("ToothModelFileName")))
+								{
+									partsForAverage.Add(toothPart);
+								}
+								else
+								{
+									ignoredFilesText += toothPart.Name + Environment.NewLine;
+								}
+							}
+							else
+							{
+								ignoredFilesText += toothPart.Name + Environment.NewLine;
+							}
+						}
+					}
+				}
+
+				if (!String.IsNullOrWhiteSpace(ignoredFilesText))
+				{
+					DentalGUIHelper.SolverenNotification.Show(ConfigBase.Translation["SaveSceneAsMeshSkippedConfidentialFileWarning"] + ":" + Environment.NewLine + ignoredFilesText, ConfigBase.Translation["DentalProcessors.ModelDigitalWaxupProcessor.Title"], MessageBoxImage.Warning, true);
+				}
+
+				// When no usable part is found, no result is made for this Content part.
+				if (partsForAverage.Count != 0)
+				{
+					ToothPart averagedPart = new ToothPart(part.Scene);
+
+					// The result takes the first modified type (ModifiedContent) and starts from a
+					// copy of the Content mesh.
+					averagedPart.PartType = this.GetModifiedParts()[0];
+					averagedPart.CopyMeshFrom(part);
+
+
+					foreach (var other in partsForAverage)
+					{
+						// convert preps
+						ViewerObject otherPont = other;
+						// Preparation-type parts are converted on a temporary copy, so the
+						// original part stays unchanged.
+						if (other.PartType == ToothPartType.FinishLine || other.PartType == ToothPartType.VGroove || other.PartType == ToothPartType.EmergenceProfile || other.PartType == ToothPartType.OrientationPointsForEmergenceProfiles)
+						{
+							otherPont = new ViewerObject(part.Viewer);
+							otherPont.CopyMeshFrom(other);
+							ToothLibrary.ToothModelToPontic(otherPont);
+						}
+
+						averagedPart.CopyIntoMesh(otherPont, false, FeatureLabel.NoFeature, FeatureLabel.NoFeature);
+					}
+
+
+
+
+					// Matrix data is copied after merging so the result keeps the source part's
+					// production placement.
+					ModelBuilderDentalDataHelper.CopyMatrixToProductionData(part, averagedPart);
+
+					foreach (var t in part.Teeth)
+					{
+						t.AddPart(averagedPart);
+					}
+
+					// Kept so ReleaseResults can detach and dispose the result later.
+					this.results.Add(averagedPart);
+				}           
+			}
+
+			GC.KeepAlive(this);
+		}
 
 		public override void FinalizeAction()
 		{

@@ -59,7 +59,7 @@ namespace DentalProcessors
 						bool? modelBuildingRequired;
 						if ((modelBuildingRequired = jaw.ModelBuildingRequired) != null && modelBuildingRequired.GetValueOrDefault() && modelBuilderSettings.ModelType.Class == ModelType.ClassType.Full && Config.ApplicationSettings.ModelCreatorShowToggleDieTypesInWizard)
 						{
-							priority = base.HighPriority;
+							priority = HighPriority;
 						}
 						else
 						{
