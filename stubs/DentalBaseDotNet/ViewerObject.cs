@@ -86,16 +86,87 @@ namespace DentalBaseDotNet
         private readonly System.Collections.Generic.Dictionary<string, object> m_MeshData = new System.Collections.Generic.Dictionary<string, object>();
 
         /// <summary>Stores a named number with the object's mesh data.</summary>
-        public void SetMeshData_Double(string name, double? value)
-        {
-            m_MeshData[name] = value;
-        }
+        public void SetMeshData_Double(string name, double? value) => SetMeshData(name, value);
 
         /// <summary>The named number of the mesh data, or null when it was never set.</summary>
-        public double? GetMeshData_Double(string name)
+        public double? GetMeshData_Double(string name) => GetMeshData<double>(name);
+
+        public long? GetMeshData_Int64(string key) => GetMeshData<long>(key);
+
+        public void SetMeshData_Int64(string key, long? value) => SetMeshData(key, value);
+
+        public void SetMeshData_String(string key, string value)
+        {
+            if (value != null)
+                m_MeshData[key] = value;
+            else
+                m_MeshData.Remove(key);
+        }
+
+        // Directions and points are kept in the mesh's coordinates, so that they move with the mesh.
+        private sealed class MeshDirection
+        {
+            public Vec3 Value;
+        }
+
+        private sealed class MeshPoint
+        {
+            public Vec3 Value;
+        }
+
+        public void SetMeshData_Direction(string key, Vec3? value, bool inWorldCoordinates, bool normalize)
+        {
+            if (!value.HasValue)
+            {
+                m_MeshData.Remove(key);
+                return;
+            }
+            Vec3 d = normalize ? value.Value.GetNormalized() : value.Value;
+            m_MeshData[key] = new MeshDirection { Value = inWorldCoordinates ? MatrixToWorld.Inverse().MultDirMatrix(d) : d };
+        }
+
+        public Vec3? GetMeshData_Point(string key, bool inWorldCoordinates)
         {
             object value;
-            return m_MeshData.TryGetValue(name, out value) ? value as double? : null;
+            if (!m_MeshData.TryGetValue(key, out value) || !(value is MeshPoint))
+                return null;
+            Vec3 p = ((MeshPoint)value).Value;
+            return inWorldCoordinates ? MatrixToWorld.Mult(p) : p;
+        }
+
+        public void SetMeshData_Point(string key, Vec3? value, bool inWorldCoordinates)
+        {
+            if (!value.HasValue)
+                m_MeshData.Remove(key);
+            else
+                m_MeshData[key] = new MeshPoint { Value = inWorldCoordinates ? MatrixToWorld.Inverse().Mult(value.Value) : value.Value };
+        }
+
+        /// <summary>Makes the data kept with the mesh a copy of the source's.</summary>
+        protected void CopyMeshDataFrom(ViewerObject source)
+        {
+            m_MeshData.Clear();
+            foreach (var data in source.m_MeshData)
+            {
+                object value = data.Value;
+                if (value is MeshDirection)
+                    value = new MeshDirection { Value = ((MeshDirection)value).Value };
+                else if (value is MeshPoint)
+                    value = new MeshPoint { Value = ((MeshPoint)value).Value };
+                m_MeshData[data.Key] = value;
+            }
+        }
+
+        /// <summary>Moves the directions and points kept with the mesh as the mesh is moved by m.</summary>
+        protected void TransformMeshData(Matrix4 m)
+        {
+            foreach (object value in m_MeshData.Values)
+            {
+                if (value is MeshDirection)
+                    ((MeshDirection)value).Value = m.MultDirMatrix(((MeshDirection)value).Value);
+                else if (value is MeshPoint)
+                    ((MeshPoint)value).Value = m.Mult(((MeshPoint)value).Value);
+            }
         }
 
         // Named values kept with the part's mesh (the host saves them with it); null removes one.
@@ -271,8 +342,11 @@ namespace DentalBaseDotNet
         /// <summary>The direction kept with the mesh data under the key (in the mesh's coordinates), in world coordinates when asked; null when none is kept.</summary>
         public Vec3? GetMeshData_Direction(string key, bool inWorldCoordinates)
         {
-            Vec3? direction = GetMeshData<Vec3>(key);
-            return direction.HasValue && inWorldCoordinates ? MatrixToWorld.MultDirMatrix(direction.Value) : direction;
+            object value;
+            if (!m_MeshData.TryGetValue(key, out value) || !(value is MeshDirection))
+                return null;
+            Vec3 d = ((MeshDirection)value).Value;
+            return inWorldCoordinates ? MatrixToWorld.MultDirMatrix(d) : d;
         }
 
         private readonly System.Collections.Generic.Dictionary<int, bool> m_MaterialOverrideForTextures = new System.Collections.Generic.Dictionary<int, bool>();

@@ -126,13 +126,7 @@ namespace DentalData
             m_AxisOcclusal = AxisOcclusal;
             if (GetMesh() != null)
                 DentalBase.IMesh.Transform(GetMesh(), m);
-            foreach (object value in m_MeshData.Values)
-            {
-                if (value is MeshDirection)
-                    ((MeshDirection)value).Value = m.MultDirMatrix(((MeshDirection)value).Value);
-                else if (value is MeshPoint)
-                    ((MeshPoint)value).Value = m.Mult(((MeshPoint)value).Value);
-            }
+            TransformMeshData(m);
             MatrixToWorld = DentalBaseDotNet.Matrix4.Identity;
         }
 
@@ -161,8 +155,6 @@ namespace DentalData
             OnToothPartMeshModified?.Invoke(this, args);
         }
 
-        private readonly Dictionary<string, object> m_MeshData = new Dictionary<string, object>();
-
         private DentalBaseDotNet.Vec3? m_AxisOcclusal;
 
         /// <summary>The part's occlusal axis; unless set, the z axis of its placement.</summary>
@@ -172,69 +164,6 @@ namespace DentalData
             set { m_AxisOcclusal = value; }
         }
 
-        // Named values kept with the part's mesh (the host saves them with it); null removes one.
-        private T? GetMeshData<T>(string key) where T : struct
-        {
-            object value;
-            return m_MeshData.TryGetValue(key, out value) ? (T?)value : null;
-        }
-
-        private void SetMeshData<T>(string key, T? value) where T : struct
-        {
-            if (value.HasValue)
-                m_MeshData[key] = value.Value;
-            else
-                m_MeshData.Remove(key);
-        }
-
-        public int? GetMeshData_Int(string key) => GetMeshData<int>(key);
-
-        public void SetMeshData_Int(string key, int? value) => SetMeshData(key, value);
-
-        public double? GetMeshData_Double(string key) => GetMeshData<double>(key);
-
-        public void SetMeshData_Double(string key, double? value) => SetMeshData(key, value);
-
-        public DentalBaseDotNet.Vec3? GetMeshData_Direction(string key, bool inWorldCoordinates)
-        {
-            object value;
-            if (!m_MeshData.TryGetValue(key, out value) || !(value is MeshDirection))
-                return null;
-            DentalBaseDotNet.Vec3 d = ((MeshDirection)value).Value;
-            return inWorldCoordinates ? MatrixToWorld.MultDirMatrix(d) : d;
-        }
-
-        public void SetMeshData_Direction(string key, DentalBaseDotNet.Vec3? value, bool inWorldCoordinates, bool normalize)
-        {
-            if (!value.HasValue)
-            {
-                m_MeshData.Remove(key);
-                return;
-            }
-            DentalBaseDotNet.Vec3 d = normalize ? value.Value.GetNormalized() : value.Value;
-            m_MeshData[key] = new MeshDirection { Value = inWorldCoordinates ? MatrixToWorld.Inverse().MultDirMatrix(d) : d };
-        }
-
-        public DentalBaseDotNet.Vec3? GetMeshData_Point(string key, bool inWorldCoordinates)
-        {
-            object value;
-            if (!m_MeshData.TryGetValue(key, out value) || !(value is MeshPoint))
-                return null;
-            DentalBaseDotNet.Vec3 p = ((MeshPoint)value).Value;
-            return inWorldCoordinates ? MatrixToWorld.Mult(p) : p;
-        }
-
-        public void SetMeshData_Point(string key, DentalBaseDotNet.Vec3? value, bool inWorldCoordinates)
-        {
-            if (!value.HasValue)
-                m_MeshData.Remove(key);
-            else
-                m_MeshData[key] = new MeshPoint { Value = inWorldCoordinates ? MatrixToWorld.Inverse().Mult(value.Value) : value.Value };
-        }
-
-        public DentalBaseDotNet.Matrix4? GetMeshData_Matrix4(string key) => GetMeshData<DentalBaseDotNet.Matrix4>(key);
-
-        public void SetMeshData_Matrix4(string key, DentalBaseDotNet.Matrix4? value) => SetMeshData(key, value);
 
         /// <summary>The tooth's mesial direction.</summary>
         public Vec3 AxisMesial { get; set; } = new Vec3(1, 0, 0);
@@ -285,15 +214,6 @@ namespace DentalData
         public string ToothNumberString => string.Join(", ", Teeth.ConvertAll(t => t.ToothNumberForDisplay));
 
         // Directions and points are kept in the mesh's coordinates, so that they move with the mesh.
-        private sealed class MeshDirection
-        {
-            public DentalBaseDotNet.Vec3 Value;
-        }
-
-        private sealed class MeshPoint
-        {
-            public DentalBaseDotNet.Vec3 Value;
-        }
 
         /// <summary>
         /// Appends the source's mesh to this part's mesh: its vertices go where they are in the world
@@ -333,11 +253,6 @@ namespace DentalData
             return new DentalBaseDotNet.ObjectPartInfo(this) { VertexID = nearest, Vertex = GetVertexAt(nearest), LocationGlobal = vertices[nearest] };
         }
 
-        /// <summary>Removes the named value kept with the mesh.</summary>
-        public void ClearMeshData(string key)
-        {
-            m_MeshData.Remove(key);
-        }
 
 
         /// <summary>Sets how often the processor has been used on this part; 0 clears the mark.</summary>
@@ -384,37 +299,6 @@ namespace DentalData
         /// <summary>When the part was last changed (ms); the host sets it on every change.</summary>
         public long LastChangedTimeInMs { get; set; }
 
-        private readonly Dictionary<string, long> m_MeshDataInt64 = new Dictionary<string, long>();
-
-        private readonly Dictionary<string, string> m_MeshDataString = new Dictionary<string, string>();
-
-        public long? GetMeshData_Int64(string key)
-        {
-            long value;
-            return m_MeshDataInt64.TryGetValue(key, out value) ? value : (long?)null;
-        }
-
-        public void SetMeshData_Int64(string key, long? value)
-        {
-            if (value.HasValue)
-                m_MeshDataInt64[key] = value.Value;
-            else
-                m_MeshDataInt64.Remove(key);
-        }
-
-        public string GetMeshData_String(string key)
-        {
-            string value;
-            return m_MeshDataString.TryGetValue(key, out value) ? value : null;
-        }
-
-        public void SetMeshData_String(string key, string value)
-        {
-            if (value != null)
-                m_MeshDataString[key] = value;
-            else
-                m_MeshDataString.Remove(key);
-        }
 
         /// <summary>Set when the part is not to be saved for production.</summary>
         public bool SaveFileForProductionDisabledForThisPart { get; set; }
@@ -428,13 +312,6 @@ namespace DentalData
         public void ApplyTransformationToMeshRelative(DentalBaseDotNet.Matrix4 m)
         {
             MatrixToWorld = m.Inverse() * MatrixToWorld;
-        }
-
-        /// <summary>The named list of numbers of the mesh data, or null when it was never set.</summary>
-        public List<int> GetMeshData_IntArray(string name)
-        {
-            object value;
-            return m_MeshData.TryGetValue(name, out value) ? value as List<int> : null;
         }
 
         /// <summary>Stores the part's mesh as its backup (as Backup_StoreData_And_Synchronize does for several).</summary>
@@ -498,9 +375,7 @@ namespace DentalData
             PartType = source.PartType;
             SetMesh(DentalBase.IMesh.Copy(source.GetMesh()));
             MatrixToWorld = source.MatrixToWorld;
-            m_MeshData.Clear();
-            foreach (KeyValuePair<string, object> data in source.m_MeshData)
-                m_MeshData[data.Key] = data.Value;
+            CopyMeshDataFrom(source);
             ColorDiffuse = source.ColorDiffuse;
             ColorSpecular = source.ColorSpecular;
             ColorAmbient = source.ColorAmbient;
