@@ -12,5 +12,8 @@ namespace DentalBaseDotNet
         public Vec3 Origin { get; set; }
 
         public Vec3 Direction { get; set; }
+
+        /// <summary>A ray with a finite start and a direction (the default ray has none).</summary>
+        public bool isValid => !Origin.isNaN_Or_Infinity && !Direction.isNaN_Or_Infinity && !Direction.isZeroVector;
     }
 }

@@ -22,5 +22,14 @@ namespace DentalBaseDotNet
         public Vec3 TextureCoord { get; set; }
 
         public Vec3 DeformationVector { get; set; }
+
+        /// <summary>The vertex's colour.</summary>
+        public System.Drawing.Color Color { get; set; }
+
+        /// <summary>Takes the colour's red, green and blue and keeps the vertex's own alpha.</summary>
+        public void SetColorKeepAlpha(System.Drawing.Color color)
+        {
+            Color = System.Drawing.Color.FromArgb(Color.A, color.R, color.G, color.B);
+        }
     }
 }

@@ -666,5 +666,10 @@ namespace DentalBaseDotNet
                     ((MeshPoint)value).Value = m.Mult(((MeshPoint)value).Value);
             }
         }
+
+        /// <summary>Redraws the object from its data: nothing is drawn here.</summary>
+        public void Refresh(bool mesh, bool colors, bool normals, bool textures)
+        {
+        }
     }
 }

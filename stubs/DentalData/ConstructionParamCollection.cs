@@ -12,5 +12,8 @@ namespace DentalData
 
         /// <summary>Every construction parameter.</summary>
         public static ConstructionParamCollection All => new ConstructionParamCollection(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Cast<ConstructionParam>(System.Enum.GetValues(typeof(ConstructionParam))))));
+
+        /// <summary>No construction parameter.</summary>
+        public static ConstructionParamCollection None => new ConstructionParamCollection();
     }
 }

@@ -160,5 +160,10 @@ namespace DentalData
         {
             ViewCenter = box.Center;
         }
+
+        public int ObjectsUnderCursorCount => ObjectsUnderCursor.Count;
+
+        /// <summary>The ray from the eye through the mouse position, as the viewer sets it.</summary>
+        public DentalBaseDotNet.Ray MouseRay { get; set; }
     }
 }

@@ -462,5 +462,51 @@ namespace DentalProcessors.Tests
             scene.Jaw[14].AddPart(new ToothPart(ToothPartType.ModelBuilderModel, scene));
             Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
         }
+
+        [Fact]
+        public void P28_StartStopsTheJawSegmentationAtTheLicence()
+        {
+            var (exit, output) = Start.Run("JawSegmentationProcessor", Case("segmentation"));
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 9966 is not activated", output);
+        }
+
+        [Fact]
+        public void P28_JawSegmentationCutLineNeedsAPressAndAReleaseOverTheModel()
+        {
+            Scene scene = Load("segmentation");
+            ToothPart model = Part(scene, ToothPartType.UpperScan);
+            var processor = new JawSegmentationProcessor { ApplicableTeeth = scene.Jaw.Teeth.ToList() };
+            var left = new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.Left, 1, 0, 0, 0);
+            scene.MouseRay = new Ray(new Vec3(0, 0, 20), new Vec3(0, 0, -1));
+            processor.OnMouseDown(null, left);
+            // Released over empty space: no cut line, the press is kept.
+            processor.OnMouseUp(null, left);
+            Assert.Empty(processor.SplitLines);
+            scene.ObjectsUnderCursor.Add(new ObjectUnderCursor(model));
+            scene.MouseRay = new Ray(new Vec3(5, 0, 20), new Vec3(0, 0, -1));
+            processor.OnMouseUp(null, left);
+            Assert.Equal(new Vec3(0, 0, 20), processor.SplitLines.Single().Key.Origin);
+            Assert.Equal(new Vec3(5, 0, 20), processor.SplitLines.Single().Value.Origin);
+            Assert.Equal(2, scene.ViewerObjects.OfType<ArrowObject>().Count());
+            // The next cut needs a new press.
+            processor.OnMouseUp(null, left);
+            Assert.Single(processor.SplitLines);
+
+            // Ctrl-dragging over the model paints its vertices in the model's colour, keeping their alpha; not in mode 1.
+            model.ColorDiffuse = System.Drawing.Color.Red;
+            Vertex vertex = model.GetVertexAt(2);
+            vertex.Color = System.Drawing.Color.FromArgb(40, 0, 0, 255);
+            var drag = new ViewerMouseEventArgs(left) { ModifierKeys = System.Windows.Forms.Keys.Control, ViewerObject = model, ObjectPartInfo = new ObjectPartInfo(model) { VertexID = 2, Vertex = vertex } };
+            processor.SetRadioButtonAction(1);
+            processor.OnMouseMoveObject(drag);
+            Assert.Equal(255, vertex.Color.B);
+            processor.SetRadioButtonAction(0);
+            processor.OnMouseMoveObject(drag);
+            Assert.Equal(System.Drawing.Color.FromArgb(40, 255, 0, 0), vertex.Color);
+
+            processor.Dispose();
+            Assert.Empty(scene.ViewerObjects.OfType<ArrowObject>());
+        }
     }
 }

@@ -1,0 +1,27 @@
+// Stand-in for the CAD host's DentalBaseDotNet.ViewerMouseEventArgs (a mouse event over the viewer, with
+// the object and the spot under the mouse); not the host's code. It keeps what is given.
+using System.Windows.Forms;
+
+namespace DentalBaseDotNet
+{
+    public class ViewerMouseEventArgs
+    {
+        public ViewerMouseEventArgs(MouseEventArgs mouseEventArgs)
+        {
+            MouseEventArgs = mouseEventArgs;
+        }
+
+        public MouseEventArgs MouseEventArgs { get; }
+
+        public MouseButtons Button => MouseEventArgs == null ? MouseButtons.None : MouseEventArgs.Button;
+
+        /// <summary>The modifier keys held during the event.</summary>
+        public Keys ModifierKeys { get; set; }
+
+        /// <summary>The object under the mouse, or null.</summary>
+        public ViewerObject ViewerObject { get; set; }
+
+        /// <summary>The spot on the object under the mouse, or null.</summary>
+        public ObjectPartInfo ObjectPartInfo { get; set; }
+    }
+}
