@@ -216,10 +216,11 @@ namespace DentalData
         /// <summary>Whether the tooth's implant type carries an abutment (its name says so).</summary>
         public bool ImplantTypeHasAbutment => ImplantType.ToString().IndexOf("abutment", System.StringComparison.OrdinalIgnoreCase) >= 0;
 
-        /// <summary>The parameter's value; the flag (false in every caller) changes nothing here.</summary>
-        public double GetConstructionParam(ConstructionParam param, bool inherited)
+        /// <summary>The parameter's value; with useDefault false a parameter that was never set is NaN (its callers test for that).</summary>
+        public double GetConstructionParam(ConstructionParam param, bool useDefault)
         {
-            return GetConstructionParam(param);
+            double value;
+            return m_ConstructionParams.TryGetValue(param, out value) ? value : useDefault ? GetConstructionParam(param) : double.NaN;
         }
 
         /// <summary>The parameter's value as the enum's member, or the default when it was never set.</summary>

@@ -129,6 +129,8 @@ namespace DentalProcessors.Tests
         {
             var tooth = new Tooth(number) { ImplantConfig = new ImplantConfig { SelectedContainsPremill = true } };
             scene.Jaw.AddTooth(tooth);
+            // A premill abutment case needs its basal adaption offset set (unset reads as NaN).
+            tooth.SetConstructionParam(ConstructionParam.CrownFanBasalAdaptionOffset, 0);
             ToothPart crown = AddPart(scene, tooth, ToothPartType.FullAnatomyCrown);
             AddPart(scene, tooth, ToothPartType.Stumpf);
             ToothPart merged = AddPart(scene, tooth, ToothPartType.MergedCrownsAndAppliances);
