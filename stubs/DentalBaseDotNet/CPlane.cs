@@ -37,5 +37,11 @@ namespace DentalBaseDotNet
         }
 
         public bool IsValid => isValid();
+
+        /// <summary>The signed distance of the point from the plane (positive on the normal's side).</summary>
+        public double GetDistance(Vec3 p)
+        {
+            return (p - Point).Dot(Normal);
+        }
     }
 }

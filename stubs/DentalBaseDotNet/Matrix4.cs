@@ -242,5 +242,17 @@ namespace DentalBaseDotNet
 
         /// <summary>Whether the matrix is exactly the identity.</summary>
         public bool isIdentity => Values.SequenceEqual(IdentityValues());
-}
+
+        /// <summary>Scaling by the factors of s about the origin.</summary>
+        public static Matrix4 Scaling(Vec3 s)
+        {
+            return Scaling(s, Vec3.Zero);
+        }
+
+        /// <summary>The row of the matrix's 3 x 3 part.</summary>
+        public Vec3 GetRow3(int row)
+        {
+            return new Vec3(this[row, 0], this[row, 1], this[row, 2]);
+        }
+    }
 }

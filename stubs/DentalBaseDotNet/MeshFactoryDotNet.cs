@@ -67,5 +67,21 @@ namespace DentalBaseDotNet
             cylinder.IsAddedToViewer = true;
             return cylinder;
         }
+
+        /// <summary>
+        /// How far the object's mesh reaches along the direction: the largest projection on it of the
+        /// vertices in world coordinates, moved by the transformation; NaN without vertices.
+        /// </summary>
+        public static double GetMeshExtent(ViewerObject obj, Vec3 direction, Matrix4 transformation)
+        {
+            double extent = double.NaN;
+            foreach (Vec3 v in obj.GetVerticesInWorld())
+            {
+                double d = transformation.Mult(v).Dot(direction);
+                if (double.IsNaN(extent) || d > extent)
+                    extent = d;
+            }
+            return extent;
+        }
     }
 }

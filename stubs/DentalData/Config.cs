@@ -387,6 +387,24 @@ namespace DentalData
 
             /// <summary>The wizard offers to toggle the die types of a full model.</summary>
             public static bool ModelCreatorShowToggleDieTypesInWizard { get; set; } = true;
+
+            /// <summary>The model creator module is switched off.</summary>
+            public static bool ModelCreatorModuleDisabled { get; set; }
+
+            /// <summary>The model alignment shows the printer presets (off).</summary>
+            public static bool ModelAlignmentPrinterPresetVisible { get; set; }
+
+            /// <summary>The model alignment is offered with priority for digital impression scans (off).</summary>
+            public static bool ModelAlignmentInDigitalImpressionScanMode { get; set; }
+
+            /// <summary>The model alignment is offered with priority for digital impression scans of bite splints (off).</summary>
+            public static bool ModelAlignmentInDigitalImpressionScanModeForBiteSplints { get; set; }
+
+            /// <summary>The model alignment is offered with priority for any scan (off).</summary>
+            public static bool ModelAlignmentForAnyScanType { get; set; }
+
+            /// <summary>The priority of a tilt (occlusal plane) step that must not be skipped.</summary>
+            public static int TiltProjectForcedHighPriority { get; set; } = 100;
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

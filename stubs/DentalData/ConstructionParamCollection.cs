@@ -15,5 +15,8 @@ namespace DentalData
 
         /// <summary>No construction parameter.</summary>
         public static ConstructionParamCollection None => new ConstructionParamCollection();
+
+        /// <summary>The model builder's own parameters: none of the construction parameters the sources name (a model type brings its parameters).</summary>
+        public static ConstructionParamCollection ModelBuilderParams => new ConstructionParamCollection();
     }
 }

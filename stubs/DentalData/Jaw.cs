@@ -246,5 +246,8 @@ namespace DentalData
         {
             return AllPartsOfTypes(types);
         }
+
+        /// <summary>The case's scans come from a digital impression (intra-oral scan), not from a model.</summary>
+        public bool DigitalImpressionScan { get; set; }
     }
 }

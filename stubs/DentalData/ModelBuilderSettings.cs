@@ -17,5 +17,70 @@ namespace DentalData
 
         /// <summary>The model type chosen (its die style, class, planes and parameters); null until chosen.</summary>
         public ModelType ModelType { get; set; }
+
+        /// <summary>An attachment placed on the model, as saved.</summary>
+        public class Attachment
+        {
+        }
+
+        /// <summary>A mesh the model builder places, moved by the model type's parameters.</summary>
+        public class MeshResource
+        {
+            public ModelType.Translation[] Translations { get; set; }
+        }
+
+        /// <summary>The displacement of the translations: each direction times its parameter's value (0 when the parameter is not set).</summary>
+        public static DentalBaseDotNet.Vec3 CalculateDisplacementVector(ModelType.Translation[] translations, Dictionary<string, double> parameters)
+        {
+            DentalBaseDotNet.Vec3 displacement = DentalBaseDotNet.Vec3.Zero;
+            foreach (ModelType.Translation translation in translations)
+            {
+                double value;
+                if (parameters != null && translation.ParameterId != null && parameters.TryGetValue(translation.ParameterId, out value))
+                    displacement = displacement + translation.Direction * value;
+            }
+            return displacement;
+        }
+
+        /// <summary>The alignment must be done again (null: not known).</summary>
+        public bool? alignment_is_invalid { get; set; }
+
+        public List<Attachment> attachments { get; set; }
+
+        /// <summary>The attachments' settings by name.</summary>
+        public Dictionary<string, double> attachment_settings { get; set; }
+
+        /// <summary>The model type's parameter values by parameter id.</summary>
+        public Dictionary<string, double> ParameterDictionary { get; set; } = new Dictionary<string, double>();
+
+        /// <summary>The transformation applied after the alignment, or null.</summary>
+        public DentalBaseDotNet.Matrix4? PostAlignmentTransform { get; set; }
+
+        /// <summary>Only an upper jaw is aligned (it is turned over).</summary>
+        public bool SpecialCaseOnlyUpperJaw { get; set; }
+
+        public DentalBaseDotNet.Matrix4 RotationSpecialCaseOnlyUpperJaw { get; set; } = DentalBaseDotNet.Matrix4.Identity;
+
+        /// <summary>The meshes the model builder placed, with what moves them; or null.</summary>
+        public Dictionary<ToothPart, MeshResource> MeshResourceDictionary { get; set; }
+
+        private DentalBaseDotNet.CPlane? m_LowerAlignmentPlane;
+        private DentalBaseDotNet.CPlane? m_UpperAlignmentPlane;
+        private bool? m_HalfJawTracking;
+
+        /// <summary>The alignment's bounding planes of the lower and upper model (null: none), and the half-jaw tracking.</summary>
+        public void GetCurrentAlignmentPlanes(out DentalBaseDotNet.CPlane? lowerPlane, out DentalBaseDotNet.CPlane? upperPlane, out bool? halfJawTracking)
+        {
+            lowerPlane = m_LowerAlignmentPlane;
+            upperPlane = m_UpperAlignmentPlane;
+            halfJawTracking = m_HalfJawTracking;
+        }
+
+        public void SetCurrentAlignmentPlanes(DentalBaseDotNet.CPlane? lowerPlane, DentalBaseDotNet.CPlane? upperPlane, bool? halfJawTracking)
+        {
+            m_LowerAlignmentPlane = lowerPlane;
+            m_UpperAlignmentPlane = upperPlane;
+            m_HalfJawTracking = halfJawTracking;
+        }
     }
 }

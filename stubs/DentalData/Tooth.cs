@@ -330,5 +330,32 @@ namespace DentalData
             double value;
             return m_ConstructionParams.TryGetValue(param, out value) ? value : useDefault ? GetConstructionParam(param) : double.NaN;
         }
+
+        /// <summary>Sets the lowest value the user may choose; null removes it.</summary>
+        public void SetConstructionParamMinimum(ConstructionParam param, double? minimum)
+        {
+            if (minimum.HasValue)
+                m_ConstructionParamMinimums[param] = minimum.Value;
+            else
+                m_ConstructionParamMinimums.Remove(param);
+        }
+
+        private readonly Dictionary<ConstructionParam, double> m_ConstructionParamMaximums = new Dictionary<ConstructionParam, double>();
+
+        /// <summary>Sets the highest value the user may choose; null removes it.</summary>
+        public void SetConstructionParamMaximum(ConstructionParam param, double? maximum)
+        {
+            if (maximum.HasValue)
+                m_ConstructionParamMaximums[param] = maximum.Value;
+            else
+                m_ConstructionParamMaximums.Remove(param);
+        }
+
+        /// <summary>The highest value the user may choose; NaN when none was set.</summary>
+        public double GetConstructionParamMaximumOrNaN(ConstructionParam param)
+        {
+            double value;
+            return m_ConstructionParamMaximums.TryGetValue(param, out value) ? value : double.NaN;
+        }
     }
 }

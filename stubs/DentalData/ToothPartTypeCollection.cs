@@ -312,5 +312,14 @@ namespace DentalData
         public static ToothPartTypeCollection VirtualPreparationsOnlyOrtho => new ToothPartTypeCollection(VirtualPreparations.Where(t => t.ToString().IndexOf("Ortho", StringComparison.OrdinalIgnoreCase) >= 0));
 
         public static ToothPartTypeCollection VirtualPreparationsWithoutOrtho => new ToothPartTypeCollection(VirtualPreparations.Where(t => t.ToString().IndexOf("Ortho", StringComparison.OrdinalIgnoreCase) < 0));
+
+        /// <summary>The scans the model builder makes a model of.</summary>
+        public static ToothPartTypeCollection ModelBuilderInputParts => ScanDataOfJaw;
+
+        /// <summary>The helper parts of the model builder: base plates, base structures and their pins.</summary>
+        public static ToothPartTypeCollection ModelBuilderHelperParts => new ToothPartTypeCollection(Named("ModelBuilderBase", "BasePlateFixationPins").Where(t => t.ToString().IndexOf("Prosthetic", StringComparison.OrdinalIgnoreCase) < 0));
+
+        /// <summary>The preparations (of the teeth and of the model builder).</summary>
+        public static ToothPartTypeCollection Preparations => Named("Preparation").Minus(VirtualPreparations);
     }
 }

@@ -526,5 +526,27 @@ namespace DentalHelperLib
 
         /// <summary>Set once the processor was disposed.</summary>
         public bool WasDisposed { get; private set; }
+
+        /// <summary>Changes of the jaw's tilt are left out when the undo backup compares the parts' placements.</summary>
+        public bool ProcessorBackupIgnoreTiltProjectMatrixChangesForToothPartTransformation;
+
+        /// <summary>Sets the parameter on the teeth when a value is given.</summary>
+        public void SetCommonParameterForTeeth(List<Tooth> teeth, ConstructionParam param, double? value)
+        {
+            if (value.HasValue)
+                SetCommonParameterForTeeth(teeth, param, value.Value);
+        }
+
+        public void SetCommonParameterMinimumForTeeth(List<Tooth> teeth, ConstructionParam param, double minimum)
+        {
+            foreach (Tooth t in teeth)
+                t.SetConstructionParamMinimum(param, minimum);
+        }
+
+        public void SetCommonParameterMaximumForTeeth(List<Tooth> teeth, ConstructionParam param, double maximum)
+        {
+            foreach (Tooth t in teeth)
+                t.SetConstructionParamMaximum(param, (double?)maximum);
+        }
     }
 }

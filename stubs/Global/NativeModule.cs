@@ -6,4 +6,22 @@ public static unsafe class NativeModule
     {
         Module1.SetNodeParent(node, parent);
     }
+
+    /// <summary>The shared three-state licence check (Module1's): 0 not asked yet, 1 refused (or asking), 2 granted.</summary>
+    public static int DongleCheckState
+    {
+        get { return Module1.DongleCheckState; }
+        set { Module1.DongleCheckState = value; }
+    }
+
+    public static bool DongleActivatorCheckSyncT(int moduleId, int flags)
+    {
+        return Module1.DongleActivatorCheckSyncT(moduleId, flags);
+    }
+
+    /// <summary>What a failed licence check does: it reports the missing licence.</summary>
+    public static void HandleMissingDongle()
+    {
+        Module1.OnDongleCheckFailed();
+    }
 }

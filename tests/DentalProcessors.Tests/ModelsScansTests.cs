@@ -508,5 +508,72 @@ namespace DentalProcessors.Tests
             processor.Dispose();
             Assert.Empty(scene.ViewerObjects.OfType<ArrowObject>());
         }
+
+        [Fact]
+        public void P27_StartStopsTheModelAlignmentAtTheLicence()
+        {
+            var (exit, output) = Start.Run("ModelAlignmentProcessor", Case("modelalignment"));
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 18 is not activated", output);
+        }
+
+        [Fact]
+        public void P27_ModelAlignmentHandsTheModelTypesAntagonistAndParametersToTheTeeth()
+        {
+            Scene scene = Load("modelalignment");
+            var modelType = new ModelType
+            {
+                AntagonistType = AntagonistType.NoAntagonist,
+                ConstructionParams = new[]
+                {
+                    new ModelType.ConstructionParamDefinition { Type = ConstructionParam.CementGapInsertionAxis, Value = 0.3, MinValue = 0.1 },
+                    new ModelType.ConstructionParamDefinition { Type = ConstructionParam.BarCementGapInsertionAxis, MinValue = 0.2 },
+                },
+            };
+            scene.Jaw.ModelBuilderSettings = new ModelBuilderSettings { ModelType = modelType, attachments = new List<ModelBuilderSettings.Attachment>() };
+            scene.Jaw.AntagonistType = AntagonistType.RealAntagonist;
+            var processor = new ModelAlignmentProcessor { ApplicableTeeth = scene.Jaw.Teeth.ToList() };
+            processor.FinalizeAction();
+            // A model without antagonist leaves the case's antagonist undefined.
+            Assert.Equal(AntagonistType.Undefined, scene.Jaw.AntagonistType);
+            Tooth tooth = scene.Jaw[36];
+            Assert.Equal(0.3, tooth.GetConstructionParam(ConstructionParam.CementGapInsertionAxis));
+            Assert.Equal(0.1, tooth.GetConstructionParamMinimumOrNaN(ConstructionParam.CementGapInsertionAxis));
+            // A definition without a value sets no limits either.
+            Assert.True(double.IsNaN(tooth.GetConstructionParamMinimumOrNaN(ConstructionParam.BarCementGapInsertionAxis)));
+            Assert.Null(scene.Jaw.ModelBuilderSettings.attachments);
+
+            modelType.AntagonistType = AntagonistType.RealAntagonist;
+            scene.Jaw.AntagonistType = AntagonistType.VirtualAntagonist;
+            processor.FinalizeAction();
+            Assert.Equal(AntagonistType.RealAntagonist, scene.Jaw.AntagonistType);
+        }
+
+        [Fact]
+        public void P27_ModelAlignmentBottomPlanesKeepTheirSpacingToTheScans()
+        {
+            Scene scene = Load("modelalignment");
+            ToothPart lower = Part(scene, ToothPartType.LowerScan), upper = Part(scene, ToothPartType.UpperScan);
+            lower.MatrixToWorld = Matrix4.Translation(new Vec3(0, 0, -12));
+            ModelType.Translation[] Along(string id) => new[] { new ModelType.Translation { ParameterId = id, Direction = new Vec3(0, 0, 1) } };
+            var modelType = new ModelType
+            {
+                BottomPlaneLower = new ModelType.PlaneDefinition { Translations = Along("lower"), AutoExtend = true, AutoExtendScanSpacing = 2 },
+                BottomPlaneUpper = new ModelType.PlaneDefinition { Translations = Along("upper"), AutoExtend = true, AutoExtendScanSpacing = 1.5 },
+            };
+            var parameters = new Dictionary<string, double> { { "lower", -5 }, { "upper", 20 } };
+            ModelAlignmentProcessor.AutoExtendedBoundingPlaneCenters(new List<ToothPart> { lower, upper }, Matrix4.Identity, modelType, parameters, out Vec3? lowerCenter, out Vec3? upperCenter);
+            // The lower plane drops to 2 mm below the scan 12 mm down; the upper one is already far enough above its scan.
+            Assert.Equal(-14, lowerCenter.Value.z, 6);
+            Assert.Equal(20, upperCenter.Value.z, 6);
+
+            // The planes' centre: the occlusal plane's where there is one, else halfway between the bottom planes.
+            scene.Jaw.ModelBuilderSettings = new ModelBuilderSettings { ModelType = modelType };
+            var processor = new ModelAlignmentProcessor { ApplicableTeeth = scene.Jaw.Teeth.ToList(), ParameterValueSlider = parameters, RotationForSpecialCaseOnlyUpperJaw = Matrix4.Identity };
+            Assert.Equal(7.5, processor.BoundingPlanesCenter().z, 6);
+            modelType.OcclusalPlane = new ModelType.PlaneDefinition { Translations = Along("upper") };
+            processor.RotationForSpecialCaseOnlyUpperJaw = Matrix4.Scaling(new Vec3(-1, 1, -1));
+            Assert.Equal(-20, processor.BoundingPlanesCenter().z, 6);
+        }
     }
 }
