@@ -405,6 +405,24 @@ namespace DentalData
 
             /// <summary>The priority of a tilt (occlusal plane) step that must not be skipped.</summary>
             public static int TiltProjectForcedHighPriority { get; set; } = 100;
+
+            /// <summary>Meshes may be added and removed.</summary>
+            public static bool AddRemoveMeshAllowedAtAll { get; set; } = true;
+
+            /// <summary>A denture scan may be loaded (null: yes).</summary>
+            public static bool? AddRemoveMeshAllowLoadDentureScan { get; set; }
+
+            /// <summary>An abutment scan may be loaded (off).</summary>
+            public static bool AddRemoveMeshAllowLoadScanAbutmentScan { get; set; }
+
+            /// <summary>A scan of a substructure design may be loaded (off).</summary>
+            public static bool AddRemoveMeshAllowLoadScanOfSubstructureDesign { get; set; }
+
+            /// <summary>The abutment rescan workflow is supported (off).</summary>
+            public static bool AbutmentRescanWorkflowSupported { get; set; }
+
+            /// <summary>A production blank alignment object may be loaded (off).</summary>
+            public static bool AddRemoveMeshAllowLoadProstheticProductionBlankAlignmentObject { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

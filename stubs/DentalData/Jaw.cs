@@ -249,5 +249,8 @@ namespace DentalData
 
         /// <summary>The case's scans come from a digital impression (intra-oral scan), not from a model.</summary>
         public bool DigitalImpressionScan { get; set; }
+
+        /// <summary>Implant planning information was imported with a precise registration (null: not known).</summary>
+        public bool? HasImportedImplantPlanningInformationWithPreciseRegistration { get; set; }
     }
 }

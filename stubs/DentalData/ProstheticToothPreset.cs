@@ -97,6 +97,14 @@ namespace DentalData
                         part.MatrixToWorld = alignmentObject.MatrixToWorld;
                 }
             }
+
+            /// <summary>A licence question (digital rights of the production blanks): the licence requires them to be
+            /// locked to a library, which none is here.</summary>
+            public static bool IsProductionBlankDRMRequiredToBeLockedToLibrary(out bool isLockedToLibrary)
+            {
+                isLockedToLibrary = false;
+                return true;
+            }
         }
     }
 }

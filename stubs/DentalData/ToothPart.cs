@@ -396,5 +396,10 @@ namespace DentalData
         {
             CurvePoints = new System.Collections.Generic.List<DentalBaseDotNet.Vec3>(curve.PointsGlobal);
         }
+
+        /// <summary>Reads what the scan plugins keep in the part's mesh metadata; no scan plugin is installed here, so there is nothing to read.</summary>
+        public void ScanPluginsParseFromMetaData(bool showErrors)
+        {
+        }
     }
 }

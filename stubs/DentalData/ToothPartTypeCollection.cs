@@ -321,5 +321,7 @@ namespace DentalData
 
         /// <summary>The preparations (of the teeth and of the model builder).</summary>
         public static ToothPartTypeCollection Preparations => Named("Preparation").Minus(VirtualPreparations);
+
+        public static ToothPartTypeCollection LoadableInAddRemoveMeshProcessorForImportedImplantPlanningDataInSurgicalGuideMode => Named("Scan");
     }
 }

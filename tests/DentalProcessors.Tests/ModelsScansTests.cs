@@ -575,5 +575,40 @@ namespace DentalProcessors.Tests
             processor.RotationForSpecialCaseOnlyUpperJaw = Matrix4.Scaling(new Vec3(-1, 1, -1));
             Assert.Equal(-20, processor.BoundingPlanesCenter().z, 6);
         }
+
+        [Fact]
+        public void P25_StartBakesTheMoveOfTheAddedScan()
+        {
+            var (exit, output) = Start.Run("AddRemoveMeshProcessor", Case("addremovemesh"));
+            Assert.Equal(0, exit);
+            Assert.Contains("Applicable teeth (priority 0): 26 16", output);
+            Assert.Contains("scan_gyp: 8 vertices, 12 triangles, centre (0, 0, 9)" + Environment.NewLine, output);
+            Assert.Contains("Changed.", output);
+        }
+
+        [Fact]
+        public void P25_AddRemoveMeshNeedsTheWholeJawOrOneMultiDieTooth()
+        {
+            Scene scene = Load("addremovemesh");
+            var processor = new AddRemoveMeshProcessor();
+            int priority = 0;
+            Tooth first = scene.Jaw.Teeth[0];
+            Assert.Empty(processor.GetApplicableTeeth(new List<Tooth> { first }, ref priority));
+            processor.AllowExecuteOnLessThenAllTeethOrMultiDieTeeth = true;
+            Assert.Single(processor.GetApplicableTeeth(new List<Tooth> { first }, ref priority));
+            // A multi-die tooth only alone.
+            first.IsMultidie = true;
+            Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth.ToList(), ref priority));
+            Assert.Single(processor.GetApplicableTeeth(new List<Tooth> { first }, ref priority));
+            Config.ApplicationSettings.AddRemoveMeshAllowedAtAll = false;
+            try
+            {
+                Assert.Empty(processor.GetApplicableTeeth(new List<Tooth> { first }, ref priority));
+            }
+            finally
+            {
+                Config.ApplicationSettings.AddRemoveMeshAllowedAtAll = true;
+            }
+        }
     }
 }

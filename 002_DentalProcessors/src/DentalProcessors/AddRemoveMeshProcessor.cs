@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using DentalHelperLib;
 using DentalData;
 using static DentalData.Config;
-using DentalData.ProstheticToothPreset;
+using static DentalData.ProstheticToothPreset;
 
 namespace DentalProcessors
 {
