@@ -254,5 +254,19 @@ namespace DentalBaseDotNet
         {
             return new Vec3(this[row, 0], this[row, 1], this[row, 2]);
         }
+
+        /// <summary>
+        /// The rotation that turns the direction from onto the direction to, about their common
+        /// normal; when they point opposite ways, the half turn about the preferred axis.
+        /// </summary>
+        public static Matrix4 RotationWithPreferredAxis(Vec3 from, Vec3 to, Vec3 preferredAxis)
+        {
+            Vec3 f = from.GetNormalized(), t = to.GetNormalized();
+            double cos = Math.Max(-1.0, Math.Min(1.0, f.Dot(t)));
+            Vec3 axis = f.Cross(t);
+            if (axis.Length < 1e-12)
+                return cos > 0 ? Identity : Rotation(preferredAxis, Math.PI);
+            return Rotation(axis, Math.Acos(cos));
+        }
     }
 }

@@ -423,6 +423,18 @@ namespace DentalData
 
             /// <summary>A production blank alignment object may be loaded (off).</summary>
             public static bool AddRemoveMeshAllowLoadProstheticProductionBlankAlignmentObject { get; set; }
+
+            /// <summary>Without a bite registration of both jaws, no occlusal axes are set on the unregistered jaws (off).</summary>
+            public static bool DentalProjectDoNotSetOcclusalAxesToUnregisteredJawsIfBothAreUnregistered { get; set; }
+
+            /// <summary>Duplicate dentures: the tilt gets the highest priority when only unregistered denture scans are there (off).</summary>
+            public static bool DuplicateDentureTiltProjectUseHighestPriorityIfNoJawScanAndAllDentureScansAreUnregistered { get; set; }
+
+            /// <summary>The tilt may still be done once the design has begun (off: it is not offered then).</summary>
+            public static bool TiltProjectIsAllowedLaterDuringProjectDesign { get; set; }
+
+            /// <summary>Every scan is saved again after the registration, not only the unregistered ones (off).</summary>
+            public static bool JawRegistrationProcessorResaveUnregisteredFiles_ForceAll { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

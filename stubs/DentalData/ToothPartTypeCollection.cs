@@ -323,5 +323,8 @@ namespace DentalData
         public static ToothPartTypeCollection Preparations => Named("Preparation").Minus(VirtualPreparations);
 
         public static ToothPartTypeCollection LoadableInAddRemoveMeshProcessorForImportedImplantPlanningDataInSurgicalGuideMode => Named("Scan");
+
+        /// <summary>The objects the user moves on their own (a tilt leaves them): the part types named so; none here.</summary>
+        public static ToothPartTypeCollection MoveableObjects => Named("Moveable", "Movable");
     }
 }

@@ -548,5 +548,11 @@ namespace DentalHelperLib
             foreach (Tooth t in teeth)
                 t.SetConstructionParamMaximum(param, (double?)maximum);
         }
+
+        /// <summary>The wizard offers the step even where the user did not choose it.</summary>
+        public bool NeedsToBeSecretlyAddedToWizard;
+
+        /// <summary>The wizard may go back over this step even when it has no applicable teeth.</summary>
+        public bool WizardBackAllowedEvenWithoutApplicableTeeth;
     }
 }

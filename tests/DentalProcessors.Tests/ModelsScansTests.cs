@@ -610,5 +610,32 @@ namespace DentalProcessors.Tests
                 Config.ApplicationSettings.AddRemoveMeshAllowedAtAll = true;
             }
         }
+
+        [Fact]
+        public void P29_StartBakesTheTiltIntoTheScans()
+        {
+            var (exit, output) = Start.Run("TiltProjectProcessor", Case("tilt"));
+            Assert.Equal(0, exit);
+            Assert.Contains("LowerScan: 4 vertices, 2 triangles, centre (0, 0, 3)" + Environment.NewLine, output);
+            Assert.Contains("Changed.", output);
+        }
+
+        [Fact]
+        public void P29_TiltTurnsScansWhoseOcclusalAxisPointsTheWrongWay()
+        {
+            Scene scene = Load("tilt");
+            ToothPart lower = Part(scene, ToothPartType.LowerScan), upper = Part(scene, ToothPartType.UpperScan);
+            // A lower jaw's occlusal axis must point up (+z): one pointing along -y is turned onto +z.
+            var lowerResult = TiltProjectProcessor.VerifyScanOrientation(new List<ToothPart> { lower, upper }, new Vec3(0.1, -1, 0.2));
+            Assert.True(lowerResult.Item1);
+            Vec3 turned = lowerResult.Item2.MultDirMatrix(new Vec3(0, -1, 0));
+            Assert.Equal(1, turned.z, 6);
+            Assert.False(TiltProjectProcessor.VerifyScanOrientation(new List<ToothPart> { lower }, new Vec3(0.3, 0.2, 1)).Item1);
+            // Upper scans alone must point down.
+            Assert.False(TiltProjectProcessor.VerifyScanOrientation(new List<ToothPart> { upper }, new Vec3(0, 0, -1)).Item1);
+            var upperResult = TiltProjectProcessor.VerifyScanOrientation(new List<ToothPart> { upper }, new Vec3(0, 0, 1));
+            Assert.True(upperResult.Item1);
+            Assert.Equal(-1, upperResult.Item2.MultDirMatrix(new Vec3(0, 0, 1)).z, 6);
+        }
     }
 }

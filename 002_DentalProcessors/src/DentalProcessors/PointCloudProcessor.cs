@@ -8,7 +8,7 @@ using DentalData;
 
 namespace DentalProcessors
 {
-  public class PointCloudProcessor : IProcessor
+  public partial class PointCloudProcessor : IProcessor
   {
     public PointCloudProcessor()
     {

@@ -42,9 +42,9 @@ namespace DentalProcessors
 
 		/// <summary>Is the tilt project inside of a model align?
 		/// </summary>
-		public bool TiltProjectInsideModelAlignment;
+		public bool TiltProjectInsideModelAlignment { get; set; }
 
-		public bool AllowTiltProjectWithOrtho;
+		public bool AllowTiltProjectWithOrtho { get; set; }
 
 		public bool? TiltProjectRequiredBeforeStart;
 		public DentalBaseDotNet.Matrix4 _jawTiltProjectMatrixBeforeProcessorStart;
@@ -346,7 +346,7 @@ namespace DentalProcessors
 					&& !DentalData.ToothPartTypeCollection.ImportedMarginsOfAllTypes.Contains(part.PartType)
 					&& part.PartType != ToothPartType.TreatmentMargins4_Intersection && part.PartType != ToothPartType.CuttingLine)
 				{
-					using (var h = new DentalBaseDotNet.HourGlassHolder())
+					using (var h = new DentalGUIHelper.HourGlassHolder())
 					{
 						PointCloudProcessor.Triangulate(part);
 					}
