@@ -12,12 +12,72 @@ namespace DentalBaseDotNet
             HalfAxisZ = halfAxisZ;
         }
 
-        public Vec3 Center { get; }
+        public Vec3 Center { get; private set; }
 
-        public Vec3 HalfAxisX { get; }
+        public Vec3 HalfAxisX { get; private set; }
 
-        public Vec3 HalfAxisY { get; }
+        public Vec3 HalfAxisY { get; private set; }
 
-        public Vec3 HalfAxisZ { get; }
+        public Vec3 HalfAxisZ { get; private set; }
+
+        /// <summary>An empty box (no center yet); ExtendBy gives it its first extent.</summary>
+        public OBox3()
+            : this(Vec3.NaN, Vec3.Zero, Vec3.Zero, Vec3.Zero)
+        {
+        }
+
+        public bool IsEmpty => Center.isNaN_Or_Infinity;
+
+        /// <summary>The eight corners.</summary>
+        public Vec3[] GetCorners()
+        {
+            var corners = new Vec3[8];
+            for (int i = 0; i < 8; i++)
+                corners[i] = Center + HalfAxisX * ((i & 1) == 0 ? -1 : 1) + HalfAxisY * ((i & 2) == 0 ? -1 : 1) + HalfAxisZ * ((i & 4) == 0 ? -1 : 1);
+            return corners;
+        }
+
+        /// <summary>
+        /// Grows the box to hold the other one as well: the smallest box in this box's orientation
+        /// (the other's, when this one is empty or takeOrientationOfOther is set) around the corners of both.
+        /// </summary>
+        public void ExtendBy(OBox3 other, bool takeOrientationOfOther)
+        {
+            if (other == null || other.IsEmpty)
+                return;
+            OBox3 orientation = IsEmpty || takeOrientationOfOther ? other : this;
+            Vec3[] axes = { Direction(orientation.HalfAxisX, Vec3.AxisX), Direction(orientation.HalfAxisY, Vec3.AxisY), Direction(orientation.HalfAxisZ, Vec3.AxisZ) };
+            var points = new System.Collections.Generic.List<Vec3>(other.GetCorners());
+            if (!IsEmpty)
+                points.AddRange(GetCorners());
+            Vec3 center = Vec3.Zero;
+            var half = new Vec3[3];
+            for (int a = 0; a < 3; a++)
+            {
+                double min = double.MaxValue, max = double.MinValue;
+                foreach (Vec3 p in points)
+                {
+                    min = System.Math.Min(min, p.Dot(axes[a]));
+                    max = System.Math.Max(max, p.Dot(axes[a]));
+                }
+                center += axes[a] * ((min + max) / 2);
+                half[a] = axes[a] * ((max - min) / 2);
+            }
+            Center = center;
+            HalfAxisX = half[0];
+            HalfAxisY = half[1];
+            HalfAxisZ = half[2];
+        }
+
+        private static Vec3 Direction(Vec3 halfAxis, Vec3 fallback)
+        {
+            return halfAxis.isZeroVector || halfAxis.isNaN_Or_Infinity ? fallback : halfAxis.GetNormalized();
+        }
+
+        /// <summary>The plane through the box's center with the normal.</summary>
+        public CPlane GetPlane(Vec3 normal)
+        {
+            return new CPlane(normal, Center);
+        }
     }
 }

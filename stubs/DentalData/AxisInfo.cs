@@ -7,9 +7,11 @@ namespace DentalData
 {
     public class AxisInfo
     {
-        private AxisInfo(Vec3 axis, bool isInsertion, Tooth tooth, ToothPart part)
+        private readonly System.Func<Vec3> m_AxisOfSources;
+
+        private AxisInfo(System.Func<AxisInfo, Vec3> axisOfSources, bool isInsertion, Tooth tooth, ToothPart part)
         {
-            Axis = axis;
+            m_AxisOfSources = () => axisOfSources(this);
             IsInsertion = isInsertion;
             if (tooth != null)
                 SourceTeeth.Add(tooth);
@@ -17,7 +19,14 @@ namespace DentalData
                 SourceParts.Add(part);
         }
 
-        public Vec3 Axis { get; private set; }
+        /// <summary>The axis as its teeth and parts have it now.</summary>
+        public Vec3 Axis => m_AxisOfSources();
+
+        /// <summary>The common axis of several parts' teeth.</summary>
+        public bool IsAverage { get; private set; }
+
+        /// <summary>A tooth's occlusal axis.</summary>
+        public bool IsOcclusal { get; private set; }
 
         public bool IsInsertion { get; }
 
@@ -28,15 +37,18 @@ namespace DentalData
         /// <summary>The tooth's insertion axis, else the part's own axis.</summary>
         public static AxisInfo CreateInsertionAxis(Tooth tooth, ToothPart part)
         {
-            Vec3 axis = tooth.AxisInsertion;
-            if ((axis.isNaN_Or_Infinity || axis.isZeroVector) && part != null)
-                axis = part.AxisOcclusal;
-            return new AxisInfo(axis, true, tooth, part);
+            return new AxisInfo(info =>
+            {
+                Vec3 axis = tooth.AxisInsertion;
+                if ((axis.isNaN_Or_Infinity || axis.isZeroVector) && part != null)
+                    axis = part.AxisOcclusal;
+                return axis;
+            }, true, tooth, part);
         }
 
         public static AxisInfo CreateOcclusalAxis(Tooth tooth, ToothPart part)
         {
-            return new AxisInfo(tooth.AxisOcclusal, false, tooth, part);
+            return new AxisInfo(info => tooth.AxisOcclusal, false, tooth, part) { IsOcclusal = true };
         }
 
         /// <summary>The normalized sum of the insertion axes of the parts' teeth (each tooth once).</summary>
@@ -53,23 +65,47 @@ namespace DentalData
 
         private static AxisInfo Average(List<ToothPart> parts, System.Func<Tooth, Vec3> axisOf, bool isInsertion)
         {
-            var info = new AxisInfo(Vec3.NaN, isInsertion, null, null);
-            Vec3 sum = Vec3.Zero;
+            var info = new AxisInfo(average =>
+            {
+                Vec3 sum = Vec3.Zero;
+                foreach (Tooth t in average.SourceTeeth)
+                {
+                    Vec3 axis = axisOf(t);
+                    if (!axis.isNaN_Or_Infinity)
+                        sum += axis;
+                }
+                return sum.isZeroVector ? Vec3.NaN : sum.GetNormalized();
+            }, isInsertion, null, null) { IsAverage = true };
             foreach (ToothPart part in parts)
             {
                 info.SourceParts.Add(part);
                 foreach (Tooth t in part.Teeth)
                 {
-                    if (info.SourceTeeth.Contains(t))
-                        continue;
-                    info.SourceTeeth.Add(t);
-                    Vec3 axis = axisOf(t);
-                    if (!axis.isNaN_Or_Infinity)
-                        sum += axis;
+                    if (!info.SourceTeeth.Contains(t))
+                        info.SourceTeeth.Add(t);
                 }
             }
-            info.Axis = sum.isZeroVector ? Vec3.NaN : sum.GetNormalized();
             return info;
+        }
+
+        /// <summary>
+        /// The colour of the index-th of count axes (bridges and single teeth): hues evenly apart
+        /// around the colour wheel, starting at red.
+        /// </summary>
+        public static System.Drawing.Color DetermineAxisColor(int index, int count)
+        {
+            double hue = count > 0 ? 6.0 * (index % count) / count : 0.0;
+            int sector = (int)hue;
+            int rising = (int)System.Math.Round(255 * (hue - sector)), falling = 255 - rising;
+            switch (sector)
+            {
+                case 0: return System.Drawing.Color.FromArgb(255, rising, 0);
+                case 1: return System.Drawing.Color.FromArgb(falling, 255, 0);
+                case 2: return System.Drawing.Color.FromArgb(0, 255, rising);
+                case 3: return System.Drawing.Color.FromArgb(0, falling, 255);
+                case 4: return System.Drawing.Color.FromArgb(rising, 0, 255);
+                default: return System.Drawing.Color.FromArgb(255, 0, falling);
+            }
         }
     }
 }

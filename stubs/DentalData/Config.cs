@@ -239,6 +239,9 @@ namespace DentalData
             /// <summary>The margin's up and down buttons move it along the surface (geodesically) instead of along the axis.</summary>
             public static bool PreparationMarginUpDownButtonGeodesically { get; set; }
 
+            /// <summary>The insertion axes may be turned in the plane of the occlusal axis only.</summary>
+            public static bool InsertionDirectionLimitToOcclusalPlane { get; set; }
+
             public static bool TotalProsthesisAllowPreopAdaptation { get; set; }
 
             public static bool TotalProsthesisAllowPreopAdaptationExpertOnly { get; set; }

@@ -72,8 +72,10 @@ namespace DentalData
         /// <summary>Takes the part off the tooth; a null part (no part of a type) is ignored.</summary>
         public void RemovePart(ToothPart part)
         {
-            Parts.Remove(part);
+            bool removed = Parts.Remove(part);
             part?.HeldByTeeth.Remove(this);
+            if (removed)
+                part.OnRemovedFromTooth(this);
         }
 
         /// <summary>The parameter's value; 0 when it was never set.</summary>
@@ -317,5 +319,19 @@ namespace DentalData
 
         /// <summary>The position in the quadrant of the FDI number (1 central incisor to 8 third molar).</summary>
         public int PositionInQuadrant => ToothNumber % 10;
+
+        private DentalBaseDotNet.Vec3? m_AxisOcclusalForSegmentation;
+
+        /// <summary>The occlusal axis the tooth was segmented with; unless set, its occlusal axis.</summary>
+        public DentalBaseDotNet.Vec3 AxisOcclusalForSegmentation
+        {
+            get { return m_AxisOcclusalForSegmentation ?? AxisOcclusal; }
+            set { m_AxisOcclusalForSegmentation = value; }
+        }
+
+        /// <summary>Redraws the tooth's axes in the viewer; nothing is drawn here.</summary>
+        public void UpdateAxisVisualization()
+        {
+        }
     }
 }

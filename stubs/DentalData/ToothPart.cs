@@ -488,5 +488,46 @@ namespace DentalData
             if (string.IsNullOrWhiteSpace(NameShort))
                 NameShort = PartType.ToString();
         }
+
+        /// <summary>Whether the jaw disposes the part once it took it off; a part that keeps no native edit object is left to the garbage collector.</summary>
+        public virtual bool DisposeToothPartAfterRemoveFromJaw => false;
+
+        /// <summary>Called when the viewer sends the part a message (for example after the teeth moved).</summary>
+        public virtual void OnViewerCallbackMessage(object sender, string message)
+        {
+        }
+
+        /// <summary>Called by the tooth when it takes the part off.</summary>
+        public virtual void OnRemovedFromTooth(Tooth tooth)
+        {
+        }
+
+        /// <summary>
+        /// The box around the mesh (world coordinates) with its z axis along zAxis (x and y across
+        /// it); an empty box for a part without vertices.
+        /// </summary>
+        public unsafe DentalBaseDotNet.OBox3 GetBoundingBoxO_XY(DentalBaseDotNet.Vec3 zAxis)
+        {
+            var box = new DentalBaseDotNet.OBox3();
+            Vec3[] vertices = GetVerticesInWorld();
+            if (vertices.Length == 0 || zAxis.isNaN_Or_Infinity || zAxis.isZeroVector)
+                return box;
+            Vec3 z = zAxis.GetNormalized(), x = z.GetOrthogonalVector().GetNormalized(), y = z.Cross(x);
+            Vec3 min = new Vec3(double.MaxValue, double.MaxValue, double.MaxValue), max = -min;
+            foreach (Vec3 v in vertices)
+            {
+                var local = new Vec3(v.Dot(x), v.Dot(y), v.Dot(z));
+                min = new Vec3(Math.Min(min.x, local.x), Math.Min(min.y, local.y), Math.Min(min.z, local.z));
+                max = new Vec3(Math.Max(max.x, local.x), Math.Max(max.y, local.y), Math.Max(max.z, local.z));
+            }
+            Vec3 c = (min + max) / 2, h = (max - min) / 2;
+            box.ExtendBy(new DentalBaseDotNet.OBox3(x * c.x + y * c.y + z * c.z, x * h.x, y * h.y, z * h.z), true);
+            return box;
+        }
+
+        /// <summary>Moves the camera back until the part is in view; nothing is drawn here.</summary>
+        public void ZoomOutUntilCompletelyVisible()
+        {
+        }
     }
 }

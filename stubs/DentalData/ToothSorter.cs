@@ -102,5 +102,23 @@ namespace DentalData
             teeth.Clear();
             teeth.AddRange(sorted);
         }
+
+        /// <summary>
+        /// The bridges among the teeth (runs of teeth that share a part, as FindBridges finds them)
+        /// and the teeth that belong to none; tooth 0 is taken only with includeToothZero, and with
+        /// sortAlongJaw each bridge and the single teeth are sorted along the arches.
+        /// </summary>
+        public static void FindBridges(List<Tooth> teeth, bool includeToothZero, bool sortAlongJaw, out List<ToothList> bridges, out List<Tooth> teethWithoutBridges)
+        {
+            List<Tooth> taken = teeth.Where(t => includeToothZero || t.ToothNumber != 0).ToList();
+            List<ToothList> found = FindBridges(taken, false);
+            bridges = found;
+            teethWithoutBridges = taken.Where(t => !found.Any(b => b.Contains(t))).ToList();
+            if (!sortAlongJaw)
+                return;
+            foreach (ToothList bridge in bridges)
+                SortTeethAlongJaw(bridge);
+            SortTeethAlongJaw(teethWithoutBridges);
+        }
     }
 }

@@ -410,5 +410,87 @@ namespace DentalProcessors.Tests
                 DentalData.Config.ApplicationSettings.PermitEndoCrownDesign = permitted;
             }
         }
+
+        /// <summary>Teeth 13 and 15 of the bottoms case (crown bottoms on stumps) made one bridge: a part held by both.</summary>
+        private static List<Tooth> BridgeOf13And15()
+        {
+            Jaw jaw = ProcessorHost.CaseFile.Load(BottomsCase).Jaw;
+            List<Tooth> teeth = jaw.Teeth.Where(t => t.ToothNumber == 13 || t.ToothNumber == 15).ToList();
+            var shared = new ToothPart(ToothPartType.Connector, teeth[0][ToothPartType.CrownBottom].Scene);
+            teeth.ForEach(t => t.AddPart(shared));
+            return teeth;
+        }
+
+        private static List<AngleEditToothPart> AngleParts(Tooth t)
+        {
+            return t.GetAllPartsByType(ToothPartType.AngleEditToothPart).Cast<AngleEditToothPart>().ToList();
+        }
+
+        [Fact]
+        public void P12_InsertionEditorShowsEachToothAgainstTheBridgeAxisAndReportsConflicts()
+        {
+            List<Tooth> bridge = BridgeOf13And15();
+            bridge[0].AxisInsertion = new Vec3(0, 0, 1);
+            bridge[1].AxisInsertion = new Vec3(0, Math.Sqrt(0.5), Math.Sqrt(0.5)); // 45 degrees apart
+            var editor = new CrownBottomInsertionDirectionEditor(null, new ToothPartTypeCollection(ToothPartType.CrownBottom));
+            editor.StartInsertionEditSession(bridge, null, true, false, true);
+
+            // Each tooth shows its own axis, and the common axis of the bridge hangs on both.
+            AngleEditToothPart common = AngleParts(bridge[0]).Single(p => p.IsAggregate);
+            Assert.Same(common, AngleParts(bridge[1]).Single(p => p.IsAggregate));
+            foreach (Tooth t in bridge)
+            {
+                AngleEditToothPart own = AngleParts(t).Single(p => !p.IsAggregate);
+                Assert.Same(t, own.EditAxis.SourceTooth);
+                Assert.True(own.ReferenceAxis.IsAverage);
+                Assert.Equal(22.5, own.ShownAngleInDegrees, 6);
+            }
+            // The teeth are too far apart from each other and from their common axis.
+            Assert.Equal(InsertionLimitStatus.BothViolated, editor.CurrentInsertionLimitStatus);
+
+            bridge[1].AxisInsertion = new Vec3(0, 0, 1);
+            editor.UpdateInsertionEditSession(bridge, true);
+            Assert.Equal(InsertionLimitStatus.NoViolation, editor.CurrentInsertionLimitStatus);
+            Assert.All(bridge, t => Assert.Empty(AngleParts(t).Single(p => !p.IsAggregate).ConflictingAxes));
+            Assert.Equal(0, AngleParts(bridge[1]).Single(p => !p.IsAggregate).ShownAngleInDegrees, 6);
+
+            editor.FinishInsertionEditSession(bridge, true);
+            Assert.All(bridge, t => Assert.Empty(AngleParts(t)));
+        }
+
+        [Fact]
+        public void P12_ReferenceToothReplacesTheBridgeAxisUntilItIsCleared()
+        {
+            List<Tooth> bridge = BridgeOf13And15();
+            bridge[0].AxisInsertion = new Vec3(0, 0, 1);
+            bridge[1].AxisInsertion = new Vec3(0, Math.Sin(Math.PI / 36), Math.Cos(Math.PI / 36)); // 5 degrees off
+            var editor = new CrownBottomInsertionDirectionEditor(null, new ToothPartTypeCollection(ToothPartType.CrownBottom));
+            editor.StartInsertionEditSession(bridge, null, true, false, false);
+            Assert.Equal(InsertionLimitStatus.NoViolation, editor.CurrentInsertionLimitStatus);
+
+            editor.UpdateInsertionEditSessionReference(bridge, bridge[0], true, false);
+            // No common axis while the teeth are measured against tooth 13, which cannot be turned itself.
+            Assert.All(bridge, t => Assert.DoesNotContain(AngleParts(t), p => p.IsAggregate));
+            AngleEditToothPart own13 = AngleParts(bridge[0]).Single(), own15 = AngleParts(bridge[1]).Single();
+            Assert.False(own13.EditAxis.IsInteractable);
+            Assert.True(own15.EditAxis.IsInteractable);
+            Assert.Same(bridge[0], own15.ReferenceAxis.SourceTooth);
+            Assert.Equal(5, own15.ShownAngleInDegrees, 6);
+
+            editor.UpdateInsertionEditSessionReference(bridge, null, true, false);
+            Assert.All(bridge, t => Assert.Single(AngleParts(t), p => p.IsAggregate));
+        }
+
+        [Fact]
+        public void P12_InsertionEditorLeavesTeethWithoutBottomAlone()
+        {
+            List<Tooth> bridge = BridgeOf13And15();
+            bridge[1].RemovePartByType(ToothPartType.CrownBottom);
+            var editor = new CrownBottomInsertionDirectionEditor(null, new ToothPartTypeCollection(ToothPartType.CrownBottom));
+            editor.StartInsertionEditSession(bridge, null, true, false, false);
+            // 13 shows its own axis and the common one (made from its bottom only); 15 shows none.
+            Assert.Equal(2, AngleParts(bridge[0]).Count);
+            Assert.Empty(AngleParts(bridge[1]));
+        }
     }
 }

@@ -41,6 +41,10 @@ namespace DentalProcessors
 
         public bool IsInsertion => m_Info.IsInsertion;
 
+        public bool IsAverage => m_Info.IsAverage;
+
+        public bool IsOcclusal => m_Info.IsOcclusal;
+
         public Tooth SourceTooth => m_Info.SourceTeeth.FirstOrDefault();
 
         public List<Tooth> SourceTeeth => m_Info.SourceTeeth;

@@ -142,7 +142,7 @@ namespace DentalProcessors
                 List<AxisEditInfo3D> editAxes = GetInsertionAxisInfosFromTeeth(teeth);
                 foreach (Tooth tooth in teeth)
                 {
-                    List<ToothPart> parts = tooth.GetAllPartsByType(ToothPartType.AngleEdit);
+                    List<ToothPart> parts = tooth.GetAllPartsByType(ToothPartType.AngleEditToothPart);
                     InsertionEditSession insertionEditSession = null;
                     // The session may be absent, but a matching part dereferences it below, so
                     // every tooth with a part from this creator must already have a session.
@@ -197,7 +197,7 @@ namespace DentalProcessors
                 _currentInsertionLimitStatus = InsertionLimitStatus.NoViolation;
                 foreach (Tooth tooth in teeth)
                 {
-                    List<ToothPart> parts = tooth.GetAllPartsByType(ToothPartType.AngleEdit);
+                    List<ToothPart> parts = tooth.GetAllPartsByType(ToothPartType.AngleEditToothPart);
                     iaes = null;
                     InsertionEditSessions.TryGetValue(tooth, out iaes);
                     foreach (AngleEditToothPart aetp in parts)
@@ -452,7 +452,7 @@ namespace DentalProcessors
                 Jaw jaw = referenceTooth.Jaw;
                 foreach (Tooth tooth in jaw.Teeth)
                 {
-                    List<ToothPart> parts = tooth.GetAllPartsByType(ToothPartType.AngleEdit);
+                    List<ToothPart> parts = tooth.GetAllPartsByType(ToothPartType.AngleEditToothPart);
                     foreach (AngleEditToothPart aetp in parts)
                     {
                         if (aetp != null)
@@ -547,7 +547,7 @@ namespace DentalProcessors
                 {
                     iaes = null;
                     InsertionEditSessions.TryGetValue(tooth, out iaes);
-                    List<ToothPart> parts = tooth.GetAllPartsByType(ToothPartType.AngleEdit);
+                    List<ToothPart> parts = tooth.GetAllPartsByType(ToothPartType.AngleEditToothPart);
                     foreach (AngleEditToothPart aetp in parts)
                     {
                         if (
@@ -633,7 +633,7 @@ namespace DentalProcessors
                 {
                     // Only the first AngleEdit part returned by the indexer is used, which for a
                     // bridge tooth may be the shared part.
-                    AngleEditToothPart aetp = t[ToothPartType.AngleEdit];
+                    AngleEditToothPart aetp = (AngleEditToothPart)t[ToothPartType.AngleEditToothPart];
                     if (aetp != null)
                     {
                         AxisEditInfo3D ae = aetp.EditAxis;
