@@ -15,6 +15,12 @@ namespace DentalBaseDotNet
             m_PointsLocal = pointsLocal.ToList();
         }
 
+        /// <summary>A curve along the way's points (taken as they are).</summary>
+        public MeshCurveObjectDotNet(ViewerObject obj, MeshWay way)
+            : this(way)
+        {
+        }
+
         public int PointCount => m_PointsLocal.Count;
 
         /// <summary>The points in the coordinates of the mesh the curve lies on.</summary>

@@ -334,7 +334,7 @@ namespace DentalBaseDotNet
             Viewer = viewer;
         }
 
-        public int RenderDepthOffset { get; set; }
+        public double RenderDepthOffset { get; set; }
 
         /// <summary>Whether the mouse is over the object; set as the mouse moves (never here).</summary>
         public bool MouseIsOnObject { get; set; }
@@ -344,6 +344,13 @@ namespace DentalBaseDotNet
         public event OnVisibilityChangedEvent OnVisibilityChanged;
 
         public event OnMouseInOutEvent OnMouseInOut;
+
+        /// <summary>The mesh came in a protected format: it may only be written out forged, encrypted, or not at all.</summary>
+        public bool OutputAsForgedMeshOnly { get; set; }
+
+        public bool IsConfidential { get; set; }
+
+        public bool SaveMeshToFileAllowCryptoOnly { get; set; }
     
         /// <summary>Whether the render effect is applied again at the next draw (nothing is drawn here).</summary>
         public bool ReapplyRenderEffectAtNextDraw { get; private set; }
@@ -358,38 +365,6 @@ namespace DentalBaseDotNet
         {
             m_Textures.Remove(slot);
         }
-
-        /// <summary>Takes the mesh of the other object: the same mesh (shared) or a copy of it.</summary>
-        public void SetMeshFrom(ViewerObject source, bool shareMesh)
-        {
-            if (source == this)
-                return;
-            IMesh* mesh = source.GetMesh();
-            if (shareMesh)
-                IMesh.AddRef(mesh);
-            SetMesh(shareMesh ? mesh : IMesh.Copy(mesh));
-        }
-
-        /// <summary>Takes the other object's render effect, material, colours, opacity, visibility and draw style.</summary>
-        public void SetRenderEffectAndRenderMaterialAndAllVisualPropertiesFrom(ViewerObject source)
-        {
-            SetRenderEffect(source.RenderEffect);
-            RenderMaterial = source.RenderMaterial;
-            ColorDiffuse = source.ColorDiffuse;
-            ColorSpecular = source.ColorSpecular;
-            ColorAmbient = source.ColorAmbient;
-            ColorShininess = source.ColorShininess;
-            Opacity = source.Opacity;
-            Visible = source.Visible;
-            DrawStyle3D = source.DrawStyle3D;
-        }
-
-        /// <summary>The mesh came in a protected format: it may only be written out forged, encrypted, or not at all.</summary>
-        public bool OutputAsForgedMeshOnly { get; set; }
-
-        public bool IsConfidential { get; set; }
-
-        public bool SaveMeshToFileAllowCryptoOnly { get; set; }
 
         private readonly System.Collections.Generic.Dictionary<string, float> m_RenderEffectParameters = new System.Collections.Generic.Dictionary<string, float>();
 
@@ -578,6 +553,34 @@ namespace DentalBaseDotNet
         {
             object value;
             return m_MeshData.TryGetValue(name, out value) ? (value as double[])?.Clone() as double[] : null;
+        }
+
+        /// <summary>The group in the viewer's visibility selector the object belongs to.</summary>
+        public string VisibilityGroupName { get; set; }
+
+        /// <summary>Takes the mesh of the other object: the same mesh (shared) or a copy of it.</summary>
+        public void SetMeshFrom(ViewerObject source, bool shareMesh)
+        {
+            if (source == this)
+                return;
+            IMesh* mesh = source.GetMesh();
+            if (shareMesh)
+                IMesh.AddRef(mesh);
+            SetMesh(shareMesh ? mesh : IMesh.Copy(mesh));
+        }
+
+        /// <summary>Takes the other object's render effect, material, colours, opacity, visibility and draw style.</summary>
+        public void SetRenderEffectAndRenderMaterialAndAllVisualPropertiesFrom(ViewerObject source)
+        {
+            SetRenderEffect(source.RenderEffect);
+            RenderMaterial = source.RenderMaterial;
+            ColorDiffuse = source.ColorDiffuse;
+            ColorSpecular = source.ColorSpecular;
+            ColorAmbient = source.ColorAmbient;
+            ColorShininess = source.ColorShininess;
+            Opacity = source.Opacity;
+            Visible = source.Visible;
+            DrawStyle3D = source.DrawStyle3D;
         }
     }
 }

@@ -270,6 +270,107 @@ namespace DentalData
             public static bool ConvertGenericVisualizationMeshFromAntagonistOnlyWhenStartInfoLocationIsKnown { get; set; }
 
             public static bool ConvertGenericVisualizationMeshFromAntagonistAlwaysAllowed { get; set; }
+
+            /// <summary>The ortho virtual setup may also be used for restorative cases.</summary>
+            public static bool OrthoModeAllowForRestorative { get; set; }
+
+            /// <summary>The expert tooth setup is blocked in a session that shows the initial situation only; unset: once ortho plan models exist.</summary>
+            public static bool? OrthoVirtualToothSetupAllowInExpertModeWhenTreatmentPlanOptionsAreInitialOnly { get; set; }
+
+            public static bool ExoOrthoModeAllowWithoutOrthoSegmentedTooth { get; set; }
+
+            /// <summary>Ortho plan copies of the restorations are made when the user continues with ortho in the wizard.</summary>
+            public static bool OrthoRestorativeCreateOrthoModelsInWizardNext { get; set; }
+
+            public static bool OrthoRestorativeCreateOrthoModelsAllowAskToCopyOrthoPlan { get; set; }
+
+            public static bool OrthoVirtualToothSetupGenerateOrthoPlanRestorativeToothModelsOnlyIfToothMoved { get; set; }
+
+            /// <summary>The user may move teeth by hand in the tooth setup; unset: as the software mode has it.</summary>
+            public static bool? OrthoAllowManualToothMovements { get; set; }
+
+            public static bool ExoOrthoModeToothSetupInWizardRequireSelectNextStep { get; set; }
+
+            public static bool ExoOrthoFiposProcessorAllowManualToothMovement { get; set; }
+
+            /// <summary>Exo-ortho mode has its own next-step choice.</summary>
+            public static bool ExoOrthoModeDedicatedSelectNextStep { get; set; }
+
+            public static bool ExoOrthoModeDedicatedSelectNextStepCheckSubmission { get; set; }
+
+            public static bool ExoOrthoModeDedicatedSelectNextStepCheckSubmissionUseHighPriority { get; set; }
+
+            public static int ExoOrthoModeDedicatedSelectNextStepCheckSubmissionPriority { get; set; }
+
+            public static bool ExoOrthoModeDedicatedSelectNextStepAlwaysUsePriority { get; set; }
+
+            /// <summary>The priority the dedicated next step always takes; unset: the submission check's priority.</summary>
+            public static int? ExoOrthoModeDedicatedSelectNextStepAlwaysUseThisHighPriority { get; set; }
+
+            /// <summary>The rings and corners around of the cylinders that meshes are made of.</summary>
+            public static int AddRemoveMeshCreateCylinderStacks { get; set; } = 1;
+
+            public static int AddRemoveMeshCreateCylinderSlices { get; set; } = 16;
+
+            /// <summary>The abutment design's implementation version new designs use.</summary>
+            public static int AbutmentDesignImplementationVersion { get; set; } = 2;
+
+            public static bool ImplantTypeSubstructureScanVirtualGingivaBottomInWizard { get; set; }
+
+            public static bool MockupToothPostponeBottomInModelCreatorModeUntilDigitalWaxupModelIsThere { get; set; }
+
+            public static bool MockupToothPostponeBottomInModelCreatorModeUntilModelIsThere { get; set; }
+
+            public static bool ModelCreatorMode { get; set; }
+
+            public static bool OffsetCopingImplantTypeSubstructureScanSkipVirtualWaxupBottom { get; set; }
+
+            public static bool OffsetSubstructureAllowSkipGingivaDrawing { get; set; }
+
+            public static bool PartialFrameworkImportedVirtualWaxupBottomAllowWithMergedParts { get; set; }
+
+            public static bool PartialFrameworkImportedVirtualWaxupBottomIncludeAsScan { get; set; }
+
+            public static bool PartialFrameworkReconstructionTypeVirtualWaxupBottomAllowWithMergedParts { get; set; }
+
+            public static bool VirtualWaxupPonticOnlyWithoutAnyBottomRequireVirtualWaxupBottom { get; set; }
+
+            public static bool VirtualWaxupPonticOnlyWithoutAnyBottomRequireVirtualWaxupBottomConsiderPartialFramework { get; set; }
+
+            public static bool VirtualWaxupPonticWithoutWaxupScanRequireVirtualWaxupBottom { get; set; }
+
+            public static bool VirtualWaxupPonticsOnCrownAndAbutmentBottomsRequireVirtualWaxupBottom { get; set; }
+
+            /// <summary>The jaw may be moved while the virtual wax-up bottom step runs.</summary>
+            public static bool VirtualWaxupProcessorJawMovementAllowed { get; set; } = true;
+
+            public static bool WaxupBottomAllowOnBarDesign { get; set; }
+
+            public static bool WaxupBottomAllowOnBarDesignVirtualWaxupPreferBarAxis { get; set; }
+
+            /// <summary>Runs the tooth segmentation on the caller's thread (a debugging switch; off).</summary>
+            public static bool ProvisionalCrownNoThreadsForDebugging { get; set; }
+
+            /// <summary>The application runs the workflow by itself, without the user (off).</summary>
+            public static bool AutoRun { get; set; }
+
+            /// <summary>Undercuts deeper than this (mm) are reported in the merge step (any undercut: 0).</summary>
+            public static double VisualizeUndercutsInMergeStep_UndercutStrengthThreshold { get; set; }
+
+            /// <summary>Undercuts of a larger area than this (mm²) are reported in the merge step (any undercut: 0).</summary>
+            public static double VisualizeUndercutsInMergeStep_AreaThreshold { get; set; }
+
+            /// <summary>The largest undercut distance (mm) the colour bar shows by default.</summary>
+            public static double UndercutDistanceMaximumDefault { get; set; } = 0.5;
+
+            /// <summary>A lower default cap (mm) for manually defined screw channels; NaN: none.</summary>
+            public static double UndercutDistanceMaximumDefaultForManualDefinedScrewChannel { get; set; } = double.NaN;
+
+            /// <summary>A lower default cap (mm) for secondary telescopes; NaN: none.</summary>
+            public static double UndercutDistanceMaximumDefaultForSecondaryTelescope { get; set; } = double.NaN;
+
+            /// <summary>Turns the surgical guide design off for good; off here.</summary>
+            public static bool SurgicalGuideSupportedForceAlwaysDisabled { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

@@ -333,5 +333,11 @@ namespace DentalData
         public void UpdateAxisVisualization()
         {
         }
+
+        /// <summary>Whether the abutment top's axis was set (a direction that is not NaN and not zero).</summary>
+        public bool AxisAbutmentTopDefined => !AxisAbutmentTop.isNaN_Or_Infinity && !AxisAbutmentTop.isZeroVector;
+
+        /// <summary>The types of the tooth's parts.</summary>
+        public ToothPartTypeCollection ToothPartTypes => new ToothPartTypeCollection(Parts.Select(p => p.PartType));
     }
 }

@@ -267,5 +267,30 @@ namespace DentalData
         }
 
         public static ToothPartTypeCollection ProstheticGothicArchTracerParts => Named("GothicArchTracer");
+
+        /// <summary>The bar parts together with the merged parts.</summary>
+        public static ToothPartTypeCollection BarPartsWithMerged => BarParts.Join(MergedParts);
+
+        /// <summary>The part types that connect bridge members.</summary>
+        public static ToothPartTypeCollection ConnectingParts => Named("Connector");
+
+        /// <summary>The restorations' tooth models as designed (restorative and pontic model), before any adaptation.</summary>
+        public static ToothPartTypeCollection RestorativeToothModelsBeforeAdaptation => new ToothPartTypeCollection(ToothPartType.RestorativeModel, ToothPartType.PonticModel);
+
+        /// <summary>The library tooth models that the smile design report lists.</summary>
+        public static ToothPartTypeCollection LibraryModelsForSmileCreatorReport => Named("Library");
+
+        public ToothPartTypeCollection Join(IEnumerable<ToothPartType> types)
+        {
+            AddRange(types);
+            return this;
+        }
+
+        /// <summary>The fixation guide's results: its top and the designed fixation guide (its bottom).</summary>
+        public static ToothPartTypeCollection FixationGuideTopBottom => new ToothPartTypeCollection(ToothPartType.FixationGuideTop, ToothPartType.DesignedFixationGuide);
+
+        public static ToothPartTypeCollection SurgicalGuideMergedParts => Named("SurgicalGuideMerged", "FixationGuideMerged");
+
+        public static ToothPartTypeCollection BaseMeshPartTypesForBoneSupportedSurgicalGuides => Named("BoneSupportedSurgicalGuide", "BaseMeshBone");
 }
 }

@@ -35,6 +35,7 @@ namespace DentalHelperLib
 
         public List<Tooth> ApplicableTeeth = new List<Tooth>();
 
+        /// <summary>The errors of the current run (a fresh, empty one after ProcessorExceptionReset).</summary>
         public ToothProcessorException ProcessorException = new ToothProcessorException();
 
         private List<ToothBackup> m_UndoActionBackup;
@@ -193,6 +194,7 @@ namespace DentalHelperLib
 
         public void Dispose()
         {
+            WasDisposed = true;
             Dispose(true);
             GC.SuppressFinalize(this);
         }
@@ -454,11 +456,6 @@ namespace DentalHelperLib
             return null;
         }
 
-        /// <summary>Brings one applicable tooth up to date with the control's current settings (the control calls it between prepare and finalize).</summary>
-        public virtual void UpdateActionForTooth(Tooth t)
-        {
-        }
-
         public void SetCommonParameterForApplicableTeeth(ConstructionParam param, double value)
         {
             foreach (Tooth t in ApplicableTeeth)
@@ -476,6 +473,11 @@ namespace DentalHelperLib
             }
             var options = new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = numThreads > 0 ? numThreads : Environment.ProcessorCount };
             System.Threading.Tasks.Parallel.ForEach(teeth, options, t => action(t));
+        }
+
+        /// <summary>Brings one applicable tooth up to date with the control's current settings (the control calls it between prepare and finalize).</summary>
+        public virtual void UpdateActionForTooth(Tooth t)
+        {
         }
 
         /// <summary>Whether the DICOM data is an input of the step; null when the step does not say.</summary>
@@ -497,5 +499,32 @@ namespace DentalHelperLib
             foreach (Tooth t in ApplicableTeeth)
                 PrepareActionForTooth(t);
         }
+
+        /// <summary>When set, the applicable teeth are not kept between questions; nothing keeps them here.</summary>
+        public bool DisableApplicableTeethCaching;
+
+        /// <summary>Forgets the applicable teeth kept from an earlier question; nothing keeps them here.</summary>
+        public void ApplicableTeethFlushCache()
+        {
+        }
+
+        /// <summary>Undo backups are kept for the applicable teeth only (the stand-in's backups always are).</summary>
+        public bool UndoActionStoreBackupForApplicableTeethOnly;
+
+        /// <summary>The applicable teeth of the lower jaw.</summary>
+        public List<Tooth> ApplicableTeethLower => ApplicableTeeth.Where(t => t.IsLower == true).ToList();
+
+        /// <summary>The applicable teeth of the upper jaw.</summary>
+        public List<Tooth> ApplicableTeethUpper => ApplicableTeeth.Where(t => t.IsUpper == true).ToList();
+
+        /// <summary>A tooth the step may work on as well: it joins the applicable teeth (once).</summary>
+        public void AddPossiblyApplicableTooth(Tooth t)
+        {
+            if (t != null && !ApplicableTeeth.Contains(t))
+                ApplicableTeeth.Add(t);
+        }
+
+        /// <summary>Set once the processor was disposed.</summary>
+        public bool WasDisposed { get; private set; }
     }
 }

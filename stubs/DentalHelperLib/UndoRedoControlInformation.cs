@@ -53,10 +53,12 @@ namespace DentalHelperLib
             return true;
         }
 
-        /// <summary>Drops the backups kept for undo and redo once the step is done with them.</summary>
-        public void RemoveBackupsAfterUndoRedoControlInformationUsage()
+        /// <summary>Forgets every undo step (the control is done with them) and frees their stored meshes.</summary>
+        public unsafe void RemoveBackupsAfterUndoRedoControlInformationUsage()
         {
-            Dispose();
+            foreach (Tuple<ToothPart, IntPtr> step in m_Parts)
+                IMesh.Release((IMesh*)step.Item2);
+            m_Parts.Clear();
         }
 
         /// <summary>Forgets the undo steps of the object (a part or an edit shape).</summary>
@@ -65,6 +67,15 @@ namespace DentalHelperLib
             foreach (Tuple<ToothPart, IntPtr> step in m_Parts.FindAll(p => p.Item1 == obj))
                 IMesh.Release((IMesh*)step.Item2);
             m_Parts.RemoveAll(p => p.Item1 == obj);
+        }
+
+        private readonly List<ViewerObject> m_Objects = new List<ViewerObject>();
+
+        /// <summary>Records an edit object (e.g. a spline the user draws) whose changes the control takes back; its mesh is not stored.</summary>
+        public void AddPart(ViewerObject obj, bool storeMesh)
+        {
+            if (!m_Objects.Contains(obj))
+                m_Objects.Add(obj);
         }
     }
 }

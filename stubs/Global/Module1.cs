@@ -202,6 +202,40 @@ public static unsafe class Module1
     {
     }
 
+    /// <summary>Tooth segmentation debug: whether the algorithm visualizer recorded nothing (the stand-in's records nothing).</summary>
+    public static bool awog(void* algorithmVisualizer)
+    {
+        return true;
+    }
+
+    /// <summary>Tooth segmentation debug: releases what the algorithm visualizer holds (nothing here).</summary>
+    public static void awoi(void* algorithmVisualizer)
+    {
+    }
+
+    /// <summary>Tooth segmentation debug: ends the recording of the algorithm's steps (nothing is recorded here).</summary>
+    public static void awoj()
+    {
+    }
+
     /// <summary>The three-state licence check of the sinus segmentation step, under the native module's own name.</summary>
     public static int mxa;
+
+    // The licence check states of the surgical guide tops of the static and the moving jaw (0 not
+    // asked yet, 1 being asked or refused, 2 granted).
+    public static int xhg;
+
+    public static int DongleStateSurgicalGuideTopForMovingJaw;
+
+    /// <summary>What a failed licence check calls (the native module's own name): it reports the missing licence and returns.</summary>
+    public static void anit()
+    {
+        OnDongleCheckFailed();
+    }
+
+    /// <summary>What a failed licence check calls: it reports the missing licence and returns.</summary>
+    public static void DongleCheckFailed()
+    {
+        OnDongleCheckFailed();
+    }
 }
