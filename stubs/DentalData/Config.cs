@@ -242,6 +242,15 @@ namespace DentalData
             /// <summary>The insertion axes may be turned in the plane of the occlusal axis only.</summary>
             public static bool InsertionDirectionLimitToOcclusalPlane { get; set; }
 
+            /// <summary>The offset coping and offset inlay steps show their (non-interactive) control.</summary>
+            public static bool OffsetCopingProcessorShowControl { get; set; }
+
+            /// <summary>No offset copings are made.</summary>
+            public static bool NoOffsetCopings { get; set; }
+
+            /// <summary>No copings of any kind are made.</summary>
+            public static bool NoCopings { get; set; }
+
             public static bool TotalProsthesisAllowPreopAdaptation { get; set; }
 
             public static bool TotalProsthesisAllowPreopAdaptationExpertOnly { get; set; }

@@ -492,5 +492,46 @@ namespace DentalProcessors.Tests
             Assert.Equal(2, AngleParts(bridge[0]).Count);
             Assert.Empty(AngleParts(bridge[1]));
         }
+
+        private static string OffsetCase => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", "offset", "offset.case");
+
+        [Fact]
+        public void P11_OffsetCopingRunsOnTheOffsetToothAndChangesNoPart()
+        {
+            var (exit, output) = Start.Run("OffsetCopingProcessor", OffsetCase);
+            Assert.Equal(0, exit);
+            Assert.Contains("Applicable teeth (priority 0): 36", output);
+            Assert.Contains("Nothing changed.", output);
+        }
+
+        [Fact]
+        public void P11_OffsetStepsOfferNothingWhenCopingsAreSwitchedOffOrTheInlayIsNotLicensed()
+        {
+            List<Tooth> teeth = ProcessorHost.CaseFile.Load(OffsetCase).Jaw.Teeth;
+            bool noCopings = DentalData.Config.ApplicationSettings.NoCopings;
+            try
+            {
+                using (var coping = new OffsetCopingProcessor())
+                {
+                    int priority = 0;
+                    Assert.Equal(new[] { teeth[0] }, coping.GetApplicableTeeth(teeth, ref priority));
+                    DentalData.Config.ApplicationSettings.NoCopings = true;
+                    Assert.Empty(coping.GetApplicableTeeth(teeth, ref priority));
+                }
+            }
+            finally
+            {
+                DentalData.Config.ApplicationSettings.NoCopings = noCopings;
+            }
+            var (exit, output) = Start.Run("OffsetInlayProcessor", OffsetCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 10 is not activated", output);
+            // Behind the check too: without module 10 every reconstruction type is forbidden.
+            using (var inlay = new OffsetInlayProcessor())
+            {
+                int priority = 0;
+                Assert.Empty(inlay.GetApplicableTeeth(teeth, ref priority));
+            }
+        }
     }
 }
