@@ -160,5 +160,15 @@ namespace DentalData
         {
             ViewCenter = box.Center;
         }
+
+        /// <summary>Raised when the mouse is pressed on an object of the scene.</summary>
+        public event DentalBaseDotNet.OnMouseDownObjectEvent OnMouseDownObject;
+
+        public event System.Windows.Forms.MouseEventHandler MouseMove;
+
+        public event System.Windows.Forms.MouseEventHandler MouseDown;
+
+        /// <summary>Raised before the viewer draws a frame (nothing is drawn here).</summary>
+        public event DentalBaseDotNet.OnBeginFrameEvent OnBeginFrame;
     }
 }

@@ -339,5 +339,8 @@ namespace DentalData
 
         /// <summary>The types of the tooth's parts.</summary>
         public ToothPartTypeCollection ToothPartTypes => new ToothPartTypeCollection(Parts.Select(p => p.PartType));
+
+        /// <summary>The handlers the host calls when the tooth's axes changed (a field: callers combine and remove handlers on it).</summary>
+        public OnToothAxesChangedEventHandler OnToothAxesChanged;
     }
 }

@@ -533,5 +533,33 @@ namespace DentalProcessors.Tests
                 Assert.Empty(inlay.GetApplicableTeeth(teeth, ref priority));
             }
         }
+
+        [Fact]
+        public void P12_InsertionDirectionEditObjectShowsOneArrowForAllTeethOrOnePerTooth()
+        {
+            List<Tooth> bridge = BridgeOf13And15();
+            Vec3 up = new Vec3(0, 0, 1), tilted = new Vec3(0, 0.6, 0.8);
+            bridge[0].AxisInsertion = up;
+            var edit = new InsertionDirectionEditInterface(bridge[0][ToothPartType.CrownBottom].Scene, bridge, tilted, null);
+            Assert.All(bridge, t => Assert.Same(edit, t[ToothPartType.InsertionDirectionEditInterface]));
+            // The arrows start at the direction given; the small arrow shows the one the tooth had.
+            Assert.Equal(tilted, edit.GetCurrentInsertionDirectionForTooth(bridge[1]));
+            Assert.Equal(up, edit.GetOldInsertionDirectionForTooth(bridge[0]));
+
+            // One arrow for all teeth turns them all; one per tooth turns that tooth's only.
+            edit.SetCurrentInsertionDirectionForTooth(bridge[0], up);
+            Assert.Equal(up, edit.GetCurrentInsertionDirectionForTooth(bridge[1]));
+            edit.UniqueInsertionDirectionWithOneArrowOnly = false;
+            edit.SetCurrentInsertionDirectionForTooth(bridge[0], tilted);
+            Assert.Equal(up, edit.GetCurrentInsertionDirectionForTooth(bridge[1]));
+            // Nothing was dragged: releasing the mouse writes nothing to the teeth.
+            edit.OnViewerMouseUp(null, null);
+            Assert.Equal(up, bridge[0].AxisInsertion);
+
+            // When the viewer reports a change of the teeth, the arrows show the teeth's directions again.
+            edit.OnViewerCallbackMessage(null, "axes changed");
+            Assert.Equal(up, edit.GetCurrentInsertionDirectionForTooth(bridge[0]));
+            Assert.True(edit.GetCurrentInsertionDirectionForTooth(bridge[1]).isNaN_Or_Infinity);
+        }
     }
 }

@@ -25,6 +25,15 @@ namespace DentalProcessors
 		[field: NonSerialized]
 		public event OnInsertionDirectionEditInterfaceModificationDoneEvent OnInsertionDirectionEditInterfaceModificationDone;
 
+		protected void RaiseOnInsertionDirectionEditInterfaceModificationDone(InsertionDirectionEditInterface sender, Tooth tooth)
+		{
+			OnInsertionDirectionEditInterfaceModificationDoneEvent handler = OnInsertionDirectionEditInterfaceModificationDone;
+			if (handler != null)
+			{
+				handler(sender, tooth);
+			}
+		}
+
 		public override bool DisposeToothPartAfterRemoveFromJaw { get { return true; } } // we have to, because we use the OnDeserialized-events so there is no automatic Dispose applied from interface
 
 		public void OnViewerMouseDown(object sender, MouseEventArgs args)
