@@ -42,5 +42,8 @@ namespace DentalBaseDotNet
         public bool Bidirectional { get; set; }
 
         public DrawStyle3D DrawStyle3D { get; set; }
+
+        /// <summary>Radius of the head over the radius of the body.</summary>
+        public double HeadRadiusToBodyRadiusRatio { get; set; }
     }
 }

@@ -22,5 +22,10 @@ namespace DentalBaseDotNet
         public double Length { get; }
 
         public bool Closed { get; }
+
+        public CylinderObject(DentalData.Scene scene, Vec3 center, double radius, Vec3 axis, double length, bool closed)
+            : this(scene.Viewer, center, radius, axis, length, closed)
+        {
+        }
     }
 }

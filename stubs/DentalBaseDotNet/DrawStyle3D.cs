@@ -13,5 +13,7 @@ namespace DentalBaseDotNet
 
         /// <summary>Only the edges are drawn, as lines.</summary>
         Lines,
+        Draw3DAsTriangles,
+        Draw3DAsLineSegments,
     }
 }

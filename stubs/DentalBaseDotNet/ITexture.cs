@@ -23,7 +23,7 @@ namespace DentalBaseDotNet
         {
             return new ITexture(1, (Color[])colors.Clone());
         }
-    
+
         public string Name { get; set; }
 
         /// <summary>The area of the texture the object maps into.</summary>
@@ -47,5 +47,5 @@ namespace DentalBaseDotNet
         {
             return new ITexture(1, new[] { from, to });
         }
-}
+    }
 }

@@ -194,7 +194,7 @@ namespace DentalBaseDotNet
             }
             return true;
         }
-    
+
         /// <summary>Uniform scaling by the factor about the center point.</summary>
         public static Matrix4 Scaling(double factor, Vec3 center)
         {
@@ -242,5 +242,20 @@ namespace DentalBaseDotNet
 
         /// <summary>Whether the matrix is exactly the identity.</summary>
         public bool isIdentity => Values.SequenceEqual(IdentityValues());
-}
+
+        /// <summary>Whether the two matrices are equal in every entry.</summary>
+        public static bool operator ==(Matrix4 a, Matrix4 b)
+        {
+            for (int i = 0; i < 16; i++)
+                if (a.Values[i] != b.Values[i])
+                    return false;
+            return true;
+        }
+
+        public static bool operator !=(Matrix4 a, Matrix4 b) => !(a == b);
+
+        public override bool Equals(object obj) => obj is Matrix4 m && this == m;
+
+        public override int GetHashCode() => Values.Aggregate(17, (h, v) => h * 31 + v.GetHashCode());
+    }
 }

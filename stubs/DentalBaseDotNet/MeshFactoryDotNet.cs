@@ -67,5 +67,39 @@ namespace DentalBaseDotNet
             cylinder.IsAddedToViewer = true;
             return cylinder;
         }
+
+        /// <summary>
+        /// Cuts the object's mesh to the box (world coordinates): keeps the triangles with all their
+        /// corners in the box (with keepOutside, those with none in it) and the vertices they use.
+        /// </summary>
+        public static unsafe void CutMeshByBox(ViewerObject obj, OBox3 box, bool keepOutside)
+        {
+            DentalBase.IMesh* mesh = obj.GetMesh();
+            if (mesh == null)
+                return;
+            Vec3[] world = obj.GetVerticesInWorld();
+            var keep = new System.Collections.Generic.List<int>();
+            for (int t = 0; t < mesh->TriangleCount; t++)
+            {
+                int inside = 0;
+                for (int k = 0; k < 3; k++)
+                    if (box.Contains(world[mesh->Triangles[3 * t + k]]))
+                        inside++;
+                if (keepOutside ? inside == 0 : inside == 3)
+                    keep.Add(t);
+            }
+            var newIndex = new System.Collections.Generic.Dictionary<int, int>();
+            foreach (int t in keep)
+                for (int k = 0; k < 3; k++)
+                    if (!newIndex.ContainsKey(mesh->Triangles[3 * t + k]))
+                        newIndex[mesh->Triangles[3 * t + k]] = newIndex.Count;
+            DentalBase.IMesh* cut = DentalBase.IMesh.Create(newIndex.Count, keep.Count);
+            foreach (var entry in newIndex)
+                cut->SetVertex(entry.Value, mesh->GetVertex(entry.Key));
+            for (int i = 0; i < keep.Count; i++)
+                for (int k = 0; k < 3; k++)
+                    cut->Triangles[3 * i + k] = newIndex[mesh->Triangles[3 * keep[i] + k]];
+            obj.SetMesh(cut);
+        }
     }
 }

@@ -9,5 +9,6 @@ namespace DentalBaseDotNet
         None,
 
         UseMesh,
+        IsNoMouseCollider,
     }
 }

@@ -37,5 +37,8 @@ namespace DentalBaseDotNet
 
         /// <summary>The index of the triangle there; -1 when none.</summary>
         public int TriangleID { get; set; } = -1;
+
+        /// <summary>The object (the host's other name for ViewerObject).</summary>
+        public ViewerObject obj => ViewerObject;
     }
 }

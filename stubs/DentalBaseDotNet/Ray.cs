@@ -12,5 +12,15 @@ namespace DentalBaseDotNet
         public Vec3 Origin { get; set; }
 
         public Vec3 Direction { get; set; }
+
+        /// <summary>Where the ray's line meets the plane (into point); false when it runs parallel to it.</summary>
+        public bool Intersect(CPlane plane, ref Vec3 point)
+        {
+            double d = Direction.Dot(plane.Normal);
+            if (d == 0)
+                return false;
+            point = Origin + Direction * ((plane.Point - Origin).Dot(plane.Normal) / d);
+            return true;
+        }
     }
 }

@@ -10,7 +10,13 @@ namespace DentalBaseDotNet
         }
 
         public string Name { get; }
-    
+
         public System.Drawing.Color ColorDiffuse { get; set; } = System.Drawing.Color.White;
-}
+
+        /// <summary>A plain material of the colour.</summary>
+        public static RenderMaterial GetDefaultRenderMaterial(System.Drawing.Color color)
+        {
+            return new RenderMaterial("Default") { ColorDiffuse = color };
+        }
+    }
 }

@@ -118,12 +118,12 @@ namespace DentalBaseDotNet
             Vec3 axis = Math.Abs(x) <= Math.Abs(y) && Math.Abs(x) <= Math.Abs(z) ? AxisX : Math.Abs(y) <= Math.Abs(z) ? new Vec3(0, 1, 0) : AxisZ;
             return Cross(axis).GetNormalized();
         }
-    
+
         /// <summary>The angle from this vector to b in radians (-pi to pi), positive when turning right-handed about the axis.</summary>
         public double CalculateInnerAngleRightHandedSigned(Vec3 b, Vec3 axis)
         {
             double angle = CalculateInnerAngle(b);
             return Cross(b).Dot(axis) < 0 ? -angle : angle;
         }
-}
+    }
 }

@@ -22,5 +22,11 @@ namespace DentalBaseDotNet
         public Vec3 TextureCoord { get; set; }
 
         public Vec3 DeformationVector { get; set; }
+
+        /// <summary>The native vertex: its coordinates in the mesh's memory.</summary>
+        public unsafe DentalBase.CVertex* GetVertex()
+        {
+            return (DentalBase.CVertex*)(m_Owner.GetMesh()->Vertices + 3 * m_Index);
+        }
     }
 }

@@ -52,7 +52,7 @@ namespace DentalBaseDotNet
         {
             DrawRequests++;
         }
-    
+
         public event System.Windows.Forms.KeyEventHandler OnViewerKeyDown;
 
         public event System.Windows.Forms.KeyEventHandler OnViewerKeyUp;
@@ -77,5 +77,31 @@ namespace DentalBaseDotNet
             obj.Viewer = this;
             obj.IsAddedToViewer = true;
         }
-}
+
+        /// <summary>The viewer that had the last mouse events; null while none had.</summary>
+        public static Viewer ViewerWithLastMouseEvents { get; set; }
+
+        /// <summary>The ray from the eye through the mouse position (world coordinates).</summary>
+        public Ray MouseRay { get; set; }
+
+        /// <summary>The objects under the mouse, nearest first, as UpdateObjectsUnderMouseCursor found them.</summary>
+        public List<ObjectPartInfo> ObjectsUnderCursor { get; } = new List<ObjectPartInfo>();
+
+        /// <summary>Finds the visible objects (all when asked) that the mouse ray hits, nearest first, leaving out those given.</summary>
+        public void UpdateObjectsUnderMouseCursor(bool includeInvisible, ICollection<ViewerObject> ignore = null)
+        {
+            var hits = new List<KeyValuePair<double, ObjectPartInfo>>();
+            foreach (ViewerObject obj in Objects)
+            {
+                if ((!includeInvisible && !obj.Visible) || (ignore != null && ignore.Contains(obj)))
+                    continue;
+                ObjectPartInfo hit = obj.findRayIntersection(MouseRay);
+                if (hit != null)
+                    hits.Add(new KeyValuePair<double, ObjectPartInfo>((hit.LocationGlobal - MouseRay.Origin).GetLength(), hit));
+            }
+            hits.Sort((a, b) => a.Key.CompareTo(b.Key));
+            ObjectsUnderCursor.Clear();
+            ObjectsUnderCursor.AddRange(hits.ConvertAll(h => h.Value));
+        }
+    }
 }

@@ -334,7 +334,7 @@ namespace DentalBaseDotNet
             Viewer = viewer;
         }
 
-        public int RenderDepthOffset { get; set; }
+        public double RenderDepthOffset { get; set; }
 
         /// <summary>Whether the mouse is over the object; set as the mouse moves (never here).</summary>
         public bool MouseIsOnObject { get; set; }
@@ -351,7 +351,7 @@ namespace DentalBaseDotNet
         public bool IsConfidential { get; set; }
 
         public bool SaveMeshToFileAllowCryptoOnly { get; set; }
-    
+
         /// <summary>Whether the render effect is applied again at the next draw (nothing is drawn here).</summary>
         public bool ReapplyRenderEffectAtNextDraw { get; private set; }
 
@@ -557,5 +557,77 @@ namespace DentalBaseDotNet
 
         /// <summary>The group in the viewer's visibility selector the object belongs to.</summary>
         public string VisibilityGroupName { get; set; }
+
+        /// <summary>Whether the object is drawn even where it is clipped away (drawing only).</summary>
+        public bool AlwaysDrawUnclipped { get; set; }
+
+        /// <summary>Whether triangles facing away are left out when drawing (drawing only).</summary>
+        public bool TriangleBackfaceCulling { get; set; }
+
+        /// <summary>The id of the object's stored backup, -1 while none is stored (a tooth part keeps backups).</summary>
+        public int Backup_FindBackupID()
+        {
+            return (this as DentalData.ToothPart)?.Backup_FindBackupID() ?? -1;
+        }
+
+        /// <summary>Stores one new synchronized backup of the tooth parts among the objects, when there are any.</summary>
+        public static void Backup_StoreData_And_Synchronize_With_New_Backup_For_All_If_Required(System.Collections.Generic.List<ViewerObject> objects)
+        {
+            DentalData.ToothPart.Backup_StoreData_And_Synchronize_With_New_Backup_For_All_If_Required(objects.ConvertAll(o => o as DentalData.ToothPart).FindAll(p => p != null));
+        }
+
+        /// <summary>The number of locks that keep the object's changes from being backed up.</summary>
+        public int BackupTemporarilyDisabledCount { get; private set; }
+
+        /// <summary>While held, the object's changes are not backed up.</summary>
+        public sealed class Backup_TemporarilyDisabledLock : IDisposable
+        {
+            private ViewerObject m_Object;
+
+            public Backup_TemporarilyDisabledLock(ViewerObject obj)
+            {
+                m_Object = obj;
+                m_Object.BackupTemporarilyDisabledCount++;
+            }
+
+            public void Dispose()
+            {
+                if (m_Object != null)
+                    m_Object.BackupTemporarilyDisabledCount--;
+                m_Object = null;
+            }
+        }
+
+        public Backup_TemporarilyDisabledLock GetBackup_TemporarilyDisabledLock()
+        {
+            return new Backup_TemporarilyDisabledLock(this);
+        }
+
+        /// <summary>Whether the two objects show the same mesh.</summary>
+        public bool IsSharedMeshOf(ViewerObject other)
+        {
+            return other != null && m_Mesh != null && m_Mesh == other.m_Mesh;
+        }
+
+        /// <summary>The hit nearest to the ray's start, or null.</summary>
+        public ObjectPartInfo findRayIntersection(Ray ray)
+        {
+            ObjectPartInfo hit = findRayIntersection(ray, 0, double.MaxValue);
+            if (hit != null && hit.TriangleID >= 0)
+            {
+                // The vertex there: the corner of the hit triangle nearest to the hit point.
+                Vec3[] p = GetVerticesInWorld();
+                int best = m_Mesh->Triangles[3 * hit.TriangleID];
+                for (int k = 1; k < 3; k++)
+                {
+                    int v = m_Mesh->Triangles[3 * hit.TriangleID + k];
+                    if (p[v].distanceTo(hit.LocationGlobal) < p[best].distanceTo(hit.LocationGlobal))
+                        best = v;
+                }
+                hit.VertexID = best;
+                hit.Vertex = GetVertexAt(best);
+            }
+            return hit;
+        }
     }
 }

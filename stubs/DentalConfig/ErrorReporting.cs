@@ -16,11 +16,11 @@ namespace DentalConfig
         {
             Console.Error.WriteLine((silent ? "Reported (silent): " : "Reported: ") + exception);
         }
-    
+
         /// <summary>Adds a line to the session's event log (the host sends it with a report).</summary>
         public static void AddSessionEvent(string text)
         {
             System.Diagnostics.Trace.WriteLine("Session event: " + text);
         }
-}
+    }
 }

@@ -6,6 +6,120 @@ namespace DentalData
     {
         public static class ApplicationSettings
         {
+            /// <summary>The chain mode updates the on-the-fly data of its teeth in parallel; here one after the other.</summary>
+            public static bool ChainModeWithOnTheFly_RunUpdateInternalDataInParallel { get; set; }
+
+            /// <summary>Placement correction is offered for prosthetic teeth.</summary>
+            public static bool CorrectPlacementProcessorAllowForProstheticTooth { get; set; }
+
+            /// <summary>How far (mm) the box of the reacting teeth is extended when a virtual imprint is cut to it.</summary>
+            public static double CutBBAxisOffset { get; set; }
+
+            /// <summary>The on-the-fly tools set up their teeth in parallel; here one after the other.</summary>
+            public static bool IATM_RunInitReinitInParallel { get; set; }
+
+            /// <summary>Symmetry acts on the front teeth (1-3) only.</summary>
+            public static bool IATM_Symmetry_ApplyToFrontOnly { get; set; }
+
+            /// <summary>Tell the user when mirrored teeth have meshes too different to mirror exactly.</summary>
+            public static bool IATM_Symmetry_ShowNotificationAtDealingWithNotSimilarMeshes { get; set; }
+
+            /// <summary>The symmetry plane's size over the teeth's extent.</summary>
+            public static double IATM_Symmetry_SymmetryPlaneUpScaleFactor { get; set; } = 1.0;
+
+            /// <summary>A fixed distance to the antagonist for the on-the-fly tools; NaN: the teeth's construction parameter.</summary>
+            public static double IATM_UseThisOffsetAsDistanceToAntagonist { get; set; } = double.NaN;
+
+            /// <summary>The generic upper tooth models' mesial-distal extents (positions 1-8); null: no scaling.</summary>
+            public static double[] UJGenericToothModelInitialExtendsX { get; set; }
+
+            /// <summary>The generic lower tooth models' mesial-distal extents (positions 1-8); null: no scaling.</summary>
+            public static double[] LJGenericToothModelInitialExtendsX { get; set; }
+
+            /// <summary>The on-the-fly tools tab is offered.</summary>
+            public static bool OnTheFlyHelperToolsTabActive { get; set; }
+
+            /// <summary>On-the-fly special scaling is offered.</summary>
+            public static bool OnTheFlySpecialScalingActive { get; set; }
+
+            /// <summary>On-the-fly tooth feature deformation is offered.</summary>
+            public static bool OnTheFlyToothFeaturesDeformationActive { get; set; }
+
+            /// <summary>On-the-fly abrasion of front teeth is offered.</summary>
+            public static bool OnTheFlyAnteriorToothAbrasionActive { get; set; }
+
+            /// <summary>On-the-fly abrasion of posterior teeth is offered.</summary>
+            public static bool OnTheFlyPosteriorToothAbrasionActive { get; set; }
+
+            /// <summary>Teeth are deformed on the fly out of their antagonists.</summary>
+            public static bool OnTheFlyDeformationWithAntagonistActive { get; set; }
+
+            /// <summary>Teeth are cut on the fly by their antagonists.</summary>
+            public static bool OnTheFlyCuttingWithAntagonistActive { get; set; }
+
+            /// <summary>Front teeth keep their minimal thickness on the fly.</summary>
+            public static bool OnTheFlyAnteriorReactionWithMinThicknessActive { get; set; }
+
+            /// <summary>Posterior teeth keep their minimal thickness on the fly.</summary>
+            public static bool OnTheFlyPosteriorReactionWithMinThicknessActive { get; set; }
+
+            /// <summary>Self-intersections of deformed teeth are looked for and repaired.</summary>
+            public static bool OnTheFlyCheckAndCorrectSelfIntersections { get; set; }
+
+            /// <summary>Smoothing steps per repair run.</summary>
+            public static int OnTheFlyCheckAndCorrectSelfIntersectionsMaxIterations { get; set; } = 10;
+
+            /// <summary>Repair runs at most.</summary>
+            public static int OnTheFlyCheckAndCorrectSelfIntersectionsMaxRuns { get; set; } = 3;
+
+            /// <summary>Tell the user when self-intersections are left after the repair.</summary>
+            public static bool OnTheFlyCheckAndCorrectSelfIntersections_ShowNotificationIfSomeAreLeft { get; set; }
+
+            /// <summary>The size (mm) of a cusp region of a generic tooth.</summary>
+            public static double OnTheFlyCuspRegionSize { get; set; } = 1.0;
+
+            /// <summary>The size (mm) of the incisal surface of a generic upper tooth.</summary>
+            public static double OnTheFlyIncisalSurfaceSizeUpperJaw { get; set; } = 1.0;
+
+            /// <summary>The size (mm) of the chewing surface of a generic lower tooth.</summary>
+            public static double OnTheFlyChewingSurfaceSizeLowerJaw { get; set; } = 1.0;
+
+            /// <summary>Take the marker type of the crown type as minimal thickness marker; null: as virtual preparation does.</summary>
+            public static bool? OnTheFlyConsiderAlternativeMinThicknessMarkers { get; set; }
+
+            /// <summary>Library models and anatomic pontics take the marker of their crown type; null: as the planning mode does.</summary>
+            public static bool? VirtualPreparationAllowUseMinThicknessMarkerForLibraryModelOrAnatomicPontic { get; set; }
+
+            /// <summary>Without a marker, the segmented tooth stands in for it in orthodontic and preoperative planning.</summary>
+            public static bool VirtualPreparationAllowAutoGenerateMinThicknessMarkerForLibraryModelOrAnatomicPontic { get; set; }
+
+            /// <summary>Special scaling shows the tooth's box only.</summary>
+            public static bool OnTheFlyScalingUseToothBBOnly { get; set; }
+
+            /// <summary>The opacity of the scaling arrows.</summary>
+            public static double OnTheFlyScalingVisArrowOpacity { get; set; } = 1.0;
+
+            /// <summary>The deformation is updated when the mouse button goes up.</summary>
+            public static bool OnTheFlyUIUpdateToothDeformationOnMouseUp { get; set; }
+
+            /// <summary>The reacting tooth is the first tooth part anywhere under the mouse, not only the nearest object.</summary>
+            public static bool OnTheFlyUseNewObjectsUnderCursorBehaviorToFindReactingToothModel { get; set; }
+
+            /// <summary>Virtual imprints serve as antagonists when present.</summary>
+            public static bool OnTheFlyVirtualImprintsAllowUsingAsAntagonistsIfPresent { get; set; }
+
+            /// <summary>Virtual imprints serve as antagonists of posterior teeth only.</summary>
+            public static bool OnTheFlyVirtualImprintsAllowUsingAsAntagonistsForPosteriorOnly { get; set; }
+
+            /// <summary>The small region (mm) of the on-the-fly feature deformation.</summary>
+            public static double SingleToothPlacementOnTheFlyFreeformingROI_small { get; set; } = 1.0;
+
+            /// <summary>The reference surface of the abrasion facets is shown.</summary>
+            public static bool SingleToothPlacementOnTheFlyHelperAbrasionFacets_ShowReference { get; set; }
+
+            /// <summary>The program runs in orthodontic mode.</summary>
+            public static bool SolverenOrthoMode { get; set; }
+
             /// <summary>The reconstruction selection step is offered (with its licence module).</summary>
             public static bool ReconstructionSelectionProcessorEnabled { get; set; } = true;
 

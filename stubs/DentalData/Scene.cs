@@ -137,5 +137,22 @@ namespace DentalData
         {
             return scene.Viewer;
         }
+
+        public event System.Windows.Forms.KeyEventHandler OnViewerKeyUp;
+
+        /// <summary>Raised while the mouse moves over the objects.</summary>
+        public event OnMouseMoveOverObjectEvent OnMouseMoveOverObject;
+
+        /// <summary>Whether the scaling of freeformed objects is shown.</summary>
+        public bool ShowFreeformScalingVisualization { get; set; } = true;
+
+        /// <summary>Whether the mouse turns the view now (never here: there is no mouse).</summary>
+        public bool IsMouseViewIsActivated { get; set; }
+
+        /// <summary>Whether the user is dragging an object with the mouse now: never here.</summary>
+        public bool IsFreeformingGoingOnRightNow(bool includeStarting)
+        {
+            return false;
+        }
     }
 }

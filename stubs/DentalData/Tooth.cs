@@ -305,7 +305,7 @@ namespace DentalData
         {
             return this[type] != null;
         }
-    
+
         /// <summary>The tooth's place along its arch, 0-15 from the patient's right; -1 for no FDI tooth number.</summary>
         public int ToothIntervalIndex => ValidToothNumber(ToothNumber) ? ArchPosition(ToothNumber) % 100 - 1 : -1;
 
@@ -317,5 +317,28 @@ namespace DentalData
 
         /// <summary>The position in the quadrant of the FDI number (1 central incisor to 8 third molar).</summary>
         public int PositionInQuadrant => ToothNumber % 10;
+
+        /// <summary>Whether the tooth is on the patient's left (quadrants 2 and 3); null for no FDI tooth number.</summary>
+        public bool? IsLeft => ValidToothNumber(ToothNumber) ? ToothNumber / 10 == 2 || ToothNumber / 10 == 3 : (bool?)null;
+
+        public static bool TOOTH_NUMBER_IS_UPPER_JAW(int number)
+        {
+            return number / 10 == 1 || number / 10 == 2;
+        }
+
+        public static bool VALID_TOOTH_NUMBER(int number)
+        {
+            return ValidToothNumber(number);
+        }
+
+        /// <summary>
+        /// The buccal (outward) direction, at right angles to the mesial and occlusal directions:
+        /// mesial x occlusal on the upper right and lower left, the other way on the other two sides.
+        /// </summary>
+        public DentalBaseDotNet.Vec3 CalculateAxisBuccal(DentalBaseDotNet.Vec3 mesial, DentalBaseDotNet.Vec3 occlusal)
+        {
+            DentalBaseDotNet.Vec3 buccal = mesial.Cross(occlusal).GetNormalized();
+            return IsUpper == (IsLeft == false) ? buccal : -buccal;
+        }
     }
 }

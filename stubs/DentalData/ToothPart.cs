@@ -339,7 +339,6 @@ namespace DentalData
             m_MeshData.Remove(key);
         }
 
-
         /// <summary>Sets how often the processor has been used on this part; 0 clears the mark.</summary>
         public void SetProcessorsUsedCount(Type processorType, int count)
         {
@@ -514,5 +513,65 @@ namespace DentalData
         {
             return parts.Count == 0 ? "none" : string.Join(", ", parts.ConvertAll(p => p.PartType + "(" + p.ToothNumberString + ")"));
         }
+
+        /// <summary>Forgets the part's stored backup.</summary>
+        public void Backup_RemoveCurrent()
+        {
+            m_BackupVertices = null;
+            BackupID = -1;
+        }
+
+        /// <summary>Stores one new synchronized backup of all the parts when one of them has none.</summary>
+        public static void Backup_StoreData_And_Synchronize_With_New_Backup_For_All_If_Required(List<ToothPart> parts)
+        {
+            if (parts.Exists(p => p.Backup_FindBackupID() < 0))
+                Backup_StoreData_And_Synchronize(parts);
+        }
+
+        /// <summary>
+        /// The box around the part's vertices (world coordinates) with its x axis along the mesial
+        /// direction (made at right angles to the occlusal one), its z axis along the occlusal
+        /// direction and its y axis at right angles to both. The meshes hold no feature labels
+        /// here, so every vertex counts.
+        /// </summary>
+        public DentalBaseDotNet.OBox3 GetBoundingBoxO_XY(Vec3 occlusal, Vec3 mesial, DentalBaseDotNet.FeatureLabel include, DentalBaseDotNet.FeatureLabel exclude)
+        {
+            Vec3 z = occlusal.GetNormalized();
+            Vec3 x = (mesial - z * mesial.Dot(z)).GetNormalized();
+            Vec3 y = z.Cross(x);
+            Vec3 min = new Vec3(double.MaxValue, double.MaxValue, double.MaxValue), max = -min;
+            foreach (Vec3 p in GetVerticesInWorld())
+            {
+                var local = new Vec3(p.Dot(x), p.Dot(y), p.Dot(z));
+                min = new Vec3(Math.Min(min.x, local.x), Math.Min(min.y, local.y), Math.Min(min.z, local.z));
+                max = new Vec3(Math.Max(max.x, local.x), Math.Max(max.y, local.y), Math.Max(max.z, local.z));
+            }
+            if (VertexCount == 0)
+                min = max = new Vec3(Location.Dot(x), Location.Dot(y), Location.Dot(z));
+            Vec3 c = (min + max) / 2, h = (max - min) / 2;
+            return new DentalBaseDotNet.OBox3(x * c.x + y * c.y + z * c.z, x * h.x, y * h.y, z * h.z);
+        }
+
+        public DentalBaseDotNet.OBox3 GetBoundingBoxO_XY(Vec3 occlusal, Vec3 mesial)
+        {
+            return GetBoundingBoxO_XY(occlusal, mesial, DentalBaseDotNet.FeatureLabel.AllLabels, DentalBaseDotNet.FeatureLabel.NO_Label);
+        }
+
+        public DentalBaseDotNet.OBox3 GetBoundingBoxO_XY(Vec3 occlusal)
+        {
+            return GetBoundingBoxO_XY(occlusal, AxisMesial);
+        }
+
+        public static List<ToothPart> GetUpperJawParts(List<ToothPart> parts)
+        {
+            return parts.FindAll(p => p.IsUpper == true);
+        }
+
+        public static List<ToothPart> GetLowerJawParts(List<ToothPart> parts)
+        {
+            return parts.FindAll(p => p.IsUpper == false);
+        }
+
+        public string ToothNumberStringForDisplay => ToothNumberString;
     }
 }

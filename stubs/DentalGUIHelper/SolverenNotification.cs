@@ -17,5 +17,11 @@ namespace DentalGUIHelper
         {
             Console.WriteLine(title + ": " + message);
         }
+
+        /// <summary>Shows the notification (an important one stays until closed): printed here.</summary>
+        public static void Show(string message, string title, bool important)
+        {
+            Console.WriteLine(title + ": " + message);
+        }
     }
 }

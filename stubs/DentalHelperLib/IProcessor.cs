@@ -501,5 +501,17 @@ namespace DentalHelperLib
 
         /// <summary>Undo backups are kept for the applicable teeth only (the stand-in's backups always are).</summary>
         public bool UndoActionStoreBackupForApplicableTeethOnly;
+
+        /// <summary>Runs the function on each object (one after the other here) and returns the results in order.</summary>
+        public static List<TResult> RunFunctionOnObjects<T, TResult>(List<T> objects, Func<T, TResult> function)
+        {
+            return objects.ConvertAll(o => function(o));
+        }
+
+        /// <summary>Runs the function on each pair (one after the other here) and returns the results in order.</summary>
+        public static List<TResult> RunFunctionOnObjects2<T1, T2, TResult>(List<Tuple<T1, T2>> pairs, Func<T1, T2, TResult> function)
+        {
+            return pairs.ConvertAll(p => function(p.Item1, p.Item2));
+        }
     }
 }

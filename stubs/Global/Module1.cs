@@ -204,4 +204,9 @@ public static unsafe class Module1
 
     /// <summary>The three-state licence check of the sinus segmentation step, under the native module's own name.</summary>
     public static int mxa;
+
+    /// <summary>Shows the tooth part's on-the-fly deformed mesh in the viewer (data: the part's native on-the-fly data): nothing is drawn here.</summary>
+    public static void awlk(void* onTheFlyData, bool defaultUpdate)
+    {
+    }
 }

@@ -145,5 +145,35 @@ namespace DentalProcessors.Tests
                 Assert.True(Matrix4.Identity.isAlmostEqual(part.MatrixToWorld));
             }
         }
+        [Fact]
+        public unsafe void P35_OnTheFlyDataFindsAndRepairsCrossingTriangles()
+        {
+            var scene = new Scene();
+            // Two triangles far apart, and a third one that the second's edge pierces.
+            ToothPart part = Part(ToothPartType.RestorativeModel, scene, new double[] { 0, 0, 0, 4, 0, 0, 0, 4, 0, 1, 1, -1, 1, 1, 1, 3, 1, 1 }, 0, 1, 2, 3, 4, 5);
+            var data = HelperOnTheFlyFreeformingNative.HelperOnTheFlyNative.HelperOnTheFlyTPData_Create(part);
+            try
+            {
+                Assert.True(HelperOnTheFlyFreeformingNative.HelperOnTheFlyNative.HelperOnTheFlyTPData_ReferenceHasTheSameMesh(data, part.GetMesh()));
+                Assert.True(HelperOnTheFlyFreeformingNative.HelperOnTheFlyNative.HelperOnTheFlyTPData_DeformationResultHasSelfIntersections(data));
+                Assert.Equal(HelperOnTheFlyFreeformingNative.HelperOnTheFlySelfIntersectionsStatus.HelperOnTheFlySelfIntersectionsStatus_NoIntersectionsLeft,
+                    HelperOnTheFlyFreeformingNative.HelperOnTheFlyNative.HelperOnTheFlyTPData_RemoveSelfIntersections(data, 0, 10));
+                // The repaired shape reaches the part only when it is shown.
+                Assert.Equal(-1.0, part.GetMesh()->GetVertex(3).z);
+                HelperOnTheFlyFreeformingNative.HelperOnTheFlyNative.HelperOnTheFlyTPData_UpdateTPInViewer(data, true);
+                Assert.False(HelperOnTheFlyFreeformingNative.HelperOnTheFlyNative.HelperOnTheFlyTPData_DeformationResultHasSelfIntersections(data));
+                Assert.NotEqual(-1.0, part.GetMesh()->GetVertex(3).z);
+            }
+            finally
+            {
+                HelperOnTheFlyFreeformingNative.HelperOnTheFlyNative.HelperOnTheFlyTPData_RemoveMeshInfoFormViewerAndReset(data);
+                NativeMemoryRelease(data);
+            }
+        }
+
+        private static unsafe void NativeMemoryRelease(void* data)
+        {
+            System.Runtime.InteropServices.Marshal.FreeHGlobal((IntPtr)data);
+        }
 }
 }

@@ -1039,50 +1039,6 @@ namespace HelperOnTheFlyFreeforming
 			}
 		}
 
-		// For Supporting Chainmode - to keep internal structures within update...
-		public void ForChainMode_CheckAndUpdateInternalData()
-		{
-			// This comes only for chainmode
-			if (m_ReactingTPs != null)
-			{
-				if (m_ReactingTPsInfo != null && m_ReactingTPs.Count == m_ReactingTPsInfo.Count)
-				{
-					// Update unlogged changes
-					foreach (TPInfoForOnTheFlyFreeforming tpInfo in m_ReactingTPsInfo)
-					{
-						if (m_ReactingTPsInfo.Contains(tpInfo))
-						{
-							ToothPart tp = m_ReactingTPs[m_ReactingTPsInfo.IndexOf(tpInfo)];
-							if (tp.GetMeshData_Int("OnTheFly_ChainMode_ModifiedToothPartData").GetValueOrDefault() != 0)
-							{
-								// Mark as to be updated
-								tpInfo.RequireDeformationUpdate = true;
-
-								// mark as backup invalid - and update on which base 
-								tpInfo.ReferencesValidAfterUndoRedo = false;
-								tpInfo.UpdateReferenceToBeValidAfterUndoRedo();
-
-								// Reset mark afterwards...
-								int? dummy = (int)0;
-								tp.SetMeshData_Int("OnTheFly_ChainMode_ModifiedToothPartData", dummy);
-							}
-						}
-					}
-
-					GC.KeepAlive(this);
-					return;
-				}
-			}
-			GC.KeepAlive(this);
-		}
-		public void ForChainMode_UpdateDeformation()
-		{
-			// This comes only for chainmode
-			ForChainMode_CheckAndUpdateInternalData();
-	
-			// Update deformation
-			UpdateDeformation_AllTPs(true);
-		}
 		#region Module Abrasion
 		public bool OnTheFlyModuleActive_Abrasion
 		{
@@ -1443,40 +1399,6 @@ namespace HelperOnTheFlyFreeforming
 				foreach (ToothPart tp in refTPs)
 					TPInfoForOnTheFlyFreeforming.CheckAndUpdateMetaData(tp);
 		}
-		/// <summary>
-		/// Skipped while a drag freeform is running in mouse-view mode, so that no backup is taken
-		/// mid-stroke.
-		/// </summary>
-		public void OnTheFly_Abrasion_StoreData_And_Synchronize_Backups()
-		{
-			// do not do during drag / drop move / rotation
-			if (m_Scene.IsMouseViewIsActivated)
-				if (m_Scene.IsFreeformingGoingOnRightNow(false))
-				{
-					GC.KeepAlive(this);
-					return;
-				}
-
-			if (m_ReactingTPs != null)
-			{
-				List<ToothPart> tpsWithoutValidBackup = new List<ToothPart>();
-				// Find local list and store those requiring a valid backup...
-				foreach (ToothPart tp in m_ReactingTPs)
-					if (tp.Backup_FindBackupID() < 0)
-						tpsWithoutValidBackup.Add(tp);
-
-				// Find alternative global list for that - and also store for those if required...
-				if (m_BackupSyncAdditionalParts != null && m_BackupSyncAdditionalParts.Count > 0)
-					foreach (ToothPart tp in m_BackupSyncAdditionalParts)
-						if (!tpsWithoutValidBackup.Contains(tp) && tp.Backup_FindBackupID() == -1)
-							tpsWithoutValidBackup.Add(tp);
-
-
-				// Init the backup for them - also synchronizing like NoGo areas...
-				ToothPart.Backup_StoreData_And_Synchronize_With_New_Backup_For_All_If_Required(tpsWithoutValidBackup);
-				GC.KeepAlive(this);
-			}
-		}
 
 		public void ResetAndInit_OffsetArrays_FromMesh(ToothPart tp)
 		{
@@ -1758,72 +1680,6 @@ namespace HelperOnTheFlyFreeforming
 		}
 		#endregion
 
-		/// <summary>
-		/// Initial state per module: scaling, feature deform and antagonist deformation get CanAct
-		/// when active. Abrasion and min thickness get TryInitForActing only for an enabled
-		/// front/posterior block, and min thickness also needs a min-thickness mesh.
-		/// </summary>
-		public unsafe void SetInitStatesForTPI(TPInfoForOnTheFlyFreeforming tpInfo)
-		{
-			if (tpInfo != null)
-			{
-				tpInfo.ActingState_SpecialScaling = (m_OnTheFlyModuleActive_SpecialScaling        == true ? OnTheFlyActingState.CanAct : OnTheFlyActingState.ShouldNotBeActingAtAll);
-				tpInfo.ActingState_FeatureDeform  = (m_OnTheFlyModuleActive_FeatureDeformation    == true ? OnTheFlyActingState.CanAct : OnTheFlyActingState.ShouldNotBeActingAtAll);
-
-				tpInfo.ActingState_Abrasion = OnTheFlyActingState.ShouldNotBeActingAtAll;
-				if (m_OnTheFlyModuleActive_Abrasion)
-				{
-					if (TPInfoForOnTheFlyFreeforming.ConsiderAsFrontTooth(tpInfo.ForToothPart))
-					{
-						switch (m_OnTheFlyActingTeethBlocks_Abrasion)
-						{
-							case OnTheFlyActingTeethBlocks.All:
-							case OnTheFlyActingTeethBlocks.Anterior:
-								tpInfo.ActingState_Abrasion = OnTheFlyActingState.TryInitForActing;
-								break;
-						}
-					}
-					if (!TPInfoForOnTheFlyFreeforming.ConsiderAsFrontTooth(tpInfo.ForToothPart))
-					{
-						switch (m_OnTheFlyActingTeethBlocks_Abrasion)
-						{
-							case OnTheFlyActingTeethBlocks.All:
-							case OnTheFlyActingTeethBlocks.Posterior:
-								tpInfo.ActingState_Abrasion = OnTheFlyActingState.TryInitForActing;
-								break;
-						}
-					}
-				}
-
-				tpInfo.ActingState_DeformationWithAntagonist = (this.m_OnTheFlyModuleActive_DeformWithAntagonist == true ? OnTheFlyActingState.CanAct : OnTheFlyActingState.ShouldNotBeActingAtAll);
-
-				tpInfo.ActingState_DeformationWithMinThickness = OnTheFlyActingState.ShouldNotBeActingAtAll;
-				if (this.m_OnTheFlyModuleActive_DeformWithMinThickness && TPInfoForOnTheFlyFreeforming.MinThicknessMeshFor(tpInfo.ForToothPart) != null)
-				{
-					if (TPInfoForOnTheFlyFreeforming.ConsiderAsFrontTooth(tpInfo.ForToothPart))
-					{
-						switch (m_OnTheFlyActingTeethBlocks_DeformWithMinThickness)
-						{
-							case OnTheFlyActingTeethBlocks.All:
-							case OnTheFlyActingTeethBlocks.Anterior:
-								tpInfo.ActingState_DeformationWithMinThickness = OnTheFlyActingState.TryInitForActing;
-								break;
-						}
-					}
-					if (!TPInfoForOnTheFlyFreeforming.ConsiderAsFrontTooth(tpInfo.ForToothPart))
-					{
-						switch (m_OnTheFlyActingTeethBlocks_DeformWithMinThickness)
-						{
-							case OnTheFlyActingTeethBlocks.All:
-							case OnTheFlyActingTeethBlocks.Posterior:
-								tpInfo.ActingState_DeformationWithMinThickness = OnTheFlyActingState.TryInitForActing;
-								break;
-						}
-					}
-				}
-				GC.KeepAlive(this);
-			}
-		}
 		public void TPIs_SetInitStates()
 		{
 			if (m_ReactingTPsInfo != null)

@@ -389,7 +389,7 @@ namespace HelperOnTheFlyFreeforming
             return true;
         }
 
-        public bool EnforceSymmetry(JawModeling.SymmetryForJaw jawToApply)
+        public unsafe bool EnforceSymmetry(JawModeling.SymmetryForJaw jawToApply)
         {
             // Only the upper jaw is enforced. Both is handled like Upper.
             if (jawToApply == JawModeling.SymmetryForJaw.Lower)
@@ -437,9 +437,9 @@ namespace HelperOnTheFlyFreeforming
                         EnforceExactFrontSymmetryOnBothSides(tpi1, tpi2, wl.SymmetryPlane);
 
                         if (tpi1.TPMeshData() != null)
-                            Module1.awlk(tpi1.TPMeshData()!, false);
+                            Module1.awlk(tpi1.TPMeshData(), false);
                         if (tpi1.SymmetricalTPI.TPMeshData() != null)
-                            Module1.awlk(tpi1.SymmetricalTPI.TPMeshData()!, false);
+                            Module1.awlk(tpi1.SymmetricalTPI.TPMeshData(), false);
                     }
 
                 }
@@ -448,7 +448,7 @@ namespace HelperOnTheFlyFreeforming
             return true;
         }
 
-        public bool EnforceSymmetryFor(TPInfoForOnTheFlyFreeforming? tpi1, TPInfoForOnTheFlyFreeforming? tpi2)
+        public unsafe bool EnforceSymmetryFor(TPInfoForOnTheFlyFreeforming? tpi1, TPInfoForOnTheFlyFreeforming? tpi2)
         {
             if (tpi1 != null && tpi2 != null)
             {
@@ -477,8 +477,8 @@ namespace HelperOnTheFlyFreeforming
 
                 EnforceExactFrontSymmetryOnBothSides(tpi1, tpi2, symmetryPlane);
 
-                if (tpi1.TPMeshData() != null) Module1.awlk(tpi1.TPMeshData()!, false);
-                if (tpi2.TPMeshData() != null) Module1.awlk(tpi2.TPMeshData()!, false);
+                if (tpi1.TPMeshData() != null) Module1.awlk(tpi1.TPMeshData(), false);
+                if (tpi2.TPMeshData() != null) Module1.awlk(tpi2.TPMeshData(), false);
 
                 return true;
             }

@@ -204,7 +204,7 @@ namespace HelperOnTheFlyFreeforming
                 {
                    this.ForChainMode_UpdateInternalData();
                 }
-                this.UpdateDeformation_AllTPs(bRegenerateTargets:true);
+                this.UpdateDeformation_AllTPs(true);
                 foreach(ViewerObject.Backup_TemporarilyDisabledLock iB in iBs)
                 {
                    // Null locks are skipped when releasing.
@@ -229,7 +229,7 @@ namespace HelperOnTheFlyFreeforming
                 // Unlike the all-parts version, this always refreshes the internal data of the
                 // modified parts.
                 this.ForChainMode_UpdateInternalData_ForModifiedPartsOnly();
-                this.UpdateDeformation_AllTPs(bRegenerateTargets:true);
+                this.UpdateDeformation_AllTPs(true);
                 foreach(ViewerObject.Backup_TemporarilyDisabledLock iB in iBs)
                 {
                    if(iB!=null) iB.Dispose();
@@ -630,7 +630,7 @@ namespace HelperOnTheFlyFreeforming
                    temmod=this.azod;
                    if(temmod!=null)
                    {
-                      temmod.Invoke(performOnMousePressDown:false,fromKeyPress:this.m_OnTheFlySymmetry_GlobalPlaneSymmetry_Actuated);
+                      temmod.Invoke(false,this.m_OnTheFlySymmetry_GlobalPlaneSymmetry_Actuated);
                    }
                 }
 

@@ -683,7 +683,7 @@ namespace HelperOnTheFlyFreeforming
             m_Scene = scene;
             if (scene != null)
             {
-                m_ControlViewerNative = (DentalBase.Viewer*)scene.getViewerNative();
+                m_ControlViewerNative = scene.getViewerNative();
             }
 
             HelperOnTheFlyScaling currOTFScalingHelper = m_OnTheFlyScalingHelper;

@@ -75,9 +75,9 @@ public partial class HelperOnTheFlyFreeforming : IDisposable
 							// Hidden while it is styled; it is shown only if visibleInViewer asks
 							// for it below.
 							virtualImprint.Visible = false;
-							Color color = (virtualImprint.ColorAmbient = Config.ColorParams!.GetColor("VirtualJawImprint_Articulator_UpperJaw"));
-							Color color2 = (virtualImprint.ColorDiffuse = Config.ColorParams!.GetColor("VirtualJawImprint_Articulator_UpperJaw"));
-							Color colorDiffuseAndSpecular = Config.ColorParams!.GetColor("VirtualJawImprint_Articulator_UpperJaw");
+							Color color = (virtualImprint.ColorAmbient = Config.ColorParams.GetColor("VirtualJawImprint_Articulator_UpperJaw"));
+							Color color2 = (virtualImprint.ColorDiffuse = Config.ColorParams.GetColor("VirtualJawImprint_Articulator_UpperJaw"));
+							Color colorDiffuseAndSpecular = Config.ColorParams.GetColor("VirtualJawImprint_Articulator_UpperJaw");
 							virtualImprint.SetColorDiffuseAndSpecular(colorDiffuseAndSpecular);
 							virtualImprint.Opacity = 0.4;
 							virtualImprint.RenderMaterial_FreeformingAllowed = null;
@@ -123,9 +123,9 @@ public partial class HelperOnTheFlyFreeforming : IDisposable
 						{
 							virtualImprint2.IsAddedToViewer = true;
 							virtualImprint2.Visible = false;
-							Color color3 = (virtualImprint2.ColorAmbient = Config.ColorParams!.GetColor("VirtualJawImprint_Articulator_LowerJaw"));
-							Color color4 = (virtualImprint2.ColorDiffuse = Config.ColorParams!.GetColor("VirtualJawImprint_Articulator_LowerJaw"));
-							Color colorDiffuseAndSpecular2 = Config.ColorParams!.GetColor("VirtualJawImprint_Articulator_LowerJaw");
+							Color color3 = (virtualImprint2.ColorAmbient = Config.ColorParams.GetColor("VirtualJawImprint_Articulator_LowerJaw"));
+							Color color4 = (virtualImprint2.ColorDiffuse = Config.ColorParams.GetColor("VirtualJawImprint_Articulator_LowerJaw"));
+							Color colorDiffuseAndSpecular2 = Config.ColorParams.GetColor("VirtualJawImprint_Articulator_LowerJaw");
 							virtualImprint2.SetColorDiffuseAndSpecular(colorDiffuseAndSpecular2);
 							virtualImprint2.Opacity = 0.4;
 							virtualImprint2.RenderMaterial_FreeformingAllowed = null;
@@ -300,10 +300,10 @@ public partial class HelperOnTheFlyFreeforming : IDisposable
 	{
 		if (disposing)
 		{
-			DisposeManagedResources();
+			DisposeManaged();
 			return;
 		}
-		ReleaseUnmanagedResources();
+		DisposeUnmanaged();
 	}
 
 	public void Dispose()

@@ -23,7 +23,7 @@ namespace HelperOnTheFlyFreeforming
 	/// also releases the managed antagonist and min-thickness info; the finalizer releases the
 	/// native data alone.
 	/// </summary>
-	public class TPInfoForOnTheFlyFreeforming : IDisposable
+	public partial class TPInfoForOnTheFlyFreeforming : IDisposable
 	{
 		private ToothPart                                m_forTP;
 

@@ -606,11 +606,11 @@ namespace HelperOnTheFlySymmetry
                 // unattached handler does nothing.
                 this.m_SymmetryPlaneWithDecocators.EditActionStartEvent -= (_SymmetryPlaneWithDecocatorsTransformationActionStartEvent);
                 this.m_SymmetryPlaneWithDecocators.EditActionStartEvent +=
-                    new BasicEditInterface.EditActionEventHandler(_SymmetryPlaneWithDecocatorsTransformationActionStartEvent);
+                    new EditActionEventHandler(_SymmetryPlaneWithDecocatorsTransformationActionStartEvent);
 
                 this.m_SymmetryPlaneWithDecocators.EditActionFinishedEvent -= (_SymmetryPlaneWithDecocatorsTransformationActionFinishedEvent);
                 this.m_SymmetryPlaneWithDecocators.EditActionFinishedEvent +=
-                    new BasicEditInterface.EditActionEventHandler(_SymmetryPlaneWithDecocatorsTransformationActionFinishedEvent);
+                    new EditActionEventHandler(_SymmetryPlaneWithDecocatorsTransformationActionFinishedEvent);
 
                 this.m_SymmetryPlaneWithDecocators.EditActionSymmetryRotationStepEvent -= (_SymmetryPlaneWithDecocatorsRotationActionEditStepEvent);
                 this.m_SymmetryPlaneWithDecocators.EditActionSymmetryRotationStepEvent +=

@@ -1,0 +1,8 @@
+namespace HelperOnTheFlyFreeforming
+{
+    public enum OnTheFlyMode_DeformWithAntagonist
+    {
+        OnTheFlyMode_DeformWithAntagonist_Unspecified,
+        None = OnTheFlyMode_DeformWithAntagonist_Unspecified
+    }
+}

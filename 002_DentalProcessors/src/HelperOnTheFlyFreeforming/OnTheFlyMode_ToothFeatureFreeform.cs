@@ -1,0 +1,8 @@
+namespace HelperOnTheFlyFreeforming
+{
+    public enum OnTheFlyMode_ToothFeatureFreeform
+    {
+        None,
+        Convex
+    }
+}
