@@ -45,5 +45,8 @@ namespace DentalBaseDotNet
 
         /// <summary>Radius of the head over the radius of the body.</summary>
         public double HeadRadiusToBodyRadiusRatio { get; set; }
+
+        /// <summary>The thickness the arrow is drawn with.</summary>
+        public double LineThickness { get; set; } = 1.0;
     }
 }

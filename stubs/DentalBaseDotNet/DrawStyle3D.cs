@@ -15,5 +15,8 @@ namespace DentalBaseDotNet
         Lines,
         Draw3DAsTriangles,
         Draw3DAsLineSegments,
+
+        /// <summary>Drawn as filled surfaces.</summary>
+        Fill,
     }
 }

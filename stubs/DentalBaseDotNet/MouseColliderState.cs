@@ -10,5 +10,11 @@ namespace DentalBaseDotNet
 
         UseMesh,
         IsNoMouseCollider,
+
+        On,
+
+        Off,
+
+        Default,
     }
 }

@@ -340,5 +340,11 @@ namespace DentalData
             DentalBaseDotNet.Vec3 buccal = mesial.Cross(occlusal).GetNormalized();
             return IsUpper == (IsLeft == false) ? buccal : -buccal;
         }
+
+        /// <summary>Whether the abutment top's axis was set (a direction that is not NaN and not zero).</summary>
+        public bool AxisAbutmentTopDefined => !AxisAbutmentTop.isNaN_Or_Infinity && !AxisAbutmentTop.isZeroVector;
+
+        /// <summary>The types of the tooth's parts.</summary>
+        public ToothPartTypeCollection ToothPartTypes => new ToothPartTypeCollection(Parts.Select(p => p.PartType));
     }
 }

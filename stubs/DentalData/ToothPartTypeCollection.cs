@@ -282,5 +282,24 @@ namespace DentalData
 
         /// <summary>The parts of an orthodontic plan with restorations.</summary>
         public static ToothPartTypeCollection OrthoPartsForAnOrthoRestorativePlan => Named("OrthoPlan");
+
+        /// <summary>The bar parts together with the merged parts.</summary>
+        public static ToothPartTypeCollection BarPartsWithMerged => BarParts.Join(MergedParts);
+
+        /// <summary>The part types that connect bridge members.</summary>
+        public static ToothPartTypeCollection ConnectingParts => Named("Connector");
+
+        public ToothPartTypeCollection Join(IEnumerable<ToothPartType> types)
+        {
+            AddRange(types);
+            return this;
+        }
+
+        /// <summary>The fixation guide's results: its top and the designed fixation guide (its bottom).</summary>
+        public static ToothPartTypeCollection FixationGuideTopBottom => new ToothPartTypeCollection(ToothPartType.FixationGuideTop, ToothPartType.DesignedFixationGuide);
+
+        public static ToothPartTypeCollection SurgicalGuideMergedParts => Named("SurgicalGuideMerged", "FixationGuideMerged");
+
+        public static ToothPartTypeCollection BaseMeshPartTypesForBoneSupportedSurgicalGuides => Named("BoneSupportedSurgicalGuide", "BaseMeshBone");
     }
 }
