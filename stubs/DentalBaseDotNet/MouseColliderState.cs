@@ -9,6 +9,7 @@ namespace DentalBaseDotNet
         None,
 
         UseMesh,
+        IsNoMouseCollider,
 
         On,
 

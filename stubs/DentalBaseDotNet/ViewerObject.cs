@@ -91,84 +91,6 @@ namespace DentalBaseDotNet
         /// <summary>The named number of the mesh data, or null when it was never set.</summary>
         public double? GetMeshData_Double(string name) => GetMeshData<double>(name);
 
-        public long? GetMeshData_Int64(string key) => GetMeshData<long>(key);
-
-        public void SetMeshData_Int64(string key, long? value) => SetMeshData(key, value);
-
-        public void SetMeshData_String(string key, string value)
-        {
-            if (value != null)
-                m_MeshData[key] = value;
-            else
-                m_MeshData.Remove(key);
-        }
-
-        // Directions and points are kept in the mesh's coordinates, so that they move with the mesh.
-        private sealed class MeshDirection
-        {
-            public Vec3 Value;
-        }
-
-        private sealed class MeshPoint
-        {
-            public Vec3 Value;
-        }
-
-        public void SetMeshData_Direction(string key, Vec3? value, bool inWorldCoordinates, bool normalize)
-        {
-            if (!value.HasValue)
-            {
-                m_MeshData.Remove(key);
-                return;
-            }
-            Vec3 d = normalize ? value.Value.GetNormalized() : value.Value;
-            m_MeshData[key] = new MeshDirection { Value = inWorldCoordinates ? MatrixToWorld.Inverse().MultDirMatrix(d) : d };
-        }
-
-        public Vec3? GetMeshData_Point(string key, bool inWorldCoordinates)
-        {
-            object value;
-            if (!m_MeshData.TryGetValue(key, out value) || !(value is MeshPoint))
-                return null;
-            Vec3 p = ((MeshPoint)value).Value;
-            return inWorldCoordinates ? MatrixToWorld.Mult(p) : p;
-        }
-
-        public void SetMeshData_Point(string key, Vec3? value, bool inWorldCoordinates)
-        {
-            if (!value.HasValue)
-                m_MeshData.Remove(key);
-            else
-                m_MeshData[key] = new MeshPoint { Value = inWorldCoordinates ? MatrixToWorld.Inverse().Mult(value.Value) : value.Value };
-        }
-
-        /// <summary>Makes the data kept with the mesh a copy of the source's.</summary>
-        protected void CopyMeshDataFrom(ViewerObject source)
-        {
-            m_MeshData.Clear();
-            foreach (var data in source.m_MeshData)
-            {
-                object value = data.Value;
-                if (value is MeshDirection)
-                    value = new MeshDirection { Value = ((MeshDirection)value).Value };
-                else if (value is MeshPoint)
-                    value = new MeshPoint { Value = ((MeshPoint)value).Value };
-                m_MeshData[data.Key] = value;
-            }
-        }
-
-        /// <summary>Moves the directions and points kept with the mesh as the mesh is moved by m.</summary>
-        protected void TransformMeshData(Matrix4 m)
-        {
-            foreach (object value in m_MeshData.Values)
-            {
-                if (value is MeshDirection)
-                    ((MeshDirection)value).Value = m.MultDirMatrix(((MeshDirection)value).Value);
-                else if (value is MeshPoint)
-                    ((MeshPoint)value).Value = m.Mult(((MeshPoint)value).Value);
-            }
-        }
-
         // Named values kept with the part's mesh (the host saves them with it); null removes one.
         private T? GetMeshData<T>(string key) where T : struct
         {
@@ -425,7 +347,7 @@ namespace DentalBaseDotNet
         public bool IsConfidential { get; set; }
 
         public bool SaveMeshToFileAllowCryptoOnly { get; set; }
-    
+
         /// <summary>Whether the render effect is applied again at the next draw (nothing is drawn here).</summary>
         public bool ReapplyRenderEffectAtNextDraw { get; private set; }
 
@@ -631,6 +553,156 @@ namespace DentalBaseDotNet
 
         /// <summary>The group in the viewer's visibility selector the object belongs to.</summary>
         public string VisibilityGroupName { get; set; }
+
+        /// <summary>Whether the object is drawn even where it is clipped away (drawing only).</summary>
+        public bool AlwaysDrawUnclipped { get; set; }
+
+        /// <summary>Whether triangles facing away are left out when drawing (drawing only).</summary>
+        public bool TriangleBackfaceCulling { get; set; }
+
+        /// <summary>The id of the object's stored backup, -1 while none is stored (a tooth part keeps backups).</summary>
+        public int Backup_FindBackupID()
+        {
+            return (this as DentalData.ToothPart)?.Backup_FindBackupID() ?? -1;
+        }
+
+        /// <summary>Stores one new synchronized backup of the tooth parts among the objects, when there are any.</summary>
+        public static void Backup_StoreData_And_Synchronize_With_New_Backup_For_All_If_Required(System.Collections.Generic.List<ViewerObject> objects)
+        {
+            DentalData.ToothPart.Backup_StoreData_And_Synchronize_With_New_Backup_For_All_If_Required(objects.ConvertAll(o => o as DentalData.ToothPart).FindAll(p => p != null));
+        }
+
+        /// <summary>The number of locks that keep the object's changes from being backed up.</summary>
+        public int BackupTemporarilyDisabledCount { get; private set; }
+
+        /// <summary>While held, the object's changes are not backed up.</summary>
+        public sealed class Backup_TemporarilyDisabledLock : IDisposable
+        {
+            private ViewerObject m_Object;
+
+            public Backup_TemporarilyDisabledLock(ViewerObject obj)
+            {
+                m_Object = obj;
+                m_Object.BackupTemporarilyDisabledCount++;
+            }
+
+            public void Dispose()
+            {
+                if (m_Object != null)
+                    m_Object.BackupTemporarilyDisabledCount--;
+                m_Object = null;
+            }
+        }
+
+        public Backup_TemporarilyDisabledLock GetBackup_TemporarilyDisabledLock()
+        {
+            return new Backup_TemporarilyDisabledLock(this);
+        }
+
+        /// <summary>Whether the two objects show the same mesh.</summary>
+        public bool IsSharedMeshOf(ViewerObject other)
+        {
+            return other != null && m_Mesh != null && m_Mesh == other.m_Mesh;
+        }
+
+        /// <summary>The hit nearest to the ray's start, or null.</summary>
+        public ObjectPartInfo findRayIntersection(Ray ray)
+        {
+            ObjectPartInfo hit = findRayIntersection(ray, 0, double.MaxValue);
+            if (hit != null && hit.TriangleID >= 0)
+            {
+                // The vertex there: the corner of the hit triangle nearest to the hit point.
+                Vec3[] p = GetVerticesInWorld();
+                int best = m_Mesh->Triangles[3 * hit.TriangleID];
+                for (int k = 1; k < 3; k++)
+                {
+                    int v = m_Mesh->Triangles[3 * hit.TriangleID + k];
+                    if (p[v].distanceTo(hit.LocationGlobal) < p[best].distanceTo(hit.LocationGlobal))
+                        best = v;
+                }
+                hit.VertexID = best;
+                hit.Vertex = GetVertexAt(best);
+            }
+            return hit;
+        }
+
+        public long? GetMeshData_Int64(string key) => GetMeshData<long>(key);
+
+        public void SetMeshData_Int64(string key, long? value) => SetMeshData(key, value);
+
+        public void SetMeshData_String(string key, string value)
+        {
+            if (value != null)
+                m_MeshData[key] = value;
+            else
+                m_MeshData.Remove(key);
+        }
+
+        // Directions and points are kept in the mesh's coordinates, so that they move with the mesh.
+        private sealed class MeshDirection
+        {
+            public Vec3 Value;
+        }
+
+        private sealed class MeshPoint
+        {
+            public Vec3 Value;
+        }
+
+        public void SetMeshData_Direction(string key, Vec3? value, bool inWorldCoordinates, bool normalize)
+        {
+            if (!value.HasValue)
+            {
+                m_MeshData.Remove(key);
+                return;
+            }
+            Vec3 d = normalize ? value.Value.GetNormalized() : value.Value;
+            m_MeshData[key] = new MeshDirection { Value = inWorldCoordinates ? MatrixToWorld.Inverse().MultDirMatrix(d) : d };
+        }
+
+        public Vec3? GetMeshData_Point(string key, bool inWorldCoordinates)
+        {
+            object value;
+            if (!m_MeshData.TryGetValue(key, out value) || !(value is MeshPoint))
+                return null;
+            Vec3 p = ((MeshPoint)value).Value;
+            return inWorldCoordinates ? MatrixToWorld.Mult(p) : p;
+        }
+
+        public void SetMeshData_Point(string key, Vec3? value, bool inWorldCoordinates)
+        {
+            if (!value.HasValue)
+                m_MeshData.Remove(key);
+            else
+                m_MeshData[key] = new MeshPoint { Value = inWorldCoordinates ? MatrixToWorld.Inverse().Mult(value.Value) : value.Value };
+        }
+
+        /// <summary>Makes the data kept with the mesh a copy of the source's.</summary>
+        protected void CopyMeshDataFrom(ViewerObject source)
+        {
+            m_MeshData.Clear();
+            foreach (var data in source.m_MeshData)
+            {
+                object value = data.Value;
+                if (value is MeshDirection)
+                    value = new MeshDirection { Value = ((MeshDirection)value).Value };
+                else if (value is MeshPoint)
+                    value = new MeshPoint { Value = ((MeshPoint)value).Value };
+                m_MeshData[data.Key] = value;
+            }
+        }
+
+        /// <summary>Moves the directions and points kept with the mesh as the mesh is moved by m.</summary>
+        protected void TransformMeshData(Matrix4 m)
+        {
+            foreach (object value in m_MeshData.Values)
+            {
+                if (value is MeshDirection)
+                    ((MeshDirection)value).Value = m.MultDirMatrix(((MeshDirection)value).Value);
+                else if (value is MeshPoint)
+                    ((MeshPoint)value).Value = m.Mult(((MeshPoint)value).Value);
+            }
+        }
 
         /// <summary>Takes the mesh of the other object: the same mesh (shared) or a copy of it.</summary>
         public void SetMeshFrom(ViewerObject source, bool shareMesh)

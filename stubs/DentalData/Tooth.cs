@@ -343,5 +343,28 @@ namespace DentalData
             double value;
             return m_ConstructionParams.TryGetValue(param, out value) ? value : useDefault ? GetConstructionParam(param) : double.NaN;
         }
+
+        /// <summary>Whether the tooth is on the patient's left (quadrants 2 and 3); null for no FDI tooth number.</summary>
+        public bool? IsLeft => ValidToothNumber(ToothNumber) ? ToothNumber / 10 == 2 || ToothNumber / 10 == 3 : (bool?)null;
+
+        public static bool TOOTH_NUMBER_IS_UPPER_JAW(int number)
+        {
+            return number / 10 == 1 || number / 10 == 2;
+        }
+
+        public static bool VALID_TOOTH_NUMBER(int number)
+        {
+            return ValidToothNumber(number);
+        }
+
+        /// <summary>
+        /// The buccal (outward) direction, at right angles to the mesial and occlusal directions:
+        /// mesial x occlusal on the upper right and lower left, the other way on the other two sides.
+        /// </summary>
+        public DentalBaseDotNet.Vec3 CalculateAxisBuccal(DentalBaseDotNet.Vec3 mesial, DentalBaseDotNet.Vec3 occlusal)
+        {
+            DentalBaseDotNet.Vec3 buccal = mesial.Cross(occlusal).GetNormalized();
+            return IsUpper == (IsLeft == false) ? buccal : -buccal;
+        }
     }
 }

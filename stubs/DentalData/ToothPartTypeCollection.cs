@@ -225,7 +225,7 @@ namespace DentalData
 
         /// <summary>The parts that align a prosthetic production blank.</summary>
         public static ToothPartTypeCollection ProstheticProductionBlankAlignmentParts => Named("ProductionBlankAlignment");
-    
+
         /// <summary>The types of the three collections.</summary>
         public ToothPartTypeCollection(ToothPartTypeCollection first, ToothPartTypeCollection second, ToothPartTypeCollection third)
             : base(first.Concat(second).Concat(third))
@@ -268,17 +268,26 @@ namespace DentalData
 
         public static ToothPartTypeCollection ProstheticGothicArchTracerParts => Named("GothicArchTracer");
 
-        /// <summary>The bar parts together with the merged parts.</summary>
-        public static ToothPartTypeCollection BarPartsWithMerged => BarParts.Join(MergedParts);
-
-        /// <summary>The part types that connect bridge members.</summary>
-        public static ToothPartTypeCollection ConnectingParts => Named("Connector");
-
         /// <summary>The restorations' tooth models as designed (restorative and pontic model), before any adaptation.</summary>
         public static ToothPartTypeCollection RestorativeToothModelsBeforeAdaptation => new ToothPartTypeCollection(ToothPartType.RestorativeModel, ToothPartType.PonticModel);
 
         /// <summary>The library tooth models that the smile design report lists.</summary>
         public static ToothPartTypeCollection LibraryModelsForSmileCreatorReport => Named("Library");
+
+        /// <summary>The segmented teeth of a scan.</summary>
+        public static ToothPartTypeCollection SegmentedToothPartTypes => Named("SegmentedTooth");
+
+        /// <summary>The segmented teeth and the restorative models of an orthodontic plan.</summary>
+        public static ToothPartTypeCollection SegmentedToothPartTypesIncludingOrthoPlannedTooth => Named("SegmentedTooth", "OrthoPlanRestorative");
+
+        /// <summary>The parts of an orthodontic plan with restorations.</summary>
+        public static ToothPartTypeCollection OrthoPartsForAnOrthoRestorativePlan => Named("OrthoPlan");
+
+        /// <summary>The bar parts together with the merged parts.</summary>
+        public static ToothPartTypeCollection BarPartsWithMerged => BarParts.Join(MergedParts);
+
+        /// <summary>The part types that connect bridge members.</summary>
+        public static ToothPartTypeCollection ConnectingParts => Named("Connector");
 
         public ToothPartTypeCollection Join(IEnumerable<ToothPartType> types)
         {
@@ -292,5 +301,5 @@ namespace DentalData
         public static ToothPartTypeCollection SurgicalGuideMergedParts => Named("SurgicalGuideMerged", "FixationGuideMerged");
 
         public static ToothPartTypeCollection BaseMeshPartTypesForBoneSupportedSurgicalGuides => Named("BoneSupportedSurgicalGuide", "BaseMeshBone");
-}
+    }
 }

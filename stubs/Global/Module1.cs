@@ -202,6 +202,14 @@ public static unsafe class Module1
     {
     }
 
+    /// <summary>The three-state licence check of the sinus segmentation step, under the native module's own name.</summary>
+    public static int mxa;
+
+    /// <summary>Shows the tooth part's on-the-fly deformed mesh in the viewer (data: the part's native on-the-fly data): nothing is drawn here.</summary>
+    public static void awlk(void* onTheFlyData, bool defaultUpdate)
+    {
+    }
+
     /// <summary>Tooth segmentation debug: whether the algorithm visualizer recorded nothing (the stand-in's records nothing).</summary>
     public static bool awog(void* algorithmVisualizer)
     {
@@ -217,9 +225,6 @@ public static unsafe class Module1
     public static void awoj()
     {
     }
-
-    /// <summary>The three-state licence check of the sinus segmentation step, under the native module's own name.</summary>
-    public static int mxa;
 
     // The licence check states of the surgical guide tops of the static and the moving jaw (0 not
     // asked yet, 1 being asked or refused, 2 granted).
