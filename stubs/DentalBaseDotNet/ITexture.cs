@@ -47,5 +47,11 @@ namespace DentalBaseDotNet
         {
             return new ITexture(1, new[] { from, to });
         }
+
+        /// <summary>A one-dimensional ramp from the first colour to the second, without middle steps, not clamped.</summary>
+        public static ITexture CreateFalseColorTexture1D(Viewer viewer, bool linearFilter, Color from, Color to)
+        {
+            return CreateFalseColorTexture1D(viewer, linearFilter, from, to, 0, false);
+        }
 }
 }

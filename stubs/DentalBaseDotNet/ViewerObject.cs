@@ -172,7 +172,7 @@ namespace DentalBaseDotNet
 
         public bool FreeformingAllowed { get; set; }
 
-        public RenderMaterial RenderMaterial { get; set; }
+        public RenderMaterial RenderMaterial { get; set; } = new RenderMaterial("Default");
 
         /// <summary>The material while freeforming is allowed.</summary>
         public RenderMaterial RenderMaterial_FreeformingAllowed { get; set; }
@@ -381,9 +381,10 @@ namespace DentalBaseDotNet
         }
 
         /// <summary>
-        /// Reads the mesh of a text mesh file: OBJ (v and f lines) or OFF (counts, corners, faces);
-        /// faces are split into triangles. Other formats are not read here: the mesh stays as it
-        /// was and false is returned.
+        /// Reads the mesh of a mesh file: OBJ (v and f lines), OFF (counts, corners, faces) or STL
+        /// (text or binary; each triangle with corners of its own); faces are split into
+        /// triangles. Other formats are not read here: the mesh stays as it was and false is
+        /// returned.
         /// </summary>
         public bool LoadMeshFromFile(string fileName)
         {
@@ -391,11 +392,33 @@ namespace DentalBaseDotNet
                 return false;
             var vertices = new System.Collections.Generic.List<double>();
             var faces = new System.Collections.Generic.List<int[]>();
-            string[] lines = System.IO.File.ReadAllLines(fileName);
             string ext = System.IO.Path.GetExtension(fileName).ToLowerInvariant();
+            byte[] bytes = ext == ".stl" ? System.IO.File.ReadAllBytes(fileName) : null;
+            bool binaryStl = bytes != null && bytes.Length >= 84 && 84 + 50L * BitConverter.ToUInt32(bytes, 80) == bytes.Length;
+            string[] lines = binaryStl ? new string[0] : System.IO.File.ReadAllLines(fileName);
             var c = System.Globalization.CultureInfo.InvariantCulture;
             char[] blank = { ' ', '\t' };
-            if (ext == ".obj")
+            if (binaryStl)
+            {
+                for (int t = 0, n = (int)BitConverter.ToUInt32(bytes, 80); t < n; t++)
+                {
+                    for (int j = 0; j < 9; j++)
+                        vertices.Add(BitConverter.ToSingle(bytes, 84 + 50 * t + 12 + 4 * j));
+                    faces.Add(new[] { 3 * t, 3 * t + 1, 3 * t + 2 });
+                }
+            }
+            else if (ext == ".stl")
+            {
+                foreach (string line in lines)
+                {
+                    string[] f = line.Trim().Split(blank, StringSplitOptions.RemoveEmptyEntries);
+                    if (f.Length >= 4 && f[0] == "vertex")
+                        vertices.AddRange(new[] { double.Parse(f[1], c), double.Parse(f[2], c), double.Parse(f[3], c) });
+                }
+                for (int t = 0; t < vertices.Count / 9; t++)
+                    faces.Add(new[] { 3 * t, 3 * t + 1, 3 * t + 2 });
+            }
+            else if (ext == ".obj")
             {
                 foreach (string line in lines)
                 {
@@ -557,5 +580,13 @@ namespace DentalBaseDotNet
 
         /// <summary>The group in the viewer's visibility selector the object belongs to.</summary>
         public string VisibilityGroupName { get; set; }
+
+        private readonly System.Collections.Generic.Dictionary<long, bool> m_TextureClamping = new System.Collections.Generic.Dictionary<long, bool>();
+
+        /// <summary>Whether the texture in the slot is clamped in the dimension (coordinates outside 0..1 take the end colours).</summary>
+        public void SetTextureClamping(int slot, int dimension, bool clamp)
+        {
+            m_TextureClamping[((long)slot << 32) | (uint)dimension] = clamp;
+        }
     }
 }

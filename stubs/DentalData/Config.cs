@@ -338,6 +338,9 @@ namespace DentalData
             public static int AddRemoveMeshCreateCylinderStacks { get; set; } = 1;
 
             public static int AddRemoveMeshCreateCylinderSlices { get; set; } = 16;
+
+            /// <summary>Asks after loading reference data whether it is right.</summary>
+            public static bool AskAfterLoadingIfOK { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

@@ -137,5 +137,19 @@ namespace DentalData
         {
             return scene.Viewer;
         }
+
+        /// <summary>
+        /// A part of the type read from the file (the formats ViewerObject.LoadMeshFromFile reads);
+        /// without the file the host asks for one in a dialog: none is shown here, so null (cancelled).
+        /// </summary>
+        public ToothPart LoadToothPartByDialogOrFileName(string titleKey, ToothPartType type, string fileName, string directory)
+        {
+            if (string.IsNullOrEmpty(fileName) || !System.IO.File.Exists(fileName))
+            {
+                System.Console.WriteLine(titleKey + ": no file chosen");
+                return null;
+            }
+            return new ToothPart(type, this, fileName);
+        }
     }
 }

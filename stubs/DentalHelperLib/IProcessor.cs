@@ -509,5 +509,11 @@ namespace DentalHelperLib
 
         /// <summary>Undo backups are kept for the applicable teeth only (the stand-in's backups always are).</summary>
         public bool UndoActionStoreBackupForApplicableTeethOnly;
+
+        /// <summary>The licence question for this processor's module with the flags: handed on to DongleChecks, which refuses.</summary>
+        public bool CheckDongle(int flags)
+        {
+            return DongleActivatorCheckSyncT(m_DongleModuleID, (uint)flags);
+        }
     }
 }

@@ -232,5 +232,45 @@ namespace DentalProcessors.Tests
                 Assert.False(lone.getMesialEstimateForTooth(Tooth(16), true).isNaN);
             }
         }
+        [Fact]
+        public void P7_PreparationAssistStopsAtItsLicenceCheck()
+        {
+            var (exit, output) = Start.Run("PreparationAssistProcessor", Start.CrownCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 19 is not activated", output);
+        }
+
+        [Fact]
+        public void P7_PreparationAssistWorksOnTheTraineePrepAndShowsTheWallTaper()
+        {
+            var scene = new Scene();
+            var prepped = new Tooth(16) { ReconstructionType = ReconstructionType.Anatomic, AxisInsertion = new Vec3(0, 0, 1) };
+            var bare = new Tooth(15) { ReconstructionType = ReconstructionType.Anatomic };
+            scene.Jaw.AddTooth(prepped);
+            scene.Jaw.AddTooth(bare);
+            // Three triangles of their own: a flat top, a wall along the axis and a wall leaning 10 degrees inwards.
+            double s = System.Math.Sin(10 * System.Math.PI / 180), c = System.Math.Cos(10 * System.Math.PI / 180);
+            ToothPart prep = Part(prepped, ToothPartType.Preparation, scene, new double[]
+            {
+                0, 0, 5, 1, 0, 5, 0, 1, 5,
+                0, 0, 0, 0, 0, 1, 1, 0, 0,
+                0, 0, 0, 1, 0, 0, 0, s, c,
+            }, 0, 1, 2, 3, 4, 5, 6, 7, 8);
+            using (var processor = new PreparationAssistProcessor())
+            {
+                // The licence check forbids every part: no tooth is offered.
+                int priority = 100;
+                Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+                // Behind it, of the teeth the host hands over, the one with a trainee prep is worked on.
+                processor.ApplicableTeeth = new System.Collections.Generic.List<Tooth> { bare, prepped };
+                Assert.Same(prepped, processor.MyTooth);
+                Assert.Same(prep, processor.TraineePrep);
+                processor.VisualizeAngleFromInsertionAxis(4.0, 0.0);
+            }
+            Assert.Equal(1, prep.GetVertexAt(0).TextureCoord.x, 6);
+            // The wall along the axis is below the 4 degree limit: the limit's colour index.
+            Assert.Equal(0, prep.GetVertexAt(3).TextureCoord.x, 6);
+            Assert.Equal(10.0 / 90, prep.GetVertexAt(6).TextureCoord.x, 6);
+        }
     }
 }

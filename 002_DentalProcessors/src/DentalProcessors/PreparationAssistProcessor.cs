@@ -16,7 +16,7 @@ using DentalBaseDotNet;
 
 namespace DentalProcessors
 {
-	public class PreparationAssistProcessor : IProcessor
+	public partial class PreparationAssistProcessor : IProcessor
 	{
 		const int _visualizationTextureChannel = 2;
 		ToothPart _ReferenceInstructorPrep;
