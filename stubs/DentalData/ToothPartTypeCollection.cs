@@ -279,5 +279,18 @@ namespace DentalData
 
         /// <summary>The library tooth models that the smile design report lists.</summary>
         public static ToothPartTypeCollection LibraryModelsForSmileCreatorReport => Named("Library");
+
+        public ToothPartTypeCollection Join(IEnumerable<ToothPartType> types)
+        {
+            AddRange(types);
+            return this;
+        }
+
+        /// <summary>The fixation guide's results: its top and the designed fixation guide (its bottom).</summary>
+        public static ToothPartTypeCollection FixationGuideTopBottom => new ToothPartTypeCollection(ToothPartType.FixationGuideTop, ToothPartType.DesignedFixationGuide);
+
+        public static ToothPartTypeCollection SurgicalGuideMergedParts => Named("SurgicalGuideMerged", "FixationGuideMerged");
+
+        public static ToothPartTypeCollection BaseMeshPartTypesForBoneSupportedSurgicalGuides => Named("BoneSupportedSurgicalGuide", "BaseMeshBone");
 }
 }

@@ -101,7 +101,7 @@ namespace DentalHelperLib
             var result = new List<Tooth>();
             foreach (Tooth t in tryTeeth)
             {
-                bool? applicable = IsApplicableTooth(t, result, ref priority);
+                bool? applicable = IsApplicableTooth(t, tryTeeth, ref priority);
                 if (applicable == true || applicable == null && IsApplicableToothWhenTheProcessorDoesNotKnow(t))
                     result.Add(t);
             }
@@ -194,6 +194,7 @@ namespace DentalHelperLib
 
         public void Dispose()
         {
+            WasDisposed = true;
             Dispose(true);
             GC.SuppressFinalize(this);
         }
@@ -515,5 +516,21 @@ namespace DentalHelperLib
         {
             return DongleActivatorCheckSyncT(m_DongleModuleID, (uint)flags);
         }
+
+        /// <summary>The applicable teeth of the lower jaw.</summary>
+        public List<Tooth> ApplicableTeethLower => ApplicableTeeth.Where(t => t.IsLower == true).ToList();
+
+        /// <summary>The applicable teeth of the upper jaw.</summary>
+        public List<Tooth> ApplicableTeethUpper => ApplicableTeeth.Where(t => t.IsUpper == true).ToList();
+
+        /// <summary>A tooth the step may work on as well: it joins the applicable teeth (once).</summary>
+        public void AddPossiblyApplicableTooth(Tooth t)
+        {
+            if (t != null && !ApplicableTeeth.Contains(t))
+                ApplicableTeeth.Add(t);
+        }
+
+        /// <summary>Set once the processor was disposed.</summary>
+        public bool WasDisposed { get; private set; }
     }
 }

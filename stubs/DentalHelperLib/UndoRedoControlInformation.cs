@@ -53,6 +53,14 @@ namespace DentalHelperLib
             return true;
         }
 
+        /// <summary>Forgets every undo step (the control is done with them) and frees their stored meshes.</summary>
+        public unsafe void RemoveBackupsAfterUndoRedoControlInformationUsage()
+        {
+            foreach (Tuple<ToothPart, IntPtr> step in m_Parts)
+                IMesh.Release((IMesh*)step.Item2);
+            m_Parts.Clear();
+        }
+
         /// <summary>Forgets the undo steps of the object (a part or an edit shape).</summary>
         public unsafe void RemovePart(ViewerObject obj)
         {
@@ -61,12 +69,13 @@ namespace DentalHelperLib
             m_Parts.RemoveAll(p => p.Item1 == obj);
         }
 
-        /// <summary>Forgets every undo step (the control is done with them) and frees their stored meshes.</summary>
-        public unsafe void RemoveBackupsAfterUndoRedoControlInformationUsage()
+        private readonly List<ViewerObject> m_Objects = new List<ViewerObject>();
+
+        /// <summary>Records an edit object (e.g. a spline the user draws) whose changes the control takes back; its mesh is not stored.</summary>
+        public void AddPart(ViewerObject obj, bool storeMesh)
         {
-            foreach (Tuple<ToothPart, IntPtr> step in m_Parts)
-                IMesh.Release((IMesh*)step.Item2);
-            m_Parts.Clear();
+            if (!m_Objects.Contains(obj))
+                m_Objects.Add(obj);
         }
     }
 }
