@@ -272,5 +272,69 @@ namespace DentalProcessors.Tests
             Assert.Equal(0, prep.GetVertexAt(3).TextureCoord.x, 6);
             Assert.Equal(10.0 / 90, prep.GetVertexAt(6).TextureCoord.x, 6);
         }
+        [Fact]
+        public void P8_ProvisionalCrownTopStopsAtItsLicenceCheck()
+        {
+            var (exit, output) = Start.Run("ProvisionalCrownTopProcessor", Start.CrownCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 2 is not activated", output);
+        }
+
+        [Fact]
+        public void P8_ProvisionalCrownTopIsMadeFromTheToothsScanBehindTheLicenceCheck()
+        {
+            var scene = new Scene();
+            var crown = new Tooth(14) { ReconstructionType = ReconstructionType.RECONSTRUCTION_TYPE_CROWN };
+            var abutment = new Tooth(15) { ReconstructionType = ReconstructionType.RECONSTRUCTION_TYPE_CEMENTED_ABUTMENT };
+            var bare = new Tooth(16) { ReconstructionType = ReconstructionType.RECONSTRUCTION_TYPE_CROWN };
+            foreach (Tooth t in new[] { crown, abutment, bare })
+                scene.Jaw.AddTooth(t);
+            ToothPart scan = Part(crown, ToothPartType.TOOTH_PART_CEMENTED_ABUTMENT, scene, new double[] { 0, 0, 0, 1, 0, 0, 0, 1, 2 }, 0, 1, 2);
+            Part(abutment, ToothPartType.TOOTH_PART_CEMENTED_ABUTMENT, scene, new double[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }, 0, 1, 2);
+            using (var processor = new ProvisionalCrownTopProcessor())
+            {
+                // A new crown ranks first, an abutment without its crown top next, a tooth without input not at all;
+                // the licence forbids every part, so none is offered.
+                int priority = 0;
+                Assert.False(processor.IsApplicableTooth(crown, null, ref priority));
+                Assert.Equal(DentalHelperLib.IProcessor.HighPriority, priority);
+                Assert.False(processor.IsApplicableTooth(abutment, null, ref priority));
+                Assert.Equal(DentalHelperLib.IProcessor.HighPriority - 1, priority);
+                priority = 7;
+                Assert.False(processor.IsApplicableTooth(bare, null, ref priority));
+                Assert.Equal(7, priority);
+
+                bool threads = Config.ApplicationSettings.ProvisionalCrownNoThreadsForDebugging;
+                Config.ApplicationSettings.ProvisionalCrownNoThreadsForDebugging = true;
+                try
+                {
+                    processor.ApplicableTeeth.Add(crown);
+                    processor.PrepareAction();
+                    processor.CreateMeshFromSegmentation();
+                }
+                finally
+                {
+                    Config.ApplicationSettings.ProvisionalCrownNoThreadsForDebugging = threads;
+                }
+                ToothPart top = crown[ToothPartType.TOOTH_PART_PROVISIONAL_CROWN_TOP];
+                Assert.Same(top, processor.GetGeneratedToothPart(crown));
+                Assert.Equal(scan.GetVerticesInWorld(), top.GetVerticesInWorld());
+            }
+        }
+
+        [Fact]
+        public unsafe void P8_ProvisionalServiceTakesOffTheTopAndRestsThePonticOnTheTissue()
+        {
+            var scene = new Scene();
+            var service = DentalConstruction.ProvisionalCrown.ProvisionalCrownService.DefaultInstance;
+            ToothPart crown = Part(null, ToothPartType.TOOTH_PART_PROVISIONAL_CROWN_TOP, scene, new double[] { 0, 0, 3, 2, 0, 3, 0, 2, 8 }, 0, 1, 2);
+            service.RemoveFromTopMesh(crown, 1.5f, new Vec3(0, 0, 1));
+            Assert.Equal(6.5, crown.GetVerticesInWorld().Max(p => p.z), 6);
+            Assert.Equal(3, crown.GetVerticesInWorld().Min(p => p.z), 6);
+            // The tissue below the crown's outline tops out at z = 1; tissue far beside it does not count.
+            ToothPart tissue = Part(null, ToothPartType.Gingiva, scene, new double[] { 0, 0, 1, 1, 1, 0.5, 40, 40, 2.5 }, 0, 1, 2);
+            service.AdjoinPonticBottom(crown, tissue, new Vec3(0, 0, 1), new Vec3(0, 1, 0), service.CreateSettingsForDuplicateDenture(null, false));
+            Assert.Equal(1, crown.GetVerticesInWorld().Min(p => p.z), 6);
+        }
     }
 }

@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using DentalBaseDotNet;
 using DentalHelperLib;
 using DentalData;
-using DentalConstruction.ToothSegmentation;
 using DentalConstruction.ProvisionalCrown;
 
 namespace DentalProcessors

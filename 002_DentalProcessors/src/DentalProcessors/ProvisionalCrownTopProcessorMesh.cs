@@ -1,0 +1,60 @@
+using DentalBase;
+using DentalConstruction.ProvisionalCrown;
+using DentalData;
+
+namespace DentalProcessors
+{
+    /// <summary>
+    /// The crown top made from the segmentation, and the release of the native border adjuster.
+    /// </summary>
+    public partial class ProvisionalCrownTopProcessor
+    {
+        /// <summary>
+        /// Creates (or renews) the tooth's generated top from the current input scan: the margin
+        /// spline holds no curve here, so the segment is the whole scan, copied and placed where the
+        /// scan is. A tooth of another reconstruction type gets no top.
+        /// </summary>
+        protected override unsafe void AsyncCreateMeshFromSegmentation(object obj)
+        {
+            try
+            {
+                ToothPart input = CurrentInputPart;
+                if (input == null || input.GetMesh() == null || input.TriangleCount == 0)
+                {
+                    CreateSegmentError = "NoScanDataToSegment";
+                    return;
+                }
+                if (WatchDog != null && WatchDog.CancellationPending)
+                    return;
+                ToothPart generated = GetGeneratedToothPart(CurrentTooth);
+                if (generated == null)
+                {
+                    ToothPartType? type = CurrentTooth.ReconstructionType == ReconstructionType.RECONSTRUCTION_TYPE_CEMENTED_ABUTMENT ? ToothPartType.TOOTH_PART_ABUTMENT_CROWN_TOP
+                        : CurrentTooth.ReconstructionType == ReconstructionType.RECONSTRUCTION_TYPE_CROWN ? ToothPartType.TOOTH_PART_PROVISIONAL_CROWN_TOP : (ToothPartType?)null;
+                    if (type == null)
+                        return;
+                    generated = new ToothPart(type.Value, GetScene());
+                    CurrentTooth.AddPart(generated);
+                }
+                generated.SetMesh(IMesh.Copy(input.GetMesh()));
+                generated.MatrixToWorld = input.MatrixToWorld;
+                IsCurrentPathSegmented = true;
+            }
+            finally
+            {
+                m_IsRunning = false;
+            }
+        }
+
+        /// <summary>Ends the native border adjuster (it holds nothing more to free).</summary>
+        private static unsafe void ProvisionalCrownTopProcessor_DestructLiveAdjuster(CrownBorderLiveAdjuster* adjuster)
+        {
+        }
+
+        /// <summary>Frees the native border adjuster's memory.</summary>
+        private static unsafe void delete(CrownBorderLiveAdjuster* adjuster)
+        {
+            Module1.delete(adjuster, (ulong)sizeof(CrownBorderLiveAdjuster));
+        }
+    }
+}
