@@ -65,7 +65,7 @@ namespace ProcessorHost
             DentalConfig.Ioc.DependencyLocator.Register<IEndoCrownService>(new EndoCrownService());
             if (type == typeof(CollisionDetectionService))
                 return RunCollisionDetection(scene, output);
-            object instance = Activator.CreateInstance(type, true);
+            object instance = Create(type);
             int modelIndex = Array.IndexOf(args, "--model");
             if (modelIndex >= 0 && modelIndex + 1 < args.Length)
                 type.GetMethod("SetOverrideFilename", new[] { typeof(string) })?.Invoke(instance, new object[] { Path.GetFullPath(args[modelIndex + 1]) });
@@ -80,6 +80,21 @@ namespace ProcessorHost
                 return RunToothService(instance, scene, output);
             output.WriteLine($"{type.FullName} is no processor or service factory.");
             return 2;
+        }
+
+        /// <summary>
+        /// Creates the class as the host does: with its parameterless constructor, else with the
+        /// services its constructor asks for, from the host's service locator (the host registers
+        /// its crown and bridge information there).
+        /// </summary>
+        private static object Create(Type type)
+        {
+            if (type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null)
+                return Activator.CreateInstance(type, true);
+            DentalConfig.Ioc.DependencyLocator.Register<DentalProcessors.Models.Interface.Services.ICrownAndBridgeInfoService>(new CrownAndBridgeInfoService());
+            ConstructorInfo constructor = type.GetConstructors()[0];
+            MethodInfo get = typeof(DentalConfig.Ioc.DependencyLocator).GetMethod("GetDependency");
+            return constructor.Invoke(constructor.GetParameters().Select(p => get.MakeGenericMethod(p.ParameterType).Invoke(null, null)).ToArray());
         }
 
         /// <summary>Finds the class as the host does: by its full name, else in the processors' (or their services') namespace.</summary>
@@ -182,6 +197,14 @@ namespace ProcessorHost
                         export.SaveMesh(part, file);
                         output.WriteLine($"Exported {part.PartType} of tooth {t.ToothNumber} to {file}.");
                     }
+            }
+            else if (processor is CloudBackendCrownGenerationProcessor)
+            {
+                // The host sends the teeth the step marked to the cloud backend; the local crown step skips them.
+                foreach (Tooth t in processor.ApplicableTeeth)
+                    if (processor.GetPartForInput(t)?.GetMeshData_Int("CloudCrownGenerationSkipCrownGenerationProcessor_" + t.ToothNumber) == 1
+                        || t.GetPartByType(processor.GetModifiedParts())?.GetMeshData_Int("CloudCrownGenerationSkipCrownGenerationProcessor") == 1)
+                        output.WriteLine($"Crown of tooth {t.ToothNumber} handed to the cloud backend.");
             }
             else if (processor is JawRegistrationProcessor registration)
             {

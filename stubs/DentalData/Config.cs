@@ -371,6 +371,33 @@ namespace DentalData
 
             /// <summary>Turns the surgical guide design off for good; off here.</summary>
             public static bool SurgicalGuideSupportedForceAlwaysDisabled { get; set; }
+
+            public static bool CloudBackendEnabled { get; set; }
+
+            public static bool CloudBackendForbidden { get; set; }
+
+            public static bool CloudBackendCrownGenerationAllowed { get; set; }
+
+            public static bool CloudBackendCrownGenerationAskToEnableCloudBackend { get; set; }
+
+            /// <summary>Whether this user session may use the cloud crown generation; null when not asked (counts as allowed).</summary>
+            public static bool? CloudBackendCrownGenerationAllowedForThisUserSession { get; set; }
+
+            public static bool CloudBackendCrownGenerationProcessorForbidden { get; set; }
+
+            public static bool CloudBackendCrownGenerationProcessorForbiddenInWizard { get; set; }
+
+            /// <summary>Whether the cloud crown generation waits for the abutment markers; null: only where the full margin is missing.</summary>
+            public static bool? CloudBackendCrownGenerationPostponedUntilAbutmentMarkerDefinitionDone { get; set; }
+
+            public static bool CloudBackendCrownGenerationAllowTriggerFromMarginDetection { get; set; }
+
+            public static bool CloudBackendCrownGenerationAllowTriggerFromMarginDetectionReplacesWizardClick { get; set; }
+
+            public static bool AbutmentMatchingUpdateUsedMarkersMayCutoutScandata { get; set; }
+
+            /// <summary>The file extension tooth models are saved with.</summary>
+            public static string SaveToothModelsOpenFileExtension { get; set; } = ".stl";
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

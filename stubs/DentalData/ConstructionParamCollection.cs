@@ -12,5 +12,8 @@ namespace DentalData
 
         /// <summary>Every construction parameter.</summary>
         public static ConstructionParamCollection All => new ConstructionParamCollection(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Cast<ConstructionParam>(System.Enum.GetValues(typeof(ConstructionParam))))));
+
+        /// <summary>The construction parameters of the cloud crown generation: those named after it (none are named so here).</summary>
+        public static ConstructionParamCollection CloudCrownGenParameters => new ConstructionParamCollection(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(All, p => p.ToString().StartsWith("CloudCrown"))));
     }
 }

@@ -30,5 +30,8 @@ namespace DentalData
 
         /// <summary>Whether the chosen implant has an interface (a prefabricated base) for the abutment.</summary>
         public bool SelectedIsWithInterface { get; set; }
+
+        /// <summary>The stock abutment chosen, or null.</summary>
+        public StockAbutmentConfig StockAbutmentConfig { get; set; }
     }
 }

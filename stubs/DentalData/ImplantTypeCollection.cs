@@ -14,5 +14,13 @@ namespace DentalData
         /// <summary>The implant types of abutments: every type whose name contains "Abutment".</summary>
         public static ImplantTypeCollection ImplantAbutments => new ImplantTypeCollection(System.Enum.GetValues(typeof(ImplantType)).Cast<ImplantType>().Distinct()
             .Where(t => t.ToString().IndexOf("Abutment", System.StringComparison.OrdinalIgnoreCase) >= 0).ToArray());
+
+        /// <summary>The implant types without an abutment: every type whose name says so.</summary>
+        public static ImplantTypeCollection ImplantWithoutAbutments => new ImplantTypeCollection(System.Enum.GetValues(typeof(ImplantType)).Cast<ImplantType>().Distinct()
+            .Where(t => t.ToString().IndexOf("WithoutAbutment", System.StringComparison.OrdinalIgnoreCase) >= 0).ToArray());
+
+        /// <summary>The implant types that need the implant library: every type with an implant in its name, but those that say there is none.</summary>
+        public static ImplantTypeCollection ImplantTypesRequireImplantLibrary => new ImplantTypeCollection(System.Enum.GetValues(typeof(ImplantType)).Cast<ImplantType>().Distinct()
+            .Where(t => t.ToString().IndexOf("Implant", System.StringComparison.OrdinalIgnoreCase) >= 0 && !t.ToString().StartsWith("No")).ToArray());
     }
 }

@@ -79,5 +79,11 @@ namespace DentalData
 
         /// <summary>The reconstruction types that are a reconstruction: all but those of teeth without one.</summary>
         public static ReconstructionTypeCollection TeethWithReconstructions => All.Minus(TeethWithoutReconstruction);
+
+        /// <summary>The pontics, the wax-up pontics among them.</summary>
+        public static ReconstructionTypeCollection PonticsOrWaxupPontic => Pontics;
+
+        /// <summary>The reconstructions made on a preparation margin when the tooth has no implant: crowns, inlays, onlays, veneers, copings.</summary>
+        public static ReconstructionTypeCollection PreparationMarginReconstructionTypesWhenImplantTypeIsNone => Named("Crown", "Inlay", "Onlay", "Veneer", "Coping");
     }
 }

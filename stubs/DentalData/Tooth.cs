@@ -324,5 +324,8 @@ namespace DentalData
 
         /// <summary>The types of the tooth's parts.</summary>
         public ToothPartTypeCollection ToothPartTypes => new ToothPartTypeCollection(Parts.Select(p => p.PartType));
+
+        /// <summary>The tooth's implant configuration (as ImplantConfig).</summary>
+        public ImplantConfig ImplantConfigs => ImplantConfig;
     }
 }

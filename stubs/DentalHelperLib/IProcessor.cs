@@ -532,5 +532,11 @@ namespace DentalHelperLib
 
         /// <summary>Set once the processor was disposed.</summary>
         public bool WasDisposed { get; private set; }
+
+        /// <summary>Whether the tooth gets a high priority while a part the step modifies is missing; null leaves it to the host.</summary>
+        public virtual bool? UseHighPriorityIfNoModifiedPartIsNotPresent(Tooth t)
+        {
+            return null;
+        }
     }
 }

@@ -336,5 +336,78 @@ namespace DentalProcessors.Tests
             service.AdjoinPonticBottom(crown, tissue, new Vec3(0, 0, 1), new Vec3(0, 1, 0), service.CreateSettingsForDuplicateDenture(null, false));
             Assert.Equal(1, crown.GetVerticesInWorld().Min(p => p.z), 6);
         }
+        [Fact]
+        public void P8_CloudCrownHandOffMarksTheTeethWhoseCrownIsStillToBeMade()
+        {
+            try
+            {
+                var (exit, output) = Start.Run("CloudBackendCrownGenerationProcessor", Case("cloudcrown"));
+                Assert.Equal(0, exit);
+                // The pontic is no crown the service makes; 21 has its crown part already.
+                Assert.Contains("Applicable teeth (priority 0): 11 21", output);
+                Assert.Contains("Crown of tooth 11 handed to the cloud backend.", output);
+                Assert.DoesNotContain("tooth 21 handed", output);
+            }
+            finally
+            {
+                Config.ApplicationSettings.CloudBackendEnabled = false;
+                Config.ApplicationSettings.CloudBackendCrownGenerationAllowed = false;
+            }
+        }
+
+        [Fact]
+        public void P8_CloudCrownStepIsOfferedOnlyWhileTheCloudMayMakeCrowns()
+        {
+            var scene = new Scene();
+            var tooth = new Tooth(11) { ReconstructionType = ReconstructionType.SingleCrown };
+            scene.Jaw.AddTooth(tooth);
+            Part(tooth, ToothPartType.Original, scene, new double[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }, 0, 1, 2);
+            var processor = new CloudBackendCrownGenerationProcessor(null, new DentalServices.CrownAndBridgeInfoService());
+            try
+            {
+                int priority = 5;
+                Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+                Config.ApplicationSettings.CloudBackendEnabled = true;
+                Config.ApplicationSettings.CloudBackendCrownGenerationAllowed = true;
+                Assert.Equal(new[] { tooth }, processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+                Assert.Equal(DentalHelperLib.IProcessor.HighPriority, priority);
+                // A session that may not use it, or the step forbidden, offers nothing.
+                Config.ApplicationSettings.CloudBackendCrownGenerationAllowedForThisUserSession = false;
+                Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+                Config.ApplicationSettings.CloudBackendCrownGenerationAllowedForThisUserSession = null;
+                Config.ApplicationSettings.CloudBackendCrownGenerationProcessorForbidden = true;
+                Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+                Assert.Equal(0, priority);
+            }
+            finally
+            {
+                Config.ApplicationSettings.CloudBackendEnabled = false;
+                Config.ApplicationSettings.CloudBackendCrownGenerationAllowed = false;
+                Config.ApplicationSettings.CloudBackendCrownGenerationAllowedForThisUserSession = null;
+                Config.ApplicationSettings.CloudBackendCrownGenerationProcessorForbidden = false;
+                processor.Dispose();
+            }
+        }
+
+        [Fact]
+        public void P8_AcceptedLockedCloudCrownIsUnlockedAndOthersAreNot()
+        {
+            var scene = new Scene();
+            var processor = new CloudBackendCrownGenerationProcessor(null, null);
+            ToothPart crown = Part(null, ToothPartType.AnatomicPart, scene, new double[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }, 0, 1, 2);
+            Assert.Equal(DentalBaseDotNet.RetVal.Error, processor.UnlockAICrownDueToAccept(crown));
+            crown.SetMeshData_Int("Result", 1);
+            Assert.Equal(DentalBaseDotNet.RetVal.OperationNotPerformed, processor.UnlockAICrownDueToAccept(crown));
+            crown.SetMeshData_Int("CloudCrownGenerationAccepted", 1);
+            Assert.Equal(DentalBaseDotNet.RetVal.NothingToDo, processor.UnlockAICrownDueToAccept(crown));
+            crown.SetMeshData_Int("CloudCrownGenerationLockCrownUntilAccept", 1);
+            crown.SetMeshData_Int("IsConfidentialActivatedFlags", DentalServices.CrownGeneration.IsLockedCrown_IsConfidentialActivatedFlags | 1);
+            crown.FileName = "crown.outputdisabled.drmsdfa";
+            Assert.Equal(DentalBaseDotNet.RetVal.OK, processor.UnlockAICrownDueToAccept(crown));
+            Assert.Equal(1, crown.GetMeshData_Int("IsConfidentialActivatedFlags"));
+            Assert.Equal("crown.stl", crown.FileName);
+            Assert.Equal(0, crown.GetMeshData_Int("CloudCrownGenerationLockCrownUntilAccept"));
+            processor.Dispose();
+        }
     }
 }

@@ -13,7 +13,7 @@ namespace DentalProcessors
 	/// the local crown generation processor skips them, keeps undo information for those marks, and
 	/// unlocks accepted cloud crowns.
 	/// </summary>
-	public class CloudBackendCrownGenerationProcessor : IProcessor
+	public partial class CloudBackendCrownGenerationProcessor : IProcessor
 	{
 		internal IProcessorApplicableCheckerService _processorApplicableService;
 		internal ICrownAndBridgeInfoService _crownAndBridgeInfoService;
@@ -228,6 +228,33 @@ namespace DentalProcessors
 			GC.KeepAlive(this);
 
 			return toothTypeCollection;
+		}
+
+		public override List<Tooth> GetApplicableTeeth(List<Tooth> tryTeeth, ref int priority)
+		{
+			if (tryTeeth == null || tryTeeth.Count == 0)
+			{
+				return new List<Tooth>();
+			}
+			// Either setting empties the result; forcing priority to 0 keeps the step from being
+			// ranked even if the caller reuses the value.
+			if (DentalData.Config.ApplicationSettings.CloudBackendCrownGenerationProcessorForbidden || (DentalData.Config.ApplicationSettings.CloudBackendCrownGenerationProcessorForbiddenInWizard && (base.CalculateApplicableTeethForWizard ?? false)))
+			{
+				priority = 0;
+				return new List<Tooth>();
+			}
+			if (!IsCrownGenAllowedAndPossible(true))
+			{
+				return new List<Tooth>();
+			}
+			// Suitability is judged for the whole jaw of the first tooth, so every tooth in
+			// tryTeeth is assumed to be in that jaw.
+			List<Tooth> suitableTeeth = DentalServices.CrownGeneration.CheckIfWholeCaseIsSuitableAndFindApplicableTeeth(tryTeeth[0].Jaw);
+			if (suitableTeeth == null || suitableTeeth.Count == 0)
+			{
+				return new List<Tooth>();
+			}
+			return base.GetApplicableTeeth(suitableTeeth, ref priority);
 		}
 
 		// The ToothPriority will specify the execution order. Lower numbers get executed first.
