@@ -366,5 +366,8 @@ namespace DentalData
             DentalBaseDotNet.Vec3 buccal = mesial.Cross(occlusal).GetNormalized();
             return IsUpper == (IsLeft == false) ? buccal : -buccal;
         }
+
+        /// <summary>The tooth's implant configuration (as ImplantConfig).</summary>
+        public ImplantConfig ImplantConfigs => ImplantConfig;
     }
 }

@@ -538,5 +538,17 @@ namespace DentalHelperLib
 
         /// <summary>Set once the processor was disposed.</summary>
         public bool WasDisposed { get; private set; }
+
+        /// <summary>The licence question for this processor's module with the flags: handed on to DongleChecks, which refuses.</summary>
+        public bool CheckDongle(int flags)
+        {
+            return DongleActivatorCheckSyncT(m_DongleModuleID, (uint)flags);
+        }
+
+        /// <summary>Whether the tooth gets a high priority while a part the step modifies is missing; null leaves it to the host.</summary>
+        public virtual bool? UseHighPriorityIfNoModifiedPartIsNotPresent(Tooth t)
+        {
+            return null;
+        }
     }
 }
