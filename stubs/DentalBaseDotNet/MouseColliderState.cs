@@ -16,5 +16,8 @@ namespace DentalBaseDotNet
         Off,
 
         Default,
+
+        /// <summary>The object collides with mouse clicks as objects do by default.</summary>
+        CreateDefaultMouseClickCollision,
     }
 }

@@ -22,5 +22,8 @@ namespace DentalBaseDotNet
             point = Origin + Direction * ((plane.Point - Origin).Dot(plane.Normal) / d);
             return true;
         }
+
+        /// <summary>A ray with a finite start and a direction (the default ray has none).</summary>
+        public bool isValid => !Origin.isNaN_Or_Infinity && !Direction.isNaN_Or_Infinity && !Direction.isZeroVector;
     }
 }

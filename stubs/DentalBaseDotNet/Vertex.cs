@@ -28,5 +28,14 @@ namespace DentalBaseDotNet
         {
             return (DentalBase.CVertex*)(m_Owner.GetMesh()->Vertices + 3 * m_Index);
         }
+
+        /// <summary>The vertex's colour.</summary>
+        public System.Drawing.Color Color { get; set; }
+
+        /// <summary>Takes the colour's red, green and blue and keeps the vertex's own alpha.</summary>
+        public void SetColorKeepAlpha(System.Drawing.Color color)
+        {
+            Color = System.Drawing.Color.FromArgb(Color.A, color.R, color.G, color.B);
+        }
     }
 }

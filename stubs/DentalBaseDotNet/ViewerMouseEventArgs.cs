@@ -1,7 +1,25 @@
 // Stand-in for the CAD host's arguments of a mouse event in the viewer (DentalBaseDotNet.ViewerMouseEventArgs); not the host's code.
+using System.Windows.Forms;
 namespace DentalBaseDotNet
 {
     public class ViewerMouseEventArgs
     {
+        public ViewerMouseEventArgs(MouseEventArgs mouseEventArgs)
+        {
+            MouseEventArgs = mouseEventArgs;
+        }
+
+        public MouseEventArgs MouseEventArgs { get; }
+
+        public MouseButtons Button => MouseEventArgs == null ? MouseButtons.None : MouseEventArgs.Button;
+
+        /// <summary>The modifier keys held during the event.</summary>
+        public Keys ModifierKeys { get; set; }
+
+        /// <summary>The object under the mouse, or null.</summary>
+        public ViewerObject ViewerObject { get; set; }
+
+        /// <summary>The spot on the object under the mouse, or null.</summary>
+        public ObjectPartInfo ObjectPartInfo { get; set; }
     }
 }

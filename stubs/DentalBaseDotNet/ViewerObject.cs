@@ -759,5 +759,20 @@ namespace DentalBaseDotNet
         {
             m_TextureClamping[((long)slot << 32) | (uint)dimension] = clamp;
         }
+
+        /// <summary>The object gets no entry in the viewer's context menu.</summary>
+        public bool DontCreateContextMenuEntry { get; set; }
+
+        /// <summary>The object gets a copy of the other's mesh, placed as the other is.</summary>
+        public void CopyMeshFrom(ViewerObject source)
+        {
+            SetMesh(DentalBase.IMesh.Copy(source.GetMesh()));
+            MatrixToWorld = source.MatrixToWorld;
+        }
+
+        /// <summary>Redraws the object from its data: nothing is drawn here.</summary>
+        public void Refresh(bool mesh, bool colors, bool normals, bool textures)
+        {
+        }
     }
 }

@@ -15,5 +15,8 @@ namespace DentalData
 
         /// <summary>The construction parameters of the cloud crown generation: those named after it (none are named so here).</summary>
         public static ConstructionParamCollection CloudCrownGenParameters => new ConstructionParamCollection(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(All, p => p.ToString().StartsWith("CloudCrown"))));
+
+        /// <summary>No construction parameter.</summary>
+        public static ConstructionParamCollection None => new ConstructionParamCollection();
     }
 }

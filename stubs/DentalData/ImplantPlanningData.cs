@@ -70,12 +70,27 @@ namespace DentalData
             return teeth.Exists(tooth => tooth.ImplantType != ImplantType.None || tooth[ToothPartType.ImplantForImplantPlanning] != null);
         }
 
-        /// <summary>Whether the DICOM data is registered well enough to design a guide: for the planned jaw, and for the moving jaw as well when both jaws are planned.</summary>
-        public bool HasEnoughRegistrationInformationToStartSurgicalGuideWorkflow => RegistrationInformation != null && (SelectedJawForPlanning != JawType.Both || RegistrationInformationForMovingJaw != null);
-
         /// <summary>The reference directions and reference planes of the planning.</summary>
         public System.Collections.Generic.List<ImplantPlanningReferenceDirectionObject> ReferenceDirectionObjects { get; } = new System.Collections.Generic.List<ImplantPlanningReferenceDirectionObject>();
 
         public System.Collections.Generic.List<ImplantPlanningGeneralReferencePlane> GeneralReferencePlaneObjects { get; } = new System.Collections.Generic.List<ImplantPlanningGeneralReferencePlane>();
+
+        public ImplantPlanningData()
+        {
+        }
+
+        /// <summary>The planning data of the jaw for the DICOM volume (its settings at their defaults).</summary>
+        public ImplantPlanningData(DicomScan dicomScan, Jaw jaw)
+        {
+        }
+
+        /// <summary>A point of the jaw plane; not set (NaN) until the jaw plane is defined.</summary>
+        public DentalBaseDotNet.Vec3 JawPlanePosition { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>The centre of the DICOM volume the planning is shown around; not set (NaN) until the jaw plane is defined.</summary>
+        public DentalBaseDotNet.Vec3 DicomCenter { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>Whether the DICOM data is registered well enough to design a guide: for the planned jaw, and for the moving jaw as well when both jaws are planned.</summary>
+        public bool HasEnoughRegistrationInformationToStartSurgicalGuideWorkflow => RegistrationInformation != null && (SelectedJawForPlanning != JawType.Both || RegistrationInformationForMovingJaw != null);
     }
 }

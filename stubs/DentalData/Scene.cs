@@ -201,5 +201,10 @@ namespace DentalData
             }
             return new ToothPart(type, this, fileName);
         }
+
+        public int ObjectsUnderCursorCount => ObjectsUnderCursor.Count;
+
+        /// <summary>The ray from the eye through the mouse position, as the viewer sets it.</summary>
+        public DentalBaseDotNet.Ray MouseRay { get; set; }
     }
 }

@@ -369,5 +369,11 @@ namespace DentalData
 
         /// <summary>The tooth's implant configuration (as ImplantConfig).</summary>
         public ImplantConfig ImplantConfigs => ImplantConfig;
+
+        /// <summary>The tooth's parts of the types, in the order of the type list.</summary>
+        public List<ToothPart> GetAllPartsByTypeOrderedByTypeList(ToothPartTypeCollection types)
+        {
+            return types.Distinct().SelectMany(type => Parts.Where(p => p.PartType == type)).ToList();
+        }
     }
 }

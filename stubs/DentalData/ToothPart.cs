@@ -497,5 +497,30 @@ namespace DentalData
         }
 
         public string ToothNumberStringForDisplay => ToothNumberString;
+
+        /// <summary>
+        /// Appends the source's mesh to this part's mesh: its vertices go where they are in the world
+        /// (inWorldCoordinates, else as the source holds them), into this part's coordinates. The
+        /// feature labels name vertices to leave out; the meshes hold no labels here.
+        /// </summary>
+        public unsafe void CopyIntoMesh(DentalBaseDotNet.ViewerObject source, bool inWorldCoordinates, DentalBaseDotNet.FeatureLabel includeLabels, DentalBaseDotNet.FeatureLabel excludeLabels)
+        {
+            DentalBase.IMesh* add = source.GetMesh();
+            if (add == null)
+                return;
+            DentalBase.IMesh* own = GetMesh();
+            int vertices = own == null ? 0 : own->VertexCount, triangles = own == null ? 0 : own->TriangleCount;
+            DentalBase.IMesh* merged = DentalBase.IMesh.Create(vertices + add->VertexCount, triangles + add->TriangleCount);
+            DentalBaseDotNet.Matrix4 toHere = MatrixToWorld.Inverse() * (inWorldCoordinates ? source.MatrixToWorld : DentalBaseDotNet.Matrix4.Identity);
+            for (int i = 0; i < vertices; i++)
+                merged->SetVertex(i, own->GetVertex(i));
+            for (int i = 0; i < 3 * triangles; i++)
+                merged->Triangles[i] = own->Triangles[i];
+            for (int i = 0; i < add->VertexCount; i++)
+                merged->SetVertex(vertices + i, toHere.Mult(add->GetVertex(i)));
+            for (int i = 0; i < 3 * add->TriangleCount; i++)
+                merged->Triangles[3 * triangles + i] = vertices + add->Triangles[i];
+            SetMesh(merged);
+        }
     }
 }

@@ -128,6 +128,35 @@ namespace DentalHelperLib
             return tooth?[ToothPartType.ImplantForImplantPlanning] != null;
         }
 
+        /// <summary>The scene of the planned case (the primary view's).</summary>
+        public static Scene ScenePrimary => Jaw?.Scene;
+
+        /// <summary>The axis line of a reference direction from start to end, shown in the viewer.</summary>
+        public static CanvasObject CreateDirectionAxis(ImplantPlanningReferenceDirectionObject directionObject, Vec3 start, Vec3 end)
+        {
+            var axis = new CanvasObject(ScenePrimary?.Viewer) { Name = directionObject.ReferenceDirectionName, IsAddedToViewer = true };
+            axis.AddLine(start, end);
+            return axis;
+        }
+
+        // No fields of WPF types: a class holding one cannot be loaded where WPF does not run.
+
+        /// <summary>The application's main window: none here (nothing is shown).</summary>
+        public static System.Windows.Window DentalCADWindow => null;
+
+        /// <summary>The main window's content area: none here.</summary>
+        public static System.Windows.Controls.ContentControl OverallContentContainer => null;
+
+        /// <summary>The panel holding the primary viewer: none here.</summary>
+        public static System.Windows.Controls.Panel PrimaryViewerContainer => null;
+
+        /// <summary>Starts the implant planning of the jaw in the window once: it becomes the jaw planned on (no view is opened here).</summary>
+        public static void InitializeImplantPlanningIfRequired(System.Windows.Window window, Scene scene, Jaw jaw, System.Windows.Controls.Panel viewerContainer, System.Windows.Controls.ContentControl contentContainer)
+        {
+            if (Jaw == null)
+                Jaw = jaw;
+        }
+
         /// <summary>Takes the object's copies out of the open views of the kinds; a null object is ignored.</summary>
         public static void RemoveObjectFromViews(ViewerObject obj, ImplantPlanningViewTypeCollection viewTypes)
         {
@@ -146,17 +175,6 @@ namespace DentalHelperLib
             foreach (ImplantPlanningView view in OpenedImplantPlanningViews)
                 if (viewTypes.Contains(view.ImplantPlanningViewType))
                     view.AddObject(obj);
-        }
-
-        /// <summary>The scene of the planned case (the primary view's).</summary>
-        public static Scene ScenePrimary => Jaw?.Scene;
-
-        /// <summary>The axis line of a reference direction from start to end, shown in the viewer.</summary>
-        public static CanvasObject CreateDirectionAxis(ImplantPlanningReferenceDirectionObject directionObject, Vec3 start, Vec3 end)
-        {
-            var axis = new CanvasObject(ScenePrimary?.Viewer) { Name = directionObject.ReferenceDirectionName, IsAddedToViewer = true };
-            axis.AddLine(start, end);
-            return axis;
         }
     }
 }

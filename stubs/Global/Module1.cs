@@ -243,4 +243,13 @@ public static unsafe class Module1
     {
         OnDongleCheckFailed();
     }
+
+    /// <summary>The jaw plane step's licence check of its applicable teeth: 0 not yet asked, 1 refused (or asking), 2 granted.</summary>
+    public static int nug;
+
+    /// <summary>The jaw plane step's licence check of its forbidden parts: 0 not yet asked, 1 refused (or asking), 2 granted.</summary>
+    public static int nri;
+
+    /// <summary>The model digital waxup's licence check: 0 not yet asked, 1 refused (or asking), 2 granted.</summary>
+    public static int jtq;
 }
