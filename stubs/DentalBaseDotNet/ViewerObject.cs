@@ -557,5 +557,36 @@ namespace DentalBaseDotNet
 
         /// <summary>The group in the viewer's visibility selector the object belongs to.</summary>
         public string VisibilityGroupName { get; set; }
+
+        /// <summary>The objects attached to this one (they move with it).</summary>
+        public System.Collections.Generic.List<ViewerObject> ChildObjects { get; } = new System.Collections.Generic.List<ViewerObject>();
+
+        /// <summary>The object this one is attached to, or null.</summary>
+        public ViewerObject ParentObject { get; private set; }
+
+        /// <summary>The attached objects, theirs after each, depth first.</summary>
+        public System.Collections.Generic.List<ViewerObject> ChildObjectsRecursive
+        {
+            get
+            {
+                var all = new System.Collections.Generic.List<ViewerObject>();
+                foreach (ViewerObject child in ChildObjects)
+                {
+                    all.Add(child);
+                    all.AddRange(child.ChildObjectsRecursive);
+                }
+                return all;
+            }
+        }
+
+        /// <summary>Attaches the object to this one, taking it from its former parent.</summary>
+        public void AttachViewerObject(ViewerObject child)
+        {
+            if (child == null || child == this)
+                return;
+            child.ParentObject?.ChildObjects.Remove(child);
+            ChildObjects.Add(child);
+            child.ParentObject = this;
+        }
     }
 }

@@ -9,9 +9,24 @@ namespace DentalData
         }
 
         /// <summary>The zone around the pin that other parts must keep clear of, or null.</summary>
-        public ImplantPlanningToothPart SafetyDistanceObject { get; set; }
+        public AnchorPinSafetyDistanceObject SafetyDistanceObject { get; set; }
 
         /// <summary>The pin is the one the user works on.</summary>
         public bool IsFocused { get; set; }
+
+        /// <summary>A pin loaded from the library, of the given part type (e.g. LoadedAnchorPin).</summary>
+        public AnchorPin(ToothPartType partType, Scene scene)
+            : base(partType, scene)
+        {
+        }
+
+        /// <summary>The hull the collision detection tests the pin with, or null.</summary>
+        public DentalBaseDotNet.ViewerObject CollisionHullObject_InternalForCollisionDetection { get; set; }
+
+        /// <summary>The first part of the type attached to the pin (directly or further down), or null.</summary>
+        public ToothPart GetAssociatedPartOfType(ToothPartType type)
+        {
+            return ChildObjectsRecursive.Find(o => o is ToothPart part && part.PartType == type) as ToothPart;
+        }
     }
 }

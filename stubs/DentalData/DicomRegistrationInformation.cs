@@ -45,5 +45,8 @@ namespace DentalData
 
         /// <summary>The registration mesh was edited after the registration.</summary>
         public bool DicomRegistrationMeshWasEditedAfterRegistration { get; set; }
+
+        /// <summary>Set when the DICOM data was registered onto a prosthesis mesh loaded from outside (an edentulous case).</summary>
+        public bool DicomRegistrationWasPerformedOnExternalLoadedProsthesisMeshForEdentulousCase { get; set; }
     }
 }

@@ -43,5 +43,11 @@ namespace DentalData
         {
             m_ProcessorsUsed[processorType] = count;
         }
+
+        /// <summary>Marks the volume as worked on by the processor once more.</summary>
+        public void SetProcessorUsed(Type processorType)
+        {
+            SetProcessorUseCount(processorType, GetProcessorUseCount(processorType) + 1);
+        }
     }
 }

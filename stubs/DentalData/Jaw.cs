@@ -236,5 +236,8 @@ namespace DentalData
 
         /// <summary>The case has a planning id and a patient for the planning back end.</summary>
         public bool PlanningIdAndPatientForBackendIsAvailable { get; set; }
+
+        /// <summary>Set when the case's implant planning was imported with a precise registration; null when not known.</summary>
+        public bool? HasImportedImplantPlanningInformationWithPreciseRegistration { get; set; }
     }
 }

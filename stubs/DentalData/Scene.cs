@@ -155,5 +155,24 @@ namespace DentalData
         {
             return scene.Viewer;
         }
+
+        /// <summary>Zooms the view so that the objects fill it: the view looks at the center of their boxes.</summary>
+        public void ZoomToObjects(List<ViewerObject> objects)
+        {
+            var box = new ABox3();
+            foreach (ViewerObject obj in objects)
+                box.ExtendBy(obj.BoundingBox);
+            if (!box.IsEmpty)
+                ZoomToBox(box);
+        }
+
+        /// <summary>How many redraws were asked for (nothing is drawn here).</summary>
+        public int DrawSoonRequests { get; private set; }
+
+        /// <summary>Asks for a redraw soon.</summary>
+        public void EnforceDrawSoon()
+        {
+            DrawSoonRequests++;
+        }
     }
 }

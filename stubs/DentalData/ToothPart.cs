@@ -514,5 +514,11 @@ namespace DentalData
         {
             return parts.Count == 0 ? "none" : string.Join(", ", parts.ConvertAll(p => p.PartType + "(" + p.ToothNumberString + ")"));
         }
+
+        /// <summary>Redraws the part (mesh, colours, normals, textures), not at once.</summary>
+        public void Refresh(bool mesh, bool colors, bool normals, bool textures)
+        {
+            Refresh(mesh, colors, normals, textures, false);
+        }
     }
 }

@@ -280,5 +280,17 @@ namespace DentalData
 
         /// <summary>The library tooth models that the smile design report lists.</summary>
         public static ToothPartTypeCollection LibraryModelsForSmileCreatorReport => Named("Library");
+
+        /// <summary>The parts attached to an anchor pin: its collision hulls and safety zones.</summary>
+        public static ToothPartTypeCollection FixationParts => new ToothPartTypeCollection(ToothPartType.AnchorPinMeshForCollisionDetection_InOneProcessor, ToothPartType.AnchorPinMeshForCollisionDetection_InOneProcessorPreviewAndProcessedData,
+            ToothPartType.SafetyDistanceOfAnchorPins, ToothPartType.AnchorPinSafetyDistanceObjectBoundToAnchorPinPositioningProcessor);
+
+        public static ToothPartTypeCollection VisibleInAnchorPinPositioningProcessor => Named("AnchorPin", "Implant", "Nerve", "Scan");
+
+        /// <summary>The planned implants' output parts that follow the guide's radial (sleeve) offset: the output data and the guide supports.</summary>
+        public static ToothPartTypeCollection SurgicalGuideManufacturingParametersProcessorRadialOffsetDependantParts => Named("PlanningImplantOutputData", "PlanningImplantSurgicalGuide");
+
+        /// <summary>The planned implants' parts the manufacturing step shows.</summary>
+        public static ToothPartTypeCollection SurgicalGuideManufacturingParametersFocusedToothParts => Named("PlanningImplant");
 }
 }

@@ -526,5 +526,8 @@ namespace DentalHelperLib
 
         /// <summary>Undo backups are kept for the applicable teeth only (the stand-in's backups always are).</summary>
         public bool UndoActionStoreBackupForApplicableTeethOnly;
+
+        /// <summary>Set by the host while the processor is the step the user works in.</summary>
+        public bool IsActiveProcessor { get; set; }
     }
 }

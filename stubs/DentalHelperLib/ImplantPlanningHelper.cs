@@ -2,6 +2,7 @@
 // planning views); not the host's code. No implant planning view is open here; the render effects
 // are kept on the objects and nothing is drawn.
 using System.Collections.Generic;
+using System.Linq;
 using System.Drawing;
 using System.Security.Cryptography;
 using DentalBaseDotNet;
@@ -158,5 +159,51 @@ namespace DentalHelperLib
             axis.AddLine(start, end);
             return axis;
         }
+
+        /// <summary>Whether the tooth's implant needs the mandibular nerve defined first: a lower tooth with a planned implant while the case has no nerve part.</summary>
+        public static bool NerveDefinitionRequired(Tooth tooth)
+        {
+            return tooth?.IsLower == true && HasImplant(tooth) && tooth.Jaw != null && tooth.Jaw.AllPartsOfTypes(ToothPartTypeCollection.ImplantPlanningNerveToothParts).Count == 0;
+        }
+
+        /// <summary>The collision hull and the safety zone follow the pin (its placement); a missing one is skipped.</summary>
+        public static void UpdateCollisionHullAndSafetyDistanceObject(ToothPart pin, ViewerObject collisionHull, ToothPart safetyDistanceObject)
+        {
+            if (pin == null)
+                return;
+            if (collisionHull != null)
+                collisionHull.MatrixToWorld = pin.MatrixToWorld;
+            if (safetyDistanceObject != null)
+                safetyDistanceObject.MatrixToWorld = pin.MatrixToWorld;
+        }
+
+        /// <summary>The open views' copies of the planned case's parts take their part's placement again.</summary>
+        public static void ResynchronizeToothPartsInOpenedSecondaryViews()
+        {
+            if (Jaw == null)
+                return;
+            foreach (ImplantPlanningView view in OpenedImplantPlanningViews)
+                foreach (ToothPart part in Jaw.AllParts)
+                {
+                    ViewerObject secondary = view.GetSecondary(part);
+                    if (secondary != null)
+                        secondary.MatrixToWorld = part.MatrixToWorld;
+                }
+        }
+
+        /// <summary>The implant (or pin) the planning views focus on, or null.</summary>
+        public static ImplantPlanningToothPart FocusedImplant { get; set; }
+
+        /// <summary>Any planning part of the planned case that can take the focus (not disposed, on a tooth), or null.</summary>
+        public static ImplantPlanningToothPart GetArbitraryImplantPlanningPartToFocus()
+        {
+            return Jaw?.AllParts.OfType<ImplantPlanningToothPart>().FirstOrDefault(p => !p.IsDisposedViewerObject && p.Tooth != null);
+        }
+
+        /// <summary>The anchor pins of the planned case.</summary>
+        public static List<AnchorPin> AnchorPins => Jaw == null ? new List<AnchorPin>() : Jaw.AllParts.OfType<AnchorPin>().Distinct().ToList();
+
+        /// <summary>The planned implants of the planned case.</summary>
+        public static List<ImplantPlanning.PlanningImplant> PlanningImplants => Jaw == null ? new List<ImplantPlanning.PlanningImplant>() : Jaw.AllParts.OfType<ImplantPlanning.PlanningImplant>().Distinct().ToList();
     }
 }

@@ -103,5 +103,10 @@ namespace DentalHelperLib
 
         /// <summary>The jaw the step works on: that of its first applicable tooth (None without one).</summary>
         public virtual JawType CurrentWorkingJaw => ApplicableTeeth.Count == 0 ? JawType.None : ApplicableTeeth[0].IsUpper == true ? JawType.Upper : JawType.Lower;
+
+        /// <summary>Resets the output data of the planning (its output managers); the base has none.</summary>
+        public virtual void CleanupOutputDataManagers()
+        {
+        }
     }
 }

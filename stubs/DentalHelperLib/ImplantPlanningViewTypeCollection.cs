@@ -18,5 +18,8 @@ namespace DentalHelperLib
 
         /// <summary>Every kind of view but the panoramic ones.</summary>
         public static ImplantPlanningViewTypeCollection AllExceptPanoramics => new ImplantPlanningViewTypeCollection(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where((ImplantPlanningViewType[])System.Enum.GetValues(typeof(ImplantPlanningViewType)), t => t != ImplantPlanningViewType.Panoramic)));
+
+        /// <summary>The kinds of the planning views open now.</summary>
+        public static ImplantPlanningViewTypeCollection CurrentlyOpen => new ImplantPlanningViewTypeCollection(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(ImplantPlanningHelper.OpenedImplantPlanningViews, v => v.ImplantPlanningViewType)));
     }
 }

@@ -222,4 +222,32 @@ public static unsafe class Module1
     {
         OnDongleCheckFailed();
     }
+
+    // The anchor pin step's licence check state (0 not asked yet, 1 being asked or refused, 2 granted).
+    public static int nrf;
+
+    // The surgical guide info step's two licence check states (0 not asked yet, 1 being asked or refused, 2 granted).
+    public static int ocu;
+
+    public static int oct;
+
+    // The surgical guide next-step selection's licence check states (0 not asked yet, 1 being asked
+    // or refused, 2 granted).
+    public static int _DongleActivatorCheckSync;
+
+    public static int _DongleActivatorCheckSyncG;
+
+    public static int _DongleActivatorCheckSyncParts;
+
+    /// <summary>The licence question for a module given by its unsigned number: handed on to DongleChecks, which refuses.</summary>
+    public static bool DongleActivatorCheckSyncT(uint moduleId, int flags)
+    {
+        return DongleActivatorCheckSyncT((int)moduleId, flags);
+    }
+
+    /// <summary>What a failed licence check calls: it reports the missing licence and returns.</summary>
+    public static void DongleActivatorCheckFailed()
+    {
+        OnDongleCheckFailed();
+    }
 }

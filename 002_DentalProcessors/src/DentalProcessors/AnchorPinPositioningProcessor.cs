@@ -10,11 +10,8 @@
 using System;
 using System.Collections.Generic;
 using DentalData;
-using DentalData.ImplantPlanning;
+using static DentalData.ImplantPlanning;
 using DentalHelperLib;
-using ViewControlLogic;
-using ConfigurationServices;
-using CrossDomainStringDefinitions;
 using DentalBaseDotNet;
 
 using System.Windows.Threading;
@@ -154,7 +151,7 @@ namespace DentalProcessors
 
             // Priority is raised only after the teeth exist; the registration and scan-use checks
             // below may drop it back to 0.
-            priority = this.HighPriority;
+            priority = HighPriority;
 
             Jaw l_Jaw = l_TeethToProcess[0].Jaw;
             if (l_Jaw == null)

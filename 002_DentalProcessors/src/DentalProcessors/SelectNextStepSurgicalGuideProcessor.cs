@@ -13,7 +13,6 @@ namespace DentalProcessors
     using System;
     using System.Collections.Generic;
     using DentalBaseDotNet;
-    using DentalBaseDotNet.GlobalSettings;
     using DentalData;
     using DentalHelperLib;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DentalData;
-using DentalData.ImplantPlanning;
+using static DentalData.ImplantPlanning;
 using DentalHelperLib;
 using DentalHelperLib.SurgicalGuide;
 

@@ -12,6 +12,12 @@ namespace DentalData
 
             /// <summary>The zone around the implant that other parts must keep clear of, or null.</summary>
             public ImplantPlanningToothPart SafetyDistanceObject { get; set; }
+
+            /// <summary>Set once the output data (the top construction) was made for the implant.</summary>
+            public bool IsOutputDataGeneratedForMe { get; set; }
+
+            /// <summary>Set once the surgical guide output was made for the implant.</summary>
+            public bool IsSurgicalGuideOutputDataGeneratedForMe { get; set; }
         }
     }
 }
