@@ -24,6 +24,20 @@ namespace DentalBaseDotNet
             return new CPlane(normal, Center);
         }
 
+        /// <summary>The box's eight corners.</summary>
+        public System.Collections.Generic.List<Vec3> Corners
+        {
+            get
+            {
+                var corners = new System.Collections.Generic.List<Vec3>();
+                foreach (double x in new[] { Min.x, Max.x })
+                    foreach (double y in new[] { Min.y, Max.y })
+                        foreach (double z in new[] { Min.z, Max.z })
+                            corners.Add(new Vec3(x, y, z));
+                return corners;
+            }
+        }
+
         /// <summary>An empty box (it holds no point until extended).</summary>
         public ABox3()
             : this(new Vec3(double.MaxValue, double.MaxValue, double.MaxValue), new Vec3(double.MinValue, double.MinValue, double.MinValue))

@@ -239,5 +239,15 @@ namespace DentalData
 
         /// <summary>Set when the case's implant planning was imported with a precise registration; null when not known.</summary>
         public bool? HasImportedImplantPlanningInformationWithPreciseRegistration { get; set; }
+
+        /// <summary>Takes each of the parts off its teeth.</summary>
+        public void RemoveParts(List<ToothPart> parts)
+        {
+            foreach (ToothPart part in parts)
+                part.RemovePart();
+        }
+
+        /// <summary>The model builder's settings of the jaw; null until a model was set up.</summary>
+        public ModelBuilderSettings ModelBuilderSettings { get; set; }
     }
 }
