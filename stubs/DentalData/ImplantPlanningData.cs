@@ -77,5 +77,8 @@ namespace DentalData
         public System.Collections.Generic.List<ImplantPlanningReferenceDirectionObject> ReferenceDirectionObjects { get; } = new System.Collections.Generic.List<ImplantPlanningReferenceDirectionObject>();
 
         public System.Collections.Generic.List<ImplantPlanningGeneralReferencePlane> GeneralReferencePlaneObjects { get; } = new System.Collections.Generic.List<ImplantPlanningGeneralReferencePlane>();
+
+        /// <summary>The jaw (or both) the user chose to design surgical guides for.</summary>
+        public JawType SelectedJawForSurgicalGuideWorkflow { get; set; }
     }
 }

@@ -31,5 +31,11 @@ namespace DentalData
         public SurgicalGuideWorkflows? SurgicalGuideWorkflow { get; set; }
 
         public SurgicalGuideWorkflows? SurgicalGuideWorkflowForMovingJaw { get; set; }
+
+        /// <summary>Whether the user asked for a fixation guide on the static jaw; null before asked.</summary>
+        public bool? FixationGuideCreationIsRequestedForStaticJaw { get; set; }
+
+        /// <summary>Whether the user asked for a fixation guide on the moving jaw; null before asked.</summary>
+        public bool? FixationGuideCreationIsRequestedForMovingJaw { get; set; }
     }
 }

@@ -532,5 +532,8 @@ namespace DentalData
         {
             CurvePoints = new System.Collections.Generic.List<DentalBaseDotNet.Vec3>(curve.PointsGlobal);
         }
+
+        /// <summary>Whether the part belongs to teeth of both jaws (e.g. a bite scan).</summary>
+        public bool IsInBothJaws => Teeth.Exists(t => t.IsUpper == true) && Teeth.Exists(t => t.IsUpper == false);
     }
 }

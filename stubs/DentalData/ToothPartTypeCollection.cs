@@ -304,5 +304,22 @@ namespace DentalData
             AddRange(types);
             return this;
         }
+
+        /// <summary>The meshes a guide can be designed on.</summary>
+        public static ToothPartTypeCollection SurgicalGuideBasePartTypes => Named("BaseMesh");
+
+        public static ToothPartTypeCollection BaseMeshPartTypesForGingivaSupportedSurgicalGuides => new ToothPartTypeCollection(ToothPartType.BaseMeshUpperGingiva, ToothPartType.BaseMeshLowerGingiva);
+
+        /// <summary>The surgical guide's results: its top and its bottom.</summary>
+        public static ToothPartTypeCollection SurgicalGuideTopBottom => new ToothPartTypeCollection(ToothPartType.SurgicalGuideTop, ToothPartType.SurgicalGuideBottom);
+
+        /// <summary>What depends on the surgical guide's base mesh: its top, bottom and the merged guide.</summary>
+        public static ToothPartTypeCollection CriticalPartsInSurgicalGuideSelectBaseMeshProcessor => SurgicalGuideTopBottom.Join(ToothPartType.SurgicalGuide);
+
+        /// <summary>What depends on the fixation guide's base mesh: its top, bottom and the merged fixation guide.</summary>
+        public static ToothPartTypeCollection CriticalPartsInFixationGuideSelectBaseMeshProcessor => FixationGuideTopBottom.Join(ToothPartType.FixationGuideMerged);
+
+        /// <summary>A fixation guide is designed on a finished surgical guide.</summary>
+        public static ToothPartTypeCollection RequiredToothPartsForFixationGuideDesign => new ToothPartTypeCollection(ToothPartType.SurgicalGuide);
 }
 }

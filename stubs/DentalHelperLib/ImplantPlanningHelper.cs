@@ -205,5 +205,11 @@ namespace DentalHelperLib
 
         /// <summary>The planned implants of the planned case.</summary>
         public static List<ImplantPlanning.PlanningImplant> PlanningImplants => Jaw == null ? new List<ImplantPlanning.PlanningImplant>() : Jaw.AllParts.OfType<ImplantPlanning.PlanningImplant>().Distinct().ToList();
+
+        /// <summary>Where the part's mesh is kept in the project directory: a file named after its part type.</summary>
+        public static string GetFilePathOfProsthesisMesh(ToothPart part, string projectDir)
+        {
+            return System.IO.Path.Combine(projectDir ?? "", part.PartType + ".stl");
+        }
     }
 }

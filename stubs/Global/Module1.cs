@@ -266,4 +266,9 @@ public static unsafe class Module1
     public static void awoj()
     {
     }
+
+    // The guide base mesh selection's licence check states (0 not asked yet, 1 being asked or refused, 2 granted).
+    public static int aasd;
+
+    public static int aalt;
 }

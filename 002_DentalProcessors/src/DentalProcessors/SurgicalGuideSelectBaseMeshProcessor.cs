@@ -193,7 +193,7 @@ namespace DentalProcessors
         }
         // Once a base mesh is defined the priority falls to 0, so the step stays available without
         // being pushed.
-        priority = this.GetGuideDesignInformation(jaw).IsBaseMeshDefined ? 0 : this.HighPriority;
+        priority = this.GetGuideDesignInformation(jaw).IsBaseMeshDefined ? 0 : HighPriority;
         return teeth;
 
       }
