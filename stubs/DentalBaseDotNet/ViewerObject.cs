@@ -552,11 +552,13 @@ namespace DentalBaseDotNet
         /// <summary>The group in the viewer's visibility selector the object belongs to.</summary>
         public string VisibilityGroupName { get; set; }
 
-        /// <summary>The objects attached to this one (they move with it).</summary>
-        public System.Collections.Generic.List<ViewerObject> ChildObjects { get; } = new System.Collections.Generic.List<ViewerObject>();
+        private readonly System.Collections.Generic.List<ViewerObject> m_ChildObjects = new System.Collections.Generic.List<ViewerObject>();
+
+        /// <summary>The objects attached to this one (they move with it); a copy, so the caller may detach while walking it.</summary>
+        public System.Collections.Generic.List<ViewerObject> ChildObjects => new System.Collections.Generic.List<ViewerObject>(m_ChildObjects);
 
         /// <summary>The object this one is attached to, or null.</summary>
-        public ViewerObject ParentObject { get; private set; }
+        public ViewerObject ChildObjectParent { get; private set; }
 
         /// <summary>The attached objects, theirs after each, depth first.</summary>
         public System.Collections.Generic.List<ViewerObject> ChildObjectsRecursive
@@ -564,7 +566,7 @@ namespace DentalBaseDotNet
             get
             {
                 var all = new System.Collections.Generic.List<ViewerObject>();
-                foreach (ViewerObject child in ChildObjects)
+                foreach (ViewerObject child in m_ChildObjects)
                 {
                     all.Add(child);
                     all.AddRange(child.ChildObjectsRecursive);
@@ -578,9 +580,28 @@ namespace DentalBaseDotNet
         {
             if (child == null || child == this)
                 return;
-            child.ParentObject?.ChildObjects.Remove(child);
-            ChildObjects.Add(child);
-            child.ParentObject = this;
+            child.ChildObjectParent?.ChildObjectRemove(child);
+            m_ChildObjects.Add(child);
+            child.ChildObjectParent = this;
+        }
+
+        /// <summary>Detaches the object from this one (nothing happens when it is not attached here).</summary>
+        public void ChildObjectRemove(ViewerObject child)
+        {
+            if (child != null && m_ChildObjects.Remove(child))
+                child.ChildObjectParent = null;
+        }
+
+        public void DeattachViewerObject(ViewerObject child)
+        {
+            ChildObjectRemove(child);
+        }
+
+        /// <summary>Detaches every attached object.</summary>
+        public void ChildObjectRemoveAll()
+        {
+            foreach (ViewerObject child in ChildObjects)
+                ChildObjectRemove(child);
         }
 
         public double RenderDepthOffset { get; set; }

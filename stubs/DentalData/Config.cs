@@ -396,5 +396,8 @@ namespace DentalData
                 return defaultColor;
             }
         }
+
+        /// <summary>The construction parameters' defaults by parameter (0 for one without a default; none is set here).</summary>
+        public static ConstructionParamDefaults DefaultParameters { get; } = new ConstructionParamDefaults();
     }
 }

@@ -12,5 +12,8 @@ namespace DentalData
 
         /// <summary>Every construction parameter.</summary>
         public static ConstructionParamCollection All => new ConstructionParamCollection(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Cast<ConstructionParam>(System.Enum.GetValues(typeof(ConstructionParam))))));
+
+        /// <summary>The parameters of the anchor pin pillars.</summary>
+        public static ConstructionParamCollection AnchorPinPillarParameters => new ConstructionParamCollection(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(All, p => p.ToString().StartsWith("ANCHOR_PIN_PILLAR_"))));
     }
 }

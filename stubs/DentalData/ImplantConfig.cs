@@ -30,5 +30,20 @@ namespace DentalData
 
         /// <summary>Whether the chosen implant has an interface (a prefabricated base) for the abutment.</summary>
         public bool SelectedIsWithInterface { get; set; }
+
+        /// <summary>The angle (degrees) from the implant's rotation marker to its reference; NaN when the implant has no marker.</summary>
+        public double SelectedRotationMarkerToReferenceOffset { get; set; } = double.NaN;
+
+        /// <summary>The direction of the rotation marker in the implant's file (STL) coordinates.</summary>
+        public DentalBaseDotNet.Vec3 SelectedRotationMarkerDirectionInSTLCoordinateSystem { get; set; }
+
+        /// <summary>How many rotation locks (flats of the connection) the implant has.</summary>
+        public uint SelectedRotationLockCount { get; set; }
+
+        /// <summary>The implant's orientation axis (across its axis) in its file coordinates.</summary>
+        public DentalBaseDotNet.Vec3 SelectedAxisImplantOrientation { get; set; }
+
+        /// <summary>The implant's occlusal axis as its library gives it (file coordinates); null when the library gives none.</summary>
+        public DentalBaseDotNet.Vec3? SelectedAxisOcclusalFromLibrary { get; set; }
     }
 }

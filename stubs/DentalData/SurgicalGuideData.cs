@@ -37,5 +37,11 @@ namespace DentalData
 
         /// <summary>Whether the user asked for a fixation guide on the moving jaw; null before asked.</summary>
         public bool? FixationGuideCreationIsRequestedForMovingJaw { get; set; }
+
+        /// <summary>The pillar of each tooth's sleeve, as the pillar step wrote it.</summary>
+        public Dictionary<Tooth, PillarData> PillarDataForTooths { get; set; } = new Dictionary<Tooth, PillarData>();
+
+        /// <summary>The sleeve window of each tooth, as the pillar step wrote it.</summary>
+        public Dictionary<Tooth, SleeveWindowData> SleeveWindowDataForTooths { get; set; } = new Dictionary<Tooth, SleeveWindowData>();
     }
 }

@@ -323,5 +323,25 @@ namespace DentalData
 
         /// <summary>The types of the tooth's parts.</summary>
         public ToothPartTypeCollection ToothPartTypes => new ToothPartTypeCollection(Parts.Select(p => p.PartType));
+
+        private readonly Dictionary<ConstructionParam, double> m_ConstructionParamMaximums = new Dictionary<ConstructionParam, double>();
+
+        public void SetConstructionParamMaximum(ConstructionParam param, double maximum)
+        {
+            m_ConstructionParamMaximums[param] = maximum;
+        }
+
+        /// <summary>The highest value the user may choose; NaN when none was set.</summary>
+        public double GetConstructionParamMaximumOrNaN(ConstructionParam param)
+        {
+            double value;
+            return m_ConstructionParamMaximums.TryGetValue(param, out value) ? value : double.NaN;
+        }
+
+        /// <summary>The buccal axis of the tooth (towards the cheek); NaN until defined.</summary>
+        public DentalBaseDotNet.Vec3 AxisBuccal { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>The implant configurations of the tooth, one per role.</summary>
+        public ToothImplantConfigs ImplantConfigs { get; } = new ToothImplantConfigs();
     }
 }

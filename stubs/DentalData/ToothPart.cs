@@ -405,5 +405,12 @@ namespace DentalData
 
         /// <summary>Whether the part belongs to teeth of both jaws (e.g. a bite scan).</summary>
         public bool IsInBothJaws => Teeth.Exists(t => t.IsUpper == true) && Teeth.Exists(t => t.IsUpper == false);
+
+        /// <summary>The occlusal axis the implant library gives for the configuration, in world coordinates when asked; null when it gives none.</summary>
+        public DentalBaseDotNet.Vec3? AxisOcclusalFromLibrary(ImplantConfig config, bool inWorldCoordinates)
+        {
+            DentalBaseDotNet.Vec3? axis = config?.SelectedAxisOcclusalFromLibrary;
+            return axis.HasValue && inWorldCoordinates ? MatrixToWorld.MultDirMatrix(axis.Value) : axis;
+        }
     }
 }

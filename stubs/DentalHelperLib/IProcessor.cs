@@ -529,5 +529,50 @@ namespace DentalHelperLib
 
         /// <summary>Set by the host while the processor is the step the user works in.</summary>
         public bool IsActiveProcessor { get; set; }
+
+        /// <summary>The teeth's value of the parameter when all teeth have the same; null otherwise (or without teeth).</summary>
+        public static double? GetCommonParameterForTeeth(List<Tooth> teeth, ConstructionParam param)
+        {
+            List<double> values = teeth.Select(t => t.GetConstructionParam(param)).Distinct().ToList();
+            return values.Count == 1 ? values[0] : (double?)null;
+        }
+
+        /// <summary>The applicable teeth's common value of the parameter, or null.</summary>
+        public double? GetCommonParameterForApplicableTeeth(ConstructionParam param)
+        {
+            return GetCommonParameterForTeeth(ApplicableTeeth, param);
+        }
+
+        /// <summary>Sets the parameter on every applicable tooth; a null value changes nothing.</summary>
+        public void SetCommonParameterForApplicableTeeth(ConstructionParam param, double? value)
+        {
+            if (value.HasValue)
+                SetCommonParameterForApplicableTeeth(param, value.Value);
+        }
+
+        /// <summary>The highest of the teeth's lowest allowed values of the parameter; NaN when no tooth has one.</summary>
+        public static double GetHighestParameterMinimumForTeeth(List<Tooth> teeth, ConstructionParam param)
+        {
+            List<double> minimums = teeth.Select(t => t.GetConstructionParamMinimumOrNaN(param)).Where(v => !double.IsNaN(v)).ToList();
+            return minimums.Count == 0 ? double.NaN : minimums.Max();
+        }
+
+        /// <summary>The lowest of the teeth's highest allowed values of the parameter; NaN when no tooth has one.</summary>
+        public static double GetLowestParameterMaximumForTeeth(List<Tooth> teeth, ConstructionParam param)
+        {
+            List<double> maximums = teeth.Select(t => t.GetConstructionParamMaximumOrNaN(param)).Where(v => !double.IsNaN(v)).ToList();
+            return maximums.Count == 0 ? double.NaN : maximums.Min();
+        }
+
+        /// <summary>The smallest step of the parameter's slider for the teeth: the stand-in's teeth keep no step size, so null.</summary>
+        public static double? GetLowestParameterStepSizeForTeeth(List<Tooth> teeth, ConstructionParam param)
+        {
+            return null;
+        }
+
+        /// <summary>The printer preset chosen when the step began (for its undo); the stand-in has no printer presets, so there is nothing to keep.</summary>
+        public void BackupSelectedPrinterPreset()
+        {
+        }
     }
 }

@@ -211,5 +211,11 @@ namespace DentalHelperLib
         {
             return System.IO.Path.Combine(projectDir ?? "", part.PartType + ".stl");
         }
+
+        /// <summary>The anchor pins on the teeth (each once): those the user can select in a step on them.</summary>
+        public static List<AnchorPin> GetSelectableAnchorPins(List<Tooth> teeth)
+        {
+            return teeth.SelectMany(t => t.Parts).OfType<AnchorPin>().Distinct().ToList();
+        }
     }
 }

@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Collections.Generic;
 
 using DentalData;
-using DentalData.ImplantPlanning;
+using static DentalData.ImplantPlanning;
 using DentalHelperLib;
 using DentalBaseDotNet;
 using DentalGUIHelper;
@@ -444,7 +444,7 @@ namespace DentalProcessors
         /// If the part is not available, then the LogException-Property is filled with an adequate entry.
         /// </summary>
         /// <param name="t">Relevant tooth, on which the processor should work.</param>
-        public override void PrepareActionForTooth(Tooth t)
+        public override unsafe void PrepareActionForTooth(Tooth t)
         {
             base.PrepareActionForTooth(t);
 
