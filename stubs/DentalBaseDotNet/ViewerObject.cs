@@ -774,5 +774,57 @@ namespace DentalBaseDotNet
         public void Refresh(bool mesh, bool colors, bool normals, bool textures)
         {
         }
+
+        private readonly System.Collections.Generic.List<ViewerObject> m_ChildObjects = new System.Collections.Generic.List<ViewerObject>();
+
+        /// <summary>The objects attached to this one (they move with it); a copy, so the caller may detach while walking it.</summary>
+        public System.Collections.Generic.List<ViewerObject> ChildObjects => new System.Collections.Generic.List<ViewerObject>(m_ChildObjects);
+
+        /// <summary>The object this one is attached to, or null.</summary>
+        public ViewerObject ChildObjectParent { get; private set; }
+
+        /// <summary>The attached objects, theirs after each, depth first.</summary>
+        public System.Collections.Generic.List<ViewerObject> ChildObjectsRecursive
+        {
+            get
+            {
+                var all = new System.Collections.Generic.List<ViewerObject>();
+                foreach (ViewerObject child in m_ChildObjects)
+                {
+                    all.Add(child);
+                    all.AddRange(child.ChildObjectsRecursive);
+                }
+                return all;
+            }
+        }
+
+        /// <summary>Attaches the object to this one, taking it from its former parent.</summary>
+        public void AttachViewerObject(ViewerObject child)
+        {
+            if (child == null || child == this)
+                return;
+            child.ChildObjectParent?.ChildObjectRemove(child);
+            m_ChildObjects.Add(child);
+            child.ChildObjectParent = this;
+        }
+
+        /// <summary>Detaches the object from this one (nothing happens when it is not attached here).</summary>
+        public void ChildObjectRemove(ViewerObject child)
+        {
+            if (child != null && m_ChildObjects.Remove(child))
+                child.ChildObjectParent = null;
+        }
+
+        public void DeattachViewerObject(ViewerObject child)
+        {
+            ChildObjectRemove(child);
+        }
+
+        /// <summary>Detaches every attached object.</summary>
+        public void ChildObjectRemoveAll()
+        {
+            foreach (ViewerObject child in ChildObjects)
+                ChildObjectRemove(child);
+        }
     }
 }

@@ -18,5 +18,8 @@ namespace DentalData
 
         /// <summary>No construction parameter.</summary>
         public static ConstructionParamCollection None => new ConstructionParamCollection();
+
+        /// <summary>The parameters of the anchor pin pillars.</summary>
+        public static ConstructionParamCollection AnchorPinPillarParameters => new ConstructionParamCollection(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(All, p => p.ToString().StartsWith("ANCHOR_PIN_PILLAR_"))));
     }
 }

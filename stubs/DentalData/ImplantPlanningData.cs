@@ -92,5 +92,8 @@ namespace DentalData
 
         /// <summary>Whether the DICOM data is registered well enough to design a guide: for the planned jaw, and for the moving jaw as well when both jaws are planned.</summary>
         public bool HasEnoughRegistrationInformationToStartSurgicalGuideWorkflow => RegistrationInformation != null && (SelectedJawForPlanning != JawType.Both || RegistrationInformationForMovingJaw != null);
+
+        /// <summary>The jaw (or both) the user chose to design surgical guides for.</summary>
+        public JawType SelectedJawForSurgicalGuideWorkflow { get; set; }
     }
 }

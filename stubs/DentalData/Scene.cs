@@ -138,9 +138,10 @@ namespace DentalData
             return scene.Viewer;
         }
 
-        /// <summary>Asks for a redraw soon (nothing is drawn here).</summary>
+        /// <summary>Asks for a redraw soon.</summary>
         public void EnforceDrawSoon()
         {
+            DrawSoonRequests++;
         }
 
         public event System.Windows.Forms.MouseEventHandler MouseClick;
@@ -206,5 +207,18 @@ namespace DentalData
 
         /// <summary>The ray from the eye through the mouse position, as the viewer sets it.</summary>
         public DentalBaseDotNet.Ray MouseRay { get; set; }
+
+        /// <summary>Zooms the view so that the objects fill it: the view looks at the center of their boxes.</summary>
+        public void ZoomToObjects(List<ViewerObject> objects)
+        {
+            var box = new ABox3();
+            foreach (ViewerObject obj in objects)
+                box.ExtendBy(obj.BoundingBox);
+            if (!box.IsEmpty)
+                ZoomToBox(box);
+        }
+
+        /// <summary>How many redraws were asked for (nothing is drawn here).</summary>
+        public int DrawSoonRequests { get; private set; }
     }
 }

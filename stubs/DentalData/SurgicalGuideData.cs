@@ -31,5 +31,17 @@ namespace DentalData
         public SurgicalGuideWorkflows? SurgicalGuideWorkflow { get; set; }
 
         public SurgicalGuideWorkflows? SurgicalGuideWorkflowForMovingJaw { get; set; }
+
+        /// <summary>Whether the user asked for a fixation guide on the static jaw; null before asked.</summary>
+        public bool? FixationGuideCreationIsRequestedForStaticJaw { get; set; }
+
+        /// <summary>Whether the user asked for a fixation guide on the moving jaw; null before asked.</summary>
+        public bool? FixationGuideCreationIsRequestedForMovingJaw { get; set; }
+
+        /// <summary>The pillar of each tooth's sleeve, as the pillar step wrote it.</summary>
+        public Dictionary<Tooth, PillarData> PillarDataForTooths { get; set; } = new Dictionary<Tooth, PillarData>();
+
+        /// <summary>The sleeve window of each tooth, as the pillar step wrote it.</summary>
+        public Dictionary<Tooth, SleeveWindowData> SleeveWindowDataForTooths { get; set; } = new Dictionary<Tooth, SleeveWindowData>();
     }
 }

@@ -522,5 +522,21 @@ namespace DentalData
                 merged->Triangles[3 * triangles + i] = vertices + add->Triangles[i];
             SetMesh(merged);
         }
+
+        /// <summary>Redraws the part (mesh, colours, normals, textures), not at once.</summary>
+        public void Refresh(bool mesh, bool colors, bool normals, bool textures)
+        {
+            Refresh(mesh, colors, normals, textures, false);
+        }
+
+        /// <summary>Whether the part belongs to teeth of both jaws (e.g. a bite scan).</summary>
+        public bool IsInBothJaws => Teeth.Exists(t => t.IsUpper == true) && Teeth.Exists(t => t.IsUpper == false);
+
+        /// <summary>The occlusal axis the implant library gives for the configuration, in world coordinates when asked; null when it gives none.</summary>
+        public DentalBaseDotNet.Vec3? AxisOcclusalFromLibrary(ImplantConfig config, bool inWorldCoordinates)
+        {
+            DentalBaseDotNet.Vec3? axis = config?.SelectedAxisOcclusalFromLibrary;
+            return axis.HasValue && inWorldCoordinates ? MatrixToWorld.MultDirMatrix(axis.Value) : axis;
+        }
     }
 }

@@ -323,5 +323,35 @@ namespace DentalData
         public static ToothPartTypeCollection VirtualPreparationsOnlyOrtho => new ToothPartTypeCollection(VirtualPreparations.Where(t => t.ToString().IndexOf("Ortho", StringComparison.OrdinalIgnoreCase) >= 0));
 
         public static ToothPartTypeCollection VirtualPreparationsWithoutOrtho => new ToothPartTypeCollection(VirtualPreparations.Where(t => t.ToString().IndexOf("Ortho", StringComparison.OrdinalIgnoreCase) < 0));
+
+        /// <summary>The parts attached to an anchor pin: its collision hulls and safety zones.</summary>
+        public static ToothPartTypeCollection FixationParts => new ToothPartTypeCollection(ToothPartType.AnchorPinMeshForCollisionDetection_InOneProcessor, ToothPartType.AnchorPinMeshForCollisionDetection_InOneProcessorPreviewAndProcessedData,
+
+            ToothPartType.SafetyDistanceOfAnchorPins, ToothPartType.AnchorPinSafetyDistanceObjectBoundToAnchorPinPositioningProcessor);
+
+        public static ToothPartTypeCollection VisibleInAnchorPinPositioningProcessor => Named("AnchorPin", "Implant", "Nerve", "Scan");
+
+        /// <summary>The planned implants' output parts that follow the guide's radial (sleeve) offset: the output data and the guide supports.</summary>
+        public static ToothPartTypeCollection SurgicalGuideManufacturingParametersProcessorRadialOffsetDependantParts => Named("PlanningImplantOutputData", "PlanningImplantSurgicalGuide");
+
+        /// <summary>The planned implants' parts the manufacturing step shows.</summary>
+        public static ToothPartTypeCollection SurgicalGuideManufacturingParametersFocusedToothParts => Named("PlanningImplant");
+
+        /// <summary>The meshes a guide can be designed on.</summary>
+        public static ToothPartTypeCollection SurgicalGuideBasePartTypes => Named("BaseMesh");
+
+        public static ToothPartTypeCollection BaseMeshPartTypesForGingivaSupportedSurgicalGuides => new ToothPartTypeCollection(ToothPartType.BaseMeshUpperGingiva, ToothPartType.BaseMeshLowerGingiva);
+
+        /// <summary>The surgical guide's results: its top and its bottom.</summary>
+        public static ToothPartTypeCollection SurgicalGuideTopBottom => new ToothPartTypeCollection(ToothPartType.SurgicalGuideTop, ToothPartType.SurgicalGuideBottom);
+
+        /// <summary>What depends on the surgical guide's base mesh: its top, bottom and the merged guide.</summary>
+        public static ToothPartTypeCollection CriticalPartsInSurgicalGuideSelectBaseMeshProcessor => SurgicalGuideTopBottom.Join(ToothPartType.SurgicalGuide);
+
+        /// <summary>What depends on the fixation guide's base mesh: its top, bottom and the merged fixation guide.</summary>
+        public static ToothPartTypeCollection CriticalPartsInFixationGuideSelectBaseMeshProcessor => FixationGuideTopBottom.Join(ToothPartType.FixationGuideMerged);
+
+        /// <summary>A fixation guide is designed on a finished surgical guide.</summary>
+        public static ToothPartTypeCollection RequiredToothPartsForFixationGuideDesign => new ToothPartTypeCollection(ToothPartType.SurgicalGuide);
     }
 }
