@@ -557,5 +557,13 @@ namespace DentalBaseDotNet
 
         /// <summary>The group in the viewer's visibility selector the object belongs to.</summary>
         public string VisibilityGroupName { get; set; }
+
+        /// <summary>Shows each vertex's value (its deformation weight) within [min, max] as its 1D texture coordinate (x), times the scale; nothing is drawn.</summary>
+        public void VisualizeVertexValuesByTextureCoordinates1D(int slot, double min, double max, float scale, FeatureLabel includeLabels, FeatureLabel excludeLabels)
+        {
+            double[] weights = GetDeformationWeights();
+            for (int i = 0; i < weights.Length; i++)
+                GetVertexAt(i).TextureCoord = new Vec3(scale * (weights[i] - min) / (max - min), 0, 0);
+        }
     }
 }

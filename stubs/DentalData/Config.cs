@@ -305,6 +305,9 @@ namespace DentalData
             public static int AddRemoveMeshCreateCylinderStacks { get; set; } = 1;
 
             public static int AddRemoveMeshCreateCylinderSlices { get; set; } = 16;
+
+            /// <summary>The gingiva shrink looks for the reduced tooth library models before the full ones.</summary>
+            public static bool ShrinkGingivaUseReducedToothModels { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

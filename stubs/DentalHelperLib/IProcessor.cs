@@ -501,5 +501,14 @@ namespace DentalHelperLib
 
         /// <summary>Undo backups are kept for the applicable teeth only (the stand-in's backups always are).</summary>
         public bool UndoActionStoreBackupForApplicableTeethOnly;
+
+        /// <summary>
+        /// Runs FinalizeAction on another thread while a window's hang detection could fire; no such
+        /// window is open here, so the caller finalizes itself (false).
+        /// </summary>
+        public bool TryRunFinalizeActionAvoidWindowsHangDetection()
+        {
+            return false;
+        }
     }
 }
