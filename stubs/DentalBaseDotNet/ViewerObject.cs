@@ -334,8 +334,6 @@ namespace DentalBaseDotNet
             Viewer = viewer;
         }
 
-        public int RenderDepthOffset { get; set; }
-
         /// <summary>Whether the mouse is over the object; set as the mouse moves (never here).</summary>
         public bool MouseIsOnObject { get; set; }
 
@@ -564,6 +562,33 @@ namespace DentalBaseDotNet
             double[] weights = GetDeformationWeights();
             for (int i = 0; i < weights.Length; i++)
                 GetVertexAt(i).TextureCoord = new Vec3(scale * (weights[i] - min) / (max - min), 0, 0);
+        }
+
+        public double RenderDepthOffset { get; set; }
+
+        /// <summary>Takes the mesh of the other object: the same mesh (shared) or a copy of it.</summary>
+        public void SetMeshFrom(ViewerObject source, bool shareMesh)
+        {
+            if (source == this)
+                return;
+            IMesh* mesh = source.GetMesh();
+            if (shareMesh)
+                IMesh.AddRef(mesh);
+            SetMesh(shareMesh ? mesh : IMesh.Copy(mesh));
+        }
+
+        /// <summary>Takes the other object's render effect, material, colours, opacity, visibility and draw style.</summary>
+        public void SetRenderEffectAndRenderMaterialAndAllVisualPropertiesFrom(ViewerObject source)
+        {
+            SetRenderEffect(source.RenderEffect);
+            RenderMaterial = source.RenderMaterial;
+            ColorDiffuse = source.ColorDiffuse;
+            ColorSpecular = source.ColorSpecular;
+            ColorAmbient = source.ColorAmbient;
+            ColorShininess = source.ColorShininess;
+            Opacity = source.Opacity;
+            Visible = source.Visible;
+            DrawStyle3D = source.DrawStyle3D;
         }
     }
 }

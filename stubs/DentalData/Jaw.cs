@@ -219,6 +219,13 @@ namespace DentalData
         /// <summary>The dispatcher of the thread that made the jaw (its user interface thread).</summary>
         public System.Windows.Threading.Dispatcher Dispatcher { get; } = System.Windows.Threading.Dispatcher.CurrentDispatcher;
 
+        /// <summary>Takes each of the parts off its teeth.</summary>
+        public void RemoveParts(List<ToothPart> parts)
+        {
+            foreach (ToothPart part in parts)
+                part.RemovePart();
+        }
+
         /// <summary>Which plans the interactive session shows (a treatment plan case); null when the case has none.</summary>
         public TreatmentPlanOptions TreatmentPlanOptions { get; set; }
 
@@ -230,5 +237,14 @@ namespace DentalData
 
         /// <summary>The case has a planning id and a patient for the planning back end.</summary>
         public bool PlanningIdAndPatientForBackendIsAvailable { get; set; }
+
+        /// <summary>The model builder's settings of the jaw; null until a model was set up.</summary>
+        public ModelBuilderSettings ModelBuilderSettings { get; set; }
+
+        /// <summary>The parts of the given types; the case has one instance here, so the flag (only the current instance's parts) leaves out none.</summary>
+        public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types, bool onlyCurrentInstance)
+        {
+            return AllPartsOfTypes(types);
+        }
     }
 }
