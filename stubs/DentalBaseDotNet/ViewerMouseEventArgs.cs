@@ -21,5 +21,12 @@ namespace DentalBaseDotNet
 
         /// <summary>The spot on the object under the mouse, or null.</summary>
         public ObjectPartInfo ObjectPartInfo { get; set; }
+
+        public ViewerMouseEventArgs(ObjectPartInfo objectPartInfo)
+        {
+            ObjectPartInfo = objectPartInfo;
+        }
+
+        public System.Windows.Forms.MouseButtons Button { get; set; }
     }
 }

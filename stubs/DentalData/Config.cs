@@ -543,6 +543,9 @@ namespace DentalData
 
             /// <summary>The wizard offers to toggle the die types of a full model.</summary>
             public static bool ModelCreatorShowToggleDieTypesInWizard { get; set; } = true;
+
+            /// <summary>The gingiva shrink looks for the reduced tooth library models before the full ones.</summary>
+            public static bool ShrinkGingivaUseReducedToothModels { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

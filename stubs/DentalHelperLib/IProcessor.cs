@@ -598,5 +598,14 @@ namespace DentalHelperLib
         public void BackupSelectedPrinterPreset()
         {
         }
+
+        /// <summary>
+        /// Runs FinalizeAction on another thread while a window's hang detection could fire; no such
+        /// window is open here, so the caller finalizes itself (false).
+        /// </summary>
+        public bool TryRunFinalizeActionAvoidWindowsHangDetection()
+        {
+            return false;
+        }
     }
 }
