@@ -10,7 +10,7 @@
 //   implant <ImplantConfig property> <value>   (of the implant configuration of the tooth above)
 //   jaw <Jaw property> <value>                  (a flag of the case)
 //   planning <ImplantPlanningData property> <value>  (the case's implant planning data, made by its first line)
-//   dicom <nx> <ny> <nz> <voxel size> <density>      (a DICOM volume, every voxel of the density in HU)
+//   dicom <nx> <ny> <nz> <voxel size> <density>      (a DICOM volume, every voxel of the density in HU; after a planning line it gets its registration information)
 //   voxels <i0> <j0> <k0> <i1> <j1> <k1> <density>   (a box of voxels of the volume above, corners included)
 //   axis <Tooth axis property> <x> <y> <z>      (an axis of the tooth above, e.g. AxisOcclusal, AxisInsertion)
 //
@@ -115,6 +115,9 @@ namespace ProcessorHost
                             for (int i = 0; i < dicom.Densities.Length; i++)
                                 dicom.Densities[i] = float.Parse(f[5], CultureInfo.InvariantCulture);
                             jaw.DicomHeadScans.Add(dicom);
+                            // The host keeps how a loaded volume is aligned in the case's planning data.
+                            if (jaw.ImplantPlanningData != null && jaw.ImplantPlanningData.RegistrationInformation == null)
+                                jaw.ImplantPlanningData.RegistrationInformation = new DicomRegistrationInformation { DicomScan = dicom };
                             break;
                         case "voxels":
                             int[] b = f.Skip(1).Take(6).Select(s => int.Parse(s, CultureInfo.InvariantCulture)).ToArray();
@@ -160,7 +163,7 @@ namespace ProcessorHost
             if (property == null)
                 throw new FormatException($"no property '{name}' of {target.GetType().Name}");
             Type type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
-            property.SetValue(target, Convert.ChangeType(value, type, CultureInfo.InvariantCulture));
+            property.SetValue(target, type.IsEnum ? Enum.Parse(type, value) : Convert.ChangeType(value, type, CultureInfo.InvariantCulture));
         }
 
         /// <summary>Reads the part's OBJ file (v and f lines; faces are split into triangles).</summary>

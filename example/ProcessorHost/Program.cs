@@ -63,6 +63,11 @@ namespace ProcessorHost
             };
             if (type == typeof(CollisionDetectionService))
                 return RunCollisionDetection(scene, output);
+            if (type.IsAbstract || type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) == null)
+            {
+                output.WriteLine($"{type.FullName} cannot be created by its name alone (abstract, or no constructor without arguments): the host creates it from another step.");
+                return 2;
+            }
             object instance = Activator.CreateInstance(type, true);
             int modelIndex = Array.IndexOf(args, "--model");
             if (modelIndex >= 0 && modelIndex + 1 < args.Length)

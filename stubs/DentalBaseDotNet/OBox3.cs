@@ -19,5 +19,18 @@ namespace DentalBaseDotNet
         public Vec3 HalfAxisY { get; }
 
         public Vec3 HalfAxisZ { get; }
+
+        /// <summary>The box that holds nothing (no extent).</summary>
+        public static OBox3 EmptyBox => new OBox3(Vec3.Zero, Vec3.Zero, Vec3.Zero, Vec3.Zero);
+
+        /// <summary>The box's full size along its three axes.</summary>
+        public Vec3 Extends => new Vec3(2 * HalfAxisX.Length, 2 * HalfAxisY.Length, 2 * HalfAxisZ.Length);
+
+        /// <summary>An axis-aligned box as an oriented one.</summary>
+        public static implicit operator OBox3(ABox3 box)
+        {
+            Vec3 half = box.Extends / 2.0;
+            return new OBox3(box.Center, new Vec3(half.x, 0, 0), new Vec3(0, half.y, 0), new Vec3(0, 0, half.z));
+        }
     }
 }

@@ -125,5 +125,8 @@ namespace DentalBaseDotNet
             double angle = CalculateInnerAngle(b);
             return Cross(b).Dot(axis) < 0 ? -angle : angle;
         }
+
+        /// <summary>The smallest of the three coordinates.</summary>
+        public double Min => System.Math.Min(x, System.Math.Min(y, z));
 }
 }

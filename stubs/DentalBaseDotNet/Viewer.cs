@@ -77,5 +77,13 @@ namespace DentalBaseDotNet
             obj.Viewer = this;
             obj.IsAddedToViewer = true;
         }
+
+        /// <summary>Holds the viewer's drawing back while it lives; nothing is drawn here, so it only marks the time.</summary>
+        public class SuppressDrawLock : IDisposable
+        {
+            public void Dispose()
+            {
+            }
+        }
 }
 }

@@ -172,7 +172,7 @@ namespace DentalBaseDotNet
 
         public bool FreeformingAllowed { get; set; }
 
-        public RenderMaterial RenderMaterial { get; set; }
+        public RenderMaterial RenderMaterial { get; set; } = new RenderMaterial("Default");
 
         /// <summary>The material while freeforming is allowed.</summary>
         public RenderMaterial RenderMaterial_FreeformingAllowed { get; set; }
@@ -557,5 +557,54 @@ namespace DentalBaseDotNet
 
         /// <summary>The group in the viewer's visibility selector the object belongs to.</summary>
         public string VisibilityGroupName { get; set; }
+
+        /// <summary>An object of the scene's viewer.</summary>
+        public ViewerObject(DentalData.Scene scene)
+            : this((Viewer)scene)
+        {
+        }
+
+        /// <summary>Moves the mesh's vertices to where the object's matrix puts them, and resets the matrix.</summary>
+        public void ApplyTransformationToMesh()
+        {
+            if (m_Mesh != null)
+                DentalBase.IMesh.Transform(m_Mesh, MatrixToWorld);
+            MatrixToWorld = Matrix4.Identity;
+        }
+
+        /// <summary>
+        /// The distance colours with the range's lower end and offset and whether to colour signed
+        /// distances: the colouring is not drawn here, so the mean distance is that of the plain form.
+        /// </summary>
+        public static double VisualizeDistancesWithFalseColorsInTexture(ViewerObject visualize, ViewerObject distanceTo, int textureID, double maxDist, double minDist, double offset, bool signed)
+        {
+            return VisualizeDistancesWithFalseColorsInTexture(visualize, distanceTo, textureID, maxDist);
+        }
+
+        private float[] m_MeshDeformationWeights = new float[0];
+
+        /// <summary>Gives every vertex the same weight in a deformation of the mesh.</summary>
+        public void ResetMeshDeformationWeights(float weight)
+        {
+            m_MeshDeformationWeights = System.Linq.Enumerable.Repeat(weight, VertexCount).ToArray();
+        }
+
+        /// <summary>Gives the vertices labelled with the old label the new one.</summary>
+        public void SetFeatureLabels(FeatureLabel newLabel, FeatureLabel oldLabel)
+        {
+            foreach (int index in System.Linq.Enumerable.ToList(m_VertexFeatureLabels.Keys))
+            {
+                if (m_VertexFeatureLabels[index] == oldLabel)
+                    m_VertexFeatureLabels[index] = newLabel;
+            }
+        }
+
+        /// <summary>Takes a copy of the other object's mesh (placement and all when withMatrix).</summary>
+        public void SetMeshFrom(ViewerObject source, bool withMatrix)
+        {
+            SetMesh(DentalBase.IMesh.Copy(source.GetMesh()));
+            if (withMatrix)
+                MatrixToWorld = source.MatrixToWorld;
+        }
     }
 }

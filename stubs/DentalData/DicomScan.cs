@@ -43,5 +43,107 @@ namespace DentalData
         {
             m_ProcessorsUsed[processorType] = count;
         }
+
+        /// <summary>Counts one more use of the volume by the processor.</summary>
+        public void SetProcessorUsed(Type processorType)
+        {
+            SetProcessorUseCount(processorType, GetProcessorUseCount(processorType) + 1);
+        }
+
+        /// <summary>The series the volume was loaded from: one image per slice of the grid.</summary>
+        public DicomSeries LoadedSeries
+        {
+            get
+            {
+                var series = new DicomSeries();
+                for (int k = 0; k < SizeZ; k++)
+                    series.Images.Add(new DicomImage { Spacing = new Vec3(VoxelSize, VoxelSize, VoxelSize) });
+                return series;
+            }
+        }
+
+        /// <summary>The density (HU) at which the volume's surface is taken.</summary>
+        public float IsoInnerThreshold { get; set; } = 300f;
+
+        /// <summary>Writes the world corners of the volume's box to the debug output.</summary>
+        public void PrintOBox3CornersOnConsole(bool inVolumeCoordinates)
+        {
+            Vec3 half = new Vec3(VoxelSize, VoxelSize, VoxelSize) / 2.0;
+            Vec3 min = Origin - half, size = new Vec3(SizeX * VoxelSize, SizeY * VoxelSize, SizeZ * VoxelSize);
+            for (int c = 0; c < 8; c++)
+            {
+                Vec3 corner = min + new Vec3((c & 1) * size.x, ((c >> 1) & 1) * size.y, ((c >> 2) & 1) * size.z);
+                System.Diagnostics.Debug.WriteLine(inVolumeCoordinates ? corner : MatrixToWorld.Mult(corner));
+            }
+        }
+
+        /// <summary>The surface of the whole volume at IsoInnerThreshold (see the form with a region).</summary>
+        public RetVal GenerateIsosurfaceMesh(ViewerObject target, AsyncOperationWatchDog wd, int removeComponentsWithLessThanThisNumberOfVertices, float reduction, float resolution)
+        {
+            return GenerateIsosurfaceMesh(target, wd, null, removeComponentsWithLessThanThisNumberOfVertices, reduction, resolution);
+        }
+
+        /// <summary>
+        /// Gives the target the surface, in volume coordinates, of the voxels at or above IsoInnerThreshold
+        /// whose centres lie in the region (null: everywhere): the voxels' faces towards voxels below it (or
+        /// outside the grid or region), two triangles each. The surface is not smoothed or reduced here;
+        /// a surface with fewer vertices than asked for counts as none. Error when there is none, Aborted
+        /// when the watchdog asks to cancel.
+        /// </summary>
+        public unsafe RetVal GenerateIsosurfaceMesh(ViewerObject target, AsyncOperationWatchDog wd, OBox3 roi, int removeComponentsWithLessThanThisNumberOfVertices, float reduction, float resolution)
+        {
+            Func<int, int, int, bool> solid = (i, j, k) => i >= 0 && j >= 0 && k >= 0 && i < SizeX && j < SizeY && k < SizeZ
+                && this[i, j, k] >= IsoInnerThreshold && (roi == null || IsInBox(roi, Origin + new Vec3(i, j, k) * VoxelSize));
+            var quads = new List<Vec3[]>();
+            int[][] steps = { new[] { 1, 0, 0 }, new[] { -1, 0, 0 }, new[] { 0, 1, 0 }, new[] { 0, -1, 0 }, new[] { 0, 0, 1 }, new[] { 0, 0, -1 } };
+            double h = VoxelSize / 2;
+            for (int k = 0; k < SizeZ; k++)
+            {
+                if (wd != null && wd.CancellationPending)
+                    return RetVal.Aborted;
+                for (int j = 0; j < SizeY; j++)
+                    for (int i = 0; i < SizeX; i++)
+                    {
+                        if (!solid(i, j, k))
+                            continue;
+                        Vec3 c = Origin + new Vec3(i, j, k) * VoxelSize;
+                        foreach (int[] s in steps)
+                        {
+                            if (solid(i + s[0], j + s[1], k + s[2]))
+                                continue;
+                            Vec3 n = new Vec3(s[0], s[1], s[2]);
+                            // Two directions in the face, turned so that the face looks along n.
+                            Vec3 u = s[0] != 0 ? new Vec3(0, 1, 0) : new Vec3(1, 0, 0);
+                            Vec3 v = n.Cross(u);
+                            Vec3 f = c + n * h;
+                            quads.Add(new[] { f - u * h - v * h, f + u * h - v * h, f + u * h + v * h, f - u * h + v * h });
+                        }
+                    }
+            }
+            if (quads.Count == 0 || quads.Count * 4 < removeComponentsWithLessThanThisNumberOfVertices)
+                return RetVal.Error;
+            DentalBase.IMesh* mesh = DentalBase.IMesh.Create(quads.Count * 4, quads.Count * 2);
+            for (int q = 0; q < quads.Count; q++)
+            {
+                for (int c = 0; c < 4; c++)
+                    mesh->SetVertex(4 * q + c, quads[q][c]);
+                int[] corners = { 0, 1, 2, 0, 2, 3 };
+                for (int c = 0; c < 6; c++)
+                    mesh->Triangles[6 * q + c] = 4 * q + corners[c];
+            }
+            target.SetMesh(mesh);
+            return RetVal.OK;
+        }
+
+        private static bool IsInBox(OBox3 box, Vec3 p)
+        {
+            Vec3 d = p - box.Center;
+            foreach (Vec3 axis in new[] { box.HalfAxisX, box.HalfAxisY, box.HalfAxisZ })
+            {
+                if (Math.Abs(d.Dot(axis)) > axis.Dot(axis))
+                    return false;
+            }
+            return true;
+        }
     }
 }

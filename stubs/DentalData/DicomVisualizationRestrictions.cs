@@ -10,5 +10,7 @@ namespace DentalData
         public const int BoneDensityReferenceDefinitionProcessorRestrictions = NoRestrictions;
 
         public const int DeleteImplantProcessorRestrictions = NoRestrictions;
+
+        public const int RegisterDicomProcessorRestrictions = NoRestrictions;
     }
 }

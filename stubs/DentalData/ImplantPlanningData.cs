@@ -74,5 +74,11 @@ namespace DentalData
         public System.Collections.Generic.List<ImplantPlanningReferenceDirectionObject> ReferenceDirectionObjects { get; } = new System.Collections.Generic.List<ImplantPlanningReferenceDirectionObject>();
 
         public System.Collections.Generic.List<ImplantPlanningGeneralReferencePlane> GeneralReferencePlaneObjects { get; } = new System.Collections.Generic.List<ImplantPlanningGeneralReferencePlane>();
+
+        /// <summary>Whether the two matrices are equal (every entry within 1e-9).</summary>
+        public static bool AreTwoMatricesEqual(DentalBaseDotNet.Matrix4 a, DentalBaseDotNet.Matrix4 b)
+        {
+            return a.isAlmostEqual(b);
+        }
     }
 }

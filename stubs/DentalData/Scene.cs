@@ -137,5 +137,16 @@ namespace DentalData
         {
             return scene.Viewer;
         }
+
+        /// <summary>Holds drawing back until the lock is disposed (nothing is drawn here).</summary>
+        public Viewer.SuppressDrawLock GetSuppressDrawLock()
+        {
+            return new Viewer.SuppressDrawLock();
+        }
+
+        /// <summary>Asks for a redraw soon: nothing is drawn here.</summary>
+        public void EnforceDrawSoon()
+        {
+        }
     }
 }

@@ -273,5 +273,20 @@ namespace DentalData
 
         /// <summary>The library tooth models that the smile design report lists.</summary>
         public static ToothPartTypeCollection LibraryModelsForSmileCreatorReport => Named("Library");
+
+        /// <summary>The jaw's meshes a DICOM volume is registered to: the scans.</summary>
+        public static ToothPartTypeCollection RegisterOntoTheseInRegisterDicomProcessor => Named("Scan");
+
+        /// <summary>The DICOM registration shows the meshes the volume is registered to and the volume's registration mesh.</summary>
+        public static ToothPartTypeCollection VisibleInRegisterDicomProcessor => Named("Scan", "RegistrationMesh");
+
+        /// <summary>The user picks the meshes the volume is registered to.</summary>
+        public static ToothPartTypeCollection MouseColliderInRegisterDicomProcessor => RegisterOntoTheseInRegisterDicomProcessor;
+
+        /// <summary>The parts defined in the DICOM volume's space (nerves, segmentations, bone, meshes taken from it), which follow its registration.</summary>
+        public static ToothPartTypeCollection ApplyDicomRegistrationTransformationTo => Named("Nerve", "SinusSegmentation", "JawBone", "BoneModel", "DicomIsosurface", "ExtractedProsthesisMesh");
+
+        /// <summary>The parts in the moving jaw's DICOM volume's space, which follow its registration.</summary>
+        public static ToothPartTypeCollection ApplyDicomRegistrationTransformationForMovingJawTo => ApplyDicomRegistrationTransformationTo;
 }
 }

@@ -10,5 +10,21 @@ namespace DentalHelperLib
             CrownBottomGeneration = 4,
             DeveloperInternal = 5,
         }
+
+        // The three-state licence check of the static jaw's DICOM to mesh registration (0 not asked
+        // yet, 1 being asked or refused, 2 granted).
+        public static int RegisterDicomToMeshForStaticJawCheckState;
+
+        /// <summary>The licence question for a module: handed on to DongleChecks, which refuses.</summary>
+        public static bool DongleActivatorCheckSyncT(int moduleId, int flags)
+        {
+            return DongleChecks.DongleActivatorCheckSyncT(moduleId, flags);
+        }
+
+        /// <summary>What a failed licence check calls: it reports the missing licence and returns.</summary>
+        public static void ReportActivatorCheckFailure()
+        {
+            DongleChecks.ReportMissingLicense(0);
+        }
     }
 }

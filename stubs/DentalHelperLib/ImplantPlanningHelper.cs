@@ -138,5 +138,25 @@ namespace DentalHelperLib
             axis.AddLine(start, end);
             return axis;
         }
+
+        /// <summary>Redraws where the panorama's cut meets the moved object: nothing is drawn here.</summary>
+        public static void UpdatePanoramaIntersectionLineRenderEffect(ViewerObject obj)
+        {
+        }
+
+        /// <summary>Puts the implants' labels next to where the implants now stand: no label is drawn here.</summary>
+        public static void UpdateImplantTextObjects()
+        {
+        }
+
+        /// <summary>Puts the anchor pins' labels next to where the pins now stand: no label is drawn here.</summary>
+        public static void UpdateAnchorPinTextObjects()
+        {
+        }
+
+        /// <summary>The points of the space rulers are to be measured anew: no ruler is drawn here.</summary>
+        public static void OnActionInvalidatedSpaceRulerPoints()
+        {
+        }
     }
 }

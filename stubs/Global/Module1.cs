@@ -204,4 +204,14 @@ public static unsafe class Module1
 
     /// <summary>The three-state licence check of the sinus segmentation step, under the native module's own name.</summary>
     public static int mxa;
+
+    // The three-state licence check of the DICOM registration step (0 not asked yet, 1 being asked
+    // or refused, 2 granted).
+    public static int DongleWasChecked;
+
+    /// <summary>What a failed licence check of the DICOM registration calls: it reports the missing licence and returns.</summary>
+    public static void CloseProcessorWithoutDongleCheck()
+    {
+        OnDongleCheckFailed();
+    }
 }

@@ -388,5 +388,165 @@ namespace DentalProcessors.Tests
             Assert.Contains(restored, jaw.ImplantPlanningData.ReferenceDirectionObjects);
             Assert.False(direction.axis[0].IsAddedToViewer);
         }
+
+        /// <summary>The sample case's lower teeth (the implant sites), on which the DICOM registration steps work.</summary>
+        private static List<Tooth> LowerImplantSites(Jaw jaw)
+        {
+            return jaw.Teeth.Where(t => t.ToothNumber == 36 || t.ToothNumber == 46).ToList();
+        }
+
+        [Fact]
+        public void P19_RegisterDicomStopsAtItsLicenceAndItsUndoPutsTheVolumeTheNerveAndTheMatricesBack()
+        {
+            var (exit, output) = Start.Run("RegisterDicomProcessor", PlanningCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 11 is not activated", output);
+
+            Jaw jaw = LoadPlanningCase();
+            DicomRegistrationInformation regInfo = jaw.ImplantPlanningData.RegistrationInformation;
+            DicomScan volume = jaw.DicomHeadScans[0];
+            Assert.Same(volume, regInfo.DicomScan);
+            ToothPart nerve = Box(jaw.Teeth.First(t => t.ToothNumber == 36), ToothPartType.MandibularNerveLeft, 2);
+            // An earlier three-point alignment that the step starts from.
+            DentalBaseDotNet.Matrix4 earlier = DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(0, 0, 1));
+            regInfo.ThreePointRegistrationMatrix = earlier;
+            using (var processor = new RegisterDicomProcessor())
+            {
+                processor.ApplicableTeeth = LowerImplantSites(jaw);
+                processor.PrepareAction();
+                processor.CurrentProcessorState = RegisterDicomProcessorState.ThreePointRegistrationDone;
+                // The user aligns the volume by three points: it and the nerve found in it move 3 mm.
+                DentalBaseDotNet.Matrix4 step = DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(3, 0, 0));
+                regInfo.UpdateAlignmentByType(DicomRegistrationInformation.AlignmentType.ThreePoint, step, false);
+                processor.ApplyDicomTransformationToOtherParts(step, regInfo, jaw, jaw.Scene);
+                Assert.Equal(3, volume.MatrixToWorld.Mult(DentalBaseDotNet.Vec3.Zero).x, 9);
+                Assert.Equal(5, nerve.BoundingBox.Max.x, 9);
+
+                processor.UndoAction();
+                Assert.True(volume.MatrixToWorld.isAlmostEqual(DentalBaseDotNet.Matrix4.Identity));
+                Assert.Equal(2, nerve.BoundingBox.Max.x, 9);
+                Assert.True(regInfo.ThreePointRegistrationMatrix.isAlmostEqual(earlier));
+                // Undoing leaves the step's state as it was.
+                Assert.Equal(RegisterDicomProcessorState.ThreePointRegistrationDone, processor.CurrentProcessorState);
+            }
+        }
+
+        [Fact]
+        public void P19_RegisterDicomMarksTheVolumeUsedAndClearsTheBestFitLabelsWhenAccepted()
+        {
+            Jaw jaw = LoadPlanningCase();
+            ToothPart scan = jaw.AllPartsOfType(ToothPartType.LowerJawScan)[0];
+            scan.SetVertexFeatureLabel(0, DentalBaseDotNet.FeatureLabel.IgnoreForBestFitRegistration);
+            using (var processor = new RegisterDicomProcessor())
+            {
+                processor.ApplicableTeeth = LowerImplantSites(jaw);
+                processor.PrepareAction();
+                foreach (Tooth t in processor.ApplicableTeeth)
+                    processor.FinalizeActionForTooth(t);
+                processor.FinalizeAction();
+            }
+            Assert.True(jaw.DicomHeadScans[0].GetProcessorUsed(typeof(RegisterDicomProcessor)));
+            Assert.Equal(DentalBaseDotNet.FeatureLabel.None, scan.GetVertexFeatureLabel(0));
+            Assert.Equal(DicomRegistrationInformation.DICOMAlignmentWorkflowOptions.RegisterDicomSeriesWithModel,
+                jaw.ImplantPlanningData.RegistrationInformation.SelectedDICOMAlignmentWorkflowByUser);
+        }
+
+        [Fact]
+        public void P19_RegisterDicomTakesOnlyTheTeethOfTheJawChosenForPlanning()
+        {
+            Jaw jaw = LoadPlanningCase();
+            var upper = new Tooth(16);
+            jaw.AddTooth(upper);
+            Tooth lower = jaw.Teeth.First(t => t.ToothNumber == 36);
+            var processor = new RegisterDicomProcessor();
+            int priority = 0;
+            Assert.NotEqual(false, processor.IsApplicableTooth(lower, new List<Tooth>(), ref priority));
+            Assert.False(processor.IsApplicableTooth(upper, new List<Tooth>(), ref priority));
+            // Planning the whole mouth is neither of the two jaws.
+            jaw.ImplantPlanningData.SelectedJawForPlanning = JawType.FullMouth;
+            Assert.False(processor.IsApplicableTooth(lower, new List<Tooth>(), ref priority));
+            // Behind the refused licence no tooth is applicable.
+            Assert.Empty(processor.GetApplicableTeeth(jaw.Teeth, ref priority));
+        }
+
+        [Fact]
+        public void P19_GoingBackToTheThreePointResultMovesThePartsBackUnlessTheBestFitIsKept()
+        {
+            foreach (bool keep in new[] { false, true })
+            {
+                Jaw jaw = LoadPlanningCase();
+                DicomRegistrationInformation regInfo = jaw.ImplantPlanningData.RegistrationInformation;
+                ToothPart nerve = Box(jaw.Teeth.First(t => t.ToothNumber == 36), ToothPartType.MandibularNerveLeft, 2);
+                using (var processor = new RegisterDicomProcessor())
+                {
+                    processor.ApplicableTeeth = LowerImplantSites(jaw);
+                    processor.PrepareAction();
+                    // The best fit moved the volume and the nerve 1 mm up.
+                    DentalBaseDotNet.Matrix4 bestFit = DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(0, 0, 1));
+                    regInfo.BestFitRegistrationMatrix = bestFit;
+                    processor.ApplyDicomTransformationToOtherParts(bestFit, regInfo, jaw, jaw.Scene);
+
+                    processor.RestoreToThreePointRegistrationState(regInfo, jaw, jaw.Scene, keep);
+                    Assert.Equal(keep ? 3 : 2, nerve.BoundingBox.Max.z, 9);
+                    Assert.Equal(RegisterDicomProcessorState.BeforeBestFitRegistration, processor.CurrentProcessorState);
+                }
+            }
+        }
+
+        [Fact]
+        public void P19_TheRegistrationMeshIsTakenFromTheBoneOfTheVolumeWhereTheVolumeStands()
+        {
+            Jaw jaw = LoadPlanningCase();
+            DicomScan volume = jaw.DicomHeadScans[0];
+            volume.MatrixToWorld = DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(10, 0, 0));
+            using (var processor = new RegisterDicomProcessor())
+            {
+                processor.ApplicableTeeth = LowerImplantSites(jaw);
+                var roi = new DentalBaseDotNet.OBox3(new DentalBaseDotNet.Vec3(4.5, 4.5, 4.5), new DentalBaseDotNet.Vec3(5, 0, 0), new DentalBaseDotNet.Vec3(0, 5, 0), new DentalBaseDotNet.Vec3(0, 0, 5));
+                Assert.Equal(DentalBaseDotNet.RetVal.OK, processor.ExtractDicomRegistrationMesh(roi, new DentalBaseDotNet.AsyncOperationWatchDog()));
+                DicomRegistrationInformation regInfo = processor.RegInfo;
+                ToothPart mesh = regInfo.DicomRegistrationMesh;
+                Assert.Equal(ToothPartType.XXRegistrationMesh, mesh.PartType);
+                // The bone block (voxels 1-8, 1-8, 1-5 of 1 mm at 700 HU) at the volume's place, 10 mm on in x.
+                DentalBaseDotNet.ABox3 box = mesh.BoundingBox;
+                Assert.Equal(10.5, box.Min.x, 9);
+                Assert.Equal(18.5, box.Max.x, 9);
+                Assert.Equal(5.5, box.Max.z, 9);
+                Assert.Equal(300, regInfo.DicomRegistrationMeshIsoThreshold, 9);
+                Assert.Equal(300, regInfo.ThreePointAlignmentInfo.IsoThreshold, 9);
+                Assert.Equal(mesh.VertexCount, processor.DicomRegistrationMeshVertexCountUnprocessed);
+            }
+        }
+
+        [Fact]
+        public void P19_TheStaticJawsRegistrationMovesTheMovingJawsPartsOnlyOnceThatJawIsRegistered()
+        {
+            var (exit, output) = Start.Run("RegisterDicomToMeshForStaticJawProcessor", PlanningCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 11 is not activated", output);
+
+            foreach (bool movingJawRegistered in new[] { false, true })
+            {
+                Jaw jaw = LoadPlanningCase();
+                var upper = new Tooth(16);
+                jaw.AddTooth(upper);
+                ToothPart upperNerve = Box(upper, ToothPartType.MandibularNerveRight, 2);
+                ToothPart alignmentObject = Box(upper, ToothPartType.ExtractedProsthesisMesh, 2);
+                var moving = new DicomRegistrationInformationForMovingJaw(new DicomScan(2, 2, 2, 1, DentalBaseDotNet.Vec3.Zero)) { MovingAlignmentObject = alignmentObject };
+                if (movingJawRegistered)
+                    moving.UpdateAlignmentByType(DicomRegistrationInformation.AlignmentType.Initial, DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(0, 1, 0)), false);
+                jaw.ImplantPlanningData.RegistrationInformationForMovingJaw = moving;
+                using (var processor = new RegisterDicomToMeshForStaticJawProcessor())
+                {
+                    processor.ApplicableTeeth = LowerImplantSites(jaw);
+                    DentalBaseDotNet.Matrix4 step = DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(0, 0, 4));
+                    processor.ApplyDicomTransformationToOtherParts(step, jaw.ImplantPlanningData.RegistrationInformation, jaw, jaw.Scene);
+                }
+                Assert.Equal(movingJawRegistered ? 6 : 2, upperNerve.BoundingBox.Max.z, 9);
+                // The part the moving jaw is aligned with keeps the place its own registration gave it.
+                Assert.Equal(2, alignmentObject.BoundingBox.Max.z, 9);
+                Assert.Equal(movingJawRegistered ? ImplantPlanningHelper.GetChecksumOfMesh(alignmentObject) : null, moving.ChecksumOfRegistrationObject);
+            }
+        }
     }
 }

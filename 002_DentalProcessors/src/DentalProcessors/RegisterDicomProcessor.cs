@@ -1,16 +1,19 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
+using DentalBase;
 using DentalBaseDotNet;
 using DentalData;
 using DentalHelperLib;
+using static DentalData.ImplantPlanning;
 
 namespace DentalProcessors
 {
     /// <summary>
     /// Registers a DICOM scan onto an existing model through interactively defined 3 Points or through Automatic Registration of a DRB/MUA mesh.
     /// </summary>
-    public class RegisterDicomProcessor : RegisterDicomProcessorBase, System.ComponentModel.INotifyPropertyChanged
+    public partial class RegisterDicomProcessor : RegisterDicomProcessorBase, System.ComponentModel.INotifyPropertyChanged
     {
         #region MemberVariables
 
@@ -489,5 +492,440 @@ namespace DentalProcessors
         }
 
         #endregion Methods
+
+        #region Members of RegisterDicomProcessor.2.cs
+
+        // Statics
+        public const string MeshDataDeformationWeightsForRegistrationObjectLabel =
+            "DeformationWeightsForRegistrationObject";
+
+        //////////////////////////////////////////////////////////////////////////////
+        // State Requried for Processor Restore //////////////////////////////////////
+        //////////////////////////////////////////////////////////////////////////////
+        bool _hasDicomRegistrationMeshAtProcessorStart = false;
+
+        /// <summary>
+        /// Captured on activation so that cancel can put the best-fit matrix back; identity means
+        /// nothing has been captured yet.
+        /// </summary>
+        Matrix4 _bestFitRegistrationAtProcessorStart = Matrix4.Identity;
+        OBox3 _dicomRegistrationMeshROIAtProcessorStart = OBox3.EmptyBox;
+        /// <summary>
+        /// NaN marks that no iso threshold was captured, so it cannot be mistaken for a real
+        /// threshold.
+        /// </summary>
+        double _dicomRegistrationMeshIsoThresholdAtProcessorStart = double.NaN;
+        /// <summary>
+        /// Native mesh pointer captured on activation; null means no mesh existed or none was
+        /// captured.
+        /// </summary>
+        unsafe IMesh* _dicomRegistrationMeshAtProcessorStart;
+        bool _markedRegionsOnRegistrationObjectExistAtProcessorStart = false;
+        Dictionary<ToothPart, int> _registrationObjectsToothPartsBackupIDsAtProcessorStart = new Dictionary<ToothPart, int>();
+        /// <summary>
+        /// -1 means no registration mesh has been set up yet. It becomes the vertex count in
+        /// SetupExtractedDicomRegistrationMesh.
+        /// </summary>
+        int _dicomRegistrationMeshVertexCountUnprocessed = -1;
+        /// <summary>
+        /// NaN marks that no best-fit error was recorded at activation.
+        /// </summary>
+        double _bfrErrorAtProcessorStart = double.NaN;
+
+        /// <summary>
+        /// The label that marks regions to leave out of best-fit registration. FinalizeAction and
+        /// UndoAction clear it from every registration object through
+        /// ResetDeformationWeightsAndUsedFeatureLabelForAllRegistrationObjects.
+        /// </summary>
+        public FeatureLabel UsedFeatureLabelForBFR
+        {
+            get
+            {
+                return FeatureLabel.IgnoreForBestFitRegistration;
+            }
+        }
+
+        public void ResetDeformationWeightsAndUsedFeatureLabelForAllRegistrationObjects()
+        {
+            if (this.GetJaw() != null)
+            {
+                Jaw jaw = this.GetJaw();
+                // Only the part types in RegisterOntoTheseInRegisterDicomProcessor are reset.
+                foreach (ToothPart registrationObject in
+                         jaw.AllPartsOfTypes(ToothPartTypeCollection
+                             .RegisterOntoTheseInRegisterDicomProcessor))
+                {
+                    // A weight of 1.0 on every vertex means uniform deformation, so no region is
+                    // held back.
+                    registrationObject.ResetMeshDeformationWeights((float)1.0f);
+
+                    // Clears the best-fit ignore label so that later best-fit runs use the whole
+                    // surface.
+                    registrationObject.SetFeatureLabels(FeatureLabel.None,
+                                                        UsedFeatureLabelForBFR);
+                }
+                GC.KeepAlive(this);
+            }
+        }
+
+        /// <summary>
+        /// Builds the registration mesh from the DICOM volume inside roi. Returns InvalidArgument
+        /// when the scan, scene, watchdog or registration information is missing. Returns an error,
+        /// leaving no registration mesh behind, when extraction fails or gives too small a result.
+        /// </summary>
+        public RetVal ExtractDicomRegistrationMesh(OBox3 roi, AsyncOperationWatchDog wd)
+        {
+            if (this.DicomObject != null &&
+                this.GetScene() != null &&
+                wd != null &&
+                RegInfo != null)
+            {
+                ViewerObject roiExtractedMesh = new ViewerObject(this.GetScene());
+                RetVal retval = RetVal.GenericError;
+                try
+                {
+                    // Determine isovalue for mesh 
+                    Vec3 voxelSize = this.DicomObject.LoadedSeries.Images[0].Spacing;
+                    // Uses the smallest voxel spacing. For example, a spacing of (0.3, 0.3, 0.25)
+                    // gives 0.25.
+                    float isoValue = (float) Math.Min(Math.Min(voxelSize.x, voxelSize.y), voxelSize.z);
+
+                    // Components with fewer vertices than this setting are dropped as noise before
+                    // the mesh is used.
+                    int removeMeshComponentsWithLessThanThisNumberOfVertices = ApplicationSettingsProviderImplantPlanning.Instance.RemoveMeshComponentsFromExtractedProsthesisMeshWithLessThanThisNumberOfVertices;
+
+                    retval = this.DicomObject.GenerateIsosurfaceMesh(roiExtractedMesh,
+                                                                     wd,
+                                                                     roi,
+                                                                     removeMeshComponentsWithLessThanThisNumberOfVertices,
+                                                                     0.1f,
+                                                                     isoValue);
+                    // Both checks are needed: a successful return with a degenerate result is
+                    // still rejected by the size check below.
+                    if (retval == RetVal.OK && roiExtractedMesh != null)
+                    {
+                        // Check that sufficient triangles were extracted
+                        OBox3 bbox = roiExtractedMesh.BoundingBox;
+                        Vec3 ext = bbox.Extends;
+                        // Every side of the bounding box must be at least 5 mm. A box of 40 x 30 x
+                        // 4 mm is rejected, and retval then stays at the generator's OK value.
+                        if (ext.Min >= 5) // in mm
+                        {
+                            // Get rid of previous registration mesh
+                            if (this.RegInfo.DicomRegistrationMesh != null)
+                            {
+                                // The old mesh is removed only after the new extraction has passed
+                                // the size check.
+                                this.GetScene().RemoveObject(this.RegInfo.DicomRegistrationMesh, true);
+                                this.RegInfo.DicomRegistrationMesh = null;
+                            }
+
+                            // Take over the transformation of the DICOM volume
+                            Matrix4 vol_m = this.DicomObject.MatrixToWorld;
+                            // The extracted mesh is in volume coordinates, so it takes on the
+                            // volume's placement before that transform is baked into the vertices.
+                            roiExtractedMesh.MatrixToWorld = vol_m;
+                            // Bake Reset WCS matrices (move according to the
+                            // transformation we took from the volume object)
+                            roiExtractedMesh.ApplyTransformationToMesh();
+
+                            // Create new registration mesh
+                            ToothPart registrationMesh = new ToothPart(
+                                ToothPartType.XXRegistrationMesh,
+                                this.GetScene());
+                            this.RegInfo.DicomRegistrationMesh = registrationMesh;
+                            // Copies the mesh out of the temporary object, which is disposed in
+                            // the finally block below.
+                            this.RegInfo.DicomRegistrationMesh.SetMeshFrom(roiExtractedMesh, false);
+
+                            this.RegInfo.DicomRegistrationMeshIsoThreshold = this.DicomObject.IsoInnerThreshold;
+                            // Three-point alignment has to use the same threshold that produced
+                            // this mesh.
+                            this.RegInfo.ThreePointAlignmentInfo.IsoThreshold = this.RegInfo.DicomRegistrationMeshIsoThreshold;
+
+                            SetupExtractedDicomRegistrationMesh();
+
+                            retval = RetVal.OK;
+                        }
+                    }
+                }
+                catch (OutOfMemoryException e)
+                {
+                    throw e;
+                }
+                catch (Exception e)
+                {
+                    throw e;
+                }
+                finally
+                {
+                    // retval is still OK after a failed size check. In that case the previous mesh
+                    // stays in place; only a failing generator or an exception removes it.
+                    if (retval != RetVal.OK)
+                    {
+                        // Get rid of registration mesh in the event of
+                        // DICOM processing failure's
+                        this.GetScene().RemoveObject(this.RegInfo.DicomRegistrationMesh, true);
+                        this.RegInfo.DicomRegistrationMesh = null;
+                    }
+
+                    // The temporary extraction object is always disposed, whether extraction
+                    // succeeded or failed.
+                    if (roiExtractedMesh != null)
+                    {
+                        roiExtractedMesh.Dispose();
+                        roiExtractedMesh = null;
+                    }
+                }
+                GC.KeepAlive(this);
+                return retval;
+            }
+            return RetVal.InvalidArgument;
+        }
+
+        /// <summary>
+        /// Makes the new registration mesh visible and saved with the case, and records its raw
+        /// vertex count.
+        /// </summary>
+        public void SetupExtractedDicomRegistrationMesh()
+        {
+            if (this.RegInfo != null &&
+                this.RegInfo.DicomRegistrationMesh != null)
+            {
+                // Set the color of the registration mesh to blanched almond
+                RenderMaterial renderMaterial = this.RegInfo.DicomRegistrationMesh.RenderMaterial;
+                // RenderMaterial is read, changed and written back as a whole. Setting the colour
+                // in place might not reach the object.
+                renderMaterial.ColorDiffuse = Color.BlanchedAlmond;
+                this.RegInfo.DicomRegistrationMesh.RenderMaterial = renderMaterial;
+                this.RegInfo.DicomRegistrationMesh.IsAddedToViewer = true;
+                // Serialization is turned on so that the extracted mesh is saved with the case.
+                this.RegInfo.DicomRegistrationMesh.SerializationDisabled = false;
+
+                this.DicomRegistrationMeshVertexCountUnprocessed = this.RegInfo.DicomRegistrationMesh.VertexCount;
+                GC.KeepAlive(this);
+            }
+            else
+            {
+                GC.KeepAlive(this);
+                return;
+            }
+        }
+
+        /// <summary>
+        /// Colours the selected registration object by its distance to the DICOM registration mesh.
+        /// Does nothing without a selected object.
+        /// </summary>
+        public void InitializeDistanceColoringOfSelectedRegistrationObject()
+        {
+            if (this.SelectedRegistrationToothPart != null)
+            {
+                // Reads the setting directly. The FalseColorMaxDistance property, with its 1.0 mm
+                // fallback, is not used here.
+                double maxFalseColorDistance = ApplicationSettingsProviderImplantPlanning.Instance.RegisterDicomProcessorFalseColorMaxDistance;
+
+                int textureID = this._falseColorTextureID;
+                ToothPart registrationHullMesh = this.RegInfo.DicomRegistrationMesh;
+                // RegInfo and its registration mesh are not null-checked here. Callers go through
+                // FalseColorModeEnabled or OnMeshChanged.
+                ViewerObject.VisualizeDistancesWithFalseColorsInTexture(this.SelectedRegistrationToothPart, // Registration Object
+                                                                        registrationHullMesh,                // Target
+                                                                        textureID,                           // TextureID to use for the false colors
+                                                                        maxFalseColorDistance,               // Max Distance in mm before color coding = maxColor
+                                                                        0.0,
+                                                                        0.0,
+                                                                        false);
+                GC.KeepAlive(this);
+            }
+        }
+
+        public bool HasDicomRegistrationMeshAtProcessorStart
+        {
+            get
+            {
+                return (this._hasDicomRegistrationMeshAtProcessorStart);
+            }
+            set
+            {
+                this._hasDicomRegistrationMeshAtProcessorStart = value;
+            }
+        }
+
+        public int DicomRegistrationMeshVertexCountUnprocessed
+        {
+            get
+            {
+                return (this._dicomRegistrationMeshVertexCountUnprocessed);
+            }
+            set
+            {
+                this._dicomRegistrationMeshVertexCountUnprocessed = value;
+            }
+        }
+
+        bool _falseColorModeEnabled = false;
+        /// <summary>
+        /// Turning this on takes effect only when a registration mesh exists and best-fit or manual
+        /// registration is done. Otherwise the texture is cleared and the flag is forced back to
+        /// false, so reading it shows whether colouring is really active.
+        /// </summary>
+        public bool FalseColorModeEnabled
+        {
+            get
+            {
+                return (this._falseColorModeEnabled);
+            }
+            set
+            {
+                this._falseColorModeEnabled = value;
+
+                if (value &&
+                    this.RegInfo != null &&
+                    this.RegInfo.DicomRegistrationMesh != null &&
+                    (this.CurrentProcessorState == RegisterDicomProcessorState.BestFitRegistrationDone ||
+                    this.CurrentProcessorState == RegisterDicomProcessorState.ManualRegistrationDone))
+                {
+                    this.InitializeDistanceColoringOfSelectedRegistrationObject();
+                }
+                else
+                {
+                    if (this.RegInfo != null &&
+                        this.RegInfo.SelectedRegistrationObject != null &&
+                        this.RegInfo.SelectedRegistrationObject.RegistrationObjectInPrimaryView != null)
+                    {
+                        // Removes the colour texture so that stale distance colours do not stay
+                        // visible.
+                        this.RegInfo.SelectedRegistrationObject.RegistrationObjectInPrimaryView.SetTexture(this._falseColorTextureID, false, null);
+                    }
+                    this._falseColorModeEnabled = false;
+                }
+                if (this.GetScene() != null)
+                {
+                    this.GetScene().EnforceDrawSoon();
+                }
+                GC.KeepAlive(this);
+            }
+        }
+
+        /// <summary>
+        /// The texture slot used for distance colours. The same ID is used to draw and to clear
+        /// them.
+        /// </summary>
+        int _falseColorTextureID = 2;
+        bool _isDistanceColoringUpdateRequired = false;
+        double _falseColorMaxDistance = 1.0f;
+
+        public double FalseColorMaxDistance
+        {
+            get
+            {
+                return (this._falseColorMaxDistance);
+            }
+            set
+            {
+                this._falseColorMaxDistance = value;
+            }
+        }
+
+        protected override ToothPartTypeCollection SurgicalGuideToothPartsToBeDeletedIfOutputDataIsDeleted
+        {
+            get
+            {
+                // A new collection is built on every call, so callers can change it freely.
+                ToothPartTypeCollection retval = new ToothPartTypeCollection();
+                retval.Add(ToothPartType.LowerStentStriations);
+                retval.Add(ToothPartType.UpperStentStriations);
+                return retval;
+            }
+        }
+
+        public override void TurnOnFreeformingForSelectedRegistrationObject()
+        {
+            if (this.SelectedRegistrationToothPart != null)
+            {
+                base.TurnOnFreeformingForSelectedRegistrationObject();
+
+                // Initialize false color visualization
+                FalseColorModeEnabled = !ApplicationSettingsProviderImplantPlanning.Instance.DisableDistanceVisualizationUpdateDuringManualAlignment;
+
+                // Update the distance visualization whenever the mesh changes
+                this.SelectedRegistrationToothPart.OnMeshChanged -= this.OnMeshChanged;
+                this.SelectedRegistrationToothPart.OnMeshChanged += this.OnMeshChanged;
+                GC.KeepAlive(this);
+            }
+        }
+        public override void TurnOffFreeformingForSelectedRegistrationObject()
+        {
+            if (this.SelectedRegistrationToothPart != null)
+            {
+                base.TurnOffFreeformingForSelectedRegistrationObject();
+
+                // Enable false color visualization
+                FalseColorModeEnabled = true;
+
+                // Stop listening to mesh changes
+                this.SelectedRegistrationToothPart.OnMeshChanged -= this.OnMeshChanged;
+                GC.KeepAlive(this);
+            }
+        }
+
+        private void OnMeshChanged(ViewerObject objThatChanged,
+                                   bool MeshCoordinateSystemTransformationChanged,
+                                   bool VertexPositionDataChanged,
+                                   bool TriangleIndexDataChanged,
+                                   int MeshChangeIdentifier,
+                                   ref bool sendLaterAgainPlease)
+        {
+            // Only changes to the selected registration object trigger recolouring; other objects'
+            // events are ignored.
+            if (this.FalseColorModeEnabled == true &&
+                objThatChanged != null &&
+                objThatChanged.Equals(this.SelectedRegistrationToothPart))
+            {
+                this.InitializeDistanceColoringOfSelectedRegistrationObject();
+            }
+            else
+            {
+                GC.KeepAlive(this);
+                return;
+            }
+        }
+
+        private void DisposeManaged()
+        {
+            this.DisposeNative();
+        }
+
+        /// <summary>
+        /// Native resources are released on both paths. The base dispose always runs, even if this
+        /// class's own cleanup throws.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                try
+                {
+                    this.DisposeManaged();
+                }
+                finally
+                {
+                    base.Dispose(true);
+                }
+            }
+            else
+            {
+                try
+                {
+                    this.DisposeNative();
+                }
+                finally
+                {
+                    base.Dispose(false);
+                }
+            }
+        }
+
+        #endregion Members of RegisterDicomProcessor.2.cs
     }
 }

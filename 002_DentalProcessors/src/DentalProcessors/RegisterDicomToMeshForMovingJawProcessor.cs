@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Windows;
 using DentalData;
 using DentalBaseDotNet;
-using DentalBaseDotNet.Geometry;
 using static DentalData.ImplantPlanning;
 using DentalHelperLib;
 using DentalNesting;

@@ -34,6 +34,15 @@ namespace DentalData
 
             /// <summary>The wizard offers the reference objects step.</summary>
             public bool ShowDefineReferenceObjectsInWizard { get; set; } = true;
+
+            /// <summary>The distance (mm) at which the registration's distance colours reach their last colour.</summary>
+            public double RegisterDicomProcessorFalseColorMaxDistance { get; set; } = 1.0;
+
+            /// <summary>Pieces of a mesh taken from a DICOM volume with fewer vertices are dropped as noise.</summary>
+            public int RemoveMeshComponentsFromExtractedProsthesisMeshWithLessThanThisNumberOfVertices { get; set; } = 100;
+
+            /// <summary>Whether the distance colours stay still while the user aligns by hand.</summary>
+            public bool DisableDistanceVisualizationUpdateDuringManualAlignment { get; set; }
         }
     }
 }
