@@ -85,5 +85,19 @@ namespace DentalBaseDotNet
             {
             }
         }
+
+        /// <summary>Runs the method with the one argument on the viewer's thread: here at once.</summary>
+        public object BeginInvoke(Delegate method, object arg)
+        {
+            return BeginInvoke(method, new[] { arg });
+        }
+
+        /// <summary>Adds a label at the tip of the arrow (nothing is drawn here).</summary>
+        public ArrowTextObject AddArrowTextMarker(ArrowObject arrow, string text)
+        {
+            var label = new ArrowTextObject(arrow, text);
+            AddObject(label);
+            return label;
+        }
 }
 }

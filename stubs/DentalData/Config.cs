@@ -305,6 +305,69 @@ namespace DentalData
             public static int AddRemoveMeshCreateCylinderStacks { get; set; } = 1;
 
             public static int AddRemoveMeshCreateCylinderSlices { get; set; } = 16;
+
+            /// <summary>The abutment design's implementation version new designs use.</summary>
+            public static int AbutmentDesignImplementationVersion { get; set; } = 2;
+
+            public static bool ImplantTypeSubstructureScanVirtualGingivaBottomInWizard { get; set; }
+
+            public static bool MockupToothPostponeBottomInModelCreatorModeUntilDigitalWaxupModelIsThere { get; set; }
+
+            public static bool MockupToothPostponeBottomInModelCreatorModeUntilModelIsThere { get; set; }
+
+            public static bool ModelCreatorMode { get; set; }
+
+            public static bool OffsetCopingImplantTypeSubstructureScanSkipVirtualWaxupBottom { get; set; }
+
+            public static bool OffsetSubstructureAllowSkipGingivaDrawing { get; set; }
+
+            public static bool PartialFrameworkImportedVirtualWaxupBottomAllowWithMergedParts { get; set; }
+
+            public static bool PartialFrameworkImportedVirtualWaxupBottomIncludeAsScan { get; set; }
+
+            public static bool PartialFrameworkReconstructionTypeVirtualWaxupBottomAllowWithMergedParts { get; set; }
+
+            public static bool VirtualWaxupPonticOnlyWithoutAnyBottomRequireVirtualWaxupBottom { get; set; }
+
+            public static bool VirtualWaxupPonticOnlyWithoutAnyBottomRequireVirtualWaxupBottomConsiderPartialFramework { get; set; }
+
+            public static bool VirtualWaxupPonticWithoutWaxupScanRequireVirtualWaxupBottom { get; set; }
+
+            public static bool VirtualWaxupPonticsOnCrownAndAbutmentBottomsRequireVirtualWaxupBottom { get; set; }
+
+            /// <summary>The jaw may be moved while the virtual wax-up bottom step runs.</summary>
+            public static bool VirtualWaxupProcessorJawMovementAllowed { get; set; } = true;
+
+            public static bool WaxupBottomAllowOnBarDesign { get; set; }
+
+            public static bool WaxupBottomAllowOnBarDesignVirtualWaxupPreferBarAxis { get; set; }
+
+            /// <summary>Runs the tooth segmentation on the caller's thread (a debugging switch; off).</summary>
+            public static bool ProvisionalCrownNoThreadsForDebugging { get; set; }
+
+            /// <summary>The application runs the workflow by itself, without the user (off).</summary>
+            public static bool AutoRun { get; set; }
+
+            /// <summary>Undercuts deeper than this (mm) are reported in the merge step (any undercut: 0).</summary>
+            public static double VisualizeUndercutsInMergeStep_UndercutStrengthThreshold { get; set; }
+
+            /// <summary>Undercuts of a larger area than this (mm²) are reported in the merge step (any undercut: 0).</summary>
+            public static double VisualizeUndercutsInMergeStep_AreaThreshold { get; set; }
+
+            /// <summary>The largest undercut distance (mm) the colour bar shows by default.</summary>
+            public static double UndercutDistanceMaximumDefault { get; set; } = 0.5;
+
+            /// <summary>A lower default cap (mm) for manually defined screw channels; NaN: none.</summary>
+            public static double UndercutDistanceMaximumDefaultForManualDefinedScrewChannel { get; set; } = double.NaN;
+
+            /// <summary>A lower default cap (mm) for secondary telescopes; NaN: none.</summary>
+            public static double UndercutDistanceMaximumDefaultForSecondaryTelescope { get; set; } = double.NaN;
+
+            /// <summary>The margin's up and down buttons move it along the surface (geodesically) instead of along the axis.</summary>
+            public static bool PreparationMarginUpDownButtonGeodesically { get; set; }
+
+            /// <summary>Turns the surgical guide design off for good; off here.</summary>
+            public static bool SurgicalGuideSupportedForceAlwaysDisabled { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

@@ -26,5 +26,11 @@ namespace DentalHelperLib
         {
             DongleChecks.ReportMissingLicense(0);
         }
+
+        /// <summary>Whether the licence module is activated for good: handed on to DongleChecks, which refuses.</summary>
+        public static bool DongleModuleActivePermanently(uint moduleId)
+        {
+            return DongleChecks.DongleActivatorCheckSyncT((int)moduleId, 0);
+        }
     }
 }
