@@ -597,14 +597,6 @@ namespace DentalBaseDotNet
             }
         }
 
-        /// <summary>Takes a copy of the other object's mesh (placement and all when withMatrix).</summary>
-        public void SetMeshFrom(ViewerObject source, bool withMatrix)
-        {
-            SetMesh(DentalBase.IMesh.Copy(source.GetMesh()));
-            if (withMatrix)
-                MatrixToWorld = source.MatrixToWorld;
-        }
-
         public double RenderDepthOffset { get; set; }
 
         /// <summary>Takes the mesh of the other object: the same mesh (shared) or a copy of it.</summary>
