@@ -26,5 +26,23 @@ namespace DentalBaseDotNet
         public void Dispose()
         {
         }
+
+        private System.IntPtr m_Native;
+
+        /// <summary>The native side of the watchdog (made once, kept for its life), with the cancel request as asked now.</summary>
+        public unsafe solveren.threading.Supervisor* getNative()
+        {
+            if (m_Native == System.IntPtr.Zero)
+                m_Native = System.Runtime.InteropServices.Marshal.AllocHGlobal(sizeof(solveren.threading.Supervisor));
+            var native = (solveren.threading.Supervisor*)m_Native;
+            native->CancellationPending = CancellationPending ? 1 : 0;
+            return native;
+        }
+
+        ~AsyncOperationWatchDog()
+        {
+            if (m_Native != System.IntPtr.Zero)
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(m_Native);
+        }
     }
 }

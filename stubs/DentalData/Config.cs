@@ -368,6 +368,9 @@ namespace DentalData
 
             /// <summary>Turns the surgical guide design off for good; off here.</summary>
             public static bool SurgicalGuideSupportedForceAlwaysDisabled { get; set; }
+
+            /// <summary>Set while the application runs under its unit tests; the host sets it, never here.</summary>
+            public static bool UnitTestMode { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>
@@ -394,6 +397,12 @@ namespace DentalData
             public static System.Drawing.Color GetColor(string name, System.Drawing.Color defaultColor)
             {
                 return defaultColor;
+            }
+
+            /// <summary>The named colour of the look or of the configuration: none is loaded here (Color.Empty).</summary>
+            public static System.Drawing.Color GetColorFromXamlOrConfig(string name)
+            {
+                return System.Drawing.Color.Empty;
             }
         }
     }

@@ -145,5 +145,25 @@ namespace DentalData
             }
             return true;
         }
+
+        /// <summary>The UID of the series the volume was loaded from.</summary>
+        public string LoadedSeriesUID { get; set; }
+
+        /// <summary>The volume's box in world coordinates (along its axes).</summary>
+        public OBox3 BoundingBoxO
+        {
+            get
+            {
+                Vec3 half = new Vec3(SizeX * VoxelSize, SizeY * VoxelSize, SizeZ * VoxelSize) / 2.0;
+                Vec3 center = Origin - new Vec3(VoxelSize, VoxelSize, VoxelSize) / 2.0 + half;
+                return new OBox3(MatrixToWorld.Mult(center), MatrixToWorld.MultDirMatrix(new Vec3(half.x, 0, 0)), MatrixToWorld.MultDirMatrix(new Vec3(0, half.y, 0)), MatrixToWorld.MultDirMatrix(new Vec3(0, 0, half.z)));
+            }
+        }
+
+        /// <summary>Tells the views that the way the volume is shown changed (see NotifyParametersChanged).</summary>
+        public void InvokeVisualizationParameterChangedEvent()
+        {
+            NotifyParametersChanged();
+        }
     }
 }

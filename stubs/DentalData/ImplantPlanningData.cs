@@ -83,5 +83,14 @@ namespace DentalData
 
         /// <summary>Whether the DICOM data is registered well enough to design a guide: for the planned jaw, and for the moving jaw as well when both jaws are planned.</summary>
         public bool HasEnoughRegistrationInformationToStartSurgicalGuideWorkflow => RegistrationInformation != null && (SelectedJawForPlanning != JawType.Both || RegistrationInformationForMovingJaw != null);
+
+        /// <summary>The second DICOM volume (of the prosthesis) for the static jaw, or null.</summary>
+        public SecondDICOMObjectInformation ProsthesisDICOMInfoForStaticJaw { get; set; }
+
+        /// <summary>The second DICOM volume (of the prosthesis) for the moving jaw, or null.</summary>
+        public SecondDICOMObjectInformation ProsthesisDICOMInfoForMovingJaw { get; set; }
+
+        /// <summary>The UIDs of the DICOM series used in the planning.</summary>
+        public List<string> UsedDicomSeriesUID { get; } = new List<string>();
     }
 }

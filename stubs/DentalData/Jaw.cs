@@ -246,5 +246,8 @@ namespace DentalData
         {
             return AllPartsOfTypes(types);
         }
+
+        /// <summary>The planning was imported with a precise registration of its DICOM data.</summary>
+        public bool HasImportedImplantPlanningInformationWithPreciseRegistration { get; set; }
     }
 }

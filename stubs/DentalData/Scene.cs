@@ -166,5 +166,16 @@ namespace DentalData
         {
             ViewCenter = box.Center;
         }
+
+        /// <summary>Whether the viewer is the scene's (an object's Viewer against a scene).</summary>
+        public static bool operator ==(Viewer viewer, Scene scene)
+        {
+            return ReferenceEquals(viewer, scene?.Viewer);
+        }
+
+        public static bool operator !=(Viewer viewer, Scene scene)
+        {
+            return !(viewer == scene);
+        }
     }
 }

@@ -526,5 +526,18 @@ namespace DentalData
         {
             CurvePoints = new System.Collections.Generic.List<DentalBaseDotNet.Vec3>(curve.PointsGlobal);
         }
+
+        /// <summary>A copy of the other part's mesh, with its placement.</summary>
+        public unsafe void CopyMeshFrom(ToothPart source)
+        {
+            SetMesh(DentalBase.IMesh.Copy(source.GetMesh()));
+            MatrixToWorld = source.MatrixToWorld;
+        }
+
+        /// <summary>Forgets every processor that used the part.</summary>
+        public void ClearProcessorsUsed()
+        {
+            m_ProcessorsUsed.Clear();
+        }
     }
 }

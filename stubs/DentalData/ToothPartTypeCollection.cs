@@ -307,5 +307,8 @@ namespace DentalData
         public static ToothPartTypeCollection SurgicalGuideMergedParts => Named("SurgicalGuideMerged", "FixationGuideMerged");
 
         public static ToothPartTypeCollection BaseMeshPartTypesForBoneSupportedSurgicalGuides => Named("BoneSupportedSurgicalGuide", "BaseMeshBone");
+
+        /// <summary>The parts the planning takes over from the CAD scene as they are: none is taken over here.</summary>
+        public static ToothPartTypeCollection ImplantPlanningImportFromSceneTypes => new ToothPartTypeCollection();
 }
 }

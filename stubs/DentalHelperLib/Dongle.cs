@@ -32,5 +32,11 @@ namespace DentalHelperLib
         {
             return DongleChecks.DongleActivatorCheckSyncT((int)moduleId, 0);
         }
+
+        // The three-state licence checks of the DICOM to DICOM registrations of the static and the
+        // moving jaw (0 not asked yet, 1 being asked or refused, 2 granted).
+        public static int RegisterDicomToDicomForStaticJawCheckState;
+
+        public static int RegisterDicomToDicomForMovingJawCheckState;
     }
 }

@@ -178,5 +178,8 @@ namespace DentalHelperLib
                 if (viewTypes.Contains(view.ImplantPlanningViewType))
                     view.AddObject(obj);
         }
+
+        /// <summary>The second 3D view of the planning, which shows a second DICOM volume; null while none is open.</summary>
+        public static ImplantPlanningView Second3DViewControlWithDICOMData { get; set; }
     }
 }

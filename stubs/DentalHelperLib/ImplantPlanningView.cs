@@ -71,5 +71,11 @@ namespace DentalHelperLib
         {
             ViewUpdates++;
         }
+
+        /// <summary>The view's own scene (it holds the objects only this view shows).</summary>
+        public Scene SceneSecondary { get; } = new Scene();
+
+        /// <summary>How the view shows the volume.</summary>
+        public VoxelationObject.VisualizationMode DicomVisualizationMode { get; set; }
     }
 }

@@ -248,4 +248,21 @@ public static unsafe class Module1
     {
         OnDongleCheckFailed();
     }
+
+    /// <summary>A progress tracker that reports to the supervisor (native memory, like the host's).</summary>
+    public static solveren.threading.ProgressTracker* CreateProgressTracker(solveren.threading.Supervisor* supervisor)
+    {
+        var tracker = (solveren.threading.ProgressTracker*)Marshal.AllocHGlobal(sizeof(solveren.threading.ProgressTracker));
+        tracker->Supervisor = supervisor;
+        return tracker;
+    }
+
+    /// <summary>
+    /// Simplifies the mesh down to the tolerance (mm) while it has more than the minimum of triangles. The
+    /// simplification is the host's kernel: here the mesh stays as it is. 0 when done, 1 when cancelled.
+    /// </summary>
+    public static int SimplifyMesh(DentalBase.IMesh* mesh, float tolerance, int minimumTriangleCount, solveren.threading.IProgressTracker* tracker)
+    {
+        return tracker != null && tracker->Supervisor != null && tracker->Supervisor->CancellationPending != 0 ? 1 : 0;
+    }
 }

@@ -548,5 +548,159 @@ namespace DentalProcessors.Tests
                 Assert.Equal(movingJawRegistered ? ImplantPlanningHelper.GetChecksumOfMesh(alignmentObject) : null, moving.ChecksumOfRegistrationObject);
             }
         }
+
+
+        /// <summary>
+        /// The sample case with a second volume, a scan of the prosthesis (1 mm voxels, a block of edge voxels
+        /// 1 to <paramref name="edge"/> in x and y, 1 to 6 in z, at 2000 HU), chosen as series "prosthesis" and
+        /// shown in a second 3D view of the planning.
+        /// </summary>
+        private static Jaw PlanningCaseWithProsthesisVolume(int edge)
+        {
+            Jaw jaw = LoadPlanningCase();
+            var prosthesis = new DicomScan(12, 12, 8, 1, DentalBaseDotNet.Vec3.Zero);
+            for (int i = 0; i < prosthesis.Densities.Length; i++)
+                prosthesis.Densities[i] = -1000;
+            for (int k = 1; k <= 6; k++)
+                for (int j = 1; j <= edge; j++)
+                    for (int i = 1; i <= edge; i++)
+                        prosthesis[i, j, k] = 2000;
+            jaw.ImplantPlanningData.ProsthesisDICOMInfoForStaticJaw = new SecondDICOMObjectInformation
+            {
+                DicomScan = prosthesis,
+                DicomInfo = new DentalBaseDotNet.DicomInfo(jaw.ProjectDir, new List<string> { "prosthesis.dcm" }),
+                SelectedDicomSeriesUID = "prosthesis",
+            };
+            ImplantPlanningHelper.Second3DViewControlWithDICOMData = new ImplantPlanningView(ImplantPlanningViewType.Viewer);
+            return jaw;
+        }
+
+        [Fact]
+        public void P19_TheProsthesisMeshIsExtractedFromTheSecondVolumeAndKeptWhenAcceptedAndDroppedOnUndo()
+        {
+            var (exit, output) = Start.Run("LoadSecondDicomDatasetAndExtractMeshProcessor", PlanningCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 11 is not activated", output);
+
+            try
+            {
+                Jaw jaw = PlanningCaseWithProsthesisVolume(10);
+                Tooth t36 = jaw.Teeth.First(t => t.ToothNumber == 36);
+                using (var processor = new LoadSecondDicomDatasetAndExtractMeshProcessor())
+                {
+                    processor.ApplicableTeeth = LowerImplantSites(jaw);
+                    processor.PrepareAction();
+                    Assert.Equal(-1000, processor.MinDataValue);
+                    Assert.Equal(2000, processor.MaxDataValue);
+                    ToothPart extracted = processor.ExtractProsthesisMeshFromSecondaryDicomScan(new DentalBaseDotNet.AsyncOperationWatchDog());
+                    Assert.NotNull(extracted);
+                    Assert.Same(extracted, processor.ExtractedProsthesisMeshInSceneSecondary);
+                    foreach (Tooth t in processor.ApplicableTeeth)
+                        processor.FinalizeActionForTooth(t);
+                    processor.FinalizeAction();
+
+                    ToothPart kept = t36[ToothPartType.DualScanExtractedProsthesis];
+                    Assert.NotNull(kept);
+                    Assert.Same(kept, jaw.Teeth.First(t => t.ToothNumber == 46)[ToothPartType.DualScanExtractedProsthesis]);
+                    // The block's faces: voxels 1 to 10 of 1 mm.
+                    Assert.Equal(0.5, kept.BoundingBox.Min.x, 9);
+                    Assert.Equal(10.5, kept.BoundingBox.Max.x, 9);
+                    Assert.Equal(0, kept.GetMeshData_Int("ExtractedProsthesisMeshWasManuallyEdited"));
+                    Assert.Equal(300, kept.GetMeshData_Double("ExtractedProsthesisMeshUsedIsoThreshold"));
+                    Assert.True(kept.GetProcessorsUsed(typeof(LoadSecondDicomDatasetAndExtractMeshProcessor)));
+                    Assert.Contains("prosthesis", jaw.ImplantPlanningData.UsedDicomSeriesUID);
+                    Assert.Equal(DicomRegistrationInformation.DICOMAlignmentWorkflowOptions.SecondScanLoadedMeshExtracted,
+                        jaw.ImplantPlanningData.RegistrationInformation.SelectedDICOMAlignmentWorkflowByUser);
+                    // The box around the prosthesis' voxels (their centres), in world coordinates.
+                    Assert.Equal(new DentalBaseDotNet.Vec3(5.5, 5.5, 3.5), processor.MinimalEnclosingOBoxOfThresholdedSecondaryDicomData.Center);
+                    // The working copy in the second view is gone.
+                    Assert.Null(processor.ExtractedProsthesisMeshInSceneSecondary);
+
+                    processor.UndoAction();
+                    Assert.Null(t36[ToothPartType.DualScanExtractedProsthesis]);
+                    // The series chosen at the start stays loaded: nothing is to be loaded again.
+                    Assert.False(processor.IsReloadOfSecondaryDICOMDataRequired);
+                    Assert.NotNull(jaw.ImplantPlanningData.ProsthesisDICOMInfoForStaticJaw);
+                }
+            }
+            finally
+            {
+                ImplantPlanningHelper.Second3DViewControlWithDICOMData = null;
+            }
+        }
+
+        [Fact]
+        public void P19_AProsthesisThinnerThanFiveMillimetresGivesNoMeshAndAReattachedStepUnloadsTheVolumeOnUndo()
+        {
+            try
+            {
+                Jaw jaw = PlanningCaseWithProsthesisVolume(3);
+                jaw.ImplantPlanningData.UsedDicomSeriesUID.Add("prosthesis");
+                using (var processor = new LoadSecondDicomDatasetAndExtractMeshProcessor { ProcessorWasReattached = true })
+                {
+                    processor.ApplicableTeeth = LowerImplantSites(jaw);
+                    processor.PrepareAction();
+                    Assert.Null(processor.ExtractProsthesisMeshFromSecondaryDicomScan(new DentalBaseDotNet.AsyncOperationWatchDog()));
+                    Assert.Equal(LoadSecondaryDicomDatasetAndExtractMeshState.FailedMeshExtraction, processor.CurrentProcessorState);
+
+                    processor.UndoAction();
+                    Assert.Null(jaw.ImplantPlanningData.ProsthesisDICOMInfoForStaticJaw);
+                    Assert.DoesNotContain("prosthesis", jaw.ImplantPlanningData.UsedDicomSeriesUID);
+                }
+            }
+            finally
+            {
+                ImplantPlanningHelper.Second3DViewControlWithDICOMData = null;
+            }
+        }
+
+        [Fact]
+        public void P19_TheMovingJawsDicomToDicomRegistrationMovesOnlyItsUpperPartsAndIsUndone()
+        {
+            var (exit, output) = Start.Run("RegisterDicomToDicomForMovingJawProcessor", PlanningCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 11 is not activated", output);
+
+            Jaw jaw = LoadPlanningCase();
+            var upper = new Tooth(16);
+            jaw.AddTooth(upper);
+            ToothPart upperNerve = Box(upper, ToothPartType.MandibularNerveRight, 2);
+            ToothPart alignmentObject = Box(upper, ToothPartType.ExtractedProsthesisMesh, 2);
+            ToothPart lowerNerve = Box(jaw.Teeth.First(t => t.ToothNumber == 36), ToothPartType.MandibularNerveLeft, 2);
+            var moving = new DicomRegistrationInformationForMovingJaw(new DicomScan(2, 2, 2, 1, DentalBaseDotNet.Vec3.Zero)) { MovingAlignmentObject = alignmentObject };
+            DentalBaseDotNet.Matrix4 accumulated = DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(1, 0, 0));
+            moving.AccumulatedSubsequentPatientDicomScanTransformationMatrix = accumulated;
+            jaw.ImplantPlanningData.RegistrationInformationForMovingJaw = moving;
+            using (var processor = new RegisterDicomToDicomForMovingJawProcessor())
+            {
+                processor.ApplicableTeeth = new List<Tooth> { upper };
+                processor.PrepareAction();
+                DentalBaseDotNet.Matrix4 step = DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(0, 0, 4));
+                moving.UpdateAlignmentByType(DicomRegistrationInformation.AlignmentType.MeshShapeBased, step, false);
+                processor.ApplyDicomTransformationToOtherParts(step, moving, jaw, jaw.Scene);
+                Assert.Equal(6, upperNerve.BoundingBox.Max.z, 9);
+                Assert.Equal(2, lowerNerve.BoundingBox.Max.z, 9);
+                Assert.Equal(2, alignmentObject.BoundingBox.Max.z, 9);
+                moving.AccumulatedSubsequentPatientDicomScanTransformationMatrix = step;
+
+                processor.UndoAction();
+                Assert.Equal(2, upperNerve.BoundingBox.Max.z, 9);
+                Assert.True(moving.DicomScan.MatrixToWorld.isAlmostEqual(DentalBaseDotNet.Matrix4.Identity));
+                Assert.True(moving.AccumulatedSubsequentPatientDicomScanTransformationMatrix.isAlmostEqual(accumulated));
+            }
+        }
+
+        [Fact]
+        public void P19_AcceptingADicomToDicomRegistrationMarksThePatientsVolumeUsedByIt()
+        {
+            Jaw jaw = LoadPlanningCase();
+            using (var processor = new RegisterDicomToDicomForStaticJawProcessor())
+            {
+                processor.ApplicableTeeth = LowerImplantSites(jaw);
+                processor.PrepareAction();
+                processor.FinalizeAction();
+            }
+            Assert.True(jaw.DicomHeadScans[0].GetProcessorUsed(typeof(RegisterDicomToDicomForStaticJawProcessor)));
+        }
     }
 }

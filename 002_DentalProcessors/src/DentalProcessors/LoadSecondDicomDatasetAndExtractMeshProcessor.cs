@@ -47,6 +47,14 @@ public partial class LoadSecondDicomDatasetAndExtractMeshProcessor : ImplantPlan
 	/// </summary>
 	private static int _forbiddenPartsLicenseState;
 
+	public const string MeshDataExtractedProsthesisMeshIsoThresholdLabel = "ExtractedProsthesisMeshUsedIsoThreshold";
+
+	public const string MeshDataExtractedProsthesisMeshHashLabel = "ExtractedDualScanMeshHash";
+
+	public const string MeshDataExtractedProsthesisMeshLoadToothPartMatrixLabel = "LoadToothPartMatrix";
+
+	public const string MeshDataExtractedProsthesisMeshWasManuallyEditedLabel = "ExtractedProsthesisMeshWasManuallyEdited";
+
 	private OnProcessorChangedEventHandler _onProcessorChanged;
 
 	/// <summary>

@@ -11,6 +11,8 @@ namespace DentalProcessors
 
         public static int SelectNextStepForbiddenPartsLicenseState;
 
+        public static int ProsthesisMovingJawApplicableTeethLicenseState;
+
         public static bool DongleActivatorCheckSyncT(int moduleId, int flags)
         {
             return Module1.DongleActivatorCheckSyncT(moduleId, flags);

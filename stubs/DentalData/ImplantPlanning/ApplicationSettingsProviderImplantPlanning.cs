@@ -43,6 +43,9 @@ namespace DentalData
 
             /// <summary>Whether the distance colours stay still while the user aligns by hand.</summary>
             public bool DisableDistanceVisualizationUpdateDuringManualAlignment { get; set; }
+
+            /// <summary>A mesh extracted from a prosthesis volume with fewer triangles is not simplified further.</summary>
+            public int MinimumTriangleCountForMeshSimplificationOfExtractedProsthesisMesh { get; set; } = 10000;
         }
     }
 }

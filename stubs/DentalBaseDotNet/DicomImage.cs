@@ -1,7 +1,6 @@
-// Stand-in for the CAD host's DICOM image (one slice of a DentalData.DicomSeries); not the host's code.
-using DentalBaseDotNet;
-
-namespace DentalData
+// Stand-in for the CAD host's DICOM image (DentalBaseDotNet.DicomImage, one slice of a DicomSeries); not the
+// host's code.
+namespace DentalBaseDotNet
 {
     public class DicomImage
     {
