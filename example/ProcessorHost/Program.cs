@@ -65,6 +65,11 @@ namespace ProcessorHost
             DentalConfig.Ioc.DependencyLocator.Register<IEndoCrownService>(new EndoCrownService());
             if (type == typeof(CollisionDetectionService))
                 return RunCollisionDetection(scene, output);
+            if (type.IsAbstract || type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) == null && type.GetConstructors().Length == 0)
+            {
+                output.WriteLine($"{type.FullName} cannot be created by its name alone (abstract, or no constructor without arguments): the host creates it from another step.");
+                return 2;
+            }
             object instance = Create(type);
             int modelIndex = Array.IndexOf(args, "--model");
             if (modelIndex >= 0 && modelIndex + 1 < args.Length)

@@ -117,5 +117,13 @@ namespace DentalBaseDotNet
             AddObject(label);
             return label;
         }
+
+        /// <summary>Holds the viewer's drawing back while it lives; nothing is drawn here, so it only marks the time.</summary>
+        public class SuppressDrawLock : IDisposable
+        {
+            public void Dispose()
+            {
+            }
+        }
     }
 }

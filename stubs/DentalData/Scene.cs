@@ -220,5 +220,22 @@ namespace DentalData
 
         /// <summary>How many redraws were asked for (nothing is drawn here).</summary>
         public int DrawSoonRequests { get; private set; }
+
+        /// <summary>Holds drawing back until the lock is disposed (nothing is drawn here).</summary>
+        public Viewer.SuppressDrawLock GetSuppressDrawLock()
+        {
+            return new Viewer.SuppressDrawLock();
+        }
+
+        /// <summary>Whether the viewer is the scene's (an object's Viewer against a scene).</summary>
+        public static bool operator ==(Viewer viewer, Scene scene)
+        {
+            return ReferenceEquals(viewer, scene?.Viewer);
+        }
+
+        public static bool operator !=(Viewer viewer, Scene scene)
+        {
+            return !(viewer == scene);
+        }
     }
 }

@@ -538,5 +538,18 @@ namespace DentalData
             DentalBaseDotNet.Vec3? axis = config?.SelectedAxisOcclusalFromLibrary;
             return axis.HasValue && inWorldCoordinates ? MatrixToWorld.MultDirMatrix(axis.Value) : axis;
         }
+
+        /// <summary>A copy of the other part's mesh, with its placement.</summary>
+        public unsafe void CopyMeshFrom(ToothPart source)
+        {
+            SetMesh(DentalBase.IMesh.Copy(source.GetMesh()));
+            MatrixToWorld = source.MatrixToWorld;
+        }
+
+        /// <summary>Forgets every processor that used the part.</summary>
+        public void ClearProcessorsUsed()
+        {
+            m_ProcessorsUsed.Clear();
+        }
     }
 }

@@ -388,5 +388,319 @@ namespace DentalProcessors.Tests
             Assert.Contains(restored, jaw.ImplantPlanningData.ReferenceDirectionObjects);
             Assert.False(direction.axis[0].IsAddedToViewer);
         }
+
+        /// <summary>The sample case's lower teeth (the implant sites), on which the DICOM registration steps work.</summary>
+        private static List<Tooth> LowerImplantSites(Jaw jaw)
+        {
+            return jaw.Teeth.Where(t => t.ToothNumber == 36 || t.ToothNumber == 46).ToList();
+        }
+
+        [Fact]
+        public void P19_RegisterDicomStopsAtItsLicenceAndItsUndoPutsTheVolumeTheNerveAndTheMatricesBack()
+        {
+            var (exit, output) = Start.Run("RegisterDicomProcessor", PlanningCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 11 is not activated", output);
+
+            Jaw jaw = LoadPlanningCase();
+            DicomRegistrationInformation regInfo = jaw.ImplantPlanningData.RegistrationInformation;
+            DicomScan volume = jaw.DicomHeadScans[0];
+            Assert.Same(volume, regInfo.DicomScan);
+            ToothPart nerve = Box(jaw.Teeth.First(t => t.ToothNumber == 36), ToothPartType.MandibularNerveLeft, 2);
+            // An earlier three-point alignment that the step starts from.
+            DentalBaseDotNet.Matrix4 earlier = DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(0, 0, 1));
+            regInfo.ThreePointRegistrationMatrix = earlier;
+            using (var processor = new RegisterDicomProcessor())
+            {
+                processor.ApplicableTeeth = LowerImplantSites(jaw);
+                processor.PrepareAction();
+                processor.CurrentProcessorState = RegisterDicomProcessorState.ThreePointRegistrationDone;
+                // The user aligns the volume by three points: it and the nerve found in it move 3 mm.
+                DentalBaseDotNet.Matrix4 step = DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(3, 0, 0));
+                regInfo.UpdateAlignmentByType(DicomRegistrationInformation.AlignmentType.ThreePoint, step, false);
+                processor.ApplyDicomTransformationToOtherParts(step, regInfo, jaw, jaw.Scene);
+                Assert.Equal(3, volume.MatrixToWorld.Mult(DentalBaseDotNet.Vec3.Zero).x, 9);
+                Assert.Equal(5, nerve.BoundingBox.Max.x, 9);
+
+                processor.UndoAction();
+                Assert.True(volume.MatrixToWorld.isAlmostEqual(DentalBaseDotNet.Matrix4.Identity));
+                Assert.Equal(2, nerve.BoundingBox.Max.x, 9);
+                Assert.True(regInfo.ThreePointRegistrationMatrix.isAlmostEqual(earlier));
+                // Undoing leaves the step's state as it was.
+                Assert.Equal(RegisterDicomProcessorState.ThreePointRegistrationDone, processor.CurrentProcessorState);
+            }
+        }
+
+        [Fact]
+        public void P19_RegisterDicomMarksTheVolumeUsedAndClearsTheBestFitLabelsWhenAccepted()
+        {
+            Jaw jaw = LoadPlanningCase();
+            ToothPart scan = jaw.AllPartsOfType(ToothPartType.LowerJawScan)[0];
+            scan.SetVertexFeatureLabel(0, DentalBaseDotNet.FeatureLabel.IgnoreForBestFitRegistration);
+            using (var processor = new RegisterDicomProcessor())
+            {
+                processor.ApplicableTeeth = LowerImplantSites(jaw);
+                processor.PrepareAction();
+                foreach (Tooth t in processor.ApplicableTeeth)
+                    processor.FinalizeActionForTooth(t);
+                processor.FinalizeAction();
+            }
+            Assert.True(jaw.DicomHeadScans[0].GetProcessorUsed(typeof(RegisterDicomProcessor)));
+            Assert.Equal(DentalBaseDotNet.FeatureLabel.None, scan.GetVertexFeatureLabel(0));
+            Assert.Equal(DicomRegistrationInformation.DICOMAlignmentWorkflowOptions.RegisterDicomSeriesWithModel,
+                jaw.ImplantPlanningData.RegistrationInformation.SelectedDICOMAlignmentWorkflowByUser);
+        }
+
+        [Fact]
+        public void P19_RegisterDicomTakesOnlyTheTeethOfTheJawChosenForPlanning()
+        {
+            Jaw jaw = LoadPlanningCase();
+            var upper = new Tooth(16);
+            jaw.AddTooth(upper);
+            Tooth lower = jaw.Teeth.First(t => t.ToothNumber == 36);
+            var processor = new RegisterDicomProcessor();
+            int priority = 0;
+            Assert.NotEqual(false, processor.IsApplicableTooth(lower, new List<Tooth>(), ref priority));
+            Assert.False(processor.IsApplicableTooth(upper, new List<Tooth>(), ref priority));
+            // Planning the whole mouth is neither of the two jaws.
+            jaw.ImplantPlanningData.SelectedJawForPlanning = JawType.FullMouth;
+            Assert.False(processor.IsApplicableTooth(lower, new List<Tooth>(), ref priority));
+            // Behind the refused licence no tooth is applicable.
+            Assert.Empty(processor.GetApplicableTeeth(jaw.Teeth, ref priority));
+        }
+
+        [Fact]
+        public void P19_GoingBackToTheThreePointResultMovesThePartsBackUnlessTheBestFitIsKept()
+        {
+            foreach (bool keep in new[] { false, true })
+            {
+                Jaw jaw = LoadPlanningCase();
+                DicomRegistrationInformation regInfo = jaw.ImplantPlanningData.RegistrationInformation;
+                ToothPart nerve = Box(jaw.Teeth.First(t => t.ToothNumber == 36), ToothPartType.MandibularNerveLeft, 2);
+                using (var processor = new RegisterDicomProcessor())
+                {
+                    processor.ApplicableTeeth = LowerImplantSites(jaw);
+                    processor.PrepareAction();
+                    // The best fit moved the volume and the nerve 1 mm up.
+                    DentalBaseDotNet.Matrix4 bestFit = DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(0, 0, 1));
+                    regInfo.BestFitRegistrationMatrix = bestFit;
+                    processor.ApplyDicomTransformationToOtherParts(bestFit, regInfo, jaw, jaw.Scene);
+
+                    processor.RestoreToThreePointRegistrationState(regInfo, jaw, jaw.Scene, keep);
+                    Assert.Equal(keep ? 3 : 2, nerve.BoundingBox.Max.z, 9);
+                    Assert.Equal(RegisterDicomProcessorState.BeforeBestFitRegistration, processor.CurrentProcessorState);
+                }
+            }
+        }
+
+        [Fact]
+        public void P19_TheRegistrationMeshIsTakenFromTheBoneOfTheVolumeWhereTheVolumeStands()
+        {
+            Jaw jaw = LoadPlanningCase();
+            DicomScan volume = jaw.DicomHeadScans[0];
+            volume.MatrixToWorld = DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(10, 0, 0));
+            using (var processor = new RegisterDicomProcessor())
+            {
+                processor.ApplicableTeeth = LowerImplantSites(jaw);
+                var roi = new DentalBaseDotNet.OBox3(new DentalBaseDotNet.Vec3(4.5, 4.5, 4.5), new DentalBaseDotNet.Vec3(5, 0, 0), new DentalBaseDotNet.Vec3(0, 5, 0), new DentalBaseDotNet.Vec3(0, 0, 5));
+                Assert.Equal(DentalBaseDotNet.RetVal.OK, processor.ExtractDicomRegistrationMesh(roi, new DentalBaseDotNet.AsyncOperationWatchDog()));
+                DicomRegistrationInformation regInfo = processor.RegInfo;
+                ToothPart mesh = regInfo.DicomRegistrationMesh;
+                Assert.Equal(ToothPartType.XXRegistrationMesh, mesh.PartType);
+                // The bone block (voxels 1-8, 1-8, 1-5 of 1 mm at 700 HU) at the volume's place, 10 mm on in x.
+                DentalBaseDotNet.ABox3 box = mesh.BoundingBox;
+                Assert.Equal(10.5, box.Min.x, 9);
+                Assert.Equal(18.5, box.Max.x, 9);
+                Assert.Equal(5.5, box.Max.z, 9);
+                Assert.Equal(300, regInfo.DicomRegistrationMeshIsoThreshold, 9);
+                Assert.Equal(300, regInfo.ThreePointAlignmentInfo.IsoThreshold, 9);
+                Assert.Equal(mesh.VertexCount, processor.DicomRegistrationMeshVertexCountUnprocessed);
+            }
+        }
+
+        [Fact]
+        public void P19_TheStaticJawsRegistrationMovesTheMovingJawsPartsOnlyOnceThatJawIsRegistered()
+        {
+            var (exit, output) = Start.Run("RegisterDicomToMeshForStaticJawProcessor", PlanningCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 11 is not activated", output);
+
+            foreach (bool movingJawRegistered in new[] { false, true })
+            {
+                Jaw jaw = LoadPlanningCase();
+                var upper = new Tooth(16);
+                jaw.AddTooth(upper);
+                ToothPart upperNerve = Box(upper, ToothPartType.MandibularNerveRight, 2);
+                ToothPart alignmentObject = Box(upper, ToothPartType.ExtractedProsthesisMesh, 2);
+                var moving = new DicomRegistrationInformationForMovingJaw(new DicomScan(2, 2, 2, 1, DentalBaseDotNet.Vec3.Zero)) { MovingAlignmentObject = alignmentObject };
+                if (movingJawRegistered)
+                    moving.UpdateAlignmentByType(DicomRegistrationInformation.AlignmentType.Initial, DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(0, 1, 0)), false);
+                jaw.ImplantPlanningData.RegistrationInformationForMovingJaw = moving;
+                using (var processor = new RegisterDicomToMeshForStaticJawProcessor())
+                {
+                    processor.ApplicableTeeth = LowerImplantSites(jaw);
+                    DentalBaseDotNet.Matrix4 step = DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(0, 0, 4));
+                    processor.ApplyDicomTransformationToOtherParts(step, jaw.ImplantPlanningData.RegistrationInformation, jaw, jaw.Scene);
+                }
+                Assert.Equal(movingJawRegistered ? 6 : 2, upperNerve.BoundingBox.Max.z, 9);
+                // The part the moving jaw is aligned with keeps the place its own registration gave it.
+                Assert.Equal(2, alignmentObject.BoundingBox.Max.z, 9);
+                Assert.Equal(movingJawRegistered ? ImplantPlanningHelper.GetChecksumOfMesh(alignmentObject) : null, moving.ChecksumOfRegistrationObject);
+            }
+        }
+
+
+        /// <summary>
+        /// The sample case with a second volume, a scan of the prosthesis (1 mm voxels, a block of edge voxels
+        /// 1 to <paramref name="edge"/> in x and y, 1 to 6 in z, at 2000 HU), chosen as series "prosthesis" and
+        /// shown in a second 3D view of the planning.
+        /// </summary>
+        private static Jaw PlanningCaseWithProsthesisVolume(int edge)
+        {
+            Jaw jaw = LoadPlanningCase();
+            var prosthesis = new DicomScan(12, 12, 8, 1, DentalBaseDotNet.Vec3.Zero);
+            for (int i = 0; i < prosthesis.Densities.Length; i++)
+                prosthesis.Densities[i] = -1000;
+            for (int k = 1; k <= 6; k++)
+                for (int j = 1; j <= edge; j++)
+                    for (int i = 1; i <= edge; i++)
+                        prosthesis[i, j, k] = 2000;
+            jaw.ImplantPlanningData.ProsthesisDICOMInfoForStaticJaw = new SecondDICOMObjectInformation
+            {
+                DicomScan = prosthesis,
+                DicomInfo = new DentalBaseDotNet.DicomInfo(jaw.ProjectDir, new List<string> { "prosthesis.dcm" }),
+                SelectedDicomSeriesUID = "prosthesis",
+            };
+            ImplantPlanningHelper.Second3DViewControlWithDICOMData = new ImplantPlanningView(ImplantPlanningViewType.Viewer);
+            return jaw;
+        }
+
+        [Fact]
+        public void P19_TheProsthesisMeshIsExtractedFromTheSecondVolumeAndKeptWhenAcceptedAndDroppedOnUndo()
+        {
+            var (exit, output) = Start.Run("LoadSecondDicomDatasetAndExtractMeshProcessor", PlanningCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 11 is not activated", output);
+
+            try
+            {
+                Jaw jaw = PlanningCaseWithProsthesisVolume(10);
+                Tooth t36 = jaw.Teeth.First(t => t.ToothNumber == 36);
+                using (var processor = new LoadSecondDicomDatasetAndExtractMeshProcessor())
+                {
+                    processor.ApplicableTeeth = LowerImplantSites(jaw);
+                    processor.PrepareAction();
+                    Assert.Equal(-1000, processor.MinDataValue);
+                    Assert.Equal(2000, processor.MaxDataValue);
+                    ToothPart extracted = processor.ExtractProsthesisMeshFromSecondaryDicomScan(new DentalBaseDotNet.AsyncOperationWatchDog());
+                    Assert.NotNull(extracted);
+                    Assert.Same(extracted, processor.ExtractedProsthesisMeshInSceneSecondary);
+                    foreach (Tooth t in processor.ApplicableTeeth)
+                        processor.FinalizeActionForTooth(t);
+                    processor.FinalizeAction();
+
+                    ToothPart kept = t36[ToothPartType.DualScanExtractedProsthesis];
+                    Assert.NotNull(kept);
+                    Assert.Same(kept, jaw.Teeth.First(t => t.ToothNumber == 46)[ToothPartType.DualScanExtractedProsthesis]);
+                    // The block's faces: voxels 1 to 10 of 1 mm.
+                    Assert.Equal(0.5, kept.BoundingBox.Min.x, 9);
+                    Assert.Equal(10.5, kept.BoundingBox.Max.x, 9);
+                    Assert.Equal(0, kept.GetMeshData_Int("ExtractedProsthesisMeshWasManuallyEdited"));
+                    Assert.Equal(300, kept.GetMeshData_Double("ExtractedProsthesisMeshUsedIsoThreshold"));
+                    Assert.True(kept.GetProcessorsUsed(typeof(LoadSecondDicomDatasetAndExtractMeshProcessor)));
+                    Assert.Contains("prosthesis", jaw.ImplantPlanningData.UsedDicomSeriesUID);
+                    Assert.Equal(DicomRegistrationInformation.DICOMAlignmentWorkflowOptions.SecondScanLoadedMeshExtracted,
+                        jaw.ImplantPlanningData.RegistrationInformation.SelectedDICOMAlignmentWorkflowByUser);
+                    // The box around the prosthesis' voxels (their centres), in world coordinates.
+                    Assert.Equal(new DentalBaseDotNet.Vec3(5.5, 5.5, 3.5), processor.MinimalEnclosingOBoxOfThresholdedSecondaryDicomData.Center);
+                    // The working copy in the second view is gone.
+                    Assert.Null(processor.ExtractedProsthesisMeshInSceneSecondary);
+
+                    processor.UndoAction();
+                    Assert.Null(t36[ToothPartType.DualScanExtractedProsthesis]);
+                    // The series chosen at the start stays loaded: nothing is to be loaded again.
+                    Assert.False(processor.IsReloadOfSecondaryDICOMDataRequired);
+                    Assert.NotNull(jaw.ImplantPlanningData.ProsthesisDICOMInfoForStaticJaw);
+                }
+            }
+            finally
+            {
+                ImplantPlanningHelper.Second3DViewControlWithDICOMData = null;
+            }
+        }
+
+        [Fact]
+        public void P19_AProsthesisThinnerThanFiveMillimetresGivesNoMeshAndAReattachedStepUnloadsTheVolumeOnUndo()
+        {
+            try
+            {
+                Jaw jaw = PlanningCaseWithProsthesisVolume(3);
+                jaw.ImplantPlanningData.UsedDicomSeriesUID.Add("prosthesis");
+                using (var processor = new LoadSecondDicomDatasetAndExtractMeshProcessor { ProcessorWasReattached = true })
+                {
+                    processor.ApplicableTeeth = LowerImplantSites(jaw);
+                    processor.PrepareAction();
+                    Assert.Null(processor.ExtractProsthesisMeshFromSecondaryDicomScan(new DentalBaseDotNet.AsyncOperationWatchDog()));
+                    Assert.Equal(LoadSecondaryDicomDatasetAndExtractMeshState.FailedMeshExtraction, processor.CurrentProcessorState);
+
+                    processor.UndoAction();
+                    Assert.Null(jaw.ImplantPlanningData.ProsthesisDICOMInfoForStaticJaw);
+                    Assert.DoesNotContain("prosthesis", jaw.ImplantPlanningData.UsedDicomSeriesUID);
+                }
+            }
+            finally
+            {
+                ImplantPlanningHelper.Second3DViewControlWithDICOMData = null;
+            }
+        }
+
+        [Fact]
+        public void P19_TheMovingJawsDicomToDicomRegistrationMovesOnlyItsUpperPartsAndIsUndone()
+        {
+            var (exit, output) = Start.Run("RegisterDicomToDicomForMovingJawProcessor", PlanningCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 11 is not activated", output);
+
+            Jaw jaw = LoadPlanningCase();
+            var upper = new Tooth(16);
+            jaw.AddTooth(upper);
+            ToothPart upperNerve = Box(upper, ToothPartType.MandibularNerveRight, 2);
+            ToothPart alignmentObject = Box(upper, ToothPartType.ExtractedProsthesisMesh, 2);
+            ToothPart lowerNerve = Box(jaw.Teeth.First(t => t.ToothNumber == 36), ToothPartType.MandibularNerveLeft, 2);
+            var moving = new DicomRegistrationInformationForMovingJaw(new DicomScan(2, 2, 2, 1, DentalBaseDotNet.Vec3.Zero)) { MovingAlignmentObject = alignmentObject };
+            DentalBaseDotNet.Matrix4 accumulated = DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(1, 0, 0));
+            moving.AccumulatedSubsequentPatientDicomScanTransformationMatrix = accumulated;
+            jaw.ImplantPlanningData.RegistrationInformationForMovingJaw = moving;
+            using (var processor = new RegisterDicomToDicomForMovingJawProcessor())
+            {
+                processor.ApplicableTeeth = new List<Tooth> { upper };
+                processor.PrepareAction();
+                DentalBaseDotNet.Matrix4 step = DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(0, 0, 4));
+                moving.UpdateAlignmentByType(DicomRegistrationInformation.AlignmentType.MeshShapeBased, step, false);
+                processor.ApplyDicomTransformationToOtherParts(step, moving, jaw, jaw.Scene);
+                Assert.Equal(6, upperNerve.BoundingBox.Max.z, 9);
+                Assert.Equal(2, lowerNerve.BoundingBox.Max.z, 9);
+                Assert.Equal(2, alignmentObject.BoundingBox.Max.z, 9);
+                moving.AccumulatedSubsequentPatientDicomScanTransformationMatrix = step;
+
+                processor.UndoAction();
+                Assert.Equal(2, upperNerve.BoundingBox.Max.z, 9);
+                Assert.True(moving.DicomScan.MatrixToWorld.isAlmostEqual(DentalBaseDotNet.Matrix4.Identity));
+                Assert.True(moving.AccumulatedSubsequentPatientDicomScanTransformationMatrix.isAlmostEqual(accumulated));
+            }
+        }
+
+        [Fact]
+        public void P19_AcceptingADicomToDicomRegistrationMarksThePatientsVolumeUsedByIt()
+        {
+            Jaw jaw = LoadPlanningCase();
+            using (var processor = new RegisterDicomToDicomForStaticJawProcessor())
+            {
+                processor.ApplicableTeeth = LowerImplantSites(jaw);
+                processor.PrepareAction();
+                processor.FinalizeAction();
+            }
+            Assert.True(jaw.DicomHeadScans[0].GetProcessorUsed(typeof(RegisterDicomToDicomForStaticJawProcessor)));
+        }
     }
 }
