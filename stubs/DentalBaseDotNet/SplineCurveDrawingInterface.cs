@@ -111,5 +111,27 @@ namespace DentalBaseDotNet
                 spline.Points.Add(new Vec3(coordinates[i], coordinates[i + 1], coordinates[i + 2]));
             return spline;
         }
+
+        /// <summary>Points along the curve (the polyline through the render points, closed when the spline is) every step of length, starting at the first point.</summary>
+        public List<Vec3> SampleCurve(double step)
+        {
+            var samples = new List<Vec3>();
+            List<Vec3> pts = RenderPoints;
+            if (pts.Count == 0 || !(step > 0))
+                return samples;
+            if (ClosedSpline && pts.Count > 1)
+                pts.Add(pts[0]);
+            samples.Add(pts[0]);
+            double carried = 0;
+            for (int i = 0; i + 1 < pts.Count; i++)
+            {
+                Vec3 a = pts[i], d = pts[i + 1] - a;
+                double length = d.GetLength();
+                for (double s = step - carried; s <= length; s += step)
+                    samples.Add(a + d * (s / length));
+                carried = length > 0 ? (carried + length) % step : carried;
+            }
+            return samples;
+        }
     }
 }

@@ -368,6 +368,9 @@ namespace DentalData
 
             /// <summary>Turns the surgical guide design off for good; off here.</summary>
             public static bool SurgicalGuideSupportedForceAlwaysDisabled { get; set; }
+
+            /// <summary>The emergence profile border's up and down buttons move it along the surface (geodesically) instead of along the axis.</summary>
+            public static bool PreparationMarginUpDownButtonGeodesicallyForEmergenceProfile { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

@@ -30,5 +30,8 @@ namespace DentalData
 
         /// <summary>Whether the chosen implant has an interface (a prefabricated base) for the abutment.</summary>
         public bool SelectedIsWithInterface { get; set; }
+
+        /// <summary>Whether the chosen stock abutment is a multi-unit abutment (a bar or bridge is built on it).</summary>
+        public bool IsMultiUnitAbutment { get; set; }
     }
 }

@@ -324,5 +324,8 @@ namespace DentalData
 
         /// <summary>The types of the tooth's parts.</summary>
         public ToothPartTypeCollection ToothPartTypes => new ToothPartTypeCollection(Parts.Select(p => p.PartType));
+
+        /// <summary>The configurations of the tooth's implant parts (stock abutment ...).</summary>
+        public ImplantLibraryUtility.ImplantConfigs ImplantConfigs { get; set; } = new ImplantLibraryUtility.ImplantConfigs();
     }
 }

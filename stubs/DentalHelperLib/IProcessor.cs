@@ -526,5 +526,11 @@ namespace DentalHelperLib
 
         /// <summary>Set once the processor was disposed.</summary>
         public bool WasDisposed { get; private set; }
+
+        /// <summary>The reconstruction types the step needs on this tooth: those it needs on any tooth.</summary>
+        public virtual ReconstructionTypeCollection GetRequiredReconstructionType(Tooth t)
+        {
+            return GetRequiredReconstructionType();
+        }
     }
 }

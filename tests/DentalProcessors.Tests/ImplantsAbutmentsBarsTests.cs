@@ -340,5 +340,66 @@ namespace DentalProcessors.Tests
             // The occlusal spacing of 46 lifts its crown bottom's top.
             Assert.Contains("CrownBottom: 8 vertices, 12 triangles, centre (0, 0, 5.003)", output);
         }
+
+        private static string EmergenceCase => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", "emergence", "emergence.case");
+
+        [Fact]
+        public void P16_EmergenceProfileStopsAtItsLicenceAndBehindItIsMadeFromTheDrawnBorder()
+        {
+            var (exit, output) = Start.Run("EmergenceProfileProcessor", EmergenceCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 2 is not activated", output);
+
+            var scene = ProcessorHost.CaseFile.Load(EmergenceCase);
+            using (var processor = new EmergenceProfileProcessor())
+            {
+                int priority = 0;
+                Assert.Equal(new[] { 21 }, processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority).Select(t => t.ToothNumber));
+                Tooth t = scene.Jaw.Teeth.Single(x => x.ToothNumber == 21);
+                processor.ApplicableTeeth.Add(t);
+                processor.PrepareAction();
+                // The user draws the border around the crown 1.5 mm above its foot.
+                processor.m_DrawInterfaceFreeClosed = new SplineCurveDrawingInterface { ClosedSpline = true };
+                for (int i = 0; i < 8; i++)
+                    processor.m_DrawInterfaceFreeClosed.Points.Add(new Vec3(5 * Math.Cos(i * Math.PI / 4), 5 * Math.Sin(i * Math.PI / 4), 1.5));
+                processor.FinalizeActionForTooth(t);
+                processor.FinalizeAction();
+                ToothPart profile = t[ToothPartType.EmergenceProfile];
+                // The crown's triangles above the border: the wall from the shoulder up and the top.
+                Assert.Equal(24, profile.TriangleCount);
+                Assert.True(profile.GetVerticesInWorld().All(v => v.z >= 1.5));
+                Assert.True(profile.GetProcessorsUsed(typeof(EmergenceProfileProcessor)));
+                processor.UndoAction();
+                Assert.Null(t[ToothPartType.EmergenceProfile]);
+            }
+        }
+
+        [Fact]
+        public void P16_EmergenceProfileIsRefusedOnImplantsSingleStockAbutmentsAndOthersProfiles()
+        {
+            var scene = ProcessorHost.CaseFile.Load(EmergenceCase);
+            Tooth t = scene.Jaw.Teeth.Single(x => x.ToothNumber == 21);
+            var processor = new EmergenceProfileProcessor();
+            int priority = 0;
+            var none = new System.Collections.Generic.List<Tooth>();
+            Assert.Null(processor.IsApplicableTooth(t, none, ref priority));
+            t.ImplantType = ImplantType.Abutment;
+            t.ImplantConfigs.StockAbutmentConfig = new ImplantConfig();
+            Assert.Equal(false, processor.IsApplicableTooth(t, none, ref priority));
+            t.ImplantConfigs.StockAbutmentConfig.IsMultiUnitAbutment = true;
+            Assert.Null(processor.IsApplicableTooth(t, none, ref priority));
+            // A profile that another step made is not taken over.
+            t.AddPart(new ToothPart(ToothPartType.EmergenceProfile, scene));
+            Assert.Equal(false, processor.IsApplicableTooth(t, none, ref priority));
+
+            // While a tooth is in work, only that tooth is offered, and only with its merged margins.
+            processor.CurrentTooth = scene.Jaw.Teeth.Single(x => x.ToothNumber == 23);
+            Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+
+            // A border needs three points.
+            Tooth other = scene.Jaw.Teeth.Single(x => x.ToothNumber == 23);
+            Assert.Null(processor.GenerateEmergenceProfileBorder(other, new MeshCurveObjectDotNet(new[] { Vec3.Zero, Vec3.AxisX })));
+            Assert.False(EmergenceProfileProcessor.IsFreeDrawAcceptable(other, (MeshCurveObjectDotNet)null));
+        }
     }
 }
