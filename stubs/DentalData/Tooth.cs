@@ -325,7 +325,7 @@ namespace DentalData
         /// <summary>The types of the tooth's parts.</summary>
         public ToothPartTypeCollection ToothPartTypes => new ToothPartTypeCollection(Parts.Select(p => p.PartType));
 
-        /// <summary>The configurations of the tooth's implant parts (stock abutment ...).</summary>
-        public ImplantLibraryUtility.ImplantConfigs ImplantConfigs { get; set; } = new ImplantLibraryUtility.ImplantConfigs();
+        /// <summary>The implant configurations of the tooth, one per role.</summary>
+        public ToothImplantConfigs ImplantConfigs { get; } = new ToothImplantConfigs();
     }
 }
