@@ -549,6 +549,9 @@ namespace DentalData
 
             /// <summary>Set while the application runs under its unit tests; the host sets it, never here.</summary>
             public static bool UnitTestMode { get; set; }
+
+            /// <summary>The emergence profile border's up and down buttons move it along the surface (geodesically) instead of along the axis.</summary>
+            public static bool PreparationMarginUpDownButtonGeodesicallyForEmergenceProfile { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

@@ -48,5 +48,8 @@ namespace DentalData
 
         /// <summary>The implant's occlusal axis as its library gives it (file coordinates); null when the library gives none.</summary>
         public DentalBaseDotNet.Vec3? SelectedAxisOcclusalFromLibrary { get; set; }
+
+        /// <summary>Whether the chosen stock abutment is a multi-unit abutment (a bar or bridge is built on it).</summary>
+        public bool IsMultiUnitAbutment { get; set; }
     }
 }

@@ -607,5 +607,11 @@ namespace DentalHelperLib
         {
             return false;
         }
+
+        /// <summary>The reconstruction types the step needs on this tooth: those it needs on any tooth.</summary>
+        public virtual ReconstructionTypeCollection GetRequiredReconstructionType(Tooth t)
+        {
+            return GetRequiredReconstructionType();
+        }
     }
 }
