@@ -11,7 +11,14 @@ namespace DentalBaseDotNet
 
         public MouseEventArgs MouseEventArgs { get; }
 
-        public MouseButtons Button => MouseEventArgs == null ? MouseButtons.None : MouseEventArgs.Button;
+        /// <summary>The button of the event (of the mouse event it was made from, unless set).</summary>
+        public MouseButtons Button
+        {
+            get { return m_Button ?? (MouseEventArgs == null ? MouseButtons.None : MouseEventArgs.Button); }
+            set { m_Button = value; }
+        }
+
+        private MouseButtons? m_Button;
 
         /// <summary>The modifier keys held during the event.</summary>
         public Keys ModifierKeys { get; set; }
@@ -26,7 +33,5 @@ namespace DentalBaseDotNet
         {
             ObjectPartInfo = objectPartInfo;
         }
-
-        public System.Windows.Forms.MouseButtons Button { get; set; }
     }
 }

@@ -31,8 +31,6 @@ namespace DentalData
         /// <summary>Whether the chosen implant has an interface (a prefabricated base) for the abutment.</summary>
         public bool SelectedIsWithInterface { get; set; }
 
-        /// <summary>The stock abutment chosen, or null.</summary>
-        public StockAbutmentConfig StockAbutmentConfig { get; set; }
 
         /// <summary>The angle (degrees) from the implant's rotation marker to its reference; NaN when the implant has no marker.</summary>
         public double SelectedRotationMarkerToReferenceOffset { get; set; } = double.NaN;

@@ -249,8 +249,5 @@ namespace DentalData
 
         /// <summary>The model builder's settings of the jaw; null until a model was set up.</summary>
         public ModelBuilderSettings ModelBuilderSettings { get; set; }
-
-        /// <summary>The planning was imported with a precise registration of its DICOM data.</summary>
-        public bool HasImportedImplantPlanningInformationWithPreciseRegistration { get; set; }
     }
 }

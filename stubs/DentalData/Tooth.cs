@@ -367,9 +367,6 @@ namespace DentalData
             return IsUpper == (IsLeft == false) ? buccal : -buccal;
         }
 
-        /// <summary>The tooth's implant configuration (as ImplantConfig).</summary>
-        public ImplantConfig ImplantConfigs => ImplantConfig;
-
         /// <summary>The tooth's parts of the types, in the order of the type list.</summary>
         public List<ToothPart> GetAllPartsByTypeOrderedByTypeList(ToothPartTypeCollection types)
         {

@@ -481,11 +481,6 @@ namespace DentalData
             return GetBoundingBoxO_XY(occlusal, mesial, DentalBaseDotNet.FeatureLabel.AllLabels, DentalBaseDotNet.FeatureLabel.NO_Label);
         }
 
-        public DentalBaseDotNet.OBox3 GetBoundingBoxO_XY(Vec3 occlusal)
-        {
-            return GetBoundingBoxO_XY(occlusal, AxisMesial);
-        }
-
         public static List<ToothPart> GetUpperJawParts(List<ToothPart> parts)
         {
             return parts.FindAll(p => p.IsUpper == true);
