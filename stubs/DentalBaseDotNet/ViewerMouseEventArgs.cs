@@ -23,8 +23,14 @@ namespace DentalBaseDotNet
         /// <summary>The modifier keys held during the event.</summary>
         public Keys ModifierKeys { get; set; }
 
-        /// <summary>The object under the mouse, or null.</summary>
-        public ViewerObject ViewerObject { get; set; }
+        /// <summary>The object under the mouse (that of the spot under it, unless set), or null.</summary>
+        public ViewerObject ViewerObject
+        {
+            get { return m_ViewerObject ?? ObjectPartInfo?.ViewerObject; }
+            set { m_ViewerObject = value; }
+        }
+
+        private ViewerObject m_ViewerObject;
 
         /// <summary>The spot on the object under the mouse, or null.</summary>
         public ObjectPartInfo ObjectPartInfo { get; set; }
