@@ -71,5 +71,10 @@ namespace DentalBase
             for (int i = 0; i < mesh->VertexCount; i++)
                 mesh->SetVertex(i, m.Mult(mesh->GetVertex(i)));
         }
+
+        /// <summary>How strongly the texture of the id is mixed into the mesh's colours when drawn: nothing is drawn here.</summary>
+        public void TextureMixTextureIDonly(int textureId, float mix)
+        {
+        }
     }
 }

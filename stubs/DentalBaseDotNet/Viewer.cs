@@ -117,5 +117,16 @@ namespace DentalBaseDotNet
             AddObject(label);
             return label;
         }
+
+        /// <summary>A native viewer call the freeform step makes once when its type is first used (arguments "Hai", 44, "Wo"); it sets up nothing here.</summary>
+        public static void _VTI1(string a, int b, string c)
+        {
+        }
+
+        /// <summary>Writes the line to the viewer's log (the console here).</summary>
+        public static void LogPrintf(string text)
+        {
+            Console.Error.WriteLine(text);
+        }
     }
 }

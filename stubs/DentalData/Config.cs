@@ -6,6 +6,84 @@ namespace DentalData
     {
         public static class ApplicationSettings
         {
+            /// <summary>Prosthetic teeth milled into the prosthetic base may be freeformed with it.</summary>
+            public static bool TotalProsthesisProstheticToothFreeformOnProstheticBaseWithTeeth { get; set; }
+
+            /// <summary>Abutment tops are blocked out along the insertion axis after freeforming.</summary>
+            public static bool AbutmentBlockOutAfterFreeforming { get; set; }
+
+            /// <summary>Merged abutments are blocked out after freeforming too.</summary>
+            public static bool AbutmentBlockOutAfterFreeformingMerged { get; set; }
+
+            /// <summary>The freeform step shows the controls for ignoring unsegmented scan near the margin.</summary>
+            public static bool AdaptApproximal_IgnoreUnsegmentedNearPreparationMargin_ShowControls { get; set; }
+
+            /// <summary>Adjusting occlusions changes the construction parameters.</summary>
+            public static bool AdjustingOcclusionsModifiesConstructionParams { get; set; }
+
+            /// <summary>Bar attachments may be used without the bar licence module.</summary>
+            public static bool AllowBarAttachmentsWithoutBarModule { get; set; }
+
+            /// <summary>Tooth models on a bar may be freeformed.</summary>
+            public static bool BarAllowFreeformOfToothModels { get; set; }
+
+            /// <summary>... but the wizard does not offer it.</summary>
+            public static bool BarAllowFreeformOfToothModelsButNotInWizard { get; set; }
+
+            /// <summary>The wizard offers freeforming only after all library models and pontics are loaded.</summary>
+            public static bool FreeformPostPoneInWizardUntilAllLibraryModelsOrPonticsAreLoaded { get; set; }
+
+            /// <summary>A part shared by several teeth is finished once; null: when a bridge abutment needs synchronizing.</summary>
+            public static bool? FreeformProcessorFinalizeActionForToothCallOnlyOncePerFirstApplicableToothOfModifiedPart { get; set; }
+
+            /// <summary>A pending minimal thickness update raises the priority even without bottoms.</summary>
+            public static bool FreeformProcessorRequiresMinThicknessUpdateTriggersStandardPriorityEvenWithoutBottoms { get; set; }
+
+            /// <summary>Up to which priority that happens; null: 10000.</summary>
+            public static int? FreeformProcessorRequiresMinThicknessUpdateTriggersStandardPriorityEvenWithoutBottomsMaxPriorityLimit { get; set; }
+
+            /// <summary>The group selector focuses on one treatment option; null: on.</summary>
+            public static bool? GroupSelectorSupportTreatmentOptionFocusMode { get; set; } = false;
+
+            /// <summary>Substructures such as abutments are merged first.</summary>
+            public static bool MergePartsSubStructureLikeAbutmentsOnlyFirst { get; set; }
+
+            /// <summary>... and freeformed first.</summary>
+            public static bool MergePartsSubStructureLikeAbutmentsOnlyFirstThenAlsoOnlyFreeformOnThoseFirst { get; set; }
+
+            /// <summary>Intersections are checked after freeforming.</summary>
+            public static bool MinThicknessAllowSpecialHandling_CheckIntersectionsAfterFreeforming { get; set; }
+
+            /// <summary>Mockup teeth are freeformed and merged only after the virtual waxup bottoms are loaded.</summary>
+            public static bool MockupToothPostPoneFreeformAndMergeInWizardUntilVirtualWaxupBottomsHaveBeenLoaded { get; set; }
+
+            /// <summary>The model creator mode offers freeforming first.</summary>
+            public static bool ModelCreatorModeFreeformIncreasePriority { get; set; }
+
+            /// <summary>How much higher.</summary>
+            public static int ModelCreatorModeFreeformIncreasePriorityAdditionalIncrement { get; set; }
+
+            /// <summary>... also for mockup teeth.</summary>
+            public static bool ModelCreatorModeFreeformIncreasePriorityForMockupTooth { get; set; }
+
+            /// <summary>The model creator mode's priority step.</summary>
+            public static int ModelCreatorModePriorityIncrement { get; set; }
+
+            /// <summary>Telescopes are blocked out after freeforming.</summary>
+            public static bool TelescopeBlockOutAfterFreeforming { get; set; }
+
+            /// <summary>... after asking the user.</summary>
+            public static bool TelescopeBlockOutAfterFreeformingAskUser { get; set; }
+
+            /// <summary>The priority of a forced tilt projection.</summary>
+            public static int TiltProjectForcedHighPriority { get; set; } = 100;
+
+            /// <summary>Prosthetic teeth of a full denture may never be freeformed.</summary>
+            public static bool TotalProsthesisProstheticToothFreeformAlwaysForbidden { get; set; }
+
+            /// <summary>... not once a monoblock is made.</summary>
+            public static bool TotalProsthesisProstheticToothFreeformAlwaysForbiddenWhenProstheticMonoblockIsPresent { get; set; }
+
             /// <summary>The chain mode updates the on-the-fly data of its teeth in parallel; here one after the other.</summary>
             public static bool ChainModeWithOnTheFly_RunUpdateInternalDataInParallel { get; set; }
 
@@ -502,6 +580,12 @@ namespace DentalData
             public static DentalBaseDotNet.RenderMaterial GetRenderMaterial(ToothPartType type)
             {
                 return new DentalBaseDotNet.RenderMaterial(type.ToString());
+            }
+
+            /// <summary>The colour of the named part while it is freeformed: no colour table is loaded, so none (Color.Empty).</summary>
+            public static System.Drawing.Color GetColorFreeform(string name)
+            {
+                return System.Drawing.Color.Empty;
             }
 
             /// <summary>The named colour, or the default when the table has none (always, here).</summary>

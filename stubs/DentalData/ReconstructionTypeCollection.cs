@@ -79,5 +79,11 @@ namespace DentalData
 
         /// <summary>The reconstruction types that are a reconstruction: all but those of teeth without one.</summary>
         public static ReconstructionTypeCollection TeethWithReconstructions => All.Minus(TeethWithoutReconstruction);
+
+        /// <summary>The offset surfaces (copings, substructures, offset crowns).</summary>
+        public static ReconstructionTypeCollection OffsetSurfaces => Named("Offset");
+
+        /// <summary>The hybrid restorations.</summary>
+        public static ReconstructionTypeCollection Hybrid => Named("Hybrid");
     }
 }

@@ -346,5 +346,8 @@ namespace DentalData
 
         /// <summary>The types of the tooth's parts.</summary>
         public ToothPartTypeCollection ToothPartTypes => new ToothPartTypeCollection(Parts.Select(p => p.PartType));
+
+        /// <summary>Whether the implant construction is screwed in occlusally; null when not known.</summary>
+        public bool? ImplantConstructionOcclusallyScrewed { get; set; }
     }
 }

@@ -455,5 +455,23 @@ namespace DentalData
         {
             CurvePoints = new System.Collections.Generic.List<DentalBaseDotNet.Vec3>(curve.PointsGlobal);
         }
+
+        /// <summary>Whether the part is screwed onto its implant.</summary>
+        public bool IsScrewRetained { get; set; }
+
+        /// <summary>The feature labels of the part's vertices that freeforming keeps in place.</summary>
+        public DentalBaseDotNet.FeatureLabel FreeformStaticFeatureLabels { get; set; }
+
+        /// <summary>The label bits among them that are only temporary (not saved with a scene file).</summary>
+        public DentalBaseDotNet.FeatureLabel FreeformStaticFeatureLabelsIgnoreThisBitmaskWhenSavingASceneFileForTemporaryLabels { get; set; }
+
+        /// <summary>Whether the part keeps information on how it follows others passively while freeformed.</summary>
+        public bool HasPassiveDeformationInformation { get; set; }
+
+        /// <summary>Drops the information on how the part follows others passively while freeformed.</summary>
+        public void FreeformDestroyPassiveDeformationInformation(bool alsoForSharedParts)
+        {
+            HasPassiveDeformationInformation = false;
+        }
     }
 }

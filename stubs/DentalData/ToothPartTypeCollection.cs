@@ -301,5 +301,20 @@ namespace DentalData
         public static ToothPartTypeCollection SurgicalGuideMergedParts => Named("SurgicalGuideMerged", "FixationGuideMerged");
 
         public static ToothPartTypeCollection BaseMeshPartTypesForBoneSupportedSurgicalGuides => Named("BoneSupportedSurgicalGuide", "BaseMeshBone");
+
+        /// <summary>The waxups, the anatomic ones first.</summary>
+        public static ToothPartTypeCollection WaxupsAnatomicFirst => new ToothPartTypeCollection(Named("Waxup").OrderBy(t => t.ToString().IndexOf("Anatomic", StringComparison.OrdinalIgnoreCase) < 0));
+
+        /// <summary>The helper parts that show a tooth's mass loss.</summary>
+        public static ToothPartTypeCollection ToothMassLossVisualizationHelperParts => Named("ToothMassLoss");
+
+        /// <summary>The helper parts of the model builder.</summary>
+        public static ToothPartTypeCollection ModelBuilderHelperParts => Named("ModelBuilderHelper");
+
+        /// <summary>The parts attached to a bar (its attachments).</summary>
+        public static ToothPartTypeCollection BarAttachedParts => Named("BarAttachment", "BarAttached");
+
+        /// <summary>The parts that never get a minimal thickness marker: scans, gingiva and the markers themselves.</summary>
+        public static ToothPartTypeCollection MinThicknessMarkerNeverApplicableParts => Named("Scan", "Gingiva", "ThicknessMarker");
     }
 }

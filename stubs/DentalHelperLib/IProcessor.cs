@@ -538,5 +538,17 @@ namespace DentalHelperLib
 
         /// <summary>Set once the processor was disposed.</summary>
         public bool WasDisposed { get; private set; }
+
+        /// <summary>The step works on the parts of one treatment plan option: its modified and input parts are filtered to them.</summary>
+        public bool TreatmentPlanOptionInteractiveSessionShallFilterModifiedAndInputParts { get; set; }
+
+        /// <summary>The host calls FinalizeActionForTooth once per modified part (for its first applicable tooth) instead of once per tooth.</summary>
+        public bool FinalizeActionForToothCallOnlyOncePerFirstApplicableToothOfModifiedPart { get; set; }
+
+        /// <summary>Whether the tooth was applicable when the host last asked (the teeth it gave the step).</summary>
+        public bool IsToothInApplicableToothCache(Tooth t)
+        {
+            return ApplicableTeeth.Contains(t);
+        }
     }
 }

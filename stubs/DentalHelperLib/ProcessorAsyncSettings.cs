@@ -12,5 +12,8 @@ namespace DentalHelperLib
 
         /// <summary>A busy control is shown while the step calculates.</summary>
         public bool ShowBusyControlWhileRunning { get; set; } = true;
+
+        /// <summary>Render copies are made only of the parts that changed since the step was prepared.</summary>
+        public bool OnlyCreateRenderCopiesForPartsThatChangedSincePrepare { get; set; }
     }
 }

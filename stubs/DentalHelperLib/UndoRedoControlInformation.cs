@@ -7,7 +7,7 @@ using DentalData;
 
 namespace DentalHelperLib
 {
-    public class UndoRedoControlInformation : IDisposable
+    public class UndoRedoControlInformation : IDisposable, IUndoRedoControlInformation
     {
         public void Dispose()
         {
@@ -76,6 +76,21 @@ namespace DentalHelperLib
         {
             if (!m_Objects.Contains(obj))
                 m_Objects.Add(obj);
+        }
+
+        /// <summary>Whether the part's mesh differs from the one stored for it last (true when none is stored).</summary>
+        public unsafe bool PartChangedSinceBackup(ToothPart part)
+        {
+            Tuple<ToothPart, IntPtr> step = m_Parts.FindLast(p => p.Item1 == part && p.Item2 != IntPtr.Zero);
+            if (step == null)
+                return true;
+            IMesh* stored = (IMesh*)step.Item2, now = part.GetMesh();
+            if (now == null || now->VertexCount != stored->VertexCount || now->TriangleCount != stored->TriangleCount)
+                return true;
+            for (int i = 0; i < now->VertexCount * 3; i++)
+                if (now->Vertices[i] != stored->Vertices[i])
+                    return true;
+            return false;
         }
     }
 }

@@ -243,4 +243,9 @@ public static unsafe class Module1
     {
         OnDongleCheckFailed();
     }
+
+    /// <summary>Makes the mesh's lists of vertices by surface type be built anew when next asked: the meshes here keep no such lists.</summary>
+    public static void InvalidateSurfaceLists(DentalBase.IMesh* mesh, bool now)
+    {
+    }
 }

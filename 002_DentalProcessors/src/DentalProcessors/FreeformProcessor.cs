@@ -8,8 +8,9 @@ using System.Windows.Forms;
 using System.Drawing;
 using DentalConfig;
 using System.Linq;
+using System.Threading;
 using System.Windows;
-using DentalProcessorsModelsInterface;
+using DentalProcessors.Models.Interface;
 
 namespace DentalProcessors
 {
@@ -1448,5 +1449,138 @@ namespace DentalProcessors
                 return FeatureLabel.TemporaryFeature;
             }
         }
+
+        #region Moved from FreeformProcessor.2.cs (members only that piece has)
+        public override void FinalizeActionForTooth(Tooth t)
+        {
+            ToothPart toothPart = GetPartToModify(t);
+            if (toothPart == null || toothPart.IsDisposedViewerObject)
+            {
+                GC.KeepAlive((object)this);
+                return;
+            }
+            // Strips the temporary label bits before the part is finalized, so temporary labels never
+            // stay on a finished part. The same bits are skipped when a scene file is saved.
+            toothPart.FreeformStaticFeatureLabels = (FeatureLabel)(toothPart.FreeformStaticFeatureLabels & ~(toothPart.FreeformStaticFeatureLabelsIgnoreThisBitmaskWhenSavingASceneFileForTemporaryLabels | TemporarySafetyFeatureLabel));
+            toothPart.FreeformDestroyPassiveDeformationInformation(true);
+            if (DoesPartRequireFreeformFinalizationUpdate(toothPart))
+            {
+                // Missing counts as -1, so the "changed at least once" flag is set to 1 the first time
+                // and is never lowered afterwards.
+                if ((toothPart.GetMeshData_Int("PartWasChangedInFreeformAtLeastOnce") ?? (-1)) <= 0)
+                {
+                    toothPart.SetMeshData_Int("PartWasChangedInFreeformAtLeastOnce", ((int?)1));
+                }
+                // Scan data and the two excluded part types skip thickness, block-out and constraints,
+                // but they still get the change flags below.
+                if (!DentalData.ToothPartTypeCollection.ScanData.Contains(toothPart.PartType) && toothPart.PartType != (ToothPartType)11 && toothPart.PartType != (ToothPartType)317)
+                {
+                    ToothPartType minThicknessMarkerTypeForCrownType = MinThicknessMarkerMaker.GetMinThicknessMarkerTypeForCrownType(t, toothPart.PartType);
+                    if (m_assureMinThickness && !DentalData.ToothPartTypeCollection.MinThicknessMarkerNeverApplicableParts.Contains(toothPart.PartType) && (t.GetPartByType(DentalData.ToothPartTypeCollection.MinThicknessMarkerPossibleBottomsToGenerateOn) != null || t[minThicknessMarkerTypeForCrownType] != null))
+                    {
+                        try
+                        {
+                            ToothPart marker = ((t.ReconstructionType == (ReconstructionType)21) ? t[(ToothPartType)228] : null);
+                            if (marker == null)
+                            {
+                                marker = ((toothPart.PartType == (ToothPartType)249) ? MinThicknessMarkerMaker.GetMarkerForSubstructure(t, ProcessorException, WatchDog) : MinThicknessMarkerMaker.GetMarker(t, toothPart, ProcessorException, WatchDog));
+                            }
+                            if (marker != null && !DentalData.ToothPartTypeCollection.Pontics.Contains(toothPart.PartType))
+                            {
+                                // Stores the last accept time as the time of the thickness pass. A
+                                // missing accept stamp counts as 0.
+                                long? lastAcceptTimeStamp = (toothPart.GetMeshData_Int64("FreeformProcessorLastAcceptTimeStamp") ?? 0L);
+                                toothPart.SetMeshData_Int64("FreeformProcessorLastAssureThicknessAcceptTimeStamp", lastAcceptTimeStamp);
+                                MinThicknessMarkerMaker.AssureThickness(toothPart, marker, WatchDog);
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            Viewer.LogPrintf("FreeformProcessor::FinalizeActionForTooth " + ex);
+                        }
+                        // Screw channel thickness only applies when the part belongs to this tooth,
+                        // not to a neighbour that shares it. The temporary label bit is masked out so
+                        // temporary fixings do not count as fixed here.
+                        if (object.ReferenceEquals((object)toothPart.Tooth, (object)t) && toothPart.IsScrewRetained)
+                        {
+                            AbutmentBottomProcessor.AssureMinThicknessToScrewChannels(toothPart, (FeatureLabel)((int)toothPart.FreeformStaticFeatureLabels & ~(int)TemporarySafetyFeatureLabel), WatchDog);
+                        }
+                    }
+                    BlockOutIfNecessary(t, toothPart, WatchDog);
+                    // Prosthetic teeth get constraints only when the per-tooth map opts in, and a null
+                    // value counts as yes. All other parts get them when the tooth has that part or
+                    // the premill flag is null or true, which is the state PrepareAction leaves.
+                    if (toothPart.PartType == (ToothPartType)132)
+                    {
+                        Dictionary<Tooth, bool?> applyConstraintsForProstheticTeeth = _ApplyConstraintsForProstheticTeeth;
+                        if (applyConstraintsForProstheticTeeth != null && applyConstraintsForProstheticTeeth.ContainsKey(t) && _ApplyConstraintsForProstheticTeeth[t].GetValueOrDefault(true))
+                        {
+                            ApplyConstraintsForPremanufacturedTooth(t, toothPart);
+                        }
+                    }
+                    else if (t[(ToothPartType)58] != null || _ApplyConstraintsForPremills.GetValueOrDefault(true))
+                    {
+                        ApplyConstraintsForPremanufacturedTooth(t, toothPart);
+                    }
+                    // Checked between steps so a cancel stops the run before the mesh-changed event is
+                    // queued.
+                    if (WatchDog != null && WatchDog.CancellationPending)
+                    {
+                        throw new UserBreakException();
+                    }
+                    EnqueueToothPartMeshModifiedEvent(toothPart, (OnToothPartChangedEventArgs)null);
+                }
+                if (WatchDog != null && WatchDog.CancellationPending)
+                {
+                    throw new UserBreakException();
+                }
+                // A positive flag means a thickness update was still pending. Setting it to -1 marks
+                // it done for this run, and FinalizeAction later turns -1 into 0 for parts that still
+                // have triangles.
+                if ((toothPart.GetMeshData_Int("FreeformProcessorRequiresMinThicknessUpdate") ?? 0) > 0)
+                {
+                    toothPart.SetMeshData_Int("FreeformProcessorRequiresMinThicknessUpdate", -1);
+                }
+                toothPart.SetMeshData_Int("FreeformProcessorChangedSomething", ((int?)1));
+                if (toothPart.PartType == (ToothPartType)132)
+                {
+                    toothPart.SetMeshData_Int("ProstheticToothRequireMachining", ((int?)1));
+                    toothPart.SetMeshData_Int("SubObject_ProstheticToothRequireMachining", ((int?)1));
+                }
+            }
+            else
+            {
+                toothPart.SetMeshData_Int("FreeformProcessorChangedSomething", ((int?)0));
+            }
+            // The dictionary is static and shared by every instance, so each access takes a lock on
+            // it. Any cached shape for this tooth is disposed and its entry removed, even when nothing
+            // was changed.
+            Monitor.Enter(m_TemporaryMaxAbutmentShapePartForNonPremillCases);
+            try
+            {
+                if (m_TemporaryMaxAbutmentShapePartForNonPremillCases.ContainsKey(t))
+                {
+                    ToothPart maxAbutmentShapePart = m_TemporaryMaxAbutmentShapePartForNonPremillCases[t];
+                    if (maxAbutmentShapePart != null)
+                    {
+                        maxAbutmentShapePart.Dispose();
+                    }
+                }
+                m_TemporaryMaxAbutmentShapePartForNonPremillCases.Remove(t);
+            }
+            finally
+            {
+                Monitor.Exit(m_TemporaryMaxAbutmentShapePartForNonPremillCases);
+            }
+            GC.KeepAlive((object)this);
+        }
+        public virtual FeatureLabel VertexColorFixedVertexFeatureLabel
+        {
+            get
+            {
+                return VertexColorAdditionalFixedVertexFeatureLabel | TemporarySafetyFeatureLabel;
+            }
+        }
+        #endregion
     }
 }

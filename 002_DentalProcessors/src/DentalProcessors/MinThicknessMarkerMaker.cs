@@ -17,7 +17,7 @@ namespace DentalProcessors
     /// thickness (ConstructionParam.MinThickness). A restoration is thick enough where it lies on
     /// or outside the marker.
     /// </summary>
-    public static class MinThicknessMarkerMaker
+    public static partial class MinThicknessMarkerMaker
     {
         private const string RemainingErrorKey = "MinThicknessLastAssureThicknessRemainingError";
 
