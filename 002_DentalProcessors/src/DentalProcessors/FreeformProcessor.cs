@@ -23,7 +23,10 @@ namespace DentalProcessors
         public enum SliderType
         {
             Strength,
-            Size
+            Size,
+            Volume,
+            Radius,
+            HoleBorderThickness
         }
 
         public delegate void OnUpdateTemporaryFeatureLabelsFromSurfaceTypesIfRequiredDelegate(List<ToothPart> tooth_parts);
