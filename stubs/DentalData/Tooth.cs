@@ -392,5 +392,8 @@ namespace DentalData
 
         /// <summary>The implant configurations of the tooth, one per role.</summary>
         public ToothImplantConfigs ImplantConfigs { get; } = new ToothImplantConfigs();
+
+        /// <summary>Whether the implant construction is screwed in occlusally; null when not known.</summary>
+        public bool? ImplantConstructionOcclusallyScrewed { get; set; }
     }
 }

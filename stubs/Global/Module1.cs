@@ -312,4 +312,9 @@ public static unsafe class Module1
     {
         return tracker != null && tracker->Supervisor != null && tracker->Supervisor->CancellationPending != 0 ? 1 : 0;
     }
+
+    /// <summary>Makes the mesh's lists of vertices by surface type be built anew when next asked: the meshes here keep no such lists.</summary>
+    public static void InvalidateSurfaceLists(DentalBase.IMesh* mesh, bool now)
+    {
+    }
 }
