@@ -630,6 +630,39 @@ namespace DentalData
 
             /// <summary>... not once a monoblock is made.</summary>
             public static bool TotalProsthesisProstheticToothFreeformAlwaysForbiddenWhenProstheticMonoblockIsPresent { get; set; }
+
+            /// <summary>The model creator module is switched off.</summary>
+            public static bool ModelCreatorModuleDisabled { get; set; }
+
+            /// <summary>The model alignment shows the printer presets (off).</summary>
+            public static bool ModelAlignmentPrinterPresetVisible { get; set; }
+
+            /// <summary>The model alignment is offered with priority for digital impression scans (off).</summary>
+            public static bool ModelAlignmentInDigitalImpressionScanMode { get; set; }
+
+            /// <summary>The model alignment is offered with priority for digital impression scans of bite splints (off).</summary>
+            public static bool ModelAlignmentInDigitalImpressionScanModeForBiteSplints { get; set; }
+
+            /// <summary>The model alignment is offered with priority for any scan (off).</summary>
+            public static bool ModelAlignmentForAnyScanType { get; set; }
+
+            /// <summary>Meshes may be added and removed.</summary>
+            public static bool AddRemoveMeshAllowedAtAll { get; set; } = true;
+
+            /// <summary>A denture scan may be loaded (null: yes).</summary>
+            public static bool? AddRemoveMeshAllowLoadDentureScan { get; set; }
+
+            /// <summary>An abutment scan may be loaded (off).</summary>
+            public static bool AddRemoveMeshAllowLoadScanAbutmentScan { get; set; }
+
+            /// <summary>A scan of a substructure design may be loaded (off).</summary>
+            public static bool AddRemoveMeshAllowLoadScanOfSubstructureDesign { get; set; }
+
+            /// <summary>The abutment rescan workflow is supported (off).</summary>
+            public static bool AbutmentRescanWorkflowSupported { get; set; }
+
+            /// <summary>A production blank alignment object may be loaded (off).</summary>
+            public static bool AddRemoveMeshAllowLoadProstheticProductionBlankAlignmentObject { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

@@ -21,5 +21,8 @@ namespace DentalData
 
         /// <summary>The parameters of the anchor pin pillars.</summary>
         public static ConstructionParamCollection AnchorPinPillarParameters => new ConstructionParamCollection(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(All, p => p.ToString().StartsWith("ANCHOR_PIN_PILLAR_"))));
+
+        /// <summary>The model builder's own parameters: none of the construction parameters the sources name (a model type brings its parameters).</summary>
+        public static ConstructionParamCollection ModelBuilderParams => new ConstructionParamCollection();
     }
 }

@@ -249,5 +249,8 @@ namespace DentalData
 
         /// <summary>The model builder's settings of the jaw; null until a model was set up.</summary>
         public ModelBuilderSettings ModelBuilderSettings { get; set; }
+
+        /// <summary>The case's scans come from a digital impression (intra-oral scan), not from a model.</summary>
+        public bool DigitalImpressionScan { get; set; }
     }
 }

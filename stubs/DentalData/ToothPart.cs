@@ -564,5 +564,10 @@ namespace DentalData
         {
             HasPassiveDeformationInformation = false;
         }
+
+        /// <summary>Reads what the scan plugins keep in the part's mesh metadata; no scan plugin is installed here, so there is nothing to read.</summary>
+        public void ScanPluginsParseFromMetaData(bool showErrors)
+        {
+        }
     }
 }

@@ -386,5 +386,13 @@ namespace DentalData
 
         /// <summary>The parts that never get a minimal thickness marker: scans, gingiva and the markers themselves.</summary>
         public static ToothPartTypeCollection MinThicknessMarkerNeverApplicableParts => Named("Scan", "Gingiva", "ThicknessMarker");
+
+        /// <summary>The scans the model builder makes a model of.</summary>
+        public static ToothPartTypeCollection ModelBuilderInputParts => ScanDataOfJaw;
+
+        /// <summary>The preparations (of the teeth and of the model builder).</summary>
+        public static ToothPartTypeCollection Preparations => Named("Preparation").Minus(VirtualPreparations);
+
+        public static ToothPartTypeCollection LoadableInAddRemoveMeshProcessorForImportedImplantPlanningDataInSurgicalGuideMode => Named("Scan");
     }
 }

@@ -625,5 +625,27 @@ namespace DentalHelperLib
         {
             return ApplicableTeeth.Contains(t);
         }
+
+        /// <summary>Changes of the jaw's tilt are left out when the undo backup compares the parts' placements.</summary>
+        public bool ProcessorBackupIgnoreTiltProjectMatrixChangesForToothPartTransformation;
+
+        /// <summary>Sets the parameter on the teeth when a value is given.</summary>
+        public void SetCommonParameterForTeeth(List<Tooth> teeth, ConstructionParam param, double? value)
+        {
+            if (value.HasValue)
+                SetCommonParameterForTeeth(teeth, param, value.Value);
+        }
+
+        public void SetCommonParameterMinimumForTeeth(List<Tooth> teeth, ConstructionParam param, double minimum)
+        {
+            foreach (Tooth t in teeth)
+                t.SetConstructionParamMinimum(param, minimum);
+        }
+
+        public void SetCommonParameterMaximumForTeeth(List<Tooth> teeth, ConstructionParam param, double maximum)
+        {
+            foreach (Tooth t in teeth)
+                t.SetConstructionParamMaximum(param, (double?)maximum);
+        }
     }
 }
