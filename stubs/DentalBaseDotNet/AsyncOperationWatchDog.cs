@@ -26,5 +26,22 @@ namespace DentalBaseDotNet
         public void Dispose()
         {
         }
+
+        private unsafe exo.threading.Supervisor* m_Native;
+
+        /// <summary>The native supervisor of the operation (made on first use, freed with the watchdog); it carries the cancel request.</summary>
+        public unsafe exo.threading.Supervisor* getNative()
+        {
+            if (m_Native == null)
+                m_Native = (exo.threading.Supervisor*)System.Runtime.InteropServices.Marshal.AllocHGlobal(sizeof(exo.threading.Supervisor));
+            m_Native->CancellationPending = CancellationPending;
+            return m_Native;
+        }
+
+        unsafe ~AsyncOperationWatchDog()
+        {
+            if (m_Native != null)
+                System.Runtime.InteropServices.Marshal.FreeHGlobal((System.IntPtr)m_Native);
+        }
     }
 }

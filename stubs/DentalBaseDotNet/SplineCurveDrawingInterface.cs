@@ -111,5 +111,15 @@ namespace DentalBaseDotNet
                 spline.Points.Add(new Vec3(coordinates[i], coordinates[i + 1], coordinates[i + 2]));
             return spline;
         }
+
+        /// <summary>A hash of the curve's control points (and whether it is closed), to tell curves apart.</summary>
+        public byte[] CalculateHashForBackup()
+        {
+            var text = new System.Text.StringBuilder(ClosedSpline ? "closed" : "open");
+            foreach (Vec3 p in Points)
+                text.Append(System.FormattableString.Invariant($";{p.x:R},{p.y:R},{p.z:R}"));
+            using (var sha = System.Security.Cryptography.SHA256.Create())
+                return sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(text.ToString()));
+        }
     }
 }

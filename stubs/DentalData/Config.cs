@@ -309,6 +309,21 @@ namespace DentalData
             /// <summary>The gingiva shrink looks for the reduced tooth library models before the full ones.</summary>
             public static bool ShrinkGingivaUseReducedToothModels { get; set; }
 
+            /// <summary>Bite splints may be turned into wax-ups (then their licence module is asked).</summary>
+            public static bool BiteSplintAllowWaxups { get; set; }
+
+            /// <summary>A wax-up is made from the bite splint itself (the splint is then no input of the conversion).</summary>
+            public static bool BiteSplintAllowWaxupCreate { get; set; }
+
+            /// <summary>The bite splint may be designed on the palate, as the teeth's parameter says.</summary>
+            public static bool BiteSplintAllowDesignOnPalate { get; set; }
+
+            /// <summary>The denture base bottom considers the loaded implant library template.</summary>
+            public static bool TotalProsthesisBottomConsiderImplantLibrary { get; set; }
+
+            /// <summary>The lingual band step is offered in the wizard.</summary>
+            public static bool ShowLingualBandProcessorInWizard { get; set; }
+
             /// <summary>The abutment design's implementation version new designs use.</summary>
             public static int AbutmentDesignImplementationVersion { get; set; } = 2;
 

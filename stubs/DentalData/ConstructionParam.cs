@@ -776,5 +776,10 @@ namespace DentalData
         CrownBorderAngledSize,
         CrownBorderAngle,
         AdditionalBlockOutAngleAfterCementGap,
+
+        // The prosthetic base top's own parameters, which the base plate top's (ProstheticBasePlateTop...) stand for.
+        ProstheticBaseTopBaseHeight,
+        ProstheticBaseTopBaseWidth,
+        ProstheticBaseTopThicknessForDoubleStructure,
     }
 }

@@ -12,5 +12,30 @@ namespace DentalData
 
         /// <summary>Every construction parameter.</summary>
         public static ConstructionParamCollection All => new ConstructionParamCollection(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Cast<ConstructionParam>(System.Enum.GetValues(typeof(ConstructionParam))))));
+
+        public ConstructionParamCollection Join(ConstructionParamCollection other)
+        {
+            var joined = new ConstructionParamCollection(ToArray());
+            joined.AddRange(other);
+            return joined;
+        }
+
+        /// <summary>
+        /// For each of the parameters whose name starts with myEntityPrefix, the parameter named with
+        /// newEntityPrefix instead (the base processor's) mapped to it (the derived processor's);
+        /// parameters without the prefix, or whose base name is no parameter, are left out.
+        /// </summary>
+        public static System.Collections.Generic.Dictionary<ConstructionParam, ConstructionParam> GenerateDerivedConstructionParameterDictionaryWithPrefix(ConstructionParamCollection parameters, string myEntityPrefix, string newEntityPrefix)
+        {
+            var map = new System.Collections.Generic.Dictionary<ConstructionParam, ConstructionParam>();
+            foreach (ConstructionParam p in parameters)
+            {
+                string name = p.ToString();
+                ConstructionParam baseParam;
+                if (name.StartsWith(myEntityPrefix, System.StringComparison.Ordinal) && System.Enum.TryParse(newEntityPrefix + name.Substring(myEntityPrefix.Length), out baseParam))
+                    map[baseParam] = p;
+            }
+            return map;
+        }
     }
 }

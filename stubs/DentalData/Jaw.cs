@@ -246,5 +246,27 @@ namespace DentalData
         {
             return AllPartsOfTypes(types);
         }
+
+        /// <summary>The teeth of the upper jaw (true) or of the lower jaw (false); all teeth for null.</summary>
+        public List<Tooth> TeethOfSameJaw(bool? upper)
+        {
+            return Teeth.Where(t => upper == null || t.IsUpper == upper).ToList();
+        }
+
+        /// <summary>The occlusal direction of the lower jaw's scans as they are loaded: the case's occlusal axis.</summary>
+        public DentalBaseDotNet.Vec3 GetDefaultScanDataOrientationAxisForLowerJaw()
+        {
+            return AxisOcclusal;
+        }
+
+        /// <summary>The markup objects of the teeth but the given ones; the stand-in has none to move.</summary>
+        public void MarkupObjectsTransformAllToothRelated(DentalBaseDotNet.Matrix4 m, List<DentalBaseDotNet.ViewerObject> except)
+        {
+        }
+
+        /// <summary>The smile design helpers of the teeth (with or without the face scans); the stand-in has none to move.</summary>
+        public void SmileDesignHelpersTransformAllToothRelated(DentalBaseDotNet.Matrix4 m, bool includeFaceScans)
+        {
+        }
     }
 }

@@ -13,5 +13,11 @@ namespace DentalData
                 DongleChecks.ReportMissingLicense(0);
             return licensed;
         }
+
+        /// <summary>Whether the licence grants the occlusal rim design: it asks DongleChecks, which refuses.</summary>
+        public static bool? IsOcclusalRimAllowed()
+        {
+            return DongleChecks.IsFeatureLicensed("OcclusalRim");
+        }
     }
 }

@@ -22,5 +22,17 @@ namespace DentalData
                 ? OcclusalPlaneRegistrationMode.ProstheticBiteTemplateWithCustomOcclusalPlaneRegistration
                 : OcclusalPlaneRegistrationMode.OcclusalPlaneOverall;
         }
+
+        /// <summary>
+        /// Whether the teeth are those of a denture (prosthetic, bite template, base plate or occlusal
+        /// rim tooth among them); null without teeth. Nothing here disallows it, so nothing is reported.
+        /// </summary>
+        public static bool? IsProstheticBiteTemplateAndAllowed(List<Tooth> teeth, bool reportWhenNotAllowed)
+        {
+            if (teeth == null || teeth.Count == 0)
+                return null;
+            return teeth.Exists(t => t.ReconstructionType == ReconstructionType.Prosthetic || t.ReconstructionType == ReconstructionType.ProstheticBiteTemplate
+                || t.ReconstructionType == ReconstructionType.ProstheticBasePlate || t.ReconstructionType == ReconstructionType.ProstheticOcclusalRim);
+        }
     }
 }

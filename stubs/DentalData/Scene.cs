@@ -160,5 +160,10 @@ namespace DentalData
         {
             ViewCenter = box.Center;
         }
+
+        /// <summary>The camera's matrix (kept, nothing is drawn).</summary>
+        public Matrix4 ViewMatrix { get; set; } = Matrix4.Identity;
+
+        public double ZoomFactor { get; set; } = 1.0;
     }
 }

@@ -324,5 +324,14 @@ namespace DentalData
 
         /// <summary>The types of the tooth's parts.</summary>
         public ToothPartTypeCollection ToothPartTypes => new ToothPartTypeCollection(Parts.Select(p => p.PartType));
+
+        /// <summary>The tooth is selected by the user.</summary>
+        public bool Selected { get; set; }
+
+        /// <summary>The occlusal rim has its grip at this tooth.</summary>
+        public bool IsGrip { get; set; }
+
+        /// <summary>The occlusal rim is palatinal at this tooth.</summary>
+        public bool IsPalatinal { get; set; }
     }
 }

@@ -63,5 +63,11 @@ namespace DentalData
         {
             return teeth.Where(t => t.IsLower == true).ToList();
         }
+
+        /// <summary>The teeth of the upper jaw (true) or of the lower jaw (false); all teeth for null.</summary>
+        public static List<Tooth> GetLowerOrUpperTeeth(List<Tooth> teeth, bool? upper)
+        {
+            return teeth.Where(t => upper == null || t.IsUpper == upper).ToList();
+        }
     }
 }

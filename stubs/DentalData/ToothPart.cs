@@ -401,5 +401,11 @@ namespace DentalData
         {
             CurvePoints = new System.Collections.Generic.List<DentalBaseDotNet.Vec3>(curve.PointsGlobal);
         }
+
+        /// <summary>Whether the part belongs to the tooth's jaw (upper or lower).</summary>
+        public bool IsInSameJaw(Tooth tooth)
+        {
+            return tooth != null && IsUpper == tooth.IsUpper;
+        }
     }
 }

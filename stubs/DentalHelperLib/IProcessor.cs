@@ -535,5 +535,43 @@ namespace DentalHelperLib
 
         /// <summary>Set once the processor was disposed.</summary>
         public bool WasDisposed { get; private set; }
+
+        /// <summary>The teeth's value of the parameter when all teeth have the same; null otherwise (or without teeth).</summary>
+        public static double? GetCommonParameterForTeeth(List<Tooth> teeth, ConstructionParam param)
+        {
+            List<double> values = teeth.Select(t => t.GetConstructionParam(param)).Distinct().ToList();
+            return values.Count == 1 ? values[0] : (double?)null;
+        }
+
+        /// <summary>One value of the parameter for all the teeth: their common value, else the largest; null without teeth.</summary>
+        public static double? GetCombinedParameterForTeeth(List<Tooth> teeth, ConstructionParam param)
+        {
+            return teeth.Count == 0 ? (double?)null : teeth.Max(t => t.GetConstructionParam(param));
+        }
+
+        /// <summary>The applicable teeth's common value of the parameter, or null.</summary>
+        public double? GetCommonParameterForApplicableTeeth(ConstructionParam param)
+        {
+            return GetCommonParameterForTeeth(ApplicableTeeth, param);
+        }
+
+        /// <summary>Whether the applicable teeth are of the lower jaw (true) or of the upper jaw (false); null for none or both.</summary>
+        public bool? ApplicapleTeethAreLowerOrUpper
+        {
+            get
+            {
+                List<bool?> lower = ApplicableTeeth.Select(t => t.IsLower).Distinct().ToList();
+                return lower.Count == 1 ? lower[0] : null;
+            }
+        }
+
+        /// <summary>
+        /// Keeps, for the undo, which processors worked on the parts of the applicable teeth that the
+        /// step does not modify: the stand-in's undo backup holds every part of the teeth already.
+        /// </summary>
+        public void UndoActionStoreExtraProcessorsAppliedOfPartsInTeethThatAreNotModifiedParts()
+        {
+            UndoActionStoreBackup(false);
+        }
     }
 }

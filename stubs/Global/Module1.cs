@@ -238,4 +238,74 @@ public static unsafe class Module1
     {
         OnDongleCheckFailed();
     }
+
+    /// <summary>What a failed licence check calls: it reports the missing licence and returns.</summary>
+    public static void ReportDongleCheckFailure()
+    {
+        OnDongleCheckFailed();
+    }
+
+    /// <summary>What a failed licence check calls: it reports the missing licence and returns.</summary>
+    public static void HandleFailedDongleCheck()
+    {
+        OnDongleCheckFailed();
+    }
+
+    /// <summary>What a failed licence check calls: it reports the missing licence and returns.</summary>
+    public static void HandleDongleActivationFailure()
+    {
+        OnDongleCheckFailed();
+    }
+
+    // The three-state licence checks of the bite splint top, the prosthetic base plate steps and the
+    // prosthetic plane registration (0 not asked yet, 1 being asked or refused, 2 granted).
+    public static int BiteSplintForbiddenPartsCheckState;
+
+    public static int BiteSplintApplicableTeethCheckState;
+
+    public static int yxc;
+
+    public static int yxd;
+
+    public static int yxe;
+
+    public static int yxf;
+
+    public static int acbt;
+
+    public static int acbu;
+
+    /// <summary>A native progress tracker reporting to the supervisor (memory from Marshal.AllocHGlobal).</summary>
+    public static exo.threading.ProgressTracker* CreateProgressTracker(exo.threading.Supervisor* supervisor)
+    {
+        var tracker = (exo.threading.ProgressTracker*)Marshal.AllocHGlobal(sizeof(exo.threading.ProgressTracker));
+        tracker->Supervisor = supervisor;
+        return tracker;
+    }
+
+    /// <summary>
+    /// Moves the base bottom's vertices by the offset along their normals (the area-weighted mean
+    /// of their triangles' normals). The host restricts this to the selection of the feature labels
+    /// on the scan; the stand-in's meshes carry no labels, so every vertex moves. Returns RetVal.Ok,
+    /// or RetVal.NO_LOADED_MODEL without a mesh, RetVal.UserBreak when the supervisor cancels.
+    /// </summary>
+    public static int ApplyOffsetToScanDataForSelection(DentalBase.IMesh* bottom, DentalBase.IMesh* scan, float offset, int restrictToTheseFeatureLabels, exo.threading.IProgressTracker* progress)
+    {
+        if (bottom == null || scan == null)
+            return (int)DentalBaseDotNet.RetVal.NO_LOADED_MODEL;
+        if (progress != null && progress->Supervisor != null && progress->Supervisor->CancellationPending)
+            return (int)DentalBaseDotNet.RetVal.UserBreak;
+        var normals = new DentalBaseDotNet.Vec3[bottom->VertexCount];
+        for (int i = 0; i < bottom->TriangleCount; i++)
+        {
+            int a = bottom->Triangles[3 * i], b = bottom->Triangles[3 * i + 1], c = bottom->Triangles[3 * i + 2];
+            DentalBaseDotNet.Vec3 n = (bottom->GetVertex(b) - bottom->GetVertex(a)).Cross(bottom->GetVertex(c) - bottom->GetVertex(a));
+            normals[a] += n;
+            normals[b] += n;
+            normals[c] += n;
+        }
+        for (int v = 0; v < bottom->VertexCount; v++)
+            bottom->SetVertex(v, bottom->GetVertex(v) + normals[v].GetNormalized() * offset);
+        return (int)DentalBaseDotNet.RetVal.Ok;
+    }
 }

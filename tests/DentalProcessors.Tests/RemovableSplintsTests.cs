@@ -12,7 +12,9 @@ namespace DentalProcessors.Tests
     /// <summary>Jobs P37-P38: bite splints and dentures (prosthetic base, gingiva shrink, duplicate dentures ...).</summary>
     public class RemovableSplintsTests
     {
-        private static string DentureCase => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", "denture", "denture.case");
+        private static string Case(string name) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", name, name + ".case");
+
+        private static string DentureCase => Case("denture");
 
         /// <summary>A part with the given corners (x, y, z each) and triangles (three corner indices each).</summary>
         private static unsafe ToothPart Part(ToothPartType type, Scene scene, double[] corners, params int[] triangles)
@@ -111,5 +113,224 @@ namespace DentalProcessors.Tests
             Assert.All(part.GetDeformationWeights(), w => Assert.Equal(1.0, w));
             Assert.Equal(FeatureLabel.None, part.GetVertexFeatureLabel(2));
         }
+
+        [Fact]
+        public void P37_BiteSplintStepsStopAtTheirLicenceCheck()
+        {
+            foreach (string step in new[] { "BiteSplintBottomProcessor", "BiteSplintTopProcessor", "BiteSplintConvertToWaxupProcessor" })
+            {
+                var (exit, output) = Start.Run(step, Case("splint"));
+                Assert.Equal(3, exit);
+                Assert.Contains("is not activated", output);
+            }
+        }
+
+        [Fact]
+        public void P37_BiteSplintBottomAndTopAreBuiltOnTheJawScan()
+        {
+            // Behind the licence check: the steps as the host and their controls drive them.
+            Scene scene = ProcessorHost.CaseFile.Load(Case("splint"));
+            List<Tooth> teeth = scene.Jaw.Teeth;
+            using (var bottomStep = new BiteSplintBottomProcessor())
+            {
+                bottomStep.ApplicableTeeth = teeth.ToList();
+                bottomStep.PrepareAction();
+                bottomStep.UpdateBiteSplint();
+                bottomStep.FinalizeAction();
+                Assert.True(bottomStep.IsSuccess);
+            }
+            ToothPart bottom = teeth[0][ToothPartType.BiteSplintBottom];
+            Assert.Same(bottom, teeth[1][ToothPartType.BiteSplintBottom]);
+            // Each corner of the scan lies 0.2 mm (the undercut thickness) further out, along its normal.
+            Vec3[] scan = teeth[0][ToothPartType.UpperJawScan].GetVerticesInWorld(), inner = bottom.GetVerticesInWorld();
+            Assert.All(Enumerable.Range(0, scan.Length), i => Assert.Equal(0.2, (inner[i] - scan[i]).GetLength(), 9));
+            Assert.True(inner[6].z > scan[6].z && inner[0].z < scan[0].z);
+
+            using (var topStep = new BiteSplintTopProcessor())
+            {
+                topStep.ApplicableTeeth = teeth.ToList();
+                topStep.PrepareAction();
+                topStep.UpdateBiteSplint(null);
+                topStep.FinalizeAction();
+                Assert.True(topStep.IsSuccess);
+            }
+            // The top covers the bottom by the minimal splint thickness.
+            Vec3[] outer = teeth[1][ToothPartType.BiteSplintTop].GetVerticesInWorld();
+            Assert.All(Enumerable.Range(0, outer.Length), i => Assert.Equal(1.5, (outer[i] - inner[i]).GetLength(), 9));
+        }
+
+        [Fact]
+        public void P37_BiteSplintInsertionAxisFollowsTheTeethAndChangingItDropsTheBottoms()
+        {
+            Scene scene = ProcessorHost.CaseFile.Load(Case("splint"));
+            List<Tooth> teeth = scene.Jaw.Teeth;
+            using (var step = new BiteSplintBottomProcessor { ApplicableTeeth = teeth.ToList() })
+            {
+                // The teeth's common axis as it is; different axes: their mean.
+                teeth[0].AxisInsertion = new Vec3(0, 0, 2);
+                teeth[1].AxisInsertion = new Vec3(0, 0, 2);
+                Assert.Equal(new Vec3(0, 0, 2), step.InsertionAxis);
+                teeth[0].AxisInsertion = new Vec3(0, 0, 1);
+                teeth[1].AxisInsertion = new Vec3(0, 1, 0);
+                Vec3 mean = step.InsertionAxis;
+                Assert.Equal(Math.Sqrt(0.5), mean.y, 9);
+                Assert.Equal(Math.Sqrt(0.5), mean.z, 9);
+
+                step.UpdateBiteSplint();
+                step.FinalizeAction();
+                Assert.NotNull(teeth[0][ToothPartType.BiteSplintBottom]);
+                step.InsertionAxis = mean;
+                Assert.Null(teeth[0][ToothPartType.BiteSplintBottom]);
+                Assert.False(step.IsSuccess);
+            }
+        }
+
+        [Fact]
+        public void P37_DesignOnThePalateFollowsTheSettingAndTheTeethsParameter()
+        {
+            var a = new Tooth(11);
+            var b = new Tooth(21);
+            var teeth = new List<Tooth> { a, b };
+            bool setting = Config.ApplicationSettings.BiteSplintAllowDesignOnPalate;
+            try
+            {
+                Config.ApplicationSettings.BiteSplintAllowDesignOnPalate = false;
+                a.SetConstructionParam(ConstructionParam.BiteSplintAllowDesignOnPalate, 2);
+                Assert.Equal(BiteSplintAllowDesignOnPalateMode.None, BiteSplintTopProcessor.GetParameterForTeeth_BiteSplintAllowDesignOnPalate(teeth));
+                Config.ApplicationSettings.BiteSplintAllowDesignOnPalate = true;
+                Assert.Equal(BiteSplintAllowDesignOnPalateMode.On, BiteSplintTopProcessor.GetParameterForTeeth_BiteSplintAllowDesignOnPalate(teeth));
+                a.SetConstructionParam(ConstructionParam.BiteSplintAllowDesignOnPalate, 1);
+                // The teeth disagree: auto.
+                Assert.Equal(BiteSplintAllowDesignOnPalateMode.Auto, BiteSplintTopProcessor.GetParameterForTeeth_BiteSplintAllowDesignOnPalate(teeth));
+                b.SetConstructionParam(ConstructionParam.BiteSplintAllowDesignOnPalate, 1);
+                a.SetConstructionParam(ConstructionParam.BiteSplintAllowDesignOnPalate, 0);
+                b.SetConstructionParam(ConstructionParam.BiteSplintAllowDesignOnPalate, 0);
+                Assert.Equal(BiteSplintAllowDesignOnPalateMode.Off, BiteSplintTopProcessor.GetParameterForTeeth_BiteSplintAllowDesignOnPalate(teeth));
+                a.SetConstructionParam(ConstructionParam.BiteSplintAllowDesignOnPalate, 0.5);
+                b.SetConstructionParam(ConstructionParam.BiteSplintAllowDesignOnPalate, 0.5);
+                Assert.Throws<Exception>(() => BiteSplintTopProcessor.GetParameterForTeeth_BiteSplintAllowDesignOnPalate(teeth));
+            }
+            finally
+            {
+                Config.ApplicationSettings.BiteSplintAllowDesignOnPalate = setting;
+            }
+        }
+
+        [Fact]
+        public void P37_AnAutoGeneratedBoundaryIsToldApartFromAnEditedOne()
+        {
+            Scene scene = ProcessorHost.CaseFile.Load(Case("splint"));
+            var curve = new SplineCurveDrawingInterface();
+            curve.Points.AddRange(new[] { new Vec3(0, 0, 0), new Vec3(1, 0, 0), new Vec3(1, 1, 0) });
+            using (var top = new BiteSplintTopProcessor { ApplicableTeeth = scene.Jaw.Teeth.ToList() })
+            {
+                top.RegisterAsAutoGenerateSplineCurveShape(curve);
+                Assert.True(top.IsRegisteredAsAutoGenerateSplineCurveShape(curve));
+                curve.Points[2] = new Vec3(2, 1, 0);
+                Assert.False(top.IsRegisteredAsAutoGenerateSplineCurveShape(curve));
+            }
+        }
+
+        [Fact]
+        public void P38_ProstheticBaseTopAndMergedBaseAreMadeOnTheBottom()
+        {
+            var (exit, output) = Start.Run("ProstheticBaseProcessor", Case("prostheticbase"));
+            Assert.Equal(0, exit);
+            // The top is the bottom 3 mm (the base height) further out; the base holds both.
+            Assert.Contains("ProstheticBaseGum: 15 vertices, 16 triangles, centre (0, 0, 3)", output);
+            Assert.Contains("ProstheticBase: 30 vertices, 32 triangles, centre (0, 0, 1.5)", output);
+        }
+
+        [Fact]
+        public void P38_BasePlateStepsStopAtTheirLicenceCheckAndTheTopReadsThePlatesParameters()
+        {
+            foreach (string step in new[] { "ProstheticBasePlateTopProcessor", "ProstheticBasePlateBottomProcessor", "ProstheticOcclusalRimProcessor" })
+            {
+                var (exit, output) = Start.Run(step, Case("prostheticbase"));
+                Assert.True(exit == 3 || output.Contains("Not applicable to this case."), output);
+            }
+
+            // Behind the check: the plate's top reads its own height where the base step reads the base's.
+            Scene scene = ProcessorHost.CaseFile.Load(Case("prostheticbase"));
+            foreach (Tooth t in scene.Jaw.Teeth)
+            {
+                t.AddPart(ToothPartFromPartType(t[ToothPartType.ProstheticBaseBottom], ToothPartType.ProstheticBasePlateBottomTmp));
+                t.SetConstructionParam(ConstructionParam.ProstheticBasePlateTopBaseHeight, 1);
+            }
+            using (var plateTop = new ProstheticBasePlateTopProcessor { ApplicableTeeth = scene.Jaw.Teeth.ToList() })
+            {
+                plateTop.PrepareAction();
+                plateTop.FinalizeAction();
+            }
+            Assert.Equal(1.0, scene.Jaw.Teeth[0][ToothPartType.ProstheticBasePlateTopTmp].GetVerticesInWorld().Max(v => v.z), 9);
+            Assert.NotNull(scene.Jaw.Teeth[1][ToothPartType.ProstheticBasePlateTmp]);
+            Assert.Null(scene.Jaw.Teeth[1][ToothPartType.ProstheticBaseGum]);
+        }
+
+        /// <summary>A copy of the part under another type.</summary>
+        private static unsafe ToothPart ToothPartFromPartType(ToothPart part, ToothPartType type)
+        {
+            var copy = new ToothPart(type, part.Scene) { MatrixToWorld = part.MatrixToWorld };
+            copy.SetMesh(IMesh.Copy(part.GetMesh()));
+            return copy;
+        }
+
+        [Fact]
+        public void P38_BaseBottomStopsAtItsLicenceAndTakesTheInsertionAxisFromTheModelAnalysis()
+        {
+            var (exit, output) = Start.Run("ProstheticBaseBottomProcessor", Case("prostheticbase"));
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 9 is not activated", output);
+
+            Scene scene = ProcessorHost.CaseFile.Load(Case("prostheticbase"));
+            List<Tooth> teeth = scene.Jaw.Teeth;
+            using (var bottomStep = new ProstheticBaseBottomProcessor { ApplicableTeeth = teeth.ToList() })
+            {
+                using (var analysis = new ProstheticModelAnalysisProcessor { ApplicableTeeth = teeth.ToList() })
+                {
+                    // The jaw scan faces down overall; tilted about y, it faces down and along -x.
+                    ToothPart scan = teeth[0][ToothPartType.UpperJawScan];
+                    scan.MatrixToWorld = Matrix4.Rotation(new Vec3(0, 1, 0), Math.PI / 4);
+                    analysis.FinalizeAction();
+                    analysis.MarkProcessorUsed();
+                    Assert.True(scan.GetProcessorsUsed(typeof(ProstheticModelAnalysisProcessor)));
+                }
+                // A step that already has a bottom keeps the axis it has: the bottom's occlusal axis.
+                bottomStep.PrepareAction();
+                Assert.Equal(new Vec3(0, 0, 1), bottomStep.InsertionAxis);
+                teeth[0].RemovePartByType(ToothPartType.ProstheticBaseBottom);
+                teeth[1].RemovePartByType(ToothPartType.ProstheticBaseBottom);
+                bottomStep.PrepareAction();
+                Vec3 analysed = bottomStep.InsertionAxis;
+                Assert.Equal(-Math.Sqrt(0.5), analysed.x, 9);
+                Assert.Equal(0.0, analysed.y, 9);
+                Assert.Equal(-Math.Sqrt(0.5), analysed.z, 9);
+            }
+        }
+
+        [Fact]
+        public void P38_DuplicateDentureBaseIsMadeFromTheScannedDentureOnce()
+        {
+            var (exit, output) = Start.Run("DuplicateDentureGenerateProstheticBaseProcessor", Case("duplicatedenture"));
+            Assert.Equal(0, exit);
+            Assert.Contains("Applicable teeth (priority 0): 11 21", output);
+            Assert.Equal(2, output.Split('\n').Count(l => l.Contains("ProstheticBase: 8 vertices, 12 triangles, centre (0, 0, 4)")));
+
+            // Without a tooth of the duplicate denture workflow the step is not offered.
+            Scene scene = ProcessorHost.CaseFile.Load(Case("duplicatedenture"));
+            scene.Jaw.Teeth[2].ReconstructionType = ReconstructionType.Prosthetic;
+            using (var step = new DuplicateDentureGenerateProstheticBaseProcessor())
+            {
+                int priority = IProcessorPriority;
+                Assert.Empty(step.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+                // A tooth still without base that holds a bridge keeps the step's priority.
+                scene.Jaw.Teeth[2].ReconstructionType = ReconstructionType.DuplicateDenture;
+                scene.Jaw.Teeth[0].AddPart(new ToothPart(ToothPartType.Bridge, scene));
+                Assert.Equal(2, step.GetApplicableTeeth(scene.Jaw.Teeth, ref priority).Count);
+                Assert.Equal(IProcessorPriority, priority);
+            }
+        }
+
+        private const int IProcessorPriority = DentalHelperLib.IProcessor.HighPriority;
     }
 }

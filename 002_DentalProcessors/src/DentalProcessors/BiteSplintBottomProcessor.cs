@@ -11,13 +11,10 @@ namespace DentalProcessors
 
     using DentalBase;
     using DentalBaseDotNet;
-    using DentalBaseDotNetInternal;
     using DentalConfig;
     using DentalData;
     using DentalHelperLib;
 
-    using Teeth.GUI.Functionality;
-    using Units.CommandMessages;
 
     public partial class BiteSplintBottomProcessor : IProcessor, IOnViewerFreeformDeformationHandlerManaged
     {

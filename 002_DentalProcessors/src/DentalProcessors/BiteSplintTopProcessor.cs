@@ -103,7 +103,7 @@ public partial class BiteSplintTopProcessor : IProcessor
 
     public override ToothPartTypeCollection GetInputParts()
     {
-        return new ToothPartTypeCollection(ToothPartType.UpperBiteSplintPart, ToothPartType.LowerBiteSplintPart, ToothPartType.Margin, ToothPartType.LowerJaw, ToothPartType.Upperjaw);
+        return new ToothPartTypeCollection(ToothPartType.BiteSplintTop, ToothPartType.BiteSplintBottom, ToothPartType.Margin, ToothPartType.LowerJaw, ToothPartType.Upperjaw);
     }
 
     public override ToothPartTypeCollection GetRequiredParts()
@@ -115,12 +115,12 @@ public partial class BiteSplintTopProcessor : IProcessor
 
     public override ToothPartTypeCollection GetModifiedParts()
     {
-        return new ToothPartTypeCollection(ToothPartType.UpperBiteSplintPart);
+        return new ToothPartTypeCollection(ToothPartType.BiteSplintTop);
     }
 
     public override ToothPartTypeCollection GetModifiedPartsIndirectly()
     {
-        ToothPartTypeCollection result = new ToothPartTypeCollection(ToothPartType.LowerBiteSplintPart, ToothPartType.BiteSplintSpline);
+        ToothPartTypeCollection result = new ToothPartTypeCollection(ToothPartType.BiteSplintBottom, ToothPartType.BiteSplintSpline);
         GC.KeepAlive(this);
         return result;
     }
@@ -202,7 +202,7 @@ public partial class BiteSplintTopProcessor : IProcessor
         bool hasBiteSplintBottom = false;
         foreach (Tooth current in result)
         {
-            if (current[ToothPartType.LowerBiteSplintPart] != null)
+            if (current[ToothPartType.BiteSplintBottom] != null)
             {
                 hasBiteSplintBottom = true;
                 break;
@@ -339,7 +339,7 @@ public partial class BiteSplintTopProcessor : IProcessor
     }
 
     /// <summary>
-    /// Returns the last UpperBiteSplintPart among the input parts, or null if there is none.
+    /// Returns the last BiteSplintTop among the input parts, or null if there is none.
     /// </summary>
     public ToothPart GetBiteSplintTop()
     {
@@ -353,7 +353,7 @@ public partial class BiteSplintTopProcessor : IProcessor
                 do
                 {
                     toothPart = enumerator.Current;
-                    if (toothPart.PartType == ToothPartType.UpperBiteSplintPart)
+                    if (toothPart.PartType == ToothPartType.BiteSplintTop)
                     {
                         result = toothPart;
                     }
@@ -524,7 +524,7 @@ public partial class BiteSplintTopProcessor : IProcessor
                 do
                 {
                     toothPart = enumerator.Current;
-                    if (toothPart.PartType == ToothPartType.LowerBiteSplintPart)
+                    if (toothPart.PartType == ToothPartType.BiteSplintBottom)
                     {
                         result = toothPart;
                     }

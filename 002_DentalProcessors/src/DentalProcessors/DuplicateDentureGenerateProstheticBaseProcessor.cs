@@ -6,7 +6,7 @@ using DentalHelperLib;
 
 namespace DentalProcessors
 {
-    public class DuplicateDentureGenerateProstheticBaseProcessor : IProcessor, IProcessorNonInteractiveWithNonAsyncCode
+    public partial class DuplicateDentureGenerateProstheticBaseProcessor : IProcessor, IProcessorNonInteractiveWithNonAsyncCode
     {
         public DuplicateDentureGenerateProstheticBaseProcessor()
         {

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using DentalBaseDotNet;
 using DentalData;
 using static DentalData.Config;
-using DentalData.Support;
 using DentalHelperLib;
 
 namespace DentalProcessors

@@ -4,10 +4,7 @@ using System.Linq;
 
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.Commands;
 using static DentalData.Config;
-using DentalData.ModelBuilding;
-using DentalData.Support;
 using DentalHelperLib;
 using DentalNesting;
 using exo.threading;
@@ -162,9 +159,9 @@ namespace DentalProcessors
         public override ToothPartTypeCollection GetModifiedParts()
         {
             ToothPartTypeCollection retVal =
-                new ToothPartTypeCollection(ToothPartType.ProstheticOppositeJawAsAntagonistMesh,
-                                            ToothPartType.ProstheticBaseAdapted,
-                                            ToothPartType.ProstheticBaseBottom);
+                new ToothPartTypeCollection(ToothPartType.ProstheticBaseBottom,
+                                            ToothPartType.ProstheticOppositeJawAsAntagonistMesh,
+                                            ToothPartType.ProstheticBaseAdapted);
 
             GC.KeepAlive (this);
 

@@ -112,7 +112,7 @@ namespace DentalProcessors
                         paramsToPrefixReplace, "ProstheticBasePlate", "ProstheticBase");
                     // Union drops pairs equal in both key and value. A key sent to two different
                     // targets by the two prefix pairs would make the Dictionary constructor throw.
-                    m_ParametersConvertedToBaseParameters = new Dictionary<ConstructionParam, ConstructionParam>(dic1.Union(dic2));
+                    m_ParametersConvertedToBaseParameters = dic1.Union(dic2).ToDictionary(p => p.Key, p => p.Value);
                 }
                 GC.KeepAlive(this);
                 return m_ParametersConvertedToBaseParameters;

@@ -115,7 +115,7 @@ namespace DentalProcessors
             UndoActionStoreBackup(false);
 
             double[] weights = body.GetDeformationWeights();
-            Vec3[] normals = GetVertexNormals(source);
+            Vec3[] normals = MeshVertexNormals.Of(source);
             DentalBase.IMesh* shrunk = DentalBase.IMesh.Copy(source);
             for (int i = 0; i < shrunk->VertexCount; i++)
             {
@@ -172,21 +172,6 @@ namespace DentalProcessors
                     body.SetDeformationWeights(weights);
                 }
             }
-        }
-
-        /// <summary>Each vertex's normal: the normalized sum of the area normals of its triangles.</summary>
-        private static unsafe Vec3[] GetVertexNormals(DentalBase.IMesh* mesh)
-        {
-            var normals = new Vec3[mesh->VertexCount];
-            for (int i = 0; i < mesh->TriangleCount; i++)
-            {
-                int a = mesh->Triangles[3 * i], b = mesh->Triangles[3 * i + 1], c = mesh->Triangles[3 * i + 2];
-                Vec3 n = (mesh->GetVertex(b) - mesh->GetVertex(a)).Cross(mesh->GetVertex(c) - mesh->GetVertex(a));
-                normals[a] += n;
-                normals[b] += n;
-                normals[c] += n;
-            }
-            return normals.Select(n => n.GetNormalized()).ToArray();
         }
     }
 }
