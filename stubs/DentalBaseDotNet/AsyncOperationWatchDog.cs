@@ -44,5 +44,16 @@ namespace DentalBaseDotNet
             if (m_Native != System.IntPtr.Zero)
                 System.Runtime.InteropServices.Marshal.FreeHGlobal(m_Native);
         }
+
+        private unsafe exo.threading.Supervisor* m_Native;
+
+        /// <summary>The native supervisor of the operation (made on first use, freed with the watchdog); it carries the cancel request.</summary>
+        public unsafe exo.threading.Supervisor* getNative()
+        {
+            if (m_Native == null)
+                m_Native = (exo.threading.Supervisor*)System.Runtime.InteropServices.Marshal.AllocHGlobal(sizeof(exo.threading.Supervisor));
+            m_Native->CancellationPending = CancellationPending;
+            return m_Native;
+        }
     }
 }

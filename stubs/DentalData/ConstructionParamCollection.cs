@@ -24,5 +24,30 @@ namespace DentalData
 
         /// <summary>The model builder's own parameters: none of the construction parameters the sources name (a model type brings its parameters).</summary>
         public static ConstructionParamCollection ModelBuilderParams => new ConstructionParamCollection();
+
+        public ConstructionParamCollection Join(ConstructionParamCollection other)
+        {
+            var joined = new ConstructionParamCollection(ToArray());
+            joined.AddRange(other);
+            return joined;
+        }
+
+        /// <summary>
+        /// For each of the parameters whose name starts with myEntityPrefix, the parameter named with
+        /// newEntityPrefix instead (the base processor's) mapped to it (the derived processor's);
+        /// parameters without the prefix, or whose base name is no parameter, are left out.
+        /// </summary>
+        public static System.Collections.Generic.Dictionary<ConstructionParam, ConstructionParam> GenerateDerivedConstructionParameterDictionaryWithPrefix(ConstructionParamCollection parameters, string myEntityPrefix, string newEntityPrefix)
+        {
+            var map = new System.Collections.Generic.Dictionary<ConstructionParam, ConstructionParam>();
+            foreach (ConstructionParam p in parameters)
+            {
+                string name = p.ToString();
+                ConstructionParam baseParam;
+                if (name.StartsWith(myEntityPrefix, System.StringComparison.Ordinal) && System.Enum.TryParse(newEntityPrefix + name.Substring(myEntityPrefix.Length), out baseParam))
+                    map[baseParam] = p;
+            }
+            return map;
+        }
     }
 }

@@ -413,5 +413,14 @@ namespace DentalData
             else
                 m_ConstructionParamMaximums.Remove(param);
         }
+
+        /// <summary>The tooth is selected by the user.</summary>
+        public bool Selected { get; set; }
+
+        /// <summary>The occlusal rim has its grip at this tooth.</summary>
+        public bool IsGrip { get; set; }
+
+        /// <summary>The occlusal rim is palatinal at this tooth.</summary>
+        public bool IsPalatinal { get; set; }
     }
 }

@@ -569,5 +569,11 @@ namespace DentalData
         public void ScanPluginsParseFromMetaData(bool showErrors)
         {
         }
+
+        /// <summary>Whether the part belongs to the tooth's jaw (upper or lower).</summary>
+        public bool IsInSameJaw(Tooth tooth)
+        {
+            return tooth != null && IsUpper == tooth.IsUpper;
+        }
     }
 }

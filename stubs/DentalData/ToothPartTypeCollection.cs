@@ -394,5 +394,8 @@ namespace DentalData
         public static ToothPartTypeCollection Preparations => Named("Preparation").Minus(VirtualPreparations);
 
         public static ToothPartTypeCollection LoadableInAddRemoveMeshProcessorForImportedImplantPlanningDataInSurgicalGuideMode => Named("Scan");
+
+        /// <summary>The jaw scans whose occlusal axis the segmentation takes (set when the jaw was segmented or analysed).</summary>
+        public static ToothPartTypeCollection ScanTypesThatHaveJawScanOcclusalAxisForSegmentation => ScanDataOfJaw;
     }
 }

@@ -647,5 +647,30 @@ namespace DentalHelperLib
             foreach (Tooth t in teeth)
                 t.SetConstructionParamMaximum(param, (double?)maximum);
         }
+
+        /// <summary>One value of the parameter for all the teeth: their common value, else the largest; null without teeth.</summary>
+        public static double? GetCombinedParameterForTeeth(List<Tooth> teeth, ConstructionParam param)
+        {
+            return teeth.Count == 0 ? (double?)null : teeth.Max(t => t.GetConstructionParam(param));
+        }
+
+        /// <summary>Whether the applicable teeth are of the lower jaw (true) or of the upper jaw (false); null for none or both.</summary>
+        public bool? ApplicapleTeethAreLowerOrUpper
+        {
+            get
+            {
+                List<bool?> lower = ApplicableTeeth.Select(t => t.IsLower).Distinct().ToList();
+                return lower.Count == 1 ? lower[0] : null;
+            }
+        }
+
+        /// <summary>
+        /// Keeps, for the undo, which processors worked on the parts of the applicable teeth that the
+        /// step does not modify: the stand-in's undo backup holds every part of the teeth already.
+        /// </summary>
+        public void UndoActionStoreExtraProcessorsAppliedOfPartsInTeethThatAreNotModifiedParts()
+        {
+            UndoActionStoreBackup(false);
+        }
     }
 }
