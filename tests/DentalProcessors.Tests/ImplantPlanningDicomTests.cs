@@ -702,5 +702,35 @@ namespace DentalProcessors.Tests
             }
             Assert.True(jaw.DicomHeadScans[0].GetProcessorUsed(typeof(RegisterDicomToDicomForStaticJawProcessor)));
         }
+
+
+        [Fact]
+        public void P19_ChoosingTheAlignmentWorkflowStopsAtItsLicenceAndItsUndoPutsTheFirstChoicesBack()
+        {
+            var (exit, output) = Start.Run("SelectDICOMAlignmentWorkflowProcessor", PlanningCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 11 is not activated", output);
+
+            Jaw jaw = LoadPlanningCase();
+            DicomRegistrationInformation staticJaw = jaw.ImplantPlanningData.RegistrationInformation;
+            staticJaw.SelectedDICOMAlignmentWorkflowByUser = DicomRegistrationInformation.DICOMAlignmentWorkflowOptions.ShapeAlign;
+            var movingJaw = new DicomRegistrationInformationForMovingJaw(jaw.DicomHeadScans[0]) { SelectedDICOMAlignmentWorkflowByUser = DicomRegistrationInformation.DICOMAlignmentWorkflowOptions.Bypass };
+            jaw.ImplantPlanningData.RegistrationInformationForMovingJaw = movingJaw;
+            using (var processor = new SelectDICOMAlignmentWorkflowProcessor())
+            {
+                processor.ApplicableTeeth = LowerImplantSites(jaw);
+                processor.PrepareAction();
+                processor.SelectedWorflowOptionForStaticJaw = DicomRegistrationInformation.DICOMAlignmentWorkflowOptions.ThreePointAlignment;
+                processor.SelectedWorflowOptionForMovingJaw = DicomRegistrationInformation.DICOMAlignmentWorkflowOptions.StaticJawRegistrationOnly;
+                // Preparing again keeps the choices of the first start.
+                processor.PrepareAction();
+                processor.FinalizeAction();
+                Assert.Equal(DicomRegistrationInformation.DICOMAlignmentWorkflowOptions.ThreePointAlignment, staticJaw.SelectedDICOMAlignmentWorkflowByUser);
+
+                processor.UndoAction();
+                Assert.Equal(DicomRegistrationInformation.DICOMAlignmentWorkflowOptions.ShapeAlign, staticJaw.SelectedDICOMAlignmentWorkflowByUser);
+                Assert.Equal(DicomRegistrationInformation.DICOMAlignmentWorkflowOptions.Bypass, movingJaw.SelectedDICOMAlignmentWorkflowByUser);
+            }
+        }
     }
 }

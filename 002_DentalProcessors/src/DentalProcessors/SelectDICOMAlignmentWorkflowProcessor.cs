@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Windows;
 using DentalBaseDotNet;
@@ -31,6 +32,9 @@ namespace DentalProcessors
         private bool                                                    _selectedWorflowOptionBackupIsSet;
         private DicomRegistrationInformation.DICOMAlignmentWorkflowOptions         _selectedWorflowOptionForStaticJawAtProcessorStart;
         private DicomRegistrationInformation.DICOMAlignmentWorkflowOptions         _selectedWorflowOptionForMovingJawAtProcessorStart;
+
+        private Enum _lastSelectedWorflowForNoneMovingJaw;
+        private Enum _lastSelectedWorflowForMovingJaw;
 
         public SelectDICOMAlignmentWorkflowProcessor()
         {
@@ -238,6 +242,8 @@ namespace DentalProcessors
                 if (GetJaw() != null && GetJaw().ImplantPlanningData != null && GetJaw().ImplantPlanningData.RegistrationInformationForMovingJaw != null) GetJaw().ImplantPlanningData.RegistrationInformationForMovingJaw.SelectedDICOMAlignmentWorkflowByUser = value;
             }
         }
+
+        public Enum LastSelectedWorflowForMovingJaw  { get => _lastSelectedWorflowForMovingJaw; set => _lastSelectedWorflowForMovingJaw = value; }
 
         public override void FinalizeAction()
         {
