@@ -7,7 +7,7 @@ namespace DentalProcessors {
   /// <summary>
   /// The retention part drives the rotation; the analog only follows it.
   /// </summary>
-  internal class LabAnalogRotationHandler:FreeformDiscreteRotationHandler {
+  internal class LabAnalogRotationHandler:FreeFormSettingsChanger.DiscreteRotationHandler {
         protected ViewerObject analog;
 
         public LabAnalogRotationHandler(ViewerObject retention, ViewerObject analog, int rotationalSymmetry)
