@@ -29,31 +29,23 @@ namespace DentalBaseDotNet
 
         private System.IntPtr m_Native;
 
-        /// <summary>The native side of the watchdog (made once, kept for its life), with the cancel request as asked now.</summary>
-        public unsafe solveren.threading.Supervisor* getNative()
+        /// <summary>
+        /// The native supervisor of the operation (made on first use, freed with the watchdog), with
+        /// the cancel request as asked now. Its callers name it solveren.threading.Supervisor or
+        /// exo.threading.Supervisor (one thing under two names): both read the flag at its start.
+        /// </summary>
+        public unsafe void* getNative()
         {
             if (m_Native == System.IntPtr.Zero)
                 m_Native = System.Runtime.InteropServices.Marshal.AllocHGlobal(sizeof(solveren.threading.Supervisor));
-            var native = (solveren.threading.Supervisor*)m_Native;
-            native->CancellationPending = CancellationPending ? 1 : 0;
-            return native;
+            ((solveren.threading.Supervisor*)m_Native)->CancellationPending = CancellationPending ? 1 : 0;
+            return (void*)m_Native;
         }
 
         ~AsyncOperationWatchDog()
         {
             if (m_Native != System.IntPtr.Zero)
                 System.Runtime.InteropServices.Marshal.FreeHGlobal(m_Native);
-        }
-
-        private unsafe exo.threading.Supervisor* m_Native;
-
-        /// <summary>The native supervisor of the operation (made on first use, freed with the watchdog); it carries the cancel request.</summary>
-        public unsafe exo.threading.Supervisor* getNative()
-        {
-            if (m_Native == null)
-                m_Native = (exo.threading.Supervisor*)System.Runtime.InteropServices.Marshal.AllocHGlobal(sizeof(exo.threading.Supervisor));
-            m_Native->CancellationPending = CancellationPending;
-            return m_Native;
         }
     }
 }
