@@ -26,5 +26,26 @@ namespace DentalBaseDotNet
         public void Dispose()
         {
         }
+
+        private System.IntPtr m_Native;
+
+        /// <summary>
+        /// The native supervisor of the operation (made on first use, freed with the watchdog), with
+        /// the cancel request as asked now. Its callers name it solveren.threading.Supervisor or
+        /// exo.threading.Supervisor (one thing under two names): both read the flag at its start.
+        /// </summary>
+        public unsafe void* getNative()
+        {
+            if (m_Native == System.IntPtr.Zero)
+                m_Native = System.Runtime.InteropServices.Marshal.AllocHGlobal(sizeof(solveren.threading.Supervisor));
+            ((solveren.threading.Supervisor*)m_Native)->CancellationPending = CancellationPending ? 1 : 0;
+            return (void*)m_Native;
+        }
+
+        ~AsyncOperationWatchDog()
+        {
+            if (m_Native != System.IntPtr.Zero)
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(m_Native);
+        }
     }
 }

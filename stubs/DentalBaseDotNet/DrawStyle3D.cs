@@ -13,6 +13,8 @@ namespace DentalBaseDotNet
 
         /// <summary>Only the edges are drawn, as lines.</summary>
         Lines,
+        Draw3DAsTriangles,
+        Draw3DAsLineSegments,
 
         /// <summary>Drawn as filled surfaces.</summary>
         Fill,

@@ -268,5 +268,20 @@ namespace DentalBaseDotNet
                 return cos > 0 ? Identity : Rotation(preferredAxis, Math.PI);
             return Rotation(axis, Math.Acos(cos));
         }
+
+        /// <summary>Whether the two matrices are equal in every entry.</summary>
+        public static bool operator ==(Matrix4 a, Matrix4 b)
+        {
+            for (int i = 0; i < 16; i++)
+                if (a.Values[i] != b.Values[i])
+                    return false;
+            return true;
+        }
+
+        public static bool operator !=(Matrix4 a, Matrix4 b) => !(a == b);
+
+        public override bool Equals(object obj) => obj is Matrix4 m && this == m;
+
+        public override int GetHashCode() => Values.Aggregate(17, (h, v) => h * 31 + v.GetHashCode());
     }
 }

@@ -111,5 +111,37 @@ namespace DentalBaseDotNet
                 spline.Points.Add(new Vec3(coordinates[i], coordinates[i + 1], coordinates[i + 2]));
             return spline;
         }
+
+        /// <summary>Points along the curve (the polyline through the render points, closed when the spline is) every step of length, starting at the first point.</summary>
+        public List<Vec3> SampleCurve(double step)
+        {
+            var samples = new List<Vec3>();
+            List<Vec3> pts = RenderPoints;
+            if (pts.Count == 0 || !(step > 0))
+                return samples;
+            if (ClosedSpline && pts.Count > 1)
+                pts.Add(pts[0]);
+            samples.Add(pts[0]);
+            double carried = 0;
+            for (int i = 0; i + 1 < pts.Count; i++)
+            {
+                Vec3 a = pts[i], d = pts[i + 1] - a;
+                double length = d.GetLength();
+                for (double s = step - carried; s <= length; s += step)
+                    samples.Add(a + d * (s / length));
+                carried = length > 0 ? (carried + length) % step : carried;
+            }
+            return samples;
+        }
+
+        /// <summary>A hash of the curve's control points (and whether it is closed), to tell curves apart.</summary>
+        public byte[] CalculateHashForBackup()
+        {
+            var text = new System.Text.StringBuilder(ClosedSpline ? "closed" : "open");
+            foreach (Vec3 p in Points)
+                text.Append(System.FormattableString.Invariant($";{p.x:R},{p.y:R},{p.z:R}"));
+            using (var sha = System.Security.Cryptography.SHA256.Create())
+                return sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(text.ToString()));
+        }
     }
 }

@@ -52,7 +52,7 @@ namespace DentalBaseDotNet
         {
             DrawRequests++;
         }
-    
+
         public event System.Windows.Forms.KeyEventHandler OnViewerKeyDown;
 
         public event System.Windows.Forms.KeyEventHandler OnViewerKeyUp;
@@ -78,6 +78,32 @@ namespace DentalBaseDotNet
             obj.IsAddedToViewer = true;
         }
 
+        /// <summary>The viewer that had the last mouse events; null while none had.</summary>
+        public static Viewer ViewerWithLastMouseEvents { get; set; }
+
+        /// <summary>The ray from the eye through the mouse position (world coordinates).</summary>
+        public Ray MouseRay { get; set; }
+
+        /// <summary>The objects under the mouse, nearest first, as UpdateObjectsUnderMouseCursor found them.</summary>
+        public List<ObjectPartInfo> ObjectsUnderCursor { get; } = new List<ObjectPartInfo>();
+
+        /// <summary>Finds the visible objects (all when asked) that the mouse ray hits, nearest first, leaving out those given.</summary>
+        public void UpdateObjectsUnderMouseCursor(bool includeInvisible, ICollection<ViewerObject> ignore = null)
+        {
+            var hits = new List<KeyValuePair<double, ObjectPartInfo>>();
+            foreach (ViewerObject obj in Objects)
+            {
+                if ((!includeInvisible && !obj.Visible) || (ignore != null && ignore.Contains(obj)))
+                    continue;
+                ObjectPartInfo hit = obj.findRayIntersection(MouseRay);
+                if (hit != null)
+                    hits.Add(new KeyValuePair<double, ObjectPartInfo>((hit.LocationGlobal - MouseRay.Origin).GetLength(), hit));
+            }
+            hits.Sort((a, b) => a.Key.CompareTo(b.Key));
+            ObjectsUnderCursor.Clear();
+            ObjectsUnderCursor.AddRange(hits.ConvertAll(h => h.Value));
+        }
+
         /// <summary>Runs the method with the one argument on the viewer's thread: here at once.</summary>
         public object BeginInvoke(Delegate method, object arg)
         {
@@ -91,5 +117,24 @@ namespace DentalBaseDotNet
             AddObject(label);
             return label;
         }
-}
+
+        /// <summary>Holds the viewer's drawing back while it lives; nothing is drawn here, so it only marks the time.</summary>
+        public class SuppressDrawLock : IDisposable
+        {
+            public void Dispose()
+            {
+            }
+        }
+
+        /// <summary>A native viewer call the freeform step makes once when its type is first used (arguments "Hai", 44, "Wo"); it sets up nothing here.</summary>
+        public static void _VTI1(string a, int b, string c)
+        {
+        }
+
+        /// <summary>Writes the line to the viewer's log (the console here).</summary>
+        public static void LogPrintf(string text)
+        {
+            Console.Error.WriteLine(text);
+        }
+    }
 }

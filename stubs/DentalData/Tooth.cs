@@ -72,8 +72,10 @@ namespace DentalData
         /// <summary>Takes the part off the tooth; a null part (no part of a type) is ignored.</summary>
         public void RemovePart(ToothPart part)
         {
-            Parts.Remove(part);
+            bool removed = Parts.Remove(part);
             part?.HeldByTeeth.Remove(this);
+            if (removed)
+                part.OnRemovedFromTooth(this);
         }
 
         /// <summary>The parameter's value; 0 when it was never set.</summary>
@@ -312,17 +314,28 @@ namespace DentalData
         /// <summary>The position in the quadrant of the FDI number (1 central incisor to 8 third molar).</summary>
         public int PositionInQuadrant => ToothNumber % 10;
 
+        private DentalBaseDotNet.Vec3? m_AxisOcclusalForSegmentation;
+
+        /// <summary>The occlusal axis the tooth was segmented with; unless set, its occlusal axis.</summary>
+        public DentalBaseDotNet.Vec3 AxisOcclusalForSegmentation
+        {
+            get { return m_AxisOcclusalForSegmentation ?? AxisOcclusal; }
+            set { m_AxisOcclusalForSegmentation = value; }
+        }
+
+        /// <summary>Redraws the tooth's axes in the viewer; nothing is drawn here.</summary>
+        public void UpdateAxisVisualization()
+        {
+        }
+
         /// <summary>Whether the abutment top's axis was set (a direction that is not NaN and not zero).</summary>
         public bool AxisAbutmentTopDefined => !AxisAbutmentTop.isNaN_Or_Infinity && !AxisAbutmentTop.isZeroVector;
 
         /// <summary>The types of the tooth's parts.</summary>
         public ToothPartTypeCollection ToothPartTypes => new ToothPartTypeCollection(Parts.Select(p => p.PartType));
 
-        /// <summary>The tooth's parts of the types, in the order of the type list.</summary>
-        public List<ToothPart> GetAllPartsByTypeOrderedByTypeList(ToothPartTypeCollection types)
-        {
-            return types.Distinct().SelectMany(type => Parts.Where(p => p.PartType == type)).ToList();
-        }
+        /// <summary>The handlers the host calls when the tooth's axes changed (a field: callers combine and remove handlers on it).</summary>
+        public OnToothAxesChangedEventHandler OnToothAxesChanged;
 
         /// <summary>The parameter's value; with useDefault false a parameter that was never set is NaN (its callers test for that).</summary>
         public double GetConstructionParam(ConstructionParam param, bool useDefault)
@@ -330,6 +343,58 @@ namespace DentalData
             double value;
             return m_ConstructionParams.TryGetValue(param, out value) ? value : useDefault ? GetConstructionParam(param) : double.NaN;
         }
+
+        /// <summary>Whether the tooth is on the patient's left (quadrants 2 and 3); null for no FDI tooth number.</summary>
+        public bool? IsLeft => ValidToothNumber(ToothNumber) ? ToothNumber / 10 == 2 || ToothNumber / 10 == 3 : (bool?)null;
+
+        public static bool TOOTH_NUMBER_IS_UPPER_JAW(int number)
+        {
+            return number / 10 == 1 || number / 10 == 2;
+        }
+
+        public static bool VALID_TOOTH_NUMBER(int number)
+        {
+            return ValidToothNumber(number);
+        }
+
+        /// <summary>
+        /// The buccal (outward) direction, at right angles to the mesial and occlusal directions:
+        /// mesial x occlusal on the upper right and lower left, the other way on the other two sides.
+        /// </summary>
+        public DentalBaseDotNet.Vec3 CalculateAxisBuccal(DentalBaseDotNet.Vec3 mesial, DentalBaseDotNet.Vec3 occlusal)
+        {
+            DentalBaseDotNet.Vec3 buccal = mesial.Cross(occlusal).GetNormalized();
+            return IsUpper == (IsLeft == false) ? buccal : -buccal;
+        }
+
+        /// <summary>The tooth's parts of the types, in the order of the type list.</summary>
+        public List<ToothPart> GetAllPartsByTypeOrderedByTypeList(ToothPartTypeCollection types)
+        {
+            return types.Distinct().SelectMany(type => Parts.Where(p => p.PartType == type)).ToList();
+        }
+
+        private readonly Dictionary<ConstructionParam, double> m_ConstructionParamMaximums = new Dictionary<ConstructionParam, double>();
+
+        public void SetConstructionParamMaximum(ConstructionParam param, double maximum)
+        {
+            m_ConstructionParamMaximums[param] = maximum;
+        }
+
+        /// <summary>The highest value the user may choose; NaN when none was set.</summary>
+        public double GetConstructionParamMaximumOrNaN(ConstructionParam param)
+        {
+            double value;
+            return m_ConstructionParamMaximums.TryGetValue(param, out value) ? value : double.NaN;
+        }
+
+        /// <summary>The buccal axis of the tooth (towards the cheek); NaN until defined.</summary>
+        public DentalBaseDotNet.Vec3 AxisBuccal { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>The implant configurations of the tooth, one per role.</summary>
+        public ToothImplantConfigs ImplantConfigs { get; } = new ToothImplantConfigs();
+
+        /// <summary>Whether the implant construction is screwed in occlusally; null when not known.</summary>
+        public bool? ImplantConstructionOcclusallyScrewed { get; set; }
 
         /// <summary>Sets the lowest value the user may choose; null removes it.</summary>
         public void SetConstructionParamMinimum(ConstructionParam param, double? minimum)
@@ -340,8 +405,6 @@ namespace DentalData
                 m_ConstructionParamMinimums.Remove(param);
         }
 
-        private readonly Dictionary<ConstructionParam, double> m_ConstructionParamMaximums = new Dictionary<ConstructionParam, double>();
-
         /// <summary>Sets the highest value the user may choose; null removes it.</summary>
         public void SetConstructionParamMaximum(ConstructionParam param, double? maximum)
         {
@@ -351,11 +414,13 @@ namespace DentalData
                 m_ConstructionParamMaximums.Remove(param);
         }
 
-        /// <summary>The highest value the user may choose; NaN when none was set.</summary>
-        public double GetConstructionParamMaximumOrNaN(ConstructionParam param)
-        {
-            double value;
-            return m_ConstructionParamMaximums.TryGetValue(param, out value) ? value : double.NaN;
-        }
+        /// <summary>The tooth is selected by the user.</summary>
+        public bool Selected { get; set; }
+
+        /// <summary>The occlusal rim has its grip at this tooth.</summary>
+        public bool IsGrip { get; set; }
+
+        /// <summary>The occlusal rim is palatinal at this tooth.</summary>
+        public bool IsPalatinal { get; set; }
     }
 }

@@ -6,6 +6,7 @@ using System.Drawing;
 using System.Security.Cryptography;
 using DentalBaseDotNet;
 using DentalData;
+using System.Linq;
 
 namespace DentalHelperLib
 {
@@ -176,5 +177,86 @@ namespace DentalHelperLib
                 if (viewTypes.Contains(view.ImplantPlanningViewType))
                     view.AddObject(obj);
         }
+
+        /// <summary>Whether the tooth's implant needs the mandibular nerve defined first: a lower tooth with a planned implant while the case has no nerve part.</summary>
+        public static bool NerveDefinitionRequired(Tooth tooth)
+        {
+            return tooth?.IsLower == true && HasImplant(tooth) && tooth.Jaw != null && tooth.Jaw.AllPartsOfTypes(ToothPartTypeCollection.ImplantPlanningNerveToothParts).Count == 0;
+        }
+
+        /// <summary>The collision hull and the safety zone follow the pin (its placement); a missing one is skipped.</summary>
+        public static void UpdateCollisionHullAndSafetyDistanceObject(ToothPart pin, ViewerObject collisionHull, ToothPart safetyDistanceObject)
+        {
+            if (pin == null)
+                return;
+            if (collisionHull != null)
+                collisionHull.MatrixToWorld = pin.MatrixToWorld;
+            if (safetyDistanceObject != null)
+                safetyDistanceObject.MatrixToWorld = pin.MatrixToWorld;
+        }
+
+        /// <summary>The open views' copies of the planned case's parts take their part's placement again.</summary>
+        public static void ResynchronizeToothPartsInOpenedSecondaryViews()
+        {
+            if (Jaw == null)
+                return;
+            foreach (ImplantPlanningView view in OpenedImplantPlanningViews)
+                foreach (ToothPart part in Jaw.AllParts)
+                {
+                    ViewerObject secondary = view.GetSecondary(part);
+                    if (secondary != null)
+                        secondary.MatrixToWorld = part.MatrixToWorld;
+                }
+        }
+
+        /// <summary>The implant (or pin) the planning views focus on, or null.</summary>
+        public static ImplantPlanningToothPart FocusedImplant { get; set; }
+
+        /// <summary>Any planning part of the planned case that can take the focus (not disposed, on a tooth), or null.</summary>
+        public static ImplantPlanningToothPart GetArbitraryImplantPlanningPartToFocus()
+        {
+            return Jaw?.AllParts.OfType<ImplantPlanningToothPart>().FirstOrDefault(p => !p.IsDisposedViewerObject && p.Tooth != null);
+        }
+
+        /// <summary>The anchor pins of the planned case.</summary>
+        public static List<AnchorPin> AnchorPins => Jaw == null ? new List<AnchorPin>() : Jaw.AllParts.OfType<AnchorPin>().Distinct().ToList();
+
+        /// <summary>The planned implants of the planned case.</summary>
+        public static List<ImplantPlanning.PlanningImplant> PlanningImplants => Jaw == null ? new List<ImplantPlanning.PlanningImplant>() : Jaw.AllParts.OfType<ImplantPlanning.PlanningImplant>().Distinct().ToList();
+
+        /// <summary>Where the part's mesh is kept in the project directory: a file named after its part type.</summary>
+        public static string GetFilePathOfProsthesisMesh(ToothPart part, string projectDir)
+        {
+            return System.IO.Path.Combine(projectDir ?? "", part.PartType + ".stl");
+        }
+
+        /// <summary>The anchor pins on the teeth (each once): those the user can select in a step on them.</summary>
+        public static List<AnchorPin> GetSelectableAnchorPins(List<Tooth> teeth)
+        {
+            return teeth.SelectMany(t => t.Parts).OfType<AnchorPin>().Distinct().ToList();
+        }
+
+        /// <summary>Redraws where the panorama's cut meets the moved object: nothing is drawn here.</summary>
+        public static void UpdatePanoramaIntersectionLineRenderEffect(ViewerObject obj)
+        {
+        }
+
+        /// <summary>Puts the implants' labels next to where the implants now stand: no label is drawn here.</summary>
+        public static void UpdateImplantTextObjects()
+        {
+        }
+
+        /// <summary>Puts the anchor pins' labels next to where the pins now stand: no label is drawn here.</summary>
+        public static void UpdateAnchorPinTextObjects()
+        {
+        }
+
+        /// <summary>The points of the space rulers are to be measured anew: no ruler is drawn here.</summary>
+        public static void OnActionInvalidatedSpaceRulerPoints()
+        {
+        }
+
+        /// <summary>The second 3D view of the planning, which shows a second DICOM volume; null while none is open.</summary>
+        public static ImplantPlanningView Second3DViewControlWithDICOMData { get; set; }
     }
 }

@@ -202,6 +202,14 @@ public static unsafe class Module1
     {
     }
 
+    /// <summary>The three-state licence check of the sinus segmentation step, under the native module's own name.</summary>
+    public static int mxa;
+
+    /// <summary>Shows the tooth part's on-the-fly deformed mesh in the viewer (data: the part's native on-the-fly data): nothing is drawn here.</summary>
+    public static void awlk(void* onTheFlyData, bool defaultUpdate)
+    {
+    }
+
     /// <summary>Tooth segmentation debug: whether the algorithm visualizer recorded nothing (the stand-in's records nothing).</summary>
     public static bool awog(void* algorithmVisualizer)
     {
@@ -217,15 +225,6 @@ public static unsafe class Module1
     public static void awoj()
     {
     }
-
-    /// <summary>The three-state licence check of the sinus segmentation step, under the native module's own name.</summary>
-    public static int mxa;
-
-    /// <summary>The jaw plane step's licence check of its applicable teeth: 0 not yet asked, 1 refused (or asking), 2 granted.</summary>
-    public static int nug;
-
-    /// <summary>The jaw plane step's licence check of its forbidden parts: 0 not yet asked, 1 refused (or asking), 2 granted.</summary>
-    public static int nri;
 
     // The licence check states of the surgical guide tops of the static and the moving jaw (0 not
     // asked yet, 1 being asked or refused, 2 granted).
@@ -245,6 +244,147 @@ public static unsafe class Module1
         OnDongleCheckFailed();
     }
 
+    /// <summary>The jaw plane step's licence check of its applicable teeth: 0 not yet asked, 1 refused (or asking), 2 granted.</summary>
+    public static int nug;
+
+    /// <summary>The jaw plane step's licence check of its forbidden parts: 0 not yet asked, 1 refused (or asking), 2 granted.</summary>
+    public static int nri;
+
     /// <summary>The model digital waxup's licence check: 0 not yet asked, 1 refused (or asking), 2 granted.</summary>
     public static int jtq;
+
+    // The anchor pin step's licence check state (0 not asked yet, 1 being asked or refused, 2 granted).
+    public static int nrf;
+
+    // The surgical guide info step's two licence check states (0 not asked yet, 1 being asked or refused, 2 granted).
+    public static int ocu;
+
+    public static int oct;
+
+    // The surgical guide next-step selection's licence check states (0 not asked yet, 1 being asked
+    // or refused, 2 granted).
+    public static int _DongleActivatorCheckSync;
+
+    public static int _DongleActivatorCheckSyncG;
+
+    public static int _DongleActivatorCheckSyncParts;
+
+    /// <summary>The licence question for a module given by its unsigned number: handed on to DongleChecks, which refuses.</summary>
+    public static bool DongleActivatorCheckSyncT(uint moduleId, int flags)
+    {
+        return DongleActivatorCheckSyncT((int)moduleId, flags);
+    }
+
+    /// <summary>What a failed licence check calls: it reports the missing licence and returns.</summary>
+    public static void DongleActivatorCheckFailed()
+    {
+        OnDongleCheckFailed();
+    }
+
+    // The guide base mesh selection's licence check states (0 not asked yet, 1 being asked or refused, 2 granted).
+    public static int aasd;
+
+    public static int aalt;
+
+    // The three-state licence check of the DICOM registration step (0 not asked yet, 1 being asked
+    // or refused, 2 granted).
+    public static int DongleWasChecked;
+
+    /// <summary>What a failed licence check of the DICOM registration calls: it reports the missing licence and returns.</summary>
+    public static void CloseProcessorWithoutDongleCheck()
+    {
+        OnDongleCheckFailed();
+    }
+
+    /// <summary>A progress tracker that reports to the supervisor (native memory, like the host's).</summary>
+    public static solveren.threading.ProgressTracker* CreateProgressTracker(solveren.threading.Supervisor* supervisor)
+    {
+        var tracker = (solveren.threading.ProgressTracker*)Marshal.AllocHGlobal(sizeof(solveren.threading.ProgressTracker));
+        tracker->Supervisor = supervisor;
+        return tracker;
+    }
+
+    /// <summary>
+    /// Simplifies the mesh down to the tolerance (mm) while it has more than the minimum of triangles. The
+    /// simplification is the host's kernel: here the mesh stays as it is. 0 when done, 1 when cancelled.
+    /// </summary>
+    public static int SimplifyMesh(DentalBase.IMesh* mesh, float tolerance, int minimumTriangleCount, solveren.threading.IProgressTracker* tracker)
+    {
+        return tracker != null && tracker->Supervisor != null && tracker->Supervisor->CancellationPending != 0 ? 1 : 0;
+    }
+
+    /// <summary>Makes the mesh's lists of vertices by surface type be built anew when next asked: the meshes here keep no such lists.</summary>
+    public static void InvalidateSurfaceLists(DentalBase.IMesh* mesh, bool now)
+    {
+    }
+
+    /// <summary>What a failed licence check calls: it reports the missing licence and returns.</summary>
+    public static void ReportDongleCheckFailure()
+    {
+        OnDongleCheckFailed();
+    }
+
+    /// <summary>What a failed licence check calls: it reports the missing licence and returns.</summary>
+    public static void HandleFailedDongleCheck()
+    {
+        OnDongleCheckFailed();
+    }
+
+    /// <summary>What a failed licence check calls: it reports the missing licence and returns.</summary>
+    public static void HandleDongleActivationFailure()
+    {
+        OnDongleCheckFailed();
+    }
+
+    // The three-state licence checks of the bite splint top, the prosthetic base plate steps and the
+    // prosthetic plane registration (0 not asked yet, 1 being asked or refused, 2 granted).
+    public static int BiteSplintForbiddenPartsCheckState;
+
+    public static int BiteSplintApplicableTeethCheckState;
+
+    public static int yxc;
+
+    public static int yxd;
+
+    public static int yxe;
+
+    public static int yxf;
+
+    public static int acbt;
+
+    public static int acbu;
+
+    /// <summary>A native progress tracker reporting to the supervisor (memory from Marshal.AllocHGlobal).</summary>
+    public static exo.threading.ProgressTracker* CreateProgressTracker(exo.threading.Supervisor* supervisor)
+    {
+        var tracker = (exo.threading.ProgressTracker*)Marshal.AllocHGlobal(sizeof(exo.threading.ProgressTracker));
+        tracker->Supervisor = supervisor;
+        return tracker;
+    }
+
+    /// <summary>
+    /// Moves the base bottom's vertices by the offset along their normals (the area-weighted mean
+    /// of their triangles' normals). The host restricts this to the selection of the feature labels
+    /// on the scan; the stand-in's meshes carry no labels, so every vertex moves. Returns RetVal.Ok,
+    /// or RetVal.NO_LOADED_MODEL without a mesh, RetVal.UserBreak when the supervisor cancels.
+    /// </summary>
+    public static int ApplyOffsetToScanDataForSelection(DentalBase.IMesh* bottom, DentalBase.IMesh* scan, float offset, int restrictToTheseFeatureLabels, exo.threading.IProgressTracker* progress)
+    {
+        if (bottom == null || scan == null)
+            return (int)DentalBaseDotNet.RetVal.NO_LOADED_MODEL;
+        if (progress != null && progress->Supervisor != null && progress->Supervisor->CancellationPending)
+            return (int)DentalBaseDotNet.RetVal.UserBreak;
+        var normals = new DentalBaseDotNet.Vec3[bottom->VertexCount];
+        for (int i = 0; i < bottom->TriangleCount; i++)
+        {
+            int a = bottom->Triangles[3 * i], b = bottom->Triangles[3 * i + 1], c = bottom->Triangles[3 * i + 2];
+            DentalBaseDotNet.Vec3 n = (bottom->GetVertex(b) - bottom->GetVertex(a)).Cross(bottom->GetVertex(c) - bottom->GetVertex(a));
+            normals[a] += n;
+            normals[b] += n;
+            normals[c] += n;
+        }
+        for (int v = 0; v < bottom->VertexCount; v++)
+            bottom->SetVertex(v, bottom->GetVertex(v) + normals[v].GetNormalized() * offset);
+        return (int)DentalBaseDotNet.RetVal.Ok;
+    }
 }
