@@ -253,16 +253,6 @@ namespace DentalData
         /// <summary>Implant planning information was imported with a precise registration (null: not known).</summary>
         public bool? HasImportedImplantPlanningInformationWithPreciseRegistration { get; set; }
 
-        /// <summary>Moves the markup objects of the teeth (of the teeth given, else all): the stand-in has none to move.</summary>
-        public void MarkupObjectsTransformAllToothRelated(DentalBaseDotNet.Matrix4 m, List<Tooth> onlyTeeth)
-        {
-        }
-
-        /// <summary>Moves the smile design helpers (with the face scans when asked): the stand-in has none to move.</summary>
-        public void SmileDesignHelpersTransformAllToothRelated(DentalBaseDotNet.Matrix4 m, bool includingFaceScans)
-        {
-        }
-
         /// <summary>Both jaws still need their bite registration.</summary>
         public bool BiteRegistrationRequiredBothOfLowerJawAndOfUpperJaw { get; set; }
 
