@@ -63,6 +63,7 @@ namespace ProcessorHost
             };
             // The host's services that processors look up.
             DentalConfig.Ioc.DependencyLocator.Register<IEndoCrownService>(new EndoCrownService());
+            DentalConfig.Ioc.DependencyLocator.Register<DentalProcessors.Models.Interface.Services.IDentalProcessorFactoryService>(new DentalProcessors.Models.Interface.Services.DentalProcessorFactoryService());
             if (type == typeof(CollisionDetectionService))
                 return RunCollisionDetection(scene, output);
             if (type.IsAbstract || type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) == null && type.GetConstructors().Length == 0)
@@ -217,6 +218,11 @@ namespace ProcessorHost
                 output.WriteLine($"Registration: {string.Join(", ", registration.CurrentFromParts.Select(p => p.PartType))} onto {string.Join(", ", registration.CurrentToParts.Select(p => p.PartType))}.");
                 foreach (ToothPart p in registration.CurrentFromParts)
                     output.WriteLine($"  {p.PartType}: {(p.IsUnregistered == true ? "unregistered" : "registered")}, file {Path.GetFileName(p.FileName)}");
+            }
+            else if (processor is MeshEditProcessor meshEdit)
+            {
+                // The mesh editor's control edits these parts.
+                output.WriteLine("Parts to edit: " + string.Join(", ", meshEdit.GetAllPartsToModify(false).Select(p => p.PartType).Distinct()) + ".");
             }
             else if (processor is MultiDieRegistrationProcessor multiDie && multiDie.ExtraMultiDieScan != null)
             {

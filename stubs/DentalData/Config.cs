@@ -690,6 +690,27 @@ namespace DentalData
 
             /// <summary>The lingual band step is offered in the wizard.</summary>
             public static bool ShowLingualBandProcessorInWizard { get; set; }
+
+            /// <summary>The mesh editor may edit every surface, the designed parts too (off).</summary>
+            public static bool MeshEditorCanEditAnything { get; set; }
+
+            /// <summary>The face scan editor is switched off.</summary>
+            public static bool FaceScanEditProcessorIsDisabled { get; set; }
+
+            /// <summary>Duplicate dentures: the mesh editor is not shown in the wizard (off).</summary>
+            public static bool DuplicateDentureHideMeshEditProcessorInWizard { get; set; }
+
+            /// <summary>Duplicate dentures: the mesh editor runs on both jaws at once (off: one jaw after the other).</summary>
+            public static bool DuplicateDentureMeshEditProcessorRunOnBothJaws { get; set; }
+
+            /// <summary>The wizard always offers the scan data editor (off).</summary>
+            public static bool ScanDataEditorAlwaysShowInWizard { get; set; }
+
+            /// <summary>The wizard offers the scan data editor for digital impression scans (off).</summary>
+            public static bool ScanDataEditorShowInWizardForDigitalImpressionScan { get; set; }
+
+            /// <summary>The wizard always offers the scan data editor in the ortho, study model and exo-ortho modes (off).</summary>
+            public static bool ScanDataEditorAlwaysShowInWizardInOrthoMode { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

@@ -280,5 +280,8 @@ namespace DentalData
         public void SmileDesignHelpersTransformAllToothRelated(DentalBaseDotNet.Matrix4 m, bool includeFaceScans)
         {
         }
+
+        /// <summary>The automatic articulator placement must run again (e.g. after the scans were edited).</summary>
+        public bool AutoArticulatorRerunRequired { get; set; }
     }
 }

@@ -398,5 +398,17 @@ namespace DentalData
 
         /// <summary>The jaw scans whose occlusal axis the segmentation takes (set when the jaw was segmented or analysed).</summary>
         public static ToothPartTypeCollection ScanTypesThatHaveJawScanOcclusalAxisForSegmentation => ScanDataOfJaw;
+
+        /// <summary>The part types that hold no surface: margins, lines, markers, points, axes and curves.</summary>
+        private static ToothPartTypeCollection NotSurfaceMeshes => Named("Margin", "Line", "Marker", "Point", "Axis", "Curve");
+
+        /// <summary>Every part type that holds a surface mesh.</summary>
+        public static ToothPartTypeCollection AllSurfaceMeshes => All.Minus(NotSurfaceMeshes);
+
+        /// <summary>What the mesh editor leaves even when it may edit anything: what holds no surface.</summary>
+        public static ToothPartTypeCollection IgnoredByMeshEditorEvenWithSettingMeshEditorCanEditAnything => NotSurfaceMeshes;
+
+        /// <summary>What the mesh editor leaves: what holds no surface, and the designed parts (crowns, bridges, waxups, pontics).</summary>
+        public static ToothPartTypeCollection IgnoredByMeshEditor => NotSurfaceMeshes.Join(Named("Crown", "Bridge", "Waxup", "Pontic"));
     }
 }

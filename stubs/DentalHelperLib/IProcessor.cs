@@ -678,5 +678,14 @@ namespace DentalHelperLib
         {
             UndoActionStoreBackup(false);
         }
+
+        /// <summary>The priority of a step that is not to be offered.</summary>
+        public const int NotApplicablePriority = -1;
+
+        /// <summary>The parts of the tooth of the types this processor modifies.</summary>
+        public virtual List<ToothPart> GetAllPartsToModify(Tooth t, bool showErrorMessageWhenFails)
+        {
+            return t.GetAllPartsByType(GetModifiedParts());
+        }
     }
 }

@@ -637,5 +637,33 @@ namespace DentalProcessors.Tests
             Assert.True(upperResult.Item1);
             Assert.Equal(-1, upperResult.Item2.MultDirMatrix(new Vec3(0, 0, 1)).z, 6);
         }
+
+        [Fact]
+        public void P25_StartOffersTheScansToTheScanDataEditor()
+        {
+            var (exit, output) = Start.Run("ScanDataEditProcessor", Case("addremovemesh"));
+            Assert.Equal(0, exit);
+            Assert.Contains("Parts to edit: UpperScan, scan_gyp.", output);
+        }
+
+        [Fact]
+        public void P25_MeshEditorEditsThePartTypeItWasStartedOn()
+        {
+            Scene scene = Load("addremovemesh");
+            Tooth tooth = scene.Jaw[26];
+            var processor = new MeshEditProcessor();
+            int priority = 0;
+            // Without a part the user started on, the editor does not apply.
+            Assert.False(processor.IsApplicableTooth(tooth, scene.Jaw.Teeth, ref priority));
+            processor.StartLocationInfo = new ObjectPartInfo(Part(scene, ToothPartType.scan_gyp));
+            Assert.Null(processor.IsApplicableTooth(tooth, scene.Jaw.Teeth, ref priority));
+            Assert.Equal(new[] { ToothPartType.scan_gyp }, processor.GetModifiedParts().ToArray());
+            // Any of the tooth model scans makes all four editable together.
+            var model = new ToothPart(ToothPartType.ToothModelScanWithTextureCoords, scene);
+            tooth.AddPart(model);
+            processor.StartLocationInfo = new ObjectPartInfo(model);
+            Assert.Equal(4, processor.GetModifiedParts().Count);
+            Assert.Contains(ToothPartType.ToothModelUnmerged, processor.GetModifiedParts());
+        }
     }
 }

@@ -7,13 +7,12 @@ namespace DentalProcessors
     using DentalConfig;
     using DentalData;
     using static DentalData.Config;
-    using DentalHelperLib.WorkflowTasks;
     using DentalProcessors.Models.Interface.Services;
 
     public class ScanDataEditProcessor : MeshEditProcessor
     {
         private bool AutoArticulatorRerunWasRequired;
-        private IDentalProcessorFactoryService _processorFactory = Ioc.DependencyLocator.GetDependency<IDentalProcessorFactoryService>();
+        private IDentalProcessorFactoryService _processorFactory = DentalConfig.Ioc.DependencyLocator.GetDependency<IDentalProcessorFactoryService>();
         private static DentalHelperLib.IProcessor AbutmentMarkerProcessorInstance = null;
 
         /// <summary>
