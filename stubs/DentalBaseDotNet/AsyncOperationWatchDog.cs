@@ -27,21 +27,22 @@ namespace DentalBaseDotNet
         {
         }
 
-        private unsafe exo.threading.Supervisor* m_Native;
+        private System.IntPtr m_Native;
 
-        /// <summary>The native supervisor of the operation (made on first use, freed with the watchdog); it carries the cancel request.</summary>
-        public unsafe exo.threading.Supervisor* getNative()
+        /// <summary>The native side of the watchdog (made once, kept for its life), with the cancel request as asked now.</summary>
+        public unsafe solveren.threading.Supervisor* getNative()
         {
-            if (m_Native == null)
-                m_Native = (exo.threading.Supervisor*)System.Runtime.InteropServices.Marshal.AllocHGlobal(sizeof(exo.threading.Supervisor));
-            m_Native->CancellationPending = CancellationPending;
-            return m_Native;
+            if (m_Native == System.IntPtr.Zero)
+                m_Native = System.Runtime.InteropServices.Marshal.AllocHGlobal(sizeof(solveren.threading.Supervisor));
+            var native = (solveren.threading.Supervisor*)m_Native;
+            native->CancellationPending = CancellationPending ? 1 : 0;
+            return native;
         }
 
-        unsafe ~AsyncOperationWatchDog()
+        ~AsyncOperationWatchDog()
         {
-            if (m_Native != null)
-                System.Runtime.InteropServices.Marshal.FreeHGlobal((System.IntPtr)m_Native);
+            if (m_Native != System.IntPtr.Zero)
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(m_Native);
         }
     }
 }

@@ -13,8 +13,13 @@ namespace DentalBaseDotNet
 
         /// <summary>Only the edges are drawn, as lines.</summary>
         Lines,
+        Draw3DAsTriangles,
+        Draw3DAsLineSegments,
 
         /// <summary>Drawn as filled surfaces.</summary>
         Fill,
+
+        /// <summary>Drawn opaque, without transparency.</summary>
+        Opaque3D,
     }
 }

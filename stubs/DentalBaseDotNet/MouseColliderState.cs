@@ -9,11 +9,15 @@ namespace DentalBaseDotNet
         None,
 
         UseMesh,
+        IsNoMouseCollider,
 
         On,
 
         Off,
 
         Default,
+
+        /// <summary>The object collides with mouse clicks as objects do by default.</summary>
+        CreateDefaultMouseClickCollision,
     }
 }

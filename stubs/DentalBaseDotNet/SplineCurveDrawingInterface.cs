@@ -121,5 +121,27 @@ namespace DentalBaseDotNet
             using (var sha = System.Security.Cryptography.SHA256.Create())
                 return sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(text.ToString()));
         }
+
+        /// <summary>Points along the curve (the polyline through the render points, closed when the spline is) every step of length, starting at the first point.</summary>
+        public List<Vec3> SampleCurve(double step)
+        {
+            var samples = new List<Vec3>();
+            List<Vec3> pts = RenderPoints;
+            if (pts.Count == 0 || !(step > 0))
+                return samples;
+            if (ClosedSpline && pts.Count > 1)
+                pts.Add(pts[0]);
+            samples.Add(pts[0]);
+            double carried = 0;
+            for (int i = 0; i + 1 < pts.Count; i++)
+            {
+                Vec3 a = pts[i], d = pts[i + 1] - a;
+                double length = d.GetLength();
+                for (double s = step - carried; s <= length; s += step)
+                    samples.Add(a + d * (s / length));
+                carried = length > 0 ? (carried + length) % step : carried;
+            }
+            return samples;
+        }
     }
 }

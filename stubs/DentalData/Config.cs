@@ -386,6 +386,193 @@ namespace DentalData
 
             /// <summary>Turns the surgical guide design off for good; off here.</summary>
             public static bool SurgicalGuideSupportedForceAlwaysDisabled { get; set; }
+
+            /// <summary>The insertion axes may be turned in the plane of the occlusal axis only.</summary>
+            public static bool InsertionDirectionLimitToOcclusalPlane { get; set; }
+
+            /// <summary>The offset coping and offset inlay steps show their (non-interactive) control.</summary>
+            public static bool OffsetCopingProcessorShowControl { get; set; }
+
+            /// <summary>No offset copings are made.</summary>
+            public static bool NoOffsetCopings { get; set; }
+
+            /// <summary>No copings of any kind are made.</summary>
+            public static bool NoCopings { get; set; }
+
+            /// <summary>The chain mode updates the on-the-fly data of its teeth in parallel; here one after the other.</summary>
+            public static bool ChainModeWithOnTheFly_RunUpdateInternalDataInParallel { get; set; }
+
+            /// <summary>Placement correction is offered for prosthetic teeth.</summary>
+            public static bool CorrectPlacementProcessorAllowForProstheticTooth { get; set; }
+
+            /// <summary>How far (mm) the box of the reacting teeth is extended when a virtual imprint is cut to it.</summary>
+            public static double CutBBAxisOffset { get; set; }
+
+            /// <summary>The on-the-fly tools set up their teeth in parallel; here one after the other.</summary>
+            public static bool IATM_RunInitReinitInParallel { get; set; }
+
+            /// <summary>Symmetry acts on the front teeth (1-3) only.</summary>
+            public static bool IATM_Symmetry_ApplyToFrontOnly { get; set; }
+
+            /// <summary>Tell the user when mirrored teeth have meshes too different to mirror exactly.</summary>
+            public static bool IATM_Symmetry_ShowNotificationAtDealingWithNotSimilarMeshes { get; set; }
+
+            /// <summary>The symmetry plane's size over the teeth's extent.</summary>
+            public static double IATM_Symmetry_SymmetryPlaneUpScaleFactor { get; set; } = 1.0;
+
+            /// <summary>A fixed distance to the antagonist for the on-the-fly tools; NaN: the teeth's construction parameter.</summary>
+            public static double IATM_UseThisOffsetAsDistanceToAntagonist { get; set; } = double.NaN;
+
+            /// <summary>The generic upper tooth models' mesial-distal extents (positions 1-8); null: no scaling.</summary>
+            public static double[] UJGenericToothModelInitialExtendsX { get; set; }
+
+            /// <summary>The generic lower tooth models' mesial-distal extents (positions 1-8); null: no scaling.</summary>
+            public static double[] LJGenericToothModelInitialExtendsX { get; set; }
+
+            /// <summary>The on-the-fly tools tab is offered.</summary>
+            public static bool OnTheFlyHelperToolsTabActive { get; set; }
+
+            /// <summary>On-the-fly special scaling is offered.</summary>
+            public static bool OnTheFlySpecialScalingActive { get; set; }
+
+            /// <summary>On-the-fly tooth feature deformation is offered.</summary>
+            public static bool OnTheFlyToothFeaturesDeformationActive { get; set; }
+
+            /// <summary>On-the-fly abrasion of front teeth is offered.</summary>
+            public static bool OnTheFlyAnteriorToothAbrasionActive { get; set; }
+
+            /// <summary>On-the-fly abrasion of posterior teeth is offered.</summary>
+            public static bool OnTheFlyPosteriorToothAbrasionActive { get; set; }
+
+            /// <summary>Teeth are deformed on the fly out of their antagonists.</summary>
+            public static bool OnTheFlyDeformationWithAntagonistActive { get; set; }
+
+            /// <summary>Teeth are cut on the fly by their antagonists.</summary>
+            public static bool OnTheFlyCuttingWithAntagonistActive { get; set; }
+
+            /// <summary>Front teeth keep their minimal thickness on the fly.</summary>
+            public static bool OnTheFlyAnteriorReactionWithMinThicknessActive { get; set; }
+
+            /// <summary>Posterior teeth keep their minimal thickness on the fly.</summary>
+            public static bool OnTheFlyPosteriorReactionWithMinThicknessActive { get; set; }
+
+            /// <summary>Self-intersections of deformed teeth are looked for and repaired.</summary>
+            public static bool OnTheFlyCheckAndCorrectSelfIntersections { get; set; }
+
+            /// <summary>Smoothing steps per repair run.</summary>
+            public static int OnTheFlyCheckAndCorrectSelfIntersectionsMaxIterations { get; set; } = 10;
+
+            /// <summary>Repair runs at most.</summary>
+            public static int OnTheFlyCheckAndCorrectSelfIntersectionsMaxRuns { get; set; } = 3;
+
+            /// <summary>Tell the user when self-intersections are left after the repair.</summary>
+            public static bool OnTheFlyCheckAndCorrectSelfIntersections_ShowNotificationIfSomeAreLeft { get; set; }
+
+            /// <summary>The size (mm) of a cusp region of a generic tooth.</summary>
+            public static double OnTheFlyCuspRegionSize { get; set; } = 1.0;
+
+            /// <summary>The size (mm) of the incisal surface of a generic upper tooth.</summary>
+            public static double OnTheFlyIncisalSurfaceSizeUpperJaw { get; set; } = 1.0;
+
+            /// <summary>The size (mm) of the chewing surface of a generic lower tooth.</summary>
+            public static double OnTheFlyChewingSurfaceSizeLowerJaw { get; set; } = 1.0;
+
+            /// <summary>Take the marker type of the crown type as minimal thickness marker; null: as virtual preparation does.</summary>
+            public static bool? OnTheFlyConsiderAlternativeMinThicknessMarkers { get; set; }
+
+            /// <summary>Library models and anatomic pontics take the marker of their crown type; null: as the planning mode does.</summary>
+            public static bool? VirtualPreparationAllowUseMinThicknessMarkerForLibraryModelOrAnatomicPontic { get; set; }
+
+            /// <summary>Without a marker, the segmented tooth stands in for it in orthodontic and preoperative planning.</summary>
+            public static bool VirtualPreparationAllowAutoGenerateMinThicknessMarkerForLibraryModelOrAnatomicPontic { get; set; }
+
+            /// <summary>Special scaling shows the tooth's box only.</summary>
+            public static bool OnTheFlyScalingUseToothBBOnly { get; set; }
+
+            /// <summary>The opacity of the scaling arrows.</summary>
+            public static double OnTheFlyScalingVisArrowOpacity { get; set; } = 1.0;
+
+            /// <summary>The deformation is updated when the mouse button goes up.</summary>
+            public static bool OnTheFlyUIUpdateToothDeformationOnMouseUp { get; set; }
+
+            /// <summary>The reacting tooth is the first tooth part anywhere under the mouse, not only the nearest object.</summary>
+            public static bool OnTheFlyUseNewObjectsUnderCursorBehaviorToFindReactingToothModel { get; set; }
+
+            /// <summary>Virtual imprints serve as antagonists when present.</summary>
+            public static bool OnTheFlyVirtualImprintsAllowUsingAsAntagonistsIfPresent { get; set; }
+
+            /// <summary>Virtual imprints serve as antagonists of posterior teeth only.</summary>
+            public static bool OnTheFlyVirtualImprintsAllowUsingAsAntagonistsForPosteriorOnly { get; set; }
+
+            /// <summary>The small region (mm) of the on-the-fly feature deformation.</summary>
+            public static double SingleToothPlacementOnTheFlyFreeformingROI_small { get; set; } = 1.0;
+
+            /// <summary>The reference surface of the abrasion facets is shown.</summary>
+            public static bool SingleToothPlacementOnTheFlyHelperAbrasionFacets_ShowReference { get; set; }
+
+            /// <summary>The program runs in orthodontic mode.</summary>
+            public static bool SolverenOrthoMode { get; set; }
+
+            /// <summary>Asks after loading reference data whether it is right.</summary>
+            public static bool AskAfterLoadingIfOK { get; set; }
+
+            public static bool CloudBackendEnabled { get; set; }
+
+            public static bool CloudBackendForbidden { get; set; }
+
+            public static bool CloudBackendCrownGenerationAllowed { get; set; }
+
+            public static bool CloudBackendCrownGenerationAskToEnableCloudBackend { get; set; }
+
+            /// <summary>Whether this user session may use the cloud crown generation; null when not asked (counts as allowed).</summary>
+            public static bool? CloudBackendCrownGenerationAllowedForThisUserSession { get; set; }
+
+            public static bool CloudBackendCrownGenerationProcessorForbidden { get; set; }
+
+            public static bool CloudBackendCrownGenerationProcessorForbiddenInWizard { get; set; }
+
+            /// <summary>Whether the cloud crown generation waits for the abutment markers; null: only where the full margin is missing.</summary>
+            public static bool? CloudBackendCrownGenerationPostponedUntilAbutmentMarkerDefinitionDone { get; set; }
+
+            public static bool CloudBackendCrownGenerationAllowTriggerFromMarginDetection { get; set; }
+
+            public static bool CloudBackendCrownGenerationAllowTriggerFromMarginDetectionReplacesWizardClick { get; set; }
+
+            public static bool AbutmentMatchingUpdateUsedMarkersMayCutoutScandata { get; set; }
+
+            /// <summary>The file extension tooth models are saved with.</summary>
+            public static string SaveToothModelsOpenFileExtension { get; set; } = ".stl";
+
+            /// <summary>The model digital waxup waits for the user (off: it runs by itself).</summary>
+            public static bool ModelDigitalWaxupRequiresInteractivity { get; set; }
+
+            /// <summary>The model creator is offered in the preoperative treatment planning mode (off).</summary>
+            public static bool ModelCreatorAllowInPreoperativeTreatmentPlanningMode { get; set; }
+
+            public static bool ModelCreatorAllowInPreoperativeTreatmentPlanningModeInWizard { get; set; }
+
+            /// <summary>The model creator is offered in the preoperative treatment planning mode for reduced teeth (off).</summary>
+            public static bool ModelCreatorAllowInPreoperativeTreatmentPlanningModeForReducedTeeth { get; set; }
+
+            public static bool ModelCreatorAllowInPreoperativeTreatmentPlanningModeForReducedTeethInWizard { get; set; }
+
+            /// <summary>The model alignment may be skipped in the preoperative restorative treatment planning mode (off).</summary>
+            public static bool ModelCreatorAllowSkipAlignmentInPreoperativeRestorativeTreatmentPlanningMode { get; set; }
+
+            /// <summary>The wizard offers to toggle the die types of a full model.</summary>
+            public static bool ModelCreatorShowToggleDieTypesInWizard { get; set; } = true;
+
+            /// <summary>Set while the application runs under its unit tests; the host sets it, never here.</summary>
+            public static bool UnitTestMode { get; set; }
+
+            /// <summary>The emergence profile border's up and down buttons move it along the surface (geodesically) instead of along the axis.</summary>
+            public static bool PreparationMarginUpDownButtonGeodesicallyForEmergenceProfile { get; set; }
+
+            /// <summary>The denture report is made once the parts have been merged (its step then has priority 0 before).</summary>
+            public static bool TotalProsthesisProstheticReportingCreateReportAfterPartsHaveBeenMerged { get; set; }
+
+            /// <summary>The width in pixels of the denture report's pictures.</summary>
+            public static int TotalProsthesisProstheticReportingHorizontalScreenshotResolution { get; set; } = 800;
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>
@@ -413,6 +600,15 @@ namespace DentalData
             {
                 return defaultColor;
             }
+
+            /// <summary>The named colour of the look or of the configuration: none is loaded here (Color.Empty).</summary>
+            public static System.Drawing.Color GetColorFromXamlOrConfig(string name)
+            {
+                return System.Drawing.Color.Empty;
+            }
         }
+
+        /// <summary>The construction parameters' defaults by parameter (0 for one without a default; none is set here).</summary>
+        public static ConstructionParamDefaults DefaultParameters { get; } = new ConstructionParamDefaults();
     }
 }

@@ -37,5 +37,14 @@ namespace DentalData
             }
             return map;
         }
+
+        /// <summary>The construction parameters of the cloud crown generation: those named after it (none are named so here).</summary>
+        public static ConstructionParamCollection CloudCrownGenParameters => new ConstructionParamCollection(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(All, p => p.ToString().StartsWith("CloudCrown"))));
+
+        /// <summary>No construction parameter.</summary>
+        public static ConstructionParamCollection None => new ConstructionParamCollection();
+
+        /// <summary>The parameters of the anchor pin pillars.</summary>
+        public static ConstructionParamCollection AnchorPinPillarParameters => new ConstructionParamCollection(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(All, p => p.ToString().StartsWith("ANCHOR_PIN_PILLAR_"))));
     }
 }

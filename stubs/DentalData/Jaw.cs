@@ -268,5 +268,17 @@ namespace DentalData
         public void SmileDesignHelpersTransformAllToothRelated(DentalBaseDotNet.Matrix4 m, bool includeFaceScans)
         {
         }
+
+        /// <summary>Set when the case's implant planning was imported with a precise registration; null when not known.</summary>
+        public bool? HasImportedImplantPlanningInformationWithPreciseRegistration { get; set; }
+
+        /// <summary>The tooth of the number; a new tooth of the jaw when there is none.</summary>
+        public Tooth GetOrCreateByNumber(int toothNumber)
+        {
+            Tooth tooth = this[toothNumber];
+            if (tooth == null)
+                AddTooth(tooth = new Tooth(toothNumber));
+            return tooth;
+        }
     }
 }

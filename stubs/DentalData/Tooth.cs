@@ -72,8 +72,10 @@ namespace DentalData
         /// <summary>Takes the part off the tooth; a null part (no part of a type) is ignored.</summary>
         public void RemovePart(ToothPart part)
         {
-            Parts.Remove(part);
+            bool removed = Parts.Remove(part);
             part?.HeldByTeeth.Remove(this);
+            if (removed)
+                part.OnRemovedFromTooth(this);
         }
 
         /// <summary>The parameter's value; 0 when it was never set.</summary>
@@ -333,5 +335,89 @@ namespace DentalData
 
         /// <summary>The occlusal rim is palatinal at this tooth.</summary>
         public bool IsPalatinal { get; set; }
+
+        private DentalBaseDotNet.Vec3? m_AxisOcclusalForSegmentation;
+
+        /// <summary>The occlusal axis the tooth was segmented with; unless set, its occlusal axis.</summary>
+        public DentalBaseDotNet.Vec3 AxisOcclusalForSegmentation
+        {
+            get { return m_AxisOcclusalForSegmentation ?? AxisOcclusal; }
+            set { m_AxisOcclusalForSegmentation = value; }
+        }
+
+        /// <summary>Redraws the tooth's axes in the viewer; nothing is drawn here.</summary>
+        public void UpdateAxisVisualization()
+        {
+        }
+
+        /// <summary>The handlers the host calls when the tooth's axes changed (a field: callers combine and remove handlers on it).</summary>
+        public OnToothAxesChangedEventHandler OnToothAxesChanged;
+
+        /// <summary>Whether the tooth is on the patient's left (quadrants 2 and 3); null for no FDI tooth number.</summary>
+        public bool? IsLeft => ValidToothNumber(ToothNumber) ? ToothNumber / 10 == 2 || ToothNumber / 10 == 3 : (bool?)null;
+
+        public static bool TOOTH_NUMBER_IS_UPPER_JAW(int number)
+        {
+            return number / 10 == 1 || number / 10 == 2;
+        }
+
+        public static bool VALID_TOOTH_NUMBER(int number)
+        {
+            return ValidToothNumber(number);
+        }
+
+        /// <summary>
+        /// The buccal (outward) direction, at right angles to the mesial and occlusal directions:
+        /// mesial x occlusal on the upper right and lower left, the other way on the other two sides.
+        /// </summary>
+        public DentalBaseDotNet.Vec3 CalculateAxisBuccal(DentalBaseDotNet.Vec3 mesial, DentalBaseDotNet.Vec3 occlusal)
+        {
+            DentalBaseDotNet.Vec3 buccal = mesial.Cross(occlusal).GetNormalized();
+            return IsUpper == (IsLeft == false) ? buccal : -buccal;
+        }
+
+        /// <summary>The tooth's parts of the types, in the order of the type list.</summary>
+        public List<ToothPart> GetAllPartsByTypeOrderedByTypeList(ToothPartTypeCollection types)
+        {
+            return types.Distinct().SelectMany(type => Parts.Where(p => p.PartType == type)).ToList();
+        }
+
+        private readonly Dictionary<ConstructionParam, double> m_ConstructionParamMaximums = new Dictionary<ConstructionParam, double>();
+
+        public void SetConstructionParamMaximum(ConstructionParam param, double maximum)
+        {
+            m_ConstructionParamMaximums[param] = maximum;
+        }
+
+        /// <summary>The highest value the user may choose; NaN when none was set.</summary>
+        public double GetConstructionParamMaximumOrNaN(ConstructionParam param)
+        {
+            double value;
+            return m_ConstructionParamMaximums.TryGetValue(param, out value) ? value : double.NaN;
+        }
+
+        /// <summary>The buccal axis of the tooth (towards the cheek); NaN until defined.</summary>
+        public DentalBaseDotNet.Vec3 AxisBuccal { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>The implant configurations of the tooth, one per role.</summary>
+        public ToothImplantConfigs ImplantConfigs { get; } = new ToothImplantConfigs();
+
+        /// <summary>Whether the tooth of the number is a premolar or a molar (position 4 to 8 in its quadrant).</summary>
+        public static bool IsMolarOrPremolar(int toothNumber)
+        {
+            return toothNumber % 10 >= 4 && toothNumber % 10 <= 8;
+        }
+
+        public bool? IsRight => IsLeft.HasValue ? !IsLeft : null;
+
+        /// <summary>Takes the other tooth's reconstruction and implant type and its construction parameters (the given ones, all for null).</summary>
+        public void CopyConstructionInformationFromTooth(Tooth other, ConstructionParamCollection parameters)
+        {
+            ReconstructionType = other.ReconstructionType;
+            ImplantType = other.ImplantType;
+            foreach (KeyValuePair<ConstructionParam, double> p in other.m_ConstructionParams)
+                if (parameters == null || parameters.Contains(p.Key))
+                    m_ConstructionParams[p.Key] = p.Value;
+        }
     }
 }

@@ -407,5 +407,171 @@ namespace DentalData
         {
             return tooth != null && IsUpper == tooth.IsUpper;
         }
+
+        /// <summary>Whether the jaw disposes the part once it took it off; a part that keeps no native edit object is left to the garbage collector.</summary>
+        public virtual bool DisposeToothPartAfterRemoveFromJaw => false;
+
+        /// <summary>Called when the viewer sends the part a message (for example after the teeth moved).</summary>
+        public virtual void OnViewerCallbackMessage(object sender, string message)
+        {
+        }
+
+        /// <summary>Called by the tooth when it takes the part off.</summary>
+        public virtual void OnRemovedFromTooth(Tooth tooth)
+        {
+        }
+
+        /// <summary>
+        /// The box around the mesh (world coordinates) with its z axis along zAxis (x and y across
+        /// it); an empty box for a part without vertices.
+        /// </summary>
+        public unsafe DentalBaseDotNet.OBox3 GetBoundingBoxO_XY(DentalBaseDotNet.Vec3 zAxis)
+        {
+            var box = new DentalBaseDotNet.OBox3();
+            Vec3[] vertices = GetVerticesInWorld();
+            if (vertices.Length == 0 || zAxis.isNaN_Or_Infinity || zAxis.isZeroVector)
+                return box;
+            Vec3 z = zAxis.GetNormalized(), x = z.GetOrthogonalVector().GetNormalized(), y = z.Cross(x);
+            Vec3 min = new Vec3(double.MaxValue, double.MaxValue, double.MaxValue), max = -min;
+            foreach (Vec3 v in vertices)
+            {
+                var local = new Vec3(v.Dot(x), v.Dot(y), v.Dot(z));
+                min = new Vec3(Math.Min(min.x, local.x), Math.Min(min.y, local.y), Math.Min(min.z, local.z));
+                max = new Vec3(Math.Max(max.x, local.x), Math.Max(max.y, local.y), Math.Max(max.z, local.z));
+            }
+            Vec3 c = (min + max) / 2, h = (max - min) / 2;
+            box.ExtendBy(new DentalBaseDotNet.OBox3(x * c.x + y * c.y + z * c.z, x * h.x, y * h.y, z * h.z), true);
+            return box;
+        }
+
+        /// <summary>Moves the camera back until the part is in view; nothing is drawn here.</summary>
+        public void ZoomOutUntilCompletelyVisible()
+        {
+        }
+
+        /// <summary>Forgets the part's stored backup.</summary>
+        public void Backup_RemoveCurrent()
+        {
+            m_BackupVertices = null;
+            BackupID = -1;
+        }
+
+        /// <summary>Stores one new synchronized backup of all the parts when one of them has none.</summary>
+        public static void Backup_StoreData_And_Synchronize_With_New_Backup_For_All_If_Required(List<ToothPart> parts)
+        {
+            if (parts.Exists(p => p.Backup_FindBackupID() < 0))
+                Backup_StoreData_And_Synchronize(parts);
+        }
+
+        /// <summary>
+        /// The box around the part's vertices (world coordinates) with its x axis along the mesial
+        /// direction (made at right angles to the occlusal one), its z axis along the occlusal
+        /// direction and its y axis at right angles to both. The meshes hold no feature labels
+        /// here, so every vertex counts.
+        /// </summary>
+        public DentalBaseDotNet.OBox3 GetBoundingBoxO_XY(Vec3 occlusal, Vec3 mesial, DentalBaseDotNet.FeatureLabel include, DentalBaseDotNet.FeatureLabel exclude)
+        {
+            Vec3 z = occlusal.GetNormalized();
+            Vec3 x = (mesial - z * mesial.Dot(z)).GetNormalized();
+            Vec3 y = z.Cross(x);
+            Vec3 min = new Vec3(double.MaxValue, double.MaxValue, double.MaxValue), max = -min;
+            foreach (Vec3 p in GetVerticesInWorld())
+            {
+                var local = new Vec3(p.Dot(x), p.Dot(y), p.Dot(z));
+                min = new Vec3(Math.Min(min.x, local.x), Math.Min(min.y, local.y), Math.Min(min.z, local.z));
+                max = new Vec3(Math.Max(max.x, local.x), Math.Max(max.y, local.y), Math.Max(max.z, local.z));
+            }
+            if (VertexCount == 0)
+                min = max = new Vec3(Location.Dot(x), Location.Dot(y), Location.Dot(z));
+            Vec3 c = (min + max) / 2, h = (max - min) / 2;
+            return new DentalBaseDotNet.OBox3(x * c.x + y * c.y + z * c.z, x * h.x, y * h.y, z * h.z);
+        }
+
+        public DentalBaseDotNet.OBox3 GetBoundingBoxO_XY(Vec3 occlusal, Vec3 mesial)
+        {
+            return GetBoundingBoxO_XY(occlusal, mesial, DentalBaseDotNet.FeatureLabel.AllLabels, DentalBaseDotNet.FeatureLabel.NO_Label);
+        }
+
+        public static List<ToothPart> GetUpperJawParts(List<ToothPart> parts)
+        {
+            return parts.FindAll(p => p.IsUpper == true);
+        }
+
+        public static List<ToothPart> GetLowerJawParts(List<ToothPart> parts)
+        {
+            return parts.FindAll(p => p.IsUpper == false);
+        }
+
+        public string ToothNumberStringForDisplay => ToothNumberString;
+
+        /// <summary>
+        /// Appends the source's mesh to this part's mesh: its vertices go where they are in the world
+        /// (inWorldCoordinates, else as the source holds them), into this part's coordinates. The
+        /// feature labels name vertices to leave out; the meshes hold no labels here.
+        /// </summary>
+        public unsafe void CopyIntoMesh(DentalBaseDotNet.ViewerObject source, bool inWorldCoordinates, DentalBaseDotNet.FeatureLabel includeLabels, DentalBaseDotNet.FeatureLabel excludeLabels)
+        {
+            DentalBase.IMesh* add = source.GetMesh();
+            if (add == null)
+                return;
+            DentalBase.IMesh* own = GetMesh();
+            int vertices = own == null ? 0 : own->VertexCount, triangles = own == null ? 0 : own->TriangleCount;
+            DentalBase.IMesh* merged = DentalBase.IMesh.Create(vertices + add->VertexCount, triangles + add->TriangleCount);
+            DentalBaseDotNet.Matrix4 toHere = MatrixToWorld.Inverse() * (inWorldCoordinates ? source.MatrixToWorld : DentalBaseDotNet.Matrix4.Identity);
+            for (int i = 0; i < vertices; i++)
+                merged->SetVertex(i, own->GetVertex(i));
+            for (int i = 0; i < 3 * triangles; i++)
+                merged->Triangles[i] = own->Triangles[i];
+            for (int i = 0; i < add->VertexCount; i++)
+                merged->SetVertex(vertices + i, toHere.Mult(add->GetVertex(i)));
+            for (int i = 0; i < 3 * add->TriangleCount; i++)
+                merged->Triangles[3 * triangles + i] = vertices + add->Triangles[i];
+            SetMesh(merged);
+        }
+
+        /// <summary>Redraws the part (mesh, colours, normals, textures), not at once.</summary>
+        public void Refresh(bool mesh, bool colors, bool normals, bool textures)
+        {
+            Refresh(mesh, colors, normals, textures, false);
+        }
+
+        /// <summary>Whether the part belongs to teeth of both jaws (e.g. a bite scan).</summary>
+        public bool IsInBothJaws => Teeth.Exists(t => t.IsUpper == true) && Teeth.Exists(t => t.IsUpper == false);
+
+        /// <summary>The occlusal axis the implant library gives for the configuration, in world coordinates when asked; null when it gives none.</summary>
+        public DentalBaseDotNet.Vec3? AxisOcclusalFromLibrary(ImplantConfig config, bool inWorldCoordinates)
+        {
+            DentalBaseDotNet.Vec3? axis = config?.SelectedAxisOcclusalFromLibrary;
+            return axis.HasValue && inWorldCoordinates ? MatrixToWorld.MultDirMatrix(axis.Value) : axis;
+        }
+
+        /// <summary>A copy of the other part's mesh, with its placement.</summary>
+        public unsafe void CopyMeshFrom(ToothPart source)
+        {
+            SetMesh(DentalBase.IMesh.Copy(source.GetMesh()));
+            MatrixToWorld = source.MatrixToWorld;
+        }
+
+        /// <summary>Forgets every processor that used the part.</summary>
+        public void ClearProcessorsUsed()
+        {
+            m_ProcessorsUsed.Clear();
+        }
+
+        /// <summary>Whether the part carries a tooth set identifier ("ProstheticToothSetUniqueIdentifier") and its tooth belongs to the set (posterior left or right, anterior upper or lower).</summary>
+        public bool HasToothSetUniqueIdentifier(DentalHelperLib.ProstheticReportingHelper.TypeOfSet typeOfSet)
+        {
+            Tooth t = Tooth;
+            if (t == null || string.IsNullOrEmpty(GetMeshData_String("ProstheticToothSetUniqueIdentifier")))
+                return false;
+            bool posterior = Tooth.IsMolarOrPremolar(t.ToothNumber);
+            switch (typeOfSet)
+            {
+                case DentalHelperLib.ProstheticReportingHelper.TypeOfSet.PosteriorLeft: return posterior && t.IsLeft == true;
+                case DentalHelperLib.ProstheticReportingHelper.TypeOfSet.PosteriorRight: return posterior && t.IsRight == true;
+                case DentalHelperLib.ProstheticReportingHelper.TypeOfSet.AnteriorUpper: return !posterior && t.IsUpper == true;
+                default: return !posterior && t.IsLower == true;
+            }
+        }
     }
 }

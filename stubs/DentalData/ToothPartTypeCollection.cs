@@ -295,5 +295,84 @@ namespace DentalData
 
         /// <summary>The jaw scans whose occlusal axis the segmentation takes (set when the jaw was segmented or analysed).</summary>
         public static ToothPartTypeCollection ScanTypesThatHaveJawScanOcclusalAxisForSegmentation => ScanDataOfJaw;
+
+        /// <summary>The segmented teeth of a scan.</summary>
+        public static ToothPartTypeCollection SegmentedToothPartTypes => Named("SegmentedTooth");
+
+        /// <summary>The segmented teeth and the restorative models of an orthodontic plan.</summary>
+        public static ToothPartTypeCollection SegmentedToothPartTypesIncludingOrthoPlannedTooth => Named("SegmentedTooth", "OrthoPlanRestorative");
+
+        /// <summary>The parts of an orthodontic plan with restorations.</summary>
+        public static ToothPartTypeCollection OrthoPartsForAnOrthoRestorativePlan => Named("OrthoPlan");
+
+        public static ToothPartTypeCollection VisibleInJawPlaneProcessor => Named("Scan");
+
+        public static ToothPartTypeCollection MouseColliderInJawPlaneProcessor => new ToothPartTypeCollection();
+
+        /// <summary>Puts the new type where the old one stands (nothing when the old one is not in the collection).</summary>
+        public void Replace(ToothPartType oldType, ToothPartType newType)
+        {
+            int index = IndexOf(oldType);
+            if (index >= 0)
+                this[index] = newType;
+        }
+
+        /// <summary>The reduced shapes of the ortho plan.</summary>
+        public static ToothPartTypeCollection OrthoReducedParts => Named("ReducedOrtho", "OrthoReduced");
+
+        /// <summary>The virtual preparations, of the initial situation and of the ortho plan.</summary>
+        public static ToothPartTypeCollection VirtualPreparations => Named("VirtualPreparation");
+
+        public static ToothPartTypeCollection VirtualPreparationsOnlyOrtho => new ToothPartTypeCollection(VirtualPreparations.Where(t => t.ToString().IndexOf("Ortho", StringComparison.OrdinalIgnoreCase) >= 0));
+
+        public static ToothPartTypeCollection VirtualPreparationsWithoutOrtho => new ToothPartTypeCollection(VirtualPreparations.Where(t => t.ToString().IndexOf("Ortho", StringComparison.OrdinalIgnoreCase) < 0));
+
+        /// <summary>The parts attached to an anchor pin: its collision hulls and safety zones.</summary>
+        public static ToothPartTypeCollection FixationParts => new ToothPartTypeCollection(ToothPartType.AnchorPinMeshForCollisionDetection_InOneProcessor, ToothPartType.AnchorPinMeshForCollisionDetection_InOneProcessorPreviewAndProcessedData,
+
+            ToothPartType.SafetyDistanceOfAnchorPins, ToothPartType.AnchorPinSafetyDistanceObjectBoundToAnchorPinPositioningProcessor);
+
+        public static ToothPartTypeCollection VisibleInAnchorPinPositioningProcessor => Named("AnchorPin", "Implant", "Nerve", "Scan");
+
+        /// <summary>The planned implants' output parts that follow the guide's radial (sleeve) offset: the output data and the guide supports.</summary>
+        public static ToothPartTypeCollection SurgicalGuideManufacturingParametersProcessorRadialOffsetDependantParts => Named("PlanningImplantOutputData", "PlanningImplantSurgicalGuide");
+
+        /// <summary>The planned implants' parts the manufacturing step shows.</summary>
+        public static ToothPartTypeCollection SurgicalGuideManufacturingParametersFocusedToothParts => Named("PlanningImplant");
+
+        /// <summary>The meshes a guide can be designed on.</summary>
+        public static ToothPartTypeCollection SurgicalGuideBasePartTypes => Named("BaseMesh");
+
+        public static ToothPartTypeCollection BaseMeshPartTypesForGingivaSupportedSurgicalGuides => new ToothPartTypeCollection(ToothPartType.BaseMeshUpperGingiva, ToothPartType.BaseMeshLowerGingiva);
+
+        /// <summary>The surgical guide's results: its top and its bottom.</summary>
+        public static ToothPartTypeCollection SurgicalGuideTopBottom => new ToothPartTypeCollection(ToothPartType.SurgicalGuideTop, ToothPartType.SurgicalGuideBottom);
+
+        /// <summary>What depends on the surgical guide's base mesh: its top, bottom and the merged guide.</summary>
+        public static ToothPartTypeCollection CriticalPartsInSurgicalGuideSelectBaseMeshProcessor => SurgicalGuideTopBottom.Join(ToothPartType.SurgicalGuide);
+
+        /// <summary>What depends on the fixation guide's base mesh: its top, bottom and the merged fixation guide.</summary>
+        public static ToothPartTypeCollection CriticalPartsInFixationGuideSelectBaseMeshProcessor => FixationGuideTopBottom.Join(ToothPartType.FixationGuideMerged);
+
+        /// <summary>A fixation guide is designed on a finished surgical guide.</summary>
+        public static ToothPartTypeCollection RequiredToothPartsForFixationGuideDesign => new ToothPartTypeCollection(ToothPartType.SurgicalGuide);
+
+        /// <summary>The jaw's meshes a DICOM volume is registered to: the scans.</summary>
+        public static ToothPartTypeCollection RegisterOntoTheseInRegisterDicomProcessor => Named("Scan");
+
+        /// <summary>The DICOM registration shows the meshes the volume is registered to and the volume's registration mesh.</summary>
+        public static ToothPartTypeCollection VisibleInRegisterDicomProcessor => Named("Scan", "RegistrationMesh");
+
+        /// <summary>The user picks the meshes the volume is registered to.</summary>
+        public static ToothPartTypeCollection MouseColliderInRegisterDicomProcessor => RegisterOntoTheseInRegisterDicomProcessor;
+
+        /// <summary>The parts defined in the DICOM volume's space (nerves, segmentations, bone, meshes taken from it), which follow its registration.</summary>
+        public static ToothPartTypeCollection ApplyDicomRegistrationTransformationTo => Named("Nerve", "SinusSegmentation", "JawBone", "BoneModel", "DicomIsosurface", "ExtractedProsthesisMesh");
+
+        /// <summary>The parts in the moving jaw's DICOM volume's space, which follow its registration.</summary>
+        public static ToothPartTypeCollection ApplyDicomRegistrationTransformationForMovingJawTo => ApplyDicomRegistrationTransformationTo;
+
+        /// <summary>The parts the planning takes over from the CAD scene as they are: none is taken over here.</summary>
+        public static ToothPartTypeCollection ImplantPlanningImportFromSceneTypes => new ToothPartTypeCollection();
 }
 }

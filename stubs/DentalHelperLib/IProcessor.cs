@@ -573,5 +573,70 @@ namespace DentalHelperLib
         {
             UndoActionStoreBackup(false);
         }
+
+        /// <summary>Runs the function on each object (one after the other here) and returns the results in order.</summary>
+        public static List<TResult> RunFunctionOnObjects<T, TResult>(List<T> objects, Func<T, TResult> function)
+        {
+            return objects.ConvertAll(o => function(o));
+        }
+
+        /// <summary>Runs the function on each pair (one after the other here) and returns the results in order.</summary>
+        public static List<TResult> RunFunctionOnObjects2<T1, T2, TResult>(List<Tuple<T1, T2>> pairs, Func<T1, T2, TResult> function)
+        {
+            return pairs.ConvertAll(p => function(p.Item1, p.Item2));
+        }
+
+        /// <summary>The licence question for this processor's module with the flags: handed on to DongleChecks, which refuses.</summary>
+        public bool CheckDongle(int flags)
+        {
+            return DongleActivatorCheckSyncT(m_DongleModuleID, (uint)flags);
+        }
+
+        /// <summary>Whether the tooth gets a high priority while a part the step modifies is missing; null leaves it to the host.</summary>
+        public virtual bool? UseHighPriorityIfNoModifiedPartIsNotPresent(Tooth t)
+        {
+            return null;
+        }
+
+        /// <summary>Set by the host while the processor is the step the user works in.</summary>
+        public bool IsActiveProcessor { get; set; }
+
+        /// <summary>Sets the parameter on every applicable tooth; a null value changes nothing.</summary>
+        public void SetCommonParameterForApplicableTeeth(ConstructionParam param, double? value)
+        {
+            if (value.HasValue)
+                SetCommonParameterForApplicableTeeth(param, value.Value);
+        }
+
+        /// <summary>The highest of the teeth's lowest allowed values of the parameter; NaN when no tooth has one.</summary>
+        public static double GetHighestParameterMinimumForTeeth(List<Tooth> teeth, ConstructionParam param)
+        {
+            List<double> minimums = teeth.Select(t => t.GetConstructionParamMinimumOrNaN(param)).Where(v => !double.IsNaN(v)).ToList();
+            return minimums.Count == 0 ? double.NaN : minimums.Max();
+        }
+
+        /// <summary>The lowest of the teeth's highest allowed values of the parameter; NaN when no tooth has one.</summary>
+        public static double GetLowestParameterMaximumForTeeth(List<Tooth> teeth, ConstructionParam param)
+        {
+            List<double> maximums = teeth.Select(t => t.GetConstructionParamMaximumOrNaN(param)).Where(v => !double.IsNaN(v)).ToList();
+            return maximums.Count == 0 ? double.NaN : maximums.Min();
+        }
+
+        /// <summary>The smallest step of the parameter's slider for the teeth: the stand-in's teeth keep no step size, so null.</summary>
+        public static double? GetLowestParameterStepSizeForTeeth(List<Tooth> teeth, ConstructionParam param)
+        {
+            return null;
+        }
+
+        /// <summary>The printer preset chosen when the step began (for its undo); the stand-in has no printer presets, so there is nothing to keep.</summary>
+        public void BackupSelectedPrinterPreset()
+        {
+        }
+
+        /// <summary>The reconstruction types the step needs on this tooth: those it needs on any tooth.</summary>
+        public virtual ReconstructionTypeCollection GetRequiredReconstructionType(Tooth t)
+        {
+            return GetRequiredReconstructionType();
+        }
     }
 }

@@ -6,6 +6,7 @@ using System.Drawing;
 using System.Security.Cryptography;
 using DentalBaseDotNet;
 using DentalData;
+using System.Linq;
 
 namespace DentalHelperLib
 {
@@ -128,6 +129,35 @@ namespace DentalHelperLib
             return tooth?[ToothPartType.ImplantForImplantPlanning] != null;
         }
 
+        /// <summary>The scene of the planned case (the primary view's).</summary>
+        public static Scene ScenePrimary => Jaw?.Scene;
+
+        /// <summary>The axis line of a reference direction from start to end, shown in the viewer.</summary>
+        public static CanvasObject CreateDirectionAxis(ImplantPlanningReferenceDirectionObject directionObject, Vec3 start, Vec3 end)
+        {
+            var axis = new CanvasObject(ScenePrimary?.Viewer) { Name = directionObject.ReferenceDirectionName, IsAddedToViewer = true };
+            axis.AddLine(start, end);
+            return axis;
+        }
+
+        // No fields of WPF types: a class holding one cannot be loaded where WPF does not run.
+
+        /// <summary>The application's main window: none here (nothing is shown).</summary>
+        public static System.Windows.Window DentalCADWindow => null;
+
+        /// <summary>The main window's content area: none here.</summary>
+        public static System.Windows.Controls.ContentControl OverallContentContainer => null;
+
+        /// <summary>The panel holding the primary viewer: none here.</summary>
+        public static System.Windows.Controls.Panel PrimaryViewerContainer => null;
+
+        /// <summary>Starts the implant planning of the jaw in the window once: it becomes the jaw planned on (no view is opened here).</summary>
+        public static void InitializeImplantPlanningIfRequired(System.Windows.Window window, Scene scene, Jaw jaw, System.Windows.Controls.Panel viewerContainer, System.Windows.Controls.ContentControl contentContainer)
+        {
+            if (Jaw == null)
+                Jaw = jaw;
+        }
+
         /// <summary>Takes the object's copies out of the open views of the kinds; a null object is ignored.</summary>
         public static void RemoveObjectFromViews(ViewerObject obj, ImplantPlanningViewTypeCollection viewTypes)
         {
@@ -148,15 +178,85 @@ namespace DentalHelperLib
                     view.AddObject(obj);
         }
 
-        /// <summary>The scene of the planned case (the primary view's).</summary>
-        public static Scene ScenePrimary => Jaw?.Scene;
-
-        /// <summary>The axis line of a reference direction from start to end, shown in the viewer.</summary>
-        public static CanvasObject CreateDirectionAxis(ImplantPlanningReferenceDirectionObject directionObject, Vec3 start, Vec3 end)
+        /// <summary>Whether the tooth's implant needs the mandibular nerve defined first: a lower tooth with a planned implant while the case has no nerve part.</summary>
+        public static bool NerveDefinitionRequired(Tooth tooth)
         {
-            var axis = new CanvasObject(ScenePrimary?.Viewer) { Name = directionObject.ReferenceDirectionName, IsAddedToViewer = true };
-            axis.AddLine(start, end);
-            return axis;
+            return tooth?.IsLower == true && HasImplant(tooth) && tooth.Jaw != null && tooth.Jaw.AllPartsOfTypes(ToothPartTypeCollection.ImplantPlanningNerveToothParts).Count == 0;
         }
+
+        /// <summary>The collision hull and the safety zone follow the pin (its placement); a missing one is skipped.</summary>
+        public static void UpdateCollisionHullAndSafetyDistanceObject(ToothPart pin, ViewerObject collisionHull, ToothPart safetyDistanceObject)
+        {
+            if (pin == null)
+                return;
+            if (collisionHull != null)
+                collisionHull.MatrixToWorld = pin.MatrixToWorld;
+            if (safetyDistanceObject != null)
+                safetyDistanceObject.MatrixToWorld = pin.MatrixToWorld;
+        }
+
+        /// <summary>The open views' copies of the planned case's parts take their part's placement again.</summary>
+        public static void ResynchronizeToothPartsInOpenedSecondaryViews()
+        {
+            if (Jaw == null)
+                return;
+            foreach (ImplantPlanningView view in OpenedImplantPlanningViews)
+                foreach (ToothPart part in Jaw.AllParts)
+                {
+                    ViewerObject secondary = view.GetSecondary(part);
+                    if (secondary != null)
+                        secondary.MatrixToWorld = part.MatrixToWorld;
+                }
+        }
+
+        /// <summary>The implant (or pin) the planning views focus on, or null.</summary>
+        public static ImplantPlanningToothPart FocusedImplant { get; set; }
+
+        /// <summary>Any planning part of the planned case that can take the focus (not disposed, on a tooth), or null.</summary>
+        public static ImplantPlanningToothPart GetArbitraryImplantPlanningPartToFocus()
+        {
+            return Jaw?.AllParts.OfType<ImplantPlanningToothPart>().FirstOrDefault(p => !p.IsDisposedViewerObject && p.Tooth != null);
+        }
+
+        /// <summary>The anchor pins of the planned case.</summary>
+        public static List<AnchorPin> AnchorPins => Jaw == null ? new List<AnchorPin>() : Jaw.AllParts.OfType<AnchorPin>().Distinct().ToList();
+
+        /// <summary>The planned implants of the planned case.</summary>
+        public static List<ImplantPlanning.PlanningImplant> PlanningImplants => Jaw == null ? new List<ImplantPlanning.PlanningImplant>() : Jaw.AllParts.OfType<ImplantPlanning.PlanningImplant>().Distinct().ToList();
+
+        /// <summary>Where the part's mesh is kept in the project directory: a file named after its part type.</summary>
+        public static string GetFilePathOfProsthesisMesh(ToothPart part, string projectDir)
+        {
+            return System.IO.Path.Combine(projectDir ?? "", part.PartType + ".stl");
+        }
+
+        /// <summary>The anchor pins on the teeth (each once): those the user can select in a step on them.</summary>
+        public static List<AnchorPin> GetSelectableAnchorPins(List<Tooth> teeth)
+        {
+            return teeth.SelectMany(t => t.Parts).OfType<AnchorPin>().Distinct().ToList();
+        }
+
+        /// <summary>Redraws where the panorama's cut meets the moved object: nothing is drawn here.</summary>
+        public static void UpdatePanoramaIntersectionLineRenderEffect(ViewerObject obj)
+        {
+        }
+
+        /// <summary>Puts the implants' labels next to where the implants now stand: no label is drawn here.</summary>
+        public static void UpdateImplantTextObjects()
+        {
+        }
+
+        /// <summary>Puts the anchor pins' labels next to where the pins now stand: no label is drawn here.</summary>
+        public static void UpdateAnchorPinTextObjects()
+        {
+        }
+
+        /// <summary>The points of the space rulers are to be measured anew: no ruler is drawn here.</summary>
+        public static void OnActionInvalidatedSpaceRulerPoints()
+        {
+        }
+
+        /// <summary>The second 3D view of the planning, which shows a second DICOM volume; null while none is open.</summary>
+        public static ImplantPlanningView Second3DViewControlWithDICOMData { get; set; }
     }
 }
