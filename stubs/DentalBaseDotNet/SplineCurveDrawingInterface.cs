@@ -112,16 +112,6 @@ namespace DentalBaseDotNet
             return spline;
         }
 
-        /// <summary>A hash of the curve's control points (and whether it is closed), to tell curves apart.</summary>
-        public byte[] CalculateHashForBackup()
-        {
-            var text = new System.Text.StringBuilder(ClosedSpline ? "closed" : "open");
-            foreach (Vec3 p in Points)
-                text.Append(System.FormattableString.Invariant($";{p.x:R},{p.y:R},{p.z:R}"));
-            using (var sha = System.Security.Cryptography.SHA256.Create())
-                return sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(text.ToString()));
-        }
-
         /// <summary>Points along the curve (the polyline through the render points, closed when the spline is) every step of length, starting at the first point.</summary>
         public List<Vec3> SampleCurve(double step)
         {
@@ -142,6 +132,16 @@ namespace DentalBaseDotNet
                 carried = length > 0 ? (carried + length) % step : carried;
             }
             return samples;
+        }
+
+        /// <summary>A hash of the curve's control points (and whether it is closed), to tell curves apart.</summary>
+        public byte[] CalculateHashForBackup()
+        {
+            var text = new System.Text.StringBuilder(ClosedSpline ? "closed" : "open");
+            foreach (Vec3 p in Points)
+                text.Append(System.FormattableString.Invariant($";{p.x:R},{p.y:R},{p.z:R}"));
+            using (var sha = System.Security.Cryptography.SHA256.Create())
+                return sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(text.ToString()));
         }
     }
 }

@@ -13,6 +13,18 @@ namespace DentalData
         /// <summary>Every construction parameter.</summary>
         public static ConstructionParamCollection All => new ConstructionParamCollection(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Cast<ConstructionParam>(System.Enum.GetValues(typeof(ConstructionParam))))));
 
+        /// <summary>The construction parameters of the cloud crown generation: those named after it (none are named so here).</summary>
+        public static ConstructionParamCollection CloudCrownGenParameters => new ConstructionParamCollection(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(All, p => p.ToString().StartsWith("CloudCrown"))));
+
+        /// <summary>No construction parameter.</summary>
+        public static ConstructionParamCollection None => new ConstructionParamCollection();
+
+        /// <summary>The parameters of the anchor pin pillars.</summary>
+        public static ConstructionParamCollection AnchorPinPillarParameters => new ConstructionParamCollection(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(All, p => p.ToString().StartsWith("ANCHOR_PIN_PILLAR_"))));
+
+        /// <summary>The model builder's own parameters: none of the construction parameters the sources name (a model type brings its parameters).</summary>
+        public static ConstructionParamCollection ModelBuilderParams => new ConstructionParamCollection();
+
         public ConstructionParamCollection Join(ConstructionParamCollection other)
         {
             var joined = new ConstructionParamCollection(ToArray());
@@ -37,14 +49,5 @@ namespace DentalData
             }
             return map;
         }
-
-        /// <summary>The construction parameters of the cloud crown generation: those named after it (none are named so here).</summary>
-        public static ConstructionParamCollection CloudCrownGenParameters => new ConstructionParamCollection(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(All, p => p.ToString().StartsWith("CloudCrown"))));
-
-        /// <summary>No construction parameter.</summary>
-        public static ConstructionParamCollection None => new ConstructionParamCollection();
-
-        /// <summary>The parameters of the anchor pin pillars.</summary>
-        public static ConstructionParamCollection AnchorPinPillarParameters => new ConstructionParamCollection(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(All, p => p.ToString().StartsWith("ANCHOR_PIN_PILLAR_"))));
     }
 }

@@ -280,5 +280,8 @@ namespace DentalData
                 AddTooth(tooth = new Tooth(toothNumber));
             return tooth;
         }
+
+        /// <summary>The case's scans come from a digital impression (intra-oral scan), not from a model.</summary>
+        public bool DigitalImpressionScan { get; set; }
     }
 }

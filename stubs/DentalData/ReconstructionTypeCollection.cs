@@ -85,5 +85,11 @@ namespace DentalData
 
         /// <summary>The reconstructions made on a preparation margin when the tooth has no implant: crowns, inlays, onlays, veneers, copings.</summary>
         public static ReconstructionTypeCollection PreparationMarginReconstructionTypesWhenImplantTypeIsNone => Named("Crown", "Inlay", "Onlay", "Veneer", "Coping");
+
+        /// <summary>The offset surfaces (copings, substructures, offset crowns).</summary>
+        public static ReconstructionTypeCollection OffsetSurfaces => Named("Offset");
+
+        /// <summary>The hybrid restorations.</summary>
+        public static ReconstructionTypeCollection Hybrid => Named("Hybrid");
     }
 }

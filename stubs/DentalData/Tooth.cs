@@ -419,5 +419,26 @@ namespace DentalData
                 if (parameters == null || parameters.Contains(p.Key))
                     m_ConstructionParams[p.Key] = p.Value;
         }
+
+        /// <summary>Whether the implant construction is screwed in occlusally; null when not known.</summary>
+        public bool? ImplantConstructionOcclusallyScrewed { get; set; }
+
+        /// <summary>Sets the lowest value the user may choose; null removes it.</summary>
+        public void SetConstructionParamMinimum(ConstructionParam param, double? minimum)
+        {
+            if (minimum.HasValue)
+                m_ConstructionParamMinimums[param] = minimum.Value;
+            else
+                m_ConstructionParamMinimums.Remove(param);
+        }
+
+        /// <summary>Sets the highest value the user may choose; null removes it.</summary>
+        public void SetConstructionParamMaximum(ConstructionParam param, double? maximum)
+        {
+            if (maximum.HasValue)
+                m_ConstructionParamMaximums[param] = maximum.Value;
+            else
+                m_ConstructionParamMaximums.Remove(param);
+        }
     }
 }

@@ -225,7 +225,7 @@ namespace DentalData
 
         /// <summary>The parts that align a prosthetic production blank.</summary>
         public static ToothPartTypeCollection ProstheticProductionBlankAlignmentParts => Named("ProductionBlankAlignment");
-    
+
         /// <summary>The types of the three collections.</summary>
         public ToothPartTypeCollection(ToothPartTypeCollection first, ToothPartTypeCollection second, ToothPartTypeCollection third)
             : base(first.Concat(second).Concat(third))
@@ -268,17 +268,26 @@ namespace DentalData
 
         public static ToothPartTypeCollection ProstheticGothicArchTracerParts => Named("GothicArchTracer");
 
-        /// <summary>The bar parts together with the merged parts.</summary>
-        public static ToothPartTypeCollection BarPartsWithMerged => BarParts.Join(MergedParts);
-
-        /// <summary>The part types that connect bridge members.</summary>
-        public static ToothPartTypeCollection ConnectingParts => Named("Connector");
-
         /// <summary>The restorations' tooth models as designed (restorative and pontic model), before any adaptation.</summary>
         public static ToothPartTypeCollection RestorativeToothModelsBeforeAdaptation => new ToothPartTypeCollection(ToothPartType.RestorativeModel, ToothPartType.PonticModel);
 
         /// <summary>The library tooth models that the smile design report lists.</summary>
         public static ToothPartTypeCollection LibraryModelsForSmileCreatorReport => Named("Library");
+
+        /// <summary>The segmented teeth of a scan.</summary>
+        public static ToothPartTypeCollection SegmentedToothPartTypes => Named("SegmentedTooth");
+
+        /// <summary>The segmented teeth and the restorative models of an orthodontic plan.</summary>
+        public static ToothPartTypeCollection SegmentedToothPartTypesIncludingOrthoPlannedTooth => Named("SegmentedTooth", "OrthoPlanRestorative");
+
+        /// <summary>The parts of an orthodontic plan with restorations.</summary>
+        public static ToothPartTypeCollection OrthoPartsForAnOrthoRestorativePlan => Named("OrthoPlan");
+
+        /// <summary>The bar parts together with the merged parts.</summary>
+        public static ToothPartTypeCollection BarPartsWithMerged => BarParts.Join(MergedParts);
+
+        /// <summary>The part types that connect bridge members.</summary>
+        public static ToothPartTypeCollection ConnectingParts => Named("Connector");
 
         public ToothPartTypeCollection Join(IEnumerable<ToothPartType> types)
         {
@@ -292,18 +301,6 @@ namespace DentalData
         public static ToothPartTypeCollection SurgicalGuideMergedParts => Named("SurgicalGuideMerged", "FixationGuideMerged");
 
         public static ToothPartTypeCollection BaseMeshPartTypesForBoneSupportedSurgicalGuides => Named("BoneSupportedSurgicalGuide", "BaseMeshBone");
-
-        /// <summary>The jaw scans whose occlusal axis the segmentation takes (set when the jaw was segmented or analysed).</summary>
-        public static ToothPartTypeCollection ScanTypesThatHaveJawScanOcclusalAxisForSegmentation => ScanDataOfJaw;
-
-        /// <summary>The segmented teeth of a scan.</summary>
-        public static ToothPartTypeCollection SegmentedToothPartTypes => Named("SegmentedTooth");
-
-        /// <summary>The segmented teeth and the restorative models of an orthodontic plan.</summary>
-        public static ToothPartTypeCollection SegmentedToothPartTypesIncludingOrthoPlannedTooth => Named("SegmentedTooth", "OrthoPlanRestorative");
-
-        /// <summary>The parts of an orthodontic plan with restorations.</summary>
-        public static ToothPartTypeCollection OrthoPartsForAnOrthoRestorativePlan => Named("OrthoPlan");
 
         public static ToothPartTypeCollection VisibleInJawPlaneProcessor => Named("Scan");
 
@@ -374,5 +371,31 @@ namespace DentalData
 
         /// <summary>The parts the planning takes over from the CAD scene as they are: none is taken over here.</summary>
         public static ToothPartTypeCollection ImplantPlanningImportFromSceneTypes => new ToothPartTypeCollection();
-}
+
+        /// <summary>The waxups, the anatomic ones first.</summary>
+        public static ToothPartTypeCollection WaxupsAnatomicFirst => new ToothPartTypeCollection(Named("Waxup").OrderBy(t => t.ToString().IndexOf("Anatomic", StringComparison.OrdinalIgnoreCase) < 0));
+
+        /// <summary>The helper parts that show a tooth's mass loss.</summary>
+        public static ToothPartTypeCollection ToothMassLossVisualizationHelperParts => Named("ToothMassLoss");
+
+        /// <summary>The helper parts of the model builder.</summary>
+        public static ToothPartTypeCollection ModelBuilderHelperParts => Named("ModelBuilderHelper");
+
+        /// <summary>The parts attached to a bar (its attachments).</summary>
+        public static ToothPartTypeCollection BarAttachedParts => Named("BarAttachment", "BarAttached");
+
+        /// <summary>The parts that never get a minimal thickness marker: scans, gingiva and the markers themselves.</summary>
+        public static ToothPartTypeCollection MinThicknessMarkerNeverApplicableParts => Named("Scan", "Gingiva", "ThicknessMarker");
+
+        /// <summary>The scans the model builder makes a model of.</summary>
+        public static ToothPartTypeCollection ModelBuilderInputParts => ScanDataOfJaw;
+
+        /// <summary>The preparations (of the teeth and of the model builder).</summary>
+        public static ToothPartTypeCollection Preparations => Named("Preparation").Minus(VirtualPreparations);
+
+        public static ToothPartTypeCollection LoadableInAddRemoveMeshProcessorForImportedImplantPlanningDataInSurgicalGuideMode => Named("Scan");
+
+        /// <summary>The jaw scans whose occlusal axis the segmentation takes (set when the jaw was segmented or analysed).</summary>
+        public static ToothPartTypeCollection ScanTypesThatHaveJawScanOcclusalAxisForSegmentation => ScanDataOfJaw;
+    }
 }

@@ -503,13 +503,16 @@ namespace DentalHelperLib
         /// <summary>Undo backups are kept for the applicable teeth only (the stand-in's backups always are).</summary>
         public bool UndoActionStoreBackupForApplicableTeethOnly;
 
-        /// <summary>
-        /// Runs FinalizeAction on another thread while a window's hang detection could fire; no such
-        /// window is open here, so the caller finalizes itself (false).
-        /// </summary>
-        public bool TryRunFinalizeActionAvoidWindowsHangDetection()
+        /// <summary>Runs the function on each object (one after the other here) and returns the results in order.</summary>
+        public static List<TResult> RunFunctionOnObjects<T, TResult>(List<T> objects, Func<T, TResult> function)
         {
-            return false;
+            return objects.ConvertAll(o => function(o));
+        }
+
+        /// <summary>Runs the function on each pair (one after the other here) and returns the results in order.</summary>
+        public static List<TResult> RunFunctionOnObjects2<T1, T2, TResult>(List<Tuple<T1, T2>> pairs, Func<T1, T2, TResult> function)
+        {
+            return pairs.ConvertAll(p => function(p.Item1, p.Item2));
         }
 
         /// <summary>When set, the applicable teeth are not kept between questions; nothing keeps them here.</summary>
@@ -536,56 +539,6 @@ namespace DentalHelperLib
         /// <summary>Set once the processor was disposed.</summary>
         public bool WasDisposed { get; private set; }
 
-        /// <summary>The teeth's value of the parameter when all teeth have the same; null otherwise (or without teeth).</summary>
-        public static double? GetCommonParameterForTeeth(List<Tooth> teeth, ConstructionParam param)
-        {
-            List<double> values = teeth.Select(t => t.GetConstructionParam(param)).Distinct().ToList();
-            return values.Count == 1 ? values[0] : (double?)null;
-        }
-
-        /// <summary>One value of the parameter for all the teeth: their common value, else the largest; null without teeth.</summary>
-        public static double? GetCombinedParameterForTeeth(List<Tooth> teeth, ConstructionParam param)
-        {
-            return teeth.Count == 0 ? (double?)null : teeth.Max(t => t.GetConstructionParam(param));
-        }
-
-        /// <summary>The applicable teeth's common value of the parameter, or null.</summary>
-        public double? GetCommonParameterForApplicableTeeth(ConstructionParam param)
-        {
-            return GetCommonParameterForTeeth(ApplicableTeeth, param);
-        }
-
-        /// <summary>Whether the applicable teeth are of the lower jaw (true) or of the upper jaw (false); null for none or both.</summary>
-        public bool? ApplicapleTeethAreLowerOrUpper
-        {
-            get
-            {
-                List<bool?> lower = ApplicableTeeth.Select(t => t.IsLower).Distinct().ToList();
-                return lower.Count == 1 ? lower[0] : null;
-            }
-        }
-
-        /// <summary>
-        /// Keeps, for the undo, which processors worked on the parts of the applicable teeth that the
-        /// step does not modify: the stand-in's undo backup holds every part of the teeth already.
-        /// </summary>
-        public void UndoActionStoreExtraProcessorsAppliedOfPartsInTeethThatAreNotModifiedParts()
-        {
-            UndoActionStoreBackup(false);
-        }
-
-        /// <summary>Runs the function on each object (one after the other here) and returns the results in order.</summary>
-        public static List<TResult> RunFunctionOnObjects<T, TResult>(List<T> objects, Func<T, TResult> function)
-        {
-            return objects.ConvertAll(o => function(o));
-        }
-
-        /// <summary>Runs the function on each pair (one after the other here) and returns the results in order.</summary>
-        public static List<TResult> RunFunctionOnObjects2<T1, T2, TResult>(List<Tuple<T1, T2>> pairs, Func<T1, T2, TResult> function)
-        {
-            return pairs.ConvertAll(p => function(p.Item1, p.Item2));
-        }
-
         /// <summary>The licence question for this processor's module with the flags: handed on to DongleChecks, which refuses.</summary>
         public bool CheckDongle(int flags)
         {
@@ -600,6 +553,19 @@ namespace DentalHelperLib
 
         /// <summary>Set by the host while the processor is the step the user works in.</summary>
         public bool IsActiveProcessor { get; set; }
+
+        /// <summary>The teeth's value of the parameter when all teeth have the same; null otherwise (or without teeth).</summary>
+        public static double? GetCommonParameterForTeeth(List<Tooth> teeth, ConstructionParam param)
+        {
+            List<double> values = teeth.Select(t => t.GetConstructionParam(param)).Distinct().ToList();
+            return values.Count == 1 ? values[0] : (double?)null;
+        }
+
+        /// <summary>The applicable teeth's common value of the parameter, or null.</summary>
+        public double? GetCommonParameterForApplicableTeeth(ConstructionParam param)
+        {
+            return GetCommonParameterForTeeth(ApplicableTeeth, param);
+        }
 
         /// <summary>Sets the parameter on every applicable tooth; a null value changes nothing.</summary>
         public void SetCommonParameterForApplicableTeeth(ConstructionParam param, double? value)
@@ -633,10 +599,78 @@ namespace DentalHelperLib
         {
         }
 
+        /// <summary>
+        /// Runs FinalizeAction on another thread while a window's hang detection could fire; no such
+        /// window is open here, so the caller finalizes itself (false).
+        /// </summary>
+        public bool TryRunFinalizeActionAvoidWindowsHangDetection()
+        {
+            return false;
+        }
+
         /// <summary>The reconstruction types the step needs on this tooth: those it needs on any tooth.</summary>
         public virtual ReconstructionTypeCollection GetRequiredReconstructionType(Tooth t)
         {
             return GetRequiredReconstructionType();
+        }
+
+        /// <summary>The step works on the parts of one treatment plan option: its modified and input parts are filtered to them.</summary>
+        public bool TreatmentPlanOptionInteractiveSessionShallFilterModifiedAndInputParts { get; set; }
+
+        /// <summary>The host calls FinalizeActionForTooth once per modified part (for its first applicable tooth) instead of once per tooth.</summary>
+        public bool FinalizeActionForToothCallOnlyOncePerFirstApplicableToothOfModifiedPart { get; set; }
+
+        /// <summary>Whether the tooth was applicable when the host last asked (the teeth it gave the step).</summary>
+        public bool IsToothInApplicableToothCache(Tooth t)
+        {
+            return ApplicableTeeth.Contains(t);
+        }
+
+        /// <summary>Changes of the jaw's tilt are left out when the undo backup compares the parts' placements.</summary>
+        public bool ProcessorBackupIgnoreTiltProjectMatrixChangesForToothPartTransformation;
+
+        /// <summary>Sets the parameter on the teeth when a value is given.</summary>
+        public void SetCommonParameterForTeeth(List<Tooth> teeth, ConstructionParam param, double? value)
+        {
+            if (value.HasValue)
+                SetCommonParameterForTeeth(teeth, param, value.Value);
+        }
+
+        public void SetCommonParameterMinimumForTeeth(List<Tooth> teeth, ConstructionParam param, double minimum)
+        {
+            foreach (Tooth t in teeth)
+                t.SetConstructionParamMinimum(param, minimum);
+        }
+
+        public void SetCommonParameterMaximumForTeeth(List<Tooth> teeth, ConstructionParam param, double maximum)
+        {
+            foreach (Tooth t in teeth)
+                t.SetConstructionParamMaximum(param, (double?)maximum);
+        }
+
+        /// <summary>One value of the parameter for all the teeth: their common value, else the largest; null without teeth.</summary>
+        public static double? GetCombinedParameterForTeeth(List<Tooth> teeth, ConstructionParam param)
+        {
+            return teeth.Count == 0 ? (double?)null : teeth.Max(t => t.GetConstructionParam(param));
+        }
+
+        /// <summary>Whether the applicable teeth are of the lower jaw (true) or of the upper jaw (false); null for none or both.</summary>
+        public bool? ApplicapleTeethAreLowerOrUpper
+        {
+            get
+            {
+                List<bool?> lower = ApplicableTeeth.Select(t => t.IsLower).Distinct().ToList();
+                return lower.Count == 1 ? lower[0] : null;
+            }
+        }
+
+        /// <summary>
+        /// Keeps, for the undo, which processors worked on the parts of the applicable teeth that the
+        /// step does not modify: the stand-in's undo backup holds every part of the teeth already.
+        /// </summary>
+        public void UndoActionStoreExtraProcessorsAppliedOfPartsInTeethThatAreNotModifiedParts()
+        {
+            UndoActionStoreBackup(false);
         }
     }
 }
