@@ -283,5 +283,11 @@ namespace DentalData
 
         /// <summary>The case's scans come from a digital impression (intra-oral scan), not from a model.</summary>
         public bool DigitalImpressionScan { get; set; }
+
+        /// <summary>Both jaws still need their bite registration.</summary>
+        public bool BiteRegistrationRequiredBothOfLowerJawAndOfUpperJaw { get; set; }
+
+        /// <summary>The scans are assumed to be aligned as in the articulator.</summary>
+        public bool HasArticulatorDataAlignmentAssumed { get; set; }
     }
 }

@@ -500,21 +500,6 @@ namespace DentalHelperLib
                 PrepareActionForTooth(t);
         }
 
-        /// <summary>Undo backups are kept for the applicable teeth only (the stand-in's backups always are).</summary>
-        public bool UndoActionStoreBackupForApplicableTeethOnly;
-
-        /// <summary>Runs the function on each object (one after the other here) and returns the results in order.</summary>
-        public static List<TResult> RunFunctionOnObjects<T, TResult>(List<T> objects, Func<T, TResult> function)
-        {
-            return objects.ConvertAll(o => function(o));
-        }
-
-        /// <summary>Runs the function on each pair (one after the other here) and returns the results in order.</summary>
-        public static List<TResult> RunFunctionOnObjects2<T1, T2, TResult>(List<Tuple<T1, T2>> pairs, Func<T1, T2, TResult> function)
-        {
-            return pairs.ConvertAll(p => function(p.Item1, p.Item2));
-        }
-
         /// <summary>When set, the applicable teeth are not kept between questions; nothing keeps them here.</summary>
         public bool DisableApplicableTeethCaching;
 
@@ -522,6 +507,9 @@ namespace DentalHelperLib
         public void ApplicableTeethFlushCache()
         {
         }
+
+        /// <summary>Undo backups are kept for the applicable teeth only (the stand-in's backups always are).</summary>
+        public bool UndoActionStoreBackupForApplicableTeethOnly;
 
         /// <summary>The applicable teeth of the lower jaw.</summary>
         public List<Tooth> ApplicableTeethLower => ApplicableTeeth.Where(t => t.IsLower == true).ToList();
@@ -538,6 +526,46 @@ namespace DentalHelperLib
 
         /// <summary>Set once the processor was disposed.</summary>
         public bool WasDisposed { get; private set; }
+
+        /// <summary>Changes of the jaw's tilt are left out when the undo backup compares the parts' placements.</summary>
+        public bool ProcessorBackupIgnoreTiltProjectMatrixChangesForToothPartTransformation;
+
+        /// <summary>Sets the parameter on the teeth when a value is given.</summary>
+        public void SetCommonParameterForTeeth(List<Tooth> teeth, ConstructionParam param, double? value)
+        {
+            if (value.HasValue)
+                SetCommonParameterForTeeth(teeth, param, value.Value);
+        }
+
+        public void SetCommonParameterMinimumForTeeth(List<Tooth> teeth, ConstructionParam param, double minimum)
+        {
+            foreach (Tooth t in teeth)
+                t.SetConstructionParamMinimum(param, minimum);
+        }
+
+        public void SetCommonParameterMaximumForTeeth(List<Tooth> teeth, ConstructionParam param, double maximum)
+        {
+            foreach (Tooth t in teeth)
+                t.SetConstructionParamMaximum(param, (double?)maximum);
+        }
+
+        /// <summary>The wizard offers the step even where the user did not choose it.</summary>
+        public bool NeedsToBeSecretlyAddedToWizard;
+
+        /// <summary>The wizard may go back over this step even when it has no applicable teeth.</summary>
+        public bool WizardBackAllowedEvenWithoutApplicableTeeth;
+
+        /// <summary>Runs the function on each object (one after the other here) and returns the results in order.</summary>
+        public static List<TResult> RunFunctionOnObjects<T, TResult>(List<T> objects, Func<T, TResult> function)
+        {
+            return objects.ConvertAll(o => function(o));
+        }
+
+        /// <summary>Runs the function on each pair (one after the other here) and returns the results in order.</summary>
+        public static List<TResult> RunFunctionOnObjects2<T1, T2, TResult>(List<Tuple<T1, T2>> pairs, Func<T1, T2, TResult> function)
+        {
+            return pairs.ConvertAll(p => function(p.Item1, p.Item2));
+        }
 
         /// <summary>The licence question for this processor's module with the flags: handed on to DongleChecks, which refuses.</summary>
         public bool CheckDongle(int flags)
@@ -624,28 +652,6 @@ namespace DentalHelperLib
         public bool IsToothInApplicableToothCache(Tooth t)
         {
             return ApplicableTeeth.Contains(t);
-        }
-
-        /// <summary>Changes of the jaw's tilt are left out when the undo backup compares the parts' placements.</summary>
-        public bool ProcessorBackupIgnoreTiltProjectMatrixChangesForToothPartTransformation;
-
-        /// <summary>Sets the parameter on the teeth when a value is given.</summary>
-        public void SetCommonParameterForTeeth(List<Tooth> teeth, ConstructionParam param, double? value)
-        {
-            if (value.HasValue)
-                SetCommonParameterForTeeth(teeth, param, value.Value);
-        }
-
-        public void SetCommonParameterMinimumForTeeth(List<Tooth> teeth, ConstructionParam param, double minimum)
-        {
-            foreach (Tooth t in teeth)
-                t.SetConstructionParamMinimum(param, minimum);
-        }
-
-        public void SetCommonParameterMaximumForTeeth(List<Tooth> teeth, ConstructionParam param, double maximum)
-        {
-            foreach (Tooth t in teeth)
-                t.SetConstructionParamMaximum(param, (double?)maximum);
         }
 
         /// <summary>One value of the parameter for all the teeth: their common value, else the largest; null without teeth.</summary>
