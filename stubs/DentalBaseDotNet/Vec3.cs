@@ -125,5 +125,7 @@ namespace DentalBaseDotNet
             double angle = CalculateInnerAngle(b);
             return Cross(b).Dot(axis) < 0 ? -angle : angle;
         }
+
+        public double SquareLength => x * x + y * y + z * z;
 }
 }

@@ -91,5 +91,22 @@ namespace DentalBaseDotNet
             AddObject(label);
             return label;
         }
+
+        /// <summary>The point the view rotates about.</summary>
+        public Vec3 RotationCenter { get; private set; }
+
+        public void SetRotationCenter(Vec3 center, bool animated)
+        {
+            RotationCenter = center;
+        }
+
+        /// <summary>The point the view looks at.</summary>
+        public Vec3 ViewCenter { get; set; }
+
+        /// <summary>Zooms the view so that the box fills it: the view looks at the box's center.</summary>
+        public void ZoomToBox(ABox3 box)
+        {
+            ViewCenter = box.Center;
+        }
 }
 }

@@ -708,5 +708,33 @@ namespace DentalBaseDotNet
                     ((MeshPoint)value).Value = m.Mult(((MeshPoint)value).Value);
             }
         }
+
+        private int m_DisappearLocks;
+
+        /// <summary>Whether some holder keeps the object out of sight (a disappear lock is held on it).</summary>
+        public bool HasDisappearLock() => m_DisappearLocks > 0;
+
+        /// <summary>Takes a disappear lock on the object; disposing it gives it back.</summary>
+        public DisappearLock AcquireDisappearLock() => new DisappearLock(this);
+
+        /// <summary>Keeps the object out of sight while held: the object counts the locks held on it; each is given back once.</summary>
+        public sealed class DisappearLock : System.IDisposable
+        {
+            private ViewerObject m_Object;
+
+            public DisappearLock(ViewerObject obj)
+            {
+                m_Object = obj;
+                if (obj != null)
+                    obj.m_DisappearLocks++;
+            }
+
+            public void Dispose()
+            {
+                if (m_Object != null)
+                    m_Object.m_DisappearLocks--;
+                m_Object = null;
+            }
+        }
     }
 }

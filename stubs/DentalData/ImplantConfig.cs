@@ -45,5 +45,8 @@ namespace DentalData
 
         /// <summary>The implant's occlusal axis as its library gives it (file coordinates); null when the library gives none.</summary>
         public DentalBaseDotNet.Vec3? SelectedAxisOcclusalFromLibrary { get; set; }
+
+        /// <summary>The placement of a secondary connection (e.g. a multi-unit abutment) on the implant; null without one.</summary>
+        public DentalBaseDotNet.Matrix4? SelectedMatrixToSecondaryConnection { get; set; }
     }
 }

@@ -3,5 +3,21 @@ namespace DentalData
 {
     public static class ImplantLibraryUtility
     {
+        /// <summary>An implant library configuration and the part loaded from it.</summary>
+        public class ImplantConfigSet
+        {
+            public ImplantConfig ImplantConfig { get; set; }
+
+            public ToothPart ToothPartLoadedFromThisConfig { get; set; }
+        }
+
+        /// <summary>The configurations of a tooth's implant system, from the implant up.</summary>
+        public class ImplantConfigSetup
+        {
+            public System.Collections.Generic.List<ImplantConfigSet> CurrentImplantConfigSetup { get; } = new System.Collections.Generic.List<ImplantConfigSet>();
+
+            /// <summary>The topmost configuration (the last one), or null.</summary>
+            public ImplantConfigSet TopMost => CurrentImplantConfigSetup.Count == 0 ? null : CurrentImplantConfigSetup[CurrentImplantConfigSetup.Count - 1];
+        }
     }
 }

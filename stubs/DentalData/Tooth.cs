@@ -344,5 +344,8 @@ namespace DentalData
             double value;
             return m_ConstructionParams.TryGetValue(param, out value) ? value : useDefault ? GetConstructionParam(param) : double.NaN;
         }
+
+        /// <summary>The tooth's implant system as configured from the library; null when it has none.</summary>
+        public ImplantLibraryUtility.ImplantConfigSetup ImplantConfigSetup { get; set; }
     }
 }

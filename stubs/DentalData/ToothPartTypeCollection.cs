@@ -321,5 +321,8 @@ namespace DentalData
 
         /// <summary>A fixation guide is designed on a finished surgical guide.</summary>
         public static ToothPartTypeCollection RequiredToothPartsForFixationGuideDesign => new ToothPartTypeCollection(ToothPartType.SurgicalGuide);
+
+        /// <summary>The parts of the dual scan protocol (the prosthesis scanned alone, extracted from its DICOM scan).</summary>
+        public static ToothPartTypeCollection DualScanProtocolParts => Named("DualScan");
 }
 }

@@ -15,4 +15,13 @@ public static class LicenseGuard
     {
         Module1.OnDongleCheckFailed();
     }
+
+    /// <summary>The static-jaw guide bottom's three-state licence check: 0 not asked yet, 1 being asked (or refused), 2 granted.</summary>
+    public static int BottomForStaticJawLicenseState;
+
+    /// <summary>What a failed check calls: it reports the missing licence and returns.</summary>
+    public static void OnLicenseCheckFailed()
+    {
+        Module1.OnDongleCheckFailed();
+    }
 }

@@ -271,4 +271,7 @@ public static unsafe class Module1
     public static int aasd;
 
     public static int aalt;
+
+    // The guide bottom's licence check state (0 not asked yet, 1 being asked or refused, 2 granted).
+    public static int aanp;
 }

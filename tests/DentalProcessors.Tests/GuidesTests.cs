@@ -17,7 +17,7 @@ namespace DentalProcessors.Tests
     /// step module 11), which stays refused: the start stops there, the tests drive the steps
     /// behind it as the host would.
     /// </summary>
-    public class GuidesTests
+    public partial class GuidesTests
     {
         private static string GuidesCase => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", "guides", "guides.case");
 

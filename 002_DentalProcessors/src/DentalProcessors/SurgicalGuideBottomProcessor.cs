@@ -356,7 +356,7 @@ namespace DentalProcessors
 			}
 		}
 
-		public override bool LoadImplantPlanningViewUserArrangementsInBaseClass
+		protected override bool LoadImplantPlanningViewUserArrangementsInBaseClass
 		{
 			[return: MarshalAs(UnmanagedType.U1)]
 			get
