@@ -194,7 +194,7 @@ namespace DentalBaseDotNet
             }
             return true;
         }
-    
+
         /// <summary>Uniform scaling by the factor about the center point.</summary>
         public static Matrix4 Scaling(double factor, Vec3 center)
         {
@@ -242,5 +242,32 @@ namespace DentalBaseDotNet
 
         /// <summary>Whether the matrix is exactly the identity.</summary>
         public bool isIdentity => Values.SequenceEqual(IdentityValues());
-}
+
+        /// <summary>Whether the two matrices are equal in every entry.</summary>
+        public static bool operator ==(Matrix4 a, Matrix4 b)
+        {
+            for (int i = 0; i < 16; i++)
+                if (a.Values[i] != b.Values[i])
+                    return false;
+            return true;
+        }
+
+        public static bool operator !=(Matrix4 a, Matrix4 b) => !(a == b);
+
+        public override bool Equals(object obj) => obj is Matrix4 m && this == m;
+
+        public override int GetHashCode() => Values.Aggregate(17, (h, v) => h * 31 + v.GetHashCode());
+
+        /// <summary>Scaling by the factors of s about the origin.</summary>
+        public static Matrix4 Scaling(Vec3 s)
+        {
+            return Scaling(s, Vec3.Zero);
+        }
+
+        /// <summary>The row of the matrix's 3 x 3 part.</summary>
+        public Vec3 GetRow3(int row)
+        {
+            return new Vec3(this[row, 0], this[row, 1], this[row, 2]);
+        }
+    }
 }

@@ -127,5 +127,8 @@ namespace DentalBaseDotNet
         }
 
         public double SquareLength => x * x + y * y + z * z;
+
+        /// <summary>The smallest of the three coordinates.</summary>
+        public double Min => System.Math.Min(x, System.Math.Min(y, z));
 }
 }

@@ -165,7 +165,7 @@ namespace DentalBaseDotNet
 
         public bool FreeformingAllowed { get; set; }
 
-        public RenderMaterial RenderMaterial { get; set; }
+        public RenderMaterial RenderMaterial { get; set; } = new RenderMaterial("Default");
 
         /// <summary>The material while freeforming is allowed.</summary>
         public RenderMaterial RenderMaterial_FreeformingAllowed { get; set; }
@@ -375,9 +375,10 @@ namespace DentalBaseDotNet
         }
 
         /// <summary>
-        /// Reads the mesh of a text mesh file: OBJ (v and f lines) or OFF (counts, corners, faces);
-        /// faces are split into triangles. Other formats are not read here: the mesh stays as it
-        /// was and false is returned.
+        /// Reads the mesh of a mesh file: OBJ (v and f lines), OFF (counts, corners, faces) or STL
+        /// (text or binary; each triangle with corners of its own); faces are split into
+        /// triangles. Other formats are not read here: the mesh stays as it was and false is
+        /// returned.
         /// </summary>
         public bool LoadMeshFromFile(string fileName)
         {
@@ -385,11 +386,33 @@ namespace DentalBaseDotNet
                 return false;
             var vertices = new System.Collections.Generic.List<double>();
             var faces = new System.Collections.Generic.List<int[]>();
-            string[] lines = System.IO.File.ReadAllLines(fileName);
             string ext = System.IO.Path.GetExtension(fileName).ToLowerInvariant();
+            byte[] bytes = ext == ".stl" ? System.IO.File.ReadAllBytes(fileName) : null;
+            bool binaryStl = bytes != null && bytes.Length >= 84 && 84 + 50L * BitConverter.ToUInt32(bytes, 80) == bytes.Length;
+            string[] lines = binaryStl ? new string[0] : System.IO.File.ReadAllLines(fileName);
             var c = System.Globalization.CultureInfo.InvariantCulture;
             char[] blank = { ' ', '\t' };
-            if (ext == ".obj")
+            if (binaryStl)
+            {
+                for (int t = 0, n = (int)BitConverter.ToUInt32(bytes, 80); t < n; t++)
+                {
+                    for (int j = 0; j < 9; j++)
+                        vertices.Add(BitConverter.ToSingle(bytes, 84 + 50 * t + 12 + 4 * j));
+                    faces.Add(new[] { 3 * t, 3 * t + 1, 3 * t + 2 });
+                }
+            }
+            else if (ext == ".stl")
+            {
+                foreach (string line in lines)
+                {
+                    string[] f = line.Trim().Split(blank, StringSplitOptions.RemoveEmptyEntries);
+                    if (f.Length >= 4 && f[0] == "vertex")
+                        vertices.AddRange(new[] { double.Parse(f[1], c), double.Parse(f[2], c), double.Parse(f[3], c) });
+                }
+                for (int t = 0; t < vertices.Count / 9; t++)
+                    faces.Add(new[] { 3 * t, 3 * t + 1, 3 * t + 2 });
+            }
+            else if (ext == ".obj")
             {
                 foreach (string line in lines)
                 {
@@ -734,6 +757,150 @@ namespace DentalBaseDotNet
                 if (m_Object != null)
                     m_Object.m_DisappearLocks--;
                 m_Object = null;
+            }
+        }
+
+        /// <summary>Whether the object is drawn even where it is clipped away (drawing only).</summary>
+        public bool AlwaysDrawUnclipped { get; set; }
+
+        /// <summary>Whether triangles facing away are left out when drawing (drawing only).</summary>
+        public bool TriangleBackfaceCulling { get; set; }
+
+        /// <summary>The id of the object's stored backup, -1 while none is stored (a tooth part keeps backups).</summary>
+        public int Backup_FindBackupID()
+        {
+            return (this as DentalData.ToothPart)?.Backup_FindBackupID() ?? -1;
+        }
+
+        /// <summary>Stores one new synchronized backup of the tooth parts among the objects, when there are any.</summary>
+        public static void Backup_StoreData_And_Synchronize_With_New_Backup_For_All_If_Required(System.Collections.Generic.List<ViewerObject> objects)
+        {
+            DentalData.ToothPart.Backup_StoreData_And_Synchronize_With_New_Backup_For_All_If_Required(objects.ConvertAll(o => o as DentalData.ToothPart).FindAll(p => p != null));
+        }
+
+        /// <summary>The number of locks that keep the object's changes from being backed up.</summary>
+        public int BackupTemporarilyDisabledCount { get; private set; }
+
+        /// <summary>While held, the object's changes are not backed up.</summary>
+        public sealed class Backup_TemporarilyDisabledLock : IDisposable
+        {
+            private ViewerObject m_Object;
+
+            public Backup_TemporarilyDisabledLock(ViewerObject obj)
+            {
+                m_Object = obj;
+                m_Object.BackupTemporarilyDisabledCount++;
+            }
+
+            public void Dispose()
+            {
+                if (m_Object != null)
+                    m_Object.BackupTemporarilyDisabledCount--;
+                m_Object = null;
+            }
+        }
+
+        public Backup_TemporarilyDisabledLock GetBackup_TemporarilyDisabledLock()
+        {
+            return new Backup_TemporarilyDisabledLock(this);
+        }
+
+        /// <summary>Whether the two objects show the same mesh.</summary>
+        public bool IsSharedMeshOf(ViewerObject other)
+        {
+            return other != null && m_Mesh != null && m_Mesh == other.m_Mesh;
+        }
+
+        /// <summary>The hit nearest to the ray's start, or null.</summary>
+        public ObjectPartInfo findRayIntersection(Ray ray)
+        {
+            ObjectPartInfo hit = findRayIntersection(ray, 0, double.MaxValue);
+            if (hit != null && hit.TriangleID >= 0)
+            {
+                // The vertex there: the corner of the hit triangle nearest to the hit point.
+                Vec3[] p = GetVerticesInWorld();
+                int best = m_Mesh->Triangles[3 * hit.TriangleID];
+                for (int k = 1; k < 3; k++)
+                {
+                    int v = m_Mesh->Triangles[3 * hit.TriangleID + k];
+                    if (p[v].distanceTo(hit.LocationGlobal) < p[best].distanceTo(hit.LocationGlobal))
+                        best = v;
+                }
+                hit.VertexID = best;
+                hit.Vertex = GetVertexAt(best);
+            }
+            return hit;
+        }
+
+        private readonly System.Collections.Generic.Dictionary<long, bool> m_TextureClamping = new System.Collections.Generic.Dictionary<long, bool>();
+
+        /// <summary>Whether the texture in the slot is clamped in the dimension (coordinates outside 0..1 take the end colours).</summary>
+        public void SetTextureClamping(int slot, int dimension, bool clamp)
+        {
+            m_TextureClamping[((long)slot << 32) | (uint)dimension] = clamp;
+        }
+
+        /// <summary>The object gets no entry in the viewer's context menu.</summary>
+        public bool DontCreateContextMenuEntry { get; set; }
+
+        /// <summary>The object gets a copy of the other's mesh, placed as the other is.</summary>
+        public void CopyMeshFrom(ViewerObject source)
+        {
+            SetMesh(DentalBase.IMesh.Copy(source.GetMesh()));
+            MatrixToWorld = source.MatrixToWorld;
+        }
+
+        /// <summary>Redraws the object from its data: nothing is drawn here.</summary>
+        public void Refresh(bool mesh, bool colors, bool normals, bool textures)
+        {
+        }
+
+        /// <summary>Shows each vertex's value (its deformation weight) within [min, max] as its 1D texture coordinate (x), times the scale; nothing is drawn.</summary>
+        public void VisualizeVertexValuesByTextureCoordinates1D(int slot, double min, double max, float scale, FeatureLabel includeLabels, FeatureLabel excludeLabels)
+        {
+            double[] weights = GetDeformationWeights();
+            for (int i = 0; i < weights.Length; i++)
+                GetVertexAt(i).TextureCoord = new Vec3(scale * (weights[i] - min) / (max - min), 0, 0);
+        }
+
+        /// <summary>An object of the scene's viewer.</summary>
+        public ViewerObject(DentalData.Scene scene)
+            : this((Viewer)scene)
+        {
+        }
+
+        /// <summary>Moves the mesh's vertices to where the object's matrix puts them, and resets the matrix.</summary>
+        public void ApplyTransformationToMesh()
+        {
+            if (m_Mesh != null)
+                DentalBase.IMesh.Transform(m_Mesh, MatrixToWorld);
+            MatrixToWorld = Matrix4.Identity;
+        }
+
+        /// <summary>
+        /// The distance colours with the range's lower end and offset and whether to colour signed
+        /// distances: the colouring is not drawn here, so the mean distance is that of the plain form.
+        /// </summary>
+        public static double VisualizeDistancesWithFalseColorsInTexture(ViewerObject visualize, ViewerObject distanceTo, int textureID, double maxDist, double minDist, double offset, bool signed)
+        {
+            return VisualizeDistancesWithFalseColorsInTexture(visualize, distanceTo, textureID, maxDist);
+        }
+
+        private float[] m_MeshDeformationWeights = new float[0];
+
+        /// <summary>Gives every vertex the same weight in a deformation of the mesh.</summary>
+        public void ResetMeshDeformationWeights(float weight)
+        {
+            m_MeshDeformationWeights = System.Linq.Enumerable.Repeat(weight, VertexCount).ToArray();
+        }
+
+        /// <summary>Gives the vertices labelled with the old label the new one.</summary>
+        public void SetFeatureLabels(FeatureLabel newLabel, FeatureLabel oldLabel)
+        {
+            foreach (int index in System.Linq.Enumerable.ToList(m_VertexFeatureLabels.Keys))
+            {
+                if (m_VertexFeatureLabels[index] == oldLabel)
+                    m_VertexFeatureLabels[index] = newLabel;
             }
         }
     }

@@ -48,5 +48,8 @@ namespace DentalData
 
         /// <summary>The placement of a secondary connection (e.g. a multi-unit abutment) on the implant; null without one.</summary>
         public DentalBaseDotNet.Matrix4? SelectedMatrixToSecondaryConnection { get; set; }
+
+        /// <summary>Whether the chosen stock abutment is a multi-unit abutment (a bar or bridge is built on it).</summary>
+        public bool IsMultiUnitAbutment { get; set; }
     }
 }

@@ -132,6 +132,18 @@ namespace DentalData
                 OnPolygonSelectionModeDone?.Invoke(polygon);
         }
 
+        /// <summary>The scene as the viewer that shows it.</summary>
+        public static explicit operator Viewer(Scene scene)
+        {
+            return scene.Viewer;
+        }
+
+        /// <summary>Asks for a redraw soon.</summary>
+        public void EnforceDrawSoon()
+        {
+            DrawSoonRequests++;
+        }
+
         public event System.Windows.Forms.MouseEventHandler MouseClick;
 
         public event System.Windows.Forms.MouseEventHandler MouseDoubleClick;
@@ -150,11 +162,51 @@ namespace DentalData
             ViewCenter = box.Center;
         }
 
-        /// <summary>The scene as the viewer that shows it.</summary>
-        public static explicit operator Viewer(Scene scene)
+        /// <summary>Raised when the mouse is pressed on an object of the scene.</summary>
+        public event DentalBaseDotNet.OnMouseDownObjectEvent OnMouseDownObject;
+
+        public event System.Windows.Forms.MouseEventHandler MouseMove;
+
+        public event System.Windows.Forms.MouseEventHandler MouseDown;
+
+        /// <summary>Raised before the viewer draws a frame (nothing is drawn here).</summary>
+        public event DentalBaseDotNet.OnBeginFrameEvent OnBeginFrame;
+
+        public event System.Windows.Forms.KeyEventHandler OnViewerKeyUp;
+
+        /// <summary>Raised while the mouse moves over the objects.</summary>
+        public event OnMouseMoveOverObjectEvent OnMouseMoveOverObject;
+
+        /// <summary>Whether the scaling of freeformed objects is shown.</summary>
+        public bool ShowFreeformScalingVisualization { get; set; } = true;
+
+        /// <summary>Whether the mouse turns the view now (never here: there is no mouse).</summary>
+        public bool IsMouseViewIsActivated { get; set; }
+
+        /// <summary>Whether the user is dragging an object with the mouse now: never here.</summary>
+        public bool IsFreeformingGoingOnRightNow(bool includeStarting)
         {
-            return scene.Viewer;
+            return false;
         }
+
+        /// <summary>
+        /// A part of the type read from the file (the formats ViewerObject.LoadMeshFromFile reads);
+        /// without the file the host asks for one in a dialog: none is shown here, so null (cancelled).
+        /// </summary>
+        public ToothPart LoadToothPartByDialogOrFileName(string titleKey, ToothPartType type, string fileName, string directory)
+        {
+            if (string.IsNullOrEmpty(fileName) || !System.IO.File.Exists(fileName))
+            {
+                System.Console.WriteLine(titleKey + ": no file chosen");
+                return null;
+            }
+            return new ToothPart(type, this, fileName);
+        }
+
+        public int ObjectsUnderCursorCount => ObjectsUnderCursor.Count;
+
+        /// <summary>The ray from the eye through the mouse position, as the viewer sets it.</summary>
+        public DentalBaseDotNet.Ray MouseRay { get; set; }
 
         /// <summary>Zooms the view so that the objects fill it: the view looks at the center of their boxes.</summary>
         public void ZoomToObjects(List<ViewerObject> objects)
@@ -169,10 +221,26 @@ namespace DentalData
         /// <summary>How many redraws were asked for (nothing is drawn here).</summary>
         public int DrawSoonRequests { get; private set; }
 
-        /// <summary>Asks for a redraw soon.</summary>
-        public void EnforceDrawSoon()
+        /// <summary>Holds drawing back until the lock is disposed (nothing is drawn here).</summary>
+        public Viewer.SuppressDrawLock GetSuppressDrawLock()
         {
-            DrawSoonRequests++;
+            return new Viewer.SuppressDrawLock();
         }
+
+        /// <summary>Whether the viewer is the scene's (an object's Viewer against a scene).</summary>
+        public static bool operator ==(Viewer viewer, Scene scene)
+        {
+            return ReferenceEquals(viewer, scene?.Viewer);
+        }
+
+        public static bool operator !=(Viewer viewer, Scene scene)
+        {
+            return !(viewer == scene);
+        }
+
+        /// <summary>The camera's matrix (kept, nothing is drawn).</summary>
+        public Matrix4 ViewMatrix { get; set; } = Matrix4.Identity;
+
+        public double ZoomFactor { get; set; } = 1.0;
     }
 }

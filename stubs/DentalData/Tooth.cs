@@ -72,8 +72,10 @@ namespace DentalData
         /// <summary>Takes the part off the tooth; a null part (no part of a type) is ignored.</summary>
         public void RemovePart(ToothPart part)
         {
-            Parts.Remove(part);
+            bool removed = Parts.Remove(part);
             part?.HeldByTeeth.Remove(this);
+            if (removed)
+                part.OnRemovedFromTooth(this);
         }
 
         /// <summary>The parameter's value; 0 when it was never set.</summary>
@@ -347,5 +349,81 @@ namespace DentalData
 
         /// <summary>The tooth's implant system as configured from the library; null when it has none.</summary>
         public ImplantLibraryUtility.ImplantConfigSetup ImplantConfigSetup { get; set; }
+
+        private DentalBaseDotNet.Vec3? m_AxisOcclusalForSegmentation;
+
+        /// <summary>The occlusal axis the tooth was segmented with; unless set, its occlusal axis.</summary>
+        public DentalBaseDotNet.Vec3 AxisOcclusalForSegmentation
+        {
+            get { return m_AxisOcclusalForSegmentation ?? AxisOcclusal; }
+            set { m_AxisOcclusalForSegmentation = value; }
+        }
+
+        /// <summary>Redraws the tooth's axes in the viewer; nothing is drawn here.</summary>
+        public void UpdateAxisVisualization()
+        {
+        }
+
+        /// <summary>The handlers the host calls when the tooth's axes changed (a field: callers combine and remove handlers on it).</summary>
+        public OnToothAxesChangedEventHandler OnToothAxesChanged;
+
+        /// <summary>Whether the tooth is on the patient's left (quadrants 2 and 3); null for no FDI tooth number.</summary>
+        public bool? IsLeft => ValidToothNumber(ToothNumber) ? ToothNumber / 10 == 2 || ToothNumber / 10 == 3 : (bool?)null;
+
+        public static bool TOOTH_NUMBER_IS_UPPER_JAW(int number)
+        {
+            return number / 10 == 1 || number / 10 == 2;
+        }
+
+        public static bool VALID_TOOTH_NUMBER(int number)
+        {
+            return ValidToothNumber(number);
+        }
+
+        /// <summary>
+        /// The buccal (outward) direction, at right angles to the mesial and occlusal directions:
+        /// mesial x occlusal on the upper right and lower left, the other way on the other two sides.
+        /// </summary>
+        public DentalBaseDotNet.Vec3 CalculateAxisBuccal(DentalBaseDotNet.Vec3 mesial, DentalBaseDotNet.Vec3 occlusal)
+        {
+            DentalBaseDotNet.Vec3 buccal = mesial.Cross(occlusal).GetNormalized();
+            return IsUpper == (IsLeft == false) ? buccal : -buccal;
+        }
+
+        /// <summary>The tooth's parts of the types, in the order of the type list.</summary>
+        public List<ToothPart> GetAllPartsByTypeOrderedByTypeList(ToothPartTypeCollection types)
+        {
+            return types.Distinct().SelectMany(type => Parts.Where(p => p.PartType == type)).ToList();
+        }
+
+        /// <summary>Whether the implant construction is screwed in occlusally; null when not known.</summary>
+        public bool? ImplantConstructionOcclusallyScrewed { get; set; }
+
+        /// <summary>Sets the lowest value the user may choose; null removes it.</summary>
+        public void SetConstructionParamMinimum(ConstructionParam param, double? minimum)
+        {
+            if (minimum.HasValue)
+                m_ConstructionParamMinimums[param] = minimum.Value;
+            else
+                m_ConstructionParamMinimums.Remove(param);
+        }
+
+        /// <summary>Sets the highest value the user may choose; null removes it.</summary>
+        public void SetConstructionParamMaximum(ConstructionParam param, double? maximum)
+        {
+            if (maximum.HasValue)
+                m_ConstructionParamMaximums[param] = maximum.Value;
+            else
+                m_ConstructionParamMaximums.Remove(param);
+        }
+
+        /// <summary>The tooth is selected by the user.</summary>
+        public bool Selected { get; set; }
+
+        /// <summary>The occlusal rim has its grip at this tooth.</summary>
+        public bool IsGrip { get; set; }
+
+        /// <summary>The occlusal rim is palatinal at this tooth.</summary>
+        public bool IsPalatinal { get; set; }
     }
 }

@@ -6,5 +6,8 @@ namespace DentalData
     {
         /// <summary>The implant planned for the tooth in the implant planning, or null.</summary>
         public ImplantConfig ImplantForImplantPlanningConfig { get; set; }
+
+        /// <summary>The stock abutment chosen for the tooth's implant, or null.</summary>
+        public ImplantConfig StockAbutmentConfig { get; set; }
     }
 }

@@ -324,5 +324,80 @@ namespace DentalData
 
         /// <summary>The parts of the dual scan protocol (the prosthesis scanned alone, extracted from its DICOM scan).</summary>
         public static ToothPartTypeCollection DualScanProtocolParts => Named("DualScan");
+
+        /// <summary>The segmented teeth of a scan.</summary>
+        public static ToothPartTypeCollection SegmentedToothPartTypes => Named("SegmentedTooth");
+
+        /// <summary>The segmented teeth and the restorative models of an orthodontic plan.</summary>
+        public static ToothPartTypeCollection SegmentedToothPartTypesIncludingOrthoPlannedTooth => Named("SegmentedTooth", "OrthoPlanRestorative");
+
+        /// <summary>The parts of an orthodontic plan with restorations.</summary>
+        public static ToothPartTypeCollection OrthoPartsForAnOrthoRestorativePlan => Named("OrthoPlan");
+
+        public static ToothPartTypeCollection VisibleInJawPlaneProcessor => Named("Scan");
+
+        public static ToothPartTypeCollection MouseColliderInJawPlaneProcessor => new ToothPartTypeCollection();
+
+        /// <summary>Puts the new type where the old one stands (nothing when the old one is not in the collection).</summary>
+        public void Replace(ToothPartType oldType, ToothPartType newType)
+        {
+            int index = IndexOf(oldType);
+            if (index >= 0)
+                this[index] = newType;
+        }
+
+        /// <summary>The reduced shapes of the ortho plan.</summary>
+        public static ToothPartTypeCollection OrthoReducedParts => Named("ReducedOrtho", "OrthoReduced");
+
+        /// <summary>The virtual preparations, of the initial situation and of the ortho plan.</summary>
+        public static ToothPartTypeCollection VirtualPreparations => Named("VirtualPreparation");
+
+        public static ToothPartTypeCollection VirtualPreparationsOnlyOrtho => new ToothPartTypeCollection(VirtualPreparations.Where(t => t.ToString().IndexOf("Ortho", StringComparison.OrdinalIgnoreCase) >= 0));
+
+        public static ToothPartTypeCollection VirtualPreparationsWithoutOrtho => new ToothPartTypeCollection(VirtualPreparations.Where(t => t.ToString().IndexOf("Ortho", StringComparison.OrdinalIgnoreCase) < 0));
+
+        /// <summary>The jaw's meshes a DICOM volume is registered to: the scans.</summary>
+        public static ToothPartTypeCollection RegisterOntoTheseInRegisterDicomProcessor => Named("Scan");
+
+        /// <summary>The DICOM registration shows the meshes the volume is registered to and the volume's registration mesh.</summary>
+        public static ToothPartTypeCollection VisibleInRegisterDicomProcessor => Named("Scan", "RegistrationMesh");
+
+        /// <summary>The user picks the meshes the volume is registered to.</summary>
+        public static ToothPartTypeCollection MouseColliderInRegisterDicomProcessor => RegisterOntoTheseInRegisterDicomProcessor;
+
+        /// <summary>The parts defined in the DICOM volume's space (nerves, segmentations, bone, meshes taken from it), which follow its registration.</summary>
+        public static ToothPartTypeCollection ApplyDicomRegistrationTransformationTo => Named("Nerve", "SinusSegmentation", "JawBone", "BoneModel", "DicomIsosurface", "ExtractedProsthesisMesh");
+
+        /// <summary>The parts in the moving jaw's DICOM volume's space, which follow its registration.</summary>
+        public static ToothPartTypeCollection ApplyDicomRegistrationTransformationForMovingJawTo => ApplyDicomRegistrationTransformationTo;
+
+        /// <summary>The parts the planning takes over from the CAD scene as they are: none is taken over here.</summary>
+        public static ToothPartTypeCollection ImplantPlanningImportFromSceneTypes => new ToothPartTypeCollection();
+
+        /// <summary>The waxups, the anatomic ones first.</summary>
+        public static ToothPartTypeCollection WaxupsAnatomicFirst => new ToothPartTypeCollection(Named("Waxup").OrderBy(t => t.ToString().IndexOf("Anatomic", StringComparison.OrdinalIgnoreCase) < 0));
+
+        /// <summary>The helper parts that show a tooth's mass loss.</summary>
+        public static ToothPartTypeCollection ToothMassLossVisualizationHelperParts => Named("ToothMassLoss");
+
+        /// <summary>The helper parts of the model builder.</summary>
+        public static ToothPartTypeCollection ModelBuilderHelperParts => Named("ModelBuilderHelper");
+
+        /// <summary>The parts attached to a bar (its attachments).</summary>
+        public static ToothPartTypeCollection BarAttachedParts => Named("BarAttachment", "BarAttached");
+
+        /// <summary>The parts that never get a minimal thickness marker: scans, gingiva and the markers themselves.</summary>
+        public static ToothPartTypeCollection MinThicknessMarkerNeverApplicableParts => Named("Scan", "Gingiva", "ThicknessMarker");
+
+        /// <summary>The scans the model builder makes a model of.</summary>
+        public static ToothPartTypeCollection ModelBuilderInputParts => ScanDataOfJaw;
+
+        /// <summary>The preparations (of the teeth and of the model builder).</summary>
+        public static ToothPartTypeCollection Preparations => Named("Preparation").Minus(VirtualPreparations);
+
+        public static ToothPartTypeCollection LoadableInAddRemoveMeshProcessorForImportedImplantPlanningDataInSurgicalGuideMode => Named("Scan");
+
+        /// <summary>The jaw scans whose occlusal axis the segmentation takes (set when the jaw was segmented or analysed).</summary>
+        public static ToothPartTypeCollection ScanTypesThatHaveJawScanOcclusalAxisForSegmentation => ScanDataOfJaw;
 }
 }

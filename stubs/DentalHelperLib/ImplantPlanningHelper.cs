@@ -2,11 +2,11 @@
 // planning views); not the host's code. No implant planning view is open here; the render effects
 // are kept on the objects and nothing is drawn.
 using System.Collections.Generic;
-using System.Linq;
 using System.Drawing;
 using System.Security.Cryptography;
 using DentalBaseDotNet;
 using DentalData;
+using System.Linq;
 
 namespace DentalHelperLib
 {
@@ -129,6 +129,35 @@ namespace DentalHelperLib
             return tooth?[ToothPartType.ImplantForImplantPlanning] != null;
         }
 
+        /// <summary>The scene of the planned case (the primary view's).</summary>
+        public static Scene ScenePrimary => Jaw?.Scene;
+
+        /// <summary>The axis line of a reference direction from start to end, shown in the viewer.</summary>
+        public static CanvasObject CreateDirectionAxis(ImplantPlanningReferenceDirectionObject directionObject, Vec3 start, Vec3 end)
+        {
+            var axis = new CanvasObject(ScenePrimary?.Viewer) { Name = directionObject.ReferenceDirectionName, IsAddedToViewer = true };
+            axis.AddLine(start, end);
+            return axis;
+        }
+
+        // No fields of WPF types: a class holding one cannot be loaded where WPF does not run.
+
+        /// <summary>The application's main window: none here (nothing is shown).</summary>
+        public static System.Windows.Window DentalCADWindow => null;
+
+        /// <summary>The main window's content area: none here.</summary>
+        public static System.Windows.Controls.ContentControl OverallContentContainer => null;
+
+        /// <summary>The panel holding the primary viewer: none here.</summary>
+        public static System.Windows.Controls.Panel PrimaryViewerContainer => null;
+
+        /// <summary>Starts the implant planning of the jaw in the window once: it becomes the jaw planned on (no view is opened here).</summary>
+        public static void InitializeImplantPlanningIfRequired(System.Windows.Window window, Scene scene, Jaw jaw, System.Windows.Controls.Panel viewerContainer, System.Windows.Controls.ContentControl contentContainer)
+        {
+            if (Jaw == null)
+                Jaw = jaw;
+        }
+
         /// <summary>Takes the object's copies out of the open views of the kinds; a null object is ignored.</summary>
         public static void RemoveObjectFromViews(ViewerObject obj, ImplantPlanningViewTypeCollection viewTypes)
         {
@@ -147,17 +176,6 @@ namespace DentalHelperLib
             foreach (ImplantPlanningView view in OpenedImplantPlanningViews)
                 if (viewTypes.Contains(view.ImplantPlanningViewType))
                     view.AddObject(obj);
-        }
-
-        /// <summary>The scene of the planned case (the primary view's).</summary>
-        public static Scene ScenePrimary => Jaw?.Scene;
-
-        /// <summary>The axis line of a reference direction from start to end, shown in the viewer.</summary>
-        public static CanvasObject CreateDirectionAxis(ImplantPlanningReferenceDirectionObject directionObject, Vec3 start, Vec3 end)
-        {
-            var axis = new CanvasObject(ScenePrimary?.Viewer) { Name = directionObject.ReferenceDirectionName, IsAddedToViewer = true };
-            axis.AddLine(start, end);
-            return axis;
         }
 
         /// <summary>Whether the tooth's implant needs the mandibular nerve defined first: a lower tooth with a planned implant while the case has no nerve part.</summary>
@@ -217,5 +235,28 @@ namespace DentalHelperLib
         {
             return teeth.SelectMany(t => t.Parts).OfType<AnchorPin>().Distinct().ToList();
         }
+
+        /// <summary>Redraws where the panorama's cut meets the moved object: nothing is drawn here.</summary>
+        public static void UpdatePanoramaIntersectionLineRenderEffect(ViewerObject obj)
+        {
+        }
+
+        /// <summary>Puts the implants' labels next to where the implants now stand: no label is drawn here.</summary>
+        public static void UpdateImplantTextObjects()
+        {
+        }
+
+        /// <summary>Puts the anchor pins' labels next to where the pins now stand: no label is drawn here.</summary>
+        public static void UpdateAnchorPinTextObjects()
+        {
+        }
+
+        /// <summary>The points of the space rulers are to be measured anew: no ruler is drawn here.</summary>
+        public static void OnActionInvalidatedSpaceRulerPoints()
+        {
+        }
+
+        /// <summary>The second 3D view of the planning, which shows a second DICOM volume; null while none is open.</summary>
+        public static ImplantPlanningView Second3DViewControlWithDICOMData { get; set; }
     }
 }

@@ -108,5 +108,8 @@ namespace DentalHelperLib
         public virtual void CleanupOutputDataManagers()
         {
         }
+
+        /// <summary>Whether the step works on one jaw only (the host then offers it per jaw).</summary>
+        protected virtual bool ProcessorNeedsToRunOnSingleJaw => false;
     }
 }
