@@ -134,5 +134,7 @@ namespace DentalBaseDotNet
         {
             return this - normal * (Dot(normal) / normal.Dot(normal));
         }
+
+        public double SquareLength => x * x + y * y + z * z;
     }
 }

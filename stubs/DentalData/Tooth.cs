@@ -440,5 +440,8 @@ namespace DentalData
             else
                 m_ConstructionParamMaximums.Remove(param);
         }
+
+        /// <summary>The tooth's implant system as configured from the library; null when it has none.</summary>
+        public ImplantLibraryUtility.ImplantConfigSetup ImplantConfigSetup { get; set; }
     }
 }

@@ -398,5 +398,8 @@ namespace DentalData
 
         /// <summary>The jaw scans whose occlusal axis the segmentation takes (set when the jaw was segmented or analysed).</summary>
         public static ToothPartTypeCollection ScanTypesThatHaveJawScanOcclusalAxisForSegmentation => ScanDataOfJaw;
+
+        /// <summary>The parts of the dual scan protocol (the prosthesis scanned alone, extracted from its DICOM scan).</summary>
+        public static ToothPartTypeCollection DualScanProtocolParts => Named("DualScan");
     }
 }

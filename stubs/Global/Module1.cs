@@ -379,4 +379,7 @@ public static unsafe class Module1
     public static void InvalidateSurfaceLists(DentalBase.IMesh* mesh, bool now)
     {
     }
+
+    // The guide bottom's licence check state (0 not asked yet, 1 being asked or refused, 2 granted).
+    public static int aanp;
 }
