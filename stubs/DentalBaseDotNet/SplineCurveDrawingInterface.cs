@@ -111,5 +111,38 @@ namespace DentalBaseDotNet
                 spline.Points.Add(new Vec3(coordinates[i], coordinates[i + 1], coordinates[i + 2]));
             return spline;
         }
+
+        /// <summary>The control points (the list Points holds).</summary>
+        public List<Vec3> ControlPoints => Points;
+
+        public System.Drawing.Color ColorOfControlPointSelected { get; set; }
+
+        /// <summary>The curve's problems are shown without their animation (nothing is drawn here).</summary>
+        public bool SkipProblemAnimation { get; set; }
+
+        /// <summary>Whether a mouse click on a control point is reported.</summary>
+        public bool AllowControlPointMouseDownCallback { get; set; }
+
+        public void RemoveControlPoint(int index)
+        {
+            Points.RemoveAt(index);
+        }
+
+        /// <summary>Appends a control point (the normal is where the point's handle looks; not kept here).</summary>
+        public void AddControlPoint(Vec3 point, Vec3 normal)
+        {
+            Points.Add(point);
+        }
+
+        /// <summary>Appends a control point as the user sets one.</summary>
+        public void AddControlPointManually(Vec3 point, Vec3 normal)
+        {
+            Points.Add(point);
+        }
+
+        /// <summary>Forgets the curve's undo history: none is kept here.</summary>
+        public void Backup_RemoveAll()
+        {
+        }
     }
 }

@@ -120,6 +120,9 @@ namespace DentalBaseDotNet
             model,
             vmShade,
             vmSurface,
+            TransversaleSchichten2D,
+            GanzesDicomSpeicherzeug,
+            NochNichtGesetzt,
         }
 
         /// <summary>How the volume is shown now.</summary>

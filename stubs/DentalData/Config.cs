@@ -371,6 +371,12 @@ namespace DentalData
 
             /// <summary>Set while the application runs under its unit tests; the host sets it, never here.</summary>
             public static bool UnitTestMode { get; set; }
+
+            /// <summary>The mandibular canal step offers itself for the teeth of the implant types to be set (a developer setting).</summary>
+            public static bool SetMandibularCanalDefinitionProcessorToTestMode { get; set; }
+
+            /// <summary>The implant planning runs with its developer aids.</summary>
+            public static bool ImplantPlanningDebugMode { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

@@ -165,5 +165,12 @@ namespace DentalData
         {
             NotifyParametersChanged();
         }
+
+        /// <summary>How the volume is shown (its CurrentVisualizationMode).</summary>
+        public VisualizationMode VisualizationType
+        {
+            get { return CurrentVisualizationMode; }
+            set { CurrentVisualizationMode = value; }
+        }
     }
 }

@@ -92,5 +92,13 @@ namespace DentalData
 
         /// <summary>The UIDs of the DICOM series used in the planning.</summary>
         public List<string> UsedDicomSeriesUID { get; } = new List<string>();
+
+        /// <summary>The canals' curves were taken from imported DICOM data (null: not known).</summary>
+        public bool? LeftMandibularCanalInformationFromDICOMDataWasImported { get; set; }
+
+        public bool? RightMandibularCanalInformationFromDICOMDataWasImported { get; set; }
+
+        /// <summary>The jaw ridge curve the implants are planned along, or null while none is defined.</summary>
+        public DentalBaseDotNet.SplineCurveDrawingInterface ImplantJawRidgeSplineCurve { get; set; }
     }
 }

@@ -310,5 +310,11 @@ namespace DentalData
 
         /// <summary>The parts the planning takes over from the CAD scene as they are: none is taken over here.</summary>
         public static ToothPartTypeCollection ImplantPlanningImportFromSceneTypes => new ToothPartTypeCollection();
+
+        /// <summary>The mandibular canal step shows the scans and the nerve canals.</summary>
+        public static ToothPartTypeCollection VisibleInMandibularCanalDefinitionProcessor => Named("Scan", "Nerve");
+
+        /// <summary>The user clicks on the nerve canals in the mandibular canal step.</summary>
+        public static ToothPartTypeCollection MouseColliderInMandibularCanalDefinitionProcessor => Named("Nerve");
 }
 }

@@ -526,5 +526,8 @@ namespace DentalHelperLib
 
         /// <summary>Set once the processor was disposed.</summary>
         public bool WasDisposed { get; private set; }
+
+        /// <summary>Set when the wizard created the processor (null: not known).</summary>
+        protected bool? _WizardManagerCreatedThisProcessor;
     }
 }

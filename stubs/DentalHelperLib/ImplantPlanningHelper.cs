@@ -62,8 +62,13 @@ namespace DentalHelperLib
         /// <summary>The case the implant planning works on; set by the host when the planning starts.</summary>
         public static Jaw Jaw { get; set; }
 
-        /// <summary>The teeth of the case planned on (a new list on every read); none without a case.</summary>
-        public static List<Tooth> TeethOfJawThatIsCurrentlyPlannedOn => Jaw == null ? new List<Tooth>() : new List<Tooth>(Jaw.Teeth);
+        /// <summary>
+        /// The teeth of the case planned on (a new list on every read): those of the jaw chosen for the planning, every
+        /// tooth while no single jaw is chosen; none without a case.
+        /// </summary>
+        public static List<Tooth> TeethOfJawThatIsCurrentlyPlannedOn => Jaw == null ? new List<Tooth>() : Jaw.Teeth.FindAll(t =>
+            Jaw.ImplantPlanningData?.SelectedJawForPlanning == JawType.Lower ? t.IsLower == true
+            : Jaw.ImplantPlanningData?.SelectedJawForPlanning == JawType.Upper ? t.IsUpper == true : true);
 
         /// <summary>The teeth that a planning without a CAD project made up to hold its implants.</summary>
         public static List<Tooth> ImplantPlanningDummyTeeth { get; } = new List<Tooth>();
@@ -181,5 +186,64 @@ namespace DentalHelperLib
 
         /// <summary>The second 3D view of the planning, which shows a second DICOM volume; null while none is open.</summary>
         public static ImplantPlanningView Second3DViewControlWithDICOMData { get; set; }
+
+        /// <summary>Sets the slice thickness (mm) of the open views of the kinds.</summary>
+        public static void SetSliceThickness(ImplantPlanningViewTypeCollection viewTypes, double thickness)
+        {
+            foreach (ImplantPlanningView view in OpenedImplantPlanningViews)
+            {
+                if (viewTypes.Contains(view.ImplantPlanningViewType))
+                    view.SliceThickness = thickness;
+            }
+        }
+
+        /// <summary>The planned case's nerve canal of the side, or null while none is defined.</summary>
+        public static ImplantPlanningNerveObject LeftNerve => Jaw?.AllPartsOfType(ToothPartType.MandibularNerveLeft).Find(p => p is ImplantPlanningNerveObject) as ImplantPlanningNerveObject;
+
+        public static ImplantPlanningNerveObject RightNerve => Jaw?.AllPartsOfType(ToothPartType.MandibularNerveRight).Find(p => p is ImplantPlanningNerveObject) as ImplantPlanningNerveObject;
+
+        public static bool MandibularNerveAvailable(NerveType side)
+        {
+            return (side == NerveType.Left ? LeftNerve : RightNerve) != null;
+        }
+
+        /// <summary>A nerve canal runs in the lower jaw: it can be defined for a lower tooth.</summary>
+        public static bool NerveDefinitionPossible(Tooth tooth)
+        {
+            return tooth?.IsLower == true;
+        }
+
+        /// <summary>An implant planned in a lower tooth needs the canal defined.</summary>
+        public static bool NerveDefinitionRequired(Tooth tooth)
+        {
+            return NerveDefinitionPossible(tooth) && HasImplant(tooth);
+        }
+
+        public static bool NerveDefinitionOptional(Tooth tooth)
+        {
+            return NerveDefinitionPossible(tooth) && !NerveDefinitionRequired(tooth);
+        }
+
+        /// <summary>Whether a planned tooth on the side (lower left: quadrant 3, lower right: 4) needs the canal.</summary>
+        public static bool NerveDefinitionRequired(NerveType side)
+        {
+            return TeethOfJawThatIsCurrentlyPlannedOn.Exists(t => IsOnSide(t, side) && NerveDefinitionRequired(t));
+        }
+
+        public static bool NerveDefinitionPossible(NerveType side)
+        {
+            return TeethOfJawThatIsCurrentlyPlannedOn.Exists(t => IsOnSide(t, side) && NerveDefinitionPossible(t));
+        }
+
+        private static bool IsOnSide(Tooth tooth, NerveType side)
+        {
+            return tooth.ToothNumber / 10 == (side == NerveType.Left ? 3 : 4);
+        }
+
+        /// <summary>The open view that shows the object as its copy, or null for an object of the case's own scene.</summary>
+        public static ImplantPlanningView GetImplantPlanningViewOfSecondaryViewerObject(ViewerObject obj)
+        {
+            return OpenedImplantPlanningViews.Find(v => v.GetPrimary(obj) != null);
+        }
     }
 }

@@ -106,5 +106,13 @@ namespace DentalHelperLib
 
         /// <summary>Whether the step works on one jaw only (the host then offers it per jaw).</summary>
         protected virtual bool ProcessorNeedsToRunOnSingleJaw => false;
+
+        /// <summary>The host calls it when the planning closes while the step is open; nothing is held at this level.</summary>
+        public virtual void ShutDownImplantProcessor()
+        {
+        }
+
+        /// <summary>The jaw whose parts the step shows: both unless a step says otherwise.</summary>
+        public virtual JawType DefaultJawTypeForVisibleToothParts => JawType.Both;
     }
 }

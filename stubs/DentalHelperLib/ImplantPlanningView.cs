@@ -77,5 +77,19 @@ namespace DentalHelperLib
 
         /// <summary>How the view shows the volume.</summary>
         public VoxelationObject.VisualizationMode DicomVisualizationMode { get; set; }
+
+        /// <summary>The case's object the view's copy stands for, or null when the object is no copy of this view.</summary>
+        public ViewerObject GetPrimary(ViewerObject secondary)
+        {
+            foreach (KeyValuePair<ViewerObject, ViewerObject> pair in m_Secondaries)
+            {
+                if (ReferenceEquals(pair.Value, secondary))
+                    return pair.Key;
+            }
+            return null;
+        }
+
+        /// <summary>How thick (mm) the view's slice through the volume is.</summary>
+        public double SliceThickness { get; set; }
     }
 }

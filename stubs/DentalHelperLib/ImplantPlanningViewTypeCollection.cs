@@ -18,5 +18,11 @@ namespace DentalHelperLib
 
         /// <summary>Every kind of view but the panoramic ones.</summary>
         public static ImplantPlanningViewTypeCollection AllExceptPanoramics => new ImplantPlanningViewTypeCollection(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where((ImplantPlanningViewType[])System.Enum.GetValues(typeof(ImplantPlanningViewType)), t => t != ImplantPlanningViewType.Panoramic)));
+
+        /// <summary>Every kind of planning view.</summary>
+        public static ImplantPlanningViewTypeCollection All => new ImplantPlanningViewTypeCollection(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Distinct((ImplantPlanningViewType[])System.Enum.GetValues(typeof(ImplantPlanningViewType)))));
+
+        /// <summary>The views a nerve canal can be drawn in: every view.</summary>
+        public static ImplantPlanningViewTypeCollection NerveDefinitionAllowed => All;
     }
 }

@@ -21,5 +21,9 @@ namespace DentalHelperLib
 
         /// <summary>The sinus segmentation shows the volume: the directional views first.</summary>
         public static List<ImplantPlanningVisualizationPreset> MainWindowsPresetButtonsSetForDicomSinusSegmentationProcessor4 => MainWindowsPresetButtonsSetForJawboneSegmentationProcessor4;
+
+
+        /// <summary>The mandibular canal step traces the canal in the volume: the directional views first.</summary>
+        public static List<ImplantPlanningVisualizationPreset> MainWindowsPresetButtonsSetForMandibularCanalDefinitioProcessor4 => MainWindowsPresetButtonsSetForJawboneSegmentationProcessor4;
     }
 }

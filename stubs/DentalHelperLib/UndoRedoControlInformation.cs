@@ -50,6 +50,7 @@ namespace DentalHelperLib
             m_Parts.RemoveAt(m_Parts.Count - 1);
             if (last.Item2 != IntPtr.Zero)
                 last.Item1.SetMesh((IMesh*)last.Item2);
+            OnUndoRedoActionSuccessEvent?.Invoke(this, true);
             return true;
         }
 
@@ -77,5 +78,10 @@ namespace DentalHelperLib
             if (!m_Objects.Contains(obj))
                 m_Objects.Add(obj);
         }
+
+        public delegate void OnUndoRedoActionSuccessEventHandler(UndoRedoControlInformation sender, bool undoFailed_otherwise_redo_failed);
+
+        /// <summary>Raised when a step was taken back (the flag says it was an undo: there is no redo here).</summary>
+        public event OnUndoRedoActionSuccessEventHandler OnUndoRedoActionSuccessEvent;
     }
 }

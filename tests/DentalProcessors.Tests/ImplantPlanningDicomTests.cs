@@ -732,5 +732,92 @@ namespace DentalProcessors.Tests
                 Assert.Equal(DicomRegistrationInformation.DICOMAlignmentWorkflowOptions.Bypass, movingJaw.SelectedDICOMAlignmentWorkflowByUser);
             }
         }
+
+
+        /// <summary>The sample case's left mandibular canal: a curve of the points at 36 (radius 1 mm).</summary>
+        private static ImplantPlanningNerveObject LeftCanal(Jaw jaw, params DentalBaseDotNet.Vec3[] points)
+        {
+            var nerve = new ImplantPlanningNerveObject(ToothPartType.MandibularNerveLeft, jaw.Scene) { NerveSplineCurve = new DentalBaseDotNet.SplineCurveDrawingInterface(jaw.Scene, false, false, 3) };
+            nerve.NerveSplineCurve.ControlPoints.AddRange(points);
+            jaw.Teeth.First(t => t.ToothNumber == 36).AddPart(nerve);
+            return nerve;
+        }
+
+        [Fact]
+        public void P21_TheMandibularCanalStopsAtItsLicenceAndItsUndoPutsTheCurveAndTheRadiusBack()
+        {
+            var (exit, output) = Start.Run("MandibularCanalDefinitionProcessor", PlanningCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 11 is not activated", output);
+
+            Jaw jaw = LoadPlanningCase();
+            ImplantPlanningNerveObject canal = LeftCanal(jaw, new DentalBaseDotNet.Vec3(0, 0, 0), new DentalBaseDotNet.Vec3(10, 0, 0), new DentalBaseDotNet.Vec3(20, 0, 0));
+            using (var processor = new MandibularCanalDefinitionProcessor())
+            {
+                processor.ApplicableTeeth = LowerImplantSites(jaw);
+                processor.PrepareAction();
+                // The user draws the canal on and makes it 2 mm wide: its mesh is a tube of that radius.
+                canal.NerveSplineCurve.AddControlPointManually(new DentalBaseDotNet.Vec3(30, 0, 0), DentalBaseDotNet.Vec3.AxisZ);
+                processor.UpdateNerveMesh(canal, 2, false);
+                Assert.Equal(30, canal.BoundingBox.Max.x, 9);
+                Assert.Equal(2, canal.BoundingBox.Max.y, 9);
+                Assert.Equal(-2, canal.BoundingBox.Min.z, 9);
+
+                processor.UndoAction();
+                ImplantPlanningNerveObject restored = ImplantPlanningHelper.LeftNerve;
+                Assert.Same(canal, restored);
+                Assert.Equal(3, restored.NerveSplineCurve.ControlPoints.Count);
+                Assert.Equal(1, restored.Radius, 9);
+                Assert.Equal(20, restored.BoundingBox.Max.x, 9);
+                Assert.Equal(1, restored.BoundingBox.Max.y, 9);
+            }
+        }
+
+        [Fact]
+        public void P21_AcceptingTheMandibularCanalKeepsItsCurveAndMarksTheCanalAndTheVolume()
+        {
+            Jaw jaw = LoadPlanningCase();
+            ImplantPlanningNerveObject canal = LeftCanal(jaw, new DentalBaseDotNet.Vec3(0, 0, 0), new DentalBaseDotNet.Vec3(10, 5, 0));
+            using (var processor = new MandibularCanalDefinitionProcessor())
+            {
+                processor.ApplicableTeeth = LowerImplantSites(jaw);
+                processor.PrepareAction();
+                canal.NerveSplineCurve.AddControlPointManually(new DentalBaseDotNet.Vec3(20, 5, 0), DentalBaseDotNet.Vec3.AxisZ);
+                foreach (Tooth t in processor.ApplicableTeeth)
+                    processor.FinalizeActionForTooth(t);
+                processor.FinalizeAction();
+            }
+            Assert.Equal(new[] { 0.0, 10, 20 }, canal.NerveSplineCurve.ControlPoints.Select(p => p.x));
+            // The canal's tube follows the accepted curve.
+            Assert.Equal(20, canal.BoundingBox.Max.x, 9);
+            Assert.Equal(6, canal.BoundingBox.Max.y, 9);
+            Assert.True(canal.GetProcessorsUsed(typeof(MandibularCanalDefinitionProcessor)));
+            Assert.True(jaw.DicomHeadScans[0].GetProcessorUsed(typeof(MandibularCanalDefinitionProcessor)));
+        }
+
+        [Fact]
+        public void P21_TheCanalsMeshIsRebuiltOnlyWhenOutOfDateOrGivenANewRadiusAndTheCanalCanBeDeleted()
+        {
+            Jaw jaw = LoadPlanningCase();
+            ImplantPlanningNerveObject canal = LeftCanal(jaw, new DentalBaseDotNet.Vec3(0, 0, 0), new DentalBaseDotNet.Vec3(10, 0, 0));
+            using (var processor = new MandibularCanalDefinitionProcessor())
+            {
+                processor.ApplicableTeeth = LowerImplantSites(jaw);
+                processor.PrepareAction();
+                processor.UpdateNerveMesh(canal, -1, true);
+                Assert.Equal(10, canal.BoundingBox.Max.x, 9);
+                // An up-to-date mesh is kept when no new radius is given.
+                canal.NerveSplineCurve.AddControlPointManually(new DentalBaseDotNet.Vec3(20, 0, 0), DentalBaseDotNet.Vec3.AxisZ);
+                processor.UpdateNerveMesh(canal, -1, true);
+                Assert.Equal(10, canal.BoundingBox.Max.x, 9);
+                processor.UpdateNerveMesh(canal, 1.5, true);
+                Assert.Equal(20, canal.BoundingBox.Max.x, 9);
+                Assert.Equal(1.5, canal.BoundingBox.Max.y, 9);
+
+                processor.DeleteMandibularNerve(true);
+                Assert.Null(ImplantPlanningHelper.LeftNerve);
+                Assert.Null(canal.NerveSplineCurve);
+            }
+        }
     }
 }

@@ -1,7 +1,7 @@
 #region Usings
 
 using DentalBaseDotNet;
-using DentalBaseDotNet.VoxelationObject;
+using static DentalBaseDotNet.VoxelationObject;
 using DentalConfig;
 using DentalData;
 using static DentalData.ImplantPlanning;
@@ -17,7 +17,7 @@ using System.Runtime.InteropServices;
 
 namespace DentalProcessors;
 
-public class MandibularCanalDefinitionProcessor : ImplantPlanningProcessorBase
+public partial class MandibularCanalDefinitionProcessor : ImplantPlanningProcessorBase
 {
     #region Members
 
@@ -806,21 +806,21 @@ public class MandibularCanalDefinitionProcessor : ImplantPlanningProcessorBase
         // CheckState drives a one-time dongle check: 0 means not yet checked, 1 means the check
         // failed, 2 means it passed. Only state 0 runs the check. A failure leaves the state at 1,
         // so every later call forbids all parts without asking the dongle again.
-        if (DongleModule.CheckState == 0)
+        if (DongleModule.DongleCheckState == 0)
         {
-            DongleModule.CheckState = 1;
+            DongleModule.DongleCheckState = 1;
             // Uses the same module id that the constructor sets in m_DongleModuleID.
             if (!DongleModule.DongleActivatorCheckSyncT(11, 0))
             {
-                DongleModule.ReportMissingDongle();
+                DongleModule.ReportDongleMissing();
                 ToothPartTypeCollection allParts = ToothPartTypeCollection.All;
                 GC.KeepAlive(this);
                 return allParts;
             }
 
-            DongleModule.CheckState = 2;
+            DongleModule.DongleCheckState = 2;
         }
-        else if (DongleModule.CheckState == 1)
+        else if (DongleModule.DongleCheckState == 1)
         {
             ToothPartTypeCollection allParts = ToothPartTypeCollection.All;
             GC.KeepAlive(this);
@@ -996,7 +996,7 @@ public class MandibularCanalDefinitionProcessor : ImplantPlanningProcessorBase
     protected override ToothPartTypeCollection SurgicalGuideToothPartsToBeDeletedIfOutputDataIsDeleted =>
         new();
 
-    protected override List<ImplantPlanningVisualizationPreset> DefaultArrangementPresets
+    public override List<ImplantPlanningVisualizationPreset> DefaultArrangementPresets
     {
         get
         {

@@ -46,6 +46,9 @@ namespace DentalData
 
             /// <summary>A mesh extracted from a prosthesis volume with fewer triangles is not simplified further.</summary>
             public int MinimumTriangleCountForMeshSimplificationOfExtractedProsthesisMesh { get; set; } = 10000;
+
+            /// <summary>The radius (mm) of the control points of a nerve canal's curve.</summary>
+            public double NerveCanalControlPointRadius { get; set; } = 0.5;
         }
     }
 }
