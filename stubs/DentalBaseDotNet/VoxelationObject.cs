@@ -120,6 +120,12 @@ namespace DentalBaseDotNet
             model,
             vmShade,
             vmSurface,
+
+            TransversaleSchichten2D,
+
+            GanzesDicomSpeicherzeug,
+
+            NochNichtGesetzt,
         }
 
         /// <summary>How the volume is shown now.</summary>

@@ -696,6 +696,12 @@ namespace DentalData
 
             /// <summary>Every scan is saved again after the registration, not only the unregistered ones (off).</summary>
             public static bool JawRegistrationProcessorResaveUnregisteredFiles_ForceAll { get; set; }
+
+            /// <summary>The mandibular canal step offers itself for the teeth of the implant types to be set (a developer setting).</summary>
+            public static bool SetMandibularCanalDefinitionProcessorToTestMode { get; set; }
+
+            /// <summary>The implant planning runs with its developer aids.</summary>
+            public static bool ImplantPlanningDebugMode { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

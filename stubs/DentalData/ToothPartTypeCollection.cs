@@ -401,5 +401,11 @@ namespace DentalData
 
         /// <summary>The parts of the dual scan protocol (the prosthesis scanned alone, extracted from its DICOM scan).</summary>
         public static ToothPartTypeCollection DualScanProtocolParts => Named("DualScan");
+
+        /// <summary>The mandibular canal step shows the scans and the nerve canals.</summary>
+        public static ToothPartTypeCollection VisibleInMandibularCanalDefinitionProcessor => Named("Scan", "Nerve");
+
+        /// <summary>The user clicks on the nerve canals in the mandibular canal step.</summary>
+        public static ToothPartTypeCollection MouseColliderInMandibularCanalDefinitionProcessor => Named("Nerve");
     }
 }

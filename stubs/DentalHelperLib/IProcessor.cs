@@ -678,5 +678,8 @@ namespace DentalHelperLib
         {
             UndoActionStoreBackup(false);
         }
+
+        /// <summary>Set when the wizard created the processor (null: not known).</summary>
+        protected bool? _WizardManagerCreatedThisProcessor;
     }
 }

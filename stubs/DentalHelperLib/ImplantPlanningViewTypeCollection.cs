@@ -21,5 +21,11 @@ namespace DentalHelperLib
 
         /// <summary>The kinds of the planning views open now.</summary>
         public static ImplantPlanningViewTypeCollection CurrentlyOpen => new ImplantPlanningViewTypeCollection(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(ImplantPlanningHelper.OpenedImplantPlanningViews, v => v.ImplantPlanningViewType)));
+
+        /// <summary>Every kind of planning view.</summary>
+        public static ImplantPlanningViewTypeCollection All => new ImplantPlanningViewTypeCollection(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Distinct((ImplantPlanningViewType[])System.Enum.GetValues(typeof(ImplantPlanningViewType)))));
+
+        /// <summary>The views a nerve canal can be drawn in: every view.</summary>
+        public static ImplantPlanningViewTypeCollection NerveDefinitionAllowed => All;
     }
 }
