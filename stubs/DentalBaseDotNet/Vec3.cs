@@ -128,5 +128,13 @@ namespace DentalBaseDotNet
 
         /// <summary>The smallest of the three coordinates.</summary>
         public double Min => System.Math.Min(x, System.Math.Min(y, z));
+
+        /// <summary>The vector without its part along the normal (its projection onto the plane across the normal).</summary>
+        public Vec3 ProjectThisVectorOnPlaneWithGivenNormal(Vec3 normal)
+        {
+            return this - normal * (Dot(normal) / normal.Dot(normal));
+        }
+
+        public double SquareLength => x * x + y * y + z * z;
     }
 }

@@ -330,8 +330,6 @@ namespace DentalBaseDotNet
             Viewer = viewer;
         }
 
-        public double RenderDepthOffset { get; set; }
-
         /// <summary>Whether the mouse is over the object; set as the mouse moves (never here).</summary>
         public bool MouseIsOnObject { get; set; }
 
@@ -347,7 +345,7 @@ namespace DentalBaseDotNet
         public bool IsConfidential { get; set; }
 
         public bool SaveMeshToFileAllowCryptoOnly { get; set; }
-
+    
         /// <summary>Whether the render effect is applied again at the next draw (nothing is drawn here).</summary>
         public bool ReapplyRenderEffectAtNextDraw { get; private set; }
 
@@ -577,76 +575,83 @@ namespace DentalBaseDotNet
         /// <summary>The group in the viewer's visibility selector the object belongs to.</summary>
         public string VisibilityGroupName { get; set; }
 
-        /// <summary>Whether the object is drawn even where it is clipped away (drawing only).</summary>
-        public bool AlwaysDrawUnclipped { get; set; }
+        private readonly System.Collections.Generic.List<ViewerObject> m_ChildObjects = new System.Collections.Generic.List<ViewerObject>();
 
-        /// <summary>Whether triangles facing away are left out when drawing (drawing only).</summary>
-        public bool TriangleBackfaceCulling { get; set; }
+        /// <summary>The objects attached to this one (they move with it); a copy, so the caller may detach while walking it.</summary>
+        public System.Collections.Generic.List<ViewerObject> ChildObjects => new System.Collections.Generic.List<ViewerObject>(m_ChildObjects);
 
-        /// <summary>The id of the object's stored backup, -1 while none is stored (a tooth part keeps backups).</summary>
-        public int Backup_FindBackupID()
+        /// <summary>The object this one is attached to, or null.</summary>
+        public ViewerObject ChildObjectParent { get; private set; }
+
+        /// <summary>The attached objects, theirs after each, depth first.</summary>
+        public System.Collections.Generic.List<ViewerObject> ChildObjectsRecursive
         {
-            return (this as DentalData.ToothPart)?.Backup_FindBackupID() ?? -1;
-        }
-
-        /// <summary>Stores one new synchronized backup of the tooth parts among the objects, when there are any.</summary>
-        public static void Backup_StoreData_And_Synchronize_With_New_Backup_For_All_If_Required(System.Collections.Generic.List<ViewerObject> objects)
-        {
-            DentalData.ToothPart.Backup_StoreData_And_Synchronize_With_New_Backup_For_All_If_Required(objects.ConvertAll(o => o as DentalData.ToothPart).FindAll(p => p != null));
-        }
-
-        /// <summary>The number of locks that keep the object's changes from being backed up.</summary>
-        public int BackupTemporarilyDisabledCount { get; private set; }
-
-        /// <summary>While held, the object's changes are not backed up.</summary>
-        public sealed class Backup_TemporarilyDisabledLock : IDisposable
-        {
-            private ViewerObject m_Object;
-
-            public Backup_TemporarilyDisabledLock(ViewerObject obj)
+            get
             {
-                m_Object = obj;
-                m_Object.BackupTemporarilyDisabledCount++;
-            }
-
-            public void Dispose()
-            {
-                if (m_Object != null)
-                    m_Object.BackupTemporarilyDisabledCount--;
-                m_Object = null;
-            }
-        }
-
-        public Backup_TemporarilyDisabledLock GetBackup_TemporarilyDisabledLock()
-        {
-            return new Backup_TemporarilyDisabledLock(this);
-        }
-
-        /// <summary>Whether the two objects show the same mesh.</summary>
-        public bool IsSharedMeshOf(ViewerObject other)
-        {
-            return other != null && m_Mesh != null && m_Mesh == other.m_Mesh;
-        }
-
-        /// <summary>The hit nearest to the ray's start, or null.</summary>
-        public ObjectPartInfo findRayIntersection(Ray ray)
-        {
-            ObjectPartInfo hit = findRayIntersection(ray, 0, double.MaxValue);
-            if (hit != null && hit.TriangleID >= 0)
-            {
-                // The vertex there: the corner of the hit triangle nearest to the hit point.
-                Vec3[] p = GetVerticesInWorld();
-                int best = m_Mesh->Triangles[3 * hit.TriangleID];
-                for (int k = 1; k < 3; k++)
+                var all = new System.Collections.Generic.List<ViewerObject>();
+                foreach (ViewerObject child in m_ChildObjects)
                 {
-                    int v = m_Mesh->Triangles[3 * hit.TriangleID + k];
-                    if (p[v].distanceTo(hit.LocationGlobal) < p[best].distanceTo(hit.LocationGlobal))
-                        best = v;
+                    all.Add(child);
+                    all.AddRange(child.ChildObjectsRecursive);
                 }
-                hit.VertexID = best;
-                hit.Vertex = GetVertexAt(best);
+                return all;
             }
-            return hit;
+        }
+
+        /// <summary>Attaches the object to this one, taking it from its former parent.</summary>
+        public void AttachViewerObject(ViewerObject child)
+        {
+            if (child == null || child == this)
+                return;
+            child.ChildObjectParent?.ChildObjectRemove(child);
+            m_ChildObjects.Add(child);
+            child.ChildObjectParent = this;
+        }
+
+        /// <summary>Detaches the object from this one (nothing happens when it is not attached here).</summary>
+        public void ChildObjectRemove(ViewerObject child)
+        {
+            if (child != null && m_ChildObjects.Remove(child))
+                child.ChildObjectParent = null;
+        }
+
+        public void DeattachViewerObject(ViewerObject child)
+        {
+            ChildObjectRemove(child);
+        }
+
+        /// <summary>Detaches every attached object.</summary>
+        public void ChildObjectRemoveAll()
+        {
+            foreach (ViewerObject child in ChildObjects)
+                ChildObjectRemove(child);
+        }
+
+        public double RenderDepthOffset { get; set; }
+
+        /// <summary>Takes the mesh of the other object: the same mesh (shared) or a copy of it.</summary>
+        public void SetMeshFrom(ViewerObject source, bool shareMesh)
+        {
+            if (source == this)
+                return;
+            IMesh* mesh = source.GetMesh();
+            if (shareMesh)
+                IMesh.AddRef(mesh);
+            SetMesh(shareMesh ? mesh : IMesh.Copy(mesh));
+        }
+
+        /// <summary>Takes the other object's render effect, material, colours, opacity, visibility and draw style.</summary>
+        public void SetRenderEffectAndRenderMaterialAndAllVisualPropertiesFrom(ViewerObject source)
+        {
+            SetRenderEffect(source.RenderEffect);
+            RenderMaterial = source.RenderMaterial;
+            ColorDiffuse = source.ColorDiffuse;
+            ColorSpecular = source.ColorSpecular;
+            ColorAmbient = source.ColorAmbient;
+            ColorShininess = source.ColorShininess;
+            Opacity = source.Opacity;
+            Visible = source.Visible;
+            DrawStyle3D = source.DrawStyle3D;
         }
 
         public long? GetMeshData_Int64(string key) => GetMeshData<long>(key);
@@ -727,29 +732,104 @@ namespace DentalBaseDotNet
             }
         }
 
-        /// <summary>Takes the mesh of the other object: the same mesh (shared) or a copy of it.</summary>
-        public void SetMeshFrom(ViewerObject source, bool shareMesh)
+        private int m_DisappearLocks;
+
+        /// <summary>Whether some holder keeps the object out of sight (a disappear lock is held on it).</summary>
+        public bool HasDisappearLock() => m_DisappearLocks > 0;
+
+        /// <summary>Takes a disappear lock on the object; disposing it gives it back.</summary>
+        public DisappearLock AcquireDisappearLock() => new DisappearLock(this);
+
+        /// <summary>Keeps the object out of sight while held: the object counts the locks held on it; each is given back once.</summary>
+        public sealed class DisappearLock : System.IDisposable
         {
-            if (source == this)
-                return;
-            IMesh* mesh = source.GetMesh();
-            if (shareMesh)
-                IMesh.AddRef(mesh);
-            SetMesh(shareMesh ? mesh : IMesh.Copy(mesh));
+            private ViewerObject m_Object;
+
+            public DisappearLock(ViewerObject obj)
+            {
+                m_Object = obj;
+                if (obj != null)
+                    obj.m_DisappearLocks++;
+            }
+
+            public void Dispose()
+            {
+                if (m_Object != null)
+                    m_Object.m_DisappearLocks--;
+                m_Object = null;
+            }
         }
 
-        /// <summary>Takes the other object's render effect, material, colours, opacity, visibility and draw style.</summary>
-        public void SetRenderEffectAndRenderMaterialAndAllVisualPropertiesFrom(ViewerObject source)
+        /// <summary>Whether the object is drawn even where it is clipped away (drawing only).</summary>
+        public bool AlwaysDrawUnclipped { get; set; }
+
+        /// <summary>Whether triangles facing away are left out when drawing (drawing only).</summary>
+        public bool TriangleBackfaceCulling { get; set; }
+
+        /// <summary>The id of the object's stored backup, -1 while none is stored (a tooth part keeps backups).</summary>
+        public int Backup_FindBackupID()
         {
-            SetRenderEffect(source.RenderEffect);
-            RenderMaterial = source.RenderMaterial;
-            ColorDiffuse = source.ColorDiffuse;
-            ColorSpecular = source.ColorSpecular;
-            ColorAmbient = source.ColorAmbient;
-            ColorShininess = source.ColorShininess;
-            Opacity = source.Opacity;
-            Visible = source.Visible;
-            DrawStyle3D = source.DrawStyle3D;
+            return (this as DentalData.ToothPart)?.Backup_FindBackupID() ?? -1;
+        }
+
+        /// <summary>Stores one new synchronized backup of the tooth parts among the objects, when there are any.</summary>
+        public static void Backup_StoreData_And_Synchronize_With_New_Backup_For_All_If_Required(System.Collections.Generic.List<ViewerObject> objects)
+        {
+            DentalData.ToothPart.Backup_StoreData_And_Synchronize_With_New_Backup_For_All_If_Required(objects.ConvertAll(o => o as DentalData.ToothPart).FindAll(p => p != null));
+        }
+
+        /// <summary>The number of locks that keep the object's changes from being backed up.</summary>
+        public int BackupTemporarilyDisabledCount { get; private set; }
+
+        /// <summary>While held, the object's changes are not backed up.</summary>
+        public sealed class Backup_TemporarilyDisabledLock : IDisposable
+        {
+            private ViewerObject m_Object;
+
+            public Backup_TemporarilyDisabledLock(ViewerObject obj)
+            {
+                m_Object = obj;
+                m_Object.BackupTemporarilyDisabledCount++;
+            }
+
+            public void Dispose()
+            {
+                if (m_Object != null)
+                    m_Object.BackupTemporarilyDisabledCount--;
+                m_Object = null;
+            }
+        }
+
+        public Backup_TemporarilyDisabledLock GetBackup_TemporarilyDisabledLock()
+        {
+            return new Backup_TemporarilyDisabledLock(this);
+        }
+
+        /// <summary>Whether the two objects show the same mesh.</summary>
+        public bool IsSharedMeshOf(ViewerObject other)
+        {
+            return other != null && m_Mesh != null && m_Mesh == other.m_Mesh;
+        }
+
+        /// <summary>The hit nearest to the ray's start, or null.</summary>
+        public ObjectPartInfo findRayIntersection(Ray ray)
+        {
+            ObjectPartInfo hit = findRayIntersection(ray, 0, double.MaxValue);
+            if (hit != null && hit.TriangleID >= 0)
+            {
+                // The vertex there: the corner of the hit triangle nearest to the hit point.
+                Vec3[] p = GetVerticesInWorld();
+                int best = m_Mesh->Triangles[3 * hit.TriangleID];
+                for (int k = 1; k < 3; k++)
+                {
+                    int v = m_Mesh->Triangles[3 * hit.TriangleID + k];
+                    if (p[v].distanceTo(hit.LocationGlobal) < p[best].distanceTo(hit.LocationGlobal))
+                        best = v;
+                }
+                hit.VertexID = best;
+                hit.Vertex = GetVertexAt(best);
+            }
+            return hit;
         }
 
         private readonly System.Collections.Generic.Dictionary<long, bool> m_TextureClamping = new System.Collections.Generic.Dictionary<long, bool>();
@@ -773,58 +853,6 @@ namespace DentalBaseDotNet
         /// <summary>Redraws the object from its data: nothing is drawn here.</summary>
         public void Refresh(bool mesh, bool colors, bool normals, bool textures)
         {
-        }
-
-        private readonly System.Collections.Generic.List<ViewerObject> m_ChildObjects = new System.Collections.Generic.List<ViewerObject>();
-
-        /// <summary>The objects attached to this one (they move with it); a copy, so the caller may detach while walking it.</summary>
-        public System.Collections.Generic.List<ViewerObject> ChildObjects => new System.Collections.Generic.List<ViewerObject>(m_ChildObjects);
-
-        /// <summary>The object this one is attached to, or null.</summary>
-        public ViewerObject ChildObjectParent { get; private set; }
-
-        /// <summary>The attached objects, theirs after each, depth first.</summary>
-        public System.Collections.Generic.List<ViewerObject> ChildObjectsRecursive
-        {
-            get
-            {
-                var all = new System.Collections.Generic.List<ViewerObject>();
-                foreach (ViewerObject child in m_ChildObjects)
-                {
-                    all.Add(child);
-                    all.AddRange(child.ChildObjectsRecursive);
-                }
-                return all;
-            }
-        }
-
-        /// <summary>Attaches the object to this one, taking it from its former parent.</summary>
-        public void AttachViewerObject(ViewerObject child)
-        {
-            if (child == null || child == this)
-                return;
-            child.ChildObjectParent?.ChildObjectRemove(child);
-            m_ChildObjects.Add(child);
-            child.ChildObjectParent = this;
-        }
-
-        /// <summary>Detaches the object from this one (nothing happens when it is not attached here).</summary>
-        public void ChildObjectRemove(ViewerObject child)
-        {
-            if (child != null && m_ChildObjects.Remove(child))
-                child.ChildObjectParent = null;
-        }
-
-        public void DeattachViewerObject(ViewerObject child)
-        {
-            ChildObjectRemove(child);
-        }
-
-        /// <summary>Detaches every attached object.</summary>
-        public void ChildObjectRemoveAll()
-        {
-            foreach (ViewerObject child in ChildObjects)
-                ChildObjectRemove(child);
         }
 
         /// <summary>Shows each vertex's value (its deformation weight) within [min, max] as its 1D texture coordinate (x), times the scale; nothing is drawn.</summary>

@@ -711,6 +711,18 @@ namespace DentalData
 
             /// <summary>The wizard always offers the scan data editor in the ortho, study model and exo-ortho modes (off).</summary>
             public static bool ScanDataEditorAlwaysShowInWizardInOrthoMode { get; set; }
+
+            /// <summary>The denture report is made once the parts have been merged (its step then has priority 0 before).</summary>
+            public static bool TotalProsthesisProstheticReportingCreateReportAfterPartsHaveBeenMerged { get; set; }
+
+            /// <summary>The width in pixels of the denture report's pictures.</summary>
+            public static int TotalProsthesisProstheticReportingHorizontalScreenshotResolution { get; set; } = 800;
+
+            /// <summary>The mandibular canal step offers itself for the teeth of the implant types to be set (a developer setting).</summary>
+            public static bool SetMandibularCanalDefinitionProcessorToTestMode { get; set; }
+
+            /// <summary>The implant planning runs with its developer aids.</summary>
+            public static bool ImplantPlanningDebugMode { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

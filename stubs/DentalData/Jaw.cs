@@ -283,5 +283,14 @@ namespace DentalData
 
         /// <summary>The automatic articulator placement must run again (e.g. after the scans were edited).</summary>
         public bool AutoArticulatorRerunRequired { get; set; }
+
+        /// <summary>The tooth of the number; a new tooth of the jaw when there is none.</summary>
+        public Tooth GetOrCreateByNumber(int toothNumber)
+        {
+            Tooth tooth = this[toothNumber];
+            if (tooth == null)
+                AddTooth(tooth = new Tooth(toothNumber));
+            return tooth;
+        }
     }
 }

@@ -37,5 +37,19 @@ namespace DentalData
         {
             return UseDuplicateDentureToothWorkflow(new List<Tooth> { tooth });
         }
+
+        public string UniqueIdentifier { get; set; }
+
+        public string Supplier { get; set; }
+
+        public string Series { get; set; }
+
+        public string Name { get; set; }
+
+        /// <summary>The installed tooth set of the identifier: no tooth set library is installed here, so none (null).</summary>
+        public static ProstheticToothSet GetToothSetByIdentifier(string uniqueIdentifier, string libraryDirectory)
+        {
+            return null;
+        }
     }
 }

@@ -162,6 +162,11 @@ namespace DentalData
             ViewCenter = box.Center;
         }
 
+        /// <summary>The camera's matrix (kept, nothing is drawn).</summary>
+        public Matrix4 ViewMatrix { get; set; } = Matrix4.Identity;
+
+        public double ZoomFactor { get; set; } = 1.0;
+
         /// <summary>Raised when the mouse is pressed on an object of the scene.</summary>
         public event DentalBaseDotNet.OnMouseDownObjectEvent OnMouseDownObject;
 
@@ -238,9 +243,20 @@ namespace DentalData
             return !(viewer == scene);
         }
 
-        /// <summary>The camera's matrix (kept, nothing is drawn).</summary>
-        public Matrix4 ViewMatrix { get; set; } = Matrix4.Identity;
-
-        public double ZoomFactor { get; set; } = 1.0;
+        /// <summary>
+        /// A picture of the scene in the frame from the corner along right and up, the given number
+        /// of pixels wide (high as the frame's proportion asks): the stand-in draws nothing, the
+        /// picture is of the background colour (white).
+        /// </summary>
+        public System.Drawing.Image DrawToImage(Vec3 corner, Vec3 right, Vec3 up, int horizontalResolution, bool transparent, int maxSize, bool antialias)
+        {
+            int width = System.Math.Max(1, horizontalResolution);
+            double aspect = right.GetLength() > 0 ? up.GetLength() / right.GetLength() : 1;
+            int height = System.Math.Max(1, (int)System.Math.Round(width * (double.IsNaN(aspect) ? 1 : aspect)));
+            var image = new System.Drawing.Bitmap(width, System.Math.Min(height, 4 * width));
+            using (var g = System.Drawing.Graphics.FromImage(image))
+                g.Clear(System.Drawing.Color.White);
+            return image;
+        }
     }
 }

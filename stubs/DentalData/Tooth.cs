@@ -218,6 +218,13 @@ namespace DentalData
         /// <summary>Whether the tooth's implant type carries an abutment (its name says so).</summary>
         public bool ImplantTypeHasAbutment => ImplantType.ToString().IndexOf("abutment", System.StringComparison.OrdinalIgnoreCase) >= 0;
 
+        /// <summary>The parameter's value; with useDefault false a parameter that was never set is NaN (its callers test for that).</summary>
+        public double GetConstructionParam(ConstructionParam param, bool useDefault)
+        {
+            double value;
+            return m_ConstructionParams.TryGetValue(param, out value) ? value : useDefault ? GetConstructionParam(param) : double.NaN;
+        }
+
         /// <summary>The parameter's value as the enum's member, or the default when it was never set.</summary>
         public T GetConstructionParamAsEnum<T>(ConstructionParam param, T defaultValue) where T : struct
         {
@@ -314,6 +321,21 @@ namespace DentalData
         /// <summary>The position in the quadrant of the FDI number (1 central incisor to 8 third molar).</summary>
         public int PositionInQuadrant => ToothNumber % 10;
 
+        /// <summary>Whether the abutment top's axis was set (a direction that is not NaN and not zero).</summary>
+        public bool AxisAbutmentTopDefined => !AxisAbutmentTop.isNaN_Or_Infinity && !AxisAbutmentTop.isZeroVector;
+
+        /// <summary>The types of the tooth's parts.</summary>
+        public ToothPartTypeCollection ToothPartTypes => new ToothPartTypeCollection(Parts.Select(p => p.PartType));
+
+        /// <summary>The tooth is selected by the user.</summary>
+        public bool Selected { get; set; }
+
+        /// <summary>The occlusal rim has its grip at this tooth.</summary>
+        public bool IsGrip { get; set; }
+
+        /// <summary>The occlusal rim is palatinal at this tooth.</summary>
+        public bool IsPalatinal { get; set; }
+
         private DentalBaseDotNet.Vec3? m_AxisOcclusalForSegmentation;
 
         /// <summary>The occlusal axis the tooth was segmented with; unless set, its occlusal axis.</summary>
@@ -328,21 +350,8 @@ namespace DentalData
         {
         }
 
-        /// <summary>Whether the abutment top's axis was set (a direction that is not NaN and not zero).</summary>
-        public bool AxisAbutmentTopDefined => !AxisAbutmentTop.isNaN_Or_Infinity && !AxisAbutmentTop.isZeroVector;
-
-        /// <summary>The types of the tooth's parts.</summary>
-        public ToothPartTypeCollection ToothPartTypes => new ToothPartTypeCollection(Parts.Select(p => p.PartType));
-
         /// <summary>The handlers the host calls when the tooth's axes changed (a field: callers combine and remove handlers on it).</summary>
         public OnToothAxesChangedEventHandler OnToothAxesChanged;
-
-        /// <summary>The parameter's value; with useDefault false a parameter that was never set is NaN (its callers test for that).</summary>
-        public double GetConstructionParam(ConstructionParam param, bool useDefault)
-        {
-            double value;
-            return m_ConstructionParams.TryGetValue(param, out value) ? value : useDefault ? GetConstructionParam(param) : double.NaN;
-        }
 
         /// <summary>Whether the tooth is on the patient's left (quadrants 2 and 3); null for no FDI tooth number.</summary>
         public bool? IsLeft => ValidToothNumber(ToothNumber) ? ToothNumber / 10 == 2 || ToothNumber / 10 == 3 : (bool?)null;
@@ -393,6 +402,24 @@ namespace DentalData
         /// <summary>The implant configurations of the tooth, one per role.</summary>
         public ToothImplantConfigs ImplantConfigs { get; } = new ToothImplantConfigs();
 
+        /// <summary>Whether the tooth of the number is a premolar or a molar (position 4 to 8 in its quadrant).</summary>
+        public static bool IsMolarOrPremolar(int toothNumber)
+        {
+            return toothNumber % 10 >= 4 && toothNumber % 10 <= 8;
+        }
+
+        public bool? IsRight => IsLeft.HasValue ? !IsLeft : null;
+
+        /// <summary>Takes the other tooth's reconstruction and implant type and its construction parameters (the given ones, all for null).</summary>
+        public void CopyConstructionInformationFromTooth(Tooth other, ConstructionParamCollection parameters)
+        {
+            ReconstructionType = other.ReconstructionType;
+            ImplantType = other.ImplantType;
+            foreach (KeyValuePair<ConstructionParam, double> p in other.m_ConstructionParams)
+                if (parameters == null || parameters.Contains(p.Key))
+                    m_ConstructionParams[p.Key] = p.Value;
+        }
+
         /// <summary>Whether the implant construction is screwed in occlusally; null when not known.</summary>
         public bool? ImplantConstructionOcclusallyScrewed { get; set; }
 
@@ -414,13 +441,7 @@ namespace DentalData
                 m_ConstructionParamMaximums.Remove(param);
         }
 
-        /// <summary>The tooth is selected by the user.</summary>
-        public bool Selected { get; set; }
-
-        /// <summary>The occlusal rim has its grip at this tooth.</summary>
-        public bool IsGrip { get; set; }
-
-        /// <summary>The occlusal rim is palatinal at this tooth.</summary>
-        public bool IsPalatinal { get; set; }
+        /// <summary>The tooth's implant system as configured from the library; null when it has none.</summary>
+        public ImplantLibraryUtility.ImplantConfigSetup ImplantConfigSetup { get; set; }
     }
 }

@@ -687,5 +687,8 @@ namespace DentalHelperLib
         {
             return t.GetAllPartsByType(GetModifiedParts());
         }
+
+        /// <summary>Set when the wizard created the processor (null: not known).</summary>
+        protected bool? _WizardManagerCreatedThisProcessor;
     }
 }

@@ -7,7 +7,7 @@ using DentalData;
 using static DentalData.Config;
 using DentalHelperLib;
 using DentalNesting;
-using exo.threading;
+using solveren.threading;
 
 using IMesh = DentalBase.IMesh;
 using PointSearch = DentalBase.PointSearch;
@@ -509,11 +509,11 @@ namespace DentalProcessors
                 {
                     watchDog = new AsyncOperationWatchDog ();
                 }
-                exo.threading.ProgressTracker* progressTracker = Module1.CreateProgressTracker ((exo.threading.Supervisor*)watchDog.getNative ());
+                solveren.threading.ProgressTracker* progressTracker = Module1.CreateProgressTracker ((solveren.threading.Supervisor*)watchDog.getNative ());
 
                 IMesh* scanMesh = m_ScanMesh;
                 // The offset is narrowed to float for the native call.
-                RetVal result = (RetVal)Module1.ApplyOffsetToScanDataForSelection (nativeMesh, scanMesh, (float)offset, restrictToTheseFeatureLabels, (exo.threading.IProgressTracker*)progressTracker);
+                RetVal result = (RetVal)Module1.ApplyOffsetToScanDataForSelection (nativeMesh, scanMesh, (float)offset, restrictToTheseFeatureLabels, (solveren.threading.IProgressTracker*)progressTracker);
                 GC.KeepAlive (this);
                   return result;
             }
