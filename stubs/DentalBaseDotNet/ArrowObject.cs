@@ -43,6 +43,9 @@ namespace DentalBaseDotNet
 
         public DrawStyle3D DrawStyle3D { get; set; }
 
+        /// <summary>Radius of the head over the radius of the body.</summary>
+        public double HeadRadiusToBodyRadiusRatio { get; set; }
+
         /// <summary>The thickness the arrow is drawn with.</summary>
         public double LineThickness { get; set; } = 1.0;
     }

@@ -242,5 +242,46 @@ namespace DentalBaseDotNet
 
         /// <summary>Whether the matrix is exactly the identity.</summary>
         public bool isIdentity => Values.SequenceEqual(IdentityValues());
-}
+
+        /// <summary>Scaling by the factors of s about the origin.</summary>
+        public static Matrix4 Scaling(Vec3 s)
+        {
+            return Scaling(s, Vec3.Zero);
+        }
+
+        /// <summary>The row of the matrix's 3 x 3 part.</summary>
+        public Vec3 GetRow3(int row)
+        {
+            return new Vec3(this[row, 0], this[row, 1], this[row, 2]);
+        }
+
+        /// <summary>
+        /// The rotation that turns the direction from onto the direction to, about their common
+        /// normal; when they point opposite ways, the half turn about the preferred axis.
+        /// </summary>
+        public static Matrix4 RotationWithPreferredAxis(Vec3 from, Vec3 to, Vec3 preferredAxis)
+        {
+            Vec3 f = from.GetNormalized(), t = to.GetNormalized();
+            double cos = Math.Max(-1.0, Math.Min(1.0, f.Dot(t)));
+            Vec3 axis = f.Cross(t);
+            if (axis.Length < 1e-12)
+                return cos > 0 ? Identity : Rotation(preferredAxis, Math.PI);
+            return Rotation(axis, Math.Acos(cos));
+        }
+
+        /// <summary>Whether the two matrices are equal in every entry.</summary>
+        public static bool operator ==(Matrix4 a, Matrix4 b)
+        {
+            for (int i = 0; i < 16; i++)
+                if (a.Values[i] != b.Values[i])
+                    return false;
+            return true;
+        }
+
+        public static bool operator !=(Matrix4 a, Matrix4 b) => !(a == b);
+
+        public override bool Equals(object obj) => obj is Matrix4 m && this == m;
+
+        public override int GetHashCode() => Values.Aggregate(17, (h, v) => h * 31 + v.GetHashCode());
+    }
 }

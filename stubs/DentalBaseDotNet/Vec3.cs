@@ -118,7 +118,7 @@ namespace DentalBaseDotNet
             Vec3 axis = Math.Abs(x) <= Math.Abs(y) && Math.Abs(x) <= Math.Abs(z) ? AxisX : Math.Abs(y) <= Math.Abs(z) ? new Vec3(0, 1, 0) : AxisZ;
             return Cross(axis).GetNormalized();
         }
-    
+
         /// <summary>The angle from this vector to b in radians (-pi to pi), positive when turning right-handed about the axis.</summary>
         public double CalculateInnerAngleRightHandedSigned(Vec3 b, Vec3 axis)
         {
@@ -128,5 +128,13 @@ namespace DentalBaseDotNet
 
         /// <summary>The smallest of the three coordinates.</summary>
         public double Min => System.Math.Min(x, System.Math.Min(y, z));
-}
+
+        /// <summary>The vector without its part along the normal (its projection onto the plane across the normal).</summary>
+        public Vec3 ProjectThisVectorOnPlaneWithGivenNormal(Vec3 normal)
+        {
+            return this - normal * (Dot(normal) / normal.Dot(normal));
+        }
+
+        public double SquareLength => x * x + y * y + z * z;
+    }
 }

@@ -78,14 +78,6 @@ namespace DentalBaseDotNet
             obj.IsAddedToViewer = true;
         }
 
-        /// <summary>Holds the viewer's drawing back while it lives; nothing is drawn here, so it only marks the time.</summary>
-        public class SuppressDrawLock : IDisposable
-        {
-            public void Dispose()
-            {
-            }
-        }
-
         /// <summary>Runs the method with the one argument on the viewer's thread: here at once.</summary>
         public object BeginInvoke(Delegate method, object arg)
         {
@@ -98,6 +90,68 @@ namespace DentalBaseDotNet
             var label = new ArrowTextObject(arrow, text);
             AddObject(label);
             return label;
+        }
+
+        /// <summary>The point the view rotates about.</summary>
+        public Vec3 RotationCenter { get; private set; }
+
+        public void SetRotationCenter(Vec3 center, bool animated)
+        {
+            RotationCenter = center;
+        }
+
+        /// <summary>The point the view looks at.</summary>
+        public Vec3 ViewCenter { get; set; }
+
+        /// <summary>Zooms the view so that the box fills it: the view looks at the box's center.</summary>
+        public void ZoomToBox(ABox3 box)
+        {
+            ViewCenter = box.Center;
+        }
+
+        /// <summary>The viewer that had the last mouse events; null while none had.</summary>
+        public static Viewer ViewerWithLastMouseEvents { get; set; }
+
+        /// <summary>The ray from the eye through the mouse position (world coordinates).</summary>
+        public Ray MouseRay { get; set; }
+
+        /// <summary>The objects under the mouse, nearest first, as UpdateObjectsUnderMouseCursor found them.</summary>
+        public List<ObjectPartInfo> ObjectsUnderCursor { get; } = new List<ObjectPartInfo>();
+
+        /// <summary>Finds the visible objects (all when asked) that the mouse ray hits, nearest first, leaving out those given.</summary>
+        public void UpdateObjectsUnderMouseCursor(bool includeInvisible, ICollection<ViewerObject> ignore = null)
+        {
+            var hits = new List<KeyValuePair<double, ObjectPartInfo>>();
+            foreach (ViewerObject obj in Objects)
+            {
+                if ((!includeInvisible && !obj.Visible) || (ignore != null && ignore.Contains(obj)))
+                    continue;
+                ObjectPartInfo hit = obj.findRayIntersection(MouseRay);
+                if (hit != null)
+                    hits.Add(new KeyValuePair<double, ObjectPartInfo>((hit.LocationGlobal - MouseRay.Origin).GetLength(), hit));
+            }
+            hits.Sort((a, b) => a.Key.CompareTo(b.Key));
+            ObjectsUnderCursor.Clear();
+            ObjectsUnderCursor.AddRange(hits.ConvertAll(h => h.Value));
+        }
+
+        /// <summary>Holds the viewer's drawing back while it lives; nothing is drawn here, so it only marks the time.</summary>
+        public class SuppressDrawLock : IDisposable
+        {
+            public void Dispose()
+            {
+            }
+        }
+
+        /// <summary>A native viewer call the freeform step makes once when its type is first used (arguments "Hai", 44, "Wo"); it sets up nothing here.</summary>
+        public static void _VTI1(string a, int b, string c)
+        {
+        }
+
+        /// <summary>Writes the line to the viewer's log (the console here).</summary>
+        public static void LogPrintf(string text)
+        {
+            Console.Error.WriteLine(text);
         }
 }
 }

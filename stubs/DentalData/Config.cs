@@ -377,6 +377,331 @@ namespace DentalData
 
             /// <summary>The implant planning runs with its developer aids.</summary>
             public static bool ImplantPlanningDebugMode { get; set; }
+
+            /// <summary>The gingiva shrink looks for the reduced tooth library models before the full ones.</summary>
+            public static bool ShrinkGingivaUseReducedToothModels { get; set; }
+
+            /// <summary>Bite splints may be turned into wax-ups (then their licence module is asked).</summary>
+            public static bool BiteSplintAllowWaxups { get; set; }
+
+            /// <summary>A wax-up is made from the bite splint itself (the splint is then no input of the conversion).</summary>
+            public static bool BiteSplintAllowWaxupCreate { get; set; }
+
+            /// <summary>The bite splint may be designed on the palate, as the teeth's parameter says.</summary>
+            public static bool BiteSplintAllowDesignOnPalate { get; set; }
+
+            /// <summary>The denture base bottom considers the loaded implant library template.</summary>
+            public static bool TotalProsthesisBottomConsiderImplantLibrary { get; set; }
+
+            /// <summary>The lingual band step is offered in the wizard.</summary>
+            public static bool ShowLingualBandProcessorInWizard { get; set; }
+
+            /// <summary>The insertion axes may be turned in the plane of the occlusal axis only.</summary>
+            public static bool InsertionDirectionLimitToOcclusalPlane { get; set; }
+
+            /// <summary>The offset coping and offset inlay steps show their (non-interactive) control.</summary>
+            public static bool OffsetCopingProcessorShowControl { get; set; }
+
+            /// <summary>No offset copings are made.</summary>
+            public static bool NoOffsetCopings { get; set; }
+
+            /// <summary>No copings of any kind are made.</summary>
+            public static bool NoCopings { get; set; }
+
+            /// <summary>The chain mode updates the on-the-fly data of its teeth in parallel; here one after the other.</summary>
+            public static bool ChainModeWithOnTheFly_RunUpdateInternalDataInParallel { get; set; }
+
+            /// <summary>Placement correction is offered for prosthetic teeth.</summary>
+            public static bool CorrectPlacementProcessorAllowForProstheticTooth { get; set; }
+
+            /// <summary>How far (mm) the box of the reacting teeth is extended when a virtual imprint is cut to it.</summary>
+            public static double CutBBAxisOffset { get; set; }
+
+            /// <summary>The on-the-fly tools set up their teeth in parallel; here one after the other.</summary>
+            public static bool IATM_RunInitReinitInParallel { get; set; }
+
+            /// <summary>Symmetry acts on the front teeth (1-3) only.</summary>
+            public static bool IATM_Symmetry_ApplyToFrontOnly { get; set; }
+
+            /// <summary>Tell the user when mirrored teeth have meshes too different to mirror exactly.</summary>
+            public static bool IATM_Symmetry_ShowNotificationAtDealingWithNotSimilarMeshes { get; set; }
+
+            /// <summary>The symmetry plane's size over the teeth's extent.</summary>
+            public static double IATM_Symmetry_SymmetryPlaneUpScaleFactor { get; set; } = 1.0;
+
+            /// <summary>A fixed distance to the antagonist for the on-the-fly tools; NaN: the teeth's construction parameter.</summary>
+            public static double IATM_UseThisOffsetAsDistanceToAntagonist { get; set; } = double.NaN;
+
+            /// <summary>The generic upper tooth models' mesial-distal extents (positions 1-8); null: no scaling.</summary>
+            public static double[] UJGenericToothModelInitialExtendsX { get; set; }
+
+            /// <summary>The generic lower tooth models' mesial-distal extents (positions 1-8); null: no scaling.</summary>
+            public static double[] LJGenericToothModelInitialExtendsX { get; set; }
+
+            /// <summary>The on-the-fly tools tab is offered.</summary>
+            public static bool OnTheFlyHelperToolsTabActive { get; set; }
+
+            /// <summary>On-the-fly special scaling is offered.</summary>
+            public static bool OnTheFlySpecialScalingActive { get; set; }
+
+            /// <summary>On-the-fly tooth feature deformation is offered.</summary>
+            public static bool OnTheFlyToothFeaturesDeformationActive { get; set; }
+
+            /// <summary>On-the-fly abrasion of front teeth is offered.</summary>
+            public static bool OnTheFlyAnteriorToothAbrasionActive { get; set; }
+
+            /// <summary>On-the-fly abrasion of posterior teeth is offered.</summary>
+            public static bool OnTheFlyPosteriorToothAbrasionActive { get; set; }
+
+            /// <summary>Teeth are deformed on the fly out of their antagonists.</summary>
+            public static bool OnTheFlyDeformationWithAntagonistActive { get; set; }
+
+            /// <summary>Teeth are cut on the fly by their antagonists.</summary>
+            public static bool OnTheFlyCuttingWithAntagonistActive { get; set; }
+
+            /// <summary>Front teeth keep their minimal thickness on the fly.</summary>
+            public static bool OnTheFlyAnteriorReactionWithMinThicknessActive { get; set; }
+
+            /// <summary>Posterior teeth keep their minimal thickness on the fly.</summary>
+            public static bool OnTheFlyPosteriorReactionWithMinThicknessActive { get; set; }
+
+            /// <summary>Self-intersections of deformed teeth are looked for and repaired.</summary>
+            public static bool OnTheFlyCheckAndCorrectSelfIntersections { get; set; }
+
+            /// <summary>Smoothing steps per repair run.</summary>
+            public static int OnTheFlyCheckAndCorrectSelfIntersectionsMaxIterations { get; set; } = 10;
+
+            /// <summary>Repair runs at most.</summary>
+            public static int OnTheFlyCheckAndCorrectSelfIntersectionsMaxRuns { get; set; } = 3;
+
+            /// <summary>Tell the user when self-intersections are left after the repair.</summary>
+            public static bool OnTheFlyCheckAndCorrectSelfIntersections_ShowNotificationIfSomeAreLeft { get; set; }
+
+            /// <summary>The size (mm) of a cusp region of a generic tooth.</summary>
+            public static double OnTheFlyCuspRegionSize { get; set; } = 1.0;
+
+            /// <summary>The size (mm) of the incisal surface of a generic upper tooth.</summary>
+            public static double OnTheFlyIncisalSurfaceSizeUpperJaw { get; set; } = 1.0;
+
+            /// <summary>The size (mm) of the chewing surface of a generic lower tooth.</summary>
+            public static double OnTheFlyChewingSurfaceSizeLowerJaw { get; set; } = 1.0;
+
+            /// <summary>Take the marker type of the crown type as minimal thickness marker; null: as virtual preparation does.</summary>
+            public static bool? OnTheFlyConsiderAlternativeMinThicknessMarkers { get; set; }
+
+            /// <summary>Library models and anatomic pontics take the marker of their crown type; null: as the planning mode does.</summary>
+            public static bool? VirtualPreparationAllowUseMinThicknessMarkerForLibraryModelOrAnatomicPontic { get; set; }
+
+            /// <summary>Without a marker, the segmented tooth stands in for it in orthodontic and preoperative planning.</summary>
+            public static bool VirtualPreparationAllowAutoGenerateMinThicknessMarkerForLibraryModelOrAnatomicPontic { get; set; }
+
+            /// <summary>Special scaling shows the tooth's box only.</summary>
+            public static bool OnTheFlyScalingUseToothBBOnly { get; set; }
+
+            /// <summary>The opacity of the scaling arrows.</summary>
+            public static double OnTheFlyScalingVisArrowOpacity { get; set; } = 1.0;
+
+            /// <summary>The deformation is updated when the mouse button goes up.</summary>
+            public static bool OnTheFlyUIUpdateToothDeformationOnMouseUp { get; set; }
+
+            /// <summary>The reacting tooth is the first tooth part anywhere under the mouse, not only the nearest object.</summary>
+            public static bool OnTheFlyUseNewObjectsUnderCursorBehaviorToFindReactingToothModel { get; set; }
+
+            /// <summary>Virtual imprints serve as antagonists when present.</summary>
+            public static bool OnTheFlyVirtualImprintsAllowUsingAsAntagonistsIfPresent { get; set; }
+
+            /// <summary>Virtual imprints serve as antagonists of posterior teeth only.</summary>
+            public static bool OnTheFlyVirtualImprintsAllowUsingAsAntagonistsForPosteriorOnly { get; set; }
+
+            /// <summary>The small region (mm) of the on-the-fly feature deformation.</summary>
+            public static double SingleToothPlacementOnTheFlyFreeformingROI_small { get; set; } = 1.0;
+
+            /// <summary>The reference surface of the abrasion facets is shown.</summary>
+            public static bool SingleToothPlacementOnTheFlyHelperAbrasionFacets_ShowReference { get; set; }
+
+            /// <summary>The program runs in orthodontic mode.</summary>
+            public static bool SolverenOrthoMode { get; set; }
+
+            /// <summary>Asks after loading reference data whether it is right.</summary>
+            public static bool AskAfterLoadingIfOK { get; set; }
+
+            public static bool CloudBackendEnabled { get; set; }
+
+            public static bool CloudBackendForbidden { get; set; }
+
+            public static bool CloudBackendCrownGenerationAllowed { get; set; }
+
+            public static bool CloudBackendCrownGenerationAskToEnableCloudBackend { get; set; }
+
+            /// <summary>Whether this user session may use the cloud crown generation; null when not asked (counts as allowed).</summary>
+            public static bool? CloudBackendCrownGenerationAllowedForThisUserSession { get; set; }
+
+            public static bool CloudBackendCrownGenerationProcessorForbidden { get; set; }
+
+            public static bool CloudBackendCrownGenerationProcessorForbiddenInWizard { get; set; }
+
+            /// <summary>Whether the cloud crown generation waits for the abutment markers; null: only where the full margin is missing.</summary>
+            public static bool? CloudBackendCrownGenerationPostponedUntilAbutmentMarkerDefinitionDone { get; set; }
+
+            public static bool CloudBackendCrownGenerationAllowTriggerFromMarginDetection { get; set; }
+
+            public static bool CloudBackendCrownGenerationAllowTriggerFromMarginDetectionReplacesWizardClick { get; set; }
+
+            public static bool AbutmentMatchingUpdateUsedMarkersMayCutoutScandata { get; set; }
+
+            /// <summary>The file extension tooth models are saved with.</summary>
+            public static string SaveToothModelsOpenFileExtension { get; set; } = ".stl";
+
+            /// <summary>The model digital waxup waits for the user (off: it runs by itself).</summary>
+            public static bool ModelDigitalWaxupRequiresInteractivity { get; set; }
+
+            /// <summary>The model creator is offered in the preoperative treatment planning mode (off).</summary>
+            public static bool ModelCreatorAllowInPreoperativeTreatmentPlanningMode { get; set; }
+
+            public static bool ModelCreatorAllowInPreoperativeTreatmentPlanningModeInWizard { get; set; }
+
+            /// <summary>The model creator is offered in the preoperative treatment planning mode for reduced teeth (off).</summary>
+            public static bool ModelCreatorAllowInPreoperativeTreatmentPlanningModeForReducedTeeth { get; set; }
+
+            public static bool ModelCreatorAllowInPreoperativeTreatmentPlanningModeForReducedTeethInWizard { get; set; }
+
+            /// <summary>The model alignment may be skipped in the preoperative restorative treatment planning mode (off).</summary>
+            public static bool ModelCreatorAllowSkipAlignmentInPreoperativeRestorativeTreatmentPlanningMode { get; set; }
+
+            /// <summary>The wizard offers to toggle the die types of a full model.</summary>
+            public static bool ModelCreatorShowToggleDieTypesInWizard { get; set; } = true;
+
+            /// <summary>The emergence profile border's up and down buttons move it along the surface (geodesically) instead of along the axis.</summary>
+            public static bool PreparationMarginUpDownButtonGeodesicallyForEmergenceProfile { get; set; }
+
+            /// <summary>The denture report is made once the parts have been merged (its step then has priority 0 before).</summary>
+            public static bool TotalProsthesisProstheticReportingCreateReportAfterPartsHaveBeenMerged { get; set; }
+
+            /// <summary>The width in pixels of the denture report's pictures.</summary>
+            public static int TotalProsthesisProstheticReportingHorizontalScreenshotResolution { get; set; } = 800;
+
+            /// <summary>Prosthetic teeth milled into the prosthetic base may be freeformed with it.</summary>
+            public static bool TotalProsthesisProstheticToothFreeformOnProstheticBaseWithTeeth { get; set; }
+
+            /// <summary>Abutment tops are blocked out along the insertion axis after freeforming.</summary>
+            public static bool AbutmentBlockOutAfterFreeforming { get; set; }
+
+            /// <summary>Merged abutments are blocked out after freeforming too.</summary>
+            public static bool AbutmentBlockOutAfterFreeformingMerged { get; set; }
+
+            /// <summary>The freeform step shows the controls for ignoring unsegmented scan near the margin.</summary>
+            public static bool AdaptApproximal_IgnoreUnsegmentedNearPreparationMargin_ShowControls { get; set; }
+
+            /// <summary>Adjusting occlusions changes the construction parameters.</summary>
+            public static bool AdjustingOcclusionsModifiesConstructionParams { get; set; }
+
+            /// <summary>Bar attachments may be used without the bar licence module.</summary>
+            public static bool AllowBarAttachmentsWithoutBarModule { get; set; }
+
+            /// <summary>Tooth models on a bar may be freeformed.</summary>
+            public static bool BarAllowFreeformOfToothModels { get; set; }
+
+            /// <summary>... but the wizard does not offer it.</summary>
+            public static bool BarAllowFreeformOfToothModelsButNotInWizard { get; set; }
+
+            /// <summary>The wizard offers freeforming only after all library models and pontics are loaded.</summary>
+            public static bool FreeformPostPoneInWizardUntilAllLibraryModelsOrPonticsAreLoaded { get; set; }
+
+            /// <summary>A part shared by several teeth is finished once; null: when a bridge abutment needs synchronizing.</summary>
+            public static bool? FreeformProcessorFinalizeActionForToothCallOnlyOncePerFirstApplicableToothOfModifiedPart { get; set; }
+
+            /// <summary>A pending minimal thickness update raises the priority even without bottoms.</summary>
+            public static bool FreeformProcessorRequiresMinThicknessUpdateTriggersStandardPriorityEvenWithoutBottoms { get; set; }
+
+            /// <summary>Up to which priority that happens; null: 10000.</summary>
+            public static int? FreeformProcessorRequiresMinThicknessUpdateTriggersStandardPriorityEvenWithoutBottomsMaxPriorityLimit { get; set; }
+
+            /// <summary>The group selector focuses on one treatment option; null: on.</summary>
+            public static bool? GroupSelectorSupportTreatmentOptionFocusMode { get; set; } = false;
+
+            /// <summary>Substructures such as abutments are merged first.</summary>
+            public static bool MergePartsSubStructureLikeAbutmentsOnlyFirst { get; set; }
+
+            /// <summary>... and freeformed first.</summary>
+            public static bool MergePartsSubStructureLikeAbutmentsOnlyFirstThenAlsoOnlyFreeformOnThoseFirst { get; set; }
+
+            /// <summary>Intersections are checked after freeforming.</summary>
+            public static bool MinThicknessAllowSpecialHandling_CheckIntersectionsAfterFreeforming { get; set; }
+
+            /// <summary>Mockup teeth are freeformed and merged only after the virtual waxup bottoms are loaded.</summary>
+            public static bool MockupToothPostPoneFreeformAndMergeInWizardUntilVirtualWaxupBottomsHaveBeenLoaded { get; set; }
+
+            /// <summary>The model creator mode offers freeforming first.</summary>
+            public static bool ModelCreatorModeFreeformIncreasePriority { get; set; }
+
+            /// <summary>How much higher.</summary>
+            public static int ModelCreatorModeFreeformIncreasePriorityAdditionalIncrement { get; set; }
+
+            /// <summary>... also for mockup teeth.</summary>
+            public static bool ModelCreatorModeFreeformIncreasePriorityForMockupTooth { get; set; }
+
+            /// <summary>The model creator mode's priority step.</summary>
+            public static int ModelCreatorModePriorityIncrement { get; set; }
+
+            /// <summary>Telescopes are blocked out after freeforming.</summary>
+            public static bool TelescopeBlockOutAfterFreeforming { get; set; }
+
+            /// <summary>... after asking the user.</summary>
+            public static bool TelescopeBlockOutAfterFreeformingAskUser { get; set; }
+
+            /// <summary>The priority of a forced tilt projection.</summary>
+            public static int TiltProjectForcedHighPriority { get; set; } = 100;
+
+            /// <summary>Prosthetic teeth of a full denture may never be freeformed.</summary>
+            public static bool TotalProsthesisProstheticToothFreeformAlwaysForbidden { get; set; }
+
+            /// <summary>... not once a monoblock is made.</summary>
+            public static bool TotalProsthesisProstheticToothFreeformAlwaysForbiddenWhenProstheticMonoblockIsPresent { get; set; }
+
+            /// <summary>The model creator module is switched off.</summary>
+            public static bool ModelCreatorModuleDisabled { get; set; }
+
+            /// <summary>The model alignment shows the printer presets (off).</summary>
+            public static bool ModelAlignmentPrinterPresetVisible { get; set; }
+
+            /// <summary>The model alignment is offered with priority for digital impression scans (off).</summary>
+            public static bool ModelAlignmentInDigitalImpressionScanMode { get; set; }
+
+            /// <summary>The model alignment is offered with priority for digital impression scans of bite splints (off).</summary>
+            public static bool ModelAlignmentInDigitalImpressionScanModeForBiteSplints { get; set; }
+
+            /// <summary>The model alignment is offered with priority for any scan (off).</summary>
+            public static bool ModelAlignmentForAnyScanType { get; set; }
+
+            /// <summary>Meshes may be added and removed.</summary>
+            public static bool AddRemoveMeshAllowedAtAll { get; set; } = true;
+
+            /// <summary>A denture scan may be loaded (null: yes).</summary>
+            public static bool? AddRemoveMeshAllowLoadDentureScan { get; set; }
+
+            /// <summary>An abutment scan may be loaded (off).</summary>
+            public static bool AddRemoveMeshAllowLoadScanAbutmentScan { get; set; }
+
+            /// <summary>A scan of a substructure design may be loaded (off).</summary>
+            public static bool AddRemoveMeshAllowLoadScanOfSubstructureDesign { get; set; }
+
+            /// <summary>The abutment rescan workflow is supported (off).</summary>
+            public static bool AbutmentRescanWorkflowSupported { get; set; }
+
+            /// <summary>A production blank alignment object may be loaded (off).</summary>
+            public static bool AddRemoveMeshAllowLoadProstheticProductionBlankAlignmentObject { get; set; }
+
+            /// <summary>Without a bite registration of both jaws, no occlusal axes are set on the unregistered jaws (off).</summary>
+            public static bool DentalProjectDoNotSetOcclusalAxesToUnregisteredJawsIfBothAreUnregistered { get; set; }
+
+            /// <summary>Duplicate dentures: the tilt gets the highest priority when only unregistered denture scans are there (off).</summary>
+            public static bool DuplicateDentureTiltProjectUseHighestPriorityIfNoJawScanAndAllDentureScansAreUnregistered { get; set; }
+
+            /// <summary>The tilt may still be done once the design has begun (off: it is not offered then).</summary>
+            public static bool TiltProjectIsAllowedLaterDuringProjectDesign { get; set; }
+
+            /// <summary>Every scan is saved again after the registration, not only the unregistered ones (off).</summary>
+            public static bool JawRegistrationProcessorResaveUnregisteredFiles_ForceAll { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>
@@ -410,6 +735,15 @@ namespace DentalData
             {
                 return System.Drawing.Color.Empty;
             }
+
+            /// <summary>The colour of the named part while it is freeformed: no colour table is loaded, so none (Color.Empty).</summary>
+            public static System.Drawing.Color GetColorFreeform(string name)
+            {
+                return System.Drawing.Color.Empty;
+            }
         }
+
+        /// <summary>The construction parameters' defaults by parameter (0 for one without a default; none is set here).</summary>
+        public static ConstructionParamDefaults DefaultParameters { get; } = new ConstructionParamDefaults();
     }
 }

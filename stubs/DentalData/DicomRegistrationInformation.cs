@@ -46,6 +46,9 @@ namespace DentalData
         /// <summary>The registration mesh was edited after the registration.</summary>
         public bool DicomRegistrationMeshWasEditedAfterRegistration { get; set; }
 
+        /// <summary>Set when the DICOM data was registered onto a prosthesis mesh loaded from outside (an edentulous case).</summary>
+        public bool DicomRegistrationWasPerformedOnExternalLoadedProsthesisMeshForEdentulousCase { get; set; }
+
         /// <summary>The DICOM volume this information aligns.</summary>
         public DicomScan DicomScan { get; set; }
 
@@ -67,9 +70,6 @@ namespace DentalData
 
         /// <summary>The whole registration the volume was moved by (all recorded steps, in order).</summary>
         public DentalBaseDotNet.Matrix4 MatrixOfPerformedRegistration { get; set; } = DentalBaseDotNet.Matrix4.Identity;
-
-        /// <summary>The registration was done on a prosthesis mesh loaded from outside (edentulous case).</summary>
-        public bool DicomRegistrationWasPerformedOnExternalLoadedProsthesisMeshForEdentulousCase { get; set; }
 
         /// <summary>The part of the moving jaw that the moving jaw's volume is aligned with, or null.</summary>
         public ToothPart MovingAlignmentObject { get; set; }

@@ -100,5 +100,23 @@ namespace DentalData
 
         /// <summary>The jaw ridge curve the implants are planned along, or null while none is defined.</summary>
         public DentalBaseDotNet.SplineCurveDrawingInterface ImplantJawRidgeSplineCurve { get; set; }
+
+        public ImplantPlanningData()
+        {
+        }
+
+        /// <summary>The planning data of the jaw for the DICOM volume (its settings at their defaults).</summary>
+        public ImplantPlanningData(DicomScan dicomScan, Jaw jaw)
+        {
+        }
+
+        /// <summary>A point of the jaw plane; not set (NaN) until the jaw plane is defined.</summary>
+        public DentalBaseDotNet.Vec3 JawPlanePosition { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>The centre of the DICOM volume the planning is shown around; not set (NaN) until the jaw plane is defined.</summary>
+        public DentalBaseDotNet.Vec3 DicomCenter { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>The jaw (or both) the user chose to design surgical guides for.</summary>
+        public JawType SelectedJawForSurgicalGuideWorkflow { get; set; }
     }
 }

@@ -247,7 +247,47 @@ namespace DentalData
             return AllPartsOfTypes(types);
         }
 
-        /// <summary>The planning was imported with a precise registration of its DICOM data.</summary>
-        public bool HasImportedImplantPlanningInformationWithPreciseRegistration { get; set; }
+        /// <summary>The teeth of the upper jaw (true) or of the lower jaw (false); all teeth for null.</summary>
+        public List<Tooth> TeethOfSameJaw(bool? upper)
+        {
+            return Teeth.Where(t => upper == null || t.IsUpper == upper).ToList();
+        }
+
+        /// <summary>The occlusal direction of the lower jaw's scans as they are loaded: the case's occlusal axis.</summary>
+        public DentalBaseDotNet.Vec3 GetDefaultScanDataOrientationAxisForLowerJaw()
+        {
+            return AxisOcclusal;
+        }
+
+        /// <summary>The markup objects of the teeth but the given ones; the stand-in has none to move.</summary>
+        public void MarkupObjectsTransformAllToothRelated(DentalBaseDotNet.Matrix4 m, List<DentalBaseDotNet.ViewerObject> except)
+        {
+        }
+
+        /// <summary>The smile design helpers of the teeth (with or without the face scans); the stand-in has none to move.</summary>
+        public void SmileDesignHelpersTransformAllToothRelated(DentalBaseDotNet.Matrix4 m, bool includeFaceScans)
+        {
+        }
+
+        /// <summary>Set when the case's implant planning was imported with a precise registration; null when not known.</summary>
+        public bool? HasImportedImplantPlanningInformationWithPreciseRegistration { get; set; }
+
+        /// <summary>The tooth of the number; a new tooth of the jaw when there is none.</summary>
+        public Tooth GetOrCreateByNumber(int toothNumber)
+        {
+            Tooth tooth = this[toothNumber];
+            if (tooth == null)
+                AddTooth(tooth = new Tooth(toothNumber));
+            return tooth;
+        }
+
+        /// <summary>The case's scans come from a digital impression (intra-oral scan), not from a model.</summary>
+        public bool DigitalImpressionScan { get; set; }
+
+        /// <summary>Both jaws still need their bite registration.</summary>
+        public bool BiteRegistrationRequiredBothOfLowerJawAndOfUpperJaw { get; set; }
+
+        /// <summary>The scans are assumed to be aligned as in the articulator.</summary>
+        public bool HasArticulatorDataAlignmentAssumed { get; set; }
     }
 }

@@ -316,5 +316,98 @@ namespace DentalData
 
         /// <summary>The user clicks on the nerve canals in the mandibular canal step.</summary>
         public static ToothPartTypeCollection MouseColliderInMandibularCanalDefinitionProcessor => Named("Nerve");
+
+        public static ToothPartTypeCollection VisibleInJawPlaneProcessor => Named("Scan");
+
+        public static ToothPartTypeCollection MouseColliderInJawPlaneProcessor => new ToothPartTypeCollection();
+
+        /// <summary>Puts the new type where the old one stands (nothing when the old one is not in the collection).</summary>
+        public void Replace(ToothPartType oldType, ToothPartType newType)
+        {
+            int index = IndexOf(oldType);
+            if (index >= 0)
+                this[index] = newType;
+        }
+
+        /// <summary>The reduced shapes of the ortho plan.</summary>
+        public static ToothPartTypeCollection OrthoReducedParts => Named("ReducedOrtho", "OrthoReduced");
+
+        /// <summary>The virtual preparations, of the initial situation and of the ortho plan.</summary>
+        public static ToothPartTypeCollection VirtualPreparations => Named("VirtualPreparation");
+
+        public static ToothPartTypeCollection VirtualPreparationsOnlyOrtho => new ToothPartTypeCollection(VirtualPreparations.Where(t => t.ToString().IndexOf("Ortho", StringComparison.OrdinalIgnoreCase) >= 0));
+
+        public static ToothPartTypeCollection VirtualPreparationsWithoutOrtho => new ToothPartTypeCollection(VirtualPreparations.Where(t => t.ToString().IndexOf("Ortho", StringComparison.OrdinalIgnoreCase) < 0));
+
+        /// <summary>The scans the model builder makes a model of.</summary>
+        public static ToothPartTypeCollection ModelBuilderInputParts => ScanDataOfJaw;
+
+        /// <summary>The helper parts of the model builder.</summary>
+        public static ToothPartTypeCollection ModelBuilderHelperParts => Named("ModelBuilderHelper");
+
+        /// <summary>The preparations (of the teeth and of the model builder).</summary>
+        public static ToothPartTypeCollection Preparations => Named("Preparation").Minus(VirtualPreparations);
+
+        public static ToothPartTypeCollection LoadableInAddRemoveMeshProcessorForImportedImplantPlanningDataInSurgicalGuideMode => Named("Scan");
+
+        /// <summary>The objects the user moves on their own (a tilt leaves them): the part types named so; none here.</summary>
+        public static ToothPartTypeCollection MoveableObjects => Named("Moveable", "Movable");
+
+        /// <summary>The segmented teeth of a scan.</summary>
+        public static ToothPartTypeCollection SegmentedToothPartTypes => Named("SegmentedTooth");
+
+        /// <summary>The segmented teeth and the restorative models of an orthodontic plan.</summary>
+        public static ToothPartTypeCollection SegmentedToothPartTypesIncludingOrthoPlannedTooth => Named("SegmentedTooth", "OrthoPlanRestorative");
+
+        /// <summary>The parts of an orthodontic plan with restorations.</summary>
+        public static ToothPartTypeCollection OrthoPartsForAnOrthoRestorativePlan => Named("OrthoPlan");
+
+        /// <summary>The parts attached to an anchor pin: its collision hulls and safety zones.</summary>
+        public static ToothPartTypeCollection FixationParts => new ToothPartTypeCollection(ToothPartType.AnchorPinMeshForCollisionDetection_InOneProcessor, ToothPartType.AnchorPinMeshForCollisionDetection_InOneProcessorPreviewAndProcessedData,
+
+            ToothPartType.SafetyDistanceOfAnchorPins, ToothPartType.AnchorPinSafetyDistanceObjectBoundToAnchorPinPositioningProcessor);
+
+        public static ToothPartTypeCollection VisibleInAnchorPinPositioningProcessor => Named("AnchorPin", "Implant", "Nerve", "Scan");
+
+        /// <summary>The planned implants' output parts that follow the guide's radial (sleeve) offset: the output data and the guide supports.</summary>
+        public static ToothPartTypeCollection SurgicalGuideManufacturingParametersProcessorRadialOffsetDependantParts => Named("PlanningImplantOutputData", "PlanningImplantSurgicalGuide");
+
+        /// <summary>The planned implants' parts the manufacturing step shows.</summary>
+        public static ToothPartTypeCollection SurgicalGuideManufacturingParametersFocusedToothParts => Named("PlanningImplant");
+
+        /// <summary>The meshes a guide can be designed on.</summary>
+        public static ToothPartTypeCollection SurgicalGuideBasePartTypes => Named("BaseMesh");
+
+        public static ToothPartTypeCollection BaseMeshPartTypesForGingivaSupportedSurgicalGuides => new ToothPartTypeCollection(ToothPartType.BaseMeshUpperGingiva, ToothPartType.BaseMeshLowerGingiva);
+
+        /// <summary>The surgical guide's results: its top and its bottom.</summary>
+        public static ToothPartTypeCollection SurgicalGuideTopBottom => new ToothPartTypeCollection(ToothPartType.SurgicalGuideTop, ToothPartType.SurgicalGuideBottom);
+
+        /// <summary>What depends on the surgical guide's base mesh: its top, bottom and the merged guide.</summary>
+        public static ToothPartTypeCollection CriticalPartsInSurgicalGuideSelectBaseMeshProcessor => SurgicalGuideTopBottom.Join(ToothPartType.SurgicalGuide);
+
+        /// <summary>What depends on the fixation guide's base mesh: its top, bottom and the merged fixation guide.</summary>
+        public static ToothPartTypeCollection CriticalPartsInFixationGuideSelectBaseMeshProcessor => FixationGuideTopBottom.Join(ToothPartType.FixationGuideMerged);
+
+        /// <summary>A fixation guide is designed on a finished surgical guide.</summary>
+        public static ToothPartTypeCollection RequiredToothPartsForFixationGuideDesign => new ToothPartTypeCollection(ToothPartType.SurgicalGuide);
+
+        /// <summary>The waxups, the anatomic ones first.</summary>
+        public static ToothPartTypeCollection WaxupsAnatomicFirst => new ToothPartTypeCollection(Named("Waxup").OrderBy(t => t.ToString().IndexOf("Anatomic", StringComparison.OrdinalIgnoreCase) < 0));
+
+        /// <summary>The helper parts that show a tooth's mass loss.</summary>
+        public static ToothPartTypeCollection ToothMassLossVisualizationHelperParts => Named("ToothMassLoss");
+
+        /// <summary>The parts attached to a bar (its attachments).</summary>
+        public static ToothPartTypeCollection BarAttachedParts => Named("BarAttachment", "BarAttached");
+
+        /// <summary>The parts that never get a minimal thickness marker: scans, gingiva and the markers themselves.</summary>
+        public static ToothPartTypeCollection MinThicknessMarkerNeverApplicableParts => Named("Scan", "Gingiva", "ThicknessMarker");
+
+        /// <summary>The jaw scans whose occlusal axis the segmentation takes (set when the jaw was segmented or analysed).</summary>
+        public static ToothPartTypeCollection ScanTypesThatHaveJawScanOcclusalAxisForSegmentation => ScanDataOfJaw;
+
+        /// <summary>The parts of the dual scan protocol (the prosthesis scanned alone, extracted from its DICOM scan).</summary>
+        public static ToothPartTypeCollection DualScanProtocolParts => Named("DualScan");
 }
 }

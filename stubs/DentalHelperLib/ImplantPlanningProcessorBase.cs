@@ -114,5 +114,10 @@ namespace DentalHelperLib
 
         /// <summary>The jaw whose parts the step shows: both unless a step says otherwise.</summary>
         public virtual JawType DefaultJawTypeForVisibleToothParts => JawType.Both;
+
+        /// <summary>Resets the output data of the planning (its output managers); the base has none.</summary>
+        public virtual void CleanupOutputDataManagers()
+        {
+        }
     }
 }

@@ -24,5 +24,8 @@ namespace DentalHelperLib
 
         /// <summary>The views a nerve canal can be drawn in: every view.</summary>
         public static ImplantPlanningViewTypeCollection NerveDefinitionAllowed => All;
+
+        /// <summary>The kinds of the planning views open now.</summary>
+        public static ImplantPlanningViewTypeCollection CurrentlyOpen => new ImplantPlanningViewTypeCollection(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(ImplantPlanningHelper.OpenedImplantPlanningViews, v => v.ImplantPlanningViewType)));
     }
 }

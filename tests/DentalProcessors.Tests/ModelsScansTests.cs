@@ -377,5 +377,265 @@ namespace DentalProcessors.Tests
             ArrowObject move = tool.VisualizationObjectsTranslation.OfType<ArrowObject>().Single();
             Assert.Equal(new Vec3(23, 10, 2), move.Axis.End);
         }
+
+        [Fact]
+        public void P27_StartStopsTheJawPlaneAtTheLicence()
+        {
+            var (exit, output) = Start.Run("JawPlaneProcessorAutomatic", Case("jawplane"));
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 11 is not activated", output);
+        }
+
+        [Fact]
+        public void P27_JawPlaneKeepsTheFirstPlaneForUndoAndSetsTheIsoThreshold()
+        {
+            Scene scene = Load("jawplane");
+            ImplantPlanningData planning = scene.Jaw.ImplantPlanningData;
+            DicomScan dicom = scene.Jaw.DicomHeadScans[0];
+            planning.JawPlanePosition = new Vec3(1, 2, 3);
+            planning.JawAxisTop = new Vec3(0, 0, 1);
+            dicom.SetDensityReferenceValue(VoxelationObject.density_t.Hu_low, 300);
+            var processor = new JawPlaneProcessor { ApplicableTeeth = scene.Jaw.Teeth.ToList() };
+            processor.PrepareAction();
+            // Without a mid density reference the low one is the iso threshold.
+            Assert.Equal(300, dicom.IsoInnerThreshold);
+
+            planning.JawPlanePosition = new Vec3(9, 9, 9);
+            dicom.SetDensityReferenceValue(VoxelationObject.density_t.Hu_mid, 500);
+            processor.PrepareAction();
+            Assert.Equal(500, dicom.IsoInnerThreshold);
+            processor.FinalizeAction();
+            Assert.True(dicom.GetProcessorUsed(typeof(JawPlaneProcessor)));
+
+            // Undo goes back to the plane of the first preparation and centres the view on the volume (10 x 8 x 6 voxels of 1 mm).
+            processor.UndoAction();
+            Assert.Equal(new Vec3(1, 2, 3), planning.JawPlanePosition);
+            Assert.Equal(new Vec3(4.5, 3.5, 2.5), planning.DicomCenter);
+        }
+
+        [Fact]
+        public void P27_StartStopsTheModelDigitalWaxupAtTheLicence()
+        {
+            var (exit, output) = Start.Run("ModelDigitalWaxupProcessorForVirtualPreparedTeeth", Case("digitalwaxup"));
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 18 is not activated", output);
+        }
+
+        [Fact]
+        public void P27_DigitalWaxupOfAVirtualPreparationTakesTheShapeTheTreatmentPlanAsksFor()
+        {
+            Scene scene = Load("digitalwaxup");
+            Tooth tooth = scene.Jaw[14];
+            var processor = new ModelDigitalWaxupProcessorForVirtualPreparedTeeth();
+            // Without treatment plan options or a preference the crown shape comes first.
+            Assert.Equal(new[] { ToothPartType.OriginalHigh }, processor.GetDigitalWaxupModelToothPartTypes(tooth).ToArray());
+            // A plan with veneers prefers the inlay shape.
+            scene.Jaw.TreatmentPlanOptions = new TreatmentPlanOptions { InteractiveSessionIncludeVeneer = true };
+            Assert.Equal(new[] { ToothPartType.OriginalLow }, processor.GetDigitalWaxupModelToothPartTypes(tooth).ToArray());
+            // With the ortho plan preferred the shapes of the ortho plan stand in; the tooth has only its reduced shape there.
+            processor.PreferOrthoParts = true;
+            Assert.Equal(new[] { ToothPartType.InitialSituationReducedOrtho }, processor.GetDigitalWaxupModelToothPartTypes(tooth).ToArray());
+            Assert.Equal(ToothPartType.InitialSituationReducedOrtho, processor.GetDigitalWaxupModelToothParts(tooth).Single().PartType);
+        }
+
+        [Fact]
+        public void P27_ToggleDieTypesIsOfferedForDieModelsWithoutResults()
+        {
+            Scene scene = Load("digitalwaxup");
+            var processor = new ModelToggleDieTypesProcessor();
+            int priority = -1;
+            Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            var modelType = new ModelType { Class = ModelType.ClassType.Full, DieStyle = ModelType.DieStyles.None };
+            scene.Jaw.ModelBuilderSettings = new ModelBuilderSettings { ModelType = modelType };
+            Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+
+            // A full model with dies that still has to be built: offered first.
+            modelType.DieStyle = ModelType.DieStyles.Die;
+            scene.Jaw.ModelBuildingRequired = true;
+            Assert.Single(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            Assert.Equal(IProcessor.HighPriority, priority);
+            // Once used on a part, it is offered without priority.
+            scene.Jaw[14].Parts[0].SetProcessorsUsed(typeof(ModelToggleDieTypesProcessor));
+            Assert.Single(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            Assert.Equal(0, priority);
+            // After the model was built it is no more offered.
+            scene.Jaw[14].AddPart(new ToothPart(ToothPartType.ModelBuilderModel, scene));
+            Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+        }
+
+        [Fact]
+        public void P28_StartStopsTheJawSegmentationAtTheLicence()
+        {
+            var (exit, output) = Start.Run("JawSegmentationProcessor", Case("segmentation"));
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 9966 is not activated", output);
+        }
+
+        [Fact]
+        public void P28_JawSegmentationCutLineNeedsAPressAndAReleaseOverTheModel()
+        {
+            Scene scene = Load("segmentation");
+            ToothPart model = Part(scene, ToothPartType.UpperScan);
+            var processor = new JawSegmentationProcessor { ApplicableTeeth = scene.Jaw.Teeth.ToList() };
+            var left = new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.Left, 1, 0, 0, 0);
+            scene.MouseRay = new Ray(new Vec3(0, 0, 20), new Vec3(0, 0, -1));
+            processor.OnMouseDown(null, left);
+            // Released over empty space: no cut line, the press is kept.
+            processor.OnMouseUp(null, left);
+            Assert.Empty(processor.SplitLines);
+            scene.ObjectsUnderCursor.Add(new ObjectUnderCursor(model));
+            scene.MouseRay = new Ray(new Vec3(5, 0, 20), new Vec3(0, 0, -1));
+            processor.OnMouseUp(null, left);
+            Assert.Equal(new Vec3(0, 0, 20), processor.SplitLines.Single().Key.Origin);
+            Assert.Equal(new Vec3(5, 0, 20), processor.SplitLines.Single().Value.Origin);
+            Assert.Equal(2, scene.ViewerObjects.OfType<ArrowObject>().Count());
+            // The next cut needs a new press.
+            processor.OnMouseUp(null, left);
+            Assert.Single(processor.SplitLines);
+
+            // Ctrl-dragging over the model paints its vertices in the model's colour, keeping their alpha; not in mode 1.
+            model.ColorDiffuse = System.Drawing.Color.Red;
+            Vertex vertex = model.GetVertexAt(2);
+            vertex.Color = System.Drawing.Color.FromArgb(40, 0, 0, 255);
+            var drag = new ViewerMouseEventArgs(left) { ModifierKeys = System.Windows.Forms.Keys.Control, ViewerObject = model, ObjectPartInfo = new ObjectPartInfo(model) { VertexID = 2, Vertex = vertex } };
+            processor.SetRadioButtonAction(1);
+            processor.OnMouseMoveObject(drag);
+            Assert.Equal(255, vertex.Color.B);
+            processor.SetRadioButtonAction(0);
+            processor.OnMouseMoveObject(drag);
+            Assert.Equal(System.Drawing.Color.FromArgb(40, 255, 0, 0), vertex.Color);
+
+            processor.Dispose();
+            Assert.Empty(scene.ViewerObjects.OfType<ArrowObject>());
+        }
+
+        [Fact]
+        public void P27_StartStopsTheModelAlignmentAtTheLicence()
+        {
+            var (exit, output) = Start.Run("ModelAlignmentProcessor", Case("modelalignment"));
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 18 is not activated", output);
+        }
+
+        [Fact]
+        public void P27_ModelAlignmentHandsTheModelTypesAntagonistAndParametersToTheTeeth()
+        {
+            Scene scene = Load("modelalignment");
+            var modelType = new ModelType
+            {
+                AntagonistType = AntagonistType.NoAntagonist,
+                ConstructionParams = new[]
+                {
+                    new ModelType.ConstructionParamDefinition { Type = ConstructionParam.CementGapInsertionAxis, Value = 0.3, MinValue = 0.1 },
+                    new ModelType.ConstructionParamDefinition { Type = ConstructionParam.BarCementGapInsertionAxis, MinValue = 0.2 },
+                },
+            };
+            scene.Jaw.ModelBuilderSettings = new ModelBuilderSettings { ModelType = modelType, attachments = new List<ModelBuilderSettings.Attachment>() };
+            scene.Jaw.AntagonistType = AntagonistType.RealAntagonist;
+            var processor = new ModelAlignmentProcessor { ApplicableTeeth = scene.Jaw.Teeth.ToList() };
+            processor.FinalizeAction();
+            // A model without antagonist leaves the case's antagonist undefined.
+            Assert.Equal(AntagonistType.Undefined, scene.Jaw.AntagonistType);
+            Tooth tooth = scene.Jaw[36];
+            Assert.Equal(0.3, tooth.GetConstructionParam(ConstructionParam.CementGapInsertionAxis));
+            Assert.Equal(0.1, tooth.GetConstructionParamMinimumOrNaN(ConstructionParam.CementGapInsertionAxis));
+            // A definition without a value sets no limits either.
+            Assert.True(double.IsNaN(tooth.GetConstructionParamMinimumOrNaN(ConstructionParam.BarCementGapInsertionAxis)));
+            Assert.Null(scene.Jaw.ModelBuilderSettings.attachments);
+
+            modelType.AntagonistType = AntagonistType.RealAntagonist;
+            scene.Jaw.AntagonistType = AntagonistType.VirtualAntagonist;
+            processor.FinalizeAction();
+            Assert.Equal(AntagonistType.RealAntagonist, scene.Jaw.AntagonistType);
+        }
+
+        [Fact]
+        public void P27_ModelAlignmentBottomPlanesKeepTheirSpacingToTheScans()
+        {
+            Scene scene = Load("modelalignment");
+            ToothPart lower = Part(scene, ToothPartType.LowerScan), upper = Part(scene, ToothPartType.UpperScan);
+            lower.MatrixToWorld = Matrix4.Translation(new Vec3(0, 0, -12));
+            ModelType.Translation[] Along(string id) => new[] { new ModelType.Translation { ParameterId = id, Direction = new Vec3(0, 0, 1) } };
+            var modelType = new ModelType
+            {
+                BottomPlaneLower = new ModelType.PlaneDefinition { Translations = Along("lower"), AutoExtend = true, AutoExtendScanSpacing = 2 },
+                BottomPlaneUpper = new ModelType.PlaneDefinition { Translations = Along("upper"), AutoExtend = true, AutoExtendScanSpacing = 1.5 },
+            };
+            var parameters = new Dictionary<string, double> { { "lower", -5 }, { "upper", 20 } };
+            ModelAlignmentProcessor.AutoExtendedBoundingPlaneCenters(new List<ToothPart> { lower, upper }, Matrix4.Identity, modelType, parameters, out Vec3? lowerCenter, out Vec3? upperCenter);
+            // The lower plane drops to 2 mm below the scan 12 mm down; the upper one is already far enough above its scan.
+            Assert.Equal(-14, lowerCenter.Value.z, 6);
+            Assert.Equal(20, upperCenter.Value.z, 6);
+
+            // The planes' centre: the occlusal plane's where there is one, else halfway between the bottom planes.
+            scene.Jaw.ModelBuilderSettings = new ModelBuilderSettings { ModelType = modelType };
+            var processor = new ModelAlignmentProcessor { ApplicableTeeth = scene.Jaw.Teeth.ToList(), ParameterValueSlider = parameters, RotationForSpecialCaseOnlyUpperJaw = Matrix4.Identity };
+            Assert.Equal(7.5, processor.BoundingPlanesCenter().z, 6);
+            modelType.OcclusalPlane = new ModelType.PlaneDefinition { Translations = Along("upper") };
+            processor.RotationForSpecialCaseOnlyUpperJaw = Matrix4.Scaling(new Vec3(-1, 1, -1));
+            Assert.Equal(-20, processor.BoundingPlanesCenter().z, 6);
+        }
+
+        [Fact]
+        public void P25_StartBakesTheMoveOfTheAddedScan()
+        {
+            var (exit, output) = Start.Run("AddRemoveMeshProcessor", Case("addremovemesh"));
+            Assert.Equal(0, exit);
+            Assert.Contains("Applicable teeth (priority 0): 26 16", output);
+            Assert.Contains("scan_gyp: 8 vertices, 12 triangles, centre (0, 0, 9)" + Environment.NewLine, output);
+            Assert.Contains("Changed.", output);
+        }
+
+        [Fact]
+        public void P25_AddRemoveMeshNeedsTheWholeJawOrOneMultiDieTooth()
+        {
+            Scene scene = Load("addremovemesh");
+            var processor = new AddRemoveMeshProcessor();
+            int priority = 0;
+            Tooth first = scene.Jaw.Teeth[0];
+            Assert.Empty(processor.GetApplicableTeeth(new List<Tooth> { first }, ref priority));
+            processor.AllowExecuteOnLessThenAllTeethOrMultiDieTeeth = true;
+            Assert.Single(processor.GetApplicableTeeth(new List<Tooth> { first }, ref priority));
+            // A multi-die tooth only alone.
+            first.IsMultidie = true;
+            Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth.ToList(), ref priority));
+            Assert.Single(processor.GetApplicableTeeth(new List<Tooth> { first }, ref priority));
+            Config.ApplicationSettings.AddRemoveMeshAllowedAtAll = false;
+            try
+            {
+                Assert.Empty(processor.GetApplicableTeeth(new List<Tooth> { first }, ref priority));
+            }
+            finally
+            {
+                Config.ApplicationSettings.AddRemoveMeshAllowedAtAll = true;
+            }
+        }
+
+        [Fact]
+        public void P29_StartBakesTheTiltIntoTheScans()
+        {
+            var (exit, output) = Start.Run("TiltProjectProcessor", Case("tilt"));
+            Assert.Equal(0, exit);
+            Assert.Contains("LowerScan: 4 vertices, 2 triangles, centre (0, 0, 3)" + Environment.NewLine, output);
+            Assert.Contains("Changed.", output);
+        }
+
+        [Fact]
+        public void P29_TiltTurnsScansWhoseOcclusalAxisPointsTheWrongWay()
+        {
+            Scene scene = Load("tilt");
+            ToothPart lower = Part(scene, ToothPartType.LowerScan), upper = Part(scene, ToothPartType.UpperScan);
+            // A lower jaw's occlusal axis must point up (+z): one pointing along -y is turned onto +z.
+            var lowerResult = TiltProjectProcessor.VerifyScanOrientation(new List<ToothPart> { lower, upper }, new Vec3(0.1, -1, 0.2));
+            Assert.True(lowerResult.Item1);
+            Vec3 turned = lowerResult.Item2.MultDirMatrix(new Vec3(0, -1, 0));
+            Assert.Equal(1, turned.z, 6);
+            Assert.False(TiltProjectProcessor.VerifyScanOrientation(new List<ToothPart> { lower }, new Vec3(0.3, 0.2, 1)).Item1);
+            // Upper scans alone must point down.
+            Assert.False(TiltProjectProcessor.VerifyScanOrientation(new List<ToothPart> { upper }, new Vec3(0, 0, -1)).Item1);
+            var upperResult = TiltProjectProcessor.VerifyScanOrientation(new List<ToothPart> { upper }, new Vec3(0, 0, 1));
+            Assert.True(upperResult.Item1);
+            Assert.Equal(-1, upperResult.Item2.MultDirMatrix(new Vec3(0, 0, 1)).z, 6);
+        }
     }
 }

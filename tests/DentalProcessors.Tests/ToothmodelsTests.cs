@@ -232,5 +232,182 @@ namespace DentalProcessors.Tests
                 Assert.False(lone.getMesialEstimateForTooth(Tooth(16), true).isNaN);
             }
         }
+        [Fact]
+        public void P7_PreparationAssistStopsAtItsLicenceCheck()
+        {
+            var (exit, output) = Start.Run("PreparationAssistProcessor", Start.CrownCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 19 is not activated", output);
+        }
+
+        [Fact]
+        public void P7_PreparationAssistWorksOnTheTraineePrepAndShowsTheWallTaper()
+        {
+            var scene = new Scene();
+            var prepped = new Tooth(16) { ReconstructionType = ReconstructionType.Anatomic, AxisInsertion = new Vec3(0, 0, 1) };
+            var bare = new Tooth(15) { ReconstructionType = ReconstructionType.Anatomic };
+            scene.Jaw.AddTooth(prepped);
+            scene.Jaw.AddTooth(bare);
+            // Three triangles of their own: a flat top, a wall along the axis and a wall leaning 10 degrees inwards.
+            double s = System.Math.Sin(10 * System.Math.PI / 180), c = System.Math.Cos(10 * System.Math.PI / 180);
+            ToothPart prep = Part(prepped, ToothPartType.Preparation, scene, new double[]
+            {
+                0, 0, 5, 1, 0, 5, 0, 1, 5,
+                0, 0, 0, 0, 0, 1, 1, 0, 0,
+                0, 0, 0, 1, 0, 0, 0, s, c,
+            }, 0, 1, 2, 3, 4, 5, 6, 7, 8);
+            using (var processor = new PreparationAssistProcessor())
+            {
+                // The licence check forbids every part: no tooth is offered.
+                int priority = 100;
+                Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+                // Behind it, of the teeth the host hands over, the one with a trainee prep is worked on.
+                processor.ApplicableTeeth = new System.Collections.Generic.List<Tooth> { bare, prepped };
+                Assert.Same(prepped, processor.MyTooth);
+                Assert.Same(prep, processor.TraineePrep);
+                processor.VisualizeAngleFromInsertionAxis(4.0, 0.0);
+            }
+            Assert.Equal(1, prep.GetVertexAt(0).TextureCoord.x, 6);
+            // The wall along the axis is below the 4 degree limit: the limit's colour index.
+            Assert.Equal(0, prep.GetVertexAt(3).TextureCoord.x, 6);
+            Assert.Equal(10.0 / 90, prep.GetVertexAt(6).TextureCoord.x, 6);
+        }
+        [Fact]
+        public void P8_ProvisionalCrownTopStopsAtItsLicenceCheck()
+        {
+            var (exit, output) = Start.Run("ProvisionalCrownTopProcessor", Start.CrownCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 2 is not activated", output);
+        }
+
+        [Fact]
+        public void P8_ProvisionalCrownTopIsMadeFromTheToothsScanBehindTheLicenceCheck()
+        {
+            var scene = new Scene();
+            var crown = new Tooth(14) { ReconstructionType = ReconstructionType.RECONSTRUCTION_TYPE_CROWN };
+            var abutment = new Tooth(15) { ReconstructionType = ReconstructionType.RECONSTRUCTION_TYPE_CEMENTED_ABUTMENT };
+            var bare = new Tooth(16) { ReconstructionType = ReconstructionType.RECONSTRUCTION_TYPE_CROWN };
+            foreach (Tooth t in new[] { crown, abutment, bare })
+                scene.Jaw.AddTooth(t);
+            ToothPart scan = Part(crown, ToothPartType.TOOTH_PART_CEMENTED_ABUTMENT, scene, new double[] { 0, 0, 0, 1, 0, 0, 0, 1, 2 }, 0, 1, 2);
+            Part(abutment, ToothPartType.TOOTH_PART_CEMENTED_ABUTMENT, scene, new double[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }, 0, 1, 2);
+            using (var processor = new ProvisionalCrownTopProcessor())
+            {
+                // A new crown ranks first, an abutment without its crown top next, a tooth without input not at all;
+                // the licence forbids every part, so none is offered.
+                int priority = 0;
+                Assert.False(processor.IsApplicableTooth(crown, null, ref priority));
+                Assert.Equal(DentalHelperLib.IProcessor.HighPriority, priority);
+                Assert.False(processor.IsApplicableTooth(abutment, null, ref priority));
+                Assert.Equal(DentalHelperLib.IProcessor.HighPriority - 1, priority);
+                priority = 7;
+                Assert.False(processor.IsApplicableTooth(bare, null, ref priority));
+                Assert.Equal(7, priority);
+
+                bool threads = Config.ApplicationSettings.ProvisionalCrownNoThreadsForDebugging;
+                Config.ApplicationSettings.ProvisionalCrownNoThreadsForDebugging = true;
+                try
+                {
+                    processor.ApplicableTeeth.Add(crown);
+                    processor.PrepareAction();
+                    processor.CreateMeshFromSegmentation();
+                }
+                finally
+                {
+                    Config.ApplicationSettings.ProvisionalCrownNoThreadsForDebugging = threads;
+                }
+                ToothPart top = crown[ToothPartType.TOOTH_PART_PROVISIONAL_CROWN_TOP];
+                Assert.Same(top, processor.GetGeneratedToothPart(crown));
+                Assert.Equal(scan.GetVerticesInWorld(), top.GetVerticesInWorld());
+            }
+        }
+
+        [Fact]
+        public unsafe void P8_ProvisionalServiceTakesOffTheTopAndRestsThePonticOnTheTissue()
+        {
+            var scene = new Scene();
+            var service = DentalConstruction.ProvisionalCrown.ProvisionalCrownService.DefaultInstance;
+            ToothPart crown = Part(null, ToothPartType.TOOTH_PART_PROVISIONAL_CROWN_TOP, scene, new double[] { 0, 0, 3, 2, 0, 3, 0, 2, 8 }, 0, 1, 2);
+            service.RemoveFromTopMesh(crown, 1.5f, new Vec3(0, 0, 1));
+            Assert.Equal(6.5, crown.GetVerticesInWorld().Max(p => p.z), 6);
+            Assert.Equal(3, crown.GetVerticesInWorld().Min(p => p.z), 6);
+            // The tissue below the crown's outline tops out at z = 1; tissue far beside it does not count.
+            ToothPart tissue = Part(null, ToothPartType.Gingiva, scene, new double[] { 0, 0, 1, 1, 1, 0.5, 40, 40, 2.5 }, 0, 1, 2);
+            service.AdjoinPonticBottom(crown, tissue, new Vec3(0, 0, 1), new Vec3(0, 1, 0), service.CreateSettingsForDuplicateDenture(null, false));
+            Assert.Equal(1, crown.GetVerticesInWorld().Min(p => p.z), 6);
+        }
+        [Fact]
+        public void P8_CloudCrownHandOffMarksTheTeethWhoseCrownIsStillToBeMade()
+        {
+            try
+            {
+                var (exit, output) = Start.Run("CloudBackendCrownGenerationProcessor", Case("cloudcrown"));
+                Assert.Equal(0, exit);
+                // The pontic is no crown the service makes; 21 has its crown part already.
+                Assert.Contains("Applicable teeth (priority 0): 11 21", output);
+                Assert.Contains("Crown of tooth 11 handed to the cloud backend.", output);
+                Assert.DoesNotContain("tooth 21 handed", output);
+            }
+            finally
+            {
+                Config.ApplicationSettings.CloudBackendEnabled = false;
+                Config.ApplicationSettings.CloudBackendCrownGenerationAllowed = false;
+            }
+        }
+
+        [Fact]
+        public void P8_CloudCrownStepIsOfferedOnlyWhileTheCloudMayMakeCrowns()
+        {
+            var scene = new Scene();
+            var tooth = new Tooth(11) { ReconstructionType = ReconstructionType.SingleCrown };
+            scene.Jaw.AddTooth(tooth);
+            Part(tooth, ToothPartType.Original, scene, new double[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }, 0, 1, 2);
+            var processor = new CloudBackendCrownGenerationProcessor(null, new DentalServices.CrownAndBridgeInfoService());
+            try
+            {
+                int priority = 5;
+                Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+                Config.ApplicationSettings.CloudBackendEnabled = true;
+                Config.ApplicationSettings.CloudBackendCrownGenerationAllowed = true;
+                Assert.Equal(new[] { tooth }, processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+                Assert.Equal(DentalHelperLib.IProcessor.HighPriority, priority);
+                // A session that may not use it, or the step forbidden, offers nothing.
+                Config.ApplicationSettings.CloudBackendCrownGenerationAllowedForThisUserSession = false;
+                Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+                Config.ApplicationSettings.CloudBackendCrownGenerationAllowedForThisUserSession = null;
+                Config.ApplicationSettings.CloudBackendCrownGenerationProcessorForbidden = true;
+                Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+                Assert.Equal(0, priority);
+            }
+            finally
+            {
+                Config.ApplicationSettings.CloudBackendEnabled = false;
+                Config.ApplicationSettings.CloudBackendCrownGenerationAllowed = false;
+                Config.ApplicationSettings.CloudBackendCrownGenerationAllowedForThisUserSession = null;
+                Config.ApplicationSettings.CloudBackendCrownGenerationProcessorForbidden = false;
+                processor.Dispose();
+            }
+        }
+
+        [Fact]
+        public void P8_AcceptedLockedCloudCrownIsUnlockedAndOthersAreNot()
+        {
+            var scene = new Scene();
+            var processor = new CloudBackendCrownGenerationProcessor(null, null);
+            ToothPart crown = Part(null, ToothPartType.AnatomicPart, scene, new double[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }, 0, 1, 2);
+            Assert.Equal(DentalBaseDotNet.RetVal.Error, processor.UnlockAICrownDueToAccept(crown));
+            crown.SetMeshData_Int("Result", 1);
+            Assert.Equal(DentalBaseDotNet.RetVal.OperationNotPerformed, processor.UnlockAICrownDueToAccept(crown));
+            crown.SetMeshData_Int("CloudCrownGenerationAccepted", 1);
+            Assert.Equal(DentalBaseDotNet.RetVal.NothingToDo, processor.UnlockAICrownDueToAccept(crown));
+            crown.SetMeshData_Int("CloudCrownGenerationLockCrownUntilAccept", 1);
+            crown.SetMeshData_Int("IsConfidentialActivatedFlags", DentalServices.CrownGeneration.IsLockedCrown_IsConfidentialActivatedFlags | 1);
+            crown.FileName = "crown.outputdisabled.drmsdfa";
+            Assert.Equal(DentalBaseDotNet.RetVal.OK, processor.UnlockAICrownDueToAccept(crown));
+            Assert.Equal(1, crown.GetMeshData_Int("IsConfidentialActivatedFlags"));
+            Assert.Equal("crown.stl", crown.FileName);
+            Assert.Equal(0, crown.GetMeshData_Int("CloudCrownGenerationLockCrownUntilAccept"));
+            processor.Dispose();
+        }
     }
 }

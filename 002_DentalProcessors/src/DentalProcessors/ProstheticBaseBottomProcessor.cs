@@ -4,13 +4,10 @@ using System.Linq;
 
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.Commands;
 using static DentalData.Config;
-using DentalData.ModelBuilding;
-using DentalData.Support;
 using DentalHelperLib;
 using DentalNesting;
-using exo.threading;
+using solveren.threading;
 
 using IMesh = DentalBase.IMesh;
 using PointSearch = DentalBase.PointSearch;
@@ -162,9 +159,9 @@ namespace DentalProcessors
         public override ToothPartTypeCollection GetModifiedParts()
         {
             ToothPartTypeCollection retVal =
-                new ToothPartTypeCollection(ToothPartType.ProstheticOppositeJawAsAntagonistMesh,
-                                            ToothPartType.ProstheticBaseAdapted,
-                                            ToothPartType.ProstheticBaseBottom);
+                new ToothPartTypeCollection(ToothPartType.ProstheticBaseBottom,
+                                            ToothPartType.ProstheticOppositeJawAsAntagonistMesh,
+                                            ToothPartType.ProstheticBaseAdapted);
 
             GC.KeepAlive (this);
 
@@ -512,11 +509,11 @@ namespace DentalProcessors
                 {
                     watchDog = new AsyncOperationWatchDog ();
                 }
-                exo.threading.ProgressTracker* progressTracker = Module1.CreateProgressTracker ((exo.threading.Supervisor*)watchDog.getNative ());
+                solveren.threading.ProgressTracker* progressTracker = Module1.CreateProgressTracker ((solveren.threading.Supervisor*)watchDog.getNative ());
 
                 IMesh* scanMesh = m_ScanMesh;
                 // The offset is narrowed to float for the native call.
-                RetVal result = (RetVal)Module1.ApplyOffsetToScanDataForSelection (nativeMesh, scanMesh, (float)offset, restrictToTheseFeatureLabels, (exo.threading.IProgressTracker*)progressTracker);
+                RetVal result = (RetVal)Module1.ApplyOffsetToScanDataForSelection (nativeMesh, scanMesh, (float)offset, restrictToTheseFeatureLabels, (solveren.threading.IProgressTracker*)progressTracker);
                 GC.KeepAlive (this);
                   return result;
             }

@@ -49,6 +49,9 @@ namespace DentalData
 
             /// <summary>The radius (mm) of the control points of a nerve canal's curve.</summary>
             public double NerveCanalControlPointRadius { get; set; } = 0.5;
+
+            /// <summary>The user defines the jaw plane (no automatic jaw plane in the prospective inspection mode).</summary>
+            public bool DefineJawPlaneManually { get; set; }
         }
     }
 }
