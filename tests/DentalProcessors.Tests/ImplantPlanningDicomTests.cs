@@ -819,5 +819,22 @@ namespace DentalProcessors.Tests
                 Assert.Null(canal.NerveSplineCurve);
             }
         }
+
+
+        [Fact]
+        public void P18_TheNextStepChoiceMarksThePlannedImplantsAndItsUndoTakesTheMarkBack()
+        {
+            Jaw jaw = LoadPlanningCase();
+            ToothPart implant = Box(jaw.Teeth.First(t => t.ToothNumber == 36), ToothPartType.ImplantForImplantPlanning, 2);
+            using (var processor = new SelectNextStepImplantPlanningProcessor())
+            {
+                processor.ApplicableTeeth = LowerImplantSites(jaw);
+                processor.PrepareAction();
+                processor.FinalizeAction();
+                Assert.True(implant.GetProcessorsUsed(typeof(SelectNextStepImplantPlanningProcessor)));
+                processor.UndoAction();
+                Assert.False(implant.GetProcessorsUsed(typeof(SelectNextStepImplantPlanningProcessor)));
+            }
+        }
     }
 }

@@ -50,7 +50,7 @@ namespace DentalProcessors
                 // when all implants are marked or none exists.
                 foreach (var tooth in applicableTeeth)
                 {
-                    var currentImplant = tooth[DentalData.ToothPartType.PlanningImplant];
+                    var currentImplant = tooth[DentalData.ToothPartType.ImplantForImplantPlanning];
                     if (currentImplant is not null && !currentImplant.GetProcessorsUsed(GetType()))
                         return applicableTeeth;
                 }
@@ -113,7 +113,7 @@ namespace DentalProcessors
             // Settings
             foreach (var tooth in ApplicableTeeth)
             {
-                var currentImplant = tooth[DentalData.ToothPartType.PlanningImplant];
+                var currentImplant = tooth[DentalData.ToothPartType.ImplantForImplantPlanning];
                 if (currentImplant is not null)
                     currentImplant.SetProcessorsUsed(GetType());
             }
@@ -126,7 +126,7 @@ namespace DentalProcessors
             foreach (var tooth in ApplicableTeeth)
             {
                 // A count of 0 removes that mark, so the step gets its base priority back.
-                var currentImplant = tooth[DentalData.ToothPartType.PlanningImplant];
+                var currentImplant = tooth[DentalData.ToothPartType.ImplantForImplantPlanning];
                 if (currentImplant is not null)
                     currentImplant.SetProcessorsUsedCount(GetType(), 0);
             }
