@@ -120,11 +120,8 @@ namespace DentalBaseDotNet
             model,
             vmShade,
             vmSurface,
-
             TransversaleSchichten2D,
-
             GanzesDicomSpeicherzeug,
-
             NochNichtGesetzt,
         }
 

@@ -75,32 +75,14 @@ namespace DentalData
 
         public System.Collections.Generic.List<ImplantPlanningGeneralReferencePlane> GeneralReferencePlaneObjects { get; } = new System.Collections.Generic.List<ImplantPlanningGeneralReferencePlane>();
 
-        public ImplantPlanningData()
-        {
-        }
-
-        /// <summary>The planning data of the jaw for the DICOM volume (its settings at their defaults).</summary>
-        public ImplantPlanningData(DicomScan dicomScan, Jaw jaw)
-        {
-        }
-
-        /// <summary>A point of the jaw plane; not set (NaN) until the jaw plane is defined.</summary>
-        public DentalBaseDotNet.Vec3 JawPlanePosition { get; set; } = DentalBaseDotNet.Vec3.NaN;
-
-        /// <summary>The centre of the DICOM volume the planning is shown around; not set (NaN) until the jaw plane is defined.</summary>
-        public DentalBaseDotNet.Vec3 DicomCenter { get; set; } = DentalBaseDotNet.Vec3.NaN;
-
-        /// <summary>Whether the DICOM data is registered well enough to design a guide: for the planned jaw, and for the moving jaw as well when both jaws are planned.</summary>
-        public bool HasEnoughRegistrationInformationToStartSurgicalGuideWorkflow => RegistrationInformation != null && (SelectedJawForPlanning != JawType.Both || RegistrationInformationForMovingJaw != null);
-
-        /// <summary>The jaw (or both) the user chose to design surgical guides for.</summary>
-        public JawType SelectedJawForSurgicalGuideWorkflow { get; set; }
-
         /// <summary>Whether the two matrices are equal (every entry within 1e-9).</summary>
         public static bool AreTwoMatricesEqual(DentalBaseDotNet.Matrix4 a, DentalBaseDotNet.Matrix4 b)
         {
             return a.isAlmostEqual(b);
         }
+
+        /// <summary>Whether the DICOM data is registered well enough to design a guide: for the planned jaw, and for the moving jaw as well when both jaws are planned.</summary>
+        public bool HasEnoughRegistrationInformationToStartSurgicalGuideWorkflow => RegistrationInformation != null && (SelectedJawForPlanning != JawType.Both || RegistrationInformationForMovingJaw != null);
 
         /// <summary>The second DICOM volume (of the prosthesis) for the static jaw, or null.</summary>
         public SecondDICOMObjectInformation ProsthesisDICOMInfoForStaticJaw { get; set; }
@@ -118,5 +100,23 @@ namespace DentalData
 
         /// <summary>The jaw ridge curve the implants are planned along, or null while none is defined.</summary>
         public DentalBaseDotNet.SplineCurveDrawingInterface ImplantJawRidgeSplineCurve { get; set; }
+
+        public ImplantPlanningData()
+        {
+        }
+
+        /// <summary>The planning data of the jaw for the DICOM volume (its settings at their defaults).</summary>
+        public ImplantPlanningData(DicomScan dicomScan, Jaw jaw)
+        {
+        }
+
+        /// <summary>A point of the jaw plane; not set (NaN) until the jaw plane is defined.</summary>
+        public DentalBaseDotNet.Vec3 JawPlanePosition { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>The centre of the DICOM volume the planning is shown around; not set (NaN) until the jaw plane is defined.</summary>
+        public DentalBaseDotNet.Vec3 DicomCenter { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>The jaw (or both) the user chose to design surgical guides for.</summary>
+        public JawType SelectedJawForSurgicalGuideWorkflow { get; set; }
     }
 }

@@ -145,22 +145,24 @@ namespace DentalHelperLib
             return axis;
         }
 
-        // No fields of WPF types: a class holding one cannot be loaded where WPF does not run.
-
-        /// <summary>The application's main window: none here (nothing is shown).</summary>
-        public static System.Windows.Window DentalCADWindow => null;
-
-        /// <summary>The main window's content area: none here.</summary>
-        public static System.Windows.Controls.ContentControl OverallContentContainer => null;
-
-        /// <summary>The panel holding the primary viewer: none here.</summary>
-        public static System.Windows.Controls.Panel PrimaryViewerContainer => null;
-
-        /// <summary>Starts the implant planning of the jaw in the window once: it becomes the jaw planned on (no view is opened here).</summary>
-        public static void InitializeImplantPlanningIfRequired(System.Windows.Window window, Scene scene, Jaw jaw, System.Windows.Controls.Panel viewerContainer, System.Windows.Controls.ContentControl contentContainer)
+        /// <summary>Redraws where the panorama's cut meets the moved object: nothing is drawn here.</summary>
+        public static void UpdatePanoramaIntersectionLineRenderEffect(ViewerObject obj)
         {
-            if (Jaw == null)
-                Jaw = jaw;
+        }
+
+        /// <summary>Puts the implants' labels next to where the implants now stand: no label is drawn here.</summary>
+        public static void UpdateImplantTextObjects()
+        {
+        }
+
+        /// <summary>Puts the anchor pins' labels next to where the pins now stand: no label is drawn here.</summary>
+        public static void UpdateAnchorPinTextObjects()
+        {
+        }
+
+        /// <summary>The points of the space rulers are to be measured anew: no ruler is drawn here.</summary>
+        public static void OnActionInvalidatedSpaceRulerPoints()
+        {
         }
 
         /// <summary>Takes the object's copies out of the open views of the kinds; a null object is ignored.</summary>
@@ -183,10 +185,84 @@ namespace DentalHelperLib
                     view.AddObject(obj);
         }
 
-        /// <summary>Whether the tooth's implant needs the mandibular nerve defined first: a lower tooth with a planned implant while the case has no nerve part.</summary>
+        /// <summary>The second 3D view of the planning, which shows a second DICOM volume; null while none is open.</summary>
+        public static ImplantPlanningView Second3DViewControlWithDICOMData { get; set; }
+
+        /// <summary>Sets the slice thickness (mm) of the open views of the kinds.</summary>
+        public static void SetSliceThickness(ImplantPlanningViewTypeCollection viewTypes, double thickness)
+        {
+            foreach (ImplantPlanningView view in OpenedImplantPlanningViews)
+            {
+                if (viewTypes.Contains(view.ImplantPlanningViewType))
+                    view.SliceThickness = thickness;
+            }
+        }
+
+        /// <summary>The planned case's nerve canal of the side, or null while none is defined.</summary>
+        public static ImplantPlanningNerveObject LeftNerve => Jaw?.AllPartsOfType(ToothPartType.MandibularNerveLeft).Find(p => p is ImplantPlanningNerveObject) as ImplantPlanningNerveObject;
+
+        public static ImplantPlanningNerveObject RightNerve => Jaw?.AllPartsOfType(ToothPartType.MandibularNerveRight).Find(p => p is ImplantPlanningNerveObject) as ImplantPlanningNerveObject;
+
+        public static bool MandibularNerveAvailable(NerveType side)
+        {
+            return (side == NerveType.Left ? LeftNerve : RightNerve) != null;
+        }
+
+        /// <summary>A nerve canal runs in the lower jaw: it can be defined for a lower tooth.</summary>
+        public static bool NerveDefinitionPossible(Tooth tooth)
+        {
+            return tooth?.IsLower == true;
+        }
+
+        /// <summary>An implant planned in a lower tooth needs the canal defined.</summary>
         public static bool NerveDefinitionRequired(Tooth tooth)
         {
-            return tooth?.IsLower == true && HasImplant(tooth) && tooth.Jaw != null && tooth.Jaw.AllPartsOfTypes(ToothPartTypeCollection.ImplantPlanningNerveToothParts).Count == 0;
+            return NerveDefinitionPossible(tooth) && HasImplant(tooth);
+        }
+
+        public static bool NerveDefinitionOptional(Tooth tooth)
+        {
+            return NerveDefinitionPossible(tooth) && !NerveDefinitionRequired(tooth);
+        }
+
+        /// <summary>Whether a planned tooth on the side (lower left: quadrant 3, lower right: 4) needs the canal.</summary>
+        public static bool NerveDefinitionRequired(NerveType side)
+        {
+            return TeethOfJawThatIsCurrentlyPlannedOn.Exists(t => IsOnSide(t, side) && NerveDefinitionRequired(t));
+        }
+
+        public static bool NerveDefinitionPossible(NerveType side)
+        {
+            return TeethOfJawThatIsCurrentlyPlannedOn.Exists(t => IsOnSide(t, side) && NerveDefinitionPossible(t));
+        }
+
+        private static bool IsOnSide(Tooth tooth, NerveType side)
+        {
+            return tooth.ToothNumber / 10 == (side == NerveType.Left ? 3 : 4);
+        }
+
+        /// <summary>The open view that shows the object as its copy, or null for an object of the case's own scene.</summary>
+        public static ImplantPlanningView GetImplantPlanningViewOfSecondaryViewerObject(ViewerObject obj)
+        {
+            return OpenedImplantPlanningViews.Find(v => v.GetPrimary(obj) != null);
+        }
+
+        // No fields of WPF types: a class holding one cannot be loaded where WPF does not run.
+
+        /// <summary>The application's main window: none here (nothing is shown).</summary>
+        public static System.Windows.Window DentalCADWindow => null;
+
+        /// <summary>The main window's content area: none here.</summary>
+        public static System.Windows.Controls.ContentControl OverallContentContainer => null;
+
+        /// <summary>The panel holding the primary viewer: none here.</summary>
+        public static System.Windows.Controls.Panel PrimaryViewerContainer => null;
+
+        /// <summary>Starts the implant planning of the jaw in the window once: it becomes the jaw planned on (no view is opened here).</summary>
+        public static void InitializeImplantPlanningIfRequired(System.Windows.Window window, Scene scene, Jaw jaw, System.Windows.Controls.Panel viewerContainer, System.Windows.Controls.ContentControl contentContainer)
+        {
+            if (Jaw == null)
+                Jaw = jaw;
         }
 
         /// <summary>The collision hull and the safety zone follow the pin (its placement); a missing one is skipped.</summary>
@@ -239,82 +315,6 @@ namespace DentalHelperLib
         public static List<AnchorPin> GetSelectableAnchorPins(List<Tooth> teeth)
         {
             return teeth.SelectMany(t => t.Parts).OfType<AnchorPin>().Distinct().ToList();
-        }
-
-        /// <summary>Redraws where the panorama's cut meets the moved object: nothing is drawn here.</summary>
-        public static void UpdatePanoramaIntersectionLineRenderEffect(ViewerObject obj)
-        {
-        }
-
-        /// <summary>Puts the implants' labels next to where the implants now stand: no label is drawn here.</summary>
-        public static void UpdateImplantTextObjects()
-        {
-        }
-
-        /// <summary>Puts the anchor pins' labels next to where the pins now stand: no label is drawn here.</summary>
-        public static void UpdateAnchorPinTextObjects()
-        {
-        }
-
-        /// <summary>The points of the space rulers are to be measured anew: no ruler is drawn here.</summary>
-        public static void OnActionInvalidatedSpaceRulerPoints()
-        {
-        }
-
-        /// <summary>The second 3D view of the planning, which shows a second DICOM volume; null while none is open.</summary>
-        public static ImplantPlanningView Second3DViewControlWithDICOMData { get; set; }
-
-        /// <summary>Sets the slice thickness (mm) of the open views of the kinds.</summary>
-        public static void SetSliceThickness(ImplantPlanningViewTypeCollection viewTypes, double thickness)
-        {
-            foreach (ImplantPlanningView view in OpenedImplantPlanningViews)
-            {
-                if (viewTypes.Contains(view.ImplantPlanningViewType))
-                    view.SliceThickness = thickness;
-            }
-        }
-
-        /// <summary>The planned case's nerve canal of the side, or null while none is defined.</summary>
-        public static ImplantPlanningNerveObject LeftNerve => Jaw?.AllPartsOfType(ToothPartType.MandibularNerveLeft).Find(p => p is ImplantPlanningNerveObject) as ImplantPlanningNerveObject;
-
-        public static ImplantPlanningNerveObject RightNerve => Jaw?.AllPartsOfType(ToothPartType.MandibularNerveRight).Find(p => p is ImplantPlanningNerveObject) as ImplantPlanningNerveObject;
-
-        public static bool MandibularNerveAvailable(NerveType side)
-        {
-            return (side == NerveType.Left ? LeftNerve : RightNerve) != null;
-        }
-
-        /// <summary>A nerve canal runs in the lower jaw: it can be defined for a lower tooth.</summary>
-        public static bool NerveDefinitionPossible(Tooth tooth)
-        {
-            return tooth?.IsLower == true;
-        }
-
-        public static bool NerveDefinitionOptional(Tooth tooth)
-        {
-            return NerveDefinitionPossible(tooth) && !NerveDefinitionRequired(tooth);
-        }
-
-        /// <summary>Whether a planned tooth on the side (lower left: quadrant 3, lower right: 4) needs the canal.</summary>
-        public static bool NerveDefinitionRequired(NerveType side)
-        {
-            return TeethOfJawThatIsCurrentlyPlannedOn.Exists(t => IsOnSide(t, side) && NerveDefinitionRequired(t));
-        }
-
-        public static bool NerveDefinitionPossible(NerveType side)
-        {
-            return TeethOfJawThatIsCurrentlyPlannedOn.Exists(t => IsOnSide(t, side) && NerveDefinitionPossible(t));
-        }
-
-        private static bool IsOnSide(Tooth tooth, NerveType side)
-        {
-            return tooth.ToothNumber / 10 == (side == NerveType.Left ? 3 : 4);
-        }
-
-        /// <summary>The open view that shows the object as its copy, or null for an object of the case's own scene.</summary>
-        public static ImplantPlanningView GetImplantPlanningViewOfSecondaryViewerObject(ViewerObject obj)
-        {
-            return OpenedImplantPlanningViews.Find(v => v.GetPrimary(obj) != null);
         }
     }
 }

@@ -7,7 +7,7 @@ using DentalData;
 
 namespace DentalHelperLib
 {
-    public class UndoRedoControlInformation : IDisposable, IUndoRedoControlInformation
+    public class UndoRedoControlInformation : IDisposable
     {
         public void Dispose()
         {
@@ -79,6 +79,11 @@ namespace DentalHelperLib
                 m_Objects.Add(obj);
         }
 
+        public delegate void OnUndoRedoActionSuccessEventHandler(UndoRedoControlInformation sender, bool undoFailed_otherwise_redo_failed);
+
+        /// <summary>Raised when a step was taken back (the flag says it was an undo: there is no redo here).</summary>
+        public event OnUndoRedoActionSuccessEventHandler OnUndoRedoActionSuccessEvent;
+
         /// <summary>Whether the part's mesh differs from the one stored for it last (true when none is stored).</summary>
         public unsafe bool PartChangedSinceBackup(ToothPart part)
         {
@@ -93,10 +98,5 @@ namespace DentalHelperLib
                     return true;
             return false;
         }
-
-        public delegate void OnUndoRedoActionSuccessEventHandler(UndoRedoControlInformation sender, bool undoFailed_otherwise_redo_failed);
-
-        /// <summary>Raised when a step was taken back (the flag says it was an undo: there is no redo here).</summary>
-        public event OnUndoRedoActionSuccessEventHandler OnUndoRedoActionSuccessEvent;
     }
 }
