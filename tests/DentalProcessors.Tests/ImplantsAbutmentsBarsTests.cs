@@ -401,5 +401,36 @@ namespace DentalProcessors.Tests
             Assert.Null(processor.GenerateEmergenceProfileBorder(other, new MeshCurveObjectDotNet(new[] { Vec3.Zero, Vec3.AxisX })));
             Assert.False(EmergenceProfileProcessor.IsFreeDrawAcceptable(other, (MeshCurveObjectDotNet)null));
         }
+
+        [Fact]
+        public void P14_AbutmentInsertionEditorShowsTheCommonAbutmentAxisOnEachAbutmentWithItsDangerAngle()
+        {
+            var teeth = ProcessorHost.CaseFile.Load(AbutmentCase).Jaw.Teeth.Where(t => t.ToothNumber == 36 || t.ToothNumber == 46 || t.ToothNumber == 35).OrderBy(t => -t.ToothNumber % 10).ToList();
+            Assert.Equal(new[] { 36, 46, 35 }, teeth.Select(t => t.ToothNumber));
+            foreach (Tooth t in teeth)
+            {
+                t.AxisOcclusal = Vec3.AxisZ;
+                t.AxisAbutmentTop = Vec3.AxisZ;
+            }
+            // 35's abutment top leans 60 degrees: the common abutment axis lies 30 degrees off both teeth's occlusal axes.
+            teeth[2].AxisAbutmentTop = Matrix4.Rotation(Vec3.AxisX, Math.PI / 3).MultDirMatrix(Vec3.AxisZ);
+            // The abutment bottoms the axes are edited on.
+            foreach (Tooth t in new[] { teeth[0], teeth[2] })
+                t.AddPart(new ToothPart(ToothPartType.AbutmentBottom, t[ToothPartType.Abutment]?.Scene ?? t[ToothPartType.AbutmentSupport].Scene));
+            var editor = new AbutmentInsertionDirectionEditor(null, new ToothPartTypeCollection(ToothPartType.AbutmentSupport, ToothPartType.Abutment));
+            editor.StartInsertionEditSession(teeth, new System.Collections.Generic.List<double> { 0.3, 0.2, 0.1 }, true);
+
+            // 46 has no abutment and gets no edit part; the danger angles go by the teeth's places in the list.
+            Assert.Empty(teeth[1].GetAllPartsByType(ToothPartType.AngleEditToothPart));
+            var edit36 = (AngleEditToothPart)teeth[0].GetAllPartsByType(ToothPartType.AngleEditToothPart).Single();
+            var edit35 = (AngleEditToothPart)teeth[2].GetAllPartsByType(ToothPartType.AngleEditToothPart).Single();
+            Assert.Equal(0.3, edit36.EditAxis.MaxAngleInRad);
+            Assert.Equal(-0.1, edit35.EditAxis.MinAngleInRad);
+            Assert.Equal(30, edit36.ShownAngleInDegrees, 6);
+            Assert.Equal(30, edit35.ShownAngleInDegrees, 6);
+            // Moving one updates the other.
+            Assert.Same(edit35, edit36.OtherPartsToUpdate.Single());
+            Assert.Same(edit36, edit35.OtherPartsToUpdate.Single());
+        }
     }
 }
