@@ -138,6 +138,9 @@ namespace ProcessorHost
             try
             {
                 processor.PrepareAction();
+                // A margin step's control shows the first applicable tooth when the step chose none.
+                if (processor is PreparationMarginProcessor margin && margin.CurrentTooth == null)
+                    margin.CurrentTooth = processor.ApplicableTeeth[0];
                 foreach (Tooth t in processor.ApplicableTeeth.ToList())
                     processor.FinalizeActionForTooth(t);
                 processor.FinalizeAction();

@@ -70,9 +70,10 @@ namespace DentalBaseDotNet
 
         /// <summary>
         /// Cuts the object's mesh to the box (world coordinates): keeps the triangles with all their
-        /// corners in the box (with keepOutside, those with none in it) and the vertices they use.
+        /// corners in the box (with keepTrianglesCrossingTheBox, those with any corner in it) and the
+        /// vertices they use.
         /// </summary>
-        public static unsafe void CutMeshByBox(ViewerObject obj, OBox3 box, bool keepOutside)
+        public static unsafe void CutMeshByBox(ViewerObject obj, OBox3 box, bool keepTrianglesCrossingTheBox)
         {
             DentalBase.IMesh* mesh = obj.GetMesh();
             if (mesh == null)
@@ -85,7 +86,7 @@ namespace DentalBaseDotNet
                 for (int k = 0; k < 3; k++)
                     if (box.Contains(world[mesh->Triangles[3 * t + k]]))
                         inside++;
-                if (keepOutside ? inside == 0 : inside == 3)
+                if (keepTrianglesCrossingTheBox ? inside > 0 : inside == 3)
                     keep.Add(t);
             }
             var newIndex = new System.Collections.Generic.Dictionary<int, int>();

@@ -149,5 +149,36 @@ namespace DentalBaseDotNet
 
         /// <summary>The half lengths along the box's three axes.</summary>
         public Vec3 AxisLengths => new Vec3(HalfAxisX.GetLength(), HalfAxisY.GetLength(), HalfAxisZ.GetLength());
+
+        /// <summary>The box with its half axes longer by the offsets along x, y and z.</summary>
+        public OBox3 GetExtendedAxisLengthOffset(double offsetX, double offsetY, double offsetZ)
+        {
+            return new OBox3(Center, Extend(HalfAxisX, offsetX), Extend(HalfAxisY, offsetY), Extend(HalfAxisZ, offsetZ));
+        }
+
+        /// <summary>Whether the boxes overlap: no axis of either box, nor a cross product of two of them, separates them.</summary>
+        public bool Intersect(OBox3 other)
+        {
+            Vec3[] mine = { HalfAxisX, HalfAxisY, HalfAxisZ }, theirs = { other.HalfAxisX, other.HalfAxisY, other.HalfAxisZ };
+            var axes = new System.Collections.Generic.List<Vec3>(mine);
+            axes.AddRange(theirs);
+            foreach (Vec3 a in mine)
+                foreach (Vec3 b in theirs)
+                    axes.Add(a.Cross(b));
+            Vec3 d = other.Center - Center;
+            foreach (Vec3 axis in axes)
+            {
+                if (axis.GetLength() < 1e-12)
+                    continue;
+                double reach = 0;
+                foreach (Vec3 h in mine)
+                    reach += System.Math.Abs(h.Dot(axis));
+                foreach (Vec3 h in theirs)
+                    reach += System.Math.Abs(h.Dot(axis));
+                if (System.Math.Abs(d.Dot(axis)) > reach)
+                    return false;
+            }
+            return true;
+        }
     }
 }

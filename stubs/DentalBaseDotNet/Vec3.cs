@@ -136,5 +136,7 @@ namespace DentalBaseDotNet
         }
 
         public double SquareLength => x * x + y * y + z * z;
+
+        public bool isInfinity => double.IsInfinity(x) || double.IsInfinity(y) || double.IsInfinity(z);
     }
 }

@@ -421,6 +421,18 @@ namespace DentalData
             /// <summary>The abutment rescan workflow is supported (off).</summary>
             public static bool AbutmentRescanWorkflowSupported { get; set; }
 
+            /// <summary>An imported margin on the estimated substructure surface is not taken without asking when it lay too far from it (off).</summary>
+            public static bool AbutmentRescanWorkflowForceAutoImportReprojectionOnSubsurfaceStopsIt { get; set; }
+
+            /// <summary>From how far (mm) the imported margin lay from the estimated substructure surface it is not taken without asking.</summary>
+            public static double AbutmentRescanWorkflowForceAutoImportReprojectionOnSubsurfaceStopsItProjectionDistanceThreshold { get; set; } = 0.1;
+
+            /// <summary>The offset (mm) by which screw channels are cut out of the scanned substructure design; NaN: not cut out.</summary>
+            public static double AbutmentRescanWorkflowConsiderScanOfSubstructureDesignCutOutScrewChannelOffset { get; set; } = double.NaN;
+
+            /// <summary>The longest hole border (mm) closed in the scanned substructure design; NaN: none closed.</summary>
+            public static double AbutmentRescanWorkflowConsiderScanOfSubstructureDesignCloseHoleLength { get; set; } = double.NaN;
+
             /// <summary>A production blank alignment object may be loaded (off).</summary>
             public static bool AddRemoveMeshAllowLoadProstheticProductionBlankAlignmentObject { get; set; }
 

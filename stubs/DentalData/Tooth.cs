@@ -443,5 +443,12 @@ namespace DentalData
 
         /// <summary>The tooth's implant system as configured from the library; null when it has none.</summary>
         public ImplantLibraryUtility.ImplantConfigSetup ImplantConfigSetup { get; set; }
+
+        /// <summary>Removes the tooth's parts of the types.</summary>
+        public void RemovePartByType(ToothPartTypeCollection types)
+        {
+            foreach (ToothPart part in GetAllPartsByType(types))
+                RemovePart(part);
+        }
     }
 }

@@ -419,5 +419,15 @@ namespace DentalData
 
         /// <summary>The user clicks on the nerve canals in the mandibular canal step.</summary>
         public static ToothPartTypeCollection MouseColliderInMandibularCanalDefinitionProcessor => Named("Nerve");
+
+        /// <summary>Merged bridges, waxups, pontics or tooth parts that are no substructures and no other appliances.</summary>
+        public static ToothPartTypeCollection MergedBridgesOrWaxupsOrPonticsOrTeethExcludingSubstructuresAndOtherAppliances
+        {
+            get
+            {
+                ToothPartTypeCollection merged = Named("MergedBridge", "MergedWaxup", "MergedAnatomicWaxup", "MergedPontic", "MergedToothParts");
+                return merged.Minus(NamedAlso(merged, "Substructure", "Appliance"));
+            }
+        }
     }
 }

@@ -432,5 +432,91 @@ namespace DentalProcessors.Tests
             Assert.Same(edit35, edit36.OtherPartsToUpdate.Single());
             Assert.Same(edit36, edit35.OtherPartsToUpdate.Single());
         }
+
+        private static string RescanCase => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", "rescan", "rescan.case");
+
+        [Fact]
+        public void P14_RescannedAbutmentsSubstructureIsMadeAgainOnItsScannedDesignInsideTheMargin()
+        {
+            try
+            {
+                var (exit, output) = Start.Run("AbutmentSubstructureScanMarginProcessor", RescanCase);
+                Assert.Equal(0, exit);
+                // The design's skirt below the margin is left out: 72 triangles less its 16.
+                Assert.Contains("ptAbutmentTopCrownSubstructure: 33 vertices, 56 triangles, centre (0, 0, 2.255)", output);
+
+                // Without the rescan workflow no tooth is offered.
+                var scene = ProcessorHost.CaseFile.Load(RescanCase);
+                Config.ApplicationSettings.AbutmentRescanWorkflowSupported = false;
+                int priority = 0;
+                Assert.Empty(new AbutmentSubstructureScanMarginProcessor().GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            }
+            finally
+            {
+                Config.ApplicationSettings.AbutmentRescanWorkflowSupported = false;
+            }
+        }
+
+        [Fact]
+        public void P14_MarginFromTheCervicalBorderIsTakenWithoutAskingOnlyWhenItLayCloseToTheDesign()
+        {
+            bool force = Config.ApplicationSettings.AbutmentRescanWorkflowForceAutoImportReprojectionOnSubsurfaceStopsIt;
+            double threshold = Config.ApplicationSettings.AbutmentRescanWorkflowForceAutoImportReprojectionOnSubsurfaceStopsItProjectionDistanceThreshold;
+            try
+            {
+                // Only the die of the abutment was scanned: its foot is the cervical border.
+                Tooth t = LoadTooth(RescanCase, 36);
+                t[ToothPartType.ptAbutmentTopScanStlData].PartType = ToothPartType.ptDieScanStlData;
+                t.RemovePartByType(ToothPartType.ptAbutmentTopCrownSubstructure);
+                using (var processor = new AbutmentSubstructureScanMarginProcessor { ApplicableTeeth = { t } })
+                {
+                    processor.CurrentTooth = t;
+                    // The border (radius 3 at z 0) laid onto the design's surface, which runs 0.2 mm outside it.
+                    ToothPart surface = processor.SearchPart;
+                    Assert.Equal(ToothPartType.ptAbutmentTopCrownEstimatedSubstructureSurface, surface.PartType);
+                    Assert.Equal(8, processor.m_PreparationMargin.PointCount);
+                    Assert.All(processor.m_PreparationMargin.PointsGlobal, p => Assert.Equal(3.2, Math.Sqrt(p.x * p.x + p.y * p.y), 3));
+                    Assert.Equal(0.2, surface.GetMeshData_Double("AbutmentTopRestoreMarginLineFromCervicalBorder_MaxProjectionDistance_36").Value, 3);
+
+                    Assert.Equal(false, processor.AllowAutoAcceptImportedMargin(t));
+                    Config.ApplicationSettings.AbutmentRescanWorkflowForceAutoImportReprojectionOnSubsurfaceStopsIt = true;
+                    Config.ApplicationSettings.AbutmentRescanWorkflowForceAutoImportReprojectionOnSubsurfaceStopsItProjectionDistanceThreshold = 0.1;
+                    Assert.Equal(false, processor.AllowAutoAcceptImportedMargin(t));
+                    Config.ApplicationSettings.AbutmentRescanWorkflowForceAutoImportReprojectionOnSubsurfaceStopsItProjectionDistanceThreshold = 0.5;
+                    Assert.Equal(true, processor.AllowAutoAcceptImportedMargin(t));
+                    Config.ApplicationSettings.AbutmentRescanWorkflowForceAutoImportReprojectionOnSubsurfaceStopsItProjectionDistanceThreshold = double.NaN;
+                    Assert.Equal(false, processor.AllowAutoAcceptImportedMargin(t));
+                }
+            }
+            finally
+            {
+                Config.ApplicationSettings.AbutmentRescanWorkflowForceAutoImportReprojectionOnSubsurfaceStopsIt = force;
+                Config.ApplicationSettings.AbutmentRescanWorkflowForceAutoImportReprojectionOnSubsurfaceStopsItProjectionDistanceThreshold = threshold;
+                Config.ApplicationSettings.AbutmentRescanWorkflowSupported = false;
+            }
+        }
+
+        [Fact]
+        public void P14_ScannedDesignsFootIsClosedOnlyWhenItsBorderIsNoLongerThanTheSetLength()
+        {
+            double closeHoleLength = Config.ApplicationSettings.AbutmentRescanWorkflowConsiderScanOfSubstructureDesignCloseHoleLength;
+            try
+            {
+                // The design's foot is an octagon of radius 3.7: its border is 22.65 mm long.
+                foreach (var (length, triangles) in new[] { (double.NaN, 72), (20.0, 72), (23.0, 80) })
+                {
+                    Config.ApplicationSettings.AbutmentRescanWorkflowConsiderScanOfSubstructureDesignCloseHoleLength = length;
+                    Tooth t = LoadTooth(RescanCase, 36);
+                    ToothPart surface = AbutmentSubstructureScanMarginProcessor.GetOrGenerateAbutmentTopCrownEstimatedSubstructureSurface(t, t[ToothPartType.ptAbutmentTopScanStlData], null);
+                    Assert.Equal(triangles, surface.TriangleCount);
+                    Assert.Same(surface, t[ToothPartType.ptAbutmentTopCrownEstimatedSubstructureSurface]);
+                }
+            }
+            finally
+            {
+                Config.ApplicationSettings.AbutmentRescanWorkflowConsiderScanOfSubstructureDesignCloseHoleLength = closeHoleLength;
+                Config.ApplicationSettings.AbutmentRescanWorkflowSupported = false;
+            }
+        }
     }
 }

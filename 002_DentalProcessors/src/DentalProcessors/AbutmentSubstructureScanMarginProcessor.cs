@@ -11,7 +11,7 @@ using DentalHelperLib;
 
 namespace DentalProcessors
 {
-    public class AbutmentSubstructureScanMarginProcessor : PreparationMarginProcessor
+    public partial class AbutmentSubstructureScanMarginProcessor : PreparationMarginProcessor
     {
         public static ReconstructionTypeCollection ForbiddenRecos;
 
