@@ -13,5 +13,11 @@ namespace DentalConfig
             Console.WriteLine(caption + ": " + messageBoxText);
             return button == MessageBoxButton.YesNo || button == MessageBoxButton.YesNoCancel ? MessageBoxResult.Yes : MessageBoxResult.OK;
         }
+
+        /// <summary>A message with its OK button; its callers read no answer, so none is returned (and it runs under Mono).</summary>
+        public static void Show(string messageBoxText)
+        {
+            Console.WriteLine(messageBoxText);
+        }
     }
 }

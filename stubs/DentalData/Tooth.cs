@@ -450,5 +450,9 @@ namespace DentalData
             foreach (ToothPart part in GetAllPartsByType(types))
                 RemovePart(part);
         }
+
+        /// <summary>Whether the tooth's restoration is screwed onto its implant (screw-retained types and custom abutments with crown).</summary>
+        public bool ImplantTypeIsScrewRetained => ImplantType == ImplantType.ScrewRetained || ImplantType == ImplantType.ScrewRetainedCrown
+            || ImplantType == ImplantType.ScrewRetainedImplant || ImplantType == ImplantType.CustomAbutmentWithCrown;
     }
 }

@@ -210,18 +210,12 @@ namespace DentalProcessors
             ToothPart support = t[ToothPartType.AbutmentSupport];
             if (support == null || (restrictToTheseToothPartFilterOrNull != null && !restrictToTheseToothPartFilterOrNull(support)))
                 return double.NaN;
-            if (!enforceForScrewRetainedTeeth && IsScrewRetained(t))
+            if (!enforceForScrewRetainedTeeth && t.ImplantTypeIsScrewRetained)
                 return double.NaN;
             Vec3 implantAxis = GetImplantAxis(t);
             if (abutmentAxis.isNaN_Or_Infinity || implantAxis.isNaN_Or_Infinity)
                 return double.NaN;
             return abutmentAxis.CalculateInnerAngle(implantAxis) * 180.0 / Math.PI;
-        }
-
-        private static bool IsScrewRetained(Tooth t)
-        {
-            return t.ImplantType == ImplantType.ScrewRetained || t.ImplantType == ImplantType.ScrewRetainedCrown
-                || t.ImplantType == ImplantType.ScrewRetainedImplant || t.ImplantType == ImplantType.CustomAbutmentWithCrown;
         }
 
         /// <summary>
