@@ -1,6 +1,7 @@
 // The start: does the CAD host's part for one processor or service, as the host does it.
 //
 //   mono ProcessorHost.exe <ProcessorOrServiceClassName> <case file> [--undo] [--out <dir>] [--model <file>]
+//                          [--click <x,y,z> [--key <key>]]
 //
 // It reads the case, creates the processor by its class name, asks its licence question (the
 // processor's own DongleModuleCheckDirect, else its m_DongleModuleID against the activated licence
@@ -8,7 +9,8 @@
 // applicable tooth and FinalizeAction (and UndoAction with --undo), and prints the teeth's parts
 // afterwards. A service factory is created by its class name too and asked for each service; a
 // service of DentalProcessors.Service is handed the teeth. --model names the model file the user
-// picks in the step's control (handed to the processor's SetOverrideFilename).
+// picks in the step's control (handed to the processor's SetOverrideFilename). --click and --key are
+// what the user does in the viewer while the step is open (after PrepareAction).
 // Exit codes: 0 done, 1 the processor failed, 2 wrong call or case, 3 licence refused.
 using System;
 using System.Collections.Generic;
@@ -77,7 +79,7 @@ namespace ProcessorHost
             if (instance is IProcessor processor)
             {
                 using (processor)
-                    return RunProcessor(processor, scene, undo, outDir, output);
+                    return RunProcessor(processor, scene, undo, outDir, output, args);
             }
             if (instance is IDentalServiceFactory factory)
                 return RunServiceFactory(factory, output);
@@ -109,7 +111,7 @@ namespace ProcessorHost
             return processors.GetType(name) ?? processors.GetType("DentalProcessors." + name) ?? processors.GetType("DentalProcessors.Service." + name);
         }
 
-        private static int RunProcessor(IProcessor processor, Scene scene, bool undo, string outDir, TextWriter output)
+        private static int RunProcessor(IProcessor processor, Scene scene, bool undo, string outDir, TextWriter output, string[] args)
         {
             Jaw jaw = scene.Jaw;
             output.WriteLine($"Processor {processor.GetType().FullName} on case {jaw.ProjectName}");
@@ -137,6 +139,7 @@ namespace ProcessorHost
             try
             {
                 processor.PrepareAction();
+                RunUserPart(processor, scene, args, output);
                 foreach (Tooth t in processor.ApplicableTeeth.ToList())
                     processor.FinalizeActionForTooth(t);
                 processor.FinalizeAction();
@@ -162,6 +165,37 @@ namespace ProcessorHost
             foreach (var queued in processor.QueuedToothPartMeshModifiedEvents)
                 output.WriteLine($"Mesh-modified event queued for {(queued.Key == null ? "no part" : queued.Key.PartType.ToString())}.");
             return 0;
+        }
+
+        /// <summary>
+        /// The user in the viewer: --click x,y,z releases the mouse over the part corner nearest to the
+        /// point (a step with a no-GUI mode is put in it and hooks the viewer itself; the copy-and-paste
+        /// control hands the click on to its step), then --key releases that key.
+        /// </summary>
+        private static void RunUserPart(IProcessor processor, Scene scene, string[] args, TextWriter output)
+        {
+            int click = Array.IndexOf(args, "--click");
+            if (click < 0 || click + 1 >= args.Length)
+                return;
+            var viewer = (DentalBaseDotNet.Viewer)scene;
+            PropertyInfo noGuiMode = processor.GetType().GetProperty("NoGUIMode");
+            if (noGuiMode != null)
+                noGuiMode.SetValue(processor, true);
+            else if (processor is CopyAndPasteToothProcessor copy)
+                viewer.OnMouseUpObject += copy.OnOnMouseUpObject;
+            double[] c = args[click + 1].Split(',').Select(s => double.Parse(s, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            var point = new DentalBaseDotNet.Vec3(c[0], c[1], c[2]);
+            var spot = scene.Jaw.AllParts.Where(p => p.TriangleCount > 0)
+                .SelectMany(p => p.GetVerticesInWorld().Select((v, i) => new { Part = p, Corner = v, Index = i }))
+                .OrderBy(x => (x.Corner - point).Length).First();
+            viewer.MouseUpOnObject(new DentalBaseDotNet.ObjectPartInfo(spot.Part, true, spot.Corner, DentalBaseDotNet.Vec3.NaN, spot.Index, -1));
+            output.WriteLine($"Clicked {spot.Part.PartType} at {spot.Corner}.");
+            int key = Array.IndexOf(args, "--key");
+            if (key >= 0 && key + 1 < args.Length)
+            {
+                viewer.KeyUp((System.Windows.Forms.Keys)Enum.Parse(typeof(System.Windows.Forms.Keys), args[key + 1]));
+                output.WriteLine($"Key {args[key + 1]} released.");
+            }
         }
 
         /// <summary>What the host (or the processor's control) does with a step's result.</summary>

@@ -136,5 +136,20 @@ namespace DentalBaseDotNet
         {
             Console.Error.WriteLine(text);
         }
+
+        /// <summary>Raised when the user releases the mouse over an object.</summary>
+        public event OnMouseUpObjectEvent OnMouseUpObject;
+
+        /// <summary>The user releases the mouse over the spot (raises OnMouseUpObject).</summary>
+        public void MouseUpOnObject(ObjectPartInfo spot)
+        {
+            OnMouseUpObject?.Invoke(new ViewerMouseEventArgs(spot) { Button = System.Windows.Forms.MouseButtons.Left });
+        }
+
+        /// <summary>The user releases the key in the viewer (raises OnViewerKeyUp).</summary>
+        public void KeyUp(System.Windows.Forms.Keys key)
+        {
+            OnViewerKeyUp?.Invoke(this, new System.Windows.Forms.KeyEventArgs(key));
+        }
     }
 }

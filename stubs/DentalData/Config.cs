@@ -678,6 +678,9 @@ namespace DentalData
 
             /// <summary>The lingual band step is offered in the wizard.</summary>
             public static bool ShowLingualBandProcessorInWizard { get; set; }
+
+            /// <summary>The wizard's virtual extraction also takes the provisional teeth whose bridge replacement is still to be extracted.</summary>
+            public static bool ProvisionalPonticExtractInWizard { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

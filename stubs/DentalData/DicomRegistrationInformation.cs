@@ -101,5 +101,8 @@ namespace DentalData
             if (!keepCurrentAlignment && DicomScan != null)
                 DicomScan.MatrixToWorld = DicomScan.MatrixToWorld * transformation;
         }
+
+        /// <summary>Whether a registration was performed and was judged precise.</summary>
+        public bool RegistrationWasPerformedAndWasPrecise { get; set; }
     }
 }

@@ -22,5 +22,9 @@ namespace DentalData
         /// <summary>The implant types that need the implant library: every type with an implant in its name, but those that say there is none.</summary>
         public static ImplantTypeCollection ImplantTypesRequireImplantLibrary => new ImplantTypeCollection(System.Enum.GetValues(typeof(ImplantType)).Cast<ImplantType>().Distinct()
             .Where(t => t.ToString().IndexOf("Implant", System.StringComparison.OrdinalIgnoreCase) >= 0 && !t.ToString().StartsWith("No")).ToArray());
+
+        /// <summary>The implant types that the implant planning still has to set: every type with "ImplantPlanning" in its name.</summary>
+        public static ImplantTypeCollection ImplantPlanningTypesToBeSet => new ImplantTypeCollection(System.Enum.GetValues(typeof(ImplantType)).Cast<ImplantType>().Distinct()
+            .Where(t => t.ToString().IndexOf("ImplantPlanning", System.StringComparison.OrdinalIgnoreCase) >= 0).ToArray());
     }
 }

@@ -409,5 +409,95 @@ namespace DentalProcessors.Tests
             Assert.Equal(0, crown.GetMeshData_Int("CloudCrownGenerationLockCrownUntilAccept"));
             processor.Dispose();
         }
+
+        [Fact]
+        public void P7_VirtualExtractionCutsTheClickedToothOutOfTheScan()
+        {
+            var (exit, output) = Start.Run("VirtualToothExtractionProcessor", Case("extraction"), "--click", "-3,0,2", "--key", "Delete");
+            Assert.Equal(0, exit);
+            // The 4 x 4 squares of the scan inside tooth 11's line (32 of 144 triangles) become its model.
+            Assert.Contains("LibraryModel: 25 vertices, 32 triangles", output);
+            Assert.Equal(2, output.Split('\n').Count(l => l.Contains("UpperScan: 91 vertices, 112 triangles")));
+        }
+
+        [Fact]
+        public void P7_CopyAndPasteCopiesTheClickedToothAndLeavesTheScan()
+        {
+            Scene scene = ProcessorHost.CaseFile.Load(Case("extraction"));
+            Tooth tooth = scene.Jaw.Teeth.Single(t => t.ToothNumber == 11);
+            ToothPart scan = tooth[ToothPartType.UpperScan];
+            using (var processor = new CopyAndPasteToothProcessor())
+            {
+                processor.ApplicableTeeth.AddRange(scene.Jaw.Teeth);
+                // A click on the scan outside every tooth's line picks nothing.
+                processor.OnOnMouseUpObject(new ViewerMouseEventArgs(new ObjectPartInfo(scan, true, new Vec3(3, 0, 2), Vec3.NaN, -1, -1)));
+                Assert.Null(processor.ActiveSegment);
+                processor.OnOnMouseUpObject(new ViewerMouseEventArgs(new ObjectPartInfo(scan, true, new Vec3(-3, 0, 2), Vec3.NaN, -1, -1)));
+                Assert.Same(tooth, processor.ActiveSegment.Tooth);
+                foreach (Tooth t in scene.Jaw.Teeth)
+                    processor.FinalizeActionForTooth(t);
+            }
+            ToothPart model = tooth[ToothPartType.LibraryModel];
+            Assert.Equal(32, model.TriangleCount);
+            Assert.True(CopyAndPasteToothProcessor.WasToothModelCreatedByCopyFromScanData(model));
+            Assert.True(model.GetProcessorsUsed(typeof(CopyAndPasteToothProcessor)));
+            Assert.Equal(144, scan.TriangleCount);
+            Assert.False(scan.GetProcessorsUsed(typeof(CopyAndPasteToothProcessor)));
+        }
+
+        [Fact]
+        public void P7_WizardExtractsTheFirstToothOfAnExtractionModeWhoseModelIsNotCopiedYet()
+        {
+            var scene = new Scene();
+            var t11 = new Tooth(11) { ReconstructionType = ReconstructionType.Natural };
+            var t21 = new Tooth(21) { ReconstructionType = ReconstructionType.Natural };
+            var t22 = new Tooth(22) { ReconstructionType = ReconstructionType.Natural };
+            foreach (Tooth t in new[] { t11, t21, t22 })
+                scene.Jaw.AddTooth(t);
+            t21.SetConstructionParam(ConstructionParam.MODE_VIRTUAL_EXTRACTION_IN_WIZARD, 4);
+            t22.SetConstructionParam(ConstructionParam.MODE_VIRTUAL_EXTRACTION_IN_WIZARD, 7);
+            bool implantPlanning = Config.ApplicationSettings.ImplantPlanningMode;
+            Config.ApplicationSettings.ImplantPlanningMode = false;
+            try
+            {
+                using var processor = new VirtualToothExtractionProcessor { CalculateApplicableTeethForWizard = true };
+                int priority = 0;
+                Assert.Equal(new[] { t21 }, processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+                Assert.Equal(DentalHelperLib.IProcessor.HighPriority, priority);
+                // Once 21's model was made by copy and paste, 22 is next; then none is left.
+                Part(t21, ToothPartType.LibraryModel, scene, new double[0]).SetMeshData_Int("CreatedByCopyAndPaste", 1);
+                Assert.Equal(new[] { t22 }, processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+                Part(t22, ToothPartType.LibraryModel, scene, new double[0]).SetMeshData_Int("CreatedByCopyAndPaste", 1);
+                Assert.Equal(3, processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority).Count);
+                Assert.Equal(0, priority);
+            }
+            finally
+            {
+                Config.ApplicationSettings.ImplantPlanningMode = implantPlanning;
+            }
+        }
+
+        [Fact]
+        public void P7_ToothCountsAsExtractedFromAScanByItsSetUpModeElseByTheScansOldRecord()
+        {
+            var scene = new Scene();
+            var tooth = new Tooth(11);
+            scene.Jaw.AddTooth(tooth);
+            ToothPart scan = Part(tooth, ToothPartType.SCANNED_TOOTH, scene, new double[0]);
+            Assert.False(VirtualToothExtractionProcessor.WasToothNumberExtractedFromScanCheckMetaDataAndParam(null, 11));
+            // Neither the mode nor a record: unknown.
+            Assert.Null(VirtualToothExtractionProcessor.WasToothNumberExtractedFromScanCheckMetaDataAndParam(scan, 11));
+            // The set-up routine tooth mode counts only on a scan the extraction step worked on.
+            tooth.SetConstructionParam(ConstructionParam.MODE_VIRTUAL_EXTRACTION_IN_WIZARD, 6);
+            Assert.Null(VirtualToothExtractionProcessor.WasToothNumberExtractedFromScanCheckMetaDataAndParam(scan, 11));
+            scan.SetProcessorsUsed(typeof(VirtualToothExtractionProcessor));
+            Assert.True(VirtualToothExtractionProcessor.WasToothNumberExtractedFromScanCheckMetaDataAndParam(scan, 11));
+            Assert.Null(VirtualToothExtractionProcessor.WasToothNumberExtractedFromScanCheckMetaDataAndParam(scan, 21));
+            // A record of extracted teeth on the scan answers for the other numbers.
+            scan.SetMeshData_Int("ModifiedByVirtualToothExtractionProcessor", 1);
+            scan.SetMeshData_Int("ModifiedByVirtualToothExtractionProcessor_1_ToothNumber", 21);
+            Assert.True(VirtualToothExtractionProcessor.WasToothNumberExtractedFromScanCheckMetaDataAndParam(scan, 21));
+            Assert.False(VirtualToothExtractionProcessor.WasToothNumberExtractedFromScanCheckMetaDataAndParam(scan, 12));
+        }
     }
 }

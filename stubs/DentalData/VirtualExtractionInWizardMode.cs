@@ -1,0 +1,14 @@
+// Stand-in for the CAD host's DentalData.VirtualExtractionInWizardMode (how the wizard treats a tooth's virtual
+// extraction, kept as a number in the construction parameter of that name); not the host's code.
+// Members: the codes the sources test (3 to 7); 6 is the set-up routine tooth, as a caller notes.
+namespace DentalData
+{
+    public enum VirtualExtractionInWizardMode
+    {
+        Setup = 3,
+        WizardProvisional = 4,
+        BiteSplint = 5,
+        SetupRoutineTooth = 6,
+        SpecialCaseNoProvisional = 7,
+    }
+}
