@@ -146,5 +146,8 @@ namespace DentalBaseDotNet
             Vec3 half = box.Extends / 2.0;
             return new OBox3(box.Center, new Vec3(half.x, 0, 0), new Vec3(0, half.y, 0), new Vec3(0, 0, half.z));
         }
+
+        /// <summary>The half lengths along the box's three axes.</summary>
+        public Vec3 AxisLengths => new Vec3(HalfAxisX.GetLength(), HalfAxisY.GetLength(), HalfAxisZ.GetLength());
     }
 }

@@ -681,6 +681,51 @@ namespace DentalData
 
             /// <summary>The wizard's virtual extraction also takes the provisional teeth whose bridge replacement is still to be extracted.</summary>
             public static bool ProvisionalPonticExtractInWizard { get; set; }
+
+            /// <summary>Without a bite registration of both jaws, no occlusal axes are set on the unregistered jaws (off).</summary>
+            public static bool DentalProjectDoNotSetOcclusalAxesToUnregisteredJawsIfBothAreUnregistered { get; set; }
+
+            /// <summary>Duplicate dentures: the tilt gets the highest priority when only unregistered denture scans are there (off).</summary>
+            public static bool DuplicateDentureTiltProjectUseHighestPriorityIfNoJawScanAndAllDentureScansAreUnregistered { get; set; }
+
+            /// <summary>The tilt may still be done once the design has begun (off: it is not offered then).</summary>
+            public static bool TiltProjectIsAllowedLaterDuringProjectDesign { get; set; }
+
+            /// <summary>Every scan is saved again after the registration, not only the unregistered ones (off).</summary>
+            public static bool JawRegistrationProcessorResaveUnregisteredFiles_ForceAll { get; set; }
+
+            /// <summary>The mesh editor may edit every surface, the designed parts too (off).</summary>
+            public static bool MeshEditorCanEditAnything { get; set; }
+
+            /// <summary>The face scan editor is switched off.</summary>
+            public static bool FaceScanEditProcessorIsDisabled { get; set; }
+
+            /// <summary>Duplicate dentures: the mesh editor is not shown in the wizard (off).</summary>
+            public static bool DuplicateDentureHideMeshEditProcessorInWizard { get; set; }
+
+            /// <summary>Duplicate dentures: the mesh editor runs on both jaws at once (off: one jaw after the other).</summary>
+            public static bool DuplicateDentureMeshEditProcessorRunOnBothJaws { get; set; }
+
+            /// <summary>The wizard always offers the scan data editor (off).</summary>
+            public static bool ScanDataEditorAlwaysShowInWizard { get; set; }
+
+            /// <summary>The wizard offers the scan data editor for digital impression scans (off).</summary>
+            public static bool ScanDataEditorShowInWizardForDigitalImpressionScan { get; set; }
+
+            /// <summary>The wizard always offers the scan data editor in the ortho, study model and exo-ortho modes (off).</summary>
+            public static bool ScanDataEditorAlwaysShowInWizardInOrthoMode { get; set; }
+
+            /// <summary>The denture report is made once the parts have been merged (its step then has priority 0 before).</summary>
+            public static bool TotalProsthesisProstheticReportingCreateReportAfterPartsHaveBeenMerged { get; set; }
+
+            /// <summary>The width in pixels of the denture report's pictures.</summary>
+            public static int TotalProsthesisProstheticReportingHorizontalScreenshotResolution { get; set; } = 800;
+
+            /// <summary>The mandibular canal step offers itself for the teeth of the implant types to be set (a developer setting).</summary>
+            public static bool SetMandibularCanalDefinitionProcessorToTestMode { get; set; }
+
+            /// <summary>The implant planning runs with its developer aids.</summary>
+            public static bool ImplantPlanningDebugMode { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

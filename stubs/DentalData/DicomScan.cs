@@ -44,7 +44,7 @@ namespace DentalData
             m_ProcessorsUsed[processorType] = count;
         }
 
-        /// <summary>Counts one more use of the processor on this volume.</summary>
+        /// <summary>Counts one more use of the volume by the processor.</summary>
         public void SetProcessorUsed(Type processorType)
         {
             SetProcessorUseCount(processorType, GetProcessorUseCount(processorType) + 1);
@@ -164,6 +164,13 @@ namespace DentalData
         public void InvokeVisualizationParameterChangedEvent()
         {
             NotifyParametersChanged();
+        }
+
+        /// <summary>How the volume is shown (its CurrentVisualizationMode).</summary>
+        public VisualizationMode VisualizationType
+        {
+            get { return CurrentVisualizationMode; }
+            set { CurrentVisualizationMode = value; }
         }
     }
 }

@@ -219,10 +219,11 @@ namespace DentalData
         /// <summary>The dispatcher of the thread that made the jaw (its user interface thread).</summary>
         public System.Windows.Threading.Dispatcher Dispatcher { get; } = System.Windows.Threading.Dispatcher.CurrentDispatcher;
 
-        /// <summary>The parts of the given types; the case has one instance here, so the flag (only the current instance's parts) leaves out none.</summary>
-        public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types, bool onlyCurrentInstance)
+        /// <summary>Takes each of the parts off its teeth.</summary>
+        public void RemoveParts(List<ToothPart> parts)
         {
-            return AllPartsOfTypes(types);
+            foreach (ToothPart part in parts)
+                part.RemovePart();
         }
 
         /// <summary>Which plans the interactive session shows (a treatment plan case); null when the case has none.</summary>
@@ -237,21 +238,26 @@ namespace DentalData
         /// <summary>The case has a planning id and a patient for the planning back end.</summary>
         public bool PlanningIdAndPatientForBackendIsAvailable { get; set; }
 
-        /// <summary>Set when the case's implant planning was imported with a precise registration; null when not known.</summary>
-        public bool? HasImportedImplantPlanningInformationWithPreciseRegistration { get; set; }
-
-        /// <summary>Takes each of the parts off its teeth.</summary>
-        public void RemoveParts(List<ToothPart> parts)
-        {
-            foreach (ToothPart part in parts)
-                part.RemovePart();
-        }
-
         /// <summary>The model builder's settings of the jaw; null until a model was set up.</summary>
         public ModelBuilderSettings ModelBuilderSettings { get; set; }
 
+        /// <summary>The parts of the given types; the case has one instance here, so the flag (only the current instance's parts) leaves out none.</summary>
+        public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types, bool onlyCurrentInstance)
+        {
+            return AllPartsOfTypes(types);
+        }
+
         /// <summary>The case's scans come from a digital impression (intra-oral scan), not from a model.</summary>
         public bool DigitalImpressionScan { get; set; }
+
+        /// <summary>Implant planning information was imported with a precise registration (null: not known).</summary>
+        public bool? HasImportedImplantPlanningInformationWithPreciseRegistration { get; set; }
+
+        /// <summary>Both jaws still need their bite registration.</summary>
+        public bool BiteRegistrationRequiredBothOfLowerJawAndOfUpperJaw { get; set; }
+
+        /// <summary>The scans are assumed to be aligned as in the articulator.</summary>
+        public bool HasArticulatorDataAlignmentAssumed { get; set; }
 
         /// <summary>The teeth of the upper jaw (true) or of the lower jaw (false); all teeth for null.</summary>
         public List<Tooth> TeethOfSameJaw(bool? upper)
@@ -273,6 +279,18 @@ namespace DentalData
         /// <summary>The smile design helpers of the teeth (with or without the face scans); the stand-in has none to move.</summary>
         public void SmileDesignHelpersTransformAllToothRelated(DentalBaseDotNet.Matrix4 m, bool includeFaceScans)
         {
+        }
+
+        /// <summary>The automatic articulator placement must run again (e.g. after the scans were edited).</summary>
+        public bool AutoArticulatorRerunRequired { get; set; }
+
+        /// <summary>The tooth of the number; a new tooth of the jaw when there is none.</summary>
+        public Tooth GetOrCreateByNumber(int toothNumber)
+        {
+            Tooth tooth = this[toothNumber];
+            if (tooth == null)
+                AddTooth(tooth = new Tooth(toothNumber));
+            return tooth;
         }
     }
 }

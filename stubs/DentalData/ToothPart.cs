@@ -164,6 +164,7 @@ namespace DentalData
             set { m_AxisOcclusal = value; }
         }
 
+
         /// <summary>The tooth's mesial direction.</summary>
         public Vec3 AxisMesial { get; set; } = new Vec3(1, 0, 0);
 
@@ -212,6 +213,8 @@ namespace DentalData
         /// <summary>The numbers of the teeth that hold the part, e.g. "11, 12".</summary>
         public string ToothNumberString => string.Join(", ", Teeth.ConvertAll(t => t.ToothNumberForDisplay));
 
+        // Directions and points are kept in the mesh's coordinates, so that they move with the mesh.
+
         /// <summary>
         /// Appends the source's mesh to this part's mesh: its vertices go where they are in the world
         /// (inWorldCoordinates, else as the source holds them), into this part's coordinates. The
@@ -249,6 +252,7 @@ namespace DentalData
                 return null;
             return new DentalBaseDotNet.ObjectPartInfo(this) { VertexID = nearest, Vertex = GetVertexAt(nearest), LocationGlobal = vertices[nearest] };
         }
+
 
 
         /// <summary>Sets how often the processor has been used on this part; 0 clears the mark.</summary>
@@ -294,6 +298,7 @@ namespace DentalData
 
         /// <summary>When the part was last changed (ms); the host sets it on every change.</summary>
         public long LastChangedTimeInMs { get; set; }
+
 
         /// <summary>Set when the part is not to be saved for production.</summary>
         public bool SaveFileForProductionDisabledForThisPart { get; set; }
@@ -361,6 +366,48 @@ namespace DentalData
                 NameShort = PartType.ToString();
         }
 
+        /// <summary>
+        /// Makes this part a copy of the source: its type, a copy of its mesh, its placement, the data kept with
+        /// the mesh and its look (colours, opacity, material, visibility).
+        /// </summary>
+        public unsafe void CopyMeshAndAllDataAndAllMetaDataAndRenderPropertiesFrom(ToothPart source)
+        {
+            PartType = source.PartType;
+            SetMesh(DentalBase.IMesh.Copy(source.GetMesh()));
+            MatrixToWorld = source.MatrixToWorld;
+            CopyMeshDataFrom(source);
+            ColorDiffuse = source.ColorDiffuse;
+            ColorSpecular = source.ColorSpecular;
+            ColorAmbient = source.ColorAmbient;
+            Opacity = source.Opacity;
+            RenderMaterial = source.RenderMaterial;
+            Visible = source.Visible;
+        }
+
+        /// <summary>The parts for a session event: each part's type with its teeth ("OrthoPlanModel(11), ..."), or "none".</summary>
+        public static string GenerateSessionInfoConsolidatedStringForListOfToothParts(List<ToothPart> parts)
+        {
+            return parts.Count == 0 ? "none" : string.Join(", ", parts.ConvertAll(p => p.PartType + "(" + p.ToothNumberString + ")"));
+        }
+
+        /// <summary>The thickness a part shown as a line is drawn with.</summary>
+        public double LineThickness { get; set; } = 1.0;
+
+        /// <summary>The points of the curve the part shows instead of a mesh (set by SetObject3D), or null.</summary>
+        public System.Collections.Generic.List<DentalBaseDotNet.Vec3> CurvePoints { get; private set; }
+
+        /// <summary>The part shows the curve (its points are kept; the curve may be disposed afterwards).</summary>
+        public void SetObject3D(DentalBaseDotNet.MeshCurveObjectDotNet curve)
+        {
+            CurvePoints = new System.Collections.Generic.List<DentalBaseDotNet.Vec3>(curve.PointsGlobal);
+        }
+
+        /// <summary>Whether the part belongs to the tooth's jaw (upper or lower).</summary>
+        public bool IsInSameJaw(Tooth tooth)
+        {
+            return tooth != null && IsUpper == tooth.IsUpper;
+        }
+
         /// <summary>Whether the jaw disposes the part once it took it off; a part that keeps no native edit object is left to the garbage collector.</summary>
         public virtual bool DisposeToothPartAfterRemoveFromJaw => false;
 
@@ -400,42 +447,6 @@ namespace DentalData
         /// <summary>Moves the camera back until the part is in view; nothing is drawn here.</summary>
         public void ZoomOutUntilCompletelyVisible()
         {
-        }
-
-        /// <summary>
-        /// Makes this part a copy of the source: its type, a copy of its mesh, its placement, the data kept with
-        /// the mesh and its look (colours, opacity, material, visibility).
-        /// </summary>
-        public unsafe void CopyMeshAndAllDataAndAllMetaDataAndRenderPropertiesFrom(ToothPart source)
-        {
-            PartType = source.PartType;
-            SetMesh(DentalBase.IMesh.Copy(source.GetMesh()));
-            MatrixToWorld = source.MatrixToWorld;
-            CopyMeshDataFrom(source);
-            ColorDiffuse = source.ColorDiffuse;
-            ColorSpecular = source.ColorSpecular;
-            ColorAmbient = source.ColorAmbient;
-            Opacity = source.Opacity;
-            RenderMaterial = source.RenderMaterial;
-            Visible = source.Visible;
-        }
-
-        /// <summary>The parts for a session event: each part's type with its teeth ("OrthoPlanModel(11), ..."), or "none".</summary>
-        public static string GenerateSessionInfoConsolidatedStringForListOfToothParts(List<ToothPart> parts)
-        {
-            return parts.Count == 0 ? "none" : string.Join(", ", parts.ConvertAll(p => p.PartType + "(" + p.ToothNumberString + ")"));
-        }
-
-        /// <summary>The thickness a part shown as a line is drawn with.</summary>
-        public double LineThickness { get; set; } = 1.0;
-
-        /// <summary>The points of the curve the part shows instead of a mesh (set by SetObject3D), or null.</summary>
-        public System.Collections.Generic.List<DentalBaseDotNet.Vec3> CurvePoints { get; private set; }
-
-        /// <summary>The part shows the curve (its points are kept; the curve may be disposed afterwards).</summary>
-        public void SetObject3D(DentalBaseDotNet.MeshCurveObjectDotNet curve)
-        {
-            CurvePoints = new System.Collections.Generic.List<DentalBaseDotNet.Vec3>(curve.PointsGlobal);
         }
 
         /// <summary>Forgets the part's stored backup.</summary>
@@ -547,6 +558,22 @@ namespace DentalData
             m_ProcessorsUsed.Clear();
         }
 
+        /// <summary>Whether the part carries a tooth set identifier ("ProstheticToothSetUniqueIdentifier") and its tooth belongs to the set (posterior left or right, anterior upper or lower).</summary>
+        public bool HasToothSetUniqueIdentifier(DentalHelperLib.ProstheticReportingHelper.TypeOfSet typeOfSet)
+        {
+            Tooth t = Tooth;
+            if (t == null || string.IsNullOrEmpty(GetMeshData_String("ProstheticToothSetUniqueIdentifier")))
+                return false;
+            bool posterior = Tooth.IsMolarOrPremolar(t.ToothNumber);
+            switch (typeOfSet)
+            {
+                case DentalHelperLib.ProstheticReportingHelper.TypeOfSet.PosteriorLeft: return posterior && t.IsLeft == true;
+                case DentalHelperLib.ProstheticReportingHelper.TypeOfSet.PosteriorRight: return posterior && t.IsRight == true;
+                case DentalHelperLib.ProstheticReportingHelper.TypeOfSet.AnteriorUpper: return !posterior && t.IsUpper == true;
+                default: return !posterior && t.IsLower == true;
+            }
+        }
+
         /// <summary>Whether the part is screwed onto its implant.</summary>
         public bool IsScrewRetained { get; set; }
 
@@ -568,12 +595,6 @@ namespace DentalData
         /// <summary>Reads what the scan plugins keep in the part's mesh metadata; no scan plugin is installed here, so there is nothing to read.</summary>
         public void ScanPluginsParseFromMetaData(bool showErrors)
         {
-        }
-
-        /// <summary>Whether the part belongs to the tooth's jaw (upper or lower).</summary>
-        public bool IsInSameJaw(Tooth tooth)
-        {
-            return tooth != null && IsUpper == tooth.IsUpper;
         }
     }
 }

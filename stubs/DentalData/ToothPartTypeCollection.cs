@@ -70,19 +70,6 @@ namespace DentalData
         /// <summary>The colour is chosen for the restoration's outer shapes: anatomic, pontic and merged parts.</summary>
         public static ToothPartTypeCollection PartsThatAreUsedForColorSelectionTool => Named("Anatomic", "Pontic", "Merged");
 
-        public static implicit operator ToothPartTypeCollection(ToothPartType type)
-        {
-            return new ToothPartTypeCollection(type);
-        }
-
-        public static ToothPartTypeCollection None => new ToothPartTypeCollection();
-
-        /// <summary>Every part type.</summary>
-        public static ToothPartTypeCollection All => new ToothPartTypeCollection(Enum.GetValues(typeof(ToothPartType)).Cast<ToothPartType>().Distinct());
-
-        /// <summary>The scans of a whole jaw.</summary>
-        public static ToothPartTypeCollection ScanDataOfJaw => Named("JawScan", "Jaw_Scan", "LowerScan", "UpperScan", "ScanDataOfJaw");
-
         /// <summary>The types that are in both collections.</summary>
         public ToothPartTypeCollection Intersection(ToothPartTypeCollection other)
         {
@@ -124,10 +111,13 @@ namespace DentalData
 
         /// <summary>The bottoms (preparations and the parts a restoration sits on) that a minimal thickness marker can be made on, the first found first.</summary>
         public static ToothPartTypeCollection MinThicknessMarkerPossibleBottomsToGenerateOn => new ToothPartTypeCollection(ToothPartType.WaxupBottom, ToothPartType.CrownBottom,
-
             ToothPartType.InlayBottom, ToothPartType.PreparationBottom, ToothPartType.MergedPreparationBottom, ToothPartType.MergedCrownSupport, ToothPartType.WaxupCrownSupport,
-
             ToothPartType.Preparation, ToothPartType.MergedPreparation, ToothPartType.AbutmentMount, ToothPartType.Abutment);
+
+        public static implicit operator ToothPartTypeCollection(ToothPartType type)
+        {
+            return new ToothPartTypeCollection(type);
+        }
 
         public ToothPartTypeCollection(ToothPartType type, ToothPartTypeCollection more)
             : base(new[] { type }.Concat(more))
@@ -139,6 +129,9 @@ namespace DentalData
         {
             return new ToothPartTypeCollection(this.Distinct());
         }
+
+        /// <summary>Every part type.</summary>
+        public static ToothPartTypeCollection All => new ToothPartTypeCollection(Enum.GetValues(typeof(ToothPartType)).Cast<ToothPartType>().Distinct());
 
         public static ToothPartTypeCollection ScanData => Named("Scan");
 
@@ -159,6 +152,17 @@ namespace DentalData
         /// <summary>The waxups, the reduced ones first.</summary>
         public static ToothPartTypeCollection WaxupsReducedFirst => new ToothPartTypeCollection(Named("Waxup").OrderBy(t => t.ToString().IndexOf("Reduce", StringComparison.OrdinalIgnoreCase) < 0));
 
+        /// <summary>The scans of a whole jaw.</summary>
+        public static ToothPartTypeCollection ScanDataOfJaw => Named("JawScan", "Jaw_Scan", "LowerScan", "UpperScan", "ScanDataOfJaw");
+
+        public static ToothPartTypeCollection None => new ToothPartTypeCollection();
+
+        /// <summary>The point clouds measured on a model: measuring points and implant axis points.</summary>
+        public static ToothPartTypeCollection MeasuringPoints => new ToothPartTypeCollection(ToothPartType.Magnetpunkte, ToothPartType.ImplantAxis);
+
+        /// <summary>What the model builder made: its results, built models and base structures.</summary>
+        public static ToothPartTypeCollection ModelBuilderResults => Named("ModelBuilderResult", "ModelBuilderModel", "ModelBuilderBase");
+
         public ToothPartTypeCollection(IEnumerable<ToothPartType> types, params ToothPartType[] more)
             : base(types.Concat(more))
         {
@@ -174,12 +178,6 @@ namespace DentalData
 
         /// <summary>The parts of a restoration: crowns, pontics, inlays, onlays, veneers, anatomic and reduced shapes.</summary>
         public static ToothPartTypeCollection Reconstructions => Named("Crown", "Pontic", "Inlay", "Onlay", "Veneer", "Anatomic", "Reduced");
-
-        /// <summary>The point clouds measured on a model: measuring points and implant axis points.</summary>
-        public static ToothPartTypeCollection MeasuringPoints => new ToothPartTypeCollection(ToothPartType.Magnetpunkte, ToothPartType.ImplantAxis);
-
-        /// <summary>What the model builder made: its results, built models and base structures.</summary>
-        public static ToothPartTypeCollection ModelBuilderResults => Named("ModelBuilderResult", "ModelBuilderModel", "ModelBuilderBase");
 
         /// <summary>The parts an implant library entry brings: abutment support and its static view, screw channel, implant and screw.</summary>
         public static ToothPartTypeCollection ImplantPartsToLoadFromLibrary => new ToothPartTypeCollection(ToothPartType.AbutmentSupport, ToothPartType.AbutmentStaticView, ToothPartType.ScrewChannel, ToothPartType.Implant, ToothPartType.ImplantScrew);
@@ -226,17 +224,19 @@ namespace DentalData
         /// <summary>The parts that align a prosthetic production blank.</summary>
         public static ToothPartTypeCollection ProstheticProductionBlankAlignmentParts => Named("ProductionBlankAlignment");
 
-        /// <summary>The types of the three collections.</summary>
-        public ToothPartTypeCollection(ToothPartTypeCollection first, ToothPartTypeCollection second, ToothPartTypeCollection third)
-            : base(first.Concat(second).Concat(third))
-        {
-        }
-
         /// <summary>The density reference step shows the scans and the planning's implants.</summary>
         public static ToothPartTypeCollection VisibleInBoneDensityReferenceDefinitionProcessor => new ToothPartTypeCollection(ToothPartType.ImplantForImplantPlanning).Join(Named("Scan"));
 
         /// <summary>In the density reference step the mouse picks nothing of the teeth (it measures in the volume).</summary>
         public static ToothPartTypeCollection MouseColliderInBoneDensityReferenceDefinitionProcessor => new ToothPartTypeCollection();
+
+        /// <summary>Removes the types of the other collection (as Minus).</summary>
+        public void RemoveCollection(ToothPartTypeCollection other)
+        {
+            RemoveAll(other.Contains);
+        }
+
+        public static ToothPartTypeCollection ProstheticGothicArchTracerParts => Named("GothicArchTracer");
 
         /// <summary>The meshes the implant planning lets the user edit: the scans and its own edited meshes.</summary>
         public static ToothPartTypeCollection EditableInEditMeshForImplantPlanningProcessor => Named("Scan", "EditMeshForImplantPlanningProcessor");
@@ -260,13 +260,17 @@ namespace DentalData
         /// <summary>The waxups, then the anatomic parts.</summary>
         public static ToothPartTypeCollection AnatomicPartsWaxupsFirst => Named("Waxup").Join(AnatomicParts);
 
-        /// <summary>Removes the types of the other collection (as Minus).</summary>
-        public void RemoveCollection(ToothPartTypeCollection other)
+        public ToothPartTypeCollection Join(IEnumerable<ToothPartType> types)
         {
-            RemoveAll(other.Contains);
+            AddRange(types);
+            return this;
         }
-
-        public static ToothPartTypeCollection ProstheticGothicArchTracerParts => Named("GothicArchTracer");
+    
+        /// <summary>The types of the three collections.</summary>
+        public ToothPartTypeCollection(ToothPartTypeCollection first, ToothPartTypeCollection second, ToothPartTypeCollection third)
+            : base(first.Concat(second).Concat(third))
+        {
+        }
 
         /// <summary>The restorations' tooth models as designed (restorative and pontic model), before any adaptation.</summary>
         public static ToothPartTypeCollection RestorativeToothModelsBeforeAdaptation => new ToothPartTypeCollection(ToothPartType.RestorativeModel, ToothPartType.PonticModel);
@@ -274,14 +278,9 @@ namespace DentalData
         /// <summary>The library tooth models that the smile design report lists.</summary>
         public static ToothPartTypeCollection LibraryModelsForSmileCreatorReport => Named("Library");
 
-        /// <summary>The segmented teeth of a scan.</summary>
-        public static ToothPartTypeCollection SegmentedToothPartTypes => Named("SegmentedTooth");
+        public static ToothPartTypeCollection VisibleInJawPlaneProcessor => Named("Scan");
 
-        /// <summary>The segmented teeth and the restorative models of an orthodontic plan.</summary>
-        public static ToothPartTypeCollection SegmentedToothPartTypesIncludingOrthoPlannedTooth => Named("SegmentedTooth", "OrthoPlanRestorative");
-
-        /// <summary>The parts of an orthodontic plan with restorations.</summary>
-        public static ToothPartTypeCollection OrthoPartsForAnOrthoRestorativePlan => Named("OrthoPlan");
+        public static ToothPartTypeCollection MouseColliderInJawPlaneProcessor => new ToothPartTypeCollection();
 
         /// <summary>The bar parts together with the merged parts.</summary>
         public static ToothPartTypeCollection BarPartsWithMerged => BarParts.Join(MergedParts);
@@ -289,22 +288,12 @@ namespace DentalData
         /// <summary>The part types that connect bridge members.</summary>
         public static ToothPartTypeCollection ConnectingParts => Named("Connector");
 
-        public ToothPartTypeCollection Join(IEnumerable<ToothPartType> types)
-        {
-            AddRange(types);
-            return this;
-        }
-
         /// <summary>The fixation guide's results: its top and the designed fixation guide (its bottom).</summary>
         public static ToothPartTypeCollection FixationGuideTopBottom => new ToothPartTypeCollection(ToothPartType.FixationGuideTop, ToothPartType.DesignedFixationGuide);
 
         public static ToothPartTypeCollection SurgicalGuideMergedParts => Named("SurgicalGuideMerged", "FixationGuideMerged");
 
         public static ToothPartTypeCollection BaseMeshPartTypesForBoneSupportedSurgicalGuides => Named("BoneSupportedSurgicalGuide", "BaseMeshBone");
-
-        public static ToothPartTypeCollection VisibleInJawPlaneProcessor => Named("Scan");
-
-        public static ToothPartTypeCollection MouseColliderInJawPlaneProcessor => new ToothPartTypeCollection();
 
         /// <summary>Puts the new type where the old one stands (nothing when the old one is not in the collection).</summary>
         public void Replace(ToothPartType oldType, ToothPartType newType)
@@ -323,6 +312,29 @@ namespace DentalData
         public static ToothPartTypeCollection VirtualPreparationsOnlyOrtho => new ToothPartTypeCollection(VirtualPreparations.Where(t => t.ToString().IndexOf("Ortho", StringComparison.OrdinalIgnoreCase) >= 0));
 
         public static ToothPartTypeCollection VirtualPreparationsWithoutOrtho => new ToothPartTypeCollection(VirtualPreparations.Where(t => t.ToString().IndexOf("Ortho", StringComparison.OrdinalIgnoreCase) < 0));
+
+        /// <summary>The scans the model builder makes a model of.</summary>
+        public static ToothPartTypeCollection ModelBuilderInputParts => ScanDataOfJaw;
+
+        /// <summary>The helper parts of the model builder.</summary>
+        public static ToothPartTypeCollection ModelBuilderHelperParts => Named("ModelBuilderHelper");
+
+        /// <summary>The preparations (of the teeth and of the model builder).</summary>
+        public static ToothPartTypeCollection Preparations => Named("Preparation").Minus(VirtualPreparations);
+
+        public static ToothPartTypeCollection LoadableInAddRemoveMeshProcessorForImportedImplantPlanningDataInSurgicalGuideMode => Named("Scan");
+
+        /// <summary>The objects the user moves on their own (a tilt leaves them): the part types named so; none here.</summary>
+        public static ToothPartTypeCollection MoveableObjects => Named("Moveable", "Movable");
+
+        /// <summary>The segmented teeth of a scan.</summary>
+        public static ToothPartTypeCollection SegmentedToothPartTypes => Named("SegmentedTooth");
+
+        /// <summary>The segmented teeth and the restorative models of an orthodontic plan.</summary>
+        public static ToothPartTypeCollection SegmentedToothPartTypesIncludingOrthoPlannedTooth => Named("SegmentedTooth", "OrthoPlanRestorative");
+
+        /// <summary>The parts of an orthodontic plan with restorations.</summary>
+        public static ToothPartTypeCollection OrthoPartsForAnOrthoRestorativePlan => Named("OrthoPlan");
 
         /// <summary>The parts attached to an anchor pin: its collision hulls and safety zones.</summary>
         public static ToothPartTypeCollection FixationParts => new ToothPartTypeCollection(ToothPartType.AnchorPinMeshForCollisionDetection_InOneProcessor, ToothPartType.AnchorPinMeshForCollisionDetection_InOneProcessorPreviewAndProcessedData,
@@ -378,24 +390,34 @@ namespace DentalData
         /// <summary>The helper parts that show a tooth's mass loss.</summary>
         public static ToothPartTypeCollection ToothMassLossVisualizationHelperParts => Named("ToothMassLoss");
 
-        /// <summary>The helper parts of the model builder.</summary>
-        public static ToothPartTypeCollection ModelBuilderHelperParts => Named("ModelBuilderHelper");
-
         /// <summary>The parts attached to a bar (its attachments).</summary>
         public static ToothPartTypeCollection BarAttachedParts => Named("BarAttachment", "BarAttached");
 
         /// <summary>The parts that never get a minimal thickness marker: scans, gingiva and the markers themselves.</summary>
         public static ToothPartTypeCollection MinThicknessMarkerNeverApplicableParts => Named("Scan", "Gingiva", "ThicknessMarker");
 
-        /// <summary>The scans the model builder makes a model of.</summary>
-        public static ToothPartTypeCollection ModelBuilderInputParts => ScanDataOfJaw;
-
-        /// <summary>The preparations (of the teeth and of the model builder).</summary>
-        public static ToothPartTypeCollection Preparations => Named("Preparation").Minus(VirtualPreparations);
-
-        public static ToothPartTypeCollection LoadableInAddRemoveMeshProcessorForImportedImplantPlanningDataInSurgicalGuideMode => Named("Scan");
-
         /// <summary>The jaw scans whose occlusal axis the segmentation takes (set when the jaw was segmented or analysed).</summary>
         public static ToothPartTypeCollection ScanTypesThatHaveJawScanOcclusalAxisForSegmentation => ScanDataOfJaw;
+
+        /// <summary>The part types that hold no surface: margins, lines, markers, points, axes and curves.</summary>
+        private static ToothPartTypeCollection NotSurfaceMeshes => Named("Margin", "Line", "Marker", "Point", "Axis", "Curve");
+
+        /// <summary>Every part type that holds a surface mesh.</summary>
+        public static ToothPartTypeCollection AllSurfaceMeshes => All.Minus(NotSurfaceMeshes);
+
+        /// <summary>What the mesh editor leaves even when it may edit anything: what holds no surface.</summary>
+        public static ToothPartTypeCollection IgnoredByMeshEditorEvenWithSettingMeshEditorCanEditAnything => NotSurfaceMeshes;
+
+        /// <summary>What the mesh editor leaves: what holds no surface, and the designed parts (crowns, bridges, waxups, pontics).</summary>
+        public static ToothPartTypeCollection IgnoredByMeshEditor => NotSurfaceMeshes.Join(Named("Crown", "Bridge", "Waxup", "Pontic"));
+
+        /// <summary>The parts of the dual scan protocol (the prosthesis scanned alone, extracted from its DICOM scan).</summary>
+        public static ToothPartTypeCollection DualScanProtocolParts => Named("DualScan");
+
+        /// <summary>The mandibular canal step shows the scans and the nerve canals.</summary>
+        public static ToothPartTypeCollection VisibleInMandibularCanalDefinitionProcessor => Named("Scan", "Nerve");
+
+        /// <summary>The user clicks on the nerve canals in the mandibular canal step.</summary>
+        public static ToothPartTypeCollection MouseColliderInMandibularCanalDefinitionProcessor => Named("Nerve");
     }
 }

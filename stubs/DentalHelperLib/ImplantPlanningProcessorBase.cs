@@ -104,12 +104,20 @@ namespace DentalHelperLib
         /// <summary>The jaw the step works on: that of its first applicable tooth (None without one).</summary>
         public virtual JawType CurrentWorkingJaw => ApplicableTeeth.Count == 0 ? JawType.None : ApplicableTeeth[0].IsUpper == true ? JawType.Upper : JawType.Lower;
 
+        /// <summary>Whether the step works on one jaw only (the host then offers it per jaw).</summary>
+        protected virtual bool ProcessorNeedsToRunOnSingleJaw => false;
+
+        /// <summary>The host calls it when the planning closes while the step is open; nothing is held at this level.</summary>
+        public virtual void ShutDownImplantProcessor()
+        {
+        }
+
+        /// <summary>The jaw whose parts the step shows: both unless a step says otherwise.</summary>
+        public virtual JawType DefaultJawTypeForVisibleToothParts => JawType.Both;
+
         /// <summary>Resets the output data of the planning (its output managers); the base has none.</summary>
         public virtual void CleanupOutputDataManagers()
         {
         }
-
-        /// <summary>Whether the step works on one jaw only (the host then offers it per jaw).</summary>
-        protected virtual bool ProcessorNeedsToRunOnSingleJaw => false;
     }
 }

@@ -7,5 +7,10 @@ namespace DentalHelperLib
         public static bool TruSmileEnabled { get; set; }
 
         public static bool TruSmileTemporaryDisabled { get; set; }
+
+        /// <summary>Puts the realistic tooth effect on the part; nothing is drawn here.</summary>
+        public static void ApplyTruSmile(DentalData.ToothPart part, bool enable, bool now)
+        {
+        }
     }
 }

@@ -331,6 +331,40 @@ namespace DentalProcessors.Tests
             }
         }
 
+        [Fact]
+        public void P38_ReportingStopsAtItsLicenceHelperAndReportsEachToothSetBehindIt()
+        {
+            var (exit, output) = Start.Run("ProstheticReportingProcessor", Case("prostheticbase"));
+            Assert.Equal(0, exit);
+            Assert.Contains("Not applicable to this case.", output);
+
+            // Behind the check: the report of an upper anterior, a left and a right posterior prosthetic tooth.
+            Scene scene = ProcessorHost.CaseFile.Load(Case("prostheticbase"));
+            scene.Jaw.ProjectDir = Start.NewTempDir();
+            var teeth = new List<Tooth>();
+            foreach (int number in new[] { 11, 24, 46 })
+            {
+                Tooth t = scene.Jaw.GetOrCreateByNumber(number);
+                ToothPart tooth = Part(ToothPartType.PostProcessedPart, scene, new double[] { number, 0, 0, number + 8, 0, 0, number, 0, 8 }, 0, 1, 2);
+                tooth.SetMeshData_String("ProstheticToothSetUniqueIdentifier", "set-" + number);
+                t.AddPart(tooth);
+                teeth.Add(t);
+            }
+            using (var report = new ProstheticReportingProcessor { ApplicableTeeth = teeth })
+            {
+                report.PrepareAction();
+                var calls = report.PrepareContentCalls(true);
+                Assert.Equal(new[] { "GenerateContentForPosteriorSetLeft", "GenerateContentForPosteriorSetRight", "GenerateContentForAnteriorSetUpper" }, calls.Select(c => c.Method.Name));
+                var content = calls.Select(c => c()).ToList();
+                Assert.Contains("set-24", content[0].Item2);
+                Assert.Equal(800, content[2].Item3.Width);
+                report.CreateReport(scene.Jaw, content, true);
+            }
+            string written = File.ReadAllText(DentalHelperLib.ProstheticReportingHelper.GetReportFileName(scene.Jaw));
+            Assert.Contains("set-11", written);
+            Assert.Contains("set-46", written);
+        }
+
         private const int IProcessorPriority = DentalHelperLib.IProcessor.HighPriority;
     }
 }

@@ -35,9 +35,6 @@ namespace DentalData
             /// <summary>The wizard offers the reference objects step.</summary>
             public bool ShowDefineReferenceObjectsInWizard { get; set; } = true;
 
-            /// <summary>The user defines the jaw plane (no automatic jaw plane in the prospective inspection mode).</summary>
-            public bool DefineJawPlaneManually { get; set; }
-
             /// <summary>The distance (mm) at which the registration's distance colours reach their last colour.</summary>
             public double RegisterDicomProcessorFalseColorMaxDistance { get; set; } = 1.0;
 
@@ -49,6 +46,12 @@ namespace DentalData
 
             /// <summary>A mesh extracted from a prosthesis volume with fewer triangles is not simplified further.</summary>
             public int MinimumTriangleCountForMeshSimplificationOfExtractedProsthesisMesh { get; set; } = 10000;
+
+            /// <summary>The radius (mm) of the control points of a nerve canal's curve.</summary>
+            public double NerveCanalControlPointRadius { get; set; } = 0.5;
+
+            /// <summary>The user defines the jaw plane (no automatic jaw plane in the prospective inspection mode).</summary>
+            public bool DefineJawPlaneManually { get; set; }
         }
     }
 }
