@@ -21,5 +21,8 @@ namespace DentalBaseDotNet
 
         /// <summary>Drawn opaque, without transparency.</summary>
         Opaque3D,
+
+        /// <summary>Drawn filled (as the arrows of the virtual stump).</summary>
+        Filled,
     }
 }

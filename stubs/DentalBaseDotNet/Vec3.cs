@@ -136,5 +136,11 @@ namespace DentalBaseDotNet
         }
 
         public double SquareLength => x * x + y * y + z * z;
+
+        /// <summary>Whether the vectors differ in no coordinate by more than 1e-6.</summary>
+        public bool isAlmostEqual(Vec3 other)
+        {
+            return Math.Abs(x - other.x) <= 1e-6 && Math.Abs(y - other.y) <= 1e-6 && Math.Abs(z - other.z) <= 1e-6;
+        }
     }
 }

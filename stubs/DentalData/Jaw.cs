@@ -292,5 +292,11 @@ namespace DentalData
                 AddTooth(tooth = new Tooth(toothNumber));
             return tooth;
         }
+
+        /// <summary>The teeth of the same jaw as the tooth (all teeth when its jaw is not known).</summary>
+        public List<Tooth> TeethOfSameJaw(Tooth tooth)
+        {
+            return TeethOfSameJaw(tooth?.IsUpper);
+        }
     }
 }

@@ -69,5 +69,20 @@ namespace DentalData
         {
             return teeth.Where(t => upper == null || t.IsUpper == upper).ToList();
         }
+
+        public ToothList()
+        {
+        }
+
+        public ToothList(IEnumerable<Tooth> teeth)
+            : base(teeth)
+        {
+        }
+
+        /// <summary>A list of the one tooth.</summary>
+        public ToothList(Tooth tooth)
+        {
+            Add(tooth);
+        }
     }
 }

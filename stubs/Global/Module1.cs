@@ -382,4 +382,7 @@ public static unsafe class Module1
 
     // The guide bottom's licence check state (0 not asked yet, 1 being asked or refused, 2 granted).
     public static int aanp;
+
+    // The virtual stump's licence check state (0 not asked yet, 1 being asked or refused, 2 granted).
+    public static int vdx;
 }

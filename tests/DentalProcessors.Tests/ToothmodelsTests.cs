@@ -499,5 +499,39 @@ namespace DentalProcessors.Tests
             Assert.True(VirtualToothExtractionProcessor.WasToothNumberExtractedFromScanCheckMetaDataAndParam(scan, 21));
             Assert.False(VirtualToothExtractionProcessor.WasToothNumberExtractedFromScanCheckMetaDataAndParam(scan, 12));
         }
+
+        [Fact]
+        public void P7_VirtualStumpStopsAtItsLicenceCheck()
+        {
+            var (exit, output) = Start.Run("VirtualStumpProcessor", Start.CrownCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("Refused: licence module 9966 is not activated.", output);
+        }
+
+        [Fact]
+        public void P7_VirtualStumpContinuesThePreparationDownAlongTheInsertionAxisBehindTheLicenceCheck()
+        {
+            var scene = new Scene();
+            var tooth = new Tooth(36) { AxisInsertion = new Vec3(0, 0, 1) };
+            scene.Jaw.AddTooth(tooth);
+            // A preparation like a pyramid 2 high on a 4 x 4 square, open at its foot.
+            Part(tooth, ToothPartType.Preparation, scene, new double[] { -2, -2, 0, 2, -2, 0, 2, 2, 0, -2, 2, 0, 0, 0, 2 },
+                0, 1, 4, 1, 2, 4, 2, 3, 4, 3, 0, 4);
+            using (var processor = new VirtualStumpProcessor())
+            {
+                // As the control does once the step is prepared (its axis arrows need WPF).
+                processor.ApplicableTeeth.Add(tooth);
+                processor.PrepareActionForTooth(tooth);
+                processor.UpdateActionForTooth(tooth);
+                Assert.False(processor.ProcessorException.Error);
+            }
+            ToothPart stump = tooth[ToothPartType.ToothStump];
+            // The four sides, and a wall of two triangles below each edge of the foot, 2 deep.
+            Assert.Equal(9, stump.VertexCount);
+            Assert.Equal(12, stump.TriangleCount);
+            Assert.Equal(-2, stump.GetVerticesInWorld().Min(p => p.z), 6);
+            Assert.Equal(new Vec3(0, 0, 1), tooth.AxisInsertion);
+            Assert.True(stump.GetProcessorsUsed(typeof(VirtualStumpProcessor)));
+        }
     }
 }
