@@ -24,5 +24,8 @@ namespace DentalBaseDotNet
 
         /// <summary>Drawn filled (as the arrows of the virtual stump).</summary>
         Filled,
+
+        /// <summary>Only the outline of the open border is drawn.</summary>
+        OutlineBoundaryOnly,
     }
 }

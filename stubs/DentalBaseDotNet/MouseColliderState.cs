@@ -19,5 +19,8 @@ namespace DentalBaseDotNet
 
         /// <summary>The object collides with mouse clicks as objects do by default.</summary>
         CreateDefaultMouseClickCollision,
+
+        /// <summary>The mouse picks the object by its convex hull as shown.</summary>
+        ColliderType_VisualHullConvex,
     }
 }

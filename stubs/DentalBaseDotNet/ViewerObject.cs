@@ -903,5 +903,29 @@ namespace DentalBaseDotNet
                     m_VertexFeatureLabels[index] = newLabel;
             }
         }
+
+        /// <summary>Keeps the direction (given in mesh coordinates unless said otherwise); the host's change notifications are not raised here.</summary>
+        public void SetMeshData_Direction(string key, Vec3? value, bool preventNotifications, bool parentPropertyChanged, bool inWorldCoordinates = false)
+        {
+            SetMeshData_Direction(key, value, inWorldCoordinates, false);
+        }
+
+        /// <summary>The direction as it was kept (mesh coordinates), or null.</summary>
+        public Vec3? GetMeshData_Direction(string key)
+        {
+            return GetMeshData_Direction(key, false);
+        }
+
+        /// <summary>Attaches the object to this one (detached from its parent before).</summary>
+        public void ChildObjectAdd(ViewerObject child)
+        {
+            AttachViewerObject(child);
+        }
+
+        /// <summary>Detaches the object from its parent, if it has one.</summary>
+        public void ChildObjectRemoveFromParent()
+        {
+            ChildObjectParent?.ChildObjectRemove(this);
+        }
     }
 }

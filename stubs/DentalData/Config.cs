@@ -682,6 +682,20 @@ namespace DentalData
             /// <summary>The wizard's virtual extraction also takes the provisional teeth whose bridge replacement is still to be extracted.</summary>
             public static bool ProvisionalPonticExtractInWizard { get; set; }
 
+            /// <summary>The virtual preparation is offered only on the teeth its steps allow (a tooth clicked directly still, when set below).</summary>
+            public static bool VirtualPreparationLimitReconsructionType { get; set; }
+
+            public static bool VirtualPreparationLimitReconsructionTypeIgnoreWhenDirectlyClicked { get; set; }
+
+            /// <summary>The virtual preparation gets high priority only once the user started its workflow.</summary>
+            public static bool VirtualPreparationHighPriorityOnlyIfTriggeredByUser { get; set; }
+
+            /// <summary>The virtual preparation is drawn as the outline of its border only.</summary>
+            public static bool VirtualPreparationMarginDrawStyleBoundaryOnly { get; set; }
+
+            /// <summary>The outline's thickness; NaN keeps the part's own.</summary>
+            public static double VirtualPreparationMarginDrawStyleBoundaryOnly_LineThickness { get; set; } = double.NaN;
+
             /// <summary>Without a bite registration of both jaws, no occlusal axes are set on the unregistered jaws (off).</summary>
             public static bool DentalProjectDoNotSetOcclusalAxesToUnregisteredJawsIfBothAreUnregistered { get; set; }
 

@@ -419,5 +419,14 @@ namespace DentalData
 
         /// <summary>The user clicks on the nerve canals in the mandibular canal step.</summary>
         public static ToothPartTypeCollection MouseColliderInMandibularCanalDefinitionProcessor => Named("Nerve");
+
+        /// <summary>The restorations a session leaves aside when it focuses on the ortho plan alone: the reconstructions.</summary>
+        public static ToothPartTypeCollection ReconstructionPartsToIgnoreWhenFullyFocussingOnOrthoPlan => Reconstructions;
+
+        /// <summary>The virtual preparations (and their bases) of crowns.</summary>
+        public static ToothPartTypeCollection VirtualPreparationOrBasePartsForCrowns => NamedAlso(VirtualPreparations, "Crown");
+
+        /// <summary>The virtual preparations (and their bases) of veneers.</summary>
+        public static ToothPartTypeCollection VirtualPreparationOrBasePartsForVeneers => NamedAlso(VirtualPreparations, "Veneer");
     }
 }

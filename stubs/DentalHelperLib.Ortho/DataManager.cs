@@ -49,5 +49,15 @@ namespace DentalHelperLib.Ortho
                     planned.AxisMesial = mesial.Value;
             }
         }
+
+        /// <summary>Whether the ortho plan gives the tooth a restoration (it holds an ortho plan restorative model); null when the tooth has no ortho data (neither a planned nor a segmented tooth).</summary>
+        public static bool? IsOrthoRestorativeTooth(Tooth t)
+        {
+            if (t.GetPartByType(ToothPartTypeCollection.OrthoPlanRestorativeToothModels) != null)
+                return true;
+            if (GetPlannedToothPartIfExistsOtherwiseSegmentedToothPart(t) == null)
+                return null;
+            return false;
+        }
     }
 }

@@ -533,5 +533,55 @@ namespace DentalProcessors.Tests
             Assert.Equal(new Vec3(0, 0, 1), tooth.AxisInsertion);
             Assert.True(stump.GetProcessorsUsed(typeof(VirtualStumpProcessor)));
         }
+
+        [Fact]
+        public void P7_VirtualPreparationMarginStopsAtItsLicenceCheck()
+        {
+            var (exit, output) = Start.Run("VirtualPreparationMarginForCrownProcessor", Case("virtualprep"));
+            Assert.Equal(3, exit);
+            Assert.Contains("Refused: the processor's licence check refuses it.", output);
+        }
+
+        [Fact]
+        public void P7_VirtualPreparationMarginMakesThePreparationOnTheDentinAndKeepsItsAxisBehindTheLicenceCheck()
+        {
+            Scene scene = ProcessorHost.CaseFile.Load(Case("virtualprep"));
+            Tooth tooth = scene.Jaw.Teeth.Single();
+            ToothPart dentin = tooth[ToothPartType.Dentin];
+            using (var processor = new VirtualPreparationMarginForCrownProcessor())
+            {
+                processor.ApplicableTeeth.Add(tooth);
+                processor.CurrentTooth = tooth;
+                processor.FinalizeActionForTooth(tooth);
+            }
+            ToothPart preparation = tooth[ToothPartType.VirtualPreparationCrown];
+            // The dentin inside the margin found where its scan ends (all of it), carried by the dentin, with the
+            // dentin's axis kept under both keys.
+            Assert.Equal(dentin.TriangleCount, preparation.TriangleCount);
+            Assert.Same(dentin, preparation.ChildObjectParent);
+            Assert.Equal(new Vec3(0, 0, 1), preparation.GetMeshData_Direction("VirtualPreparationAxis_VirtualPreparationCrown"));
+            Assert.Equal(new Vec3(0, 0, 1), preparation.GetMeshData_Direction("AxisOcclusal"));
+        }
+
+        [Fact]
+        public void P7_VirtualPreparationMarginFollowsTheSessionsTreatmentPlanOptions()
+        {
+            Scene scene = ProcessorHost.CaseFile.Load(Case("virtualprep"));
+            Tooth tooth = scene.Jaw.Teeth.Single();
+            var teeth = new System.Collections.Generic.List<Tooth> { tooth };
+            using (var crown = new VirtualPreparationMarginForCrownProcessor())
+            using (var veneer = new VirtualPreparationMarginForVeneerProcessor())
+            {
+                int priority = 0;
+                Assert.True(crown.IsApplicableTooth(tooth, teeth, ref priority));
+                // Leaving crowns out of the session drops the crown step, not the veneer step.
+                scene.Jaw.TreatmentPlanOptions = new TreatmentPlanOptions { InteractiveSessionIncludeCrown = false };
+                Assert.False(crown.IsApplicableTooth(tooth, teeth, ref priority));
+                Assert.True(veneer.IsApplicableTooth(tooth, teeth, ref priority));
+                // Leaving the initial situation out drops every step that reads the dentin.
+                scene.Jaw.TreatmentPlanOptions = new TreatmentPlanOptions { InteractiveSessionIncludeInitialSituation = false };
+                Assert.False(veneer.IsApplicableTooth(tooth, teeth, ref priority));
+            }
+        }
     }
 }
