@@ -696,6 +696,9 @@ namespace DentalData
             /// <summary>The outline's thickness; NaN keeps the part's own.</summary>
             public static double VirtualPreparationMarginDrawStyleBoundaryOnly_LineThickness { get; set; } = double.NaN;
 
+            /// <summary>The restoration limits the virtual preparation from outside.</summary>
+            public static bool VirtualPreparationRestorationAsLimit { get; set; }
+
             /// <summary>Without a bite registration of both jaws, no occlusal axes are set on the unregistered jaws (off).</summary>
             public static bool DentalProjectDoNotSetOcclusalAxesToUnregisteredJawsIfBothAreUnregistered { get; set; }
 

@@ -443,5 +443,12 @@ namespace DentalData
 
         /// <summary>The tooth's implant system as configured from the library; null when it has none.</summary>
         public ImplantLibraryUtility.ImplantConfigSetup ImplantConfigSetup { get; set; }
+
+        /// <summary>Takes off every part of the types.</summary>
+        public void RemovePartByType(ToothPartTypeCollection types)
+        {
+            foreach (ToothPartType type in types)
+                RemovePartByType(type);
+        }
     }
 }

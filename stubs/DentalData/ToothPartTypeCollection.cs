@@ -428,5 +428,25 @@ namespace DentalData
 
         /// <summary>The virtual preparations (and their bases) of veneers.</summary>
         public static ToothPartTypeCollection VirtualPreparationOrBasePartsForVeneers => NamedAlso(VirtualPreparations, "Veneer");
+
+        /// <summary>Each virtual preparation type to the type of the tooth model adapted to it (the type named after it with "ToothmodelAdapted" or "Adapted"), where there is one.</summary>
+        public static Dictionary<ToothPartType, ToothPartType> MapVirtualPreparationToAdaptedToothModel => MapByName(VirtualPreparations, "ToothmodelAdapted", "Adapted");
+
+        /// <summary>Each virtual preparation type to the type of its minimum thickness part (named after it with "Minthickness"), where there is one.</summary>
+        public static Dictionary<ToothPartType, ToothPartType> MapVirtualPreparationToMinThicknessPart => MapByName(VirtualPreparations, "Minthickness");
+
+        /// <summary>Each type of the set to the first type named after it with one of the endings (case ignored).</summary>
+        private static Dictionary<ToothPartType, ToothPartType> MapByName(ToothPartTypeCollection set, params string[] endings)
+        {
+            var map = new Dictionary<ToothPartType, ToothPartType>();
+            foreach (ToothPartType t in set.Distinct())
+                foreach (string ending in endings)
+                    if (!map.ContainsKey(t) && Enum.TryParse(t + ending, true, out ToothPartType target) && target != t)
+                        map.Add(t, target);
+            return map;
+        }
+
+        /// <summary>What the ortho-reduced tooth cuts away.</summary>
+        public static ToothPartTypeCollection OrthoReducedCutAwayParts => NamedAlso(OrthoReducedParts, "CutAway");
     }
 }

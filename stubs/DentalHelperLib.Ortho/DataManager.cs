@@ -59,5 +59,17 @@ namespace DentalHelperLib.Ortho
                 return null;
             return false;
         }
+
+        /// <summary>The ortho part a virtual preparation was made on (the part that carries it, when that is a part of the ortho plan), or null.</summary>
+        public static ToothPart GetOrthoPartOfVirtualPreparationPart(ToothPart virtualPreparation)
+        {
+            return virtualPreparation?.ChildObjectParent is ToothPart carrier && ToothPartTypeCollection.OrthoPartsForAnOrthoRestorativePlan.Contains(carrier.PartType) ? carrier : null;
+        }
+
+        /// <summary>The tooth's ortho-reduced part (the restorative target of the ortho plan) for the preparation, or null; the preparation and the flag do not change which part that is here.</summary>
+        public static ToothPart GetOrthoReducedToothTargetRestorativePart(Tooth t, ToothPart preparation, bool? flag)
+        {
+            return t.GetPartByType(ToothPartTypeCollection.OrthoReducedParts);
+        }
     }
 }

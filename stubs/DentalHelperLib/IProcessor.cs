@@ -690,5 +690,33 @@ namespace DentalHelperLib
 
         /// <summary>Set when the wizard created the processor (null: not known).</summary>
         protected bool? _WizardManagerCreatedThisProcessor;
+
+        /// <summary>The most threads the host runs a step's teeth on: one here (the teeth one after another).</summary>
+        public static int NumberOfMaximumThreadsIgnoringCPUCount { get; set; } = 1;
+
+        /// <summary>Finalizes the tooth as the host's worker does: an error of the tooth is collected in ProcessorException.</summary>
+        public void LaunchFinalizeActionForTooth(object tooth)
+        {
+            try
+            {
+                FinalizeActionForTooth((Tooth)tooth);
+            }
+            catch (Exception e)
+            {
+                ProcessorException.AddError(e.Message, (Tooth)tooth);
+            }
+        }
+
+        /// <summary>Runs the function on each object with the two further arguments (one after the other here) and returns the results in order.</summary>
+        public static List<TResult> RunFunctionOnObjects2<T, TArg1, TArg2, TResult>(List<T> objects, Func<T, TArg1, TArg2, TResult> function, TArg1 arg1, TArg2 arg2)
+        {
+            return objects.ConvertAll(o => function(o, arg1, arg2));
+        }
+
+        /// <summary>Runs the function on each object with the further argument (one after the other here) and returns the results in order.</summary>
+        public static List<TResult> RunFunctionOnObjects1<T, TArg, TResult>(List<T> objects, Func<T, TArg, TResult> function, TArg arg)
+        {
+            return objects.ConvertAll(o => function(o, arg));
+        }
     }
 }

@@ -583,5 +583,41 @@ namespace DentalProcessors.Tests
                 Assert.False(veneer.IsApplicableTooth(tooth, teeth, ref priority));
             }
         }
+
+        [Fact]
+        public void P7_VirtualPreparationStopsAtItsLicenceCheck()
+        {
+            var (exit, output) = Start.Run("VirtualPreparationForCrownProcessor", Case("virtualprep"));
+            Assert.Equal(3, exit);
+            Assert.Contains("Refused: the processor's licence check refuses it.", output);
+        }
+
+        [Fact]
+        public void P7_VirtualPreparationShrinksThePreparationInwardsAndKeepsItsMarginBehindTheLicenceCheck()
+        {
+            Scene scene = ProcessorHost.CaseFile.Load(Case("virtualprep"));
+            Tooth tooth = scene.Jaw.Teeth.Single();
+            var preparation = new ToothPart(ToothPartType.FullContourModelWithPreparation, scene);
+            preparation.CopyMeshFrom(tooth[ToothPartType.Dentin]);
+            tooth.AddPart(preparation);
+            tooth.SetConstructionParam(ConstructionParam.ReducedToothForCrownPreparation, 0.5);
+            using (var processor = new VirtualPreparationForCrownProcessor())
+            {
+                processor.ApplicableTeeth.Add(tooth);
+                processor.FinalizeAction();
+                Assert.False(processor.ProcessorException.Error);
+            }
+            Vec3[] before = preparation.GetVerticesInWorld();
+            Vec3[] after = tooth[ToothPartType.FullContourModelWithVirtualPreparation].GetVerticesInWorld();
+            // The open foot (z = 0) stays; the tip of the top (z = 6) goes 0.5 down, the rest 0.5 inwards.
+            for (int i = 0; i < before.Length; i++)
+            {
+                if (before[i].z == 0)
+                    Assert.Equal(before[i], after[i]);
+                else
+                    Assert.Equal(0.5, (before[i] - after[i]).Length, 6);
+            }
+            Assert.Equal(5.5, after.Max(p => p.z), 6);
+        }
     }
 }
