@@ -735,6 +735,26 @@ namespace DentalData
 
             /// <summary>The implant planning runs with its developer aids.</summary>
             public static bool ImplantPlanningDebugMode { get; set; }
+
+            /// <summary>The wizard's virtual extraction also takes the provisional teeth whose bridge replacement is still to be extracted.</summary>
+            public static bool ProvisionalPonticExtractInWizard { get; set; }
+
+            /// <summary>The virtual preparation is offered only on the teeth its steps allow (a tooth clicked directly still, when set below).</summary>
+            public static bool VirtualPreparationLimitReconsructionType { get; set; }
+
+            public static bool VirtualPreparationLimitReconsructionTypeIgnoreWhenDirectlyClicked { get; set; }
+
+            /// <summary>The virtual preparation gets high priority only once the user started its workflow.</summary>
+            public static bool VirtualPreparationHighPriorityOnlyIfTriggeredByUser { get; set; }
+
+            /// <summary>The virtual preparation is drawn as the outline of its border only.</summary>
+            public static bool VirtualPreparationMarginDrawStyleBoundaryOnly { get; set; }
+
+            /// <summary>The outline's thickness; NaN keeps the part's own.</summary>
+            public static double VirtualPreparationMarginDrawStyleBoundaryOnly_LineThickness { get; set; } = double.NaN;
+
+            /// <summary>The restoration limits the virtual preparation from outside.</summary>
+            public static bool VirtualPreparationRestorationAsLimit { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>
