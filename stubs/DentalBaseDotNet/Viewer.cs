@@ -153,5 +153,11 @@ namespace DentalBaseDotNet
         {
             Console.Error.WriteLine(text);
         }
+
+        /// <summary>The scene the viewer shows (set by the scene).</summary>
+        public DentalData.Scene Scene { get; set; }
+
+        /// <summary>The objects of the scene the viewer shows (its own objects when it shows no scene).</summary>
+        public List<ViewerObject> ViewerObjects => Scene != null ? Scene.ViewerObjects : Objects;
 }
 }

@@ -10,6 +10,7 @@ namespace DentalData
         public Scene()
         {
             Jaw = new Jaw(this);
+            Viewer.Scene = this;
         }
 
         public Jaw Jaw { get; }

@@ -836,5 +836,35 @@ namespace DentalProcessors.Tests
                 Assert.False(implant.GetProcessorsUsed(typeof(SelectNextStepImplantPlanningProcessor)));
             }
         }
-    }
+
+        [Fact]
+        public void P21_TheDicomSurfaceMeshEditRunsFromTheStartOnTheScans()
+        {
+            var (exit, output) = Start.Run("DicomSurfaceMeshEditProcessor", PlanningCase);
+            Assert.Equal(0, exit);
+            Assert.Contains("Applicable teeth (priority 0): 0 36 46", output);
+            Assert.Contains("Parts to edit: LowerJawScan, IntraOralScanScan.", output);
+        }
+
+        [Fact]
+        public void P21_TheDicomSurfaceMeshEditWithATypeFilterTakesThoseTypesFromTheWholeSceneOnce()
+        {
+            Jaw jaw = LoadPlanningCase();
+            Tooth t36 = jaw.Teeth.First(t => t.ToothNumber == 36);
+            Tooth t46 = jaw.Teeth.First(t => t.ToothNumber == 46);
+            using (var processor = new DicomSurfaceMeshEditProcessor())
+            {
+                processor.ApplicableTeeth = new List<Tooth> { t36 };
+                processor.WorkOnlyOnTheseToothPartTypes = new ToothPartTypeCollection(ToothPartType.TOOTH_PART_ORIGINAL_MESH);
+                // Tooth 46's part too, though 46 is not applicable; each part once.
+                var parts = processor.GetAllPartsToModify(true);
+                Assert.Equal(new[] { t36, t46 }, parts.Select(p => p.Teeth.Single()));
+                Assert.Equal(parts.Count, parts.Distinct().Count());
+                // An empty filter is no filter: the scans of the applicable teeth.
+                processor.WorkOnlyOnTheseToothPartTypes = new ToothPartTypeCollection();
+                processor.ApplicableTeeth = jaw.Teeth;
+                Assert.Equal(new[] { ToothPartType.LowerJawScan, ToothPartType.IntraOralScanScan }, processor.GetAllPartsToModify(false).Select(p => p.PartType).ToArray());
+            }
+        }
+}
 }
