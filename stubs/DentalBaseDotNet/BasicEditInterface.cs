@@ -34,5 +34,13 @@ namespace DentalBaseDotNet
 
         /// <summary>The user can edit the object.</summary>
         public bool IsEnabled { get; set; } = true;
+
+        /// <summary>Raised when the part of the object under the mouse or being dragged (its tag) changed.</summary>
+        public event EditActionEventHandler FocusedTagChanged;
+
+        protected void raise_FocusedTagChanged(BasicEditInterface sender)
+        {
+            FocusedTagChanged?.Invoke(sender);
+        }
     }
 }

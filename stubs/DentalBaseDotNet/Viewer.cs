@@ -159,5 +159,13 @@ namespace DentalBaseDotNet
 
         /// <summary>The objects of the scene the viewer shows (its own objects when it shows no scene).</summary>
         public List<ViewerObject> ViewerObjects => Scene != null ? Scene.ViewerObjects : Objects;
+
+        /// <summary>Keeps the user from zooming while it lives; nothing is zoomed here.</summary>
+        public class SuppressUserZoomLock : IDisposable
+        {
+            public void Dispose()
+            {
+            }
+        }
 }
 }

@@ -903,5 +903,18 @@ namespace DentalBaseDotNet
                     m_VertexFeatureLabels[index] = newLabel;
             }
         }
+
+        /// <summary>Raised as the mouse moves over the object (by the viewer; never here).</summary>
+        public event OnMouseMoveOverObjectEvent OnMouseMoveOverObject;
+
+        /// <summary>Raised when the mouse leaves the object (by the viewer; never here).</summary>
+        public event OnMouseLeaveObjectEvent OnMouseLeaveObject;
+
+        /// <summary>The smallest box about the object's vertices (world coordinates) whose z axis is the direction.</summary>
+        public OBox3 GetBoundingBoxO_XY(Vec3 zDirection)
+        {
+            Vec3 x = zDirection.GetOrthogonalVector();
+            return new OBox3(new System.Collections.Generic.List<Vec3>(GetVerticesInWorld()), x, zDirection.Cross(x));
+        }
     }
 }

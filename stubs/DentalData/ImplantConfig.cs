@@ -51,5 +51,8 @@ namespace DentalData
 
         /// <summary>Whether the chosen stock abutment is a multi-unit abutment (a bar or bridge is built on it).</summary>
         public bool IsMultiUnitAbutment { get; set; }
+
+        /// <summary>The angle (degrees) by which the implant's reference is turned against the library's; 0 when not turned.</summary>
+        public double SelectedReferenceRotationOffset { get; set; }
     }
 }

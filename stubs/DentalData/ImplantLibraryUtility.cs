@@ -19,5 +19,11 @@ namespace DentalData
             /// <summary>The topmost configuration (the last one), or null.</summary>
             public ImplantConfigSet TopMost => CurrentImplantConfigSetup.Count == 0 ? null : CurrentImplantConfigSetup[CurrentImplantConfigSetup.Count - 1];
         }
+
+        /// <summary>A tooth whose library part is missing from the installed library or corrupt there.</summary>
+        public class BrokenLibraryInformationItem
+        {
+            public Tooth AffectedTooth { get; set; }
+        }
     }
 }

@@ -259,5 +259,8 @@ namespace DentalData
                 g.Clear(System.Drawing.Color.White);
             return image;
         }
+
+        /// <summary>The view (camera) the scene is shown in.</summary>
+        public ViewDefinition ViewDefinition { get; set; } = new ViewDefinition();
     }
 }

@@ -67,6 +67,7 @@ namespace DentalData
                 Parts.Add(part);
             if (!part.HeldByTeeth.Contains(this))
                 part.HeldByTeeth.Add(this);
+            OnChanged?.Invoke(this, new ChangedEventArgs(part, true));
         }
 
         /// <summary>Takes the part off the tooth; a null part (no part of a type) is ignored.</summary>
@@ -76,6 +77,8 @@ namespace DentalData
             part?.HeldByTeeth.Remove(this);
             if (removed)
                 part.OnRemovedFromTooth(this);
+            if (removed)
+                OnChanged?.Invoke(this, new ChangedEventArgs(part, false));
         }
 
         /// <summary>The parameter's value; 0 when it was never set.</summary>
@@ -443,5 +446,11 @@ namespace DentalData
 
         /// <summary>The tooth's implant system as configured from the library; null when it has none.</summary>
         public ImplantLibraryUtility.ImplantConfigSetup ImplantConfigSetup { get; set; }
+
+        /// <summary>The tooth's sleeve, kit and drill protocol for a surgical guide.</summary>
+        public DentalData.SurgicalGuide.SurgicalGuideConfiguration SurgicalGuideConfiguration { get; set; } = new DentalData.SurgicalGuide.SurgicalGuideConfiguration();
+
+        /// <summary>Raised when a part is added to the tooth or taken off it.</summary>
+        public event ToothPartChangedEventHandler OnChanged;
     }
 }

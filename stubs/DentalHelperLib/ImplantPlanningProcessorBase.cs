@@ -119,5 +119,11 @@ namespace DentalHelperLib
         public virtual void CleanupOutputDataManagers()
         {
         }
+
+        /// <summary>Whether the user may keep the output data made after this step when the step is run again.</summary>
+        public virtual bool UserMayKeepOutputData => false;
+
+        /// <summary>How the DICOM volume is shown while the step runs.</summary>
+        protected virtual DentalBaseDotNet.VoxelationObject.VisualizationMode DefaultVisualizationType => DentalBaseDotNet.VoxelationObject.VisualizationMode.Normal;
     }
 }

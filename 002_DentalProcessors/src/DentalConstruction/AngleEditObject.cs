@@ -13,5 +13,11 @@ namespace DentalConstruction
         public double MaxAngle;
 
         public bool HasRange;
+
+        /// <summary>Sets the angle (radians), kept within the editor's range when it has one.</summary>
+        public static unsafe void SetAngle(AngleEditObject* editObject, float angle)
+        {
+            RotationPillarWindowEditObjectDynamicApi.SetEditAngle(editObject, angle);
+        }
     }
 }

@@ -8,7 +8,7 @@ namespace DentalConstruction
     /// pointers are passed to native calls.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 2400)]
-    internal struct SurgicalGuideSleeveEditObject
+    internal partial struct SurgicalGuideSleeveEditObject
     {
         private long _nativeData;
 

@@ -9,7 +9,7 @@ using DentalHelperLib;
 
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.ImplantLibraryUtility;
+using static DentalData.ImplantLibraryUtility;
 using DentalData.SurgicalGuide;
 using static DentalData.ImplantPlanning;
 

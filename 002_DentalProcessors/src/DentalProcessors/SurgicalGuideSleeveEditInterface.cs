@@ -17,7 +17,7 @@ namespace DentalProcessors
     private ViewerObject _draggObject;
     private List<ViewerObject> transformableObjects;
     private List<ViewerObject> _otherObjects;
-    private List<ViewerObject.DisappearLock> tmpDissapearLocks;
+    private List<ViewerObject.DisappearLock> tmpDissapearLocks = new List<ViewerObject.DisappearLock>();
     private double _opacityBackup;
     private bool _OpacityChanged;
     private int cachedLocation;
@@ -156,9 +156,9 @@ namespace DentalProcessors
 				OnVisibilityChangedEvent value3 = new OnVisibilityChangedEvent(this.OnVisibilityChangedHandler);
 				draggObject3.OnVisibilityChanged -= value3;
 			}
-			base.EditActionStepEvent -= new BasicEditInterface.EditActionEventHandler(this.OnEditActionStepEvent);
-			base.EditActionFinishedEvent -= new BasicEditInterface.EditActionEventHandler(this.OnEditActionFinished);
-			base.FocusedTagChanged -= new BasicEditInterface.EditActionEventHandler(this.FocusedTagChangedHandler);
+			base.EditActionStepEvent -= new EditActionEventHandler(this.OnEditActionStepEvent);
+			base.EditActionFinishedEvent -= new EditActionEventHandler(this.OnEditActionFinished);
+			base.FocusedTagChanged -= new EditActionEventHandler(this.FocusedTagChangedHandler);
 			Sleeve sleeve = this._sleeve;
 			if (sleeve != null)
 			{
