@@ -19,5 +19,8 @@ namespace DentalBaseDotNet
 
         /// <summary>The object collides with mouse clicks as objects do by default.</summary>
         CreateDefaultMouseClickCollision,
+
+        /// <summary>The object itself collides with the mouse.</summary>
+        MOUSE_COLLIDER_SELF,
     }
 }

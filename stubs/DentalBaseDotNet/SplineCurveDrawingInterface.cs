@@ -176,5 +176,41 @@ namespace DentalBaseDotNet
             using (var sha = System.Security.Cryptography.SHA256.Create())
                 return sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(text.ToString()));
         }
+
+        /// <summary>A spline drawn in the viewer (added to it when asked), open or closed, marking with the feature label.</summary>
+        public SplineCurveDrawingInterface(Viewer viewer, bool addToScene, bool closedSpline, FeatureLabel label)
+        {
+            ClosedSpline = closedSpline;
+            Label = label;
+            if (addToScene)
+                viewer?.AddObject(this);
+        }
+
+        /// <summary>The feature label the curve marks with.</summary>
+        public FeatureLabel Label { get; set; }
+
+        /// <summary>Removes all control points.</summary>
+        public void ClearControlPoints()
+        {
+            Points.Clear();
+        }
+
+        /// <summary>The one object the user's clicks put control points on (null when there is not exactly one).</summary>
+        public ViewerObject CurrentClickTargetObjectSingle
+        {
+            get { return CurrentClickTargetObjects.Count == 1 ? CurrentClickTargetObjects[0] : null; }
+            set { SetCurrentClickTargetObjects(value == null ? new List<ViewerObject>() : new List<ViewerObject> { value }); }
+        }
+
+        /// <summary>The colour of the highlighted end points.</summary>
+        public System.Drawing.Color ColorOfHighlightedEndPoints { get; set; }
+
+        /// <summary>How many end points are highlighted.</summary>
+        public int HighlightedEndPoints { get; set; }
+
+        public double LineThickness { get; set; } = 1.0;
+
+        /// <summary>Whether control points being moved ignore the objects that are no click targets.</summary>
+        public bool IgnoreNonClickTargetObjectsWhileMovingControlPoints { get; set; }
     }
 }

@@ -43,5 +43,11 @@ namespace DentalData
 
         /// <summary>The sleeve window of each tooth, as the pillar step wrote it.</summary>
         public Dictionary<Tooth, SleeveWindowData> SleeveWindowDataForTooths { get; set; } = new Dictionary<Tooth, SleeveWindowData>();
+
+        /// <summary>Forgets the workflow chosen for the static jaw (not chosen again).</summary>
+        public void ResetSurgicalGuideWorkflowModeForStaticJaw()
+        {
+            SurgicalGuideWorkflow = null;
+        }
     }
 }

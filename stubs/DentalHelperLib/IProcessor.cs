@@ -690,5 +690,13 @@ namespace DentalHelperLib
 
         /// <summary>Set when the wizard created the processor (null: not known).</summary>
         protected bool? _WizardManagerCreatedThisProcessor;
+
+        /// <summary>The jaw the step works on: that of its first applicable tooth (None without one).</summary>
+        public virtual JawType CurrentWorkingJaw => ApplicableTeeth.Count == 0 ? JawType.None : ApplicableTeeth[0].IsUpper == true ? JawType.Upper : JawType.Lower;
+
+        /// <summary>The viewer shows the feature labels of the meshes again (nothing is drawn here).</summary>
+        public void ActivateFeatureLabels()
+        {
+        }
     }
 }

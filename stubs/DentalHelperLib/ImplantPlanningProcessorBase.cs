@@ -102,7 +102,7 @@ namespace DentalHelperLib
         public override bool? DicomDataIsInputPart => null;
 
         /// <summary>The jaw the step works on: that of its first applicable tooth (None without one).</summary>
-        public virtual JawType CurrentWorkingJaw => ApplicableTeeth.Count == 0 ? JawType.None : ApplicableTeeth[0].IsUpper == true ? JawType.Upper : JawType.Lower;
+        public override JawType CurrentWorkingJaw => ApplicableTeeth.Count == 0 ? JawType.None : ApplicableTeeth[0].IsUpper == true ? JawType.Upper : JawType.Lower;
 
         /// <summary>Whether the step works on one jaw only (the host then offers it per jaw).</summary>
         protected virtual bool ProcessorNeedsToRunOnSingleJaw => false;

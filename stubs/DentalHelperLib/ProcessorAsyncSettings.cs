@@ -15,5 +15,11 @@ namespace DentalHelperLib
 
         /// <summary>Render copies are made only of the parts that changed since the step was prepared.</summary>
         public bool OnlyCreateRenderCopiesForPartsThatChangedSincePrepare { get; set; }
+
+        /// <summary>The user may work with the viewer's objects while the step calculates.</summary>
+        public bool EnableViewerObjectInteraction { get; set; } = true;
+
+        /// <summary>The viewer's context menu is offered while the step calculates.</summary>
+        public bool EnableContextMenu { get; set; } = true;
     }
 }

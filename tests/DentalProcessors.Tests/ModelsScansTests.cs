@@ -665,5 +665,147 @@ namespace DentalProcessors.Tests
             Assert.Equal(4, processor.GetModifiedParts().Count);
             Assert.Contains(ToothPartType.ToothModelUnmerged, processor.GetModifiedParts());
         }
+
+        /// <summary>A model text whose placed orientation the test reads.</summary>
+        private class PlacedModelText : ModelTextAttachment
+        {
+            public PlacedModelText(Matrix4 postAlignmentTransform) : base(new Scene(), postAlignmentTransform, "A1", 5, 1, "Arial")
+            {
+            }
+
+            public Vec3 Up => _textUp;
+            public Vec3 Dir => _textDir;
+        }
+
+        [Fact]
+        public void P27_ModelTextOnASideWallStandsAlongTheModelsOcclusalAxis()
+        {
+            // The model is turned about x in the scene: its occlusal axis is no longer the scene's z.
+            Matrix4 turn = Matrix4.Rotation(new Vec3(1, 0, 0), Math.PI / 2);
+            Vec3 occlusal = turn.MultDirMatrix(new Vec3(0, 0, 1));
+            var text = new PlacedModelText(turn);
+            // On a side wall (facing the model's x) the text is set upright along the occlusal axis.
+            text.SetAnchorPoint(new ObjectPartInfo(null, true, new Vec3(5, 0, 0), new Vec3(1, 0, 0), -1, -1), new Vec3(0, 0, 1));
+            Assert.True((text.Up - occlusal).GetLength() < 1e-9);
+            Assert.True((text.Dir - occlusal.Cross(new Vec3(1, 0, 0))).GetLength() < 1e-9);
+            // On the model's top (facing along the occlusal axis) it keeps the up it was given.
+            text.SetAnchorPoint(new ObjectPartInfo(null, true, new Vec3(0, 0, 5), occlusal, -1, -1), new Vec3(1, 0, 0));
+            Assert.Equal(new Vec3(1, 0, 0), text.Up);
+
+            // Engraved text may cut into every surface but one; raised text is kept off more.
+            text.IsSubtractive = true;
+            Assert.Equal(new[] { SurfaceType.STFalse4Lower }, text.GetForbiddenSurfaceTypes().ToArray());
+            text.IsSubtractive = false;
+            Assert.Equal(7, text.GetForbiddenSurfaceTypes().Count);
+            Assert.Contains(SurfaceType.STAntagonist, text.GetForbiddenSurfaceTypes());
+        }
+
+        /// <summary>An extraction step as a surgical guide step is one: out of the lower scan.</summary>
+        private class ExtractFromLowerScan : ExtractViewerObjectFromOtherViewerObjectProcessor
+        {
+            public override ToothPartType GetInputToothPartType() => ToothPartType.LowerScan;
+            public override ToothPartType GetOutputToothPartType() => ToothPartType.ExtractedBaseMesh;
+            public override ExtractionModes GetSupportedExtractionModes() => ExtractionModes.BRUSH | ExtractionModes.SPLINE;
+        }
+
+        private static ExtractFromLowerScan PreparedExtraction(Scene scene)
+        {
+            var processor = new ExtractFromLowerScan { ApplicableTeeth = scene.Jaw.Teeth.Where(t => t.IsLower == true).ToList() };
+            processor.PrepareAction();
+            return processor;
+        }
+
+        [Fact]
+        public void P29_ExtractionFindsItsEarlierResultByTheScansChecksum()
+        {
+            Scene scene = Load("registration");
+            ToothPart scan = Part(scene, ToothPartType.LowerScan);
+            ExtractFromLowerScan processor = PreparedExtraction(scene);
+            Assert.Same(scan, processor.GetInputMesh());
+            Assert.False(processor.IsMeshEdited);
+            scan.MatrixToWorld = Matrix4.Translation(new Vec3(0, 0, 1));
+            Assert.True(processor.IsMeshEdited);
+
+            var result = new ToothPart(ToothPartType.ExtractedBaseMesh, scene);
+            scene.Jaw[36].AddPart(result);
+            // Neither carries a checksum: no match.
+            Assert.Null(processor.GetOutputMesh());
+            result.SetMeshData_String("CurrentChecksumOfProsthesisMesh", "1234");
+            scan.SetMeshData_String("CurrentChecksumOfProsthesisMesh", "1234");
+            Assert.Same(result, processor.GetOutputMesh());
+            scan.SetMeshData_String("CurrentChecksumOfProsthesisMesh", "5678");
+            Assert.Null(processor.GetOutputMesh());
+
+            // A part handed over replaces the scan as the input.
+            processor.OverwriteInputMesh = result;
+            Assert.Same(result, processor.GetInputMesh());
+        }
+
+        [Fact]
+        public void P29_ExtractionTakesOneModeAtATime()
+        {
+            ExtractFromLowerScan processor = PreparedExtraction(Load("registration"));
+            var changed = new List<string>();
+            processor.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+            Assert.False(processor.SetExtractionMode(ExtractViewerObjectFromOtherViewerObjectProcessor.ExtractionModes.BRUSH | ExtractViewerObjectFromOtherViewerObjectProcessor.ExtractionModes.SPLINE));
+            Assert.Empty(changed);
+            Assert.True(processor.SetExtractionMode(ExtractViewerObjectFromOtherViewerObjectProcessor.ExtractionModes.SPLINE));
+            Assert.True(processor.UseSplineApproach);
+            Assert.False(processor.SetExtractionMode(ExtractViewerObjectFromOtherViewerObjectProcessor.ExtractionModes.SPLINE));
+            Assert.Equal(new[] { "UseBrushApproach", "UseSplineApproach", "UseBrushApproach", "UseSplineApproach" }, changed);
+        }
+
+        [Fact]
+        public void P29_ExtractionMarginsCloseWithThreePointsAndADoubleClickStartsTheNext()
+        {
+            Scene scene = Load("registration");
+            ExtractFromLowerScan processor = PreparedExtraction(scene);
+            SplineCurveDrawingInterface first = processor.CreateNewMargin();
+            Assert.Same(Part(scene, ToothPartType.LowerScan), first.CurrentClickTargetObjectSingle);
+            Assert.Contains(first, scene.Viewer.Objects);
+            first.AddControlPoint(new Vec3(0, 0, 0), new Vec3(0, 0, 1));
+            first.AddControlPoint(new Vec3(1, 0, 0), new Vec3(0, 0, 1));
+            // Two points cannot close the margin: a double click leaves it open for more.
+            processor.OnMouseDoubleClick();
+            Assert.True(processor.IsAnyMarginOpen());
+            Assert.False(first.ClosedSpline);
+            first.AddControlPoint(new Vec3(0, 1, 0), new Vec3(0, 0, 1));
+            processor.OnMouseDoubleClick();
+            Assert.True(first.ClosedSpline);
+            // The next margin was started for the user, open.
+            Assert.True(processor.IsAnyMarginOpen());
+            Assert.Equal(2, scene.Viewer.Objects.OfType<SplineCurveDrawingInterface>().Count());
+        }
+
+        [Fact]
+        public void P29_ExtractionUndoStopsAtTheFirstBrushStepAndSavingDropsTheRedo()
+        {
+            Scene scene = Load("registration");
+            ToothPart scan = Part(scene, ToothPartType.LowerScan);
+            ExtractFromLowerScan processor = PreparedExtraction(scene);
+            double[] Painted(double w) => Enumerable.Repeat(w, scan.VertexCount).ToArray();
+            processor.StoreDeformationWeights(0);
+            scan.SetDeformationWeights(Painted(0.5));
+            processor.SaveStep();
+            scan.SetDeformationWeights(Painted(0.25));
+            processor.SaveStep();
+            scan.SetDeformationWeights(Painted(0.125));
+            processor.SaveStep();
+
+            processor.UndoStep();
+            processor.UndoStep();
+            Assert.Equal(0.5, scan.GetDeformationWeights()[0]);
+            processor.UndoStep();
+            processor.UndoStep();
+            Assert.Equal(1.0, scan.GetDeformationWeights()[0]);
+            processor.RedoStep();
+            Assert.Equal(0.5, scan.GetDeformationWeights()[0]);
+
+            // Painting after an undo: the step undone can no longer be redone.
+            scan.SetDeformationWeights(Painted(0.75));
+            processor.SaveStep();
+            processor.RedoStep();
+            Assert.Equal(0.75, scan.GetDeformationWeights()[0]);
+        }
     }
 }

@@ -6,14 +6,9 @@ using System.Runtime.InteropServices;
 using System.ComponentModel;
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.SurgicalGuideData;
-using DentalData.ImplantLibraryUtility;
+using static DentalData.SurgicalGuideData;
+using static DentalData.ImplantLibraryUtility;
 using DentalHelperLib;
-using DentalLib;
-using DentalLib.Config;
-using DentalLib.DicomLoader;
-using DentalLib.GraphicalUserControls;
-using static DentalLib.Config.DentalConfigurationHelper;
 
 using VBMsgBox = Microsoft.VisualBasic.Interaction;
 using MsgBoxResult = Microsoft.VisualBasic.MsgBoxResult;
@@ -21,7 +16,7 @@ using MsgBoxStyle = Microsoft.VisualBasic.MsgBoxStyle;
 
 namespace DentalProcessors
 {
-    public abstract class ExtractViewerObjectFromOtherViewerObjectProcessor : IProcessor, INotifyPropertyChanged
+    public abstract partial class ExtractViewerObjectFromOtherViewerObjectProcessor : IProcessor, INotifyPropertyChanged
     {
         public const string OutputMeshLabels = "OutputMeshLabels";
         public const string MetaDataKeyPrefixForSpline = "OutputMeshSpline";
@@ -378,7 +373,7 @@ namespace DentalProcessors
             // is open afterwards.
             this.TryToCloseOpenMargins();
 
-            SplineCurveDrawingInterface spline = new SplineCurveDrawingInterface(this.GetScene() as Viewer, true, false, FeatureLabel.NOT_CLASSIFIED);
+            SplineCurveDrawingInterface spline = new SplineCurveDrawingInterface((Viewer)this.GetScene(), true, false, FeatureLabel.NOT_CLASSIFIED);
             setupSplineCurveRenderingProperties(spline, this.GetInputMesh(), this.UndoRedoControlInformation);
             this.m_SplineCDIs.Add(spline);
             GC.KeepAlive(this);
@@ -558,6 +553,48 @@ namespace DentalProcessors
             // Feature labels are reactivated after every restore, so the view follows the restored
             // weights.
             this.ActivateFeatureLabels();
+        }
+
+        public virtual DentalData.SurgicalGuideData.SurgicalGuideWorkflows? GetSurgicalGuideWorkflowMode()
+        {
+            if ( GetJaw() != null && GetJaw().SurgicalGuideData != null )
+            {
+                var mode = GetJaw().SurgicalGuideData.SurgicalGuideWorkflow;
+
+                GC.KeepAlive( this );
+                return mode;
+            }
+
+            GC.KeepAlive( this );
+            return null;
+        }
+
+        public virtual void SetSurgicalGuideWorkflowMode( DentalData.SurgicalGuideData.SurgicalGuideWorkflows workflow )
+        {
+            if ( GetJaw() != null && GetJaw().SurgicalGuideData != null )
+            {
+                GetJaw().SurgicalGuideData.SurgicalGuideWorkflow = workflow;
+
+                GC.KeepAlive( this );
+            }
+            else
+            {
+                GC.KeepAlive( this );
+            }
+        }
+
+        public virtual void ResetSurgicalGuideWorkflowMode()
+        {
+            if ( GetJaw() != null && GetJaw().SurgicalGuideData != null )
+            {
+                GetJaw().SurgicalGuideData.ResetSurgicalGuideWorkflowModeForStaticJaw();
+
+                GC.KeepAlive( this );
+            }
+            else
+            {
+                GC.KeepAlive( this );
+            }
         }
 
         public virtual AsyncOperationWatchDog WatchDog
