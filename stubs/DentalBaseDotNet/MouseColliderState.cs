@@ -22,5 +22,8 @@ namespace DentalBaseDotNet
 
         /// <summary>The mouse picks the object by its convex hull as shown.</summary>
         ColliderType_VisualHullConvex,
+
+        /// <summary>The object itself collides with the mouse.</summary>
+        MOUSE_COLLIDER_SELF,
     }
 }
