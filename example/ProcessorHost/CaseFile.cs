@@ -6,6 +6,7 @@
 //   part <ToothPartType> <mesh.obj> [<number of another tooth that shares the part> ...]
 //   param <ConstructionParam> <value>          (a construction parameter of the tooth above)
 //   move <dx> <dy> <dz>                         (the part above was moved there by the user: its matrix)
+//   click                                       (the user started the step on the part above: the step's start location)
 //   matrix <name> <m00> <m01> ... <m33>         (a matrix kept with the mesh data of the part above, row by row)
 //   implant <ImplantConfig property> <value>   (of the implant configuration of the tooth above)
 //   jaw <Jaw property> <value>                  (a flag of the case)
@@ -96,6 +97,9 @@ namespace ProcessorHost
                             break;
                         case "move":
                             placed.MatrixToWorld = DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(double.Parse(f[1], CultureInfo.InvariantCulture), double.Parse(f[2], CultureInfo.InvariantCulture), double.Parse(f[3], CultureInfo.InvariantCulture)));
+                            break;
+                        case "click":
+                            scene.ObjectsUnderCursor.Add(new DentalBaseDotNet.ObjectUnderCursor(placed));
                             break;
                         case "matrix":
                             double[] m = f.Skip(2).Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();

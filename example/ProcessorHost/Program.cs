@@ -125,6 +125,9 @@ namespace ProcessorHost
                     : $"Refused: licence module {processor.m_DongleModuleID} is not activated.");
                 return 3;
             }
+            // Where the user started the step (the part clicked in the viewer).
+            if (scene.ObjectsUnderCursor.Count > 0)
+                processor.StartLocationInfo = new DentalBaseDotNet.ObjectPartInfo(scene.ObjectsUnderCursor[0].obj);
             int priority = 0;
             processor.ApplicableTeeth = processor.GetApplicableTeeth(jaw.Teeth, ref priority);
             output.WriteLine($"Applicable teeth (priority {priority}): {string.Join(" ", processor.ApplicableTeeth.Select(t => t.ToothNumber))}");

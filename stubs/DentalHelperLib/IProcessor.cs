@@ -690,5 +690,8 @@ namespace DentalHelperLib
 
         /// <summary>Set when the wizard created the processor (null: not known).</summary>
         protected bool? _WizardManagerCreatedThisProcessor;
+
+        /// <summary>Set by the wizard when it added this step to its history by itself (NeedsToBeSecretlyAddedToWizard).</summary>
+        public bool WasSecretlyAddedToWizardHistory;
     }
 }

@@ -206,5 +206,49 @@ namespace DentalProcessors.Tests
             // 17 has no preparation: no marker.
             Assert.Equal(1, output.Split('\n').Count(l => l.Contains("  MinThicknessMarker:")));
         }
+
+        [Fact]
+        public unsafe void P31_CorrectAntagonistBakesTheUsersMoveIntoTheAntagonist()
+        {
+            var (exit, output) = Start.Run("CorrectAntagonistProcessor", Case("correctantagonist"));
+            // Started on the antagonist scan: every tooth of the bridge.
+            Assert.Contains("Applicable teeth (priority 0): 46 45" + System.Environment.NewLine, output);
+
+            // The host's lifecycle, as the start runs it.
+            var scene = ProcessorHost.CaseFile.Load(Case("correctantagonist"));
+            ToothPart antagonist = scene.Jaw[46][ToothPartType.Antagonist];
+            var processor = new CorrectAntagonistProcessor { StartLocationInfo = new ObjectPartInfo(antagonist) };
+            int priority = 0;
+            processor.ApplicableTeeth = processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority);
+            processor.PrepareAction();
+            // The warning about parts that were not moved is a WPF notification: not run here.
+            System.Exception e = Record.Exception(() => processor.FinalizeAction());
+            Assert.True(e == null || e is System.IO.FileNotFoundException && e.Message.Contains("PresentationFramework"), e?.ToString());
+            Assert.Equal(Matrix4.Identity.ToString(), antagonist.MatrixToWorld.ToString());
+            // The roof over 46 stood at z 10 (apex 11): moved 0.5 mm down into its mesh.
+            Assert.Equal(9.5, antagonist.GetMesh()->GetVertex(0).z, 9);
+        }
+
+        [Fact]
+        public void P31_CorrectAntagonistNeedsValidTeethAndAStartOnTheAntagonist()
+        {
+            var scene = ProcessorHost.CaseFile.Load(Case("correctantagonist"));
+            var processor = new CorrectAntagonistProcessor();
+            int priority = 0;
+            // Not started on a part: not offered, unless the wizard added the step by itself.
+            Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            processor.WasSecretlyAddedToWizardHistory = true;
+            Assert.Equal(2, processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority).Count);
+            // Started on another part than the antagonist.
+            processor.WasSecretlyAddedToWizardHistory = false;
+            var situ = new ToothPart(ToothPartType.Situ, scene);
+            scene.Jaw[46].AddPart(situ);
+            processor.StartLocationInfo = new ObjectPartInfo(situ);
+            Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            // One tooth without a valid number rejects the whole selection.
+            processor.StartLocationInfo = new ObjectPartInfo(scene.Jaw[46][ToothPartType.Antagonist]);
+            Assert.Equal(2, processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority).Count);
+            Assert.Empty(processor.GetApplicableTeeth(new List<Tooth> { scene.Jaw[46], new Tooth(19) }, ref priority));
+        }
     }
 }
