@@ -9,7 +9,7 @@ namespace DentalBaseDotNet
             Max = max;
         }
 
-        public Vec3 Min { get; private set; }
+        public Vec3 Min { get; set; }
 
         public Vec3 Max { get; private set; }
 

@@ -15,5 +15,8 @@ namespace DentalBaseDotNet
 
         /// <summary>The fixed centre of a rotation.</summary>
         public Vec3 CenterPoint;
+
+        /// <summary>How strongly the brush (or drag) acts with the distance from its centre.</summary>
+        public WeightFunction wfnc;
     }
 }

@@ -53,5 +53,14 @@ namespace DentalBaseDotNet
         {
             return CreateFalseColorTexture1D(viewer, linearFilter, from, to, 0, false);
         }
+
+        /// <summary>A one-dimensional ramp from the first colour to the second, for the scene's viewer.</summary>
+        public static ITexture CreateTwoColorTexture1D(Scene scene, Color from, Color to, bool linearFilter)
+        {
+            return CreateTwoColorTexture1D((Viewer)scene, from, to, linearFilter);
+        }
+
+        /// <summary>Whether the texture holds no texel.</summary>
+        public bool IsNull => Texels == null || Texels.Length == 0;
     }
 }

@@ -19,5 +19,8 @@ namespace DentalBaseDotNet
 
         /// <summary>The object collides with mouse clicks as objects do by default.</summary>
         CreateDefaultMouseClickCollision,
+
+        /// <summary>The object collides with the mouse by the viewer's latest rule.</summary>
+        LATEST,
     }
 }

@@ -153,5 +153,8 @@ namespace DentalBaseDotNet
         {
             Console.Error.WriteLine(text);
         }
+
+        /// <summary>Whether the viewer draws with shaders; null: not known (nothing is drawn here).</summary>
+        public bool? HasShaderSupport { get; set; }
 }
 }

@@ -903,5 +903,8 @@ namespace DentalBaseDotNet
                     m_VertexFeatureLabels[index] = newLabel;
             }
         }
+
+        /// <summary>Raised while the mouse moves over the object.</summary>
+        public event OnMouseMoveOverObjectEvent OnMouseMoveOverObject;
     }
 }

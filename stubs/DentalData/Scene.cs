@@ -10,6 +10,7 @@ namespace DentalData
         public Scene()
         {
             Jaw = new Jaw(this);
+            s_ScenesOfViewers.Add(Viewer, this);
         }
 
         public Jaw Jaw { get; }
@@ -257,6 +258,49 @@ namespace DentalData
             using (var g = System.Drawing.Graphics.FromImage(image))
                 g.Clear(System.Drawing.Color.White);
             return image;
+        }
+
+        /// <summary>Builds the search structures for rays onto the meshes; the stand-in searches the meshes themselves, so there is nothing to build.</summary>
+        public void InitMeshAcceleratorsForRays()
+        {
+        }
+
+        /// <summary>Whether the brush circle is shown on the meshes under the mouse.</summary>
+        public bool ShowBrushOnMeshes { get; set; }
+
+        /// <summary>The weight below which the brush circle is not drawn.</summary>
+        public float BrushClipValue { get; set; }
+
+        public System.Drawing.Color BrushColorOnMeshes { get; set; }
+
+        /// <summary>How the user may drag objects with the mouse now (the viewer's).</summary>
+        public FreeformSettings FreeformSettings
+        {
+            get { return Viewer.FreeformSettings; }
+            set { Viewer.FreeformSettings = value; }
+        }
+
+        /// <summary>Whether the touch screen is used (0: no).</summary>
+        public int TouchScreenEnabled { get; set; }
+
+        /// <summary>How the touch screen buttons are shown (0: hidden).</summary>
+        public int TouchScreenButtonVisibilityByDefault { get; set; }
+
+        public bool TouchScreenWasUsedOnceSinceStart { get; set; }
+
+        /// <summary>The slider that the mouse wheel moves while Shift is held.</summary>
+        public DentalGUIHelper.IValueSlider MouseWheelShiftSlider { get; set; }
+
+        /// <summary>The slider that the mouse wheel moves while Control is held.</summary>
+        public DentalGUIHelper.IValueSlider MouseWheelControlSlider { get; set; }
+
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Viewer, Scene> s_ScenesOfViewers = new System.Runtime.CompilerServices.ConditionalWeakTable<Viewer, Scene>();
+
+        /// <summary>The scene that the viewer shows (null when it shows none).</summary>
+        public static explicit operator Scene(Viewer viewer)
+        {
+            Scene scene;
+            return viewer != null && s_ScenesOfViewers.TryGetValue(viewer, out scene) ? scene : null;
         }
     }
 }

@@ -7,5 +7,8 @@ namespace DentalGUIHelper
         void ConfigureSlider(double max, double min, double? value, bool logarithmic, double? stepSize, string unit);
 
         bool IsEnabled { get; set; }
+
+        /// <summary>The value shown; null when none.</summary>
+        double? Value { get; set; }
     }
 }

@@ -382,4 +382,24 @@ public static unsafe class Module1
 
     // The guide bottom's licence check state (0 not asked yet, 1 being asked or refused, 2 granted).
     public static int aanp;
+
+    /// <summary>Hands the part on as the viewer object it is.</summary>
+    public static DentalBaseDotNet.ViewerObject ToothPartToViewerObject(DentalData.ToothPart part)
+    {
+        return part;
+    }
+
+    /// <summary>
+    /// Writes the mesh's deformation weights into its texture coordinates (channels as given). The
+    /// meshes here hold positions only (the viewer objects keep weights and texture coordinates), so
+    /// there is nothing to copy.
+    /// </summary>
+    public static void StoreDeformationWeightsToTextureCoordinates(DentalBase.IMesh* mesh, int weightChannel, int textureChannel, int coordinate)
+    {
+    }
+
+    /// <summary>Reads the deformation weights back from the texture coordinates: as above, nothing to copy here.</summary>
+    public static void RestoreDeformationWeightsFromTextureCoordinates(DentalBase.IMesh* mesh, int weightChannel, int textureChannel, int coordinate)
+    {
+    }
 }

@@ -250,5 +250,69 @@ namespace DentalProcessors.Tests
             Assert.Equal(2, processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority).Count);
             Assert.Empty(processor.GetApplicableTeeth(new List<Tooth> { scene.Jaw[46], new Tooth(19) }, ref priority));
         }
+
+        /// <summary>The brush-size slider of the step's control.</summary>
+        private class Slider : DentalGUIHelper.IValueSlider
+        {
+            public void ConfigureSlider(double max, double min, double? value, bool logarithmic, double? stepSize, string unit)
+            {
+            }
+
+            public bool IsEnabled { get; set; }
+
+            public double? Value { get; set; }
+        }
+
+        /// <summary>The brush as the control uses it, with the mouse handler the viewer calls.</summary>
+        private class Brush : OcclusionsSelectionWithBrush
+        {
+            public void MouseOver(ToothPart part, Vec3 point, System.Windows.Forms.MouseButtons button)
+            {
+                OnMouseMoveOverObject(new ViewerMouseEventArgs(new ObjectPartInfo(part, true, point, Vec3.NaN, -1, -1)) { Button = button });
+            }
+        }
+
+        [Fact]
+        public void P30_BrushMarksOcclusionsAndGivesThePartsBackAsTheyWere()
+        {
+            var scene = new Scene();
+            var tooth = new Tooth(36);
+            scene.Jaw.AddTooth(tooth);
+            // Two corners 1 mm apart and one 4 mm away.
+            ToothPart crown = Part(new ToothPart(ToothPartType.AnatomicPart, scene), tooth, new double[] { 0, 0, 0, 1, 0, 0, 4, 0, 0 }, 0, 1, 2);
+            ToothPart other = Flat(tooth, ToothPartType.Antagonist, 5, scene);
+            other.FreeformingAllowed = false;
+            var parts = new List<ToothPart> { crown, other };
+            var slider = new Slider { Value = 1.5 };
+
+            using (var brush = new Brush())
+            {
+                brush.InitializeBrush(parts, scene, slider);
+                Assert.Equal(1.5, brush.BrushRadius);
+                Assert.Equal(1.501, scene.FreeformSettings.wfnc.Width, 9);
+                Assert.True(scene.ShowBrushOnMeshes && other.FreeformingAllowed);
+                Assert.Same(slider, scene.MouseWheelShiftSlider);
+                Assert.True(brush.AreHereActiveTextures(parts));
+                Assert.False(OcclusionsSelectionWithBrush.IsSomethingMarked(parts));
+
+                // Only the left button paints, the corners within the radius of the point.
+                brush.MouseOver(crown, new Vec3(0, 0, 0), System.Windows.Forms.MouseButtons.None);
+                Assert.False(OcclusionsSelectionWithBrush.IsSomethingMarked(crown));
+                brush.MouseOver(crown, new Vec3(0, 0, 0), System.Windows.Forms.MouseButtons.Left);
+                Assert.Equal(new[] { 0.0, 0.0, 1.0 }, crown.GetDeformationWeights());
+                Assert.False(OcclusionsSelectionWithBrush.IsCompletelyMarkedTooth(crown));
+                brush.SelectAll(parts);
+                Assert.True(OcclusionsSelectionWithBrush.IsCompletelyMarkedTooth(other));
+                brush.Deselect(other);
+                Assert.False(OcclusionsSelectionWithBrush.IsSomethingMarked(other));
+
+                brush.DestroyBrush(parts, scene);
+                Assert.False(scene.ShowBrushOnMeshes || other.FreeformingAllowed);
+                Assert.Null(scene.MouseWheelShiftSlider);
+                Assert.False(brush.AreHereActiveTextures(parts));
+                // The marks stay for the step to use.
+                Assert.True(OcclusionsSelectionWithBrush.IsSomethingMarked(parts));
+            }
+        }
     }
 }
