@@ -906,5 +906,37 @@ namespace DentalBaseDotNet
 
         /// <summary>Raised while the mouse moves over the object.</summary>
         public event OnMouseMoveOverObjectEvent OnMouseMoveOverObject;
+
+        /// <summary>
+        /// Keeps other threads from changing the object while it lives: holds the object's lock
+        /// (waiting at most the timeout in ms, when one is given) until disposed.
+        /// </summary>
+        public class MultiThreadModificationLock : IDisposable
+        {
+            private readonly ViewerObject m_Object;
+            private bool m_Taken;
+
+            public MultiThreadModificationLock(ViewerObject obj)
+                : this(obj, System.Threading.Timeout.Infinite)
+            {
+            }
+
+            public MultiThreadModificationLock(ViewerObject obj, int timeoutMilliseconds)
+            {
+                m_Object = obj;
+                if (obj != null)
+                    System.Threading.Monitor.TryEnter(obj, timeoutMilliseconds, ref m_Taken);
+            }
+
+            /// <summary>Whether the lock was got.</summary>
+            public bool IsLocked => m_Taken;
+
+            public void Dispose()
+            {
+                if (m_Taken)
+                    System.Threading.Monitor.Exit(m_Object);
+                m_Taken = false;
+            }
+        }
     }
 }

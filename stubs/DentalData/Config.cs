@@ -723,6 +723,18 @@ namespace DentalData
 
             /// <summary>The implant planning runs with its developer aids.</summary>
             public static bool ImplantPlanningDebugMode { get; set; }
+
+            /// <summary>The minimal thickness step makes the crown and inlay bottoms anew (else it pushes the parts out onto the marker).</summary>
+            public static bool SetMinThicknessProcessorRecreatesCrownBottoms { get; set; }
+
+            /// <summary>The minimal thickness step works on abutment teeth too.</summary>
+            public static bool SetMinThicknessShowAbutmentMinThickness { get; set; }
+
+            /// <summary>The minimal thickness step works on telescopes too.</summary>
+            public static bool SetMinThicknessShowForTelescopes { get; set; }
+
+            /// <summary>Crowns and abutments on a waxup bottom get their minimal thickness from the waxup bottom.</summary>
+            public static bool WaxupBottomSpecialMinThicknessHandlingForCrownsAndAbutments { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

@@ -49,5 +49,17 @@ namespace DentalData
             }
             return map;
         }
+
+        public ConstructionParamCollection(IEnumerable<ConstructionParam> parameters)
+            : base(parameters)
+        {
+        }
+
+        /// <summary>
+        /// The thimble crown's minimal thickness parameters (named ThimbleCrown... with MinThickness in
+        /// the name; none is named so here), each under the base parameter it stands for.
+        /// </summary>
+        public static Dictionary<ConstructionParam, ConstructionParam> ThimbleCrownMinThicknessParametersConvertedToBaseParameters =>
+            GenerateDerivedConstructionParameterDictionaryWithPrefix(new ConstructionParamCollection(System.Linq.Enumerable.Where(All, p => p.ToString().IndexOf("MinThickness", System.StringComparison.OrdinalIgnoreCase) >= 0)), "ThimbleCrown", "");
     }
 }

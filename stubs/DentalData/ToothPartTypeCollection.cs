@@ -419,5 +419,36 @@ namespace DentalData
 
         /// <summary>The user clicks on the nerve canals in the mandibular canal step.</summary>
         public static ToothPartTypeCollection MouseColliderInMandibularCanalDefinitionProcessor => Named("Nerve");
+
+        /// <summary>The virtual preparations with the parts made on them (bases, tops, markers, adapted models): every part type named so.</summary>
+        public static ToothPartTypeCollection VirtualPreparationsAndAllRelatedBaseAndTopParts => VirtualPreparations;
+
+        /// <summary>Each virtual preparation with the tooth model adapted to it: the part type of its name followed by ToothmodelAdapted (or Adapted).</summary>
+        public static Dictionary<ToothPartType, ToothPartType> MapVirtualPreparationToAdaptedToothModel => MapToNamedWithSuffix(VirtualPreparations, "ToothmodelAdapted", "Adapted");
+
+        /// <summary>Each virtual preparation with its minimal thickness part: the part type of its name followed by Minthickness.</summary>
+        public static Dictionary<ToothPartType, ToothPartType> MapVirtualPreparationToMinThicknessPart => MapToNamedWithSuffix(VirtualPreparations, "Minthickness");
+
+        /// <summary>Each type of the set for which a part type of its name followed by one of the suffixes (the first found) exists, mapped to that type.</summary>
+        private static Dictionary<ToothPartType, ToothPartType> MapToNamedWithSuffix(ToothPartTypeCollection set, params string[] suffixes)
+        {
+            var map = new Dictionary<ToothPartType, ToothPartType>();
+            foreach (string name in Enum.GetNames(typeof(ToothPartType)))
+            {
+                ToothPartType type = (ToothPartType)Enum.Parse(typeof(ToothPartType), name);
+                if (!set.Contains(type))
+                    continue;
+                foreach (string suffix in suffixes)
+                {
+                    ToothPartType related;
+                    if (Enum.TryParse(name + suffix, true, out related))
+                    {
+                        map[type] = related;
+                        break;
+                    }
+                }
+            }
+            return map;
+        }
     }
 }

@@ -693,5 +693,11 @@ namespace DentalHelperLib
 
         /// <summary>Set by the wizard when it added this step to its history by itself (NeedsToBeSecretlyAddedToWizard).</summary>
         public bool WasSecretlyAddedToWizardHistory;
+
+        /// <summary>The helper that runs this step's work for the host (null when the step is run directly); a step hands it on to the steps it runs.</summary>
+        public AsyncAwaitHelper AsyncAwaitHelperThatIsResponsibleForCurrentProcessorRun { get; set; }
+
+        /// <summary>The watchdog of that helper's run (null when there is none).</summary>
+        public DentalBaseDotNet.AsyncOperationWatchDog WatchDogOfAsyncAwaitHelperThatIsResponsibleForCurrentProcessorRun => AsyncAwaitHelperThatIsResponsibleForCurrentProcessorRun?.WatchDog;
     }
 }
