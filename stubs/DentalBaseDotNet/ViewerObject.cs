@@ -938,5 +938,18 @@ namespace DentalBaseDotNet
                 m_Taken = false;
             }
         }
+
+        /// <summary>Turns the mesh inside out: each triangle's corners in the other order (its normal points the other way).</summary>
+        public void InvertMeshOrientation()
+        {
+            if (m_Mesh == null)
+                return;
+            for (int t = 0; t < m_Mesh->TriangleCount; t++)
+            {
+                int second = m_Mesh->Triangles[3 * t + 1];
+                m_Mesh->Triangles[3 * t + 1] = m_Mesh->Triangles[3 * t + 2];
+                m_Mesh->Triangles[3 * t + 2] = second;
+            }
+        }
     }
 }
