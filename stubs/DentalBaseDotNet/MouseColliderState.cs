@@ -25,5 +25,8 @@ namespace DentalBaseDotNet
 
         /// <summary>The object itself collides with the mouse.</summary>
         MOUSE_COLLIDER_SELF,
+
+        /// <summary>The object collides with the mouse by the viewer's latest rule.</summary>
+        LATEST,
     }
 }

@@ -182,5 +182,8 @@ namespace DentalBaseDotNet
             {
             }
         }
+
+        /// <summary>Whether the viewer draws with shaders; null: not known (nothing is drawn here).</summary>
+        public bool? HasShaderSupport { get; set; }
     }
 }

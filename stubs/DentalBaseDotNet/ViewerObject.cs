@@ -940,5 +940,50 @@ namespace DentalBaseDotNet
             Vec3 x = zDirection.GetOrthogonalVector();
             return new OBox3(new System.Collections.Generic.List<Vec3>(GetVerticesInWorld()), x, zDirection.Cross(x));
         }
+
+        /// <summary>
+        /// Keeps other threads from changing the object while it lives: holds the object's lock
+        /// (waiting at most the timeout in ms, when one is given) until disposed.
+        /// </summary>
+        public class MultiThreadModificationLock : IDisposable
+        {
+            private readonly ViewerObject m_Object;
+            private bool m_Taken;
+
+            public MultiThreadModificationLock(ViewerObject obj)
+                : this(obj, System.Threading.Timeout.Infinite)
+            {
+            }
+
+            public MultiThreadModificationLock(ViewerObject obj, int timeoutMilliseconds)
+            {
+                m_Object = obj;
+                if (obj != null)
+                    System.Threading.Monitor.TryEnter(obj, timeoutMilliseconds, ref m_Taken);
+            }
+
+            /// <summary>Whether the lock was got.</summary>
+            public bool IsLocked => m_Taken;
+
+            public void Dispose()
+            {
+                if (m_Taken)
+                    System.Threading.Monitor.Exit(m_Object);
+                m_Taken = false;
+            }
+        }
+
+        /// <summary>Turns the mesh inside out: each triangle's corners in the other order (its normal points the other way).</summary>
+        public void InvertMeshOrientation()
+        {
+            if (m_Mesh == null)
+                return;
+            for (int t = 0; t < m_Mesh->TriangleCount; t++)
+            {
+                int second = m_Mesh->Triangles[3 * t + 1];
+                m_Mesh->Triangles[3 * t + 1] = m_Mesh->Triangles[3 * t + 2];
+                m_Mesh->Triangles[3 * t + 2] = second;
+            }
+        }
     }
 }

@@ -262,5 +262,45 @@ namespace DentalData
 
         /// <summary>The view (camera) the scene is shown in.</summary>
         public ViewDefinition ViewDefinition { get; set; } = new ViewDefinition();
+
+        /// <summary>Builds the search structures for rays onto the meshes; the stand-in searches the meshes themselves, so there is nothing to build.</summary>
+        public void InitMeshAcceleratorsForRays()
+        {
+        }
+
+        /// <summary>Whether the brush circle is shown on the meshes under the mouse.</summary>
+        public bool ShowBrushOnMeshes { get; set; }
+
+        /// <summary>The weight below which the brush circle is not drawn.</summary>
+        public float BrushClipValue { get; set; }
+
+        public System.Drawing.Color BrushColorOnMeshes { get; set; }
+
+        /// <summary>How the user may drag objects with the mouse now (the viewer's).</summary>
+        public FreeformSettings FreeformSettings
+        {
+            get { return Viewer.FreeformSettings; }
+            set { Viewer.FreeformSettings = value; }
+        }
+
+        /// <summary>Whether the touch screen is used (0: no).</summary>
+        public int TouchScreenEnabled { get; set; }
+
+        /// <summary>How the touch screen buttons are shown (0: hidden).</summary>
+        public int TouchScreenButtonVisibilityByDefault { get; set; }
+
+        public bool TouchScreenWasUsedOnceSinceStart { get; set; }
+
+        /// <summary>The slider that the mouse wheel moves while Shift is held.</summary>
+        public DentalGUIHelper.IValueSlider MouseWheelShiftSlider { get; set; }
+
+        /// <summary>The slider that the mouse wheel moves while Control is held.</summary>
+        public DentalGUIHelper.IValueSlider MouseWheelControlSlider { get; set; }
+
+        /// <summary>The scene that the viewer shows (null when it shows none).</summary>
+        public static explicit operator Scene(Viewer viewer)
+        {
+            return viewer?.Scene;
+        }
     }
 }

@@ -458,5 +458,30 @@ namespace DentalData
 
         /// <summary>What the ortho-reduced tooth cuts away.</summary>
         public static ToothPartTypeCollection OrthoReducedCutAwayParts => NamedAlso(OrthoReducedParts, "CutAway");
+
+        /// <summary>The virtual preparations with the parts made on them (bases, tops, markers, adapted models): every part type named so.</summary>
+        public static ToothPartTypeCollection VirtualPreparationsAndAllRelatedBaseAndTopParts => VirtualPreparations;
+
+        /// <summary>Each type of the set for which a part type of its name followed by one of the suffixes (the first found) exists, mapped to that type.</summary>
+        private static Dictionary<ToothPartType, ToothPartType> MapToNamedWithSuffix(ToothPartTypeCollection set, params string[] suffixes)
+        {
+            var map = new Dictionary<ToothPartType, ToothPartType>();
+            foreach (string name in Enum.GetNames(typeof(ToothPartType)))
+            {
+                ToothPartType type = (ToothPartType)Enum.Parse(typeof(ToothPartType), name);
+                if (!set.Contains(type))
+                    continue;
+                foreach (string suffix in suffixes)
+                {
+                    ToothPartType related;
+                    if (Enum.TryParse(name + suffix, true, out related))
+                    {
+                        map[type] = related;
+                        break;
+                    }
+                }
+            }
+            return map;
+        }
     }
 }
