@@ -21,6 +21,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using DentalBase;
 using DentalData;
 
@@ -151,6 +152,17 @@ namespace ProcessorHost
             if (!Enum.TryParse(name, out value))
                 throw new FormatException($"'{name}' is no {typeof(T).Name}");
             return value;
+        }
+
+        private static readonly Dictionary<PropertyInfo, object> DefaultSettings = typeof(Config.ApplicationSettings)
+            .GetProperties(BindingFlags.Public | BindingFlags.Static).Where(p => p.CanWrite && p.CanRead)
+            .ToDictionary(p => p, p => p.GetValue(null));
+
+        /// <summary>Puts every setting back to its default, as a new start of the host has them.</summary>
+        public static void ResetSettings()
+        {
+            foreach (var setting in DefaultSettings)
+                setting.Key.SetValue(null, setting.Value);
         }
 
         private static void SetSetting(string name, string value)

@@ -50,6 +50,7 @@ namespace ProcessorHost
             Scene scene;
             try
             {
+                CaseFile.ResetSettings();
                 scene = CaseFile.Load(args[1]);
             }
             catch (Exception e) when (e is IOException || e is FormatException)
