@@ -270,6 +270,16 @@ namespace ProcessorHost
                 // The registration control places the multi-die scan onto the jaw scan.
                 output.WriteLine($"Multi-die scan to register: {Path.GetFileName(multiDie.ExtraMultiDieScan.FileName)}, dies of teeth {string.Join(" ", multiDie.ExtraMultiDieScanTeethBeforeProcessor.Select(t => t.ToothNumber))}.");
             }
+            else if (processor is MultiToothSegmentationProcessor segmentation)
+            {
+                // The segmentation control shows the margin of each segmented tooth.
+                foreach (Tooth t in processor.ApplicableTeeth)
+                {
+                    var margin = segmentation.GetOrCreateSegmentedMarginDrawingInterface(t, jaw.Scene.Viewer, true, false);
+                    if (margin != null)
+                        output.WriteLine($"Margin of tooth {t.ToothNumber}: {margin.ControlPointCount} points.");
+                }
+            }
             else if (processor is ProductionBlankProcessor blanks)
             {
                 // The processor's control places one production blank around each production unit.

@@ -43,5 +43,14 @@ namespace DentalBaseDotNet
         {
             return (p - Point).Dot(Normal);
         }
+
+        /// <summary>The plane with the normal at the distance from the origin (the points p with normal . p = distance, for a unit normal).</summary>
+        public CPlane(Vec3 normal, double distance)
+            : this(normal, normal.GetNormalized() * distance)
+        {
+        }
+
+        /// <summary>The plane z = 0.</summary>
+        public static CPlane ZPlane => new CPlane(new Vec3(0, 0, 1), 0.0);
     }
 }

@@ -118,5 +118,10 @@ namespace DentalBaseDotNet
             }
             return extent;
         }
+
+        /// <summary>Bakes the 2D texture into the object's vertex colours: no colours are kept per vertex here, so only the object's flags tell it.</summary>
+        public static void SetVertexColorsFromTexture(ViewerObject obj, ITexture texture)
+        {
+        }
     }
 }

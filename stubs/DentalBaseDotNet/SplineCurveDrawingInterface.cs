@@ -212,5 +212,22 @@ namespace DentalBaseDotNet
 
         /// <summary>Whether control points being moved ignore the objects that are no click targets.</summary>
         public bool IgnoreNonClickTargetObjectsWhileMovingControlPoints { get; set; }
+
+        /// <summary>With the render points not projected: 0 never projects the control points either, else only while the hot key is held.</summary>
+        public int CurrentClickTargetObjectDoNotProjectRenderPoints_ProjectControlPointsOnlyWithHotKey { get; set; }
+
+        /// <summary>Whether the curve is previewed under the mouse before a click.</summary>
+        public bool DoForecastBeforeMouseDown { get; set; }
+
+        /// <summary>Whether the control points are hidden.</summary>
+        public bool HideControlPoints { get; set; }
+
+        /// <summary>Forgets the spline kept with the part's mesh data under the key.</summary>
+        public static void ClearSplineCurveFromMeshMetaData(DentalData.ToothPart part, string key)
+        {
+            part.ClearMeshData(key + "_Points");
+            part.ClearMeshData(key + "_closedCurve");
+            part.ClearMeshData(key + "_splineType");
+        }
     }
 }

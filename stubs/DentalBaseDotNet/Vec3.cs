@@ -45,12 +45,6 @@ namespace DentalBaseDotNet
 
         public override string ToString() => $"({x}, {y}, {z})";
 
-        /// <summary>Scales this vector to length one; a zero vector stays zero.</summary>
-        public void Normalize()
-        {
-            this = GetNormalized();
-        }
-
         public static Vec3 NaN => new Vec3(double.NaN, double.NaN, double.NaN);
 
         public bool isNaN => double.IsNaN(x) || double.IsNaN(y) || double.IsNaN(z);
@@ -143,6 +137,32 @@ namespace DentalBaseDotNet
         public bool isAlmostEqual(Vec3 other)
         {
             return Math.Abs(x - other.x) <= 1e-6 && Math.Abs(y - other.y) <= 1e-6 && Math.Abs(z - other.z) <= 1e-6;
+        }
+
+        /// <summary>Scales this vector to length one; a zero vector stays zero. Whether it could be scaled (its length was finite and not zero).</summary>
+        public bool Normalize()
+        {
+            bool scalable = !isNaN_Or_Infinity && SquareLength > 0;
+            this = GetNormalized();
+            return scalable;
+        }
+
+        /// <summary>The vector made orthogonal to the axis (its part along the axis taken away).</summary>
+        public Vec3 GetOrthogonalized(Vec3 axis)
+        {
+            return ProjectThisVectorOnPlaneWithGivenNormal(axis);
+        }
+
+        /// <summary>Whether every coordinate equals the other's within single precision (relative 1e-6).</summary>
+        public bool isAlmostEqual_SinglePrecision(Vec3 other)
+        {
+            for (int i = 0; i < 3; i++)
+            {
+                double a = this[i], b = other[i];
+                if (Math.Abs(a - b) > 1e-6 * Math.Max(1.0, Math.Max(Math.Abs(a), Math.Abs(b))))
+                    return false;
+            }
+            return true;
         }
     }
 }

@@ -985,5 +985,30 @@ namespace DentalBaseDotNet
                 m_Mesh->Triangles[3 * t + 2] = second;
             }
         }
+
+        /// <summary>The transformation from the world into the object's own frame (the inverse of MatrixToWorld).</summary>
+        public Matrix4 MatrixFromWorld => MatrixToWorld.Inverse();
+
+        /// <summary>Takes the source's mesh data over (an entry the object already has only when overwriting).</summary>
+        public void SetMeshData_FromMesh(ViewerObject source, bool overwriteExisting)
+        {
+            foreach (System.Collections.Generic.KeyValuePair<string, object> entry in source.m_MeshData)
+            {
+                if (overwriteExisting || !m_MeshData.ContainsKey(entry.Key))
+                    m_MeshData[entry.Key] = entry.Value;
+            }
+        }
+
+        /// <summary>The object's vertex colours were baked from a 2D texture.</summary>
+        public bool HasVertexColoringLike2DTexture { get; set; }
+
+        /// <summary>The object is drawn with its vertex colours.</summary>
+        public bool UseVertexColoring { get; set; }
+
+        /// <summary>Whether a texture is set in the slot.</summary>
+        public bool IsTextureEnabled(int slot)
+        {
+            return GetTexture(slot) != null;
+        }
     }
 }

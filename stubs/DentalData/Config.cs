@@ -767,6 +767,33 @@ namespace DentalData
 
             /// <summary>Crowns and abutments on a waxup bottom get their minimal thickness from the waxup bottom.</summary>
             public static bool WaxupBottomSpecialMinThicknessHandlingForCrownsAndAbutments { get; set; }
+
+            /// <summary>The multi-tooth segmentation finds the teeth on the scan by itself.</summary>
+            public static bool MultiToothSegmentationPerformAutoDetectionAllowed { get; set; } = true;
+
+            /// <summary>The multi-tooth segmentation checks that a tooth's scan is plausible for the tooth.</summary>
+            public static bool MultiToothSegmentationPlausabilityCheck { get; set; } = true;
+
+            /// <summary>Without a neighbour, the mesial axis of a molar or premolar is taken from the next teeth of its quadrant.</summary>
+            public static bool MultiToothSegmentationEstimateMesialAxisForMolarsAndPremolarsLinearly { get; set; } = true;
+
+            /// <summary>Axes guessed again at the end of the segmentation keep the mesial axis orthogonal to the occlusal axis.</summary>
+            public static bool MultiToothSegmentationEstimateAllGuessedAxesAgainAtTheEndOfCalculationProjectToAxisO { get; set; } = true;
+
+            /// <summary>In the wizard, a tooth whose gingiva is still missing counts as not yet segmented.</summary>
+            public static bool MultiToothSegmentationWizardCheckForMissingGingivaSegmentation { get; set; } = true;
+
+            /// <summary>A bridge of pontics only (hanging free) may count as present in the scan.</summary>
+            public static bool MultiToothSegmentationSkipAsMissingPonticsLogicAnalyseFreeHangingPonticBridges { get; set; } = true;
+
+            /// <summary>... but only on a situation or waxup scan.</summary>
+            public static bool MultiToothSegmentationSkipAsMissingPonticsLogicAnalyseFreeHangingPonticBridgesOnlyIfSituOrWaxup { get; set; }
+
+            /// <summary>... but not in restorative planning or ortho mode.</summary>
+            public static bool MultiToothSegmentationSkipAsMissingPonticsLogicAnalyseFreeHangingPonticBridgesNotInRestorativePlanningOrSolverenOrtho { get; set; }
+
+            /// <summary>The cervical margin of back teeth is estimated from the segmented gingiva.</summary>
+            public static bool MultiToothSegmentationDoPosteriorCervicalMarginEstimationFromSegmentedGingiva { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

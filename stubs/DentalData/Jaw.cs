@@ -298,5 +298,8 @@ namespace DentalData
         {
             return TeethOfSameJaw(tooth?.IsUpper);
         }
+
+        /// <summary>The nasal axis of the jaw (towards the nose) the user set; null when none is set.</summary>
+        public DentalBaseDotNet.Vec3? AxisNasal { get; set; }
     }
 }

@@ -91,5 +91,14 @@ namespace DentalData
 
         /// <summary>The hybrid restorations.</summary>
         public static ReconstructionTypeCollection Hybrid => Named("Hybrid");
+
+        /// <summary>The missing teeth.</summary>
+        public static ReconstructionTypeCollection MissingTooth => new ReconstructionTypeCollection(ReconstructionType.Missing, ReconstructionType.MissingTooth);
+
+        /// <summary>The teeth without a reconstruction type.</summary>
+        public static ReconstructionTypeCollection None => new ReconstructionTypeCollection(ReconstructionType.None);
+
+        /// <summary>The reconstructions of teeth that stand in the scan: all but the pontics and the missing teeth.</summary>
+        public static ReconstructionTypeCollection TeethReconstructionTypesWhereASegmentableToothInTheScanDataIsExpected => All.Minus(Pontics).Minus(TeethMissingOrWithoutReconstruction);
     }
 }

@@ -463,5 +463,38 @@ namespace DentalData
 
         /// <summary>Raised when a part is added to the tooth or taken off it.</summary>
         public event ToothPartChangedEventHandler OnChanged;
+
+        /// <summary>The next tooth of the jaw towards the midline, passing over teeth of the given reconstruction types; null when there is none.</summary>
+        public Tooth GetNextInMesialDir(ReconstructionTypeCollection skipTypes)
+        {
+            Tooth next = MesialNeighbor;
+            while (next != null && skipTypes.Contains(next.ReconstructionType))
+                next = next.MesialNeighbor;
+            return next;
+        }
+
+        /// <summary>The next tooth of the jaw away from the midline, passing over teeth of the given reconstruction types; null when there is none.</summary>
+        public Tooth GetNextInDistalDir(ReconstructionTypeCollection skipTypes)
+        {
+            Tooth next = DistalNeighbor;
+            while (next != null && skipTypes.Contains(next.ReconstructionType))
+                next = next.DistalNeighbor;
+            return next;
+        }
+
+        /// <summary>Takes every part off the tooth.</summary>
+        public void RemoveAllParts()
+        {
+            foreach (ToothPart part in Parts.ToArray())
+                RemovePart(part);
+        }
+
+        /// <summary>The occlusal axis to segment the tooth with (AxisOcclusalForSegmentation), as a unit vector; NaN when the tooth has none.
+        /// Where else the host may estimate it from is not known here, so the flags change nothing.</summary>
+        public DentalBaseDotNet.Vec3 GetAxisOcclusalForSegmentationOrNaN(bool flag1, bool flag2, bool flag3)
+        {
+            DentalBaseDotNet.Vec3 axis = AxisOcclusalForSegmentation;
+            return axis.isNaN_Or_Infinity || axis.isZeroVector ? DentalBaseDotNet.Vec3.NaN : axis.GetNormalized();
+        }
     }
 }

@@ -146,5 +146,22 @@ namespace DentalData
         {
             return FindBridges(teeth, singleTeethToo, includeToothZero, connectingTypes, null);
         }
+
+        /// <summary>Sorts the teeth by how far along the jaw they stand from the tooth of the number (nearest first).</summary>
+        public static void SortTeethByDistanceToGivenToothNumberAlongJaw(List<Tooth> teeth, int toothNumber)
+        {
+            int place = Tooth.ArchPosition(toothNumber);
+            List<Tooth> sorted = teeth.OrderBy(t => System.Math.Abs(Tooth.ArchPosition(t.ToothNumber) - place)).ToList();
+            teeth.Clear();
+            teeth.AddRange(sorted);
+        }
+
+        /// <summary>The bridge of the tooth (the teeth of its jaw that share parts with it, the tooth among them); null when it is in none.</summary>
+        public static List<Tooth> FindBridge(Tooth tooth, bool includeSingleTooth)
+        {
+            if (tooth?.Jaw == null)
+                return null;
+            return FindBridges(tooth.Jaw.Teeth, includeSingleTooth).FirstOrDefault(b => b.Contains(tooth));
+        }
     }
 }

@@ -10,5 +10,8 @@ namespace DentalData
         BiteSplint = 5,
         SetupRoutineTooth = 6,
         SpecialCaseNoProvisional = 7,
+
+        /// <summary>No virtual extraction (a negative code marks a tooth missing from the scan).</summary>
+        NoVirtualExtraction = 0,
     }
 }

@@ -238,6 +238,9 @@ namespace DentalHelperLib
             }
 
             public Tooth Tooth => m_Tooth;
+
+            /// <summary>Whether the backup holds the part (the very object).</summary>
+            public bool Holds(ToothPart part) => m_Parts.Contains(part);
         }
 
         /// <summary>
@@ -278,7 +281,7 @@ namespace DentalHelperLib
         public bool? CalculateApplicableTeethForWizard;
 
         /// <summary>What the processor's undo needs besides the parts' meshes: the processors-used marks.</summary>
-        public ProcessorUndoBackup UndoActionBackup { get; } = new ProcessorUndoBackup();
+        public ProcessorUndoBackup UndoActionBackup => m_ProcessorUndoBackup ?? (m_ProcessorUndoBackup = new ProcessorUndoBackup(this));
 
         /// <summary>Logs that the step is being prepared (to the trace).</summary>
         public void LogPrepareActionCall()
@@ -735,5 +738,35 @@ namespace DentalHelperLib
 
         /// <summary>The watchdog of that helper's run (null when there is none).</summary>
         public DentalBaseDotNet.AsyncOperationWatchDog WatchDogOfAsyncAwaitHelperThatIsResponsibleForCurrentProcessorRun => AsyncAwaitHelperThatIsResponsibleForCurrentProcessorRun?.WatchDog;
+
+        /// <summary>The teeth that hold an input part of the step (the first part of each tooth only, when asked), each once;
+        /// null when the step has no applicable teeth.</summary>
+        public virtual List<Tooth> AddPossiblyApplicableToothForInputParts(bool onlyFirstPartForEachTooth)
+        {
+            if (ApplicableTeeth.Count == 0)
+                return null;
+            return GetAllPartsForInput(onlyFirstPartForEachTooth).SelectMany(p => p.Teeth).Distinct().ToList();
+        }
+
+        private ProcessorUndoBackup m_ProcessorUndoBackup;
+
+        /// <summary>Whether the backup of the applicable teeth holds the part.</summary>
+        internal bool UndoActionBackupHolds(ToothPart part)
+        {
+            return m_UndoActionBackup != null && m_UndoActionBackup.Any(b => b.Holds(part));
+        }
+
+        /// <summary>Drops the tooth's backup (releasing its mesh copies when asked).</summary>
+        internal void UndoActionBackupRemoveTooth(Tooth t, bool release)
+        {
+            if (m_UndoActionBackup == null)
+                return;
+            foreach (ToothBackup backup in m_UndoActionBackup.Where(b => b.Tooth == t).ToList())
+            {
+                if (release)
+                    backup.Dispose();
+                m_UndoActionBackup.Remove(backup);
+            }
+        }
     }
 }

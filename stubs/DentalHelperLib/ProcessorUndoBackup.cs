@@ -34,5 +34,29 @@ namespace DentalHelperLib
                     entry.Key.ProcessorsUsed[used.Key] = used.Value;
             }
         }
+
+        private readonly IProcessor m_Processor;
+
+        public ProcessorUndoBackup()
+        {
+        }
+
+        /// <summary>The undo backup of the processor (which holds the backup of its teeth).</summary>
+        public ProcessorUndoBackup(IProcessor processor)
+        {
+            m_Processor = processor;
+        }
+
+        /// <summary>Whether the processor's backup holds the part itself (not a part like it).</summary>
+        public bool IsPartInBackupByReferenceCheckOnly(ToothPart part)
+        {
+            return m_Processor != null && m_Processor.UndoActionBackupHolds(part);
+        }
+
+        /// <summary>Drops the tooth's backup, releasing its mesh copies when asked.</summary>
+        public void RemoveBackup(Tooth t, bool release)
+        {
+            m_Processor?.UndoActionBackupRemoveTooth(t, release);
+        }
     }
 }

@@ -405,4 +405,27 @@ public static unsafe class Module1
     public static void RestoreDeformationWeightsFromTextureCoordinates(DentalBase.IMesh* mesh, int weightChannel, int textureChannel, int coordinate)
     {
     }
+
+    /// <summary>The surface type of a tooth of the number: the stand-in's surface types name no kind of tooth, so None.</summary>
+    public static DentalBaseDotNet.SurfaceType GetSurfaceTypeOfTooth(int toothNumber)
+    {
+        return DentalBaseDotNet.SurfaceType.None;
+    }
+
+    /// <summary>Whether the mesh may be a tooth's scan of the surface type: here, whether it has triangles.</summary>
+    public static bool IsMeshPlausibleForSurfaceType(DentalBase.IMesh* mesh, DentalBaseDotNet.SurfaceType surfaceType)
+    {
+        return mesh != null && mesh->TriangleCount > 0;
+    }
+
+    /// <summary>The native cancellation token of the operation going on: no native operation runs here, so none (null).</summary>
+    public static solveren.threading.Supervisor* GetCancellationToken()
+    {
+        return null;
+    }
+
+    /// <summary>Marks the cervical border of a segmented tooth's mesh with the labels (a kernel algorithm: the mesh stays as it is).</summary>
+    public static void MarkCervicalBorderOfMesh(DentalBase.IMesh* mesh, int borderLabel, int aboveLabel, int belowLabel, int option1, int option2, solveren.threading.Supervisor* cancellationToken)
+    {
+    }
 }

@@ -10,7 +10,7 @@ using Xunit;
 namespace DentalProcessors.Tests
 {
     /// <summary>Jobs P25-P29: scan data, registrations, model builder, tooth segmentation, measuring.</summary>
-    public class ModelsScansTests
+    public partial class ModelsScansTests
     {
         private static string Case(string name) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", name, name + ".case");
 

@@ -48,7 +48,7 @@ namespace DentalProcessors
         /// </summary>
         protected bool? _workingOnUpperJaw = null;
         private bool? DetectedTopologicalComponentsMode = null;
-        private Dictionary<Tooth, Vec3> _teethCenters = null;
+        private Dictionary<Tooth, Vec3> _teethCenters = new Dictionary<Tooth, Vec3>();
         private unsafe DentalBase.CompressedSegmentation* _compressedSegmentation;
         private unsafe DentalBase.SegmentedMargins* _segmentedMargins;
         private unsafe DentalBase.ToothSegmentationSeedPoints* _toothSegmentationLastSeedPoints;
@@ -244,7 +244,7 @@ namespace DentalProcessors
 
             bool result;
 
-            DentalBase.SurfaceType st = Module1.GetSurfaceTypeOfTooth(t.ToothNumber);
+            DentalBaseDotNet.SurfaceType st = Module1.GetSurfaceTypeOfTooth(t.ToothNumber);
             result = Module1.IsMeshPlausibleForSurfaceType((DentalBase.IMesh*)tpInput.GetMesh(), st);
             GC.KeepAlive(this);
             return result;
@@ -526,7 +526,7 @@ namespace DentalProcessors
             bool estimationFailed = false;
             using MesialAxisEstimator mre = new MesialAxisEstimator();
             List<Tooth> jawTeeth = t.IsLower.GetValueOrDefault(false) ? tpInput.Jaw.LowerTeeth : tpInput.Jaw.UpperTeeth;
-            mre.init(tpInput.Jaw, jawTeeth, false, false);
+            mre.init(tpInput.Jaw, jawTeeth, false);
             // estimationFailed is not checked here; whatever the estimator returns is passed on,
             // possibly NaN or zero.
             Vec3 res = mre.getMesialEstimateForTooth(t, locationIfKnownOrNaNToUseToothCenterList, true, ref estimationFailed);
@@ -577,7 +577,7 @@ namespace DentalProcessors
                                         if (cpo is null)
                                         {
                                             cpo = new MesialAxisEstimator();
-                                            cpo.init(t.Jaw, t.IsLower.GetValueOrDefault(false) ? t.Jaw.LowerTeeth : t.Jaw.UpperTeeth, false, true);
+                                            cpo.init(t.Jaw, t.IsLower.GetValueOrDefault(false) ? t.Jaw.LowerTeeth : t.Jaw.UpperTeeth, false);
                                         }
                                         bool estimationFailed = false;
                                         mac = cpo.getMesialEstimateForTooth(t, tp.Location, true, ref estimationFailed);
@@ -1525,11 +1525,11 @@ namespace DentalProcessors
                 segmentMargin.CurrentClickTargetObjectDoNotProjectRenderPoints_ProjectControlPointsOnlyWithHotKey = 0;
                 segmentMargin.ControlPointRadius = 0.2;
                 segmentMargin.ControlPointRadiusNearMouse = 0.25;
-                Color c0 = ((ColorProvider)Config.ColorParams).GetColor("ProvisionalCrownMargin");
+                Color c0 = Config.ColorParams.GetColor("ProvisionalCrownMargin");
                 segmentMargin.ColorOfErrors = c0;
-                Color c1 = ((ColorProvider)Config.ColorParams).GetColor("ProvisionalCrownMargin");
+                Color c1 = Config.ColorParams.GetColor("ProvisionalCrownMargin");
                 segmentMargin.ColorOfLine = c1;
-                Color c2 = ((ColorProvider)Config.ColorParams).GetColor("ProvisionalCrownMarginControlPoints");
+                Color c2 = Config.ColorParams.GetColor("ProvisionalCrownMarginControlPoints");
                 segmentMargin.ColorOfControlPoints = c2;
                 segmentMargin.LineThickness = 3.0;
                 segmentMargin.DoForecastBeforeMouseDown = true;
@@ -2301,6 +2301,7 @@ namespace DentalProcessors
             // Here a null GenerateGingivaAfterSegmentationOnFinalizeAction counts as "generate".
             // GenerateGingivaAfterSegmentationOnFinalizeAction_MissingInThisTooth treats null as
             // off.
+            List<ToothPart> rt = null;
             if (GenerateGingivaAfterSegmentationOnFinalizeAction.GetValueOrDefault(true) == true)
             {
                 if (tMarks.Count == 0)
@@ -2308,7 +2309,6 @@ namespace DentalProcessors
                     GC.KeepAlive(this);
                     return null;
                 }
-                List<ToothPart> rt = null;
                 try
                 {
                     CheckUserBreak();
