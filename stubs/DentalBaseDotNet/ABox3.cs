@@ -18,10 +18,12 @@ namespace DentalBaseDotNet
         /// <summary>The size along each axis.</summary>
         public Vec3 Extends => Max - Min;
 
-        /// <summary>The plane through the box's center with the normal.</summary>
+        /// <summary>The plane with the normal that touches the box on the normal's side (the box's face there).</summary>
         public CPlane GetPlane(Vec3 normal)
         {
-            return new CPlane(normal, Center);
+            Vec3 n = normal.GetNormalized(), half = Extends / 2.0;
+            double reach = System.Math.Abs(half.x * n.x) + System.Math.Abs(half.y * n.y) + System.Math.Abs(half.z * n.z);
+            return new CPlane(n, Center + n * reach);
         }
 
         /// <summary>The box's eight corners.</summary>

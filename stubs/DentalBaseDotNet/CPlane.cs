@@ -43,5 +43,8 @@ namespace DentalBaseDotNet
         {
             return (p - Point).Dot(Normal);
         }
+
+        /// <summary>The same plane facing the other way.</summary>
+        public static CPlane operator -(CPlane plane) => new CPlane(-plane.Normal, plane.Point);
     }
 }

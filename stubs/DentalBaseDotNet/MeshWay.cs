@@ -64,5 +64,48 @@ namespace DentalBaseDotNet
             }
             return longest;
         }
+
+        /// <summary>The points of the object's vertices that carry the label, in the mesh's coordinates (closed or not, as the label runs).</summary>
+        public static unsafe MeshWay GetFeatureLine(ViewerObject obj, FeatureLabel label, bool closed)
+        {
+            DentalBase.IMesh* mesh = obj.GetMesh();
+            if (mesh == null)
+                return null;
+            var way = new MeshWay();
+            for (int i = 0; i < mesh->VertexCount; i++)
+                if ((obj.GetVertexFeatureLabel(i) & label) != 0)
+                    way.Add(mesh->GetVertex(i));
+            return way;
+        }
+
+        /// <summary>The longest border loop of the object's mesh, in the mesh's coordinates (a loop is closed).</summary>
+        public static MeshWay GetLongestBoundary(ViewerObject obj, FeatureLabel label, bool closed)
+        {
+            return GetLongestBoundary(obj, label, FeatureLabel.MESH_EDGELABEL_BORDER, false);
+        }
+
+        /// <summary>The smallest box around the points with its z axis along the axis.</summary>
+        public OBox3 CalculateBoundingBoxO_XY(Vec3 zAxis)
+        {
+            Vec3 z = zAxis.GetNormalized(), x = z.GetOrthogonalVector(), y = z.Cross(x);
+            Vec3 min = new Vec3(double.MaxValue, double.MaxValue, double.MaxValue), max = -min;
+            foreach (Vec3 p in this)
+            {
+                var local = new Vec3(p.Dot(x), p.Dot(y), p.Dot(z));
+                min = new Vec3(Math.Min(min.x, local.x), Math.Min(min.y, local.y), Math.Min(min.z, local.z));
+                max = new Vec3(Math.Max(max.x, local.x), Math.Max(max.y, local.y), Math.Max(max.z, local.z));
+            }
+            Vec3 c = (min + max) / 2, h = (max - min) / 2;
+            return new OBox3(x * c.x + y * c.y + z * c.z, x * h.x, y * h.y, z * h.z);
+        }
+
+        /// <summary>The mean of the points.</summary>
+        public Vec3 GetCenter()
+        {
+            Vec3 sum = Vec3.Zero;
+            foreach (Vec3 p in this)
+                sum += p;
+            return Count == 0 ? Vec3.NaN : sum / Count;
+        }
     }
 }

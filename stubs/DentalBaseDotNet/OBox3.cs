@@ -74,10 +74,12 @@ namespace DentalBaseDotNet
             return halfAxis.isZeroVector || halfAxis.isNaN_Or_Infinity ? fallback : halfAxis.GetNormalized();
         }
 
-        /// <summary>The plane through the box's center with the normal.</summary>
+        /// <summary>The plane with the normal that touches the box on the normal's side (the box's face there).</summary>
         public CPlane GetPlane(Vec3 normal)
         {
-            return new CPlane(normal, Center);
+            Vec3 n = normal.GetNormalized();
+            double reach = System.Math.Abs(HalfAxisX.Dot(n)) + System.Math.Abs(HalfAxisY.Dot(n)) + System.Math.Abs(HalfAxisZ.Dot(n));
+            return new CPlane(n, Center + n * reach);
         }
 
         /// <summary>The half axis 0 (x), 1 (y) or 2 (z).</summary>

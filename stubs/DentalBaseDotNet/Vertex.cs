@@ -15,7 +15,7 @@ namespace DentalBaseDotNet
         }
 
         /// <summary>The position in the object's own coordinates.</summary>
-        public unsafe Vec3 Position => m_Owner.GetMesh()->GetVertex(m_Index);
+        public unsafe Vec3 Position => m_Owner == null ? m_Position : m_Owner.GetMesh()->GetVertex(m_Index);
 
         public SurfaceType SurfaceType { get; set; }
 
@@ -37,5 +37,15 @@ namespace DentalBaseDotNet
         {
             Color = System.Drawing.Color.FromArgb(Color.A, color.R, color.G, color.B);
         }
+
+        private readonly Vec3 m_Position;
+
+        private Vertex(Vec3 position)
+        {
+            m_Position = position;
+        }
+
+        /// <summary>A vertex at the point, of no mesh (as the points of a way along a mesh are read).</summary>
+        public static explicit operator Vertex(Vec3 position) => new Vertex(position);
     }
 }

@@ -153,5 +153,13 @@ namespace DentalBaseDotNet
         {
             Console.Error.WriteLine(text);
         }
+
+        /// <summary>The objects the camera was last zoomed to; nothing is drawn here.</summary>
+        public List<ViewerObject> ZoomedToObjects { get; private set; } = new List<ViewerObject>();
+
+        public void ZoomToObjects(List<ViewerObject> objects)
+        {
+            ZoomedToObjects = new List<ViewerObject>(objects);
+        }
 }
 }

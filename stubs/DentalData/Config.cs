@@ -433,6 +433,30 @@ namespace DentalData
             /// <summary>The longest hole border (mm) closed in the scanned substructure design; NaN: none closed.</summary>
             public static double AbutmentRescanWorkflowConsiderScanOfSubstructureDesignCloseHoleLength { get; set; } = double.NaN;
 
+            /// <summary>The markets whose regulatory clearance an abutment's implant library must have; none: not checked.</summary>
+            public static System.Collections.Generic.List<string> RegulatoryMarketComplianceRequiredForAbutmentCAD { get; set; } = new System.Collections.Generic.List<string>();
+
+            /// <summary>The abutment height limits are checked on screw-retained teeth too.</summary>
+            public static bool MaxAbutmentHeightEnforceForScrewRetainedTeeth { get; set; }
+
+            /// <summary>The abutment angulation limits are checked on screw-retained teeth too; null: not said.</summary>
+            public static bool? MaxAngulationAbutmentEnforceForScrewRetainedTeeth { get; set; }
+
+            /// <summary>... but never on screw-retained bridges.</summary>
+            public static bool MaxAngulationAbutmentEnforceForScrewRetainedTeethNeverForBridges { get; set; }
+
+            /// <summary>... but never on copied-and-pasted or virtually extracted teeth.</summary>
+            public static bool MaxAngulationAbutmentEnforceForScrewRetainedTeethNeverForCopyAndPaste { get; set; }
+
+            /// <summary>... but never on wax-up scans.</summary>
+            public static bool MaxAngulationAbutmentEnforceForScrewRetainedTeethNeverForWaxupScans { get; set; }
+
+            /// <summary>A further largest abutment angulation (degrees) for every implant; NaN: none.</summary>
+            public static double MaxAngulationAbutmentAdditionalLimit { get; set; } = double.NaN;
+
+            /// <summary>The premill check leaves out teeth whose top is the emergence profile edit part.</summary>
+            public static bool AbutmentValidationPremillAndImplantTransitionIgnoreForEmergenceProfileEditInterface { get; set; }
+
             /// <summary>A production blank alignment object may be loaded (off).</summary>
             public static bool AddRemoveMeshAllowLoadProstheticProductionBlankAlignmentObject { get; set; }
 

@@ -51,5 +51,40 @@ namespace DentalData
 
         /// <summary>Whether the chosen stock abutment is a multi-unit abutment (a bar or bridge is built on it).</summary>
         public bool IsMultiUnitAbutment { get; set; }
+
+        /// <summary>The chosen entry as shown to the user, or "" when none is chosen.</summary>
+        public string DisplayInformationDescriptorForSelected => SelectedLibraryEntry?.DisplayInformation ?? "";
+
+        /// <summary>The library's range for the emergence profile's diameter at the gingival margin (mm); null: none.</summary>
+        public MinMaxDoubleNullable? SelectedGingivalMarginDiameterLimit { get; set; }
+
+        /// <summary>The library's range for the gingival margin's height above the implant (mm); null: none.</summary>
+        public MinMaxDoubleNullable? SelectedGingivalMarginHeightLimit { get; set; }
+
+        /// <summary>The library's range for the abutment post's height (mm); null: none.</summary>
+        public MinMaxDoubleNullable? SelectedHeightAbutmentPostLimit { get; set; }
+
+        /// <summary>The library's range for the abutment's height above the implant (mm); null: none.</summary>
+        public MinMaxDoubleNullable? SelectedHeightAbutmentLimit { get; set; }
+
+        /// <summary>The library's range for the length of a bridge on the implant (teeth); null: none.</summary>
+        public MinMaxDoubleNullable? SelectedBridgeLengthLimit { get; set; }
+
+        /// <summary>The library's range for the abutment's angulation (degrees); null: none.</summary>
+        public MinMaxDoubleNullable? SelectedAngulationAbutmentLimit { get; set; }
+
+        /// <summary>
+        /// The point the abutment limits are measured from: where the abutment support sits on the
+        /// implant, the centre of its face that lies furthest against its occlusal axis; NaN without a
+        /// support mesh or axis.
+        /// </summary>
+        public DentalBaseDotNet.Vec3 CalculateReferencePointForAbutmentLimits(ToothPart abutmentSupport)
+        {
+            DentalBaseDotNet.Vec3 axis = abutmentSupport == null ? DentalBaseDotNet.Vec3.NaN : abutmentSupport.AxisOcclusal;
+            if (abutmentSupport == null || abutmentSupport.VertexCount == 0 || axis.isNaN_Or_Infinity || axis.isZeroVector)
+                return DentalBaseDotNet.Vec3.NaN;
+            DentalBaseDotNet.OBox3 box = abutmentSupport.GetBoundingBoxO_XY(axis);
+            return box.GetPlane(-axis).projectPoint(box.Center);
+        }
     }
 }

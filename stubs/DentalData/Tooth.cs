@@ -454,5 +454,36 @@ namespace DentalData
         /// <summary>Whether the tooth's restoration is screwed onto its implant (screw-retained types and custom abutments with crown).</summary>
         public bool ImplantTypeIsScrewRetained => ImplantType == ImplantType.ScrewRetained || ImplantType == ImplantType.ScrewRetainedCrown
             || ImplantType == ImplantType.ScrewRetainedImplant || ImplantType == ImplantType.CustomAbutmentWithCrown;
+
+        /// <summary>
+        /// The tooth's part of the highest level among the abutment's parts (that pass the filter): the
+        /// restoration screwed onto the implant (a part marked screw-retained, on a screw-retained tooth,
+        /// when asked), else the abutment top, else its bottom or emergence profile part (when asked), else
+        /// the abutment support (when asked); null when there is none.
+        /// </summary>
+        public ToothPart PartThatOfHighestLevelThatIsAbutmentOrScrewRetained(SelectToothPartFunctor filter, bool includeScrewRetained, bool includeBottomAndInterface, bool includeSupport)
+        {
+            var levels = new List<System.Func<ToothPart, bool>>();
+            if (includeScrewRetained && ImplantTypeIsScrewRetained)
+                levels.Add(p => p.IsScrewRetained);
+            levels.Add(p => ToothPartTypeCollection.AbutmentTopLikePartsThatAreNotScrewRetainedTeeth.Contains(p.PartType));
+            if (includeBottomAndInterface)
+                levels.Add(p => p.PartType == ToothPartType.AbutmentBottom || p.PartType == ToothPartType.EmergenceProfileInterface);
+            if (includeSupport)
+                levels.Add(p => p.PartType == ToothPartType.AbutmentSupport);
+            foreach (System.Func<ToothPart, bool> level in levels)
+            {
+                ToothPart part = Parts.FirstOrDefault(p => level(p) && (filter == null || filter(p)));
+                if (part != null)
+                    return part;
+            }
+            return null;
+        }
+
+        /// <summary>The part made last that this tooth holds alone (no scan data when excluded); null when there is none.</summary>
+        public ToothPart PartOfHighestLevelSingleTooth(bool excludeScanData)
+        {
+            return Parts.LastOrDefault(p => p.Teeth.Count == 1 && !(excludeScanData && ToothPartTypeCollection.ScanData.Contains(p.PartType)));
+        }
     }
 }

@@ -429,5 +429,15 @@ namespace DentalData
                 return merged.Minus(NamedAlso(merged, "Substructure", "Appliance"));
             }
         }
+
+        /// <summary>The abutment tops (the abutment itself, its top and the telescope crown's abutment), not the restorations screwed onto an implant.</summary>
+        public static ToothPartTypeCollection AbutmentTopLikePartsThatAreNotScrewRetainedTeeth
+        {
+            get
+            {
+                ToothPartTypeCollection tops = Named("AbutmentTop").Join(new ToothPartTypeCollection(ToothPartType.Abutment, ToothPartType.TCAbutment));
+                return tops.Minus(NamedAlso(tops, "Scan", "Substructure", "Estimated", "Bottom"));
+            }
+        }
     }
 }

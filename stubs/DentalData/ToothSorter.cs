@@ -146,5 +146,12 @@ namespace DentalData
         {
             return FindBridges(teeth, singleTeethToo, includeToothZero, connectingTypes, null);
         }
+
+        /// <summary>The bridge the tooth is part of among its jaw's teeth (the tooth alone when it shares no part).</summary>
+        public static List<Tooth> FindBridge(Tooth t, bool includeToothZero)
+        {
+            List<Tooth> teeth = t.Jaw?.Teeth.Where(o => includeToothZero || o.ToothNumber != 0 || o == t).ToList() ?? new List<Tooth> { t };
+            return FindBridges(teeth, true).First(b => b.Contains(t));
+        }
     }
 }
