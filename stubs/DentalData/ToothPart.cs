@@ -315,9 +315,10 @@ namespace DentalData
         }
 
         /// <summary>Stores the part's mesh as its backup (as Backup_StoreData_And_Synchronize does for several).</summary>
-        public void Backup_StoreData(bool synchronize)
+        public virtual RetVal Backup_StoreData(bool synchronize)
         {
             Backup_StoreData_And_Synchronize(new List<ToothPart> { this });
+            return RetVal.OK;
         }
 
         /// <summary>Redraws the part at its corners' new positions: nothing is drawn here.</summary>
@@ -685,6 +686,25 @@ namespace DentalData
                 }
             }
             SetMesh(closed);
+        }
+
+        /// <summary>
+        /// Puts the part's mesh corners back where its backup has them, when the backup is the one with
+        /// the id (and the mesh still has as many corners); else nothing changes.
+        /// </summary>
+        public virtual unsafe RetVal Backup_RestoreData(int backupID)
+        {
+            DentalBase.IMesh* mesh = GetMesh();
+            if (backupID != BackupID || m_BackupVertices == null || mesh == null || m_BackupVertices.Length != mesh->VertexCount * 3)
+                return RetVal.NOTHING_TO_DO;
+            for (int i = 0; i < m_BackupVertices.Length; i++)
+                mesh->Vertices[i] = m_BackupVertices[i];
+            return RetVal.OK;
+        }
+
+        /// <summary>Called by the host for each part after a scene was read from its file; the part takes up its work again.</summary>
+        public virtual void InvokeOnRestartAfterDeserialization()
+        {
         }
     }
 }

@@ -349,7 +349,7 @@ namespace DentalProcessors
 		/// <summary>
 		/// Editing is disabled and viewer events unhooked before the base detaches the part.
 		/// </summary>
-		protected override void OnRemovedFromTooth(Tooth tooth)
+		public override void OnRemovedFromTooth(Tooth tooth)
 		{
             this.IsEditEnabled = false;
             this.RegisterGUIEvents(false);

@@ -5,7 +5,6 @@ namespace DentalProcessors
     using DentalData;
     using DentalHelperLib;
     using Microsoft.VisualBasic;
-    using RenderMaterialType = DentalData.RenderMaterialType;
     using System;
     using System.Runtime.InteropServices;
 
