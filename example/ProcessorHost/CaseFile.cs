@@ -6,6 +6,7 @@
 //   part <ToothPartType> <mesh.obj> [<number of another tooth that shares the part> ...]
 //   param <ConstructionParam> <value>          (a construction parameter of the tooth above)
 //   move <dx> <dy> <dz>                         (the part above was moved there by the user: its matrix)
+//   click                                       (the user started the step on the part above: the step's start location)
 //   matrix <name> <m00> <m01> ... <m33>         (a matrix kept with the mesh data of the part above, row by row)
 //   implant <ImplantConfig property> <value>   (of the implant configuration of the tooth above)
 //   jaw <Jaw property> <value>                  (a flag of the case)
@@ -20,6 +21,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using DentalBase;
 using DentalData;
 
@@ -97,6 +99,9 @@ namespace ProcessorHost
                         case "move":
                             placed.MatrixToWorld = DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(double.Parse(f[1], CultureInfo.InvariantCulture), double.Parse(f[2], CultureInfo.InvariantCulture), double.Parse(f[3], CultureInfo.InvariantCulture)));
                             break;
+                        case "click":
+                            scene.ObjectsUnderCursor.Add(new DentalBaseDotNet.ObjectUnderCursor(placed));
+                            break;
                         case "matrix":
                             double[] m = f.Skip(2).Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
                             placed.SetMeshData_Matrix4(f[1], new DentalBaseDotNet.Matrix4(m[0], m[1], m[2], m[3], m[4], m[5], m[6], m[7], m[8], m[9], m[10], m[11], m[12], m[13], m[14], m[15]));
@@ -147,6 +152,17 @@ namespace ProcessorHost
             if (!Enum.TryParse(name, out value))
                 throw new FormatException($"'{name}' is no {typeof(T).Name}");
             return value;
+        }
+
+        private static readonly Dictionary<PropertyInfo, object> DefaultSettings = typeof(Config.ApplicationSettings)
+            .GetProperties(BindingFlags.Public | BindingFlags.Static).Where(p => p.CanWrite && p.CanRead)
+            .ToDictionary(p => p, p => p.GetValue(null));
+
+        /// <summary>Puts every setting back to its default, as a new start of the host has them.</summary>
+        public static void ResetSettings()
+        {
+            foreach (var setting in DefaultSettings)
+                setting.Key.SetValue(null, setting.Value);
         }
 
         private static void SetSetting(string name, string value)

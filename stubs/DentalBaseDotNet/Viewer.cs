@@ -161,5 +161,37 @@ namespace DentalBaseDotNet
         {
             ZoomedToObjects = new List<ViewerObject>(objects);
         }
+
+        /// <summary>Raised when the user releases the mouse over an object.</summary>
+        public event OnMouseUpObjectEvent OnMouseUpObject;
+
+        /// <summary>The user releases the mouse over the spot (raises OnMouseUpObject).</summary>
+        public void MouseUpOnObject(ObjectPartInfo spot)
+        {
+            OnMouseUpObject?.Invoke(new ViewerMouseEventArgs(spot) { Button = System.Windows.Forms.MouseButtons.Left });
+        }
+
+        /// <summary>The user releases the key in the viewer (raises OnViewerKeyUp).</summary>
+        public void KeyUp(System.Windows.Forms.Keys key)
+        {
+            OnViewerKeyUp?.Invoke(this, new System.Windows.Forms.KeyEventArgs(key));
+        }
+
+        /// <summary>The scene the viewer shows (set by the scene).</summary>
+        public DentalData.Scene Scene { get; set; }
+
+        /// <summary>The objects of the scene the viewer shows (its own objects when it shows no scene).</summary>
+        public List<ViewerObject> ViewerObjects => Scene != null ? Scene.ViewerObjects : Objects;
+
+        /// <summary>Keeps the user from zooming while it lives; nothing is zoomed here.</summary>
+        public class SuppressUserZoomLock : IDisposable
+        {
+            public void Dispose()
+            {
+            }
+        }
+
+        /// <summary>Whether the viewer draws with shaders; null: not known (nothing is drawn here).</summary>
+        public bool? HasShaderSupport { get; set; }
 }
 }

@@ -903,5 +903,87 @@ namespace DentalBaseDotNet
                     m_VertexFeatureLabels[index] = newLabel;
             }
         }
+
+        /// <summary>Keeps the direction (given in mesh coordinates unless said otherwise); the host's change notifications are not raised here.</summary>
+        public void SetMeshData_Direction(string key, Vec3? value, bool preventNotifications, bool parentPropertyChanged, bool inWorldCoordinates = false)
+        {
+            SetMeshData_Direction(key, value, inWorldCoordinates, false);
+        }
+
+        /// <summary>The direction as it was kept (mesh coordinates), or null.</summary>
+        public Vec3? GetMeshData_Direction(string key)
+        {
+            return GetMeshData_Direction(key, false);
+        }
+
+        /// <summary>Attaches the object to this one (detached from its parent before).</summary>
+        public void ChildObjectAdd(ViewerObject child)
+        {
+            AttachViewerObject(child);
+        }
+
+        /// <summary>Detaches the object from its parent, if it has one.</summary>
+        public void ChildObjectRemoveFromParent()
+        {
+            ChildObjectParent?.ChildObjectRemove(this);
+        }
+
+        /// <summary>Raised as the mouse moves over the object (by the viewer; never here).</summary>
+        public event OnMouseMoveOverObjectEvent OnMouseMoveOverObject;
+
+        /// <summary>Raised when the mouse leaves the object (by the viewer; never here).</summary>
+        public event OnMouseLeaveObjectEvent OnMouseLeaveObject;
+
+        /// <summary>The smallest box about the object's vertices (world coordinates) whose z axis is the direction.</summary>
+        public OBox3 GetBoundingBoxO_XY(Vec3 zDirection)
+        {
+            Vec3 x = zDirection.GetOrthogonalVector();
+            return new OBox3(new System.Collections.Generic.List<Vec3>(GetVerticesInWorld()), x, zDirection.Cross(x));
+        }
+
+        /// <summary>
+        /// Keeps other threads from changing the object while it lives: holds the object's lock
+        /// (waiting at most the timeout in ms, when one is given) until disposed.
+        /// </summary>
+        public class MultiThreadModificationLock : IDisposable
+        {
+            private readonly ViewerObject m_Object;
+            private bool m_Taken;
+
+            public MultiThreadModificationLock(ViewerObject obj)
+                : this(obj, System.Threading.Timeout.Infinite)
+            {
+            }
+
+            public MultiThreadModificationLock(ViewerObject obj, int timeoutMilliseconds)
+            {
+                m_Object = obj;
+                if (obj != null)
+                    System.Threading.Monitor.TryEnter(obj, timeoutMilliseconds, ref m_Taken);
+            }
+
+            /// <summary>Whether the lock was got.</summary>
+            public bool IsLocked => m_Taken;
+
+            public void Dispose()
+            {
+                if (m_Taken)
+                    System.Threading.Monitor.Exit(m_Object);
+                m_Taken = false;
+            }
+        }
+
+        /// <summary>Turns the mesh inside out: each triangle's corners in the other order (its normal points the other way).</summary>
+        public void InvertMeshOrientation()
+        {
+            if (m_Mesh == null)
+                return;
+            for (int t = 0; t < m_Mesh->TriangleCount; t++)
+            {
+                int second = m_Mesh->Triangles[3 * t + 1];
+                m_Mesh->Triangles[3 * t + 1] = m_Mesh->Triangles[3 * t + 2];
+                m_Mesh->Triangles[3 * t + 2] = second;
+            }
+        }
     }
 }

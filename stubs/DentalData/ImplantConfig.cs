@@ -86,5 +86,8 @@ namespace DentalData
             DentalBaseDotNet.OBox3 box = abutmentSupport.GetBoundingBoxO_XY(axis);
             return box.GetPlane(-axis).projectPoint(box.Center);
         }
+
+        /// <summary>The angle (degrees) by which the implant's reference is turned against the library's; 0 when not turned.</summary>
+        public double SelectedReferenceRotationOffset { get; set; }
     }
 }

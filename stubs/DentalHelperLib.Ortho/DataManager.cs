@@ -49,5 +49,27 @@ namespace DentalHelperLib.Ortho
                     planned.AxisMesial = mesial.Value;
             }
         }
+
+        /// <summary>Whether the ortho plan gives the tooth a restoration (it holds an ortho plan restorative model); null when the tooth has no ortho data (neither a planned nor a segmented tooth).</summary>
+        public static bool? IsOrthoRestorativeTooth(Tooth t)
+        {
+            if (t.GetPartByType(ToothPartTypeCollection.OrthoPlanRestorativeToothModels) != null)
+                return true;
+            if (GetPlannedToothPartIfExistsOtherwiseSegmentedToothPart(t) == null)
+                return null;
+            return false;
+        }
+
+        /// <summary>The ortho part a virtual preparation was made on (the part that carries it, when that is a part of the ortho plan), or null.</summary>
+        public static ToothPart GetOrthoPartOfVirtualPreparationPart(ToothPart virtualPreparation)
+        {
+            return virtualPreparation?.ChildObjectParent is ToothPart carrier && ToothPartTypeCollection.OrthoPartsForAnOrthoRestorativePlan.Contains(carrier.PartType) ? carrier : null;
+        }
+
+        /// <summary>The tooth's ortho-reduced part (the restorative target of the ortho plan) for the preparation, or null; the preparation and the flag do not change which part that is here.</summary>
+        public static ToothPart GetOrthoReducedToothTargetRestorativePart(Tooth t, ToothPart preparation, bool? flag)
+        {
+            return t.GetPartByType(ToothPartTypeCollection.OrthoReducedParts);
+        }
     }
 }

@@ -206,5 +206,113 @@ namespace DentalProcessors.Tests
             // 17 has no preparation: no marker.
             Assert.Equal(1, output.Split('\n').Count(l => l.Contains("  MinThicknessMarker:")));
         }
+
+        [Fact]
+        public unsafe void P31_CorrectAntagonistBakesTheUsersMoveIntoTheAntagonist()
+        {
+            var (exit, output) = Start.Run("CorrectAntagonistProcessor", Case("correctantagonist"));
+            // Started on the antagonist scan: every tooth of the bridge.
+            Assert.Contains("Applicable teeth (priority 0): 46 45" + System.Environment.NewLine, output);
+
+            // The host's lifecycle, as the start runs it.
+            var scene = ProcessorHost.CaseFile.Load(Case("correctantagonist"));
+            ToothPart antagonist = scene.Jaw[46][ToothPartType.Antagonist];
+            var processor = new CorrectAntagonistProcessor { StartLocationInfo = new ObjectPartInfo(antagonist) };
+            int priority = 0;
+            processor.ApplicableTeeth = processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority);
+            processor.PrepareAction();
+            // The warning about parts that were not moved is a WPF notification: not run here.
+            System.Exception e = Record.Exception(() => processor.FinalizeAction());
+            Assert.True(e == null || e is System.IO.FileNotFoundException && e.Message.Contains("PresentationFramework"), e?.ToString());
+            Assert.Equal(Matrix4.Identity.ToString(), antagonist.MatrixToWorld.ToString());
+            // The roof over 46 stood at z 10 (apex 11): moved 0.5 mm down into its mesh.
+            Assert.Equal(9.5, antagonist.GetMesh()->GetVertex(0).z, 9);
+        }
+
+        [Fact]
+        public void P31_CorrectAntagonistNeedsValidTeethAndAStartOnTheAntagonist()
+        {
+            var scene = ProcessorHost.CaseFile.Load(Case("correctantagonist"));
+            var processor = new CorrectAntagonistProcessor();
+            int priority = 0;
+            // Not started on a part: not offered, unless the wizard added the step by itself.
+            Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            processor.WasSecretlyAddedToWizardHistory = true;
+            Assert.Equal(2, processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority).Count);
+            // Started on another part than the antagonist.
+            processor.WasSecretlyAddedToWizardHistory = false;
+            var situ = new ToothPart(ToothPartType.Situ, scene);
+            scene.Jaw[46].AddPart(situ);
+            processor.StartLocationInfo = new ObjectPartInfo(situ);
+            Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            // One tooth without a valid number rejects the whole selection.
+            processor.StartLocationInfo = new ObjectPartInfo(scene.Jaw[46][ToothPartType.Antagonist]);
+            Assert.Equal(2, processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority).Count);
+            Assert.Empty(processor.GetApplicableTeeth(new List<Tooth> { scene.Jaw[46], new Tooth(19) }, ref priority));
+        }
+
+        /// <summary>The brush-size slider of the step's control.</summary>
+        private class Slider : DentalGUIHelper.IValueSlider
+        {
+            public void ConfigureSlider(double max, double min, double? value, bool logarithmic, double? stepSize, string unit)
+            {
+            }
+
+            public bool IsEnabled { get; set; }
+
+            public double? Value { get; set; }
+        }
+
+        /// <summary>The brush as the control uses it, with the mouse handler the viewer calls.</summary>
+        private class Brush : OcclusionsSelectionWithBrush
+        {
+            public void MouseOver(ToothPart part, Vec3 point, System.Windows.Forms.MouseButtons button)
+            {
+                OnMouseMoveOverObject(new ViewerMouseEventArgs(new ObjectPartInfo(part, true, point, Vec3.NaN, -1, -1)) { Button = button });
+            }
+        }
+
+        [Fact]
+        public void P30_BrushMarksOcclusionsAndGivesThePartsBackAsTheyWere()
+        {
+            var scene = new Scene();
+            var tooth = new Tooth(36);
+            scene.Jaw.AddTooth(tooth);
+            // Two corners 1 mm apart and one 4 mm away.
+            ToothPart crown = Part(new ToothPart(ToothPartType.AnatomicPart, scene), tooth, new double[] { 0, 0, 0, 1, 0, 0, 4, 0, 0 }, 0, 1, 2);
+            ToothPart other = Flat(tooth, ToothPartType.Antagonist, 5, scene);
+            other.FreeformingAllowed = false;
+            var parts = new List<ToothPart> { crown, other };
+            var slider = new Slider { Value = 1.5 };
+
+            using (var brush = new Brush())
+            {
+                brush.InitializeBrush(parts, scene, slider);
+                Assert.Equal(1.5, brush.BrushRadius);
+                Assert.Equal(1.501, scene.FreeformSettings.wfnc.Width, 9);
+                Assert.True(scene.ShowBrushOnMeshes && other.FreeformingAllowed);
+                Assert.Same(slider, scene.MouseWheelShiftSlider);
+                Assert.True(brush.AreHereActiveTextures(parts));
+                Assert.False(OcclusionsSelectionWithBrush.IsSomethingMarked(parts));
+
+                // Only the left button paints, the corners within the radius of the point.
+                brush.MouseOver(crown, new Vec3(0, 0, 0), System.Windows.Forms.MouseButtons.None);
+                Assert.False(OcclusionsSelectionWithBrush.IsSomethingMarked(crown));
+                brush.MouseOver(crown, new Vec3(0, 0, 0), System.Windows.Forms.MouseButtons.Left);
+                Assert.Equal(new[] { 0.0, 0.0, 1.0 }, crown.GetDeformationWeights());
+                Assert.False(OcclusionsSelectionWithBrush.IsCompletelyMarkedTooth(crown));
+                brush.SelectAll(parts);
+                Assert.True(OcclusionsSelectionWithBrush.IsCompletelyMarkedTooth(other));
+                brush.Deselect(other);
+                Assert.False(OcclusionsSelectionWithBrush.IsSomethingMarked(other));
+
+                brush.DestroyBrush(parts, scene);
+                Assert.False(scene.ShowBrushOnMeshes || other.FreeformingAllowed);
+                Assert.Null(scene.MouseWheelShiftSlider);
+                Assert.False(brush.AreHereActiveTextures(parts));
+                // The marks stay for the step to use.
+                Assert.True(OcclusionsSelectionWithBrush.IsSomethingMarked(parts));
+            }
+        }
     }
 }
