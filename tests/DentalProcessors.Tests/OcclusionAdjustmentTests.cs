@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DentalBaseDotNet;
 using DentalData;
+using DentalHelperLib;
 using Xunit;
 
 namespace DentalProcessors.Tests
@@ -136,6 +137,106 @@ namespace DentalProcessors.Tests
             Assert.Equal(new[] { 46 }, processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority).Select(t => t.ToothNumber));
             // The raw crown is no anatomic part: nothing here is close enough to offer the step first.
             Assert.Equal(0, priority);
+        }
+
+        [Fact]
+        public void P31_StartAdjustsAnAbutmentModelToTheSituation()
+        {
+            var (exit, output) = Start.Run("AdjustingSituForAbutmentsProcessor", System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cases", "adjustsituabutment", "adjustsituabutment.case"));
+            Assert.Equal(0, exit);
+            // The top of the abutment model came up 0.5 mm to the scan (its mean from 3 to 3.25); the scan stays.
+            Assert.Contains("OrigAbutmentModel: 8 vertices, 12 triangles, centre (5, 5, 3.25)", output);
+            Assert.Contains("SITU: 4 vertices, 2 triangles, centre (5, 5, 6.5)", output);
+            Assert.Contains("Mesh-modified event queued for OrigAbutmentModel.", output);
+        }
+
+        [Fact]
+        public void P31_AntagonistBecomesTheSituationOnlyOfPrimaryCopings()
+        {
+            string file = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cases", "antagonistsitu", "antagonistsitu.case");
+            var (_, output) = Start.Run("AntagonistToSituProcessor", file);
+            // Its two questions are WPF message boxes: the step is followed through the code from there.
+            Assert.Contains("Applicable teeth (priority 0): 34 35" + System.Environment.NewLine, output);
+
+            Scene scene = ProcessorHost.CaseFile.Load(file);
+            var crown = new Tooth(36) { ReconstructionType = ReconstructionType.FullCrown };
+            scene.Jaw.AddTooth(crown);
+            int priority = 5;
+            // One tooth of another kind among the tried ones: not offered.
+            Assert.Empty(new AntagonistToSituProcessor().GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            Assert.Equal(0, priority);
+        }
+
+        private static string MinThicknessCase => System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cases", "minthickness", "minthickness.case");
+
+        [Fact]
+        public void P32_StartMakesTheMarkerInTheMinimalThicknessStep()
+        {
+            var (exit, output) = Start.Run("MinThicknessProcessor", MinThicknessCase);
+            Assert.Equal(0, exit);
+            // 17 has no bottom to work on.
+            Assert.Contains("Applicable teeth (priority 0): 16" + System.Environment.NewLine, output);
+            Assert.Contains("MinThicknessMarker: 8 vertices, 10 triangles, centre (0, 0, 2.392), hidden", output);
+        }
+
+        [Fact]
+        public void P32_MinThicknessStepsOfferTelescopesAndAbutmentsOnlyByTheirSettings()
+        {
+            Scene scene = ProcessorHost.CaseFile.Load(MinThicknessCase);
+            Tooth t16 = scene.Jaw.Teeth[0];
+            var abutment = new Tooth(15) { ReconstructionType = ReconstructionType.Abutment };
+            scene.Jaw.AddTooth(abutment);
+            abutment.AddPart(new ToothPart(ToothPartType.Abutment, scene));
+            var waxup = new Tooth(14) { ReconstructionType = ReconstructionType.FullCrown };
+            scene.Jaw.AddTooth(waxup);
+            waxup.AddPart(new ToothPart(ToothPartType.WaxupBottom, scene));
+            waxup.AddPart(new ToothPart(ToothPartType.Waxup, scene));
+            int priority = 0;
+            System.Func<IProcessor, int[]> applicable = p => p.GetApplicableTeeth(scene.Jaw.Teeth, ref priority).Select(t => t.ToothNumber).ToArray();
+
+            // A waxup is another step's: the waxup bottom variant takes it.
+            Assert.Equal(new[] { 16 }, applicable(new MinThicknessProcessor()));
+            Assert.Equal(new[] { 14 }, applicable(new WaxupBottomMinThicknessProcessor()));
+            t16.AddPart(new ToothPart(ToothPartType.Telescope, scene));
+            Assert.Empty(applicable(new MinThicknessProcessor()));
+            bool telescopes = Config.ApplicationSettings.SetMinThicknessShowForTelescopes;
+            bool abutments = Config.ApplicationSettings.SetMinThicknessShowAbutmentMinThickness;
+            try
+            {
+                Config.ApplicationSettings.SetMinThicknessShowForTelescopes = true;
+                Config.ApplicationSettings.SetMinThicknessShowAbutmentMinThickness = true;
+                Assert.Equal(new[] { 16, 15 }, applicable(new MinThicknessProcessor()));
+            }
+            finally
+            {
+                Config.ApplicationSettings.SetMinThicknessShowForTelescopes = telescopes;
+                Config.ApplicationSettings.SetMinThicknessShowAbutmentMinThickness = abutments;
+            }
+        }
+
+        [Fact]
+        public unsafe void P32_MinThicknessStepPushesTheTelescopeBottomOutOnlyWhenAsked()
+        {
+            Scene scene = ProcessorHost.CaseFile.Load(MinThicknessCase);
+            Tooth t16 = scene.Jaw.Teeth[0];
+            var telescope = new ToothPart(ToothPartType.Telescope, scene);
+            t16.AddPart(telescope);
+            t16.AddPart(new ToothPart(ToothPartType.MergedCrownSupport, scene));
+            ToothPart bottom = t16[ToothPartType.CrownBottom];
+            Vec3 top = bottom.GetMesh()->GetVertex(4);
+            using (var processor = new MinThicknessProcessor { ApplicableTeeth = new List<Tooth> { t16 } })
+            {
+                processor.FinalizeActionForTooth(t16);
+                Assert.Null(t16[ToothPartType.MinThicknessMarker]);
+
+                processor.UpdateThicknessMarker = true;
+                processor.FinalizeActionForTooth(t16);
+                // The telescope is marked for the freeform step; the bottom is pushed out onto its marker.
+                Assert.Equal(1, telescope.GetMeshData_Int("FreeformProcessorRequiresMinThicknessUpdate"));
+                Assert.NotNull(t16[ToothPartType.MinThicknessMarker]);
+                Assert.True((bottom.GetMesh()->GetVertex(4) - top).GetLength() > 0.3);
+                Assert.Equal(0, MinThicknessMarkerMaker.GetLastAssureThicknessRemainingError(bottom), 9);
+            }
         }
     }
 }
