@@ -21,5 +21,11 @@ namespace DentalBaseDotNet
 
         /// <summary>Drawn opaque, without transparency.</summary>
         Opaque3D,
+
+        /// <summary>Drawn filled (as the arrows of the virtual stump).</summary>
+        Filled,
+
+        /// <summary>Only the outline of the open border is drawn.</summary>
+        OutlineBoundaryOnly,
     }
 }

@@ -52,7 +52,7 @@ namespace DentalBaseDotNet
         {
             DrawRequests++;
         }
-    
+
         public event System.Windows.Forms.KeyEventHandler OnViewerKeyDown;
 
         public event System.Windows.Forms.KeyEventHandler OnViewerKeyUp;
@@ -76,37 +76,6 @@ namespace DentalBaseDotNet
                 Objects.Add(obj);
             obj.Viewer = this;
             obj.IsAddedToViewer = true;
-        }
-
-        /// <summary>Runs the method with the one argument on the viewer's thread: here at once.</summary>
-        public object BeginInvoke(Delegate method, object arg)
-        {
-            return BeginInvoke(method, new[] { arg });
-        }
-
-        /// <summary>Adds a label at the tip of the arrow (nothing is drawn here).</summary>
-        public ArrowTextObject AddArrowTextMarker(ArrowObject arrow, string text)
-        {
-            var label = new ArrowTextObject(arrow, text);
-            AddObject(label);
-            return label;
-        }
-
-        /// <summary>The point the view rotates about.</summary>
-        public Vec3 RotationCenter { get; private set; }
-
-        public void SetRotationCenter(Vec3 center, bool animated)
-        {
-            RotationCenter = center;
-        }
-
-        /// <summary>The point the view looks at.</summary>
-        public Vec3 ViewCenter { get; set; }
-
-        /// <summary>Zooms the view so that the box fills it: the view looks at the box's center.</summary>
-        public void ZoomToBox(ABox3 box)
-        {
-            ViewCenter = box.Center;
         }
 
         /// <summary>The viewer that had the last mouse events; null while none had.</summary>
@@ -135,6 +104,20 @@ namespace DentalBaseDotNet
             ObjectsUnderCursor.AddRange(hits.ConvertAll(h => h.Value));
         }
 
+        /// <summary>Runs the method with the one argument on the viewer's thread: here at once.</summary>
+        public object BeginInvoke(Delegate method, object arg)
+        {
+            return BeginInvoke(method, new[] { arg });
+        }
+
+        /// <summary>Adds a label at the tip of the arrow (nothing is drawn here).</summary>
+        public ArrowTextObject AddArrowTextMarker(ArrowObject arrow, string text)
+        {
+            var label = new ArrowTextObject(arrow, text);
+            AddObject(label);
+            return label;
+        }
+
         /// <summary>Holds the viewer's drawing back while it lives; nothing is drawn here, so it only marks the time.</summary>
         public class SuppressDrawLock : IDisposable
         {
@@ -154,7 +137,53 @@ namespace DentalBaseDotNet
             Console.Error.WriteLine(text);
         }
 
+        /// <summary>Raised when the user releases the mouse over an object.</summary>
+        public event OnMouseUpObjectEvent OnMouseUpObject;
+
+        /// <summary>The user releases the mouse over the spot (raises OnMouseUpObject).</summary>
+        public void MouseUpOnObject(ObjectPartInfo spot)
+        {
+            OnMouseUpObject?.Invoke(new ViewerMouseEventArgs(spot) { Button = System.Windows.Forms.MouseButtons.Left });
+        }
+
+        /// <summary>The user releases the key in the viewer (raises OnViewerKeyUp).</summary>
+        public void KeyUp(System.Windows.Forms.Keys key)
+        {
+            OnViewerKeyUp?.Invoke(this, new System.Windows.Forms.KeyEventArgs(key));
+        }
+
+        /// <summary>The point the view rotates about.</summary>
+        public Vec3 RotationCenter { get; private set; }
+
+        public void SetRotationCenter(Vec3 center, bool animated)
+        {
+            RotationCenter = center;
+        }
+
+        /// <summary>The point the view looks at.</summary>
+        public Vec3 ViewCenter { get; set; }
+
+        /// <summary>Zooms the view so that the box fills it: the view looks at the box's center.</summary>
+        public void ZoomToBox(ABox3 box)
+        {
+            ViewCenter = box.Center;
+        }
+
+        /// <summary>The scene the viewer shows (set by the scene).</summary>
+        public DentalData.Scene Scene { get; set; }
+
+        /// <summary>The objects of the scene the viewer shows (its own objects when it shows no scene).</summary>
+        public List<ViewerObject> ViewerObjects => Scene != null ? Scene.ViewerObjects : Objects;
+
+        /// <summary>Keeps the user from zooming while it lives; nothing is zoomed here.</summary>
+        public class SuppressUserZoomLock : IDisposable
+        {
+            public void Dispose()
+            {
+            }
+        }
+
         /// <summary>Whether the viewer draws with shaders; null: not known (nothing is drawn here).</summary>
         public bool? HasShaderSupport { get; set; }
-}
+    }
 }

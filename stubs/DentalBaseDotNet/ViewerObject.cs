@@ -904,8 +904,42 @@ namespace DentalBaseDotNet
             }
         }
 
-        /// <summary>Raised while the mouse moves over the object.</summary>
+        /// <summary>Keeps the direction (given in mesh coordinates unless said otherwise); the host's change notifications are not raised here.</summary>
+        public void SetMeshData_Direction(string key, Vec3? value, bool preventNotifications, bool parentPropertyChanged, bool inWorldCoordinates = false)
+        {
+            SetMeshData_Direction(key, value, inWorldCoordinates, false);
+        }
+
+        /// <summary>The direction as it was kept (mesh coordinates), or null.</summary>
+        public Vec3? GetMeshData_Direction(string key)
+        {
+            return GetMeshData_Direction(key, false);
+        }
+
+        /// <summary>Attaches the object to this one (detached from its parent before).</summary>
+        public void ChildObjectAdd(ViewerObject child)
+        {
+            AttachViewerObject(child);
+        }
+
+        /// <summary>Detaches the object from its parent, if it has one.</summary>
+        public void ChildObjectRemoveFromParent()
+        {
+            ChildObjectParent?.ChildObjectRemove(this);
+        }
+
+        /// <summary>Raised as the mouse moves over the object (by the viewer; never here).</summary>
         public event OnMouseMoveOverObjectEvent OnMouseMoveOverObject;
+
+        /// <summary>Raised when the mouse leaves the object (by the viewer; never here).</summary>
+        public event OnMouseLeaveObjectEvent OnMouseLeaveObject;
+
+        /// <summary>The smallest box about the object's vertices (world coordinates) whose z axis is the direction.</summary>
+        public OBox3 GetBoundingBoxO_XY(Vec3 zDirection)
+        {
+            Vec3 x = zDirection.GetOrthogonalVector();
+            return new OBox3(new System.Collections.Generic.List<Vec3>(GetVerticesInWorld()), x, zDirection.Cross(x));
+        }
 
         /// <summary>
         /// Keeps other threads from changing the object while it lives: holds the object's lock

@@ -10,7 +10,7 @@ namespace DentalData
         public Scene()
         {
             Jaw = new Jaw(this);
-            s_ScenesOfViewers.Add(Viewer, this);
+            Viewer.Scene = this;
         }
 
         public Jaw Jaw { get; }
@@ -260,6 +260,9 @@ namespace DentalData
             return image;
         }
 
+        /// <summary>The view (camera) the scene is shown in.</summary>
+        public ViewDefinition ViewDefinition { get; set; } = new ViewDefinition();
+
         /// <summary>Builds the search structures for rays onto the meshes; the stand-in searches the meshes themselves, so there is nothing to build.</summary>
         public void InitMeshAcceleratorsForRays()
         {
@@ -294,13 +297,10 @@ namespace DentalData
         /// <summary>The slider that the mouse wheel moves while Control is held.</summary>
         public DentalGUIHelper.IValueSlider MouseWheelControlSlider { get; set; }
 
-        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Viewer, Scene> s_ScenesOfViewers = new System.Runtime.CompilerServices.ConditionalWeakTable<Viewer, Scene>();
-
         /// <summary>The scene that the viewer shows (null when it shows none).</summary>
         public static explicit operator Scene(Viewer viewer)
         {
-            Scene scene;
-            return viewer != null && s_ScenesOfViewers.TryGetValue(viewer, out scene) ? scene : null;
+            return viewer?.Scene;
         }
     }
 }
