@@ -52,5 +52,8 @@ namespace DentalBaseDotNet
 
         /// <summary>The plane z = 0.</summary>
         public static CPlane ZPlane => new CPlane(new Vec3(0, 0, 1), 0.0);
+
+        /// <summary>The same plane facing the other way.</summary>
+        public static CPlane operator -(CPlane plane) => new CPlane(-plane.Normal, plane.Point);
     }
 }

@@ -15,5 +15,14 @@ namespace DentalConfig.Utils
             }
             return false;
         }
+
+        /// <summary>The exception's message followed by those of its inner exceptions, outermost first.</summary>
+        public static string GetExceptionMessageIncludingInnerExceptions(Exception ex)
+        {
+            string message = "";
+            for (Exception e = ex; e != null; e = e.InnerException)
+                message += (message.Length > 0 ? " -> " : "") + e.Message;
+            return message;
+        }
     }
 }

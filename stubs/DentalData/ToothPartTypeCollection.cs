@@ -430,6 +430,16 @@ namespace DentalData
             }
         }
 
+        /// <summary>The abutment tops (the abutment itself, its top and the telescope crown's abutment), not the restorations screwed onto an implant.</summary>
+        public static ToothPartTypeCollection AbutmentTopLikePartsThatAreNotScrewRetainedTeeth
+        {
+            get
+            {
+                ToothPartTypeCollection tops = Named("AbutmentTop").Join(new ToothPartTypeCollection(ToothPartType.Abutment, ToothPartType.TCAbutment));
+                return tops.Minus(NamedAlso(tops, "Scan", "Substructure", "Estimated", "Bottom"));
+            }
+        }
+
         /// <summary>The restorations a session leaves aside when it focuses on the ortho plan alone: the reconstructions.</summary>
         public static ToothPartTypeCollection ReconstructionPartsToIgnoreWhenFullyFocussingOnOrthoPlan => Reconstructions;
 
