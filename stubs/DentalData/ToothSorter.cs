@@ -156,14 +156,6 @@ namespace DentalData
             teeth.AddRange(sorted);
         }
 
-        /// <summary>The bridge of the tooth (the teeth of its jaw that share parts with it, the tooth among them); null when it is in none.</summary>
-        public static List<Tooth> FindBridge(Tooth tooth, bool includeSingleTooth)
-        {
-            if (tooth?.Jaw == null)
-                return null;
-            return FindBridges(tooth.Jaw.Teeth, includeSingleTooth).FirstOrDefault(b => b.Contains(tooth));
-        }
-
         /// <summary>The bridge the tooth is part of among its jaw's teeth (the tooth alone when it shares no part).</summary>
         public static List<Tooth> FindBridge(Tooth t, bool includeToothZero)
         {
