@@ -270,6 +270,11 @@ namespace ProcessorHost
                 // The registration control places the multi-die scan onto the jaw scan.
                 output.WriteLine($"Multi-die scan to register: {Path.GetFileName(multiDie.ExtraMultiDieScan.FileName)}, dies of teeth {string.Join(" ", multiDie.ExtraMultiDieScanTeethBeforeProcessor.Select(t => t.ToothNumber))}.");
             }
+            else if (processor is ReviewScanDataProcessor review)
+            {
+                // The review control offers the follow-up steps that apply.
+                output.WriteLine("Steps offered: " + (review.ProcessorsToDisplay.Count == 0 ? "none" : string.Join(", ", review.ProcessorsToDisplay.Select(p => p.Type.Name))) + ".");
+            }
             else if (processor is MultiToothSegmentationProcessor segmentation)
             {
                 // The segmentation control shows the margin of each segmented tooth.

@@ -795,6 +795,9 @@ namespace DentalData
             /// <summary>The cervical margin of back teeth is estimated from the segmented gingiva.</summary>
             public static bool MultiToothSegmentationDoPosteriorCervicalMarginEstimationFromSegmentedGingiva { get; set; }
 
+            /// <summary>The steps the scan data review offers (class names, in order) where they apply; the review names the antagonist correction.</summary>
+            public static string[] ReviewScanDataProcessorProcessors { get; set; } = { "CorrectAntagonistProcessor" };
+
             /// <summary>The markets whose regulatory clearance an abutment's implant library must have; none: not checked.</summary>
             public static System.Collections.Generic.List<string> RegulatoryMarketComplianceRequiredForAbutmentCAD { get; set; } = new System.Collections.Generic.List<string>();
 

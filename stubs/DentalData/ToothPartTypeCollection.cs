@@ -493,5 +493,8 @@ namespace DentalData
             }
             return map;
         }
+
+        /// <summary>The parts the design constructs: the reconstructions, their bottoms and the merged parts.</summary>
+        public static ToothPartTypeCollection ConstructedParts => Reconstructions.Join(Bottoms).Join(MergedParts);
     }
 }

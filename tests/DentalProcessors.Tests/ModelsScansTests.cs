@@ -807,5 +807,36 @@ namespace DentalProcessors.Tests
             processor.RedoStep();
             Assert.Equal(0.75, scan.GetDeformationWeights()[0]);
         }
+
+        [Fact]
+        public void P25_StartOffersTheAntagonistCorrectionWhereAnAntagonistIs()
+        {
+            var (exit, output) = Start.Run("ReviewScanDataProcessor", Case("correctantagonist"));
+            Assert.Equal(0, exit);
+            Assert.Contains("Steps offered: CorrectAntagonistProcessor.", output);
+            (exit, output) = Start.Run("ReviewScanDataProcessor", Case("registration"));
+            Assert.Contains("Steps offered: none.", output);
+        }
+
+        [Fact]
+        public void P25_ReviewStartsTheAntagonistCorrectionOnTheAntagonistsTeeth()
+        {
+            Scene scene = Load("correctantagonist");
+            var lone = new Tooth(47);
+            scene.Jaw.AddTooth(lone);
+            var review = new ReviewScanDataProcessor { ApplicableTeeth = scene.Jaw.Teeth.ToList() };
+            List<Tooth> teeth = review.StartParamsForProcessor(new DentalProcessorInfo(typeof(CorrectAntagonistProcessor)), out ObjectPartInfo start);
+            Assert.Equal(new[] { 46, 45 }, teeth.Select(t => t.ToothNumber).ToArray());
+            Assert.Same(Part(scene, ToothPartType.Antagonist), start.ViewerObject);
+            // Other steps get every tooth and no start location.
+            Assert.Equal(3, review.StartParamsForProcessor(new DentalProcessorInfo(typeof(ScanDataEditProcessor)), out start).Count);
+            Assert.Null(start);
+
+            // A constructed part on a tooth lowers the review's priority.
+            int priority = 100;
+            scene.Jaw[46].AddPart(new ToothPart(ToothPartType.AnatomicCrown, scene));
+            review.GetApplicableTeeth(scene.Jaw.Teeth, ref priority);
+            Assert.Equal(0, priority);
+        }
     }
 }

@@ -83,7 +83,7 @@ public class ReviewScanDataProcessor : DentalHelperLib.IProcessor, System.Compon
 		{
 			foreach (DentalData.Tooth tooth in ApplicableTeeth)
 			{
-				DentalData.ToothPart part = tooth.GetPartByType((DentalData.ToothPartType)8);
+				DentalData.ToothPart part = tooth.GetPartByType(DentalData.ToothPartType.Antagonist);
 				if (part == null)
 				{
 					result.Remove(tooth);
