@@ -237,7 +237,7 @@ namespace DentalBaseDotNet
                     return Identity;
                 axis = a.Cross(Math.Abs(a.x) < 0.9 ? new Vec3(1, 0, 0) : new Vec3(0, 1, 0));
             }
-            return Translation(center) * Rotation(axis, angle) * Translation(-center);
+            return Translation(-center) * Rotation(axis, angle) * Translation(center);
         }
 
         /// <summary>Whether the matrix is exactly the identity.</summary>

@@ -149,5 +149,11 @@ namespace DentalBaseDotNet
 
         /// <summary>The half lengths along the box's three axes.</summary>
         public Vec3 AxisLengths => new Vec3(HalfAxisX.GetLength(), HalfAxisY.GetLength(), HalfAxisZ.GetLength());
+
+        /// <summary>The box about the same center with its axes longer by the factor.</summary>
+        public OBox3 GetScaled(double factor)
+        {
+            return new OBox3(Center, HalfAxisX * factor, HalfAxisY * factor, HalfAxisZ * factor);
+        }
     }
 }

@@ -176,5 +176,30 @@ namespace DentalBaseDotNet
             using (var sha = System.Security.Cryptography.SHA256.Create())
                 return sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(text.ToString()));
         }
+
+        /// <summary>The render point nearest to the position: its control point's index and its index after that point (the render points are the control points here, so 0).</summary>
+        public void GetNearestRenderPoint(Vec3 position, ref int interpolationPoint, ref int renderPoint)
+        {
+            double best = double.MaxValue;
+            for (int i = 0; i < Points.Count; i++)
+            {
+                double distance = Points[i].distanceTo(position);
+                if (distance < best)
+                {
+                    best = distance;
+                    interpolationPoint = i;
+                    renderPoint = 0;
+                }
+            }
+        }
+
+        /// <summary>The curve's direction at the render point: from the point before it to the point after it (unit length).</summary>
+        public Vec3 GetRenderPointTangentEstimation(int interpolationPoint, int renderPoint)
+        {
+            if (Points.Count < 2)
+                return Vec3.Zero;
+            int before = System.Math.Max(0, interpolationPoint - 1), after = System.Math.Min(Points.Count - 1, interpolationPoint + 1);
+            return (Points[after] - Points[before]).GetNormalized();
+        }
     }
 }

@@ -136,5 +136,17 @@ namespace DentalBaseDotNet
         }
 
         public double SquareLength => x * x + y * y + z * z;
+
+        /// <summary>Whether the vectors are equal within 1e-6 in each coordinate.</summary>
+        public bool isAlmostEqual(Vec3 b)
+        {
+            return Math.Abs(x - b.x) < 1e-6 && Math.Abs(y - b.y) < 1e-6 && Math.Abs(z - b.z) < 1e-6;
+        }
+
+        /// <summary>The angle between the vectors in degrees (0 to 180).</summary>
+        public double CalculateInnerAngleInDegree(Vec3 b)
+        {
+            return CalculateInnerAngle(b) * 180.0 / Math.PI;
+        }
     }
 }

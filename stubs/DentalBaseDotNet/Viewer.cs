@@ -167,5 +167,8 @@ namespace DentalBaseDotNet
             {
             }
         }
+
+        /// <summary>The customer's licence forbids writing output (the stand-in's licence forbids nothing of it).</summary>
+        public static bool CustomerDisableOutputWriting { get; set; }
 }
 }

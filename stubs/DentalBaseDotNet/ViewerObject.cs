@@ -916,5 +916,20 @@ namespace DentalBaseDotNet
             Vec3 x = zDirection.GetOrthogonalVector();
             return new OBox3(new System.Collections.Generic.List<Vec3>(GetVerticesInWorld()), x, zDirection.Cross(x));
         }
+
+        /// <summary>Whether the object is disposed or being disposed (disposal here is at once).</summary>
+        public bool IsDisposedViewerObjectOrIsDisposalInProgress => IsDisposedViewerObject;
+
+        /// <summary>Whether the object is attached to this one.</summary>
+        public bool IsAttachedViewerObject(ViewerObject child)
+        {
+            return child != null && m_ChildObjects.Contains(child);
+        }
+
+        /// <summary>The attached objects (and theirs), in whatever viewer they are shown.</summary>
+        public System.Collections.Generic.List<ViewerObject> ChildObjectsRecursiveInAnyViewer => ChildObjectsRecursive;
+
+        /// <summary>The box around the object's mesh in world coordinates (along the world axes).</summary>
+        public OBox3 BoundingBoxO => BoundingBox;
     }
 }

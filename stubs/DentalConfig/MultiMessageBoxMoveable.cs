@@ -16,5 +16,11 @@ namespace DentalConfig
                 Console.WriteLine($"  [{i}] {items[i].Title}: {items[i].Description}");
             return 0;
         }
+
+        /// <summary>As Show, the box owned by the window (no window is shown here).</summary>
+        public static int Show(string caption, string content, Window owner, List<MultiMessageBoxItemData> items, MessageBoxImage image)
+        {
+            return Show(caption, content, items, image);
+        }
     }
 }

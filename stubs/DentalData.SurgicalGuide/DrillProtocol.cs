@@ -3,5 +3,15 @@ namespace DentalData.SurgicalGuide
 {
     public class DrillProtocol
     {
+        /// <summary>The tooth the protocol is chosen for.</summary>
+        public DentalData.Tooth Tooth { get; set; }
+
+        /// <summary>Takes the protocol off its tooth (the tooth's configuration no longer holds it).</summary>
+        public void RemoveFromTooth()
+        {
+            if (Tooth?.SurgicalGuideConfiguration != null && Tooth.SurgicalGuideConfiguration.DrillProtocol == this)
+                Tooth.SurgicalGuideConfiguration.DrillProtocol = null;
+            Tooth = null;
+        }
     }
 }

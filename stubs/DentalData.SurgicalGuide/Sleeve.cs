@@ -60,5 +60,13 @@ namespace DentalData.SurgicalGuide
         public void CheckLibraryIsInCurrentLibDir()
         {
         }
+
+        /// <summary>Takes the sleeve off its tooth (the tooth's configuration no longer holds it).</summary>
+        public void RemoveFromTooth()
+        {
+            if (Tooth?.SurgicalGuideConfiguration != null && Tooth.SurgicalGuideConfiguration.Sleeve == this)
+                Tooth.SurgicalGuideConfiguration.Sleeve = null;
+            Tooth = null;
+        }
     }
 }

@@ -28,5 +28,13 @@ namespace DentalData
         {
             return ChildObjectsRecursive.Find(o => o is ToothPart part && part.PartType == type) as ToothPart;
         }
+
+        private static int s_PinsMade;
+
+        /// <summary>The pin's key among the planned pins (its number as a text; each pin made gets the next).</summary>
+        public string PinIndex { get; set; } = System.Threading.Interlocked.Increment(ref s_PinsMade).ToString();
+
+        /// <summary>The tooth that holds the pin's parts (a tooth of its own, not one of the jaw's).</summary>
+        public Tooth ArtificialTooth { get; set; } = new Tooth(0);
     }
 }

@@ -172,5 +172,14 @@ namespace DentalData
             get { return CurrentVisualizationMode; }
             set { CurrentVisualizationMode = value; }
         }
+
+        /// <summary>The planes the volume is cut at, by index.</summary>
+        public System.Collections.Generic.Dictionary<int, DentalBaseDotNet.CPlane> ClipPlanes { get; } = new System.Collections.Generic.Dictionary<int, DentalBaseDotNet.CPlane>();
+
+        /// <summary>The volume is no longer cut at the plane of the index.</summary>
+        public void ResetClipPlane(int index)
+        {
+            ClipPlanes.Remove(index);
+        }
     }
 }

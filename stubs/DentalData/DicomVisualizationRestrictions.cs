@@ -12,5 +12,7 @@ namespace DentalData
         public const int DeleteImplantProcessorRestrictions = NoRestrictions;
 
         public const int RegisterDicomProcessorRestrictions = NoRestrictions;
+
+        public const int ImplantPositioningProcessorRestrictions = NoRestrictions;
     }
 }

@@ -54,5 +54,62 @@ namespace DentalData
 
         /// <summary>The angle (degrees) by which the implant's reference is turned against the library's; 0 when not turned.</summary>
         public double SelectedReferenceRotationOffset { get; set; }
+
+        /// <summary>The library file of the implant for the implant planning; null when none is chosen.</summary>
+        public string SelectedImplantForImplantPlanningFilename { get; set; }
+
+        /// <summary>The library file of the implant's dummy (the space it takes with its drill); null when the library has none.</summary>
+        public string SelectedDummyForImplantPlanningFilename { get; set; }
+
+        /// <summary>The library file of the stock abutment; null when none is chosen.</summary>
+        public string SelectedStockAbutmentFileName { get; set; }
+
+        /// <summary>The library file of the abutment's interface (titanium base); null when none is chosen.</summary>
+        public string SelectedInterfaceFilename { get; set; }
+
+        /// <summary>How far (mm) the implant's bone level lies along its occlusal axis from its reference; null when the library does not say.</summary>
+        public double? SelectedBoneHeightOffset { get; set; }
+
+        /// <summary>The implant's occlusal axis in its file's coordinates: the library's, else the z axis.</summary>
+        public DentalBaseDotNet.Vec3 SelectedAxisOcclusal => SelectedAxisOcclusalFromLibrary ?? DentalBaseDotNet.Vec3.AxisZ;
+
+        /// <summary>Whether the other configuration chose the same entry and files.</summary>
+        public bool ConfigurationEquals(ImplantConfig other)
+        {
+            return other != null && other.SelectedLibraryEntry == SelectedLibraryEntry && other.SelectedImplantForImplantPlanningFilename == SelectedImplantForImplantPlanningFilename
+                && other.SelectedStockAbutmentFileName == SelectedStockAbutmentFileName && other.SelectedInterfaceFilename == SelectedInterfaceFilename;
+        }
+
+        public ImplantConfig Clone()
+        {
+            return (ImplantConfig)MemberwiseClone();
+        }
+
+        /// <summary>The chosen entry as shown to the user (its name; empty when none is chosen).</summary>
+        public string DisplayInformationDescriptorForSelectedWithoutKeywords => SelectedLibraryEntry?.DisplayInformation ?? "";
+
+        public string DisplayInformationDescriptorForSelectedWithoutKeywordsWithLineBreak => DisplayInformationDescriptorForSelectedWithoutKeywords + System.Environment.NewLine;
+
+        /// <summary>The implant's reference point in world coordinates: the origin of its library file, carried through the matrix of its loading and its placement.</summary>
+        public DentalBaseDotNet.Vec3 CalculateReferencePointForImplant(DentalBaseDotNet.ViewerObject implant)
+        {
+            DentalBaseDotNet.Matrix4 onLoad = implant.GetMeshData_Matrix4("ImplantMatrixOnFileLoad") ?? DentalBaseDotNet.Matrix4.Identity;
+            return (onLoad * implant.MatrixToWorld).Mult(DentalBaseDotNet.Vec3.Zero);
+        }
+
+        /// <summary>
+        /// The part of the type that the configuration's library gives for the implant (the dummy: its dummy file), placed
+        /// where the reference part stands; null when the configuration has no file for the type.
+        /// </summary>
+        public ToothPart LoadImplantPartFromCompatibleImplantConfig(Scene scene, ToothPartType type, ImplantConfig config, ToothPart reference)
+        {
+            string file = config == null ? null : ImplantLibraryManager.FileOf(config, type);
+            if (string.IsNullOrEmpty(file))
+                return null;
+            var part = new ToothPart(type, scene, file);
+            if (reference != null)
+                part.MatrixToWorld = reference.MatrixToWorld;
+            return part;
+        }
     }
 }

@@ -118,5 +118,14 @@ namespace DentalData
 
         /// <summary>The jaw (or both) the user chose to design surgical guides for.</summary>
         public JawType SelectedJawForSurgicalGuideWorkflow { get; set; }
+
+        /// <summary>The direction arrow shown for each planned implant.</summary>
+        public System.Collections.Generic.Dictionary<ImplantPlanning.PlanningImplant, DentalBaseDotNet.CanvasObject> ImplantDirectionObjects { get; } = new System.Collections.Generic.Dictionary<ImplantPlanning.PlanningImplant, DentalBaseDotNet.CanvasObject>();
+
+        /// <summary>Whether the panoramic curve came with the DICOM data; null when not known.</summary>
+        public bool? PanoramicCurveInformationFromDICOMDataWasImported { get; set; }
+
+        /// <summary>The jaw ridge curve was deleted and is to be drawn again in the jaw ridge step.</summary>
+        public bool JawRidgeSplineCurveWasDeletedAndMustBeGeneratedInJawRidgeDefinitionProcessorAgain { get; set; }
     }
 }

@@ -22,5 +22,8 @@ namespace DentalData
         /// <summary>The implant types that need the implant library: every type with an implant in its name, but those that say there is none.</summary>
         public static ImplantTypeCollection ImplantTypesRequireImplantLibrary => new ImplantTypeCollection(System.Enum.GetValues(typeof(ImplantType)).Cast<ImplantType>().Distinct()
             .Where(t => t.ToString().IndexOf("Implant", System.StringComparison.OrdinalIgnoreCase) >= 0 && !t.ToString().StartsWith("No")).ToArray());
+
+        /// <summary>The implant types a planned implant is set for: every type whose implant comes from the implant library.</summary>
+        public static ImplantTypeCollection ImplantPlanningTypesToBeSet => ImplantTypesRequireImplantLibrary;
     }
 }

@@ -262,5 +262,17 @@ namespace DentalData
 
         /// <summary>The view (camera) the scene is shown in.</summary>
         public ViewDefinition ViewDefinition { get; set; } = new ViewDefinition();
+
+        /// <summary>Selected objects are drawn without their highlight (kept; nothing is drawn).</summary>
+        public bool VisualizeSelectedDisabled { get; set; }
+
+        /// <summary>The mouse buttons that move the view.</summary>
+        public DentalBaseDotNet.ViewerMouseButtons MouseViewMove { get; set; } = DentalBaseDotNet.ViewerMouseButtons.LeftButton | DentalBaseDotNet.ViewerMouseButtons.RightButton;
+
+        /// <summary>Zooms the view so that the box fills it: the view looks at the box's center.</summary>
+        public void ZoomToBox(OBox3 box)
+        {
+            ViewCenter = box.Center;
+        }
     }
 }

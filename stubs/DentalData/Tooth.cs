@@ -18,7 +18,7 @@ namespace DentalData
         public int ToothNumber { get; set; }
 
         /// <summary>The number as shown to the user (FDI here).</summary>
-        public int ToothNumberForDisplay => ToothNumber;
+        public string ToothNumberForDisplay => ToothNumber.ToString();
 
         public Jaw Jaw { get; set; }
 
@@ -452,5 +452,12 @@ namespace DentalData
 
         /// <summary>Raised when a part is added to the tooth or taken off it.</summary>
         public event ToothPartChangedEventHandler OnChanged;
+
+        /// <summary>Takes every part of the types off the tooth.</summary>
+        public void RemoveParts(ToothPartTypeCollection types)
+        {
+            foreach (ToothPart part in GetAllPartsByType(types))
+                RemovePart(part);
+        }
     }
 }

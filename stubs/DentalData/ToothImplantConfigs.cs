@@ -9,5 +9,8 @@ namespace DentalData
 
         /// <summary>The stock abutment chosen for the tooth's implant, or null.</summary>
         public ImplantConfig StockAbutmentConfig { get; set; }
+
+        /// <summary>The abutment's interface (titanium base) chosen for the tooth's implant, or null.</summary>
+        public ImplantConfig AbutmentInterfaceConfig { get; set; }
     }
 }

@@ -12,7 +12,7 @@ namespace DentalData
         /// </summary>
         public static string ToothNumbersCommaseparated(ToothList teeth, bool distinct, bool sorted)
         {
-            IEnumerable<int> numbers = teeth.Where(t => t != null).Select(t => t.ToothNumberForDisplay);
+            IEnumerable<int> numbers = teeth.Where(t => t != null).Select(t => t.ToothNumber);
             if (distinct)
                 numbers = numbers.Distinct();
             if (sorted)

@@ -329,6 +329,12 @@ namespace DentalData
         public void ApplyTransformationToMeshAndToothPartAxes()
         {
             AxisMesial = MatrixToWorld.MultDirMatrix(AxisMesial);
+            if (m_AxisOcclusal.HasValue)
+                m_AxisOcclusal = MatrixToWorld.MultDirMatrix(m_AxisOcclusal.Value);
+            // A library part keeps the matrix from its file's coordinates to its mesh's: it takes the baked placement.
+            DentalBaseDotNet.Matrix4? onFileLoad = GetMeshData_Matrix4("ImplantMatrixOnFileLoad");
+            if (onFileLoad.HasValue)
+                SetMeshData_Matrix4("ImplantMatrixOnFileLoad", onFileLoad.Value * MatrixToWorld);
             ApplyTransformationToMesh();
         }
 
@@ -596,5 +602,8 @@ namespace DentalData
         public void ScanPluginsParseFromMetaData(bool showErrors)
         {
         }
+
+        /// <summary>The part type as shown to the user (its name here).</summary>
+        public string PartTypeForDisplay => PartType.ToString();
     }
 }

@@ -419,5 +419,25 @@ namespace DentalData
 
         /// <summary>The user clicks on the nerve canals in the mandibular canal step.</summary>
         public static ToothPartTypeCollection MouseColliderInMandibularCanalDefinitionProcessor => Named("Nerve");
+
+        /// <summary>The parts the implant positioning moves together with a planned implant (its abutment, base, mounts, dummy, channel).</summary>
+        public static ToothPartTypeCollection ImplantPositioningProcessorPartsMovedWithImplants => new ToothPartTypeCollection(ToothPartType.Abutment, ToothPartType.AbutmentInterface, ToothPartType.ImplantMount, ToothPartType.AbutmentMount, ToothPartType.DummyForImplantPlanning, ToothPartType.DrillingChannel, ToothPartType.PlanningImplantToothPartNavigationObject);
+
+        /// <summary>The parts the implant positioning changes: the planned implants and what moves with them.</summary>
+        public static ToothPartTypeCollection ImplantPositioningProcessorModifiedParts => new ToothPartTypeCollection(ToothPartType.ImplantForImplantPlanning).Join(ImplantPositioningProcessorPartsMovedWithImplants);
+
+        /// <summary>The parts a click places an implant on: the scans.</summary>
+        public static ToothPartTypeCollection MayReceiveClicksForPlacingImplants => Named("Scan");
+
+        public static ToothPartTypeCollection VisibleInImplantPositioningProcessor => Named("Scan", "Nerve", "Sleeve", "AnchorPin").Join(ImplantPositioningProcessorModifiedParts);
+
+        public static ToothPartTypeCollection MouseColliderInImplantPositioningProcessor => new ToothPartTypeCollection(ToothPartType.ImplantForImplantPlanning).Join(MayReceiveClicksForPlacingImplants);
+
+        /// <summary>The parts that hang on a guide sleeve (its structures) and move with it.</summary>
+        public static ToothPartTypeCollection SurgicalGuideSleeveChildObjects => Named("ImplantPlanningSleeve");
+
+        public static ToothPartTypeCollection VisibleInJawRidgeDefinitionProcessor => Named("Scan");
+
+        public static ToothPartTypeCollection MouseColliderInJawRidgeDefinitionProcessor => Named("Scan");
     }
 }

@@ -690,5 +690,30 @@ namespace DentalHelperLib
 
         /// <summary>Set when the wizard created the processor (null: not known).</summary>
         protected bool? _WizardManagerCreatedThisProcessor;
+
+        /// <summary>The applicable teeth among the teeth, at whatever priority.</summary>
+        public List<Tooth> GetApplicableTeeth(List<Tooth> tryTeeth)
+        {
+            int priority = 0;
+            return GetApplicableTeeth(tryTeeth, ref priority);
+        }
+
+        /// <summary>Adds the tooth's parts (with copies of their meshes) to the backup, unless it holds the tooth and is kept.</summary>
+        public void UndoActionStoreBackup(Tooth t, bool overWriteExisting)
+        {
+            if (IsTemporaryProcessorSoDontStoreBackupsAtAll || t == null)
+                return;
+            if (m_UndoActionBackup == null)
+                m_UndoActionBackup = new List<ToothBackup>();
+            ToothBackup existing = m_UndoActionBackup.Find(b => b.Tooth == t);
+            if (existing != null && !overWriteExisting)
+                return;
+            if (existing != null)
+            {
+                existing.Dispose();
+                m_UndoActionBackup.Remove(existing);
+            }
+            m_UndoActionBackup.Add(new ToothBackup(t));
+        }
     }
 }

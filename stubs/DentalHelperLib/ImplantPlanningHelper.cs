@@ -316,5 +316,220 @@ namespace DentalHelperLib
         {
             return teeth.SelectMany(t => t.Parts).OfType<AnchorPin>().Distinct().ToList();
         }
+
+        /// <summary>The configuration the tooth's part was loaded from, or null.</summary>
+        private static ImplantConfig ConfigOf(Tooth tooth, ToothPart part)
+        {
+            return tooth?.ImplantConfigSetup?.CurrentImplantConfigSetup.Find(s => s.ToothPartLoadedFromThisConfig == part)?.ImplantConfig;
+        }
+
+        /// <summary>
+        /// A library part's coordinate system in world coordinates: its library occlusal axis, its file's x axis and its
+        /// reference point (its file's origin), each carried through the matrix of its loading and its placement.
+        /// </summary>
+        private static bool CoordinateSystemOf(ToothPart part, ImplantConfig config, out Vec3? axis, out Vec3? secondAxis, out Vec3? referencePoint)
+        {
+            axis = secondAxis = referencePoint = null;
+            if (part == null)
+                return false;
+            Matrix4 toWorld = (part.GetMeshData_Matrix4("ImplantMatrixOnFileLoad") ?? Matrix4.Identity) * part.MatrixToWorld;
+            axis = toWorld.MultDirMatrix(config != null ? config.SelectedAxisOcclusal : Vec3.AxisZ).GetNormalized();
+            secondAxis = toWorld.MultDirMatrix(Vec3.AxisX).GetNormalized();
+            referencePoint = toWorld.Mult(Vec3.Zero);
+            return true;
+        }
+
+        /// <summary>The coordinate system of the tooth's part of the type where it stands now; false when the tooth has no such part. The flag (of its copy in a view) changes nothing: the views' copies stand where their parts do.</summary>
+        public static bool GetReferenceCoordinateSystemForCurrentPosition(Tooth tooth, bool inSecondaryView, ToothPartType type, out Vec3? axis, out Vec3? secondAxis, out Vec3? referencePoint)
+        {
+            ToothPart part = tooth?[type];
+            return CoordinateSystemOf(part, ConfigOf(tooth, part), out axis, out secondAxis, out referencePoint);
+        }
+
+        public static bool GetReferenceAxisOcclusalForCurrentPosition(Tooth tooth, bool inSecondaryView, ToothPartType type, out Vec3? axis)
+        {
+            return GetReferenceCoordinateSystemForCurrentPosition(tooth, inSecondaryView, type, out axis, out _, out _);
+        }
+
+        /// <summary>
+        /// The coordinate system of the topmost library part of the tooth's implant system (its prosthetic axis). The
+        /// angulated axis is the top part's screw channel's; the stand-in's library parts carry no other, so it is the same.
+        /// </summary>
+        public static bool GetReferenceCoordinateSystemOfTopLibraryPart(Tooth tooth, ref Vec3? axis, ref Vec3? secondAxis, ref Vec3? referencePoint, bool angulated)
+        {
+            ImplantLibraryUtility.ImplantConfigSet top = tooth?.ImplantConfigSetup?.TopMost;
+            if (top == null || !CoordinateSystemOf(top.ToothPartLoadedFromThisConfig, top.ImplantConfig, out Vec3? a, out Vec3? s, out Vec3? r))
+                return false;
+            axis = a;
+            secondAxis = s;
+            referencePoint = r;
+            return true;
+        }
+
+        public static bool GetReferenceAxisOcclusalOfTopLibraryPart(Tooth tooth, ref Vec3? axis, bool angulated)
+        {
+            Vec3? secondAxis = null, referencePoint = null;
+            return GetReferenceCoordinateSystemOfTopLibraryPart(tooth, ref axis, ref secondAxis, ref referencePoint, angulated);
+        }
+
+        /// <summary>Whether the implant's axis and the prosthetic axis of the top part of its system differ (by more than 1e-6).</summary>
+        public static bool ImplantInsertionDirectionDiffersFromTopPartProstheticAxis(ImplantPlanning.PlanningImplant implant)
+        {
+            Vec3? implantAxis = null, topAxis = null;
+            if (implant?.Tooth == null || !GetReferenceAxisOcclusalForCurrentPosition(implant.Tooth, false, ToothPartType.ImplantForImplantPlanning, out implantAxis)
+                || !GetReferenceAxisOcclusalOfTopLibraryPart(implant.Tooth, ref topAxis, false))
+                return false;
+            return !implantAxis.Value.isAlmostEqual(topAxis.Value);
+        }
+
+        /// <summary>Moves the implant with everything attached to it, its collision hull and safety zone, and its tooth's sleeve with what hangs on it, each once.</summary>
+        public static void TransformImplantAndSleeveExplicitly(ImplantPlanning.PlanningImplant implant, Matrix4 transformation)
+        {
+            if (implant == null)
+                return;
+            var moving = new List<ViewerObject> { implant };
+            moving.AddRange(implant.ChildObjectsRecursive);
+            moving.Add(implant.CollisionHullObject_InternalForCollisionDetection);
+            moving.Add(implant.SafetyDistanceObject);
+            ToothPart sleeve = implant.Tooth?[ToothPartType.SleeveMesh];
+            if (sleeve != null)
+            {
+                moving.Add(sleeve);
+                moving.AddRange(sleeve.ChildObjectsRecursive);
+            }
+            foreach (ViewerObject obj in moving.Where(o => o != null).Distinct())
+                obj.MatrixToWorld = obj.MatrixToWorld * transformation;
+        }
+
+        /// <summary>Whether a sleeve is chosen for the tooth.</summary>
+        public static bool HasSleeve(Tooth tooth)
+        {
+            return tooth?.SurgicalGuideConfiguration?.Sleeve != null;
+        }
+
+        /// <summary>A direction arrow for the implant: a line along its axis (see UpdateImplantDirectionInPrimaryCanvasObject), shown in the scene's viewer.</summary>
+        public static CanvasObject CreateImplantDirection(Scene scene, Jaw jaw, ImplantPlanning.PlanningImplant implant)
+        {
+            var direction = new CanvasObject(scene == null ? null : (Viewer)scene) { Name = "ImplantDirection" };
+            SetImplantDirectionLine(direction, implant);
+            return direction;
+        }
+
+        /// <summary>The line of an implant's direction arrow: from its reference point out along its axis, as long as the implant is along it.</summary>
+        private static void SetImplantDirectionLine(CanvasObject direction, ImplantPlanning.PlanningImplant implant)
+        {
+            direction.Clear();
+            direction.MatrixToWorld = Matrix4.Identity;
+            if (!GetReferenceCoordinateSystemForCurrentPosition(implant.Tooth, false, ToothPartType.ImplantForImplantPlanning, out Vec3? axis, out _, out Vec3? reference))
+            {
+                axis = implant.AxisUp;
+                reference = implant.GetCenter();
+            }
+            Vec3[] vertices = implant.GetVerticesInWorld();
+            double length = vertices.Length == 0 ? 0 : vertices.Max(v => v.Dot(axis.Value)) - vertices.Min(v => v.Dot(axis.Value));
+            direction.AddLine(reference.Value, reference.Value + axis.Value * length);
+        }
+
+        /// <summary>The implant's direction arrow (in the jaw's planning data) follows the implant.</summary>
+        public static void UpdateImplantDirectionInPrimaryCanvasObject(ImplantPlanning.PlanningImplant implant)
+        {
+            Jaw jaw = implant?.Jaw ?? Jaw;
+            if (jaw?.ImplantPlanningData == null || implant == null || !jaw.ImplantPlanningData.ImplantDirectionObjects.TryGetValue(implant, out CanvasObject direction) || direction == null)
+                return;
+            SetImplantDirectionLine(direction, implant);
+        }
+
+        /// <summary>The open views show the implants' direction arrows anew (a fresh copy of each).</summary>
+        public static void UpdateImplantDirectionObjectsInAllSecondaryViews()
+        {
+            if (Jaw?.ImplantPlanningData == null)
+                return;
+            foreach (ImplantPlanningView view in OpenedImplantPlanningViews)
+                foreach (CanvasObject direction in Jaw.ImplantPlanningData.ImplantDirectionObjects.Values.Where(d => d != null))
+                {
+                    view.RemoveObject(direction);
+                    view.AddObject(direction);
+                }
+        }
+
+        /// <summary>Puts the implant's label next to where it now stands: no label is drawn here.</summary>
+        public static void UpdateImplantTextObject(ImplantPlanning.PlanningImplant implant, bool updateDifferences)
+        {
+        }
+
+        /// <summary>The teeth whose implant or pin the views may focus: the teeth of the jaw planned on and the anchor pins' own teeth.</summary>
+        public static List<Tooth> TeethThatMayBeFocused => TeethOfJawThatIsCurrentlyPlannedOn.Concat(AnchorPins.Select(p => p.ArtificialTooth)).Where(t => t != null).Distinct().ToList();
+
+        /// <summary>Raised when the planning changed in a way the planning's conditions (steps offered, checks) depend on.</summary>
+        public static event System.EventHandler ImplantPlanningConditionsChanged;
+
+        public static void OnImplantPlanningConditionsChanged(object sender)
+        {
+            ImplantPlanningConditionsChanged?.Invoke(sender, System.EventArgs.Empty);
+        }
+
+        /// <summary>With add, the views' copies of the object follow its visibility and opacity; else no longer.</summary>
+        public static void AddOrRemoveVisibilityOrOpacityChangedEventToViewerObject(ViewerObject obj, bool add)
+        {
+            if (obj == null)
+                return;
+            obj.OnVisibilityChanged -= SynchronizeSecondariesVisibilityAndOpacity;
+            if (add)
+                obj.OnVisibilityChanged += SynchronizeSecondariesVisibilityAndOpacity;
+        }
+
+        private static void SynchronizeSecondariesVisibilityAndOpacity(ViewerObject obj)
+        {
+            foreach (ImplantPlanningView view in OpenedImplantPlanningViews)
+            {
+                ViewerObject secondary = view.GetSecondary(obj);
+                if (secondary != null)
+                {
+                    secondary.Visible = obj.Visible;
+                    secondary.Opacity = obj.Opacity;
+                }
+            }
+        }
+
+        /// <summary>The arrangement of the views the current step shows.</summary>
+        public static ImplantPlanningVisualizationPreset CurrentImplantPlanningVisualizationPreset { get; set; }
+
+        /// <summary>Whether the user may change the jaw ridge curve (while its step runs).</summary>
+        public static bool AllowJawRidgeModification { get; set; }
+
+        /// <summary>The edit handle of the jaw ridge curve, or null.</summary>
+        public static ImplantJawRidgeSplineCurveController ImplantJawRidgeSplineCurveController { get; set; }
+
+        /// <summary>The user's arrangements of the planning views per step.</summary>
+        public static ImplantPlanningViewUserArrangements ImplantPlanningViewUserArrangements { get; } = new ImplantPlanningViewUserArrangements();
+
+        private static readonly Dictionary<ViewerObject, double> s_OpacitiesBeforeReduction = new Dictionary<ViewerObject, double>();
+
+        /// <summary>The scene's objects other than the given ones (and, with inSecondaryViews, their copies in the open views) are drawn at the opacity; ResetOpacityOfSceneViewerObjects gives theirs back.</summary>
+        public static void ReduceOpacityOfSceneViewerObjects(List<ViewerObject> except, double opacity, bool inSecondaryViews)
+        {
+            var objects = new List<ViewerObject>();
+            foreach (ViewerObject obj in ScenePrimary?.ViewerObjects ?? new List<ViewerObject>())
+            {
+                if (except != null && except.Contains(obj))
+                    continue;
+                objects.Add(obj);
+                if (inSecondaryViews)
+                    objects.AddRange(OpenedImplantPlanningViews.Select(v => v.GetSecondary(obj)).Where(s => s != null));
+            }
+            foreach (ViewerObject obj in objects)
+            {
+                if (!s_OpacitiesBeforeReduction.ContainsKey(obj))
+                    s_OpacitiesBeforeReduction[obj] = obj.Opacity;
+                obj.Opacity = opacity;
+            }
+        }
+
+        public static void ResetOpacityOfSceneViewerObjects()
+        {
+            foreach (KeyValuePair<ViewerObject, double> pair in s_OpacitiesBeforeReduction)
+                pair.Key.Opacity = pair.Value;
+            s_OpacitiesBeforeReduction.Clear();
+        }
     }
 }

@@ -125,5 +125,43 @@ namespace DentalHelperLib
 
         /// <summary>How the DICOM volume is shown while the step runs.</summary>
         protected virtual DentalBaseDotNet.VoxelationObject.VisualizationMode DefaultVisualizationType => DentalBaseDotNet.VoxelationObject.VisualizationMode.Normal;
+
+        /// <summary>Whether the user's arrangement of the views is saved for the whole step (else per tooth).</summary>
+        protected bool SaveUserViewArrangementForWholeStep { get; set; } = true;
+
+        /// <summary>Whether the viewer's freeform buttons let the user move the parts; the viewer shows no buttons here.</summary>
+        public bool ViewerFreeformButtonsAllowed { get; private set; }
+
+        protected void SetViewerFreeformButtons(bool allowFreeforming)
+        {
+            ViewerFreeformButtonsAllowed = allowFreeforming;
+        }
+
+        /// <summary>
+        /// Where the step influences the output data critically, the output made from the planning (the parts of the types
+        /// SurgicalGuideToothPartsToBeDeletedIfOutputDataIsDeleted names, on the jaw's teeth) is deleted and the implants are
+        /// marked as without output. True: the step may go on (the stand-in asks no question).
+        /// </summary>
+        protected bool DeleteImplantPlanningOutputDataIfProcessorInfluencesItCritically()
+        {
+            Jaw jaw = GetJaw();
+            if (!IsCriticallyInfluencingOutputData || jaw == null)
+                return true;
+            ToothPartTypeCollection outputTypes = SurgicalGuideToothPartsToBeDeletedIfOutputDataIsDeleted;
+            foreach (Tooth tooth in jaw.Teeth)
+            {
+                foreach (ToothPart part in tooth.GetAllPartsByType(outputTypes))
+                    tooth.RemovePart(part);
+                foreach (ToothPart part in tooth.Parts.ToList())
+                {
+                    if (part is PlanningImplant implant)
+                    {
+                        implant.IsOutputDataGeneratedForMe = false;
+                        implant.IsSurgicalGuideOutputDataGeneratedForMe = false;
+                    }
+                }
+            }
+            return true;
+        }
     }
 }

@@ -33,6 +33,8 @@ namespace DentalHelperLib
         /// <summary>Shows the object in the view: its copy there (a copy of its mesh and placement), made once.</summary>
         public unsafe ViewerObject AddObject(ViewerObject primary)
         {
+            if (primary == null)
+                return null;
             ViewerObject secondary = GetSecondary(primary);
             if (secondary == null)
             {
@@ -91,5 +93,38 @@ namespace DentalHelperLib
 
         /// <summary>How thick (mm) the view's slice through the volume is.</summary>
         public double SliceThickness { get; set; }
+
+        /// <summary>The view's copies of the implants' direction arrows take their arrows' placement.</summary>
+        public void UpdateImplantDirections()
+        {
+            if (ImplantPlanningHelper.Jaw?.ImplantPlanningData == null)
+                return;
+            foreach (CanvasObject direction in ImplantPlanningHelper.Jaw.ImplantPlanningData.ImplantDirectionObjects.Values)
+            {
+                ViewerObject secondary = GetSecondary(direction);
+                if (secondary != null)
+                    secondary.MatrixToWorld = direction.MatrixToWorld;
+            }
+        }
+
+        /// <summary>The point the view is centered on (its slices cut through it).</summary>
+        public Vec3 FocusPosition { get; private set; } = Vec3.NaN;
+
+        public void SetFocusToPosition(Vec3 position)
+        {
+            FocusPosition = position;
+        }
+
+        /// <summary>The view centers on the focused implant (and, with redraw, is redrawn); the slices of an implant-dependent view follow it.</summary>
+        public void UpdateImplantFocus(bool moveSlices, bool redraw)
+        {
+            if (ImplantPlanningHelper.FocusedImplant != null && !ImplantPlanningHelper.FocusedImplant.IsDisposedViewerObject)
+                SetFocusToPosition(ImplantPlanningHelper.FocusedImplant.GetCenter());
+            if (redraw)
+                UpdateView(false);
+        }
+
+        /// <summary>Whether the view's cut is aligned with the focused implant (the views along its directions).</summary>
+        public bool IsImplantDependent => ImplantPlanningViewTypeCollection.DirectionAlignedWithCustom.Contains(ImplantPlanningViewType);
     }
 }

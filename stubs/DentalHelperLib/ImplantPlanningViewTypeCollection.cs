@@ -27,5 +27,8 @@ namespace DentalHelperLib
 
         /// <summary>The kinds of the planning views open now.</summary>
         public static ImplantPlanningViewTypeCollection CurrentlyOpen => new ImplantPlanningViewTypeCollection(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(ImplantPlanningHelper.OpenedImplantPlanningViews, v => v.ImplantPlanningViewType)));
+
+        /// <summary>The views the anchor pin step shows while no pin is focused: those that show no single implant.</summary>
+        public static ImplantPlanningViewTypeCollection AnchorPinProcessorNoAnchorFocused => AllExceptPanoramics;
     }
 }

@@ -41,5 +41,15 @@ namespace DentalHelperLib
         public static ImplantPlanningVisualizationPreset RegisterDicomProcessorFocusedOnMainViewerPreset { get; } = new ImplantPlanningVisualizationPreset(nameof(RegisterDicomProcessorFocusedOnMainViewerPreset));
 
         public override string ToString() => Name;
+
+        /// <summary>An arrangement of the views of the kinds (named after them).</summary>
+        public ImplantPlanningVisualizationPreset(ImplantPlanningViewTypeCollection viewTypes)
+            : this(string.Join("+", viewTypes))
+        {
+            ViewTypes = viewTypes;
+        }
+
+        /// <summary>The kinds of views the arrangement opens; null for the named presets.</summary>
+        public ImplantPlanningViewTypeCollection ViewTypes { get; }
     }
 }

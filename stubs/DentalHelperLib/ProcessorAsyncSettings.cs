@@ -15,5 +15,8 @@ namespace DentalHelperLib
 
         /// <summary>Render copies are made only of the parts that changed since the step was prepared.</summary>
         public bool OnlyCreateRenderCopiesForPartsThatChangedSincePrepare { get; set; }
+
+        /// <summary>Whether the viewer's context menu stays usable while the step runs.</summary>
+        public bool EnableContextMenu { get; set; }
     }
 }

@@ -82,7 +82,7 @@ namespace DentalHelperLib
         public delegate void OnUndoRedoActionSuccessEventHandler(UndoRedoControlInformation sender, bool undoFailed_otherwise_redo_failed);
 
         /// <summary>Raised when a step was taken back (the flag says it was an undo: there is no redo here).</summary>
-        public event OnUndoRedoActionSuccessEventHandler OnUndoRedoActionSuccessEvent;
+        public event UndoRedoActionEventHandler OnUndoRedoActionSuccessEvent;
 
         /// <summary>Whether the part's mesh differs from the one stored for it last (true when none is stored).</summary>
         public unsafe bool PartChangedSinceBackup(ToothPart part)
@@ -97,6 +97,15 @@ namespace DentalHelperLib
                 if (now->Vertices[i] != stored->Vertices[i])
                     return true;
             return false;
+        }
+
+        /// <summary>The parts recorded (each once).</summary>
+        public List<ToothPart> Parts => System.Linq.Enumerable.ToList(System.Linq.Enumerable.Distinct(m_Parts.ConvertAll(p => p.Item1)));
+
+        /// <summary>Forgets the undo steps of the part; the flag (also of its copies in other views) changes nothing: the stand-in keeps none.</summary>
+        public void RemovePart(ViewerObject obj, bool alsoSecondaries)
+        {
+            RemovePart(obj);
         }
     }
 }

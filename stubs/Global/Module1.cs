@@ -382,4 +382,9 @@ public static unsafe class Module1
 
     // The guide bottom's licence check state (0 not asked yet, 1 being asked or refused, 2 granted).
     public static int aanp;
+
+    // The implant positioning's licence check states (0 not asked yet, 1 being asked or refused, 2 granted): of its teeth and of its forbidden parts.
+    public static int nuf;
+
+    public static int hjy;
 }

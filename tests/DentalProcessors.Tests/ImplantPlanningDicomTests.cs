@@ -866,5 +866,148 @@ namespace DentalProcessors.Tests
                 Assert.Equal(new[] { ToothPartType.LowerJawScan, ToothPartType.IntraOralScanScan }, processor.GetAllPartsToModify(false).Select(p => p.PartType).ToArray());
             }
         }
+
+        private sealed class LibraryEntry : IImplantLibraryEntry
+        {
+            public ImplantLibraryType LibraryType => default(ImplantLibraryType);
+
+            public string DisplayInformation => "post 4 x 10";
+        }
+
+        /// <summary>The implant of the sample case's library (a 4 x 10 mm post, its top at its origin).</summary>
+        private static ImplantConfig LibraryImplant()
+        {
+            return new ImplantConfig
+            {
+                SelectedLibraryEntry = new LibraryEntry(),
+                SelectedImplantForImplantPlanningFilename = Path.Combine(Path.GetDirectoryName(PlanningCase), "implant.obj"),
+            };
+        }
+
+        [Fact]
+        public void P18_ImplantPositioningStopsAtItsLicenceAndItsUndoTakesTheImplantItPlacedAway()
+        {
+            var (exit, output) = Start.Run("ImplantPositioningProcessor", PlanningCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 11 is not activated", output);
+
+            Jaw jaw = LoadPlanningCase();
+            Tooth t36 = jaw.Teeth.First(t => t.ToothNumber == 36);
+            using (var processor = new ImplantPositioningProcessor())
+            {
+                processor.ApplicableTeeth = LowerImplantSites(jaw);
+                processor.PrepareAction();
+                processor.CurrentTooth = t36;
+                var location = new DentalBaseDotNet.Vec3(5, 5, 3);
+                ImplantPlanning.PlanningImplant implant = processor.CreateImplantAndAdditionalParts(t36, location, DentalBaseDotNet.Matrix4.Identity, LibraryImplant());
+                Assert.Same(implant, t36[ToothPartType.ImplantForImplantPlanning]);
+                Assert.Equal(0, implant.GetCenter().distanceTo(location), 9);
+                // The drilling channel hangs on the implant and its direction arrow runs up along its axis.
+                ToothPart channel = t36[ToothPartType.DrillingChannel];
+                Assert.Contains(channel, implant.AttachedObjects);
+                DentalBaseDotNet.CanvasObject direction = jaw.ImplantPlanningData.ImplantDirectionObjects[implant];
+                Assert.Equal(0, direction.MatrixToWorld.Mult(direction.Lines[0].Start).distanceTo(new DentalBaseDotNet.Vec3(5, 5, 8)), 9);
+                Assert.Equal(0, direction.MatrixToWorld.Mult(direction.Lines[0].End).distanceTo(new DentalBaseDotNet.Vec3(5, 5, 18)), 9);
+                Assert.Equal(0, channel.GetCenter().distanceTo(new DentalBaseDotNet.Vec3(5, 5, 8)), 9);
+
+                processor.FinalizeActionForTooth(t36);
+                Assert.True(implant.GetProcessorsUsed(typeof(ImplantPositioningProcessor)));
+
+                // The tooth had no implant when the step began: undo deletes it with its channel, arrow and configuration.
+                processor.UndoAction();
+                Assert.Null(t36[ToothPartType.ImplantForImplantPlanning]);
+                Assert.Null(t36[ToothPartType.DrillingChannel]);
+                Assert.Empty(jaw.ImplantPlanningData.ImplantDirectionObjects);
+                Assert.Null(t36.ImplantConfigs.ImplantForImplantPlanningConfig);
+            }
+        }
+
+        [Fact]
+        public void P18_AligningAnImplantToAnAxisTurnsItAboutItsReferencePointAndMovesWhatHangsOnIt()
+        {
+            Jaw jaw = LoadPlanningCase();
+            Tooth t36 = jaw.Teeth.First(t => t.ToothNumber == 36);
+            using (var processor = new ImplantPositioningProcessor())
+            {
+                processor.ApplicableTeeth = LowerImplantSites(jaw);
+                processor.CurrentTooth = t36;
+                var implant = processor.CreateImplantAndAdditionalParts(t36, new DentalBaseDotNet.Vec3(0, 0, 0), DentalBaseDotNet.Matrix4.Identity, LibraryImplant());
+                DentalBaseDotNet.Vec3 top = new DentalBaseDotNet.Vec3(0, 0, 5);
+                var target = new DentalBaseDotNet.Vec3(0, 1, 1).GetNormalized();
+                var implants = new Dictionary<ImplantPlanning.PlanningImplant, ImplantAlignmentType> { { implant, ImplantAlignmentType.ParallelizeImplantAxisToGivenAxis } };
+                processor.AlignImplants(new ImplantAlignmentParameterSet(ImplantAlignmentTypeParameter.PivotPointIsReferencePoint, null, implants) { AlignmentAxis = target });
+
+                Assert.Equal(0, implant.AxisUp.distanceTo(target), 9);
+                // The reference point (the implant's top) stays; the channel turned with the implant.
+                Assert.Equal(0, implant.MatrixToWorld.Mult(DentalBaseDotNet.Vec3.Zero).distanceTo(top), 9);
+                Assert.Equal(0, t36[ToothPartType.DrillingChannel].MatrixToWorld.MultDirMatrix(DentalBaseDotNet.Vec3.AxisZ).distanceTo(target), 9);
+            }
+        }
+
+        [Fact]
+        public void P18_DeletingTheFocusedImplantHandsTheFocusOnAndTakesItsPartsAndConfigurationOffTheTooth()
+        {
+            Jaw jaw = LoadPlanningCase();
+            Tooth t36 = jaw.Teeth.First(t => t.ToothNumber == 36), t46 = jaw.Teeth.First(t => t.ToothNumber == 46);
+            using (var processor = new ImplantPositioningProcessor())
+            using (var manager = new DeleteImplantManager(jaw, jaw.Scene))
+            {
+                processor.ApplicableTeeth = LowerImplantSites(jaw);
+                processor.CurrentTooth = t36;
+                var first = processor.CreateImplantAndAdditionalParts(t36, new DentalBaseDotNet.Vec3(-10, 0, 0), DentalBaseDotNet.Matrix4.Identity, LibraryImplant());
+                processor.CurrentTooth = t46;
+                var second = processor.CreateImplantAndAdditionalParts(t46, new DentalBaseDotNet.Vec3(10, 0, 0), DentalBaseDotNet.Matrix4.Identity, LibraryImplant());
+                ImplantPlanningHelper.FocusedImplant = first;
+                try
+                {
+                    manager.DeleteImplant(first);
+                    Assert.Same(second, ImplantPlanningHelper.FocusedImplant);
+                    Assert.Null(t36[ToothPartType.ImplantForImplantPlanning]);
+                    Assert.Null(t36[ToothPartType.DrillingChannel]);
+                    Assert.Null(t36.ImplantConfigs.ImplantForImplantPlanningConfig);
+                    Assert.DoesNotContain(first, jaw.Scene.ViewerObjects);
+                    Assert.Equal(new[] { second }, jaw.ImplantPlanningData.ImplantDirectionObjects.Keys.ToArray());
+                    Assert.Same(second, t46[ToothPartType.ImplantForImplantPlanning]);
+                }
+                finally
+                {
+                    ImplantPlanningHelper.FocusedImplant = null;
+                }
+            }
+        }
+
+        [Fact]
+        public void P21_TheJawRidgeStepStopsAtItsLicenceAndItsUndoPutsTheCurveBackOrDeletesACurveItMade()
+        {
+            var (exit, output) = Start.Run("JawRidgeDefinitionProcessor", PlanningCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 11 is not activated", output);
+
+            Jaw jaw = LoadPlanningCase();
+            using (var processor = new JawRidgeDefinitionProcessor())
+            {
+                processor.ApplicableTeeth = LowerImplantSites(jaw);
+                processor.PrepareAction();
+                // No curve when the step began: the curve drawn in it is deleted on undo.
+                var curve = new DentalBaseDotNet.SplineCurveDrawingInterface(jaw.Scene, true, false, 0);
+                jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve = curve;
+                curve.AddControlPoint(new DentalBaseDotNet.Vec3(-20, 0, 0), DentalBaseDotNet.Vec3.AxisZ);
+                processor.UndoAction();
+                Assert.Null(jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve);
+            }
+            using (var processor = new JawRidgeDefinitionProcessor())
+            {
+                var curve = new DentalBaseDotNet.SplineCurveDrawingInterface(jaw.Scene, true, false, 0);
+                curve.AddControlPoint(new DentalBaseDotNet.Vec3(-20, 0, 0), DentalBaseDotNet.Vec3.AxisZ);
+                curve.AddControlPoint(new DentalBaseDotNet.Vec3(20, 0, 0), DentalBaseDotNet.Vec3.AxisZ);
+                jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve = curve;
+                processor.ApplicableTeeth = LowerImplantSites(jaw);
+                processor.PrepareAction();
+                curve.AddControlPoint(new DentalBaseDotNet.Vec3(0, 15, 0), DentalBaseDotNet.Vec3.AxisZ);
+                processor.UndoAction();
+                Assert.Same(curve, jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve);
+                Assert.Equal(new[] { new DentalBaseDotNet.Vec3(-20, 0, 0), new DentalBaseDotNet.Vec3(20, 0, 0) }, curve.ControlPoints.ToArray());
+            }
+        }
 }
 }

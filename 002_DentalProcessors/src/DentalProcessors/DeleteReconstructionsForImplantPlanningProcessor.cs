@@ -22,7 +22,7 @@ using static DentalHelperLib.ImplantPlanningHelper;
 
 namespace DentalProcessors
 {
-    public class DeleteReconstructionsForImplantPlanningProcessor : DeleteReconstructionsProcessor, IDeleteReconstructionsForImplantPlanning
+    public partial class DeleteReconstructionsForImplantPlanningProcessor : DeleteReconstructionsProcessor, IDeleteReconstructionsForImplantPlanning
     {
         public override void FinalizeAction()
         {
@@ -275,29 +275,6 @@ namespace DentalProcessors
                 foreach (ToothPart planningVector in jaw.AllPartsOfType(ToothPartType.SinusCavity))
                 {
                     jaw.RemovePart(planningVector);
-                }
-            }
-        }
-
-        /// <summary>
-        /// A null or empty list does nothing. The sleeve and drill protocol are removed from the
-        /// tooth by calls on those objects, while the kit data is only set to null.
-        /// </summary>
-        public static void RemoveSleeveKitProtocolLibrariesFromTeeth(List<Tooth> teeth)
-        {
-            if (teeth != null && teeth.Count > 0)
-            {
-                foreach (Tooth tooth in teeth)
-                {
-                    if (tooth.SurgicalGuideConfiguration != null)
-                    {
-                        if (tooth.SurgicalGuideConfiguration.Sleeve != null)
-                            tooth.SurgicalGuideConfiguration.Sleeve.RemoveFromTooth();
-                        if (tooth.SurgicalGuideConfiguration.SurgicalKitData != null)
-                            tooth.SurgicalGuideConfiguration.SurgicalKitData = null;
-                        if (tooth.SurgicalGuideConfiguration.DrillProtocol != null)
-                            tooth.SurgicalGuideConfiguration.DrillProtocol.RemoveFromTooth();
-                    }
                 }
             }
         }

@@ -737,7 +737,7 @@ namespace DentalProcessors
                 if (GetCurrentInspectionModeState(baseApplicableTeeth[0].Jaw) == InspectionModeState.ImplantPositioning)
                 {
                     // high priority while positioning implants even if all implants are already planned on
-                    priority = this.HighPriority;
+                    priority = HighPriority;
                 }
 
 
@@ -3014,7 +3014,7 @@ namespace DentalProcessors
             // Auto-accept needs every scanned shortest distance beyond its limit.
             if (CollisionDetectionService.GetCollisionDetectionResult(
                 GetJaw(), scene, ToothPartTypeCollection.TestForCollisionsInImplantPlanning)
-                != CollisionDetectionResult.AllScannedShortestDistancesAreBeyondLimit)
+                != CollisionDetectionService.ImplantPlanningCollisionDetectionResult.NoCollision)
             {
                 return false;
             }

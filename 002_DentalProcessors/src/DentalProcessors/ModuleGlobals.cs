@@ -13,6 +13,10 @@ namespace DentalProcessors
 
         public static int ProsthesisMovingJawApplicableTeethLicenseState;
 
+        public static int JawRidgeApplicableTeethLicenseState;
+
+        public static int JawRidgeForbiddenPartsLicenseState;
+
         public static bool DongleActivatorCheckSyncT(int moduleId, int flags)
         {
             return Module1.DongleActivatorCheckSyncT(moduleId, flags);

@@ -52,6 +52,21 @@ namespace DentalData
 
             /// <summary>The user defines the jaw plane (no automatic jaw plane in the prospective inspection mode).</summary>
             public bool DefineJawPlaneManually { get; set; }
+
+            /// <summary>Aligning about a pivot point turns about the top part's reference point (else the implant's).</summary>
+            public bool UseTopReferencePointAsPivotPointForParallelizationAroundPivotPoint { get; set; }
+
+            /// <summary>Parallelizing prosthetic directions aligns the axes directly, without the two-step turn about the implant axis.</summary>
+            public bool SuppressOptimizedParallelizationCalculationForParallelizingProstheticDirection { get; set; }
+
+            /// <summary>The inspection mode starts with the implant placement offered first.</summary>
+            public bool InspectionModeStartsWithImplantPlacementByDefault { get; set; }
+
+            /// <summary>The radius of the helping arrows of the implant positioning, as a share of their length.</summary>
+            public double ImplantPositioningArrowRadiusToLengthRatio { get; set; } = 0.02;
+
+            /// <summary>The safety distance (mm) around implants that a warning starts at.</summary>
+            public double ImplantPlanningInitialSafetyDistanceImplants { get; set; } = 1.0;
         }
     }
 }
