@@ -19,5 +19,14 @@ namespace DentalBaseDotNet
 
         /// <summary>The object collides with mouse clicks as objects do by default.</summary>
         CreateDefaultMouseClickCollision,
+
+        /// <summary>The mouse picks the object by its convex hull as shown.</summary>
+        ColliderType_VisualHullConvex,
+
+        /// <summary>The object itself collides with the mouse.</summary>
+        MOUSE_COLLIDER_SELF,
+
+        /// <summary>The object collides with the mouse by the viewer's latest rule.</summary>
+        LATEST,
     }
 }

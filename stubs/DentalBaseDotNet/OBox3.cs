@@ -74,10 +74,12 @@ namespace DentalBaseDotNet
             return halfAxis.isZeroVector || halfAxis.isNaN_Or_Infinity ? fallback : halfAxis.GetNormalized();
         }
 
-        /// <summary>The plane through the box's center with the normal.</summary>
+        /// <summary>The plane with the normal that touches the box on the normal's side (the box's face there).</summary>
         public CPlane GetPlane(Vec3 normal)
         {
-            return new CPlane(normal, Center);
+            Vec3 n = normal.GetNormalized();
+            double reach = System.Math.Abs(HalfAxisX.Dot(n)) + System.Math.Abs(HalfAxisY.Dot(n)) + System.Math.Abs(HalfAxisZ.Dot(n));
+            return new CPlane(n, Center + n * reach);
         }
 
         /// <summary>The half axis 0 (x), 1 (y) or 2 (z).</summary>
@@ -154,6 +156,37 @@ namespace DentalBaseDotNet
         public OBox3 GetScaled(double factor)
         {
             return new OBox3(Center, HalfAxisX * factor, HalfAxisY * factor, HalfAxisZ * factor);
+        }
+
+        /// <summary>The box with its half axes longer by the offsets along x, y and z.</summary>
+        public OBox3 GetExtendedAxisLengthOffset(double offsetX, double offsetY, double offsetZ)
+        {
+            return new OBox3(Center, Extend(HalfAxisX, offsetX), Extend(HalfAxisY, offsetY), Extend(HalfAxisZ, offsetZ));
+        }
+
+        /// <summary>Whether the boxes overlap: no axis of either box, nor a cross product of two of them, separates them.</summary>
+        public bool Intersect(OBox3 other)
+        {
+            Vec3[] mine = { HalfAxisX, HalfAxisY, HalfAxisZ }, theirs = { other.HalfAxisX, other.HalfAxisY, other.HalfAxisZ };
+            var axes = new System.Collections.Generic.List<Vec3>(mine);
+            axes.AddRange(theirs);
+            foreach (Vec3 a in mine)
+                foreach (Vec3 b in theirs)
+                    axes.Add(a.Cross(b));
+            Vec3 d = other.Center - Center;
+            foreach (Vec3 axis in axes)
+            {
+                if (axis.GetLength() < 1e-12)
+                    continue;
+                double reach = 0;
+                foreach (Vec3 h in mine)
+                    reach += System.Math.Abs(h.Dot(axis));
+                foreach (Vec3 h in theirs)
+                    reach += System.Math.Abs(h.Dot(axis));
+                if (System.Math.Abs(d.Dot(axis)) > reach)
+                    return false;
+            }
+            return true;
         }
     }
 }

@@ -137,16 +137,18 @@ namespace DentalBaseDotNet
 
         public double SquareLength => x * x + y * y + z * z;
 
-        /// <summary>Whether the vectors are equal within 1e-6 in each coordinate.</summary>
-        public bool isAlmostEqual(Vec3 b)
-        {
-            return Math.Abs(x - b.x) < 1e-6 && Math.Abs(y - b.y) < 1e-6 && Math.Abs(z - b.z) < 1e-6;
-        }
-
         /// <summary>The angle between the vectors in degrees (0 to 180).</summary>
         public double CalculateInnerAngleInDegree(Vec3 b)
         {
             return CalculateInnerAngle(b) * 180.0 / Math.PI;
+        }
+
+        public bool isInfinity => double.IsInfinity(x) || double.IsInfinity(y) || double.IsInfinity(z);
+
+        /// <summary>Whether the vectors differ in no coordinate by more than 1e-6.</summary>
+        public bool isAlmostEqual(Vec3 other)
+        {
+            return Math.Abs(x - other.x) <= 1e-6 && Math.Abs(y - other.y) <= 1e-6 && Math.Abs(z - other.z) <= 1e-6;
         }
     }
 }

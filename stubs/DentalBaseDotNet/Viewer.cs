@@ -170,5 +170,31 @@ namespace DentalBaseDotNet
 
         /// <summary>The customer's licence forbids writing output (the stand-in's licence forbids nothing of it).</summary>
         public static bool CustomerDisableOutputWriting { get; set; }
+
+        /// <summary>The objects the camera was last zoomed to; nothing is drawn here.</summary>
+        public List<ViewerObject> ZoomedToObjects { get; private set; } = new List<ViewerObject>();
+
+        public void ZoomToObjects(List<ViewerObject> objects)
+        {
+            ZoomedToObjects = new List<ViewerObject>(objects);
+        }
+
+        /// <summary>Raised when the user releases the mouse over an object.</summary>
+        public event OnMouseUpObjectEvent OnMouseUpObject;
+
+        /// <summary>The user releases the mouse over the spot (raises OnMouseUpObject).</summary>
+        public void MouseUpOnObject(ObjectPartInfo spot)
+        {
+            OnMouseUpObject?.Invoke(new ViewerMouseEventArgs(spot) { Button = System.Windows.Forms.MouseButtons.Left });
+        }
+
+        /// <summary>The user releases the key in the viewer (raises OnViewerKeyUp).</summary>
+        public void KeyUp(System.Windows.Forms.Keys key)
+        {
+            OnViewerKeyUp?.Invoke(this, new System.Windows.Forms.KeyEventArgs(key));
+        }
+
+        /// <summary>Whether the viewer draws with shaders; null: not known (nothing is drawn here).</summary>
+        public bool? HasShaderSupport { get; set; }
 }
 }

@@ -421,6 +421,42 @@ namespace DentalData
             /// <summary>The abutment rescan workflow is supported (off).</summary>
             public static bool AbutmentRescanWorkflowSupported { get; set; }
 
+            /// <summary>An imported margin on the estimated substructure surface is not taken without asking when it lay too far from it (off).</summary>
+            public static bool AbutmentRescanWorkflowForceAutoImportReprojectionOnSubsurfaceStopsIt { get; set; }
+
+            /// <summary>From how far (mm) the imported margin lay from the estimated substructure surface it is not taken without asking.</summary>
+            public static double AbutmentRescanWorkflowForceAutoImportReprojectionOnSubsurfaceStopsItProjectionDistanceThreshold { get; set; } = 0.1;
+
+            /// <summary>The offset (mm) by which screw channels are cut out of the scanned substructure design; NaN: not cut out.</summary>
+            public static double AbutmentRescanWorkflowConsiderScanOfSubstructureDesignCutOutScrewChannelOffset { get; set; } = double.NaN;
+
+            /// <summary>The longest hole border (mm) closed in the scanned substructure design; NaN: none closed.</summary>
+            public static double AbutmentRescanWorkflowConsiderScanOfSubstructureDesignCloseHoleLength { get; set; } = double.NaN;
+
+            /// <summary>The markets whose regulatory clearance an abutment's implant library must have; none: not checked.</summary>
+            public static System.Collections.Generic.List<string> RegulatoryMarketComplianceRequiredForAbutmentCAD { get; set; } = new System.Collections.Generic.List<string>();
+
+            /// <summary>The abutment height limits are checked on screw-retained teeth too.</summary>
+            public static bool MaxAbutmentHeightEnforceForScrewRetainedTeeth { get; set; }
+
+            /// <summary>The abutment angulation limits are checked on screw-retained teeth too; null: not said.</summary>
+            public static bool? MaxAngulationAbutmentEnforceForScrewRetainedTeeth { get; set; }
+
+            /// <summary>... but never on screw-retained bridges.</summary>
+            public static bool MaxAngulationAbutmentEnforceForScrewRetainedTeethNeverForBridges { get; set; }
+
+            /// <summary>... but never on copied-and-pasted or virtually extracted teeth.</summary>
+            public static bool MaxAngulationAbutmentEnforceForScrewRetainedTeethNeverForCopyAndPaste { get; set; }
+
+            /// <summary>... but never on wax-up scans.</summary>
+            public static bool MaxAngulationAbutmentEnforceForScrewRetainedTeethNeverForWaxupScans { get; set; }
+
+            /// <summary>A further largest abutment angulation (degrees) for every implant; NaN: none.</summary>
+            public static double MaxAngulationAbutmentAdditionalLimit { get; set; } = double.NaN;
+
+            /// <summary>The premill check leaves out teeth whose top is the emergence profile edit part.</summary>
+            public static bool AbutmentValidationPremillAndImplantTransitionIgnoreForEmergenceProfileEditInterface { get; set; }
+
             /// <summary>A production blank alignment object may be loaded (off).</summary>
             public static bool AddRemoveMeshAllowLoadProstheticProductionBlankAlignmentObject { get; set; }
 
@@ -723,6 +759,38 @@ namespace DentalData
 
             /// <summary>The implant planning runs with its developer aids.</summary>
             public static bool ImplantPlanningDebugMode { get; set; }
+
+            /// <summary>The wizard's virtual extraction also takes the provisional teeth whose bridge replacement is still to be extracted.</summary>
+            public static bool ProvisionalPonticExtractInWizard { get; set; }
+
+            /// <summary>The virtual preparation is offered only on the teeth its steps allow (a tooth clicked directly still, when set below).</summary>
+            public static bool VirtualPreparationLimitReconsructionType { get; set; }
+
+            public static bool VirtualPreparationLimitReconsructionTypeIgnoreWhenDirectlyClicked { get; set; }
+
+            /// <summary>The virtual preparation gets high priority only once the user started its workflow.</summary>
+            public static bool VirtualPreparationHighPriorityOnlyIfTriggeredByUser { get; set; }
+
+            /// <summary>The virtual preparation is drawn as the outline of its border only.</summary>
+            public static bool VirtualPreparationMarginDrawStyleBoundaryOnly { get; set; }
+
+            /// <summary>The outline's thickness; NaN keeps the part's own.</summary>
+            public static double VirtualPreparationMarginDrawStyleBoundaryOnly_LineThickness { get; set; } = double.NaN;
+
+            /// <summary>The restoration limits the virtual preparation from outside.</summary>
+            public static bool VirtualPreparationRestorationAsLimit { get; set; }
+
+            /// <summary>The minimal thickness step makes the crown and inlay bottoms anew (else it pushes the parts out onto the marker).</summary>
+            public static bool SetMinThicknessProcessorRecreatesCrownBottoms { get; set; }
+
+            /// <summary>The minimal thickness step works on abutment teeth too.</summary>
+            public static bool SetMinThicknessShowAbutmentMinThickness { get; set; }
+
+            /// <summary>The minimal thickness step works on telescopes too.</summary>
+            public static bool SetMinThicknessShowForTelescopes { get; set; }
+
+            /// <summary>Crowns and abutments on a waxup bottom get their minimal thickness from the waxup bottom.</summary>
+            public static bool WaxupBottomSpecialMinThicknessHandlingForCrownsAndAbutments { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

@@ -439,5 +439,79 @@ namespace DentalData
         public static ToothPartTypeCollection VisibleInJawRidgeDefinitionProcessor => Named("Scan");
 
         public static ToothPartTypeCollection MouseColliderInJawRidgeDefinitionProcessor => Named("Scan");
+
+        /// <summary>Merged bridges, waxups, pontics or tooth parts that are no substructures and no other appliances.</summary>
+        public static ToothPartTypeCollection MergedBridgesOrWaxupsOrPonticsOrTeethExcludingSubstructuresAndOtherAppliances
+        {
+            get
+            {
+                ToothPartTypeCollection merged = Named("MergedBridge", "MergedWaxup", "MergedAnatomicWaxup", "MergedPontic", "MergedToothParts");
+                return merged.Minus(NamedAlso(merged, "Substructure", "Appliance"));
+            }
+        }
+
+        /// <summary>The abutment tops (the abutment itself, its top and the telescope crown's abutment), not the restorations screwed onto an implant.</summary>
+        public static ToothPartTypeCollection AbutmentTopLikePartsThatAreNotScrewRetainedTeeth
+        {
+            get
+            {
+                ToothPartTypeCollection tops = Named("AbutmentTop").Join(new ToothPartTypeCollection(ToothPartType.Abutment, ToothPartType.TCAbutment));
+                return tops.Minus(NamedAlso(tops, "Scan", "Substructure", "Estimated", "Bottom"));
+            }
+        }
+
+        /// <summary>The restorations a session leaves aside when it focuses on the ortho plan alone: the reconstructions.</summary>
+        public static ToothPartTypeCollection ReconstructionPartsToIgnoreWhenFullyFocussingOnOrthoPlan => Reconstructions;
+
+        /// <summary>The virtual preparations (and their bases) of crowns.</summary>
+        public static ToothPartTypeCollection VirtualPreparationOrBasePartsForCrowns => NamedAlso(VirtualPreparations, "Crown");
+
+        /// <summary>The virtual preparations (and their bases) of veneers.</summary>
+        public static ToothPartTypeCollection VirtualPreparationOrBasePartsForVeneers => NamedAlso(VirtualPreparations, "Veneer");
+
+        /// <summary>Each virtual preparation type to the type of the tooth model adapted to it (the type named after it with "ToothmodelAdapted" or "Adapted"), where there is one.</summary>
+        public static Dictionary<ToothPartType, ToothPartType> MapVirtualPreparationToAdaptedToothModel => MapByName(VirtualPreparations, "ToothmodelAdapted", "Adapted");
+
+        /// <summary>Each virtual preparation type to the type of its minimum thickness part (named after it with "Minthickness"), where there is one.</summary>
+        public static Dictionary<ToothPartType, ToothPartType> MapVirtualPreparationToMinThicknessPart => MapByName(VirtualPreparations, "Minthickness");
+
+        /// <summary>Each type of the set to the first type named after it with one of the endings (case ignored).</summary>
+        private static Dictionary<ToothPartType, ToothPartType> MapByName(ToothPartTypeCollection set, params string[] endings)
+        {
+            var map = new Dictionary<ToothPartType, ToothPartType>();
+            foreach (ToothPartType t in set.Distinct())
+                foreach (string ending in endings)
+                    if (!map.ContainsKey(t) && Enum.TryParse(t + ending, true, out ToothPartType target) && target != t)
+                        map.Add(t, target);
+            return map;
+        }
+
+        /// <summary>What the ortho-reduced tooth cuts away.</summary>
+        public static ToothPartTypeCollection OrthoReducedCutAwayParts => NamedAlso(OrthoReducedParts, "CutAway");
+
+        /// <summary>The virtual preparations with the parts made on them (bases, tops, markers, adapted models): every part type named so.</summary>
+        public static ToothPartTypeCollection VirtualPreparationsAndAllRelatedBaseAndTopParts => VirtualPreparations;
+
+        /// <summary>Each type of the set for which a part type of its name followed by one of the suffixes (the first found) exists, mapped to that type.</summary>
+        private static Dictionary<ToothPartType, ToothPartType> MapToNamedWithSuffix(ToothPartTypeCollection set, params string[] suffixes)
+        {
+            var map = new Dictionary<ToothPartType, ToothPartType>();
+            foreach (string name in Enum.GetNames(typeof(ToothPartType)))
+            {
+                ToothPartType type = (ToothPartType)Enum.Parse(typeof(ToothPartType), name);
+                if (!set.Contains(type))
+                    continue;
+                foreach (string suffix in suffixes)
+                {
+                    ToothPartType related;
+                    if (Enum.TryParse(name + suffix, true, out related))
+                    {
+                        map[type] = related;
+                        break;
+                    }
+                }
+            }
+            return map;
+        }
     }
 }

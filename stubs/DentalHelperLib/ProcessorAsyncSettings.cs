@@ -18,5 +18,8 @@ namespace DentalHelperLib
 
         /// <summary>Whether the viewer's context menu stays usable while the step runs.</summary>
         public bool EnableContextMenu { get; set; }
+
+        /// <summary>The user may work with the viewer's objects while the step calculates.</summary>
+        public bool EnableViewerObjectInteraction { get; set; } = true;
     }
 }

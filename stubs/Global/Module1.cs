@@ -387,4 +387,27 @@ public static unsafe class Module1
     public static int nuf;
 
     public static int hjy;
+
+    // The virtual stump's licence check state (0 not asked yet, 1 being asked or refused, 2 granted).
+    public static int vdx;
+
+    /// <summary>Hands the part on as the viewer object it is.</summary>
+    public static DentalBaseDotNet.ViewerObject ToothPartToViewerObject(DentalData.ToothPart part)
+    {
+        return part;
+    }
+
+    /// <summary>
+    /// Writes the mesh's deformation weights into its texture coordinates (channels as given). The
+    /// meshes here hold positions only (the viewer objects keep weights and texture coordinates), so
+    /// there is nothing to copy.
+    /// </summary>
+    public static void StoreDeformationWeightsToTextureCoordinates(DentalBase.IMesh* mesh, int weightChannel, int textureChannel, int coordinate)
+    {
+    }
+
+    /// <summary>Reads the deformation weights back from the texture coordinates: as above, nothing to copy here.</summary>
+    public static void RestoreDeformationWeightsFromTextureCoordinates(DentalBase.IMesh* mesh, int weightChannel, int textureChannel, int coordinate)
+    {
+    }
 }

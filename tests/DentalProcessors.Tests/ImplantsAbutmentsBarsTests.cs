@@ -401,5 +401,122 @@ namespace DentalProcessors.Tests
             Assert.Null(processor.GenerateEmergenceProfileBorder(other, new MeshCurveObjectDotNet(new[] { Vec3.Zero, Vec3.AxisX })));
             Assert.False(EmergenceProfileProcessor.IsFreeDrawAcceptable(other, (MeshCurveObjectDotNet)null));
         }
+
+        [Fact]
+        public void P14_AbutmentInsertionEditorShowsTheCommonAbutmentAxisOnEachAbutmentWithItsDangerAngle()
+        {
+            var teeth = ProcessorHost.CaseFile.Load(AbutmentCase).Jaw.Teeth.Where(t => t.ToothNumber == 36 || t.ToothNumber == 46 || t.ToothNumber == 35).OrderBy(t => -t.ToothNumber % 10).ToList();
+            Assert.Equal(new[] { 36, 46, 35 }, teeth.Select(t => t.ToothNumber));
+            foreach (Tooth t in teeth)
+            {
+                t.AxisOcclusal = Vec3.AxisZ;
+                t.AxisAbutmentTop = Vec3.AxisZ;
+            }
+            // 35's abutment top leans 60 degrees: the common abutment axis lies 30 degrees off both teeth's occlusal axes.
+            teeth[2].AxisAbutmentTop = Matrix4.Rotation(Vec3.AxisX, Math.PI / 3).MultDirMatrix(Vec3.AxisZ);
+            // The abutment bottoms the axes are edited on.
+            foreach (Tooth t in new[] { teeth[0], teeth[2] })
+                t.AddPart(new ToothPart(ToothPartType.AbutmentBottom, t[ToothPartType.Abutment]?.Scene ?? t[ToothPartType.AbutmentSupport].Scene));
+            var editor = new AbutmentInsertionDirectionEditor(null, new ToothPartTypeCollection(ToothPartType.AbutmentSupport, ToothPartType.Abutment));
+            editor.StartInsertionEditSession(teeth, new System.Collections.Generic.List<double> { 0.3, 0.2, 0.1 }, true);
+
+            // 46 has no abutment and gets no edit part; the danger angles go by the teeth's places in the list.
+            Assert.Empty(teeth[1].GetAllPartsByType(ToothPartType.AngleEditToothPart));
+            var edit36 = (AngleEditToothPart)teeth[0].GetAllPartsByType(ToothPartType.AngleEditToothPart).Single();
+            var edit35 = (AngleEditToothPart)teeth[2].GetAllPartsByType(ToothPartType.AngleEditToothPart).Single();
+            Assert.Equal(0.3, edit36.EditAxis.MaxAngleInRad);
+            Assert.Equal(-0.1, edit35.EditAxis.MinAngleInRad);
+            Assert.Equal(30, edit36.ShownAngleInDegrees, 6);
+            Assert.Equal(30, edit35.ShownAngleInDegrees, 6);
+            // Moving one updates the other.
+            Assert.Same(edit35, edit36.OtherPartsToUpdate.Single());
+            Assert.Same(edit36, edit35.OtherPartsToUpdate.Single());
+        }
+
+        private static string RescanCase => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", "rescan", "rescan.case");
+
+        [Fact]
+        public void P14_RescannedAbutmentsSubstructureIsMadeAgainOnItsScannedDesignInsideTheMargin()
+        {
+            try
+            {
+                var (exit, output) = Start.Run("AbutmentSubstructureScanMarginProcessor", RescanCase);
+                Assert.Equal(0, exit);
+                // The design's skirt below the margin is left out: 72 triangles less its 16.
+                Assert.Contains("ptAbutmentTopCrownSubstructure: 33 vertices, 56 triangles, centre (0, 0, 2.255)", output);
+
+                // Without the rescan workflow no tooth is offered.
+                var scene = ProcessorHost.CaseFile.Load(RescanCase);
+                Config.ApplicationSettings.AbutmentRescanWorkflowSupported = false;
+                int priority = 0;
+                Assert.Empty(new AbutmentSubstructureScanMarginProcessor().GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            }
+            finally
+            {
+                Config.ApplicationSettings.AbutmentRescanWorkflowSupported = false;
+            }
+        }
+
+        [Fact]
+        public void P14_MarginFromTheCervicalBorderIsTakenWithoutAskingOnlyWhenItLayCloseToTheDesign()
+        {
+            bool force = Config.ApplicationSettings.AbutmentRescanWorkflowForceAutoImportReprojectionOnSubsurfaceStopsIt;
+            double threshold = Config.ApplicationSettings.AbutmentRescanWorkflowForceAutoImportReprojectionOnSubsurfaceStopsItProjectionDistanceThreshold;
+            try
+            {
+                // Only the die of the abutment was scanned: its foot is the cervical border.
+                Tooth t = LoadTooth(RescanCase, 36);
+                t[ToothPartType.ptAbutmentTopScanStlData].PartType = ToothPartType.ptDieScanStlData;
+                t.RemovePartByType(ToothPartType.ptAbutmentTopCrownSubstructure);
+                using (var processor = new AbutmentSubstructureScanMarginProcessor { ApplicableTeeth = { t } })
+                {
+                    processor.CurrentTooth = t;
+                    // The border (radius 3 at z 0) laid onto the design's surface, which runs 0.2 mm outside it.
+                    ToothPart surface = processor.SearchPart;
+                    Assert.Equal(ToothPartType.ptAbutmentTopCrownEstimatedSubstructureSurface, surface.PartType);
+                    Assert.Equal(8, processor.m_PreparationMargin.PointCount);
+                    Assert.All(processor.m_PreparationMargin.PointsGlobal, p => Assert.Equal(3.2, Math.Sqrt(p.x * p.x + p.y * p.y), 3));
+                    Assert.Equal(0.2, surface.GetMeshData_Double("AbutmentTopRestoreMarginLineFromCervicalBorder_MaxProjectionDistance_36").Value, 3);
+
+                    Assert.Equal(false, processor.AllowAutoAcceptImportedMargin(t));
+                    Config.ApplicationSettings.AbutmentRescanWorkflowForceAutoImportReprojectionOnSubsurfaceStopsIt = true;
+                    Config.ApplicationSettings.AbutmentRescanWorkflowForceAutoImportReprojectionOnSubsurfaceStopsItProjectionDistanceThreshold = 0.1;
+                    Assert.Equal(false, processor.AllowAutoAcceptImportedMargin(t));
+                    Config.ApplicationSettings.AbutmentRescanWorkflowForceAutoImportReprojectionOnSubsurfaceStopsItProjectionDistanceThreshold = 0.5;
+                    Assert.Equal(true, processor.AllowAutoAcceptImportedMargin(t));
+                    Config.ApplicationSettings.AbutmentRescanWorkflowForceAutoImportReprojectionOnSubsurfaceStopsItProjectionDistanceThreshold = double.NaN;
+                    Assert.Equal(false, processor.AllowAutoAcceptImportedMargin(t));
+                }
+            }
+            finally
+            {
+                Config.ApplicationSettings.AbutmentRescanWorkflowForceAutoImportReprojectionOnSubsurfaceStopsIt = force;
+                Config.ApplicationSettings.AbutmentRescanWorkflowForceAutoImportReprojectionOnSubsurfaceStopsItProjectionDistanceThreshold = threshold;
+                Config.ApplicationSettings.AbutmentRescanWorkflowSupported = false;
+            }
+        }
+
+        [Fact]
+        public void P14_ScannedDesignsFootIsClosedOnlyWhenItsBorderIsNoLongerThanTheSetLength()
+        {
+            double closeHoleLength = Config.ApplicationSettings.AbutmentRescanWorkflowConsiderScanOfSubstructureDesignCloseHoleLength;
+            try
+            {
+                // The design's foot is an octagon of radius 3.7: its border is 22.65 mm long.
+                foreach (var (length, triangles) in new[] { (double.NaN, 72), (20.0, 72), (23.0, 80) })
+                {
+                    Config.ApplicationSettings.AbutmentRescanWorkflowConsiderScanOfSubstructureDesignCloseHoleLength = length;
+                    Tooth t = LoadTooth(RescanCase, 36);
+                    ToothPart surface = AbutmentSubstructureScanMarginProcessor.GetOrGenerateAbutmentTopCrownEstimatedSubstructureSurface(t, t[ToothPartType.ptAbutmentTopScanStlData], null);
+                    Assert.Equal(triangles, surface.TriangleCount);
+                    Assert.Same(surface, t[ToothPartType.ptAbutmentTopCrownEstimatedSubstructureSurface]);
+                }
+            }
+            finally
+            {
+                Config.ApplicationSettings.AbutmentRescanWorkflowConsiderScanOfSubstructureDesignCloseHoleLength = closeHoleLength;
+                Config.ApplicationSettings.AbutmentRescanWorkflowSupported = false;
+            }
+        }
     }
 }

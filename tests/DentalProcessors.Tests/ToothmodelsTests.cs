@@ -409,5 +409,215 @@ namespace DentalProcessors.Tests
             Assert.Equal(0, crown.GetMeshData_Int("CloudCrownGenerationLockCrownUntilAccept"));
             processor.Dispose();
         }
+
+        [Fact]
+        public void P7_VirtualExtractionCutsTheClickedToothOutOfTheScan()
+        {
+            var (exit, output) = Start.Run("VirtualToothExtractionProcessor", Case("extraction"), "--click", "-3,0,2", "--key", "Delete");
+            Assert.Equal(0, exit);
+            // The 4 x 4 squares of the scan inside tooth 11's line (32 of 144 triangles) become its model.
+            Assert.Contains("LibraryModel: 25 vertices, 32 triangles", output);
+            Assert.Equal(2, output.Split('\n').Count(l => l.Contains("UpperScan: 91 vertices, 112 triangles")));
+        }
+
+        [Fact]
+        public void P7_CopyAndPasteCopiesTheClickedToothAndLeavesTheScan()
+        {
+            Scene scene = ProcessorHost.CaseFile.Load(Case("extraction"));
+            Tooth tooth = scene.Jaw.Teeth.Single(t => t.ToothNumber == 11);
+            ToothPart scan = tooth[ToothPartType.UpperScan];
+            using (var processor = new CopyAndPasteToothProcessor())
+            {
+                processor.ApplicableTeeth.AddRange(scene.Jaw.Teeth);
+                // A click on the scan outside every tooth's line picks nothing.
+                processor.OnOnMouseUpObject(new ViewerMouseEventArgs(new ObjectPartInfo(scan, true, new Vec3(3, 0, 2), Vec3.NaN, -1, -1)));
+                Assert.Null(processor.ActiveSegment);
+                processor.OnOnMouseUpObject(new ViewerMouseEventArgs(new ObjectPartInfo(scan, true, new Vec3(-3, 0, 2), Vec3.NaN, -1, -1)));
+                Assert.Same(tooth, processor.ActiveSegment.Tooth);
+                foreach (Tooth t in scene.Jaw.Teeth)
+                    processor.FinalizeActionForTooth(t);
+            }
+            ToothPart model = tooth[ToothPartType.LibraryModel];
+            Assert.Equal(32, model.TriangleCount);
+            Assert.True(CopyAndPasteToothProcessor.WasToothModelCreatedByCopyFromScanData(model));
+            Assert.True(model.GetProcessorsUsed(typeof(CopyAndPasteToothProcessor)));
+            Assert.Equal(144, scan.TriangleCount);
+            Assert.False(scan.GetProcessorsUsed(typeof(CopyAndPasteToothProcessor)));
+        }
+
+        [Fact]
+        public void P7_WizardExtractsTheFirstToothOfAnExtractionModeWhoseModelIsNotCopiedYet()
+        {
+            var scene = new Scene();
+            var t11 = new Tooth(11) { ReconstructionType = ReconstructionType.Natural };
+            var t21 = new Tooth(21) { ReconstructionType = ReconstructionType.Natural };
+            var t22 = new Tooth(22) { ReconstructionType = ReconstructionType.Natural };
+            foreach (Tooth t in new[] { t11, t21, t22 })
+                scene.Jaw.AddTooth(t);
+            t21.SetConstructionParam(ConstructionParam.MODE_VIRTUAL_EXTRACTION_IN_WIZARD, 4);
+            t22.SetConstructionParam(ConstructionParam.MODE_VIRTUAL_EXTRACTION_IN_WIZARD, 7);
+            bool implantPlanning = Config.ApplicationSettings.ImplantPlanningMode;
+            Config.ApplicationSettings.ImplantPlanningMode = false;
+            try
+            {
+                using var processor = new VirtualToothExtractionProcessor { CalculateApplicableTeethForWizard = true };
+                int priority = 0;
+                Assert.Equal(new[] { t21 }, processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+                Assert.Equal(DentalHelperLib.IProcessor.HighPriority, priority);
+                // Once 21's model was made by copy and paste, 22 is next; then none is left.
+                Part(t21, ToothPartType.LibraryModel, scene, new double[0]).SetMeshData_Int("CreatedByCopyAndPaste", 1);
+                Assert.Equal(new[] { t22 }, processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+                Part(t22, ToothPartType.LibraryModel, scene, new double[0]).SetMeshData_Int("CreatedByCopyAndPaste", 1);
+                Assert.Equal(3, processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority).Count);
+                Assert.Equal(0, priority);
+            }
+            finally
+            {
+                Config.ApplicationSettings.ImplantPlanningMode = implantPlanning;
+            }
+        }
+
+        [Fact]
+        public void P7_ToothCountsAsExtractedFromAScanByItsSetUpModeElseByTheScansOldRecord()
+        {
+            var scene = new Scene();
+            var tooth = new Tooth(11);
+            scene.Jaw.AddTooth(tooth);
+            ToothPart scan = Part(tooth, ToothPartType.SCANNED_TOOTH, scene, new double[0]);
+            Assert.False(VirtualToothExtractionProcessor.WasToothNumberExtractedFromScanCheckMetaDataAndParam(null, 11));
+            // Neither the mode nor a record: unknown.
+            Assert.Null(VirtualToothExtractionProcessor.WasToothNumberExtractedFromScanCheckMetaDataAndParam(scan, 11));
+            // The set-up routine tooth mode counts only on a scan the extraction step worked on.
+            tooth.SetConstructionParam(ConstructionParam.MODE_VIRTUAL_EXTRACTION_IN_WIZARD, 6);
+            Assert.Null(VirtualToothExtractionProcessor.WasToothNumberExtractedFromScanCheckMetaDataAndParam(scan, 11));
+            scan.SetProcessorsUsed(typeof(VirtualToothExtractionProcessor));
+            Assert.True(VirtualToothExtractionProcessor.WasToothNumberExtractedFromScanCheckMetaDataAndParam(scan, 11));
+            Assert.Null(VirtualToothExtractionProcessor.WasToothNumberExtractedFromScanCheckMetaDataAndParam(scan, 21));
+            // A record of extracted teeth on the scan answers for the other numbers.
+            scan.SetMeshData_Int("ModifiedByVirtualToothExtractionProcessor", 1);
+            scan.SetMeshData_Int("ModifiedByVirtualToothExtractionProcessor_1_ToothNumber", 21);
+            Assert.True(VirtualToothExtractionProcessor.WasToothNumberExtractedFromScanCheckMetaDataAndParam(scan, 21));
+            Assert.False(VirtualToothExtractionProcessor.WasToothNumberExtractedFromScanCheckMetaDataAndParam(scan, 12));
+        }
+
+        [Fact]
+        public void P7_VirtualStumpStopsAtItsLicenceCheck()
+        {
+            var (exit, output) = Start.Run("VirtualStumpProcessor", Start.CrownCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("Refused: licence module 9966 is not activated.", output);
+        }
+
+        [Fact]
+        public void P7_VirtualStumpContinuesThePreparationDownAlongTheInsertionAxisBehindTheLicenceCheck()
+        {
+            var scene = new Scene();
+            var tooth = new Tooth(36) { AxisInsertion = new Vec3(0, 0, 1) };
+            scene.Jaw.AddTooth(tooth);
+            // A preparation like a pyramid 2 high on a 4 x 4 square, open at its foot.
+            Part(tooth, ToothPartType.Preparation, scene, new double[] { -2, -2, 0, 2, -2, 0, 2, 2, 0, -2, 2, 0, 0, 0, 2 },
+                0, 1, 4, 1, 2, 4, 2, 3, 4, 3, 0, 4);
+            using (var processor = new VirtualStumpProcessor())
+            {
+                // As the control does once the step is prepared (its axis arrows need WPF).
+                processor.ApplicableTeeth.Add(tooth);
+                processor.PrepareActionForTooth(tooth);
+                processor.UpdateActionForTooth(tooth);
+                Assert.False(processor.ProcessorException.Error);
+            }
+            ToothPart stump = tooth[ToothPartType.ToothStump];
+            // The four sides, and a wall of two triangles below each edge of the foot, 2 deep.
+            Assert.Equal(9, stump.VertexCount);
+            Assert.Equal(12, stump.TriangleCount);
+            Assert.Equal(-2, stump.GetVerticesInWorld().Min(p => p.z), 6);
+            Assert.Equal(new Vec3(0, 0, 1), tooth.AxisInsertion);
+            Assert.True(stump.GetProcessorsUsed(typeof(VirtualStumpProcessor)));
+        }
+
+        [Fact]
+        public void P7_VirtualPreparationMarginStopsAtItsLicenceCheck()
+        {
+            var (exit, output) = Start.Run("VirtualPreparationMarginForCrownProcessor", Case("virtualprep"));
+            Assert.Equal(3, exit);
+            Assert.Contains("Refused: the processor's licence check refuses it.", output);
+        }
+
+        [Fact]
+        public void P7_VirtualPreparationMarginMakesThePreparationOnTheDentinAndKeepsItsAxisBehindTheLicenceCheck()
+        {
+            Scene scene = ProcessorHost.CaseFile.Load(Case("virtualprep"));
+            Tooth tooth = scene.Jaw.Teeth.Single();
+            ToothPart dentin = tooth[ToothPartType.Dentin];
+            using (var processor = new VirtualPreparationMarginForCrownProcessor())
+            {
+                processor.ApplicableTeeth.Add(tooth);
+                processor.CurrentTooth = tooth;
+                processor.FinalizeActionForTooth(tooth);
+            }
+            ToothPart preparation = tooth[ToothPartType.VirtualPreparationCrown];
+            // The dentin inside the margin found where its scan ends (all of it), carried by the dentin, with the
+            // dentin's axis kept under both keys.
+            Assert.Equal(dentin.TriangleCount, preparation.TriangleCount);
+            Assert.Same(dentin, preparation.ChildObjectParent);
+            Assert.Equal(new Vec3(0, 0, 1), preparation.GetMeshData_Direction("VirtualPreparationAxis_VirtualPreparationCrown"));
+            Assert.Equal(new Vec3(0, 0, 1), preparation.GetMeshData_Direction("AxisOcclusal"));
+        }
+
+        [Fact]
+        public void P7_VirtualPreparationMarginFollowsTheSessionsTreatmentPlanOptions()
+        {
+            Scene scene = ProcessorHost.CaseFile.Load(Case("virtualprep"));
+            Tooth tooth = scene.Jaw.Teeth.Single();
+            var teeth = new System.Collections.Generic.List<Tooth> { tooth };
+            using (var crown = new VirtualPreparationMarginForCrownProcessor())
+            using (var veneer = new VirtualPreparationMarginForVeneerProcessor())
+            {
+                int priority = 0;
+                Assert.True(crown.IsApplicableTooth(tooth, teeth, ref priority));
+                // Leaving crowns out of the session drops the crown step, not the veneer step.
+                scene.Jaw.TreatmentPlanOptions = new TreatmentPlanOptions { InteractiveSessionIncludeCrown = false };
+                Assert.False(crown.IsApplicableTooth(tooth, teeth, ref priority));
+                Assert.True(veneer.IsApplicableTooth(tooth, teeth, ref priority));
+                // Leaving the initial situation out drops every step that reads the dentin.
+                scene.Jaw.TreatmentPlanOptions = new TreatmentPlanOptions { InteractiveSessionIncludeInitialSituation = false };
+                Assert.False(veneer.IsApplicableTooth(tooth, teeth, ref priority));
+            }
+        }
+
+        [Fact]
+        public void P7_VirtualPreparationStopsAtItsLicenceCheck()
+        {
+            var (exit, output) = Start.Run("VirtualPreparationForCrownProcessor", Case("virtualprep"));
+            Assert.Equal(3, exit);
+            Assert.Contains("Refused: the processor's licence check refuses it.", output);
+        }
+
+        [Fact]
+        public void P7_VirtualPreparationShrinksThePreparationInwardsAndKeepsItsMarginBehindTheLicenceCheck()
+        {
+            Scene scene = ProcessorHost.CaseFile.Load(Case("virtualprep"));
+            Tooth tooth = scene.Jaw.Teeth.Single();
+            var preparation = new ToothPart(ToothPartType.FullContourModelWithPreparation, scene);
+            preparation.CopyMeshFrom(tooth[ToothPartType.Dentin]);
+            tooth.AddPart(preparation);
+            tooth.SetConstructionParam(ConstructionParam.ReducedToothForCrownPreparation, 0.5);
+            using (var processor = new VirtualPreparationForCrownProcessor())
+            {
+                processor.ApplicableTeeth.Add(tooth);
+                processor.FinalizeAction();
+                Assert.False(processor.ProcessorException.Error);
+            }
+            Vec3[] before = preparation.GetVerticesInWorld();
+            Vec3[] after = tooth[ToothPartType.FullContourModelWithVirtualPreparation].GetVerticesInWorld();
+            // The open foot (z = 0) stays; the tip of the top (z = 6) goes 0.5 down, the rest 0.5 inwards.
+            for (int i = 0; i < before.Length; i++)
+            {
+                if (before[i].z == 0)
+                    Assert.Equal(before[i], after[i]);
+                else
+                    Assert.Equal(0.5, (before[i] - after[i]).Length, 6);
+            }
+            Assert.Equal(5.5, after.Max(p => p.z), 6);
+        }
     }
 }
