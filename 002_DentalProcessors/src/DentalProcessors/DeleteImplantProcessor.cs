@@ -53,9 +53,9 @@ namespace DentalProcessors
                 {
                     // HasImplant alone is not enough; the implant part must also have been
                     // processed by ImplantPositioningProcessor.
-                    if (t[ToothPartType.IMPLANT] != null)
+                    if (t[ToothPartType.ImplantForImplantPlanning] != null)
                     {
-                        var implant = t[ToothPartType.IMPLANT];
+                        var implant = t[ToothPartType.ImplantForImplantPlanning];
                         if (implant.GetProcessorsUsed(typeof(ImplantPositioningProcessor)))
                         {
                             retTeeth.Add(t);
@@ -122,7 +122,7 @@ namespace DentalProcessors
             {
                 if (ImplantPlanningHelper.HasImplant(t))
                 {
-                    implantsOfTeeth.Add((PlanningImplant)t.GetPartByType(ToothPartType.IMPLANT));
+                    implantsOfTeeth.Add((PlanningImplant)t.GetPartByType(ToothPartType.ImplantForImplantPlanning));
                 }
             }
 
