@@ -433,30 +433,6 @@ namespace DentalData
             /// <summary>The longest hole border (mm) closed in the scanned substructure design; NaN: none closed.</summary>
             public static double AbutmentRescanWorkflowConsiderScanOfSubstructureDesignCloseHoleLength { get; set; } = double.NaN;
 
-            /// <summary>The markets whose regulatory clearance an abutment's implant library must have; none: not checked.</summary>
-            public static System.Collections.Generic.List<string> RegulatoryMarketComplianceRequiredForAbutmentCAD { get; set; } = new System.Collections.Generic.List<string>();
-
-            /// <summary>The abutment height limits are checked on screw-retained teeth too.</summary>
-            public static bool MaxAbutmentHeightEnforceForScrewRetainedTeeth { get; set; }
-
-            /// <summary>The abutment angulation limits are checked on screw-retained teeth too; null: not said.</summary>
-            public static bool? MaxAngulationAbutmentEnforceForScrewRetainedTeeth { get; set; }
-
-            /// <summary>... but never on screw-retained bridges.</summary>
-            public static bool MaxAngulationAbutmentEnforceForScrewRetainedTeethNeverForBridges { get; set; }
-
-            /// <summary>... but never on copied-and-pasted or virtually extracted teeth.</summary>
-            public static bool MaxAngulationAbutmentEnforceForScrewRetainedTeethNeverForCopyAndPaste { get; set; }
-
-            /// <summary>... but never on wax-up scans.</summary>
-            public static bool MaxAngulationAbutmentEnforceForScrewRetainedTeethNeverForWaxupScans { get; set; }
-
-            /// <summary>A further largest abutment angulation (degrees) for every implant; NaN: none.</summary>
-            public static double MaxAngulationAbutmentAdditionalLimit { get; set; } = double.NaN;
-
-            /// <summary>The premill check leaves out teeth whose top is the emergence profile edit part.</summary>
-            public static bool AbutmentValidationPremillAndImplantTransitionIgnoreForEmergenceProfileEditInterface { get; set; }
-
             /// <summary>A production blank alignment object may be loaded (off).</summary>
             public static bool AddRemoveMeshAllowLoadProstheticProductionBlankAlignmentObject { get; set; }
 
@@ -791,6 +767,57 @@ namespace DentalData
 
             /// <summary>Crowns and abutments on a waxup bottom get their minimal thickness from the waxup bottom.</summary>
             public static bool WaxupBottomSpecialMinThicknessHandlingForCrownsAndAbutments { get; set; }
+
+            /// <summary>The multi-tooth segmentation finds the teeth on the scan by itself.</summary>
+            public static bool MultiToothSegmentationPerformAutoDetectionAllowed { get; set; } = true;
+
+            /// <summary>The multi-tooth segmentation checks that a tooth's scan is plausible for the tooth.</summary>
+            public static bool MultiToothSegmentationPlausabilityCheck { get; set; } = true;
+
+            /// <summary>Without a neighbour, the mesial axis of a molar or premolar is taken from the next teeth of its quadrant.</summary>
+            public static bool MultiToothSegmentationEstimateMesialAxisForMolarsAndPremolarsLinearly { get; set; } = true;
+
+            /// <summary>Axes guessed again at the end of the segmentation keep the mesial axis orthogonal to the occlusal axis.</summary>
+            public static bool MultiToothSegmentationEstimateAllGuessedAxesAgainAtTheEndOfCalculationProjectToAxisO { get; set; } = true;
+
+            /// <summary>In the wizard, a tooth whose gingiva is still missing counts as not yet segmented.</summary>
+            public static bool MultiToothSegmentationWizardCheckForMissingGingivaSegmentation { get; set; } = true;
+
+            /// <summary>A bridge of pontics only (hanging free) may count as present in the scan.</summary>
+            public static bool MultiToothSegmentationSkipAsMissingPonticsLogicAnalyseFreeHangingPonticBridges { get; set; } = true;
+
+            /// <summary>... but only on a situation or waxup scan.</summary>
+            public static bool MultiToothSegmentationSkipAsMissingPonticsLogicAnalyseFreeHangingPonticBridgesOnlyIfSituOrWaxup { get; set; }
+
+            /// <summary>... but not in restorative planning or ortho mode.</summary>
+            public static bool MultiToothSegmentationSkipAsMissingPonticsLogicAnalyseFreeHangingPonticBridgesNotInRestorativePlanningOrSolverenOrtho { get; set; }
+
+            /// <summary>The cervical margin of back teeth is estimated from the segmented gingiva.</summary>
+            public static bool MultiToothSegmentationDoPosteriorCervicalMarginEstimationFromSegmentedGingiva { get; set; }
+
+            /// <summary>The markets whose regulatory clearance an abutment's implant library must have; none: not checked.</summary>
+            public static System.Collections.Generic.List<string> RegulatoryMarketComplianceRequiredForAbutmentCAD { get; set; } = new System.Collections.Generic.List<string>();
+
+            /// <summary>The abutment height limits are checked on screw-retained teeth too.</summary>
+            public static bool MaxAbutmentHeightEnforceForScrewRetainedTeeth { get; set; }
+
+            /// <summary>The abutment angulation limits are checked on screw-retained teeth too; null: not said.</summary>
+            public static bool? MaxAngulationAbutmentEnforceForScrewRetainedTeeth { get; set; }
+
+            /// <summary>... but never on screw-retained bridges.</summary>
+            public static bool MaxAngulationAbutmentEnforceForScrewRetainedTeethNeverForBridges { get; set; }
+
+            /// <summary>... but never on copied-and-pasted or virtually extracted teeth.</summary>
+            public static bool MaxAngulationAbutmentEnforceForScrewRetainedTeethNeverForCopyAndPaste { get; set; }
+
+            /// <summary>... but never on wax-up scans.</summary>
+            public static bool MaxAngulationAbutmentEnforceForScrewRetainedTeethNeverForWaxupScans { get; set; }
+
+            /// <summary>A further largest abutment angulation (degrees) for every implant; NaN: none.</summary>
+            public static double MaxAngulationAbutmentAdditionalLimit { get; set; } = double.NaN;
+
+            /// <summary>The premill check leaves out teeth whose top is the emergence profile edit part.</summary>
+            public static bool AbutmentValidationPremillAndImplantTransitionIgnoreForEmergenceProfileEditInterface { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>
