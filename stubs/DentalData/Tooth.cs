@@ -463,5 +463,11 @@ namespace DentalData
 
         /// <summary>Raised when a part is added to the tooth or taken off it.</summary>
         public event ToothPartChangedEventHandler OnChanged;
+
+        /// <summary>The parameter as an enum value; a parameter never set gives the enum's zero value.</summary>
+        public T GetConstructionParamAsEnum<T>(ConstructionParam param) where T : struct
+        {
+            return GetConstructionParamAsEnum(param, default(T));
+        }
     }
 }

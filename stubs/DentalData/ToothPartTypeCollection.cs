@@ -483,5 +483,8 @@ namespace DentalData
             }
             return map;
         }
+
+        /// <summary>The meshes computed from a DICOM volume (its isosurface, its teeth ...).</summary>
+        public static ToothPartTypeCollection MeshesExtractedFromDicomData => Named("Dicom");
     }
 }

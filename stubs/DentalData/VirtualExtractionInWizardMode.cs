@@ -10,5 +10,7 @@ namespace DentalData
         BiteSplint = 5,
         SetupRoutineTooth = 6,
         SpecialCaseNoProvisional = 7,
+        /// <summary>A tooth made by copy and paste (its number is named nowhere: a code of its own).</summary>
+        CreatedByCopyAndPaste = 8,
     }
 }

@@ -735,5 +735,8 @@ namespace DentalHelperLib
 
         /// <summary>The watchdog of that helper's run (null when there is none).</summary>
         public DentalBaseDotNet.AsyncOperationWatchDog WatchDogOfAsyncAwaitHelperThatIsResponsibleForCurrentProcessorRun => AsyncAwaitHelperThatIsResponsibleForCurrentProcessorRun?.WatchDog;
+
+        /// <summary>The parts the viewer hides after this step by default (none unless the step names them).</summary>
+        public virtual ToothPartTypeCollection DefaultInvisibleToothParts => new ToothPartTypeCollection();
     }
 }

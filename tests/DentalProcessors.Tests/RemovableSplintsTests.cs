@@ -365,6 +365,46 @@ namespace DentalProcessors.Tests
             Assert.Contains("set-46", written);
         }
 
+        [Fact]
+        public void P38_ProstheticExtractionCopiesTheClickedNaturalToothFromTheScan()
+        {
+            var (exit, output) = Start.Run("ProstheticVirtualToothExtractionProcessor", Case("prostheticextraction"), "--click", "-3,0,2", "--key", "Delete");
+            Assert.Equal(0, exit);
+            Assert.Contains("Applicable teeth (priority 0): 21 11", output);
+            Assert.Contains("TOOTH_PART_CEMENTED_ABUTMENT_TOP: 25 vertices, 32 triangles, centre (-3, 0, 0.494)", output);
+        }
+
+        [Fact]
+        public void P38_ProstheticExtractionPrefersTheCopiedToothAndKeepsItAfterFinalizing()
+        {
+            Scene scene = ProcessorHost.CaseFile.Load(Case("prostheticextraction"));
+            Tooth t21 = scene.Jaw.Teeth[0], t11 = scene.Jaw.Teeth[1];
+            Tooth denture = scene.Jaw.GetOrCreateByNumber(12);
+            denture.ReconstructionType = ReconstructionType.DentureTooth;
+            t11.SetConstructionParam(ConstructionParam.VirtualExtractionInWizardMode, (double)VirtualExtractionInWizardMode.CreatedByCopyAndPaste);
+            var copied = new ToothPart(ToothPartType.TOOTH_PART_CEMENTED_ABUTMENT_TOP, scene);
+            t11.AddPart(copied);
+            using (var step = new ProstheticVirtualToothExtractionProcessor())
+            {
+                // Marked in the wizard but its model not made by copy and paste: only the natural teeth, priority 0.
+                int priority = 7;
+                Assert.Equal(new[] { t21, t11 }, step.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+                Assert.Equal(0, priority);
+                copied.SetMeshData_Int("CreatedByCopyAndPaste", 1);
+                Assert.Equal(new[] { t21, t11 }, step.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+                Assert.Equal(IProcessorPriority, priority);
+                // The wizard narrows the list to the copied tooth.
+                step.CalculateApplicableTeethForWizard = true;
+                step.ApplicableTeeth = step.GetApplicableTeeth(scene.Jaw.Teeth, ref priority);
+                Assert.Equal(new[] { t11 }, step.ApplicableTeeth);
+                // Once finalized with that one tooth, it alone stays applicable, wizard or not.
+                step.FinalizeAction();
+                step.CalculateApplicableTeethForWizard = false;
+                copied.SetMeshData_Int("CreatedByCopyAndPaste", 0);
+                Assert.Equal(new[] { t11 }, step.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            }
+        }
+
         private const int IProcessorPriority = DentalHelperLib.IProcessor.HighPriority;
     }
 }
