@@ -52,7 +52,7 @@ namespace DentalBaseDotNet
         {
             DrawRequests++;
         }
-
+    
         public event System.Windows.Forms.KeyEventHandler OnViewerKeyDown;
 
         public event System.Windows.Forms.KeyEventHandler OnViewerKeyUp;
@@ -76,6 +76,37 @@ namespace DentalBaseDotNet
                 Objects.Add(obj);
             obj.Viewer = this;
             obj.IsAddedToViewer = true;
+        }
+
+        /// <summary>Runs the method with the one argument on the viewer's thread: here at once.</summary>
+        public object BeginInvoke(Delegate method, object arg)
+        {
+            return BeginInvoke(method, new[] { arg });
+        }
+
+        /// <summary>Adds a label at the tip of the arrow (nothing is drawn here).</summary>
+        public ArrowTextObject AddArrowTextMarker(ArrowObject arrow, string text)
+        {
+            var label = new ArrowTextObject(arrow, text);
+            AddObject(label);
+            return label;
+        }
+
+        /// <summary>The point the view rotates about.</summary>
+        public Vec3 RotationCenter { get; private set; }
+
+        public void SetRotationCenter(Vec3 center, bool animated)
+        {
+            RotationCenter = center;
+        }
+
+        /// <summary>The point the view looks at.</summary>
+        public Vec3 ViewCenter { get; set; }
+
+        /// <summary>Zooms the view so that the box fills it: the view looks at the box's center.</summary>
+        public void ZoomToBox(ABox3 box)
+        {
+            ViewCenter = box.Center;
         }
 
         /// <summary>The viewer that had the last mouse events; null while none had.</summary>
@@ -104,20 +135,6 @@ namespace DentalBaseDotNet
             ObjectsUnderCursor.AddRange(hits.ConvertAll(h => h.Value));
         }
 
-        /// <summary>Runs the method with the one argument on the viewer's thread: here at once.</summary>
-        public object BeginInvoke(Delegate method, object arg)
-        {
-            return BeginInvoke(method, new[] { arg });
-        }
-
-        /// <summary>Adds a label at the tip of the arrow (nothing is drawn here).</summary>
-        public ArrowTextObject AddArrowTextMarker(ArrowObject arrow, string text)
-        {
-            var label = new ArrowTextObject(arrow, text);
-            AddObject(label);
-            return label;
-        }
-
         /// <summary>Holds the viewer's drawing back while it lives; nothing is drawn here, so it only marks the time.</summary>
         public class SuppressDrawLock : IDisposable
         {
@@ -137,6 +154,14 @@ namespace DentalBaseDotNet
             Console.Error.WriteLine(text);
         }
 
+        /// <summary>The objects the camera was last zoomed to; nothing is drawn here.</summary>
+        public List<ViewerObject> ZoomedToObjects { get; private set; } = new List<ViewerObject>();
+
+        public void ZoomToObjects(List<ViewerObject> objects)
+        {
+            ZoomedToObjects = new List<ViewerObject>(objects);
+        }
+
         /// <summary>Raised when the user releases the mouse over an object.</summary>
         public event OnMouseUpObjectEvent OnMouseUpObject;
 
@@ -150,23 +175,6 @@ namespace DentalBaseDotNet
         public void KeyUp(System.Windows.Forms.Keys key)
         {
             OnViewerKeyUp?.Invoke(this, new System.Windows.Forms.KeyEventArgs(key));
-        }
-
-        /// <summary>The point the view rotates about.</summary>
-        public Vec3 RotationCenter { get; private set; }
-
-        public void SetRotationCenter(Vec3 center, bool animated)
-        {
-            RotationCenter = center;
-        }
-
-        /// <summary>The point the view looks at.</summary>
-        public Vec3 ViewCenter { get; set; }
-
-        /// <summary>Zooms the view so that the box fills it: the view looks at the box's center.</summary>
-        public void ZoomToBox(ABox3 box)
-        {
-            ViewCenter = box.Center;
         }
 
         /// <summary>The scene the viewer shows (set by the scene).</summary>
@@ -185,5 +193,5 @@ namespace DentalBaseDotNet
 
         /// <summary>Whether the viewer draws with shaders; null: not known (nothing is drawn here).</summary>
         public bool? HasShaderSupport { get; set; }
-    }
+}
 }

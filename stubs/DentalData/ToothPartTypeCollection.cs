@@ -486,5 +486,15 @@ namespace DentalData
 
         /// <summary>The meshes computed from a DICOM volume (its isosurface, its teeth ...).</summary>
         public static ToothPartTypeCollection MeshesExtractedFromDicomData => Named("Dicom");
+
+        /// <summary>The abutment tops (the abutment itself, its top and the telescope crown's abutment), not the restorations screwed onto an implant.</summary>
+        public static ToothPartTypeCollection AbutmentTopLikePartsThatAreNotScrewRetainedTeeth
+        {
+            get
+            {
+                ToothPartTypeCollection tops = Named("AbutmentTop").Join(new ToothPartTypeCollection(ToothPartType.Abutment, ToothPartType.TCAbutment));
+                return tops.Minus(NamedAlso(tops, "Scan", "Substructure", "Estimated", "Bottom"));
+            }
+        }
     }
 }
