@@ -534,5 +534,11 @@ namespace DentalData
             DentalBaseDotNet.Vec3 axis = AxisOcclusalForSegmentation;
             return axis.isNaN_Or_Infinity || axis.isZeroVector ? DentalBaseDotNet.Vec3.NaN : axis.GetNormalized();
         }
+
+        /// <summary>The parameter as an enum value; a parameter never set gives the enum's zero value.</summary>
+        public T GetConstructionParamAsEnum<T>(ConstructionParam param) where T : struct
+        {
+            return GetConstructionParamAsEnum(param, default(T));
+        }
     }
 }

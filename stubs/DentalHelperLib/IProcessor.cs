@@ -793,5 +793,8 @@ namespace DentalHelperLib
                 m_UndoActionBackup.Remove(backup);
             }
         }
+
+        /// <summary>The parts the viewer hides after this step by default (none unless the step names them).</summary>
+        public virtual ToothPartTypeCollection DefaultInvisibleToothParts => new ToothPartTypeCollection();
     }
 }
