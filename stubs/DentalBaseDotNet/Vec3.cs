@@ -131,6 +131,12 @@ namespace DentalBaseDotNet
 
         public double SquareLength => x * x + y * y + z * z;
 
+        /// <summary>The angle between the vectors in degrees (0 to 180).</summary>
+        public double CalculateInnerAngleInDegree(Vec3 b)
+        {
+            return CalculateInnerAngle(b) * 180.0 / Math.PI;
+        }
+
         public bool isInfinity => double.IsInfinity(x) || double.IsInfinity(y) || double.IsInfinity(z);
 
         /// <summary>Whether the vectors differ in no coordinate by more than 1e-6.</summary>

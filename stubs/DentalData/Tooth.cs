@@ -18,7 +18,7 @@ namespace DentalData
         public int ToothNumber { get; set; }
 
         /// <summary>The number as shown to the user (FDI here).</summary>
-        public int ToothNumberForDisplay => ToothNumber;
+        public string ToothNumberForDisplay => ToothNumber.ToString();
 
         public Jaw Jaw { get; set; }
 
@@ -447,6 +447,19 @@ namespace DentalData
         /// <summary>The tooth's implant system as configured from the library; null when it has none.</summary>
         public ImplantLibraryUtility.ImplantConfigSetup ImplantConfigSetup { get; set; }
 
+        /// <summary>The tooth's sleeve, kit and drill protocol for a surgical guide.</summary>
+        public DentalData.SurgicalGuide.SurgicalGuideConfiguration SurgicalGuideConfiguration { get; set; } = new DentalData.SurgicalGuide.SurgicalGuideConfiguration();
+
+        /// <summary>Raised when a part is added to the tooth or taken off it.</summary>
+        public event ToothPartChangedEventHandler OnChanged;
+
+        /// <summary>Takes every part of the types off the tooth.</summary>
+        public void RemoveParts(ToothPartTypeCollection types)
+        {
+            foreach (ToothPart part in GetAllPartsByType(types))
+                RemovePart(part);
+        }
+
         /// <summary>Removes the tooth's parts of the types.</summary>
         public void RemovePartByType(ToothPartTypeCollection types)
         {
@@ -458,11 +471,36 @@ namespace DentalData
         public bool ImplantTypeIsScrewRetained => ImplantType == ImplantType.ScrewRetained || ImplantType == ImplantType.ScrewRetainedCrown
             || ImplantType == ImplantType.ScrewRetainedImplant || ImplantType == ImplantType.CustomAbutmentWithCrown;
 
-        /// <summary>The tooth's sleeve, kit and drill protocol for a surgical guide.</summary>
-        public DentalData.SurgicalGuide.SurgicalGuideConfiguration SurgicalGuideConfiguration { get; set; } = new DentalData.SurgicalGuide.SurgicalGuideConfiguration();
+        /// <summary>
+        /// The tooth's part of the highest level among the abutment's parts (that pass the filter): the
+        /// restoration screwed onto the implant (a part marked screw-retained, on a screw-retained tooth,
+        /// when asked), else the abutment top, else its bottom or emergence profile part (when asked), else
+        /// the abutment support (when asked); null when there is none.
+        /// </summary>
+        public ToothPart PartThatOfHighestLevelThatIsAbutmentOrScrewRetained(SelectToothPartFunctor filter, bool includeScrewRetained, bool includeBottomAndInterface, bool includeSupport)
+        {
+            var levels = new List<System.Func<ToothPart, bool>>();
+            if (includeScrewRetained && ImplantTypeIsScrewRetained)
+                levels.Add(p => p.IsScrewRetained);
+            levels.Add(p => ToothPartTypeCollection.AbutmentTopLikePartsThatAreNotScrewRetainedTeeth.Contains(p.PartType));
+            if (includeBottomAndInterface)
+                levels.Add(p => p.PartType == ToothPartType.AbutmentBottom || p.PartType == ToothPartType.EmergenceProfileInterface);
+            if (includeSupport)
+                levels.Add(p => p.PartType == ToothPartType.AbutmentSupport);
+            foreach (System.Func<ToothPart, bool> level in levels)
+            {
+                ToothPart part = Parts.FirstOrDefault(p => level(p) && (filter == null || filter(p)));
+                if (part != null)
+                    return part;
+            }
+            return null;
+        }
 
-        /// <summary>Raised when a part is added to the tooth or taken off it.</summary>
-        public event ToothPartChangedEventHandler OnChanged;
+        /// <summary>The part made last that this tooth holds alone (no scan data when excluded); null when there is none.</summary>
+        public ToothPart PartOfHighestLevelSingleTooth(bool excludeScanData)
+        {
+            return Parts.LastOrDefault(p => p.Teeth.Count == 1 && !(excludeScanData && ToothPartTypeCollection.ScanData.Contains(p.PartType)));
+        }
 
         /// <summary>The next tooth of the jaw towards the midline, passing over teeth of the given reconstruction types; null when there is none.</summary>
         public Tooth GetNextInMesialDir(ReconstructionTypeCollection skipTypes)
@@ -497,35 +535,10 @@ namespace DentalData
             return axis.isNaN_Or_Infinity || axis.isZeroVector ? DentalBaseDotNet.Vec3.NaN : axis.GetNormalized();
         }
 
-        /// <summary>
-        /// The tooth's part of the highest level among the abutment's parts (that pass the filter): the
-        /// restoration screwed onto the implant (a part marked screw-retained, on a screw-retained tooth,
-        /// when asked), else the abutment top, else its bottom or emergence profile part (when asked), else
-        /// the abutment support (when asked); null when there is none.
-        /// </summary>
-        public ToothPart PartThatOfHighestLevelThatIsAbutmentOrScrewRetained(SelectToothPartFunctor filter, bool includeScrewRetained, bool includeBottomAndInterface, bool includeSupport)
+        /// <summary>The parameter as an enum value; a parameter never set gives the enum's zero value.</summary>
+        public T GetConstructionParamAsEnum<T>(ConstructionParam param) where T : struct
         {
-            var levels = new List<System.Func<ToothPart, bool>>();
-            if (includeScrewRetained && ImplantTypeIsScrewRetained)
-                levels.Add(p => p.IsScrewRetained);
-            levels.Add(p => ToothPartTypeCollection.AbutmentTopLikePartsThatAreNotScrewRetainedTeeth.Contains(p.PartType));
-            if (includeBottomAndInterface)
-                levels.Add(p => p.PartType == ToothPartType.AbutmentBottom || p.PartType == ToothPartType.EmergenceProfileInterface);
-            if (includeSupport)
-                levels.Add(p => p.PartType == ToothPartType.AbutmentSupport);
-            foreach (System.Func<ToothPart, bool> level in levels)
-            {
-                ToothPart part = Parts.FirstOrDefault(p => level(p) && (filter == null || filter(p)));
-                if (part != null)
-                    return part;
-            }
-            return null;
-        }
-
-        /// <summary>The part made last that this tooth holds alone (no scan data when excluded); null when there is none.</summary>
-        public ToothPart PartOfHighestLevelSingleTooth(bool excludeScanData)
-        {
-            return Parts.LastOrDefault(p => p.Teeth.Count == 1 && !(excludeScanData && ToothPartTypeCollection.ScanData.Contains(p.PartType)));
+            return GetConstructionParamAsEnum(param, default(T));
         }
     }
 }

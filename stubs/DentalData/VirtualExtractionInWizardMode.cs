@@ -13,5 +13,8 @@ namespace DentalData
 
         /// <summary>No virtual extraction (a negative code marks a tooth missing from the scan).</summary>
         NoVirtualExtraction = 0,
+
+        /// <summary>A tooth made by copy and paste (its number is named nowhere: a code of its own).</summary>
+        CreatedByCopyAndPaste = 8,
     }
 }

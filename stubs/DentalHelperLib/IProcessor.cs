@@ -694,6 +694,31 @@ namespace DentalHelperLib
         /// <summary>Set when the wizard created the processor (null: not known).</summary>
         protected bool? _WizardManagerCreatedThisProcessor;
 
+        /// <summary>The applicable teeth among the teeth, at whatever priority.</summary>
+        public List<Tooth> GetApplicableTeeth(List<Tooth> tryTeeth)
+        {
+            int priority = 0;
+            return GetApplicableTeeth(tryTeeth, ref priority);
+        }
+
+        /// <summary>Adds the tooth's parts (with copies of their meshes) to the backup, unless it holds the tooth and is kept.</summary>
+        public void UndoActionStoreBackup(Tooth t, bool overWriteExisting)
+        {
+            if (IsTemporaryProcessorSoDontStoreBackupsAtAll || t == null)
+                return;
+            if (m_UndoActionBackup == null)
+                m_UndoActionBackup = new List<ToothBackup>();
+            ToothBackup existing = m_UndoActionBackup.Find(b => b.Tooth == t);
+            if (existing != null && !overWriteExisting)
+                return;
+            if (existing != null)
+            {
+                existing.Dispose();
+                m_UndoActionBackup.Remove(existing);
+            }
+            m_UndoActionBackup.Add(new ToothBackup(t));
+        }
+
         /// <summary>The most threads the host runs a step's teeth on: one here (the teeth one after another).</summary>
         public static int NumberOfMaximumThreadsIgnoringCPUCount { get; set; } = 1;
 
@@ -768,5 +793,8 @@ namespace DentalHelperLib
                 m_UndoActionBackup.Remove(backup);
             }
         }
+
+        /// <summary>The parts the viewer hides after this step by default (none unless the step names them).</summary>
+        public virtual ToothPartTypeCollection DefaultInvisibleToothParts => new ToothPartTypeCollection();
     }
 }
