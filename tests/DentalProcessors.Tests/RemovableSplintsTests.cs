@@ -405,6 +405,55 @@ namespace DentalProcessors.Tests
             }
         }
 
+        [Fact]
+        public void P38_DuplicateDentureScanEditOffersTheUpperCopyFirst()
+        {
+            var (exit, output) = Start.Run("DuplicateDentureMeshEditProcessor", Case("duplicatedentureedit"));
+            Assert.Equal(0, exit);
+            Assert.Contains("Applicable teeth (priority 0): 11 21", output);
+            Assert.Contains("Parts to edit: DuplicateDentureScanCopy.", output);
+        }
+
+        [Fact]
+        public void P38_DuplicateDentureScanEditOnOneJawDropsItsPriorityOnceEditedOrHidden()
+        {
+            Scene scene = ProcessorHost.CaseFile.Load(Case("duplicatedentureedit"));
+            Tooth lower = scene.Jaw.Teeth[2];
+            using (var step = new DuplicateDentureMeshEditProcessor { m_RunOnUpperOrLowerOnly = false })
+            {
+                int priority = 7;
+                step.ApplicableTeeth = step.GetApplicableTeeth(scene.Jaw.Teeth, ref priority);
+                Assert.Equal(new[] { lower }, step.ApplicableTeeth);
+                Assert.Equal(7, priority);
+                step.PrepareAction();
+                step.FinalizeAction();
+                Assert.True(lower[ToothPartType.DuplicateDentureScanCopy].GetProcessorsUsed(typeof(ScanDataEditProcessor)));
+                Assert.Equal(new[] { lower }, step.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+                Assert.Equal(0, priority);
+                // Hidden in the wizard, the unedited upper copy gets priority 0 too.
+                step.m_RunOnUpperOrLowerOnly = true;
+                Config.ApplicationSettings.DuplicateDentureHideMeshEditProcessorInWizard = true;
+                try
+                {
+                    priority = 7;
+                    Assert.Equal(2, step.GetApplicableTeeth(scene.Jaw.Teeth, ref priority).Count);
+                    Assert.Equal(0, priority);
+                }
+                finally
+                {
+                    Config.ApplicationSettings.DuplicateDentureHideMeshEditProcessorInWizard = false;
+                }
+            }
+            // Outside the duplicate denture workflow the step offers nothing.
+            foreach (Tooth t in scene.Jaw.Teeth)
+                t.ReconstructionType = ReconstructionType.Prosthetic;
+            using (var step = new DuplicateDentureMeshEditProcessor())
+            {
+                int priority = 7;
+                Assert.Empty(step.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            }
+        }
+
         private const int IProcessorPriority = DentalHelperLib.IProcessor.HighPriority;
     }
 }
