@@ -152,6 +152,12 @@ namespace DentalBaseDotNet
         /// <summary>The half lengths along the box's three axes.</summary>
         public Vec3 AxisLengths => new Vec3(HalfAxisX.GetLength(), HalfAxisY.GetLength(), HalfAxisZ.GetLength());
 
+        /// <summary>The box about the same center with its axes longer by the factor.</summary>
+        public OBox3 GetScaled(double factor)
+        {
+            return new OBox3(Center, HalfAxisX * factor, HalfAxisY * factor, HalfAxisZ * factor);
+        }
+
         /// <summary>The box with its half axes longer by the offsets along x, y and z.</summary>
         public OBox3 GetExtendedAxisLengthOffset(double offsetX, double offsetY, double offsetZ)
         {

@@ -177,6 +177,31 @@ namespace DentalBaseDotNet
                 return sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(text.ToString()));
         }
 
+        /// <summary>The render point nearest to the position: its control point's index and its index after that point (the render points are the control points here, so 0).</summary>
+        public void GetNearestRenderPoint(Vec3 position, ref int interpolationPoint, ref int renderPoint)
+        {
+            double best = double.MaxValue;
+            for (int i = 0; i < Points.Count; i++)
+            {
+                double distance = Points[i].distanceTo(position);
+                if (distance < best)
+                {
+                    best = distance;
+                    interpolationPoint = i;
+                    renderPoint = 0;
+                }
+            }
+        }
+
+        /// <summary>The curve's direction at the render point: from the point before it to the point after it (unit length).</summary>
+        public Vec3 GetRenderPointTangentEstimation(int interpolationPoint, int renderPoint)
+        {
+            if (Points.Count < 2)
+                return Vec3.Zero;
+            int before = System.Math.Max(0, interpolationPoint - 1), after = System.Math.Min(Points.Count - 1, interpolationPoint + 1);
+            return (Points[after] - Points[before]).GetNormalized();
+        }
+
         /// <summary>A spline drawn in the viewer (added to it when asked), open or closed, marking with the feature label.</summary>
         public SplineCurveDrawingInterface(Viewer viewer, bool addToScene, bool closedSpline, FeatureLabel label)
         {
@@ -212,5 +237,22 @@ namespace DentalBaseDotNet
 
         /// <summary>Whether control points being moved ignore the objects that are no click targets.</summary>
         public bool IgnoreNonClickTargetObjectsWhileMovingControlPoints { get; set; }
+
+        /// <summary>With the render points not projected: 0 never projects the control points either, else only while the hot key is held.</summary>
+        public int CurrentClickTargetObjectDoNotProjectRenderPoints_ProjectControlPointsOnlyWithHotKey { get; set; }
+
+        /// <summary>Whether the curve is previewed under the mouse before a click.</summary>
+        public bool DoForecastBeforeMouseDown { get; set; }
+
+        /// <summary>Whether the control points are hidden.</summary>
+        public bool HideControlPoints { get; set; }
+
+        /// <summary>Forgets the spline kept with the part's mesh data under the key.</summary>
+        public static void ClearSplineCurveFromMeshMetaData(DentalData.ToothPart part, string key)
+        {
+            part.ClearMeshData(key + "_Points");
+            part.ClearMeshData(key + "_closedCurve");
+            part.ClearMeshData(key + "_splineType");
+        }
     }
 }

@@ -154,6 +154,23 @@ namespace DentalBaseDotNet
             Console.Error.WriteLine(text);
         }
 
+        /// <summary>The scene the viewer shows (set by the scene).</summary>
+        public DentalData.Scene Scene { get; set; }
+
+        /// <summary>The objects of the scene the viewer shows (its own objects when it shows no scene).</summary>
+        public List<ViewerObject> ViewerObjects => Scene != null ? Scene.ViewerObjects : Objects;
+
+        /// <summary>Keeps the user from zooming while it lives; nothing is zoomed here.</summary>
+        public class SuppressUserZoomLock : IDisposable
+        {
+            public void Dispose()
+            {
+            }
+        }
+
+        /// <summary>The customer's licence forbids writing output (the stand-in's licence forbids nothing of it).</summary>
+        public static bool CustomerDisableOutputWriting { get; set; }
+
         /// <summary>The objects the camera was last zoomed to; nothing is drawn here.</summary>
         public List<ViewerObject> ZoomedToObjects { get; private set; } = new List<ViewerObject>();
 
@@ -175,20 +192,6 @@ namespace DentalBaseDotNet
         public void KeyUp(System.Windows.Forms.Keys key)
         {
             OnViewerKeyUp?.Invoke(this, new System.Windows.Forms.KeyEventArgs(key));
-        }
-
-        /// <summary>The scene the viewer shows (set by the scene).</summary>
-        public DentalData.Scene Scene { get; set; }
-
-        /// <summary>The objects of the scene the viewer shows (its own objects when it shows no scene).</summary>
-        public List<ViewerObject> ViewerObjects => Scene != null ? Scene.ViewerObjects : Objects;
-
-        /// <summary>Keeps the user from zooming while it lives; nothing is zoomed here.</summary>
-        public class SuppressUserZoomLock : IDisposable
-        {
-            public void Dispose()
-            {
-            }
         }
 
         /// <summary>Whether the viewer draws with shaders; null: not known (nothing is drawn here).</summary>

@@ -904,6 +904,34 @@ namespace DentalBaseDotNet
             }
         }
 
+        /// <summary>Raised as the mouse moves over the object (by the viewer; never here).</summary>
+        public event OnMouseMoveOverObjectEvent OnMouseMoveOverObject;
+
+        /// <summary>Raised when the mouse leaves the object (by the viewer; never here).</summary>
+        public event OnMouseLeaveObjectEvent OnMouseLeaveObject;
+
+        /// <summary>The smallest box about the object's vertices (world coordinates) whose z axis is the direction.</summary>
+        public OBox3 GetBoundingBoxO_XY(Vec3 zDirection)
+        {
+            Vec3 x = zDirection.GetOrthogonalVector();
+            return new OBox3(new System.Collections.Generic.List<Vec3>(GetVerticesInWorld()), x, zDirection.Cross(x));
+        }
+
+        /// <summary>Whether the object is disposed or being disposed (disposal here is at once).</summary>
+        public bool IsDisposedViewerObjectOrIsDisposalInProgress => IsDisposedViewerObject;
+
+        /// <summary>Whether the object is attached to this one.</summary>
+        public bool IsAttachedViewerObject(ViewerObject child)
+        {
+            return child != null && m_ChildObjects.Contains(child);
+        }
+
+        /// <summary>The attached objects (and theirs), in whatever viewer they are shown.</summary>
+        public System.Collections.Generic.List<ViewerObject> ChildObjectsRecursiveInAnyViewer => ChildObjectsRecursive;
+
+        /// <summary>The box around the object's mesh in world coordinates (along the world axes).</summary>
+        public OBox3 BoundingBoxO => BoundingBox;
+
         /// <summary>Keeps the direction (given in mesh coordinates unless said otherwise); the host's change notifications are not raised here.</summary>
         public void SetMeshData_Direction(string key, Vec3? value, bool preventNotifications, bool parentPropertyChanged, bool inWorldCoordinates = false)
         {
@@ -926,19 +954,6 @@ namespace DentalBaseDotNet
         public void ChildObjectRemoveFromParent()
         {
             ChildObjectParent?.ChildObjectRemove(this);
-        }
-
-        /// <summary>Raised as the mouse moves over the object (by the viewer; never here).</summary>
-        public event OnMouseMoveOverObjectEvent OnMouseMoveOverObject;
-
-        /// <summary>Raised when the mouse leaves the object (by the viewer; never here).</summary>
-        public event OnMouseLeaveObjectEvent OnMouseLeaveObject;
-
-        /// <summary>The smallest box about the object's vertices (world coordinates) whose z axis is the direction.</summary>
-        public OBox3 GetBoundingBoxO_XY(Vec3 zDirection)
-        {
-            Vec3 x = zDirection.GetOrthogonalVector();
-            return new OBox3(new System.Collections.Generic.List<Vec3>(GetVerticesInWorld()), x, zDirection.Cross(x));
         }
 
         /// <summary>
@@ -984,6 +999,31 @@ namespace DentalBaseDotNet
                 m_Mesh->Triangles[3 * t + 1] = m_Mesh->Triangles[3 * t + 2];
                 m_Mesh->Triangles[3 * t + 2] = second;
             }
+        }
+
+        /// <summary>The transformation from the world into the object's own frame (the inverse of MatrixToWorld).</summary>
+        public Matrix4 MatrixFromWorld => MatrixToWorld.Inverse();
+
+        /// <summary>Takes the source's mesh data over (an entry the object already has only when overwriting).</summary>
+        public void SetMeshData_FromMesh(ViewerObject source, bool overwriteExisting)
+        {
+            foreach (System.Collections.Generic.KeyValuePair<string, object> entry in source.m_MeshData)
+            {
+                if (overwriteExisting || !m_MeshData.ContainsKey(entry.Key))
+                    m_MeshData[entry.Key] = entry.Value;
+            }
+        }
+
+        /// <summary>The object's vertex colours were baked from a 2D texture.</summary>
+        public bool HasVertexColoringLike2DTexture { get; set; }
+
+        /// <summary>The object is drawn with its vertex colours.</summary>
+        public bool UseVertexColoring { get; set; }
+
+        /// <summary>Whether a texture is set in the slot.</summary>
+        public bool IsTextureEnabled(int slot)
+        {
+            return GetTexture(slot) != null;
         }
     }
 }

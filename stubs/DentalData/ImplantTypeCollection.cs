@@ -23,8 +23,7 @@ namespace DentalData
         public static ImplantTypeCollection ImplantTypesRequireImplantLibrary => new ImplantTypeCollection(System.Enum.GetValues(typeof(ImplantType)).Cast<ImplantType>().Distinct()
             .Where(t => t.ToString().IndexOf("Implant", System.StringComparison.OrdinalIgnoreCase) >= 0 && !t.ToString().StartsWith("No")).ToArray());
 
-        /// <summary>The implant types that the implant planning still has to set: every type with "ImplantPlanning" in its name.</summary>
-        public static ImplantTypeCollection ImplantPlanningTypesToBeSet => new ImplantTypeCollection(System.Enum.GetValues(typeof(ImplantType)).Cast<ImplantType>().Distinct()
-            .Where(t => t.ToString().IndexOf("ImplantPlanning", System.StringComparison.OrdinalIgnoreCase) >= 0).ToArray());
+        /// <summary>The implant types a planned implant is set for: every type whose implant comes from the implant library.</summary>
+        public static ImplantTypeCollection ImplantPlanningTypesToBeSet => ImplantTypesRequireImplantLibrary;
     }
 }

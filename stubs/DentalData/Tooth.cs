@@ -18,7 +18,7 @@ namespace DentalData
         public int ToothNumber { get; set; }
 
         /// <summary>The number as shown to the user (FDI here).</summary>
-        public int ToothNumberForDisplay => ToothNumber;
+        public string ToothNumberForDisplay => ToothNumber.ToString();
 
         public Jaw Jaw { get; set; }
 
@@ -447,6 +447,19 @@ namespace DentalData
         /// <summary>The tooth's implant system as configured from the library; null when it has none.</summary>
         public ImplantLibraryUtility.ImplantConfigSetup ImplantConfigSetup { get; set; }
 
+        /// <summary>The tooth's sleeve, kit and drill protocol for a surgical guide.</summary>
+        public DentalData.SurgicalGuide.SurgicalGuideConfiguration SurgicalGuideConfiguration { get; set; } = new DentalData.SurgicalGuide.SurgicalGuideConfiguration();
+
+        /// <summary>Raised when a part is added to the tooth or taken off it.</summary>
+        public event ToothPartChangedEventHandler OnChanged;
+
+        /// <summary>Takes every part of the types off the tooth.</summary>
+        public void RemoveParts(ToothPartTypeCollection types)
+        {
+            foreach (ToothPart part in GetAllPartsByType(types))
+                RemovePart(part);
+        }
+
         /// <summary>Removes the tooth's parts of the types.</summary>
         public void RemovePartByType(ToothPartTypeCollection types)
         {
@@ -457,18 +470,6 @@ namespace DentalData
         /// <summary>Whether the tooth's restoration is screwed onto its implant (screw-retained types and custom abutments with crown).</summary>
         public bool ImplantTypeIsScrewRetained => ImplantType == ImplantType.ScrewRetained || ImplantType == ImplantType.ScrewRetainedCrown
             || ImplantType == ImplantType.ScrewRetainedImplant || ImplantType == ImplantType.CustomAbutmentWithCrown;
-
-        /// <summary>The tooth's sleeve, kit and drill protocol for a surgical guide.</summary>
-        public DentalData.SurgicalGuide.SurgicalGuideConfiguration SurgicalGuideConfiguration { get; set; } = new DentalData.SurgicalGuide.SurgicalGuideConfiguration();
-
-        /// <summary>Raised when a part is added to the tooth or taken off it.</summary>
-        public event ToothPartChangedEventHandler OnChanged;
-
-        /// <summary>The parameter as an enum value; a parameter never set gives the enum's zero value.</summary>
-        public T GetConstructionParamAsEnum<T>(ConstructionParam param) where T : struct
-        {
-            return GetConstructionParamAsEnum(param, default(T));
-        }
 
         /// <summary>
         /// The tooth's part of the highest level among the abutment's parts (that pass the filter): the
@@ -499,6 +500,45 @@ namespace DentalData
         public ToothPart PartOfHighestLevelSingleTooth(bool excludeScanData)
         {
             return Parts.LastOrDefault(p => p.Teeth.Count == 1 && !(excludeScanData && ToothPartTypeCollection.ScanData.Contains(p.PartType)));
+        }
+
+        /// <summary>The next tooth of the jaw towards the midline, passing over teeth of the given reconstruction types; null when there is none.</summary>
+        public Tooth GetNextInMesialDir(ReconstructionTypeCollection skipTypes)
+        {
+            Tooth next = MesialNeighbor;
+            while (next != null && skipTypes.Contains(next.ReconstructionType))
+                next = next.MesialNeighbor;
+            return next;
+        }
+
+        /// <summary>The next tooth of the jaw away from the midline, passing over teeth of the given reconstruction types; null when there is none.</summary>
+        public Tooth GetNextInDistalDir(ReconstructionTypeCollection skipTypes)
+        {
+            Tooth next = DistalNeighbor;
+            while (next != null && skipTypes.Contains(next.ReconstructionType))
+                next = next.DistalNeighbor;
+            return next;
+        }
+
+        /// <summary>Takes every part off the tooth.</summary>
+        public void RemoveAllParts()
+        {
+            foreach (ToothPart part in Parts.ToArray())
+                RemovePart(part);
+        }
+
+        /// <summary>The occlusal axis to segment the tooth with (AxisOcclusalForSegmentation), as a unit vector; NaN when the tooth has none.
+        /// Where else the host may estimate it from is not known here, so the flags change nothing.</summary>
+        public DentalBaseDotNet.Vec3 GetAxisOcclusalForSegmentationOrNaN(bool flag1, bool flag2, bool flag3)
+        {
+            DentalBaseDotNet.Vec3 axis = AxisOcclusalForSegmentation;
+            return axis.isNaN_Or_Infinity || axis.isZeroVector ? DentalBaseDotNet.Vec3.NaN : axis.GetNormalized();
+        }
+
+        /// <summary>The parameter as an enum value; a parameter never set gives the enum's zero value.</summary>
+        public T GetConstructionParamAsEnum<T>(ConstructionParam param) where T : struct
+        {
+            return GetConstructionParamAsEnum(param, default(T));
         }
     }
 }

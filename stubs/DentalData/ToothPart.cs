@@ -314,13 +314,6 @@ namespace DentalData
             MatrixToWorld = m.Inverse() * MatrixToWorld;
         }
 
-        /// <summary>Stores the part's mesh as its backup (as Backup_StoreData_And_Synchronize does for several).</summary>
-        public virtual RetVal Backup_StoreData(bool synchronize)
-        {
-            Backup_StoreData_And_Synchronize(new List<ToothPart> { this });
-            return RetVal.OK;
-        }
-
         /// <summary>Redraws the part at its corners' new positions: nothing is drawn here.</summary>
         public void RefreshPositions()
         {
@@ -330,6 +323,12 @@ namespace DentalData
         public void ApplyTransformationToMeshAndToothPartAxes()
         {
             AxisMesial = MatrixToWorld.MultDirMatrix(AxisMesial);
+            if (m_AxisOcclusal.HasValue)
+                m_AxisOcclusal = MatrixToWorld.MultDirMatrix(m_AxisOcclusal.Value);
+            // A library part keeps the matrix from its file's coordinates to its mesh's: it takes the baked placement.
+            DentalBaseDotNet.Matrix4? onFileLoad = GetMeshData_Matrix4("ImplantMatrixOnFileLoad");
+            if (onFileLoad.HasValue)
+                SetMeshData_Matrix4("ImplantMatrixOnFileLoad", onFileLoad.Value * MatrixToWorld);
             ApplyTransformationToMesh();
         }
 
@@ -596,6 +595,16 @@ namespace DentalData
         /// <summary>Reads what the scan plugins keep in the part's mesh metadata; no scan plugin is installed here, so there is nothing to read.</summary>
         public void ScanPluginsParseFromMetaData(bool showErrors)
         {
+        }
+
+        /// <summary>The part type as shown to the user (its name here).</summary>
+        public string PartTypeForDisplay => PartType.ToString();
+
+        /// <summary>Stores the part's mesh as its backup (as Backup_StoreData_And_Synchronize does for several).</summary>
+        public virtual RetVal Backup_StoreData(bool synchronize)
+        {
+            Backup_StoreData_And_Synchronize(new List<ToothPart> { this });
+            return RetVal.OK;
         }
 
         /// <summary>The box around the mesh as it lies: the mesh's own axis-aligned box carried into the world by the part's matrix.</summary>

@@ -147,6 +147,15 @@ namespace DentalData
             return FindBridges(teeth, singleTeethToo, includeToothZero, connectingTypes, null);
         }
 
+        /// <summary>Sorts the teeth by how far along the jaw they stand from the tooth of the number (nearest first).</summary>
+        public static void SortTeethByDistanceToGivenToothNumberAlongJaw(List<Tooth> teeth, int toothNumber)
+        {
+            int place = Tooth.ArchPosition(toothNumber);
+            List<Tooth> sorted = teeth.OrderBy(t => System.Math.Abs(Tooth.ArchPosition(t.ToothNumber) - place)).ToList();
+            teeth.Clear();
+            teeth.AddRange(sorted);
+        }
+
         /// <summary>The bridge the tooth is part of among its jaw's teeth (the tooth alone when it shares no part).</summary>
         public static List<Tooth> FindBridge(Tooth t, bool includeToothZero)
         {

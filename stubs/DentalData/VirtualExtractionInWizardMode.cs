@@ -10,6 +10,10 @@ namespace DentalData
         BiteSplint = 5,
         SetupRoutineTooth = 6,
         SpecialCaseNoProvisional = 7,
+
+        /// <summary>No virtual extraction (a negative code marks a tooth missing from the scan).</summary>
+        NoVirtualExtraction = 0,
+
         /// <summary>A tooth made by copy and paste (its number is named nowhere: a code of its own).</summary>
         CreatedByCopyAndPaste = 8,
     }

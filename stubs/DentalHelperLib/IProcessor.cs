@@ -238,6 +238,9 @@ namespace DentalHelperLib
             }
 
             public Tooth Tooth => m_Tooth;
+
+            /// <summary>Whether the backup holds the part (the very object).</summary>
+            public bool Holds(ToothPart part) => m_Parts.Contains(part);
         }
 
         /// <summary>
@@ -278,7 +281,7 @@ namespace DentalHelperLib
         public bool? CalculateApplicableTeethForWizard;
 
         /// <summary>What the processor's undo needs besides the parts' meshes: the processors-used marks.</summary>
-        public ProcessorUndoBackup UndoActionBackup { get; } = new ProcessorUndoBackup();
+        public ProcessorUndoBackup UndoActionBackup => m_ProcessorUndoBackup ?? (m_ProcessorUndoBackup = new ProcessorUndoBackup(this));
 
         /// <summary>Logs that the step is being prepared (to the trace).</summary>
         public void LogPrepareActionCall()
@@ -691,6 +694,31 @@ namespace DentalHelperLib
         /// <summary>Set when the wizard created the processor (null: not known).</summary>
         protected bool? _WizardManagerCreatedThisProcessor;
 
+        /// <summary>The applicable teeth among the teeth, at whatever priority.</summary>
+        public List<Tooth> GetApplicableTeeth(List<Tooth> tryTeeth)
+        {
+            int priority = 0;
+            return GetApplicableTeeth(tryTeeth, ref priority);
+        }
+
+        /// <summary>Adds the tooth's parts (with copies of their meshes) to the backup, unless it holds the tooth and is kept.</summary>
+        public void UndoActionStoreBackup(Tooth t, bool overWriteExisting)
+        {
+            if (IsTemporaryProcessorSoDontStoreBackupsAtAll || t == null)
+                return;
+            if (m_UndoActionBackup == null)
+                m_UndoActionBackup = new List<ToothBackup>();
+            ToothBackup existing = m_UndoActionBackup.Find(b => b.Tooth == t);
+            if (existing != null && !overWriteExisting)
+                return;
+            if (existing != null)
+            {
+                existing.Dispose();
+                m_UndoActionBackup.Remove(existing);
+            }
+            m_UndoActionBackup.Add(new ToothBackup(t));
+        }
+
         /// <summary>The most threads the host runs a step's teeth on: one here (the teeth one after another).</summary>
         public static int NumberOfMaximumThreadsIgnoringCPUCount { get; set; } = 1;
 
@@ -735,6 +763,36 @@ namespace DentalHelperLib
 
         /// <summary>The watchdog of that helper's run (null when there is none).</summary>
         public DentalBaseDotNet.AsyncOperationWatchDog WatchDogOfAsyncAwaitHelperThatIsResponsibleForCurrentProcessorRun => AsyncAwaitHelperThatIsResponsibleForCurrentProcessorRun?.WatchDog;
+
+        /// <summary>The teeth that hold an input part of the step (the first part of each tooth only, when asked), each once;
+        /// null when the step has no applicable teeth.</summary>
+        public virtual List<Tooth> AddPossiblyApplicableToothForInputParts(bool onlyFirstPartForEachTooth)
+        {
+            if (ApplicableTeeth.Count == 0)
+                return null;
+            return GetAllPartsForInput(onlyFirstPartForEachTooth).SelectMany(p => p.Teeth).Distinct().ToList();
+        }
+
+        private ProcessorUndoBackup m_ProcessorUndoBackup;
+
+        /// <summary>Whether the backup of the applicable teeth holds the part.</summary>
+        internal bool UndoActionBackupHolds(ToothPart part)
+        {
+            return m_UndoActionBackup != null && m_UndoActionBackup.Any(b => b.Holds(part));
+        }
+
+        /// <summary>Drops the tooth's backup (releasing its mesh copies when asked).</summary>
+        internal void UndoActionBackupRemoveTooth(Tooth t, bool release)
+        {
+            if (m_UndoActionBackup == null)
+                return;
+            foreach (ToothBackup backup in m_UndoActionBackup.Where(b => b.Tooth == t).ToList())
+            {
+                if (release)
+                    backup.Dispose();
+                m_UndoActionBackup.Remove(backup);
+            }
+        }
 
         /// <summary>The parts the viewer hides after this step by default (none unless the step names them).</summary>
         public virtual ToothPartTypeCollection DefaultInvisibleToothParts => new ToothPartTypeCollection();
