@@ -818,6 +818,23 @@ namespace DentalData
 
             /// <summary>The premill check leaves out teeth whose top is the emergence profile edit part.</summary>
             public static bool AbutmentValidationPremillAndImplantTransitionIgnoreForEmergenceProfileEditInterface { get; set; }
+            /// <summary>Exo-ortho mode: 0 or less offers no ortho tooth segmentation, 1 offers it without wizard priority, more with it.</summary>
+            public static int ExoOrthoModeAllowOrthoToothSegmentation { get; set; }
+
+            /// <summary>Gingiva made after ortho segmentation: 0 or less none, 1 gingiva, 2 crown segment, 3 or more ortho segmented gingiva.</summary>
+            public static int OrthoSegmentationCreateGingiva { get; set; }
+
+            /// <summary>The smile design multi-tooth segmentation may be used.</summary>
+            public static bool SmileDesignMultiToothSegmentationAllowed { get; set; } = true;
+
+            /// <summary>The wizard ranks the smile design segmentation on a jaw that asks for smile design only.</summary>
+            public static bool SmileDesignOnlyModeAllowMultiToothSegmentationInWizard { get; set; }
+
+            /// <summary>The smile design segmentation may take the antagonist as input ...</summary>
+            public static bool SmileDesignMultiToothSegmentationAllowedAntagonistAllowed { get; set; }
+
+            /// <summary>... and then the wizard does not rank it.</summary>
+            public static bool SmileDesignMultiToothSegmentationAllowedAntagonistHasZeroPriority { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

@@ -2441,5 +2441,11 @@ namespace DentalData
         PrecisionAttachment,
         PrecisionAttachmentRemovable,
         ScannedWaxup,
+        Olive,
+        GumProjectionMetterSegmented,
+        FittedMaterial,
+        ToothWithGumSegmented,
+        ToothModelMerged,
+        ToothModelSeparated,
     }
 }

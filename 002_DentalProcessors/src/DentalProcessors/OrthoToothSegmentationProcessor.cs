@@ -55,7 +55,7 @@ public class OrthoToothSegmentationProcessor : MultiToothSegmentationProcessor
 
 	public override ToothPartTypeCollection GetSegmentedToothPartTypes()
 	{
-		return new ToothPartTypeCollection((ToothPartType)155);
+		return new ToothPartTypeCollection(ToothPartType.TT_OrthoSegmentedTooth);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -67,9 +67,9 @@ public class OrthoToothSegmentationProcessor : MultiToothSegmentationProcessor
 	[return: MarshalAs(UnmanagedType.U1)]
 	public virtual bool HasSegmentedToothPartForWizardPriorityCheck(Tooth t)
 	{
-		// In exo-ortho mode with that allowance set, a tooth carrying part 279 counts as segmented
+		// In exo-ortho mode with that allowance set, a tooth carrying ortho gingiva counts as segmented
 		// for priority checks, even without a segmented part.
-		if (ApplicationSettings.ExoOrthoMode && ApplicationSettings.ExoOrthoModeAllowWithoutOrthoSegmentedTooth && t[(ToothPartType)279] != null)
+		if (ApplicationSettings.ExoOrthoMode && ApplicationSettings.ExoOrthoModeAllowWithoutOrthoSegmentedTooth && t[ToothPartType.TT_OrthoGingiva] != null)
 		{
 			GC.KeepAlive(this);
 			return true;
@@ -112,13 +112,13 @@ public class OrthoToothSegmentationProcessor : MultiToothSegmentationProcessor
 			{
 				toothPriority = 0;
 			}
-			extractionOrCopyMode = t.GetConstructionParamAsEnum<VirtualExtractionOrCopyInWizardMode>((ConstructionParam)368, default(VirtualExtractionOrCopyInWizardMode));
-			extractionMode = t.GetConstructionParamAsEnum<VirtualExtractionInWizardMode>((ConstructionParam)485, default(VirtualExtractionInWizardMode));
+			extractionOrCopyMode = t.GetConstructionParamAsEnum<VirtualExtractionOrCopyInWizardMode>(ConstructionParam.VirtualExtractionOrCopyInWizardMode, default(VirtualExtractionOrCopyInWizardMode));
+			extractionMode = t.GetConstructionParamAsEnum<VirtualExtractionInWizardMode>(ConstructionParam.VirtualExtractionInWizardMode, default(VirtualExtractionInWizardMode));
 			// A negative value in either wizard mode excludes the tooth. Past this check both
 			// values are zero or more, so "<= 0" below means exactly zero.
 			if (extractionOrCopyMode >= 0 && extractionMode >= 0)
 			{
-				if (t.ReconstructionType == (ReconstructionType)11 && extractionOrCopyMode <= 0 && extractionMode <= 0)
+				if (t.ReconstructionType == ReconstructionType.RT_MissingToothMarkedForPreProsthetics && extractionOrCopyMode <= 0 && extractionMode <= 0)
 				{
 					GC.KeepAlive(this);
 					return false;
@@ -245,7 +245,7 @@ public class OrthoToothSegmentationProcessor : MultiToothSegmentationProcessor
 	public override ToothPartTypeCollection GetModifiedParts()
 	{
 		ToothPartTypeCollection inputParts = GetSegmentedToothPartTypes();
-		ToothPartTypeCollection val = new ToothPartTypeCollection((ToothPartType)157, (ToothPartType)6, (ToothPartType)320);
+		ToothPartTypeCollection val = new ToothPartTypeCollection(ToothPartType.TT_CrownSegment, ToothPartType.TT_Gingiva, ToothPartType.TT_OrthoSegmentedToothGingiva);
 		// The segmented part type plus every part type GenerateGingivaAfterSegmentationPartType
 		// can produce.
 		ToothPartTypeCollection result = inputParts.Join(val);
@@ -255,7 +255,7 @@ public class OrthoToothSegmentationProcessor : MultiToothSegmentationProcessor
 
 	public override ToothPartTypeCollection GetInputParts()
 	{
-		ToothPartTypeCollection val = new ToothPartTypeCollection((ToothPartType)9, (ToothPartType)10, (ToothPartType)8);
+		ToothPartTypeCollection val = new ToothPartTypeCollection(ToothPartType.TT_Preparation, ToothPartType.TT_CastStumpManual, ToothPartType.TT_CastStumpAutomatic);
 		GC.KeepAlive(this);
 		return val;
 	}
@@ -277,9 +277,9 @@ public class OrthoToothSegmentationProcessor : MultiToothSegmentationProcessor
 		{
 			return null;
 		}
-		// Setting mapping: 1 or less gives 6, 2 gives 157, 3 or more gives 320. Zero or less
+		// Setting mapping: 1 or less gives gingiva, 2 gives crown segment, 3 or more gives ortho segmented gingiva. Zero or less
 		// returned null above.
-		ToothPartType val = (((int)ApplicationSettings.OrthoSegmentationCreateGingiva >= 3) ? ((ToothPartType)320) : (((int)ApplicationSettings.OrthoSegmentationCreateGingiva <= 1) ? ((ToothPartType)6) : ((ToothPartType)157)));
+		ToothPartType val = (((int)ApplicationSettings.OrthoSegmentationCreateGingiva >= 3) ? ToothPartType.TT_OrthoSegmentedToothGingiva : (((int)ApplicationSettings.OrthoSegmentationCreateGingiva <= 1) ? ToothPartType.TT_Gingiva : ToothPartType.TT_CrownSegment));
 		GC.KeepAlive(this);
 		return val;
 	}

@@ -4,6 +4,7 @@ using static DentalData.Config;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using TPT = DentalData.ToothPartType;
 
 namespace DentalProcessors
 {
