@@ -196,5 +196,11 @@ namespace DentalBaseDotNet
 
         /// <summary>Whether the viewer draws with shaders; null: not known (nothing is drawn here).</summary>
         public bool? HasShaderSupport { get; set; }
+
+        /// <summary>The viewer's native side: the stand-in viewer is its own.</summary>
+        public Viewer getViewerNative()
+        {
+            return this;
+        }
 }
 }

@@ -1025,5 +1025,16 @@ namespace DentalBaseDotNet
         {
             return GetTexture(slot) != null;
         }
+
+        /// <summary>What the undo backup keeps of the object besides its mesh; the stand-in keeps nothing more (null).</summary>
+        public virtual System.Collections.Generic.Dictionary<string, object> GetMetaDataBackup()
+        {
+            return null;
+        }
+
+        /// <summary>Called after the undo backup put its data back into the object.</summary>
+        public virtual void Backup_OnDataLoadedToViewerObject()
+        {
+        }
     }
 }

@@ -15,5 +15,18 @@ namespace DentalData
 
         /// <summary>True when the part was added, false when it was taken off; null when neither.</summary>
         public bool? WasAdded { get; }
+
+        /// <summary>A change of the tooth's part, with what changed.</summary>
+        public ChangedEventArgs(Tooth tooth, ToothPart part, ToothChangedReason reason, bool? wasAdded)
+            : this(part, wasAdded)
+        {
+            Tooth = tooth;
+            Reason = reason;
+        }
+
+        /// <summary>The tooth whose part changed, or null.</summary>
+        public Tooth Tooth { get; }
+
+        public ToothChangedReason Reason { get; }
     }
 }

@@ -839,6 +839,395 @@ namespace DentalData
 
             /// <summary>... and then the wizard does not rank it.</summary>
             public static bool SmileDesignMultiToothSegmentationAllowedAntagonistHasZeroPriority { get; set; }
+
+            public static bool AbutmentBottomDeformModelWithAdaptToothModelStrategy { get; set; }
+
+            public static bool AbutmentBottomDeformModelWithAdaptWaxupStrategy { get; set; }
+
+            public static bool AbutmentCutScrewChannelAlsoThroughSuperstructureAllowForAngulatedCases { get; set; }
+
+            public static bool AbutmentCutScrewChannelAlsoThroughSuperstructureAllowedAtAll { get; set; }
+
+            public static bool AbutmentCutScrewChannelAlsoThroughSuperstructureMinDiameterFeaturePossible { get; set; }
+
+            public static int AbutmentCutScrewChannelAlsoThroughSuperstructureModeDefault { get; set; }
+
+            public static int AbutmentCutScrewChannelAlsoThroughSuperstructureModeDefaultForDesignOnBar { get; set; }
+
+            public static bool AdaptToothModelProcessorJawMovementAllowed { get; set; }
+
+            public static bool AdaptToothModelProcessorKeepAfterFreeform { get; set; }
+
+            public static bool AdaptToothModelShowControl { get; set; }
+
+            public static bool AllowSaveFileForProductionForProstheticMonoblockModelsWithLCSDFA { get; set; }
+
+            public static bool AttachmentLibraryAllowScalingDefault { get; set; }
+
+            public static bool AttachmentProcessorForbidden { get; set; }
+
+            public static bool BarDesignModeAlwaysUsePontics { get; set; }
+
+            public static bool BarDesignModeForAnyReconstructionTypeAllowed { get; set; }
+
+            public static bool BarDesignModeScrewHoleDesignAvoidIfInWizard { get; set; }
+
+            public static bool BarDesignNeverAdaptToothModelsToEmergenceProfile { get; set; }
+
+            public static bool BiteSplintGapIsPonticModel { get; set; }
+
+            public static bool BiteSplintGapIsPonticModelForBiteSplintToothCases { get; set; }
+
+            public static bool BiteSplintToothSegmentationUseForToothPlacement { get; set; }
+
+            public static bool BridgeConnectorAllowAboveThimbleCrownBottom { get; set; }
+
+            public static bool BridgeConnectorAllowToothToTooth { get; set; }
+
+            public static bool BridgeConnectorAlwaysLowPriorityAboveThimbleCrown { get; set; }
+
+            public static bool BridgeConnectorForceBothAreaAndWidthAndHeight { get; set; }
+
+            public static bool BridgeConnectorKeepOnAnatomicShapeAboveRetentionCrown { get; set; }
+
+            public static bool BridgeConnectorKeepOnAnatomicShapeAboveRetentionNoConnectorOnGingivaByDefault { get; set; }
+
+            public static bool BridgeConnectorKeepOnAnatomicShapeAboveThimbleCrown { get; set; }
+
+            public static bool BridgeConnectorKeepOnAnatomicShapeAboveThimbleCrownIfVirtualGingivaIsPresentOnly { get; set; }
+
+            public static bool BridgeConnectorKeepOnAnatomicShapeAboveThimbleCrownNoConnectorOnGingivaByDefault { get; set; }
+
+            public static double BridgeConnectorShapeMillingCompensationOnBottomBlockOutOffset { get; set; }
+
+            public static bool BridgeConnectorShapeMillingCompensationOnBottomDebugIncludeCurrentConnectorShape { get; set; }
+
+            public static bool BridgeConnectorShapeMillingCompensationOnBottomDefaultForProstheticTooth { get; set; }
+
+            public static double BridgeConnectorShapeMillingCompensationOnBottomMaxAllowedUndercut { get; set; }
+
+            public static double BridgeConnectorShapeMillingCompensationOnBottomMillingDiameterOffset { get; set; }
+
+            public static bool BridgeConnectorShapeMillingCompensationOnBottomShowDebugMesh { get; set; }
+
+            public static bool BridgeConnectorShapeMillingCompensationOnBottomSupported { get; set; }
+
+            public static bool BridgeConnectorSizeAndArcLengthWarning { get; set; }
+
+            /// <summary>How tangentially a connector meets the tooth (0: not).</summary>
+            public static double BridgeConnectorTangentialFitting { get; set; } = 0.5;
+
+            /// <summary>Radius (mm) of the tangential fitting of a connector.</summary>
+            public static double BridgeConnectorTangentialRadius { get; set; } = 1.0;
+
+            public static bool BridgeConnectorToothToToothDisableSmoothing { get; set; }
+
+            /// <summary>Longest direct connection (mm) between two teeth.</summary>
+            public static double BridgeConnectorToothToToothMaxConnectionDistance { get; set; } = 1.0;
+
+            /// <summary>Largest gap (mm) between two teeth that are connected directly.</summary>
+            public static double BridgeConnectorToothToToothMaxDistanceBetweenTeeth { get; set; } = 0.5;
+
+            public static bool BridgeConnectorToothToToothObeyUserConstraintsDefault { get; set; }
+
+            public static bool BridgeConnectorUseCrownBorderSafetyInterface { get; set; }
+
+            public static bool BridgeConnectorUseOldBackupBehavior { get; set; }
+
+            /// <summary>Tolerance (mm) of the connector size checks.</summary>
+            public static double BridgeConstraintMeasurementTolerance { get; set; } = 0.1;
+
+            public static bool BridgeConstraintsAlwaysUseSamplingCheckForMergedMeshes { get; set; }
+
+            /// <summary>The centre of a free tooth may move this many times its size from its control point.</summary>
+            public static double ChainFreeModeToothOuterBoundLimitFactor { get; set; } = 1.5;
+
+            public static bool ChainModeAndDentureAllowDifferentInteractionModes { get; set; }
+
+            public static bool ChainModeAndDentureStartWithDefaultPinningForDifferentInteractionModes { get; set; }
+
+            /// <summary>Correction passes for intersections between the upper and lower denture chains.</summary>
+            public static int ChainModeDentureTriesToSolveIntersectionUJvsLJ { get; set; } = 1;
+
+            public static bool ChainModeFrontSymmetryUpToToothRange { get; set; }
+
+            /// <summary>The largest scale of a chain tooth against its start.</summary>
+            public static double ChainModeOverScalingRatio { get; set; } = 1.2;
+
+            public static bool ChainModePinVirtualToothAtMouseOver { get; set; }
+
+            /// <summary>Opacity of a placement disc under the mouse.</summary>
+            public static double ChainModePlacementDiscOpacityMax { get; set; } = 1.0;
+
+            /// <summary>Opacity of the other placement discs.</summary>
+            public static double ChainModePlacementDiscOpacityMin { get; set; } = 0.3;
+
+            public static bool ChainModeSymmetryAllowAsymmetricTeeth { get; set; }
+
+            /// <summary>Most a tooth may differ from its twin mesially (mm) to count as symmetric.</summary>
+            public static double ChainModeSymmetryCheckToothMaxMesialDeviation { get; set; } = 0.3;
+
+            /// <summary>Most a tooth may differ from its twin occlusally (mm) to count as symmetric.</summary>
+            public static double ChainModeSymmetryCheckToothMaxOcclusalDeviation { get; set; } = 0.3;
+
+            /// <summary>The smallest scale of a chain tooth against its start.</summary>
+            public static double ChainModeUnderScalingRatio { get; set; } = 0.8;
+
+            public static bool ChainModeUseBBCorrectionForMeshesWithSelfIntersections { get; set; }
+
+            public static bool ChainModeWithOnTheFly_ApplyOnMouseUp_Allowed { get; set; }
+
+            public static bool CheckBridgeInsertionDirectionForMillingAndShowError { get; set; }
+
+            public static bool ConstructionInfoWriteEstimatedDirectionOfDentalMidline { get; set; }
+
+            public static bool ConstructionInfoWriteEstimatedDirectionsForFullDenture { get; set; }
+
+            public static bool CorrectPlacementProcessorMarkToothRoot { get; set; }
+
+            public static string CryptoMeshSaveExtension { get; set; }
+
+            public static bool CustomAbutmentOnlyWorkflowLoadsToothModels { get; set; }
+
+            public static bool CustomAbutmentOnlyWorkflowLoadsToothModelsManually { get; set; }
+
+            public static bool DebugBridgeConnectorToothToTooth { get; set; }
+
+            public static bool? DuplicateDentureAllowMergeToMonoblockInWizard { get; set; }
+
+            public static bool DuplicateDentureHideCorrectProstheticToothPlacementInWizard { get; set; }
+
+            public static bool EmergenceProfileAllowBelowImplantBorder { get; set; }
+
+            public static bool ImplantTypeSubstructureScanVirtualWaxupGenerationRequired { get; set; }
+
+            public static bool LoadBridgeForbidIfOneToothIsForbidden { get; set; }
+
+            public static bool LoadBridgeModelGingivaPointIsCenter { get; set; }
+
+            public static bool LoadBridgeModelIgnoreAnyExistingDataInTheScanToHavePlacementInOurStandardCoordinateSystem { get; set; }
+
+            public static bool LoadCustomToothModelPreserveToothPartInstance { get; set; }
+
+            public static bool LoadCustomToothModelProcessorAllowToothModelImport { get; set; }
+
+            public static bool LoadCustomToothModelProcessorAllowToothModelImportHandleAnyExportedFile { get; set; }
+
+            public static bool LoadCustomToothmodelConsiderOldToothModels { get; set; }
+
+            public static bool LoadToothmodelConsiderOldToothModels { get; set; }
+
+            public static bool LoadToothmodelConsiderOldToothModelsAlwaysMakeACopy { get; set; }
+
+            public static bool LoadToothmodelDontOpenToothModelsIfIsPonticIsTrue { get; set; }
+
+            public static bool LoadToothmodelUseSegmentedTooth { get; set; }
+
+            public static bool LoadToothmodelUseSegmentedToothForPontics { get; set; }
+
+            public static bool MergePartsAllowMergingSinglePontics { get; set; }
+
+            public static bool MergePartsAllowMergingSinglePonticsInAdaptToGingivaHardDirectCutMode { get; set; }
+
+            public static bool MergePartsAllowMergingSinglePonticsWhenPartialFrameworkExists { get; set; }
+
+            public static bool MergePartsAllowMergingSinglePonticsWhenVirtualGingivaExists { get; set; }
+
+            public static bool MergePartsJawMovementLockAllTime { get; set; }
+
+            public static bool MergePartsSubStructureLikeAbutmentsOnlyFirstThenPostPoneShrinkAndConnectorsOnOtherTeethUntilAbutmentIsMerged { get; set; }
+
+            public static bool MockupToothToothSegmentationUseForToothPlacement { get; set; }
+
+            public static bool MultiToothSegmentationAllowGenerateIncisalEdgeLabelsUseInAdaptation { get; set; }
+
+            public static bool MultiToothSegmentationAllowGenerateMolarAndPremolarLabelsUseInAdaptation { get; set; }
+
+            public static bool OverpressDesignModeDisabled { get; set; }
+
+            public static bool OverpressDisabled { get; set; }
+
+            public static bool PartialFrameworkGingivaAdaptToothPocketWizardModesAvoidMergeIntoVirtualGingiva { get; set; }
+
+            public static bool PartialFrameworkImportedMergedModelTeethAreIgnoredInOverdentureWorkflow { get; set; }
+
+            public static bool PartialFrameworkImportedMergedModelTeethAreIgnoredInOverdentureWorkflowAlsoVirtualGingivaDesign { get; set; }
+
+            public static bool PartialFrameworkReconstructionTypeAllowBridgeConnectors { get; set; }
+
+            public static int PartialFrameworkReconstructionTypeBridgeConnectorWizardModeDefault { get; set; }
+
+            public static bool PartialFrameworkReconstructionTypeLoadPontics { get; set; }
+
+            public static bool? PartialFrameworkVirtualGingivaMergeWithBridges { get; set; }
+
+            public static bool PartialFrameworkVirtualGingivaUseAdaptToothPocketWorkflowForBridges { get; set; }
+
+            public static bool PreReducedToothLibraryAllowForInlays { get; set; }
+
+            public static bool PreReducedToothLibraryAllowForVeneers { get; set; }
+
+            public static bool PreReducedToothLibraryAllowRetention { get; set; }
+
+            public static bool PreReducedToothLibraryAllowThimble { get; set; }
+
+            public static bool PreReducedToothLibraryIsRetentionRegex { get; set; }
+
+            public static bool PreReducedToothLibraryIsThimbleRegex { get; set; }
+
+            public static bool Premanufactured_AlwaysSnapModelsToScale { get; set; }
+
+            public static int PreparationMarginHeuristicToothNumberCheck { get; set; }
+
+            public static int RotateRestorationsToDentalMidline { get; set; }
+
+            public static bool SaveDataForChairSideBridgeConstraintsTest { get; set; }
+
+            public static int SelectNextStepAlwaysApplicableInPreoperativeRestorativeTreatmentPlanningModeDisableMergeParts { get; set; }
+
+            public static bool ShrinkAllowForToothLibrarySetup { get; set; }
+
+            public static bool SingleToothPlacementOnTheFlyHelperAllowDynamicOcclusion { get; set; }
+
+            public static bool SingleToothPlacementOnTheFlyHelperToolsActive { get; set; }
+
+            public static bool SmileDesignLoadBridgeAllowLoadUpperAndLowerTogether { get; set; }
+
+            public static bool SmileDesignLoadBridgeAllowLoadUpperAndLowerTogetherInSmilePlanningModes { get; set; }
+
+            public static bool SmileDesignLoadBridgeAllowMultipleSegments { get; set; }
+
+            public static bool SmileDesignLoadBridgeIgnoreAnyExistingDataInTheScanToHavePlacementInOurStandardCoordinateSystem { get; set; }
+
+            public static bool SmileDesignOnlyMode { get; set; }
+
+            public static bool TelescopesAllowOverpress { get; set; }
+
+            public static bool ThimbleCrownAllowInWizard { get; set; }
+
+            public static bool ThimbleCrownAllowInWizardTriggerVirtualGingivaForAllIfOneExists { get; set; }
+
+            public static bool ThimbleCrownAllowScrewChannelEditInterfaceInNonThimbleTeethThatHaveToBeMergedInSubstructure { get; set; }
+
+            public static bool ThimbleCrownAllowShrinkAgainInWizard { get; set; }
+
+            public static bool ThimbleCrownDesignModeDefault { get; set; }
+
+            public static bool ThimbleCrownDesignModeWizardAllowShrinkForAnatomicRecoTypes { get; set; }
+
+            public static bool ThimbleCrownDisableScrewChannelEditInterface { get; set; }
+
+            public static bool ThimbleCrownDisableScrewChannelEditInterfaceInAllCases { get; set; }
+
+            public static bool ThimbleCrownForbidGenerateVirtualWaxup { get; set; }
+
+            public static bool ThimbleCrownMergePartsAlwaysCreateMergedThimbleSubstructure { get; set; }
+
+            public static bool ThimbleCrownModeWizardPreferPonticToothModels { get; set; }
+
+            public static bool ToothMaxRelativeScaleFactor { get; set; }
+
+            public static double ToothModelSmoothing { get; set; }
+
+            public static double ToothModelSmoothingChewingSurfaceFactor { get; set; }
+
+            public static double ToothModelSmoothingRadius { get; set; }
+
+            public static bool TotalProsthesisAdaptProstheticBaseShowConnectorButton { get; set; }
+
+            public static bool? TotalProsthesisAllowMergeToMonoblockAlwaysGenerateDuringMergeParts { get; set; }
+
+            public static bool TotalProsthesisAllowMergeToMonoblockAlwaysGenerateDuringMergePartsIfProstheticBaseAdaptToothPocketsDisabled { get; set; }
+
+            public static bool TotalProsthesisAllowMergeToMonoblockAlwaysGenerateDuringMergePartsIfProstheticBaseAdaptToothPocketsDisabledPreferForMilling { get; set; }
+
+            public static bool TotalProsthesisAllowMergeToMonoblockAlwaysGenerateDuringMergePartsIgnoreAsModifiedIfNot { get; set; }
+
+            public static bool TotalProsthesisAllowMergeToMonoblockAlwaysUseUnAdapted { get; set; }
+
+            public static bool? TotalProsthesisAllowMergeToMonoblockInWizard { get; set; }
+
+            public static bool TotalProsthesisAllowMergeToMonoblockOnlyAdapted { get; set; }
+
+            public static string TotalProsthesisAllowMergeToMonoblockSkipWizardMaterialRegex { get; set; }
+
+            public static bool TotalProsthesisAllowMergeToMonoblockWithoutProstheticTooth { get; set; }
+
+            public static bool TotalProsthesisBridgeConnectorAllowDeleteInGingivaShapeFeature { get; set; }
+
+            public static int TotalProsthesisBridgeConnectorDesignEnabledModeDefaultInProstheticBaseWithTeethMode { get; set; }
+
+            public static bool TotalProsthesisBridgeConnectorPreferToothToTooth { get; set; }
+
+            public static bool TotalProsthesisBridgeConnectorRequireProstheticBaseInWizard { get; set; }
+
+            public static bool TotalProsthesisBridgeConnectorRequireProstheticBaseInWizardForAllTeeth { get; set; }
+
+            public static bool TotalProsthesisBridgeConnectorsAllowed { get; set; }
+
+            public static bool TotalProsthesisCorrectPlacementAllowWithAdaptedProstheticBase { get; set; }
+
+            public static bool TotalProsthesisDisableMergePartsProcessorOnJawWithUnmergedCustomBridgeBottomBridges { get; set; }
+
+            public static bool TotalProsthesisEnforceCervicalBordersInProstheticBaseGeneration { get; set; }
+
+            public static bool TotalProsthesisLoadProstheticProductionBlankVisualization { get; set; }
+
+            public static bool TotalProsthesisMaximumIntersectionToleranceBetweenTeeth { get; set; }
+
+            public static bool TotalProsthesisProstheticProductionBlankTransitionAndLimitVisible { get; set; }
+
+            public static bool TotalProsthesisProstheticToothPlacementEnableAutoSelectButtonForSingleArchDenturePresets { get; set; }
+
+            public static bool TotalProsthesisRestoreMinThicknessWhenEnforcingCervicalBorders { get; set; }
+
+            public static bool TotalProsthesisRestoreMinThicknessWhenEnforcingCervicalBordersDisableWarnIfCervicalBorders { get; set; }
+
+            public static bool TotalProsthesisWarnIfCervicalBordersAreTooCloseToJawScanToEnforceThem { get; set; }
+
+            public static bool VirtualGingivaConnectToNextBridgeModeConsiderations { get; set; }
+
+            public static bool VirtualGingivaDesignModeDisabled { get; set; }
+
+            public static bool VirtualPreparationAllowLoadToothModel { get; set; }
+
+            public static bool VirtualWaxupAllowLoadToothModelForceUsingPonticModeForAbutments { get; set; }
+
+            public static bool VirtualWaxupAllowOnLibraryModel { get; set; }
+
+            public static bool VirtualWaxupBottomAllowOnlyForMockupTooth { get; set; }
+
+            public static bool VirtualWaxupBottomPostponeToothModelLoadingInWholeSceneIfHighPriority { get; set; }
+
+            public static bool VirtualWaxupGenerationDisabledInWizardForNonWaxupReconstructionTypes { get; set; }
+
+            public static bool VirtualWaxupGenerationDisabledInWizardForNonWaxupReconstructionTypesExceptForReconstructionTypePonticCrownMismatch { get; set; }
+
+            public static bool VirtualWaxupLoadScrewRetainedCrownsAsPontics { get; set; }
+
+            public static bool VirtualWaxupPonticAllowSingleSeparatedPonticCase { get; set; }
+
+            public static bool VirtualWaxupPostponeShrink { get; set; }
+
+            public static bool VirtualWaxupPostponeShrink_MakeConnectorsOnAnatomicTeeth { get; set; }
+
+            public static bool VirtualWaxupRequiredInCustomAbutmentWorkflow { get; set; }
+
+            public static bool VirtualWaxupScrewChannelDesignOfWaxupGeneratedFromReducedToothModelsSnapsAnatomicToAnatomicToothModels { get; set; }
+
+            public static bool VirtualWaxupUsedForPrettauAndTorontoMakeConnectors { get; set; }
+
+            public static bool VisualizeUndercutsInMergeStep { get; set; }
+
+            public static bool WaxupBottomAllowOnBarDesignBelowThimbleSubstructure { get; set; }
+
+            public static bool WaxupProcessorJawMovementAllowed { get; set; }
+
+            public static bool WaxupProcessorShowControl { get; set; }
+
+            public static bool WaxupProcessorUseMultithreading { get; set; }
+
+            public static bool WizardConnectPrimaryTelescopes { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

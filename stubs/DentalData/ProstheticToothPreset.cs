@@ -106,5 +106,11 @@ namespace DentalData
                 return true;
             }
         }
+
+        /// <summary>Whether a preset with the mode loads a production blank: every mode but None does.</summary>
+        public static bool ShouldLoadProductionBlank(DenturePresetProductionBlankAlignmentMode mode)
+        {
+            return mode != DenturePresetProductionBlankAlignmentMode.None;
+        }
     }
 }

@@ -11,17 +11,6 @@ namespace DentalData
             return (part?.GetMeshData_Int("ProstheticToothScalingAllowed") ?? 0) > 0;
         }
 
-        /// <summary>
-        /// Whether the teeth are made in the duplicate denture workflow: a tooth is reconstructed as
-        /// a duplicate denture (tooth); null for no teeth.
-        /// </summary>
-        public static bool? UseDuplicateDentureToothWorkflow(List<Tooth> teeth)
-        {
-            if (teeth == null || teeth.Count == 0)
-                return null;
-            return teeth.Exists(t => t.ReconstructionType == ReconstructionType.DuplicateDenture || t.ReconstructionType == ReconstructionType.DuplicateDentureTooth);
-        }
-
         /// <summary>The tooth sets installed in the library, by name.</summary>
         public static List<string> Library { get; } = new List<string>();
 
@@ -30,12 +19,6 @@ namespace DentalData
         {
             var known = new HashSet<string>(available ?? Library);
             return jaw.AllParts.Select(p => p.ToothSetName).Where(n => n != null && !known.Contains(n)).Distinct().ToList();
-        }
-
-        /// <summary>Whether the tooth is worked on in the duplicate denture workflow (as a list of one tooth).</summary>
-        public static bool? UseDuplicateDentureToothWorkflow(Tooth tooth)
-        {
-            return UseDuplicateDentureToothWorkflow(new List<Tooth> { tooth });
         }
 
         public string UniqueIdentifier { get; set; }
@@ -50,6 +33,46 @@ namespace DentalData
         public static ProstheticToothSet GetToothSetByIdentifier(string uniqueIdentifier, string libraryDirectory)
         {
             return null;
+        }
+
+        /// <summary>
+        /// Whether the teeth are made in the duplicate denture workflow: a tooth is reconstructed as
+        /// a duplicate denture (tooth); null for no teeth.
+        /// </summary>
+        public static bool? UseDuplicateDentureToothWorkflow(List<DentalData.Tooth> teeth)
+        {
+            if (teeth == null || teeth.Count == 0)
+                return null;
+            return teeth.Exists(t => t.ReconstructionType == ReconstructionType.DuplicateDenture || t.ReconstructionType == ReconstructionType.DuplicateDentureTooth);
+        }
+
+        /// <summary>Whether the tooth is worked on in the duplicate denture workflow (as a list of one tooth).</summary>
+        public static bool? UseDuplicateDentureToothWorkflow(DentalData.Tooth tooth)
+        {
+            return UseDuplicateDentureToothWorkflow(new List<DentalData.Tooth> { tooth });
+        }
+
+        /// <summary>The set's teeth.</summary>
+        public List<Tooth> Teeth { get; } = new List<Tooth>();
+
+        /// <summary>One tooth of a set, known by its number (two with the same number are equal).</summary>
+        public class Tooth
+        {
+            public Tooth(int number)
+            {
+                Number = number;
+            }
+
+            public int Number { get; }
+
+            public override bool Equals(object obj) => obj is Tooth other && other.Number == Number;
+
+            public override int GetHashCode() => Number;
+        }
+
+        /// <summary>A set of posterior teeth (premolars and molars).</summary>
+        public class PosteriorSet : ProstheticToothSet
+        {
         }
     }
 }

@@ -540,5 +540,172 @@ namespace DentalData
         {
             return GetConstructionParamAsEnum(param, default(T));
         }
+
+        /// <summary>Tells the tooth's listeners that the part was added (true), taken off (false) or changed (null).</summary>
+        public void RaiseOnChanged(ToothPart part, bool? wasAdded, ToothChangedReason reason)
+        {
+            OnChanged?.Invoke(this, new ChangedEventArgs(this, part, reason, wasAdded));
+        }
+
+        /// <summary>The design of the tooth's custom abutment, or null.</summary>
+        public AbutmentDesign AbutmentDesign { get; set; }
+
+        /// <summary>Whether the tooth's implant type carries a custom abutment (its name says so).</summary>
+        public bool ImplantTypeHasCustomAbutment => ImplantType.ToString().IndexOf("CustomAbutment", System.StringComparison.OrdinalIgnoreCase) >= 0;
+
+        /// <summary>Whether the tooth is joined to its mesial neighbour by a connector.</summary>
+        public bool ConnectToMesialNeighbor { get; set; }
+
+        /// <summary>Whether the tooth is joined to its distal neighbour: the distal neighbour's flag towards this tooth.</summary>
+        public bool ConnectToDistalNeighbor
+        {
+            get { return DistalNeighbor?.ConnectToMesialNeighbor ?? false; }
+            set
+            {
+                if (DistalNeighbor != null)
+                    DistalNeighbor.ConnectToMesialNeighbor = value;
+            }
+        }
+
+        /// <summary>The parts this tooth and the other hold both.</summary>
+        public List<ToothPart> PartsSharedWith(Tooth other)
+        {
+            return other == null ? new List<ToothPart>() : Parts.Where(p => other.Parts.Contains(p)).ToList();
+        }
+
+        /// <summary>The connector the tooth shares with its mesial neighbour, or null.</summary>
+        public ToothPart MesialConnector => PartsSharedWith(MesialNeighbor).FirstOrDefault(p => p.PartType == ToothPartType.Connector);
+
+        /// <summary>The connector the tooth shares with its distal neighbour, or null.</summary>
+        public ToothPart DistalConnector => PartsSharedWith(DistalNeighbor).FirstOrDefault(p => p.PartType == ToothPartType.Connector);
+
+        /// <summary>A part (not a connector) the tooth shares with its mesial neighbour, such as a merged bridge, or null.</summary>
+        public ToothPart ConnectedToMesialNeighborByExistingConstruction => PartsSharedWith(MesialNeighbor).FirstOrDefault(p => p.PartType != ToothPartType.Connector);
+
+        /// <summary>The tooth's part of the last construction step (the last one added), or null.</summary>
+        public ToothPart PartOfHighestLevel => Parts.LastOrDefault();
+
+        /// <summary>The lowest value the user may choose; NaN when none was set.</summary>
+        public double GetConstructionParamMinimum(ConstructionParam param)
+        {
+            return GetConstructionParamMinimumOrNaN(param);
+        }
+
+        /// <summary>The parameter's value as a whole number, or the default when it was never set.</summary>
+        public int GetConstructionParamAsInteger(ConstructionParam param, int defaultValue)
+        {
+            double? value = GetConstructionParamOrNullIfNotDefined(param);
+            return value.HasValue && !double.IsNaN(value.Value) ? (int)value.Value : defaultValue;
+        }
+
+        /// <summary>The tooth's parameters with their values.</summary>
+        public Dictionary<ConstructionParam, double> ConstructionParameters => m_ConstructionParams;
+
+        public bool ToothNumberIsMolarOrPremolar => IsMolarOrPremolar(ToothNumber);
+
+        /// <summary>The tooth with the teeth joined to it by connectors (ConnectToMesialNeighbor), in order along the arch.</summary>
+        public ToothList GetBridge(bool includeTeethWithoutConnector)
+        {
+            var bridge = new ToothList { this };
+            for (Tooth t = this; t.ConnectToMesialNeighbor && t.MesialNeighbor != null && !bridge.Contains(t.MesialNeighbor); t = t.MesialNeighbor)
+                bridge.Insert(0, t.MesialNeighbor);
+            for (Tooth t = this; t.DistalNeighbor != null && t.DistalNeighbor.ConnectToMesialNeighbor && !bridge.Contains(t.DistalNeighbor); t = t.DistalNeighbor)
+                bridge.Add(t.DistalNeighbor);
+            return bridge;
+        }
+
+        /// <summary>The axis along which a telescope crown of the tooth is inserted; NaN until set.</summary>
+        public DentalBaseDotNet.Vec3 AxisTelescope { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>The tooth's neighbours on both sides that are in the jaw, missing teeth among them.</summary>
+        public List<Tooth> LeftRightNeighborAlsoReturnMissingTooth => new[] { LeftNeighbor, RightNeighbor }.Where(t => t != null).ToList();
+
+        /// <summary>The other quadrant of the same jaw (1 and 2, 3 and 4).</summary>
+        public int OpposedQuadrant => Quadrant % 2 == 1 ? Quadrant + 1 : Quadrant - 1;
+
+        /// <summary>Takes the tooth's connectors off it and off the teeth that share them.</summary>
+        public void RemoveConnectors()
+        {
+            foreach (ToothPart connector in GetAllPartsByType(ToothPartType.Connector))
+                foreach (Tooth t in connector.HeldByTeeth.ToList())
+                    t.RemovePart(connector);
+        }
+
+        /// <summary>Whether the gingiva of the tooth was prepared for the gingiva mask.</summary>
+        public bool PreconditionedGingiva { get; set; }
+
+        public static int GetQuadrant(int toothNumber)
+        {
+            return toothNumber / 10;
+        }
+
+        public static int GetPositionInQuadrant(int toothNumber)
+        {
+            return toothNumber % 10;
+        }
+
+        /// <summary>The movement of the tooth's jaw (the articulator's) now; the identity while the jaw rests.</summary>
+        public DentalBaseDotNet.Matrix4 CurrentJawTransformation { get; set; } = DentalBaseDotNet.Matrix4.Identity;
+
+        public string Material { get; set; }
+
+        public string MaterialName { get; set; }
+
+        public string MaterialProstheticGingiva { get; set; }
+
+        public string MaterialNameProstheticGingiva { get; set; }
+
+        public string MaterialProstheticMonoblock { get; set; }
+
+        public string MaterialNameProstheticMonoblock { get; set; }
+
+        public string MaterialProstheticTooth { get; set; }
+
+        public string MaterialNameProstheticTooth { get; set; }
+
+        public string MaterialProstheticBaseWithTeeth { get; set; }
+
+        public string MaterialNameProstheticBaseWithTeeth { get; set; }
+
+        /// <summary>The tooth's colours by keyword (the colour chosen, and the one selected in the selection).</summary>
+        public Dictionary<string, string> ToothColorsByKeywords { get; } = new Dictionary<string, string>();
+
+        public Dictionary<string, string> ToothColorsByKeywordsSelection { get; } = new Dictionary<string, string>();
+
+        public void SetToothColorByKeyword(string keyword, string color, bool selection)
+        {
+            (selection ? ToothColorsByKeywordsSelection : ToothColorsByKeywords)[keyword] = color;
+        }
+
+        public string ToothColor { get; set; }
+
+        public string ToothColorSelection { get; set; }
+
+        public string RenderEffectMaterialName { get; set; }
+
+        /// <summary>The number one place towards the midline in the same quadrant (position 0 is no tooth).</summary>
+        public static int TOOTH_NUMBER_PREV(int toothNumber)
+        {
+            return toothNumber - 1;
+        }
+
+        /// <summary>The number one place away from the midline in the same quadrant (position 9 is no tooth).</summary>
+        public static int TOOTH_NUMBER_NEXT(int toothNumber)
+        {
+            return toothNumber + 1;
+        }
+
+        /// <summary>The reconstruction type the dental project gave the tooth, or null.</summary>
+        public ReconstructionType? DentalProjectReconstructionType { get; set; }
+
+        /// <summary>The insertion axis of a part of several teeth: the mean of its teeth's insertion axes (normalized); NaN when none is defined.</summary>
+        public static DentalBaseDotNet.Vec3 AxisInsertionForBridge(ToothPart part)
+        {
+            var sum = new DentalBaseDotNet.Vec3(0, 0, 0);
+            foreach (Tooth t in part?.HeldByTeeth ?? new List<Tooth>())
+                if (t.AxisInsertionDefined)
+                    sum = sum + t.AxisInsertion.GetNormalized();
+            return sum.isZeroVector ? DentalBaseDotNet.Vec3.NaN : sum.GetNormalized();
+        }
     }
 }

@@ -708,6 +708,7 @@ namespace DentalData
                 return RetVal.NOTHING_TO_DO;
             for (int i = 0; i < m_BackupVertices.Length; i++)
                 mesh->Vertices[i] = m_BackupVertices[i];
+            Backup_OnDataLoadedToViewerObject();
             return RetVal.OK;
         }
 

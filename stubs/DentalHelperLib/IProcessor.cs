@@ -121,7 +121,8 @@ namespace DentalHelperLib
         /// <summary>The first part of the tooth of a type this processor modifies, or null.</summary>
         public virtual ToothPart GetPartToModify(Tooth t)
         {
-            return t.GetPartByType(GetModifiedParts());
+            ToothPartTypeCollection modified = GetModifiedParts();
+            return t.Parts.FirstOrDefault(p => modified.Contains(p.PartType) && IgnoreExistingPartToModifyInstance(p) != true);
         }
 
         public virtual void PrepareAction()
@@ -796,5 +797,24 @@ namespace DentalHelperLib
 
         /// <summary>The parts the viewer hides after this step by default (none unless the step names them).</summary>
         public virtual ToothPartTypeCollection DefaultInvisibleToothParts => new ToothPartTypeCollection();
+
+        /// <summary>The step the wizard should offer next, and the one it should not, after the steps run last; null: no preference.</summary>
+        public virtual void GetFavoredDisfavoredNextProcessors(out Type favoredProcessor, out Type disfavoredProcessor, List<DentalProcessors.Models.Interface.IIProcessor> lastProcessors)
+        {
+            favoredProcessor = null;
+            disfavoredProcessor = null;
+        }
+
+        /// <summary>Whether an existing part of a modified type is passed over as the part to modify (true), or not; null: the processor does not say.</summary>
+        protected virtual bool? IgnoreExistingPartToModifyInstance(ToothPart tp)
+        {
+            return null;
+        }
+
+        /// <summary>The teeth the processor must not work on; null: none.</summary>
+        public virtual ToothCollection GetForbiddenTeeth()
+        {
+            return null;
+        }
     }
 }

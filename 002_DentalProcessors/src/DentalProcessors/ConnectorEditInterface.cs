@@ -469,7 +469,7 @@ namespace DentalProcessors
 			DisposeTemporaryDockingPointPositions();
 		}
 
-		protected override void OnRemovedFromTooth(Tooth tooth)
+		public override void OnRemovedFromTooth(Tooth tooth)
 		{
 			// Switches to the disabled mode before unhooking, so a mouse event arriving meanwhile
 			// does not build new markers.

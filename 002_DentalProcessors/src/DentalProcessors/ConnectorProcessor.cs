@@ -21,7 +21,6 @@ using DentalConfig;
 using DentalData;
 using DentalHelperLib;
 using DentalServices;
-using DentalServices.Util;
 
 #endregion
 
@@ -1861,7 +1860,7 @@ namespace DentalProcessors
         /// AdaptProstheticBaseProcessor or a subclass. That earlier processor type is then favoured
         /// next, and ProstheticMergeToMonoblockProcessor is disfavoured.
         /// </summary>
-        public override void GetFavoredDisfavoredNextProcessors(ref Type favoredProcessor, ref Type disfavoredProcessor, List<Models.Interface.IIProcessor> lastProcessors)
+        public override void GetFavoredDisfavoredNextProcessors(out Type favoredProcessor, out Type disfavoredProcessor, List<Models.Interface.IIProcessor> lastProcessors)
         {
             favoredProcessor = null;
             disfavoredProcessor = null;

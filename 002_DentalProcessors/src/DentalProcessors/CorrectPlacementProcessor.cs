@@ -4,7 +4,6 @@ using System.Diagnostics;
 using DentalServices;
 using DentalData;
 using DentalHelperLib;
-using DentalConfig.GenderCombination;
 using DentalBaseDotNet;
 using DentalConfig;
 

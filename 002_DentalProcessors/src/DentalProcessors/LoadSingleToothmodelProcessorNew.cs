@@ -81,7 +81,7 @@ public partial class LoadSingleToothmodelProcessorNew : LoadToothmodelProcessor
 
     private UndoRedoControlInformation _undoRedo = null;
     public IUndoRedoSyncMetadataModel _syncModel = null;
-    private AutoArticulatorProcessor m_UsedAutoArticulatorProcessor;
+    private Models.Interface.IAutoArticulatorProcessor m_UsedAutoArticulatorProcessor;
     private HelperOnTheFlyFreeforming.HelperOnTheFlyFreeforming m_OnTheFlyInstantMorphingHelper;
     #endregion
 
@@ -506,7 +506,7 @@ public partial class LoadSingleToothmodelProcessorNew : LoadToothmodelProcessor
         this.Cleanup();
         if (this.UsedAutoArticulatorProcessor != null)
         {
-            this.UsedAutoArticulatorProcessor?.Dispose();
+            (this.UsedAutoArticulatorProcessor as IDisposable)?.Dispose();
             this.UsedAutoArticulatorProcessor = null;
         }
     }
@@ -955,7 +955,7 @@ public partial class LoadSingleToothmodelProcessorNew : LoadToothmodelProcessor
     }
 
 
-    public AutoArticulatorProcessor? UsedAutoArticulatorProcessor
+    public Models.Interface.IAutoArticulatorProcessor? UsedAutoArticulatorProcessor
     {
         get { return this.m_UsedAutoArticulatorProcessor; }
         set { this.m_UsedAutoArticulatorProcessor = value; }

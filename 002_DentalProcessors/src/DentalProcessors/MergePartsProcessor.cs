@@ -16,7 +16,7 @@ using BridgeSampleError = DentalProcessors.ConnectorProcessor.BridgeSampleError;
 
 namespace DentalProcessors
 {
-    public class MergePartsProcessor : IProcessor, IProcessorWithWatchDog
+    public partial class MergePartsProcessor : IProcessor, IProcessorWithWatchDog
     {
         public bool? DoNotMergeAgainWhenProcessorIsReattached;
         public bool? MergeSubstructuresLikeAbutmentsOnlyCase;

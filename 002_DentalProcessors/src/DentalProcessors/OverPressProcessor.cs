@@ -10,7 +10,7 @@
  */
 using DentalBase;
 using DentalBaseDotNet;
-using DentalBaseDotNet.ViewerObject;
+using static DentalBaseDotNet.ViewerObject;
 using DentalConfig;
 using DentalData;
 using DentalGUIHelper;

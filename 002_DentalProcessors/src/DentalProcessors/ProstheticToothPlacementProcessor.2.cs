@@ -8,7 +8,6 @@ using DentalData;
 using DentalBaseDotNet;
 using DentalHelperLib;
 using DentalServices;
-using DentalData.ControlCenterOverrideDefaults;
 using DentalNesting;
 
 

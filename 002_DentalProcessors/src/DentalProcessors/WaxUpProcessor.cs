@@ -10,7 +10,6 @@ namespace DentalProcessors
     using DentalConfig;
     using DentalData;
     using DentalHelperLib;
-    using RenderMaterialType = DentalData.RenderMaterialType;
 
     public partial class WaxUpProcessor : IProcessor, IProcessorNonInteractiveWithNonAsyncCode
     {

@@ -48,7 +48,7 @@ namespace JawModeling {
 		protected Boolean m_wasRotation;
 		protected Boolean m_wasScale;
 		[NonSerialized]
-		unsafe protected DentalBase.Viewer* m_ControlViewerNative;
+		protected DentalBaseDotNet.Viewer m_ControlViewerNative;
 		/// <summary>
 		/// One TeethCord per cord; the cord ID returned by GetCordIDForThisFTPID indexes this list.
 		/// ReleaseTeethCords disposes and drops it.

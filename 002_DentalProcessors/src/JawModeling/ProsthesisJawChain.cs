@@ -5,7 +5,7 @@ using JawModeling;
 
 namespace JawModeling
 {
-    public class ProsthesisJawChain : JawChain
+    public partial class ProsthesisJawChain : JawChain
     {
         #region Constructors and Destructors
         public ProsthesisJawChain()
@@ -99,7 +99,7 @@ namespace JawModeling
                 (localFTPs[0].BaseToothPart != null) && (localFTPs[0].BaseToothPart.Viewer != null) &&
                 (localFTPs[0].BaseToothPart.Viewer.getViewerNative() != null))
             {
-                m_ControlViewerNative = (DentalBase.Viewer*)localFTPs[0].BaseToothPart.Viewer.getViewerNative();
+                m_ControlViewerNative = localFTPs[0].BaseToothPart.Viewer.getViewerNative();
             }
 
             if (m_ControlViewerNative == null)

@@ -52,7 +52,7 @@ namespace JawModeling
                     // viewer, the chain is marked invalid even when later teeth have one.
                     if ((jawFTPs[0] != null) && (jawFTPs[0].BaseToothPart != null) && (jawFTPs[0].BaseToothPart.Viewer != null))
                     {
-                        m_ControlViewerNative = (DentalBase.Viewer*)jawFTPs[0].BaseToothPart.Viewer.getViewerNative();
+                        m_ControlViewerNative = jawFTPs[0].BaseToothPart.Viewer.getViewerNative();
                     }
                 }
                 if (m_ControlViewerNative == null) { m_ChainValid = false; }
