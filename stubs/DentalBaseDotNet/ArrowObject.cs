@@ -48,5 +48,23 @@ namespace DentalBaseDotNet
 
         /// <summary>The thickness the arrow is drawn with.</summary>
         public double LineThickness { get; set; } = 1.0;
+
+        private Vec3? m_Start;
+
+        private Vec3? m_End;
+
+        /// <summary>Where the arrow starts (its From until moved).</summary>
+        public Vec3 Start
+        {
+            get { return m_Start ?? From; }
+            set { m_Start = value; }
+        }
+
+        /// <summary>Where the arrow points to (its To until moved).</summary>
+        public Vec3 End
+        {
+            get { return m_End ?? To; }
+            set { m_End = value; }
+        }
     }
 }

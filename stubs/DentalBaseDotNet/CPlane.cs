@@ -55,5 +55,23 @@ namespace DentalBaseDotNet
 
         /// <summary>The same plane facing the other way.</summary>
         public static CPlane operator -(CPlane plane) => new CPlane(-plane.Normal, plane.Point);
+
+        /// <summary>The plane x = 0.</summary>
+        public static CPlane XPlane => new CPlane(new Vec3(1, 0, 0), 0.0);
+
+        /// <summary>The plane without a normal (not valid).</summary>
+        public static CPlane Zero => new CPlane(Vec3.Zero, Vec3.Zero);
+
+        /// <summary>Makes the plane invalid.</summary>
+        public void invalidate()
+        {
+            this = NaN;
+        }
+
+        /// <summary>The plane moved along its normal by the distance.</summary>
+        public CPlane GetTranslated(double distance)
+        {
+            return new CPlane(Normal, Point + Normal.GetNormalized() * distance);
+        }
     }
 }

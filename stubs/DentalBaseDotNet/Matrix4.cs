@@ -283,5 +283,43 @@ namespace DentalBaseDotNet
         public override bool Equals(object obj) => obj is Matrix4 m && this == m;
 
         public override int GetHashCode() => Values.Aggregate(17, (h, v) => h * 31 + v.GetHashCode());
+
+        /// <summary>The determinant of the whole 4x4 matrix.</summary>
+        public double Det4
+        {
+            get
+            {
+                double[] m = Values;
+                double det = 0;
+                for (int c = 0; c < 4; c++)
+                {
+                    double[] minor = new double[9];
+                    int k = 0;
+                    for (int r = 1; r < 4; r++)
+                        for (int cc = 0; cc < 4; cc++)
+                            if (cc != c)
+                                minor[k++] = m[r * 4 + cc];
+                    double d3 = minor[0] * (minor[4] * minor[8] - minor[5] * minor[7]) - minor[1] * (minor[3] * minor[8] - minor[5] * minor[6]) + minor[2] * (minor[3] * minor[7] - minor[4] * minor[6]);
+                    det += (c % 2 == 0 ? 1 : -1) * m[c] * d3;
+                }
+                return det;
+            }
+        }
+
+        /// <summary>
+        /// Splits the matrix into its translation, rotation (the orthonormalized columns), scale (the
+        /// columns' lengths) and shear (what is left of the linear part once rotation and scale are taken out).
+        /// </summary>
+        public void GetTransform(ref Vec3 translate, ref Matrix4 rotate, ref Vec3 scale, ref Matrix4 shear)
+        {
+            translate = new Vec3(this[0, 3], this[1, 3], this[2, 3]);
+            Vec3 cx = new Vec3(this[0, 0], this[1, 0], this[2, 0]), cy = new Vec3(this[0, 1], this[1, 1], this[2, 1]), cz = new Vec3(this[0, 2], this[1, 2], this[2, 2]);
+            scale = new Vec3(cx.GetLength(), cy.GetLength(), cz.GetLength());
+            rotate = GetOrthonormalized3(false);
+            Matrix4 linear = new Matrix4(this[0, 0], this[0, 1], this[0, 2], 0, this[1, 0], this[1, 1], this[1, 2], 0, this[2, 0], this[2, 1], this[2, 2], 0, 0, 0, 0, 1);
+            // linear = shear, then scale, then rotation (applied in that order): shear = linear taken back through rotation and scale.
+            Matrix4 rotation = new Matrix4(rotate[0, 0], rotate[0, 1], rotate[0, 2], 0, rotate[1, 0], rotate[1, 1], rotate[1, 2], 0, rotate[2, 0], rotate[2, 1], rotate[2, 2], 0, 0, 0, 0, 1);
+            shear = linear * rotation.Inverse() * Scaling(new Vec3(1 / scale.x, 1 / scale.y, 1 / scale.z));
+        }
     }
 }

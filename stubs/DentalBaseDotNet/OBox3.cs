@@ -188,5 +188,28 @@ namespace DentalBaseDotNet
             }
             return true;
         }
+
+        /// <summary>The corner of the index (0-7, as GetCorners orders them).</summary>
+        public Vec3 GetCorner(int index)
+        {
+            return GetCorners()[index];
+        }
+
+        /// <summary>The largest and smallest signed distance of the corners from the plane through the point with the normal.</summary>
+        public void GetSpan(Vec3 normal, out double max, out double min, Vec3 planePoint)
+        {
+            Vec3 n = normal.GetNormalized();
+            max = double.NegativeInfinity;
+            min = double.PositiveInfinity;
+            foreach (Vec3 c in GetCorners())
+            {
+                double d = (c - planePoint).Dot(n);
+                max = System.Math.Max(max, d);
+                min = System.Math.Min(min, d);
+            }
+        }
+
+        /// <summary>The length of the box's diagonal.</summary>
+        public double DiagonalLength => (HalfAxisX + HalfAxisY + HalfAxisZ).GetLength() * 2;
     }
 }

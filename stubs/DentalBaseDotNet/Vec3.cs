@@ -170,5 +170,29 @@ namespace DentalBaseDotNet
             }
             return true;
         }
+
+        public static Vec3 ZeroVector => Zero;
+
+        public double GetX() => x;
+
+        public double GetY() => y;
+
+        public double GetZ() => z;
+
+        /// <summary>Adds the vector to this one (the += of the host's vectors).</summary>
+        public void op_AdditionAssignment(Vec3 b)
+        {
+            x += b.x;
+            y += b.y;
+            z += b.z;
+        }
+
+        /// <summary>Divides this vector by the number (the /= of the host's vectors).</summary>
+        public void op_DivisionAssignment(double f)
+        {
+            x /= f;
+            y /= f;
+            z /= f;
+        }
     }
 }

@@ -202,5 +202,58 @@ namespace DentalBaseDotNet
         {
             return this;
         }
+
+        /// <summary>Raised when the mouse is pressed over an object.</summary>
+        public event OnMouseDownObjectEvent OnMouseDownObject;
+
+        /// <summary>Raised when the mouse moves over an object.</summary>
+        public event OnMouseMoveOverObjectEvent OnMouseMoveOverObject;
+
+        /// <summary>Raised before the viewer draws a frame (nothing is drawn here).</summary>
+        public event OnBeginFrameEvent OnBeginFrame;
+
+        /// <summary>Raised after the viewer drew a frame (nothing is drawn here).</summary>
+        public event OnFinishedFrameEvent OnFinishedFrame;
+
+        public event System.Windows.Forms.MouseEventHandler MouseMove;
+
+        public event System.Windows.Forms.MouseEventHandler MouseDown;
+
+        public event System.Windows.Forms.MouseEventHandler MouseDoubleClick;
+
+        /// <summary>Whether the mouse moves the view now (instead of the objects).</summary>
+        public bool IsMouseViewIsActivated { get; set; }
+
+        /// <summary>Adds a sphere marker at the point to the viewer and gives it back.</summary>
+        public SphereObject AddSphereMarker(Vec3 center, double radius, System.Drawing.Color color, bool animate)
+        {
+            var sphere = new SphereObject(Scene, center, radius, animate);
+            sphere.SetColorDiffuseAndSpecular(color);
+            AddObject(sphere);
+            return sphere;
+        }
+
+        /// <summary>Adds an arrow marker from the one point to the other to the viewer and gives it back.</summary>
+        public ArrowObject AddArrowMarker(Vec3 from, Vec3 to, System.Drawing.Color color)
+        {
+            var arrow = new ArrowObject(from, to);
+            arrow.SetColorDiffuseAndSpecular(color);
+            AddObject(arrow);
+            return arrow;
+        }
+
+        /// <summary>Whether the next mouse release opens no context menu.</summary>
+        public bool ContextMenuDisabledForNextMouseUpEvent { get; private set; }
+
+        public void SetContextMenuDisabledForNextMouseUpEvent()
+        {
+            ContextMenuDisabledForNextMouseUpEvent = true;
+        }
+
+        /// <summary>Whether the viewer can show meshes kept in the licensed compressed format: not here.</summary>
+        public static bool LCSDFASupported => false;
+
+        /// <summary>The number of objects under the mouse cursor.</summary>
+        public int ObjectsUnderCursorCount => ObjectsUnderCursor.Count;
 }
 }

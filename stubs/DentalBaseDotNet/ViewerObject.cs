@@ -1036,5 +1036,11 @@ namespace DentalBaseDotNet
         public virtual void Backup_OnDataLoadedToViewerObject()
         {
         }
+
+        /// <summary>Raised when the mouse is released over the object.</summary>
+        public event OnMouseUpObjectEvent OnMouseUpObject;
+
+        /// <summary>Whether the object lies in the part of the view that is drawn: every visible object does here.</summary>
+        public bool Visible_InDrawArea => Visible;
     }
 }

@@ -146,5 +146,13 @@ namespace DentalData
             DentalBaseDotNet.OBox3 box = abutmentSupport.GetBoundingBoxO_XY(axis);
             return box.GetPlane(-axis).projectPoint(box.Center);
         }
+
+        /// <summary>The longest bridge (mm) the selected implant system allows overall; null: no limit.</summary>
+        public double? SelectedBridgeLengthOverallLimit { get; set; }
+
+        /// <summary>The longest free-hanging extension (mm) the selected implant system allows, for a bridge and for a single unit; null: no limit.</summary>
+        public double? SelectedBridgeExtensionLengthLimit { get; set; }
+
+        public double? SelectedBridgeExtensionLengthSingleUnitLimit { get; set; }
     }
 }

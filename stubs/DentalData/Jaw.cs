@@ -301,5 +301,55 @@ namespace DentalData
 
         /// <summary>The nasal axis of the jaw (towards the nose) the user set; null when none is set.</summary>
         public DentalBaseDotNet.Vec3? AxisNasal { get; set; }
+
+        /// <summary>Whether the case is a full denture (the jaw holds prosthetic teeth) or a single arch denture.</summary>
+        public bool IsFullDentureOrSingleArchDentureCase => IsSingleArchDentureCase || AllPartsOfType(ToothPartType.ProstheticTooth).Count > 0;
+
+        /// <summary>Whether tooth model libraries are installed (the library folder has a teeth folder); null while no library folder is set.</summary>
+        public bool? HasInstalledToothModelLibraries =>
+            string.IsNullOrEmpty(Config.ApplicationSettings.LibDir) ? (bool?)null : System.IO.Directory.Exists(System.IO.Path.Combine(Config.ApplicationSettings.LibDir, "teeth"));
+
+        /// <summary>The DICOM info of the case's volume, or null.</summary>
+        public DentalBaseDotNet.DicomInfo DicomInfo { get; set; }
+
+        /// <summary>The name of the tooth library the jaw's models come from (the default library until chosen).</summary>
+        public string ToothLibrary
+        {
+            get { return m_ToothLibrary ?? Config.ApplicationSettings.DefaultToothLibrary; }
+            set { m_ToothLibrary = value; }
+        }
+
+        private string m_ToothLibrary;
+
+        /// <summary>The jaw's teeth along the arches, from the patient's upper right to lower right.</summary>
+        public List<Tooth> TeethSortedAlongJaw => Teeth.Where(t => Tooth.ValidToothNumber(t.ToothNumber)).OrderBy(t => Tooth.ArchPosition(t.ToothNumber)).ToList();
+
+        public List<Tooth> AllTeethOfType(ReconstructionType type)
+        {
+            return Teeth.Where(t => t.ReconstructionType == type).ToList();
+        }
+
+        private readonly Dictionary<int, Tooth> m_RemovedToothStorage = new Dictionary<int, Tooth>();
+
+        /// <summary>Keeps a tooth taken off the jaw (by its number), to give it back later.</summary>
+        public void RemovedToothStorageAdd(Tooth tooth, bool overwrite)
+        {
+            if (tooth != null && (overwrite || !m_RemovedToothStorage.ContainsKey(tooth.ToothNumber)))
+                m_RemovedToothStorage[tooth.ToothNumber] = tooth;
+        }
+
+        /// <summary>The kept tooth of the number (taken out of the storage when remove is set), or null.</summary>
+        public Tooth RemovedToothStorageGet(int toothNumber, bool remove)
+        {
+            Tooth tooth;
+            if (!m_RemovedToothStorage.TryGetValue(toothNumber, out tooth))
+                return null;
+            if (remove)
+                m_RemovedToothStorage.Remove(toothNumber);
+            return tooth;
+        }
+
+        /// <summary>The objects shown with the jaw in the viewer (the scene's objects).</summary>
+        public List<DentalBaseDotNet.ViewerObject> ChildObjects => Scene?.ViewerObjects ?? new List<DentalBaseDotNet.ViewerObject>();
     }
 }

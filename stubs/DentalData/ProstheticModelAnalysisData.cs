@@ -48,5 +48,43 @@ namespace DentalData
         public void Dispose()
         {
         }
+
+        /// <summary>The median planes of the palate (raphe) found in the upper and lower jaw; null when none is kept.</summary>
+        public CPlane? RapheMedianPlaneUpperJaw { get; set; }
+
+        public CPlane? RapheMedianPlaneLowerJaw { get; set; }
+
+        /// <summary>The stop lines (the most distal place of the teeth) on the left and right side; null when none is kept.</summary>
+        public Vec3? StopLineLeft { get; set; }
+
+        public Vec3? StopLineRight { get; set; }
+
+        /// <summary>The plane the labial surfaces of the upper front teeth may not pass; null when none is kept.</summary>
+        public CPlane? LabialSurfacesLimitUpperJawUsedForPlacement { get; set; }
+
+        /// <summary>The first molars' places on each side of each jaw; null when none is kept.</summary>
+        public Vec3? MolarPointUpperRight { get; set; }
+
+        public Vec3? MolarPointUpperLeft { get; set; }
+
+        public Vec3? MolarPointLowerRight { get; set; }
+
+        public Vec3? MolarPointLowerLeft { get; set; }
+
+        /// <summary>Whether the analysis covers the lower jaw only: it has the lower jaw's raphe plane or molar points and none of the upper jaw's.</summary>
+        public bool IsModelAnalysisDataForLowerJawOnly(bool showErrors)
+        {
+            bool lower = RapheMedianPlaneLowerJaw.HasValue || MolarPointLowerLeft.HasValue || MolarPointLowerRight.HasValue;
+            bool upper = RapheMedianPlaneUpperJaw.HasValue || MolarPointUpperLeft.HasValue || MolarPointUpperRight.HasValue;
+            return lower && !upper;
+        }
+
+        /// <summary>Whether the analysis covers the upper jaw only.</summary>
+        public bool IsModelAnalysisDataForUpperJawOnly(bool showErrors)
+        {
+            bool lower = RapheMedianPlaneLowerJaw.HasValue || MolarPointLowerLeft.HasValue || MolarPointLowerRight.HasValue;
+            bool upper = RapheMedianPlaneUpperJaw.HasValue || MolarPointUpperLeft.HasValue || MolarPointUpperRight.HasValue;
+            return upper && !lower;
+        }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the CAD host's preset of a full denture's teeth (DentalData.ProstheticToothPreset); not the host's code.
 // A preset is the named set of the jaw's prosthetic teeth (number, tooth set, position), saved as XML.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -111,6 +112,150 @@ namespace DentalData
         public static bool ShouldLoadProductionBlank(DenturePresetProductionBlankAlignmentMode mode)
         {
             return mode != DenturePresetProductionBlankAlignmentMode.None;
+        }
+
+        /// <summary>How the preset's teeth go into a production blank: the blank's file, its placement and the files shown with it.</summary>
+        public class ProductionBlankAlignmentDefinition
+        {
+            public string Name { get; set; }
+
+            public string Filename { get; set; }
+
+            public bool FilenameSpecified => !string.IsNullOrEmpty(Filename);
+
+            public DentalBaseDotNet.Matrix4? Matrix { get; set; }
+
+            public bool MatrixSpecified => Matrix.HasValue;
+
+            public string VisualizationFilename { get; set; }
+
+            public bool VisualizationFilenameSpecified => !string.IsNullOrEmpty(VisualizationFilename);
+
+            public string TransitionAndLimitFilename { get; set; }
+
+            public bool TransitionAndLimitFilenameSpecified => !string.IsNullOrEmpty(TransitionAndLimitFilename);
+        }
+
+        public ProductionBlankAlignmentDefinition ProductionBlankAlignmentUpper { get; set; }
+
+        public bool ProductionBlankAlignmentUpperSpecified => ProductionBlankAlignmentUpper != null;
+
+        public ProductionBlankAlignmentDefinition ProductionBlankAlignmentLower { get; set; }
+
+        public bool ProductionBlankAlignmentLowerSpecified => ProductionBlankAlignmentLower != null;
+
+        /// <summary>One tooth of the preset: its number, the tooth set it comes from and where it sits.</summary>
+        public class PresetTooth
+        {
+            public int Number { get; set; }
+
+            public string ToothSetName { get; set; }
+
+            public DentalBaseDotNet.Matrix4 Placement { get; set; } = DentalBaseDotNet.Matrix4.Identity;
+        }
+
+        public List<PresetTooth> Teeth { get; } = new List<PresetTooth>();
+
+        /// <summary>Puts the part where the preset keeps the tooth of its number; false when the preset has no such tooth.</summary>
+        public bool RestorePresetPosition(ToothPart part)
+        {
+            PresetTooth tooth = part?.Tooth == null ? null : Teeth.Find(t => t.Number == part.Tooth.ToothNumber);
+            if (tooth == null)
+                return false;
+            part.MatrixToWorld = tooth.Placement;
+            return true;
+        }
+
+        /// <summary>A tooth set the preset's teeth come from, known by its name.</summary>
+        public class ToothSetReference
+        {
+            public ToothSetReference(string name, List<PresetTooth> teeth)
+            {
+                Name = name;
+                m_Teeth = teeth;
+            }
+
+            private readonly List<PresetTooth> m_Teeth;
+
+            public string Name { get; }
+
+            /// <summary>The set when its file (the name with ".xml") is in the folder (else the library's set folder); null when it is not installed.</summary>
+            public ProstheticToothSet GetToothSetIfAvailable(bool showErrors, bool loadMeshes, string overwriteLibraryDir)
+            {
+                string dir = overwriteLibraryDir ?? Path.Combine(Config.ApplicationSettings.LibDir ?? "", ProstheticToothSet.LibraryDirectoryName);
+                string file = Path.Combine(dir, Name + ".xml");
+                if (!File.Exists(file))
+                    return null;
+                var set = new ProstheticToothSet { FileName = file };
+                foreach (PresetTooth t in m_Teeth)
+                    set.Teeth.Add(new ProstheticToothSet.Tooth(t.Number));
+                return set;
+            }
+        }
+
+        /// <summary>The tooth sets the preset's teeth come from.</summary>
+        public List<ToothSetReference> GetProstheticToothSetReferences()
+        {
+            return Teeth.Where(t => t.ToothSetName != null).GroupBy(t => t.ToothSetName)
+                .Select(g => new ToothSetReference(g.Key, g.ToList())).ToList();
+        }
+
+        /// <summary>The preset's tooth sets that are installed.</summary>
+        public List<ProstheticToothSet> AllToothSetsThatAreAvailable =>
+            GetProstheticToothSetReferences().Select(r => r.GetToothSetIfAvailable(false, false, null)).Where(s => s != null).ToList();
+
+        /// <summary>The preset's occlusal plane, the median plane of its upper jaw and the plane of its most labial surfaces (not valid until set).</summary>
+        public DentalBaseDotNet.CPlane OcclusalPlane { get; set; } = DentalBaseDotNet.CPlane.NaN;
+
+        public DentalBaseDotNet.CPlane RapheMedianPlaneUpperJaw { get; set; } = DentalBaseDotNet.CPlane.NaN;
+
+        public DentalBaseDotNet.CPlane MostLabialSurfaceLimit { get; set; } = DentalBaseDotNet.CPlane.NaN;
+
+        public DentalBaseDotNet.Vec3 MostLabialSurfaceLimitCenter { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        public DentalBaseDotNet.Vec3 LabialSurfaceLimitCenterUpperJaw { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        public DentalBaseDotNet.Vec3 LabialSurfaceLimitCenterLowerJaw { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>How far (mm) the lower jaw's labial limit lies behind the upper jaw's.</summary>
+        public double LabialSurfaceLimitDistanceBetweenLowerAndUpper { get; set; }
+
+        /// <summary>The distance (mm) from the labial limit to the most distal tooth (second molar, or first molar without it).</summary>
+        public double BowDimensionDistalToLabial { get; set; }
+
+        public double BowDimensionDistalToLabialWithoutSecondMolar { get; set; }
+
+        public double BowDimensionDistalToLabialBasedOnFirstMolarPositionUpper { get; set; }
+
+        public double BowDimensionDistalToLabialBasedOnFirstMolarPositionLower { get; set; }
+
+        /// <summary>The preset tooth's place moved by the matrix; null when the preset has no such tooth.</summary>
+        private DentalBaseDotNet.Vec3? PlacedTooth(int number, DentalBaseDotNet.Matrix4 m)
+        {
+            PresetTooth t = Teeth.Find(x => x.Number == number);
+            return t == null ? (DentalBaseDotNet.Vec3?)null : m.Mult(t.Placement.Mult(DentalBaseDotNet.Vec3.Zero));
+        }
+
+        /// <summary>
+        /// The larger distance between the preset's most distal upper tooth on a side (second molar, else
+        /// first molar), placed by the matrix, and the stop line point of that side; NaN without such teeth.
+        /// </summary>
+        public double GetMaxBowWidthDifferenceFromModelAnalysis(DentalBaseDotNet.Matrix4 m, DentalBaseDotNet.Vec3 stopLineLeft, DentalBaseDotNet.Vec3 stopLineRight, bool secondMolarWillBePlaced)
+        {
+            int position = secondMolarWillBePlaced ? 7 : 6;
+            DentalBaseDotNet.Vec3? left = PlacedTooth(20 + position, m), right = PlacedTooth(10 + position, m);
+            if (!left.HasValue || !right.HasValue)
+                return double.NaN;
+            return Math.Max(left.Value.distanceTo(stopLineLeft), right.Value.distanceTo(stopLineRight));
+        }
+
+        /// <summary>As GetMaxBowWidthDifferenceFromModelAnalysis for one arch, with the first molars against the molar points.</summary>
+        public double GetMaxBowWidthDifferenceFromModelAnalysisForSingleArch(DentalBaseDotNet.Matrix4 m, DentalBaseDotNet.Vec3 molarPointLeft, DentalBaseDotNet.Vec3 molarPointRight, bool isUpper, bool showErrors)
+        {
+            DentalBaseDotNet.Vec3? left = PlacedTooth(isUpper ? 26 : 36, m), right = PlacedTooth(isUpper ? 16 : 46, m);
+            if (!left.HasValue || !right.HasValue)
+                return double.NaN;
+            return Math.Max(left.Value.distanceTo(molarPointLeft), right.Value.distanceTo(molarPointRight));
         }
     }
 }

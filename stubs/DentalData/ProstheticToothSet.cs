@@ -74,5 +74,43 @@ namespace DentalData
         public class PosteriorSet : ProstheticToothSet
         {
         }
+
+        /// <summary>The file the set was read from.</summary>
+        public string FileName { get; set; }
+
+        /// <summary>The folder of the prosthetic tooth sets within the library folder.</summary>
+        public static string LibraryDirectoryName => "ProstheticToothSets";
+
+        /// <summary>Whether the prosthetic tooth is scaled: its placement stretches an axis (by more than a millionth).</summary>
+        public static bool IsProstheticToothScaled(ToothPart part)
+        {
+            if (part == null)
+                return false;
+            DentalBaseDotNet.Matrix4 m = part.MatrixToWorld;
+            foreach (DentalBaseDotNet.Vec3 axis in new[] { DentalBaseDotNet.Vec3.AxisX, DentalBaseDotNet.Vec3.AxisY, DentalBaseDotNet.Vec3.AxisZ })
+                if (System.Math.Abs(m.MultDirMatrix(axis).GetLength() - 1.0) > 1e-6)
+                    return true;
+            return false;
+        }
+
+        /// <summary>Whether the tooth's mesh format lets it be scaled: not when the mesh may only be written encrypted.</summary>
+        public static bool IsProstheticToothScalingAllowedByMeshFileFormat(ToothPart part)
+        {
+            return part != null && !part.SaveMeshToFileAllowCryptoOnly;
+        }
+
+        /// <summary>Whether connectors may join the prosthetic tooth: unless its mesh data forbids it ("ProstheticToothBridgeConnectorsAllowed" 0).</summary>
+        public static bool IsProstheticToothAllowedForBridgeConnectors(ToothPart part)
+        {
+            return part != null && (part.GetMeshData_Int("ProstheticToothBridgeConnectorsAllowed") ?? 1) != 0;
+        }
+
+        /// <summary>Whether the tooth's denture base with teeth is made as a monoblock (its monoblock mode is set); null without a tooth.</summary>
+        public static bool? IsProstheticBaseWithTeethProtheticMonoblockConfigurationMode(DentalData.Tooth tooth)
+        {
+            if (tooth == null)
+                return null;
+            return tooth.GetConstructionParamAsEnum(ConstructionParam.ProstheticMonoblockMode, ProstheticMonoblockMode.Unknown) != ProstheticMonoblockMode.Unknown;
+        }
     }
 }

@@ -100,5 +100,21 @@ namespace DentalData
 
         /// <summary>The reconstructions of teeth that stand in the scan: all but the pontics and the missing teeth.</summary>
         public static ReconstructionTypeCollection TeethReconstructionTypesWhereASegmentableToothInTheScanDataIsExpected => All.Minus(Pontics).Minus(TeethMissingOrWithoutReconstruction);
+
+        public static ReconstructionTypeCollection Provisionals => Named("Provisional");
+
+        public static ReconstructionTypeCollection Telescopes => Named("Telescope");
+
+        public static ReconstructionTypeCollection TelescopesOrHybrid => Named("Telescope", "Hybrid");
+
+        public static ReconstructionTypeCollection Overpress => Named("Overpress");
+
+        public static ReconstructionTypeCollection Bars => Named("Bar");
+
+        /// <summary>The teeth made from prefabricated (stock) teeth.</summary>
+        public static ReconstructionTypeCollection PreManufactured => Named("PreManufactured", "Prefabricated", "Stock");
+
+        /// <summary>The teeth that stay as they are: healthy or restored before.</summary>
+        public static ReconstructionTypeCollection HealthyToothOrPreviouslyReconstructedTooth => Named("Healthy", "Previous", "Existing", "Natural");
     }
 }

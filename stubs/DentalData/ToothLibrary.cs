@@ -36,5 +36,52 @@ namespace DentalData
         public static void ToothModelToPontic(DentalBaseDotNet.ViewerObject toothModel)
         {
         }
+
+        /// <summary>The library's name (its folder's name).</summary>
+        public string Name { get; set; }
+
+        /// <summary>Whether the library's reduced models are unlocked; null when the library does not say.</summary>
+        public bool? IsUnlocked_Reduced { get; set; }
+
+        /// <summary>The folders of the installed tooth and pontic libraries (under the library folder).</summary>
+        public static string BaseTeethDir => Path.Combine(Config.ApplicationSettings.LibDir ?? "", "teeth");
+
+        public static string BasePonticDir => Path.Combine(Config.ApplicationSettings.LibDir ?? "", "pontics");
+
+        /// <summary>The library a model file belongs to: the folder below the teeth or pontic folder that holds it; null outside them.</summary>
+        public static ToothLibrary FindToothLibraryByMeshFileName(string fileName)
+        {
+            if (string.IsNullOrEmpty(fileName))
+                return null;
+            string full = Path.GetFullPath(fileName);
+            foreach (string baseDir in new[] { BaseTeethDir, BasePonticDir })
+            {
+                string root = Path.GetFullPath(baseDir) + Path.DirectorySeparatorChar;
+                if (full.StartsWith(root, System.StringComparison.OrdinalIgnoreCase))
+                {
+                    string rest = full.Substring(root.Length);
+                    int slash = rest.IndexOf(Path.DirectorySeparatorChar);
+                    return new ToothLibrary { Name = slash > 0 ? rest.Substring(0, slash) : Path.GetFileNameWithoutExtension(rest) };
+                }
+            }
+            return null;
+        }
+
+        /// <summary>Whether the model file is a pontic (it lies in a pontic folder: true) or a tooth (a teeth folder: false); null when its path does not tell.</summary>
+        public static bool? IsPonticOrToothLibraryFileNameGuesswork(string fileName, Jaw jaw)
+        {
+            string lower = (fileName ?? "").Replace('\\', '/').ToLowerInvariant();
+            if (lower.Contains("/pontic"))
+                return true;
+            if (lower.Contains("/teeth"))
+                return false;
+            return null;
+        }
+
+        /// <summary>The file the part's model was loaded from (its file name as kept).</summary>
+        public static string GetToothModelFileNameWithOriginalExtension(ToothPart part, bool inCurrentInstallation)
+        {
+            return part?.FileName;
+        }
     }
 }

@@ -197,6 +197,7 @@ namespace DentalData
                 for (int i = 0; i < part.m_BackupVertices.Length; i++)
                     part.m_BackupVertices[i] = mesh->Vertices[i];
                 part.BackupID = id;
+                part.BackupHistoryStore(id);
             }
         }
 
@@ -715,6 +716,303 @@ namespace DentalData
         /// <summary>Called by the host for each part after a scene was read from its file; the part takes up its work again.</summary>
         public virtual void InvokeOnRestartAfterDeserialization()
         {
+        }
+
+        /// <summary>A part without a scene yet (an edit interface sets its scene later).</summary>
+        public ToothPart()
+            : this(ToothPartType.None, null)
+        {
+        }
+
+        // The stored backups, oldest first (id and mesh corners); the current one is BackupID's.
+        private readonly List<KeyValuePair<int, double[]>> m_BackupHistory = new List<KeyValuePair<int, double[]>>();
+
+        private void BackupHistoryStore(int id)
+        {
+            Backup_RemoveAllAfterCurrent(true);
+            m_BackupHistory.Add(new KeyValuePair<int, double[]>(id, (double[])m_BackupVertices.Clone()));
+        }
+
+        /// <summary>The number of backups stored for the part.</summary>
+        public int Backup_GetCount()
+        {
+            return m_BackupHistory.Count;
+        }
+
+        /// <summary>Drops the backups stored after the current one (the redo steps).</summary>
+        public void Backup_RemoveAllAfterCurrent(bool alsoForSharedParts)
+        {
+            int index = m_BackupHistory.FindIndex(b => b.Key == BackupID);
+            if (index >= 0)
+                m_BackupHistory.RemoveRange(index + 1, m_BackupHistory.Count - index - 1);
+        }
+
+        /// <summary>Drops the backups stored after the one with the id.</summary>
+        public void Backup_RemoveAllAfterID(int backupID)
+        {
+            m_BackupHistory.RemoveAll(b => b.Key > backupID);
+            if (BackupID > backupID)
+                BackupID = m_BackupHistory.Count > 0 ? m_BackupHistory[m_BackupHistory.Count - 1].Key : -1;
+        }
+
+        /// <summary>Marks the mesh as changed since its current backup: no backup is current until the next is stored.</summary>
+        public void Backup_InvalidateCurrentId()
+        {
+            BackupID = -1;
+        }
+
+        /// <summary>Goes back to the backup before the current one and puts its mesh corners back; NOTHING_TO_DO when there is none.</summary>
+        public DentalBaseDotNet.RetVal Backup_Undo()
+        {
+            int index = m_BackupHistory.FindIndex(b => b.Key == BackupID);
+            if (index <= 0)
+                return DentalBaseDotNet.RetVal.NOTHING_TO_DO;
+            m_BackupVertices = (double[])m_BackupHistory[index - 1].Value.Clone();
+            BackupID = m_BackupHistory[index - 1].Key;
+            return Backup_RestoreData(BackupID);
+        }
+
+        /// <summary>Whether undo and redo also put the mesh's file name back.</summary>
+        public bool Backup_RestoreMeshFileNameInUndoRedo { get; set; }
+
+        /// <summary>The number of vertices whose label has a bit of the label (exactly the label when exact).</summary>
+        public int CountFeatureLabelVertices(DentalBaseDotNet.FeatureLabel label, bool exact)
+        {
+            int count = 0;
+            for (int i = 0; i < VertexCount; i++)
+            {
+                DentalBaseDotNet.FeatureLabel l = GetVertexFeatureLabel(i);
+                if (exact ? l == label : (l & label) != 0)
+                    count++;
+            }
+            return count;
+        }
+
+        /// <summary>Takes the part's mesial and occlusal axes from its metadata ("AxisMesial", "AxisOcclusal"), where they are kept.</summary>
+        public void UpdateMesialAndOcclusalAxisFromMetaData(Tooth t)
+        {
+            Vec3? mesial = GetMeshData_Direction("AxisMesial", true);
+            Vec3? occlusal = GetMeshData_Direction("AxisOcclusal", true);
+            if (mesial.HasValue)
+                AxisMesial = mesial.Value;
+            if (occlusal.HasValue)
+                AxisOcclusal = occlusal.Value;
+        }
+
+        /// <summary>
+        /// Reads the mesh from the file as LoadMeshFromFile does. A file that comes with a certificate is
+        /// signed library data: its signature check refuses here, so nothing is read.
+        /// </summary>
+        public DentalBaseDotNet.RetVal LoadMeshFromFileWithCert(string fileName, bool keepOldMeshOnError, bool showErrors, DentalBaseDotNet.MeshFileFormat format, string certFileName)
+        {
+            if (!string.IsNullOrEmpty(certFileName))
+            {
+                Console.WriteLine($"The signature of {System.IO.Path.GetFileName(fileName)} cannot be checked: the library file is not loaded.");
+                IsMeshForbiddenToBeUsedForLibraryPurposesBecauseOfLicenseIssues = true;
+                return DentalBaseDotNet.RetVal.ERR_MESSAGE_ALREADY_GIVEN_BY_LOAD_MESH_FROM_FILE_WITH_CERT__INVALID_ENCRYPTION;
+            }
+            return LoadMeshFromFile(fileName) ? DentalBaseDotNet.RetVal.OK : DentalBaseDotNet.RetVal.OBJECT_NOT_FOUND;
+        }
+
+        /// <summary>Set when the mesh may not serve as library data (its licence check refused it).</summary>
+        public bool IsMeshForbiddenToBeUsedForLibraryPurposesBecauseOfLicenseIssues { get; private set; }
+
+        /// <summary>Keeps the SHA-256 hash of the file the mesh was read from (mesh data "HashFromFileOnLoad").</summary>
+        public void HashFromFileOnLoad_StoreNow(string fileName)
+        {
+            SetMeshData_HashSHAFromFile(fileName, "HashFromFileOnLoad", false, false);
+        }
+
+        /// <summary>Keeps the file's SHA-256 hash (hex) under the key; nothing when the file does not exist.</summary>
+        public void SetMeshData_HashSHAFromFile(string fileName, string key, bool showErrors, bool includeMetaData)
+        {
+            if (string.IsNullOrEmpty(fileName) || !System.IO.File.Exists(fileName))
+                return;
+            using (var sha = System.Security.Cryptography.SHA256.Create())
+            using (var stream = System.IO.File.OpenRead(fileName))
+                SetMeshData_String(key, BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", ""));
+        }
+
+        /// <summary>Whether the user selected the part.</summary>
+        public bool IsSelected { get; set; }
+
+        /// <summary>Whether the part is a tooth model copied from the scan (mesh data "CreatedByCopyAndPaste" positive).</summary>
+        public bool? IsCopiedToothModel()
+        {
+            return GetMeshData_Int("CreatedByCopyAndPaste") > 0;
+        }
+
+        /// <summary>The distance from the point to the nearest vertex of the part (world coordinates); infinity without vertices.</summary>
+        public double distanceTo(Vec3 point)
+        {
+            double best = double.PositiveInfinity;
+            foreach (Vec3 v in GetVerticesInWorld())
+                best = Math.Min(best, (v - point).GetLength());
+            return best;
+        }
+
+        /// <summary>Drops the smile design texture of the part; the stand-in keeps none.</summary>
+        public void ClearTruSmile()
+        {
+        }
+
+        /// <summary>Whether the part's material overrides the lighting's colour settings (drawing only).</summary>
+        public bool LightingOverrideLightColorSettingsMaterialEnabled { get; set; }
+
+        /// <summary>Redraws the part's colours: nothing is drawn here.</summary>
+        public void RefreshColors()
+        {
+        }
+
+        /// <summary>Whether the part's type is one of the types.</summary>
+        public bool PartTypeIsIn(ToothPartTypeCollection types)
+        {
+            return types != null && types.Contains(PartType);
+        }
+
+        /// <summary>Whether one of the parts' types is one of the types.</summary>
+        public static bool PartTypeIsIn(List<ToothPart> parts, ToothPartTypeCollection types)
+        {
+            return parts != null && parts.Exists(p => p != null && p.PartTypeIsIn(types));
+        }
+
+        /// <summary>Keeps the box under the key (its centre and half axes as points and directions).</summary>
+        public void SetMeshData_OBox3(string key, DentalBaseDotNet.OBox3 box)
+        {
+            SetMeshData_Point(key + ".Center", box?.Center, false);
+            SetMeshData_Direction(key + ".HalfAxisX", box?.HalfAxisX, false, false);
+            SetMeshData_Direction(key + ".HalfAxisY", box?.HalfAxisY, false, false);
+            SetMeshData_Direction(key + ".HalfAxisZ", box?.HalfAxisZ, false, false);
+        }
+
+        /// <summary>The box around the mesh in the part's own XY plane (z along the part's occlusal axis).</summary>
+        public DentalBaseDotNet.OBox3 BoundingBoxO_XY => GetBoundingBoxO_XY(AxisOcclusal.isNaN_Or_Infinity ? new Vec3(0, 0, 1) : AxisOcclusal);
+
+        /// <summary>Makes the confidential flag of the part take effect now.</summary>
+        public void IsConfidentialActivateNow()
+        {
+            IsConfidential = true;
+        }
+
+        /// <summary>
+        /// Counts the mesh's holes (open border loops, with the fewest and most border edges of a loop) and its
+        /// closed and open connected pieces.
+        /// </summary>
+        public unsafe void AnalyzeMeshAndFindHoles(ref int holeCount, ref int smallestHoleSize, ref int largestHoleSize, ref int closedComponentCount, ref int openComponentCount, object progress)
+        {
+            holeCount = closedComponentCount = openComponentCount = 0;
+            smallestHoleSize = largestHoleSize = 0;
+            DentalBase.IMesh* mesh = GetMesh();
+            if (mesh == null || mesh->TriangleCount == 0)
+                return;
+            var edgeUse = new Dictionary<long, int>();
+            for (int t = 0; t < mesh->TriangleCount; t++)
+                for (int k = 0; k < 3; k++)
+                {
+                    int a = mesh->Triangles[3 * t + k], b = mesh->Triangles[3 * t + (k + 1) % 3];
+                    long key = (long)Math.Min(a, b) * int.MaxValue + Math.Max(a, b);
+                    edgeUse[key] = edgeUse.TryGetValue(key, out int n) ? n + 1 : 1;
+                }
+            // Border edges (used once) form the holes' loops; pieces are found by joining vertices along edges.
+            var parent = new int[mesh->VertexCount];
+            for (int i = 0; i < parent.Length; i++)
+                parent[i] = i;
+            Func<int, int> find = null;
+            find = i => parent[i] == i ? i : (parent[i] = find(parent[i]));
+            var borderNext = new Dictionary<int, List<int>>();
+            foreach (KeyValuePair<long, int> e in edgeUse)
+            {
+                int a = (int)(e.Key / int.MaxValue), b = (int)(e.Key % int.MaxValue);
+                parent[find(a)] = find(b);
+                if (e.Value == 1)
+                {
+                    (borderNext.TryGetValue(a, out var la) ? la : borderNext[a] = new List<int>()).Add(b);
+                    (borderNext.TryGetValue(b, out var lb) ? lb : borderNext[b] = new List<int>()).Add(a);
+                }
+            }
+            var visited = new HashSet<int>();
+            var openRoots = new HashSet<int>();
+            foreach (int start in borderNext.Keys)
+            {
+                if (!visited.Add(start))
+                    continue;
+                int edges = 1, current = start;
+                while (borderNext[current].Exists(v => !visited.Contains(v)))
+                {
+                    current = borderNext[current].Find(v => !visited.Contains(v));
+                    visited.Add(current);
+                    edges++;
+                }
+                holeCount++;
+                openRoots.Add(find(start));
+                smallestHoleSize = holeCount == 1 ? edges : Math.Min(smallestHoleSize, edges);
+                largestHoleSize = Math.Max(largestHoleSize, edges);
+            }
+            var roots = new HashSet<int>();
+            for (int t = 0; t < mesh->TriangleCount; t++)
+                roots.Add(find(mesh->Triangles[3 * t]));
+            openComponentCount = System.Linq.Enumerable.Count(roots, r => openRoots.Contains(r));
+            closedComponentCount = roots.Count - openComponentCount;
+        }
+
+        /// <summary>Whether the part is screwed onto the implant of the tooth: the part is screw retained and the tooth holds it.</summary>
+        public bool IsScrewRetainedInTooth(Tooth tooth)
+        {
+            return IsScrewRetained && IsInTooth(tooth);
+        }
+
+        /// <summary>Whether the tooth holds the part.</summary>
+        public bool IsInTooth(Tooth tooth)
+        {
+            return tooth != null && HeldByTeeth.Contains(tooth);
+        }
+
+        public void MergedPartSourceToothPartClear()
+        {
+            MergedPartSourceToothParts.Clear();
+        }
+
+        public void MergedPartSourceToothPartsAddList(List<ToothPart> sources)
+        {
+            foreach (ToothPart source in sources)
+                MergedPartSourceToothPartAdd(source);
+        }
+
+        /// <summary>The number of source parts, disposed ones among them.</summary>
+        public int MergedPartSourceToothPartCountIncludingDisposedElements => MergedPartSourceToothParts.Count;
+
+        /// <summary>A hash of the mesh corners (in world coordinates when withMatrix, else as the mesh holds them) and triangles.</summary>
+        public unsafe long GetMeshGeometryHashWithMatrix(bool inMeshCoordinates)
+        {
+            DentalBase.IMesh* mesh = GetMesh();
+            if (mesh == null)
+                return 0;
+            long hash = 17;
+            for (int i = 0; i < mesh->VertexCount; i++)
+            {
+                Vec3 v = inMeshCoordinates ? mesh->GetVertex(i) : MatrixToWorld.Mult(mesh->GetVertex(i));
+                hash = hash * 31 + v.x.GetHashCode();
+                hash = hash * 31 + v.y.GetHashCode();
+                hash = hash * 31 + v.z.GetHashCode();
+            }
+            for (int i = 0; i < mesh->TriangleCount * 3; i++)
+                hash = hash * 31 + mesh->Triangles[i];
+            return hash;
+        }
+
+        /// <summary>Whether the part may not be saved for production because its mesh may only be written encrypted.</summary>
+        public bool SaveFileForProductionDisabledForThisPartBecauseOfCryptoOnly => SaveMeshToFileAllowCryptoOnly && SaveFileForProductionDisabledForThisPart;
+
+        /// <summary>From now on the mesh may only be written encrypted.</summary>
+        public void SaveMeshToFileAllowCryptoOnlyEnforceNow()
+        {
+            SaveMeshToFileAllowCryptoOnly = true;
+        }
+
+        /// <summary>Moves the part by the matrix (its placement after the move: first the old one, then the matrix).</summary>
+        public void Transform(DentalBaseDotNet.Matrix4 m)
+        {
+            MatrixToWorld = MatrixToWorld * m;
         }
     }
 }

@@ -519,5 +519,42 @@ namespace DentalData
 
         /// <summary>The meshes computed from a DICOM volume (its isosurface, its teeth ...).</summary>
         public static ToothPartTypeCollection MeshesExtractedFromDicomData => Named("Dicom");
+
+        /// <summary>The scans hidden while the denture is designed.</summary>
+        public static ToothPartTypeCollection DentureScanPartsToBeHiddenDuringDentureDesign => ScanDataOfJaw;
+
+        /// <summary>The parts shown while bite splint models are loaded: the scans, the models and the splints.</summary>
+        public static ToothPartTypeCollection VisibleToothPartsInLoadBiteSplintModelsProcessor => ScanDataOfJaw.Join(Named("Model", "BiteSplint"));
+
+        /// <summary>The parts shown while bridge models are placed for backward planning: the scans, the models and the DICOM data.</summary>
+        public static ToothPartTypeCollection VisibleInLoadBridgeModelsForBackwardPlanningProcessor => ScanDataOfJaw.Join(Named("Model", "Dicom"));
+
+        /// <summary>The parts backward planning needs: the jaw's scans.</summary>
+        public static ToothPartTypeCollection RequiredToothPartsForBackwardPlanning => ScanDataOfJaw;
+
+        public static ToothPartTypeCollection RequiredToothPartsForSingleToothPlacementForBackwardPlanning => ScanDataOfJaw;
+
+        /// <summary>The ortho plan's restorative model type for a tooth model type ("OrthoPlan" with the type's name where such a type exists, else the ortho plan restorative model).</summary>
+        public static ToothPartType GetOrthoPlanRestorativeToothModelTypeFromInitialModelType(ToothPartType initial)
+        {
+            ToothPartType mapped;
+            return Enum.TryParse("OrthoPlan" + initial, out mapped) ? mapped : ToothPartType.OrthoPlanRestorativeModel;
+        }
+
+        public static ToothPartTypeCollection GingivasSegmentedOrOrthoPlanSegmentedOrGingivaDesign => Named("Gingiva");
+
+        public static ToothPartTypeCollection OrthoPartsForAnOrthoRestorativePlanIncludingEstimatedToothMassLossOrthoParts => OrthoPartsForAnOrthoRestorativePlan.Join(Named("MassLoss"));
+
+        /// <summary>The wax-ups (anatomic first), then the merged ones.</summary>
+        public static ToothPartTypeCollection WaxupsAnatomicFirstIncludingMerged => WaxupsAnatomicFirst.Join(new ToothPartTypeCollection(MergedParts.Where(t => t.ToString().IndexOf("Waxup", StringComparison.OrdinalIgnoreCase) >= 0)));
+
+        /// <summary>What the merge step takes in: the wax-ups and restorations with their connectors.</summary>
+        public static ToothPartTypeCollection MergePartsProcessorInput => WaxupsAnatomicFirst.Join(AnatomicParts).Join(ReducedParts).Join(Named("Pontic", "Connector"));
+
+        public static ToothPartTypeCollection ThimbleCrownRelatedParts => Named("Thimble");
+
+        public static ToothPartTypeCollection MergedBars => Named("MergedBar");
+
+        public static ToothPartTypeCollection OverPressed => Named("OverPress");
     }
 }

@@ -162,5 +162,20 @@ namespace DentalData
             List<Tooth> teeth = t.Jaw?.Teeth.Where(o => includeToothZero || o.ToothNumber != 0 || o == t).ToList() ?? new List<Tooth> { t };
             return FindBridges(teeth, true).First(b => b.Contains(t));
         }
+
+        public static int TOOTH_NUMBER_TO_EXTENDED(int toothNumber)
+        {
+            return Tooth.TOOTH_NUMBER_TO_EXTENDED(toothNumber);
+        }
+
+        public static bool VALID_TOOTH_NUMBER(int toothNumber)
+        {
+            return Tooth.VALID_TOOTH_NUMBER(toothNumber);
+        }
+
+        public static bool INVALID_TOOTH_NUMBER(int toothNumber)
+        {
+            return !Tooth.VALID_TOOTH_NUMBER(toothNumber);
+        }
     }
 }

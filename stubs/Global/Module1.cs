@@ -433,4 +433,116 @@ public static unsafe class Module1
     public static void MarkCervicalBorderOfMesh(DentalBase.IMesh* mesh, int borderLabel, int aboveLabel, int belowLabel, int option1, int option2, solveren.threading.Supervisor* cancellationToken)
     {
     }
+
+    /// <summary>Orders teeth along the arches (from the patient's upper right to lower right).</summary>
+    public static int CompareTeeth(DentalData.Tooth a, DentalData.Tooth b)
+    {
+        return DentalData.Tooth.ArchPosition(a.ToothNumber).CompareTo(DentalData.Tooth.ArchPosition(b.ToothNumber));
+    }
+
+    /// <summary>The three-state licence checks of the backward planning bridge loading (0 not asked, 1 refused or asking, 2 granted).</summary>
+    public static int nth;
+
+    public static int nrh;
+
+    /// <summary>The licence flag of the wax-up merge: never granted here.</summary>
+    public static bool olt => false;
+
+    /// <summary>Prepares the mesh's surface data for a native operation; the stand-in's meshes need nothing.</summary>
+    public static void avib(DentalBase.IMesh* mesh, int flags)
+    {
+    }
+
+    /// <summary>
+    /// The block-out of a tooth or gingiva for its configuration: a kernel step; the stand-in leaves the part
+    /// as it is (no result object) and reports success in the info's "rv".
+    /// </summary>
+    public static void BlockoutProcessorForAnyToothOrGingivaInDifferentConfigurationVariants(object toothInfo)
+    {
+        toothInfo?.GetType().GetField("rv", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)
+            ?.SetValue(toothInfo, (DentalBaseDotNet.RetVal?)DentalBaseDotNet.RetVal.OK);
+    }
+
+    /// <summary>A native Laplacian mesh deformation state (opaque).</summary>
+    public static DentalBase.LaplacianMeshProcessor* CreateLaplacianMeshProcessor()
+    {
+        return (DentalBase.LaplacianMeshProcessor*)@new((ulong)sizeof(DentalBase.LaplacianMeshProcessor));
+    }
+
+    /// <summary>A new empty mesh.</summary>
+    public static DentalBase.IMesh* CreateMesh()
+    {
+        return DentalBase.IMesh.Create(0, 0);
+    }
+
+    /// <summary>Makes the mesh a flat square of the size in the XY plane at height z, divided into the given rows and columns of cells (two triangles each).</summary>
+    public static void InitializePlaneMesh(DentalBase.IMesh* mesh, float size, int divisionsX, int divisionsY, float z)
+    {
+        int vertexCount = (divisionsX + 1) * (divisionsY + 1), triangleCount = 2 * divisionsX * divisionsY;
+        Marshal.FreeHGlobal((IntPtr)mesh->Vertices);
+        Marshal.FreeHGlobal((IntPtr)mesh->Triangles);
+        mesh->VertexCount = vertexCount;
+        mesh->TriangleCount = triangleCount;
+        mesh->Vertices = (double*)Marshal.AllocHGlobal(Math.Max(1, vertexCount) * 3 * sizeof(double));
+        mesh->Triangles = (int*)Marshal.AllocHGlobal(Math.Max(1, triangleCount) * 3 * sizeof(int));
+        for (int j = 0; j <= divisionsY; j++)
+            for (int i = 0; i <= divisionsX; i++)
+            {
+                int v = j * (divisionsX + 1) + i;
+                mesh->Vertices[3 * v] = size * ((double)i / divisionsX - 0.5);
+                mesh->Vertices[3 * v + 1] = size * ((double)j / divisionsY - 0.5);
+                mesh->Vertices[3 * v + 2] = z;
+            }
+        int t = 0;
+        for (int j = 0; j < divisionsY; j++)
+            for (int i = 0; i < divisionsX; i++)
+            {
+                int a = j * (divisionsX + 1) + i, b = a + 1, c = a + divisionsX + 1, d = c + 1;
+                int[] tri = { a, b, d, a, d, c };
+                for (int k = 0; k < 6; k++)
+                    mesh->Triangles[3 * t + k] = tri[k];
+                t += 2;
+            }
+    }
+
+    /// <summary>Sets up the constrainer for the number of points (all points may move).</summary>
+    public static DentalData.ToothChainConstrainer* ConstructToothChainConstrainer(DentalData.ToothChainConstrainer* constrainer, int pointCount)
+    {
+        constrainer->PointCount = pointCount;
+        constrainer->Mask = uint.MaxValue;
+        return constrainer;
+    }
+
+    public static void DestroyToothChainConstrainer(DentalData.ToothChainConstrainer* constrainer)
+    {
+    }
+
+    public static void SetConstrainerMask(DentalData.ToothChainConstrainer* constrainer, uint mask)
+    {
+        constrainer->Mask = mask;
+    }
+
+    public static void SetConstrainerFirstWeight(DentalData.ToothChainConstrainer* constrainer, float weight, uint mask)
+    {
+        constrainer->FirstWeight = weight;
+    }
+
+    public static void SetConstrainerSecondWeight(DentalData.ToothChainConstrainer* constrainer, float weight, uint mask)
+    {
+        constrainer->SecondWeight = weight;
+    }
+
+    /// <summary>
+    /// Solves for the points' new places within their limits: the kernel's optimisation; the stand-in takes the
+    /// limit places as they are (each point moves to its limit, scale factor 1).
+    /// </summary>
+    public static DentalBaseDotNet.RetVal SolveConstrainer(DentalData.ToothChainConstrainer* constrainer, DentalBase.PointArray* limits, DentalBase.PointArray* results, float* scaleFactors)
+    {
+        int n = Math.Min(constrainer->PointCount, Math.Min(limits->Count, results->Count));
+        for (int i = 0; i < 3 * n; i++)
+            results->Coordinates[i] = limits->Coordinates[i];
+        for (int i = 0; i < constrainer->PointCount; i++)
+            scaleFactors[i] = 1f;
+        return DentalBaseDotNet.RetVal.OK;
+    }
 }

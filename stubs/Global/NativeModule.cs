@@ -40,4 +40,61 @@ public static unsafe class NativeModule
     {
         Module1.OnDongleCheckFailed();
     }
+
+    /// <summary>operator new: a zeroed native block of the size.</summary>
+    public static void* OperatorNew(ulong size)
+    {
+        return Module1.@new(size);
+    }
+
+    /// <summary>operator delete with the object's size.</summary>
+    public static void OperatorDelete(void* ptr, ulong size)
+    {
+        Module1.delete(ptr, size);
+    }
+
+    public static DentalData.ToothChainConstrainer* ConstructToothChainConstrainer(DentalData.ToothChainConstrainer* constrainer, int pointCount)
+    {
+        return Module1.ConstructToothChainConstrainer(constrainer, pointCount);
+    }
+
+    public static void DestroyToothChainConstrainer(DentalData.ToothChainConstrainer* constrainer)
+    {
+        Module1.DestroyToothChainConstrainer(constrainer);
+    }
+
+    public static void SetConstrainerMask(DentalData.ToothChainConstrainer* constrainer, uint mask)
+    {
+        Module1.SetConstrainerMask(constrainer, mask);
+    }
+
+    public static void SetConstrainerFirstWeight(DentalData.ToothChainConstrainer* constrainer, float weight, uint mask)
+    {
+        Module1.SetConstrainerFirstWeight(constrainer, weight, mask);
+    }
+
+    public static void SetConstrainerSecondWeight(DentalData.ToothChainConstrainer* constrainer, float weight, uint mask)
+    {
+        Module1.SetConstrainerSecondWeight(constrainer, weight, mask);
+    }
+
+    public static DentalBaseDotNet.RetVal SolveConstrainer(DentalData.ToothChainConstrainer* constrainer, DentalBase.PointArray* limits, DentalBase.PointArray* results, float* scaleFactors)
+    {
+        return Module1.SolveConstrainer(constrainer, limits, results, scaleFactors);
+    }
+
+    public static DentalBase.LaplacianMeshProcessor* CreateLaplacianMeshProcessor()
+    {
+        return Module1.CreateLaplacianMeshProcessor();
+    }
+
+    public static DentalBase.IMesh* CreateMesh()
+    {
+        return Module1.CreateMesh();
+    }
+
+    public static void InitializePlaneMesh(DentalBase.IMesh* mesh, float size, int divisionsX, int divisionsY, float z)
+    {
+        Module1.InitializePlaneMesh(mesh, size, divisionsX, divisionsY, z);
+    }
 }

@@ -2217,7 +2217,7 @@ namespace JawModeling
                 // points are held is controlled by useThisCordMasking.
                 NativeModule.SetConstrainerFirstWeight(pToothChainConstrainer, 0.1f, uint.MaxValue);
                 NativeModule.SetConstrainerSecondWeight(pToothChainConstrainer, 1f, uint.MaxValue);
-                DentalBase.RetVal status = NativeModule.SolveConstrainer(pToothChainConstrainer, limPos, resPos, sFactors);
+                DentalBaseDotNet.RetVal status = NativeModule.SolveConstrainer(pToothChainConstrainer, limPos, resPos, sFactors);
                 if (pToothChainConstrainer != null)
                 {
                     NativeModule.DestroyToothChainConstrainer(pToothChainConstrainer);
@@ -2225,7 +2225,7 @@ namespace JawModeling
                 }
                 // Only Success counts. Any other status returns false, although the native objects
                 // are already released at that point.
-                if (status == DentalBase.RetVal.Success)
+                if (status == DentalBaseDotNet.RetVal.Success)
                 {
                     GC.KeepAlive(this);
                     return true;
