@@ -8,12 +8,12 @@ namespace DentalProcessors.Models.Interface.Services
 {
     public class DentalProcessorFactoryService : IDentalProcessorFactoryService
     {
-        /// <summary>The one class (not abstract) that implements T; null, or an exception when asked, when there is none.</summary>
+        /// <summary>The one class (not abstract) that implements T; null, or an exception when asked, when there is none. Classes that cannot be loaded here (WPF) are passed over.</summary>
         public Type GetConcreteTypeOfProcessor<T>(bool throwIfNotFound)
         {
             Type found = AppDomain.CurrentDomain.GetAssemblies()
                 .SelectMany(a => { try { return a.GetTypes(); } catch (System.Reflection.ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
-                .FirstOrDefault(t => t.IsClass && !t.IsAbstract && typeof(T).IsAssignableFrom(t));
+                .FirstOrDefault(t => { try { return t.IsClass && !t.IsAbstract && typeof(T).IsAssignableFrom(t); } catch (TypeLoadException) { return false; } });
             if (found == null && throwIfNotFound)
                 throw new InvalidOperationException($"No processor class stands for {typeof(T).Name}.");
             return found;
