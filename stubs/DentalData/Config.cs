@@ -795,6 +795,9 @@ namespace DentalData
             /// <summary>The cervical margin of back teeth is estimated from the segmented gingiva.</summary>
             public static bool MultiToothSegmentationDoPosteriorCervicalMarginEstimationFromSegmentedGingiva { get; set; }
 
+            /// <summary>The steps the scan data review offers (class names, in order) where they apply; the review names the antagonist correction.</summary>
+            public static string[] ReviewScanDataProcessorProcessors { get; set; } = { "CorrectAntagonistProcessor" };
+
             /// <summary>The markets whose regulatory clearance an abutment's implant library must have; none: not checked.</summary>
             public static System.Collections.Generic.List<string> RegulatoryMarketComplianceRequiredForAbutmentCAD { get; set; } = new System.Collections.Generic.List<string>();
 
@@ -818,6 +821,7 @@ namespace DentalData
 
             /// <summary>The premill check leaves out teeth whose top is the emergence profile edit part.</summary>
             public static bool AbutmentValidationPremillAndImplantTransitionIgnoreForEmergenceProfileEditInterface { get; set; }
+
             /// <summary>Exo-ortho mode: 0 or less offers no ortho tooth segmentation, 1 offers it without wizard priority, more with it.</summary>
             public static int ExoOrthoModeAllowOrthoToothSegmentation { get; set; }
 
