@@ -224,6 +224,47 @@ namespace DentalProcessors.Tests
         });
 
         [Fact]
+        public void P39_OrthoPlanPreparationStopsAtItsLicenceAndShrinksThePlannedCrownBase() => WithCase(OrthoCase, jaw =>
+        {
+            var (exit, output) = Start.Run("OrthoVirtualPreparationForOrthoPlanCrownProcessor", OrthoCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("the processor's licence check refuses it", output);
+
+            Tooth t11 = jaw[11];
+            var crownBase = new ToothPart(ToothPartType.OrthoVirtualPreparationBaseForCrown, jaw.Scene);
+            crownBase.CopyMeshAndAllDataAndAllMetaDataAndRenderPropertiesFrom(t11[ToothPartType.RestorativeModel]);
+            crownBase.PartType = ToothPartType.OrthoVirtualPreparationBaseForCrown;
+            t11.AddPart(crownBase);
+            using (var preparation = new OrthoVirtualPreparationForOrthoPlanCrownProcessor())
+            {
+                int priority = 0;
+                // Only a tooth the ortho plan restores (here not yet: it has no ortho plan restoration).
+                Assert.False(preparation.IsApplicableTooth(t11, jaw.Teeth, ref priority));
+                OrthoVirtualSetupProcessor.CreateOrthoPlanRestorativeToothModels(new List<Tooth> { t11 }, true, null, false, true, null);
+                Assert.True(preparation.IsApplicableTooth(t11, jaw.Teeth, ref priority));
+                Assert.False(preparation.IsApplicableTooth(jaw[21], jaw.Teeth, ref priority));
+                // A session without crowns leaves the crown preparations out.
+                jaw.TreatmentPlanOptions = new TreatmentPlanOptions { InteractiveSessionIncludeCrown = false };
+                Assert.False(preparation.IsApplicableTooth(t11, jaw.Teeth, ref priority));
+                jaw.TreatmentPlanOptions = null;
+
+                // The insertion axis is kept with the crown base, read back first from there.
+                var axis = new Vec3(0, 0.6, 0.8);
+                preparation.SetAxisInsertionForTooth(t11, axis);
+                Assert.True((preparation.GetAxisInsertionForTooth(t11) - axis).Length < 1e-9);
+                Assert.True(preparation.GetAxisInsertionForTooth(jaw[21]).isNaN_Or_Infinity);
+
+                preparation.ApplicableTeeth = new List<Tooth> { t11 };
+                preparation.PrepareAction();
+                preparation.FinalizeActionForTooth(t11);
+                preparation.FinalizeAction();
+            }
+            ToothPart prepared = t11[ToothPartType.OrthoVirtualPreparationForCrown];
+            Assert.NotNull(prepared);
+            Assert.True(prepared.VertexCount > 0);
+        });
+
+        [Fact]
         public void P40_FaceScanEditorRunsFromTheStartOnTheFaceScan()
         {
             var (exit, output) = Start.Run("FaceScanEditProcessor", SmileCase);
