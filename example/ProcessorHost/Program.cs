@@ -74,7 +74,17 @@ namespace ProcessorHost
                 output.WriteLine($"{type.FullName} cannot be created by its name alone (abstract, or no constructor without arguments): the host creates it from another step.");
                 return 2;
             }
-            object instance = Create(type);
+            object instance;
+            try
+            {
+                instance = Create(type);
+            }
+            catch (TypeLoadException e)
+            {
+                // A class that uses WPF types in its signatures (e.g. a dialog interface) cannot be loaded without WPF.
+                output.WriteLine($"{type.FullName} cannot be loaded here (it needs WPF): {e.Message}");
+                return 2;
+            }
             int modelIndex = Array.IndexOf(args, "--model");
             if (modelIndex >= 0 && modelIndex + 1 < args.Length)
                 type.GetMethod("SetOverrideFilename", new[] { typeof(string) })?.Invoke(instance, new object[] { Path.GetFullPath(args[modelIndex + 1]) });

@@ -115,7 +115,10 @@ namespace DentalProcessors.Tests
         [Fact]
         public void P39_OrthoPlanRestorationsAreCopiedIntoThePlanAndBack() => WithCase(OrthoCase, jaw =>
         {
-            // As the conversion of the library models does it (its dialog is WPF: followed through the code).
+            // The conversion of the library models asks with a WPF dialog: the start cannot load it; its work is this call.
+            var (exit, output) = Start.Run("OrthoConvertLibraryModelToOrthoLibraryModelProcessor", OrthoCase);
+            Assert.Equal(2, exit);
+            Assert.Contains("cannot be loaded here (it needs WPF)", output);
             Dictionary<ToothPart, ToothPart> made = OrthoVirtualSetupProcessor.CreateOrthoPlanRestorativeToothModels(jaw.Teeth.ToList(), true, null, false, true, new AsyncOperationWatchDog());
             Tooth t11 = jaw[11], t21 = jaw[21];
             ToothPart restoration = t11[ToothPartType.RestorativeModel];
