@@ -301,5 +301,11 @@ namespace DentalData
 
         /// <summary>The nasal axis of the jaw (towards the nose) the user set; null when none is set.</summary>
         public DentalBaseDotNet.Vec3? AxisNasal { get; set; }
+
+        /// <summary>The parts of the given types; the case has one instance here, so the flag leaves out none.</summary>
+        public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types, bool? onlyCurrentInstance)
+        {
+            return AllPartsOfTypes(types);
+        }
     }
 }

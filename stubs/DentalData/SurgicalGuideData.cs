@@ -49,5 +49,11 @@ namespace DentalData
         {
             SurgicalGuideWorkflow = null;
         }
+
+        /// <summary>Forgets the workflow chosen for the moving jaw (not chosen again).</summary>
+        public void ResetSurgicalGuideWorkflowModeForMovingJaw()
+        {
+            SurgicalGuideWorkflowForMovingJaw = null;
+        }
     }
 }

@@ -519,5 +519,8 @@ namespace DentalData
 
         /// <summary>The meshes computed from a DICOM volume (its isosurface, its teeth ...).</summary>
         public static ToothPartTypeCollection MeshesExtractedFromDicomData => Named("Dicom");
+
+        /// <summary>What the guide bottom extraction makes: the extracted base mesh or the extracted gingiva surface.</summary>
+        public static ToothPartTypeCollection ExtractSurgicalGuideBottomOutputTypes => new ToothPartTypeCollection(ToothPartType.ExtractedBaseMesh, ToothPartType.ExtractedGingivaSurface);
     }
 }

@@ -531,5 +531,12 @@ namespace DentalHelperLib
                 pair.Key.Opacity = pair.Value;
             s_OpacitiesBeforeReduction.Clear();
         }
+
+        /// <summary>A step meant for one jaw that runs for teeth of both (jaw null) stops at an attached debugger; otherwise it goes on.</summary>
+        public static void SanityCheckIfProcessorIsRunningForOneJawOtherwiseExceptionWithAttachedDebugger(string processorName, bool? teethAreLowerOrUpper)
+        {
+            if (teethAreLowerOrUpper == null && System.Diagnostics.Debugger.IsAttached)
+                throw new System.InvalidOperationException(processorName + " runs for the teeth of both jaws");
+        }
     }
 }

@@ -433,4 +433,11 @@ public static unsafe class Module1
     public static void MarkCervicalBorderOfMesh(DentalBase.IMesh* mesh, int borderLabel, int aboveLabel, int belowLabel, int option1, int option2, solveren.threading.Supervisor* cancellationToken)
     {
     }
+
+    // The guide bottom extraction's licence check states (0 not asked yet, 1 being asked or refused, 2 granted): of the step and of its moving and static jaw variants.
+    public static int aals;
+
+    public static int aant;
+
+    public static int aanu;
 }

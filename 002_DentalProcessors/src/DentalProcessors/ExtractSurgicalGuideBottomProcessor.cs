@@ -4,13 +4,12 @@ using System.Runtime.InteropServices;
 using DentalBaseDotNet;
 using DentalData;
 using DentalHelperLib;
-using DentalHelperLib.ImplantPlanning;
 namespace DentalProcessors
 {
 	/// <summary>
 	/// Extracts the surface the guide bottom is built on. It never reports itself optional.
 	/// </summary>
-	public class ExtractSurgicalGuideBottomProcessor : ExtractViewerObjectFromOtherViewerObjectProcessor
+	public partial class ExtractSurgicalGuideBottomProcessor : ExtractViewerObjectFromOtherViewerObjectProcessor
 	{
 		private bool m_embeddedProcessor;
 		/// <summary>

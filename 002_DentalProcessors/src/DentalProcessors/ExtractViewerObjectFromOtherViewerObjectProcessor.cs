@@ -26,6 +26,7 @@ namespace DentalProcessors
             NONE = 0,
             BRUSH = 1<<0,
             SPLINE = 1<<1,
+            SurgicalGuideDesign = 1<<2,
         }
         private UndoRedoControlInformation m_UndoRedoControlInformation;
         private PropertyChangedEventHandler mPropertyChanged;

@@ -93,5 +93,25 @@ namespace DentalProcessors
       // information the subclass selects.
       return this.GetGuideDesignInformation(jaw).GetForMovingJaw();
     }
+
+    /// <summary>
+    /// The workflow mode is read from and written to the moving-jaw slot, not the shared
+    /// workflow. This keeps the two jaws independent.
+    /// </summary>
+    public override SurgicalGuideData.SurgicalGuideWorkflows? GetSurgicalGuideWorkflowMode()
+    {
+      if (GetJaw() != null && GetJaw().SurgicalGuideData != null) return GetJaw().SurgicalGuideData.SurgicalGuideWorkflowForMovingJaw;
+      return null;
+    }
+
+    public override void SetSurgicalGuideWorkflowMode(SurgicalGuideData.SurgicalGuideWorkflows workflow)
+    {
+      if (GetJaw() != null && GetJaw().SurgicalGuideData != null) 	GetJaw().SurgicalGuideData.SurgicalGuideWorkflowForMovingJaw = workflow;
+    }
+
+    public override void ResetSurgicalGuideWorkflowMode()
+    {
+      if (GetJaw() != null && GetJaw().SurgicalGuideData != null) GetJaw().SurgicalGuideData.ResetSurgicalGuideWorkflowModeForMovingJaw();
+    }
   }
 }
