@@ -351,5 +351,11 @@ namespace DentalData
 
         /// <summary>The objects shown with the jaw in the viewer (the scene's objects).</summary>
         public List<DentalBaseDotNet.ViewerObject> ChildObjects => Scene?.ViewerObjects ?? new List<DentalBaseDotNet.ViewerObject>();
+
+        /// <summary>The parts of the given types; the case has one instance here, so the flag leaves out none.</summary>
+        public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types, bool? onlyCurrentInstance)
+        {
+            return AllPartsOfTypes(types);
+        }
     }
 }

@@ -556,5 +556,8 @@ namespace DentalData
         public static ToothPartTypeCollection MergedBars => Named("MergedBar");
 
         public static ToothPartTypeCollection OverPressed => Named("OverPress");
+
+        /// <summary>What the guide bottom extraction makes: the extracted base mesh or the extracted gingiva surface.</summary>
+        public static ToothPartTypeCollection ExtractSurgicalGuideBottomOutputTypes => new ToothPartTypeCollection(ToothPartType.ExtractedBaseMesh, ToothPartType.ExtractedGingivaSurface);
     }
 }

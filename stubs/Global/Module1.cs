@@ -545,4 +545,11 @@ public static unsafe class Module1
             scaleFactors[i] = 1f;
         return DentalBaseDotNet.RetVal.OK;
     }
+
+    // The guide bottom extraction's licence check states (0 not asked yet, 1 being asked or refused, 2 granted): of the step and of its moving and static jaw variants.
+    public static int aals;
+
+    public static int aant;
+
+    public static int aanu;
 }
