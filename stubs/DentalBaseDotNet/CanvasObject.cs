@@ -39,5 +39,11 @@ namespace DentalBaseDotNet
         {
             Lines.Add((start, end));
         }
+
+        /// <summary>A canvas in the scene's viewer.</summary>
+        public CanvasObject(DentalData.Scene scene)
+            : this(scene?.Viewer)
+        {
+        }
     }
 }

@@ -321,5 +321,19 @@ namespace DentalBaseDotNet
             Matrix4 rotation = new Matrix4(rotate[0, 0], rotate[0, 1], rotate[0, 2], 0, rotate[1, 0], rotate[1, 1], rotate[1, 2], 0, rotate[2, 0], rotate[2, 1], rotate[2, 2], 0, 0, 0, 0, 1);
             shear = linear * rotation.Inverse() * Scaling(new Vec3(1 / scale.x, 1 / scale.y, 1 / scale.z));
         }
+
+        /// <summary>
+        /// The rotation about the point that turns axis onto refAxis, about the preferred axis where both
+        /// directions lie across it (by the angle between their parts across it); the shortest rotation otherwise.
+        /// </summary>
+        public static Matrix4 RotationWithPreferredAxis(Vec3 axis, Vec3 refAxis, Vec3 preferredAxis, Vec3 point)
+        {
+            Vec3 p = preferredAxis.GetNormalized();
+            Vec3 a = axis - p * axis.Dot(p), b = refAxis - p * refAxis.Dot(p);
+            if (p.isNaN_Or_Infinity || a.GetLength() < 1e-9 || b.GetLength() < 1e-9)
+                return Rotation(axis, refAxis, point);
+            double angle = a.CalculateInnerAngleRightHandedSigned(b, p);
+            return Rotation(p, angle, point);
+        }
     }
 }

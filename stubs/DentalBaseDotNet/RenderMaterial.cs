@@ -18,5 +18,15 @@ namespace DentalBaseDotNet
         {
             return new RenderMaterial("Default") { ColorDiffuse = color };
         }
+
+        /// <summary>A material without a name yet.</summary>
+        public RenderMaterial()
+            : this(null)
+        {
+        }
+
+        public System.Drawing.Color ColorSpecular { get; set; } = System.Drawing.Color.White;
+
+        public double ColorShininess { get; set; }
     }
 }

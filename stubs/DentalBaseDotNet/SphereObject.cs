@@ -18,5 +18,18 @@ namespace DentalBaseDotNet
         public Vec3 Center { get; set; }
 
         public double Radius { get; set; }
+
+        /// <summary>A sphere in the viewer.</summary>
+        public SphereObject(Viewer viewer, Vec3 center, double radius, bool animate)
+            : this(viewer?.Scene, center, radius, animate)
+        {
+            Viewer = viewer;
+        }
+
+        /// <summary>A sphere at the origin with radius 1, to be placed later.</summary>
+        public SphereObject()
+            : this((Scene)null, Vec3.Zero, 1.0, false)
+        {
+        }
     }
 }

@@ -1042,5 +1042,53 @@ namespace DentalBaseDotNet
 
         /// <summary>Whether the object lies in the part of the view that is drawn: every visible object does here.</summary>
         public bool Visible_InDrawArea => Visible;
+
+        /// <summary>An object of the viewer with the mesh read from the file (an empty mesh when it cannot be read), added to the viewer when addToViewer.</summary>
+        public ViewerObject(Viewer viewer, string fileName, bool addToViewer, bool showErrors)
+            : this(viewer)
+        {
+            LoadMeshFromFile(fileName);
+            FileName = fileName;
+            if (addToViewer)
+                viewer?.AddObject(this);
+        }
+
+        /// <summary>The mesh data point kept under the key, in the mesh's coordinates.</summary>
+        public Vec3? GetMeshData_Point(string key)
+        {
+            return GetMeshData_Point(key, false);
+        }
+
+        /// <summary>Keeps the point under the key, in the mesh's coordinates.</summary>
+        public void SetMeshData_Point(string key, Vec3? value)
+        {
+            SetMeshData_Point(key, value, false);
+        }
+
+        /// <summary>The centre of the vertices that carry a bit of the label (the whole mesh's centre when none does), in world coordinates.</summary>
+        public Vec3 GetCenter(FeatureLabel label)
+        {
+            var sum = Vec3.Zero;
+            int n = 0;
+            for (int i = 0; i < VertexCount; i++)
+                if ((GetVertexFeatureLabel(i) & label) != 0)
+                {
+                    sum = sum + MatrixToWorld.Mult(m_Mesh->GetVertex(i));
+                    n++;
+                }
+            return n == 0 ? GetCenter() : sum / n;
+        }
+
+        /// <summary>Redraws the object (now when asked): nothing is drawn here.</summary>
+        public void Refresh(bool mesh, bool colors, bool normals, bool textures, bool now)
+        {
+            Refresh(mesh, colors, normals, textures);
+        }
+
+        /// <summary>Makes the object a child of this one (it then moves with it); the flag says whether the child keeps its place in the world.</summary>
+        public void ChildObjectAdd(ViewerObject child, bool keepWorldPlacement)
+        {
+            AttachViewerObject(child);
+        }
     }
 }

@@ -4,5 +4,18 @@ namespace DentalBaseDotNet
 {
     public class ViewerObjectChangeNumbers
     {
+        /// <summary>The object's change counters now: the numbers of its mesh's vertices and triangles and its placement.</summary>
+        public ViewerObjectChangeNumbers(ViewerObject obj)
+        {
+            VertexCount = obj?.VertexCount ?? 0;
+            TriangleCount = obj?.TriangleCount ?? 0;
+            MatrixToWorld = obj?.MatrixToWorld ?? Matrix4.Identity;
+        }
+
+        public int VertexCount { get; }
+
+        public int TriangleCount { get; }
+
+        public Matrix4 MatrixToWorld { get; }
     }
 }

@@ -24,5 +24,11 @@ namespace DentalConfig
         {
             return Show(caption, text, owner, buttons);
         }
+
+        /// <summary>The question with the choices: prints them and returns the first (0).</summary>
+        public static int Show(string caption, string text, System.Collections.Generic.List<MultiMessageBoxItemData> choices)
+        {
+            return Show(caption, text, null, choices.ConvertAll(c => c.Title).ToArray());
+        }
     }
 }

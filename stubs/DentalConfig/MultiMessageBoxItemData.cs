@@ -16,5 +16,11 @@ namespace DentalConfig
         public string Description { get; }
 
         public object Icon { get; }
+
+        /// <summary>The choice whose title and description are the translations of the keyword (".Title", ".Description").</summary>
+        public static MultiMessageBoxItemData FromKeyword(string keyword)
+        {
+            return new MultiMessageBoxItemData(ConfigBase.Translation[keyword + ".Title"], ConfigBase.Translation[keyword + ".Description"], null);
+        }
     }
 }

@@ -1173,7 +1173,8 @@ namespace DentalData
 
             public static bool TotalProsthesisLoadProstheticProductionBlankVisualization { get; set; }
 
-            public static bool TotalProsthesisMaximumIntersectionToleranceBetweenTeeth { get; set; }
+            /// <summary>The most (mm) two prosthetic teeth may intersect before the indicator marks it.</summary>
+            public static double TotalProsthesisMaximumIntersectionToleranceBetweenTeeth { get; set; } = 0.1;
 
             public static bool TotalProsthesisProstheticProductionBlankTransitionAndLimitVisible { get; set; }
 
@@ -1248,6 +1249,18 @@ namespace DentalData
             public static DentalBaseDotNet.RenderMaterial GetRenderMaterial(ToothPartType type)
             {
                 return new DentalBaseDotNet.RenderMaterial(type.ToString());
+            }
+
+            /// <summary>The named material.</summary>
+            public static DentalBaseDotNet.RenderMaterial GetRenderMaterial(string name)
+            {
+                return new DentalBaseDotNet.RenderMaterial(name);
+            }
+
+            /// <summary>A plain material of the colour.</summary>
+            public static DentalBaseDotNet.RenderMaterial GetRenderMaterialForColor(System.Drawing.Color color)
+            {
+                return DentalBaseDotNet.RenderMaterial.GetDefaultRenderMaterial(color);
             }
 
             /// <summary>The named colour, or the default when the table has none (always, here).</summary>

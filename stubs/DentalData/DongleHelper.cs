@@ -16,5 +16,10 @@ namespace DentalData
         {
             DongleChecks.ReportMissingLicense(0);
         }
+
+        public static bool DongleActivatorCheckSyncT(uint moduleId, int flags)
+        {
+            return DongleActivatorCheckSyncT((int)moduleId, flags);
+        }
     }
 }

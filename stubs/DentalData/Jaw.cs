@@ -357,5 +357,11 @@ namespace DentalData
         {
             return AllPartsOfTypes(types);
         }
+
+        /// <summary>The jaw's teeth of the reconstruction types, in both jaws.</summary>
+        public List<Tooth> AllTeethOfTypes(ReconstructionTypeCollection types)
+        {
+            return AllTeethOfTypes(types, null);
+        }
     }
 }

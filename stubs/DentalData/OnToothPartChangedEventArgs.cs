@@ -5,5 +5,17 @@ namespace DentalData
 {
     public class OnToothPartChangedEventArgs : EventArgs
     {
+        /// <summary>A change made by the processor of the type.</summary>
+        public OnToothPartChangedEventArgs(Type processorType)
+        {
+            ProcessorType = processorType;
+        }
+
+        public OnToothPartChangedEventArgs()
+        {
+        }
+
+        /// <summary>The processor that changed the part, or null.</summary>
+        public Type ProcessorType { get; }
     }
 }

@@ -17,11 +17,11 @@ namespace DentalData
 
         public Scene Scene { get; }
 
-        public Vec3 Center { get; }
+        public Vec3 Center { get; private set; }
 
-        public Vec3 HalfEdgeX { get; }
+        public Vec3 HalfEdgeX { get; private set; }
 
-        public Vec3 HalfEdgeY { get; }
+        public Vec3 HalfEdgeY { get; private set; }
 
         /// <summary>Drawn with a stipple pattern for transparency.</summary>
         public bool StippleTransparency { get; set; }
@@ -30,6 +30,24 @@ namespace DentalData
         public CPlane GetPlane()
         {
             return new CPlane(MatrixToWorld.MultDirMatrix(HalfEdgeX.Cross(HalfEdgeY)).GetNormalized(), MatrixToWorld.Mult(Center));
+        }
+
+        /// <summary>A rectangle in the viewer around the centre with the two half edges.</summary>
+        public RectangleObject(Viewer viewer, Vec3 center, Vec3 halfEdgeX, Vec3 halfEdgeY)
+            : this(viewer?.Scene, center, halfEdgeX, halfEdgeY)
+        {
+            Viewer = viewer;
+        }
+
+        /// <summary>Whether the rectangle is drawn as the disc inside it (drawing only).</summary>
+        public bool DrawAsDisc { get; set; }
+
+        /// <summary>Moves the rectangle to the centre with the two half edges.</summary>
+        public void Set(Vec3 center, Vec3 halfEdgeX, Vec3 halfEdgeY)
+        {
+            Center = center;
+            HalfEdgeX = halfEdgeX;
+            HalfEdgeY = halfEdgeY;
         }
     }
 }

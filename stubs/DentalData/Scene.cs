@@ -314,5 +314,11 @@ namespace DentalData
         {
             return viewer?.Scene;
         }
+
+        /// <summary>An arrow marker from the one point to the other (the flag: drawn above the meshes); added to the scene.</summary>
+        public ArrowObject AddArrowMarker(Vec3 from, Vec3 to, System.Drawing.Color color, bool drawOnTop)
+        {
+            return AddArrowMarker(from, to, color);
+        }
     }
 }

@@ -707,5 +707,14 @@ namespace DentalData
                     sum = sum + t.AxisInsertion.GetNormalized();
             return sum.isZeroVector ? DentalBaseDotNet.Vec3.NaN : sum.GetNormalized();
         }
+
+        /// <summary>Sets the parameter; null takes it off the tooth.</summary>
+        public void SetConstructionParam(ConstructionParam param, double? value)
+        {
+            if (value.HasValue)
+                SetConstructionParam(param, value.Value);
+            else
+                m_ConstructionParams.Remove(param);
+        }
     }
 }

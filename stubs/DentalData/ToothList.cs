@@ -84,5 +84,22 @@ namespace DentalData
         {
             Add(tooth);
         }
+
+        /// <summary>Whether the list holds the same teeth as the other (in any order).</summary>
+        public bool AreEqual(List<Tooth> other)
+        {
+            return AreEqual(this, other, true);
+        }
+
+        /// <summary>The teeth's numbers as shown to the user (sorted when asked).</summary>
+        public string ToothNumbersForDisplay(bool sorted)
+        {
+            return ToothNumbersForDisplay(this, sorted);
+        }
+
+        public string ToothNumbersForFileNames(bool sorted)
+        {
+            return ToothNumbersForFileNames(this, sorted);
+        }
     }
 }

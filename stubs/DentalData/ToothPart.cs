@@ -1014,5 +1014,18 @@ namespace DentalData
         {
             MatrixToWorld = MatrixToWorld * m;
         }
+
+        /// <summary>The vertex of the part nearest to the point within the distance (world coordinates), or null.</summary>
+        public DentalBaseDotNet.ObjectPartInfo findNearestPoint(DentalBaseDotNet.Vec3 pos, float maxDistance)
+        {
+            return findNearestPoint(pos, maxDistance, default(DentalBaseDotNet.FeatureLabel), default(DentalBaseDotNet.FeatureLabel), DentalBaseDotNet.Vec3.NaN);
+        }
+
+        /// <summary>Bakes the part's placement, followed by the jaw's movement, into its mesh.</summary>
+        public void ApplyTransformationToMeshUsingJawMatrix(DentalBaseDotNet.Matrix4 jawMatrix)
+        {
+            MatrixToWorld = MatrixToWorld * jawMatrix;
+            ApplyTransformationToMesh();
+        }
     }
 }

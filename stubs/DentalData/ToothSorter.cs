@@ -177,5 +177,36 @@ namespace DentalData
         {
             return !Tooth.VALID_TOOTH_NUMBER(toothNumber);
         }
+
+        /// <summary>Orders the two teeth along the jaw (the first one before the second).</summary>
+        public static void SortTeethAlongJaw(ref Tooth first, ref Tooth second)
+        {
+            if (first != null && second != null && Tooth.TOOTH_NUMBER_TO_EXTENDED(first.ToothNumber) > Tooth.TOOTH_NUMBER_TO_EXTENDED(second.ToothNumber))
+            {
+                Tooth t = first;
+                first = second;
+                second = t;
+            }
+        }
+
+        /// <summary>Orders the teeth of each bridge along the jaw, and the bridges by their first tooth.</summary>
+        public static void SortTeethAlongJaw<T>(List<T> bridges) where T : List<Tooth>
+        {
+            foreach (T bridge in bridges)
+                SortTeethAlongJaw(bridge);
+            bridges.Sort((a, b) => (a.Count == 0 ? int.MaxValue : Tooth.TOOTH_NUMBER_TO_EXTENDED(a[0].ToothNumber)).CompareTo(b.Count == 0 ? int.MaxValue : Tooth.TOOTH_NUMBER_TO_EXTENDED(b[0].ToothNumber)));
+        }
+
+        /// <summary>The bridge of the tooth, tooth 0 left out.</summary>
+        public static List<Tooth> FindBridge(Tooth t)
+        {
+            return FindBridge(t, false);
+        }
+
+        /// <summary>The runs of neighbouring teeth, split at teeth of the interrupting types.</summary>
+        public static List<List<Tooth>> FindPossibleBridgesIgnoringAnyConnectorFlagsOrReconstructionTypes(List<Tooth> teeth, bool singleTeethToo, ReconstructionTypeCollection interruptingReconstructionTypes, bool includeToothZero)
+        {
+            return FindPossibleBridgesIgnoringAnyConnectorFlagsOrReconstructionTypes(teeth, singleTeethToo, interruptingReconstructionTypes);
+        }
     }
 }

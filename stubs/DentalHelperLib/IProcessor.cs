@@ -816,5 +816,10 @@ namespace DentalHelperLib
         {
             return null;
         }
+
+        /// <summary>Shows the distances of the applicable teeth to their antagonists when the settings ask for it: drawing only, nothing is drawn here.</summary>
+        public void AutoShowDistanceToAntagonistsIfRequired()
+        {
+        }
     }
 }

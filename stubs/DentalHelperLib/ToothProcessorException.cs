@@ -51,5 +51,28 @@ namespace DentalHelperLib
         public virtual void Dispose()
         {
         }
+
+        /// <summary>The error for the tooth, with the exception that caused it.</summary>
+        public void AddError(string reason, DentalData.Tooth t, Exception exception)
+        {
+            AddError(reason, t);
+            AddErrorException(reason, exception);
+        }
+
+        /// <summary>The error for each of the teeth.</summary>
+        public void AddError(string reason, List<DentalData.Tooth> teeth)
+        {
+            if (teeth == null || teeth.Count == 0)
+                AddError(reason);
+            else
+                foreach (DentalData.Tooth t in teeth)
+                    AddError(reason, t);
+        }
+
+        /// <summary>The exception as an error, under its message.</summary>
+        public void AddErrorException(Exception exception)
+        {
+            AddErrorException(exception?.Message, exception);
+        }
     }
 }

@@ -85,7 +85,7 @@ namespace DentalHelperLib
         public event UndoRedoActionEventHandler OnUndoRedoActionSuccessEvent;
 
         /// <summary>Whether the part's mesh differs from the one stored for it last (true when none is stored).</summary>
-        public unsafe bool PartChangedSinceBackup(ToothPart part)
+        public unsafe bool? PartChangedSinceBackup(ToothPart part)
         {
             Tuple<ToothPart, IntPtr> step = m_Parts.FindLast(p => p.Item1 == part && p.Item2 != IntPtr.Zero);
             if (step == null)
@@ -106,6 +106,12 @@ namespace DentalHelperLib
         public void RemovePart(ViewerObject obj, bool alsoSecondaries)
         {
             RemovePart(obj);
+        }
+
+        /// <summary>Adds the part (with a copy of its mesh when storeMesh); the third flag (its shared parts too) changes nothing here.</summary>
+        public void AddPart(ToothPart part, bool storeMesh, bool alsoSharedParts)
+        {
+            AddPart(part, storeMesh);
         }
     }
 }

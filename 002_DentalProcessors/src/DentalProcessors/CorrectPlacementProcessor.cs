@@ -237,9 +237,9 @@ namespace DentalProcessors
 				{
 					// Both placement processor types are marked together, so either one counts as
 					// used when GetApplicableTeeth checks CorrectPlacementProcessor.
-					if ((processorUsedOrNullptr.GetType() == typeof(CorrectPlacementProcessor)) || (processorUsedOrNullptr.GetType() == typeof(CorrectPlacementProcessorNew)))
+					if ((processorUsedOrNullptr.GetType() == typeof(CorrectPlacementProcessorNew)) || (processorUsedOrNullptr.GetType() == typeof(CorrectPlacementProcessorNew)))
 					{
-						tp.SetProcessorsUsed(typeof(CorrectPlacementProcessor));
+						tp.SetProcessorsUsed(typeof(CorrectPlacementProcessorNew));
 						tp.SetProcessorsUsed(typeof(CorrectPlacementProcessorNew));
 					}
 					else
@@ -298,7 +298,7 @@ namespace DentalProcessors
 					{
 						alllLoadModelsToothUsedWithoutThisProcessor = alllLoadModelsToothUsedWithoutThisProcessor && (p.GetProcessorsUsed(typeof(LoadSingleToothmodelProcessor)));
 					}
-					if (p.GetProcessorsUsed(typeof(CorrectPlacementProcessor)))
+					if (p.GetProcessorsUsed(typeof(CorrectPlacementProcessorNew)))
 						++numProcUsed;
 				}
 				if (numProcUsed == ret.Count)

@@ -142,7 +142,7 @@ namespace DentalProcessors
 		public void UpdateAxisForTooth(Tooth t)
 		{
 			// The axes are recomputed from the tooth's current part to modify.
-			CorrectPlacementProcessor.UpdateAxisForTooth(t, GetPartToModify(t));
+			CorrectPlacementProcessorNew.UpdateAxisForTooth(t, GetPartToModify(t));
 		}
 
 		/// <summary>
@@ -170,7 +170,7 @@ namespace DentalProcessors
 			// tooth list and refresh its data and visuals.
 			if (m_distanceVisual == null)
 			{
-				m_distanceVisual = new HeuristicNeighborAndAntagonistToothIntersectionAndDistanceIndicator(GetScene(), teeth, ToothPartType.ModelBuilder);
+				m_distanceVisual = new HeuristicNeighborAndAntagonistToothIntersectionAndDistanceIndicator((Viewer)GetScene(), teeth, ToothPartType.ModelBuilder);
 				// There is no lower limit. The upper limit is the configured maximum intersection
 				// tolerated between teeth.
 				m_distanceVisual.RangeLimitMin = double.NegativeInfinity;

@@ -21,7 +21,7 @@ namespace DentalProcessors
         /// pair, and keeps the pairs whose distance lies within RangeLimitMin..RangeLimitMax (by
         /// default only intersections). No given tooth left leaves no data.
         /// </summary>
-        private void UpdateData()
+        public void UpdateData()
         {
             List<Tooth> teeth = AliveTeeth(m_teeth);
             if (teeth.Count == 0)

@@ -5,7 +5,7 @@ namespace JawModeling
     /// <summary>
     /// One jaw of the jaw modelling (upper or lower); UpperJaw and LowerJaw fix its type.
     /// </summary>
-    public class ModelingJaw
+    public partial class ModelingJaw
     {
         protected JawType m_JawType;
 
