@@ -28,5 +28,11 @@ namespace DentalBaseDotNet
 
         /// <summary>The object collides with the mouse by the viewer's latest rule.</summary>
         LATEST,
+
+        /// <summary>The whole object collides with the mouse.</summary>
+        Complete,
+
+        /// <summary>The object collides with the mouse (it is picked).</summary>
+        Active,
     }
 }

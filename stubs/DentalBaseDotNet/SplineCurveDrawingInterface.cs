@@ -254,5 +254,11 @@ namespace DentalBaseDotNet
             part.ClearMeshData(key + "_closedCurve");
             part.ClearMeshData(key + "_splineType");
         }
+
+        /// <summary>The control point of the index.</summary>
+        public Vec3 GetControlPoint(int index)
+        {
+            return Points[index];
+        }
     }
 }

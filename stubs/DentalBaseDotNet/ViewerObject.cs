@@ -1053,16 +1053,16 @@ namespace DentalBaseDotNet
                 viewer?.AddObject(this);
         }
 
-        /// <summary>The mesh data point kept under the key, in the mesh's coordinates.</summary>
+        /// <summary>The mesh data point kept under the key, in world coordinates (it moves with the object).</summary>
         public Vec3? GetMeshData_Point(string key)
         {
-            return GetMeshData_Point(key, false);
+            return GetMeshData_Point(key, true);
         }
 
-        /// <summary>Keeps the point under the key, in the mesh's coordinates.</summary>
+        /// <summary>Keeps the world point under the key (it moves with the object from now on).</summary>
         public void SetMeshData_Point(string key, Vec3? value)
         {
-            SetMeshData_Point(key, value, false);
+            SetMeshData_Point(key, value, true);
         }
 
         /// <summary>The centre of the vertices that carry a bit of the label (the whole mesh's centre when none does), in world coordinates.</summary>

@@ -949,7 +949,8 @@ namespace DentalData
             /// <summary>Correction passes for intersections between the upper and lower denture chains.</summary>
             public static int ChainModeDentureTriesToSolveIntersectionUJvsLJ { get; set; } = 1;
 
-            public static bool ChainModeFrontSymmetryUpToToothRange { get; set; }
+            /// <summary>The front symmetry takes the teeth up to this position in each quadrant (3: incisors and canines).</summary>
+            public static int ChainModeFrontSymmetryUpToToothRange { get; set; } = 3;
 
             /// <summary>The largest scale of a chain tooth against its start.</summary>
             public static double ChainModeOverScalingRatio { get; set; } = 1.2;

@@ -12,7 +12,7 @@ namespace JawModeling
     /// tooth part's mesh data under the feature point type's name.
     /// </summary>
     [Serializable()]
-    public class FeatureControlSphere : SphereObject
+    public partial class FeatureControlSphere : SphereObject
     {
         /// <summary>
         /// Not serialized, so after deserialization it is null, and the position properties would

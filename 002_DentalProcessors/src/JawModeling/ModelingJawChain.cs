@@ -77,8 +77,8 @@ namespace JawModeling
 
         private bool ChainValid => m_JawChain != null && m_JawChain.ChainValid;
 
-        /// <summary>Whether symmetry can be used on the jaw: it has a valid chain.</summary>
-        public bool SymmetryApplicable => ChainValid;
+        /// <summary>Whether the symmetry is used on the jaw (the symmetry control decides it per jaw).</summary>
+        public bool SymmetryApplicable { get; set; }
 
         /// <summary>Keeps where the jaw's teeth are now, to go back there when a move is refused.</summary>
         public void SaveStartFreeformConfiguration()

@@ -380,7 +380,7 @@ namespace JawModeling
         {
             DentalData.ToothPart ignoreTp = null;
 
-            if (m_ChainActive == false && oppositeChain.m_ChainActive == false)
+            if (m_ChainActive == false && oppositeChain.ChainActive == false)
             {
                 GC.KeepAlive(this);
                 return false;
@@ -640,7 +640,7 @@ namespace JawModeling
                 }
             }
 
-            var inJaws = inChain.m_JawTPsInChain;
+            var inJaws = inChain.TPsInChain;
 
             for (int i = 0; i < relevantTPs.Count; i++)
             {

@@ -14,7 +14,7 @@ namespace JawModeling
     /// Owns the symmetry plane, its centre sphere and side arrows in the viewer, and drives
     /// reference search, plane placement and mirroring for the upper and lower jaw.
     /// </summary>
-    public class SymmetryControl : IDisposable
+    public partial class SymmetryControl : IDisposable
     {
 
         #region members
