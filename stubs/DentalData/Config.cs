@@ -818,6 +818,21 @@ namespace DentalData
 
             /// <summary>The premill check leaves out teeth whose top is the emergence profile edit part.</summary>
             public static bool AbutmentValidationPremillAndImplantTransitionIgnoreForEmergenceProfileEditInterface { get; set; }
+
+            /// <summary>The bite splint's teeth may be segmented (the segmentation step is offered).</summary>
+            public static bool BiteSplintToothSegmentationAllowed { get; set; } = true;
+
+            /// <summary>The wizard proposes the bite splint's tooth segmentation ...</summary>
+            public static bool BiteSplintToothSegmentationInWizard { get; set; } = true;
+
+            /// <summary>... also for the merged areas of a normal bite splint.</summary>
+            public static bool BiteSplintToothSegmentationInWizardForNormalBiteSplint { get; set; }
+
+            /// <summary>The program runs as the duplicate denture application.</summary>
+            public static bool DuplicateDentureMode { get; set; }
+
+            /// <summary>How a duplicate denture's teeth are made (2: the whole tooth is constructed); a tooth's own parameter overrides it.</summary>
+            public static int DuplicateDentureToothGenerationMode { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

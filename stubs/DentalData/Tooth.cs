@@ -540,5 +540,12 @@ namespace DentalData
         {
             return GetConstructionParamAsEnum(param, default(T));
         }
+
+        /// <summary>The parameter as a whole number; the default when it was never set.</summary>
+        public int GetConstructionParamAsInteger(ConstructionParam param, int defaultValue)
+        {
+            double value;
+            return m_ConstructionParams.TryGetValue(param, out value) ? (int)value : defaultValue;
+        }
     }
 }

@@ -117,7 +117,7 @@ namespace DentalProcessors.Tests
         [Fact]
         public void P37_BiteSplintStepsStopAtTheirLicenceCheck()
         {
-            foreach (string step in new[] { "BiteSplintBottomProcessor", "BiteSplintTopProcessor", "BiteSplintConvertToWaxupProcessor" })
+            foreach (string step in new[] { "BiteSplintBottomProcessor", "BiteSplintTopProcessor", "BiteSplintConvertToWaxupProcessor", "BiteSplintMultiToothSegmentationProcessor" })
             {
                 var (exit, output) = Start.Run(step, Case("splint"));
                 Assert.Equal(3, exit);
@@ -418,17 +418,17 @@ namespace DentalProcessors.Tests
         public void P38_DuplicateDentureScanEditOnOneJawDropsItsPriorityOnceEditedOrHidden()
         {
             Scene scene = ProcessorHost.CaseFile.Load(Case("duplicatedentureedit"));
-            Tooth lower = scene.Jaw.Teeth[2];
+            Tooth[] lower = { scene.Jaw.Teeth[2], scene.Jaw.Teeth[3] };
             using (var step = new DuplicateDentureMeshEditProcessor { m_RunOnUpperOrLowerOnly = false })
             {
                 int priority = 7;
                 step.ApplicableTeeth = step.GetApplicableTeeth(scene.Jaw.Teeth, ref priority);
-                Assert.Equal(new[] { lower }, step.ApplicableTeeth);
+                Assert.Equal(lower, step.ApplicableTeeth);
                 Assert.Equal(7, priority);
                 step.PrepareAction();
                 step.FinalizeAction();
-                Assert.True(lower[ToothPartType.DuplicateDentureScanCopy].GetProcessorsUsed(typeof(ScanDataEditProcessor)));
-                Assert.Equal(new[] { lower }, step.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+                Assert.True(lower[0][ToothPartType.DuplicateDentureScanCopy].GetProcessorsUsed(typeof(ScanDataEditProcessor)));
+                Assert.Equal(lower, step.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
                 Assert.Equal(0, priority);
                 // Hidden in the wizard, the unedited upper copy gets priority 0 too.
                 step.m_RunOnUpperOrLowerOnly = true;
@@ -451,6 +451,136 @@ namespace DentalProcessors.Tests
             {
                 int priority = 7;
                 Assert.Empty(step.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            }
+        }
+
+        /// <summary>The splint case's teeth as areas of the given types, sharing the merged area (the jaw scan's mesh) as input.</summary>
+        private static Scene SplintAreas(ReconstructionType first, ReconstructionType second)
+        {
+            Scene scene = ProcessorHost.CaseFile.Load(Case("splint"));
+            var area = new ToothPart(ToothPartType.BiteSplintMergedArea, scene);
+            area.CopyMeshFrom(scene.Jaw.Teeth[0][ToothPartType.UpperJawScan]);
+            scene.Jaw.Teeth[0].ReconstructionType = first;
+            scene.Jaw.Teeth[1].ReconstructionType = second;
+            foreach (Tooth t in scene.Jaw.Teeth)
+            {
+                t.AxisOcclusal = new Vec3(0, 0, -1);
+                t.AddPart(area);
+            }
+            return scene;
+        }
+
+        [Fact]
+        public void P37_BiteSplintSegmentationIsProposedForMarkedImplantAreasUntilAllAreSegmented()
+        {
+            // Behind licence module 15.
+            Scene scene = SplintAreas(ReconstructionType.BiteSplintAreaMarkedImplant, ReconstructionType.BiteSplintMergedArea);
+            using (var step = new BiteSplintMultiToothSegmentationProcessor())
+            {
+                int priority = 0;
+                Assert.Equal(2, step.GetApplicableTeeth(scene.Jaw.Teeth, ref priority).Count);
+                Assert.Equal(IProcessorPriority, priority);
+                // Merged areas alone are offered, but not proposed unless the setting asks for it.
+                scene.Jaw.Teeth[0].ReconstructionType = ReconstructionType.BiteSplintMergedArea;
+                priority = 0;
+                Assert.Equal(2, step.GetApplicableTeeth(scene.Jaw.Teeth, ref priority).Count);
+                Assert.Equal(0, priority);
+                Config.ApplicationSettings.BiteSplintToothSegmentationInWizardForNormalBiteSplint = true;
+                try
+                {
+                    priority = 0;
+                    step.GetApplicableTeeth(scene.Jaw.Teeth, ref priority);
+                    Assert.Equal(IProcessorPriority, priority);
+                    // Once every tooth has its segmented bite splint tooth, no longer.
+                    foreach (Tooth t in scene.Jaw.Teeth)
+                        t.AddPart(new ToothPart(ToothPartType.BiteSplint, scene));
+                    priority = 0;
+                    Assert.Equal(2, step.GetApplicableTeeth(scene.Jaw.Teeth, ref priority).Count);
+                    Assert.Equal(0, priority);
+                }
+                finally
+                {
+                    Config.ApplicationSettings.BiteSplintToothSegmentationInWizardForNormalBiteSplint = false;
+                }
+                // Segmentation not allowed, or teeth that are no bite splint areas: nothing.
+                Config.ApplicationSettings.BiteSplintToothSegmentationAllowed = false;
+                try
+                {
+                    Assert.Empty(step.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+                }
+                finally
+                {
+                    Config.ApplicationSettings.BiteSplintToothSegmentationAllowed = true;
+                }
+                foreach (Tooth t in scene.Jaw.Teeth)
+                    t.ReconstructionType = ReconstructionType.BiteSplint;
+                Assert.Empty(step.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            }
+        }
+
+        [Fact]
+        public void P38_DuplicateDentureSegmentationStopsAtItsLicenceAndTakesOneJawAfterTheOther()
+        {
+            var (exit, output) = Start.Run("DuplicateDentureToothSegmentationProcessor", Case("duplicatedenture"));
+            Assert.Contains("Refused: the processor's licence check refuses it.", output);
+            Assert.DoesNotContain("Applicable teeth", output);
+
+            // Behind the check: the denture copies of both jaws as the segmentation's input.
+            Scene scene = ProcessorHost.CaseFile.Load(Case("duplicatedentureedit"));
+            foreach (Tooth[] jaw in new[] { scene.Jaw.Teeth.Take(2).ToArray(), scene.Jaw.Teeth.Skip(2).ToArray() })
+            {
+                var input = new ToothPart(ToothPartType.PrimaryFirstImageForEditingAndVisualization, scene);
+                input.CopyMeshFrom(jaw[0][ToothPartType.DuplicateDentureScanCopy]);
+                foreach (Tooth t in jaw)
+                {
+                    t.AxisOcclusal = new Vec3(0, 0, 1);
+                    t.AddPart(input);
+                }
+            }
+            Tooth[] lower = { scene.Jaw.Teeth[2], scene.Jaw.Teeth[3] };
+            using (var step = new DuplicateDentureToothSegmentationProcessor())
+            {
+                int priority = 0;
+                Assert.Equal(new[] { 11, 21 }, step.GetApplicableTeeth(scene.Jaw.Teeth, ref priority).Select(t => t.ToothNumber));
+                Assert.Equal(IProcessorPriority, priority);
+                scene.Jaw.Teeth[0].AddPart(new ToothPart(ToothPartType.DuplicateDenture, scene));
+                scene.Jaw.Teeth[1].AddPart(new ToothPart(ToothPartType.DuplicateDenture, scene));
+                priority = 0;
+                Assert.Equal(lower, step.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+                Assert.Equal(IProcessorPriority, priority);
+                foreach (Tooth t in lower)
+                    t.AddPart(new ToothPart(ToothPartType.DuplicateDenture, scene));
+                Assert.Empty(step.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+                Assert.Equal(0, priority);
+            }
+            // The tooth's own generation mode wins over the setting.
+            Assert.Equal(0, DuplicateDentureToothSegmentationProcessor.GetDuplicateDentureToothGenerationMode(lower[0]));
+            lower[0].SetConstructionParam(ConstructionParam.DuplicateDentureToothGenerationMode, 2);
+            Assert.Equal(2, DuplicateDentureToothSegmentationProcessor.GetDuplicateDentureToothGenerationMode(lower[0]));
+        }
+
+        [Fact]
+        public void P38_LingualBandIsOfferedOnTheDieButNotBesideAnAbutmentCrownOrPlateMarker()
+        {
+            var scene = new Scene();
+            var t = new Tooth(33) { ReconstructionType = ReconstructionType.AnatomicCrown };
+            scene.Jaw.AddTooth(t);
+            using (var step = new LingualBandProcessor())
+            {
+                int priority = 7;
+                Assert.False(step.IsApplicableTooth(t, scene.Jaw.Teeth, ref priority));
+                var die = new ToothPart(ToothPartType.DieAbutment, scene);
+                t.AddPart(die);
+                Assert.Null(step.IsApplicableTooth(t, scene.Jaw.Teeth, ref priority));
+                // Not proposed in the wizard unless the setting shows it, nor once it ran on the die.
+                Assert.Equal(0, priority);
+                foreach (ToothPartType beside in new[] { ToothPartType.AbutmentCrown, ToothPartType.AbutmentPlateMarker })
+                {
+                    var part = new ToothPart(beside, scene);
+                    t.AddPart(part);
+                    Assert.False(step.IsApplicableTooth(t, scene.Jaw.Teeth, ref priority));
+                    t.RemovePart(part);
+                }
             }
         }
 

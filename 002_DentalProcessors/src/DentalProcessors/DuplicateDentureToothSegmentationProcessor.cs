@@ -7,7 +7,6 @@ using DentalData;
 using DentalHelperLib;
 using DentalNesting;
 using DentalServices;
-using DentalServices.Diagnostics;
 
 namespace DentalProcessors
 {

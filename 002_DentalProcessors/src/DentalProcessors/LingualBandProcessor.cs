@@ -243,7 +243,7 @@ namespace DentalProcessors
 			// Teeth carrying abutment plate markers or abutment crowns, ZTI_SMALL implants, and
 			// teeth without a part to modify all return false. Otherwise the result is null and
 			// only the priority varies.
-			if (t.GetPartsOfTypes(ToothPartType.AbutmentPlateMarker | ToothPartType.AbutmentCrown).Count > 0)
+			if (t.GetPartsOfTypes(new ToothPartTypeCollection(ToothPartType.AbutmentPlateMarker, ToothPartType.AbutmentCrown)).Count > 0)
                 return false;
 
 			if (t.ImplantType == ImplantType.ZTI_SMALL)
