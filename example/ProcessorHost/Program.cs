@@ -74,7 +74,17 @@ namespace ProcessorHost
                 output.WriteLine($"{type.FullName} cannot be created by its name alone (abstract, or no constructor without arguments): the host creates it from another step.");
                 return 2;
             }
-            object instance = Create(type);
+            object instance;
+            try
+            {
+                instance = Create(type);
+            }
+            catch (TypeLoadException e)
+            {
+                // A class that uses WPF types in its signatures (e.g. a dialog interface) cannot be loaded without WPF.
+                output.WriteLine($"{type.FullName} cannot be loaded here (it needs WPF): {e.Message}");
+                return 2;
+            }
             int modelIndex = Array.IndexOf(args, "--model");
             if (modelIndex >= 0 && modelIndex + 1 < args.Length)
                 type.GetMethod("SetOverrideFilename", new[] { typeof(string) })?.Invoke(instance, new object[] { Path.GetFullPath(args[modelIndex + 1]) });
@@ -269,6 +279,11 @@ namespace ProcessorHost
             {
                 // The registration control places the multi-die scan onto the jaw scan.
                 output.WriteLine($"Multi-die scan to register: {Path.GetFileName(multiDie.ExtraMultiDieScan.FileName)}, dies of teeth {string.Join(" ", multiDie.ExtraMultiDieScanTeethBeforeProcessor.Select(t => t.ToothNumber))}.");
+            }
+            else if (processor is ReviewScanDataProcessor review)
+            {
+                // The review control offers the follow-up steps that apply.
+                output.WriteLine("Steps offered: " + (review.ProcessorsToDisplay.Count == 0 ? "none" : string.Join(", ", review.ProcessorsToDisplay.Select(p => p.Type.Name))) + ".");
             }
             else if (processor is MultiToothSegmentationProcessor segmentation)
             {

@@ -420,26 +420,6 @@ namespace DentalData
         /// <summary>The user clicks on the nerve canals in the mandibular canal step.</summary>
         public static ToothPartTypeCollection MouseColliderInMandibularCanalDefinitionProcessor => Named("Nerve");
 
-        /// <summary>The parts the implant positioning moves together with a planned implant (its abutment, base, mounts, dummy, channel).</summary>
-        public static ToothPartTypeCollection ImplantPositioningProcessorPartsMovedWithImplants => new ToothPartTypeCollection(ToothPartType.Abutment, ToothPartType.AbutmentInterface, ToothPartType.ImplantMount, ToothPartType.AbutmentMount, ToothPartType.DummyForImplantPlanning, ToothPartType.DrillingChannel, ToothPartType.PlanningImplantToothPartNavigationObject);
-
-        /// <summary>The parts the implant positioning changes: the planned implants and what moves with them.</summary>
-        public static ToothPartTypeCollection ImplantPositioningProcessorModifiedParts => new ToothPartTypeCollection(ToothPartType.ImplantForImplantPlanning).Join(ImplantPositioningProcessorPartsMovedWithImplants);
-
-        /// <summary>The parts a click places an implant on: the scans.</summary>
-        public static ToothPartTypeCollection MayReceiveClicksForPlacingImplants => Named("Scan");
-
-        public static ToothPartTypeCollection VisibleInImplantPositioningProcessor => Named("Scan", "Nerve", "Sleeve", "AnchorPin").Join(ImplantPositioningProcessorModifiedParts);
-
-        public static ToothPartTypeCollection MouseColliderInImplantPositioningProcessor => new ToothPartTypeCollection(ToothPartType.ImplantForImplantPlanning).Join(MayReceiveClicksForPlacingImplants);
-
-        /// <summary>The parts that hang on a guide sleeve (its structures) and move with it.</summary>
-        public static ToothPartTypeCollection SurgicalGuideSleeveChildObjects => Named("ImplantPlanningSleeve");
-
-        public static ToothPartTypeCollection VisibleInJawRidgeDefinitionProcessor => Named("Scan");
-
-        public static ToothPartTypeCollection MouseColliderInJawRidgeDefinitionProcessor => Named("Scan");
-
         /// <summary>Merged bridges, waxups, pontics or tooth parts that are no substructures and no other appliances.</summary>
         public static ToothPartTypeCollection MergedBridgesOrWaxupsOrPonticsOrTeethExcludingSubstructuresAndOtherAppliances
         {
@@ -514,7 +494,33 @@ namespace DentalData
             return map;
         }
 
+        /// <summary>The parts the design constructs: the reconstructions, their bottoms and the merged parts.</summary>
+        public static ToothPartTypeCollection ConstructedParts => Reconstructions.Join(Bottoms).Join(MergedParts);
+
+        /// <summary>The parts the implant positioning moves together with a planned implant (its abutment, base, mounts, dummy, channel).</summary>
+        public static ToothPartTypeCollection ImplantPositioningProcessorPartsMovedWithImplants => new ToothPartTypeCollection(ToothPartType.Abutment, ToothPartType.AbutmentInterface, ToothPartType.ImplantMount, ToothPartType.AbutmentMount, ToothPartType.DummyForImplantPlanning, ToothPartType.DrillingChannel, ToothPartType.PlanningImplantToothPartNavigationObject);
+
+        /// <summary>The parts the implant positioning changes: the planned implants and what moves with them.</summary>
+        public static ToothPartTypeCollection ImplantPositioningProcessorModifiedParts => new ToothPartTypeCollection(ToothPartType.ImplantForImplantPlanning).Join(ImplantPositioningProcessorPartsMovedWithImplants);
+
+        /// <summary>The parts a click places an implant on: the scans.</summary>
+        public static ToothPartTypeCollection MayReceiveClicksForPlacingImplants => Named("Scan");
+
+        public static ToothPartTypeCollection VisibleInImplantPositioningProcessor => Named("Scan", "Nerve", "Sleeve", "AnchorPin").Join(ImplantPositioningProcessorModifiedParts);
+
+        public static ToothPartTypeCollection MouseColliderInImplantPositioningProcessor => new ToothPartTypeCollection(ToothPartType.ImplantForImplantPlanning).Join(MayReceiveClicksForPlacingImplants);
+
+        /// <summary>The parts that hang on a guide sleeve (its structures) and move with it.</summary>
+        public static ToothPartTypeCollection SurgicalGuideSleeveChildObjects => Named("ImplantPlanningSleeve");
+
+        public static ToothPartTypeCollection VisibleInJawRidgeDefinitionProcessor => Named("Scan");
+
+        public static ToothPartTypeCollection MouseColliderInJawRidgeDefinitionProcessor => Named("Scan");
+
         /// <summary>The meshes computed from a DICOM volume (its isosurface, its teeth ...).</summary>
         public static ToothPartTypeCollection MeshesExtractedFromDicomData => Named("Dicom");
+
+        /// <summary>What the guide bottom extraction makes: the extracted base mesh or the extracted gingiva surface.</summary>
+        public static ToothPartTypeCollection ExtractSurgicalGuideBottomOutputTypes => new ToothPartTypeCollection(ToothPartType.ExtractedBaseMesh, ToothPartType.ExtractedGingivaSurface);
     }
 }
