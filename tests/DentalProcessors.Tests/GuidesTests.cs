@@ -238,13 +238,16 @@ namespace DentalProcessors.Tests
             var pin = Part(new AnchorPin(ToothPartType.LoadedAnchorPin, scene), t46, new double[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }, 0, 1, 2);
             ToothPart hull = Plate(scene, t46, ToothPartType.AnchorPinMeshForCollisionDetection_InOneProcessor);
             pin.AttachViewerObject(hull);
+            pin.SafetyDistanceObject = new AnchorPinSafetyDistanceObject(scene);
             jaw.ImplantPlanningData.SafetyDistanceAnchorPins = 0.5;
 
             using (var step = new AnchorPinPositioningProcessor())
             {
                 step.ApplicableTeeth = jaw.Teeth.ToList();
                 step.PrepareAction();
-                jaw.ImplantPlanningData.SafetyDistanceAnchorPins = 1.25;
+                // The step's pins take the new distance, and the case keeps it for the pins.
+                step.SetSafetyDistance(1.25);
+                Assert.Equal(1.25, jaw.ImplantPlanningData.SafetyDistanceAnchorPins);
                 scene.Jaw.AllPartsOfType(ToothPartType.LowerJawScan)[0].AttachViewerObject(hull);
                 step.UndoAction();
             }

@@ -91,7 +91,7 @@ namespace DentalProcessors
                 {
                     jaw.ImplantPlanningData.SafetyDistanceInvasiveParts = newSafetyDistance;
                 }
-                if (partTypes.Contains(ToothPartType.AnchorPinLib))
+                if (partTypes.Contains(ToothPartType.AnchorPinLib) || partTypes.Contains(ToothPartType.AnchorPin) || partTypes.Contains(ToothPartType.LoadedAnchorPin))
                 {
                     jaw.ImplantPlanningData.SafetyDistanceAnchorPins = newSafetyDistance;
                 }
