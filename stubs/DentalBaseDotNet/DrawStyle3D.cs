@@ -27,5 +27,8 @@ namespace DentalBaseDotNet
 
         /// <summary>Only the outline of the open border is drawn.</summary>
         OutlineBoundaryOnly,
+
+        /// <summary>Not drawn in 3D (an arrow shown only as its 2D marker).</summary>
+        DrawStyle3D_Off,
     }
 }

@@ -62,5 +62,8 @@ namespace DentalBaseDotNet
 
         /// <summary>Whether the texture holds no texel.</summary>
         public bool IsNull => Texels == null || Texels.Length == 0;
+
+        /// <summary>The number of texels along the texture's first dimension (0 for an empty texture).</summary>
+        public int Width => Texels?.Length ?? 0;
     }
 }

@@ -107,5 +107,54 @@ namespace DentalBaseDotNet
                 sum += p;
             return Count == 0 ? Vec3.NaN : sum / Count;
         }
+
+        /// <summary>Every border loop of the object's mesh (edges that only one triangle has); none for a closed mesh, null without a mesh. The points are in world coordinates when asked.</summary>
+        public static unsafe List<MeshWay> GetAllBoundaries(ViewerObject obj, bool inWorldCoordinates)
+        {
+            DentalBase.IMesh* mesh = obj?.GetMesh();
+            if (mesh == null)
+                return null;
+            var edgeCount = new Dictionary<(int, int), int>();
+            for (int t = 0; t < mesh->TriangleCount; t++)
+                for (int k = 0; k < 3; k++)
+                {
+                    int a = mesh->Triangles[3 * t + k], b = mesh->Triangles[3 * t + (k + 1) % 3];
+                    var key = (Math.Min(a, b), Math.Max(a, b));
+                    edgeCount[key] = edgeCount.TryGetValue(key, out int n) ? n + 1 : 1;
+                }
+            var next = new Dictionary<int, List<int>>();
+            foreach (var edge in edgeCount.Where(e => e.Value == 1).Select(e => e.Key))
+            {
+                if (!next.ContainsKey(edge.Item1)) next[edge.Item1] = new List<int>();
+                if (!next.ContainsKey(edge.Item2)) next[edge.Item2] = new List<int>();
+                next[edge.Item1].Add(edge.Item2);
+                next[edge.Item2].Add(edge.Item1);
+            }
+            var ways = new List<MeshWay>();
+            var visited = new HashSet<int>();
+            foreach (int start in next.Keys)
+            {
+                if (visited.Contains(start))
+                    continue;
+                var way = new MeshWay();
+                int previous = -1, current = start;
+                while (current >= 0 && visited.Add(current))
+                {
+                    Vec3 p = mesh->GetVertex(current);
+                    way.Add(inWorldCoordinates ? obj.MatrixToWorld.Mult(p) : p);
+                    int following = -1;
+                    foreach (int v in next[current])
+                        if (v != previous && !visited.Contains(v))
+                            following = v;
+                    previous = current;
+                    current = following;
+                }
+                ways.Add(way);
+            }
+            return ways;
+        }
+
+        /// <summary>The length of the way as a loop: the distances between its points, the last back to the first included.</summary>
+        public double EuclideanLength => Count < 2 ? 0 : this.Zip(this.Skip(1).Concat(this.Take(1)), (a, b) => a.distanceTo(b)).Sum();
     }
 }

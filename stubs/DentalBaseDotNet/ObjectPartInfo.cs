@@ -40,5 +40,17 @@ namespace DentalBaseDotNet
 
         /// <summary>The object (the host's other name for ViewerObject).</summary>
         public ViewerObject obj => ViewerObject;
+
+        private Ray? m_RayGlobal;
+
+        /// <summary>The ray (world coordinates) that found the location, when it was found by one; a default ray otherwise.</summary>
+        public Ray RayGlobal
+        {
+            get => m_RayGlobal ?? default(Ray);
+            set => m_RayGlobal = value;
+        }
+
+        /// <summary>The distance from the ray's origin to the location, when the ray is known; float.MaxValue otherwise (no limit).</summary>
+        public double DistanceToRayOriginIfApplicable => m_RayGlobal.HasValue && !LocationGlobal.isNaN_Or_Infinity ? m_RayGlobal.Value.Origin.distanceTo(LocationGlobal) : float.MaxValue;
     }
 }

@@ -1090,5 +1090,21 @@ namespace DentalBaseDotNet
         {
             AttachViewerObject(child);
         }
+
+        /// <summary>The keys of the data kept with the mesh (a copy).</summary>
+        public System.Collections.Generic.List<string> GetMeshDataKeys()
+        {
+            return m_MeshData.Keys.ToList();
+        }
+
+        /// <summary>Whether the file's name alone marks it confidential: a certified library file (".csdfa", ".lcsdfa").</summary>
+        public bool IsConfidentialByFileNameCheckOnly
+        {
+            get
+            {
+                string name = FileName?.ToLowerInvariant() ?? "";
+                return name.EndsWith(".csdfa") || name.EndsWith(".lcsdfa");
+            }
+        }
     }
 }

@@ -1072,9 +1072,11 @@ namespace DentalData
 
             public static bool PreReducedToothLibraryAllowThimble { get; set; }
 
-            public static bool PreReducedToothLibraryIsRetentionRegex { get; set; }
+            /// <summary>The pattern (a regular expression, case ignored) of the file names of pre-reduced retention library models.</summary>
+            public static string PreReducedToothLibraryIsRetentionRegex { get; set; } = "retention";
 
-            public static bool PreReducedToothLibraryIsThimbleRegex { get; set; }
+            /// <summary>The pattern (a regular expression, case ignored) of the file names of pre-reduced thimble library models.</summary>
+            public static string PreReducedToothLibraryIsThimbleRegex { get; set; } = "thimble";
 
             public static bool Premanufactured_AlwaysSnapModelsToScale { get; set; }
 
@@ -1126,7 +1128,8 @@ namespace DentalData
 
             public static bool ThimbleCrownModeWizardPreferPonticToothModels { get; set; }
 
-            public static bool ToothMaxRelativeScaleFactor { get; set; }
+            /// <summary>The largest factor a library model is scaled by to fit its gap (and 1 over it the smallest).</summary>
+            public static double ToothMaxRelativeScaleFactor { get; set; } = 1.8;
 
             public static double ToothModelSmoothing { get; set; }
 
@@ -1245,6 +1248,26 @@ namespace DentalData
 
             /// <summary>How a duplicate denture's teeth are made (2: the whole tooth is constructed); a tooth's own parameter overrides it.</summary>
             public static int DuplicateDentureToothGenerationMode { get; set; }
+
+            /// <summary>
+            /// Carries a path into an older installation's library folder (".../library/...") over to the current LibDir: the part after
+            /// the last "\library" is put under LibDir. False (path unchanged) without LibDir, without such a part, or, when asked,
+            /// when the translated file does not exist. The jaw is the scene the path came from (not needed here).
+            /// </summary>
+            public static bool LibDir_TryToTranslatePathInLibDirOfOldSceneToCurrentInstallation(ref string path, Jaw jawOfOldScene, bool onlyIfTranslatedFileExists)
+            {
+                if (string.IsNullOrEmpty(path) || string.IsNullOrEmpty(LibDir))
+                    return false;
+                string normalized = path.Replace('/', '\\');
+                int position = normalized.ToLowerInvariant().LastIndexOf("\\library\\", System.StringComparison.Ordinal);
+                if (position < 0)
+                    return false;
+                string translated = LibDir.TrimEnd('\\', '/') + normalized.Substring(position + "\\library".Length);
+                if (onlyIfTranslatedFileExists && !System.IO.File.Exists(translated))
+                    return false;
+                path = translated;
+                return true;
+            }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>
@@ -1300,5 +1323,17 @@ namespace DentalData
 
         /// <summary>The construction parameters' defaults by parameter (0 for one without a default; none is set here).</summary>
         public static ConstructionParamDefaults DefaultParameters { get; } = new ConstructionParamDefaults();
+
+        /// <summary>The features behind a licence question of the configuration.</summary>
+        public enum FeatureConfig
+        {
+            LBbridge,
+        }
+
+        /// <summary>A licence question (whether the feature may be used): handed on to the licence, which refuses.</summary>
+        public static bool CanUsePaging(FeatureConfig feature)
+        {
+            return DentalHelperLib.DongleChecks.IsFeatureLicensed(feature.ToString());
+        }
     }
 }

@@ -11,5 +11,14 @@ namespace DentalData
                 ? ToothPartType.ProductionBlankAbutment
                 : ToothPartType.ProductionBlank;
         }
+
+        /// <summary>Whether the part probably came from a merge: it holds merge sources or carries the merge's SubObject_ data;
+        /// null without a part.</summary>
+        public static bool? WasThisPartProbablyMergedOnce(ToothPart part)
+        {
+            if (part == null)
+                return null;
+            return part.MergedPartSourceToothParts.Count > 0 || part.GetMeshDataKeys().Exists(k => k.StartsWith("SubObject_"));
+        }
     }
 }

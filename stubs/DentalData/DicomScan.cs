@@ -181,5 +181,8 @@ namespace DentalData
         {
             ClipPlanes.Remove(index);
         }
+
+        /// <summary>Keeps the volume's voxels loaded while a step uses it (nothing is unloaded here).</summary>
+        public bool DisableUnloadingThisObject { get; set; }
     }
 }

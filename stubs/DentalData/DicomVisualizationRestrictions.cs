@@ -14,5 +14,7 @@ namespace DentalData
         public const int RegisterDicomProcessorRestrictions = NoRestrictions;
 
         public const int ImplantPositioningProcessorRestrictions = NoRestrictions;
+
+        public const int LoadBridgeModelsForBackwardPlanningProcessorRestrictions = NoRestrictions;
     }
 }

@@ -21,5 +21,22 @@ namespace DentalData
         {
             return DongleActivatorCheckSyncT((int)moduleId, flags);
         }
+
+        /// <summary>Where the dongle check stands.</summary>
+        public enum DongleStatusEnum
+        {
+            PendingLoadingHardware,
+            HardwareMissing,
+            OK,
+        }
+
+        /// <summary>The state of the dongle check: pending until a step checks once (the check refuses, so it becomes HardwareMissing).</summary>
+        public static DongleStatusEnum DongleStatus { get; set; } = DongleStatusEnum.PendingLoadingHardware;
+
+        /// <summary>What a failed hardware check calls: it reports the missing licence and returns.</summary>
+        public static void ReportHardwareMissing()
+        {
+            DongleChecks.ReportMissingLicense(0);
+        }
     }
 }

@@ -106,6 +106,15 @@ namespace DentalData
                 isLockedToLibrary = false;
                 return true;
             }
+
+            /// <summary>Takes the production blank alignment parts off the teeth (those parts only; other teeth of the jaw keep theirs).</summary>
+            public static void ClearAllProductionBlankAlignmentPartsFromScene(List<Tooth> teeth)
+            {
+                if (teeth == null)
+                    return;
+                foreach (Tooth t in teeth)
+                    t.RemoveParts(ToothPartTypeCollection.ProstheticProductionBlankAlignmentParts);
+            }
         }
 
         /// <summary>Whether a preset with the mode loads a production blank: every mode but None does.</summary>

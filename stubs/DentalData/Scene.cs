@@ -320,5 +320,14 @@ namespace DentalData
         {
             return AddArrowMarker(from, to, color);
         }
+
+        /// <summary>Raised when the mouse leaves an object of the scene.</summary>
+        public event DentalBaseDotNet.OnMouseLeaveObjectEvent OnMouseLeaveObject;
+
+        /// <summary>What the viewer calls when the mouse leaves an object.</summary>
+        public void RaiseMouseLeaveObject(ViewerMouseEventArgs args)
+        {
+            OnMouseLeaveObject?.Invoke(args);
+        }
     }
 }

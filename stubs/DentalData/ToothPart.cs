@@ -1027,5 +1027,54 @@ namespace DentalData
             MatrixToWorld = MatrixToWorld * jawMatrix;
             ApplyTransformationToMesh();
         }
+
+        /// <summary>
+        /// Smooths the mesh: each vertex moves toward the mean of the vertices within the radius (mm) by the strength (0..1);
+        /// vertices with the second label take the strength times its factor, those with the first label (Connected: every
+        /// vertex) the strength. Other vertices stay.
+        /// </summary>
+        public unsafe void SmoothVM(double strength, double radius, FeatureLabel label, double secondFactor, FeatureLabel secondLabel)
+        {
+            DentalBase.IMesh* mesh = GetMesh();
+            if (mesh == null || mesh->VertexCount == 0 || !(radius > 0))
+                return;
+            int n = mesh->VertexCount;
+            var points = new Vec3[n];
+            for (int i = 0; i < n; i++)
+                points[i] = mesh->GetVertex(i);
+            // Vertices in cells of the radius' size, so the neighbours are found in the 27 cells around.
+            var cells = new Dictionary<(long, long, long), List<int>>();
+            Func<Vec3, (long, long, long)> cellOf = p => ((long)Math.Floor(p.x / radius), (long)Math.Floor(p.y / radius), (long)Math.Floor(p.z / radius));
+            for (int i = 0; i < n; i++)
+            {
+                var c = cellOf(points[i]);
+                if (!cells.TryGetValue(c, out List<int> list))
+                    cells[c] = list = new List<int>();
+                list.Add(i);
+            }
+            for (int i = 0; i < n; i++)
+            {
+                FeatureLabel own = GetVertexFeatureLabel(i);
+                double weight = own == secondLabel ? strength * secondFactor : (label == FeatureLabel.Connected || own == label) ? strength : 0;
+                weight = Math.Max(0, Math.Min(1, weight));
+                if (weight == 0)
+                    continue;
+                var c = cellOf(points[i]);
+                Vec3 sum = Vec3.Zero;
+                int count = 0;
+                for (long dx = -1; dx <= 1; dx++)
+                    for (long dy = -1; dy <= 1; dy++)
+                        for (long dz = -1; dz <= 1; dz++)
+                            if (cells.TryGetValue((c.Item1 + dx, c.Item2 + dy, c.Item3 + dz), out List<int> list))
+                                foreach (int k in list)
+                                    if (points[k].distanceTo(points[i]) <= radius)
+                                    {
+                                        sum += points[k];
+                                        count++;
+                                    }
+                if (count > 1)
+                    mesh->SetVertex(i, points[i] + (sum / count - points[i]) * weight);
+            }
+        }
     }
 }

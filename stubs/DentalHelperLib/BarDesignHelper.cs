@@ -11,5 +11,18 @@ namespace DentalHelperLib
         {
             return bar != null && (bar.GetMeshData_Int("BarControlSplitDenture") ?? 0) > 0;
         }
+
+        /// <summary>Whether the wizard designs a bar on the tooth: its construction parameter BarDesignMode is set above 0.</summary>
+        public static bool IsBarDesignInWizard(Tooth t)
+        {
+            double? mode = t?.GetConstructionParamOrNullIfNotDefined(ConstructionParam.BarDesignMode);
+            return mode.HasValue && !double.IsNaN(mode.Value) && mode.Value > 0;
+        }
+
+        /// <summary>As IsBarDesignInWizard, or the tooth holds a bar part (Bar, BarConstruction) already.</summary>
+        public static bool IsBarDesignInWizardOrBarAlreadyExists(Tooth t)
+        {
+            return IsBarDesignInWizard(t) || (t != null && (t[ToothPartType.Bar] != null || t[ToothPartType.BarConstruction] != null));
+        }
     }
 }

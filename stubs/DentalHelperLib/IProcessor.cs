@@ -821,5 +821,43 @@ namespace DentalHelperLib
         public void AutoShowDistanceToAntagonistsIfRequired()
         {
         }
+
+        /// <summary>The tooth of the number among the teeth the step's undo backup holds, or null.</summary>
+        internal Tooth UndoActionBackupToothForNumber(int toothNumber)
+        {
+            return m_UndoActionBackup?.FirstOrDefault(b => b.Tooth.ToothNumber == toothNumber)?.Tooth;
+        }
+
+        /// <summary>One value of the parameter for the applicable teeth (as GetCombinedParameterForTeeth); null without applicable teeth.</summary>
+        public double? GetCombinedParameterForApplicableTeeth(ConstructionParam param)
+        {
+            return GetCombinedParameterForTeeth(ApplicableTeeth, param);
+        }
+
+        /// <summary>The lowest value of the parameter among the teeth that define it (NaN counts as not defined); null when none does.</summary>
+        public static double? GetLowestDefinedConstructionParameterForTeeth(List<Tooth> teeth, ConstructionParam param)
+        {
+            double? lowest = null;
+            foreach (Tooth t in teeth)
+            {
+                double? value = t.GetConstructionParamOrNullIfNotDefined(param);
+                if (value.HasValue && !double.IsNaN(value.Value) && (lowest == null || value.Value < lowest.Value))
+                    lowest = value;
+            }
+            return lowest;
+        }
+
+        /// <summary>Runs the action for each object: one after another with numThreads 1, else on parallel threads (as many as numThreads, or as the machine has when it is not positive).</summary>
+        public static void RunOnObjects<T>(List<T> objects, System.Threading.ParameterizedThreadStart action, int numThreads = 0)
+        {
+            if (numThreads == 1)
+            {
+                foreach (T o in objects)
+                    action(o);
+                return;
+            }
+            var options = new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = numThreads > 0 ? numThreads : Environment.ProcessorCount };
+            System.Threading.Tasks.Parallel.ForEach(objects, options, o => action(o));
+        }
     }
 }

@@ -538,5 +538,28 @@ namespace DentalHelperLib
             if (teethAreLowerOrUpper == null && System.Diagnostics.Debugger.IsAttached)
                 throw new System.InvalidOperationException(processorName + " runs for the teeth of both jaws");
         }
+
+        /// <summary>Raised when an implant planning view is closed.</summary>
+        public static event OnOpenImplantPlanningViewEventHandler CloseImplantPlanningViewEvent;
+
+        /// <summary>Whether every tooth has its jaw's scan data that backward planning needs (RequiredToothPartsForBackwardPlanning), the DICOM volume aside; false without teeth.</summary>
+        public static bool HasRequiredToothPartsForBackwardPlanningExceptDicomObject(List<Tooth> teeth)
+        {
+            if (teeth == null || teeth.Count == 0)
+                return false;
+            return teeth.All(t => t.Jaw != null && t.Jaw.AllPartsOfTypes(ToothPartTypeCollection.RequiredToothPartsForBackwardPlanning).Count > 0);
+        }
+
+        /// <summary>Whether the object is the cut texture (in the case's scene) of an open view.</summary>
+        public static bool IsCutTextureObjectInPrimaryScene(ViewerObject obj)
+        {
+            return obj != null && OpenedImplantPlanningViews.Exists(v => ReferenceEquals(v.CutTextureObjectPrimary, obj));
+        }
+
+        /// <summary>The open view whose cut texture (in the case's scene) the object is, or null.</summary>
+        public static ImplantPlanningView GetImplantPlanningViewFromCutTextureObjectPrimary(ViewerObject obj)
+        {
+            return obj == null ? null : OpenedImplantPlanningViews.Find(v => ReferenceEquals(v.CutTextureObjectPrimary, obj));
+        }
     }
 }

@@ -163,5 +163,31 @@ namespace DentalHelperLib
             }
             return true;
         }
+
+        /// <summary>The step whose arrangement of the planning views was last loaded, and the preset it was loaded with.</summary>
+        public static string ImplantPlanningViewUserArrangementsProcessorName { get; private set; }
+
+        public static ImplantPlanningVisualizationPreset ImplantPlanningViewUserArrangementsPreset { get; private set; }
+
+        /// <summary>Loads the user's arrangement of the planning views for the step (no view is arranged here: the step and preset are remembered).</summary>
+        public static void SetImplantPlanningViewUserArrangementsFromFile(string processorName, ImplantPlanningVisualizationPreset preset)
+        {
+            ImplantPlanningViewUserArrangementsProcessorName = processorName;
+            ImplantPlanningViewUserArrangementsPreset = preset;
+        }
+
+        /// <summary>
+        /// Keeps the volume's visualization mode in the modes the step allows: the mode in use is stored in prior; when the
+        /// restrictions (a bit mask, bit n for mode n) disable it, the volume is switched to the fallback mode.
+        /// </summary>
+        public static void RestrictDicomVisualizationMode(DicomScan scan, int restrictions, DentalBaseDotNet.VoxelationObject.VisualizationMode fallback, ref DentalBaseDotNet.VoxelationObject.VisualizationMode prior)
+        {
+            if (scan == null)
+                return;
+            prior = scan.CurrentVisualizationMode;
+            int bit = (int)scan.CurrentVisualizationMode;
+            if (bit < 32 && (restrictions & (1 << bit)) != 0)
+                scan.CurrentVisualizationMode = fallback;
+        }
     }
 }

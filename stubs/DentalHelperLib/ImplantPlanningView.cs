@@ -126,5 +126,30 @@ namespace DentalHelperLib
 
         /// <summary>Whether the view's cut is aligned with the focused implant (the views along its directions).</summary>
         public bool IsImplantDependent => ImplantPlanningViewTypeCollection.DirectionAlignedWithCustom.Contains(ImplantPlanningViewType);
+
+        /// <summary>Whether the view hides its cursor indicator (while a step previews a placement).</summary>
+        public bool HideCursorIndicator { get; set; }
+
+        /// <summary>How a point of the view is carried to the case's scene.</summary>
+        public enum ProjectionOption
+        {
+            Projection3d,
+            ViewPlane,
+        }
+
+        /// <summary>The view's cut texture as an object of the case's own scene (the object a click on the cut lands on there).</summary>
+        public ViewerObject CutTextureObjectPrimary { get; } = new ViewerObject();
+
+        /// <summary>The case-scene point of a point of the view: the view's copies stand where their objects do, so it is the point itself.</summary>
+        public Vec3 GetPrimaryCoordinate(Vec3 secondary, ProjectionOption projection)
+        {
+            return secondary;
+        }
+
+        /// <summary>The view's point of a point of the case's scene: the point itself (see GetPrimaryCoordinate).</summary>
+        public Vec3 GetSecondaryCoordinate(Vec3 primary)
+        {
+            return primary;
+        }
     }
 }

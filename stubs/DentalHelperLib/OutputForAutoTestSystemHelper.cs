@@ -14,5 +14,10 @@ namespace DentalHelperLib
 
             public List<double> HeightValues { get; set; } = new List<double>();
         }
+
+        /// <summary>Saves the part's mesh for the host's automatic test system: that system is not here, so nothing is written.</summary>
+        public static void SaveMeshOfToothPartoFile(DentalData.ToothPart part, DentalBaseDotNet.MeshFileFormat format, string directory, string name, string suffix)
+        {
+        }
     }
 }

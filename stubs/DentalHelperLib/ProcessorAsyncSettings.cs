@@ -21,5 +21,11 @@ namespace DentalHelperLib
 
         /// <summary>The user may work with the viewer's objects while the step calculates.</summary>
         public bool EnableViewerObjectInteraction { get; set; } = true;
+
+        /// <summary>Whether the distance to the antagonist is shown while the step runs.</summary>
+        public bool EnableDistanceToAntagonist { get; set; } = true;
+
+        /// <summary>Whether the jaw may be moved (articulated) while the step runs.</summary>
+        public bool EnableJawMovement { get; set; } = true;
     }
 }

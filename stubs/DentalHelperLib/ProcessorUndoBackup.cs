@@ -58,5 +58,11 @@ namespace DentalHelperLib
         {
             m_Processor?.UndoActionBackupRemoveTooth(t, release);
         }
+
+        /// <summary>The tooth of the number as the processor's backup holds it (its state when the backup was stored), or null.</summary>
+        public Tooth GetExistingBackupToothForNumber(int toothNumber)
+        {
+            return m_Processor?.UndoActionBackupToothForNumber(toothNumber);
+        }
     }
 }

@@ -16,5 +16,15 @@ namespace DentalBaseDotNet
 				Marshal.FreeHGlobal((IntPtr)ptr);
 			}
 		}
+
+		/// <summary>Allocates the bytes (Marshal.AllocHGlobal) and sets them to zero.</summary>
+		public static void* AllocZeroed(nuint byteCount)
+		{
+			IntPtr p = Marshal.AllocHGlobal((IntPtr)(long)byteCount);
+			byte* b = (byte*)p;
+			for (ulong i = 0; i < byteCount; i++)
+				b[i] = 0;
+			return (void*)p;
+		}
 	}
 }

@@ -3625,5 +3625,384 @@ namespace DentalProcessors
             GC.KeepAlive(this);
             return null;
         }
+
+		private void ClearStaticProcessorInstance()
+		{
+			m_loadToothmodelProcessor = null;
+		}
+
+		private void DisposeManagedState()
+		{
+			ClearStaticProcessorInstance();
+		}
+
+		public void FinalizeActionForJaw(List<Tooth> processTeeth)
+		{
+			using JawMovementLock jawMovementLock = new JawMovementLock();
+			ToothSorter.SortTeethAlongJaw(processTeeth);
+			Vec3 vec = Vec3.NaN;
+			Vec3 vec2 = Vec3.NaN;
+			// The old orientation is only captured for a single tooth that already has an anatomic
+			// part. It is restored after registration, so a reload keeps the previous rotation
+			// instead of the bow default.
+			if (processTeeth.Count == 1 && processTeeth[0].GetPartByType(ToothPartTypeCollection.AnatomicParts) != null)
+			{
+				vec2 = processTeeth[0].AxisOcclusal;
+				vec = new CPlane(vec2, 0.0).projectVector(processTeeth[0].AxisMesial).GetNormalized();
+			}
+			int num = 0;
+			List<Tooth> list = new List<Tooth>();
+			foreach (Tooth processTeeth2 in processTeeth)
+			{
+				if (processTeeth2.IsMultidie)
+				{
+					num++;
+				}
+				try
+				{
+					FinalizeActionForTooth(processTeeth2);
+				}
+				catch (ToothProcessorException)
+				{
+					list.Add(processTeeth2);
+				}
+				catch (Exception ex)
+				{
+					list.Add(processTeeth2);
+					ProcessorException.AddError(ex.ToString(), processTeeth2);
+				}
+			}
+			// Failed teeth are dropped and the rest go on. If none remain, the collected processor
+			// error is thrown, or a generic one when nothing was recorded.
+			if (list.Count > 0)
+			{
+				List<Tooth> list2 = new List<Tooth>();
+				foreach (Tooth item in processTeeth)
+				{
+					if (!list.Contains(item))
+					{
+						list2.Add(item);
+					}
+					else
+					{
+						Trace.WriteLine("LoadToothModelProcessor continue without Tooth " + item.ToothNumber);
+					}
+				}
+				if (list2.Count == 0)
+				{
+					if (ProcessorException.Error)
+					{
+						throw ProcessorException;
+					}
+					throw new ToothProcessorException("ProcessTeeth got empty");
+				}
+				processTeeth = list2;
+			}
+			bool flag2 = false;
+			// Only true and null are supported. An explicit false is rejected here before any
+			// placement work.
+			if (DisableBowPlacementButAssumeModelsInScanDataCoordinateSystem.HasValue && !DisableBowPlacementButAssumeModelsInScanDataCoordinateSystem.Value)
+			{
+				throw new NotImplementedException("DisableBowPlacementButAssumeModelsInScanDataCoordinateSystem=false is not implemented");
+			}
+			if (!DisableBowPlacementButAssumeModelsInScanDataCoordinateSystem.GetValueOrDefault())
+			{
+				bool flag3 = false;
+				Vec3 vec3 = new Vec3(0.0, 0.0, 0.0);
+				foreach (Tooth processTeeth3 in processTeeth)
+				{
+					Vec3 axisOcclusal = processTeeth3.AxisOcclusal;
+					if (!axisOcclusal.isNaN)
+					{
+						Vec3 axisOcclusalForSegmentation = processTeeth3.AxisOcclusalForSegmentation;
+						// Only teeth with a valid occlusal axis contribute. The summed
+						// segmentation axes decide below whether the bow is flipped after loading.
+						vec3 = vec3 + axisOcclusalForSegmentation;
+					}
+				}
+				// A negative z sum means the segmentation axes point mostly downwards in scene
+				// space, so the loaded bow is flipped to match. With no usable axes the sum stays
+				// zero and no flip happens.
+				if (vec3.z < 0.0)
+				{
+					flag3 = true;
+				}
+				// The return value decides later whether BowPlacement runs per bridge. It is false
+				// when every tooth has reconstruction type 13 or bow placement is disabled.
+				flag2 = LoadBow(processTeeth);
+				if (flag3)
+				{
+					FlipBow(processTeeth);
+				}
+			}
+			if (Config.ApplicationSettings.LoadToothmodelCorrectCenterOfBottom)
+			{
+				foreach (Tooth processTeeth4 in processTeeth)
+				{
+					ToothPart libraryModel = GetLibraryModel(processTeeth4);
+					if (libraryModel == null)
+					{
+						continue;
+					}
+					int? meshData_Int = libraryModel.GetMeshData_Int("ToothModelReimportedFromOldFile");
+					if (meshData_Int.GetValueOrDefault() <= 0)
+					{
+						Mark_ToothBelowCervical(libraryModel, 2048, int.MinValue, true);
+					}
+				}
+			}
+			if (!DisableBowPlacementButAssumeModelsInScanDataCoordinateSystem.GetValueOrDefault())
+			{
+				bool allTeethArePackToArchModels = false;
+				// Registration against preparations is tried first. Only if it fails is
+				// registration against existing teeth attempted, with the multidie hint set when
+				// every processed tooth is multidie.
+				if (!RegisterBowWithPreparations(processTeeth, true))
+				{
+					// Example: with 3 teeth all multidie, num is 3, which equals Count, so the
+					// models are treated as pack-to-arch models.
+					if (num > 0 && num == processTeeth.Count)
+					{
+						allTeethArePackToArchModels = true;
+					}
+					if (!RegisterBowWithExistingTeeth(processTeeth, allTeethArePackToArchModels))
+					{
+						string text = ToothList.ToothNumbersForDisplay(processTeeth, false);
+						Trace.WriteLine("Warning: tooth placement could not register with existing preparations or teeth" + text);
+					}
+				}
+				if (!vec.isNaN && !vec2.isNaN)
+				{
+					ToothPart libraryModel2 = GetLibraryModel(processTeeth[0]);
+					if (libraryModel2 != null)
+					{
+						Vec3 axisOcclusal2 = processTeeth[0].AxisOcclusal;
+						// If the occlusal axis now points against the captured one, restoring the
+						// old rotation would turn the model upside down, so the model is left as
+						// registered and only an error is reported.
+						if (vec2.Dot(axisOcclusal2) < 0.0)
+						{
+							ErrorReporting.HandleException(new Exception("A tooth model axis got flipped here for some reason, therefore its too dangerous to continue trying to use old placement"), true);
+						}
+						else
+						{
+							CPlane cPlane = new CPlane(axisOcclusal2, 0.0);
+							Vec3 b = cPlane.projectVector(processTeeth[0].AxisMesial);
+							Vec3 vec5 = b.GetNormalized();
+							Vec3 center = libraryModel2.GetCenter();
+							Vec3 vec6 = vec2.GetNormalized();
+							Vec3 a = vec.Cross(vec2);
+							Vec3 vec7 = a.GetNormalized();
+							Matrix4 m = Matrix4.TransformationToCoordinateSystem(vec.GetNormalized(), vec7, vec6, center);
+							Vec3 center2 = libraryModel2.GetCenter();
+							Vec3 vec9 = axisOcclusal2.GetNormalized();
+							Vec3 a2 = vec5.Cross(axisOcclusal2);
+							Vec3 vec10 = a2.GetNormalized();
+							// Maps the new mesial/buccal/occlusal frame back onto the old frame
+							// around the model centre. Both frames are orthonormal, so the result
+							// should be a pure rotation.
+							Matrix4 m2 = Matrix4.TransformationFromCoordinateSystem(vec5.GetNormalized(), vec10, vec9, center2) * m;
+							// The Det3 check within 0.0001 of 1 rejects any result that scales or
+							// mirrors. For example, a reflection gives a determinant of -1 and is
+							// refused.
+							if (!m2.isNaN_Or_Infinity && !m2.isZero && !(Math.Abs(m2.Det3 - 1.0) > 0.0001))
+							{
+								Matrix4 m3 = m2;
+								Matrix4 matrixToWorld = libraryModel2.MatrixToWorld;
+								Matrix4 right = matrixToWorld * m3;
+								libraryModel2.MatrixToWorld = right;
+								// The axes are rotated with the same matrix so that they stay
+								// consistent with the moved mesh.
+								Vec3 vec8 = m2.MultDirMatrix(libraryModel2.AxisOcclusal);
+								libraryModel2.AxisOcclusal = vec8;
+								Vec3 vec11 = m2.MultDirMatrix(libraryModel2.AxisMesial);
+								libraryModel2.AxisMesial = vec11;
+							}
+							else
+							{
+								ErrorReporting.HandleException(new Exception("Invalid oldRotMat"), true);
+							}
+						}
+					}
+				}
+				if (ProcessorException.Error)
+				{
+					throw ProcessorException;
+				}
+				try
+				{
+					foreach (List<Tooth> item2 in ToothSorter.FindPossibleBridgesIgnoringAnyConnectorFlagsOrReconstructionTypes(processTeeth, true))
+					{
+						if (flag2)
+						{
+							BowPlacement(item2);
+						}
+					}
+				}
+				catch (Exception ex3)
+				{
+					ProcessorException.AddErrorException("FindPossibleBridgesIgnoringAnyConnectorFlagsOrReconstructionTypes error", ex3);
+				}
+			}
+			foreach (Tooth processTeeth5 in processTeeth)
+			{
+				ToothPart partToModify = GetPartToModify(processTeeth5);
+				if (partToModify == null)
+				{
+					continue;
+				}
+				// The placement transform is baked into the mesh before the mesh-relative parts
+				// below are derived from the model.
+				partToModify.ApplyTransformationToMeshUsingJawMatrix();
+				if (m_selectedToothPart == null)
+				{
+					// The order matters. The premanufactured part is synchronised from the library
+					// tooth, enlarged to contain the minimum thickness parts, and then the library
+					// tooth is resynchronised from the enlarged part.
+					if (ReconstructionTypeCollection.PreManufactured.Contains(processTeeth5.ReconstructionType))
+					{
+						UpdatePreManufacturedToothFromLibraryTooth(processTeeth5, true);
+						EnlargePreManufacturedModelToContainMinThicknessParts(processTeeth5, true);
+						UpdatePreManufacturedToothToLibraryTooth(processTeeth5, true);
+					}
+					else
+					{
+						// For non-premanufactured teeth a pre-reduced variant is loaded and then
+						// aligned to the library model's initial matrix.
+						LoadLibraryModelRelativeParts(processTeeth5);
+						UpdateLibraryModelRelativeParts(processTeeth5, true, null);
+					}
+				}
+				Vec3 axisOcclusal3 = processTeeth5.AxisOcclusal;
+				// The final tooth axes are stored in the mesh data so they survive after the part
+				// is saved.
+				partToModify.SetMeshData_Direction("OcclusalDirection", axisOcclusal3, true, true);
+				Vec3 axisMesial = processTeeth5.AxisMesial;
+				partToModify.SetMeshData_Direction("MesialDirection", axisMesial, true, true);
+			}
+			if (ProcessorException.Error)
+			{
+				throw ProcessorException;
+			}
+		}
+
+		public override void FinalizeAction()
+		{
+			using JawMovementLock jawMovementLock = new JawMovementLock();
+			List<Tooth> list = new List<Tooth>();
+			if (m_ShowWarningOnLoadExisting)
+			{
+				bool flag = true;
+				bool flag2 = false;
+				foreach (Tooth applicableTooth in ApplicableTeeth)
+				{
+					flag = flag && applicableTooth.GetPartsOfTypes(ReconstructionTypesToConsiderAsExisting(applicableTooth)).Count > 0;
+					if (applicableTooth.GetPartsOfTypes(ReconstructionTypesToConsiderAsExisting(applicableTooth)).Count > 0)
+					{
+						flag2 = true;
+						list.Add(applicableTooth);
+					}
+				}
+				// The plain yes/no question appears only when every tooth already has a
+				// reconstruction. Yes reloads them all, and No leaves the scene untouched.
+				if (flag)
+				{
+					MessageBoxResult questionKind_Type = SolverenMessageBox.Show(ConfigBase.Translation["ReallyLoadToothmodelsQuestion"], ConfigBase.Translation["DentalProcessors.LoadToothmodelProcessor.Title"], MessageBoxButton.YesNo);
+					if (questionKind_Type == MessageBoxResult.No)
+					{
+						GC.KeepAlive(this);
+						return;
+					}
+					list.Clear();
+				}
+				else if (flag2)
+				{
+					List<MultiMessageBoxItemData> list2 = new List<MultiMessageBoxItemData>();
+					list2.Add(new MultiMessageBoxItemData(ConfigBase.Translation["LoadToothmodelProcessor.ModelsExisting.AddMissing.Caption"], ConfigBase.Translation["LoadToothmodelProcessor.ModelsExisting.AddMissing.Description"], (ImageSource)ConfigBase.Icon["AddTeethIcon"]));
+					list2.Add(new MultiMessageBoxItemData(ConfigBase.Translation["LoadToothmodelProcessor.ModelsExisting.Reload.Caption"], ConfigBase.Translation["LoadToothmodelProcessor.ModelsExisting.Reload.Description"], (ImageSource)ConfigBase.Icon["ClearTeethIcon"]));
+					list2.Add(new MultiMessageBoxItemData(ConfigBase.Translation["Cancel"], ConfigBase.Translation["LoadToothmodelProcessor.ModelsExisting.Cancel.Description"], (ImageSource)ConfigBase.Icon["Cancel.Icon"]));
+					string toothNumbers = ToothList.ToothNumbersForDisplay(list, true);
+					string sourceMessage = ConfigBase.Translation["LoadToothmodelProcessor.ModelsExisting.Description"];
+					string text = ConfigBase.Translation.StringFormat(sourceMessage, new object[] { toothNumbers });
+					string caption = ConfigBase.Translation["LoadToothmodelProcessor.ModelsExisting.Title"];
+					// The chosen index is 0 to add only the missing teeth (keep list stays), 1 to
+					// reload all (keep list cleared) and 2 to cancel.
+					int num = MultiMessageBox.Show(caption, text, list2);
+					if (num == 1)
+					{
+						list.Clear();
+					}
+					else if (num == 2)
+					{
+						GC.KeepAlive(this);
+						return;
+					}
+				}
+			}
+			List<Tooth> list3 = new List<Tooth>();
+			List<Tooth> list4 = new List<Tooth>();
+			List<Tooth> list5 = new List<Tooth>();
+			List<Tooth> list6 = new List<Tooth>();
+			// Teeth the user chose to keep are skipped. The rest are split into multidie teeth,
+			// teeth numbered above 30 and all others, so each group is placed with its own bow.
+			foreach (Tooth current in ApplicableTeeth)
+			{
+				if (!list.Contains(current))
+				{
+					list6.Add(current);
+					if (current.IsMultidie)
+					{
+						list3.Add(current);
+					}
+					else if (current.ToothNumber > 30)
+					{
+						list4.Add(current);
+					}
+					else
+					{
+						list5.Add(current);
+					}
+				}
+			}
+			if (!IgnoreAnyExistingDataInTheScanToHavePlacementInOurStandardCoordinateSystem.GetValueOrDefault())
+			{
+				estimator.init(GetJaw());
+			}
+			// The backup before the action and the synchronisation after it bracket all jaw
+			// passes, so undo covers part instances that were replaced.
+			if (Config.ApplicationSettings.LoadCustomToothModelPreserveToothPartInstance)
+			{
+				StoreMeshBackupAndSynchronizePossiblyReplacedToothModelParts(list6, true);
+			}
+			// Each group goes through its own FinalizeActionForJaw call. Multidie teeth are placed
+			// one at a time, so none of them registers against another.
+			if (list4.Count > 0)
+			{
+				FinalizeActionForJaw(list4);
+			}
+			if (list5.Count > 0)
+			{
+				FinalizeActionForJaw(list5);
+			}
+			if (list3.Count > 0)
+			{
+				foreach (Tooth current3 in list3)
+				{
+					List<Tooth> list9 = new List<Tooth>();
+					list9.Add(current3);
+					FinalizeActionForJaw(list9);
+				}
+			}
+			if (Config.ApplicationSettings.LoadCustomToothModelPreserveToothPartInstance)
+			{
+				StoreMeshBackupAndSynchronizePossiblyReplacedToothModelParts(list6, false);
+			}
+			Type type = typeof(LoadBridgeModelsProcessor);
+			// Derived bridge processors skip the automatic distance-to-antagonist display.
+			if (GetType() != type)
+			{
+				AutoShowDistanceToAntagonistsIfRequired();
+			}
+		}
     }
 }

@@ -1,5 +1,6 @@
 using DentalBaseDotNet;
 using DentalData;
+using static DentalData.Config;
 using DentalHelperLib;
 using System;
 using System.Collections.Generic;

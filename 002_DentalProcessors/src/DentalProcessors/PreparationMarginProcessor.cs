@@ -19,7 +19,7 @@ using static DentalData.Config;
 
 namespace DentalProcessors
 {
-    public class PreparationMarginProcessor : IProcessor
+    public partial class PreparationMarginProcessor : IProcessor
     {
         /// <summary>The part types this step makes; a derived step replaces them in its constructor.</summary>
         public ToothPartTypeCollection m_ModifiedParts = new ToothPartTypeCollection(ToothPartType.Preparation);

@@ -12,6 +12,7 @@ using System;
 using System.Collections.Generic;
 using DentalHelperLib;
 using DentalData;
+using static DentalData.Config;
 using System.Threading;
 using System.Windows;
 using DentalBaseDotNet;

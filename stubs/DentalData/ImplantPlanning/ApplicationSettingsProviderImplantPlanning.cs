@@ -67,6 +67,9 @@ namespace DentalData
 
             /// <summary>The safety distance (mm) around implants that a warning starts at.</summary>
             public double ImplantPlanningInitialSafetyDistanceImplants { get; set; } = 1.0;
+
+            /// <summary>Whether the wizard offers the single tooth model step for backward planning where it can (then a bridge needs two teeth still to plan).</summary>
+            public bool ShowLoadSingleToothmodelProcessorNewInWizardWhenPossible { get; set; }
         }
     }
 }
