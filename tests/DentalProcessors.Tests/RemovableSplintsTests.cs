@@ -584,6 +584,62 @@ namespace DentalProcessors.Tests
             }
         }
 
+        [Fact]
+        public void P38_OldDentureMarginIsMadeOnTheChosenArchWithTheWholeDentureBeside()
+        {
+            // Behind the control: the stand-in's workflow check finds no duplicate denture tooth among gum
+            // teeth alone, so the step keeps to the arch of the tooth the user chose.
+            Scene scene = ProcessorHost.CaseFile.Load(Case("duplicatedenturemargin"));
+            Tooth t11 = scene.Jaw[11], t21 = scene.Jaw[21];
+            Tooth t41 = scene.Jaw.GetOrCreateByNumber(41);
+            t41.ReconstructionType = ReconstructionType.Gum;
+            var lowerDenture = new ToothPart(ToothPartType.JawDenture, scene);
+            lowerDenture.CopyMeshFrom(t11[ToothPartType.JawDenture]);
+            t41.AddPart(lowerDenture);
+            using (var step = new DuplicateDentureMarginOldProcessor())
+            {
+                int priority = 0;
+                Assert.Empty(step.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+                step.CurrentTooth = t41;
+                Assert.Equal(new[] { t41 }, step.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+                step.CurrentTooth = t11;
+                step.ApplicableTeeth = step.GetApplicableTeeth(scene.Jaw.Teeth, ref priority);
+                Assert.Equal(new[] { t11, t21 }, step.ApplicableTeeth);
+                step.PrepareAction();
+                foreach (Tooth t in step.ApplicableTeeth)
+                    step.FinalizeActionForTooth(t);
+                step.FinalizeAction();
+            }
+            // The margin is the denture's open border: the whole denture lies on its occlusal side.
+            Assert.Equal(10, t11[ToothPartType.DuplicateDentureMargin].TriangleCount);
+            ToothPart whole = t11[ToothPartType.EntireDenture];
+            Assert.Same(whole, t21[ToothPartType.EntireDenture]);
+            Assert.Equal(10, whole.TriangleCount);
+            Assert.Null(t41[ToothPartType.EntireDenture]);
+        }
+
+        [Fact]
+        public void P38_RepairedMarginIsCutFromTheOriginalScanWhereTheMarkerLies()
+        {
+            Scene scene = ProcessorHost.CaseFile.Load(Case("duplicatedenturemargin"));
+            Tooth t11 = scene.Jaw[11];
+            ToothPart scan = t11[ToothPartType.JawDenture];
+            scan.MatrixToWorld = Matrix4.Translation(new Vec3(0, 0, 10));
+            // The marker: a square around the denture, at 14 mm in the world, i.e. 4 mm up the scan.
+            ToothPart marker = Part(ToothPartType.MarginLine, scene, new double[] { -12, -7, 0, 12, -7, 0, 12, 7, 0, -12, 7, 0 });
+            marker.MatrixToWorld = Matrix4.Translation(new Vec3(0, 0, 14));
+            using (var step = new DuplicateDentureMarginOldProcessor { ApplicableTeeth = new List<Tooth> { t11 } })
+            {
+                ToothPart part = step.GenerateToothPartRepaired(t11, scan, marker, new Vec3(0, 0, 1), true);
+                // Only the denture's top lies above the marker.
+                Assert.Same(part, t11[ToothPartType.DuplicateDentureMargin]);
+                Assert.Equal(2, part.TriangleCount);
+                Assert.All(part.GetVerticesInWorld(), v => Assert.Equal(18, v.z, 9));
+                Assert.NotNull(t11[ToothPartType.EntireDenture]);
+                Assert.Null(step.GenerateToothPartRepaired(t11, scan, marker, Vec3.NaN, true));
+            }
+        }
+
         private const int IProcessorPriority = DentalHelperLib.IProcessor.HighPriority;
     }
 }

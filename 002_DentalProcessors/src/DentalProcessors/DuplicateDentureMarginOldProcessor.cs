@@ -217,14 +217,14 @@ namespace DentalProcessors
             if (lowerTeeth.Count > 0 
                 && lowerTeeth.All(t=>t.IsUpper!=t.IsLower)==false)
             {
-                priority = base.HighPriority;
+                priority = HighPriority;
                 return lowerTeeth;
             }
 
             if (upperTeeth.Count > 0 
                 && upperTeeth.All(t => t.IsUpper != t.IsLower)==false)
             {
-                priority = base.HighPriority;
+                priority = HighPriority;
                 return upperTeeth;
             }
 

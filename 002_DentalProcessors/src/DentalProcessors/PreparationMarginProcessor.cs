@@ -19,7 +19,7 @@ using static DentalData.Config;
 
 namespace DentalProcessors
 {
-    public class PreparationMarginProcessor : IProcessor
+    public partial class PreparationMarginProcessor : IProcessor
     {
         /// <summary>The part types this step makes; a derived step replaces them in its constructor.</summary>
         public ToothPartTypeCollection m_ModifiedParts = new ToothPartTypeCollection(ToothPartType.Preparation);
@@ -265,11 +265,15 @@ namespace DentalProcessors
             ToothPart search = SearchPartOf(t);
             if (search == null || search.TriangleCount == 0 || prepline == null || prepline.PointCount < 3)
                 return null;
-            Vec3 axis = OcclusalDirection(t, search);
+            return GenerateToothPartFrom(t, search, prepline.PointsLocal, OcclusalDirection(t, search));
+        }
+
+        /// <summary>Makes the tooth's part from the scan inside the margin (in the scan's coordinates), on the axis's side.</summary>
+        private unsafe ToothPart GenerateToothPartFrom(Tooth t, ToothPart search, List<Vec3> margin, Vec3 axis)
+        {
             if (axis.isNaN_Or_Infinity)
                 return null;
             IMesh* scan = search.GetMesh();
-            List<Vec3> margin = prepline.PointsLocal;
             var inside = new bool[scan->VertexCount];
             for (int v = 0; v < scan->VertexCount; v++)
                 inside[v] = IsOnOcclusalSide(scan->GetVertex(v), margin, axis);
