@@ -1188,8 +1188,6 @@ namespace DentalData
 
             public static bool TotalProsthesisLoadProstheticProductionBlankVisualization { get; set; }
 
-            public static bool TotalProsthesisMaximumIntersectionToleranceBetweenTeeth { get; set; }
-
             public static bool TotalProsthesisProstheticProductionBlankTransitionAndLimitVisible { get; set; }
 
             public static bool TotalProsthesisProstheticToothPlacementEnableAutoSelectButtonForSingleArchDenturePresets { get; set; }
@@ -1243,6 +1241,9 @@ namespace DentalData
             public static bool WaxupProcessorUseMultithreading { get; set; }
 
             public static bool WizardConnectPrimaryTelescopes { get; set; }
+
+            /// <summary>The most (mm) two prosthetic teeth may intersect before the indicator marks it.</summary>
+            public static double TotalProsthesisMaximumIntersectionToleranceBetweenTeeth { get; set; } = 0.1;
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>
@@ -1281,6 +1282,18 @@ namespace DentalData
             public static System.Drawing.Color GetColorFreeform(string name)
             {
                 return System.Drawing.Color.Empty;
+            }
+
+            /// <summary>The named material.</summary>
+            public static DentalBaseDotNet.RenderMaterial GetRenderMaterial(string name)
+            {
+                return new DentalBaseDotNet.RenderMaterial(name);
+            }
+
+            /// <summary>A plain material of the colour.</summary>
+            public static DentalBaseDotNet.RenderMaterial GetRenderMaterialForColor(System.Drawing.Color color)
+            {
+                return DentalBaseDotNet.RenderMaterial.GetDefaultRenderMaterial(color);
             }
         }
 
