@@ -55,5 +55,8 @@ namespace DentalBaseDotNet
 
         /// <summary>The same plane facing the other way.</summary>
         public static CPlane operator -(CPlane plane) => new CPlane(-plane.Normal, plane.Point);
+
+        /// <summary>A plane that is not set: zero normal at the origin.</summary>
+        public static CPlane Zero => default(CPlane);
     }
 }

@@ -27,5 +27,8 @@ namespace DentalBaseDotNet
 
         /// <summary>Only the outline of the open border is drawn.</summary>
         OutlineBoundaryOnly,
+
+        /// <summary>Drawn flat shaded.</summary>
+        DS3D_FLAT,
     }
 }

@@ -249,10 +249,10 @@ namespace DentalBaseDotNet
             return Scaling(s, Vec3.Zero);
         }
 
-        /// <summary>The row of the matrix's 3 x 3 part.</summary>
+        /// <summary>The row of the host's layout (row vectors: rows 0-2 the images of the axes, row 3 the translation), first three entries.</summary>
         public Vec3 GetRow3(int row)
         {
-            return new Vec3(this[row, 0], this[row, 1], this[row, 2]);
+            return new Vec3(this[0, row], this[1, row], this[2, row]);
         }
 
         /// <summary>
@@ -283,5 +283,108 @@ namespace DentalBaseDotNet
         public override bool Equals(object obj) => obj is Matrix4 m && this == m;
 
         public override int GetHashCode() => Values.Aggregate(17, (h, v) => h * 31 + v.GetHashCode());
+
+        [ThreadStatic]
+        private static double[] s_WritableValues;
+
+        /// <summary>
+        /// The element itself, to be read or written. The first write to a matrix gives it values of its own (so a
+        /// copy made before keeps its values); copies made after that share them until the matrix is replaced.
+        /// </summary>
+        private ref double Element(int row, int column)
+        {
+            if (m_Values == null || !ReferenceEquals(m_Values, s_WritableValues))
+            {
+                this = new Matrix4((double[])Values.Clone());
+                s_WritableValues = m_Values;
+            }
+            return ref m_Values[row * 4 + column];
+        }
+
+        // The host's elements _ij, row i and column j of its layout (row vectors: rows 0-2 the images of the axes,
+        // row 3 the translation): the element [j, i] here.
+        public ref double _00 => ref Element(0, 0);
+
+        public ref double _01 => ref Element(1, 0);
+
+        public ref double _02 => ref Element(2, 0);
+
+        public ref double _10 => ref Element(0, 1);
+
+        public ref double _11 => ref Element(1, 1);
+
+        public ref double _12 => ref Element(2, 1);
+
+        public ref double _20 => ref Element(0, 2);
+
+        public ref double _21 => ref Element(1, 2);
+
+        public ref double _22 => ref Element(2, 2);
+
+        public ref double _30 => ref Element(0, 3);
+
+        public ref double _31 => ref Element(1, 3);
+
+        public ref double _32 => ref Element(2, 3);
+
+        /// <summary>Sets a row of the host's layout (see GetRow3): row 3 is the translation.</summary>
+        public void SetRow(int row, Vec3 v)
+        {
+            double[] values = (double[])Values.Clone();
+            values[row] = v.x;
+            values[4 + row] = v.y;
+            values[8 + row] = v.z;
+            this = new Matrix4(values);
+        }
+
+        /// <summary>
+        /// Splits the matrix into its translation, its rotation, the scale along its axes and the projective part (the
+        /// identity for an affine matrix).
+        /// </summary>
+        public void GetTransform(ref Vec3 translation, ref Matrix4 rotation, ref Vec3 scaleShear, ref Matrix4 projection)
+        {
+            translation = new Vec3(this[0, 3], this[1, 3], this[2, 3]);
+            scaleShear = new Vec3(new Vec3(this[0, 0], this[1, 0], this[2, 0]).Length, new Vec3(this[0, 1], this[1, 1], this[2, 1]).Length, new Vec3(this[0, 2], this[1, 2], this[2, 2]).Length);
+            Matrix4 linear = new Matrix4(this[0, 0], this[0, 1], this[0, 2], 0, this[1, 0], this[1, 1], this[1, 2], 0, this[2, 0], this[2, 1], this[2, 2], 0, 0, 0, 0, 1);
+            rotation = linear.GetNearestOrthogonalMatrix3(false);
+            projection = new Matrix4(1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, this[3, 0], this[3, 1], this[3, 2], this[3, 3]);
+        }
+
+        /// <summary>
+        /// The matrix with its 3x3 part replaced by the nearest orthogonal one (polar decomposition by the averaging
+        /// iteration); with scale, times the part's mean scale. The translation stays.
+        /// </summary>
+        public Matrix4 GetNearestOrthogonalMatrix3(bool scale)
+        {
+            double[] q = { this[0, 0], this[0, 1], this[0, 2], this[1, 0], this[1, 1], this[1, 2], this[2, 0], this[2, 1], this[2, 2] };
+            double det0 = Det3(q);
+            for (int iteration = 0; iteration < 100; iteration++)
+            {
+                double det = Det3(q);
+                if (det == 0 || double.IsNaN(det))
+                    break;
+                // The inverse transposed is the cofactor matrix over the determinant.
+                double[] cof = {
+                    q[4] * q[8] - q[5] * q[7], q[5] * q[6] - q[3] * q[8], q[3] * q[7] - q[4] * q[6],
+                    q[2] * q[7] - q[1] * q[8], q[0] * q[8] - q[2] * q[6], q[1] * q[6] - q[0] * q[7],
+                    q[1] * q[5] - q[2] * q[4], q[2] * q[3] - q[0] * q[5], q[0] * q[4] - q[1] * q[3] };
+                double change = 0;
+                for (int k = 0; k < 9; k++)
+                {
+                    double next = 0.5 * (q[k] + cof[k] / det);
+                    change = Math.Max(change, Math.Abs(next - q[k]));
+                    q[k] = next;
+                }
+                if (change < 1e-15)
+                    break;
+            }
+            double s = scale ? Math.Pow(Math.Abs(det0), 1.0 / 3.0) : 1.0;
+            return new Matrix4(q[0] * s, q[1] * s, q[2] * s, this[0, 3], q[3] * s, q[4] * s, q[5] * s, this[1, 3], q[6] * s, q[7] * s, q[8] * s, this[2, 3], this[3, 0], this[3, 1], this[3, 2], this[3, 3]);
+        }
+
+        private static double Det3(double[] q)
+        {
+            return q[0] * (q[4] * q[8] - q[5] * q[7]) - q[1] * (q[3] * q[8] - q[5] * q[6]) + q[2] * (q[3] * q[7] - q[4] * q[6]);
+        }
     }
 }

@@ -18,5 +18,11 @@ namespace DentalBaseDotNet
         public Vec3 Center { get; set; }
 
         public double Radius { get; set; }
+
+        /// <summary>A sphere in the scene the viewer shows.</summary>
+        public SphereObject(Viewer viewer, Vec3 center, double radius, bool animate)
+            : this(viewer.Scene, center, radius, animate)
+        {
+        }
     }
 }

@@ -1025,5 +1025,35 @@ namespace DentalBaseDotNet
         {
             return GetTexture(slot) != null;
         }
+
+        /// <summary>The vertex nearest to the point (world coordinates), or null without a mesh.</summary>
+        public ObjectPartInfo findNearestPoint(Vec3 pos)
+        {
+            Vec3[] vertices = GetVerticesInWorld();
+            int nearest = -1;
+            for (int i = 0; i < vertices.Length; i++)
+                if (nearest < 0 || vertices[i].distanceTo(pos) < vertices[nearest].distanceTo(pos))
+                    nearest = i;
+            return nearest < 0 ? null : new ObjectPartInfo(this) { VertexID = nearest, Vertex = GetVertexAt(nearest), LocationGlobal = vertices[nearest] };
+        }
+
+        /// <summary>The vertex nearest to the other object's vertices within the distance (world coordinates), or null.</summary>
+        public ObjectPartInfo findNearestPoint(ViewerObject other, double maxDistance)
+        {
+            Vec3[] vertices = GetVerticesInWorld(), others = other.GetVerticesInWorld();
+            int nearest = -1;
+            double best = maxDistance;
+            for (int i = 0; i < vertices.Length; i++)
+                foreach (Vec3 o in others)
+                    if (vertices[i].distanceTo(o) <= best)
+                    {
+                        best = vertices[i].distanceTo(o);
+                        nearest = i;
+                    }
+            return nearest < 0 ? null : new ObjectPartInfo(this) { VertexID = nearest, Vertex = GetVertexAt(nearest), LocationGlobal = vertices[nearest] };
+        }
+
+        /// <summary>How transparent the object is drawn by stippling (0 none, 1 fully).</summary>
+        public double StippleTransparency { get; set; }
     }
 }

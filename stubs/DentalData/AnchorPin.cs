@@ -36,5 +36,8 @@ namespace DentalData
 
         /// <summary>The tooth that holds the pin's parts (a tooth of its own, not one of the jaw's).</summary>
         public Tooth ArtificialTooth { get; set; } = new Tooth(0);
+
+        /// <summary>The pin is selected in the planning views.</summary>
+        public bool IsSelected { get; set; }
     }
 }

@@ -839,6 +839,9 @@ namespace DentalData
 
             /// <summary>... and then the wizard does not rank it.</summary>
             public static bool SmileDesignMultiToothSegmentationAllowedAntagonistHasZeroPriority { get; set; }
+
+            /// <summary>The cylinders that meshes are made of get closed ends (rings of their caps; 0: open).</summary>
+            public static int AddRemoveMeshCreateCylinderCloseEnds { get; set; } = 1;
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>
@@ -877,6 +880,18 @@ namespace DentalData
             public static System.Drawing.Color GetColorFreeform(string name)
             {
                 return System.Drawing.Color.Empty;
+            }
+
+            /// <summary>The colour definition of the name: no colour table is loaded here, so one of no colour (Color.Empty), fully opaque.</summary>
+            public static DentalConfig.ColorDefinition GetColorDefinition(string name)
+            {
+                return new DentalConfig.ColorDefinition { Name = name };
+            }
+
+            /// <summary>The material of the colour definition (named after it, of its colour).</summary>
+            public static DentalBaseDotNet.RenderMaterial GetRenderMaterial(DentalConfig.ColorDefinition color)
+            {
+                return new DentalBaseDotNet.RenderMaterial(color.Name) { ColorDiffuse = color.Color };
             }
         }
 

@@ -20,5 +20,11 @@ namespace DentalData
 
         /// <summary>The implant planning module.</summary>
         public const int ImplantPlanningCore = 11;
+
+        /// <summary>What a failed licence check calls: handed on to Module1, which reports the missing licence.</summary>
+        public static void OnDongleCheckFailed()
+        {
+            Module1.OnDongleCheckFailed();
+        }
     }
 }

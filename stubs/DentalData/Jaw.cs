@@ -241,10 +241,10 @@ namespace DentalData
         /// <summary>The model builder's settings of the jaw; null until a model was set up.</summary>
         public ModelBuilderSettings ModelBuilderSettings { get; set; }
 
-        /// <summary>The parts of the given types; the case has one instance here, so the flag (only the current instance's parts) leaves out none.</summary>
-        public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types, bool onlyCurrentInstance)
+        /// <summary>The parts of the given types of the upper or the lower jaw (as the callers pass the working jaw: true for the upper).</summary>
+        public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types, bool upper)
         {
-            return AllPartsOfTypes(types);
+            return AllPartsOfType(types, upper);
         }
 
         /// <summary>The case's scans come from a digital impression (intra-oral scan), not from a model.</summary>
@@ -302,10 +302,13 @@ namespace DentalData
         /// <summary>The nasal axis of the jaw (towards the nose) the user set; null when none is set.</summary>
         public DentalBaseDotNet.Vec3? AxisNasal { get; set; }
 
-        /// <summary>The parts of the given types; the case has one instance here, so the flag leaves out none.</summary>
-        public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types, bool? onlyCurrentInstance)
+        /// <summary>The parts of the given types of the upper or lower jaw, or of both when upper is null.</summary>
+        public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types, bool? upper)
         {
-            return AllPartsOfTypes(types);
+            return AllPartsOfType(types, upper);
         }
+
+        /// <summary>Whether the case has surgical guide data (once any was made).</summary>
+        public bool HasSurgicalGuideData => m_SurgicalGuideData != null;
     }
 }

@@ -21,6 +21,19 @@ namespace DentalData
         /// <summary>An attachment placed on the model, as saved.</summary>
         public class Attachment
         {
+            public string library_keyword;
+
+            public bool initially_on_upper_jaw;
+
+            /// <summary>The attachment of the other jaw it belongs with, or null.</summary>
+            public Attachment peer;
+
+            /// <summary>The placement in model space.</summary>
+            public DentalBaseDotNet.Matrix4 location;
+
+            public ModelType.Attachment model_type_attachment_def;
+
+            public Dictionary<string, double> parameters;
         }
 
         /// <summary>A mesh the model builder places, moved by the model type's parameters.</summary>
@@ -81,6 +94,43 @@ namespace DentalData
             m_LowerAlignmentPlane = lowerPlane;
             m_UpperAlignmentPlane = upperPlane;
             m_HalfJawTracking = halfJawTracking;
+        }
+
+        /// <summary>A text attachment as saved (its anchor and directions in model space).</summary>
+        public class TextAttachment
+        {
+            public string Text;
+
+            public bool IsSubtractive;
+
+            public bool BackplateTextIsSubtractive;
+
+            public bool BackplateEnabled;
+
+            public DentalBaseDotNet.Vec3 BackplateAnchorLocal;
+
+            public double BackplateOutwardExtension;
+
+            /// <summary>A DentalData.TextAttachment.SnapMode.</summary>
+            public int BackplateSnapMode;
+
+            public DentalBaseDotNet.Matrix4 BackplateFreeformPlacementTransform;
+
+            public double Size;
+
+            public double Thickness;
+
+            public string Font;
+
+            public DentalBaseDotNet.Vec3 AnchorPoint;
+
+            public DentalBaseDotNet.Vec3 textDir;
+
+            public DentalBaseDotNet.Vec3 textUp;
+
+            public int Alignment;
+
+            public int AlignmentCharacter;
         }
     }
 }

@@ -84,5 +84,10 @@ namespace DentalData
 
         /// <summary>The model is built in the articulator's coordinate system.</summary>
         public bool ModelIsInArticulatorCoordinateSystem { get; set; }
+
+        /// <summary>An attachment the model type places.</summary>
+        public class Attachment
+        {
+        }
     }
 }

@@ -133,10 +133,10 @@ namespace DentalData
                 OnPolygonSelectionModeDone?.Invoke(polygon);
         }
 
-        /// <summary>The scene as the viewer that shows it.</summary>
-        public static explicit operator Viewer(Scene scene)
+        /// <summary>The scene as the viewer that shows it (none for no scene).</summary>
+        public static implicit operator Viewer(Scene scene)
         {
-            return scene.Viewer;
+            return scene?.Viewer;
         }
 
         /// <summary>Asks for a redraw soon.</summary>
@@ -314,5 +314,18 @@ namespace DentalData
         {
             return viewer?.Scene;
         }
+
+        /// <summary>Raised while the user moves an object freely: the viewer's event.</summary>
+        public event OnViewerFreeformMovementEventHandler OnViewerFreeformMovement
+        {
+            add { Viewer.OnViewerFreeformMovement += value; }
+            remove { Viewer.OnViewerFreeformMovement -= value; }
+        }
+
+        /// <summary>Raised when an object is taken out of the scene by the user (the stand-in's scene raises it nowhere).</summary>
+        public event OnRemoveObjectEvent OnRemoveObject;
+
+        /// <summary>The mouse buttons that move objects freely.</summary>
+        public ViewerMouseButtons FreeformButtons { get; set; }
     }
 }

@@ -55,5 +55,36 @@ namespace DentalData
         {
             SurgicalGuideWorkflowForMovingJaw = null;
         }
+
+        private List<SurgicalGuideLayerInformation> m_AllSurgicalGuideLayers;
+
+        /// <summary>The guide layers of both jaws (none when none were set).</summary>
+        public List<SurgicalGuideLayerInformation> AllSurgicalGuideLayers
+        {
+            get { return m_AllSurgicalGuideLayers ?? (m_AllSurgicalGuideLayers = new List<SurgicalGuideLayerInformation>()); }
+            set { m_AllSurgicalGuideLayers = value; }
+        }
+
+        /// <summary>The guide layers of the jaw (of both jaws for Both).</summary>
+        public List<SurgicalGuideLayerInformation> GetAllSurgicalGuideLayersByJawType(JawType jawType)
+        {
+            return AllSurgicalGuideLayers.FindAll(layer => jawType == JawType.Both || layer.JawType == jawType);
+        }
+
+        public void AddSurgicalGuideLayer(SurgicalGuideLayerInformation layer)
+        {
+            if (layer != null && !AllSurgicalGuideLayers.Contains(layer))
+                AllSurgicalGuideLayers.Add(layer);
+        }
+
+        public void RemoveSurgicalGuideLayer(SurgicalGuideLayerInformation layer)
+        {
+            AllSurgicalGuideLayers.Remove(layer);
+        }
+
+        /// <summary>The user skipped adding attachments to the surgical guide (to the fixation guide).</summary>
+        public bool AddingOfAttachmentsForSurgicalGuideWasSkipped { get; set; }
+
+        public bool AddingOfAttachmentsForFixationGuideWasSkipped { get; set; }
     }
 }

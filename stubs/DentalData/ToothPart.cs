@@ -715,5 +715,21 @@ namespace DentalData
         public virtual void InvokeOnRestartAfterDeserialization()
         {
         }
+
+        /// <summary>The part's extent along the axis (world coordinates): the spread of its vertices projected on it.</summary>
+        public double EstimateHeight(DentalBaseDotNet.Vec3 axis)
+        {
+            DentalBaseDotNet.Vec3 a = axis.GetNormalized();
+            DentalBaseDotNet.Vec3[] vertices = GetVerticesInWorld();
+            if (vertices.Length == 0)
+                return 0;
+            double min = double.MaxValue, max = double.MinValue;
+            foreach (DentalBaseDotNet.Vec3 v in vertices)
+            {
+                min = System.Math.Min(min, v.Dot(a));
+                max = System.Math.Max(max, v.Dot(a));
+            }
+            return max - min;
+        }
     }
 }

@@ -522,5 +522,19 @@ namespace DentalData
 
         /// <summary>What the guide bottom extraction makes: the extracted base mesh or the extracted gingiva surface.</summary>
         public static ToothPartTypeCollection ExtractSurgicalGuideBottomOutputTypes => new ToothPartTypeCollection(ToothPartType.ExtractedBaseMesh, ToothPartType.ExtractedGingivaSurface);
+
+        /// <summary>What the guide's attachments must keep clear of: the implants, anchor pins and nerves, and the sleeves.</summary>
+        public static ToothPartTypeCollection SurgicalGuideAddRemoveStructuresProcessorToothPartsForCollisionDetection => TestForCollisionsInImplantPlanning.Join(Named("Sleeve"));
+
+        /// <summary>The same for the fixation guide's attachments.</summary>
+        public static ToothPartTypeCollection SurgicalGuideAttachmentsForFixationGuideProcessorToothPartsForCollisionDetection => SurgicalGuideAddRemoveStructuresProcessorToothPartsForCollisionDetection;
+
+        /// <summary>The parts a guide layer may be made of: the mounts, the scans and models a guide is designed on, the fixation guide.</summary>
+        public static ToothPartTypeCollection SelectableToothPartTypesForSurgicalGuideLayerComposition => new ToothPartTypeCollection(ToothPartType.Part194_PillarSupport, ToothPartType.Part254_AnchorPinMount,
+            ToothPartType.Surg193_Digital_Scan_StaticJaw, ToothPartType.Surg340_MasterModelScanData, ToothPartType.Surg360_MasterModelFromRemovableDenture, ToothPartType.MiscModel_PresurgicalModel,
+            ToothPartType.SplintModel_DiagnosticModel, ToothPartType.Surg342_FixationGuide);
+
+        /// <summary>The designed prosthesis a prosthetic guide is made of: the merged bridges and wax-ups.</summary>
+        public static ToothPartTypeCollection DesignedPartsForProstheticGuides => MergedBridgesOrWaxups;
     }
 }

@@ -538,5 +538,17 @@ namespace DentalHelperLib
             if (teethAreLowerOrUpper == null && System.Diagnostics.Debugger.IsAttached)
                 throw new System.InvalidOperationException(processorName + " runs for the teeth of both jaws");
         }
+
+        /// <summary>Whether the tooth's sleeve has its pillar (the pillar step made it).</summary>
+        public static bool HasSleevePillar(Tooth tooth)
+        {
+            return tooth?[ToothPartType.ImplantPlanningSleevePillarStructure] != null;
+        }
+
+        public static void DeselectAllAnchorPins()
+        {
+            foreach (AnchorPin pin in AnchorPins)
+                pin.IsSelected = false;
+        }
     }
 }

@@ -440,4 +440,35 @@ public static unsafe class Module1
     public static int aant;
 
     public static int aanu;
+
+    // The guide structures step's licence check states (0 not asked yet, 1 being asked or refused, 2 granted) are ApplicableTeethLicenseCheckState and ForbiddenPartsLicenseCheckState.
+
+    /// <summary>What a failed licence check of the guide structures calls: it reports the missing licence and returns.</summary>
+    public static void OnMissingLicense()
+    {
+        OnDongleCheckFailed();
+    }
+
+    /// <summary>The length of the vector (a, b) (the C library's hypot).</summary>
+    public static double hypot(double a, double b)
+    {
+        return Math.Sqrt(a * a + b * b);
+    }
+
+    /// <summary>Whether the native attachment component's placement is valid: its flag after its part's jaws (two ints: jaws, valid).</summary>
+    public static bool auqj(void* component)
+    {
+        return component != null && ((int*)component)[1] != 0;
+    }
+
+    /// <summary>The jaws the native model part lies on (its first int): 1 upper, 2 lower, 3 both, 0 none.</summary>
+    public static int auqi(void* part)
+    {
+        return part != null ? *(int*)part : 0;
+    }
+
+    /// <summary>Destructs the native attachment manager before its memory is freed: it holds nothing of its own here.</summary>
+    public static void DestructModelAttachments(void* manager)
+    {
+    }
 }

@@ -3,5 +3,21 @@ namespace ModelAttachmentsDotNet
 {
     public interface IModelAttachmentManager
     {
+        DentalBaseDotNet.Viewer Viewer { get; }
+
+        /// <summary>Model space to the scene.</summary>
+        DentalBaseDotNet.Matrix4 PostAlignmentTransform { get; }
+
+        DentalBaseDotNet.Matrix4 PostAlignmentTransformInverse { get; }
+
+        DentalBaseDotNet.CPlane GetBottomPlane(bool upper);
+
+        ModelBase GetModelBase(bool upper);
+
+        void AddMeshController(MeshController controller);
+
+        void RequestControllerFocusForMesh(MeshController controller);
+
+        bool UpdateAttachmentValidity();
     }
 }

@@ -8,7 +8,7 @@ using DentalConstruction;
 using ModelAttachmentsDotNet;
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.ModelBuilderSettings;
+using static DentalData.ModelBuilderSettings;
 
 namespace DentalProcessors
 {
@@ -525,7 +525,7 @@ namespace DentalProcessors
     #endregion
 
     #region Nested class: ControlPoint
-    public class ControlPoint : IControlPoint, IDisposable
+    public partial class ControlPoint : IControlPoint, IDisposable
     {
       #region Constructors / Destructor
       public ControlPoint(IModelAttachmentManager manager, ModelAttachmentLibraryEntry.ControlPoint libentry, ModelAttachmentsDotNet.Component comp, ref DentalBaseDotNet.Matrix4 Q)

@@ -1,7 +1,7 @@
 using DentalBaseDotNet;
 using DentalConfig;
 using DentalData;
-using DentalData.ImplantPlanning;
+using static DentalData.ImplantPlanning;
 using DentalGUIHelper;
 using DentalHelperLib;
 using DentalProcessors.Models.Interface;
@@ -703,9 +703,9 @@ namespace DentalProcessors
             get
             {
                 string tempStr = SurgicalGuideAddRemoveStructuresProcessor.ModelAttachmentLibDirRelative;
-                // Path.Join keeps LibDir in front even when the second part is rooted, unlike
-                // Path.Combine.
-                return Path.Join(Config.ApplicationSettings.LibDir, tempStr);
+                // LibDir stays in front even when the second part is rooted, unlike a plain
+                // Path.Combine (net48 has no Path.Join: its leading separators are dropped).
+                return Path.Combine(Config.ApplicationSettings.LibDir, tempStr.TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
             }
         } //public static string ModelAttachmentLibDirFull
         #endregion //Definition of ModelAttachmentLibDirFull
@@ -836,7 +836,7 @@ namespace DentalProcessors
                 {
                     // High priority only while the step has not been skipped and no fixation guide
                     // is requested for either jaw.
-                    priority = this.HighPriority;
+                    priority = HighPriority;
                 }
                 else
                 {
@@ -847,7 +847,7 @@ namespace DentalProcessors
                     {
                         // A case with no layers in either jaw is still ranked high, even when
                         // skipped or when fixation guides are requested.
-                        priority = this.HighPriority;
+                        priority = HighPriority;
                     }
                 }
 
@@ -918,7 +918,7 @@ namespace DentalProcessors
                 // This works like the license state in GetApplicableTeeth: 1 during or after a
                 // failed check, 2 once passed.
                 Module1.ForbiddenPartsLicenseCheckState = 1;
-                short m_DongleModuleID = this.m_DongleModuleID;
+                short m_DongleModuleID = (short)this.m_DongleModuleID;
                 // An ID of 0 or below skips the license check.
                 if (m_DongleModuleID > 0)
                 {
@@ -1324,6 +1324,51 @@ namespace DentalProcessors
             return null;
         } //public List<ToothPart> GetSurgicalGuideTopsForBothJaws()
         #endregion //Definition of GetSurgicalGuideTopsForBothJaws
+
+        public virtual ToothPart GetSurgicalGuideTopForJaw(JawType currentWorkingJaw)
+        {
+            // This assumes GetJaw and its ImplantPlanningData are set.
+            // GetSurgicalGuideTopsForBothJaws returns null otherwise.
+            foreach (ToothPart tp in this.GetSurgicalGuideTopsForBothJaws())
+            {
+                if (tp.JawType == currentWorkingJaw)
+                {
+                    bool isSurgicalGuide = false;
+
+                    if (this.GetJaw().ImplantPlanningData.IsDualJawPlanning == true)
+                    {
+                        if ((tp.JawType == JawType.UpperJaw && this.SurgicalGuideWorkflowForStaticJaw == SurgicalGuideWorkflows.OriginalGuide ||
+                            tp.JawType == JawType.LowerJaw && this.SurgicalGuideWorkflowForMovingJaw == SurgicalGuideWorkflows.OriginalGuide) &&
+                            tp.PartType == ToothPartType.SurgicalGuideTop)
+                        {
+                            isSurgicalGuide = true;
+                        }
+                        else if ((tp.JawType == JawType.UpperJaw && this.SurgicalGuideWorkflowForStaticJaw == SurgicalGuideWorkflows.CsgWorkflow ||
+                            tp.JawType == JawType.LowerJaw && this.SurgicalGuideWorkflowForMovingJaw == SurgicalGuideWorkflows.CsgWorkflow) &&
+                            ToothPartTypeCollection.SurgicalGuideBasePartTypes.Contains(tp.PartType))
+                        {
+                            isSurgicalGuide = true;
+                        }
+                    }
+                    else
+                    {
+                        if (this.SurgicalGuideWorkflowForStaticJaw == SurgicalGuideWorkflows.OriginalGuide && tp.PartType == ToothPartType.SurgicalGuideTop)
+                            isSurgicalGuide = true;
+                        else if (this.SurgicalGuideWorkflowForStaticJaw == SurgicalGuideWorkflows.CsgWorkflow && ToothPartTypeCollection.SurgicalGuideBasePartTypes.Contains(tp.PartType))
+                            isSurgicalGuide = true;
+                    }
+
+                    if (isSurgicalGuide == false)
+                        continue;
+
+                    GC.KeepAlive(this);
+
+                    return tp;
+                }
+            }
+
+            return null;
+        }
 
 
         /// <summary>

@@ -186,7 +186,7 @@ namespace DentalProcessors
                 // Set to failed before the query, so an exception thrown by the check also leaves
                 // this state failed rather than pending.
                 s_forbiddenPartsLicenseState = LicenseCheckFailed;
-                short dongleModuleId = m_DongleModuleID;
+                short dongleModuleId = (short)m_DongleModuleID;
                 if (dongleModuleId > 0)
                 {
                     if (dongleModuleId >= MaximumDongleModuleId || !DongleModule.DongleActivatorCheckSyncT(dongleModuleId, 0))
