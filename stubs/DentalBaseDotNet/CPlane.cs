@@ -58,5 +58,20 @@ namespace DentalBaseDotNet
 
         /// <summary>A plane that is not set: zero normal at the origin.</summary>
         public static CPlane Zero => default(CPlane);
+
+        /// <summary>The plane x = 0.</summary>
+        public static CPlane XPlane => new CPlane(new Vec3(1, 0, 0), 0.0);
+
+        /// <summary>Makes the plane invalid.</summary>
+        public void invalidate()
+        {
+            this = NaN;
+        }
+
+        /// <summary>The plane moved along its normal by the distance.</summary>
+        public CPlane GetTranslated(double distance)
+        {
+            return new CPlane(Normal, Point + Normal.GetNormalized() * distance);
+        }
     }
 }

@@ -338,19 +338,6 @@ namespace DentalBaseDotNet
         }
 
         /// <summary>
-        /// Splits the matrix into its translation, its rotation, the scale along its axes and the projective part (the
-        /// identity for an affine matrix).
-        /// </summary>
-        public void GetTransform(ref Vec3 translation, ref Matrix4 rotation, ref Vec3 scaleShear, ref Matrix4 projection)
-        {
-            translation = new Vec3(this[0, 3], this[1, 3], this[2, 3]);
-            scaleShear = new Vec3(new Vec3(this[0, 0], this[1, 0], this[2, 0]).Length, new Vec3(this[0, 1], this[1, 1], this[2, 1]).Length, new Vec3(this[0, 2], this[1, 2], this[2, 2]).Length);
-            Matrix4 linear = new Matrix4(this[0, 0], this[0, 1], this[0, 2], 0, this[1, 0], this[1, 1], this[1, 2], 0, this[2, 0], this[2, 1], this[2, 2], 0, 0, 0, 0, 1);
-            rotation = linear.GetNearestOrthogonalMatrix3(false);
-            projection = new Matrix4(1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, this[3, 0], this[3, 1], this[3, 2], this[3, 3]);
-        }
-
-        /// <summary>
         /// The matrix with its 3x3 part replaced by the nearest orthogonal one (polar decomposition by the averaging
         /// iteration); with scale, times the part's mean scale. The translation stays.
         /// </summary>
@@ -385,6 +372,58 @@ namespace DentalBaseDotNet
         private static double Det3(double[] q)
         {
             return q[0] * (q[4] * q[8] - q[5] * q[7]) - q[1] * (q[3] * q[8] - q[5] * q[6]) + q[2] * (q[3] * q[7] - q[4] * q[6]);
+        }
+
+        /// <summary>The determinant of the whole 4x4 matrix.</summary>
+        public double Det4
+        {
+            get
+            {
+                double[] m = Values;
+                double det = 0;
+                for (int c = 0; c < 4; c++)
+                {
+                    double[] minor = new double[9];
+                    int k = 0;
+                    for (int r = 1; r < 4; r++)
+                        for (int cc = 0; cc < 4; cc++)
+                            if (cc != c)
+                                minor[k++] = m[r * 4 + cc];
+                    double d3 = minor[0] * (minor[4] * minor[8] - minor[5] * minor[7]) - minor[1] * (minor[3] * minor[8] - minor[5] * minor[6]) + minor[2] * (minor[3] * minor[7] - minor[4] * minor[6]);
+                    det += (c % 2 == 0 ? 1 : -1) * m[c] * d3;
+                }
+                return det;
+            }
+        }
+
+        /// <summary>
+        /// Splits the matrix into its translation, rotation (the orthonormalized columns), scale (the
+        /// columns' lengths) and shear (what is left of the linear part once rotation and scale are taken out).
+        /// </summary>
+        public void GetTransform(ref Vec3 translate, ref Matrix4 rotate, ref Vec3 scale, ref Matrix4 shear)
+        {
+            translate = new Vec3(this[0, 3], this[1, 3], this[2, 3]);
+            Vec3 cx = new Vec3(this[0, 0], this[1, 0], this[2, 0]), cy = new Vec3(this[0, 1], this[1, 1], this[2, 1]), cz = new Vec3(this[0, 2], this[1, 2], this[2, 2]);
+            scale = new Vec3(cx.GetLength(), cy.GetLength(), cz.GetLength());
+            rotate = GetOrthonormalized3(false);
+            Matrix4 linear = new Matrix4(this[0, 0], this[0, 1], this[0, 2], 0, this[1, 0], this[1, 1], this[1, 2], 0, this[2, 0], this[2, 1], this[2, 2], 0, 0, 0, 0, 1);
+            // linear = shear, then scale, then rotation (applied in that order): shear = linear taken back through rotation and scale.
+            Matrix4 rotation = new Matrix4(rotate[0, 0], rotate[0, 1], rotate[0, 2], 0, rotate[1, 0], rotate[1, 1], rotate[1, 2], 0, rotate[2, 0], rotate[2, 1], rotate[2, 2], 0, 0, 0, 0, 1);
+            shear = linear * rotation.Inverse() * Scaling(new Vec3(1 / scale.x, 1 / scale.y, 1 / scale.z));
+        }
+
+        /// <summary>
+        /// The rotation about the point that turns axis onto refAxis, about the preferred axis where both
+        /// directions lie across it (by the angle between their parts across it); the shortest rotation otherwise.
+        /// </summary>
+        public static Matrix4 RotationWithPreferredAxis(Vec3 axis, Vec3 refAxis, Vec3 preferredAxis, Vec3 point)
+        {
+            Vec3 p = preferredAxis.GetNormalized();
+            Vec3 a = axis - p * axis.Dot(p), b = refAxis - p * refAxis.Dot(p);
+            if (p.isNaN_Or_Infinity || a.GetLength() < 1e-9 || b.GetLength() < 1e-9)
+                return Rotation(axis, refAxis, point);
+            double angle = a.CalculateInnerAngleRightHandedSigned(b, p);
+            return Rotation(p, angle, point);
         }
     }
 }

@@ -24,5 +24,11 @@ namespace DentalBaseDotNet
             : this(viewer.Scene, center, radius, animate)
         {
         }
+
+        /// <summary>A sphere at the origin with radius 1, to be placed later.</summary>
+        public SphereObject()
+            : this((Scene)null, Vec3.Zero, 1.0, false)
+        {
+        }
     }
 }

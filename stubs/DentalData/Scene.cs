@@ -327,5 +327,11 @@ namespace DentalData
 
         /// <summary>The mouse buttons that move objects freely.</summary>
         public ViewerMouseButtons FreeformButtons { get; set; }
+
+        /// <summary>An arrow marker from the one point to the other (the flag: drawn above the meshes); added to the scene.</summary>
+        public ArrowObject AddArrowMarker(Vec3 from, Vec3 to, System.Drawing.Color color, bool drawOnTop)
+        {
+            return AddArrowMarker(from, to, color);
+        }
     }
 }
