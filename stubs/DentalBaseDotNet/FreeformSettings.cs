@@ -18,5 +18,8 @@ namespace DentalBaseDotNet
 
         /// <summary>How strongly the brush (or drag) acts with the distance from its centre.</summary>
         public WeightFunction wfnc;
+
+        /// <summary>Whether Direction is in screen or in world coordinates.</summary>
+        public FreeformDirectionType DirectionType;
     }
 }

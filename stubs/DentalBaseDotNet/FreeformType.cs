@@ -8,5 +8,6 @@ namespace DentalBaseDotNet
         GroupViewingRotationYZ,
         RotationFixedCenterPointXY,
         RotationFixedCenterPointZ,
+        eFreeformLocal,
     }
 }

@@ -202,5 +202,15 @@ namespace DentalBaseDotNet
         {
             return this;
         }
+
+        /// <summary>The mouse buttons that drag objects (free-forming).</summary>
+        public ViewerMouseButtons FreeformButtons { get; set; }
+
+        /// <summary>The user drags the object with the mouse: it is moved by the relative matrix (after its placement) and the move is reported (raises OnViewerFreeformMovement).</summary>
+        public void FreeformMoveObject(ViewerObject vobj, Matrix4 relativeMatrix)
+        {
+            vobj.MatrixToWorld = vobj.MatrixToWorld * relativeMatrix;
+            OnViewerFreeformMovement?.Invoke(vobj, relativeMatrix, null);
+        }
 }
 }

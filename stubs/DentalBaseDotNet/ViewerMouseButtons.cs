@@ -8,5 +8,6 @@ namespace DentalBaseDotNet
         LeftButton = 1,
         RightButton = 2,
         MiddleButton = 4,
+        eViewerMouseButtonLeft = LeftButton,
     }
 }

@@ -24,5 +24,11 @@ namespace DentalConfig
         {
             return Show(caption, text, owner, buttons);
         }
+
+        /// <summary>The question with described choices: prints it with the choices' titles and returns the first choice (0).</summary>
+        public static int Show(string caption, string text, Window owner, System.Collections.Generic.List<MultiMessageBoxItemData> items)
+        {
+            return Show(caption, text, owner, items.ConvertAll(i => i.Title).ToArray());
+        }
     }
 }

@@ -1228,6 +1228,12 @@ namespace DentalData
             public static bool WaxupProcessorUseMultithreading { get; set; }
 
             public static bool WizardConnectPrimaryTelescopes { get; set; }
+
+            /// <summary>Where the implant libraries are downloaded from (none set).</summary>
+            public static string AbutmentMatchingDownloadURL { get; set; }
+
+            /// <summary>The model implant step shows no prototype warning.</summary>
+            public static bool ModelCreatorHidePrototypeWarningImplants { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

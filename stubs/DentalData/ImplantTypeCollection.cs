@@ -25,5 +25,8 @@ namespace DentalData
 
         /// <summary>The implant types a planned implant is set for: every type whose implant comes from the implant library.</summary>
         public static ImplantTypeCollection ImplantPlanningTypesToBeSet => ImplantTypesRequireImplantLibrary;
+
+        /// <summary>The implant types the model implant step passes over: those without an implant.</summary>
+        public static ImplantTypeCollection IgnoreInModelImplantProcessor => new ImplantTypeCollection(ImplantType.None, ImplantType.Unspecified, ImplantType.NoneForCrOrAbOnlyWithoutImplant);
     }
 }

@@ -82,5 +82,36 @@ namespace DentalData
             m_UpperAlignmentPlane = upperPlane;
             m_HalfJawTracking = halfJawTracking;
         }
+
+        /// <summary>The boundary curves around a model implant, where the model is cut around it.</summary>
+        public class ModelImplantBoundaries
+        {
+        }
+
+        /// <summary>A lab analog placed in the model for an implant tooth.</summary>
+        public class LabAnalogInfo
+        {
+            public int ToothNumber { get; set; }
+        }
+
+        /// <summary>The lab analogs placed; null until the model implant step has run.</summary>
+        public List<LabAnalogInfo> LabAnalogs { get; set; }
+
+        /// <summary>Drops the lab analogs of the teeth.</summary>
+        public void RemoveImplantInfos(List<Tooth> teeth)
+        {
+            if (LabAnalogs != null)
+                LabAnalogs.RemoveAll(a => teeth.Exists(t => t != null && t.ToothNumber == a.ToothNumber));
+        }
+
+        /// <summary>Drops all lab analogs.</summary>
+        public void ResetImplantInfo()
+        {
+            if (LabAnalogs != null)
+                LabAnalogs.Clear();
+        }
+
+        /// <summary>The numbers of the prepared teeth the model keeps as stumps, or null.</summary>
+        public List<int> PreparationsAsStumps { get; set; }
     }
 }

@@ -84,5 +84,8 @@ namespace DentalData
 
         /// <summary>The model is built in the articulator's coordinate system.</summary>
         public bool ModelIsInArticulatorCoordinateSystem { get; set; }
+
+        /// <summary>The model carries implants (lab analogs).</summary>
+        public bool ImplantSupport { get; set; }
     }
 }

@@ -51,5 +51,12 @@ namespace DentalHelperLib
         public virtual void Dispose()
         {
         }
+
+        /// <summary>Warns that the feature (its description's key) is a prototype: prints it and returns the default answer, go on (true).</summary>
+        public static bool ShowPrototypeWarningMessage(string descriptionKey, bool showCancel)
+        {
+            Console.WriteLine("Prototype: " + descriptionKey);
+            return true;
+        }
     }
 }

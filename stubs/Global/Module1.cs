@@ -440,4 +440,30 @@ public static unsafe class Module1
     public static int aant;
 
     public static int aanu;
+
+    /// <summary>The parameter of the jaw curve's point nearest to pt.</summary>
+    public static float abkd(DentalBase.xt.xu* curve, DentalBase.yv* pt)
+    {
+        return DentalBase.xt.xu.NearestParameter(curve, pt);
+    }
+
+    /// <summary>Sets the colour from red, green and blue in 0..1 and alpha in 0..255.</summary>
+    public static void ykb(DentalBase.ColorRGBA* color, float r, float g, float b, int alpha)
+    {
+        color->r = (byte)Math.Round(Math.Max(0f, Math.Min(1f, r)) * 255f);
+        color->g = (byte)Math.Round(Math.Max(0f, Math.Min(1f, g)) * 255f);
+        color->b = (byte)Math.Round(Math.Max(0f, Math.Min(1f, b)) * 255f);
+        color->a = (byte)alpha;
+    }
+
+    // The licence check states of modules 18 and 2 (0 not asked yet, 1 being asked or refused, 2 granted).
+    public static int DongleModule18CheckState;
+
+    public static int DongleModule2CheckState;
+
+    /// <summary>What a failed licence check calls: it reports the missing licence and returns.</summary>
+    public static void abortprocess()
+    {
+        OnDongleCheckFailed();
+    }
 }

@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using DentalBaseDotNet;
 
 using Math = System.Math;
-using Math2 = DentalBaseDotNet.Math2;
 
 namespace DentalProcessors
 {
@@ -244,26 +243,26 @@ namespace DentalProcessors
         {
             get
             {
-                // True means the direction setting is ignored, i.e. tilting is reported as not
-                // allowed only by the setter's convention below.
-                bool result = freeFormSettingsChanger.IgnoredSettings.Contains(FreeFormSettingsChanger.SelectedSettings.eSelectedSettingsDirection);
+                // Tilting is allowed while the tilting (ctrl) setting is not ignored, as the setter
+                // keeps it.
+                bool result = !freeFormSettingsChanger.IgnoredSettings.Contains(FreeFormSettingsChanger.SelectedSettings.CTRL);
                 GC.KeepAlive(this);
 
                 return result;
             }
             set
             {
-                // Removes every copy of the direction entry, so a list that picked up duplicates
+                // Removes every copy of the tilting entry, so a list that picked up duplicates
                 // still ends with at most one.
-                while (freeFormSettingsChanger.IgnoredSettings.Remove(FreeFormSettingsChanger.SelectedSettings.eSelectedSettingsDirection))
+                while (freeFormSettingsChanger.IgnoredSettings.Remove(FreeFormSettingsChanger.SelectedSettings.CTRL))
                 {
                 }
 
-                // Tilting is off when the direction setting is ignored, so the entry is added back
+                // Tilting is off when the tilting setting is ignored, so the entry is added back
                 // only when disallowing.
                 if (!value)
                 {
-                    freeFormSettingsChanger.IgnoredSettings.Add(FreeFormSettingsChanger.SelectedSettings.eSelectedSettingsDirection);
+                    freeFormSettingsChanger.IgnoredSettings.Add(FreeFormSettingsChanger.SelectedSettings.CTRL);
                 }
 
                 GC.KeepAlive(this);

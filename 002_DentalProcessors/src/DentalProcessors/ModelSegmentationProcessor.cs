@@ -2,7 +2,8 @@
  * Decides which jaw's teeth the model segmentation step works on and what priority to report for
  * them. It also holds the state its control works with: the cut controller, the jaw scans, the
  * base plate and pin parts, and the parts that must not be cut. GetApplicableTeeth splits the base
- * result by jaw and drops a jaw whose implant-done teeth lack required gingiva parts. It then
+ * result by jaw and drops a jaw with a tooth not done by the model implant step or lacking its
+ * required gingiva parts. It then
  * returns the first jaw whose first tooth still has no model builder results, trying upper first
  * unless only the lower jaw has reconstructions. Cut methods forward to _cutController, and
  * TreatAsStump and GetActivePartsToNotCut both read PreparationsAsStumps from
@@ -62,9 +63,7 @@ namespace DentalProcessors
 
         public override ReconstructionTypeCollection GetForbiddenReconstructionType()
         {
-            // Reports one reconstruction type, given as a raw enum value, as forbidden for this
-            // step.
-            return new ReconstructionTypeCollection((ReconstructionType)11);
+            return new ReconstructionTypeCollection(ReconstructionType.OnPositions, ReconstructionType.FullRestoration, ReconstructionType.Onlays, ReconstructionType.Inlays);
         }
 
         /// <summary>
@@ -109,11 +108,8 @@ namespace DentalProcessors
                     }
                     if (upper_applicable_teeth.Count != 0)
                     {
-                        // Walks the jaw's upper teeth in order and stops at the first tooth not
-                        // done by ModelImplantProcessor, so only the leading run of done teeth is
-                        // checked. Example: first tooth done with gingiva parts, second done
-                        // without them, and the list is emptied. If the first tooth is not done,
-                        // the loop breaks at once and the list is kept.
+                        // Every upper tooth must be done by ModelImplantProcessor and have its
+                        // gingiva shape parts; one that is not empties the list.
                         foreach (Tooth up_tooth in jaw1.UpperTeeth)
                         {
                             if (ModelImplantProcessor.DoneOnTooth(up_tooth))
@@ -125,12 +121,13 @@ namespace DentalProcessors
                                 }
                                 continue;
                             }
+                            upper_applicable_teeth = new List<Tooth>();
                             break;
                         }
                     }
                     if (lowerr_applicable_teeth.Count != 0)
                     {
-                        // Same leading-run check as for the upper jaw, applied to the lower teeth.
+                        // The same check as for the upper jaw, applied to the lower teeth.
                         foreach (Tooth lower_tooth in jaw1.LowerTeeth)
                         {
                             if (ModelImplantProcessor.DoneOnTooth(lower_tooth))
@@ -142,6 +139,7 @@ namespace DentalProcessors
                                 }
                                 continue;
                             }
+                            lowerr_applicable_teeth = new List<Tooth>();
                             break;
                         }
                     }
@@ -277,7 +275,7 @@ namespace DentalProcessors
 
         public override ToothPartTypeCollection GetRequiredParts()
         {
-            return new ToothPartTypeCollection((ToothPartType)115);
+            return new ToothPartTypeCollection(ToothPartType.JawScanFine);
         }
 
         public override ToothPartTypeCollection GetInputParts()
@@ -381,9 +379,8 @@ namespace DentalProcessors
 
         public ToothPartTypeCollection GetVisiblePartTypes()
         {
-            // Combines the model builder input and helper parts with five more part types given as
-            // raw enum values.
-            var ret = ToothPartTypeCollection.ModelBuilderInputParts.Join(ToothPartTypeCollection.ModelBuilderHelperParts).Join((ToothPartType)1).Join((ToothPartType)4).Join((ToothPartType)130).Join((ToothPartType)37).Join((ToothPartType)170);
+            // Combines the model builder input and helper parts with five more part types.
+            var ret = ToothPartTypeCollection.ModelBuilderInputParts.Join(ToothPartTypeCollection.ModelBuilderHelperParts).Join(ToothPartType.ApplicationSite).Join(ToothPartType.ModelBuilderPreparation).Join(ToothPartType.StockPreparationCoronaFreeBase).Join(ToothPartType.ModelBuilderBasePlateFixationPins).Join(ToothPartType.ModelImplantBasePlateFixationPins);
             GC.KeepAlive(this);
             return ret;
         }
@@ -497,7 +494,7 @@ namespace DentalProcessors
         }
 
         /// <summary>
-        /// True only when the tooth has a part of type 1 and its number is in PreparationsAsStumps.
+        /// True only when the tooth has an application site and its number is in PreparationsAsStumps.
         /// Example: with the list [11, 21], tooth 21 with that part gives true, tooth 12 gives
         /// false, and tooth 21 without the part gives false. m_modelBuilderSettings must be set
         /// whenever such a part exists.
@@ -505,7 +502,7 @@ namespace DentalProcessors
         [return: MarshalAs(UnmanagedType.U1)]
         internal bool TreatAsStump(Tooth t)
         {
-            if ((t != null) && (t[(ToothPartType)1] != null))
+            if ((t != null) && (t[ToothPartType.ApplicationSite] != null))
             {
                 var preparationsAsStumps = m_modelBuilderSettings.PreparationsAsStumps;
                 if ((preparationsAsStumps != null) && preparationsAsStumps.Contains(t.ToothNumber))
@@ -522,7 +519,7 @@ namespace DentalProcessors
         }
 
         /// <summary>
-        /// Parts of type 1 are kept only when their tooth number is listed in PreparationsAsStumps;
+        /// Application sites are kept only when their tooth number is listed in PreparationsAsStumps;
         /// every other part in m_partsToNotCut is always kept.
         /// </summary>
         internal List<ToothPart> GetActivePartsToNotCut()
@@ -530,7 +527,7 @@ namespace DentalProcessors
             var ret = new List<ToothPart>();
             List<int> treat_preps_as_stumps = null;
             // The stump list is read only when a first jaw scan with a jaw exists. Otherwise it
-            // stays null, and every type-1 part is left out of the result.
+            // stays null, and every application site is left out of the result.
             if ((m_jaw_scans != null) && (m_jaw_scans.Count != 0) && (m_jaw_scans[0].Jaw != null))
             {
                 treat_preps_as_stumps = m_modelBuilderSettings.PreparationsAsStumps;
@@ -540,7 +537,7 @@ namespace DentalProcessors
             while (parts_enumerator.MoveNext())
             {
                 var part = parts_enumerator.Current;
-                if (part.PartType == (ToothPartType)1)
+                if (part.PartType == ToothPartType.ApplicationSite)
                 {
                     if ((treat_preps_as_stumps != null) && treat_preps_as_stumps.Contains(part.Tooth.ToothNumber))
                     {
@@ -559,13 +556,13 @@ namespace DentalProcessors
 
         #region Compatibility for Models OLD SEGMENTATION
         /// <summary>
-        /// Maps part type 119 to 173 as soon as any tooth has a part of one of the types from
-        /// TypesThatResultInMixedPlate. Any other type, or null teeth, is returned unchanged, and
-        /// an empty list of teeth also leaves 119 unchanged.
+        /// Maps the V2 base plate to the mixed one as soon as any tooth has a part of one of the types
+        /// from TypesThatResultInMixedPlate. Any other type, or null teeth, is returned unchanged, and
+        /// an empty list of teeth also leaves the V2 plate unchanged.
         /// </summary>
         internal static ToothPartType AdjustModelPartTypeToMixed(ToothPartType partType, List<Tooth> teeth)
         {
-            if ((partType == (ToothPartType)119) && (teeth != null))
+            if ((partType == ToothPartType.ModelBuilderBasePlateV2) && (teeth != null))
             {
                 var modelResults_parts = TypesThatResultInMixedPlate();
                 var jaw_tooth_enumerator_8 = teeth.GetEnumerator();
@@ -574,7 +571,7 @@ namespace DentalProcessors
                     var jaw_tooth = jaw_tooth_enumerator_8.Current;
                     if (jaw_tooth.GetPartByType(modelResults_parts) != null)
                     {
-                        return (ToothPartType)173;
+                        return ToothPartType.ModelBuilderBasePlateMixed;
                     }
                 }
             }
@@ -586,7 +583,7 @@ namespace DentalProcessors
         {
             // A new collection is built on every call, so callers may join onto it without
             // affecting others.
-            var modelResults_parts = new ToothPartTypeCollection((ToothPartType)4, (ToothPartType)31, (ToothPartType)149, (ToothPartType)150);
+            var modelResults_parts = new ToothPartTypeCollection(ToothPartType.ModelBuilderPreparation, ToothPartType.ModelBuilderAntagonistTeeth, ToothPartType.ModelBuilderBaseStructurePinsOnlyMargin, ToothPartType.ModelBuilderBaseStructure);
             return modelResults_parts;
         }
         #endregion
@@ -626,7 +623,7 @@ namespace DentalProcessors
         private bool m_modelExists;
         internal AsyncOperationWatchDog m_WatchDog;
         /// <summary>
-        /// Parts that cuts must avoid; GetActivePartsToNotCut filters its type-1 entries through
+        /// Parts that cuts must avoid; GetActivePartsToNotCut filters its application sites through
         /// the stump settings.
         /// </summary>
         internal List<ToothPart> m_partsToNotCut;

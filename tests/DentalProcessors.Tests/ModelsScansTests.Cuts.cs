@@ -1,0 +1,194 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using DentalBaseDotNet;
+using DentalData;
+using DentalHelperLib;
+using Xunit;
+
+namespace DentalProcessors.Tests
+{
+    /// <summary>P27: the model implant step and the model segmentation's cuts.</summary>
+    public partial class ModelsScansTests
+    {
+        /// <summary>The jaw curve of the case modelcuts: the x axis from x 200 (parameter 0) to x 0 (parameter 1).</summary>
+        private class LineJawCurve : JawCutPlacementController.IJawCurve
+        {
+            public override unsafe DentalBase.yv* eval(DentalBase.yv* p0, float t)
+            {
+                *p0 = new DentalBase.yv { x = 200f * (1f - t) };
+                return p0;
+            }
+
+            public override unsafe DentalBase.yv* evald(DentalBase.yv* p0, float t)
+            {
+                *p0 = new DentalBase.yv { x = -200f };
+                return p0;
+            }
+
+            public override unsafe float find_nearest_point(DentalBase.yv* pt)
+            {
+                return Math.Max(0f, Math.Min(1f, 1f - pt->x / 200f));
+            }
+
+            public override unsafe DentalBase.yv* project_onto_curve(DentalBase.yv* p0, DentalBase.yv* pt)
+            {
+                return eval(p0, find_nearest_point(pt));
+            }
+        }
+
+        /// <summary>Where the rectangle of the cut between the teeth stands along the jaw (x).</summary>
+        private static double CutX(Viewer viewer, int tooth1, int tooth2)
+        {
+            return viewer.Objects.Single(o => o.Name == "Cut " + tooth1 + "-" + tooth2).GetCenter().x;
+        }
+
+        [Fact]
+        public void P27_StartStopsTheModelImplantStepAtTheLicence()
+        {
+            var (exit, output) = Start.Run("ModelImplantProcessor", Case("modelimplant"));
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 18 is not activated", output);
+        }
+
+        [Fact]
+        public void P27_ModelImplantStepIsDoneOnAToothOnceMarkedAndItsGingivaShapeIsThere()
+        {
+            Scene scene = Load("modelimplant");
+            Tooth implant = scene.Jaw[36], crown = scene.Jaw[46];
+            // Without an implant-supported model nothing is to be done.
+            Assert.True(ModelImplantProcessor.DoneOnTooth(implant));
+            scene.Jaw.ModelBuilderSettings = new ModelBuilderSettings { ModelType = new ModelType { ImplantSupport = true } };
+            Assert.True(ModelImplantProcessor.DoneOnTooth(crown));
+            Assert.False(ModelImplantProcessor.DoneOnTooth(implant));
+            implant[ToothPartType.Implant].SetProcessorsUsed(typeof(ModelImplantProcessor));
+            Assert.True(ModelImplantProcessor.DoneOnTooth(implant));
+
+            Assert.False(ModelImplantProcessor.RequiredGingivaShapePartsPresent(implant));
+            implant.AddPart(new ToothPart(ToothPartType.GingivaShape, scene));
+            Assert.True(ModelImplantProcessor.RequiredGingivaShapePartsPresent(implant));
+            // A preconditioned gingiva needs its transition zone instead.
+            implant.PreconditionedGingiva = true;
+            Assert.False(ModelImplantProcessor.RequiredGingivaShapePartsPresent(implant));
+        }
+
+        [Fact]
+        public void P27_ModelImplantResetDropsTheResultsOfTheTeethOnly()
+        {
+            Scene scene = Load("modelimplant");
+            Tooth implant = scene.Jaw[36];
+            scene.Jaw.ModelBuilderSettings = new ModelBuilderSettings
+            {
+                LabAnalogs = new List<ModelBuilderSettings.LabAnalogInfo> { new ModelBuilderSettings.LabAnalogInfo { ToothNumber = 36 }, new ModelBuilderSettings.LabAnalogInfo { ToothNumber = 46 } }
+            };
+            implant.AddPart(new ToothPart(ToothPartType.Emergence, scene));
+            implant.AddPart(new ToothPart(ToothPartType.Vestibular, scene));
+            implant[ToothPartType.Implant].SetProcessorsUsed(typeof(ModelImplantProcessor));
+
+            ModelImplantProcessor.Reset(implant);
+            Assert.Null(implant[ToothPartType.Emergence]);
+            Assert.Null(implant[ToothPartType.Vestibular]);
+            Assert.False(implant[ToothPartType.Implant].GetProcessorsUsed(typeof(ModelImplantProcessor)));
+            Assert.Equal(new[] { 46 }, scene.Jaw.ModelBuilderSettings.LabAnalogs.Select(a => a.ToothNumber).ToArray());
+            // The jaw's reset drops every lab analog.
+            ModelImplantProcessor.Reset(scene.Jaw);
+            Assert.Empty(scene.Jaw.ModelBuilderSettings.LabAnalogs);
+        }
+
+        [Fact]
+        public void P27_ModelImplantStepForbidsEveryPartWithoutItsLicenceAndAsksOnce()
+        {
+            try
+            {
+                var processor = new ModelImplantProcessor();
+                Assert.Equal(ToothPartTypeCollection.All.Count, processor.GetForbiddenParts().Count);
+                Assert.Equal(1, Module1.DongleModule18CheckState);
+                Assert.Equal(ToothPartTypeCollection.All.Count, processor.GetForbiddenParts().Count);
+                Assert.Equal(1, Module1.DongleModule18CheckState);
+                // So no tooth is applicable, even the implant tooth of an implant-supported model.
+                Scene scene = Load("modelimplant");
+                scene.Jaw.ModelBuilderSettings = new ModelBuilderSettings { ModelType = new ModelType { ImplantSupport = true } };
+                int priority = 0;
+                Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            }
+            finally
+            {
+                Module1.DongleModule18CheckState = 0;
+            }
+        }
+
+        [Fact]
+        public void P27_CutsGoBetweenGingivaPartsAtALonePartOrWhereTheCutsAroundSuggest()
+        {
+            Scene scene = Load("modelcuts");
+            var viewer = new Viewer();
+            using (var cuts = new ModelSegmentationCutController(viewer, scene.Jaw, new LineJawCurve()) { RectangleHeight = 10, DefaultRectangleWidth = 20 })
+            {
+                // Both teeth have their gingiva (x 57-63 and 67-73): midway between them.
+                cuts.SetCut(13, 12);
+                Assert.Equal(65, CutX(viewer, 13, 12), 3);
+                // Only tooth 22 has it (x 97-103): at its end facing tooth 23.
+                cuts.SetCut(22, 23);
+                Assert.Equal(103, CutX(viewer, 22, 23), 3);
+                // Neither: between the cuts around it by tooth position (12 and 22 hold them, 11 and 21 lie 1.5/3 of the way).
+                cuts.SetCut(11, 21);
+                Assert.Equal(200 * (1 - (0.485 + 0.19 * 0.5)), CutX(viewer, 11, 21), 3);
+
+                Assert.True(cuts.ContainsCut(12, 13));
+                cuts.RemoveCut(12, 13);
+                Assert.False(cuts.ContainsCut(13, 12));
+                Assert.Equal(2, viewer.Objects.Count);
+                cuts.ClearCuts();
+                Assert.Empty(viewer.Objects);
+            }
+        }
+
+        [Fact]
+        public void P27_OuterCutsGoAtTheEndsOfTheScan()
+        {
+            Scene scene = Load("modelcuts");
+            var viewer = new Viewer();
+            using (var cuts = new ModelSegmentationCutController(viewer, scene.Jaw, new LineJawCurve()))
+            {
+                // Past tooth 23 (extended number 11), towards 24: the scan ends at x 130.
+                cuts.SetOuterCut(6, 11, true, scene.Jaw.AllPartsOfType(ToothPartType.UpperScan).ToList());
+                Assert.Equal(130, CutX(viewer, 23, 24), 3);
+                // Before tooth 13 (6), towards 14: the scan begins at x 40.
+                cuts.SetOuterCut(6, 11, false, scene.Jaw.AllPartsOfType(ToothPartType.UpperScan).ToList());
+                Assert.Equal(40, CutX(viewer, 13, 14), 3);
+            }
+        }
+
+        [Fact]
+        public void P27_ADraggedCutFollowsTheJawCurveWhileCutChangesAreAllowed()
+        {
+            Scene scene = Load("modelcuts");
+            var viewer = new Viewer();
+            using (var cuts = new ModelSegmentationCutController(viewer, scene.Jaw, new LineJawCurve()) { RectangleZOffset = 4 })
+            {
+                int moved = 0;
+                cuts.OnCutWasMoved += () => moved++;
+                cuts.SetCut(13, 12);
+                ViewerObject rectangle = viewer.Objects.Single();
+                // Dragged 5 mm along the jaw and 3 mm off it: back onto the curve, 5 mm on.
+                viewer.FreeformMoveObject(rectangle, Matrix4.Translation(new Vec3(5, 3, 0)));
+                Assert.Equal(70, CutX(viewer, 13, 12), 3);
+                Assert.Equal(0, rectangle.GetCenter().y, 3);
+                Assert.Equal(4, rectangle.GetCenter().z, 3);
+                Assert.Equal(1, moved);
+
+                cuts.CutChangesAllowed = false;
+                viewer.FreeformMoveObject(rectangle, Matrix4.Translation(new Vec3(5, 0, 0)));
+                Assert.Equal(1, moved);
+
+                // Tilting the cuts can be switched off (and reads back so).
+                cuts.CutTiltingAllowed = false;
+                Assert.False(cuts.CutTiltingAllowed);
+                cuts.CutTiltingAllowed = true;
+                Assert.True(cuts.CutTiltingAllowed);
+            }
+            // Disposed, the viewer's free-form settings are back.
+            Assert.Equal(default(FreeformSettings).type, viewer.FreeformSettings.type);
+        }
+    }
+}
