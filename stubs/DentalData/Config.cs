@@ -1173,8 +1173,6 @@ namespace DentalData
 
             public static bool TotalProsthesisLoadProstheticProductionBlankVisualization { get; set; }
 
-            public static bool TotalProsthesisMaximumIntersectionToleranceBetweenTeeth { get; set; }
-
             public static bool TotalProsthesisProstheticProductionBlankTransitionAndLimitVisible { get; set; }
 
             public static bool TotalProsthesisProstheticToothPlacementEnableAutoSelectButtonForSingleArchDenturePresets { get; set; }
@@ -1234,6 +1232,24 @@ namespace DentalData
 
             /// <summary>The model implant step shows no prototype warning.</summary>
             public static bool ModelCreatorHidePrototypeWarningImplants { get; set; }
+
+            /// <summary>The bite splint's teeth may be segmented (the segmentation step is offered).</summary>
+            public static bool BiteSplintToothSegmentationAllowed { get; set; } = true;
+
+            /// <summary>The wizard proposes the bite splint's tooth segmentation ...</summary>
+            public static bool BiteSplintToothSegmentationInWizard { get; set; } = true;
+
+            /// <summary>... also for the merged areas of a normal bite splint.</summary>
+            public static bool BiteSplintToothSegmentationInWizardForNormalBiteSplint { get; set; }
+
+            /// <summary>The program runs as the duplicate denture application.</summary>
+            public static bool DuplicateDentureMode { get; set; }
+
+            /// <summary>How a duplicate denture's teeth are made (2: the whole tooth is constructed); a tooth's own parameter overrides it.</summary>
+            public static int DuplicateDentureToothGenerationMode { get; set; }
+
+            /// <summary>The most (mm) two prosthetic teeth may intersect before the indicator marks it.</summary>
+            public static double TotalProsthesisMaximumIntersectionToleranceBetweenTeeth { get; set; } = 0.1;
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>
@@ -1272,6 +1288,18 @@ namespace DentalData
             public static System.Drawing.Color GetColorFreeform(string name)
             {
                 return System.Drawing.Color.Empty;
+            }
+
+            /// <summary>The named material.</summary>
+            public static DentalBaseDotNet.RenderMaterial GetRenderMaterial(string name)
+            {
+                return new DentalBaseDotNet.RenderMaterial(name);
+            }
+
+            /// <summary>A plain material of the colour.</summary>
+            public static DentalBaseDotNet.RenderMaterial GetRenderMaterialForColor(System.Drawing.Color color)
+            {
+                return DentalBaseDotNet.RenderMaterial.GetDefaultRenderMaterial(color);
             }
         }
 

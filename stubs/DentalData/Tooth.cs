@@ -541,6 +541,13 @@ namespace DentalData
             return GetConstructionParamAsEnum(param, default(T));
         }
 
+        /// <summary>The parameter as a whole number; the default when it was never set.</summary>
+        public int GetConstructionParamAsInteger(ConstructionParam param, int defaultValue)
+        {
+            double value;
+            return m_ConstructionParams.TryGetValue(param, out value) ? (int)value : defaultValue;
+        }
+
         /// <summary>Tells the tooth's listeners that the part was added (true), taken off (false) or changed (null).</summary>
         public void RaiseOnChanged(ToothPart part, bool? wasAdded, ToothChangedReason reason)
         {
@@ -589,13 +596,6 @@ namespace DentalData
         public double GetConstructionParamMinimum(ConstructionParam param)
         {
             return GetConstructionParamMinimumOrNaN(param);
-        }
-
-        /// <summary>The parameter's value as a whole number, or the default when it was never set.</summary>
-        public int GetConstructionParamAsInteger(ConstructionParam param, int defaultValue)
-        {
-            double? value = GetConstructionParamOrNullIfNotDefined(param);
-            return value.HasValue && !double.IsNaN(value.Value) ? (int)value.Value : defaultValue;
         }
 
         /// <summary>The tooth's parameters with their values.</summary>
@@ -706,6 +706,15 @@ namespace DentalData
                 if (t.AxisInsertionDefined)
                     sum = sum + t.AxisInsertion.GetNormalized();
             return sum.isZeroVector ? DentalBaseDotNet.Vec3.NaN : sum.GetNormalized();
+        }
+
+        /// <summary>Sets the parameter; null takes it off the tooth.</summary>
+        public void SetConstructionParam(ConstructionParam param, double? value)
+        {
+            if (value.HasValue)
+                SetConstructionParam(param, value.Value);
+            else
+                m_ConstructionParams.Remove(param);
         }
     }
 }
