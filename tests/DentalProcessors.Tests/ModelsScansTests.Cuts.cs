@@ -190,5 +190,76 @@ namespace DentalProcessors.Tests
             // Disposed, the viewer's free-form settings are back.
             Assert.Equal(default(FreeformSettings).type, viewer.FreeformSettings.type);
         }
+
+        private static ModelBuilderSettings UnplatedModel(ModelType.ClassType modelClass)
+        {
+            return new ModelBuilderSettings { ModelType = new ModelType { Class = modelClass }, TeethWithDies = new List<int> { 12, 11 } };
+        }
+
+        [Fact]
+        public void P27_StartStopsTheQuickDieWithBoreAtTheLicence()
+        {
+            var (exit, output) = Start.Run("ModelQuickDieWithBoreProcessor", Case("diewithbore"));
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 18 is not activated", output);
+        }
+
+        [Fact]
+        public void P27_DiesWithBoresApplyToUnplatedModelsOfTheirClass()
+        {
+            Scene scene = Load("diewithbore");
+            int priority = 0;
+            var quick = new ModelQuickDieWithBoreProcessor();
+            var preop = new ModelDieWithBorePreopProcessor();
+            Assert.Empty(quick.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            scene.Jaw.ModelBuilderSettings = UnplatedModel(ModelType.ClassType.ModelQuick);
+            Assert.Equal(3, quick.GetApplicableTeeth(scene.Jaw.Teeth, ref priority).Count);
+            Assert.Empty(preop.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            scene.Jaw.ModelBuilderSettings.ModelType.Class = ModelType.ClassType.PreOp;
+            Assert.Empty(quick.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            Assert.Equal(3, preop.GetApplicableTeeth(scene.Jaw.Teeth, ref priority).Count);
+            // Not for a plated model, one whose alignment must be done again, or in the study model mode.
+            scene.Jaw.ModelBuilderSettings.IsPlatedType = true;
+            Assert.Empty(preop.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            scene.Jaw.ModelBuilderSettings = UnplatedModel(ModelType.ClassType.PreOp);
+            scene.Jaw.ModelBuilderSettings.alignment_is_invalid = true;
+            Assert.Empty(preop.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            scene.Jaw.ModelBuilderSettings.alignment_is_invalid = null;
+            try
+            {
+                Config.ApplicationSettings.StudyModelMode = true;
+                Assert.Empty(preop.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            }
+            finally
+            {
+                Config.ApplicationSettings.StudyModelMode = false;
+            }
+        }
+
+        [Fact]
+        public void P27_DiesGetTheirBoresAlongTheInsertionAxisAndTheQuickOnesNoDirectionEdit()
+        {
+            Scene scene = Load("diewithbore");
+            scene.Jaw.ModelBuilderSettings = UnplatedModel(ModelType.ClassType.ModelQuick);
+            int priority = 0;
+            var quick = new ModelQuickDieWithBoreProcessor();
+            quick.ApplicableTeeth = quick.GetApplicableTeeth(scene.Jaw.Teeth, ref priority);
+            quick.PrepareAction();
+            quick.Run();
+            Assert.Equal(new[] { 12, 11 }, quick.Dies.Select(d => d.Tooth.ToothNumber).ToArray());
+            Assert.Equal(70, quick.Dies[0].Origin.x, 6);
+            Assert.Equal(Vec3.AxisZ, quick.Dies[0].Direction);
+            Assert.Equal(Math.Sqrt(0.5), quick.Dies[1].Direction.x, 6);
+            Assert.Empty(scene.ViewerObjects.OfType<ArrowObject>());
+
+            // The base step shows each bore's direction for editing; undo takes the dies back.
+            var step = new ModelDieWithBoreProcessor { ApplicableTeeth = quick.ApplicableTeeth };
+            step.PrepareAction();
+            step.Run();
+            Assert.Equal(2, scene.ViewerObjects.OfType<ArrowObject>().Count());
+            step.UndoAction();
+            Assert.Empty(step.Dies);
+            Assert.Empty(scene.ViewerObjects.OfType<ArrowObject>());
+        }
     }
 }
