@@ -73,5 +73,11 @@ namespace DentalBaseDotNet
         {
             return new CPlane(Normal, Point + Normal.GetNormalized() * distance);
         }
+
+        /// <summary>A unit vector in the plane.</summary>
+        public Vec3 BasisVector0 => Normal.GetOrthogonalVector().GetNormalized();
+
+        /// <summary>The unit vector in the plane at right angles to BasisVector0 (normal x BasisVector0).</summary>
+        public Vec3 BasisVector1 => Normal.Cross(BasisVector0).GetNormalized();
     }
 }

@@ -27,5 +27,11 @@ namespace DentalBaseDotNet
 
         /// <summary>Only the outline of the open border is drawn.</summary>
         OutlineBoundaryOnly,
+
+        /// <summary>The edges are drawn.</summary>
+        Edge,
+
+        /// <summary>The edges and the normal are drawn.</summary>
+        EdgeAndNormal,
     }
 }

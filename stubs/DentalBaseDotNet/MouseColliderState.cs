@@ -28,5 +28,8 @@ namespace DentalBaseDotNet
 
         /// <summary>The object collides with the mouse by the viewer's latest rule.</summary>
         LATEST,
+
+        /// <summary>The mouse does not pick the object.</summary>
+        Disabled,
     }
 }

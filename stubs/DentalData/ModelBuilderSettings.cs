@@ -113,5 +113,11 @@ namespace DentalData
 
         /// <summary>The numbers of the prepared teeth the model keeps as stumps, or null.</summary>
         public List<int> PreparationsAsStumps { get; set; }
+
+        /// <summary>The alignment's bounding plane of the upper or the lower model; null when there is none.</summary>
+        public DentalBaseDotNet.CPlane? GetCurrentAlignmentPlane(bool upper)
+        {
+            return upper ? m_UpperAlignmentPlane : m_LowerAlignmentPlane;
+        }
     }
 }

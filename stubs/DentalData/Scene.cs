@@ -320,5 +320,13 @@ namespace DentalData
         {
             return AddArrowMarker(from, to, color);
         }
+
+        /// <summary>A text marker at the position, added to the scene.</summary>
+        public TextObject AddTextMarker(Vec3 position, string text, double size, System.Drawing.Color color)
+        {
+            var marker = Viewer.AddTextMarker(position, text, size, color);
+            AddObject(marker);
+            return marker;
+        }
     }
 }

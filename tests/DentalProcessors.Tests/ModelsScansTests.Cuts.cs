@@ -261,5 +261,21 @@ namespace DentalProcessors.Tests
             Assert.Empty(step.Dies);
             Assert.Empty(scene.ViewerObjects.OfType<ArrowObject>());
         }
+
+        [Fact]
+        public void P27_AlignmentPlanesAreShownUntilUndone()
+        {
+            Scene scene = Load("modelalignment");
+            scene.Jaw.ModelBuilderSettings = new ModelBuilderSettings();
+            scene.Jaw.ModelBuilderSettings.SetCurrentAlignmentPlanes(null, new CPlane(Vec3.AxisZ, new Vec3(0, 0, 10)), null);
+            var processor = new ModelAlignmentPlaneVisualizerProcessor { ApplicableTeeth = scene.Jaw.Teeth.ToList() };
+            processor.DoNonInteractivePrepareAndFinalizeAction();
+            // Only the upper plane is set: it is labelled at its point.
+            TextObject label = scene.ViewerObjects.OfType<TextObject>().Single();
+            Assert.Equal("Upper", label.Text);
+            Assert.Equal(10, label.Location.z, 6);
+            processor.UndoAction();
+            Assert.True(label.IsDisposedViewerObject);
+        }
     }
 }
