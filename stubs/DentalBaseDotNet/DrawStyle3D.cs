@@ -30,5 +30,11 @@ namespace DentalBaseDotNet
 
         /// <summary>Drawn flat shaded.</summary>
         DS3D_FLAT,
+
+        /// <summary>The edges are drawn.</summary>
+        Edge,
+
+        /// <summary>The edges and the normal are drawn.</summary>
+        EdgeAndNormal,
     }
 }

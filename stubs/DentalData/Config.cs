@@ -1247,6 +1247,12 @@ namespace DentalData
 
             /// <summary>The most (mm) two prosthetic teeth may intersect before the indicator marks it.</summary>
             public static double TotalProsthesisMaximumIntersectionToleranceBetweenTeeth { get; set; } = 0.1;
+
+            /// <summary>Where the implant libraries are downloaded from (none set).</summary>
+            public static string AbutmentMatchingDownloadURL { get; set; }
+
+            /// <summary>The model implant step shows no prototype warning.</summary>
+            public static bool ModelCreatorHidePrototypeWarningImplants { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

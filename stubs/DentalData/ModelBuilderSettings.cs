@@ -132,5 +132,42 @@ namespace DentalData
 
             public int AlignmentCharacter;
         }
+
+        /// <summary>The boundary curves around a model implant, where the model is cut around it.</summary>
+        public class ModelImplantBoundaries
+        {
+        }
+
+        /// <summary>A lab analog placed in the model for an implant tooth.</summary>
+        public class LabAnalogInfo
+        {
+            public int ToothNumber { get; set; }
+        }
+
+        /// <summary>The lab analogs placed; null until the model implant step has run.</summary>
+        public List<LabAnalogInfo> LabAnalogs { get; set; }
+
+        /// <summary>Drops the lab analogs of the teeth.</summary>
+        public void RemoveImplantInfos(List<Tooth> teeth)
+        {
+            if (LabAnalogs != null)
+                LabAnalogs.RemoveAll(a => teeth.Exists(t => t != null && t.ToothNumber == a.ToothNumber));
+        }
+
+        /// <summary>Drops all lab analogs.</summary>
+        public void ResetImplantInfo()
+        {
+            if (LabAnalogs != null)
+                LabAnalogs.Clear();
+        }
+
+        /// <summary>The numbers of the prepared teeth the model keeps as stumps, or null.</summary>
+        public List<int> PreparationsAsStumps { get; set; }
+
+        /// <summary>The alignment's bounding plane of the upper or the lower model; null when there is none.</summary>
+        public DentalBaseDotNet.CPlane? GetCurrentAlignmentPlane(bool upper)
+        {
+            return upper ? m_UpperAlignmentPlane : m_LowerAlignmentPlane;
+        }
     }
 }

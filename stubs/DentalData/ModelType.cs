@@ -89,5 +89,8 @@ namespace DentalData
         public class Attachment
         {
         }
+
+        /// <summary>The model carries implants (lab analogs).</summary>
+        public bool ImplantSupport { get; set; }
     }
 }
