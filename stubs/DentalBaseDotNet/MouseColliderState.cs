@@ -31,5 +31,11 @@ namespace DentalBaseDotNet
 
         /// <summary>The mouse does not pick the object.</summary>
         Disabled,
+
+        /// <summary>The whole object collides with the mouse.</summary>
+        Complete,
+
+        /// <summary>The object collides with the mouse (it is picked).</summary>
+        Active,
     }
 }
