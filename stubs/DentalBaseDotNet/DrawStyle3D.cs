@@ -27,5 +27,14 @@ namespace DentalBaseDotNet
 
         /// <summary>Only the outline of the open border is drawn.</summary>
         OutlineBoundaryOnly,
+
+        /// <summary>Drawn flat shaded.</summary>
+        DS3D_FLAT,
+
+        /// <summary>The edges are drawn.</summary>
+        Edge,
+
+        /// <summary>The edges and the normal are drawn.</summary>
+        EdgeAndNormal,
     }
 }

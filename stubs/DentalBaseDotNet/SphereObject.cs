@@ -19,11 +19,10 @@ namespace DentalBaseDotNet
 
         public double Radius { get; set; }
 
-        /// <summary>A sphere in the viewer.</summary>
+        /// <summary>A sphere in the scene the viewer shows.</summary>
         public SphereObject(Viewer viewer, Vec3 center, double radius, bool animate)
-            : this(viewer?.Scene, center, radius, animate)
+            : this(viewer.Scene, center, radius, animate)
         {
-            Viewer = viewer;
         }
 
         /// <summary>A sphere at the origin with radius 1, to be placed later.</summary>

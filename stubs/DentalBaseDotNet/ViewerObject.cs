@@ -1026,6 +1026,36 @@ namespace DentalBaseDotNet
             return GetTexture(slot) != null;
         }
 
+        /// <summary>The vertex nearest to the point (world coordinates), or null without a mesh.</summary>
+        public ObjectPartInfo findNearestPoint(Vec3 pos)
+        {
+            Vec3[] vertices = GetVerticesInWorld();
+            int nearest = -1;
+            for (int i = 0; i < vertices.Length; i++)
+                if (nearest < 0 || vertices[i].distanceTo(pos) < vertices[nearest].distanceTo(pos))
+                    nearest = i;
+            return nearest < 0 ? null : new ObjectPartInfo(this) { VertexID = nearest, Vertex = GetVertexAt(nearest), LocationGlobal = vertices[nearest] };
+        }
+
+        /// <summary>The vertex nearest to the other object's vertices within the distance (world coordinates), or null.</summary>
+        public ObjectPartInfo findNearestPoint(ViewerObject other, double maxDistance)
+        {
+            Vec3[] vertices = GetVerticesInWorld(), others = other.GetVerticesInWorld();
+            int nearest = -1;
+            double best = maxDistance;
+            for (int i = 0; i < vertices.Length; i++)
+                foreach (Vec3 o in others)
+                    if (vertices[i].distanceTo(o) <= best)
+                    {
+                        best = vertices[i].distanceTo(o);
+                        nearest = i;
+                    }
+            return nearest < 0 ? null : new ObjectPartInfo(this) { VertexID = nearest, Vertex = GetVertexAt(nearest), LocationGlobal = vertices[nearest] };
+        }
+
+        /// <summary>How transparent the object is drawn by stippling (0 none, 1 fully).</summary>
+        public double StippleTransparency { get; set; }
+
         /// <summary>What the undo backup keeps of the object besides its mesh; the stand-in keeps nothing more (null).</summary>
         public virtual System.Collections.Generic.Dictionary<string, object> GetMetaDataBackup()
         {
@@ -1053,16 +1083,16 @@ namespace DentalBaseDotNet
                 viewer?.AddObject(this);
         }
 
-        /// <summary>The mesh data point kept under the key, in the mesh's coordinates.</summary>
+        /// <summary>The mesh data point kept under the key, in world coordinates (it moves with the object).</summary>
         public Vec3? GetMeshData_Point(string key)
         {
-            return GetMeshData_Point(key, false);
+            return GetMeshData_Point(key, true);
         }
 
-        /// <summary>Keeps the point under the key, in the mesh's coordinates.</summary>
+        /// <summary>Keeps the world point under the key (it moves with the object from now on).</summary>
         public void SetMeshData_Point(string key, Vec3? value)
         {
-            SetMeshData_Point(key, value, false);
+            SetMeshData_Point(key, value, true);
         }
 
         /// <summary>The centre of the vertices that carry a bit of the label (the whole mesh's centre when none does), in world coordinates.</summary>

@@ -795,6 +795,9 @@ namespace DentalData
             /// <summary>The cervical margin of back teeth is estimated from the segmented gingiva.</summary>
             public static bool MultiToothSegmentationDoPosteriorCervicalMarginEstimationFromSegmentedGingiva { get; set; }
 
+            /// <summary>The steps the scan data review offers (class names, in order) where they apply; the review names the antagonist correction.</summary>
+            public static string[] ReviewScanDataProcessorProcessors { get; set; } = { "CorrectAntagonistProcessor" };
+
             /// <summary>The markets whose regulatory clearance an abutment's implant library must have; none: not checked.</summary>
             public static System.Collections.Generic.List<string> RegulatoryMarketComplianceRequiredForAbutmentCAD { get; set; } = new System.Collections.Generic.List<string>();
 
@@ -819,24 +822,6 @@ namespace DentalData
             /// <summary>The premill check leaves out teeth whose top is the emergence profile edit part.</summary>
             public static bool AbutmentValidationPremillAndImplantTransitionIgnoreForEmergenceProfileEditInterface { get; set; }
 
-            /// <summary>The bite splint's teeth may be segmented (the segmentation step is offered).</summary>
-            public static bool BiteSplintToothSegmentationAllowed { get; set; } = true;
-
-            /// <summary>The wizard proposes the bite splint's tooth segmentation ...</summary>
-            public static bool BiteSplintToothSegmentationInWizard { get; set; } = true;
-
-            /// <summary>... also for the merged areas of a normal bite splint.</summary>
-            public static bool BiteSplintToothSegmentationInWizardForNormalBiteSplint { get; set; }
-
-            /// <summary>The program runs as the duplicate denture application.</summary>
-            public static bool DuplicateDentureMode { get; set; }
-
-            /// <summary>How a duplicate denture's teeth are made (2: the whole tooth is constructed); a tooth's own parameter overrides it.</summary>
-            public static int DuplicateDentureToothGenerationMode { get; set; }
-
-            /// <summary>The steps the scan data review offers (class names, in order) where they apply; the review names the antagonist correction.</summary>
-            public static string[] ReviewScanDataProcessorProcessors { get; set; } = { "CorrectAntagonistProcessor" };
-
             /// <summary>Exo-ortho mode: 0 or less offers no ortho tooth segmentation, 1 offers it without wizard priority, more with it.</summary>
             public static int ExoOrthoModeAllowOrthoToothSegmentation { get; set; }
 
@@ -854,6 +839,24 @@ namespace DentalData
 
             /// <summary>... and then the wizard does not rank it.</summary>
             public static bool SmileDesignMultiToothSegmentationAllowedAntagonistHasZeroPriority { get; set; }
+
+            /// <summary>The cylinders that meshes are made of get closed ends (rings of their caps; 0: open).</summary>
+            public static int AddRemoveMeshCreateCylinderCloseEnds { get; set; } = 1;
+
+            /// <summary>The bite splint's teeth may be segmented (the segmentation step is offered).</summary>
+            public static bool BiteSplintToothSegmentationAllowed { get; set; } = true;
+
+            /// <summary>The wizard proposes the bite splint's tooth segmentation ...</summary>
+            public static bool BiteSplintToothSegmentationInWizard { get; set; } = true;
+
+            /// <summary>... also for the merged areas of a normal bite splint.</summary>
+            public static bool BiteSplintToothSegmentationInWizardForNormalBiteSplint { get; set; }
+
+            /// <summary>The program runs as the duplicate denture application.</summary>
+            public static bool DuplicateDentureMode { get; set; }
+
+            /// <summary>How a duplicate denture's teeth are made (2: the whole tooth is constructed); a tooth's own parameter overrides it.</summary>
+            public static int DuplicateDentureToothGenerationMode { get; set; }
 
             public static bool AbutmentBottomDeformModelWithAdaptToothModelStrategy { get; set; }
 
@@ -963,8 +966,6 @@ namespace DentalData
 
             /// <summary>Correction passes for intersections between the upper and lower denture chains.</summary>
             public static int ChainModeDentureTriesToSolveIntersectionUJvsLJ { get; set; } = 1;
-
-            public static bool ChainModeFrontSymmetryUpToToothRange { get; set; }
 
             /// <summary>The largest scale of a chain tooth against its start.</summary>
             public static double ChainModeOverScalingRatio { get; set; } = 1.2;
@@ -1244,6 +1245,15 @@ namespace DentalData
 
             /// <summary>The most (mm) two prosthetic teeth may intersect before the indicator marks it.</summary>
             public static double TotalProsthesisMaximumIntersectionToleranceBetweenTeeth { get; set; } = 0.1;
+
+            /// <summary>Where the implant libraries are downloaded from (none set).</summary>
+            public static string AbutmentMatchingDownloadURL { get; set; }
+
+            /// <summary>The model implant step shows no prototype warning.</summary>
+            public static bool ModelCreatorHidePrototypeWarningImplants { get; set; }
+
+            /// <summary>The front symmetry takes the teeth up to this position in each quadrant (3: incisors and canines).</summary>
+            public static int ChainModeFrontSymmetryUpToToothRange { get; set; } = 3;
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>
@@ -1282,6 +1292,18 @@ namespace DentalData
             public static System.Drawing.Color GetColorFreeform(string name)
             {
                 return System.Drawing.Color.Empty;
+            }
+
+            /// <summary>The colour definition of the name: no colour table is loaded here, so one of no colour (Color.Empty), fully opaque.</summary>
+            public static DentalConfig.ColorDefinition GetColorDefinition(string name)
+            {
+                return new DentalConfig.ColorDefinition { Name = name };
+            }
+
+            /// <summary>The material of the colour definition (named after it, of its colour).</summary>
+            public static DentalBaseDotNet.RenderMaterial GetRenderMaterial(DentalConfig.ColorDefinition color)
+            {
+                return new DentalBaseDotNet.RenderMaterial(color.Name) { ColorDiffuse = color.Color };
             }
 
             /// <summary>The named material.</summary>

@@ -52,6 +52,13 @@ namespace DentalHelperLib
         {
         }
 
+        /// <summary>Warns that the feature (its description's key) is a prototype: prints it and returns the default answer, go on (true).</summary>
+        public static bool ShowPrototypeWarningMessage(string descriptionKey, bool showCancel)
+        {
+            Console.WriteLine("Prototype: " + descriptionKey);
+            return true;
+        }
+
         /// <summary>The error for the tooth, with the exception that caused it.</summary>
         public void AddError(string reason, DentalData.Tooth t, Exception exception)
         {
