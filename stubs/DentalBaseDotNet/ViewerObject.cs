@@ -891,7 +891,7 @@ namespace DentalBaseDotNet
         /// <summary>Gives every vertex the same weight in a deformation of the mesh.</summary>
         public void ResetMeshDeformationWeights(float weight)
         {
-            m_MeshDeformationWeights = System.Linq.Enumerable.Repeat(weight, VertexCount).ToArray();
+            m_DeformationWeights = System.Linq.Enumerable.Repeat((double)weight, VertexCount).ToArray();
         }
 
         /// <summary>Gives the vertices labelled with the old label the new one.</summary>
@@ -1119,6 +1119,28 @@ namespace DentalBaseDotNet
         public void ChildObjectAdd(ViewerObject child, bool keepWorldPlacement)
         {
             AttachViewerObject(child);
+        }
+
+        /// <summary>An object of the scene with the mesh read from the file (an empty mesh when it cannot be read), its mesh
+        /// moved so that its bounding box is centred at the origin when centralize; added to the scene when addToViewer.</summary>
+        public ViewerObject(DentalData.Scene scene, string fileName, bool addToViewer, bool centralize)
+            : this(scene)
+        {
+            LoadMeshFromFile(fileName);
+            FileName = fileName;
+            if (centralize && m_Mesh != null && m_Mesh->VertexCount > 0)
+            {
+                ABox3 box = BoundingBox;
+                IMesh.Transform(m_Mesh, Matrix4.Translation(MatrixToWorld.Inverse().Mult((box.Min + box.Max) * 0.5) * -1.0));
+            }
+            if (addToViewer)
+                scene?.AddObject(this);
+        }
+
+        /// <summary>The user presses the mouse on the object where the mouse ray hits it (raises OnMouseDownObject).</summary>
+        public void MouseDownOnObject(Vec3 collisionPoint)
+        {
+            OnMouseDownObject?.Invoke(this, new OnMouseDownObjectArgs(collisionPoint));
         }
     }
 }

@@ -14,7 +14,7 @@ namespace DentalProcessors
          * Selection can be made by clicking or by select marking
          **************************************************************************************************/
 
-    public class ArticulatorToothSelectionWithBrush : OcclusionsSelectionWithBrush
+    public partial class ArticulatorToothSelectionWithBrush : OcclusionsSelectionWithBrush
     {
         public enum SelectionCompletenessMetaData : int { SELECTED_REGIONS = 0, SELECTED_ALL, SELECTED_NONE };
         private static string MeshBackupBeforeDeformationMetadataLabel = "MeshBackupBeforeDeformation";
@@ -97,7 +97,7 @@ namespace DentalProcessors
                         {
                             // back up markings stored by us?...
                             // also disables texture
-                            ret = (default(RetVal) != RestoreMeshMarkingsFromMetaDataPointList(tp, (FeatureLabel)OcclusionsSelectionWithBrush.GetBrushSelectionFeatureLabelMarker()));
+                            ret = (RetVal.Ok == RestoreMeshMarkingsFromMetaDataPointList(tp, (FeatureLabel)OcclusionsSelectionWithBrush.GetBrushSelectionFeatureLabelMarker()));
                         }
                         // The results are OR-ed, so a single failing part does not turn an earlier
                         // success into false.
