@@ -424,7 +424,6 @@ namespace DentalData
         MinThicknessSinterSearchRadius,
         MinThicknessTooth,
         MinWallThickness,
-        MODE_VIRTUAL_EXTRACTION_IN_WIZARD,
         MODELFORMING_REVERSERDP_ZMOVEVALUEINMM_VALUES,
         N_BackgroundMaskSeverity,
         NestingMaximalSleeveFrequency,
@@ -689,6 +688,8 @@ namespace DentalData
         VIRTUAL_PREPARATION_WAXUP_HEIGHT,
         VIRTUAL_PREPARATION_WAXUP_MODE,
         VirtualExtractionInWizardMode,
+        // One parameter under two spellings.
+        MODE_VIRTUAL_EXTRACTION_IN_WIZARD = VirtualExtractionInWizardMode,
         VirtualExtractionOrCopyInWizardMode,
         VirtualExtractonInWizardMode,
         VirtualFreeformOfferedThicknessPercentage,
