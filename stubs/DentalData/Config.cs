@@ -1254,6 +1254,24 @@ namespace DentalData
 
             /// <summary>The front symmetry takes the teeth up to this position in each quadrant (3: incisors and canines).</summary>
             public static int ChainModeFrontSymmetryUpToToothRange { get; set; } = 3;
+
+            /// <summary>The waxup multi-tooth segmentation step is offered.</summary>
+            public static bool WaxupMultiToothSegmentationAllowed { get; set; } = true;
+
+            /// <summary>The wizard offers the waxup multi-tooth segmentation first for waxups.</summary>
+            public static bool WaxupMultiToothSegmentationAllowedInWizard { get; set; } = true;
+
+            /// <summary>The step also applies to generic visualization scans it did not convert itself.</summary>
+            public static bool WaxupMultiToothSegmentationAlwaysAllowOnGenericVisualizationScan { get; set; }
+
+            /// <summary>The segmented waxup stays with all its teeth.</summary>
+            public static bool WaxupMultiToothSegmentationAlwaysKeepInAllTeeth { get; set; }
+
+            /// <summary>A segmented waxup is always converted to a generic visualization scan.</summary>
+            public static bool WaxupMultiToothSegmentationAlwaysConvertToGenericVisualizationScan { get; set; }
+
+            /// <summary>A converted waxup's name shows that it is a generic visualization.</summary>
+            public static bool WaxupMultiToothSegmentationAlwaysConvertToGenericVisualizationScanSetName { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

@@ -77,7 +77,7 @@ namespace DentalProcessors
         }
 
         /// <summary>
-        /// Pontics, measured if still unknown, switch to the MainTooth-first collection. The type
+        /// Pontics (waxup teeth counted as pontics) switch to the MainTooth-first collection. The type
         /// of the part GetPartByType finds is returned, and the first collection entry is used only
         /// when no such part exists. Example: a non-pontic tooth with neither part yields
         /// ContactSurface.
@@ -86,7 +86,7 @@ namespace DentalProcessors
         {
             var baseTypes = GetSegmentedToothPartTypes();
 
-            if (LoadToothmodelProcessor.IsPontic(t, measureIfUnknown: true))
+            if (LoadToothmodelProcessor.IsPontic(t, considerWaxupTeethAsPontics: true))
             {
                 baseTypes = GetSegmentedToothPartTypesPonticFirst();
             }
