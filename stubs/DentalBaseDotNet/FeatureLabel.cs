@@ -3,7 +3,13 @@ namespace DentalBaseDotNet
 {
     public enum FeatureLabel
     {
-        None,
+        None = 0,
+        // No label: the sources spell it several ways.
+        FEATURE_NONE = None,
+        NO_Label = None,
+        NoFeature = None,
+        none = None,
+        MESH_VERTEXLABEL_NONE = None,
         AbutmentBottomMargin,
         AllFeatures,
         AllLabels,
@@ -20,7 +26,6 @@ namespace DentalBaseDotNet
         DecidedGreyIncisalEdge,
         Deleted,
         ExcludedFromBoundaryDetection,
-        FEATURE_NONE,
         FeatureLabel_BoundingBox,
         FEATURELABELINSIDE,
         FForbiddenByObjectList,
@@ -36,15 +41,11 @@ namespace DentalBaseDotNet
         Inlay,
         Invalid,
         MESH_EDGELABEL_BORDER,
-        MESH_VERTEXLABEL_NONE,
         MeshVertexFeature0,
         MeshVisible,
-        NO_Label,
-        NoFeature,
         NOFEATURELABELS,
         NoLabelsNoOpposingToothLabeled,
         NonAdjustableEntity,
-        none,
         NOT_CLASSIFIED,
         NOTICABLE,
         plain,
