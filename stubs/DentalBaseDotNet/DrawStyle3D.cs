@@ -30,5 +30,14 @@ namespace DentalBaseDotNet
 
         /// <summary>Not drawn in 3D (an arrow shown only as its 2D marker).</summary>
         DrawStyle3D_Off,
+
+        /// <summary>Drawn flat shaded.</summary>
+        DS3D_FLAT,
+
+        /// <summary>The edges are drawn.</summary>
+        Edge,
+
+        /// <summary>The edges and the normal are drawn.</summary>
+        EdgeAndNormal,
     }
 }

@@ -891,7 +891,7 @@ namespace DentalBaseDotNet
         /// <summary>Gives every vertex the same weight in a deformation of the mesh.</summary>
         public void ResetMeshDeformationWeights(float weight)
         {
-            m_MeshDeformationWeights = System.Linq.Enumerable.Repeat(weight, VertexCount).ToArray();
+            m_DeformationWeights = System.Linq.Enumerable.Repeat((double)weight, VertexCount).ToArray();
         }
 
         /// <summary>Gives the vertices labelled with the old label the new one.</summary>
@@ -1105,6 +1105,58 @@ namespace DentalBaseDotNet
                 string name = FileName?.ToLowerInvariant() ?? "";
                 return name.EndsWith(".csdfa") || name.EndsWith(".lcsdfa");
             }
+        }
+
+        /// <summary>The vertex nearest to the point (world coordinates), or null without a mesh.</summary>
+        public ObjectPartInfo findNearestPoint(Vec3 pos)
+        {
+            Vec3[] vertices = GetVerticesInWorld();
+            int nearest = -1;
+            for (int i = 0; i < vertices.Length; i++)
+                if (nearest < 0 || vertices[i].distanceTo(pos) < vertices[nearest].distanceTo(pos))
+                    nearest = i;
+            return nearest < 0 ? null : new ObjectPartInfo(this) { VertexID = nearest, Vertex = GetVertexAt(nearest), LocationGlobal = vertices[nearest] };
+        }
+
+        /// <summary>The vertex nearest to the other object's vertices within the distance (world coordinates), or null.</summary>
+        public ObjectPartInfo findNearestPoint(ViewerObject other, double maxDistance)
+        {
+            Vec3[] vertices = GetVerticesInWorld(), others = other.GetVerticesInWorld();
+            int nearest = -1;
+            double best = maxDistance;
+            for (int i = 0; i < vertices.Length; i++)
+                foreach (Vec3 o in others)
+                    if (vertices[i].distanceTo(o) <= best)
+                    {
+                        best = vertices[i].distanceTo(o);
+                        nearest = i;
+                    }
+            return nearest < 0 ? null : new ObjectPartInfo(this) { VertexID = nearest, Vertex = GetVertexAt(nearest), LocationGlobal = vertices[nearest] };
+        }
+
+        /// <summary>How transparent the object is drawn by stippling (0 none, 1 fully).</summary>
+        public double StippleTransparency { get; set; }
+
+        /// <summary>An object of the scene with the mesh read from the file (an empty mesh when it cannot be read), its mesh
+        /// moved so that its bounding box is centred at the origin when centralize; added to the scene when addToViewer.</summary>
+        public ViewerObject(DentalData.Scene scene, string fileName, bool addToViewer, bool centralize)
+            : this(scene)
+        {
+            LoadMeshFromFile(fileName);
+            FileName = fileName;
+            if (centralize && m_Mesh != null && m_Mesh->VertexCount > 0)
+            {
+                ABox3 box = BoundingBox;
+                IMesh.Transform(m_Mesh, Matrix4.Translation(MatrixToWorld.Inverse().Mult((box.Min + box.Max) * 0.5) * -1.0));
+            }
+            if (addToViewer)
+                scene?.AddObject(this);
+        }
+
+        /// <summary>The user presses the mouse on the object where the mouse ray hits it (raises OnMouseDownObject).</summary>
+        public void MouseDownOnObject(Vec3 collisionPoint)
+        {
+            OnMouseDownObject?.Invoke(this, new OnMouseDownObjectArgs(collisionPoint));
         }
     }
 }

@@ -1268,6 +1268,33 @@ namespace DentalData
                 path = translated;
                 return true;
             }
+
+            /// <summary>The cylinders that meshes are made of get closed ends (rings of their caps; 0: open).</summary>
+            public static int AddRemoveMeshCreateCylinderCloseEnds { get; set; } = 1;
+
+            /// <summary>Where the implant libraries are downloaded from (none set).</summary>
+            public static string AbutmentMatchingDownloadURL { get; set; }
+
+            /// <summary>The model implant step shows no prototype warning.</summary>
+            public static bool ModelCreatorHidePrototypeWarningImplants { get; set; }
+
+            /// <summary>The waxup multi-tooth segmentation step is offered.</summary>
+            public static bool WaxupMultiToothSegmentationAllowed { get; set; } = true;
+
+            /// <summary>The wizard offers the waxup multi-tooth segmentation first for waxups.</summary>
+            public static bool WaxupMultiToothSegmentationAllowedInWizard { get; set; } = true;
+
+            /// <summary>The step also applies to generic visualization scans it did not convert itself.</summary>
+            public static bool WaxupMultiToothSegmentationAlwaysAllowOnGenericVisualizationScan { get; set; }
+
+            /// <summary>The segmented waxup stays with all its teeth.</summary>
+            public static bool WaxupMultiToothSegmentationAlwaysKeepInAllTeeth { get; set; }
+
+            /// <summary>A segmented waxup is always converted to a generic visualization scan.</summary>
+            public static bool WaxupMultiToothSegmentationAlwaysConvertToGenericVisualizationScan { get; set; }
+
+            /// <summary>A converted waxup's name shows that it is a generic visualization.</summary>
+            public static bool WaxupMultiToothSegmentationAlwaysConvertToGenericVisualizationScanSetName { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>
@@ -1318,6 +1345,18 @@ namespace DentalData
             public static System.Drawing.Color GetColorFreeform(string name)
             {
                 return System.Drawing.Color.Empty;
+            }
+
+            /// <summary>The colour definition of the name: no colour table is loaded here, so one of no colour (Color.Empty), fully opaque.</summary>
+            public static DentalConfig.ColorDefinition GetColorDefinition(string name)
+            {
+                return new DentalConfig.ColorDefinition { Name = name };
+            }
+
+            /// <summary>The material of the colour definition (named after it, of its colour).</summary>
+            public static DentalBaseDotNet.RenderMaterial GetRenderMaterial(DentalConfig.ColorDefinition color)
+            {
+                return new DentalBaseDotNet.RenderMaterial(color.Name) { ColorDiffuse = color.Color };
             }
         }
 

@@ -434,6 +434,44 @@ public static unsafe class Module1
     {
     }
 
+    // The guide bottom extraction's licence check states (0 not asked yet, 1 being asked or refused, 2 granted): of the step and of its moving and static jaw variants.
+    public static int aals;
+
+    public static int aant;
+
+    public static int aanu;
+
+    // The guide structures step's licence check states (0 not asked yet, 1 being asked or refused, 2 granted) are ApplicableTeethLicenseCheckState and ForbiddenPartsLicenseCheckState.
+
+    /// <summary>What a failed licence check of the guide structures calls: it reports the missing licence and returns.</summary>
+    public static void OnMissingLicense()
+    {
+        OnDongleCheckFailed();
+    }
+
+    /// <summary>The length of the vector (a, b) (the C library's hypot).</summary>
+    public static double hypot(double a, double b)
+    {
+        return Math.Sqrt(a * a + b * b);
+    }
+
+    /// <summary>Whether the native attachment component's placement is valid: its flag after its part's jaws (two ints: jaws, valid).</summary>
+    public static bool auqj(void* component)
+    {
+        return component != null && ((int*)component)[1] != 0;
+    }
+
+    /// <summary>The jaws the native model part lies on (its first int): 1 upper, 2 lower, 3 both, 0 none.</summary>
+    public static int auqi(void* part)
+    {
+        return part != null ? *(int*)part : 0;
+    }
+
+    /// <summary>Destructs the native attachment manager before its memory is freed: it holds nothing of its own here.</summary>
+    public static void DestructModelAttachments(void* manager)
+    {
+    }
+
     /// <summary>Orders teeth along the arches (from the patient's upper right to lower right).</summary>
     public static int CompareTeeth(DentalData.Tooth a, DentalData.Tooth b)
     {
@@ -546,10 +584,29 @@ public static unsafe class Module1
         return DentalBaseDotNet.RetVal.OK;
     }
 
-    // The guide bottom extraction's licence check states (0 not asked yet, 1 being asked or refused, 2 granted): of the step and of its moving and static jaw variants.
-    public static int aals;
+    /// <summary>The parameter of the jaw curve's point nearest to pt.</summary>
+    public static float abkd(DentalBase.xt.xu* curve, DentalBase.yv* pt)
+    {
+        return DentalBase.xt.xu.NearestParameter(curve, pt);
+    }
 
-    public static int aant;
+    /// <summary>Sets the colour from red, green and blue in 0..1 and alpha in 0..255.</summary>
+    public static void ykb(DentalBase.ColorRGBA* color, float r, float g, float b, int alpha)
+    {
+        color->r = (byte)Math.Round(Math.Max(0f, Math.Min(1f, r)) * 255f);
+        color->g = (byte)Math.Round(Math.Max(0f, Math.Min(1f, g)) * 255f);
+        color->b = (byte)Math.Round(Math.Max(0f, Math.Min(1f, b)) * 255f);
+        color->a = (byte)alpha;
+    }
 
-    public static int aanu;
+    // The licence check states of modules 18 and 2 (0 not asked yet, 1 being asked or refused, 2 granted).
+    public static int DongleModule18CheckState;
+
+    public static int DongleModule2CheckState;
+
+    /// <summary>What a failed licence check calls: it reports the missing licence and returns.</summary>
+    public static void abortprocess()
+    {
+        OnDongleCheckFailed();
+    }
 }
