@@ -29,6 +29,9 @@ namespace DentalBaseDotNet
         /// <summary>The object collides with the mouse by the viewer's latest rule.</summary>
         LATEST,
 
+        /// <summary>The mouse does not pick the object.</summary>
+        Disabled,
+
         /// <summary>The whole object collides with the mouse.</summary>
         Complete,
 

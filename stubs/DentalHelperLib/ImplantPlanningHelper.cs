@@ -561,5 +561,17 @@ namespace DentalHelperLib
         {
             return obj == null ? null : OpenedImplantPlanningViews.Find(v => ReferenceEquals(v.CutTextureObjectPrimary, obj));
         }
+
+        /// <summary>Whether the tooth's sleeve has its pillar (the pillar step made it).</summary>
+        public static bool HasSleevePillar(Tooth tooth)
+        {
+            return tooth?[ToothPartType.ImplantPlanningSleevePillarStructure] != null;
+        }
+
+        public static void DeselectAllAnchorPins()
+        {
+            foreach (AnchorPin pin in AnchorPins)
+                pin.IsSelected = false;
+        }
     }
 }
