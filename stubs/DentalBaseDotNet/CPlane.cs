@@ -56,11 +56,11 @@ namespace DentalBaseDotNet
         /// <summary>The same plane facing the other way.</summary>
         public static CPlane operator -(CPlane plane) => new CPlane(-plane.Normal, plane.Point);
 
+        /// <summary>A plane that is not set: zero normal at the origin.</summary>
+        public static CPlane Zero => default(CPlane);
+
         /// <summary>The plane x = 0.</summary>
         public static CPlane XPlane => new CPlane(new Vec3(1, 0, 0), 0.0);
-
-        /// <summary>The plane without a normal (not valid).</summary>
-        public static CPlane Zero => new CPlane(Vec3.Zero, Vec3.Zero);
 
         /// <summary>Makes the plane invalid.</summary>
         public void invalidate()
@@ -73,5 +73,11 @@ namespace DentalBaseDotNet
         {
             return new CPlane(Normal, Point + Normal.GetNormalized() * distance);
         }
+
+        /// <summary>A unit vector in the plane.</summary>
+        public Vec3 BasisVector0 => Normal.GetOrthogonalVector().GetNormalized();
+
+        /// <summary>The unit vector in the plane at right angles to BasisVector0 (normal x BasisVector0).</summary>
+        public Vec3 BasisVector1 => Normal.Cross(BasisVector0).GetNormalized();
     }
 }

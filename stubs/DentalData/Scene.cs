@@ -133,12 +133,6 @@ namespace DentalData
                 OnPolygonSelectionModeDone?.Invoke(polygon);
         }
 
-        /// <summary>The scene as the viewer that shows it.</summary>
-        public static explicit operator Viewer(Scene scene)
-        {
-            return scene.Viewer;
-        }
-
         /// <summary>Asks for a redraw soon.</summary>
         public void EnforceDrawSoon()
         {
@@ -328,6 +322,33 @@ namespace DentalData
         public void RaiseMouseLeaveObject(ViewerMouseEventArgs args)
         {
             OnMouseLeaveObject?.Invoke(args);
+        }
+
+        /// <summary>The scene as the viewer that shows it (none for no scene).</summary>
+        public static implicit operator Viewer(Scene scene)
+        {
+            return scene?.Viewer;
+        }
+
+        /// <summary>Raised while the user moves an object freely: the viewer's event.</summary>
+        public event OnViewerFreeformMovementEventHandler OnViewerFreeformMovement
+        {
+            add { Viewer.OnViewerFreeformMovement += value; }
+            remove { Viewer.OnViewerFreeformMovement -= value; }
+        }
+
+        /// <summary>Raised when an object is taken out of the scene by the user (the stand-in's scene raises it nowhere).</summary>
+        public event OnRemoveObjectEvent OnRemoveObject;
+
+        /// <summary>The mouse buttons that move objects freely.</summary>
+        public ViewerMouseButtons FreeformButtons { get; set; }
+
+        /// <summary>A text marker at the position, added to the scene.</summary>
+        public TextObject AddTextMarker(Vec3 position, string text, double size, System.Drawing.Color color)
+        {
+            var marker = Viewer.AddTextMarker(position, text, size, color);
+            AddObject(marker);
+            return marker;
         }
     }
 }

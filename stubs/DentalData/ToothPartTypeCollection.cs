@@ -520,6 +520,23 @@ namespace DentalData
         /// <summary>The meshes computed from a DICOM volume (its isosurface, its teeth ...).</summary>
         public static ToothPartTypeCollection MeshesExtractedFromDicomData => Named("Dicom");
 
+        /// <summary>What the guide bottom extraction makes: the extracted base mesh or the extracted gingiva surface.</summary>
+        public static ToothPartTypeCollection ExtractSurgicalGuideBottomOutputTypes => new ToothPartTypeCollection(ToothPartType.ExtractedBaseMesh, ToothPartType.ExtractedGingivaSurface);
+
+        /// <summary>What the guide's attachments must keep clear of: the implants, anchor pins and nerves, and the sleeves.</summary>
+        public static ToothPartTypeCollection SurgicalGuideAddRemoveStructuresProcessorToothPartsForCollisionDetection => TestForCollisionsInImplantPlanning.Join(Named("Sleeve"));
+
+        /// <summary>The same for the fixation guide's attachments.</summary>
+        public static ToothPartTypeCollection SurgicalGuideAttachmentsForFixationGuideProcessorToothPartsForCollisionDetection => SurgicalGuideAddRemoveStructuresProcessorToothPartsForCollisionDetection;
+
+        /// <summary>The parts a guide layer may be made of: the mounts, the scans and models a guide is designed on, the fixation guide.</summary>
+        public static ToothPartTypeCollection SelectableToothPartTypesForSurgicalGuideLayerComposition => new ToothPartTypeCollection(ToothPartType.Part194_PillarSupport, ToothPartType.Part254_AnchorPinMount,
+            ToothPartType.Surg193_Digital_Scan_StaticJaw, ToothPartType.Surg340_MasterModelScanData, ToothPartType.Surg360_MasterModelFromRemovableDenture, ToothPartType.MiscModel_PresurgicalModel,
+            ToothPartType.SplintModel_DiagnosticModel, ToothPartType.Surg342_FixationGuide);
+
+        /// <summary>The designed prosthesis a prosthetic guide is made of: the merged bridges and wax-ups.</summary>
+        public static ToothPartTypeCollection DesignedPartsForProstheticGuides => MergedBridgesOrWaxups;
+
         /// <summary>The scans hidden while the denture is designed.</summary>
         public static ToothPartTypeCollection DentureScanPartsToBeHiddenDuringDentureDesign => ScanDataOfJaw;
 
@@ -556,8 +573,5 @@ namespace DentalData
         public static ToothPartTypeCollection MergedBars => Named("MergedBar");
 
         public static ToothPartTypeCollection OverPressed => Named("OverPress");
-
-        /// <summary>What the guide bottom extraction makes: the extracted base mesh or the extracted gingiva surface.</summary>
-        public static ToothPartTypeCollection ExtractSurgicalGuideBottomOutputTypes => new ToothPartTypeCollection(ToothPartType.ExtractedBaseMesh, ToothPartType.ExtractedGingivaSurface);
     }
 }
