@@ -859,5 +859,8 @@ namespace DentalHelperLib
             var options = new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = numThreads > 0 ? numThreads : Environment.ProcessorCount };
             System.Threading.Tasks.Parallel.ForEach(objects, options, o => action(o));
         }
+
+        /// <summary>The part type of the object the step was started on (StartLocationInfo); null when it was not started on a tooth part.</summary>
+        public ToothPartType? StartInfoLocationPartType => (StartLocationInfo?.ViewerObject as ToothPart)?.PartType;
     }
 }

@@ -113,5 +113,14 @@ namespace DentalHelperLib
         {
             AddPart(part, storeMesh);
         }
+
+        /// <summary>Adds a part (as AddPart of a tooth part) or another object (as an edit object) met as a viewer object.</summary>
+        public void AddPart(ViewerObject obj, bool storeMesh, bool alsoSharedParts)
+        {
+            if (obj is ToothPart part)
+                AddPart(part, storeMesh, alsoSharedParts);
+            else
+                AddPart(obj, storeMesh);
+        }
     }
 }

@@ -483,7 +483,7 @@ public partial class LoadSingleToothmodelProcessorNew : LoadToothmodelProcessor
     }
     #endregion
 
-    public unsafe LoadSingleToothmodelProcessorNew() : base(true)
+    public unsafe LoadSingleToothmodelProcessorNew() : base()
     {
         this.ControlTypeName = null;
         this.MultithreadAction = false;
@@ -669,7 +669,7 @@ public partial class LoadSingleToothmodelProcessorNew : LoadToothmodelProcessor
 
                 foreach (var tt in bri)
                 {
-                    if (IsPontic(tt)) listOfPontics++;
+                    if (IsPontic(tt, false)) listOfPontics++;
                 }
 
                 // Example: a three-tooth bridge with one pontic has 3 - 1 = 2 non-pontic teeth, so
@@ -990,7 +990,7 @@ public partial class LoadSingleToothmodelProcessorNew : LoadToothmodelProcessor
         for (var i = jaw.Count - 1; i >= 0; i--)
         {
             var t = jaw[i];
-            if (!IsPontic(t) && t != this.CurrentTooth)
+            if (!IsPontic(t, false) && t != this.CurrentTooth)
             {
                 jaw.Remove(t);
             }
@@ -1005,7 +1005,7 @@ public partial class LoadSingleToothmodelProcessorNew : LoadToothmodelProcessor
         for (var i = jaw.Count - 1; i >= 0; i--)
         {
             var t = jaw[i];
-            if (!IsPontic(t) && t != this.CurrentTooth)
+            if (!IsPontic(t, false) && t != this.CurrentTooth)
             {
                 jaw.Remove(t);
             }
@@ -1127,7 +1127,7 @@ public partial class LoadSingleToothmodelProcessorNew : LoadToothmodelProcessor
             {
                 // The current tooth is skipped even when it is a pontic, so only the other pontics
                 // of the bridge lose their library model.
-                if (IsPontic(thisBridge) && thisBridge != this.CurrentTooth)
+                if (IsPontic(thisBridge, false) && thisBridge != this.CurrentTooth)
                 {
                     var libTP = GetLibraryModel(thisBridge);
                     if (libTP != null) libTP.RemovePart();

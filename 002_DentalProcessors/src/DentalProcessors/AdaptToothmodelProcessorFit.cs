@@ -1,0 +1,41 @@
+using DentalBaseDotNet;
+using DentalData;
+
+namespace DentalProcessors
+{
+    public partial class AdaptToothmodelProcessor
+    {
+        /// <summary>
+        /// Adapts the model part in place to the tooth's preparation (GetPreparationPart, else the
+        /// tooth's input part): the model is moved along the tooth's occlusal axis (the model's when
+        /// the tooth has none) until its lowest point lies at the level of the preparation's lowest
+        /// point, the margin it stands on. Without a preparation the model stays as it is.
+        /// </summary>
+        public virtual void FinalizeActionForTooth(Tooth tooth, ToothPart tpAdapt)
+        {
+            ToothPart preparation = GetPreparationPart(tooth) ?? GetPartForInput(tooth);
+            if (tpAdapt == null || preparation == null || tpAdapt.TriangleCount == 0 || preparation.TriangleCount == 0)
+            {
+                System.GC.KeepAlive(this);
+                return;
+            }
+            Vec3 axis = tooth.AxisOcclusal;
+            if (axis.isNaN_Or_Infinity || axis.isZeroVector)
+                axis = tpAdapt.AxisOcclusal;
+            axis = axis.GetNormalized();
+            double lift = Lowest(preparation, axis) - Lowest(tpAdapt, axis);
+            tpAdapt.MatrixToWorld = tpAdapt.MatrixToWorld * Matrix4.Translation(axis * lift);
+            tpAdapt.ApplyTransformationToMesh();
+            tpAdapt.SetProcessorsUsed(GetType());
+            System.GC.KeepAlive(this);
+        }
+
+        private static double Lowest(ToothPart part, Vec3 axis)
+        {
+            double lowest = double.PositiveInfinity;
+            foreach (Vec3 v in part.GetVerticesInWorld())
+                lowest = System.Math.Min(lowest, v.Dot(axis));
+            return lowest;
+        }
+    }
+}
