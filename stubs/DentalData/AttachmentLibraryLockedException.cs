@@ -15,5 +15,19 @@ namespace DentalData
         public string LibName { get; }
 
         public string FileName { get; }
+
+        /// <summary>The attachment library file may not be used (its library is not named).</summary>
+        public AttachmentLibraryLockedException(string fileName)
+            : base("The attachment library file is locked: " + fileName)
+        {
+            FileName = fileName;
+        }
+
+        /// <summary>The attachment library file may not be used: its encryption did not open (the inner exception).</summary>
+        public AttachmentLibraryLockedException(string fileName, Exception inner)
+            : base("The attachment library file is locked: " + fileName, inner)
+        {
+            FileName = fileName;
+        }
     }
 }

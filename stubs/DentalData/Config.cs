@@ -1295,6 +1295,9 @@ namespace DentalData
 
             /// <summary>A converted waxup's name shows that it is a generic visualization.</summary>
             public static bool WaxupMultiToothSegmentationAlwaysConvertToGenericVisualizationScanSetName { get; set; }
+
+            /// <summary>Whether the tooth models' bottoms are marked below the cervical line after loading (to correct their centre of bottom).</summary>
+            public static bool LoadToothmodelCorrectCenterOfBottom { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

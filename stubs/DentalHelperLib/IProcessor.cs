@@ -859,5 +859,11 @@ namespace DentalHelperLib
             var options = new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = numThreads > 0 ? numThreads : Environment.ProcessorCount };
             System.Threading.Tasks.Parallel.ForEach(objects, options, o => action(o));
         }
+
+        /// <summary>Makes the step answer for the wizard (CalculateApplicableTeethForWizard true) whoever asks it.</summary>
+        public void SetCalculateApplicableTeethForWizardForceEnabled()
+        {
+            CalculateApplicableTeethForWizard = true;
+        }
     }
 }

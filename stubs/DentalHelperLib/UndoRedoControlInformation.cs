@@ -113,5 +113,14 @@ namespace DentalHelperLib
         {
             AddPart(part, storeMesh);
         }
+
+        /// <summary>Adds the object: a part as AddPart(part, storeMesh), any other object as an edit object.</summary>
+        public void AddPart(ViewerObject obj, bool storeMesh, bool alsoSharedParts)
+        {
+            if (obj is ToothPart part)
+                AddPart(part, storeMesh);
+            else
+                AddPart(obj, storeMesh);
+        }
     }
 }

@@ -609,4 +609,32 @@ public static unsafe class Module1
     {
         OnDongleCheckFailed();
     }
+
+    /// <summary>The native tooth-to-tooth connector settings (mm): the longest connection, the largest gap between the teeth.</summary>
+    public static double ToothToToothMaxConnectionDistance = 1.0;
+
+    public static double ToothToToothMaxDistanceBetweenTeeth = 0.5;
+
+    /// <summary>The native tooth-to-tooth connector switches: debug output, smoothing off.</summary>
+    public static bool ToothToToothDebug;
+
+    public static bool ToothToToothDisableSmoothing;
+
+    /// <summary>Hands the tooth-to-tooth connector settings to the native module (kept here).</summary>
+    public static void InitToothToToothSettings(double maxConnectionDistance, double maxDistanceBetweenTeeth)
+    {
+        ToothToToothMaxConnectionDistance = maxConnectionDistance;
+        ToothToToothMaxDistanceBetweenTeeth = maxDistanceBetweenTeeth;
+    }
+
+    public static void InitToothToToothDebugSettings(bool debug, bool disableSmoothing)
+    {
+        ToothToToothDebug = debug;
+        ToothToToothDisableSmoothing = disableSmoothing;
+    }
+
+    /// <summary>Resets the control points the native module keeps with a mesh: the stand-in's meshes keep none.</summary>
+    public static void ResetMeshControlPoints(DentalBase.IMesh* mesh)
+    {
+    }
 }

@@ -78,7 +78,7 @@ namespace DentalProcessors
 		{
 			get
 			{
-				ColorProviderCAD @default = Config.ColorParams;
+				ColorProviderCAD @default = ColorProviderCAD.Current;
 				Color white = Color.White;
 				Color color = @default.GetColor("ConnectorEditInterface.Text", white);
 				// Keeps this instance reachable until the colour lookup has finished.
@@ -204,7 +204,7 @@ namespace DentalProcessors
 						}
 						else if (argsMayBeNull.MouseEventArgs.Button == MouseButtons.Left)
 						{
-							ColorProviderCAD myConfig = Config.ColorParams;
+							ColorProviderCAD myConfig = ColorProviderCAD.Current;
 							Color buttonnormaldefault = Color.Orange;
 							Color color = myConfig.GetColor("ConnectorEditInterface.ContactPointPreview", buttonnormaldefault);
 							// With Control held the user places contact points on the teeth;
@@ -212,7 +212,7 @@ namespace DentalProcessors
 							// instead.
 							if (Control.ModifierKeys != Keys.Control)
 							{
-								ColorProviderCAD myConfig2 = Config.ColorParams;
+								ColorProviderCAD myConfig2 = ColorProviderCAD.Current;
 								Color buttonnormaldefault2 = Color.YellowGreen;
 								// Uses the same colour key as the contact point preview but with a
 								// different default, so it only differs from it when the key is

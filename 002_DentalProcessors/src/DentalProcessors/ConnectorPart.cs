@@ -17,6 +17,7 @@ using System.Runtime.Serialization;
 using DentalConfig;
 using System.Windows.Forms;
 using DentalBase;
+using DentalGUIHelper;
 
 namespace DentalProcessors
 {
@@ -332,8 +333,8 @@ namespace DentalProcessors
             {
                 unsafe
                 {
-                    DentalBase.Module1.InitToothToToothSettings(Config.ApplicationSettings.BridgeConnectorToothToToothMaxConnectionDistance, Config.ApplicationSettings.BridgeConnectorToothToToothMaxDistanceBetweenTeeth);
-                    DentalBase.Module1.InitToothToToothDebugSettings(Config.ApplicationSettings.DebugBridgeConnectorToothToTooth, Config.ApplicationSettings.BridgeConnectorToothToToothDisableSmoothing);
+                    Module1.InitToothToToothSettings(Config.ApplicationSettings.BridgeConnectorToothToToothMaxConnectionDistance, Config.ApplicationSettings.BridgeConnectorToothToToothMaxDistanceBetweenTeeth);
+                    Module1.InitToothToToothDebugSettings(Config.ApplicationSettings.DebugBridgeConnectorToothToTooth, Config.ApplicationSettings.BridgeConnectorToothToToothDisableSmoothing);
                 }
             }
         }
@@ -876,7 +877,7 @@ namespace DentalProcessors
         {
             unsafe
             {
-                DentalBase.Module1.ResetMeshControlPoints(this.GetMesh());
+                Module1.ResetMeshControlPoints(this.GetMesh());
             }
             GC.KeepAlive(this);
         }

@@ -252,7 +252,7 @@ namespace DentalProcessors {
 		/// Virtual so derived processors can override it; here it defers to the base.
 		/// </summary>
 		public virtual bool IsPontic( Tooth t, bool considerWaxupTeethAsPontics ) {
-			return base.IsPontic( t, considerWaxupTeethAsPontics );
+			return LoadToothmodelProcessor.IsPontic( t, considerWaxupTeethAsPontics );
 		}
 		
 		/// <summary>

@@ -11,6 +11,9 @@ using DentalBaseDotNet;
 using welnodor.Maintenance;
 using DentalProcessors.Models.Interface;
 using System.Text.RegularExpressions;
+using MessageBoxButton = System.Windows.MessageBoxButton;
+using MessageBoxResult = System.Windows.MessageBoxResult;
+using ImageSource = System.Windows.Media.ImageSource;
 
 namespace DentalProcessors
 {
@@ -3805,7 +3808,7 @@ namespace DentalProcessors
 							// The Det3 check within 0.0001 of 1 rejects any result that scales or
 							// mirrors. For example, a reflection gives a determinant of -1 and is
 							// refused.
-							if (!m2.isNaN_Or_Infinity && !m2.isZero && !(Math.Abs(m2.Det3 - 1.0) > 0.0001))
+							if (!m2.isNaN_Or_Infinity && !m2.isZero && !(Math.Abs(m2.Det4 - 1.0) > 0.0001))
 							{
 								Matrix4 m3 = m2;
 								Matrix4 matrixToWorld = libraryModel2.MatrixToWorld;
