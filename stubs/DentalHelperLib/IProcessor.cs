@@ -862,5 +862,11 @@ namespace DentalHelperLib
 
         /// <summary>The part type of the object the step was started on (StartLocationInfo); null when it was not started on a tooth part.</summary>
         public ToothPartType? StartInfoLocationPartType => (StartLocationInfo?.ViewerObject as ToothPart)?.PartType;
+
+        /// <summary>Makes the step answer for the wizard (CalculateApplicableTeethForWizard true) whoever asks it.</summary>
+        public void SetCalculateApplicableTeethForWizardForceEnabled()
+        {
+            CalculateApplicableTeethForWizard = true;
+        }
     }
 }
