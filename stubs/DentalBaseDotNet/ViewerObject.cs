@@ -29,7 +29,12 @@ namespace DentalBaseDotNet
         public double Opacity { get; set; } = 1.0;
 
         /// <summary>The opacity, negative while the object is hidden.</summary>
-        public double OpacitySignedWithVisibility => Visible ? Opacity : -Opacity;
+        public double OpacitySignedWithVisibility
+        {
+            get => Visible ? Opacity : -Opacity;
+            // The sign (also of a zero) is the visibility, the size the opacity.
+            set { Visible = BitConverter.DoubleToInt64Bits(value) >= 0; Opacity = Math.Abs(value); }
+        }
 
         public Matrix4 MatrixToWorld { get; set; } = Matrix4.Identity;
 
@@ -1158,5 +1163,8 @@ namespace DentalBaseDotNet
         {
             OnMouseDownObject?.Invoke(this, new OnMouseDownObjectArgs(collisionPoint));
         }
+
+        /// <summary>Raised when the object's render effect changed.</summary>
+        public event OnRenderEffectChangedEvent OnRenderEffectChanged;
     }
 }

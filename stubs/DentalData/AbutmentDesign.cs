@@ -5,5 +5,8 @@ namespace DentalData
     {
         /// <summary>The design's name in the library.</summary>
         public string Name { get; set; }
+
+        /// <summary>The abutment design implementation version the design is made for.</summary>
+        public int VersionNumber { get; set; }
     }
 }

@@ -306,8 +306,8 @@ namespace DentalData
 
             public static int AddRemoveMeshCreateCylinderSlices { get; set; } = 16;
 
-            /// <summary>The abutment design's implementation version new designs use.</summary>
-            public static int AbutmentDesignImplementationVersion { get; set; } = 2;
+            /// <summary>The abutment design's implementation version new designs use (null: not set).</summary>
+            public static int? AbutmentDesignImplementationVersion { get; set; } = 2;
 
             public static bool ImplantTypeSubstructureScanVirtualGingivaBottomInWizard { get; set; }
 
@@ -1295,6 +1295,9 @@ namespace DentalData
 
             /// <summary>A converted waxup's name shows that it is a generic visualization.</summary>
             public static bool WaxupMultiToothSegmentationAlwaysConvertToGenericVisualizationScanSetName { get; set; }
+
+            /// <summary>The highest abutment design implementation version that a construction parameter may ask for (null: not set).</summary>
+            public static int? AbutmentDesignImplementationVersionMaxSupported { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

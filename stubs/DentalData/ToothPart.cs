@@ -1092,5 +1092,49 @@ namespace DentalData
             }
             return max - min;
         }
+
+        // The native emergence profile of an emergence profile part, freed with its holder.
+        private EmergenceProfileObjectHolder m_EmergenceProfileObject;
+
+        /// <summary>The native emergence profile of an emergence profile part (made when first asked); null for other parts and disposed ones.</summary>
+        public unsafe EmergenceProfileObject* GetEmergenceProfileObject()
+        {
+            if (PartType != ToothPartType.EmergenceProfilePart || IsDisposedViewerObject)
+                return null;
+            if (m_EmergenceProfileObject == null)
+                m_EmergenceProfileObject = new EmergenceProfileObjectHolder();
+            return m_EmergenceProfileObject.Object;
+        }
+
+        /// <summary>
+        /// Writes the tooth's emergence profile parameters into the part's native profile: the border height as the
+        /// material height on the gingiva, the support radius as the abutment support's offset radius (each when the
+        /// tooth has it); the profile's mesh is rebuilt when asked.
+        /// </summary>
+        public unsafe void WriteConstructionParamsFromToothToEmergenceObject(bool updateVisuals)
+        {
+            EmergenceProfileObject* profile = GetEmergenceProfileObject();
+            Tooth tooth = Tooth;
+            if (profile == null || tooth == null)
+                return;
+            double height = tooth.GetConstructionParam(ConstructionParam.EmergenceProfileBorderHeight0, false);
+            if (!double.IsNaN(height))
+                profile->SetAdditionalMaterialHeightOnGingiva((float)height, true);
+            double radius = tooth.GetConstructionParam(ConstructionParam.EmergenceProfileSupportRadius0, false);
+            if (!double.IsNaN(radius))
+                profile->SetAbutmentSupportOffsetRadius((float)radius, true);
+            if (updateVisuals)
+                profile->UpdateVisuals(false, false);
+        }
+
+        private sealed unsafe class EmergenceProfileObjectHolder
+        {
+            public readonly EmergenceProfileObject* Object = EmergenceProfileObject.Create();
+
+            ~EmergenceProfileObjectHolder()
+            {
+                EmergenceProfileObject.Free(Object);
+            }
+        }
     }
 }

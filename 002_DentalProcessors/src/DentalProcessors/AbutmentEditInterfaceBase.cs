@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Windows.Forms;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Runtime.Serialization;
 using System.Threading;
 
 using DentalBaseDotNet; using DentalData; using DentalHelperLib; using DentalConfig; using DentalServices; using DentalNesting;
@@ -310,13 +311,31 @@ namespace DentalProcessors
 			return v;
 		}
 		#region access initial version data (from constructor)
-        public bool? UseEmergenceEditInterface => m_UseEmergenceEditInterface;
+        public bool? UseEmergenceEditInterface { get => m_UseEmergenceEditInterface; protected set => m_UseEmergenceEditInterface = value; }
         /// <summary>
         /// A null UseEmergenceEditInterface counts as false here, unlike in GetBottomPart where it
         /// counts as true.
         /// </summary>
         public bool HasOrHadEmergenceProfileEditInterfaceOnLastReinitialization => (this.m_CurrentEmergenceProfileEditInterfaceOnLastReinitialization != null ||  (this.UseEmergenceEditInterface ?? false));
 		#endregion
+
+        /// <summary>
+        /// Runs after deserialization to hook up event handlers again. Handlers are only attached
+        /// while editing is enabled, the object has teeth and the viewer object is not disposed. A
+        /// missing edit object is only logged as a session event, and no events are registered.
+        /// </summary>
+        [OnDeserialized]
+        public void OnDeserialized(System.Runtime.Serialization.StreamingContext context)
+        {
+            if (this.GetAbutmentEditObject() == null)
+            {
+                DentalConfig.ErrorReporting.AddSessionEvent("WarningAbutmentEditInterfaceBaseDeserializedWithoutObject3D" + "(ToothNumber=" + this.ToothNumberString + ", PartType=" + ((ToothPartType)((int)(this.PartType))).ToString() + ")");
+            }
+            else
+            {
+                RegisterGUIEvents(IsEditEnabled && Teeth.Count > 0 && IsDisposedViewerObject == false);
+            }
+        }
 		#region methods
         public void UpdateVisuals()
         {

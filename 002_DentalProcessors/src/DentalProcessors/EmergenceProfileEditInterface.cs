@@ -54,6 +54,11 @@ namespace DentalProcessors
         /// </summary>
         public bool IsEditEnabled
         {
+            get
+            {
+                EmergenceProfileObject* emergenceProfileObject = base.GetEmergenceProfileObject();
+                return emergenceProfileObject != null && emergenceProfileObject->GetEditEnabled();
+            }
             set
             {
                 EmergenceProfileObject* emergenceProfileObject = base.GetEmergenceProfileObject();
@@ -110,6 +115,11 @@ namespace DentalProcessors
         /// </summary>
         public int ActivePointID
         {
+            get
+            {
+                EmergenceProfileObject* emergenceProfileObject = base.GetEmergenceProfileObject();
+                return emergenceProfileObject == null ? -1 : emergenceProfileObject->GetActivePoint();
+            }
             set
             {
                 EmergenceProfileObject* emergenceProfileObject = base.GetEmergenceProfileObject();
@@ -883,10 +893,10 @@ namespace DentalProcessors
             Viewer viewer = base.Viewer;
             if (viewer != null)
             {
-                ((Control)viewer).MouseMove -= this.OnViewerMouseMove;
-                ((Control)viewer).MouseDown -= this.OnViewerMouseDown;
-                ((Control)viewer).MouseUp -= this.OnViewerMouseUp;
-                ((Control)viewer).MouseDoubleClick -= this.OnViewerMouseDoubleClick;
+                viewer.MouseMove -= this.OnViewerMouseMove;
+                viewer.MouseDown -= this.OnViewerMouseDown;
+                viewer.MouseUp -= this.OnViewerMouseUp;
+                viewer.MouseDoubleClick -= this.OnViewerMouseDoubleClick;
                 viewer.OnBeginFrame -= this.OnBeginFrameEvent;
                 viewer.OnFinishedFrame -= this.OnFinishedFrameEvent;
                 viewer.OnMouseDownObject -= this._mouseDownObjectEvent;
@@ -909,10 +919,10 @@ namespace DentalProcessors
                             base.OnMouseMoveOverObject += this._mouseMoveObjectEvent;
                             viewer.OnMouseDownObject += this._mouseDownObjectEvent;
                             viewer.OnViewerKeyDown += this.OnViewerKeyDown;
-                            ((Control)viewer).MouseMove += this.OnViewerMouseMove;
-                            ((Control)viewer).MouseDown += this.OnViewerMouseDown;
-                            ((Control)viewer).MouseUp += this.OnViewerMouseUp;
-                            ((Control)viewer).MouseDoubleClick += this.OnViewerMouseDoubleClick;
+                            viewer.MouseMove += this.OnViewerMouseMove;
+                            viewer.MouseDown += this.OnViewerMouseDown;
+                            viewer.MouseUp += this.OnViewerMouseUp;
+                            viewer.MouseDoubleClick += this.OnViewerMouseDoubleClick;
                             viewer.OnBeginFrame += this.OnBeginFrameEvent;
                             viewer.OnFinishedFrame += this.OnFinishedFrameEvent;
                         }
