@@ -53,14 +53,17 @@ namespace DentalProcessors
             return -1;
         }
 
-        /// <summary>A press on one of the profile's points makes it the active one; the profile is stored for undo first.</summary>
+        /// <summary>
+        /// A press on one of the profile's points makes it the active one; the profile is stored for undo first. The
+        /// handler hangs on the part and on the viewer: the second call for the same press finds the point active already.
+        /// </summary>
         private void _mouseDownObjectEvent(object sender, OnMouseDownObjectArgs e)
         {
             if (!object.ReferenceEquals(sender, this) || base.GetEmergenceProfileObject() == null || !this.IsEditEnabled
                 || base.IsDisposedViewerObject || base.Viewer == null || base.Viewer.IsMouseViewIsActivated)
                 return;
             int pointId = PointUnderCursor();
-            if (pointId < 0)
+            if (pointId < 0 || pointId == this.ActivePointID)
                 return;
             base.Backup_StoreData(true);
             this.SetActivePointID(pointId, DirectionRestriction.None);
