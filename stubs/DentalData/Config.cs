@@ -862,7 +862,7 @@ namespace DentalData
 
             public static bool AllowSaveFileForProductionForProstheticMonoblockModelsWithLCSDFA { get; set; }
 
-            public static bool AttachmentLibraryAllowScalingDefault { get; set; }
+            public static int AttachmentLibraryAllowScalingDefault { get; set; }
 
             public static bool AttachmentProcessorForbidden { get; set; }
 
