@@ -31,7 +31,7 @@ namespace DentalHelperLib
 
         public bool JawMovementAllowed = true;
 
-        public bool ForceContinueWithOtherJawInWizardIfNotDoneYetAndApplicable = true;
+        public bool? ForceContinueWithOtherJawInWizardIfNotDoneYetAndApplicable = true;
 
         public List<Tooth> ApplicableTeeth = new List<Tooth>();
 
@@ -862,6 +862,9 @@ namespace DentalHelperLib
 
         /// <summary>The part type of the object the step was started on (StartLocationInfo); null when it was not started on a tooth part.</summary>
         public ToothPartType? StartInfoLocationPartType => (StartLocationInfo?.ViewerObject as ToothPart)?.PartType;
+
+        /// <summary>The name the host knows the step by (its class name).</summary>
+        public string ProcessorName => GetType().Name;
 
         /// <summary>Makes the step answer for the wizard (CalculateApplicableTeethForWizard true) whoever asks it.</summary>
         public void SetCalculateApplicableTeethForWizardForceEnabled()
