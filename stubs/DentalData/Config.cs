@@ -860,6 +860,9 @@ namespace DentalData
 
             public static bool AdaptToothModelShowControl { get; set; }
 
+            /// <summary>A visualization mesh converted to a tooth model becomes an alternative tooth model.</summary>
+            public static bool DentalProjectLoadToothModelsAllowToothModelAlternative { get; set; }
+
             public static bool AllowSaveFileForProductionForProstheticMonoblockModelsWithLCSDFA { get; set; }
 
             public static int AttachmentLibraryAllowScalingDefault { get; set; }

@@ -1092,5 +1092,24 @@ namespace DentalData
             }
             return max - min;
         }
+
+        /// <summary>
+        /// The parts' names joined as the two-argument form; lastSeparator, when given, joins the last two; with
+        /// placeStandardPartsAtBeginning the parts shown by their type (no name of their own) come first. The parts carry no
+        /// transaction number here (useTransactionNumber adds none).
+        /// </summary>
+        public static string GenerateUserConsolidatedReadableStringForListOfToothParts(List<ToothPart> parts, string separator, string lastSeparator, bool useTransactionNumber, bool placeStandardPartsAtBeginning)
+        {
+            List<ToothPart> ordered = parts;
+            if (placeStandardPartsAtBeginning)
+            {
+                ordered = parts.FindAll(p => p.NameOverrideForDisplayOrName == null);
+                ordered.AddRange(parts.FindAll(p => p.NameOverrideForDisplayOrName != null));
+            }
+            List<string> names = ordered.ConvertAll(p => p.NameOverrideForDisplayOrName ?? p.PartType.ToString());
+            if (lastSeparator == null || names.Count < 2)
+                return string.Join(separator, names);
+            return string.Join(separator, names.GetRange(0, names.Count - 1)) + lastSeparator + names[names.Count - 1];
+        }
     }
 }

@@ -573,5 +573,35 @@ namespace DentalData
         public static ToothPartTypeCollection MergedBars => Named("MergedBar");
 
         public static ToothPartTypeCollection OverPressed => Named("OverPress");
+
+        /// <summary>The parts shown in the backward planning's single tooth placement: the jaw's scans, the models and the DICOM data (as in the bridge placement).</summary>
+        public static ToothPartTypeCollection VisibleInLoadSingleToothModelPlacementForBackwardPlanningProcessor => VisibleInLoadBridgeModelsForBackwardPlanningProcessor;
+
+        /// <summary>Each virtual preparation type to its reduced tooth part (the type named after it with "Reduced"), where there is one.</summary>
+        public static Dictionary<ToothPartType, ToothPartType> MapVirtualPreparationToReducedToothPart => MapByName(VirtualPreparations, "Reduced");
+
+        /// <summary>
+        /// The parts a virtual preparation is made from (its bases and segmentations, the trying crowns and veneers, the full
+        /// contour models) that are no virtual preparation with an adapted model themselves, each to the virtual preparation of
+        /// its kind: the veneer one for parts named for veneers, else the crown one (the ortho ones for ortho parts).
+        /// </summary>
+        public static Dictionary<ToothPartType, ToothPartType> MapVirtualPreparationBaseSegmentationPartsToPreparation
+        {
+            get
+            {
+                var map = new Dictionary<ToothPartType, ToothPartType>();
+                var adapted = MapVirtualPreparationToAdaptedToothModel;
+                foreach (ToothPartType t in Named("VirtualPreparationBase", "Trying", "FullContourModel").Distinct())
+                {
+                    if (adapted.ContainsKey(t))
+                        continue;
+                    bool ortho = t.ToString().IndexOf("Ortho", StringComparison.OrdinalIgnoreCase) >= 0;
+                    bool veneer = t.ToString().IndexOf("Veneer", StringComparison.OrdinalIgnoreCase) >= 0;
+                    map.Add(t, ortho ? (veneer ? ToothPartType.OrthoVirtualPreparationVeneer : ToothPartType.OrthoVirtualPreparationCrown)
+                        : (veneer ? ToothPartType.VirtualPreparationVeneer : ToothPartType.VirtualPreparationCrown));
+                }
+                return map;
+            }
+        }
     }
 }

@@ -228,5 +228,13 @@ namespace DentalData
             }
             return singleTeethToo ? runs : runs.Where(r => r.Count > 1).ToList();
         }
+
+        /// <summary>A copy of the teeth sorted along the jaw.</summary>
+        public static List<Tooth> GetSortedTeethAlongJaw(List<Tooth> teeth)
+        {
+            var sorted = new List<Tooth>(teeth);
+            SortTeethAlongJaw(sorted);
+            return sorted;
+        }
     }
 }

@@ -871,5 +871,14 @@ namespace DentalHelperLib
         {
             CalculateApplicableTeethForWizard = true;
         }
+
+        /// <summary>The wizard shows the step only when it is offered with high priority; null when the step did not say.</summary>
+        public bool? ShowOnlyIfHighPriority;
+
+        /// <summary>Whether the licence has the module (a thin name of DongleChecks: no module is activated here).</summary>
+        public static bool DongleActivatorRestrictionT(int moduleId)
+        {
+            return DongleChecks.DongleActivatorCheckSyncT(moduleId, 0);
+        }
     }
 }

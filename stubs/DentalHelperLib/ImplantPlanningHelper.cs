@@ -573,5 +573,8 @@ namespace DentalHelperLib
             foreach (AnchorPin pin in AnchorPins)
                 pin.IsSelected = false;
         }
+
+        /// <summary>Whether the planning's secondary views may not be opened (false: they may).</summary>
+        public static bool DisallowOpeningOfSecondaryViews { get; set; }
     }
 }

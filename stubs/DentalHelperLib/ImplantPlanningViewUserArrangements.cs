@@ -26,5 +26,11 @@ namespace DentalHelperLib
                     ArrangementOfStep[fields[0]] = fields[1];
             }
         }
+
+        /// <summary>Keeps the preset as the step's arrangement (in memory; the file is only read here).</summary>
+        public void AddArrangementForProcessor(string processorName, ImplantPlanningVisualizationPreset preset)
+        {
+            ArrangementOfStep[processorName] = preset.ToString();
+        }
     }
 }

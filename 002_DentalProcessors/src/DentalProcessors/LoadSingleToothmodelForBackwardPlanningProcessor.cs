@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 using DentalBase;
 using DentalData;
-using DentalData.ImplantPlanning;
+using static DentalData.ImplantPlanning;
 using DentalHelperLib;
 using DentalNesting;
 
@@ -105,7 +105,7 @@ public class LoadSingleToothmodelForBackwardPlanningProcessor : LoadSingleToothm
 			List<Tooth> list2 = new List<Tooth>();
 			foreach (Tooth item2 in list)
 			{
-				bool flag = item2.GetConstructionParam(ConstructionParam.UTD_ShortCervicalBoundaryPosAboveMedialBoundary, searchInOwnProps: false) <= 0.0;
+				bool flag = item2.GetConstructionParam(ConstructionParam.UTD_ShortCervicalBoundaryPosAboveMedialBoundary, false) <= 0.0;
 				// Preferred teeth have no tooth model parts yet, no fake tooth helper, and a
 				// construction parameter above zero.
 				if (item2.GetPartsOfTypes(ToothPartTypeCollection.ToothModelToothPartTypes).Count <= 0 && item2.GetPartByType(ToothPartType.FakeToothHelper) == null && !flag)

@@ -70,6 +70,9 @@ namespace DentalData
 
             /// <summary>Whether the wizard offers the single tooth model step for backward planning where it can (then a bridge needs two teeth still to plan).</summary>
             public bool ShowLoadSingleToothmodelProcessorNewInWizardWhenPossible { get; set; }
+
+            /// <summary>A step saves the user's arrangement of the planning views when it ends.</summary>
+            public bool SaveImplantPlanningViewUserArrangement { get; set; }
         }
     }
 }
