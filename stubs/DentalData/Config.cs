@@ -859,8 +859,6 @@ namespace DentalData
 
             public static bool AllowSaveFileForProductionForProstheticMonoblockModelsWithLCSDFA { get; set; }
 
-            public static bool AttachmentLibraryAllowScalingDefault { get; set; }
-
             public static bool AttachmentProcessorForbidden { get; set; }
 
             public static bool BarDesignModeAlwaysUsePontics { get; set; }
@@ -1301,6 +1299,11 @@ namespace DentalData
 
             /// <summary>The highest abutment design implementation version that a construction parameter may ask for (null: not set).</summary>
             public static int? AbutmentDesignImplementationVersionMaxSupported { get; set; }
+
+            /// <summary>A visualization mesh converted to a tooth model becomes an alternative tooth model.</summary>
+            public static bool DentalProjectLoadToothModelsAllowToothModelAlternative { get; set; }
+
+            public static int AttachmentLibraryAllowScalingDefault { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>
