@@ -1333,7 +1333,6 @@ namespace DentalData
         OtherImplanttooth,
         OthersImplantWithSurroundings,
         Outer,
-        OutLine,
         OutputPlanningDataSupportedImplant,
         OutsideMargin,
         OutsideScanFromFile,
@@ -1841,6 +1840,8 @@ namespace DentalData
         ScrewHole,
         ScrewHoleBottom,
         ScrewHoleChannelEditInterface,
+        // The screw hole edit interface: made under this name, looked for under the one above.
+        OutLine = ScrewHoleChannelEditInterface,
         ScrewHoleEditInterface,
         ScrewSmallGeometry,
         SearchPart,

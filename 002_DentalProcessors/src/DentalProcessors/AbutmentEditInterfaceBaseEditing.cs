@@ -39,14 +39,25 @@ namespace DentalProcessors
 		{
 		}
 
-		/// <summary>The part of the type, held by the tooth, made from the part given (which the caller may take off the tooth then).</summary>
+		/// <summary>
+		/// The part of the type, held by the tooth, made from the part given (which the caller may take off the tooth
+		/// then). When the making fails (or is cancelled) the tooth no longer holds the part.
+		/// </summary>
 		protected AbutmentEditInterfaceBase(Scene sc, Tooth t, ToothPartType type, ToothPart reloadConstructionParametersFromThisAbutmentTop, int abutmentDesignImplementationVersion, int abutmentDesignImplementationVersionMaxSupported, CancellationToken cancelToken)
 			: base(type, sc)
 		{
 			m_AbutmentDesignImplementationVersion = abutmentDesignImplementationVersion;
 			m_AbutmentDesignImplementationVersionMaxSupported = abutmentDesignImplementationVersionMaxSupported;
 			t.AddPart(this);
-			ReInitialize(reloadConstructionParametersFromThisAbutmentTop, cancelToken);
+			try
+			{
+				ReInitialize(reloadConstructionParametersFromThisAbutmentTop, cancelToken);
+			}
+			catch
+			{
+				t.RemovePart(this);
+				throw;
+			}
 		}
 
 		protected AbutmentEditObject GetAbutmentEditObject()
