@@ -173,6 +173,27 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
+        public void P16_EmergenceProfileAdaptsTheModelRetypesACutBridgeModelAndRefusesOnAScanBody()
+        {
+            var t = new Tooth(36);
+            var profile = new EmergenceProfileEditInterface { PartType = ToothPartType.EmergenceProfilePart };
+            Assert.Equal(DentalBaseDotNet.RetVal.MissingInput, profile.AdaptLibraryModelToBorder(true, false, null, null));
+            t.AddPart(profile);
+            Assert.Equal(DentalBaseDotNet.RetVal.LibraryPartNotFound, profile.AdaptLibraryModelToBorder(true, false, null, null));
+
+            ToothPart model = AddPart(t, ToothPartType.BridgeInBridgeModel, Square(2, 5), 0, 1, 2, 0, 2, 3);
+            model.SetProcessorsUsed(typeof(ConvertLibraryModelToPonticProcessor));
+            Assert.Equal(DentalBaseDotNet.RetVal.Success, profile.AdaptLibraryModelToBorder(true, false, null, null));
+            // Cut below: the model is a template now and no longer a pontic; its first adaptation is recorded.
+            Assert.Equal(ToothPartType.BridgeAsTemplateModel, model.PartType);
+            Assert.False(model.GetProcessorsUsed(typeof(ConvertLibraryModelToPonticProcessor)));
+            Assert.Equal("EmergenceProfileAdaptation", model.GetMeshData_String("AdaptToothModelAdaptationType"));
+
+            AddPart(t, ToothPartType.ScanBody, Square(1, 2), 0, 1, 2, 0, 2, 3);
+            Assert.Equal(DentalBaseDotNet.RetVal.BridgeFoundWorkAroundInWrongDirectness, profile.AdaptLibraryModelToBorder(true, false, null, null));
+        }
+
+        [Fact]
         public void P16_AbutmentDesignVersionComesFromTheDesignElseTheCappedParameterElseTheSetting()
         {
             int? version = Config.ApplicationSettings.AbutmentDesignImplementationVersion;
