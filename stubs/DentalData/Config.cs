@@ -306,9 +306,6 @@ namespace DentalData
 
             public static int AddRemoveMeshCreateCylinderSlices { get; set; } = 16;
 
-            /// <summary>The abutment design's implementation version new designs use.</summary>
-            public static int AbutmentDesignImplementationVersion { get; set; } = 2;
-
             public static bool ImplantTypeSubstructureScanVirtualGingivaBottomInWizard { get; set; }
 
             public static bool MockupToothPostponeBottomInModelCreatorModeUntilDigitalWaxupModelIsThere { get; set; }
@@ -1301,6 +1298,12 @@ namespace DentalData
 
             /// <summary>Whether the tooth models' bottoms are marked below the cervical line after loading (to correct their centre of bottom).</summary>
             public static bool LoadToothmodelCorrectCenterOfBottom { get; set; }
+
+            /// <summary>The abutment design's implementation version new designs use (null: not set).</summary>
+            public static int? AbutmentDesignImplementationVersion { get; set; } = 2;
+
+            /// <summary>The highest abutment design implementation version that a construction parameter may ask for (null: not set).</summary>
+            public static int? AbutmentDesignImplementationVersionMaxSupported { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>
