@@ -1166,5 +1166,11 @@ namespace DentalBaseDotNet
 
         /// <summary>Raised when the object's render effect changed.</summary>
         public event OnRenderEffectChangedEvent OnRenderEffectChanged;
+
+        /// <summary>Holds the object's lighting of the kind until the hold is disposed (nothing is lit here).</summary>
+        public IDisposable AcquireIllumination(IlluminationAcquirationType type)
+        {
+            return new IlluminationAcquiration(this, type);
+        }
     }
 }

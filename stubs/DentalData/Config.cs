@@ -857,6 +857,9 @@ namespace DentalData
 
             public static bool AdaptToothModelShowControl { get; set; }
 
+            /// <summary>A new provisional crown bottom makes the freeform step run again on the part.</summary>
+            public static bool ProvisionalCrownTriggerFreeformAfterProvisionalCrownBottom { get; set; }
+
             /// <summary>A visualization mesh converted to a tooth model becomes an alternative tooth model.</summary>
             public static bool DentalProjectLoadToothModelsAllowToothModelAlternative { get; set; }
 

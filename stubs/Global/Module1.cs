@@ -637,4 +637,10 @@ public static unsafe class Module1
     public static void ResetMeshControlPoints(DentalBase.IMesh* mesh)
     {
     }
+
+    /// <summary>What a failed licence check of the provisional crown calls: it reports the missing licence and returns.</summary>
+    public static void D_Const_Tail()
+    {
+        OnDongleCheckFailed();
+    }
 }

@@ -389,7 +389,7 @@ namespace DentalProcessors
 
                     //we want to update the illumination on the entire viewer object - as we don't know which
                     //parts will participate in the result
-                    using (IDisposable disposeMe = CrownTopPart.AcquireIllumination(ViewerObject.IlluminationAcquirationType.AcquireAllVisible))
+                    using (IDisposable disposeMe = CrownTopPart.AcquireIllumination(IlluminationAcquirationType.AcquireAllVisible))
                     {
                         ToothPart CrownBottom = null;
                         try
@@ -419,7 +419,7 @@ namespace DentalProcessors
                             {
                                 ProvisionalBottom.MatrixToWorld = CrownBottom.MatrixToWorld;
                                 ProvisionalBottom.AxisOcclusal = CrownBottom.AxisOcclusal;
-                                ProvisionalBottom.SetMeshContentFrom(CrownBottom);
+                                ProvisionalBottom.CopyMeshFrom(CrownBottom);
                                 CrownBottom.Dispose();
                             }
                             else
