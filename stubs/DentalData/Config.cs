@@ -857,7 +857,15 @@ namespace DentalData
 
             public static bool AdaptToothModelShowControl { get; set; }
 
+            /// <summary>A new provisional crown bottom makes the freeform step run again on the part.</summary>
+            public static bool ProvisionalCrownTriggerFreeformAfterProvisionalCrownBottom { get; set; }
+
+            /// <summary>A visualization mesh converted to a tooth model becomes an alternative tooth model.</summary>
+            public static bool DentalProjectLoadToothModelsAllowToothModelAlternative { get; set; }
+
             public static bool AllowSaveFileForProductionForProstheticMonoblockModelsWithLCSDFA { get; set; }
+
+            public static int AttachmentLibraryAllowScalingDefault { get; set; }
 
             public static bool AttachmentProcessorForbidden { get; set; }
 
@@ -1299,11 +1307,6 @@ namespace DentalData
 
             /// <summary>The highest abutment design implementation version that a construction parameter may ask for (null: not set).</summary>
             public static int? AbutmentDesignImplementationVersionMaxSupported { get; set; }
-
-            /// <summary>A visualization mesh converted to a tooth model becomes an alternative tooth model.</summary>
-            public static bool DentalProjectLoadToothModelsAllowToothModelAlternative { get; set; }
-
-            public static int AttachmentLibraryAllowScalingDefault { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>
