@@ -1114,7 +1114,7 @@ namespace DentalData
 
             public static bool ThimbleCrownAllowShrinkAgainInWizard { get; set; }
 
-            public static bool ThimbleCrownDesignModeDefault { get; set; }
+            public static int ThimbleCrownDesignModeDefault { get; set; }
 
             public static bool ThimbleCrownDesignModeWizardAllowShrinkForAnatomicRecoTypes { get; set; }
 

@@ -208,5 +208,40 @@ namespace DentalData
         {
             return FindPossibleBridgesIgnoringAnyConnectorFlagsOrReconstructionTypes(teeth, singleTeethToo, interruptingReconstructionTypes);
         }
+
+        /// <summary>
+        /// As the three-argument form, further split between neighbours that the comparison tells apart: two neighbours
+        /// x, y stay in one bridge while compare(x, y) and compare(y, x) give the same answer.
+        /// </summary>
+        public static List<List<Tooth>> FindPossibleBridgesIgnoringAnyConnectorFlagsOrReconstructionTypes(List<Tooth> teeth, bool singleTeethToo, ReconstructionTypeCollection interruptingReconstructionTypes, System.Func<Tooth, Tooth, bool?> compare)
+        {
+            var result = new List<List<Tooth>>();
+            foreach (List<Tooth> run in FindPossibleBridgesIgnoringAnyConnectorFlagsOrReconstructionTypes(teeth, true, interruptingReconstructionTypes))
+            {
+                var part = new List<Tooth>();
+                foreach (Tooth t in run)
+                {
+                    if (part.Count > 0 && compare != null && compare(part[part.Count - 1], t) != compare(t, part[part.Count - 1]))
+                    {
+                        result.Add(part);
+                        part = new List<Tooth>();
+                    }
+                    part.Add(t);
+                }
+                if (part.Count > 0)
+                    result.Add(part);
+            }
+            if (!singleTeethToo)
+                result.RemoveAll(b => b.Count < 2);
+            return result;
+        }
+
+        /// <summary>Sorts the parts along the jaw by their (first) teeth; parts without a tooth go last.</summary>
+        public static void SortTeethAlongJaw(List<ToothPart> parts)
+        {
+            List<ToothPart> sorted = parts.OrderBy(p => p.Tooth != null && Tooth.ValidToothNumber(p.Tooth.ToothNumber) ? Tooth.ArchPosition(p.Tooth.ToothNumber) : int.MaxValue).ToList();
+            parts.Clear();
+            parts.AddRange(sorted);
+        }
     }
 }

@@ -31,7 +31,7 @@ namespace DentalHelperLib
 
         public bool JawMovementAllowed = true;
 
-        public bool ForceContinueWithOtherJawInWizardIfNotDoneYetAndApplicable = true;
+        public bool? ForceContinueWithOtherJawInWizardIfNotDoneYetAndApplicable = true;
 
         public List<Tooth> ApplicableTeeth = new List<Tooth>();
 
@@ -173,7 +173,7 @@ namespace DentalHelperLib
             return null;
         }
 
-        public virtual bool SetJawNeedSaveSceneFlagAfterAccept => true;
+        public virtual bool SetJawNeedSaveSceneFlagAfterAccept { get; set; } = true;
 
         public virtual bool IsAvailableInImplantPlanning => false;
 
@@ -865,5 +865,8 @@ namespace DentalHelperLib
         {
             CalculateApplicableTeethForWizard = true;
         }
+
+        /// <summary>The step's name as the host shows and files it: its class name.</summary>
+        public virtual string ProcessorName => GetType().Name;
     }
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace DentalProcessors
 {
-    public class LoadBridgeModelsForBackwardPlanningProcessor : LoadBridgeModelsProcessor
+    public partial class LoadBridgeModelsForBackwardPlanningProcessor : LoadBridgeModelsProcessor
     {
         private DentalBaseDotNet.SphereObject _currentMouseIndicatorInSecondaryView01;
 
@@ -107,7 +107,7 @@ namespace DentalProcessors
             }
             else if (tryTeeth.Count != 0 && tryTeeth[0] != null && tryTeeth[0].Jaw != null && tryTeeth[0].Jaw.Teeth != null && this.IsDicomScanAvailable(tryTeeth[0]) && this.IsJawAxisTopDefined(tryTeeth[0]) && tryTeeth[0].Jaw.ImplantPlanningData != null && tryTeeth[0].Jaw.ImplantPlanningData.CurrentInspectionModeState != DentalData.InspectionModeState.Active)
             {
-                if (DentalData.Config.ApplicationSettings != null && DentalData.Config.ApplicationSettings.ImplantPlanningMode && !this.IsAvailableInImplantPlanning && !this.IsAvailableInSurgicalGuideStandaloneMode)
+                if (DentalData.Config.ApplicationSettings.ImplantPlanningMode && !this.IsAvailableInImplantPlanning && !this.IsAvailableInSurgicalGuideStandaloneMode)
                 {
                     result = new List<DentalData.Tooth>();
                 }
@@ -402,7 +402,7 @@ namespace DentalProcessors
                                     // Lower extended tooth numbers give higher priority. For
                                     // example, an extended number of 5 yields HighPriority - 5 and
                                     // one of 8 yields HighPriority - 8.
-                                    priority = this.HighPriority - DentalData.ToothSorter.TOOTH_NUMBER_TO_EXTENDED(tooth.ToothNumber);
+                                    priority = HighPriority - DentalData.ToothSorter.TOOTH_NUMBER_TO_EXTENDED(tooth.ToothNumber);
                                     GC.KeepAlive(this);
                                     return list2;
                                 }
@@ -645,20 +645,20 @@ namespace DentalProcessors
                 // duplicates. The primary-scene handlers are shared by every secondary scene, so
                 // removing them here for one secondary scene also stops primary-view tracking for
                 // the other open views.
-                sceneSecondary.OnMouseDownObject -= this.SecondaryView_OnMouseDownObject;
+                sceneSecondary.OnMouseDownObject -= this.SecondaryView_OnMouseDownObjectAdapter;
                 sceneSecondary.OnMouseMoveOverObject -= this.SecondaryView_OnMouseMoveOverObject;
                 sceneSecondary.OnMouseLeaveObject -= this.SecondaryView_OnMouseLeaveObject;
                 this.GetScene().OnMouseMoveOverObject -= this.Scene_OnMouseMoveOverObject;
                 this.GetScene().OnMouseLeaveObject -= this.Scene_OnMouseLeaveObject;
-                this.GetScene().OnMouseDownObject -= this.Scene_OnMouseDownObject;
+                this.GetScene().OnMouseDownObject -= this.Scene_OnMouseDownObjectAdapter;
                 if (addEvents)
                 {
-                    sceneSecondary.OnMouseDownObject += this.SecondaryView_OnMouseDownObject;
+                    sceneSecondary.OnMouseDownObject += this.SecondaryView_OnMouseDownObjectAdapter;
                     sceneSecondary.OnMouseMoveOverObject += this.SecondaryView_OnMouseMoveOverObject;
                     sceneSecondary.OnMouseLeaveObject += this.SecondaryView_OnMouseLeaveObject;
                     this.GetScene().OnMouseMoveOverObject += this.Scene_OnMouseMoveOverObject;
                     this.GetScene().OnMouseLeaveObject += this.Scene_OnMouseLeaveObject;
-                    this.GetScene().OnMouseDownObject += this.Scene_OnMouseDownObject;
+                    this.GetScene().OnMouseDownObject += this.Scene_OnMouseDownObjectAdapter;
                 }
                 GC.KeepAlive(this);
             }

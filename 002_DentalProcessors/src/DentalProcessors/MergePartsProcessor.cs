@@ -16,7 +16,7 @@ using BridgeSampleError = DentalProcessors.ConnectorProcessor.BridgeSampleError;
 
 namespace DentalProcessors
 {
-    public partial class MergePartsProcessor : IProcessor, IProcessorWithWatchDog
+    public unsafe partial class MergePartsProcessor : IProcessor, IProcessorWithWatchDog
     {
         public bool? DoNotMergeAgainWhenProcessorIsReattached;
         public bool? MergeSubstructuresLikeAbutmentsOnlyCase;
@@ -2149,7 +2149,7 @@ namespace DentalProcessors
         {
             if ((sourcePart != null) && (targetPart != null))
             {
-                IntPtr pTheMesh = sourcePart.GetMesh();
+                IntPtr pTheMesh = (IntPtr)sourcePart.GetMesh();
                 return (RetVal)MeshGenerationToolsWrapper.CopyAttachmentDataFromSourcePartIntoTargetPart(targetPart.GetMesh(), pTheMesh, false, false);
             }
             else
