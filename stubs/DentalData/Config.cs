@@ -1117,8 +1117,6 @@ namespace DentalData
 
             public static bool ThimbleCrownAllowShrinkAgainInWizard { get; set; }
 
-            public static bool ThimbleCrownDesignModeDefault { get; set; }
-
             public static bool ThimbleCrownDesignModeWizardAllowShrinkForAnatomicRecoTypes { get; set; }
 
             public static bool ThimbleCrownDisableScrewChannelEditInterface { get; set; }
@@ -1307,6 +1305,8 @@ namespace DentalData
 
             /// <summary>The highest abutment design implementation version that a construction parameter may ask for (null: not set).</summary>
             public static int? AbutmentDesignImplementationVersionMaxSupported { get; set; }
+
+            public static int ThimbleCrownDesignModeDefault { get; set; }
         }
 
         /// <summary>The colours by name. No colour table is loaded here: every name gives no colour (Color.Empty).</summary>

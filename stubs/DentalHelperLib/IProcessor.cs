@@ -173,7 +173,7 @@ namespace DentalHelperLib
             return null;
         }
 
-        public virtual bool SetJawNeedSaveSceneFlagAfterAccept => true;
+        public virtual bool SetJawNeedSaveSceneFlagAfterAccept { get; set; } = true;
 
         public virtual bool IsAvailableInImplantPlanning => false;
 

@@ -645,20 +645,20 @@ namespace DentalProcessors
                 // duplicates. The primary-scene handlers are shared by every secondary scene, so
                 // removing them here for one secondary scene also stops primary-view tracking for
                 // the other open views.
-                sceneSecondary.OnMouseDownObject -= this.SecondaryView_OnMouseDownObject;
+                sceneSecondary.OnMouseDownObject -= this.SecondaryView_OnMouseDownObjectAdapter;
                 sceneSecondary.OnMouseMoveOverObject -= this.SecondaryView_OnMouseMoveOverObject;
                 sceneSecondary.OnMouseLeaveObject -= this.SecondaryView_OnMouseLeaveObject;
                 this.GetScene().OnMouseMoveOverObject -= this.Scene_OnMouseMoveOverObject;
                 this.GetScene().OnMouseLeaveObject -= this.Scene_OnMouseLeaveObject;
-                this.GetScene().OnMouseDownObject -= this.Scene_OnMouseDownObject;
+                this.GetScene().OnMouseDownObject -= this.Scene_OnMouseDownObjectAdapter;
                 if (addEvents)
                 {
-                    sceneSecondary.OnMouseDownObject += this.SecondaryView_OnMouseDownObject;
+                    sceneSecondary.OnMouseDownObject += this.SecondaryView_OnMouseDownObjectAdapter;
                     sceneSecondary.OnMouseMoveOverObject += this.SecondaryView_OnMouseMoveOverObject;
                     sceneSecondary.OnMouseLeaveObject += this.SecondaryView_OnMouseLeaveObject;
                     this.GetScene().OnMouseMoveOverObject += this.Scene_OnMouseMoveOverObject;
                     this.GetScene().OnMouseLeaveObject += this.Scene_OnMouseLeaveObject;
-                    this.GetScene().OnMouseDownObject += this.Scene_OnMouseDownObject;
+                    this.GetScene().OnMouseDownObject += this.Scene_OnMouseDownObjectAdapter;
                 }
                 GC.KeepAlive(this);
             }

@@ -4,22 +4,24 @@ namespace DentalProcessors
 {
     public partial class LoadBridgeModelsForBackwardPlanningProcessor
     {
-        // The scenes raise a mouse press with the object pressed and the point it was hit at; the step's handlers read the
-        // press as a viewer mouse event on that spot.
-        private void SecondaryView_OnMouseDownObject(object sender, OnMouseDownObjectArgs e)
-        {
-            SecondaryView_OnMouseDownObject(MouseDownAsViewerMouseEvent(sender, e));
-        }
+        private OnMouseDownObjectEvent m_SecondaryViewMouseDownAdapter;
+        private OnMouseDownObjectEvent m_SceneMouseDownAdapter;
 
-        private void Scene_OnMouseDownObject(object sender, OnMouseDownObjectArgs e)
-        {
-            Scene_OnMouseDownObject(MouseDownAsViewerMouseEvent(sender, e));
-        }
+        /// <summary>The scenes' mouse press (sender and hit point) handed to SecondaryView_OnMouseDownObject as a viewer mouse event on the object pressed; one delegate, so it can be taken off again.</summary>
+        private OnMouseDownObjectEvent SecondaryView_OnMouseDownObjectAdapter =>
+            m_SecondaryViewMouseDownAdapter ?? (m_SecondaryViewMouseDownAdapter = (sender, e) => SecondaryView_OnMouseDownObject(ToViewerMouseEventArgs(sender, e)));
 
-        private static ViewerMouseEventArgs MouseDownAsViewerMouseEvent(object sender, OnMouseDownObjectArgs e)
+        /// <summary>As SecondaryView_OnMouseDownObjectAdapter, for Scene_OnMouseDownObject.</summary>
+        private OnMouseDownObjectEvent Scene_OnMouseDownObjectAdapter =>
+            m_SceneMouseDownAdapter ?? (m_SceneMouseDownAdapter = (sender, e) => Scene_OnMouseDownObject(ToViewerMouseEventArgs(sender, e)));
+
+        /// <summary>The press as a viewer mouse event: the object pressed (the sender, when it is one) at the hit point; null without arguments.</summary>
+        private static ViewerMouseEventArgs ToViewerMouseEventArgs(object sender, OnMouseDownObjectArgs e)
         {
-            var pressed = sender as ViewerObject;
-            return new ViewerMouseEventArgs(pressed == null || e == null ? null : new ObjectPartInfo(pressed) { LocationGlobal = e.CollisionPoint });
+            if (e == null)
+                return null;
+            var obj = sender as ViewerObject;
+            return new ViewerMouseEventArgs(new ObjectPartInfo(obj, obj != null, e.CollisionPoint, Vec3.NaN, -1, -1)) { ViewerObject = obj };
         }
     }
 }
