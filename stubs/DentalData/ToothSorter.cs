@@ -209,26 +209,6 @@ namespace DentalData
             return FindPossibleBridgesIgnoringAnyConnectorFlagsOrReconstructionTypes(teeth, singleTeethToo, interruptingReconstructionTypes);
         }
 
-        /// <summary>
-        /// The runs as the three-argument form, also split between two neighbours (the earlier one first) for which
-        /// splitBetween answers true; null and false keep them together.
-        /// </summary>
-        public static List<List<Tooth>> FindPossibleBridgesIgnoringAnyConnectorFlagsOrReconstructionTypes(List<Tooth> teeth, bool singleTeethToo, ReconstructionTypeCollection interruptingReconstructionTypes, System.Func<Tooth, Tooth, bool?> splitBetween)
-        {
-            var runs = new List<List<Tooth>>();
-            foreach (List<Tooth> run in FindPossibleBridgesIgnoringAnyConnectorFlagsOrReconstructionTypes(teeth, true, interruptingReconstructionTypes))
-            {
-                runs.Add(new List<Tooth> { run[0] });
-                for (int i = 1; i < run.Count; i++)
-                {
-                    if (splitBetween != null && splitBetween(run[i - 1], run[i]) == true)
-                        runs.Add(new List<Tooth>());
-                    runs[runs.Count - 1].Add(run[i]);
-                }
-            }
-            return singleTeethToo ? runs : runs.Where(r => r.Count > 1).ToList();
-        }
-
         /// <summary>A copy of the teeth sorted along the jaw.</summary>
         public static List<Tooth> GetSortedTeethAlongJaw(List<Tooth> teeth)
         {
