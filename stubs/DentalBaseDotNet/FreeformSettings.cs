@@ -21,5 +21,8 @@ namespace DentalBaseDotNet
 
         /// <summary>Whether Direction is in screen or in world coordinates.</summary>
         public FreeformDirectionType DirectionType;
+
+        /// <summary>Whether a drag moves, turns or scales all the objects that may be moved, not only the one grabbed.</summary>
+        public bool MoveRotateScaleAll;
     }
 }

@@ -9,5 +9,7 @@ namespace DentalBaseDotNet
         RightButton = 2,
         MiddleButton = 4,
         eViewerMouseButtonLeft = LeftButton,
+
+        Left = LeftButton,
     }
 }

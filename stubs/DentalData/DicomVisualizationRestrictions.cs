@@ -16,5 +16,7 @@ namespace DentalData
         public const int ImplantPositioningProcessorRestrictions = NoRestrictions;
 
         public const int LoadBridgeModelsForBackwardPlanningProcessorRestrictions = NoRestrictions;
+
+        public const int CorrectPlacementForBackwardPlanningProcessorRestrictions = NoRestrictions;
     }
 }

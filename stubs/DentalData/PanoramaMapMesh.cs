@@ -11,5 +11,11 @@ namespace DentalData
             secondary.SetMeshFrom(primary, shareMesh);
             secondary.MatrixToWorld = primary.MatrixToWorld;
         }
+
+        /// <summary>A move made in the panoramic view as a move of the case's scene: the view's copies stand as their objects do here, so it is the move itself.</summary>
+        public static DentalBaseDotNet.Matrix4 GetPanoramaTransformationMatrix(DicomScan panoramaDicomObject, DentalBaseDotNet.ViewerObject primary, DentalBaseDotNet.Matrix4 relativeMatrixInPanorama)
+        {
+            return relativeMatrixInPanorama;
+        }
     }
 }

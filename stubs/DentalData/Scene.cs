@@ -350,5 +350,11 @@ namespace DentalData
             AddObject(marker);
             return marker;
         }
+
+        /// <summary>Raised when the mouse enters the scene's viewer (the host's window; nothing raises it here).</summary>
+        public event System.EventHandler MouseEnter;
+
+        /// <summary>Raised when the mouse is released over an object of the scene (the host's window; nothing raises it here).</summary>
+        public event DentalBaseDotNet.OnMouseUpObjectEvent OnMouseUpObject;
     }
 }

@@ -603,5 +603,8 @@ namespace DentalData
                 return map;
             }
         }
+
+        /// <summary>The parts shown while the backward planning's placement is corrected: as in its bridge placement (scans, models, DICOM data).</summary>
+        public static ToothPartTypeCollection VisibleInCorrectPlacementForBackwardPlanningProcessor => VisibleInLoadBridgeModelsForBackwardPlanningProcessor;
     }
 }

@@ -539,8 +539,10 @@ namespace DentalHelperLib
                 throw new System.InvalidOperationException(processorName + " runs for the teeth of both jaws");
         }
 
+        public delegate void OnCloseImplantPlanningViewEventHandler(object sender, ImplantPlanningEventArgs e);
+
         /// <summary>Raised when an implant planning view is closed.</summary>
-        public static event OnOpenImplantPlanningViewEventHandler CloseImplantPlanningViewEvent;
+        public static event OnCloseImplantPlanningViewEventHandler CloseImplantPlanningViewEvent;
 
         /// <summary>Whether every tooth has its jaw's scan data that backward planning needs (RequiredToothPartsForBackwardPlanning), the DICOM volume aside; false without teeth.</summary>
         public static bool HasRequiredToothPartsForBackwardPlanningExceptDicomObject(List<Tooth> teeth)

@@ -151,5 +151,37 @@ namespace DentalHelperLib
         {
             return primary;
         }
+
+        /// <summary>The view's direction to its right (in its scene); set by the view's layout.</summary>
+        public Vec3 SecondaryDirectionRight { get; set; } = new Vec3(1, 0, 0);
+
+        /// <summary>The case's own scene (the one the view copies its objects from).</summary>
+        public Scene ScenePrimary => ImplantPlanningHelper.ScenePrimary;
+
+        /// <summary>The view's copy of the part, when the copy is a tooth part itself.</summary>
+        public ToothPart GetSecondary(ToothPart primary)
+        {
+            return GetSecondary((ViewerObject)primary) as ToothPart;
+        }
+
+        /// <summary>The nearest visible tooth part of the view's scene that the ray hits, leaving out the parts of the types given; null when none is hit.</summary>
+        public ToothPart GetFirstVisibleAndIntersectedToothPartUnderMouseRay(ToothPartTypeCollection ignoredTypes, Ray ray)
+        {
+            ToothPart nearest = null;
+            double nearestDistance = double.PositiveInfinity;
+            foreach (ViewerObject obj in SceneSecondary.ViewerObjects)
+            {
+                var part = obj as ToothPart;
+                if (part == null || !part.Visible || (ignoredTypes != null && ignoredTypes.Contains(part.PartType)))
+                    continue;
+                ObjectPartInfo hit = part.findRayIntersection(ray);
+                if (hit != null && hit.LocationGlobal.distanceTo(ray.Origin) < nearestDistance)
+                {
+                    nearest = part;
+                    nearestDistance = hit.LocationGlobal.distanceTo(ray.Origin);
+                }
+            }
+            return nearest;
+        }
     }
 }

@@ -25,5 +25,8 @@ namespace DentalHelperLib
 
         /// <summary>The mandibular canal step traces the canal in the volume: the directional views first.</summary>
         public static List<ImplantPlanningVisualizationPreset> MainWindowsPresetButtonsSetForMandibularCanalDefinitioProcessor4 => MainWindowsPresetButtonsSetForJawboneSegmentationProcessor4;
+
+        /// <summary>The backward planning's placement correction shows the models: the standard view first.</summary>
+        public static List<ImplantPlanningVisualizationPreset> MainWindowsPresetButtonsSetForCorrectPlacementForBackwardPlanningProcessor4 => DefaultMainWindowPresetButtonsSet4;
     }
 }

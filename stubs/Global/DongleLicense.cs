@@ -18,4 +18,14 @@ public static class DongleLicense
     {
         Module1.OnDongleCheckFailed();
     }
+
+    // The three-state licence check of the backward planning's placement correction: 0 not asked yet, 1 being asked
+    // (or refused), 2 granted.
+    public static int CheckState;
+
+    /// <summary>What a failed check calls: it reports the missing licence and returns.</summary>
+    public static void OnCheckFailed()
+    {
+        Module1.OnDongleCheckFailed();
+    }
 }

@@ -6,19 +6,18 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using DentalConfig;
-using DentalConfig.ConfigParams;
 using DentalGUIHelper;
 using DentalServices;
 using static DentalData.ImplantPlanning.ApplicationSettingsProviderImplantPlanning;
+using static DentalData.Config;
 using static DentalData.Config.ApplicationSettings;
 using Microsoft.Win32;
-using DentalProcessors.Models.Enums;
-using DentalData.ImplantPlanning;
+using static DentalData.ImplantPlanning;
 using static DentalHelperLib.ImplantPlanningVisualizationPresetSet;
 
 namespace DentalProcessors
 {
-    public class CorrectPlacementForBackwardPlanningProcessor : CorrectPlacementProcessorNew
+    public partial class CorrectPlacementForBackwardPlanningProcessor : CorrectPlacementProcessorNew
     {
         #region Events
         /// <summary>
@@ -500,7 +499,7 @@ namespace DentalProcessors
                     FreeformSettings f = ImplantPlanningHelper.ScenePrimary.FreeformSettings;
                     if (f.MoveRotateScaleAll)
                     {
-                        ToothPart tp = argsMayBeNull.ObjectPartInfo.obj;
+                        ToothPart tp = argsMayBeNull.ObjectPartInfo.obj as ToothPart;
                         if (tp != null)
                         {
                             if (IsValidModelTooth(tp))
