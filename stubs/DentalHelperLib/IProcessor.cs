@@ -664,6 +664,12 @@ namespace DentalHelperLib
             return teeth.Count == 0 ? (double?)null : teeth.Max(t => t.GetConstructionParam(param));
         }
 
+        /// <summary>GetCombinedParameterForTeeth, or the parameter's default (0, as for a tooth that never set it) without teeth.</summary>
+        public static double GetCombinedParameterForTeethOrDefaultValue(List<Tooth> teeth, ConstructionParam param)
+        {
+            return GetCombinedParameterForTeeth(teeth, param) ?? 0.0;
+        }
+
         /// <summary>Whether the applicable teeth are of the lower jaw (true) or of the upper jaw (false); null for none or both.</summary>
         public bool? ApplicapleTeethAreLowerOrUpper
         {

@@ -183,7 +183,7 @@ public class ProstheticMergeToMonoblockProcessor : MergePartsProcessor {
     /// Prefers the prosthetic tooth top. A part is returned only if it has a mesh, after its
     /// transformation has been applied to that mesh; the out flag is always false.
     /// </summary>
-    public virtual DentalData.ToothPart? GetInputPartToMerge(DentalData.Tooth? t, out bool out_parteedsToBeClosed) {
+    public unsafe virtual DentalData.ToothPart? GetInputPartToMerge(DentalData.Tooth? t, out bool out_parteedsToBeClosed) {
         DentalData.ToothPart? tp = t[DentalData.ToothPartType.ProstheticToothTop];
         if (tp == null) {
             if (t[DentalData.ToothPartType.ToothBottomAndToothBaseMerged] != null && DentalData.Config.ApplicationSettings.TotalProsthesisAllowMergeToMonoblockWithoutProstheticTooth) {

@@ -842,7 +842,8 @@ namespace DentalProcessors
 		{
 			IfPossible = 0,
 			Always = 1,
-			Never = 2
+			Never = 2,
+			FromSignalizationDependsOnTwinTooth = 3
 		}
 
 		public enum ScalableLibraryFilter
