@@ -9,7 +9,7 @@ namespace JawModeling
     /// Die Ketten sind hierarchisch aufgebaut, eine Chain kann einen Bogen, einen Frontzahn oder mehrere Backen enthalten. Alle Elemente einer Chain sind dann nicht mehr frei beweglich, sondern werden im 
     /// Zusammenhang aller Chainelemente gemeinsam bewegt.  
     /// </summary>
-    public class ScalableJawChain : JawChain
+    public partial class ScalableJawChain : JawChain
     {
         /// <summary> 
         /// Creates the empty cord list and the cached cord ID lists. 
