@@ -877,6 +877,7 @@ namespace DentalBaseDotNet
         /// <summary>Moves the mesh's vertices to where the object's matrix puts them, and resets the matrix.</summary>
         public void ApplyTransformationToMesh()
         {
+            OnApplyTransformationToMesh?.Invoke(this, MatrixToWorld);
             if (m_Mesh != null)
                 DentalBase.IMesh.Transform(m_Mesh, MatrixToWorld);
             MatrixToWorld = Matrix4.Identity;
@@ -1171,6 +1172,56 @@ namespace DentalBaseDotNet
         public IDisposable AcquireIllumination(IlluminationAcquirationType type)
         {
             return new IlluminationAcquiration(this, type);
+        }
+
+        /// <summary>Raised when the object's matrix is applied to its mesh, with that matrix (before the vertices move).</summary>
+        public event OnApplyTransformationToMeshEvent OnApplyTransformationToMesh;
+
+        /// <summary>Raised after an undo or redo put a backup back into the object, while its undo/redo handlers are bound.</summary>
+        public event Action<ViewerObject> Backup_OnUndoRedoEvent;
+
+        private bool m_BackupUndoRedoEventHandlersBound;
+
+        /// <summary>Binds (or unbinds) the object's undo/redo handlers: only bound objects raise Backup_OnUndoRedoEvent.</summary>
+        public void Backup_BindUndoRedoEventHandlersToNativeObject3D(bool bind)
+        {
+            m_BackupUndoRedoEventHandlersBound = bind;
+        }
+
+        /// <summary>Raises Backup_OnUndoRedoEvent when the handlers are bound.</summary>
+        protected void Backup_RaiseOnUndoRedoEvent()
+        {
+            if (m_BackupUndoRedoEventHandlersBound)
+                Backup_OnUndoRedoEvent?.Invoke(this);
+        }
+
+        private System.Drawing.Color[] m_VertexColors;
+
+        /// <summary>Gives every vertex the colour (drawn when UseVertexColoring is on).</summary>
+        public void SetVertexColors(System.Drawing.Color color)
+        {
+            m_VertexColors = Enumerable.Repeat(color, VertexCount).ToArray();
+        }
+
+        /// <summary>Gives every vertex the colour; the refresh of the drawing (nothing is drawn here) is the second argument.</summary>
+        public void SetVertexColors(System.Drawing.Color color, bool refresh)
+        {
+            SetVertexColors(color);
+        }
+
+        /// <summary>The vertex colours take the object's opacity as their alpha.</summary>
+        public void Opacity_UpdateToVertexColoring()
+        {
+            if (m_VertexColors == null)
+                return;
+            int alpha = (int)Math.Round(Math.Max(0.0, Math.Min(1.0, Opacity)) * 255);
+            for (int i = 0; i < m_VertexColors.Length; i++)
+                m_VertexColors[i] = System.Drawing.Color.FromArgb(alpha, m_VertexColors[i]);
+        }
+
+        /// <summary>Makes the texture coordinates again from the object's textures: nothing is drawn here, so nothing to do.</summary>
+        public void RefreshTextureCoordinates()
+        {
         }
     }
 }

@@ -17,5 +17,18 @@ namespace DentalBaseDotNet
         public int TriangleCount { get; }
 
         public Matrix4 MatrixToWorld { get; }
+
+        /// <summary>Whether the object changed since the counters were taken (other counters now than then).</summary>
+        public static bool operator !=(ViewerObjectChangeNumbers numbers, ViewerObject obj)
+        {
+            var now = new ViewerObjectChangeNumbers(obj);
+            return numbers is null || numbers.VertexCount != now.VertexCount || numbers.TriangleCount != now.TriangleCount || numbers.MatrixToWorld != now.MatrixToWorld;
+        }
+
+        public static bool operator ==(ViewerObjectChangeNumbers numbers, ViewerObject obj) => !(numbers != obj);
+
+        public override bool Equals(object obj) => ReferenceEquals(this, obj);
+
+        public override int GetHashCode() => base.GetHashCode();
     }
 }

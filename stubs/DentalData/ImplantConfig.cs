@@ -147,12 +147,12 @@ namespace DentalData
             return box.GetPlane(-axis).projectPoint(box.Center);
         }
 
-        /// <summary>The longest bridge (mm) the selected implant system allows overall; null: no limit.</summary>
-        public double? SelectedBridgeLengthOverallLimit { get; set; }
+        /// <summary>The bridge length range (mm) the selected implant system allows overall; null: no limit.</summary>
+        public MinMaxDoubleNullable? SelectedBridgeLengthOverallLimit { get; set; }
 
-        /// <summary>The longest free-hanging extension (mm) the selected implant system allows, for a bridge and for a single unit; null: no limit.</summary>
-        public double? SelectedBridgeExtensionLengthLimit { get; set; }
+        /// <summary>The free-hanging extension length range (mm) the selected implant system allows, for a bridge and for a single unit; null: no limit.</summary>
+        public MinMaxDoubleNullable? SelectedBridgeExtensionLengthLimit { get; set; }
 
-        public double? SelectedBridgeExtensionLengthSingleUnitLimit { get; set; }
+        public MinMaxDoubleNullable? SelectedBridgeExtensionLengthSingleUnitLimit { get; set; }
     }
 }

@@ -769,7 +769,9 @@ namespace DentalData
                 return DentalBaseDotNet.RetVal.NOTHING_TO_DO;
             m_BackupVertices = (double[])m_BackupHistory[index - 1].Value.Clone();
             BackupID = m_BackupHistory[index - 1].Key;
-            return Backup_RestoreData(BackupID);
+            DentalBaseDotNet.RetVal result = Backup_RestoreData(BackupID);
+            Backup_RaiseOnUndoRedoEvent();
+            return result;
         }
 
         /// <summary>Whether undo and redo also put the mesh's file name back.</summary>

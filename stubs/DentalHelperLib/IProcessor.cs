@@ -723,6 +723,32 @@ namespace DentalHelperLib
         /// <summary>The most threads the host runs a step's teeth on: one here (the teeth one after another).</summary>
         public static int NumberOfMaximumThreadsIgnoringCPUCount { get; set; } = 1;
 
+        /// <summary>Prepares the tooth as the host's worker does: an error of the tooth is collected in ProcessorException.</summary>
+        public void LaunchPrepareActionForTooth(object tooth)
+        {
+            try
+            {
+                PrepareActionForTooth((Tooth)tooth);
+            }
+            catch (Exception e)
+            {
+                ProcessorException.AddError(e.Message, (Tooth)tooth);
+            }
+        }
+
+        /// <summary>Updates the tooth as the host's worker does: an error of the tooth is collected in ProcessorException.</summary>
+        public void LaunchUpdateActionForTooth(object tooth)
+        {
+            try
+            {
+                UpdateActionForTooth((Tooth)tooth);
+            }
+            catch (Exception e)
+            {
+                ProcessorException.AddError(e.Message, (Tooth)tooth);
+            }
+        }
+
         /// <summary>Finalizes the tooth as the host's worker does: an error of the tooth is collected in ProcessorException.</summary>
         public void LaunchFinalizeActionForTooth(object tooth)
         {
