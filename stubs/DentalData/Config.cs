@@ -1164,6 +1164,8 @@ namespace DentalData
 
             public static bool TotalProsthesisBridgeConnectorPreferToothToTooth { get; set; }
 
+            public static bool TotalProsthesisBridgeConnectorMakeConnectorProcessorNonInteractiveIfToothToToothWithCustomBridgeBottoms { get; set; }
+
             public static bool TotalProsthesisBridgeConnectorRequireProstheticBaseInWizard { get; set; }
 
             public static bool TotalProsthesisBridgeConnectorRequireProstheticBaseInWizardForAllTeeth { get; set; }

@@ -54,6 +54,12 @@ namespace DentalData
             return bridges;
         }
 
+        /// <summary>The bridges among the teeth (runs of teeth that share a part); single teeth are no bridge.</summary>
+        public static List<ToothList> FindBridges(List<Tooth> teeth)
+        {
+            return FindBridges(teeth, false);
+        }
+
         /// <summary>Position along the arch: upper jaw from 18 to 28, then lower jaw from 38 to 48; tooth 0 first.</summary>
         public static int ArchPosition(Tooth tooth)
         {

@@ -22,7 +22,7 @@ namespace DentalProcessors
             for (int i = 0; i < tryTeeth.Count - 1; i++)
             {
                 DentalData.Tooth tryOtherTooth = tryTeeth[i + 1];
-                if (this.ConnectorPart.IsToothToToothOn(tryTeeth[i], tryOtherTooth)) { return true;}
+                if (ConnectorPart.IsToothToToothOn(tryTeeth[i], tryOtherTooth)) { return true;}
             }
             return false;
         }
