@@ -14,6 +14,7 @@
 //   dicom <nx> <ny> <nz> <voxel size> <density>      (a DICOM volume, every voxel of the density in HU; after a planning line it gets its registration information)
 //   voxels <i0> <j0> <k0> <i1> <j1> <k1> <density>   (a box of voxels of the volume above, corners included)
 //   axis <Tooth axis property> <x> <y> <z>      (an axis of the tooth above, e.g. AxisOcclusal, AxisInsertion)
+//   flag <Tooth property> <value>               (a flag of the tooth above, e.g. ConnectToMesialNeighbor)
 //
 // A param, implant or part line belongs to the tooth line above it. Blank lines and lines starting with # are skipped.
 using System;
@@ -95,6 +96,11 @@ namespace ProcessorHost
                             if (axis == null || axis.PropertyType != typeof(DentalBaseDotNet.Vec3))
                                 throw new FormatException($"no tooth axis '{f[1]}'");
                             axis.SetValue(tooth, new DentalBaseDotNet.Vec3(double.Parse(f[2], CultureInfo.InvariantCulture), double.Parse(f[3], CultureInfo.InvariantCulture), double.Parse(f[4], CultureInfo.InvariantCulture)));
+                            break;
+                        case "flag":
+                            if (tooth == null)
+                                throw new FormatException("a flag needs a tooth line above it");
+                            SetProperty(tooth, f[1], f[2]);
                             break;
                         case "move":
                             placed.MatrixToWorld = DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(double.Parse(f[1], CultureInfo.InvariantCulture), double.Parse(f[2], CultureInfo.InvariantCulture), double.Parse(f[3], CultureInfo.InvariantCulture)));

@@ -129,7 +129,8 @@ namespace DentalProcessors
         }
 
         /// <summary>
-        /// Where the connector meets the part: the part's vertex farthest towards the other tooth. dir tells where the
+        /// Where the connector meets the part: the middle of the part's vertices within a tenth of its extent of the
+        /// farthest one towards the other tooth. dir tells where the
         /// tooth lies seen from the other (Distal: the other is its mesial neighbour, so the contact is on its mesial
         /// side), along the tooth's mesial axis; without that axis towards the other part's centre. NaN without a part.
         /// </summary>
@@ -146,7 +147,10 @@ namespace DentalProcessors
                 towards = other.GetCenter() - part.GetCenter();
             }
             Vec3 d = towards.GetNormalized();
-            return part.GetVerticesInWorld().OrderByDescending(v => v.Dot(d)).First();
+            Vec3[] vertices = part.GetVerticesInWorld();
+            double max = vertices.Max(v => v.Dot(d)), extent = max - vertices.Min(v => v.Dot(d));
+            Vec3[] front = vertices.Where(v => v.Dot(d) >= max - 0.1 * extent).ToArray();
+            return front.Aggregate(Vec3.Zero, (a, b) => a + b) / front.Length;
         }
 
         /// <summary>
