@@ -158,6 +158,19 @@ namespace DentalHelperLib
                 backup.Restore();
         }
 
+        /// <summary>Puts the part's mesh back as the backup holds it (nothing when no backup holds the part).</summary>
+        public void UndoAction(ToothPart part)
+        {
+            if (m_UndoActionBackup == null)
+                return;
+            foreach (ToothBackup backup in m_UndoActionBackup)
+                if (backup.Holds(part))
+                {
+                    backup.RestoreMesh(part);
+                    return;
+                }
+        }
+
         public void ProcessorExceptionReset()
         {
             ProcessorException = new ToothProcessorException();
@@ -229,6 +242,11 @@ namespace DentalHelperLib
                     m_Parts[i].PartType = m_Types[i];
                     m_Parts[i].SetMesh(DentalBase.IMesh.Copy((DentalBase.IMesh*)m_Meshes[i]));
                 }
+            }
+
+            public void RestoreMesh(ToothPart part)
+            {
+                part.SetMesh(DentalBase.IMesh.Copy((DentalBase.IMesh*)m_Meshes[m_Parts.IndexOf(part)]));
             }
 
             public void Dispose()

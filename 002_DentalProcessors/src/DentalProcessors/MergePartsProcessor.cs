@@ -1272,7 +1272,7 @@ namespace DentalProcessors
                     foreach (BridgeWithLength bridgeWithLengthInformation in bridgesAndLengths)
                     {
                         //only tooth to tooth connections are checked
-                        if (bridgeWithLengthInformation.bridgetype == BridgeType.ToothToToothConnection)
+                        if (bridgeWithLengthInformation.bridgetype == ConnectorProcessor.BridgeType.FreehangingBridge)
                         {
                             onlyToothToToothBridgesWithFilteredBrackets.Add(bridgeWithLengthInformation);
                         }

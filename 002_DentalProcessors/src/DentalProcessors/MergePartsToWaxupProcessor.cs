@@ -8,7 +8,7 @@ using System.Runtime.InteropServices;
 
 namespace DentalProcessors
 {
-    public class MergePartsToWaxupProcessor : MergePartsProcessor
+    public unsafe class MergePartsToWaxupProcessor : MergePartsProcessor
     {
         protected readonly Dictionary<ToothPart, ToothPart> _temporaryPreparedParts;
         /// <summary>

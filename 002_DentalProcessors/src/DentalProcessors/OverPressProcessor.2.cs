@@ -41,67 +41,6 @@ namespace DentalProcessors
 
 
 
-        /// <summary>
-        /// Axis priority: a secondary telescope's own occlusal axis if it is finite and non-zero,
-        /// otherwise the tooth's telescope axis; without a telescope, the occlusal axis tilted
-        /// toward buccal by the fraction parameter.
-        /// </summary>
-        public Vec3 CalculateInitialAxisOverpress(Tooth t)
-        {
-            if (t == null) return Vec3.NaN;
-            Vec3 result = Vec3.NaN; // is computed
-
-            var tp = t[ToothPartType.TelescopeSecondary];
-
-            if (tp != null)
-            {
-                if (tp.AxisOcclusal.isNaN_Or_Infinity == false && tp.AxisOcclusal.isZeroVector == false)
-                    return tp.AxisOcclusal;
-
-                return t.AxisTelescope;
-            }
-
-            var BuccalWeightFraction = t.GetConstructionParam(ConstructionParam.OverpressBucalByOcclusalFraction, false);
-            // The fraction is clamped to 0..1; NaN or infinity counts as 0, which leaves the plain
-            // occlusal axis.
-            if (double.IsNaN(BuccalWeightFraction) || double.IsInfinity(BuccalWeightFraction))
-                BuccalWeightFraction = 0;
-            else if (BuccalWeightFraction < 0)
-                BuccalWeightFraction = 0;
-            else if (BuccalWeightFraction > 1)
-                BuccalWeightFraction = 1;
-
-            if (BuccalWeightFraction > 0 && (!t.ToothNumberIsMolarOrPremolar
-                || t.GetConstructionParam(ConstructionParam.NoOverPressDistalCappingBecauseOff, false) == 0))
-            {
-                // tilt the axis toward buccal.
-
-                var occlusal = t.AxisOcclusal;
-                // Projecting onto the plane normal to the occlusal axis keeps only the buccal
-                // component perpendicular to it. With fraction 0.25 the result is
-                // normalize(0.75*occlusal + 0.25*buccalDir), so 0 gives occlusal and 1 gives pure
-                // buccal.
-                var myMysticPlane = new CPlane(occlusal, 0);
-                var buccalInclination = myMysticPlane.projectVector(t.AxisBuccal);
-
-                result = buccalInclination.GetNormalized();
-
-                // now use it.
-
-                var p = t.AxisOcclusal * (1.0 - BuccalWeightFraction);
-
-                var o = (result * BuccalWeightFraction) + p;
-
-                result = o.GetNormalized();
-            }
-            else
-            {
-                result = t.AxisOcclusal; // no bucco-occlusal influence by the parameters
-            }
-
-            return result;
-        }
-
         public void SetOverpressAxisForNextCalculation(Tooth t, Vec3 v)
         {
 
