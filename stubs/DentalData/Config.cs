@@ -137,6 +137,12 @@ namespace DentalData
 
             public static bool ProductionBlankBridgeSplitterDisconnecting { get; set; }
 
+            /// <summary>The bridge split step also splits milled bars.</summary>
+            public static bool BridgeSplitCanSplitBars { get; set; }
+
+            /// <summary>The bridge split step is not offered on dentures.</summary>
+            public static bool BridgeSplitDisableProcessorForDentures { get; set; }
+
             public static bool NestingProductionProcessorAllowPremillAbutments { get; set; }
 
             public static bool NestingProductionProcessorInWizardTryForPartToProduce { get; set; }

@@ -699,6 +699,16 @@ namespace DentalData
         public ReconstructionType? DentalProjectReconstructionType { get; set; }
 
         /// <summary>The insertion axis of a part of several teeth: the mean of its teeth's insertion axes (normalized); NaN when none is defined.</summary>
+        /// <summary>The mean of the teeth's defined insertion axes, normalized; NaN when none is defined.</summary>
+        public static DentalBaseDotNet.Vec3 AxisInsertionForBridge(List<Tooth> teeth)
+        {
+            var sum = new DentalBaseDotNet.Vec3(0, 0, 0);
+            foreach (Tooth t in teeth ?? new List<Tooth>())
+                if (t.AxisInsertionDefined)
+                    sum = sum + t.AxisInsertion.GetNormalized();
+            return sum.isZeroVector ? DentalBaseDotNet.Vec3.NaN : sum.GetNormalized();
+        }
+
         public static DentalBaseDotNet.Vec3 AxisInsertionForBridge(ToothPart part)
         {
             var sum = new DentalBaseDotNet.Vec3(0, 0, 0);

@@ -158,6 +158,15 @@ namespace DentalHelperLib
                 backup.Restore();
         }
 
+        /// <summary>Puts the parts of the given types back as the backup holds them: parts of these types the step made are taken off, backed-up ones come back with their meshes.</summary>
+        public void UndoAction(ToothPartTypeCollection types)
+        {
+            if (m_UndoActionBackup == null)
+                return;
+            foreach (ToothBackup backup in m_UndoActionBackup)
+                backup.Restore(types);
+        }
+
         /// <summary>Puts the part's mesh back as the backup holds it (nothing when no backup holds the part).</summary>
         public void UndoAction(ToothPart part)
         {
@@ -243,6 +252,25 @@ namespace DentalHelperLib
                     m_Parts[i].SetMesh(DentalBase.IMesh.Copy((DentalBase.IMesh*)m_Meshes[i]));
                 }
             }
+
+            public void Restore(ToothPartTypeCollection types)
+            {
+                foreach (ToothPart part in m_Tooth.Parts.ToArray())
+                {
+                    if (types.Contains(part.PartType) && !m_Parts.Contains(part))
+                        m_Tooth.RemovePart(part);
+                }
+                for (int i = 0; i < m_Parts.Count; i++)
+                {
+                    if (!types.Contains(m_Types[i]))
+                        continue;
+                    m_Tooth.AddPart(m_Parts[i]);
+                    m_Parts[i].PartType = m_Types[i];
+                    m_Parts[i].SetMesh(DentalBase.IMesh.Copy((DentalBase.IMesh*)m_Meshes[i]));
+                }
+            }
+
+            public List<ToothPart> Parts => m_Parts;
 
             public void RestoreMesh(ToothPart part)
             {
@@ -798,6 +826,13 @@ namespace DentalHelperLib
         internal bool UndoActionBackupHolds(ToothPart part)
         {
             return m_UndoActionBackup != null && m_UndoActionBackup.Any(b => b.Holds(part));
+        }
+
+        /// <summary>The parts the tooth's backup holds (none without a backup).</summary>
+        internal List<ToothPart> UndoActionBackupPartsOf(Tooth t)
+        {
+            ToothBackup backup = m_UndoActionBackup?.FirstOrDefault(b => b.Tooth == t);
+            return backup != null ? backup.Parts : new List<ToothPart>();
         }
 
         /// <summary>Drops the tooth's backup (releasing its mesh copies when asked).</summary>

@@ -53,6 +53,12 @@ namespace DentalHelperLib
             return m_Processor != null && m_Processor.UndoActionBackupHolds(part);
         }
 
+        /// <summary>The tooth's backup: the parts it held when the backup was stored.</summary>
+        public ToothUndoBackup GetBackup(Tooth t)
+        {
+            return new ToothUndoBackup(m_Processor != null ? m_Processor.UndoActionBackupPartsOf(t) : new List<ToothPart>());
+        }
+
         /// <summary>Drops the tooth's backup, releasing its mesh copies when asked.</summary>
         public void RemoveBackup(Tooth t, bool release)
         {

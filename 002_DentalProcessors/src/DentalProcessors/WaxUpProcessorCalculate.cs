@@ -65,9 +65,9 @@ namespace DentalProcessors
         /// <summary>
         /// Snaps the waxup to the teeth of its jaw (only to the given ones, when a list is given) whose centre lies
         /// under it: within its extent across the insertion axis. Those teeth get the waxup, the others it held
-        /// lose it (and are added to teethLeft when it is given). Returns the teeth that changed.
+        /// lose it. Returns the teeth that changed. (The run's async helper is not needed: the snap runs here.)
         /// </summary>
-        public static List<Tooth> ResnapWaxup(ToothPart waxup, List<Tooth> restrictSnapToThisTeeth, AsyncOperationWatchDog watchDog, List<Tooth> teethLeft)
+        public static List<Tooth> ResnapWaxup(ToothPart waxup, List<Tooth> restrictSnapToThisTeeth, AsyncOperationWatchDog watchDog, AsyncAwaitHelper asyncAwaitHelper)
         {
             var changed = new List<Tooth>();
             Jaw jaw = waxup?.Tooth?.Jaw;
@@ -97,7 +97,6 @@ namespace DentalProcessors
                 {
                     t.RemovePart(waxup);
                     changed.Add(t);
-                    teethLeft?.Add(t);
                 }
             }
             return changed;

@@ -13,7 +13,6 @@ using DentalData;
 using DentalBaseDotNet;
 using DentalNesting;
 using DentalHelperLib;
-using DentalProcessorModels;
 using DentalConfig;
 using DentalServices;
 
