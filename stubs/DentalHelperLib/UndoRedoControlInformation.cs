@@ -7,7 +7,7 @@ using DentalData;
 
 namespace DentalHelperLib
 {
-    public class UndoRedoControlInformation : IDisposable
+    public class UndoRedoControlInformation : IDisposable, IUndoRedoControlInformation
     {
         public void Dispose()
         {
