@@ -8,7 +8,7 @@
 using System.Collections.Generic;
 using DentalData;
 using DentalHelperLib;
-using DentalHelperLib.RenderEffectProvider;
+using static DentalHelperLib.RenderEffectProvider;
 
 namespace DentalProcessors
 {

@@ -1,19 +1,12 @@
 using DentalBaseDotNet;
-using DentalCachingLib;
 using DentalConfig;
 using DentalData;
-using DentalDataHelperLib;
-using DentalDataHelperLib.SupportPlane;
-using DentalHelperBase;
 using DentalHelperLib;
 using DentalNesting;
-using DentalProcessorsDotNetUtilities;
 using DentalServices;
-using ObjectUndoAndRedoHelper;
 using System;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;
-using DentalDataHelperLib.Actions.TrimToVersatileObjectClasses;
 
 namespace DentalProcessors
 {
@@ -102,6 +95,102 @@ namespace DentalProcessors
         public override void FinalizeAction()
         {
             base.FinalizeAction();
+        }
+
+        public override void FinalizeActionForTooth(Tooth t)
+        {
+            ToothPart implant = GetPartToModify(t);
+            if (implant != null && !implant.IsDisposedViewerObject)
+            {
+                // Deformation information is cleared before the label restore so the next edit
+                // starts fresh.
+                implant.FreeformDestroyPassiveDeformationInformation(true);
+
+                if (staticFeatureBackup.ContainsKey(implant))
+                {
+                    // Restores labels saved for this implant, then always removes the temporary
+                    // safety label, even when nothing was saved.
+                    implant.FreeformStaticFeatureLabels = staticFeatureBackup[implant];
+                }
+                implant.FreeformStaticFeatureLabels = implant.FreeformStaticFeatureLabels & ~TemporarySafetyFeatureLabel;
+
+                bool requirePostProcessing = false;
+                // Post-processing runs if there is no undo information, if the change state is
+                // unknown, or if a min-thickness update was requested.
+                if (this.m_UndoRedoControlInformation == null
+                    || (this.m_UndoRedoControlInformation.PartChangedSinceBackup(implant) ?? true)
+                    || ((implant as ViewerObject).GetMeshData_Int("FreeformProcessorRequiresMinThicknessUpdate") ?? 0) != 0)
+                {
+                    requirePostProcessing = true;
+                }
+
+                // Flips the orientation back when the edit had inverted it and clears the flag, so
+                // this happens only once.
+                if (((implant as ViewerObject).GetMeshData_Int("FreeformEmergenceProfileInvertedOrientation").GetValueOrDefault(0) > 0))
+                {
+                    (implant as ViewerObject).InvertMeshOrientation();
+                    (implant as ViewerObject).SetMeshData_Int("FreeformEmergenceProfileInvertedOrientation", 0);
+                }
+
+                if (requirePostProcessing)
+                {
+                    // The old marker is removed before a new one is made, so at most one marker of
+                    // this type remains.
+                    t.RemovePartByType(ToothPartType.TPT_PREP_MARGIN_MARKER);
+                    #region Add Marker
+                    var m = MinThicknessMarkerMaker.MakeMarker(t, new ToothProcessorException(), null, WatchDog);
+                    if (m != null)
+                    {
+                        if (t.ImplantTypeHasAbutment)
+                        {
+                            ToothPart abu = t[ToothPartType.TPT_IMPLANT_ABUTMENT];
+                            if (abu != null)
+                            {
+                                MinThicknessMarkerMaker.AssureThickness(abu, m, WatchDog);
+                                BlockOutIfNecessary(t, abu, WatchDog);
+                                ApplyConstraintsForPremanufacturedTooth(t, abu);
+                                EnqueueToothPartMeshModifiedEvent(abu, null);
+                            }
+                        }
+                        else if (t.ImplantConstructionOcclusallyScrewed ?? false)
+                        {
+                            //Occlusally screwed constructions are adapted to each other => very dangerous => modify crown and implant
+                            foreach (ToothPart adaptedRoot in t.GetAllPartsByType(ToothPartTypeCollection.Adapted))
+                            {
+                                // Only anatomic or reduced adapted parts get thickness adjustment;
+                                // other adapted parts stay as they are.
+                                if (!ToothPartTypeCollection.AnatomicParts.Contains(adaptedRoot.PartType) && !ToothPartTypeCollection.ReducedParts.Contains(adaptedRoot.PartType))
+                                {
+                                    continue;
+                                }
+                                MinThicknessMarkerMaker.AssureThickness(adaptedRoot, m, WatchDog);
+                                ApplyConstraintsForPremanufacturedTooth(t, adaptedRoot);
+                                EnqueueToothPartMeshModifiedEvent(adaptedRoot, null);
+                            }
+                        }
+                    }
+                    #endregion
+
+                    // Cancellation is checked only after all parts are adapted, and before the
+                    // implant is reported as changed.
+                    if (WatchDog != null && WatchDog.CancellationPending)
+                    {
+                        throw new UserBreakException();
+                    }
+
+                    EnqueueToothPartMeshModifiedEvent(implant, null);
+                    (implant as ViewerObject).SetMeshData_Int("FreeformEmergenceProfileProcessorChangedSomething", 1);
+                }
+
+                // A positive request becomes -1 once handled. A value of 0 is read as "not
+                // requested" by the check above.
+                if (((implant as ViewerObject).GetMeshData_Int("FreeformProcessorRequiresMinThicknessUpdate") ?? 0) > 0)
+                {
+                    (implant as ViewerObject).SetMeshData_Int("FreeformProcessorRequiresMinThicknessUpdate", -1);
+                }
+            }
+
+            { GC.KeepAlive(this); }
         }
 
         /// <summary>

@@ -122,30 +122,6 @@ namespace DentalProcessors
             { GC.KeepAlive(this); }
         }
 
-        /// <summary>
-        /// Sets or clears the temporary preparation label on all editable parts. This property can
-        /// be written but not read.
-        /// </summary>
-        public bool FixPreparations
-        {
-            set
-            {
-                foreach (var part2 in GetAllPartsToModify(true))
-                {
-                    if (value)
-                    {
-                        part2.FreeformStaticFeatureLabels = part2.FreeformStaticFeatureLabels | TemporaryPreparationFeatureLabel;
-                    }
-                    else
-                    {
-                        part2.FreeformStaticFeatureLabels = part2.FreeformStaticFeatureLabels & ~TemporaryPreparationFeatureLabel;
-                    }
-                }
-
-                { GC.KeepAlive(this); }
-            }
-        }
-
         #region private static properties
         private static FeatureLabel TemporaryPreparationFeatureLabel
         {

@@ -2,7 +2,6 @@ using DentalBaseDotNet;
 using DentalData;
 using DentalHelperLib;
 using DentalNesting;
-using DentalProcessorsDotNetUtilities;
 using System;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;
@@ -128,6 +127,30 @@ namespace DentalProcessors
             // The same preference is returned whatever processors ran last.
             favoredProcessor = typeof(SelectNextStepProcessor);
             disfavoredProcessor = typeof(MergePartsProcessor);
+        }
+
+        /// <summary>
+        /// Sets or clears the temporary preparation label on all editable parts. This property can
+        /// be written but not read.
+        /// </summary>
+        public bool FixPreparations
+        {
+            set
+            {
+                foreach (var part2 in GetAllPartsToModify(true))
+                {
+                    if (value)
+                    {
+                        part2.FreeformStaticFeatureLabels = part2.FreeformStaticFeatureLabels | TemporaryPreparationFeatureLabel;
+                    }
+                    else
+                    {
+                        part2.FreeformStaticFeatureLabels = part2.FreeformStaticFeatureLabels & ~TemporaryPreparationFeatureLabel;
+                    }
+                }
+
+                { GC.KeepAlive(this); }
+            }
         }
 
         private static FeatureLabel TemporaryPreparationFeatureLabel { get; } = FeatureLabel.NonAdjustableEntity;

@@ -1,11 +1,7 @@
 using DentalBaseDotNet;
-using DentalCachingLib;
-using DentalConfigDotNetUtilities;
 using DentalData;
-using DentalDataHelperLib;
 using DentalHelperLib;
 using DentalNesting;
-using DentalProcessorsDotNetUtilities;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;

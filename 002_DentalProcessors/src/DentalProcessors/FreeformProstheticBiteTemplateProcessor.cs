@@ -4,19 +4,14 @@ using System.Windows.Forms;
 
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.CuttingEngine;
-using DentalData.Extensions;
 using DentalConfig;
 
-using static DentalHelperLib.PrintMessage;
 using static DentalData.Config;
-using static DentalBaseDotNet.GeneralHelper;
 
 using Point = System.Drawing.Point;
 using Image = System.Drawing.Image;
 
 using DentalHelperLib;
-using DentalData.Presets;
 
 
 namespace DentalProcessors

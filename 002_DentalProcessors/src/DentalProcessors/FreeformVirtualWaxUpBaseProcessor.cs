@@ -9,7 +9,6 @@ namespace DentalProcessors
 
     using DentalBase;
     using DentalBaseDotNet;
-    using DentalBaseDotNetInternal;
     using DentalConfig;
     using DentalData;
     using DentalHelperLib;

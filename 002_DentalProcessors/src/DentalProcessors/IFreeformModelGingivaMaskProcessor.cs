@@ -1,0 +1,5 @@
+namespace DentalProcessors;
+
+public interface IFreeformModelGingivaMaskProcessor : IFreeformProcessor
+{
+}

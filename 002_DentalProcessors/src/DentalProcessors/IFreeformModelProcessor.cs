@@ -1,0 +1,6 @@
+namespace DentalProcessors;
+
+public interface IFreeformModelProcessor : IFreeformProcessor
+{
+    bool FixPreparations { set; }
+}
