@@ -640,6 +640,33 @@ namespace DentalData
             /// <summary>A part shared by several teeth is finished once; null: when a bridge abutment needs synchronizing.</summary>
             public static bool? FreeformProcessorFinalizeActionForToothCallOnlyOncePerFirstApplicableToothOfModifiedPart { get; set; }
 
+            /// <summary>Freeforming the adapted prosthetic base merges it again; null (no choice) merges unless it is merged already.</summary>
+            public static bool? TotalProsthesisFreeformMergeCallsRunOnProstheticBase { get; set; }
+
+            /// <summary>The emergence profile freeform step is offered.</summary>
+            public static bool FreeformEmergenceProfile { get; set; } = true;
+
+            /// <summary>Without a gingiva scan, the emergence profile cut uses the unsegmented jaw.</summary>
+            public static bool EmergenceProfileCutScanDataSmoothingUseUnsegmentedJawIfNoGingivaIsThere { get; set; }
+
+            /// <summary>Merged parts made by an engine build below this one are not known to have been freeformed (0: none).</summary>
+            public static int FreeformEmergenceNeverConsiderOnMergedPartsEngineBuildForTraceabilityFlag { get; set; }
+
+            /// <summary>The gingiva freeform step needs a gingiva top or bottom (Prettau and Toronto wax-ups).</summary>
+            public static bool VirtualWaxupUsedForPrettauAndToronto { get; set; }
+
+            /// <summary>The study model base may be freeformed; null: allowed.</summary>
+            public static bool? StudyModelFreeformAllowed { get; set; }
+
+            /// <summary>The virtual preparation step also makes the reduced tooth and the part cut away.</summary>
+            public static bool VirtualPreparationGenerateReducedToothAndCutAwayPart { get; set; }
+
+            /// <summary>The virtual preparation step adapts the tooth model when it finishes.</summary>
+            public static bool VirtualPreparationGenerateAdaptedToothModelOnFinish { get; set; }
+
+            /// <summary>A thimble crown bottom makes the virtual gingiva freeform step run again.</summary>
+            public static bool ThimbleCrownBottomTriggerFreeformVirtualGingivaAgain { get; set; }
+
             /// <summary>A pending minimal thickness update raises the priority even without bottoms.</summary>
             public static bool FreeformProcessorRequiresMinThicknessUpdateTriggersStandardPriorityEvenWithoutBottoms { get; set; }
 

@@ -174,6 +174,9 @@ namespace DentalData
         /// <summary>Whether the user may move and deform the part.</summary>
         public bool FreeformingAllowed { get; set; } = true;
 
+        /// <summary>The engine build that made the part (0: not known).</summary>
+        public int WasCreatedByEngineBuild { get; set; }
+
         private static int s_LastBackupID;
 
         private double[] m_BackupVertices;

@@ -67,6 +67,9 @@ namespace DentalData
         /// <summary>Only the merged parts are saved here; no part type is saved without merging.</summary>
         public static ToothPartTypeCollection MergedPartsAndPartsThatAreSavedWithoutMerging => MergedParts;
 
+        /// <summary>The merged parts an abutment bottom (with a freeformed emergence profile) may be merged into: the merged parts.</summary>
+        public static ToothPartTypeCollection MergedPartsThatCouldContainAnAbutmentBottomThatWasFreeformed => MergedParts;
+
         /// <summary>The colour is chosen for the restoration's outer shapes: anatomic, pontic and merged parts.</summary>
         public static ToothPartTypeCollection PartsThatAreUsedForColorSelectionTool => Named("Anatomic", "Pontic", "Merged");
 

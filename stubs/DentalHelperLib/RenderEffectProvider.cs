@@ -12,5 +12,22 @@ namespace DentalHelperLib
         public static void ApplyTruSmile(DentalData.ToothPart part, bool enable, bool now)
         {
         }
+
+        /// <summary>Holds the realistic tooth effect back while it lives (for the jaw and scene given), and restores the former state when disposed.</summary>
+        public sealed class TruSmileTemporaryDisabledLock : System.IDisposable
+        {
+            private readonly bool m_WasDisabled;
+
+            public TruSmileTemporaryDisabledLock(DentalData.Jaw jaw, DentalData.Scene scene)
+            {
+                m_WasDisabled = TruSmileTemporaryDisabled;
+                TruSmileTemporaryDisabled = true;
+            }
+
+            public void Dispose()
+            {
+                TruSmileTemporaryDisabled = m_WasDisabled;
+            }
+        }
     }
 }

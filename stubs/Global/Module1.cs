@@ -109,6 +109,16 @@ public static unsafe class Module1
 
     public static int wxy;
 
+    // The three-state licence checks of the freeform steps (0 not asked yet, 1 refused, 2 granted):
+    // adapted prosthetic base, prosthetic base (two modules), gingiva.
+    public static int wxv;
+
+    public static int wxw;
+
+    public static int wxx;
+
+    public static int wjs;
+
     public static bool DongleActivatorCheckSyncT(int moduleId, long flags)
     {
         return DongleActivatorCheckSyncT(moduleId, (int)flags);

@@ -35,6 +35,7 @@ namespace DentalProcessors
             {
                 return freeformOnlyEmergenceProfile;
             }
+            protected set { freeformOnlyEmergenceProfile = value; }
         }
 
         public unsafe FreeformMergedProcessor()
