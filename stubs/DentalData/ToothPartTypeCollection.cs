@@ -163,11 +163,6 @@ namespace DentalData
         /// <summary>What the model builder made: its results, built models and base structures.</summary>
         public static ToothPartTypeCollection ModelBuilderResults => Named("ModelBuilderResult", "ModelBuilderModel", "ModelBuilderBase");
 
-        public ToothPartTypeCollection(IEnumerable<ToothPartType> types, params ToothPartType[] more)
-            : base(types.Concat(more))
-        {
-        }
-
         public static ToothPartTypeCollection Unsegmented => Named("Unsegmented");
 
         public static ToothPartTypeCollection VirtualPreparationAdaptedToothModelParts => Named("VirtualPreparationAdapted");
