@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using DentalHelperLib;
 using DentalProcessors.Models.Interface;
 using DentalData;
-using DentalHelperLib.Delegates;
 using DentalBaseDotNet;
 using System.Linq;
 using DentalProcessors.Models.Interface.Services;
