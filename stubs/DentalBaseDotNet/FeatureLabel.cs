@@ -61,5 +61,7 @@ namespace DentalBaseDotNet
         WaxupBottom,
         XFeaturesForFreeformPostAndCoreProcessor,
         XHandle0,
+        // A flag of its own (the host's labels are bits): the scan on a preparation, combined with other labels.
+        OnPreparation = 1 << 20,
     }
 }

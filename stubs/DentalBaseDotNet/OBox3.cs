@@ -111,6 +111,13 @@ namespace DentalBaseDotNet
             HalfAxisZ = z * h.z;
         }
 
+        /// <summary>The box round the objects' vertices (world coordinates), its x axis along the up direction.</summary>
+        public OBox3(System.Collections.Generic.List<ViewerObject> objects, Vec3 up)
+            : this(System.Linq.Enumerable.ToList(System.Linq.Enumerable.SelectMany(objects, o => o.GetVerticesInWorld())), up,
+                  up.Cross(System.Math.Abs(up.GetNormalized().x) < 0.9 ? Vec3.AxisX : Vec3.AxisY))
+        {
+        }
+
         /// <summary>The box with each half axis longer by the offset.</summary>
         public OBox3 GetExtendedAxisLengthOffset(double offset)
         {

@@ -1172,5 +1172,77 @@ namespace DentalBaseDotNet
         {
             return new IlluminationAcquiration(this, type);
         }
+
+        /// <summary>
+        /// A new object (out of the viewer) with the triangles none of whose corners carries one of the excluded labels and,
+        /// unless includeLabels is None, all of whose corners carry one of the included; the matrix and corner labels are kept.
+        /// </summary>
+        public ViewerObject ExtractMeshPart(FeatureLabel excludeLabels, FeatureLabel includeLabels)
+        {
+            var part = new ViewerObject { MatrixToWorld = MatrixToWorld };
+            if (m_Mesh == null)
+                return part;
+            var newIndex = new System.Collections.Generic.Dictionary<int, int>();
+            var triangles = new System.Collections.Generic.List<int>();
+            for (int t = 0; t < m_Mesh->TriangleCount; t++)
+            {
+                bool keep = true;
+                for (int k = 0; k < 3; k++)
+                {
+                    FeatureLabel label = GetVertexFeatureLabel(m_Mesh->Triangles[3 * t + k]);
+                    keep &= (label & excludeLabels) == 0 && (includeLabels == FeatureLabel.None || (label & includeLabels) != 0);
+                }
+                if (!keep)
+                    continue;
+                for (int k = 0; k < 3; k++)
+                {
+                    int corner = m_Mesh->Triangles[3 * t + k];
+                    if (!newIndex.ContainsKey(corner))
+                        newIndex.Add(corner, newIndex.Count);
+                    triangles.Add(newIndex[corner]);
+                }
+            }
+            IMesh* mesh = IMesh.Create(newIndex.Count, triangles.Count / 3);
+            foreach (var pair in newIndex)
+            {
+                mesh->SetVertex(pair.Value, m_Mesh->GetVertex(pair.Key));
+                part.SetVertexFeatureLabel(pair.Value, GetVertexFeatureLabel(pair.Key));
+            }
+            for (int i = 0; i < triangles.Count; i++)
+                mesh->Triangles[i] = triangles[i];
+            part.SetMesh(mesh);
+            return part;
+        }
+
+        /// <summary>The object's mesh becomes the objects' meshes put together (in world coordinates when applyMatrices, the matrix then the identity).</summary>
+        public void SetMeshByMerging(System.Collections.Generic.List<ViewerObject> objects, bool applyMatrices)
+        {
+            int vertexCount = 0, triangleCount = 0;
+            foreach (ViewerObject o in objects)
+            {
+                vertexCount += o.VertexCount;
+                triangleCount += o.TriangleCount;
+            }
+            IMesh* mesh = IMesh.Create(vertexCount, triangleCount);
+            int v0 = 0, t0 = 0;
+            foreach (ViewerObject o in objects)
+            {
+                IMesh* m = o.GetMesh();
+                for (int i = 0; i < o.VertexCount; i++)
+                    mesh->SetVertex(v0 + i, applyMatrices ? o.MatrixToWorld.Mult(m->GetVertex(i)) : m->GetVertex(i));
+                for (int i = 0; i < 3 * o.TriangleCount; i++)
+                    mesh->Triangles[3 * t0 + i] = v0 + m->Triangles[i];
+                v0 += o.VertexCount;
+                t0 += o.TriangleCount;
+            }
+            SetMesh(mesh);
+            if (applyMatrices)
+                MatrixToWorld = Matrix4.Identity;
+        }
+
+        /// <summary>The host writes the mesh to a debug file in its debug builds only; nothing is written here.</summary>
+        public void __SaveToDebugFile(string fileName)
+        {
+        }
     }
 }

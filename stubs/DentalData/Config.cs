@@ -17,6 +17,12 @@ namespace DentalData
 
             public static bool ExoOrthoMode { get; set; }
 
+            /// <summary>The unsegmented jaw's block-out marker is a surface the tooth models are fitted to.</summary>
+            public static bool AdaptToGingiva_Include_Marker_UnsegmentedJawBlockOut { get; set; }
+
+            /// <summary>Where that marker is found, the scan data is not taken as well.</summary>
+            public static bool AdaptToGingiva_Include_Marker_UnsegmentedJawBlockOutIgnoreScanDataThen { get; set; }
+
             /// <summary>The situation correction step is offered in the wizard.</summary>
             public static bool ShowCorrectSituInWizard { get; set; } = true;
 

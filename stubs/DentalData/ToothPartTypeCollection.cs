@@ -184,6 +184,11 @@ namespace DentalData
 
         public static ToothPartTypeCollection AbutmentParts => Named("Abutment");
 
+        public static ToothPartTypeCollection Telescopes => Named("Telescope");
+
+        /// <summary>The preparations and the abutment supports (what a restoration sits on).</summary>
+        public static ToothPartTypeCollection PreparationsOrAbutmentSupports => Preparations.Join(new ToothPartTypeCollection(ToothPartType.AbutmentSupport));
+
         /// <summary>The types of both collections.</summary>
         public ToothPartTypeCollection(ToothPartTypeCollection first, ToothPartTypeCollection second)
             : base(first.Concat(second))

@@ -3,7 +3,6 @@ using DentalData;
 using DentalHelperLib;
 using System;
 using System.Collections.Generic;
-using System.Collections.Immutable;
 using System.Linq;
 using System.Windows;
 using System.Windows.Documents;
