@@ -1,0 +1,65 @@
+using System;
+using System.IO;
+using System.Linq;
+using DentalBaseDotNet;
+using DentalData;
+using Xunit;
+
+namespace DentalProcessors.Tests
+{
+    /// <summary>Job P9: connectors between bridge members (built with the cross-part cycle).</summary>
+    public class ConnectorsTests
+    {
+        private static string BridgeCase => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", "bridge", "bridge.case");
+
+        private static Jaw LoadJaw()
+        {
+            return ProcessorHost.CaseFile.Load(BridgeCase).Jaw;
+        }
+
+        [Fact]
+        public void P9_ConnectorStopsAtItsLicenceAndBehindItJoinsTheBridgeByATubeBetweenTheCrownFronts()
+        {
+            var (exit, output) = Start.Run("ConnectorProcessor", BridgeCase);
+            Assert.Equal(3, exit);
+
+            Jaw jaw = LoadJaw();
+            Tooth t45 = jaw.Teeth.Single(t => t.ToothNumber == 45), t46 = jaw.Teeth.Single(t => t.ToothNumber == 46);
+            using (var processor = new ConnectorProcessor())
+            {
+                int priority = 0;
+                processor.ApplicableTeeth = processor.GetApplicableTeeth(jaw.Teeth.ToList(), ref priority);
+                Assert.Equal(new[] { 45, 46 }, processor.ApplicableTeeth.Select(t => t.ToothNumber).OrderBy(n => n));
+                processor.PrepareAction();
+                foreach (Tooth t in processor.ApplicableTeeth)
+                    processor.FinalizeActionForTooth(t);
+                processor.FinalizeAction();
+
+                ConnectorPart connector = ConnectorPart.GetConnector(t45, t46);
+                Assert.NotNull(connector);
+                Assert.False(connector.IsBadConnector);
+                // From the middle of 45's distal face to that of 46's mesial face; half the crowns' height thick.
+                Assert.True(connector.Center1OfLastUpdate.isAlmostEqual(new Vec3(6, 3, 3)));
+                Assert.True(connector.Center2OfLastUpdate.isAlmostEqual(new Vec3(8, 3, 3)));
+                ConnectorPart.ConnectorSize size = connector.CalculateThickness(false);
+                Assert.Equal(3.0, size.minWidth, 6);
+                Assert.Equal(3.0, size.minHeight, 6);
+                Assert.Equal(Math.PI / 4 * 9, size.minArea, 6);
+
+                processor.UndoAction();
+                Assert.Null(ConnectorPart.GetConnector(t45, t46));
+            }
+        }
+
+        [Fact]
+        public void P9_ConnectorThinnerThanTheBridgeMinimumIsReported()
+        {
+            Jaw jaw = LoadJaw();
+            Tooth t45 = jaw.Teeth.Single(t => t.ToothNumber == 45), t46 = jaw.Teeth.Single(t => t.ToothNumber == 46);
+            var connector = new ConnectorPart(t45.PartOfHighestLevel.Scene, t45, t46, true, null, false);
+            t45.SetConstructionParamMinimum(ConstructionParam.Bridge_AreaMaximum, 9.0);
+            var violations = ConnectorProcessor.CheckConnectorSizeConstraints(jaw.Teeth.ToList(), false, null);
+            Assert.Equal(new[] { ConstructionParam.Bridge_AreaMaximum }, violations[connector]);
+        }
+    }
+}
