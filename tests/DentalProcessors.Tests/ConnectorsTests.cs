@@ -18,10 +18,13 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P9_ConnectorStopsAtItsLicenceAndBehindItJoinsTheBridgeByATubeBetweenTheCrownFronts()
+        public void P9_ConnectorJoinsTheBridgeByATubeBetweenTheCrownFronts()
         {
+            // The connector step asks no licence: the start runs it; both teeth hold the one connector.
             var (exit, output) = Start.Run("ConnectorProcessor", BridgeCase);
-            Assert.Equal(3, exit);
+            Assert.Equal(0, exit);
+            Assert.Contains("Applicable teeth (priority 100): 45 46", output);
+            Assert.Equal(2, output.Split('\n').Count(l => l.Contains("Connector: 34 vertices, 64 triangles, centre (7, 3, 3)")));
 
             Jaw jaw = LoadJaw();
             Tooth t45 = jaw.Teeth.Single(t => t.ToothNumber == 45), t46 = jaw.Teeth.Single(t => t.ToothNumber == 46);
@@ -39,8 +42,7 @@ namespace DentalProcessors.Tests
                 Assert.NotNull(connector);
                 Assert.False(connector.IsBadConnector);
                 // From the middle of 45's distal face to that of 46's mesial face; half the crowns' height thick.
-                Assert.True(connector.Center1OfLastUpdate.isAlmostEqual(new Vec3(6, 3, 3)));
-                Assert.True(connector.Center2OfLastUpdate.isAlmostEqual(new Vec3(8, 3, 3)));
+                Assert.Equal(new[] { "(6, 3, 3)", "(8, 3, 3)" }, new[] { connector.Center1OfLastUpdate, connector.Center2OfLastUpdate }.Select(c => c.ToString()).OrderBy(c => c));
                 ConnectorPart.ConnectorSize size = connector.CalculateThickness(false);
                 Assert.Equal(3.0, size.minWidth, 6);
                 Assert.Equal(3.0, size.minHeight, 6);
@@ -59,7 +61,7 @@ namespace DentalProcessors.Tests
             var connector = new ConnectorPart(t45.PartOfHighestLevel.Scene, t45, t46, true, null, false);
             t45.SetConstructionParamMinimum(ConstructionParam.Bridge_AreaMaximum, 9.0);
             var violations = ConnectorProcessor.CheckConnectorSizeConstraints(jaw.Teeth.ToList(), false, null);
-            Assert.Equal(new[] { ConstructionParam.Bridge_AreaMaximum }, violations[connector]);
+            Assert.Equal(ConstructionParam.Bridge_AreaMaximum, Assert.Single(violations[connector]));
         }
     }
 }

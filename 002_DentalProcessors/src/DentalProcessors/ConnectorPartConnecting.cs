@@ -94,7 +94,6 @@ namespace DentalProcessors
                     IsBadConnector = false;
                 }
             }
-            StoreConnectorBackupToMeshMetaData();
             if (raiseUpdateEvents)
                 RaiseOnConnectorPartUpdateEvent(false);
         }
