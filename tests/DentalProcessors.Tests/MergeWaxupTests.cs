@@ -1,0 +1,72 @@
+using System;
+using System.IO;
+using System.Linq;
+using DentalBaseDotNet;
+using DentalData;
+using Xunit;
+
+namespace DentalProcessors.Tests
+{
+    /// <summary>Jobs P10, P11, P13 of the cross-part cycle: merging, the wax-up, over-press and the bridge split.</summary>
+    public class MergeWaxupTests
+    {
+        private static string WaxupCase => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", "waxup", "waxup.case");
+
+        private static Tooth Tooth(Jaw jaw, int number) => jaw.Teeth.Single(t => t.ToothNumber == number);
+
+        [Fact]
+        public void P11_WaxUpStopsAtItsLicenceAndBehindItSplitsTheWaxupIntoTheTeethsAnatomicParts()
+        {
+            var (exit, output) = Start.Run("WaxUpProcessor", WaxupCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 10 is not activated", output);
+
+            Jaw jaw = ProcessorHost.CaseFile.Load(WaxupCase).Jaw;
+            Tooth t11 = Tooth(jaw, 11), t21 = Tooth(jaw, 21);
+            using (var waxup = new WaxUpProcessor())
+            {
+                waxup.ApplicableTeeth = new[] { t11, t21 }.ToList();
+                waxup.FinalizeAction();
+                Assert.Equal(2, waxup.CurrentResults.Count);
+                // Each tooth gets the block over its own stump.
+                Assert.Equal(12, t11[ToothPartType.Anatomic].TriangleCount);
+                Assert.True(t11[ToothPartType.Anatomic].GetCenter().x < 6);
+                Assert.True(t21[ToothPartType.Anatomic].GetCenter().x > 10);
+            }
+        }
+
+        [Fact]
+        public void P11_ResnapTakesTheWaxupOffATeethThatIsNoLongerUnderIt()
+        {
+            Jaw jaw = ProcessorHost.CaseFile.Load(WaxupCase).Jaw;
+            Tooth t11 = Tooth(jaw, 11), t21 = Tooth(jaw, 21);
+            ToothPart waxup = t11[ToothPartType.Waxup];
+            // The user moved the stump of 21 away, out from under the waxup.
+            t21[ToothPartType.Preparation].MatrixToWorld = Matrix4.Translation(new Vec3(30, 0, 0));
+            Assert.Equal(new[] { t21 }, WaxUpProcessor.ResnapWaxup(waxup, (Tooth)null, null));
+            Assert.Equal(new[] { t11 }, waxup.Teeth);
+        }
+
+        [Fact]
+        public void P13_OverPressStopsAtItsLicenceAndBehindItMakesThePartThatNeedsNoUpdateUntilItsSourceMoves()
+        {
+            var (exit, output) = Start.Run("OverPressProcessor", WaxupCase);
+            Assert.Equal(3, exit);
+
+            Tooth t22 = Tooth(ProcessorHost.CaseFile.Load(WaxupCase).Jaw, 22);
+            using (var overpress = new OverPressProcessor())
+            {
+                overpress.ApplicableTeeth = new[] { t22 }.ToList();
+                overpress.PrepareAction();
+                overpress.UpdateActionForTooth(t22);
+                overpress.FinalizeAction();
+                ToothPart part = t22[ToothPartType.OverPressed];
+                Assert.Equal(12, part.TriangleCount);
+                Assert.Equal(new Vec3(0, 0, 1), part.AxisOcclusal);
+                Assert.False(OverPressProcessor.DoesOverpressPartRequireUpdate(part));
+                t22[ToothPartType.Anatomic].ApplyTransformationToMeshRelative(Matrix4.Translation(new Vec3(0, 0, 1)));
+                Assert.True(OverPressProcessor.DoesOverpressPartRequireUpdate(part));
+            }
+        }
+    }
+}
