@@ -13,5 +13,7 @@ namespace DentalData
         public bool? InteractiveSessionIncludeCrown { get; set; }
 
         public bool? InteractiveSessionIncludeVeneer { get; set; }
+
+        public bool? InteractiveSessionIncludeVirtualGingiva { get; set; }
     }
 }

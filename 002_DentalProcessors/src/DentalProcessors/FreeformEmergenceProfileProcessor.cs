@@ -138,7 +138,7 @@ namespace DentalProcessors
                     // this type remains.
                     t.RemovePartByType(ToothPartType.TPT_PREP_MARGIN_MARKER);
                     #region Add Marker
-                    var m = MinThicknessMarkerMaker.MakeMarker(t, new ToothProcessorException(), null, WatchDog);
+                    var m = MinThicknessMarkerMaker.MakeMarker(t, new ToothProcessorException(), null, watchDog: WatchDog);
                     if (m != null)
                     {
                         if (t.ImplantTypeHasAbutment)
