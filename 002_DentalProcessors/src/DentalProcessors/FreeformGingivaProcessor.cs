@@ -16,7 +16,7 @@ using DentalNesting;
 
 namespace DentalProcessors
 {
-	public class FreeformGingivaProcessor : FreeformProcessor
+	public partial class FreeformGingivaProcessor : FreeformProcessor
 	{
 		/// <summary>
 		/// Texture channel that VisualizeGingivaThickness writes into; the constructor sets it to
