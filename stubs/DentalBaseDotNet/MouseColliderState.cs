@@ -37,5 +37,8 @@ namespace DentalBaseDotNet
 
         /// <summary>The object collides with the mouse (it is picked).</summary>
         Active,
+
+        /// <summary>The object is left out of mouse picking.</summary>
+        NotInMouseCollider,
     }
 }

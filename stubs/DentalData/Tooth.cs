@@ -551,7 +551,50 @@ namespace DentalData
         /// <summary>Tells the tooth's listeners that the part was added (true), taken off (false) or changed (null).</summary>
         public void RaiseOnChanged(ToothPart part, bool? wasAdded, ToothChangedReason reason)
         {
-            OnChanged?.Invoke(this, new ChangedEventArgs(this, part, reason, wasAdded));
+            var args = new ChangedEventArgs(this, part, reason, wasAdded);
+            if (m_HeldBackChanges != null)
+                m_HeldBackChanges.Add(args);
+            else
+                OnChanged?.Invoke(this, args);
+        }
+
+        /// <summary>The changes held back while a RaiseOnChangedEventLock holds the tooth; null when none does.</summary>
+        private List<ChangedEventArgs> m_HeldBackChanges;
+
+        /// <summary>Holds back the teeth's change events while it lives: DestroyAndRaiseOnChangedEventQueue raises the held ones, disposing drops them.</summary>
+        public sealed class RaiseOnChangedEventLock : System.IDisposable
+        {
+            private readonly List<Tooth> m_Teeth = new List<Tooth>();
+
+            public RaiseOnChangedEventLock(List<Tooth> teeth)
+            {
+                foreach (Tooth t in teeth)
+                    if (t.m_HeldBackChanges == null)
+                    {
+                        t.m_HeldBackChanges = new List<ChangedEventArgs>();
+                        m_Teeth.Add(t);
+                    }
+            }
+
+            /// <summary>Lets the teeth go and raises their held-back changes in order.</summary>
+            public void DestroyAndRaiseOnChangedEventQueue()
+            {
+                foreach (Tooth t in m_Teeth)
+                {
+                    List<ChangedEventArgs> held = t.m_HeldBackChanges;
+                    t.m_HeldBackChanges = null;
+                    foreach (ChangedEventArgs args in held)
+                        t.OnChanged?.Invoke(t, args);
+                }
+                m_Teeth.Clear();
+            }
+
+            public void Dispose()
+            {
+                foreach (Tooth t in m_Teeth)
+                    t.m_HeldBackChanges = null;
+                m_Teeth.Clear();
+            }
         }
 
         /// <summary>The design of the tooth's custom abutment, or null.</summary>

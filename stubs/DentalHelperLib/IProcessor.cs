@@ -748,6 +748,12 @@ namespace DentalHelperLib
             return objects.ConvertAll(o => function(o, arg));
         }
 
+        /// <summary>Runs the function on the item of each one-item tuple; the results in their order.</summary>
+        public static List<TResult> RunFunctionOnObjects1<T, TResult>(List<Tuple<T>> objects, Func<T, TResult> function)
+        {
+            return objects.ConvertAll(o => function(o.Item1));
+        }
+
         /// <summary>The jaw the step works on: that of its first applicable tooth (None without one).</summary>
         public virtual JawType CurrentWorkingJaw => ApplicableTeeth.Count == 0 ? JawType.None : ApplicableTeeth[0].IsUpper == true ? JawType.Upper : JawType.Lower;
 

@@ -388,7 +388,7 @@ namespace HelperToothLibrarySwitch
                     if (System.IO.File.Exists(fileName) == false)
                     {
                         //Remove and destroy all the ToothParts that were added when we a library model is missing
-                        SolverenMessageBox.Show(Translation["MissingModelFile"] + " : " + fileName + "\n");
+                        SolverenMessageBox.Show(ConfigBase.Translation["MissingModelFile"] + " : " + fileName + "\n");
 
                         foreach (ToothPart tp in toAttachToScene)
                         {

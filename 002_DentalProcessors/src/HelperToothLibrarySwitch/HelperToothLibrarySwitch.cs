@@ -51,7 +51,7 @@ namespace HelperToothLibrarySwitch
     /// Holds the tooth library data for one jaw of one library. The library name and the lower or
     /// upper choice are fixed at construction.
     /// </summary>
-    public class ToothLibraryBowInfo : IDisposable
+    public partial class ToothLibraryBowInfo : IDisposable
     {
         // helper class for storing tooth library info per bow (subtype of Lower and Upper)
         [NonSerialized] private DentalData.Scene m_Scene;// weak ref

@@ -10,7 +10,7 @@ namespace JawModelingToothReplacement
 	/// Holds the feature points, the relative transformation and the reference viewer object for
 	/// one tooth part. Disposing it releases the reference object.
 	/// </summary>
-	public class ReplaceToothInfo : IDisposable
+	public partial class ReplaceToothInfo : IDisposable
 	{
 
 		protected internal ToothPart m_ForTP;
