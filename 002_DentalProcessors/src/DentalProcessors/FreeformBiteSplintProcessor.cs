@@ -8,6 +8,7 @@
 using System.Collections.Generic;
 using DentalBase;
 using DentalBaseDotNet;
+using DentalConstruction;
 using DentalData;
 using DentalHelperLib;
 
@@ -90,7 +91,7 @@ namespace DentalProcessors
 
 		public override void MarkProcessorUsed()
 		{
-			foreach (ToothPart item in GetAllPartsToModify(throwExceptionWhenPartIsMissing: false))
+			foreach (ToothPart item in GetAllPartsToModify(false))
 			{
 				// GetType() gives the runtime type, so a derived processor marks parts with its
 				// own type.
@@ -111,7 +112,7 @@ namespace DentalProcessors
 		{
 			base.FinalizeAction();
 			// Here a missing part makes the call throw instead of being skipped.
-			foreach (ToothPart item in GetAllPartsToModify(throwExceptionWhenPartIsMissing: true))
+			foreach (ToothPart item in GetAllPartsToModify(true))
 			{
 				if (item.PartType == ToothPartType.BiteSplint)
 				{
