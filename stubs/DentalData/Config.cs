@@ -17,6 +17,12 @@ namespace DentalData
 
             public static bool ExoOrthoMode { get; set; }
 
+            /// <summary>The unsegmented jaw's block-out marker is a surface the tooth models are fitted to.</summary>
+            public static bool AdaptToGingiva_Include_Marker_UnsegmentedJawBlockOut { get; set; }
+
+            /// <summary>Where that marker is found, the scan data is not taken as well.</summary>
+            public static bool AdaptToGingiva_Include_Marker_UnsegmentedJawBlockOutIgnoreScanDataThen { get; set; }
+
             /// <summary>The situation correction step is offered in the wizard.</summary>
             public static bool ShowCorrectSituInWizard { get; set; } = true;
 
@@ -136,6 +142,12 @@ namespace DentalData
             public static bool ProductionBlankProcessorIgnorePremillAbutments { get; set; }
 
             public static bool ProductionBlankBridgeSplitterDisconnecting { get; set; }
+
+            /// <summary>The bridge split step also splits milled bars.</summary>
+            public static bool BridgeSplitCanSplitBars { get; set; }
+
+            /// <summary>The bridge split step is not offered on dentures.</summary>
+            public static bool BridgeSplitDisableProcessorForDentures { get; set; }
 
             public static bool NestingProductionProcessorAllowPremillAbutments { get; set; }
 
@@ -1190,6 +1202,8 @@ namespace DentalData
             public static int TotalProsthesisBridgeConnectorDesignEnabledModeDefaultInProstheticBaseWithTeethMode { get; set; }
 
             public static bool TotalProsthesisBridgeConnectorPreferToothToTooth { get; set; }
+
+            public static bool TotalProsthesisBridgeConnectorMakeConnectorProcessorNonInteractiveIfToothToToothWithCustomBridgeBottoms { get; set; }
 
             public static bool TotalProsthesisBridgeConnectorRequireProstheticBaseInWizard { get; set; }
 

@@ -166,11 +166,6 @@ namespace DentalData
         /// <summary>What the model builder made: its results, built models and base structures.</summary>
         public static ToothPartTypeCollection ModelBuilderResults => Named("ModelBuilderResult", "ModelBuilderModel", "ModelBuilderBase");
 
-        public ToothPartTypeCollection(IEnumerable<ToothPartType> types, params ToothPartType[] more)
-            : base(types.Concat(more))
-        {
-        }
-
         public static ToothPartTypeCollection Unsegmented => Named("Unsegmented");
 
         public static ToothPartTypeCollection VirtualPreparationAdaptedToothModelParts => Named("VirtualPreparationAdapted");
@@ -186,6 +181,11 @@ namespace DentalData
         public static ToothPartTypeCollection ImplantPartsToLoadFromLibrary => new ToothPartTypeCollection(ToothPartType.AbutmentSupport, ToothPartType.AbutmentStaticView, ToothPartType.ScrewChannel, ToothPartType.Implant, ToothPartType.ImplantScrew);
 
         public static ToothPartTypeCollection AbutmentParts => Named("Abutment");
+
+        public static ToothPartTypeCollection Telescopes => Named("Telescope");
+
+        /// <summary>The preparations and the abutment supports (what a restoration sits on).</summary>
+        public static ToothPartTypeCollection PreparationsOrAbutmentSupports => Preparations.Join(new ToothPartTypeCollection(ToothPartType.AbutmentSupport));
 
         /// <summary>The types of both collections.</summary>
         public ToothPartTypeCollection(ToothPartTypeCollection first, ToothPartTypeCollection second)
