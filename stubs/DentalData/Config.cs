@@ -679,6 +679,9 @@ namespace DentalData
             /// <summary>A thimble crown bottom makes the virtual gingiva freeform step run again.</summary>
             public static bool ThimbleCrownBottomTriggerFreeformVirtualGingivaAgain { get; set; }
 
+            /// <summary>Each split denture bar gets its wax-up preparation made or updated right after the bar is freeformed.</summary>
+            public static bool BarSplitDentureDesignGenerateWaxupPreparationDirectlyAfterFreeformBar { get; set; }
+
             /// <summary>A pending minimal thickness update raises the priority even without bottoms.</summary>
             public static bool FreeformProcessorRequiresMinThicknessUpdateTriggersStandardPriorityEvenWithoutBottoms { get; set; }
 
