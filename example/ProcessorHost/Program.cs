@@ -158,6 +158,10 @@ namespace ProcessorHost
                 if (processor is PreparationMarginProcessor margin && margin.CurrentTooth == null)
                     margin.CurrentTooth = processor.ApplicableTeeth[0];
                 RunUserPart(processor, scene, args, output);
+                // The situation step's control: its button adjusts the teeth (run here, without a watchdog of its own);
+                // the minimal thickness step's control has the markers rebuilt.
+                processor.GetType().GetMethod("ExecuteAdjustingTeeth")?.Invoke(processor, new object[] { null });
+                processor.GetType().GetField("UpdateThicknessMarker")?.SetValue(processor, true);
                 foreach (Tooth t in processor.ApplicableTeeth.ToList())
                     processor.FinalizeActionForTooth(t);
                 processor.FinalizeAction();
