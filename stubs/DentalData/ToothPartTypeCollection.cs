@@ -67,6 +67,9 @@ namespace DentalData
         /// <summary>Only the merged parts are saved here; no part type is saved without merging.</summary>
         public static ToothPartTypeCollection MergedPartsAndPartsThatAreSavedWithoutMerging => MergedParts;
 
+        /// <summary>The merged parts an abutment bottom (with a freeformed emergence profile) may be merged into: the merged parts.</summary>
+        public static ToothPartTypeCollection MergedPartsThatCouldContainAnAbutmentBottomThatWasFreeformed => MergedParts;
+
         /// <summary>The colour is chosen for the restoration's outer shapes: anatomic, pontic and merged parts.</summary>
         public static ToothPartTypeCollection PartsThatAreUsedForColorSelectionTool => Named("Anatomic", "Pontic", "Merged");
 
@@ -178,6 +181,11 @@ namespace DentalData
         public static ToothPartTypeCollection ImplantPartsToLoadFromLibrary => new ToothPartTypeCollection(ToothPartType.AbutmentSupport, ToothPartType.AbutmentStaticView, ToothPartType.ScrewChannel, ToothPartType.Implant, ToothPartType.ImplantScrew);
 
         public static ToothPartTypeCollection AbutmentParts => Named("Abutment");
+
+        public static ToothPartTypeCollection Telescopes => Named("Telescope");
+
+        /// <summary>The preparations and the abutment supports (what a restoration sits on).</summary>
+        public static ToothPartTypeCollection PreparationsOrAbutmentSupports => Preparations.Join(new ToothPartTypeCollection(ToothPartType.AbutmentSupport));
 
         /// <summary>The types of both collections.</summary>
         public ToothPartTypeCollection(ToothPartTypeCollection first, ToothPartTypeCollection second)
