@@ -112,6 +112,21 @@ namespace DentalBaseDotNet
             return spline;
         }
 
+        /// <summary>
+        /// Copies the spline kept with the source's mesh data under the key into the target's (StoreSplineCurveToMeshMetaData's
+        /// entries); a spline the target keeps already stays unless overwrite. False when the source keeps none.
+        /// </summary>
+        public static bool CopySplineCurveFromMeshMetaData(ViewerObject target, ViewerObject source, string key, bool overwrite)
+        {
+            double[] coordinates = source.GetMeshData_DoubleArray(key + "_Points");
+            if (coordinates == null || (!overwrite && target.GetMeshData_DoubleArray(key + "_Points") != null))
+                return false;
+            target.SetMeshData_DoubleArray(key + "_Points", coordinates);
+            target.SetMeshData_Int(key + "_closedCurve", source.GetMeshData_Int(key + "_closedCurve"));
+            target.SetMeshData_Int(key + "_splineType", source.GetMeshData_Int(key + "_splineType"));
+            return true;
+        }
+
         /// <summary>The control points (the list Points holds).</summary>
         public List<Vec3> ControlPoints => Points;
 

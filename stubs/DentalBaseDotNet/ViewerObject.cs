@@ -899,6 +899,20 @@ namespace DentalBaseDotNet
             m_DeformationWeights = System.Linq.Enumerable.Repeat((double)weight, VertexCount).ToArray();
         }
 
+        /// <summary>
+        /// Gives the surface type to the vertices that carry a label of includeLabels (any vertex when None) and none
+        /// of excludeLabels.
+        /// </summary>
+        public void SetSurfaceLabelToMesh(SurfaceType surfaceType, FeatureLabel includeLabels, FeatureLabel excludeLabels)
+        {
+            for (int i = 0; i < VertexCount; i++)
+            {
+                int label = (int)GetVertexFeatureLabel(i);
+                if ((includeLabels == FeatureLabel.None || (label & (int)includeLabels) != 0) && (label & (int)excludeLabels) == 0)
+                    GetVertexAt(i).SurfaceType = surfaceType;
+            }
+        }
+
         /// <summary>Gives the vertices labelled with the old label the new one.</summary>
         public void SetFeatureLabels(FeatureLabel newLabel, FeatureLabel oldLabel)
         {

@@ -873,6 +873,66 @@ namespace DentalData
 
             public static bool BarDesignModeForAnyReconstructionTypeAllowed { get; set; }
 
+            public static bool BarDesignAlreadyAllowWithToothBottomsOnly { get; set; }
+
+            /// <summary>The wizard priority of the bar step for any reconstruction type; null: the step's own.</summary>
+            public static int? BarDesignModeForAnyReconstructionTypeWizardPriority { get; set; }
+
+            public static bool BarDesignWithoutPillarTeeth { get; set; }
+
+            public static bool BarSplitDentureAlwaysIgnoreBarPillars { get; set; }
+
+            /// <summary>A BarSplitDentureGeometryMode: the pillars' wax-up replicated as the bar shape, with attachments.</summary>
+            public static int BarSplitDentureDesignGeometryModeDefault { get; set; } = (int)BarSplitDentureGeometryMode.ReplicatePillarsWaxupAsBarShapeWithAttachments;
+
+            public static bool DebugConstructionParamBackups { get; set; }
+
+            public static bool ImlantTypeManualForbiddenDueToRegulatoryMarketComplianceRequiredForAbutmentCAD { get; set; }
+
+            public static bool ImmediateLoadChangeImplantPlanningToothReconstructionTypeShowNotification { get; set; } = true;
+
+            public static bool SelectAbutmentSupportForExistingImplantHasHighPriorityWhenCompatibilityIDExists { get; set; }
+
+            public static bool SelectAbutmentSupportForExistingImplantRequireCompatibilityID { get; set; }
+
+            /// <summary>Null: as AbutmentMatchingAllowWithExistingBottom.</summary>
+            public static bool? SelectAbutmentSupportForExistingImplantWhenAbutmentBottomExists { get; set; }
+
+            public static bool SelectImplantTypeProcessorAllowed { get; set; } = true;
+
+            public static bool SelectImplantTypeProcessorAllowManualTypes { get; set; } = true;
+
+            public static bool SelectImplantTypeProcessorAllowStockAbutment { get; set; } = true;
+
+            public static bool SelectImplantTypeProcessorAllowedForPureImplantTypeNoneCase { get; set; } = true;
+
+            public static bool SelectImplantTypeProcessorAllowedOnlyWithImplantTypeAny { get; set; }
+
+            public static bool SelectImplantTypeProcessorChangeImplantPlanningToothReconstructionType { get; set; } = true;
+
+            public static bool SelectImplantTypeProcessorChangeImplantPlanningToothReconstructionTypeShowNotification { get; set; } = true;
+
+            public static bool TelescopeFeatureDisabled { get; set; }
+
+            /// <summary>The telescope edit interface's flags: bit 0 the top shoulder, bit 1 the anatomic top.</summary>
+            public static int TelescopeStandardTypeFlags { get; set; } = 1;
+
+            public static bool ThimbleCrownMarginDefinitionAllowed { get; set; } = true;
+
+            public static bool ThimbleCrownBottomAllowed { get; set; } = true;
+
+            public static bool ThimbleCrownBottomFetchMissingPonticParametersFromCrowns { get; set; } = true;
+
+            public static bool ThimbleCrownBottomFetchMissingPonticParametersFromCrownsAlsoMinThickness { get; set; }
+
+            public static bool ThimbleCrownBottomTriggerFreeformVirtualGingivaAgain { get; set; }
+
+            public static bool? ThimbleCrownDeletePartsKeepSelectNextStepFlag { get; set; }
+
+            public static bool ThimbleCrownDeletePartsRevertToStandardReducedPart { get; set; } = true;
+
+            public static bool TotalProsthesisStoreBaseMarginInScanData { get; set; }
+
             public static bool BarDesignModeScrewHoleDesignAvoidIfInWizard { get; set; }
 
             public static bool BarDesignNeverAdaptToothModelsToEmergenceProfile { get; set; }

@@ -11,5 +11,8 @@ namespace DentalData
 
         /// <summary>Extracts the crown preparation into the adapted segment; 0 on success, else an error code.</summary>
         int extractCrownPreparation(ToothPart crown, ToothPart adaptedSegment);
+
+        /// <summary>The post (the abutment basis) and the core joined into one mesh along the axis; null when it fails.</summary>
+        ViewerObject mergePostAndCore(ToothPart core, ToothPart post, Vec3 axis);
     }
 }

@@ -88,6 +88,19 @@ namespace DentalData
             return m_ConstructionParams.TryGetValue(param, out value) ? value : 0.0;
         }
 
+        private readonly Dictionary<ConstructionParam, int> m_Debug_ConstructionParamBackupCounts = new Dictionary<ConstructionParam, int>();
+
+        /// <summary>
+        /// The debug count of the parameter's pending backups (DebugConstructionParamBackups): one more before the parameter
+        /// is changed, one fewer after (beforeChange false).
+        /// </summary>
+        public int Debug_UpdateConstructionParamBackupCount(ConstructionParam param, bool beforeChange = true)
+        {
+            int count;
+            m_Debug_ConstructionParamBackupCounts.TryGetValue(param, out count);
+            return m_Debug_ConstructionParamBackupCounts[param] = count + (beforeChange ? 1 : -1);
+        }
+
         public void SetConstructionParam(ConstructionParam param, double value)
         {
             m_ConstructionParams[param] = value;

@@ -606,5 +606,35 @@ namespace DentalData
 
         /// <summary>The parts shown while the backward planning's placement is corrected: as in its bridge placement (scans, models, DICOM data).</summary>
         public static ToothPartTypeCollection VisibleInCorrectPlacementForBackwardPlanningProcessor => VisibleInLoadBridgeModelsForBackwardPlanningProcessor;
+
+        /// <summary>The constructed parts with the implant parts (implants, abutments, screw channels).</summary>
+        public static ToothPartTypeCollection ConstructedPartsAndImplantParts => ConstructedParts.Join(Named("Implant", "Abutment", "ScrewChannel"));
+
+        /// <summary>The parts a virtual preparation is made from (the keys of MapVirtualPreparationBaseSegmentationPartsToPreparation).</summary>
+        public static ToothPartTypeCollection VirtualPreparationBaseSegmentationParts => new ToothPartTypeCollection(MapVirtualPreparationBaseSegmentationPartsToPreparation.Keys);
+
+        public static ToothPartTypeCollection VirtualPulpaProtectionZones => Named("PulpaProtectionZone");
+
+        public static ToothPartTypeCollection ModelBuilderDigitalWaxupParts => Named("DigitalWaxup");
+
+        /// <summary>The maps from a virtual preparation to the parts made on it: its adapted tooth model, minimum thickness and reduced part.</summary>
+        public static List<Dictionary<ToothPartType, ToothPartType>> MapVirtualPreparationDictionaries => new List<Dictionary<ToothPartType, ToothPartType>>
+        {
+            MapVirtualPreparationToAdaptedToothModel, MapVirtualPreparationToMinThicknessPart, MapVirtualPreparationToReducedToothPart,
+        };
+
+        /// <summary>What the implant planning's delete step removes: the planning's parts (implants, sleeves, pins, guides, nerves, sinus).</summary>
+        public static ToothPartTypeCollection ImplantPlanningDeleteableByDeleteConstructedPartsProcessor => InvasiveImplantPlanningParts.Join(NonInvasiveImplantPlanningParts)
+            .Join(Named("ImplantPlanning", "SurgicalGuide", "AnchorPin", "MandibularCanal", "Sinus")).CreateListWithDuplicatesRemoved();
+
+        /// <summary>After an imported implant planning with precise registration only its implant parts are looked at.</summary>
+        public static ToothPartTypeCollection ImplantPlanningDeleteableByDeleteConstructedPartsProcessorAfterImport => InvasiveImplantPlanningParts.Join(NonInvasiveImplantPlanningParts);
+
+        /// <summary>The bars themselves (not the parts attached to them).</summary>
+        public static ToothPartTypeCollection Bars => BarParts.Minus(BarAttachedParts);
+
+        /// <summary>The parts the abutment support loading for planned implants makes: the supports, stock abutments, bottoms, channels.</summary>
+        public static ToothPartTypeCollection LoadAbutmentSupportForPlannedImplantsModifiedParts => new ToothPartTypeCollection(ToothPartType.AbutmentSupport,
+            ToothPartType.TiBaseAbutmentSupport, ToothPartType.StockAbutment, ToothPartType.AbutmentBottom, ToothPartType.ScrewChannel, ToothPartType.AbutmentInterface);
     }
 }

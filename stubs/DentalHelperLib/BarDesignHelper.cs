@@ -24,5 +24,11 @@ namespace DentalHelperLib
         {
             return IsBarDesignInWizard(t) || (t != null && (t[ToothPartType.Bar] != null || t[ToothPartType.BarConstruction] != null));
         }
+
+        /// <summary>Whether a bar may be designed on the tooth whatever its reconstruction type (the setting BarDesignModeForAnyReconstructionTypeAllowed).</summary>
+        public static bool IsBarDesignAllowed(Tooth t)
+        {
+            return t != null && Config.ApplicationSettings.BarDesignModeForAnyReconstructionTypeAllowed;
+        }
     }
 }

@@ -190,6 +190,12 @@ namespace DentalHelperLib
 
         protected virtual void Dispose(bool disposing)
         {
+            foreach (ToothPart part in m_PartsToDisposeWithProcessor)
+            {
+                if (part.Teeth.Count == 0 && !UndoActionBackupHolds(part) && !part.IsDisposedViewerObject)
+                    part.Dispose();
+            }
+            m_PartsToDisposeWithProcessor.Clear();
             DisposeUndoActionBackup();
         }
 
@@ -242,6 +248,9 @@ namespace DentalHelperLib
 
             /// <summary>Whether the backup holds the part (the very object).</summary>
             public bool Holds(ToothPart part) => m_Parts.Contains(part);
+
+            /// <summary>The parts the backup holds that were of the type when it was stored.</summary>
+            public IEnumerable<ToothPart> PartsOfType(ToothPartType type) => m_Parts.Where((p, i) => m_Types[i] == type);
         }
 
         /// <summary>
@@ -780,6 +789,24 @@ namespace DentalHelperLib
         internal bool UndoActionBackupHolds(ToothPart part)
         {
             return m_UndoActionBackup != null && m_UndoActionBackup.Any(b => b.Holds(part));
+        }
+
+        /// <summary>The parts of the type in the backup of the tooth (none without one).</summary>
+        internal List<ToothPart> UndoActionBackupPartsOfType(Tooth t, ToothPartType type)
+        {
+            return m_UndoActionBackup == null ? new List<ToothPart>() : m_UndoActionBackup.Where(b => b.Tooth == t).SelectMany(b => b.PartsOfType(type)).ToList();
+        }
+
+        /// <summary>Set by a step whose backup disposal is to free the parts it leaves lingering.</summary>
+        public bool ProcessorBackupDisposeShallDisposeAllLingeringToothParts { get; set; }
+
+        private readonly List<ToothPart> m_PartsToDisposeWithProcessor = new List<ToothPart>();
+
+        /// <summary>The part is freed when the processor is disposed if it is then on no tooth and in no backup of the processor.</summary>
+        public void DisposeOfProcessorShallDisposeThisPartWhenItsNotAddedToViewerOrToothAndNotInAnyBackup(ToothPart part)
+        {
+            if (part != null && !m_PartsToDisposeWithProcessor.Contains(part))
+                m_PartsToDisposeWithProcessor.Add(part);
         }
 
         /// <summary>Drops the tooth's backup (releasing its mesh copies when asked).</summary>

@@ -64,6 +64,25 @@ namespace DentalHelperLib
         public static Jaw Jaw { get; set; }
 
         /// <summary>
+        /// The anchor pins of the planned case that are shown but not selected (not the focused object), each followed by
+        /// the objects attached to it; none without a case.
+        /// </summary>
+        public static List<ViewerObject> GetUnselectedAnchorPinsAndChildren()
+        {
+            var result = new List<ViewerObject>();
+            if (Jaw == null)
+                return result;
+            foreach (ToothPart pin in Jaw.AllPartsOfType(ToothPartType.AnchorPinCentralCylinder))
+            {
+                if (!pin.Visible || pin == FocusedViewerObject)
+                    continue;
+                result.Add(pin);
+                result.AddRange(pin.ChildObjects);
+            }
+            return result;
+        }
+
+        /// <summary>
         /// The teeth of the case planned on (a new list on every read): those of the jaw chosen for the planning, every
         /// tooth while no single jaw is chosen; none without a case.
         /// </summary>

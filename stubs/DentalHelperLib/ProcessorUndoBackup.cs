@@ -64,5 +64,11 @@ namespace DentalHelperLib
         {
             return m_Processor?.UndoActionBackupToothForNumber(toothNumber);
         }
+
+        /// <summary>The parts of the type the processor's backup of the tooth holds (as they were typed when it was stored).</summary>
+        public List<ToothPart> GetPartsInThisBackupByTypeForTooth(Tooth t, ToothPartType type)
+        {
+            return m_Processor == null ? new List<ToothPart>() : m_Processor.UndoActionBackupPartsOfType(t, type);
+        }
     }
 }

@@ -643,4 +643,23 @@ public static unsafe class Module1
     {
         OnDongleCheckFailed();
     }
+
+    // The licence check states of the primary telescope (ywp), the implant planning's delete step (nsg) and the
+    // abutment support selection (0 not asked yet, 1 being asked or refused, 2 granted).
+    public static int ywp;
+
+    public static int nsg;
+
+    public static int ImplantDongleCheckState;
+
+    /// <summary>What a failed licence check of the abutment support selection calls: it reports the missing licence and returns.</summary>
+    public static void ReportMissingDongleModule()
+    {
+        OnDongleCheckFailed();
+    }
+
+    /// <summary>The native tidy-up of a merged post and core's mesh (a native function): the stand-in's mesh stays as it is.</summary>
+    public static void anlb(DentalBase.IMesh* mesh)
+    {
+    }
 }

@@ -302,7 +302,7 @@ namespace DentalProcessors
                 {
                     continue;
                 }
-                int easyHigherPriority = this.HighPriority;
+                int easyHigherPriority = HighPriority;
                 bool hasWhiteWaxupPart = currentCheckedTooth[ToothPartType.WAXUP_PARTIAL_PHASE1_WHITE] != null;
                 
                 if (ApplicationSettings.WaxupBottomAllowOnBarDesign || ApplicationSettings.BarDesignAlreadyAllowWithToothBottomsOnly)

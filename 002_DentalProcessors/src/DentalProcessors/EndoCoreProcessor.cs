@@ -133,7 +133,7 @@ namespace DentalProcessors
                 }
                 if (t.GetPartByType(GetEditInterfaceType()) != null)
                 {
-                    toothPriority = base.HighPriority;
+                    toothPriority = HighPriority;
                 }
                 result = new bool?();
             }
@@ -312,7 +312,7 @@ namespace DentalProcessors
             // Extraction runs only when an endo abutment basis exists. If it fails, the method
             // returns before the new abutment is added to the tooth.
             if (tooth.GetPartByType(ToothPartType.PartEndoabutmentBasis) != null)
-                if (_endoCrownService.extractCrownPreparation(abutmentBasis, tooth.GetPartByType(ToothPartType.PartEndoabutmentBasis)) != RetVal.SUCCESS) {
+                if ((RetVal)_endoCrownService.extractCrownPreparation(abutmentBasis, tooth.GetPartByType(ToothPartType.PartEndoabutmentBasis)) != RetVal.SUCCESS) {
                     ProcessorException.AddError("DentalProcessors.EndoCoreProcessor.UpdatingOuterMarginFailed", tooth);
                     GC.KeepAlive(this);
                     return;

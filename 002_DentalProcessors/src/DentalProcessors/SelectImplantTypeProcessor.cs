@@ -610,8 +610,8 @@ namespace DentalProcessors
                             }
                             if (Config.ApplicationSettings.ImmediateLoadChangeImplantPlanningToothReconstructionTypeShowNotification)
                             {
-                                SolverenNotification.ShowOrConsolidate(Translation.StringFormat("ImplantPlanningToothConvertedToCADReconstructionTypeNotification",
-                                                    CurrentTooth.ToothNumber, Translation[CurrentTooth.ReconstructionType.ToString()]),
+                                SolverenNotification.ShowOrConsolidate(ConfigBase.Translation.StringFormat("ImplantPlanningToothConvertedToCADReconstructionTypeNotification",
+                                                    CurrentTooth.ToothNumber, ConfigBase.Translation[CurrentTooth.ReconstructionType.ToString()]),
                                                     "ImplantPlanningToothConvertedToCADReconstructionTypeNotification.Title",
                                                     MessageBoxImage.Information,
                                                     "ImplantPlanningToothConvertedToCADReconstructionTypeNotification");
@@ -665,8 +665,8 @@ namespace DentalProcessors
                 if (CurrentTooth.ReconstructionType != oldReconstructionType
                     && (Config.ApplicationSettings.SelectImplantTypeProcessorChangeImplantPlanningToothReconstructionTypeShowNotification))
                 {
-                    SolverenNotification.ShowOrConsolidate(Translation.StringFormat("ReconstructionTypeWasChangedNotification",
-                                        CurrentTooth.ToothNumber, Translation[oldReconstructionType.ToString()], Translation[CurrentTooth.ReconstructionType.ToString()]),
+                    SolverenNotification.ShowOrConsolidate(ConfigBase.Translation.StringFormat("ReconstructionTypeWasChangedNotification",
+                                        CurrentTooth.ToothNumber, ConfigBase.Translation[oldReconstructionType.ToString()], ConfigBase.Translation[CurrentTooth.ReconstructionType.ToString()]),
                                         "ReconstructionTypeWasChangedNotification.Title",
                                         MessageBoxImage.Information,
                                         "ReconstructionTypeWasChangedNotification");
