@@ -123,6 +123,7 @@ namespace DentalBaseDotNet
             TransversaleSchichten2D,
             GanzesDicomSpeicherzeug,
             NochNichtGesetzt,
+            TopLevelCutPlus2,
         }
 
         /// <summary>How the volume is shown now.</summary>

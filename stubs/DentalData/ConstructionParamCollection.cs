@@ -61,5 +61,20 @@ namespace DentalData
         /// </summary>
         public static Dictionary<ConstructionParam, ConstructionParam> ThimbleCrownMinThicknessParametersConvertedToBaseParameters =>
             GenerateDerivedConstructionParameterDictionaryWithPrefix(new ConstructionParamCollection(System.Linq.Enumerable.Where(All, p => p.ToString().IndexOf("MinThickness", System.StringComparison.OrdinalIgnoreCase) >= 0)), "ThimbleCrown", "");
+
+        /// <summary>The thimble crown bottom's own parameters (named ThimbleCrownBottom_...).</summary>
+        public static ConstructionParamCollection ThimbleCrownBottomParameters => new ConstructionParamCollection(System.Linq.Enumerable.Where(All, p => p.ToString().StartsWith("ThimbleCrownBottom_")));
+
+        /// <summary>The thimble crown bottom's parameters, each under the crown bottom's parameter it stands for.</summary>
+        public static Dictionary<ConstructionParam, ConstructionParam> ThimbleCrownBottomParametersConvertedToBaseParameters =>
+            GenerateDerivedConstructionParameterDictionaryWithPrefix(ThimbleCrownBottomParameters, "ThimbleCrownBottom_", "");
+
+        /// <summary>Keeps the first of each parameter (the name is the host's).</summary>
+        public void RemoveDuplictates()
+        {
+            var distinct = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Distinct(this));
+            Clear();
+            AddRange(distinct);
+        }
     }
 }

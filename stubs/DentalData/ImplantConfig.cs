@@ -38,7 +38,7 @@ namespace DentalData
         public DentalBaseDotNet.Vec3 SelectedRotationMarkerDirectionInSTLCoordinateSystem { get; set; }
 
         /// <summary>How many rotation locks (flats of the connection) the implant has.</summary>
-        public uint SelectedRotationLockCount { get; set; }
+        public int? SelectedRotationLockCount { get; set; }
 
         /// <summary>The implant's orientation axis (across its axis) in its file coordinates.</summary>
         public DentalBaseDotNet.Vec3 SelectedAxisImplantOrientation { get; set; }
@@ -66,6 +66,21 @@ namespace DentalData
 
         /// <summary>The library file of the abutment's interface (titanium base); null when none is chosen.</summary>
         public string SelectedInterfaceFilename { get; set; }
+
+        /// <summary>The library file of the abutment support; null when none is chosen.</summary>
+        public string SelectedAbutmentSupportFilename { get; set; }
+
+        /// <summary>The library file the configuration names for a part of the type (ImplantLibraryManager.FileOf).</summary>
+        public string GetFilenameOfTheMeshUsedFor(ToothPartType type)
+        {
+            return ImplantLibraryManager.FileOf(this, type);
+        }
+
+        /// <summary>The implant's reference point chosen (world coordinates); NaN until set.</summary>
+        public DentalBaseDotNet.Vec3 SelectedReferencePoint { get; set; } = DentalBaseDotNet.Vec3.NaN;
+
+        /// <summary>The compatibility IDs of the chosen implant's connection (which abutment supports fit it); none until set.</summary>
+        public System.Collections.Generic.List<string> SelectedImplantConnectionIDs { get; set; } = new System.Collections.Generic.List<string>();
 
         /// <summary>How far (mm) the implant's bone level lies along its occlusal axis from its reference; null when the library does not say.</summary>
         public double? SelectedBoneHeightOffset { get; set; }

@@ -19,9 +19,12 @@ namespace DentalData
                 case ToothPartType.DummyForImplantPlanning:
                     return config.SelectedDummyForImplantPlanningFilename;
                 case ToothPartType.Abutment:
+                case ToothPartType.StockAbutment:
                     return config.SelectedStockAbutmentFileName;
                 case ToothPartType.AbutmentInterface:
                     return config.SelectedInterfaceFilename;
+                case ToothPartType.AbutmentSupport:
+                    return config.SelectedAbutmentSupportFilename;
                 default:
                     return null;
             }
@@ -36,7 +39,11 @@ namespace DentalData
                     tooth.ImplantConfigs.ImplantForImplantPlanningConfig = config;
                     break;
                 case ToothPartType.Abutment:
+                case ToothPartType.StockAbutment:
                     tooth.ImplantConfigs.StockAbutmentConfig = config;
+                    break;
+                case ToothPartType.AbutmentSupport:
+                    tooth.ImplantConfigs.AbutmentSupportConfig = config;
                     break;
                 case ToothPartType.AbutmentInterface:
                     tooth.ImplantConfigs.AbutmentInterfaceConfig = config;
@@ -47,8 +54,9 @@ namespace DentalData
         /// <summary>
         /// Loads the configuration's part of the type onto the tooth and into the scene (in place of a part of that type the
         /// tooth had) and adds the configuration to the tooth's setup, which gives up the configurations it cannot stand with.
+        /// The part loaded is returned.
         /// </summary>
-        public void AddImplantConfigToToothAndSceneAndCheckSetup(ImplantConfig config, ToothPartType type, Tooth tooth, Scene scene)
+        public ToothPart AddImplantConfigToToothAndSceneAndCheckSetup(ImplantConfig config, ToothPartType type, Tooth tooth, Scene scene)
         {
             var part = new ToothPart(type, scene, FileOf(config, type));
             // The mesh is in the file's coordinates as loaded.
@@ -69,6 +77,7 @@ namespace DentalData
                     scene?.RemoveObject(incompatible.ToothPartLoadedFromThisConfig);
                 }
             }
+            return part;
         }
 
         /// <summary>The part takes the mesh of the new configuration's file (it keeps its placement) and the tooth the configuration; the part is returned.</summary>

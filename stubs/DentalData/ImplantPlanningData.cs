@@ -51,6 +51,9 @@ namespace DentalData
 
         public bool? UpperJawBoneSegmentationWasSkippedByUser { get; set; }
 
+        /// <summary>The user skipped the sinus cavity definition; null while not asked.</summary>
+        public bool? SinusCavityDefinitionWasSkippedByUser { get; set; }
+
         /// <summary>The planning has been approved (it is not changed any more).</summary>
         public bool PlanningIsApproved { get; set; }
 

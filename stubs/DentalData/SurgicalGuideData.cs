@@ -82,6 +82,12 @@ namespace DentalData
             AllSurgicalGuideLayers.Remove(layer);
         }
 
+        /// <summary>Removes the layers of the jaw (all of them for Both).</summary>
+        public void RemoveAllSurgicalGuideLayers(JawType jawType)
+        {
+            AllSurgicalGuideLayers.RemoveAll(layer => jawType == JawType.Both || layer.JawType == jawType);
+        }
+
         /// <summary>The user skipped adding attachments to the surgical guide (to the fixation guide).</summary>
         public bool AddingOfAttachmentsForSurgicalGuideWasSkipped { get; set; }
 

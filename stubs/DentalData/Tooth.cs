@@ -662,6 +662,9 @@ namespace DentalData
 
         public string Material { get; set; }
 
+        /// <summary>The material of the tooth's thimble crown; null when none is chosen (then Material counts).</summary>
+        public string MaterialThimbleCrown { get; set; }
+
         public string MaterialName { get; set; }
 
         public string MaterialProstheticGingiva { get; set; }

@@ -12,5 +12,8 @@ namespace DentalData
 
         /// <summary>The abutment's interface (titanium base) chosen for the tooth's implant, or null.</summary>
         public ImplantConfig AbutmentInterfaceConfig { get; set; }
+
+        /// <summary>The abutment support (the titanium base loaded as the abutment's support) chosen for the tooth's implant, or null.</summary>
+        public ImplantConfig AbutmentSupportConfig { get; set; }
     }
 }

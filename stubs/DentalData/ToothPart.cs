@@ -530,6 +530,14 @@ namespace DentalData
             SetMesh(merged);
         }
 
+        /// <summary>
+        /// Splits the triangles with edges longer than the length (the kernel's remeshing): the stand-in leaves the mesh as it
+        /// is, no triangle being split.
+        /// </summary>
+        public void SubdivideTooLargeTriangles(double maxEdgeLength, DentalBaseDotNet.FeatureLabel includeLabels, DentalBaseDotNet.FeatureLabel excludeLabels, bool keepBorders, int maxIterations, bool smooth)
+        {
+        }
+
         /// <summary>Redraws the part (mesh, colours, normals, textures), not at once.</summary>
         public void Refresh(bool mesh, bool colors, bool normals, bool textures)
         {

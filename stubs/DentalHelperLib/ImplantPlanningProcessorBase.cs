@@ -176,6 +176,13 @@ namespace DentalHelperLib
             ImplantPlanningViewUserArrangementsPreset = preset;
         }
 
+        /// <summary>Keeps the volume's data loaded while the step uses it.</summary>
+        public static void DisableUnloadingDicomData(Jaw jaw, DicomScan scan)
+        {
+            if (scan != null)
+                scan.DisableUnloadingThisObject = true;
+        }
+
         /// <summary>
         /// Keeps the volume's visualization mode in the modes the step allows: the mode in use is stored in prior; when the
         /// restrictions (a bit mask, bit n for mode n) disable it, the volume is switched to the fallback mode.
