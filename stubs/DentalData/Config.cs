@@ -921,6 +921,8 @@ namespace DentalData
 
             public static bool BarSplitDentureAlwaysIgnoreBarPillars { get; set; }
 
+            public static bool BarSplitDentureDesignGenerateWaxupPreparationDirectlyAfterFreeformBar { get; set; }
+
             /// <summary>A BarSplitDentureGeometryMode: the pillars' wax-up replicated as the bar shape, with attachments.</summary>
             public static int BarSplitDentureDesignGeometryModeDefault { get; set; } = (int)BarSplitDentureGeometryMode.ReplicatePillarsWaxupAsBarShapeWithAttachments;
 

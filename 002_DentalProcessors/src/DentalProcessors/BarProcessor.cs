@@ -12,7 +12,7 @@ using DentalProcessors.Models.Interface;
 
 namespace DentalProcessors
 {
-    public class BarProcessor : IProcessor
+    public partial class BarProcessor : IProcessor
     {
         #region (Fields)
 
