@@ -1,0 +1,150 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using DentalBaseDotNet;
+using DentalData;
+using Xunit;
+
+namespace DentalProcessors.Tests
+{
+    /// <summary>
+    /// The steps of P2, P13, P14, P15 and P17 built with the cross-part cycle: implant type and abutment support selection,
+    /// the design limit validation, bars, deleting reconstructions, endo cores and telescopes.
+    /// </summary>
+    public class ImplantsCoreCycleTests
+    {
+        private static string AbutmentCase => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", "abutment", "abutment.case");
+
+        private static string SupportFile => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", "abutment", "support.obj");
+
+        private static Tooth LoadTooth(string caseFile, int number)
+        {
+            return ProcessorHost.CaseFile.Load(caseFile).Jaw.Teeth.Single(t => t.ToothNumber == number);
+        }
+
+        [Fact]
+        public void P15_SelectImplantTypeSetsTheTypeTakesTheBottomsAndUndoPutsTheTypeBack()
+        {
+            Tooth t = LoadTooth(AbutmentCase, 46);
+            ImplantType before = t.ImplantType;
+            using (var processor = new SelectImplantTypeProcessor { ApplicableTeeth = { t } })
+            {
+                processor.m_SelectedImplantType = ImplantType.CustomAbutment;
+                processor.FinalizeAction();
+                Assert.Equal(ImplantType.CustomAbutment, t.ImplantType);
+                Assert.Equal(before, t.RemovedImplantType);
+                // The preparation goes with the bottoms of the old type.
+                Assert.Null(t[ToothPartType.Preparation]);
+                processor.UndoAction();
+                Assert.Equal(before, t.ImplantType);
+            }
+        }
+
+        [Fact]
+        public void P15_LoadAbutmentSupportMarksTheTitanBaseItLoadsAndUndoEmptiesTheSetup()
+        {
+            Tooth t = LoadTooth(AbutmentCase, 36);
+            var config = new ImplantConfig { SelectedInterfaceFilename = SupportFile };
+            using (var processor = new LoadAbutmentSupportForPlannedImplantsProcessor { ApplicableTeeth = { t } })
+            {
+                processor.PrepareAction();
+                Assert.False(LoadAbutmentSupportForPlannedImplantsProcessor.WasImmediateLoadUsed(new List<Tooth> { t }));
+                processor.CreateTitanBase(config, t);
+                Assert.Same(config, t.ImplantConfigs.AbutmentInterfaceConfig);
+                Assert.True(LoadAbutmentSupportForPlannedImplantsProcessor.WasImmediateLoadUsed(new List<Tooth> { t }));
+                processor.UndoAction();
+                Assert.Empty(t.ImplantConfigSetup.CurrentImplantConfigSetup);
+            }
+        }
+
+        [Fact]
+        public void P15_SelectAbutmentSupportForAnExistingImplantForbidsEveryPartWithoutItsLicence()
+        {
+            var processor = new SelectAbutmentSupportForExistingImplantProcessor();
+            Assert.Equal(ToothPartTypeCollection.All.Count, processor.GetForbiddenParts().Count);
+            // The refusal is kept: the check is not asked again.
+            Assert.Equal(1, Module1.ImplantDongleCheckState);
+            Assert.Equal(ToothPartTypeCollection.All.Count, processor.GetForbiddenParts().Count);
+        }
+
+        [Fact]
+        public void P14_DesignLimitValidationReportsAnAbutmentAboveItsMaximumHeight()
+        {
+            Tooth t = LoadTooth(AbutmentCase, 36);
+            t.ImplantConfig = new ImplantConfig();
+            t.SetConstructionParam(ConstructionParam.AbutmentMaxHeight, 0.01);
+            string messages = "";
+            List<AbutmentDesignLimitValidatorResult> results = AbutmentDesignLimitValidator.ValidateAbutmentDesignLimits(new List<Tooth> { t }, null, ref messages, new List<ToothPart>(), false);
+            Assert.Contains(results, r => r.ValidatorType == AbutmentDesignLimitValidatorType.AbutmentHeight && r.Error);
+            Assert.Contains("AbutmentMaxHeightLimitViolation", messages);
+        }
+
+        [Fact]
+        public void P17_BarStepTakesThePillarEditPartsOffItsTeethWhenItEnds()
+        {
+            var scene = new Scene();
+            var t = new Tooth(36) { ReconstructionType = ReconstructionType.CROWN_ON_MERGED };
+            scene.Jaw.AddTooth(t);
+            var bar = new BarEditInterface { PartType = ToothPartType.BAR, IsEditEnabled = true };
+            t.AddPart(bar);
+            var pillar = new ToothPart(ToothPartType.BarPillardummyInsDirEdit, scene);
+            t.AddPart(pillar);
+            using (var processor = new BarProcessor { ApplicableTeeth = { t } })
+            {
+                Assert.Same(bar, processor.BarEditInterfaceCurrentOrFirst);
+                processor.FinalizeAction();
+                Assert.False(bar.IsEditEnabled);
+                Assert.Null(t[ToothPartType.BarPillardummyInsDirEdit]);
+                Assert.True(pillar.IsDisposedViewerObject);
+            }
+        }
+
+        [Fact]
+        public void P2_DeleteReconstructionsTakesTheCrownAndKeepsThePreparationScan()
+        {
+            Tooth t = LoadTooth(Start.CrownCase, 11);
+            ToothPart crown = t[ToothPartType.AnatomicPart];
+            using (var processor = new DeleteReconstructionsProcessor { ApplicableTeeth = { t } })
+            {
+                Assert.Contains(crown, processor.GetPartsToDestroy());
+                processor.FinalizeAction();
+                Assert.Null(t[ToothPartType.AnatomicPart]);
+                Assert.NotNull(t[ToothPartType.PreparationScan]);
+            }
+        }
+
+        [Fact]
+        public void P13_EndoCoreEditInterfaceKeepsItsEditInformationInTheFinishedCoreAndStartsAgainFromIt()
+        {
+            var scene = new Scene();
+            var t = new Tooth(21) { AxisInsertion = Vec3.AxisZ };
+            scene.Jaw.AddTooth(t);
+            var factory = new EndoCoreEditInterfaceFactory();
+            IEndoCoreEditInterface edit = factory.Create(scene, t);
+            Assert.Same(edit, factory.Get(t));
+            edit.RoundEdgeSphereRadiusBottom = 0.3f;
+            t.SetConstructionParam(ConstructionParam.AbutmentEdgeSphereRadiusTop, 0.7);
+            edit.WriteAbutmentTopConstructionParamsFromToothToAbutmentObject(true, new ConstructionParamCollection(ConstructionParam.AbutmentEdgeSphereRadiusTop));
+            edit.UpdateAbutmentTopAxis();
+            Assert.Equal(1.0, edit.GetAsToothPart().AxisOcclusal.z, 6);
+
+            ((EndoCoreEditInterface)edit).TypeFlags = 3;
+            var core = new ToothPart(ToothPartType.PartAbutment, scene);
+            Assert.True(edit.StoreAbutmentEditInformationInToothPart(core));
+            var again = new EndoCoreEditInterface(scene, new Tooth(22) { AxisInsertion = Vec3.AxisZ });
+            Assert.Equal(RetVal.SUCCESS, again.RestoreAbutmentEditInformationFromToothPart(core, true));
+            Assert.Equal(0.3f, again.RoundEdgeSphereRadiusBottom);
+            Assert.Equal(3, again.TypeFlags);
+            Assert.Equal(0.7, again.GetAbutmentTopConstructionParam(ConstructionParam.AbutmentEdgeSphereRadiusTop));
+            Assert.Equal(RetVal.INVALID_PARAMS, again.RestoreAbutmentEditInformationFromToothPart(null, true));
+        }
+
+        [Fact]
+        public void P13_PrimaryTelescopeForbidsEveryPartWithoutItsLicence()
+        {
+            var processor = new PrimaryTelescopeProcessor();
+            Assert.Equal(ToothPartTypeCollection.All.Count, processor.GetForbiddenParts().Count);
+        }
+    }
+}
