@@ -848,6 +848,12 @@ namespace DentalBaseDotNet
         /// <summary>The object gets no entry in the viewer's context menu.</summary>
         public bool DontCreateContextMenuEntry { get; set; }
 
+        /// <summary>The object gets a copy of the mesh (its placement stays).</summary>
+        public void CopyMeshFrom(IMesh* mesh)
+        {
+            SetMesh(IMesh.Copy(mesh));
+        }
+
         /// <summary>The object gets a copy of the other's mesh, placed as the other is.</summary>
         public void CopyMeshFrom(ViewerObject source)
         {

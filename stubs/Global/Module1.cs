@@ -109,6 +109,9 @@ public static unsafe class Module1
 
     public static int wxy;
 
+    // The offset substructure's licence check state under the native module's own name (0 not asked yet, 1 refused, 2 granted).
+    public static int yby;
+
     public static bool DongleActivatorCheckSyncT(int moduleId, long flags)
     {
         return DongleActivatorCheckSyncT(moduleId, (int)flags);

@@ -23,6 +23,42 @@ namespace DentalProcessors.Tests
             return part;
         }
 
+        private static string Case(string name) => System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cases", name, name + ".case");
+
+        [Fact]
+        public void P11_OffsetSubstructureIsTheModelMovedInByTheMinimalThicknessItsBorderDrawnOntoTheMargin()
+        {
+            Scene scene = ProcessorHost.CaseFile.Load(Case("substructure"));
+            Tooth t36 = scene.Jaw.Teeth.Single(t => t.ToothNumber == 36);
+            using (var processor = new OffsetSubstructureProcessor())
+            {
+                int priority = 0;
+                processor.ApplicableTeeth.AddRange(processor.GetApplicableTeeth(scene.Jaw.Teeth.ToList(), ref priority));
+                processor.UpdatePostheticBase(null);
+                processor.FinalizeAction();
+                Assert.True(processor.IsSuccess);
+                Assert.False(processor.ProcessorException.Error);
+            }
+            ToothPart part = t36[ToothPartType.PostheticConstructionParts];
+            Assert.Same(part, scene.Jaw.Teeth.Single(t => t.ToothNumber == 35)[ToothPartType.PostheticConstructionParts]);
+            Vec3[] corners = part.GetVerticesInWorld();
+            // A corner far from the margin lies 0.5 in along its normal, inside the box.
+            Vec3 top = corners.OrderBy(p => p.distanceTo(new Vec3(12, 4, 6))).First();
+            Assert.Equal(0.5, top.distanceTo(new Vec3(12, 4, 6)), 9);
+            Assert.True(top.x < 12 && top.y < 4 && top.z < 6);
+            // Each margin point drew the part's nearest corner not drawn yet onto itself.
+            Assert.Contains(corners, p => p.distanceTo(new Vec3(-3.5, -3.5, 0.5)) < 1e-9);
+            Assert.Equal(1, part.GetMeshData_Int("OffsetSubstructureAdaptedToMargin"));
+        }
+
+        [Fact]
+        public void P13_ShrinkTelescopesIsOfferedForTheTelescopeCrownFromTheStart()
+        {
+            var (exit, output) = Start.Run("ShrinkTelescopesProcessor", Case("substructure"));
+            Assert.Equal(0, exit);
+            Assert.Contains("Applicable teeth (priority 0): 46", output);
+        }
+
         [Fact]
         public void P5_FitToGingivaLiftsWhatIsUnderOrNearTheGingivaToTheDistanceAboveIt()
         {

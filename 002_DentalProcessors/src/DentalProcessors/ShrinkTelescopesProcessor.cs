@@ -78,7 +78,7 @@ namespace DentalProcessors
             }
         }
 
-        public void OnAcceptShrinking()
+        public unsafe void OnAcceptShrinking()
         {
             foreach (ToothPart origTelescope in mTelescopeVisualizationList.Keys)
             {
