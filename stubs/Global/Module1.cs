@@ -646,4 +646,14 @@ public static unsafe class Module1
     {
         OnDongleCheckFailed();
     }
+
+    // The three-state licence checks of the freeform steps (0 not asked yet, 1 refused, 2 granted):
+    // adapted prosthetic base, prosthetic base (two modules), gingiva.
+    public static int wxv;
+
+    public static int wxw;
+
+    public static int wxx;
+
+    public static int wjs;
 }
