@@ -280,6 +280,12 @@ namespace DentalData
             /// <summary>The ortho virtual setup may also be used for restorative cases.</summary>
             public static bool OrthoModeAllowForRestorative { get; set; }
 
+            /// <summary>The ortho plan's virtual gingiva may be freeformed outside ortho mode.</summary>
+            public static bool OrthoModeAllowFreeformGingiva { get; set; }
+
+            /// <summary>Brackets are placed on the tongue side unless the teeth's brackets say otherwise.</summary>
+            public static bool OrthoBracketsLingualPlacementDefault { get; set; }
+
             /// <summary>The expert tooth setup is blocked in a session that shows the initial situation only; unset: once ortho plan models exist.</summary>
             public static bool? OrthoVirtualToothSetupAllowInExpertModeWhenTreatmentPlanOptionsAreInitialOnly { get; set; }
 

@@ -32,6 +32,12 @@ namespace DentalData
         /// <summary>The first tooth that holds this part, or null.</summary>
         public Tooth Tooth => Teeth.Count > 0 ? Teeth[0] : null;
 
+        /// <summary>The first of the part's teeth that is among the teeth given, or null.</summary>
+        public Tooth ToothSharedWith(List<Tooth> teeth)
+        {
+            return teeth == null ? null : Teeth.Find(teeth.Contains);
+        }
+
         public Jaw Jaw => Tooth?.Jaw;
 
         /// <summary>Set for scans that still have to be registered; null when it does not apply.</summary>

@@ -6,6 +6,8 @@ namespace DentalData
     {
         public bool? InteractiveSessionIncludeOrthoPlans { get; set; }
 
+        public bool? InteractiveSessionIncludeVirtualGingiva { get; set; }
+
         public bool? InteractiveSessionIncludeInitialSituation { get; set; }
 
         public bool? InteractiveSessionIncludeRestorations { get; set; }

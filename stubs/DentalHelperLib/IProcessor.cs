@@ -444,6 +444,12 @@ namespace DentalHelperLib
         /// <summary>Maps a base parameter to the derived processor's own one that stands for it; null when there is none.</summary>
         public virtual IReadOnlyDictionary<ConstructionParam, ConstructionParam> DerivedProcessorConstructionParamDictionary => null;
 
+        /// <summary>Adds the tooth to the undo backup unless it holds it already.</summary>
+        public void UndoActionStoreBackupForAdditionalPartInExistingToothBackup(Tooth t, ToothPart part)
+        {
+            UndoActionStoreBackupForAdditionalPartInExistingToothBackup(t, part, false);
+        }
+
         /// <summary>
         /// Makes sure the undo backup holds the tooth (with every part, its type and a copy of its
         /// mesh), so a part changed outside the modified parts is put back too.
@@ -510,6 +516,18 @@ namespace DentalHelperLib
         {
             foreach (Tooth t in ApplicableTeeth)
                 t.SetConstructionParam(param, value);
+        }
+
+        /// <summary>Runs the action for each tooth on parallel threads (as many as the machine has).</summary>
+        public static void RunOnTeeth(List<Tooth> teeth, System.Threading.ParameterizedThreadStart action)
+        {
+            RunOnTeeth(teeth, action, 0);
+        }
+
+        /// <summary>The answer of a step that applies to no tooth: an empty list.</summary>
+        protected List<Tooth> GetNoApplicableTeethList()
+        {
+            return new List<Tooth>();
         }
 
         /// <summary>Runs the action for each tooth: one after another with numThreads 1, else on parallel threads (as many as numThreads, or as the machine has when it is not positive).</summary>

@@ -281,7 +281,7 @@ namespace DentalProcessors
 				{
 					continue;
 				}
-				AdaptToGingiva.FitToGingiva(toothPart2, toothPart, 0.10000000149011612, bDoNotReduceRadius: false);
+				AdaptToGingiva.FitToGingiva(toothPart2, toothPart, 0.10000000149011612, false);
 			}
 		}
 

@@ -141,7 +141,7 @@ public partial class LoadAttachmentProcessor
 	}
 
 	/// <summary>Drops the part's triangles whose centre lies inside the other (closed) part.</summary>
-	private static unsafe void KeepTrianglesOutside(ToothPart part, ToothPart other, Vec3 axis)
+	protected static unsafe void KeepTrianglesOutside(ToothPart part, ToothPart other, Vec3 axis)
 	{
 		IMesh* mesh = part.GetMesh();
 		Vec3[] corners = part.GetVerticesInWorld(), otherCorners = other.GetVerticesInWorld();

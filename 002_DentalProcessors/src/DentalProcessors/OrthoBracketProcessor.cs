@@ -16,7 +16,7 @@ using DentalHelperLib;
 
 namespace DentalProcessors
 {
-    public class OrthoBracketProcessor : LoadAttachmentProcessor
+    public partial class OrthoBracketProcessor : LoadAttachmentProcessor
     {
         /// <summary>
         /// Picks the tongue-side placement when true. It starts from the application default,
