@@ -930,8 +930,6 @@ namespace DentalData
 
             public static bool BarSplitDentureAlwaysIgnoreBarPillars { get; set; }
 
-            public static bool BarSplitDentureDesignGenerateWaxupPreparationDirectlyAfterFreeformBar { get; set; }
-
             /// <summary>A BarSplitDentureGeometryMode: the pillars' wax-up replicated as the bar shape, with attachments.</summary>
             public static int BarSplitDentureDesignGeometryModeDefault { get; set; } = (int)BarSplitDentureGeometryMode.ReplicatePillarsWaxupAsBarShapeWithAttachments;
 

@@ -15,7 +15,5 @@ namespace DentalData
         public bool? InteractiveSessionIncludeCrown { get; set; }
 
         public bool? InteractiveSessionIncludeVeneer { get; set; }
-
-        public bool? InteractiveSessionIncludeVirtualGingiva { get; set; }
     }
 }
