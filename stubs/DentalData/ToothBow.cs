@@ -21,7 +21,7 @@ namespace DentalData
             if (string.IsNullOrEmpty(fileName) || !File.Exists(fileName))
                 return null;
             var bow = new ToothBow();
-            foreach (XElement e in XDocument.Load(fileName).Root.Elements("ModelTooth"))
+            foreach (XElement e in XDocument.Parse(File.ReadAllText(fileName)).Root.Elements("ModelTooth"))
             {
                 double[] v = ((string)e.Attribute("Matrix") ?? "1 0 0 0 0 1 0 0 0 0 1 0 0 0 0 1")
                     .Split((char[])null, System.StringSplitOptions.RemoveEmptyEntries)

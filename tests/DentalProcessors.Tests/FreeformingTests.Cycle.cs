@@ -1,0 +1,82 @@
+using System;
+using System.IO;
+using DentalBaseDotNet;
+using DentalData;
+using Xunit;
+
+namespace DentalProcessors.Tests
+{
+    /// <summary>Jobs P35-P36 on the steps of the cross-part cycle: the freeform steps, the library wax-up and the library switch's bows.</summary>
+    public class FreeformingCycleTests
+    {
+        private static string Case(string name) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", name, name + ".case");
+
+        [Fact]
+        public void P35_GingivaFreeformFinishesTheGingivaTopOfThePontic()
+        {
+            var (exit, output) = Start.Run("FreeformGingivaProcessor", Case("gingiva"));
+            Assert.Equal(0, exit);
+            Assert.Contains("Applicable teeth (priority 0): 21", output);
+            // The top (not the bottom or the pontic) is finished and reported as modified.
+            Assert.Contains("Mesh-modified event queued for GingivaTop.", output);
+            Assert.DoesNotContain("for GingivaBottom", output);
+        }
+
+        [Fact]
+        public void P36_LibraryModelWaxUpIsRefusedWithoutItsLicenceAndTakesEveryTooth()
+        {
+            var (exit, output) = Start.Run("LibraryModelWaxUpProcessor", Case("library"));
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 10 is not activated", output);
+
+            Scene scene = ProcessorHost.CaseFile.Load(Case("library"));
+            int priority = 5;
+            Assert.Equal(scene.Jaw.Teeth, new LibraryModelWaxUpProcessor().GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+            Assert.Equal(5, priority);
+        }
+
+        [Fact]
+        public void P36_LibraryBowInfoTakesTheBowOfTheLibraryAndMovesAToothBetweenBows()
+        {
+            string dir = Start.NewTempDir();
+            string libDir = DentalData.Config.ApplicationSettings.LibDir;
+            try
+            {
+                DentalData.Config.ApplicationSettings.LibDir = Path.Combine(dir, "lib");
+                // Library "a" puts tooth 11 at (1, 2, 3), library "b" at (11, 2, 3) turned a quarter about the occlusal axis.
+                WriteBow("a", "1 0 0 1  0 1 0 2  0 0 1 3  0 0 0 1");
+                WriteBow("b", "0 -1 0 11  1 0 0 2  0 0 1 3  0 0 0 1");
+                using (var a = new HelperToothLibrarySwitch.ToothLibraryBowInfo(new Scene(), "a", false, null))
+                using (var b = new HelperToothLibrarySwitch.ToothLibraryBowInfo(new Scene(), "b", false, null))
+                using (var none = new HelperToothLibrarySwitch.ToothLibraryBowInfo(new Scene(), "none", true, null))
+                {
+                    Assert.True(a.Init(false));
+                    Assert.True(b.Init(false));
+                    Assert.True(a.CenterAt(7).isAlmostEqual(new Vec3(1, 2, 3)));
+                    Assert.True(b.MesialAxisAt(7).isAlmostEqual(new Vec3(0, 1, 0)));
+                    Assert.True(a.OcclusalAxisAverageProJaw.isAlmostEqual(new Vec3(0, 0, 1)));
+                    // Only tooth 11 is in the bows.
+                    Assert.True(a.CenterAt(8).isNaN);
+                    // Tooth 11's place in library a goes to its place in library b.
+                    Matrix4 aToB = HelperToothLibrarySwitch.ToothLibraryBowInfo.ComputeTransformationForFromTo(7, a, b);
+                    Assert.True(aToB.Mult(new Vec3(1, 2, 3)).isAlmostEqual(new Vec3(11, 2, 3)));
+                    // A library without a bow (and no default library's bow) keeps no data.
+                    Assert.False(none.Init(false));
+                    Assert.True(none.CenterAt(7).isNaN);
+                }
+            }
+            finally
+            {
+                DentalData.Config.ApplicationSettings.LibDir = libDir;
+            }
+        }
+
+        /// <summary>The library's upper jaw bow with tooth 11 placed by the matrix, where LoadToothmodelProcessor.GetBowDirectory looks for it.</summary>
+        private static void WriteBow(string library, string matrix)
+        {
+            string folder = DentalData.Config.ApplicationSettings.LibDir + "\\metadata\\" + library;
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(folder + "\\upperjaw.xml", "<ToothBow><ModelTooth Number=\"11\" Matrix=\"" + matrix + "\" /></ToothBow>");
+        }
+    }
+}
