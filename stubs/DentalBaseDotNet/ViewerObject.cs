@@ -848,6 +848,12 @@ namespace DentalBaseDotNet
         /// <summary>The object gets no entry in the viewer's context menu.</summary>
         public bool DontCreateContextMenuEntry { get; set; }
 
+        /// <summary>The object gets a copy of the mesh (its placement stays).</summary>
+        public void CopyMeshFrom(IMesh* mesh)
+        {
+            SetMesh(IMesh.Copy(mesh));
+        }
+
         /// <summary>The object gets a copy of the other's mesh, placed as the other is.</summary>
         public void CopyMeshFrom(ViewerObject source)
         {
@@ -898,6 +904,20 @@ namespace DentalBaseDotNet
         public void ResetMeshDeformationWeights(float weight)
         {
             m_DeformationWeights = System.Linq.Enumerable.Repeat((double)weight, VertexCount).ToArray();
+        }
+
+        /// <summary>
+        /// Gives the surface type to the vertices that carry a label of includeLabels (any vertex when None) and none
+        /// of excludeLabels.
+        /// </summary>
+        public void SetSurfaceLabelToMesh(SurfaceType surfaceType, FeatureLabel includeLabels, FeatureLabel excludeLabels)
+        {
+            for (int i = 0; i < VertexCount; i++)
+            {
+                int label = (int)GetVertexFeatureLabel(i);
+                if ((includeLabels == FeatureLabel.None || (label & (int)includeLabels) != 0) && (label & (int)excludeLabels) == 0)
+                    GetVertexAt(i).SurfaceType = surfaceType;
+            }
         }
 
         /// <summary>Gives the vertices labelled with the old label the new one.</summary>

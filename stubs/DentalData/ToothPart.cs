@@ -32,6 +32,12 @@ namespace DentalData
         /// <summary>The first tooth that holds this part, or null.</summary>
         public Tooth Tooth => Teeth.Count > 0 ? Teeth[0] : null;
 
+        /// <summary>The first of the part's teeth that is among the teeth given, or null.</summary>
+        public Tooth ToothSharedWith(List<Tooth> teeth)
+        {
+            return teeth == null ? null : Teeth.Find(teeth.Contains);
+        }
+
         public Jaw Jaw => Tooth?.Jaw;
 
         /// <summary>Set for scans that still have to be registered; null when it does not apply.</summary>
@@ -531,6 +537,14 @@ namespace DentalData
             for (int i = 0; i < 3 * add->TriangleCount; i++)
                 merged->Triangles[3 * triangles + i] = vertices + add->Triangles[i];
             SetMesh(merged);
+        }
+
+        /// <summary>
+        /// Splits the triangles with edges longer than the length (the kernel's remeshing): the stand-in leaves the mesh as it
+        /// is, no triangle being split.
+        /// </summary>
+        public void SubdivideTooLargeTriangles(double maxEdgeLength, DentalBaseDotNet.FeatureLabel includeLabels, DentalBaseDotNet.FeatureLabel excludeLabels, bool keepBorders, int maxIterations, bool smooth)
+        {
         }
 
         /// <summary>Redraws the part (mesh, colours, normals, textures), not at once.</summary>
