@@ -71,6 +71,30 @@ namespace DentalProcessors.Tests
             }
         }
 
+        [Fact]
+        public void P36_LibrarySwitchKeepsEveryModelWhenTheNewLibraryMissesOne()
+        {
+            string dir = Start.NewTempDir();
+            string libDir = DentalData.Config.ApplicationSettings.LibDir;
+            try
+            {
+                DentalData.Config.ApplicationSettings.LibDir = Path.Combine(dir, "lib");
+                WriteBow("b", "1 0 0 1  0 1 0 2  0 0 1 3  0 0 0 1");
+                Scene scene = ProcessorHost.CaseFile.Load(Case("library"));
+                var teeth = scene.Jaw.Teeth.GetRange(0, 2);
+                var models = teeth.ConvertAll(t => t.Parts[0]);
+                // Library b has its bow but no model files: no tooth gets a new model, none loses its own.
+                using (var helper = new HelperToothLibrarySwitch.HelperToothLibrarySwitch(scene))
+                    helper.SwitchToothLibrary(teeth, models, "b");
+                Assert.Equal(models, teeth.ConvertAll(t => t.Parts[0]));
+                Assert.All(teeth, t => Assert.Single(t.Parts));
+            }
+            finally
+            {
+                DentalData.Config.ApplicationSettings.LibDir = libDir;
+            }
+        }
+
         /// <summary>The library's upper jaw bow with tooth 11 placed by the matrix, where LoadToothmodelProcessor.GetBowDirectory looks for it.</summary>
         private static void WriteBow(string library, string matrix)
         {
