@@ -620,11 +620,25 @@ namespace DentalData
 
         public static ToothPartTypeCollection ModelBuilderDigitalWaxupParts => Named("DigitalWaxup");
 
-        /// <summary>The maps from a virtual preparation to the parts made on it: its adapted tooth model, minimum thickness and reduced part.</summary>
+        /// <summary>
+        /// The maps from each virtual preparation to a part made on it: its adapted tooth model, minimum thickness and reduced
+        /// part; a preparation no such part is named for maps to itself.
+        /// </summary>
         public static List<Dictionary<ToothPartType, ToothPartType>> MapVirtualPreparationDictionaries => new List<Dictionary<ToothPartType, ToothPartType>>
         {
-            MapVirtualPreparationToAdaptedToothModel, MapVirtualPreparationToMinThicknessPart, MapVirtualPreparationToReducedToothPart,
+            EveryVirtualPreparation(MapVirtualPreparationToAdaptedToothModel), EveryVirtualPreparation(MapVirtualPreparationToMinThicknessPart),
+            EveryVirtualPreparation(MapVirtualPreparationToReducedToothPart),
         };
+
+        private static Dictionary<ToothPartType, ToothPartType> EveryVirtualPreparation(Dictionary<ToothPartType, ToothPartType> map)
+        {
+            foreach (ToothPartType t in VirtualPreparations.Distinct())
+            {
+                if (!map.ContainsKey(t))
+                    map.Add(t, t);
+            }
+            return map;
+        }
 
         /// <summary>What the implant planning's delete step removes: the planning's parts (implants, sleeves, pins, guides, nerves, sinus).</summary>
         public static ToothPartTypeCollection ImplantPlanningDeleteableByDeleteConstructedPartsProcessor => InvasiveImplantPlanningParts.Join(NonInvasiveImplantPlanningParts)

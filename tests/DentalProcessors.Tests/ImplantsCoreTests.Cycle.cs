@@ -24,26 +24,36 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P15_SelectImplantTypeSetsTheTypeTakesTheBottomsAndUndoPutsTheTypeBack()
+        public void P15_SelectingNoImplantTakesTheLibraryPartsAndUndoPutsTheTypeBack()
         {
-            Tooth t = LoadTooth(AbutmentCase, 46);
-            ImplantType before = t.ImplantType;
+            // From the start the user has chosen no type: the step finds the abutment teeth and changes nothing.
+            var (exit, output) = Start.Run("SelectImplantTypeProcessor", AbutmentCase);
+            Assert.Equal(0, exit);
+            Assert.Contains("Applicable teeth (priority 0): 36 45", output);
+            Assert.Contains("Nothing changed.", output);
+
+            Tooth t = LoadTooth(AbutmentCase, 36);
             using (var processor = new SelectImplantTypeProcessor { ApplicableTeeth = { t } })
             {
-                processor.m_SelectedImplantType = ImplantType.CustomAbutment;
+                processor.m_SelectedImplantType = ImplantType.None;
                 processor.FinalizeAction();
-                Assert.Equal(ImplantType.CustomAbutment, t.ImplantType);
-                Assert.Equal(before, t.RemovedImplantType);
-                // The preparation goes with the bottoms of the old type.
-                Assert.Null(t[ToothPartType.Preparation]);
+                Assert.Equal(ImplantType.None, t.ImplantType);
+                Assert.Equal(ImplantType.CustomAbutment, t.RemovedImplantType);
+                // The abutment support loaded from the implant library goes; the scan body stays.
+                Assert.Null(t[ToothPartType.AbutmentSupport]);
+                Assert.NotNull(t[ToothPartType.ImplantScanbody]);
                 processor.UndoAction();
-                Assert.Equal(before, t.ImplantType);
+                Assert.Equal(ImplantType.CustomAbutment, t.ImplantType);
             }
         }
 
         [Fact]
         public void P15_LoadAbutmentSupportMarksTheTitanBaseItLoadsAndUndoEmptiesTheSetup()
         {
+            var (exit, output) = Start.Run("LoadAbutmentSupportForPlannedImplantsProcessor", AbutmentCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 2 is not activated", output);
+
             Tooth t = LoadTooth(AbutmentCase, 36);
             var config = new ImplantConfig { SelectedInterfaceFilename = SupportFile };
             using (var processor = new LoadAbutmentSupportForPlannedImplantsProcessor { ApplicableTeeth = { t } })
@@ -83,6 +93,10 @@ namespace DentalProcessors.Tests
         [Fact]
         public void P17_BarStepTakesThePillarEditPartsOffItsTeethWhenItEnds()
         {
+            var (exit, output) = Start.Run("BarProcessor", AbutmentCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 8 is not activated", output);
+
             var scene = new Scene();
             var t = new Tooth(36) { ReconstructionType = ReconstructionType.CROWN_ON_MERGED };
             scene.Jaw.AddTooth(t);
@@ -103,6 +117,11 @@ namespace DentalProcessors.Tests
         [Fact]
         public void P2_DeleteReconstructionsTakesTheCrownAndKeepsThePreparationScan()
         {
+            var (exit, output) = Start.Run("DeleteReconstructionsProcessor", Start.CrownCase);
+            Assert.Equal(0, exit);
+            Assert.Contains("Changed.", output);
+            Assert.DoesNotContain("AnatomicPart", output.Substring(output.IndexOf("Applicable teeth")));
+
             Tooth t = LoadTooth(Start.CrownCase, 11);
             ToothPart crown = t[ToothPartType.AnatomicPart];
             using (var processor = new DeleteReconstructionsProcessor { ApplicableTeeth = { t } })
@@ -117,6 +136,10 @@ namespace DentalProcessors.Tests
         [Fact]
         public void P13_EndoCoreEditInterfaceKeepsItsEditInformationInTheFinishedCoreAndStartsAgainFromIt()
         {
+            var (exit, output) = Start.Run("EndoCoreProcessor", Start.CrownCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 32 is not activated", output);
+
             var scene = new Scene();
             var t = new Tooth(21) { AxisInsertion = Vec3.AxisZ };
             scene.Jaw.AddTooth(t);
@@ -143,6 +166,9 @@ namespace DentalProcessors.Tests
         [Fact]
         public void P13_PrimaryTelescopeForbidsEveryPartWithoutItsLicence()
         {
+            var (exit, output) = Start.Run("PrimaryTelescopeProcessor", Start.CrownCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 10 is not activated", output);
             var processor = new PrimaryTelescopeProcessor();
             Assert.Equal(ToothPartTypeCollection.All.Count, processor.GetForbiddenParts().Count);
         }
