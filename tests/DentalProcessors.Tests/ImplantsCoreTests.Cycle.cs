@@ -134,6 +134,46 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
+        public void P18_DeletingThePlanningTakesThePlannedImplantAndGivesTheHeadScanItsModeBack()
+        {
+            var (exit, output) = Start.Run("DeleteReconstructionsForImplantPlanningProcessor", Start.CrownCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 11 is not activated", output);
+
+            var scene = new Scene();
+            var t = new Tooth(36);
+            scene.Jaw.AddTooth(t);
+            var implant = new ToothPart(ToothPartType.ImplantForImplantPlanning, scene);
+            t.AddPart(implant);
+            var head = new DicomScan { CurrentVisualizationMode = VoxelationObject.VisualizationMode.MIP_Transparent };
+            scene.Jaw.DicomHeadScans.Add(head);
+            scene.Jaw.ImplantPlanningData = new ImplantPlanningData();
+            using (var processor = new DeleteReconstructionsForImplantPlanningProcessor { ApplicableTeeth = { t } })
+            {
+                processor.PrepareAction();
+                Assert.True(head.DisableUnloadingThisObject);
+                head.CurrentVisualizationMode = VoxelationObject.VisualizationMode.Axial;
+                processor.FinalizeAction();
+                Assert.Null(t[ToothPartType.ImplantForImplantPlanning]);
+                Assert.Equal(VoxelationObject.VisualizationMode.MIP_Transparent, head.CurrentVisualizationMode);
+            }
+        }
+
+        [Fact]
+        public void P13_TelescopeTopStartsWithTheSettingsFlagsAndKeepsTheAnatomicTopTheUserSets()
+        {
+            var scene = new Scene();
+            var t = new Tooth(33) { AxisInsertion = Vec3.AxisZ };
+            scene.Jaw.AddTooth(t);
+            var telescope = new TelescopeEditInterface(scene, t);
+            Assert.Equal(Config.ApplicationSettings.TelescopeStandardTypeFlags, telescope.TypeFlags);
+            Assert.False(telescope.HasAnatomicTop);
+            telescope.HasAnatomicTop = true;
+            Assert.Equal(3, telescope.TypeFlags);
+            Assert.Same(telescope, t[ToothPartType.InnerTelescope]);
+        }
+
+        [Fact]
         public void P13_EndoCoreEditInterfaceKeepsItsEditInformationInTheFinishedCoreAndStartsAgainFromIt()
         {
             var (exit, output) = Start.Run("EndoCoreProcessor", Start.CrownCase);
