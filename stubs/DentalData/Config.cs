@@ -280,6 +280,12 @@ namespace DentalData
             /// <summary>The ortho virtual setup may also be used for restorative cases.</summary>
             public static bool OrthoModeAllowForRestorative { get; set; }
 
+            /// <summary>The ortho plan's virtual gingiva may be freeformed outside ortho mode.</summary>
+            public static bool OrthoModeAllowFreeformGingiva { get; set; }
+
+            /// <summary>Brackets are placed on the tongue side unless the teeth's brackets say otherwise.</summary>
+            public static bool OrthoBracketsLingualPlacementDefault { get; set; }
+
             /// <summary>The expert tooth setup is blocked in a session that shows the initial situation only; unset: once ortho plan models exist.</summary>
             public static bool? OrthoVirtualToothSetupAllowInExpertModeWhenTreatmentPlanOptionsAreInitialOnly { get; set; }
 
@@ -679,6 +685,9 @@ namespace DentalData
             /// <summary>A thimble crown bottom makes the virtual gingiva freeform step run again.</summary>
             public static bool ThimbleCrownBottomTriggerFreeformVirtualGingivaAgain { get; set; }
 
+            /// <summary>Each split denture bar gets its wax-up preparation made or updated right after the bar is freeformed.</summary>
+            public static bool BarSplitDentureDesignGenerateWaxupPreparationDirectlyAfterFreeformBar { get; set; }
+
             /// <summary>A pending minimal thickness update raises the priority even without bottoms.</summary>
             public static bool FreeformProcessorRequiresMinThicknessUpdateTriggersStandardPriorityEvenWithoutBottoms { get; set; }
 
@@ -920,8 +929,6 @@ namespace DentalData
             public static bool BarDesignWithoutPillarTeeth { get; set; }
 
             public static bool BarSplitDentureAlwaysIgnoreBarPillars { get; set; }
-
-            public static bool BarSplitDentureDesignGenerateWaxupPreparationDirectlyAfterFreeformBar { get; set; }
 
             /// <summary>A BarSplitDentureGeometryMode: the pillars' wax-up replicated as the bar shape, with attachments.</summary>
             public static int BarSplitDentureDesignGeometryModeDefault { get; set; } = (int)BarSplitDentureGeometryMode.ReplicatePillarsWaxupAsBarShapeWithAttachments;

@@ -672,4 +672,7 @@ public static unsafe class Module1
     public static void anlb(DentalBase.IMesh* mesh)
     {
     }
+
+    // The offset substructure's licence check state under the native module's own name (0 not asked yet, 1 refused, 2 granted).
+    public static int yby;
 }

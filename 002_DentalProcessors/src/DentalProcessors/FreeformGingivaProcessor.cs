@@ -16,7 +16,7 @@ using DentalNesting;
 
 namespace DentalProcessors
 {
-	public class FreeformGingivaProcessor : FreeformProcessor
+	public partial class FreeformGingivaProcessor : FreeformProcessor
 	{
 		/// <summary>
 		/// Texture channel that VisualizeGingivaThickness writes into; the constructor sets it to
@@ -281,7 +281,7 @@ namespace DentalProcessors
 				{
 					continue;
 				}
-				AdaptToGingiva.FitToGingiva(toothPart2, toothPart, 0.10000000149011612, bDoNotReduceRadius: false);
+				AdaptToGingiva.FitToGingiva(toothPart2, toothPart, 0.10000000149011612, false);
 			}
 		}
 
