@@ -115,6 +115,27 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
+        public void P17_AllowSuprastructureClearsTheBottomMarkOfAnAbutmentWithoutCrownAndUndoSetsItBack()
+        {
+            var scene = new Scene();
+            var t = new Tooth(36) { ReconstructionType = ReconstructionType.Abutment, ImplantType = ImplantType.Local };
+            scene.Jaw.AddTooth(t);
+            var abutment = new ToothPart(ToothPartType.Abutment, scene);
+            t.AddPart(abutment);
+            abutment.SetProcessorsUsed(typeof(CrownBottomProcessor));
+            using (var processor = new AllowSuprastructureProcessor())
+            {
+                int priority = 0;
+                processor.ApplicableTeeth = processor.GetApplicableTeeth(new List<Tooth> { t }, ref priority);
+                Assert.Equal(new[] { t }, processor.ApplicableTeeth);
+                processor.PrepareActionForTooth(t);
+                Assert.False(abutment.GetProcessorsUsed(typeof(CrownBottomProcessor)));
+                AllowSuprastructureProcessor.UndoAllowedForTheseParts(processor.m_AllowedForTheseParts);
+                Assert.True(abutment.GetProcessorsUsed(typeof(CrownBottomProcessor)));
+            }
+        }
+
+        [Fact]
         public void P2_DeleteReconstructionsTakesTheCrownAndKeepsThePreparationScan()
         {
             var (exit, output) = Start.Run("DeleteReconstructionsProcessor", Start.CrownCase);
