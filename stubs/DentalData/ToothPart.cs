@@ -174,6 +174,9 @@ namespace DentalData
         /// <summary>Whether the user may move and deform the part.</summary>
         public bool FreeformingAllowed { get; set; } = true;
 
+        /// <summary>The engine build that made the part (0: not known).</summary>
+        public int WasCreatedByEngineBuild { get; set; }
+
         private static int s_LastBackupID;
 
         private double[] m_BackupVertices;
@@ -769,7 +772,9 @@ namespace DentalData
                 return DentalBaseDotNet.RetVal.NOTHING_TO_DO;
             m_BackupVertices = (double[])m_BackupHistory[index - 1].Value.Clone();
             BackupID = m_BackupHistory[index - 1].Key;
-            return Backup_RestoreData(BackupID);
+            DentalBaseDotNet.RetVal result = Backup_RestoreData(BackupID);
+            Backup_RaiseOnUndoRedoEvent();
+            return result;
         }
 
         /// <summary>Whether undo and redo also put the mesh's file name back.</summary>
