@@ -24,14 +24,5 @@ namespace DentalHelperLib
         {
             return GetCombinedNullableParameterForAllTeeth(teeth, param, defaultValue).Value;
         }
-
-        /// <summary>As GetCombinedParameterForAllTeeth; null without teeth.</summary>
-        public static bool? GetCombinedNullableParameterForAllTeeth(List<Tooth> teeth, ConstructionParam param, bool defaultValue)
-        {
-            if (teeth == null || teeth.Count == 0)
-                return null;
-            List<double> set = teeth.Select(t => t.GetConstructionParamOrNullIfNotDefined(param)).Where(v => v.HasValue).Select(v => v.Value).ToList();
-            return set.Count == 0 ? defaultValue : set.Any(v => v != 0);
-        }
     }
 }
