@@ -848,6 +848,12 @@ namespace DentalBaseDotNet
         /// <summary>The object gets no entry in the viewer's context menu.</summary>
         public bool DontCreateContextMenuEntry { get; set; }
 
+        /// <summary>The object gets a copy of the mesh (its placement stays).</summary>
+        public void CopyMeshFrom(IMesh* mesh)
+        {
+            SetMesh(IMesh.Copy(mesh));
+        }
+
         /// <summary>The object gets a copy of the other's mesh, placed as the other is.</summary>
         public void CopyMeshFrom(ViewerObject source)
         {
@@ -877,6 +883,7 @@ namespace DentalBaseDotNet
         /// <summary>Moves the mesh's vertices to where the object's matrix puts them, and resets the matrix.</summary>
         public void ApplyTransformationToMesh()
         {
+            OnApplyTransformationToMesh?.Invoke(this, MatrixToWorld);
             if (m_Mesh != null)
                 DentalBase.IMesh.Transform(m_Mesh, MatrixToWorld);
             MatrixToWorld = Matrix4.Identity;
@@ -897,6 +904,20 @@ namespace DentalBaseDotNet
         public void ResetMeshDeformationWeights(float weight)
         {
             m_DeformationWeights = System.Linq.Enumerable.Repeat((double)weight, VertexCount).ToArray();
+        }
+
+        /// <summary>
+        /// Gives the surface type to the vertices that carry a label of includeLabels (any vertex when None) and none
+        /// of excludeLabels.
+        /// </summary>
+        public void SetSurfaceLabelToMesh(SurfaceType surfaceType, FeatureLabel includeLabels, FeatureLabel excludeLabels)
+        {
+            for (int i = 0; i < VertexCount; i++)
+            {
+                int label = (int)GetVertexFeatureLabel(i);
+                if ((includeLabels == FeatureLabel.None || (label & (int)includeLabels) != 0) && (label & (int)excludeLabels) == 0)
+                    GetVertexAt(i).SurfaceType = surfaceType;
+            }
         }
 
         /// <summary>Gives the vertices labelled with the old label the new one.</summary>
@@ -1171,6 +1192,128 @@ namespace DentalBaseDotNet
         public IDisposable AcquireIllumination(IlluminationAcquirationType type)
         {
             return new IlluminationAcquiration(this, type);
+        }
+
+        /// <summary>Raised when the object's matrix is applied to its mesh, with that matrix (before the vertices move).</summary>
+        public event OnApplyTransformationToMeshEvent OnApplyTransformationToMesh;
+
+        /// <summary>Raised after an undo or redo put a backup back into the object, while its undo/redo handlers are bound.</summary>
+        public event Action<ViewerObject> Backup_OnUndoRedoEvent;
+
+        private bool m_BackupUndoRedoEventHandlersBound;
+
+        /// <summary>Binds (or unbinds) the object's undo/redo handlers: only bound objects raise Backup_OnUndoRedoEvent.</summary>
+        public void Backup_BindUndoRedoEventHandlersToNativeObject3D(bool bind)
+        {
+            m_BackupUndoRedoEventHandlersBound = bind;
+        }
+
+        /// <summary>Raises Backup_OnUndoRedoEvent when the handlers are bound.</summary>
+        protected void Backup_RaiseOnUndoRedoEvent()
+        {
+            if (m_BackupUndoRedoEventHandlersBound)
+                Backup_OnUndoRedoEvent?.Invoke(this);
+        }
+
+        private System.Drawing.Color[] m_VertexColors;
+
+        /// <summary>Gives every vertex the colour (drawn when UseVertexColoring is on).</summary>
+        public void SetVertexColors(System.Drawing.Color color)
+        {
+            m_VertexColors = Enumerable.Repeat(color, VertexCount).ToArray();
+        }
+
+        /// <summary>Gives every vertex the colour; the refresh of the drawing (nothing is drawn here) is the second argument.</summary>
+        public void SetVertexColors(System.Drawing.Color color, bool refresh)
+        {
+            SetVertexColors(color);
+        }
+
+        /// <summary>The vertex colours take the object's opacity as their alpha.</summary>
+        public void Opacity_UpdateToVertexColoring()
+        {
+            if (m_VertexColors == null)
+                return;
+            int alpha = (int)Math.Round(Math.Max(0.0, Math.Min(1.0, Opacity)) * 255);
+            for (int i = 0; i < m_VertexColors.Length; i++)
+                m_VertexColors[i] = System.Drawing.Color.FromArgb(alpha, m_VertexColors[i]);
+        }
+
+        /// <summary>Makes the texture coordinates again from the object's textures: nothing is drawn here, so nothing to do.</summary>
+        public void RefreshTextureCoordinates()
+        {
+        }
+
+        /// <summary>
+        /// A new object (out of the viewer) with the triangles none of whose corners carries one of the excluded labels and,
+        /// unless includeLabels is None, all of whose corners carry one of the included; the matrix and corner labels are kept.
+        /// </summary>
+        public ViewerObject ExtractMeshPart(FeatureLabel excludeLabels, FeatureLabel includeLabels)
+        {
+            var part = new ViewerObject { MatrixToWorld = MatrixToWorld };
+            if (m_Mesh == null)
+                return part;
+            var newIndex = new System.Collections.Generic.Dictionary<int, int>();
+            var triangles = new System.Collections.Generic.List<int>();
+            for (int t = 0; t < m_Mesh->TriangleCount; t++)
+            {
+                bool keep = true;
+                for (int k = 0; k < 3; k++)
+                {
+                    FeatureLabel label = GetVertexFeatureLabel(m_Mesh->Triangles[3 * t + k]);
+                    keep &= (label & excludeLabels) == 0 && (includeLabels == FeatureLabel.None || (label & includeLabels) != 0);
+                }
+                if (!keep)
+                    continue;
+                for (int k = 0; k < 3; k++)
+                {
+                    int corner = m_Mesh->Triangles[3 * t + k];
+                    if (!newIndex.ContainsKey(corner))
+                        newIndex.Add(corner, newIndex.Count);
+                    triangles.Add(newIndex[corner]);
+                }
+            }
+            IMesh* mesh = IMesh.Create(newIndex.Count, triangles.Count / 3);
+            foreach (var pair in newIndex)
+            {
+                mesh->SetVertex(pair.Value, m_Mesh->GetVertex(pair.Key));
+                part.SetVertexFeatureLabel(pair.Value, GetVertexFeatureLabel(pair.Key));
+            }
+            for (int i = 0; i < triangles.Count; i++)
+                mesh->Triangles[i] = triangles[i];
+            part.SetMesh(mesh);
+            return part;
+        }
+
+        /// <summary>The object's mesh becomes the objects' meshes put together (in world coordinates when applyMatrices, the matrix then the identity).</summary>
+        public void SetMeshByMerging(System.Collections.Generic.List<ViewerObject> objects, bool applyMatrices)
+        {
+            int vertexCount = 0, triangleCount = 0;
+            foreach (ViewerObject o in objects)
+            {
+                vertexCount += o.VertexCount;
+                triangleCount += o.TriangleCount;
+            }
+            IMesh* mesh = IMesh.Create(vertexCount, triangleCount);
+            int v0 = 0, t0 = 0;
+            foreach (ViewerObject o in objects)
+            {
+                IMesh* m = o.GetMesh();
+                for (int i = 0; i < o.VertexCount; i++)
+                    mesh->SetVertex(v0 + i, applyMatrices ? o.MatrixToWorld.Mult(m->GetVertex(i)) : m->GetVertex(i));
+                for (int i = 0; i < 3 * o.TriangleCount; i++)
+                    mesh->Triangles[3 * t0 + i] = v0 + m->Triangles[i];
+                v0 += o.VertexCount;
+                t0 += o.TriangleCount;
+            }
+            SetMesh(mesh);
+            if (applyMatrices)
+                MatrixToWorld = Matrix4.Identity;
+        }
+
+        /// <summary>The host writes the mesh to a debug file in its debug builds only; nothing is written here.</summary>
+        public void __SaveToDebugFile(string fileName)
+        {
         }
     }
 }

@@ -67,6 +67,9 @@ namespace DentalData
         /// <summary>Only the merged parts are saved here; no part type is saved without merging.</summary>
         public static ToothPartTypeCollection MergedPartsAndPartsThatAreSavedWithoutMerging => MergedParts;
 
+        /// <summary>The merged parts an abutment bottom (with a freeformed emergence profile) may be merged into: the merged parts.</summary>
+        public static ToothPartTypeCollection MergedPartsThatCouldContainAnAbutmentBottomThatWasFreeformed => MergedParts;
+
         /// <summary>The colour is chosen for the restoration's outer shapes: anatomic, pontic and merged parts.</summary>
         public static ToothPartTypeCollection PartsThatAreUsedForColorSelectionTool => Named("Anatomic", "Pontic", "Merged");
 
@@ -163,11 +166,6 @@ namespace DentalData
         /// <summary>What the model builder made: its results, built models and base structures.</summary>
         public static ToothPartTypeCollection ModelBuilderResults => Named("ModelBuilderResult", "ModelBuilderModel", "ModelBuilderBase");
 
-        public ToothPartTypeCollection(IEnumerable<ToothPartType> types, params ToothPartType[] more)
-            : base(types.Concat(more))
-        {
-        }
-
         public static ToothPartTypeCollection Unsegmented => Named("Unsegmented");
 
         public static ToothPartTypeCollection VirtualPreparationAdaptedToothModelParts => Named("VirtualPreparationAdapted");
@@ -183,6 +181,11 @@ namespace DentalData
         public static ToothPartTypeCollection ImplantPartsToLoadFromLibrary => new ToothPartTypeCollection(ToothPartType.AbutmentSupport, ToothPartType.AbutmentStaticView, ToothPartType.ScrewChannel, ToothPartType.Implant, ToothPartType.ImplantScrew);
 
         public static ToothPartTypeCollection AbutmentParts => Named("Abutment");
+
+        public static ToothPartTypeCollection Telescopes => Named("Telescope");
+
+        /// <summary>The preparations and the abutment supports (what a restoration sits on).</summary>
+        public static ToothPartTypeCollection PreparationsOrAbutmentSupports => Preparations.Join(new ToothPartTypeCollection(ToothPartType.AbutmentSupport));
 
         /// <summary>The types of both collections.</summary>
         public ToothPartTypeCollection(ToothPartTypeCollection first, ToothPartTypeCollection second)
@@ -606,5 +609,49 @@ namespace DentalData
 
         /// <summary>The parts shown while the backward planning's placement is corrected: as in its bridge placement (scans, models, DICOM data).</summary>
         public static ToothPartTypeCollection VisibleInCorrectPlacementForBackwardPlanningProcessor => VisibleInLoadBridgeModelsForBackwardPlanningProcessor;
+
+        /// <summary>The constructed parts with the implant parts (implants, abutments, screw channels).</summary>
+        public static ToothPartTypeCollection ConstructedPartsAndImplantParts => ConstructedParts.Join(Named("Implant", "Abutment", "ScrewChannel"));
+
+        /// <summary>The parts a virtual preparation is made from (the keys of MapVirtualPreparationBaseSegmentationPartsToPreparation).</summary>
+        public static ToothPartTypeCollection VirtualPreparationBaseSegmentationParts => new ToothPartTypeCollection(MapVirtualPreparationBaseSegmentationPartsToPreparation.Keys);
+
+        public static ToothPartTypeCollection VirtualPulpaProtectionZones => Named("PulpaProtectionZone");
+
+        public static ToothPartTypeCollection ModelBuilderDigitalWaxupParts => Named("DigitalWaxup");
+
+        /// <summary>
+        /// The maps from each virtual preparation to a part made on it: its adapted tooth model, minimum thickness and reduced
+        /// part; a preparation no such part is named for maps to itself.
+        /// </summary>
+        public static List<Dictionary<ToothPartType, ToothPartType>> MapVirtualPreparationDictionaries => new List<Dictionary<ToothPartType, ToothPartType>>
+        {
+            EveryVirtualPreparation(MapVirtualPreparationToAdaptedToothModel), EveryVirtualPreparation(MapVirtualPreparationToMinThicknessPart),
+            EveryVirtualPreparation(MapVirtualPreparationToReducedToothPart),
+        };
+
+        private static Dictionary<ToothPartType, ToothPartType> EveryVirtualPreparation(Dictionary<ToothPartType, ToothPartType> map)
+        {
+            foreach (ToothPartType t in VirtualPreparations.Distinct())
+            {
+                if (!map.ContainsKey(t))
+                    map.Add(t, t);
+            }
+            return map;
+        }
+
+        /// <summary>What the implant planning's delete step removes: the planning's parts (implants, sleeves, pins, guides, nerves, sinus).</summary>
+        public static ToothPartTypeCollection ImplantPlanningDeleteableByDeleteConstructedPartsProcessor => InvasiveImplantPlanningParts.Join(NonInvasiveImplantPlanningParts)
+            .Join(Named("ImplantPlanning", "SurgicalGuide", "AnchorPin", "MandibularCanal", "Sinus")).CreateListWithDuplicatesRemoved();
+
+        /// <summary>After an imported implant planning with precise registration only its implant parts are looked at.</summary>
+        public static ToothPartTypeCollection ImplantPlanningDeleteableByDeleteConstructedPartsProcessorAfterImport => InvasiveImplantPlanningParts.Join(NonInvasiveImplantPlanningParts);
+
+        /// <summary>The bars themselves (not the parts attached to them).</summary>
+        public static ToothPartTypeCollection Bars => BarParts.Minus(BarAttachedParts);
+
+        /// <summary>The parts the abutment support loading for planned implants makes: the supports, stock abutments, bottoms, channels.</summary>
+        public static ToothPartTypeCollection LoadAbutmentSupportForPlannedImplantsModifiedParts => new ToothPartTypeCollection(ToothPartType.AbutmentSupport,
+            ToothPartType.TiBaseAbutmentSupport, ToothPartType.StockAbutment, ToothPartType.AbutmentBottom, ToothPartType.ScrewChannel, ToothPartType.AbutmentInterface);
     }
 }

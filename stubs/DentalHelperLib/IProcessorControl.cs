@@ -1,25 +1,28 @@
-// Stand-in for the CAD host's DentalHelperLib.IProcessorControl (a processor control's helpers over teeth); not the host's code.
+// Stand-in for the CAD host's DentalHelperLib.IProcessorControl (its static parameter helpers); not the host's code.
 using System.Collections.Generic;
-using System.Linq;
 using DentalData;
 
 namespace DentalHelperLib
 {
     public static class IProcessorControl
     {
-        /// <summary>The switch parameter combined over the teeth: on when one tooth that sets it has it on; the default when none sets it.</summary>
-        public static bool GetCombinedParameterForAllTeeth(List<Tooth> teeth, ConstructionParam param, bool defaultValue)
+        /// <summary>A flag parameter combined over the teeth: set (non-zero) on any tooth that defines it; the default when no tooth does.</summary>
+        public static bool? GetCombinedNullableParameterForAllTeeth(List<Tooth> teeth, ConstructionParam param, bool? defaultValue)
         {
-            return GetCombinedNullableParameterForAllTeeth(teeth, param, defaultValue) ?? defaultValue;
+            bool? combined = null;
+            foreach (Tooth t in teeth)
+            {
+                double? value = t.GetConstructionParamOrNullIfNotDefined(param);
+                if (value.HasValue && !double.IsNaN(value.Value))
+                    combined = (combined ?? false) || value.Value != 0.0;
+            }
+            return combined ?? defaultValue;
         }
 
-        /// <summary>As GetCombinedParameterForAllTeeth; null without teeth.</summary>
-        public static bool? GetCombinedNullableParameterForAllTeeth(List<Tooth> teeth, ConstructionParam param, bool defaultValue)
+        /// <summary>As GetCombinedNullableParameterForAllTeeth, with a default that is never null.</summary>
+        public static bool GetCombinedParameterForAllTeeth(List<Tooth> teeth, ConstructionParam param, bool defaultValue)
         {
-            if (teeth == null || teeth.Count == 0)
-                return null;
-            List<double> set = teeth.Select(t => t.GetConstructionParamOrNullIfNotDefined(param)).Where(v => v.HasValue).Select(v => v.Value).ToList();
-            return set.Count == 0 ? defaultValue : set.Any(v => v != 0);
+            return GetCombinedNullableParameterForAllTeeth(teeth, param, defaultValue).Value;
         }
     }
 }

@@ -53,6 +53,12 @@ namespace DentalHelperLib
             return m_Processor != null && m_Processor.UndoActionBackupHolds(part);
         }
 
+        /// <summary>The tooth's backup: the parts it held when the backup was stored.</summary>
+        public ToothUndoBackup GetBackup(Tooth t)
+        {
+            return new ToothUndoBackup(m_Processor != null ? m_Processor.UndoActionBackupPartsOf(t) : new List<ToothPart>());
+        }
+
         /// <summary>Drops the tooth's backup, releasing its mesh copies when asked.</summary>
         public void RemoveBackup(Tooth t, bool release)
         {
@@ -63,6 +69,12 @@ namespace DentalHelperLib
         public Tooth GetExistingBackupToothForNumber(int toothNumber)
         {
             return m_Processor?.UndoActionBackupToothForNumber(toothNumber);
+        }
+
+        /// <summary>The parts of the type the processor's backup of the tooth holds (as they were typed when it was stored).</summary>
+        public List<ToothPart> GetPartsInThisBackupByTypeForTooth(Tooth t, ToothPartType type)
+        {
+            return m_Processor == null ? new List<ToothPart>() : m_Processor.UndoActionBackupPartsOfType(t, type);
         }
     }
 }
