@@ -37,30 +37,42 @@ namespace DentalProcessors
 
         /// <summary>
         /// The smallest distance from the prosthetic tooth's gingival margin (its vertices in the lowest tenth
-        /// along its occlusal axis) to the jaw scan below it (the gingiva and scan parts of its jaw): the margin
-        /// point and the jaw point of that distance are given back. float.MaxValue without tooth or jaw scan.
+        /// along its occlusal axis) down to the jaw scan (the gingiva and scan parts of its jaw): from each margin
+        /// point straight against the occlusal axis to the first scan triangle hit. The margin point and the jaw
+        /// point of that distance are given back. float.MaxValue without tooth, jaw scan or hit.
         /// </summary>
-        private static float GetMinimumDistanceOfGingivalMarginToJaw(Tooth t, ref Vec3 gingivalMarginPoint, ref Vec3 firstPointBelow)
+        private static unsafe float GetMinimumDistanceOfGingivalMarginToJaw(Tooth t, ref Vec3 gingivalMarginPoint, ref Vec3 firstPointBelow)
         {
             ToothPart tooth = t[ToothPartType.ToothPartProstheticToothType];
             if (tooth == null || tooth.VertexCount == 0 || t.Jaw == null)
                 return float.MaxValue;
-            Vec3[] jawScan = t.Jaw.AllPartsOfType(new ToothPartTypeCollection(ToothPartType.Gingiva, ToothPartType.ScanOrPrep), t.IsUpper)
-                .SelectMany(p => p.GetVerticesInWorld()).ToArray();
-            Vec3 axis = tooth.AxisOcclusal.GetNormalized();
+            var jawScan = new List<Vec3>();
+            foreach (ToothPart scan in t.Jaw.AllPartsOfType(new ToothPartTypeCollection(ToothPartType.Gingiva, ToothPartType.ScanOrPrep), t.IsUpper))
+            {
+                Vec3[] p = scan.GetVerticesInWorld();
+                DentalBase.IMesh* mesh = scan.GetMesh();
+                for (int i = 0; i < 3 * mesh->TriangleCount; i++)
+                    jawScan.Add(p[mesh->Triangles[i]]);
+            }
+            Vec3 down = -tooth.AxisOcclusal.GetNormalized();
             Vec3[] vertices = tooth.GetVerticesInWorld();
-            double low = vertices.Min(v => v.Dot(axis)), high = vertices.Max(v => v.Dot(axis));
+            double low = vertices.Min(v => -v.Dot(down)), high = vertices.Max(v => -v.Dot(down));
             float best = float.MaxValue;
-            foreach (Vec3 margin in vertices.Where(v => v.Dot(axis) <= low + (high - low) / 10))
-                foreach (Vec3 below in jawScan.Where(s => (s - margin).Dot(axis) < 0))
+            foreach (Vec3 margin in vertices.Where(v => -v.Dot(down) <= low + (high - low) / 10))
+                for (int i = 0; i + 2 < jawScan.Count; i += 3)
                 {
-                    float d = (float)margin.distanceTo(below);
-                    if (d < best)
-                    {
-                        best = d;
-                        gingivalMarginPoint = margin;
-                        firstPointBelow = below;
-                    }
+                    // The ray margin + down * d meets the triangle (a, b, c) where d, u, v solve margin + down d = a + (b - a) u + (c - a) v.
+                    Vec3 a = jawScan[i], e1 = jawScan[i + 1] - a, e2 = jawScan[i + 2] - a, q = down.Cross(e2);
+                    double det = e1.Dot(q);
+                    if (Math.Abs(det) < 1e-12)
+                        continue;
+                    Vec3 s = margin - a, r = s.Cross(e1);
+                    double u = s.Dot(q) / det, v = down.Dot(r) / det, d = e2.Dot(r) / det;
+                    if (u < 0 || v < 0 || u + v > 1 || d < 0 || d >= best)
+                        continue;
+                    best = (float)d;
+                    gingivalMarginPoint = margin;
+                    firstPointBelow = margin + down * d;
                 }
             return best;
         }

@@ -1,0 +1,82 @@
+using System.Collections.Generic;
+using DentalBase;
+using DentalBaseDotNet;
+using DentalData;
+using Xunit;
+
+namespace DentalProcessors.Tests
+{
+    /// <summary>Jobs P33 (full-denture tooth placement) and P38 (monoblock) of the cross-part cycle's jaw group.</summary>
+    public class JoinJawTests
+    {
+        /// <summary>A part with the given corners (x, y, z each) and triangles (three corner indices each).</summary>
+        private static unsafe ToothPart Part(ToothPartType type, Scene scene, double[] corners, params int[] triangles)
+        {
+            IMesh* mesh = IMesh.Create(corners.Length / 3, triangles.Length / 3);
+            for (int i = 0; i < corners.Length; i++)
+                mesh->Vertices[i] = corners[i];
+            for (int i = 0; i < triangles.Length; i++)
+                mesh->Triangles[i] = triangles[i];
+            var part = new ToothPart(type, scene);
+            part.SetMesh(mesh);
+            return part;
+        }
+
+        private static double[] Tetrahedron(double x, double z) => new[] { x, 0, z, x + 1, 0, z, x, 1, z, x, 0, z + 2 };
+
+        private static readonly int[] TetrahedronTriangles = { 0, 2, 1, 0, 1, 3, 0, 3, 2, 1, 2, 3 };
+
+        [Fact]
+        public void P33_CorrectingThePlacementTakesTheLibraryModelAlongWithTheMovedDentureTooth()
+        {
+            var scene = new Scene();
+            var t = new Tooth(11) { ReconstructionType = ReconstructionType.ProstheticTooth };
+            scene.Jaw.AddTooth(t);
+            ToothPart moved = Part(ToothPartType.ModelBuilder, scene, Tetrahedron(0, 0), TetrahedronTriangles);
+            ToothPart tooth = Part(ToothPartType.ToothPartProstheticToothType, scene, Tetrahedron(0, 0), TetrahedronTriangles);
+            ToothPart library = Part(ToothPartType.ToothPartProstheticBackupType, scene, Tetrahedron(0, 0), TetrahedronTriangles);
+            foreach (ToothPart part in new[] { moved, tooth, library })
+            {
+                part.SetMeshData_Matrix4("ToothModelInitialMatrix", Matrix4.Identity);
+                t.AddPart(part);
+            }
+            // The user moved the prosthetic tooth 3 mm mesially and turned its occlusal axis.
+            tooth.MatrixToWorld = Matrix4.Translation(new Vec3(3, 0, 0));
+            tooth.AxisOcclusal = new Vec3(0, 1, 0);
+            using (var correct = new CorrectProstheticToothPlacementProcessor())
+            {
+                correct.ApplicableTeeth = new List<Tooth> { t };
+                correct.FinalizeActionForTooth(t);
+            }
+            Assert.Equal(tooth.GetVerticesInWorld(), library.GetVerticesInWorld());
+            Assert.Equal(new Vec3(0, 1, 0), library.AxisOcclusal);
+        }
+
+        [Fact]
+        public void P38_TheMonoblockTakesTheDentureToothOnlyWithTheGingivaItsJawAsksFor()
+        {
+            var scene = new Scene();
+            var t = new Tooth(11) { ReconstructionType = ReconstructionType.DentureTooth };
+            scene.Jaw.AddTooth(t);
+            t.AddPart(Part(ToothPartType.ToothBottomAndToothBaseMerged, scene, Tetrahedron(0, 0), TetrahedronTriangles));
+            using (var monoblock = new ProstheticMergeToMonoblockProcessor())
+            {
+                // Neither gingiva mode asked for: the merged bottom and base is accepted, a negative priority raised to 0.
+                int priority = -2;
+                Assert.Null(monoblock.IsApplicableTooth(t, null, ref priority));
+                Assert.Equal(0, priority);
+                // Continuous gingiva only: the jaw holds no library gingiva, so the tooth is not taken.
+                t.SetConstructionParam(ConstructionParam.TotalProthesisAnyGingivaContinuous, 1);
+                priority = -2;
+                Assert.False(monoblock.IsApplicableTooth(t, null, ref priority));
+                Assert.Equal(-2, priority);
+                // Separate and continuous gingiva both: refused.
+                t.SetConstructionParam(ConstructionParam.TotalProthesisAnyGingivaSeparately, 1);
+                Assert.False(monoblock.IsApplicableTooth(t, null, ref priority));
+                // Separate gingiva only: the merged bottom and base is the one accepted.
+                t.SetConstructionParam(ConstructionParam.TotalProthesisAnyGingivaContinuous, 0);
+                Assert.Null(monoblock.IsApplicableTooth(t, null, ref priority));
+            }
+        }
+    }
+}
