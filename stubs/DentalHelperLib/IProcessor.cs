@@ -306,7 +306,7 @@ namespace DentalHelperLib
         private bool IsApplicableToothWhenTheProcessorDoesNotKnow(Tooth t)
         {
             ToothPartTypeCollection input = GetInputParts();
-            return IsApplicableToothByDefault(t) && (input.Count == 0 || t.GetPartByType(input) != null);
+            return IsApplicableToothByDefault(t) && input != null && (input.Count == 0 || t.GetPartByType(input) != null);
         }
 
         /// <summary>The default rule of IsApplicableTooth.</summary>
@@ -437,7 +437,8 @@ namespace DentalHelperLib
         /// <summary>The first part of the tooth of a type this processor reads, or null.</summary>
         public virtual ToothPart GetPartForInput(Tooth t)
         {
-            return t.GetPartByType(GetInputParts());
+            ToothPartTypeCollection input = GetInputParts();
+            return input == null ? null : t.GetPartByType(input);
         }
 
         /// <summary>Called by PrepareAction for each applicable tooth.</summary>
