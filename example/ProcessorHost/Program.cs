@@ -160,8 +160,9 @@ namespace ProcessorHost
                 RunUserPart(processor, scene, args, output);
                 // The situation step's control: its button adjusts the teeth (run here, without a watchdog of its own);
                 // the minimal thickness step's control has the markers rebuilt.
-                processor.GetType().GetMethod("ExecuteAdjustingTeeth")?.Invoke(processor, new object[] { null });
-                processor.GetType().GetField("UpdateThicknessMarker")?.SetValue(processor, true);
+                (processor as AdjustingSituProcessor)?.ExecuteAdjustingTeeth(null);
+                if (processor is MinThicknessProcessor minThickness)
+                    minThickness.UpdateThicknessMarker = true;
                 foreach (Tooth t in processor.ApplicableTeeth.ToList())
                     processor.FinalizeActionForTooth(t);
                 processor.FinalizeAction();
@@ -240,7 +241,7 @@ namespace ProcessorHost
                 // The step's control: it has the step find the jaw of the restorations (a member of the
                 // step's class, not of its interface), then the user adjusts the occlusion and adapts the
                 // restorations to their neighbours.
-                processor.GetType().GetMethod("InitAdaptRestorationsOnUpper")?.Invoke(processor, null);
+                (processor as AdjustingOcclusionsProcessor)?.InitAdaptRestorationsOnUpper();
                 if (occlusions.adjustingToOcclusionsIsExecutable)
                 {
                     occlusions.AutoAdjustOcclusions(false);
