@@ -1315,5 +1315,127 @@ namespace DentalBaseDotNet
         public void __SaveToDebugFile(string fileName)
         {
         }
+
+        /// <summary>The mesh's triangles as corner triples that no triangle of repeated corners is among.</summary>
+        private System.Collections.Generic.List<int[]> ProperTriangles()
+        {
+            var result = new System.Collections.Generic.List<int[]>();
+            for (int t = 0; m_Mesh != null && t < m_Mesh->TriangleCount; t++)
+            {
+                int a = m_Mesh->Triangles[3 * t], b = m_Mesh->Triangles[3 * t + 1], c = m_Mesh->Triangles[3 * t + 2];
+                if (a != b && b != c && a != c)
+                    result.Add(new[] { a, b, c });
+            }
+            return result;
+        }
+
+        /// <summary>The mesh made of the given triangles of this mesh: only the corners they use, in their order.</summary>
+        private IMesh* MeshOf(System.Collections.Generic.List<int[]> triangles)
+        {
+            var index = new System.Collections.Generic.Dictionary<int, int>();
+            foreach (int v in triangles.SelectMany(t => t))
+                if (!index.ContainsKey(v))
+                    index[v] = index.Count;
+            IMesh* mesh = IMesh.Create(index.Count, triangles.Count);
+            foreach (var v in index)
+                mesh->SetVertex(v.Value, m_Mesh->GetVertex(v.Key));
+            for (int t = 0; t < triangles.Count; t++)
+                for (int k = 0; k < 3; k++)
+                    mesh->Triangles[3 * t + k] = index[triangles[t][k]];
+            return mesh;
+        }
+
+        /// <summary>The connected pieces of the mesh (triangles joined by shared corners), each as its triangles.</summary>
+        private System.Collections.Generic.List<System.Collections.Generic.List<int[]>> Components()
+        {
+            var triangles = ProperTriangles();
+            var parent = Enumerable.Range(0, m_Mesh == null ? 0 : m_Mesh->VertexCount).ToArray();
+            Func<int, int> find = null;
+            find = i => parent[i] == i ? i : (parent[i] = find(parent[i]));
+            foreach (int[] t in triangles)
+            {
+                parent[find(t[0])] = find(t[1]);
+                parent[find(t[1])] = find(t[2]);
+            }
+            return triangles.GroupBy(t => find(t[0])).Select(g => g.ToList()).ToList();
+        }
+
+        /// <summary>
+        /// Analyses the mesh: its connected pieces, its border edges (edges of one triangle; given as the holes' length and as
+        /// the border), the most triangles meeting at one edge (2 for a closed surface) and the corners no triangle uses.
+        /// </summary>
+        public void AnalyzeMeshAndFindHoles(ref int componentCount, ref int holeLength, ref int borderEdgeCount, ref int mostTrianglesAtAnEdge, ref int solitaryVertexCount, object progress)
+        {
+            var triangles = ProperTriangles();
+            var edges = new System.Collections.Generic.Dictionary<long, int>();
+            foreach (int[] t in triangles)
+                for (int k = 0; k < 3; k++)
+                {
+                    long key = (long)Math.Min(t[k], t[(k + 1) % 3]) * int.MaxValue + Math.Max(t[k], t[(k + 1) % 3]);
+                    edges[key] = edges.TryGetValue(key, out int n) ? n + 1 : 1;
+                }
+            componentCount = Components().Count;
+            holeLength = borderEdgeCount = edges.Values.Count(n => n == 1);
+            mostTrianglesAtAnEdge = edges.Count == 0 ? 0 : edges.Values.Max();
+            solitaryVertexCount = (m_Mesh == null ? 0 : m_Mesh->VertexCount) - triangles.SelectMany(t => t).Distinct().Count();
+        }
+
+        /// <summary>Drops the corners that no triangle uses.</summary>
+        public void RemoveSolitaryVertices()
+        {
+            if (m_Mesh != null)
+                SetMesh(MeshOf(ProperTriangles()));
+        }
+
+        /// <summary>The connected pieces of the mesh as objects of their own (placed as this one), the largest first when sorted.</summary>
+        public System.Collections.Generic.List<ViewerObject> GetMeshComponents(bool sortBySize)
+        {
+            var components = Components();
+            if (sortBySize)
+                components = components.OrderByDescending(c => c.Count).ToList();
+            return components.Select(c =>
+            {
+                var piece = new ViewerObject { MatrixToWorld = MatrixToWorld };
+                piece.SetMesh(MeshOf(c));
+                return piece;
+            }).ToList();
+        }
+
+        /// <summary>As SetMeshFrom(source, shareMesh); the third flag (keeping this object's placement) changes nothing here.</summary>
+        public void SetMeshFrom(ViewerObject source, bool shareMesh, bool keepPlacement)
+        {
+            SetMeshFrom(source, shareMesh);
+        }
+
+        /// <summary>A kernel repair: here the mesh loses its triangles of repeated corners and the corners no triangle uses; holes stay.</summary>
+        public void RepairMesh(bool fillHoles, FeatureLabel includeLabels, FeatureLabel excludeLabels)
+        {
+            RemoveSolitaryVertices();
+        }
+
+        /// <summary>Writes the mesh (in its own coordinates) as OFF text: counts, corners, triangles. OK, or Error when it cannot be written.</summary>
+        public RetVal SaveToFile(MeshFileFormat format, string fileName)
+        {
+            if (m_Mesh == null)
+                return RetVal.Error;
+            var c = System.Globalization.CultureInfo.InvariantCulture;
+            var lines = new System.Collections.Generic.List<string> { "OFF", m_Mesh->VertexCount + " " + m_Mesh->TriangleCount + " 0" };
+            for (int i = 0; i < m_Mesh->VertexCount; i++)
+            {
+                Vec3 v = m_Mesh->GetVertex(i);
+                lines.Add(string.Format(c, "{0} {1} {2}", v.x, v.y, v.z));
+            }
+            for (int t = 0; t < m_Mesh->TriangleCount; t++)
+                lines.Add("3 " + m_Mesh->Triangles[3 * t] + " " + m_Mesh->Triangles[3 * t + 1] + " " + m_Mesh->Triangles[3 * t + 2]);
+            try
+            {
+                System.IO.File.WriteAllLines(fileName, lines);
+                return RetVal.OK;
+            }
+            catch (System.IO.IOException)
+            {
+                return RetVal.Error;
+            }
+        }
     }
 }

@@ -192,6 +192,9 @@ namespace DentalData
             /// <summary>Whether prosthetic tooth sets are only enqueued; unset follows the other parts.</summary>
             public static bool? NestingTotalProsthesisToothSetMaterialBlockEnqueueOnlyFixup { get; set; }
 
+            /// <summary>Whether the total prosthesis editor nests; unset counts as on (the editor stores off when nesting is not supported).</summary>
+            public static bool? NestingTotalProsthesisEditorEnabled { get; set; }
+
             public static bool NestingNeverEnqueuePartsWhereMaterialMatchesMaterial3DPrintRegex { get; set; }
 
             public static bool NestingNeverEnqueuePartsWhereMaterialMatchesMaterial3DPrintRegexUnlessClickedDirectly { get; set; }
@@ -477,6 +480,9 @@ namespace DentalData
 
             /// <summary>The chain mode updates the on-the-fly data of its teeth in parallel; here one after the other.</summary>
             public static bool ChainModeWithOnTheFly_RunUpdateInternalDataInParallel { get; set; }
+
+            /// <summary>The chain mode pins the placement discs when it starts.</summary>
+            public static bool ChainModeAtStartAlwaysPinPlacementDiscs { get; set; }
 
             /// <summary>Placement correction is offered for prosthetic teeth.</summary>
             public static bool CorrectPlacementProcessorAllowForProstheticTooth { get; set; }
