@@ -517,12 +517,6 @@ public static unsafe class Module1
         return (DentalBase.LaplacianMeshProcessor*)@new((ulong)sizeof(DentalBase.LaplacianMeshProcessor));
     }
 
-    /// <summary>A native Laplacian mesh processor of the jaw chains (opaque).</summary>
-    public static abo* kjn()
-    {
-        return (abo*)@new((ulong)sizeof(abo));
-    }
-
     /// <summary>A new empty mesh.</summary>
     public static DentalBase.IMesh* CreateMesh()
     {
