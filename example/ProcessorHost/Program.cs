@@ -252,6 +252,7 @@ namespace ProcessorHost
             }
             else if (processor is ExportToothPartProcessor export)
             {
+                Directory.CreateDirectory(outDir);
                 foreach (Tooth t in processor.ApplicableTeeth)
                     foreach (ToothPart part in t.Parts)
                     {
