@@ -40,6 +40,41 @@ namespace DentalData
 
             public List<KeyValuePair<ModelBuilderSettings.TextAttachment, bool>> SurgicalGuideTextAttachmentsValidState { get; set; } = new List<KeyValuePair<ModelBuilderSettings.TextAttachment, bool>>();
 
+            /// <summary>The guide merged from the layer's parts, or null before the merge.</summary>
+            public ToothPart MergedSurgicalGuide { get; set; }
+
+            /// <summary>The layer holds a fixation guide (a part of a fixation guide's type).</summary>
+            public bool IsFixationGuideLayer => HasAnyFixationGuideDesignedPart();
+
+            public bool HasPillarParts()
+            {
+                return m_ContainedParts.Exists(part => part.PartType == ToothPartType.ImplantPillar);
+            }
+
+            /// <summary>A part designed by the surgical guide steps (a type named after the surgical guide).</summary>
+            public bool HasAnySurgicalGuideDesignedPart()
+            {
+                return m_ContainedParts.Exists(part => part.PartType.ToString().StartsWith("SurgicalGuide"));
+            }
+
+            /// <summary>A part designed by the fixation guide steps.</summary>
+            public bool HasAnyFixationGuideDesignedPart()
+            {
+                return m_ContainedParts.Exists(part => part.PartType.ToString().Contains("FixationGuide"));
+            }
+
+            /// <summary>A part the denture workflow prepared.</summary>
+            public bool HasAnyPossibleDenturePart()
+            {
+                return m_ContainedParts.Exists(part => part.PartType.ToString().StartsWith("DentureWorkflow"));
+            }
+
+            /// <summary>The layer holds parts, and only the fixation guide's and the denture workflow's.</summary>
+            public bool HasOnlyPartsOfDentureBasedFixationGuide()
+            {
+                return m_ContainedParts.Count > 0 && m_ContainedParts.TrueForAll(part => part.PartType.ToString().Contains("FixationGuide") || part.PartType.ToString().StartsWith("DentureWorkflow"));
+            }
+
             public void SetContainedParts(List<ToothPart> parts)
             {
                 m_ContainedParts = new List<ToothPart>(parts);

@@ -21,6 +21,9 @@ namespace DentalData
         /// <summary>The implant planning module.</summary>
         public const int ImplantPlanningCore = 11;
 
+        /// <summary>The surgical guide module.</summary>
+        public const int ImplantPlanningSurgicalGuide = 34;
+
         /// <summary>What a failed licence check calls: handed on to Module1, which reports the missing licence.</summary>
         public static void OnDongleCheckFailed()
         {

@@ -115,6 +115,23 @@ namespace DentalData
 
         public Vec3 ViewCenter { get; set; }
 
+        /// <summary>Where the camera stands; its axes (right, up, and the view direction as the third).</summary>
+        public Vec3 ViewPosition { get; set; }
+
+        private Vec3 m_ViewRight = Vec3.AxisX, m_ViewUp = Vec3.AxisY;
+
+        public Vec3[] GetViewAxes()
+        {
+            return new[] { m_ViewRight, m_ViewUp, ViewDirection };
+        }
+
+        public void SetViewAxes(Vec3 right, Vec3 up, Vec3 direction)
+        {
+            m_ViewRight = right;
+            m_ViewUp = up;
+            ViewDirection = direction;
+        }
+
         /// <summary>The axis the user may rotate the view about and by how far (degrees); a zero axis lifts the limit.</summary>
         public Vec3 LimitViewRotationAxis { get; private set; }
 

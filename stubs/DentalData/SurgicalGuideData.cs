@@ -86,5 +86,49 @@ namespace DentalData
         public bool AddingOfAttachmentsForSurgicalGuideWasSkipped { get; set; }
 
         public bool AddingOfAttachmentsForFixationGuideWasSkipped { get; set; }
+
+        /// <summary>The user cut (true) or kept (false) the areas where stacked guides intersect, while merging and while
+        /// freeforming; null before asked.</summary>
+        public bool? CutIntersectingAreasForStackableGuidesDuringMerging { get; set; }
+
+        public bool? CutIntersectingAreasForStackableGuidesDuringFreeForming { get; set; }
+
+        /// <summary>Which guide the cut was taken from, while merging and while freeforming; null before chosen.</summary>
+        public CutTargetTypeForStackableGuideIntersections CutTargetForStackableGuideIntersectionsDuringMerging { get; set; }
+
+        public CutTargetTypeForStackableGuideIntersections CutTargetForStackableGuideIntersectionsDuringFreeforming { get; set; }
+
+        /// <summary>The cut targets offered: one for each kind of target.</summary>
+        public CutTargetTypeForStackableGuideIntersections[] CutTargetTypesForStackableGuideIntersections { get; } =
+            System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select((CutTargetsForStackableGuideIntersections[])System.Enum.GetValues(typeof(CutTargetsForStackableGuideIntersections)),
+                target => new CutTargetTypeForStackableGuideIntersections { TargetType = target }));
+
+        /// <summary>A layer is stacked on another (a layer used as stackable that is not the base).</summary>
+        public bool HasAnyStackedLayer => AllSurgicalGuideLayers.Exists(layer => layer.IsUsedAsStackableLayer && !layer.IsBaseLayer);
+
+        /// <summary>Any layer keeps attachments or texts.</summary>
+        public bool HasAttachmentsForSurgicalGuideLayers => AllSurgicalGuideLayers.Exists(layer => layer.SurgicalGuideModelAttachments.Count > 0 || layer.SurgicalGuideTextAttachments.Count > 0);
+
+        /// <summary>The layer whose merged guide the part is, or null.</summary>
+        public SurgicalGuideLayerInformation GetSurgicalGuideLayerByItsMergedGuideIfExisting(ToothPart mergedGuide)
+        {
+            return mergedGuide == null ? null : AllSurgicalGuideLayers.Find(layer => ReferenceEquals(layer.MergedSurgicalGuide, mergedGuide));
+        }
+
+        /// <summary>The checksum of each merged guide's mesh when it was merged.</summary>
+        public Dictionary<ToothPart, string> ChecksumsOfMergedParts { get; set; } = new Dictionary<ToothPart, string>();
+
+        /// <summary>The user freeformed the protected areas of the merged guides.</summary>
+        public bool MergedPartsProtectedPartsWereModifiedByUser { get; set; }
+
+        /// <summary>The user goes on although the guide collides with invasive parts, intersects its bottom after
+        /// freeforming, or intersects clearance objects; or although an edentulous case has no anchor pins.</summary>
+        public bool HasCollissionWithInvasivPartsButUserProceeds { get; set; }
+
+        public bool HasIntersectionsWithBottomAfterFreeformingButUserProceeds { get; set; }
+
+        public bool HasIntersectionsWithClearanceObjectsButUserProceeds { get; set; }
+
+        public bool? IsEdentulousCaseWithoutAnchorPinsButUserProceeds { get; set; }
     }
 }

@@ -31,6 +31,12 @@ namespace DentalData
             return this;
         }
 
+        public ToothPartTypeCollection Join(params ToothPartType[] types)
+        {
+            AddRange(types);
+            return this;
+        }
+
         public ToothPartTypeCollection Minus(ToothPartTypeCollection other)
         {
             RemoveAll(other.Contains);
@@ -365,6 +371,16 @@ namespace DentalData
 
         /// <summary>A fixation guide is designed on a finished surgical guide.</summary>
         public static ToothPartTypeCollection RequiredToothPartsForFixationGuideDesign => new ToothPartTypeCollection(ToothPartType.SurgicalGuide);
+
+        /// <summary>The guide merge needs the guide's top and bottom; with the denture workflow, the prepared denture.</summary>
+        public static ToothPartTypeCollection SurgicalGuideMergePartsProcessorRequiredToothParts => SurgicalGuideTopBottom;
+
+        public static ToothPartTypeCollection SurgicalGuideMergePartsProcessorRequiredToothPartsWhenUsingDentureWorkflow => new ToothPartTypeCollection(ToothPartType.DentureWorkflowModifiedTeethAndTemplateBase);
+
+        /// <summary>The guide freeform steps need what they shape: the merged guides, the fixation guide's base preview.</summary>
+        public static ToothPartTypeCollection SurgicalGuideFreeformMergedProcessorRequiredToothParts => SurgicalGuideMergedParts;
+
+        public static ToothPartTypeCollection SurgicalGuideFreeformMergedFixationGuideProcessorRequiredToothParts => new ToothPartTypeCollection(ToothPartType.ConstructionBasePreview);
 
         /// <summary>The jaw's meshes a DICOM volume is registered to: the scans.</summary>
         public static ToothPartTypeCollection RegisterOntoTheseInRegisterDicomProcessor => Named("Scan");

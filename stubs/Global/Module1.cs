@@ -65,6 +65,23 @@ public static unsafe class Module1
     // The licence check state of the dynamic occlusions (0 not asked yet, 1 being asked or refused, 2 granted).
     public static int sny;
 
+    // The licence check states of the guide merge (native name) and of the guide freeform step.
+    public static int aapm;
+
+    public static int SurgicalGuideLicenseCheckState;
+
+    /// <summary>What a failed licence check of the guide freeform step calls: it reports the missing licence and returns.</summary>
+    public static void ShowMissingLicenseMessage()
+    {
+        OnDongleCheckFailed();
+    }
+
+    /// <summary>Destructs the native attachment manager of the guide merge (native name) before its memory is freed.</summary>
+    public static void aurj(void* manager)
+    {
+        DestructModelAttachments(manager);
+    }
+
     /// <summary>What a failed licence check calls (the native module's own name): it reports the missing licence and returns.</summary>
     public static void auog()
     {

@@ -4,7 +4,7 @@ using System;
 
 namespace ModelAttachmentsDotNet
 {
-    public class MeshController
+    public class MeshController : IMeshController
     {
         /// <summary>Raised at each step of a reshaping by the handles.</summary>
         public event Action MeshControllerStep;

@@ -10,6 +10,9 @@ namespace ModelAttachmentsDotNet
         /// <summary>The viewer object of the part, or null.</summary>
         public abstract ViewerObject Object { get; }
 
+        /// <summary>The part's name among the model's parts.</summary>
+        public string Id { get; set; }
+
         /// <summary>Whether the part is placed by the attachment (a plain part is placed by none).</summary>
         public virtual bool DependsOn(Attachment att)
         {

@@ -5,15 +5,12 @@ using DentalBaseDotNet;
 using DentalData;
 using static DentalData.Config;
 using DentalHelperLib;
-using ErrorParameters;
 using static DentalData.SurgicalGuideData;
-using static DentalData.ImplantPlanning.PillarData;
-using DentalData.ImplantPlanning;
-using DentalData.PLanCat;
+using static DentalData.ImplantPlanning;
 
 namespace DentalProcessors
 {
-    public class SurgicalGuideFreeformMergedProcessor : SurgicalGuideFreeformProcessorBase
+    public partial class SurgicalGuideFreeformMergedProcessor : SurgicalGuideFreeformProcessorBase
     {
         /// <summary>
         /// Backup of the jaw's "user proceeds anyway" decisions, taken in CreateBackupInformation.

@@ -1,10 +1,8 @@
 using DentalBase;
 using DentalBaseDotNet;
-using DentalBaseLibrary;
 using DentalConfig;
 using DentalData;
-using DentalData.ImplantPlanning;
-using DentalData.SurgicalGuides;
+using static DentalData.ImplantPlanning;
 using DentalHelperLib;
 using System;
 using System.Collections.Generic;

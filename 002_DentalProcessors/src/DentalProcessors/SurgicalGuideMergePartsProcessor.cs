@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 using DentalBaseDotNet;
 using DentalConstruction;
 using DentalData;
-using DentalData.ImplantPlanning;
+using static DentalData.ImplantPlanning;
 using DentalHelperLib;
 using ModelAttachmentsDotNet;
 

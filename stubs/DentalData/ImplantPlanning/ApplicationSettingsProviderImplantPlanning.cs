@@ -11,6 +11,12 @@ namespace DentalData
 
             public bool StartImplantPlanningInInspectionMode { get; set; }
 
+            /// <summary>Stacked guides are cut where they intersect unless the user chose otherwise.</summary>
+            public bool CutIntersectingAreasBetweenStackedGuidesByDefault { get; set; } = true;
+
+            /// <summary>The cut target (a SurgicalGuideData.CutTargetsForStackableGuideIntersections value) taken by default.</summary>
+            public int CutTargetForStackableGuideIntersectionsByDefault { get; set; }
+
             /// <summary>Changing a safety distance shows the safety distance objects.</summary>
             public bool ShowSafetyDistancesWhenChangingDistanceValue { get; set; } = true;
 
