@@ -17,6 +17,12 @@ namespace DentalData
 
             public static bool ExoOrthoMode { get; set; }
 
+            /// <summary>The unsegmented jaw's block-out marker is a surface the tooth models are fitted to.</summary>
+            public static bool AdaptToGingiva_Include_Marker_UnsegmentedJawBlockOut { get; set; }
+
+            /// <summary>Where that marker is found, the scan data is not taken as well.</summary>
+            public static bool AdaptToGingiva_Include_Marker_UnsegmentedJawBlockOutIgnoreScanDataThen { get; set; }
+
             /// <summary>The situation correction step is offered in the wizard.</summary>
             public static bool ShowCorrectSituInWizard { get; set; } = true;
 
@@ -136,6 +142,12 @@ namespace DentalData
             public static bool ProductionBlankProcessorIgnorePremillAbutments { get; set; }
 
             public static bool ProductionBlankBridgeSplitterDisconnecting { get; set; }
+
+            /// <summary>The bridge split step also splits milled bars.</summary>
+            public static bool BridgeSplitCanSplitBars { get; set; }
+
+            /// <summary>The bridge split step is not offered on dentures.</summary>
+            public static bool BridgeSplitDisableProcessorForDentures { get; set; }
 
             public static bool NestingProductionProcessorAllowPremillAbutments { get; set; }
 
@@ -267,6 +279,12 @@ namespace DentalData
 
             /// <summary>The ortho virtual setup may also be used for restorative cases.</summary>
             public static bool OrthoModeAllowForRestorative { get; set; }
+
+            /// <summary>The ortho plan's virtual gingiva may be freeformed outside ortho mode.</summary>
+            public static bool OrthoModeAllowFreeformGingiva { get; set; }
+
+            /// <summary>Brackets are placed on the tongue side unless the teeth's brackets say otherwise.</summary>
+            public static bool OrthoBracketsLingualPlacementDefault { get; set; }
 
             /// <summary>The expert tooth setup is blocked in a session that shows the initial situation only; unset: once ortho plan models exist.</summary>
             public static bool? OrthoVirtualToothSetupAllowInExpertModeWhenTreatmentPlanOptionsAreInitialOnly { get; set; }
@@ -640,6 +658,36 @@ namespace DentalData
             /// <summary>A part shared by several teeth is finished once; null: when a bridge abutment needs synchronizing.</summary>
             public static bool? FreeformProcessorFinalizeActionForToothCallOnlyOncePerFirstApplicableToothOfModifiedPart { get; set; }
 
+            /// <summary>Freeforming the adapted prosthetic base merges it again; null (no choice) merges unless it is merged already.</summary>
+            public static bool? TotalProsthesisFreeformMergeCallsRunOnProstheticBase { get; set; }
+
+            /// <summary>The emergence profile freeform step is offered.</summary>
+            public static bool FreeformEmergenceProfile { get; set; } = true;
+
+            /// <summary>Without a gingiva scan, the emergence profile cut uses the unsegmented jaw.</summary>
+            public static bool EmergenceProfileCutScanDataSmoothingUseUnsegmentedJawIfNoGingivaIsThere { get; set; }
+
+            /// <summary>Merged parts made by an engine build below this one are not known to have been freeformed (0: none).</summary>
+            public static int FreeformEmergenceNeverConsiderOnMergedPartsEngineBuildForTraceabilityFlag { get; set; }
+
+            /// <summary>The gingiva freeform step needs a gingiva top or bottom (Prettau and Toronto wax-ups).</summary>
+            public static bool VirtualWaxupUsedForPrettauAndToronto { get; set; }
+
+            /// <summary>The study model base may be freeformed; null: allowed.</summary>
+            public static bool? StudyModelFreeformAllowed { get; set; }
+
+            /// <summary>The virtual preparation step also makes the reduced tooth and the part cut away.</summary>
+            public static bool VirtualPreparationGenerateReducedToothAndCutAwayPart { get; set; }
+
+            /// <summary>The virtual preparation step adapts the tooth model when it finishes.</summary>
+            public static bool VirtualPreparationGenerateAdaptedToothModelOnFinish { get; set; }
+
+            /// <summary>A thimble crown bottom makes the virtual gingiva freeform step run again.</summary>
+            public static bool ThimbleCrownBottomTriggerFreeformVirtualGingivaAgain { get; set; }
+
+            /// <summary>Each split denture bar gets its wax-up preparation made or updated right after the bar is freeformed.</summary>
+            public static bool BarSplitDentureDesignGenerateWaxupPreparationDirectlyAfterFreeformBar { get; set; }
+
             /// <summary>A pending minimal thickness update raises the priority even without bottoms.</summary>
             public static bool FreeformProcessorRequiresMinThicknessUpdateTriggersStandardPriorityEvenWithoutBottoms { get; set; }
 
@@ -872,6 +920,64 @@ namespace DentalData
             public static bool BarDesignModeAlwaysUsePontics { get; set; }
 
             public static bool BarDesignModeForAnyReconstructionTypeAllowed { get; set; }
+
+            public static bool BarDesignAlreadyAllowWithToothBottomsOnly { get; set; }
+
+            /// <summary>The wizard priority of the bar step for any reconstruction type; null: the step's own.</summary>
+            public static int? BarDesignModeForAnyReconstructionTypeWizardPriority { get; set; }
+
+            public static bool BarDesignWithoutPillarTeeth { get; set; }
+
+            public static bool BarSplitDentureAlwaysIgnoreBarPillars { get; set; }
+
+            /// <summary>A BarSplitDentureGeometryMode: the pillars' wax-up replicated as the bar shape, with attachments.</summary>
+            public static int BarSplitDentureDesignGeometryModeDefault { get; set; } = (int)BarSplitDentureGeometryMode.ReplicatePillarsWaxupAsBarShapeWithAttachments;
+
+            public static bool DebugConstructionParamBackups { get; set; }
+
+            public static bool ImlantTypeManualForbiddenDueToRegulatoryMarketComplianceRequiredForAbutmentCAD { get; set; }
+
+            public static bool ImmediateLoadChangeImplantPlanningToothReconstructionTypeShowNotification { get; set; } = true;
+
+            public static bool SelectAbutmentSupportForExistingImplantHasHighPriorityWhenCompatibilityIDExists { get; set; }
+
+            public static bool SelectAbutmentSupportForExistingImplantRequireCompatibilityID { get; set; }
+
+            /// <summary>Null: as AbutmentMatchingAllowWithExistingBottom.</summary>
+            public static bool? SelectAbutmentSupportForExistingImplantWhenAbutmentBottomExists { get; set; }
+
+            public static bool SelectImplantTypeProcessorAllowed { get; set; } = true;
+
+            public static bool SelectImplantTypeProcessorAllowManualTypes { get; set; } = true;
+
+            public static bool SelectImplantTypeProcessorAllowStockAbutment { get; set; } = true;
+
+            public static bool SelectImplantTypeProcessorAllowedForPureImplantTypeNoneCase { get; set; } = true;
+
+            public static bool SelectImplantTypeProcessorAllowedOnlyWithImplantTypeAny { get; set; }
+
+            public static bool SelectImplantTypeProcessorChangeImplantPlanningToothReconstructionType { get; set; } = true;
+
+            public static bool SelectImplantTypeProcessorChangeImplantPlanningToothReconstructionTypeShowNotification { get; set; } = true;
+
+            public static bool TelescopeFeatureDisabled { get; set; }
+
+            /// <summary>The telescope edit interface's flags: bit 0 the top shoulder, bit 1 the anatomic top.</summary>
+            public static int TelescopeStandardTypeFlags { get; set; } = 1;
+
+            public static bool ThimbleCrownMarginDefinitionAllowed { get; set; } = true;
+
+            public static bool ThimbleCrownBottomAllowed { get; set; } = true;
+
+            public static bool ThimbleCrownBottomFetchMissingPonticParametersFromCrowns { get; set; } = true;
+
+            public static bool ThimbleCrownBottomFetchMissingPonticParametersFromCrownsAlsoMinThickness { get; set; }
+
+            public static bool? ThimbleCrownDeletePartsKeepSelectNextStepFlag { get; set; }
+
+            public static bool ThimbleCrownDeletePartsRevertToStandardReducedPart { get; set; } = true;
+
+            public static bool TotalProsthesisStoreBaseMarginInScanData { get; set; }
 
             public static bool BarDesignModeScrewHoleDesignAvoidIfInWizard { get; set; }
 
@@ -1163,6 +1269,8 @@ namespace DentalData
             public static int TotalProsthesisBridgeConnectorDesignEnabledModeDefaultInProstheticBaseWithTeethMode { get; set; }
 
             public static bool TotalProsthesisBridgeConnectorPreferToothToTooth { get; set; }
+
+            public static bool TotalProsthesisBridgeConnectorMakeConnectorProcessorNonInteractiveIfToothToToothWithCustomBridgeBottoms { get; set; }
 
             public static bool TotalProsthesisBridgeConnectorRequireProstheticBaseInWizard { get; set; }
 

@@ -88,6 +88,19 @@ namespace DentalData
             return m_ConstructionParams.TryGetValue(param, out value) ? value : 0.0;
         }
 
+        private readonly Dictionary<ConstructionParam, int> m_Debug_ConstructionParamBackupCounts = new Dictionary<ConstructionParam, int>();
+
+        /// <summary>
+        /// The debug count of the parameter's pending backups (DebugConstructionParamBackups): one more before the parameter
+        /// is changed, one fewer after (beforeChange false).
+        /// </summary>
+        public int Debug_UpdateConstructionParamBackupCount(ConstructionParam param, bool beforeChange = true)
+        {
+            int count;
+            m_Debug_ConstructionParamBackupCounts.TryGetValue(param, out count);
+            return m_Debug_ConstructionParamBackupCounts[param] = count + (beforeChange ? 1 : -1);
+        }
+
         public void SetConstructionParam(ConstructionParam param, double value)
         {
             m_ConstructionParams[param] = value;
@@ -551,7 +564,50 @@ namespace DentalData
         /// <summary>Tells the tooth's listeners that the part was added (true), taken off (false) or changed (null).</summary>
         public void RaiseOnChanged(ToothPart part, bool? wasAdded, ToothChangedReason reason)
         {
-            OnChanged?.Invoke(this, new ChangedEventArgs(this, part, reason, wasAdded));
+            var args = new ChangedEventArgs(this, part, reason, wasAdded);
+            if (m_HeldBackChanges != null)
+                m_HeldBackChanges.Add(args);
+            else
+                OnChanged?.Invoke(this, args);
+        }
+
+        /// <summary>The changes held back while a RaiseOnChangedEventLock holds the tooth; null when none does.</summary>
+        private List<ChangedEventArgs> m_HeldBackChanges;
+
+        /// <summary>Holds back the teeth's change events while it lives: DestroyAndRaiseOnChangedEventQueue raises the held ones, disposing drops them.</summary>
+        public sealed class RaiseOnChangedEventLock : System.IDisposable
+        {
+            private readonly List<Tooth> m_Teeth = new List<Tooth>();
+
+            public RaiseOnChangedEventLock(List<Tooth> teeth)
+            {
+                foreach (Tooth t in teeth)
+                    if (t.m_HeldBackChanges == null)
+                    {
+                        t.m_HeldBackChanges = new List<ChangedEventArgs>();
+                        m_Teeth.Add(t);
+                    }
+            }
+
+            /// <summary>Lets the teeth go and raises their held-back changes in order.</summary>
+            public void DestroyAndRaiseOnChangedEventQueue()
+            {
+                foreach (Tooth t in m_Teeth)
+                {
+                    List<ChangedEventArgs> held = t.m_HeldBackChanges;
+                    t.m_HeldBackChanges = null;
+                    foreach (ChangedEventArgs args in held)
+                        t.OnChanged?.Invoke(t, args);
+                }
+                m_Teeth.Clear();
+            }
+
+            public void Dispose()
+            {
+                foreach (Tooth t in m_Teeth)
+                    t.m_HeldBackChanges = null;
+                m_Teeth.Clear();
+            }
         }
 
         /// <summary>The design of the tooth's custom abutment, or null.</summary>
@@ -649,6 +705,9 @@ namespace DentalData
 
         public string Material { get; set; }
 
+        /// <summary>The material of the tooth's thimble crown; null when none is chosen (then Material counts).</summary>
+        public string MaterialThimbleCrown { get; set; }
+
         public string MaterialName { get; set; }
 
         public string MaterialProstheticGingiva { get; set; }
@@ -699,6 +758,16 @@ namespace DentalData
         public ReconstructionType? DentalProjectReconstructionType { get; set; }
 
         /// <summary>The insertion axis of a part of several teeth: the mean of its teeth's insertion axes (normalized); NaN when none is defined.</summary>
+        /// <summary>The mean of the teeth's defined insertion axes, normalized; NaN when none is defined.</summary>
+        public static DentalBaseDotNet.Vec3 AxisInsertionForBridge(List<Tooth> teeth)
+        {
+            var sum = new DentalBaseDotNet.Vec3(0, 0, 0);
+            foreach (Tooth t in teeth ?? new List<Tooth>())
+                if (t.AxisInsertionDefined)
+                    sum = sum + t.AxisInsertion.GetNormalized();
+            return sum.isZeroVector ? DentalBaseDotNet.Vec3.NaN : sum.GetNormalized();
+        }
+
         public static DentalBaseDotNet.Vec3 AxisInsertionForBridge(ToothPart part)
         {
             var sum = new DentalBaseDotNet.Vec3(0, 0, 0);

@@ -32,6 +32,12 @@ namespace DentalData
         /// <summary>The first tooth that holds this part, or null.</summary>
         public Tooth Tooth => Teeth.Count > 0 ? Teeth[0] : null;
 
+        /// <summary>The first of the part's teeth that is among the teeth given, or null.</summary>
+        public Tooth ToothSharedWith(List<Tooth> teeth)
+        {
+            return teeth == null ? null : Teeth.Find(teeth.Contains);
+        }
+
         public Jaw Jaw => Tooth?.Jaw;
 
         /// <summary>Set for scans that still have to be registered; null when it does not apply.</summary>
@@ -173,6 +179,9 @@ namespace DentalData
 
         /// <summary>Whether the user may move and deform the part.</summary>
         public bool FreeformingAllowed { get; set; } = true;
+
+        /// <summary>The engine build that made the part (0: not known).</summary>
+        public int WasCreatedByEngineBuild { get; set; }
 
         private static int s_LastBackupID;
 
@@ -530,6 +539,14 @@ namespace DentalData
             SetMesh(merged);
         }
 
+        /// <summary>
+        /// Splits the triangles with edges longer than the length (the kernel's remeshing): the stand-in leaves the mesh as it
+        /// is, no triangle being split.
+        /// </summary>
+        public void SubdivideTooLargeTriangles(double maxEdgeLength, DentalBaseDotNet.FeatureLabel includeLabels, DentalBaseDotNet.FeatureLabel excludeLabels, bool keepBorders, int maxIterations, bool smooth)
+        {
+        }
+
         /// <summary>Redraws the part (mesh, colours, normals, textures), not at once.</summary>
         public void Refresh(bool mesh, bool colors, bool normals, bool textures)
         {
@@ -769,7 +786,9 @@ namespace DentalData
                 return DentalBaseDotNet.RetVal.NOTHING_TO_DO;
             m_BackupVertices = (double[])m_BackupHistory[index - 1].Value.Clone();
             BackupID = m_BackupHistory[index - 1].Key;
-            return Backup_RestoreData(BackupID);
+            DentalBaseDotNet.RetVal result = Backup_RestoreData(BackupID);
+            Backup_RaiseOnUndoRedoEvent();
+            return result;
         }
 
         /// <summary>Whether undo and redo also put the mesh's file name back.</summary>

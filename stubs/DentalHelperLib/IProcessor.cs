@@ -158,6 +158,28 @@ namespace DentalHelperLib
                 backup.Restore();
         }
 
+        /// <summary>Puts the parts of the given types back as the backup holds them: parts of these types the step made are taken off, backed-up ones come back with their meshes.</summary>
+        public void UndoAction(ToothPartTypeCollection types)
+        {
+            if (m_UndoActionBackup == null)
+                return;
+            foreach (ToothBackup backup in m_UndoActionBackup)
+                backup.Restore(types);
+        }
+
+        /// <summary>Puts the part's mesh back as the backup holds it (nothing when no backup holds the part).</summary>
+        public void UndoAction(ToothPart part)
+        {
+            if (m_UndoActionBackup == null)
+                return;
+            foreach (ToothBackup backup in m_UndoActionBackup)
+                if (backup.Holds(part))
+                {
+                    backup.RestoreMesh(part);
+                    return;
+                }
+        }
+
         public void ProcessorExceptionReset()
         {
             ProcessorException = new ToothProcessorException();
@@ -190,6 +212,12 @@ namespace DentalHelperLib
 
         protected virtual void Dispose(bool disposing)
         {
+            foreach (ToothPart part in m_PartsToDisposeWithProcessor)
+            {
+                if (part.Teeth.Count == 0 && !UndoActionBackupHolds(part) && !part.IsDisposedViewerObject)
+                    part.Dispose();
+            }
+            m_PartsToDisposeWithProcessor.Clear();
             DisposeUndoActionBackup();
         }
 
@@ -231,6 +259,30 @@ namespace DentalHelperLib
                 }
             }
 
+            public void Restore(ToothPartTypeCollection types)
+            {
+                foreach (ToothPart part in m_Tooth.Parts.ToArray())
+                {
+                    if (types.Contains(part.PartType) && !m_Parts.Contains(part))
+                        m_Tooth.RemovePart(part);
+                }
+                for (int i = 0; i < m_Parts.Count; i++)
+                {
+                    if (!types.Contains(m_Types[i]))
+                        continue;
+                    m_Tooth.AddPart(m_Parts[i]);
+                    m_Parts[i].PartType = m_Types[i];
+                    m_Parts[i].SetMesh(DentalBase.IMesh.Copy((DentalBase.IMesh*)m_Meshes[i]));
+                }
+            }
+
+            public List<ToothPart> Parts => m_Parts;
+
+            public void RestoreMesh(ToothPart part)
+            {
+                part.SetMesh(DentalBase.IMesh.Copy((DentalBase.IMesh*)m_Meshes[m_Parts.IndexOf(part)]));
+            }
+
             public void Dispose()
             {
                 foreach (IntPtr mesh in m_Meshes)
@@ -242,6 +294,9 @@ namespace DentalHelperLib
 
             /// <summary>Whether the backup holds the part (the very object).</summary>
             public bool Holds(ToothPart part) => m_Parts.Contains(part);
+
+            /// <summary>The parts the backup holds that were of the type when it was stored.</summary>
+            public IEnumerable<ToothPart> PartsOfType(ToothPartType type) => m_Parts.Where((p, i) => m_Types[i] == type);
         }
 
         /// <summary>
@@ -398,6 +453,12 @@ namespace DentalHelperLib
         /// <summary>Maps a base parameter to the derived processor's own one that stands for it; null when there is none.</summary>
         public virtual IReadOnlyDictionary<ConstructionParam, ConstructionParam> DerivedProcessorConstructionParamDictionary => null;
 
+        /// <summary>Adds the tooth to the undo backup unless it holds it already.</summary>
+        public void UndoActionStoreBackupForAdditionalPartInExistingToothBackup(Tooth t, ToothPart part)
+        {
+            UndoActionStoreBackupForAdditionalPartInExistingToothBackup(t, part, false);
+        }
+
         /// <summary>
         /// Makes sure the undo backup holds the tooth (with every part, its type and a copy of its
         /// mesh), so a part changed outside the modified parts is put back too.
@@ -464,6 +525,18 @@ namespace DentalHelperLib
         {
             foreach (Tooth t in ApplicableTeeth)
                 t.SetConstructionParam(param, value);
+        }
+
+        /// <summary>Runs the action for each tooth on parallel threads (as many as the machine has).</summary>
+        public static void RunOnTeeth(List<Tooth> teeth, System.Threading.ParameterizedThreadStart action)
+        {
+            RunOnTeeth(teeth, action, 0);
+        }
+
+        /// <summary>The answer of a step that applies to no tooth: an empty list.</summary>
+        protected List<Tooth> GetNoApplicableTeethList()
+        {
+            return new List<Tooth>();
         }
 
         /// <summary>Runs the action for each tooth: one after another with numThreads 1, else on parallel threads (as many as numThreads, or as the machine has when it is not positive).</summary>
@@ -723,6 +796,32 @@ namespace DentalHelperLib
         /// <summary>The most threads the host runs a step's teeth on: one here (the teeth one after another).</summary>
         public static int NumberOfMaximumThreadsIgnoringCPUCount { get; set; } = 1;
 
+        /// <summary>Prepares the tooth as the host's worker does: an error of the tooth is collected in ProcessorException.</summary>
+        public void LaunchPrepareActionForTooth(object tooth)
+        {
+            try
+            {
+                PrepareActionForTooth((Tooth)tooth);
+            }
+            catch (Exception e)
+            {
+                ProcessorException.AddError(e.Message, (Tooth)tooth);
+            }
+        }
+
+        /// <summary>Updates the tooth as the host's worker does: an error of the tooth is collected in ProcessorException.</summary>
+        public void LaunchUpdateActionForTooth(object tooth)
+        {
+            try
+            {
+                UpdateActionForTooth((Tooth)tooth);
+            }
+            catch (Exception e)
+            {
+                ProcessorException.AddError(e.Message, (Tooth)tooth);
+            }
+        }
+
         /// <summary>Finalizes the tooth as the host's worker does: an error of the tooth is collected in ProcessorException.</summary>
         public void LaunchFinalizeActionForTooth(object tooth)
         {
@@ -746,6 +845,12 @@ namespace DentalHelperLib
         public static List<TResult> RunFunctionOnObjects1<T, TArg, TResult>(List<T> objects, Func<T, TArg, TResult> function, TArg arg)
         {
             return objects.ConvertAll(o => function(o, arg));
+        }
+
+        /// <summary>Runs the function on the item of each one-item tuple; the results in their order.</summary>
+        public static List<TResult> RunFunctionOnObjects1<T, TResult>(List<Tuple<T>> objects, Func<T, TResult> function)
+        {
+            return objects.ConvertAll(o => function(o.Item1));
         }
 
         /// <summary>The jaw the step works on: that of its first applicable tooth (None without one).</summary>
@@ -780,6 +885,31 @@ namespace DentalHelperLib
         internal bool UndoActionBackupHolds(ToothPart part)
         {
             return m_UndoActionBackup != null && m_UndoActionBackup.Any(b => b.Holds(part));
+        }
+
+        /// <summary>The parts the tooth's backup holds (none without a backup).</summary>
+        internal List<ToothPart> UndoActionBackupPartsOf(Tooth t)
+        {
+            ToothBackup backup = m_UndoActionBackup?.FirstOrDefault(b => b.Tooth == t);
+            return backup != null ? backup.Parts : new List<ToothPart>();
+        }
+
+        /// <summary>The parts of the type in the backup of the tooth (none without one).</summary>
+        internal List<ToothPart> UndoActionBackupPartsOfType(Tooth t, ToothPartType type)
+        {
+            return m_UndoActionBackup == null ? new List<ToothPart>() : m_UndoActionBackup.Where(b => b.Tooth == t).SelectMany(b => b.PartsOfType(type)).ToList();
+        }
+
+        /// <summary>Set by a step whose backup disposal is to free the parts it leaves lingering.</summary>
+        public bool ProcessorBackupDisposeShallDisposeAllLingeringToothParts { get; set; }
+
+        private readonly List<ToothPart> m_PartsToDisposeWithProcessor = new List<ToothPart>();
+
+        /// <summary>The part is freed when the processor is disposed if it is then on no tooth and in no backup of the processor.</summary>
+        public void DisposeOfProcessorShallDisposeThisPartWhenItsNotAddedToViewerOrToothAndNotInAnyBackup(ToothPart part)
+        {
+            if (part != null && !m_PartsToDisposeWithProcessor.Contains(part))
+                m_PartsToDisposeWithProcessor.Add(part);
         }
 
         /// <summary>Drops the tooth's backup (releasing its mesh copies when asked).</summary>
