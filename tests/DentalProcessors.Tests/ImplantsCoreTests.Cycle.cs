@@ -24,26 +24,36 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P15_SelectImplantTypeSetsTheTypeTakesTheBottomsAndUndoPutsTheTypeBack()
+        public void P15_SelectingNoImplantTakesTheLibraryPartsAndUndoPutsTheTypeBack()
         {
-            Tooth t = LoadTooth(AbutmentCase, 46);
-            ImplantType before = t.ImplantType;
+            // From the start the user has chosen no type: the step finds the abutment teeth and changes nothing.
+            var (exit, output) = Start.Run("SelectImplantTypeProcessor", AbutmentCase);
+            Assert.Equal(0, exit);
+            Assert.Contains("Applicable teeth (priority 0): 36 45", output);
+            Assert.Contains("Nothing changed.", output);
+
+            Tooth t = LoadTooth(AbutmentCase, 36);
             using (var processor = new SelectImplantTypeProcessor { ApplicableTeeth = { t } })
             {
-                processor.m_SelectedImplantType = ImplantType.CustomAbutment;
+                processor.m_SelectedImplantType = ImplantType.None;
                 processor.FinalizeAction();
-                Assert.Equal(ImplantType.CustomAbutment, t.ImplantType);
-                Assert.Equal(before, t.RemovedImplantType);
-                // The preparation goes with the bottoms of the old type.
-                Assert.Null(t[ToothPartType.Preparation]);
+                Assert.Equal(ImplantType.None, t.ImplantType);
+                Assert.Equal(ImplantType.CustomAbutment, t.RemovedImplantType);
+                // The abutment support loaded from the implant library goes; the scan body stays.
+                Assert.Null(t[ToothPartType.AbutmentSupport]);
+                Assert.NotNull(t[ToothPartType.ImplantScanbody]);
                 processor.UndoAction();
-                Assert.Equal(before, t.ImplantType);
+                Assert.Equal(ImplantType.CustomAbutment, t.ImplantType);
             }
         }
 
         [Fact]
         public void P15_LoadAbutmentSupportMarksTheTitanBaseItLoadsAndUndoEmptiesTheSetup()
         {
+            var (exit, output) = Start.Run("LoadAbutmentSupportForPlannedImplantsProcessor", AbutmentCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 2 is not activated", output);
+
             Tooth t = LoadTooth(AbutmentCase, 36);
             var config = new ImplantConfig { SelectedInterfaceFilename = SupportFile };
             using (var processor = new LoadAbutmentSupportForPlannedImplantsProcessor { ApplicableTeeth = { t } })
@@ -83,6 +93,10 @@ namespace DentalProcessors.Tests
         [Fact]
         public void P17_BarStepTakesThePillarEditPartsOffItsTeethWhenItEnds()
         {
+            var (exit, output) = Start.Run("BarProcessor", AbutmentCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 8 is not activated", output);
+
             var scene = new Scene();
             var t = new Tooth(36) { ReconstructionType = ReconstructionType.CROWN_ON_MERGED };
             scene.Jaw.AddTooth(t);
@@ -101,8 +115,34 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
+        public void P17_AllowSuprastructureClearsTheBottomMarkOfAnAbutmentWithoutCrownAndUndoSetsItBack()
+        {
+            var scene = new Scene();
+            var t = new Tooth(36) { ReconstructionType = ReconstructionType.Abutment, ImplantType = ImplantType.Local };
+            scene.Jaw.AddTooth(t);
+            var abutment = new ToothPart(ToothPartType.Abutment, scene);
+            t.AddPart(abutment);
+            abutment.SetProcessorsUsed(typeof(CrownBottomProcessor));
+            using (var processor = new AllowSuprastructureProcessor())
+            {
+                int priority = 0;
+                processor.ApplicableTeeth = processor.GetApplicableTeeth(new List<Tooth> { t }, ref priority);
+                Assert.Equal(new[] { t }, processor.ApplicableTeeth);
+                processor.PrepareActionForTooth(t);
+                Assert.False(abutment.GetProcessorsUsed(typeof(CrownBottomProcessor)));
+                AllowSuprastructureProcessor.UndoAllowedForTheseParts(processor.m_AllowedForTheseParts);
+                Assert.True(abutment.GetProcessorsUsed(typeof(CrownBottomProcessor)));
+            }
+        }
+
+        [Fact]
         public void P2_DeleteReconstructionsTakesTheCrownAndKeepsThePreparationScan()
         {
+            var (exit, output) = Start.Run("DeleteReconstructionsProcessor", Start.CrownCase);
+            Assert.Equal(0, exit);
+            Assert.Contains("Changed.", output);
+            Assert.DoesNotContain("AnatomicPart", output.Substring(output.IndexOf("Applicable teeth")));
+
             Tooth t = LoadTooth(Start.CrownCase, 11);
             ToothPart crown = t[ToothPartType.AnatomicPart];
             using (var processor = new DeleteReconstructionsProcessor { ApplicableTeeth = { t } })
@@ -115,8 +155,52 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
+        public void P18_DeletingThePlanningTakesThePlannedImplantAndGivesTheHeadScanItsModeBack()
+        {
+            var (exit, output) = Start.Run("DeleteReconstructionsForImplantPlanningProcessor", Start.CrownCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 11 is not activated", output);
+
+            var scene = new Scene();
+            var t = new Tooth(36);
+            scene.Jaw.AddTooth(t);
+            var implant = new ToothPart(ToothPartType.ImplantForImplantPlanning, scene);
+            t.AddPart(implant);
+            var head = new DicomScan { CurrentVisualizationMode = VoxelationObject.VisualizationMode.MIP_Transparent };
+            scene.Jaw.DicomHeadScans.Add(head);
+            scene.Jaw.ImplantPlanningData = new ImplantPlanningData();
+            using (var processor = new DeleteReconstructionsForImplantPlanningProcessor { ApplicableTeeth = { t } })
+            {
+                processor.PrepareAction();
+                Assert.True(head.DisableUnloadingThisObject);
+                head.CurrentVisualizationMode = VoxelationObject.VisualizationMode.Axial;
+                processor.FinalizeAction();
+                Assert.Null(t[ToothPartType.ImplantForImplantPlanning]);
+                Assert.Equal(VoxelationObject.VisualizationMode.MIP_Transparent, head.CurrentVisualizationMode);
+            }
+        }
+
+        [Fact]
+        public void P13_TelescopeTopStartsWithTheSettingsFlagsAndKeepsTheAnatomicTopTheUserSets()
+        {
+            var scene = new Scene();
+            var t = new Tooth(33) { AxisInsertion = Vec3.AxisZ };
+            scene.Jaw.AddTooth(t);
+            var telescope = new TelescopeEditInterface(scene, t);
+            Assert.Equal(Config.ApplicationSettings.TelescopeStandardTypeFlags, telescope.TypeFlags);
+            Assert.False(telescope.HasAnatomicTop);
+            telescope.HasAnatomicTop = true;
+            Assert.Equal(3, telescope.TypeFlags);
+            Assert.Same(telescope, t[ToothPartType.InnerTelescope]);
+        }
+
+        [Fact]
         public void P13_EndoCoreEditInterfaceKeepsItsEditInformationInTheFinishedCoreAndStartsAgainFromIt()
         {
+            var (exit, output) = Start.Run("EndoCoreProcessor", Start.CrownCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 32 is not activated", output);
+
             var scene = new Scene();
             var t = new Tooth(21) { AxisInsertion = Vec3.AxisZ };
             scene.Jaw.AddTooth(t);
@@ -143,6 +227,9 @@ namespace DentalProcessors.Tests
         [Fact]
         public void P13_PrimaryTelescopeForbidsEveryPartWithoutItsLicence()
         {
+            var (exit, output) = Start.Run("PrimaryTelescopeProcessor", Start.CrownCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 10 is not activated", output);
             var processor = new PrimaryTelescopeProcessor();
             Assert.Equal(ToothPartTypeCollection.All.Count, processor.GetForbiddenParts().Count);
         }
