@@ -176,7 +176,7 @@ namespace DentalData
 
         public static ToothPartTypeCollection VirtualPreparationAdaptedToothModelParts => Named("VirtualPreparationAdapted");
 
-        public static ToothPartTypeCollection MergedBridgesOrWaxups => Named("MergedBridge", "MergedWaxup");
+        public static ToothPartTypeCollection MergedBridgesOrWaxups => Named("MergedBridge", "MergedWaxup", "WaxupMerged");
 
         public static ToothPartTypeCollection OrthoParts => Named("Ortho", "Aligner", "AcceptedBase", "AcceptedAlignment");
 
