@@ -1,7 +1,9 @@
 using System.Linq;
+using DentalBaseDotNet;
 using DentalData;
 using DentalHelperLib;
 using Xunit;
+using static DentalData.SurgicalGuideData;
 
 namespace DentalProcessors.Tests
 {
@@ -32,6 +34,29 @@ namespace DentalProcessors.Tests
             }
             Assert.Equal(ImplantPlanningHelper.GetChecksumOfMesh(guide), scene.Jaw.SurgicalGuideData.ChecksumsOfMergedParts[guide]);
             Assert.True(guide.GetProcessorsUsed(typeof(SurgicalGuideMergePartsProcessor)));
+        }
+
+        [Fact]
+        public void P23_GuideFreeformTellsWhetherStackedGuidesIntersect()
+        {
+            Scene scene = LoadGuides();
+            ToothPart baseGuide = Plate(scene, Tooth(scene, 46), ToothPartType.SurgicalGuideMergedGuideRoot);
+            ToothPart stackedGuide = Plate(scene, Tooth(scene, 46), ToothPartType.SurgicalGuideMergedTrayAndFixationGuide);
+            // Tilted through the base guide.
+            stackedGuide.MatrixToWorld = Matrix4.Rotation(Vec3.AxisX, 0.5, new Vec3(0, 1, 0));
+            var baseLayer = new SurgicalGuideLayerInformation { JawType = JawType.Lower, IsBaseLayer = true, MergedSurgicalGuide = baseGuide };
+            scene.Jaw.SurgicalGuideData.AddSurgicalGuideLayer(baseLayer);
+            scene.Jaw.SurgicalGuideData.AddSurgicalGuideLayer(new SurgicalGuideLayerInformation { JawType = JawType.Lower, IsUsedAsStackableLayer = true, MergedSurgicalGuide = stackedGuide });
+            using (var step = new SurgicalGuideFreeformMergedProcessor())
+            {
+                step.ApplicableTeeth = scene.Jaw.Teeth.ToList();
+                step.PrepareAction();
+                Assert.True(step.HasIntersectionWithStackedGuides(baseLayer));
+                stackedGuide.MatrixToWorld = Matrix4.Translation(new Vec3(0, 0, 5));
+                step.UpdateIntersectionStateOfAllStackedGuideLayers();
+                Assert.False(step.HasIntersectionWithStackedGuides(baseLayer));
+                step.FinalizeAction();
+            }
         }
     }
 }
