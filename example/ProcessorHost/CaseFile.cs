@@ -1,7 +1,7 @@
 // Reads and writes the start's case files: a plain text list of teeth and their parts, each part
 // with a mesh in an OBJ file beside the case file.
 //
-//   setting <ApplicationSettings name> <value>
+//   setting <ApplicationSettings name> <value>   (a folder setting, ...Dir, is taken from the case's folder)
 //   tooth <number> <ReconstructionType> [<ImplantType>]   (a tooth with an implant type gets an implant configuration)
 //   part <ToothPartType> <mesh.obj> [<number of another tooth that shares the part> ...]
 //   param <ConstructionParam> <value>          (a construction parameter of the tooth above)
@@ -53,7 +53,7 @@ namespace ProcessorHost
                     switch (f[0])
                     {
                         case "setting":
-                            SetSetting(f[1], f[2]);
+                            SetSetting(f[1], f[1].EndsWith("Dir") ? Path.Combine(jaw.ProjectDir, f[2]) : f[2]);
                             break;
                         case "tooth":
                             tooth = new Tooth(int.Parse(f[1], CultureInfo.InvariantCulture));

@@ -380,7 +380,8 @@ namespace DentalBaseDotNet
         }
 
         /// <summary>
-        /// Reads the mesh of a mesh file: OBJ (v and f lines), OFF (counts, corners, faces) or STL
+        /// Reads the mesh of a mesh file: OBJ (v and f lines), OFF (counts, corners, faces; a tooth
+        /// library's .eoff model is read as OFF text here) or STL
         /// (text or binary; each triangle with corners of its own); faces are split into
         /// triangles. Other formats are not read here: the mesh stays as it was and false is
         /// returned.
@@ -428,7 +429,7 @@ namespace DentalBaseDotNet
                         faces.Add(f.Skip(1).Select(s => int.Parse(s.Split('/')[0], c) - 1).ToArray());
                 }
             }
-            else if (ext == ".off")
+            else if (ext == ".off" || ext == ".eoff")
             {
                 string[][] rows = lines.Select(l => l.Split('#')[0].Trim().Split(blank, StringSplitOptions.RemoveEmptyEntries)).Where(r => r.Length > 0).ToArray();
                 if (rows.Length == 0 || rows[0][0] != "OFF")

@@ -45,10 +45,10 @@ namespace DentalData
         /// <summary>The first part of the given type, or null.</summary>
         public ToothPart this[ToothPartType type] => Parts.FirstOrDefault(p => p.PartType == type);
 
-        /// <summary>The first part whose type is in the collection, or null.</summary>
+        /// <summary>The first part whose type is in the collection, or null (also when no collection is given: a step without input types).</summary>
         public ToothPart GetPartByType(ToothPartTypeCollection types)
         {
-            return Parts.FirstOrDefault(p => types.Contains(p.PartType));
+            return types == null ? null : Parts.FirstOrDefault(p => types.Contains(p.PartType));
         }
 
         public List<ToothPart> GetAllPartsByType(ToothPartType type)

@@ -1,0 +1,71 @@
+using System.IO;
+using System.Linq;
+using DentalData;
+using Xunit;
+
+namespace DentalProcessors.Tests
+{
+    /// <summary>Jobs P4 and P5: loading tooth models from the library, adapting them.</summary>
+    public class ToothmodelsLoadingTests
+    {
+        private static string Case(string name) => Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cases", name, name + ".case");
+
+        [Fact]
+        public void P4_SingleToothLoadTakesTheJawsLibraryModelOfTheToothKind()
+        {
+            string dir = Start.NewTempDir();
+            try
+            {
+                Scene scene = ProcessorHost.CaseFile.Load(Case("toothlibrary"));
+                // The loading names the library file with Windows separators; without Mono's path mapping the file
+                // stands under that name.
+                string model = Path.Combine(Config.ApplicationSettings.LibDir, "teeth", "std", "upperjaw", "1.eoff");
+                Config.ApplicationSettings.LibDir = Path.Combine(dir, "lib");
+                File.Copy(model, Config.ApplicationSettings.LibDir + "\\teeth\\std\\upperjaw\\1.eoff");
+                Tooth tooth = scene.Jaw.Teeth.Single(t => t.ToothNumber == 11);
+                using (var processor = new LoadSingleToothmodelProcessor())
+                {
+                    int priority = 0;
+                    processor.ApplicableTeeth = processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority);
+                    Assert.Equal(new[] { tooth }, processor.ApplicableTeeth);
+                    processor.PrepareAction();
+                    // FinalizeAction asks its questions through WPF: the test stops before it.
+                    processor.FinalizeActionForTooth(tooth);
+                    Assert.False(processor.ProcessorException.Error);
+                }
+                ToothPart loaded = tooth[ToothPartType.ToothLibraryModelAsProvisional];
+                Assert.Equal(8, loaded.VertexCount);
+                Assert.Equal(12, loaded.TriangleCount);
+                Assert.EndsWith("1.eoff", loaded.FileName);
+            }
+            finally
+            {
+                ProcessorHost.CaseFile.ResetSettings();
+            }
+        }
+
+        [Fact]
+        public void P5_AdaptationSetsTheLibraryModelOntoThePreparationsMargin()
+        {
+            // The virtual preparation steps ask the licence's DentalCAD feature for their input types: refused, not applicable.
+            var (exit, output) = Start.Run("AdaptToothmodelToVirtualPreparationForCrownProcessor", Case("adapt"));
+            Assert.Equal(0, exit);
+            Assert.Contains("Not applicable to this case.", output);
+
+            Scene scene = ProcessorHost.CaseFile.Load(Case("adapt"));
+            Tooth tooth = scene.Jaw.Teeth.Single(t => t.ToothNumber == 11);
+            ToothPart model = tooth[ToothPartType.LibraryModel];
+            using (var processor = new AdaptToothmodelProcessor())
+            {
+                int priority = 0;
+                Assert.Contains(tooth, processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
+                // FinalizeActionForTooth(tooth) can show a WPF notification: the test starts behind it, with the model it picks.
+                Assert.Same(model, processor.GetToothLibraryModelPartBeforeAdaptationIfPossible(tooth));
+                processor.FinalizeActionForTooth(tooth, model);
+            }
+            // The model stood 4 above the preparation's margin (z = 0); it is set onto it, unchanged in size.
+            Assert.Equal(0, model.GetVerticesInWorld().Min(v => v.z), 6);
+            Assert.Equal(8, model.GetVerticesInWorld().Max(v => v.z), 6);
+        }
+    }
+}
