@@ -59,8 +59,9 @@ namespace DentalProcessors.Tests
                 overpress.ApplicableTeeth = new[] { t22 }.ToList();
                 overpress.PrepareAction();
                 overpress.UpdateActionForTooth(t22);
-                overpress.FinalizeAction();
+                // FinalizeAction's warning display is WPF (not run here): the merge data it stores for the part.
                 ToothPart part = t22[ToothPartType.OverPressed];
+                OverPressProcessor.UpdateOverpressMergeData(t22, part);
                 Assert.Equal(12, part.TriangleCount);
                 Assert.Equal(new Vec3(0, 0, 1), part.AxisOcclusal);
                 Assert.False(OverPressProcessor.DoesOverpressPartRequireUpdate(part));

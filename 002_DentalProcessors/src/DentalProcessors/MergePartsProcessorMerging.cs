@@ -15,8 +15,8 @@ namespace DentalProcessors
     {
         /// <summary>
         /// The waxup and the connectors of its teeth, in world coordinates, as one mesh (the union of the meshes
-        /// stands in for the boolean merge). A waxup on several teeth becomes a merged bridge, else a merged
-        /// anatomic waxup. Null when nothing is left to merge.
+        /// stands in for the boolean merge). A part on several teeth becomes a merged bridge, a waxup of one tooth a
+        /// merged anatomic waxup, another part of one tooth (a crown) a merged crown. Null when nothing is left to merge.
         /// </summary>
         protected ToothPart createWaxUpMerge(ToothPart waxUp, bool forVisualizationOnly, ToothProcessorException processorException, AsyncOperationWatchDog watchDog)
         {
@@ -30,7 +30,8 @@ namespace DentalProcessors
             IMesh* mesh = AppendMeshesInWorld(sources);
             if (mesh == null)
                 return null;
-            ToothPart merged = new ToothPart(waxUp.Teeth.Count > 1 ? ToothPartType.MergedBridge : ToothPartType.MergedAnatomicWaxup, waxUp.Scene);
+            ToothPartType type = waxUp.Teeth.Count > 1 ? ToothPartType.MergedBridge : ToothPartTypeCollection.WaxupsAnatomicFirst.Contains(waxUp.PartType) ? ToothPartType.MergedAnatomicWaxup : ToothPartType.MergedCrownsAndAppliances;
+            ToothPart merged = new ToothPart(type, waxUp.Scene);
             merged.SetMesh(mesh);
             ClearSubObjectData(merged);
             for (int i = 0; i < sources.Count; i++)
