@@ -15,6 +15,29 @@ namespace DentalProcessors.Tests
         private static Tooth Tooth(Jaw jaw, int number) => jaw.Teeth.Single(t => t.ToothNumber == number);
 
         [Fact]
+        public void P10_MergeFindsTheWaxupBridgeAndMergesASingleCrownWithTheRecordOfItsSource()
+        {
+            var (exit, output) = Start.Run("MergePartsProcessor", WaxupCase);
+            Assert.Equal(0, exit);
+            Assert.Contains("Applicable teeth (priority 100): 21 11 22", output);
+
+            Jaw jaw = ProcessorHost.CaseFile.Load(WaxupCase).Jaw;
+            Tooth t22 = Tooth(jaw, 22);
+            using (var merge = new MergePartsProcessor())
+            {
+                merge.ApplicableTeeth = new[] { Tooth(jaw, 21), Tooth(jaw, 11), t22 }.ToList();
+                Assert.Equal(new[] { 11, 21 }, merge.FindBridgesToMerge(merge.ApplicableTeeth, false).Single().Select(t => t.ToothNumber));
+                merge.InvokeRunInternalOnSingleTooth(t22);
+                // The anatomic crown (not the framework under it) is merged.
+                ToothPart merged = t22[ToothPartType.MergedCrownsAndAppliances];
+                Assert.Equal(new Vec3(4, 4, 4), merged.GetCenter());
+                Assert.Equal("Anatomic", merged.GetMeshData_String("SubObject_TypeString_0"));
+                Assert.Equal(22, merged.GetMeshData_Int("SubObject_ToothNumber_0"));
+                Assert.True(merged.GetProcessorsUsed(typeof(MergePartsProcessor)));
+            }
+        }
+
+        [Fact]
         public void P11_WaxUpStopsAtItsLicenceAndBehindItSplitsTheWaxupIntoTheTeethsAnatomicParts()
         {
             var (exit, output) = Start.Run("WaxUpProcessor", WaxupCase);
@@ -67,6 +90,22 @@ namespace DentalProcessors.Tests
                 Assert.False(OverPressProcessor.DoesOverpressPartRequireUpdate(part));
                 t22[ToothPartType.Anatomic].ApplyTransformationToMeshRelative(Matrix4.Translation(new Vec3(0, 0, 1)));
                 Assert.True(OverPressProcessor.DoesOverpressPartRequireUpdate(part));
+            }
+        }
+
+        [Fact]
+        public void P13_BridgeSplitStartsOnTheMiddleToothOfAThreeUnitBridge()
+        {
+            Jaw jaw = ProcessorHost.CaseFile.Load(WaxupCase).Jaw;
+            using (var split = new BridgeSplitProcessor { AcceptsNonSLMPart = true })
+            {
+                // The user starts the step on the bridge.
+                int priority = 0;
+                split.ApplicableTeeth = split.GetApplicableTeeth(Tooth(jaw, 23)[ToothPartType.CrownZirconia].Teeth, ref priority);
+                Assert.Equal(new[] { 23, 24, 25 }, split.ApplicableTeeth.Select(t => t.ToothNumber));
+                split.PrepareAction();
+                Assert.Same(Tooth(jaw, 23)[ToothPartType.CrownZirconia], split.CurrentBridge);
+                Assert.Equal(24, split.CurrentTooth.ToothNumber);
             }
         }
     }

@@ -25,7 +25,7 @@ namespace DentalProcessors
         /// </summary>
         protected virtual RetVal RunInternalOnSingleTooth(Tooth t)
         {
-            foreach (ToothPart part in t.GetPartsOfTypes(GetInputParts()))
+            foreach (ToothPart part in t.GetAllPartsByTypeOrderedByTypeList(GetInputParts()))
             {
                 if (part.Teeth.Count == 1 && part.TriangleCount > 0 && !ToothPartTypeCollection.MergedParts.Contains(part.PartType))
                     return RunOnWaxUp(part, MergeMeshesForMilling) != null ? RetVal.OK : RetVal.NotSuccessfulNothingToDo;
