@@ -20,6 +20,8 @@ namespace DentalProcessors.Tests
             var (exit, output) = Start.Run("MergePartsProcessor", WaxupCase);
             Assert.Equal(0, exit);
             Assert.Contains("Applicable teeth (priority 100): 21 11 22", output);
+            Assert.Contains("Bridge to merge: 11 21.", output);
+            Assert.Contains("MergedCrownsAndAppliances: 8 vertices, 12 triangles, centre (4, 4, 4)", output);
 
             Jaw jaw = ProcessorHost.CaseFile.Load(WaxupCase).Jaw;
             Tooth t22 = Tooth(jaw, 22);
@@ -82,7 +84,7 @@ namespace DentalProcessors.Tests
                 overpress.ApplicableTeeth = new[] { t22 }.ToList();
                 overpress.PrepareAction();
                 overpress.UpdateActionForTooth(t22);
-                // FinalizeAction's warning display is WPF (not run here): the merge data it stores for the part.
+                // FinalizeAction's merge data update (its warning display needs WPF, which Mono lacks).
                 ToothPart part = t22[ToothPartType.OverPressed];
                 OverPressProcessor.UpdateOverpressMergeData(t22, part);
                 Assert.Equal(12, part.TriangleCount);
