@@ -149,6 +149,69 @@ namespace DentalData
             /// <summary>The bridge split step is not offered on dentures.</summary>
             public static bool BridgeSplitDisableProcessorForDentures { get; set; }
 
+            /// <summary>A wax-up bottom may be drawn on a bar tooth (of a bar reconstruction type) without a bottom.</summary>
+            public static bool WaxupBottomAllowOnBarDesignWithBarReconstructionTypeAllowed { get; set; }
+
+            /// <summary>... but not where the tooth's bar design mode is disabled.</summary>
+            public static bool WaxupBottomAllowOnBarDesignWithBarReconstructionTypeAllowedButNotIfBarDesignModeDisabled { get; set; }
+
+            /// <summary>... and in the wizard by default (else only for a centre bar).</summary>
+            public static bool WaxupBottomAllowOnBarDesignWithBarReconstructionTypeAllowedInWizardByDefault { get; set; }
+
+            /// <summary>A wax-up bottom on a bar design even without a waxup.</summary>
+            public static bool WaxupBottomAllowOnBarDesignWithoutWaxup { get; set; }
+
+            /// <summary>A waxup reconstruction on a bar design in the offset case; unset: only with a waxup present.</summary>
+            public static bool? WaxupBottomAllowOnBarDesignOffsetCase { get; set; }
+
+            /// <summary>The block-out algorithm None of a wax-up bottom on a bar design means the bar.</summary>
+            public static bool WaxupBottomAllowOnBarDesignBlockoutAlgNoneMeansBar { get; set; }
+
+            /// <summary>... and the bar is suggested by itself.</summary>
+            public static bool WaxupBottomAllowOnBarDesignBlockoutAlgNoneMeansBarAutoSuggest { get; set; }
+
+            /// <summary>The wax-up bottom margin is drawn on the blocked-out unsegmented jaw scan; unset: the caller's default.</summary>
+            public static bool? WaxupBottomMarginDrawOnUnsegmentedJawBlockOut { get; set; }
+
+            /// <summary>The margin of a wax-up on a substructure is drawn on the virtual wax-up bottom.</summary>
+            public static bool VirtualWaxupOnSubstructureDrawMarginOnVirtualWaxupBottom { get; set; }
+
+            /// <summary>... with the cement gap measured from the unsegmented jaw scan.</summary>
+            public static bool VirtualWaxupOnSubstructureDrawMarginOnVirtualWaxupBottomCementGapRelativeToUnsegmentedJaw { get; set; }
+
+            /// <summary>The wax-up bottom margin step makes the virtual wax-up bottom directly (no blueprint bottom first).</summary>
+            public static bool VirtualWaxupOnSubstructureDrawMarginWithoutBottomByDefault { get; set; }
+
+            /// <summary>The virtual wax-up bottom comes after the waxup preparation.</summary>
+            public static bool VirtualWaxupVirtualWaxupBottomAfterWaxupPreparation { get; set; }
+
+            /// <summary>The undercut tab of the virtual wax-up bottom on a virtual gingiva is not shown.</summary>
+            public static bool VirtualWaxupOnVirtualGingivaBottomDisableUndercutTab { get; set; }
+
+            /// <summary>The wax-up bottom has cement gap parameters of its own; unset: when its own spacing parameter is set.</summary>
+            public static bool? WaxupBottomSeparateCementGapParameter { get; set; }
+
+            /// <summary>A lower minimum of the wax-up bottom's thickness is kept when the normal minimal thickness is copied onto it.</summary>
+            public static bool WaxupBottomMinThicknessAllowLowerMinWhenCopyingNormalMinThickness { get; set; }
+
+            /// <summary>The wax-up bottom's minimal thickness may be lowered on a split-denture bar ...</summary>
+            public static bool WaxupBottomMinThicknessAllowLowerBarSplitDentureUpperMinThickness { get; set; }
+
+            /// <summary>... to this factor of the too-thin criterion; NaN: the criterion itself.</summary>
+            public static double WaxupBottomMinThicknessAllowLowerBarSplitDentureUpperMinThicknessFactor { get; set; } = double.NaN;
+
+            /// <summary>The wax-up bottom on a bar design keeps the axes the teeth have.</summary>
+            public static bool WaxupBottomAllowOnBarDesignMarginPreferExistingAxes { get; set; }
+
+            /// <summary>The wax-up bottom border is zero on a bar design ...</summary>
+            public static bool WaxupBottomAllowOnBarDesignWaxupBottomBorderToZero { get; set; }
+
+            /// <summary>... and on a split-denture bar design.</summary>
+            public static bool BarSplitDentureDesignWaxupBottomBorderToZero { get; set; }
+
+            /// <summary>The substructure scan implant type is a prototype feature (its notice is shown).</summary>
+            public static bool ImplantTypeSubstructurScanIsPrototype { get; set; }
+
             public static bool NestingProductionProcessorAllowPremillAbutments { get; set; }
 
             public static bool NestingProductionProcessorInWizardTryForPartToProduce { get; set; }

@@ -648,6 +648,25 @@ namespace DentalData
         /// <summary>The tooth's part of the last construction step (the last one added), or null.</summary>
         public ToothPart PartOfHighestLevel => Parts.LastOrDefault();
 
+        /// <summary>
+        /// Copies the source parameter (with its minimum, when asked) into the target when the target is unset or NaN; the
+        /// given value stands in for a source that is not set (null: nothing is copied). True when a value was copied.
+        /// </summary>
+        public bool CopyConstructionParamIfNaNOrNotSet(ConstructionParam target, ConstructionParam source, bool withMinimum, double? valueWhenSourceNotSet)
+        {
+            double? current = GetConstructionParamOrNullIfNotDefined(target);
+            if (current.HasValue && !double.IsNaN(current.Value))
+                return false;
+            double? value = GetConstructionParamOrNullIfNotDefined(source) ?? valueWhenSourceNotSet;
+            if (!value.HasValue)
+                return false;
+            SetConstructionParam(target, value.Value);
+            double minimum = GetConstructionParamMinimumOrNaN(source);
+            if (withMinimum && !double.IsNaN(minimum))
+                SetConstructionParamMinimum(target, minimum);
+            return true;
+        }
+
         /// <summary>The lowest value the user may choose; NaN when none was set.</summary>
         public double GetConstructionParamMinimum(ConstructionParam param)
         {

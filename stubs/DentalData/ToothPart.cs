@@ -292,6 +292,12 @@ namespace DentalData
         }
 
         /// <summary>The teeth of this part that are also in the list.</summary>
+        /// <summary>The teeth this part shares with the other part.</summary>
+        public List<Tooth> TeethSharedWith(ToothPart other)
+        {
+            return TeethSharedWith(other.Teeth);
+        }
+
         public List<Tooth> TeethSharedWith(List<Tooth> teeth)
         {
             return Teeth.FindAll(teeth.Contains);

@@ -52,6 +52,12 @@ namespace DentalHelperLib
         {
         }
 
+        /// <summary>The notice that a feature is a prototype, as a notification: its text is printed.</summary>
+        public static void ShowPrototypeWarningMessageAsNotification(string descriptionKey)
+        {
+            Console.WriteLine("Prototype: " + descriptionKey);
+        }
+
         /// <summary>Warns that the feature (its description's key) is a prototype: prints it and returns the default answer, go on (true).</summary>
         public static bool ShowPrototypeWarningMessage(string descriptionKey, bool showCancel)
         {

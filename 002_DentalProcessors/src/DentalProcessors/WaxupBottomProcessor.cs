@@ -665,7 +665,7 @@ using DentalServices;
 					ToothPart? crownBottom = GetCrownBottom (t);
 					if ((crownBottom != null) && (crownBottomsWithMinThicknessMarkers.Contains (crownBottom) == false))
 					{
-						MinThicknessMarkerMaker? marker = MinThicknessMarkerMaker.GetMarker (t, crownBottom, ProcessorException, m_WatchDog);
+						ToothPart? marker = MinThicknessMarkerMaker.GetMarker (t, crownBottom, ProcessorException, m_WatchDog);
 						if (marker != null)
 						{
 							if (m_WatchDog?.CancellationPending == true)
@@ -725,7 +725,7 @@ using DentalServices;
 										continue;
 									}
 
-									MinThicknessMarkerMaker? workOnMarker = MinThicknessMarkerMaker.GetMarker( t, crownBottom, ProcessorException, m_WatchDog );
+									ToothPart? workOnMarker = MinThicknessMarkerMaker.GetMarker( t, crownBottom, ProcessorException, m_WatchDog );
 									if ( workOnMarker != null )
 									{
 										MinThicknessMarkerMaker.AssureThickness( waxupPart, workOnMarker, m_WatchDog, null );
