@@ -61,6 +61,25 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
+        public void P11_WaxupBottomStopsAtItsLicenceAndBehindItTakesGapsOfItsOwnStartingFromTheCrowns()
+        {
+            var (exit, output) = Start.Run("WaxupBottomProcessor", WaxupCase);
+            Assert.Equal(3, exit);
+            Assert.Contains("licence module 5 is not activated", output);
+
+            Tooth t11 = Tooth(ProcessorHost.CaseFile.Load(WaxupCase).Jaw, 11);
+            t11.SetConstructionParam(ConstructionParam.CementGapMargin, 0.05);
+            // A wax-up spacing of its own on the tooth asks for the wax-up's own gap parameters.
+            t11.SetConstructionParam(ConstructionParam.WaxupBottomAdditionalSpacingMarginFromMinThickness, 0.2);
+            using (var bottom = new WaxupBottomProcessor())
+            {
+                bottom.DerivedProcessorGenerateMissingConstructionParams(new[] { t11 }.ToList());
+                Assert.Equal(ConstructionParam.WaxupBottomCementGapMarginFromMinThickness, bottom.DerivedProcessorConstructionParamDictionary[ConstructionParam.CementGapMargin]);
+                Assert.Equal(0.05, t11.GetConstructionParam(ConstructionParam.WaxupBottomCementGapMarginFromMinThickness, false));
+            }
+        }
+
+        [Fact]
         public void P11_ResnapTakesTheWaxupOffATeethThatIsNoLongerUnderIt()
         {
             Jaw jaw = ProcessorHost.CaseFile.Load(WaxupCase).Jaw;
