@@ -301,6 +301,15 @@ namespace ProcessorHost
                         output.WriteLine($"Margin of tooth {t.ToothNumber}: {margin.ControlPointCount} points.");
                 }
             }
+            else if (processor is MergePartsProcessor merge)
+            {
+                // The merge control: it shows the bridges to merge and has the step's worker merge each tooth that is in no bridge.
+                List<ToothList> bridges = merge.FindBridgesToMerge(processor.ApplicableTeeth, false) ?? new List<ToothList>();
+                foreach (ToothList bridge in bridges)
+                    output.WriteLine("Bridge to merge: " + string.Join(" ", bridge.Select(t => t.ToothNumber)) + ".");
+                foreach (Tooth t in processor.ApplicableTeeth.Where(t => !bridges.Any(b => b.Contains(t))))
+                    merge.InvokeRunInternalOnSingleTooth(t);
+            }
             else if (processor is ProductionBlankProcessor blanks)
             {
                 // The processor's control places one production blank around each production unit.
