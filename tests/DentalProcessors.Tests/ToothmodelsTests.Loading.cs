@@ -17,10 +17,11 @@ namespace DentalProcessors.Tests
             try
             {
                 Scene scene = ProcessorHost.CaseFile.Load(Case("toothlibrary"));
-                // The loading names the library file with Windows separators; without Mono's path mapping the file
-                // stands under that name.
+                // The loading names the library file with Windows separators: without Mono's path mapping the file
+                // stands under that name, with it (MONO_IOMAP=all, as CI runs) in the folders.
                 string model = Path.Combine(Config.ApplicationSettings.LibDir, "teeth", "std", "upperjaw", "1.eoff");
                 Config.ApplicationSettings.LibDir = Path.Combine(dir, "lib");
+                Directory.CreateDirectory(Path.Combine(dir, "lib", "teeth", "std", "upperjaw"));
                 File.Copy(model, Config.ApplicationSettings.LibDir + "\\teeth\\std\\upperjaw\\1.eoff");
                 Tooth tooth = scene.Jaw.Teeth.Single(t => t.ToothNumber == 11);
                 using (var processor = new LoadSingleToothmodelProcessor())
