@@ -7,6 +7,9 @@ namespace DentalData
         /// <summary>The three-state licence check of the scan-abutment matching: 0 not asked yet, 1 being asked (or refused), 2 granted.</summary>
         public static int DongleCheckState;
 
+        /// <summary>The mandibular canal step's own three-state licence check (same states).</summary>
+        public static int CheckState;
+
         public static bool DongleActivatorCheckSyncT(int moduleId, int flags)
         {
             return DentalHelperLib.DongleChecks.DongleActivatorCheckSyncT(moduleId, flags);
@@ -16,6 +19,12 @@ namespace DentalData
         public static void ReportDongleMissing()
         {
             DentalHelperLib.DongleChecks.ReportMissingLicense(0);
+        }
+
+        /// <summary>What the canal step's failed check calls: it reports the missing licence and returns.</summary>
+        public static void ReportMissingDongle()
+        {
+            ReportDongleMissing();
         }
 
         /// <summary>The implant planning module.</summary>

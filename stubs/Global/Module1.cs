@@ -62,6 +62,11 @@ public static unsafe class Module1
 
     public static int ForbiddenPartsLicenseCheckState;
 
+    // The prosthetic tooth model editor's own two checks (its forbidden parts and its applicable teeth).
+    public static int Ok;
+
+    public static int OkApplicableTeeth;
+
     // The licence check state of the dynamic occlusions (0 not asked yet, 1 being asked or refused, 2 granted).
     public static int sny;
 
@@ -149,6 +154,12 @@ public static unsafe class Module1
 
     /// <summary>What a failed licence check calls: it reports the missing licence and returns.</summary>
     public static void ReportMissingLicense()
+    {
+        OnDongleCheckFailed();
+    }
+
+    /// <summary>What the tooth model editor's failed check calls: it reports the missing licence and returns.</summary>
+    public static void KillMe()
     {
         OnDongleCheckFailed();
     }

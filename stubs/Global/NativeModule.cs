@@ -28,12 +28,8 @@ public static unsafe class NativeModule
         return Module1.SimplifyMesh(mesh, tolerance, minimumTriangleCount, tracker);
     }
 
-    /// <summary>The shared three-state licence check (Module1's): 0 not asked yet, 1 refused (or asking), 2 granted.</summary>
-    public static int DongleCheckState
-    {
-        get { return Module1.DongleCheckState; }
-        set { Module1.DongleCheckState = value; }
-    }
+    /// <summary>The model alignment step's three-state licence check: 0 not asked yet, 1 refused (or asking), 2 granted.</summary>
+    public static int DongleCheckState;
 
     /// <summary>What a failed licence check does: it reports the missing licence.</summary>
     public static void HandleMissingDongle()

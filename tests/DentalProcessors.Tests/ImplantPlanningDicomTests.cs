@@ -774,6 +774,25 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
+        public void P21_TheMandibularCanalAsksForItsOwnLicenceAfterAnotherStepsCheckHasRun()
+        {
+            // The scan-abutment marker's check (module 2) has run and refused; the canal step still
+            // asks for its own module, and refuses.
+            DongleModule.CheckState = 0;
+            new AbutmentMarkerProcessor().GetForbiddenParts();
+            TextWriter error = System.Console.Error;
+            var report = new StringWriter();
+            System.Console.SetError(report);
+            try
+            {
+                using (var processor = new MandibularCanalDefinitionProcessor())
+                    Assert.Equal(ToothPartTypeCollection.All.Count, processor.GetForbiddenParts().Count);
+            }
+            finally { System.Console.SetError(error); }
+            Assert.Contains("not activated", report.ToString());
+        }
+
+        [Fact]
         public void P21_AcceptingTheMandibularCanalKeepsItsCurveAndMarksTheCanalAndTheVolume()
         {
             Jaw jaw = LoadPlanningCase();

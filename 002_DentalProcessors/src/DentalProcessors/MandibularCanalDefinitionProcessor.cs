@@ -806,21 +806,21 @@ public partial class MandibularCanalDefinitionProcessor : ImplantPlanningProcess
         // CheckState drives a one-time dongle check: 0 means not yet checked, 1 means the check
         // failed, 2 means it passed. Only state 0 runs the check. A failure leaves the state at 1,
         // so every later call forbids all parts without asking the dongle again.
-        if (DongleModule.DongleCheckState == 0)
+        if (DongleModule.CheckState == 0)
         {
-            DongleModule.DongleCheckState = 1;
+            DongleModule.CheckState = 1;
             // Uses the same module id that the constructor sets in m_DongleModuleID.
             if (!DongleModule.DongleActivatorCheckSyncT(11, 0))
             {
-                DongleModule.ReportDongleMissing();
+                DongleModule.ReportMissingDongle();
                 ToothPartTypeCollection allParts = ToothPartTypeCollection.All;
                 GC.KeepAlive(this);
                 return allParts;
             }
 
-            DongleModule.DongleCheckState = 2;
+            DongleModule.CheckState = 2;
         }
-        else if (DongleModule.DongleCheckState == 1)
+        else if (DongleModule.CheckState == 1)
         {
             ToothPartTypeCollection allParts = ToothPartTypeCollection.All;
             GC.KeepAlive(this);

@@ -54,25 +54,25 @@ namespace DentalProcessors
 
     public override ToothPartTypeCollection GetForbiddenParts()
     {
-      // Module1.ForbiddenPartsDongleCheckState is a shared state: 0 means not checked, 1 means checking or failed, and 2 means
+      // Module1.Ok is a shared state: 0 means not checked, 1 means checking or failed, and 2 means
       // passed. It is set to 1 before the check, so after a failed check every later call returns
       // All without checking again.
-      if (Module1.ForbiddenPartsDongleCheckState == 0)
+      if (Module1.Ok == 0)
       {
-        Module1.ForbiddenPartsDongleCheckState = 1;
+        Module1.Ok = 1;
         if (!Module1.DongleActivatorCheckSyncT(9, 0))
         {
-          Module1.ReportMissingLicense();
+          Module1.KillMe();
           ToothPartTypeCollection result1 = ToothPartTypeCollection.All;
           GC.KeepAlive(this);
           return result1;
         }
         else
         {
-          Module1.ForbiddenPartsDongleCheckState = 2;
+          Module1.Ok = 2;
         }
       }
-      else if (Module1.ForbiddenPartsDongleCheckState == 1)
+      else if (Module1.Ok == 1)
       {
         ToothPartTypeCollection result2 = ToothPartTypeCollection.All;
         GC.KeepAlive(this);
@@ -112,21 +112,21 @@ namespace DentalProcessors
     {
       // This uses the same three-state scheme as GetForbiddenParts, but with its own flag, so each
       // method runs the dongle check once.
-      if (Module1.ApplicableTeethDongleCheckState == 0)
+      if (Module1.OkApplicableTeeth == 0)
       {
-        Module1.ApplicableTeethDongleCheckState = 1;
+        Module1.OkApplicableTeeth = 1;
         if (!Module1.DongleActivatorCheckSyncT(9, 0))
         {
-          Module1.ReportMissingLicense();
+          Module1.KillMe();
           GC.KeepAlive(this);
           return new System.Collections.Generic.List<Tooth>();
         }
         else
         {
-          Module1.ApplicableTeethDongleCheckState = 2;
+          Module1.OkApplicableTeeth = 2;
         }
       }
-      else if (Module1.ApplicableTeethDongleCheckState == 1)
+      else if (Module1.OkApplicableTeeth == 1)
       {
         return new System.Collections.Generic.List<Tooth>();
       }
