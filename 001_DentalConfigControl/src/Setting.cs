@@ -204,11 +204,9 @@ namespace DentalConfigControl
 
                     //Delete all required settings
                     var nl = root.GetElementsByTagName(this.ApplicationSettingName);
-                    // The node list from GetElementsByTagName is live: removing nl[0] shifts the
-                    // rest down, so stepping i forward skips every second match. With three
-                    // duplicates only the first and third are removed and the second is left in
-                    // the file.
-                    for (int i = 0; i < nl.Count; i++)
+                    // The node list from GetElementsByTagName is live: removing a match shifts the
+                    // ones after it, so the matches are removed from the last to the first.
+                    for (int i = nl.Count - 1; i >= 0; i--)
                     {
                         try
                         {
@@ -871,6 +869,7 @@ namespace DentalConfigControl
             var snValue = s.CurrentValueFromApplicationSettingsProvider;
 
             SettingsCtrl.Text = (snValue == null ? "" : snValue.ToString());
+            SettingsCtrl.TextChanged += new TextChangedEventHandler(s.tb_TextChanged);
             return s;
         }
 
@@ -883,6 +882,7 @@ namespace DentalConfigControl
             var snValue = s.CurrentValueFromApplicationSettingsProvider;
 
             SettingsCtrl.Password = (snValue == null ? "" : snValue.ToString());
+            SettingsCtrl.PasswordChanged += new RoutedEventHandler(s.tb_TextChanged);
             return s;
 
         }
@@ -924,6 +924,23 @@ namespace DentalConfigControl
             return s;
         }
 
+
+        /// <summary>
+        /// Records an edit of a text or password box.
+        /// </summary>
+        void tb_TextChanged(object sender, RoutedEventArgs e)
+        {
+            this.WasModifiedByUser = true;
+
+            //store user settings
+            if (sender is PasswordBox)
+                this.CurrentValue = ((PasswordBox)sender).Password;
+            else
+                this.CurrentValue = ((TextBox)sender).Text;
+
+            if (this.SettingsUpdateToApplicationInRealtime)
+                this.ApplySettingsToApplicationWithoutWriting();
+        }
 
         public static Setting FromBoolean(string ApplicationSettingName)
         {
@@ -985,8 +1002,8 @@ namespace DentalConfigControl
         {
             get
             {
-                // Reading the property shows a message box every time a directory setting has no
-                // control.
+                // A directory setting without a control shows the developer message once; the label
+                // made in its place is kept.
                 if (IsDirectorySelector && _wpfControl == null)
                 {
                     SolverenMessageBox.Show(
@@ -998,7 +1015,7 @@ namespace DentalConfigControl
                     return _wpfControl;
 
                 //Returns special control to indicate invalid setting or materialized later
-                return new Label();
+                return _wpfControl = new Label();
             }
             set
             {

@@ -53,6 +53,8 @@ namespace ConfigControlExample
 
             ConfigControl control = new ConfigControl();
             control.SetUp(settings);
+            // File associations (applied with the settings): this program opens .stl and .case files.
+            control.ConfigureAndShowApplicationRegisterer(new List<string> { ".stl", ".case" });
             control.SettingsApplied += ctrl =>
             {
                 foreach (Setting s in ctrl.Settings)
