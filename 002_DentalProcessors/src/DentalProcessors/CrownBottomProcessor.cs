@@ -291,8 +291,8 @@ namespace DentalProcessors
 
         /// <summary>
         /// Makes (or makes again) the tooth's bottom from its preparation along the insertion axis,
-        /// and records the axis and this processor on it. A tooth without a preparation mesh keeps
-        /// what it has.
+        /// placed where the preparation stands, and records the axis and this processor on it. A
+        /// tooth without a preparation mesh keeps what it has.
         /// </summary>
         private unsafe void MakeBottom(Tooth t)
         {
@@ -306,7 +306,8 @@ namespace DentalProcessors
                 bottom = new ToothPart(GetCrownBottomType(), preparation.Scene);
                 t.AddPart(bottom);
             }
-            bottom.SetMesh(OffsetPreparation(t, preparation.GetMesh(), axis));
+            bottom.SetMesh(OffsetPreparation(t, preparation.GetMesh(), preparation.MatrixFromWorld.MultDirMatrix(axis)));
+            bottom.MatrixToWorld = preparation.MatrixToWorld;
             bottom.AxisOcclusal = axis;
             SetAxisInsertion(t, axis);
             bottom.SetProcessorsUsed(GetType());
@@ -319,6 +320,7 @@ namespace DentalProcessors
         /// and the margin spacing in proportion to how far the surface faces along the insertion
         /// axis or across it (occlusal surfaces get the occlusal spacing, walls the margin spacing).
         /// With CrownAdditionalSpacingLockXY the additional spacing moves the vertex along the axis.
+        /// The axis is given in the mesh's coordinates.
         /// </summary>
         private unsafe IMesh* OffsetPreparation(Tooth t, IMesh* source, Vec3 axis)
         {
