@@ -116,18 +116,22 @@ namespace DentalProcessors.Tests
         {
             Tooth t = LoadTooth(13);
             t.RemovePartByType(ToothPartType.CrownBottom);
-            t.AxisInsertion = new Vec3(0, 0, 1);
+            // The user moved and tilted the preparation; its axis tilts with it.
+            ToothPart preparation = t[ToothPartType.Preparation];
+            preparation.MatrixToWorld = Matrix4.Translation(new Vec3(-7, 2, 4)) * Matrix4.Rotation(Vec3.AxisX, Math.PI / 6);
+            t.AxisInsertion = preparation.MatrixToWorld.MultDirMatrix(Vec3.AxisZ);
             t.SetConstructionParam(ConstructionParam.CementGapInsertionAxis, 0);
             t.SetConstructionParam(ConstructionParam.AdditionalSpacingOcclusal, 0.2);
             using (var crownBottom = new CrownBottomProcessor())
             {
                 RunBehindLicence(crownBottom, t);
-                List<Vec3> before = Corners(t[ToothPartType.Preparation]), after = Corners(t[ToothPartType.CrownBottom]);
-                // The corners at the margin (z 0) face down and sideways: they stay; the top corners move up.
+                Vec3[] before = preparation.GetVerticesInWorld(), after = t[ToothPartType.CrownBottom].GetVerticesInWorld();
+                // The bottom lies on the preparation where it stands. The corners at the margin face down
+                // and sideways: they stay; the top corners move up along the axis.
                 for (int i = 0; i < 4; i++)
                     Assert.Equal(0.0, (after[i] - before[i]).GetLength(), 9);
                 for (int i = 4; i < 8; i++)
-                    Assert.True(after[i].z > before[i].z);
+                    Assert.True((after[i] - before[i]).Dot(t.AxisInsertion) > 0.01);
                 Assert.False(crownBottom.CrownBottomProcessorNeedsToBeRunAgain(t));
                 t.AxisInsertion = new Vec3(0, 1, 0);
                 Assert.True(crownBottom.CrownBottomProcessorNeedsToBeRunAgain(t));
