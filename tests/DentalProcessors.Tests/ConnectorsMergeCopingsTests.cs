@@ -104,10 +104,13 @@ namespace DentalProcessors.Tests
                 t.AxisEndoCrownPost = Vec3.NaN;
                 Assert.Empty(post.GetApplicableTeeth(new List<Tooth> { t }, ref priority));
 
-                t.AxisEndoCrownPost = new Vec3(0, 0, 1);
+                // The bottom follows the post axis; the crown's insertion axis stays.
+                t.AxisEndoCrownPost = new Vec3(0.3, 0, 1);
+                t.AxisInsertion = new Vec3(0, 0.1, 1);
                 RunBehindLicence(post, t);
-                Assert.NotNull(t[ToothPartType.PostBottom]);
-                Assert.Equal(new Vec3(0, 0, 1).ToString(), t.AxisInsertion.ToString());
+                Assert.Equal("(0.3, 0, 1)", t[ToothPartType.PostBottom].AxisOcclusal.ToString());
+                Assert.Equal("(0, 0.1, 1)", t.AxisInsertion.ToString());
+                Assert.Equal("(0.3, 0, 1)", t.AxisEndoCrownPost.ToString());
             }
         }
 

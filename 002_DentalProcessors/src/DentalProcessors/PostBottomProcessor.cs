@@ -98,6 +98,9 @@ namespace DentalProcessors
     /// </summary>
     public override Vec3 AxisInsertionForTooth(Tooth t) => t == null ? Vec3.NaN : t.AxisEndoCrownPost;
 
+    /// <summary>Mirrors AxisInsertionForTooth: the axis goes back into the post axis, the crown's insertion axis stays.</summary>
+    public override void SetAxisInsertion(Tooth t, Vec3 axis) => t.AxisEndoCrownPost = axis;
+
     /// <summary>
     /// A new list is built on every read. Only the conical post container's outer surface is
     /// excluded from block-out.
