@@ -46,6 +46,18 @@ namespace DentalProcessors.Tests
             Assert.Contains("Insertion axis of tooth 15: (0, 0.6, 0.8)", output);
             // The bottoms were made again, now with their cement gap.
             Assert.Contains("CrownBottom: 8 vertices, 12 triangles, centre (3, 3, 2.502)", output);
+
+            // Behind the licence: the bottoms follow the axis the step keeps; the crowns' insertion axes stay unset.
+            List<Tooth> bridge = ProcessorHost.CaseFile.Load(BottomsCase).Jaw.Teeth.Where(t => t.ToothNumber == 13 || t.ToothNumber == 15).ToList();
+            bridge[0].AxisHybridCrownBottom = new Vec3(0.6, 0, 0.8);
+            RunBehindLicence(new ThimbleCrownInsertionDirectionProcessor(), bridge.ToArray());
+            Assert.All(bridge, t => Assert.Equal("(0.6, 0, 0.8)", t[ToothPartType.CrownBottom].AxisOcclusal.ToString()));
+            Assert.All(bridge, t => Assert.True(t.AxisInsertion.isNaN_Or_Infinity));
+            // A tooth not joined to the others keeps its own axis: 21 its occlusal one, not 16's.
+            Tooth t16 = LoadTooth(16), t21 = t16.Jaw.Teeth.Single(t => t.ToothNumber == 21);
+            t21.AxisOcclusal = new Vec3(0, -0.8, 0.6);
+            RunBehindLicence(new InsertionDirectionProcessor(), t16, t21);
+            Assert.Equal("(0, -0.8, 0.6)", t21.AxisInsertion.ToString());
         }
 
         [Fact]

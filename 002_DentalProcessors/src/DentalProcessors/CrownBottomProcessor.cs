@@ -27,6 +27,9 @@ namespace DentalProcessors
 
         protected AsyncOperationWatchDog m_WatchDog;
 
+        /// <summary>Set by the insertion direction step that has the bottoms made again: they follow the axis that step keeps for the tooth.</summary>
+        public InsertionDirectionProcessor m_InsertionDirectionProcessor;
+
         public CrownBottomProcessor()
         {
             ControlTypeName = "DentalProcessorControls.CrownBottomProcessorControl";
@@ -199,17 +202,26 @@ namespace DentalProcessors
 
         #region insertion axis
 
-        /// <summary>The axis the bottom is made along: the tooth's insertion axis when defined, else its occlusal axis.</summary>
+        /// <summary>
+        /// The axis the bottom is made along: the one the insertion direction step keeps for the
+        /// tooth, else the tooth's insertion axis when defined, else its occlusal axis.
+        /// </summary>
         public virtual Vec3 AxisInsertionForTooth(Tooth t)
         {
             if (t == null)
                 return Vec3.NaN;
+            if (m_InsertionDirectionProcessor?.IsAxisInsertionDefined(t) == true)
+                return m_InsertionDirectionProcessor.GetAxisInsertion(t);
             return IsDefined(t.AxisInsertion) ? t.AxisInsertion : t.AxisOcclusal;
         }
 
+        /// <summary>Mirrors AxisInsertionForTooth: the axis goes back where it was read.</summary>
         public virtual void SetAxisInsertion(Tooth t, Vec3 axis)
         {
-            t.AxisInsertion = axis;
+            if (m_InsertionDirectionProcessor?.IsAxisInsertionDefined(t) == true)
+                m_InsertionDirectionProcessor.SetAxisInsertion(t, axis);
+            else
+                t.AxisInsertion = axis;
         }
 
         /// <summary>A bottom that was made along another axis than the tooth's current one has to be made again.</summary>

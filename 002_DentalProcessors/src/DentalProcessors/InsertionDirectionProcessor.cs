@@ -2,7 +2,7 @@
  * Defines the direction along which a restoration is inserted onto its teeth. The derived
  * processors (abutments, thimble crowns) choose where the axis is stored and which teeth take part;
  * this class finds the teeth, sets an axis on each tooth that has none (the common axis of the
- * teeth of its jaw side), records the change on the parts and makes the bottoms of the teeth again
+ * teeth of its bridge), records the change on the parts and makes the bottoms of the teeth again
  * along their new axis, before it closes at the latest.
  */
 using System.Collections.Generic;
@@ -152,12 +152,15 @@ namespace DentalProcessors
 
         #region the run
 
-        /// <summary>A tooth without an insertion axis gets the common axis of the applicable teeth of its jaw side.</summary>
+        /// <summary>
+        /// A tooth without an insertion axis gets the common axis of the applicable teeth of its
+        /// bridge (the teeth that share a part with it); a tooth joined to none, its own.
+        /// </summary>
         public override void FinalizeActionForTooth(Tooth t)
         {
             if (IsAxisInsertionDefined(t))
                 return;
-            Vec3 axis = AxisInsertionForBridge(ApplicableTeeth.Where(other => other.IsUpper == t.IsUpper).ToList());
+            Vec3 axis = AxisInsertionForBridge(ToothSorter.FindBridges(ApplicableTeeth, true).FirstOrDefault(bridge => bridge.Contains(t)) ?? new ToothList { t });
             if (!axis.isNaN_Or_Infinity)
                 SetAxisInsertion(t, axis);
         }
@@ -183,9 +186,10 @@ namespace DentalProcessors
         }
 
         /// <summary>
-        /// Makes the crown bottoms of the teeth again along their insertion axes (a crown bottom
-        /// processor runs for a moment, with no undo backup of its own, and readapts the models);
-        /// the teeth that have no crown bottom are added to absentBottoms.
+        /// Makes the crown bottoms of the teeth again along their insertion axes, those that the
+        /// calling insertion direction step keeps (a crown bottom processor runs for a moment, with
+        /// no undo backup of its own, and readapts the models); the teeth that have no crown bottom
+        /// are added to absentBottoms.
         /// </summary>
         public static void UpdateBottomsOfTeeth(IProcessor callingProcessor, List<Tooth> teeth, List<Tooth> absentBottoms)
         {
@@ -203,6 +207,7 @@ namespace DentalProcessors
             {
                 crownBottomProcessor.IsTemporaryProcessorSoDontStoreBackupsAtAll = true;
                 crownBottomProcessor.WatchDog = (callingProcessor as IProcessorWithWatchDog)?.WatchDog;
+                crownBottomProcessor.m_InsertionDirectionProcessor = callingProcessor as InsertionDirectionProcessor;
                 crownBottomProcessor.Teeth = withBottom;
                 crownBottomProcessor.m_FinalizeActionCallsReadaptModels = true;
                 crownBottomProcessor.DoNonInteractivePrepareAndFinalizeAction();
