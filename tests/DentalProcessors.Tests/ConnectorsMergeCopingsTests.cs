@@ -464,8 +464,9 @@ namespace DentalProcessors.Tests
                 Assert.True(own.ReferenceAxis.IsAverage);
                 Assert.Equal(22.5, own.ShownAngleInDegrees, 6);
             }
-            // The teeth are too far apart from each other and from their common axis.
+            // The teeth are too far apart from each other and from their common axis, the first tooth too.
             Assert.Equal(InsertionLimitStatus.BothViolated, editor.CurrentInsertionLimitStatus);
+            Assert.All(bridge, t => Assert.True(AngleParts(t).Single(p => !p.IsAggregate).ConflictingAxes.Single().IsAverage));
 
             bridge[1].AxisInsertion = new Vec3(0, 0, 1);
             editor.UpdateInsertionEditSession(bridge, true);

@@ -80,10 +80,13 @@ namespace DentalProcessors
                 && other.m_Info.SourceParts.SequenceEqual(m_Info.SourceParts);
         }
 
-        /// <summary>The axis of another tooth is too far from this one for both to be inserted together.</summary>
+        /// <summary>
+        /// The axis of other teeth (another tooth, or a common axis even of this tooth's bridge) is
+        /// too far from this one for both to be inserted together.
+        /// </summary>
         public bool IsConflictingWithTooth(AxisInfo3D other)
         {
-            return other != null && other.SourceTooth != SourceTooth && IsTooFarFrom(other);
+            return other != null && !other.SourceTeeth.SequenceEqual(SourceTeeth) && IsTooFarFrom(other);
         }
 
         /// <summary>The axis is too far from the common (average) axis; no average, no conflict.</summary>
