@@ -33,6 +33,20 @@ namespace DentalProcessors.Tests
                 // The support's 48 triangles less the two centre fans inside the 2 mm channel.
                 Assert.Equal(36, t[ToothPartType.AbutmentBottom].TriangleCount);
                 Assert.Equal(0, t[ToothPartType.AbutmentBottom].GetMeshData_Int("AbutmentBottomNeedsDesignUpdate"));
+                // The design limits measure from the bottom's margin, the rim its walls rise to (4 mm wide, at z 3):
+                // a post up to z 7 is 4 mm high.
+                var top = new ToothPart(ToothPartType.AbutmentTop, t[ToothPartType.AbutmentSupport].Scene);
+                top.CopyMeshFrom(t[ToothPartType.ImplantScanbody]);
+                t.AddPart(top);
+                t.AxisAbutmentTop = Vec3.AxisZ;
+                t.SetConstructionParam(ConstructionParam.AbutmentPostMaxHeight, 3.7);
+                t.SetConstructionParam(ConstructionParam.EmergenceProfileMaxDiameter, 3.9);
+                t.SetConstructionParam(ConstructionParam.EmergenceProfileMinDiameter, 3.8);
+                string messages = "";
+                AbutmentDesignLimitValidator.ValidateAbutmentDesignLimits(new System.Collections.Generic.List<Tooth> { t }, null, ref messages, new System.Collections.Generic.List<ToothPart>(), false);
+                Assert.Contains("AbutmentMaxPostHeightLimitViolation", messages);
+                Assert.Contains("EmergenceProfileMaxDiameterLimitViolation", messages);
+                Assert.DoesNotContain("EmergenceProfileMinDiameterLimitViolation", messages);
                 processor.UndoAction();
                 Assert.Null(t[ToothPartType.AbutmentBottom]);
             }

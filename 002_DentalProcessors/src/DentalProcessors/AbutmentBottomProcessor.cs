@@ -86,7 +86,8 @@ namespace DentalProcessors
 
         /// <summary>
         /// The bottom is a copy of the support's mesh in world coordinates with the screw channel cut
-        /// out; it replaces the mesh of an existing bottom and clears its design update mark.
+        /// out and its margin line labelled; it replaces the mesh of an existing bottom and clears
+        /// its design update mark.
         /// </summary>
         private static unsafe ToothPart CreateAbutmentBottom(Tooth t, AsyncOperationWatchDog wd)
         {
@@ -110,9 +111,32 @@ namespace DentalProcessors
             if (channel != null || temporaryChannel != null)
                 CutOutScrewChannel(t, channel ?? temporaryChannel, bottom, FeatureLabel.None, null, false, 0.0, wd);
             temporaryChannel?.Dispose();
+            LabelAbutmentBottomMargin(bottom);
             bottom.SetMeshData_Int("AbutmentBottomNeedsDesignUpdate", 0);
             bottom.SetProcessorsUsed(typeof(AbutmentBottomProcessor));
             return bottom;
+        }
+
+        /// <summary>
+        /// Labels the bottom's margin line (AbutmentBottomMargin), where the abutment's post starts:
+        /// the highest vertices along the bottom's axis that a triangle rising to them ends in (the
+        /// rim of its walls, not the inside of a flat top). The other vertices lose the label.
+        /// </summary>
+        private static unsafe void LabelAbutmentBottomMargin(ToothPart bottom)
+        {
+            IMesh* mesh = bottom.GetMesh();
+            Vec3 axis = bottom.AxisOcclusal.GetNormalized();
+            double[] height = bottom.GetVerticesInWorld().Select(v => v.Dot(axis)).ToArray();
+            double top = height.Length == 0 ? 0 : height.Max() - 1e-6;
+            var margin = new HashSet<int>();
+            for (int i = 0; i < 3 * mesh->TriangleCount; i += 3)
+            {
+                int[] corners = { mesh->Triangles[i], mesh->Triangles[i + 1], mesh->Triangles[i + 2] };
+                if (corners.Any(c => height[c] < top))
+                    margin.UnionWith(corners.Where(c => height[c] >= top));
+            }
+            for (int v = 0; v < height.Length; v++)
+                bottom.SetVertexFeatureLabel(v, margin.Contains(v) ? FeatureLabel.AbutmentBottomMargin : FeatureLabel.None);
         }
 
         /// <summary>
