@@ -118,9 +118,8 @@ namespace DentalProcessors.Tests
         }
 
         /// <summary>An open abutment top: rings of radius 1.5 (z 0, the margin), 1 (z 1.5, a waist) and 2 (z 3), closed on top.</summary>
-        private static unsafe ToothPart WaistedAbutmentTop()
+        private static unsafe ToothPart WaistedAbutmentTop(int n = 6)
         {
-            const int n = 6;
             double[] radii = { 1.5, 1, 2 };
             DentalBase.IMesh* mesh = DentalBase.IMesh.Create(3 * n + 1, 4 * n + n);
             for (int ring = 0; ring < 3; ring++)
@@ -162,6 +161,13 @@ namespace DentalProcessors.Tests
             Assert.Equal(1.0, RadiusAt(socket, 3), 6);
             Assert.Equal(1.0, RadiusAt(socket, 1.5), 6);
             Assert.Equal(1.5, RadiusAt(socket, 0), 6);
+            // An 8-sided socket standing elsewhere: its vertices at 45 degrees lie on the border of two 10 degree
+            // sectors, and each is compared with the others in its direction.
+            socket = WaistedAbutmentTop(8);
+            socket.MatrixToWorld = Matrix4.Translation(new Vec3(4, -2.5, 0));
+            Assert.Equal(RetVal.OK, AbutmentBottomProcessor.BlockOutAbutmentTop(socket, Vec3.AxisZ, true, false, null));
+            socket.MatrixToWorld = Matrix4.Identity;
+            Assert.Equal(1.0, RadiusAt(socket, 3), 6);
             Assert.Equal(RetVal.INVALID_PARAMS, AbutmentBottomProcessor.BlockOutAbutmentTop(socket, Vec3.NaN, true, false, null));
         }
 

@@ -555,7 +555,8 @@ namespace DentalProcessors
                     double height = d.Dot(axis);
                     Vec3 radial = d - axis * height;
                     double r = radial.GetLength();
-                    int s = ((int)Math.Round(Math.Atan2(radial.Dot(w), radial.Dot(u)) / (2 * Math.PI) * sectors) + sectors) % sectors;
+                    // Rounded to 1e-6 first: vertices of one direction on the border of two sectors all go to the same one.
+                    int s = ((int)Math.Round(Math.Round(Math.Atan2(radial.Dot(w), radial.Dot(u)) / (2 * Math.PI) * sectors, 6)) + sectors) % sectors;
                     double limit = extreme[s] ?? r;
                     double blocked = !covered[i] || (keepMargin && height < marginHeight) ? r : partIsSocket ? Math.Min(r, limit) : Math.Max(r, limit);
                     if (blocked != r && r > 0)
