@@ -46,6 +46,18 @@ namespace DentalProcessors.Tests
             Assert.Contains("Insertion axis of tooth 15: (0, 0.6, 0.8)", output);
             // The bottoms were made again, now with their cement gap.
             Assert.Contains("CrownBottom: 8 vertices, 12 triangles, centre (3, 3, 2.502)", output);
+
+            // Behind the licence: the bottoms follow the axis the step keeps; the crowns' insertion axes stay unset.
+            List<Tooth> bridge = ProcessorHost.CaseFile.Load(BottomsCase).Jaw.Teeth.Where(t => t.ToothNumber == 13 || t.ToothNumber == 15).ToList();
+            bridge[0].AxisHybridCrownBottom = new Vec3(0.6, 0, 0.8);
+            RunBehindLicence(new ThimbleCrownInsertionDirectionProcessor(), bridge.ToArray());
+            Assert.All(bridge, t => Assert.Equal("(0.6, 0, 0.8)", t[ToothPartType.CrownBottom].AxisOcclusal.ToString()));
+            Assert.All(bridge, t => Assert.True(t.AxisInsertion.isNaN_Or_Infinity));
+            // A tooth not joined to the others keeps its own axis: 21 its occlusal one, not 16's.
+            Tooth t16 = LoadTooth(16), t21 = t16.Jaw.Teeth.Single(t => t.ToothNumber == 21);
+            t21.AxisOcclusal = new Vec3(0, -0.8, 0.6);
+            RunBehindLicence(new InsertionDirectionProcessor(), t16, t21);
+            Assert.Equal("(0, -0.8, 0.6)", t21.AxisInsertion.ToString());
         }
 
         [Fact]
@@ -104,10 +116,13 @@ namespace DentalProcessors.Tests
                 t.AxisEndoCrownPost = Vec3.NaN;
                 Assert.Empty(post.GetApplicableTeeth(new List<Tooth> { t }, ref priority));
 
-                t.AxisEndoCrownPost = new Vec3(0, 0, 1);
+                // The bottom follows the post axis; the crown's insertion axis stays.
+                t.AxisEndoCrownPost = new Vec3(0.3, 0, 1);
+                t.AxisInsertion = new Vec3(0, 0.1, 1);
                 RunBehindLicence(post, t);
-                Assert.NotNull(t[ToothPartType.PostBottom]);
-                Assert.Equal(new Vec3(0, 0, 1).ToString(), t.AxisInsertion.ToString());
+                Assert.Equal("(0.3, 0, 1)", t[ToothPartType.PostBottom].AxisOcclusal.ToString());
+                Assert.Equal("(0, 0.1, 1)", t.AxisInsertion.ToString());
+                Assert.Equal("(0.3, 0, 1)", t.AxisEndoCrownPost.ToString());
             }
         }
 
@@ -116,18 +131,22 @@ namespace DentalProcessors.Tests
         {
             Tooth t = LoadTooth(13);
             t.RemovePartByType(ToothPartType.CrownBottom);
-            t.AxisInsertion = new Vec3(0, 0, 1);
+            // The user moved and tilted the preparation; its axis tilts with it.
+            ToothPart preparation = t[ToothPartType.Preparation];
+            preparation.MatrixToWorld = Matrix4.Translation(new Vec3(-7, 2, 4)) * Matrix4.Rotation(Vec3.AxisX, Math.PI / 6);
+            t.AxisInsertion = preparation.MatrixToWorld.MultDirMatrix(Vec3.AxisZ);
             t.SetConstructionParam(ConstructionParam.CementGapInsertionAxis, 0);
             t.SetConstructionParam(ConstructionParam.AdditionalSpacingOcclusal, 0.2);
             using (var crownBottom = new CrownBottomProcessor())
             {
                 RunBehindLicence(crownBottom, t);
-                List<Vec3> before = Corners(t[ToothPartType.Preparation]), after = Corners(t[ToothPartType.CrownBottom]);
-                // The corners at the margin (z 0) face down and sideways: they stay; the top corners move up.
+                Vec3[] before = preparation.GetVerticesInWorld(), after = t[ToothPartType.CrownBottom].GetVerticesInWorld();
+                // The bottom lies on the preparation where it stands. The corners at the margin face down
+                // and sideways: they stay; the top corners move up along the axis.
                 for (int i = 0; i < 4; i++)
                     Assert.Equal(0.0, (after[i] - before[i]).GetLength(), 9);
                 for (int i = 4; i < 8; i++)
-                    Assert.True(after[i].z > before[i].z);
+                    Assert.True((after[i] - before[i]).Dot(t.AxisInsertion) > 0.01);
                 Assert.False(crownBottom.CrownBottomProcessorNeedsToBeRunAgain(t));
                 t.AxisInsertion = new Vec3(0, 1, 0);
                 Assert.True(crownBottom.CrownBottomProcessorNeedsToBeRunAgain(t));
@@ -445,8 +464,9 @@ namespace DentalProcessors.Tests
                 Assert.True(own.ReferenceAxis.IsAverage);
                 Assert.Equal(22.5, own.ShownAngleInDegrees, 6);
             }
-            // The teeth are too far apart from each other and from their common axis.
+            // The teeth are too far apart from each other and from their common axis, the first tooth too.
             Assert.Equal(InsertionLimitStatus.BothViolated, editor.CurrentInsertionLimitStatus);
+            Assert.All(bridge, t => Assert.True(AngleParts(t).Single(p => !p.IsAggregate).ConflictingAxes.Single().IsAverage));
 
             bridge[1].AxisInsertion = new Vec3(0, 0, 1);
             editor.UpdateInsertionEditSession(bridge, true);

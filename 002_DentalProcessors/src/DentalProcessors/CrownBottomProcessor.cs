@@ -27,6 +27,9 @@ namespace DentalProcessors
 
         protected AsyncOperationWatchDog m_WatchDog;
 
+        /// <summary>Set by the insertion direction step that has the bottoms made again: they follow the axis that step keeps for the tooth.</summary>
+        public InsertionDirectionProcessor m_InsertionDirectionProcessor;
+
         public CrownBottomProcessor()
         {
             ControlTypeName = "DentalProcessorControls.CrownBottomProcessorControl";
@@ -199,17 +202,26 @@ namespace DentalProcessors
 
         #region insertion axis
 
-        /// <summary>The axis the bottom is made along: the tooth's insertion axis when defined, else its occlusal axis.</summary>
+        /// <summary>
+        /// The axis the bottom is made along: the one the insertion direction step keeps for the
+        /// tooth, else the tooth's insertion axis when defined, else its occlusal axis.
+        /// </summary>
         public virtual Vec3 AxisInsertionForTooth(Tooth t)
         {
             if (t == null)
                 return Vec3.NaN;
+            if (m_InsertionDirectionProcessor?.IsAxisInsertionDefined(t) == true)
+                return m_InsertionDirectionProcessor.GetAxisInsertion(t);
             return IsDefined(t.AxisInsertion) ? t.AxisInsertion : t.AxisOcclusal;
         }
 
+        /// <summary>Mirrors AxisInsertionForTooth: the axis goes back where it was read.</summary>
         public virtual void SetAxisInsertion(Tooth t, Vec3 axis)
         {
-            t.AxisInsertion = axis;
+            if (m_InsertionDirectionProcessor?.IsAxisInsertionDefined(t) == true)
+                m_InsertionDirectionProcessor.SetAxisInsertion(t, axis);
+            else
+                t.AxisInsertion = axis;
         }
 
         /// <summary>A bottom that was made along another axis than the tooth's current one has to be made again.</summary>
@@ -291,8 +303,8 @@ namespace DentalProcessors
 
         /// <summary>
         /// Makes (or makes again) the tooth's bottom from its preparation along the insertion axis,
-        /// and records the axis and this processor on it. A tooth without a preparation mesh keeps
-        /// what it has.
+        /// placed where the preparation stands, and records the axis and this processor on it. A
+        /// tooth without a preparation mesh keeps what it has.
         /// </summary>
         private unsafe void MakeBottom(Tooth t)
         {
@@ -306,7 +318,8 @@ namespace DentalProcessors
                 bottom = new ToothPart(GetCrownBottomType(), preparation.Scene);
                 t.AddPart(bottom);
             }
-            bottom.SetMesh(OffsetPreparation(t, preparation.GetMesh(), axis));
+            bottom.SetMesh(OffsetPreparation(t, preparation.GetMesh(), preparation.MatrixFromWorld.MultDirMatrix(axis)));
+            bottom.MatrixToWorld = preparation.MatrixToWorld;
             bottom.AxisOcclusal = axis;
             SetAxisInsertion(t, axis);
             bottom.SetProcessorsUsed(GetType());
@@ -319,6 +332,7 @@ namespace DentalProcessors
         /// and the margin spacing in proportion to how far the surface faces along the insertion
         /// axis or across it (occlusal surfaces get the occlusal spacing, walls the margin spacing).
         /// With CrownAdditionalSpacingLockXY the additional spacing moves the vertex along the axis.
+        /// The axis is given in the mesh's coordinates.
         /// </summary>
         private unsafe IMesh* OffsetPreparation(Tooth t, IMesh* source, Vec3 axis)
         {
