@@ -82,9 +82,18 @@ namespace DentalBaseDotNet
             return new Matrix4(s.x, 0, 0, center.x * (1 - s.x), 0, s.y, 0, center.y * (1 - s.y), 0, 0, s.z, center.z * (1 - s.z), 0, 0, 0, 1);
         }
 
-        /// <summary>From coordinates in the system (axes x, y, z at origin) to world coordinates.</summary>
+        /// <summary>
+        /// From coordinates in the system (axes x, y, z at origin) to world coordinates. An axis given as zero is made
+        /// from the other two (right-handed), as the callers that give only two axes read it.
+        /// </summary>
         public static Matrix4 TransformationToCoordinateSystem(Vec3 x, Vec3 y, Vec3 z, Vec3 origin)
         {
+            if (x.isZeroVector)
+                x = y.Cross(z);
+            else if (y.isZeroVector)
+                y = z.Cross(x);
+            else if (z.isZeroVector)
+                z = x.Cross(y);
             return new Matrix4(x.x, y.x, z.x, origin.x, x.y, y.y, z.y, origin.y, x.z, y.z, z.z, origin.z, 0, 0, 0, 1);
         }
 
@@ -183,13 +192,13 @@ namespace DentalBaseDotNet
 
         public static Vec3 operator *(Matrix4 m, Vec3 p) => m.Mult(p);
 
-        /// <summary>Whether every element equals the other's within single precision (relative 1e-6).</summary>
+        /// <summary>Whether every element equals the other's within single precision (relative 1e-6); NaN equals nothing.</summary>
         public bool isAlmostEqual_SinglePrecision(Matrix4 other)
         {
             for (int i = 0; i < 16; i++)
             {
                 double a = Values[i], b = other.Values[i];
-                if (Math.Abs(a - b) > 1e-6 * Math.Max(1.0, Math.Max(Math.Abs(a), Math.Abs(b))))
+                if (!(Math.Abs(a - b) <= 1e-6 * Math.Max(1.0, Math.Max(Math.Abs(a), Math.Abs(b)))))
                     return false;
             }
             return true;

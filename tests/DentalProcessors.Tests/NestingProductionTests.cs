@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using DentalBaseDotNet;
 using DentalData;
 using Xunit;
 
@@ -121,6 +122,29 @@ namespace DentalProcessors.Tests
                 processor.UndoAction();
                 Assert.Null(crown.GetMeshData_Int("ProductionBlankFinishedWithBlank"));
                 Assert.Equal(0, crown.GetProcessorsUsedCount(typeof(ProductionBlankProcessor)));
+            }
+        }
+
+        [Fact]
+        public void P42_BlankAlignmentHoldsTheAggregateInAFrameAlongItsOcclusalAxisAndUndoRepairsIt()
+        {
+            var scene = new Scene();
+            var tooth = new Tooth(11);
+            scene.Jaw.AddTooth(tooth);
+            ToothPart aggregate = AddPart(scene, tooth, ToothPartType.ProstheticProductionBlankAlignmentPartAggregateUpper);
+            aggregate.SetMeshData_Direction("OcclusalDirection", new Vec3(0, 1, 0), true, true);
+            aggregate.SetMeshData_Matrix4("ProstheticToothPresetMatrixSinceModelAnalysisPlacement", Matrix4.Identity);
+            using (var processor = new ProstheticProductionBlankAlignmentProcessor { ApplicableTeeth = new List<Tooth> { tooth } })
+            {
+                processor.UndoActionStoreBackup(true);
+                processor.PrepareAction();
+                // The edit frame sits at the origin, its Z along the occlusal direction; the part is held relative to it.
+                Assert.Equal(1, aggregate.MatrixToWorld.MultDirMatrix(new Vec3(0, 1, 0)).z, 9);
+                Assert.Equal(Vec3.Zero, aggregate.MatrixToWorld.Mult(Vec3.Zero));
+                // A placement gone NaN is not "equal" to the backup: undo puts the backup back.
+                aggregate.MatrixToWorld = Matrix4.Translation(new Vec3(double.NaN, 0, 0));
+                processor.UndoAction();
+                Assert.True(aggregate.MatrixToWorld.isIdentity);
             }
         }
 

@@ -26,6 +26,13 @@ namespace DentalProcessors.Tests
 
             OrthoBracketProcessor.TrimToTeeth(new List<Tooth> { tooth });
             Assert.Equal(1, bracket.TriangleCount);
+
+            // Placed without a load frame of its own: its zero on the buccal face's middle, its x into the tooth, z occlusal.
+            tooth.AxisBuccal = new Vec3(0, -1, 0);
+            new OrthoBracketProcessor().DoInitialPlacement(tooth, bracket);
+            Assert.True(bracket.MatrixToWorld.Mult(Vec3.Zero).distanceTo(new Vec3(0, -2, 4)) < 1e-9);
+            Assert.True(bracket.MatrixToWorld.MultDirMatrix(Vec3.AxisX).distanceTo(new Vec3(0, 1, 0)) < 1e-9);
+            Assert.True(bracket.MatrixToWorld.MultDirMatrix(Vec3.AxisZ).distanceTo(new Vec3(0, 0, 1)) < 1e-9);
         }
 
         [Fact]

@@ -229,7 +229,7 @@ namespace DentalProcessors
             Vec3 axisX = loadedAxisX ?? new Vec3(1, 0, 0);
 
             var loadedAxisZ = p.GetMeshData_Direction("AttachmentAxisZOnLoad");
-            Vec3 axisZ = loadedAxisZ ?? new Vec3(1, 0, 0);
+            Vec3 axisZ = loadedAxisZ ?? new Vec3(0, 0, 1);
 
             var loadedZero = p.GetMeshData_Point("AttachmentZeroOnLoad");
             Vec3 zero = loadedZero ?? new Vec3(0, 0, 0);
