@@ -73,13 +73,17 @@ namespace DentalProcessors.Tests
         [Fact]
         public void P1_RandomTransformStaysWithinTheTranslationBound()
         {
-            Matrix4 m = UnitTestHelper.GenerateRandomMatrixTransformed(10);
-            // Each translation component lies in [-10, 10]; the rotation keeps lengths.
-            Assert.InRange(m.Mult(Vec3.Zero).GetLength(), 0, 10 * Math.Sqrt(3) + 1e-9);
-            for (int row = 0; row < 3; row++)
+            for (int draw = 0; draw < 20; draw++)
             {
-                var axis = new Vec3(m[row, 0], m[row, 1], m[row, 2]);
-                Assert.Equal(1.0, axis.GetLength(), 6);
+                Matrix4 m = UnitTestHelper.GenerateRandomMatrixTransformed(10);
+                // The rotation comes first, then the translation: each of its components lies in [-10, 10].
+                Vec3 t = m.Mult(Vec3.Zero);
+                Assert.All(new[] { t.x, t.y, t.z }, c => Assert.InRange(c, -10, 10));
+                for (int row = 0; row < 3; row++)
+                {
+                    var axis = new Vec3(m[row, 0], m[row, 1], m[row, 2]);
+                    Assert.Equal(1.0, axis.GetLength(), 6);
+                }
             }
         }
 

@@ -58,7 +58,7 @@ namespace DentalProcessors
             double ty = (((float)rand() / 32767.0) * maxTranslation - halfMax) * 2;
             double tx = (((float)rand() / 32767.0) * maxTranslation - halfMax) * 2;
             var trans = new Vec3(tx, ty, tz);
-            result = Matrix4.Translation(trans) * rot;
+            result = rot * Matrix4.Translation(trans);
 
             return result;
         }
