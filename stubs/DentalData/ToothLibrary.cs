@@ -32,9 +32,10 @@ namespace DentalData
             }
         }
 
-        /// <summary>Turns a tooth model into a pontic shape: a kernel step; the stand-in leaves the mesh as it is.</summary>
+        /// <summary>Turns a tooth model into a pontic shape: its open bottom (every hole of the mesh) is closed, as a pontic's is.</summary>
         public static void ToothModelToPontic(DentalBaseDotNet.ViewerObject toothModel)
         {
+            toothModel.CloseHoles(DentalBaseDotNet.FeatureLabel.None, DentalBaseDotNet.FeatureLabel.None, DentalBaseDotNet.CloseHoleType.chtAll, DentalBaseDotNet.FeatureLabel.ClosedHole, float.MaxValue);
         }
 
         /// <summary>The library's name (its folder's name).</summary>

@@ -665,63 +665,6 @@ namespace DentalData
         }
 
         /// <summary>
-        /// Closes the mesh's holes whose border is no longer than maxLength: each border loop gets a
-        /// vertex at its centre and a fan of triangles to it. The labels are not kept on the meshes here.
-        /// </summary>
-        public unsafe void CloseHoles(DentalBaseDotNet.FeatureLabel includeLabels, DentalBaseDotNet.FeatureLabel excludeLabels, DentalBaseDotNet.CloseHoleType type, DentalBaseDotNet.FeatureLabel newLabel, float maxLength)
-        {
-            DentalBase.IMesh* mesh = GetMesh();
-            if (mesh == null)
-                return;
-            var edges = new HashSet<(int, int)>();
-            for (int i = 0; i < mesh->TriangleCount; i++)
-                for (int c = 0; c < 3; c++)
-                    edges.Add((mesh->Triangles[3 * i + c], mesh->Triangles[3 * i + (c + 1) % 3]));
-            var next = new Dictionary<int, int>();
-            foreach ((int a, int b) in edges)
-                if (!edges.Contains((b, a)))
-                    next[b] = a;
-            var loops = new List<List<int>>();
-            var visited = new HashSet<int>();
-            foreach (int start in next.Keys)
-            {
-                var loop = new List<int>();
-                for (int v = start; visited.Add(v) && next.ContainsKey(v); v = next[v])
-                    loop.Add(v);
-                double length = 0;
-                for (int i = 0; i < loop.Count; i++)
-                    length += mesh->GetVertex(loop[i]).distanceTo(mesh->GetVertex(loop[(i + 1) % loop.Count]));
-                if (loop.Count >= 3 && length <= maxLength)
-                    loops.Add(loop);
-            }
-            if (loops.Count == 0)
-                return;
-            int vertices = mesh->VertexCount, triangles = mesh->TriangleCount, added = 0;
-            foreach (List<int> loop in loops)
-                added += loop.Count;
-            DentalBase.IMesh* closed = DentalBase.IMesh.Create(vertices + loops.Count, triangles + added);
-            for (int i = 0; i < vertices; i++)
-                closed->SetVertex(i, mesh->GetVertex(i));
-            for (int i = 0; i < 3 * triangles; i++)
-                closed->Triangles[i] = mesh->Triangles[i];
-            int k = 3 * triangles;
-            for (int l = 0; l < loops.Count; l++)
-            {
-                Vec3 centre = Vec3.Zero;
-                foreach (int v in loops[l])
-                    centre += mesh->GetVertex(v);
-                closed->SetVertex(vertices + l, centre / loops[l].Count);
-                for (int i = 0; i < loops[l].Count; i++)
-                {
-                    closed->Triangles[k++] = loops[l][i];
-                    closed->Triangles[k++] = loops[l][(i + 1) % loops[l].Count];
-                    closed->Triangles[k++] = vertices + l;
-                }
-            }
-            SetMesh(closed);
-        }
-
-        /// <summary>
         /// Puts the part's mesh corners back where its backup has them, when the backup is the one with
         /// the id (and the mesh still has as many corners); else nothing changes.
         /// </summary>
