@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using DentalBase;
 using DentalBaseDotNet;
 
@@ -24,9 +25,15 @@ public partial class GenerateCopyAndPasteModelService
     /// The triangles of the source whose corners all lie inside the margin line, seen along the
     /// direction; null when the margin has fewer than three points or the watchdog cancels.
     /// </summary>
-    public static unsafe List<int> TrianglesInsideMargin(ViewerObject source, ViewerObject margin, Vec3 direction, AsyncOperationWatchDog watchDog)
+    public static List<int> TrianglesInsideMargin(ViewerObject source, ViewerObject margin, Vec3 direction, AsyncOperationWatchDog watchDog)
     {
-        if (source == null || margin == null || source.VertexCount == 0 || margin.VertexCount < 3 || direction.isZeroVector)
+        return TrianglesInsideMargin(source, margin?.GetVerticesInWorld().ToList(), direction, watchDog);
+    }
+
+    /// <summary>The same for a margin given by its points in world coordinates (a drawn spline's).</summary>
+    public static unsafe List<int> TrianglesInsideMargin(ViewerObject source, List<Vec3> margin, Vec3 direction, AsyncOperationWatchDog watchDog)
+    {
+        if (source == null || margin == null || source.VertexCount == 0 || margin.Count < 3 || direction.isZeroVector)
             return null;
         List<(double, double)> polygon = MarginPolygon(margin, direction, out Vec3 u, out Vec3 v);
         Vec3[] corners = source.GetVerticesInWorld();
@@ -48,18 +55,18 @@ public partial class GenerateCopyAndPasteModelService
     /// <summary>Whether the point (world coordinates) lies inside the margin line, seen along the direction.</summary>
     public static bool IsInsideMargin(ViewerObject margin, Vec3 direction, Vec3 point)
     {
-        List<(double, double)> polygon = MarginPolygon(margin, direction, out Vec3 u, out Vec3 v);
+        List<(double, double)> polygon = MarginPolygon(margin.GetVerticesInWorld(), direction, out Vec3 u, out Vec3 v);
         return IsInside(polygon, point.Dot(u), point.Dot(v));
     }
 
     /// <summary>The margin line seen along the direction: its points in the plane across it, spanned by u and v.</summary>
-    private static List<(double, double)> MarginPolygon(ViewerObject margin, Vec3 direction, out Vec3 u, out Vec3 v)
+    private static List<(double, double)> MarginPolygon(IEnumerable<Vec3> margin, Vec3 direction, out Vec3 u, out Vec3 v)
     {
         Vec3 axis = direction.GetNormalized();
         u = (System.Math.Abs(axis.x) < 0.9 ? Vec3.AxisX : Vec3.AxisY).Cross(axis).GetNormalized();
         v = axis.Cross(u);
         var polygon = new List<(double, double)>();
-        foreach (Vec3 p in margin.GetVerticesInWorld())
+        foreach (Vec3 p in margin)
             polygon.Add((p.Dot(u), p.Dot(v)));
         return polygon;
     }

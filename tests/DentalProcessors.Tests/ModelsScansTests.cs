@@ -289,8 +289,17 @@ namespace DentalProcessors.Tests
             Assert.Equal(IProcessor.HighPriority, priority);
 
             // The segmentation runs on its own thread; finalizing waits for it.
+            // The die is the scan inside the drawn margin: around the left half, the left wall only.
             processor.ApplicableTeeth = new List<Tooth> { die };
             processor.PrepareAction();
+            processor.SegmentMargin = new SplineCurveDrawingInterface();
+            processor.SegmentMargin.Points.AddRange(new[] { new Vec3(-11, -6, 0), new Vec3(0, -6, 0), new Vec3(0, 6, 0), new Vec3(-11, 6, 0) });
+            processor.CreateMeshFromSegmentation();
+            processor.FinalizeAction();
+            Assert.Equal(2, die[ToothPartType.ModelWithModelDies].TriangleCount);
+            Assert.Equal(-10, die[ToothPartType.ModelWithModelDies].GetCenter().x, 6);
+            processor.SegmentMargin.Points[1] = new Vec3(11, -6, 0);
+            processor.SegmentMargin.Points[2] = new Vec3(11, 6, 0);
             processor.CreateMeshFromSegmentation();
             processor.FinalizeAction();
             ToothPart model = die[ToothPartType.ModelWithModelDies];

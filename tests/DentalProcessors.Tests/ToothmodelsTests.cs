@@ -289,7 +289,7 @@ namespace DentalProcessors.Tests
             var bare = new Tooth(16) { ReconstructionType = ReconstructionType.RECONSTRUCTION_TYPE_CROWN };
             foreach (Tooth t in new[] { crown, abutment, bare })
                 scene.Jaw.AddTooth(t);
-            ToothPart scan = Part(crown, ToothPartType.TOOTH_PART_CEMENTED_ABUTMENT, scene, new double[] { 0, 0, 0, 1, 0, 0, 0, 1, 2 }, 0, 1, 2);
+            ToothPart scan = Part(crown, ToothPartType.TOOTH_PART_CEMENTED_ABUTMENT, scene, new double[] { 0, 0, 0, 1, 0, 0, 0, 1, 2, 5, 0, 0, 6, 0, 0, 5, 1, 0 }, 0, 1, 2, 3, 4, 5);
             Part(abutment, ToothPartType.TOOTH_PART_CEMENTED_ABUTMENT, scene, new double[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }, 0, 1, 2);
             using (var processor = new ProvisionalCrownTopProcessor())
             {
@@ -310,6 +310,9 @@ namespace DentalProcessors.Tests
                 {
                     processor.ApplicableTeeth.Add(crown);
                     processor.PrepareAction();
+                    // The top is the scan inside the drawn margin: the first triangle.
+                    processor.SegmentMargin = new SplineCurveDrawingInterface();
+                    processor.SegmentMargin.Points.AddRange(new[] { new Vec3(-2, -2, 0), new Vec3(2, -2, 0), new Vec3(2, 2, 0), new Vec3(-2, 2, 0) });
                     processor.CreateMeshFromSegmentation();
                 }
                 finally
@@ -318,7 +321,7 @@ namespace DentalProcessors.Tests
                 }
                 ToothPart top = crown[ToothPartType.TOOTH_PART_PROVISIONAL_CROWN_TOP];
                 Assert.Same(top, processor.GetGeneratedToothPart(crown));
-                Assert.Equal(scan.GetVerticesInWorld(), top.GetVerticesInWorld());
+                Assert.Equal(scan.GetVerticesInWorld().Take(3), top.GetVerticesInWorld());
             }
         }
 

@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using DentalBase;
+using DentalBaseDotNet;
 using DentalData;
 
 namespace DentalProcessors
@@ -6,9 +8,10 @@ namespace DentalProcessors
     public partial class ModelToothSegmentationProcessor
     {
         /// <summary>
-        /// Creates (or renews) the tooth's model-with-dies part from the current input scan. The
-        /// stand-in's margin spline holds no curve, so the segment is the whole scan: the part gets a
-        /// copy of the scan's mesh, placed where the scan is.
+        /// Creates (or renews) the tooth's model-with-dies part from the current input scan: the
+        /// part gets the scan's triangles inside the drawn margin (SegmentMargin), seen along the
+        /// tooth's occlusal axis for segmentation (the model's vertical when it has none), in world
+        /// coordinates.
         /// </summary>
         protected override unsafe void AsyncCreateMeshFromSegmentation(object obj)
         {
@@ -22,14 +25,21 @@ namespace DentalProcessors
                 }
                 if (WatchDog != null && WatchDog.CancellationPending)
                     return;
+                Vec3 axis = CurrentTooth.GetAxisOcclusalForSegmentationOrNaN(false, true, true);
+                List<int> inside = GenerateCopyAndPasteModelService.TrianglesInsideMargin(input, SegmentMargin?.Points, axis.isNaN_Or_Infinity ? Vec3.AxisZ : axis, WatchDog);
+                if (inside == null || inside.Count == 0)
+                {
+                    CreateSegmentError = "NoScanDataInsideMargin";
+                    return;
+                }
                 ToothPart generated = GetGeneratedToothPart(CurrentTooth);
                 if (generated == null)
                 {
                     generated = new ToothPart(OutputPartType, GetScene());
                     CurrentTooth.AddPart(generated);
                 }
-                generated.SetMesh(IMesh.Copy(input.GetMesh()));
-                generated.MatrixToWorld = input.MatrixToWorld;
+                generated.SetMesh(GenerateCopyAndPasteModelService.CopyTriangles(input, inside));
+                generated.MatrixToWorld = Matrix4.Identity;
                 IsCurrentPathSegmented = true;
             }
             finally

@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using DentalBase;
+using DentalBaseDotNet;
 using DentalConstruction.ProvisionalCrown;
 using DentalData;
 
@@ -10,9 +12,10 @@ namespace DentalProcessors
     public partial class ProvisionalCrownTopProcessor
     {
         /// <summary>
-        /// Creates (or renews) the tooth's generated top from the current input scan: the margin
-        /// spline holds no curve here, so the segment is the whole scan, copied and placed where the
-        /// scan is. A tooth of another reconstruction type gets no top.
+        /// Creates (or renews) the tooth's generated top from the current input scan: the scan's
+        /// triangles inside the drawn margin (SegmentMargin), seen along the tooth's occlusal axis
+        /// for segmentation (the vertical when it has none), in world coordinates. A tooth of
+        /// another reconstruction type gets no top.
         /// </summary>
         protected override unsafe void AsyncCreateMeshFromSegmentation(object obj)
         {
@@ -26,6 +29,13 @@ namespace DentalProcessors
                 }
                 if (WatchDog != null && WatchDog.CancellationPending)
                     return;
+                Vec3 axis = CurrentTooth.GetAxisOcclusalForSegmentationOrNaN(false, true, true);
+                List<int> inside = GenerateCopyAndPasteModelService.TrianglesInsideMargin(input, SegmentMargin?.Points, axis.isNaN_Or_Infinity ? Vec3.AxisZ : axis, WatchDog);
+                if (inside == null || inside.Count == 0)
+                {
+                    CreateSegmentError = "NoScanDataInsideMargin";
+                    return;
+                }
                 ToothPart generated = GetGeneratedToothPart(CurrentTooth);
                 if (generated == null)
                 {
@@ -36,8 +46,8 @@ namespace DentalProcessors
                     generated = new ToothPart(type.Value, GetScene());
                     CurrentTooth.AddPart(generated);
                 }
-                generated.SetMesh(IMesh.Copy(input.GetMesh()));
-                generated.MatrixToWorld = input.MatrixToWorld;
+                generated.SetMesh(GenerateCopyAndPasteModelService.CopyTriangles(input, inside));
+                generated.MatrixToWorld = Matrix4.Identity;
                 IsCurrentPathSegmented = true;
             }
             finally
