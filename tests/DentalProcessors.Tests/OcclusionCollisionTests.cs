@@ -56,6 +56,11 @@ namespace DentalProcessors.Tests
             crossing.MatrixToWorld = Matrix4.Translation(new Vec3(10, 0, 0));
             Assert.False(CollisionDetectionService.DoToothPartsCollide(floor, crossing, 1));
             Assert.False(CollisionDetectionService.DoToothPartsCollide(floor, floor, 1));
+            // A closed part wholly inside another collides with it, either way round.
+            ToothPart outer = Part(new ToothPart(ToothPartType.Implant, scene), null, new double[] { 0, 0, 0, 10, 0, 0, 0, 10, 0, 0, 0, 10 }, 0, 2, 1, 0, 1, 3, 0, 3, 2, 1, 2, 3);
+            ToothPart inner = Part(new ToothPart(ToothPartType.AnchorPin, scene), null, new double[] { 1, 1, 1, 2, 1, 1, 1, 2, 1, 1, 1, 2 }, 0, 2, 1, 0, 1, 3, 0, 3, 2, 1, 2, 3);
+            Assert.True(CollisionDetectionService.DoToothPartsCollide(outer, inner, 0));
+            Assert.True(CollisionDetectionService.DoToothPartsCollide(inner, outer, 0));
         }
 
         [Fact]

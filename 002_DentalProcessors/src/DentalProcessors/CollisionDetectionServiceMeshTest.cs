@@ -16,7 +16,8 @@ namespace DentalProcessors
         /// Two parts collide when their meshes intersect or come closer than safetyDistance: a
         /// triangle of one crosses a triangle of the other, or a corner of one lies within
         /// safetyDistance of a triangle of the other, or an edge of one within it of an edge of the
-        /// other. A part never collides with itself; a part without a mesh collides with nothing.
+        /// other, or one lies wholly inside the other. A part never collides with itself; a part
+        /// without a mesh collides with nothing.
         /// </summary>
         public static bool DoToothPartsCollide(ToothPart tp1, ToothPart tp2, double safetyDistance)
         {
@@ -35,7 +36,13 @@ namespace DentalProcessors
                         return true;
                 }
             }
-            return false;
+            return IsInside(a[0][0], tp2) || IsInside(b[0][0], tp1);
+        }
+
+        /// <summary>Whether the point (world coordinates) lies inside the part's closed mesh.</summary>
+        internal static unsafe bool IsInside(Vec3 point, ToothPart part)
+        {
+            return LoadAttachmentProcessor.IsInside(part.GetVerticesInWorld(), part.GetMesh(), point, new Vec3(0.19, 0.37, 0.91));
         }
 
         // The bone reduction profiles are what the bone reduction profile step leaves in the case:

@@ -159,7 +159,7 @@ public partial class LoadAttachmentProcessor
 	}
 
 	/// <summary>Whether the point lies inside the closed mesh (corners in world): the ray from it along the direction crosses an odd number of its triangles.</summary>
-	private static unsafe bool IsInside(Vec3[] corners, IMesh* mesh, Vec3 point, Vec3 direction)
+	internal static unsafe bool IsInside(Vec3[] corners, IMesh* mesh, Vec3 point, Vec3 direction)
 	{
 		if (mesh == null || direction.isNaN_Or_Infinity || direction.isZeroVector)
 			return false;
