@@ -132,6 +132,16 @@ namespace DentalProcessors.Tests
             Assert.Equal(2, crown.GetMesh()->GetVertex(1).z, 9);
             Assert.Equal(0, MinThicknessMarkerMaker.GetLastAssureThicknessRemainingError(crown), 9);
 
+            // On a box, each face of the marker stands at the full thickness, at the box's corners too.
+            var t17 = new Tooth(17);
+            scene.Jaw.AddTooth(t17);
+            t17.SetConstructionParam(ConstructionParam.MinThickness, 0.8);
+            ToothPart box = Part(new ToothPart(ToothPartType.CrownBottom, scene), t17, new double[] { 0, 0, 0, 4, 0, 0, 4, 4, 0, 0, 4, 0, 0, 0, 4, 4, 0, 4, 4, 4, 4, 0, 4, 4 },
+                0, 2, 1, 0, 3, 2, 4, 5, 6, 4, 6, 7, 0, 1, 5, 0, 5, 4, 1, 2, 6, 1, 6, 5, 2, 3, 7, 2, 7, 6, 3, 0, 4, 3, 4, 7);
+            IMesh* boxMarker = MinThicknessMarkerMaker.GetMarker(t17).GetMesh();
+            for (int i = 0; i < 8; i++)
+                Assert.Equal(0, (boxMarker->GetVertex(i) - (new Vec3(2, 2, 2) + (box.GetMesh()->GetVertex(i) - new Vec3(2, 2, 2)) * 1.4)).GetLength(), 9);
+
             // A pontic sits on no bottom, so it has no marker type.
             Assert.Equal(ToothPartType.Undefined, MinThicknessMarkerMaker.GetMinThicknessMarkerTypeForCrownType(tooth, ToothPartType.PonticPart));
         }
@@ -207,7 +217,7 @@ namespace DentalProcessors.Tests
             var (exit, output) = Start.Run("MinThicknessMarkerMakerService", Case("minthickness"));
             Assert.Equal(0, exit);
             Assert.Contains("MakeMarker: done", output);
-            Assert.Contains("MinThicknessMarker: 8 vertices, 10 triangles, centre (0, 0, 2.392), hidden", output);
+            Assert.Contains("MinThicknessMarker: 8 vertices, 10 triangles, centre (0, 0, 2.569), hidden", output);
             // 17 has no preparation: no marker.
             Assert.Equal(1, output.Split('\n').Count(l => l.Contains("  MinThicknessMarker:")));
         }

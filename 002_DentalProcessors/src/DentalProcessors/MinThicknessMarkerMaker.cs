@@ -13,8 +13,8 @@ namespace DentalProcessors
     /// <summary>
     /// Makes the minimal thickness marker of a tooth and keeps restorations outside it. The marker
     /// is a hidden part on the tooth: the bottom the restoration sits on (preparation, crown bottom,
-    /// waxup bottom ...), each corner moved outwards along its normal by the tooth's minimal
-    /// thickness (ConstructionParam.MinThickness). A restoration is thick enough where it lies on
+    /// waxup bottom ...), each corner moved outwards so far that each face stands the tooth's
+    /// minimal thickness (ConstructionParam.MinThickness) off. A restoration is thick enough where it lies on
     /// or outside the marker.
     /// </summary>
     public static partial class MinThicknessMarkerMaker
@@ -208,19 +208,23 @@ namespace DentalProcessors
             return Math.Max(0, thickness);
         }
 
-        /// <summary>Each corner's normal: the sum of its triangles' area-weighted normals, scaled to length one.</summary>
+        /// <summary>
+        /// Each corner's move for a unit thickness: along the mean of its faces' distinct normals, so
+        /// far that each of its faces stands at least one off (at the edges and corners of a box,
+        /// each face exactly one).
+        /// </summary>
         private static unsafe Vec3[] GetVertexNormals(IMesh* mesh)
         {
-            var normals = new Vec3[mesh->VertexCount];
+            var faces = new List<Vec3>[mesh->VertexCount];
             for (int i = 0; i < mesh->TriangleCount; i++)
             {
                 int a = mesh->Triangles[3 * i], b = mesh->Triangles[3 * i + 1], c = mesh->Triangles[3 * i + 2];
-                Vec3 n = (mesh->GetVertex(b) - mesh->GetVertex(a)).Cross(mesh->GetVertex(c) - mesh->GetVertex(a));
-                normals[a] += n;
-                normals[b] += n;
-                normals[c] += n;
+                Vec3 n = (mesh->GetVertex(b) - mesh->GetVertex(a)).Cross(mesh->GetVertex(c) - mesh->GetVertex(a)).GetNormalized();
+                foreach (int k in new[] { a, b, c })
+                    if (!n.isNaN_Or_Infinity && !(faces[k] ??= new List<Vec3>()).Any(f => f.Dot(n) > 1 - 1e-9))
+                        faces[k].Add(n);
             }
-            return normals.Select(n => n.GetNormalized()).ToArray();
+            return faces.Select(f => f == null ? Vec3.Zero : f.Aggregate(Vec3.Zero, (sum, n) => sum + n).GetNormalized()).Select((n, k) => n.isZeroVector ? n : n / faces[k].Min(f => f.Dot(n))).ToArray();
         }
 
         private static unsafe Vec3[] GetWorldCorners(ToothPart part)
