@@ -197,6 +197,10 @@ namespace DentalProcessors.Tests
                 // Only intersections are kept by default: the antagonist 1 mm away is in no range.
                 Assert.Empty(indicator.GetTeethWithinThisRange(0, 10));
             }
+            // Models that cross with no corner of either inside the other intersect too: 21's long edge runs through 11.
+            Part(t21[ToothPartType.ModelBuilder], null, new double[] { 1, 1, -3, 1.5, 1, -3, 1, 1.5, -3, 1, 1, 6 }, 0, 2, 1, 0, 1, 3, 0, 3, 2, 1, 2, 3);
+            using (var indicator = new HeuristicNeighborAndAntagonistToothIntersectionAndDistanceIndicator(new Viewer(), new List<Tooth> { t11 }, ToothPartType.ModelBuilder))
+                Assert.Single(indicator.GetTeethIntersecting());
         }
 
         [Fact]

@@ -87,7 +87,7 @@ namespace DentalProcessors
         }
 
         /// <summary>Whether the bounding boxes of the two point sets, the first grown by margin, overlap.</summary>
-        private static bool BoxesOverlap(IEnumerable<Vec3> a, IEnumerable<Vec3> b, double margin)
+        internal static bool BoxesOverlap(IEnumerable<Vec3> a, IEnumerable<Vec3> b, double margin)
         {
             return a.Min(p => p.x) - margin <= b.Max(p => p.x) && b.Min(p => p.x) <= a.Max(p => p.x) + margin
                 && a.Min(p => p.y) - margin <= b.Max(p => p.y) && b.Min(p => p.y) <= a.Max(p => p.y) + margin
@@ -104,21 +104,21 @@ namespace DentalProcessors
                     return true;
                 for (int j = 0; margin > 0 && j < 3; j++)
                 {
-                    if (SegmentDistance(a[i], a[(i + 1) % 3], b[j], b[(j + 1) % 3]) <= margin)
+                    if (SegmentDistance(a[i], a[(i + 1) % 3], b[j], b[(j + 1) % 3], out _, out _) <= margin)
                         return true;
                 }
             }
             return false;
         }
 
-        /// <summary>The distance between the segments p1-q1 and p2-q2 (their nearest points, clamped to the segments).</summary>
-        private static double SegmentDistance(Vec3 p1, Vec3 q1, Vec3 p2, Vec3 q2)
+        /// <summary>The distance between the segments p1-q1 and p2-q2 and their nearest points (clamped to the segments).</summary>
+        internal static double SegmentDistance(Vec3 p1, Vec3 q1, Vec3 p2, Vec3 q2, out Vec3 on1, out Vec3 on2)
         {
             Vec3 d1 = q1 - p1, d2 = q2 - p2, r = p1 - p2;
             double a = Dot(d1, d1), e = Dot(d2, d2), f = Dot(d2, r), s, t;
             if (a <= 1e-12 && e <= 1e-12)
-                return r.GetLength();
-            if (a <= 1e-12)
+                s = t = 0;
+            else if (a <= 1e-12)
             {
                 s = 0;
                 t = Clamp(f / e);
@@ -148,32 +148,55 @@ namespace DentalProcessors
                     }
                 }
             }
-            return ((p1 + d1 * s) - (p2 + d2 * t)).GetLength();
+            on1 = p1 + d1 * s;
+            on2 = p2 + d2 * t;
+            return (on1 - on2).GetLength();
         }
 
         private static double Clamp(double x) => Math.Max(0, Math.Min(1, x));
 
         private static double Dot(Vec3 a, Vec3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
 
-        /// <summary>Whether the segment p-q meets the triangle (Moeller-Trumbore).</summary>
-        private static bool SegmentCrossesTriangle(Vec3 p, Vec3 q, Vec3[] t)
+        /// <summary>Whether the segment p-q meets the triangle.</summary>
+        private static bool SegmentCrossesTriangle(Vec3 p, Vec3 q, Vec3[] t) => SegmentCrossing(p, q, t) >= 0;
+
+        /// <summary>Where (0..1 from p to q) the segment p-q meets the triangle (Moeller-Trumbore); -1 when it does not.</summary>
+        private static double SegmentCrossing(Vec3 p, Vec3 q, Vec3[] t)
         {
             const double eps = 1e-12;
             Vec3 dir = q - p, e1 = t[1] - t[0], e2 = t[2] - t[0];
             Vec3 h = dir.Cross(e2);
             double det = Dot(e1, h);
             if (Math.Abs(det) < eps)
-                return false;
+                return -1;
             Vec3 s = p - t[0];
             double u = Dot(s, h) / det;
             if (u < 0 || u > 1)
-                return false;
+                return -1;
             Vec3 qv = s.Cross(e1);
             double v = Dot(dir, qv) / det;
             if (v < 0 || u + v > 1)
-                return false;
+                return -1;
             double r = Dot(e2, qv) / det;
-            return r >= 0 && r <= 1;
+            return r >= 0 && r <= 1 ? r : -1;
+        }
+
+        /// <summary>
+        /// The points halfway between where an edge of the first triangles enters and leaves the
+        /// second's: where the surfaces cross with no corner inside the other, these lie inside.
+        /// </summary>
+        internal static IEnumerable<Vec3> CrossingMidpoints(List<Vec3[]> a, List<Vec3[]> b)
+        {
+            foreach (Vec3[] t in a)
+            {
+                for (int i = 0; i < 3; i++)
+                {
+                    Vec3 p = t[i], q = t[(i + 1) % 3];
+                    List<double> at = b.Select(tb => SegmentCrossing(p, q, tb)).Where(r => r >= 0).OrderBy(r => r).ToList();
+                    for (int k = 1; k < at.Count; k++)
+                        yield return p + (q - p) * ((at[k - 1] + at[k]) / 2);
+                }
+            }
         }
 
         /// <summary>The point of the triangle nearest to p (by the triangle's corner and edge regions).</summary>

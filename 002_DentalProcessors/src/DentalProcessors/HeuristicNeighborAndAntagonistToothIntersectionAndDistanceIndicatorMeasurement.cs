@@ -50,9 +50,10 @@ namespace DentalProcessors
         }
 
         /// <summary>
-        /// The signed distance between the two parts, heuristically from their corners: the corner
-        /// of either part that lies deepest inside, or nearest to, the other; null when a part has
-        /// no triangles.
+        /// The signed distance between the two parts' surfaces, heuristically: the corner of either
+        /// part (or the middle of an edge's stretch through the other, where the surfaces cross)
+        /// that lies deepest inside the other; apart, their nearest points (corner to triangle, or
+        /// edge to edge). Null when a part has no triangles.
         /// </summary>
         private static DistanceInformation Measure(Tooth tooth1, ToothPart part1, Tooth tooth2, ToothPart part2)
         {
@@ -60,8 +61,8 @@ namespace DentalProcessors
             List<Vec3[]> triangles2 = CollisionDetectionService.GetWorldTriangles(part2);
             if (triangles1.Count == 0 || triangles2.Count == 0)
                 return null;
-            CVertexExtended first = Occlusions.Measure(part1.GetVerticesInWorld(), triangles2).Vertices.OrderBy(v => v.Distance).First();
-            CVertexExtended second = Occlusions.Measure(part2.GetVerticesInWorld(), triangles1).Vertices.OrderBy(v => v.Distance).First();
+            CVertexExtended first = Occlusions.Measure(part1.GetVerticesInWorld().Concat(CollisionDetectionService.CrossingMidpoints(triangles1, triangles2)).ToArray(), triangles2).Vertices.OrderBy(v => v.Distance).First();
+            CVertexExtended second = Occlusions.Measure(part2.GetVerticesInWorld().Concat(CollisionDetectionService.CrossingMidpoints(triangles2, triangles1)).ToArray(), triangles1).Vertices.OrderBy(v => v.Distance).First();
             var info = new DistanceInformation { tooth1 = tooth1, tooth2 = tooth2 };
             if (first.Distance <= second.Distance)
             {
@@ -74,6 +75,22 @@ namespace DentalProcessors
                 info.heuristicDistance = second.Distance;
                 info.pointOnTooth1 = second.OnAntagonist;
                 info.pointOnTooth2 = second.Position;
+            }
+            foreach (Vec3[] a in triangles1)
+            {
+                foreach (Vec3[] b in triangles2)
+                {
+                    for (int i = 0; info.heuristicDistance > 0 && i < 9 && CollisionDetectionService.BoxesOverlap(a, b, info.heuristicDistance); i++)
+                    {
+                        double d = CollisionDetectionService.SegmentDistance(a[i / 3], a[(i / 3 + 1) % 3], b[i % 3], b[(i % 3 + 1) % 3], out Vec3 on1, out Vec3 on2);
+                        if (d < info.heuristicDistance)
+                        {
+                            info.heuristicDistance = d;
+                            info.pointOnTooth1 = on1;
+                            info.pointOnTooth2 = on2;
+                        }
+                    }
+                }
             }
             return info;
         }
