@@ -44,8 +44,8 @@ namespace DentalProcessors.Tests
             var (exit, output) = Start.Run("ShrinkGingivaProcessor", DentureCase);
             Assert.Equal(0, exit);
             Assert.Contains("Applicable teeth (priority 0): 11 12", output);
-            // Both teeth get the one shrunk gingiva: 0.5 mm down, but for the 6 corners under the teeth (radius S = 1 mm).
-            Assert.Equal(2, output.Split('\n').Count(l => l.Contains("GingivaShrinkPart: 45 vertices, 64 triangles, centre (4, 0, -0.433)")));
+            // Both teeth get the one shrunk gingiva: 0.5 mm down, but for the 15 corners under the teeth (radius S = 1 mm from their surfaces).
+            Assert.Equal(2, output.Split('\n').Count(l => l.Contains("GingivaShrinkPart: 45 vertices, 64 triangles, centre (4, 0, -0.333)")));
 
             var undone = Start.Run("ShrinkGingivaProcessor", DentureCase, "--undo");
             Assert.DoesNotContain("GingivaShrinkPart", undone.Output);
@@ -112,6 +112,15 @@ namespace DentalProcessors.Tests
             brush.ResetNonShrinkLabels(part, false);
             Assert.All(part.GetDeformationWeights(), w => Assert.Equal(1.0, w));
             Assert.Equal(FeatureLabel.None, part.GetVertexFeatureLabel(2));
+
+            // Near the teeth: the corners 1 mm below the middle of a tooth's surface, far from its corners, are kept.
+            Tooth t = Tooth(scene.Jaw, 11, 1);
+            t.SetConstructionParam(ConstructionParam.GingivaShrink_P_RadiusP, 1.5);
+            t.AddPart(part);
+            t.AddPart(Part(ToothPartType.AnatomicPart, scene, new double[] { -10, -10, 1, 30, -10, 1, -10, 30, 1 }, 0, 1, 2));
+            using (var shrink = new ShrinkGingivaProcessor { ApplicableTeeth = new List<Tooth> { t } })
+                shrink.AutoApplyNonShrinkLabels(true);
+            Assert.All(part.GetDeformationWeights(), w => Assert.Equal(0.0, w));
         }
 
         [Fact]

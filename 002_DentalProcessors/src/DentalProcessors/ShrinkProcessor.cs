@@ -13,6 +13,7 @@ using System.Linq;
 using DentalBaseDotNet;
 using DentalData;
 using DentalHelperLib;
+using DentalOcclusion;
 
 namespace DentalProcessors
 {
@@ -82,7 +83,7 @@ namespace DentalProcessors
         /// <summary>
         /// Marks, on the input parts of each applicable tooth (pontics only with includePontics),
         /// the vertices within the tooth's shrink radius (GingivaShrink_P_RadiusP) of its other
-        /// parts, so that the body keeps its shape around the teeth.
+        /// parts' surfaces (or inside them), so that the body keeps its shape around the teeth.
         /// </summary>
         public void AutoApplyNonShrinkLabels(bool includePontics)
         {
@@ -159,14 +160,14 @@ namespace DentalProcessors
                 double radius = radiusOf(t);
                 if (double.IsNaN(radius) || radius <= 0 || (!includePontics && ReconstructionTypeCollection.Pontics.Contains(t.ReconstructionType)))
                     continue;
-                List<Vec3> toothVertices = t.Parts.Where(p => !bodyTypes.Contains(p.PartType)).SelectMany(p => p.GetVerticesInWorld()).ToList();
+                List<Vec3[]> toothTriangles = t.Parts.Where(p => !bodyTypes.Contains(p.PartType)).SelectMany(p => CollisionDetectionService.GetWorldTriangles(p)).ToList();
                 foreach (ToothPart body in t.GetAllPartsByType(bodyTypes))
                 {
-                    Vec3[] vertices = body.GetVerticesInWorld();
+                    CVertexExtended[] vertices = Occlusions.Measure(body.GetVerticesInWorld(), toothTriangles).Vertices;
                     double[] weights = body.GetDeformationWeights();
                     for (int i = 0; i < vertices.Length; i++)
                     {
-                        if (toothVertices.Any(v => (v - vertices[i]).GetLength() <= radius))
+                        if (vertices[i].Distance <= radius)
                             Mark(body, weights, i, true, label);
                     }
                     body.SetDeformationWeights(weights);
