@@ -251,6 +251,12 @@ namespace DentalProcessors.Tests
             Assert.Equal(Vec3.AxisZ, quick.Dies[0].Direction);
             Assert.Equal(Math.Sqrt(0.5), quick.Dies[1].Direction.x, 6);
             Assert.Empty(scene.ViewerObjects.OfType<ArrowObject>());
+            // Accepting gives each die tooth its die with the bore.
+            quick.FinalizeAction();
+            ToothPart bored = scene.Jaw[11][ToothPartType.ModelDieWithBoreModification];
+            Assert.Equal(80, bored.GetCenter().x, 6);
+            Assert.Equal(Math.Sqrt(0.5), bored.GetMeshData_Direction("BoreDirection", true).Value.x, 6);
+            Assert.Null(scene.Jaw[21][ToothPartType.ModelDieWithBoreModification]);
 
             // The base step shows each bore's direction for editing; undo takes the dies back.
             var step = new ModelDieWithBoreProcessor { ApplicableTeeth = quick.ApplicableTeeth };

@@ -59,6 +59,14 @@ namespace DentalProcessors
         }
 
         /// <summary>
+        /// What accepting makes on each die tooth: the die with its bore.
+        /// </summary>
+        public override ToothPartTypeCollection GetModifiedParts()
+        {
+            return new ToothPartTypeCollection(ToothPartType.ModelDieWithBoreModification);
+        }
+
+        /// <summary>
         /// The model builder settings of an unplated model whose alignment is valid (null counts as valid),
         /// outside the study model mode.
         /// </summary>
@@ -109,6 +117,25 @@ namespace DentalProcessors
                 var die = new DetachableDie { Tooth = t, Origin = part.GetCenter(), Direction = direction };
                 _dies.Add(die);
                 AddDirectionEditInterface(die, die.Origin, die.Direction, Vec3.AxisZ, (float)direction.CalculateInnerAngle(Vec3.AxisZ));
+            }
+        }
+
+        /// <summary>
+        /// Accepting makes (anew) each die's part with the bore on its tooth: a copy of the die tooth's part, the
+        /// bore's origin and direction kept with it (world coordinates, "BoreOrigin", "BoreDirection").
+        /// </summary>
+        public override void FinalizeAction()
+        {
+            base.FinalizeAction();
+            foreach (DetachableDie die in _dies)
+            {
+                var part = new ToothPart(ToothPartType.ModelDieWithBoreModification, GetScene());
+                part.CopyMeshFrom(die.Tooth.GetPartByType(GetInputParts()));
+                part.SetMeshData_Point("BoreOrigin", die.Origin, true);
+                part.SetMeshData_Direction("BoreDirection", die.Direction, true, true);
+                die.Tooth.RemovePartByType(ToothPartType.ModelDieWithBoreModification);
+                die.Tooth.AddPart(part);
+                part.SetProcessorsUsed(GetType());
             }
         }
 
