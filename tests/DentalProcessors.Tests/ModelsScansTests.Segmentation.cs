@@ -81,6 +81,25 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
+        public unsafe void P28_TheSegmentedToothIsCutBelowItsCervicalBorder()
+        {
+            // A wall 12 mm high in two storeys (0-2, 2-12 mm): below a molar's crown (7.5 mm) lies the lower storey, below an incisor's (10 mm) nothing.
+            foreach (int n in new[] { 36, 31 })
+            {
+                DentalBase.IMesh* mesh = DentalBase.IMesh.Create(6, 4);
+                double[] corners = { 0, 0, 0, 1, 0, 0, 0, 0, 2, 1, 0, 2, 0, 0, 12, 1, 0, 12 };
+                int[] triangles = { 0, 1, 3, 0, 3, 2, 2, 3, 5, 2, 5, 4 };
+                for (int i = 0; i < corners.Length; i++)
+                    mesh->Vertices[i] = corners[i];
+                for (int i = 0; i < triangles.Length; i++)
+                    mesh->Triangles[i] = triangles[i];
+                Assert.Equal(RetVal.Ok, MultiToothSegmentationProcessor.RemoveSegmentedToothPartBelowCervicalBorder(mesh, Vec3.AxisZ, n));
+                Assert.Equal(n == 36 ? 2 : 4, mesh->TriangleCount);
+                DentalBase.IMesh.Release(mesh);
+            }
+        }
+
+        [Fact]
         public void P28_SkippingTeethNeedsAnotherSegmentedToothWhenNotAllMaySkip()
         {
             Scene scene = Load("multisegmentation");

@@ -167,15 +167,34 @@ namespace DentalProcessors
             return model;
         }
 
+        /// <summary>The mean height (mm) of a tooth's anatomical crown by its position in the quadrant (1 central incisor ... 8 third molar).</summary>
+        private static readonly double[] CrownHeightByPosition = { 0, 10, 9, 10.5, 8.5, 8, 7.5, 7, 7 };
+
         /// <summary>
-        /// Cuts the segmented tooth's mesh below its cervical border (the axis in the mesh's own frame).
-        /// The border is where the cervical marking labelled the mesh; the marking here labels nothing, so
-        /// nothing lies below it and the mesh stays. Error for a mesh without triangles.
+        /// Cuts the segmented tooth's mesh below its cervical border (the axis in the mesh's own frame): the
+        /// border lies the crown height of a tooth of the number below the mesh's top along the axis, and the
+        /// triangles wholly below it are taken off (their corners stay). Error for a mesh without triangles.
         /// </summary>
         public static unsafe RetVal RemoveSegmentedToothPartBelowCervicalBorder(IMesh* mesh, Vec3 axisOcclusal, int toothNumber)
         {
             if (mesh == null || mesh->TriangleCount == 0)
                 return RetVal.Error;
+            Vec3 axis = axisOcclusal.GetNormalized();
+            double border = double.MinValue;
+            for (int i = 0; i < mesh->VertexCount; i++)
+                border = Math.Max(border, mesh->GetVertex(i).Dot(axis));
+            border -= CrownHeightByPosition[Math.Max(1, Math.Min(8, Tooth.GetPositionInQuadrant(toothNumber)))];
+            int kept = 0;
+            for (int t = 0; t < mesh->TriangleCount; t++)
+            {
+                bool below = true;
+                for (int k = 0; k < 3; k++)
+                    below &= mesh->GetVertex(mesh->Triangles[3 * t + k]).Dot(axis) < border;
+                for (int k = 0; !below && k < 3; k++)
+                    mesh->Triangles[3 * kept + k] = mesh->Triangles[3 * t + k];
+                kept += below ? 0 : 1;
+            }
+            mesh->TriangleCount = kept;
             return RetVal.Ok;
         }
 
