@@ -39,10 +39,12 @@ namespace DentalProcessors
             return IsInside(a[0][0], tp2) || IsInside(b[0][0], tp1);
         }
 
-        /// <summary>Whether the point (world coordinates) lies inside the part's closed mesh.</summary>
+        /// <summary>Whether the point (world coordinates) lies inside the part's closed mesh: rays both ways cross it an odd number of times (an open sheet on one side does not hold it).</summary>
         internal static unsafe bool IsInside(Vec3 point, ToothPart part)
         {
-            return LoadAttachmentProcessor.IsInside(part.GetVerticesInWorld(), part.GetMesh(), point, new Vec3(0.19, 0.37, 0.91));
+            Vec3[] corners = part.GetVerticesInWorld();
+            var direction = new Vec3(0.19, 0.37, 0.91);
+            return LoadAttachmentProcessor.IsInside(corners, part.GetMesh(), point, direction) && LoadAttachmentProcessor.IsInside(corners, part.GetMesh(), point, direction * -1);
         }
 
         // The bone reduction profiles are what the bone reduction profile step leaves in the case:
