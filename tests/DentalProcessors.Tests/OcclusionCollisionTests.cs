@@ -56,6 +56,11 @@ namespace DentalProcessors.Tests
             crossing.MatrixToWorld = Matrix4.Translation(new Vec3(10, 0, 0));
             Assert.False(CollisionDetectionService.DoToothPartsCollide(floor, crossing, 1));
             Assert.False(CollisionDetectionService.DoToothPartsCollide(floor, floor, 1));
+            // A closed part wholly inside another collides with it, either way round.
+            ToothPart outer = Part(new ToothPart(ToothPartType.Implant, scene), null, new double[] { 0, 0, 0, 10, 0, 0, 0, 10, 0, 0, 0, 10 }, 0, 2, 1, 0, 1, 3, 0, 3, 2, 1, 2, 3);
+            ToothPart inner = Part(new ToothPart(ToothPartType.AnchorPin, scene), null, new double[] { 1, 1, 1, 2, 1, 1, 1, 2, 1, 1, 1, 2 }, 0, 2, 1, 0, 1, 3, 0, 3, 2, 1, 2, 3);
+            Assert.True(CollisionDetectionService.DoToothPartsCollide(outer, inner, 0));
+            Assert.True(CollisionDetectionService.DoToothPartsCollide(inner, outer, 0));
         }
 
         [Fact]
@@ -127,6 +132,16 @@ namespace DentalProcessors.Tests
             Assert.Equal(2, crown.GetMesh()->GetVertex(1).z, 9);
             Assert.Equal(0, MinThicknessMarkerMaker.GetLastAssureThicknessRemainingError(crown), 9);
 
+            // On a box, each face of the marker stands at the full thickness, at the box's corners too.
+            var t17 = new Tooth(17);
+            scene.Jaw.AddTooth(t17);
+            t17.SetConstructionParam(ConstructionParam.MinThickness, 0.8);
+            ToothPart box = Part(new ToothPart(ToothPartType.CrownBottom, scene), t17, new double[] { 0, 0, 0, 4, 0, 0, 4, 4, 0, 0, 4, 0, 0, 0, 4, 4, 0, 4, 4, 4, 4, 0, 4, 4 },
+                0, 2, 1, 0, 3, 2, 4, 5, 6, 4, 6, 7, 0, 1, 5, 0, 5, 4, 1, 2, 6, 1, 6, 5, 2, 3, 7, 2, 7, 6, 3, 0, 4, 3, 4, 7);
+            IMesh* boxMarker = MinThicknessMarkerMaker.GetMarker(t17).GetMesh();
+            for (int i = 0; i < 8; i++)
+                Assert.Equal(0, (boxMarker->GetVertex(i) - (new Vec3(2, 2, 2) + (box.GetMesh()->GetVertex(i) - new Vec3(2, 2, 2)) * 1.4)).GetLength(), 9);
+
             // A pontic sits on no bottom, so it has no marker type.
             Assert.Equal(ToothPartType.Undefined, MinThicknessMarkerMaker.GetMinThicknessMarkerTypeForCrownType(tooth, ToothPartType.PonticPart));
         }
@@ -182,6 +197,10 @@ namespace DentalProcessors.Tests
                 // Only intersections are kept by default: the antagonist 1 mm away is in no range.
                 Assert.Empty(indicator.GetTeethWithinThisRange(0, 10));
             }
+            // Models that cross with no corner of either inside the other intersect too: 21's long edge runs through 11.
+            Part(t21[ToothPartType.ModelBuilder], null, new double[] { 1, 1, -3, 1.5, 1, -3, 1, 1.5, -3, 1, 1, 6 }, 0, 2, 1, 0, 1, 3, 0, 3, 2, 1, 2, 3);
+            using (var indicator = new HeuristicNeighborAndAntagonistToothIntersectionAndDistanceIndicator(new Viewer(), new List<Tooth> { t11 }, ToothPartType.ModelBuilder))
+                Assert.Single(indicator.GetTeethIntersecting());
         }
 
         [Fact]
@@ -202,7 +221,7 @@ namespace DentalProcessors.Tests
             var (exit, output) = Start.Run("MinThicknessMarkerMakerService", Case("minthickness"));
             Assert.Equal(0, exit);
             Assert.Contains("MakeMarker: done", output);
-            Assert.Contains("MinThicknessMarker: 8 vertices, 10 triangles, centre (0, 0, 2.392), hidden", output);
+            Assert.Contains("MinThicknessMarker: 8 vertices, 10 triangles, centre (0, 0, 2.569), hidden", output);
             // 17 has no preparation: no marker.
             Assert.Equal(1, output.Split('\n').Count(l => l.Contains("  MinThicknessMarker:")));
         }
