@@ -252,6 +252,16 @@ namespace DentalProcessors.Tests
             Assert.Equal(0.0, rms, 9);
             Assert.Equal(0.0, placement.Mult(Vec3.Zero).distanceTo(new Vec3(0.3, -0.2, 0.1)), 9);
             Assert.True(double.IsNaN(AbutmentMarkerProcessor.Register(t, null, libraryGeometry, 0.0, Vec3.Zero, ref placement, false, 0f, false)));
+            // The same scan with its top vertices first, 0.05 mm lower, clicked on its top: it converges onto it.
+            DentalBase.IMesh* scanMesh = scan.GetMesh(), geometryMesh = libraryGeometry.GetMesh();
+            for (int i = 0; i < 8; i++)
+                scanMesh->SetVertex(i, geometryMesh->GetVertex(7 - i));
+            for (int i = 0; i < 36; i++)
+                scanMesh->Triangles[i] = 7 - geometryMesh->Triangles[i];
+            scan.MatrixToWorld = Matrix4.Translation(new Vec3(-0.1, 0.2, -0.05));
+            Matrix4 lower = Matrix4.Identity;
+            Assert.Equal(0.0, AbutmentMarkerProcessor.Register(t, scan, libraryGeometry, 0.0, new Vec3(-0.1, 0.2, 6.95), ref lower, false, 0f, false), 9);
+            Assert.Equal(0.0, lower.Mult(Vec3.Zero).distanceTo(new Vec3(-0.1, 0.2, -0.05)), 9);
 
             // Accepted: the geometry becomes the matched abutment top; the step extracts the implant reference object.
             libraryGeometry.MatrixToWorld = placement;

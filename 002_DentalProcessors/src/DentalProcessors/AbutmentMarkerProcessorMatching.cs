@@ -17,9 +17,9 @@ public partial class AbutmentMarkerProcessor
 
     /// <summary>
     /// Registers the library geometry (geom) on the scan of the scan abutment: the translation that
-    /// best fits the geometry's points to the nearest scan vertices (iterative closest points,
-    /// starting with the geometry's centre on the centre of the scan around the click position, or
-    /// where the geometry is with matchExactGeometry). The geometry's lower part, below the height
+    /// best fits the geometry's points to the nearest points of the scan's surface (iterative closest
+    /// points, starting with the geometry's centre on the centre of the scan within the geometry's
+    /// size of the click position, or where the geometry is with matchExactGeometry). The geometry's lower part, below the height
     /// factor of its extent along its occlusal axis (the upper part with invertGeometryDiscardFactor),
     /// is left out, as the scan does not show it; edges longer than refineMaxEdgeLength add points.
     /// out_matrix is the geometry's new placement; the result is the remaining root mean square
@@ -36,14 +36,14 @@ public partial class AbutmentMarkerProcessor
         if (!matchExactGeometry && !clickPos.isNaN_Or_Infinity)
         {
             double reach = points.Max(p => p.distanceTo(centre));
-            List<Vec3> near = target.Where(q => q.distanceTo(clickPos) <= reach).ToList();
+            List<Vec3> near = target.Where(q => q.distanceTo(clickPos) <= 2 * reach).ToList();
             shift = (near.Count > 0 ? Centre(near) : clickPos) - centre;
         }
         for (int iteration = 0; iteration < 50; iteration++)
         {
             Vec3 step = Vec3.Zero;
             foreach (Vec3 p in points)
-                step = step + (Nearest(target, p + shift) - (p + shift));
+                step = step + (Nearest(scan, target, p + shift) - (p + shift));
             step = step / points.Count;
             shift = shift + step;
             if (step.GetLength() < 1e-9)
@@ -53,7 +53,7 @@ public partial class AbutmentMarkerProcessor
         double squares = 0;
         foreach (Vec3 p in points)
         {
-            double d = Nearest(target, p + shift).distanceTo(p + shift);
+            double d = Nearest(scan, target, p + shift).distanceTo(p + shift);
             squares += d * d;
         }
         return Math.Sqrt(squares / points.Count);
@@ -96,12 +96,20 @@ public partial class AbutmentMarkerProcessor
         return sum / count;
     }
 
-    private static Vec3 Nearest(Vec3[] candidates, Vec3 p)
+    /// <summary>The point of the scan (its vertices in world coordinates, candidates) nearest to p, on its triangles too.</summary>
+    private static unsafe Vec3 Nearest(ToothPart scan, Vec3[] candidates, Vec3 p)
     {
         Vec3 best = candidates[0];
         foreach (Vec3 q in candidates)
             if (q.distanceTo(p) < best.distanceTo(p))
                 best = q;
+        DentalBase.IMesh* mesh = scan.GetMesh();
+        for (int i = 0; i < mesh->TriangleCount; i++)
+        {
+            Vec3 q = CollisionDetectionService.ClosestPointOnTriangle(p, new[] { candidates[mesh->Triangles[3 * i]], candidates[mesh->Triangles[3 * i + 1]], candidates[mesh->Triangles[3 * i + 2]] });
+            if (q.distanceTo(p) < best.distanceTo(p))
+                best = q;
+        }
         return best;
     }
 
