@@ -272,6 +272,15 @@ namespace DentalProcessors.Tests
 
                 margin.UndoAction();
                 Assert.Null(t[ToothPartType.Preparation]);
+
+                // The scan moved: the margin drawn on it where it stands cuts it the same way.
+                Vec3 moved = new Vec3(-4, 2, 1.5);
+                t[ToothPartType.Prep].MatrixToWorld = Matrix4.Translation(moved);
+                for (int k = 0; k < 8; k++)
+                    margin.m_DrawInterfaceFreeClosed.Points[k] += moved;
+                RunBehindLicence(margin, t);
+                Assert.Equal(24, t[ToothPartType.Preparation].TriangleCount);
+                Assert.All(t[ToothPartType.Preparation].GetVerticesInWorld(), p => Assert.True(p.z >= 3.5 - 1e-9));
             }
         }
 

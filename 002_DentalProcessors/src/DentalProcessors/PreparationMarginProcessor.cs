@@ -265,7 +265,9 @@ namespace DentalProcessors
             ToothPart search = SearchPartOf(t);
             if (search == null || search.TriangleCount == 0 || prepline == null || prepline.PointCount < 3)
                 return null;
-            return GenerateToothPartFrom(t, search, prepline.PointsLocal, OcclusalDirection(t, search));
+            // The margin and the direction (world coordinates) in the scan's coordinates, as its vertices are.
+            Matrix4 toScan = search.MatrixToWorld.Inverse();
+            return GenerateToothPartFrom(t, search, prepline.PointsGlobal.ConvertAll(toScan.Mult), toScan.MultDirMatrix(OcclusalDirection(t, search)).GetNormalized());
         }
 
         /// <summary>Makes the tooth's part from the scan inside the margin (in the scan's coordinates), on the axis's side.</summary>
@@ -306,7 +308,7 @@ namespace DentalProcessors
             }
             part.SetMesh(mesh);
             part.MatrixToWorld = search.MatrixToWorld;
-            part.AxisOcclusal = axis;
+            part.AxisOcclusal = search.MatrixToWorld.MultDirMatrix(axis).GetNormalized();
             if (!m_TeethWithNewPart.Contains(t))
                 m_TeethWithNewPart.Add(t);
             return part;
