@@ -226,7 +226,8 @@ namespace DentalProcessors.Tests
             scene.Jaw.AddTooth(t);
             t.SetConstructionParam(ConstructionParam.MinThickness, 0.4);
             AddPart(t, ToothPartType.Preparation, Square(1, 2), 0, 1, 2, 0, 2, 3);
-            AddPart(t, ToothPartType.Abutment, Square(1, 2.1), 0, 1, 2, 0, 2, 3);
+            // The finished abutment keeps the information of the edit it was made with: the edit starts again from it.
+            AddPart(t, ToothPartType.Abutment, Square(1, 2.1), 0, 1, 2, 0, 2, 3).SetMeshData_Int("AbutmentEditInformationDesignImplementationVersion", 2);
 
             var edit = new AbutmentEditInterface(scene, t, 2, 2, CancellationToken.None);
             Assert.Null(t[ToothPartType.Abutment]);
@@ -245,6 +246,15 @@ namespace DentalProcessors.Tests
             Assert.Throws<OperationCanceledException>(() => new AbutmentEditInterface(scene, other, 2, 2, new CancellationToken(true)));
             Assert.Null(other[ToothPartType.AbutmentEditInterface]);
             Assert.NotNull(other[ToothPartType.Abutment]);
+
+            // A bar pillar made again takes the bar's parameters, not its shape, and replaces the pillar it had.
+            ToothPart bar = AddPart(other, ToothPartType.Bar, new double[] { -9, -1, 3, 9, -1, 3, 9, 1, 3 }, 0, 1, 2);
+            bar.SetMeshData_Double("AbutmentTopConstructionParam_" + ConstructionParam.MinThickness, 0.6);
+            ToothPart oldPillar = AddPart(other, ToothPartType.BarPillardummyInsDirEdit, Square(0.5, 1), 0, 1, 2, 0, 2, 3);
+            var pillar = new BarPillarEditInterface(scene, other);
+            Assert.Equal(new[] { pillar }, other.GetAllPartsByType(ToothPartType.BarPillardummyInsDirEdit));
+            Assert.Equal(oldPillar.GetVerticesInWorld(), pillar.GetVerticesInWorld());
+            Assert.Equal(0.6, pillar.GetAbutmentTopConstructionParam(ConstructionParam.MinThickness));
         }
     }
 }

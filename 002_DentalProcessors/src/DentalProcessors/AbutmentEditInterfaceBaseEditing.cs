@@ -1,6 +1,7 @@
 /*
  * The editing of the abutment edit interfaces, which no file declared: the part is made for a tooth
- * from the part it replaces (its shape is copied), and its edit object keeps what the user does with
+ * from the part of its type it replaces (its shape is copied) and the construction parameters of the
+ * part given, and its edit object keeps what the user does with
  * it. The corners of the shape are its control points: a press on the part makes the corner nearest
  * to it the active one, a drag with the left button moves it to where the mouse ray meets the snap
  * surface (the parts it snaps to, or all the tooth's parts), fast; the release or the next frame
@@ -68,7 +69,8 @@ namespace DentalProcessors
 		public int AbutmentDesignImplementationVersion => m_AbutmentDesignImplementationVersion;
 
 		/// <summary>
-		/// Makes the shape again from the part given (its mesh and occlusal axis; the part itself keeps its own), takes
+		/// Takes the shape (mesh and occlusal axis) of the tooth's former part of this type, which it replaces, and the
+		/// construction parameters of the part given (with its shape too when that part keeps an edit's information), takes
 		/// the tooth's emergence profile edit interface as the current one unless it is not to be used, drops the active
 		/// point and snaps the corners to the snap surface.
 		/// </summary>
@@ -79,11 +81,20 @@ namespace DentalProcessors
 			if (t == null)
 				return;
 			ToothPart source = reloadConstructionParametersFromThisAbutmentTop;
+			ToothPart replaced = t.GetAllPartsByType(PartType).Find(p => p != this && !p.IsDisposedViewerObject);
+			if (replaced != null)
+			{
+				CopyMeshFrom(replaced);
+				MatrixToWorld = replaced.MatrixToWorld;
+				AxisOcclusal = replaced.AxisOcclusal;
+				t.RemovePart(replaced);
+			}
 			if (source != null && source != this && !source.IsDisposedViewerObject)
 			{
-				CopyMeshFrom(source);
-				MatrixToWorld = source.MatrixToWorld;
-				AxisOcclusal = source.AxisOcclusal;
+				if (source.GetMeshData_Int("AbutmentEditInformationDesignImplementationVersion").HasValue)
+					RestoreAbutmentEditInformationFromToothPart(source, true);
+				else
+					CopyAbutmentTopConstructionParams(source, this);
 			}
 			m_CurrentEmergenceProfileEditInterfaceOnLastReinitialization = (UseEmergenceEditInterface ?? true) ? t[ToothPartType.EmergenceProfilePart] as EmergenceProfileEditInterface : null;
 			ClearActiveControlPointID();
