@@ -63,5 +63,35 @@ namespace DentalProcessors.Tests
             var violations = ConnectorProcessor.CheckConnectorSizeConstraints(jaw.Teeth.ToList(), false, null);
             Assert.Equal(ConstructionParam.Bridge_AreaMaximum, Assert.Single(violations[connector]));
         }
+
+        [Fact]
+        public void P9_ConnectorIsMeasuredInsideItsTubeFollowsItsPartsAndToothToToothHasASize()
+        {
+            Jaw jaw = LoadJaw();
+            Tooth t45 = jaw.Teeth.Single(t => t.ToothNumber == 45), t46 = jaw.Teeth.Single(t => t.ToothNumber == 46);
+            ToothPart crown46 = t46[ToothPartType.RetentionCrown];
+            // 46's crown a little lower, nearer and to the side: a short slanting 3.5 x 2.5 connector.
+            crown46.MatrixToWorld = Matrix4.Translation(new Vec3(-0.5, 0.7, -0.3));
+            t45.SetConstructionParam(ConstructionParam.ConnectorSizeType, (double)ConnectorSizeType.WidthAndHeightOnly);
+            t45.SetConstructionParam(ConstructionParam.ConnectorWidth, 3.5);
+            t45.SetConstructionParam(ConstructionParam.ConnectorHeight, 2.5);
+            var connector = new ConnectorPart(t45.PartOfHighestLevel.Scene, t45, t46, true, null, false);
+            ConnectorPart.ConnectorSize size = connector.CalculateThickness(false);
+            Assert.Equal(3.5, size.minWidth, 6);
+            Assert.Equal(2.5, size.minHeight, 6);
+
+            // The crown moved on by 1.5 mm: the connector's centre on it goes along, the one on 45 stays.
+            Vec3 centre1 = connector.Center1OfLastUpdate, centre2 = connector.Center2OfLastUpdate;
+            crown46.MatrixToWorld = Matrix4.Translation(new Vec3(1, 0.7, -0.3));
+            connector.UpdateConnector(false, false, true, null);
+            Assert.Equal(0.0, connector.Center1OfLastUpdate.distanceTo(centre1), 9);
+            Assert.Equal(0.0, connector.Center2OfLastUpdate.distanceTo(centre2 + new Vec3(1.5, 0, 0)), 9);
+
+            // Joined tooth to tooth across a gap of 0.2 mm, the connection is as large as the crowns' faces.
+            crown46.MatrixToWorld = Matrix4.Translation(new Vec3(-1.8, 0, 0));
+            connector.IsToothToTooth = true;
+            connector.UpdateConnector(true, false, true, null);
+            Assert.Equal(36.0, connector.GetMeshData_Double("ConnectorPart_ConnectorSizeReachedWidth") * connector.GetMeshData_Double("ConnectorPart_ConnectorSizeReachedHeight"));
+        }
     }
 }

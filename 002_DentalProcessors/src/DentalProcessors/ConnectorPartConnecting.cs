@@ -46,7 +46,7 @@ namespace DentalProcessors
 
         /// <summary>
         /// Makes the connector's shape again from its parts: with resetCenterPoints (or a centre not known) both
-        /// centres are guessed anew; a connector the user changed is only made again with evenIfModifiedByUser. The
+        /// centres are guessed anew, else they go along with their parts; a connector the user changed is only made again with evenIfModifiedByUser. The
         /// update events are raised before and after with raiseUpdateEvents. A connector that cannot be made (a part
         /// missing, no shape) is marked bad.
         /// </summary>
@@ -68,8 +68,17 @@ namespace DentalProcessors
                 IsBadConnector = !createToothToToothConnectorDummy(watchDog);
             else
             {
+                Matrix4? moved1 = GetMeshData_Matrix4("ConnectorPart_Part1MatrixOfLastUpdate"), moved2 = GetMeshData_Matrix4("ConnectorPart_Part2MatrixOfLastUpdate");
                 if (resetCenterPoints || m_Center1.isNaN_Or_Infinity || m_Center2.isNaN_Or_Infinity)
                     ResetCenterPoints(true);
+                else if (moved1.HasValue && moved2.HasValue)
+                {
+                    // The centres kept go along with their parts, as these moved since the last update.
+                    m_Center1 = (moved1.Value.Inverse() * m_part1.MatrixToWorld).Mult(m_Center1);
+                    m_Center2 = (moved2.Value.Inverse() * m_part2.MatrixToWorld).Mult(m_Center2);
+                }
+                SetMeshData_Matrix4("ConnectorPart_Part1MatrixOfLastUpdate", m_part1.MatrixToWorld);
+                SetMeshData_Matrix4("ConnectorPart_Part2MatrixOfLastUpdate", m_part2.MatrixToWorld);
                 Vec3 up = DetermineAxisTopFromTeeth();
                 double width = ConnectorWidth, height = ConnectorHeight;
                 if (ConnectorSizeType == ConnectorSizeType.AreaOnly || !(width > 0) || !(height > 0))
@@ -190,9 +199,10 @@ namespace DentalProcessors
 
         /// <summary>
         /// The smallest cross-section of the object between the two centres (the flags are not used here): sampled
-        /// every tenth of the way, leaving out the ends within maxOverrunThreshold of a centre (where the connector
-        /// runs into the teeth) when the connector is longer than twice that. attachmentDistance is the centres'
-        /// distance. All NaN when nothing could be measured.
+        /// in the middles of eleven equal pieces of the way (never at a centre, where the connector ends), leaving out
+        /// the ends within maxOverrunThreshold of a centre (where the connector runs into the teeth) when the
+        /// connector is longer than twice that. attachmentDistance is the centres' distance. All NaN when nothing
+        /// could be measured.
         /// </summary>
         static ConnectorSize MeasureSmallestCrossSection(ViewerObject obj, Vec3 c1, Vec3 c2, Vec3 up, double maxOverrunThreshold)
         {
@@ -204,7 +214,7 @@ namespace DentalProcessors
             double reach = Math.Max(obj.GetSizeInDirection(up), obj.GetSizeInDirection(direction.Cross(up)));
             for (int i = 0; i <= 10; i++)
             {
-                double along = skip + (smallest.attachmentDistance - 2 * skip) * i / 10.0;
+                double along = skip + (smallest.attachmentDistance - 2 * skip) * (i + 0.5) / 11.0;
                 ConnectorSize size;
                 if (!MeasureCrossSection(obj, c1 + direction * along, direction, up.GetOrthogonalized(direction).GetNormalized(), reach, out size))
                     continue;
@@ -259,7 +269,8 @@ namespace DentalProcessors
         /// <summary>
         /// A tooth-to-tooth connection: the connector keeps no shape of its own; it holds when the two parts come within
         /// the largest distance between teeth the setting allows. The size reached is the smaller of the two parts'
-        /// cross-sections at their nearest point, across the line between their centres.
+        /// cross-sections at their nearest points, across the line between their centres, each that distance inside its
+        /// part (the plane through a nearest point only touches the part).
         /// </summary>
         public bool createToothToToothConnectorDummy(AsyncOperationWatchDog watchDog)
         {
@@ -275,8 +286,10 @@ namespace DentalProcessors
             Vec3 up = DetermineAxisTopFromTeeth().GetOrthogonalized(direction).GetNormalized();
             double reach = Math.Max(m_part1.GetSizeInDirection(up), m_part2.GetSizeInDirection(up));
             ConnectorSize size1, size2;
-            bool measured1 = MeasureCrossSection(m_part1, contact.LocationGlobal, direction, up, reach, out size1);
-            bool measured2 = MeasureCrossSection(m_part2, contact.LocationGlobal, direction, up, reach, out size2);
+            double depth = Config.ApplicationSettings.BridgeConnectorToothToToothMaxDistanceBetweenTeeth;
+            Vec3 contact2 = m_part2.findNearestPoint(contact.LocationGlobal).LocationGlobal;
+            bool measured1 = MeasureCrossSection(m_part1, contact.LocationGlobal - direction * depth, direction, up, reach, out size1);
+            bool measured2 = MeasureCrossSection(m_part2, contact2 + direction * depth, direction, up, reach, out size2);
             ConnectorSize size = !measured2 || (measured1 && size1.minArea <= size2.minArea) ? size1 : size2;
             size.attachmentDistance = 0;
             StoreConnectorSizeReached(size);
