@@ -37,6 +37,37 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
+        public void P23_GuideMergesMakeThePartTheyNameFromTheGuidesParts()
+        {
+            Scene scene = LoadGuides();
+            Tooth t46 = Tooth(scene, 46), t36 = Tooth(scene, 36);
+            // The guide's top on both sites, its bottom (from the case) on 46, a sleeve support on each site.
+            ToothPart top = Plate(scene, t46, ToothPartType.SurgicalGuideTop);
+            t36.AddPart(top);
+            Plate(scene, t46, ToothPartType.SurgicalGuideSleeveSupport);
+            Plate(scene, t36, ToothPartType.SurgicalGuideSleeveSupport);
+            // The fixation guide's top and bottom on 36.
+            Plate(scene, t36, ToothPartType.FixationGuideTop);
+            Plate(scene, t36, ToothPartType.DesignedFixationGuide);
+            using (var merge = new SurgicalGuideMergePartsProcessor { ApplicableTeeth = { t46, t36 } })
+            using (var fixation = new SurgicalGuideMergeFixationGuideProcessor { ApplicableTeeth = { t36 } })
+            {
+                merge.InvokeRunInternalOnSingleTooth(t46);
+                merge.InvokeRunInternalOnSingleTooth(t36);
+                ToothPart guide = Assert.Single(merge.currentResults);
+                Assert.Equal(ToothPartType.SurgicalGuideMergedTrayAndFixationGuide, guide.PartType);
+                Assert.Same(guide, t36[ToothPartType.SurgicalGuideMergedTrayAndFixationGuide]);
+                // Top, bottom (2 triangles), both sleeve supports and the fixation guide's top and bottom.
+                Assert.Equal(7, guide.TriangleCount);
+                Assert.Null(t46[ToothPartType.MergedCrownsAndAppliances]);
+
+                fixation.InvokeRunInternalOnSingleTooth(t36);
+                // The fixation guide's top and bottom and 36's sleeve support.
+                Assert.Equal(3, t36[ToothPartType.ConstructionBasePreview].TriangleCount);
+            }
+        }
+
+        [Fact]
         public void P23_GuideFreeformTellsWhetherStackedGuidesIntersect()
         {
             Scene scene = LoadGuides();

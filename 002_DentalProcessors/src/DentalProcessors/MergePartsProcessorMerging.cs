@@ -16,13 +16,15 @@ namespace DentalProcessors
         /// <summary>
         /// The waxup and the connectors of its teeth, in world coordinates, as one mesh (the union of the meshes
         /// stands in for the boolean merge). A part on several teeth becomes a merged bridge, a waxup of one tooth a
-        /// merged anatomic waxup, another part of one tooth (a crown) a merged crown. Null when nothing is left to merge.
+        /// merged anatomic waxup, another part of one tooth (a crown) a merged crown. A guide merge joins the guide's
+        /// parts of its teeth instead of the connectors, into the part it names. Null when nothing is left to merge.
         /// </summary>
         protected ToothPart createWaxUpMerge(ToothPart waxUp, bool forVisualizationOnly, ToothProcessorException processorException, AsyncOperationWatchDog watchDog)
         {
             List<ToothPart> sources = new List<ToothPart> { waxUp };
+            ToothPartTypeCollection guide = GetGuidePartsToMerge();
             foreach (Tooth t in waxUp.Teeth)
-                foreach (ToothPart connector in t.GetAllPartsByType(ToothPartTypeCollection.ConnectingParts))
+                foreach (ToothPart connector in t.GetAllPartsByType(guide.Count > 0 ? guide : ToothPartTypeCollection.ConnectingParts))
                     if (!sources.Contains(connector) && connector.TriangleCount > 0)
                         sources.Add(connector);
             if (watchDog != null && watchDog.CancellationPending)
@@ -30,7 +32,7 @@ namespace DentalProcessors
             IMesh* mesh = AppendMeshesInWorld(sources);
             if (mesh == null)
                 return null;
-            ToothPartType type = waxUp.Teeth.Count > 1 ? ToothPartType.MergedBridge : ToothPartTypeCollection.WaxupsAnatomicFirst.Contains(waxUp.PartType) ? ToothPartType.MergedAnatomicWaxup : ToothPartType.MergedCrownsAndAppliances;
+            ToothPartType type = guide.Count > 0 ? GetModifiedParts()[0] : waxUp.Teeth.Count > 1 ? ToothPartType.MergedBridge : ToothPartTypeCollection.WaxupsAnatomicFirst.Contains(waxUp.PartType) ? ToothPartType.MergedAnatomicWaxup : ToothPartType.MergedCrownsAndAppliances;
             ToothPart merged = new ToothPart(type, waxUp.Scene);
             merged.SetMesh(mesh);
             ClearSubObjectData(merged);
