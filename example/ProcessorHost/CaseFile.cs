@@ -14,6 +14,7 @@
 //   dicom <nx> <ny> <nz> <voxel size> <density>      (a DICOM volume, every voxel of the density in HU; after a planning line it gets its registration information)
 //   voxels <i0> <j0> <k0> <i1> <j1> <k1> <density>   (a box of voxels of the volume above, corners included)
 //   axis <Tooth axis property> <x> <y> <z>      (an axis of the tooth above, e.g. AxisOcclusal, AxisInsertion)
+//   partaxis <ToothPart axis property> <x> <y> <z>  (an axis of the part above, as a library part brings it, e.g. AxisOcclusal)
 //   flag <Tooth property> <value>               (a flag of the tooth above, e.g. ConnectToMesialNeighbor)
 //
 // A param, implant or part line belongs to the tooth line above it. Blank lines and lines starting with # are skipped.
@@ -90,12 +91,14 @@ namespace ProcessorHost
                             placed = part;
                             break;
                         case "axis":
-                            if (tooth == null)
-                                throw new FormatException("an axis needs a tooth line above it");
-                            var axis = typeof(Tooth).GetProperty(f[1]);
+                        case "partaxis":
+                            object owner = f[0] == "axis" ? (object)tooth : placed;
+                            if (owner == null)
+                                throw new FormatException($"{f[0]} needs a {(f[0] == "axis" ? "tooth" : "part")} line above it");
+                            var axis = owner.GetType().GetProperty(f[1]);
                             if (axis == null || axis.PropertyType != typeof(DentalBaseDotNet.Vec3))
-                                throw new FormatException($"no tooth axis '{f[1]}'");
-                            axis.SetValue(tooth, new DentalBaseDotNet.Vec3(double.Parse(f[2], CultureInfo.InvariantCulture), double.Parse(f[3], CultureInfo.InvariantCulture), double.Parse(f[4], CultureInfo.InvariantCulture)));
+                                throw new FormatException($"no {f[0]} '{f[1]}'");
+                            axis.SetValue(owner, new DentalBaseDotNet.Vec3(double.Parse(f[2], CultureInfo.InvariantCulture), double.Parse(f[3], CultureInfo.InvariantCulture), double.Parse(f[4], CultureInfo.InvariantCulture)));
                             break;
                         case "flag":
                             if (tooth == null)

@@ -128,8 +128,6 @@ namespace DentalData
         public unsafe void ApplyTransformationToMesh()
         {
             DentalBaseDotNet.Matrix4 m = MatrixToWorld;
-            // The part stays where it is in the world, and so does its occlusal axis.
-            m_AxisOcclusal = AxisOcclusal;
             if (GetMesh() != null)
                 DentalBase.IMesh.Transform(GetMesh(), m);
             TransformMeshData(m);
@@ -163,10 +161,10 @@ namespace DentalData
 
         private DentalBaseDotNet.Vec3? m_AxisOcclusal;
 
-        /// <summary>The part's occlusal axis; unless set, the z axis of its placement.</summary>
+        /// <summary>The part's occlusal axis; NaN unless set (its callers test for that and take their own fallbacks).</summary>
         public DentalBaseDotNet.Vec3 AxisOcclusal
         {
-            get { return m_AxisOcclusal ?? MatrixToWorld.MultDirMatrix(DentalBaseDotNet.Vec3.AxisZ); }
+            get { return m_AxisOcclusal ?? DentalBaseDotNet.Vec3.NaN; }
             set { m_AxisOcclusal = value; }
         }
 

@@ -308,8 +308,8 @@ namespace DentalProcessors.Tests
                 // A margin above the whole scan leaves no triangle inside.
                 using (var high = new MeshCurveObjectDotNet(new[] { new Vec3(5, 0, 7), new Vec3(0, 5, 7), new Vec3(-5, 0, 7) }))
                     Assert.Null(margin.GenerateToothPart(t, high, true));
-                // Without an axis there is no occlusal side.
-                t.AxisInsertion = t[ToothPartType.Prep].AxisOcclusal = Vec3.NaN;
+                // Without an axis (none of the tooth, none of the scan) there is no occlusal side.
+                t.AxisInsertion = Vec3.NaN;
                 using (MeshCurveObjectDotNet guessed = margin.GuessInitialMargin(t, new List<Vec3>()))
                     Assert.Null(margin.GenerateToothPart(t, guessed, true));
                 Assert.Null(t[ToothPartType.Preparation]);

@@ -90,7 +90,8 @@ namespace DentalProcessors.Tests
         {
             Scene scene = ProcessorHost.CaseFile.Load(Case("pontic"));
             Tooth gap = scene.Jaw.Teeth.Single(t => t.ToothNumber == 21);
-            ToothPart model = new ToothPart(ToothPartType.Pontic, scene, PonticModel);
+            // With the occlusal axis the step gives a model it loads.
+            ToothPart model = new ToothPart(ToothPartType.Pontic, scene, PonticModel) { AxisOcclusal = Vec3.AxisZ };
             gap.AddPart(model);
             // The antagonist's bottom lies at z = 9; the model's top at z = 7.
             PlacePonticProcessor.MoveModelAgainstAntagonist(model, 0.5);
