@@ -177,22 +177,26 @@ namespace DentalData
             return number / 10 >= 1 && number / 10 <= 4 && number % 10 >= 1 && number % 10 <= 8;
         }
 
-        /// <summary>The tooth's place along its arch from the patient's right (1-8 right side, 9-16 left side; lower jaw 101-116).</summary>
+        /// <summary>
+        /// The tooth's place in the row of teeth round the mouth: upper jaw from 18 (1) to 28 (16), lower jaw from
+        /// 38 (101) to 48 (116). The two jaws' rows run in opposite directions, as the callers read them: in rows
+        /// of as many teeth, a tooth's antagonist stands at count - 1 - its index.
+        /// </summary>
         public static int ArchPosition(int number)
         {
             int quadrant = number / 10, position = number % 10;
-            int place = quadrant == 1 || quadrant == 4 ? 9 - position : 8 + position;
+            int place = quadrant % 2 == 1 ? 9 - position : 8 + position;
             return quadrant <= 2 ? place : 100 + place;
         }
 
         /// <summary>The number of the tooth that stands opposite in the other jaw (FDI: quadrant 1 faces 4, 2 faces 3); 0 for tooth 0.</summary>
         public int ToothNumberInAntagonistJaw => ToothNumber / 10 >= 1 && ToothNumber / 10 <= 4 ? (5 - ToothNumber / 10) * 10 + ToothNumber % 10 : 0;
 
-        /// <summary>The neighbour on the patient's left: mesial in the right quadrants (1, 4), distal in the left ones (2, 3).</summary>
-        public Tooth LeftNeighbor => ToothNumber / 10 == 1 || ToothNumber / 10 == 4 ? MesialNeighbor : DistalNeighbor;
+        /// <summary>The neighbour before the tooth in the row of its jaw (ArchPosition): distal in quadrants 1 and 3, mesial in 2 and 4.</summary>
+        public Tooth LeftNeighbor => Neighbor(-1);
 
-        /// <summary>The neighbour on the patient's right.</summary>
-        public Tooth RightNeighbor => ToothNumber / 10 == 1 || ToothNumber / 10 == 4 ? DistalNeighbor : MesialNeighbor;
+        /// <summary>The neighbour after the tooth in the row of its jaw.</summary>
+        public Tooth RightNeighbor => Neighbor(1);
 
         private Tooth Neighbor(int step)
         {
@@ -326,7 +330,7 @@ namespace DentalData
         }
     
         /// <summary>The tooth's place along its arch, 0-15 from the patient's right; -1 for no FDI tooth number.</summary>
-        public int ToothIntervalIndex => ValidToothNumber(ToothNumber) ? ArchPosition(ToothNumber) % 100 - 1 : -1;
+        public int ToothIntervalIndex => ValidToothNumber(ToothNumber) ? (ToothNumber / 10 == 1 || ToothNumber / 10 == 4 ? 8 - ToothNumber % 10 : 7 + ToothNumber % 10) : -1;
 
         /// <summary>The tooth's mesial axis (towards the arch's middle); NaN until it is known.</summary>
         public DentalBaseDotNet.Vec3 AxisMesial { get; set; } = DentalBaseDotNet.Vec3.NaN;

@@ -1,6 +1,6 @@
 // Stand-in for the CAD host's order of tooth parts by their tooth (DentalData.ToothPartToothNumberComparer); not the host's code.
 // Its callers walk the sorted parts by index as neighbours, so the order is the teeth's order along the
-// arch (upper jaw from the patient's right to left, then the lower jaw), not the plain FDI number.
+// arch (Tooth.ArchPosition: upper jaw from 18 to 28, lower jaw from 38 to 48), not the plain FDI number.
 using System.Collections.Generic;
 
 namespace DentalData

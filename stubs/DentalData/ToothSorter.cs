@@ -7,9 +7,9 @@ namespace DentalData
     public static class ToothSorter
     {
         /// <summary>
-        /// The runs of teeth that stand next to each other in one jaw (11 21 22, or 36 37), each run from the
-        /// patient's right to left; connectors and reconstruction types are not asked. Single teeth form a run
-        /// of their own only when singleTeethToo is set.
+        /// The runs of teeth that stand next to each other in one jaw (11 21 22, or 37 36), each run in the
+        /// order of Tooth.ArchPosition (upper jaw from 18 to 28, lower from 38 to 48); connectors and
+        /// reconstruction types are not asked. Single teeth form a run of their own only when singleTeethToo is set.
         /// </summary>
         public static List<List<Tooth>> FindPossibleBridgesIgnoringAnyConnectorFlagsOrReconstructionTypes(List<Tooth> teeth, bool singleTeethToo)
         {

@@ -499,7 +499,7 @@ public static unsafe class Module1
     {
     }
 
-    /// <summary>Orders teeth along the arches (from the patient's upper right to lower right).</summary>
+    /// <summary>Orders teeth in their rows round the mouth (Tooth.ArchPosition: 18 to 28, then 38 to 48).</summary>
     public static int CompareTeeth(DentalData.Tooth a, DentalData.Tooth b)
     {
         return DentalData.Tooth.ArchPosition(a.ToothNumber).CompareTo(DentalData.Tooth.ArchPosition(b.ToothNumber));

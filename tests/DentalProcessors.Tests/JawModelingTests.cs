@@ -175,6 +175,54 @@ namespace DentalProcessors.Tests
             }
         }
 
+        /// <summary>A denture case: a prosthetic tooth with its model and gingiva for each number.</summary>
+        private static Scene Denture(params int[] numbers)
+        {
+            var scene = new Scene();
+            foreach (int n in numbers)
+            {
+                var t = new Tooth(n) { ReconstructionType = ReconstructionType.ProstheticTooth };
+                scene.Jaw.AddTooth(t);
+                t.AddPart(new ToothPart(ToothPartType.ModelBuilder, scene));
+                t.AddPart(new ToothPart(ToothPartType.Gingiva, scene));
+            }
+            return scene;
+        }
+
+        [Fact]
+        public void P33_DentureChainsRunRoundTheMouthAndPairTheOpposedTeeth()
+        {
+            // 22 is left out of the step: it joins the upper jaw as the neighbour between 21 and 23. The lower
+            // chain keeps the mesial posterior of each side (34, 44) and the teeth between them.
+            Scene scene = Denture(11, 21, 22, 23, 24, 25, 36, 35, 34, 33, 32, 31, 41, 42, 43, 44, 45, 46);
+            using (var p = new CorrectProstheticToothPlacementProcessor { ApplicableTeeth = scene.Jaw.Teeth.Where(t => t.ToothNumber != 22).ToList() })
+            {
+                p.PrepareAction();
+                Assert.Equal(new[] { 11, 21, 22, 23, 24, 25 }, p.GetUpperJaw().JawToothParts.Select(tp => tp.Tooth.ToothNumber));
+                Assert.Equal(new[] { 34, 33, 32, 31, 41, 42, 43, 44 }, p.GetLowerJaw().GetJawChain().TPsInChain.Select(tp => tp.Tooth.ToothNumber));
+            }
+            // Posteriors synchronous: a drag of 23 raises its antagonist 33 with it, and nothing else.
+            scene = Denture(13, 12, 11, 21, 22, 23, 43, 42, 41, 31, 32, 33);
+            bool modes = DentalData.Config.ApplicationSettings.ChainModeAndDentureAllowDifferentInteractionModes;
+            DentalData.Config.ApplicationSettings.ChainModeAndDentureAllowDifferentInteractionModes = true;
+            try
+            {
+                using (var p = new CorrectProstheticToothPlacementProcessor { ChainModeType = TeethChainModeType.FullDenturePosteriorsSynchronInSeparateChains, ApplicableTeeth = scene.Jaw.Teeth.ToList() })
+                {
+                    p.PrepareAction();
+                    ToothPart dragged = scene.Jaw.Teeth.Single(t => t.ToothNumber == 23)[ToothPartType.ModelBuilder];
+                    Matrix4 up = Matrix4.Translation(new Vec3(0, 0, 1));
+                    dragged.MatrixToWorld = up;
+                    p.ReactToViewerFreeformMovement(dragged, up, null);
+                    Assert.Equal(new[] { 23, 33 }, scene.Jaw.Teeth.Where(t => t[ToothPartType.ModelBuilder].MatrixToWorld.Mult(Vec3.Zero).z == 1).Select(t => t.ToothNumber));
+                }
+            }
+            finally
+            {
+                DentalData.Config.ApplicationSettings.ChainModeAndDentureAllowDifferentInteractionModes = modes;
+            }
+        }
+
         [Fact]
         public void P33_BackCorrectionTakesBackAMoveWithoutActingPoint()
         {
