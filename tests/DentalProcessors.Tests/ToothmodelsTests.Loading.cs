@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using DentalData;
@@ -30,14 +31,16 @@ namespace DentalProcessors.Tests
                     processor.ApplicableTeeth = processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority);
                     Assert.Equal(new[] { tooth }, processor.ApplicableTeeth);
                     processor.PrepareAction();
-                    // FinalizeAction asks its questions through WPF: the test stops before it.
-                    processor.FinalizeActionForTooth(tooth);
+                    // FinalizeAction asks its questions through WPF: the test starts behind them, with the jaw's teeth.
+                    processor.FinalizeActionForJaw(new List<Tooth> { tooth });
                     Assert.False(processor.ProcessorException.Error);
                 }
                 ToothPart loaded = tooth[ToothPartType.ToothLibraryModelAsProvisional];
                 Assert.Equal(8, loaded.VertexCount);
                 Assert.Equal(12, loaded.TriangleCount);
                 Assert.EndsWith("1.eoff", loaded.FileName);
+                // Registered onto the step's input, the preparation scan: the model's bottom on the preparation's, centred.
+                Assert.Equal(new[] { 3, 2.5, 0 }, new[] { loaded.GetCenter().x, loaded.GetCenter().y, loaded.GetVerticesInWorld().Min(v => v.z) });
             }
             finally
             {

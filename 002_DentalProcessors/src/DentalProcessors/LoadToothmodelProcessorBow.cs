@@ -21,7 +21,7 @@ namespace DentalProcessors
             foreach (Tooth t in teeth ?? new List<Tooth>())
             {
                 ToothPart model = GetLibraryModel(t);
-                ToothPart preparation = t.GetPartByType(ToothPartType.Preparation) ?? t.GetPartByType(ToothPartType.Stump);
+                ToothPart preparation = t.GetPartByType(ToothPartType.PreparationScan) ?? t.GetPartByType(ToothPartType.Stump);
                 if (model == null || preparation == null || model.VertexCount == 0 || preparation.VertexCount == 0)
                     continue;
                 Vec3 occlusal = t.AxisOcclusal;

@@ -522,7 +522,7 @@ namespace DentalProcessors
         /// </summary>
         protected Vec3 GetCenterOfBottom(Tooth t)
         {
-            ToothPart bottom = t?.GetPartByType(ToothPartType.Preparation) ?? t?.GetPartByType(ToothPartType.Stump)
+            ToothPart bottom = t?.GetPartByType(ToothPartType.PreparationScan) ?? t?.GetPartByType(ToothPartType.Stump)
                 ?? t?.GetPartByType(ToothPartType.VirtualWaxupBottom);
             GC.KeepAlive(this);
             return bottom == null || bottom.VertexCount == 0 ? Vec3.NaN : bottom.GetCenter();
