@@ -59,6 +59,7 @@ namespace DentalProcessors.Tests
             Scene scene = ProcessorHost.CaseFile.Load(Case("adapt"));
             Tooth tooth = scene.Jaw.Teeth.Single(t => t.ToothNumber == 11);
             ToothPart model = tooth[ToothPartType.LibraryModel];
+            model.MatrixToWorld = DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(2, -1, 3));
             using (var processor = new AdaptToothmodelProcessor())
             {
                 int priority = 0;
@@ -67,9 +68,11 @@ namespace DentalProcessors.Tests
                 Assert.Same(model, processor.GetToothLibraryModelPartBeforeAdaptationIfPossible(tooth));
                 processor.FinalizeActionForTooth(tooth, model);
             }
-            // The model stood 4 above the preparation's margin (z = 0); it is set onto it, unchanged in size.
+            // The model stood 7 above the preparation's margin (z = 0) and off its centre (3, 2.5); it is set onto it,
+            // centred, unchanged in size.
             Assert.Equal(0, model.GetVerticesInWorld().Min(v => v.z), 6);
             Assert.Equal(8, model.GetVerticesInWorld().Max(v => v.z), 6);
+            Assert.Equal(new[] { 3, 2.5 }, new[] { model.GetCenter().x, model.GetCenter().y });
         }
     }
 }

@@ -7,9 +7,9 @@ namespace DentalProcessors
     {
         /// <summary>
         /// Adapts the model part in place to the tooth's preparation (GetPreparationPart, else the
-        /// tooth's input part): the model is moved along the tooth's occlusal axis (the model's when
-        /// the tooth has none) until its lowest point lies at the level of the preparation's lowest
-        /// point, the margin it stands on. Without a preparation the model stays as it is.
+        /// tooth's input part): the model's bottom (its lowest level along the tooth's occlusal axis, the
+        /// model's when the tooth has none, on its centre) is set onto the preparation's (the margin it
+        /// stands on, on its centre). Without a preparation the model stays as it is.
         /// </summary>
         public virtual void FinalizeActionForTooth(Tooth tooth, ToothPart tpAdapt)
         {
@@ -23,19 +23,20 @@ namespace DentalProcessors
             if (axis.isNaN_Or_Infinity || axis.isZeroVector)
                 axis = tpAdapt.AxisOcclusal;
             axis = axis.GetNormalized();
-            double lift = Lowest(preparation, axis) - Lowest(tpAdapt, axis);
-            tpAdapt.MatrixToWorld = tpAdapt.MatrixToWorld * Matrix4.Translation(axis * lift);
+            Vec3 shift = BottomOnCenter(preparation, axis) - BottomOnCenter(tpAdapt, axis);
+            tpAdapt.MatrixToWorld = tpAdapt.MatrixToWorld * Matrix4.Translation(shift);
             tpAdapt.ApplyTransformationToMesh();
             tpAdapt.SetProcessorsUsed(GetType());
             System.GC.KeepAlive(this);
         }
 
-        private static double Lowest(ToothPart part, Vec3 axis)
+        private static Vec3 BottomOnCenter(ToothPart part, Vec3 axis)
         {
             double lowest = double.PositiveInfinity;
             foreach (Vec3 v in part.GetVerticesInWorld())
                 lowest = System.Math.Min(lowest, v.Dot(axis));
-            return lowest;
+            Vec3 center = part.GetCenter();
+            return center + axis * (lowest - center.Dot(axis));
         }
     }
 }
