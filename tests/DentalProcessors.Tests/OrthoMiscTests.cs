@@ -74,6 +74,10 @@ namespace DentalProcessors.Tests
             // Snapping puts what is nearer than the distance onto the gingiva itself.
             Assert.Equal(RetVal.OK, AdaptToGingiva.FitToGingiva(pontic, gingiva, 0.2, true));
             Assert.Equal(new[] { 1.0, 1.0, 4.0 }, pontic.GetVerticesInWorld().Select(p => System.Math.Round(p.z, 6)));
+
+            // A tooth without an axis (NaN, as a zero one) is an invalid parameter.
+            tooth.AxisOcclusal = Vec3.NaN;
+            Assert.Equal(RetVal.InvalidParameter, AdaptToGingiva.FitToGingiva(pontic, gingiva, 0.5, false));
         }
     }
 }

@@ -19,7 +19,7 @@ namespace DentalProcessors
 
 		public static unsafe RetVal FitToGingiva(DentalBase.IMesh* pMesh, ToothPart pOfMeshIfExists, ViewerObject g, double distance, bool snapToGingiva, ToothPartType pPartType, Vec3 axisOcclusal, List<ToothPart> bottomPartsToExcludeFromGingiva, ToothPart virtualGingivaBottomMeshIfExists, FeatureLabel ignoreThisFeatureLabelsOnTargetMesh, AsyncOperationWatchDog watchDog)
 		{
-			if (pMesh == null || g == null || axisOcclusal.isZeroVector)
+			if (pMesh == null || g == null || axisOcclusal.isZeroVector || axisOcclusal.isNaN_Or_Infinity)
 				return RetVal.InvalidParameter;
 			if (pOfMeshIfExists != null && IsSpecialAllPonticCaseWithVirtualWaxupBottom(pOfMeshIfExists, virtualGingivaBottomMeshIfExists) == true)
 				g = virtualGingivaBottomMeshIfExists;
