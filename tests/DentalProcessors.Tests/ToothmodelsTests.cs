@@ -337,16 +337,16 @@ namespace DentalProcessors.Tests
             Assert.Equal(1, crown.GetVerticesInWorld().Min(p => p.z), 6);
         }
         [Fact]
-        public void P8_CloudCrownHandOffMarksTheTeethWhoseCrownIsStillToBeMade()
+        public void P8_CloudCrownHandOffMarksEachApplicableToothOnItsPreparationOrItsScan()
         {
             try
             {
                 var (exit, output) = Start.Run("CloudBackendCrownGenerationProcessor", Case("cloudcrown"));
                 Assert.Equal(0, exit);
-                // The pontic is no crown the service makes; 21 has its crown part already.
-                Assert.Contains("Applicable teeth (priority 0): 11 21", output);
+                // The pontic is no crown the service makes; 11 is marked on its scan, 21 on its preparation.
+                Assert.Contains("Applicable teeth (priority 100): 11 21", output);
                 Assert.Contains("Crown of tooth 11 handed to the cloud backend.", output);
-                Assert.DoesNotContain("tooth 21 handed", output);
+                Assert.Contains("Crown of tooth 21 handed to the cloud backend.", output);
             }
             finally
             {

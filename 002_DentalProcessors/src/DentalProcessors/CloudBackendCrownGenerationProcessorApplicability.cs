@@ -10,8 +10,9 @@ namespace DentalProcessors
     {
         /// <summary>
         /// The default rule decides; a tooth that waits for its abutment markers is not
-        /// applicable. An applicable tooth whose crown is still to be made (none of the modified
-        /// parts yet) gets a high priority, 0 otherwise. The flags tell whether margin detection
+        /// applicable. An applicable tooth gets a high priority, whether it holds one of the modified
+        /// parts already or not (UseHighPriorityIfNoModifiedPartIsNotPresent is false), 0 otherwise.
+        /// The flags tell whether margin detection
         /// may trigger the generation for the tooth (instead of the wizard's click) and whether it
         /// waits for the abutment markers.
         /// </summary>
@@ -22,7 +23,7 @@ namespace DentalProcessors
             if (postponedUntilAbutmentMarkerDefinitionDone)
                 return false;
             bool? applicable = base.IsApplicableTooth(t, tryTeeth, ref toothPriority);
-            toothPriority = applicable != false && t.GetPartByType(GetModifiedParts()) == null ? HighPriority : 0;
+            toothPriority = applicable != false ? HighPriority : 0;
             return applicable;
         }
     }
