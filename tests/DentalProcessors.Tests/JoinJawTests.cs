@@ -78,5 +78,62 @@ namespace DentalProcessors.Tests
                 Assert.Null(monoblock.IsApplicableTooth(t, null, ref priority));
             }
         }
+
+        [Fact]
+        public void P33_ADragOfAnUpperDentureToothIsKeptWhileTheLowerDentureIsModelledToo()
+        {
+            var scene = new Scene();
+            var teeth = new List<Tooth>();
+            foreach (int n in new[] { 12, 42 })
+            {
+                var t = new Tooth(n) { ReconstructionType = ReconstructionType.ProstheticTooth };
+                scene.Jaw.AddTooth(t);
+                t.AddPart(Part(ToothPartType.ModelBuilder, scene, Tetrahedron(0, n > 30 ? -4 : 0), TetrahedronTriangles));
+                teeth.Add(t);
+            }
+            ToothPart upper = teeth[0][ToothPartType.ModelBuilder];
+            using (var correct = new CorrectProstheticToothPlacementProcessor())
+            {
+                correct.ApplicableTeeth = teeth;
+                correct.PrepareAction();
+                // The viewer moved 12 by 2 mm: the lower jaw holds no such tooth and has nothing to refuse.
+                Matrix4 move = Matrix4.Translation(new Vec3(0, 2, 0));
+                upper.MatrixToWorld = move;
+                correct.ReactToViewerFreeformMovement(upper, move, null);
+            }
+            Assert.Equal(new Vec3(0, 2, 0), upper.MatrixToWorld.Mult(Vec3.Zero));
+        }
+
+        [Fact]
+        public void P33_TheDentureJawChainsItsTeethAsItsChainModeSays()
+        {
+            var scene = new Scene();
+            var canine = new Tooth(23) { ReconstructionType = ReconstructionType.ProstheticTooth };
+            scene.Jaw.AddTooth(canine);
+            // The canine's tooth and its gingiva: two parts of one tooth make one cord.
+            var parts = new List<ToothPart> { Part(ToothPartType.ModelBuilder, scene, Tetrahedron(0, 0), TetrahedronTriangles),
+                Part(ToothPartType.Gingiva, scene, Tetrahedron(0, -1), TetrahedronTriangles) };
+            parts.ForEach(canine.AddPart);
+            Config.ApplicationSettings.ChainModeAndDentureAllowDifferentInteractionModes = true;
+            Config.ApplicationSettings.ChainModeAndDentureStartWithDefaultPinningForDifferentInteractionModes = true;
+            try
+            {
+                using (var jaw = new JawModeling.UpperJaw { JawChainModeType = JawModelingHelper.TeethChainModeType.FullDenturePosteriorsInSeparateChains })
+                {
+                    jaw.Init(scene, parts, null);
+                    // A scalable chain, pinned as the separate chains start: the canines fixed.
+                    Assert.IsType<JawModeling.ScalableJawChain>(jaw.GetJawChain());
+                    Assert.All(jaw.GetJawChain().FTPsInChain, ftp => Assert.True(ftp.IsFixed));
+                    jaw.JawChainModeType = JawModelingHelper.TeethChainModeType.FullDentureSingleArchChain;
+                    jaw.Init(scene, parts, null);
+                    Assert.IsType<JawModeling.SimpleJawChain>(jaw.GetJawChain());
+                }
+            }
+            finally
+            {
+                Config.ApplicationSettings.ChainModeAndDentureAllowDifferentInteractionModes = false;
+                Config.ApplicationSettings.ChainModeAndDentureStartWithDefaultPinningForDifferentInteractionModes = false;
+            }
+        }
     }
 }

@@ -47,8 +47,9 @@ namespace JawModeling
         }
 
         /// <summary>
-        /// Takes the tooth parts as the jaw's teeth and builds their chain (a denture chain); the jaw is
-        /// active while it has teeth.
+        /// Takes the tooth parts as the jaw's teeth and builds their chain, of the kind the chain mode names
+        /// (scalable, and with the posteriors in separate chains: a scalable chain; a single arch: a simple
+        /// chain; else a denture chain); the jaw is active while it has teeth.
         /// </summary>
         public void Init(Scene scene, List<ToothPart> toothParts, UndoRedoControlInformation undoRedoControlInformation)
         {
@@ -61,7 +62,14 @@ namespace JawModeling
                 return;
             foreach (ToothPart tp in JawToothParts)
                 m_JawFTPs.Add(new FeatureToothPart(tp, true));
-            m_JawChain = new ProsthesisJawChain { ChainReferenceModelingJaw = this };
+            m_JawChain = JawChainModeType switch
+            {
+                TeethChainModeType.Scalable or TeethChainModeType.FullDenturePosteriorsInSeparateChains
+                    or TeethChainModeType.FullDenturePosteriorsSynchronInSeparateChains => new ScalableJawChain(),
+                TeethChainModeType.FullDentureSingleArchChain => new SimpleJawChain(),
+                _ => new ProsthesisJawChain(),
+            };
+            m_JawChain.ChainReferenceModelingJaw = this;
             m_JawChain.InitChain(m_JawFTPs);
         }
 
@@ -99,13 +107,13 @@ namespace JawModeling
         /// <summary>
         /// The jaw's answer to a move of one of its teeth (already taken back to its start): with a chain the
         /// chain moves the tooth and its neighbours; without, the tooth is moved alone. False when the move is
-        /// refused or the object is none of the jaw's teeth.
+        /// refused or the object is no tooth part; true for a part of the other jaw (nothing to refuse).
         /// </summary>
         public bool ReactToViewerFreeformMovement(ViewerObject vobj, Matrix4 relativeMatrix)
         {
             var tp = vobj as ToothPart;
             if (tp == null || !JawToothParts.Contains(tp))
-                return false;
+                return tp != null;
             if (!ChainValid)
             {
                 tp.MatrixToWorld = tp.MatrixToWorld * relativeMatrix;
