@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using DentalBaseDotNet;
 using DentalData;
@@ -88,6 +90,43 @@ namespace DentalProcessors.Tests
                     helper.SwitchToothLibrary(teeth, models, "b");
                 Assert.Equal(models, teeth.ConvertAll(t => t.Parts[0]));
                 Assert.All(teeth, t => Assert.Single(t.Parts));
+            }
+            finally
+            {
+                DentalData.Config.ApplicationSettings.LibDir = libDir;
+            }
+        }
+
+        [Fact]
+        public void P36_BridgeModeFitsTheNewLibrarysModelOntoTheOneItReplaces()
+        {
+            string dir = Start.NewTempDir();
+            string libDir = DentalData.Config.ApplicationSettings.LibDir;
+            try
+            {
+                DentalData.Config.ApplicationSettings.LibDir = Path.Combine(dir, "lib");
+                // Library a puts its 6 x 6 x 8 incisor at (1, 2, 3); library b has one half as large again, turned a quarter, at (4, 2, 3).
+                WriteBow("a", "1 0 0 1  0 1 0 2  0 0 1 3  0 0 0 1");
+                WriteBow("b", "0 -1 0 4  1 0 0 2  0 0 1 3  0 0 0 1");
+                foreach (var (library, half, height) in new[] { ("a", 3, 8), ("b", 4.5, 12) })
+                {
+                    string folder = DentalData.Config.ApplicationSettings.LibDir + "\\teeth\\" + library + "\\upperjaw";
+                    Directory.CreateDirectory(folder);
+                    File.WriteAllText(folder + "\\1.eoff", FormattableString.Invariant($"OFF\n8 6 0\n-{half} -{half} 0\n{half} -{half} 0\n{half} {half} 0\n-{half} {half} 0\n-{half} -{half} {height}\n{half} -{half} {height}\n{half} {half} {height}\n-{half} {half} {height}\n4 0 3 2 1\n4 4 5 6 7\n4 0 1 5 4\n4 1 2 6 5\n4 2 3 7 6\n4 3 0 4 7\n"));
+                }
+                var scene = new Scene();
+                var tooth = new Tooth(11) { ReconstructionType = ReconstructionType.AnatomicCrown };
+                scene.Jaw.AddTooth(tooth);
+                var teeth = new List<Tooth> { tooth };
+                List<ToothPart> existing = HelperToothLibrarySwitch.HelperToothLibrarySwitch.LoadAndPlace_CorrespondingToothParts(teeth, HelperToothLibrarySwitch.HelperToothLibrarySwitch.GetToothBow("a", tooth), "a", scene, null);
+                tooth.AddPart(existing[0]);
+                using (var helper = new HelperToothLibrarySwitch.HelperToothLibrarySwitch(scene) { ToothLibrarySwitchMode = HelperToothLibrarySwitch.HelperToothLibrarySwitch_Mode.EachIndividualBridgeSeparately })
+                    helper.SwitchToothLibrary(teeth, existing, "b");
+                // The new model replaces the old one, fitted onto its contacts, height and frame.
+                Vec3[] after = Assert.Single(tooth.Parts).GetVerticesInWorld();
+                Assert.NotSame(existing[0], tooth.Parts[0]);
+                Assert.True(new Vec3(after.Min(v => v.x), after.Min(v => v.y), after.Min(v => v.z)).isAlmostEqual(new Vec3(-2, -1, 3)));
+                Assert.True(new Vec3(after.Max(v => v.x), after.Max(v => v.y), after.Max(v => v.z)).isAlmostEqual(new Vec3(4, 5, 11)));
             }
             finally
             {

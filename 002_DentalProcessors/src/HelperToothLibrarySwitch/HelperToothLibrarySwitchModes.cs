@@ -103,13 +103,15 @@ namespace HelperToothLibrarySwitch
             }
         }
 
-        /// <summary>The replace information of the tooth's kind (incisor, premolar, molar) for the part.</summary>
+        /// <summary>The replace information of the tooth's kind (incisor, premolar, molar) for the part, with its feature points.</summary>
         private static ReplaceToothInfo ReplaceInfoFor(Tooth t, ToothPart tp)
         {
             using (var any = new ReplaceToothInfo())
             {
                 ReplaceToothInfo info = any.GetReplaceInfoAccordingToTooth(t);
                 info.GeneratedForTP = tp;
+                string error = null;
+                info.ComputeFeaturePoints(t, tp, ref error);
                 return info;
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 using DentalBaseDotNet;
 using DentalData;
@@ -149,8 +150,30 @@ namespace JawModelingToothReplacement
 			return GetReplaceInfoAccordingToTooth(tp.Tooth);
 		}
 
+		/// <summary>
+		/// The part's feature points in its own coordinates, along the tooth's mesial and occlusal axes (the part's
+		/// when the tooth has none), each the part's centre moved to the mesh's extreme along an axis: 0 and 1 the
+		/// mesial and distal contacts, 2 and 3 the cervical and occlusal points, 4 the buccal point; the relative
+		/// transformation is the part's. False without a mesh.
+		/// </summary>
 		public virtual bool ComputeFeaturePoints(Tooth t, ToothPart tp, ref string errorString)
 		{
+			if (tp == null || tp.VertexCount == 0)
+			{
+				errorString = "No mesh to compute the feature points on";
+				return false;
+			}
+			Matrix4 toLocal = tp.MatrixToWorld.Inverse();
+			Vec3 mesial = toLocal.MultDirMatrix(t == null || t.AxisMesial.isNaN_Or_Infinity ? tp.AxisMesial : t.AxisMesial).GetNormalized();
+			Vec3 occlusal = toLocal.MultDirMatrix(t == null || t.AxisOcclusal.isNaN_Or_Infinity ? tp.AxisOcclusal : t.AxisOcclusal).GetNormalized();
+			Vec3 buccal = occlusal.Cross(mesial).GetNormalized();
+			List<Vec3> local = new List<Vec3>();
+			foreach (Vec3 v in tp.GetVerticesInWorld())
+				local.Add(toLocal.Mult(v));
+			Vec3 center = toLocal.Mult(tp.GetCenter());
+			Func<Vec3, double, Vec3> onCenter = (axis, sign) => center + axis * (sign * local.Max(v => sign * v.Dot(axis)) - center.Dot(axis));
+			m_featurePoints = new List<Vec3> { onCenter(mesial, 1), onCenter(mesial, -1), onCenter(occlusal, -1), onCenter(occlusal, 1), onCenter(buccal, 1) };
+			m_relTransformation = tp.MatrixToWorld;
 			return true;
 		}
 		public virtual Matrix4 FitTeethUsingReplaceToothInfo(ReplaceToothInfo referenceRTI, ReplaceToothInfo newLoadedRTI)
