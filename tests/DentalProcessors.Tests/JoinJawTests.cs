@@ -135,5 +135,28 @@ namespace DentalProcessors.Tests
                 Config.ApplicationSettings.ChainModeAndDentureStartWithDefaultPinningForDifferentInteractionModes = false;
             }
         }
+
+        [Fact]
+        public void P33_AResetOnThePinnedBowTakesTheFreeTeethBackOntoItAndKeepsThePinnedOne()
+        {
+            var scene = new Scene();
+            var canine = new Tooth(13) { ReconstructionType = ReconstructionType.ProstheticTooth };
+            scene.Jaw.AddTooth(canine);
+            // Three parts of one tooth make one cord; the first is pinned, the bow too.
+            var parts = new List<ToothPart>();
+            foreach (double x in new[] { 0.0, 2, 4 })
+                parts.Add(Part(ToothPartType.ModelBuilder, scene, Tetrahedron(x, 0), TetrahedronTriangles));
+            parts.ForEach(canine.AddPart);
+            using (var jaw = new JawModeling.UpperJaw { JawChainModeType = JawModelingHelper.TeethChainModeType.Scalable })
+            {
+                jaw.Init(scene, parts, null);
+                JawModeling.JawChain chain = jaw.GetJawChain();
+                chain.FTPsInChain[0].IsFixed = true;
+                chain.ToothBowPinned = true;
+                parts.ForEach(p => p.MatrixToWorld = Matrix4.Translation(new Vec3(0, 0, 2)));
+                chain.ResetChain();
+            }
+            Assert.Equal(new[] { 2.0, 0, 0 }, parts.ConvertAll(p => p.MatrixToWorld.Mult(Vec3.Zero).z));
+        }
     }
 }
