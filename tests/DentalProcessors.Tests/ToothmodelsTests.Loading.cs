@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using DentalData;
@@ -30,14 +31,16 @@ namespace DentalProcessors.Tests
                     processor.ApplicableTeeth = processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority);
                     Assert.Equal(new[] { tooth }, processor.ApplicableTeeth);
                     processor.PrepareAction();
-                    // FinalizeAction asks its questions through WPF: the test stops before it.
-                    processor.FinalizeActionForTooth(tooth);
+                    // FinalizeAction asks its questions through WPF: the test starts behind them, with the jaw's teeth.
+                    processor.FinalizeActionForJaw(new List<Tooth> { tooth });
                     Assert.False(processor.ProcessorException.Error);
                 }
                 ToothPart loaded = tooth[ToothPartType.ToothLibraryModelAsProvisional];
                 Assert.Equal(8, loaded.VertexCount);
                 Assert.Equal(12, loaded.TriangleCount);
                 Assert.EndsWith("1.eoff", loaded.FileName);
+                // Registered onto the step's input, the preparation scan: the model's bottom on the preparation's, centred.
+                Assert.Equal(new[] { 3, 2.5, 0 }, new[] { loaded.GetCenter().x, loaded.GetCenter().y, loaded.GetVerticesInWorld().Min(v => v.z) });
             }
             finally
             {
@@ -56,6 +59,7 @@ namespace DentalProcessors.Tests
             Scene scene = ProcessorHost.CaseFile.Load(Case("adapt"));
             Tooth tooth = scene.Jaw.Teeth.Single(t => t.ToothNumber == 11);
             ToothPart model = tooth[ToothPartType.LibraryModel];
+            model.MatrixToWorld = DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(2, -1, 3));
             using (var processor = new AdaptToothmodelProcessor())
             {
                 int priority = 0;
@@ -64,9 +68,11 @@ namespace DentalProcessors.Tests
                 Assert.Same(model, processor.GetToothLibraryModelPartBeforeAdaptationIfPossible(tooth));
                 processor.FinalizeActionForTooth(tooth, model);
             }
-            // The model stood 4 above the preparation's margin (z = 0); it is set onto it, unchanged in size.
+            // The model stood 7 above the preparation's margin (z = 0) and off its centre (3, 2.5); it is set onto it,
+            // centred, unchanged in size.
             Assert.Equal(0, model.GetVerticesInWorld().Min(v => v.z), 6);
             Assert.Equal(8, model.GetVerticesInWorld().Max(v => v.z), 6);
+            Assert.Equal(new[] { 3, 2.5 }, new[] { model.GetCenter().x, model.GetCenter().y });
         }
     }
 }
