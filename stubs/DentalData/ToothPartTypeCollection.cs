@@ -9,10 +9,14 @@ namespace DentalData
 {
     public class ToothPartTypeCollection : List<ToothPartType>
     {
+        /// <summary>The types; the name AllOriginalToothParts stands for the set of that name.</summary>
         public ToothPartTypeCollection(params ToothPartType[] types)
-            : base(types)
+            : base(types.SelectMany(t => t == ToothPartType.AllOriginalToothParts ? AllOriginalToothParts : Enumerable.Repeat(t, 1)))
         {
         }
+
+        /// <summary>The parts of the original (not yet prepared) teeth: every part type named "Original".</summary>
+        public static ToothPartTypeCollection AllOriginalToothParts => Named("Original").Minus(ToothPartType.AllOriginalToothParts);
 
         public ToothPartTypeCollection(IEnumerable<ToothPartType> types)
             : base(types)
@@ -57,11 +61,11 @@ namespace DentalData
             AddRange(distinct);
         }
 
-        /// <summary>Every part type whose name contains one of the words.</summary>
+        /// <summary>Every part type one of whose names (a type may have several) contains one of the words.</summary>
         private static ToothPartTypeCollection Named(params string[] words)
         {
-            return new ToothPartTypeCollection(Enum.GetValues(typeof(ToothPartType)).Cast<ToothPartType>().Distinct()
-                .Where(t => words.Any(w => t.ToString().IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0)));
+            return new ToothPartTypeCollection(Enum.GetNames(typeof(ToothPartType)).Where(n => words.Any(w => n.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0))
+                .Select(n => (ToothPartType)Enum.Parse(typeof(ToothPartType), n)).Distinct());
         }
 
         public static ToothPartTypeCollection ReducedParts => Named("Reduced");
@@ -91,7 +95,7 @@ namespace DentalData
         // their type names, so they list their types.
 
         /// <summary>Parts that enter the bone: implants and anchor pins.</summary>
-        public static ToothPartTypeCollection InvasiveImplantPlanningParts => new ToothPartTypeCollection(ToothPartType.Implant, ToothPartType.ImplantPlanningImplant, ToothPartType.AnchorPin);
+        public static ToothPartTypeCollection InvasiveImplantPlanningParts => new ToothPartTypeCollection(ToothPartType.Implant, ToothPartType.ImplantForImplantPlanning, ToothPartType.AnchorPin);
 
         /// <summary>Parts that stay outside the bone: the guide sleeves.</summary>
         public static ToothPartTypeCollection NonInvasiveImplantPlanningParts => new ToothPartTypeCollection(ToothPartType.ImplantPlanningSleeveNonInvasive, ToothPartType.ImplantPlanningSleeveNonInvasiveMetalFlange);
@@ -120,7 +124,7 @@ namespace DentalData
 
         /// <summary>The bottoms (preparations and the parts a restoration sits on) that a minimal thickness marker can be made on, the first found first.</summary>
         public static ToothPartTypeCollection MinThicknessMarkerPossibleBottomsToGenerateOn => new ToothPartTypeCollection(ToothPartType.WaxupBottom, ToothPartType.CrownBottom,
-            ToothPartType.InlayBottom, ToothPartType.PreparationBottom, ToothPartType.MergedPreparationBottom, ToothPartType.MergedCrownSupport, ToothPartType.WaxupCrownSupport,
+            ToothPartType.InlayBottom, ToothPartType.AbutmentBottom, ToothPartType.PreparationBottom, ToothPartType.MergedPreparationBottom, ToothPartType.MergedCrownSupport, ToothPartType.WaxupCrownSupport,
             ToothPartType.Preparation, ToothPartType.MergedPreparation, ToothPartType.AbutmentMount, ToothPartType.Abutment);
 
         public static implicit operator ToothPartTypeCollection(ToothPartType type)
@@ -180,8 +184,9 @@ namespace DentalData
 
         public static ToothPartTypeCollection OrthoParts => Named("Ortho", "Aligner", "AcceptedBase", "AcceptedAlignment");
 
-        /// <summary>The parts of a restoration: crowns, pontics, inlays, onlays, veneers, anatomic and reduced shapes.</summary>
-        public static ToothPartTypeCollection Reconstructions => Named("Crown", "Pontic", "Inlay", "Onlay", "Veneer", "Anatomic", "Reduced");
+        /// <summary>The parts of a restoration: crowns, pontics, inlays, onlays, veneers, anatomic and reduced shapes; not the scans (the scanned crown among them) nor the blanks.</summary>
+        public static ToothPartTypeCollection Reconstructions => Named("Crown", "Pontic", "Inlay", "Onlay", "Veneer", "Anatomic", "Reduced").Minus(ScanData)
+            .Minus(new ToothPartTypeCollection(ToothPartType.Crown, ToothPartType.OmniCamPreparationCrown)).Minus(ProductionBlankRelatedTypes);
 
         /// <summary>The parts an implant library entry brings: abutment support and its static view, screw channel, implant and screw.</summary>
         public static ToothPartTypeCollection ImplantPartsToLoadFromLibrary => new ToothPartTypeCollection(ToothPartType.AbutmentSupport, ToothPartType.AbutmentStaticView, ToothPartType.ScrewChannel, ToothPartType.Implant, ToothPartType.ImplantScrew);
@@ -211,7 +216,7 @@ namespace DentalData
         /// <summary>The types of the first set whose name also contains one of the words.</summary>
         private static ToothPartTypeCollection NamedAlso(ToothPartTypeCollection set, params string[] words)
         {
-            return new ToothPartTypeCollection(set.Where(t => words.Any(w => t.ToString().IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0)));
+            return new ToothPartTypeCollection(set.Where(Named(words).Contains));
         }
 
         public static ToothPartTypeCollection MergedPartsExcludingAbutments => MergedParts.Minus(NamedAlso(MergedParts, "Abutment"));

@@ -945,6 +945,29 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
+        public void P18_TwoOverlappingPlannedImplantsAreACollisionAndAreNotAcceptedOnClose()
+        {
+            Jaw jaw = LoadPlanningCase();
+            jaw.ImplantPlanningData = jaw.ImplantPlanningData ?? new ImplantPlanningData();
+            Tooth t36 = jaw.Teeth.First(t => t.ToothNumber == 36), t46 = jaw.Teeth.First(t => t.ToothNumber == 46);
+            using (var processor = new ImplantPositioningProcessor())
+            {
+                processor.ApplicableTeeth = LowerImplantSites(jaw);
+                processor.CurrentTooth = t36;
+                var first = processor.CreateImplantAndAdditionalParts(t36, new DentalBaseDotNet.Vec3(-3, 2, 1), DentalBaseDotNet.Matrix4.Identity, LibraryImplant());
+                processor.CurrentTooth = t46;
+                var second = processor.CreateImplantAndAdditionalParts(t46, new DentalBaseDotNet.Vec3(-1, 2, 1), DentalBaseDotNet.Matrix4.Identity, LibraryImplant());
+                Assert.NotEqual(CollisionDetectionService.ImplantPlanningCollisionDetectionResult.NoCollision,
+                    CollisionDetectionService.GetCollisionDetectionResult(jaw, jaw.Scene, ToothPartTypeCollection.TestForCollisionsInImplantPlanning));
+                Assert.False(processor.GetAutoAcceptOnWizardClose());
+                // Far apart they are clear.
+                second.MatrixToWorld = DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(30, 2, 1));
+                Assert.Equal(CollisionDetectionService.ImplantPlanningCollisionDetectionResult.NoCollision,
+                    CollisionDetectionService.GetCollisionDetectionResult(jaw, jaw.Scene, ToothPartTypeCollection.TestForCollisionsInImplantPlanning));
+            }
+        }
+
+        [Fact]
         public void P18_DeletingTheFocusedImplantHandsTheFocusOnAndTakesItsPartsAndConfigurationOffTheTooth()
         {
             Jaw jaw = LoadPlanningCase();

@@ -79,6 +79,23 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
+        public void P15_ANewAbutmentSupportPutsANewMinThicknessMarkerOnTheAbutmentBottom()
+        {
+            Tooth t = LoadTooth(AbutmentCase, 36);
+            var bottom = new ToothPart(ToothPartType.AbutmentBottom, t.Jaw.Scene);
+            bottom.SetMeshFrom(t[ToothPartType.AbutmentSupport], false);
+            t.AddPart(bottom);
+            var marker = new ToothPart(ToothPartType.MinThicknessMarker, t.Jaw.Scene);
+            t.AddPart(marker);
+            using (var processor = new SelectAbutmentSupportForExistingImplantProcessor { CurrentTooth = t })
+                processor.FinalizeAction();
+            ToothPart made = t[ToothPartType.MinThicknessMarker];
+            Assert.NotNull(made);
+            Assert.NotSame(marker, made);
+            Assert.Equal(bottom.TriangleCount, made.TriangleCount);
+        }
+
+        [Fact]
         public void P14_DesignLimitValidationReportsAnAbutmentAboveItsMaximumHeight()
         {
             Tooth t = LoadTooth(AbutmentCase, 36);

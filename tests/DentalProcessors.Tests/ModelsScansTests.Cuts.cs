@@ -263,6 +263,30 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
+        public void P27_PreOpDiesGetTheirBoresOnTheOriginalTeeth()
+        {
+            Scene scene = Load("diewithbore");
+            scene.Jaw.ModelBuilderSettings = UnplatedModel(ModelType.ClassType.PreOp);
+            // Before the preparation the teeth are their original meshes, no dies: 12's stands at x 75.
+            foreach (Tooth t in scene.Jaw.Teeth.Where(t => t[ToothPartType.Die] != null))
+            {
+                var original = new ToothPart(ToothPartType.TOOTH_PART_ORIGINAL_MESH, scene);
+                original.SetMeshFrom(t[ToothPartType.Die], false);
+                original.MatrixToWorld = t[ToothPartType.Die].MatrixToWorld;
+                t.RemovePart(t[ToothPartType.Die]);
+                t.AddPart(original);
+            }
+            scene.Jaw.Teeth.Single(t => t.ToothNumber == 12)[ToothPartType.TOOTH_PART_ORIGINAL_MESH].MatrixToWorld = Matrix4.Translation(new Vec3(75, 0, 0));
+            int priority = 0;
+            var preop = new ModelDieWithBorePreopProcessor();
+            preop.ApplicableTeeth = preop.GetApplicableTeeth(scene.Jaw.Teeth, ref priority);
+            preop.PrepareAction();
+            preop.Run();
+            Assert.Equal(new[] { 12, 11 }, preop.Dies.Select(d => d.Tooth.ToothNumber).ToArray());
+            Assert.Equal(75, preop.Dies[0].Origin.x, 6);
+        }
+
+        [Fact]
         public void P27_AlignmentPlanesAreShownUntilUndone()
         {
             Scene scene = Load("modelalignment");

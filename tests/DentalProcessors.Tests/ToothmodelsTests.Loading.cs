@@ -46,6 +46,37 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
+        public void P4_BiteSplintModelLoadKeepsTheScannedCrown()
+        {
+            string dir = Start.NewTempDir();
+            try
+            {
+                Scene scene = ProcessorHost.CaseFile.Load(Case("splintmodels"));
+                string model = Path.Combine(Config.ApplicationSettings.LibDir, "teeth", "std", "upperjaw", "1.eoff");
+                Config.ApplicationSettings.LibDir = Path.Combine(dir, "lib");
+                Directory.CreateDirectory(Path.Combine(dir, "lib", "teeth", "std", "upperjaw"));
+                File.Copy(model, Config.ApplicationSettings.LibDir + "\\teeth\\std\\upperjaw\\1.eoff");
+                Tooth tooth = scene.Jaw.Teeth.Single(t => t.ToothNumber == 11);
+                ToothPart crown = tooth[ToothPartType.Crown];
+                using (var processor = new LoadBiteSplintModelsProcessor())
+                {
+                    int priority = 0;
+                    processor.ApplicableTeeth = processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority);
+                    processor.PrepareAction();
+                    processor.FinalizeActionForTooth(tooth);
+                    Assert.False(processor.ProcessorException.Error);
+                }
+                // The model is loaded beside the scanned crown, which stays.
+                Assert.Equal(8, tooth[ToothPartType.ToothLibraryModelAsProvisional].VertexCount);
+                Assert.Same(crown, tooth[ToothPartType.Crown]);
+            }
+            finally
+            {
+                ProcessorHost.CaseFile.ResetSettings();
+            }
+        }
+
+        [Fact]
         public void P5_AdaptationSetsTheLibraryModelOntoThePreparationsMargin()
         {
             // The virtual preparation steps ask the licence's DentalCAD feature for their input types: refused, not applicable.
