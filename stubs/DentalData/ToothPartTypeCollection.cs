@@ -184,9 +184,9 @@ namespace DentalData
 
         public static ToothPartTypeCollection OrthoParts => Named("Ortho", "Aligner", "AcceptedBase", "AcceptedAlignment");
 
-        /// <summary>The parts of a restoration: crowns, pontics, inlays, onlays, veneers, anatomic and reduced shapes; not the scans (the scanned crown among them) nor the blanks.</summary>
+        /// <summary>The parts of a restoration: crowns, pontics, inlays, onlays, veneers, anatomic and reduced shapes; not the scans (the camera's too) nor the blanks.</summary>
         public static ToothPartTypeCollection Reconstructions => Named("Crown", "Pontic", "Inlay", "Onlay", "Veneer", "Anatomic", "Reduced").Minus(ScanData)
-            .Minus(new ToothPartTypeCollection(ToothPartType.Crown, ToothPartType.OmniCamPreparationCrown)).Minus(ProductionBlankRelatedTypes);
+            .Minus(ToothPartType.OmniCamPreparationCrown).Minus(ProductionBlankRelatedTypes);
 
         /// <summary>The parts an implant library entry brings: abutment support and its static view, screw channel, implant and screw.</summary>
         public static ToothPartTypeCollection ImplantPartsToLoadFromLibrary => new ToothPartTypeCollection(ToothPartType.AbutmentSupport, ToothPartType.AbutmentStaticView, ToothPartType.ScrewChannel, ToothPartType.Implant, ToothPartType.ImplantScrew);

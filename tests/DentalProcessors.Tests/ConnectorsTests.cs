@@ -63,5 +63,16 @@ namespace DentalProcessors.Tests
             var violations = ConnectorProcessor.CheckConnectorSizeConstraints(jaw.Teeth.ToList(), false, null);
             Assert.Equal(ConstructionParam.Bridge_AreaMaximum, Assert.Single(violations[connector]));
         }
+
+        [Fact]
+        public void P9_TheConnectorFindsItsEditInterface()
+        {
+            Jaw jaw = LoadJaw();
+            Tooth t45 = jaw.Teeth.Single(t => t.ToothNumber == 45), t46 = jaw.Teeth.Single(t => t.ToothNumber == 46);
+            var connector = new ConnectorPart(t45.PartOfHighestLevel.Scene, t45, t46, true, null, false);
+            Assert.Null(connector.EditInterface);
+            var edit = new ConnectorEditInterface(connector, t45.PartOfHighestLevel.Scene);
+            Assert.Same(edit, connector.EditInterface);
+        }
     }
 }

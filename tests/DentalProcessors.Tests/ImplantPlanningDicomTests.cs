@@ -615,6 +615,9 @@ namespace DentalProcessors.Tests
                     Assert.Equal(new DentalBaseDotNet.Vec3(5.5, 5.5, 3.5), processor.MinimalEnclosingOBoxOfThresholdedSecondaryDicomData.Center);
                     // The working copy in the second view is gone.
                     Assert.Null(processor.ExtractedProsthesisMeshInSceneSecondary);
+                    // The static (lower) jaw's DICOM-to-DICOM registration offers the kept mesh.
+                    using (var registration = new RegisterDicomToDicomForStaticJawProcessor { ApplicableTeeth = LowerImplantSites(jaw) })
+                        Assert.Equal(new[] { kept }, registration.GetRegistrationObjects().Select(o => o.RegistrationObjectInPrimaryView).Distinct());
 
                     processor.UndoAction();
                     Assert.Null(t36[ToothPartType.DualScanExtractedProsthesis]);

@@ -101,7 +101,7 @@ namespace DentalProcessors.Tests
         [Fact]
         public void P42_BlankModeChoosesTheInputPartsAndModifiedBlankTypes()
         {
-            Assert.Equal("CrownSubstitute BridgeSubstitute", Names(NestingProductionProcessor.GetInputPartsDependingOnProduceAbutmentsOnlyMode(null)));
+            Assert.Equal(new[] { ToothPartType.CrownSubstitute, ToothPartType.BridgeSubstitute }, NestingProductionProcessor.GetInputPartsDependingOnProduceAbutmentsOnlyMode(null).ToArray());
             Assert.Empty(NestingProductionProcessor.GetInputPartsDependingOnProduceAbutmentsOnlyMode(ProductionBlankTypeMode.None));
             Assert.Equal(4, NestingProductionProcessor.GetInputPartsDependingOnProduceAbutmentsOnlyMode(ProductionBlankTypeMode.All).Count);
             Assert.Equal("ProductionBlankAbutment ProductionSupportAbutment ProductionDecorationAbutment", Names(ProductionBlankProcessor.GetModifiedParts(ProductionBlankTypeMode.Abutments)));
@@ -124,20 +124,20 @@ namespace DentalProcessors.Tests
             }
         }
 
-        /// <summary>A premilled crown on the tooth, nested in a filled blank (with its support) through the tooth's merged crown.</summary>
+        /// <summary>A premilled crown on the tooth, nested in a filled blank (with its support) through the tooth's merged crown: the merged crown (the part produced) and the blank.</summary>
         private static (ToothPart Crown, ToothPart Blank) AddNestedPremillCrown(Scene scene, int number)
         {
             var tooth = new Tooth(number) { ImplantConfig = new ImplantConfig { SelectedContainsPremill = true } };
             scene.Jaw.AddTooth(tooth);
             // A premill abutment case needs its basal adaption offset set (unset reads as NaN).
             tooth.SetConstructionParam(ConstructionParam.CrownFanBasalAdaptionOffset, 0);
-            ToothPart crown = AddPart(scene, tooth, ToothPartType.FullAnatomyCrown);
+            AddPart(scene, tooth, ToothPartType.FullAnatomyCrown);
             AddPart(scene, tooth, ToothPartType.Stumpf);
             ToothPart merged = AddPart(scene, tooth, ToothPartType.MergedCrownsAndAppliances);
             ToothPart blank = AddPart(scene, tooth, ToothPartType.ProductionBlank);
             AddPart(scene, tooth, ToothPartType.ProductionSupport);
             blank.MergedPartSourceToothPartAdd(merged);
-            return (crown, blank);
+            return (merged, blank);
         }
 
         [Fact]
@@ -154,6 +154,7 @@ namespace DentalProcessors.Tests
             {
                 Assert.Same(blank21, NestingProductionProcessor.GetProductionBlankOfPartToProduce(crown21, mode));
                 Assert.Same(crown21, NestingProductionProcessor.GetNextSuggestedPartToProduce(teeth, mode, false, ref allowInWizard));
+                Assert.Same(crown21, NestingProductionProcessor.GetNextSuggestedPartToProduce(teeth, ProductionBlankTypeMode.Standard, false, ref allowInWizard));
 
                 // A produced part waits behind the untouched one.
                 crown21.SetProcessorsUsed(typeof(NestingProductionFinishedProcessor));

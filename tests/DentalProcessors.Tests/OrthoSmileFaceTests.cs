@@ -71,10 +71,10 @@ namespace DentalProcessors.Tests
                 Assert.ThrowsAny<Exception>(() => animation.PrepareAction());
                 animation.FinalizeAction();
             }
-            // The planned and the segmented teeth were marked; other parts were not.
+            // The planned teeth (the intermediate steps) were marked; the segmented teeth and other parts were not.
             foreach (ToothPart part in jaw.AllParts)
             {
-                bool input = part.PartType == ToothPartType.TT_OrthoIntermediateStepToothGingiva || part.PartType == ToothPartType.TT_OrthoSegmentedTooth;
+                bool input = part.PartType == ToothPartType.TT_OrthoIntermediateStepToothGingiva || part.PartType == ToothPartType.TT_OrthoIntermediateStepTooth;
                 Assert.Equal(input, part.GetProcessorsUsed(typeof(OrthoArchAnimationProcessor)));
             }
         });

@@ -57,7 +57,7 @@ namespace DentalProcessors.Tests
                 Directory.CreateDirectory(Path.Combine(dir, "lib", "teeth", "std", "upperjaw"));
                 File.Copy(model, Config.ApplicationSettings.LibDir + "\\teeth\\std\\upperjaw\\1.eoff");
                 Tooth tooth = scene.Jaw.Teeth.Single(t => t.ToothNumber == 11);
-                ToothPart crown = tooth[ToothPartType.Crown];
+                ToothPart crown = tooth[ToothPartType.ScanPreparationCrown];
                 using (var processor = new LoadBiteSplintModelsProcessor())
                 {
                     int priority = 0;
@@ -68,7 +68,7 @@ namespace DentalProcessors.Tests
                 }
                 // The model is loaded beside the scanned crown, which stays.
                 Assert.Equal(8, tooth[ToothPartType.ToothLibraryModelAsProvisional].VertexCount);
-                Assert.Same(crown, tooth[ToothPartType.Crown]);
+                Assert.Same(crown, tooth[ToothPartType.ScanPreparationCrown]);
             }
             finally
             {

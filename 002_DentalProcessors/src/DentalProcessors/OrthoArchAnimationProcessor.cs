@@ -120,7 +120,7 @@ public partial class OrthoArchAnimationProcessor : IProcessor
 
 	public override ToothPartTypeCollection GetInputParts()
 	{
-		ToothPartTypeCollection val = new ToothPartTypeCollection(ToothPartType.TT_OrthoIntermediateStepToothGingiva, ToothPartType.TT_OrthoSegmentedTooth);
+		ToothPartTypeCollection val = new ToothPartTypeCollection(ToothPartType.TT_OrthoIntermediateStepToothGingiva, ToothPartType.TT_OrthoIntermediateStepTooth);
 		GC.KeepAlive(this);
 		return val;
 	}
@@ -128,7 +128,7 @@ public partial class OrthoArchAnimationProcessor : IProcessor
 	public override ToothPartTypeCollection GetModifiedParts()
 	{
 		// Same set as GetInputParts: the animation modifies exactly the parts it reads.
-		ToothPartTypeCollection val = new ToothPartTypeCollection(ToothPartType.TT_OrthoIntermediateStepToothGingiva, ToothPartType.TT_OrthoSegmentedTooth);
+		ToothPartTypeCollection val = new ToothPartTypeCollection(ToothPartType.TT_OrthoIntermediateStepToothGingiva, ToothPartType.TT_OrthoIntermediateStepTooth);
 		GC.KeepAlive(this);
 		return val;
 	}
