@@ -269,6 +269,22 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
+        public void P23_ManufacturingParametersTakeAToothWhosePlannedImplantHasItsOutput()
+        {
+            Scene scene = LoadGuides();
+            Tooth t36 = Tooth(scene, 36);
+            var implant = new PlanningImplant(new ToothPart(ToothPartType.ImplantForImplantPlanning, scene), scene);
+            t36.AddPart(implant);
+            using (var step = new SurgicalGuideManufacturingParametersProcessor())
+            {
+                int priority = 0;
+                Assert.Equal(false, step.IsApplicableTooth(t36, new[] { t36 }.ToList(), ref priority));
+                implant.IsOutputDataGeneratedForMe = true;
+                Assert.Null(step.IsApplicableTooth(t36, new[] { t36 }.ToList(), ref priority));
+            }
+        }
+
+        [Fact]
         public void P23_PillarDataReachesTheCaseOnlyWhenThePillarStepIsDone()
         {
             Scene scene = LoadGuides();
