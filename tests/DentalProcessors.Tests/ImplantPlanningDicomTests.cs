@@ -615,6 +615,9 @@ namespace DentalProcessors.Tests
                     Assert.Equal(new DentalBaseDotNet.Vec3(5.5, 5.5, 3.5), processor.MinimalEnclosingOBoxOfThresholdedSecondaryDicomData.Center);
                     // The working copy in the second view is gone.
                     Assert.Null(processor.ExtractedProsthesisMeshInSceneSecondary);
+                    // The static (lower) jaw's DICOM-to-DICOM registration offers the kept mesh.
+                    using (var registration = new RegisterDicomToDicomForStaticJawProcessor { ApplicableTeeth = LowerImplantSites(jaw) })
+                        Assert.Equal(new[] { kept }, registration.GetRegistrationObjects().Select(o => o.RegistrationObjectInPrimaryView).Distinct());
 
                     processor.UndoAction();
                     Assert.Null(t36[ToothPartType.DualScanExtractedProsthesis]);
@@ -960,6 +963,29 @@ namespace DentalProcessors.Tests
                 // The reference point (the implant's top) stays; the channel turned with the implant.
                 Assert.Equal(0, implant.MatrixToWorld.Mult(DentalBaseDotNet.Vec3.Zero).distanceTo(top), 9);
                 Assert.Equal(0, t36[ToothPartType.DrillingChannel].MatrixToWorld.MultDirMatrix(DentalBaseDotNet.Vec3.AxisZ).distanceTo(target), 9);
+            }
+        }
+
+        [Fact]
+        public void P18_TwoOverlappingPlannedImplantsAreACollisionAndAreNotAcceptedOnClose()
+        {
+            Jaw jaw = LoadPlanningCase();
+            jaw.ImplantPlanningData = jaw.ImplantPlanningData ?? new ImplantPlanningData();
+            Tooth t36 = jaw.Teeth.First(t => t.ToothNumber == 36), t46 = jaw.Teeth.First(t => t.ToothNumber == 46);
+            using (var processor = new ImplantPositioningProcessor())
+            {
+                processor.ApplicableTeeth = LowerImplantSites(jaw);
+                processor.CurrentTooth = t36;
+                var first = processor.CreateImplantAndAdditionalParts(t36, new DentalBaseDotNet.Vec3(-3, 2, 1), DentalBaseDotNet.Matrix4.Identity, LibraryImplant());
+                processor.CurrentTooth = t46;
+                var second = processor.CreateImplantAndAdditionalParts(t46, new DentalBaseDotNet.Vec3(-1, 2, 1), DentalBaseDotNet.Matrix4.Identity, LibraryImplant());
+                Assert.NotEqual(CollisionDetectionService.ImplantPlanningCollisionDetectionResult.NoCollision,
+                    CollisionDetectionService.GetCollisionDetectionResult(jaw, jaw.Scene, ToothPartTypeCollection.TestForCollisionsInImplantPlanning));
+                Assert.False(processor.GetAutoAcceptOnWizardClose());
+                // Far apart they are clear.
+                second.MatrixToWorld = DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(30, 2, 1));
+                Assert.Equal(CollisionDetectionService.ImplantPlanningCollisionDetectionResult.NoCollision,
+                    CollisionDetectionService.GetCollisionDetectionResult(jaw, jaw.Scene, ToothPartTypeCollection.TestForCollisionsInImplantPlanning));
             }
         }
 
