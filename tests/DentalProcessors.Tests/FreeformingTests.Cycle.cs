@@ -108,12 +108,7 @@ namespace DentalProcessors.Tests
                 // Library a puts its 6 x 6 x 8 incisor at (1, 2, 3); library b has one half as large again, turned a quarter, at (4, 2, 3).
                 WriteBow("a", "1 0 0 1  0 1 0 2  0 0 1 3  0 0 0 1");
                 WriteBow("b", "0 -1 0 4  1 0 0 2  0 0 1 3  0 0 0 1");
-                foreach (var (library, half, height) in new[] { ("a", 3, 8), ("b", 4.5, 12) })
-                {
-                    string folder = DentalData.Config.ApplicationSettings.LibDir + "\\teeth\\" + library + "\\upperjaw";
-                    Directory.CreateDirectory(folder);
-                    File.WriteAllText(folder + "\\1.eoff", FormattableString.Invariant($"OFF\n8 6 0\n-{half} -{half} 0\n{half} -{half} 0\n{half} {half} 0\n-{half} {half} 0\n-{half} -{half} {height}\n{half} -{half} {height}\n{half} {half} {height}\n-{half} {half} {height}\n4 0 3 2 1\n4 4 5 6 7\n4 0 1 5 4\n4 1 2 6 5\n4 2 3 7 6\n4 3 0 4 7\n"));
-                }
+                WriteBoxModels();
                 var scene = new Scene();
                 var tooth = new Tooth(11) { ReconstructionType = ReconstructionType.AnatomicCrown };
                 scene.Jaw.AddTooth(tooth);
@@ -131,6 +126,49 @@ namespace DentalProcessors.Tests
             finally
             {
                 DentalData.Config.ApplicationSettings.LibDir = libDir;
+            }
+        }
+
+        [Fact]
+        public void P36_BowModeCarriesTheUsersMoveOfTheModelIntoTheNewBow()
+        {
+            string dir = Start.NewTempDir();
+            string libDir = DentalData.Config.ApplicationSettings.LibDir;
+            try
+            {
+                DentalData.Config.ApplicationSettings.LibDir = Path.Combine(dir, "lib");
+                WriteBow("a", "1 0 0 1  0 1 0 2  0 0 1 3  0 0 0 1");
+                WriteBow("b", "0 -1 0 4  1 0 0 2  0 0 1 3  0 0 0 1");
+                WriteBoxModels();
+                var scene = new Scene();
+                var tooth = new Tooth(11) { ReconstructionType = ReconstructionType.AnatomicCrown };
+                scene.Jaw.AddTooth(tooth);
+                scene.Jaw.ToothLibrary = "a";
+                var teeth = new List<Tooth> { tooth };
+                List<ToothPart> existing = HelperToothLibrarySwitch.HelperToothLibrarySwitch.LoadAndPlace_CorrespondingToothParts(teeth, HelperToothLibrarySwitch.HelperToothLibrarySwitch.GetToothBow("a", tooth), "a", scene, null);
+                tooth.AddPart(existing[0]);
+                // The user moved the model 1 mesially and 2 occlusally from library a's bow place.
+                existing[0].MatrixToWorld = existing[0].MatrixToWorld * Matrix4.Translation(new Vec3(1, 0, 2));
+                using (var helper = new HelperToothLibrarySwitch.HelperToothLibrarySwitch(scene) { ToothLibrarySwitchMode = HelperToothLibrarySwitch.HelperToothLibrarySwitch_Mode.FitEachIndividualToothSeparately })
+                    helper.SwitchToothLibrary(teeth, existing, "b");
+                // The new model sits at library b's bow place, moved 1 along b's mesial axis (0, 1, 0) and 2 occlusally.
+                Assert.NotSame(existing[0], Assert.Single(tooth.Parts));
+                Assert.True(tooth.Parts[0].MatrixToWorld.isAlmostEqual_SinglePrecision(new Matrix4(0, -1, 0, 4, 1, 0, 0, 3, 0, 0, 1, 5, 0, 0, 0, 1)), tooth.Parts[0].MatrixToWorld.ToString());
+            }
+            finally
+            {
+                DentalData.Config.ApplicationSettings.LibDir = libDir;
+            }
+        }
+
+        /// <summary>Tooth 11's model in libraries a and b: a 6 x 6 x 8 box in a, one half as large again in b.</summary>
+        private static void WriteBoxModels()
+        {
+            foreach (var (library, half, height) in new[] { ("a", 3, 8), ("b", 4.5, 12) })
+            {
+                string folder = DentalData.Config.ApplicationSettings.LibDir + "\\teeth\\" + library + "\\upperjaw";
+                Directory.CreateDirectory(folder);
+                File.WriteAllText(folder + "\\1.eoff", FormattableString.Invariant($"OFF\n8 6 0\n-{half} -{half} 0\n{half} -{half} 0\n{half} {half} 0\n-{half} {half} 0\n-{half} -{half} {height}\n{half} -{half} {height}\n{half} {half} {height}\n-{half} {half} {height}\n4 0 3 2 1\n4 4 5 6 7\n4 0 1 5 4\n4 1 2 6 5\n4 2 3 7 6\n4 3 0 4 7\n"));
             }
         }
 

@@ -556,13 +556,13 @@ namespace HelperToothLibrarySwitch
                 // Later on we might support arbitrary ToothBows (using scaling as well - but not as a priority)
 
                 Matrix4 invSceneMatrix = tpInScene.MatrixToWorld;
-                invSceneMatrix.Inverse();
+                invSceneMatrix = invSceneMatrix.Inverse();
 
                 Matrix4? testTpInSceneBowMatrix = tpInScene.GetMeshData_Matrix4("ToothModelBowMatrix");
 
                 // now use the toothbow of the tooth in scene
                 Matrix4 tpInSceneBowMatrix = (testTpInSceneBowMatrix == null ? Matrix4.Identity : (Matrix4)testTpInSceneBowMatrix);
-                tpInSceneBowMatrix.Inverse();
+                tpInSceneBowMatrix = tpInSceneBowMatrix.Inverse();
 
                 Tooth tpInSceneTooth = tpInScene.Tooth;
                 // Created once and then cached, so its jaw is fixed by the quadrant of the first

@@ -116,7 +116,7 @@ namespace HelperToothLibrarySwitch
             }
         }
 
-        /// <summary>Each new model is carried from the existing model's place in the current library's bow into the new library's bow and replaces it.</summary>
+        /// <summary>Each new model is carried from the existing model's place in the current library's bow into the new library's bow (the new bow's place with the existing model's offset from its old bow place) and replaces it.</summary>
         private void SwitchLibrary_FitEachIndividualToothSeparately(List<Tooth> applicableTeethToConsider, List<ToothPart> referenceTPsInScene, string switchToLibName)
         {
             List<ToothPart> loaded = LoadNewLibraryModels(applicableTeethToConsider, switchToLibName);
@@ -135,8 +135,8 @@ namespace HelperToothLibrarySwitch
             for (int i = 0; i < loaded.Count; i++)
             {
                 ToothPart existing = ReferenceOf(applicableTeethToConsider[i], referenceTPsInScene);
-                if (existing != null && !FitEachIndividualToothInToothBowOld1(existing, m_currentLibBowInfo, loaded[i], m_newLibBowInfo))
-                    existing = null;
+                if (existing != null)
+                    loaded[i].MatrixToWorld = existing.MatrixToWorld * ToothLibraryBowInfo.ComputeTransformationForFromTo(ToothLibraryBowInfo.GetIDForTooth(applicableTeethToConsider[i]), m_currentLibBowInfo, m_newLibBowInfo);
                 ReplaceModel(applicableTeethToConsider[i], existing, loaded[i]);
             }
         }
