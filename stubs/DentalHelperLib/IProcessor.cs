@@ -4,7 +4,8 @@
 // FinalizeActionForTooth for each applicable tooth and FinalizeAction, and UndoAction to take a
 // step back. This base gives the plain default of each step: a tooth is applicable when it has the
 // required parts and reconstruction type; PrepareAction stores a backup of the applicable teeth's
-// parts and meshes, and UndoAction puts them back.
+// parts, meshes and placements, reconstruction types and the construction parameters the step
+// declares as modified, and UndoAction puts them back.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -146,10 +147,10 @@ namespace DentalHelperLib
             if (IsTemporaryProcessorSoDontStoreBackupsAtAll || (m_UndoActionBackup != null && !overWriteExisting))
                 return;
             DisposeUndoActionBackup();
-            m_UndoActionBackup = ApplicableTeeth.Select(t => new ToothBackup(t)).ToList();
+            m_UndoActionBackup = ApplicableTeeth.Select(t => new ToothBackup(t, GetModifiedConstructionParameters())).ToList();
         }
 
-        /// <summary>Puts the applicable teeth's parts, types and meshes back as the backup holds them.</summary>
+        /// <summary>Puts the applicable teeth's parts, types, meshes and placements, the teeth's reconstruction types and the step's declared construction parameters back as the backup holds them.</summary>
         public virtual void UndoAction()
         {
             if (m_UndoActionBackup == null)
@@ -167,7 +168,7 @@ namespace DentalHelperLib
                 backup.Restore(types);
         }
 
-        /// <summary>Puts the part's mesh back as the backup holds it (nothing when no backup holds the part).</summary>
+        /// <summary>Puts the part's mesh and placement back as the backup holds them (nothing when no backup holds the part).</summary>
         public void UndoAction(ToothPart part)
         {
             if (m_UndoActionBackup == null)
@@ -228,20 +229,26 @@ namespace DentalHelperLib
             GC.SuppressFinalize(this);
         }
 
-        /// <summary>A tooth's parts as they were, with copies of their meshes.</summary>
+        /// <summary>A tooth's parts as they were, with copies of their meshes and their placements; the tooth's reconstruction type and the given construction parameters.</summary>
         private sealed unsafe class ToothBackup : IDisposable
         {
             private readonly Tooth m_Tooth;
             private readonly List<ToothPart> m_Parts;
             private readonly List<ToothPartType> m_Types;
             private readonly List<IntPtr> m_Meshes;
+            private readonly List<DentalBaseDotNet.Matrix4> m_Matrices;
+            private readonly ReconstructionType m_ReconstructionType;
+            private readonly Dictionary<ConstructionParam, double?> m_Params;
 
-            public ToothBackup(Tooth tooth)
+            public ToothBackup(Tooth tooth, ConstructionParamCollection parameters)
             {
                 m_Tooth = tooth;
                 m_Parts = tooth.Parts.ToList();
                 m_Types = m_Parts.Select(p => p.PartType).ToList();
                 m_Meshes = m_Parts.Select(p => (IntPtr)DentalBase.IMesh.Copy(p.GetMesh())).ToList();
+                m_Matrices = m_Parts.Select(p => p.MatrixToWorld).ToList();
+                m_ReconstructionType = tooth.ReconstructionType;
+                m_Params = (parameters ?? new ConstructionParamCollection()).Distinct().ToDictionary(p => p, tooth.GetConstructionParamOrNullIfNotDefined);
             }
 
             public void Restore()
@@ -255,8 +262,11 @@ namespace DentalHelperLib
                 {
                     m_Tooth.AddPart(m_Parts[i]);
                     m_Parts[i].PartType = m_Types[i];
-                    m_Parts[i].SetMesh(DentalBase.IMesh.Copy((DentalBase.IMesh*)m_Meshes[i]));
+                    RestoreMesh(m_Parts[i]);
                 }
+                m_Tooth.ReconstructionType = m_ReconstructionType;
+                foreach (KeyValuePair<ConstructionParam, double?> param in m_Params)
+                    m_Tooth.RestoreConstructionParam(param.Key, param.Value);
             }
 
             public void Restore(ToothPartTypeCollection types)
@@ -272,7 +282,7 @@ namespace DentalHelperLib
                         continue;
                     m_Tooth.AddPart(m_Parts[i]);
                     m_Parts[i].PartType = m_Types[i];
-                    m_Parts[i].SetMesh(DentalBase.IMesh.Copy((DentalBase.IMesh*)m_Meshes[i]));
+                    RestoreMesh(m_Parts[i]);
                 }
             }
 
@@ -281,6 +291,7 @@ namespace DentalHelperLib
             public void RestoreMesh(ToothPart part)
             {
                 part.SetMesh(DentalBase.IMesh.Copy((DentalBase.IMesh*)m_Meshes[m_Parts.IndexOf(part)]));
+                part.MatrixToWorld = m_Matrices[m_Parts.IndexOf(part)];
             }
 
             public void Dispose()
@@ -478,7 +489,7 @@ namespace DentalHelperLib
                 existing.Dispose();
                 m_UndoActionBackup.Remove(existing);
             }
-            m_UndoActionBackup.Add(new ToothBackup(t));
+            m_UndoActionBackup.Add(new ToothBackup(t, GetModifiedConstructionParameters()));
         }
 
         /// <summary>
@@ -797,7 +808,7 @@ namespace DentalHelperLib
                 existing.Dispose();
                 m_UndoActionBackup.Remove(existing);
             }
-            m_UndoActionBackup.Add(new ToothBackup(t));
+            m_UndoActionBackup.Add(new ToothBackup(t, GetModifiedConstructionParameters()));
         }
 
         /// <summary>The most threads the host runs a step's teeth on: one here (the teeth one after another).</summary>

@@ -145,12 +145,19 @@ namespace DentalProcessors.Tests
 
             Tooth t = LoadTooth(Start.CrownCase, 11);
             ToothPart crown = t[ToothPartType.AnatomicPart];
-            using (var processor = new DeleteReconstructionsProcessor { ApplicableTeeth = { t } })
+            // A removable pontic is switched to fixed with its part; undo makes it removable again.
+            Tooth pontic = t.Jaw.Teeth.Single(o => o.ToothNumber == 12);
+            pontic.SetConstructionParam(ConstructionParam.Restoration, 1.0);
+            using (var processor = new DeleteReconstructionsProcessor { ApplicableTeeth = { t, pontic } })
             {
                 Assert.Contains(crown, processor.GetPartsToDestroy());
+                processor.PrepareAction();
                 processor.FinalizeAction();
                 Assert.Null(t[ToothPartType.AnatomicPart]);
                 Assert.NotNull(t[ToothPartType.PreparationScan]);
+                Assert.Equal(0.0, pontic.GetConstructionParam(ConstructionParam.Restoration));
+                processor.UndoAction();
+                Assert.Equal(1.0, pontic.GetConstructionParam(ConstructionParam.Restoration));
             }
         }
 

@@ -584,6 +584,10 @@ namespace DentalProcessors.Tests
             Assert.Contains("Applicable teeth (priority 0): 26 16", output);
             Assert.Contains("scan_gyp: 8 vertices, 12 triangles, centre (0, 0, 9)" + Environment.NewLine, output);
             Assert.Contains("Changed.", output);
+            // Undo puts the scan back where the user had placed it (its unbaked mesh with its move).
+            var undone = Start.Run("AddRemoveMeshProcessor", Case("addremovemesh"), "--undo");
+            Assert.Contains("scan_gyp: 8 vertices, 12 triangles, centre (0, 0, 4), moved", undone.Output);
+            Assert.Contains("Nothing changed.", undone.Output);
         }
 
         [Fact]

@@ -112,11 +112,15 @@ namespace DentalProcessors.Tests
                 var anatomic = new Tooth(11) { ReconstructionType = ReconstructionType.Anatomic };
                 var inlay = new Tooth(12) { ReconstructionType = ReconstructionType.Inlay };
                 var veneered = new Tooth(13) { ReconstructionType = ReconstructionType.Anatomic, RemovedReconstructionType = ReconstructionType.BondedVeneering };
+                processor.ApplicableTeeth.Add(inlay);
+                processor.PrepareAction();
                 foreach (Tooth t in new[] { anatomic, inlay, veneered })
                     processor.FinalizeActionForTooth(t);
                 Assert.Equal(ReconstructionType.Reduced, anatomic.ReconstructionType);
                 Assert.Equal(ReconstructionType.Anatomic, anatomic.RemovedReconstructionType);
                 Assert.Equal(ReconstructionType.Pressfit, inlay.ReconstructionType);
+                processor.UndoAction();
+                Assert.Equal(ReconstructionType.Inlay, inlay.ReconstructionType);
                 // A tooth that began as bonded veneering goes back to it, and keeps its first type.
                 Assert.Equal(ReconstructionType.BondedVeneering, veneered.ReconstructionType);
                 Assert.Equal(ReconstructionType.BondedVeneering, veneered.RemovedReconstructionType);
