@@ -90,11 +90,11 @@ namespace DentalHelperLib
         /// <summary>
         /// A tooth is applicable when its number is valid (or 0 is allowed), its reconstruction type
         /// is required (if any is) and not forbidden, so is its implant type, it holds a required part (if any is) and no
-        /// forbidden part.
+        /// forbidden part, and it holds an input part when the processor names any.
         /// </summary>
         public virtual bool? IsApplicableTooth(Tooth t, List<Tooth> tryTeeth, ref int toothPriority)
         {
-            return IsApplicableToothByDefault(t);
+            return IsApplicableToothWhenTheProcessorDoesNotKnow(t);
         }
 
         public virtual List<Tooth> GetApplicableTeeth(List<Tooth> tryTeeth, ref int priority)
@@ -311,8 +311,8 @@ namespace DentalHelperLib
         }
 
         /// <summary>
-        /// The host's answer for a tooth the processor answers null for ("don't know"): the default
-        /// rule of IsApplicableTooth, and the tooth holds an input part when the processor names any.
+        /// The host's default answer (IsApplicableTooth's, and for a tooth the processor answers null for, "don't know"):
+        /// the rule on number, types and parts, and the tooth holds an input part when the processor names any.
         /// </summary>
         private bool IsApplicableToothWhenTheProcessorDoesNotKnow(Tooth t)
         {
@@ -320,7 +320,7 @@ namespace DentalHelperLib
             return IsApplicableToothByDefault(t) && input != null && (input.Count == 0 || t.GetPartByType(input) != null);
         }
 
-        /// <summary>The default rule of IsApplicableTooth.</summary>
+        /// <summary>The default rule of IsApplicableTooth on the tooth's number, types and required and forbidden parts.</summary>
         private bool IsApplicableToothByDefault(Tooth t)
         {
             if (t.ToothNumber == 0 && !AllowZeroToothNumber)

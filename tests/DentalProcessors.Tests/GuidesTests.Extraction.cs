@@ -106,7 +106,8 @@ namespace DentalProcessors.Tests
                 Assert.False(moving.IsApplicableTooth(t36, jaw.Teeth, ref priority));
                 Assert.Null(@static.IsApplicableTooth(t36, jaw.Teeth, ref priority));
                 Assert.False(@static.IsApplicableTooth(t16, jaw.Teeth, ref priority));
-                // The guide bottom's own step is not for a planning of both jaws.
+                // The guide bottom's own step (on a tooth with its base mesh) is not for a planning of both jaws.
+                t36.AddPart(new ToothPart(ToothPartType.BaseMesh, scene));
                 Assert.NotEqual(false, both.IsApplicableTooth(t36, jaw.Teeth, ref priority));
                 jaw.ImplantPlanningData.SelectedJawForPlanning = JawType.UpperAndLower;
                 Assert.False(both.IsApplicableTooth(t36, jaw.Teeth, ref priority));

@@ -40,8 +40,8 @@ namespace DentalProcessors.Tests
         {
             var (exit, output) = Start.Run("MirrorHealthyToSituProcessor", ToothBowCase);
             Assert.Equal(0, exit);
-            // 27's counterpart 17 is missing; 17 itself mirrors 27.
-            Assert.Contains("Applicable teeth (priority 0): 11 12 13 14 15 16 17 21 22 23 24 25 26", output);
+            // Of the teeth with a margin, 27's counterpart 17 is missing.
+            Assert.Contains("Applicable teeth (priority 0): 11 21" + System.Environment.NewLine, output);
 
             var scene = ProcessorHost.CaseFile.Load(ToothBowCase);
             Tooth t21 = scene.Jaw.Teeth.Single(t => t.ToothNumber == 21);

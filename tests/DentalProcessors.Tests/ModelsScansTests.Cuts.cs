@@ -213,11 +213,12 @@ namespace DentalProcessors.Tests
             var preop = new ModelDieWithBorePreopProcessor();
             Assert.Empty(quick.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
             scene.Jaw.ModelBuilderSettings = UnplatedModel(ModelType.ClassType.ModelQuick);
-            Assert.Equal(3, quick.GetApplicableTeeth(scene.Jaw.Teeth, ref priority).Count);
+            // Each for the teeth with its input: the dies of 12 and 11, the original part of 21.
+            Assert.Equal(2, quick.GetApplicableTeeth(scene.Jaw.Teeth, ref priority).Count);
             Assert.Empty(preop.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
             scene.Jaw.ModelBuilderSettings.ModelType.Class = ModelType.ClassType.PreOp;
             Assert.Empty(quick.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));
-            Assert.Equal(3, preop.GetApplicableTeeth(scene.Jaw.Teeth, ref priority).Count);
+            Assert.Equal(21, preop.GetApplicableTeeth(scene.Jaw.Teeth, ref priority).Single().ToothNumber);
             // Not for a plated model, one whose alignment must be done again, or in the study model mode.
             scene.Jaw.ModelBuilderSettings.IsPlatedType = true;
             Assert.Empty(preop.GetApplicableTeeth(scene.Jaw.Teeth, ref priority));

@@ -206,6 +206,8 @@ namespace DentalProcessors.Tests
             Assert.Equal(0, exit);
             Assert.Contains("Applicable teeth (priority 100): 15 14", output);
             Assert.Contains("Multi-die scan to register: multidie.obj, dies of teeth 14 15.", output);
+            // A case without a multi-die scan is not offered the step.
+            Assert.Contains("Not applicable to this case.", Start.Run("MultiDieRegistrationProcessor", Start.CrownCase).Output);
         }
 
         [Fact]

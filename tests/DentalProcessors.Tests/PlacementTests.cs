@@ -17,6 +17,8 @@ namespace DentalProcessors.Tests
             // 11's loaded model stays where the user moved it, its matrix now in its mesh; its restorative model is no input.
             Assert.Contains("LoadedModel: 8 vertices, 12 triangles, centre (5, 2.5, 4)\n", output);
             Assert.Contains("RestorativeModel: 8 vertices, 12 triangles, centre (3, 2.5, 4), moved\n", output);
+            // No tooth of the crown case holds the step's input (a loaded or restorative model).
+            Assert.Contains("Not applicable to this case.", Start.Run("CorrectPlacementProcessorNew", Start.CrownCase).Output);
         }
 
         [Fact]
