@@ -11,7 +11,8 @@
 // service of DentalProcessors.Service is handed the teeth. --model names the model file the user
 // picks in the step's control (handed to the processor's SetOverrideFilename). --click and --key are
 // what the user does in the viewer while the step is open (after PrepareAction).
-// Exit codes: 0 done, 1 the processor failed, 2 wrong call or case, 3 licence refused.
+// Exit codes: 0 done, 1 the processor failed (also in GetApplicableTeeth), 2 wrong call or case, or a class it
+// cannot create, 3 licence refused.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -85,6 +86,12 @@ namespace ProcessorHost
                 output.WriteLine($"{type.FullName} cannot be loaded here (it needs WPF): {e.Message}");
                 return 2;
             }
+            catch (TargetInvocationException e)
+            {
+                // Its constructor failed: the host creates it otherwise (e.g. from another step, with its arguments).
+                output.WriteLine($"{type.FullName} cannot be created: {e.InnerException?.GetType().Name}: {e.InnerException?.Message}");
+                return 2;
+            }
             int modelIndex = Array.IndexOf(args, "--model");
             if (modelIndex >= 0 && modelIndex + 1 < args.Length)
                 type.GetMethod("SetOverrideFilename", new[] { typeof(string) })?.Invoke(instance, new object[] { Path.GetFullPath(args[modelIndex + 1]) });
@@ -142,7 +149,15 @@ namespace ProcessorHost
             if (scene.ObjectsUnderCursor.Count > 0)
                 processor.StartLocationInfo = new DentalBaseDotNet.ObjectPartInfo(scene.ObjectsUnderCursor[0].obj);
             int priority = 0;
-            processor.ApplicableTeeth = processor.GetApplicableTeeth(jaw.Teeth, ref priority);
+            try
+            {
+                processor.ApplicableTeeth = processor.GetApplicableTeeth(jaw.Teeth, ref priority);
+            }
+            catch (Exception e)
+            {
+                output.WriteLine($"The processor failed: {e.GetType().Name}: {e.Message}");
+                return 1;
+            }
             output.WriteLine($"Applicable teeth (priority {priority}): {string.Join(" ", processor.ApplicableTeeth.Select(t => t.ToothNumber))}");
             if (processor.ApplicableTeeth.Count == 0)
             {

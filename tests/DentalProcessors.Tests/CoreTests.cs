@@ -35,6 +35,8 @@ namespace DentalProcessors.Tests
             Assert.Contains("Case file not found", missing.Output);
 
             Assert.Equal(2, Start.Run("NoSuchProcessor", Start.CrownCase).Exit);
+            // A class whose constructor fails without the arguments another step gives it.
+            Assert.Contains("cannot be created", Start.Run("CTSegmentationToolBoxProcessor", Start.CrownCase).Output);
         }
 
         [Fact]
