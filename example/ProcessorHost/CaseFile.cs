@@ -209,6 +209,8 @@ namespace ProcessorHost
                         triangles.AddRange(new[] { corners[0], corners[i], corners[i + 1] });
                 }
             }
+            if (triangles.Any(i => i < 0 || i >= vertices.Count / 3))
+                throw new FormatException($"{part.FileName}: a face names a vertex the file does not have");
             IMesh* mesh = IMesh.Create(vertices.Count / 3, triangles.Count / 3);
             for (int i = 0; i < vertices.Count; i++)
                 mesh->Vertices[i] = vertices[i];
@@ -217,7 +219,10 @@ namespace ProcessorHost
             part.SetMesh(mesh);
         }
 
-        /// <summary>Writes the case: every tooth with its parts, each mesh as OBJ beside the case file.</summary>
+        /// <summary>
+        /// Writes the case: every tooth with its parameters, axes and flags (those not as a new tooth has them) and its
+        /// parts, each mesh as OBJ beside the case file with its move; a shared part under the last of its teeth.
+        /// </summary>
         public static unsafe void Save(Jaw jaw, string path)
         {
             string dir = Path.GetDirectoryName(Path.GetFullPath(path));
@@ -228,15 +233,34 @@ namespace ProcessorHost
             foreach (Tooth t in jaw.Teeth)
             {
                 lines.Add($"tooth {t.ToothNumber} {t.ReconstructionType} {t.ImplantType}");
+                foreach (ConstructionParam param in Enum.GetValues(typeof(ConstructionParam)).Cast<ConstructionParam>().Distinct())
+                    if (t.GetConstructionParamOrNullIfNotDefined(param) is double value)
+                        lines.Add(string.Format(CultureInfo.InvariantCulture, "param {0} {1:R}", param, value));
+                var fresh = new Tooth(t.ToothNumber);
+                foreach (PropertyInfo property in typeof(Tooth).GetProperties().Where(q => q.CanWrite && q.GetIndexParameters().Length == 0 && !"ToothNumber ReconstructionType ImplantType".Contains(q.Name)))
+                {
+                    Type type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
+                    object value = property.GetValue(t);
+                    if (value == null || Equals(value, property.GetValue(fresh)))
+                        continue;
+                    if (value is DentalBaseDotNet.Vec3 v)
+                        lines.Add(string.Format(CultureInfo.InvariantCulture, "axis {0} {1:R} {2:R} {3:R}", property.Name, v.x, v.y, v.z));
+                    else if (type.IsEnum || type.IsPrimitive)
+                        lines.Add(string.Format(CultureInfo.InvariantCulture, "flag {0} {1}", property.Name, value));
+                }
                 foreach (ToothPart p in t.Parts)
                 {
-                    if (written.ContainsKey(p))
+                    // A shared part is written under the last of its teeth: a part line names teeth above it.
+                    if (written.ContainsKey(p) || p.Teeth.Any(o => jaw.Teeth.IndexOf(o) > jaw.Teeth.IndexOf(t)))
                         continue;
                     string meshFile = $"{name}.{written.Count}.{p.PartType}.obj";
                     written[p] = meshFile;
                     WriteObj(p.GetMesh(), Path.Combine(dir, meshFile));
                     string sharedWith = string.Join(" ", p.Teeth.Where(o => o != t).Select(o => o.ToothNumber));
                     lines.Add($"part {p.PartType} {meshFile} {sharedWith}".TrimEnd());
+                    DentalBaseDotNet.Vec3 move = p.MatrixToWorld.Mult(DentalBaseDotNet.Vec3.Zero);
+                    if (!p.MatrixToWorld.Equals(DentalBaseDotNet.Matrix4.Identity))
+                        lines.Add(string.Format(CultureInfo.InvariantCulture, "move {0:R} {1:R} {2:R}", move.x, move.y, move.z));
                 }
             }
             File.WriteAllLines(path, lines);

@@ -37,6 +37,11 @@ namespace DentalProcessors.Tests
             Assert.Equal(2, Start.Run("NoSuchProcessor", Start.CrownCase).Exit);
             // A class whose constructor fails without the arguments another step gives it.
             Assert.Contains("cannot be created", Start.Run("CTSegmentationToolBoxProcessor", Start.CrownCase).Output);
+            // A face naming a vertex the mesh file does not have.
+            string dir = Start.NewTempDir();
+            File.WriteAllLines(Path.Combine(dir, "bad.obj"), new[] { "v 0 0 0", "v 1 0 0", "v 0 1 0", "f 1 2 9" });
+            File.WriteAllLines(Path.Combine(dir, "bad.case"), new[] { "tooth 11 Crown", "part AnatomicPart bad.obj" });
+            Assert.Equal(2, Start.Run("ExportToothPartProcessor", Path.Combine(dir, "bad.case")).Exit);
         }
 
         [Fact]
@@ -140,6 +145,15 @@ namespace DentalProcessors.Tests
             var saved = ProcessorHost.CaseFile.Load(Path.Combine(dir, "crown.saved.case"));
             var original = ProcessorHost.CaseFile.Load(Start.CrownCase);
             Assert.Equal(ProcessorHost.Program.Describe(original.Jaw), ProcessorHost.Program.Describe(saved.Jaw));
+            // A scan shared with a later tooth and moved by the user; a tooth's parameters and axis.
+            foreach (string name in new[] { "addremovemesh", "bottoms" })
+            {
+                string file = Path.Combine(Path.GetDirectoryName(Start.CrownCase), "..", name, name + ".case");
+                Assert.Equal(0, Start.Run("SaveSceneProcessor", file, "--out", dir).Exit);
+                Jaw again = ProcessorHost.CaseFile.Load(Path.Combine(dir, name + ".saved.case")).Jaw;
+                Assert.Equal(ProcessorHost.Program.Describe(ProcessorHost.CaseFile.Load(file).Jaw), ProcessorHost.Program.Describe(again));
+                Assert.True(name == "addremovemesh" || again.Teeth[0].GetConstructionParam(ConstructionParam.CementGapInsertionAxis) == 0.05 && again.Teeth[0].AxisInsertion.z == 1);
+            }
         }
 
         [Fact]
@@ -152,6 +166,9 @@ namespace DentalProcessors.Tests
             Assert.Equal(12, stl.Count(l => l.StartsWith("facet normal")));
             // The cube's bottom face (z = 0) points down.
             Assert.Contains("facet normal 0 0 -1", stl);
+            // A part the user moved 5 mm up is exported where it stands.
+            Start.Run("ExportToothPartProcessor", Path.Combine(Path.GetDirectoryName(Start.CrownCase), "..", "addremovemesh", "addremovemesh.case"), "--out", dir);
+            Assert.Contains("vertex -10 -5 5", File.ReadAllLines(Path.Combine(dir, "addremovemesh.26.scan_gyp.stl")));
         }
     }
 }

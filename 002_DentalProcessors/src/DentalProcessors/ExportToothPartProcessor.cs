@@ -30,7 +30,7 @@ namespace DentalProcessors
         }
 
         /// <summary>
-        /// Writes the mesh to path as ASCII STL, one facet per triangle with its normal.
+        /// Writes the mesh to path as ASCII STL, one facet per triangle with its normal, where it stands (its MatrixToWorld).
         /// </summary>
         public unsafe void SaveMesh(ViewerObject mesh, string path)
         {
@@ -40,9 +40,9 @@ namespace DentalProcessors
                 writer.WriteLine("solid " + mesh.Name);
                 for (int i = 0; m != null && i < m->TriangleCount; i++)
                 {
-                    Vec3 a = m->GetVertex(m->Triangles[3 * i]);
-                    Vec3 b = m->GetVertex(m->Triangles[3 * i + 1]);
-                    Vec3 c = m->GetVertex(m->Triangles[3 * i + 2]);
+                    Vec3 a = mesh.MatrixToWorld.Mult(m->GetVertex(m->Triangles[3 * i]));
+                    Vec3 b = mesh.MatrixToWorld.Mult(m->GetVertex(m->Triangles[3 * i + 1]));
+                    Vec3 c = mesh.MatrixToWorld.Mult(m->GetVertex(m->Triangles[3 * i + 2]));
                     Vec3 n = (b - a).Cross(c - a).GetNormalized();
                     writer.WriteLine(System.FormattableString.Invariant($"facet normal {n.x} {n.y} {n.z}"));
                     writer.WriteLine("outer loop");
