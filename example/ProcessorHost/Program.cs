@@ -5,8 +5,8 @@
 //
 // It reads the case, creates the processor by its class name, asks its licence question (the
 // processor's own DongleModuleCheckDirect, else its m_DongleModuleID against the activated licence
-// modules), finds the applicable teeth, calls PrepareAction, FinalizeActionForTooth for each
-// applicable tooth and FinalizeAction (and UndoAction with --undo), and prints the teeth's parts
+// modules), finds the applicable teeth, calls PrepareAction and FinalizeAction (which finalizes each
+// applicable tooth: FinalizeActionForTooth) (and UndoAction with --undo), and prints the teeth's parts
 // afterwards. A service factory is created by its class name too and asked for each service; a
 // service of DentalProcessors.Service is handed the teeth. --model names the model file the user
 // picks in the step's control (handed to the processor's SetOverrideFilename). --click and --key are
@@ -170,16 +170,18 @@ namespace ProcessorHost
             {
                 processor.PrepareAction();
                 // A margin step's control shows the first applicable tooth when the step chose none.
+                // It makes the part of the margin it shows when the user accepts it (before the step is finalized).
                 if (processor is PreparationMarginProcessor margin && margin.CurrentTooth == null)
                     margin.CurrentTooth = processor.ApplicableTeeth[0];
+                if (processor is PreparationMarginProcessor shown && shown.m_PreparationMargin != null)
+                    shown.GenerateToothPart(shown.CurrentTooth, shown.m_PreparationMargin, true);
                 RunUserPart(processor, scene, args, output);
                 // The situation step's control: its button adjusts the teeth (run here, without a watchdog of its own);
                 // the minimal thickness step's control has the markers rebuilt.
                 (processor as AdjustingSituProcessor)?.ExecuteAdjustingTeeth(null);
                 if (processor is MinThicknessProcessor minThickness)
                     minThickness.UpdateThicknessMarker = true;
-                foreach (Tooth t in processor.ApplicableTeeth.ToList())
-                    processor.FinalizeActionForTooth(t);
+                // FinalizeAction finalizes each tooth (the processor base's, or the step's own).
                 processor.FinalizeAction();
                 processor.MarkProcessorUsed();
                 RunHostPart(processor, jaw, outDir, output);

@@ -1,8 +1,10 @@
 // Stand-in for the CAD host's processor base class (DentalHelperLib.IProcessor); not the host's code.
 // The host creates a processor by its class name, asks its licence (DongleModuleCheckDirect, else
-// m_DongleModuleID against the activated modules), finds the applicable teeth, calls PrepareAction,
-// FinalizeActionForTooth for each applicable tooth and FinalizeAction, and UndoAction to take a
-// step back. This base gives the plain default of each step: a tooth is applicable when it has the
+// m_DongleModuleID against the activated modules), finds the applicable teeth, calls PrepareAction
+// and FinalizeAction, and UndoAction to take a step back. The host never calls FinalizeActionForTooth
+// itself: the base's FinalizeAction calls it for each applicable tooth, so a step that overrides
+// FinalizeAction calls base.FinalizeAction() (e.g. after its question) or finalizes its teeth itself
+// (FinalizeActionForJaw, RunOnTeeth with LaunchFinalizeActionForTooth). This base gives the plain default of each step: a tooth is applicable when it has the
 // required parts and reconstruction type; PrepareAction stores a backup of the applicable teeth's
 // parts, meshes and placements, reconstruction types and the construction parameters the step
 // declares as modified, and UndoAction puts them back.
@@ -139,6 +141,8 @@ namespace DentalHelperLib
 
         public virtual void FinalizeAction()
         {
+            foreach (Tooth t in ApplicableTeeth.ToList())
+                FinalizeActionForTooth(t);
         }
 
         /// <summary>Stores the parts (with copies of their meshes) of the applicable teeth, unless a backup exists and is kept.</summary>

@@ -48,7 +48,7 @@ namespace DentalProcessors.Tests
             using (var processor = new ScrewHoleDesignProcessor { ApplicableTeeth = { t } })
             {
                 processor.PrepareAction();
-                processor.FinalizeActionForTooth(t);
+                // FinalizeAction finalizes the tooth, once (the host calls no FinalizeActionForTooth of its own).
                 processor.FinalizeAction();
                 Assert.Equal(1, crown.GetProcessorsUsedCount(typeof(ScrewHoleDesignProcessor)));
                 Assert.Null(t[ToothPartType.ImplantModification]);

@@ -209,12 +209,12 @@ namespace DentalProcessors
         /// <summary>The crown and inlay bottoms on the teeth whose part was made anew are made again from it.</summary>
         public override void FinalizeAction()
         {
+            base.FinalizeAction();
             if (FinalizeActionAllowUpdateCrownBottomsAndInlayBottoms && m_TeethWithNewPart.Count > 0)
             {
                 UpdateBottoms(new CrownBottomProcessor());
                 UpdateBottoms(new InlayBottomProcessor());
             }
-            base.FinalizeAction();
         }
 
         private void UpdateBottoms(CrownBottomProcessor bottoms)
