@@ -25,8 +25,6 @@ namespace DentalProcessors.Tests
         {
             processor.ApplicableTeeth = teeth.ToList();
             processor.PrepareAction();
-            foreach (Tooth t in teeth)
-                processor.FinalizeActionForTooth(t);
             processor.FinalizeAction();
         }
 

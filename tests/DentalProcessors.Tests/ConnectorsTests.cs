@@ -34,8 +34,6 @@ namespace DentalProcessors.Tests
                 processor.ApplicableTeeth = processor.GetApplicableTeeth(jaw.Teeth.ToList(), ref priority);
                 Assert.Equal(new[] { 45, 46 }, processor.ApplicableTeeth.Select(t => t.ToothNumber).OrderBy(n => n));
                 processor.PrepareAction();
-                foreach (Tooth t in processor.ApplicableTeeth)
-                    processor.FinalizeActionForTooth(t);
                 processor.FinalizeAction();
 
                 ConnectorPart connector = ConnectorPart.GetConnector(t45, t46);

@@ -291,7 +291,6 @@ namespace DentalProcessors.Tests
                 step.PrepareAction();
                 step.WriteSurgicalGuideDataForPillar(jaw, t36, axis, point, 2f, 5f, 0.5f);
                 Assert.Empty(jaw.SurgicalGuideData.PillarDataForTooths);
-                step.FinalizeActionForTooth(t36);
                 step.FinalizeAction();
             }
             Assert.Equal(2f, jaw.SurgicalGuideData.PillarDataForTooths[t36].pillarThickness);

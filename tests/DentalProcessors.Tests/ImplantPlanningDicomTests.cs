@@ -441,8 +441,6 @@ namespace DentalProcessors.Tests
             {
                 processor.ApplicableTeeth = LowerImplantSites(jaw);
                 processor.PrepareAction();
-                foreach (Tooth t in processor.ApplicableTeeth)
-                    processor.FinalizeActionForTooth(t);
                 processor.FinalizeAction();
             }
             Assert.True(jaw.DicomHeadScans[0].GetProcessorUsed(typeof(RegisterDicomProcessor)));
@@ -595,8 +593,6 @@ namespace DentalProcessors.Tests
                     ToothPart extracted = processor.ExtractProsthesisMeshFromSecondaryDicomScan(new DentalBaseDotNet.AsyncOperationWatchDog());
                     Assert.NotNull(extracted);
                     Assert.Same(extracted, processor.ExtractedProsthesisMeshInSceneSecondary);
-                    foreach (Tooth t in processor.ApplicableTeeth)
-                        processor.FinalizeActionForTooth(t);
                     processor.FinalizeAction();
 
                     ToothPart kept = t36[ToothPartType.DualScanExtractedProsthesis];
@@ -783,8 +779,6 @@ namespace DentalProcessors.Tests
                 processor.ApplicableTeeth = LowerImplantSites(jaw);
                 processor.PrepareAction();
                 canal.NerveSplineCurve.AddControlPointManually(new DentalBaseDotNet.Vec3(20, 5, 0), DentalBaseDotNet.Vec3.AxisZ);
-                foreach (Tooth t in processor.ApplicableTeeth)
-                    processor.FinalizeActionForTooth(t);
                 processor.FinalizeAction();
             }
             Assert.Equal(new[] { 0.0, 10, 20 }, canal.NerveSplineCurve.ControlPoints.Select(p => p.x));

@@ -28,7 +28,6 @@ namespace DentalProcessors.Tests
             using (var processor = new AbutmentEditProcessor { ApplicableTeeth = { t } })
             {
                 processor.PrepareAction();
-                processor.FinalizeActionForTooth(t);
                 processor.FinalizeAction();
                 // The support's 48 triangles less the two centre fans inside the 2 mm channel.
                 Assert.Equal(36, t[ToothPartType.AbutmentBottom].TriangleCount);
@@ -260,7 +259,6 @@ namespace DentalProcessors.Tests
             {
                 processor.ApplicableTeeth.Add(t);
                 processor.PrepareAction();
-                processor.FinalizeActionForTooth(t);
                 processor.FinalizeAction();
                 ToothPart reference = t[ToothPartType.DevSimple];
                 Assert.Equal(libraryGeometry.TriangleCount, reference.TriangleCount);
@@ -362,7 +360,6 @@ namespace DentalProcessors.Tests
                 processor.m_DrawInterfaceFreeClosed = new SplineCurveDrawingInterface { ClosedSpline = true };
                 for (int i = 0; i < 8; i++)
                     processor.m_DrawInterfaceFreeClosed.Points.Add(new Vec3(5 * Math.Cos(i * Math.PI / 4), 5 * Math.Sin(i * Math.PI / 4), 1.5));
-                processor.FinalizeActionForTooth(t);
                 processor.FinalizeAction();
                 ToothPart profile = t[ToothPartType.EmergenceProfile];
                 // The crown's triangles above the border: the wall from the shoulder up and the top.

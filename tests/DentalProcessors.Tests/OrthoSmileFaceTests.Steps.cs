@@ -101,8 +101,6 @@ namespace DentalProcessors.Tests
                 Assert.Empty(setup.GetApplicableTeeth(jaw.Teeth, ref priority));
                 setup.ApplicableTeeth = new List<Tooth> { jaw[11], jaw[21] };
                 setup.PrepareAction();
-                foreach (Tooth t in setup.ApplicableTeeth)
-                    setup.FinalizeActionForTooth(t);
                 setup.FinalizeAction();
             }
             Assert.True((planned.AxisOcclusal - occlusal).Length < 1e-9);
@@ -259,7 +257,6 @@ namespace DentalProcessors.Tests
 
                 preparation.ApplicableTeeth = new List<Tooth> { t11 };
                 preparation.PrepareAction();
-                preparation.FinalizeActionForTooth(t11);
                 preparation.FinalizeAction();
             }
             ToothPart prepared = t11[ToothPartType.OrthoVirtualPreparationForCrown];

@@ -111,7 +111,6 @@ namespace DentalProcessors.Tests
                 Assert.Empty(attachment.GetApplicableTeeth(jaw.Teeth, ref priority));
                 attachment.ApplicableTeeth = new List<Tooth> { t21 };
                 attachment.PrepareAction();
-                attachment.FinalizeActionForTooth(t21);
                 attachment.FinalizeAction();
             }
             // The labelled ortho model is the new undeformed state; the jaw model keeps its data.
