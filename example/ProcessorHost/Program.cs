@@ -5,13 +5,14 @@
 //
 // It reads the case, creates the processor by its class name, asks its licence question (the
 // processor's own DongleModuleCheckDirect, else its m_DongleModuleID against the activated licence
-// modules), finds the applicable teeth, calls PrepareAction, FinalizeActionForTooth for each
-// applicable tooth and FinalizeAction (and UndoAction with --undo), and prints the teeth's parts
+// modules), finds the applicable teeth, calls PrepareAction and FinalizeAction (which finalizes each
+// applicable tooth: FinalizeActionForTooth) (and UndoAction with --undo), and prints the teeth's parts
 // afterwards. A service factory is created by its class name too and asked for each service; a
 // service of DentalProcessors.Service is handed the teeth. --model names the model file the user
 // picks in the step's control (handed to the processor's SetOverrideFilename). --click and --key are
 // what the user does in the viewer while the step is open (after PrepareAction).
-// Exit codes: 0 done, 1 the processor failed, 2 wrong call or case, 3 licence refused.
+// Exit codes: 0 done, 1 the processor failed (also in GetApplicableTeeth), 2 wrong call or case, or a class it
+// cannot create, 3 licence refused.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -85,6 +86,12 @@ namespace ProcessorHost
                 output.WriteLine($"{type.FullName} cannot be loaded here (it needs WPF): {e.Message}");
                 return 2;
             }
+            catch (TargetInvocationException e)
+            {
+                // Its constructor failed: the host creates it otherwise (e.g. from another step, with its arguments).
+                output.WriteLine($"{type.FullName} cannot be created: {e.InnerException?.GetType().Name}: {e.InnerException?.Message}");
+                return 2;
+            }
             int modelIndex = Array.IndexOf(args, "--model");
             if (modelIndex >= 0 && modelIndex + 1 < args.Length)
                 type.GetMethod("SetOverrideFilename", new[] { typeof(string) })?.Invoke(instance, new object[] { Path.GetFullPath(args[modelIndex + 1]) });
@@ -142,7 +149,15 @@ namespace ProcessorHost
             if (scene.ObjectsUnderCursor.Count > 0)
                 processor.StartLocationInfo = new DentalBaseDotNet.ObjectPartInfo(scene.ObjectsUnderCursor[0].obj);
             int priority = 0;
-            processor.ApplicableTeeth = processor.GetApplicableTeeth(jaw.Teeth, ref priority);
+            try
+            {
+                processor.ApplicableTeeth = processor.GetApplicableTeeth(jaw.Teeth, ref priority);
+            }
+            catch (Exception e)
+            {
+                output.WriteLine($"The processor failed: {e.GetType().Name}: {e.Message}");
+                return 1;
+            }
             output.WriteLine($"Applicable teeth (priority {priority}): {string.Join(" ", processor.ApplicableTeeth.Select(t => t.ToothNumber))}");
             if (processor.ApplicableTeeth.Count == 0)
             {
@@ -155,16 +170,18 @@ namespace ProcessorHost
             {
                 processor.PrepareAction();
                 // A margin step's control shows the first applicable tooth when the step chose none.
+                // It makes the part of the margin it shows when the user accepts it (before the step is finalized).
                 if (processor is PreparationMarginProcessor margin && margin.CurrentTooth == null)
                     margin.CurrentTooth = processor.ApplicableTeeth[0];
+                if (processor is PreparationMarginProcessor shown && shown.m_PreparationMargin != null)
+                    shown.GenerateToothPart(shown.CurrentTooth, shown.m_PreparationMargin, true);
                 RunUserPart(processor, scene, args, output);
                 // The situation step's control: its button adjusts the teeth (run here, without a watchdog of its own);
                 // the minimal thickness step's control has the markers rebuilt.
                 (processor as AdjustingSituProcessor)?.ExecuteAdjustingTeeth(null);
                 if (processor is MinThicknessProcessor minThickness)
                     minThickness.UpdateThicknessMarker = true;
-                foreach (Tooth t in processor.ApplicableTeeth.ToList())
-                    processor.FinalizeActionForTooth(t);
+                // FinalizeAction finalizes each tooth (the processor base's, or the step's own).
                 processor.FinalizeAction();
                 processor.MarkProcessorUsed();
                 RunHostPart(processor, jaw, outDir, output);

@@ -1,10 +1,13 @@
 // Stand-in for the CAD host's processor base class (DentalHelperLib.IProcessor); not the host's code.
 // The host creates a processor by its class name, asks its licence (DongleModuleCheckDirect, else
-// m_DongleModuleID against the activated modules), finds the applicable teeth, calls PrepareAction,
-// FinalizeActionForTooth for each applicable tooth and FinalizeAction, and UndoAction to take a
-// step back. This base gives the plain default of each step: a tooth is applicable when it has the
+// m_DongleModuleID against the activated modules), finds the applicable teeth, calls PrepareAction
+// and FinalizeAction, and UndoAction to take a step back. The host never calls FinalizeActionForTooth
+// itself: the base's FinalizeAction calls it for each applicable tooth, so a step that overrides
+// FinalizeAction calls base.FinalizeAction() (e.g. after its question) or finalizes its teeth itself
+// (FinalizeActionForJaw, RunOnTeeth with LaunchFinalizeActionForTooth). This base gives the plain default of each step: a tooth is applicable when it has the
 // required parts and reconstruction type; PrepareAction stores a backup of the applicable teeth's
-// parts and meshes, and UndoAction puts them back.
+// parts, meshes and placements, reconstruction types and the construction parameters the step
+// declares as modified, and UndoAction puts them back.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -89,11 +92,11 @@ namespace DentalHelperLib
         /// <summary>
         /// A tooth is applicable when its number is valid (or 0 is allowed), its reconstruction type
         /// is required (if any is) and not forbidden, so is its implant type, it holds a required part (if any is) and no
-        /// forbidden part.
+        /// forbidden part, and it holds an input part when the processor names any.
         /// </summary>
         public virtual bool? IsApplicableTooth(Tooth t, List<Tooth> tryTeeth, ref int toothPriority)
         {
-            return IsApplicableToothByDefault(t);
+            return IsApplicableToothWhenTheProcessorDoesNotKnow(t);
         }
 
         public virtual List<Tooth> GetApplicableTeeth(List<Tooth> tryTeeth, ref int priority)
@@ -138,6 +141,8 @@ namespace DentalHelperLib
 
         public virtual void FinalizeAction()
         {
+            foreach (Tooth t in ApplicableTeeth.ToList())
+                FinalizeActionForTooth(t);
         }
 
         /// <summary>Stores the parts (with copies of their meshes) of the applicable teeth, unless a backup exists and is kept.</summary>
@@ -146,10 +151,10 @@ namespace DentalHelperLib
             if (IsTemporaryProcessorSoDontStoreBackupsAtAll || (m_UndoActionBackup != null && !overWriteExisting))
                 return;
             DisposeUndoActionBackup();
-            m_UndoActionBackup = ApplicableTeeth.Select(t => new ToothBackup(t)).ToList();
+            m_UndoActionBackup = ApplicableTeeth.Select(t => new ToothBackup(t, GetModifiedConstructionParameters())).ToList();
         }
 
-        /// <summary>Puts the applicable teeth's parts, types and meshes back as the backup holds them.</summary>
+        /// <summary>Puts the applicable teeth's parts, types, meshes and placements, the teeth's reconstruction types and the step's declared construction parameters back as the backup holds them.</summary>
         public virtual void UndoAction()
         {
             if (m_UndoActionBackup == null)
@@ -167,7 +172,7 @@ namespace DentalHelperLib
                 backup.Restore(types);
         }
 
-        /// <summary>Puts the part's mesh back as the backup holds it (nothing when no backup holds the part).</summary>
+        /// <summary>Puts the part's mesh and placement back as the backup holds them (nothing when no backup holds the part).</summary>
         public void UndoAction(ToothPart part)
         {
             if (m_UndoActionBackup == null)
@@ -228,20 +233,26 @@ namespace DentalHelperLib
             GC.SuppressFinalize(this);
         }
 
-        /// <summary>A tooth's parts as they were, with copies of their meshes.</summary>
+        /// <summary>A tooth's parts as they were, with copies of their meshes and their placements; the tooth's reconstruction type and the given construction parameters.</summary>
         private sealed unsafe class ToothBackup : IDisposable
         {
             private readonly Tooth m_Tooth;
             private readonly List<ToothPart> m_Parts;
             private readonly List<ToothPartType> m_Types;
             private readonly List<IntPtr> m_Meshes;
+            private readonly List<DentalBaseDotNet.Matrix4> m_Matrices;
+            private readonly ReconstructionType m_ReconstructionType;
+            private readonly Dictionary<ConstructionParam, double?> m_Params;
 
-            public ToothBackup(Tooth tooth)
+            public ToothBackup(Tooth tooth, ConstructionParamCollection parameters)
             {
                 m_Tooth = tooth;
                 m_Parts = tooth.Parts.ToList();
                 m_Types = m_Parts.Select(p => p.PartType).ToList();
                 m_Meshes = m_Parts.Select(p => (IntPtr)DentalBase.IMesh.Copy(p.GetMesh())).ToList();
+                m_Matrices = m_Parts.Select(p => p.MatrixToWorld).ToList();
+                m_ReconstructionType = tooth.ReconstructionType;
+                m_Params = (parameters ?? new ConstructionParamCollection()).Distinct().ToDictionary(p => p, tooth.GetConstructionParamOrNullIfNotDefined);
             }
 
             public void Restore()
@@ -255,8 +266,11 @@ namespace DentalHelperLib
                 {
                     m_Tooth.AddPart(m_Parts[i]);
                     m_Parts[i].PartType = m_Types[i];
-                    m_Parts[i].SetMesh(DentalBase.IMesh.Copy((DentalBase.IMesh*)m_Meshes[i]));
+                    RestoreMesh(m_Parts[i]);
                 }
+                m_Tooth.ReconstructionType = m_ReconstructionType;
+                foreach (KeyValuePair<ConstructionParam, double?> param in m_Params)
+                    m_Tooth.RestoreConstructionParam(param.Key, param.Value);
             }
 
             public void Restore(ToothPartTypeCollection types)
@@ -272,7 +286,7 @@ namespace DentalHelperLib
                         continue;
                     m_Tooth.AddPart(m_Parts[i]);
                     m_Parts[i].PartType = m_Types[i];
-                    m_Parts[i].SetMesh(DentalBase.IMesh.Copy((DentalBase.IMesh*)m_Meshes[i]));
+                    RestoreMesh(m_Parts[i]);
                 }
             }
 
@@ -281,6 +295,7 @@ namespace DentalHelperLib
             public void RestoreMesh(ToothPart part)
             {
                 part.SetMesh(DentalBase.IMesh.Copy((DentalBase.IMesh*)m_Meshes[m_Parts.IndexOf(part)]));
+                part.MatrixToWorld = m_Matrices[m_Parts.IndexOf(part)];
             }
 
             public void Dispose()
@@ -300,8 +315,8 @@ namespace DentalHelperLib
         }
 
         /// <summary>
-        /// The host's answer for a tooth the processor answers null for ("don't know"): the default
-        /// rule of IsApplicableTooth, and the tooth holds an input part when the processor names any.
+        /// The host's default answer (IsApplicableTooth's, and for a tooth the processor answers null for, "don't know"):
+        /// the rule on number, types and parts, and the tooth holds an input part when the processor names any.
         /// </summary>
         private bool IsApplicableToothWhenTheProcessorDoesNotKnow(Tooth t)
         {
@@ -309,7 +324,7 @@ namespace DentalHelperLib
             return IsApplicableToothByDefault(t) && input != null && (input.Count == 0 || t.GetPartByType(input) != null);
         }
 
-        /// <summary>The default rule of IsApplicableTooth.</summary>
+        /// <summary>The default rule of IsApplicableTooth on the tooth's number, types and required and forbidden parts.</summary>
         private bool IsApplicableToothByDefault(Tooth t)
         {
             if (t.ToothNumber == 0 && !AllowZeroToothNumber)
@@ -478,7 +493,7 @@ namespace DentalHelperLib
                 existing.Dispose();
                 m_UndoActionBackup.Remove(existing);
             }
-            m_UndoActionBackup.Add(new ToothBackup(t));
+            m_UndoActionBackup.Add(new ToothBackup(t, GetModifiedConstructionParameters()));
         }
 
         /// <summary>
@@ -797,7 +812,7 @@ namespace DentalHelperLib
                 existing.Dispose();
                 m_UndoActionBackup.Remove(existing);
             }
-            m_UndoActionBackup.Add(new ToothBackup(t));
+            m_UndoActionBackup.Add(new ToothBackup(t, GetModifiedConstructionParameters()));
         }
 
         /// <summary>The most threads the host runs a step's teeth on: one here (the teeth one after another).</summary>

@@ -28,7 +28,6 @@ namespace DentalProcessors.Tests
             using (var processor = new AbutmentEditProcessor { ApplicableTeeth = { t } })
             {
                 processor.PrepareAction();
-                processor.FinalizeActionForTooth(t);
                 processor.FinalizeAction();
                 // The support's 48 triangles less the two centre fans inside the 2 mm channel.
                 Assert.Equal(36, t[ToothPartType.AbutmentBottom].TriangleCount);
@@ -290,7 +289,6 @@ namespace DentalProcessors.Tests
             {
                 processor.ApplicableTeeth.Add(t);
                 processor.PrepareAction();
-                processor.FinalizeActionForTooth(t);
                 processor.FinalizeAction();
                 ToothPart reference = t[ToothPartType.DevSimple];
                 Assert.Equal(libraryGeometry.TriangleCount, reference.TriangleCount);
@@ -348,7 +346,6 @@ namespace DentalProcessors.Tests
             using (var processor = new AbutmentInsertionDirectionProcessor { ApplicableTeeth = { t } })
             {
                 processor.PrepareAction();
-                processor.FinalizeActionForTooth(t);
                 processor.FinalizeAction();
                 Assert.True(t.AxisAbutmentTopDefined);
                 // The socket's chamber above its narrowest place (1 mm) is filled in; the opening stays.
@@ -392,7 +389,6 @@ namespace DentalProcessors.Tests
                 processor.m_DrawInterfaceFreeClosed = new SplineCurveDrawingInterface { ClosedSpline = true };
                 for (int i = 0; i < 8; i++)
                     processor.m_DrawInterfaceFreeClosed.Points.Add(new Vec3(5 * Math.Cos(i * Math.PI / 4), 5 * Math.Sin(i * Math.PI / 4), 1.5));
-                processor.FinalizeActionForTooth(t);
                 processor.FinalizeAction();
                 ToothPart profile = t[ToothPartType.EmergenceProfile];
                 // The crown's triangles above the border: the wall from the shoulder up and the top.

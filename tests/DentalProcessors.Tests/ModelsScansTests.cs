@@ -206,6 +206,8 @@ namespace DentalProcessors.Tests
             Assert.Equal(0, exit);
             Assert.Contains("Applicable teeth (priority 100): 15 14", output);
             Assert.Contains("Multi-die scan to register: multidie.obj, dies of teeth 14 15.", output);
+            // A case without a multi-die scan is not offered the step.
+            Assert.Contains("Not applicable to this case.", Start.Run("MultiDieRegistrationProcessor", Start.CrownCase).Output);
         }
 
         [Fact]
@@ -603,6 +605,10 @@ namespace DentalProcessors.Tests
             Assert.Contains("Applicable teeth (priority 0): 26 16", output);
             Assert.Contains("scan_gyp: 8 vertices, 12 triangles, centre (0, 0, 9)" + Environment.NewLine, output);
             Assert.Contains("Changed.", output);
+            // Undo puts the scan back where the user had placed it (its unbaked mesh with its move).
+            var undone = Start.Run("AddRemoveMeshProcessor", Case("addremovemesh"), "--undo");
+            Assert.Contains("scan_gyp: 8 vertices, 12 triangles, centre (0, 0, 4), moved", undone.Output);
+            Assert.Contains("Nothing changed.", undone.Output);
         }
 
         [Fact]

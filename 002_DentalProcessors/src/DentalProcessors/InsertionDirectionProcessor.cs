@@ -168,11 +168,11 @@ namespace DentalProcessors
         /// <summary>Makes the bottoms of the teeth again that have not been made again in this run yet.</summary>
         public override void FinalizeAction()
         {
+            base.FinalizeAction();
             ToothPartTypeCollection types = GetPartsForUpdateBottomsBeforeProcessorClose();
             List<Tooth> pending = ApplicableTeeth.Where(t => !m_TeethWhereUpdateBottomsWasCalled.Contains(t) && t.GetPartByType(types) != null).ToList();
             if (pending.Count > 0)
                 UpdateBottoms(pending);
-            base.FinalizeAction();
         }
 
         public virtual void UpdateBottoms(List<Tooth> teeth)
