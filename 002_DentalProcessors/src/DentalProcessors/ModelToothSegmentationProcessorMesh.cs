@@ -25,13 +25,9 @@ namespace DentalProcessors
                 }
                 if (WatchDog != null && WatchDog.CancellationPending)
                     return;
-                Vec3 axis = CurrentTooth.GetAxisOcclusalForSegmentationOrNaN(false, true, true);
-                List<int> inside = GenerateCopyAndPasteModelService.TrianglesInsideMargin(input, SegmentMargin?.Points, axis.isNaN_Or_Infinity ? Vec3.AxisZ : axis, WatchDog);
-                if (inside == null || inside.Count == 0)
-                {
-                    CreateSegmentError = "NoScanDataInsideMargin";
+                List<int> inside = TrianglesInsideSegmentMargin(input);
+                if (inside == null)
                     return;
-                }
                 ToothPart generated = GetGeneratedToothPart(CurrentTooth);
                 if (generated == null)
                 {

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using DentalBaseDotNet;
 using DentalData;
 
@@ -5,6 +6,21 @@ namespace DentalProcessors
 {
     public abstract partial class ToothSegmentationProcessor
     {
+        /// <summary>
+        /// The input scan's triangles inside the drawn margin (SegmentMargin), seen along the current tooth's
+        /// occlusal axis for segmentation (the vertical when it has none); null, with CreateSegmentError set, when
+        /// none lies inside.
+        /// </summary>
+        protected List<int> TrianglesInsideSegmentMargin(ToothPart input)
+        {
+            Vec3 axis = CurrentTooth.GetAxisOcclusalForSegmentationOrNaN(false, true, true);
+            List<int> inside = GenerateCopyAndPasteModelService.TrianglesInsideMargin(input, SegmentMargin?.Points, axis.isNaN_Or_Infinity ? Vec3.AxisZ : axis, WatchDog);
+            if (inside != null && inside.Count > 0)
+                return inside;
+            CreateSegmentError = "NoScanDataInsideMargin";
+            return null;
+        }
+
         /// <summary>
         /// Picks the tooth to segment (BestApplicableTooth) and its input part, and shows only what
         /// the segmentation of that tooth needs.
