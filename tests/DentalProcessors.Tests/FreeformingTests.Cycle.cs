@@ -105,18 +105,9 @@ namespace DentalProcessors.Tests
             try
             {
                 DentalData.Config.ApplicationSettings.LibDir = Path.Combine(dir, "lib");
-                // Library a puts its 6 x 6 x 8 incisor at (1, 2, 3); library b has one half as large again, turned a quarter, at (4, 2, 3).
-                WriteBow("a", "1 0 0 1  0 1 0 2  0 0 1 3  0 0 0 1");
-                WriteBow("b", "0 -1 0 4  1 0 0 2  0 0 1 3  0 0 0 1");
-                WriteBoxModels();
-                var scene = new Scene();
-                var tooth = new Tooth(11) { ReconstructionType = ReconstructionType.AnatomicCrown };
-                scene.Jaw.AddTooth(tooth);
-                var teeth = new List<Tooth> { tooth };
-                List<ToothPart> existing = HelperToothLibrarySwitch.HelperToothLibrarySwitch.LoadAndPlace_CorrespondingToothParts(teeth, HelperToothLibrarySwitch.HelperToothLibrarySwitch.GetToothBow("a", tooth), "a", scene, null);
-                tooth.AddPart(existing[0]);
-                using (var helper = new HelperToothLibrarySwitch.HelperToothLibrarySwitch(scene) { ToothLibrarySwitchMode = HelperToothLibrarySwitch.HelperToothLibrarySwitch_Mode.EachIndividualBridgeSeparately })
-                    helper.SwitchToothLibrary(teeth, existing, "b");
+                Tooth tooth = ToothWithLibraryAModel(out List<ToothPart> existing);
+                using (var helper = new HelperToothLibrarySwitch.HelperToothLibrarySwitch(tooth.Jaw.Scene) { ToothLibrarySwitchMode = HelperToothLibrarySwitch.HelperToothLibrarySwitch_Mode.EachIndividualBridgeSeparately })
+                    helper.SwitchToothLibrary(new List<Tooth> { tooth }, existing, "b");
                 // The new model replaces the old one, fitted onto its contacts, height and frame.
                 Vec3[] after = Assert.Single(tooth.Parts).GetVerticesInWorld();
                 Assert.NotSame(existing[0], tooth.Parts[0]);
@@ -137,20 +128,12 @@ namespace DentalProcessors.Tests
             try
             {
                 DentalData.Config.ApplicationSettings.LibDir = Path.Combine(dir, "lib");
-                WriteBow("a", "1 0 0 1  0 1 0 2  0 0 1 3  0 0 0 1");
-                WriteBow("b", "0 -1 0 4  1 0 0 2  0 0 1 3  0 0 0 1");
-                WriteBoxModels();
-                var scene = new Scene();
-                var tooth = new Tooth(11) { ReconstructionType = ReconstructionType.AnatomicCrown };
-                scene.Jaw.AddTooth(tooth);
-                scene.Jaw.ToothLibrary = "a";
-                var teeth = new List<Tooth> { tooth };
-                List<ToothPart> existing = HelperToothLibrarySwitch.HelperToothLibrarySwitch.LoadAndPlace_CorrespondingToothParts(teeth, HelperToothLibrarySwitch.HelperToothLibrarySwitch.GetToothBow("a", tooth), "a", scene, null);
-                tooth.AddPart(existing[0]);
+                Tooth tooth = ToothWithLibraryAModel(out List<ToothPart> existing);
+                tooth.Jaw.ToothLibrary = "a";
                 // The user moved the model 1 mesially and 2 occlusally from library a's bow place.
                 existing[0].MatrixToWorld = existing[0].MatrixToWorld * Matrix4.Translation(new Vec3(1, 0, 2));
-                using (var helper = new HelperToothLibrarySwitch.HelperToothLibrarySwitch(scene) { ToothLibrarySwitchMode = HelperToothLibrarySwitch.HelperToothLibrarySwitch_Mode.FitEachIndividualToothSeparately })
-                    helper.SwitchToothLibrary(teeth, existing, "b");
+                using (var helper = new HelperToothLibrarySwitch.HelperToothLibrarySwitch(tooth.Jaw.Scene) { ToothLibrarySwitchMode = HelperToothLibrarySwitch.HelperToothLibrarySwitch_Mode.FitEachIndividualToothSeparately })
+                    helper.SwitchToothLibrary(new List<Tooth> { tooth }, existing, "b");
                 // The new model sits at library b's bow place, moved 1 along b's mesial axis (0, 1, 0) and 2 occlusally.
                 Assert.NotSame(existing[0], Assert.Single(tooth.Parts));
                 Assert.True(tooth.Parts[0].MatrixToWorld.isAlmostEqual_SinglePrecision(new Matrix4(0, -1, 0, 4, 1, 0, 0, 3, 0, 0, 1, 5, 0, 0, 0, 1)), tooth.Parts[0].MatrixToWorld.ToString());
@@ -159,6 +142,23 @@ namespace DentalProcessors.Tests
             {
                 DentalData.Config.ApplicationSettings.LibDir = libDir;
             }
+        }
+
+        /// <summary>
+        /// Libraries a and b: a puts its 6 x 6 x 8 incisor at (1, 2, 3), b has one half as large again, turned a quarter,
+        /// at (4, 2, 3). Returns tooth 11 of a new scene holding library a's model, placed in a's bow.
+        /// </summary>
+        private static Tooth ToothWithLibraryAModel(out List<ToothPart> existing)
+        {
+            WriteBow("a", "1 0 0 1  0 1 0 2  0 0 1 3  0 0 0 1");
+            WriteBow("b", "0 -1 0 4  1 0 0 2  0 0 1 3  0 0 0 1");
+            WriteBoxModels();
+            var scene = new Scene();
+            var tooth = new Tooth(11) { ReconstructionType = ReconstructionType.AnatomicCrown };
+            scene.Jaw.AddTooth(tooth);
+            existing = HelperToothLibrarySwitch.HelperToothLibrarySwitch.LoadAndPlace_CorrespondingToothParts(new List<Tooth> { tooth }, HelperToothLibrarySwitch.HelperToothLibrarySwitch.GetToothBow("a", tooth), "a", scene, null);
+            tooth.AddPart(existing[0]);
+            return tooth;
         }
 
         /// <summary>Tooth 11's model in libraries a and b: a 6 x 6 x 8 box in a, one half as large again in b.</summary>

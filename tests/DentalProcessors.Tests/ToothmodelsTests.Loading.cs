@@ -11,6 +11,19 @@ namespace DentalProcessors.Tests
     {
         private static string Case(string name) => Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cases", name, name + ".case");
 
+        /// <summary>
+        /// Points LibDir at a copy of the case's library std in dir. The loading names the library file with Windows
+        /// separators: without Mono's path mapping the file stands under that name, with it (MONO_IOMAP=all, as CI
+        /// runs) in the folders.
+        /// </summary>
+        private static void UseLibraryCopyIn(string dir)
+        {
+            string model = Path.Combine(Config.ApplicationSettings.LibDir, "teeth", "std", "upperjaw", "1.eoff");
+            Config.ApplicationSettings.LibDir = Path.Combine(dir, "lib");
+            Directory.CreateDirectory(Path.Combine(dir, "lib", "teeth", "std", "upperjaw"));
+            File.Copy(model, Config.ApplicationSettings.LibDir + "\\teeth\\std\\upperjaw\\1.eoff");
+        }
+
         [Fact]
         public void P4_SingleToothLoadTakesTheJawsLibraryModelOfTheToothKind()
         {
@@ -18,12 +31,7 @@ namespace DentalProcessors.Tests
             try
             {
                 Scene scene = ProcessorHost.CaseFile.Load(Case("toothlibrary"));
-                // The loading names the library file with Windows separators: without Mono's path mapping the file
-                // stands under that name, with it (MONO_IOMAP=all, as CI runs) in the folders.
-                string model = Path.Combine(Config.ApplicationSettings.LibDir, "teeth", "std", "upperjaw", "1.eoff");
-                Config.ApplicationSettings.LibDir = Path.Combine(dir, "lib");
-                Directory.CreateDirectory(Path.Combine(dir, "lib", "teeth", "std", "upperjaw"));
-                File.Copy(model, Config.ApplicationSettings.LibDir + "\\teeth\\std\\upperjaw\\1.eoff");
+                UseLibraryCopyIn(dir);
                 Tooth tooth = scene.Jaw.Teeth.Single(t => t.ToothNumber == 11);
                 using (var processor = new LoadSingleToothmodelProcessor())
                 {
@@ -55,10 +63,7 @@ namespace DentalProcessors.Tests
             try
             {
                 Scene scene = ProcessorHost.CaseFile.Load(Case("splintmodels"));
-                string model = Path.Combine(Config.ApplicationSettings.LibDir, "teeth", "std", "upperjaw", "1.eoff");
-                Config.ApplicationSettings.LibDir = Path.Combine(dir, "lib");
-                Directory.CreateDirectory(Path.Combine(dir, "lib", "teeth", "std", "upperjaw"));
-                File.Copy(model, Config.ApplicationSettings.LibDir + "\\teeth\\std\\upperjaw\\1.eoff");
+                UseLibraryCopyIn(dir);
                 Tooth tooth = scene.Jaw.Teeth.Single(t => t.ToothNumber == 11);
                 ToothPart crown = tooth[ToothPartType.ScanPreparationCrown];
                 using (var processor = new LoadBiteSplintModelsProcessor())
