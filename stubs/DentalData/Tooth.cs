@@ -106,15 +106,6 @@ namespace DentalData
             m_ConstructionParams[param] = value;
         }
 
-        /// <summary>Sets the parameter back as a backup held it: the value, or not set (null).</summary>
-        internal void RestoreConstructionParam(ConstructionParam param, double? value)
-        {
-            if (value.HasValue)
-                m_ConstructionParams[param] = value.Value;
-            else
-                m_ConstructionParams.Remove(param);
-        }
-
         public override string ToString()
         {
             return $"tooth {ToothNumber} ({ReconstructionType})";

@@ -270,7 +270,7 @@ namespace DentalHelperLib
                 }
                 m_Tooth.ReconstructionType = m_ReconstructionType;
                 foreach (KeyValuePair<ConstructionParam, double?> param in m_Params)
-                    m_Tooth.RestoreConstructionParam(param.Key, param.Value);
+                    m_Tooth.SetConstructionParam(param.Key, param.Value);
             }
 
             public void Restore(ToothPartTypeCollection types)
