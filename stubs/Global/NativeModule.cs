@@ -1,5 +1,6 @@
 // Stand-in for the CAD host's native module under the name NativeModule; not the host's code.
-// A thin name: it hands on to Module1, the one class for the native module functions.
+// A thin name: its functions hand on to Module1, the one class for the native module functions; its licence latch
+// (DongleCheckState, the model alignment's) is its own.
 public static unsafe class NativeModule
 {
     public static void SetNodeParent(void* node, void* parent)

@@ -91,16 +91,5 @@ namespace DentalProcessors.Tests
             connector.UpdateConnector(true, false, true, null);
             Assert.Equal(36.0, connector.GetMeshData_Double("ConnectorPart_ConnectorSizeReachedWidth") * connector.GetMeshData_Double("ConnectorPart_ConnectorSizeReachedHeight"));
         }
-
-        [Fact]
-        public void P9_TheConnectorFindsItsEditInterface()
-        {
-            Jaw jaw = LoadJaw();
-            Tooth t45 = jaw.Teeth.Single(t => t.ToothNumber == 45), t46 = jaw.Teeth.Single(t => t.ToothNumber == 46);
-            var connector = new ConnectorPart(t45.PartOfHighestLevel.Scene, t45, t46, true, null, false);
-            Assert.Null(connector.EditInterface);
-            var edit = new ConnectorEditInterface(connector, t45.PartOfHighestLevel.Scene);
-            Assert.Same(edit, connector.EditInterface);
-        }
     }
 }

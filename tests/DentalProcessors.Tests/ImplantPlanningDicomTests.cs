@@ -777,17 +777,23 @@ namespace DentalProcessors.Tests
         {
             // The scan-abutment marker's check (module 2) has run and refused; the canal step still
             // asks for its own module, and refuses.
+            int checkState = DongleModule.CheckState, markerCheckState = DongleModule.DongleCheckState;
             DongleModule.CheckState = 0;
-            new AbutmentMarkerProcessor().GetForbiddenParts();
             TextWriter error = System.Console.Error;
             var report = new StringWriter();
             System.Console.SetError(report);
             try
             {
+                new AbutmentMarkerProcessor().GetForbiddenParts();
                 using (var processor = new MandibularCanalDefinitionProcessor())
                     Assert.Equal(ToothPartTypeCollection.All.Count, processor.GetForbiddenParts().Count);
             }
-            finally { System.Console.SetError(error); }
+            finally
+            {
+                System.Console.SetError(error);
+                DongleModule.CheckState = checkState;
+                DongleModule.DongleCheckState = markerCheckState;
+            }
             Assert.Contains("not activated", report.ToString());
         }
 

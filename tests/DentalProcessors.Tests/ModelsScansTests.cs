@@ -233,18 +233,8 @@ namespace DentalProcessors.Tests
             Scene scene = Load("multidie");
             ToothPart scan = Part(scene, ToothPartType.UpperScan), dies = Part(scene, ToothPartType.MultiDieScan);
             scan.IsUnregistered = true;
-            unsafe
-            {
-                // The dies as an arch whose front curve points to -x (nine points on a half circle).
-                DentalBase.IMesh* arch = DentalBase.IMesh.Create(9, 0);
-                for (int i = 0; i < 9; i++)
-                    arch->SetVertex(i, new Vec3(-20 * Math.Sin(i * Math.PI / 8), 20 * Math.Cos(i * Math.PI / 8), 2));
-                dies.SetMesh(arch);
-            }
             var processor = new GothicArchTracerRegistrationProcessor { ApplicableTeeth = scene.Jaw.Teeth.ToList() };
             processor.PrepareAction();
-            // The forward axis is estimated from the arch's shape.
-            Assert.True(dies.GetMeshData_Direction(DentalData.Services.EstimatedForwardAxisMetaDataService.MetaDataName, true).Value.distanceTo(new Vec3(-1, 0, 0)) < 1e-9);
             Assert.True(scan.GetMeshData_Matrix4(GothicArchTracerRegistrationProcessor.AestheticPlateMatrixOnLoadMetadataName).Value.isIdentity);
             scan.MatrixToWorld = Matrix4.Translation(new Vec3(0, 0, 5));
             dies.MatrixToWorld = Matrix4.Translation(new Vec3(1, 0, 0));

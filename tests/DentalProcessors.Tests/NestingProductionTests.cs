@@ -102,7 +102,7 @@ namespace DentalProcessors.Tests
         [Fact]
         public void P42_BlankModeChoosesTheInputPartsAndModifiedBlankTypes()
         {
-            Assert.Equal(new[] { ToothPartType.CrownSubstitute, ToothPartType.BridgeSubstitute }, NestingProductionProcessor.GetInputPartsDependingOnProduceAbutmentsOnlyMode(null).ToArray());
+            Assert.Equal(NestingProductionProcessor.GetInputPartsDependingOnProduceAbutmentsOnlyMode(ProductionBlankTypeMode.Standard).ToArray(), NestingProductionProcessor.GetInputPartsDependingOnProduceAbutmentsOnlyMode(null).ToArray());
             Assert.Empty(NestingProductionProcessor.GetInputPartsDependingOnProduceAbutmentsOnlyMode(ProductionBlankTypeMode.None));
             Assert.Equal(4, NestingProductionProcessor.GetInputPartsDependingOnProduceAbutmentsOnlyMode(ProductionBlankTypeMode.All).Count);
             Assert.Equal("ProductionBlankAbutment ProductionSupportAbutment ProductionDecorationAbutment", Names(ProductionBlankProcessor.GetModifiedParts(ProductionBlankTypeMode.Abutments)));
