@@ -6,6 +6,7 @@
 //   part <ToothPartType> <mesh.obj> [<number of another tooth that shares the part> ...]
 //   param <ConstructionParam> <value>          (a construction parameter of the tooth above)
 //   move <dx> <dy> <dz>                         (the part above was moved there by the user: its matrix)
+//   move <m00> <m01> ... <m33>                  (the part above was placed so by the user, e.g. turned: its matrix, row by row)
 //   click                                       (the user started the step on the part above: the step's start location)
 //   matrix <name> <m00> <m01> ... <m33>         (a matrix kept with the mesh data of the part above, row by row)
 //   implant <ImplantConfig property> <value>   (of the implant configuration of the tooth above)
@@ -106,7 +107,8 @@ namespace ProcessorHost
                             SetProperty(tooth, f[1], f[2]);
                             break;
                         case "move":
-                            placed.MatrixToWorld = DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(double.Parse(f[1], CultureInfo.InvariantCulture), double.Parse(f[2], CultureInfo.InvariantCulture), double.Parse(f[3], CultureInfo.InvariantCulture)));
+                            double[] d = f.Skip(1).Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+                            placed.MatrixToWorld = d.Length == 16 ? new DentalBaseDotNet.Matrix4(d[0], d[1], d[2], d[3], d[4], d[5], d[6], d[7], d[8], d[9], d[10], d[11], d[12], d[13], d[14], d[15]) : DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(d[0], d[1], d[2]));
                             break;
                         case "click":
                             scene.ObjectsUnderCursor.Add(new DentalBaseDotNet.ObjectUnderCursor(placed));
@@ -223,8 +225,9 @@ namespace ProcessorHost
         }
 
         /// <summary>
-        /// Writes the case: every tooth with its parameters, axes and flags (those not as a new tooth has them) and its
-        /// parts, each mesh as OBJ beside the case file with its move and occlusal axis; a shared part under the last of its teeth.
+        /// Writes the case: the jaw's flags, every tooth with its parameters, axes, flags and implant configuration (those not
+        /// as a new one has them) and its parts, each mesh as OBJ beside the case file with its move (its whole matrix when
+        /// it is turned), occlusal axis and the matrices kept with its mesh; a shared part under the last of its teeth.
         /// </summary>
         public static unsafe void Save(Jaw jaw, string path)
         {
@@ -233,24 +236,16 @@ namespace ProcessorHost
             string name = Path.GetFileNameWithoutExtension(path);
             var lines = new List<string>();
             var written = new Dictionary<ToothPart, string>();
+            lines.AddRange(Properties("jaw", jaw, new Jaw(null), "ProjectName ProjectDir"));
             foreach (Tooth t in jaw.Teeth)
             {
                 lines.Add($"tooth {t.ToothNumber} {t.ReconstructionType} {t.ImplantType}");
                 foreach (ConstructionParam param in Enum.GetValues(typeof(ConstructionParam)).Cast<ConstructionParam>().Distinct())
                     if (t.GetConstructionParamOrNullIfNotDefined(param) is double value)
                         lines.Add(string.Format(CultureInfo.InvariantCulture, "param {0} {1:R}", param, value));
-                var fresh = new Tooth(t.ToothNumber);
-                foreach (PropertyInfo property in typeof(Tooth).GetProperties().Where(q => q.CanWrite && q.GetIndexParameters().Length == 0 && !"ToothNumber ReconstructionType ImplantType".Contains(q.Name)))
-                {
-                    Type type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
-                    object value = property.GetValue(t);
-                    if (value == null || Equals(value, property.GetValue(fresh)))
-                        continue;
-                    if (value is DentalBaseDotNet.Vec3 v)
-                        lines.Add(string.Format(CultureInfo.InvariantCulture, "axis {0} {1:R} {2:R} {3:R}", property.Name, v.x, v.y, v.z));
-                    else if (type.IsEnum || type.IsPrimitive)
-                        lines.Add(string.Format(CultureInfo.InvariantCulture, "flag {0} {1}", property.Name, value));
-                }
+                lines.AddRange(Properties("flag", t, new Tooth(t.ToothNumber), "ToothNumber ReconstructionType ImplantType"));
+                if (t.ImplantConfig != null)
+                    lines.AddRange(Properties("implant", t.ImplantConfig, new ImplantConfig(), ""));
                 foreach (ToothPart p in t.Parts)
                 {
                     // A shared part is written under the last of its teeth: a part line names teeth above it.
@@ -263,14 +258,39 @@ namespace ProcessorHost
                     lines.Add($"part {p.PartType} {meshFile} {sharedWith}".TrimEnd());
                     DentalBaseDotNet.Vec3 move = p.MatrixToWorld.Mult(DentalBaseDotNet.Vec3.Zero);
                     if (!p.MatrixToWorld.Equals(DentalBaseDotNet.Matrix4.Identity))
-                        lines.Add(string.Format(CultureInfo.InvariantCulture, "move {0:R} {1:R} {2:R}", move.x, move.y, move.z));
+                        lines.Add(p.MatrixToWorld.Equals(DentalBaseDotNet.Matrix4.Translation(move)) ? string.Format(CultureInfo.InvariantCulture, "move {0:R} {1:R} {2:R}", move.x, move.y, move.z) : "move " + RowByRow(p.MatrixToWorld));
                     DentalBaseDotNet.Vec3 axis = p.AxisOcclusal;
                     if (!axis.isNaN_Or_Infinity)
                         lines.Add(string.Format(CultureInfo.InvariantCulture, "partaxis AxisOcclusal {0:R} {1:R} {2:R}", axis.x, axis.y, axis.z));
+                    foreach (string key in p.GetMeshDataKeys())
+                        if (p.GetMeshData_Matrix4(key) is DentalBaseDotNet.Matrix4 kept)
+                            lines.Add($"matrix {key} {RowByRow(kept)}");
                 }
             }
             File.WriteAllLines(path, lines);
         }
+
+        /// <summary>
+        /// The object's properties that Load reads back (a tooth's axes; flags that are enums, numbers or words) and that are
+        /// not as a new object has them, as lines of the kind; the skipped ones are written by other lines.
+        /// </summary>
+        private static IEnumerable<string> Properties(string kind, object target, object fresh, string skipped)
+        {
+            foreach (PropertyInfo property in target.GetType().GetProperties().Where(q => q.CanWrite && q.GetIndexParameters().Length == 0 && !skipped.Contains(q.Name)))
+            {
+                Type type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
+                object value = property.GetValue(target);
+                if (value == null || Equals(value, property.GetValue(fresh)))
+                    continue;
+                if (value is DentalBaseDotNet.Vec3 v && kind == "flag")
+                    yield return string.Format(CultureInfo.InvariantCulture, "axis {0} {1:R} {2:R} {3:R}", property.Name, v.x, v.y, v.z);
+                else if (type.IsEnum || type.IsPrimitive || type == typeof(string))
+                    yield return string.Format(CultureInfo.InvariantCulture, "{0} {1} {2}", kind, property.Name, value is double d ? d.ToString("R", CultureInfo.InvariantCulture) : value);
+            }
+        }
+
+        /// <summary>The matrix's values, row by row.</summary>
+        private static string RowByRow(DentalBaseDotNet.Matrix4 m) => string.Join(" ", Enumerable.Range(0, 16).Select(i => m[i / 4, i % 4].ToString("R", CultureInfo.InvariantCulture)));
 
         private static unsafe void WriteObj(IMesh* mesh, string path)
         {

@@ -320,7 +320,8 @@ namespace ProcessorHost
             }
             else if (processor is MergePartsProcessor merge)
             {
-                // The merge control: it shows the bridges to merge and has the step's worker merge each tooth that is in no bridge.
+                // The merge control: it stores the step's backup, shows the bridges to merge and has the step's worker merge each tooth that is in no bridge.
+                merge.UndoActionStoreBackup(false);
                 List<ToothList> bridges = merge.FindBridgesToMerge(processor.ApplicableTeeth, false) ?? new List<ToothList>();
                 foreach (ToothList bridge in bridges)
                     output.WriteLine("Bridge to merge: " + string.Join(" ", bridge.Select(t => t.ToothNumber)) + ".");

@@ -98,10 +98,11 @@ namespace DentalBaseDotNet
         public double? GetMeshData_Double(string name) => GetMeshData<double>(name);
 
         // Named values kept with the part's mesh (the host saves them with it); null removes one.
+        // A value of another kind reads as none.
         private T? GetMeshData<T>(string key) where T : struct
         {
             object value;
-            return m_MeshData.TryGetValue(key, out value) ? (T?)value : null;
+            return m_MeshData.TryGetValue(key, out value) ? value as T? : null;
         }
 
         private void SetMeshData<T>(string key, T? value) where T : struct

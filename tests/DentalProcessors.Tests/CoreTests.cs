@@ -159,6 +159,12 @@ namespace DentalProcessors.Tests
                 Assert.True(name != "bottoms" || again.Teeth[0].GetConstructionParam(ConstructionParam.CementGapInsertionAxis) == 0.05 && again.Teeth[0].AxisInsertion.z == 1);
                 Assert.True(name != "abutment" || again.Teeth[0][ToothPartType.AbutmentSupport].AxisOcclusal.z == 1);
             }
+            // A jaw flag, a material, an implant value, a part turned about its centre and a matrix kept with its mesh are saved as read.
+            string[] lines = { "jaw ModelBuildingRequired True", "tooth 36 Crown Implant", "flag Material Zirconia", "implant SelectedReferenceRotationOffset 0.25",
+                "part Anatomic " + Path.Combine(Path.GetDirectoryName(Start.CrownCase), "crown.obj"), "move 0 -1 0 8 1 0 0 0 0 0 1 0 0 0 0 1", "matrix Initial 1 0 0 2 0 1 0 0 0 0 1 0 0 0 0 1" };
+            File.WriteAllLines(Path.Combine(dir, "turned.case"), lines);
+            Assert.Equal(0, Start.Run("SaveSceneProcessor", Path.Combine(dir, "turned.case"), "--out", dir).Exit);
+            Assert.Equal(lines.Where(l => !l.StartsWith("part")), File.ReadAllLines(Path.Combine(dir, "turned.saved.case")).Where(l => !l.StartsWith("part")));
         }
 
         [Fact]

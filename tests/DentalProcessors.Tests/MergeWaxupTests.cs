@@ -22,6 +22,8 @@ namespace DentalProcessors.Tests
             Assert.Contains("Applicable teeth (priority 100): 21 11 22", output);
             Assert.Contains("Bridge to merge: 11 21.", output);
             Assert.Contains("MergedCrownsAndAppliances: 8 vertices, 12 triangles, centre (4, 4, 4)", output);
+            // Undo leaves nothing merged.
+            Assert.Contains("Nothing changed.", Start.Run("MergePartsProcessor", WaxupCase, "--undo").Output);
 
             Jaw jaw = ProcessorHost.CaseFile.Load(WaxupCase).Jaw;
             Tooth t22 = Tooth(jaw, 22);
