@@ -37,7 +37,7 @@ namespace DentalBaseDotNet
             set { Visible = BitConverter.DoubleToInt64Bits(value) >= 0; Opacity = Math.Abs(value); }
         }
 
-        public Matrix4 MatrixToWorld { get; set; } = Matrix4.Identity;
+        public virtual Matrix4 MatrixToWorld { get; set; } = Matrix4.Identity;
 
         public bool IsDisposedViewerObject { get; private set; }
 

@@ -33,10 +33,26 @@ namespace DentalData
         /// <summary>Raised when the user starts to drag the handle.</summary>
         public event Action<BasicEditInterface> EditActionStartEvent;
 
+        /// <summary>The handle's frame; a turn of it turns its children with it.</summary>
+        public override Matrix4 MatrixToWorld
+        {
+            get => base.MatrixToWorld;
+            set
+            {
+                Matrix4 turn = base.MatrixToWorld.Inverse() * value;
+                foreach (ViewerObject child in Children)
+                    child.MatrixToWorld = child.MatrixToWorld * turn;
+                base.MatrixToWorld = value;
+            }
+        }
+
+        /// <summary>The handle carries the child; unless it keeps its world placement, its placement is taken relative to the handle's frame (as ToothPart.ApplyTransformationToMeshRelative leaves it).</summary>
         public void ChildObjectAdd(ViewerObject child, bool keepWorldPlacement)
         {
             if (!Children.Contains(child))
                 Children.Add(child);
+            if (!keepWorldPlacement)
+                child.MatrixToWorld = MatrixToWorld * child.MatrixToWorld;
         }
 
         public void UpdateRotationCenter()

@@ -138,9 +138,9 @@ namespace DentalProcessors.Tests
             {
                 processor.UndoActionStoreBackup(true);
                 processor.PrepareAction();
-                // The edit frame sits at the origin, its Z along the occlusal direction; the part is held relative to it.
-                Assert.Equal(1, aggregate.MatrixToWorld.MultDirMatrix(new Vec3(0, 1, 0)).z, 9);
-                Assert.Equal(Vec3.Zero, aggregate.MatrixToWorld.Mult(Vec3.Zero));
+                processor.FinalizeAction();
+                // Held by the edit frame along its occlusal axis and not turned, the blank keeps its place.
+                Assert.True(aggregate.MatrixToWorld.isIdentity);
                 // A placement gone NaN is not "equal" to the backup: undo puts the backup back.
                 aggregate.MatrixToWorld = Matrix4.Translation(new Vec3(double.NaN, 0, 0));
                 processor.UndoAction();
