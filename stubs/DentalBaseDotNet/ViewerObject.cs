@@ -1081,16 +1081,16 @@ namespace DentalBaseDotNet
                 viewer?.AddObject(this);
         }
 
-        /// <summary>The mesh data point kept under the key, in world coordinates (it moves with the object).</summary>
+        /// <summary>The mesh data point kept under the key, in mesh coordinates (as GetMeshData_Direction(key)), or null.</summary>
         public Vec3? GetMeshData_Point(string key)
         {
-            return GetMeshData_Point(key, true);
+            return GetMeshData_Point(key, false);
         }
 
-        /// <summary>Keeps the world point under the key (it moves with the object from now on).</summary>
+        /// <summary>Keeps the point (in mesh coordinates) under the key.</summary>
         public void SetMeshData_Point(string key, Vec3? value)
         {
-            SetMeshData_Point(key, value, true);
+            SetMeshData_Point(key, value, false);
         }
 
         /// <summary>The centre of the vertices that carry a bit of the label (the whole mesh's centre when none does), in world coordinates.</summary>

@@ -33,6 +33,11 @@ namespace DentalProcessors.Tests
             Assert.True(bracket.MatrixToWorld.Mult(Vec3.Zero).distanceTo(new Vec3(0, -2, 4)) < 1e-9);
             Assert.True(bracket.MatrixToWorld.MultDirMatrix(Vec3.AxisX).distanceTo(new Vec3(0, 1, 0)) < 1e-9);
             Assert.True(bracket.MatrixToWorld.MultDirMatrix(Vec3.AxisZ).distanceTo(new Vec3(0, 0, 1)) < 1e-9);
+            // With a load zero (mesh coordinates), placed again: the zero lands there again.
+            bracket.SetMeshData_Point("AttachmentZeroOnLoad", new Vec3(1, 0.5, 2), false);
+            new OrthoBracketProcessor().DoInitialPlacement(tooth, bracket);
+            new OrthoBracketProcessor().DoInitialPlacement(tooth, bracket);
+            Assert.True(bracket.MatrixToWorld.Mult(new Vec3(1, 0.5, 2)).distanceTo(new Vec3(0, -2, 4)) < 1e-9);
         }
 
         [Fact]
