@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using DentalBaseDotNet;
@@ -78,18 +79,28 @@ namespace DentalProcessors.Tests
             Assert.Equal(3.5, size.minWidth, 6);
             Assert.Equal(2.5, size.minHeight, 6);
 
-            // The crown moved on by 1.5 mm: the connector's centre on it goes along, the one on 45 stays.
+            // The placement step bakes the crown's move into its mesh: the centre on it stays. Then the crown moved on
+            // by 1.5 mm: the connector's centre on it goes along, the one on 45 stays.
             Vec3 centre1 = connector.Center1OfLastUpdate, centre2 = connector.Center2OfLastUpdate;
-            crown46.MatrixToWorld = Matrix4.Translation(new Vec3(1, 0.7, -0.3));
+            CorrectPlacementProcessorNew.FinalizeActionForChangedToothLibraryModelParts(new List<ToothPart> { crown46 }, null, null);
+            Assert.Equal(0.0, connector.Center2OfLastUpdate.distanceTo(centre2), 9);
+            crown46.MatrixToWorld = Matrix4.Translation(new Vec3(1.5, 0, 0));
             connector.UpdateConnector(false, false, true, null);
             Assert.Equal(0.0, connector.Center1OfLastUpdate.distanceTo(centre1), 9);
             Assert.Equal(0.0, connector.Center2OfLastUpdate.distanceTo(centre2 + new Vec3(1.5, 0, 0)), 9);
 
             // Joined tooth to tooth across a gap of 0.2 mm, the connection is as large as the crowns' faces.
-            crown46.MatrixToWorld = Matrix4.Translation(new Vec3(-1.8, 0, 0));
+            // (unbake takes the move baked into the crown above back.)
+            Matrix4 unbake = Matrix4.Translation(new Vec3(0.5, -0.7, 0.3));
+            crown46.MatrixToWorld = unbake * Matrix4.Translation(new Vec3(-1.8, 0, 0));
             connector.IsToothToTooth = true;
             connector.UpdateConnector(true, false, true, null);
             Assert.Equal(36.0, connector.GetMeshData_Double("ConnectorPart_ConnectorSizeReachedWidth") * connector.GetMeshData_Double("ConnectorPart_ConnectorSizeReachedHeight"));
+            // Both crowns turned 45 degrees about z overlap edge on by 6 sqrt 2 - 8 mm: so wide is the joint.
+            t45[ToothPartType.RetentionCrown].MatrixToWorld = Matrix4.Rotation(new Vec3(0, 0, 1), Math.PI / 4, new Vec3(3, 3, 3));
+            crown46.MatrixToWorld = unbake * Matrix4.Rotation(new Vec3(0, 0, 1), Math.PI / 4, new Vec3(11, 3, 3));
+            connector.UpdateConnector(true, false, true, null);
+            Assert.Equal(6 * Math.Sqrt(2) - 8, connector.GetMeshData_Double("ConnectorPart_ConnectorSizeReachedWidth").Value, 6);
         }
 
         [Fact]

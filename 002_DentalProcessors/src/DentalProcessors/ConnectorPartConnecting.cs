@@ -68,17 +68,15 @@ namespace DentalProcessors
                 IsBadConnector = !createToothToToothConnectorDummy(watchDog);
             else
             {
-                Matrix4? moved1 = GetMeshData_Matrix4("ConnectorPart_Part1MatrixOfLastUpdate"), moved2 = GetMeshData_Matrix4("ConnectorPart_Part2MatrixOfLastUpdate");
+                Matrix4? moved1 = MovedSinceLastUpdate(m_part1, 1), moved2 = MovedSinceLastUpdate(m_part2, 2);
                 if (resetCenterPoints || m_Center1.isNaN_Or_Infinity || m_Center2.isNaN_Or_Infinity)
                     ResetCenterPoints(true);
                 else if (moved1.HasValue && moved2.HasValue)
                 {
                     // The centres kept go along with their parts, as these moved since the last update.
-                    m_Center1 = (moved1.Value.Inverse() * m_part1.MatrixToWorld).Mult(m_Center1);
-                    m_Center2 = (moved2.Value.Inverse() * m_part2.MatrixToWorld).Mult(m_Center2);
+                    m_Center1 = moved1.Value.Mult(m_Center1);
+                    m_Center2 = moved2.Value.Mult(m_Center2);
                 }
-                SetMeshData_Matrix4("ConnectorPart_Part1MatrixOfLastUpdate", m_part1.MatrixToWorld);
-                SetMeshData_Matrix4("ConnectorPart_Part2MatrixOfLastUpdate", m_part2.MatrixToWorld);
                 Vec3 up = DetermineAxisTopFromTeeth();
                 double width = ConnectorWidth, height = ConnectorHeight;
                 if (ConnectorSizeType == ConnectorSizeType.AreaOnly || !(width > 0) || !(height > 0))
@@ -105,6 +103,22 @@ namespace DentalProcessors
             }
             if (raiseUpdateEvents)
                 RaiseOnConnectorPartUpdateEvent(false);
+        }
+
+        static readonly Vec3[] WorldFrame = { Vec3.Zero, new Vec3(1, 0, 0), new Vec3(0, 1, 0), new Vec3(0, 0, 1) };
+
+        /// <summary>
+        /// How the part (the connector's end 1 or 2) moved since the last update, null before the first: the world's
+        /// origin and axes, kept anew with the part's mesh at each update, go along with the part's moves and stay where
+        /// they are when a move is baked into its mesh.
+        /// </summary>
+        Matrix4? MovedSinceLastUpdate(ToothPart part, int end)
+        {
+            string key = Name + " ConnectorPart_Part" + end + "WorldFrameOfLastUpdate";
+            Vec3?[] p = WorldFrame.Select((_, i) => part.GetMeshData_Point(key + i)).ToArray();
+            for (int i = 0; i < WorldFrame.Length; i++)
+                part.SetMeshData_Point(key + i, WorldFrame[i]);
+            return p.Any(v => !v.HasValue) ? (Matrix4?)null : Matrix4.TransformationToCoordinateSystem(p[1].Value - p[0].Value, p[2].Value - p[0].Value, p[3].Value - p[0].Value, p[0].Value);
         }
 
         /// <summary>
@@ -268,9 +282,9 @@ namespace DentalProcessors
 
         /// <summary>
         /// A tooth-to-tooth connection: the connector keeps no shape of its own; it holds when the two parts come within
-        /// the largest distance between teeth the setting allows. The size reached is the smaller of the two parts'
-        /// cross-sections at their nearest points, across the line between their centres, each that distance inside its
-        /// part (the plane through a nearest point only touches the part).
+        /// the largest distance between teeth the setting allows. The size reached is that of the joint: the smaller of
+        /// the two parts' cross-sections across the line between their centres, in the middle of their overlap where
+        /// they overlap, else at each part's nearest point (cut facing into the part, so that a face there counts).
         /// </summary>
         public bool createToothToToothConnectorDummy(AsyncOperationWatchDog watchDog)
         {
@@ -286,9 +300,9 @@ namespace DentalProcessors
             Vec3 up = DetermineAxisTopFromTeeth().GetOrthogonalized(direction).GetNormalized();
             double reach = Math.Max(m_part1.GetSizeInDirection(up), m_part2.GetSizeInDirection(up));
             ConnectorSize size1, size2;
-            double depth = Config.ApplicationSettings.BridgeConnectorToothToToothMaxDistanceBetweenTeeth;
             Vec3 contact2 = m_part2.findNearestPoint(contact.LocationGlobal).LocationGlobal;
-            bool measured1 = MeasureCrossSection(m_part1, contact.LocationGlobal - direction * depth, direction, up, reach, out size1);
+            double depth = Math.Max(0, (contact.LocationGlobal - contact2).Dot(direction) / 2);
+            bool measured1 = MeasureCrossSection(m_part1, contact.LocationGlobal - direction * depth, -direction, up, reach, out size1);
             bool measured2 = MeasureCrossSection(m_part2, contact2 + direction * depth, direction, up, reach, out size2);
             ConnectorSize size = !measured2 || (measured1 && size1.minArea <= size2.minArea) ? size1 : size2;
             size.attachmentDistance = 0;
