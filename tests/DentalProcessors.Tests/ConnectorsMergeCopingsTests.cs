@@ -125,6 +125,19 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
+        public void P13_ThimbleBottomFollowsTheThimbleModelsAxisAndTheToothsInsertionAxisStays()
+        {
+            Tooth t = LoadTooth(16);
+            var model = new ToothPart(ToothPartType.Model_ThimbleModel, t[ToothPartType.MarginMerged].Scene) { AxisOcclusal = new Vec3(0, 0.2, 1) };
+            model.CopyMeshFrom(t[ToothPartType.MarginMerged]);
+            t.AddPart(model);
+            using (var thimble = new ThimbleCrownBottomProcessor())
+                RunBehindLicence(thimble, t);
+            Assert.Equal("(0, 0.2, 1)", t[ToothPartType.Model_Thimble].AxisOcclusal.ToString());
+            Assert.Equal("(0, 0, 1)", t.AxisInsertion.ToString());
+        }
+
+        [Fact]
         public void P13_CrownBottomGivesTheOcclusalSpacingToSurfacesFacingAlongTheAxisOnly()
         {
             Tooth t = LoadTooth(13);

@@ -237,6 +237,18 @@ namespace DentalProcessors
             return t.AxisOcclusal;
         }
         /// <summary>
+        /// Mirrors AxisInsertionForTooth: the axis goes back into the thimble, the first source it
+        /// reads; the tooth's insertion axis stays.
+        /// </summary>
+        public override void SetAxisInsertion(DentalData.Tooth t, DentalBaseDotNet.Vec3 axis)
+        {
+            DentalData.ToothPart thimble = GetCrownBottom(t);
+            if (thimble != null)
+            {
+                thimble.AxisOcclusal = axis;
+            }
+        }
+        /// <summary>
         /// Runs before the base preparation. It makes sure one usable other-antagonist part exists,
         /// removes pontic feet, and afterwards turns a plain crown into a pontic when a hole can be
         /// opened in it.
