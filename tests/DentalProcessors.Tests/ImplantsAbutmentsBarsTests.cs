@@ -281,6 +281,11 @@ namespace DentalProcessors.Tests
             Matrix4 lower = Matrix4.Identity;
             Assert.Equal(0.0, AbutmentMarkerProcessor.Register(t, scan, libraryGeometry, 0.0, new Vec3(-0.1, 0.2, 6.95), ref lower, false, 0f, false), 9);
             Assert.Equal(0.0, lower.Mult(Vec3.Zero).distanceTo(new Vec3(-0.1, 0.2, -0.05)), 9);
+            // Turned 40 degrees about y, the geometry lands on the scan shifted in the world's axes.
+            libraryGeometry.MatrixToWorld = Matrix4.Rotation(Vec3.AxisY, 0.7);
+            scan.MatrixToWorld = libraryGeometry.MatrixToWorld * Matrix4.Translation(new Vec3(0.2, 0.4, -0.1));
+            Assert.Equal(0.0, AbutmentMarkerProcessor.Register(t, scan, libraryGeometry, 0.0, Vec3.NaN, ref lower, false, 0f, true), 6);
+            Assert.Equal(0.0, lower.Mult(Vec3.Zero).distanceTo(new Vec3(0.2, 0.4, -0.1)), 6);
 
             // Accepted: the geometry becomes the matched abutment top; the step extracts the implant reference object.
             libraryGeometry.MatrixToWorld = placement;

@@ -49,7 +49,7 @@ public partial class AbutmentMarkerProcessor
             if (step.GetLength() < 1e-9)
                 break;
         }
-        out_matrix = Matrix4.Translation(shift) * geom.MatrixToWorld;
+        out_matrix = geom.MatrixToWorld * Matrix4.Translation(shift);
         double squares = 0;
         foreach (Vec3 p in points)
         {
