@@ -176,7 +176,7 @@ namespace DentalProcessors.Tests
             Assert.Equal(0, exit);
             // 17 has no bottom to work on.
             Assert.Contains("Applicable teeth (priority 0): 16" + System.Environment.NewLine, output);
-            Assert.Contains("MinThicknessMarker: 8 vertices, 10 triangles, centre (0, 0, 2.569), hidden", output);
+            Assert.Contains("MinThicknessMarker: 8 vertices, 10 triangles, centre (0, 0, 2.524), hidden", output);
         }
 
         [Fact]

@@ -221,7 +221,8 @@ namespace DentalProcessors.Tests
             var (exit, output) = Start.Run("MinThicknessMarkerMakerService", Case("minthickness"));
             Assert.Equal(0, exit);
             Assert.Contains("MakeMarker: done", output);
-            Assert.Contains("MinThicknessMarker: 8 vertices, 10 triangles, centre (0, 0, 2.569), hidden", output);
+            // Each face of the stump stands 0.6 off, its slanted walls too: the top corners at z 4.6, the foot's at 0.447.
+            Assert.Contains("MinThicknessMarker: 8 vertices, 10 triangles, centre (0, 0, 2.524), hidden", output);
             // 17 has no preparation: no marker.
             Assert.Equal(1, output.Split('\n').Count(l => l.Contains("  MinThicknessMarker:")));
         }

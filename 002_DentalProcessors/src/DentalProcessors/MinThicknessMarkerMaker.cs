@@ -209,9 +209,10 @@ namespace DentalProcessors
         }
 
         /// <summary>
-        /// Each corner's move for a unit thickness: along the mean of its faces' distinct normals, so
-        /// far that each of its faces stands at least one off (at the edges and corners of a box,
-        /// each face exactly one).
+        /// The corners' moves (not their normals) for a unit thickness: each corner's shortest move that
+        /// sets each of its faces (their distinct normals) one off, whatever angles they meet at, found
+        /// by moving onto one face's offset plane after another until all hold; where more than three
+        /// faces' offset planes meet in no one point, the move ends near the one that fits them best.
         /// </summary>
         private static unsafe Vec3[] GetVertexNormals(IMesh* mesh)
         {
@@ -224,7 +225,12 @@ namespace DentalProcessors
                     if (!n.isNaN_Or_Infinity && !(faces[k] ??= new List<Vec3>()).Any(f => f.Dot(n) > 1 - 1e-9))
                         faces[k].Add(n);
             }
-            return faces.Select(f => f == null ? Vec3.Zero : f.Aggregate(Vec3.Zero, (sum, n) => sum + n).GetNormalized()).Select((n, k) => n.isZeroVector ? n : n / faces[k].Min(f => f.Dot(n))).ToArray();
+            var moves = new Vec3[mesh->VertexCount];
+            for (int k = 0; k < moves.Length; k++)
+                for (int sweep = 0; faces[k] != null && sweep < 1000 && faces[k].Any(n => Math.Abs(moves[k].Dot(n) - 1) > 1e-12); sweep++)
+                    foreach (Vec3 n in faces[k])
+                        moves[k] += n * (1 - moves[k].Dot(n));
+            return moves;
         }
 
         private static unsafe Vec3[] GetWorldCorners(ToothPart part)
