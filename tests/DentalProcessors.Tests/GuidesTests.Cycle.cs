@@ -62,8 +62,10 @@ namespace DentalProcessors.Tests
                 Assert.Null(t46[ToothPartType.MergedCrownsAndAppliances]);
 
                 fixation.InvokeRunInternalOnSingleTooth(t36);
-                // The fixation guide's top and bottom and 36's sleeve support.
-                Assert.Equal(3, t36[ToothPartType.ConstructionBasePreview].TriangleCount);
+                fixation.InvokeRunInternalOnSingleTooth(t46);
+                // The fixation guide's top and bottom, no sleeve support; 46 holds no fixation guide: nothing.
+                Assert.Equal(2, t36[ToothPartType.ConstructionBasePreview].TriangleCount);
+                Assert.Null(t46[ToothPartType.ConstructionBasePreview]);
             }
         }
 

@@ -40,12 +40,15 @@ namespace DentalProcessors
         /// <summary>
         /// The guide's parts that a guide merge makes the one part it names (GetModifiedParts) from: the guide's top and
         /// bottom, the fixation guide's, the sleeves' parts, as far as the step takes them in or changes them; the
-        /// guide's top first. None for the other merges.
+        /// guide's top first. The sleeves belong to the guide: a merge that takes neither its top nor its bottom (the
+        /// fixation guide's) takes the fixation guide's parts only. None for the other merges.
         /// </summary>
         protected ToothPartTypeCollection GetGuidePartsToMerge()
         {
-            return ToothPartTypeCollection.SurgicalGuideTopBottom.Join(ToothPartTypeCollection.FixationGuideTopBottom).Join(ToothPartTypeCollection.SurgicalGuideRelatedLibraryParts)
-                .Intersection(GetInputParts().Join(GetModifiedPartsIndirectly()));
+            ToothPartTypeCollection taken = GetInputParts().Join(GetModifiedPartsIndirectly());
+            ToothPartTypeCollection guide = ToothPartTypeCollection.SurgicalGuideTopBottom.Intersection(taken);
+            return (guide.Count > 0 ? guide.Join(ToothPartTypeCollection.FixationGuideTopBottom).Join(ToothPartTypeCollection.SurgicalGuideRelatedLibraryParts) : ToothPartTypeCollection.FixationGuideTopBottom)
+                .Intersection(taken);
         }
     }
 }
