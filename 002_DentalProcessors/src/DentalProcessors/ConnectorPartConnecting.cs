@@ -115,9 +115,9 @@ namespace DentalProcessors
         Matrix4? MovedSinceLastUpdate(ToothPart part, int end)
         {
             string key = Name + " ConnectorPart_Part" + end + "WorldFrameOfLastUpdate";
-            Vec3?[] p = WorldFrame.Select((_, i) => part.GetMeshData_Point(key + i)).ToArray();
+            Vec3?[] p = WorldFrame.Select((_, i) => part.GetMeshData_Point(key + i, true)).ToArray();
             for (int i = 0; i < WorldFrame.Length; i++)
-                part.SetMeshData_Point(key + i, WorldFrame[i]);
+                part.SetMeshData_Point(key + i, WorldFrame[i], true);
             return p.Any(v => !v.HasValue) ? (Matrix4?)null : Matrix4.TransformationToCoordinateSystem(p[1].Value - p[0].Value, p[2].Value - p[0].Value, p[3].Value - p[0].Value, p[0].Value);
         }
 
