@@ -97,8 +97,10 @@ namespace DentalProcessors.Tests
             }
         }
 
-        [Fact]
-        public void P36_BridgeModeFitsTheNewLibrarysModelOntoTheOneItReplaces()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void P36_BridgeModeFitsTheNewLibrarysModelOntoTheOneItReplaces(bool withoutAxes)
         {
             string dir = Start.NewTempDir();
             string libDir = DentalData.Config.ApplicationSettings.LibDir;
@@ -106,6 +108,13 @@ namespace DentalProcessors.Tests
             {
                 DentalData.Config.ApplicationSettings.LibDir = Path.Combine(dir, "lib");
                 Tooth tooth = ToothWithLibraryAModel(out List<ToothPart> existing);
+                if (withoutAxes)
+                {
+                    // Neither the tooth nor its model has axes, and b's bow has no place for 11 to give it some: the
+                    // model's own x and z axes are taken.
+                    tooth.AxisOcclusal = tooth.AxisMesial = existing[0].AxisOcclusal = existing[0].AxisMesial = Vec3.NaN;
+                    File.WriteAllText(DentalData.Config.ApplicationSettings.LibDir + "\\metadata\\b\\upperjaw.xml", "<ToothBow />");
+                }
                 using (var helper = new HelperToothLibrarySwitch.HelperToothLibrarySwitch(tooth.Jaw.Scene) { ToothLibrarySwitchMode = HelperToothLibrarySwitch.HelperToothLibrarySwitch_Mode.EachIndividualBridgeSeparately })
                     helper.SwitchToothLibrary(new List<Tooth> { tooth }, existing, "b");
                 // The new model replaces the old one, fitted onto its contacts, height and frame.

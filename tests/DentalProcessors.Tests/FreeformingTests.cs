@@ -171,6 +171,23 @@ namespace DentalProcessors.Tests
             }
         }
 
+        [Fact]
+        public void P35_AbrasionCutsAlongTheToothsAxisWhenThePartHasNone()
+        {
+            var scene = new Scene();
+            var tooth = new Tooth(42) { AxisOcclusal = Vec3.AxisZ };
+            scene.Jaw.AddTooth(tooth);
+            ToothPart part = Part(ToothPartType.LibraryModel, scene, new double[] { 0, 0, 0, 4, 0, 0, 0, 4, 0, 0, 0, 10 }, 0, 2, 1, 0, 1, 3, 1, 2, 3, 2, 0, 3);
+            tooth.AddPart(part);
+            using (var helper = new HelperOnTheFlyFreeforming.HelperOnTheFlyFreeforming(scene))
+            {
+                Assert.True(helper.InitHelper(new List<ToothPart> { part }));
+                helper.UpdateAbrasion_AllTeeth(0.3, true, true);
+            }
+            // The tip is taken down by 0.3 of the height along the tooth's occlusal axis.
+            Assert.Equal(7, part.GetVerticesInWorld().Max(v => v.z), 5);
+        }
+
         private static unsafe void NativeMemoryRelease(void* data)
         {
             System.Runtime.InteropServices.Marshal.FreeHGlobal((IntPtr)data);

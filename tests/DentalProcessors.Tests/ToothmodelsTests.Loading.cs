@@ -24,8 +24,10 @@ namespace DentalProcessors.Tests
             File.Copy(model, Config.ApplicationSettings.LibDir + "\\teeth\\std\\upperjaw\\1.eoff");
         }
 
-        [Fact]
-        public void P4_SingleToothLoadTakesTheJawsLibraryModelOfTheToothKind()
+        [Theory]
+        [InlineData(typeof(LoadSingleToothmodelProcessor), ToothPartType.PreparationScan)]
+        [InlineData(typeof(LoadSingleToothmodelProcessorNew), ToothPartType.Preparation)]
+        public void P4_SingleToothLoadTakesTheJawsLibraryModelOfTheToothKind(System.Type step, ToothPartType preparation)
         {
             string dir = Start.NewTempDir();
             try
@@ -33,7 +35,9 @@ namespace DentalProcessors.Tests
                 Scene scene = ProcessorHost.CaseFile.Load(Case("toothlibrary"));
                 UseLibraryCopyIn(dir);
                 Tooth tooth = scene.Jaw.Teeth.Single(t => t.ToothNumber == 11);
-                using (var processor = new LoadSingleToothmodelProcessor())
+                // The case's preparation scan stands as the preparation type the step names as its input.
+                tooth[ToothPartType.PreparationScan].PartType = preparation;
+                using (var processor = (LoadToothmodelProcessor)System.Activator.CreateInstance(step))
                 {
                     int priority = 0;
                     processor.ApplicableTeeth = processor.GetApplicableTeeth(scene.Jaw.Teeth, ref priority);
@@ -47,7 +51,7 @@ namespace DentalProcessors.Tests
                 Assert.Equal(8, loaded.VertexCount);
                 Assert.Equal(12, loaded.TriangleCount);
                 Assert.EndsWith("1.eoff", loaded.FileName);
-                // Registered onto the step's input, the preparation scan: the model's bottom on the preparation's, centred.
+                // Registered onto the step's input, the preparation: the model's bottom on the preparation's, centred.
                 Assert.Equal(new[] { 3, 2.5, 0 }, new[] { loaded.GetCenter().x, loaded.GetCenter().y, loaded.GetVerticesInWorld().Min(v => v.z) });
             }
             finally
@@ -105,7 +109,7 @@ namespace DentalProcessors.Tests
                 processor.FinalizeActionForTooth(tooth, model);
             }
             // The model stood 7 above the preparation's margin (z = 0) and off its centre (3, 2.5); it is set onto it,
-            // centred, unchanged in size.
+            // centred, unchanged in size, along its placement's z axis (neither it nor the tooth has an occlusal axis).
             Assert.Equal(0, model.GetVerticesInWorld().Min(v => v.z), 6);
             Assert.Equal(8, model.GetVerticesInWorld().Max(v => v.z), 6);
             Assert.Equal(new[] { 3, 2.5 }, new[] { model.GetCenter().x, model.GetCenter().y });

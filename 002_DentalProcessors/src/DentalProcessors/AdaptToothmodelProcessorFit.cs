@@ -8,8 +8,9 @@ namespace DentalProcessors
         /// <summary>
         /// Adapts the model part in place to the tooth's preparation (GetPreparationPart, else the
         /// tooth's input part): the model's bottom (its lowest level along the tooth's occlusal axis, the
-        /// model's when the tooth has none, on its centre) is set onto the preparation's (the margin it
-        /// stands on, on its centre). Without a preparation the model stays as it is.
+        /// model's when the tooth has none, else the z axis of the model's placement, which the loading
+        /// gives a library model as its occlusal axis; on its centre) is set onto the preparation's (the
+        /// margin it stands on, on its centre). Without a preparation the model stays as it is.
         /// </summary>
         public virtual void FinalizeActionForTooth(Tooth tooth, ToothPart tpAdapt)
         {
@@ -22,6 +23,8 @@ namespace DentalProcessors
             Vec3 axis = tooth.AxisOcclusal;
             if (axis.isNaN_Or_Infinity || axis.isZeroVector)
                 axis = tpAdapt.AxisOcclusal;
+            if (axis.isNaN_Or_Infinity || axis.isZeroVector)
+                axis = tpAdapt.MatrixToWorld.MultDirMatrix(Vec3.AxisZ);
             axis = axis.GetNormalized();
             Vec3 shift = BottomOnCenter(preparation, axis) - BottomOnCenter(tpAdapt, axis);
             tpAdapt.MatrixToWorld = tpAdapt.MatrixToWorld * Matrix4.Translation(shift);

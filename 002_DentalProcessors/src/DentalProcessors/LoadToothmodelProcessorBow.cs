@@ -8,7 +8,7 @@ namespace DentalProcessors
     public partial class LoadToothmodelProcessor
     {
         /// <summary>
-        /// Registers the loaded bow onto the preparations of the teeth: for each tooth with a preparation (or stump) and
+        /// Registers the loaded bow onto the preparations of the teeth: for each tooth with a preparation (GetPreparation) and
         /// a library model, the centre of the model's bottom (its lowest level along the occlusal axis, on its centre) is
         /// to sit on the centre of the preparation's margin level (the preparation's lowest level, on its centre). The
         /// models move together, rigidly, by the best fit of these pairs. A tooth without an occlusal axis takes its
@@ -21,7 +21,7 @@ namespace DentalProcessors
             foreach (Tooth t in teeth ?? new List<Tooth>())
             {
                 ToothPart model = GetLibraryModel(t);
-                ToothPart preparation = t.GetPartByType(ToothPartType.PreparationScan) ?? t.GetPartByType(ToothPartType.Stump);
+                ToothPart preparation = GetPreparation(t);
                 if (model == null || preparation == null || model.VertexCount == 0 || preparation.VertexCount == 0)
                     continue;
                 Vec3 occlusal = t.AxisOcclusal;
@@ -41,6 +41,12 @@ namespace DentalProcessors
             MoveBow(teeth, motion.Value);
             System.GC.KeepAlive(this);
             return true;
+        }
+
+        /// <summary>The tooth's preparation: its part of a type of the step's input that is a preparation or a stump; null when it has none.</summary>
+        protected ToothPart GetPreparation(Tooth t)
+        {
+            return t?.GetPartByType(GetInputParts().Intersection(ToothPartTypeCollection.Preparations.Join(ToothPartType.Stump)));
         }
 
         /// <summary>The part's centre moved along the axis down to the part's lowest level along it.</summary>

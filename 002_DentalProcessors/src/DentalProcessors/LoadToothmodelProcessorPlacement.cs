@@ -517,13 +517,12 @@ namespace DentalProcessors
         }
 
         /// <summary>
-        /// The centre of the tooth's bottom, the reference a model sits on: the centre of its preparation, stump or
-        /// wax-up bottom (the first there is); NaN when it has none.
+        /// The centre of the tooth's bottom, the reference a model sits on: the centre of its preparation (GetPreparation)
+        /// or wax-up bottom (the first there is); NaN when it has none.
         /// </summary>
         protected Vec3 GetCenterOfBottom(Tooth t)
         {
-            ToothPart bottom = t?.GetPartByType(ToothPartType.PreparationScan) ?? t?.GetPartByType(ToothPartType.Stump)
-                ?? t?.GetPartByType(ToothPartType.VirtualWaxupBottom);
+            ToothPart bottom = GetPreparation(t) ?? t?.GetPartByType(ToothPartType.VirtualWaxupBottom);
             GC.KeepAlive(this);
             return bottom == null || bottom.VertexCount == 0 ? Vec3.NaN : bottom.GetCenter();
         }

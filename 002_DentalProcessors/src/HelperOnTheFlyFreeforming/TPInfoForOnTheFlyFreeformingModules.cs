@@ -173,13 +173,18 @@ namespace HelperOnTheFlyFreeforming
             state.Deformed = shape;
         }
 
-        /// <summary>The shape with its cusps taken down to the current abrasion level along the occlusal axis.</summary>
+        /// <summary>
+        /// The shape with its cusps taken down to the current abrasion level along the occlusal axis (the
+        /// part's, else its tooth's).
+        /// </summary>
         private Vec3[] Abraded(Vec3[] shape)
         {
             var result = (Vec3[])shape.Clone();
             if (m_currentAbrasionRatio <= 0 || result.Length == 0)
                 return result;
-            Vec3 worldAxis = (m_forTP.GetMeshData_Direction("OcclusalDirection", true) ?? m_forTP.AxisOcclusal).GetNormalized();
+            Vec3 worldAxis = m_forTP.GetMeshData_Direction("OcclusalDirection", true) ?? m_forTP.AxisOcclusal;
+            if (worldAxis.isNaN_Or_Infinity && m_forTP.Tooth != null)
+                worldAxis = m_forTP.Tooth.AxisOcclusal;
             Vec3 axis = m_forTP.MatrixToWorld.Inverse().MultDirMatrix(worldAxis).GetNormalized();
             double top = double.MinValue, bottom = double.MaxValue;
             foreach (Vec3 v in result)

@@ -152,9 +152,10 @@ namespace JawModelingToothReplacement
 
 		/// <summary>
 		/// The part's feature points in its own coordinates, along the tooth's mesial and occlusal axes (the part's
-		/// when the tooth has none), each the part's centre moved to the mesh's extreme along an axis: 0 and 1 the
-		/// mesial and distal contacts, 2 and 3 the cervical and occlusal points, 4 the buccal point; the relative
-		/// transformation is the part's. False without a mesh.
+		/// when the tooth has none, else its own x and z axes, which the loading gives a library model as its axes),
+		/// each the part's centre moved to the mesh's extreme along an axis: 0 and 1 the mesial and distal contacts,
+		/// 2 and 3 the cervical and occlusal points, 4 the buccal point; the relative transformation is the part's.
+		/// False without a mesh.
 		/// </summary>
 		public virtual bool ComputeFeaturePoints(Tooth t, ToothPart tp, ref string errorString)
 		{
@@ -166,6 +167,10 @@ namespace JawModelingToothReplacement
 			Matrix4 toLocal = tp.MatrixToWorld.Inverse();
 			Vec3 mesial = toLocal.MultDirMatrix(t == null || t.AxisMesial.isNaN_Or_Infinity ? tp.AxisMesial : t.AxisMesial).GetNormalized();
 			Vec3 occlusal = toLocal.MultDirMatrix(t == null || t.AxisOcclusal.isNaN_Or_Infinity ? tp.AxisOcclusal : t.AxisOcclusal).GetNormalized();
+			if (mesial.isNaN_Or_Infinity)
+				mesial = Vec3.AxisX;
+			if (occlusal.isNaN_Or_Infinity)
+				occlusal = Vec3.AxisZ;
 			Vec3 buccal = occlusal.Cross(mesial).GetNormalized();
 			List<Vec3> local = new List<Vec3>();
 			foreach (Vec3 v in tp.GetVerticesInWorld())
