@@ -2,12 +2,13 @@
 // The host creates a processor by its class name, asks its licence (DongleModuleCheckDirect, else
 // m_DongleModuleID against the activated modules), finds the applicable teeth, calls PrepareAction
 // and FinalizeAction, and UndoAction to take a step back. The host never calls FinalizeActionForTooth
-// itself: the base's FinalizeAction calls it for each applicable tooth, so a step that overrides
-// FinalizeAction calls base.FinalizeAction() (e.g. after its question) or finalizes its teeth itself
+// itself: the base's FinalizeAction calls it for each applicable tooth (once per modified part, for
+// its first applicable tooth, when the step sets FinalizeActionForToothCallOnlyOncePerFirstApplicableToothOfModifiedPart),
+// so a step that overrides FinalizeAction calls base.FinalizeAction() (e.g. after its question) or finalizes its teeth itself
 // (FinalizeActionForJaw, RunOnTeeth with LaunchFinalizeActionForTooth). This base gives the plain default of each step: a tooth is applicable when it has the
-// required parts and reconstruction type; PrepareAction stores a backup of the applicable teeth's
-// parts, meshes and placements, reconstruction types and the construction parameters the step
-// declares as modified, and UndoAction puts them back.
+// required parts (by default the input parts) and reconstruction type; PrepareAction stores a backup of the applicable teeth's
+// parts, meshes and placements, reconstruction types (and removed ones), axes and the construction
+// parameters the step declares as modified, and UndoAction puts them back.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -64,9 +65,10 @@ namespace DentalHelperLib
             return new ToothPartTypeCollection();
         }
 
+        /// <summary>The parts a tooth must hold one of: the step's input parts unless the step names its own (or none).</summary>
         public virtual ToothPartTypeCollection GetRequiredParts()
         {
-            return new ToothPartTypeCollection();
+            return GetInputParts();
         }
 
         public virtual ToothPartTypeCollection GetForbiddenParts()
@@ -91,8 +93,8 @@ namespace DentalHelperLib
 
         /// <summary>
         /// A tooth is applicable when its number is valid (or 0 is allowed), its reconstruction type
-        /// is required (if any is) and not forbidden, so is its implant type, it holds a required part (if any is) and no
-        /// forbidden part, and it holds an input part when the processor names any.
+        /// is required (if any is) and not forbidden, so is its implant type, it holds a required part (if any is; by
+        /// default the input parts) and no forbidden part.
         /// </summary>
         public virtual bool? IsApplicableTooth(Tooth t, List<Tooth> tryTeeth, ref int toothPriority)
         {
@@ -141,8 +143,13 @@ namespace DentalHelperLib
 
         public virtual void FinalizeAction()
         {
+            var finalizedParts = new HashSet<ToothPart>();
             foreach (Tooth t in ApplicableTeeth.ToList())
-                FinalizeActionForTooth(t);
+            {
+                ToothPart part = FinalizeActionForToothCallOnlyOncePerFirstApplicableToothOfModifiedPart ? GetPartToModify(t) : null;
+                if (part == null || finalizedParts.Add(part))
+                    FinalizeActionForTooth(t);
+            }
         }
 
         /// <summary>Stores the parts (with copies of their meshes) of the applicable teeth, unless a backup exists and is kept.</summary>
@@ -154,7 +161,7 @@ namespace DentalHelperLib
             m_UndoActionBackup = ApplicableTeeth.Select(t => new ToothBackup(t, GetModifiedConstructionParameters())).ToList();
         }
 
-        /// <summary>Puts the applicable teeth's parts, types, meshes and placements, the teeth's reconstruction types and the step's declared construction parameters back as the backup holds them.</summary>
+        /// <summary>Puts the applicable teeth's parts, types, meshes and placements, the teeth's reconstruction types, removed reconstruction types, axes and the step's declared construction parameters back as the backup holds them.</summary>
         public virtual void UndoAction()
         {
             if (m_UndoActionBackup == null)
@@ -233,7 +240,7 @@ namespace DentalHelperLib
             GC.SuppressFinalize(this);
         }
 
-        /// <summary>A tooth's parts as they were, with copies of their meshes and their placements; the tooth's reconstruction type and the given construction parameters.</summary>
+        /// <summary>A tooth's parts as they were, with copies of their meshes and their placements; the tooth's reconstruction type, removed reconstruction type, axes and the given construction parameters.</summary>
         private sealed unsafe class ToothBackup : IDisposable
         {
             private readonly Tooth m_Tooth;
@@ -242,6 +249,8 @@ namespace DentalHelperLib
             private readonly List<IntPtr> m_Meshes;
             private readonly List<DentalBaseDotNet.Matrix4> m_Matrices;
             private readonly ReconstructionType m_ReconstructionType;
+            private readonly ReconstructionType? m_RemovedReconstructionType;
+            private readonly DentalBaseDotNet.Vec3[] m_Axes;
             private readonly Dictionary<ConstructionParam, double?> m_Params;
 
             public ToothBackup(Tooth tooth, ConstructionParamCollection parameters)
@@ -252,6 +261,8 @@ namespace DentalHelperLib
                 m_Meshes = m_Parts.Select(p => (IntPtr)DentalBase.IMesh.Copy(p.GetMesh())).ToList();
                 m_Matrices = m_Parts.Select(p => p.MatrixToWorld).ToList();
                 m_ReconstructionType = tooth.ReconstructionType;
+                m_RemovedReconstructionType = tooth.RemovedReconstructionType;
+                m_Axes = new[] { tooth.AxisInsertion, tooth.AxisAbutmentTop, tooth.AxisOcclusal, tooth.AxisEndoCrownPost, tooth.AxisHybridCrownBottom, tooth.AxisMesial, tooth.AxisBuccal, tooth.AxisTelescope };
                 m_Params = (parameters ?? new ConstructionParamCollection()).Distinct().ToDictionary(p => p, tooth.GetConstructionParamOrNullIfNotDefined);
             }
 
@@ -269,6 +280,15 @@ namespace DentalHelperLib
                     RestoreMesh(m_Parts[i]);
                 }
                 m_Tooth.ReconstructionType = m_ReconstructionType;
+                m_Tooth.RemovedReconstructionType = m_RemovedReconstructionType;
+                m_Tooth.AxisInsertion = m_Axes[0];
+                m_Tooth.AxisAbutmentTop = m_Axes[1];
+                m_Tooth.AxisOcclusal = m_Axes[2];
+                m_Tooth.AxisEndoCrownPost = m_Axes[3];
+                m_Tooth.AxisHybridCrownBottom = m_Axes[4];
+                m_Tooth.AxisMesial = m_Axes[5];
+                m_Tooth.AxisBuccal = m_Axes[6];
+                m_Tooth.AxisTelescope = m_Axes[7];
                 foreach (KeyValuePair<ConstructionParam, double?> param in m_Params)
                     m_Tooth.SetConstructionParam(param.Key, param.Value);
             }
@@ -316,12 +336,11 @@ namespace DentalHelperLib
 
         /// <summary>
         /// The host's default answer (IsApplicableTooth's, and for a tooth the processor answers null for, "don't know"):
-        /// the rule on number, types and parts, and the tooth holds an input part when the processor names any.
+        /// the rule on number, types and parts; none for a step that names no input part types (null).
         /// </summary>
         private bool IsApplicableToothWhenTheProcessorDoesNotKnow(Tooth t)
         {
-            ToothPartTypeCollection input = GetInputParts();
-            return IsApplicableToothByDefault(t) && input != null && (input.Count == 0 || t.GetPartByType(input) != null);
+            return IsApplicableToothByDefault(t) && GetInputParts() != null;
         }
 
         /// <summary>The default rule of IsApplicableTooth on the tooth's number, types and required and forbidden parts.</summary>
@@ -338,7 +357,7 @@ namespace DentalHelperLib
             if ((requiredImplants?.Count > 0 && !requiredImplants.Contains(t.ImplantType)) || GetForbiddenImplantTypes()?.Contains(t.ImplantType) == true)
                 return false;
             ToothPartTypeCollection requiredParts = GetRequiredParts();
-            if (requiredParts.Count > 0 && t.GetPartByType(requiredParts) == null)
+            if (requiredParts?.Count > 0 && t.GetPartByType(requiredParts) == null)
                 return false;
             if (t.GetPartByType(GetForbiddenParts()) != null)
                 return false;
@@ -738,7 +757,7 @@ namespace DentalHelperLib
         /// <summary>The step works on the parts of one treatment plan option: its modified and input parts are filtered to them.</summary>
         public bool TreatmentPlanOptionInteractiveSessionShallFilterModifiedAndInputParts { get; set; }
 
-        /// <summary>The host calls FinalizeActionForTooth once per modified part (for its first applicable tooth) instead of once per tooth.</summary>
+        /// <summary>The base's FinalizeAction calls FinalizeActionForTooth once per modified part (for its first applicable tooth) instead of once per tooth.</summary>
         public bool FinalizeActionForToothCallOnlyOncePerFirstApplicableToothOfModifiedPart { get; set; }
 
         /// <summary>Whether the tooth was applicable when the host last asked (the teeth it gave the step).</summary>

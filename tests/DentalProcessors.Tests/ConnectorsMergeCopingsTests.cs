@@ -54,8 +54,12 @@ namespace DentalProcessors.Tests
             // A tooth not joined to the others keeps its own axis: 21 its occlusal one, not 16's.
             Tooth t16 = LoadTooth(16), t21 = t16.Jaw.Teeth.Single(t => t.ToothNumber == 21);
             t21.AxisOcclusal = new Vec3(0, -0.8, 0.6);
-            RunBehindLicence(new InsertionDirectionProcessor(), t16, t21);
+            var insertion = new InsertionDirectionProcessor();
+            RunBehindLicence(insertion, t16, t21);
             Assert.Equal("(0, -0.8, 0.6)", t21.AxisInsertion.ToString());
+            // Undo takes the new axis back.
+            insertion.UndoAction();
+            Assert.True(t21.AxisInsertion.isNaN_Or_Infinity);
         }
 
         [Fact]

@@ -27,6 +27,22 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
+        public void P35_FreeformingOncePerPartFinalizesAGingivaSharedByTeethOnce()
+        {
+            // Asked to, as the freeform steps ask the base, the gingiva of 31-33 is finalized (and reported changed) once.
+            var scene = new Scene();
+            var gingiva = new ToothPart(ToothPartType.Gingiva, scene);
+            var teeth = new[] { 31, 32, 33 }.Select(n => new Tooth(n)).ToList();
+            teeth.ForEach(t => { scene.Jaw.AddTooth(t); t.AddPart(gingiva); });
+            using (var step = new FreeformEmergenceProfileProcessor { ApplicableTeeth = teeth, FinalizeActionForToothCallOnlyOncePerFirstApplicableToothOfModifiedPart = true })
+            {
+                step.PrepareAction();
+                step.FinalizeAction();
+                Assert.Single(step.QueuedToothPartMeshModifiedEvents);
+            }
+        }
+
+        [Fact]
         public void P35_DistanceTextureScalesSignedDistancesIntoTheRange()
         {
             var scene = new Scene();

@@ -41,6 +41,21 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
+        public void P26_RegistrationsOfAScanInOneJawAreOffered()
+        {
+            // The upper jaw's additional scan alone (the lower one taken off), and an unregistered articulator scan on 16.
+            Scene scene = Load("registration");
+            scene.Jaw.RemoveParts(ToothPartType.LowerJaw);
+            scene.Jaw.Teeth.Single(t => t.ToothNumber == 16).AddPart(new ToothPart(ToothPartType.ArticulatorScan, scene) { IsUnregistered = true });
+            foreach (IProcessor step in new IProcessor[] { new AdditionalScanRegistrationProcessor(), new ArticulatorRegistrationProcessor() })
+            {
+                int priority = 0;
+                Assert.Equal(16, step.GetApplicableTeeth(scene.Jaw.Teeth, ref priority).Single().ToothNumber);
+                Assert.Equal(IProcessor.HighPriority, priority);
+            }
+        }
+
+        [Fact]
         public void P26_JawRegistrationPairsTheClickedUpperScanWithTheLowerScans()
         {
             Scene scene = Load("registration");

@@ -122,6 +122,7 @@ namespace DentalProcessors.Tests
                 Assert.Equal(ReconstructionType.Pressfit, inlay.ReconstructionType);
                 processor.UndoAction();
                 Assert.Equal(ReconstructionType.Inlay, inlay.ReconstructionType);
+                Assert.Null(inlay.RemovedReconstructionType);
                 // A tooth that began as bonded veneering goes back to it, and keeps its first type.
                 Assert.Equal(ReconstructionType.BondedVeneering, veneered.ReconstructionType);
                 Assert.Equal(ReconstructionType.BondedVeneering, veneered.RemovedReconstructionType);
