@@ -107,15 +107,13 @@ namespace ProcessorHost
                             SetProperty(tooth, f[1], f[2]);
                             break;
                         case "move":
-                            double[] d = f.Skip(1).Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
-                            placed.MatrixToWorld = d.Length == 16 ? new DentalBaseDotNet.Matrix4(d[0], d[1], d[2], d[3], d[4], d[5], d[6], d[7], d[8], d[9], d[10], d[11], d[12], d[13], d[14], d[15]) : DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(d[0], d[1], d[2]));
+                            placed.MatrixToWorld = f.Length == 17 ? RowByRow(f.Skip(1)) : DentalBaseDotNet.Matrix4.Translation(new DentalBaseDotNet.Vec3(double.Parse(f[1], CultureInfo.InvariantCulture), double.Parse(f[2], CultureInfo.InvariantCulture), double.Parse(f[3], CultureInfo.InvariantCulture)));
                             break;
                         case "click":
                             scene.ObjectsUnderCursor.Add(new DentalBaseDotNet.ObjectUnderCursor(placed));
                             break;
                         case "matrix":
-                            double[] m = f.Skip(2).Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
-                            placed.SetMeshData_Matrix4(f[1], new DentalBaseDotNet.Matrix4(m[0], m[1], m[2], m[3], m[4], m[5], m[6], m[7], m[8], m[9], m[10], m[11], m[12], m[13], m[14], m[15]));
+                            placed.SetMeshData_Matrix4(f[1], RowByRow(f.Skip(2)));
                             break;
                         case "jaw":
                             SetProperty(jaw, f[1], f[2]);
@@ -287,6 +285,13 @@ namespace ProcessorHost
                 else if (type.IsEnum || type.IsPrimitive || type == typeof(string))
                     yield return string.Format(CultureInfo.InvariantCulture, "{0} {1} {2}", kind, property.Name, value is double d ? d.ToString("R", CultureInfo.InvariantCulture) : value);
             }
+        }
+
+        /// <summary>The matrix of the values, row by row (as a case line gives them).</summary>
+        private static DentalBaseDotNet.Matrix4 RowByRow(IEnumerable<string> values)
+        {
+            double[] m = values.Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+            return new DentalBaseDotNet.Matrix4(m[0], m[1], m[2], m[3], m[4], m[5], m[6], m[7], m[8], m[9], m[10], m[11], m[12], m[13], m[14], m[15]);
         }
 
         /// <summary>The matrix's values, row by row.</summary>
