@@ -181,6 +181,8 @@ namespace ProcessorHost
                 (processor as AdjustingSituProcessor)?.ExecuteAdjustingTeeth(null);
                 if (processor is MinThicknessProcessor minThickness)
                     minThickness.UpdateThicknessMarker = true;
+                // The registration control stores the step's backup before the registration runs.
+                (processor as JawRegistrationProcessor)?.UndoActionStoreBackup(false);
                 // FinalizeAction finalizes each tooth (the processor base's, or the step's own).
                 processor.FinalizeAction();
                 processor.MarkProcessorUsed();

@@ -161,7 +161,7 @@ namespace DentalHelperLib
             m_UndoActionBackup = ApplicableTeeth.Select(t => new ToothBackup(t, GetModifiedConstructionParameters())).ToList();
         }
 
-        /// <summary>Puts the applicable teeth's parts, types, meshes and placements, the teeth's reconstruction types, removed reconstruction types, axes and the step's declared construction parameters back as the backup holds them.</summary>
+        /// <summary>Puts the applicable teeth's parts, types, file names, meshes and placements, the teeth's reconstruction types, removed reconstruction types, axes and the step's declared construction parameters back as the backup holds them.</summary>
         public virtual void UndoAction()
         {
             if (m_UndoActionBackup == null)
@@ -170,7 +170,7 @@ namespace DentalHelperLib
                 backup.Restore();
         }
 
-        /// <summary>Puts the parts of the given types back as the backup holds them: parts of these types the step made are taken off, backed-up ones come back with their meshes.</summary>
+        /// <summary>Puts the parts of the given types back as the backup holds them: parts of these types the step made are taken off, backed-up ones come back with their file names and meshes.</summary>
         public void UndoAction(ToothPartTypeCollection types)
         {
             if (m_UndoActionBackup == null)
@@ -240,12 +240,13 @@ namespace DentalHelperLib
             GC.SuppressFinalize(this);
         }
 
-        /// <summary>A tooth's parts as they were, with copies of their meshes and their placements; the tooth's reconstruction type, removed reconstruction type, axes and the given construction parameters.</summary>
+        /// <summary>A tooth's parts as they were, with their types and file names, copies of their meshes and their placements; the tooth's reconstruction type, removed reconstruction type, axes and the given construction parameters.</summary>
         private sealed unsafe class ToothBackup : IDisposable
         {
             private readonly Tooth m_Tooth;
             private readonly List<ToothPart> m_Parts;
             private readonly List<ToothPartType> m_Types;
+            private readonly List<string> m_FileNames;
             private readonly List<IntPtr> m_Meshes;
             private readonly List<DentalBaseDotNet.Matrix4> m_Matrices;
             private readonly ReconstructionType m_ReconstructionType;
@@ -258,6 +259,7 @@ namespace DentalHelperLib
                 m_Tooth = tooth;
                 m_Parts = tooth.Parts.ToList();
                 m_Types = m_Parts.Select(p => p.PartType).ToList();
+                m_FileNames = m_Parts.Select(p => p.FileName).ToList();
                 m_Meshes = m_Parts.Select(p => (IntPtr)DentalBase.IMesh.Copy(p.GetMesh())).ToList();
                 m_Matrices = m_Parts.Select(p => p.MatrixToWorld).ToList();
                 m_ReconstructionType = tooth.ReconstructionType;
@@ -277,6 +279,7 @@ namespace DentalHelperLib
                 {
                     m_Tooth.AddPart(m_Parts[i]);
                     m_Parts[i].PartType = m_Types[i];
+                    m_Parts[i].FileName = m_FileNames[i];
                     RestoreMesh(m_Parts[i]);
                 }
                 m_Tooth.ReconstructionType = m_ReconstructionType;
@@ -306,6 +309,7 @@ namespace DentalHelperLib
                         continue;
                     m_Tooth.AddPart(m_Parts[i]);
                     m_Parts[i].PartType = m_Types[i];
+                    m_Parts[i].FileName = m_FileNames[i];
                     RestoreMesh(m_Parts[i]);
                 }
             }

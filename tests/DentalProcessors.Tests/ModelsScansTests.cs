@@ -38,6 +38,13 @@ namespace DentalProcessors.Tests
             Assert.Contains("Applicable teeth (priority 100): 16", output);
             Assert.Contains("Registration: UpperJaw onto Waxup.", output);
             Assert.Contains("UpperJaw: registered, file extra.obj", output);
+            // Undone, an articulator scan on 36 is back as it was (not left retyped as registered).
+            string dir = Start.NewTempDir(), folder = Path.GetDirectoryName(Case("registration"));
+            File.WriteAllLines(Path.Combine(dir, "arti.case"), new[] { "tooth 16 None", "part UpperScan " + Path.Combine(folder, "upper.obj"),
+                "tooth 36 None", "part LowerScan " + Path.Combine(folder, "lower.obj"), "part Waxup " + Path.Combine(folder, "waxup.obj"), "part ArticulatorScan " + Path.Combine(folder, "extra_unregistered.obj") });
+            (exit, output) = Start.Run("ArticulatorRegistrationProcessor", Path.Combine(dir, "arti.case"), "--undo");
+            Assert.Contains("Undone.", output);
+            Assert.Contains("Nothing changed.", output);
         }
 
         [Fact]
