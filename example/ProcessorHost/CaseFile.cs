@@ -225,7 +225,8 @@ namespace ProcessorHost
         /// <summary>
         /// Writes the case: the jaw's flags, every tooth with its parameters, axes, flags and implant configuration (those not
         /// as a new one has them) and its parts, each mesh as OBJ beside the case file with its move (its whole matrix when
-        /// it is turned), occlusal axis and the matrices kept with its mesh; a shared part under the last of its teeth.
+        /// it is turned), axes and the matrices kept with its mesh; a shared part under the last of its teeth, an unregistered
+        /// scan under a file name with the mark.
         /// </summary>
         public static unsafe void Save(Jaw jaw, string path)
         {
@@ -249,7 +250,7 @@ namespace ProcessorHost
                     // A shared part is written under the last of its teeth: a part line names teeth above it.
                     if (written.ContainsKey(p) || p.Teeth.Any(o => jaw.Teeth.IndexOf(o) > jaw.Teeth.IndexOf(t)))
                         continue;
-                    string meshFile = $"{name}.{written.Count}.{p.PartType}.obj";
+                    string meshFile = $"{name}.{written.Count}.{p.PartType}{(p.IsUnregistered == true ? ToothPart.UnregisteredFileNameMark : "")}.obj";
                     written[p] = meshFile;
                     WriteObj(p.GetMesh(), Path.Combine(dir, meshFile));
                     string sharedWith = string.Join(" ", p.Teeth.Where(o => o != t).Select(o => o.ToothNumber));
@@ -257,9 +258,7 @@ namespace ProcessorHost
                     DentalBaseDotNet.Vec3 move = p.MatrixToWorld.Mult(DentalBaseDotNet.Vec3.Zero);
                     if (!p.MatrixToWorld.Equals(DentalBaseDotNet.Matrix4.Identity))
                         lines.Add(p.MatrixToWorld.Equals(DentalBaseDotNet.Matrix4.Translation(move)) ? string.Format(CultureInfo.InvariantCulture, "move {0:R} {1:R} {2:R}", move.x, move.y, move.z) : "move " + RowByRow(p.MatrixToWorld));
-                    DentalBaseDotNet.Vec3 axis = p.AxisOcclusal;
-                    if (!axis.isNaN_Or_Infinity)
-                        lines.Add(string.Format(CultureInfo.InvariantCulture, "partaxis AxisOcclusal {0:R} {1:R} {2:R}", axis.x, axis.y, axis.z));
+                    lines.AddRange(Properties("partaxis", p, new ToothPart(p.PartType, null), "Location"));
                     foreach (string key in p.GetMeshDataKeys())
                         if (p.GetMeshData_Matrix4(key) is DentalBaseDotNet.Matrix4 kept)
                             lines.Add($"matrix {key} {RowByRow(kept)}");
@@ -269,8 +268,9 @@ namespace ProcessorHost
         }
 
         /// <summary>
-        /// The object's properties that Load reads back (a tooth's axes; flags that are enums, numbers or words) and that are
-        /// not as a new object has them, as lines of the kind; the skipped ones are written by other lines.
+        /// The object's properties that Load reads back (a tooth's or part's axes; flags that are enums, numbers or words) and that
+        /// are set (no unset backing field m_...) and not as a new object has them, as lines of the kind; the skipped ones are
+        /// written by other lines.
         /// </summary>
         private static IEnumerable<string> Properties(string kind, object target, object fresh, string skipped)
         {
@@ -278,11 +278,11 @@ namespace ProcessorHost
             {
                 Type type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
                 object value = property.GetValue(target);
-                if (value == null || Equals(value, property.GetValue(fresh)))
+                if (value == null || Equals(value, property.GetValue(fresh)) || target.GetType().GetField("m_" + property.Name, BindingFlags.NonPublic | BindingFlags.Instance) is FieldInfo backing && backing.GetValue(target) == null)
                     continue;
-                if (value is DentalBaseDotNet.Vec3 v && kind == "flag")
-                    yield return string.Format(CultureInfo.InvariantCulture, "axis {0} {1:R} {2:R} {3:R}", property.Name, v.x, v.y, v.z);
-                else if (type.IsEnum || type.IsPrimitive || type == typeof(string))
+                if (value is DentalBaseDotNet.Vec3 v && (kind == "flag" || kind == "partaxis"))
+                    yield return string.Format(CultureInfo.InvariantCulture, "{0} {1} {2:R} {3:R} {4:R}", kind == "flag" ? "axis" : kind, property.Name, v.x, v.y, v.z);
+                else if (kind != "partaxis" && (type.IsEnum || type.IsPrimitive || type == typeof(string)))
                     yield return string.Format(CultureInfo.InvariantCulture, "{0} {1} {2}", kind, property.Name, value is double d ? d.ToString("R", CultureInfo.InvariantCulture) : value);
             }
         }

@@ -159,12 +159,16 @@ namespace DentalProcessors.Tests
                 Assert.True(name != "bottoms" || again.Teeth[0].GetConstructionParam(ConstructionParam.CementGapInsertionAxis) == 0.05 && again.Teeth[0].AxisInsertion.z == 1);
                 Assert.True(name != "abutment" || again.Teeth[0][ToothPartType.AbutmentSupport].AxisOcclusal.z == 1);
             }
-            // A jaw flag, a material, an implant value, a part turned about its centre and a matrix kept with its mesh are saved as read.
-            string[] lines = { "jaw ModelBuildingRequired True", "tooth 36 Crown Implant", "flag Material Zirconia", "implant SelectedReferenceRotationOffset 0.25",
-                "part Anatomic " + Path.Combine(Path.GetDirectoryName(Start.CrownCase), "crown.obj"), "move 0 -1 0 8 1 0 0 0 0 0 1 0 0 0 0 1", "matrix Initial 1 0 0 2 0 1 0 0 0 0 1 0 0 0 0 1" };
+            // A jaw flag, a tooth's occlusal axis (its segmentation axis unset, so it follows), a material, an implant value, a part
+            // turned about its centre, its mesial axis, a matrix kept with its mesh and an unregistered scan's mark are saved as read.
+            File.Copy(Path.Combine(Path.GetDirectoryName(Start.CrownCase), "crown.obj"), Path.Combine(dir, "crown_unregistered.obj"));
+            string[] lines = { "jaw ModelBuildingRequired True", "tooth 36 Crown Implant", "axis AxisOcclusal 0 0.28 0.96", "flag Material Zirconia", "implant SelectedReferenceRotationOffset 0.25",
+                "part Anatomic crown_unregistered.obj", "move 0 -1 0 8 1 0 0 0 0 0 1 0 0 0 0 1", "partaxis AxisMesial 0.96 0 -0.28", "matrix Initial 1 0 0 2 0 1 0 0 0 0 1 0 0 0 0 1" };
             File.WriteAllLines(Path.Combine(dir, "turned.case"), lines);
             Assert.Equal(0, Start.Run("SaveSceneProcessor", Path.Combine(dir, "turned.case"), "--out", dir).Exit);
-            Assert.Equal(lines.Where(l => !l.StartsWith("part")), File.ReadAllLines(Path.Combine(dir, "turned.saved.case")).Where(l => !l.StartsWith("part")));
+            string[] savedLines = File.ReadAllLines(Path.Combine(dir, "turned.saved.case"));
+            Assert.Equal(lines.Where(l => !l.StartsWith("part ")), savedLines.Where(l => !l.StartsWith("part ")));
+            Assert.EndsWith(ToothPart.UnregisteredFileNameMark + ".obj", savedLines.Single(l => l.StartsWith("part ")));
         }
 
         [Fact]
