@@ -101,6 +101,21 @@ namespace DentalProcessors.Tests
             crown46.MatrixToWorld = unbake * Matrix4.Rotation(new Vec3(0, 0, 1), Math.PI / 4, new Vec3(11, 3, 3));
             connector.UpdateConnector(true, false, true, null);
             Assert.Equal(6 * Math.Sqrt(2) - 8, connector.GetMeshData_Double("ConnectorPart_ConnectorSizeReachedWidth").Value, 6);
+            // Crowns with faces 8.4 wide and 4.8 high overlapping by 0.2 mm: the joint is measured across its whole width.
+            t45[ToothPartType.RetentionCrown].MatrixToWorld = Matrix4.Scaling(new Vec3(1, 1.4, 0.8));
+            crown46.MatrixToWorld = unbake * Matrix4.Translation(new Vec3(-2.2, 0, 0)) * Matrix4.Scaling(new Vec3(1, 1.4, 0.8));
+            connector.UpdateConnector(true, false, true, null);
+            Assert.Equal(new[] { 8.4, 4.8 }, new[] { "Width", "Height" }.Select(s => Math.Round(connector.GetMeshData_Double("ConnectorPart_ConnectorSizeReached" + s).Value, 6)));
+            // Rounded (octagonal) crowns 2 mm across, the second turned by 22.5 degrees, overlapping by 0.12 mm: the joint is
+            // cut in the middle of the overlap, not at the pair of their corners nearest to each other (which lies deeper).
+            string rounded = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", "emergence", "crown.obj");
+            t45[ToothPartType.RetentionCrown].LoadMeshFromFile(rounded);
+            crown46.LoadMeshFromFile(rounded);
+            t45[ToothPartType.RetentionCrown].MatrixToWorld = Matrix4.Scaling(0.2, Vec3.Zero);
+            crown46.MatrixToWorld = Matrix4.Scaling(0.2, Vec3.Zero) * Matrix4.Rotation(new Vec3(0, 0, 1), Math.PI / 8) * Matrix4.Translation(new Vec3(1.8, 0, 0));
+            connector.UpdateConnector(true, false, true, null);
+            double depth = (Math.Cos(Math.PI / 8) - 0.8) / 2;
+            Assert.Equal(new[] { 2 * depth * (1 + Math.Sqrt(2)), 0.2 + 2 * depth }.Select(v => Math.Round(v, 4)), new[] { "Width", "Height" }.Select(s => Math.Round(connector.GetMeshData_Double("ConnectorPart_ConnectorSizeReached" + s).Value, 4)));
         }
     }
 }

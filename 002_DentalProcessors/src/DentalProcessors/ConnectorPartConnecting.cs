@@ -283,8 +283,8 @@ namespace DentalProcessors
         /// <summary>
         /// A tooth-to-tooth connection: the connector keeps no shape of its own; it holds when the two parts come within
         /// the largest distance between teeth the setting allows. The size reached is that of the joint: the smaller of
-        /// the two parts' cross-sections across the line between their centres, in the middle of their overlap where
-        /// they overlap, else at each part's nearest point (cut facing into the part, so that a face there counts).
+        /// the two parts' cross-sections across the line between their centres, in the middle of their overlap along it
+        /// where they overlap, else at each part's front (cut facing into the part, so that a face there counts).
         /// </summary>
         public bool createToothToToothConnectorDummy(AsyncOperationWatchDog watchDog)
         {
@@ -296,14 +296,13 @@ namespace DentalProcessors
             ObjectPartInfo contact = m_part1.findNearestPoint(m_part2, Config.ApplicationSettings.BridgeConnectorToothToToothMaxDistanceBetweenTeeth);
             if (contact == null)
                 return false;
-            Vec3 direction = (m_part2.GetCenter() - m_part1.GetCenter()).GetNormalized();
+            Vec3 center1 = m_part1.GetCenter(), direction = (m_part2.GetCenter() - center1).GetNormalized();
             Vec3 up = DetermineAxisTopFromTeeth().GetOrthogonalized(direction).GetNormalized();
-            double reach = Math.Max(m_part1.GetSizeInDirection(up), m_part2.GetSizeInDirection(up));
+            double reach = new[] { up, direction.Cross(up) }.Max(d => Math.Max(m_part1.GetSizeInDirection(d), m_part2.GetSizeInDirection(d)));
             ConnectorSize size1, size2;
-            Vec3 contact2 = m_part2.findNearestPoint(contact.LocationGlobal).LocationGlobal;
-            double depth = Math.Max(0, (contact.LocationGlobal - contact2).Dot(direction) / 2);
-            bool measured1 = MeasureCrossSection(m_part1, contact.LocationGlobal - direction * depth, -direction, up, reach, out size1);
-            bool measured2 = MeasureCrossSection(m_part2, contact2 + direction * depth, direction, up, reach, out size2);
+            double front1 = m_part1.GetVerticesInWorld().Max(v => (v - center1).Dot(direction)), front2 = m_part2.GetVerticesInWorld().Min(v => (v - center1).Dot(direction));
+            bool measured1 = MeasureCrossSection(m_part1, center1 + direction * Math.Min(front1, (front1 + front2) / 2), -direction, up, reach, out size1);
+            bool measured2 = MeasureCrossSection(m_part2, center1 + direction * Math.Max(front2, (front1 + front2) / 2), direction, up, reach, out size2);
             ConnectorSize size = !measured2 || (measured1 && size1.minArea <= size2.minArea) ? size1 : size2;
             size.attachmentDistance = 0;
             StoreConnectorSizeReached(size);
