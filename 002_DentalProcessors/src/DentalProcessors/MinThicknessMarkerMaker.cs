@@ -212,7 +212,8 @@ namespace DentalProcessors
         /// The corners' moves (not their normals) for a unit thickness: each corner's shortest move that
         /// sets each of its faces (their distinct normals) one off, whatever angles they meet at, found
         /// by moving onto one face's offset plane after another until all hold; where more than three
-        /// faces' offset planes meet in no one point, the move ends near the one that fits them best.
+        /// faces' offset planes meet in no one point (or only far off), the move ends near the one that
+        /// fits them best, once a sweep changes it by less than a tenth of how far its faces still stand off.
         /// </summary>
         private static unsafe Vec3[] GetVertexNormals(IMesh* mesh)
         {
@@ -228,8 +229,13 @@ namespace DentalProcessors
             var moves = new Vec3[mesh->VertexCount];
             for (int k = 0; k < moves.Length; k++)
                 for (int sweep = 0; faces[k] != null && sweep < 1000 && faces[k].Any(n => Math.Abs(moves[k].Dot(n) - 1) > 1e-12); sweep++)
+                {
+                    Vec3 before = moves[k];
                     foreach (Vec3 n in faces[k])
                         moves[k] += n * (1 - moves[k].Dot(n));
+                    if ((moves[k] - before).GetLength() < faces[k].Max(n => Math.Abs(moves[k].Dot(n) - 1)) / 10)
+                        break;
+                }
             return moves;
         }
 
