@@ -38,11 +38,14 @@ namespace DentalProcessors.Tests
             Assert.Contains("Applicable teeth (priority 100): 16", output);
             Assert.Contains("Registration: UpperJaw onto Waxup.", output);
             Assert.Contains("UpperJaw: registered, file extra.obj", output);
-            // Undone, an articulator scan on 36 is back as it was (not left retyped as registered).
+            // An articulator scan on 36 gets the registered name; undone, it is back as it was (not left retyped as registered),
+            // and the lower library antagonist part is taken off the upper tooth 16 again.
             string dir = Start.NewTempDir(), folder = Path.GetDirectoryName(Case("registration"));
             File.WriteAllLines(Path.Combine(dir, "arti.case"), new[] { "tooth 16 None", "part UpperScan " + Path.Combine(folder, "upper.obj"),
-                "tooth 36 None", "part LowerScan " + Path.Combine(folder, "lower.obj"), "part Waxup " + Path.Combine(folder, "waxup.obj"), "part ArticulatorScan " + Path.Combine(folder, "extra_unregistered.obj") });
+                "tooth 36 None", "part LowerScan " + Path.Combine(folder, "lower.obj"), "part Waxup " + Path.Combine(folder, "waxup.obj"), "part ArticulatorScan " + Path.Combine(folder, "extra_unregistered.obj"),
+                "tooth 46 None", "part LibraryPartsForArticulator " + Path.Combine(folder, "lower.obj") });
             (exit, output) = Start.Run("ArticulatorRegistrationProcessor", Path.Combine(dir, "arti.case"), "--undo");
+            Assert.Contains("PreGnathionApproximation: registered, file extra.obj", output);
             Assert.Contains("Undone.", output);
             Assert.Contains("Nothing changed.", output);
         }

@@ -205,6 +205,7 @@ namespace DentalProcessors
 						// a tooth twice.
 						if (!tooth.IsPart(antagonistProtoPart))
 						{
+							UndoActionStoreBackup(tooth, false);
 							tooth.AddPart(antagonistProtoPart);
 						}
 					}
