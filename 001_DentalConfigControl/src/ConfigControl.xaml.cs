@@ -385,6 +385,7 @@ namespace DentalConfigControl
 				string msg = "An error occured while saving user settings.";
 				ConfigBase.Translation.TryTranslate("ErrorSavingUserSettings", ref msg);
 				SolverenMessageBox.Show(msg + Environment.NewLine + Environment.NewLine + ex.ToString());
+				return;
 			}
 
 			// The Windows 7 view model is not applied here, only the embedded XP registerer.
