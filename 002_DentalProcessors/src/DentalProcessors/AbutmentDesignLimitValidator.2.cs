@@ -661,7 +661,7 @@ namespace DentalProcessors
                 if (AbutmentBottomProcessor.GetOrCreateScrewChannelAxis(t, out ScrewAccessChannelAxis, out ScrewAccessChannelCenter, out ScrewAccessChannelAxisAtFixture)
                     && !ScrewAccessChannelAxis.isNaN_Or_Infinity && !ScrewAccessChannelAxis.isZeroVector && !ScrewAccessChannelAxisAtFixture.isNaN_Or_Infinity && !ScrewAccessChannelAxisAtFixture.isZeroVector)
                 {
-                    double cosAngle = ScrewAccessChannelAxis.Dot(ScrewAccessChannelAxisAtFixture);
+                    double cosAngle = ScrewAccessChannelAxis.Dot(AbutmentPostEndWorld);
                     // Values at or above 0.99999 are treated as parallel and reported as 0
                     // degrees. Near that threshold Acos becomes very sensitive and would report
                     // tiny angles caused only by rounding.
