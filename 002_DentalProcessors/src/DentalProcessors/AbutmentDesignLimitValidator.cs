@@ -914,7 +914,7 @@ namespace DentalProcessors
 			if (t == null)
 				return null;
 
-			if (!t.ImplantTypeIsScrewRetained || !t.ImplantConstructionOcclusallyScrewed.Value)
+			if (!t.ImplantTypeIsScrewRetained || !t.ImplantConstructionOcclusallyScrewed.GetValueOrDefault(false))
 				return null;
 
 			ToothPart anatomicPart = t.GetPartByType(ToothPartTypeCollection.AnatomicParts);
