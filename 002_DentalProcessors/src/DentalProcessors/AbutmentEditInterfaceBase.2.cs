@@ -59,7 +59,7 @@ namespace DentalProcessors
 
         private void ReleaseResources()
         {
-            VisualizeDistanceOnThisObject = null;
+            _VisualizeDistanceOnThisObject = null;
             ToothPart tooth;
             // Each temporary part is cleared right after it is disposed, so a second call to
             // ReleaseResources does not dispose it again.
