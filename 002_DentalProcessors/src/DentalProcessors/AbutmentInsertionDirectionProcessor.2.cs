@@ -261,10 +261,16 @@ namespace DentalProcessors
                             var watchDog = WatchDog;
                             Vec3 vec = t.AxisAbutmentTop;
                             // Blocks out the abutment bottom along the tooth's abutment top axis.
-                            AbutmentBottomProcessor.BlockOutAbutmentTop(t[ToothPartType.AxisAbutmentBottom], vec, true, true, watchDog);
-                            if (abutmentTop != null)
+                            try
                             {
-                                t.AddPart(abutmentTop);
+                                AbutmentBottomProcessor.BlockOutAbutmentTop(t[ToothPartType.AxisAbutmentBottom], vec, true, true, watchDog);
+                            }
+                            finally
+                            {
+                                if (abutmentTop != null)
+                                {
+                                    t.AddPart(abutmentTop);
+                                }
                             }
                         }
                     }
