@@ -202,12 +202,18 @@ namespace DentalProcessors
                         {
                             m_TeethWhereUpdateBottomsWasCalled.Add(t);
                         }
-                        var watchDog = WatchDog;
-                        Vec3 axisTop = t.AxisAbutmentTop;
-                        AbutmentBottomProcessor.BlockOutAbutmentTop(t[ToothPartType.TCAbutmentSocket], axisTop, true, true, watchDog);
-                        if (partOld != null)
+                        try
                         {
-                            t.AddPart(partOld);
+                            var watchDog = WatchDog;
+                            Vec3 axisTop = t.AxisAbutmentTop;
+                            AbutmentBottomProcessor.BlockOutAbutmentTop(t[ToothPartType.TCAbutmentSocket], axisTop, true, true, watchDog);
+                        }
+                        finally
+                        {
+                            if (partOld != null)
+                            {
+                                t.AddPart(partOld);
+                            }
                         }
                     }
                 }
