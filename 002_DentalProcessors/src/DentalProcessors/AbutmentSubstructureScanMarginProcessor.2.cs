@@ -207,11 +207,11 @@ public class AbutmentSubstructureScanMarginProcessor : PreparationMarginProcesso
 
 			try
 			{
-				// The margin is rebuilt from the cervical border only when the tooth has neither a
-				// stored margin part nor a SubstructureScan, no margin has points and the free
+				// The margin is rebuilt from the cervical border only when the tooth has no
+				// stored margin part, no margin has points and the free
 				// drawing has fewer than 2 points. In every other case the base restore handles
 				// it.
-				if (current[ToothPartType.AbutmentSubstructureScanMargin] is null && current[ToothPartType.SubstructureScan] is null && (m_PreparationMargin is null || m_PreparationMargin.PointCount <= 0) && (m_DrawInterfaceFreeClosed is null || m_DrawInterfaceFreeClosed.PointCount < 2))
+				if (current[ToothPartType.AbutmentSubstructureScanMargin] is null && (m_PreparationMargin is null || m_PreparationMargin.PointCount <= 0) && (m_DrawInterfaceFreeClosed is null || m_DrawInterfaceFreeClosed.PointCount < 2))
 				{
 					var tpPartForInput3 = GetPartForInput(current);
 					if (tpPartForInput3 is not null)
