@@ -181,8 +181,9 @@ namespace DentalProcessors
                 if (tpToModify.PartType != ToothPartType.LibraryModel && tpToModify.PartType != ToothPartType.ScaledLibraryModel)
                 {
                     tpLibrary = null;
-                    tpLibrary = t[ToothPartType.LibraryModel];
-                    if (tpLibrary == null)
+                    if (t != null)
+                        tpLibrary = t[ToothPartType.LibraryModel];
+                    if (tpLibrary == null && t != null)
                         tpLibrary = t[ToothPartType.ScaledLibraryModel];
                 }
 
