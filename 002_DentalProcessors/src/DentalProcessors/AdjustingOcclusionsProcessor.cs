@@ -1879,7 +1879,8 @@ namespace DentalProcessors
                 }
             }
 
-            this.m_LastActionWasApproximalRefreshDone = true;
+            if (this.m_LastActionWasApproximal != null && this.m_LastActionWasApproximal != wasApproximal)
+                this.m_LastActionWasApproximalRefreshDone = true;
 
             ToothPart.Backup_StoreData_And_Synchronize(this.GetAllPartsToModify(true));
         }
