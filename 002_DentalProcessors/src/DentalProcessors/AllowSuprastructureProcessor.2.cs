@@ -220,7 +220,10 @@ namespace DentalProcessors
                                 continue; //skip this variant
                         }
                         if (p.GetProcessorsUsed(typeof(CrownBottomProcessor)) == true && t[DentalData.ToothPartType.Bottom] == null)
+                        {
                             ok.Add(t);
+                            break;
+                        }
                     }
                 }
             }
