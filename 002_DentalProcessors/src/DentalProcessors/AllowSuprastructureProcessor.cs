@@ -172,9 +172,9 @@ namespace DentalProcessors
                       continue;
                   }
 
-                  // The check runs once per matching part, so a tooth with several such parts is
-                  // added several times.
-                  if ((p.GetProcessorsUsed(typeof(CrownBottomProcessor))) && (t[ToothPartType.Crown] == null))
+                  // The check runs once per matching part, but a tooth with several such parts is
+                  // added only once.
+                  if ((p.GetProcessorsUsed(typeof(CrownBottomProcessor))) && (t[ToothPartType.Crown] == null) && (!finalResult.Contains(t)))
                     finalResult.Add(t);
                   }
 
