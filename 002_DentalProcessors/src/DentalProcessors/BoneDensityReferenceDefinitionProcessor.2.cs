@@ -150,7 +150,8 @@ namespace DentalProcessors
                 {
                     // All four references set gives use count 0; any missing one gives 1, which
                     // GetApplicableTeeth reads on the next pass.
-                    if ((this.GetJaw().DicomDataSettings.ReferenceForTissue != null) &&
+                    if ((this.GetJaw().DicomDataSettings != null) &&
+                        (this.GetJaw().DicomDataSettings.ReferenceForTissue != null) &&
                         (this.GetJaw().DicomDataSettings.ReferenceForBone != null) &&
                         (this.GetJaw().DicomDataSettings.ReferenceForTooth != null) &&
                         (this.GetJaw().DicomDataSettings.ReferenceForThreshold != null))
@@ -331,8 +332,14 @@ namespace DentalProcessors
 
                 XmlSerializer cXmlSerializer = ConfigBase.GetXmlSerializer(typeof(ImplantPlanningDensityReferences));
                 FileStream cFileStream = File.Open(ImplantPlanningHelper.DensityReferencesRecentFileNameUNC, FileMode.Open);
-                m_loadedDensityReferences = (ImplantPlanningDensityReferences)cXmlSerializer.Deserialize(cFileStream);
-                cFileStream.Close();
+                try
+                {
+                    m_loadedDensityReferences = (ImplantPlanningDensityReferences)cXmlSerializer.Deserialize(cFileStream);
+                }
+                finally
+                {
+                    cFileStream.Close();
+                }
             }
 
             return m_loadedDensityReferences;
@@ -511,10 +518,13 @@ namespace DentalProcessors
         {
             if (this.GetJaw() != null)
             {
-                this.GetJaw().DicomDataSettings.ReferenceForTissue = _tissueReferenceBackup;
-                this.GetJaw().DicomDataSettings.ReferenceForBone = _boneReferenceBackup;
-                this.GetJaw().DicomDataSettings.ReferenceForTooth = _toothReferenceBackup;
-                this.GetJaw().DicomDataSettings.ReferenceForThreshold = _thresholdReferenceBackup;
+                if (this.GetJaw().DicomDataSettings != null)
+                {
+                    this.GetJaw().DicomDataSettings.ReferenceForTissue = _tissueReferenceBackup;
+                    this.GetJaw().DicomDataSettings.ReferenceForBone = _boneReferenceBackup;
+                    this.GetJaw().DicomDataSettings.ReferenceForTooth = _toothReferenceBackup;
+                    this.GetJaw().DicomDataSettings.ReferenceForThreshold = _thresholdReferenceBackup;
+                }
 
                 if (this.DicomObject != null)
                 {
@@ -563,8 +573,14 @@ namespace DentalProcessors
                     // FileMode.Create truncates an existing file, so the previous contents are
                     // fully replaced.
                     FileStream cFileStream = File.Open(ImplantPlanningHelper.DensityReferencesRecentFileNameUNC, FileMode.Create);
-                    cXmlSerializer.Serialize(cFileStream, implantPlanningDensityReferences);
-                    cFileStream.Close();
+                    try
+                    {
+                        cXmlSerializer.Serialize(cFileStream, implantPlanningDensityReferences);
+                    }
+                    finally
+                    {
+                        cFileStream.Close();
+                    }
 
                     _savedReferencesToFile = true;
                 }
