@@ -179,7 +179,7 @@ namespace DentalProcessors
             {
                 foreach (DicomScan dicomScan in GetJaw().DicomHeadScans)
                 {
-                    if (GetJaw().DicomDataSettings.ReferenceForTissue == null || GetJaw().DicomDataSettings.ReferenceForBone == null || GetJaw().DicomDataSettings.ReferenceForTooth == null || GetJaw().DicomDataSettings.ReferenceForThreshold == null)
+                    if (GetJaw().DicomDataSettings == null || GetJaw().DicomDataSettings.ReferenceForTissue == null || GetJaw().DicomDataSettings.ReferenceForBone == null || GetJaw().DicomDataSettings.ReferenceForTooth == null || GetJaw().DicomDataSettings.ReferenceForThreshold == null)
                         dicomScan.SetProcessorUseCount(this.GetType(), 1);
                     else
                         dicomScan.SetProcessorUseCount(this.GetType(), 0);
@@ -362,8 +362,14 @@ namespace DentalProcessors
                 // Open mode requires the file to exist, so the existence check above is what turns
                 // a missing file into a null result.
                 var stream = FileUtil.OpenFile(ImplantPlanningHelper.DensityReferencesRecentFileNameUNC, System.IO.FileMode.Open);
-                m_loadedDensityReferences = (ImplantPlanningDensityReferences)serializer.Deserialize(stream);
-                stream.Close();
+                try
+                {
+                    m_loadedDensityReferences = (ImplantPlanningDensityReferences)serializer.Deserialize(stream);
+                }
+                finally
+                {
+                    stream.Close();
+                }
             }
 
             return m_loadedDensityReferences;
@@ -553,17 +559,19 @@ namespace DentalProcessors
         /// <summary>
         /// Writes the snapshot into the jaw settings and, when it exists, into this processor's
         /// scan object. The values are set directly rather than through SetReferenceValue, so only
-        /// these two targets change here. The jaw's settings object must exist when a jaw is
-        /// present.
+        /// these two targets change here. A jaw without a settings object keeps none.
         /// </summary>
         private void RestoreBackupReferences()
         {
             if (this.GetJaw() != null)
             {
-                this.GetJaw().DicomDataSettings.ReferenceForTissue = _tissueReferenceBackup;
-                this.GetJaw().DicomDataSettings.ReferenceForBone = _boneReferenceBackup;
-                this.GetJaw().DicomDataSettings.ReferenceForTooth = _toothReferenceBackup;
-                this.GetJaw().DicomDataSettings.ReferenceForThreshold = _thresholdReferenceBackup;
+                if (this.GetJaw().DicomDataSettings != null)
+                {
+                    this.GetJaw().DicomDataSettings.ReferenceForTissue = _tissueReferenceBackup;
+                    this.GetJaw().DicomDataSettings.ReferenceForBone = _boneReferenceBackup;
+                    this.GetJaw().DicomDataSettings.ReferenceForTooth = _toothReferenceBackup;
+                    this.GetJaw().DicomDataSettings.ReferenceForThreshold = _thresholdReferenceBackup;
+                }
                 if (this.DicomObject != null)
                 {
                     this.DicomObject.SetDensityReferenceValue(density_t.BONE, _boneReferenceBackup);
@@ -597,8 +605,14 @@ namespace DentalProcessors
                 // Create mode creates the file or truncates an existing one, so the old contents
                 // are fully replaced.
                 var stream = FileUtil.OpenFile(ImplantPlanningHelper.DensityReferencesRecentFileNameUNC, System.IO.FileMode.Create);
-                serializer.Serialize(stream, references);
-                stream.Close();
+                try
+                {
+                    serializer.Serialize(stream, references);
+                }
+                finally
+                {
+                    stream.Close();
+                }
                 // Reached only after serialization succeeded.
                 _savedReferencesToFile = true;
             }
