@@ -87,10 +87,10 @@ namespace DentalProcessors
             ImplantPlanningInfoFile.ImplantPlanningDensityReferences implantPlanningDensityReferences = GetRecentlyUsedDensityValuesFromFile();
             if (implantPlanningDensityReferences != null)
             {
-                this.TissueReferenceValue = implantPlanningDensityReferences.TissueReferenceValue;
-                this.BoneReferenceValue = implantPlanningDensityReferences.BoneReferenceValue;
-                this.ToothReferenceValue = implantPlanningDensityReferences.ToothReferenceValue;
-                this.ThresholdReferenceValue = implantPlanningDensityReferences.ThresholdReferenceValue;
+                if (implantPlanningDensityReferences.TissueReferenceValueSpecified) this.TissueReferenceValue = implantPlanningDensityReferences.TissueReferenceValue;
+                if (implantPlanningDensityReferences.BoneReferenceValueSpecified) this.BoneReferenceValue = implantPlanningDensityReferences.BoneReferenceValue;
+                if (implantPlanningDensityReferences.ToothReferenceValueSpecified) this.ToothReferenceValue = implantPlanningDensityReferences.ToothReferenceValue;
+                if (implantPlanningDensityReferences.ThresholdReferenceValueSpecified) this.ThresholdReferenceValue = implantPlanningDensityReferences.ThresholdReferenceValue;
             }
 
             if (this.TissueReferenceValue == null)
