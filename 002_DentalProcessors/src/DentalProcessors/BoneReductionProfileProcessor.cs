@@ -158,7 +158,7 @@ public partial class BoneReductionProfileProcessor : ImplantPlanningProcessorBas
 					priority = 0;
 				}
 				GC.KeepAlive(this);
-				return tryTeeth;
+				return applicableTeeth;
 			}
 			GC.KeepAlive(this);
 			return new List<Tooth>();
