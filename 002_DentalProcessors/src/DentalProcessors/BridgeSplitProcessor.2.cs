@@ -196,14 +196,14 @@ namespace DentalProcessors
 			}
 
 			// Iterate over a copy because teeth are removed from resultToothList inside the loop.
-			// Any tooth covered by a modified-type part is dropped, together with every tooth that
-			// part spans. A tooth whose BridgeSplitDisabledForThisTooth parameter equals 1 is
-			// skipped here, so its own parts do not remove teeth.
+			// A tooth whose BridgeSplitDisabledForThisTooth parameter equals 1 is dropped, together
+			// with every tooth spanned by its modified-type parts. Other teeth are skipped here, so
+			// their own parts do not remove teeth.
 			foreach (var theTooth in new List<Tooth>(resultToothList))
 			{
 				if (!ReferenceEquals(theTooth, null))
 				{
-					if (theTooth.GetConstructionParam(ConstructionParam.BridgeSplitDisabledForThisTooth, false) == 1d)
+					if (theTooth.GetConstructionParam(ConstructionParam.BridgeSplitDisabledForThisTooth, false) != 1d)
 					{
 						continue;
 					}
