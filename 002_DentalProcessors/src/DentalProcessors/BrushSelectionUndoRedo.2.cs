@@ -191,7 +191,7 @@ namespace DentalProcessors
         /// <summary>
         /// Saves each part's Backup_AdditionalVertexDataFlagsToStore, then clears all those flags
         /// so later backups skip the extra vertex data. A part passed twice keeps the first saved
-        /// value, because the second pass reads the already-cleared flags and overwrites it. Pair
+        /// value, because a part already in the backup is not saved again. Pair
         /// with RestoreAdditionalVertexDataFlagsFromBackup.
         /// </summary>
         public void BackupAdditionalVertexDataFlags(List<ToothPart> parts)
@@ -206,7 +206,8 @@ namespace DentalProcessors
             for (int j = 0; j < parts.Count; ++j)
             {
                 ToothPart toothPart = parts[j];
-                _additionalVertexDataFlagsBackup[toothPart] = toothPart.Backup_AdditionalVertexDataFlagsToStore;
+                if (!_additionalVertexDataFlagsBackup.ContainsKey(toothPart))
+                    _additionalVertexDataFlagsBackup[toothPart] = toothPart.Backup_AdditionalVertexDataFlagsToStore;
                 // Clearing must come after the value is saved on the line above, or the backup
                 // would hold the cleared flags.
                 toothPart.Backup_AdditionalVertexDataFlagsToStore &= ~(DentalBaseDotNet.AdditionalVertexDataFlags.All);
