@@ -187,14 +187,14 @@ namespace DentalProcessors
 			{
 				if (tp != null)
 				{
-					tp.SetMeshData_Int("CloudCrownGenerationSkipCrownGenerationProcessor", 1);
+					SetCloudCrownGenerationSkipCrownGenerationProcessor(tp, t, false);
 				}
 				else
 				{
 					tpin = GetPartForInput(t);
 					if (tpin != null)
 					{
-						tpin.SetMeshData_Int("CloudCrownGenerationSkipCrownGenerationProcessor_" + t.ToothNumber, 1);
+						SetCloudCrownGenerationSkipCrownGenerationProcessor(tpin, t, true);
 					}
 				}
 			}
@@ -429,6 +429,7 @@ namespace DentalProcessors
 			if (t != null)
 			{
 				ToothPart tp = GetPartForInput(t);
+				if (tp == null) return;
 				string md = "CloudCrownGenerationAvoidHighPriorityWhileCalculatingCrownGenerationProcessor_" + t.ToothNumber;
 				bool isInBarTypeBridgeWithBottomsDoneAlread = _crownAndBridgeInfoService.IsToothInBridgeWithBottomsDoneAlready(t);
 
@@ -452,7 +453,7 @@ namespace DentalProcessors
 			ToothPart tp = GetPartForInput(t);
 			string md = "CloudCrownGenerationAvoidHighPriorityWhileCalculatingCrownGenerationProcessor_" + t.ToothNumber;
 			// Missing mark means 0.
-			return tp.GetMeshData_Int(md) ?? 0;
+			return tp?.GetMeshData_Int(md) ?? 0;
 		}
 		#endregion
 
