@@ -83,8 +83,8 @@ namespace DentalProcessors
 			{
 				if (modifiedPart != null)
 				{
-					// A modified part already exists, so the plain key goes on it directly.
-					modifiedPart.SetMeshData_Int("CloudCrownGenerationSkipCrownGenerationProcessor", 1);
+					// A modified part already exists, so the plain key goes on it.
+					SetCloudCrownGenerationSkipCrownGenerationProcessor(modifiedPart, t, false);
 				}
 				else
 				{
@@ -95,7 +95,7 @@ namespace DentalProcessors
 						// carries the tooth number, because one input part can be shared by
 						// several teeth; tooth 14 gives
 						// "CloudCrownGenerationSkipCrownGenerationProcessor_14".
-						inputPart.SetMeshData_Int("CloudCrownGenerationSkipCrownGenerationProcessor_" + t.ToothNumber.ToString(), 1);
+						SetCloudCrownGenerationSkipCrownGenerationProcessor(inputPart, t, true);
 					}
 				}
 			}
