@@ -136,7 +136,8 @@ namespace DentalProcessors
 
                         // Goes through ApplyAcceptedCollisionValue so the secondaries in opened
                         // views are restored as well.
-                        ApplyAcceptedCollisionValue(tp, keepsOriginalColorEvenOnCollision, hasAcceptedIntersectionsWithInvasiveParts);
+                        tp.HasAcceptedIntersectionsWithInvasiveParts = hasAcceptedIntersectionsWithInvasiveParts;
+                        ApplyAcceptedCollisionValue(tp, keepsOriginalColorEvenOnCollision, false);
                     }
                 }
 
