@@ -162,10 +162,10 @@ namespace DentalProcessors {
             Viewer viewer = m_scene.Viewer;
             Vec3 center = m_viewerObjectToVisualize.GetCenter();
 
-            // Arrows are drawn only when at least one component is strictly positive. A move that
-            // is negative or zero on every axis draws nothing, while mixed signs draw arrows,
-            // including ones pointing in the negative direction.
-            if (transDelta.x > 0 || transDelta.y > 0 || transDelta.z > 0) {
+            // Arrows are drawn only when at least one component is non-zero. A move that is zero
+            // on every axis draws nothing, while other moves draw arrows, including ones pointing
+            // in the negative direction.
+            if (Math.Abs(transDelta.x) > 0 || Math.Abs(transDelta.y) > 0 || Math.Abs(transDelta.z) > 0) {
 
                 //combine the values every time from 0 to transDelta
                 if (typeOfVisualization == 0 || typeOfVisualization == 2) {
