@@ -191,7 +191,7 @@ namespace DentalProcessors
         DentalData.ToothPart p1 = (ConnectorPart.GetToothPartToBeConnected(t));
         DentalData.ToothPart p2 = (ConnectorPart.GetToothPartToBeConnected(m));
 
-        if (tGingiva != null && mGingiva != null)
+        if (tGingiva != null && mGingiva != null && p1 != null && p2 != null)
         {
           // With connectedbysamepart the two teeth must share the very same gingiva part;
           // otherwise any gingiva on each side is enough.
