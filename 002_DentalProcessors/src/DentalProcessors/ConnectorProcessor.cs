@@ -276,7 +276,7 @@ namespace DentalProcessors
             ToothPart toBeConnected = ConnectorPart.GetToothPartToBeConnected(t);
             ToothPart toBeConnected2 = ConnectorPart.GetToothPartToBeConnected(tooth);
             // Without a gingiva on either side, the result stays false.
-            if (gingiva1 != null && gingiva2 != null)
+            if (gingiva1 != null && gingiva2 != null && toBeConnected != null && toBeConnected2 != null)
             {
                 if (!connectedbysamepart || gingiva1.Equals((object)gingiva2))
                 {
