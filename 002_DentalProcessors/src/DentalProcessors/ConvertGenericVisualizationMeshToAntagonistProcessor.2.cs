@@ -255,11 +255,11 @@ namespace DentalProcessors
                 // a worker thread it is marshalled there synchronously.
                 if (!this.GetJaw().Dispatcher.CheckAccess())
                 {
-                    ret = this.GetJaw().Dispatcher.Invoke(new Func<System.Collections.Generic.List<ToothPart>, bool, System.Collections.Generic.List<ToothPart>>(ConvertGenericVisualizationMeshToAntagonistProcessor.ShowMultiMessageBoxSelection), ret, isVis2Ant) as System.Collections.Generic.List<ToothPart>;
+                    ret = this.GetJaw().Dispatcher.Invoke(new Func<System.Collections.Generic.List<ToothPart>, bool, System.Collections.Generic.List<ToothPart>>(ConvertGenericVisualizationMeshToAntagonistProcessor.ShowMultiMessageBoxSelection), ret, !isVis2Ant) as System.Collections.Generic.List<ToothPart>;
                 }
                 else
                 {
-                    ret = ConvertGenericVisualizationMeshToAntagonistProcessor.ShowMultiMessageBoxSelection(ret, isVis2Ant);
+                    ret = ConvertGenericVisualizationMeshToAntagonistProcessor.ShowMultiMessageBoxSelection(ret, !isVis2Ant);
                 }
                 // An empty selection or a cancel also cancels the watchdog, so the caller's async
                 // operation stops instead of waiting for a result.
