@@ -175,12 +175,12 @@ namespace DentalProcessors
         }
 
         /// <summary>
-        /// Accepts only tooth model parts whose tooth number belongs to an applicable tooth. The
-        /// cast to ToothPart fails for any viewer object of another type.
+        /// Accepts only tooth model parts whose tooth number belongs to an applicable tooth. Any
+        /// viewer object of another type is rejected.
         /// </summary>
         private bool IsValidModelTooth(ViewerObject vo) {
             if(vo == null) return false;
-            if(!ToothPartTypeCollection.ToothModelToothPartTypes.Contains(((ToothPart)vo).PartType)) return false;
+            if(!(vo is ToothPart) || !ToothPartTypeCollection.ToothModelToothPartTypes.Contains(((ToothPart)vo).PartType)) return false;
             foreach(var t_tooth in ApplicableTeeth) {
                 if(t_tooth.ToothNumber == ((ToothPart)vo).Tooth.ToothNumber) { return true; }
             }
@@ -193,6 +193,9 @@ namespace DentalProcessors
         /// </summary>
         private void Reset() {
             ResetAndRestoreVisualizationModeAndSceneObjectVisibilities();
+            if(GetScene() != null) {
+                GetScene().MouseEnter -= OnSceneMouseEntered;
+            }
             AddRemoveProcessorEventsForAllOpenSecondaryScenes(false);
             EnableDisableToothModelPropertiesForFreeformingInSecondaryViewInAllOpenSecondaryViews(false);
             TurnOffPlacementInSecondaryViews();
@@ -255,6 +258,7 @@ namespace DentalProcessors
         private void SecondaryView_OnMouseDownObject(ViewerMouseEventArgs argsMayBeNull) {
             if( argsMayBeNull!=null && argsMayBeNull.ViewerObject!=null && MouseHelper.IsMouseButtonPressedExclusively(MouseButtons.Left)) {
 				ImplantPlanningView t_ipv = ImplantPlanningHelper.GetImplantPlanningViewOfSecondaryViewerObject(argsMayBeNull.ViewerObject);
+				if(t_ipv == null) return;
 				
 				ToothPart t_o = null;
                 ToothPartTypeCollection t_vTPT = ToothPartTypeCollection.All;
@@ -306,11 +310,10 @@ namespace DentalProcessors
                             foreach(var t_ipv in ImplantPlanningHelper.OpenedImplantPlanningViews ) { 
 							    ToothPart t_secTP = t_ipv.GetSecondary(t_priTP);
 							    if(t_secTP != null) {
-								    // Freeforming in the main view gives the secondary copy a
-								    // highlight colour with 1.0 thickness and locks it. Otherwise
-								    // the copy gets the freeform material with 2.0 thickness and
-								    // is unlocked.
-								    if(t_priTP.FreeformingAllowed) {
+								    // A copy that may be freeformed gets a highlight colour with
+								    // 1.0 thickness and is locked. Otherwise the copy gets the
+								    // freeform material with 2.0 thickness and is unlocked.
+								    if(t_secTP.FreeformingAllowed) {
 									    var t_cHL = DentalData.Config.ColorParams.GetColor("ImplantPlanningSpecialOutliningColorSecondaryViews");
 									    t_secTP.ColorDiffuse = t_cHL;
 									    t_secTP.LineThickness = 1.0f;
