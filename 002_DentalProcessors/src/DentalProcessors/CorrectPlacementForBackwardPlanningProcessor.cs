@@ -509,11 +509,11 @@ namespace DentalProcessors
                                     ToothPart t = ipv.GetSecondary(tp);
                                     if (t != null)
                                     {
-                                        // Each secondary copy takes the opposite of the primary
-                                        // part's FreeformingAllowed. A disallowed copy gets the
+                                        // Each secondary copy toggles its own FreeformingAllowed.
+                                        // A disallowed copy gets the
                                         // special outline colour and thickness 1; an allowed copy
                                         // gets the freeform material colour and thickness 2.
-                                        if (tp.FreeformingAllowed == true)
+                                        if (t.FreeformingAllowed == true)
                                         {
                                             System.Drawing.Color c = DentalData.Config.ColorParams.GetColor("ImplantPlanningSpecialOutliningColorSecondaryViews");
                                             t.ColorDiffuse = c;
@@ -589,8 +589,11 @@ namespace DentalProcessors
                         OnSecondaryViewOnFreeformMovementObjectForPlacementEvent?.Invoke(viewerObjectToMove, relativeMatrix);
 
                         // After the subscribers run, the primary object takes the secondary
-                        // object's matrix.
-                        viewerObjectToMove.MatrixToWorld = vobj.MatrixToWorld;
+                        // object's matrix, except in a panoramic view, whose space is mapped.
+                        if (!ipv.IsPanoramic)
+                        {
+                            viewerObjectToMove.MatrixToWorld = vobj.MatrixToWorld;
+                        }
                     }
 
                     GC.KeepAlive(this);
