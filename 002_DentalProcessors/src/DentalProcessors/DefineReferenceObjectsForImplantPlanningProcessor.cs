@@ -179,6 +179,7 @@ public partial class DefineReferenceObjectsForImplantPlanningProcessor : Implant
 				replacement.ReferenceDirectionName = directionObject.ReferenceDirectionName;
 				replacement.axis.Add(ImplantPlanningHelper.CreateDirectionAxis(replacement, replacement.Handles.Key, replacement.Handles.Value));
 				directionObject.RemovePart();
+				ImplantPlanningHelper.Jaw.ImplantPlanningData.ReferenceDirectionObjects.Remove(directionObject);
 				((ViewerObject)directionObject).IsAddedToViewer = false;
 				foreach (Tooth tooth in ImplantPlanningHelper.TeethOfJawThatIsCurrentlyPlannedOn)
 				{
