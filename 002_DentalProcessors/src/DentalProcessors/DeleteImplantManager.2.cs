@@ -236,8 +236,10 @@ namespace DentalProcessors
                 {
 
                     // With another pin left, focus moves to the first other pin on an allowed
-                    // tooth; otherwise focus is cleared and, if any open view depends on an
-                    // implant, the preset switches to the no-anchor-focused layout.
+                    // tooth; otherwise focus is cleared when the pin held it or was the last pin
+                    // and, if any open view depends on an implant, the preset switches to the
+                    // no-anchor-focused layout.
+                    bool focusMoved = false;
                     if (object.ReferenceEquals(anchorPinToBeDeleted, DHL.ImplantPlanningHelper.FocusedImplant) &&
                         DHL.ImplantPlanningHelper.AnchorPins.Count > 1)
                     {
@@ -247,11 +249,12 @@ namespace DentalProcessors
                                 (DHL.ImplantPlanningHelper.TeethThatMayBeFocused == null || DHL.ImplantPlanningHelper.TeethThatMayBeFocused.Contains(pit.ArtificialTooth)))
                             {
                                 DHL.ImplantPlanningHelper.FocusedImplant = pit;
+                                focusMoved = true;
                                 break;
                             }
                         }
                     }
-                    else
+                    if (!focusMoved && (object.ReferenceEquals(anchorPinToBeDeleted, DHL.ImplantPlanningHelper.FocusedImplant) || DHL.ImplantPlanningHelper.AnchorPins.Count <= 1))
                     {
                         // use anchor pin visualization without anchor pin visualization.
                         // in back compatibility this may not be true (enables the visualization object removal in the first place)
