@@ -206,10 +206,11 @@ namespace DentalProcessors
                     if (!preventViewArrangementUpdate)
                     {
                         // If the pin held focus and other pins exist, focus moves to the first
-                        // other pin whose artificial tooth may be focused. In every other case,
-                        // including a pin that was not focused, focus is cleared. If any open view
-                        // depends on the focused implant, the preset also switches to the one with
-                        // no anchor focused.
+                        // other pin whose artificial tooth may be focused. Otherwise focus is
+                        // cleared when the pin held it or was the last pin; deleting another pin
+                        // keeps the focus. If any open view depends on the focused implant, the
+                        // preset also switches to the one with no anchor focused.
+                        bool focusMoved = false;
                         if (anchorPinToBeDeleted == ImplantPlanningHelper.FocusedImplant && ImplantPlanningHelper.AnchorPins.Count > 1)
                         {
                             foreach (var anchorPinToothPart in _jaw.AllPartsOfType(new ToothPartTypeCollection(ToothPartType.AnchorPinLib)))
@@ -218,11 +219,12 @@ namespace DentalProcessors
                                 if (!anchorPinOther.Equals(anchorPinToBeDeleted) && ImplantPlanningHelper.TeethThatMayBeFocused != null && ImplantPlanningHelper.TeethThatMayBeFocused.Contains(anchorPinOther.ArtificialTooth))
                                 {
                                     ImplantPlanningHelper.FocusedImplant = anchorPinOther;
+                                    focusMoved = true;
                                     break;
                                 }
                             }
                         }
-                        else
+                        if (!focusMoved && (anchorPinToBeDeleted == ImplantPlanningHelper.FocusedImplant || ImplantPlanningHelper.AnchorPins.Count <= 1))
                         {
                             foreach (var view in ImplantPlanningHelper.OpenedImplantPlanningViews)
                             {
