@@ -95,9 +95,9 @@ namespace DentalProcessors
                     {
                         if (!unselectedAnchorPinsAndChildren.Contains(anchorPin))
                         {
-                            // DeattachViewerObject may change ChildObjects while this loop runs
-                            // over it. Any change to this loop has to keep that in mind.
-                            foreach (ViewerObject childObject in anchorPin.ChildObjects)
+                            // DeattachViewerObject may change ChildObjects, so this loop runs
+                            // over a copy. Any change to this loop has to keep that in mind.
+                            foreach (ViewerObject childObject in anchorPin.ChildObjects.ToList())
                             {
                                 if (childObject is ToothPart && m_DestroyTheseTypes.Contains((childObject as ToothPart).PartType))
                                 {
@@ -166,6 +166,11 @@ namespace DentalProcessors
                 // Restores the mode saved in PrepareAction through _priorDicomVisualizationMode.
                 ResetAndRestoreVisualizationMode();
                 ImplantPlanningHelper.UpdateAnchorPinTextObjects();
+            }
+            else
+            {
+                // Restores the mode saved in PrepareAction through _priorDicomVisualizationMode.
+                ResetAndRestoreVisualizationMode();
             }
             // Keeps this instance reachable until the method has finished.
             GC.KeepAlive(this);
