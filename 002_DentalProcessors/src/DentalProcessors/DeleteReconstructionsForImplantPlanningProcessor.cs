@@ -27,7 +27,7 @@ namespace DentalProcessors
         public override void FinalizeAction()
         {
             // Without a jaw that has surgical guide data, nothing is deleted and the base
-            // FinalizeAction is skipped entirely; only the keep-alive in the else branch runs.
+            // FinalizeAction is skipped entirely; the else branch only restores the visualization mode and keeps alive.
             if (GetJaw() != null && GetJaw().SurgicalGuideData != null)
             {
                 Jaw jaw = GetJaw();
@@ -125,7 +125,11 @@ namespace DentalProcessors
                 // on both branches.
                 GC.KeepAlive(this);
             }
-            else GC.KeepAlive(this);
+            else
+            {
+                ResetAndRestoreVisualizationMode();
+                GC.KeepAlive(this);
+            }
         }
 
         public override void PrepareAction()
