@@ -482,7 +482,7 @@ namespace DentalProcessors
                 for (int i = 0; i < pl.Count; i++)
                 {
                     ToothPart p = pl[i];
-                    if (!p.GetProcessorsUsed(typeof(AddRemoveMeshProcessor)) && !p.GetProcessorsUsed(typeof(CopyAndPasteToothProcessor)) && !p.GetProcessorsUsed(typeof(VirtualToothExtractionProcessor)) && ! p.GetProcessorsUsed(typeof(ProstheticVirtualToothExtractionProcessor)))
+                    if (p.PartType == ToothPartType.RegistrationSurface && !p.GetProcessorsUsed(typeof(AddRemoveMeshProcessor)) && !p.GetProcessorsUsed(typeof(CopyAndPasteToothProcessor)) && !p.GetProcessorsUsed(typeof(VirtualToothExtractionProcessor)) && ! p.GetProcessorsUsed(typeof(ProstheticVirtualToothExtractionProcessor)))
                     {
                         pl.RemoveAt(i);
                         i--;
