@@ -646,7 +646,7 @@ public class JawMovementRegistrationProcessor : AdditionalScanRegistrationProces
 	}
 
 	/// <summary>
-	/// Only the to list is filled here, with all input parts, and the from list is left empty. The
+	/// Both the from list and the to list are filled here, with all input parts. The
 	/// early return still needs both lists to be non-empty.
 	/// </summary>
 	public override void PrepareAction()
@@ -661,6 +661,7 @@ public class JawMovementRegistrationProcessor : AdditionalScanRegistrationProces
 		base.UndoActionBackup.ForceDisposeOfUnusedPartsInsteadOfRegistering = false;
 		_CurrentFromParts.Clear();
 		_CurrentToParts.Clear();
+		_CurrentFromParts.AddRange(GetAllPartsForInput(false));
 		_CurrentToParts.AddRange(GetAllPartsForInput(false));
 		// The snapshot is taken only on the rebuilding path, so a repeated call that returns early
 		// keeps the first snapshot.
