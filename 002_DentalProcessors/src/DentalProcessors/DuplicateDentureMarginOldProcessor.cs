@@ -13,7 +13,7 @@ using DentalHelperLib;
 
 namespace DentalProcessors
 {
-    public class DuplicateDentureMarginOldProcessor : PreparationMarginProcessor
+    public partial class DuplicateDentureMarginOldProcessor : PreparationMarginProcessor
     {
         #region Constructors
         /// <summary>
