@@ -35,8 +35,8 @@ namespace DentalProcessors
     {
       // we need to add resultning part type to ProcessorsUsed on this tooth part later
       return new ToothPartTypeCollection( 
-        ToothPartType.ScanDataFullScan
-        | ToothPartType.ScanDataFullScanHires );
+        ToothPartType.ScanDataFullScan,
+        ToothPartType.ScanDataFullScanHires );
     }
 
     public override List<Tooth> GetApplicableTeeth(List<Tooth> tryTeeth, ref int priority)
