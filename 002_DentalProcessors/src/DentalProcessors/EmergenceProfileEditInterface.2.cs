@@ -53,6 +53,9 @@ namespace DentalProcessors
         bool m_IsInitializedWithMaxShapeCollider;
         /// \brief Defines #m_IsFreeformEnabled member
         bool m_IsFreeformEnabled;
+        /// \brief Defines #m_IsEditEnabled member
+        [NonSerialized]
+        bool m_IsEditEnabled;
 
         #region Registration of mouse events for bite collider editing
 
@@ -80,6 +83,8 @@ namespace DentalProcessors
         /// </summary>
         public unsafe bool IsEditEnabled
         {
+            [return: MarshalAs(UnmanagedType.U1)]
+            get { return m_IsEditEnabled; }
             [param: MarshalAs(UnmanagedType.U1)]
             set
             {
@@ -93,6 +98,7 @@ namespace DentalProcessors
                     if (IsEditEnabled && CurrentMeshWasCreatedFastForInteractivity)
                         UpdateVisuals();
                     Construction.SetEditEnabled(editObject, value);
+                    m_IsEditEnabled = value;
 
                     // Registration follows the new edit state. Turning editing off unhooks every
                     // viewer handler, and turning it on hooks them again.
@@ -647,7 +653,7 @@ namespace DentalProcessors
                     if (value == true && AllowBelowImplantBorderIsForbiddenDueToSettingsImplantLibraryOrRegulatoryMarker(
                         Tooth))
                     {
-                        DentalConfig.ErrorReporting.AddSessionEvent("EmergenceProfileEditInterfaceAllowBelowImplantBorderForcedToFalse(" + "Tooth=" + Tooth.ToothNumber + ")");
+                        DentalConfig.ErrorReporting.AddSessionEvent("EmergenceProfileEditInterfaceAllowBelowImplantBorderForcedToFalse(" + "Tooth=" + (Tooth != null ? Tooth.ToothNumber.ToString() : "null") + ")");
                         value = false;
                     }
                     Construction.SetAllowBelowImplantBorder(editObject, value);
