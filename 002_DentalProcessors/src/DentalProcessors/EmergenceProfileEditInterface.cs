@@ -539,7 +539,7 @@ namespace DentalProcessors
                     if (value && AllowBelowImplantBorderIsForbiddenDueToSettingsImplantLibraryOrRegulatoryMarker(this.Tooth))
                     {
                         DentalConfig.ErrorReporting.AddSessionEvent("EmergenceProfileEditInterfaceAllowBelowImplantBorderForcedToFalse" +
-                            "(Tooth=" + this.Tooth.ToothNumber + ")");
+                            "(Tooth=" + (this.Tooth != null ? this.Tooth.ToothNumber.ToString() : "null") + ")");
                         value = false;
                     }
                     emergenceProfileObject->SetAllowBelowImplantBorder(value);                    
