@@ -37,6 +37,8 @@ namespace DentalProcessors
                 this._suprastructureUpdateService = suprastructureService;
                 this._editInterfaceFactory = editInterfaceFactory;
                 this._uiMessageService = messagingService;
+                base.ControlTypeName = "DentalProcessorControls.EndoCrownCoreProcessorControl";
+                base.JawMovementAllowed = false;
                 flag = true;
             }
             finally
@@ -314,6 +316,7 @@ namespace DentalProcessors
             if (tooth.GetPartByType(ToothPartType.PartEndoabutmentBasis) != null)
                 if ((RetVal)_endoCrownService.extractCrownPreparation(abutmentBasis, tooth.GetPartByType(ToothPartType.PartEndoabutmentBasis)) != RetVal.SUCCESS) {
                     ProcessorException.AddError("DentalProcessors.EndoCoreProcessor.UpdatingOuterMarginFailed", tooth);
+                    abutmentBasis.Dispose();
                     GC.KeepAlive(this);
                     return;
                 }
