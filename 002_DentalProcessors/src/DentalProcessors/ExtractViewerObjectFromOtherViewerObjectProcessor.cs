@@ -440,9 +440,8 @@ namespace DentalProcessors
 
         public void OnMouseDoubleClick()
         {
-            // Reads Count without a null check, so at least one margin must have been created
-            // first.
-            if (!this.WasDisposed && this.m_SplineCDIs.Count > 0)
+            // Does nothing until at least one margin has been created.
+            if (!this.WasDisposed && this.m_SplineCDIs != null && this.m_SplineCDIs.Count > 0)
             {
                 this.TryToCloseOpenMargins();
                 // A new margin is added only when every curve could be closed. Otherwise the open
