@@ -102,6 +102,12 @@ namespace DentalProcessors
 
             private void ReleaseResources()
             {
+                // The ghost added to the viewer by the constructor is taken out and released.
+                if (vobjGhost != null && vobjGhost.Viewer != null)
+                {
+                    vobjGhost.Viewer.RemoveObject(vobjGhost, true);
+                }
+                vobjGhost = null;
             }
 
             public virtual void FFStarting(ViewerObject vobj) { }
@@ -143,7 +149,7 @@ namespace DentalProcessors
                     // includes the 1.2 scaling of the ghost, which is why the direction is
                     // normalized again after it is transformed.
                     Matrix4 ghostFromNow = toWorldBeginning.Inverse();
-                    Matrix4 ghostToOriginal = vobjGhost.MatrixToWorld * ghostFromNow;
+                    Matrix4 ghostToOriginal = ghostFromNow * vobjGhost.MatrixToWorld;
                     // Any vector perpendicular to the axis works as a probe. Its signed angle to
                     // its transformed copy, measured about rotationAxis, gives the rotation made
                     // so far.
@@ -653,12 +659,13 @@ namespace DentalProcessors
         /// <param name="vobj"></param>
         public void Remove(ViewerObject vobj)
         {
-            // The entry is removed before DisableFreeforming runs, so if this object is the active
-            // one its handler's FFEnding is not reached by the lookup there. Any Remove of a known
+            // The entry is removed after DisableFreeforming runs, so if this object is the active
+            // one its handler's FFEnding is still reached by the lookup there. Any Remove of a known
             // object ends the current session, even one on another object.
-            if (this._partsToMove.Remove(vobj))
+            if (this._partsToMove.ContainsKey(vobj))
             {
                 this.DisableFreeforming();
+                this._partsToMove.Remove(vobj);
                 vobj.OnMouseDownObject -= new OnMouseDownObjectEvent(this.OnMouseDownObject);
             }
         }
