@@ -106,7 +106,7 @@ namespace DentalProcessors
             }
             else
             {
-                Dispose_Old();
+                disposed = true;
             }
         }
 
