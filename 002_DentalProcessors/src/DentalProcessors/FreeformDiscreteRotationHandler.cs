@@ -70,7 +70,7 @@ namespace DentalProcessors
                     // incrementally.
                     this.vobjGhost.MatrixToWorld = this.vobjGhost.MatrixToWorld * relativeMatrix;
                     // Ghost Closest matrix
-                    Matrix4 m = (this.vobjGhost.MatrixToWorld) * (toWorldBeginning.Inverse());
+                    Matrix4 m = (toWorldBeginning.Inverse()) * (this.vobjGhost.MatrixToWorld);
                     // Any vector orthogonal to the axis works as a reference; its rotated image
                     // gives the signed angle about the axis.
                     Vec3 axis2 = rotationAxis.GetOrthogonalVector().GetNormalized();
@@ -109,6 +109,12 @@ namespace DentalProcessors
 
         protected virtual void Dispose(bool disposing)
         {
+            if (disposing && this.vobjGhost != null)
+            {
+                if (this.vobjGhost.Viewer != null)
+                    this.vobjGhost.Viewer.RemoveObject(this.vobjGhost, true);
+                this.vobjGhost = null;
+            }
         }
 
         public void Dispose()
