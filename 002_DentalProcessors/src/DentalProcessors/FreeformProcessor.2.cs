@@ -470,7 +470,7 @@ public partial class FreeformProcessor : IProcessor, IFreeformProcessor, IProces
 						continue;
 					}
 					ToothPart partToModify = GetPartToModify(tooth);
-					if (partToModify != null && (tooth.ReconstructionType == (ReconstructionType)19 || tooth.ReconstructionType == (ReconstructionType)19) && (DentalData.ToothPartTypeCollection.Pontics.Contains(partToModify.PartType) || partToModify.PartType == (ToothPartType)12 || partToModify.PartType == (ToothPartType)16))
+					if (partToModify != null && (tooth.ReconstructionType == (ReconstructionType)20 || tooth.ReconstructionType == (ReconstructionType)19) && (DentalData.ToothPartTypeCollection.Pontics.Contains(partToModify.PartType) || partToModify.PartType == (ToothPartType)12 || partToModify.PartType == (ToothPartType)16))
 					{
 						barToothModelCount++;
 					}
