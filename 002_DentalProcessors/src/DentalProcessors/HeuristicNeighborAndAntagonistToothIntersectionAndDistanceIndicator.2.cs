@@ -104,9 +104,9 @@ namespace DentalProcessors
             }
             catch
             {
-                // Disposes with disposing=true but goes through the base, so the canvas and
-                // handlers created above are not released here.
-                base.Dispose(true);
+                // Disposes with disposing=true through the override, so the canvas and
+                // handlers created above are released here as well.
+                Dispose(true);
                 throw;
             }
         }
