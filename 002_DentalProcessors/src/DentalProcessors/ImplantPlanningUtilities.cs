@@ -21,7 +21,7 @@ namespace DentalProcessors
         public enum BooleanOperationMethod
         {
             Intersection = 0,
-            Union = 0,
+            Union = 2,
             Subtraction = 1
         }
 
