@@ -1320,7 +1320,7 @@ public class ImplantPositioningProcessor : ImplantPlanningProcessorBase
     {
       foreach (ToothPart item3 in list2)
       {
-        if (!DoToothPartsCollide(item2, item3, GetAllowedSafetyDistance(item2, item3, jaw)))
+        if (!ToothPartTypeCollection.InvasiveImplantPlanningParts.Contains(item3.PartType) || !DoToothPartsCollide(item2, item3, GetAllowedSafetyDistance(item2, item3, jaw)))
         {
           continue;
         }
@@ -1685,6 +1685,10 @@ public class ImplantPositioningProcessor : ImplantPlanningProcessorBase
     {
       planningImplant = CreatePlanningImplant(implantConfig, tooth);
     }
+    if (planningImplant == null)
+    {
+      return null;
+    }
     Vec3 translation = location - planningImplant.GetCenter();
     Matrix4 matrixToWorld = Matrix4.Translation(in translation) * orientation;
     planningImplant.MatrixToWorld = matrixToWorld;
@@ -1997,8 +2001,6 @@ public class ImplantPositioningProcessor : ImplantPlanningProcessorBase
     pin.DeattachViewerObject(pin.SafetyDistanceObject);
     pin.DeattachViewerObject(pin.CollisionHullObject_InternalForCollisionDetection);
     pin.SafetyDistanceObject.IsAddedToViewer = false;
-    pin.CollisionHullObject_InternalForCollisionDetection = null;
-    pin.SafetyDistanceObject = null;
     ImplantPlanningHelper.RemoveObjectFromViews(pin.SafetyDistanceObject, ImplantPlanningViewTypeCollection.CurrentlyOpen);
     ImplantPlanningHelper.RemoveObjectFromViews(pin.CollisionHullObject_InternalForCollisionDetection, ImplantPlanningViewTypeCollection.CurrentlyOpen);
     ToothPart associatedPartOfType = pin.GetAssociatedPartOfType(ToothPartType.NonInvasiveImplantPlanningRegistrationPins);
@@ -2017,6 +2019,8 @@ public class ImplantPositioningProcessor : ImplantPlanningProcessorBase
       GetJaw().RemovePart(item4 as ToothPart);
     }
     GetJaw().RemovePart(pin.SafetyDistanceObject);
+    pin.CollisionHullObject_InternalForCollisionDetection = null;
+    pin.SafetyDistanceObject = null;
     GetJaw().RemovePart(pin);
     foreach (ImplantPlanningView openedImplantPlanningView in ImplantPlanningHelper.OpenedImplantPlanningViews)
     {
