@@ -1783,6 +1783,9 @@ namespace DentalProcessors
             if (implantConfig.SelectedLibraryEntry != null && !string.IsNullOrWhiteSpace(implantConfig.SelectedImplantForImplantPlanningFilename))
                 planningImplant = CreatePlanningImplant(implantConfig, tooth);
 
+            if (planningImplant == null)
+                return null;
+
             // apply orientation and position correctly after updating part
             Matrix4 transformation;
             // The translation places the implant center on the clicked location.
