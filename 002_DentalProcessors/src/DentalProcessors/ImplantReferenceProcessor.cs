@@ -167,9 +167,9 @@ public class ImplantReferenceProcessor : IProcessor
 				if (nullable != null && tooth.IsUpper.GetValueOrDefault(!nullable.Value) != nullable.Value)
 					continue;
 				b |= tooth.ImplantType != ImplantType.CLEAR && tooth.ImplantType != ImplantType.INLAY;
-				// These flags keep only the last tooth's values, not a running total.
-				flag2 = tooth.IsUpper ?? false;
-				flag3 = tooth.IsLower ?? false;
+				// These flags keep a running total over all teeth.
+				flag2 |= tooth.IsUpper ?? false;
+				flag3 |= tooth.IsLower ?? false;
 				if (!toothPart3.GetProcessorsUsed(GetType()))
 				{
 					priority = HighPriority;
