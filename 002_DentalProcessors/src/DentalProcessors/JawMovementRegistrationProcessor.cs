@@ -49,15 +49,17 @@ namespace DentalProcessors
 			StoreIsUnregisteredBackup(false);
 			if (_CurrentToParts.Count > 0 && _CurrentFromParts.Count > 0)
 			{
+				_jawTiltProjectMatrixBeforeProcessorStart = GetJaw().TiltProjectMatrix;
 				GC.KeepAlive(this);
 				return;
 			}
 
 			// Unused parts are kept and not disposed, so undo can restore them. All inputs become
-			// "to" parts, and "from" is left to other code.
+			// both "from" and "to" parts.
 			UndoActionBackup.ForceDisposeOfUnusedPartsInsteadOfRegistering = false;
 			_CurrentFromParts.Clear();
 			_CurrentToParts.Clear();
+			_CurrentFromParts.AddRange(GetAllPartsForInput());
 			_CurrentToParts.AddRange(GetAllPartsForInput());
             // The tilt matrix is captured before any change, so UndoAction can restore it.
             _jawTiltProjectMatrixBeforeProcessorStart = GetJaw().TiltProjectMatrix;
