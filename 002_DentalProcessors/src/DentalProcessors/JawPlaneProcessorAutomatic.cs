@@ -34,7 +34,8 @@ namespace DentalProcessors
             if (appliesFor[0].Jaw == null || appliesFor[0].Jaw.ImplantPlanningData == null)
                 return new List<Tooth>();
             if (ApplicationSettingsProviderImplantPlanning.Instance.DefineJawPlaneManually &&
-                (GetCurrentInspectionModeState(appliesFor[0].Jaw) == InspectionModeState.ModeJawPlaneProspective))
+                (GetCurrentInspectionModeState(appliesFor[0].Jaw) == InspectionModeState.None ||
+                 GetCurrentInspectionModeState(appliesFor[0].Jaw) == InspectionModeState.ModeJawPlaneProspective))
                 return new List<Tooth>();
 
             return appliesFor;
