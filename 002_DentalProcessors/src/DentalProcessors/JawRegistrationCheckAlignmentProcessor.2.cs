@@ -125,8 +125,8 @@ namespace DentalProcessors
                 return tVRet;
             }
 
-            // With no applicable teeth from the base, the input list is returned unchanged.
-            return tryTeeth;
+            // With no applicable teeth from the base, an empty list is returned.
+            return tVRet ?? new List<Tooth>();
         }
     }
 }
