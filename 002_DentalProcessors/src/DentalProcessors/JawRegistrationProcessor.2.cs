@@ -553,6 +553,10 @@ namespace DentalProcessors
 									toothPart3.SetMeshFrom(viewerObject, false, triangleLabeling);
 									((IDisposable)viewerObject).Dispose();
 								}
+								else if (viewerObject != null)
+								{
+									((IDisposable)viewerObject).Dispose();
+								}
 							}
 
 							List<Tooth>.Enumerator enumerator3 = jaw.Teeth.GetEnumerator();
