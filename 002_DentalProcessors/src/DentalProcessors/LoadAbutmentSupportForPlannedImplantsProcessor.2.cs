@@ -265,7 +265,7 @@ namespace DentalProcessors
                 if (tpAbutmentSupport != null)
                 {
                     // Same rule as for the interface: a nonzero lock count means remove and
-                    // re-add. On this path nothing is added back after removal.
+                    // re-add.
                     if (newTiBaseConfig.SelectedRotationLockCount.GetValueOrDefault() != 0)
                     {
                         ImplantLibraryManager.Instance.RemoveToothPartAndItsCorrespondingConfigFromToothAndScene(tpAbutmentSupport, tooth, GetScene());
@@ -277,6 +277,10 @@ namespace DentalProcessors
                         ImplantLibraryManager.Instance.ReplaceConfigAndUpdateToothPart(newTiBaseConfig, tpAbutmentSupport, tooth, GetScene());
                         tpAbutmentSupport.Visible = true;
                         tpAbutmentSupport.SetProcessorsUsed(GetType());
+                    }
+                    else
+                    {
+                        ImplantLibraryManager.Instance.AddImplantConfigToToothAndSceneAndCheckSetup(newTiBaseConfig, ToothPartType.ImplantSIConnectorPlan0AbutmentImplant, tooth, GetScene());
                     }
                 }
             }
@@ -416,7 +420,8 @@ namespace DentalProcessors
                     // their reference point recomputed from the marking's world matrix combined
                     // with the on-load matrix.
                     if (SuperstructurePart.PartType != ToothPartType.ImplantSIConnectorPlan0AbutmentImplant &&
-                        SuperstructurePart.PartType != ToothPartType.ImplantSIConnectorPlan0TitaniumBaseImplant)
+                        SuperstructurePart.PartType != ToothPartType.ImplantSIConnectorPlan0TitaniumBaseImplant &&
+                        SuperstructurePlanningMarking != null)
                     {
                         Matrix4 superstructurePlanningMarkingWorldMat = SuperstructurePlanningMarking.MatrixToWorld;
 
@@ -427,10 +432,9 @@ namespace DentalProcessors
                     Vec3? matrix4RotationAxis = SuperstructurePart.AxisOcclusalFromLibrary(SuperstructureConfig, false);
                     Vec3 vect3RotationAxis = matrix4RotationAxis ?? new Vec3();
 
-                    int rotationCount = SuperstructureConfig.SelectedRotationLockCount.Value;
+                    int rotationCount = SuperstructureConfig.SelectedRotationLockCount.GetValueOrDefault();
                     // A lock count of 0 is read as "free rotation" and mapped to 30 steps, so each
-                    // call turns by 12 degrees. Reading .Value here expects the selected
-                    // configuration to carry a lock count.
+                    // call turns by 12 degrees. A missing lock count is treated like 0.
                     if (rotationCount == 0)
                     {
                         rotationCount = 30;
@@ -452,11 +456,11 @@ namespace DentalProcessors
                         PositionOfRotationCenter = referencePointSuperstructure;
                     }
 
-                    // The step angle is 360 divided by the lock count in whole-number division,
+                    // The step angle is 360 divided by the lock count in floating-point division,
                     // then turned into radians by the pi/180 factor. For example, a count of 6
-                    // gives 60 degrees per call, a count of 7 gives 51 degrees, and the fallback
-                    // count of 30 gives 12 degrees.
-                    matrix4Rotation = Matrix4.Rotation(vect3RotationAxis, (float)(360 / rotationCount * RotateDirection) * 0.01745329238474369, PositionOfRotationCenter);
+                    // gives 60 degrees per call, a count of 7 gives about 51.43 degrees, and the
+                    // fallback count of 30 gives 12 degrees.
+                    matrix4Rotation = Matrix4.Rotation(vect3RotationAxis, (float)(360.0 / rotationCount * RotateDirection) * 0.01745329238474369, PositionOfRotationCenter);
                     // The rotation is applied on top of the current world matrix, so repeated
                     // calls accumulate one step each.
                     Matrix4 matrix4RotationWorld = SuperstructurePart.MatrixToWorld * matrix4Rotation;
@@ -543,7 +547,7 @@ namespace DentalProcessors
             if (superstructureConfig != null)
             {
                 Matrix4? matrix4SuperstructurePart = SuperstructurePart.GetMeshData_Matrix4("ImplantMatrixOnFileLoad");
-                if (matrix4SuperstructurePart != null)
+                if (matrix4SuperstructurePart != null && tpStockAbutment != null)
                 {
                     // This uses the planning marking's world matrix together with the
                     // superstructure's on-load matrix, so the center and axis are expressed in the
