@@ -332,6 +332,10 @@ namespace DentalProcessors
                         supportPart.Visible = true;
                         supportPart.SetProcessorsUsed(GetType());
                     }
+                    else
+                    {
+                        ImplantLibraryManager.Instance.AddImplantConfigToToothAndSceneAndCheckSetup(newTiBaseConfig, ToothPartType.AbutmentSupport, tooth, GetScene());
+                    }
                 }
             }
 
@@ -460,7 +464,7 @@ namespace DentalProcessors
 
             // For parts other than supports, the reference point is the implant's point carried
             // through the stored load-time matrix and the implant's world matrix.
-            if (SuperstructurePart.PartType != ToothPartType.AbutmentSupport && SuperstructurePart.PartType != ToothPartType.TiBaseAbutmentSupport)
+            if (SuperstructurePart.PartType != ToothPartType.AbutmentSupport && SuperstructurePart.PartType != ToothPartType.TiBaseAbutmentSupport && implant != null)
             {
                 Matrix4 implantMatrix = implant.MatrixToWorld;
                 superstructureReferencePoint = SuperstructurePart.GetMeshData_Matrix4("ImplantMatrixOnFileLoad").Value * implantMatrix * implantReferencePoint;
@@ -468,9 +472,9 @@ namespace DentalProcessors
 
             Vec3 axis = SuperstructurePart.AxisOcclusalFromLibrary(SuperstructureConfig, false).GetValueOrDefault();
             // A lock count of 0 is treated as 30 positions. With 6 positions the step is 360 / 6 =
-            // 60 degrees, and with 30 it is 12. The integer quotient is multiplied by the
-            // direction and then by pi/180 to get radians.
-            int rotationLockCount = SuperstructureConfig.SelectedRotationLockCount.Value;
+            // 60 degrees, with 30 it is 12, and with 7 about 51.43. The quotient is multiplied by
+            // the direction and then by pi/180 to get radians.
+            int rotationLockCount = SuperstructureConfig.SelectedRotationLockCount.GetValueOrDefault(0);
             if (rotationLockCount == 0)
             {
                 rotationLockCount = 30;
@@ -494,7 +498,7 @@ namespace DentalProcessors
                 center = superstructureReferencePoint;
             }
 
-            rotation = Matrix4.Rotation(axis, (float)(360 / rotationLockCount * direction) * 0.01745329238474369, center);
+            rotation = Matrix4.Rotation(axis, (float)(360.0 / rotationLockCount * direction) * 0.01745329238474369, center);
             // Post-multiplying rotates the part from its current world placement.
             SuperstructurePart.MatrixToWorld = SuperstructurePart.MatrixToWorld * rotation;
 
