@@ -158,10 +158,14 @@ namespace DentalProcessors
                 // so an implant telescope that is not being processed can still supply the axis.
                 foreach (Tooth itooth in teethOfJaw[0].Jaw.Teeth)
                 {
-                    // skip teeth that are not lower, if the searched jaw is the lower jaw
-                    if ((tempTooth.IsLower == true)
+                    // skip teeth that do not belong to the searched jaw
+                    if (((tempTooth.IsLower == true)
                         &&
                         (itooth.IsLower == false))
+                        ||
+                        ((tempTooth.IsLower == false)
+                        &&
+                        (itooth.IsLower == true)))
                     {
                         continue;
                     }
@@ -971,9 +975,9 @@ namespace DentalProcessors
                 }
                 else
                 {
-                    // If the attachment was loaded by a processor, a null processor argument makes
-                    // this line throw.
-                    return (processor.GetType().ToString() == tmp);
+                    // If the attachment was loaded by a processor, a null processor argument
+                    // does not match.
+                    return (processor is not null) && (processor.GetType().ToString() == tmp);
                 }
             }
         }
