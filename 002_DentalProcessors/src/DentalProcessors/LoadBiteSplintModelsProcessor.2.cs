@@ -190,11 +190,11 @@ namespace DentalProcessors
                     break;
                 } else {
                     // Only the first tooth of the span is checked. The newBridgeList==null test
-                    // never fails here, because every assignment is followed by a break.
+                    // keeps the first such span; a later span with a loading tooth still wins.
                     if (bridgeList[0].GetConstructionParam(ConstructionParam.AllowedToothModel,false)==0d && newBridgeList==null) {
                          //prefer teeth where loading failed to tooth where we are finished already
                         newBridgeList=bridgeList;
-                        break;
+                        continue;
                     }
                 }
             }
