@@ -513,6 +513,11 @@ public class LoadBridgeModelsForBackwardPlanningProcessor : LoadBridgeModelsProc
 		{
 			eventArgs.ipv.HideCursorIndicator = false;
 			AddRemoveProcessorEventsForSecondaryScene(addEvents: false, eventArgs.ipv.SceneSecondary);
+			ImplantPlanningView remainingView = ImplantPlanningHelper.OpenedImplantPlanningViews.FirstOrDefault((ImplantPlanningView v) => v != null && v != eventArgs.ipv);
+			if (remainingView != null)
+			{
+				AddRemoveProcessorEventsForSecondaryScene(addEvents: true, remainingView.SceneSecondary);
+			}
 			GC.KeepAlive(this);
 		}
 	}
