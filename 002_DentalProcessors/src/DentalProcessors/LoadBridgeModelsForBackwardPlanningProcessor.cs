@@ -467,15 +467,15 @@ namespace DentalProcessors
             foreach (List<DentalData.Tooth> list2 in allBridges)
             {
                 num = 0;
+                flag = false;
                 foreach (DentalData.Tooth tooth in list2)
                 {
                     if (DentalHelperLib.ImplantPlanningHelper.ImplantTypesToBeSet.Contains(tooth.ImplantType))
                     {
                         num++;
                     }
-                    // flag is declared outside the bridge loop and never reset, so once any bridge
-                    // has single-tooth placement parts, every later bridge in the list also needs
-                    // the higher threshold of two.
+                    // flag is reset for each bridge, so only a bridge that itself has single-tooth
+                    // placement parts needs the higher threshold of two.
                     flag = (flag || tooth.GetPartsOfTypes(DentalData.ToothPartTypeCollection.RequiredToothPartsForSingleToothPlacementForBackwardPlanning).Count > 0);
                 }
                 int num2;
@@ -612,6 +612,14 @@ namespace DentalProcessors
             {
                 ipv.HideCursorIndicator = false;
                 this.AddRemoveProcessorEventsForSecondaryScene(false, eventArgs.ipv.SceneSecondary);
+                foreach (DentalHelperLib.ImplantPlanningView openView in DentalHelperLib.ImplantPlanningHelper.OpenedImplantPlanningViews)
+                {
+                    if (openView != null && openView != ipv)
+                    {
+                        this.AddRemoveProcessorEventsForSecondaryScene(true, openView.SceneSecondary);
+                        break;
+                    }
+                }
                 GC.KeepAlive(this);
             }
         }
@@ -644,7 +652,7 @@ namespace DentalProcessors
                 // Handlers are removed before they are added, so repeated calls never stack
                 // duplicates. The primary-scene handlers are shared by every secondary scene, so
                 // removing them here for one secondary scene also stops primary-view tracking for
-                // the other open views.
+                // the other open views; the close handler adds them back for a view still open.
                 sceneSecondary.OnMouseDownObject -= this.SecondaryView_OnMouseDownObjectAdapter;
                 sceneSecondary.OnMouseMoveOverObject -= this.SecondaryView_OnMouseMoveOverObject;
                 sceneSecondary.OnMouseLeaveObject -= this.SecondaryView_OnMouseLeaveObject;
