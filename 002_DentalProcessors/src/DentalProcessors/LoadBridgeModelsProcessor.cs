@@ -670,7 +670,12 @@ namespace DentalProcessors {
 			}
 			else
 			{
-				result = this.GetPartForInput(tooth).AxisOcclusal;
+				ToothPart inputPart = this.GetPartForInput(tooth);
+				if (inputPart == null)
+				{
+					return Vec3.NaN;
+				}
+				result = inputPart.AxisOcclusal;
 			}
 			Vec3 refOcclusalAxis = result.GetNormalized();
 			GC.KeepAlive(this);
