@@ -1028,7 +1028,7 @@ public partial class LoadSecondDicomDatasetAndExtractMeshProcessor : ImplantPlan
 		toothPart.PartType = extractedProsthesisBottom.PartType;
 		toothPart.RenderDepthOffset = extractedProsthesisBottom.RenderDepthOffset;
 		toothPart.CopyMeshFrom(extractedProsthesisBottom);
-		foreach (Tooth team in extractedProsthesisBottom.Teeth)
+		foreach (Tooth team in extractedProsthesisBottom.Teeth.ToList())
 		{
 			team.AddPart(toothPart);
 			team.RemovePart(extractedProsthesisBottom);
