@@ -430,7 +430,7 @@ public partial class LoadSingleToothmodelProcessorNew : LoadToothmodelProcessor
                                     part = CurrentTooth[ToothPartType.Implant];
                                     if (part == null)
                                     {
-                                        if (CurrentTooth[ToothPartType.ToothModelOpposing].IsCopiedToothModel() == true)
+                                        if (CurrentTooth[ToothPartType.ToothModelOpposing]?.IsCopiedToothModel() == true)
                                         {
                                             part = CurrentTooth[ToothPartType.ToothModelOpposing];
                                         }
