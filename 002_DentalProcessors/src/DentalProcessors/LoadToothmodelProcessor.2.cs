@@ -22,7 +22,7 @@ namespace DentalProcessors
 {
 	public partial class LoadToothmodelProcessor : IProcessor
 	{
-		private Dictionary<int, List<ViewerObject>> viewerObjects;
+		private Dictionary<int, List<ViewerObject>> viewerObjects = new Dictionary<int, List<ViewerObject>>();
 
 		private List<IntPtr> interops;
 
@@ -2044,7 +2044,7 @@ namespace DentalProcessors
 						return true;
 					}
 					string text = tp.GetMeshData_String("ToothModelFileName");
-					if (!string.IsNullOrWhiteSpace(text) && !string.IsNullOrWhiteSpace("PreReducedToothFileName") && IsPonticOrToothLibraryFileNameGuesswork(text, tp.Jaw) != false)
+					if (!string.IsNullOrWhiteSpace(text) && !string.IsNullOrWhiteSpace(tp.GetMeshData_String("PreReducedToothFileName")) && IsPonticOrToothLibraryFileNameGuesswork(text, tp.Jaw) != false)
 					{
 						int numHoleInside = 0;
 						int minimalNumPointsInHole = int.MaxValue;
