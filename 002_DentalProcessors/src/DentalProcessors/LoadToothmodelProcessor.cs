@@ -106,7 +106,7 @@ namespace DentalProcessors
             }
         }
 
-        private Dictionary<int, List<ViewerObject>> viewerObjects;
+        private Dictionary<int, List<ViewerObject>> viewerObjects = new Dictionary<int, List<ViewerObject>>();
         public void AddObject(int index, ViewerObject obj)
         {
             if (!viewerObjects.ContainsKey(index))
