@@ -700,11 +700,11 @@ namespace DentalProcessors
                 while (enumerator.MoveNext())
                 {
                     ImplantPlanningView current = enumerator.Current;
-                    // The secondary lookup uses the passed nerve, not the primary found above. It
-                    // only matches when a primary nerve was passed.
-                    if (current.GetSecondary(nerve) != null)
+                    // The secondary lookup uses the primary found above, so a secondary nerve
+                    // passed in still yields all view copies.
+                    if (current.GetSecondary(nerveInPrimaryViewer) != null)
                     {
-                        list.Add((ImplantPlanningNerveObject)current.GetSecondary(nerve));
+                        list.Add((ImplantPlanningNerveObject)current.GetSecondary(nerveInPrimaryViewer));
                     }
                 }
             }
