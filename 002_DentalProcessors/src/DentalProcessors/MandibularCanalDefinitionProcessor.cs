@@ -447,11 +447,11 @@ public partial class MandibularCanalDefinitionProcessor : ImplantPlanningProcess
         }
         ImplantPlanningHelper.RemoveObjectFromViews(nerveObject);
         nerveObject.NerveSplineCurve.Viewer.RemoveObject(nerveObject.NerveSplineCurve, true);
-        nerveObject.NerveSplineCurve = null;
         if (nerveObject.IsLeftNerve)
             m_UndoRedoControlInformationLeft.RemovePart(nerveObject.NerveSplineCurve);
         else
             m_UndoRedoControlInformationRight.RemovePart(nerveObject.NerveSplineCurve);
+        nerveObject.NerveSplineCurve = null;
 
         DeleteMandibularNerveFromJaw(left, this.GetJaw());
         GC.KeepAlive(this);
@@ -745,8 +745,8 @@ public partial class MandibularCanalDefinitionProcessor : ImplantPlanningProcess
 
         foreach (var imgView in ImplantPlanningHelper.OpenedImplantPlanningViews)
         {
-            if (imgView.GetSecondary(nerve) != null)
-                resultList.Add((ImplantPlanningNerveObject) imgView.GetSecondary(nerve));
+            if (imgView.GetSecondary(primaryNerve) != null)
+                resultList.Add((ImplantPlanningNerveObject) imgView.GetSecondary(primaryNerve));
         }
 
         GC.KeepAlive(this);
