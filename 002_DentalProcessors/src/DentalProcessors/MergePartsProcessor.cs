@@ -1363,7 +1363,7 @@ namespace DentalProcessors
                     {
                         ConnectorPart part2 = part as ConnectorPart;
 
-                        if (part2.IsToothToTooth)
+                        if (part2 != null && part2.IsToothToTooth)
                         {
                             GC.KeepAlive(this);
                             return true;
