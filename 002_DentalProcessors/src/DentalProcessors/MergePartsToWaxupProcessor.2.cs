@@ -279,7 +279,7 @@ namespace DentalProcessors
                     }
                   }
 
-                  bool neighborLinkStopsBottomblock = (((t.ConnectToDistalNeighbor || t.ConnectToDistalNeighbor) && t[ToothPartType.VIRTUAL_GINGIVA_CONNECTOR_LIB_MODEL_GINGIVA_PART] != null) &&
+                  bool neighborLinkStopsBottomblock = (((t.ConnectToMesialNeighbor || t.ConnectToDistalNeighbor) && t[ToothPartType.VIRTUAL_GINGIVA_CONNECTOR_LIB_MODEL_GINGIVA_PART] != null) &&
                     t.ReconstructionType != ReconstructionType.TemporaryCrownPlaceholder && t[ToothPartType.CROWN] == null);
 
                   bool noVirtualGingivaType = (t.GetPartByType(
@@ -302,7 +302,7 @@ namespace DentalProcessors
 
                   if (noVirtualGingivaType && !bridgeLibPonticCase)
                   {
-                    if (t.ReconstructionType == ReconstructionType.PonticTypeLocal && Config.ApplicationSettings.VirtualWaxupPonticAllowSingleSeparatedPonticCase && (t.ConnectToDistalNeighbor == false && t.ConnectToDistalNeighbor == false && (int)mode <= 1 ))
+                    if (t.ReconstructionType == ReconstructionType.PonticTypeLocal && Config.ApplicationSettings.VirtualWaxupPonticAllowSingleSeparatedPonticCase && (t.ConnectToMesialNeighbor == false && t.ConnectToDistalNeighbor == false && (int)mode <= 1 ))
                       anyToothHasHighPriority = true;
                     else
                       excludeBlock = true;
@@ -579,6 +579,8 @@ namespace DentalProcessors
           PartialFrameworkGingivaAdaptToothPocketWizardMode.AdaptGingivaToCollarBottomGingiva)
           return false;
       }
+      if (t == null)
+        return false;
 
       // A full bridge, or a connector touching this top part, means the part is already merged; a
       // separator counts for any connector.
