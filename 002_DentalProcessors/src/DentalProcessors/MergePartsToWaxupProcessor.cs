@@ -55,6 +55,10 @@ namespace DentalProcessors
                     return false;
                 }
             }
+            if (t == null)
+            {
+                return false;
+            }
             foreach (ToothPart current in t.GetAllPartsByType(ToothPartType.Connector))
             {
                 ConnectorPart connectorPart = current as ConnectorPart;
