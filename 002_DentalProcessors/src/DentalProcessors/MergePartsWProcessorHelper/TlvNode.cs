@@ -166,7 +166,7 @@ internal sealed class TlvNode
                 this.Encode();
             }
             // A clone is returned, so changing the result does not change the node.
-            byte[] copy = (byte[])this.content.Clone();
+            byte[] copy = this.content != null ? (byte[])this.content.Clone() : new byte[0];
             GC.KeepAlive(this);
             return copy;
         }
