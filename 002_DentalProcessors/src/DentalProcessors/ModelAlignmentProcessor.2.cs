@@ -979,7 +979,7 @@ namespace DentalProcessors
 		{
 			var num = null as bool?;
 			// The special-case flag is set to false only when a lower plane exists; otherwise null
-			// is passed. Both planes are read only when the lower plane exists.
+			// is passed. Each plane is read only when it exists.
 			if (LowerBoundingPlane != null)
 			{
 				num = false;
@@ -990,7 +990,7 @@ namespace DentalProcessors
 				plane = LowerBoundingPlane.GetPlane();
 			}
 			var plane2 = null as CPlane?;
-			if (LowerBoundingPlane != null)
+			if (UpperBoundingPlane != null)
 			{
 				plane2 = UpperBoundingPlane.GetPlane();
 			}
