@@ -260,19 +260,19 @@ namespace DentalProcessors
 
               FixRotationAccuracy2DFlip3D(ref matrix._00, ref matrix._01, ref matrix._10, ref matrix._11, ref matrix._22);
               break;
-            // Clears the whole 3x3 linear part, so only the translation in row 3 survives.
+            // Resets the 3x3 linear part to identity, so only the translation in row 3 survives.
             case ModelAttachmentLibraryEntry.PlacementType.Constraint.TypeEnum.Translation3D:
-              matrix._22 = 0.0;
+              matrix._22 = 1.0;
               matrix._21 = 0.0;
               matrix._20 = 0.0;
 
               matrix._12 = 0.0;
-              matrix._11 = 0.0;
+              matrix._11 = 1.0;
               matrix._10 = 0.0;
 
               matrix._02 = 0.0;
               matrix._01 = 0.0;
-              matrix._00 = 0.0;
+              matrix._00 = 1.0;
               break;
             case ModelAttachmentLibraryEntry.PlacementType.Constraint.TypeEnum.Rigid3D:
               matrix = matrix.GetNearestOrthogonalMatrix3(false);
