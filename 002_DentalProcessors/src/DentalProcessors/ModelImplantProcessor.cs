@@ -423,8 +423,8 @@ namespace DentalProcessors
         }
 
         /// <summary>
-        /// Removes Vestibular and Emergence parts and clears this processor's mark on Implant
-        /// parts, skipping null entries. The implant infos are removed through the settings of the
+        /// Removes Vestibular and Emergence parts and clears this processor's mark on Implant and
+        /// Mesostructure parts, skipping null entries. The implant infos are removed through the settings of the
         /// first tooth's jaw.
         /// </summary>
         public static void Reset(List<Tooth> teeth)
@@ -441,6 +441,10 @@ namespace DentalProcessors
                     foreach (ToothPart item2 in val.GetAllPartsByType(ToothPartType.Implant))
                     {
                         item2.ClearProcessorsUsed(typeof(ModelImplantProcessor));
+                    }
+                    foreach (ToothPart item3 in val.GetAllPartsByType(ToothPartType.Mesostructure))
+                    {
+                        item3.ClearProcessorsUsed(typeof(ModelImplantProcessor));
                     }
                 }
                 ModelBuilderSettings modelBuilderSettings = teeth[0].Jaw.ModelBuilderSettings;
@@ -473,7 +477,7 @@ namespace DentalProcessors
                 {
                     item.RemoveParts(new ToothPartTypeCollection(ToothPartType.Vestibular, ToothPartType.Emergence));
                 }
-                foreach (ToothPart item2 in jaw.AllPartsOfTypes(ToothPartType.Implant))
+                foreach (ToothPart item2 in jaw.AllPartsOfTypes(new ToothPartTypeCollection(ToothPartType.Implant, ToothPartType.Mesostructure)))
                 {
                     item2.ClearProcessorsUsed(typeof(ModelImplantProcessor));
                 }
