@@ -257,7 +257,7 @@ namespace DentalProcessors.ModelProcessorHelper1
 			if (((byte)(tag & 32)) != 0)
 			{
 				int position = init;
-				Decode(data, ref position, data.Length);
+				Decode(data, ref position, (init + length));
 			}
 		}
 
@@ -324,6 +324,10 @@ namespace DentalProcessors.ModelProcessorHelper1
 				if ((value == null))
 				{
 					GetBytes();
+				}
+				if ((value == null))
+				{
+					return null;
 				}
 				byte[] copy = ((byte[])value.Clone());
 				return copy;
