@@ -67,7 +67,7 @@ namespace DentalProcessors.ModelProcessorHelper2
             if ((m_tag & 0x20) != 0)
             {
                 var offset = srcOffset;
-                ParseChildren(data, ref offset, data.Length);
+                ParseChildren(data, ref offset, srcOffset + length);
             }
         }
 
@@ -136,7 +136,7 @@ namespace DentalProcessors.ModelProcessorHelper2
                     GetBytes();
                 }
 
-                var value = (byte[])m_value.Clone();
+                var value = m_value == null ? new byte[0] : (byte[])m_value.Clone();
                 GC.KeepAlive(this);
                 return value;
             }
