@@ -52,9 +52,9 @@ namespace DentalProcessors.ModelProcessorHelper2 {
             int e = num + 2;
             Buffer.BlockCopy(data, e, hCdr33, 0, num2);
             // Bit 0x20 marks a constructed tag. Its payload is parsed again as a run of child
-            // packets, starting right after the length field and running to the end of the buffer.
+            // packets, starting right after the length field and running to the end of the payload.
             if ((this.packetTag & 32) != 0) {
-                this.ParseSubPackets(data, ref e, data.Length);
+                this.ParseSubPackets(data, ref e, e + num2);
             }
         }
 
@@ -125,7 +125,7 @@ namespace DentalProcessors.ModelProcessorHelper2 {
                 // caller always receives a copy, so later changes to the returned array do not
                 // affect this packet.
                 if (this.packetBytes == null) { this.ToBytes(); }
-                byte[] hCdr37 = (byte[]) this.packetBytes.Clone();
+                byte[] hCdr37 = this.packetBytes != null ? (byte[]) this.packetBytes.Clone() : new byte[0];
                 GC.KeepAlive(this);
                 return hCdr37;
             }
