@@ -44,7 +44,7 @@ namespace DentalProcessors
                 return tryTeeth;
             // The jaw of the first tooth stands for the whole list.
             Jaw jaw = tryTeeth[0].Jaw;
-            if (jaw.ModelBuilderSettings != null && !jaw.ModelBuilderSettings.IsPlatedType && (jaw.ModelBuilderSettings.TeethWithDies != null || jaw.ModelBuilderSettings.TeethWithDiesExt != null))
+            if (jaw != null && jaw.ModelBuilderSettings != null && !jaw.ModelBuilderSettings.IsPlatedType && (jaw.ModelBuilderSettings.TeethWithDies != null || jaw.ModelBuilderSettings.TeethWithDiesExt != null))
             {
                 List<Tooth> applicableTeeth = base.GetApplicableTeeth(tryTeeth, ref priority);
                 // A null ModelBuildingRequired counts as false, so the step still applies but with
