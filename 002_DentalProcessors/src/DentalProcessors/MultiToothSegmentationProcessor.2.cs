@@ -185,6 +185,11 @@ namespace DentalProcessors
 				return true;
 			}
 			ToothPart partForInput = GetPartForInput(t);
+			if (partForInput == null)
+			{
+				GC.KeepAlive(this);
+				return true;
+			}
 			int toothNumber = t.ToothNumber;
 			DentalBase.SurfaceType surfaceType = Module1.anqq(toothNumber);
 			bool result = Module1.anqh((IMesh*)((ViewerObject)partForInput).GetMesh(), surfaceType);
@@ -1887,6 +1892,10 @@ namespace DentalProcessors
 				{
 					// On cancellation, every gingiva built so far is disposed before the exception
 					// propagates, so none is left half-attached.
+					if (toothPart2 != null && (list3 == null || !list3.Contains(toothPart2)))
+					{
+						((IDisposable)toothPart2).Dispose();
+					}
 					if (list3 != null)
 					{
 						foreach (ToothPart item3 in list3)
