@@ -634,7 +634,7 @@ namespace DentalProcessors
                     // into place is not skipped.
                     for (int i = 0; i < list.Count; i++)
                     {
-                        if ((list[i].PartType == ToothPartType.ThimbleCrown && num3 == 2) || (list[i].PartType != ToothPartType.ThimbleCrown && num3 == 1))
+                        if ((list[i].PartType == ToothPartType.ThimbleCrown && num3 == 1) || (list[i].PartType != ToothPartType.ThimbleCrown && num3 == 2))
                         {
                             list.RemoveAt(i);
                             i--;
