@@ -774,12 +774,12 @@ namespace DentalProcessors
                 switch (p.PartType)
                 {
                   case ToothPartType.MergedThimbleCrown:
-                    if (response == 1)
+                    if (response == 2)
                       continue;
                     break;
 
                   default:
-                    if (response != 1)
+                    if (response != 2)
                       continue;
                     break;
                 }
