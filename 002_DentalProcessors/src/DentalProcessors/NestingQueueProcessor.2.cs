@@ -231,10 +231,10 @@ namespace DentalProcessors
 							if (nestings == null || nestings.Count == 0)
 							{
 								SolverenMessageBox.Show(ConfigBase.Translation["Nesting.EnqueueFailed"]);
+								return;
 							}
 
-							// Parts are marked even when no nesting came back; the failure is only
-							// reported to the user.
+							// Parts are marked only when a nesting came back.
 							foreach (ToothPart p in partsToSend)
 							{
 								p.SetProcessorsUsed(typeof(NestingQueueProcessor));
