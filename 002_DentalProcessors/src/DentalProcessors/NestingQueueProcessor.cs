@@ -156,11 +156,12 @@ namespace DentalProcessors {
                 if (tempres == null || tempres.Count == 0) {
                     String msg = DentalConfig.ConfigBase.Translation["Nesting.EnqueueFailed"];
                     SolverenMessageBox.Show(msg);
+                    return;
                 }
 
                 //Save a flag that the processor was used here
                 foreach (var part in resultParts1) {
-                    // Flag and change time are written for every part whatever the enqueue result.
+                    // Flag and change time are written for every part once the enqueue succeeded.
                     // GetApplicableTeeth compares this time with LastChangedTimeInMs to see
                     // whether a part changed since.
                     part.SetProcessorsUsed(typeof(NestingQueueProcessor));
