@@ -41,7 +41,7 @@ namespace DentalProcessors
 	    {
 			// The Count check must run first: tryTeeth[0] is read next, so an empty list would
 			// throw; empty input yields no teeth.
-			if (tryTeeth.Count != 0 && ApplicationSettings.TotalProsthesisBridgeConnectorMakeConnectorProcessorNonInteractiveIfToothToToothWithCustomBridgeBottoms && !tryTeeth[0].Jaw.IsFullDentureOrSingleArchDentureCase && ProstheticToothSet.UseDuplicateDentureToothWorkflow(tryTeeth) != true && AdaptProstheticBaseProcessor.IsCustomBridgeBottomModeOn(tryTeeth) && IsToothToToothOn(tryTeeth))
+			if (tryTeeth.Count != 0 && ApplicationSettings.TotalProsthesisBridgeConnectorMakeConnectorProcessorNonInteractiveIfToothToToothWithCustomBridgeBottoms && (tryTeeth[0].Jaw.IsFullDentureOrSingleArchDentureCase || ProstheticToothSet.UseDuplicateDentureToothWorkflow(tryTeeth) != true) && AdaptProstheticBaseProcessor.IsCustomBridgeBottomModeOn(tryTeeth) && IsToothToToothOn(tryTeeth))
 			{
 				return base.GetApplicableTeeth(tryTeeth, ref priority);
 			}
