@@ -141,7 +141,8 @@ namespace DentalProcessors
                             toothPart.IsMouseCollider = MouseColliderState.LATEST;
 
                             // Saved before FreeformingAllowed is forced to true for painting.
-                            m_FreeformingAllowedBackup[toothPart] = toothPart.FreeformingAllowed;
+                            if (!m_FreeformingAllowedBackup.ContainsKey(toothPart))
+                                m_FreeformingAllowedBackup[toothPart] = toothPart.FreeformingAllowed;
                             toothPart.FreeformingAllowed = true;
 
                             // Starts each part with no marking.
@@ -718,6 +719,7 @@ namespace DentalProcessors
                     {
                         if (m_FreeformingAllowedBackup.ContainsKey(toothPart))
                             toothPart.FreeformingAllowed = m_FreeformingAllowedBackup[toothPart];
+                        m_FreeformingAllowedBackup.Remove(toothPart);
                         toothPart.ResetTextureState(m_shrinkProcessor.SelectedPartsOnlyTextureChannel);
                         scene.ShowBrushOnMeshes = false;
                     }
