@@ -403,7 +403,7 @@ public partial class OffsetSubstructureProcessor : IProcessor
 						// A tooth qualifies when it has a type 133 part and either a type 156 part
 						// or, with the skip setting on, a type 9 part already used by
 						// VirtualWaxUpBottomProcessor. One qualifying tooth is enough.
-						if (current[(ToothPartType)133] == null || (current[(ToothPartType)156] == null && (!Config.ApplicationSettings.OffsetSubstructureAllowSkipGingivaDrawing || !current[(ToothPartType)9].GetProcessorsUsed(typeof(VirtualWaxUpBottomProcessor)))))
+						if (current[(ToothPartType)133] == null || (current[(ToothPartType)156] == null && (!Config.ApplicationSettings.OffsetSubstructureAllowSkipGingivaDrawing || current[(ToothPartType)9] == null || !current[(ToothPartType)9].GetProcessorsUsed(typeof(VirtualWaxUpBottomProcessor)))))
 						{
 							continue;
 						}
