@@ -363,7 +363,7 @@ namespace DentalProcessors
                             }
                             if (ApplicationSettings.OffsetSubstructureAllowSkipGingivaDrawing)
                             {
-                                if (current[ToothPartType.GingivaMask].GetProcessorsUsed(typeof(VirtualWaxUpBottomProcessor)))
+                                if (current[ToothPartType.GingivaMask] != null && current[ToothPartType.GingivaMask].GetProcessorsUsed(typeof(VirtualWaxUpBottomProcessor)))
                                 {
                                     flag = true;
                                     break;
