@@ -274,13 +274,13 @@ namespace DentalProcessors
 			{
 				vec3_7 = objectPartInfo.LocationGlobal;
 			}
-			// The attachment frame stored on load defaults to X=(1,0,0), Z=(1,0,0) and origin zero
+			// The attachment frame stored on load defaults to X=(1,0,0), Z=(0,0,1) and origin zero
 			// when absent.
 			Vec3? meshDataDirection = ((ViewerObject)p).GetMeshData_Direction("AttachmentAxisXOnLoad", false);
 			Vec3 vec3_9 = new Vec3(1, 0, 0);
 			Vec3 value = meshDataDirection.GetValueOrDefault(vec3_9);
 			Vec3? meshDataDirection1 = ((ViewerObject)p).GetMeshData_Direction("AttachmentAxisZOnLoad", false);
-			Vec3 vec3_10 = new Vec3(1, 0, 0);
+			Vec3 vec3_10 = new Vec3(0, 0, 1);
 			Vec3 value1 = meshDataDirection1.GetValueOrDefault(vec3_10);
 			Vec3? meshDataPoint = ((ViewerObject)p).GetMeshData_Point("AttachmentZeroOnLoad", false);
 			Vec3 vec3_11 = new Vec3(0, 0, 0);
@@ -317,7 +317,7 @@ namespace DentalProcessors
 				// changed.
 				m_processor.UndoActionStoreBackupForAdditionalPartInExistingToothBackup(toothPart1.Tooth, toothPart, false);
 				Matrix4 matrixToWorld = ((ViewerObject)toothPart).MatrixToWorld;
-				Matrix4? meshDataMatrix4 = ((ViewerObject)toothPart1).GetMeshData_Matrix4("OrthoToothAttachmentReferenceMatrix");
+				Matrix4? meshDataMatrix4 = ((ViewerObject)toothPart).GetMeshData_Matrix4("OrthoToothAttachmentReferenceMatrix");
 				Matrix4 zero = Matrix4.Zero;
 				Matrix4 value = meshDataMatrix4.GetValueOrDefault(zero) * matrixToWorld;
 				matrixToWorld = ((ViewerObject)toothPart1).MatrixToWorld;
