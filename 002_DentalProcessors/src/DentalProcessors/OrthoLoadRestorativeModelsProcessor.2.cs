@@ -219,7 +219,6 @@ namespace DentalProcessors {
                     break;
                 } else if(bridge[0].GetConstructionParam(ConstructionParam.UsageForMiddlePonticFactor, false) == 0 && ret == null) {
                     ret=bridge;
-                    break;
                 }
             }
             GC.KeepAlive(this);
