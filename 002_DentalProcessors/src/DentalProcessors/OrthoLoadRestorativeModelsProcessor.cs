@@ -272,7 +272,7 @@ namespace DentalProcessors
                 if (foundBridge[0].GetConstructionParam(ConstructionParam.Jaw_Minimum_Distance_From_Other_Jaw_Position, false) == 0 && possibleBridge == null)
                 {
                     possibleBridge = foundBridge;
-                    break;
+                    continue;
                 }
             }
             return possibleBridge;
