@@ -58,12 +58,15 @@ namespace DentalProcessors {
         }
 
         /// <summary>
-        /// Both wrappers must hold native edit objects; unlike the instance methods there is no
-        /// KeepAlive here for either argument.
+        /// Both wrappers must hold native edit objects; as in the instance methods, KeepAlive
+        /// keeps both arguments alive until the call returns.
         /// </summary>
         public static unsafe float get_model_pair_height(OrthoModelEditInterface first,OrthoModelEditInterface second) {
             Object3D * second_object=(Object3D*)second.GetObject3D();
-            return NativeGetModelPairHeight((DentalConstruction.OrthoModelEditObject*)first.GetObject3D(), (DentalConstruction.OrthoModelEditObject*)second_object);
+            float ret=NativeGetModelPairHeight((DentalConstruction.OrthoModelEditObject*)first.GetObject3D(), (DentalConstruction.OrthoModelEditObject*)second_object);
+            System.GC.KeepAlive(first);
+            System.GC.KeepAlive(second);
+            return ret;
         }
 
         public unsafe DentalHelperLib.Ortho.DrawOptions DrawMode {
