@@ -674,6 +674,7 @@ namespace DentalProcessors
 
             // Messages are logged to the session on every display; clearing afterwards stops the
             // same entries from being logged again.
+            this.allWarningMessageShown = true;
             if (clearAfterShow) this.warningMessages.Clear();
 
 
