@@ -780,6 +780,8 @@ namespace DentalProcessors
                         DentalConfig.ErrorReporting.AddSessionEvent(tempError3);
                     }
 
+                    allWarningMessageShown = true;
+
                     if (clearAfterShow)
                     {
                         warningMessages.Clear();
