@@ -183,6 +183,7 @@ namespace DentalProcessors
 					{
 						text2 = openFileDialog.FileName;
 					}
+					openFileDialog.Dispose();
 					if (text2 == null || !File.Exists(text2))
 					{
 						this.ProcessorException.AddError("ModelFileNotFound: " + text2, t);
@@ -249,7 +250,7 @@ namespace DentalProcessors
 				else
 				{
 					toothPriority = base.HighPriority;
-					if (t.GetPartsOfTypes(new ToothPartTypeCollection(new ToothPartTypeCollection[]
+					if (t.GetPartsOfTypes(new ToothPartTypeCollection(new ToothPartType[]
 					{
 						ToothPartType.Abutment,
 						ToothPartType.ModelSubTooth,
