@@ -348,6 +348,10 @@ namespace DentalProcessors
 					{
 						// A failure here undoes the pre-op swap as well, so the two references
 						// never end up from different loads.
+						if (ReferencePreOp != null && ReferencePreOp != referencePreOp)
+						{
+							GetScene().RemoveObject(ReferencePreOp, true);
+						}
 						ReferenceInstructorPrep = referenceInstructorPrep;
 						ReferencePreOp = referencePreOp;
 						SolverenMessageBox.Show(ConfigBase.Translation["ErrorLoadingFile"] + ":" + text2);
