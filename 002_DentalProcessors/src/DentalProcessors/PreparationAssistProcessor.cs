@@ -103,9 +103,9 @@ namespace DentalProcessors
 			{
 				ReferenceInstructorPrep = MyTooth[ToothPartType.InstructorPreparation];
 				ReferencePreOp = MyTooth[ToothPartType.ReferencePreOperativeModel];
-				// The pulp is not read back from the tooth, so after this call it is only set
-				// again by LoadReferenceData.
-				ReferencePulpa = null;
+				// The pulp is read back from the tooth only when this processor loaded it.
+				ToothPart pulpa = MyTooth[ToothPartType.PulpaRoot];
+				ReferencePulpa = (pulpa != null && pulpa.GetProcessorsUsed(this.GetType())) ? pulpa : null;
 			}
 			base.PrepareAction();
 		}
@@ -220,7 +220,7 @@ namespace DentalProcessors
 					String nameWithoutProjectName = project != null ? filename.Substring(project.Length) : filename;
 
 					// prefer files for this tooth
-					if (loadFileRun == 2 && nameWithoutProjectName.Contains("-" + MyTooth.ToothNumber + "-") == false)
+					if (loadFileRun == 2 && nameWithoutProjectName.Contains("_" + MyTooth.ToothNumber + "_") == false && nameWithoutProjectName.Contains("-" + MyTooth.ToothNumber + "-") == false)
 					{
 						continue;
 					}
@@ -279,6 +279,10 @@ namespace DentalProcessors
 				catch (Exception)
 				{
 					ReferenceInstructorPrep = oldReferenceInstructorPrep;
+					if (ReferencePreOp != null && ReferencePreOp != oldReferencePreOp)
+					{
+						this.GetScene().RemoveObject(ReferencePreOp, true);
+					}
 					ReferencePreOp = oldReferencePreOp;
 					DentalConfig.SolverenMessageBox.Show(DentalConfig.ConfigBase.Translation["ErrorLoadingFile"] + ":" + referenceInstructorPrepPathname);
 					return false;
