@@ -639,9 +639,10 @@ namespace DentalProcessors
                     }
                     else
                     {
-                        // No bridge at all returns the empty result at once. In that case abutment
-                        // units are not collected either, even when the mode includes Abutments.
-                        return rv;
+                        // No bridge at all returns the empty result at once, unless the mode also
+                        // includes Abutments; then the abutment units are still collected below.
+                        if ((ProductionBlankTypeMode.GetValueOrDefault(DentalProcessors.ProductionBlankTypeMode.Standard) & DentalProcessors.ProductionBlankTypeMode.Abutments) == 0)
+                            return rv;
                     }
                 }
 
@@ -765,10 +766,10 @@ namespace DentalProcessors
                 {
                     if (DentalData.Config.ApplicationSettings.NestingProductionProcessorAllowPremillAbutments)
                     {
-                        // The (bool) cast needs a non-null result. The ImplantConfig check before
-                        // it rules out one null case. IsPremillAbutmentCase also returns null when
-                        // the abutment part spans more than one tooth.
-                        if (restoration[ToothPartType.AutomaticPartImplantAbutment] != null && restoration.ImplantConfig != null && (bool)IsPremillAbutmentCase(restoration[ToothPartType.AutomaticPartImplantAbutment]))
+                        // Only a true result counts. The ImplantConfig check before it rules out
+                        // one null case. IsPremillAbutmentCase also returns null when the abutment
+                        // part spans more than one tooth.
+                        if (restoration[ToothPartType.AutomaticPartImplantAbutment] != null && restoration.ImplantConfig != null && IsPremillAbutmentCase(restoration[ToothPartType.AutomaticPartImplantAbutment]) == true)
                         {
                             ToothPart premillBlank = restoration[ToothPartType.LabAbutment];
                             if (premillBlank != null)
@@ -843,6 +844,7 @@ namespace DentalProcessors
         {
             WaitForMaterialBlockLibraryInBackground();
 
+            g_MaterialBlockLibraryLoadingInBackground = null;
             m_MaterialBlockLibrary = null;
         }
 
