@@ -665,9 +665,12 @@ namespace DentalProcessors
 					}
 					else
 					{
-						// With no bridges found the method returns at once, so the abutment pass
-						// below is skipped as well.
-						return pus;
+						// With no bridges found the method returns at once unless the abutment
+						// pass below is also selected.
+						if ((ProductionBlankTypeMode.GetValueOrDefault(DentalProcessors.ProductionBlankTypeMode.Standard) & DentalProcessors.ProductionBlankTypeMode.Abutments) == 0)
+						{
+							return pus;
+						}
 					}
 				}
 				if ((ProductionBlankTypeMode.GetValueOrDefault(DentalProcessors.ProductionBlankTypeMode.Standard) & DentalProcessors.ProductionBlankTypeMode.Abutments) != 0)
@@ -881,12 +884,12 @@ namespace DentalProcessors
 
 		/// <summary>
 		/// Waits first so a running load cannot assign the library after it is cleared. The
-		/// background reference stays set, though, so a later getter call waits again and adopts it
-		/// anew.
+		/// background reference is cleared too, so a later getter call does not adopt it anew.
 		/// </summary>
 		public static void ResetMaterialBlockLibraryAndSetToNull()
 		{
 			ProductionBlankProcessor.WaitForMaterialBlockLibraryInBackground();
+			g_MaterialBlockLibraryLoadingInBackground = null;
 			m_MaterialBlockLibrary = null;
 		}
 
@@ -1261,7 +1264,7 @@ namespace DentalProcessors
 										if (overWriteExistingBackup)
 										{
 											_inputPartInfoBackup[fa] =
-												new Tuple<WeakReferenceT<ToothPart>, int, Nullable<int>>(tp, 0,
+												new Tuple<WeakReferenceT<ToothPart>, int, Nullable<int>>(tp, usedcount,
 												isblank);
 										}
 										toothFound = true;
@@ -1271,11 +1274,11 @@ namespace DentalProcessors
 							}
 							if (!toothFound)
 							{
-								// New entries store a used count of 0, so UndoAction later resets
-								// the part's count for this processor type to 0; the mesh value is
-								// stored as read, null included.
+								// New entries store the part's current used count, so UndoAction
+								// later restores the part's count for this processor type; the mesh
+								// value is stored as read, null included.
 								_inputPartInfoBackup.Add(
-									new Tuple<WeakReferenceT<ToothPart>, int, Nullable<int>>(new WeakReferenceT<ToothPart>(part), 0, isblank));
+									new Tuple<WeakReferenceT<ToothPart>, int, Nullable<int>>(new WeakReferenceT<ToothPart>(part), usedcount, isblank));
 							}
 						}
 					}
