@@ -15,9 +15,9 @@ namespace DentalProcessors
         : ProstheticBaseBottomProcessor
     {
         /// <summary>
-        /// This is static: it is built once on first read and then shared by every instance.
+        /// Built once per instance on first read, so derived processors get their own map.
         /// </summary>
-        private static Dictionary<ConstructionParam, ConstructionParam> m_ParametersConvertedToBaseParameters = null;
+        private Dictionary<ConstructionParam, ConstructionParam> m_ParametersConvertedToBaseParameters = null;
 
         public override ReconstructionTypeCollection GetRequiredReconstructionType()
         {
