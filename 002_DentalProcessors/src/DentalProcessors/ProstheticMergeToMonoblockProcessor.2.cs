@@ -230,7 +230,7 @@ namespace DentalProcessors
 
             baseResult = IsApplicableTooth(t, tryTeeth, ref toothPriority, ref anyToothHasHighPriority, ref bottomMissingCase, ref hasAnyProstheticToothRecoType);
 
-            // Priority is adjusted only when the tooth is not rejected, so both true and null
+            // Priority is raised only when the tooth is not rejected, so both true and null
             // results pass through here.
             if (baseResult != false)
             {
@@ -245,10 +245,11 @@ namespace DentalProcessors
                         toothPriority = 0;
                     }
                 }
-                else if (bottomMissingCase && toothPriority > 0)
-                {
-                    toothPriority = 0; // so that the JawAdaptationBlockoutProcessor will be allowed to run BEFORE us
-                }
+            }
+
+            if (bottomMissingCase && toothPriority > 0)
+            {
+                toothPriority = 0; // so that the JawAdaptationBlockoutProcessor will be allowed to run BEFORE us
             }
 
             return baseResult;
