@@ -258,12 +258,18 @@ namespace DentalProcessors
 										// the mesh; every component object is then disposed,
 										// including the one just copied from. With 3 components
 										// the warning reports 2 removed.
-										viewerObject.SetMeshFrom(meshComponents[0], true, nullable);
-										foreach (ViewerObject component in meshComponents)
+										try
 										{
-											if (component != null)
+											viewerObject.SetMeshFrom(meshComponents[0], true, nullable);
+										}
+										finally
+										{
+											foreach (ViewerObject component in meshComponents)
 											{
-												((IDisposable)component).Dispose();
+												if (component != null)
+												{
+													((IDisposable)component).Dispose();
+												}
 											}
 										}
 										list.Add(string.Format(ConfigBase.Translation["ProstheticToothModelEditor.ConvertWarning.RemovedAdditionalComponents"], numComponents - 1));
@@ -317,6 +323,10 @@ namespace DentalProcessors
 								}
 								catch (Exception ex3)
 								{
+									if (viewerObject != null)
+									{
+										((IDisposable)viewerObject).Dispose();
+									}
 									ex.AddError(ex3.ToString(), toothToCheck);
 									// A failure is recorded against this tooth and the loop moves
 									// on, so one bad file does not stop the others; the warning
@@ -446,13 +456,19 @@ namespace DentalProcessors
 												{
 													List<ViewerObject> meshComponents = viewerObject.GetMeshComponents(false);
 													bool? nullable = true;
-													viewerObject.SetMeshFrom(meshComponents[0], true, nullable);
-													using (List<ViewerObject>.Enumerator enumerator3 = meshComponents.GetEnumerator())
+													try
 													{
-														while (enumerator3.MoveNext())
+														viewerObject.SetMeshFrom(meshComponents[0], true, nullable);
+													}
+													finally
+													{
+														using (List<ViewerObject>.Enumerator enumerator3 = meshComponents.GetEnumerator())
 														{
-															ViewerObject current2 = enumerator3.Current;
-															((IDisposable)current2)?.Dispose();
+															while (enumerator3.MoveNext())
+															{
+																ViewerObject current2 = enumerator3.Current;
+																((IDisposable)current2)?.Dispose();
+															}
 														}
 													}
 													List<string> list4 = dictionary[modelFile];
@@ -502,6 +518,10 @@ namespace DentalProcessors
 										}
 										catch (Exception ex3)
 										{
+											if (viewerObject != null)
+											{
+												((IDisposable)viewerObject).Dispose();
+											}
 											ex.AddError(ex3.ToString(), tooth);
 										}
 									}
