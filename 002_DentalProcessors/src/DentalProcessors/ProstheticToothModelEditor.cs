@@ -214,8 +214,14 @@ namespace DentalProcessors
                       // All components, including the one copied from, are disposed after
                       // SetMeshFrom, so the model must not rely on them afterwards.
                       var components = model.GetMeshComponents(false);
-                      model.SetMeshFrom(components[0], true, true);
-                      foreach (var components_content in components) components_content?.Dispose();
+                      try
+                      {
+                        model.SetMeshFrom(components[0], true, true);
+                      }
+                      finally
+                      {
+                        foreach (var components_content in components) components_content?.Dispose();
+                      }
                       warnings.Add(string.Format(Config.Translation["ProstheticToothModelEditor.ConvertWarning.RemovedAdditionalComponents"], numberOfMeshComponents - 1));
                     }
 
@@ -321,6 +327,7 @@ namespace DentalProcessors
           List<string> dirs = new List<string>()
           {
             teethSetDir,
+            ponticesSetDir,
           };
 
           Dictionary<string, List<string>> warningsPerFile = new Dictionary<string, List<string>>();
@@ -385,8 +392,14 @@ namespace DentalProcessors
                             if (numberOfMeshComponents > 1) // More than one mesh component, so just keep the first.
                             {
                               var components = model.GetMeshComponents(false);
-                              model.SetMeshFrom(components[0], true, true);
-                              foreach (var components_content in components) components_content?.Dispose();
+                              try
+                              {
+                                model.SetMeshFrom(components[0], true, true);
+                              }
+                              finally
+                              {
+                                foreach (var components_content in components) components_content?.Dispose();
+                              }
                               warningsPerFile[i_stl_filename]!.Add(string.Format(Config.Translation["ProstheticToothModelEditor.ConvertWarning.RemovedAdditionalComponents"], numberOfMeshComponents - 1));
                             }
 
