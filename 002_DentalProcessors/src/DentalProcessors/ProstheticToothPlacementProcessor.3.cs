@@ -83,11 +83,10 @@ namespace DentalProcessors
 								// Undo the stored first guess transformation of the tooth
 								Matrix4 tempMat = tooth2.MatrixToWorld;
 								Matrix4 tempDeltaMat = lastFTPTransformationMatrix.GetValueOrDefault(Matrix4.Identity);
-								// The stored first-guess delta is composed with the current world
-								// matrix, and that product is inverted. Multiplying the current
+								// The stored first-guess delta is inverted. Multiplying the current
 								// matrix by the inverse strips the first-guess offset before the
 								// chain does its own placement.
-								Matrix4 combinedMat = tempDeltaMat * tempMat;
+								Matrix4 combinedMat = tempDeltaMat;
 								Matrix4 backupMat = combinedMat.Inverse();
 								Matrix4 newMat = tooth2.MatrixToWorld * backupMat;
 								tooth2.MatrixToWorld = newMat;
