@@ -512,6 +512,7 @@ namespace DentalProcessors
                 {
                     provisionalCrownBottomPart.IsAddedToViewer = false;
                     t.RemovePart(provisionalCrownBottomPart);
+                    provisionalCrownBottomPart = null;
                 }
             }
             bool flag = false;
