@@ -102,7 +102,7 @@ public class ProvisionalTogglePonticProcessor : IProcessor
             {
                 MessageBoxResult result;
                 // Only the first applicable tooth's type selects which message is shown.
-                if (ApplicableTeeth[0].ReconstructionType == ReconstructionType.AnatomicPonticCoping)
+                if (ApplicableTeeth[0].ReconstructionType == ReconstructionType.SimpleProvisionalPonticWithoutCP)
                 {
                     string caption = ConfigBase.Translation["SwitchReconstructionType"];
                     string text = ConfigBase.Translation["ProvisionalTogglePonticProcessor.ReallySwitchToAnatomicPontic2"];
