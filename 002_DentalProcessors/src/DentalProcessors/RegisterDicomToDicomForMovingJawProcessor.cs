@@ -271,6 +271,8 @@ namespace DentalProcessors
                 base.DiscardAllAlignmentInformation(jaw, scene, regInfo);
 
                 DicomRegistrationInformationForMovingJaw regInfoUpper = new(regInfo.DicomScan);
+                if (jaw.ImplantPlanningData != null)
+                    jaw.ImplantPlanningData.RegistrationInformationForMovingJaw = regInfoUpper;
             }
 
             GC.KeepAlive(this);
