@@ -140,12 +140,13 @@ namespace DentalProcessors
 
         public override void DiscardAllAlignmentInformation(Jaw jaw, Scene scene, DicomScan dicomScan, DicomRegistrationInformation regInfo)
         {
-            // Nothing is discarded unless all inputs and SurgicalGuideData are present, and the
-            // base discard is skipped in that case too.
-            if (jaw != null && scene != null && dicomScan != null && regInfo != null && jaw.SurgicalGuideData != null)
+            // Nothing is discarded unless all inputs are present. Guide parts are removed only
+            // when SurgicalGuideData is present.
+            if (jaw != null && scene != null && dicomScan != null && regInfo != null)
             {
                 // UPPER_JAW_GUIDE parts flagged as lower are removed from both the jaw and the
                 // scene before the base method discards alignment data.
+                if (jaw.SurgicalGuideData != null)
                 foreach (ToothPart item in jaw.AllPartsOfType(ToothPartType.UPPER_JAW_GUIDE))
                 {
                     if (item.IsLower == true)
