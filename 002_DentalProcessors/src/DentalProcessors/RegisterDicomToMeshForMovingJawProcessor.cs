@@ -162,7 +162,7 @@ namespace DentalProcessors
             {
                 base.DiscardAllAlignmentInformation(jaw, scene, regInfo);
 
-                new DicomRegistrationInformationForMovingJaw(regInfo.DicomScan);
+                jaw.ImplantPlanningData.RegistrationInformationForMovingJaw = new DicomRegistrationInformationForMovingJaw(regInfo.DicomScan);
             }
         }
 
