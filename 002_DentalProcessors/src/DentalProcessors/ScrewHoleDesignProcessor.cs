@@ -304,8 +304,8 @@ namespace DentalProcessors
 
         /// <summary>
         /// Returns false to reject, true to accept, or null with priority 0. Teeth pass the first
-        /// gates only with an AbutmentBase or None implant type and a back-only glided
-        /// reconstruction or an ImplantBaseAbutment implant type.
+        /// gates only with an AbutmentBase implant type, or with a None implant type and a
+        /// back-only glided reconstruction.
         /// </summary>
         public override bool? IsApplicableTooth(Tooth t, List<Tooth> tryTeeth, ref int toothPriority)
         {
@@ -313,7 +313,7 @@ namespace DentalProcessors
             {
                 return false;
             }
-            if (t.ReconstructionType != ReconstructionType.Combination_BackOnlyGlidedWithBase && t.ImplantType != ImplantType.ImplantBaseAbutment)
+            if (t.ReconstructionType != ReconstructionType.Combination_BackOnlyGlidedWithBase && t.ImplantType != ImplantType.AbutmentBase)
             {
                 return false;
             }
