@@ -838,8 +838,8 @@ namespace DentalProcessors
             {
                 if (m_OldImplantType.Value != this.CurrentTooth.ImplantType)
                 {
-                    m_CurrentTooth.ImplantType = m_OldImplantType.Value;
                     DentalConfig.ErrorReporting.AddSessionEvent("SelectImplantTypeUndo(Tooth=" + m_CurrentTooth.ToothNumber.ToString() + ", OldImplantType=" + m_CurrentTooth.ImplantType.ToString() + ", NewImplantType=" + m_OldImplantType.Value + ")");
+                    m_CurrentTooth.ImplantType = m_OldImplantType.Value;
                 }
             }
 
