@@ -382,7 +382,7 @@ namespace DentalProcessors
                                 {
                                     torem.ImplantType = ImplantType.ImplantAbutment;
                                 } 
-                                else if (m_SelectedImplantType == ImplantType.ImplantAbutmentWithCylinder)
+                                else if (m_SelectedImplantType == ImplantType.Generic)
                                 {
                                     torem.ImplantType = ImplantType.ImplantAbutmentWithCylinder;
                                 }
@@ -928,10 +928,10 @@ namespace DentalProcessors
             // updated in FinalizeAction to the effective old type.
             if (m_CurrentTooth != null && m_OldImplantType!=null && m_OldImplantType != CurrentTooth.ImplantType)
             {
-                m_CurrentTooth.ImplantType = (ImplantType)m_OldImplantType;
                 ErrorReporting.AddSessionEvent("SelectImplantTypeUndo(Tooth=" + m_CurrentTooth.ToothNumber
                        + ", OldImplantType=" + m_CurrentTooth.ImplantType
                        + ", NewImplantType=" + m_OldImplantType + ")");
+                m_CurrentTooth.ImplantType = (ImplantType)m_OldImplantType;
 
             }
 
