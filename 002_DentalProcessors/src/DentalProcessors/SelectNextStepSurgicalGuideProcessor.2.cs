@@ -126,13 +126,13 @@ namespace DentalProcessors
 
                 if (GenerateSurgicalGuideOutputDataCanStart(jaw))
                 {
-                    // Set when none of the fixation flags relevant to the jaw where a fixation
-                    // guide can be built has been decided yet (null). For both jaws, it is set
-                    // only if both the static and moving flags are null.
+                    // Set when any of the fixation flags relevant to the jaw where a fixation
+                    // guide can be built has not been decided yet (null). For both jaws, it is set
+                    // if either the static or the moving flag is null.
                     var atLeasOneFixationFlagUnsetted = false;
                     if (jawWhereFixationGuideCanCreated == JawType.BothJaws)
                     {
-                        if (jaw.SurgicalGuideData.FixationGuideCreationIsRequestedForStaticJaw == null &&
+                        if (jaw.SurgicalGuideData.FixationGuideCreationIsRequestedForStaticJaw == null ||
                             jaw.SurgicalGuideData.FixationGuideCreationIsRequestedForMovingJaw == null)
                         {
                             atLeasOneFixationFlagUnsetted = true;
