@@ -399,7 +399,7 @@ namespace DentalProcessors
                         }
                     }
 
-                    if (t.IsUpper == true && t.ToothTermilogy == Tooth.ToothTerminology.Incisors && t.ContainsPartType(TPT.ScannedWaxup) && ApplicationSettings.SmileDesignShowInWizardOnlyWithIncisorWaxupScan)
+                    if (t.IsUpper == true && t.ToothTermilogy == Tooth.ToothTerminology.Incisors && !t.ContainsPartType(TPT.ScannedWaxup) && ApplicationSettings.SmileDesignShowInWizardOnlyWithIncisorWaxupScan)
                     {
                         priority = 0;
                         break;
