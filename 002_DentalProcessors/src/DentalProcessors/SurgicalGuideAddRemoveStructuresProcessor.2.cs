@@ -1249,7 +1249,7 @@ namespace DentalProcessors
 
         private double ComputeInitialRadiusForLongDistanceConnector(ToothPart mount01, ToothPart mount02, Vec3 mountOcclusalAxis01, Vec3 mountOcclusalAxis02, Vec3 longDistanceConnectorEndPoint01, Vec3 longDistanceConnectorEndPoint02)
         {
-            if (mount01 != null && mount02 != null && !mountOcclusalAxis01.isZeroVector && !mountOcclusalAxis01.isNaN_Or_Infinity && !mountOcclusalAxis02.isNaN_Or_Infinity && !mountOcclusalAxis02.isZeroVector && !longDistanceConnectorEndPoint02.isNaN_Or_Infinity && !longDistanceConnectorEndPoint02.isNaN_Or_Infinity)
+            if (mount01 != null && mount02 != null && this.GetAssociatedSupportOfMount(mount01) != null && this.GetAssociatedSupportOfMount(mount02) != null && !mountOcclusalAxis01.isZeroVector && !mountOcclusalAxis01.isNaN_Or_Infinity && !mountOcclusalAxis02.isNaN_Or_Infinity && !mountOcclusalAxis02.isZeroVector && !longDistanceConnectorEndPoint01.isNaN_Or_Infinity && !longDistanceConnectorEndPoint02.isNaN_Or_Infinity)
             {
                 ToothPart associatedSupportOfMount1 = this.GetAssociatedSupportOfMount(mount01);
                 ToothPart associatedSupportOfMount2 = this.GetAssociatedSupportOfMount(mount02);
