@@ -1779,7 +1779,7 @@ namespace DentalProcessors
                 }
 
                 //
-                List<DentalData.SurgicalGuideData.SurgicalGuideLayerInformation> temp = new List<SurgicalGuideData.SurgicalGuideLayerInformation>();
+                List<DentalData.SurgicalGuideData.SurgicalGuideLayerInformation> temp = new List<SurgicalGuideData.SurgicalGuideLayerInformation>(forTheseLayers);
                 foreach (DentalData.SurgicalGuideData.SurgicalGuideLayerInformation forThisLayer in temp)
                 {
                     this.GuideLayersToTheirTextAttachments.Remove(forThisLayer);
@@ -4263,7 +4263,7 @@ namespace DentalProcessors
         private double ComputeInitialRadiusForLongDistanceConnector(ToothPart mount01, ToothPart mount02, Vec3 mountOcclusalAxis01, Vec3 mountOcclusalAxis02, Vec3 longDistanceConnectorEndPoint01, Vec3 longDistanceConnectorEndPoint02)
         {
             //
-            if (mount01 != null && mount02 != null && !mountOcclusalAxis01.isZeroVector && !mountOcclusalAxis01.isNaN_Or_Infinity && !mountOcclusalAxis02.isNaN_Or_Infinity && !mountOcclusalAxis02.isZeroVector && !longDistanceConnectorEndPoint02.isNaN_Or_Infinity && !longDistanceConnectorEndPoint02.isNaN_Or_Infinity)
+            if (mount01 != null && mount02 != null && this.GetAssociatedSupportOfMount(mount01) != null && this.GetAssociatedSupportOfMount(mount02) != null && !mountOcclusalAxis01.isZeroVector && !mountOcclusalAxis01.isNaN_Or_Infinity && !mountOcclusalAxis02.isNaN_Or_Infinity && !mountOcclusalAxis02.isZeroVector && !longDistanceConnectorEndPoint01.isNaN_Or_Infinity && !longDistanceConnectorEndPoint02.isNaN_Or_Infinity)
             {
                 //
                 ToothPart support01 = this.GetAssociatedSupportOfMount(mount01);
