@@ -108,7 +108,7 @@ namespace DentalProcessors
         {
             get
             {
-                if (GetJaw() != null && GetJaw().ImplantPlanningData != null)
+                if (GetJaw() != null && GetJaw().ImplantPlanningData != null && GetJaw().SurgicalGuideData != null)
                 {
                     SurgicalGuideDesignInformation surgicalGuideDesignInformation = GetJaw().SurgicalGuideData.SurgicalGuideDesignInformation.GetForStaticJaw();
                     ToothPartType result = default(ToothPartType);
@@ -131,7 +131,7 @@ namespace DentalProcessors
         {
             get
             {
-                if (GetJaw() != null && GetJaw().ImplantPlanningData != null && GetJaw().ImplantPlanningData.IsDualJawPlanning)
+                if (GetJaw() != null && GetJaw().ImplantPlanningData != null && GetJaw().ImplantPlanningData.IsDualJawPlanning && GetJaw().SurgicalGuideData != null)
                 {
                     SurgicalGuideDesignInformation surgicalGuideDesignInformation = GetJaw().SurgicalGuideData.SurgicalGuideDesignInformation.GetForMovingJaw();
                     ToothPartType result = default(ToothPartType);
