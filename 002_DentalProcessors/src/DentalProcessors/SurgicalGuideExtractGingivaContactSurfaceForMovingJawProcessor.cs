@@ -44,7 +44,7 @@ namespace DentalProcessors
         var forMovingJaw = this.GetGuideDesignInformation(jaw).GetForMovingJaw();
         // The step does not apply when the moving jaw's guide is not gingiva supported, or when
         // its base mesh already is an upper or lower gingiva base mesh.
-        if (forMovingJaw != null && (forMovingJaw.SelectedGuideType != SurgicalGuideData.GuideTypes.GingivaSupported || forMovingJaw.PartUsedForGuideDesign.PartType == ToothPartType.BaseMeshLowerGingiva || forMovingJaw.PartUsedForGuideDesign.PartType == ToothPartType.BaseMeshUpperGingiva))
+        if (forMovingJaw != null && (forMovingJaw.SelectedGuideType != SurgicalGuideData.GuideTypes.GingivaSupported || forMovingJaw.PartUsedForGuideDesign?.PartType == ToothPartType.BaseMeshLowerGingiva || forMovingJaw.PartUsedForGuideDesign?.PartType == ToothPartType.BaseMeshUpperGingiva))
         {
           return new List<Tooth>();
         }
