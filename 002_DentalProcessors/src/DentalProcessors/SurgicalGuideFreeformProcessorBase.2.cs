@@ -142,21 +142,21 @@ namespace DentalProcessors
 
                     ToothPart draggedLowerJawBottom = null, staticPartLowerJawNoBottom = null;
 
-                    // In dual-jaw planning, the first upper and first lower part found among
-                    // Bottom and TargetSplint parts are compared. Both slots of a jaw take that
-                    // same first part. The loop stops at the first intersection.
+                    // In dual-jaw planning, for each jaw the first Bottom part found is compared
+                    // with the first TargetSplint part found. The loop stops at the first intersection.
+                    var bottomParts = GetJaw().AllPartsOfType(ToothPartType.Bottom);
                     foreach (var toothPart in GetJaw().AllPartsOfTypes(new ToothPartTypeCollection
                              {
                                  ToothPartType.Bottom,
                                  ToothPartType.TargetSplint
                              }))
                     {
-                        if (toothPart.JawType == JawType.UpperJaw && draggedUpperJawBottom == null)
+                        if (toothPart.JawType == JawType.UpperJaw && draggedUpperJawBottom == null && bottomParts.Contains(toothPart))
                         {
                             draggedUpperJawBottom = toothPart;
                         }
 
-                        if (toothPart.JawType == JawType.UpperJaw && staticPartUpperJawNoBottom == null)
+                        if (toothPart.JawType == JawType.UpperJaw && staticPartUpperJawNoBottom == null && !bottomParts.Contains(toothPart))
                         {
                             staticPartUpperJawNoBottom = toothPart;
                         }
@@ -166,12 +166,12 @@ namespace DentalProcessors
                             intersection = IsIntersectionWithDesignedBottom(draggedUpperJawBottom, staticPartUpperJawNoBottom);
                         }
 
-                        if (toothPart.JawType == JawType.LowerJaw && draggedLowerJawBottom == null)
+                        if (toothPart.JawType == JawType.LowerJaw && draggedLowerJawBottom == null && bottomParts.Contains(toothPart))
                         {
                             draggedLowerJawBottom = toothPart;
                         }
 
-                        if (toothPart.JawType == JawType.LowerJaw && staticPartLowerJawNoBottom == null)
+                        if (toothPart.JawType == JawType.LowerJaw && staticPartLowerJawNoBottom == null && !bottomParts.Contains(toothPart))
                         {
                             staticPartLowerJawNoBottom = toothPart;
                         }
