@@ -91,6 +91,7 @@ namespace DentalProcessors
 
 					//now we test whether it is really needed
 					bool loadRetVal = true;
+					bool staticJawChecked = false;
 					bool isDualJaw = jaw.ImplantPlanningData.IsDualJawPlanning;
 					// Static jaw: when dual-jaw, only a guide marked Upper counts as existing.
 					// Otherwise an Upper or LowerOrStaticJaw guide counts.
@@ -107,7 +108,7 @@ namespace DentalProcessors
 								hasFixationGuide = true;
 								break;
 							}
-							else
+							else if(!isDualJaw)
 							{
 								if(fixationGuide.JawType==JawType.Upper || fixationGuide.JawType==JawType.LowerOrStaticJaw)
 								{
@@ -117,6 +118,7 @@ namespace DentalProcessors
 							}
 						}
 
+						staticJawChecked = true;
 						if(hasFixationGuide == null)
 						{
 							hasFixationGuide = false;
@@ -169,9 +171,9 @@ namespace DentalProcessors
 								if(retValTooth.IsUpper==true) resultRetVal.Add(retValTooth);
 							}
 						}
-						// When both requests are evaluated, the moving-jaw result overwrites the
-						// static one.
-						loadRetVal = !(bool)hasFixationGuide;
+						// When both requests are evaluated, a guide is still needed if either jaw
+						// lacks one.
+						loadRetVal = !(bool)hasFixationGuide || (staticJawChecked && loadRetVal);
 						}
 						
 
