@@ -685,7 +685,7 @@ public partial class SurgicalGuideMergePartsProcessor : MergePartsProcessor, IMo
     public bool HasMeshControllerWithInputPriority()
     {
         IMeshController meshController = _attachmentControllerManager.GetFocusedController();
-        bool result = meshController != null && !meshController.HasInputPriority();
+        bool result = meshController != null && meshController.HasInputPriority();
         GC.KeepAlive(this);
         return result;
     }
@@ -742,6 +742,8 @@ public partial class SurgicalGuideMergePartsProcessor : MergePartsProcessor, IMo
             Vec3 ncv = camView.GetNormalized();
             GetScene().SetViewAxes(GetScene().GetViewAxes()[0], GetScene().GetViewAxes()[1], ncv);
             GetScene().ViewPosition = newCamPos;
+            GetScene().RemoveObject(helperObject, true);
+            helperObject.Dispose();
         }
         GC.KeepAlive(this);
     }
