@@ -808,7 +808,7 @@ namespace DentalProcessors
 
             // The slider is enabled only when there are applicable teeth and the range is
             // non-empty, for example min 1, max 3. When min is at least max, it is disabled.
-            if (ApplicableTeeth.Count == 0 || min >= max)
+            if (ApplicableTeeth.Count == 0 || min >= max || (val != null && Double.IsNaN(val.Value)))
             {
                 vs.IsEnabled = false;
             }
@@ -876,7 +876,7 @@ namespace DentalProcessors
         /// </summary>
         protected void RemoveCustomImplantRotationMarkerCurve(ToothPart sleeveSupportPart)
         {
-            foreach (ViewerObject o in sleeveSupportPart.ChildObjects)
+            foreach (ViewerObject o in sleeveSupportPart.ChildObjects.Cast<ViewerObject>().ToList())
             {
                 string strSurgicalGuideSleevePillarCustomImplantRotationMarkerCurve = "SurgicalGuideSleevePillarCustomImplantRotationMarkerCurve";
                 if (o.NameShort != strSurgicalGuideSleevePillarCustomImplantRotationMarkerCurve)
