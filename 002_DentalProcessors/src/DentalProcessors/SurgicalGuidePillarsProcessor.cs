@@ -1318,7 +1318,7 @@ namespace DentalProcessors
             vs.ConfigureSlider(max, min, defVal, false, stepsize, null);
             if (defVal != null && double.IsNaN(defVal.Value))
                 vs.IsEnabled = false;
-            if (this.ApplicableTeeth.Count > 0 && !(max >= min))
+            if (this.ApplicableTeeth.Count > 0 && !(max >= min) && !(defVal != null && double.IsNaN(defVal.Value)))
             {
                 vs.IsEnabled = true;
                 GC.KeepAlive(this);
@@ -1421,7 +1421,7 @@ namespace DentalProcessors
         protected void RemoveCustomImplantRotationMarkerCurve(ToothPart sleeveSupportPart)
         {
             string name;
-            foreach (ViewerObject child in sleeveSupportPart.ChildObjects)
+            foreach (ViewerObject child in new List<ViewerObject>(sleeveSupportPart.ChildObjects))
             {
                 // Only children with exactly this short name are removed and disposed.
                 name = "SurgicalGuideSleevePillarCustomImplantRotationMarkerCurve";
