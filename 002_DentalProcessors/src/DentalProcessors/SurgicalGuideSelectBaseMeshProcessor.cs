@@ -387,6 +387,10 @@ namespace DentalProcessors
         {
           // With no backup for the jaw, or a null one, the jaw's design information is removed.
           this.GuideDesignInformation.RemoveForJaw(jawType);
+          if (this._guideDesignInformationBackup != null && this._guideDesignInformationBackup.Remove(jawType) && this._guideDesignInformationBackup.Count == 0)
+          {
+            this._guideDesignInformationBackup = null;
+          }
         }
       }
     }
