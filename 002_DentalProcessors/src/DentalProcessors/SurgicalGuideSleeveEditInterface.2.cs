@@ -176,14 +176,14 @@ namespace DentalProcessors
                             if (o != null && !o.IsDisposedViewerObject && o.TriangleCount > 0)
                                 tmpDissapearLocks.Add(o.AcquireDisappearLock());
                         }
-                        // Back up the opacity only on the first change, so 0.5 is never saved as
-                        // the value to restore.
-                        if (SleeveEditNative.IsTagActive(dental) && !_OpacityChanged)
-                        {
-                            _opacityBackup = _draggObject.Opacity;
-                            _draggObject.Opacity = 0.5;
-                            _OpacityChanged = true;
-                        }
+                    }
+                    // Back up the opacity only on the first change, so 0.5 is never saved as
+                    // the value to restore.
+                    if (SleeveEditNative.IsTagActive(dental) && !_OpacityChanged)
+                    {
+                        _opacityBackup = _draggObject.Opacity;
+                        _draggObject.Opacity = 0.5;
+                        _OpacityChanged = true;
                     }
                 }
             }
@@ -199,7 +199,7 @@ namespace DentalProcessors
                 SurgicalGuideSleeveEditObject* editObject = (SurgicalGuideSleeveEditObject*)GetObject3D();
                 // Hover is not set while a left or right button is held or the tag is already
                 // active, so dragging does not switch the focus state.
-                if (editObject != null && !SleeveEditNative.IsTagActive(editObject) && argsMayBeNull.Button != MouseButtons.Left && argsMayBeNull.Button != MouseButtons.Right)
+                if (editObject != null && !SleeveEditNative.IsTagActive(editObject) && (argsMayBeNull == null || (argsMayBeNull.Button != MouseButtons.Left && argsMayBeNull.Button != MouseButtons.Right)))
                 {
                     SleeveEditNative.SetTagHovered(editObject);
                     raise_FocusedTagChanged(this);
@@ -332,10 +332,10 @@ namespace DentalProcessors
         {
             get
             {
-                // Reads _sleeve members before the null check on _sleeve, so a null sleeve throws
-                // here rather than returning false.
-                return !_disableRotationWhenImplantAndSleeveHaveMarker && _sleeve.RotationMarkerAngleSpecified && !Double.IsNaN(_implantConfig.SelectedRotationMarkerToReferenceOffset) &&
-                    _sleeve!=null && _sleeve.Tooth!=null && _sleeve.Tooth.Jaw!=null && _sleeve.Tooth.Jaw.HasImportedImplantPlanningInformationWithPreciseRegistration != true;
+                // Checks _sleeve for null before reading its members, so a null sleeve returns
+                // false.
+                return !_disableRotationWhenImplantAndSleeveHaveMarker && _sleeve!=null && _sleeve.RotationMarkerAngleSpecified && !Double.IsNaN(_implantConfig.SelectedRotationMarkerToReferenceOffset) &&
+                    _sleeve.Tooth!=null && _sleeve.Tooth.Jaw!=null && _sleeve.Tooth.Jaw.HasImportedImplantPlanningInformationWithPreciseRegistration != true;
             }
         }
         public bool HeightChangePossible
