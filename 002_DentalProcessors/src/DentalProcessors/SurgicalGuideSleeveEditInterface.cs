@@ -254,7 +254,7 @@ namespace DentalProcessors
 			get
 			{
 				// The imported planning flag counts as false when it is unset.
-				return !this._disableRotationWhenImplantAndSleeveHaveMarker && this._sleeve.RotationMarkerAngleSpecified && !double.IsNaN(this._implantConfig.SelectedRotationMarkerToReferenceOffset) && this._sleeve != null && this._sleeve.Tooth != null && this._sleeve.Tooth.Jaw != null && !this._sleeve.Tooth.Jaw.HasImportedImplantPlanningInformationWithPreciseRegistration.GetValueOrDefault(false);
+				return !this._disableRotationWhenImplantAndSleeveHaveMarker && this._sleeve != null && this._sleeve.RotationMarkerAngleSpecified && !double.IsNaN(this._implantConfig.SelectedRotationMarkerToReferenceOffset) && this._sleeve.Tooth != null && this._sleeve.Tooth.Jaw != null && !this._sleeve.Tooth.Jaw.HasImportedImplantPlanningInformationWithPreciseRegistration.GetValueOrDefault(false);
 			}
 		}
 
@@ -465,14 +465,14 @@ namespace DentalProcessors
 							this.tmpDissapearLocks.Add(viewerObject.AcquireDisappearLock());
 						}
 					}
-					// The opacity backup is taken once, while dragging, so repeated events cannot
-					// overwrite it with 0.5.
-					if (SurgicalGuideSleeveEditObject.IsDragging(ptr) && !this._OpacityChanged)
-					{
-						this._opacityBackup = this._draggObject.Opacity;
-						this._draggObject.Opacity = 0.5;
-						this._OpacityChanged = true;
-					}
+				}
+				// The opacity backup is taken once, while dragging, so repeated events cannot
+				// overwrite it with 0.5.
+				if (SurgicalGuideSleeveEditObject.IsDragging(ptr) && !this._OpacityChanged)
+				{
+					this._opacityBackup = this._draggObject.Opacity;
+					this._draggObject.Opacity = 0.5;
+					this._OpacityChanged = true;
 				}
 			}
 		}
@@ -486,7 +486,7 @@ namespace DentalProcessors
 				{
 					// Hover focus is set only when not dragging and neither the left nor the right
 					// button is held.
-					if (!SurgicalGuideSleeveEditObject.IsDragging(ptr) && argsMayBeNull.Button != System.Windows.Forms.MouseButtons.Left && argsMayBeNull.Button != System.Windows.Forms.MouseButtons.Right)
+					if (!SurgicalGuideSleeveEditObject.IsDragging(ptr) && (argsMayBeNull == null || (argsMayBeNull.Button != System.Windows.Forms.MouseButtons.Left && argsMayBeNull.Button != System.Windows.Forms.MouseButtons.Right)))
 					{
 						SurgicalGuideSleeveEditObject.SetFocused(ptr);
 						base.raise_FocusedTagChanged(this);
