@@ -100,7 +100,10 @@ namespace DentalProcessors
                 SwitchedToType = newRecoTpe;
             }
             // Reached only after a Yes, so the per-tooth change runs only once confirmed.
-            base.FinalizeAction();
+            foreach (Tooth t in ApplicableTeeth)
+            {
+                FinalizeActionForTooth(t);
+            }
         }
 
         public override void FinalizeActionForTooth(Tooth t)
