@@ -45,6 +45,7 @@ namespace DentalProcessors
                     DentalData.ToothPartType.Model_Crown,
                     DentalData.ToothPartType.Model_ThimbleBottom,
                     DentalData.ToothPartType.Model_Pontic_gitter,
+                    DentalData.ToothPartType.Model_Pontic,
                     DentalData.ToothPartType.Model_RetentionBottom,
                     DentalData.ToothPartType.Model_OtherAntagonist,
                     DentalData.ToothPartType.Model_PonticFoot)).CreateListWithDuplicatesRemoved();
