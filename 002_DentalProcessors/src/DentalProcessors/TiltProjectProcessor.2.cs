@@ -476,6 +476,7 @@ namespace DentalProcessors
 				return applicableTeeth;
 			}
 			bool forbiddenPartsPresent = false;
+			bool articulatorDataAlignmentAssumed = false;
 			if (applicableTeeth != null && applicableTeeth.Count > 0)
 			{
 				if (Config.ApplicationSettings.DuplicateDentureTiltProjectUseHighestPriorityIfNoJawScanAndAllDentureScansAreUnregistered)
@@ -566,6 +567,7 @@ namespace DentalProcessors
 					if (priority > 0 && applicableTeeth[0].Jaw.HasArticulatorDataAlignmentAssumed)
 					{
 						priority = 0;
+						articulatorDataAlignmentAssumed = true;
 					}
 				}
 
@@ -655,7 +657,7 @@ namespace DentalProcessors
 
 					// Forbidden parts always win, so the step stays listed but is never offered
 					// with priority.
-					if (forbiddenPartsPresent)
+					if (forbiddenPartsPresent || articulatorDataAlignmentAssumed)
 					{
 						priority = 0;
 					}
