@@ -286,6 +286,7 @@ namespace DentalProcessors
                 // TargetJawScan setter detach the mesh handler under the same setting, so changing
                 // the setting in between leaves the handler attached.
                 this.TargetJawScan.OnToothPartMeshModified += this.part_MeshModified;
+                this.ProcessingPartUpdateEvent -= new OnProcessingPartUpdateEvent(UpdateVisualization);
                 this.ProcessingPartUpdateEvent += new OnProcessingPartUpdateEvent(UpdateVisualization);
             }
         }
@@ -402,6 +403,7 @@ namespace DentalProcessors
         /// </summary>
         private void InitializeScanTextureBackup()
         {
+            m_scanTextureBackup.Clear();
             foreach (ToothPart part in GetAllPartsToModifyIncludingGetModifiedPartsIndirectly())
             {
                 // Create may return null; such parts are skipped and get no texture restore on
@@ -419,8 +421,8 @@ namespace DentalProcessors
         /// </summary>
         private void RestoreScanTextureBackup()
         {
-            // Restores in the order the backups were taken. The list is never cleared here, so
-            // calling PrepareAction again adds further entries for the same parts.
+            // Restores in the order the backups were taken. The list is refilled on each
+            // PrepareAction call.
             foreach (TextureBackup backup in m_scanTextureBackup)
             {
                 backup.Restore();
