@@ -7,7 +7,7 @@ namespace DentalProcessors
     /// Class used for testing during the development of the local
     /// registration for the mandibular nerve
     /// </summary>
-    public class UnitTestHelper
+    public partial class UnitTestHelper
     {
         /// <summary>
         /// Each entry lies in [0, 1], since the C runtime rand() returns 0..32767 with ucrtbase.
