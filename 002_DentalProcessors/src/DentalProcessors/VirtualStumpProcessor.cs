@@ -576,7 +576,7 @@ namespace DentalProcessors
 					// In debug mode the top parts were shown, so they are taken out of the scene
 					// before disposal.
 					if (DebugMode)
-						teeth.RemovePart();
+						teeth?.RemovePart();
 
 					teeth?.Dispose();
 				}
