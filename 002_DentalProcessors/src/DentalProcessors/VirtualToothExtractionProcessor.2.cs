@@ -143,12 +143,6 @@ public partial class VirtualToothExtractionProcessor : CopyAndPasteToothProcesso
             ReconstructionType.WizardProvisional 
         };
 
-        // If the tooth's reconstruction type is not in the list and the target type is a reconstruction
-        if (!forbiddenReconstructionTypes.Contains(t.ReconstructionType) &&
-            ToothPartTypeCollection.Reconstructions.Contains(targetType))
-        {
-            return false;
-        }
         // If the target type is a reconstruction and the reconstruction type is NOT in the list
         if (ToothPartTypeCollection.Reconstructions.Contains(targetType) && !forbiddenReconstructionTypes.Contains(t.ReconstructionType))
         {
@@ -412,8 +406,8 @@ public partial class VirtualToothExtractionProcessor : CopyAndPasteToothProcesso
         {
             for (int i = 0; i < numberOfExtractedTeeth; i++)
             {
-                // The key uses the count, not i, so each pass reads the same entry.
-                string store_keyString = "ModifiedByVirtualToothExtractionProcessor_" + numberOfExtractedTeeth;
+                // The entries are numbered from 1, so each pass reads its own entry.
+                string store_keyString = "ModifiedByVirtualToothExtractionProcessor_" + (i + 1);
                 string store_subKeyToothNumber = "_ToothNumber";
                 int? meshData_Int2 = tpScan.GetMeshData_Int(store_keyString + store_subKeyToothNumber);
                 int toothNumberToBeExtractedInScanCheckIfApplicableOptional = meshData_Int2 ?? 0;
