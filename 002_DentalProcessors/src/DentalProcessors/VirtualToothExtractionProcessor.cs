@@ -113,11 +113,8 @@ namespace DentalProcessors
 				ReconstructionType.DENTURE_3D_IMPLANT_PLACEMENT
 			});
 			// With a reconstruction target, a tooth whose reconstruction type is outside the list
-			// above is rejected. Any other combination reaches the final true.
-			if (!reconstructionTypeCollection.Contains(t.ReconstructionType) && ToothPartTypeCollection.Reconstructions.Contains(targetType))
-			{
-				return false;
-			}
+			// above is rejected unless one of the exceptions below applies. Any other combination
+			// reaches the final true.
 			if (ToothPartTypeCollection.Reconstructions.Contains(targetType) && !reconstructionTypeCollection.Contains(t.ReconstructionType))
 			{
 				if (ReconstructionTypeCollection.TeethWithReconstructions.Contains(t.ReconstructionType) && ImplantTypeCollection.ImplantPlanningTypesToBeSet.Contains(t.ImplantType))
@@ -364,7 +361,7 @@ namespace DentalProcessors
 			{
 				for (int i = 0; i < num; i++)
 				{
-					string text = "ModifiedByVirtualToothExtractionProcessor_" + num + "_" + "ToothNumber";
+					string text = "ModifiedByVirtualToothExtractionProcessor_" + (i + 1) + "_" + "ToothNumber";
 					int? meshData_Int2 = ((ViewerObject)tpScan).GetMeshData_Int(text);
 					int valueOrDefault = meshData_Int2.GetValueOrDefault();
 					if (valueOrDefault > 0 && valueOrDefault == ToothNumber)
