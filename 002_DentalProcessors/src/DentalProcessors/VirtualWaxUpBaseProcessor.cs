@@ -5,7 +5,8 @@
  * also backs GetApplicableTeeth and the static pending check. UpdatePostheticBase starts the
  * worker with a fresh AsyncOperationWatchDog, and Cancel or FinalizeAction must join that thread
  * before the processor's state is reused. Dispose releases the undo information and the margin
- * detector, and MarkProcessorUsed flags crown parts so their group stops counting as pending on
+ * detector, and MarkProcessorUsed flags crown, abutment and frame parts so their group stops
+ * counting as pending on
  * the next ranking.
  */
 using System;
@@ -585,8 +586,8 @@ namespace DentalProcessors {
                                                     }
                                                 } else if (virtualGingivaDesignMode == VirtualGingivaDesignMode.ThimbleCrown) {
                                                     foreach (ToothPart tp in ctmp) {
-                                                        // MarkProcessorUsed sets this flag on the crown
-                                                        // parts of the current bridge.
+                                                        // MarkProcessorUsed sets this flag on the crown,
+                                                        // abutment and frame parts of the current bridge.
                                                         if (!tp.GetProcessorsUsed(this.GetType())) {
                                                             pendingAbutmentConnectors = true;
                                                             break;
@@ -739,12 +740,12 @@ namespace DentalProcessors {
 		}
 
         /// <summary>
-        /// Sets the used flag on every crown part of the current bridge, so the ThimbleCrown check
-        /// in CalculateNextSuggestedBridge finds those parts already processed.
+        /// Sets the used flag on every crown, abutment and frame part of the current bridge, so the
+        /// ThimbleCrown check in CalculateNextSuggestedBridge finds those parts already processed.
         /// </summary>
         public override void MarkProcessorUsed() {
             foreach (Tooth tooth in CurrentBridge) {
-                foreach (ToothPart tp in tooth.GetPartsOfTypes(ToothPartType.Crown)) {
+                foreach (ToothPart tp in tooth.GetAllPartsByType(new ToothPartTypeCollection(ToothPartType.Crown, ToothPartType.Abutment, ToothPartType.FramePart))) {
                     tp.SetProcessorsUsed(this.GetType());
                 }
             }
