@@ -393,7 +393,10 @@ namespace DentalProcessors
 				{
 					// As we have to make the two variants possible: pre-reconstructed or not, i have to make them interchangeable ANYTIME
 					if (wsMargin != null)
+					{
 						wsMargin.RemovePart();
+						wsMargin = null;
+					}
 				}
 				if (wsMargin != null)
 				{
