@@ -391,7 +391,7 @@ namespace DentalProcessors
         {
             base.UndoAction();
 
-            foreach (var tp in originalWaxupScansChangedType.Keys)
+            foreach (var tp in new List<ToothPart>(originalWaxupScansChangedType.Keys))
             {
                 UndoWaxupScanPartTypeOrToothListChanges(tp);
             }
