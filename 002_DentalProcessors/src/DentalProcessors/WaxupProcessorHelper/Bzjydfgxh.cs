@@ -238,7 +238,7 @@ namespace DentalProcessors.WaxupProcessorHelper
             if ((tag & 0x20) != 0)
             {
                 int val = dataStart;
-                ParseChildren(data, ref val, data.Length);
+                ParseChildren(data, ref val, dataStart + dataLen);
             }
         }
 
@@ -302,7 +302,7 @@ namespace DentalProcessors.WaxupProcessorHelper
             get
             {
                 if (data == null) { _=Encode(); }
-                var ret = (byte[])data.Clone();
+                var ret = data == null ? new byte[0] : (byte[])data.Clone();
                 return ret;
             }
             set
