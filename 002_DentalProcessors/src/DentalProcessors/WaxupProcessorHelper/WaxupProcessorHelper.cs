@@ -51,7 +51,7 @@ namespace DentalProcessors.WaxupProcessorHelper
             if ((_Tag & 0x20) != 0)
             {
                 int index2 = index;
-                Decode(data, ref index2, data.Length);
+                Decode(data, ref index2, index + lenBytes);
             }
         }
 
@@ -246,6 +246,10 @@ namespace DentalProcessors.WaxupProcessorHelper
                 {
                     Encode();
                 }
+                if (_Value == null)
+                {
+                    return new byte[0];
+                }
                 // Returns a copy; callers cannot change the node's bytes.
                 return (byte[])_Value.Clone();
             }
@@ -279,8 +283,8 @@ namespace DentalProcessors.WaxupProcessorHelper
                         // cannot run past it.
                         node.Decode(data, ref childIndex, childIndex + length);
                     }
-                    index += length;
                 }
+                index += length;
             }
         }
 
