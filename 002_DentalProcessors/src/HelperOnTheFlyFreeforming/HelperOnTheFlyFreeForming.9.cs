@@ -2068,11 +2068,18 @@ namespace HelperOnTheFlyFreeforming
 		public unsafe void SetScene(Scene scene)
 		{
 			// Reassigning the same scene is a no-op. A different scene gets its handlers
-			// re-registered, but the old scene's handlers are not removed here.
+			// re-registered, and the old scene's handlers are removed here first.
 			if (m_Scene != null && ReferenceEquals(m_Scene, scene))
 			{
 				GC.KeepAlive(this);
 				return;
+			}
+			if (m_Scene != null)
+			{
+				m_Scene.MouseUp -= new MouseEventHandler(_OnViewerMouseUp);
+				m_Scene.OnViewerKeyDown -= new KeyEventHandler(_OnViewerKeyDown);
+				m_Scene.OnViewerKeyUp -= new KeyEventHandler(_OnViewerKeyUp);
+				m_Scene.OnMouseMoveOverObject -= new OnMouseMoveOverObjectEvent(_OnViewerMouseMoveOverObject);
 			}
 			m_Scene = scene;
 			if (scene != null)
@@ -2104,7 +2111,7 @@ namespace HelperOnTheFlyFreeforming
 
 		/// <summary>
 		/// Adding an already present part, or removing an absent one, returns false without change.
-		/// A removed info is dropped from the list without being disposed.
+		/// A removed info is dropped from the list and disposed.
 		/// </summary>
 		public bool UpdateListOfToothPartsForOnTheFlyFreeForming(ToothPart tp, bool trueForAddFalseForRemove)
 		{
@@ -2133,7 +2140,11 @@ namespace HelperOnTheFlyFreeforming
 								{
 									// Free related TPInfo if it exists
 									if (FindReactingTPInfo(tp, ref tpInfo))
+									{
 										m_ReactingTPsInfo.Remove(tpInfo);
+										if (tpInfo != null)
+											tpInfo.Dispose();
+									}
 
 									m_ReactingTPs.Remove(tp);
 									GC.KeepAlive(this);
@@ -2598,8 +2609,8 @@ namespace HelperOnTheFlyFreeforming
 			}
 		}
 		/// <summary>
-		/// This overload neither cuts the imprint nor adds it to the viewer. A failed init nulls
-		/// the side without disposing it, while a missing imprint disposes it.
+		/// This overload neither cuts the imprint nor adds it to the viewer. A failed init or a
+		/// missing imprint disposes and nulls that side.
 		/// </summary>
 		void FindAndInitAntagonistData_Dynamic(ref OnTheFlyAntagonistInfo antagonistInUpperJaw, ref OnTheFlyAntagonistInfo antagonistInLowerJaw, double scanOffset)
 		{
@@ -2622,7 +2633,10 @@ namespace HelperOnTheFlyFreeforming
 					if (dynamicMorphObject != null)
 					{
 						if (!antagonistInUpperJaw.Init(dynamicMorphObject, OnTheFlyAntagonistInfoType.VirtualImprint, null, scanOffset))
+						{
+							antagonistInUpperJaw.Dispose();
 							antagonistInUpperJaw = null;
+						}
 					}
 					else
 					{
@@ -2637,7 +2651,10 @@ namespace HelperOnTheFlyFreeforming
 					if (dynamicMorphObject != null)
 					{
 						if (!antagonistInLowerJaw.Init(dynamicMorphObject, OnTheFlyAntagonistInfoType.VirtualImprint, null, scanOffset))
+						{
+							antagonistInLowerJaw.Dispose();
 							antagonistInLowerJaw = null;
+						}
 					}
 					else
 					{
