@@ -34,10 +34,11 @@ namespace HelperOnTheFlyFreeforming
             }
 
             // When virtual imprints may not be used as antagonists, both dynamic slots are left
-            // empty. This return comes before the per-tooth lists and the abrasion references are
-            // refreshed.
+            // empty. The per-tooth lists are refreshed before this return; the abrasion references
+            // are not.
             if (DentalData.Config.ApplicationSettings.OnTheFlyVirtualImprintsAllowUsingAsAntagonistsIfPresent == false)
             {
+                TPIs_UpdateAllPossibleAntagonists();
                 GC.KeepAlive(this);
                 return false;
             }
