@@ -121,6 +121,14 @@ namespace HelperOnTheFlyFreeforming
 							Func<TPInfoForOnTheFlyFreeforming, bool> lambda = UpdateToothAbrasion;
 
 							IProcessor.RunFunctionOnObjects(tpis_LJ, lambda);
+
+							foreach (TPInfoForOnTheFlyFreeforming tpi2 in tpis_LJ)
+							{
+								if (onlyOneJaw)
+								{
+									tpi2.UpdateTPInViewer(false);
+								}
+							}
 						}
 						else
 						{
@@ -129,6 +137,10 @@ namespace HelperOnTheFlyFreeforming
 								if (tpi2 != null)
 								{
 									tpi2.UpdateToothAbrasion();
+								}
+								if (onlyOneJaw)
+								{
+									tpi2.UpdateTPInViewer(false);
 								}
 							}
 						}
