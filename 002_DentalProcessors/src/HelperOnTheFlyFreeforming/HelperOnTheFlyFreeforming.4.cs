@@ -149,8 +149,14 @@ namespace HelperOnTheFlyFreeforming
             {
                 List<DentalData.ToothPart>? symmetryTPs = null;
 
-                // With Both, the lower-jaw list is assigned last and replaces the upper one, so
-                // only lower teeth are processed. If that list is null, nothing happens.
+                // With Both, each jaw is processed on its own, upper first and then lower.
+                if (jawToApply == JawModeling.SymmetryForJaw.Both)
+                {
+                    MirrorAccordingToSymmetryPlane(JawModeling.SymmetryForJaw.Upper, symmetryPlane, ref symmetryPlaneTransform);
+                    MirrorAccordingToSymmetryPlane(JawModeling.SymmetryForJaw.Lower, symmetryPlane, ref symmetryPlaneTransform);
+                    return;
+                }
+
                 if (jawToApply == JawModeling.SymmetryForJaw.Both
                     || jawToApply == JawModeling.SymmetryForJaw.Upper && m_SymmetryTPs_UJ != null && m_SymmetryTPs_UJ.Count > 0)
                 {
