@@ -680,6 +680,14 @@ namespace HelperOnTheFlyFreeforming
                 return;
             }
 
+            if (oldScene != null)
+            {
+                oldScene.MouseUp -= new MouseEventHandler(this._OnViewerMouseUp);
+                oldScene.OnMouseMoveOverObject -= new OnMouseMoveOverObjectEvent(this._OnViewerMouseMoveOverObject);
+                oldScene.OnViewerKeyDown -= new KeyEventHandler(this._OnViewerKeyDown);
+                oldScene.OnViewerKeyUp -= new KeyEventHandler(this._OnViewerKeyUp);
+            }
+
             m_Scene = scene;
             if (scene != null)
             {
