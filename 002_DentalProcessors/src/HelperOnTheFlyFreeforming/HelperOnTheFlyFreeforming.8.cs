@@ -184,6 +184,7 @@ public partial class HelperOnTheFlyFreeforming : IDisposable
 			{
 				if (!antagonistInUpperJaw.Init(virtualImprint, OnTheFlyAntagonistInfoType.THE_ARTICULATOR_STATIC, null, scanOffset, OrthoPlanningMode, true))
 				{
+					antagonistInUpperJaw?.Dispose();
 					antagonistInUpperJaw = null;
 				}
 			}
@@ -197,6 +198,7 @@ public partial class HelperOnTheFlyFreeforming : IDisposable
 			{
 				if (!antagonistInLowerJaw.Init(virtualImprint2, OnTheFlyAntagonistInfoType.THE_ARTICULATOR_STATIC, null, scanOffset, OrthoPlanningMode, true))
 				{
+					antagonistInLowerJaw?.Dispose();
 					antagonistInLowerJaw = null;
 				}
 			}
