@@ -208,10 +208,10 @@ namespace DentalProcessors
 
                 try
                 {
-                    // The cervical-border path runs only when the tooth has no substructure and no
-                    // top scan, there is no margin yet, and fewer than 2 points are drawn. Every
-                    // other case goes to the base restore.
-                    if (t[ToothPartType.ptAbutmentTopCrownSubstructure] == null && t[ToothPartType.ptAbutmentTopScanStlData] == null)
+                    // The cervical-border path runs only when the tooth has no substructure, there
+                    // is no margin yet, and fewer than 2 points are drawn. Every other case goes to
+                    // the base restore.
+                    if (t[ToothPartType.ptAbutmentTopCrownSubstructure] == null)
                     {
                         if (this.m_PreparationMargin == null || this.m_PreparationMargin.PointCount <= 0)
                         {
