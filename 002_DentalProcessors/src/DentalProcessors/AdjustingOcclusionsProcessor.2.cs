@@ -1851,9 +1851,10 @@ namespace DentalProcessors
                 }
                 while (enumerator.MoveNext());
             }
-            // This is set even when nothing was refreshed, so later calls skip the refresh until
+            // This is set only on a switch, so later calls skip the refresh until
             // FinishAdaptationBackup clears the flag.
-            this.m_LastActionWasApproximalRefreshDone = true;
+            if (this.m_LastActionWasApproximal.GetValueOrDefault(wasApproximal) != wasApproximal)
+                this.m_LastActionWasApproximalRefreshDone = true;
             // Backups are stored after the optional refresh, so they hold the refreshed state of
             // every part to modify.
             DentalData.ToothPart.Backup_StoreData_And_Synchronize(this.GetAllPartsToModify(true));
