@@ -326,7 +326,7 @@ public partial class BrushSelectionUndoRedo : IDisposable
 		if (parts != null && parts.Count >= 1)
 		{
 			// The dictionary is created lazily. Entries from earlier calls stay in it, and a part
-			// passed again has its entry overwritten.
+			// passed again keeps its first entry.
 			if (_additionalVertexDataFlagsBackup == null)
 			{
 				_additionalVertexDataFlagsBackup = new Dictionary<ToothPart, AdditionalVertexDataFlags>();
@@ -334,7 +334,8 @@ public partial class BrushSelectionUndoRedo : IDisposable
 			foreach (ToothPart part in parts)
 			{
 				AdditionalVertexDataFlags backup_AdditionalVertexDataFlagsToStore = part.Backup_AdditionalVertexDataFlagsToStore;
-				_additionalVertexDataFlagsBackup[part] = backup_AdditionalVertexDataFlagsToStore;
+				if (!_additionalVertexDataFlagsBackup.ContainsKey(part))
+					_additionalVertexDataFlagsBackup[part] = backup_AdditionalVertexDataFlagsToStore;
 				// Clears only the three texture-coordinate bits and keeps every other flag. For
 				// example, a value holding TextureCoord plus one unrelated flag keeps just the
 				// unrelated flag.
