@@ -131,5 +131,19 @@ namespace DentalProcessors.Tests
                 Assert.Equal(24, split.CurrentTooth.ToothNumber);
             }
         }
+
+        [Fact]
+        public void P13_BridgeSplitIsOfferedOnAnSLMBridgeUnlessOneOfItsTeethForbidsIt()
+        {
+            Jaw jaw = ProcessorHost.CaseFile.Load(WaxupCase).Jaw;
+            Tooth(jaw, 23)[ToothPartType.CrownZirconia].PartType = ToothPartType.CrownSiO2;
+            using (var split = new BridgeSplitProcessor())
+            {
+                int priority = 0;
+                Assert.Equal(new[] { 23, 24, 25 }, split.GetApplicableTeeth(Tooth(jaw, 23)[ToothPartType.CrownSiO2].Teeth, ref priority).Select(t => t.ToothNumber));
+                Tooth(jaw, 24).SetConstructionParam(ConstructionParam.BridgeSplitDisabledForThisTooth, 1);
+                Assert.Empty(split.GetApplicableTeeth(Tooth(jaw, 23)[ToothPartType.CrownSiO2].Teeth, ref priority));
+            }
+        }
     }
 }
