@@ -365,6 +365,33 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
+        public void P8_UndoTakesTheCloudCrownHandOffMarksOffAgain()
+        {
+            Jaw jaw = ProcessorHost.CaseFile.Load(Case("cloudcrown")).Jaw;
+            var processor = new CloudBackendCrownGenerationProcessor(null, new DentalServices.CrownAndBridgeInfoService());
+            try
+            {
+                int priority = 0;
+                processor.ApplicableTeeth = processor.GetApplicableTeeth(jaw.Teeth, ref priority);
+                processor.PrepareAction();
+                processor.FinalizeAction();
+                Tooth t11 = jaw.Teeth.Single(t => t.ToothNumber == 11), t21 = jaw.Teeth.Single(t => t.ToothNumber == 21);
+                Assert.Equal(1, processor.GetPartForInput(t11).GetMeshData_Int("CloudCrownGenerationSkipCrownGenerationProcessor_11"));
+                Assert.Equal(1, t21.GetPartByType(processor.GetModifiedParts()).GetMeshData_Int("CloudCrownGenerationSkipCrownGenerationProcessor"));
+                // The local crown step makes these crowns again.
+                processor.UndoAction();
+                Assert.Null(processor.GetPartForInput(t11).GetMeshData_Int("CloudCrownGenerationSkipCrownGenerationProcessor_11"));
+                Assert.Null(t21.GetPartByType(processor.GetModifiedParts()).GetMeshData_Int("CloudCrownGenerationSkipCrownGenerationProcessor"));
+            }
+            finally
+            {
+                Config.ApplicationSettings.CloudBackendEnabled = false;
+                Config.ApplicationSettings.CloudBackendCrownGenerationAllowed = false;
+                processor.Dispose();
+            }
+        }
+
+        [Fact]
         public void P8_CloudCrownStepIsOfferedOnlyWhileTheCloudMayMakeCrowns()
         {
             var scene = new Scene();
