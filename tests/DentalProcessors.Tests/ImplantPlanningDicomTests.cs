@@ -151,6 +151,21 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
+        public void P20_BoneDensityStepOnAJawWithoutDicomSettingsIsOfferedAgainAndUndone()
+        {
+            Jaw jaw = LoadPlanningCase();
+            jaw.DicomDataSettings = null;
+            using (var processor = new BoneDensityReferenceDefinitionProcessor())
+            {
+                processor.ApplicableTeeth = jaw.Teeth.Where(t => t.ToothNumber != 0).ToList();
+                processor.PrepareAction();
+                processor.FinalizeAction();
+                Assert.Equal(1, jaw.DicomHeadScans[0].GetProcessorUseCount(typeof(BoneDensityReferenceDefinitionProcessor)));
+                processor.UndoAction();
+            }
+        }
+
+        [Fact]
         public void P20_DensityReferencesOutOfOrderAreFlagged()
         {
             Jaw jaw = LoadPlanningCase();
