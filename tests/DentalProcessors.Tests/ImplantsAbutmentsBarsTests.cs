@@ -528,6 +528,27 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
+        public void P14_RescannedTopWithoutSubstructureGetsItsMarginFromItsCervicalBorder()
+        {
+            try
+            {
+                Tooth t = LoadTooth(RescanCase, 36);
+                t.RemovePartByType(ToothPartType.ptAbutmentTopCrownSubstructure);
+                using (var processor = new AbutmentSubstructureScanMarginProcessor { ApplicableTeeth = { t } })
+                {
+                    processor.CurrentTooth = t;
+                    // The top's foot (radius 3 at z 0) laid onto the design's surface, 0.2 mm outside it.
+                    Assert.Equal(8, processor.m_PreparationMargin.PointCount);
+                    Assert.All(processor.m_PreparationMargin.PointsGlobal, p => Assert.Equal(3.2, Math.Sqrt(p.x * p.x + p.y * p.y), 3));
+                }
+            }
+            finally
+            {
+                Config.ApplicationSettings.AbutmentRescanWorkflowSupported = false;
+            }
+        }
+
+        [Fact]
         public void P14_ScannedDesignsFootIsClosedOnlyWhenItsBorderIsNoLongerThanTheSetLength()
         {
             double closeHoleLength = Config.ApplicationSettings.AbutmentRescanWorkflowConsiderScanOfSubstructureDesignCloseHoleLength;
