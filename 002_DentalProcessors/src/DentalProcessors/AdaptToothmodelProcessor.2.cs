@@ -168,13 +168,14 @@ namespace DentalProcessors
 
 				// For a part that is not itself a library or non-adapted model, the decision rests
 				// on the tooth's library model, or failing that its non-adapted model. A null
-				// tooth makes the indexer call throw, and the catch then returns false.
+				// tooth has neither.
 				if (tpToModify.PartType != ToothPartType.ToothLibraryModel && tpToModify.PartType != ToothPartType.NonAdaptedToothModel)
 				{
 					tp = null;
-					tp = t[ToothPartType.ToothLibraryModel];
+					if (t != null)
+						tp = t[ToothPartType.ToothLibraryModel];
 
-					if (tp == null)
+					if (tp == null && t != null)
 					{
 						tp = t[ToothPartType.NonAdaptedToothModel];
 					}
