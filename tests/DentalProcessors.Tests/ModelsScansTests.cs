@@ -406,12 +406,15 @@ namespace DentalProcessors.Tests
             Assert.Equal(new[] { "X", "Y", "Z" }, tool.VisualizationObjectsScaling.OfType<ArrowTextObject>().Select(t => t.Text).ToArray());
             Assert.Equal(6, scene.Viewer.Objects.Count);
 
-            // A move that is nowhere positive is not shown; otherwise the whole move is drawn from the centre.
-            tool.VisualizeTranslation(new Vec3(-1, 0, -2), 2);
+            // A move that is zero on every axis is not shown; otherwise the whole move is drawn from the centre,
+            // also one that is nowhere positive.
+            tool.VisualizeTranslation(new Vec3(0, 0, 0), 2);
             Assert.Empty(tool.VisualizationObjectsTranslation);
             tool.VisualizeTranslation(new Vec3(3, 0, -2), 0);
             ArrowObject move = tool.VisualizationObjectsTranslation.OfType<ArrowObject>().Single();
             Assert.Equal(new Vec3(23, 10, 2), move.Axis.End);
+            tool.VisualizeTranslation(new Vec3(-1, 0, -2), 0);
+            Assert.Equal(new Vec3(19, 10, 2), tool.VisualizationObjectsTranslation.OfType<ArrowObject>().Last().Axis.End);
         }
 
         [Fact]
