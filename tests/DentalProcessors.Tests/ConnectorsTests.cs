@@ -64,6 +64,19 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
+        public void P9_ConnectorSizeCheckPassesOverAToothOnTheGingivaWithoutAPartToConnect()
+        {
+            Jaw jaw = LoadJaw();
+            Tooth t45 = jaw.Teeth.Single(t => t.ToothNumber == 45), t46 = jaw.Teeth.Single(t => t.ToothNumber == 46);
+            var gingiva = new ToothPart(ToothPartType.Gingiva, t45.PartOfHighestLevel.Scene);
+            t45.AddPart(gingiva);
+            t46.AddPart(gingiva);
+            // 45 keeps its stump but has no crown yet: the pair is not joined through the gingiva.
+            t45.RemovePart(t45[ToothPartType.RetentionCrown]);
+            Assert.Empty(ConnectorProcessor.CheckConnectorSizeConstraints(jaw.Teeth.ToList(), false, null));
+        }
+
+        [Fact]
         public void P9_ConnectorIsMeasuredInsideItsTubeFollowsItsPartsAndToothToToothHasASize()
         {
             Jaw jaw = LoadJaw();
