@@ -92,6 +92,32 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
+        public void P32_RestoringTheAcceptedCollisionsGivesEachPartItsAcceptedStateAndColourFlagBack()
+        {
+            var scene = new Scene();
+            Jaw jaw = scene.Jaw;
+            var t36 = new Tooth(36);
+            var t46 = new Tooth(46);
+            jaw.AddTooth(t36);
+            jaw.AddTooth(t46);
+            var implant = Part(new PlanningImplant(scene), t36, new double[] { 0, 0, 0, 4, 0, 0, 0, 4, 0 }, 0, 1, 2);
+            var pin = Part(new AnchorPin(scene), t46, new double[] { 0, 0, 1.2, 4, 0, 1.2, 0, 4, 1.2 }, 0, 1, 2);
+            pin.HasAcceptedIntersectionsWithInvasiveParts = true;
+            var service = new CollisionDetectionService(jaw, scene, false, false, false, false);
+            service.StoreAcceptedCollisionsBackup(jaw);
+            implant.HasAcceptedIntersectionsWithInvasiveParts = true;
+            implant.KeepsOriginalColorEvenOnCollision = true;
+            pin.HasAcceptedIntersectionsWithInvasiveParts = false;
+            pin.KeepsOriginalColorEvenOnCollision = true;
+
+            service.RestoreAcceptedCollisionsBackup();
+            Assert.False(implant.HasAcceptedIntersectionsWithInvasiveParts);
+            Assert.False(implant.KeepsOriginalColorEvenOnCollision);
+            Assert.True(pin.HasAcceptedIntersectionsWithInvasiveParts);
+            Assert.False(pin.KeepsOriginalColorEvenOnCollision);
+        }
+
+        [Fact]
         public void P32_NerveTouchingABoneReductionProfileIsReported()
         {
             var scene = new Scene();
