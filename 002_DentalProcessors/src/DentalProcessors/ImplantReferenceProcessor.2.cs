@@ -219,10 +219,9 @@ namespace DentalProcessors
                             bAble = bAble || true;
                         else
                             bAble = bAble || false;
-                        // These two flags are overwritten rather than accumulated, so they reflect
-                        // the last implant tooth in the considered jaw.
-                        firstTooth = itTooth.IsUpper ?? false;
-                        bLower = itTooth.IsLower ?? false;
+                        // These two flags accumulate over all implant teeth in the considered jaws.
+                        firstTooth |= itTooth.IsUpper ?? false;
+                        bLower |= itTooth.IsLower ?? false;
 
                         // No priority for the preferred tooth
                         if (!dummyTP.GetProcessorsUsed(GetType()))
