@@ -536,7 +536,7 @@ namespace DentalProcessors
                                 if (partToModify != null)
                                 {
                                     // special case
-                                    if (t.ReconstructionType == ReconstructionType.Bar_HybridReduced || t.ReconstructionType == ReconstructionType.Bar_HybridReduced)
+                                    if (t.ReconstructionType == ReconstructionType.FreeFormSurface || t.ReconstructionType == ReconstructionType.Bar_HybridReduced)
                                     {
                                         if (ToothPartTypeCollection.Pontics.Contains(partToModify.PartType) ||
                                             partToModify.PartType == ToothPartType.Waxup ||
@@ -549,7 +549,7 @@ namespace DentalProcessors
                             }
                         }
 
-                        // A single bar hybrid tooth whose part is a pontic, waxup or bridge is
+                        // A single tooth of either bar type whose part is a pontic, waxup or bridge is
                         // enough to postpone the whole selection.
                         if (postponeCount > 0)
                         {
