@@ -105,8 +105,17 @@ namespace DentalProcessors
             m_textUpdateTimer.Tick += OnTextUpdateTimerTick;
 
             // Computed once right away, so markers appear without waiting for a change event.
-            UpdateData();
-            UpdateVisuals();
+            try
+            {
+                UpdateData();
+                UpdateVisuals();
+            }
+            catch
+            {
+                // The canvas and the tooth handlers registered above are released before rethrowing.
+                Dispose(true);
+                throw;
+            }
         }
 
         protected override void Dispose(bool disposing)
