@@ -146,8 +146,8 @@ namespace DentalProcessors
                     teeth.Clear();
                 return teeth;
             }
-            // When the base finds no teeth, the input list is passed back unchanged.
-            return tryTeeth;
+            // When the base finds no teeth, an empty list is returned.
+            return new List<Tooth>();
         }
     }
 }
