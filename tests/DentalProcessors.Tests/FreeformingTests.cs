@@ -160,6 +160,18 @@ namespace DentalProcessors.Tests
                 handler.FFMoving(part, Matrix4.Rotation(Vec3.AxisZ, -50 * Math.PI / 180), null);
                 Assert.True(Matrix4.Identity.isAlmostEqual(part.MatrixToWorld));
             }
+            // The ghost goes with its handler.
+            Assert.Equal(new ViewerObject[] { part }, viewer.Objects);
+
+            // Turned upside down at the start, the part still snaps by the turn made since then.
+            Matrix4 start = Matrix4.Rotation(Vec3.AxisX, Math.PI);
+            part.MatrixToWorld = start;
+            using (var handler = new DentalProcessors.FreeFormSettingsChanger.DiscreteRotationHandler(part, 4))
+            {
+                handler.FFStarted();
+                handler.FFMoving(part, Matrix4.Rotation(Vec3.AxisZ, 80 * Math.PI / 180), null);
+                Assert.True((start * Matrix4.Rotation(Vec3.AxisZ, Math.PI / 2)).isAlmostEqual(part.MatrixToWorld));
+            }
         }
         [Fact]
         public unsafe void P35_OnTheFlyDataFindsAndRepairsCrossingTriangles()
