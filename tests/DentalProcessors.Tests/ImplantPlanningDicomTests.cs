@@ -968,6 +968,8 @@ namespace DentalProcessors.Tests
             {
                 processor.ApplicableTeeth = LowerImplantSites(jaw);
                 processor.CurrentTooth = t36;
+                // A configuration without a library implant places nothing.
+                Assert.Null(processor.CreateImplantAndAdditionalParts(t36, new DentalBaseDotNet.Vec3(0, 0, 0), DentalBaseDotNet.Matrix4.Identity, new ImplantConfig()));
                 var implant = processor.CreateImplantAndAdditionalParts(t36, new DentalBaseDotNet.Vec3(0, 0, 0), DentalBaseDotNet.Matrix4.Identity, LibraryImplant());
                 DentalBaseDotNet.Vec3 top = new DentalBaseDotNet.Vec3(0, 0, 5);
                 var target = new DentalBaseDotNet.Vec3(0, 1, 1).GetNormalized();
