@@ -184,8 +184,8 @@ public partial class LoadAttachmentProcessor : IProcessor
 			// so an implant on a tooth outside the selection can still set the axis.
 			foreach (Tooth tooth in list[0].Jaw.Teeth)
 			{
-				// a lower jaw skips teeth that are known to be upper ones; an upper jaw looks at all teeth
-				if ((first.IsLower ?? false) && !(tooth.IsLower ?? true))
+				// teeth that are known to belong to the other jaw are skipped
+				if (first.IsLower.HasValue && tooth.IsLower.HasValue && first.IsLower != tooth.IsLower)
 					continue;
 
 				if (tooth[ToothPartType.Implant] is not null)
