@@ -804,7 +804,7 @@ namespace DentalProcessors
         /// <summary>
         /// With a clicked DICOM scan, the scan's Z axis is used. It is reversed for quadrants 1 and
         /// 2 so that it points from the crown towards the root side, like in the lower jaw.
-        /// Otherwise the input part's occlusal axis is used, and that input part must exist.
+        /// Otherwise the input part's occlusal axis is used; without an input part NaN is returned.
         /// </summary>
         public virtual Vec3 GetReferenceOcclusalAxis(Tooth tooth)
         {
@@ -820,7 +820,12 @@ namespace DentalProcessors
             }
             else
             {
-                refDir = this.GetPartForInput(tooth).AxisOcclusal;
+                ToothPart inputPart = this.GetPartForInput(tooth);
+                if (inputPart is null)
+                {
+                    return Vec3.NaN;
+                }
+                refDir = inputPart.AxisOcclusal;
             }
             Vec3 axisOcclusalNormalized = refDir.GetNormalized();
             GC.KeepAlive(this);
