@@ -1370,7 +1370,7 @@ namespace DentalProcessors
                         {
                             while (enumerator2.MoveNext())
                             {
-                                if ((enumerator2.Current as ConnectorPart).IsToothToTooth)
+                                if ((enumerator2.Current as ConnectorPart)?.IsToothToTooth == true)
                                 {
                                     GC.KeepAlive(this);
                                     return true;
