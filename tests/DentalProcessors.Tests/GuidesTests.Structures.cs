@@ -218,6 +218,28 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
+        public void P23_TranslationOnlyAttachmentKeepsItsShapeWhenMoved()
+        {
+            var guide = GuideWithMounts();
+            using (guide.Step)
+            {
+                guide.Step.CreateDefaultLayerForEachPossibleJawIfRequired();
+                guide.Step.RemovePartsFromStackedLayerAndUpdateModelBase(guide.Step.AllSurgicalGuideLayersForCurrentWorkingJaw[0], new List<ToothPartType> { ToothPartType.SurgicalGuideTop });
+                ModelAttachmentLibraryEntry entry = Tube("Pin", false, ModelAttachmentLibraryEntry.JawType.Lower);
+                entry.Placement = new ModelAttachmentLibraryEntry.PlacementType { Constraints = new[] { new ModelAttachmentLibraryEntry.PlacementType.Constraint { Type = ModelAttachmentLibraryEntry.PlacementType.Constraint.TypeEnum.Translation3D } } };
+                ModelAttachment pin = SurgicalGuideAddRemoveStructuresProcessor.CreateAttachment(guide.Step, entry, new AttachmentSettings { library_keyword = "Pin", location = Matrix4.Identity }, null, new HashSet<string>());
+
+                // Moved and turned: it only moves, without turning or shrinking.
+                Matrix4 move = Matrix4.Rotation(new Vec3(0, 0, 1), 0.5) * Matrix4.Translation(new Vec3(2, 3, 4));
+                pin.Transform(ref move);
+                Matrix4 placed = pin.MatrixInModelSpace;
+                Assert.Equal(new Vec3(2, 3, 4).ToString(), placed.Mult(Vec3.Zero).ToString());
+                Assert.Equal(new Vec3(1, 0, 0).ToString(), placed.MultDirMatrix(new Vec3(1, 0, 0)).ToString());
+                Assert.Equal(new Vec3(0, 0, 1).ToString(), placed.MultDirMatrix(new Vec3(0, 0, 1)).ToString());
+            }
+        }
+
+        [Fact]
         public void P24_FixationGuideAttachmentsKeepTheirOwnSkipAndTakeTheGuidesBase()
         {
             var guide = GuideWithMounts();

@@ -69,6 +69,22 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
+        public void P15_ReplacingTheTitanBaseWithALockedSupportLoadsTheNewSupport()
+        {
+            Tooth t = LoadTooth(AbutmentCase, 36);
+            var config = new ImplantConfig { SelectedAbutmentSupportFilename = SupportFile, SelectedRotationLockCount = 6 };
+            using (var processor = new LoadAbutmentSupportForPlannedImplantsProcessor { ApplicableTeeth = { t } })
+            {
+                ToothPart old = t[ToothPartType.AbutmentSupport];
+                processor.ReplaceTiBaseConfig(t, config);
+                // The old support goes and a fresh one is loaded from the new configuration.
+                Assert.NotNull(t[ToothPartType.AbutmentSupport]);
+                Assert.NotSame(old, t[ToothPartType.AbutmentSupport]);
+                Assert.Same(config, t.ImplantConfigs.AbutmentSupportConfig);
+            }
+        }
+
+        [Fact]
         public void P15_SelectAbutmentSupportForAnExistingImplantForbidsEveryPartWithoutItsLicence()
         {
             var processor = new SelectAbutmentSupportForExistingImplantProcessor();
