@@ -127,8 +127,8 @@ public class ProstheticMergeToMonoblockProcessor : MergePartsProcessor {
     /// <summary>
     /// The three locals receive high priority, bottom missing and any prosthetic tooth, in that
     /// order; the third is not used. On a null or true result without high priority, a negative
-    /// priority is raised to 0 (for example, -2 becomes 0). With high priority, a positive priority
-    /// drops to 0 only if the bottom was missing. A false result leaves the priority alone.
+    /// priority is raised to 0 (for example, -2 becomes 0). A missing bottom drops a positive
+    /// priority to 0, so that the JawAdaptationBlockoutProcessor runs first.
     /// </summary>
     public override bool? IsApplicableTooth(DentalData.Tooth t, List<DentalData.Tooth> tryTeeth, ref int toothPriority) {
         bool defaultValue1 = false;
@@ -139,11 +139,9 @@ public class ProstheticMergeToMonoblockProcessor : MergePartsProcessor {
             if (!defaultValue1) {
                 if (toothPriority < 0) toothPriority = 0;
             }
-            else {
-                if (defaultValue2 && toothPriority > 0) {
-                    toothPriority = 0;
-                }
-            }
+        }
+        if (defaultValue2 && toothPriority > 0) {
+            toothPriority = 0;
         }
         return res;
     }
