@@ -608,7 +608,8 @@ namespace DentalProcessors
                         OBox3 bbox = roiExtractedMesh.BoundingBox;
                         Vec3 ext = bbox.Extends;
                         // Every side of the bounding box must be at least 5 mm. A box of 40 x 30 x
-                        // 4 mm is rejected, and retval then stays at the generator's OK value.
+                        // 4 mm is rejected, and retval is then an error.
+                        retval = RetVal.GenericError;
                         if (ext.Min >= 5) // in mm
                         {
                             // Get rid of previous registration mesh
@@ -659,8 +660,8 @@ namespace DentalProcessors
                 }
                 finally
                 {
-                    // retval is still OK after a failed size check. In that case the previous mesh
-                    // stays in place; only a failing generator or an exception removes it.
+                    // retval is an error after a failed size check, a failing generator or an
+                    // exception; in each case the registration mesh is removed.
                     if (retval != RetVal.OK)
                     {
                         // Get rid of registration mesh in the event of
@@ -720,9 +721,8 @@ namespace DentalProcessors
         {
             if (this.SelectedRegistrationToothPart != null)
             {
-                // Reads the setting directly. The FalseColorMaxDistance property, with its 1.0 mm
-                // fallback, is not used here.
-                double maxFalseColorDistance = ApplicationSettingsProviderImplantPlanning.Instance.RegisterDicomProcessorFalseColorMaxDistance;
+                // Uses the FalseColorMaxDistance property, with its 1.0 mm fallback.
+                double maxFalseColorDistance = this.FalseColorMaxDistance;
 
                 int textureID = this._falseColorTextureID;
                 ToothPart registrationHullMesh = this.RegInfo.DicomRegistrationMesh;
