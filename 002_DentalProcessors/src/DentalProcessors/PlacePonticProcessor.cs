@@ -205,6 +205,7 @@ namespace DentalProcessors
                     // Show open file dialog box
                     if (dlg.ShowDialog() == DialogResult.OK)
                         filename = dlg.FileName;
+                    dlg.Dispose();
                     if (filename == null || !File.Exists(filename))
                     {
                         ProcessorException.AddError("ModelFileNotFound: " + filename, t);
