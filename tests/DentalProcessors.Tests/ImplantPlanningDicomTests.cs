@@ -528,6 +528,11 @@ namespace DentalProcessors.Tests
                 Assert.Equal(300, regInfo.DicomRegistrationMeshIsoThreshold, 9);
                 Assert.Equal(300, regInfo.ThreePointAlignmentInfo.IsoThreshold, 9);
                 Assert.Equal(mesh.VertexCount, processor.DicomRegistrationMeshVertexCountUnprocessed);
+
+                // A region holding only 4 mm of the bone in x gives too small a mesh: an error, and no mesh is left.
+                var narrow = new DentalBaseDotNet.OBox3(new DentalBaseDotNet.Vec3(2.5, 4.5, 4.5), new DentalBaseDotNet.Vec3(2, 0, 0), new DentalBaseDotNet.Vec3(0, 5, 0), new DentalBaseDotNet.Vec3(0, 0, 5));
+                Assert.NotEqual(DentalBaseDotNet.RetVal.OK, processor.ExtractDicomRegistrationMesh(narrow, new DentalBaseDotNet.AsyncOperationWatchDog()));
+                Assert.Null(regInfo.DicomRegistrationMesh);
             }
         }
 

@@ -123,6 +123,17 @@ namespace DentalProcessors.Tests
                 Assert.Null(crown.GetMeshData_Int("ProductionBlankFinishedWithBlank"));
                 Assert.Equal(0, crown.GetProcessorsUsedCount(typeof(ProductionBlankProcessor)));
             }
+            // A part the step had already worked on before gets its earlier count back.
+            scene = ProcessorHost.CaseFile.Load(ProductionCase);
+            using (var processor = new ProductionBlankProcessor { ApplicableTeeth = scene.Jaw.Teeth.ToList() })
+            {
+                ToothPart crown = ToothOf(scene, 21)[ToothPartType.AnatomicPart];
+                crown.SetProcessorsUsed(typeof(ProductionBlankProcessor));
+                processor.PrepareAction();
+                crown.SetProcessorsUsed(typeof(ProductionBlankProcessor));
+                processor.UndoAction();
+                Assert.Equal(1, crown.GetProcessorsUsedCount(typeof(ProductionBlankProcessor)));
+            }
         }
 
         [Fact]
