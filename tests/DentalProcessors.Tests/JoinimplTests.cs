@@ -64,6 +64,24 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
+        public void P16_ScrewHoleDesignLeavesAGlidedCrownOnAnAbutmentBaseWithItsEditInterfaceOpen()
+        {
+            Tooth t = LoadTooth(ScrewHoleCase, 36);
+            t.ReconstructionType = ReconstructionType.Combination_GlidedWithBase;
+            new ScrewHoleEditInterface(t.Jaw.Scene, t);
+            using (var processor = new ScrewHoleDesignProcessor())
+            {
+                int toothPriority = 5;
+                // The other glided types are left undecided at priority 0 while an edit interface exists.
+                Assert.Null(processor.IsApplicableTooth(t, new System.Collections.Generic.List<Tooth> { t }, ref toothPriority));
+                Assert.Equal(0, toothPriority);
+                // Without an implant only the back-only glided reconstruction passes.
+                t.ImplantType = ImplantType.None;
+                Assert.Equal(false, processor.IsApplicableTooth(t, new System.Collections.Generic.List<Tooth> { t }, ref toothPriority));
+            }
+        }
+
+        [Fact]
         public void P16_ScrewHoleOutlineSnapsToItsPartAndFollowsItWhenThatPartChanges()
         {
             var scene = new Scene();
