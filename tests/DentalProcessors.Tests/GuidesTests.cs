@@ -118,6 +118,30 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
+        public void P23_AJawDesignedAfterAnUndoneRunIsTakenBackToThatDesignOnTheNextUndo()
+        {
+            Scene scene = LoadGuides();
+            Jaw jaw = scene.Jaw;
+            ToothPart scan = jaw.AllPartsOfType(ToothPartType.LowerJawScan)[0];
+            ToothPart bottom = jaw.AllPartsOfType(ToothPartType.SurgicalGuideBottom)[0];
+            using (var select = new SurgicalGuideSelectBaseMeshProcessor())
+            {
+                select.ApplicableTeeth = jaw.Teeth.ToList();
+                // The upper jaw has no design yet: a first run designs it and is undone.
+                select.PrepareAction();
+                select.GuideDesignInformation.SetForJaw(JawType.Upper, new SurgicalGuideDesignInformation { PartUsedForGuideDesign = bottom });
+                select.UndoAction();
+                // The user designs the upper jaw; a later run changes it and is undone.
+                select.GuideDesignInformation.SetForJaw(JawType.Upper, new SurgicalGuideDesignInformation { PartUsedForGuideDesign = scan });
+                select.PrepareAction();
+                select.GuideDesignInformation.GetForJaw(JawType.Upper).PartUsedForGuideDesign = bottom;
+                select.UndoAction();
+            }
+            // The undo puts back the design from before that run instead of removing it.
+            Assert.Same(scan, jaw.SurgicalGuideData.SurgicalGuideDesignInformation.GetForJaw(JawType.Upper)?.PartUsedForGuideDesign);
+        }
+
+        [Fact]
         public void P23_BaseMeshesOfferedDependOnTheGuideTypeAndTheJaw()
         {
             Scene scene = LoadGuides();
