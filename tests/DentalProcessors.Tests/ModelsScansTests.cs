@@ -147,6 +147,21 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
+        public void P26_JawMovementRegistrationRegistersItsInputPart()
+        {
+            Scene scene = Load("registration");
+            Tooth tooth = scene.Jaw.Teeth.Single(t => t.ToothNumber == 16);
+            var movement = new ToothPart(ToothPartType.OtherImplanttooth, scene) { IsUnregistered = true };
+            tooth.AddPart(movement);
+            var processor = new JawMovementRegistrationProcessor { ApplicableTeeth = new List<Tooth> { tooth } };
+            processor.PrepareAction();
+            processor.m_RegistrationMatrix = Matrix4.Translation(new Vec3(1, 2, 3));
+            processor.FinalizeAction();
+            Assert.False(movement.IsUnregistered);
+            Assert.Equal(new Vec3(1, 2, 3).ToString(), (movement.MatrixToWorld * new Vec3(0, 0, 0)).ToString());
+        }
+
+        [Fact]
         public void P26_JawMatchDataDropsAPreAlignedBiteScanOfJawScannedTeeth()
         {
             Scene scene = Load("registration");
