@@ -155,7 +155,7 @@ namespace DentalProcessors
         /// Walks the spans in jaw order. A span already in progress (CurrentBridgeTeeth) wins with
         /// priority zero, but this check sits inside the loop, so it applies only when at least one
         /// span exists. Otherwise the first span with a tooth still at high priority is taken. If
-        /// no earlier span qualified, the first span whose first tooth has model mode exactly 0 is
+        /// no span qualified so, the first span whose first tooth has model mode exactly 0 is
         /// taken. Null means no span qualifies.
         /// </summary>
         protected override List<Tooth> FindNextBridge(List<List<Tooth>> allBridges, List<Tooth> tryTeeth, ref int priority)
@@ -204,7 +204,7 @@ namespace DentalProcessors
                 if (bridge[0].GetConstructionParam(ConstructionParam.BiteSplintToothModelMode, false) == 0d && result == null)
                 {
                     result = bridge;
-                    break;
+                    continue;
                 }
             }
 
