@@ -56,14 +56,15 @@ namespace DentalProcessors
 		{
 			base.PrepareAction();
 
-			// ignoredFilesText is declared outside the loop, so names build up across parts. A
-			// later notification repeats the names already listed.
+			// ignoredFilesText is cleared for each part, so a notification lists only the names
+			// skipped for that part.
 			var teethPartsToPrepare = this.GetAllPartsForInput(false);
 
 			string ignoredFilesText = "";
 
 			foreach (var part in teethPartsToPrepare)
 			{
+				ignoredFilesText = "";
 				// The set is reset per part. This way a tooth part shared by several teeth of one
 				// Content part is merged only once.
 				var partsForAverage = new HashSet<ToothPart>();
@@ -128,6 +129,10 @@ namespace DentalProcessors
 						}
 
 						averagedPart.CopyIntoMesh(otherPont, false, FeatureLabel.NoFeature, FeatureLabel.NoFeature);
+						if (otherPont != other)
+						{
+							otherPont.Dispose();
+						}
 					}
 
 
