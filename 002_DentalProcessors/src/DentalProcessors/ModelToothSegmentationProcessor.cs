@@ -43,7 +43,7 @@ namespace DentalProcessors
             var jaw = tryTeeth[0].Jaw;
             // Only non-plated model settings with a die list defer to the base selection. Every
             // other case gives an empty list.
-            if (jaw.ModelBuilderSettings != null && !jaw.ModelBuilderSettings.IsPlatedType)
+            if (jaw != null && jaw.ModelBuilderSettings != null && !jaw.ModelBuilderSettings.IsPlatedType)
             {
                 if (jaw.ModelBuilderSettings.TeethWithDies != null ||
                     jaw.ModelBuilderSettings.TeethWithDiesExt != null)
