@@ -241,6 +241,11 @@ namespace DentalProcessors
                 }
             }
             ToothPart tpInput = GetPartForInput(t);
+            if (tpInput is null)
+            {
+                GC.KeepAlive(this);
+                return true;
+            }
 
             bool result;
 
@@ -2302,6 +2307,7 @@ namespace DentalProcessors
             // GenerateGingivaAfterSegmentationOnFinalizeAction_MissingInThisTooth treats null as
             // off.
             List<ToothPart> rt = null;
+            ToothPart tpNew = null;
             if (GenerateGingivaAfterSegmentationOnFinalizeAction.GetValueOrDefault(true) == true)
             {
                 if (tMarks.Count == 0)
@@ -2335,7 +2341,7 @@ namespace DentalProcessors
                     {
                         ErrorReporting.AddSessionEvent("GenerateGingivaAfterSegmentationRunning" + "(Teeth=" + ToothList.ToothNumbersForFileNames(ApplicableTeth, true) + ", InputPartType=" + Convert.ToString(tp.PartType) + ", TargetPartType=" + Convert.ToString(tt) + ")");
                         CheckUserBreak();
-                        ToothPart tpNew = new ToothPart(tt, tp.Scene);
+                        tpNew = new ToothPart(tt, tp.Scene);
                         tpNew.IsAddedToViewer = false;
 
                         tpNew.MatrixToWorld = tp.MatrixToWorld;
@@ -2386,6 +2392,8 @@ namespace DentalProcessors
                 }
                 catch (UserBreakException)
                 {
+                    if (tpNew is not null && !rt.Contains(tpNew))
+                        tpNew.Dispose();
                     if (rt is not null)
                     {
                         foreach (ToothPart x in rt)
