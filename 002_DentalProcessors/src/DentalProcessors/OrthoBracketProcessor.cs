@@ -267,7 +267,7 @@ namespace DentalProcessors
                 m_processor.UndoActionStoreBackupForAdditionalPartInExistingToothBackup(additionalpart.Tooth, bracket);
 
                 Matrix4 bracketMatrix = bracket.MatrixToWorld;
-                Matrix4 attchmentStartMatrix2 = additionalpart.GetMeshData_Matrix4("OrthoToothAttachmentReferenceMatrix") ?? Matrix4.Zero;
+                Matrix4 attchmentStartMatrix2 = bracket.GetMeshData_Matrix4("OrthoToothAttachmentReferenceMatrix") ?? Matrix4.Zero;
                 Matrix4 bracketMatrixAdapted = attchmentStartMatrix2 * bracketMatrix;
                 Matrix4 toothMatrix2 = additionalpart.MatrixToWorld;
                 Matrix4 attchmentStartMatrix1 = additionalpart.GetMeshData_Matrix4("OrthoToothAttachmentReferenceMatrix") ?? Matrix4.Zero;
