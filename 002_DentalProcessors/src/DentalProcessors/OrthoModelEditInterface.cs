@@ -45,7 +45,10 @@ return global::Module1.awdf((global::DentalConstruction.OrthoModelEditObject*)Ge
             unsafe
             {
 global::DentalBase.Object3D* object_1 = (global::DentalBase.Object3D*)(model_1.GetObject3D());
-return global::Module1.awde((global::DentalConstruction.OrthoModelEditObject*)model_0.GetObject3D(), (global::DentalConstruction.OrthoModelEditObject*)object_1);
+float ret = global::Module1.awde((global::DentalConstruction.OrthoModelEditObject*)model_0.GetObject3D(), (global::DentalConstruction.OrthoModelEditObject*)object_1);
+GC.KeepAlive(model_0);
+GC.KeepAlive(model_1);
+return ret;
             }
         }
         /// <summary>
