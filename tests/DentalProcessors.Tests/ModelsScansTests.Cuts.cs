@@ -96,6 +96,24 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
+        public void P27_ModelImplantResetClearsTheMarkOnAMesostructureToo()
+        {
+            Scene scene = Load("modelimplant");
+            Tooth meso = scene.Jaw[36];
+            meso.ImplantType = ImplantType.Mesostructure;
+            meso.AddPart(new ToothPart(ToothPartType.Mesostructure, scene));
+            scene.Jaw.ModelBuilderSettings = new ModelBuilderSettings { ModelType = new ModelType { ImplantSupport = true } };
+            meso[ToothPartType.Mesostructure].SetProcessorsUsed(typeof(ModelImplantProcessor));
+            Assert.True(ModelImplantProcessor.DoneOnTooth(meso));
+
+            ModelImplantProcessor.Reset(meso);
+            Assert.False(ModelImplantProcessor.DoneOnTooth(meso));
+            meso[ToothPartType.Mesostructure].SetProcessorsUsed(typeof(ModelImplantProcessor));
+            ModelImplantProcessor.Reset(scene.Jaw);
+            Assert.False(ModelImplantProcessor.DoneOnTooth(meso));
+        }
+
+        [Fact]
         public void P27_ModelImplantStepForbidsEveryPartWithoutItsLicenceAndAsksOnce()
         {
             try

@@ -319,6 +319,14 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
+        public void P28_ModelToothSegmentationOffersNoTeethWithoutAJaw()
+        {
+            var processor = new ModelToothSegmentationProcessor();
+            int priority = 0;
+            Assert.Empty(processor.GetApplicableTeeth(new List<Tooth> { new Tooth(14) }, ref priority));
+        }
+
+        [Fact]
         public void P28_ModelToothSegmentationCutsTheDieToothOutOfTheScanOnce()
         {
             Scene scene = Load("segmentation");

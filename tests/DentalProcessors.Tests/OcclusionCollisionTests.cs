@@ -360,5 +360,24 @@ namespace DentalProcessors.Tests
                 Assert.True(OcclusionsSelectionWithBrush.IsSomethingMarked(parts));
             }
         }
+
+        [Fact]
+        public void P30_BrushStartedTwiceStillGivesThePartsBackAsTheyWere()
+        {
+            var scene = new Scene();
+            var tooth = new Tooth(36);
+            scene.Jaw.AddTooth(tooth);
+            ToothPart other = Flat(tooth, ToothPartType.Antagonist, 5, scene);
+            other.FreeformingAllowed = false;
+            var parts = new List<ToothPart> { other };
+
+            using (var brush = new Brush())
+            {
+                brush.InitializeBrush(parts, scene, new Slider { Value = 1.5 });
+                brush.InitializeBrush(parts, scene, new Slider { Value = 1.5 });
+                brush.DestroyBrush(parts, scene);
+                Assert.False(other.FreeformingAllowed);
+            }
+        }
     }
 }

@@ -52,6 +52,27 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
+        public void P11_OffsetSubstructureWithoutBottomOrGingivaMaskIsNotOfferedWhenTheGingivaMayBeSkipped()
+        {
+            Scene scene = ProcessorHost.CaseFile.Load(Case("substructure"));
+            Tooth t36 = scene.Jaw.Teeth.Single(t => t.ToothNumber == 36);
+            t36.RemovePart(t36[ToothPartType.PostheticBottom]);
+            Config.ApplicationSettings.OffsetSubstructureAllowSkipGingivaDrawing = true;
+            try
+            {
+                using (var processor = new OffsetSubstructureProcessor())
+                {
+                    int priority = 0;
+                    Assert.Empty(processor.GetApplicableTeeth(scene.Jaw.Teeth.ToList(), ref priority));
+                }
+            }
+            finally
+            {
+                Config.ApplicationSettings.OffsetSubstructureAllowSkipGingivaDrawing = false;
+            }
+        }
+
+        [Fact]
         public void P13_ShrinkTelescopesIsOfferedForTheTelescopeCrownFromTheStart()
         {
             var (exit, output) = Start.Run("ShrinkTelescopesProcessor", Case("substructure"));
