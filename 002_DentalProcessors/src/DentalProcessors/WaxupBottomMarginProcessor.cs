@@ -438,6 +438,7 @@ namespace DentalProcessors
                if (waxupBottomPart != null)
                {
                   waxupBottomPart.RemovePart();
+                  waxupBottomPart = null;
                }
             }
 
