@@ -396,8 +396,8 @@ public class VirtualWaxUpBaseProcessor : IProcessor
                             {
                                 // In wax-up mode, design is still pending while any
                                 // Base/Wax/Pontic part of the bridge has not been marked as used
-                                // by this processor type. MarkProcessorUsed sets that mark, but
-                                // only on Base parts.
+                                // by this processor type. MarkProcessorUsed sets that mark on
+                                // those parts.
                                 foreach (var modelPart in modelParts)
                                 {
                                     if (!modelPart.GetProcessorsUsed(GetType()))
@@ -579,7 +579,7 @@ public class VirtualWaxUpBaseProcessor : IProcessor
     {
         foreach (var tooth in CurrentBridge)
         {
-            foreach (var toothPart in tooth.GetPartsOfTypes(ToothPartType.Base))
+            foreach (var toothPart in tooth.GetAllPartsByType(new ToothPartTypeCollection(ToothPartType.Base, ToothPartType.Wax, ToothPartType.Pontic)))
                 toothPart.SetProcessorsUsed(GetType());
         }
 
