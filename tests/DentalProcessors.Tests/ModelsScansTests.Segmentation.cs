@@ -133,5 +133,14 @@ namespace DentalProcessors.Tests
             MultiToothSegmentationProcessor.ToothShapeMissingInInputMeshMarker_Set(scene.Jaw[35], scan, true);
             Assert.True(processor.ToothShapeMissingInInputMeshMarker_GetOrGuess(scene.Jaw[35], scan));
         }
+
+        [Fact]
+        public void P28_WaxupSegmentationUndoGivesTheWaxupScansBack()
+        {
+            var (exit, output) = Start.Run("WaxupMultiToothSegmentationProcessor", Case("waxupsegmentation"), "--undo");
+            Assert.Equal(0, exit);
+            Assert.Contains("Undone.", output);
+            Assert.Contains("  Waxup: 8 vertices, 12 triangles, centre (0, 0, 3)", output);
+        }
     }
 }
