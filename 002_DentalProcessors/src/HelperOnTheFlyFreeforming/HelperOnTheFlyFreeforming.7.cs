@@ -35,6 +35,7 @@ namespace HelperOnTheFlyFreeforming
                         if (FindReactingTPInfo(tp, ref tpi))
                         {
                             m_ReactingTPsInfo.Remove(tpi);
+                            tpi?.Dispose();
                         }
                         m_ReactingTPs.Remove(tp);
                         return true;
