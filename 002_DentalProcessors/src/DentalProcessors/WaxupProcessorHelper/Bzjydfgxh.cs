@@ -477,8 +477,8 @@ namespace DentalProcessors.WaxupProcessorHelper
                             int childOffset = offset;
                             child.ParseChildren(buffer, ref childOffset, childOffset + dataLen);
                         }
-                        offset += dataLen;
                     }
+                    offset += dataLen;
                 } while (offset < end - 1);
             }
         }
