@@ -157,14 +157,12 @@ namespace HelperOnTheFlyFreeforming
                     return;
                 }
 
-                if (jawToApply == JawModeling.SymmetryForJaw.Both
-                    || jawToApply == JawModeling.SymmetryForJaw.Upper && m_SymmetryTPs_UJ != null && m_SymmetryTPs_UJ.Count > 0)
+                if (jawToApply == JawModeling.SymmetryForJaw.Upper && m_SymmetryTPs_UJ != null && m_SymmetryTPs_UJ.Count > 0)
                 {
                     symmetryTPs = m_SymmetryTPs_UJ;
                 }
 
-                if (jawToApply == JawModeling.SymmetryForJaw.Both
-                    || jawToApply == JawModeling.SymmetryForJaw.Lower && m_SymmetryTPs_LJ != null && m_SymmetryTPs_LJ.Count > 0)
+                if (jawToApply == JawModeling.SymmetryForJaw.Lower && m_SymmetryTPs_LJ != null && m_SymmetryTPs_LJ.Count > 0)
                 {
                     symmetryTPs = m_SymmetryTPs_LJ;
                 }
