@@ -311,6 +311,10 @@ namespace HelperOnTheFlySymmetry
                 Matrix4 trMat_ = metaDataTP.GetMeshData_Matrix4(@"OnTheFlySymmetry_PlaneTransform") ?? Matrix4.Zero;
                 double diskDimensionX_ = metaDataTP.GetMeshData_Double(@"OnTheFlySymmetry_DiskDimensionX") ?? Double.NaN;
                 double diskDimensionY_ = metaDataTP.GetMeshData_Double(@"OnTheFlySymmetry_DiskDimensionY") ?? Double.NaN;
+                if ((trMat_ == Matrix4.Zero) || Double.IsNaN(diskDimensionX_) || Double.IsNaN(diskDimensionY_))
+                {
+                    return;
+                }
 
                 // Save inverse current plane location
                 SymmetryPlaneEditInterface sPWDcurr = this.m_SymmetryPlaneWithDecocators;
@@ -333,6 +337,7 @@ namespace HelperOnTheFlySymmetry
 
                 // Do set the controllers
                 this.m_SymmetryPlaneWithDecocators.DiskDimensions = new Vec3(diskDimensionX_, diskDimensionY_, 0);
+                this.m_SymmetryPlaneWidthHeightThickness = new Vec3(diskDimensionX_, diskDimensionY_, this.m_SymmetryPlaneWidthHeightThickness.z);
 
                 GC.KeepAlive(this);
             }
@@ -763,7 +768,7 @@ namespace HelperOnTheFlySymmetry
 
             planeLocation = this.m_SymmetryPlaneWithDecocators.Location;
 
-            // Taken from the size stored when the editor was created.
+            // Taken from the size stored when the editor was created or last restored.
             diskDimensionX = this.m_SymmetryPlaneWidthHeightThickness.x;
             diskDimensionY = this.m_SymmetryPlaneWidthHeightThickness.y;
             return true;
