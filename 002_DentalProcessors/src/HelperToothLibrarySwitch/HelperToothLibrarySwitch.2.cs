@@ -671,7 +671,7 @@ namespace HelperToothLibrarySwitch
             {
                 // just that we don't always have to check again
                 Vec3 occlusalDir = (Vec3)((tp.GetMeshData_Direction("LibSwitchNewOcclusal", true)) ?? tp.AxisOcclusal);
-                Vec3 mesialDir = (Vec3)((tp.GetMeshData_Direction("LibSwitchNewMesial", true)) ?? tp.AxisOcclusal);
+                Vec3 mesialDir = (Vec3)((tp.GetMeshData_Direction("LibSwitchNewMesial", true)) ?? tp.AxisMesial);
                 OBox3 bb_XY_loaded = tp.GetBoundingBoxO_XY(occlusalDir, mesialDir);
 
                 // start in the local coordinate system of the tp which has to be adjusted only
@@ -718,7 +718,7 @@ namespace HelperToothLibrarySwitch
 
                 // determine an orientation in the new scaled version
                 Vec3 newOcclDir = (Vec3)((tp.GetMeshData_Direction("LibSwitchNewOcclusal", true)) ?? tp.AxisOcclusal);
-                Vec3 newMesialDir = (Vec3)((tp.GetMeshData_Direction("LibSwitchNewMesial", true)) ?? tp.AxisOcclusal);
+                Vec3 newMesialDir = (Vec3)((tp.GetMeshData_Direction("LibSwitchNewMesial", true)) ?? tp.AxisMesial);
 
                 OBox3 newBB_XY_loaded = tp.GetBoundingBoxO_XY(newOcclDir, newMesialDir);
 
@@ -768,7 +768,7 @@ namespace HelperToothLibrarySwitch
             if (tp != null)
             {
                 Vec3 occlusalDir = ((tp.GetMeshData_Direction("LibSwitchNewOcclusal", true)) ?? tp.AxisOcclusal).GetNormalized();
-                Vec3 mesialDir = ((tp.GetMeshData_Direction("LibSwitchNewMesial", true)) ?? tp.AxisOcclusal).GetNormalized();
+                Vec3 mesialDir = ((tp.GetMeshData_Direction("LibSwitchNewMesial", true)) ?? tp.AxisMesial).GetNormalized();
 
                 // A missing flag counts as 0, meaning no flip. Any nonzero value reverses the
                 // mesial direction before the box is built.
@@ -817,7 +817,7 @@ namespace HelperToothLibrarySwitch
                 // determine an orientation in the new scaled version
                 Vec3 newOcclDir = ((tp.GetMeshData_Direction("LibSwitchNewOcclusal", true)) ?? tp.AxisOcclusal).GetNormalized();
 
-                Vec3 newMesialDir = ((tp.GetMeshData_Direction("LibSwitchNewMesial", true)) ?? tp.AxisOcclusal).GetNormalized();
+                Vec3 newMesialDir = ((tp.GetMeshData_Direction("LibSwitchNewMesial", true)) ?? tp.AxisMesial).GetNormalized();
                 // The flag is read again after scaling, so the second box uses the same mesial
                 // convention as the first.
                 int? flip2 = tp.GetMeshData_Int("LibSwitchFlipMesial");
