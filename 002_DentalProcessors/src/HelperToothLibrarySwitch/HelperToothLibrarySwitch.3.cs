@@ -567,7 +567,7 @@ namespace HelperToothLibrarySwitch
 			if (tp != null)
 			{
 				Vec3 refVec60 = ( tp.GetMeshData_Direction("LibSwitchNewOcclusal", true) ?? tp.AxisOcclusal);
-				Vec3 refVec61 = ( tp.GetMeshData_Direction("LibSwitchNewMesial", true) ?? tp.AxisOcclusal);
+				Vec3 refVec61 = ( tp.GetMeshData_Direction("LibSwitchNewMesial", true) ?? tp.AxisMesial);
 				Vec3 refVec62 = ( tp.GetMeshData_Direction("LibSwitchNewBuccal", true) ?? refVec61.Cross ( refVec60 ));
 
 				OBox3 refOBox34 = tp.GetBoundingBoxO_XY ( refVec60, refVec61, FeatureLabel.AllFeatures, default(FeatureLabel) );
@@ -602,7 +602,7 @@ namespace HelperToothLibrarySwitch
 				tp.MatrixToWorld = refMat_NewToWorld;
 
 				refVec60 = ( tp.GetMeshData_Direction("LibSwitchNewOcclusal", true) ?? tp.AxisOcclusal);
-				refVec61 = ( tp.GetMeshData_Direction("LibSwitchNewMesial", true) ?? tp.AxisOcclusal);
+				refVec61 = ( tp.GetMeshData_Direction("LibSwitchNewMesial", true) ?? tp.AxisMesial);
 				refVec62 = ( tp.GetMeshData_Direction("LibSwitchNewBuccal", true) ?? refVec62);
 				OBox3 refOBox35 = tp.GetBoundingBoxO_XY ( refVec60, refVec61, FeatureLabel.AllFeatures, default(FeatureLabel) );
 
@@ -634,7 +634,7 @@ namespace HelperToothLibrarySwitch
 			if (tp != null)
 			{
 				Vec3 vOcclusal = (tp.GetMeshData_Direction("LibSwitchNewOcclusal", true) ?? tp.AxisOcclusal).GetNormalized();
-				Vec3 vMesial = (tp.GetMeshData_Direction("LibSwitchNewMesial", true) ?? tp.AxisOcclusal).GetNormalized();
+				Vec3 vMesial = (tp.GetMeshData_Direction("LibSwitchNewMesial", true) ?? tp.AxisMesial).GetNormalized();
 				// When the flip flag is set, the mesial direction is reversed before building the
 				// box, so the box axes follow the flipped orientation.
 				if ( (tp.GetMeshData_Int("LibSwitchFlipMesial") ?? 0) != 0 ) vMesial *= -1;
@@ -676,7 +676,7 @@ namespace HelperToothLibrarySwitch
 				// The box is measured again after scaling, because the extents and center have
 				// changed.
 				vOcclusal = (tp.GetMeshData_Direction("LibSwitchNewOcclusal", true) ?? tp.AxisOcclusal).GetNormalized();
-				vMesial = (tp.GetMeshData_Direction("LibSwitchNewMesial", true) ?? tp.AxisOcclusal).GetNormalized();
+				vMesial = (tp.GetMeshData_Direction("LibSwitchNewMesial", true) ?? tp.AxisMesial).GetNormalized();
 				if ( (tp.GetMeshData_Int("LibSwitchFlipMesial") ?? 0) != 0 ) vMesial *= -1;
 				vBuccal = (tp.GetMeshData_Direction("LibSwitchNewBuccal", true) ?? (vMesial.Cross ( vOcclusal )).GetNormalized());
 
