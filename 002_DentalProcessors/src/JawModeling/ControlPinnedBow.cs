@@ -90,7 +90,7 @@ public partial class ControlPinnedBow : IDisposable
     {
         // The non-short-circuit | evaluates all three null tests; with any of them null the check
         // is skipped and the curve counts as in bounds.
-        if (m_startFTP == null | m_endFTP == null | this.m_ControlPinnedBowSpline == null) return true;//为null不参与计算
+        if ((m_startFTP == null | m_endFTP == null | this.m_ControlPinnedBowSpline == null) || this.m_ControlPinnedBowSpline.ControlPointCount == 0) return true;//为null不参与计算
         {
 
             int segment_index = 0;
