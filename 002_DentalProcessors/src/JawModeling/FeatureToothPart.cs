@@ -335,14 +335,28 @@ namespace JawModeling
         #region Plain Features
 
         // ----------------------------------------------------------------------------
+        private void RemoveFromAllFeatureControlSpheres(List<FeatureControlSphere> kindList)
+        {
+            foreach (FeatureControlSphere fcsp in kindList)
+            {
+                if (null == fcsp)
+                    continue;
+                if (null != m_AllFeatureControlSpheres)
+                    m_AllFeatureControlSpheres.Remove(fcsp);
+                fcsp.Dispose();
+            }
+        }
+
+        // ----------------------------------------------------------------------------
         [return: MarshalAs(UnmanagedType.U1)]
         public bool InitControlPoint()
         {
             if (m_ControlFeatureControlSpheres == null)
                 return false;
 
-            // The per-kind list is cleared, but m_AllFeatureControlSpheres is not. Calling this
-            // again adds one more sphere to the combined list while the earlier one stays there.
+            // The earlier spheres of this kind are taken out of the combined list and disposed
+            // before the per-kind list is cleared.
+            RemoveFromAllFeatureControlSpheres(m_ControlFeatureControlSpheres);
             m_ControlFeatureControlSpheres.Clear();
             List<Vec3> controlPos = new List<Vec3>();
             ComputeControlPoint(controlPos);
@@ -370,6 +384,7 @@ namespace JawModeling
             if (m_CenterFeatureControlSpheres == null)
                 return false;
 
+            RemoveFromAllFeatureControlSpheres(m_CenterFeatureControlSpheres);
             m_CenterFeatureControlSpheres.Clear();
             List<Vec3> centerPos = new List<Vec3>();
             ComputeCenterFeaturePoints(centerPos);
@@ -395,6 +410,7 @@ namespace JawModeling
             if (m_OcclusalFeatureControlSpheres == null)
                 return false;
 
+            RemoveFromAllFeatureControlSpheres(m_OcclusalFeatureControlSpheres);
             m_OcclusalFeatureControlSpheres.Clear();
             List<Vec3> occlusalPos = new List<Vec3>();
             ComputeOcclusalFeaturePoints(occlusalPos);
@@ -424,6 +440,7 @@ namespace JawModeling
             if (m_BuccalFeatureControlSpheres == null)
                 return false;
 
+            RemoveFromAllFeatureControlSpheres(m_BuccalFeatureControlSpheres);
             m_BuccalFeatureControlSpheres.Clear();
             List<Vec3> buccalPos = new List<Vec3>();
             ComputeBuccalFeaturePoints(buccalPos);
@@ -747,9 +764,8 @@ namespace JawModeling
             set
             {
                 m_IsFixed = value;
-                // The flag is always written to the mesh data first. The chain-dependent work
-                // below runs only when the chain is both valid and active.
-                StoreIsFixedInMetaDataNew();
+                // The flag is always written to the mesh data, after the chain-dependent work
+                // below, which runs only when the chain is both valid and active.
                 if (null != m_ftpIsInThisJawChain)
                     if (m_ftpIsInThisJawChain.ChainValid && m_ftpIsInThisJawChain.ChainActive)
                     {
@@ -781,6 +797,7 @@ namespace JawModeling
                             m_ftpIsInThisJawChain.Chain_UpdateCordsCount_WithoutCofigurationUpdate();
                         } // if(! m_ftpIsInThisJawChain.IsReactingSymmetrically)
                     } // if (m_ftpIsInThisJawChain.ChainValid)
+                StoreIsFixedInMetaDataNew();
                 GC.KeepAlive(this);
             }
 
