@@ -1558,15 +1558,15 @@ namespace JawModeling
                     cord.CorrectTilt(cord.IDsOfFTPsInCord, false, false, false);
                 }
 
-                for (int i = 0; i < this.m_FTPsInChainForSymmetry.Count; i++)
-                {
-                    this.m_FTPsInChainForSymmetry[i].IsFixed = teethLockedState[i];
-                }
-
-                // The restore of m_ChainValid sits inside the cord check, so with m_TeethCords
-                // null the chain stays marked invalid and the symmetry teeth stay pinned.
-                this.m_ChainValid = oldLocked;
             }
+
+            for (int i = 0; i < this.m_FTPsInChainForSymmetry.Count; i++)
+            {
+                this.m_FTPsInChainForSymmetry[i].IsFixed = teethLockedState[i];
+            }
+
+            // The restore of m_ChainValid and the pin states runs whether or not cords exist.
+            this.m_ChainValid = oldLocked;
         }
 
         public void UpdateWholeConfigurationAfterAppliedSymmetry(bool scaleBeforeContact)
@@ -1991,11 +1991,14 @@ namespace JawModeling
                 }
             }
 
-            // No null check on m_TeethCords here.
-            foreach (TeethCord cord in this.m_TeethCords)
+            // Cords, when present, are switched back to the normal bow.
+            if (this.m_TeethCords != null)
             {
-                cord.ToothBowPinned = this.m_ToothBowPinned;
-                cord.InitCordToWorkOnNormalBow();
+                foreach (TeethCord cord in this.m_TeethCords)
+                {
+                    cord.ToothBowPinned = this.m_ToothBowPinned;
+                    cord.InitCordToWorkOnNormalBow();
+                }
             }
         }
 
@@ -2436,14 +2439,14 @@ namespace JawModeling
         { get => m_Chain_IATM; set => m_Chain_IATM = value; }
 
         /// <summary>
-        /// Only cords are released here; pinned bows are disposed separately by
-        /// RemovePinnedToothBow.
+        /// The cords and the pinned bows are released here.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
             if (disposing)
             {
                 this.DisposeTeethCords();
+                this.RemovePinnedToothBow();
             }
         }
 
