@@ -1997,13 +1997,13 @@ namespace JawModeling {
 							}
 						}
 
-						for (Int32 i = 0; i < m_FTPsInChainForSymmetry.Count; ++i) {
-							m_FTPsInChainForSymmetry[i].IsFixed = oldFTPFixedState[i];
-						}
-
-						m_ChainValid = wasValid;
-
 					} // if ((m_TeethCords != null))
+
+					for (Int32 i = 0; i < m_FTPsInChainForSymmetry.Count; ++i) {
+						m_FTPsInChainForSymmetry[i].IsFixed = oldFTPFixedState[i];
+					}
+
+					m_ChainValid = wasValid;
 
 				} // if ((m_FTPsInChainForSymmetry != null))
 
@@ -3183,7 +3183,7 @@ namespace JawModeling {
 
 		/// <summary>
 		/// Clears the flag the same way, empties the bows without disposing them and returns every
-		/// cord to its normal bow. The cord list must exist.
+		/// cord, if any, to its normal bow.
 		/// </summary>
 		protected void DeactivatePinnedBowMode() {
 
@@ -3208,9 +3208,11 @@ namespace JawModeling {
 				}
 			}
 
-			foreach (TeethCord tc in m_TeethCords!) {
-				tc.ToothBowPinned = m_ToothBowPinned;
-				tc.InitCordToWorkOnNormalBow();
+			if (m_TeethCords != null) {
+				foreach (TeethCord tc in m_TeethCords) {
+					tc.ToothBowPinned = m_ToothBowPinned;
+					tc.InitCordToWorkOnNormalBow();
+				}
 			}
 
 			GC.KeepAlive(this);
@@ -3257,6 +3259,7 @@ namespace JawModeling {
 
 			if (disposing) {
 				ReleaseTeethCords();
+				RemovePinnedToothBow();
 			}
 
 			return;
