@@ -224,7 +224,8 @@ namespace JawModeling
             List<FeatureControlSphere> linguoocclusalEvenQuadrantFCS = new List<FeatureControlSphere>();
             List<FeatureControlSphere> linguoocclusalOddQuadrantFCS = new List<FeatureControlSphere>();
             List<FeatureControlSphere> buccocervicalFCS = new List<FeatureControlSphere>();
-            List<FeatureControlSphere> linguocervicalFCS = new List<FeatureControlSphere>();
+            List<FeatureControlSphere> linguocervicalEvenQuadrantFCS = new List<FeatureControlSphere>();
+            List<FeatureControlSphere> linguocervicalOddQuadrantFCS = new List<FeatureControlSphere>();
             List<FeatureControlSphere> buccalFCS = new List<FeatureControlSphere>();
             List<FeatureControlSphere> lingualEvenQuadrantFCS = new List<FeatureControlSphere>();
             List<FeatureControlSphere> lingualOddQuadrantFCS = new List<FeatureControlSphere>();
@@ -248,7 +249,20 @@ namespace JawModeling
                 }
 
                 buccocervicalFCS.AddRange(featureToothPart.GetBuccocervicalFCS());
-                linguocervicalFCS.AddRange(featureToothPart.GetLinguocervicalFCS());
+
+                List<FeatureControlSphere> toothLinguocervicalFCS = featureToothPart.GetLinguocervicalFCS();
+                for (int index = 0; index < toothLinguocervicalFCS.Count; index++)
+                {
+                    if (toothLinguocervicalFCS[index].SphereFeatureToothPart.BaseToothPart.Tooth.Quadrant % 2 == 0)
+                    {
+                        linguocervicalEvenQuadrantFCS.Add(toothLinguocervicalFCS[index]);
+                    }
+                    else
+                    {
+                        linguocervicalOddQuadrantFCS.Add(toothLinguocervicalFCS[index]);
+                    }
+                }
+
                 buccalFCS.AddRange(featureToothPart.GetBuccalFCS());
 
                 List<FeatureControlSphere> toothLingualFCS = featureToothPart.GetLingualFCS();
@@ -271,7 +285,8 @@ namespace JawModeling
             InterpolateControlsOnSpline(linguoocclusalEvenQuadrantFCS);
             InterpolateControlsOnSpline(linguoocclusalOddQuadrantFCS);
             InterpolateControlsOnSpline(buccocervicalFCS);
-            InterpolateControlsOnSpline(linguocervicalFCS);
+            InterpolateControlsOnSpline(linguocervicalEvenQuadrantFCS);
+            InterpolateControlsOnSpline(linguocervicalOddQuadrantFCS);
             InterpolateControlsOnSpline(buccalFCS);
             InterpolateControlsOnSpline(lingualEvenQuadrantFCS);
             InterpolateControlsOnSpline(lingualOddQuadrantFCS);
