@@ -292,6 +292,7 @@ namespace JawModeling
 			{
 				Vec3 direction = default(Vec3);
 				Vec3 point = m_splineCenter.RenderPointByParameterBetween0AndN(2.0, out direction);
+				direction.Normalize();
 				Vec3 value = m_splineCenter.RenderPointByParameterBetween0AndN(3.0, out Vec3 _) - point;
 				Vec3 offset = direction * value.GetLength();
 				Vec3 newPoint = point - offset;
