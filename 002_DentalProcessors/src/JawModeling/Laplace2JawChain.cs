@@ -275,7 +275,7 @@ namespace JawModeling
 						m_splineCentralFossaExtended.SetControlPoint(num3, renderPoint2, renderPoint2);
 						num3++;
 					}
-					while (num3 - 1 < m_splineCenterExtended.ControlPointCount);
+					while (num3 < m_splineCenterExtended.ControlPointCount - 1);
 				}
 				// End points are reflected linearly: first = 2*p1 - p2. With p1 = (10,0,0) and p2
 				// = (12,0,0), point 0 becomes (8,0,0). The last point mirrors the second-to-last
