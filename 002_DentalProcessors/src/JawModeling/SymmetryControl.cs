@@ -811,16 +811,15 @@ namespace JawModeling
             // lower jaw is disabled for symmetry.
             if (flag && flag2)
             {
-                DentalGUIHelper.SolverenNotification.Show("JawModelingSymmetryControl.SymmetryWillBeAppliedOnlyInUpperJaw.Text", "JawModelingSymmetryControl.SymmetryWillBeAppliedOnlyInUpperJaw.Title", true);
+                DentalGUIHelper.SolverenNotification.Show(ConfigBase.Translation["JawModelingSymmetryControl.SymmetryWillBeAppliedOnlyInUpperJaw.Text"], ConfigBase.Translation["JawModelingSymmetryControl.SymmetryWillBeAppliedOnlyInUpperJaw.Title"], true);
                 this.m_UpperJaw.SymmetryApplicable = true;
                 this.m_LowerJaw.SymmetryApplicable = false;
             }
             else
             {
-                // These two lines dereference both jaws without a null check, so both must be set
-                // for any symmetry type other than NoSymmetry.
-                this.m_UpperJaw.SymmetryApplicable = flag;
-                this.m_LowerJaw.SymmetryApplicable = flag2;
+                // Each jaw that exists takes its own applicability result.
+                if (this.m_UpperJaw != null) this.m_UpperJaw.SymmetryApplicable = flag;
+                if (this.m_LowerJaw != null) this.m_LowerJaw.SymmetryApplicable = flag2;
             }
             UpperJaw upperJaw2 = this.m_UpperJaw;
             LowerJaw lowerJaw2 = this.m_LowerJaw;
@@ -945,13 +944,12 @@ namespace JawModeling
             }
             if (this.m_EnforceControlPointSelectionSymmetry)
             {
-                // These checks use the jaws without a null check, so both jaws must exist once
-                // symmetry is active.
-                if (this.m_UpperJaw.IsJawActive && this.m_UpperJaw.SymmetryApplicable)
+                // A missing jaw is skipped.
+                if (this.m_UpperJaw != null && this.m_UpperJaw.IsJawActive && this.m_UpperJaw.SymmetryApplicable)
                 {
                     this.m_UpperJaw.EnforceControlPointSelectionSymmetry(referenceSymmetrySide, this.m_symmetryType);
                 }
-                if (this.m_LowerJaw.IsJawActive && this.m_LowerJaw.SymmetryApplicable)
+                if (this.m_LowerJaw != null && this.m_LowerJaw.IsJawActive && this.m_LowerJaw.SymmetryApplicable)
                 {
                     this.m_LowerJaw.EnforceControlPointSelectionSymmetry(referenceSymmetrySide2, this.m_symmetryType);
                 }
@@ -959,11 +957,11 @@ namespace JawModeling
             }
             if (this.m_ForcePlaneSymmetry)
             {
-                if (this.m_UpperJaw.IsJawActive && this.m_UpperJaw.SymmetryApplicable)
+                if (this.m_UpperJaw != null && this.m_UpperJaw.IsJawActive && this.m_UpperJaw.SymmetryApplicable)
                 {
                     this.m_UpperJaw.MirrorSides(this.m_symmetryType, referenceSymmetrySide, this.m_symmetryCenter, this.m_symmetryNormal);
                 }
-                if (this.m_LowerJaw.IsJawActive && this.m_LowerJaw.SymmetryApplicable)
+                if (this.m_LowerJaw != null && this.m_LowerJaw.IsJawActive && this.m_LowerJaw.SymmetryApplicable)
                 {
                     this.m_LowerJaw.MirrorSides(this.m_symmetryType, referenceSymmetrySide2, this.m_symmetryCenter, this.m_symmetryNormal);
                 }
@@ -1124,11 +1122,11 @@ namespace JawModeling
             }
             if (this.m_EnforceControlPointSelectionSymmetry)
             {
-                if (this.m_UpperJaw.IsJawActive && this.m_UpperJaw.SymmetryApplicable)
+                if (this.m_UpperJaw != null && this.m_UpperJaw.IsJawActive && this.m_UpperJaw.SymmetryApplicable)
                 {
                     this.m_UpperJaw.EnforceControlPointSelectionSymmetry(referenceSymmetrySide, this.m_symmetryType);
                 }
-                if (this.m_LowerJaw.IsJawActive && this.m_LowerJaw.SymmetryApplicable)
+                if (this.m_LowerJaw != null && this.m_LowerJaw.IsJawActive && this.m_LowerJaw.SymmetryApplicable)
                 {
                     this.m_LowerJaw.EnforceControlPointSelectionSymmetry(referenceSymmetrySide2, this.m_symmetryType);
                 }
@@ -1136,11 +1134,11 @@ namespace JawModeling
             }
             if (this.m_ForcePlaneSymmetry)
             {
-                if (this.m_UpperJaw.IsJawActive && this.m_UpperJaw.SymmetryApplicable)
+                if (this.m_UpperJaw != null && this.m_UpperJaw.IsJawActive && this.m_UpperJaw.SymmetryApplicable)
                 {
                     this.m_UpperJaw.MirrorSides(this.m_symmetryType, referenceSymmetrySide, this.m_symmetryCenter, this.m_symmetryNormal);
                 }
-                if (this.m_LowerJaw.IsJawActive && this.m_LowerJaw.SymmetryApplicable)
+                if (this.m_LowerJaw != null && this.m_LowerJaw.IsJawActive && this.m_LowerJaw.SymmetryApplicable)
                 {
                     this.m_LowerJaw.MirrorSides(this.m_symmetryType, referenceSymmetrySide2, this.m_symmetryCenter, this.m_symmetryNormal);
                 }
