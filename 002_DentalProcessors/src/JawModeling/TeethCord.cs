@@ -323,13 +323,13 @@ namespace JawModeling
                     {
                         m_IDsOfFTPsInCord = new List<int>();
                     }
+                    m_IDsOfFTPsInCord.Clear();
                     int index1 = 0;
                     if (0 < m_JawFTPsInCord.Count)
                     {
                         do
                         {
-                            // The ids are appended to the existing list, so they are 0 … Count-1
-                            // only when the list starts out empty.
+                            // The list is emptied first, so the ids are 0 … Count-1.
                             m_IDsOfFTPsInCord.Add(index1);
                             ++index1;
                         }
