@@ -336,6 +336,9 @@ namespace JawModelingHelper
                 m_TPsInUpperJaw = new List<ToothPart>();
                 m_AllApplicableTeeth = new List<Tooth>();
 
+                if (m_AllApplicableToothParts != null)
+                    foreach (var oldTp in m_AllApplicableToothParts)
+                        oldTp.OnMouseDownObject -= this._OnViewerObjectMouseDown;
                 m_AllApplicableToothParts = new List<ToothPart>();
                 m_AllApplicableToothParts.AddRange(applicableToothParts);
 
@@ -395,6 +398,7 @@ namespace JawModelingHelper
                     bool res = tpi.Init(false, false);
                     if (!res)
                     {
+                        tpi.Dispose();
                         GC.KeepAlive(this);
                         return false;
                     }
@@ -408,6 +412,7 @@ namespace JawModelingHelper
                     bool res = tpi.Init(false, false);
                     if (!res)
                     {
+                        tpi.Dispose();
                         GC.KeepAlive(this);
                         return false;
                     }
@@ -1258,7 +1263,7 @@ namespace JawModelingHelper
                 // A pivot point together with its part takes priority over whatever lies under the
                 // cursor. Only without one is the first object under the cursor used, and then
                 // only if freeforming is allowed for it.
-                if (m_ActingPivotPoint != Vec3.NaN && m_ActingPivotPointTP != null)
+                if (!m_ActingPivotPoint.isNaN && m_ActingPivotPointTP != null)
                 {
                     referenceTP = m_ActingPivotPointTP;
                 }
