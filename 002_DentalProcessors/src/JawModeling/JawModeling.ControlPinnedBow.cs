@@ -83,7 +83,7 @@ namespace JawModeling
             // bow counts as in bounds.
             if (this.m_startFTP != null && this.m_endFTP != null)
             {
-                if (m_ControlPinnedBowSpline == null) { return true; }
+                if (m_ControlPinnedBowSpline == null || m_ControlPinnedBowSpline.ControlPointCount == 0) { return true; }
 
                 DentalBaseDotNet.Vec3 origin = this.m_startFTP.BaseToothPart.GetMeshData_Point("FixedBowToothPartCenter", true).Value;
                 int nearestPoint1 = 0; int nearestSegment1 = 0;
