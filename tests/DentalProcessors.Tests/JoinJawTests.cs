@@ -158,5 +158,28 @@ namespace DentalProcessors.Tests
             }
             Assert.Equal(new[] { 2.0, 0, 0 }, parts.ConvertAll(p => p.MatrixToWorld.Mult(Vec3.Zero).z));
         }
+
+        [Fact]
+        public void P33_PinningAToothOnAnActiveChainDropsItsBackupSoTheNewStateIsStored()
+        {
+            var scene = new Scene();
+            var canine = new Tooth(13) { ReconstructionType = ReconstructionType.ProstheticTooth };
+            scene.Jaw.AddTooth(canine);
+            var parts = new List<ToothPart>();
+            foreach (double x in new[] { 0.0, 2 })
+                parts.Add(Part(ToothPartType.ModelBuilder, scene, Tetrahedron(x, 0), TetrahedronTriangles));
+            parts.ForEach(canine.AddPart);
+            using (var jaw = new JawModeling.UpperJaw { JawChainModeType = JawModelingHelper.TeethChainModeType.Scalable })
+            {
+                jaw.Init(scene, parts, null);
+                JawModeling.JawChain chain = jaw.GetJawChain();
+                // As the placement step does: the chain is switched on once its teeth are pinned.
+                chain.ChainActive = true;
+                parts[0].Backup_StoreData(false);
+                chain.FTPsInChain[0].IsFixed = true;
+            }
+            Assert.Equal(-1, parts[0].Backup_FindBackupID());
+            Assert.Equal(1, parts[0].GetMeshData_Int("ChainLockedToothPart"));
+        }
     }
 }
