@@ -76,8 +76,7 @@ namespace DentalProcessors
 				GC.KeepAlive(this);
 				return result;
 			}
-            bool? result2 = default;
-			return result2;
+			return null;
 		}
 	}
 }

@@ -50,12 +50,12 @@ public partial class HelperOnTheFlyFreeforming : IDisposable
 			}
 			if (AnyTeethInJaw(JawType.UPPER, this.m_ReactingTPs))
 			{
-				List<ToothPart> list = jaw.AllPartsOfType(GetAllowedAntagonistPartTypes(null, OrthoPlanningMode), true);
+				List<ToothPart> antagonistParts = jaw.AllPartsOfType(GetAllowedAntagonistPartTypes(null, OrthoPlanningMode), true);
 				// If the jaw has no allowed antagonist parts, the upper slot is left as passed in
 				// rather than nulled.
-				if (list != null && list.Count > 0)
+				if (antagonistParts != null && antagonistParts.Count > 0)
 				{
-					antagonistInUpperJaw.OffsetDirection = OnTheFlyAntagonistInfo.GetAxisOcclusalForScanPart(list[0]);
+					antagonistInUpperJaw.OffsetDirection = OnTheFlyAntagonistInfo.GetAxisOcclusalForScanPart(antagonistParts[0]);
 					// Reacting teeth in the upper jaw are paired with the lower-jaw imprint. The
 					// lower branch below mirrors this.
 					ViewerObject virtualImprint = GetVirtualImprint(dat, JawType.LOWER, jaw, this.m_ReactingTPs[0].Viewer);
@@ -75,8 +75,8 @@ public partial class HelperOnTheFlyFreeforming : IDisposable
 							// Hidden while it is styled; it is shown only if visibleInViewer asks
 							// for it below.
 							virtualImprint.Visible = false;
-							Color color = (virtualImprint.ColorAmbient = Config.ColorParams.GetColor("VirtualJawImprint_Articulator_UpperJaw"));
-							Color color2 = (virtualImprint.ColorDiffuse = Config.ColorParams.GetColor("VirtualJawImprint_Articulator_UpperJaw"));
+							virtualImprint.ColorAmbient = Config.ColorParams.GetColor("VirtualJawImprint_Articulator_UpperJaw");
+							virtualImprint.ColorDiffuse = Config.ColorParams.GetColor("VirtualJawImprint_Articulator_UpperJaw");
 							Color colorDiffuseAndSpecular = Config.ColorParams.GetColor("VirtualJawImprint_Articulator_UpperJaw");
 							virtualImprint.SetColorDiffuseAndSpecular(colorDiffuseAndSpecular);
 							virtualImprint.Opacity = 0.4;
@@ -107,36 +107,36 @@ public partial class HelperOnTheFlyFreeforming : IDisposable
 			}
 			if (AnyTeethInJaw(JawType.LOWER, this.m_ReactingTPs))
 			{
-				List<ToothPart> list2 = jaw.AllPartsOfType(GetAllowedAntagonistPartTypes(null, OrthoPlanningMode), false);
-				if (list2 != null && list2.Count > 0)
+				List<ToothPart> antagonistParts = jaw.AllPartsOfType(GetAllowedAntagonistPartTypes(null, OrthoPlanningMode), false);
+				if (antagonistParts != null && antagonistParts.Count > 0)
 				{
-					antagonistInLowerJaw.OffsetDirection = OnTheFlyAntagonistInfo.GetAxisOcclusalForScanPart(list2[0]);
-					ViewerObject virtualImprint2 = GetVirtualImprint(dat, JawType.UPPER, jaw, this.m_ReactingTPs[0].Viewer);
-					if (virtualImprint2 != null)
+					antagonistInLowerJaw.OffsetDirection = OnTheFlyAntagonistInfo.GetAxisOcclusalForScanPart(antagonistParts[0]);
+					ViewerObject virtualImprint = GetVirtualImprint(dat, JawType.UPPER, jaw, this.m_ReactingTPs[0].Viewer);
+					if (virtualImprint != null)
 					{
 						if (cutByBB)
 						{
-							OBox3 extendedAxisLengthOffset2 = this.m_ReactingTPs[0].GetBoundingBoxO_XY(this.m_ReactingTPs[0].AxisOcclusal).GetExtendedAxisLengthOffset(Config.ApplicationSettings.CutBBAxisOffset);
-							MeshFactoryDotNet.CutMeshByBox(virtualImprint2, extendedAxisLengthOffset2, false);
+							OBox3 extendedAxisLengthOffset = this.m_ReactingTPs[0].GetBoundingBoxO_XY(this.m_ReactingTPs[0].AxisOcclusal).GetExtendedAxisLengthOffset(Config.ApplicationSettings.CutBBAxisOffset);
+							MeshFactoryDotNet.CutMeshByBox(virtualImprint, extendedAxisLengthOffset, false);
 						}
 						if (addToViewer)
 						{
-							virtualImprint2.IsAddedToViewer = true;
-							virtualImprint2.Visible = false;
-							Color color3 = (virtualImprint2.ColorAmbient = Config.ColorParams.GetColor("VirtualJawImprint_Articulator_LowerJaw"));
-							Color color4 = (virtualImprint2.ColorDiffuse = Config.ColorParams.GetColor("VirtualJawImprint_Articulator_LowerJaw"));
-							Color colorDiffuseAndSpecular2 = Config.ColorParams.GetColor("VirtualJawImprint_Articulator_LowerJaw");
-							virtualImprint2.SetColorDiffuseAndSpecular(colorDiffuseAndSpecular2);
-							virtualImprint2.Opacity = 0.4;
-							virtualImprint2.RenderMaterial_FreeformingAllowed = null;
-							virtualImprint2.NameShort = "VirtualJawImprint_Articulator_LowerJaw";
-							virtualImprint2.VisibilityGroupName = "VirtualJawImprints" + "\\" + "VirtualJawImprint_Articulator_LowerJaw" + "$";
+							virtualImprint.IsAddedToViewer = true;
+							virtualImprint.Visible = false;
+							virtualImprint.ColorAmbient = Config.ColorParams.GetColor("VirtualJawImprint_Articulator_LowerJaw");
+							virtualImprint.ColorDiffuse = Config.ColorParams.GetColor("VirtualJawImprint_Articulator_LowerJaw");
+							Color colorDiffuseAndSpecular = Config.ColorParams.GetColor("VirtualJawImprint_Articulator_LowerJaw");
+							virtualImprint.SetColorDiffuseAndSpecular(colorDiffuseAndSpecular);
+							virtualImprint.Opacity = 0.4;
+							virtualImprint.RenderMaterial_FreeformingAllowed = null;
+							virtualImprint.NameShort = "VirtualJawImprint_Articulator_LowerJaw";
+							virtualImprint.VisibilityGroupName = "VirtualJawImprints" + "\\" + "VirtualJawImprint_Articulator_LowerJaw" + "$";
 						}
 						if (visibleInViewer)
 						{
-							virtualImprint2.Visible = true;
+							virtualImprint.Visible = true;
 						}
-						if (!antagonistInLowerJaw.Init(virtualImprint2, OnTheFlyAntagonistInfoType.THE_ARTICULATOR_STATIC, null, scanOffset, null, true))
+						if (!antagonistInLowerJaw.Init(virtualImprint, OnTheFlyAntagonistInfoType.THE_ARTICULATOR_STATIC, null, scanOffset, null, true))
 						{
 							antagonistInLowerJaw?.Dispose();
 							antagonistInLowerJaw = null;

@@ -635,10 +635,10 @@ namespace HelperOnTheFlyFreeforming
         {
             // The delegate is copied first, so an unsubscribe between the null check and the call
             // cannot lead to a null invoke.
-            var obj = azod;
-            if (obj != null)
+            var handler = azod;
+            if (handler != null)
             {
-                obj(value0, value1);
+                handler(value0, value1);
             }
         }
 
