@@ -35,7 +35,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P12_InsertionDirectionGivesTheBridgeItsAxisAndMakesTheBottomsAgain()
+        public void InsertionDirectionGivesTheBridgeItsAxisAndMakesTheBottomsAgain()
         {
             var (exit, output) = Start.Run("ThimbleCrownInsertionDirectionProcessor", BottomsCase);
             Assert.Equal(0, exit);
@@ -63,7 +63,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P13_InlayBottomStopsAtItsLicenceAndBehindItOffsetsTheMarginByGapAndSpacing()
+        public void InlayBottomStopsAtItsLicenceAndBehindItOffsetsTheMarginByGapAndSpacing()
         {
             var (exit, output) = Start.Run("InlayBottomProcessor", BottomsCase);
             Assert.Equal(3, exit);
@@ -88,7 +88,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P13_InlayBottomUnattendedSetsUnsetBordersToZeroAndKeepsSetOnes()
+        public void InlayBottomUnattendedSetsUnsetBordersToZeroAndKeepsSetOnes()
         {
             Tooth t = LoadTooth(16);
             using (var inlay = new InlayBottomProcessor())
@@ -104,7 +104,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P13_PostBottomStopsAtItsLicenceAndBehindItFollowsThePostAxis()
+        public void PostBottomStopsAtItsLicenceAndBehindItFollowsThePostAxis()
         {
             var (exit, output) = Start.Run("PostBottomProcessor", BottomsCase);
             Assert.Equal(3, exit);
@@ -129,7 +129,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P13_ThimbleBottomFollowsTheThimbleModelsAxisAndTheToothsInsertionAxisStays()
+        public void ThimbleBottomFollowsTheThimbleModelsAxisAndTheToothsInsertionAxisStays()
         {
             Tooth t = LoadTooth(16);
             var model = new ToothPart(ToothPartType.Model_ThimbleModel, t[ToothPartType.MarginMerged].Scene) { AxisOcclusal = new Vec3(0, 0.2, 1) };
@@ -142,7 +142,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P13_CrownBottomGivesTheOcclusalSpacingToSurfacesFacingAlongTheAxisOnly()
+        public void CrownBottomGivesTheOcclusalSpacingToSurfacesFacingAlongTheAxisOnly()
         {
             Tooth t = LoadTooth(13);
             t.RemovePartByType(ToothPartType.CrownBottom);
@@ -169,7 +169,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P12_UpdatingBottomsMakesCrownBottomsAgainAndReportsTeethWithoutOne()
+        public void UpdatingBottomsMakesCrownBottomsAgainAndReportsTeethWithoutOne()
         {
             Tooth withBottom = LoadTooth(13), withoutBottom = LoadTooth(16);
             var marker = new ToothPart(ToothPartType.MinThickness, withBottom[ToothPartType.CrownBottom].Scene);
@@ -183,7 +183,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P12_BridgeAxisAndProblematicInsertion()
+        public void BridgeAxisAndProblematicInsertion()
         {
             var insertion = new InsertionDirectionProcessor();
             Tooth a = LoadTooth(13), b = LoadTooth(15);
@@ -219,7 +219,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P12_AxesOfDifferentTeethConflictBeyondTheInsertionLimit()
+        public void AxesOfDifferentTeethConflictBeyondTheInsertionLimit()
         {
             Tooth a = LoadTooth(13), b = LoadTooth(15);
             a.AxisInsertion = new Vec3(0, 0, 1);
@@ -243,7 +243,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public unsafe void P13_ProstheticToothLibraryModelIsAHiddenCopyMadeOnce()
+        public unsafe void ProstheticToothLibraryModelIsAHiddenCopyMadeOnce()
         {
             Tooth t = LoadTooth(21);
             Assert.Null(AdaptProstheticBaseProcessor.CreateProstheticToothLibraryModelBeforeAdaptOrFreeform(t, true));
@@ -280,7 +280,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P12_MarginStepMakesThePreparationInsideTheMarginOfTheScan()
+        public void MarginStepMakesThePreparationInsideTheMarginOfTheScan()
         {
             var (exit, output) = Start.Run("CorrectPreparationMarginProcessor", MarginCase);
             Assert.Equal(0, exit);
@@ -319,7 +319,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P12_NewPreparationMakesTheCrownBottomAgainUnlessTheStepSaysNot()
+        public void NewPreparationMakesTheCrownBottomAgainUnlessTheStepSaysNot()
         {
             foreach (bool allow in new[] { true, false })
             {
@@ -338,7 +338,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P12_MarginStepMakesNothingWithoutAMarginOrAnAxis()
+        public void MarginStepMakesNothingWithoutAMarginOrAnAxis()
         {
             Tooth t = LoadDie();
             using (var margin = new PreparationMarginProcessor())
@@ -360,7 +360,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P12_CorrectMarginIsOfferedForOneScannedNaturalToothOnly()
+        public void CorrectMarginIsOfferedForOneScannedNaturalToothOnly()
         {
             Tooth t = LoadDie();
             using (var correct = new CorrectPreparationMarginProcessor())
@@ -381,7 +381,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P13_PostPreparationStopsAtItsLicenceAndBehindItMarksThePostModelForTheBottoms()
+        public void PostPreparationStopsAtItsLicenceAndBehindItMarksThePostModelForTheBottoms()
         {
             bool permitted = DentalData.Config.ApplicationSettings.PermitEndoCrownDesign;
             try
@@ -415,7 +415,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P13_EndoCrownPreparationWorksOnTheRegionAroundThePostCavityAndRemovesItAfterwards()
+        public void EndoCrownPreparationWorksOnTheRegionAroundThePostCavityAndRemovesItAfterwards()
         {
             bool permitted = DentalData.Config.ApplicationSettings.PermitEndoCrownDesign;
             try
@@ -470,7 +470,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P12_InsertionEditorShowsEachToothAgainstTheBridgeAxisAndReportsConflicts()
+        public void InsertionEditorShowsEachToothAgainstTheBridgeAxisAndReportsConflicts()
         {
             List<Tooth> bridge = BridgeOf13And15();
             bridge[0].AxisInsertion = new Vec3(0, 0, 1);
@@ -503,7 +503,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P12_ReferenceToothReplacesTheBridgeAxisUntilItIsCleared()
+        public void ReferenceToothReplacesTheBridgeAxisUntilItIsCleared()
         {
             List<Tooth> bridge = BridgeOf13And15();
             bridge[0].AxisInsertion = new Vec3(0, 0, 1);
@@ -526,7 +526,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P12_InsertionEditorLeavesTeethWithoutBottomAlone()
+        public void InsertionEditorLeavesTeethWithoutBottomAlone()
         {
             List<Tooth> bridge = BridgeOf13And15();
             bridge[1].RemovePartByType(ToothPartType.CrownBottom);
@@ -540,7 +540,7 @@ namespace DentalProcessors.Tests
         private static string OffsetCase => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", "offset", "offset.case");
 
         [Fact]
-        public void P11_OffsetCopingRunsOnTheOffsetToothAndChangesNoPart()
+        public void OffsetCopingRunsOnTheOffsetToothAndChangesNoPart()
         {
             var (exit, output) = Start.Run("OffsetCopingProcessor", OffsetCase);
             Assert.Equal(0, exit);
@@ -549,7 +549,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P11_OffsetStepsOfferNothingWhenCopingsAreSwitchedOffOrTheInlayIsNotLicensed()
+        public void OffsetStepsOfferNothingWhenCopingsAreSwitchedOffOrTheInlayIsNotLicensed()
         {
             List<Tooth> teeth = ProcessorHost.CaseFile.Load(OffsetCase).Jaw.Teeth;
             bool noCopings = DentalData.Config.ApplicationSettings.NoCopings;
@@ -579,7 +579,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P12_InsertionDirectionEditObjectShowsOneArrowForAllTeethOrOnePerTooth()
+        public void InsertionDirectionEditObjectShowsOneArrowForAllTeethOrOnePerTooth()
         {
             List<Tooth> bridge = BridgeOf13And15();
             Vec3 up = new Vec3(0, 0, 1), tilted = new Vec3(0, 0.6, 0.8);

@@ -19,7 +19,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P9_ConnectorJoinsTheBridgeByATubeBetweenTheCrownFronts()
+        public void ConnectorJoinsTheBridgeByATubeBetweenTheCrownFronts()
         {
             // The connector step asks no licence: the start runs it; both teeth hold the one connector.
             var (exit, output) = Start.Run("ConnectorProcessor", BridgeCase);
@@ -53,7 +53,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P9_ConnectorThinnerThanTheBridgeMinimumIsReported()
+        public void ConnectorThinnerThanTheBridgeMinimumIsReported()
         {
             Jaw jaw = LoadJaw();
             Tooth t45 = jaw.Teeth.Single(t => t.ToothNumber == 45), t46 = jaw.Teeth.Single(t => t.ToothNumber == 46);
@@ -64,7 +64,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P9_ConnectorSizeCheckPassesOverAToothOnTheGingivaWithoutAPartToConnect()
+        public void ConnectorSizeCheckPassesOverAToothOnTheGingivaWithoutAPartToConnect()
         {
             Jaw jaw = LoadJaw();
             Tooth t45 = jaw.Teeth.Single(t => t.ToothNumber == 45), t46 = jaw.Teeth.Single(t => t.ToothNumber == 46);
@@ -77,7 +77,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P9_ConnectorIsMeasuredInsideItsTubeFollowsItsPartsAndToothToToothHasASize()
+        public void ConnectorIsMeasuredInsideItsTubeFollowsItsPartsAndToothToToothHasASize()
         {
             Jaw jaw = LoadJaw();
             Tooth t45 = jaw.Teeth.Single(t => t.ToothNumber == 45), t46 = jaw.Teeth.Single(t => t.ToothNumber == 46);

@@ -14,7 +14,7 @@ namespace DentalProcessors.Tests
     public class CoreTests
     {
         [Fact]
-        public void P1_StartRunsAProcessorByClassName()
+        public void StartRunsAProcessorByClassName()
         {
             var (exit, output) = Start.Run("SelectNextStepProcessor", Start.CrownCase);
             Assert.Equal(0, exit);
@@ -24,7 +24,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P1_StartRefusesUnlicensedProcessorAndReportsBadCalls()
+        public void StartRefusesUnlicensedProcessorAndReportsBadCalls()
         {
             var refused = Start.Run("ReconstructionSelectionProcessor", Start.CrownCase);
             Assert.Equal(3, refused.Exit);
@@ -45,7 +45,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P1_ServiceFactoryHandsOutOnlyInProcessServices()
+        public void ServiceFactoryHandsOutOnlyInProcessServices()
         {
             var (exit, output) = Start.Run("InProcessServiceFactory", Start.CrownCase);
             Assert.Equal(0, exit);
@@ -55,7 +55,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public unsafe void P1_NativeHandlesReleaseTheirObjectOnce()
+        public unsafe void NativeHandlesReleaseTheirObjectOnce()
         {
             IMesh* mesh = IMesh.Create(3, 1);
             IMesh.AddRef(mesh);
@@ -68,7 +68,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public unsafe void P1_WideStringContextNodeMarshalsTheString()
+        public unsafe void WideStringContextNodeMarshalsTheString()
         {
             char* text;
             using (var node = new msclr.interop.wide_string_context_node(&text, "Zahn 11"))
@@ -78,7 +78,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P1_RandomTransformStaysWithinTheTranslationBound()
+        public void RandomTransformStaysWithinTheTranslationBound()
         {
             for (int draw = 0; draw < 20; draw++)
             {
@@ -95,7 +95,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P2_ReconstructionSelectionTakesTheScannedToothZeroFirst()
+        public void ReconstructionSelectionTakesTheScannedToothZeroFirst()
         {
             var scene = ProcessorHost.CaseFile.Load(Start.CrownCase);
             var processor = new ReconstructionSelectionProcessor();
@@ -112,7 +112,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P2_ToothColorSelectionNeedsAPartOfExactlyOneTooth()
+        public void ToothColorSelectionNeedsAPartOfExactlyOneTooth()
         {
             var scene = ProcessorHost.CaseFile.Load(Start.CrownCase);
             var processor = new ToothColorSelectionProcessor();
@@ -126,7 +126,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P2_SelectNextStepUndoRestoresTheWorkflowFlags()
+        public void SelectNextStepUndoRestoresTheWorkflowFlags()
         {
             var scene = ProcessorHost.CaseFile.Load(Start.CrownCase);
             var processor = new SelectNextStepProcessor { ApplicableTeeth = scene.Jaw.Teeth.ToList() };
@@ -141,7 +141,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P3_SaveSceneWritesACaseThatLoadsAgain()
+        public void SaveSceneWritesACaseThatLoadsAgain()
         {
             string dir = Start.NewTempDir();
             var (exit, output) = Start.Run("SaveSceneProcessor", Start.CrownCase, "--out", dir);
@@ -172,7 +172,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P3_ExportWritesEachPartAsStl()
+        public void ExportWritesEachPartAsStl()
         {
             string dir = Start.NewTempDir();
             var (exit, output) = Start.Run("ExportToothPartProcessor", Start.CrownCase, "--out", dir);

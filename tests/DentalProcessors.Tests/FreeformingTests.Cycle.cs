@@ -14,7 +14,7 @@ namespace DentalProcessors.Tests
         private static string Case(string name) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", name, name + ".case");
 
         [Fact]
-        public void P35_GingivaFreeformFinishesTheGingivaTopOfThePontic()
+        public void GingivaFreeformFinishesTheGingivaTopOfThePontic()
         {
             var (exit, output) = Start.Run("FreeformGingivaProcessor", Case("gingiva"));
             Assert.Equal(0, exit);
@@ -25,7 +25,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P36_LibraryModelWaxUpIsRefusedWithoutItsLicenceAndTakesEveryTooth()
+        public void LibraryModelWaxUpIsRefusedWithoutItsLicenceAndTakesEveryTooth()
         {
             var (exit, output) = Start.Run("LibraryModelWaxUpProcessor", Case("library"));
             Assert.Equal(3, exit);
@@ -38,7 +38,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P36_LibraryBowInfoTakesTheBowOfTheLibraryAndMovesAToothBetweenBows()
+        public void LibraryBowInfoTakesTheBowOfTheLibraryAndMovesAToothBetweenBows()
         {
             string dir = Start.NewTempDir();
             string libDir = DentalData.Config.ApplicationSettings.LibDir;
@@ -74,7 +74,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P36_LibrarySwitchKeepsEveryModelWhenTheNewLibraryMissesOne()
+        public void LibrarySwitchKeepsEveryModelWhenTheNewLibraryMissesOne()
         {
             string dir = Start.NewTempDir();
             string libDir = DentalData.Config.ApplicationSettings.LibDir;
@@ -100,7 +100,7 @@ namespace DentalProcessors.Tests
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
-        public void P36_BridgeModeFitsTheNewLibrarysModelOntoTheOneItReplaces(bool withoutAxes)
+        public void BridgeModeFitsTheNewLibrarysModelOntoTheOneItReplaces(bool withoutAxes)
         {
             string dir = Start.NewTempDir();
             string libDir = DentalData.Config.ApplicationSettings.LibDir;
@@ -130,7 +130,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P36_BowModeCarriesTheUsersMoveOfTheModelIntoTheNewBow()
+        public void BowModeCarriesTheUsersMoveOfTheModelIntoTheNewBow()
         {
             string dir = Start.NewTempDir();
             string libDir = DentalData.Config.ApplicationSettings.LibDir;

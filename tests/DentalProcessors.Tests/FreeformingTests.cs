@@ -27,7 +27,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P35_FreeformingOncePerPartFinalizesAGingivaSharedByTeethOnce()
+        public void FreeformingOncePerPartFinalizesAGingivaSharedByTeethOnce()
         {
             // Asked to, as the freeform steps ask the base, the gingiva of 31-33 is finalized (and reported changed) once.
             var scene = new Scene();
@@ -43,7 +43,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P35_DistanceTextureScalesSignedDistancesIntoTheRange()
+        public void DistanceTextureScalesSignedDistancesIntoTheRange()
         {
             var scene = new Scene();
             // The floor triangle faces up (+z); the points lie 1 above it, on it and 0.5 below it.
@@ -65,7 +65,7 @@ namespace DentalProcessors.Tests
             private static string LibraryCase => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", "library", "library.case");
 
         [Fact]
-        public void P36_SaveToothLibraryModelWritesTheEditedModelBackToItsFile()
+        public void SaveToothLibraryModelWritesTheEditedModelBackToItsFile()
         {
             // A copy of the case, as the step writes into the library folder.
             string dir = Start.NewTempDir();
@@ -81,7 +81,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P36_OnlyModelsWithAValidInitialPlacementAreSaved()
+        public void OnlyModelsWithAValidInitialPlacementAreSaved()
         {
             var scene = ProcessorHost.CaseFile.Load(LibraryCase);
             Tooth t11 = scene.Jaw.Teeth[0];
@@ -97,7 +97,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P36_LibraryBowInfoNumbersTheArchAndMovesNothingWithoutALibrary()
+        public void LibraryBowInfoNumbersTheArchAndMovesNothingWithoutALibrary()
         {
             Assert.Equal(7, HelperToothLibrarySwitch.ToothLibraryBowInfo.GetIDForTooth(new Tooth(11)));
             Assert.Equal(8, HelperToothLibrarySwitch.ToothLibraryBowInfo.GetIDForTooth(new Tooth(21)));
@@ -116,7 +116,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P35_GingivaFollowsTheToothModelsByDistance()
+        public void GingivaFollowsTheToothModelsByDistance()
         {
             var scene = new Scene();
             var t11 = new Tooth(11);
@@ -144,7 +144,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P35_DiscreteRotationSnapsToTheSymmetrySteps()
+        public void DiscreteRotationSnapsToTheSymmetrySteps()
         {
             var scene = new Scene();
             ToothPart part = Part(ToothPartType.AnatomicPart, scene, new double[] { 1, 0, 0, 0, 1, 0, 0, 0, 1 }, 0, 1, 2);
@@ -174,7 +174,7 @@ namespace DentalProcessors.Tests
             }
         }
         [Fact]
-        public unsafe void P35_OnTheFlyDataFindsAndRepairsCrossingTriangles()
+        public unsafe void OnTheFlyDataFindsAndRepairsCrossingTriangles()
         {
             var scene = new Scene();
             // Two triangles far apart, and a third one that the second's edge pierces.
@@ -200,7 +200,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P35_AbrasionCutsAlongTheToothsAxisWhenThePartHasNone()
+        public void AbrasionCutsAlongTheToothsAxisWhenThePartHasNone()
         {
             var scene = new Scene();
             var tooth = new Tooth(42) { AxisOcclusal = Vec3.AxisZ };

@@ -10,7 +10,7 @@ namespace DentalProcessors.Tests
     public partial class GuidesTests
     {
         [Fact]
-        public void P23_GuideBottomStopsAtItsLicenceCheck()
+        public void GuideBottomStopsAtItsLicenceCheck()
         {
             foreach (string step in new[] { "SurgicalGuideBottomProcessor", "FixationGuideBottomProcessor", "MasterGuideBottomProcessor" })
             {
@@ -21,7 +21,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P23_GuideBottomShowsTheUndercutsAgainstTheInsertionDirection()
+        public void GuideBottomShowsTheUndercutsAgainstTheInsertionDirection()
         {
             Scene scene = LoadGuides();
             Jaw jaw = scene.Jaw;

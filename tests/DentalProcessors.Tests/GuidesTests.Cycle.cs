@@ -11,7 +11,7 @@ namespace DentalProcessors.Tests
     public partial class GuidesTests
     {
         [Fact]
-        public void P23_GuideMergeStopsAtItsLicenceAndBehindItRecordsTheMergedGuides()
+        public void GuideMergeStopsAtItsLicenceAndBehindItRecordsTheMergedGuides()
         {
             foreach (string step in new[] { "SurgicalGuideMergePartsProcessor", "SurgicalGuideMergeFixationGuideProcessor", "SurgicalGuideFreeformMergedProcessor", "SurgicalGuideFreeformMergedFixationGuideProcessor" })
             {
@@ -37,7 +37,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P23_GuideMergesMakeThePartTheyNameFromTheGuidesParts()
+        public void GuideMergesMakeThePartTheyNameFromTheGuidesParts()
         {
             Scene scene = LoadGuides();
             Tooth t46 = Tooth(scene, 46), t36 = Tooth(scene, 36);
@@ -70,7 +70,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P23_GuideFreeformTellsWhetherStackedGuidesIntersect()
+        public void GuideFreeformTellsWhetherStackedGuidesIntersect()
         {
             Scene scene = LoadGuides();
             ToothPart baseGuide = Plate(scene, Tooth(scene, 46), ToothPartType.SurgicalGuideMergedGuideRoot);

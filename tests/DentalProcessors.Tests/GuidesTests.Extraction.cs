@@ -12,7 +12,7 @@ namespace DentalProcessors.Tests
     public partial class GuidesTests
     {
         [Fact]
-        public void P23_GuideSurfaceExtractionStopsAtItsLicenceCheck()
+        public void GuideSurfaceExtractionStopsAtItsLicenceCheck()
         {
             foreach (string step in new[] { "ExtractSurgicalGuideBottomProcessor", "SurgicalGuideExtractGingivaContactSurfaceForStaticJawProcessor", "SurgicalGuideExtractGingivaContactSurfaceForMovingJawProcessor", "FixationGuideExtractGingivaContactSurfaceProcessor" })
             {
@@ -27,7 +27,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P23_GuideSurfaceIsExtractedFromTheGuidesBaseMesh()
+        public void GuideSurfaceIsExtractedFromTheGuidesBaseMesh()
         {
             Scene scene = LoadGuides();
             Jaw jaw = scene.Jaw;
@@ -58,7 +58,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P23_ExtractedSurfaceTypeFollowsThePlanning()
+        public void ExtractedSurfaceTypeFollowsThePlanning()
         {
             Scene scene = LoadGuides();
             Jaw jaw = scene.Jaw;
@@ -90,7 +90,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P23_GingivaContactSurfaceStepsKeepToTheirJaw()
+        public void GingivaContactSurfaceStepsKeepToTheirJaw()
         {
             Scene scene = LoadGuides();
             Jaw jaw = scene.Jaw;

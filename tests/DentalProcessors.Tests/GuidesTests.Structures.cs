@@ -50,7 +50,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P23_GuideStructuresStepsStopAtTheirLicenceCheck()
+        public void GuideStructuresStepsStopAtTheirLicenceCheck()
         {
             foreach (string step in new[] { "SurgicalGuideAddRemoveStructuresProcessor", "SurgicalGuideAttachmentsForFixationGuideProcessor" })
             {
@@ -65,7 +65,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P23_DefaultGuideLayersAreMadeOfTheWorkingJawsParts()
+        public void DefaultGuideLayersAreMadeOfTheWorkingJawsParts()
         {
             var guide = GuideWithMounts();
             Jaw jaw = guide.Scene.Jaw;
@@ -91,7 +91,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P23_StackedGuideLayerGivesBackItsPartsWhenUnstacked()
+        public void StackedGuideLayerGivesBackItsPartsWhenUnstacked()
         {
             var guide = GuideWithMounts();
             using (guide.Step)
@@ -115,7 +115,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P23_GuideAttachmentsAndTextsAreSavedWithTheirLayers()
+        public void GuideAttachmentsAndTextsAreSavedWithTheirLayers()
         {
             var guide = GuideWithMounts();
             Jaw jaw = guide.Scene.Jaw;
@@ -162,7 +162,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P23_LayersWithAttachmentsOnTheOtherJawAreListedAsInvalid()
+        public void LayersWithAttachmentsOnTheOtherJawAreListedAsInvalid()
         {
             var guide = GuideWithMounts();
             using (guide.Step)
@@ -188,7 +188,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P23_AttachmentPlacementKeepsTheLibrarysConstraints()
+        public void AttachmentPlacementKeepsTheLibrarysConstraints()
         {
             var guide = GuideWithMounts();
             using (guide.Step)
@@ -218,7 +218,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P23_TranslationOnlyAttachmentKeepsItsShapeWhenMoved()
+        public void TranslationOnlyAttachmentKeepsItsShapeWhenMoved()
         {
             var guide = GuideWithMounts();
             using (guide.Step)
@@ -240,7 +240,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P24_FixationGuideAttachmentsKeepTheirOwnSkipAndTakeTheGuidesBase()
+        public void FixationGuideAttachmentsKeepTheirOwnSkipAndTakeTheGuidesBase()
         {
             var guide = GuideWithMounts();
             Jaw jaw = guide.Scene.Jaw;

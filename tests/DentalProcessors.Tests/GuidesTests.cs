@@ -42,7 +42,7 @@ namespace DentalProcessors.Tests
         private static ToothPart Plate(Scene scene, Tooth tooth, ToothPartType type) => Part(new ToothPart(type, scene), tooth, new double[] { 0, 0, 0, 4, 0, 0, 0, 4, 0 }, 0, 1, 2);
 
         [Fact]
-        public void P23_SurgicalGuideStepsStopAtTheirLicenceCheck()
+        public void SurgicalGuideStepsStopAtTheirLicenceCheck()
         {
             foreach (string step in new[] { "SurgicalGuideTopProcessor", "SurgicalGuideSelectBaseMeshProcessor", "SurgicalGuidePillarsProcessor", "SurgicalGuideInfoGenerationProcessor", "SurgicalGuideManufacturingParametersProcessor", "SelectNextStepSurgicalGuideProcessor" })
             {
@@ -64,7 +64,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P24_FixationMasterBoneReductionAndAnchorPinStepsStopAtTheirLicenceCheck()
+        public void FixationMasterBoneReductionAndAnchorPinStepsStopAtTheirLicenceCheck()
         {
             var pin = Start.Run("AnchorPinPositioningProcessor", GuidesCase);
             Assert.Equal(3, pin.Exit);
@@ -83,7 +83,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P23_BaseMeshChoiceIsTakenBackOnUndo()
+        public void BaseMeshChoiceIsTakenBackOnUndo()
         {
             Scene scene = LoadGuides();
             Jaw jaw = scene.Jaw;
@@ -118,7 +118,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P23_AJawDesignedAfterAnUndoneRunIsTakenBackToThatDesignOnTheNextUndo()
+        public void AJawDesignedAfterAnUndoneRunIsTakenBackToThatDesignOnTheNextUndo()
         {
             Scene scene = LoadGuides();
             Jaw jaw = scene.Jaw;
@@ -142,7 +142,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P23_BaseMeshesOfferedDependOnTheGuideTypeAndTheJaw()
+        public void BaseMeshesOfferedDependOnTheGuideTypeAndTheJaw()
         {
             Scene scene = LoadGuides();
             Jaw jaw = scene.Jaw;
@@ -176,7 +176,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P24_FixationGuideIsDesignedOnTheJawItWasRequestedFor()
+        public void FixationGuideIsDesignedOnTheJawItWasRequestedFor()
         {
             Scene scene = LoadGuides();
             Jaw jaw = scene.Jaw;
@@ -203,7 +203,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P23_GuideTopRestoresItsMarginsAndKeepsOneOpen()
+        public void GuideTopRestoresItsMarginsAndKeepsOneOpen()
         {
             Func<bool[], (Scene Scene, ToothPart Top)> guideWithMargins = closed =>
             {
@@ -254,7 +254,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public unsafe void P24_AnchorPinStepTakesBackTheSafetyDistanceAndThePinsParts()
+        public unsafe void AnchorPinStepTakesBackTheSafetyDistanceAndThePinsParts()
         {
             Scene scene = LoadGuides();
             Jaw jaw = scene.Jaw;
@@ -293,7 +293,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P23_ManufacturingParametersTakeAToothWhosePlannedImplantHasItsOutput()
+        public void ManufacturingParametersTakeAToothWhosePlannedImplantHasItsOutput()
         {
             Scene scene = LoadGuides();
             Tooth t36 = Tooth(scene, 36);
@@ -309,7 +309,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P23_PillarDataReachesTheCaseOnlyWhenThePillarStepIsDone()
+        public void PillarDataReachesTheCaseOnlyWhenThePillarStepIsDone()
         {
             Scene scene = LoadGuides();
             Jaw jaw = scene.Jaw;
@@ -346,7 +346,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public unsafe void P24_AnchorPinPillarIsATubeAroundThePinThatKeepsItsValues()
+        public unsafe void AnchorPinPillarIsATubeAroundThePinThatKeepsItsValues()
         {
             Scene scene = LoadGuides();
             Tooth t46 = Tooth(scene, 46);
@@ -391,7 +391,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P23_GuideInfoUndoKeepsTheOutputFlagsWhileGuideFilesExist()
+        public void GuideInfoUndoKeepsTheOutputFlagsWhileGuideFilesExist()
         {
             Scene scene = LoadGuides();
             Jaw jaw = scene.Jaw;

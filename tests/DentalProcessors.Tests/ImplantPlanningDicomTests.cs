@@ -34,7 +34,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P18_WaitForImplantPositionRunsFromTheStart()
+        public void WaitForImplantPositionRunsFromTheStart()
         {
             var (exit, output) = Start.Run("WaitForImplantPositionProcessor", PlanningCase);
             Assert.Equal(0, exit);
@@ -43,7 +43,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P18_ChangeImplantTypeStopsAtItsLicenceAndItsUndoRestoresTheTeeth()
+        public void ChangeImplantTypeStopsAtItsLicenceAndItsUndoRestoresTheTeeth()
         {
             var (exit, output) = Start.Run("ChangeImplantTypeProcessor", PlanningCase);
             Assert.Equal(3, exit);
@@ -67,7 +67,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P18_ChangeImplantTypeLosesPriorityOnceTheTeethHaveTheirImplantTypes()
+        public void ChangeImplantTypeLosesPriorityOnceTheTeethHaveTheirImplantTypes()
         {
             Jaw jaw = LoadPlanningCase();
             bool mode = Config.ApplicationSettings.ImplantPlanningMode;
@@ -103,7 +103,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P20_BoneDensityReferencesAreSetSavedForNextTimeAndUndone()
+        public void BoneDensityReferencesAreSetSavedForNextTimeAndUndone()
         {
             var (exit, output) = Start.Run("BoneDensityReferenceDefinitionProcessor", PlanningCase);
             Assert.Equal(3, exit);
@@ -151,7 +151,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P20_BoneDensityStepOnAJawWithoutDicomSettingsIsOfferedAgainAndUndone()
+        public void BoneDensityStepOnAJawWithoutDicomSettingsIsOfferedAgainAndUndone()
         {
             Jaw jaw = LoadPlanningCase();
             jaw.DicomDataSettings = null;
@@ -166,7 +166,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P20_DensityReferencesOutOfOrderAreFlagged()
+        public void DensityReferencesOutOfOrderAreFlagged()
         {
             Jaw jaw = LoadPlanningCase();
             using (var processor = new BoneDensityReferenceDefinitionProcessor())
@@ -186,7 +186,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P20_DensityThresholdStepStopsAtItsLicence()
+        public void DensityThresholdStepStopsAtItsLicence()
         {
             var (exit, output) = Start.Run("DensityThresholdDefinitionProcessor", PlanningCase);
             Assert.Equal(3, exit);
@@ -196,7 +196,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public unsafe void P21_EditedPlanningMeshesAreMarkedAndTheRegistrationMeshFlagged()
+        public unsafe void EditedPlanningMeshesAreMarkedAndTheRegistrationMeshFlagged()
         {
             var (exit, output) = Start.Run("EditMeshForImplantPlanningProcessor", PlanningCase);
             Assert.Equal(3, exit);
@@ -226,7 +226,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public unsafe void P22_BoneIsReducedInsideTheDrawnMaskAndTheReductionReverted()
+        public unsafe void BoneIsReducedInsideTheDrawnMaskAndTheReductionReverted()
         {
             var (exit, output) = Start.Run("BoneReductionProfileProcessor", PlanningCase);
             Assert.Equal(3, exit);
@@ -275,7 +275,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P22_OutlinesOfTooFewCornersPlaceNoMaskAndFlatMasksAreInvalid()
+        public void OutlinesOfTooFewCornersPlaceNoMaskAndFlatMasksAreInvalid()
         {
             Jaw jaw = LoadPlanningCase();
             using (var processor = new BoneReductionProfileProcessor())
@@ -299,7 +299,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public unsafe void P21_JawboneIsSegmentedAtTheThresholdAndTheToolBoxFiltersIt()
+        public unsafe void JawboneIsSegmentedAtTheThresholdAndTheToolBoxFiltersIt()
         {
             var (exit, output) = Start.Run("JawboneSegmentationProcessor", PlanningCase);
             Assert.Equal(0, exit);
@@ -341,7 +341,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public unsafe void P21_SinusSegmentationMarksEditedSinusMeshesAndTheVolume()
+        public unsafe void SinusSegmentationMarksEditedSinusMeshesAndTheVolume()
         {
             var (exit, output) = Start.Run("DicomSinusSegmentationProcessor", PlanningCase);
             Assert.Equal(0, exit);
@@ -369,7 +369,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P18_ReferenceDirectionsAreCylindersBetweenTheirHandlesAndUndoRestoresThem()
+        public void ReferenceDirectionsAreCylindersBetweenTheirHandlesAndUndoRestoresThem()
         {
             var (exit, output) = Start.Run("DefineReferenceObjectsForImplantPlanningProcessor", PlanningCase);
             Assert.Equal(3, exit);
@@ -411,7 +411,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P19_RegisterDicomStopsAtItsLicenceAndItsUndoPutsTheVolumeTheNerveAndTheMatricesBack()
+        public void RegisterDicomStopsAtItsLicenceAndItsUndoPutsTheVolumeTheNerveAndTheMatricesBack()
         {
             var (exit, output) = Start.Run("RegisterDicomProcessor", PlanningCase);
             Assert.Equal(3, exit);
@@ -447,7 +447,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P19_RegisterDicomMarksTheVolumeUsedAndClearsTheBestFitLabelsWhenAccepted()
+        public void RegisterDicomMarksTheVolumeUsedAndClearsTheBestFitLabelsWhenAccepted()
         {
             Jaw jaw = LoadPlanningCase();
             ToothPart scan = jaw.AllPartsOfType(ToothPartType.LowerJawScan)[0];
@@ -465,7 +465,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P19_RegisterDicomTakesOnlyTheTeethOfTheJawChosenForPlanning()
+        public void RegisterDicomTakesOnlyTheTeethOfTheJawChosenForPlanning()
         {
             Jaw jaw = LoadPlanningCase();
             var upper = new Tooth(16);
@@ -483,7 +483,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P19_GoingBackToTheThreePointResultMovesThePartsBackUnlessTheBestFitIsKept()
+        public void GoingBackToTheThreePointResultMovesThePartsBackUnlessTheBestFitIsKept()
         {
             foreach (bool keep in new[] { false, true })
             {
@@ -507,7 +507,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P19_TheRegistrationMeshIsTakenFromTheBoneOfTheVolumeWhereTheVolumeStands()
+        public void TheRegistrationMeshIsTakenFromTheBoneOfTheVolumeWhereTheVolumeStands()
         {
             Jaw jaw = LoadPlanningCase();
             DicomScan volume = jaw.DicomHeadScans[0];
@@ -537,7 +537,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P19_TheStaticJawsRegistrationMovesTheMovingJawsPartsOnlyOnceThatJawIsRegistered()
+        public void TheStaticJawsRegistrationMovesTheMovingJawsPartsOnlyOnceThatJawIsRegistered()
         {
             var (exit, output) = Start.Run("RegisterDicomToMeshForStaticJawProcessor", PlanningCase);
             Assert.Equal(3, exit);
@@ -594,7 +594,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P19_TheProsthesisMeshIsExtractedFromTheSecondVolumeAndKeptWhenAcceptedAndDroppedOnUndo()
+        public void TheProsthesisMeshIsExtractedFromTheSecondVolumeAndKeptWhenAcceptedAndDroppedOnUndo()
         {
             var (exit, output) = Start.Run("LoadSecondDicomDatasetAndExtractMeshProcessor", PlanningCase);
             Assert.Equal(3, exit);
@@ -649,7 +649,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P19_AProsthesisThinnerThanFiveMillimetresGivesNoMeshAndAReattachedStepUnloadsTheVolumeOnUndo()
+        public void AProsthesisThinnerThanFiveMillimetresGivesNoMeshAndAReattachedStepUnloadsTheVolumeOnUndo()
         {
             try
             {
@@ -674,7 +674,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P19_TheMovingJawsDicomToDicomRegistrationMovesOnlyItsUpperPartsAndIsUndone()
+        public void TheMovingJawsDicomToDicomRegistrationMovesOnlyItsUpperPartsAndIsUndone()
         {
             var (exit, output) = Start.Run("RegisterDicomToDicomForMovingJawProcessor", PlanningCase);
             Assert.Equal(3, exit);
@@ -710,7 +710,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P19_AcceptingADicomToDicomRegistrationMarksThePatientsVolumeUsedByIt()
+        public void AcceptingADicomToDicomRegistrationMarksThePatientsVolumeUsedByIt()
         {
             Jaw jaw = LoadPlanningCase();
             using (var processor = new RegisterDicomToDicomForStaticJawProcessor())
@@ -724,7 +724,7 @@ namespace DentalProcessors.Tests
 
 
         [Fact]
-        public void P19_ChoosingTheAlignmentWorkflowStopsAtItsLicenceAndItsUndoPutsTheFirstChoicesBack()
+        public void ChoosingTheAlignmentWorkflowStopsAtItsLicenceAndItsUndoPutsTheFirstChoicesBack()
         {
             var (exit, output) = Start.Run("SelectDICOMAlignmentWorkflowProcessor", PlanningCase);
             Assert.Equal(3, exit);
@@ -763,7 +763,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P21_TheMandibularCanalStopsAtItsLicenceAndItsUndoPutsTheCurveAndTheRadiusBack()
+        public void TheMandibularCanalStopsAtItsLicenceAndItsUndoPutsTheCurveAndTheRadiusBack()
         {
             var (exit, output) = Start.Run("MandibularCanalDefinitionProcessor", PlanningCase);
             Assert.Equal(3, exit);
@@ -793,7 +793,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P21_TheMandibularCanalAsksForItsOwnLicenceAfterAnotherStepsCheckHasRun()
+        public void TheMandibularCanalAsksForItsOwnLicenceAfterAnotherStepsCheckHasRun()
         {
             // The scan-abutment marker's check (module 2) has run and refused; the canal step still
             // asks for its own module, and refuses.
@@ -818,7 +818,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P21_AcceptingTheMandibularCanalKeepsItsCurveAndMarksTheCanalAndTheVolume()
+        public void AcceptingTheMandibularCanalKeepsItsCurveAndMarksTheCanalAndTheVolume()
         {
             Jaw jaw = LoadPlanningCase();
             ImplantPlanningNerveObject canal = LeftCanal(jaw, new DentalBaseDotNet.Vec3(0, 0, 0), new DentalBaseDotNet.Vec3(10, 5, 0));
@@ -838,7 +838,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P21_TheCanalsMeshIsRebuiltOnlyWhenOutOfDateOrGivenANewRadiusAndTheCanalCanBeDeleted()
+        public void TheCanalsMeshIsRebuiltOnlyWhenOutOfDateOrGivenANewRadiusAndTheCanalCanBeDeleted()
         {
             Jaw jaw = LoadPlanningCase();
             ImplantPlanningNerveObject canal = LeftCanal(jaw, new DentalBaseDotNet.Vec3(0, 0, 0), new DentalBaseDotNet.Vec3(10, 0, 0));
@@ -864,7 +864,7 @@ namespace DentalProcessors.Tests
 
 
         [Fact]
-        public void P18_TheNextStepChoiceMarksThePlannedImplantsAndItsUndoTakesTheMarkBack()
+        public void TheNextStepChoiceMarksThePlannedImplantsAndItsUndoTakesTheMarkBack()
         {
             Jaw jaw = LoadPlanningCase();
             ToothPart implant = Box(jaw.Teeth.First(t => t.ToothNumber == 36), ToothPartType.ImplantForImplantPlanning, 2);
@@ -880,7 +880,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P21_TheDicomSurfaceMeshEditRunsFromTheStartOnTheScans()
+        public void TheDicomSurfaceMeshEditRunsFromTheStartOnTheScans()
         {
             var (exit, output) = Start.Run("DicomSurfaceMeshEditProcessor", PlanningCase);
             Assert.Equal(0, exit);
@@ -889,7 +889,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P21_TheDicomSurfaceMeshEditWithATypeFilterTakesThoseTypesFromTheWholeSceneOnce()
+        public void TheDicomSurfaceMeshEditWithATypeFilterTakesThoseTypesFromTheWholeSceneOnce()
         {
             Jaw jaw = LoadPlanningCase();
             Tooth t36 = jaw.Teeth.First(t => t.ToothNumber == 36);
@@ -927,7 +927,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P18_ImplantPositioningStopsAtItsLicenceAndItsUndoTakesTheImplantItPlacedAway()
+        public void ImplantPositioningStopsAtItsLicenceAndItsUndoTakesTheImplantItPlacedAway()
         {
             var (exit, output) = Start.Run("ImplantPositioningProcessor", PlanningCase);
             Assert.Equal(3, exit);
@@ -965,7 +965,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P18_AligningAnImplantToAnAxisTurnsItAboutItsReferencePointAndMovesWhatHangsOnIt()
+        public void AligningAnImplantToAnAxisTurnsItAboutItsReferencePointAndMovesWhatHangsOnIt()
         {
             Jaw jaw = LoadPlanningCase();
             Tooth t36 = jaw.Teeth.First(t => t.ToothNumber == 36);
@@ -989,7 +989,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P18_TwoOverlappingPlannedImplantsAreACollisionAndAreNotAcceptedOnClose()
+        public void TwoOverlappingPlannedImplantsAreACollisionAndAreNotAcceptedOnClose()
         {
             Jaw jaw = LoadPlanningCase();
             jaw.ImplantPlanningData = jaw.ImplantPlanningData ?? new ImplantPlanningData();
@@ -1012,7 +1012,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P18_DeletingTheFocusedImplantHandsTheFocusOnAndTakesItsPartsAndConfigurationOffTheTooth()
+        public void DeletingTheFocusedImplantHandsTheFocusOnAndTakesItsPartsAndConfigurationOffTheTooth()
         {
             Jaw jaw = LoadPlanningCase();
             Tooth t36 = jaw.Teeth.First(t => t.ToothNumber == 36), t46 = jaw.Teeth.First(t => t.ToothNumber == 46);
@@ -1044,7 +1044,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P21_TheJawRidgeStepStopsAtItsLicenceAndItsUndoPutsTheCurveBackOrDeletesACurveItMade()
+        public void TheJawRidgeStepStopsAtItsLicenceAndItsUndoPutsTheCurveBackOrDeletesACurveItMade()
         {
             var (exit, output) = Start.Run("JawRidgeDefinitionProcessor", PlanningCase);
             Assert.Equal(3, exit);

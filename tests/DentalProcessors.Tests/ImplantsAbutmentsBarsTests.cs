@@ -18,7 +18,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P14_AbutmentEditStopsAtItsLicenceAndBehindItBuildsTheBottomWithTheScrewChannel()
+        public void AbutmentEditStopsAtItsLicenceAndBehindItBuildsTheBottomWithTheScrewChannel()
         {
             var (exit, output) = Start.Run("AbutmentEditProcessor", AbutmentCase);
             Assert.Equal(3, exit);
@@ -52,7 +52,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P14_AbutmentEditIsRefusedForEveryToothWhileTheLicenceIsMissing()
+        public void AbutmentEditIsRefusedForEveryToothWhileTheLicenceIsMissing()
         {
             Tooth t = LoadTooth(AbutmentCase, 36);
             int priority = 0;
@@ -64,7 +64,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P16_DefaultScrewChannelFollowsTheAbutmentTopWithinTheImplantsAngleRange()
+        public void DefaultScrewChannelFollowsTheAbutmentTopWithinTheImplantsAngleRange()
         {
             Tooth t = LoadTooth(AbutmentCase, 36);
             Assert.True(AbutmentBottomProcessor.SetScrewChannelDirectionToDefault(t));
@@ -90,7 +90,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P16_ScrewChannelWallIsKeptAtTheMinimalThicknessAndUpdatesOnlyMarkedBottoms()
+        public void ScrewChannelWallIsKeptAtTheMinimalThicknessAndUpdatesOnlyMarkedBottoms()
         {
             Tooth t = LoadTooth(AbutmentCase, 36);
             Assert.False(AbutmentBottomProcessor.UpdateExistingAbutmentBottomAfterAbutmentSupportChanged(t, false, null));
@@ -144,7 +144,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P16_BlockOutFillsTheUndercutOfAnAbutmentTopOrASocket()
+        public void BlockOutFillsTheUndercutOfAnAbutmentTopOrASocket()
         {
             ToothPart top = WaistedAbutmentTop();
             // Inserted from above: the waist lies under the wider top and is filled out; the margin stays.
@@ -171,7 +171,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P15_ImplantReferenceKeepsTheAxesOfTheMovedReferenceAndMarksItPlaced()
+        public void ImplantReferenceKeepsTheAxesOfTheMovedReferenceAndMarksItPlaced()
         {
             Assert.Equal(3, Start.Run("ImplantReferenceProcessor", AbutmentCase).Exit);
 
@@ -196,7 +196,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P16_ScrewChannelServiceShowsTheDefaultChannelOfAnImplantThatWantsAnAngle()
+        public void ScrewChannelServiceShowsTheDefaultChannelOfAnImplantThatWantsAnAngle()
         {
             var (exit, output) = Start.Run("AbutmentScrewChannelVisualisationService", AbutmentCase);
             Assert.Equal(0, exit);
@@ -210,7 +210,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public unsafe void P23_PillarWindowRotationStaysWithinItsSymmetricRange()
+        public unsafe void PillarWindowRotationStaysWithinItsSymmetricRange()
         {
             var editObject = new DentalConstruction.RotationPillarWindowEditObject();
             using (var edit = new RotationPillarWindowEditInterface { _rotationPillarWindowEditObject = &editObject })
@@ -225,7 +225,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P17_MinThicknessServiceMakesTheMarkerOnTheAbutment()
+        public void MinThicknessServiceMakesTheMarkerOnTheAbutment()
         {
             var (exit, output) = Start.Run("MinThicknessMarkerMakerService", AbutmentCase);
             Assert.Equal(0, exit);
@@ -233,7 +233,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P16_HandDefinedScrewChannelIsSetAndMarksTheSupportAndAbutment()
+        public void HandDefinedScrewChannelIsSetAndMarksTheSupportAndAbutment()
         {
             Assert.Equal(3, Start.Run("SetScrewChannelProcessor", AbutmentCase).Exit);
 
@@ -251,7 +251,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public unsafe void P15_ScanAbutmentMatchingRegistersTheLibraryGeometryAndExtractsTheReference()
+        public unsafe void ScanAbutmentMatchingRegistersTheLibraryGeometryAndExtractsTheReference()
         {
             var (exit, output) = Start.Run("AbutmentMarkerProcessor", AbutmentCase);
             Assert.Equal(3, exit);
@@ -308,7 +308,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P15_PostMarkerOffersOneToothOnlyWhenEndoCrownsArePermitted()
+        public void PostMarkerOffersOneToothOnlyWhenEndoCrownsArePermitted()
         {
             var scene = ProcessorHost.CaseFile.Load(AbutmentCase);
             foreach (Tooth t in scene.Jaw.Teeth.Where(t => t.ToothNumber != 46))
@@ -339,7 +339,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P14_AbutmentInsertionDirectionSetsTheTopAxisAndBlocksOutTheSocket()
+        public void AbutmentInsertionDirectionSetsTheTopAxisAndBlocksOutTheSocket()
         {
             var (exit, output) = Start.Run("AbutmentInsertionDirectionProcessor", AbutmentCase);
             Assert.Equal(0, exit);
@@ -365,7 +365,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P17_SuprastructureUpdateMakesTheCrownBottomsAgain()
+        public void SuprastructureUpdateMakesTheCrownBottomsAgain()
         {
             var (exit, output) = Start.Run("UpdateSupraStructuresService", AbutmentCase);
             Assert.Equal(0, exit);
@@ -376,7 +376,7 @@ namespace DentalProcessors.Tests
         private static string EmergenceCase => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", "emergence", "emergence.case");
 
         [Fact]
-        public void P16_EmergenceProfileStopsAtItsLicenceAndBehindItIsMadeFromTheDrawnBorder()
+        public void EmergenceProfileStopsAtItsLicenceAndBehindItIsMadeFromTheDrawnBorder()
         {
             var (exit, output) = Start.Run("EmergenceProfileProcessor", EmergenceCase);
             Assert.Equal(3, exit);
@@ -406,7 +406,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P16_EmergenceProfileIsRefusedOnImplantsSingleStockAbutmentsAndOthersProfiles()
+        public void EmergenceProfileIsRefusedOnImplantsSingleStockAbutmentsAndOthersProfiles()
         {
             var scene = ProcessorHost.CaseFile.Load(EmergenceCase);
             Tooth t = scene.Jaw.Teeth.Single(x => x.ToothNumber == 21);
@@ -434,7 +434,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P14_AbutmentInsertionEditorShowsTheCommonAbutmentAxisOnEachAbutmentWithItsDangerAngle()
+        public void AbutmentInsertionEditorShowsTheCommonAbutmentAxisOnEachAbutmentWithItsDangerAngle()
         {
             var teeth = ProcessorHost.CaseFile.Load(AbutmentCase).Jaw.Teeth.Where(t => t.ToothNumber == 36 || t.ToothNumber == 46 || t.ToothNumber == 35).OrderBy(t => -t.ToothNumber % 10).ToList();
             Assert.Equal(new[] { 36, 46, 35 }, teeth.Select(t => t.ToothNumber));
@@ -467,7 +467,7 @@ namespace DentalProcessors.Tests
         private static string RescanCase => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", "rescan", "rescan.case");
 
         [Fact]
-        public void P14_RescannedAbutmentsSubstructureIsMadeAgainOnItsScannedDesignInsideTheMargin()
+        public void RescannedAbutmentsSubstructureIsMadeAgainOnItsScannedDesignInsideTheMargin()
         {
             try
             {
@@ -489,7 +489,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P14_MarginFromTheCervicalBorderIsTakenWithoutAskingOnlyWhenItLayCloseToTheDesign()
+        public void MarginFromTheCervicalBorderIsTakenWithoutAskingOnlyWhenItLayCloseToTheDesign()
         {
             bool force = Config.ApplicationSettings.AbutmentRescanWorkflowForceAutoImportReprojectionOnSubsurfaceStopsIt;
             double threshold = Config.ApplicationSettings.AbutmentRescanWorkflowForceAutoImportReprojectionOnSubsurfaceStopsItProjectionDistanceThreshold;
@@ -528,7 +528,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P14_RescannedTopWithoutSubstructureGetsItsMarginFromItsCervicalBorder()
+        public void RescannedTopWithoutSubstructureGetsItsMarginFromItsCervicalBorder()
         {
             try
             {
@@ -549,7 +549,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P14_ScannedDesignsFootIsClosedOnlyWhenItsBorderIsNoLongerThanTheSetLength()
+        public void ScannedDesignsFootIsClosedOnlyWhenItsBorderIsNoLongerThanTheSetLength()
         {
             double closeHoleLength = Config.ApplicationSettings.AbutmentRescanWorkflowConsiderScanOfSubstructureDesignCloseHoleLength;
             try

@@ -24,7 +24,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P15_SelectingNoImplantTakesTheLibraryPartsAndUndoPutsTheTypeBack()
+        public void SelectingNoImplantTakesTheLibraryPartsAndUndoPutsTheTypeBack()
         {
             // From the start the user has chosen no type: the step finds the abutment teeth and changes nothing.
             var (exit, output) = Start.Run("SelectImplantTypeProcessor", AbutmentCase);
@@ -48,7 +48,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P15_LoadAbutmentSupportMarksTheTitanBaseItLoadsAndUndoEmptiesTheSetup()
+        public void LoadAbutmentSupportMarksTheTitanBaseItLoadsAndUndoEmptiesTheSetup()
         {
             var (exit, output) = Start.Run("LoadAbutmentSupportForPlannedImplantsProcessor", AbutmentCase);
             Assert.Equal(3, exit);
@@ -69,7 +69,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P15_ReplacingTheTitanBaseWithALockedSupportLoadsTheNewSupport()
+        public void ReplacingTheTitanBaseWithALockedSupportLoadsTheNewSupport()
         {
             Tooth t = LoadTooth(AbutmentCase, 36);
             var config = new ImplantConfig { SelectedAbutmentSupportFilename = SupportFile, SelectedRotationLockCount = 6 };
@@ -85,7 +85,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P15_SelectAbutmentSupportForAnExistingImplantForbidsEveryPartWithoutItsLicence()
+        public void SelectAbutmentSupportForAnExistingImplantForbidsEveryPartWithoutItsLicence()
         {
             var processor = new SelectAbutmentSupportForExistingImplantProcessor();
             Assert.Equal(ToothPartTypeCollection.All.Count, processor.GetForbiddenParts().Count);
@@ -95,7 +95,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P15_ANewAbutmentSupportPutsANewMinThicknessMarkerOnTheAbutmentBottom()
+        public void ANewAbutmentSupportPutsANewMinThicknessMarkerOnTheAbutmentBottom()
         {
             Tooth t = LoadTooth(AbutmentCase, 36);
             var bottom = new ToothPart(ToothPartType.AbutmentBottom, t.Jaw.Scene);
@@ -112,7 +112,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P14_DesignLimitValidationReportsAnAbutmentAboveItsMaximumHeight()
+        public void DesignLimitValidationReportsAnAbutmentAboveItsMaximumHeight()
         {
             Tooth t = LoadTooth(AbutmentCase, 36);
             t.ImplantConfig = new ImplantConfig();
@@ -124,7 +124,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P17_BarStepTakesThePillarEditPartsOffItsTeethWhenItEnds()
+        public void BarStepTakesThePillarEditPartsOffItsTeethWhenItEnds()
         {
             var (exit, output) = Start.Run("BarProcessor", AbutmentCase);
             Assert.Equal(3, exit);
@@ -148,7 +148,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P17_AllowSuprastructureClearsTheBottomMarkOfAnAbutmentWithoutCrownAndUndoSetsItBack()
+        public void AllowSuprastructureClearsTheBottomMarkOfAnAbutmentWithoutCrownAndUndoSetsItBack()
         {
             var scene = new Scene();
             var t = new Tooth(36) { ReconstructionType = ReconstructionType.Abutment, ImplantType = ImplantType.Local };
@@ -169,7 +169,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P2_DeleteReconstructionsTakesTheCrownAndKeepsThePreparationScan()
+        public void DeleteReconstructionsTakesTheCrownAndKeepsThePreparationScan()
         {
             var (exit, output) = Start.Run("DeleteReconstructionsProcessor", Start.CrownCase);
             Assert.Equal(0, exit);
@@ -195,7 +195,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P18_DeletingThePlanningTakesThePlannedImplantAndGivesTheHeadScanItsModeBack()
+        public void DeletingThePlanningTakesThePlannedImplantAndGivesTheHeadScanItsModeBack()
         {
             var (exit, output) = Start.Run("DeleteReconstructionsForImplantPlanningProcessor", Start.CrownCase);
             Assert.Equal(3, exit);
@@ -221,7 +221,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P13_TelescopeTopStartsWithTheSettingsFlagsAndKeepsTheAnatomicTopTheUserSets()
+        public void TelescopeTopStartsWithTheSettingsFlagsAndKeepsTheAnatomicTopTheUserSets()
         {
             var scene = new Scene();
             var t = new Tooth(33) { AxisInsertion = Vec3.AxisZ };
@@ -235,7 +235,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P13_EndoCoreEditInterfaceKeepsItsEditInformationInTheFinishedCoreAndStartsAgainFromIt()
+        public void EndoCoreEditInterfaceKeepsItsEditInformationInTheFinishedCoreAndStartsAgainFromIt()
         {
             var (exit, output) = Start.Run("EndoCoreProcessor", Start.CrownCase);
             Assert.Equal(3, exit);
@@ -265,7 +265,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P13_PrimaryTelescopeForbidsEveryPartWithoutItsLicence()
+        public void PrimaryTelescopeForbidsEveryPartWithoutItsLicence()
         {
             var (exit, output) = Start.Run("PrimaryTelescopeProcessor", Start.CrownCase);
             Assert.Equal(3, exit);

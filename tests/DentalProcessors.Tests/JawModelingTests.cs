@@ -15,7 +15,7 @@ namespace DentalProcessors.Tests
         public static string ToothBowCase => Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cases", "toothbow", "toothbow.case");
 
         [Fact]
-        public void P34_SaveToothBowRunsOnTheFullArch()
+        public void SaveToothBowRunsOnTheFullArch()
         {
             var (exit, output) = Start.Run("SaveToothBowProcessor", ToothBowCase);
             Assert.Equal(0, exit);
@@ -24,7 +24,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P34_SaveToothBowWantsExactly14Or16Teeth()
+        public void SaveToothBowWantsExactly14Or16Teeth()
         {
             var scene = ProcessorHost.CaseFile.Load(ToothBowCase);
             var processor = new SaveToothBowProcessor();
@@ -36,7 +36,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P34_MirrorHealthyToSituNeedsAHealthyOpposedTooth()
+        public void MirrorHealthyToSituNeedsAHealthyOpposedTooth()
         {
             var (exit, output) = Start.Run("MirrorHealthyToSituProcessor", ToothBowCase);
             Assert.Equal(0, exit);
@@ -54,7 +54,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P34_ToothReplacementChoosesTheFitByToothPosition()
+        public void ToothReplacementChoosesTheFitByToothPosition()
         {
             var rti = new ReplaceToothInfo();
             Assert.IsType<IncisorReplaceToothInfo>(rti.GetReplaceInfoAccordingToTooth(new Tooth(13)));
@@ -64,7 +64,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P34_MolarReplacementScalesTheNewToothOntoTheReferenceContacts()
+        public void MolarReplacementScalesTheNewToothOntoTheReferenceContacts()
         {
             var scene = new Scene();
             var reference = new MolarReplaceToothInfo();
@@ -84,7 +84,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P33_PresetExportStopsAtItsLicence()
+        public void PresetExportStopsAtItsLicence()
         {
             var (exit, output) = Start.Run("ProstheticToothPresetExportProcessor", ToothBowCase);
             Assert.Equal(3, exit);
@@ -107,7 +107,7 @@ namespace DentalProcessors.Tests
         private static double CenterX(ToothPart part) => part.GetCenter().x;
 
         [Fact]
-        public void P33_MovedToothPushesItsNeighbourAway()
+        public void MovedToothPushesItsNeighbourAway()
         {
             var scene = ProcessorHost.CaseFile.Load(ToothBowCase);
             ToothPart t11 = Crown(scene, 11), t21 = Crown(scene, 21), t12 = Crown(scene, 12);
@@ -126,7 +126,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P33_NeighbourSticksToTheMovedToothOnlyWhenAsked()
+        public void NeighbourSticksToTheMovedToothOnlyWhenAsked()
         {
             var scene = ProcessorHost.CaseFile.Load(ToothBowCase);
             ToothPart t11 = Crown(scene, 11), t21 = Crown(scene, 21);
@@ -152,7 +152,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public unsafe void P33_ToothRisesOutOfItsAntagonist()
+        public unsafe void ToothRisesOutOfItsAntagonist()
         {
             var scene = ProcessorHost.CaseFile.Load(ToothBowCase);
             ToothPart t11 = Crown(scene, 11);
@@ -190,7 +190,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P33_DentureChainsRunRoundTheMouthAndPairTheOpposedTeeth()
+        public void DentureChainsRunRoundTheMouthAndPairTheOpposedTeeth()
         {
             // 22 is left out of the step: it joins the upper jaw as the neighbour between 21 and 23. The lower
             // chain keeps the mesial posterior of each side (34, 44) and the teeth between them.
@@ -224,7 +224,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P33_BackCorrectionTakesBackAMoveWithoutActingPoint()
+        public void BackCorrectionTakesBackAMoveWithoutActingPoint()
         {
             var scene = ProcessorHost.CaseFile.Load(ToothBowCase);
             ToothPart t11 = Crown(scene, 11);

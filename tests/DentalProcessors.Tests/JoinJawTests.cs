@@ -27,7 +27,7 @@ namespace DentalProcessors.Tests
         private static readonly int[] TetrahedronTriangles = { 0, 2, 1, 0, 1, 3, 0, 3, 2, 1, 2, 3 };
 
         [Fact]
-        public void P33_CorrectingThePlacementTakesTheLibraryModelAlongWithTheMovedDentureTooth()
+        public void CorrectingThePlacementTakesTheLibraryModelAlongWithTheMovedDentureTooth()
         {
             var scene = new Scene();
             var t = new Tooth(11) { ReconstructionType = ReconstructionType.ProstheticTooth };
@@ -53,7 +53,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P38_TheMonoblockTakesTheDentureToothOnlyWithTheGingivaItsJawAsksFor()
+        public void TheMonoblockTakesTheDentureToothOnlyWithTheGingivaItsJawAsksFor()
         {
             var scene = new Scene();
             var t = new Tooth(11) { ReconstructionType = ReconstructionType.DentureTooth };
@@ -80,7 +80,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P33_ADragOfAnUpperDentureToothIsKeptWhileTheLowerDentureIsModelledToo()
+        public void ADragOfAnUpperDentureToothIsKeptWhileTheLowerDentureIsModelledToo()
         {
             var scene = new Scene();
             var teeth = new List<Tooth>();
@@ -105,7 +105,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P33_TheDentureJawChainsItsTeethAsItsChainModeSays()
+        public void TheDentureJawChainsItsTeethAsItsChainModeSays()
         {
             var scene = new Scene();
             var canine = new Tooth(23) { ReconstructionType = ReconstructionType.ProstheticTooth };
@@ -137,7 +137,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P33_AResetOnThePinnedBowTakesTheFreeTeethBackOntoItAndKeepsThePinnedOne()
+        public void AResetOnThePinnedBowTakesTheFreeTeethBackOntoItAndKeepsThePinnedOne()
         {
             var scene = new Scene();
             var canine = new Tooth(13) { ReconstructionType = ReconstructionType.ProstheticTooth };
@@ -160,7 +160,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P33_PinningAToothOnAnActiveChainDropsItsBackupSoTheNewStateIsStored()
+        public void PinningAToothOnAnActiveChainDropsItsBackupSoTheNewStateIsStored()
         {
             var scene = new Scene();
             var canine = new Tooth(13) { ReconstructionType = ReconstructionType.ProstheticTooth };

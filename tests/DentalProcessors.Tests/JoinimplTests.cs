@@ -37,7 +37,7 @@ namespace DentalProcessors.Tests
         private static double[] Square(double halfWidth, double z) => new[] { -halfWidth, -halfWidth, z, halfWidth, -halfWidth, z, halfWidth, halfWidth, z, -halfWidth, halfWidth, z };
 
         [Fact]
-        public void P16_ScrewHoleDesignStopsAtItsLicenceAndBehindItMarksThePartsItDesignsOn()
+        public void ScrewHoleDesignStopsAtItsLicenceAndBehindItMarksThePartsItDesignsOn()
         {
             var (exit, output) = Start.Run("ScrewHoleDesignProcessor", ScrewHoleCase);
             Assert.Equal(3, exit);
@@ -64,7 +64,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P16_ScrewHoleDesignLeavesAGlidedCrownOnAnAbutmentBaseWithItsEditInterfaceOpen()
+        public void ScrewHoleDesignLeavesAGlidedCrownOnAnAbutmentBaseWithItsEditInterfaceOpen()
         {
             Tooth t = LoadTooth(ScrewHoleCase, 36);
             t.ReconstructionType = ReconstructionType.Combination_GlidedWithBase;
@@ -82,7 +82,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P16_ScrewHoleOutlineSnapsToItsPartAndFollowsItWhenThatPartChanges()
+        public void ScrewHoleOutlineSnapsToItsPartAndFollowsItWhenThatPartChanges()
         {
             var scene = new Scene();
             var t = new Tooth(36);
@@ -120,7 +120,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P16_ScrewHoleSnapModeIsTruncatedAndANegativeOneAlwaysPrefersReducedParts()
+        public void ScrewHoleSnapModeIsTruncatedAndANegativeOneAlwaysPrefersReducedParts()
         {
             var scene = new Scene();
             var t = new Tooth(36);
@@ -140,7 +140,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P16_EmergenceProfileBelowTheImplantBorderIsForbiddenBySettingImplantLimitOrMarket()
+        public void EmergenceProfileBelowTheImplantBorderIsForbiddenBySettingImplantLimitOrMarket()
         {
             bool allowed = Config.ApplicationSettings.EmergenceProfileAllowBelowImplantBorder;
             try
@@ -168,7 +168,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P16_EmergenceProfileBuiltFastIsBuiltInFullBeforeEditingChangesAndOnlyWithANativeProfile()
+        public void EmergenceProfileBuiltFastIsBuiltInFullBeforeEditingChangesAndOnlyWithANativeProfile()
         {
             var t = new Tooth(36);
             var profile = new EmergenceProfileEditInterface { PartType = ToothPartType.EmergenceProfilePart };
@@ -191,7 +191,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P16_EmergenceProfileAdaptsTheModelRetypesACutBridgeModelAndRefusesOnAScanBody()
+        public void EmergenceProfileAdaptsTheModelRetypesACutBridgeModelAndRefusesOnAScanBody()
         {
             var t = new Tooth(36);
             var profile = new EmergenceProfileEditInterface { PartType = ToothPartType.EmergenceProfilePart };
@@ -212,7 +212,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P16_AbutmentDesignVersionComesFromTheDesignElseTheCappedParameterElseTheSetting()
+        public void AbutmentDesignVersionComesFromTheDesignElseTheCappedParameterElseTheSetting()
         {
             int? version = Config.ApplicationSettings.AbutmentDesignImplementationVersion;
             try
@@ -237,7 +237,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P14_AbutmentEditInterfaceTakesTheAbutmentsPlaceAndKeepsItsCornersOffThePreparation()
+        public void AbutmentEditInterfaceTakesTheAbutmentsPlaceAndKeepsItsCornersOffThePreparation()
         {
             var scene = new Scene();
             var t = new Tooth(36);

@@ -15,7 +15,7 @@ namespace DentalProcessors.Tests
         private static Tooth Tooth(Jaw jaw, int number) => jaw.Teeth.Single(t => t.ToothNumber == number);
 
         [Fact]
-        public void P10_MergeFindsTheWaxupBridgeAndMergesASingleCrownWithTheRecordOfItsSource()
+        public void MergeFindsTheWaxupBridgeAndMergesASingleCrownWithTheRecordOfItsSource()
         {
             var (exit, output) = Start.Run("MergePartsProcessor", WaxupCase);
             Assert.Equal(0, exit);
@@ -42,7 +42,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P11_WaxUpStopsAtItsLicenceAndBehindItSplitsTheWaxupIntoTheTeethsAnatomicParts()
+        public void WaxUpStopsAtItsLicenceAndBehindItSplitsTheWaxupIntoTheTeethsAnatomicParts()
         {
             var (exit, output) = Start.Run("WaxUpProcessor", WaxupCase);
             Assert.Equal(3, exit);
@@ -63,7 +63,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P11_WaxupBottomStopsAtItsLicenceAndBehindItTakesGapsOfItsOwnStartingFromTheCrowns()
+        public void WaxupBottomStopsAtItsLicenceAndBehindItTakesGapsOfItsOwnStartingFromTheCrowns()
         {
             var (exit, output) = Start.Run("WaxupBottomProcessor", WaxupCase);
             Assert.Equal(3, exit);
@@ -82,7 +82,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P11_ResnapTakesTheWaxupOffATeethThatIsNoLongerUnderIt()
+        public void ResnapTakesTheWaxupOffATeethThatIsNoLongerUnderIt()
         {
             Jaw jaw = ProcessorHost.CaseFile.Load(WaxupCase).Jaw;
             Tooth t11 = Tooth(jaw, 11), t21 = Tooth(jaw, 21);
@@ -94,7 +94,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P13_OverPressStopsAtItsLicenceAndBehindItMakesThePartThatNeedsNoUpdateUntilItsSourceMoves()
+        public void OverPressStopsAtItsLicenceAndBehindItMakesThePartThatNeedsNoUpdateUntilItsSourceMoves()
         {
             var (exit, output) = Start.Run("OverPressProcessor", WaxupCase);
             Assert.Equal(3, exit);
@@ -117,7 +117,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P13_BridgeSplitStartsOnTheMiddleToothOfAThreeUnitBridge()
+        public void BridgeSplitStartsOnTheMiddleToothOfAThreeUnitBridge()
         {
             Jaw jaw = ProcessorHost.CaseFile.Load(WaxupCase).Jaw;
             using (var split = new BridgeSplitProcessor { AcceptsNonSLMPart = true })
@@ -133,7 +133,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P13_BridgeSplitIsOfferedOnAnSLMBridgeUnlessOneOfItsTeethForbidsIt()
+        public void BridgeSplitIsOfferedOnAnSLMBridgeUnlessOneOfItsTeethForbidsIt()
         {
             Jaw jaw = ProcessorHost.CaseFile.Load(WaxupCase).Jaw;
             Tooth(jaw, 23)[ToothPartType.CrownZirconia].PartType = ToothPartType.CrownSiO2;

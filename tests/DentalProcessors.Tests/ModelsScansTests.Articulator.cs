@@ -12,7 +12,7 @@ namespace DentalProcessors.Tests
         private static List<ToothPart> Gingivas(Scene scene) => scene.Jaw.AllPartsOfType(ToothPartType.Gingiva).ToList();
 
         [Fact]
-        public void P26_ArticulatorTeethAreMarkedWholeByClickAndClearedByTheNextClick()
+        public void ArticulatorTeethAreMarkedWholeByClickAndClearedByTheNextClick()
         {
             Scene scene = Load("modelcuts");
             List<ToothPart> parts = Gingivas(scene);
@@ -34,7 +34,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P26_ArticulatorMarkingsComeBackFromTheirPointsWhenTheWeightsNoLongerFit()
+        public void ArticulatorMarkingsComeBackFromTheirPointsWhenTheWeightsNoLongerFit()
         {
             Scene scene = Load("modelcuts");
             List<ToothPart> parts = Gingivas(scene);

@@ -44,7 +44,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P27_StartStopsTheModelImplantStepAtTheLicence()
+        public void StartStopsTheModelImplantStepAtTheLicence()
         {
             var (exit, output) = Start.Run("ModelImplantProcessor", Case("modelimplant"));
             Assert.Equal(3, exit);
@@ -52,7 +52,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P27_ModelImplantStepIsDoneOnAToothOnceMarkedAndItsGingivaShapeIsThere()
+        public void ModelImplantStepIsDoneOnAToothOnceMarkedAndItsGingivaShapeIsThere()
         {
             Scene scene = Load("modelimplant");
             Tooth implant = scene.Jaw[36], crown = scene.Jaw[46];
@@ -73,7 +73,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P27_ModelImplantResetDropsTheResultsOfTheTeethOnly()
+        public void ModelImplantResetDropsTheResultsOfTheTeethOnly()
         {
             Scene scene = Load("modelimplant");
             Tooth implant = scene.Jaw[36];
@@ -96,7 +96,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P27_ModelImplantResetClearsTheMarkOnAMesostructureToo()
+        public void ModelImplantResetClearsTheMarkOnAMesostructureToo()
         {
             Scene scene = Load("modelimplant");
             Tooth meso = scene.Jaw[36];
@@ -114,7 +114,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P27_ModelImplantStepForbidsEveryPartWithoutItsLicenceAndAsksOnce()
+        public void ModelImplantStepForbidsEveryPartWithoutItsLicenceAndAsksOnce()
         {
             try
             {
@@ -136,7 +136,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P27_CutsGoBetweenGingivaPartsAtALonePartOrWhereTheCutsAroundSuggest()
+        public void CutsGoBetweenGingivaPartsAtALonePartOrWhereTheCutsAroundSuggest()
         {
             Scene scene = Load("modelcuts");
             var viewer = new Viewer();
@@ -162,7 +162,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P27_OuterCutsGoAtTheEndsOfTheScan()
+        public void OuterCutsGoAtTheEndsOfTheScan()
         {
             Scene scene = Load("modelcuts");
             var viewer = new Viewer();
@@ -178,7 +178,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P27_ADraggedCutFollowsTheJawCurveWhileCutChangesAreAllowed()
+        public void ADraggedCutFollowsTheJawCurveWhileCutChangesAreAllowed()
         {
             Scene scene = Load("modelcuts");
             var viewer = new Viewer();
@@ -215,7 +215,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P27_StartStopsTheQuickDieWithBoreAtTheLicence()
+        public void StartStopsTheQuickDieWithBoreAtTheLicence()
         {
             var (exit, output) = Start.Run("ModelQuickDieWithBoreProcessor", Case("diewithbore"));
             Assert.Equal(3, exit);
@@ -223,7 +223,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P27_DiesWithBoresApplyToUnplatedModelsOfTheirClass()
+        public void DiesWithBoresApplyToUnplatedModelsOfTheirClass()
         {
             Scene scene = Load("diewithbore");
             int priority = 0;
@@ -256,7 +256,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P27_DiesGetTheirBoresAlongTheInsertionAxisAndTheQuickOnesNoDirectionEdit()
+        public void DiesGetTheirBoresAlongTheInsertionAxisAndTheQuickOnesNoDirectionEdit()
         {
             Scene scene = Load("diewithbore");
             scene.Jaw.ModelBuilderSettings = UnplatedModel(ModelType.ClassType.ModelQuick);
@@ -288,7 +288,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P27_PreOpDiesGetTheirBoresOnTheOriginalTeeth()
+        public void PreOpDiesGetTheirBoresOnTheOriginalTeeth()
         {
             Scene scene = Load("diewithbore");
             scene.Jaw.ModelBuilderSettings = UnplatedModel(ModelType.ClassType.PreOp);
@@ -312,7 +312,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P27_AlignmentPlanesAreShownUntilUndone()
+        public void AlignmentPlanesAreShownUntilUndone()
         {
             Scene scene = Load("modelalignment");
             scene.Jaw.ModelBuilderSettings = new ModelBuilderSettings();

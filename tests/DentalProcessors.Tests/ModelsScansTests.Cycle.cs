@@ -8,7 +8,7 @@ namespace DentalProcessors.Tests
     public partial class ModelsScansTests
     {
         [Fact]
-        public void P27_ModelSegmentationWorksOnTheFirstJawWithoutModelAndOnPlatedModelsOnly()
+        public void ModelSegmentationWorksOnTheFirstJawWithoutModelAndOnPlatedModelsOnly()
         {
             Scene scene = Load("modelcuts");
             var lower = new Tooth(46) { ReconstructionType = ReconstructionType.FullCrown };

@@ -27,7 +27,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P28_StartShowsTheMarginOfTheSegmentedTooth()
+        public void StartShowsTheMarginOfTheSegmentedTooth()
         {
             var (exit, output) = Start.Run("MultiToothSegmentationProcessor", Case("multisegmentation"));
             Assert.Equal(0, exit);
@@ -37,7 +37,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P28_MultiToothSegmentationNeedsAnOcclusalAxisAndIsDoneWhenAllAreSegmented()
+        public void MultiToothSegmentationNeedsAnOcclusalAxisAndIsDoneWhenAllAreSegmented()
         {
             var processor = new MultiToothSegmentationProcessor();
             int priority = 0;
@@ -55,7 +55,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P28_MultiToothSegmentationMakesRestorativeModelsAndUndoesItsSegmentsAndNasalAxis()
+        public void MultiToothSegmentationMakesRestorativeModelsAndUndoesItsSegmentsAndNasalAxis()
         {
             Scene scene = Load("multisegmentation");
             MultiToothSegmentationProcessor processor = PreparedSegmentation(scene);
@@ -81,7 +81,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public unsafe void P28_TheSegmentedToothIsCutBelowItsCervicalBorder()
+        public unsafe void TheSegmentedToothIsCutBelowItsCervicalBorder()
         {
             // A wall 12 mm high in two storeys (0-2, 2-12 mm): below a molar's crown (7.5 mm) lies the lower storey, below an incisor's (10 mm) nothing.
             foreach (int n in new[] { 36, 31 })
@@ -100,7 +100,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P28_SkippingTeethNeedsAnotherSegmentedToothWhenNotAllMaySkip()
+        public void SkippingTeethNeedsAnotherSegmentedToothWhenNotAllMaySkip()
         {
             Scene scene = Load("multisegmentation");
             MultiToothSegmentationProcessor processor = PreparedSegmentation(scene);
@@ -117,7 +117,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P28_APonticIsMissingFromTheScanUnlessItsBridgeHasOnlyPontics()
+        public void APonticIsMissingFromTheScanUnlessItsBridgeHasOnlyPontics()
         {
             Scene scene = Load("multisegmentation");
             var processor = new MultiToothSegmentationProcessor();
@@ -135,7 +135,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P28_WaxupSegmentationUndoGivesTheWaxupScansBack()
+        public void WaxupSegmentationUndoGivesTheWaxupScansBack()
         {
             var (exit, output) = Start.Run("WaxupMultiToothSegmentationProcessor", Case("waxupsegmentation"), "--undo");
             Assert.Equal(0, exit);

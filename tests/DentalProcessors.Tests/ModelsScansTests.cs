@@ -19,7 +19,7 @@ namespace DentalProcessors.Tests
         private static ToothPart Part(Scene scene, ToothPartType type) => scene.Jaw.AllPartsOfType(type).Single();
 
         [Fact]
-        public void P25_ProcessorFactoryCreatesLicensedProcessorsWithTheirTeeth()
+        public void ProcessorFactoryCreatesLicensedProcessorsWithTheirTeeth()
         {
             Scene scene = ProcessorHost.CaseFile.Load(Start.CrownCase);
             IProcessor next = ProcessorFactory.CreateProcessor(typeof(SelectNextStepProcessor), scene.Jaw.Teeth, null);
@@ -31,7 +31,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P26_StartRegistersTheUnregisteredAdditionalScan()
+        public void StartRegistersTheUnregisteredAdditionalScan()
         {
             var (exit, output) = Start.Run("AdditionalScanRegistrationProcessor", Case("registration"));
             Assert.Equal(0, exit);
@@ -51,7 +51,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P26_RegistrationsOfAScanInOneJawAreOffered()
+        public void RegistrationsOfAScanInOneJawAreOffered()
         {
             // The upper jaw's additional scan alone (the lower one taken off), and an unregistered articulator scan on 16.
             Scene scene = Load("registration");
@@ -66,7 +66,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P26_JawRegistrationPairsTheClickedUpperScanWithTheLowerScans()
+        public void JawRegistrationPairsTheClickedUpperScanWithTheLowerScans()
         {
             Scene scene = Load("registration");
             var processor = new JawRegistrationProcessor();
@@ -85,7 +85,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P26_JawRegistrationNeedsLowerScansAndTeethOfBothJaws()
+        public void JawRegistrationNeedsLowerScansAndTeethOfBothJaws()
         {
             var processor = new JawRegistrationProcessor();
             int priority = 0;
@@ -101,7 +101,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P26_JawRegistrationWithoutAnyPairThrows()
+        public void JawRegistrationWithoutAnyPairThrows()
         {
             Scene scene = Load("registration");
             scene.Jaw.RemoveParts(ToothPartType.UpperScan);
@@ -112,7 +112,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P26_AdditionalScanRegistrationRefusesAnInvalidMatrixAndUndoesTheFlags()
+        public void AdditionalScanRegistrationRefusesAnInvalidMatrixAndUndoesTheFlags()
         {
             Scene scene = Load("registration");
             ToothPart extra = Part(scene, ToothPartType.UpperJaw);
@@ -129,7 +129,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P26_AdditionalScanRegistrationMovesTheSourceByTheMatrix()
+        public void AdditionalScanRegistrationMovesTheSourceByTheMatrix()
         {
             Scene scene = Load("registration");
             ToothPart extra = Part(scene, ToothPartType.UpperJaw);
@@ -147,7 +147,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P26_JawMovementRegistrationRegistersItsInputPart()
+        public void JawMovementRegistrationRegistersItsInputPart()
         {
             Scene scene = Load("registration");
             Tooth tooth = scene.Jaw.Teeth.Single(t => t.ToothNumber == 16);
@@ -162,7 +162,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P26_JawMatchDataDropsAPreAlignedBiteScanOfJawScannedTeeth()
+        public void JawMatchDataDropsAPreAlignedBiteScanOfJawScannedTeeth()
         {
             Scene scene = Load("registration");
             Tooth tooth = scene.Jaw.Teeth.Single(t => t.ToothNumber == 16);
@@ -173,7 +173,7 @@ namespace DentalProcessors.Tests
             Assert.DoesNotContain(bite, JawRegistrationProcessor.GetJawMatchData(scene.Jaw, true, null));
         }
         [Fact]
-        public void P29_StartStopsMeasuringPointsAtTheLicence()
+        public void StartStopsMeasuringPointsAtTheLicence()
         {
             var (exit, output) = Start.Run("MeasuringPointsProcessor", Case("measuring"));
             Assert.Equal(3, exit);
@@ -181,7 +181,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P29_MeasuringPointsTypeTheImplantAxisPoints()
+        public void MeasuringPointsTypeTheImplantAxisPoints()
         {
             Scene scene = Load("measuring");
             ToothPart axis = Part(scene, ToothPartType.ImplantAxis);
@@ -200,7 +200,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P29_MeasuringPointsKeepRegistrationTargetsOnlyWhenPreparedAgain()
+        public void MeasuringPointsKeepRegistrationTargetsOnlyWhenPreparedAgain()
         {
             Scene scene = Load("measuring");
             var processor = new MeasuringPointsProcessor { ApplicableTeeth = scene.Jaw.Teeth.ToList() };
@@ -214,7 +214,7 @@ namespace DentalProcessors.Tests
             Assert.True(fresh.MeasuringPoints[0].RegistrationTarget.isNaN_Or_Infinity);
         }
         [Fact]
-        public void P27_ModelFinishedBeforeDesignTagsTheModelBuilderResults()
+        public void ModelFinishedBeforeDesignTagsTheModelBuilderResults()
         {
             Scene scene = Load("registration");
             Tooth tooth = scene.Jaw.Teeth.Single(t => t.ToothNumber == 36);
@@ -225,7 +225,7 @@ namespace DentalProcessors.Tests
             Assert.True(ModelFinishedBeforeDesignProcessor.ModelBuilderFinishedBeforeDesignWasUsed(scene.Jaw));
         }
         [Fact]
-        public void P27_TextureModeBackupPutsTheChannelModesBackOnDispose()
+        public void TextureModeBackupPutsTheChannelModesBackOnDispose()
         {
             Scene scene = Load("measuring");
             ToothPart part = Part(scene, ToothPartType.ImplantAxis);
@@ -240,7 +240,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P26_StartOffersTheMultiDieScanToRegister()
+        public void StartOffersTheMultiDieScanToRegister()
         {
             var (exit, output) = Start.Run("MultiDieRegistrationProcessor", Case("multidie"));
             Assert.Equal(0, exit);
@@ -251,7 +251,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P26_MultiDieRegistrationWaitsForTheBiteRegistration()
+        public void MultiDieRegistrationWaitsForTheBiteRegistration()
         {
             Scene scene = Load("multidie");
             scene.Jaw.BiteRegistrationRequired = true;
@@ -260,7 +260,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P26_StartStopsGothicArchTracerRegistrationAtTheLicence()
+        public void StartStopsGothicArchTracerRegistrationAtTheLicence()
         {
             var (exit, output) = Start.Run("GothicArchTracerRegistrationProcessor", Case("multidie"));
             Assert.Equal(3, exit);
@@ -268,7 +268,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P26_GothicArchTracerRegistrationBakesTheMovedPartsAndMarksThemRegistered()
+        public void GothicArchTracerRegistrationBakesTheMovedPartsAndMarksThemRegistered()
         {
             Scene scene = Load("multidie");
             ToothPart scan = Part(scene, ToothPartType.UpperScan), dies = Part(scene, ToothPartType.MultiDieScan);
@@ -289,7 +289,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P26_BrushSelectionKeepsOnlyUncommonWeightsAsMetaData()
+        public void BrushSelectionKeepsOnlyUncommonWeightsAsMetaData()
         {
             Scene scene = Load("multidie");
             ToothPart scan = Part(scene, ToothPartType.UpperScan), dies = Part(scene, ToothPartType.MultiDieScan);
@@ -311,7 +311,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P28_StartStopsTheModelToothSegmentationAtTheLicence()
+        public void StartStopsTheModelToothSegmentationAtTheLicence()
         {
             var (exit, output) = Start.Run("ModelToothSegmentationProcessor", Case("segmentation"));
             Assert.Equal(3, exit);
@@ -319,7 +319,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P28_ModelToothSegmentationOffersNoTeethWithoutAJaw()
+        public void ModelToothSegmentationOffersNoTeethWithoutAJaw()
         {
             var processor = new ModelToothSegmentationProcessor();
             int priority = 0;
@@ -327,7 +327,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P28_ModelToothSegmentationCutsTheDieToothOutOfTheScanOnce()
+        public void ModelToothSegmentationCutsTheDieToothOutOfTheScanOnce()
         {
             Scene scene = Load("segmentation");
             scene.Jaw.ModelBuilderSettings = new ModelBuilderSettings { TeethWithDies = new List<int> { 14 } };
@@ -369,7 +369,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P27_UndercutsAreWhatTheModelHidesFromTheInsertionAxis()
+        public void UndercutsAreWhatTheModelHidesFromTheInsertionAxis()
         {
             Scene scene = Load("segmentation");
             ToothPart model = Part(scene, ToothPartType.UpperScan);
@@ -390,7 +390,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P27_MergedUndercutResultsKeepEveryPartWithUndercut()
+        public void MergedUndercutResultsKeepEveryPartWithUndercut()
         {
             Scene scene = Load("registration");
             ToothPart upper = Part(scene, ToothPartType.UpperScan), lower = Part(scene, ToothPartType.LowerScan);
@@ -403,7 +403,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P29_CompareMeshToolDrawsTheScaleChangeFromTheCornerNearestTheOrigin()
+        public void CompareMeshToolDrawsTheScaleChangeFromTheCornerNearestTheOrigin()
         {
             Scene scene = Load("segmentation");
             ToothPart model = Part(scene, ToothPartType.UpperScan);
@@ -441,7 +441,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P27_StartStopsTheJawPlaneAtTheLicence()
+        public void StartStopsTheJawPlaneAtTheLicence()
         {
             var (exit, output) = Start.Run("JawPlaneProcessorAutomatic", Case("jawplane"));
             Assert.Equal(3, exit);
@@ -449,7 +449,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P27_JawPlaneKeepsTheFirstPlaneForUndoAndSetsTheIsoThreshold()
+        public void JawPlaneKeepsTheFirstPlaneForUndoAndSetsTheIsoThreshold()
         {
             Scene scene = Load("jawplane");
             ImplantPlanningData planning = scene.Jaw.ImplantPlanningData;
@@ -476,7 +476,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P27_StartStopsTheModelDigitalWaxupAtTheLicence()
+        public void StartStopsTheModelDigitalWaxupAtTheLicence()
         {
             var (exit, output) = Start.Run("ModelDigitalWaxupProcessorForVirtualPreparedTeeth", Case("digitalwaxup"));
             Assert.Equal(3, exit);
@@ -484,7 +484,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P27_DigitalWaxupOfAVirtualPreparationTakesTheShapeTheTreatmentPlanAsksFor()
+        public void DigitalWaxupOfAVirtualPreparationTakesTheShapeTheTreatmentPlanAsksFor()
         {
             Scene scene = Load("digitalwaxup");
             Tooth tooth = scene.Jaw[14];
@@ -501,7 +501,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P27_ToggleDieTypesIsOfferedForDieModelsWithoutResults()
+        public void ToggleDieTypesIsOfferedForDieModelsWithoutResults()
         {
             Scene scene = Load("digitalwaxup");
             var processor = new ModelToggleDieTypesProcessor();
@@ -526,7 +526,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P28_StartStopsTheJawSegmentationAtTheLicence()
+        public void StartStopsTheJawSegmentationAtTheLicence()
         {
             var (exit, output) = Start.Run("JawSegmentationProcessor", Case("segmentation"));
             Assert.Equal(3, exit);
@@ -534,7 +534,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P28_JawSegmentationCutLineNeedsAPressAndAReleaseOverTheModel()
+        public void JawSegmentationCutLineNeedsAPressAndAReleaseOverTheModel()
         {
             Scene scene = Load("segmentation");
             ToothPart model = Part(scene, ToothPartType.UpperScan);
@@ -572,7 +572,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P27_StartStopsTheModelAlignmentAtTheLicence()
+        public void StartStopsTheModelAlignmentAtTheLicence()
         {
             var (exit, output) = Start.Run("ModelAlignmentProcessor", Case("modelalignment"));
             Assert.Equal(3, exit);
@@ -580,7 +580,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P27_ModelAlignmentHandsTheModelTypesAntagonistAndParametersToTheTeeth()
+        public void ModelAlignmentHandsTheModelTypesAntagonistAndParametersToTheTeeth()
         {
             Scene scene = Load("modelalignment");
             var modelType = new ModelType
@@ -612,7 +612,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P27_ModelAlignmentBottomPlanesKeepTheirSpacingToTheScans()
+        public void ModelAlignmentBottomPlanesKeepTheirSpacingToTheScans()
         {
             Scene scene = Load("modelalignment");
             ToothPart lower = Part(scene, ToothPartType.LowerScan), upper = Part(scene, ToothPartType.UpperScan);
@@ -639,7 +639,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P25_StartBakesTheMoveOfTheAddedScan()
+        public void StartBakesTheMoveOfTheAddedScan()
         {
             var (exit, output) = Start.Run("AddRemoveMeshProcessor", Case("addremovemesh"));
             Assert.Equal(0, exit);
@@ -653,7 +653,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P25_AddRemoveMeshNeedsTheWholeJawOrOneMultiDieTooth()
+        public void AddRemoveMeshNeedsTheWholeJawOrOneMultiDieTooth()
         {
             Scene scene = Load("addremovemesh");
             var processor = new AddRemoveMeshProcessor();
@@ -678,7 +678,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P29_StartBakesTheTiltIntoTheScans()
+        public void StartBakesTheTiltIntoTheScans()
         {
             var (exit, output) = Start.Run("TiltProjectProcessor", Case("tilt"));
             Assert.Equal(0, exit);
@@ -687,7 +687,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P29_TiltTurnsScansWhoseOcclusalAxisPointsTheWrongWay()
+        public void TiltTurnsScansWhoseOcclusalAxisPointsTheWrongWay()
         {
             Scene scene = Load("tilt");
             ToothPart lower = Part(scene, ToothPartType.LowerScan), upper = Part(scene, ToothPartType.UpperScan);
@@ -705,7 +705,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P25_StartOffersTheScansToTheScanDataEditor()
+        public void StartOffersTheScansToTheScanDataEditor()
         {
             var (exit, output) = Start.Run("ScanDataEditProcessor", Case("addremovemesh"));
             Assert.Equal(0, exit);
@@ -713,7 +713,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P25_MeshEditorEditsThePartTypeItWasStartedOn()
+        public void MeshEditorEditsThePartTypeItWasStartedOn()
         {
             Scene scene = Load("addremovemesh");
             Tooth tooth = scene.Jaw[26];
@@ -744,7 +744,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P27_ModelTextOnASideWallStandsAlongTheModelsOcclusalAxis()
+        public void ModelTextOnASideWallStandsAlongTheModelsOcclusalAxis()
         {
             // The model is turned about x in the scene: its occlusal axis is no longer the scene's z.
             Matrix4 turn = Matrix4.Rotation(new Vec3(1, 0, 0), Math.PI / 2);
@@ -782,7 +782,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P29_ExtractionFindsItsEarlierResultByTheScansChecksum()
+        public void ExtractionFindsItsEarlierResultByTheScansChecksum()
         {
             Scene scene = Load("registration");
             ToothPart scan = Part(scene, ToothPartType.LowerScan);
@@ -808,7 +808,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P29_ExtractionTakesOneModeAtATime()
+        public void ExtractionTakesOneModeAtATime()
         {
             ExtractFromLowerScan processor = PreparedExtraction(Load("registration"));
             var changed = new List<string>();
@@ -822,7 +822,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P29_ExtractionMarginsCloseWithThreePointsAndADoubleClickStartsTheNext()
+        public void ExtractionMarginsCloseWithThreePointsAndADoubleClickStartsTheNext()
         {
             Scene scene = Load("registration");
             ExtractFromLowerScan processor = PreparedExtraction(scene);
@@ -844,7 +844,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P29_ExtractionUndoStopsAtTheFirstBrushStepAndSavingDropsTheRedo()
+        public void ExtractionUndoStopsAtTheFirstBrushStepAndSavingDropsTheRedo()
         {
             Scene scene = Load("registration");
             ToothPart scan = Part(scene, ToothPartType.LowerScan);
@@ -875,7 +875,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P25_StartOffersTheAntagonistCorrectionWhereAnAntagonistIs()
+        public void StartOffersTheAntagonistCorrectionWhereAnAntagonistIs()
         {
             var (exit, output) = Start.Run("ReviewScanDataProcessor", Case("correctantagonist"));
             Assert.Equal(0, exit);
@@ -885,7 +885,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P25_ReviewStartsTheAntagonistCorrectionOnTheAntagonistsTeeth()
+        public void ReviewStartsTheAntagonistCorrectionOnTheAntagonistsTeeth()
         {
             Scene scene = Load("correctantagonist");
             var lone = new Tooth(47);

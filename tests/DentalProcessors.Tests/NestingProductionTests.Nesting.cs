@@ -16,7 +16,7 @@ namespace DentalProcessors.Tests
     public partial class NestingProductionTests
     {
         [Fact]
-        public void P41_NestingAnswersItsOwnLicenceQuestionAndStops()
+        public void NestingAnswersItsOwnLicenceQuestionAndStops()
         {
             foreach (string processor in new[] { "NestingProcessor", "NestingQueueProcessor" })
             {
@@ -40,7 +40,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P41_NestingPlacesEachNestablePartIntoTheBlankByItsBoundingBox()
+        public void NestingPlacesEachNestablePartIntoTheBlankByItsBoundingBox()
         {
             var scene = ProcessorHost.CaseFile.Load(NestingCase);
             var nesting = new Nesting();
@@ -64,7 +64,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P41_EnqueueOnlyQueuesWithoutNestingAndNeedsAQueue()
+        public void EnqueueOnlyQueuesWithoutNestingAndNeedsAQueue()
         {
             var scene = ProcessorHost.CaseFile.Load(NestingCase);
             var nesting = new Nesting();
@@ -84,7 +84,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P41_APartThatDoesNotFitIntoTheBlankIsNotNested()
+        public void APartThatDoesNotFitIntoTheBlankIsNotNested()
         {
             var scene = ProcessorHost.CaseFile.Load(NestingCase);
             var nesting = new Nesting(30, 20);
@@ -96,7 +96,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P41_PartsOfThe3DPrintMaterialAreNestedOnlyWhenClickedDirectly()
+        public void PartsOfThe3DPrintMaterialAreNestedOnlyWhenClickedDirectly()
         {
             var scene = ProcessorHost.CaseFile.Load(NestingCase);
             ToothPart coping = ToothOf(scene, 21)[ToothPartType.WaxupMerged];
@@ -125,7 +125,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public unsafe void P41_LargeScansArePagedOutWhileNestingAndComeBackOnDispose()
+        public unsafe void LargeScansArePagedOutWhileNestingAndComeBackOnDispose()
         {
             var scene = ProcessorHost.CaseFile.Load(NestingCase);
             Tooth tooth0 = new Tooth(0);
@@ -144,7 +144,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P41_TheNestingQueueIsOffWithoutItsLicence()
+        public void TheNestingQueueIsOffWithoutItsLicence()
         {
             Config.ApplicationSettings.NestingQueueDir = Path.GetTempPath();
             Assert.False(NestingQueueProcessor.UseNestingQueue());

@@ -28,7 +28,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P41_ImportOfExternalFilesForNestingStopsAtItsLicence()
+        public void ImportOfExternalFilesForNestingStopsAtItsLicence()
         {
             var (exit, output) = Start.Run("NestingImportExternalFilesProcessor", NestingCase);
             Assert.Equal(3, exit);
@@ -36,7 +36,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P42_ProductionBlanksGetOneUnitPerBridgeAndPerSingleCrown()
+        public void ProductionBlanksGetOneUnitPerBridgeAndPerSingleCrown()
         {
             var (exit, output) = Start.Run("ProductionBlankProcessor", ProductionCase);
             Assert.Equal(0, exit);
@@ -47,7 +47,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P42_NestingProductionStopsAtItsLicence()
+        public void NestingProductionStopsAtItsLicence()
         {
             var (exit, output) = Start.Run("NestingProductionProcessor", ProductionCase);
             Assert.Equal(3, exit);
@@ -55,7 +55,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P42_AbutmentModeMakesOneUnitPerAbutmentUnlessItIsAPremillCase()
+        public void AbutmentModeMakesOneUnitPerAbutmentUnlessItIsAPremillCase()
         {
             var scene = ProcessorHost.CaseFile.Load(ProductionCase);
             var teeth = scene.Jaw.Teeth;
@@ -78,7 +78,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P42_ForbiddenMaterialDropsTheWholeUnit()
+        public void ForbiddenMaterialDropsTheWholeUnit()
         {
             var scene = ProcessorHost.CaseFile.Load(ProductionCase);
             ToothOf(scene, 14)[ToothPartType.AnatomicPart].Material = "Wax red";
@@ -100,7 +100,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P42_BlankModeChoosesTheInputPartsAndModifiedBlankTypes()
+        public void BlankModeChoosesTheInputPartsAndModifiedBlankTypes()
         {
             Assert.Equal(NestingProductionProcessor.GetInputPartsDependingOnProduceAbutmentsOnlyMode(ProductionBlankTypeMode.Standard).ToArray(), NestingProductionProcessor.GetInputPartsDependingOnProduceAbutmentsOnlyMode(null).ToArray());
             Assert.Empty(NestingProductionProcessor.GetInputPartsDependingOnProduceAbutmentsOnlyMode(ProductionBlankTypeMode.None));
@@ -110,7 +110,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P42_UndoOfProductionBlanksRestoresTheFinishedMarks()
+        public void UndoOfProductionBlanksRestoresTheFinishedMarks()
         {
             var scene = ProcessorHost.CaseFile.Load(ProductionCase);
             using (var processor = new ProductionBlankProcessor { ApplicableTeeth = scene.Jaw.Teeth.ToList() })
@@ -137,7 +137,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P42_BlankAlignmentHoldsTheAggregateInAFrameAlongItsOcclusalAxisAndUndoRepairsIt()
+        public void BlankAlignmentHoldsTheAggregateInAFrameAlongItsOcclusalAxisAndUndoRepairsIt()
         {
             var scene = new Scene();
             var tooth = new Tooth(11);
@@ -176,7 +176,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P42_NextPartToProduceSkipsDisabledAndAlreadyProducedParts()
+        public void NextPartToProduceSkipsDisabledAndAlreadyProducedParts()
         {
             var scene = new Scene();
             var (crown21, blank21) = AddNestedPremillCrown(scene, 21);
@@ -214,7 +214,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P42_AMergedPartIsFinishedWithItsBlankOnlyWhenAllItsSourcesAre()
+        public void AMergedPartIsFinishedWithItsBlankOnlyWhenAllItsSourcesAre()
         {
             var scene = new Scene();
             var tooth = new Tooth(21);

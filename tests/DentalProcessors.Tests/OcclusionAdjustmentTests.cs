@@ -30,7 +30,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P30_StartAdjustsTheCrownsToTheAntagonistAndToEachOther()
+        public void StartAdjustsTheCrownsToTheAntagonistAndToEachOther()
         {
             var (exit, output) = Start.Run("AdjustingOcclusionsProcessor", OcclusionCase);
             Assert.Equal(0, exit);
@@ -47,7 +47,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P30_CutOnlyTakesBackWhatComesTooCloseAndLeavesGapsOpen()
+        public void CutOnlyTakesBackWhatComesTooCloseAndLeavesGapsOpen()
         {
             var (scene, processor) = Prepared();
             // 37's cusp 1 mm off the antagonist: cutting leaves it; a 0.9 mm retain distance cuts it back.
@@ -60,7 +60,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P30_CuspThresholdsDecideWhichCuspsAreBroughtIntoOcclusion()
+        public void CuspThresholdsDecideWhichCuspsAreBroughtIntoOcclusion()
         {
             var (scene, processor) = Prepared();
             // 36's only cusp needs 0.5 mm; with a threshold of 0.3 it stays unless it is the cusp that must reach occlusion.
@@ -77,7 +77,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P30_DynamicOcclusionsStopAtTheirLicence()
+        public void DynamicOcclusionsStopAtTheirLicence()
         {
             var (scene, processor) = Prepared();
             processor.AutoAdjustOcclusions(true);
@@ -86,7 +86,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P30_ApproximalAdaptationCutsOrMovesAwayAndPullsToTheNeighbour()
+        public void ApproximalAdaptationCutsOrMovesAwayAndPullsToTheNeighbour()
         {
             var (scene, processor) = Prepared();
             ToothPart crown36 = scene.Jaw.Teeth[0][ToothPartType.Crown];
@@ -105,7 +105,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public unsafe void P31_AdjustingSituBringsTheCrownUpToTheSituationScan()
+        public unsafe void AdjustingSituBringsTheCrownUpToTheSituationScan()
         {
             Scene scene = ProcessorHost.CaseFile.Load(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cases", "adjustsitu", "adjustsitu.case"));
             using (var processor = new AdjustingSituProcessor())
@@ -125,7 +125,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P31_AdjustingSituNeedsASituationScanOnTheToothsJaw()
+        public void AdjustingSituNeedsASituationScanOnTheToothsJaw()
         {
             Scene scene = ProcessorHost.CaseFile.Load(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cases", "adjustsitu", "adjustsitu.case"));
             var processor = new AdjustingSituProcessor();
@@ -140,7 +140,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P31_StartAdjustsAnAbutmentModelToTheSituation()
+        public void StartAdjustsAnAbutmentModelToTheSituation()
         {
             var (exit, output) = Start.Run("AdjustingSituForAbutmentsProcessor", System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cases", "adjustsituabutment", "adjustsituabutment.case"));
             Assert.Equal(0, exit);
@@ -151,7 +151,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P31_AntagonistBecomesTheSituationOnlyOfPrimaryCopings()
+        public void AntagonistBecomesTheSituationOnlyOfPrimaryCopings()
         {
             string file = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cases", "antagonistsitu", "antagonistsitu.case");
             var (_, output) = Start.Run("AntagonistToSituProcessor", file);
@@ -170,7 +170,7 @@ namespace DentalProcessors.Tests
         private static string MinThicknessCase => System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cases", "minthickness", "minthickness.case");
 
         [Fact]
-        public void P32_StartMakesTheMarkerInTheMinimalThicknessStep()
+        public void StartMakesTheMarkerInTheMinimalThicknessStep()
         {
             var (exit, output) = Start.Run("MinThicknessProcessor", MinThicknessCase);
             Assert.Equal(0, exit);
@@ -180,7 +180,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P32_MinThicknessStepsOfferTelescopesAndAbutmentsOnlyByTheirSettings()
+        public void MinThicknessStepsOfferTelescopesAndAbutmentsOnlyByTheirSettings()
         {
             Scene scene = ProcessorHost.CaseFile.Load(MinThicknessCase);
             Tooth t16 = scene.Jaw.Teeth[0];
@@ -215,7 +215,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public unsafe void P32_MinThicknessStepPushesTheTelescopeBottomOutOnlyWhenAsked()
+        public unsafe void MinThicknessStepPushesTheTelescopeBottomOutOnlyWhenAsked()
         {
             Scene scene = ProcessorHost.CaseFile.Load(MinThicknessCase);
             Tooth t16 = scene.Jaw.Teeth[0];

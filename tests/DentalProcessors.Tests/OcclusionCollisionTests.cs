@@ -35,7 +35,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P32_PartsCollideWhenTheyCrossOrComeCloserThanTheSafetyDistance()
+        public void PartsCollideWhenTheyCrossOrComeCloserThanTheSafetyDistance()
         {
             var scene = new Scene();
             ToothPart floor = Flat(null, ToothPartType.Implant, 0, scene);
@@ -64,7 +64,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P32_ImplantAndAnchorPinOfOneJawAreAnUnacceptableCollision()
+        public void ImplantAndAnchorPinOfOneJawAreAnUnacceptableCollision()
         {
             var scene = new Scene();
             Jaw jaw = scene.Jaw;
@@ -92,7 +92,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P32_RestoringTheAcceptedCollisionsGivesEachPartItsAcceptedStateAndColourFlagBack()
+        public void RestoringTheAcceptedCollisionsGivesEachPartItsAcceptedStateAndColourFlagBack()
         {
             var scene = new Scene();
             Jaw jaw = scene.Jaw;
@@ -118,7 +118,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P32_NerveTouchingABoneReductionProfileIsReported()
+        public void NerveTouchingABoneReductionProfileIsReported()
         {
             var scene = new Scene();
             Jaw jaw = scene.Jaw;
@@ -134,7 +134,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public unsafe void P32_MarkerLiesTheMinimalThicknessAboveTheBottomAndPushesTheCrownOut()
+        public unsafe void MarkerLiesTheMinimalThicknessAboveTheBottomAndPushesTheCrownOut()
         {
             var scene = new Scene();
             var tooth = new Tooth(16);
@@ -173,7 +173,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P31_CorrectSituBakesTheUsersPlacementIntoTheSituation()
+        public void CorrectSituBakesTheUsersPlacementIntoTheSituation()
         {
             var (exit, output) = Start.Run("CorrectSituProcessor", SituCase);
             Assert.Equal(0, exit);
@@ -185,7 +185,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P31_SituPriorityDropsForProvisionalCrownSitusUnlessShown()
+        public void SituPriorityDropsForProvisionalCrownSitusUnlessShown()
         {
             var scene = ProcessorHost.CaseFile.Load(SituCase);
             Tooth t46 = scene.Jaw.Teeth[0];
@@ -204,7 +204,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P32_IndicatorReportsIntersectingNeighboursButNotTeethThatOnlyComeClose()
+        public void IndicatorReportsIntersectingNeighboursButNotTeethThatOnlyComeClose()
         {
             var scene = new Scene();
             foreach (int n in new[] { 11, 21, 41, 12 })
@@ -230,7 +230,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P32_StartChecksTheImplantPlanningForCollisions()
+        public void StartChecksTheImplantPlanningForCollisions()
         {
             var (exit, output) = Start.Run("CollisionDetectionService", Case("collision"));
             Assert.Equal(0, exit);
@@ -242,7 +242,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P32_StartMakesTheMinimalThicknessMarkerOfTeethWithABottom()
+        public void StartMakesTheMinimalThicknessMarkerOfTeethWithABottom()
         {
             var (exit, output) = Start.Run("MinThicknessMarkerMakerService", Case("minthickness"));
             Assert.Equal(0, exit);
@@ -254,7 +254,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public unsafe void P31_CorrectAntagonistBakesTheUsersMoveIntoTheAntagonist()
+        public unsafe void CorrectAntagonistBakesTheUsersMoveIntoTheAntagonist()
         {
             var (exit, output) = Start.Run("CorrectAntagonistProcessor", Case("correctantagonist"));
             // Started on the antagonist scan: every tooth of the bridge.
@@ -276,7 +276,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P31_CorrectAntagonistNeedsValidTeethAndAStartOnTheAntagonist()
+        public void CorrectAntagonistNeedsValidTeethAndAStartOnTheAntagonist()
         {
             var scene = ProcessorHost.CaseFile.Load(Case("correctantagonist"));
             var processor = new CorrectAntagonistProcessor();
@@ -319,7 +319,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P30_BrushMarksOcclusionsAndGivesThePartsBackAsTheyWere()
+        public void BrushMarksOcclusionsAndGivesThePartsBackAsTheyWere()
         {
             var scene = new Scene();
             var tooth = new Tooth(36);
@@ -362,7 +362,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P30_BrushStartedTwiceStillGivesThePartsBackAsTheyWere()
+        public void BrushStartedTwiceStillGivesThePartsBackAsTheyWere()
         {
             var scene = new Scene();
             var tooth = new Tooth(36);

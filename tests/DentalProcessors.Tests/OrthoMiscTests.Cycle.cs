@@ -9,7 +9,7 @@ namespace DentalProcessors.Tests
     public partial class OrthoMiscTests
     {
         [Fact]
-        public void P39_BracketsStopAtTheirLicenceAndTheirPadIsTrimmedToTheTooth()
+        public void BracketsStopAtTheirLicenceAndTheirPadIsTrimmedToTheTooth()
         {
             var (exit, output) = Start.Run("OrthoBracketProcessor", Case("ortho"));
             Assert.Equal(3, exit);
@@ -41,7 +41,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P40_FaceModelStopsAtTheSmileDesignLicenceFromTheStart()
+        public void FaceModelStopsAtTheSmileDesignLicenceFromTheStart()
         {
             var (exit, output) = Start.Run("FaceModelProcessor", Case("smile"));
             Assert.Equal(3, exit);

@@ -26,7 +26,7 @@ namespace DentalProcessors.Tests
         private static string Case(string name) => System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cases", name, name + ".case");
 
         [Fact]
-        public void P11_OffsetSubstructureIsTheModelMovedInByTheMinimalThicknessItsBorderDrawnOntoTheMargin()
+        public void OffsetSubstructureIsTheModelMovedInByTheMinimalThicknessItsBorderDrawnOntoTheMargin()
         {
             Scene scene = ProcessorHost.CaseFile.Load(Case("substructure"));
             Tooth t36 = scene.Jaw.Teeth.Single(t => t.ToothNumber == 36);
@@ -52,7 +52,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P11_OffsetSubstructureWithoutBottomOrGingivaMaskIsNotOfferedWhenTheGingivaMayBeSkipped()
+        public void OffsetSubstructureWithoutBottomOrGingivaMaskIsNotOfferedWhenTheGingivaMayBeSkipped()
         {
             Scene scene = ProcessorHost.CaseFile.Load(Case("substructure"));
             Tooth t36 = scene.Jaw.Teeth.Single(t => t.ToothNumber == 36);
@@ -73,7 +73,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P13_ShrinkTelescopesIsOfferedForTheTelescopeCrownFromTheStart()
+        public void ShrinkTelescopesIsOfferedForTheTelescopeCrownFromTheStart()
         {
             var (exit, output) = Start.Run("ShrinkTelescopesProcessor", Case("substructure"));
             Assert.Equal(0, exit);
@@ -81,7 +81,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P5_FitToGingivaLiftsWhatIsUnderOrNearTheGingivaToTheDistanceAboveIt()
+        public void FitToGingivaLiftsWhatIsUnderOrNearTheGingivaToTheDistanceAboveIt()
         {
             var scene = new Scene();
             var tooth = new Tooth(21) { AxisOcclusal = new Vec3(0, 0, 1) };

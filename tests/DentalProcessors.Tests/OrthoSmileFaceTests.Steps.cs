@@ -27,7 +27,7 @@ namespace DentalProcessors.Tests
         private static Vec3 Centre(ToothPart part) => part.GetVerticesInWorld().Aggregate(Vec3.Zero, (s, v) => s + v) / part.VertexCount;
 
         [Fact]
-        public void P39_OrthoSegmentationStopsAtItsLicenceAndTakesTeethOnlyInOrthoModes() => WithCase(OrthoCase, jaw =>
+        public void OrthoSegmentationStopsAtItsLicenceAndTakesTeethOnlyInOrthoModes() => WithCase(OrthoCase, jaw =>
         {
             var (exit, output) = Start.Run("OrthoToothSegmentationProcessor", OrthoCase);
             Assert.Equal(3, exit);
@@ -61,7 +61,7 @@ namespace DentalProcessors.Tests
         });
 
         [Fact]
-        public void P39_OrthoSegmentationMakesTheGingivaTheSettingAsksFor()
+        public void OrthoSegmentationMakesTheGingivaTheSettingAsksFor()
         {
             using (var segmentation = new OrthoToothSegmentationProcessor())
             {
@@ -86,7 +86,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P39_VirtualSetupStopsAtItsLicenceAndTakesThePlannedAxesFromTheMetaData() => WithCase(OrthoCase, jaw =>
+        public void VirtualSetupStopsAtItsLicenceAndTakesThePlannedAxesFromTheMetaData() => WithCase(OrthoCase, jaw =>
         {
             var (exit, output) = Start.Run("OrthoVirtualSetupProcessor", OrthoCase);
             Assert.Equal(3, exit);
@@ -111,7 +111,7 @@ namespace DentalProcessors.Tests
         });
 
         [Fact]
-        public void P39_OrthoPlanRestorationsAreCopiedIntoThePlanAndBack() => WithCase(OrthoCase, jaw =>
+        public void OrthoPlanRestorationsAreCopiedIntoThePlanAndBack() => WithCase(OrthoCase, jaw =>
         {
             // The conversion of the library models asks with a WPF dialog: the start cannot load it; its work is this call.
             var (exit, output) = Start.Run("OrthoConvertLibraryModelToOrthoLibraryModelProcessor", OrthoCase);
@@ -141,7 +141,7 @@ namespace DentalProcessors.Tests
         });
 
         [Fact]
-        public void P39_NoOrthoPlanRestorationsWithoutAPlanUnlessForced() => WithCase(OrthoCase, jaw =>
+        public void NoOrthoPlanRestorationsWithoutAPlanUnlessForced() => WithCase(OrthoCase, jaw =>
         {
             foreach (ToothPart planned in jaw.AllPartsOfType(ToothPartType.OrthoPlanModel))
                 planned.RemovePart();
@@ -164,7 +164,7 @@ namespace DentalProcessors.Tests
         });
 
         [Fact]
-        public void P39_AlignmentStopsAtItsLicenceAndPutsTheAntagonistTypeBackOnUndo() => WithCase(OrthoCase, jaw =>
+        public void AlignmentStopsAtItsLicenceAndPutsTheAntagonistTypeBackOnUndo() => WithCase(OrthoCase, jaw =>
         {
             var (exit, output) = Start.Run("OrthoModelAlignmentProcessor", OrthoCase);
             Assert.Equal(3, exit);
@@ -195,7 +195,7 @@ namespace DentalProcessors.Tests
         });
 
         [Fact]
-        public void P39_OrthoNextStepIsOfferedInTheDedicatedExoOrthoModeOnly() => WithCase(OrthoCase, jaw =>
+        public void OrthoNextStepIsOfferedInTheDedicatedExoOrthoModeOnly() => WithCase(OrthoCase, jaw =>
         {
             var (exit, output) = Start.Run("OrthoSelectNextStepProcessor", OrthoCase);
             Assert.Equal(0, exit);
@@ -225,7 +225,7 @@ namespace DentalProcessors.Tests
         });
 
         [Fact]
-        public void P39_OrthoPlanPreparationStopsAtItsLicenceAndShrinksThePlannedCrownBase() => WithCase(OrthoCase, jaw =>
+        public void OrthoPlanPreparationStopsAtItsLicenceAndShrinksThePlannedCrownBase() => WithCase(OrthoCase, jaw =>
         {
             var (exit, output) = Start.Run("OrthoVirtualPreparationForOrthoPlanCrownProcessor", OrthoCase);
             Assert.Equal(3, exit);
@@ -265,7 +265,7 @@ namespace DentalProcessors.Tests
         });
 
         [Fact]
-        public void P40_FaceScanEditorRunsFromTheStartOnTheFaceScan()
+        public void FaceScanEditorRunsFromTheStartOnTheFaceScan()
         {
             var (exit, output) = Start.Run("FaceScanEditProcessor", SmileCase);
             Assert.Equal(0, exit);
@@ -284,7 +284,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P40_FacePlacementStopsAtItsLicenceAndKeepsWhereTheUserMovedTheFace() => WithCase(SmileCase, jaw =>
+        public void FacePlacementStopsAtItsLicenceAndKeepsWhereTheUserMovedTheFace() => WithCase(SmileCase, jaw =>
         {
             var (exit, output) = Start.Run("FaceCorrectPlacementProcessor", SmileCase);
             Assert.Equal(3, exit);
@@ -310,7 +310,7 @@ namespace DentalProcessors.Tests
         });
 
         [Fact]
-        public void P40_SmileDesignSegmentationStopsAtItsLicenceAndTakesAnAntagonistOnlyWhenAllowed() => WithCase(SmileCase, jaw =>
+        public void SmileDesignSegmentationStopsAtItsLicenceAndTakesAnAntagonistOnlyWhenAllowed() => WithCase(SmileCase, jaw =>
         {
             var (exit, output) = Start.Run("SmileDesignMultiToothSegmentationProcessor", SmileCase);
             Assert.Equal(3, exit);

@@ -31,7 +31,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P39_ArchiverNextStepRunsFromTheStartOnlyInOrthoOrStudyModelMode()
+        public void ArchiverNextStepRunsFromTheStartOnlyInOrthoOrStudyModelMode()
         {
             try
             {
@@ -55,7 +55,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P39_ArchAnimationStopsAtItsLicenceAndMarksThePlannedParts() => WithOrthoCase(jaw =>
+        public void ArchAnimationStopsAtItsLicenceAndMarksThePlannedParts() => WithOrthoCase(jaw =>
         {
             var (exit, output) = Start.Run("OrthoArchAnimationProcessor", OrthoCase);
             Assert.Equal(3, exit);
@@ -80,7 +80,7 @@ namespace DentalProcessors.Tests
         });
 
         [Fact]
-        public void P39_ArchAnimationPrefersThePlannedTooth() => WithOrthoCase(jaw =>
+        public void ArchAnimationPrefersThePlannedTooth() => WithOrthoCase(jaw =>
         {
             Tooth t11 = jaw[11], t31 = jaw[31];
             Assert.Same(t11[ToothPartType.TT_OrthoIntermediateStepToothGingiva], DentalHelperLib.Ortho.DataManager.GetPlannedToothPartIfExistsOtherwiseSegmentedToothPart(t11));
@@ -88,7 +88,7 @@ namespace DentalProcessors.Tests
         });
 
         [Fact]
-        public void P39_TextAttachmentStopsAtItsLicenceAndRecalculatesTheOrthoModelOnly() => WithOrthoCase(jaw =>
+        public void TextAttachmentStopsAtItsLicenceAndRecalculatesTheOrthoModelOnly() => WithOrthoCase(jaw =>
         {
             var (exit, output) = Start.Run("StudyModelTextAttachmentProcessor", OrthoCase);
             Assert.Equal(3, exit);
@@ -119,7 +119,7 @@ namespace DentalProcessors.Tests
         });
 
         [Fact]
-        public void P40_SmileDesignStartStopsAtItsLicence()
+        public void SmileDesignStartStopsAtItsLicence()
         {
             var (exit, output) = Start.Run("StartSmileDesignProcessor", SmileCase);
             Assert.Equal(3, exit);
@@ -137,7 +137,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P40_SmileDesignNeedsAScanWithTrianglesAndSuitableTeeth()
+        public void SmileDesignNeedsAScanWithTrianglesAndSuitableTeeth()
         {
             var jaw = ProcessorHost.CaseFile.Load(SmileCase).Jaw;
             Assert.True(StartSmileDesignProcessor.IsSmileDesignApplicable(jaw));
@@ -166,7 +166,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P40_TeethWithAGapAreSeveralGroups()
+        public void TeethWithAGapAreSeveralGroups()
         {
             var jaw = ProcessorHost.CaseFile.Load(SmileCase).Jaw;
             // Across the midline 11 and 21 are neighbours; the order of the list does not matter.

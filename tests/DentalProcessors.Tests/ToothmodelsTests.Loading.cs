@@ -27,7 +27,7 @@ namespace DentalProcessors.Tests
         [Theory]
         [InlineData(typeof(LoadSingleToothmodelProcessor), ToothPartType.PreparationScan)]
         [InlineData(typeof(LoadSingleToothmodelProcessorNew), ToothPartType.Preparation)]
-        public void P4_SingleToothLoadTakesTheJawsLibraryModelOfTheToothKind(System.Type step, ToothPartType preparation)
+        public void SingleToothLoadTakesTheJawsLibraryModelOfTheToothKind(System.Type step, ToothPartType preparation)
         {
             string dir = Start.NewTempDir();
             try
@@ -61,7 +61,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P4_BiteSplintModelLoadKeepsTheScannedCrown()
+        public void BiteSplintModelLoadKeepsTheScannedCrown()
         {
             string dir = Start.NewTempDir();
             try
@@ -89,7 +89,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P5_AdaptationSetsTheLibraryModelOntoThePreparationsMargin()
+        public void AdaptationSetsTheLibraryModelOntoThePreparationsMargin()
         {
             // The virtual preparation steps ask the licence's DentalCAD feature for their input types: refused, not applicable.
             var (exit, output) = Start.Run("AdaptToothmodelToVirtualPreparationForCrownProcessor", Case("adapt"));

@@ -29,7 +29,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P6_PlacePonticLoadsThePickedModelOntoEachGap()
+        public void PlacePonticLoadsThePickedModelOntoEachGap()
         {
             var (exit, output) = Start.Run("PlacePonticProcessor", Case("pontic"), "--model", PonticModel);
             Assert.Equal(0, exit);
@@ -39,7 +39,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P6_PonticBottomSitsWhereTheOcclusalRayHitsTheGingivaFacet()
+        public void PonticBottomSitsWhereTheOcclusalRayHitsTheGingivaFacet()
         {
             Scene scene = ProcessorHost.CaseFile.Load(Case("pontic"));
             Tooth gap = scene.Jaw.Teeth.Single(t => t.ToothNumber == 21);
@@ -60,7 +60,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P6_PonticApplicabilityNeedsAPonticTypeAndSomethingToStandOn()
+        public void PonticApplicabilityNeedsAPonticTypeAndSomethingToStandOn()
         {
             var scene = new Scene();
             var onGingiva = new Tooth(21) { ReconstructionType = ReconstructionType.Pontic };
@@ -86,7 +86,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P6_ModelMovesAlongItsOcclusalAxisToTheDistanceFromTheAntagonist()
+        public void ModelMovesAlongItsOcclusalAxisToTheDistanceFromTheAntagonist()
         {
             Scene scene = ProcessorHost.CaseFile.Load(Case("pontic"));
             Tooth gap = scene.Jaw.Teeth.Single(t => t.ToothNumber == 21);
@@ -106,7 +106,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P7_SwitchToReducedMapsEachAnatomicTypeAndKeepsTheFirstType()
+        public void SwitchToReducedMapsEachAnatomicTypeAndKeepsTheFirstType()
         {
             using (var processor = new SwitchToReducedProcessor())
             {
@@ -133,7 +133,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P7_SwitchToAnatomicRestoresAMarylandBridgeAndLeavesUnlistedTypes()
+        public void SwitchToAnatomicRestoresAMarylandBridgeAndLeavesUnlistedTypes()
         {
             using (var processor = new SwitchToAnatomicProcessor())
             {
@@ -152,7 +152,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public unsafe void P8_CopyAndPasteModelIsTheScanInsideTheMargin()
+        public unsafe void CopyAndPasteModelIsTheScanInsideTheMargin()
         {
             var scene = new Scene();
             // Two triangles of the scan: one inside the margin square 0..4, one outside it.
@@ -172,7 +172,7 @@ namespace DentalProcessors.Tests
             Assert.Equal((nint)0, service.Generate(scan, margin, new Vec3(0, 0, 1), new AsyncOperationWatchDog { CancellationPending = true }));
         }
         [Fact]
-        public void P6_SidelessVisualizationMeshIsOfferedOnlyWhileOneJawAloneHasReconstructions()
+        public void SidelessVisualizationMeshIsOfferedOnlyWhileOneJawAloneHasReconstructions()
         {
             var scene = new Scene();
             var jawTooth = new Tooth(0);
@@ -204,7 +204,7 @@ namespace DentalProcessors.Tests
             }
         }
         [Fact]
-        public void P4_JawCurveFindsTheMidlineAndTheMesialDirectionAlongTheArch()
+        public void JawCurveFindsTheMidlineAndTheMesialDirectionAlongTheArch()
         {
             Scene scene = ProcessorHost.CaseFile.Load(Case("toothbow"));
             Tooth Tooth(int n) => scene.Jaw.Teeth.Single(t => t.ToothNumber == n);
@@ -239,7 +239,7 @@ namespace DentalProcessors.Tests
             }
         }
         [Fact]
-        public void P7_PreparationAssistStopsAtItsLicenceCheck()
+        public void PreparationAssistStopsAtItsLicenceCheck()
         {
             var (exit, output) = Start.Run("PreparationAssistProcessor", Start.CrownCase);
             Assert.Equal(3, exit);
@@ -247,7 +247,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P7_PreparationAssistWorksOnTheTraineePrepAndShowsTheWallTaper()
+        public void PreparationAssistWorksOnTheTraineePrepAndShowsTheWallTaper()
         {
             var scene = new Scene();
             var prepped = new Tooth(16) { ReconstructionType = ReconstructionType.Anatomic, AxisInsertion = new Vec3(0, 0, 1) };
@@ -279,7 +279,7 @@ namespace DentalProcessors.Tests
             Assert.Equal(10.0 / 90, prep.GetVertexAt(6).TextureCoord.x, 6);
         }
         [Fact]
-        public void P8_ProvisionalCrownTopStopsAtItsLicenceCheck()
+        public void ProvisionalCrownTopStopsAtItsLicenceCheck()
         {
             var (exit, output) = Start.Run("ProvisionalCrownTopProcessor", Start.CrownCase);
             Assert.Equal(3, exit);
@@ -287,7 +287,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P8_ProvisionalCrownTopIsMadeFromTheToothsScanBehindTheLicenceCheck()
+        public void ProvisionalCrownTopIsMadeFromTheToothsScanBehindTheLicenceCheck()
         {
             var scene = new Scene();
             var crown = new Tooth(14) { ReconstructionType = ReconstructionType.RECONSTRUCTION_TYPE_CROWN };
@@ -332,7 +332,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public unsafe void P8_ProvisionalServiceTakesOffTheTopAndRestsThePonticOnTheTissue()
+        public unsafe void ProvisionalServiceTakesOffTheTopAndRestsThePonticOnTheTissue()
         {
             var scene = new Scene();
             var service = DentalConstruction.ProvisionalCrown.ProvisionalCrownService.DefaultInstance;
@@ -346,7 +346,7 @@ namespace DentalProcessors.Tests
             Assert.Equal(1, crown.GetVerticesInWorld().Min(p => p.z), 6);
         }
         [Fact]
-        public void P8_CloudCrownHandOffMarksEachApplicableToothOnItsPreparationOrItsScan()
+        public void CloudCrownHandOffMarksEachApplicableToothOnItsPreparationOrItsScan()
         {
             try
             {
@@ -365,7 +365,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P8_UndoTakesTheCloudCrownHandOffMarksOffAgain()
+        public void UndoTakesTheCloudCrownHandOffMarksOffAgain()
         {
             Jaw jaw = ProcessorHost.CaseFile.Load(Case("cloudcrown")).Jaw;
             var processor = new CloudBackendCrownGenerationProcessor(null, new DentalServices.CrownAndBridgeInfoService());
@@ -392,7 +392,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P8_CloudCrownStepIsOfferedOnlyWhileTheCloudMayMakeCrowns()
+        public void CloudCrownStepIsOfferedOnlyWhileTheCloudMayMakeCrowns()
         {
             var scene = new Scene();
             var tooth = new Tooth(11) { ReconstructionType = ReconstructionType.SingleCrown };
@@ -426,7 +426,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P8_AcceptedLockedCloudCrownIsUnlockedAndOthersAreNot()
+        public void AcceptedLockedCloudCrownIsUnlockedAndOthersAreNot()
         {
             var scene = new Scene();
             var processor = new CloudBackendCrownGenerationProcessor(null, null);
@@ -447,7 +447,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P7_VirtualExtractionCutsTheClickedToothOutOfTheScan()
+        public void VirtualExtractionCutsTheClickedToothOutOfTheScan()
         {
             var (exit, output) = Start.Run("VirtualToothExtractionProcessor", Case("extraction"), "--click", "-3,0,2", "--key", "Delete");
             Assert.Equal(0, exit);
@@ -457,7 +457,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P7_CopyAndPasteCopiesTheClickedToothAndLeavesTheScan()
+        public void CopyAndPasteCopiesTheClickedToothAndLeavesTheScan()
         {
             Scene scene = ProcessorHost.CaseFile.Load(Case("extraction"));
             Tooth tooth = scene.Jaw.Teeth.Single(t => t.ToothNumber == 11);
@@ -482,7 +482,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P7_WizardExtractsTheFirstToothOfAnExtractionModeWhoseModelIsNotCopiedYet()
+        public void WizardExtractsTheFirstToothOfAnExtractionModeWhoseModelIsNotCopiedYet()
         {
             var scene = new Scene();
             var t11 = new Tooth(11) { ReconstructionType = ReconstructionType.Natural };
@@ -514,7 +514,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P7_ToothCountsAsExtractedFromAScanByItsSetUpModeElseByTheScansOldRecord()
+        public void ToothCountsAsExtractedFromAScanByItsSetUpModeElseByTheScansOldRecord()
         {
             var scene = new Scene();
             var tooth = new Tooth(11);
@@ -537,7 +537,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P7_VirtualStumpStopsAtItsLicenceCheck()
+        public void VirtualStumpStopsAtItsLicenceCheck()
         {
             var (exit, output) = Start.Run("VirtualStumpProcessor", Start.CrownCase);
             Assert.Equal(3, exit);
@@ -545,7 +545,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P7_VirtualStumpContinuesThePreparationDownAlongTheInsertionAxisBehindTheLicenceCheck()
+        public void VirtualStumpContinuesThePreparationDownAlongTheInsertionAxisBehindTheLicenceCheck()
         {
             var scene = new Scene();
             var tooth = new Tooth(36) { AxisInsertion = new Vec3(0, 0, 1) };
@@ -571,7 +571,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P7_VirtualPreparationMarginStopsAtItsLicenceCheck()
+        public void VirtualPreparationMarginStopsAtItsLicenceCheck()
         {
             var (exit, output) = Start.Run("VirtualPreparationMarginForCrownProcessor", Case("virtualprep"));
             Assert.Equal(3, exit);
@@ -579,7 +579,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P7_VirtualPreparationMarginMakesThePreparationOnTheDentinAndKeepsItsAxisBehindTheLicenceCheck()
+        public void VirtualPreparationMarginMakesThePreparationOnTheDentinAndKeepsItsAxisBehindTheLicenceCheck()
         {
             Scene scene = ProcessorHost.CaseFile.Load(Case("virtualprep"));
             Tooth tooth = scene.Jaw.Teeth.Single();
@@ -600,7 +600,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P7_VirtualPreparationMarginFollowsTheSessionsTreatmentPlanOptions()
+        public void VirtualPreparationMarginFollowsTheSessionsTreatmentPlanOptions()
         {
             Scene scene = ProcessorHost.CaseFile.Load(Case("virtualprep"));
             Tooth tooth = scene.Jaw.Teeth.Single();
@@ -621,7 +621,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P7_VirtualPreparationStopsAtItsLicenceCheck()
+        public void VirtualPreparationStopsAtItsLicenceCheck()
         {
             var (exit, output) = Start.Run("VirtualPreparationForCrownProcessor", Case("virtualprep"));
             Assert.Equal(3, exit);
@@ -629,7 +629,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P7_VirtualPreparationShrinksThePreparationInwardsAndKeepsItsMarginBehindTheLicenceCheck()
+        public void VirtualPreparationShrinksThePreparationInwardsAndKeepsItsMarginBehindTheLicenceCheck()
         {
             Scene scene = ProcessorHost.CaseFile.Load(Case("virtualprep"));
             Tooth tooth = scene.Jaw.Teeth.Single();
