@@ -7,7 +7,7 @@ using Xunit;
 namespace DentalProcessors.Tests
 {
     /// <summary>Jobs P33 (full-denture tooth placement) and P38 (monoblock) of the cross-part cycle's jaw group.</summary>
-    public class JoinJawTests
+    public class DentureToothPlacementTests
     {
         /// <summary>A part with the given corners (x, y, z each) and triangles (three corner indices each).</summary>
         private static unsafe ToothPart Part(ToothPartType type, Scene scene, double[] corners, params int[] triangles)
