@@ -10,7 +10,7 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>Jobs P9-P13: connectors, merging, copings and wax-ups, insertion directions and margins, inlays, posts, thimble crowns.</summary>
+    /// <summary>Connectors, merging, copings and wax-ups, insertion directions and margins, inlays, posts, thimble crowns.</summary>
     public class ConnectorsMergeCopingsTests
     {
         private static string BottomsCase => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", "bottoms", "bottoms.case");

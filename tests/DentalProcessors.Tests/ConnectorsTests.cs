@@ -8,7 +8,7 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>Job P9: connectors between bridge members (built with the cross-part cycle).</summary>
+    /// <summary>Connectors between bridge members.</summary>
     public class ConnectorsTests
     {
         private static string BridgeCase => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", "bridge", "bridge.case");

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>Jobs P1-P3: the start, reconstruction choice, save and export.</summary>
+    /// <summary>The start, reconstruction choice, save and export.</summary>
     public class CoreTests
     {
         [Fact]

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>Jobs P33 (full-denture tooth placement) and P38 (monoblock) of the cross-part cycle's jaw group.</summary>
+    /// <summary>Full-denture tooth placement (placement correction, the teeth's chain, the pinned bow) and the monoblock.</summary>
     public class DentureToothPlacementTests
     {
         /// <summary>A part with the given corners (x, y, z each) and triangles (three corner indices each).</summary>

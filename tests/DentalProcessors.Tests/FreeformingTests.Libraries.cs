@@ -8,7 +8,7 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>Jobs P35-P36 on the steps of the cross-part cycle: the freeform steps, the library wax-up and the library switch's bows.</summary>
+    /// <summary>The gingiva freeform step, the library wax-up and the library switch's bows.</summary>
     public class FreeformingLibrariesTests
     {
         private static string Case(string name) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", name, name + ".case");

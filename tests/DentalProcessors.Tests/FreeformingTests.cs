@@ -9,7 +9,7 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>Jobs P35-P36: freeforming, tooth library switch and library model editing.</summary>
+    /// <summary>Freeforming, tooth library switch and library model editing.</summary>
     public class FreeformingTests
     {
         /// <summary>A part with the given corners (x, y, z each) and triangles (three corner indices each).</summary>

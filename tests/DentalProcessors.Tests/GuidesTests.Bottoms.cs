@@ -6,7 +6,7 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>Job P23, the guide bottom (built once InsertionDirectionEditInterface is in the build).</summary>
+    /// <summary>The guide bottom and the undercuts against its insertion direction.</summary>
     public partial class GuidesTests
     {
         [Fact]

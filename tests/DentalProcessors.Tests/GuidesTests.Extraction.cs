@@ -8,7 +8,7 @@ using static DentalData.SurgicalGuideData;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>Job P23/P24, the extraction of the guide's bottom surface and the gingiva contact surface.</summary>
+    /// <summary>The extraction of the guide's bottom surface and the gingiva contact surface.</summary>
     public partial class GuidesTests
     {
         [Fact]

@@ -7,7 +7,7 @@ using static DentalData.SurgicalGuideData;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>Job P23, the guide merge and freeform steps (built with the cross-part cycle).</summary>
+    /// <summary>The guide merge and freeform steps.</summary>
     public partial class GuidesTests
     {
         [Fact]

@@ -9,7 +9,7 @@ using static DentalData.SurgicalGuideData;
 namespace DentalProcessors.Tests
 {
     /// <summary>
-    /// Job P23/P24, the guide's layers and attachments (SurgicalGuideAddRemoveStructuresProcessor and its fixation guide
+    /// The guide's layers and attachments (SurgicalGuideAddRemoveStructuresProcessor and its fixation guide
     /// variant). Their PrepareAction reaches a WPF notification and is followed through the code; the tests drive the
     /// rest as the step's control does.
     /// </summary>

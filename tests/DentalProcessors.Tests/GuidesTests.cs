@@ -12,7 +12,7 @@ using static DentalData.SurgicalGuideData;
 namespace DentalProcessors.Tests
 {
     /// <summary>
-    /// Jobs P23-P24: surgical guides (base mesh, top, pillars, info), fixation, master and bone
+    /// Surgical guides (base mesh, top, pillars, info), fixation, master and bone
     /// reduction guides and anchor pins. Every guide step asks licence module 34 (the anchor pin
     /// step module 11), which stays refused: the start stops there, the tests drive the steps
     /// behind it as the host would.

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>Job P16 in the join's cycle: the screw hole design with its edit interface, the emergence profile and abutment edit interfaces.</summary>
+    /// <summary>The screw hole design with its edit interface, the emergence profile and abutment edit interfaces.</summary>
     public class ImplantEditInterfacesTests
     {
         private static string ScrewHoleCase => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", "screwhole", "screwhole.case");

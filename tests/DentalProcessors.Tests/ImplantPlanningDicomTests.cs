@@ -7,7 +7,7 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>Jobs P18-P22: implant planning, DICOM data, bone density, anatomy and bone reduction profiles.</summary>
+    /// <summary>Implant planning, DICOM data, bone density, anatomy and bone reduction profiles.</summary>
     public class ImplantPlanningDicomTests
     {
         private static string PlanningCase => Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cases", "implantplanning", "implantplanning.case");

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>Jobs P14-P17: abutments, scan-abutment markers and implants, screw channels and emergence profiles, bars.</summary>
+    /// <summary>Abutments, scan-abutment markers and implants, screw channels and emergence profiles, bars.</summary>
     public class ImplantsAbutmentsBarsTests
     {
         private static string AbutmentCase => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", "abutment", "abutment.case");

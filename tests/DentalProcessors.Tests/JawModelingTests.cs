@@ -9,7 +9,7 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>Jobs P33-P34: jaw modelling, tooth replacement, mirroring healthy teeth, the tooth bow.</summary>
+    /// <summary>Jaw modelling, tooth replacement, mirroring healthy teeth, the tooth bow.</summary>
     public class JawModelingTests
     {
         public static string ToothBowCase => Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cases", "toothbow", "toothbow.case");

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>Jobs P10, P11, P13 of the cross-part cycle: merging, the wax-up, over-press and the bridge split.</summary>
+    /// <summary>Merging, the wax-up, over-press and the bridge split.</summary>
     public class MergeWaxupTests
     {
         private static string WaxupCase => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", "waxup", "waxup.case");

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>P26: the articulator teeth's selection (by click or brush) and its backups.</summary>
+    /// <summary>The articulator teeth's selection (by click or brush) and its backups.</summary>
     public partial class ModelsScansTests
     {
         private static List<ToothPart> Gingivas(Scene scene) => scene.Jaw.AllPartsOfType(ToothPartType.Gingiva).ToList();

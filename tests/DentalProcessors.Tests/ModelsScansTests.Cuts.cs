@@ -8,7 +8,7 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>P27: the model implant step and the model segmentation's cuts.</summary>
+    /// <summary>The model implant step and the model segmentation's cuts.</summary>
     public partial class ModelsScansTests
     {
         /// <summary>The jaw curve of the case modelcuts: the x axis from x 200 (parameter 0) to x 0 (parameter 1).</summary>

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>P27: the model segmentation step (built with the cross-part cycle).</summary>
+    /// <summary>The model segmentation step.</summary>
     public partial class ModelsScansTests
     {
         [Fact]

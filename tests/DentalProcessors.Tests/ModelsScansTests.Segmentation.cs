@@ -6,7 +6,7 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>Job P28: the multi-tooth segmentation (built once VirtualToothExtractionProcessor is in the build).</summary>
+    /// <summary>The multi-tooth segmentation, skipping teeth and the wax-up segmentation's undo.</summary>
     public partial class ModelsScansTests
     {
         private static MultiToothSegmentationProcessor PreparedSegmentation(Scene scene)

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>Jobs P25-P29: scan data, registrations, model builder, tooth segmentation, measuring.</summary>
+    /// <summary>Scan data, registrations, model builder, tooth segmentation, measuring.</summary>
     public partial class ModelsScansTests
     {
         private static string Case(string name) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", name, name + ".case");

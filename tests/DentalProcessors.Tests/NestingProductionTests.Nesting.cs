@@ -9,10 +9,7 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>
-    /// Job P41 behind the licence of NestingProcessor and NestingQueueProcessor: built once they are
-    /// (they wait for MergePartsProcessor, see 002's parts/nesting-production.props).
-    /// </summary>
+    /// <summary>The nesting steps (NestingProcessor and NestingQueueProcessor) behind their licence.</summary>
     public partial class NestingProductionTests
     {
         [Fact]

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>Jobs P41-P42: nesting parts into blanks, production blanks.</summary>
+    /// <summary>Nesting parts into blanks, production blanks.</summary>
     public partial class NestingProductionTests
     {
         private static string NestingCase => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", "nesting", "nesting.case");

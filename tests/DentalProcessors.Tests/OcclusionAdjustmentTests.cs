@@ -7,7 +7,7 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>Jobs P30 (occlusion adjustment against antagonists and neighbours) and P31 (adjusting to the situation), P32 (minimal thickness): the steps built with the cross-part cycle.</summary>
+    /// <summary>Occlusion adjustment against antagonists and neighbours, adjusting to the situation and minimal thickness.</summary>
     public class OcclusionAdjustmentTests
     {
         private static string OcclusionCase => System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cases", "occlusion", "occlusion.case");

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>Jobs P30-P32: occlusion adjustment, situation and antagonist correction, collision detection and minimal thickness.</summary>
+    /// <summary>Occlusion adjustment, situation and antagonist correction, collision detection and minimal thickness.</summary>
     public class OcclusionCollisionTests
     {
         private static string Case(string name) => System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cases", name, name + ".case");

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>The ortho and face steps built on the cross-part cycle's bases (P39, P40).</summary>
+    /// <summary>The ortho bracket and face model steps.</summary>
     public partial class OrthoMiscTests
     {
         [Fact]

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>The ortho, tooth model and coping steps brought in after the cross-part cycle's helpers (P5, P11, P13, P39, P40).</summary>
+    /// <summary>The ortho, tooth model and coping steps.</summary>
     public partial class OrthoMiscTests
     {
         /// <summary>A part with the given corners (x, y, z each) and triangles (three corner indices each) on the tooth.</summary>

@@ -8,7 +8,7 @@ using static DentalData.Config;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>P39-P40: the segmentation, virtual setup, alignment and next-step choice of ortho; face placement and editing.</summary>
+    /// <summary>The segmentation, virtual setup, alignment and next-step choice of ortho; face placement and editing.</summary>
     public partial class OrthoSmileFaceTests
     {
         /// <summary>Runs the test on a loaded case; every setting is put back to its default afterwards.</summary>

@@ -9,7 +9,7 @@ using static DentalData.Config;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>Jobs P39-P40: orthodontics and study models; smile design, face scans.</summary>
+    /// <summary>Orthodontics and study models; smile design, face scans.</summary>
     public partial class OrthoSmileFaceTests
     {
         private static string OrthoCase => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", "ortho", "ortho.case");

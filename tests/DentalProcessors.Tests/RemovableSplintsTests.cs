@@ -9,7 +9,7 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>Jobs P37-P38: bite splints and dentures (prosthetic base, gingiva shrink, duplicate dentures ...).</summary>
+    /// <summary>Bite splints and dentures (prosthetic base, gingiva shrink, duplicate dentures ...).</summary>
     public class RemovableSplintsTests
     {
         private static string Case(string name) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", name, name + ".case");

@@ -8,10 +8,7 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>
-    /// The steps of P2, P13, P14, P15 and P17 built with the cross-part cycle: implant type and abutment support selection,
-    /// the design limit validation, bars, deleting reconstructions, endo cores and telescopes.
-    /// </summary>
+    /// <summary>Implant type and abutment support selection, the design limit validation, bars, deleting reconstructions, endo cores and telescopes.</summary>
     public class RestorationSupportsTests
     {
         private static string AbutmentCase => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", "abutment", "abutment.case");

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>Jobs P4 and P5: loading tooth models from the library, adapting them.</summary>
+    /// <summary>Loading tooth models from the library, adapting them.</summary>
     public class ToothmodelsLoadingTests
     {
         private static string Case(string name) => Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cases", name, name + ".case");

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>Jobs P4-P8: tooth models, adaptation, pontics and conversions, virtual preparation, provisional crowns.</summary>
+    /// <summary>Tooth models, adaptation, pontics and conversions, virtual preparation, provisional crowns.</summary>
     public class ToothmodelsTests
     {
         private static string Case(string name) => Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cases", name, name + ".case");
