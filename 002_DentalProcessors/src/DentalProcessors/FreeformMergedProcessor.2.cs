@@ -181,9 +181,9 @@ namespace DentalProcessors
 
                 if (manageBottom.Count > 0)
                 {
-                    List<DentalData.Tooth> issue95Legacy = new List<Tooth>();
+                    List<DentalData.Tooth> absentBottoms = new List<Tooth>();
                     // The list passed in is created empty and not read again here.
-                    DentalProcessors.InsertionDirectionProcessor.UpdateBottomsOfTeeth(this, manageBottom, issue95Legacy);
+                    DentalProcessors.InsertionDirectionProcessor.UpdateBottomsOfTeeth(this, manageBottom, absentBottoms);
                 }
 
             }
