@@ -6,11 +6,11 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>Job P23, the guide bottom (built once InsertionDirectionEditInterface is in the build).</summary>
+    /// <summary>The guide bottom and the undercuts against its insertion direction.</summary>
     public partial class GuidesTests
     {
         [Fact]
-        public void P23_GuideBottomStopsAtItsLicenceCheck()
+        public void GuideBottomStopsAtItsLicenceCheck()
         {
             foreach (string step in new[] { "SurgicalGuideBottomProcessor", "FixationGuideBottomProcessor", "MasterGuideBottomProcessor" })
             {
@@ -21,7 +21,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P23_GuideBottomShowsTheUndercutsAgainstTheInsertionDirection()
+        public void GuideBottomShowsTheUndercutsAgainstTheInsertionDirection()
         {
             Scene scene = LoadGuides();
             Jaw jaw = scene.Jaw;

@@ -9,14 +9,11 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>
-    /// Job P41 behind the licence of NestingProcessor and NestingQueueProcessor: built once they are
-    /// (they wait for MergePartsProcessor, see 002's parts/nesting-production.props).
-    /// </summary>
+    /// <summary>The nesting steps (NestingProcessor and NestingQueueProcessor) behind their licence.</summary>
     public partial class NestingProductionTests
     {
         [Fact]
-        public void P41_NestingAnswersItsOwnLicenceQuestionAndStops()
+        public void NestingAnswersItsOwnLicenceQuestionAndStops()
         {
             foreach (string processor in new[] { "NestingProcessor", "NestingQueueProcessor" })
             {
@@ -40,7 +37,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P41_NestingPlacesEachNestablePartIntoTheBlankByItsBoundingBox()
+        public void NestingPlacesEachNestablePartIntoTheBlankByItsBoundingBox()
         {
             var scene = ProcessorHost.CaseFile.Load(NestingCase);
             var nesting = new Nesting();
@@ -64,7 +61,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P41_EnqueueOnlyQueuesWithoutNestingAndNeedsAQueue()
+        public void EnqueueOnlyQueuesWithoutNestingAndNeedsAQueue()
         {
             var scene = ProcessorHost.CaseFile.Load(NestingCase);
             var nesting = new Nesting();
@@ -84,7 +81,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P41_APartThatDoesNotFitIntoTheBlankIsNotNested()
+        public void APartThatDoesNotFitIntoTheBlankIsNotNested()
         {
             var scene = ProcessorHost.CaseFile.Load(NestingCase);
             var nesting = new Nesting(30, 20);
@@ -96,7 +93,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P41_PartsOfThe3DPrintMaterialAreNestedOnlyWhenClickedDirectly()
+        public void PartsOfThe3DPrintMaterialAreNestedOnlyWhenClickedDirectly()
         {
             var scene = ProcessorHost.CaseFile.Load(NestingCase);
             ToothPart coping = ToothOf(scene, 21)[ToothPartType.WaxupMerged];
@@ -125,7 +122,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public unsafe void P41_LargeScansArePagedOutWhileNestingAndComeBackOnDispose()
+        public unsafe void LargeScansArePagedOutWhileNestingAndComeBackOnDispose()
         {
             var scene = ProcessorHost.CaseFile.Load(NestingCase);
             Tooth tooth0 = new Tooth(0);
@@ -144,7 +141,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P41_TheNestingQueueIsOffWithoutItsLicence()
+        public void TheNestingQueueIsOffWithoutItsLicence()
         {
             Config.ApplicationSettings.NestingQueueDir = Path.GetTempPath();
             Assert.False(NestingQueueProcessor.UseNestingQueue());

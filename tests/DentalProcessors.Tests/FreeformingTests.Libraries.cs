@@ -8,13 +8,13 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>Jobs P35-P36 on the steps of the cross-part cycle: the freeform steps, the library wax-up and the library switch's bows.</summary>
-    public class FreeformingCycleTests
+    /// <summary>The gingiva freeform step, the library wax-up and the library switch's bows.</summary>
+    public class FreeformingLibrariesTests
     {
         private static string Case(string name) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", name, name + ".case");
 
         [Fact]
-        public void P35_GingivaFreeformFinishesTheGingivaTopOfThePontic()
+        public void GingivaFreeformFinishesTheGingivaTopOfThePontic()
         {
             var (exit, output) = Start.Run("FreeformGingivaProcessor", Case("gingiva"));
             Assert.Equal(0, exit);
@@ -25,7 +25,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P36_LibraryModelWaxUpIsRefusedWithoutItsLicenceAndTakesEveryTooth()
+        public void LibraryModelWaxUpIsRefusedWithoutItsLicenceAndTakesEveryTooth()
         {
             var (exit, output) = Start.Run("LibraryModelWaxUpProcessor", Case("library"));
             Assert.Equal(3, exit);
@@ -38,7 +38,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P36_LibraryBowInfoTakesTheBowOfTheLibraryAndMovesAToothBetweenBows()
+        public void LibraryBowInfoTakesTheBowOfTheLibraryAndMovesAToothBetweenBows()
         {
             string dir = Start.NewTempDir();
             string libDir = DentalData.Config.ApplicationSettings.LibDir;
@@ -74,7 +74,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P36_LibrarySwitchKeepsEveryModelWhenTheNewLibraryMissesOne()
+        public void LibrarySwitchKeepsEveryModelWhenTheNewLibraryMissesOne()
         {
             string dir = Start.NewTempDir();
             string libDir = DentalData.Config.ApplicationSettings.LibDir;
@@ -100,7 +100,7 @@ namespace DentalProcessors.Tests
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
-        public void P36_BridgeModeFitsTheNewLibrarysModelOntoTheOneItReplaces(bool withoutAxes)
+        public void BridgeModeFitsTheNewLibrarysModelOntoTheOneItReplaces(bool withoutAxes)
         {
             string dir = Start.NewTempDir();
             string libDir = DentalData.Config.ApplicationSettings.LibDir;
@@ -130,7 +130,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P36_BowModeCarriesTheUsersMoveOfTheModelIntoTheNewBow()
+        public void BowModeCarriesTheUsersMoveOfTheModelIntoTheNewBow()
         {
             string dir = Start.NewTempDir();
             string libDir = DentalData.Config.ApplicationSettings.LibDir;

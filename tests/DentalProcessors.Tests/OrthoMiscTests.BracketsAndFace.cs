@@ -5,11 +5,11 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>The ortho and face steps built on the cross-part cycle's bases (P39, P40).</summary>
+    /// <summary>The ortho bracket and face model steps.</summary>
     public partial class OrthoMiscTests
     {
         [Fact]
-        public void P39_BracketsStopAtTheirLicenceAndTheirPadIsTrimmedToTheTooth()
+        public void BracketsStopAtTheirLicenceAndTheirPadIsTrimmedToTheTooth()
         {
             var (exit, output) = Start.Run("OrthoBracketProcessor", Case("ortho"));
             Assert.Equal(3, exit);
@@ -41,7 +41,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P40_FaceModelStopsAtTheSmileDesignLicenceFromTheStart()
+        public void FaceModelStopsAtTheSmileDesignLicenceFromTheStart()
         {
             var (exit, output) = Start.Run("FaceModelProcessor", Case("smile"));
             Assert.Equal(3, exit);

@@ -4,11 +4,11 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>P27: the model segmentation step (built with the cross-part cycle).</summary>
+    /// <summary>The model segmentation step.</summary>
     public partial class ModelsScansTests
     {
         [Fact]
-        public void P27_ModelSegmentationWorksOnTheFirstJawWithoutModelAndOnPlatedModelsOnly()
+        public void ModelSegmentationWorksOnTheFirstJawWithoutModelAndOnPlatedModelsOnly()
         {
             Scene scene = Load("modelcuts");
             var lower = new Tooth(46) { ReconstructionType = ReconstructionType.FullCrown };

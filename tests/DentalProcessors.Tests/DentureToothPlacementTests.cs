@@ -6,8 +6,8 @@ using Xunit;
 
 namespace DentalProcessors.Tests
 {
-    /// <summary>Jobs P33 (full-denture tooth placement) and P38 (monoblock) of the cross-part cycle's jaw group.</summary>
-    public class JoinJawTests
+    /// <summary>Full-denture tooth placement (placement correction, the teeth's chain, the pinned bow) and the monoblock.</summary>
+    public class DentureToothPlacementTests
     {
         /// <summary>A part with the given corners (x, y, z each) and triangles (three corner indices each).</summary>
         private static unsafe ToothPart Part(ToothPartType type, Scene scene, double[] corners, params int[] triangles)
@@ -27,7 +27,7 @@ namespace DentalProcessors.Tests
         private static readonly int[] TetrahedronTriangles = { 0, 2, 1, 0, 1, 3, 0, 3, 2, 1, 2, 3 };
 
         [Fact]
-        public void P33_CorrectingThePlacementTakesTheLibraryModelAlongWithTheMovedDentureTooth()
+        public void CorrectingThePlacementTakesTheLibraryModelAlongWithTheMovedDentureTooth()
         {
             var scene = new Scene();
             var t = new Tooth(11) { ReconstructionType = ReconstructionType.ProstheticTooth };
@@ -53,7 +53,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P38_TheMonoblockTakesTheDentureToothOnlyWithTheGingivaItsJawAsksFor()
+        public void TheMonoblockTakesTheDentureToothOnlyWithTheGingivaItsJawAsksFor()
         {
             var scene = new Scene();
             var t = new Tooth(11) { ReconstructionType = ReconstructionType.DentureTooth };
@@ -80,7 +80,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P33_ADragOfAnUpperDentureToothIsKeptWhileTheLowerDentureIsModelledToo()
+        public void ADragOfAnUpperDentureToothIsKeptWhileTheLowerDentureIsModelledToo()
         {
             var scene = new Scene();
             var teeth = new List<Tooth>();
@@ -105,7 +105,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P33_TheDentureJawChainsItsTeethAsItsChainModeSays()
+        public void TheDentureJawChainsItsTeethAsItsChainModeSays()
         {
             var scene = new Scene();
             var canine = new Tooth(23) { ReconstructionType = ReconstructionType.ProstheticTooth };
@@ -137,7 +137,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P33_AResetOnThePinnedBowTakesTheFreeTeethBackOntoItAndKeepsThePinnedOne()
+        public void AResetOnThePinnedBowTakesTheFreeTeethBackOntoItAndKeepsThePinnedOne()
         {
             var scene = new Scene();
             var canine = new Tooth(13) { ReconstructionType = ReconstructionType.ProstheticTooth };
@@ -160,7 +160,7 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
-        public void P33_PinningAToothOnAnActiveChainDropsItsBackupSoTheNewStateIsStored()
+        public void PinningAToothOnAnActiveChainDropsItsBackupSoTheNewStateIsStored()
         {
             var scene = new Scene();
             var canine = new Tooth(13) { ReconstructionType = ReconstructionType.ProstheticTooth };
