@@ -32,7 +32,6 @@ namespace DentalProcessors
 			return new ToothPartTypeCollection(ToothPartType.SurgeryTemplateSupports, ToothPartType.ScanDataOfJaw);
 		}
 
-		//^#22536
 		public ExtractSurgicalGuideBottomProcessor()
 		{
 			try
@@ -62,7 +61,6 @@ namespace DentalProcessors
 			return ExtractionModes.BooleanSubstract;
 		}
 
-		//^#31605
 		public override bool GetProcessorIsOptional()
 		{
 			return false;
@@ -79,7 +77,6 @@ namespace DentalProcessors
 			// This step must only run on teeth of one jaw.
 			ImplantPlanningHelper.SanityCheckIfProcessorIsRunningForOneJawOtherwiseExceptionWithAttachedDebugger(this.GetType().ToString(), this.ApplicapleTeethAreLowerOrUpper);
 
-			// #36743
 			if (ImplantPlanningHelper.ImplantJawRidgeSplineCurveController != null)
 			{
 				ImplantJawRidgeSplineCurveController tmp = ImplantPlanningHelper.ImplantJawRidgeSplineCurveController;
@@ -88,10 +85,8 @@ namespace DentalProcessors
 			}
 		}
 
-		//^#21776
 		public override bool? IsApplicableTooth(Tooth t, List<Tooth> tryTeeth, ref int toothPriority)
 		{
-			//^#34259
 			bool? result = base.IsApplicableTooth(t, tryTeeth, ref toothPriority);
 			// A definite false from the base is final. A null or true result can still be vetoed
 			// below.

@@ -551,7 +551,7 @@ public partial class LoadSingleToothmodelProcessorNew : LoadToothmodelProcessor
         else
         {
             var ret = base.GetModifiedPartsIndirectly();
-            ret.Add(ToothPartType.Prepared); // fore ging 91160 #00024
+            ret.Add(ToothPartType.Prepared);
             ret.Add(ToothPartType.AddonPreparation);
             ret.Add(ToothPartType.GASristningsmarkering);
             GC.KeepAlive(this); return ret;
@@ -772,7 +772,7 @@ public partial class LoadSingleToothmodelProcessorNew : LoadToothmodelProcessor
         LoadAndPlaceLibraryTeeth(teethForRegistration);
 
         var mat = Matrix4.Identity;
-        UpdatePontics(mat, true); // for #15170
+        UpdatePontics(mat, true);
 
         GC.KeepAlive(this); return GetLibraryModel(this._secondNeighbor);
     }
@@ -844,7 +844,7 @@ public partial class LoadSingleToothmodelProcessorNew : LoadToothmodelProcessor
                 FinalizeActionForCurrentToothAndPontics();
             }
             var mat = Matrix4.Identity;
-            UpdatePontics(mat, true); // for #15170
+            UpdatePontics(mat, true);
         }
         finally
         {
@@ -979,7 +979,7 @@ public partial class LoadSingleToothmodelProcessorNew : LoadToothmodelProcessor
             var mat_ = CurrentLibTP.MatrixToWorld;
             mat = mat * mat_;
         }
-        UpdatePontics(mat, true); // for #15170
+        UpdatePontics(mat, true);
     }
     #region force init on teeth complying with biogeneric, disconnected from auto anatomy ecec657a41df7734ac11ceb37244172909776dfe
     private void FinalizeActionForCurrentToothAndPontics()

@@ -192,7 +192,7 @@ namespace DentalProcessors
                     applyProcessor = true;
                     if (typeIsImplantWithoutAbutmentOrImplantType)
                     {
-                        /* #Issue 134616 & #136265
+                        /*
                          * Push real implant types (deviating from the HighPriority) in order to trigger the QuestionDom
                          * for definitive implant type selection after the computer-assisted new definition
                          */

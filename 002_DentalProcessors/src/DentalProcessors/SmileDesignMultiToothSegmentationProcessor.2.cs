@@ -54,13 +54,11 @@ namespace DentalProcessors
 		/// </summary>
 		public override bool? IsApplicableTooth(Tooth t, List<Tooth> tryTeeth, ref int toothPriority)
 		{
-			// #34066
 			bool? basisResult = base.IsApplicableTooth(t, tryTeeth, ref toothPriority);
 
-			// #25989
 			if ((t.ReconstructionType == ReconstructionType.ProstheticTooth) || (t.ReconstructionType == ReconstructionType.IndividualTooth))
 			{
-				//^#21491: individual was not disabled for prosthetic tooth because we do not know yet what they are duplicates or not for #25265.
+				// Individual was not disabled for prosthetic tooth because we do not know yet what they are duplicates or not.
 				bool? isDuplicate = ProstheticToothSet.UseDuplicateDentureToothWorkflow(t);
 				// A null answer from the duplicate check counts as "not a duplicate".
 				if (isDuplicate.GetValueOrDefault())
@@ -70,7 +68,7 @@ namespace DentalProcessors
 				}
 			}
 
-			// #24143: Disable Smile Creator with PhysicalModel scan data
+			// Disable Smile Creator with PhysicalModel scan data
 			ToothPart inputPart = GetCurrentInputPart(t);
 			// An input part that is missing, or that has no triangles, cannot be segmented.
 			if ((inputPart == null) || (inputPart.TriangleCount == 0))
@@ -122,7 +120,6 @@ namespace DentalProcessors
 				return new List<Tooth>();
 			}
 
-			// #24136
 			Tooth[] applicableTeethCopy = applicableTeeth.ToArray();
 			for (int i = 0; i < applicableTeethCopy.Length; i++)
 			{
@@ -139,10 +136,10 @@ namespace DentalProcessors
 					{
 						if (ReconstructionTypeCollection.BiteSplints.Contains(tooth.ReconstructionType))
 						{
-							//^#24151: Do not execute if any tooth has an occlusal splint
+							// Do not execute if any tooth has an occlusal splint
 							if (!Config.ApplicationSettings.PreoperativeRestorativeTreatmentPlanningMode && !Config.ApplicationSettings.ExoOrthoMode && ((tooth.ReconstructionType != ReconstructionType.CompleteRestorativeSetup) || (tooth[ToothPartType.BiteSplint] == null)))
 							{
-								//^#25162: But do not disable this feature if the complete set-up part contains a bite splint...
+								// But do not disable this feature if the complete set-up part contains a bite splint...
 								applicableTeeth.Remove(tooth);
 								// After one splint tooth is removed, the rest of that input part
 								// is skipped.
@@ -186,7 +183,7 @@ namespace DentalProcessors
 		public override ToothPartTypeCollection GetModifiedParts()
 		{
 			ToothPartTypeCollection segmentedToothPartTypes = GetSegmentedToothPartTypes();
-			//^#24680: do not set modified models (restorative...) here to make available at the beggining, but instead set is as indirectly modified!
+			// Do not set modified models (restorative...) here to make available at the beggining, but instead set is as indirectly modified!
 			ToothPartTypeCollection otherToothPartTypes = new ToothPartTypeCollection(
 				ToothPartType.LowerPontics,
 				ToothPartType.UpperPontics,
@@ -196,7 +193,6 @@ namespace DentalProcessors
 			return segmentedToothPartTypes.Join(otherToothPartTypes);  //use "Join()" otherwise you will loose some TPs
 		}
 
-		// #24152
 		public override ToothPartTypeCollection GetModifiedPartsIndirectly()
 		{
 			ToothPartTypeCollection directFromThisProcessor = new ToothPartTypeCollection(
@@ -226,7 +222,6 @@ namespace DentalProcessors
 			return base.GetPartForInput(t);
 		}
 
-		//^#18651
 		public override ToothPartType? GenerateGingivaAfterSegmentationPartType(List<Tooth> teeth)
 		{
 			return ToothPartType.FinishingLineGingiva;
@@ -241,7 +236,6 @@ namespace DentalProcessors
 
 		public override bool CreateSegmentedMarginDrawingInterfaceAutomatically
 		{
-			// #25662
 			get
 			{
 				return false;

@@ -88,12 +88,11 @@ namespace DentalProcessors
 			{
 				if (!Config.ApplicationSettings.SmileDesignEnabledAllowPhotoOnly)
 				{
-					//^#25687
 					if (!jaw.AllPartTypes.Contains(ToothPartType.ScanDataOfJaw))
 					{
 						return false;
 					}
-					//^#27333: do check for faulty model and not for model presence!
+					// Do check for faulty model and not for model presence!
 					bool passesTest = false;
 					foreach (ToothPart part in jaw.AllPartsOfType(ToothPartType.ScanDataOfJaw))
 					{
@@ -112,10 +111,8 @@ namespace DentalProcessors
 				{
 					if (t.ToothNumber == 0)
 					{
-						//^#26286
 						return false;
 					}
-					//^#21740
 					if (t.IsMultidie)
 					{
 						return false;
@@ -123,7 +120,6 @@ namespace DentalProcessors
 					bool? isUpper = t.IsUpper;
 					if (isUpper == null)
 					{
-						//^#19277
 						return false;
 					}
 
@@ -133,7 +129,6 @@ namespace DentalProcessors
 						{
 							return false;
 						}
-						//^#25265
 						if (!Config.ApplicationSettings.SmileDesignEnabledForDuplicateDentures
 							&& (bool)ProstheticToothSet.UseDuplicateDentureToothWorkflow(t)
 							)
@@ -243,7 +238,6 @@ namespace DentalProcessors
 
 			List<Tooth> applicableTeeth = base.GetApplicableTeeth(tryTeeth, ref priority);
 
-			//^#24616
 			bool isAppliedOnWaxups = Config.ApplicationSettings.PreoperativeRestorativeTreatmentAlwaysAllowStartSmileCreator
 				&& (Config.ApplicationSettings.PreoperativeRestorativeTreatmentPlanningMode || Config.ApplicationSettings.ExoOrthoMode);
 
@@ -256,7 +250,6 @@ namespace DentalProcessors
 					break;
 				}
 
-				// #34908
 				if (!isAppliedOnWaxups && (applTooth.ReconstructionType == ReconstructionType.ImplantAbutment) && !Config.ApplicationSettings.SmileDesignAllowImplantPlanningTooth)
 				{
 					priority = 0;
@@ -275,14 +268,11 @@ namespace DentalProcessors
 				{
 					if (!isAppliedOnWaxups)
 					{
-						//^#17273
-						//^#20331
 						foreach (ToothPart part1 in applTooth.GetPartsOfTypes(
 							ToothPartTypeCollection.Adapted.Join(ToothPartTypeCollection.Pontics).Join(
 							ToothPartTypeCollection.MergedParts).Join(ToothPartTypeCollection.AnatomicPartsWaxupsFirst)
 						))
 						{
-							//^#19373
 							if (!Config.ApplicationSettings.SmileDesignShowInWizardAfterMultiToothSegmentationRestorativeCopies || part1.GetProcessorsUsed(GetType())
 								|| ((part1.PartType != ToothPartType.AnatomicPartsWaxupsFirst) && (part1.PartType != ToothPartType.RestorativeToothModelsAdaptationAppliedFirst)
 								&& (part1.PartType != ToothPartType.FullAnatomicContour) && (part1.PartType != ToothPartType.RestorativeFullAnatomicContour)))
@@ -292,17 +282,14 @@ namespace DentalProcessors
 							}
 							// A missing copy count is treated as 0 copies.
 							Int32? numberOfCopies = part1.GetMeshData_Int("ToothModelCopiedFromSegmentedTooth");
-							//^#22225
 							if ((numberOfCopies ?? 0) <= 0)
 							{
 								priority = 0;
 								break;
 							}
 						}
-						//^#23816
 						if ((applTooth.IsUpper == true) && (applTooth.ToothTermilogy == Tooth.ToothTerminology.Palmer_8_1) && applTooth.ContainsPartType(ToothPartType.Pontics))
 						{
-							//^#19245
 							priority = 0;
 							break;
 						}
@@ -317,18 +304,14 @@ namespace DentalProcessors
 			{
 				if (curTooth.ToothTermilogy == Tooth.ToothTerminology.Palmer_8_1)
 				{
-					//^#20354
 					if (curTooth.DistalNeighbor != null)
 					{
 						if ((ReconstructionTypeCollection.SmileDesignCompatible).Contains(curTooth.DistalNeighbor.ReconstructionType))
 						{
-							//^#16543
-							//^#21455
 							applicableReconstructionTypeFound = true;
 							continue;
 						}
 					}
-					//^#25265
 					if (curTooth.MesialNeighbor != null)
 					{
 						if ((ReconstructionTypeCollection.SmileDesignCompatible).Contains(curTooth.MesialNeighbor.ReconstructionType))
@@ -344,7 +327,6 @@ namespace DentalProcessors
 				priority = 0;
 			}
 
-			//^#22210
 			if ((priority > 0) && !Config.ApplicationSettings.SmileDesignShowInWizard)
 			{
 				priority = 0;
@@ -353,7 +335,6 @@ namespace DentalProcessors
 			bool anyTeethIsUpper = false;
 			foreach (Tooth curTooth in applicableTeeth)
 			{
-				//^#25022 & #25265
 				if ((bool)curTooth.IsUpper)
 				{
 					anyTeethIsUpper = true;
@@ -364,12 +345,10 @@ namespace DentalProcessors
 			// is empty.
 			foreach (Tooth curTooth in applicableTeeth)
 			{
-				//^#28811
 				if ((bool)(anyTeethIsUpper ? curTooth.IsUpper : curTooth.IsLower))   //^its impossible to normally do a bite on 2 jaws...
 				{
 					if (curTooth.ToothTermilogy == Tooth.ToothTerminology.Palmer_8_1)
 					{
-						//^#19245
 						return applicableTeeth;
 					}
 				}
