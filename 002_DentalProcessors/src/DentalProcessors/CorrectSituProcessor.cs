@@ -15,17 +15,17 @@ namespace DentalProcessors
 	{
 		public CorrectSituProcessor()
 		{
-			// flag becomes true only after every setup line has run; if one throws, the finally
+			// constructed becomes true only after every setup line has run; if one throws, the finally
 			// block disposes the half-built object before the exception leaves the constructor.
-			bool flag = false;
+			bool constructed = false;
 			try
 			{
 				ControlTypeName = "DentalProcessorControls.CorrectSituProcessorControl";
-				flag = true;
+				constructed = true;
 			}
 			finally
 			{
-				if (!flag)
+				if (!constructed)
 				{
 					base.Dispose(true);
 				}

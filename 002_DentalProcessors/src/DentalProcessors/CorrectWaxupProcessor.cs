@@ -12,15 +12,15 @@ namespace DentalProcessors
 	{
 		public CorrectWaxupProcessor()
 		{
-			bool flag = false;
+			bool constructed = false;
 			try
 			{
 				ControlTypeName = "DentalProcessorControls.CorrectWaxupProcessorControl";
-				flag = true;
+				constructed = true;
 			}
 			finally
 			{
-				if (!flag)
+				if (!constructed)
 				{
 					base.Dispose(true);
 				}

@@ -21,7 +21,7 @@ namespace DentalProcessors
 
 		public FaceCorrectPlacementProcessor()
 		{
-			bool flag = false;
+			bool constructed = false;
 			try
 			{
 				m_DongleModuleID = 35;
@@ -31,11 +31,11 @@ namespace DentalProcessors
 				m_UndoRedoControlInformation = new UndoRedoControlInformation();
 				JawMovementAllowed = true;
 				UndoActionStoreBackupForApplicableTeethOnly = true;
-				flag = true;
+				constructed = true;
 			}
 			finally
 			{
-				if (!flag)
+				if (!constructed)
 				{
 					base.Dispose(true);
 				}

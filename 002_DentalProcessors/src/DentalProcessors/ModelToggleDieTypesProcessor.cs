@@ -10,16 +10,16 @@ namespace DentalProcessors
 	{
 		public ModelToggleDieTypesProcessor()
 		{
-			bool flag = false;
+			bool constructed = false;
 			try
 			{
 				this.ControlTypeName = "DentalProcessorControls.ModelToggleDieTypesProcessorControl";
 				this.m_DongleModuleID = 18;
-				flag = true;
+				constructed = true;
 			}
 			finally
 			{
-				if (!flag)
+				if (!constructed)
 				{
 					this.Dispose(true);
 				}

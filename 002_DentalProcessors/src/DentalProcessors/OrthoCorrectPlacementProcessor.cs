@@ -16,16 +16,16 @@ namespace DentalProcessors
 	{
 		public OrthoCorrectPlacementProcessor()
 		{
-			bool flag = false;
+			bool constructed = false;
 			try
 			{
 				ControlTypeName = "DentalProcessorControls.Ortho.OrthoCorrectPlacementProcessorControl";
 				JawMovementAllowed = false;
-				flag = true;
+				constructed = true;
 			}
 			finally
 			{
-				if (!flag)
+				if (!constructed)
 				{
 					base.Dispose(true);
 				}

@@ -22,17 +22,17 @@ public class SaveSceneProcessor : DentalHelperLib.IProcessor
 
 	public SaveSceneProcessor()
 	{
-		bool flag = false;
+		bool constructed = false;
 		try
 		{
 			ControlTypeName = null;
 			// Has no control and also accepts teeth numbered zero.
 			AllowZeroToothNumber = true;
-			flag = true;
+			constructed = true;
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
 				base.Dispose(true);
 			}

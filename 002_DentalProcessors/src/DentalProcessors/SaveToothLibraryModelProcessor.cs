@@ -9,15 +9,15 @@ public class SaveToothLibraryModelProcessor : DentalHelperLib.IProcessor
 {
 	public SaveToothLibraryModelProcessor()
 	{
-		bool flag = false;
+		bool constructed = false;
 		try
 		{
 			ControlTypeName = null;
-			flag = true;
+			constructed = true;
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
 				base.Dispose(true);
 			}
@@ -70,16 +70,16 @@ public class SaveToothLibraryModelProcessor : DentalHelperLib.IProcessor
 	{
 		// A set, so a part shared by several teeth is saved once. Teeth without an input part are
 		// skipped.
-		HashSet<DentalData.ToothPart> val = new HashSet<DentalData.ToothPart>();
+		HashSet<DentalData.ToothPart> partsToSave = new HashSet<DentalData.ToothPart>();
 		foreach (Tooth applicableTooth in ApplicableTeeth)
 		{
 			DentalData.ToothPart partForInput = GetPartForInput(applicableTooth);
 			if (partForInput != null)
 			{
-				val.Add(partForInput);
+				partsToSave.Add(partForInput);
 			}
 		}
-		ToothLibrary.SaveEditedToothLibraryModels(val);
+		ToothLibrary.SaveEditedToothLibraryModels(partsToSave);
 		GC.KeepAlive(this);
 	}
 }
