@@ -48,8 +48,7 @@ namespace DentalProcessors {
                 m_ExtraMultiDieScan = null;
                 TemporaryExtraJawScansCleanup();
                 m_TemporaryExtraJawScans.Clear();
-                var temp = m_UndoRedoControlInformation;
-                temp?.Dispose();
+                m_UndoRedoControlInformation?.Dispose();
                 m_UndoRedoControlInformation = null;
             }
             finally {

@@ -245,19 +245,19 @@ public class OrthoToothSegmentationProcessor : MultiToothSegmentationProcessor
 	public override ToothPartTypeCollection GetModifiedParts()
 	{
 		ToothPartTypeCollection inputParts = GetSegmentedToothPartTypes();
-		ToothPartTypeCollection val = new ToothPartTypeCollection(ToothPartType.TT_CrownSegment, ToothPartType.TT_Gingiva, ToothPartType.TT_OrthoSegmentedToothGingiva);
+		ToothPartTypeCollection gingivaPartTypes = new ToothPartTypeCollection(ToothPartType.TT_CrownSegment, ToothPartType.TT_Gingiva, ToothPartType.TT_OrthoSegmentedToothGingiva);
 		// The segmented part type plus every part type GenerateGingivaAfterSegmentationPartType
 		// can produce.
-		ToothPartTypeCollection result = inputParts.Join(val);
+		ToothPartTypeCollection result = inputParts.Join(gingivaPartTypes);
 		GC.KeepAlive(this);
 		return result;
 	}
 
 	public override ToothPartTypeCollection GetInputParts()
 	{
-		ToothPartTypeCollection val = new ToothPartTypeCollection(ToothPartType.TT_Preparation, ToothPartType.TT_CastStumpManual, ToothPartType.TT_CastStumpAutomatic);
+		ToothPartTypeCollection inputParts = new ToothPartTypeCollection(ToothPartType.TT_Preparation, ToothPartType.TT_CastStumpManual, ToothPartType.TT_CastStumpAutomatic);
 		GC.KeepAlive(this);
-		return val;
+		return inputParts;
 	}
 
 	public override string GetCorrectionMetaDataKeyForOcclusalAxis(Tooth t, [MarshalAs(UnmanagedType.U1)] bool includeToothNumber)
@@ -273,15 +273,15 @@ public class OrthoToothSegmentationProcessor : MultiToothSegmentationProcessor
 
 	public override ToothPartType? GenerateGingivaAfterSegmentationPartType(List<Tooth> teeth)
 	{
-		if ((int)ApplicationSettings.OrthoSegmentationCreateGingiva <= 0)
+		if (ApplicationSettings.OrthoSegmentationCreateGingiva <= 0)
 		{
 			return null;
 		}
 		// Setting mapping: 1 or less gives gingiva, 2 gives crown segment, 3 or more gives ortho segmented gingiva. Zero or less
 		// returned null above.
-		ToothPartType val = (((int)ApplicationSettings.OrthoSegmentationCreateGingiva >= 3) ? ToothPartType.TT_OrthoSegmentedToothGingiva : (((int)ApplicationSettings.OrthoSegmentationCreateGingiva <= 1) ? ToothPartType.TT_Gingiva : ToothPartType.TT_CrownSegment));
+		ToothPartType gingivaPartType = ((ApplicationSettings.OrthoSegmentationCreateGingiva >= 3) ? ToothPartType.TT_OrthoSegmentedToothGingiva : ((ApplicationSettings.OrthoSegmentationCreateGingiva <= 1) ? ToothPartType.TT_Gingiva : ToothPartType.TT_CrownSegment));
 		GC.KeepAlive(this);
-		return val;
+		return gingivaPartType;
 	}
 
 	/// <summary>

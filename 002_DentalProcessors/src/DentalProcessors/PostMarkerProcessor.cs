@@ -118,16 +118,16 @@ namespace DentalProcessors
     /// </summary>
     public Tooth GetFirstHighPrioTooth(List<Tooth> tryTeeth, ref int priority)
     {
-      bool flag = false;
+      bool anyToothApplicable = false;
       Tooth firstHighPrioTooth;
       foreach (Tooth tooth in tryTeeth)
       {
         firstHighPrioTooth = tooth;
         int toothPriority = 0;
-        bool? nullable = this.IsApplicableTooth(firstHighPrioTooth, tryTeeth, ref toothPriority);
-        if (nullable.GetValueOrDefault(true))
+        bool? isApplicable = this.IsApplicableTooth(firstHighPrioTooth, tryTeeth, ref toothPriority);
+        if (isApplicable.GetValueOrDefault(true))
         {
-          flag = true;
+          anyToothApplicable = true;
           if (toothPriority != 0)
           {
             priority = toothPriority;
@@ -135,7 +135,7 @@ namespace DentalProcessors
           }
         }
       }
-      if (!flag)
+      if (!anyToothApplicable)
         return null;
       firstHighPrioTooth = tryTeeth[0];
       return firstHighPrioTooth;

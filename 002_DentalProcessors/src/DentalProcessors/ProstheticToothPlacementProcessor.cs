@@ -540,11 +540,11 @@ namespace DentalProcessors
             bool scalingIsAllowed = IsScalingAllowed(preset, scaleOptionallyScalableTeeth);
 
             // only do scaling if allowed
-            Matrix4 temp = Matrix4.Identity;
+            Matrix4 scalingMatrix = Matrix4.Identity;
             if (scalingIsAllowed && !double.IsNaN(scaleFactor))
-                temp = Matrix4.Scaling(scaleFactor, scaleFactorPlacementCenter);
+                scalingMatrix = Matrix4.Scaling(scaleFactor, scaleFactorPlacementCenter);
 
-            var matOverall = occlusalPlaneAxes * temp;
+            var matOverall = occlusalPlaneAxes * scalingMatrix;
 
             bool isUpper = !teethAreInLowerJaw;
 

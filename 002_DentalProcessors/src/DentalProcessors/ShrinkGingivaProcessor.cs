@@ -227,7 +227,7 @@ namespace DentalProcessors
                 Tooth t;
                 double offset;
                 bool nonApplied = true;
-                List<Tooth> temp = new List<Tooth>();
+                List<Tooth> teethWithGingivaOffset = new List<Tooth>();
 
                 System.Collections.Generic.List<Tooth>.Enumerator e = retval.GetEnumerator();
                 while (e.MoveNext())
@@ -243,7 +243,7 @@ namespace DentalProcessors
                                 nonApplied = false;
                             }
 
-                            temp.Add(t);
+                            teethWithGingivaOffset.Add(t);
                         }
                     }
                 }
@@ -251,7 +251,7 @@ namespace DentalProcessors
                 {
                     priority = 0;
                 }
-                return temp;
+                return teethWithGingivaOffset;
             }
             return retval;
         }

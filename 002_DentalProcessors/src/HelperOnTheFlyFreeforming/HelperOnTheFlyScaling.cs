@@ -285,9 +285,9 @@ namespace HelperOnTheFlyFreeforming
                 return null;
             }
             // create dummy direction, will be overwritten when first valid working direction is computed.
-            Vec3 vec3=new Vec3(0.0,0.0,1.0);
+            Vec3 direction=new Vec3(0.0,0.0,1.0);
             Vec3 zero=new Vec3(0.0,0.0,0.0);
-            DentalBaseDotNet.LineSegment line=new DentalBaseDotNet.LineSegment(zero,vec3);
+            DentalBaseDotNet.LineSegment line=new DentalBaseDotNet.LineSegment(zero,direction);
             ArrowObject arrowObject=new ArrowObject(m_Scene,line);
             arrowObject.IsAddedToViewer=(true);
             arrowObject.DrawStyle3D=(DentalBaseDotNet.DrawStyle3D.Draw3DAsTriangles);
