@@ -622,9 +622,9 @@ namespace DentalProcessors
         /// The finally blocks make sure the base disposal runs, with the same argument, even if
         /// releasing this class's resources throws.
         /// </summary>
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 try
                 {
@@ -770,7 +770,7 @@ namespace DentalProcessors
                 // there is no scan object.
                 if (this.CurrentInspectionModeState == InspectionModeState.Teeth)
                 {
-                    this.GetJaw().DicomDataSettings.CurrentIsoSurfaceThresholdValue = (double)(float)(this.BoneReferenceValue ?? 300f);
+                    this.GetJaw().DicomDataSettings.CurrentIsoSurfaceThresholdValue = (double)(this.BoneReferenceValue ?? 300f);
                 }
             }
         }
@@ -779,9 +779,9 @@ namespace DentalProcessors
         /// The finally blocks make sure the base disposal runs, with the same argument, even if
         /// releasing this class's resources throws.
         /// </summary>
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 try
                 {

@@ -15,9 +15,9 @@ namespace DentalProcessors
     public class FreeformPartialFrameworkProcessor : FreeformMergedProcessor
     {        
 
-        protected override void Dispose(bool A_0)
+        protected override void Dispose(bool disposing)
         {
-            base.Dispose(A_0);
+            base.Dispose(disposing);
         }
         public FreeformPartialFrameworkProcessor()
             : base()

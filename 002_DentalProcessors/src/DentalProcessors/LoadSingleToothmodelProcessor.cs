@@ -126,7 +126,7 @@ namespace DentalProcessors
             base.FinalizeAction();
         }
 
-        protected override void Dispose(bool A_0)
+        protected override void Dispose(bool disposing)
         {
             try
             {
@@ -137,7 +137,7 @@ namespace DentalProcessors
             }
             finally
             {
-                base.Dispose(A_0);
+                base.Dispose(disposing);
             }
         }
     }

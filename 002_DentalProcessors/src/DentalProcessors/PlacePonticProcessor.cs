@@ -107,7 +107,7 @@ namespace DentalProcessors
                 if (gingiva != null)
                 {
                     // localize position on the gingiva facet
-                    if ((object)tp != gingiva)
+                    if (tp != gingiva)
                         actualStartLocationInfo = gingiva.findNearestPoint(actualStartLocationInfo.LocationGlobal);
                     targetPart = gingiva;
                 }

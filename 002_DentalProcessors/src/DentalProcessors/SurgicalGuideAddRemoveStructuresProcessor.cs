@@ -73,10 +73,10 @@ namespace DentalProcessors
         private Dictionary<int, UndoRedoControlInformation> _undoRedoControlInformations = null;
 
         //
-        protected override void Dispose(bool A_0)
+        protected override void Dispose(bool disposing)
         {
             //
-            if (A_0)
+            if (disposing)
             {
                 // Both branches release the same resources. The finally blocks let the base class
                 // dispose even if cleanup throws.

@@ -1278,11 +1278,11 @@ namespace JawModeling
         #region IDisposable implementation
 
 		// ----------------------------------------------------------------------------
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)]bool A_0)
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)]bool disposing)
 		{
 			// An explicit dispose also unsubscribes from the part and disposes the spheres. The
 			// other path only frees this object's data.
-			if(A_0)
+			if(disposing)
 			{
 				this.cleanup();
 			}

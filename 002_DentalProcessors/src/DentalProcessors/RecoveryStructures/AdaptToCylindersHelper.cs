@@ -35,7 +35,7 @@ namespace DentalProcessors.RecoveryStructures
         public void Dispose()
         {
             this.Dispose(true);
-            GC.SuppressFinalize((object) this);
+            GC.SuppressFinalize(this);
         }
 
         protected virtual void Dispose(bool disposing)
