@@ -166,10 +166,10 @@ public partial class BrushSelectionUndoRedo : IDisposable
 	{
 		if (parts != null && parts.Count >= 1)
 		{
-			Registration3DVertexPerfomanceFunctions? val = registration3DVertexPerfomanceFunctions;
-			if (val != null)
+			Registration3DVertexPerfomanceFunctions? performanceFunctions = registration3DVertexPerfomanceFunctions;
+			if (performanceFunctions != null)
 			{
-				bool result = val.RestoreMeshDeformationWeightsParallel(parts);
+				bool result = performanceFunctions.RestoreMeshDeformationWeightsParallel(parts);
 				GC.KeepAlive(this);
 				return result;
 			}
@@ -252,15 +252,15 @@ public partial class BrushSelectionUndoRedo : IDisposable
 		{
 			return false;
 		}
-		bool flag = true;
+		bool allRestored = true;
 		foreach (ViewerObject part in parts)
 		{
 			// The compound &= always evaluates its right side, so every part gets a restore
 			// attempt even after an earlier one fails. For example, results Ok, failure, Ok give
 			// false overall, but all three parts are still processed.
-			flag &= RestoreTempValuesBackupAsMetaData(part, name) == RetVal.Ok;
+			allRestored &= RestoreTempValuesBackupAsMetaData(part, name) == RetVal.Ok;
 		}
-		return flag;
+		return allRestored;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -372,11 +372,11 @@ public partial class BrushSelectionUndoRedo : IDisposable
 
 	public void DeleteBackups()
 	{
-		Registration3DVertexPerfomanceFunctions? val = registration3DVertexPerfomanceFunctions;
-		if (val != null)
+		Registration3DVertexPerfomanceFunctions? performanceFunctions = registration3DVertexPerfomanceFunctions;
+		if (performanceFunctions != null)
 		{
 			// Passes the same id 0 that the per-part store and restore calls use.
-			val.DeleteBackupsAfterId(0);
+			performanceFunctions.DeleteBackupsAfterId(0);
 		}
 		GC.KeepAlive(this);
 	}
@@ -399,10 +399,10 @@ public partial class BrushSelectionUndoRedo : IDisposable
 	{
 		if (part != null)
 		{
-			Registration3DVertexPerfomanceFunctions? val = registration3DVertexPerfomanceFunctions;
-			if (val != null)
+			Registration3DVertexPerfomanceFunctions? performanceFunctions = registration3DVertexPerfomanceFunctions;
+			if (performanceFunctions != null)
 			{
-				RetVal result = val.RestoreMeshDeformationWeights(part, 0);
+				RetVal result = performanceFunctions.RestoreMeshDeformationWeights(part, 0);
 				GC.KeepAlive(this);
 				return result;
 			}

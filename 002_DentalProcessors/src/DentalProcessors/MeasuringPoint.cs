@@ -23,13 +23,13 @@ namespace DentalProcessors
         {
             get
             {
-                List<MeasuringPointType> tmp = new List<MeasuringPointType>();
+                List<MeasuringPointType> types = new List<MeasuringPointType>();
                 foreach (MeasuringPointType type in Enum.GetValues(typeof(MeasuringPointType)))
                 {
-                    tmp.Add(type);
+                    types.Add(type);
                 }
                 GC.KeepAlive(this);
-                return tmp;
+                return types;
             }
         }
 
@@ -173,8 +173,8 @@ namespace DentalProcessors
                 {
                     if (thisToothPart.VertexCount > _id)
                     {
-                        Vec3 val = _myObject.GetVertexAt(_id).TextureCoord;
-                        double result = val[0];
+                        Vec3 textureCoord = _myObject.GetVertexAt(_id).TextureCoord;
+                        double result = textureCoord[0];
                         GC.KeepAlive(this);
                         return result;
                     }
@@ -189,14 +189,14 @@ namespace DentalProcessors
                 {
                     if (thisToothPart.VertexCount > _id)
                     {
-                        Vec3 val;
+                        Vec3 textureCoord;
                         // The texture coordinate is read, changed and written back, because
                         // changing the copy alone does not update the vertex.
                         Vertex v = _myObject.GetVertexAt(_id);
-                        val = v.TextureCoord;
-                        val[0] = value;
+                        textureCoord = v.TextureCoord;
+                        textureCoord[0] = value;
                         v = _myObject.GetVertexAt(_id);
-                        v.TextureCoord = val;
+                        v.TextureCoord = textureCoord;
                         GC.KeepAlive(this);
                     }
                 }
@@ -216,8 +216,8 @@ namespace DentalProcessors
                 {
                     if (thisToothPart.VertexCount > _id)
                     {
-                        Vec3 val = _myObject.GetVertexAt(_id).TextureCoord;
-                        double result = val[1];
+                        Vec3 textureCoord = _myObject.GetVertexAt(_id).TextureCoord;
+                        double result = textureCoord[1];
                         GC.KeepAlive(this);
                         return result;
                     }
@@ -232,12 +232,12 @@ namespace DentalProcessors
                 {
                     if (thisToothPart.VertexCount > _id)
                     {
-                        Vec3 val;
+                        Vec3 textureCoord;
                         Vertex v = _myObject.GetVertexAt(_id);
-                        val = v.TextureCoord;
-                        val[1] = value;
+                        textureCoord = v.TextureCoord;
+                        textureCoord[1] = value;
                         v = _myObject.GetVertexAt(_id);
-                        v.TextureCoord = val;
+                        v.TextureCoord = textureCoord;
                         GC.KeepAlive(this);
                     }
                 }
@@ -334,7 +334,7 @@ namespace DentalProcessors
             set
             {
                 string[] values;
-                double val0 = Double.NaN;
+                double lastParsedValue = Double.NaN;
 
                 if (value != null)
                 {
@@ -344,13 +344,13 @@ namespace DentalProcessors
                     for (int i = 0; i < values.Length; ++i)
                     {
                         NumberFormatInfo provider = NumberFormatInfo.InvariantInfo;
-                        double tmp;
-                        if (Double.TryParse(values[i].Replace(",", "."), NumberStyles.Number, provider, out tmp) == true)
-                            val0 = tmp;
+                        double parsedValue;
+                        if (Double.TryParse(values[i].Replace(",", "."), NumberStyles.Number, provider, out parsedValue) == true)
+                            lastParsedValue = parsedValue;
                     }
                 }
 
-                Value0 = val0;
+                Value0 = lastParsedValue;
                 // Value1 is always cleared to NaN whenever a size is set through this string.
                 Value1 = Double.NaN;
             }

@@ -119,12 +119,12 @@ namespace DentalProcessors
             ToothPart[] toothPartArray = visualizations;
             if (toothPartArray != null)
             {
-                for (int num = 0; num < toothPartArray.Length; num++)
+                for (int index = 0; index < toothPartArray.Length; index++)
                 {
-                    ToothPart obj = toothPartArray[num];
-                    if (obj != null)
+                    ToothPart visualization = toothPartArray[index];
+                    if (visualization != null)
                     {
-                        GetScene().RemoveObject(obj, true);
+                        GetScene().RemoveObject(visualization, true);
                     }
                 }
             }
@@ -135,13 +135,13 @@ namespace DentalProcessors
             ToothPart[] toothPartArray = visualizations;
             if (toothPartArray != null)
             {
-                for (int num = 0; num < toothPartArray.Length; num++)
+                for (int index = 0; index < toothPartArray.Length; index++)
                 {
-                    ToothPart obj = toothPartArray[num];
-                    if (obj != null)
+                    ToothPart visualization = toothPartArray[index];
+                    if (visualization != null)
                     {
                         // true hides and false shows.
-                        obj.Visible = !hideElseShow;
+                        visualization.Visible = !hideElseShow;
                     }
                 }
             }
@@ -152,21 +152,21 @@ namespace DentalProcessors
             ToothPart[] toothPartArray = visualizations;
             if (toothPartArray != null)
             {
-                for (int num = 0; num < toothPartArray.Length; num++)
+                for (int index = 0; index < toothPartArray.Length; index++)
                 {
-                    ToothPart obj = toothPartArray[num];
-                    if (obj != null)
+                    ToothPart visualization = toothPartArray[index];
+                    if (visualization != null)
                     {
                         // Every layer is taken out of the viewer first, so only the requested one
                         // stays shown.
-                        obj.IsAddedToViewer = false;
+                        visualization.IsAddedToViewer = false;
                     }
                 }
                 // The array slot is chosen by the layer's numeric value.
-                ToothPart obj2 = visualizations[(int)layer];
-                if (obj2 != null)
+                ToothPart layerVisualization = visualizations[(int)layer];
+                if (layerVisualization != null)
                 {
-                    obj2.IsAddedToViewer = true;
+                    layerVisualization.IsAddedToViewer = true;
                 }
             }
         }
