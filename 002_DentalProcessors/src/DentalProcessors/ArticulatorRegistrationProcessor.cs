@@ -73,16 +73,16 @@ namespace DentalProcessors
 					selectedStartPart = null;
 				}
 			}
-			// Two passes. With num 1, the first input part that is unregistered or is the clicked
-			// part wins. If none matches, num 0 takes the first part whose IsUnregistered is set
+			// Two passes. With pass 1, the first input part that is unregistered or is the clicked
+			// part wins. If none matches, pass 0 takes the first part whose IsUnregistered is set
 			// at all. At most one from-part is chosen, and a part whose flag is null is never
 			// picked.
-			int num = 1;
+			int pass = 1;
 			do
 			{
                 foreach (ToothPart allPartsForInput in GetAllPartsForInput(false))
                 {
-                    if ((num != 0 && (allPartsForInput.IsUnregistered.GetValueOrDefault() || ((selectedStartPart != null && object.ReferenceEquals(allPartsForInput, selectedStartPart)) ? true : false))) || (num == 0 && allPartsForInput.IsUnregistered.HasValue))
+                    if ((pass != 0 && (allPartsForInput.IsUnregistered.GetValueOrDefault() || ((selectedStartPart != null && object.ReferenceEquals(allPartsForInput, selectedStartPart)) ? true : false))) || (pass == 0 && allPartsForInput.IsUnregistered.HasValue))
                     {
                         CurrentFromParts.Add(allPartsForInput);
                         break;
@@ -92,9 +92,9 @@ namespace DentalProcessors
 				{
 					break;
 				}
-				num--;
+				pass--;
 			}
-			while (num >= 0);
+			while (pass >= 0);
 			// The antagonist type is captured only once, so a repeated Prepare keeps the value
 			// from before the first run.
 			if (!OldAntagonistType.HasValue)

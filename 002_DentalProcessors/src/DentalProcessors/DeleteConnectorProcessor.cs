@@ -17,16 +17,16 @@ namespace DentalProcessors
 	{
 		public DeleteConnectorProcessor()
 		{
-			bool flag = false;
+			bool constructed = false;
 			try
 			{
 				ControlTypeName = null;
 				ModifiesOnlyOnePart = true;
-				flag = true;
+				constructed = true;
 			}
 			finally
 			{
-				if (!flag)
+				if (!constructed)
 				{
 					base.Dispose(true);
 				}
@@ -76,10 +76,10 @@ namespace DentalProcessors
 
 		public static List<ConnectorPart> GetConnectorsThatAreHangingInAir(Tooth t)
 		{
-			List<ConnectorPart> list = new List<ConnectorPart>();
+			List<ConnectorPart> hangingConnectors = new List<ConnectorPart>();
 			if (t == null)
 			{
-				return list;
+				return hangingConnectors;
 			}
 			foreach (ToothPart item in t.GetAllPartsByType(ToothPartType.Connector))
 			{
@@ -95,11 +95,11 @@ namespace DentalProcessors
 					// example, a connector whose Part2 has 0 triangles is returned.
 					if (!connectorPart.Teeth.Contains(t) || connectorPart.Teeth.Count != 2 || connectorPart.Part1 == null || connectorPart.Part1.TriangleCount == 0 || connectorPart.Part2 == null || connectorPart.Part2.TriangleCount == 0)
 					{
-						list.Add(connectorPart);
+						hangingConnectors.Add(connectorPart);
 					}
 				}
 			}
-			return list;
+			return hangingConnectors;
 		}
 
 		public override List<Tooth> GetApplicableTeeth(List<Tooth> tryTeeth, ref int priority)

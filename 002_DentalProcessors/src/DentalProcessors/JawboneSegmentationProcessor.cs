@@ -99,20 +99,20 @@ public partial class JawboneSegmentationProcessor : DicomSegmentationProcessorBa
 
 	public override List<VoxelationObject.VisualizationMode> GetSecondaryViewsVisualizationMode()
 	{
-		List<VoxelationObject.VisualizationMode> list = new List<VoxelationObject.VisualizationMode>();
+		List<VoxelationObject.VisualizationMode> visualizationModes = new List<VoxelationObject.VisualizationMode>();
 		// Axial and coronal views show the autosegmentation. The panoramic list below covers
 		// panoramic and sagittal.
-		list.Add(VoxelationObject.VisualizationMode.Autosegmentation_Axial);
-		list.Add(VoxelationObject.VisualizationMode.Autosegmentation_Coronal);
-		return list;
+		visualizationModes.Add(VoxelationObject.VisualizationMode.Autosegmentation_Axial);
+		visualizationModes.Add(VoxelationObject.VisualizationMode.Autosegmentation_Coronal);
+		return visualizationModes;
 	}
 
 	public override List<VoxelationObject.VisualizationMode> GetSecondaryViewsVisualizationModePanoramic()
 	{
-		List<VoxelationObject.VisualizationMode> list = new List<VoxelationObject.VisualizationMode>();
-		list.Add(VoxelationObject.VisualizationMode.Autosegmentation_Panoramic);
-		list.Add(VoxelationObject.VisualizationMode.Autosegmentation_Sagital);
-		return list;
+		List<VoxelationObject.VisualizationMode> visualizationModes = new List<VoxelationObject.VisualizationMode>();
+		visualizationModes.Add(VoxelationObject.VisualizationMode.Autosegmentation_Panoramic);
+		visualizationModes.Add(VoxelationObject.VisualizationMode.Autosegmentation_Sagital);
+		return visualizationModes;
 	}
 
 	public override bool IsAvailableInImplantPlanning
@@ -158,10 +158,10 @@ public partial class JawboneSegmentationProcessor : DicomSegmentationProcessorBa
 	public override void FinalizeAction()
 	{
 		base.FinalizeAction();
-		foreach (ToothPart item in GetJaw().AllPartsOfType(ToothPartType.JawMesh))
+		foreach (ToothPart jawMesh in GetJaw().AllPartsOfType(ToothPartType.JawMesh))
 		{
 			// On accept, each jaw mesh takes its transformation into its mesh data and part axes.
-			item.ApplyTransformationToMeshAndToothPartAxes();
+			jawMesh.ApplyTransformationToMeshAndToothPartAxes();
 		}
 	}
 

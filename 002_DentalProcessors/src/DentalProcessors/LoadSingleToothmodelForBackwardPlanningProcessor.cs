@@ -80,12 +80,12 @@ public class LoadSingleToothmodelForBackwardPlanningProcessor : LoadSingleToothm
 			{
 				return new List<Tooth> { LastUsedTooth };
 			}
-			List<Tooth> list = new List<Tooth>();
+			List<Tooth> candidateTeeth = new List<Tooth>();
 			foreach (Tooth item in ToothSorter.GetSortedTeethAlongJaw(tryTeeth))
 			{
 				if (item.GetPartsOfTypes(ToothPartTypeCollection.RequiredToothPartsForSingleToothPlacementForBackwardPlanning).Count > 0)
 				{
-					list.Add(item);
+					candidateTeeth.Add(item);
 				}
 			}
 			if (tryTeeth.Count > 0 && tryTeeth[0].Jaw != null)
@@ -96,39 +96,39 @@ public class LoadSingleToothmodelForBackwardPlanningProcessor : LoadSingleToothm
 				{
 					if (tooth.GetPartByType(ToothPartType.ImplantMirror) != null)
 					{
-						list = base.GetApplicableTeeth(list, ref priority);
+						candidateTeeth = base.GetApplicableTeeth(candidateTeeth, ref priority);
 						priority = 0;
-						return list;
+						return candidateTeeth;
 					}
 				}
 			}
-			List<Tooth> list2 = new List<Tooth>();
-			foreach (Tooth item2 in list)
+			List<Tooth> preferredTeeth = new List<Tooth>();
+			foreach (Tooth candidate in candidateTeeth)
 			{
-				bool flag = item2.GetConstructionParam(ConstructionParam.UTD_ShortCervicalBoundaryPosAboveMedialBoundary, false) <= 0.0;
+				bool cervicalBoundaryNotAboveMedial = candidate.GetConstructionParam(ConstructionParam.UTD_ShortCervicalBoundaryPosAboveMedialBoundary, false) <= 0.0;
 				// Preferred teeth have no tooth model parts yet, no fake tooth helper, and a
 				// construction parameter above zero.
-				if (item2.GetPartsOfTypes(ToothPartTypeCollection.ToothModelToothPartTypes).Count <= 0 && item2.GetPartByType(ToothPartType.FakeToothHelper) == null && !flag)
+				if (candidate.GetPartsOfTypes(ToothPartTypeCollection.ToothModelToothPartTypes).Count <= 0 && candidate.GetPartByType(ToothPartType.FakeToothHelper) == null && !cervicalBoundaryNotAboveMedial)
 				{
-					list2.Add(item2);
+					preferredTeeth.Add(candidate);
 				}
 			}
-			if (list2.Count > 0)
+			if (preferredTeeth.Count > 0)
 			{
-				list2 = base.GetApplicableTeeth(list2, ref priority);
-				if (list2.Count > 0)
+				preferredTeeth = base.GetApplicableTeeth(preferredTeeth, ref priority);
+				if (preferredTeeth.Count > 0)
 				{
 					// Priority comes from the first preferred tooth along the jaw, so a lower
 					// extended tooth number gives a higher priority.
-					priority = HighPriority - ToothSorter.TOOTH_NUMBER_TO_EXTENDED(list2[0].ToothNumber);
-					return list2;
+					priority = HighPriority - ToothSorter.TOOTH_NUMBER_TO_EXTENDED(preferredTeeth[0].ToothNumber);
+					return preferredTeeth;
 				}
 			}
 			// Fallback: candidates stay offered with priority 0, so the wizard does not push this
 			// step.
-			list = base.GetApplicableTeeth(list, ref priority);
+			candidateTeeth = base.GetApplicableTeeth(candidateTeeth, ref priority);
 			priority = 0;
-			return list;
+			return candidateTeeth;
 		}
 		return new List<Tooth>();
 	}

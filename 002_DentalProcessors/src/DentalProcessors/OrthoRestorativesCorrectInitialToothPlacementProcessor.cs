@@ -23,17 +23,17 @@ namespace DentalProcessors
 
 		public OrthoRestorativesCorrectInitialToothPlacementProcessor()
 		{
-			bool flag = false;
+			bool constructed = false;
 			try
 			{
 				ControlTypeName = "DentalProcessorControls.Ortho.OrthoRestorativesCorrectPlacementProcessorControl";
 				JawMovementAllowed = false;
 				TreatmentPlanOptionInteractiveSessionShallFilterModifiedAndInputParts = false;
-				flag = true;
+				constructed = true;
 			}
 			finally
 			{
-				if (!flag)
+				if (!constructed)
 				{
 					base.Dispose(true);
 				}
@@ -76,17 +76,17 @@ namespace DentalProcessors
 	{
 		public OrthoRestorativesCorrectPlacementProcessor()
 		{
-			bool flag = false;
+			bool constructed = false;
 			try
 			{
 				ControlTypeName = "DentalProcessorControls.Ortho.OrthoRestorativesCorrectPlacementProcessorControl";
 				JawMovementAllowed = false;
 				TreatmentPlanOptionInteractiveSessionShallFilterModifiedAndInputParts = false;
-				flag = true;
+				constructed = true;
 			}
 			finally
 			{
-				if (!flag)
+				if (!constructed)
 				{
 					base.Dispose(true);
 				}
@@ -158,11 +158,11 @@ namespace DentalProcessors
 					// by the false query limit them to the lower ones, and parts found by both
 					// keep all teeth. If neither query finds parts, the list is empty. The chosen
 					// teeth are then filtered by the base class.
-					bool flag = jaw.AllPartsOfType(ToothPartTypeCollection.OrthoPlanRestorativeToothModels.Join(ToothPartType.RestorativeToothModelResized), new bool?(true)).Count > 0;
-					bool flag2 = jaw.AllPartsOfType(ToothPartTypeCollection.OrthoPlanRestorativeToothModels.Join(ToothPartType.RestorativeToothModelResized), new bool?(false)).Count > 0;
-					if (flag)
+					bool hasUpperRestorativeParts = jaw.AllPartsOfType(ToothPartTypeCollection.OrthoPlanRestorativeToothModels.Join(ToothPartType.RestorativeToothModelResized), new bool?(true)).Count > 0;
+					bool hasLowerRestorativeParts = jaw.AllPartsOfType(ToothPartTypeCollection.OrthoPlanRestorativeToothModels.Join(ToothPartType.RestorativeToothModelResized), new bool?(false)).Count > 0;
+					if (hasUpperRestorativeParts)
 					{
-						if (flag2)
+						if (hasLowerRestorativeParts)
 						{
 							toothList = new List<Tooth>(tryTeeth);
 						}
@@ -173,7 +173,7 @@ namespace DentalProcessors
 					}
 					else
 					{
-						if (!flag2)
+						if (!hasLowerRestorativeParts)
 						{
 							List<Tooth> result = new List<Tooth>();
 							GC.KeepAlive(this);
