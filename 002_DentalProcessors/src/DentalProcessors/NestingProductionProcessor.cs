@@ -230,7 +230,7 @@ namespace DentalProcessors
             if (teeth == null)
                 return null;
 
-            List<ToothPart> list = new List<ToothPart>();
+            List<ToothPart> partsToProduce = new List<ToothPart>();
             foreach (Tooth oTooth in teeth)
             {
                 var coRelevantInputParts = GetInputPartsDependingOnProduceAbutmentsOnlyMode(ProductionBlankTypeMode);
@@ -278,9 +278,9 @@ namespace DentalProcessors
                                             }
 
                                             // A part reached from several teeth is listed once.
-                                            if (isMergedInProductionBlank && !list.Contains(partWhichIsMergedInPartWhichProductionBlankOf))
+                                            if (isMergedInProductionBlank && !partsToProduce.Contains(partWhichIsMergedInPartWhichProductionBlankOf))
                                             {
-                                                list.Add(partWhichIsMergedInPartWhichProductionBlankOf);
+                                                partsToProduce.Add(partWhichIsMergedInPartWhichProductionBlankOf);
                                             }
                                         }
                                     }
@@ -317,9 +317,9 @@ namespace DentalProcessors
                                             oKronTemp = oTooth[ToothPartType.Zementierhilfe];
                                         if (oKronTemp != null && (oKronTemp.PartType == ToothPartType.Zementierhilfe || oKronTemp.PartType == ToothPartType.Stumpf))
                                         {
-                                            if (!list.Contains(oPartPremillAbutment))
+                                            if (!partsToProduce.Contains(oPartPremillAbutment))
                                             {
-                                                list.Add(oPartPremillAbutment);
+                                                partsToProduce.Add(oPartPremillAbutment);
                                             }
                                         }
                                     }
@@ -330,7 +330,7 @@ namespace DentalProcessors
                     }
                 }
             }
-            return list;
+            return partsToProduce;
         }
 
         /// <summary>

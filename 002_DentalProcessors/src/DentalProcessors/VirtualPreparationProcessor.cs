@@ -453,16 +453,16 @@ namespace DentalProcessors
                     // kinds keeps one axis per kind. For PreparationVeneer the key is
                     // "VirtualPreparationAxis_PreparationVeneer".
                     res = tp.GetMeshData_Direction("VirtualPreparationAxis_" + tp.PartType.ToString(), true);
-                    Vec3 val = res ?? Vec3.Zero;
-                    if (val.isNaN_Or_Infinity == false && val.isZeroVector == false)
-                    { GC.KeepAlive(this); return val; }
+                    Vec3 axis = res ?? Vec3.Zero;
+                    if (axis.isNaN_Or_Infinity == false && axis.isZeroVector == false)
+                    { GC.KeepAlive(this); return axis; }
                 }
                 {
                     Vec3? res;
                     res = tp.GetMeshData_Direction("AxisOcclusal", true);
-                    Vec3 val = res ?? Vec3.Zero;
-                    if (val.isNaN_Or_Infinity == false && val.isZeroVector == false)
-                    { GC.KeepAlive(this); return val; }
+                    Vec3 axis = res ?? Vec3.Zero;
+                    if (axis.isNaN_Or_Infinity == false && axis.isZeroVector == false)
+                    { GC.KeepAlive(this); return axis; }
                 }
                 var op = DentalHelperLib.Ortho.DataManager.GetOrthoPartOfVirtualPreparationPart(tp);
                 if (op != null)
@@ -470,9 +470,9 @@ namespace DentalProcessors
                     {
                         Vec3? res;
                         res = op.GetMeshData_Direction("OrthoVirtualPreparationAxis_" + tp.PartType.ToString(), true);
-                        Vec3 val = res ?? Vec3.Zero;
-                        if (val.isNaN_Or_Infinity == false && val.isZeroVector == false)
-                        { GC.KeepAlive(this); return val; }
+                        Vec3 axis = res ?? Vec3.Zero;
+                        if (axis.isNaN_Or_Infinity == false && axis.isZeroVector == false)
+                        { GC.KeepAlive(this); return axis; }
                     }
                 }
                 if (ToothPartTypeCollection.OrthoPartsForAnOrthoRestorativePlan.Contains(tp.PartType) == false)
@@ -482,9 +482,9 @@ namespace DentalProcessors
                     {
                         Vec3? res;
                         res = insOrg.GetMeshData_Direction("VirtualPreparationAxis_" + tp.PartType.ToString(), true);
-                        Vec3 val = res ?? Vec3.Zero;
-                        if (val.isNaN_Or_Infinity == false && val.isZeroVector == false)
-                        { GC.KeepAlive(this); return val; }
+                        Vec3 axis = res ?? Vec3.Zero;
+                        if (axis.isNaN_Or_Infinity == false && axis.isZeroVector == false)
+                        { GC.KeepAlive(this); return axis; }
                     }
                 }
 

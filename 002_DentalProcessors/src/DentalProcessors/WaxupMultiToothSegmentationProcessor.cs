@@ -316,11 +316,11 @@ namespace DentalProcessors
                                 {
                                     // Re-attaching undoes any earlier detaching, so the converted
                                     // scan is held by every tooth recorded for it.
-                                    foreach (var temp in originalWaxupScansChangedType[tp])
+                                    foreach (var recordedTooth in originalWaxupScansChangedType[tp])
                                     {
-                                        if (!temp.IsPart(tp))
+                                        if (!recordedTooth.IsPart(tp))
                                         {
-                                            temp.AddPart(tp);
+                                            recordedTooth.AddPart(tp);
                                         }
                                     }
 
