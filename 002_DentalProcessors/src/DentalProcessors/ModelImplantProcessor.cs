@@ -365,9 +365,9 @@ namespace DentalProcessors
         {
             Jaw jaw = GetJaw();
             ToothPartTypeCollection toothPartTypesToHide = ToothPartTypesToHide();
-            foreach (ToothPart item in jaw.AllPartsOfTypes(toothPartTypesToHide))
+            foreach (ToothPart part in jaw.AllPartsOfTypes(toothPartTypesToHide))
             {
-                ((ViewerObject)item).Visible = false;
+                ((ViewerObject)part).Visible = false;
             }
             GC.KeepAlive(this);
         }
@@ -431,20 +431,20 @@ namespace DentalProcessors
         {
             if (teeth != null && teeth.Count != 0)
             {
-                foreach (Tooth val in teeth)
+                foreach (Tooth tooth in teeth)
                 {
-                    if (val == null)
+                    if (tooth == null)
                     {
                         continue;
                     }
-                    val.RemoveParts(new ToothPartTypeCollection(ToothPartType.Vestibular, ToothPartType.Emergence));
-                    foreach (ToothPart item2 in val.GetAllPartsByType(ToothPartType.Implant))
+                    tooth.RemoveParts(new ToothPartTypeCollection(ToothPartType.Vestibular, ToothPartType.Emergence));
+                    foreach (ToothPart implant in tooth.GetAllPartsByType(ToothPartType.Implant))
                     {
-                        item2.ClearProcessorsUsed(typeof(ModelImplantProcessor));
+                        implant.ClearProcessorsUsed(typeof(ModelImplantProcessor));
                     }
-                    foreach (ToothPart item3 in val.GetAllPartsByType(ToothPartType.Mesostructure))
+                    foreach (ToothPart mesostructure in tooth.GetAllPartsByType(ToothPartType.Mesostructure))
                     {
-                        item3.ClearProcessorsUsed(typeof(ModelImplantProcessor));
+                        mesostructure.ClearProcessorsUsed(typeof(ModelImplantProcessor));
                     }
                 }
                 ModelBuilderSettings modelBuilderSettings = teeth[0].Jaw.ModelBuilderSettings;
@@ -459,9 +459,9 @@ namespace DentalProcessors
         {
             if (tooth != null)
             {
-                List<Tooth> val = new List<Tooth>();
-                val.Add(tooth);
-                Reset(val);
+                List<Tooth> teeth = new List<Tooth>();
+                teeth.Add(tooth);
+                Reset(teeth);
             }
         }
 
@@ -473,13 +473,13 @@ namespace DentalProcessors
         {
             if (jaw != null)
             {
-                foreach (Tooth item in jaw.Teeth)
+                foreach (Tooth tooth in jaw.Teeth)
                 {
-                    item.RemoveParts(new ToothPartTypeCollection(ToothPartType.Vestibular, ToothPartType.Emergence));
+                    tooth.RemoveParts(new ToothPartTypeCollection(ToothPartType.Vestibular, ToothPartType.Emergence));
                 }
-                foreach (ToothPart item2 in jaw.AllPartsOfTypes(new ToothPartTypeCollection(ToothPartType.Implant, ToothPartType.Mesostructure)))
+                foreach (ToothPart part in jaw.AllPartsOfTypes(new ToothPartTypeCollection(ToothPartType.Implant, ToothPartType.Mesostructure)))
                 {
-                    item2.ClearProcessorsUsed(typeof(ModelImplantProcessor));
+                    part.ClearProcessorsUsed(typeof(ModelImplantProcessor));
                 }
                 ModelBuilderSettings modelBuilderSettings = jaw.ModelBuilderSettings;
                 if (modelBuilderSettings != null)
