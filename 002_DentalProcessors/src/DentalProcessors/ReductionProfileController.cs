@@ -105,15 +105,15 @@ namespace DentalProcessors
         {
             // Candidates are collected first because removing from ReductionMasks while
             // enumerating it would throw InvalidOperationException.
-            List<ReductionMaskCube> list = new List<ReductionMaskCube>();
+            List<ReductionMaskCube> vanishingMasks = new List<ReductionMaskCube>();
             foreach (ReductionMaskCube reductionMaskCube in ReductionMasks)
             {
                 if (reductionMaskCube.vanishes())
                 {
-                    list.Add(reductionMaskCube);
+                    vanishingMasks.Add(reductionMaskCube);
                 }
             }
-            foreach (ReductionMaskCube mask in list)
+            foreach (ReductionMaskCube mask in vanishingMasks)
             {
                 RemoveMaskWithouValidityUpdate(mask);
             }
@@ -143,7 +143,7 @@ namespace DentalProcessors
         {
             // Compared before the assignment, so the masks are only re-flagged when the active
             // mask really changes or a deselect is forced.
-            bool flag = m_activeMask != activeMask;
+            bool activeMaskChanged = m_activeMask != activeMask;
             m_activeMask = activeMask;
             bool deselectAll = false;
             // With editing disabled, the requested mask is still stored in m_activeMask, but no
@@ -154,12 +154,11 @@ namespace DentalProcessors
                 activeMask = null;
                 deselectAll = m_activeMask != null;
             }
-            if (flag || deselectAll)
+            if (activeMaskChanged || deselectAll)
             {
                 foreach (ReductionMaskCube reductionMaskCube in ReductionMasks)
                 {
-                    bool flag2 = reductionMaskCube == activeMask;
-                    reductionMaskCube.selected = flag2;
+                    reductionMaskCube.selected = reductionMaskCube == activeMask;
                 }
                 UpdateMaskMarginColors();
             }
@@ -184,15 +183,15 @@ namespace DentalProcessors
         public void RemoveAllMasks()
         {
             // Iterates over a snapshot, since each removal changes ReductionMasks.
-            List<ReductionMaskCube> list = new List<ReductionMaskCube>();
+            List<ReductionMaskCube> masksSnapshot = new List<ReductionMaskCube>();
             foreach (ReductionMaskCube reductionMaskCube in ReductionMasks)
             {
-                list.Add(reductionMaskCube);
+                masksSnapshot.Add(reductionMaskCube);
             }
-            foreach (ReductionMaskCube reductionMaskCube2 in list)
+            foreach (ReductionMaskCube mask in masksSnapshot)
             {
-                RemoveMaskWithouValidityUpdate(reductionMaskCube2);
-                reductionMaskCube2?.Dispose();
+                RemoveMaskWithouValidityUpdate(mask);
+                mask?.Dispose();
             }
             OnAnythingChangedThatRequiresRecalculation();
         }
@@ -331,14 +330,14 @@ namespace DentalProcessors
 
         public void restoreMasksWithoutInteraction(IEnumerable<BoneReductionMask> masks, [MarshalAs(UnmanagedType.U1)] bool isUpperJaw)
         {
-            List<ReductionMaskCube> list = new List<ReductionMaskCube>();
+            List<ReductionMaskCube> restoredMasks = new List<ReductionMaskCube>();
             // Null masks restore nothing. Restored cubes are added to the collection, the
             // direction map and the open views.
             if (masks != null)
             {
-                list = ReductionProfileController.createProfilesWithoutInteraction(m_processor.GetScene(), masks, isUpperJaw);
+                restoredMasks = ReductionProfileController.createProfilesWithoutInteraction(m_processor.GetScene(), masks, isUpperJaw);
             }
-            foreach (ReductionMaskCube reductionMaskCube in list)
+            foreach (ReductionMaskCube reductionMaskCube in restoredMasks)
             {
                 ReductionMasks.Add(reductionMaskCube);
                 // The stored reduction direction is the cube's local Z axis expressed in world
@@ -350,12 +349,12 @@ namespace DentalProcessors
 
         public static List<ReductionMaskCube> restoreMasksWithoutInteraction(Scene scene, IEnumerable<BoneReductionMask> masks, [MarshalAs(UnmanagedType.U1)] bool isUpperJaw)
         {
-            List<ReductionMaskCube> list = new List<ReductionMaskCube>();
+            List<ReductionMaskCube> restoredMasks = new List<ReductionMaskCube>();
             if (masks != null)
             {
-                list = ReductionProfileController.createProfilesWithoutInteraction(scene, masks, isUpperJaw);
+                restoredMasks = ReductionProfileController.createProfilesWithoutInteraction(scene, masks, isUpperJaw);
             }
-            return list;
+            return restoredMasks;
         }
 
         public static unsafe ReductionMaskCube CreateBoneReductionMaskCubeWithoutInteraction(GingivaMaskEditObject* maskEditObject, Scene scene, [MarshalAs(UnmanagedType.U1)] bool isUpperJaw)
@@ -377,54 +376,54 @@ namespace DentalProcessors
 
         public static List<CPlane> CreatePlanesFromReductionMasks(IEnumerable<ReductionMaskCube> masks, [MarshalAs(UnmanagedType.U1)] bool useBottomOrTop)
         {
-            List<CPlane> list = new List<CPlane>();
-            foreach (Tuple_Vec3Vec3 tuple_Vec3Vec in CreatePlaneInfosFromReductionMasks(masks, useBottomOrTop))
+            List<CPlane> planes = new List<CPlane>();
+            foreach (Tuple_Vec3Vec3 planeInfo in CreatePlaneInfosFromReductionMasks(masks, useBottomOrTop))
             {
-                Vec3 item = tuple_Vec3Vec.Item2;
-                Vec3 item2 = tuple_Vec3Vec.Item1;
+                Vec3 point = planeInfo.Item2;
+                Vec3 normal = planeInfo.Item1;
                 // Item1 and Item2 are passed to CPlane in their original order.
-                CPlane cplane = new CPlane(item2, item);
-                list.Add(cplane);
+                CPlane cplane = new CPlane(normal, point);
+                planes.Add(cplane);
             }
-            return list;
+            return planes;
         }
 
         public static List<CPlane> CreatePlanesFromReductionMasks(Scene scene, IEnumerable<BoneReductionMask> masks, [MarshalAs(UnmanagedType.U1)] bool useBottomOrTop)
         {
-            List<ReductionMaskCube> list = new List<ReductionMaskCube>();
+            List<ReductionMaskCube> temporaryMasks = new List<ReductionMaskCube>();
             if (masks != null)
             {
                 // Temporary cubes built only to derive planes. They always use the lower-jaw
                 // setting, and they are cleaned up and disposed before returning. Null masks give
                 // an empty list.
-                list = ReductionProfileController.createProfilesWithoutInteraction(scene, masks, false);
+                temporaryMasks = ReductionProfileController.createProfilesWithoutInteraction(scene, masks, false);
             }
-            List<CPlane> result = ReductionProfileController.CreatePlanesFromReductionMasks(list, useBottomOrTop);
-            foreach (ReductionMaskCube reductionMaskCube in list)
+            List<CPlane> result = ReductionProfileController.CreatePlanesFromReductionMasks(temporaryMasks, useBottomOrTop);
+            foreach (ReductionMaskCube reductionMaskCube in temporaryMasks)
             {
                 reductionMaskCube.cleanup(scene);
                 reductionMaskCube?.Dispose();
             }
-            list.Clear();
+            temporaryMasks.Clear();
             return result;
         }
 
         public static List<Tuple_Vec3Vec3> CreatePlaneInfosFromReductionMasks(Scene scene, IEnumerable<BoneReductionMask> masks, [MarshalAs(UnmanagedType.U1)] bool useBottomOrTop)
         {
-            List<ReductionMaskCube> list = new List<ReductionMaskCube>();
+            List<ReductionMaskCube> temporaryMasks = new List<ReductionMaskCube>();
             if (masks != null)
             {
                 // Same temporary-cube lifecycle as the plane overload: built with the lower-jaw
                 // setting, then cleaned up and disposed.
-                list = ReductionProfileController.createProfilesWithoutInteraction(scene, masks, false);
+                temporaryMasks = ReductionProfileController.createProfilesWithoutInteraction(scene, masks, false);
             }
-            List<Tuple_Vec3Vec3> result = ReductionProfileController.CreatePlaneInfosFromReductionMasks(list, useBottomOrTop);
-            foreach (ReductionMaskCube reductionMaskCube in list)
+            List<Tuple_Vec3Vec3> result = ReductionProfileController.CreatePlaneInfosFromReductionMasks(temporaryMasks, useBottomOrTop);
+            foreach (ReductionMaskCube reductionMaskCube in temporaryMasks)
             {
                 reductionMaskCube.cleanup(scene);
                 reductionMaskCube?.Dispose();
             }
-            list.Clear();
+            temporaryMasks.Clear();
             return result;
         }
 
