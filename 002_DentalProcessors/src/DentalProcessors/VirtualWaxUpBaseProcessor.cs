@@ -414,20 +414,20 @@ namespace DentalProcessors {
                                 // tooth give two lists, and only upper teeth give a single list.
                                 uint times = 2;
                                 do {
-                                    ToothList current = new ToothList();
+                                    ToothList bridge = new ToothList();
                                     foreach (Tooth t in applicableTeeth) {
                                         if (index == 0) {
                                             if (t.IsUpper == true) {
-                                                current.Add(t);
+                                                bridge.Add(t);
                                             }
                                         } else {
                                             if (t.IsUpper != true) {
-                                                current.Add(t);
+                                                bridge.Add(t);
                                             }
                                         }
                                     }
-                                    if (current.Count > 0) {
-                                        bridges.Add(current);
+                                    if (bridge.Count > 0) {
+                                        bridges.Add(bridge);
                                     }
                                     index++;
                                 } while (--times > 0);
@@ -559,9 +559,9 @@ namespace DentalProcessors {
 													continue;
 												}
 
-                                                int? val = tpLast.GetMeshData_Int("VirtualWaxupBottomTriggerGingivaDesign");
+                                                int? triggerGingivaDesign = tpLast.GetMeshData_Int("VirtualWaxupBottomTriggerGingivaDesign");
 
-                                                if (val.GetValueOrDefault() > 0 || t.ReconstructionType == ReconstructionType.ImplantGenericWithBonyBase) {
+                                                if (triggerGingivaDesign.GetValueOrDefault() > 0 || t.ReconstructionType == ReconstructionType.ImplantGenericWithBonyBase) {
                                                     virtualGingivaDesignMode = VirtualGingivaDesignMode.ThimbleCrown;
                                                 } else if (t[ToothPartType.SubStructure] != null && t.Jaw.OverdentureWorkflowTriggeredByUser == true) {
                                                     virtualGingivaDesignMode = VirtualGingivaDesignMode.ThimbleCrown;
