@@ -141,50 +141,50 @@ public partial class SurgicalGuideMergePartsProcessor : MergePartsProcessor, IMo
         // PrepareAction.
         base.UndoAction();
         RestoreBackupInformation();
-        IEnumerator<Tooth> enumerator = ApplicableTeeth.GetEnumerator();
-        if (enumerator.MoveNext())
+        IEnumerator<Tooth> toothEnumerator = ApplicableTeeth.GetEnumerator();
+        if (toothEnumerator.MoveNext())
         {
             do
             {
-                Tooth current = enumerator.Current;
-                List<ToothPart>.Enumerator enumerator2 = AllMergedGuides.GetEnumerator();
-                if (enumerator2.MoveNext())
+                Tooth tooth = toothEnumerator.Current;
+                List<ToothPart>.Enumerator mergedGuideEnumerator = AllMergedGuides.GetEnumerator();
+                if (mergedGuideEnumerator.MoveNext())
                 {
                     do
                     {
-                        ToothPart current2 = enumerator2.Current;
-                        ToothPartType partType = current2.PartType;
-                        if (current[partType] != null)
+                        ToothPart mergedGuide = mergedGuideEnumerator.Current;
+                        ToothPartType partType = mergedGuide.PartType;
+                        if (tooth[partType] != null)
                         {
                             // Each surviving merged part is removed from every view and re-added
                             // to the secondary views only, which resets its view membership after
                             // undo.
                             ImplantPlanningViewTypeCollection imViewTypes = ImplantPlanningViewTypeCollection.All;
-                            ImplantPlanningHelper.RemoveObjectFromViews(current[partType], imViewTypes);
+                            ImplantPlanningHelper.RemoveObjectFromViews(tooth[partType], imViewTypes);
                             imViewTypes = ImplantPlanningViewTypeCollection.All;
-                            ImplantPlanningHelper.AddObjectToSecondaryViews(current[partType], imViewTypes);
+                            ImplantPlanningHelper.AddObjectToSecondaryViews(tooth[partType], imViewTypes);
                         }
-                        current2.OnVisibilityChanged -= OnVisibilityChanged;
+                        mergedGuide.OnVisibilityChanged -= OnVisibilityChanged;
                     }
-                    while (enumerator2.MoveNext());
+                    while (mergedGuideEnumerator.MoveNext());
                 }
             }
-            while (enumerator.MoveNext());
+            while (toothEnumerator.MoveNext());
         }
-        IEnumerator<SurgicalGuideData.SurgicalGuideLayerInformation> enumerator3 = GetJaw().SurgicalGuideData.AllSurgicalGuideLayers.GetEnumerator();
-        if (enumerator3.MoveNext())
+        IEnumerator<SurgicalGuideData.SurgicalGuideLayerInformation> layerEnumerator = GetJaw().SurgicalGuideData.AllSurgicalGuideLayers.GetEnumerator();
+        if (layerEnumerator.MoveNext())
         {
             do
             {
-                SurgicalGuideData.SurgicalGuideLayerInformation current3 = enumerator3.Current;
+                SurgicalGuideData.SurgicalGuideLayerInformation layer = layerEnumerator.Current;
                 // Undo may dispose merged guides. The layer reference is cleared so that no layer
                 // points at a disposed viewer object.
-                if (current3.MergedSurgicalGuide != null && current3.MergedSurgicalGuide.IsDisposedViewerObject)
+                if (layer.MergedSurgicalGuide != null && layer.MergedSurgicalGuide.IsDisposedViewerObject)
                 {
-                    current3.MergedSurgicalGuide = null;
+                    layer.MergedSurgicalGuide = null;
                 }
             }
-            while (enumerator3.MoveNext());
+            while (layerEnumerator.MoveNext());
         }
         DeleteDetachedPartsHighlighter();
         CleanUp();
@@ -197,19 +197,19 @@ public partial class SurgicalGuideMergePartsProcessor : MergePartsProcessor, IMo
         GetJaw().SurgicalGuideData.ChecksumsOfMergedParts = new Dictionary<ToothPart, string>();
         if (AllMergedGuides != null)
         {
-            List<ToothPart>.Enumerator enumerator = AllMergedGuides.GetEnumerator();
-            if (enumerator.MoveNext())
+            List<ToothPart>.Enumerator mergedGuideEnumerator = AllMergedGuides.GetEnumerator();
+            if (mergedGuideEnumerator.MoveNext())
             {
                 do
                 {
-                    ToothPart current = enumerator.Current;
-                    current.SetProcessorsUsed(GetType());
-                    current.OnVisibilityChanged -= OnVisibilityChanged;
-                    Dictionary<ToothPart, string> checksumsOfMergedParts2 = GetJaw().SurgicalGuideData.ChecksumsOfMergedParts;
-                    string checksumOfMesh = ImplantPlanningHelper.GetChecksumOfMesh(current);
-                    checksumsOfMergedParts2.Add(current, checksumOfMesh);
+                    ToothPart mergedGuide = mergedGuideEnumerator.Current;
+                    mergedGuide.SetProcessorsUsed(GetType());
+                    mergedGuide.OnVisibilityChanged -= OnVisibilityChanged;
+                    Dictionary<ToothPart, string> checksumsOfMergedParts = GetJaw().SurgicalGuideData.ChecksumsOfMergedParts;
+                    string checksumOfMesh = ImplantPlanningHelper.GetChecksumOfMesh(mergedGuide);
+                    checksumsOfMergedParts.Add(mergedGuide, checksumOfMesh);
                 }
-                while (enumerator.MoveNext());
+                while (mergedGuideEnumerator.MoveNext());
             }
         }
         // Native and attachment state is released before the base finalizes.
@@ -252,12 +252,12 @@ public partial class SurgicalGuideMergePartsProcessor : MergePartsProcessor, IMo
                 {
                     while (enumerator.MoveNext())
                     {
-                        Tooth current = enumerator.Current;
-                        PlanningImplant pi = (PlanningImplant)current[ToothPartType.ImplantPlanningPlanningImplant];
+                        Tooth tooth = enumerator.Current;
+                        PlanningImplant pi = (PlanningImplant)tooth[ToothPartType.ImplantPlanningPlanningImplant];
                         // A tooth without an implant is skipped only when it has a jaw. Otherwise
                         // it falls through to the check below, which also passes when the implant
                         // is null.
-                        if (current.Jaw != null)
+                        if (tooth.Jaw != null)
                         {
                             if (pi == null)
                             {
@@ -266,7 +266,7 @@ public partial class SurgicalGuideMergePartsProcessor : MergePartsProcessor, IMo
                             // One implant without generated output data blocks the whole step,
                             // unless the jaw has imported planning with precise registration. A
                             // null registration flag counts as false.
-                            if (!pi.IsOutputDataGeneratedForMe && current.Jaw.HasImportedImplantPlanningInformationWithPreciseRegistration != true)
+                            if (!pi.IsOutputDataGeneratedForMe && tooth.Jaw.HasImportedImplantPlanningInformationWithPreciseRegistration != true)
                             {
                                 GC.KeepAlive(this);
                                 return new List<Tooth>();
@@ -274,7 +274,7 @@ public partial class SurgicalGuideMergePartsProcessor : MergePartsProcessor, IMo
                         }
                         // Every planned implant must already have its library implant body, or no
                         // tooth qualifies.
-                        if (pi != null && current[ToothPartType.SurgicalGuideLibraryImplantBody] == null)
+                        if (pi != null && tooth[ToothPartType.SurgicalGuideLibraryImplantBody] == null)
                         {
                             GC.KeepAlive(this);
                             return new List<Tooth>();
@@ -378,10 +378,10 @@ public partial class SurgicalGuideMergePartsProcessor : MergePartsProcessor, IMo
         List<BoxObject> detachedPartsBoxes = _detachedPartsBoxes;
         if (detachedPartsBoxes != null)
         {
-            foreach (BoxObject item in detachedPartsBoxes)
+            foreach (BoxObject detachedPartsBox in detachedPartsBoxes)
             {
-                GetScene().RemoveObject(item, true);
-                item?.Dispose();
+                GetScene().RemoveObject(detachedPartsBox, true);
+                detachedPartsBox?.Dispose();
             }
             _detachedPartsBoxes.Clear();
             (_detachedPartsBoxes as IDisposable)?.Dispose();
@@ -635,14 +635,14 @@ public partial class SurgicalGuideMergePartsProcessor : MergePartsProcessor, IMo
         {
             while (enumerator.MoveNext())
             {
-                ModelBase current = enumerator.Current;
+                ModelBase modelBase = enumerator.Current;
                 // The first base with a matching Id is returned. Otherwise null.
-                if (!((ModelPart)current).Id.Equals(Id))
+                if (!((ModelPart)modelBase).Id.Equals(Id))
                 {
                     continue;
                 }
                 GC.KeepAlive(this);
-                return current;
+                return modelBase;
             }
         }
         return null;
@@ -654,14 +654,14 @@ public partial class SurgicalGuideMergePartsProcessor : MergePartsProcessor, IMo
         {
             while (enumerator.MoveNext())
             {
-                ModelBase current = enumerator.Current;
+                ModelBase modelBase = enumerator.Current;
                 // The first base on the requested jaw is returned. Otherwise null.
-                if (current.UpperJaw != upper)
+                if (modelBase.UpperJaw != upper)
                 {
                     continue;
                 }
                 GC.KeepAlive(this);
-                return current;
+                return modelBase;
             }
         }
         return null;
@@ -848,9 +848,9 @@ public partial class SurgicalGuideMergePartsProcessor : MergePartsProcessor, IMo
             // The candidates are the layer's own parts plus every attachment component bound to
             // the same model base, compared by reference.
             List<ViewerObject> attachmentObjectsForCurrentLayer = layer.GetContainedParts().Cast<ViewerObject>().ToList();
-            foreach (ModelAttachment item in _modelAttachments)
+            foreach (ModelAttachment modelAttachment in _modelAttachments)
             {
-                foreach (ModelAttachment.Component component in item.Components)
+                foreach (ModelAttachment.Component component in modelAttachment.Components)
                 {
                     if (object.ReferenceEquals(associatedModelBase, component.AssociatedBase))
                     {
