@@ -1527,12 +1527,12 @@ namespace JawModelingHelper
             if (reactingTPInfo != null && referenceAntagonistPartsInfo != null)
             {
                 List<TPInfoForAntagonistNeighborsReaction> antagoTemp = new List<TPInfoForAntagonistNeighborsReaction>();
-                List<TPInfoForAntagonistNeighborsReaction> temp = reactingTPInfo.AntagonistToothPartsInfo;
-                if (temp != null)
+                List<TPInfoForAntagonistNeighborsReaction> ownAntagonistInfos = reactingTPInfo.AntagonistToothPartsInfo;
+                if (ownAntagonistInfos != null)
                 {
-                    if (temp.Count > 0)
+                    if (ownAntagonistInfos.Count > 0)
                     {
-                        antagoTemp.AddRange(temp);
+                        antagoTemp.AddRange(ownAntagonistInfos);
                     }
                 }
                 if (referenceAntagonistPartsInfo.Count > 0)
@@ -1544,7 +1544,7 @@ namespace JawModelingHelper
                 // loop, so later antagonists are not processed.
                 foreach (TPInfoForAntagonistNeighborsReaction referenceAntagonistTP in antagoTemp)
                 {
-                    bool num;
+                    bool broughtOutOfContact;
 
                     // A null entry in either list aborts the whole reaction with false.
                     if (referenceAntagonistTP == null)
@@ -1554,13 +1554,13 @@ namespace JawModelingHelper
 
                     if (keepActingPivotPointFixed == false)
                     {
-                        num = BringOutOfContactWithAntagonist(reactingTPInfo, referenceAntagonistTP, ref actingPivotPoint, allowedReactionOffset);
+                        broughtOutOfContact = BringOutOfContactWithAntagonist(reactingTPInfo, referenceAntagonistTP, ref actingPivotPoint, allowedReactionOffset);
                     }
                     else
                     {
-                        num = BringOutOfContactWithAntagonistG_FixedPivotPoint(reactingTPInfo, referenceAntagonistTP, ref actingPivotPoint, allowedReactionOffset, onlyMesialRotation);
+                        broughtOutOfContact = BringOutOfContactWithAntagonistG_FixedPivotPoint(reactingTPInfo, referenceAntagonistTP, ref actingPivotPoint, allowedReactionOffset, onlyMesialRotation);
                     }
-                    if (!num)
+                    if (!broughtOutOfContact)
                     {
                         return false;
                     }
