@@ -331,9 +331,9 @@ namespace JawModeling
                 this.m_symmetryPlane.StippleTransparency = true;
                 this.m_symmetryPlane.Visible = false;
                 this.m_symmetryPlane.SerializationDisabled = true;
-                Vec3 vec2 = new Vec3(0.0, 0.0, 0.0);
-                Vec3 vec3 = new Vec3(0.0, 0.0, 0.0);
-                ArrowObject symmetryRefToothPartEndIndicator = new ArrowObject(this.m_controlViewer, new LineSegment(vec3, vec2));
+                Vec3 indicator1End = new Vec3(0.0, 0.0, 0.0);
+                Vec3 indicator1Start = new Vec3(0.0, 0.0, 0.0);
+                ArrowObject symmetryRefToothPartEndIndicator = new ArrowObject(this.m_controlViewer, new LineSegment(indicator1Start, indicator1End));
                 this.m_symmetryRefToothPartEndIndicator1 = symmetryRefToothPartEndIndicator;
                 this.m_symmetryRefToothPartEndIndicator1.DrawStyle3D = DrawStyle3D.Default;
                 this.m_symmetryRefToothPartEndIndicator1.BodyRadiusToLengthRatio = 0.07;
@@ -345,9 +345,9 @@ namespace JawModeling
                 this.m_symmetryRefToothPartEndIndicator1.IsAddedToViewer = true;
                 this.m_symmetryRefToothPartEndIndicator1.Visible = false;
                 this.m_symmetryRefToothPartEndIndicator1.SerializationDisabled = true;
-                Vec3 vec4 = new Vec3(0.0, 0.0, 0.0);
-                Vec3 vec5 = new Vec3(0.0, 0.0, 0.0);
-                ArrowObject symmetryRefToothPartEndIndicator2 = new ArrowObject(this.m_controlViewer, new LineSegment(vec5, vec4));
+                Vec3 indicator2End = new Vec3(0.0, 0.0, 0.0);
+                Vec3 indicator2Start = new Vec3(0.0, 0.0, 0.0);
+                ArrowObject symmetryRefToothPartEndIndicator2 = new ArrowObject(this.m_controlViewer, new LineSegment(indicator2Start, indicator2End));
                 this.m_symmetryRefToothPartEndIndicator2 = symmetryRefToothPartEndIndicator2;
                 this.m_symmetryRefToothPartEndIndicator2.DrawStyle3D = DrawStyle3D.Default;
                 this.m_symmetryRefToothPartEndIndicator2.BodyRadiusToLengthRatio = 0.07;
@@ -624,8 +624,7 @@ namespace JawModeling
                 this.m_symmetryCenter = symmetryCenter;
                 // The normal points from the second pinned part towards the first, so the pair
                 // order decides its sign.
-                Vec3 vec = positionGlobal - positionGlobal2;
-                this.m_symmetryNormal = vec.GetNormalized();
+                this.m_symmetryNormal = (positionGlobal - positionGlobal2).GetNormalized();
                 FeatureToothPart symmetryRefToothPartPinned = this.m_symmetryRefToothPartPinned1;
                 this.m_symmetryRefToothPart1 = symmetryRefToothPartPinned;
                 this.m_symmetryRefToothPart2 = this.m_symmetryRefToothPartPinned2;
@@ -642,36 +641,35 @@ namespace JawModeling
                     FeatureToothPart symmetryRefToothPartFront = this.m_symmetryRefToothPartFront1;
                     if (symmetryRefToothPartFront != null && this.m_symmetryRefToothPartFront2 != null)
                     {
-                        Vec3 vec2 = symmetryRefToothPartFront.GetCenterFCS()[0].PositionGlobal;
-                        Vec3 positionGlobal3 = this.m_symmetryRefToothPartFront2.GetCenterFCS()[0].PositionGlobal;
+                        Vec3 frontPosition1 = symmetryRefToothPartFront.GetCenterFCS()[0].PositionGlobal;
+                        Vec3 frontPosition2 = this.m_symmetryRefToothPartFront2.GetCenterFCS()[0].PositionGlobal;
                         // The split direction runs from the plane centre towards the midpoint of
                         // the two front parts, i.e. along the arch towards the front.
-                        Vec3 vec3 = (vec2 + positionGlobal3) * 0.5 - this.m_symmetryCenter;
-                        Vec3 symmetrySplitDir = vec3.GetNormalized();
+                        Vec3 symmetrySplitDir = ((frontPosition1 + frontPosition2) * 0.5 - this.m_symmetryCenter).GetNormalized();
                         // The up vector is perpendicular to both the normal and the split
                         // direction; it must be normalised before the second cross product so the
                         // rebuilt normal has unit length.
-                        Vec3 vec4 = this.m_symmetryNormal.Cross(symmetrySplitDir);
-                        vec4.Normalize();
+                        Vec3 splitUpDir = this.m_symmetryNormal.Cross(symmetrySplitDir);
+                        splitUpDir.Normalize();
                         // The normal is rebuilt as split x up, so it is exactly perpendicular to
                         // the split direction even when the pinned parts were not symmetric about
                         // the front parts.
-                        Vec3 symmetricalToothSideDir = symmetrySplitDir.Cross(vec4);
+                        Vec3 symmetricalToothSideDir = symmetrySplitDir.Cross(splitUpDir);
                         this.m_symmetryNormal = symmetricalToothSideDir;
                         this.m_symmetryNormal.Normalize();
-                        Vec3 vec5 = this.m_symmetryPlaneSizeRefToothPart1.GetCenterFCS()[0].PositionGlobal;
-                        Vec3 positionGlobal4 = this.m_symmetryPlaneSizeRefToothPart2.GetCenterFCS()[0].PositionGlobal;
+                        Vec3 sizeRefPosition1 = this.m_symmetryPlaneSizeRefToothPart1.GetCenterFCS()[0].PositionGlobal;
+                        Vec3 sizeRefPosition2 = this.m_symmetryPlaneSizeRefToothPart2.GetCenterFCS()[0].PositionGlobal;
                         // The visible plane starts at the midpoint of the size reference parts,
                         // clamped onto the segment from the centre along the split direction with
                         // length equal to the plane size, so it never starts behind the centre or
                         // beyond that length.
-                        Vec3 a = (vec5 + positionGlobal4) * 0.5;
+                        Vec3 a = (sizeRefPosition1 + sizeRefPosition2) * 0.5;
                         Vec3 a2 = symmetrySplitDir * this.m_symmetryPlaneSize;
                         Vec3 p = this.m_symmetryCenter + a2;
                         LineSegment lineSegment = new LineSegment(this.m_symmetryCenter, p);
                         a = lineSegment.nearestPoint(a, true);
-                        this.m_symmetryUpVec = vec4;
-                        this.UpdateSymmetryControls(this.m_symmetryCenter, this.m_symmetryNormal, a, symmetrySplitDir, vec4, this.m_symmetryPlaneSize);
+                        this.m_symmetryUpVec = splitUpDir;
+                        this.UpdateSymmetryControls(this.m_symmetryCenter, this.m_symmetryNormal, a, symmetrySplitDir, splitUpDir, this.m_symmetryPlaneSize);
                         return;
                     }
                 }
@@ -679,30 +677,30 @@ namespace JawModeling
                 // shared by both sides.
                 Vec3 axisOcclusalInChain = this.m_symmetryRefToothPartPinned1.AxisOcclusalInChain;
                 Vec3 axisOcclusalInChain2 = this.m_symmetryRefToothPartPinned2.AxisOcclusalInChain;
-                Vec3 vec6 = (axisOcclusalInChain + axisOcclusalInChain2) * 0.5;
-                vec6.Normalize();
+                Vec3 upDir = (axisOcclusalInChain + axisOcclusalInChain2) * 0.5;
+                upDir.Normalize();
                 // Same lower-jaw flip as for the normal, keeping normal, front and up a consistent
                 // right-handed triple.
                 if (!this.m_symmetryRefToothPartPinned1.BaseToothPart.IsUpper.Value)
                 {
-                    vec6 *= -1.0;
+                    upDir *= -1.0;
                 }
                 // The front direction lies in the plane, perpendicular to the normal and the
                 // averaged occlusal axis.
-                Vec3 vec7 = this.m_symmetryNormal.Cross(vec6);
-                vec7.Normalize();
-                Vec3 vec8 = this.m_symmetryPlaneSizeRefToothPart1.GetCenterFCS()[0].PositionGlobal;
-                Vec3 positionGlobal5 = this.m_symmetryPlaneSizeRefToothPart2.GetCenterFCS()[0].PositionGlobal;
-                Vec3 a3 = (vec8 + positionGlobal5) * 0.5;
-                Vec3 a4 = vec7 * this.m_symmetryPlaneSize;
+                Vec3 frontDir = this.m_symmetryNormal.Cross(upDir);
+                frontDir.Normalize();
+                Vec3 sizeRefCenter1 = this.m_symmetryPlaneSizeRefToothPart1.GetCenterFCS()[0].PositionGlobal;
+                Vec3 sizeRefCenter2 = this.m_symmetryPlaneSizeRefToothPart2.GetCenterFCS()[0].PositionGlobal;
+                Vec3 a3 = (sizeRefCenter1 + sizeRefCenter2) * 0.5;
+                Vec3 a4 = frontDir * this.m_symmetryPlaneSize;
                 Vec3 p2 = this.m_symmetryCenter + a4;
                 LineSegment lineSegment2 = new LineSegment(this.m_symmetryCenter, p2);
                 a3 = lineSegment2.nearestPoint(a3, true);
                 // The up vector is recomputed from front and normal so that it is exactly
                 // perpendicular to both; the averaged occlusal axis need not be.
-                vec6 = vec7.Cross(this.m_symmetryNormal);
-                this.m_symmetryUpVec = vec6;
-                this.UpdateSymmetryControls(this.m_symmetryCenter, this.m_symmetryNormal, a3, vec7, vec6, this.m_symmetryPlaneSize);
+                upDir = frontDir.Cross(this.m_symmetryNormal);
+                this.m_symmetryUpVec = upDir;
+                this.UpdateSymmetryControls(this.m_symmetryCenter, this.m_symmetryNormal, a3, frontDir, upDir, this.m_symmetryPlaneSize);
             }
         }
 
@@ -724,8 +722,7 @@ namespace JawModeling
                 Vec3 positionGlobal2 = this.m_symmetryRefToothPartFront2.GetCenterFCS()[0].PositionGlobal;
                 Vec3 symmetryCenter = (positionGlobal + positionGlobal2) * 0.5;
                 this.m_symmetryCenter = symmetryCenter;
-                Vec3 vec = positionGlobal - positionGlobal2;
-                this.m_symmetryNormal = vec.GetNormalized();
+                this.m_symmetryNormal = (positionGlobal - positionGlobal2).GetNormalized();
                 FeatureToothPart symmetryRefToothPartFront = this.m_symmetryRefToothPartFront1;
                 this.m_symmetryRefToothPart1 = symmetryRefToothPartFront;
                 this.m_symmetryRefToothPart2 = this.m_symmetryRefToothPartFront2;
@@ -737,24 +734,24 @@ namespace JawModeling
                 // above does not cover it.
                 Vec3 axisOcclusalInChain = this.m_symmetryRefToothPartPinned1.AxisOcclusalInChain;
                 Vec3 axisOcclusalInChain2 = this.m_symmetryRefToothPartPinned2.AxisOcclusalInChain;
-                Vec3 vec2 = (axisOcclusalInChain + axisOcclusalInChain2) * 0.5;
-                vec2.Normalize();
+                Vec3 upDir = (axisOcclusalInChain + axisOcclusalInChain2) * 0.5;
+                upDir.Normalize();
                 if (!this.m_symmetryRefToothPartFront1.BaseToothPart.IsUpper.Value)
                 {
-                    vec2 *= -1.0;
+                    upDir *= -1.0;
                 }
-                Vec3 vec3 = this.m_symmetryNormal.Cross(vec2);
-                vec3.Normalize();
-                vec2 = vec3.Cross(this.m_symmetryNormal);
-                this.m_symmetryUpVec = vec2;
-                Vec3 vec4 = this.m_symmetryPlaneSizeRefToothPart1.GetCenterFCS()[0].PositionGlobal;
-                Vec3 positionGlobal3 = this.m_symmetryPlaneSizeRefToothPart2.GetCenterFCS()[0].PositionGlobal;
-                Vec3 a = (vec4 + positionGlobal3) * 0.5;
-                Vec3 a2 = vec3 * this.m_symmetryPlaneSize;
+                Vec3 frontDir = this.m_symmetryNormal.Cross(upDir);
+                frontDir.Normalize();
+                upDir = frontDir.Cross(this.m_symmetryNormal);
+                this.m_symmetryUpVec = upDir;
+                Vec3 sizeRefCenter1 = this.m_symmetryPlaneSizeRefToothPart1.GetCenterFCS()[0].PositionGlobal;
+                Vec3 sizeRefCenter2 = this.m_symmetryPlaneSizeRefToothPart2.GetCenterFCS()[0].PositionGlobal;
+                Vec3 a = (sizeRefCenter1 + sizeRefCenter2) * 0.5;
+                Vec3 a2 = frontDir * this.m_symmetryPlaneSize;
                 Vec3 p = this.m_symmetryCenter + a2;
                 LineSegment lineSegment = new LineSegment(this.m_symmetryCenter, p);
                 a = lineSegment.nearestPoint(a, true);
-                this.UpdateSymmetryControls(this.m_symmetryCenter, this.m_symmetryNormal, a, vec3, vec2, this.m_symmetryPlaneSize);
+                this.UpdateSymmetryControls(this.m_symmetryCenter, this.m_symmetryNormal, a, frontDir, upDir, this.m_symmetryPlaneSize);
             }
         }
 
@@ -795,21 +792,21 @@ namespace JawModeling
             {
                 return true;
             }
-            bool flag = false;
-            bool flag2 = false;
+            bool upperApplicable = false;
+            bool lowerApplicable = false;
             UpperJaw upperJaw = this.m_UpperJaw;
             if (upperJaw != null && upperJaw.IsJawActive)
             {
-                flag = this.m_UpperJaw.SymmetryTypeApplicable(symmetryType);
+                upperApplicable = this.m_UpperJaw.SymmetryTypeApplicable(symmetryType);
             }
             LowerJaw lowerJaw = this.m_LowerJaw;
             if (lowerJaw != null && lowerJaw.IsJawActive)
             {
-                flag2 = this.m_LowerJaw.SymmetryTypeApplicable(symmetryType);
+                lowerApplicable = this.m_LowerJaw.SymmetryTypeApplicable(symmetryType);
             }
             // When both jaws could take the symmetry type, only the upper jaw is used and the
             // lower jaw is disabled for symmetry.
-            if (flag && flag2)
+            if (upperApplicable && lowerApplicable)
             {
                 DentalGUIHelper.SolverenNotification.Show(ConfigBase.Translation["JawModelingSymmetryControl.SymmetryWillBeAppliedOnlyInUpperJaw.Text"], ConfigBase.Translation["JawModelingSymmetryControl.SymmetryWillBeAppliedOnlyInUpperJaw.Title"], true);
                 this.m_UpperJaw.SymmetryApplicable = true;
@@ -818,8 +815,8 @@ namespace JawModeling
             else
             {
                 // Each jaw that exists takes its own applicability result.
-                if (this.m_UpperJaw != null) this.m_UpperJaw.SymmetryApplicable = flag;
-                if (this.m_LowerJaw != null) this.m_LowerJaw.SymmetryApplicable = flag2;
+                if (this.m_UpperJaw != null) this.m_UpperJaw.SymmetryApplicable = upperApplicable;
+                if (this.m_LowerJaw != null) this.m_LowerJaw.SymmetryApplicable = lowerApplicable;
             }
             UpperJaw upperJaw2 = this.m_UpperJaw;
             LowerJaw lowerJaw2 = this.m_LowerJaw;
@@ -858,8 +855,8 @@ namespace JawModeling
         [return: MarshalAs(UnmanagedType.U1)]
         public bool ActivateSymmetryType(SymmetryType symmetryType, ReferenceSymmetrySide referenceSymmetrySide)
         {
-            bool flag = true;
-            bool flag2 = true;
+            bool lowerMirrorTeethIdentical = true;
+            bool upperMirrorTeethIdentical = true;
             this.m_symmetryType = symmetryType;
             this.m_ReactSymmetrically = false;
             this.m_EnforceTeethSymmetry = false;
@@ -874,12 +871,12 @@ namespace JawModeling
                 {
                     // The ref flag reports whether the jaw's teeth matched; only the
                     // symmetric-activation path below reads it.
-                    this.m_LowerJaw.ActivateSymmetryType(SymmetryType.NoSymmetry, ref flag);
+                    this.m_LowerJaw.ActivateSymmetryType(SymmetryType.NoSymmetry, ref lowerMirrorTeethIdentical);
                 }
                 UpperJaw upperJaw = this.m_UpperJaw;
                 if (upperJaw != null && upperJaw.IsJawActive && this.m_UpperJaw.SymmetryApplicable)
                 {
-                    this.m_UpperJaw.ActivateSymmetryType(SymmetryType.NoSymmetry, ref flag2);
+                    this.m_UpperJaw.ActivateSymmetryType(SymmetryType.NoSymmetry, ref upperMirrorTeethIdentical);
                 }
                 this.SymmetryPlanePinned = false;
                 this.ResetControlColors(SymmetryControlColors.Default);
@@ -890,7 +887,7 @@ namespace JawModeling
             {
                 // A jaw that fails to activate the type is no longer treated as
                 // symmetry-applicable, so all later steps skip it.
-                if (this.m_UpperJaw.ActivateSymmetryType(symmetryType, ref flag2))
+                if (this.m_UpperJaw.ActivateSymmetryType(symmetryType, ref upperMirrorTeethIdentical))
                 {
                     this.m_UpperJaw.SymmetryApplicable = true;
                 }
@@ -902,7 +899,7 @@ namespace JawModeling
             LowerJaw lowerJaw2 = this.m_LowerJaw;
             if (lowerJaw2 != null && lowerJaw2.IsJawActive && this.m_LowerJaw.SymmetryApplicable)
             {
-                if (this.m_LowerJaw.ActivateSymmetryType(symmetryType, ref flag))
+                if (this.m_LowerJaw.ActivateSymmetryType(symmetryType, ref lowerMirrorTeethIdentical))
                 {
                     this.m_LowerJaw.SymmetryApplicable = true;
                 }
@@ -927,7 +924,7 @@ namespace JawModeling
             this.UpdateSymmetryPlanePosition(true, referenceSymmetrySide);
             // A false flag from either jaw means the teeth were not identical at activation; the
             // user is warned but activation continues.
-            if (!flag || !flag2)
+            if (!lowerMirrorTeethIdentical || !upperMirrorTeethIdentical)
             {
                 string title = ConfigBase.Translation["JawModelingProcessor.AtSymmetryActivationTeethAreNotIdenticalTitle"];
                 DentalGUIHelper.SolverenNotification.Show(ConfigBase.Translation["JawModelingProcessor.AtSymmetryActivationTeethAreNotIdentical"], title, true);
@@ -999,8 +996,8 @@ namespace JawModeling
         [return: MarshalAs(UnmanagedType.U1)]
         public bool ActivateSymmetryTypeNew(SymmetryType symmetryType, ReferenceSymmetrySide referenceSymmetrySide)
         {
-            bool flag = true;
-            bool flag2 = true;
+            bool lowerMirrorTeethIdentical = true;
+            bool upperMirrorTeethIdentical = true;
             this.m_symmetryType = symmetryType;
             this.m_ReactSymmetrically = false;
             this.m_EnforceTeethSymmetry = false;
@@ -1011,12 +1008,12 @@ namespace JawModeling
                 LowerJaw lowerJaw = this.m_LowerJaw;
                 if (lowerJaw != null && lowerJaw.IsJawActive && this.m_LowerJaw.SymmetryApplicable)
                 {
-                    this.m_LowerJaw.ActivateSymmetryType(SymmetryType.NoSymmetry, ref flag);
+                    this.m_LowerJaw.ActivateSymmetryType(SymmetryType.NoSymmetry, ref lowerMirrorTeethIdentical);
                 }
                 UpperJaw upperJaw = this.m_UpperJaw;
                 if (upperJaw != null && upperJaw.IsJawActive && this.m_UpperJaw.SymmetryApplicable)
                 {
-                    this.m_UpperJaw.ActivateSymmetryType(SymmetryType.NoSymmetry, ref flag2);
+                    this.m_UpperJaw.ActivateSymmetryType(SymmetryType.NoSymmetry, ref upperMirrorTeethIdentical);
                 }
                 this.SymmetryPlanePinned = false;
                 this.ResetControlColors(SymmetryControlColors.Default);
@@ -1080,7 +1077,7 @@ namespace JawModeling
             UpperJaw upperJaw4 = this.m_UpperJaw;
             if (upperJaw4 != null && upperJaw4.IsJawActive && this.m_UpperJaw.SymmetryApplicable)
             {
-                if (this.m_UpperJaw.ActivateSymmetryType(symmetryType, ref flag2))
+                if (this.m_UpperJaw.ActivateSymmetryType(symmetryType, ref upperMirrorTeethIdentical))
                 {
                     this.m_UpperJaw.SymmetryApplicable = true;
                 }
@@ -1092,7 +1089,7 @@ namespace JawModeling
             LowerJaw lowerJaw4 = this.m_LowerJaw;
             if (lowerJaw4 != null && lowerJaw4.IsJawActive && this.m_LowerJaw.SymmetryApplicable)
             {
-                if (this.m_LowerJaw.ActivateSymmetryType(symmetryType, ref flag))
+                if (this.m_LowerJaw.ActivateSymmetryType(symmetryType, ref lowerMirrorTeethIdentical))
                 {
                     this.m_LowerJaw.SymmetryApplicable = true;
                 }
@@ -1115,7 +1112,7 @@ namespace JawModeling
             this.FindSymmetryReferenceToothParts(referenceSymmetrySide);
             this.UpdateSymmetryPlaneSize();
             this.UpdateSymmetryPlanePosition(true, referenceSymmetrySide);
-            if (!flag || !flag2)
+            if (!lowerMirrorTeethIdentical || !upperMirrorTeethIdentical)
             {
                 string title = ConfigBase.Translation["JawModelingProcessor.AtSymmetryActivationTeethAreNotIdenticalTitle"];
                 DentalGUIHelper.SolverenNotification.Show(ConfigBase.Translation["JawModelingProcessor.AtSymmetryActivationTeethAreNotIdentical"], title, true);
@@ -1252,13 +1249,13 @@ namespace JawModeling
                     GC.KeepAlive(this);
                     return false;
                 }
-                int num = this.m_symmetryPlaneSizeRefToothPart1.FTPJawChain.TPsInChain.IndexOf(refToothPart);
+                int chainIndex = this.m_symmetryPlaneSizeRefToothPart1.FTPJawChain.TPsInChain.IndexOf(refToothPart);
                 // An index beyond the feature list is treated as not in the symmetry rather than
                 // as an error.
-                if (num != -1 && num < this.m_symmetryPlaneSizeRefToothPart1.FTPJawChain.FTPsInChain.Count)
+                if (chainIndex != -1 && chainIndex < this.m_symmetryPlaneSizeRefToothPart1.FTPJawChain.FTPsInChain.Count)
                 {
                     JawChain fTPJawChain = this.m_symmetryPlaneSizeRefToothPart1.FTPJawChain;
-                    FeatureToothPart fTP = this.m_symmetryPlaneSizeRefToothPart1.FTPJawChain.FTPsInChain[num];
+                    FeatureToothPart fTP = this.m_symmetryPlaneSizeRefToothPart1.FTPJawChain.FTPsInChain[chainIndex];
                     bool result = fTPJawChain.FTPIsActingInSymmetry(fTP);
                     GC.KeepAlive(this);
                     return result;
