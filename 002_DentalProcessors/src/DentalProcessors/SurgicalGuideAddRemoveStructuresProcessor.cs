@@ -1779,8 +1779,8 @@ namespace DentalProcessors
                 }
 
                 //
-                List<DentalData.SurgicalGuideData.SurgicalGuideLayerInformation> temp = new List<SurgicalGuideData.SurgicalGuideLayerInformation>(forTheseLayers);
-                foreach (DentalData.SurgicalGuideData.SurgicalGuideLayerInformation forThisLayer in temp)
+                List<DentalData.SurgicalGuideData.SurgicalGuideLayerInformation> layersToClear = new List<SurgicalGuideData.SurgicalGuideLayerInformation>(forTheseLayers);
+                foreach (DentalData.SurgicalGuideData.SurgicalGuideLayerInformation forThisLayer in layersToClear)
                 {
                     this.GuideLayersToTheirTextAttachments.Remove(forThisLayer);
                 }
@@ -3139,22 +3139,22 @@ namespace DentalProcessors
                 }
 
                 //
-                foreach (ToothPart temp in layer.GetContainedParts())
+                foreach (ToothPart containedPart in layer.GetContainedParts())
                 {
                     // All contained parts are remembered, not only the removed ones. Repeated
                     // calls append them again.
-                    this._surgicalGuideLayersToRemovedPartsWhenLayerGotStacked[layer].Add(temp);
+                    this._surgicalGuideLayersToRemovedPartsWhenLayerGotStacked[layer].Add(containedPart);
                 }
 
                 //
-                foreach (ToothPart temp in this._surgicalGuideLayersToRemovedPartsWhenLayerGotStacked[layer])
+                foreach (ToothPart rememberedPart in this._surgicalGuideLayersToRemovedPartsWhenLayerGotStacked[layer])
                 {
                     //
-                    if (removeThesePartsByTypes.Contains(temp.PartType))
+                    if (removeThesePartsByTypes.Contains(rememberedPart.PartType))
                     {
                         // Parts are removed from the layer, not from the remembered list being
                         // enumerated.
-                        layer.RemovePart(temp);
+                        layer.RemovePart(rememberedPart);
                     }
                 }
 
@@ -3182,11 +3182,11 @@ namespace DentalProcessors
                     //
                     if (this._surgicalGuideLayersToRemovedPartsWhenLayerGotStacked.ContainsKey(layer))
                     {
-                        foreach (ToothPart temp in this._surgicalGuideLayersToRemovedPartsWhenLayerGotStacked[layer])
+                        foreach (ToothPart rememberedPart in this._surgicalGuideLayersToRemovedPartsWhenLayerGotStacked[layer])
                         {
                             // Every remembered part is added back, then the record is dropped, so
                             // a second restore adds nothing.
-                            layer.AddPart(temp);
+                            layer.AddPart(rememberedPart);
                         }
                         this._surgicalGuideLayersToRemovedPartsWhenLayerGotStacked.Remove(layer);
                     }
@@ -3249,9 +3249,9 @@ namespace DentalProcessors
                     //
                     if (this.GuideLayersToTheirTextAttachments.ContainsKey(temLayer))
                     {
-                        foreach (SurgicalGuideTextAttachment text in this.GuideLayersToTheirTextAttachments[temLayer])
+                        foreach (SurgicalGuideTextAttachment textAttachment in this.GuideLayersToTheirTextAttachments[temLayer])
                         {
-                            if (!text.Valid)
+                            if (!textAttachment.Valid)
                             {
                                 UpdateFormatedStringWithLayerThatContainInvalidAttachments(temLayer, ref listWithLayers);
                                 break;
