@@ -155,9 +155,9 @@ namespace DentalProcessors
         {
             try
             {
-                var tmp = new ToothPartTypeCollection(ToothPartType.ModelNoAttachment, ToothPartType.Articulator, ToothPartType.ModelWithAttachment);
-                tmp.AddRange(GetUndercutVisualizationParts());
-                return tmp;
+                var partTypes = new ToothPartTypeCollection(ToothPartType.ModelNoAttachment, ToothPartType.Articulator, ToothPartType.ModelWithAttachment);
+                partTypes.AddRange(GetUndercutVisualizationParts());
+                return partTypes;
             }
             finally
             {
@@ -245,10 +245,10 @@ namespace DentalProcessors
                             List<List<ToothPart>> thimbleSubstructureBridgesToMerge = FindThimbleSubstructureBridgesToMerge(this.ApplicableTeeth);
                             if (thimbleSubstructureBridgesToMerge != null)
                             {
-                                bool flag = false;
-                                foreach (List<ToothPart> list2 in thimbleSubstructureBridgesToMerge)
+                                bool addedThimbleBridgeTeeth = false;
+                                foreach (List<ToothPart> thimbleBridge in thimbleSubstructureBridgesToMerge)
                                 {
-                                    foreach (ToothPart thimblePart in list2)
+                                    foreach (ToothPart thimblePart in thimbleBridge)
                                     {
                                         foreach (Tooth tooth in thimblePart.Teeth)
                                         {
@@ -256,12 +256,12 @@ namespace DentalProcessors
                                             {
                                                 Trace.WriteLine("MergePartsProcessor::AddPossiblyApplicableConnectedTeeth because of a thimble substructure bridge connection:" + tooth.ToothNumber);
                                                 this.AddPossiblyApplicableTooth(tooth);
-                                                flag = true;
+                                                addedThimbleBridgeTeeth = true;
                                             }
                                         }
                                     }
                                 }
-                                if (flag)
+                                if (addedThimbleBridgeTeeth)
                                 {
                                     // Teeth added here can belong to further bridges, so the
                                     // bridge search is repeated once on the enlarged set.
@@ -270,20 +270,20 @@ namespace DentalProcessors
                             }
                             if (((teethInBridges != null) && (teethInBridges.Count > 0)) && !this.MergeSubstructuresLikeAbutmentsOnlyCase.GetValueOrDefault(false))
                             {
-                                bool flag2 = false;
-                                foreach (List<Tooth> list3 in teethInBridges)
+                                bool addedBridgeTeeth = false;
+                                foreach (List<Tooth> bridgeTeeth in teethInBridges)
                                 {
-                                    foreach (Tooth tooth2 in list3)
+                                    foreach (Tooth tooth2 in bridgeTeeth)
                                     {
                                         if (!this.ApplicableTeeth.Contains(tooth2))
                                         {
                                             Trace.WriteLine("MergePartsProcessor::AddPossiblyApplicableConnectedTeeth because of a bridge connection:" + tooth2.ToothNumber);
                                             this.AddPossiblyApplicableTooth(tooth2);
-                                            flag2 = true;
+                                            addedBridgeTeeth = true;
                                         }
                                     }
                                 }
-                                if (flag2)
+                                if (addedBridgeTeeth)
                                 {
                                     teethInBridges = FindBridgesToMerge(this.ApplicableTeeth, false);
                                 }
@@ -299,14 +299,14 @@ namespace DentalProcessors
                         if (!this.MergeSubstructuresLikeAbutmentsOnlyCase.GetValueOrDefault(false))
                         {
                             // Bridges sharing a preparation are joined before the loop, so that
-                            // each shared base is checked only once through list4.
+                            // each shared base is checked only once through testedBaseParts.
                             ConnectBridgesToMergeByVirtualGingivaBase(this.ApplicableTeeth, teethInBridges);
                         }
-                        List<ToothPart> list4 = new List<ToothPart>();
-                        foreach (List<Tooth> list5 in teethInBridges)
+                        List<ToothPart> testedBaseParts = new List<ToothPart>();
+                        foreach (List<Tooth> bridgeTeeth in teethInBridges)
                         {
                             ToothPart part;
-                            foreach (Tooth tooth3 in list5)
+                            foreach (Tooth tooth3 in bridgeTeeth)
                             {
                                 // Here a null AllowPonticsWithVirtualGingivaBase counts as
                                 // allowed.
@@ -329,15 +329,15 @@ namespace DentalProcessors
                                     {
                                         continue;
                                     }
-                                    // list4 keeps a preparation shared by several teeth from being
+                                    // testedBaseParts keeps a preparation shared by several teeth from being
                                     // tested twice. Teeth that already have a prosthetic gingiva
                                     // side or a prosthetic bridge pontic are not tested.
-                                    if ((part != null) && !list4.Contains(part) && (tooth3.GetPartByType(new ToothPartTypeCollection(ToothPartType.ProstheticToothGingivaSide, ToothPartType.ProstheticToothBridgePontic)) == null))
+                                    if ((part != null) && !testedBaseParts.Contains(part) && (tooth3.GetPartByType(new ToothPartTypeCollection(ToothPartType.ProstheticToothGingivaSide, ToothPartType.ProstheticToothBridgePontic)) == null))
                                     {
                                         // Both meshes get the jaw matrix applied before the
                                         // intersection test, which works on the raw meshes.
                                         part.ApplyTransformationToMeshUsingJawMatrix();
-                                        list4.Add(part);
+                                        testedBaseParts.Add(part);
                                         foreach (Tooth tooth4 in part.Teeth)
                                         {
                                             if (!this.ApplicableTeeth.Contains(tooth4))
@@ -389,13 +389,13 @@ namespace DentalProcessors
             {
                 toMerge = null;
             }
-            int num1 = t.GetConstructionParamAsInteger(ConstructionParam.ThimbleCrownDesignMode, 0);
+            int thimbleCrownDesignMode = t.GetConstructionParamAsInteger(ConstructionParam.ThimbleCrownDesignMode, 0);
             // A design mode of 0 means unset and is replaced by the config default.
-            if (num1 == 0)
+            if (thimbleCrownDesignMode == 0)
             {
-                num1 = DentalData.Config.ApplicationSettings.ThimbleCrownDesignModeDefault;
+                thimbleCrownDesignMode = DentalData.Config.ApplicationSettings.ThimbleCrownDesignModeDefault;
             }
-            if ((toMerge == null) && (DentalData.Config.ApplicationSettings.ThimbleCrownMergePartsAlwaysCreateMergedThimbleSubstructure || (num1 > 0)))
+            if ((toMerge == null) && (DentalData.Config.ApplicationSettings.ThimbleCrownMergePartsAlwaysCreateMergedThimbleSubstructure || (thimbleCrownDesignMode > 0)))
             {
                 ToothPart tp = t[ToothPartType.VirtualWaxupBottom] ?? t[ToothPartType.SLMBottom];
                 if ((tp != null) && LoadToothmodelProcessor.IsPrereducedThimbleCrown(tp).Value && (t.GetPartByType(ToothPartType.Preparation) != null))
@@ -415,35 +415,35 @@ namespace DentalProcessors
         /// </summary>
         public static List<List<ToothPart>> FindThimbleSubstructureBridgesToMerge(List<Tooth> StartingFromTheseTeeth)
         {
-            List<List<ToothPart>> list = new List<List<ToothPart>>();
+            List<List<ToothPart>> groups = new List<List<ToothPart>>();
             if ((StartingFromTheseTeeth != null) && (StartingFromTheseTeeth.Count != 0))
             {
                 foreach (Tooth tooth in StartingFromTheseTeeth)
                 {
-                    ToothPart item = GetThimbleCrownShapeToMerge(tooth);
-                    if (item != null)
+                    ToothPart thimbleShape = GetThimbleCrownShapeToMerge(tooth);
+                    if (thimbleShape != null)
                     {
-                        List<ToothPart> list2 = new List<ToothPart> {
-                            item
+                        List<ToothPart> newGroup = new List<ToothPart> {
+                            thimbleShape
                         };
-                        list.Add(list2);
+                        groups.Add(newGroup);
                     }
                 }
-                if (list.Count == (0))
+                if (groups.Count == (0))
                 {
-                    return list;
+                    return groups;
                 }
-                bool flag;
+                bool changed;
                 do
                 {
-                    flag = false;
-                    for (int i = 0; i < list.Count; i++)
+                    changed = false;
+                    for (int i = 0; i < groups.Count; i++)
                     {
-                        List<ToothPart> list3 = list[i];
-                        List<ToothPart> list4 = new List<ToothPart>();
-                        // New parts are first collected in list4 and only added to list3 after
-                        // this foreach, so list3 is never changed while it is being enumerated.
-                        foreach (ToothPart part in list3)
+                        List<ToothPart> group = groups[i];
+                        List<ToothPart> partsToAdd = new List<ToothPart>();
+                        // New parts are first collected in partsToAdd and only added to group after
+                        // this foreach, so group is never changed while it is being enumerated.
+                        foreach (ToothPart part in group)
                         {
                             // Parts that are neither a preparation nor a mockup either follow a
                             // connector or, if they belong to one tooth, pull in that tooth's
@@ -453,37 +453,37 @@ namespace DentalProcessors
                             {
                                 if (part.PartType == ToothPartType.Connector)
                                 {
-                                    ConnectorPart part2 = part as ConnectorPart;
-                                    if (part2 != null)
+                                    ConnectorPart connector = part as ConnectorPart;
+                                    if (connector != null)
                                     {
                                         // Only the end that is not yet in the group is added, so a
                                         // connector with both ends in the group adds nothing and
                                         // the loop can settle.
-                                        if (list3.Contains(part2.Part1) && !list3.Contains(part2.Part2))
+                                        if (group.Contains(connector.Part1) && !group.Contains(connector.Part2))
                                         {
-                                            list4.Add(part2.Part2);
+                                            partsToAdd.Add(connector.Part2);
                                         }
-                                        else if (list3.Contains(part2.Part2) && !list3.Contains(part2.Part1))
+                                        else if (group.Contains(connector.Part2) && !group.Contains(connector.Part1))
                                         {
-                                            list4.Add(part2.Part1);
+                                            partsToAdd.Add(connector.Part1);
                                         }
                                     }
                                 }
                                 else if (part.Teeth.Count == 1)
                                 {
                                     Tooth tooth2 = part.Tooth;
-                                    foreach (ViewerObject obj2 in tooth2.GetPartsOfTypes(new ToothPartTypeCollection(ToothPartType.Connector)))
+                                    foreach (ViewerObject connectorObject in tooth2.GetPartsOfTypes(new ToothPartTypeCollection(ToothPartType.Connector)))
                                     {
-                                        ConnectorPart item = obj2 as ConnectorPart;
-                                        if (((item != null) && !list3.Contains(item)) && ((item.Part1 == part) || (item.Part2 == part)))
+                                        ConnectorPart connector = connectorObject as ConnectorPart;
+                                        if (((connector != null) && !group.Contains(connector)) && ((connector.Part1 == part) || (connector.Part2 == part)))
                                         {
-                                            list4.Add(item);
+                                            partsToAdd.Add(connector);
                                         }
                                     }
                                     ToothPart prep = tooth2[ToothPartType.MockupTooth] ?? tooth2[ToothPartType.Preparation];
-                                    if (prep != null && !list3.Contains(prep))
+                                    if (prep != null && !group.Contains(prep))
                                     {
-                                        list4.Add(prep);
+                                        partsToAdd.Add(prep);
                                     }
                                 }
                             }
@@ -497,50 +497,50 @@ namespace DentalProcessors
                                     ToothPart h = GetThimbleCrownShapeToMerge(tooth3);
                                     if (h != null)
                                     {
-                                        if (!list3.Contains(h))
+                                        if (!group.Contains(h))
                                         {
-                                            list4.Add(h);
+                                            partsToAdd.Add(h);
                                         }
                                     }
                                     else
                                     {
                                         ToothPart hh = tooth3[ToothPartType.VirtualWaxupBottom] ?? tooth3[ToothPartType.SLMBottom] ?? tooth3[ToothPartType.WaxupBottom] ?? tooth3[ToothPartType.BridgeTilesBottom];
-                                        if (hh != null && !list3.Contains(hh))
+                                        if (hh != null && !group.Contains(hh))
                                         {
-                                            list4.Add(hh);
+                                            partsToAdd.Add(hh);
                                         }
                                     }
                                 }
                             }
                         }
-                        if (list4.Count > 0)
+                        if (partsToAdd.Count > 0)
                         {
-                            foreach (ToothPart part3 in list4)
+                            foreach (ToothPart partToAdd in partsToAdd)
                             {
-                                if (!list3.Contains(part3))
+                                if (!group.Contains(partToAdd))
                                 {
-                                    bool flag2 = false;
+                                    bool joinedOtherGroup = false;
                                     // If the new part already belongs to another group, the two
                                     // groups are joined and the other group is removed, so no part
                                     // ends up in two groups.
-                                    for (int j = 0; j < list.Count; j++)
+                                    for (int j = 0; j < groups.Count; j++)
                                     {
                                         if (j != i)
                                         {
-                                            List<ToothPart> list5 = list[j];
-                                            if (list5.Contains(part3))
+                                            List<ToothPart> otherGroup = groups[j];
+                                            if (otherGroup.Contains(partToAdd))
                                             {
-                                                flag2 = true;
-                                                foreach (ToothPart part4 in list5)
+                                                joinedOtherGroup = true;
+                                                foreach (ToothPart otherGroupPart in otherGroup)
                                                 {
-                                                    if (!list3.Contains(part4))
+                                                    if (!group.Contains(otherGroupPart))
                                                     {
-                                                        list3.Add(part4);
+                                                        group.Add(otherGroupPart);
                                                     }
                                                 }
-                                                list.RemoveAt(j);
-                                                // Removing a group in front of i shifts list3 down
-                                                // by one. Decrementing i keeps it pointing at list3.
+                                                groups.RemoveAt(j);
+                                                // Removing a group in front of i shifts group down
+                                                // by one. Decrementing i keeps it pointing at group.
                                                 if (j < i)
                                                 {
                                                     i--;
@@ -551,28 +551,28 @@ namespace DentalProcessors
                                     // Either a join or a plain add counts as a change, so the
                                     // do-while runs another full pass. It stops because each pass
                                     // must add a part or remove a group, and both are finite.
-                                    if (flag2)
+                                    if (joinedOtherGroup)
                                     {
-                                        flag = true;
+                                        changed = true;
                                     }
                                     else
                                     {
-                                        list3.Add(part3);
-                                        flag = true;
+                                        group.Add(partToAdd);
+                                        changed = true;
                                     }
                                 }
                             }
                         }
                     }
                 }
-                while (flag);
-                for (int k = 0; k < list.Count; k++)
+                while (changed);
+                for (int k = 0; k < groups.Count; k++)
                 {
-                    ToothSorter.SortTeethAlongJaw(list[k]);
+                    ToothSorter.SortTeethAlongJaw(groups[k]);
                 }
-                return list;
+                return groups;
             }
-            return list;
+            return groups;
         }
 
         /// <summary>
