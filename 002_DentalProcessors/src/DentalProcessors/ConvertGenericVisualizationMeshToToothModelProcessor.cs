@@ -39,8 +39,8 @@ namespace DentalProcessors
 
         public ConvertGenericVisualizationMeshToToothModelProcessor()
         {
-            bool flag = false;
-            // If any assignment throws, flag stays false and the base is disposed before the
+            bool constructorSucceeded = false;
+            // If any assignment throws, constructorSucceeded stays false and the base is disposed before the
             // exception propagates.
             try
             {
@@ -48,11 +48,11 @@ namespace DentalProcessors
                 ModifiesOnlyOnePart = false;
                 MultithreadAction = false;
                 JawMovementAllowed = false;
-                flag = true;
+                constructorSucceeded = true;
             }
             finally
             {
-                if (!flag)
+                if (!constructorSucceeded)
                 {
                     base.Dispose(true);
                 }
@@ -112,10 +112,10 @@ namespace DentalProcessors
                 }
                 if (toothPart != null && ((toothPart.PartType == ToothPartType.ToothModel || toothPart.PartType == ToothPartType.ToothModelAlternative)))
                 {
-                    List<Tooth> list = new List<Tooth>();
-                    foreach (Tooth tryTeeth2 in tryTeeth)
+                    List<Tooth> matchingTeeth = new List<Tooth>();
+                    foreach (Tooth candidateTooth in tryTeeth)
                     {
-                        foreach (ToothPart item in tryTeeth2.GetPartsOfTypes(toothPart.PartType))
+                        foreach (ToothPart item in candidateTooth.GetPartsOfTypes(toothPart.PartType))
                         {
                             if (toothPart == null || object.ReferenceEquals(item, toothPart))
                             {
@@ -124,14 +124,14 @@ namespace DentalProcessors
                                 // and either knows its jaw side (IsUpper has a value) or the jaw
                                 // lacks reconstructions on at least one side; each tooth is added
                                 // once.
-                                if ((isUpper.HasValue || !tryTeeth[0].Jaw.HasReconstructionsInLowerJaw || !tryTeeth[0].Jaw.HasReconstructionsInUpperJaw) && item.Teeth.Count == 1 && !list.Contains(tryTeeth2))
+                                if ((isUpper.HasValue || !tryTeeth[0].Jaw.HasReconstructionsInLowerJaw || !tryTeeth[0].Jaw.HasReconstructionsInUpperJaw) && item.Teeth.Count == 1 && !matchingTeeth.Contains(candidateTooth))
                                 {
-                                    list.Add(tryTeeth2);
+                                    matchingTeeth.Add(candidateTooth);
                                 }
                             }
                         }
                     }
-                    return list;
+                    return matchingTeeth;
                 }
                 return new List<Tooth>();
             }
@@ -165,27 +165,27 @@ namespace DentalProcessors
                     toothPart = applicableTeeth[0][ToothPartType.ToothModelAlternative];
                 }
             }
-            List<ToothPart> list = new List<ToothPart>();
+            List<ToothPart> candidateParts = new List<ToothPart>();
             // True when running as the subclass, which means restorations are converted back into
             // tooth models.
-            bool flag = this is ConvertGenericVisualizationMeshFromToothModelProcessor;
+            bool convertFromToothModel = this is ConvertGenericVisualizationMeshFromToothModelProcessor;
             bool startPartAdded = false;
             // The start part is used directly only when it matches the direction: a tooth model
             // when converting to restorations, or an input restoration type when converting back.
             if (toothPart != null)
             {
-                if ((toothPart.PartType == ToothPartType.ToothModel || toothPart.PartType == ToothPartType.ToothModelAlternative) && !flag)
+                if ((toothPart.PartType == ToothPartType.ToothModel || toothPart.PartType == ToothPartType.ToothModelAlternative) && !convertFromToothModel)
                 {
-                    list.Add(toothPart);
+                    candidateParts.Add(toothPart);
                     startPartAdded = true;
                 }
                 else
                 {
                     ToothPartTypeCollection inputParts = GetInputParts();
                     ToothPartType partType = toothPart.PartType;
-                    if (((List<ToothPartType>)inputParts).Contains(partType) && flag)
+                    if (((List<ToothPartType>)inputParts).Contains(partType) && convertFromToothModel)
                     {
-                        list.Add(toothPart);
+                        candidateParts.Add(toothPart);
                         startPartAdded = true;
                     }
                 }
@@ -196,17 +196,17 @@ namespace DentalProcessors
             {
                 foreach (Tooth item in ApplicableTeeth)
                 {
-                    ToothPartTypeCollection inputPartsFromTooth = (!flag) ? new ToothPartTypeCollection(ToothPartType.ToothModelAlternative, ToothPartType.ToothModel) : GetInputParts().Minus(ToothPartType.ToothModel);
+                    ToothPartTypeCollection inputPartsFromTooth = (!convertFromToothModel) ? new ToothPartTypeCollection(ToothPartType.ToothModelAlternative, ToothPartType.ToothModel) : GetInputParts().Minus(ToothPartType.ToothModel);
                     foreach (ToothPart partsOfType in item.GetPartsOfTypes(inputPartsFromTooth))
                     {
-                        if (partsOfType != null && !list.Contains(partsOfType))
+                        if (partsOfType != null && !candidateParts.Contains(partsOfType))
                         {
-                            list.Add(partsOfType);
+                            candidateParts.Add(partsOfType);
                         }
                     }
                 }
             }
-            if (list.Count == 0)
+            if (candidateParts.Count == 0)
             {
                 if (!simulationOnlyToAskUser)
                 {
@@ -216,33 +216,33 @@ namespace DentalProcessors
             }
             // With several candidates, a simulation returns them unchanged, while a real run asks
             // the user.
-            if (list.Count > 1)
+            if (candidateParts.Count > 1)
             {
                 if (simulationOnlyToAskUser)
                 {
-                    return list;
+                    return candidateParts;
                 }
                 // The selection dialog runs on the jaw's dispatcher thread; from any other thread
                 // it is invoked synchronously there and its result is cast back.
-                List<ToothPart> list2 = (GetJaw().Dispatcher.CheckAccess() ? ShowMultiMessageBoxSelection(list, flag) : (GetJaw().Dispatcher.Invoke((Func<List<ToothPart>, bool, List<ToothPart>>)ShowMultiMessageBoxSelection, new object[2] { list, flag }) as List<ToothPart>));
+                List<ToothPart> selectedParts = (GetJaw().Dispatcher.CheckAccess() ? ShowMultiMessageBoxSelection(candidateParts, convertFromToothModel) : (GetJaw().Dispatcher.Invoke((Func<List<ToothPart>, bool, List<ToothPart>>)ShowMultiMessageBoxSelection, new object[2] { candidateParts, convertFromToothModel }) as List<ToothPart>));
                 // A null or empty selection counts as a cancel: the watchdog is cancelled and
                 // nothing is converted.
-                if (list2 == null || list2.Count == 0)
+                if (selectedParts == null || selectedParts.Count == 0)
                 {
                     wd?.CancelAsync();
                     return null;
                 }
-                list = list2;
+                candidateParts = selectedParts;
             }
             else if (simulationOnlyToAskUser)
             {
                 // A single candidate in a simulation is returned without being converted.
-                return list;
+                return candidateParts;
             }
             // Passing null for convertBackModeIfRequired lets ConvertParts also convert colliding
             // restorations back into tooth models.
-            List<ToothPart> result = ConvertParts(list, showNotification: true, null);
-            ((ViewerObject)list[0]).Viewer.EnforceDrawNow();
+            List<ToothPart> result = ConvertParts(candidateParts, showNotification: true, null);
+            ((ViewerObject)candidateParts[0]).Viewer.EnforceDrawNow();
             return result;
         }
 
@@ -258,29 +258,29 @@ namespace DentalProcessors
             {
                 return inputParts;
             }
-            List<int> list = new List<int>();
-            // This preselected index refers to the sorted list2, not to inputParts.
-            list.Add(0);
-            List<ToothPart> list2 = new List<ToothPart>(ToothPart.OrderByNameOverrideForDisplayOrName(inputParts));
-            string text;
+            List<int> preselectedIndices = new List<int>();
+            // This preselected index refers to sortedParts, not to inputParts.
+            preselectedIndices.Add(0);
+            List<ToothPart> sortedParts = new List<ToothPart>(ToothPart.OrderByNameOverrideForDisplayOrName(inputParts));
+            string languageKeyPrefix;
             // Language keys are prefixed with the processor name for the direction, for example
             // "ConvertGenericVisualizationMeshFromToothModelProcessor.Vis2ToothModel.UseAll".
             if (convertFromToothModel)
             {
-                text = "ConvertGenericVisualizationMeshFromToothModelProcessor";
+                languageKeyPrefix = "ConvertGenericVisualizationMeshFromToothModelProcessor";
             }
             else
             {
-                text = "ConvertGenericVisualizationMeshToToothModelProcessor";
+                languageKeyPrefix = "ConvertGenericVisualizationMeshToToothModelProcessor";
             }
             DataTemplate dataTemplate = DataTemplateHelper.CreateOrGetCachedDataTemplate("<DataTemplate><TextBlock Margin=\"8\" Text=\"{Binding Path=NameOverrideForDisplayOrName}\"/></DataTemplate>");
-            MultiMessageBoxOptionsSettings<ToothPart> settings = new MultiMessageBoxOptionsSettings<ToothPart>(text + ".Avail.GenericVisualizationMesh", dataTemplate, list2, list, null);
+            MultiMessageBoxOptionsSettings<ToothPart> settings = new MultiMessageBoxOptionsSettings<ToothPart>(languageKeyPrefix + ".Avail.GenericVisualizationMesh", dataTemplate, sortedParts, preselectedIndices, null);
             settings.AllowMultipleSelection = true;
             settings.DisableButtonRequiringUserSelectionWhenNoSelection = true;
-            string text2 = text + ".Vis2ToothModel.UseSelected";
-            string text3 = text + ".Vis2ToothModel.UseAll";
-            string text4 = text + ".Vis2ToothModel.Cancel";
-            MultiMessageBoxWithOptionsResult<ToothPart> multiMessageBoxWithOptionsResult = MultiMessageBoxWithOptions.Show(text + ".SelectNewToothModel", settings, text2, text3, text4);
+            string useSelectedKey = languageKeyPrefix + ".Vis2ToothModel.UseSelected";
+            string useAllKey = languageKeyPrefix + ".Vis2ToothModel.UseAll";
+            string cancelKey = languageKeyPrefix + ".Vis2ToothModel.Cancel";
+            MultiMessageBoxWithOptionsResult<ToothPart> multiMessageBoxWithOptionsResult = MultiMessageBoxWithOptions.Show(languageKeyPrefix + ".SelectNewToothModel", settings, useSelectedKey, useAllKey, cancelKey);
             int result = multiMessageBoxWithOptionsResult.Result;
             // Result indexes the buttons in the order passed to Show: 0 uses the selection, 1 uses
             // all parts, and 2 cancels.
@@ -328,37 +328,37 @@ namespace DentalProcessors
         /// </summary>
         public static List<ToothPart> ConvertParts(List<ToothPart> tpInputOfSameType, bool showNotification, bool? convertBackModeIfRequired)
         {
-            List<ToothPart> list = new List<ToothPart>();
+            List<ToothPart> convertedParts = new List<ToothPart>();
             if (tpInputOfSameType.Count == 0)
             {
-                return list;
+                return convertedParts;
             }
             // This summary is taken before any conversion, so the notification can show the parts
             // as they were.
             string userConsolidatedReadableStringForListOfToothParts = ToothPart.GenerateUserConsolidatedReadableStringForListOfToothParts(tpInputOfSameType, ",", null, useTransactionNumber: true, placeStandardPartsAtBeginning: false);
-            string text = "ConvertGenericVisualizationMeshToToothModelProcessor.OriginalNameOverrideForDisplay";
-            string text2 = "ConvertGenericVisualizationMeshToToothModelProcessor.OriginalNameShort";
-            string text3 = "ConvertGenericVisualizationMeshFromToothModelProcessor.OriginalNameOverrideForDisplay";
-            string text4 = "ConvertGenericVisualizationMeshFromToothModelProcessor.OriginalNameShort";
+            string toOriginalNameOverrideForDisplayKey = "ConvertGenericVisualizationMeshToToothModelProcessor.OriginalNameOverrideForDisplay";
+            string toOriginalNameShortKey = "ConvertGenericVisualizationMeshToToothModelProcessor.OriginalNameShort";
+            string fromOriginalNameOverrideForDisplayKey = "ConvertGenericVisualizationMeshFromToothModelProcessor.OriginalNameOverrideForDisplay";
+            string fromOriginalNameShortKey = "ConvertGenericVisualizationMeshFromToothModelProcessor.OriginalNameShort";
             // Collects restorations already present on the teeth of the tooth models being
             // converted.
-            List<ToothPart> list2 = new List<ToothPart>();
+            List<ToothPart> collidingRestorations = new List<ToothPart>();
             Jaw jaw = tpInputOfSameType[0].Jaw;
             // Becomes true at the first part converted back to a tooth model and stays true for
             // the rest of the loop. While true, it selects the From processor type and the From
             // notification texts.
-            bool flag = false;
+            bool convertedBackToToothModel = false;
             foreach (ToothPart item in tpInputOfSameType)
             {
                 List<Tooth> teeth = item.Teeth;
                 // Tooth numbers are captured before the part is removed and re-added.
-                List<int> list3 = new List<int>();
-                foreach (Tooth item2 in item.Teeth)
+                List<int> originalToothNumbers = new List<int>();
+                foreach (Tooth partTooth in item.Teeth)
                 {
-                    list3.Add(item2.ToothNumber);
+                    originalToothNumbers.Add(partTooth.ToothNumber);
                 }
                 // Marks a part that is attached to teeth but knows no jaw side.
-                bool flag2 = teeth.Count > 0 && !item.IsUpper.HasValue;
+                bool hasTeethButNoJawSide = teeth.Count > 0 && !item.IsUpper.HasValue;
                 if (item.PartType != ToothPartType.ToothModel && item.PartType != ToothPartType.ToothModelAlternative)
                 {
                     ToothPartType partType = item.PartType;
@@ -369,24 +369,23 @@ namespace DentalProcessors
                     // Current names are saved under the From keys only when nothing is stored
                     // there yet, so the names from the first conversion survive repeated round
                     // trips.
-                    if (string.IsNullOrWhiteSpace(((ViewerObject)item).GetMeshData_String(text3)))
+                    if (string.IsNullOrWhiteSpace(((ViewerObject)item).GetMeshData_String(fromOriginalNameOverrideForDisplayKey)))
                     {
-                        ((ViewerObject)item).SetMeshData_String(text3, item.NameOverrideForDisplay);
+                        ((ViewerObject)item).SetMeshData_String(fromOriginalNameOverrideForDisplayKey, item.NameOverrideForDisplay);
                     }
-                    if (string.IsNullOrWhiteSpace(((ViewerObject)item).GetMeshData_String(text4)))
+                    if (string.IsNullOrWhiteSpace(((ViewerObject)item).GetMeshData_String(fromOriginalNameShortKey)))
                     {
-                        ((ViewerObject)item).SetMeshData_String(text4, ((ViewerObject)item).NameShort);
+                        ((ViewerObject)item).SetMeshData_String(fromOriginalNameShortKey, ((ViewerObject)item).NameShort);
                     }
-                    string name = ((ViewerObject)item).Name;
-                    ErrorReporting.AddSessionEvent("ConvertGenericVisualizationMeshFromToothModel(" + name + ")");
+                    ErrorReporting.AddSessionEvent("ConvertGenericVisualizationMeshFromToothModel(" + ((ViewerObject)item).Name + ")");
                     // The part is detached before its PartType changes and is re-added to its
                     // teeth further down in the loop.
                     item.RemovePart();
-                    int? meshData_Int = ((ViewerObject)item).GetMeshData_Int("IsToothModelAlternative");
+                    int? toothModelAlternativeMarker = ((ViewerObject)item).GetMeshData_Int("IsToothModelAlternative");
                     // The part becomes an alternative tooth model when the mesh carries a positive
                     // IsToothModelAlternative marker or the application setting allows
                     // alternatives; a missing marker counts as 0.
-                    if (meshData_Int.GetValueOrDefault(0) > 0 || Config.ApplicationSettings.DentalProjectLoadToothModelsAllowToothModelAlternative)
+                    if (toothModelAlternativeMarker.GetValueOrDefault(0) > 0 || Config.ApplicationSettings.DentalProjectLoadToothModelsAllowToothModelAlternative)
                     {
                         item.PartType = ToothPartType.ToothModelAlternative;
                     }
@@ -395,13 +394,13 @@ namespace DentalProcessors
                         item.PartType = ToothPartType.ToothModel;
                     }
                     // Restores the names stored when the part was last converted to a restoration.
-                    if (!string.IsNullOrWhiteSpace(((ViewerObject)item).GetMeshData_String(text)))
+                    if (!string.IsNullOrWhiteSpace(((ViewerObject)item).GetMeshData_String(toOriginalNameOverrideForDisplayKey)))
                     {
-                        item.NameOverrideForDisplay = ((ViewerObject)item).GetMeshData_String(text);
+                        item.NameOverrideForDisplay = ((ViewerObject)item).GetMeshData_String(toOriginalNameOverrideForDisplayKey);
                     }
-                    if (!string.IsNullOrWhiteSpace(((ViewerObject)item).GetMeshData_String(text2)))
+                    if (!string.IsNullOrWhiteSpace(((ViewerObject)item).GetMeshData_String(toOriginalNameShortKey)))
                     {
-                        ((ViewerObject)item).NameShort = ((ViewerObject)item).GetMeshData_String(text2);
+                        ((ViewerObject)item).NameShort = ((ViewerObject)item).GetMeshData_String(toOriginalNameShortKey);
                     }
                     // Without a saved display name, one is derived from the file name; empty names
                     // and "uninitialized_string" are skipped. Example: file "Case7_crown14.stl" in
@@ -412,43 +411,37 @@ namespace DentalProcessors
                     // leaves the display name unset.
                     if (string.IsNullOrWhiteSpace(item.NameOverrideForDisplay))
                     {
-                        string text5 = ((ViewerObject)item).FileName;
-                        if (!string.IsNullOrWhiteSpace(text5) && !(text5 == "uninitialized_string"))
+                        string derivedName = ((ViewerObject)item).FileName;
+                        if (!string.IsNullOrWhiteSpace(derivedName) && !(derivedName == "uninitialized_string"))
                         {
                             try
                             {
-                                text5 = Path.GetFileNameWithoutExtension(text5);
+                                derivedName = Path.GetFileNameWithoutExtension(derivedName);
                                 string projectName = jaw.ProjectName;
-                                string text6 = text5.ToLowerInvariant();
-                                string value = projectName.ToLowerInvariant();
-                                if (text6.StartsWith(value))
+                                if (derivedName.ToLowerInvariant().StartsWith(projectName.ToLowerInvariant()))
                                 {
-                                    text5 = text5.Substring(projectName.Length);
+                                    derivedName = derivedName.Substring(projectName.Length);
                                 }
-                                text5 = text5.Trim(new char[2] { '-', '_' });
-                                string text7 = text5.ToLowerInvariant();
-                                string value2 = "-toothmodel";
-                                if (!text7.Contains(value2))
+                                derivedName = derivedName.Trim(new char[2] { '-', '_' });
+                                if (!derivedName.ToLowerInvariant().Contains("-toothmodel"))
                                 {
-                                    string text8 = text5.ToLowerInvariant();
-                                    string value3 = "-visualization";
-                                    if (!text8.Contains(value3))
+                                    if (!derivedName.ToLowerInvariant().Contains("-visualization"))
                                     {
                                         string languageConstant = "DentalProcessors.ConvertGenericVisualizationMeshFromToothModelProcessor.OriginalToothModel";
-                                        object[] args = new object[1] { text5 };
-                                        string text9 = ConfigBase.Translation.StringFormat(languageConstant, args);
+                                        object[] args = new object[1] { derivedName };
+                                        string translatedName = ConfigBase.Translation.StringFormat(languageConstant, args);
                                         // The translation is used only when it is non-blank and
                                         // not already contained in the text.
-                                        if (!string.IsNullOrWhiteSpace(text9) && !text5.Contains(text9))
+                                        if (!string.IsNullOrWhiteSpace(translatedName) && !derivedName.Contains(translatedName))
                                         {
-                                            text5 = text9;
+                                            derivedName = translatedName;
                                         }
                                     }
                                 }
                                 // An empty result leaves the display name unset.
-                                if (text5.Length > 0)
+                                if (derivedName.Length > 0)
                                 {
-                                    item.NameOverrideForDisplay = text5;
+                                    item.NameOverrideForDisplay = derivedName;
                                 }
                             }
                             catch (Exception)
@@ -459,38 +452,37 @@ namespace DentalProcessors
                     // Restores the tooth assignment stored at the first conversion to a
                     // restoration: jaw teeth with those numbers are added back, and teeth the part
                     // already has are kept.
-                    List<int> meshData_IntArray = ((ViewerObject)item).GetMeshData_IntArray("ConvertGenericVisualizationMeshToToothModelProcessorOriginalToothNumbers");
-                    if (meshData_IntArray != null && meshData_IntArray.Count > 0)
+                    List<int> storedToothNumbers = ((ViewerObject)item).GetMeshData_IntArray("ConvertGenericVisualizationMeshToToothModelProcessorOriginalToothNumbers");
+                    if (storedToothNumbers != null && storedToothNumbers.Count > 0)
                     {
                         foreach (Tooth tooth in jaw.Teeth)
                         {
-                            if (meshData_IntArray.Contains(tooth.ToothNumber) && !teeth.Contains(tooth))
+                            if (storedToothNumbers.Contains(tooth.ToothNumber) && !teeth.Contains(tooth))
                             {
                                 teeth.Add(tooth);
                             }
                         }
                     }
-                    flag = true;
+                    convertedBackToToothModel = true;
                 }
                 else
                 {
                     // Saves the names under the To keys only when those are still empty, mirroring
                     // the way back.
-                    if (string.IsNullOrWhiteSpace(((ViewerObject)item).GetMeshData_String(text)))
+                    if (string.IsNullOrWhiteSpace(((ViewerObject)item).GetMeshData_String(toOriginalNameOverrideForDisplayKey)))
                     {
-                        ((ViewerObject)item).SetMeshData_String(text, item.NameOverrideForDisplay);
+                        ((ViewerObject)item).SetMeshData_String(toOriginalNameOverrideForDisplayKey, item.NameOverrideForDisplay);
                     }
-                    if (string.IsNullOrWhiteSpace(((ViewerObject)item).GetMeshData_String(text2)))
+                    if (string.IsNullOrWhiteSpace(((ViewerObject)item).GetMeshData_String(toOriginalNameShortKey)))
                     {
-                        ((ViewerObject)item).SetMeshData_String(text2, ((ViewerObject)item).NameShort);
+                        ((ViewerObject)item).SetMeshData_String(toOriginalNameShortKey, ((ViewerObject)item).NameShort);
                     }
-                    string name2 = ((ViewerObject)item).Name;
-                    ErrorReporting.AddSessionEvent("ConvertGenericVisualizationMeshToToothModel(" + name2 + ")");
+                    ErrorReporting.AddSessionEvent("ConvertGenericVisualizationMeshToToothModel(" + ((ViewerObject)item).Name + ")");
                     // Pontic status is read from the part's tooth before RemovePart; pontic
                     // positions become CeramicCrown and all others become Crown.
-                    bool flag3 = LoadToothmodelProcessor.IsPontic(item.Tooth, false);
+                    bool isPontic = LoadToothmodelProcessor.IsPontic(item.Tooth, false);
                     item.RemovePart();
-                    if (!flag3)
+                    if (!isPontic)
                     {
                         item.PartType = ToothPartType.Crown;
                     }
@@ -500,25 +492,25 @@ namespace DentalProcessors
                     }
                     // Restores the names that were saved when the part was last turned back into a
                     // tooth model.
-                    if (!string.IsNullOrWhiteSpace(((ViewerObject)item).GetMeshData_String(text3)))
+                    if (!string.IsNullOrWhiteSpace(((ViewerObject)item).GetMeshData_String(fromOriginalNameOverrideForDisplayKey)))
                     {
-                        item.NameOverrideForDisplay = ((ViewerObject)item).GetMeshData_String(text3);
+                        item.NameOverrideForDisplay = ((ViewerObject)item).GetMeshData_String(fromOriginalNameOverrideForDisplayKey);
                     }
-                    if (!string.IsNullOrWhiteSpace(((ViewerObject)item).GetMeshData_String(text4)))
+                    if (!string.IsNullOrWhiteSpace(((ViewerObject)item).GetMeshData_String(fromOriginalNameShortKey)))
                     {
-                        ((ViewerObject)item).NameShort = ((ViewerObject)item).GetMeshData_String(text4);
+                        ((ViewerObject)item).NameShort = ((ViewerObject)item).GetMeshData_String(fromOriginalNameShortKey);
                     }
                     // Tooth numbers are stored only once, so a later conversion back restores the
                     // assignment from the very first conversion.
-                    int? num2 = ((ViewerObject)item).GetMeshData_IntArraySize("ConvertGenericVisualizationMeshToToothModelProcessorOriginalToothNumbers");
-                    if (num2.GetValueOrDefault(0) <= 0)
+                    int? storedToothNumberCount = ((ViewerObject)item).GetMeshData_IntArraySize("ConvertGenericVisualizationMeshToToothModelProcessorOriginalToothNumbers");
+                    if (storedToothNumberCount.GetValueOrDefault(0) <= 0)
                     {
-                        ((ViewerObject)item).SetMeshData_IntArray("ConvertGenericVisualizationMeshToToothModelProcessorOriginalToothNumbers", list3);
+                        ((ViewerObject)item).SetMeshData_IntArray("ConvertGenericVisualizationMeshToToothModelProcessorOriginalToothNumbers", originalToothNumbers);
                     }
                     // For a part without a jaw side, the teeth of one jaw are dropped. Upper teeth
                     // go when the lower jaw has no reconstructions; otherwise lower teeth go when
                     // the upper jaw has none. With reconstructions in both jaws, all teeth stay.
-                    if (flag2)
+                    if (hasTeethButNoJawSide)
                     {
                         if (!jaw.HasReconstructionsInLowerJaw)
                         {
@@ -535,16 +527,16 @@ namespace DentalProcessors
                             }
                         }
                     }
-                    // Restorations already on these teeth are queued once in list2 to be converted
+                    // Restorations already on these teeth are queued once in collidingRestorations to be converted
                     // back after the loop, unless they are this part, an input part or already
                     // converted.
-                    foreach (Tooth item3 in teeth)
+                    foreach (Tooth targetTooth in teeth)
                     {
-                        foreach (ToothPart partsOfType in item3.GetPartsOfTypes(colToothModels))
+                        foreach (ToothPart partsOfType in targetTooth.GetPartsOfTypes(colToothModels))
                         {
-                            if (!list.Contains(partsOfType) && !object.ReferenceEquals(partsOfType, item) && !tpInputOfSameType.Contains(partsOfType) && !list2.Contains(partsOfType))
+                            if (!convertedParts.Contains(partsOfType) && !object.ReferenceEquals(partsOfType, item) && !tpInputOfSameType.Contains(partsOfType) && !collidingRestorations.Contains(partsOfType))
                             {
-                                list2.Add(partsOfType);
+                                collidingRestorations.Add(partsOfType);
                             }
                         }
                     }
@@ -552,15 +544,15 @@ namespace DentalProcessors
                 item.UpdateShortName();
                 // Reattaches the retyped part to every tooth it should belong to and skips teeth
                 // that already hold it.
-                foreach (Tooth item4 in teeth)
+                foreach (Tooth targetTooth in teeth)
                 {
-                    if (!item4.IsPart(item))
+                    if (!targetTooth.IsPart(item))
                     {
-                        item4.AddPart(item);
+                        targetTooth.AddPart(item);
                     }
                 }
                 Type processorsUsed;
-                if (flag)
+                if (convertedBackToToothModel)
                 {
                     processorsUsed = typeof(ConvertGenericVisualizationMeshFromToothModelProcessor);
                 }
@@ -574,61 +566,60 @@ namespace DentalProcessors
                 // The short name is refreshed again after the type-dependent colour and render
                 // changes.
                 item.UpdateShortName();
-                list.Add(item);
+                convertedParts.Add(item);
             }
             if (showNotification)
             {
-                string text10 = ".Title";
-                string value4;
-                if (flag)
+                string processorTypeName;
+                if (convertedBackToToothModel)
                 {
-                    value4 = typeof(ConvertGenericVisualizationMeshFromToothModelProcessor).ToString();
+                    processorTypeName = typeof(ConvertGenericVisualizationMeshFromToothModelProcessor).ToString();
                 }
                 else
                 {
-                    value4 = typeof(ConvertGenericVisualizationMeshToToothModelProcessor).ToString();
+                    processorTypeName = typeof(ConvertGenericVisualizationMeshToToothModelProcessor).ToString();
                 }
-                string languageConstant2 = value4 + text10;
+                string languageConstant2 = processorTypeName + ".Title";
                 string translation = ConfigBase.Translation[languageConstant2];
-                string text11 = "";
+                string backwardsNotification = "";
                 // Runs only in the To direction when no part was converted back. The queued
                 // restorations are converted back with no notification of their own and with false
                 // for convertBackModeIfRequired, and their names are appended to this message.
                 // Example: converting the tooth model on tooth 14 while tooth 14 already holds a
                 // Crown turns that Crown into a tooth model and names it in the message.
-                if (!flag && list2 != null && list2.Count > 0 && (!convertBackModeIfRequired.HasValue || convertBackModeIfRequired.Value))
+                if (!convertedBackToToothModel && collidingRestorations != null && collidingRestorations.Count > 0 && (!convertBackModeIfRequired.HasValue || convertBackModeIfRequired.Value))
                 {
-                    List<ToothPart> list4 = ConvertParts(list2, showNotification: false, false);
-                    if (list4 != null && list4.Count > 0)
+                    List<ToothPart> convertedBackParts = ConvertParts(collidingRestorations, showNotification: false, false);
+                    if (convertedBackParts != null && convertedBackParts.Count > 0)
                     {
-                        string text12 = "";
-                        foreach (ToothPart item5 in list4)
+                        string convertedBackNames = "";
+                        foreach (ToothPart convertedBackPart in convertedBackParts)
                         {
-                            string name3 = ((ViewerObject)item5).Name;
+                            string convertedBackName = ((ViewerObject)convertedBackPart).Name;
                             // A name already contained anywhere in the joined text is skipped, so
                             // each name appears once.
-                            if (name3 != null && text12.Contains(name3))
+                            if (convertedBackName != null && convertedBackNames.Contains(convertedBackName))
                             {
                                 continue;
                             }
-                            if (text12.Length > 0)
+                            if (convertedBackNames.Length > 0)
                             {
-                                text12 += ", ";
+                                convertedBackNames += ", ";
                             }
-                            text12 += name3;
+                            convertedBackNames += convertedBackName;
                         }
                         string languageConstant3 = "DentalProcessors.ConvertGenericVisualizationMeshToToothModelProcessor.DoneBackwardsNotification";
-                        object[] args2 = new object[1] { text12 };
-                        text11 = ConfigBase.Translation.StringFormat(languageConstant3, args2);
-                        text11 = Environment.NewLine + text11;
+                        object[] args2 = new object[1] { convertedBackNames };
+                        backwardsNotification = ConfigBase.Translation.StringFormat(languageConstant3, args2);
+                        backwardsNotification = Environment.NewLine + backwardsNotification;
                     }
                 }
                 // This summary of the converted parts is paired with the earlier before-summary in
                 // the done message.
-                string text13 = ToothPart.GenerateUserConsolidatedReadableStringForListOfToothParts(list, ",", null, useTransactionNumber: true, placeStandardPartsAtBeginning: false);
+                string convertedPartsSummary = ToothPart.GenerateUserConsolidatedReadableStringForListOfToothParts(convertedParts, ",", null, useTransactionNumber: true, placeStandardPartsAtBeginning: false);
                 string languageConstant4;
-                object[] args3 = new object[2] { userConsolidatedReadableStringForListOfToothParts, text13 };
-                if (flag)
+                object[] args3 = new object[2] { userConsolidatedReadableStringForListOfToothParts, convertedPartsSummary };
+                if (convertedBackToToothModel)
                 {
                     languageConstant4 = "DentalProcessors.ConvertGenericVisualizationMeshFromToothModelProcessor.DoneNotification";
                 }
@@ -636,9 +627,9 @@ namespace DentalProcessors
                 {
                     languageConstant4 = "DentalProcessors.ConvertGenericVisualizationMeshToToothModelProcessor.DoneNotification";
                 }
-                SolverenNotification.Show(ConfigBase.Translation.StringFormat(languageConstant4, args3) + text11, translation, MessageBoxImage.Asterisk, skipDispatcherInvoke: true);
+                SolverenNotification.Show(ConfigBase.Translation.StringFormat(languageConstant4, args3) + backwardsNotification, translation, MessageBoxImage.Asterisk, skipDispatcherInvoke: true);
             }
-            return list;
+            return convertedParts;
         }
 
         public virtual AsyncOperationWatchDog WatchDog
@@ -661,16 +652,16 @@ namespace DentalProcessors
         {
             get
             {
-                List<ToothPart> list = ExecuteAction(simulationOnlyToAskUser: true, null);
-                if (list == null)
+                List<ToothPart> candidateParts = ExecuteAction(simulationOnlyToAskUser: true, null);
+                if (candidateParts == null)
                 {
                     return null;
                 }
-                if (list.Count > 1)
+                if (candidateParts.Count > 1)
                 {
                     return null;
                 }
-                string userConsolidatedReadableStringForListOfToothParts = ToothPart.GenerateUserConsolidatedReadableStringForListOfToothParts(list, ",", null, useTransactionNumber: true, placeStandardPartsAtBeginning: false);
+                string userConsolidatedReadableStringForListOfToothParts = ToothPart.GenerateUserConsolidatedReadableStringForListOfToothParts(candidateParts, ",", null, useTransactionNumber: true, placeStandardPartsAtBeginning: false);
                 string languageConstant = "DentalProcessors.ConvertGenericVisualizationMeshToToothModelProcessor.DoQuestion";
                 object[] args = new object[1] { userConsolidatedReadableStringForListOfToothParts };
                 return ConfigBase.Translation.StringFormat(languageConstant, args);
