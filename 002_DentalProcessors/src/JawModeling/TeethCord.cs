@@ -439,9 +439,9 @@ namespace JawModeling
         {
             // Only the free run around the acting tooth drives the mesh deformation, so the pinned
             // teeth bounding it stay anchored.
-            List<int> list = GetIDsOfFreeTeethInABlock(m_actingID);
-            m_freeTPsBlock = list;
-            DeformControlMesh(list, m_actingID, m_actingMatrix);
+            List<int> freeBlockIDs = GetIDsOfFreeTeethInABlock(m_actingID);
+            m_freeTPsBlock = freeBlockIDs;
+            DeformControlMesh(freeBlockIDs, m_actingID, m_actingMatrix);
             // The first tilt pass may rotate the acting tooth. When rotation is allowed, a second
             // pass after the teeth are moved runs with it disallowed.
             CorrectTilt(m_freeTPsBlock, false, true, allowRotationOnActingTooth);
@@ -489,9 +489,9 @@ namespace JawModeling
         {
             // The pinned acting tooth plus the free runs on both sides form the region deformed
             // with it.
-            List<int> list = GetIDsOfMixedTeethInABlock(m_actingID, false);
-            m_freeTPsBlock = list;
-            if (list != null && list.Count != 0)
+            List<int> mixedBlockIDs = GetIDsOfMixedTeethInABlock(m_actingID, false);
+            m_freeTPsBlock = mixedBlockIDs;
+            if (mixedBlockIDs != null && mixedBlockIDs.Count != 0)
             {
                 DeformControlMesh(m_freeTPsBlock, m_actingID, m_actingMatrix);
                 CorrectTilt(m_freeTPsBlock, false, false, allowRotationOnActingTooth);
@@ -551,9 +551,9 @@ namespace JawModeling
         [return: MarshalAs(UnmanagedType.U1)]
         public bool TranslateOrRotateRedTooth_Prosthesis([MarshalAs(UnmanagedType.U1)] bool teethScalable, [MarshalAs(UnmanagedType.U1)] bool allowRotationOnActingTooth)
         {
-            List<int> list = GetIDsOfMixedTeethInABlock(m_actingID, false);
-            m_freeTPsBlock = list;
-            if (list != null && list.Count != 0)
+            List<int> mixedBlockIDs = GetIDsOfMixedTeethInABlock(m_actingID, false);
+            m_freeTPsBlock = mixedBlockIDs;
+            if (mixedBlockIDs != null && mixedBlockIDs.Count != 0)
             {
                 DeformControlMesh(m_freeTPsBlock, m_actingID, m_actingMatrix);
                 // Unlike TranslateOrRotateRedTooth, this first tilt pass runs with its second flag
@@ -600,9 +600,9 @@ namespace JawModeling
             {
                 // The acting id must be within 0 … Count-1. Otherwise false is returned and
                 // nothing moves.
-                int num1 = m_JawFTPsInCord.Count - 1;
+                int lastID = m_JawFTPsInCord.Count - 1;
                 int index1 = m_actingID;
-                if (index1 <= num1)
+                if (index1 <= lastID)
                 {
                     List<int> mixedTeethInAblock = GetIDsOfMixedTeethInABlock(index1, false);
                     m_freeTPsBlock = mixedTeethInAblock;
@@ -656,13 +656,13 @@ namespace JawModeling
             Vec3 axisOcclusalInChain = jawFtPsInCord.AxisOcclusalInChain;
             axisOcclusalInChain.Normalize();
             Vec3 axisBuccalFirstDraft = jawFtPsInCord.BaseToothPart.Tooth.CalculateAxisBuccal(vec, axisOcclusalInChain);
-            Vec3 vec1 = axisBuccalFirstDraft.Cross(axisOcclusalInChain);
-            vec1.Normalize();
+            Vec3 axisMesial = axisBuccalFirstDraft.Cross(axisOcclusalInChain);
+            axisMesial.Normalize();
             Vec3 controlPoint = m_ControlSplineCenter.GetControlPoint(m_actingID);
             // The frame axes are, in order: x = buccal × occlusal (the mesial direction made
             // orthogonal), y = buccal, z = occlusal, with the origin at the tooth's centre control
             // point. So scaleVec.x is the mesio-distal factor.
-            Matrix4 matrix = Matrix4.TransformationToCoordinateSystem(vec1, axisBuccalFirstDraft, axisOcclusalInChain, controlPoint);
+            Matrix4 matrix = Matrix4.TransformationToCoordinateSystem(axisMesial, axisBuccalFirstDraft, axisOcclusalInChain, controlPoint);
             Matrix4 toGlobal = matrix;
             Matrix4 to = Matrix4.Scaling(scaleVec);
             // The scaling matrix sits between the tooth's local frame and its inverse. This makes
@@ -712,10 +712,10 @@ namespace JawModeling
                     Vec3 axisOcclusalInChain = jawFtPsInCord.AxisOcclusalInChain;
                     axisOcclusalInChain.Normalize();
                     Vec3 axisBuccalFirstDraft = jawFtPsInCord.BaseToothPart.Tooth.CalculateAxisBuccal(vec, axisOcclusalInChain);
-                    Vec3 vec1 = axisBuccalFirstDraft.Cross(axisOcclusalInChain);
-                    vec1.Normalize();
+                    Vec3 axisMesial = axisBuccalFirstDraft.Cross(axisOcclusalInChain);
+                    axisMesial.Normalize();
                     Vec3 controlPoint = m_ControlSplineCenter.GetControlPoint(m_actingID);
-                    Matrix4 matrix = Matrix4.TransformationToCoordinateSystem(vec1, axisBuccalFirstDraft, axisOcclusalInChain, controlPoint);
+                    Matrix4 matrix = Matrix4.TransformationToCoordinateSystem(axisMesial, axisBuccalFirstDraft, axisOcclusalInChain, controlPoint);
                     Matrix4 toGlobal = matrix;
                     Matrix4 to = Matrix4.Scaling(scaleVec);
                     Matrix4 m = matrix.Inverse() * to * toGlobal;
@@ -758,8 +758,8 @@ namespace JawModeling
                     {
                         do
                         {
-                            int num = m_freeTPsBlock[index];
-                            FeatureToothPart jawFtPsInCord = m_JawFTPsInCord[num];
+                            int toothID = m_freeTPsBlock[index];
+                            FeatureToothPart jawFtPsInCord = m_JawFTPsInCord[toothID];
                             Matrix4 m = transformationList[index];
                             jawFtPsInCord.TransformFeatureToothPart(m);
                             ++index;
@@ -793,10 +793,10 @@ namespace JawModeling
                 Vec3 axisOcclusalInChain = jawFtPsInCord.AxisOcclusalInChain;
                 axisOcclusalInChain.Normalize();
                 Vec3 axisBuccalFirstDraft = jawFtPsInCord.BaseToothPart.Tooth.CalculateAxisBuccal(vec, axisOcclusalInChain);
-                Vec3 vec1 = axisBuccalFirstDraft.Cross(axisOcclusalInChain);
-                vec1.Normalize();
+                Vec3 axisMesial = axisBuccalFirstDraft.Cross(axisOcclusalInChain);
+                axisMesial.Normalize();
                 Vec3 controlPoint = m_ControlSplineCenter.GetControlPoint(m_actingID);
-                Matrix4 matrix = Matrix4.TransformationToCoordinateSystem(vec1, axisBuccalFirstDraft, axisOcclusalInChain, controlPoint);
+                Matrix4 matrix = Matrix4.TransformationToCoordinateSystem(axisMesial, axisBuccalFirstDraft, axisOcclusalInChain, controlPoint);
                 Matrix4 toGlobal = matrix;
                 Matrix4 to = Matrix4.Scaling(scaleVec);
                 Matrix4 m = matrix.Inverse() * to * toGlobal;
@@ -855,10 +855,10 @@ namespace JawModeling
                 Vec3 axisOcclusalInChain = jawFtPsInCord.AxisOcclusalInChain;
                 axisOcclusalInChain.Normalize();
                 Vec3 axisBuccalFirstDraft = jawFtPsInCord.BaseToothPart.Tooth.CalculateAxisBuccal(vec, axisOcclusalInChain);
-                Vec3 vec1 = axisBuccalFirstDraft.Cross(axisOcclusalInChain);
-                vec1.Normalize();
+                Vec3 axisMesial = axisBuccalFirstDraft.Cross(axisOcclusalInChain);
+                axisMesial.Normalize();
                 Vec3 controlPoint = m_ControlSplineCenter.GetControlPoint(m_actingID);
-                Matrix4 matrix = Matrix4.TransformationToCoordinateSystem(vec1, axisBuccalFirstDraft, axisOcclusalInChain, controlPoint);
+                Matrix4 matrix = Matrix4.TransformationToCoordinateSystem(axisMesial, axisBuccalFirstDraft, axisOcclusalInChain, controlPoint);
                 Matrix4 toGlobal = matrix;
                 Matrix4 to = Matrix4.Scaling(scaleVec);
                 Matrix4 m = matrix.Inverse() * to * toGlobal;
@@ -894,10 +894,10 @@ namespace JawModeling
                 Vec3 axisOcclusalInChain = jawFtPsInCord.AxisOcclusalInChain;
                 axisOcclusalInChain.Normalize();
                 Vec3 axisBuccalFirstDraft = jawFtPsInCord.BaseToothPart.Tooth.CalculateAxisBuccal(vec, axisOcclusalInChain);
-                Vec3 vec1 = axisBuccalFirstDraft.Cross(axisOcclusalInChain);
-                vec1.Normalize();
+                Vec3 axisMesial = axisBuccalFirstDraft.Cross(axisOcclusalInChain);
+                axisMesial.Normalize();
                 Vec3 controlPoint = m_ControlSplineCenter.GetControlPoint(m_actingID);
-                Matrix4 matrix = Matrix4.TransformationToCoordinateSystem(vec1, axisBuccalFirstDraft, axisOcclusalInChain, controlPoint);
+                Matrix4 matrix = Matrix4.TransformationToCoordinateSystem(axisMesial, axisBuccalFirstDraft, axisOcclusalInChain, controlPoint);
                 Matrix4 toGlobal = matrix;
                 Matrix4 to = Matrix4.Scaling(scaleVec);
                 Matrix4 m = matrix.Inverse() * to * toGlobal;
@@ -1296,7 +1296,7 @@ namespace JawModeling
             // success.
             if (jawFtPsInCord != null && jawFtPsInCord.Count >= 2)
             {
-                bool flag = true;
+                bool allBlocksInContact = true;
                 List<List<int>> blocksOfMixedTeethInCord = GetBlocksOfMixedTeethInCord();
                 int index = 0;
                 if (0 < blocksOfMixedTeethInCord.Count)
@@ -1315,7 +1315,7 @@ namespace JawModeling
                             // false. The remaining blocks are still processed.
                             if (!BringTeethInAGivenBlockInContact(blocksOfMixedTeethInCord[index], teethScalable))
                             {
-                                flag = false;
+                                allBlocksInContact = false;
                             }
                         }
                         ++index;
@@ -1323,7 +1323,7 @@ namespace JawModeling
                     while (index < blocksOfMixedTeethInCord.Count);
                 }
                 CorrectTilt(m_IDsOfFTPsInCord, false, false, false);
-                return flag;
+                return allBlocksInContact;
             }
             else
             {
@@ -1336,7 +1336,7 @@ namespace JawModeling
         {
             if (blockToConsider != null && m_JawFTPsInCord != null)
             {
-                uint num = 0U;
+                uint fixedEntriesMask = 0U;
                 int index = 0;
                 if (0 < blockToConsider.Count)
                 {
@@ -1354,7 +1354,7 @@ namespace JawModeling
                                 // index stored there. C# masks an int shift count to five bits, so
                                 // only the first 32 entries of a block get distinct bits. Entry 32
                                 // would set bit 0 again.
-                                num = num | 1U << index;
+                                fixedEntriesMask = fixedEntriesMask | 1U << index;
                             }
                         }
                         ++index;
@@ -1362,7 +1362,7 @@ namespace JawModeling
                     while (index < blockToConsider.Count);
                 }
                 GC.KeepAlive(this);
-                return num;
+                return fixedEntriesMask;
             }
             else
             {
@@ -1382,11 +1382,11 @@ namespace JawModeling
             if (jawFtPsInCord != null && m_ControlSplineCenter != null)
             {
                 OBox3 boundingBoxO = jawFtPsInCord[actingId].BaseToothPart.BoundingBoxO;
-                double num1 = boundingBoxO.DiagonalLength;
-                double num2 = DentalData.Config.ApplicationSettings.ChainFreeModeToothOuterBoundLimitFactor;
+                double diagonalLength = boundingBoxO.DiagonalLength;
+                double outerBoundLimitFactor = DentalData.Config.ApplicationSettings.ChainFreeModeToothOuterBoundLimitFactor;
                 // The limit scales with tooth size. Example: a 10 mm bounding-box diagonal with a
                 // factor of 1.5 allows the centre to move 15 mm from its control point.
-                double max = num1 * num2;
+                double max = diagonalLength * outerBoundLimitFactor;
                 FeatureToothPart jawFtPsIn = m_JawFTPsInCord[m_actingID];
                 if (jawFtPsIn == null)
                 {
@@ -1424,10 +1424,10 @@ namespace JawModeling
                 // this twice in a row, the second call sees the teeth already scaled by the first
                 // and applies a further correction. Dropping one call changes the result.
                 double ifactor = ComputeScalingFactorBeforeContact(block, ignoreFixed);
-                double num = ifactor - 1.0;
+                double factorDeviation = ifactor - 1.0;
                 // A factor within 1e-8 of 1 skips the whole loop, so repeated calls on a block
                 // already in contact change nothing.
-                bool factorIsOne = num >= -1E-08 && num <= 1E-08;
+                bool factorIsOne = factorDeviation >= -1E-08 && factorDeviation <= 1E-08;
                 if (!factorIsOne)
                 {
                     Vec3 scaling = new Vec3(ifactor, ifactor, ifactor);
@@ -1453,13 +1453,13 @@ namespace JawModeling
                                 // every listed tooth is scaled.
                                 if (!jawFtPsIn.IsFixed || !ignoreFixed)
                                 {
-                                    Vec3 vec1 = jawFtPsIn.AxisMesialInChain;
-                                    vec1.Normalize();
+                                    Vec3 axisMesialInChain = jawFtPsIn.AxisMesialInChain;
+                                    axisMesialInChain.Normalize();
                                     Vec3 axisOcclusalInChain = jawFtPsIn.AxisOcclusalInChain;
                                     axisOcclusalInChain.Normalize();
-                                    Vec3 axisBuccalFirstDraft = jawFtPsIn.BaseToothPart.Tooth.CalculateAxisBuccal(vec1, axisOcclusalInChain);
-                                    Vec3 vec2 = axisBuccalFirstDraft.Cross(axisOcclusalInChain);
-                                    vec2.Normalize();
+                                    Vec3 axisBuccalFirstDraft = jawFtPsIn.BaseToothPart.Tooth.CalculateAxisBuccal(axisMesialInChain, axisOcclusalInChain);
+                                    Vec3 axisMesial = axisBuccalFirstDraft.Cross(axisOcclusalInChain);
+                                    axisMesial.Normalize();
                                     Matrix4 matrix;
                                     // With occlusal correction on, the transform comes from
                                     // GetOcclusallyCorrectedTransformation. The centre control
@@ -1469,14 +1469,14 @@ namespace JawModeling
                                         SplineCurveDrawingInterface controlSplineCenter = m_ControlSplineCenter;
                                         int index3 = block[index1];
                                         Vec3 controlPoint = controlSplineCenter.GetControlPoint(index3);
-                                        Matrix4 toGlobal = Matrix4.TransformationToCoordinateSystem(vec2, axisBuccalFirstDraft, axisOcclusalInChain, controlPoint);
+                                        Matrix4 toGlobal = Matrix4.TransformationToCoordinateSystem(axisMesial, axisBuccalFirstDraft, axisOcclusalInChain, controlPoint);
                                         Matrix4 matrix4 = toGlobal;
                                         Matrix4 to = Matrix4.Scaling(scaling);
                                         matrix = toGlobal.Inverse() * to * matrix4;
                                     }
                                     else
                                     {
-                                        matrix = GetOcclusallyCorrectedTransformation(jawFtPsIn, vec2, axisBuccalFirstDraft, axisOcclusalInChain, scaling);
+                                        matrix = GetOcclusallyCorrectedTransformation(jawFtPsIn, axisMesial, axisBuccalFirstDraft, axisOcclusalInChain, scaling);
                                     }
                                     jawFtPsIn.TransformFeatureToothPart(matrix);
                                 }
@@ -1561,25 +1561,25 @@ namespace JawModeling
                     {
                         // For a pinned start, the free runs on both sides are joined around it.
                         // Example: with only tooth 3 pinned among 0..5, the result is [0..5].
-                        int num1 = -1;
-                        int num2 = -1;
+                        int nextFreeID = -1;
+                        int previousFreeID = -1;
                         if (startingAtID != 0)
                         {
-                            num2 = !m_JawFTPsInCord[startingAtID - 1].IsFixed ? startingAtID - 1 : num2;
+                            previousFreeID = !m_JawFTPsInCord[startingAtID - 1].IsFixed ? startingAtID - 1 : previousFreeID;
                         }
                         if (startingAtID != m_JawFTPsInCord.Count - 1)
                         {
-                            num1 = !m_JawFTPsInCord[startingAtID + 1].IsFixed ? startingAtID + 1 : num1;
+                            nextFreeID = !m_JawFTPsInCord[startingAtID + 1].IsFixed ? startingAtID + 1 : nextFreeID;
                         }
                         List<int> intList1 = new List<int>();
                         List<int> collection1 = new List<int>();
-                        if (num1 != -1)
+                        if (nextFreeID != -1)
                         {
-                            intList1 = GetIDsOfFreeTeethInABlock(num1);
+                            intList1 = GetIDsOfFreeTeethInABlock(nextFreeID);
                         }
-                        if (num2 != -1)
+                        if (previousFreeID != -1)
                         {
-                            collection1 = GetIDsOfFreeTeethInABlock(num2);
+                            collection1 = GetIDsOfFreeTeethInABlock(previousFreeID);
                         }
                         intList.AddRange(intList1);
                         intList.AddRange(collection1);
@@ -1590,15 +1590,15 @@ namespace JawModeling
                     // free run, that adds its bounding pinned teeth: [3,4,5] becomes [2..6].
                     if (includingPinnedStartOrEndTeeth && intList.Count > 0)
                     {
-                        int num1 = intList[0];
-                        if (num1 != 0)
+                        int firstID = intList[0];
+                        if (firstID != 0)
                         {
-                            intList.Insert(0, num1 - 1);
+                            intList.Insert(0, firstID - 1);
                         }
-                        int num2 = intList[intList.Count - 1];
-                        if (num2 != m_JawFTPsInCord.Count - 1)
+                        int lastID = intList[intList.Count - 1];
+                        if (lastID != m_JawFTPsInCord.Count - 1)
                         {
-                            intList.Add(num2 + 1);
+                            intList.Add(lastID + 1);
                         }
                     }
                     GC.KeepAlive(this);
@@ -1649,15 +1649,15 @@ namespace JawModeling
                             break;
                     }
                 }
-                int num = index1 + 1;
-                if (num < m_JawFTPsInCord.Count)
+                int nextIndex = index1 + 1;
+                if (nextIndex < m_JawFTPsInCord.Count)
                 {
-                    while (!m_JawFTPsInCord[num].IsFixed)
+                    while (!m_JawFTPsInCord[nextIndex].IsFixed)
                     {
                         List<FeatureToothPart> jawFtPsInCord = m_JawFTPsInCord;
-                        blockOfFreeTeeth.Add(jawFtPsInCord[num]);
-                        ++num;
-                        if (num >= m_JawFTPsInCord.Count)
+                        blockOfFreeTeeth.Add(jawFtPsInCord[nextIndex]);
+                        ++nextIndex;
+                        if (nextIndex >= m_JawFTPsInCord.Count)
                             break;
                     }
                 }
@@ -1688,22 +1688,22 @@ namespace JawModeling
                 return intListList;
             }
             int actingID = -1;
-            int num = -1;
+            int previousID = -1;
             if (startingAtID != 0 && !m_JawFTPsInCord[startingAtID - 1].IsFixed)
             {
                 // The neighbours are taken relative to m_actingID, not to startingAtID. The two
                 // agree only when they are equal, and every call shown passes m_actingID.
-                num = m_actingID - 1;
+                previousID = m_actingID - 1;
             }
             if (startingAtID != m_JawFTPsInCord.Count - 1 && !m_JawFTPsInCord[startingAtID + 1].IsFixed)
             {
                 actingID = m_actingID + 1;
             }
-            if (num == -1 && actingID == -1)
+            if (previousID == -1 && actingID == -1)
                 return intListList;
-            if (num != -1)
+            if (previousID != -1)
             {
-                intListList.Add(GetIDsOfMixedTeethInABlock(num, true));
+                intListList.Add(GetIDsOfMixedTeethInABlock(previousID, true));
             }
             if (actingID != -1)
             {
@@ -2057,15 +2057,15 @@ namespace JawModeling
             Vec3 axisOcclusalInChain = jawFtPsInCord.AxisOcclusalInChain;
             axisOcclusalInChain.Normalize();
             Vec3 axisBuccalFirstDraft = jawFtPsInCord.BaseToothPart.Tooth.CalculateAxisBuccal(vec, axisOcclusalInChain);
-            Vec3 vec1 = axisBuccalFirstDraft.Cross(axisOcclusalInChain);
-            vec1.Normalize();
+            Vec3 axisMesial = axisBuccalFirstDraft.Cross(axisOcclusalInChain);
+            axisMesial.Normalize();
             Vec3 translate1 = default(Vec3);
             Vec3 scale = default(Vec3);
             Matrix4 rotate = default(Matrix4);
             Matrix4 shear = default(Matrix4);
             // The acting matrix is expressed in the tooth's frame and decomposed. Only its scale
             // part is used, and its translation, rotation and shear are dropped.
-            Matrix4 toGlobal = Matrix4.TransformationToCoordinateSystem(vec1, axisBuccalFirstDraft, axisOcclusalInChain) * m_actingMatrix;
+            Matrix4 toGlobal = Matrix4.TransformationToCoordinateSystem(axisMesial, axisBuccalFirstDraft, axisOcclusalInChain) * m_actingMatrix;
             toGlobal.GetTransform(ref translate1, ref rotate, ref scale, ref shear);
             if (m_ToothMoveFreeInCord)
             {
@@ -2145,12 +2145,12 @@ namespace JawModeling
                     Vec3 axisOcclusalInChain = jawFtPsIn.AxisOcclusalInChain;
                     axisOcclusalInChain.Normalize();
                     Vec3 axisBuccalFirstDraft = jawFtPsIn.BaseToothPart.Tooth.CalculateAxisBuccal(vec, axisOcclusalInChain);
-                    Vec3 vec1 = axisBuccalFirstDraft.Cross(axisOcclusalInChain);
-                    vec1.Normalize();
+                    Vec3 axisMesial = axisBuccalFirstDraft.Cross(axisOcclusalInChain);
+                    axisMesial.Normalize();
                     SplineCurveDrawingInterface controlSplineCenter = m_ControlSplineCenter;
                     int index3 = block[index1];
                     Vec3 controlPoint = controlSplineCenter.GetControlPoint(index3);
-                    Matrix4 matrix = Matrix4.TransformationToCoordinateSystem(vec1, axisBuccalFirstDraft, axisOcclusalInChain, controlPoint);
+                    Matrix4 matrix = Matrix4.TransformationToCoordinateSystem(axisMesial, axisBuccalFirstDraft, axisOcclusalInChain, controlPoint);
                     Matrix4 toGlobal = matrix;
                     Matrix4 to = Matrix4.Scaling(scaleVec);
                     Matrix4 matrix4_1 = matrix.Inverse() * to * toGlobal;
@@ -2243,8 +2243,8 @@ namespace JawModeling
 
         private Vec3 ComputeSubcordScalingCenter(int startAtID, ref int pinnedID, ref int nextToPinendID)
         {
-            int num1 = -10;
-            int num2 = -10;
+            int pinnedBoundID = -10;
+            int nextToPinnedID = -10;
             bool rightBound1 = false;
             bool leftBound = false;
             int rightBoundID = -10;
@@ -2254,23 +2254,21 @@ namespace JawModeling
             // are in the free block, the higher one wins.
             if (rightBoundID >= 0)
             {
-                num1 = rightBoundID;
+                pinnedBoundID = rightBoundID;
             }
             else if (leftBoundID >= 0)
             {
-                num1 = leftBoundID;
+                pinnedBoundID = leftBoundID;
             }
-            if (num1 >= 0)
+            if (pinnedBoundID >= 0)
             {
                 List<int> freeTpsBlock1 = m_freeTPsBlock;
                 if (freeTpsBlock1 != null)
                 {
-                    int num3 = num1 - 1;
-                    if (freeTpsBlock1.Contains(num3))
-                        num2 = num1 - 1;
-                    int num4 = num1 + 1;
-                    if (m_freeTPsBlock.Contains(num4))
-                        num2 = num1 + 1;
+                    if (freeTpsBlock1.Contains(pinnedBoundID - 1))
+                        nextToPinnedID = pinnedBoundID - 1;
+                    if (m_freeTPsBlock.Contains(pinnedBoundID + 1))
+                        nextToPinnedID = pinnedBoundID + 1;
                 }
             }
             if (m_ControlSplineCenter == null)
@@ -2328,9 +2326,9 @@ namespace JawModeling
                 {
                     // With a bound, scaling is centred on the free tooth next to the pinned one.
                     // Both ids are reported through the ref arguments.
-                    pinnedID = num1;
-                    nextToPinendID = num2;
-                    Vec3 controlPoint = m_ControlSplineCenter.GetControlPoint(num2);
+                    pinnedID = pinnedBoundID;
+                    nextToPinendID = nextToPinnedID;
+                    Vec3 controlPoint = m_ControlSplineCenter.GetControlPoint(nextToPinnedID);
                     GC.KeepAlive(this);
                     return controlPoint;
                 }
