@@ -91,11 +91,11 @@ namespace DentalProcessors
 
         public override List<Tooth> GetApplicableTeeth(List<Tooth> tryTeeth, ref int priority)
         {
-            List<Tooth> array = base.GetApplicableTeeth(tryTeeth, ref priority);
+            List<Tooth> applicableTeeth = base.GetApplicableTeeth(tryTeeth, ref priority);
 
-            if (array == null || array.Count == 0)
+            if (applicableTeeth == null || applicableTeeth.Count == 0)
             {
-                return array;
+                return applicableTeeth;
             }
 
             if (!Module1.olt)
@@ -111,7 +111,7 @@ namespace DentalProcessors
             if (this.InThimbleCrownMergePassOfTeeth == null)
             {
                 List<Tooth> t_AdditionalTeethToConsider = new List<Tooth>();
-                foreach (Tooth t in array)
+                foreach (Tooth t in applicableTeeth)
                 {
                     // A tooth counts as a pontic here only when it has both a pontic shape and a
                     // retainer.
@@ -131,11 +131,11 @@ namespace DentalProcessors
                             continue;
                         }
 
-                        ToothPart tmp = t[ToothPartType.MatrixBottom];
-                        if (tmp == null)
+                        ToothPart bottomPart = t[ToothPartType.MatrixBottom];
+                        if (bottomPart == null)
                         {
-                            tmp = t[ToothPartType.InTeeth];
-                            if (tmp == null)
+                            bottomPart = t[ToothPartType.InTeeth];
+                            if (bottomPart == null)
                             {
                                 continue;
                             }
@@ -143,7 +143,7 @@ namespace DentalProcessors
 
                         // A non-pontic tooth qualifies only as a prereduced thimble crown with a
                         // design mode above 1.
-                        if (LoadToothmodelProcessor.IsPrereducedThimbleCrown(tmp) != true || thimbleCrownDesignMode <= 1)
+                        if (LoadToothmodelProcessor.IsPrereducedThimbleCrown(bottomPart) != true || thimbleCrownDesignMode <= 1)
                         {
                             continue;
                         }
@@ -158,59 +158,59 @@ namespace DentalProcessors
                 }
                 if (t_AdditionalTeethToConsider.Count > 0)
                 {
-                    List<Tooth> array4 = new List<Tooth>(array);
+                    List<Tooth> teethOutsideBridges = new List<Tooth>(applicableTeeth);
                     ToothPartTypeCollection toothPartTypeCollection = new ToothPartTypeCollection(ToothPartType.Connector, ToothPartType.InlayCore);
-                    List<ToothList> array5 = ToothSorter.FindBridges(t_AdditionalTeethToConsider, true, true, toothPartTypeCollection);
-                    if (array5 != null && array5.Count > 0)
+                    List<ToothList> bridges = ToothSorter.FindBridges(t_AdditionalTeethToConsider, true, true, toothPartTypeCollection);
+                    if (bridges != null && bridges.Count > 0)
                     {
-                        foreach (ToothList current4 in array5)
+                        foreach (ToothList bridge in bridges)
                         {
-                            foreach (Tooth current5 in current4)
+                            foreach (Tooth bridgeTooth in bridge)
                             {
-                                array4.Remove(current5);
+                                teethOutsideBridges.Remove(bridgeTooth);
                             }
                         }
                     }
-                    List<Tooth> array3 = array4;
+                    List<Tooth> checkedTeeth = teethOutsideBridges;
                     // The base check is rerun only when bridge removal took away some teeth but
                     // not all. When none are left there is nothing to check.
-                    if (array4.Count > 0 && array4.Count < array.Count)
+                    if (teethOutsideBridges.Count > 0 && teethOutsideBridges.Count < applicableTeeth.Count)
                     {
                         priority = 0;
-                        array3 = base.GetApplicableTeeth(array4, ref priority);
+                        checkedTeeth = base.GetApplicableTeeth(teethOutsideBridges, ref priority);
                     }
                     // If waxup generation is allowed and this is not the wizard pass, the full
                     // list is kept and only the priority drops to zero when every tooth sits in
                     // such a bridge. Otherwise the reduced list replaces it.
                     if (!Config.ApplicationSettings.ThimbleCrownForbidGenerateVirtualWaxup && this.CalculateApplicableTeethForWizard != true)
                     {
-                        if (array4.Count == 0)
+                        if (teethOutsideBridges.Count == 0)
                         {
                             priority = 0;
                         }
                     }
                     else
                     {
-                        array = array3;
+                        applicableTeeth = checkedTeeth;
                     }
                 }
             }
 
-            if (array == null || array.Count == 0)
+            if (applicableTeeth == null || applicableTeeth.Count == 0)
             {
-                return array;
+                return applicableTeeth;
             }
 
             // Goes backwards because teeth are removed by index while looping.
-            for (int i = array.Count - 1; i >= 0; i--)
+            for (int i = applicableTeeth.Count - 1; i >= 0; i--)
             {
-                Tooth t = array[i];
+                Tooth t = applicableTeeth[i];
                 // Each tooth works on a copy, so one tooth's check cannot change the priority
                 // shared by the list.
-                int num6 = priority;
-                if (this.IsApplicableTooth(t, tryTeeth, ref num6, ref anyHasHighPriority, ref bottomMissingCase, ref hasAnyWaxupOrWaxupRecoType, ref hasReconstructionTypePonticCrownMismatch) == false)
+                int toothPriority = priority;
+                if (this.IsApplicableTooth(t, tryTeeth, ref toothPriority, ref anyHasHighPriority, ref bottomMissingCase, ref hasAnyWaxupOrWaxupRecoType, ref hasReconstructionTypePonticCrownMismatch) == false)
                 {
-                    array.RemoveAt(i);
+                    applicableTeeth.RemoveAt(i);
                 }
             }
 
@@ -228,47 +228,47 @@ namespace DentalProcessors
                 priority = 0;
             }
 
-            if (this.CalculateApplicableTeethForWizard == true && array.Count > 0 && priority > 0)
+            if (this.CalculateApplicableTeethForWizard == true && applicableTeeth.Count > 0 && priority > 0)
             {
-                List<Tooth> te = new List<Tooth>();
-                List<Tooth> selectedTeeth = new List<Tooth>();
+                List<Tooth> lowerTeeth = new List<Tooth>();
+                List<Tooth> upperTeeth = new List<Tooth>();
 
-                bool flag = false;
-                foreach (Tooth current in array)
+                bool anyInApplicableToothCache = false;
+                foreach (Tooth current in applicableTeeth)
                 {
                     if (IsToothInApplicableToothCache(current))
                     {
-                        flag = true;
+                        anyInApplicableToothCache = true;
                     }
                     if (current.IsLower == true)
                     {
-                        te.Add(current);
+                        lowerTeeth.Add(current);
                     }
                     else
                     {
-                        selectedTeeth.Add(current);
+                        upperTeeth.Add(current);
                     }
                 }
                 // The split only happens when both jaws are present and no tooth is already in the
                 // applicable tooth cache.
-                if (te.Count > 0 && selectedTeeth.Count > 0 && flag != true)
+                if (lowerTeeth.Count > 0 && upperTeeth.Count > 0 && anyInApplicableToothCache != true)
                 {
-                    bool? flag5 = null;
-                    int num7 = 0;
+                    bool? pickUpperTeeth = null;
+                    int lowerPriority = 0;
                     // Each recursive call gets teeth of one jaw only, so its own split below
                     // cannot run again and the recursion stops after one level.
-                    List<Tooth> array9 = this.GetApplicableTeeth(te, ref num7);
-                    int num8 = 0;
-                    List<Tooth> array10 = this.GetApplicableTeeth(selectedTeeth, ref num8);
+                    List<Tooth> lowerApplicableTeeth = this.GetApplicableTeeth(lowerTeeth, ref lowerPriority);
+                    int upperPriority = 0;
+                    List<Tooth> upperApplicableTeeth = this.GetApplicableTeeth(upperTeeth, ref upperPriority);
                     // An empty lower result points to the upper jaw, and an empty upper result to
                     // the lower jaw. If both are empty, the upper check runs last and wins.
-                    if (array9 == null || array9.Count == 0)
+                    if (lowerApplicableTeeth == null || lowerApplicableTeeth.Count == 0)
                     {
-                        flag5 = true;
+                        pickUpperTeeth = true;
                     }
-                    if (array10 == null || array10.Count == 0)
+                    if (upperApplicableTeeth == null || upperApplicableTeeth.Count == 0)
                     {
-                        flag5 = false;
+                        pickUpperTeeth = false;
                     }
 
                     // The jaw split only decides when the two priorities differ and at least one
@@ -276,42 +276,42 @@ namespace DentalProcessors
                     // against lower 0 picks the upper teeth at priority 5. If both are positive
                     // and differ, the choice made from empty results above stands, or neither jaw
                     // is chosen. Equal priorities always keep both jaws.
-                    if (num8 != num7 && (num8 > 0 || num7 > 0))
+                    if (upperPriority != lowerPriority && (upperPriority > 0 || lowerPriority > 0))
                     {
-                        if (num8 <= 0)
+                        if (upperPriority <= 0)
                         {
-                            flag5 = false;
+                            pickUpperTeeth = false;
                         }
-                        else if (num7 <= 0)
+                        else if (lowerPriority <= 0)
                         {
-                            flag5 = true;
+                            pickUpperTeeth = true;
                         }
                     }
                     else
                     {
                         // Equal priorities, or both zero or below, discard any choice made from
                         // empty results, so the mixed list and its priority are kept.
-                        flag5 = null;
+                        pickUpperTeeth = null;
                     }
 
                     // True selects the upper (non-lower) teeth and false the lower teeth, each
                     // with the priority its own pass computed.
-                    if (flag5.HasValue)
+                    if (pickUpperTeeth.HasValue)
                     {
-                        if (flag5.Value)
+                        if (pickUpperTeeth.Value)
                         {
-                            array = selectedTeeth;
-                            priority = num8;
+                            applicableTeeth = upperTeeth;
+                            priority = upperPriority;
                         }
                         else
                         {
-                            array = te;
-                            priority = num7;
+                            applicableTeeth = lowerTeeth;
+                            priority = lowerPriority;
                         }
                     }
                 }
             }
-            return array;
+            return applicableTeeth;
         }
 
         /// <summary>
@@ -345,20 +345,20 @@ namespace DentalProcessors
                 return null;
             }
 
-            ToothPart partByType = t[ToothPartType.MergePartsResult];
-            if (partByType != null)
+            ToothPart mergeResult = t[ToothPartType.MergePartsResult];
+            if (mergeResult != null)
             {
                 hasAnyWaxupOrWaxupRecoType = true;
             }
             ToothPartTypeCollection inputParts = base.GetInputParts();
 
             ToothPartTypeCollection exceptTypes = ToothPartTypeCollection.MergedBridgesOrWaxups;
-            ToothPartTypeCollection array = inputParts.Minus(exceptTypes);
+            ToothPartTypeCollection inputPartsWithoutMerged = inputParts.Minus(exceptTypes);
             ToothPartTypeCollection exceptTypes2 = new ToothPartTypeCollection(ToothPartType.UpperJaw, ToothPartType.LowerJaw);
-            ToothPartTypeCollection array3 = array.Minus(exceptTypes2);
+            ToothPartTypeCollection mergeCandidateTypes = inputPartsWithoutMerged.Minus(exceptTypes2);
             // The part to merge may be any input type except merged results and jaws, with the
             // library model always allowed as a candidate.
-            ToothPart inputPartToMerge = t.GetPartByType(array3.Join(ToothPartType.LibraryModelWithoutDentalDB));
+            ToothPart inputPartToMerge = t.GetPartByType(mergeCandidateTypes.Join(ToothPartType.LibraryModelWithoutDentalDB));
             if (inputPartToMerge != null)
             {
                 if (inputPartToMerge.PartType == ToothPartType.Pontic || inputPartToMerge.PartType == ToothPartType.MatrixBottom)
@@ -367,35 +367,35 @@ namespace DentalProcessors
                     {
                         if (t[ToothPartType.AbutmentBottom] != null || t[ToothPartType.Abutment] != null)
                         {
-                            if (partByType == null && t[ToothPartType.Waxup] == null)
+                            if (mergeResult == null && t[ToothPartType.Waxup] == null)
                             {
                                 hasReconstructionTypePonticCrownMismatch = true;
                             }
                         }
                     }
                 }
-                bool flag2 = false;
+                bool isScanMergePontic = false;
                 if (MergePartsToWaxupProcessor.IsPonticThatMustBemergedUsingVirtualWaxupScan(t))
                 {
                     hasAnyWaxupOrWaxupRecoType = true;
                     anyToothHasHighPriority = true;
-                    flag2 = true;
+                    isScanMergePontic = true;
                 }
                 else if (t[ToothPartType.Waxup] != null || t[ToothPartType.Wax1] != null || t.ReconstructionType == ReconstructionType.PonticModifiedLike || t.ReconstructionType == ReconstructionType.PonticNoGingiva || t.ReconstructionType == ReconstructionType.ImplantOnly || t.ReconstructionType == ReconstructionType.MockTooth)
                 {
                     hasAnyWaxupOrWaxupRecoType = true;
                 }
-                if (partByType != null)
+                if (mergeResult != null)
                 {
                     // An existing merge result made by another processor blocks this one.
-                    if (!partByType.GetProcessorsUsed(typeof(MergePartsToWaxupProcessor)))
+                    if (!mergeResult.GetProcessorsUsed(typeof(MergePartsToWaxupProcessor)))
                     {
                         notApplicable = true;
                     }
                 }
                 else
                 {
-                    bool flag3 = t[ToothPartType.InlayCore] != null || t[ToothPartType.Interdent] != null;
+                    bool hasInlayCoreOrInterdent = t[ToothPartType.InlayCore] != null || t[ToothPartType.Interdent] != null;
 
                     VirtualGingivaDesignMode designMode = VirtualGingivaDesignHelper.GetDesignMode(t);
                     // Without a defined gingiva design mode there is nothing to merge into.
@@ -405,17 +405,17 @@ namespace DentalProcessors
                     }
                     else
                     {
-                        bool flag4 = false;
-                        ToothPart partByType2 = t[ToothPartType.Pontic];
-                        if (partByType2 != null)
+                        bool ponticOnAbutmentOrDesignInput = false;
+                        ToothPart ponticPart = t[ToothPartType.Pontic];
+                        if (ponticPart != null)
                         {
                             if (!ReconstructionTypeCollection.Pontics.Contains(t.ReconstructionType) && t.ReconstructionType != ReconstructionType.LogicalObject && (t[ToothPartType.Abutment] != null || (t.ImplantTypeIsScrewRetained && t[ToothPartType.AbutmentBottom] != null)))
                             {
-                                flag4 = true;
+                                ponticOnAbutmentOrDesignInput = true;
                             }
                             else if (t[ToothPartType.DesignInput] != null && t.ReconstructionType != ReconstructionType.Waxup)
                             {
-                                flag4 = true;
+                                ponticOnAbutmentOrDesignInput = true;
                                 if (t[ToothPartType.DesignInput] != null && t[ToothPartType.DesignInput].Teeth.Count == 1)
                                 {
                                     anyToothHasHighPriority = true;
@@ -424,14 +424,14 @@ namespace DentalProcessors
                         }
                         // A tooth connected to a neighbour, with an upper jaw, not a bridge and
                         // without an abutment, lacks the bottom the wax-up needs.
-                        bool flag5 = (t.ConnectToDistalNeighbor || t.ConnectToMesialNeighbor) && t[ToothPartType.UpperJaw] != null && t.ReconstructionType != ReconstructionType.Bridge && t[ToothPartType.Abutment] == null;
-                        ToothPart partByType3 = t.GetPartByType(ToothPartTypeCollection.ConnectingParts.Join(new ToothPartTypeCollection(ToothPartType.Interdent, ToothPartType.InlayCore)));
+                        bool lacksWaxupBottom = (t.ConnectToDistalNeighbor || t.ConnectToMesialNeighbor) && t[ToothPartType.UpperJaw] != null && t.ReconstructionType != ReconstructionType.Bridge && t[ToothPartType.Abutment] == null;
+                        ToothPart connectingPart = t.GetPartByType(ToothPartTypeCollection.ConnectingParts.Join(new ToothPartTypeCollection(ToothPartType.Interdent, ToothPartType.InlayCore)));
 
-                        bool checkReconstructionType = partByType3 != null;
+                        bool checkReconstructionType = connectingPart != null;
                         bool checkDesignModePriority = false;
-                        if (partByType3 == null)
+                        if (connectingPart == null)
                         {
-                            if ((flag4 || flag2) && flag5)
+                            if ((ponticOnAbutmentOrDesignInput || isScanMergePontic) && lacksWaxupBottom)
                             {
                                 // This bail-out must not leave high priority set by the checks
                                 // above for this tooth, so the value seen on entry is restored.
@@ -440,7 +440,7 @@ namespace DentalProcessors
                                 bottomMissingCase = true;
                                 return null;
                             }
-                            if (flag4)
+                            if (ponticOnAbutmentOrDesignInput)
                             {
                                 checkReconstructionType = true;
                             }
@@ -460,17 +460,17 @@ namespace DentalProcessors
                             checkDesignModePriority = true;
                             if (ReconstructionTypeCollection.Waxups.Contains(t.ReconstructionType))
                             {
-                                if (partByType3 != null || flag4)
+                                if (connectingPart != null || ponticOnAbutmentOrDesignInput)
                                 {
                                     anyToothHasHighPriority = true;
                                 }
                             }
-                            else if ((partByType2 == null || !partByType2.GetProcessorsUsed(typeof(ConvertLibraryModelToPonticProcessor))) && !hasReconstructionTypePonticCrownMismatch)
+                            else if ((ponticPart == null || !ponticPart.GetProcessorsUsed(typeof(ConvertLibraryModelToPonticProcessor))) && !hasReconstructionTypePonticCrownMismatch)
                             {
                                 // Without an inlay core or interdent part, and without a
                                 // connecting part or a design mode above block-out, the tooth is
                                 // dropped and cannot earn design-mode priority.
-                                if (!flag3 && (partByType3 == null || designMode <= VirtualGingivaDesignMode.AutomaticBlockOutMode))
+                                if (!hasInlayCoreOrInterdent && (connectingPart == null || designMode <= VirtualGingivaDesignMode.AutomaticBlockOutMode))
                                 {
                                     notApplicable = true;
                                     checkDesignModePriority = false;
@@ -478,7 +478,7 @@ namespace DentalProcessors
                             }
                         }
 
-                        if (checkDesignModePriority && (designMode > VirtualGingivaDesignMode.AutomaticSurfaceMode || flag3))
+                        if (checkDesignModePriority && (designMode > VirtualGingivaDesignMode.AutomaticSurfaceMode || hasInlayCoreOrInterdent))
                         {
                             anyToothHasHighPriority = true;
                         }
@@ -547,14 +547,14 @@ namespace DentalProcessors
 
         public override ToothPartTypeCollection GetInputParts()
         {
-            ToothPartTypeCollection array = ToothPartTypeCollection.MergePartsProcessorInput;
+            ToothPartTypeCollection inputParts = ToothPartTypeCollection.MergePartsProcessorInput;
             // The library model is added only when the setting allows it and it is missing, so
             // repeated calls never add it twice.
-            if (Config.ApplicationSettings.VirtualWaxupAllowOnLibraryModel && !array.Contains(ToothPartType.LibraryModelWithoutDentalDB))
+            if (Config.ApplicationSettings.VirtualWaxupAllowOnLibraryModel && !inputParts.Contains(ToothPartType.LibraryModelWithoutDentalDB))
             {
-                array.Add(ToothPartType.LibraryModelWithoutDentalDB);
+                inputParts.Add(ToothPartType.LibraryModelWithoutDentalDB);
             }
-            return array;
+            return inputParts;
         }
 
         public override ToothPartTypeCollection GetModifiedParts()
@@ -601,17 +601,16 @@ namespace DentalProcessors
             if (partToAdaptForExampleVirtualGingiva != null && partToAdaptForExampleVirtualGingiva.TriangleCount != 0)
             {
                 DentalConfig.ErrorReporting.AddSessionEvent("MergePartsToWaxupAdaptPartToVirtualWaxupBottomLikeVirtualWaxup(Part=" + partToAdaptForExampleVirtualGingiva.Name + ")");
-                MergePartsToWaxupProcessor mergePartsToWaxupProcessor2;
+                MergePartsToWaxupProcessor temporaryProcessor;
                 // The temporary processor is disposed on return, which also removes and disposes
                 // its temporary prepared parts.
-                using (mergePartsToWaxupProcessor2 = new MergePartsToWaxupProcessor())
+                using (temporaryProcessor = new MergePartsToWaxupProcessor())
                 {
-                    mergePartsToWaxupProcessor2.WatchDog = watchDog;
+                    temporaryProcessor.WatchDog = watchDog;
 
                     List<ToothPart> teethPartsToConsider = new List<ToothPart>();
                     teethPartsToConsider.Add(partToAdaptForExampleVirtualGingiva);
-                    RetVal value = AddVirtualGingivasToMergedBridges(teethPartsToConsider, mergePartsToWaxupProcessor2, watchDog, null, ThimbleCrownGingivaAdaptToCrownsQuestionAnswer, true);
-                    return value;
+                    return AddVirtualGingivasToMergedBridges(teethPartsToConsider, temporaryProcessor, watchDog, null, ThimbleCrownGingivaAdaptToCrownsQuestionAnswer, true);
                 }
             }
             return RetVal.INVALIDPARAM;
@@ -637,7 +636,7 @@ namespace DentalProcessors
                 isInThimbleCrownMergePass = this.InThimbleCrownMergePassOfTeeth[t];
             }
 
-            bool flag2 = false;
+            bool usesThimbleCrownShape = false;
             // In a thimble crown merge pass the thimble crown shape replaces the matrix bottom or
             // pontic.
             if (isInThimbleCrownMergePass == true)
@@ -645,7 +644,7 @@ namespace DentalProcessors
                 ToothPart thimbleCrownShapeToMerge = MergePartsProcessor.GetThimbleCrownShapeToMerge(t);
                 if (thimbleCrownShapeToMerge != null)
                 {
-                    flag2 = true;
+                    usesThimbleCrownShape = true;
                     toothPart = thimbleCrownShapeToMerge;
                 }
             }
@@ -702,7 +701,7 @@ namespace DentalProcessors
                 out_parteedsToBeClosed = !pontics.Contains(partType) && toothPart.PartType != ToothPartType.TissuePreserved_BlighPouch && toothPart.PartType != ToothPartType.ConnectionPart && toothPart.PartType != ToothPartType.Retainer;
                 // A thimble crown shape converted from a library model to a pontic is not reported
                 // as needing closing.
-                if (out_parteedsToBeClosed && flag2 && toothPart.GetProcessorsUsed(typeof(ConvertLibraryModelToPonticProcessor)))
+                if (out_parteedsToBeClosed && usesThimbleCrownShape && toothPart.GetProcessorsUsed(typeof(ConvertLibraryModelToPonticProcessor)))
                 {
                     out_parteedsToBeClosed = false;
                 }
@@ -729,24 +728,24 @@ namespace DentalProcessors
             {
                 return false;
             }
-            ToothPart toothPart2 = null;
+            ToothPart mergeInputPart = null;
 
-            if (toothPart2 == null)
+            if (mergeInputPart == null)
             {
-                toothPart2 = t[ToothPartType.Retainer];
-                if (toothPart2 == null)
+                mergeInputPart = t[ToothPartType.Retainer];
+                if (mergeInputPart == null)
                 {
-                    toothPart2 = t[ToothPartType.MatrixBottom];
-                    if (toothPart2 == null)
+                    mergeInputPart = t[ToothPartType.MatrixBottom];
+                    if (mergeInputPart == null)
                     {
-                        toothPart2 = t[ToothPartType.InTeeth];
-                        if (toothPart2 == null)
+                        mergeInputPart = t[ToothPartType.InTeeth];
+                        if (mergeInputPart == null)
                         {
-                            toothPart2 = t[ToothPartType.Pontic];
-                            if (toothPart2 == null)
+                            mergeInputPart = t[ToothPartType.Pontic];
+                            if (mergeInputPart == null)
                             {
-                                toothPart2 = t[ToothPartType.ModifiedGingiva];
-                                if (toothPart2 == null)
+                                mergeInputPart = t[ToothPartType.ModifiedGingiva];
+                                if (mergeInputPart == null)
                                 {
                                     return false;
                                 }
@@ -769,10 +768,9 @@ namespace DentalProcessors
                     {
                         return true;
                     }
-                    if (toothPart2.PartType == ToothPartType.ModifiedGingiva || toothPart2.PartType == ToothPartType.InTeeth)
+                    if (mergeInputPart.PartType == ToothPartType.ModifiedGingiva || mergeInputPart.PartType == ToothPartType.InTeeth)
                     {
-                        bool? flag = LoadToothmodelProcessor.IsPonticLikeMeshWithClosedBottom(toothPart2);
-                        if (flag == true)
+                        if (LoadToothmodelProcessor.IsPonticLikeMeshWithClosedBottom(mergeInputPart) == true)
                         {
                             return true;
                         }
@@ -790,24 +788,24 @@ namespace DentalProcessors
             }
             // Screw-retained implant substructures need it when the design input spans a different
             // tooth count or a connector exists.
-            if (Config.ApplicationSettings.ImplantTypeSubstructureScanVirtualWaxupGenerationRequired && t.ImplantType == ImplantType.ScrewRetainedImplant && t[ToothPartType.Retainer] == null && toothPart2.PartType != ToothPartType.AnatomicAllCrowns)
+            if (Config.ApplicationSettings.ImplantTypeSubstructureScanVirtualWaxupGenerationRequired && t.ImplantType == ImplantType.ScrewRetainedImplant && t[ToothPartType.Retainer] == null && mergeInputPart.PartType != ToothPartType.AnatomicAllCrowns)
             {
-                ToothPart partByType = t[ToothPartType.DesignInput];
-                if (partByType != null && (t[ToothPartType.Connector] != null || partByType.Teeth.Count != toothPart2.Teeth.Count))
+                ToothPart designInput = t[ToothPartType.DesignInput];
+                if (designInput != null && (t[ToothPartType.Connector] != null || designInput.Teeth.Count != mergeInputPart.Teeth.Count))
                 {
-                    bool flag2 = false;
+                    bool designInputHasThimbleCrownShape = false;
                     if (t[ToothPartType.InlayCore] != null)
                     {
                         // If any tooth of the design input has a thimble crown shape, the thimble
                         // crown merge handles it instead.
-                        foreach (Tooth tooth in partByType.Teeth)
+                        foreach (Tooth tooth in designInput.Teeth)
                         {
                             if (MergePartsProcessor.GetThimbleCrownShapeToMerge(tooth) != null)
                             {
-                                flag2 = true;
+                                designInputHasThimbleCrownShape = true;
                             }
                         }
-                        if (flag2)
+                        if (designInputHasThimbleCrownShape)
                         {
                             return false;
                         }
