@@ -121,16 +121,16 @@ namespace DentalProcessors
 				{
 					return true;
 				}
-				int num = (int)t.GetConstructionParam(ConstructionParam.MODE_VIRTUAL_EXTRACTION_IN_WIZARD);
-				if (Enum.IsDefined(typeof(VirtualExtractionInWizardMode), num))
+				int wizardMode = (int)t.GetConstructionParam(ConstructionParam.MODE_VIRTUAL_EXTRACTION_IN_WIZARD);
+				if (Enum.IsDefined(typeof(VirtualExtractionInWizardMode), wizardMode))
 				{
-					switch (num)
+					switch (wizardMode)
 					{
-					case 4:
-					case 3:
-					case 5:
-					case 6:
-					case 7:
+					case (int)VirtualExtractionInWizardMode.WizardProvisional:
+					case (int)VirtualExtractionInWizardMode.Setup:
+					case (int)VirtualExtractionInWizardMode.BiteSplint:
+					case (int)VirtualExtractionInWizardMode.SetupRoutineTooth:
+					case (int)VirtualExtractionInWizardMode.SpecialCaseNoProvisional:
 						return true;
 					}
 				}
@@ -197,17 +197,17 @@ namespace DentalProcessors
 					return new List<Tooth>();
 				}
 			}
-			Tooth wasActiveWithThisTooth2 = null;
+			Tooth pickedTooth = null;
 			// Picks the first tooth whose wizard mode code is 3, 4 or 7. A tooth is skipped when
 			// its modified part carries a positive CreatedByCopyAndPaste mesh value.
 			foreach (Tooth item in applicableTeeth)
 			{
-				int num = (int)item.GetConstructionParam(ConstructionParam.MODE_VIRTUAL_EXTRACTION_IN_WIZARD);
-				if (!Enum.IsDefined(typeof(VirtualExtractionInWizardMode), num))
+				int wizardMode = (int)item.GetConstructionParam(ConstructionParam.MODE_VIRTUAL_EXTRACTION_IN_WIZARD);
+				if (!Enum.IsDefined(typeof(VirtualExtractionInWizardMode), wizardMode))
 				{
 					continue;
 				}
-				if (num != 4 && num != 3 && num != 7)
+				if (wizardMode != (int)VirtualExtractionInWizardMode.WizardProvisional && wizardMode != (int)VirtualExtractionInWizardMode.Setup && wizardMode != (int)VirtualExtractionInWizardMode.SpecialCaseNoProvisional)
 				{
 					continue;
 				}
@@ -220,29 +220,29 @@ namespace DentalProcessors
 						continue;
 					}
 				}
-				wasActiveWithThisTooth2 = item;
+				pickedTooth = item;
 				break;
 			}
-			bool flag = false;
+			bool pickedByProvisionalFallback = false;
 			// This is a fallback when no tooth was picked. An immediate-implant-provisional tooth
 			// qualifies when its bridge replacement part has not yet been processed by this
 			// processor and its mode code is not 6. There is no break, so the last match wins.
-			if (Config.ApplicationSettings.ProvisionalPonticExtractInWizard && wasActiveWithThisTooth2 == null)
+			if (Config.ApplicationSettings.ProvisionalPonticExtractInWizard && pickedTooth == null)
 			{
-				foreach (Tooth item2 in applicableTeeth)
+				foreach (Tooth provisionalTooth in applicableTeeth)
 				{
-					if (item2.ReconstructionType != ReconstructionType.IMMEDIATE_IMPLANT_PROVISIONAL)
+					if (provisionalTooth.ReconstructionType != ReconstructionType.IMMEDIATE_IMPLANT_PROVISIONAL)
 					{
 						continue;
 					}
-					ToothPart toothPart = item2[ToothPartType.BRIDGE_REPLACEMENT];
+					ToothPart toothPart = provisionalTooth[ToothPartType.BRIDGE_REPLACEMENT];
 					if (toothPart != null && !toothPart.GetProcessorsUsed(GetType()))
 					{
-						int num2 = (int)item2.GetConstructionParam(ConstructionParam.MODE_VIRTUAL_EXTRACTION_IN_WIZARD);
-						if (!Enum.IsDefined(typeof(VirtualExtractionInWizardMode), num2) || num2 != 6)
+						int provisionalWizardMode = (int)provisionalTooth.GetConstructionParam(ConstructionParam.MODE_VIRTUAL_EXTRACTION_IN_WIZARD);
+						if (!Enum.IsDefined(typeof(VirtualExtractionInWizardMode), provisionalWizardMode) || provisionalWizardMode != (int)VirtualExtractionInWizardMode.SetupRoutineTooth)
 						{
-							wasActiveWithThisTooth2 = item2;
-							flag = true;
+							pickedTooth = provisionalTooth;
+							pickedByProvisionalFallback = true;
 						}
 					}
 				}
@@ -250,17 +250,17 @@ namespace DentalProcessors
 			// A picked tooth gets HighPriority, which is raised to 200000 for bite splints or for
 			// a fallback pick. For example, a fallback provisional tooth yields priority 200000,
 			// and when computing for the wizard, a one-element list.
-			if (wasActiveWithThisTooth2 != null || flag)
+			if (pickedTooth != null || pickedByProvisionalFallback)
 			{
 				priority = HighPriority;
-				if (ReconstructionTypeCollection.BiteSplints.Contains(wasActiveWithThisTooth2.ReconstructionType) || flag)
+				if (ReconstructionTypeCollection.BiteSplints.Contains(pickedTooth.ReconstructionType) || pickedByProvisionalFallback)
 				{
 					priority = 200000;
 				}
 				if (CalculateApplicableTeethForWizard == true)
 				{
 					applicableTeeth.Clear();
-					applicableTeeth.Add(wasActiveWithThisTooth2);
+					applicableTeeth.Add(pickedTooth);
 				}
 			}
 			else
@@ -278,7 +278,7 @@ namespace DentalProcessors
 		/// </summary>
 		public override ConstructionParamCollection GetModifiedConstructionParameters()
 		{
-			ConstructionParam[] array = new ConstructionParam[5]
+			ConstructionParam[] modifiedParameters = new ConstructionParam[5]
 			{
 				ConstructionParam.NO_EXTRACTION_OF_ANTAGONIST,
 				ConstructionParam.SURGICAL_GUIDE_REMOVAL_INDICATOR_USED,
@@ -286,7 +286,7 @@ namespace DentalProcessors
 				ConstructionParam.HEALTHYTOOTH_MODIFICATION_MODE,
 				ConstructionParam.HEALTHYTOOTH_SEG_TEMPERATURE
 			};
-			return new ConstructionParamCollection(array);
+			return new ConstructionParamCollection(modifiedParameters);
 		}
 
 		public unsafe override void PrepareAction()
@@ -335,19 +335,19 @@ namespace DentalProcessors
 			// tooth with the requested number has wizard mode code 6.
 			if (tpScan.PartType == ToothPartType.SCANNED_TOOTH && tpScan.GetProcessorsUsed(typeof(VirtualToothExtractionProcessor)))
 			{
-				bool flag = false;
+				bool extractedInWizardMode = false;
 				foreach (Tooth tooth in tpScan.Teeth)
 				{
 					if (tooth.ToothNumber == ToothNumber)
 					{
 						double constructionParam = tooth.GetConstructionParam(ConstructionParam.MODE_VIRTUAL_EXTRACTION_IN_WIZARD);
-						if (!double.IsNaN(constructionParam) && constructionParam == 6.0)
+						if (!double.IsNaN(constructionParam) && constructionParam == (double)VirtualExtractionInWizardMode.SetupRoutineTooth)
 						{
-							flag = true;
+							extractedInWizardMode = true;
 						}
 					}
 				}
-				if (flag)
+				if (extractedInWizardMode)
 				{
 					return true;
 				}
@@ -356,14 +356,14 @@ namespace DentalProcessors
 			// the method return null, and a recorded count with no matching tooth number returns
 			// false.
 			int? meshData_Int = ((ViewerObject)tpScan).GetMeshData_Int("ModifiedByVirtualToothExtractionProcessor");
-			int num = meshData_Int ?? (-1);
-			if (num > -1)
+			int modifiedToothCount = meshData_Int ?? (-1);
+			if (modifiedToothCount > -1)
 			{
-				for (int i = 0; i < num; i++)
+				for (int i = 0; i < modifiedToothCount; i++)
 				{
-					string text = "ModifiedByVirtualToothExtractionProcessor_" + (i + 1) + "_" + "ToothNumber";
-					int? meshData_Int2 = ((ViewerObject)tpScan).GetMeshData_Int(text);
-					int valueOrDefault = meshData_Int2.GetValueOrDefault();
+					string toothNumberKey = "ModifiedByVirtualToothExtractionProcessor_" + (i + 1) + "_" + "ToothNumber";
+					int? toothNumberEntry = ((ViewerObject)tpScan).GetMeshData_Int(toothNumberKey);
+					int valueOrDefault = toothNumberEntry.GetValueOrDefault();
 					if (valueOrDefault > 0 && valueOrDefault == ToothNumber)
 					{
 						return true;
