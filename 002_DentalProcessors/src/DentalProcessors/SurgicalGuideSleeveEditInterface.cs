@@ -39,26 +39,26 @@ namespace DentalProcessors
     // - SleevePropertyChanged
     public event PropertyChangedEventHandler SleevePropertyChanged;
 
-    protected void raise_SleevePropertyChanged(object value0, PropertyChangedEventArgs value1)
+    protected void raise_SleevePropertyChanged(object sender, PropertyChangedEventArgs e)
     {
         PropertyChangedEventHandler hFn =
             this.SleevePropertyChanged;
         if (hFn != null)
         {
-            hFn(value0, value1);
+            hFn(sender, e);
         }
     }
 
     // - OnUnsignedDoNotUse
     public event EventHandler OnUnsignedDoNotUse;
 
-    protected void raise_OnUnsignedDoNotUse(object value0, EventArgs value1)
+    protected void raise_OnUnsignedDoNotUse(object sender, EventArgs e)
     {
         EventHandler hFn =
             this.OnUnsignedDoNotUse;
         if (hFn != null)
         {
-            hFn(value0, value1);
+            hFn(sender, e);
         }
     }
 
@@ -93,11 +93,11 @@ namespace DentalProcessors
 				{
 					// Matrix products do not commute, so keep this order: rotation, then height
 					// offset, then the implant matrix at the end.
-					Matrix4 matrix3 = Matrix4.Rotation(Vec3.AxisZ, -(double)this.cachedRotation);
-					matrix = base.MatrixToWorld * matrix3;
+					Matrix4 rotation = Matrix4.Rotation(Vec3.AxisZ, -(double)this.cachedRotation);
+					matrix = base.MatrixToWorld * rotation;
 					base.MatrixToWorld = matrix;
-					Matrix4 matrix4 = Matrix4.Translation(Vec3.AxisZ * (-(double)this.cachedHeight));
-					matrix = base.MatrixToWorld * matrix4;
+					Matrix4 heightOffset = Matrix4.Translation(Vec3.AxisZ * (-(double)this.cachedHeight));
+					matrix = base.MatrixToWorld * heightOffset;
 					base.MatrixToWorld = matrix;
 				}
 				else if (this._sleeve.RotationMarkerAngleSpecified && !double.IsNaN(this._implantConfig.SelectedRotationMarkerToReferenceOffset))
@@ -105,9 +105,9 @@ namespace DentalProcessors
 					// The angle is in degrees: marker-to-reference offset plus reference offset
 					// minus the sleeve marker angle. For example, 30 + 0 - 90 gives -60°, and the
 					// inverse turns the sleeve by +60°.
-					double num = this._implantConfig.SelectedRotationMarkerToReferenceOffset + this._implantConfig.SelectedReferenceRotationOffset - (double)this._sleeve.RotationMarkerAngle.Value;
-					Matrix4 matrix5 = Matrix4.Rotation(Vec3.AxisZ, num / 180.0 * 3.1415926535897931).Inverse();
-					matrix = base.MatrixToWorld * matrix5;
+					double markerAngleDegrees = this._implantConfig.SelectedRotationMarkerToReferenceOffset + this._implantConfig.SelectedReferenceRotationOffset - (double)this._sleeve.RotationMarkerAngle.Value;
+					Matrix4 markerRotation = Matrix4.Rotation(Vec3.AxisZ, markerAngleDegrees / 180.0 * 3.1415926535897931).Inverse();
+					matrix = base.MatrixToWorld * markerRotation;
 					base.MatrixToWorld = matrix;
 				}
 				// With no implant matrix, identity is used and the sleeve keeps the local
@@ -125,9 +125,9 @@ namespace DentalProcessors
 					// about the edit object's Z axis. For example, extents of 6.2 and 4.8 give
 					// 6.2.
 					OBox3 boundingBox = otherObject.GetBoundingBoxO_XY(base.MatrixToWorld.MultDirMatrix(Vec3.AxisZ));
-					double num2 = boundingBox.AxisLengths[1];
-					double num3 = boundingBox.AxisLengths[0];
-					SurgicalGuideSleeveEditObject.SetReferenceSize(ptr, (float)((num3 > num2) ? num3 : num2));
+					double extentY = boundingBox.AxisLengths[1];
+					double extentX = boundingBox.AxisLengths[0];
+					SurgicalGuideSleeveEditObject.SetReferenceSize(ptr, (float)((extentX > extentY) ? extentX : extentY));
 				}
 				this.SetMeasurementPoints();
 			}
@@ -147,14 +147,14 @@ namespace DentalProcessors
 				ViewerObject viewerObject = draggObject;
 				// A new delegate still removes the earlier subscription, because delegate equality
 				// compares target and method.
-				OnMouseMoveOverObjectEvent value = new OnMouseMoveOverObjectEvent(this.OnOnMouseMoveOverObject);
-				viewerObject.OnMouseMoveOverObject -= value;
+				OnMouseMoveOverObjectEvent mouseMoveHandler = new OnMouseMoveOverObjectEvent(this.OnOnMouseMoveOverObject);
+				viewerObject.OnMouseMoveOverObject -= mouseMoveHandler;
 				ViewerObject draggObject2 = this._draggObject;
-				OnMouseLeaveObjectEvent value2 = new OnMouseLeaveObjectEvent(this.OnOnMouseLeaveObject);
-				draggObject2.OnMouseLeaveObject -= value2;
+				OnMouseLeaveObjectEvent mouseLeaveHandler = new OnMouseLeaveObjectEvent(this.OnOnMouseLeaveObject);
+				draggObject2.OnMouseLeaveObject -= mouseLeaveHandler;
 				ViewerObject draggObject3 = this._draggObject;
-				OnVisibilityChangedEvent value3 = new OnVisibilityChangedEvent(this.OnVisibilityChangedHandler);
-				draggObject3.OnVisibilityChanged -= value3;
+				OnVisibilityChangedEvent visibilityChangedHandler = new OnVisibilityChangedEvent(this.OnVisibilityChangedHandler);
+				draggObject3.OnVisibilityChanged -= visibilityChangedHandler;
 			}
 			base.EditActionStepEvent -= new EditActionEventHandler(this.OnEditActionStepEvent);
 			base.EditActionFinishedEvent -= new EditActionEventHandler(this.OnEditActionFinished);
@@ -163,13 +163,13 @@ namespace DentalProcessors
 			if (sleeve != null)
 			{
 				Sleeve sleeve2 = sleeve;
-				PropertyChangedEventHandler value4 = new PropertyChangedEventHandler(this.OnSleeveChanged);
-				sleeve2.PropertyChanged -= value4;
+				PropertyChangedEventHandler sleeveChangedHandler = new PropertyChangedEventHandler(this.OnSleeveChanged);
+				sleeve2.PropertyChanged -= sleeveChangedHandler;
 				if (this._sleeve.Tooth != null)
 				{
 					Tooth tooth = this._sleeve.Tooth;
-					ToothPartChangedEventHandler value5 = new ToothPartChangedEventHandler(this.OnOnChanged);
-					tooth.OnChanged -= value5;
+					ToothPartChangedEventHandler toothChangedHandler = new ToothPartChangedEventHandler(this.OnOnChanged);
+					tooth.OnChanged -= toothChangedHandler;
 				}
 			}
 			// The edit interface is marked as out of the viewer only after every handler has been
@@ -204,10 +204,10 @@ namespace DentalProcessors
 					if (pos.OffsetSleeveReferenceToImplantBoneLevelSpecified)
 					{
 						float? offsetSleeveReferenceToImplantBoneLevel = pos.OffsetSleeveReferenceToImplantBoneLevel;
-						PositionProperty positionProperty2 = Sleeve.PositionWithSimilarOffset(possiblePositions, offsetSleeveReferenceToImplantBoneLevel.Value);
-						if (positionProperty2 != null)
+						PositionProperty similarPosition = Sleeve.PositionWithSimilarOffset(possiblePositions, offsetSleeveReferenceToImplantBoneLevel.Value);
+						if (similarPosition != null)
 						{
-							this.SetSleevePosition(positionProperty2);
+							this.SetSleevePosition(similarPosition);
 						}
 					}
 				}
@@ -236,15 +236,15 @@ namespace DentalProcessors
 
 		public bool AreMeasurementsVisible()
 		{
-			SurgicalGuideSleeveEditObject* value = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
+			SurgicalGuideSleeveEditObject* ptr = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
 			bool result;
-			if (value == null)
+			if (ptr == null)
 			{
 				result = false;
 			}
 			else
 			{
-				result = SurgicalGuideSleeveEditObject.AreMeasurementsVisible(value, true);
+				result = SurgicalGuideSleeveEditObject.AreMeasurementsVisible(ptr, true);
 			}
 			return result;
 		}
@@ -271,8 +271,7 @@ namespace DentalProcessors
 				// it.
 				if (possiblePositions != null && possiblePositions.Count > 0)
 				{
-					bool result = possiblePositions.Count > 1;
-					return result;
+					return possiblePositions.Count > 1;
 				}
 				return true;
 			}
@@ -282,9 +281,9 @@ namespace DentalProcessors
 		{
 			get
 			{
-				SurgicalGuideSleeveEditObject* value = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
+				SurgicalGuideSleeveEditObject* ptr = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
 				float result;
-				if (value == null)
+				if (ptr == null)
 				{
 					result = float.NaN;
 				}
@@ -298,8 +297,7 @@ namespace DentalProcessors
 					}
 					else
 					{
-						float num = SurgicalGuideSleeveEditObject.GetMeasurementValue(value, boneLevelMeasurementIndex, false);
-						result = num;
+						result = SurgicalGuideSleeveEditObject.GetMeasurementValue(ptr, boneLevelMeasurementIndex, false);
 					}
 				}
 				return result;
@@ -310,9 +308,9 @@ namespace DentalProcessors
 		{
 			get
 			{
-				SurgicalGuideSleeveEditObject* value = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
+				SurgicalGuideSleeveEditObject* ptr = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
 				float result;
-				if (value == null)
+				if (ptr == null)
 				{
 					result = float.NaN;
 				}
@@ -325,8 +323,7 @@ namespace DentalProcessors
 					}
 					else
 					{
-						float num = SurgicalGuideSleeveEditObject.GetMeasurementValue(value, drillHeightMeasurementIndex, false);
-						result = num;
+						result = SurgicalGuideSleeveEditObject.GetMeasurementValue(ptr, drillHeightMeasurementIndex, false);
 					}
 				}
 				return result;
@@ -355,34 +352,32 @@ namespace DentalProcessors
 		{
 			get
 			{
-				SurgicalGuideSleeveEditObject* value = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
-				if (value == null)
+				SurgicalGuideSleeveEditObject* ptr = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
+				if (ptr == null)
 				{
 					return float.NaN;
 				}
 				// Without a connection measurement, the bone-level measurement is used alone.
-				int num = this._connectionMeasurementIndex;
-				if (num < 0)
+				int measurementIndex = this._connectionMeasurementIndex;
+				if (measurementIndex < 0)
 				{
-					num = this._boneLevelMeasurementIndex;
-					if (num < 0)
+					measurementIndex = this._boneLevelMeasurementIndex;
+					if (measurementIndex < 0)
 					{
 						return float.NaN;
 					}
 				}
 				float result;
-				if (num == this._boneLevelMeasurementIndex)
+				if (measurementIndex == this._boneLevelMeasurementIndex)
 				{
-					float num4 = SurgicalGuideSleeveEditObject.GetMeasurementValue(value, num, true);
-					result = num4;
+					result = SurgicalGuideSleeveEditObject.GetMeasurementValue(ptr, measurementIndex, true);
 				}
 				else
 				{
 					// The connection measurement is added to the bone-level height. For example,
 					// 3.5 plus 1.2 gives 4.7.
-					double num3 = (double)SurgicalGuideSleeveEditObject.GetMeasurementValue(value, num, true);
-					float num2 = (float)((double)this.HeightFromBoneLevel + num3);
-					result = num2;
+					double connectionHeight = (double)SurgicalGuideSleeveEditObject.GetMeasurementValue(ptr, measurementIndex, true);
+					result = (float)((double)this.HeightFromBoneLevel + connectionHeight);
 				}
 				return result;
 			}
@@ -424,14 +419,14 @@ namespace DentalProcessors
 			SurgicalGuideSleeveEditObject* ptr = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
 			if (ptr != null)
 			{
-				bool flag = SurgicalGuideSleeveEditObject.IsDragging(ptr);
-				if (!flag)
+				bool draggingOrFocused = SurgicalGuideSleeveEditObject.IsDragging(ptr);
+				if (!draggingOrFocused)
 				{
-					flag = SurgicalGuideSleeveEditObject.IsFocused(ptr);
+					draggingOrFocused = SurgicalGuideSleeveEditObject.IsFocused(ptr);
 				}
 				// Once the sleeve is neither dragged nor focused, all disappear locks are released
 				// and any changed opacity is restored.
-				if (!flag)
+				if (!draggingOrFocused)
 				{
 					using (List<ViewerObject.DisappearLock>.Enumerator enumerator = this.tmpDissapearLocks.GetEnumerator())
 					{
@@ -453,11 +448,10 @@ namespace DentalProcessors
 				}
 				else if (this.tmpDissapearLocks.Count == 0)
 				{
-					int num = 1;
-					int num2 = this.transformableObjects.Count - 1;
+					int lastIndex = this.transformableObjects.Count - 1;
 					// Index 0 is skipped. Only objects that are not disposed and have triangles
 					// get a lock.
-					for (int i = num; i <= num2; i++)
+					for (int i = 1; i <= lastIndex; i++)
 					{
 						ViewerObject viewerObject = this.transformableObjects[i];
 						if (viewerObject != null && !viewerObject.IsDisposedViewerObject && viewerObject.TriangleCount > 0)
@@ -521,8 +515,7 @@ namespace DentalProcessors
 				// checks keep the list free of duplicates.
 				if (meshData_Int.GetValueOrDefault(0) > 0)
 				{
-					bool value = e.WasAdded.Value;
-					if (value)
+					if (e.WasAdded.Value)
 					{
 						if (!this.transformableObjects.Contains(e.Part))
 						{
