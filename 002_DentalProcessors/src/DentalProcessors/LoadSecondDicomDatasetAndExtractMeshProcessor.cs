@@ -513,12 +513,12 @@ public partial class LoadSecondDicomDatasetAndExtractMeshProcessor : ImplantPlan
 		UpdateExtractedMeshProperties(ExtractedProsthesisMeshInSceneSecondary);
 		// Moves the first prosthesis bottom mesh, if one exists, out of the main viewer and into
 		// the secondary scene.
-		List<ToothPart> list = GetJaw().AllPartsOfType(ToothPartType.ExtractedProsthesisMeshBottom);
-		if (list.Count > 0)
+		List<ToothPart> prosthesisBottoms = GetJaw().AllPartsOfType(ToothPartType.ExtractedProsthesisMeshBottom);
+		if (prosthesisBottoms.Count > 0)
 		{
 			Viewer viewer = GetScene().Viewer;
 			Scene secondaryScene2 = GetSecondaryScene();
-			ToothPart extractedProsthesisBottom = list[0];
+			ToothPart extractedProsthesisBottom = prosthesisBottoms[0];
 			MoveExtractedProsthesisBottomMeshBetweenViews(extractedProsthesisBottom, secondaryScene2, viewer);
 		}
 		GC.KeepAlive(this);
@@ -608,23 +608,23 @@ public partial class LoadSecondDicomDatasetAndExtractMeshProcessor : ImplantPlan
 	/// </summary>
 	public override bool? IsApplicableTooth(Tooth t, List<Tooth> tryTeeth, ref int toothPriority)
 	{
-		bool? flag = base.IsApplicableTooth(t, tryTeeth, ref toothPriority);
-		if (flag.HasValue && !flag.GetValueOrDefault())
+		bool? baseResult = base.IsApplicableTooth(t, tryTeeth, ref toothPriority);
+		if (baseResult.HasValue && !baseResult.GetValueOrDefault())
 		{
 			GC.KeepAlive(this);
-			return flag;
+			return baseResult;
 		}
 		if (t.ReconstructionType != ReconstructionType.Plug && t.Jaw.ImplantPlanningData != null)
 		{
 			if (t.Jaw.ImplantPlanningData.SelectedJawForPlanning == JawType.MandibleOnly && t.IsLower == true)
 			{
 				GC.KeepAlive(this);
-				return flag;
+				return baseResult;
 			}
 			if (t.Jaw.ImplantPlanningData.SelectedJawForPlanning == JawType.MaxillaOnly && t.IsUpper == true)
 			{
 				GC.KeepAlive(this);
-				return flag;
+				return baseResult;
 			}
 		}
 		return false;
@@ -700,8 +700,7 @@ public partial class LoadSecondDicomDatasetAndExtractMeshProcessor : ImplantPlan
 			{
 				if (base.DicomObject != null && _selectedDicomSeriesUIDBackup.Equals(base.DicomObject.LoadedSeriesUID))
 				{
-					bool flag = Debugger.IsAttached || Config.ApplicationSettings.UnitTestMode;
-					if (flag)
+					if (Debugger.IsAttached || Config.ApplicationSettings.UnitTestMode)
 					{
 						throw new Exception("Dear developer: You try to remove the series UID of the patient dataset to UsedDicomSeriesUID. This should not happened at this point!");
 					}
@@ -998,16 +997,16 @@ public partial class LoadSecondDicomDatasetAndExtractMeshProcessor : ImplantPlan
 	{
 		if (ipv != null && DicomScanInSecondaryScene != null)
 		{
-			List<VoxelationObject.VisualizationMode> list = new List<VoxelationObject.VisualizationMode>();
-			list.Add(VoxelationObject.VisualizationMode.SolidResult);
-			list.Add(VoxelationObject.VisualizationMode.XRayColorHighlighting);
+			List<VoxelationObject.VisualizationMode> visualizationModes = new List<VoxelationObject.VisualizationMode>();
+			visualizationModes.Add(VoxelationObject.VisualizationMode.SolidResult);
+			visualizationModes.Add(VoxelationObject.VisualizationMode.XRayColorHighlighting);
 			DicomScan dicomScanInSecondaryScene = DicomScanInSecondaryScene;
 			Color colorFromXamlOrConfig = Config.ColorParams.GetColor("Dicom.ProsthesisSegmentationWhite.Color");
 			Color colorFromXamlOrConfig2 = Config.ColorParams.GetColor("Dicom.ProsthesisSegmentation.Color");
 			Color colorFromXamlOrConfig3 = Config.ColorParams.GetColor("XRayHighlightBlackColor");
 			dicomScanInSecondaryScene.SetXRayHighlightColorScheme(colorFromXamlOrConfig3, colorFromXamlOrConfig2, colorFromXamlOrConfig);
 			DicomScanInSecondaryScene.InvokeVisualizationParameterChangedEvent();
-			ipv.SetVisualizationModes(list);
+			ipv.SetVisualizationModes(visualizationModes);
 			DicomScan dicomObject = ipv.DicomObject;
 			Color colorFromXamlOrConfig4 = Config.ColorParams.GetColor("Dicom.ProsthesisSegmentationWhite.Color");
 			Color colorFromXamlOrConfig5 = Config.ColorParams.GetColor("Dicom.ProsthesisSegmentation.Color");
