@@ -771,30 +771,30 @@ namespace DentalProcessors
             get
             {
 
-                var list = new List<ReconstructionType>();
+                var reconstructionTypes = new List<ReconstructionType>();
 
-                list.Add(ReconstructionType.Puzzle_bridge);
-                list.Add(ReconstructionType.Core_bridge);
-                list.Add(ReconstructionType.Waxup_bridge);
-                list.Add(ReconstructionType.Waxup);
-                list.Add(ReconstructionType.Puzzle_pontic);
-                list.Add(ReconstructionType.Core_pontic);
-                list.Add(ReconstructionType.Waxup_pontic);
-                list.Add(ReconstructionType.Anatomic_crown_bridge);
-                list.Add(ReconstructionType.Anatomic_crown);
-                list.Add(ReconstructionType.Anatomic_pontic);
+                reconstructionTypes.Add(ReconstructionType.Puzzle_bridge);
+                reconstructionTypes.Add(ReconstructionType.Core_bridge);
+                reconstructionTypes.Add(ReconstructionType.Waxup_bridge);
+                reconstructionTypes.Add(ReconstructionType.Waxup);
+                reconstructionTypes.Add(ReconstructionType.Puzzle_pontic);
+                reconstructionTypes.Add(ReconstructionType.Core_pontic);
+                reconstructionTypes.Add(ReconstructionType.Waxup_pontic);
+                reconstructionTypes.Add(ReconstructionType.Anatomic_crown_bridge);
+                reconstructionTypes.Add(ReconstructionType.Anatomic_crown);
+                reconstructionTypes.Add(ReconstructionType.Anatomic_pontic);
 
-                list.Add(ReconstructionType.Telescope);
-                list.Add(ReconstructionType.Telescope_secondary);
-                list.Add(ReconstructionType.Telescope_primary);
+                reconstructionTypes.Add(ReconstructionType.Telescope);
+                reconstructionTypes.Add(ReconstructionType.Telescope_secondary);
+                reconstructionTypes.Add(ReconstructionType.Telescope_primary);
 
-                list.Add(ReconstructionType.Gold_core);
+                reconstructionTypes.Add(ReconstructionType.Gold_core);
 
-                list.Add(ReconstructionType.Slim_crown);
-                list.Add(ReconstructionType.Slim_pontic);
+                reconstructionTypes.Add(ReconstructionType.Slim_crown);
+                reconstructionTypes.Add(ReconstructionType.Slim_pontic);
 
 
-                return list;
+                return reconstructionTypes;
             }
         }
 
