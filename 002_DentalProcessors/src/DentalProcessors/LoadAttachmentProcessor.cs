@@ -147,27 +147,27 @@ public partial class LoadAttachmentProcessor : IProcessor
 	/// </summary>
 	public Vec3 GetInsertionAxis(bool ignoreExistingAxes, bool trueIsLowerElseFalse)
 	{
-		List<Tooth>  list;
+		List<Tooth>  applicableTeeth;
 		Tooth first;
 
 		if (trueIsLowerElseFalse)
 		{
-			list = this.ApplicableTeethLower;
+			applicableTeeth = this.ApplicableTeethLower;
 		}
 		else
 		{
-			list = this.ApplicableTeethUpper;
+			applicableTeeth = this.ApplicableTeethUpper;
 		}
 
-		if (list != null && list.Count != 0)
+		if (applicableTeeth != null && applicableTeeth.Count != 0)
 		{
-			first = list[0];
+			first = applicableTeeth[0];
 
 			if (!ignoreExistingAxes)
 			{
 				// Returns the first attachment whose occlusal axis is finite and nonzero, so list
 				// order decides between attachments with different axes.
-				foreach (Tooth tooth in list)
+				foreach (Tooth tooth in applicableTeeth)
 				{
 					if (tooth[ToothPartType.Attachment] != null)
 					{
@@ -182,7 +182,7 @@ public partial class LoadAttachmentProcessor : IProcessor
 
 			// This loop walks every tooth of the first tooth's jaw, not just the applicable ones,
 			// so an implant on a tooth outside the selection can still set the axis.
-			foreach (Tooth tooth in list[0].Jaw.Teeth)
+			foreach (Tooth tooth in applicableTeeth[0].Jaw.Teeth)
 			{
 				// teeth that are known to belong to the other jaw are skipped
 				if (first.IsLower.HasValue && tooth.IsLower.HasValue && first.IsLower != tooth.IsLower)
@@ -217,7 +217,7 @@ public partial class LoadAttachmentProcessor : IProcessor
 			// Fallback: for example, occlusal axes (0,0,1) and (0,1,1) sum to (0,1,2), which
 			// normalizes to about (0,0.447,0.894).
 			var v = new Vec3(0, 0, 0);
-			foreach (Tooth tooth in list)
+			foreach (Tooth tooth in applicableTeeth)
 			{
 				v += GetPartForInput(tooth).AxisOcclusal;
 			}
@@ -541,21 +541,21 @@ public partial class LoadAttachmentProcessor : IProcessor
 		{
 			// A missing entry becomes the zero vector, which the validity check rejects whether
 			// normalizing it gives zero or NaN.
-			var v = att.GetMeshData_Direction("AttachmentAxisZOnLoad", true) ?? Vec3.Zero;
-			var vz1 = v.GetNormalized();
+			var storedAxisZ = att.GetMeshData_Direction("AttachmentAxisZOnLoad", true) ?? Vec3.Zero;
+			var axisOcclusal = storedAxisZ.GetNormalized();
 
-			if (!vz1.isNaN_Or_Infinity && !vz1.isZeroVector)
-				att.AxisOcclusal = vz1;
+			if (!axisOcclusal.isNaN_Or_Infinity && !axisOcclusal.isZeroVector)
+				att.AxisOcclusal = axisOcclusal;
 
 			// The stored mesial direction is applied only when the attachment's current mesial
 			// axis is already finite and nonzero.
 			if (!att.AxisMesial.isNaN_Or_Infinity && !att.AxisMesial.isZeroVector)
 			{
-				var vx = att.GetMeshData_Direction("AttachmentAxisXOnLoad", true) ?? Vec3.Zero;
-				var vx1 = vx.GetNormalized();
+				var storedAxisX = att.GetMeshData_Direction("AttachmentAxisXOnLoad", true) ?? Vec3.Zero;
+				var axisMesial = storedAxisX.GetNormalized();
 
-				if (!vx1.isNaN_Or_Infinity && !vx1.isZeroVector)
-					att.AxisMesial = vx1;
+				if (!axisMesial.isNaN_Or_Infinity && !axisMesial.isZeroVector)
+					att.AxisMesial = axisMesial;
 			}
 		}
 	}
