@@ -179,8 +179,8 @@ namespace DentalProcessors
                         return _CurrentBridge;
                     }
                 }
-                int num = 0;
-                _CurrentBridge = CalculateNextSuggestedBridge(Teeth, ref num, null);
+                int priority = 0;
+                _CurrentBridge = CalculateNextSuggestedBridge(Teeth, ref priority, null);
                 return _CurrentBridge;
             }
 			set
@@ -351,28 +351,28 @@ namespace DentalProcessors
                         GC.KeepAlive(this);
                         return new List<Tooth>();
                     }
-                    bool flag = false;
+                    bool hasBottomForPostheticModel = false;
                     foreach (Tooth current in tryTeeth)
                     {
                         if (current[ToothPartType.VirtualPostheticModel] != null)
                         {
                             if (current[ToothPartType.PostheticBottom] != null)
                             {
-                                flag = true;
+                                hasBottomForPostheticModel = true;
                                 break;
                             }
                             if (ApplicationSettings.OffsetSubstructureAllowSkipGingivaDrawing)
                             {
                                 if (current[ToothPartType.GingivaMask] != null && current[ToothPartType.GingivaMask].GetProcessorsUsed(typeof(VirtualWaxUpBottomProcessor)))
                                 {
-                                    flag = true;
+                                    hasBottomForPostheticModel = true;
                                     break;
                                 }
                             }
                         }
                     }
                     List<Tooth> applicableTeeth = new List<Tooth>();
-                    if (!flag)
+                    if (!hasBottomForPostheticModel)
                     {
                         GC.KeepAlive(this);
                         return applicableTeeth;
