@@ -195,7 +195,7 @@ namespace DentalProcessors
 
     public List<ToothPart> GetVisibleParts()
     {
-      var list = new List<ToothPart>();
+      var visibleParts = new List<ToothPart>();
       // A part is visible when it has an input type and touches at least one applicable tooth.
       foreach (var part in GetJaw().AllParts)
       {
@@ -205,13 +205,13 @@ namespace DentalProcessors
 
           if (ApplicableTeeth.Intersect(teeth).Any())
           {
-            list.Add(part);
+            visibleParts.Add(part);
           }
         }
       }
 
       GC.KeepAlive(this);
-      return list;
+      return visibleParts;
     }
 
     public override ConstructionParamCollection GetModifiedConstructionParameters()
