@@ -79,30 +79,30 @@ namespace DentalProcessors
 
 		public override void FinalizeAction()
 		{
-			List<ToothPart> list = new List<ToothPart>();
+			List<ToothPart> finalizedGingivaTops = new List<ToothPart>();
 			// Several teeth can point to the same GingivaTop part, so the list makes
 			// FinalizeActionOnGingivaTop run once per part, while SetProcessorsUsed runs for every
 			// tooth that holds it.
-			foreach (Tooth item2 in ApplicableTeeth)
+			foreach (Tooth tooth in ApplicableTeeth)
 			{
-				ToothPart gingivaTop = item2[ToothPartType.GingivaTop];
+				ToothPart gingivaTop = tooth[ToothPartType.GingivaTop];
 				if (gingivaTop != null)
 				{
 					gingivaTop.SetProcessorsUsed(GetType());
-					if (!list.Contains(gingivaTop))
+					if (!finalizedGingivaTops.Contains(gingivaTop))
 					{
-						list.Add(gingivaTop);
+						finalizedGingivaTops.Add(gingivaTop);
 						FinalizeActionOnGingivaTop(gingivaTop);
 					}
 				}
 			}
 		}
 
-		protected override void Dispose(bool A_0)
+		protected override void Dispose(bool disposing)
 		{
 			// Both branches release the undo/redo information first, and the base Dispose sits in
 			// a finally block so it still runs if the release throws.
-			if (A_0)
+			if (disposing)
 			{
 				try
 				{
@@ -223,16 +223,16 @@ namespace DentalProcessors
 				// applicable tooth already has a top or bottom gingiva part.
 				if (Config.ApplicationSettings.VirtualWaxupUsedForPrettauAndToronto)
 				{
-					bool flag = false;
+					bool anyToothHasGingiva = false;
 					foreach (Tooth current in applicableTeeth)
 					{
 						if (current[ToothPartType.GingivaTop] != null || current[ToothPartType.GingivaBottom] != null)
 						{
-							flag = true;
+							anyToothHasGingiva = true;
 							break;
 						}
 					}
-					if (!flag)
+					if (!anyToothHasGingiva)
 					{
 						return new List<Tooth>();
 					}
@@ -245,20 +245,20 @@ namespace DentalProcessors
 		public RetVal VisualizeGingivaThickness(double minThickness, double maxThickness)
 		{
 			RetVal retVal = RetVal.OK;
-			List<ToothPart> list = new List<ToothPart>();
+			List<ToothPart> visitedGingivaTops = new List<ToothPart>();
 			// Each distinct GingivaTop is paired with the GingivaBottom of the first tooth that
 			// holds it. Only the result of the last call is returned, so an earlier failure can be
 			// overwritten; with no pairs the result stays OK.
 			foreach (Tooth item in ApplicableTeeth)
 			{
-				ToothPart toothPart = item[ToothPartType.GingivaTop];
-				if (toothPart != null && !list.Contains(toothPart))
+				ToothPart gingivaTop = item[ToothPartType.GingivaTop];
+				if (gingivaTop != null && !visitedGingivaTops.Contains(gingivaTop))
 				{
-					list.Add(toothPart);
-					ToothPart toothPart2 = item[ToothPartType.GingivaBottom];
-					if (toothPart2 != null)
+					visitedGingivaTops.Add(gingivaTop);
+					ToothPart gingivaBottom = item[ToothPartType.GingivaBottom];
+					if (gingivaBottom != null)
 					{
-						retVal = VisualizeGingivaThickness(toothPart, toothPart2, TextureChannel, minThickness, maxThickness);
+						retVal = VisualizeGingivaThickness(gingivaTop, gingivaBottom, TextureChannel, minThickness, maxThickness);
 					}
 				}
 			}
