@@ -49,20 +49,17 @@ namespace DentalProcessors
 		{
 			// The tooth list is built with trailing spaces, for example "11 12 ", and placed
 			// between the two translated message parts.
-			string text = "";
+			string toothNumbers = "";
 			foreach (Tooth tooth in this.ApplicableTeeth)
 			{
-				text = text + tooth.ToothNumberForDisplay + " ";
+				toothNumbers = toothNumbers + tooth.ToothNumberForDisplay + " ";
 			}
 			if (!this.DoNotShowMessagebox)
 			{
-				string text2 = "SwitchReconstructionType";
-				string title = ConfigBase.Translation[text2];
-				string text3 = "ReallySwitchToAnatomic2";
-				string text4 = ConfigBase.Translation[text3];
-				string text5 = "ReallySwitchToAnatomic1";
-				string text6 = ConfigBase.Translation[text5];
-				string messageBoxText = text6 + text + text4;
+				string title = ConfigBase.Translation["SwitchReconstructionType"];
+				string messageTail = ConfigBase.Translation["ReallySwitchToAnatomic2"];
+				string messageHead = ConfigBase.Translation["ReallySwitchToAnatomic1"];
+				string messageBoxText = messageHead + toothNumbers + messageTail;
 				// Any answer but Yes cancels the whole action, and no tooth is changed.
 				if (SolverenMessageBox.Show(messageBoxText, title, MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
 				{
