@@ -288,17 +288,17 @@ namespace DentalProcessors
     {
       if (jaw != null && processor != null && jawType != JawType.NONE && jawType != JawType.BOTH_JAWS)
       {
-        var list = new List<ToothPart>();
+        var baseMeshes = new List<ToothPart>();
         // Exact type match, so only FixationGuideSelectBaseMeshProcessor itself drops gingiva base
         // meshes. A subclass of it would not.
-        bool flag = processor.GetType() == typeof(FixationGuideSelectBaseMeshProcessor);
-        using (var enumerator2 = jaw.AllPartsOfTypes(ToothPartTypeCollection.SurgicalGuideBasePartTypes).GetEnumerator())
+        bool isFixationGuideProcessor = processor.GetType() == typeof(FixationGuideSelectBaseMeshProcessor);
+        using (var enumerator = jaw.AllPartsOfTypes(ToothPartTypeCollection.SurgicalGuideBasePartTypes).GetEnumerator())
         {
-          while (enumerator2.MoveNext())
+          while (enumerator.MoveNext())
           {
-            DentalData.ToothPart currentPart = enumerator2.Current;
+            DentalData.ToothPart currentPart = enumerator.Current;
             // Meshes shared by both jaws are never offered.
-            if (!currentPart.IsInBothJaws && (!flag || (currentPart.PartType != ToothPartType.BaseMeshUpperGingiva && currentPart.PartType != ToothPartType.BaseMeshLowerGingiva)) && currentPart.JawType == jawType)
+            if (!currentPart.IsInBothJaws && (!isFixationGuideProcessor || (currentPart.PartType != ToothPartType.BaseMeshUpperGingiva && currentPart.PartType != ToothPartType.BaseMeshLowerGingiva)) && currentPart.JawType == jawType)
             {
               // A Bone2 mesh without a file name has its path set while the list is built, so this
               // call changes the part.
@@ -309,25 +309,25 @@ namespace DentalProcessors
                 // Undefined keeps every mesh of the jaw. A guide type not listed in this switch
                 // keeps none.
                 case global::DentalData.SurgicalGuideData.GuideTypes.Undefined:
-                  list.Add(currentPart);
+                  baseMeshes.Add(currentPart);
                   break;
                 case global::DentalData.SurgicalGuideData.GuideTypes.ToothSupported:
                   // Tooth-supported guides leave out Bone2 and all bone-supported base meshes.
                   if (currentPart.PartType != ToothPartType.BaseMeshBone2 && !ToothPartTypeCollection.BaseMeshPartTypesForBoneSupportedSurgicalGuides.Contains(currentPart.PartType))
-                    list.Add(currentPart);
+                    baseMeshes.Add(currentPart);
                   break;
                 case global::DentalData.SurgicalGuideData.GuideTypes.GingivaSupported:
                   if (ToothPartTypeCollection.BaseMeshPartTypesForGingivaSupportedSurgicalGuides.Contains(currentPart.PartType))
-                    list.Add(currentPart);
+                    baseMeshes.Add(currentPart);
                   break;
                 case global::DentalData.SurgicalGuideData.GuideTypes.BoneSupported:
                   if (ToothPartTypeCollection.BaseMeshPartTypesForBoneSupportedSurgicalGuides.Contains(currentPart.PartType))
-                    list.Add(currentPart);
+                    baseMeshes.Add(currentPart);
                   break;
               }
             }
           }
-          return list;
+          return baseMeshes;
         }
       }
       return new List<ToothPart>();
