@@ -103,10 +103,10 @@ namespace DentalProcessors
         public void DeleteDistanceToAntagonistTemporaryDisabledLock()
         {
             // Works on a local copy, so the null check and Dispose always use the same reference.
-            DistanceToAntagonistVisualizationLock tmp = _DistanceToAntagonistTemporaryDisabledLock;
-            if (tmp != null)
+            DistanceToAntagonistVisualizationLock visualizationLock = _DistanceToAntagonistTemporaryDisabledLock;
+            if (visualizationLock != null)
             {
-                tmp.Dispose();
+                visualizationLock.Dispose();
             }
             
             _DistanceToAntagonistTemporaryDisabledLock = null;
