@@ -95,9 +95,9 @@ namespace DentalProcessors
                 }
 
 
-                foreach (var obj in implantToBeDeleted.ChildObjectsRecursive)
+                foreach (var childObject in implantToBeDeleted.ChildObjectsRecursive)
                 {
-                    ImplantPlanningHelper.RemoveObjectFromViews(obj, ImplantPlanningViewTypeCollection.CurrentlyOpen);
+                    ImplantPlanningHelper.RemoveObjectFromViews(childObject, ImplantPlanningViewTypeCollection.CurrentlyOpen);
 
 
 
@@ -105,9 +105,9 @@ namespace DentalProcessors
                     // config. Other tooth parts leave the tooth and, if they have one, their
                     // viewer. Objects that are not tooth parts are removed from their viewer
                     // directly.
-                    if (obj is ToothPart)
+                    if (childObject is ToothPart)
                     {
-                        var toothPart = obj as ToothPart;
+                        var toothPart = childObject as ToothPart;
                         if (ImplantLibraryUtility.ImplantConfigs.ImplantConfigsSavedInTooth.Contains(toothPart.PartType))
                         {
                             ImplantLibraryManager.Instance.RemoveToothPartAndItsCorrespondingConfigFromToothAndScene(toothPart, implantToBeDeleted.Tooth, _scene);
@@ -125,7 +125,7 @@ namespace DentalProcessors
                     }
                     else
                     {
-                        obj.Viewer.RemoveObject(obj, false);
+                        childObject.Viewer.RemoveObject(childObject, false);
                     }
                 }
 
@@ -244,20 +244,20 @@ namespace DentalProcessors
 
                     if (anchorPinModelToothPart != null)
                     {
-                        foreach (var obj in anchorPinModelToothPart.ChildObjectsRecursiveInAnyViewer)
+                        foreach (var childObject in anchorPinModelToothPart.ChildObjectsRecursiveInAnyViewer)
                         {
-                            anchorPinModelToothPart.DeattachViewerObject(obj);
-                            _jaw.RemovePart(obj as ToothPart);
-                            ImplantPlanningHelper.RemoveObjectFromViews(obj, ImplantPlanningViewTypeCollection.CurrentlyOpen);
+                            anchorPinModelToothPart.DeattachViewerObject(childObject);
+                            _jaw.RemovePart(childObject as ToothPart);
+                            ImplantPlanningHelper.RemoveObjectFromViews(childObject, ImplantPlanningViewTypeCollection.CurrentlyOpen);
                         }
                         anchorPinToBeDeleted.DeattachViewerObject(anchorPinModelToothPart);
                         ImplantPlanningHelper.RemoveObjectFromViews(anchorPinModelToothPart, ImplantPlanningViewTypeCollection.CurrentlyOpen);
                         _jaw.RemovePart(anchorPinModelToothPart);
                     }
 
-                    foreach (var obj in anchorPinToBeDeleted.ChildObjectsRecursiveInAnyViewer)
+                    foreach (var childObject in anchorPinToBeDeleted.ChildObjectsRecursiveInAnyViewer)
                     {
-                        _jaw.RemovePart(obj as ToothPart);
+                        _jaw.RemovePart(childObject as ToothPart);
                     }
 
                     ImplantPlanningHelper.RemoveObjectFromViews(anchorPinToBeDeleted, ImplantPlanningViewTypeCollection.CurrentlyOpen);
