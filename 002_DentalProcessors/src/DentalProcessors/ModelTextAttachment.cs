@@ -45,21 +45,20 @@ namespace DentalProcessors
 		public double computeMaxCharacterLength()
 		{
 			// With no characters the result stays 0.
-			double num = 0.0;
+			double maxLength = 0.0;
 			for (int i = 0; i < _characters.Count; i++)
 			{
-				List<Character> list = _characters[i];
-				for (int j = 0; j < list.Count; j++)
+				List<Character> lineCharacters = _characters[i];
+				for (int j = 0; j < lineCharacters.Count; j++)
 				{
 					// Extents are in font units and are scaled by the text size; a width of 0.6 at
 					// size 5 gives 3.0.
-					double x = (list[j].extent.Item2.x - list[j].extent.Item1.x) * _size;
-					double num2 = ((num > x) ? num : x);
-					num = num2;
+					double x = (lineCharacters[j].extent.Item2.x - lineCharacters[j].extent.Item1.x) * _size;
+					maxLength = ((maxLength > x) ? maxLength : x);
 				}
 			}
 			GC.KeepAlive(this);
-			return num;
+			return maxLength;
 		}
 
 		public double getIntersectionDepth()
