@@ -188,12 +188,12 @@ namespace DentalProcessors
 		{
 			if (GetJaw() != null)
 			{
-				List<ViewerObject> list = new List<ViewerObject>();
+				List<ViewerObject> activeParts = new List<ViewerObject>();
 				foreach (Tooth applicableTooth in base.ApplicableTeeth)
 				{
 					foreach (ToothPart partsOfType in applicableTooth.GetPartsOfTypes(ToothPartTypeCollection.SurgicalGuideManufacturingParametersFocusedToothParts))
 					{
-						list.Add(partsOfType);
+						activeParts.Add(partsOfType);
 						switch (partsOfType.PartType)
 						{
 						case ToothPartType.PlanningImplantOutputData:
@@ -338,7 +338,7 @@ namespace DentalProcessors
 						}
 					}
 				}
-				GetScene().ZoomToObjects(list);
+				GetScene().ZoomToObjects(activeParts);
 				GetScene().EnforceDrawSoon();
 			}
 		}
