@@ -16,16 +16,16 @@ namespace DentalProcessors
         /// </summary>
         public ModelSegmentationCutController(Viewer viewer, Jaw jaw, IJawCurve jawCurve) : base(viewer, jawCurve)
         {
-            bool flag = false;
+            bool constructorSucceeded = false;
             try
             {
                 _jaw = jaw;
                 hcuts = new List<HCut>();
-                flag = true;
+                constructorSucceeded = true;
             }
             finally
             {
-                if (flag == false)
+                if (constructorSucceeded == false)
                 {
                     Dispose(true);
                 }
