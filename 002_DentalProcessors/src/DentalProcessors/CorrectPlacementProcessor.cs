@@ -146,11 +146,11 @@ namespace DentalProcessors
 
 		public override ToothPartTypeCollection GetModifiedPartsIndirectly()
 		{
-			var tmp = base.GetModifiedPartsIndirectly();
+			var modifiedParts = base.GetModifiedPartsIndirectly();
 			if (Config.ApplicationSettings.CorrectPlacementProcessorAllowForProstheticTooth)
-				tmp.Add(ToothPartType.ProstheticTooth);
-			tmp.Add(ToothPartType.ApproximalContact);
-			return tmp;
+				modifiedParts.Add(ToothPartType.ProstheticTooth);
+			modifiedParts.Add(ToothPartType.ApproximalContact);
+			return modifiedParts;
 		}
 
 		public static void UpdateAxisForTooth(Tooth t, ToothPart tp)
