@@ -105,21 +105,21 @@ namespace DentalProcessors
 			// stored matrix becomes Zero, so that source is skipped.
 			if (GetJaw().TiltProjectRequired ?? false)
 			{
-				foreach (ToothPart currentFromPart2 in CurrentFromParts)
+				foreach (ToothPart currentFromPart in CurrentFromParts)
 				{
-                    Matrix4 value = ((ViewerObject)currentFromPart2).MatrixToWorld;
-                    Matrix4? meshData_Matrix = ((ViewerObject)currentFromPart2).GetMeshData_Matrix4("JawMovementRegistrationMatrixLibraryToStandardCoordinateSystem");
+                    Matrix4 matrixToWorld = ((ViewerObject)currentFromPart).MatrixToWorld;
+                    Matrix4? meshData_Matrix = ((ViewerObject)currentFromPart).GetMeshData_Matrix4("JawMovementRegistrationMatrixLibraryToStandardCoordinateSystem");
 
                     Matrix4 zero = Matrix4.Zero;
-					Matrix4 matrix2 = meshData_Matrix.GetValueOrDefault(zero) * value;
-					if (matrix2.isNaN_Or_Infinity || matrix2.isZero)
+					Matrix4 combinedMatrix = meshData_Matrix.GetValueOrDefault(zero) * matrixToWorld;
+					if (combinedMatrix.isNaN_Or_Infinity || combinedMatrix.isZero)
 					{
 						continue;
 					}
 
 					// The inverse moves the jaw back into the standard system. The flag is cleared
 					// so the tilt is done only once.
-					GetJaw().TiltProject(matrix2.Inverse(), "JawMovementRegistrationProcessor");
+					GetJaw().TiltProject(combinedMatrix.Inverse(), "JawMovementRegistrationProcessor");
 					GetJaw().TiltProjectRequired = false; 
 					GetJaw().SetAxisOcclusalAfterTiltProject();
 					 
@@ -179,14 +179,14 @@ namespace DentalProcessors
 			{
 				priority = 0;
 				_ = applicableTeeth[0].Jaw;
-				for (int num = 0; num < applicableTeeth.Count; num++)
+				for (int index = 0; index < applicableTeeth.Count; index++)
 				{
-					Tooth tooth = applicableTeeth[num];
+					Tooth tooth = applicableTeeth[index];
 					List<ToothPart> inputParts = tooth.GetAllPartsByType(GetInputParts());
 					if (inputParts.Count == 0)
 					{
-						applicableTeeth.RemoveAt(num);
-						num--;
+						applicableTeeth.RemoveAt(index);
+						index--;
 						continue;
 					}
 
@@ -198,9 +198,9 @@ namespace DentalProcessors
 							return new List<Tooth>();
 						}
 
-						foreach (ToothPart allPartsByType2 in tooth.GetAllPartsByType(ToothPartTypeCollection.ScanDataOfJaw))
+						foreach (ToothPart scanPart in tooth.GetAllPartsByType(ToothPartTypeCollection.ScanDataOfJaw))
 						{
-							if (allPartsByType2.IsUnregistered ?? false)
+							if (scanPart.IsUnregistered ?? false)
 							{
 								GC.KeepAlive(this);
 								return new List<Tooth>();
