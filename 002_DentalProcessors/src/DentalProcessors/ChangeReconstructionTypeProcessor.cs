@@ -17,16 +17,16 @@ public class ChangeReconstructionTypeProcessor : IProcessor
 {
     public ChangeReconstructionTypeProcessor()
     {
-        bool flag = false;
+        bool constructorSucceeded = false;
         try
         {
             ControlTypeName = null;
             ControlTypeName = "DentalProcessorControls.ChangeReconstructionTypeProcessorControl";
-            flag = true;
+            constructorSucceeded = true;
         }
         finally
         {
-            if (!flag)
+            if (!constructorSucceeded)
             {
                 base.Dispose(true);
             }
