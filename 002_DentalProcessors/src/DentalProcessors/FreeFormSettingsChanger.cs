@@ -444,14 +444,14 @@ namespace DentalProcessors
             }
         }
         [SpecialName]
-        protected void raise_BeforeSettingsChange(ViewerObject value0, PerObjectFreeFormSettings value1, FreeFormSettingsChanger.SelectedSettings value2)
+        protected void raise_BeforeSettingsChange(ViewerObject viewerObject, PerObjectFreeFormSettings settings, FreeFormSettingsChanger.SelectedSettings changedTo)
         {
             // Copying to a local means a handler removed between the null check and the call
             // cannot cause a null invocation.
             BeforeSettingsChangeHandler beforeSettingsChangeHandler = this._beforeSettingsChange;
             if (beforeSettingsChangeHandler != null)
             {
-                beforeSettingsChangeHandler(value0, value1, value2);
+                beforeSettingsChangeHandler(viewerObject, settings, changedTo);
             }
         }
         public delegate void BeforeSettingsChangeHandler(ViewerObject vobj, PerObjectFreeFormSettings settings, FreeFormSettingsChanger.SelectedSettings changedTo);
