@@ -71,9 +71,9 @@ namespace DentalProcessors
         {
             return GetModifiedParts();
         }
-        protected override void Dispose(bool A_0)
+        protected override void Dispose(bool disposing)
         {
-            base.Dispose(A_0);
+            base.Dispose(disposing);
         }
     }
 }
