@@ -301,8 +301,7 @@ namespace DentalProcessors
                 return;
             }
 
-            int? temp = 1;
-            tp.SetMeshData_Int("FreeformEmergenceProfileProcessorChangedSomething", temp);
+            tp.SetMeshData_Int("FreeformEmergenceProfileProcessorChangedSomething", 1);
         }
 
         /// <summary>
