@@ -12,20 +12,20 @@ namespace DentalProcessors
     public class FreeformModelProcessor : FreeformProcessor, IFreeformModelProcessor
     {
         /// <summary>
-        /// If the body throws before temp is set, the base is disposed before the exception leaves
+        /// If the body throws before constructorSucceeded is set, the base is disposed before the exception leaves
         /// the constructor.
         /// </summary>
         public FreeformModelProcessor()
         {
-            bool temp = false;
+            bool constructorSucceeded = false;
             try
             {
                 m_assureMinThickness = false;
-                temp = true;
+                constructorSucceeded = true;
             }
             finally
             {
-                if (temp == false)
+                if (constructorSucceeded == false)
                 {
                     base.Dispose(true);
                 }
@@ -137,15 +137,15 @@ namespace DentalProcessors
         {
             set
             {
-                foreach (var part2 in GetAllPartsToModify(true))
+                foreach (var part in GetAllPartsToModify(true))
                 {
                     if (value)
                     {
-                        part2.FreeformStaticFeatureLabels = part2.FreeformStaticFeatureLabels | TemporaryPreparationFeatureLabel;
+                        part.FreeformStaticFeatureLabels = part.FreeformStaticFeatureLabels | TemporaryPreparationFeatureLabel;
                     }
                     else
                     {
-                        part2.FreeformStaticFeatureLabels = part2.FreeformStaticFeatureLabels & ~TemporaryPreparationFeatureLabel;
+                        part.FreeformStaticFeatureLabels = part.FreeformStaticFeatureLabels & ~TemporaryPreparationFeatureLabel;
                     }
                 }
 
