@@ -20,8 +20,8 @@ namespace DentalProcessors
         {
             if (e == null)
                 return null;
-            var obj = sender as ViewerObject;
-            return new ViewerMouseEventArgs(new ObjectPartInfo(obj, obj != null, e.CollisionPoint, Vec3.NaN, -1, -1)) { ViewerObject = obj };
+            var viewerObject = sender as ViewerObject;
+            return new ViewerMouseEventArgs(new ObjectPartInfo(viewerObject, viewerObject != null, e.CollisionPoint, Vec3.NaN, -1, -1)) { ViewerObject = viewerObject };
         }
     }
 }
