@@ -105,7 +105,7 @@ namespace DentalProcessors
                 var presetName = DefaultPresetName;
                 // The loaded scene's file name without its extension replaces the default name. A
                 // null jaw or an empty file name keeps the default.
-                var sceneFileName = this.GetJaw()?.LastSceneLoadedFileName is string temp && !string.IsNullOrEmpty(temp) ? System.IO.Path.GetFileNameWithoutExtension(temp) : null;
+                var sceneFileName = this.GetJaw()?.LastSceneLoadedFileName is string loadedFileName && !string.IsNullOrEmpty(loadedFileName) ? System.IO.Path.GetFileNameWithoutExtension(loadedFileName) : null;
                 if (!string.IsNullOrEmpty(sceneFileName))
                     presetName = sceneFileName;
 
