@@ -557,7 +557,7 @@ namespace DentalProcessors
                 {
                     // A weight of 1.0 on every vertex means uniform deformation, so no region is
                     // held back.
-                    registrationObject.ResetMeshDeformationWeights((float)1.0f);
+                    registrationObject.ResetMeshDeformationWeights(1.0f);
 
                     // Clears the best-fit ignore label so that later best-fit runs use the whole
                     // surface.
