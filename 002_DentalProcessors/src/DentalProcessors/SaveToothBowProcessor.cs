@@ -9,16 +9,16 @@ public class SaveToothBowProcessor : DentalHelperLib.IProcessor
 
 	public SaveToothBowProcessor()
 	{
-		bool flag = false;
+		bool constructorSucceeded = false;
 		try
 		{
 			m_overrideFilename = null;
 			ControlTypeName = "DentalProcessorControls.SaveToothBowProcessorControl";
-			flag = true;
+			constructorSucceeded = true;
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructorSucceeded)
 			{
 				base.Dispose(true);
 			}
