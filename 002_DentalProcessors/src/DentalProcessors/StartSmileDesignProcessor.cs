@@ -314,23 +314,23 @@ namespace DentalProcessors
             }
 
 
-            // result0 is true in planning or exo-ortho mode with the always-allow setting, or in
+            // alwaysAllowed is true in planning or exo-ortho mode with the always-allow setting, or in
             // smile-design-only mode. It skips the implant and restorative-copy checks below.
-            int result0Base = 0;
+            int alwaysAllowedLevel = 0;
 
             if (ApplicationSettings.PreoperativeRestorativeTreatmentAlwaysAllowStartSmileCreator)
             {
                 if (ApplicationSettings.PreoperativeRestorativeTreatmentPlanningMode || ApplicationSettings.ExoOrthoMode)
                 {
-                    result0Base = 1;
+                    alwaysAllowedLevel = 1;
                 }
             }
 
-            bool result0 = result0Base > 0;
+            bool alwaysAllowed = alwaysAllowedLevel > 0;
 
             if (jaw.SmileDesignOnlyModeRequested)
             {
-                result0 = true;
+                alwaysAllowed = true;
             }
 
             foreach (Tooth t in applicableTeeth)
@@ -342,7 +342,7 @@ namespace DentalProcessors
 
                 // The implant check lowers the priority without breaking; the check at the next
                 // zero test stops the loop.
-                if (result0 == false && t.ReconstructionType == ReconstructionType.Implant && !ApplicationSettings.SmileDesignAllowImplantPlanningTooth)
+                if (alwaysAllowed == false && t.ReconstructionType == ReconstructionType.Implant && !ApplicationSettings.SmileDesignAllowImplantPlanningTooth)
                 {
                     priority = 0;
                 }
@@ -361,7 +361,7 @@ namespace DentalProcessors
                     break; ////for the next teeth, this does not matter anymore
                 }
 
-                if (result0 == false)
+                if (alwaysAllowed == false)
                 {
                     foreach (ToothPart tp in t.GetPartsOfTypes(
                         ToothPartTypeCollection.Adapted
@@ -421,7 +421,7 @@ namespace DentalProcessors
             {
                 // Needs an incisor whose distal or mesial neighbour has a smile-design-compatible
                 // reconstruction type.
-                if (result0 == false && ApplicationSettings.SmileDesignShowInWizardOnlyWithIncisorNeighbor && ApplicationSettings.SmileDesignShowInWizardOnlyWithIncisor)
+                if (alwaysAllowed == false && ApplicationSettings.SmileDesignShowInWizardOnlyWithIncisorNeighbor && ApplicationSettings.SmileDesignShowInWizardOnlyWithIncisor)
                 {
                     bool hasCompatibleIncNeigh = false;
                     foreach (Tooth incCandidate in applicableTeeth)
