@@ -108,9 +108,9 @@ namespace DentalProcessors
         }
 
         #region IDisposable Support
-        protected override void Dispose(bool A_0)
+        protected override void Dispose(bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 try
                 {
