@@ -46,14 +46,14 @@ namespace DentalProcessors
 			}
 		}
 		
-		protected void raise_OnToothModelAxisEditInterfaceModificationDone(ToothModelAxisEditInterface value0, Tooth value1, int value2)
+		protected void raise_OnToothModelAxisEditInterfaceModificationDone(ToothModelAxisEditInterface toothModelAxisEditInterface, Tooth tooth, int axisId)
 		{
 			// Copied to a local so a handler removed between the null check and the call cannot
 			// leave a null to invoke.
 			OnToothModelAxisEditInterfaceModificationDoneEvent handler = m_OnToothModelAxisEditInterfaceModificationDone;
 			if (handler != null)
 			{
-				handler(value0, value1, value2);
+				handler(toothModelAxisEditInterface, tooth, axisId);
 			}
 		}
 		
@@ -148,8 +148,7 @@ namespace DentalProcessors
 				// Compared through the getter, so null and false count as the same. Setting false
 				// when the value was never set does not rebuild the meshes.
 				bool oldValue = UseToothModelInitialMatrixZeroCenter;
-				bool? tmp = value;
-				m_UseToothModelInitialMatrixZeroCenter = tmp;
+				m_UseToothModelInitialMatrixZeroCenter = value;
 				if (UseToothModelInitialMatrixZeroCenter != oldValue)
 				{
 					UpdateTeethMeshes();
@@ -173,8 +172,8 @@ namespace DentalProcessors
 				{
 					current = enumerator.Current;
 					OnToothAxesChangedEventHandler _event = current.OnToothAxesChanged;
-					OnToothAxesChangedEventHandler value = OnToothAxisChanged;
-					current.OnToothAxesChanged = (OnToothAxesChangedEventHandler)Delegate.Remove(_event, value);
+					OnToothAxesChangedEventHandler axisChangedHandler = OnToothAxisChanged;
+					current.OnToothAxesChanged = (OnToothAxesChangedEventHandler)Delegate.Remove(_event, axisChangedHandler);
 				}
 				OnMouseDownObject -= new OnMouseDownObjectEvent(_mouseDownObjectEvent);
 				Viewer viewer = scene;
@@ -184,17 +183,17 @@ namespace DentalProcessors
 			}
 			if (onOff && scene != null)
 			{
-				List<Tooth>.Enumerator enumerator2 = Teeth.GetEnumerator();
-				Tooth current2;
-				while (enumerator2.MoveNext())
+				List<Tooth>.Enumerator enumerator = Teeth.GetEnumerator();
+				Tooth current;
+				while (enumerator.MoveNext())
 				{
-					current2 = enumerator2.Current;
-					OnToothAxesChangedEventHandler _event2 = current2.OnToothAxesChanged;
-					OnToothAxesChangedEventHandler value2 = OnToothAxisChanged;
-					current2.OnToothAxesChanged = (OnToothAxesChangedEventHandler)Delegate.Combine(_event2, value2);
+					current = enumerator.Current;
+					OnToothAxesChangedEventHandler _event = current.OnToothAxesChanged;
+					OnToothAxesChangedEventHandler axisChangedHandler = OnToothAxisChanged;
+					current.OnToothAxesChanged = (OnToothAxesChangedEventHandler)Delegate.Combine(_event, axisChangedHandler);
 				}
-				Viewer viewer2 = scene;
-				viewer2.OnMouseDownObject += new OnMouseDownObjectEvent(_mouseDownObjectEvent);
+				Viewer viewer = scene;
+				viewer.OnMouseDownObject += new OnMouseDownObjectEvent(_mouseDownObjectEvent);
 				scene.MouseMove += new MouseEventHandler(OnViewerMouseMove);
 				scene.MouseUp += new MouseEventHandler(OnViewerMouseUp);
 				OnMouseDownObject += new OnMouseDownObjectEvent(_mouseDownObjectEvent);
@@ -208,8 +207,7 @@ namespace DentalProcessors
 		[OnDeserialized()]
 		protected void OnDeserialized(StreamingContext context)
 		{
-			bool flag = !IsDisposedViewerObject;
-			RegisterEvents(flag);
+			RegisterEvents(!IsDisposedViewerObject);
 		}
 	}
 }
