@@ -214,9 +214,8 @@ namespace DentalProcessors
 				// The axis is written under both the type-specific key and "AxisOcclusal", so
 				// later reads through either key agree.
 				part.SetMeshData_Direction("VirtualPreparationAxis_" + part.PartType.ToString(), dir, preventNotifications: true, parentPropertyChanged: true);
-				var dir2 = part.AxisOcclusal;
 
-				part.SetMeshData_Direction("AxisOcclusal", dir2, preventNotifications: true, parentPropertyChanged: true);
+				part.SetMeshData_Direction("AxisOcclusal", part.AxisOcclusal, preventNotifications: true, parentPropertyChanged: true);
 
                 // Detached first in every case; the re-attach below happens only for an ortho
                 // plan, dentin or enamel search part.
