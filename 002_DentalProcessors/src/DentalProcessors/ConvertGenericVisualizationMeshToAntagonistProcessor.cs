@@ -384,10 +384,10 @@ namespace DentalProcessors {
                     // Teeth from the stored original numbers are added to the local list,
                     // restoring tooth assignments the forward trim removed. Teeth still attached
                     // are not added twice.
-                    List<int> t2 = p.GetMeshData_IntArray("ConvertGenericVisualizationMeshToAntagonistProcessorOriginalToothNumbers");
-                    if(t2 != null && t2.Count > 0) {
+                    List<int> originalToothNumbers = p.GetMeshData_IntArray("ConvertGenericVisualizationMeshToAntagonistProcessorOriginalToothNumbers");
+                    if(originalToothNumbers != null && originalToothNumbers.Count > 0) {
                         foreach(Tooth tt in j.Teeth) {
-                            if(t2.Contains(tt.ToothNumber) && !teeth.Contains(tt)) {
+                            if(originalToothNumbers.Contains(tt.ToothNumber) && !teeth.Contains(tt)) {
                                 teeth.Add(tt);
                             }
                         }
@@ -407,10 +407,10 @@ namespace DentalProcessors {
                         tt.AddPart(p);
                     }
                 }
-                Type t3 = convertBackToVisualizationMesh ? typeof(ConvertGenericVisualizationMeshFromAntagonistProcessor) : typeof(ConvertGenericVisualizationMeshToAntagonistProcessor);
+                Type processorsUsed = convertBackToVisualizationMesh ? typeof(ConvertGenericVisualizationMeshFromAntagonistProcessor) : typeof(ConvertGenericVisualizationMeshToAntagonistProcessor);
                 // The processor mark set here is what the subclass's GetApplicableTeeth checks to
                 // allow converting a part back.
-                p.SetProcessorsUsed(t3);
+                p.SetProcessorsUsed(processorsUsed);
                 p.SetColorAndOpacityByType();
                 p.ReapplyRenderEffect();
                 p.UpdateShortName();
