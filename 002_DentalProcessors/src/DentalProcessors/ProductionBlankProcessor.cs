@@ -309,12 +309,12 @@ namespace DentalProcessors
 				List<List<ToothPart>> retpus = new List<List<ToothPart>>();
 				for (int a = 0; a < pus.Count; a++)
 				{
-					List<ToothPart> pu1 = pus[a];
+					List<ToothPart> productionUnit = pus[a];
 					for (int b = 0; b < RestrictProductionUnitsToTheseInputParts.Count; b++)
 					{
-						if (pu1.Contains(RestrictProductionUnitsToTheseInputParts[b]))
+						if (productionUnit.Contains(RestrictProductionUnitsToTheseInputParts[b]))
 						{
-							retpus.Add(pu1);
+							retpus.Add(productionUnit);
 							break;
 						}
 					}
@@ -361,21 +361,21 @@ namespace DentalProcessors
 						ToothPartType.MergedGummi, ToothPartType.MergedImageCorridor, ToothPartType.MergedGingiva
 					}));
 
-					DentalData.ToothPartTypeCollection bridgedistinterrupts2 = null;
+					DentalData.ToothPartTypeCollection bridgeInterrupts = null;
 					// With the bridge splitter disconnecting setting on, Virtual02 parts are
 					// passed to FindBridges as bridge interrupts, so a split bridge yields
 					// separate units.
 					if (Config.ApplicationSettings.ProductionBlankBridgeSplitterDisconnecting)
 					{
-						if (bridgedistinterrupts2 == null)
+						if (bridgeInterrupts == null)
 						{
-							bridgedistinterrupts2 = new DentalData.ToothPartTypeCollection();
+							bridgeInterrupts = new DentalData.ToothPartTypeCollection();
 						}
-						bridgedistinterrupts2.Add(ToothPartType.Virtual02);
+						bridgeInterrupts.Add(ToothPartType.Virtual02);
 					}
 
 
-					List<DentalData.ToothList> bridges = ToothSorter.FindBridges(tryTeeth, true, false, parttypes, bridgedistinterrupts2);
+					List<DentalData.ToothList> bridges = ToothSorter.FindBridges(tryTeeth, true, false, parttypes, bridgeInterrupts);
 
 					parttypes.Remove(ToothPartType.Oppost);
 					parttypes.Remove(ToothPartType.PontikBlankRealized);
@@ -410,9 +410,9 @@ namespace DentalProcessors
 									foreach (ToothPart merged in tooth.GetAllPartsByType(DentalData.ToothPartTypeCollection.MergedBridgesOrWaxups))
 									{
 										bool found = false;
-										foreach (List<ToothPart> pu2 in pus)
+										foreach (List<ToothPart> existingUnit in pus)
 										{
-											if (pu2.Contains(merged))
+											if (existingUnit.Contains(merged))
 											{
 												found = true;
 												break;
