@@ -457,10 +457,10 @@ namespace DentalProcessors
 
 			void privateDispose()
 			{
-				ToothPart dummy = tempMesh;
-				if (dummy != null)
+				ToothPart meshToDispose = tempMesh;
+				if (meshToDispose != null)
 				{
-					dummy.Dispose();
+					meshToDispose.Dispose();
 				}
 				tempMesh = null;
 
