@@ -132,8 +132,7 @@ namespace DentalProcessors
                 m_AddedConnectors = new List<ToothPart>();
                 OverrideConnectorPresets = false;
                 DisableApplicableTeethCaching = true;
-                bool flag = false;
-                ForceContinueWithOtherJawInWizardIfNotDoneYetAndApplicable = flag;
+                ForceContinueWithOtherJawInWizardIfNotDoneYetAndApplicable = false;
                 AsyncSettings.EnableCancel = true;
                 GC.KeepAlive(this);
                 constructed = true;
@@ -360,13 +359,13 @@ namespace DentalProcessors
             // Compares every connector of t1 with every connector of t2 by reference. It returns
             // the first connector that both teeth hold, or null if none is shared. The cost grows
             // with the product of the two counts.
-            foreach (ToothPart item in t1.GetAllPartsByType(ToothPartType.Connector))
+            foreach (ToothPart firstConnector in t1.GetAllPartsByType(ToothPartType.Connector))
             {
-                foreach (ToothPart item2 in t2.GetAllPartsByType(ToothPartType.Connector))
+                foreach (ToothPart secondConnector in t2.GetAllPartsByType(ToothPartType.Connector))
                 {
-                    if (object.ReferenceEquals(item, item2))
+                    if (object.ReferenceEquals(firstConnector, secondConnector))
                     {
-                        return item;
+                        return firstConnector;
                     }
                 }
             }
@@ -380,18 +379,18 @@ namespace DentalProcessors
         /// </summary>
         public static List<List<ToothPart>> GetBridgeSegments(List<Tooth> teeth, List<KeyValuePair<List<Tooth>, BridgeType>> actualbridge, List<List<Tooth>> pillars, [MarshalAs(UnmanagedType.U1)] bool ignore_connectors)
         {
-            // flag2 is true when the previous tooth had no crown top. flag3 is true when the open
+            // previousToothHadNoCrownTop is true when the previous tooth had no crown top. segmentBeganAtFreeEnd is true when the open
             // segment began on such a tooth at the start of the bridge. center stays NaN until a
-            // start point is found. tooth is the previous tooth, list collects the teeth without a
-            // crown top in the open segment, and list2 collects that segment's pillar teeth.
-            bool flag2 = false;
+            // start point is found. previousTooth is the previous tooth, segmentTeeth collects the teeth without a
+            // crown top in the open segment, and pillarTeeth collects that segment's pillar teeth.
+            bool previousToothHadNoCrownTop = false;
             ToothPart bridgebegin = null;
-            bool flag3 = false;
+            bool segmentBeganAtFreeEnd = false;
             Vec3 center = Vec3.NaN;
-            Tooth tooth = teeth[0];
-            List<Tooth> list = new List<Tooth>();
-            List<Tooth> list2 = new List<Tooth>();
-            List<List<ToothPart>> list3 = new List<List<ToothPart>>();
+            Tooth previousTooth = teeth[0];
+            List<Tooth> segmentTeeth = new List<Tooth>();
+            List<Tooth> pillarTeeth = new List<Tooth>();
+            List<List<ToothPart>> segmentEnds = new List<List<ToothPart>>();
             // Parts that can serve as the start or end of a segment when the bridge begins or ends
             // with a tooth that has no crown top. The last such part returned for the tooth is
             // used.
@@ -411,49 +410,49 @@ namespace DentalProcessors
             // index-aligned. Example: crowned A, pontic B and crowned C give ([B],
             // FreehangingBridge), [A, C] and [begin, end]. Here begin and end are the A–B and B–C
             // connectors if those are shared.
-            foreach (Tooth tooth2 in teeth)
+            foreach (Tooth currentTooth in teeth)
             {
-                bool flag4 = true;
-                foreach (ToothPart part in tooth2.Parts)
+                bool toothHasNoCrownTop = true;
+                foreach (ToothPart part in currentTooth.Parts)
                 {
                     // A tooth with several crown-top-type parts runs this block once per part, so
-                    // it can appear more than once in list2.
+                    // it can appear more than once in pillarTeeth.
                     if (part.PartType == ToothPartType.CrownTop || part.PartType == ToothPartType.BridgeExtensionCrownTop || part.PartType == ToothPartType.ConnectorCrownTop)
                     {
-                        flag4 = false;
-                        list2.Add(tooth2);
+                        toothHasNoCrownTop = false;
+                        pillarTeeth.Add(currentTooth);
                         // A segment closes in three cases: the previous tooth lacked a crown top;
                         // this tooth is not adjacent to the previous one and is not the first
                         // tooth; or the previous tooth is itself a pillar other than this tooth.
                         // The very first pillar meets none of these conditions and only opens a
                         // segment.
-                        if (flag2 || (!tooth2.IsNeighbor(tooth, false) && !((object)tooth2).Equals((object)teeth[0])) || (tooth.GetPartsOfTypes(new ToothPartTypeCollection(ToothPartType.CrownTop, ToothPartType.BridgeExtensionCrownTop, ToothPartType.ConnectorCrownTop)).Count > 0 && !((object)tooth2).Equals((object)tooth)))
+                        if (previousToothHadNoCrownTop || (!currentTooth.IsNeighbor(previousTooth, false) && !currentTooth.Equals(teeth[0])) || (previousTooth.GetPartsOfTypes(new ToothPartTypeCollection(ToothPartType.CrownTop, ToothPartType.BridgeExtensionCrownTop, ToothPartType.ConnectorCrownTop)).Count > 0 && !currentTooth.Equals(previousTooth)))
                         {
-                            _ = tooth2.Center.Value;
-                            ToothPart item = part;
-                            List<ToothPart> list4 = new List<ToothPart>();
+                            _ = currentTooth.Center.Value;
+                            ToothPart segmentEnd = part;
+                            List<ToothPart> segmentBeginAndEnd = new List<ToothPart>();
                             // bridgebegin holds the start part set when the previous pillar or
                             // leading tooth was handled. Its tooth's connectors are compared with
                             // those on the segment's inner teeth.
-                            List<ToothPart> allPartsByType = bridgebegin.Tooth.GetAllPartsByType(ToothPartType.Connector);
-                            List<ToothPart> allPartsByType2 = part.Tooth.GetAllPartsByType(ToothPartType.Connector);
+                            List<ToothPart> beginToothConnectors = bridgebegin.Tooth.GetAllPartsByType(ToothPartType.Connector);
+                            List<ToothPart> endToothConnectors = part.Tooth.GetAllPartsByType(ToothPartType.Connector);
                             // A connector on an inner tooth that is shared with the start tooth
                             // replaces the start part, unless the segment began at a leading tooth
                             // without a crown top. A connector shared with this pillar replaces
                             // the end part. With ignore_connectors, the crown parts are kept
                             // instead.
-                            foreach (Tooth tooth3 in list)
+                            foreach (Tooth innerTooth in segmentTeeth)
                             {
-                                foreach (ToothPart item2 in tooth3.GetAllPartsByType(ToothPartType.Connector))
+                                foreach (ToothPart connector in innerTooth.GetAllPartsByType(ToothPartType.Connector))
                                 {
-                                    if (allPartsByType.Contains(item2) && !flag3 && !ignore_connectors)
+                                    if (beginToothConnectors.Contains(connector) && !segmentBeganAtFreeEnd && !ignore_connectors)
                                     {
-                                        bridgebegin = item2;
+                                        bridgebegin = connector;
                                     }
 
-                                    if (allPartsByType2.Contains(item2) && !ignore_connectors)
+                                    if (endToothConnectors.Contains(connector) && !ignore_connectors)
                                     {
-                                        item = item2;
+                                        segmentEnd = connector;
                                     }
                                 }
                             }
@@ -461,134 +460,130 @@ namespace DentalProcessors
                             // For adjacent pillars, a connector they share directly becomes both
                             // the start and the end. Both teeth are added as the segment's teeth,
                             // so a pillar-to-pillar bridge is reported with its two teeth.
-                            if (tooth2.IsNeighbor(tooth, false))
+                            if (currentTooth.IsNeighbor(previousTooth, false))
                             {
-                                foreach (ToothPart item3 in tooth2.GetAllPartsByType(ToothPartType.Connector))
+                                foreach (ToothPart directConnector in currentTooth.GetAllPartsByType(ToothPartType.Connector))
                                 {
-                                    if (allPartsByType.Contains(item3) && !flag3)
+                                    if (beginToothConnectors.Contains(directConnector) && !segmentBeganAtFreeEnd)
                                     {
                                         if (!ignore_connectors)
                                         {
-                                            bridgebegin = item3;
-                                            item = item3;
+                                            bridgebegin = directConnector;
+                                            segmentEnd = directConnector;
                                         }
 
-                                        list.Add(tooth2);
-                                        list.Add(tooth);
+                                        segmentTeeth.Add(currentTooth);
+                                        segmentTeeth.Add(previousTooth);
                                     }
                                 }
                             }
 
-                            list4.Add(bridgebegin);
-                            list4.Add(item);
+                            segmentBeginAndEnd.Add(bridgebegin);
+                            segmentBeginAndEnd.Add(segmentEnd);
                             // An end counts as lying on an implant end when three things hold: its
                             // tooth is the first or last of teeth, it has a gingiva or virtual
                             // gingiva part, and its ImplantType is Implant.
-                            bool beginOnImplantEnd = (((object)bridgebegin.Tooth).Equals((object)teeth[teeth.Count - 1]) || ((object)bridgebegin.Tooth).Equals((object)teeth[0])) && bridgebegin.Tooth.GetPartsOfTypes(new ToothPartTypeCollection(ToothPartType.Gingiva, ToothPartType.VirtualGingiva)).Count > 0 && bridgebegin.Tooth.ImplantType == ImplantType.Implant;
-                            bool endOnImplantEnd = (((object)item.Tooth).Equals((object)teeth[teeth.Count - 1]) || ((object)item.Tooth).Equals((object)teeth[0])) && item.Tooth.GetPartsOfTypes(new ToothPartTypeCollection(ToothPartType.Gingiva, ToothPartType.VirtualGingiva)).Count > 0 && item.Tooth.ImplantType == ImplantType.Implant;
+                            bool beginOnImplantEnd = (bridgebegin.Tooth.Equals(teeth[teeth.Count - 1]) || bridgebegin.Tooth.Equals(teeth[0])) && bridgebegin.Tooth.GetPartsOfTypes(new ToothPartTypeCollection(ToothPartType.Gingiva, ToothPartType.VirtualGingiva)).Count > 0 && bridgebegin.Tooth.ImplantType == ImplantType.Implant;
+                            bool endOnImplantEnd = (segmentEnd.Tooth.Equals(teeth[teeth.Count - 1]) || segmentEnd.Tooth.Equals(teeth[0])) && segmentEnd.Tooth.GetPartsOfTypes(new ToothPartTypeCollection(ToothPartType.Gingiva, ToothPartType.VirtualGingiva)).Count > 0 && segmentEnd.Tooth.ImplantType == ImplantType.Implant;
                             // A segment that started at a pillar and has neither end on an implant
                             // end is free-hanging. Starting at a leading tooth without a crown
                             // top, or having either end on an implant end, makes it an extension
                             // bridge.
-                            if (!flag3 && !beginOnImplantEnd && !endOnImplantEnd)
+                            if (!segmentBeganAtFreeEnd && !beginOnImplantEnd && !endOnImplantEnd)
                             {
-                                KeyValuePair<List<Tooth>, BridgeType> item4 = new KeyValuePair<List<Tooth>, BridgeType>(list, BridgeType.FreehangingBridge);
-                                actualbridge.Add(item4);
+                                actualbridge.Add(new KeyValuePair<List<Tooth>, BridgeType>(segmentTeeth, BridgeType.FreehangingBridge));
                             }
                             else
                             {
-                                KeyValuePair<List<Tooth>, BridgeType> item5 = new KeyValuePair<List<Tooth>, BridgeType>(list, BridgeType.ExtensionBridge);
-                                actualbridge.Add(item5);
+                                actualbridge.Add(new KeyValuePair<List<Tooth>, BridgeType>(segmentTeeth, BridgeType.ExtensionBridge));
                             }
 
                             // After the segment is recorded, the closing pillar starts the pillar
-                            // list of the next segment and flag3 is cleared.
-                            pillars.Add(list2);
-                            list3.Add(list4);
-                            flag3 = false;
-                            list = new List<Tooth>();
-                            list2 = new List<Tooth>();
-                            list2.Add(tooth2);
+                            // list of the next segment and segmentBeganAtFreeEnd is cleared.
+                            pillars.Add(pillarTeeth);
+                            segmentEnds.Add(segmentBeginAndEnd);
+                            segmentBeganAtFreeEnd = false;
+                            segmentTeeth = new List<Tooth>();
+                            pillarTeeth = new List<Tooth>();
+                            pillarTeeth.Add(currentTooth);
                         }
 
                         // Every crown-top part, whether it closed a segment or not, becomes the
                         // start candidate for the following segment.
-                        center = tooth2.Center.Value;
+                        center = currentTooth.Center.Value;
                         bridgebegin = part;
                     }
                 }
 
-                flag2 = false;
-                if (flag4)
+                previousToothHadNoCrownTop = false;
+                if (toothHasNoCrownTop)
                 {
-                    list.Add(tooth2);
+                    segmentTeeth.Add(currentTooth);
                     // This is the first tooth without a crown top before any pillar, so the bridge
                     // starts freely here. The start becomes the last special-case part on this
-                    // tooth, and flag3 marks the segment as begun at that free end.
+                    // tooth, and segmentBeganAtFreeEnd marks the segment as begun at that free end.
                     if (center.isNaN)
                     {
-                        center = tooth2.Center.Value;
-                        List<ToothPart> allPartsByType3 = tooth2.GetAllPartsByType(specialcases);
-                        bridgebegin = allPartsByType3[allPartsByType3.Count - 1];
-                        flag3 = true;
+                        center = currentTooth.Center.Value;
+                        List<ToothPart> specialCaseParts = currentTooth.GetAllPartsByType(specialcases);
+                        bridgebegin = specialCaseParts[specialCaseParts.Count - 1];
+                        segmentBeganAtFreeEnd = true;
                     }
-                    else if (((object)tooth2).Equals((object)teeth[teeth.Count - 1]))
+                    else if (currentTooth.Equals(teeth[teeth.Count - 1]))
                     {
                         // The bridge ends on a tooth without a crown top, so that tooth's last
                         // special-case part closes the segment. In this branch the segment is
                         // free-hanging only when both ends lie on implant ends; otherwise it is an
                         // extension bridge.
-                        _ = tooth2.Center.Value;
-                        List<ToothPart> allPartsByType4 = tooth2.GetAllPartsByType(specialcases);
-                        ToothPart toothPart = allPartsByType4[allPartsByType4.Count - 1];
-                        List<ToothPart> list5 = new List<ToothPart>();
-                        List<ToothPart> allPartsByType5 = bridgebegin.Tooth.GetAllPartsByType(ToothPartType.Connector);
-                        toothPart.Tooth.GetAllPartsByType(ToothPartType.Connector);
-                        foreach (Tooth tooth4 in list)
+                        _ = currentTooth.Center.Value;
+                        List<ToothPart> specialCaseParts = currentTooth.GetAllPartsByType(specialcases);
+                        ToothPart segmentEnd = specialCaseParts[specialCaseParts.Count - 1];
+                        List<ToothPart> segmentBeginAndEnd = new List<ToothPart>();
+                        List<ToothPart> beginToothConnectors = bridgebegin.Tooth.GetAllPartsByType(ToothPartType.Connector);
+                        segmentEnd.Tooth.GetAllPartsByType(ToothPartType.Connector);
+                        foreach (Tooth innerTooth in segmentTeeth)
                         {
-                            foreach (ToothPart item6 in tooth4.GetAllPartsByType(ToothPartType.Connector))
+                            foreach (ToothPart connector in innerTooth.GetAllPartsByType(ToothPartType.Connector))
                             {
                                 // Only the start is swapped for a shared connector here; the end
                                 // stays the special-case part.
-                                if (allPartsByType5.Contains(item6) && !ignore_connectors)
+                                if (beginToothConnectors.Contains(connector) && !ignore_connectors)
                                 {
-                                    bridgebegin = item6;
+                                    bridgebegin = connector;
                                 }
                             }
                         }
 
-                        list5.Add(bridgebegin);
-                        list5.Add(toothPart);
-                        flag3 = false;
-                        bool beginOnImplantEnd = (((object)bridgebegin.Tooth).Equals((object)teeth[teeth.Count - 1]) || ((object)bridgebegin.Tooth).Equals((object)teeth[0])) && bridgebegin.Tooth.GetPartsOfTypes(new ToothPartTypeCollection(ToothPartType.Gingiva, ToothPartType.VirtualGingiva)).Count > 0 && bridgebegin.Tooth.ImplantType == ImplantType.Implant;
-                        bool endOnImplantEnd = (((object)toothPart.Tooth).Equals((object)teeth[teeth.Count - 1]) || ((object)toothPart.Tooth).Equals((object)teeth[0])) && toothPart.Tooth.GetPartsOfTypes(new ToothPartTypeCollection(ToothPartType.Gingiva, ToothPartType.VirtualGingiva)).Count > 0 && toothPart.Tooth.ImplantType == ImplantType.Implant;
+                        segmentBeginAndEnd.Add(bridgebegin);
+                        segmentBeginAndEnd.Add(segmentEnd);
+                        segmentBeganAtFreeEnd = false;
+                        bool beginOnImplantEnd = (bridgebegin.Tooth.Equals(teeth[teeth.Count - 1]) || bridgebegin.Tooth.Equals(teeth[0])) && bridgebegin.Tooth.GetPartsOfTypes(new ToothPartTypeCollection(ToothPartType.Gingiva, ToothPartType.VirtualGingiva)).Count > 0 && bridgebegin.Tooth.ImplantType == ImplantType.Implant;
+                        bool endOnImplantEnd = (segmentEnd.Tooth.Equals(teeth[teeth.Count - 1]) || segmentEnd.Tooth.Equals(teeth[0])) && segmentEnd.Tooth.GetPartsOfTypes(new ToothPartTypeCollection(ToothPartType.Gingiva, ToothPartType.VirtualGingiva)).Count > 0 && segmentEnd.Tooth.ImplantType == ImplantType.Implant;
                         if (beginOnImplantEnd && endOnImplantEnd)
                         {
-                            KeyValuePair<List<Tooth>, BridgeType> item7 = new KeyValuePair<List<Tooth>, BridgeType>(list, BridgeType.FreehangingBridge);
-                            actualbridge.Add(item7);
+                            actualbridge.Add(new KeyValuePair<List<Tooth>, BridgeType>(segmentTeeth, BridgeType.FreehangingBridge));
                         }
                         else
                         {
-                            KeyValuePair<List<Tooth>, BridgeType> item8 = new KeyValuePair<List<Tooth>, BridgeType>(list, BridgeType.ExtensionBridge);
-                            actualbridge.Add(item8);
+                            actualbridge.Add(new KeyValuePair<List<Tooth>, BridgeType>(segmentTeeth, BridgeType.ExtensionBridge));
                         }
 
-                        pillars.Add(list2);
-                        list3.Add(list5);
-                        list = new List<Tooth>();
-                        list2 = new List<Tooth>();
-                        list2.Add(tooth2);
+                        pillars.Add(pillarTeeth);
+                        segmentEnds.Add(segmentBeginAndEnd);
+                        segmentTeeth = new List<Tooth>();
+                        pillarTeeth = new List<Tooth>();
+                        pillarTeeth.Add(currentTooth);
                     }
 
                     // Marks that the next pillar follows a tooth without a crown top, so that
                     // pillar will close the segment.
-                    flag2 = true;
+                    previousToothHadNoCrownTop = true;
                 }
 
-                tooth = tooth2;
+                previousTooth = currentTooth;
             }
 
-            return list3;
+            return segmentEnds;
         }
 
         /// <summary>
@@ -599,13 +594,13 @@ namespace DentalProcessors
         {
             // Maps each connector that misses a size minimum to the parameters it misses. Each
             // connector gets at most one entry, even though it is found on both of its teeth.
-            Dictionary<ToothPart, ConstructionParamCollection> dictionary = new Dictionary<ToothPart, ConstructionParamCollection>();
-            List<ToothPart> list = new List<ToothPart>();
+            Dictionary<ToothPart, ConstructionParamCollection> violationsByConnector = new Dictionary<ToothPart, ConstructionParamCollection>();
+            List<ToothPart> gingivaOnlyConnectors = new List<ToothPart>();
             foreach (Tooth team in teeth)
             {
-                List<ToothPart> allPartsByType = team.GetAllPartsByType(ToothPartType.Connector);
+                List<ToothPart> connectors = team.GetAllPartsByType(ToothPartType.Connector);
                 // On unmerged designs, connectors that may join their teeth through gingiva alone
-                // are collected in list and skipped. This covers the tooth's mesial connector and,
+                // are collected in gingivaOnlyConnectors and skipped. This covers the tooth's mesial connector and,
                 // when the tooth connects distally, the distal neighbour's mesial connector. The
                 // list grows across the loop, so a connector skipped for one tooth stays skipped
                 // for later teeth.
@@ -613,18 +608,18 @@ namespace DentalProcessors
                 {
                     if (CanMesialToothBeConnectedViaVirtualGingivaOnly(team) && team.MesialConnector != null)
                     {
-                        list.Add(team.MesialConnector);
+                        gingivaOnlyConnectors.Add(team.MesialConnector);
                     }
 
                     if (team.ConnectToDistalNeighbor && team.DistalNeighbor != null && CanMesialToothBeConnectedViaVirtualGingivaOnly(team.DistalNeighbor) && team.DistalNeighbor.MesialConnector != null)
                     {
-                        list.Add(team.DistalNeighbor.MesialConnector);
+                        gingivaOnlyConnectors.Add(team.DistalNeighbor.MesialConnector);
                     }
                 }
 
-                foreach (ToothPart item in allPartsByType)
+                foreach (ToothPart connector in connectors)
                 {
-                    if (list.Contains(item))
+                    if (gingivaOnlyConnectors.Contains(connector))
                     {
                         continue;
                     }
@@ -634,7 +629,7 @@ namespace DentalProcessors
                         // A part of type Connector that is not a ConnectorPart throws
                         // InvalidCastException here. The catch below ignores it, so that part is
                         // skipped. Connectors marked for deletion are skipped as well.
-                        ConnectorPart connectorPart = (ConnectorPart)item;
+                        ConnectorPart connectorPart = (ConnectorPart)connector;
                         if (connectorPart != null && connectorPart.ConnectorMarkedForDelete)
                         {
                             continue;
@@ -651,8 +646,7 @@ namespace DentalProcessors
                         }
                         else
                         {
-                            ConnectorPart.ConnectorSize connectorSize2 = (connectorPart.IsToothToTooth ? connectorPart.ConnectorSizeReachedOnLastCalculation : connectorPart.CalculateThickness(false));
-                            connectorSize = connectorSize2;
+                            connectorSize = (connectorPart.IsToothToTooth ? connectorPart.ConnectorSizeReachedOnLastCalculation : connectorPart.CalculateThickness(false));
                         }
 
                         // The measured minimum plus the tolerance must reach the minimum stored on
@@ -660,51 +654,48 @@ namespace DentalProcessors
                         // 0.1 and minimum 6.0 give 5.9 < 6.0, so Bridge_AreaMaximum is reported.
                         // If the stored minimum is NaN, the comparison is false and nothing is
                         // reported.
-                        double value = Config.ApplicationSettings.BridgeConstraintMeasurementTolerance;
+                        double tolerance = Config.ApplicationSettings.BridgeConstraintMeasurementTolerance;
                         Tooth tooth = connectorPart.Tooth1;
                         double minArea = connectorSize.minArea;
-                        double num = minArea + value;
-                        double constructionParamMinimum = tooth.GetConstructionParamMinimum(ConstructionParam.Bridge_AreaMaximum);
-                        if (num < constructionParamMinimum)
+                        double toleratedArea = minArea + tolerance;
+                        double requiredArea = tooth.GetConstructionParamMinimum(ConstructionParam.Bridge_AreaMaximum);
+                        if (toleratedArea < requiredArea)
                         {
                             ((List<ConstructionParam>)constructionParamCollection).Add(ConstructionParam.Bridge_AreaMaximum);
                         }
 
                         tooth = connectorPart.Tooth1;
                         double minHeight = connectorSize.minHeight;
-                        double num2 = minHeight + value;
-                        double constructionParamMinimum2 = tooth.GetConstructionParamMinimum(ConstructionParam.Bridge_HeightMaximum);
-                        if (num2 < constructionParamMinimum2)
+                        double toleratedHeight = minHeight + tolerance;
+                        double requiredHeight = tooth.GetConstructionParamMinimum(ConstructionParam.Bridge_HeightMaximum);
+                        if (toleratedHeight < requiredHeight)
                         {
                             ((List<ConstructionParam>)constructionParamCollection).Add(ConstructionParam.Bridge_HeightMaximum);
                         }
 
                         tooth = connectorPart.Tooth1;
                         double minWidth = connectorSize.minWidth;
-                        double num3 = minWidth + value;
-                        double constructionParamMinimum3 = tooth.GetConstructionParamMinimum(ConstructionParam.Bridge_WidthMaximum);
-                        if (num3 < constructionParamMinimum3)
+                        double toleratedWidth = minWidth + tolerance;
+                        double requiredWidth = tooth.GetConstructionParamMinimum(ConstructionParam.Bridge_WidthMaximum);
+                        if (toleratedWidth < requiredWidth)
                         {
                             ((List<ConstructionParam>)constructionParamCollection).Add(ConstructionParam.Bridge_WidthMaximum);
                         }
 
                         // Only connectors with at least one violation are added, and only the
                         // first time they are met.
-                        if (!dictionary.ContainsKey(connectorPart) && ((List<ConstructionParam>)constructionParamCollection).Count > 0)
+                        if (!violationsByConnector.ContainsKey(connectorPart) && ((List<ConstructionParam>)constructionParamCollection).Count > 0)
                         {
-                            dictionary.Add(connectorPart, constructionParamCollection);
+                            violationsByConnector.Add(connectorPart, constructionParamCollection);
                         }
 
                         // The raw measured values, without the tolerance, are appended for every
                         // checked connector, not just for the failing ones.
                         if (Config.ApplicationSettings.SaveDataForChairSideBridgeConstraintsTest && bridgeConstraintsData != null)
                         {
-                            List<double> areaValues = bridgeConstraintsData.AreaValues;
-                            areaValues.Add(minArea);
-                            List<double> widthValues = bridgeConstraintsData.WidthValues;
-                            widthValues.Add(minWidth);
-                            List<double> heightValues = bridgeConstraintsData.HeightValues;
-                            heightValues.Add(minHeight);
+                            bridgeConstraintsData.AreaValues.Add(minArea);
+                            bridgeConstraintsData.WidthValues.Add(minWidth);
+                            bridgeConstraintsData.HeightValues.Add(minHeight);
                         }
                     }
                     catch (InvalidCastException)
@@ -713,7 +704,7 @@ namespace DentalProcessors
                 }
             }
 
-            return dictionary;
+            return violationsByConnector;
         }
 
         /// <summary>
@@ -721,32 +712,32 @@ namespace DentalProcessors
         /// </summary>
         public static List<Tooth> FindTeethWithConnectorConstraintsConnectedTo(List<Tooth> teeth)
         {
-            List<Tooth> list = new List<Tooth>();
+            List<Tooth> constrainedTeeth = new List<Tooth>();
             // A tooth is added at most once, and the output keeps the input order. It qualifies in
             // two ways: the size-and-length warning setting is on and any listed parameter has a
             // non-NaN value on it, or its implant configuration defines any bridge extension or
             // bridge length limit.
-            List<ConstructionParam> list2 = new List<ConstructionParam>();
-            list2.Add(ConstructionParam.Bridge_LengthDistalExtensionMinimum);
-            list2.Add(ConstructionParam.Bridge_LengthMinimum);
-            list2.Add(ConstructionParam.ImplantLibraryConstraint_LengthFreehangingBridgeConnector);
-            list2.Add(ConstructionParam.ImplantLibraryConstraint_AreaFreehangingBridgeConnector);
-            list2.Add(ConstructionParam.ImplantLibraryConstraint_WidthFreehangingBridgeConnector);
-            list2.Add(ConstructionParam.ImplantLibraryConstraint_HeightFreehangingBridgeConnector);
-            list2.Add(ConstructionParam.ImplantLibraryConstraint_LengthExtensionBridge);
-            list2.Add(ConstructionParam.ImplantLibraryConstraint_AreaExtensionBridge);
-            list2.Add(ConstructionParam.ImplantLibraryConstraint_WidthExtensionBridge);
-            list2.Add(ConstructionParam.ImplantLibraryConstraint_HeightExtensionBridge);
+            List<ConstructionParam> checkedParams = new List<ConstructionParam>();
+            checkedParams.Add(ConstructionParam.Bridge_LengthDistalExtensionMinimum);
+            checkedParams.Add(ConstructionParam.Bridge_LengthMinimum);
+            checkedParams.Add(ConstructionParam.ImplantLibraryConstraint_LengthFreehangingBridgeConnector);
+            checkedParams.Add(ConstructionParam.ImplantLibraryConstraint_AreaFreehangingBridgeConnector);
+            checkedParams.Add(ConstructionParam.ImplantLibraryConstraint_WidthFreehangingBridgeConnector);
+            checkedParams.Add(ConstructionParam.ImplantLibraryConstraint_HeightFreehangingBridgeConnector);
+            checkedParams.Add(ConstructionParam.ImplantLibraryConstraint_LengthExtensionBridge);
+            checkedParams.Add(ConstructionParam.ImplantLibraryConstraint_AreaExtensionBridge);
+            checkedParams.Add(ConstructionParam.ImplantLibraryConstraint_WidthExtensionBridge);
+            checkedParams.Add(ConstructionParam.ImplantLibraryConstraint_HeightExtensionBridge);
             foreach (Tooth team in teeth)
             {
                 if (Config.ApplicationSettings.BridgeConnectorSizeAndArcLengthWarning)
                 {
-                    foreach (ConstructionParam item in list2)
+                    foreach (ConstructionParam param in checkedParams)
                     {
-                        double constructionParam = team.GetConstructionParam(item, false);
-                        if (!double.IsNaN(constructionParam) && !list.Contains(team))
+                        double constructionParam = team.GetConstructionParam(param, false);
+                        if (!double.IsNaN(constructionParam) && !constrainedTeeth.Contains(team))
                         {
-                            list.Add(team);
+                            constrainedTeeth.Add(team);
                             break;
                         }
                     }
@@ -762,14 +753,14 @@ namespace DentalProcessors
 
                 if (implantConfig.SelectedBridgeExtensionLengthLimit.HasValue || team.ImplantConfig.SelectedBridgeExtensionLengthSingleUnitLimit.HasValue || team.ImplantConfig.SelectedBridgeLengthLimit.HasValue || team.ImplantConfig.SelectedBridgeLengthOverallLimit.HasValue)
                 {
-                    if (!list.Contains(team))
+                    if (!constrainedTeeth.Contains(team))
                     {
-                        list.Add(team);
+                        constrainedTeeth.Add(team);
                     }
                 }
             }
 
-            return list;
+            return constrainedTeeth;
         }
 
         /// <summary>
@@ -784,27 +775,27 @@ namespace DentalProcessors
         {
             if (teeth != null && teeth.Count != 0)
             {
-                List<ToothList> list = new List<ToothList>();
+                List<ToothList> bridges = new List<ToothList>();
                 ToothList toothList = new ToothList();
                 ToothSorter.SortTeethAlongJaw(teeth);
-                foreach (Tooth item in teeth)
+                foreach (Tooth tooth in teeth)
                 {
-                    bool connected = item.ConnectedToMesialNeighborByExistingConstruction != null || ToothConnectedToMesialNeighborByGingiva(item, true);
+                    bool connected = tooth.ConnectedToMesialNeighborByExistingConstruction != null || ToothConnectedToMesialNeighborByGingiva(tooth, true);
                     if (connected)
                     {
-                        if (!toothList.Contains(item))
+                        if (!toothList.Contains(tooth))
                         {
-                            toothList.Add(item);
+                            toothList.Add(tooth);
                         }
 
-                        if (!toothList.Contains(item.MesialNeighbor))
+                        if (!toothList.Contains(tooth.MesialNeighbor))
                         {
-                            toothList.Add(item.MesialNeighbor);
+                            toothList.Add(tooth.MesialNeighbor);
                         }
 
                         // A linked last tooth falls through to the closing step, so the final run
                         // is stored before the loop ends.
-                        if (!((object)item).Equals((object)teeth[teeth.Count - 1]))
+                        if (!tooth.Equals(teeth[teeth.Count - 1]))
                         {
                             continue;
                         }
@@ -813,12 +804,12 @@ namespace DentalProcessors
                     if (toothList.Count > 0)
                     {
                         ToothSorter.SortTeethAlongJaw(toothList);
-                        list.Add(toothList);
+                        bridges.Add(toothList);
                         toothList = new ToothList();
                     }
                 }
 
-                return list;
+                return bridges;
             }
 
             return new List<ToothList>();
@@ -833,27 +824,27 @@ namespace DentalProcessors
         {
             // For each bridge, errors are collected per tooth. The bridge is added to the result
             // only when at least one error was found.
-            Dictionary<BridgeWithLength, List<KeyValuePair<Tooth, ConnectorConstraintError>>> dictionary = new Dictionary<BridgeWithLength, List<KeyValuePair<Tooth, ConnectorConstraintError>>>();
+            Dictionary<BridgeWithLength, List<KeyValuePair<Tooth, ConnectorConstraintError>>> errorsByBridge = new Dictionary<BridgeWithLength, List<KeyValuePair<Tooth, ConnectorConstraintError>>>();
             foreach (BridgeWithLength bwl in bwls)
             {
-                List<KeyValuePair<Tooth, ConnectorConstraintError>> list = new List<KeyValuePair<Tooth, ConnectorConstraintError>>();
-                List<Tooth> list2 = bwl.bridge;
+                List<KeyValuePair<Tooth, ConnectorConstraintError>> errors = new List<KeyValuePair<Tooth, ConnectorConstraintError>>();
+                List<Tooth> bridgeTeeth = bwl.bridge;
                 double constraint = bwl.length;
-                double value = Config.ApplicationSettings.BridgeConstraintMeasurementTolerance;
+                double tolerance = Config.ApplicationSettings.BridgeConstraintMeasurementTolerance;
                 BridgeType bridgetype = bwl.bridgetype;
                 // Pillars are appended to bwl.bridge itself, so the caller's BridgeWithLength
                 // keeps them in its bridge list afterwards.
                 foreach (Tooth pillar in bwl.pillars)
                 {
-                    if (!list2.Contains(pillar))
+                    if (!bridgeTeeth.Contains(pillar))
                     {
-                        list2.Add(pillar);
+                        bridgeTeeth.Add(pillar);
                     }
                 }
 
-                if (list2 != null)
+                if (bridgeTeeth != null)
                 {
-                    foreach (Tooth tooth in list2)
+                    foreach (Tooth tooth in bridgeTeeth)
                     {
                         // The Bridge_LengthMinimum and Bridge_LengthDistalExtensionMinimum values
                         // are compared as upper limits. An error with max true is raised when the
@@ -862,16 +853,14 @@ namespace DentalProcessors
                         // makes the comparison false, so no error is raised.
                         if (bridgetype == BridgeType.FreehangingBridge)
                         {
-                            if (constraint - value > tooth.GetConstructionParam(ConstructionParam.Bridge_LengthMinimum, false))
+                            if (constraint - tolerance > tooth.GetConstructionParam(ConstructionParam.Bridge_LengthMinimum, false))
                             {
-                                KeyValuePair<Tooth, ConnectorConstraintError> item = new KeyValuePair<Tooth, ConnectorConstraintError>(tooth, new ConnectorConstraintError(ConstructionParam.Bridge_LengthMinimum, max: true, null, tooth.GetConstructionParam(ConstructionParam.Bridge_LengthMinimum, false)));
-                                list.Add(item);
+                                errors.Add(new KeyValuePair<Tooth, ConnectorConstraintError>(tooth, new ConnectorConstraintError(ConstructionParam.Bridge_LengthMinimum, max: true, null, tooth.GetConstructionParam(ConstructionParam.Bridge_LengthMinimum, false))));
                             }
                         }
-                        else if (bridgetype == BridgeType.ExtensionBridge && constraint - value > tooth.GetConstructionParam(ConstructionParam.Bridge_LengthDistalExtensionMinimum, false))
+                        else if (bridgetype == BridgeType.ExtensionBridge && constraint - tolerance > tooth.GetConstructionParam(ConstructionParam.Bridge_LengthDistalExtensionMinimum, false))
                         {
-                            KeyValuePair<Tooth, ConnectorConstraintError> item3 = new KeyValuePair<Tooth, ConnectorConstraintError>(tooth, new ConnectorConstraintError(ConstructionParam.Bridge_LengthDistalExtensionMinimum, max: true, null, tooth.GetConstructionParam(ConstructionParam.Bridge_LengthDistalExtensionMinimum, false)));
-                            list.Add(item3);
+                            errors.Add(new KeyValuePair<Tooth, ConnectorConstraintError>(tooth, new ConnectorConstraintError(ConstructionParam.Bridge_LengthDistalExtensionMinimum, max: true, null, tooth.GetConstructionParam(ConstructionParam.Bridge_LengthDistalExtensionMinimum, false))));
                         }
 
                         if (tooth.ImplantConfig != null)
@@ -883,9 +872,9 @@ namespace DentalProcessors
                             if (bridgetype == BridgeType.ExtensionBridge)
                             {
                                 bwl.single_unit = true;
-                                foreach (BridgeWithLength item4 in bwls)
+                                foreach (BridgeWithLength otherBridge in bwls)
                                 {
-                                    if (item4.bridgetype == BridgeType.FreehangingBridge && item4.pillars.Contains(tooth))
+                                    if (otherBridge.bridgetype == BridgeType.FreehangingBridge && otherBridge.pillars.Contains(tooth))
                                     {
                                         bwl.single_unit = false;
                                         break;
@@ -912,18 +901,16 @@ namespace DentalProcessors
                                 // The tolerance is applied on both sides. The length minus the
                                 // tolerance must exceed Max, or the length plus the tolerance must
                                 // fall below Min, for a violation to be reported.
-                                if (minMaxDoubleNullable.Max.HasValue && constraint - value > minMaxDoubleNullable.Max.Value)
+                                if (minMaxDoubleNullable.Max.HasValue && constraint - tolerance > minMaxDoubleNullable.Max.Value)
                                 {
                                     string ilsconstraint = ((!bwl.single_unit) ? "BridgeExtensionLengthLimit" : "BridgeExtensionLengthSingleUnitLimit");
-                                    KeyValuePair<Tooth, ConnectorConstraintError> item5 = new KeyValuePair<Tooth, ConnectorConstraintError>(tooth, new ConnectorConstraintError(null, max: true, ilsconstraint, minMaxDoubleNullable.Max.Value));
-                                    list.Add(item5);
+                                    errors.Add(new KeyValuePair<Tooth, ConnectorConstraintError>(tooth, new ConnectorConstraintError(null, max: true, ilsconstraint, minMaxDoubleNullable.Max.Value)));
                                 }
 
-                                if (minMaxDoubleNullable.Min.HasValue && value + constraint < minMaxDoubleNullable.Min.Value)
+                                if (minMaxDoubleNullable.Min.HasValue && tolerance + constraint < minMaxDoubleNullable.Min.Value)
                                 {
-                                    string ilsconstraint2 = ((!bwl.single_unit) ? "BridgeExtensionLengthLimit" : "BridgeExtensionLengthSingleUnitLimit");
-                                    KeyValuePair<Tooth, ConnectorConstraintError> item6 = new KeyValuePair<Tooth, ConnectorConstraintError>(tooth, new ConnectorConstraintError(null, max: false, ilsconstraint2, minMaxDoubleNullable.Min.Value));
-                                    list.Add(item6);
+                                    string ilsconstraint = ((!bwl.single_unit) ? "BridgeExtensionLengthLimit" : "BridgeExtensionLengthSingleUnitLimit");
+                                    errors.Add(new KeyValuePair<Tooth, ConnectorConstraintError>(tooth, new ConnectorConstraintError(null, max: false, ilsconstraint, minMaxDoubleNullable.Min.Value)));
                                 }
                             }
 
@@ -933,25 +920,23 @@ namespace DentalProcessors
                             // value 0 is added.
                             if (tooth.ImplantConfig.SelectedBridgeLengthLimit.HasValue && bridgetype == BridgeType.FreehangingBridge)
                             {
-                                MinMaxDoubleNullable value2 = tooth.ImplantConfig.SelectedBridgeLengthLimit.Value;
-                                if (constraint - value > value2.Max.GetValueOrDefault())
+                                MinMaxDoubleNullable bridgeLengthLimit = tooth.ImplantConfig.SelectedBridgeLengthLimit.Value;
+                                if (constraint - tolerance > bridgeLengthLimit.Max.GetValueOrDefault())
                                 {
-                                    MinMaxDoubleNullable value3 = tooth.ImplantConfig.SelectedBridgeLengthLimit.Value;
-                                    string ilsconstraint3 = "BridgeLengthLimit";
-                                    KeyValuePair<Tooth, ConnectorConstraintError> item7 = new KeyValuePair<Tooth, ConnectorConstraintError>(tooth, new ConnectorConstraintError(null, max: true, ilsconstraint3, value3.Max.GetValueOrDefault()));
-                                    list.Add(item7);
+                                    MinMaxDoubleNullable reportedLengthLimit = tooth.ImplantConfig.SelectedBridgeLengthLimit.Value;
+                                    string ilsconstraint = "BridgeLengthLimit";
+                                    errors.Add(new KeyValuePair<Tooth, ConnectorConstraintError>(tooth, new ConnectorConstraintError(null, max: true, ilsconstraint, reportedLengthLimit.Max.GetValueOrDefault())));
                                 }
                             }
 
                             if (tooth.ImplantConfig.SelectedBridgeLengthLimit.HasValue && bridgetype == BridgeType.FreehangingBridge)
                             {
-                                MinMaxDoubleNullable value4 = tooth.ImplantConfig.SelectedBridgeLengthLimit.Value;
-                                if (value + constraint < value4.Min.GetValueOrDefault())
+                                MinMaxDoubleNullable bridgeLengthLimit = tooth.ImplantConfig.SelectedBridgeLengthLimit.Value;
+                                if (tolerance + constraint < bridgeLengthLimit.Min.GetValueOrDefault())
                                 {
-                                    MinMaxDoubleNullable value5 = tooth.ImplantConfig.SelectedBridgeLengthLimit.Value;
-                                    string ilsconstraint4 = "BridgeLengthLimit";
-                                    KeyValuePair<Tooth, ConnectorConstraintError> item8 = new KeyValuePair<Tooth, ConnectorConstraintError>(tooth, new ConnectorConstraintError(null, max: false, ilsconstraint4, value5.Min.GetValueOrDefault()));
-                                    list.Add(item8);
+                                    MinMaxDoubleNullable reportedLengthLimit = tooth.ImplantConfig.SelectedBridgeLengthLimit.Value;
+                                    string ilsconstraint = "BridgeLengthLimit";
+                                    errors.Add(new KeyValuePair<Tooth, ConnectorConstraintError>(tooth, new ConnectorConstraintError(null, max: false, ilsconstraint, reportedLengthLimit.Min.GetValueOrDefault())));
                                 }
                             }
 
@@ -959,38 +944,36 @@ namespace DentalProcessors
                             // tolerance handling and the same 0 defaults as above.
                             if (tooth.ImplantConfig.SelectedBridgeLengthOverallLimit.HasValue && bridgetype == BridgeType.FullBridge)
                             {
-                                MinMaxDoubleNullable value6 = tooth.ImplantConfig.SelectedBridgeLengthOverallLimit.Value;
-                                if (constraint - value > value6.Max.GetValueOrDefault())
+                                MinMaxDoubleNullable overallLengthLimit = tooth.ImplantConfig.SelectedBridgeLengthOverallLimit.Value;
+                                if (constraint - tolerance > overallLengthLimit.Max.GetValueOrDefault())
                                 {
-                                    MinMaxDoubleNullable value7 = tooth.ImplantConfig.SelectedBridgeLengthOverallLimit.Value;
-                                    string ilsconstraint5 = "BridgeLengthOverallLimit";
-                                    KeyValuePair<Tooth, ConnectorConstraintError> item9 = new KeyValuePair<Tooth, ConnectorConstraintError>(tooth, new ConnectorConstraintError(null, max: true, ilsconstraint5, value7.Max.GetValueOrDefault()));
-                                    list.Add(item9);
+                                    MinMaxDoubleNullable reportedOverallLimit = tooth.ImplantConfig.SelectedBridgeLengthOverallLimit.Value;
+                                    string ilsconstraint = "BridgeLengthOverallLimit";
+                                    errors.Add(new KeyValuePair<Tooth, ConnectorConstraintError>(tooth, new ConnectorConstraintError(null, max: true, ilsconstraint, reportedOverallLimit.Max.GetValueOrDefault())));
                                 }
                             }
 
                             if (tooth.ImplantConfig.SelectedBridgeLengthOverallLimit.HasValue && bridgetype == BridgeType.FullBridge)
                             {
-                                MinMaxDoubleNullable value8 = tooth.ImplantConfig.SelectedBridgeLengthOverallLimit.Value;
-                                if (value + constraint < value8.Min.GetValueOrDefault())
+                                MinMaxDoubleNullable overallLengthLimit = tooth.ImplantConfig.SelectedBridgeLengthOverallLimit.Value;
+                                if (tolerance + constraint < overallLengthLimit.Min.GetValueOrDefault())
                                 {
-                                    MinMaxDoubleNullable value9 = tooth.ImplantConfig.SelectedBridgeLengthOverallLimit.Value;
-                                    string ilsconstraint6 = "BridgeLengthOverallLimit";
-                                    KeyValuePair<Tooth, ConnectorConstraintError> item10 = new KeyValuePair<Tooth, ConnectorConstraintError>(tooth, new ConnectorConstraintError(null, max: false, ilsconstraint6, value9.Min.GetValueOrDefault()));
-                                    list.Add(item10);
+                                    MinMaxDoubleNullable reportedOverallLimit = tooth.ImplantConfig.SelectedBridgeLengthOverallLimit.Value;
+                                    string ilsconstraint = "BridgeLengthOverallLimit";
+                                    errors.Add(new KeyValuePair<Tooth, ConnectorConstraintError>(tooth, new ConnectorConstraintError(null, max: false, ilsconstraint, reportedOverallLimit.Min.GetValueOrDefault())));
                                 }
                             }
                         }
                     }
                 }
 
-                if (list.Count > 0)
+                if (errors.Count > 0)
                 {
-                    dictionary.Add(bwl, list);
+                    errorsByBridge.Add(bwl, errors);
                 }
             }
 
-            return dictionary;
+            return errorsByBridge;
         }
 
         /// <summary>
@@ -1007,37 +990,37 @@ namespace DentalProcessors
 
             // The tooth numbers of all flagged bridges are joined into one string for the message,
             // separated by a comma and a space. No separator is added after the last entry.
-            List<ToothList> list = CheckBridgeInsertionDirectionForMilling(teeth);
-            if (list.Count > 0)
+            List<ToothList> bridgesWithDifferentDirections = CheckBridgeInsertionDirectionForMilling(teeth);
+            if (bridgesWithDifferentDirections.Count > 0)
             {
-                string text = "";
-                foreach (ToothList item in list)
+                string bridgeNumbers = "";
+                foreach (ToothList bridge in bridgesWithDifferentDirections)
                 {
-                    text += item.ToothNumbersForDisplay(true);
-                    if (!((object)item).Equals((object)list[list.Count - 1]))
+                    bridgeNumbers += bridge.ToothNumbersForDisplay(true);
+                    if (!bridge.Equals(bridgesWithDifferentDirections[bridgesWithDifferentDirections.Count - 1]))
                     {
-                        text += ", ";
+                        bridgeNumbers += ", ";
                     }
                 }
 
                 // Two choices are offered, proceed and cancel, each with a translated title,
-                // message and icon. A result of 1, the position of the cancel entry in list2,
+                // message and icon. A result of 1, the position of the cancel entry in choices,
                 // makes the method return false; any other result proceeds.
-                List<MultiMessageBoxItemData> list2 = new List<MultiMessageBoxItemData>();
+                List<MultiMessageBoxItemData> choices = new List<MultiMessageBoxItemData>();
                 string imageKey = "Ok.Icon";
                 string key = "BridgeConstraints.AxisMillingBridgeWithDifferentDirections.ProceedAnyway.Message";
                 string key2 = "BridgeConstraints.AxisMillingBridgeWithDifferentDirections.ProceedAnyway.Title";
-                list2.Add(new MultiMessageBoxItemData(ConfigBase.Translation[key2], ConfigBase.Translation[key], (ImageSource)ConfigBase.Icon[imageKey]));
+                choices.Add(new MultiMessageBoxItemData(ConfigBase.Translation[key2], ConfigBase.Translation[key], (ImageSource)ConfigBase.Icon[imageKey]));
                 string imageKey2 = "Cancel.Icon";
                 string key3 = "BridgeConstraints.AxisMillingBridgeWithDifferentDirections.Cancel.Message";
                 string key4 = "BridgeConstraints.AxisMillingBridgeWithDifferentDirections.Cancel.Title";
-                list2.Add(new MultiMessageBoxItemData(ConfigBase.Translation[key4], ConfigBase.Translation[key3], (ImageSource)ConfigBase.Icon[imageKey2]));
-                string value = ConfigBase.Translation.StringFormat("BridgeConstraints.AxisMillingBridgeWithDifferentDirections.Message", new object[1]
+                choices.Add(new MultiMessageBoxItemData(ConfigBase.Translation[key4], ConfigBase.Translation[key3], (ImageSource)ConfigBase.Icon[imageKey2]));
+                string message = ConfigBase.Translation.StringFormat("BridgeConstraints.AxisMillingBridgeWithDifferentDirections.Message", new object[1]
                 {
-                text
+                bridgeNumbers
                 });
                 string key5 = "BridgeConstraints.AxisMillingBridgeWithDifferentDirections.Title";
-                if (MultiMessageBox.Show(ConfigBase.Translation[key5], value, list2) == 1)
+                if (MultiMessageBox.Show(ConfigBase.Translation[key5], message, choices) == 1)
                 {
                     return false;
                 }
@@ -1052,26 +1035,26 @@ namespace DentalProcessors
         /// </summary>
         public static List<Tooth> FindTeethWithBridgeUnitConstraintsConnectedTo(List<Tooth> teeth)
         {
-            List<Tooth> list = new List<Tooth>();
-            List<ConstructionParam> list2 = new List<ConstructionParam>();
-            list2.Add(ConstructionParam.ImplantLibraryConstraint_UnitCountFreehangingBridge);
-            list2.Add(ConstructionParam.ImplantLibraryConstraint_UnitCountExtensionBridge);
-            list2.Add(ConstructionParam.ImplantLibraryConstraint_UnitCountBuilding);
-            list2.Add(ConstructionParam.ImplantLibraryConstraint_UnitCountPontics);
+            List<Tooth> constrainedTeeth = new List<Tooth>();
+            List<ConstructionParam> unitCountParams = new List<ConstructionParam>();
+            unitCountParams.Add(ConstructionParam.ImplantLibraryConstraint_UnitCountFreehangingBridge);
+            unitCountParams.Add(ConstructionParam.ImplantLibraryConstraint_UnitCountExtensionBridge);
+            unitCountParams.Add(ConstructionParam.ImplantLibraryConstraint_UnitCountBuilding);
+            unitCountParams.Add(ConstructionParam.ImplantLibraryConstraint_UnitCountPontics);
             foreach (Tooth team in teeth)
             {
-                foreach (ConstructionParam item in list2)
+                foreach (ConstructionParam param in unitCountParams)
                 {
-                    double constructionParam = team.GetConstructionParam(item, false);
-                    if (!double.IsNaN(constructionParam) && !list.Contains(team))
+                    double constructionParam = team.GetConstructionParam(param, false);
+                    if (!double.IsNaN(constructionParam) && !constrainedTeeth.Contains(team))
                     {
-                        list.Add(team);
+                        constrainedTeeth.Add(team);
                         break;
                     }
                 }
             }
 
-            return list;
+            return constrainedTeeth;
         }
 
         /// <summary>
@@ -1082,7 +1065,7 @@ namespace DentalProcessors
             // Groups the teeth into bridges first, then splits each bridge into segments with
             // connectors taken into account.
             List<ToothList> bridges = FindBridgesJoinedByVirtualGingivaOrConnectors(teethtocheck);
-            List<KeyValuePair<List<Tooth>, ConnectorConstraintError>> list = new List<KeyValuePair<List<Tooth>, ConnectorConstraintError>>();
+            List<KeyValuePair<List<Tooth>, ConnectorConstraintError>> errors = new List<KeyValuePair<List<Tooth>, ConnectorConstraintError>>();
             foreach (ToothList bridge in bridges)
             {
                 List<KeyValuePair<List<Tooth>, BridgeType>> segments = new List<KeyValuePair<List<Tooth>, BridgeType>>();
@@ -1112,7 +1095,7 @@ namespace DentalProcessors
                         double unitCount = units.Count;
                         if (unitCount > freehangingLimit.GetValueOrDefault())
                         {
-                            list.Add(new KeyValuePair<List<Tooth>, ConnectorConstraintError>(units, new ConnectorConstraintError(ConstructionParam.ImplantLibraryConstraint_UnitCountFreehangingBridge, true, null, freehangingLimit.GetValueOrDefault())));
+                            errors.Add(new KeyValuePair<List<Tooth>, ConnectorConstraintError>(units, new ConnectorConstraintError(ConstructionParam.ImplantLibraryConstraint_UnitCountFreehangingBridge, true, null, freehangingLimit.GetValueOrDefault())));
                         }
                     }
 
@@ -1121,7 +1104,7 @@ namespace DentalProcessors
                         double unitCount2 = units.Count;
                         if (unitCount2 > extensionLimit.GetValueOrDefault())
                         {
-                            list.Add(new KeyValuePair<List<Tooth>, ConnectorConstraintError>(units, new ConnectorConstraintError(ConstructionParam.ImplantLibraryConstraint_UnitCountExtensionBridge, true, null, extensionLimit.GetValueOrDefault())));
+                            errors.Add(new KeyValuePair<List<Tooth>, ConnectorConstraintError>(units, new ConnectorConstraintError(ConstructionParam.ImplantLibraryConstraint_UnitCountExtensionBridge, true, null, extensionLimit.GetValueOrDefault())));
                         }
                     }
                 }
@@ -1134,12 +1117,12 @@ namespace DentalProcessors
                     double toothCount = bridge.Count;
                     if (toothCount > buildingLimit.GetValueOrDefault())
                     {
-                        list.Add(new KeyValuePair<List<Tooth>, ConnectorConstraintError>(bridge, new ConnectorConstraintError(ConstructionParam.ImplantLibraryConstraint_UnitCountBuilding, true, null, buildingLimit.GetValueOrDefault())));
+                        errors.Add(new KeyValuePair<List<Tooth>, ConnectorConstraintError>(bridge, new ConnectorConstraintError(ConstructionParam.ImplantLibraryConstraint_UnitCountBuilding, true, null, buildingLimit.GetValueOrDefault())));
                     }
                 }
             }
 
-            return list;
+            return errors;
         }
 
         /// <summary>
@@ -1167,7 +1150,7 @@ namespace DentalProcessors
                     m_ExistingConnector = new List<ConnectorPart>();
                 }
 
-                List<ToothPart> list = new List<ToothPart>();
+                List<ToothPart> newConnectors = new List<ToothPart>();
                 // Connectors not yet in m_ExistingConnector are gathered for the shared data
                 // backup below. With overWriteExistingBackup false, known connectors are skipped.
                 // Otherwise their metadata step runs again and they are recorded again.
@@ -1175,7 +1158,7 @@ namespace DentalProcessors
                 {
                     if (!m_ExistingConnector.Contains(applicableConnector))
                     {
-                        list.Add(applicableConnector);
+                        newConnectors.Add(applicableConnector);
                     }
 
                     if (!overWriteExistingBackup && m_ExistingConnector.Contains(applicableConnector))
@@ -1199,9 +1182,9 @@ namespace DentalProcessors
 
                 // The new connectors go to a single call together, which is made only when there
                 // is at least one.
-                if (list.Count > 0)
+                if (newConnectors.Count > 0)
                 {
-                    ToothPart.Backup_StoreData_And_Synchronize_With_New_Backup_For_All_If_Required(list);
+                    ToothPart.Backup_StoreData_And_Synchronize_With_New_Backup_For_All_If_Required(newConnectors);
                 }
             }
 
@@ -1271,7 +1254,7 @@ namespace DentalProcessors
             // Errors from the previous run are cleared before the per-tooth work starts.
             partsWithToothToToothError.Clear();
             ProcessorExceptionReset();
-            List<Tooth> list = new List<Tooth>();
+            List<Tooth> teethToUpdate = new List<Tooth>();
             // Connectors that are not tooth-to-tooth are updated per tooth. Each contributes its
             // representative tooth from GetToothThatIsUsedForUpdateConnectors, or Tooth1 and
             // Tooth2 when none is found, and no tooth is listed twice. Tooth-to-tooth connectors
@@ -1284,21 +1267,21 @@ namespace DentalProcessors
                     Tooth toothThatIsUsedForUpdateConnectors = GetToothThatIsUsedForUpdateConnectors(connector);
                     if (toothThatIsUsedForUpdateConnectors != null)
                     {
-                        if (!list.Contains(toothThatIsUsedForUpdateConnectors))
+                        if (!teethToUpdate.Contains(toothThatIsUsedForUpdateConnectors))
                         {
-                            list.Add(toothThatIsUsedForUpdateConnectors);
+                            teethToUpdate.Add(toothThatIsUsedForUpdateConnectors);
                         }
                     }
                     else
                     {
-                        if (!list.Contains(connector.Tooth1))
+                        if (!teethToUpdate.Contains(connector.Tooth1))
                         {
-                            list.Add(connector.Tooth1);
+                            teethToUpdate.Add(connector.Tooth1);
                         }
 
-                        if (!list.Contains(connector.Tooth2))
+                        if (!teethToUpdate.Contains(connector.Tooth2))
                         {
-                            list.Add(connector.Tooth2);
+                            teethToUpdate.Add(connector.Tooth2);
                         }
                     }
 
@@ -1321,7 +1304,7 @@ namespace DentalProcessors
             // LaunchUpdateActionForTooth runs once per collected tooth. An error stored in
             // ProcessorException during the run is thrown here once RunOnObjects returns.
             ParameterizedThreadStart workerCode = LaunchUpdateActionForTooth;
-            IProcessor.RunOnObjects(list, workerCode, maxThreads);
+            IProcessor.RunOnObjects(teethToUpdate, workerCode, maxThreads);
             if (ProcessorException != null && ProcessorException.Error)
             {
                 throw ProcessorException;
@@ -1354,52 +1337,52 @@ namespace DentalProcessors
         {
             // Fewer than two candidate teeth cannot form a connector. The empty list is returned
             // and priority is left unchanged.
-            List<Tooth> list = new List<Tooth>();
+            List<Tooth> applicableTeeth = new List<Tooth>();
             bool highPriority = true;
             if (tryTeeth.Count <= 1)
             {
                 GC.KeepAlive(this);
-                return list;
+                return applicableTeeth;
             }
 
             bool forWizard = CalculateApplicableTeethForWizard.GetValueOrDefault(false);
-            // Candidate bridges come from ToothSorter.FindBridges. list3 is the working copy of
-            // the candidates, from which whole bridges are removed. dictionary holds the per-tooth
+            // Candidate bridges come from ToothSorter.FindBridges. remainingTeeth is the working copy of
+            // the candidates, from which whole bridges are removed. plannedShrinkValues holds the per-tooth
             // value passed to IsPossiblyApplicable for anatomic teeth whose shrinking is planned.
-            List<ToothList> list2 = ToothSorter.FindBridges(tryTeeth, false);
-            List<Tooth> list3 = new List<Tooth>(tryTeeth);
-            Dictionary<Tooth, int> dictionary = new Dictionary<Tooth, int>();
-            bool flag2 = false;
-            foreach (ToothList item in list2)
+            List<ToothList> candidateBridges = ToothSorter.FindBridges(tryTeeth, false);
+            List<Tooth> remainingTeeth = new List<Tooth>(tryTeeth);
+            Dictionary<Tooth, int> plannedShrinkValues = new Dictionary<Tooth, int>();
+            bool resinToothWithoutToothSet = false;
+            foreach (ToothList bridge in candidateBridges)
             {
                 bool removeBridge = false;
-                foreach (Tooth item2 in item)
+                foreach (Tooth bridgeTooth in bridge)
                 {
                     // A bridge is dropped as a whole if any of its teeth has a crown bottom made
                     // by CrownBottomProcessor but no crown top.
-                    if (item2[ToothPartType.CrownBottom] != null && item2[ToothPartType.CrownBottom].GetProcessorsUsed(typeof(CrownBottomProcessor)) && item2[ToothPartType.CrownTop] == null)
+                    if (bridgeTooth[ToothPartType.CrownBottom] != null && bridgeTooth[ToothPartType.CrownBottom].GetProcessorsUsed(typeof(CrownBottomProcessor)) && bridgeTooth[ToothPartType.CrownTop] == null)
                     {
                         removeBridge = true;
                         break;
                     }
 
                     // In the wizard, with both total prosthesis base settings on, a resin tooth
-                    // without a prosthetic tooth set sets flag2. This later forces priority to 0
+                    // without a prosthetic tooth set sets resinToothWithoutToothSet. This later forces priority to 0
                     // without removing any teeth.
-                    if (forWizard && Config.ApplicationSettings.TotalProsthesisBridgeConnectorRequireProstheticBaseInWizardForAllTeeth && Config.ApplicationSettings.TotalProsthesisBridgeConnectorRequireProstheticBaseInWizard && item2[ToothPartType.TotalProsthesisProstheticMonoblock_ProstheticToothFromResin] != null)
+                    if (forWizard && Config.ApplicationSettings.TotalProsthesisBridgeConnectorRequireProstheticBaseInWizardForAllTeeth && Config.ApplicationSettings.TotalProsthesisBridgeConnectorRequireProstheticBaseInWizard && bridgeTooth[ToothPartType.TotalProsthesisProstheticMonoblock_ProstheticToothFromResin] != null)
                     {
-                        if (item2[ToothPartType.TotalProsthesisProstheticMonoblock_ProstheticToothSet] == null)
+                        if (bridgeTooth[ToothPartType.TotalProsthesisProstheticMonoblock_ProstheticToothSet] == null)
                         {
-                            flag2 = true;
+                            resinToothWithoutToothSet = true;
                         }
                     }
                 }
 
                 if (removeBridge)
                 {
-                    foreach (Tooth item3 in item)
+                    foreach (Tooth bridgeTooth in bridge)
                     {
-                        list3.Remove(item3);
+                        remainingTeeth.Remove(bridgeTooth);
                     }
 
                     continue;
@@ -1412,13 +1395,13 @@ namespace DentalProcessors
                 // branch that returns the planned-shrink value.
                 if (Config.ApplicationSettings.VirtualWaxupPostponeShrink && Config.ApplicationSettings.VirtualWaxupPostponeShrink_MakeConnectorsOnAnatomicTeeth)
                 {
-                    foreach (Tooth item4 in item)
+                    foreach (Tooth bridgeTooth in bridge)
                     {
-                        if (ReconstructionTypeCollection.Reduced.Contains(item4.ReconstructionType) && list3.Contains(item4) && (item4[ToothPartType.Abutment] != null || item4[ToothPartType.RetainerTooth] != null) && VirtualGingivaDesignHelper.GetDesignModeIsInWizard(item4) && item4[ToothPartType.Implant] == null && item4[ToothPartType.Preparation] == null && IsPossiblyApplicable(item4, -2) == -2)
+                        if (ReconstructionTypeCollection.Reduced.Contains(bridgeTooth.ReconstructionType) && remainingTeeth.Contains(bridgeTooth) && (bridgeTooth[ToothPartType.Abutment] != null || bridgeTooth[ToothPartType.RetainerTooth] != null) && VirtualGingivaDesignHelper.GetDesignModeIsInWizard(bridgeTooth) && bridgeTooth[ToothPartType.Implant] == null && bridgeTooth[ToothPartType.Preparation] == null && IsPossiblyApplicable(bridgeTooth, -2) == -2)
                         {
-                            foreach (Tooth item5 in item)
+                            foreach (Tooth otherTooth in bridge)
                             {
-                                dictionary[item5] = 1;
+                                plannedShrinkValues[otherTooth] = 1;
                             }
 
                             break;
@@ -1429,39 +1412,38 @@ namespace DentalProcessors
                 // Prosthetic teeth not yet valued take their value from the first reduced tooth of
                 // the bridge. A non-prosthetic reduced tooth with a stored value passes that value
                 // on, any other reduced tooth gives 0, and a bridge without reduced teeth gives 1.
-                foreach (Tooth item6 in item)
+                foreach (Tooth prostheticTooth in bridge)
                 {
-                    if (item6.ReconstructionType != ReconstructionType.Prosthetic || dictionary.ContainsKey(item6))
+                    if (prostheticTooth.ReconstructionType != ReconstructionType.Prosthetic || plannedShrinkValues.ContainsKey(prostheticTooth))
                     {
                         continue;
                     }
 
-                    bool flag4 = false;
-                    foreach (Tooth item7 in item)
+                    bool reducedToothFound = false;
+                    foreach (Tooth bridgeTooth in bridge)
                     {
-                        if (!ReconstructionTypeCollection.Reduced.Contains(item7.ReconstructionType))
+                        if (!ReconstructionTypeCollection.Reduced.Contains(bridgeTooth.ReconstructionType))
                         {
                             continue;
                         }
 
-                        if (item7.ReconstructionType != ReconstructionType.Prosthetic)
+                        if (bridgeTooth.ReconstructionType != ReconstructionType.Prosthetic)
                         {
-                            int value;
-                            if (dictionary.TryGetValue(item7, out value))
+                            int storedValue;
+                            if (plannedShrinkValues.TryGetValue(bridgeTooth, out storedValue))
                             {
-                                dictionary[item6] = value;
+                                plannedShrinkValues[prostheticTooth] = storedValue;
                                 break;
                             }
                         }
 
-                        flag4 = true;
+                        reducedToothFound = true;
                         break;
                     }
 
-                    if (!dictionary.ContainsKey(item6))
+                    if (!plannedShrinkValues.ContainsKey(prostheticTooth))
                     {
-                        int value2 = flag4 ? 0 : 1;
-                        dictionary[item6] = value2;
+                        plannedShrinkValues[prostheticTooth] = reducedToothFound ? 0 : 1;
                     }
                 }
             }
@@ -1469,25 +1451,25 @@ namespace DentalProcessors
             // Each remaining candidate is tested as the distal side of a pair with its mesial
             // neighbour. IsPossiblyApplicable results of 0 and -3 rule the tooth out, while -1
             // keeps it but lowers the priority.
-            foreach (Tooth item8 in list3)
+            foreach (Tooth candidate in remainingTeeth)
             {
-                int value3 = 0;
-                dictionary.TryGetValue(item8, out value3);
-                int num4 = IsPossiblyApplicable(item8, value3);
-                if (num4 == 0 || num4 == -3)
+                int plannedShrinkValue = 0;
+                plannedShrinkValues.TryGetValue(candidate, out plannedShrinkValue);
+                int toothApplicability = IsPossiblyApplicable(candidate, plannedShrinkValue);
+                if (toothApplicability == 0 || toothApplicability == -3)
                 {
                     continue;
                 }
 
-                Tooth tooth = item8.MesialNeighbor;
-                if (tooth == null)
+                Tooth mesialNeighbor = candidate.MesialNeighbor;
+                if (mesialNeighbor == null)
                 {
                     continue;
                 }
 
                 // In the wizard, with this setting on, a tooth with a resin or temporary thimble
                 // crown is never offered.
-                if (Config.ApplicationSettings.BridgeConnectorAlwaysLowPriorityAboveThimbleCrown && forWizard && item8[ToothPartType.ThimbleCrown_ProstheticToothFromResinTemporaryOrResin] != null)
+                if (Config.ApplicationSettings.BridgeConnectorAlwaysLowPriorityAboveThimbleCrown && forWizard && candidate[ToothPartType.ThimbleCrown_ProstheticToothFromResinTemporaryOrResin] != null)
                 {
                     continue;
                 }
@@ -1496,13 +1478,13 @@ namespace DentalProcessors
                 // requested now or in the stored backup, a mesial connector exists, the connector
                 // was deleted during this run, or presets are overridden.
                 bool connectToMesialNeighbor = false;
-                ConnectToMesialNeighborBackup.TryGetValue(item8, out connectToMesialNeighbor);
-                if (item8.ConnectToMesialNeighbor)
+                ConnectToMesialNeighborBackup.TryGetValue(candidate, out connectToMesialNeighbor);
+                if (candidate.ConnectToMesialNeighbor)
                 {
                     connectToMesialNeighbor = true;
                 }
 
-                if (!OverrideConnectorPresets && !connectToMesialNeighbor && item8.MesialConnector == null && !WasDeletedByThisProcessorDuringItsRuntime(item8, tooth))
+                if (!OverrideConnectorPresets && !connectToMesialNeighbor && candidate.MesialConnector == null && !WasDeletedByThisProcessorDuringItsRuntime(candidate, mesialNeighbor))
                 {
                     continue;
                 }
@@ -1510,23 +1492,23 @@ namespace DentalProcessors
                 // The neighbour is normally rated with the tooth's value. It uses its own stored
                 // value instead when it is a prosthetic tooth whose implant part belongs to it
                 // alone.
-                int val = value3;
-                if (tooth.ReconstructionType == ReconstructionType.Prosthetic && dictionary.ContainsKey(tooth) && tooth[ToothPartType.Implant] != null && tooth[ToothPartType.Implant].Teeth.Count == 1)
+                int neighborPlannedShrinkValue = plannedShrinkValue;
+                if (mesialNeighbor.ReconstructionType == ReconstructionType.Prosthetic && plannedShrinkValues.ContainsKey(mesialNeighbor) && mesialNeighbor[ToothPartType.Implant] != null && mesialNeighbor[ToothPartType.Implant].Teeth.Count == 1)
                 {
-                    dictionary.TryGetValue(tooth, out val);
+                    plannedShrinkValues.TryGetValue(mesialNeighbor, out neighborPlannedShrinkValue);
                 }
 
-                int num5 = IsPossiblyApplicable(tooth, val);
-                if (num5 == 0 || num5 == -3)
+                int neighborApplicability = IsPossiblyApplicable(mesialNeighbor, neighborPlannedShrinkValue);
+                if (neighborApplicability == 0 || neighborApplicability == -3)
                 {
                     continue;
                 }
 
                 // Both teeth need a live part to connect, and the two parts must differ. A single
                 // part covering both teeth gets no connector.
-                ToothPart toothPartToBeConnected = ConnectorPart.GetToothPartToBeConnected(item8);
-                ToothPart toothPartToBeConnected2 = ConnectorPart.GetToothPartToBeConnected(tooth);
-                if (toothPartToBeConnected == null || ((ViewerObject)toothPartToBeConnected).IsDisposedViewerObject || toothPartToBeConnected2 == null || ((ViewerObject)toothPartToBeConnected2).IsDisposedViewerObject || object.ReferenceEquals(toothPartToBeConnected, toothPartToBeConnected2))
+                ToothPart toothPartToBeConnected = ConnectorPart.GetToothPartToBeConnected(candidate);
+                ToothPart neighborPartToBeConnected = ConnectorPart.GetToothPartToBeConnected(mesialNeighbor);
+                if (toothPartToBeConnected == null || ((ViewerObject)toothPartToBeConnected).IsDisposedViewerObject || neighborPartToBeConnected == null || ((ViewerObject)neighborPartToBeConnected).IsDisposedViewerObject || object.ReferenceEquals(toothPartToBeConnected, neighborPartToBeConnected))
                 {
                     continue;
                 }
@@ -1535,10 +1517,10 @@ namespace DentalProcessors
                 // gingiva get no connector when a keep-on-anatomic-shape setting applies to either
                 // tooth. That means a pre-reduced thimble crown while the distal tooth has no
                 // thimble crown part, or a pre-reduced retention.
-                if (GetType() == typeof(ConnectorProcessor) && !OverrideConnectorPresets && item8[ToothPartType.Gingiva] != null)
+                if (GetType() == typeof(ConnectorProcessor) && !OverrideConnectorPresets && candidate[ToothPartType.Gingiva] != null)
                 {
-                    ToothPart gingiva = item8[ToothPartType.Gingiva];
-                    if (object.ReferenceEquals(tooth[ToothPartType.Gingiva], gingiva) && ((Config.ApplicationSettings.BridgeConnectorKeepOnAnatomicShapeAboveThimbleCrownNoConnectorOnGingivaByDefault && (LoadToothmodelProcessor.GetPrereducedThimbleCrownIfLoaded(item8) != null || LoadToothmodelProcessor.GetPrereducedThimbleCrownIfLoaded(tooth) != null) && item8[ToothPartType.ThimbleCrown_ProstheticToothFromResinTemporaryOrResin] == null) || (Config.ApplicationSettings.BridgeConnectorKeepOnAnatomicShapeAboveRetentionNoConnectorOnGingivaByDefault && (LoadToothmodelProcessor.GetPrereducedRetentionIfLoaded(item8) != null || LoadToothmodelProcessor.GetPrereducedRetentionIfLoaded(tooth) != null))))
+                    ToothPart gingiva = candidate[ToothPartType.Gingiva];
+                    if (object.ReferenceEquals(mesialNeighbor[ToothPartType.Gingiva], gingiva) && ((Config.ApplicationSettings.BridgeConnectorKeepOnAnatomicShapeAboveThimbleCrownNoConnectorOnGingivaByDefault && (LoadToothmodelProcessor.GetPrereducedThimbleCrownIfLoaded(candidate) != null || LoadToothmodelProcessor.GetPrereducedThimbleCrownIfLoaded(mesialNeighbor) != null) && candidate[ToothPartType.ThimbleCrown_ProstheticToothFromResinTemporaryOrResin] == null) || (Config.ApplicationSettings.BridgeConnectorKeepOnAnatomicShapeAboveRetentionNoConnectorOnGingivaByDefault && (LoadToothmodelProcessor.GetPrereducedRetentionIfLoaded(candidate) != null || LoadToothmodelProcessor.GetPrereducedRetentionIfLoaded(mesialNeighbor) != null))))
                     {
                         continue;
                     }
@@ -1548,15 +1530,15 @@ namespace DentalProcessors
                 // and saddle bar reconstructions, are already joined by that part and get no
                 // connector.
                 ToothPartTypeCollection toothPartTypeCollection = new ToothPartTypeCollection(ToothPartType.Implant, ToothPartType.TeethImplant);
-                if (item8.ReconstructionType == ReconstructionType.Bar || item8.ReconstructionType == ReconstructionType.SaddleBar)
+                if (candidate.ReconstructionType == ReconstructionType.Bar || candidate.ReconstructionType == ReconstructionType.SaddleBar)
                 {
                     ((List<ToothPartType>)toothPartTypeCollection).Add(ToothPartType.BuildingPart);
                 }
 
                 bool sharesImplantPart = false;
-                foreach (ToothPart item9 in tooth.PartsSharedWith(item8))
+                foreach (ToothPart sharedPart in mesialNeighbor.PartsSharedWith(candidate))
                 {
-                    if (((List<ToothPartType>)toothPartTypeCollection).Contains(item9.PartType))
+                    if (((List<ToothPartType>)toothPartTypeCollection).Contains(sharedPart.PartType))
                     {
                         sharesImplantPart = true;
                         break;
@@ -1571,7 +1553,7 @@ namespace DentalProcessors
                 // The distal tooth's connector design mode decides the outcome. ConfigOff excludes
                 // the pair. ConfigLowPriority lowers the priority and, in the wizard, also
                 // excludes the pair.
-                ConnectorDesignEnabledMode connectorDesignEnabledModeConstructionParam = GetConnectorDesignEnabledModeConstructionParam(item8);
+                ConnectorDesignEnabledMode connectorDesignEnabledModeConstructionParam = GetConnectorDesignEnabledModeConstructionParam(candidate);
                 if (connectorDesignEnabledModeConstructionParam == ConnectorDesignEnabledMode.ConfigOff)
                 {
                     continue;
@@ -1588,7 +1570,7 @@ namespace DentalProcessors
 
                 // A resin prosthetic tooth without a tooth set lowers the priority unless its
                 // design mode is at least ConfigOn.
-                if (Config.ApplicationSettings.TotalProsthesisBridgeConnectorRequireProstheticBaseInWizard && item8[ToothPartType.TotalProsthesisProstheticMonoblock_ProstheticToothFromResin] != null && item8[ToothPartType.TotalProsthesisProstheticMonoblock_ProstheticToothSet] == null)
+                if (Config.ApplicationSettings.TotalProsthesisBridgeConnectorRequireProstheticBaseInWizard && candidate[ToothPartType.TotalProsthesisProstheticMonoblock_ProstheticToothFromResin] != null && candidate[ToothPartType.TotalProsthesisProstheticMonoblock_ProstheticToothSet] == null)
                 {
                     if (connectorDesignEnabledModeConstructionParam < ConnectorDesignEnabledMode.ConfigOn)
                     {
@@ -1598,23 +1580,23 @@ namespace DentalProcessors
 
                 // The mesial neighbour must itself be a candidate. Both teeth of a passing pair
                 // are added, each only once.
-                if (tryTeeth.Count != 1 && !tryTeeth.Contains(tooth))
+                if (tryTeeth.Count != 1 && !tryTeeth.Contains(mesialNeighbor))
                 {
                     continue;
                 }
 
-                if (tryTeeth.Count != 1 && !list.Contains(tooth))
+                if (tryTeeth.Count != 1 && !applicableTeeth.Contains(mesialNeighbor))
                 {
-                    list.Add(tooth);
+                    applicableTeeth.Add(mesialNeighbor);
                 }
 
-                if (!list.Contains(item8))
+                if (!applicableTeeth.Contains(candidate))
                 {
-                    list.Add(item8);
+                    applicableTeeth.Add(candidate);
                 }
 
                 // A -1 from either tooth lowers the priority for the whole call.
-                if (num4 == -1 || num5 == -1)
+                if (toothApplicability == -1 || neighborApplicability == -1)
                 {
                     highPriority = false;
                 }
@@ -1633,19 +1615,19 @@ namespace DentalProcessors
 
             // In the wizard, with both merge-parts-first settings on, priority drops to 0 while
             // merging is still pending for an abutment on the jaw of the first returned tooth.
-            if (Config.ApplicationSettings.MergePartsSubStructureLikeAbutmentsOnlyFirstThenPostPoneShrinkAndConnectorsOnOtherTeethUntilAbutmentIsMerged && Config.ApplicationSettings.MergePartsSubStructureLikeAbutmentsOnlyFirst && list != null && list.Count > 0 && priority > 0 && forWizard && AllowSuprastructureProcessor.AreTeethWhereMergePartsIsStillPendingForAbutmentItself(list[0].Jaw.Teeth))
+            if (Config.ApplicationSettings.MergePartsSubStructureLikeAbutmentsOnlyFirstThenPostPoneShrinkAndConnectorsOnOtherTeethUntilAbutmentIsMerged && Config.ApplicationSettings.MergePartsSubStructureLikeAbutmentsOnlyFirst && applicableTeeth != null && applicableTeeth.Count > 0 && priority > 0 && forWizard && AllowSuprastructureProcessor.AreTeethWhereMergePartsIsStillPendingForAbutmentItself(applicableTeeth[0].Jaw.Teeth))
             {
                 priority = 0;
             }
 
             // A missing prosthetic tooth set found earlier also drops the priority to 0.
-            if (priority > 0 && flag2)
+            if (priority > 0 && resinToothWithoutToothSet)
             {
                 priority = 0;
             }
 
             GC.KeepAlive(this);
-            return list;
+            return applicableTeeth;
         }
 
         /// <summary>
@@ -1673,18 +1655,18 @@ namespace DentalProcessors
             // connectors are restored from the metadata that UndoActionStoreBackup stored, the
             // ConnectToMesialNeighbor flags are written back, and the base undo runs last.
             // m_AddedConnectors must not be null here, which holds until disposal.
-            foreach (ToothPart item in m_AddedConnectors)
+            foreach (ToothPart addedConnector in m_AddedConnectors)
             {
-                item.RemovePart();
-                ((IDisposable)item)?.Dispose();
+                addedConnector.RemovePart();
+                ((IDisposable)addedConnector)?.Dispose();
             }
 
             m_AddedConnectors.Clear();
             if (m_ExistingConnector != null)
             {
-                foreach (ConnectorPart item2 in m_ExistingConnector)
+                foreach (ConnectorPart existingConnector in m_ExistingConnector)
                 {
-                    item2.RestoreConnectorBackupFromMeshMetaData();
+                    existingConnector.RestoreConnectorBackupFromMeshMetaData();
                 }
             }
 
@@ -1722,31 +1704,31 @@ namespace DentalProcessors
                 // applicable, and each connector appears once even though it is found on both
                 // teeth. A part of Connector type that is not a ConnectorPart raises an exception
                 // rather than being skipped.
-                List<ConnectorPart> list = new List<ConnectorPart>();
-                List<Tooth> list2 = ApplicableTeeth;
-                foreach (Tooth item2 in list2)
+                List<ConnectorPart> connectors = new List<ConnectorPart>();
+                List<Tooth> applicableTeeth = ApplicableTeeth;
+                foreach (Tooth tooth in applicableTeeth)
                 {
-                    foreach (ToothPart item3 in item2.GetAllPartsByType(ToothPartType.Connector))
+                    foreach (ToothPart part in tooth.GetAllPartsByType(ToothPartType.Connector))
                     {
                         ConnectorPart connectorPart = null;
                         try
                         {
-                            connectorPart = (ConnectorPart)item3;
+                            connectorPart = (ConnectorPart)part;
                         }
                         catch (InvalidCastException)
                         {
                             throw new Exception("Tooth contained a part with ToothPartType=Connector, but object type is not ConnectorPart!");
                         }
 
-                        if (connectorPart.Teeth.Count == 2 && list2.Contains(connectorPart.Teeth[0]) && list2.Contains(connectorPart.Teeth[1]) && !list.Contains(connectorPart))
+                        if (connectorPart.Teeth.Count == 2 && applicableTeeth.Contains(connectorPart.Teeth[0]) && applicableTeeth.Contains(connectorPart.Teeth[1]) && !connectors.Contains(connectorPart))
                         {
-                            list.Add(connectorPart);
+                            connectors.Add(connectorPart);
                         }
                     }
                 }
 
                 GC.KeepAlive(this);
-                return list;
+                return connectors;
             }
         }
 
@@ -1875,10 +1857,10 @@ namespace DentalProcessors
             {
                 if (lastProcessors != null)
                 {
-                    int num = lastProcessors.Count;
-                    if (num >= 2)
+                    int processorCount = lastProcessors.Count;
+                    if (processorCount >= 2)
                     {
-                        Models.Interface.IIProcessor lastProcessor = lastProcessors[num - 1];
+                        Models.Interface.IIProcessor lastProcessor = lastProcessors[processorCount - 1];
                         if (lastProcessor == null)
                         {
                             GC.KeepAlive(this);
@@ -1891,7 +1873,7 @@ namespace DentalProcessors
                             return;
                         }
 
-                        Models.Interface.IIProcessor previousProcessor = lastProcessors[num - 2];
+                        Models.Interface.IIProcessor previousProcessor = lastProcessors[processorCount - 2];
                         if (previousProcessor == null)
                         {
                             GC.KeepAlive(this);
@@ -1899,8 +1881,8 @@ namespace DentalProcessors
                         }
 
                         Type type = typeof(AdaptProstheticBaseProcessor);
-                        Type type2 = previousProcessor.GetType();
-                        if (!type.IsAssignableFrom(type2))
+                        Type previousProcessorType = previousProcessor.GetType();
+                        if (!type.IsAssignableFrom(previousProcessorType))
                         {
                             GC.KeepAlive(this);
                             return;
@@ -2484,19 +2466,19 @@ namespace DentalProcessors
                     return;
                 }
 
-                bool flag;
-                // For each tooth, flag is recomputed over the whole bridge and is false if any
+                bool noCrownTopInBridge;
+                // For each tooth, noCrownTopInBridge is recomputed over the whole bridge and is false if any
                 // tooth has a crown top. In that case only the jaw-first end tooth gets the
                 // limits. Otherwise each connector on the tooth passes its Tooth1, and parts that
                 // are not a ConnectorPart are skipped.
-                foreach (Tooth item in bridge)
+                foreach (Tooth tooth in bridge)
                 {
-                    flag = true;
-                    foreach (Tooth item2 in bridge)
+                    noCrownTopInBridge = true;
+                    foreach (Tooth bridgeTooth in bridge)
                     {
-                        if (item2.GetPartsOfTypes(new ToothPartTypeCollection(ToothPartType.CrownTop, ToothPartType.BridgeExtensionCrownTop, ToothPartType.ConnectorCrownTop)).Count > 0)
+                        if (bridgeTooth.GetPartsOfTypes(new ToothPartTypeCollection(ToothPartType.CrownTop, ToothPartType.BridgeExtensionCrownTop, ToothPartType.ConnectorCrownTop)).Count > 0)
                         {
-                            flag = false;
+                            noCrownTopInBridge = false;
                         }
                     }
 
@@ -2504,17 +2486,17 @@ namespace DentalProcessors
                     List<Tooth> list = bridge;
                     Tooth t2 = list[list.Count - 1];
                     ToothSorter.SortTeethAlongJaw(ref t, ref t2);
-                    if (!flag)
+                    if (!noCrownTopInBridge)
                     {
                         params_from_bridgelength(t);
                         continue;
                     }
 
-                    foreach (ToothPart item3 in item.GetAllPartsByType(ToothPartType.Connector))
+                    foreach (ToothPart part in tooth.GetAllPartsByType(ToothPartType.Connector))
                     {
                         try
                         {
-                            ConnectorPart connectorPart = (ConnectorPart)item3;
+                            ConnectorPart connectorPart = (ConnectorPart)part;
                             params_from_bridgelength(connectorPart.Tooth1);
                         }
                         catch (InvalidCastException)
@@ -2538,12 +2520,12 @@ namespace DentalProcessors
                 // neighbour, when outside the bridge.
                 if (bridge.Count > 0 && !extensionOfCrown)
                 {
-                    bool flag = true;
-                    foreach (Tooth item2 in bridge)
+                    bool noCrownTopInBridge = true;
+                    foreach (Tooth bridgeTooth in bridge)
                     {
-                        if (item2.GetPartsOfTypes(new ToothPartTypeCollection(ToothPartType.CrownTop, ToothPartType.BridgeExtensionCrownTop, ToothPartType.ConnectorCrownTop)).Count > 0)
+                        if (bridgeTooth.GetPartsOfTypes(new ToothPartTypeCollection(ToothPartType.CrownTop, ToothPartType.BridgeExtensionCrownTop, ToothPartType.ConnectorCrownTop)).Count > 0)
                         {
-                            flag = false;
+                            noCrownTopInBridge = false;
                         }
                     }
 
@@ -2551,15 +2533,15 @@ namespace DentalProcessors
                     List<Tooth> list = bridge;
                     Tooth t3 = list[list.Count - 1];
                     ToothSorter.SortTeethAlongJaw(ref tooth, ref t3);
-                    if (!flag)
+                    if (!noCrownTopInBridge)
                     {
                         params_from_bridgelength(tooth);
                     }
                     else
                     {
-                        foreach (Tooth item3 in bridge)
+                        foreach (Tooth bridgeTooth in bridge)
                         {
-                            params_from_bridgelength(item3);
+                            params_from_bridgelength(bridgeTooth);
                         }
 
                         if (bridge.Count == 1)
@@ -2602,8 +2584,8 @@ namespace DentalProcessors
                 // and one of length 18 copies the extension area.
                 if (tooth != null && bridgetype != BridgeType.FullBridge)
                 {
-                    double num = length;
-                    if (num <= tooth.GetConstructionParam(ConstructionParam.ImplantLibraryConstraint_LengthFreehangingBridgeConnector, false) && bridgetype == BridgeType.FreehangingBridge)
+                    double bridgeLength = length;
+                    if (bridgeLength <= tooth.GetConstructionParam(ConstructionParam.ImplantLibraryConstraint_LengthFreehangingBridgeConnector, false) && bridgetype == BridgeType.FreehangingBridge)
                     {
                         if (!double.IsNaN(tooth.GetConstructionParam(ConstructionParam.ImplantLibraryConstraint_AreaFreehangingBridgeConnector, false)))
                         {
@@ -2625,10 +2607,10 @@ namespace DentalProcessors
                     }
                     else
                     {
-                        num = length;
+                        bridgeLength = length;
                         // A NaN free-hanging length limit fails both comparisons, so then only
                         // extension bridges get values.
-                        if (num > tooth.GetConstructionParam(ConstructionParam.ImplantLibraryConstraint_LengthFreehangingBridgeConnector, false) || bridgetype == BridgeType.ExtensionBridge)
+                        if (bridgeLength > tooth.GetConstructionParam(ConstructionParam.ImplantLibraryConstraint_LengthFreehangingBridgeConnector, false) || bridgetype == BridgeType.ExtensionBridge)
                         {
                             if (!double.IsNaN(tooth.GetConstructionParam(ConstructionParam.ImplantLibraryConstraint_AreaExtensionBridge, false)))
                             {
