@@ -56,23 +56,23 @@ namespace DentalProcessors
         public override unsafe void FinalizeAction()
         {
             freeformOnlyEmergenceProfile = false;
-            List<Tooth> val = new List<Tooth>();
+            List<Tooth> queuedCrownTeeth = new List<Tooth>();
             if (AdditionalMergedPartsThatWereUpdatedInFinalizeAction == null)
             {
                 AdditionalMergedPartsThatWereUpdatedInFinalizeAction = new List<ToothPart>();
             }
-            bool flag = false;
+            bool hasTotalProsthesisTooth = false;
             List<Tooth> applicableTeeth = ApplicableTeeth;
-            foreach (Tooth val2 in applicableTeeth)
+            foreach (Tooth tooth in applicableTeeth)
             {
-                ToothPart partToModify = GetPartToModify(val2);
+                ToothPart partToModify = GetPartToModify(tooth);
                 if (partToModify == null)
                 {
                     continue;
                 }
-                if (val2[ToothPartType.TotalProsthesisTooth] != null)
+                if (tooth[ToothPartType.TotalProsthesisTooth] != null)
                 {
-                    flag = true;
+                    hasTotalProsthesisTooth = true;
                 }
 
                 // ImplantAbutmentProtection parts never get the marker update, even when flagged.
@@ -80,42 +80,40 @@ namespace DentalProcessors
                 {
                     if (partToModify.PartType == ToothPartType.ProstheticBase || partToModify.PartType == ToothPartType.DiscusRimlock)
                     {
-                        ToothPart val5 = val2[ToothPartType.Crown];
+                        ToothPart crown = tooth[ToothPartType.Crown];
                         // With a crown present, the crown is backed up for undo and flagged for
                         // bottom processing, and the tooth is queued for the second pass. Without
                         // a crown, only an emergence-profile freeform triggers the rebuild, with
                         // no check part type.
-                        if (val5 != null || emergenceProfileFreeformed)
+                        if (crown != null || emergenceProfileFreeformed)
                         {
                             Nullable<ToothPartType> implantBottomUpdatedCheckPartType = new Nullable<ToothPartType>();
-                            if (val5 != null)
+                            if (crown != null)
                             {
-                                UndoActionStoreBackupForAdditionalPartInExistingToothBackup(val2, val5, false);
-                                val5.SetMeshData_Int("BottomProcessorRequiresUpdate", 1);
+                                UndoActionStoreBackupForAdditionalPartInExistingToothBackup(tooth, crown, false);
+                                crown.SetMeshData_Int("BottomProcessorRequiresUpdate", 1);
                                 implantBottomUpdatedCheckPartType = new Nullable<ToothPartType>(partToModify.PartType);
-                                val.Add(val2);
+                                queuedCrownTeeth.Add(tooth);
                             }
                             // The old ImplantBottom is removed before MakeMarker builds a new one.
-                            val2.RemovePartByType(ToothPartType.ImplantBottom);
-                            AsyncOperationWatchDog val11 = WatchDog;
-                            ToothProcessorException val12 = ProcessorException;
-                            Nullable<bool> val13 = default(Nullable<bool>);
-                            ToothPart val4 = MinThicknessMarkerMaker.MakeMarker(val2, val12, implantBottomUpdatedCheckPartType, val13, val11);
+                            tooth.RemovePartByType(ToothPartType.ImplantBottom);
+                            AsyncOperationWatchDog watchDog = WatchDog;
+                            ToothPart marker = MinThicknessMarkerMaker.MakeMarker(tooth, ProcessorException, implantBottomUpdatedCheckPartType, default(Nullable<bool>), watchDog);
                             // On cancel, the half-built marker is removed before breaking off, so
                             // it is not left on the tooth.
                             if (WatchDog != null && WatchDog.CancellationPending)
                             {
-                                if (val4 != null)
+                                if (marker != null)
                                 {
-                                    val4.RemovePart();
+                                    marker.RemovePart();
                                 }
                                 throw new UserBreakException();
                             }
                             // The marker is added only if MakeMarker did not already attach it to
                             // the tooth.
-                            if (val4 != null && !val2.IsPart(val4))
+                            if (marker != null && !tooth.IsPart(marker))
                             {
-                                val2.AddPart(val4);
+                                tooth.AddPart(marker);
                             }
                         }
                     }
@@ -126,7 +124,7 @@ namespace DentalProcessors
             // on only if some applicable tooth has a TotalProsthesisTooth. Only the exact
             // FreeformProcessor or FreeformMergedProcessor types change the mode; subclasses do
             // not.
-            if (ApplicationSettings.FreeformProcessorFinalizeActionForToothCallOnlyOncePerFirstApplicableToothOfModifiedPart ?? flag)
+            if (ApplicationSettings.FreeformProcessorFinalizeActionForToothCallOnlyOncePerFirstApplicableToothOfModifiedPart ?? hasTotalProsthesisTooth)
             {
                 Type typeFromHandle = typeof(FreeformProcessor);
                 Type mergedTypeFromHandle = typeof(FreeformMergedProcessor);
@@ -139,87 +137,86 @@ namespace DentalProcessors
 
             // Second pass after the base finalize: bottoms of the queued crown teeth are rebuilt
             // together in one multithreaded call.
-            if (val.Count > 0)
+            if (queuedCrownTeeth.Count > 0)
             {
-                foreach (Tooth val10 in val)
+                foreach (Tooth queuedTooth in queuedCrownTeeth)
                 {
-                    val10.RemovePartByType(ToothPartType.ImplantBottom);
+                    queuedTooth.RemovePartByType(ToothPartType.ImplantBottom);
                 }
-                AsyncOperationWatchDog val14 = WatchDog;
-                MinThicknessMarkerMaker.PrepareMarkerForTeethWithMultiThreading(val, ProcessorException, val14);
+                AsyncOperationWatchDog watchDog = WatchDog;
+                MinThicknessMarkerMaker.PrepareMarkerForTeethWithMultiThreading(queuedCrownTeeth, ProcessorException, watchDog);
                 if (WatchDog != null && WatchDog.CancellationPending)
                 {
                     // On cancel, the bottoms of every queued tooth are removed.
-                    foreach (Tooth val15 in val)
+                    foreach (Tooth queuedTooth in queuedCrownTeeth)
                     {
-                        val15.RemovePartByType(ToothPartType.ImplantBottom);
+                        queuedTooth.RemovePartByType(ToothPartType.ImplantBottom);
                     }
                     throw new UserBreakException();
                 }
-                List<Tooth> val16 = new List<Tooth>();
-                List<ToothPart> val7 = new List<ToothPart>();
-                foreach (Tooth val6 in val)
+                List<Tooth> teethForBottomUpdate = new List<Tooth>();
+                List<ToothPart> thickenedParts = new List<ToothPart>();
+                foreach (Tooth queuedTooth in queuedCrownTeeth)
                 {
-                    ToothPart val4 = val6[ToothPartType.ImplantBottom];
-                    bool flag2 = false;
+                    ToothPart implantBottom = queuedTooth[ToothPartType.ImplantBottom];
+                    bool handledByMergedPart = false;
                     // Any merged part other than ProstheticBase marks the tooth as handled. When a
                     // bottom exists, each such part is backed up and thickened once, even if
                     // several teeth share it. The public list collects these parts across calls
                     // without duplicates.
-                    foreach (ToothPart val5 in val6.GetAllPartsByType(ToothPartTypeCollection.MergedParts))
+                    foreach (ToothPart mergedPart in queuedTooth.GetAllPartsByType(ToothPartTypeCollection.MergedParts))
                     {
-                        if (val5.PartType != ToothPartType.ProstheticBase)
+                        if (mergedPart.PartType != ToothPartType.ProstheticBase)
                         {
-                            flag2 = true;
-                            if (val4 != null)
+                            handledByMergedPart = true;
+                            if (implantBottom != null)
                             {
-                                UndoActionStoreBackupForAdditionalPartInExistingToothBackup(val6, val5, false);
-                                if (!val7.Contains(val5))
+                                UndoActionStoreBackupForAdditionalPartInExistingToothBackup(queuedTooth, mergedPart, false);
+                                if (!thickenedParts.Contains(mergedPart))
                                 {
-                                    if (!AdditionalMergedPartsThatWereUpdatedInFinalizeAction.Contains(val5))
+                                    if (!AdditionalMergedPartsThatWereUpdatedInFinalizeAction.Contains(mergedPart))
                                     {
-                                        AdditionalMergedPartsThatWereUpdatedInFinalizeAction.Add(val5);
+                                        AdditionalMergedPartsThatWereUpdatedInFinalizeAction.Add(mergedPart);
                                     }
-                                    val7.Add(val5);
-                                    AsyncOperationWatchDog val17 = WatchDog;
-                                    MinThicknessMarkerMaker.AssureThickness(val5, val4, val17, (ICrownDesignService)null);
+                                    thickenedParts.Add(mergedPart);
+                                    MinThicknessMarkerMaker.AssureThickness(mergedPart, implantBottom, WatchDog, (ICrownDesignService)null);
                                     if (WatchDog != null && WatchDog.CancellationPending)
                                     {
-                                        val4.RemovePart();
+                                        implantBottom.RemovePart();
                                         throw new UserBreakException();
                                     }
                                 }
                             }
                         }
                     }
-                    if (flag2)
+                    if (handledByMergedPart)
                     {
                         continue;
                     }
                     // Crown teeth whose only merged parts are ProstheticBase get their bottoms
                     // updated through InsertionDirectionProcessor instead.
-                    if (val6[ToothPartType.Crown] != null)
+                    if (queuedTooth[ToothPartType.Crown] != null)
                     {
-                        val16.Add(val6);
+                        teethForBottomUpdate.Add(queuedTooth);
                     }
                 }
-                if (val16.Count > 0)
+                if (teethForBottomUpdate.Count > 0)
                 {
-                    InsertionDirectionProcessor.UpdateBottomsOfTeeth(this, val16, new List<Tooth>());
+                    InsertionDirectionProcessor.UpdateBottomsOfTeeth(this, teethForBottomUpdate, new List<Tooth>());
                 }
             }
 
             List<ToothPart> allPartsToModify = GetAllPartsToModify(true);
             if (allPartsToModify != null && allPartsToModify.Count > 0)
             {
-                foreach (ToothPart val3 in allPartsToModify)
+                foreach (ToothPart part in allPartsToModify)
                 {
                     // Only merged parts have their surface lists invalidated.
-                    if (!ToothPartTypeCollection.MergedParts.Contains(val3.PartType))
+                    if (!ToothPartTypeCollection.MergedParts.Contains(part.PartType))
                     {
                         continue;
                     }
-                    IMesh* mesh = (IMesh*)val3.GetMesh();
+                    IMesh* mesh = (IMesh*)part.GetMesh();
                     if (mesh != null)
                     {
                         Module1.InvalidateSurfaceLists(mesh, false);
@@ -243,13 +240,13 @@ namespace DentalProcessors
         {
             // Merged parts plus TotalProsthesisBlockOut. TotalProsthesisToothAfterMillingToBase is
             // dropped unless the setting allows freeform on it.
-            ToothPartTypeCollection val = ToothPartTypeCollection.MergedParts.Join(ToothPartType.TotalProsthesisBlockOut);
+            ToothPartTypeCollection modifiedParts = ToothPartTypeCollection.MergedParts.Join(ToothPartType.TotalProsthesisBlockOut);
             if (!ApplicationSettings.TotalProsthesisProstheticToothFreeformOnProstheticBaseWithTeeth)
             {
-                val.Remove(ToothPartType.TotalProsthesisToothAfterMillingToBase);
+                modifiedParts.Remove(ToothPartType.TotalProsthesisToothAfterMillingToBase);
             }
             GC.KeepAlive(this);
-            return val;
+            return modifiedParts;
         }
 
         public override ToothPartTypeCollection GetForbiddenParts()
