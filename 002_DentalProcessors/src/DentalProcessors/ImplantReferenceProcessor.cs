@@ -68,20 +68,20 @@ public class ImplantReferenceProcessor : IProcessor
 	{
 		base.FinalizeAction();
 		var collection = GetAllPartsToModify(false);
-		foreach (var current in collection)
+		foreach (var part in collection)
 		{
-			current.SetProcessorsUsed(GetType());
-			current.ApplyTransformationToMeshUsingJawMatrix();
-			var meshData_Direction = current.GetMeshData_Direction("MesialDirection", true) ?? Vec3.NaN;
+			part.SetProcessorsUsed(GetType());
+			part.ApplyTransformationToMeshUsingJawMatrix();
+			var mesialDirection = part.GetMeshData_Direction("MesialDirection", true) ?? Vec3.NaN;
 			// A NaN, infinite or zero result keeps the previous axis.
-			if (!meshData_Direction.isNaN_Or_Infinity && !meshData_Direction.isZeroVector)
-				current.AxisMesial = meshData_Direction;
-			current.ClearMeshData("MesialDirection");
-			Vec3? meshData_Direction2 = current.GetMeshData_Direction("OcclusalDirection", true);
-			Vec3 rhs = meshData_Direction2 != null ? meshData_Direction2.Value : Vec3.NaN;
-			if (!rhs.isNaN_Or_Infinity && !rhs.isZeroVector)
-				current.AxisOcclusal = rhs;
-			current.ClearMeshData("OcclusalDirection");
+			if (!mesialDirection.isNaN_Or_Infinity && !mesialDirection.isZeroVector)
+				part.AxisMesial = mesialDirection;
+			part.ClearMeshData("MesialDirection");
+			Vec3? occlusalDirectionData = part.GetMeshData_Direction("OcclusalDirection", true);
+			Vec3 occlusalDirection = occlusalDirectionData != null ? occlusalDirectionData.Value : Vec3.NaN;
+			if (!occlusalDirection.isNaN_Or_Infinity && !occlusalDirection.isZeroVector)
+				part.AxisOcclusal = occlusalDirection;
+			part.ClearMeshData("OcclusalDirection");
 		}
 		System.GC.KeepAlive(this);
 	}
@@ -90,116 +90,113 @@ public class ImplantReferenceProcessor : IProcessor
 	{
 		LogPrepareActionCall();
 		var collection = GetAllPartsToModify(false);
-		foreach (var current in collection)
+		foreach (var part in collection)
 		{
 			// The axes are stored as mesh directions so the mesh transforms carry them.
 			// FinalizeAction reads them back afterwards.
-			current.ApplyTransformationToMeshUsingJawMatrix();
-			if (current.AxisMesial.isNaN_Or_Infinity)
-				current.ClearMeshData("MesialDirection");
+			part.ApplyTransformationToMeshUsingJawMatrix();
+			if (part.AxisMesial.isNaN_Or_Infinity)
+				part.ClearMeshData("MesialDirection");
 			else
-				current.SetMeshData_Direction("MesialDirection", current.AxisMesial, true, true);
-			if (current.AxisOcclusal.isNaN_Or_Infinity)
-				current.ClearMeshData("OcclusalDirection");
+				part.SetMeshData_Direction("MesialDirection", part.AxisMesial, true, true);
+			if (part.AxisOcclusal.isNaN_Or_Infinity)
+				part.ClearMeshData("OcclusalDirection");
 			else
-				current.SetMeshData_Direction("OcclusalDirection", current.AxisOcclusal, true, true);
+				part.SetMeshData_Direction("OcclusalDirection", part.AxisOcclusal, true, true);
 		}
 		System.GC.KeepAlive(this);
 	}
 
 	public override ToothPartTypeCollection GetInputParts()
 	{
-		var rESULT = (ToothPartTypeCollection)ToothPartType.MESHCONNECTION;
-		return rESULT;
+		return (ToothPartTypeCollection)ToothPartType.MESHCONNECTION;
 	}
 
 	public override ToothPartTypeCollection GetRequiredParts()
 	{
-		var rESULT = new ToothPartTypeCollection((ToothPartTypeCollection)ToothPartType.MODELEDMESH, (ToothPartTypeCollection)ToothPartType.MESHCONNECTION);
+		var requiredParts = new ToothPartTypeCollection((ToothPartTypeCollection)ToothPartType.MODELEDMESH, (ToothPartTypeCollection)ToothPartType.MESHCONNECTION);
 		System.GC.KeepAlive(this);
-		return rESULT;
+		return requiredParts;
 	}
 
 	public override ToothPartTypeCollection GetModifiedParts()
 	{
-		var tooth_PART_TYPECOLLECTION = ToothPartTypeCollection.ImplantDecorators.Join(ToothPartTypeCollection.AbutmentParts);
-		var rESULT = tooth_PART_TYPECOLLECTION.Join(ToothPartType.IMPLANTABUTMENT);
-		((List<ToothPartType>)rESULT).Insert(0, ToothPartType.MESHCONNECTION);
+		var modifiedParts = ToothPartTypeCollection.ImplantDecorators.Join(ToothPartTypeCollection.AbutmentParts).Join(ToothPartType.IMPLANTABUTMENT);
+		((List<ToothPartType>)modifiedParts).Insert(0, ToothPartType.MESHCONNECTION);
 		System.GC.KeepAlive(this);
-		return rESULT;
+		return modifiedParts;
 	}
 
 	public override List<Tooth> GetApplicableTeeth(List<Tooth> tryTeeth, ref int priority)
 	{
-		var list = base.GetApplicableTeeth(tryTeeth, ref priority);
-		var result = list != null && list.Count != 0;
-		if (result)
+		var candidates = base.GetApplicableTeeth(tryTeeth, ref priority);
+		if (candidates != null && candidates.Count != 0)
 		{
-			bool? nullable = null;
+			bool? chosenJawIsUpper = null;
 			// The first unprocessed implant tooth with a known jaw and a modeled mesh picks the
 			// jaw for this run.
-			foreach (var tooth in list)
+			foreach (var tooth in candidates)
 			{
-				var toothPart2 = tooth[ToothPartType.MESHCONNECTION];
-				if (toothPart2 != null && tooth.ImplantType != ImplantType.CLEAR && tooth.ImplantType != ImplantType.INLAY && !toothPart2.GetProcessorsUsed(GetType()))
+				var meshConnection = tooth[ToothPartType.MESHCONNECTION];
+				if (meshConnection != null && tooth.ImplantType != ImplantType.CLEAR && tooth.ImplantType != ImplantType.INLAY && !meshConnection.GetProcessorsUsed(GetType()))
 				{
-					if (toothPart2.IsUpper.HasValue && tooth[ToothPartType.MODELEDMESH] != null)
+					if (meshConnection.IsUpper.HasValue && tooth[ToothPartType.MODELEDMESH] != null)
 					{
-						nullable = toothPart2.IsUpper;
+						chosenJawIsUpper = meshConnection.IsUpper;
 						break;
 					}
 				}
 			}
 
-			var b = false;
-			var flag2 = false;
-			var flag3 = false;
-			var flag4 = false;
-			var flag5 = false;
+			var hasImplantTooth = false;
+			var anyUpper = false;
+			var anyLower = false;
+			var lastUnprocessedIsLower = false;
+			var lastUnprocessedIsUpper = false;
 			priority = 0;
-			foreach (var tooth in list)
+			foreach (var tooth in candidates)
 			{
-				var toothPart3 = tooth[ToothPartType.MESHCONNECTION];
-				if (toothPart3 == null)
+				var meshConnection = tooth[ToothPartType.MESHCONNECTION];
+				if (meshConnection == null)
 					continue;
 				// A tooth whose jaw is unknown defaults to the jaw opposite the chosen one, so it
 				// is skipped.
-				if (nullable != null && tooth.IsUpper.GetValueOrDefault(!nullable.Value) != nullable.Value)
+				if (chosenJawIsUpper != null && tooth.IsUpper.GetValueOrDefault(!chosenJawIsUpper.Value) != chosenJawIsUpper.Value)
 					continue;
-				b |= tooth.ImplantType != ImplantType.CLEAR && tooth.ImplantType != ImplantType.INLAY;
+				hasImplantTooth |= tooth.ImplantType != ImplantType.CLEAR && tooth.ImplantType != ImplantType.INLAY;
 				// These flags keep a running total over all teeth.
-				flag2 |= tooth.IsUpper ?? false;
-				flag3 |= tooth.IsLower ?? false;
-				if (!toothPart3.GetProcessorsUsed(GetType()))
+				anyUpper |= tooth.IsUpper ?? false;
+				anyLower |= tooth.IsLower ?? false;
+				if (!meshConnection.GetProcessorsUsed(GetType()))
 				{
 					priority = HighPriority;
-					flag5 = tooth.IsUpper ?? false;
-					flag4 = tooth.IsLower ?? false;
+					lastUnprocessedIsUpper = tooth.IsUpper ?? false;
+					lastUnprocessedIsLower = tooth.IsLower ?? false;
 				}
 			}
 
-			if (!b)
+			if (!hasImplantTooth)
 			{
 				priority = 0;
 				System.GC.KeepAlive(this);
 				return new List<Tooth>();
 			}
 
-			if (flag3 || flag2)
+			if (anyLower || anyUpper)
 			{
-				Jaw jaw = list[0].Jaw;
-				List<Tooth> list5;
-				if (flag3 && flag2)
-					list5 = jaw.Teeth;
-				else if (flag2)
-					list5 = jaw.UpperTeeth;
+				Jaw jaw = candidates[0].Jaw;
+				List<Tooth> jawTeeth;
+				if (anyLower && anyUpper)
+					jawTeeth = jaw.Teeth;
+				else if (anyUpper)
+					jawTeeth = jaw.UpperTeeth;
 				else
-					list5 = jaw.LowerTeeth;
-				foreach (var tooth2 in list5)
+					jawTeeth = jaw.LowerTeeth;
+				foreach (var jawTooth in jawTeeth)
 				{
 					// Any implant tooth in the affected jaws that still has no modeled mesh blocks
 					// the whole step.
-					if (tooth2[ToothPartType.MESHCONNECTION] != null && tooth2.ImplantType != ImplantType.CLEAR && tooth2.ImplantType != ImplantType.INLAY && tooth2[ToothPartType.MODELEDMESH] == null)
+					if (jawTooth[ToothPartType.MESHCONNECTION] != null && jawTooth.ImplantType != ImplantType.CLEAR && jawTooth.ImplantType != ImplantType.INLAY && jawTooth[ToothPartType.MODELEDMESH] == null)
 					{
 						priority = 0;
 						System.GC.KeepAlive(this);
@@ -208,38 +205,38 @@ public class ImplantReferenceProcessor : IProcessor
 				}
 			}
 
-			if (!(flag2 && flag3) && nullable == null)
+			if (!(anyUpper && anyLower) && chosenJawIsUpper == null)
 			{
 				System.GC.KeepAlive(this);
-				return list;
+				return candidates;
 			}
 
 			// No unprocessed tooth has a known jaw, so the list is returned unfiltered at priority
 			// 0.
-			if (!flag4 && !flag5)
+			if (!lastUnprocessedIsLower && !lastUnprocessedIsUpper)
 			{
 				priority = 0;
 				System.GC.KeepAlive(this);
-				return list;
+				return candidates;
 			}
 
-			var keepUpper = nullable ?? flag5;
-			for (int index = 0; index < list.Count; index++)
+			var keepUpper = chosenJawIsUpper ?? lastUnprocessedIsUpper;
+			for (int index = 0; index < candidates.Count; index++)
 			{
 				// A null IsLower counts as lower. With keepUpper true this drops lower and unknown
 				// teeth. With keepUpper false it drops only teeth known to be upper.
-				if ((list[index].IsLower ?? true) == keepUpper)
+				if ((candidates[index].IsLower ?? true) == keepUpper)
 				{
-					list.RemoveAt(index);
+					candidates.RemoveAt(index);
 					// RemoveAt shifts later items down, so the same index is checked again.
 					index--;
 				}
 			}
 			System.GC.KeepAlive(this);
-			return list;
+			return candidates;
 		}
 		System.GC.KeepAlive(this);
-		return list;
+		return candidates;
 	}
 
 	protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
