@@ -196,55 +196,55 @@ namespace DentalProcessors
             {
                 return applicableTeeth;
             }
-            List<ToothPart> list = new List<ToothPart>();
+            List<ToothPart> inputParts = new List<ToothPart>();
             foreach (Tooth tooth in tryTeeth)
             {
                 foreach (ToothPart part in tooth.GetPartsOfTypes(this.GetInputParts()))
                 {
                     // One part can be listed by several teeth, so it is kept once.
-                    if (!list.Contains(part))
+                    if (!inputParts.Contains(part))
                     {
-                        list.Add(part);
+                        inputParts.Add(part);
                     }
                 }
             }
             // Without input parts nothing can be computed, even if the base found teeth.
-            if (list.Count == 0)
+            if (inputParts.Count == 0)
             {
                 return new List<Tooth>();
             }
             ToothPartTypeCollection onlyParts = new ToothPartTypeCollection();
             onlyParts.Add(DentalData.ToothPartType.Anatomic);
             onlyParts.Add(DentalData.ToothPartType.Reduced);
-            // Once flag2 is set, the final priority is forced to 0 after the loop, overriding any
+            // Once forcePriorityZero is set, the final priority is forced to 0 after the loop, overriding any
             // HighPriority raised for an earlier part.
-            bool flag2 = false;
-            foreach (ToothPart part2 in list)
+            bool forcePriorityZero = false;
+            foreach (ToothPart inputPart in inputParts)
             {
-                bool flag3 = false;
+                bool hasResultPart = false;
                 bool notApplicable = false;
-                foreach (Tooth tooth2 in part2.Teeth)
+                foreach (Tooth partTooth in inputPart.Teeth)
                 {
-                    if (((tooth2[ToothPartType.Implant] != null) && (tooth2[ToothPartType.DriverDist] == null)) && ((tooth2[ToothPartType.ImplantDirectionHolderTemplate] == null) && (tooth2.ImplantType == ImplantType.IndividualCrown)) && (Config.ApplicationSettings.ImplantTypeSubstructureScanVirtualGingivaBottomInWizard && (tooth2.GetConstructionParam(ConstructionParam.ImplantTypeSubstructureScanVirtualGingivaMarginPositioning, false) >= 0.0)))
+                    if (((partTooth[ToothPartType.Implant] != null) && (partTooth[ToothPartType.DriverDist] == null)) && ((partTooth[ToothPartType.ImplantDirectionHolderTemplate] == null) && (partTooth.ImplantType == ImplantType.IndividualCrown)) && (Config.ApplicationSettings.ImplantTypeSubstructureScanVirtualGingivaBottomInWizard && (partTooth.GetConstructionParam(ConstructionParam.ImplantTypeSubstructureScanVirtualGingivaMarginPositioning, false) >= 0.0)))
                     {
-                        flag2 = true;
+                        forcePriorityZero = true;
                     }
-                    if (Config.ApplicationSettings.WaxupBottomAllowOnBarDesign && ((ReconstructionTypeCollection.Bars.Contains(tooth2.ReconstructionType) || ((tooth2[ToothPartType.LocatorShape] != null) && Config.ApplicationSettings.BarDesignModeForAnyReconstructionTypeAllowed)) && (tooth2[ToothPartType.Implant] == null)))
+                    if (Config.ApplicationSettings.WaxupBottomAllowOnBarDesign && ((ReconstructionTypeCollection.Bars.Contains(partTooth.ReconstructionType) || ((partTooth[ToothPartType.LocatorShape] != null) && Config.ApplicationSettings.BarDesignModeForAnyReconstructionTypeAllowed)) && (partTooth[ToothPartType.Implant] == null)))
                     {
-                        flag2 = true;
+                        forcePriorityZero = true;
                     }
-                    if ((((tooth2[ToothPartType.Pilot] != null) && (tooth2[ToothPartType.Implant] == null)) && Config.ApplicationSettings.BarDesignModeForAnyReconstructionTypeAllowed) && BarDesignHelper.IsBarDesignInWizardOrBarAlreadyExists(tooth2))
+                    if ((((partTooth[ToothPartType.Pilot] != null) && (partTooth[ToothPartType.Implant] == null)) && Config.ApplicationSettings.BarDesignModeForAnyReconstructionTypeAllowed) && BarDesignHelper.IsBarDesignInWizardOrBarAlreadyExists(partTooth))
                     {
-                        flag2 = true;
+                        forcePriorityZero = true;
                     }
-                    if (tooth2.ReconstructionType != ReconstructionType.ReplacesExtractedTooth)
+                    if (partTooth.ReconstructionType != ReconstructionType.ReplacesExtractedTooth)
                     {
                         // Merged pontics with GeneralStd implants do not block their part.
-                        if ((part2.GetProcessorsUsed(typeof(MergePartsToWaxupProcessor)) || part2.GetProcessorsUsed(typeof(AddRemoveMeshProcessor))) && ReconstructionTypeCollection.Pontics.Contains(tooth2.ReconstructionType) && (tooth2.ImplantType == ImplantType.GeneralStd))
+                        if ((inputPart.GetProcessorsUsed(typeof(MergePartsToWaxupProcessor)) || inputPart.GetProcessorsUsed(typeof(AddRemoveMeshProcessor))) && ReconstructionTypeCollection.Pontics.Contains(partTooth.ReconstructionType) && (partTooth.ImplantType == ImplantType.GeneralStd))
                         {
                             continue;
                         }
-                        if (!applicableTeeth.Contains(tooth2))
+                        if (!applicableTeeth.Contains(partTooth))
                         {
                             notApplicable = true;
                             break;
@@ -253,9 +253,9 @@ namespace DentalProcessors
                 }
                 if (notApplicable)
                 {
-                    foreach (Tooth tooth4 in part2.Teeth)
+                    foreach (Tooth partTooth in inputPart.Teeth)
                     {
-                        applicableTeeth.Remove(tooth4);
+                        applicableTeeth.Remove(partTooth);
                     }
                     continue;
                 }
@@ -264,21 +264,19 @@ namespace DentalProcessors
                 // pontic or anatomic part may be present either.
                 if (priority == 0)
                 {
-                    foreach (Tooth tooth3 in part2.Teeth)
+                    foreach (Tooth partTooth in inputPart.Teeth)
                     {
-                        if (tooth3.GetPartByType(onlyParts) != null)
+                        if (partTooth.GetPartByType(onlyParts) != null)
                         {
-                            flag3 = true;
+                            hasResultPart = true;
                             continue;
                         }
-                        if (!ReconstructionTypeCollection.Waxups.Contains(tooth3.ReconstructionType))
+                        if (!ReconstructionTypeCollection.Waxups.Contains(partTooth.ReconstructionType))
                         {
-                            ToothPartTypeCollection collection2 = ToothPartTypeCollection.Pontics;
-                            ToothPartTypeCollection collection3 = ToothPartTypeCollection.AnatomicParts;
-                            flag3 = (tooth3.GetPartByType(collection2.Join(collection3)) != null) || flag3;
+                            hasResultPart = (partTooth.GetPartByType(ToothPartTypeCollection.Pontics.Join(ToothPartTypeCollection.AnatomicParts)) != null) || hasResultPart;
                         }
                     }
-                    if (flag3)
+                    if (hasResultPart)
                     {
                         continue;
                     }
@@ -288,7 +286,7 @@ namespace DentalProcessors
                     }
                 }
             }
-            if (flag2)
+            if (forcePriorityZero)
             {
                 priority = 0;
             }
@@ -319,56 +317,56 @@ namespace DentalProcessors
             }
             // The undo backup is stored before any part is recalculated.
             base.UndoActionStoreBackup(false);
-            bool flag = false;
-            List<ToothPart> list2 = new List<ToothPart>();
-            // Collects each distinct input part once. flag is set when a newly met part belongs to
+            bool partsShareTooth = false;
+            List<ToothPart> inputParts = new List<ToothPart>();
+            // Collects each distinct input part once. partsShareTooth is set when a newly met part belongs to
             // a tooth already covered by an earlier collected part, that is, when two different
             // input parts share a tooth.
             foreach (Tooth tooth in base.ApplicableTeeth)
             {
                 ToothPart inputPart = this.GetPartForInput(tooth);
-                if ((inputPart != null) && !list2.Contains(inputPart))
+                if ((inputPart != null) && !inputParts.Contains(inputPart))
                 {
-                    foreach (ToothPart other in list2)
+                    foreach (ToothPart other in inputParts)
                     {
                         if (other.Teeth.Contains(tooth))
                         {
-                            flag = true;
+                            partsShareTooth = true;
                             break;
                         }
                     }
-                    list2.Add(inputPart);
+                    inputParts.Add(inputPart);
                 }
             }
             // Cleared first so results from an earlier run are not mixed with this one.
             this.CurrentResults.Clear();
             // Parts run in parallel only if the setting is on, there is more than one part and no
             // two parts share a tooth. Otherwise they run one after another on this thread.
-            if (Config.ApplicationSettings.WaxupProcessorUseMultithreading && ((list2.Count > 1) && !flag))
+            if (Config.ApplicationSettings.WaxupProcessorUseMultithreading && ((inputParts.Count > 1) && !partsShareTooth))
             {
-                IProcessor.RunOnObjects<ToothPart>(list2, new ParameterizedThreadStart(this.LaunchCalculateWaxup));
+                IProcessor.RunOnObjects<ToothPart>(inputParts, new ParameterizedThreadStart(this.LaunchCalculateWaxup));
             }
             else
             {
-                foreach (ToothPart part in list2)
+                foreach (ToothPart part in inputParts)
                 {
-                    List<ToothPart> list = this.CalculateWaxup(part);
+                    List<ToothPart> results = this.CalculateWaxup(part);
                     // Cancellation is checked after each part, and the part just computed is
                     // discarded.
                     if ((this.WatchDog != null) && this.WatchDog.CancellationPending)
                     {
                         break;
                     }
-                    if (list == null)
+                    if (results == null)
                     {
                         continue;
                     }
-                    if (list.Count > 0)
+                    if (results.Count > 0)
                     {
                         Monitor.Enter(this.CurrentResults);
                         try
                         {
-                            this.CurrentResults.AddRange(list);
+                            this.CurrentResults.AddRange(results);
                         }
                         finally
                         {
@@ -445,18 +443,18 @@ namespace DentalProcessors
             }
             try
             {
-                List<ToothPart> list = this.CalculateWaxup(o as ToothPart);
+                List<ToothPart> results = this.CalculateWaxup(o as ToothPart);
                 // A result computed while cancellation was requested is dropped.
                 if ((this.WatchDog == null) || !this.WatchDog.CancellationPending)
                 {
-                    if ((list != null) && (list.Count > 0))
+                    if ((results != null) && (results.Count > 0))
                     {
                         // Locks the same object as the sequential path in FinalizeAction, because
                         // parallel workers append concurrently.
                         Monitor.Enter(this.CurrentResults);
                         try
                         {
-                            this.CurrentResults.AddRange(list);
+                            this.CurrentResults.AddRange(results);
                         }
                         finally
                         {
@@ -522,9 +520,9 @@ namespace DentalProcessors
         /// The return inside try still runs the finally, so base.Dispose runs exactly once on
         /// either path.
         /// </summary>
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 try
                 {
