@@ -48,19 +48,19 @@ namespace DentalProcessors
         /// </summary>
         public AdditionalScanRegistrationProcessor()
         { 
-            bool flag = false;
+            bool constructed = false;
             try
             {
                 _GetPartForInputShouldIncludePartsFromCurrentProcessorBackup = true;
                 _GetPartToModifyShouldIncludePartsFromCurrentProcessorBackup = true;
-                flag = true;
+                constructed = true;
                
             }
             finally
             {
                 // If an assignment throws, the base part is disposed here, because the caller
                 // never gets an instance it could dispose.
-                if (!flag)
+                if (!constructed)
                 {
                     base.Dispose(true);
                 }
@@ -71,9 +71,9 @@ namespace DentalProcessors
         /// Disposes this level first and then always reaches the base in finally, passing the same
         /// disposing flag on both paths.
         /// </summary>
-        protected override void Dispose(bool A_0)
+        protected override void Dispose(bool disposing)
         {
-            if (A_0)
+            if (disposing)
             { 
                 try
                 {
@@ -126,7 +126,7 @@ namespace DentalProcessors
                 _CurrentFromParts.Clear();
                 _CurrentToParts.Clear();
                 bool? isUpper;
-                bool flag;
+                bool isOtherImplantTooth;
                 ObjectPartInfo startLocationInfo = StartLocationInfo;
                 ToothPart oldObjectSelected = null;
                 if(startLocationInfo != null)
@@ -216,11 +216,11 @@ namespace DentalProcessors
                             {
                                 isUpper = objFrom.IsUpper;
                             }
-                            flag = objFrom.PartType == ToothPartType.OtherImplanttooth;
+                            isOtherImplantTooth = objFrom.PartType == ToothPartType.OtherImplanttooth;
 
-                            foreach (ToothPart item in jaw.AllPartsOfType((!flag) ? toothPartTypeCollection : toothPartTypeCollection2, isUpper))
+                            foreach (ToothPart targetPart in jaw.AllPartsOfType((!isOtherImplantTooth) ? toothPartTypeCollection : toothPartTypeCollection2, isUpper))
                             {
-                                _CurrentToParts.Add(item);
+                                _CurrentToParts.Add(targetPart);
                             }
                         }
 
@@ -361,9 +361,9 @@ namespace DentalProcessors
                                 isUpper = basisPart.IsUpper;
                             }
                             
-                            foreach (ToothPart item2 in jaw.AllPartsOfType(toothPartTypeCollection, isUpper))
+                            foreach (ToothPart targetPart in jaw.AllPartsOfType(toothPartTypeCollection, isUpper))
                             {
-                                _CurrentToParts.Add(item2);
+                                _CurrentToParts.Add(targetPart);
                             }
 
                             break;
@@ -435,23 +435,23 @@ namespace DentalProcessors
                 throw new ToothProcessorException("m_RegistrationMatrix is invalid");
             }
 
-            foreach (ToothPart currentFromPart2 in CurrentFromParts)
+            foreach (ToothPart currentFromPart in CurrentFromParts)
             {
-                currentFromPart2.MatrixToWorld = m_RegistrationMatrix;
+                currentFromPart.MatrixToWorld = m_RegistrationMatrix;
                 // Resaves the file once the part has become registered, so the stored file matches
                 // its new state.
-                ResaveService.ReSaveFileIfUnregisteredToRegistered(currentFromPart2);
+                ResaveService.ReSaveFileIfUnregisteredToRegistered(currentFromPart);
             }
 
             // Reset to identity so that a later finalize cannot apply the same registration twice.
             m_RegistrationMatrix = Matrix4.Identity;
-            foreach (ToothPart item in GetAllPartsToModify(showErrorMessageWhenFails: false))
+            foreach (ToothPart part in GetAllPartsToModify(showErrorMessageWhenFails: false))
             {
                 // The mesh is rebaked with the jaw matrix, so the spatial accelerators must be
                 // rebuilt afterwards and colours reapplied.
-                item.ApplyTransformationToMeshUsingJawMatrix();
-                item.InitMeshAccelerators();
-                item.SetColorAndOpacityByType();
+                part.ApplyTransformationToMeshUsingJawMatrix();
+                part.InitMeshAccelerators();
+                part.SetColorAndOpacityByType();
             }
             GC.KeepAlive(this);
         }
@@ -484,10 +484,10 @@ namespace DentalProcessors
                     return new List<Tooth>();
                 }
                 
-                for (int num = 0; num < applicableTeeth.Count; num++)
+                for (int index = 0; index < applicableTeeth.Count; index++)
                 {
-                    Tooth tooth = applicableTeeth[num];
-                    bool flag = false;
+                    Tooth tooth = applicableTeeth[index];
+                    bool hasRegistrationTarget = false;
                     ToothPart oldObjectSelected = null;
                     foreach (ToothPart allPartsForInput in GetAllPartsForInput(tooth))
                     {
@@ -529,15 +529,15 @@ namespace DentalProcessors
                         {
                             if (!(allPartsOfType.IsUnregistered ?? false))
                             {
-                                int? num7 = allPartsOfType.GetMeshData_Int("DuplicateDentureJawCreated");
-                                if (num7.GetValueOrDefault(0) <= 0)
+                                int? duplicateDentureMarker = allPartsOfType.GetMeshData_Int("DuplicateDentureJawCreated");
+                                if (duplicateDentureMarker.GetValueOrDefault(0) <= 0)
                                 {
                                     if ((allPartsForInput.IsUnregistered ?? false) || isContainedTmp)
                                     {
                                         priority = HighPriority;
                                     }
 
-                                    flag = true;
+                                    hasRegistrationTarget = true;
                                     break;
                                 }
                             }
@@ -546,7 +546,7 @@ namespace DentalProcessors
 
                     // Teeth that match neither rule are removed in place. The index is decremented
                     // so that the next tooth is not skipped.
-                    if (oldObjectSelected != null && (!flag || priority < HighPriority))
+                    if (oldObjectSelected != null && (!hasRegistrationTarget || priority < HighPriority))
                     {
                         ToothPartType toothPartType ;
                         if (oldObjectSelected.PartType == ToothPartType.LasercomBarFixing)
@@ -564,16 +564,16 @@ namespace DentalProcessors
                         {
                             priority = HighPriority;
                         }
-                        else if (!flag)
+                        else if (!hasRegistrationTarget)
                         {
-                            applicableTeeth.RemoveAt(num);
-                            num--;
+                            applicableTeeth.RemoveAt(index);
+                            index--;
                         }
                     }
-                    else if (!flag)
+                    else if (!hasRegistrationTarget)
                     {
-                        applicableTeeth.RemoveAt(num);
-                        num--;
+                        applicableTeeth.RemoveAt(index);
+                        index--;
                     }
                 }
                 GC.KeepAlive(this);
