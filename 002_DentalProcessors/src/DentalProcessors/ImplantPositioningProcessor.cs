@@ -1394,10 +1394,10 @@ namespace DentalProcessors
                             Matrix4 implantMatrixOnLoad = implantMatrix.GetValueOrDefault();
                             Matrix4 implantMatrix2 = ((ViewerObject)implantToBeAligned).MatrixToWorld;
                             Matrix4 implantMatrix3 = implantMatrixOnLoad * implantMatrix2;
-                            double? num = implantToBeAligned.Tooth.ImplantConfigs.ImplantForImplantPlanningConfig.SelectedBoneHeightOffset;
+                            double? selectedBoneHeightOffset = implantToBeAligned.Tooth.ImplantConfigs.ImplantForImplantPlanningConfig.SelectedBoneHeightOffset;
                             // A missing bone height offset counts as 0.
-                            double num1 = num ?? 0;
-                            Vec3 localOffset = (implantToBeAligned.Tooth.ImplantConfigs.ImplantForImplantPlanningConfig.SelectedAxisOcclusal * num1);
+                            double boneHeightOffset = selectedBoneHeightOffset ?? 0;
+                            Vec3 localOffset = (implantToBeAligned.Tooth.ImplantConfigs.ImplantForImplantPlanningConfig.SelectedAxisOcclusal * boneHeightOffset);
                             Vec3 worldOffset = implantMatrix3 * localOffset;
                             // Moves the offset point onto the plane along the shortest path,
                             // keeping the orientation.
