@@ -33,9 +33,9 @@ namespace DentalProcessors
         {
             m_lowerJawImplantCSGCurves = null;
             m_upperJawImplantCSGCurves = null;
-            // flag1 becomes true only after the last assignment, which makes it the marker the
+            // constructed becomes true only after the last assignment, which makes it the marker the
             // finally block tests.
-            var flag1 = false;
+            var constructed = false;
             try
             {
                 ControlTypeName = "DentalProcessorControls.ModelSegmentationProcessorControl";
@@ -43,11 +43,11 @@ namespace DentalProcessors
                 this.m_DongleModuleID = 0x12;
                 this.pin_selection_backup = IntPtr.Zero;
                 this.m_modelBuilderSettings = null;
-                flag1 = true;
+                constructed = true;
             }
             finally
             {
-                if (!flag1)
+                if (!constructed)
                 {
                     base.Dispose(true);
                 }
@@ -589,11 +589,11 @@ namespace DentalProcessors
         #endregion
 
         #region Dispose Parent Classes
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
             // On the finalizer path, the return inside the try still runs the finally, so
             // base.Dispose(false) follows aykh even if aykh throws.
-            if (!A_0)
+            if (!disposing)
             {
                 try
                 {
