@@ -29,15 +29,15 @@ public class ProvisionalTogglePonticProcessor : IProcessor
     public ProvisionalTogglePonticProcessor()
     {
         _provisionalService = null;
-        bool flag = false;
+        bool constructed = false;
         try
         {
             ControlTypeName = null;
-            flag = true;
+            constructed = true;
         }
         finally
         {
-            if (!flag)
+            if (!constructed)
             {
                 base.Dispose(true);
             }
@@ -105,14 +105,14 @@ public class ProvisionalTogglePonticProcessor : IProcessor
                 if (ApplicableTeeth[0].ReconstructionType == ReconstructionType.SimpleProvisionalPonticWithoutCP)
                 {
                     string caption = ConfigBase.Translation["SwitchReconstructionType"];
-                    string text = ConfigBase.Translation["ProvisionalTogglePonticProcessor.ReallySwitchToAnatomicPontic2"];
-                    result = SolverenMessageBox.Show(ConfigBase.Translation["ProvisionalTogglePonticProcessor.ReallySwitchToAnatomicPontic"] + toothNumbers + text, caption, MessageBoxButton.YesNo);
+                    string messageEnd = ConfigBase.Translation["ProvisionalTogglePonticProcessor.ReallySwitchToAnatomicPontic2"];
+                    result = SolverenMessageBox.Show(ConfigBase.Translation["ProvisionalTogglePonticProcessor.ReallySwitchToAnatomicPontic"] + toothNumbers + messageEnd, caption, MessageBoxButton.YesNo);
                 }
                 else
                 {
-                    string caption2 = ConfigBase.Translation["SwitchReconstructionType"];
-                    string text2 = ConfigBase.Translation["ProvisionalTogglePonticProcessor.ReallySwitchToProvisionalPontic2"];
-                    result = SolverenMessageBox.Show(ConfigBase.Translation["ProvisionalTogglePonticProcessor.ReallySwitchToProvisionalPontic"] + toothNumbers + text2, caption2, MessageBoxButton.YesNo);
+                    string caption = ConfigBase.Translation["SwitchReconstructionType"];
+                    string messageEnd = ConfigBase.Translation["ProvisionalTogglePonticProcessor.ReallySwitchToProvisionalPontic2"];
+                    result = SolverenMessageBox.Show(ConfigBase.Translation["ProvisionalTogglePonticProcessor.ReallySwitchToProvisionalPontic"] + toothNumbers + messageEnd, caption, MessageBoxButton.YesNo);
                 }
                 // Any answer other than Yes skips the base finalisation.
                 if (result != MessageBoxResult.Yes)
