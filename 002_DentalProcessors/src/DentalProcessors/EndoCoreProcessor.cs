@@ -29,7 +29,7 @@ namespace DentalProcessors
             _editInterfaceFactory = new EndoCoreEditInterfaceFactory();
             _uiMessageService = new DentalConfig.Services.UI.UIWindowsMessagingService();
 
-            bool flag = false;
+            bool constructed = false;
             try
             {
                 this._endoCrownService = endoCrownService;
@@ -39,13 +39,13 @@ namespace DentalProcessors
                 this._uiMessageService = messagingService;
                 base.ControlTypeName = "DentalProcessorControls.EndoCrownCoreProcessorControl";
                 base.JawMovementAllowed = false;
-                flag = true;
+                constructed = true;
             }
             finally
             {
                 // If an assignment throws, the flag stays false and the partly built object is
                 // disposed.
-                if (!flag) { this.Dispose(true); };
+                if (!constructed) { this.Dispose(true); };
             }
         }
 
@@ -58,17 +58,17 @@ namespace DentalProcessors
             _uiMessageService = new DentalConfig.Services.UI.UIWindowsMessagingService();
 
 
-            bool flag = false;
+            bool constructed = false;
             try
             {
                 base.ControlTypeName = "DentalProcessorControls.EndoCrownCoreProcessorControl";
                 base.JawMovementAllowed = false;
                 this.m_DongleModuleID = 32;
-                flag = true;
+                constructed = true;
             }
             finally {
                 // Same guard as above: a throw before the flag is set disposes the object.
-                if (!flag) { this.Dispose(true); };
+                if (!constructed) { this.Dispose(true); };
             }
 
         }

@@ -17,17 +17,17 @@ namespace DentalProcessors
             {
                 return new List<Tooth>();
             }
-            List<Tooth> list = base.GetApplicableTeeth(tryTeeth, ref priority);
-            if (list.Count <= 0)
+            List<Tooth> candidates = base.GetApplicableTeeth(tryTeeth, ref priority);
+            if (candidates.Count <= 0)
             {
-                return list;
+                return candidates;
             }
             // A tooth already in work stays the only choice while it is still applicable.
-            if (_CurrentTooth != null && list.Contains(_CurrentTooth))
+            if (_CurrentTooth != null && candidates.Contains(_CurrentTooth))
             {
                 return new List<Tooth>(new Tooth[1] { _CurrentTooth });
             }
-            Tooth firstHighPrioTooth = GetFirstHighPrioTooth(list, ref priority);
+            Tooth firstHighPrioTooth = GetFirstHighPrioTooth(candidates, ref priority);
             if (firstHighPrioTooth == null)
             {
                 return new List<Tooth>();
@@ -53,22 +53,22 @@ namespace DentalProcessors
         /// </summary>
         private Tooth GetFirstHighPrioTooth(List<Tooth> tryTeeth, ref int priority)
         {
-            bool flag = false;
+            bool anyApplicable = false;
             foreach (Tooth tryTooth in tryTeeth)
             {
-                int priority2 = 0;
-                bool? flag2 = IsApplicableTooth(tryTooth, tryTeeth, ref priority2);
-                if (flag2.GetValueOrDefault(defaultValue: true))
+                int toothPriority = 0;
+                bool? isApplicable = IsApplicableTooth(tryTooth, tryTeeth, ref toothPriority);
+                if (isApplicable.GetValueOrDefault(defaultValue: true))
                 {
-                    flag = true;
-                    if (priority2 != 0)
+                    anyApplicable = true;
+                    if (toothPriority != 0)
                     {
-                        priority = priority2;
+                        priority = toothPriority;
                         return tryTooth;
                     }
                 }
             }
-            if (!flag)
+            if (!anyApplicable)
             {
                 return null;
             }
