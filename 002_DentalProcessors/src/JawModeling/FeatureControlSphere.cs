@@ -184,8 +184,7 @@ namespace JawModeling
         public void UpdateFCS()
         {
             // Location is synced from mesh data even when the sphere ends up hidden.
-            Vec3 vec3 = PositionGlobal;
-            this.Location = vec3;
+            this.Location = PositionGlobal;
             // Shown only when it must be shown and is not marked invisible. The symmetry color
             // takes precedence over the selected and unselected colors.
             if (m_FCSMustBeShown && !m_InvisibleFCS)
@@ -219,9 +218,9 @@ namespace JawModeling
         double m_OpacityMin;
         double m_OpacityMax;
 
-        protected override void Dispose(bool A_0)
+        protected override void Dispose(bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 try
                 {
@@ -267,7 +266,7 @@ namespace JawModeling
             Dispose(false);
         }
 
-        protected virtual void Dispose(bool A_0)
+        protected virtual void Dispose(bool disposing)
         {
             Release();
         }
