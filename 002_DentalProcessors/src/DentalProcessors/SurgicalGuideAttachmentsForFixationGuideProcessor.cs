@@ -276,21 +276,20 @@ namespace DentalProcessors
         {
             if (GetJaw() != null && GetJaw().ImplantPlanningData != null)
             {
-                List<ToothPart> list = new List<ToothPart>();
+                List<ToothPart> guideTops = new List<ToothPart>();
                 using (IEnumerator<ToothPart> enumerator = (from x in GetAllPartsForInput(false) where ToothPartTypeCollection.SurgicalGuideBasePartTypes.Contains(x.PartType) select x).GetEnumerator())
                 {
                     while (enumerator.MoveNext())
                     {
-                        ToothPart item = enumerator.Current;
-                        list.Add(item);
+                        guideTops.Add(enumerator.Current);
                     }
                 }
 
-                if (list.Count == 0 && System.Diagnostics.Debugger.IsAttached)
+                if (guideTops.Count == 0 && System.Diagnostics.Debugger.IsAttached)
                 {
                     System.Diagnostics.Debugger.Break();
                 }
-                return list;
+                return guideTops;
             }
 
             return null;

@@ -64,7 +64,7 @@ namespace DentalProcessors
                 {
                     return new List<Tooth>();
                 }
-                List<Tooth> list = new List<Tooth>();
+                List<Tooth> selectedTeeth = new List<Tooth>();
                 // With no request recorded for either jaw, all base-applicable teeth are returned
                 // at priority 0. The step stays available without being preferred.
                 if (jaw.SurgicalGuideData.FixationGuideCreationIsRequestedForStaticJaw == null && jaw.SurgicalGuideData.FixationGuideCreationIsRequestedForMovingJaw == null)
@@ -74,7 +74,7 @@ namespace DentalProcessors
                 }
                 // In dual-jaw planning the static pass takes only lower teeth and the moving pass
                 // only upper teeth. In single-jaw planning the static pass takes every tooth.
-                bool flag = jaw.ImplantPlanningData.IsDualJawPlanning;
+                bool isDualJawPlanning = jaw.ImplantPlanningData.IsDualJawPlanning;
                 // Here a null request counts as requested, unlike in the attachments step. Only an
                 // explicit false excludes that jaw's teeth.
                 if (jaw.SurgicalGuideData.FixationGuideCreationIsRequestedForStaticJaw == null || jaw.SurgicalGuideData.FixationGuideCreationIsRequestedForStaticJaw.GetValueOrDefault() != false)
@@ -83,38 +83,38 @@ namespace DentalProcessors
                     {
                         // The Contains check keeps each tooth once, covering duplicates in the
                         // input and teeth matched by both passes.
-                        if (!list.Contains(tooth))
+                        if (!selectedTeeth.Contains(tooth))
                         {
-                            if (flag)
+                            if (isDualJawPlanning)
                             {
-                                bool? flag2 = tooth.IsLower;
+                                bool? isLower = tooth.IsLower;
                                 // A tooth whose IsLower is null is treated as not lower and left
                                 // out.
-                                if (flag2.GetValueOrDefault() == false)
+                                if (isLower.GetValueOrDefault() == false)
                                 {
                                     continue;
                                 }
                             }
-                            list.Add(tooth);
+                            selectedTeeth.Add(tooth);
                         }
                     }
                 }
                 if (jaw.SurgicalGuideData.FixationGuideCreationIsRequestedForMovingJaw == null || jaw.SurgicalGuideData.FixationGuideCreationIsRequestedForMovingJaw.GetValueOrDefault() != false)
                 {
-                    foreach (Tooth tooth2 in applicableTeeth)
+                    foreach (Tooth tooth in applicableTeeth)
                     {
-                        if (!list.Contains(tooth2))
+                        if (!selectedTeeth.Contains(tooth))
                         {
-                            bool? flag2 = tooth2.IsUpper;
+                            bool? isUpper = tooth.IsUpper;
                             // A tooth whose IsUpper is null is left out.
-                            if (flag2.GetValueOrDefault() != false)
+                            if (isUpper.GetValueOrDefault() != false)
                             {
-                                list.Add(tooth2);
+                                selectedTeeth.Add(tooth);
                             }
                         }
                     }
                 }
-                return list;
+                return selectedTeeth;
             }
 
             return new List<Tooth>();
