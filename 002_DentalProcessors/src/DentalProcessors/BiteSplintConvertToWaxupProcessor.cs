@@ -21,8 +21,8 @@ namespace DentalProcessors
 		public BiteSplintConvertToWaxupProcessor()
 			: base()
 		{
-			bool flag = false;
-			// If any assignment below throws, flag stays false and the finally block disposes the
+			bool constructed = false;
+			// If any assignment below throws, constructed stays false and the finally block disposes the
 			// half-built object before the exception propagates.
 			try
 			{
@@ -31,11 +31,11 @@ namespace DentalProcessors
 				MultithreadAction = false;
 				m_DongleModuleID = 10;
 				JawMovementAllowed = false;
-				flag = true;
+				constructed = true;
 			}
 			finally
 			{
-				if (!flag)
+				if (!constructed)
 				{
 					Dispose(true);
 				}

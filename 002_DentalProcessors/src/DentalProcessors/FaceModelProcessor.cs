@@ -15,16 +15,16 @@ namespace DentalProcessors
 	{
 		public FaceModelProcessor()
 		{
-			bool flag = false;
+			bool constructed = false;
 			try
 			{
 				m_DongleModuleID = 35;
 				ControlTypeName = "DentalProcessorControls.FaceModelProcessorControl";
-				flag = true;
+				constructed = true;
 			}
 			finally
 			{
-				if (!flag)
+				if (!constructed)
 				{
 					base.Dispose(true);
 				}
