@@ -38,9 +38,9 @@ namespace DentalProcessors
         /// <summary>
         /// Only forwards the flag to the base; this class holds nothing of its own to release.
         /// </summary>
-        protected override void Dispose(bool A_0)
+        protected override void Dispose(bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 try
                 {

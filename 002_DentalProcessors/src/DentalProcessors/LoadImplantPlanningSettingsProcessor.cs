@@ -40,9 +40,9 @@ namespace DentalProcessors
         /// Both branches only pass the flag to the base; the empty try blocks add no cleanup of
         /// their own.
         /// </summary>
-        protected override void Dispose(bool A_0)
+        protected override void Dispose(bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 try
                 {

@@ -68,9 +68,9 @@ namespace DentalProcessors
     /// Both branches run the same cleanup, since baal only calls baam. Both reach base.Dispose with
     /// the same flag even if cleanup throws.
     /// </summary>
-    protected override void Dispose(bool A_0)
+    protected override void Dispose(bool disposing)
     {
-      if (A_0)
+      if (disposing)
       {
         try
         {

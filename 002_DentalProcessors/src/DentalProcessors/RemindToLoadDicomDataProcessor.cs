@@ -112,9 +112,9 @@ namespace DentalProcessors
         /// <summary>
         /// Both paths end in base.Dispose through finally, even if releasing throws.
         /// </summary>
-        protected override void Dispose(bool A_0)
+        protected override void Dispose(bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 try
                 {
