@@ -832,15 +832,15 @@ using DentalServices;
 						{
 							foreach (ConstructionParam param in gapParams)
 							{
-								double val = t.GetConstructionParamMinimumOrNaN(param);
+								double minimum = t.GetConstructionParamMinimumOrNaN(param);
 								// Minima that are unset or positive are lowered to 0. Negative
 								// minima are left as they are.
-								if ((double.IsNaN(val) == true) || (val > 0.0))
+								if ((double.IsNaN(minimum) == true) || (minimum > 0.0))
 								{
 									t.SetConstructionParamMinimum(param, 0.0);
 								}
-								double val2 = t.GetConstructionParamIfSet(param, false) ?? double.NaN;
-								if (double.IsNaN(val2) == true)
+								double currentValue = t.GetConstructionParamIfSet(param, false) ?? double.NaN;
+								if (double.IsNaN(currentValue) == true)
 								{
 									// A missing value is set to 0 only when the tooth has no part
 									// to modify yet.
