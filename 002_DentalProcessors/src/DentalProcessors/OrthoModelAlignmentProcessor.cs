@@ -243,10 +243,10 @@ namespace DentalProcessors
 
         public virtual void DisableRenderEffect()
         {
-            var list1 = _jaw_scans;
-            if (list1 != null)
+            var jawScans = _jaw_scans;
+            if (jawScans != null)
             {
-                foreach (ToothPart part in list1)
+                foreach (ToothPart part in jawScans)
                 {
                     part.SetRenderEffect(null);
 
