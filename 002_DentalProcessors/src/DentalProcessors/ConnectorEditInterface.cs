@@ -302,17 +302,17 @@ namespace DentalProcessors
 								{
 									objectPartInfo = myConnectorPart2.Part1.findRayIntersection(rayGlobal, 0.0, float.MaxValue);
 									ToothPart part = myConnectorPart2.Part2;
-									double num;
+									double maxDistance;
 									if (objectPartInfo == null)
 									{
-										num = float.MaxValue;
+										maxDistance = float.MaxValue;
 									}
 									else
 									{
-										num = objectPartInfo.DistanceToRayOriginIfApplicable;
+										maxDistance = objectPartInfo.DistanceToRayOriginIfApplicable;
 									}
 
-									ObjectPartInfo objectPartInfo2 = part.findRayIntersection(rayGlobal, 0.0, num);
+									ObjectPartInfo objectPartInfo2 = part.findRayIntersection(rayGlobal, 0.0, maxDistance);
 									if (objectPartInfo2 != null)
 									{
 										objectPartInfo = objectPartInfo2;
