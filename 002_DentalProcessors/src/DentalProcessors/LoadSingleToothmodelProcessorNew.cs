@@ -848,8 +848,8 @@ public partial class LoadSingleToothmodelProcessorNew : LoadToothmodelProcessor
         }
         finally
         {
-            var num = CurrentTooth.ToothNumber;
-            var fileName = LoadToothmodelProcessor.GetDefaultModelFilename(CurrentTooth, num, libName);
+            var toothNumber = CurrentTooth.ToothNumber;
+            var fileName = LoadToothmodelProcessor.GetDefaultModelFilename(CurrentTooth, toothNumber, libName);
             SetOverrideFilename(fileName);
             this.forceBowLibraryLoading = false;
             if (MesialLibTP != null) MesialLibTP.IsAddedToViewer = false;
