@@ -146,9 +146,9 @@ public override void UndoAction()
         {
             while (enumerator.MoveNext())
             {
-                ToothPart toothPart2 = enumerator.Current;
-                toothPart2.ClearMeshData("BiteRegisterAskUserForReferenceResult");
-                toothPart2.ClearMeshData("AddRemoveMeshBiteRegisterFixedJaw");
+                ToothPart forceClearPart = enumerator.Current;
+                forceClearPart.ClearMeshData("BiteRegisterAskUserForReferenceResult");
+                forceClearPart.ClearMeshData("AddRemoveMeshBiteRegisterFixedJaw");
             }
         }
         this._UndoBiteRegisterAskUserForReferenceResultForceClear.Clear();
@@ -168,8 +168,8 @@ public override void UndoAction()
 		{
 			return false;
 		}
-		List<ToothPart> list = jaw.AllPartsOfTypes(ToothPartType.ChewToothCAD);
-		if (list != null && list.Count != 0)
+		List<ToothPart> cadParts = jaw.AllPartsOfTypes(ToothPartType.ChewToothCAD);
+		if (cadParts != null && cadParts.Count != 0)
 		{
 			if (jaw.AllPartsOfTypes(ToothPartType.DynamicOcclusionIntervalsBiteRegisterCompareToReport).Count > 0)
 			{
@@ -200,12 +200,12 @@ public override void UndoAction()
 		{
 			return false;
 		}
-		List<ToothPart> list = jaw.AllPartsOfTypes(ToothPartType.ChewToothCAD);
-		if (list == null || list.Count == 0)
+		List<ToothPart> cadParts = jaw.AllPartsOfTypes(ToothPartType.ChewToothCAD);
+		if (cadParts == null || cadParts.Count == 0)
 		{
 			onOff = false;
 		}
-		ToothPart toothPart = (list != null && list.Count > 0) ? list[0] : null;
+		ToothPart toothPart = (cadParts != null && cadParts.Count > 0) ? cadParts[0] : null;
 		if (toothPart == null || toothPart.TriangleCount == 0)
 		{
 			onOff = false;
@@ -218,9 +218,9 @@ public override void UndoAction()
 		bool result = false;
 		if (!onOff)
 		{
-			foreach (ToothPart toothPart2 in jaw.AllPartsOfTypes(ToothPartType.DynamicOcclusionIntervalsBiteRegisterCompareToReport))
+			foreach (ToothPart compareToReportPart in jaw.AllPartsOfTypes(ToothPartType.DynamicOcclusionIntervalsBiteRegisterCompareToReport))
 			{
-				toothPart2.IsAddedToViewer = false;
+				compareToReportPart.IsAddedToViewer = false;
 			}
 			// Decorators are removed rather than hidden, so switching on again reloads them from
 			// file.
@@ -228,10 +228,10 @@ public override void UndoAction()
 			jaw.RemoveParts(ToothPartType.BiteDecoratorUpper);
 			return result;
 		}
-		foreach (ToothPart toothPart3 in jaw.AllPartsOfTypes(ToothPartType.DynamicOcclusionIntervalsBiteRegisterCompareToReport))
+		foreach (ToothPart compareToReportPart in jaw.AllPartsOfTypes(ToothPartType.DynamicOcclusionIntervalsBiteRegisterCompareToReport))
 		{
-			toothPart3.IsAddedToViewer = true;
-			toothPart3.Visible = true;
+			compareToReportPart.IsAddedToViewer = true;
+			compareToReportPart.Visible = true;
 		}
 		if (jaw.AllPartsOfTypes(ToothPartType.DynamicOcclusionIntervalsBiteRegisterCompareToReport).Count > 0)
 		{
@@ -241,21 +241,21 @@ public override void UndoAction()
 		{
 			// Pass 0 handles the upper decorator (file flag false) and pass 1 the lower decorator
 			// (file flag true). A side whose file is missing is skipped.
-			for (int num = 0; num < 2; num++)
+			for (int pass = 0; pass < 2; pass++)
 			{
 				ToothPartType type;
-				byte b;
-				if (num != 0)
+				byte lowerSide;
+				if (pass != 0)
 				{
 					type = ToothPartType.BiteDecoratorLower;
-					b = 1;
+					lowerSide = 1;
 				}
 				else
 				{
 					type = ToothPartType.BiteDecoratorUpper;
-					b = 0;
+					lowerSide = 0;
 				}
-				string biteDecorationFileName = Module1.GetBiteDecorationFileName(b != 0);
+				string biteDecorationFileName = Module1.GetBiteDecorationFileName(lowerSide != 0);
 				if (biteDecorationFileName != null && File.Exists(biteDecorationFileName))
 				{
 					if (jaw.AllPartsOfTypes(type).Count > 0)
@@ -265,23 +265,23 @@ public override void UndoAction()
 					}
 					else
 					{
-						ToothPart toothPart4 = new ToothPart(type, toothPart.Scene, biteDecorationFileName);
+						ToothPart decoratorPart = new ToothPart(type, toothPart.Scene, biteDecorationFileName);
 						Matrix4? matrixOnLoad = toothPart.GetMeshData_Matrix4("BiteRegisterCADMatrixOnLoad");
 						// The load matrix is used only if it is present, finite and non-zero.
 						// Otherwise the matrix the new part was built with is kept. The product is
 						// the load matrix times the CAD world matrix.
 						if (matrixOnLoad.HasValue && !matrixOnLoad.Value.isNaN_Or_Infinity && !matrixOnLoad.Value.isZero)
 						{
-							toothPart4.MatrixToWorld = matrixOnLoad.Value * toothPart.MatrixToWorld;
+							decoratorPart.MatrixToWorld = matrixOnLoad.Value * toothPart.MatrixToWorld;
 						}
-						toothPart4.ApplyTransformationToMesh();
-						toothPart4.FlatShadingOnly = true;
-						toothPart4.SetColorAndOpacityByType();
-						toothPart4.IsAddedToViewer = true;
+						decoratorPart.ApplyTransformationToMesh();
+						decoratorPart.FlatShadingOnly = true;
+						decoratorPart.SetColorAndOpacityByType();
+						decoratorPart.IsAddedToViewer = true;
 						// One decorator part is shared by every tooth on that side.
-						foreach (Tooth tooth in ((b != 0) ? jaw.LowerTeeth : jaw.UpperTeeth))
+						foreach (Tooth tooth in ((lowerSide != 0) ? jaw.LowerTeeth : jaw.UpperTeeth))
 						{
-							tooth.AddPart(toothPart4);
+							tooth.AddPart(decoratorPart);
 						}
 						result = true;
 					}
@@ -305,38 +305,38 @@ public override void UndoAction()
 			return applicableTeeth;
 		}
 		Jaw jaw = applicableTeeth[0].Jaw;
-		List<ToothPart> list = jaw.AllPartsOfType(ToothPartType.LowerScan);
+		List<ToothPart> lowerScans = jaw.AllPartsOfType(ToothPartType.LowerScan);
 		if (!this.JawRegistrationProcessorArtiregisterWorkflowSkipOtherwiseEnforceBiteregistrationAllowed(jaw))
 		{
-			if (list == null || list.Count == 0)
+			if (lowerScans == null || lowerScans.Count == 0)
 			{
 				GC.KeepAlive(this);
 				return new List<Tooth>();
 			}
 		}
-		int num = 0;
+		int ignoredPriority = 0;
 		// Queries the whole jaw with a throwaway priority, so that the upper/lower test covers
 		// every tooth and not only tryTeeth.
-		List<Tooth> applicableTeeth2 = base.GetApplicableTeeth(jaw.Teeth, ref num);
-		if (applicableTeeth2 == null || applicableTeeth2.Count == 0)
+		List<Tooth> jawApplicableTeeth = base.GetApplicableTeeth(jaw.Teeth, ref ignoredPriority);
+		if (jawApplicableTeeth == null || jawApplicableTeeth.Count == 0)
 		{
 			GC.KeepAlive(this);
-			return applicableTeeth2;
+			return jawApplicableTeeth;
 		}
-		bool valueOrDefault = false;
-		bool valueOrDefault2 = false;
-		using (List<Tooth>.Enumerator enumerator = applicableTeeth2.GetEnumerator())
+		bool hasUpperTooth = false;
+		bool hasLowerTooth = false;
+		using (List<Tooth>.Enumerator enumerator = jawApplicableTeeth.GetEnumerator())
 		{
 			while (enumerator.MoveNext())
 			{
 				Tooth tooth = enumerator.Current;
 				bool? isUpper = tooth.IsUpper;
-				valueOrDefault |= isUpper.GetValueOrDefault(false);
+				hasUpperTooth |= isUpper.GetValueOrDefault(false);
 				isUpper = tooth.IsLower;
-				valueOrDefault2 |= isUpper.GetValueOrDefault(false);
+				hasLowerTooth |= isUpper.GetValueOrDefault(false);
 			}
 		}
-		if (!valueOrDefault2 || !valueOrDefault)
+		if (!hasLowerTooth || !hasUpperTooth)
 		{
 			GC.KeepAlive(this);
 			return new List<Tooth>();
@@ -367,15 +367,15 @@ public override void UndoAction()
 			// empty list.
 			if (DentalData.Config.ApplicationSettings.LoadBiteRegisterFilesAskUserForWizardWorkflowIfUnregisteredExists && base.GetType() == typeof(JawRegistrationProcessor))
 			{
-				bool flag = false;
-				foreach (ToothPart toothPart2 in list)
+				bool hasPendingCounter = false;
+				foreach (ToothPart lowerScan in lowerScans)
 				{
-					if ((toothPart.IsUpper.GetValueOrDefault(false) && toothPart2.GetMeshData_Int("LoadBiteRegisterFilesAskUserForWizardWorkflowIfUnregisteredExists_UpperPending").GetValueOrDefault(0) > 0) || (toothPart.IsLower.GetValueOrDefault(false) && toothPart2.GetMeshData_Int("LoadBiteRegisterFilesAskUserForWizardWorkflowIfUnregisteredExists_LowerPending").GetValueOrDefault(0) > 0))
+					if ((toothPart.IsUpper.GetValueOrDefault(false) && lowerScan.GetMeshData_Int("LoadBiteRegisterFilesAskUserForWizardWorkflowIfUnregisteredExists_UpperPending").GetValueOrDefault(0) > 0) || (toothPart.IsLower.GetValueOrDefault(false) && lowerScan.GetMeshData_Int("LoadBiteRegisterFilesAskUserForWizardWorkflowIfUnregisteredExists_LowerPending").GetValueOrDefault(0) > 0))
 					{
-						flag = true;
+						hasPendingCounter = true;
 					}
 				}
-				if (flag)
+				if (hasPendingCounter)
 				{
 					priority = HighPriority;
 				}
@@ -405,14 +405,14 @@ public override void UndoAction()
 		{
 			this.OldAntagonistType = new AntagonistType?(jaw.AntagonistType);
 		}
-		List<ToothPart> list = jaw.AllPartsOfTypes(ToothPartType.LowerScan);
-		List<ToothPart> list2 = jaw.AllPartsOfTypes(ToothPartType.UpperScan);
+		List<ToothPart> lowerScans = jaw.AllPartsOfTypes(ToothPartType.LowerScan);
+		List<ToothPart> upperScans = jaw.AllPartsOfTypes(ToothPartType.UpperScan);
 		// When both upper and lower scans exist, all lower scans are targets and exactly one upper
 		// scan is the source. The upper scan is chosen from, in order: the picked viewer object,
 		// the first applicable tooth's upper scan, then the first upper scan in the jaw.
-		if (list2 != null && list2.Count > 0 && list != null && list.Count > 0)
+		if (upperScans != null && upperScans.Count > 0 && lowerScans != null && lowerScans.Count > 0)
 		{
-			this._CurrentToParts.AddRange(list);
+			this._CurrentToParts.AddRange(lowerScans);
 			if (this.StartLocationInfo != null && this.StartLocationInfo.ViewerObject != null)
 			{
 				ToothPart toothPart = this.StartLocationInfo.ViewerObject as ToothPart;
@@ -427,29 +427,29 @@ public override void UndoAction()
 			{
 				while (enumerator.MoveNext())
 				{
-					ToothPart toothPart2 = enumerator.Current[ToothPartType.UpperScan];
-					if (toothPart2 != null)
+					ToothPart upperScan = enumerator.Current[ToothPartType.UpperScan];
+					if (upperScan != null)
 					{
-						this._CurrentFromParts.Add(toothPart2);
+						this._CurrentFromParts.Add(upperScan);
 						GC.KeepAlive(this);
 						return;
 					}
 				}
 			}
-			this._CurrentFromParts.Add(list2[0]);
+			this._CurrentFromParts.Add(upperScans[0]);
 			GC.KeepAlive(this);
 			return;
 		}
 		// Chooses which side is tried first when pairing parts. True selects upper-side parts
 		// first and false selects lower-side parts first. The steps below can each overwrite this
 		// choice.
-		bool flag = true;
-		List<ToothPart> list3 = jaw.AllPartsOfType(new ToothPartTypeCollection(ToothPartType.ChewToothCAD));
-		List<ToothPart> list4 = jaw.AllPartsOfType(new ToothPartTypeCollection(ToothPartType.LowerScan));
-		int? num = default(int?);
+		bool upperFirst = true;
+		List<ToothPart> cadParts = jaw.AllPartsOfType(new ToothPartTypeCollection(ToothPartType.ChewToothCAD));
+		List<ToothPart> allLowerScans = jaw.AllPartsOfType(new ToothPartTypeCollection(ToothPartType.LowerScan));
+		int? fixedJaw = default(int?);
 		if (base.GetType() == typeof(JawRegistrationProcessor))
 		{
-			using (List<ToothPart>.Enumerator enumerator2 = list4.GetEnumerator())
+			using (List<ToothPart>.Enumerator enumerator2 = allLowerScans.GetEnumerator())
 			{
 				while (enumerator2.MoveNext())
 				{
@@ -457,112 +457,111 @@ public override void UndoAction()
 					// lower scan that carries one wins. A value of -1 picks the lower side and 1
 					// picks the upper side. Any other value requires a tilt projection and allows
 					// a later swap.
-					num = enumerator2.Current.GetMeshData_Int("AddRemoveMeshBiteRegisterFixedJaw");
-					if (num != null)
+					fixedJaw = enumerator2.Current.GetMeshData_Int("AddRemoveMeshBiteRegisterFixedJaw");
+					if (fixedJaw != null)
 					{
 						break;
 					}
 				}
 			}
 		}
-		bool flag2 = false;
-		bool? flag3 = null;
-		using (List<ToothPart>.Enumerator enumerator = list3.GetEnumerator())
+		bool articulatorRegistered = false;
+		bool? articulatorPartIsLower = null;
+		using (List<ToothPart>.Enumerator enumerator = cadParts.GetEnumerator())
 		{
 			while (enumerator.MoveNext())
 			{
-				ToothPart toothPart3 = enumerator.Current;
+				ToothPart cadPart = enumerator.Current;
 				// If several articulator-registered CAD parts exist, the last one decides. An
-				// IsLower of null counts as lower, which sets flag to false.
-				if (toothPart3.GetProcessorsUsed(typeof(ArticulatorRegistrationProcessor)))
+				// IsLower of null counts as lower, which sets upperFirst to false.
+				if (cadPart.GetProcessorsUsed(typeof(ArticulatorRegistrationProcessor)))
 				{
-					flag2 = true;
-					bool? isLower = toothPart3.IsLower;
+					articulatorRegistered = true;
+					bool? isLower = cadPart.IsLower;
 					if (isLower.GetValueOrDefault(true))
 					{
-						flag3 = new bool?(true);
-						flag = false;
+						articulatorPartIsLower = new bool?(true);
+						upperFirst = false;
 					}
 					else
 					{
-						flag3 = new bool?(false);
-						flag = true;
+						articulatorPartIsLower = new bool?(false);
+						upperFirst = true;
 					}
 				}
 			}
 		}
-		bool flag4;
+		bool articulatorAntagonist;
 		switch (jaw.AntagonistType)
 		{
 		case AntagonistType.None:
 		case AntagonistType.Scan:
-			flag4 = false;
+			articulatorAntagonist = false;
 			break;
 		default:
-			flag4 = true;
+			articulatorAntagonist = true;
 			break;
 		}
-		bool flag5 = flag4;
-		if (flag5)
+		if (articulatorAntagonist)
 		{
 			// For an articulator-type antagonist, upper stays first only if an
 			// articulator-registered CAD part was found and it was upper.
-			flag = flag3 != null && flag;
+			upperFirst = articulatorPartIsLower != null && upperFirst;
 		}
-		bool? flag6 = null;
+		bool? allowSwap = null;
 		bool decided = false;
-		if (!flag5)
+		if (!articulatorAntagonist)
 		{
 			// Applies only to None or Scan antagonists without a fixed-jaw value. Upper tooth
 			// surfaces send the search to the lower side first, and lower surfaces send it to the
 			// upper side.
-			if (jaw.AllPartsOfType(ToothPartType.ToothSurface, new bool?(true)).Count > 0 && num == null)
+			if (jaw.AllPartsOfType(ToothPartType.ToothSurface, new bool?(true)).Count > 0 && fixedJaw == null)
 			{
-				flag = false;
+				upperFirst = false;
 				decided = true;
 			}
-			else if (jaw.AllPartsOfType(ToothPartType.ToothSurface, new bool?(false)).Count > 0 && num == null)
+			else if (jaw.AllPartsOfType(ToothPartType.ToothSurface, new bool?(false)).Count > 0 && fixedJaw == null)
 			{
-				flag = true;
+				upperFirst = true;
 				decided = true;
 			}
 		}
-		if (!decided && !flag2)
+		if (!decided && !articulatorRegistered)
 		{
-			bool flag7 = false;
-			bool flag8 = false;
+			bool upperUnregistered = false;
+			bool lowerUnregistered = false;
 			bool tiltProjectRequired = false;
-			if (num != null)
+			if (fixedJaw != null)
 			{
-				if (num.Value == -1)
+				if (fixedJaw.Value == -1)
 				{
-					flag = false;
+					upperFirst = false;
 				}
-				else if (num.Value == 1)
+				else if (fixedJaw.Value == 1)
 				{
-					flag = true;
+					upperFirst = true;
 				}
 				else
 				{
-					flag6 = new bool?(true);
+					allowSwap = new bool?(true);
 					tiltProjectRequired = true;
 				}
 			}
 			else
 			{
-				foreach (ToothPart toothPart4 in this.GetJawMatchData(jaw, new bool?(true)))
+				foreach (ToothPart matchPart in this.GetJawMatchData(jaw, new bool?(true)))
 				{
-					if (toothPart4.IsUnregisteredFilename(true))
+					if (matchPart.IsUnregisteredFilename(true))
 					{
-						flag7 = true;
+						upperUnregistered = true;
 						break;
 					}
 				}
-				foreach (ToothPart toothPart5 in this.GetJawMatchData(jaw, new bool?(false)))
+				foreach (ToothPart matchPart in this.GetJawMatchData(jaw, new bool?(false)))
 				{
-					if (toothPart5.IsUnregisteredFilename(true))
+					if (matchPart.IsUnregisteredFilename(true))
 					{
-						flag8 = true;
+						lowerUnregistered = true;
 						break;
 					}
 				}
@@ -571,12 +570,12 @@ public override void UndoAction()
 				// tooth surface breaks the tie. The lower side is checked before the upper. If
 				// neither side has a registered part, the order is left as is and a tilt
 				// projection is required.
-				if (flag7 && flag8)
+				if (upperUnregistered && lowerUnregistered)
 				{
 					ToothPartType type = this.GetJawRegistrationUnsegmentedJawType(jaw, new bool?(false));
 					if (jaw.AllPartsOfType(type, new bool?(false)).Any(part => !part.IsUnregisteredFilename(true)))
 					{
-						flag8 = false;
+						lowerUnregistered = false;
 					}
 					else if (jaw.AllPartsOfType(this.GetJawRegistrationUnsegmentedJawType(jaw, new bool?(true)), new bool?(true)).Any(part => !part.IsUnregisteredFilename(true)))
 					{
@@ -584,7 +583,7 @@ public override void UndoAction()
 					}
 					else if (jaw.AllPartsOfType(ToothPartType.ToothSurface, new bool?(false)).Any(part => !part.IsUnregisteredFilename(true)))
 					{
-						flag8 = false;
+						lowerUnregistered = false;
 					}
 					else if (jaw.AllPartsOfType(ToothPartType.ToothSurface, new bool?(true)).Any(part => !part.IsUnregisteredFilename(true)))
 					{
@@ -593,13 +592,13 @@ public override void UndoAction()
 				}
 				if (upperRegistered)
 				{
-					flag = true;
+					upperFirst = true;
 				}
-				else if (flag7 != flag8)
+				else if (upperUnregistered != lowerUnregistered)
 				{
-					flag = !flag7;
+					upperFirst = !upperUnregistered;
 				}
-				else if (flag7 && flag8)
+				else if (upperUnregistered && lowerUnregistered)
 				{
 					tiltProjectRequired = true;
 				}
@@ -610,13 +609,13 @@ public override void UndoAction()
 				// Allows a later swap only when there is no CAD part, the antagonist is of
 				// articulator type, and at least one lower scan is registered both by file name
 				// and by flag.
-				if (flag6 == null && list3.Count == 0 && (DentalData.AntagonistTypeExtensionMethods.IsArticulatorType(jaw.AntagonistType) || jaw.AntagonistType == AntagonistType.ArticulatorArticVisionConventional))
+				if (allowSwap == null && cadParts.Count == 0 && (DentalData.AntagonistTypeExtensionMethods.IsArticulatorType(jaw.AntagonistType) || jaw.AntagonistType == AntagonistType.ArticulatorArticVisionConventional))
 				{
-					foreach (ToothPart toothPart6 in list4)
+					foreach (ToothPart lowerScan in allLowerScans)
 					{
-						if (!toothPart6.IsUnregisteredFilename(true) && !toothPart6.IsUnregistered.GetValueOrDefault(false))
+						if (!lowerScan.IsUnregisteredFilename(true) && !lowerScan.IsUnregistered.GetValueOrDefault(false))
 						{
-							flag6 = new bool?(true);
+							allowSwap = new bool?(true);
 							break;
 						}
 					}
@@ -629,24 +628,24 @@ public override void UndoAction()
 		this._CurrentToParts.Clear();
 		bool found = false;
 		bool swapCandidate = false;
-		int num4 = 0;
+		int pass = 0;
 		// At most two passes are made. After a failed pass, processor-used marks and true
 		// IsUnregistered flags are cleared on lower scans, CAD parts and match data, so the second
 		// pass can reuse parts this processor has already handled. If both passes fail, the method
 		// throws below.
-		while (!found && num4 < 2)
+		while (!found && pass < 2)
 		{
 			// A CAD part not yet handled by this type becomes the target, together with all other
 			// CAD parts. Its source is the match data of its own side if it is
 			// articulator-registered, otherwise the upper lower scans.
-			foreach (ToothPart toothPart7 in list3)
+			foreach (ToothPart cadPart in cadParts)
 			{
-				if (!toothPart7.GetProcessorsUsed(base.GetType()))
+				if (!cadPart.GetProcessorsUsed(base.GetType()))
 				{
 					this._CurrentToParts.AddRange(jaw.AllPartsOfType(ToothPartType.ChewToothCAD));
-					if (toothPart7.GetProcessorsUsed(typeof(ArticulatorRegistrationProcessor)))
+					if (cadPart.GetProcessorsUsed(typeof(ArticulatorRegistrationProcessor)))
 					{
-						this._CurrentFromParts.AddRange(this.GetJawMatchData(jaw, new bool?(toothPart7.IsUpper.GetValueOrDefault(false))));
+						this._CurrentFromParts.AddRange(this.GetJawMatchData(jaw, new bool?(cadPart.IsUpper.GetValueOrDefault(false))));
 					}
 					else
 					{
@@ -664,15 +663,15 @@ public override void UndoAction()
 			// A CAD part exists but could not be paired, and no articulator registration was
 			// found. Upper lower scans are tried as targets first, then lower-side lower scans as
 			// sources.
-			if (!found && list3.Count > 0 && !flag2)
+			if (!found && cadParts.Count > 0 && !articulatorRegistered)
 			{
-				flag = true;
-				List<ToothPart> list6 = jaw.AllPartsOfType(new ToothPartTypeCollection(ToothPartType.LowerScan), new bool?(true));
-				foreach (ToothPart toothPart8 in list6)
+				upperFirst = true;
+				List<ToothPart> upperSideLowerScans = jaw.AllPartsOfType(new ToothPartTypeCollection(ToothPartType.LowerScan), new bool?(true));
+				foreach (ToothPart lowerScan in upperSideLowerScans)
 				{
-					if (!toothPart8.GetProcessorsUsed(base.GetType()))
+					if (!lowerScan.GetProcessorsUsed(base.GetType()))
 					{
-						this._CurrentToParts.AddRange(list6);
+						this._CurrentToParts.AddRange(upperSideLowerScans);
 						this._CurrentFromParts.AddRange(this.GetJawMatchData(jaw, new bool?(true)));
 						if (this._CurrentFromParts.Count != 0 && this._CurrentToParts.Count != 0)
 						{
@@ -685,12 +684,12 @@ public override void UndoAction()
 				}
 				if (!found)
 				{
-					List<ToothPart> list7 = jaw.AllPartsOfType(new ToothPartTypeCollection(ToothPartType.LowerScan), new bool?(false));
-					foreach (ToothPart toothPart9 in list7)
+					List<ToothPart> lowerSideLowerScans = jaw.AllPartsOfType(new ToothPartTypeCollection(ToothPartType.LowerScan), new bool?(false));
+					foreach (ToothPart lowerScan in lowerSideLowerScans)
 					{
-						if (!toothPart9.GetProcessorsUsed(base.GetType()))
+						if (!lowerScan.GetProcessorsUsed(base.GetType()))
 						{
-							this._CurrentFromParts.AddRange(list7);
+							this._CurrentFromParts.AddRange(lowerSideLowerScans);
 							this._CurrentToParts.AddRange(this.GetJawMatchData(jaw, new bool?(true)));
 							if (this._CurrentFromParts.Count != 0 && this._CurrentToParts.Count != 0)
 							{
@@ -703,24 +702,24 @@ public override void UndoAction()
 					}
 				}
 			}
-			// The side given by flag is tried first and the opposite side second. Lower scans are
+			// The side given by upperFirst is tried first and the opposite side second. Lower scans are
 			// the source here and match data is the target.
-			for (int num5 = 0; !found && num5 < 2; num5++)
+			for (int attempt = 0; !found && attempt < 2; attempt++)
 			{
-				bool? flag9 = new bool?(num5 == 0 ? flag : !flag);
-				List<ToothPart> list8 = jaw.AllPartsOfType(new ToothPartTypeCollection(ToothPartType.LowerScan), flag9);
-				foreach (ToothPart toothPart10 in list8)
+				bool? side = new bool?(attempt == 0 ? upperFirst : !upperFirst);
+				List<ToothPart> sideLowerScans = jaw.AllPartsOfType(new ToothPartTypeCollection(ToothPartType.LowerScan), side);
+				foreach (ToothPart lowerScan in sideLowerScans)
 				{
-					if (!toothPart10.GetProcessorsUsed(base.GetType()))
+					if (!lowerScan.GetProcessorsUsed(base.GetType()))
 					{
-						this._CurrentToParts.AddRange(this.GetJawMatchData(jaw, flag9));
-						this._CurrentFromParts.AddRange(list8);
+						this._CurrentToParts.AddRange(this.GetJawMatchData(jaw, side));
+						this._CurrentFromParts.AddRange(sideLowerScans);
 						if (this._CurrentFromParts.Count != 0 && this._CurrentToParts.Count != 0)
 						{
 							found = true;
 							// A swap is only considered when the match came from the first-choice
 							// side.
-							swapCandidate = flag6.GetValueOrDefault(false) && num5 == 0;
+							swapCandidate = allowSwap.GetValueOrDefault(false) && attempt == 0;
 							break;
 						}
 						this._CurrentToParts.Clear();
@@ -730,15 +729,15 @@ public override void UndoAction()
 			}
 			// Same as above with the direction reversed: match data is the source and lower scans
 			// are the target.
-			for (int num7 = 0; !found && num7 < 2; num7++)
+			for (int attempt = 0; !found && attempt < 2; attempt++)
 			{
-				bool? flag10 = new bool?(num7 == 0 ? flag : !flag);
-				List<ToothPart> jawMatchData = this.GetJawMatchData(jaw, flag10);
-				foreach (ToothPart toothPart11 in jawMatchData)
+				bool? side = new bool?(attempt == 0 ? upperFirst : !upperFirst);
+				List<ToothPart> jawMatchData = this.GetJawMatchData(jaw, side);
+				foreach (ToothPart matchPart in jawMatchData)
 				{
-					if (!toothPart11.GetProcessorsUsed(base.GetType()))
+					if (!matchPart.GetProcessorsUsed(base.GetType()))
 					{
-						this._CurrentToParts.AddRange(jaw.AllPartsOfType(ToothPartType.LowerScan, flag10));
+						this._CurrentToParts.AddRange(jaw.AllPartsOfType(ToothPartType.LowerScan, side));
 						this._CurrentFromParts.AddRange(jawMatchData);
 						if (this._CurrentFromParts.Count != 0 && this._CurrentToParts.Count != 0)
 						{
@@ -752,18 +751,18 @@ public override void UndoAction()
 			}
 			if (!found)
 			{
-				List<ToothPart> list9 = jaw.AllPartsOfType(new ToothPartTypeCollection(ToothPartType.LowerScan, ToothPartType.ChewToothCAD));
-				list9.AddRange(this.GetJawMatchData(jaw, default(bool?)));
-				foreach (ToothPart toothPart12 in list9)
+				List<ToothPart> partsToReset = jaw.AllPartsOfType(new ToothPartTypeCollection(ToothPartType.LowerScan, ToothPartType.ChewToothCAD));
+				partsToReset.AddRange(this.GetJawMatchData(jaw, default(bool?)));
+				foreach (ToothPart resetPart in partsToReset)
 				{
-					toothPart12.ClearProcessorsUsed(base.GetType());
-					bool? isUnregistered = toothPart12.IsUnregistered;
+					resetPart.ClearProcessorsUsed(base.GetType());
+					bool? isUnregistered = resetPart.IsUnregistered;
 					if (isUnregistered != null && isUnregistered.Value)
 					{
-						toothPart12.IsUnregistered = new bool?(false);
+						resetPart.IsUnregistered = new bool?(false);
 					}
 				}
-				num4++;
+				pass++;
 			}
 		}
 		if (swapCandidate)
@@ -771,22 +770,22 @@ public override void UndoAction()
 			// Compares against the exact JawRegistrationProcessor type, not GetType(). Source and
 			// target are swapped only if some target is unregistered and has not yet been handled
 			// by that type.
-			bool flag13 = false;
-			foreach (ToothPart toothPart13 in this._CurrentToParts)
+			bool hasUnhandledUnregisteredTarget = false;
+			foreach (ToothPart targetPart in this._CurrentToParts)
 			{
-				if (toothPart13.IsUnregistered.GetValueOrDefault(false))
+				if (targetPart.IsUnregistered.GetValueOrDefault(false))
 				{
-					flag13 |= !toothPart13.GetProcessorsUsed(typeof(JawRegistrationProcessor));
+					hasUnhandledUnregisteredTarget |= !targetPart.GetProcessorsUsed(typeof(JawRegistrationProcessor));
 				}
 			}
-			if (flag13)
+			if (hasUnhandledUnregisteredTarget)
 			{
-				List<ToothPart> list10 = new List<ToothPart>();
-				list10.AddRange(this._CurrentToParts);
+				List<ToothPart> previousToParts = new List<ToothPart>();
+				previousToParts.AddRange(this._CurrentToParts);
 				this._CurrentToParts.Clear();
 				this._CurrentToParts.AddRange(this._CurrentFromParts);
 				this._CurrentFromParts.Clear();
-				this._CurrentFromParts.AddRange(list10);
+				this._CurrentFromParts.AddRange(previousToParts);
 			}
 		}
 		if (this._CurrentFromParts.Count == 0 || this._CurrentToParts.Count == 0)
@@ -983,10 +982,10 @@ public override void UndoAction()
 			GC.KeepAlive(this);
 			return false;
 		}
-		List<ToothPart> list = jaw.AllPartsOfTypes(ToothPartType.ChewToothCAD);
-		if (list != null && list.Count != 0)
+		List<ToothPart> cadParts = jaw.AllPartsOfTypes(ToothPartType.ChewToothCAD);
+		if (cadParts != null && cadParts.Count != 0)
 		{
-			using (List<ToothPart>.Enumerator enumerator = list.GetEnumerator())
+			using (List<ToothPart>.Enumerator enumerator = cadParts.GetEnumerator())
 			{
 				while (enumerator.MoveNext())
 				{
@@ -1055,7 +1054,7 @@ public override void UndoAction()
 	/// </summary>
 	public static List<ToothPart> GetJawMatchData(Jaw jaw, bool? upperOrLower, ToothPartTypeCollection in_TypesOfJawMatchDataOrNullptrForTypesOfJawMatchDataForJawScansAllKnown)
 	{
-		List<ToothPart> list = new List<ToothPart>();
+		List<ToothPart> matchData = new List<ToothPart>();
 		ToothPartTypeCollection toothPartTypeCollection = in_TypesOfJawMatchDataOrNullptrForTypesOfJawMatchDataForJawScansAllKnown ?? JawRegistrationProcessor.TypesOfJawMatchDataForJawScans_AllKnownTypes;
 		foreach (ToothPart toothPart in jaw.AllPartsOfType(toothPartTypeCollection, upperOrLower))
 		{
@@ -1075,9 +1074,9 @@ public override void UndoAction()
 					continue;
 				}
 			}
-			list.Add(toothPart);
+			matchData.Add(toothPart);
 		}
-		return list;
+		return matchData;
 	}
 
 	public virtual List<ToothPart> GetJawMatchData(Jaw jaw, bool? upperOrLower)
