@@ -21,26 +21,24 @@ namespace DentalProcessors
             _previousClickedCutTextureObjectInPrimaryView = null;
             // If any assignment below throws, the finally block disposes the base before the
             // exception propagates.
-            bool flag = false;
+            bool constructed = false;
             try
             {
                 this.m_DongleModuleID = 11;
                 base.ControlTypeName = "DentalProcessorControls.LoadBridgeModelsProcessorControl";
                 // The setting is read once at construction; later changes to ApplicationSettings
                 // do not reach this instance.
-                bool? flag2 = DentalData.Config.ApplicationSettings.LoadBridgeModelIgnoreAnyExistingDataInTheScanToHavePlacementInOurStandardCoordinateSystem;
-                base.IgnoreAnyExistingDataInTheScanToHavePlacementInOurStandardCoordinateSystem = flag2;
+                base.IgnoreAnyExistingDataInTheScanToHavePlacementInOurStandardCoordinateSystem = DentalData.Config.ApplicationSettings.LoadBridgeModelIgnoreAnyExistingDataInTheScanToHavePlacementInOurStandardCoordinateSystem;
                 // This processor never forces the wizard to continue with the other jaw.
-                bool? flag3 = false;
-                base.ForceContinueWithOtherJawInWizardIfNotDoneYetAndApplicable = flag3;
+                base.ForceContinueWithOtherJawInWizardIfNotDoneYetAndApplicable = false;
                 // GC.KeepAlive keeps this instance reachable until this point; the same call
                 // recurs throughout the class.
                 GC.KeepAlive(this);
-                flag = true;
+                constructed = true;
             }
             finally
             {
-                if (!flag)
+                if (!constructed)
                 {
                     base.Dispose(true);
                 }
@@ -68,15 +66,15 @@ namespace DentalProcessors
 
         public override bool IsClickableObject(DentalBaseDotNet.ViewerObject vo)
         {
-            bool flag = base.IsClickableObject(vo);
+            bool clickable = base.IsClickableObject(vo);
             // Cut textures in the primary scene are also treated as clickable, so clicks on them
             // reach this processor.
-            if (!flag)
+            if (!clickable)
             {
-                flag = DentalHelperLib.ImplantPlanningHelper.IsCutTextureObjectInPrimaryScene(vo);
+                clickable = DentalHelperLib.ImplantPlanningHelper.IsCutTextureObjectInPrimaryScene(vo);
             }
             GC.KeepAlive(this);
-            return flag;
+            return clickable;
         }
 
         public override List<DentalData.Tooth> GetApplicableTeeth(List<DentalData.Tooth> tryTeeth, ref int priority)
@@ -367,8 +365,8 @@ namespace DentalProcessors
 
         protected override List<DentalData.Tooth> FindNextBridge(List<List<DentalData.Tooth>> allBridges, List<DentalData.Tooth> tryTeeth, ref int priority)
         {
-            List<DentalData.Tooth> list = null;
-            List<DentalData.Tooth> list3 = null;
+            List<DentalData.Tooth> firstMatchingBridge = null;
+            List<DentalData.Tooth> firstLogicOptionsZeroBridge = null;
             List<DentalData.Tooth> result;
             // A bridge already being worked on is returned unchanged, with priority 0, whatever
             // allBridges holds.
@@ -383,19 +381,19 @@ namespace DentalProcessors
                 // returns at once with that priority. Next comes the bridge containing the single
                 // try tooth, with priority 0. Then the first bridge whose logicOptions is 0, then
                 // the first matching bridge of any kind, and finally an empty list.
-                foreach (List<DentalData.Tooth> list2 in allBridges)
+                foreach (List<DentalData.Tooth> bridge in allBridges)
                 {
-                    if (this.IsBridgeInToothList(list2, tryTeeth))
+                    if (this.IsBridgeInToothList(bridge, tryTeeth))
                     {
-                        if (list == null)
+                        if (firstMatchingBridge == null)
                         {
                             // This is recorded before the tooth-part check below, so a bridge
                             // skipped by that check can still be returned as the last fallback.
-                            list = list2;
+                            firstMatchingBridge = bridge;
                         }
-                        if (!this.HasToothPartsWhereNoToothModelsAreNecessaryToPlace(list2))
+                        if (!this.HasToothPartsWhereNoToothModelsAreNecessaryToPlace(bridge))
                         {
-                            foreach (DentalData.Tooth tooth in list2)
+                            foreach (DentalData.Tooth tooth in bridge)
                             {
                                 if (this.IsToothModelLoadingStillHighPriority(tooth))
                                 {
@@ -404,32 +402,32 @@ namespace DentalProcessors
                                     // one of 8 yields HighPriority - 8.
                                     priority = HighPriority - DentalData.ToothSorter.TOOTH_NUMBER_TO_EXTENDED(tooth.ToothNumber);
                                     GC.KeepAlive(this);
-                                    return list2;
+                                    return bridge;
                                 }
                             }
                             // Only the first tooth's logicOptions is read, and it must be exactly
                             // 0.0.
-                            if (list2[0].GetConstructionParam(DentalData.ConstructionParam.logicOptions, false) == 0.0 && list3 == null)
+                            if (bridge[0].GetConstructionParam(DentalData.ConstructionParam.logicOptions, false) == 0.0 && firstLogicOptionsZeroBridge == null)
                             {
-                                list3 = list2;
+                                firstLogicOptionsZeroBridge = bridge;
                             }
-                            if (tryTeeth.Count == 1 && list2.Contains(tryTeeth[0]))
+                            if (tryTeeth.Count == 1 && bridge.Contains(tryTeeth[0]))
                             {
                                 priority = 0;
                                 GC.KeepAlive(this);
-                                return list2;
+                                return bridge;
                             }
                         }
                     }
                 }
                 priority = 0;
-                if (list3 != null)
+                if (firstLogicOptionsZeroBridge != null)
                 {
-                    result = list3;
+                    result = firstLogicOptionsZeroBridge;
                 }
-                else if (list != null)
+                else if (firstMatchingBridge != null)
                 {
-                    result = list;
+                    result = firstMatchingBridge;
                 }
                 else
                 {
@@ -461,44 +459,43 @@ namespace DentalProcessors
 
         private List<List<DentalData.Tooth>> FilterOutInvalidBridges(List<List<DentalData.Tooth>> allBridges)
         {
-            int num;
-            bool flag = false;
-            List<List<DentalData.Tooth>> list = new List<List<DentalData.Tooth>>();
-            foreach (List<DentalData.Tooth> list2 in allBridges)
+            int implantTypesToSetCount;
+            bool hasSingleToothPlacementParts = false;
+            List<List<DentalData.Tooth>> validBridges = new List<List<DentalData.Tooth>>();
+            foreach (List<DentalData.Tooth> bridge in allBridges)
             {
-                num = 0;
-                flag = false;
-                foreach (DentalData.Tooth tooth in list2)
+                implantTypesToSetCount = 0;
+                hasSingleToothPlacementParts = false;
+                foreach (DentalData.Tooth tooth in bridge)
                 {
                     if (DentalHelperLib.ImplantPlanningHelper.ImplantTypesToBeSet.Contains(tooth.ImplantType))
                     {
-                        num++;
+                        implantTypesToSetCount++;
                     }
-                    // flag is reset for each bridge, so only a bridge that itself has single-tooth
+                    // hasSingleToothPlacementParts is reset for each bridge, so only a bridge that itself has single-tooth
                     // placement parts needs the higher threshold of two.
-                    flag = (flag || tooth.GetPartsOfTypes(DentalData.ToothPartTypeCollection.RequiredToothPartsForSingleToothPlacementForBackwardPlanning).Count > 0);
+                    hasSingleToothPlacementParts = (hasSingleToothPlacementParts || tooth.GetPartsOfTypes(DentalData.ToothPartTypeCollection.RequiredToothPartsForSingleToothPlacementForBackwardPlanning).Count > 0);
                 }
-                int num2;
-                if (DentalData.ImplantPlanning.ApplicationSettingsProviderImplantPlanning.Instance.ShowLoadSingleToothmodelProcessorNewInWizardWhenPossible && flag)
+                int requiredCount;
+                if (DentalData.ImplantPlanning.ApplicationSettingsProviderImplantPlanning.Instance.ShowLoadSingleToothmodelProcessorNewInWizardWhenPossible && hasSingleToothPlacementParts)
                 {
-                    num2 = 2;
+                    requiredCount = 2;
                 }
                 else
                 {
-                    num2 = 1;
+                    requiredCount = 1;
                 }
-                int num3 = num2;
                 // A bridge is kept only if enough of its teeth have an implant type still to be
                 // set: at least one normally, and at least two when the single-tooth processor
-                // setting is on and flag is set. For example, a three-unit bridge with one such
+                // setting is on and hasSingleToothPlacementParts is set. For example, a three-unit bridge with one such
                 // tooth passes at a threshold of 1 and is dropped at a threshold of 2.
-                if (num >= num3)
+                if (implantTypesToSetCount >= requiredCount)
                 {
-                    list.Add(list2);
+                    validBridges.Add(bridge);
                 }
             }
             GC.KeepAlive(this);
-            return list;
+            return validBridges;
         }
 
         private void DeleteAllMouseIndicatorsInSecondaryView()
@@ -562,8 +559,8 @@ namespace DentalProcessors
                 // or prefabricated model, or with an implant preparation part whose
                 // CreatedByCopyAndPaste value is missing or 0. Copied preparation parts alone do
                 // not qualify.
-                bool flag = tooth.GetAllPartsByType(new DentalData.ToothPartTypeCollection(DentalData.ToothPartType.OriginalToothModel, DentalData.ToothPartType.PrefabricatedModel)).Count > 0;
-                if (!flag)
+                bool qualifies = tooth.GetAllPartsByType(new DentalData.ToothPartTypeCollection(DentalData.ToothPartType.OriginalToothModel, DentalData.ToothPartType.PrefabricatedModel)).Count > 0;
+                if (!qualifies)
                 {
                     using (List<DentalData.ToothPart>.Enumerator enumerator = bridge[0].GetAllPartsByType(DentalData.ToothPartType.ImplantPreparationPart).GetEnumerator())
                     {
@@ -572,14 +569,14 @@ namespace DentalProcessors
                             int? meshData_Int = enumerator.Current.GetMeshData_Int("CreatedByCopyAndPaste");
                             if (meshData_Int == null || meshData_Int.GetValueOrDefault() == 0)
                             {
-                                flag = true;
+                                qualifies = true;
                                 break;
                             }
                         }
                     }
                 }
                 GC.KeepAlive(this);
-                result = flag;
+                result = qualifies;
             }
             else
             {
