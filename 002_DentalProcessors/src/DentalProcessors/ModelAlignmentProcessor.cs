@@ -21,12 +21,12 @@ public partial class ModelAlignmentProcessor : IProcessor
 
 	/// <summary>
 	/// If any initialization throws, the finally block disposes the base before the exception
-	/// leaves, because flag is still false.
+	/// leaves, because constructed is still false.
 	/// </summary>
 	public ModelAlignmentProcessor()
 	{
 		_processorFactoryService = DependencyLocator.GetDependency<IDentalProcessorFactoryService>();
-		var flag = false;
+		var constructed = false;
 		try
 		{
 			base.ProcessorBackupIgnoreTiltProjectMatrixChangesForToothPartTransformation = true;
@@ -37,11 +37,11 @@ public partial class ModelAlignmentProcessor : IProcessor
 			_lowerJawPresent = false;
 			_upperJawPresent = false;
 			AlignmentChangeWasForced = false;
-			flag = true;
+			constructed = true;
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 				base.Dispose(true);
 		}
 	}
@@ -384,7 +384,7 @@ public partial class ModelAlignmentProcessor : IProcessor
 						priority = 0;
 					// Set when any applicable tooth is a bite splint. The loop stops at the first
 					// one found.
-					var flag = false;
+					var hasBiteSplint = false;
 					using (var enumerator = applicableTeeth.GetEnumerator())
 					{
 						if (enumerator.MoveNext())
@@ -402,21 +402,21 @@ public partial class ModelAlignmentProcessor : IProcessor
 									break;
 								}
 
-								flag = true;
+								hasBiteSplint = true;
 								break;
 							}
 						}
 					}
 
 					// Operator precedence groups this as priority > 0 && ((DigitalImpressionScan
-					// && (scan mode || bite-splint mode && flag)) || ModelCreatorMode ||
+					// && (scan mode || bite-splint mode && hasBiteSplint)) || ModelCreatorMode ||
 					// ModelAlignmentForAnyScanType). One above TiltProjectForcedHighPriority makes
 					// this step outrank the forced tilt priority.
 					if (priority > 0 &&
 					    (jaw.DigitalImpressionScan &&
 					     (Config.ApplicationSettings.ModelAlignmentInDigitalImpressionScanMode ||
 					      Config.ApplicationSettings.ModelAlignmentInDigitalImpressionScanModeForBiteSplints &&
-					      flag) || Config.ApplicationSettings.ModelCreatorMode ||
+					      hasBiteSplint) || Config.ApplicationSettings.ModelCreatorMode ||
 					     Config.ApplicationSettings.ModelAlignmentForAnyScanType))
 					{
 						priority = Config.ApplicationSettings.TiltProjectForcedHighPriority + 1;
@@ -449,10 +449,10 @@ public partial class ModelAlignmentProcessor : IProcessor
 
 	public void AddPossiblyApplicableTeeth()
 	{
-		int num = 0;
+		int priority = 0;
 		using var enumerator =
 			GetApplicableTeeth(GetJaw().Teeth,
-					ref num)
+					ref priority)
 				.GetEnumerator();
 		if (enumerator.MoveNext())
 		{
@@ -492,15 +492,15 @@ public partial class ModelAlignmentProcessor : IProcessor
 				var planeDefinition = modelType.BottomPlaneLower;
 				if (planeDefinition is { Translations: not null })
 				{
-					var obj =
+					var upperPlaneCenter =
 						ModelBuilderSettings.CalculateDisplacementVector(
 							bottomPlaneUpper.Translations,
 							_parameterValueSlider);
-					var obj2 =
+					var lowerPlaneCenter =
 						ModelBuilderSettings.CalculateDisplacementVector(
 							modelBuilderSettings.ModelType.BottomPlaneLower.Translations,
 							_parameterValueSlider);
-					result = (obj + obj2) / 2.0;
+					result = (upperPlaneCenter + lowerPlaneCenter) / 2.0;
 				}
 			}
 		}
@@ -532,10 +532,10 @@ public partial class ModelAlignmentProcessor : IProcessor
 			rotationForSpecialCaseOnlyUpperJaw = RotationForSpecialCaseOnlyUpperJaw;
 			// Edge vectors are rows of the only-upper-jaw rotation scaled to half of SizeY and
 			// SizeX. For example, SizeX 80 gives an x vector of length 40.
-			var obj = rotationForSpecialCaseOnlyUpperJaw.GetRow3(1) *
+			var yEdge = rotationForSpecialCaseOnlyUpperJaw.GetRow3(1) *
 			          (occlusalPlane.SizeY * 0.5);
-			var obj2 = row * (occlusalPlane.SizeX * 0.5);
-			_occlusalPlane = new RectangleObject(GetScene(), origin, obj2, obj);
+			var xEdge = row * (occlusalPlane.SizeX * 0.5);
+			_occlusalPlane = new RectangleObject(GetScene(), origin, xEdge, yEdge);
 			_occlusalPlane.ColorDiffuse = Config.ColorParams.GetColor(
 				"ModelAlignment.OcclusalPlane",
 				Color.DarkRed);
@@ -826,14 +826,14 @@ public partial class ModelAlignmentProcessor : IProcessor
 			var planeDefinition = customModelType.BottomPlaneLower;
 			if (planeDefinition != null)
 			{
-				var vec = ModelBuilderSettings.CalculateDisplacementVector(
+				var lowerPlaneCenter = ModelBuilderSettings.CalculateDisplacementVector(
 					planeDefinition.Translations, customParameters);
 				// Only z is adjusted. The plane drops to at least the spacing below each part's
 				// extent along -z in the reverse-transformed frame. For example, plane z -5,
 				// extent 12 and spacing 2 give min(-5, -14) = -14.
 				if (toothParts.Count > 0 && customModelType.BottomPlaneLower.AutoExtend)
 				{
-					var z = vec.z;
+					var z = lowerPlaneCenter.z;
 					using (var enumerator = toothParts.GetEnumerator())
 					{
 						if (enumerator.MoveNext())
@@ -880,20 +880,20 @@ public partial class ModelAlignmentProcessor : IProcessor
 							} while (enumerator.MoveNext());
 					}
 
-					vec.z = z;
+					lowerPlaneCenter.z = z;
 				}
 
-				LowerCenter = vec;
+				LowerCenter = lowerPlaneCenter;
 			}
 
 			var bottomPlaneUpper = customModelType.BottomPlaneUpper;
 			if (bottomPlaneUpper != null)
 			{
-				var vec2 = ModelBuilderSettings.CalculateDisplacementVector(
+				var upperPlaneCenter = ModelBuilderSettings.CalculateDisplacementVector(
 					bottomPlaneUpper.Translations, customParameters);
 				if (toothParts.Count > 0 && customModelType.BottomPlaneUpper.AutoExtend)
 				{
-					var z2 = vec2.z;
+					var z2 = upperPlaneCenter.z;
 					using var enumerator2 = toothParts.GetEnumerator();
 					if (enumerator2.MoveNext())
 						do
@@ -937,10 +937,10 @@ public partial class ModelAlignmentProcessor : IProcessor
 							}
 						} while (enumerator2.MoveNext());
 
-					vec2.z = z2;
+					upperPlaneCenter.z = z2;
 				}
 
-				UpperCenter = vec2;
+				UpperCenter = upperPlaneCenter;
 			}
 		}
 	}
@@ -967,46 +967,42 @@ public partial class ModelAlignmentProcessor : IProcessor
 		{
 			var postAlignmentTransform = modelBuilderSettings.PostAlignmentTransform ?? Matrix4.Identity;
 			var inverse = postAlignmentTransform.Inverse();
-			var list = jaw.AllPartsOfType(typesToCheckPlateCollision());
+			var partsToCheck = jaw.AllPartsOfType(typesToCheckPlateCollision());
 			Vec3? LowerCenter = null;
 			Vec3? UpperCenter = null;
-			AutoExtendedBoundingPlaneCenters(list, modelBuilderSettings, out LowerCenter,
+			AutoExtendedBoundingPlaneCenters(partsToCheck, modelBuilderSettings, out LowerCenter,
 				out UpperCenter);
-			CPlane? cPlane = null;
-			CPlane? cPlane2 = null;
-			bool? flag = null;
-			modelBuilderSettings.GetCurrentAlignmentPlanes(out cPlane, out cPlane2, out flag);
-			if (LowerCenter != null && cPlane != null)
+			CPlane? lowerPlane = null;
+			CPlane? upperPlane = null;
+			bool? halfJawTracking = null;
+			modelBuilderSettings.GetCurrentAlignmentPlanes(out lowerPlane, out upperPlane, out halfJawTracking);
+			if (LowerCenter != null && lowerPlane != null)
 			{
 				// The center is mapped through the only-upper-jaw rotation before comparison,
 				// matching the frame of the stored planes.
-				var vec = modelBuilderSettings.RotationSpecialCaseOnlyUpperJaw *
+				var rotatedLowerCenter = modelBuilderSettings.RotationSpecialCaseOnlyUpperJaw *
 				          LowerCenter.Value;
 				// The plane is replaced, keeping its normal, only when the extended center lies on
 				// its negative side. A plane is never pulled back toward the teeth here.
-				if (cPlane.Value.GetDistance(vec) < 0.0)
+				if (lowerPlane.Value.GetDistance(rotatedLowerCenter) < 0.0)
 				{
-					var cPlane3 = cPlane.Value;
-					var normal = cPlane3.Normal;
-					var cPlane4 = new CPlane(normal, vec);
-					cPlane = cPlane4;
+					var normal = lowerPlane.Value.Normal;
+					lowerPlane = new CPlane(normal, rotatedLowerCenter);
 				}
 			}
 
-			if (UpperCenter != null && cPlane2 != null)
+			if (UpperCenter != null && upperPlane != null)
 			{
-				var vec2 = modelBuilderSettings.RotationSpecialCaseOnlyUpperJaw *
+				var rotatedUpperCenter = modelBuilderSettings.RotationSpecialCaseOnlyUpperJaw *
 				           UpperCenter.Value;
-				if (cPlane2.Value.GetDistance(vec2) < 0.0)
+				if (upperPlane.Value.GetDistance(rotatedUpperCenter) < 0.0)
 				{
-					var cPlane5 = cPlane2.Value;
-					var normal2 = cPlane5.Normal;
-					var cPlane6 = new CPlane(normal2, vec2);
-					cPlane2 = cPlane6;
+					var normal2 = upperPlane.Value.Normal;
+					upperPlane = new CPlane(normal2, rotatedUpperCenter);
 				}
 			}
 
-			modelBuilderSettings.SetCurrentAlignmentPlanes(cPlane, cPlane2, flag);
+			modelBuilderSettings.SetCurrentAlignmentPlanes(lowerPlane, upperPlane, halfJawTracking);
 			// This is a copy of the parameters before the plane values change, used to measure how
 			// far each mesh resource has to shift.
 			var currentParameterDict =
@@ -1040,34 +1036,33 @@ public partial class ModelAlignmentProcessor : IProcessor
 						var translations = keyValuePair.Value.Translations;
 						if (translations != null && translations.Length != 0)
 						{
-							var vec3 =
+							var oldDisplacement =
 								ModelBuilderSettings.CalculateDisplacementVector(
 									translations, currentParameterDict);
 							// The shift is the displacement under the new parameters minus the old
 							// one. For example, a lower plane z going from -5 to -14 gives a z
 							// shift of -9 for a translation tied to it.
-							var obj = ModelBuilderSettings.CalculateDisplacementVector(
+							var shift = ModelBuilderSettings.CalculateDisplacementVector(
 								          translations,
 								          modelBuilderSettings.ParameterDictionary) -
-							          vec3;
+							          oldDisplacement;
 							var key = keyValuePair.Key;
 							var matrixToWorld = keyValuePair.Key.MatrixToWorld;
 							var obj2 = postAlignmentTransform;
-							Matrix4 matrix;
+							Matrix4 shiftMatrix;
 							// In the only-upper-jaw case the shift is negated as a whole.
 							if (modelBuilderSettings.SpecialCaseOnlyUpperJaw)
 							{
-								matrix = Matrix4.Translation(-obj);
+								shiftMatrix = Matrix4.Translation(-shift);
 							}
 							else
 							{
-								matrix = Matrix4.Translation(obj);
+								shiftMatrix = Matrix4.Translation(shift);
 							}
 
 							// The shift is composed with postAlignmentTransform and its inverse
 							// around the existing world matrix. Keep this order.
-							var matrixToWorld2 = inverse * matrix * obj2 * matrixToWorld;
-							key.MatrixToWorld = matrixToWorld2;
+							key.MatrixToWorld = inverse * shiftMatrix * obj2 * matrixToWorld;
 						}
 					} while (enumerator.MoveNext());
 			}
