@@ -437,19 +437,19 @@ namespace DentalConfigControl
                                     {
                                         if (ApplicationSettingType == typeof(double))
                                         {
-                                            double tmp;
+                                            double parsedValue;
                                             // Parsing uses the invariant culture to match how
                                             // values are written in ApplySetting.
-                                            if (double.TryParse(innerText, NumberStyles.Number, NumberFormatInfo.InvariantInfo, out tmp))
-                                                return Convert.ChangeType(tmp, ApplicationSettingType);
+                                            if (double.TryParse(innerText, NumberStyles.Number, NumberFormatInfo.InvariantInfo, out parsedValue))
+                                                return Convert.ChangeType(parsedValue, ApplicationSettingType);
 
                                             continue;
                                         }
                                         if (ApplicationSettingType == typeof(float))
                                         {
-                                            float tmp;
-                                            if (float.TryParse(innerText, NumberStyles.Number, NumberFormatInfo.InvariantInfo, out tmp))
-                                                return Convert.ChangeType(tmp, ApplicationSettingType);
+                                            float parsedValue;
+                                            if (float.TryParse(innerText, NumberStyles.Number, NumberFormatInfo.InvariantInfo, out parsedValue))
+                                                return Convert.ChangeType(parsedValue, ApplicationSettingType);
                                             continue;
                                         }
 
@@ -458,21 +458,21 @@ namespace DentalConfigControl
 
                                         if (ApplicationSettingType == typeof(int))
                                         {
-                                            int tmp;
-                                            if (int.TryParse(innerText, NumberStyles.Number, NumberFormatInfo.InvariantInfo, out tmp))
-                                                return Convert.ChangeType(tmp, ApplicationSettingType);
+                                            int parsedValue;
+                                            if (int.TryParse(innerText, NumberStyles.Number, NumberFormatInfo.InvariantInfo, out parsedValue))
+                                                return Convert.ChangeType(parsedValue, ApplicationSettingType);
                                             continue;
                                         }
 
 
                                         if (ApplicationSettingType == typeof(bool))
                                         {
-                                            int tmp;
+                                            int parsedValue;
                                             // Any integer other than 0 means true; text that is
                                             // not an integer is true only for "true" in any case,
                                             // and everything else is false.
-                                            if (int.TryParse(innerText, NumberStyles.Number, NumberFormatInfo.InvariantInfo, out tmp))
-                                                return tmp == 0 ? false : true;
+                                            if (int.TryParse(innerText, NumberStyles.Number, NumberFormatInfo.InvariantInfo, out parsedValue))
+                                                return parsedValue == 0 ? false : true;
                                             else
                                             {
                                                 if (innerText.ToLowerInvariant() == "true")
@@ -500,9 +500,9 @@ namespace DentalConfigControl
 
                                         //else use decimal !
                                         {
-                                            decimal tmp;
-                                            if (decimal.TryParse(innerText, NumberStyles.Number, NumberFormatInfo.InvariantInfo, out tmp))
-                                                return Convert.ChangeType(tmp, ApplicationSettingType);
+                                            decimal parsedValue;
+                                            if (decimal.TryParse(innerText, NumberStyles.Number, NumberFormatInfo.InvariantInfo, out parsedValue))
+                                                return Convert.ChangeType(parsedValue, ApplicationSettingType);
                                             continue;
                                         }
                                     }
