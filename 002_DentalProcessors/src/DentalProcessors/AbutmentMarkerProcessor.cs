@@ -102,11 +102,11 @@ public partial class AbutmentMarkerProcessor : IProcessor, IAbutmentMarkerProces
                         // The reference object is valid only if every tooth in this arch that has
                         // a Pref part also has a matching part. One unmatched tooth removes it and
                         // stops the rebuild.
-                        List<Tooth> list = ((CurrentTooth.IsUpper == true) ? CurrentTooth.Jaw.UpperTeeth : CurrentTooth.Jaw.LowerTeeth);
+                        List<Tooth> archTeeth = ((CurrentTooth.IsUpper == true) ? CurrentTooth.Jaw.UpperTeeth : CurrentTooth.Jaw.LowerTeeth);
                         bool allMatched = true;
-                        foreach (Tooth item in list)
+                        foreach (Tooth archTooth in archTeeth)
                         {
-                            if (item[ToothPartType.Pref] != null && item[GetMatchingPartType()] == null)
+                            if (archTooth[ToothPartType.Pref] != null && archTooth[GetMatchingPartType()] == null)
                             {
                                 if (toothPart2 != null)
                                 {
@@ -135,19 +135,19 @@ public partial class AbutmentMarkerProcessor : IProcessor, IAbutmentMarkerProces
                             // This runs on the empty mesh, after clearing and before the per-tooth
                             // copies are added.
                             toothPart2.ApplyTransformationToMeshUsingJawMatrix();
-                            List<Tooth> list2 = ((CurrentTooth.IsUpper == true) ? CurrentTooth.Jaw.UpperTeeth : CurrentTooth.Jaw.LowerTeeth);
-                            foreach (Tooth item2 in list2)
+                            List<Tooth> archTeethToCopy = ((CurrentTooth.IsUpper == true) ? CurrentTooth.Jaw.UpperTeeth : CurrentTooth.Jaw.LowerTeeth);
+                            foreach (Tooth archTooth in archTeethToCopy)
                             {
-                                ToothPart toothPart3 = item2[GetMatchingPartType()];
-                                if (toothPart3 != null && item2[ToothPartType.Pref] != null)
+                                ToothPart matchingPart = archTooth[GetMatchingPartType()];
+                                if (matchingPart != null && archTooth[ToothPartType.Pref] != null)
                                 {
                                     // One part instance is attached to every contributing tooth,
                                     // so the object is shared across the arch. The IsPart check
                                     // keeps a tooth from holding it twice.
-                                    toothPart2.CopyIntoMesh(toothPart3, true, FeatureLabel.none, FeatureLabel.none);
-                                    if (!item2.IsPart(toothPart2))
+                                    toothPart2.CopyIntoMesh(matchingPart, true, FeatureLabel.none, FeatureLabel.none);
+                                    if (!archTooth.IsPart(toothPart2))
                                     {
-                                        item2.AddPart(toothPart2);
+                                        archTooth.AddPart(toothPart2);
                                     }
                                 }
                             }
@@ -368,15 +368,13 @@ public partial class AbutmentMarkerProcessor : IProcessor, IAbutmentMarkerProces
                     // Surface types 1000 to 1999 encode a measuring index from 0 to 999. For
                     // example, 1003 gives index 3 and the key
                     // "MeasuringImplantPositionInformation_3".
-                    int num = (short)vertex.SurfaceType - 1000;
-                    if (num < 1000 && num >= 0)
+                    int measuringIndex = (short)vertex.SurfaceType - 1000;
+                    if (measuringIndex < 1000 && measuringIndex >= 0)
                     {
-                        int num2 = num;
-                        Vec3? meshData_Point = allPartsOfType.GetMeshData_Point("MeasuringImplantPositionInformation_" + num2, true);
-                        Vec3 vec2 = Vec3.NaN;
+                        Vec3? meshData_Point = allPartsOfType.GetMeshData_Point("MeasuringImplantPositionInformation_" + measuringIndex, true);
                         // A missing point becomes NaN, so the model yields false instead of a
                         // bogus position.
-                        Vec3 value = meshData_Point ?? vec2;
+                        Vec3 value = meshData_Point ?? Vec3.NaN;
                         if (!value.isNaN_Or_Infinity)
                         {
                             Matrix4 matrixToWorld = toothPart2.MatrixToWorld;
@@ -389,20 +387,19 @@ public partial class AbutmentMarkerProcessor : IProcessor, IAbutmentMarkerProces
                             Matrix4? meshData_Matrix2 = toothPart2.GetMeshData_Matrix4("ImplantMatrixLibrary");
                             Matrix4 identity2 = Matrix4.Identity;
                             Matrix4 matrix2 = meshData_Matrix2.GetValueOrDefault(identity2) * matrixToWorld;
-                            Vec3? meshData_Direction = allPartsOfType.GetMeshData_Direction("MeasuringImplantAxisInformation_" + num2, true);
-                            Vec3 vec3 = Vec3.NaN;
-                            Vec3 vec4 = meshData_Direction ?? vec3;
+                            Vec3? meshData_Direction = allPartsOfType.GetMeshData_Direction("MeasuringImplantAxisInformation_" + measuringIndex, true);
+                            Vec3 measuredAxis = meshData_Direction ?? Vec3.NaN;
                             // If no measured axis is stored, the support's current occlusal axis
                             // is used, so only the position changes.
-                            if (vec4.isNaN_Or_Infinity)
+                            if (measuredAxis.isNaN_Or_Infinity)
                             {
-                                vec4 = toothPart2.AxisOcclusal;
+                                measuredAxis = toothPart2.AxisOcclusal;
                             }
                             matrix2.MultDirMatrix(Vec3.AxisY);
                             Vec3 a = matrix * Vec3.Zero;
                             // This rotates the library Z axis onto the measured axis about the
                             // measured point. The translation then moves origin a onto that point.
-                            Matrix4 m = Matrix4.Rotation(matrix2.MultDirMatrix(Vec3.AxisZ), vec4, value);
+                            Matrix4 m = Matrix4.Rotation(matrix2.MultDirMatrix(Vec3.AxisZ), measuredAxis, value);
                             Matrix4 m2 = Matrix4.Translation(value - a) * m;
                             Matrix4 matrixToWorld2 = toothPart2.MatrixToWorld * m2;
                             toothPart2.MatrixToWorld = matrixToWorld2;
