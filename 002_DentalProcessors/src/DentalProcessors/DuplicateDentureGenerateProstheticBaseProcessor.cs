@@ -24,32 +24,32 @@ namespace DentalProcessors
 
         public override List<Tooth> GetApplicableTeeth(List<Tooth> tryTeeth, ref int priority)
         {
-            bool? flag = ProstheticToothSet.UseDuplicateDentureToothWorkflow( tryTeeth );
+            bool? useDuplicateDentureWorkflow = ProstheticToothSet.UseDuplicateDentureToothWorkflow( tryTeeth );
             // A null result counts as not applicable.
-            if (flag != true)
+            if (useDuplicateDentureWorkflow != true)
             {
                 return new List<Tooth>();
             }
-            List<Tooth> list = base.GetApplicableTeeth(tryTeeth, ref priority);
+            List<Tooth> applicableTeeth = base.GetApplicableTeeth(tryTeeth, ref priority);
             // make sure the teeth are really ok
-            if( list == null || list.Count == 0 )
+            if( applicableTeeth == null || applicableTeeth.Count == 0 )
             {
                 // The base result is passed on unchanged, even when it is null.
-                return list;
+                return applicableTeeth;
             }
             // Iterate over a copy so that removing teeth from the list cannot break the loop.
-            Tooth[] toothArray = list.ToArray();
+            Tooth[] toothArray = applicableTeeth.ToArray();
             for( int i = 0; i < toothArray.Length; i++ )
             {
                 Tooth tooth = toothArray[i];
                 if( GetPartForInput(tooth) == null )
                 {
-                    list.Remove(tooth);
+                    applicableTeeth.Remove(tooth);
                 }
             }
-            if( list.Count == 0 )
+            if( applicableTeeth.Count == 0 )
             {
-                return list;
+                return applicableTeeth;
             }
             // Priority drops to 0 only when no tooth that still lacks a prosthetic base carries a
             // bridge or an implant. Teeth that already have a base never block the drop.
@@ -57,7 +57,7 @@ namespace DentalProcessors
             {
                 bool allOk = true;
                 // check that all teeth are ok
-                foreach( Tooth tooth in list )
+                foreach( Tooth tooth in applicableTeeth )
                 {
                     if (tooth[ToothPartType.ProstheticBase] == null)
                     {
@@ -72,7 +72,7 @@ namespace DentalProcessors
                     priority = 0;
                 }
             }
-            return list;
+            return applicableTeeth;
         }
 
         public override ToothPartTypeCollection GetInputParts()
@@ -94,15 +94,15 @@ namespace DentalProcessors
         {
             // The same priority variable is shared by both passes. Once one pass sets it to 0, the
             // next pass skips the check.
-            int i = 0;
-            foreach( bool flag in new bool[] { true, false } )
+            int priority = 0;
+            foreach( bool lower in new bool[] { true, false } )
             {
-                if (ApplicapleTeethAreLowerOrUpper == null || ApplicapleTeethAreLowerOrUpper == flag)
+                if (ApplicapleTeethAreLowerOrUpper == null || ApplicapleTeethAreLowerOrUpper == lower)
                 {
                     Jaw jaw = GetJaw();
                     // The jaw selector is the inverse of the loop value.
-                    bool? flag2 = flag ? false : true;
-                    foreach (Tooth theTooth in GetApplicableTeeth(jaw.TeethOfSameJaw(flag2), ref i))
+                    bool? upper = lower ? false : true;
+                    foreach (Tooth theTooth in GetApplicableTeeth(jaw.TeethOfSameJaw(upper), ref priority))
                     {
                         AddPossiblyApplicableTooth(theTooth);
                     }
