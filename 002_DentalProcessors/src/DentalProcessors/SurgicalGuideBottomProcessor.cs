@@ -40,7 +40,7 @@ namespace DentalProcessors
 			m_WatchDog = null;
 			_selectedBottomBaseMesh = null;
 			_selectedBottomBaseMeshAtProcessorStart = null;
-			bool flag = false;
+			bool constructed = false;
 			try
 			{
 				m_DongleModuleID = 34;
@@ -59,11 +59,11 @@ namespace DentalProcessors
 				base.AsyncSettings.ShowBusyControlWhileRunning = false;
 				base.AsyncSettings.RenderCopiesForModifiedParts = false;
 				System.GC.KeepAlive(this);
-				flag = true;
+				constructed = true;
 			}
 			finally
 			{
-				if (!flag)
+				if (!constructed)
 				{
 					base.Dispose(true);
 				}
@@ -88,7 +88,7 @@ namespace DentalProcessors
 			toothPartTypeCollection.AddRange(ToothPartTypeCollection.DualScanProtocolParts);
 			// Join returns a new collection, so the result is reassigned before BaseMesh is added.
 			toothPartTypeCollection = toothPartTypeCollection.Join(ToothPartTypeCollection.ScanDataOfJaw);
-			((System.Collections.Generic.List<ToothPartType>)(object)toothPartTypeCollection).Add(ToothPartType.BaseMesh);
+			toothPartTypeCollection.Add(ToothPartType.BaseMesh);
 			System.GC.KeepAlive(this);
 			return toothPartTypeCollection;
 		}
@@ -130,7 +130,7 @@ namespace DentalProcessors
 
 		public override ConstructionParamCollection GetModifiedConstructionParameters()
 		{
-			ConstructionParam[] array = new ConstructionParam[6]
+			ConstructionParam[] modifiedParams = new ConstructionParam[6]
 			{
 				default(ConstructionParam),
 				default(ConstructionParam),
@@ -139,13 +139,13 @@ namespace DentalProcessors
 				default(ConstructionParam),
 				default(ConstructionParam)
 			};
-			array[0] = ConstructionParam.GuideBottomThickness;
-			array[1] = ConstructionParam.GuideTopThickness;
-			array[2] = ConstructionParam.SurgicalGuideTopHoleDistance;
-			array[3] = ConstructionParam.SurgicalGuideTopHoleDistance2;
-			array[4] = ConstructionParam.SurgicalGuideLateralGap;
-			array[5] = ConstructionParam.SurgicalGuideColorsLayers;
-			return new ConstructionParamCollection(array);
+			modifiedParams[0] = ConstructionParam.GuideBottomThickness;
+			modifiedParams[1] = ConstructionParam.GuideTopThickness;
+			modifiedParams[2] = ConstructionParam.SurgicalGuideTopHoleDistance;
+			modifiedParams[3] = ConstructionParam.SurgicalGuideTopHoleDistance2;
+			modifiedParams[4] = ConstructionParam.SurgicalGuideLateralGap;
+			modifiedParams[5] = ConstructionParam.SurgicalGuideColorsLayers;
+			return new ConstructionParamCollection(modifiedParams);
 		}
 
 		public void SetViewFromInsertionDirection()
@@ -208,7 +208,7 @@ namespace DentalProcessors
 		public virtual unsafe void OnViewerFreeformDeformation(ViewerObject viewerObject, CVertex** pDeformedVertices_Which_May_Also_Be_Duplicate_Or_Removed_from_Mesh, int nDeformedVertices)
 		{
 			// Hard cast: a viewer object that is not a ToothPart throws InvalidCastException.
-			VisualizeUndercutsOnBottom((ToothPart)(object)viewerObject, pDeformedVertices_Which_May_Also_Be_Duplicate_Or_Removed_from_Mesh, nDeformedVertices);
+			VisualizeUndercutsOnBottom((ToothPart)viewerObject, pDeformedVertices_Which_May_Also_Be_Duplicate_Or_Removed_from_Mesh, nDeformedVertices);
 		}
 
 		public Vec3? InsertionDirection
@@ -277,9 +277,9 @@ namespace DentalProcessors
 				ViewerObject disappearLock = m_insertionDirectionEditInterface;
 				// True only while the edit interface exists and carries no disappear lock from any
 				// holder.
-				bool flag = disappearLock != null && !disappearLock.HasDisappearLock();
+				bool allowed = disappearLock != null && !disappearLock.HasDisappearLock();
 				System.GC.KeepAlive(this);
-				return (byte)(flag ? 1 : 0) != 0;
+				return (byte)(allowed ? 1 : 0) != 0;
 			}
 			[param: MarshalAs(UnmanagedType.U1)]
 			set
@@ -308,7 +308,7 @@ namespace DentalProcessors
 
 		public override ImplantTypeCollection GetRequiredImplantTypes()
 		{
-			ImplantType[] obj = new ImplantType[7]
+			ImplantType[] implantTypes = new ImplantType[7]
 			{
 				ImplantType.Bone,
 				ImplantType.BoneShort,
@@ -319,7 +319,7 @@ namespace DentalProcessors
 				ImplantType.StandFortification
 			};
 			System.GC.KeepAlive(this);
-			return new ImplantTypeCollection(obj);
+			return new ImplantTypeCollection(implantTypes);
 		}
 
 		public virtual AsyncOperationWatchDog WatchDog
@@ -448,9 +448,9 @@ namespace DentalProcessors
 			{
 				// A new collection is built on every call.
 				ToothPartTypeCollection toothPartTypeCollection = ToothPartTypeCollection.ScanDataOfJaw.Join(ToothPartType.ExtractedBaseMesh);
-				((System.Collections.Generic.List<ToothPartType>)(object)toothPartTypeCollection).Add(ToothPartType.BaseMesh);
-				((System.Collections.Generic.List<ToothPartType>)(object)toothPartTypeCollection).Add(ToothPartType.ExtractedGingivaSurface);
-				((System.Collections.Generic.List<ToothPartType>)(object)toothPartTypeCollection).AddRange(ToothPartTypeCollection.BaseMeshPartTypesForBoneSupportedSurgicalGuides);
+				toothPartTypeCollection.Add(ToothPartType.BaseMesh);
+				toothPartTypeCollection.Add(ToothPartType.ExtractedGingivaSurface);
+				toothPartTypeCollection.AddRange(ToothPartTypeCollection.BaseMeshPartTypesForBoneSupportedSurgicalGuides);
 				System.GC.KeepAlive(this);
 				return toothPartTypeCollection;
 			}
