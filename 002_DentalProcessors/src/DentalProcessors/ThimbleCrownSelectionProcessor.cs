@@ -17,7 +17,7 @@ namespace DentalProcessors
         {
             // The flag is set only after every assignment succeeds, so a throw disposes the base
             // before the exception leaves.
-            bool flag = false;
+            bool constructed = false;
             try
             {
                 ControlTypeName = "DentalProcessorControls.ThimbleCrownSelectionProcessorControl";
@@ -28,12 +28,12 @@ namespace DentalProcessors
                 AsyncSettings.RenderCopiesForModifiedParts = false;
                 AsyncSettings.EnableCancel = true;
                 m_DongleModuleID = 9966;
-                flag = true;
+                constructed = true;
                 return;
             }
             finally
             {
-                if (!flag)
+                if (!constructed)
                     base.Dispose(true);
             }
         }
@@ -75,10 +75,10 @@ namespace DentalProcessors
                 GC.KeepAlive(this);
                 return applicableTeeth;
             }
-            List<Tooth> toothList1 = new List<Tooth>();
-            bool flag1 = false;
-            bool flag2 = false;
-            bool flag3 = false;
+            List<Tooth> returnedTeeth = new List<Tooth>();
+            bool missingThimbleGeometry = false;
+            bool hasWideTooth = false;
+            bool hasUsableWidth = false;
             foreach (Tooth tooth in applicableTeeth)
             {
                 double? constructionParamIfSet = tooth.GetConstructionParamIfSet(ConstructionParam.PARM_CROWD_WIDTH, false);
@@ -86,52 +86,52 @@ namespace DentalProcessors
                 // has no bar, no telescope part and no merged part.
                 if (constructionParamIfSet.HasValue && !double.IsNaN(constructionParamIfSet.Value) && (!(constructionParamIfSet.Value <= 0.0) && tooth[ToothPartType.BAR] == null) && tooth[ToothPartType.TELESCOPE_SECONDARY] == null && tooth[ToothPartType.TELESCOPE_PRIMARY] == null && tooth.GetPartByType(ToothPartTypeCollection.MergedParts) == null)
                 {
-                    flag3 = true;
-                    // Positive widths up to 1.0 still count toward flag3 but are not returned: 0.8
+                    hasUsableWidth = true;
+                    // Positive widths up to 1.0 still count toward hasUsableWidth but are not returned: 0.8
                     // is dropped, 1.2 is kept.
                     if (constructionParamIfSet.Value > 1.0)
                     {
-                        flag2 = true;
-                        ToothPart viewerObject = tooth[ToothPartType.THIMBLE];
-                        if (viewerObject == null)
+                        hasWideTooth = true;
+                        ToothPart thimblePart = tooth[ToothPartType.THIMBLE];
+                        if (thimblePart == null)
                         {
-                            viewerObject = tooth[ToothPartType.THIMBLE_CROWN];
-                            if (viewerObject == null)
-                                viewerObject = tooth[ToothPartType.PRE_REDUCED_THIMBLE_CROWN];
+                            thimblePart = tooth[ToothPartType.THIMBLE_CROWN];
+                            if (thimblePart == null)
+                                thimblePart = tooth[ToothPartType.PRE_REDUCED_THIMBLE_CROWN];
                             // The crown parts stand in for a thimble only when they are
                             // pre-reduced; a null answer counts as not pre-reduced.
-                            if (viewerObject != null && !LoadToothmodelProcessor.IsPrereducedThimbleCrown(viewerObject).GetValueOrDefault())
-                                viewerObject = null;
+                            if (thimblePart != null && !LoadToothmodelProcessor.IsPrereducedThimbleCrown(thimblePart).GetValueOrDefault())
+                                thimblePart = null;
                         }
                         // Any returned tooth without thimble geometry (no part or zero triangles)
                         // raises the step to HighPriority.
-                        if (viewerObject == null || viewerObject.TriangleCount == 0)
-                            flag1 = true;
-                        toothList1.Add(tooth);
+                        if (thimblePart == null || thimblePart.TriangleCount == 0)
+                            missingThimbleGeometry = true;
+                        returnedTeeth.Add(tooth);
                     }
                 }
             }
             // No tooth with a usable width gives an empty list and priority 0, overriding whatever
             // the base set.
-            if (!flag3)
+            if (!hasUsableWidth)
             {
                 priority = 0;
                 GC.KeepAlive(this);
                 return new List<Tooth>();
             }
-            if (toothList1.Count == 0)
+            if (returnedTeeth.Count == 0)
             {
                 priority = 0;
                 GC.KeepAlive(this);
-                return toothList1;
+                return returnedTeeth;
             }
-            if (!flag2)
+            if (!hasWideTooth)
                 priority = 0;
-            else if (flag1)
+            else if (missingThimbleGeometry)
                 priority = HighPriority;
             else
                 priority = 0;
-            return toothList1;
+            return returnedTeeth;
         }
 
         public virtual AsyncOperationWatchDog WatchDog
