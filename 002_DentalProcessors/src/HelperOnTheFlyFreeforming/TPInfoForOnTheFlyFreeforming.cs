@@ -933,7 +933,7 @@ namespace HelperOnTheFlyFreeforming
             
             float toothModelInitialExtendsX = ComputeRelativeToothModelInitialExtendsX(forTP);
             
-            Vec3 initialCuspAddition = new Vec3(toothModelInitialExtendsX * (float)defaultSize, 0, 0);
+            Vec3 initialCuspAddition = new Vec3(toothModelInitialExtendsX * defaultSize, 0, 0);
 
             Matrix4 instanceMatrix = forTP.GetMeshData_Matrix4("ToothModelInitialMatrix")??Matrix4.Identity;
             initialCuspAddition = instanceMatrix.MultDirMatrix(initialCuspAddition);
@@ -956,7 +956,7 @@ namespace HelperOnTheFlyFreeforming
             
             float toothModelInitialExtendsX = ComputeRelativeToothModelInitialExtendsX(forTP);
             
-            Vec3 initialCuspAddition = new Vec3(toothModelInitialExtendsX * (float)defaultSize, 0, 0);
+            Vec3 initialCuspAddition = new Vec3(toothModelInitialExtendsX * defaultSize, 0, 0);
 
             Matrix4 instanceMatrix = forTP.GetMeshData_Matrix4("ToothModelInitialMatrix")??Matrix4.Identity;
             initialCuspAddition = instanceMatrix.MultDirMatrix(initialCuspAddition);
@@ -979,7 +979,7 @@ namespace HelperOnTheFlyFreeforming
             
             float toothModelInitialExtendsX = ComputeRelativeToothModelInitialExtendsX(forTP);
             
-            Vec3 initialCuspAddition = new Vec3(toothModelInitialExtendsX * (float)defaultSize, 0, 0);
+            Vec3 initialCuspAddition = new Vec3(toothModelInitialExtendsX * defaultSize, 0, 0);
 
             Matrix4 instanceMatrix = forTP.GetMeshData_Matrix4("ToothModelInitialMatrix")??Matrix4.Identity;
             initialCuspAddition = instanceMatrix.MultDirMatrix(initialCuspAddition);
