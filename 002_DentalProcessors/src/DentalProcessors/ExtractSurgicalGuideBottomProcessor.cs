@@ -37,16 +37,16 @@ namespace DentalProcessors
 		public ExtractSurgicalGuideBottomProcessor()
 		{
 			m_embeddedProcessor = false;
-			bool flag = false;
+			bool constructed = false;
 			try
 			{
 				ControlTypeName = "DentalProcessorControls.ExtractViewerObjectFromOtherViewerObjectProcessorControl";
 				m_DongleModuleID = 34;
-				flag = true;
+				constructed = true;
 			}
 			finally
 			{
-				if (!flag)
+				if (!constructed)
 				{
 					base.Dispose(true);
 				}
@@ -77,8 +77,8 @@ namespace DentalProcessors
 			}
 			// A null registration flag counts as false. Missing planning data falls through to
 			// ExtractedBaseMesh.
-			bool? flag = GetJaw().HasImportedImplantPlanningInformationWithPreciseRegistration;
-			if (!flag.GetValueOrDefault(defaultValue: false) && GetJaw().ImplantPlanningData != null && !GetJaw().ImplantPlanningData.PlanningIsApproved)
+			bool? hasPreciseRegistration = GetJaw().HasImportedImplantPlanningInformationWithPreciseRegistration;
+			if (!hasPreciseRegistration.GetValueOrDefault(defaultValue: false) && GetJaw().ImplantPlanningData != null && !GetJaw().ImplantPlanningData.PlanningIsApproved)
 			{
 				System.GC.KeepAlive(this);
 				return ToothPartType.ExtractedGingivaSurface;
@@ -116,7 +116,7 @@ namespace DentalProcessors
 				ImplantJawRidgeSplineCurveController implantJawRidgeSplineCurveController = ImplantPlanningHelper.ImplantJawRidgeSplineCurveController;
 				if (implantJawRidgeSplineCurveController != null)
 				{
-					((System.IDisposable)(object)implantJawRidgeSplineCurveController).Dispose();
+					((System.IDisposable)implantJawRidgeSplineCurveController).Dispose();
 				}
 				ImplantPlanningHelper.ImplantJawRidgeSplineCurveController = null;
 			}
@@ -207,20 +207,20 @@ namespace DentalProcessors
 
 		public override bool? IsApplicableTooth(Tooth t, List<Tooth> tryTeeth, ref int toothPriority)
 		{
-			bool? flag = base.IsApplicableTooth(t, tryTeeth, ref toothPriority);
+			bool? baseApplicable = base.IsApplicableTooth(t, tryTeeth, ref toothPriority);
 			// An explicit false from the base wins. Null passes through unless the planning covers
 			// both jaws.
-			if (flag.HasValue && !flag.Value)
+			if (baseApplicable.HasValue && !baseApplicable.Value)
 			{
 				System.GC.KeepAlive(this);
-				return flag;
+				return baseApplicable;
 			}
 			if (t.Jaw != null && t.Jaw.ImplantPlanningData != null && t.Jaw.ImplantPlanningData.SelectedJawForPlanning == JawType.UpperAndLower)
 			{
 				System.GC.KeepAlive(this);
 				return false;
 			}
-			return flag;
+			return baseApplicable;
 		}
 
 		public override bool IsAvailableInSurgicalGuideStandaloneMode
