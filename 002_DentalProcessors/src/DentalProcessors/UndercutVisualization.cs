@@ -349,24 +349,24 @@ namespace DentalProcessors
                 ToothPart marginSourcePart;
                 // Source priority: complete part, then crown, then preset, then deep-margin
                 // preset, which may be null.
-                ToothPart tmp = t[ToothPartType.PART_CTCOMPLETE];
-                if (tmp != null)
+                ToothPart candidatePart = t[ToothPartType.PART_CTCOMPLETE];
+                if (candidatePart != null)
                 {
-                    marginSourcePart = tmp;
+                    marginSourcePart = candidatePart;
                 }
                 else
                 {
-                    tmp = t[ToothPartType.PART_CTCROWN];
-                    if (tmp != null)
+                    candidatePart = t[ToothPartType.PART_CTCROWN];
+                    if (candidatePart != null)
                     {
-                        marginSourcePart = tmp;
+                        marginSourcePart = candidatePart;
                     }
                     else
                     {
-                        tmp = t[ToothPartType.PART_PRESET];
-                        if (tmp != null)
+                        candidatePart = t[ToothPartType.PART_PRESET];
+                        if (candidatePart != null)
                         {
-                            marginSourcePart = tmp;
+                            marginSourcePart = candidatePart;
                         }
                         else
                         {
