@@ -362,7 +362,7 @@ namespace DentalProcessors
                         ToothPart orthoModel = t[ToothPartType.OrthoPlanModel];
                         // Source order: the ortho plan model comes first only when the flag is
                         // true, then RestorativeModel, then PonticModel.
-                        if ((copyFromOrthoPlanModelsInsteadOfFromRestos.GetValueOrDefault(false) == true) && ((object)orthoModel != null))
+                        if ((copyFromOrthoPlanModelsInsteadOfFromRestos.GetValueOrDefault(false) == true) && (orthoModel != null))
                         {
                             normed = orthoModel;
                         }
@@ -383,7 +383,7 @@ namespace DentalProcessors
                                     // the flag is explicitly false. Example: a tooth with only an
                                     // OrthoPlanModel gets a copy when the flag is null or true,
                                     // and nothing when it is false.
-                                    if ((copyFromOrthoPlanModelsInsteadOfFromRestos.GetValueOrDefault(true) == true) && ((object)orthoModel != null))
+                                    if ((copyFromOrthoPlanModelsInsteadOfFromRestos.GetValueOrDefault(true) == true) && (orthoModel != null))
                                     {
                                         normed = orthoModel;
                                     }
@@ -416,7 +416,7 @@ namespace DentalProcessors
 
                             // Created only when the target type is absent or overwrite is
                             // requested.
-                            if ((object)existing == null || (overwriteAllExisting == true))
+                            if (existing == null || (overwriteAllExisting == true))
                             {
                                 ToothPart operatedRestomodel = null;
 
@@ -430,7 +430,7 @@ namespace DentalProcessors
                                         // When a target part already sits on a tooth, the
                                         // generated model is taken off t and the existing part
                                         // stays. Otherwise the generated model is attached once.
-                                        if ((object)existing != null && existing.Tooth != null)
+                                        if (existing != null && existing.Tooth != null)
                                         {
                                             t.RemovePart(operatedRestomodel);
                                         }
@@ -473,15 +473,15 @@ namespace DentalProcessors
                     {
                         ToothPart existing = null;
 
-                        if ((object)existing == null)
+                        if (existing == null)
                         {
                             existing = t[ToothPartType.OrthoPlanRestorativeModel];
 
-                            if ((object)existing == null)
+                            if (existing == null)
                             {
                                 existing = t[ToothPartType.OrthoPlanRestorativePonticModel];
 
-                                if ((object)existing == null)
+                                if (existing == null)
                                 {
 
                                     // No plan restorative to copy back, so this tooth is done.
@@ -508,7 +508,7 @@ namespace DentalProcessors
                             t.RemovePartByType(ToothPartType.PonticModel);
                         }
 
-                        if ((object)existing2 == null || (overwriteAllExisting == true))
+                        if (existing2 == null || (overwriteAllExisting == true))
                         {
                             ToothPart operatedRestomodel = null;
 
