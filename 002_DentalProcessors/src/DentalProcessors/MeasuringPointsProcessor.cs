@@ -311,16 +311,16 @@ namespace DentalProcessors
                         {
                             // Value0 is taken as a diameter, so the radius is half of it. If it is
                             // NaN, a small red sphere with radius 0.05 marks the missing value,
-                            // and temp is also passed to the scene call.
+                            // and valueMissing is also passed to the scene call.
                             var r = p.Value0*0.5;
-                            var temp = false;
+                            var valueMissing = false;
                             if (double.IsNaN(r))
                             {
                                 r = 0.05;
-                                temp = true;
+                                valueMissing = true;
                             }
                             Color c;
-                            if (temp)
+                            if (valueMissing)
                             {
                                 c = Color.Red;
                             }
@@ -343,7 +343,7 @@ namespace DentalProcessors
                             p.Position,
                             r,
                             c,
-                            temp);
+                            valueMissing);
                             // Only an explicit true gives 0.9 opacity. Null and false both give
                             // 0.5.
                             pm.Opacity = p.Selected == true ? 0.9 : 0.5;
@@ -448,12 +448,12 @@ namespace DentalProcessors
                     {
                         if (p.Position.isNaN_Or_Infinity) continue;
                         Vec3 target = p.RegistrationTarget;
-                        var temp = false;
+                        var targetMissing = false;
                         // A missing registration target is drawn as a red arrow 10 units up in Z.
                         // A valid target gives a blue arrow.
                         if (target.isNaN_Or_Infinity)
                         {
-                            temp = true;
+                            targetMissing = true;
                             target = p.Position + new Vec3(0, 0, 10);
                         }
                         pm =
@@ -461,7 +461,7 @@ namespace DentalProcessors
                         .AddArrowMarker(
                             p.Position,
                             target,
-                            temp ? Color.Red : Color.Blue);
+                            targetMissing ? Color.Red : Color.Blue);
                         pm.DrawStyle3D = DrawStyle3D.Wire;
                         pm.SerializationDisabled = true;
                     }
