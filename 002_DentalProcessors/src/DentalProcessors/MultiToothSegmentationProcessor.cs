@@ -154,14 +154,14 @@ namespace DentalProcessors
             if (PerformAutoDetection_AllowImportScanInfoInNextCall && tpInput != null)
             {
                 PerformAutoDetection_AllowImportScanInfoInNextCall = false;
-                List<ToothSegmentationInformation> list = new List<ToothSegmentationInformation>();
+                List<ToothSegmentationInformation> importedInfos = new List<ToothSegmentationInformation>();
                 if (ToothSegmentationInformationMeshDataHandler.HasData(ToothSegmentationInformationMeshDataHandler.ScanInfoImport, tpInput))
                 {
-                    ToothSegmentationInformationMeshDataHandler.LoadData(ToothSegmentationInformationMeshDataHandler.ScanInfoImport, tpInput, ref list);
-                    if (list != null && list.Count >= teeth.Count)
+                    ToothSegmentationInformationMeshDataHandler.LoadData(ToothSegmentationInformationMeshDataHandler.ScanInfoImport, tpInput, ref importedInfos);
+                    if (importedInfos != null && importedInfos.Count >= teeth.Count)
                     {
                         var results = new Dictionary<Tooth, Vec3>();
-                        foreach (ToothSegmentationInformation x in list)
+                        foreach (ToothSegmentationInformation x in importedInfos)
                         {
                             Vec3 v;
 
@@ -496,10 +496,10 @@ namespace DentalProcessors
                 // scans 26, 27 and 28 first (negated direction), then 24 and 23. The downward scan
                 // stops at position 3.
                 i = t.PositionInQuadrant;
-                int f2 = t.Quadrant * 10;
+                int quadrantBase = t.Quadrant * 10;
                 for (start = i + 1; start <= 8; ++start)
                 {
-                    nextMesial = t.Jaw[start + f2];
+                    nextMesial = t.Jaw[start + quadrantBase];
                     if (nextMesial is not null && _teethCenters.ContainsKey(nextMesial))
                     {
                         Vec3 dirMes = _teethCenters[nextMesial] - locationIfKnownOrNaNToUseToothCenterList;
@@ -511,7 +511,7 @@ namespace DentalProcessors
 
                 for (start = i - 1; start >= 3; --start)
                 {
-                    nextDistal = t.Jaw[start + f2];
+                    nextDistal = t.Jaw[start + quadrantBase];
                     if (nextDistal is not null && _teethCenters.ContainsKey(nextDistal))
                     {
                         Vec3 dirDist = _teethCenters[nextDistal] - locationIfKnownOrNaNToUseToothCenterList;
