@@ -798,9 +798,9 @@ namespace DentalProcessors
                                                 ReconstructionTypeCollection.Reduced.Contains(t.ReconstructionType);
 
                                             bool sameReconstructionType = false;
-                                            foreach (ToothPart tmp in needLibraryModelsAsPrecondition)
+                                            foreach (ToothPart neededPart in needLibraryModelsAsPrecondition)
                                             {
-                                                if (tmp.Tooth.ReconstructionType == t.ReconstructionType)
+                                                if (neededPart.Tooth.ReconstructionType == t.ReconstructionType)
                                                 {
                                                     sameReconstructionType = true;
                                                     break;
@@ -1459,7 +1459,7 @@ namespace DentalProcessors
             ToothPart toothPart = GetPartToModify(t);
             if (toothPart == null || toothPart.IsDisposedViewerObject)
             {
-                GC.KeepAlive((object)this);
+                GC.KeepAlive(this);
                 return;
             }
             // Strips the temporary label bits before the part is finalized, so temporary labels never
@@ -1504,7 +1504,7 @@ namespace DentalProcessors
                         // Screw channel thickness only applies when the part belongs to this tooth,
                         // not to a neighbour that shares it. The temporary label bit is masked out so
                         // temporary fixings do not count as fixed here.
-                        if (object.ReferenceEquals((object)toothPart.Tooth, (object)t) && toothPart.IsScrewRetained)
+                        if (object.ReferenceEquals(toothPart.Tooth, t) && toothPart.IsScrewRetained)
                         {
                             AbutmentBottomProcessor.AssureMinThicknessToScrewChannels(toothPart, (FeatureLabel)((int)toothPart.FreeformStaticFeatureLabels & ~(int)TemporarySafetyFeatureLabel), WatchDog);
                         }
@@ -1575,7 +1575,7 @@ namespace DentalProcessors
             {
                 Monitor.Exit(m_TemporaryMaxAbutmentShapePartForNonPremillCases);
             }
-            GC.KeepAlive((object)this);
+            GC.KeepAlive(this);
         }
         public virtual FeatureLabel VertexColorFixedVertexFeatureLabel
         {
