@@ -53,15 +53,15 @@ public class ReviewScanDataProcessor : DentalHelperLib.IProcessor, System.Compon
 	public ReviewScanDataProcessor()
 	{
 		_ProcessorsToDisplay = null;
-		bool flag = false;
+		bool constructed = false;
 		try
 		{
 			ControlTypeName = "DentalProcessorControls.ReviewScanDataProcessorControl";
-			flag = true;
+			constructed = true;
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
 				base.Dispose(true);
 			}
@@ -101,9 +101,9 @@ public class ReviewScanDataProcessor : DentalHelperLib.IProcessor, System.Compon
 	public DentalHelperLib.IProcessorViewModel CreateProcessorAndControl(DentalHelperLib.DentalProcessorInfo pi)
 	{
 		DentalBaseDotNet.ObjectPartInfo objectPartInfo = null;
-		List<DentalData.Tooth> val = StartParamsForProcessor(pi, out objectPartInfo);
+		List<DentalData.Tooth> modelList = StartParamsForProcessor(pi, out objectPartInfo);
 		DentalHelperLib.IProcessor processor = null;
-		DentalHelperLib.IProcessorViewModel result = ProcessorFactory.CreateControlAndProcessor(ref processor, pi.Type, val, objectPartInfo, false);
+		DentalHelperLib.IProcessorViewModel result = ProcessorFactory.CreateControlAndProcessor(ref processor, pi.Type, modelList, objectPartInfo, false);
 		GC.KeepAlive(this);
 		return result;
 	}
@@ -115,10 +115,10 @@ public class ReviewScanDataProcessor : DentalHelperLib.IProcessor, System.Compon
 		List<DentalData.Tooth> modelList = StartParamsForProcessor(pi, out objectPartInfo);
 		// A throwaway processor is built only to ask which teeth it accepts, then disposed. A null
 		// processor or an empty tooth list counts as not applicable.
-		DentalHelperLib.IProcessor val = ProcessorFactory.CreateProcessor(pi.Type, modelList, objectPartInfo);
-		List<DentalData.Tooth> val2 = ((val != null) ? val.ApplicableTeeth : null) ?? new List<DentalData.Tooth>();
-		((IDisposable)val)?.Dispose();
-		bool result = val2.Count > 0;
+		DentalHelperLib.IProcessor processor = ProcessorFactory.CreateProcessor(pi.Type, modelList, objectPartInfo);
+		List<DentalData.Tooth> applicableTeeth = ((processor != null) ? processor.ApplicableTeeth : null) ?? new List<DentalData.Tooth>();
+		((IDisposable)processor)?.Dispose();
+		bool result = applicableTeeth.Count > 0;
 		GC.KeepAlive(this);
 		return result;
 	}
