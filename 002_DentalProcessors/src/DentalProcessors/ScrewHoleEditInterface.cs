@@ -19,11 +19,11 @@ namespace DentalProcessors
         {
             // NaN means the parameter is unset. The cast truncates: 1.9 and -1.4 become ±1 and
             // prefer reduced parts, while 0.9 becomes 0 and does not.
-            double num;
+            double snapMode;
             this.UseEmergenceEditInterface = false;
             this._PreferSnapToReducedParts = PreferSnapToReducedParts_Default;
-            num = t.GetConstructionParam(ConstructionParam.ScrewChannelSnapMode, false);
-            if (!double.IsNaN(num) && (Math.Abs((int)num) == 1))
+            snapMode = t.GetConstructionParam(ConstructionParam.ScrewChannelSnapMode, false);
+            if (!double.IsNaN(snapMode) && (Math.Abs((int)snapMode) == 1))
             {
                 this._PreferSnapToReducedParts = true;
             }
@@ -223,9 +223,9 @@ namespace DentalProcessors
             OpacitySignedWithVisibility = opacity;
         }
 
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 try
                 {
