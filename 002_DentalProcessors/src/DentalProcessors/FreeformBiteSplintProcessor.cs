@@ -25,7 +25,7 @@ namespace DentalProcessors
 
 		public unsafe FreeformBiteSplintProcessor()
 		{
-			bool flag = false;
+			bool constructed = false;
 			try
 			{
 				ControlTypeName = "DentalProcessorControls.FreeformProcessorControl";
@@ -36,11 +36,11 @@ namespace DentalProcessors
 				m_biteSplintCollisionHelper = null;
 				m_DongleModuleID = 15;
 				m_ignoreCollisionDetection = false;
-				flag = true;
+				constructed = true;
 			}
 			finally
 			{
-				if (!flag)
+				if (!constructed)
 				{
 					base.Dispose(true);
 				}
@@ -104,7 +104,7 @@ namespace DentalProcessors
 			if (!m_ignoreCollisionDetection)
 			{
 				// viewerObject is cast to ToothPart; any other viewer object makes the cast throw.
-				DoCollisionDetection((ToothPart)(object)viewerObject, pDeformedVertices_Which_May_Also_Be_Duplicate_Or_Removed_from_Mesh, nDeformedVertices);
+				DoCollisionDetection((ToothPart)viewerObject, pDeformedVertices_Which_May_Also_Be_Duplicate_Or_Removed_from_Mesh, nDeformedVertices);
 			}
 		}
 
