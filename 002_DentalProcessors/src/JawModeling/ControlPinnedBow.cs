@@ -14,10 +14,8 @@ public partial class ControlPinnedBow : IDisposable
     {
         this.m_ControlPinnedBowSpline = GenerateControlPinnedBowSpline(viewer);
 
-        Vec3 tmp = new Vec3(0.0, 0.0, 0.0);
-        this.m_OcclusalPinnedCenter = tmp;
-        tmp = new Vec3(0.0, 0.0, 1.0);
-        this.m_OcclusalPinnedNormal = tmp;
+        this.m_OcclusalPinnedCenter = new Vec3(0.0, 0.0, 0.0);
+        this.m_OcclusalPinnedNormal = new Vec3(0.0, 0.0, 1.0);
         this.m_startFTP = null;
         this.m_endFTP = null;
         // Minimum distance, in mm, each end of the curve must keep from the end tooth centres.
