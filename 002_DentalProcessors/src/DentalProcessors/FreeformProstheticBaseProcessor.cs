@@ -30,9 +30,9 @@ namespace DentalProcessors
 		{
 		}
 
-		protected override void Dispose(bool A_0)
+		protected override void Dispose(bool disposing)
 		{
-			if (A_0)
+			if (disposing)
 			{
 				try
 				{
