@@ -63,13 +63,13 @@ namespace DentalProcessors
         ///     Dispose implementation
         /// </summary>
         /// <param name = "A_0" >true to dispose managed resources</param>
-        protected override void Dispose(bool A_0)
+        protected override void Dispose(bool disposing)
         {
-            // With A_0 true, the finally block still runs base.Dispose(true) after the local
+            // With disposing true, the finally block still runs base.Dispose(true) after the local
             // dispose, even though the try returns. With false, the local dispose runs first and
             // base.Dispose(false) follows. In both paths the base is disposed even if the local
             // step throws.
-            if (A_0)
+            if (disposing)
             {
                 try
                 {
