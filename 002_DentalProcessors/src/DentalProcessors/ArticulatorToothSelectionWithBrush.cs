@@ -482,10 +482,10 @@ namespace DentalProcessors
         }
 
         // -----------------------------------------
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
             // Both branches only forward the disposing flag to the base class.
-            if (A_0)
+            if (disposing)
             {
                 try
                 {
