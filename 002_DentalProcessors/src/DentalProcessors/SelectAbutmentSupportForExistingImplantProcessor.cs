@@ -350,9 +350,9 @@ namespace DentalProcessors
         /// </summary>
         public override bool? IsAdvancedApplicableForCurrentStartLocationInfo(List<Tooth> tryTeeth)
         {
-            int temp = 0;
+            int priority = 0;
             // Example: two applicable teeth give false, and exactly one gives true.
-            List<Tooth> affectedTeeth = GetApplicableTeeth(tryTeeth, ref temp);
+            List<Tooth> affectedTeeth = GetApplicableTeeth(tryTeeth, ref priority);
             if ((affectedTeeth != null) && (affectedTeeth.Count == 1))
             {
                 return true;
