@@ -10,16 +10,16 @@ namespace DentalProcessors
 	{
 		public DumpDentalDataProcessor()
 		{
-			bool flag = false;
+			bool constructed = false;
 			try
 			{
 				MultithreadAction = false;
 				AllowZeroToothNumber = true;
-				flag = true;
+				constructed = true;
 			}
 			finally
 			{
-				if (!flag)
+				if (!constructed)
 				{
 					base.Dispose(true);
 				}
