@@ -8,15 +8,15 @@ namespace DentalProcessors
 	{
 		public MidasProcessor()
 		{
-			bool flag = false;
+			bool constructed = false;
 			try
 			{
 				base.ControlTypeName = "DentalProcessorControls.MidasProcessorControl.MidasProcessorView";
-				flag = true;
+				constructed = true;
 			}
 			finally
 			{
-				if (!flag)
+				if (!constructed)
 				{
 					base.Dispose(true);
 				}
