@@ -79,22 +79,22 @@ public partial class AbutmentMarkerProcessor : IProcessor, IAbutmentMarkerProces
     {
         if (CurrentTooth != null)
         {
-            ToothPart toothPart = CurrentTooth[ToothPartType.Pref];
-            if (toothPart != null && (toothPart.IsUnregistered.HasValue || Config.ApplicationSettings.SupportImplantReferenceAlwaysAllowManualPostRegistration))
+            ToothPart prefPart = CurrentTooth[ToothPartType.Pref];
+            if (prefPart != null && (prefPart.IsUnregistered.HasValue || Config.ApplicationSettings.SupportImplantReferenceAlwaysAllowManualPostRegistration))
             {
-                ToothPart toothPart2 = CurrentTooth[ToothPartType.DevSimple];
+                ToothPart referenceObject = CurrentTooth[ToothPartType.DevSimple];
                 // The shared reference object is rebuilt only when it is absent or was made by
                 // this processor type, which is marked by a positive creation flag. One made
                 // elsewhere is left untouched.
-                if (toothPart2 == null || (toothPart2.GetProcessorsUsed(GetType()) && toothPart2.GetMeshData_Int("ImplantReferenceObjectForRegistration_CreatedByAbutmentMarkerProcessor").GetValueOrDefault() > 0))
+                if (referenceObject == null || (referenceObject.GetProcessorsUsed(GetType()) && referenceObject.GetMeshData_Int("ImplantReferenceObjectForRegistration_CreatedByAbutmentMarkerProcessor").GetValueOrDefault() > 0))
                 {
                     int? nullable;
                     if (CurrentTooth[GetMatchingPartType()] == null)
                     {
-                        if (toothPart2 != null)
+                        if (referenceObject != null)
                         {
-                            toothPart2.ClearMesh();
-                            toothPart2.RemovePart();
+                            referenceObject.ClearMesh();
+                            referenceObject.RemovePart();
                         }
                     }
                     else
@@ -108,10 +108,10 @@ public partial class AbutmentMarkerProcessor : IProcessor, IAbutmentMarkerProces
                         {
                             if (archTooth[ToothPartType.Pref] != null && archTooth[GetMatchingPartType()] == null)
                             {
-                                if (toothPart2 != null)
+                                if (referenceObject != null)
                                 {
-                                    toothPart2.ClearMesh();
-                                    toothPart2.RemovePart();
+                                    referenceObject.ClearMesh();
+                                    referenceObject.RemovePart();
                                 }
                                 allMatched = false;
                                 break;
@@ -119,22 +119,22 @@ public partial class AbutmentMarkerProcessor : IProcessor, IAbutmentMarkerProces
                         }
                         if (allMatched)
                         {
-                            if (toothPart2 == null)
+                            if (referenceObject == null)
                             {
-                                toothPart2 = new ToothPart(ToothPartType.DevSimple, CurrentTooth[GetMatchingPartType()].Scene);
+                                referenceObject = new ToothPart(ToothPartType.DevSimple, CurrentTooth[GetMatchingPartType()].Scene);
                             }
                             else
                             {
                                 // An existing object is reused but emptied, so parts copied in
                                 // earlier are not duplicated.
-                                toothPart2.ClearMesh();
+                                referenceObject.ClearMesh();
                             }
                             nullable = 1;
-                            toothPart2.SetMeshData_Int("ImplantReferenceObjectForRegistration_CreatedByAbutmentMarkerProcessor", nullable);
-                            toothPart2.SetProcessorsUsed(GetType());
+                            referenceObject.SetMeshData_Int("ImplantReferenceObjectForRegistration_CreatedByAbutmentMarkerProcessor", nullable);
+                            referenceObject.SetProcessorsUsed(GetType());
                             // This runs on the empty mesh, after clearing and before the per-tooth
                             // copies are added.
-                            toothPart2.ApplyTransformationToMeshUsingJawMatrix();
+                            referenceObject.ApplyTransformationToMeshUsingJawMatrix();
                             List<Tooth> archTeethToCopy = ((CurrentTooth.IsUpper == true) ? CurrentTooth.Jaw.UpperTeeth : CurrentTooth.Jaw.LowerTeeth);
                             foreach (Tooth archTooth in archTeethToCopy)
                             {
@@ -144,10 +144,10 @@ public partial class AbutmentMarkerProcessor : IProcessor, IAbutmentMarkerProces
                                     // One part instance is attached to every contributing tooth,
                                     // so the object is shared across the arch. The IsPart check
                                     // keeps a tooth from holding it twice.
-                                    toothPart2.CopyIntoMesh(matchingPart, true, FeatureLabel.none, FeatureLabel.none);
-                                    if (!archTooth.IsPart(toothPart2))
+                                    referenceObject.CopyIntoMesh(matchingPart, true, FeatureLabel.none, FeatureLabel.none);
+                                    if (!archTooth.IsPart(referenceObject))
                                     {
-                                        archTooth.AddPart(toothPart2);
+                                        archTooth.AddPart(referenceObject);
                                     }
                                 }
                             }
@@ -291,21 +291,21 @@ public partial class AbutmentMarkerProcessor : IProcessor, IAbutmentMarkerProces
         // returns null rather than true.
         if (t.ImplantType != ImplantType.Abutment && t.ImplantType != ImplantType.None && t.ImplantType != ImplantType.LibraryApproved && t.ImplantType != ImplantType.ImplantPositionApproved && t.ImplantType != ImplantType.MergedApproved && t.ImplantType != ImplantType.MergedManual && !t.ImplantTypeForManualScrewChannelDefinition)
         {
-            ToothPart toothPart = t[ToothPartType.AbutmentSupport];
+            ToothPart supportPart = t[ToothPartType.AbutmentSupport];
             // Teeth with neither a support nor a static view get high priority.
-            toothPriority = ((toothPart == null && t[ToothPartType.AbutmentStaticView] == null) ? HighPriority : 0);
-            ToothPart toothPart2 = t[GetMatchingPartType()];
-            if (toothPart2 != null)
+            toothPriority = ((supportPart == null && t[ToothPartType.AbutmentStaticView] == null) ? HighPriority : 0);
+            ToothPart matchingPart = t[GetMatchingPartType()];
+            if (matchingPart != null)
             {
                 // Parts placed from an implant position file are not re-matched here.
-                int? nullable = toothPart2.GetMeshData_Int("ImplantPartLoadedByImplantPositionXml");
+                int? nullable = matchingPart.GetMeshData_Int("ImplantPartLoadedByImplantPositionXml");
                 if (nullable.GetValueOrDefault() != 0)
                 {
                     return false;
                 }
             }
             // A screw channel set by SetScrewChannelProcessor takes precedence over re-matching.
-            if (toothPart != null && toothPart.GetProcessorsUsed(typeof(SetScrewChannelProcessor)))
+            if (supportPart != null && supportPart.GetProcessorsUsed(typeof(SetScrewChannelProcessor)))
             {
                 return false;
             }
@@ -335,31 +335,31 @@ public partial class AbutmentMarkerProcessor : IProcessor, IAbutmentMarkerProces
         {
             return false;
         }
-        ToothPart toothPart = t[GetMatchingPartType()];
+        ToothPart matchingPart = t[GetMatchingPartType()];
         if (t.GetPartsOfTypes(GetSupportPartTypes()).Count == 0)
         {
             return false;
         }
         // Only the first support part is repositioned; the count check above keeps this index in
         // range.
-        ToothPart toothPart2 = t.GetPartsOfTypes(GetSupportPartTypes())[0];
-        if (toothPart2 != null && toothPart2.TriangleCount != 0)
+        ToothPart supportPart = t.GetPartsOfTypes(GetSupportPartTypes())[0];
+        if (supportPart != null && supportPart.TriangleCount != 0)
         {
-            if (toothPart != null)
+            if (matchingPart != null)
             {
                 // The support starts from the matched part's placement before the measured
                 // correction is applied.
-                toothPart2.MatrixToWorld = toothPart.MatrixToWorld;
+                supportPart.MatrixToWorld = matchingPart.MatrixToWorld;
             }
-            foreach (ToothPart allPartsOfType in t.GetAllPartsByType(ToothPartType.Model))
+            foreach (ToothPart modelPart in t.GetAllPartsByType(ToothPartType.Model))
             {
                 // The first such Model whose nearest vertex resolves decides the result. Later
                 // models are never tried after it.
-                if (allPartsOfType.GetProcessorsUsed(typeof(MeasuringPointsProcessor)))
+                if (modelPart.GetProcessorsUsed(typeof(MeasuringPointsProcessor)))
                 {
                     Vec3 vec = new Vec3(0.0, 0.0, 0.0);
-                    Vec3 pos = ((toothPart == null) ? toothPart2.Location : toothPart.Location);
-                    ObjectPartInfo objectPartInfo = allPartsOfType.findNearestPoint(pos, float.MaxValue, FeatureLabel.none, FeatureLabel.none, vec);
+                    Vec3 pos = ((matchingPart == null) ? supportPart.Location : matchingPart.Location);
+                    ObjectPartInfo objectPartInfo = modelPart.findNearestPoint(pos, float.MaxValue, FeatureLabel.none, FeatureLabel.none, vec);
                     if (objectPartInfo == null || objectPartInfo.VertexID < 0)
                     {
                         continue;
@@ -371,29 +371,29 @@ public partial class AbutmentMarkerProcessor : IProcessor, IAbutmentMarkerProces
                     int measuringIndex = (short)vertex.SurfaceType - 1000;
                     if (measuringIndex < 1000 && measuringIndex >= 0)
                     {
-                        Vec3? meshData_Point = allPartsOfType.GetMeshData_Point("MeasuringImplantPositionInformation_" + measuringIndex, true);
+                        Vec3? meshData_Point = modelPart.GetMeshData_Point("MeasuringImplantPositionInformation_" + measuringIndex, true);
                         // A missing point becomes NaN, so the model yields false instead of a
                         // bogus position.
                         Vec3 value = meshData_Point ?? Vec3.NaN;
                         if (!value.isNaN_Or_Infinity)
                         {
-                            Matrix4 matrixToWorld = toothPart2.MatrixToWorld;
-                            Matrix4? meshData_Matrix = toothPart2.GetMeshData_Matrix4("ImplantMatrixOnFileLoad");
+                            Matrix4 matrixToWorld = supportPart.MatrixToWorld;
+                            Matrix4? meshData_Matrix = supportPart.GetMeshData_Matrix4("ImplantMatrixOnFileLoad");
                             Matrix4 identity = Matrix4.Identity;
                             // The origin comes from the matrix stored at file load, and the axis
                             // comes from the library matrix. Both are taken in world space.
                             Matrix4 matrix = meshData_Matrix.GetValueOrDefault(identity) * matrixToWorld;
-                            matrixToWorld = toothPart2.MatrixToWorld;
-                            Matrix4? meshData_Matrix2 = toothPart2.GetMeshData_Matrix4("ImplantMatrixLibrary");
+                            matrixToWorld = supportPart.MatrixToWorld;
+                            Matrix4? meshData_Matrix2 = supportPart.GetMeshData_Matrix4("ImplantMatrixLibrary");
                             Matrix4 identity2 = Matrix4.Identity;
                             Matrix4 matrix2 = meshData_Matrix2.GetValueOrDefault(identity2) * matrixToWorld;
-                            Vec3? meshData_Direction = allPartsOfType.GetMeshData_Direction("MeasuringImplantAxisInformation_" + measuringIndex, true);
+                            Vec3? meshData_Direction = modelPart.GetMeshData_Direction("MeasuringImplantAxisInformation_" + measuringIndex, true);
                             Vec3 measuredAxis = meshData_Direction ?? Vec3.NaN;
                             // If no measured axis is stored, the support's current occlusal axis
                             // is used, so only the position changes.
                             if (measuredAxis.isNaN_Or_Infinity)
                             {
-                                measuredAxis = toothPart2.AxisOcclusal;
+                                measuredAxis = supportPart.AxisOcclusal;
                             }
                             matrix2.MultDirMatrix(Vec3.AxisY);
                             Vec3 a = matrix * Vec3.Zero;
@@ -401,14 +401,14 @@ public partial class AbutmentMarkerProcessor : IProcessor, IAbutmentMarkerProces
                             // measured point. The translation then moves origin a onto that point.
                             Matrix4 m = Matrix4.Rotation(matrix2.MultDirMatrix(Vec3.AxisZ), measuredAxis, value);
                             Matrix4 m2 = Matrix4.Translation(value - a) * m;
-                            Matrix4 matrixToWorld2 = toothPart2.MatrixToWorld * m2;
-                            toothPart2.MatrixToWorld = matrixToWorld2;
+                            Matrix4 matrixToWorld2 = supportPart.MatrixToWorld * m2;
+                            supportPart.MatrixToWorld = matrixToWorld2;
                             // Decorators and the matching part take the same matrix so they stay
                             // aligned with the support.
-                            foreach (ToothPart allPartsOfType2 in t.GetAllPartsByType(ToothPartTypeCollection.ImplantDecorators.Join(GetMatchingPartType())))
+                            foreach (ToothPart alignedPart in t.GetAllPartsByType(ToothPartTypeCollection.ImplantDecorators.Join(GetMatchingPartType())))
                             {
-                                matrixToWorld2 = toothPart2.MatrixToWorld;
-                                allPartsOfType2.MatrixToWorld = matrixToWorld2;
+                                matrixToWorld2 = supportPart.MatrixToWorld;
+                                alignedPart.MatrixToWorld = matrixToWorld2;
                             }
                             return true;
                         }
