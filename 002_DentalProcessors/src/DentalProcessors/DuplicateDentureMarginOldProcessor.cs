@@ -114,8 +114,8 @@ namespace DentalProcessors
         /// </summary>
         public override bool? IsApplicableTooth(Tooth t, List<Tooth> tryTeeth, ref int toothPriority)
         {
-            var b1 = ProstheticToothSet.UseDuplicateDentureToothWorkflow(tryTeeth);
-            if (b1 != true)
+            var useDuplicateDentureWorkflow = ProstheticToothSet.UseDuplicateDentureToothWorkflow(tryTeeth);
+            if (useDuplicateDentureWorkflow != true)
             {
                 return false;
             }
@@ -137,14 +137,14 @@ namespace DentalProcessors
         /// </summary>
         public override System.Collections.Generic.List<Tooth> GetApplicableTeeth(List<Tooth> tryTeeth, ref int priority)
         {
-            var b1 = ProstheticToothSet.UseDuplicateDentureToothWorkflow(tryTeeth);
-            if (b1 != true)
+            var useDuplicateDentureWorkflow = ProstheticToothSet.UseDuplicateDentureToothWorkflow(tryTeeth);
+            if (useDuplicateDentureWorkflow != true)
             {
                 return new List<Tooth>();
             }
 
-            var result1 = base.GetApplicableTeeth(tryTeeth, ref priority);
-            if (result1 == null || result1.Count == 0)
+            var candidates = base.GetApplicableTeeth(tryTeeth, ref priority);
+            if (candidates == null || candidates.Count == 0)
             {
                 return new List<Tooth>();
             }
@@ -154,7 +154,7 @@ namespace DentalProcessors
 
             // Every candidate must have IsUpper set, since reading Value on a null IsUpper throws
             // InvalidOperationException.
-            foreach (var t in result1)
+            foreach (var t in candidates)
             {
                 if (t.IsUpper.Value)
                 {
@@ -195,8 +195,8 @@ namespace DentalProcessors
             // each arch that fails the workflow check on its own is emptied.
             if (upperTeeth.Count > 0)
             {
-                var b2 = ProstheticToothSet.UseDuplicateDentureToothWorkflow(upperTeeth);
-                if (b2 != true)
+                var upperUseWorkflow = ProstheticToothSet.UseDuplicateDentureToothWorkflow(upperTeeth);
+                if (upperUseWorkflow != true)
                 {
                     upperTeeth.Clear();
                    
@@ -205,8 +205,8 @@ namespace DentalProcessors
 
             if (lowerTeeth.Count > 0)
             {
-                var b2 = ProstheticToothSet.UseDuplicateDentureToothWorkflow(lowerTeeth);
-                if (b2 != true)
+                var lowerUseWorkflow = ProstheticToothSet.UseDuplicateDentureToothWorkflow(lowerTeeth);
+                if (lowerUseWorkflow != true)
                 {
                     lowerTeeth.Clear();
                 }
