@@ -46,17 +46,17 @@ namespace DentalProcessors
                 }
             }
 
-            string cap2 = "";
+            string caption = "";
             string capString = "InvertSituOrientationQuestion";
-            MessageBoxResult result2 = SolverenMessageBox.Show(ConfigBase.Translation[capString], cap2, MessageBoxButton.YesNoCancel);
-            if (result2 == MessageBoxResult.Cancel)
+            MessageBoxResult answer = SolverenMessageBox.Show(ConfigBase.Translation[capString], caption, MessageBoxButton.YesNoCancel);
+            if (answer == MessageBoxResult.Cancel)
             {
                 GC.KeepAlive(this);
                 return;
             }
 
             // Answering No inverts the mesh orientation, while Yes keeps it as scanned.
-            bool invertOrientation = result2 == MessageBoxResult.No;
+            bool invertOrientation = answer == MessageBoxResult.No;
 
             foreach (ToothPart situAntagonistPart in toothPartList)
             {
