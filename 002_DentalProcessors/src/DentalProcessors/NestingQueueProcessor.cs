@@ -145,14 +145,14 @@ namespace DentalProcessors {
                 _NestingProcessorForQueue.ForNestingQueueProcessorOnly = true;
             }
             // A null or empty result cancels the enqueue.
-            List<ToothPart> resultParts1 = NestingProcessor.CheckMergedPartsProcessorUsedForAllIfNotAskUser(resultParts);
-            if (resultParts1 == null || resultParts1.Count == 0) {
+            List<ToothPart> checkedParts = NestingProcessor.CheckMergedPartsProcessorUsedForAllIfNotAskUser(resultParts);
+            if (checkedParts == null || checkedParts.Count == 0) {
                 return;
             }
             try {
                 var processor = _NestingProcessorForQueue;
                 processor.Teeth = teeth;
-                var tempres = processor.AddReconstructionsSeparatly(resultParts1, true);
+                var tempres = processor.AddReconstructionsSeparatly(checkedParts, true);
                 if (tempres == null || tempres.Count == 0) {
                     String msg = DentalConfig.ConfigBase.Translation["Nesting.EnqueueFailed"];
                     SolverenMessageBox.Show(msg);
@@ -160,7 +160,7 @@ namespace DentalProcessors {
                 }
 
                 //Save a flag that the processor was used here
-                foreach (var part in resultParts1) {
+                foreach (var part in checkedParts) {
                     // Flag and change time are written for every part once the enqueue succeeded.
                     // GetApplicableTeeth compares this time with LastChangedTimeInMs to see
                     // whether a part changed since.
