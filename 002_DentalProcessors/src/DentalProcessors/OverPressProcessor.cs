@@ -389,7 +389,7 @@ namespace DentalProcessors
                 }
 
                 // update overpress part
-                Vec3 tempVec3;
+                Vec3 telescopeAxis;
                 var theScenePartTarget = partTarget;
                 if (partTarget.TriangleCount > 0)
                 {
@@ -398,10 +398,10 @@ namespace DentalProcessors
                     if (!partTarget.AxisOcclusal.isNaN_Or_Infinity && !partTarget.AxisOcclusal.isZeroVector
                            && partTarget.PartType == ToothPartType.Telescope) // cope off
                     {
-                        tempVec3 = partTarget.AxisOcclusal;
-                        xAxis = (float)tempVec3.x;
-                        yAxis = (float)tempVec3.y;
-                        zAxis = (float)tempVec3.z;
+                        telescopeAxis = partTarget.AxisOcclusal;
+                        xAxis = (float)telescopeAxis.x;
+                        yAxis = (float)telescopeAxis.y;
+                        zAxis = (float)telescopeAxis.z;
                     }
 
                     if (anaPart.TriangleCount > 0)
@@ -501,10 +501,8 @@ namespace DentalProcessors
                                 // store merge axis, to make sure not changed if the part is needed afterwards
                                 if (t[DentalData.ToothPartType.Insertion] is InsertionDirectionEditInterface insDirEditIfce)
                                 {
-                                    var axis2 = new Vec3(xAxis, yAxis, zAxis);
-                                    insDirEditIfce.SetOldInsertionDirectionForTooth(t, axis2);
-                                    var axis3 = new Vec3(xAxis, yAxis, zAxis);
-                                    insDirEditIfce.SetCurrentInsertionDirectionForTooth(t, axis3);
+                                    insDirEditIfce.SetOldInsertionDirectionForTooth(t, new Vec3(xAxis, yAxis, zAxis));
+                                    insDirEditIfce.SetCurrentInsertionDirectionForTooth(t, new Vec3(xAxis, yAxis, zAxis));
                                 }
                             }
                             // The restored file name decides the merge state: with no name, or the
