@@ -88,7 +88,6 @@ public partial class AbutmentMarkerProcessor : IProcessor, IAbutmentMarkerProces
                 // elsewhere is left untouched.
                 if (referenceObject == null || (referenceObject.GetProcessorsUsed(GetType()) && referenceObject.GetMeshData_Int("ImplantReferenceObjectForRegistration_CreatedByAbutmentMarkerProcessor").GetValueOrDefault() > 0))
                 {
-                    int? nullable;
                     if (CurrentTooth[GetMatchingPartType()] == null)
                     {
                         if (referenceObject != null)
@@ -129,8 +128,7 @@ public partial class AbutmentMarkerProcessor : IProcessor, IAbutmentMarkerProces
                                 // earlier are not duplicated.
                                 referenceObject.ClearMesh();
                             }
-                            nullable = 1;
-                            referenceObject.SetMeshData_Int("ImplantReferenceObjectForRegistration_CreatedByAbutmentMarkerProcessor", nullable);
+                            referenceObject.SetMeshData_Int("ImplantReferenceObjectForRegistration_CreatedByAbutmentMarkerProcessor", 1);
                             referenceObject.SetProcessorsUsed(GetType());
                             // This runs on the empty mesh, after clearing and before the per-tooth
                             // copies are added.
@@ -298,8 +296,8 @@ public partial class AbutmentMarkerProcessor : IProcessor, IAbutmentMarkerProces
             if (matchingPart != null)
             {
                 // Parts placed from an implant position file are not re-matched here.
-                int? nullable = matchingPart.GetMeshData_Int("ImplantPartLoadedByImplantPositionXml");
-                if (nullable.GetValueOrDefault() != 0)
+                int? loadedByImplantPositionXml = matchingPart.GetMeshData_Int("ImplantPartLoadedByImplantPositionXml");
+                if (loadedByImplantPositionXml.GetValueOrDefault() != 0)
                 {
                     return false;
                 }
