@@ -1309,7 +1309,7 @@ namespace DentalProcessors
                     string ip = ")";
                     string ip1 = ToothList.ToothNumbersForFileNames(ti, true);
                     string ip2 = ", AddedToTeeth=";
-                    string ip3 = Convert.ToString((object)tpp.PartType);
+                    string ip3 = Convert.ToString(tpp.PartType);
                     ErrorReporting.AddSessionEvent("MultiToothSegmentationProcessorAddedPartToTeethUndo" + "(PartType=" + ip3 + ip2 + ip1 + ip);
                     foreach (Tooth t1 in ti)
                     {
