@@ -244,18 +244,18 @@ public override void UndoAction()
 			for (int pass = 0; pass < 2; pass++)
 			{
 				ToothPartType type;
-				byte lowerSide;
+				byte b;
 				if (pass != 0)
 				{
 					type = ToothPartType.BiteDecoratorLower;
-					lowerSide = 1;
+					b = 1;
 				}
 				else
 				{
 					type = ToothPartType.BiteDecoratorUpper;
-					lowerSide = 0;
+					b = 0;
 				}
-				string biteDecorationFileName = Module1.GetBiteDecorationFileName(lowerSide != 0);
+				string biteDecorationFileName = Module1.GetBiteDecorationFileName(b != 0);
 				if (biteDecorationFileName != null && File.Exists(biteDecorationFileName))
 				{
 					if (jaw.AllPartsOfTypes(type).Count > 0)
@@ -279,7 +279,7 @@ public override void UndoAction()
 						decoratorPart.SetColorAndOpacityByType();
 						decoratorPart.IsAddedToViewer = true;
 						// One decorator part is shared by every tooth on that side.
-						foreach (Tooth tooth in ((lowerSide != 0) ? jaw.LowerTeeth : jaw.UpperTeeth))
+						foreach (Tooth tooth in ((b != 0) ? jaw.LowerTeeth : jaw.UpperTeeth))
 						{
 							tooth.AddPart(decoratorPart);
 						}
