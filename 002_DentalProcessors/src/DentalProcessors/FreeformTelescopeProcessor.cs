@@ -14,9 +14,9 @@ namespace DentalProcessors
     public class FreeformTelescopeProcessor : FreeformMergedProcessor
     {
 
-        protected override void Dispose(bool A_0)
+        protected override void Dispose(bool disposing)
         {
-            base.Dispose(A_0);
+            base.Dispose(disposing);
         }
         public FreeformTelescopeProcessor()
             : base()
