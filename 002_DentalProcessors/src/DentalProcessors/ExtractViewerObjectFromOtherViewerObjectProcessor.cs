@@ -386,8 +386,8 @@ namespace DentalProcessors
         {
             // The dot product must be below -0.1. For unit vectors this means an angle above about
             // 96 degrees, so perpendicular or same-facing pairs are rejected.
-            float fb_1 = (float)(a.y * b.y + a.x * b.x + a.z * b.z);
-            if (fb_1 < -0.1f)
+            float dotProduct = (float)(a.y * b.y + a.x * b.x + a.z * b.z);
+            if (dotProduct < -0.1f)
             {
                 GC.KeepAlive(this);
                 return true;
@@ -494,12 +494,12 @@ namespace DentalProcessors
                     foreach (ToothPart part in t.GetAllPartsByType(tpc))
                     {
 
-                        Vec3 vector = part.AxisOcclusal;
+                        Vec3 partAxis = part.AxisOcclusal;
                         // NaN, infinite and zero axes are skipped so they cannot corrupt or cancel
                         // the sum.
-                        if (!vector.isNaN_Or_Infinity && !vector.isZeroVector)
+                        if (!partAxis.isNaN_Or_Infinity && !partAxis.isZeroVector)
                         {
-                            retval += vector;
+                            retval += partAxis;
                         }
                     }
                 }
@@ -627,19 +627,19 @@ namespace DentalProcessors
         {
             // Copies the handler to a local first, so a remove between the null check and the call
             // cannot leave a null invocation.
-            PropertyChangedEventHandler xform  = this.mPropertyChanged;
+            PropertyChangedEventHandler handler  = this.mPropertyChanged;
 
 
-            if (xform != null)
+            if (handler != null)
             {
-                xform(value0,value1);
+                handler(value0,value1);
 
             }
         }
 
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 // Both branches release the bindings. The finally blocks run the base dispose even
                 // when the release throws.
