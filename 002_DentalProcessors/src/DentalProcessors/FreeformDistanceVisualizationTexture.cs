@@ -197,11 +197,11 @@ namespace DentalProcessors
                 // init 1D Texture
             RenderMaterial rm = objectToUpdate.RenderMaterial;
 
-            Color color1 = rm.ColorDiffuse;
-            color1 = Color.FromArgb(0, color1);
-            Color color2 = Color.Transparent;
+            Color startColor = rm.ColorDiffuse;
+            startColor = Color.FromArgb(0, startColor);
+            Color endColor = Color.Transparent;
 
-            ITexture texture = ITexture.CreateFalseColorTexture1D(m_viewer, true, color1, color2, 0, true);
+            ITexture texture = ITexture.CreateFalseColorTexture1D(m_viewer, true, startColor, endColor, 0, true);
 
             if (texture != null)
             {
@@ -209,7 +209,7 @@ namespace DentalProcessors
                 // apart from other tools' textures. The colour suffix makes the full name differ
                 // per part colour.
                 m_textureName = "FreeformDistanceVisualizationTexture";
-                string NameAppendix = color1.ToString();
+                string NameAppendix = startColor.ToString();
                 texture.Name = m_textureName + NameAppendix;
 
                 ABox3 box = texture.CustomUserArea;
