@@ -179,10 +179,10 @@ public partial class HelperOnTheFlyFreeforming : IDisposable
 				GC.KeepAlive(this);
 				return;
 			}
-			ViewerObject virtualImprint = GetVirtualImprint(JawType.LOWER, jaw, this.m_ReactingTPs[0].Viewer);
-			if (virtualImprint != null)
+			ViewerObject lowerJawImprint = GetVirtualImprint(JawType.LOWER, jaw, this.m_ReactingTPs[0].Viewer);
+			if (lowerJawImprint != null)
 			{
-				if (!antagonistInUpperJaw.Init(virtualImprint, OnTheFlyAntagonistInfoType.THE_ARTICULATOR_STATIC, null, scanOffset, OrthoPlanningMode, true))
+				if (!antagonistInUpperJaw.Init(lowerJawImprint, OnTheFlyAntagonistInfoType.THE_ARTICULATOR_STATIC, null, scanOffset, OrthoPlanningMode, true))
 				{
 					antagonistInUpperJaw?.Dispose();
 					antagonistInUpperJaw = null;
@@ -193,10 +193,10 @@ public partial class HelperOnTheFlyFreeforming : IDisposable
 				antagonistInUpperJaw?.Dispose();
 				antagonistInUpperJaw = null;
 			}
-			ViewerObject virtualImprint2 = GetVirtualImprint(JawType.UPPER, jaw, this.m_ReactingTPs[0].Viewer);
-			if (virtualImprint2 != null)
+			ViewerObject upperJawImprint = GetVirtualImprint(JawType.UPPER, jaw, this.m_ReactingTPs[0].Viewer);
+			if (upperJawImprint != null)
 			{
-				if (!antagonistInLowerJaw.Init(virtualImprint2, OnTheFlyAntagonistInfoType.THE_ARTICULATOR_STATIC, null, scanOffset, OrthoPlanningMode, true))
+				if (!antagonistInLowerJaw.Init(upperJawImprint, OnTheFlyAntagonistInfoType.THE_ARTICULATOR_STATIC, null, scanOffset, OrthoPlanningMode, true))
 				{
 					antagonistInLowerJaw?.Dispose();
 					antagonistInLowerJaw = null;
@@ -225,62 +225,62 @@ public partial class HelperOnTheFlyFreeforming : IDisposable
 		{
 			return null;
 		}
-		List<OnTheFlyAntagonistInfo> list = new List<OnTheFlyAntagonistInfo>();
+		List<OnTheFlyAntagonistInfo> antagonistInfos = new List<OnTheFlyAntagonistInfo>();
 		Tooth tooth = referenceTP.Tooth;
 		if (tooth != null && tooth.Jaw != null)
 		{
 			// The lower-jaw slot serves teeth treated as upper and vice versa. The dynamic or
 			// static choice is made per call.
-			OnTheFlyAntagonistInfo onTheFlyAntagonistInfo = ((!useDynamicInsteadOfStatic) ? antagonistStaticLJ : antagonistDynamicLJ);
+			OnTheFlyAntagonistInfo jawLevelAntagonist = ((!useDynamicInsteadOfStatic) ? antagonistStaticLJ : antagonistDynamicLJ);
 			if (!TPInfoForOnTheFlyFreeforming.ConsiderAsUpperTooth(referenceTP))
 			{
-				onTheFlyAntagonistInfo = ((!useDynamicInsteadOfStatic) ? antagonistStaticUJ : antagonistDynamicUJ);
+				jawLevelAntagonist = ((!useDynamicInsteadOfStatic) ? antagonistStaticUJ : antagonistDynamicUJ);
 			}
 			if (TPsInfo != null)
 			{
-				Tooth to = tooth.Jaw![tooth.ToothNumberInAntagonistJaw];
-				if (to != null)
+				Tooth antagonistTooth = tooth.Jaw![tooth.ToothNumberInAntagonistJaw];
+				if (antagonistTooth != null)
 				{
 					using (List<TPInfoForOnTheFlyFreeforming>.Enumerator enumerator = TPsInfo.GetEnumerator())
 					{
 						while (enumerator.MoveNext())
 						{
-							TPInfoForOnTheFlyFreeforming current = enumerator.Current;
+							TPInfoForOnTheFlyFreeforming tpInfo = enumerator.Current;
 							// Only entries that carry antagonist info count, and at most one entry
 							// per tooth is taken.
-							if (current.ForToothPart!.Tooth == to && current.GivenToothAsAntagonistInfo != null)
+							if (tpInfo.ForToothPart!.Tooth == antagonistTooth && tpInfo.GivenToothAsAntagonistInfo != null)
 							{
-								list.Add(current.GivenToothAsAntagonistInfo);
+								antagonistInfos.Add(tpInfo.GivenToothAsAntagonistInfo);
 								break;
 							}
 						}
 					}
-					Tooth? leftNeighbor = to.LeftNeighbor;
+					Tooth? leftNeighbor = antagonistTooth.LeftNeighbor;
 					if (leftNeighbor != null)
 					{
 						using (List<TPInfoForOnTheFlyFreeforming>.Enumerator enumerator = TPsInfo.GetEnumerator())
 						{
 							while (enumerator.MoveNext())
 							{
-								TPInfoForOnTheFlyFreeforming current2 = enumerator.Current;
-								if (current2.ForToothPart!.Tooth == leftNeighbor && current2.GivenToothAsAntagonistInfo != null)
+								TPInfoForOnTheFlyFreeforming tpInfo = enumerator.Current;
+								if (tpInfo.ForToothPart!.Tooth == leftNeighbor && tpInfo.GivenToothAsAntagonistInfo != null)
 								{
-									list.Add(current2.GivenToothAsAntagonistInfo);
+									antagonistInfos.Add(tpInfo.GivenToothAsAntagonistInfo);
 									break;
 								}
 							}
 						}
 					}
-					Tooth? rightNeighbor = to.RightNeighbor;
+					Tooth? rightNeighbor = antagonistTooth.RightNeighbor;
 					if (rightNeighbor != null)
 					{
 						using List<TPInfoForOnTheFlyFreeforming>.Enumerator enumerator = TPsInfo.GetEnumerator();
 						while (enumerator.MoveNext())
 						{
-							TPInfoForOnTheFlyFreeforming current3 = enumerator.Current;
-							if (current3.ForToothPart!.Tooth == rightNeighbor && current3.GivenToothAsAntagonistInfo != null)
+							TPInfoForOnTheFlyFreeforming tpInfo = enumerator.Current;
+							if (tpInfo.ForToothPart!.Tooth == rightNeighbor && tpInfo.GivenToothAsAntagonistInfo != null)
 							{
-								list.Add(current3.GivenToothAsAntagonistInfo);
+								antagonistInfos.Add(tpInfo.GivenToothAsAntagonistInfo);
 								break;
 							}
 						}
@@ -289,11 +289,11 @@ public partial class HelperOnTheFlyFreeforming : IDisposable
 			}
 			// The jaw-level antagonist is added last and only once, even if a tooth entry already
 			// supplied the same object.
-			if (onTheFlyAntagonistInfo != null && !list.Contains(onTheFlyAntagonistInfo))
+			if (jawLevelAntagonist != null && !antagonistInfos.Contains(jawLevelAntagonist))
 			{
-				list.Add(onTheFlyAntagonistInfo);
+				antagonistInfos.Add(jawLevelAntagonist);
 			}
-			return list;
+			return antagonistInfos;
 		}
 		return null;
 	}
