@@ -252,16 +252,16 @@ namespace HelperOnTheFlyFreeforming
              {
                 if(this.m_ReactingTPs.Count==modrefTPsInfo.Count)
                 {
-                   List<ToothPart> lar=new List<ToothPart>();
+                   List<ToothPart> reactingTPs=new List<ToothPart>();
                    foreach(TPInfoForOnTheFlyFreeforming tpInfo_loopVariable in modrefTPsInfo)
                    {
                       TPInfoForOnTheFlyFreeforming tpInfo=tpInfo_loopVariable;
                       if(this.m_ReactingTPsInfo.Contains(tpInfo))
                       {
-                         lar.Add(this.m_ReactingTPs[this.m_ReactingTPsInfo.IndexOf(tpInfo)]);
+                         reactingTPs.Add(this.m_ReactingTPs[this.m_ReactingTPsInfo.IndexOf(tpInfo)]);
                       }
                    }
-                   GC.KeepAlive(this);return lar;
+                   GC.KeepAlive(this);return reactingTPs;
                 }
              }
           }
@@ -278,7 +278,7 @@ namespace HelperOnTheFlyFreeforming
              {
                 if(this.m_ReactingTPs.Count==modrefTPsInfo.Count)
                 {
-                   List<ToothPart> lar=new List<ToothPart>();
+                   List<ToothPart> modifiedTPs=new List<ToothPart>();
                    foreach(TPInfoForOnTheFlyFreeforming tpInfo_loopVariable in modrefTPsInfo)
                    {
                       TPInfoForOnTheFlyFreeforming tpInfo=tpInfo_loopVariable;
@@ -287,11 +287,11 @@ namespace HelperOnTheFlyFreeforming
                          ToothPart tarChainModeModTP=this.m_ReactingTPs[this.m_ReactingTPsInfo.IndexOf(tpInfo)];
                          if(0!=tarChainModeModTP.GetMeshData_Int("ChainModeAndOnTheFly_ChainModeModifiedToothPart").GetValueOrDefault(0))
                          {
-                            lar.Add(tarChainModeModTP);
+                            modifiedTPs.Add(tarChainModeModTP);
                          }
                       }
                    }
-                   GC.KeepAlive(this);return lar;
+                   GC.KeepAlive(this);return modifiedTPs;
                 }
              }
           }
@@ -440,8 +440,8 @@ namespace HelperOnTheFlyFreeforming
                                       // The ratio is read from the info at the tooth part's
                                       // position in refTPs, which relies on the counts having been
                                       // checked above.
-                                      double dMd=(double)lrefTPsInfo[refTPs.IndexOf(tp)].CurrentAbrasionRatio;
-                                      tp.SetMeshData_Double("OnTheFly_CurrentAbrasionRatio",dMd);
+                                      double dAbrasionRatio=(double)lrefTPsInfo[refTPs.IndexOf(tp)].CurrentAbrasionRatio;
+                                      tp.SetMeshData_Double("OnTheFly_CurrentAbrasionRatio",dAbrasionRatio);
                                    }
                                 }
 
@@ -517,13 +517,13 @@ namespace HelperOnTheFlyFreeforming
           {
              if(tps.Count>0)
              {
-                double dVal=0;
+                double dRatioSum=0;
                 foreach(ToothPart tp in tps)
                 {
                    double? adVal=tp.GetMeshData_Double("OnTheFly_CurrentAbrasionRatio");
-                   dVal=(adVal.HasValue?(adVal.Value):(0))+dVal;
+                   dRatioSum=(adVal.HasValue?(adVal.Value):(0))+dRatioSum;
                 }
-                ret=dVal/tps.Count;
+                ret=dRatioSum/tps.Count;
                 GC.KeepAlive(this);return ret;
              }
           }
@@ -624,13 +624,13 @@ namespace HelperOnTheFlyFreeforming
                 // event. Calls from the viewer with real arguments skip it.
                 if(sender==null && argsMayBeNull==null)
                 {
-                   SymmetryPlaneActionFinishedEventHandler temmod;
+                   SymmetryPlaneActionFinishedEventHandler handler;
                    // Copying the handler into a local before the null check means the check and
                    // the invoke use the same delegate, even if handlers change in between.
-                   temmod=this.azod;
-                   if(temmod!=null)
+                   handler=this.azod;
+                   if(handler!=null)
                    {
-                      temmod.Invoke(false,this.m_OnTheFlySymmetry_GlobalPlaneSymmetry_Actuated);
+                      handler.Invoke(false,this.m_OnTheFlySymmetry_GlobalPlaneSymmetry_Actuated);
                    }
                 }
 
