@@ -120,9 +120,9 @@ namespace DentalProcessors
 			{
 				// Detaches from a tooth that is leaving, so that tooth no longer calls back into
 				// this part.
-				OnToothAxesChangedEventHandler _event = tooth.OnToothAxesChanged;
-				OnToothAxesChangedEventHandler value = OnToothAxisChanged;
-				tooth.OnToothAxesChanged = (OnToothAxesChangedEventHandler)Delegate.Remove(_event, value);
+				OnToothAxesChangedEventHandler currentHandlers = tooth.OnToothAxesChanged;
+				OnToothAxesChangedEventHandler axisChangedHandler = OnToothAxisChanged;
+				tooth.OnToothAxesChanged = (OnToothAxesChangedEventHandler)Delegate.Remove(currentHandlers, axisChangedHandler);
 			}
 		}
 		
@@ -167,13 +167,13 @@ namespace DentalProcessors
 			if (scene != null)
 			{
 				List<Tooth>.Enumerator enumerator = Teeth.GetEnumerator();
-				Tooth current;
+				Tooth tooth;
 				while (enumerator.MoveNext())
 				{
-					current = enumerator.Current;
-					OnToothAxesChangedEventHandler _event = current.OnToothAxesChanged;
+					tooth = enumerator.Current;
+					OnToothAxesChangedEventHandler currentHandlers = tooth.OnToothAxesChanged;
 					OnToothAxesChangedEventHandler axisChangedHandler = OnToothAxisChanged;
-					current.OnToothAxesChanged = (OnToothAxesChangedEventHandler)Delegate.Remove(_event, axisChangedHandler);
+					tooth.OnToothAxesChanged = (OnToothAxesChangedEventHandler)Delegate.Remove(currentHandlers, axisChangedHandler);
 				}
 				OnMouseDownObject -= new OnMouseDownObjectEvent(_mouseDownObjectEvent);
 				Viewer viewer = scene;
@@ -184,13 +184,13 @@ namespace DentalProcessors
 			if (onOff && scene != null)
 			{
 				List<Tooth>.Enumerator enumerator = Teeth.GetEnumerator();
-				Tooth current;
+				Tooth tooth;
 				while (enumerator.MoveNext())
 				{
-					current = enumerator.Current;
-					OnToothAxesChangedEventHandler _event = current.OnToothAxesChanged;
+					tooth = enumerator.Current;
+					OnToothAxesChangedEventHandler currentHandlers = tooth.OnToothAxesChanged;
 					OnToothAxesChangedEventHandler axisChangedHandler = OnToothAxisChanged;
-					current.OnToothAxesChanged = (OnToothAxesChangedEventHandler)Delegate.Combine(_event, axisChangedHandler);
+					tooth.OnToothAxesChanged = (OnToothAxesChangedEventHandler)Delegate.Combine(currentHandlers, axisChangedHandler);
 				}
 				Viewer viewer = scene;
 				viewer.OnMouseDownObject += new OnMouseDownObjectEvent(_mouseDownObjectEvent);
