@@ -156,8 +156,7 @@ namespace DentalProcessors
                             ITexture t2d = ITexture.CreateTwoColorTexture1D(toothPart.Scene, color, m_Color2, true);
                             // The texture area is written back with its minimum at the origin.
                             ABox3 texArea = t2d.CustomUserArea;
-                            Vec3 vec = new Vec3(0, 0, 0);
-                            texArea.Min = vec;
+                            texArea.Min = new Vec3(0, 0, 0);
                             t2d.CustomUserArea = texArea;
 
                             toothPart.SetTexture(m_shrinkProcessor.SelectedPartsOnlyTextureChannel, true, t2d);
@@ -403,10 +402,10 @@ namespace DentalProcessors
             // Does nothing for a null or empty list.
             if (allPartsToModify != null && allPartsToModify.Count >= 1)
             {
-                BrushSelectionUndoRedo tmp = m_BrushSelectionUndoRedo;
-                if (tmp != null)
+                BrushSelectionUndoRedo undoRedo = m_BrushSelectionUndoRedo;
+                if (undoRedo != null)
                 {
-                    tmp.StoreDeformWidthsParallel(allPartsToModify.ConvertAll<ViewerObject>(Module1.ToothPartToViewerObject));
+                    undoRedo.StoreDeformWidthsParallel(allPartsToModify.ConvertAll<ViewerObject>(Module1.ToothPartToViewerObject));
 
                     GC.KeepAlive(this);
                 }
@@ -417,10 +416,10 @@ namespace DentalProcessors
         {
             if (allPartsToModify != null && allPartsToModify.Count >= 1)
             {
-                BrushSelectionUndoRedo tmp = m_BrushSelectionUndoRedo;
-                if (tmp != null)
+                BrushSelectionUndoRedo undoRedo = m_BrushSelectionUndoRedo;
+                if (undoRedo != null)
                 {
-                    tmp.RestoreDeformWidthsParallel(allPartsToModify.ConvertAll<ViewerObject>(Module1.ToothPartToViewerObject));
+                    undoRedo.RestoreDeformWidthsParallel(allPartsToModify.ConvertAll<ViewerObject>(Module1.ToothPartToViewerObject));
 
                     GC.KeepAlive(this);
                 }
