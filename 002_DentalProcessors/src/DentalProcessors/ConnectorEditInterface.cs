@@ -224,34 +224,34 @@ namespace DentalProcessors
 								if (ConFreeformType == 1)
 								{
 									ConnectorPart myConnectorPart = m_ConnectorPart;
-									Vec3 vec = myConnectorPart.m_Center1;
-									Vec3 vec2 = myConnectorPart.m_Center2;
-									SphereObject viewerObject = temporaryDockingPointPosition1;
-									if (viewerObject != null)
+									Vec3 nextCenter1 = myConnectorPart.m_Center1;
+									Vec3 nextCenter2 = myConnectorPart.m_Center2;
+									SphereObject centerMarker1 = temporaryDockingPointPosition1;
+									if (centerMarker1 != null)
 									{
-										viewerObject.Dispose();
+										centerMarker1.Dispose();
 									}
 
 									temporaryDockingPointPosition1 = null;
-									SphereObject viewerObject2 = temporaryDockingPointPosition2;
-									if (viewerObject2 != null)
+									SphereObject centerMarker2 = temporaryDockingPointPosition2;
+									if (centerMarker2 != null)
 									{
-										viewerObject2.Dispose();
+										centerMarker2.Dispose();
 									}
 
 									temporaryDockingPointPosition2 = null;
-									ArrowObject viewerObject3 = m_BeltOffsetMarker;
-									if (viewerObject3 != null)
+									ArrowObject beltOffsetMarker = m_BeltOffsetMarker;
+									if (beltOffsetMarker != null)
 									{
-										viewerObject3.Dispose();
+										beltOffsetMarker.Dispose();
 									}
 
 									m_BeltOffsetMarker = null;
-									if (FreeformEstimateNextCenters(ref vec, ref vec2))
+									if (FreeformEstimateNextCenters(ref nextCenter1, ref nextCenter2))
 									{
-										SphereObject sphereObject = (temporaryDockingPointPosition1 = objectPartInfo.ViewerObject.Viewer.AddSphereMarker(vec, _dockingPointRadius, color, false));
+										SphereObject sphereObject = (temporaryDockingPointPosition1 = objectPartInfo.ViewerObject.Viewer.AddSphereMarker(nextCenter1, _dockingPointRadius, color, false));
 										sphereObject.Lighting = true;
-										SphereObject sphereObject2 = (temporaryDockingPointPosition2 = objectPartInfo.ViewerObject.Viewer.AddSphereMarker(vec2, _dockingPointRadius, color, false));
+										SphereObject sphereObject2 = (temporaryDockingPointPosition2 = objectPartInfo.ViewerObject.Viewer.AddSphereMarker(nextCenter2, _dockingPointRadius, color, false));
 										sphereObject2.Lighting = true;
 										Vec3 center = m_ConnectorPart.GetCenter(FeatureLabel.FeatureLabel_BoundingBox);
 										// The arrow runs from the bounding box centre minus the
@@ -259,8 +259,8 @@ namespace DentalProcessors
 										// the centre and points along the offset. For example,
 										// centre (0,0,5) and offset (0,0,1) give a tail at
 										// (0,0,4).
-										Vec3 vec3 = center - m_ConnectorPart.MatrixToWorld.MultDirMatrix(m_ConnectorPart.m_BeltCenterOffset);
-										ArrowObject arrowObject = (m_BeltOffsetMarker = objectPartInfo.ViewerObject.Viewer.AddArrowMarker(vec3, center, color2));
+										Vec3 arrowTail = center - m_ConnectorPart.MatrixToWorld.MultDirMatrix(m_ConnectorPart.m_BeltCenterOffset);
+										ArrowObject arrowObject = (m_BeltOffsetMarker = objectPartInfo.ViewerObject.Viewer.AddArrowMarker(arrowTail, center, color2));
 										arrowObject.DrawStyle3D = DrawStyle3D.DrawStyle3D_Off;
 										raise_OnTemporaryDockingPointChanged(this);
 										return;
@@ -272,10 +272,10 @@ namespace DentalProcessors
 								if (ConFreeformType == 2)
 								{
 									Vec3 center2 = m_ConnectorPart.GetCenter(FeatureLabel.FeatureLabel_BoundingBox);
-									ArrowObject viewerObject4 = m_BeltOffsetMarker;
-									if (viewerObject4 != null)
+									ArrowObject beltOffsetMarker = m_BeltOffsetMarker;
+									if (beltOffsetMarker != null)
 									{
-										viewerObject4.Dispose();
+										beltOffsetMarker.Dispose();
 									}
 
 									Viewer viewer = objectPartInfo.ViewerObject.Viewer;
@@ -312,10 +312,10 @@ namespace DentalProcessors
 										maxDistance = objectPartInfo.DistanceToRayOriginIfApplicable;
 									}
 
-									ObjectPartInfo objectPartInfo2 = part.findRayIntersection(rayGlobal, 0.0, maxDistance);
-									if (objectPartInfo2 != null)
+									ObjectPartInfo part2Hit = part.findRayIntersection(rayGlobal, 0.0, maxDistance);
+									if (part2Hit != null)
 									{
-										objectPartInfo = objectPartInfo2;
+										objectPartInfo = part2Hit;
 									}
 								}
 								if (objectPartInfo == null || objectPartInfo.ViewerObject == null)
@@ -329,18 +329,18 @@ namespace DentalProcessors
 									// another object is nearer.
 									if (temporaryDockingPointPosition1 != null)
 									{
-										ObjectPartInfo objectPartInfo3 = myConnectorPart2.Part1.findRayIntersection(rayGlobal, 0.0, float.MaxValue);
-										if (objectPartInfo3 != null)
+										ObjectPartInfo part1Hit = myConnectorPart2.Part1.findRayIntersection(rayGlobal, 0.0, float.MaxValue);
+										if (part1Hit != null)
 										{
-											objectPartInfo = objectPartInfo3;
+											objectPartInfo = part1Hit;
 										}
 									}
 									else if (temporaryDockingPointPosition2 != null)
 									{
-										ObjectPartInfo objectPartInfo4 = myConnectorPart2.Part2.findRayIntersection(rayGlobal, 0.0, float.MaxValue);
-										if (objectPartInfo4 != null)
+										ObjectPartInfo part2Hit = myConnectorPart2.Part2.findRayIntersection(rayGlobal, 0.0, float.MaxValue);
+										if (part2Hit != null)
 										{
-											objectPartInfo = objectPartInfo4;
+											objectPartInfo = part2Hit;
 										}
 									}
 									else
@@ -357,10 +357,10 @@ namespace DentalProcessors
 											GC.KeepAlive(this);
 											return;
 										}
-										Vec3 center3 = toothPart.GetCenter();
+										Vec3 toothCenter = toothPart.GetCenter();
 										Vec3 axisMesial = toothPart.Tooth.AxisMesial;
-										CPlane cPlane = new CPlane(axisMesial, center3);
-										if (cPlane.GetDistance(locationGlobal) >= 0.0)
+										CPlane mesialPlane = new CPlane(axisMesial, toothCenter);
+										if (mesialPlane.GetDistance(locationGlobal) >= 0.0)
 										{
 											if (m_ConnectorPart != toothPart.Tooth.MesialConnector)
 											{
@@ -375,10 +375,10 @@ namespace DentalProcessors
 										}
 									}
 									Vec3 locationGlobal2 = objectPartInfo.LocationGlobal;
-									ToothPart right2 = m_ConnectorPart.Part1;
+									ToothPart part1 = m_ConnectorPart.Part1;
 									// Only hits on Part1 or Part2 create or move a marker. A hit
 									// on anything else still raises the change event below.
-									if (object.ReferenceEquals(objectPartInfo.ViewerObject, right2))
+									if (object.ReferenceEquals(objectPartInfo.ViewerObject, part1))
 									{
 										SphereObject viewerObject5 = temporaryDockingPointPosition1;
 										// A marker disposed elsewhere is dropped, so a new one is
@@ -404,8 +404,8 @@ namespace DentalProcessors
 									}
 									else
 									{
-										ToothPart right3 = m_ConnectorPart.Part2;
-										if (object.ReferenceEquals(objectPartInfo.ViewerObject, right3))
+										ToothPart part2 = m_ConnectorPart.Part2;
+										if (object.ReferenceEquals(objectPartInfo.ViewerObject, part2))
 										{
 											SphereObject viewerObject7 = temporaryDockingPointPosition2;
 											if (viewerObject7 != null && viewerObject7.IsDisposedViewerObject)
