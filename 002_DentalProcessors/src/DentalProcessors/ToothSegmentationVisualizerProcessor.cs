@@ -54,18 +54,18 @@ namespace DentalProcessors
             ToothPart[] toothPartArray = visualizations;
             if (toothPartArray != null)
             {
-                for (int num = 0; num < toothPartArray.Length; num++)
+                for (int index = 0; index < toothPartArray.Length; index++)
                 {
-                    ToothPart obj = toothPartArray[num];
-                    if (obj != null)
+                    ToothPart visualization = toothPartArray[index];
+                    if (visualization != null)
                     {
-                        GetScene().RemoveObject(obj, true);
+                        GetScene().RemoveObject(visualization, true);
                     }
                 }
                 // After the objects are removed from the scene, the array is cleared and dropped,
                 // so later show or hide calls do nothing.
-                ToothPart[] toothPartArray4 = visualizations;
-                Array.Clear(toothPartArray4, 0, toothPartArray4.Length);
+                ToothPart[] visualizationsToClear = visualizations;
+                Array.Clear(visualizationsToClear, 0, visualizationsToClear.Length);
                 visualizations = null;
             }
         }
