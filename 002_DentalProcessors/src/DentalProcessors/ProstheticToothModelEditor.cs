@@ -284,10 +284,9 @@ namespace DentalProcessors
 
               if (warnings.Count > 0)
               {
-                var array = warnings.ToArray();
                 // Each warning after the first starts a new "- " line. The first warning gets no
                 // prefix here.
-                string allWarnings = String.Join("\n- ", array);
+                string allWarnings = String.Join("\n- ", warnings.ToArray());
                 string i_stl_filenameWithoutPath = System.IO.Path.GetFileName(i_stl_filename);
                 // One message box is shown per converted file that has warnings.
                 SolverenMessageBox.Show(string.Format(Config.Translation["ProstheticToothModelEditor.ConvertWarningSummary"], i_stl_filenameWithoutPath, allWarnings));
@@ -460,13 +459,13 @@ namespace DentalProcessors
           }
 
           List<string> summaries = new List<string>();
-          foreach (var kps in warningsPerFile.Keys)
+          foreach (var stlFileName in warningsPerFile.Keys)
           {
-            if (warningsPerFile[kps].Count > 0)
+            if (warningsPerFile[stlFileName].Count > 0)
             {
-              var array = warningsPerFile[kps];
-              string allWarnings = String.Join("\n- ", array);
-              string i_stl_filenameWithoutPath = System.IO.Path.GetFileName(kps);
+              var fileWarnings = warningsPerFile[stlFileName];
+              string allWarnings = String.Join("\n- ", fileWarnings);
+              string i_stl_filenameWithoutPath = System.IO.Path.GetFileName(stlFileName);
               summaries.Add(string.Format(Config.Translation["ProstheticToothModelEditor.ConvertWarningSummary"], i_stl_filenameWithoutPath, allWarnings));
             }
 
