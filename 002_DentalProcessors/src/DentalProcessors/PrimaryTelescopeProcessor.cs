@@ -198,31 +198,31 @@ namespace DentalProcessors
             // The undo backup is taken before any part is removed or rebuilt.
             UndoActionStoreBackup(t, false);
 
-            TelescopeEditInterface en = t[ToothPartType.InnerTelescope] as TelescopeEditInterface;
-            if (en != null)
+            TelescopeEditInterface editInterface = t[ToothPartType.InnerTelescope] as TelescopeEditInterface;
+            if (editInterface != null)
             {
                 // An edit object whose viewer object is already disposed cannot be reused, so it
                 // is dropped and built anew.
-                if (en.IsDisposedViewerObject)
+                if (editInterface.IsDisposedViewerObject)
                 {
-                    t.RemovePart(en);
-                    en.Dispose();
-                    en = null;
+                    t.RemovePart(editInterface);
+                    editInterface.Dispose();
+                    editInterface = null;
                 }
             }
-            if (en == null)
+            if (editInterface == null)
             {
-                en = new TelescopeEditInterface(this.GetScene(), t);
+                editInterface = new TelescopeEditInterface(this.GetScene(), t);
             }
             else
             {
                 // A live edit object is reset and its state backed up so the edit can be undone.
-                en.ReInitialize(null);
-                en.Backup_StoreData(false);
+                editInterface.ReInitialize(null);
+                editInterface.Backup_StoreData(false);
             }
 
-            en.IsEditEnabled = true;
-            en.SetColorAndOpacityByType();
+            editInterface.IsEditEnabled = true;
+            editInterface.SetColorAndOpacityByType();
 
             // The outer Telescope is always discarded, so it is rebuilt from the current inner
             // telescope and parameters.
@@ -232,17 +232,17 @@ namespace DentalProcessors
 
         public override void UpdateActionForTooth(Tooth t)
         {
-            TelescopeEditInterface en = t[ToothPartType.InnerTelescope] as TelescopeEditInterface;
-            if (en != null)
+            TelescopeEditInterface editInterface = t[ToothPartType.InnerTelescope] as TelescopeEditInterface;
+            if (editInterface != null)
             {
                 // Passing null writes the full default parameter list.
-                en.WriteTelescopeParamsFromTooth(false, null);
-                en.UpdateAbutmentTopAxis();
+                editInterface.WriteTelescopeParamsFromTooth(false, null);
+                editInterface.UpdateAbutmentTopAxis();
                 // The type colour would overwrite vertex colours, so it is only set when they are
                 // not used.
-                if (!en.UseVertexColoring)
+                if (!editInterface.UseVertexColoring)
                 {
-                    en.SetColorAndOpacityByType();
+                    editInterface.SetColorAndOpacityByType();
                 }
             }
             GC.KeepAlive(this);
@@ -252,7 +252,7 @@ namespace DentalProcessors
         {
             if (tele != null)
             {
-                int q = tele.TriangleCount;
+                int triangleCount = tele.TriangleCount;
             }
         }
 
@@ -265,10 +265,10 @@ namespace DentalProcessors
                 List<TelescopeEditInterface> result = new List<TelescopeEditInterface>();
                 foreach (Tooth t in this.ApplicableTeeth)
                 {
-                    TelescopeEditInterface q = t[ToothPartType.InnerTelescope] as TelescopeEditInterface;
-                    if (q != null)
+                    TelescopeEditInterface editInterface = t[ToothPartType.InnerTelescope] as TelescopeEditInterface;
+                    if (editInterface != null)
                     {
-                        result.Add(q);
+                        result.Add(editInterface);
                     }
                 }
                 GC.KeepAlive(this);
