@@ -121,8 +121,7 @@ namespace DentalProcessors
 		// Initialization and Destruction
 		public virtual void ReInitialize(ToothPart reloadConstructionParametersFromThisAbutmentTop)
 		{
-            CancellationToken cancelToken = CancellationToken.None;
-            ReInitialize(reloadConstructionParametersFromThisAbutmentTop, cancelToken);
+            ReInitialize(reloadConstructionParametersFromThisAbutmentTop, CancellationToken.None);
 		}
 		/// <summary>
 		/// All handlers are removed first, so calling with true twice does not subscribe twice, and
@@ -130,23 +129,23 @@ namespace DentalProcessors
 		/// </summary>
 		public virtual void RegisterGUIEvents(bool onOff)
 		{
-			Viewer v=this.Viewer;
-			if(v!=null)
+			Viewer viewer=this.Viewer;
+			if(viewer!=null)
 			{
                 //remove
                 ClearActiveControlPointID();
-                v.OnMouseDownObject -= new OnMouseDownObjectEvent(this._mouseDownObjectEvent);
-                v.OnMouseUpObject -= new OnMouseUpObjectEvent(this._mouseUpObjectEvent);
-                v.OnMouseMoveOverObject -= new OnMouseMoveOverObjectEvent(this._mouseMoveObjectEvent);
-                v.OnFinishedFrame -= new OnFinishedFrameEvent(OnFinishedFrameEvent);
+                viewer.OnMouseDownObject -= new OnMouseDownObjectEvent(this._mouseDownObjectEvent);
+                viewer.OnMouseUpObject -= new OnMouseUpObjectEvent(this._mouseUpObjectEvent);
+                viewer.OnMouseMoveOverObject -= new OnMouseMoveOverObjectEvent(this._mouseMoveObjectEvent);
+                viewer.OnFinishedFrame -= new OnFinishedFrameEvent(OnFinishedFrameEvent);
                 this.OnMouseDownObject-= new OnMouseDownObjectEvent(this._mouseDownObjectEvent);
                 this.OnMouseUpObject-= new OnMouseUpObjectEvent(this._mouseUpObjectEvent);
                 this.OnMouseMoveOverObject-= new OnMouseMoveOverObjectEvent(this._mouseMoveObjectEvent);
-                v.OnViewerKeyDown-= OnViewerKeyDown;
-                v.MouseMove-= OnViewerMouseMove;
-                v.MouseDown-= OnViewerMouseDown;
-                v.MouseUp-= OnViewerMouseUp;
-                v.MouseDoubleClick-= OnViewerMouseDoubleClick;
+                viewer.OnViewerKeyDown-= OnViewerKeyDown;
+                viewer.MouseMove-= OnViewerMouseMove;
+                viewer.MouseDown-= OnViewerMouseDown;
+                viewer.MouseUp-= OnViewerMouseUp;
+                viewer.MouseDoubleClick-= OnViewerMouseDoubleClick;
                 this.OnRenderEffectChanged -= OnRenderEffectChangedEvent;
 				//add
 				if(onOff)
@@ -156,15 +155,15 @@ namespace DentalProcessors
 					this.OnMouseDownObject+= new OnMouseDownObjectEvent(this._mouseDownObjectEvent);
 			
 					//In our OnViewerMouseDown, we want the currently selected object, hence we have to register for after viewer event
-					v.OnMouseDownObject+= new OnMouseDownObjectEvent(this._mouseDownObjectEvent);
+					viewer.OnMouseDownObject+= new OnMouseDownObjectEvent(this._mouseDownObjectEvent);
 					this.OnMouseUpObject+= new OnMouseUpObjectEvent(this._mouseUpObjectEvent);
 					this.OnMouseMoveOverObject+= new OnMouseMoveOverObjectEvent(this._mouseMoveObjectEvent);
-					v.OnFinishedFrame += new OnFinishedFrameEvent(OnFinishedFrameEvent);
-					v.OnViewerKeyDown+= OnViewerKeyDown;
-					v.MouseMove+= OnViewerMouseMove;
-					v.MouseDown+= OnViewerMouseDown;
-					v.MouseUp+= OnViewerMouseUp;
-					v.MouseDoubleClick +=OnViewerMouseDoubleClick;
+					viewer.OnFinishedFrame += new OnFinishedFrameEvent(OnFinishedFrameEvent);
+					viewer.OnViewerKeyDown+= OnViewerKeyDown;
+					viewer.MouseMove+= OnViewerMouseMove;
+					viewer.MouseDown+= OnViewerMouseDown;
+					viewer.MouseUp+= OnViewerMouseUp;
+					viewer.MouseDoubleClick +=OnViewerMouseDoubleClick;
 				}
 			}
             GC.KeepAlive(this);
@@ -184,9 +183,9 @@ namespace DentalProcessors
 //all virtual methods are about Abutment design. See also is in endocore for the  EndoCoreEditInterface
 		virtual public ToothPart GetScrewChannel()
 		{
-			ToothPart p=null;
+			ToothPart screwChannel=null;
 			Tooth t=this.Tooth;
-			if(t==null)return p;
+			if(t==null)return screwChannel;
 
 			var bottomPartOrPreparation=this.GetBottomPart();
 			if(bottomPartOrPreparation != null && bottomPartOrPreparation.PartType == ToothPartType.Preparation)//cannot have screw dent due to prep
@@ -196,14 +195,14 @@ namespace DentalProcessors
 			}
 
 			if(Config.ApplicationSettings.ImplantLibraryAllowScrewChannelAngles)
-				p=t[ToothPartType.ScrewChannelAllowAngles];
-			if(p==null){
-				p=t[ToothPartType.ScrewChannel];
-				if(p == null)
-					p=t[ToothPartType.ScrewChannelAllowAngles];
+				screwChannel=t[ToothPartType.ScrewChannelAllowAngles];
+			if(screwChannel==null){
+				screwChannel=t[ToothPartType.ScrewChannel];
+				if(screwChannel == null)
+					screwChannel=t[ToothPartType.ScrewChannelAllowAngles];
 			}
 			GC.KeepAlive(this);
-			return p;
+			return screwChannel;
 		}
 
         /// <summary>
@@ -292,7 +291,7 @@ namespace DentalProcessors
 			Tooth t=this.Tooth;
             if (t == null)
                 return Vec3.NaN;
-            Vec3 v = t.AxisInsertion;
+            Vec3 axisO = t.AxisInsertion;
             
             if (t[ToothPartType.Preparation] != null)
             {
@@ -303,12 +302,12 @@ namespace DentalProcessors
                 {
                     Vec3 axis = marginOrScrewChannel.AxisOcclusal;
                     if (!axis.isNaN_Or_Infinity)
-                        v = marginOrScrewChannel.AxisOcclusal;
+                        axisO = marginOrScrewChannel.AxisOcclusal;
                 }
             }
 
             GC.KeepAlive(this);
-			return v;
+			return axisO;
 		}
 		#region access initial version data (from constructor)
         public bool? UseEmergenceEditInterface { get => m_UseEmergenceEditInterface; protected set => m_UseEmergenceEditInterface = value; }
