@@ -318,10 +318,10 @@ namespace JawModeling
                 this.m_MirroringDirectionRightToLeft.ColorDiffuse = DentalData.Config.ColorParams.GetColor("ToothChainSymmetryControls");
                 Vec3 axisZ = new Vec3(0.0, 0.0, 1.0);
                 Vec3 axisX = new Vec3(1.0, 0.0, 0.0);
-                Vec3 vec = new Vec3(0.0, 0.0, 0.0);
+                Vec3 origin = new Vec3(0.0, 0.0, 0.0);
                 // The plane starts at the origin spanning X and Z; the real frame is set by
                 // UpdateSymmetryControls.
-                RectangleObject symmetryPlane = new RectangleObject(this.m_controlViewer, vec, axisX, axisZ);
+                RectangleObject symmetryPlane = new RectangleObject(this.m_controlViewer, origin, axisX, axisZ);
                 this.m_symmetryPlane = symmetryPlane;
                 this.m_symmetryPlane.ColorAmbient = DentalData.Config.ColorParams.GetColor("ToothChainSymmetryControls");
                 this.m_symmetryPlane.SetColorDiffuseAndSpecular(DentalData.Config.ColorParams.GetColor("ToothChainSymmetryControls"));
@@ -663,13 +663,13 @@ namespace JawModeling
                         // clamped onto the segment from the centre along the split direction with
                         // length equal to the plane size, so it never starts behind the centre or
                         // beyond that length.
-                        Vec3 a = (sizeRefPosition1 + sizeRefPosition2) * 0.5;
-                        Vec3 a2 = symmetrySplitDir * this.m_symmetryPlaneSize;
-                        Vec3 p = this.m_symmetryCenter + a2;
-                        LineSegment lineSegment = new LineSegment(this.m_symmetryCenter, p);
-                        a = lineSegment.nearestPoint(a, true);
+                        Vec3 splitPlaneStart = (sizeRefPosition1 + sizeRefPosition2) * 0.5;
+                        Vec3 splitPlaneExtent = symmetrySplitDir * this.m_symmetryPlaneSize;
+                        Vec3 splitPlaneEnd = this.m_symmetryCenter + splitPlaneExtent;
+                        LineSegment lineSegment = new LineSegment(this.m_symmetryCenter, splitPlaneEnd);
+                        splitPlaneStart = lineSegment.nearestPoint(splitPlaneStart, true);
                         this.m_symmetryUpVec = splitUpDir;
-                        this.UpdateSymmetryControls(this.m_symmetryCenter, this.m_symmetryNormal, a, symmetrySplitDir, splitUpDir, this.m_symmetryPlaneSize);
+                        this.UpdateSymmetryControls(this.m_symmetryCenter, this.m_symmetryNormal, splitPlaneStart, symmetrySplitDir, splitUpDir, this.m_symmetryPlaneSize);
                         return;
                     }
                 }
@@ -691,16 +691,16 @@ namespace JawModeling
                 frontDir.Normalize();
                 Vec3 sizeRefCenter1 = this.m_symmetryPlaneSizeRefToothPart1.GetCenterFCS()[0].PositionGlobal;
                 Vec3 sizeRefCenter2 = this.m_symmetryPlaneSizeRefToothPart2.GetCenterFCS()[0].PositionGlobal;
-                Vec3 a3 = (sizeRefCenter1 + sizeRefCenter2) * 0.5;
-                Vec3 a4 = frontDir * this.m_symmetryPlaneSize;
-                Vec3 p2 = this.m_symmetryCenter + a4;
-                LineSegment lineSegment2 = new LineSegment(this.m_symmetryCenter, p2);
-                a3 = lineSegment2.nearestPoint(a3, true);
+                Vec3 planeStart = (sizeRefCenter1 + sizeRefCenter2) * 0.5;
+                Vec3 planeExtent = frontDir * this.m_symmetryPlaneSize;
+                Vec3 planeEnd = this.m_symmetryCenter + planeExtent;
+                LineSegment lineSegment2 = new LineSegment(this.m_symmetryCenter, planeEnd);
+                planeStart = lineSegment2.nearestPoint(planeStart, true);
                 // The up vector is recomputed from front and normal so that it is exactly
                 // perpendicular to both; the averaged occlusal axis need not be.
                 upDir = frontDir.Cross(this.m_symmetryNormal);
                 this.m_symmetryUpVec = upDir;
-                this.UpdateSymmetryControls(this.m_symmetryCenter, this.m_symmetryNormal, a3, frontDir, upDir, this.m_symmetryPlaneSize);
+                this.UpdateSymmetryControls(this.m_symmetryCenter, this.m_symmetryNormal, planeStart, frontDir, upDir, this.m_symmetryPlaneSize);
             }
         }
 
@@ -746,12 +746,12 @@ namespace JawModeling
                 this.m_symmetryUpVec = upDir;
                 Vec3 sizeRefCenter1 = this.m_symmetryPlaneSizeRefToothPart1.GetCenterFCS()[0].PositionGlobal;
                 Vec3 sizeRefCenter2 = this.m_symmetryPlaneSizeRefToothPart2.GetCenterFCS()[0].PositionGlobal;
-                Vec3 a = (sizeRefCenter1 + sizeRefCenter2) * 0.5;
-                Vec3 a2 = frontDir * this.m_symmetryPlaneSize;
-                Vec3 p = this.m_symmetryCenter + a2;
-                LineSegment lineSegment = new LineSegment(this.m_symmetryCenter, p);
-                a = lineSegment.nearestPoint(a, true);
-                this.UpdateSymmetryControls(this.m_symmetryCenter, this.m_symmetryNormal, a, frontDir, upDir, this.m_symmetryPlaneSize);
+                Vec3 planeStart = (sizeRefCenter1 + sizeRefCenter2) * 0.5;
+                Vec3 planeExtent = frontDir * this.m_symmetryPlaneSize;
+                Vec3 planeEnd = this.m_symmetryCenter + planeExtent;
+                LineSegment lineSegment = new LineSegment(this.m_symmetryCenter, planeEnd);
+                planeStart = lineSegment.nearestPoint(planeStart, true);
+                this.UpdateSymmetryControls(this.m_symmetryCenter, this.m_symmetryNormal, planeStart, frontDir, upDir, this.m_symmetryPlaneSize);
             }
         }
 
@@ -1311,8 +1311,8 @@ namespace JawModeling
                 // front direction, with half-axes of 0.5 of the size. For size 45 the centre moves
                 // 20.25, the half-width is 22.5, and the disc spans from 2.25 behind the start to
                 // 42.75 in front of it.
-                Vec3 vec = viewerObjectFrontDir * viewerObjectPlaneSize * 0.45;
-                Vec3 pCenter = viewerObjectSymmetryPlaneStartCenter + vec;
+                Vec3 centerShift = viewerObjectFrontDir * viewerObjectPlaneSize * 0.45;
+                Vec3 pCenter = viewerObjectSymmetryPlaneStartCenter + centerShift;
                 Vec3 pAxisX = viewerObjectFrontDir * viewerObjectPlaneSize * 0.5;
                 Vec3 pAxisY = viewerObjectUpDir * viewerObjectPlaneSize * 0.5;
                 symmetryPlane.Set(pCenter, pAxisX, pAxisY);
@@ -1329,12 +1329,12 @@ namespace JawModeling
             {
                 symmetryRefToothPartEndIndicator.Start = symmetryCenter;
                 ArrowObject symmetryRefToothPartEndIndicator2 = this.m_symmetryRefToothPartEndIndicator1;
-                Vec3 vec;
+                Vec3 pEnd;
                 // The two arrows run 4 units from the centre in opposite directions along the
                 // normal, one for each side of the plane.
-                Vec3 b = symmetryNormal * 4.0;
-                vec = symmetryCenter - b;
-                symmetryRefToothPartEndIndicator2.End = vec;
+                Vec3 normalOffset = symmetryNormal * 4.0;
+                pEnd = symmetryCenter - normalOffset;
+                symmetryRefToothPartEndIndicator2.End = pEnd;
             }
             ArrowObject symmetryRefToothPartEndIndicator3 = this.m_symmetryRefToothPartEndIndicator2;
             if (symmetryRefToothPartEndIndicator3 != null)
@@ -1342,8 +1342,8 @@ namespace JawModeling
                 symmetryRefToothPartEndIndicator3.Start = symmetryCenter;
                 ArrowObject symmetryRefToothPartEndIndicator4 = this.m_symmetryRefToothPartEndIndicator2;
                 Vec3 pEnd;
-                Vec3 b2 = symmetryNormal * 4.0;
-                pEnd = symmetryCenter + b2;
+                Vec3 normalOffset = symmetryNormal * 4.0;
+                pEnd = symmetryCenter + normalOffset;
                 symmetryRefToothPartEndIndicator4.End = pEnd;
             }
             GC.KeepAlive(this);
