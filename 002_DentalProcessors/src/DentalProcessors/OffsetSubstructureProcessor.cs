@@ -97,9 +97,9 @@ namespace DentalProcessors
             {
                 if (CurrentBridge.Count != 0)
                 {
-                    foreach (Tooth current in CurrentBridge)
+                    foreach (Tooth tooth in CurrentBridge)
                     {
-                        foreach (ToothPart toothPart in current.GetAllPartsByType(new ToothPartTypeCollection(ToothPartType.VirtualPostheticModelRetainer, ToothPartType.PostheticConstructionPartInside, ToothPartType.ConstructionPartInsideAbutment)))
+                        foreach (ToothPart toothPart in tooth.GetAllPartsByType(new ToothPartTypeCollection(ToothPartType.VirtualPostheticModelRetainer, ToothPartType.PostheticConstructionPartInside, ToothPartType.ConstructionPartInsideAbutment)))
                         {
                             if (!toothPartList.Contains(toothPart))
                             {
@@ -128,9 +128,9 @@ namespace DentalProcessors
             {
                 // Returns the bottom part of the first tooth in bridge order that has one, or null
                 // if none does.
-                foreach (Tooth current in CurrentBridge)
+                foreach (Tooth tooth in CurrentBridge)
                 {
-                    ToothPart toothPart = current[ToothPartType.PostheticBottom];
+                    ToothPart toothPart = tooth[ToothPartType.PostheticBottom];
                     if (toothPart != null)
                     {
                         return toothPart;
@@ -147,9 +147,9 @@ namespace DentalProcessors
                 List<ToothPart> result = new List<ToothPart>();
                 // Uses the same de-duplication, so a construction part covering several teeth of
                 // the bridge is listed once.
-                foreach (Tooth current in CurrentBridge)
+                foreach (Tooth tooth in CurrentBridge)
                 {
-                    foreach (ToothPart toothPart in current.GetAllPartsByType(ToothPartType.PostheticConstructionParts))
+                    foreach (ToothPart toothPart in tooth.GetAllPartsByType(ToothPartType.PostheticConstructionParts))
                     {
                         if (toothPart != null)
                         {
@@ -195,7 +195,7 @@ namespace DentalProcessors
         {
             // The flag stays false if any assignment throws, and the finally block then disposes
             // the base before the exception leaves the constructor.
-            bool flag = false;
+            bool constructed = false;
             try
             {
                 ControlTypeName = "DentalProcessorControls.OffsetSubstructureProcessorControl";
@@ -205,11 +205,11 @@ namespace DentalProcessors
                 m_IsRunning = false;
                 Detector = null;
                 m_DongleModuleID = 0;
-                flag = true;
+                constructed = true;
             }
             finally
             {
-                if (!flag)
+                if (!constructed)
                 {
                     base.Dispose(true);
                 }
@@ -352,18 +352,18 @@ namespace DentalProcessors
                         return new List<Tooth>();
                     }
                     bool hasBottomForPostheticModel = false;
-                    foreach (Tooth current in tryTeeth)
+                    foreach (Tooth tooth in tryTeeth)
                     {
-                        if (current[ToothPartType.VirtualPostheticModel] != null)
+                        if (tooth[ToothPartType.VirtualPostheticModel] != null)
                         {
-                            if (current[ToothPartType.PostheticBottom] != null)
+                            if (tooth[ToothPartType.PostheticBottom] != null)
                             {
                                 hasBottomForPostheticModel = true;
                                 break;
                             }
                             if (ApplicationSettings.OffsetSubstructureAllowSkipGingivaDrawing)
                             {
-                                if (current[ToothPartType.GingivaMask] != null && current[ToothPartType.GingivaMask].GetProcessorsUsed(typeof(VirtualWaxUpBottomProcessor)))
+                                if (tooth[ToothPartType.GingivaMask] != null && tooth[ToothPartType.GingivaMask].GetProcessorsUsed(typeof(VirtualWaxUpBottomProcessor)))
                                 {
                                     hasBottomForPostheticModel = true;
                                     break;
@@ -402,21 +402,21 @@ namespace DentalProcessors
             if (tryTeeth != null)
             {
                 List<ToothPart> modelParts = new List<ToothPart>();
-                foreach (Tooth current in tryTeeth)
+                foreach (Tooth tooth in tryTeeth)
                 {
-                    ToothPart modelPart = current[ToothPartType.VirtualPostheticModel];
+                    ToothPart modelPart = tooth[ToothPartType.VirtualPostheticModel];
                     if (modelPart != null)
                     {
                         if (!modelParts.Contains(modelPart))
                         {
                             modelParts.Add(modelPart);
-                            foreach (Tooth current2 in modelPart.Teeth)
+                            foreach (Tooth modelTooth in modelPart.Teeth)
                             {
                                 if (allAppicableTeethFound != null)
                                 {
-                                    if (!allAppicableTeethFound.Contains(current2))
+                                    if (!allAppicableTeethFound.Contains(modelTooth))
                                     {
-                                        allAppicableTeethFound.Add(current2);
+                                        allAppicableTeethFound.Add(modelTooth);
                                     }
                                 }
                             }
@@ -427,19 +427,19 @@ namespace DentalProcessors
                 {
                     // First choice is a part with an unbuilt tooth whose reconstruction type is
                     // Post, reported with HighPriority.
-                    foreach (ToothPart current3 in modelParts)
+                    foreach (ToothPart modelPart in modelParts)
                     {
-                        using (List<Tooth>.Enumerator enumerator3 = current3.Teeth.GetEnumerator())
+                        using (List<Tooth>.Enumerator teethEnumerator = modelPart.Teeth.GetEnumerator())
                         {
-                            while (enumerator3.MoveNext())
+                            while (teethEnumerator.MoveNext())
                             {
-                                Tooth current4 = enumerator3.Current;
-                                if (current4[ToothPartType.PostheticConstructionParts] == null)
+                                Tooth tooth = teethEnumerator.Current;
+                                if (tooth[ToothPartType.PostheticConstructionParts] == null)
                                 {
-                                    if (current4.ReconstructionType == ReconstructionType.Post)
+                                    if (tooth.ReconstructionType == ReconstructionType.Post)
                                     {
                                         priority = HighPriority;
-                                        ToothList toothList = new ToothList(current3.Teeth);
+                                        ToothList toothList = new ToothList(modelPart.Teeth);
                                         GC.KeepAlive(this);
                                         return toothList;
                                     }
@@ -452,18 +452,18 @@ namespace DentalProcessors
                     // built, and part B covers tooth 21, unbuilt and not a post. The first pass
                     // finds nothing, and this pass returns B's teeth.
                     priority = 0;
-                    using (List<ToothPart>.Enumerator enumerator4 = modelParts.GetEnumerator())
+                    using (List<ToothPart>.Enumerator partEnumerator = modelParts.GetEnumerator())
                     {
-                        while (enumerator4.MoveNext())
+                        while (partEnumerator.MoveNext())
                         {
-                            ToothPart current5 = enumerator4.Current;
-                            using (List<Tooth>.Enumerator enumerator5 = current5.Teeth.GetEnumerator())
+                            ToothPart modelPart = partEnumerator.Current;
+                            using (List<Tooth>.Enumerator teethEnumerator = modelPart.Teeth.GetEnumerator())
                             {
-                                while (enumerator5.MoveNext())
+                                while (teethEnumerator.MoveNext())
                                 {
-                                    if (enumerator5.Current[ToothPartType.PostheticConstructionParts] == null)
+                                    if (teethEnumerator.Current[ToothPartType.PostheticConstructionParts] == null)
                                     {
-                                        ToothList toothList2 = new ToothList(current5.Teeth);
+                                        ToothList toothList2 = new ToothList(modelPart.Teeth);
                                         GC.KeepAlive(this);
                                         return toothList2;
                                     }
@@ -551,16 +551,16 @@ namespace DentalProcessors
             {
                 this.m_Thread.Join();
             }
-            foreach (ToothPart current in this.GetAllPartsToModify(true))
+            foreach (ToothPart part in this.GetAllPartsToModify(true))
             {
-                int? adaptedToMargin = current.GetMeshData_Int("OffsetSubstructureAdaptedToMargin");
+                int? adaptedToMargin = part.GetMeshData_Int("OffsetSubstructureAdaptedToMargin");
                 // Parts whose mesh data lacks the OffsetSubstructureAdaptedToMargin value, or
                 // holds zero or less, are adapted now; any positive value skips the part.
                 if (adaptedToMargin.GetValueOrDefault() <= 0)
                 {
                     try
                     {
-                        RetVal retVal = this.AdaptPartToMargin(current, false);
+                        RetVal retVal = this.AdaptPartToMargin(part, false);
                         // The user break is thrown and caught just below, so it ends work on this
                         // part without recording an error, and the loop continues.
                         if (retVal == RetVal.UserBreak)
@@ -572,7 +572,7 @@ namespace DentalProcessors
                         if (retVal != RetVal.Success)
                         {
                             string errorMessage = "OffsetSubstructureAdaptationToMarginFailed, rv=" + retVal.ToString();
-                            this.ProcessorException.AddError(errorMessage, current.Teeth);
+                            this.ProcessorException.AddError(errorMessage, part.Teeth);
                         }
                     }
                     catch (UserBreakException)
@@ -582,7 +582,7 @@ namespace DentalProcessors
                     {
                         ErrorReporting.HandleException(new Exception("OffsetSubstructureAdaptationToMarginFailed", ex), false);
                         ToothProcessorException processorException = this.ProcessorException;
-                        List<Tooth> teeth = current.Teeth;
+                        List<Tooth> teeth = part.Teeth;
                         string message = "OffsetSubstructureAdaptationToMarginFailed";
                         processorException.AddError(message, teeth);
                     }
@@ -605,9 +605,9 @@ namespace DentalProcessors
         /// </summary>
         public override void MarkProcessorUsed()
         {
-            foreach (Tooth current in this.CurrentBridge)
+            foreach (Tooth tooth in this.CurrentBridge)
             {
-                using (List<ToothPart>.Enumerator enumerator = current.GetPartsOfTypes(new ToothPartTypeCollection(ToothPartType.VirtualPostheticModel, ToothPartType.PostheticConstructionParts)).GetEnumerator())
+                using (List<ToothPart>.Enumerator enumerator = tooth.GetPartsOfTypes(new ToothPartTypeCollection(ToothPartType.VirtualPostheticModel, ToothPartType.PostheticConstructionParts)).GetEnumerator())
                 {
                     while (enumerator.MoveNext())
                     {
