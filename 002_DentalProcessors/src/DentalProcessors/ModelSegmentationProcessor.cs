@@ -25,7 +25,7 @@ namespace DentalProcessors
     public partial class ModelSegmentationProcessor : IProcessor
     {
         /// <summary>
-        /// Sets defaults inside a try whose finally calls base.Dispose(true) when flag1 was never
+        /// Sets defaults inside a try whose finally calls base.Dispose(true) when constructed was never
         /// set, so a throw from any assignment disposes the base before the exception leaves the
         /// constructor.
         /// </summary>
@@ -78,12 +78,12 @@ namespace DentalProcessors
             // the base assigned.
             if ((applicable_teeth != null) && (applicable_teeth.Count != 0))
             {
-                Jaw jaw1 = tryTeeth[0].Jaw;
-                var modelBuilderSettings1 = jaw1.ModelBuilderSettings;
+                Jaw jaw = tryTeeth[0].Jaw;
+                var modelBuilderSettings = jaw.ModelBuilderSettings;
                 // Only plated-type settings go on, and a null alignment_is_invalid counts as valid
                 // through GetValueOrDefault. Any other setting returns an empty list even when the
                 // base found teeth.
-                if ((modelBuilderSettings1 != null) && ((!modelBuilderSettings1.alignment_is_invalid.GetValueOrDefault()) && modelBuilderSettings1.IsPlatedType))
+                if ((modelBuilderSettings != null) && ((!modelBuilderSettings.alignment_is_invalid.GetValueOrDefault()) && modelBuilderSettings.IsPlatedType))
                 {
                     List<Tooth> upper_applicable_teeth = new List<Tooth>();
                     List<Tooth> lowerr_applicable_teeth = new List<Tooth>();
@@ -110,7 +110,7 @@ namespace DentalProcessors
                     {
                         // Every upper tooth must be done by ModelImplantProcessor and have its
                         // gingiva shape parts; one that is not empties the list.
-                        foreach (Tooth up_tooth in jaw1.UpperTeeth)
+                        foreach (Tooth up_tooth in jaw.UpperTeeth)
                         {
                             if (ModelImplantProcessor.DoneOnTooth(up_tooth))
                             {
@@ -128,7 +128,7 @@ namespace DentalProcessors
                     if (lowerr_applicable_teeth.Count != 0)
                     {
                         // The same check as for the upper jaw, applied to the lower teeth.
-                        foreach (Tooth lower_tooth in jaw1.LowerTeeth)
+                        foreach (Tooth lower_tooth in jaw.LowerTeeth)
                         {
                             if (ModelImplantProcessor.DoneOnTooth(lower_tooth))
                             {
@@ -147,7 +147,7 @@ namespace DentalProcessors
                     // has no reconstructions and the lower jaw has some, otherwise upper first. A
                     // jaw is chosen only if its first applicable tooth has no ModelBuilderResults
                     // part yet.
-                    if (!jaw1.HasReconstructionsInUpperJaw && jaw1.HasReconstructionsInLowerJaw)
+                    if (!jaw.HasReconstructionsInUpperJaw && jaw.HasReconstructionsInLowerJaw)
                     {
                         if (lowerr_applicable_teeth.Count > 0)
                         {
@@ -157,8 +157,8 @@ namespace DentalProcessors
                                 // ModelBuildingRequired is explicitly true; a null value counts as
                                 // not required.
                                 priority = HighPriority;
-                                var modelBuildingRequired1 = jaw1.ModelBuildingRequired;
-                                if (!(modelBuildingRequired1.HasValue && modelBuildingRequired1.GetValueOrDefault()))
+                                var modelBuildingRequired = jaw.ModelBuildingRequired;
+                                if (!(modelBuildingRequired.HasValue && modelBuildingRequired.GetValueOrDefault()))
                                 {
                                     priority = 0;
                                 }
@@ -172,8 +172,8 @@ namespace DentalProcessors
                         if ((upper_applicable_teeth.Count > 0) && (upper_applicable_teeth[0].GetPartByType(ToothPartTypeCollection.ModelBuilderResults) == null))
                         {
                             priority = HighPriority;
-                            var modelBuildingRequired2 = jaw1.ModelBuildingRequired;
-                            if (!(modelBuildingRequired2.HasValue && modelBuildingRequired2.GetValueOrDefault()))
+                            var modelBuildingRequired = jaw.ModelBuildingRequired;
+                            if (!(modelBuildingRequired.HasValue && modelBuildingRequired.GetValueOrDefault()))
                             {
                                 priority = 0;
                             }
@@ -188,8 +188,8 @@ namespace DentalProcessors
                             if (upper_applicable_teeth[0].GetPartByType(ToothPartTypeCollection.ModelBuilderResults) == null)
                             {
                                 priority = HighPriority;
-                                var modelBuildingRequired3 = jaw1.ModelBuildingRequired;
-                                if (!(modelBuildingRequired3.HasValue && modelBuildingRequired3.GetValueOrDefault()))
+                                var modelBuildingRequired = jaw.ModelBuildingRequired;
+                                if (!(modelBuildingRequired.HasValue && modelBuildingRequired.GetValueOrDefault()))
                                 {
                                     priority = 0;
                                 }
@@ -202,8 +202,8 @@ namespace DentalProcessors
                             if (lowerr_applicable_teeth[0].GetPartByType(ToothPartTypeCollection.ModelBuilderResults) == null)
                             {
                                 priority = HighPriority;
-                                var modelBuildingRequired4 = jaw1.ModelBuildingRequired;
-                                if (!(modelBuildingRequired4.HasValue && modelBuildingRequired4.GetValueOrDefault()))
+                                var modelBuildingRequired = jaw.ModelBuildingRequired;
+                                if (!(modelBuildingRequired.HasValue && modelBuildingRequired.GetValueOrDefault()))
                                 {
                                     priority = 0;
                                 }
@@ -254,9 +254,9 @@ namespace DentalProcessors
             else
             {
                 var applicable_tooth = ApplicableTeeth[0];
-                var nullable1 = applicable_tooth.IsUpper;
+                var isUpper = applicable_tooth.IsUpper;
                 List<Tooth> teeth;
-                if (nullable1.GetValueOrDefault(true))
+                if (isUpper.GetValueOrDefault(true))
                 {
                     teeth = applicable_tooth.Jaw.UpperTeeth;
                 }
@@ -565,10 +565,10 @@ namespace DentalProcessors
             if ((partType == ToothPartType.ModelBuilderBasePlateV2) && (teeth != null))
             {
                 var modelResults_parts = TypesThatResultInMixedPlate();
-                var jaw_tooth_enumerator_8 = teeth.GetEnumerator();
-                while (jaw_tooth_enumerator_8.MoveNext())
+                var jaw_tooth_enumerator = teeth.GetEnumerator();
+                while (jaw_tooth_enumerator.MoveNext())
                 {
-                    var jaw_tooth = jaw_tooth_enumerator_8.Current;
+                    var jaw_tooth = jaw_tooth_enumerator.Current;
                     if (jaw_tooth.GetPartByType(modelResults_parts) != null)
                     {
                         return ToothPartType.ModelBuilderBasePlateMixed;
