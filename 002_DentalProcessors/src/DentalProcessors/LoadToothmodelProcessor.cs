@@ -213,18 +213,18 @@ namespace DentalProcessors
             // The parts changed indirectly are reconstruction and ortho parts, minus the
             // restorative models before adaptation and minus the parts this processor modifies
             // directly.
-            ToothPartTypeCollection s;
-            ToothPartTypeCollection m =
+            ToothPartTypeCollection restorativeModelsBeforeAdaptation;
+            ToothPartTypeCollection reconstructionAndOrthoParts =
                 ToothPartTypeCollection.Reconstructions.Join(
                 ToothPartTypeCollection.OrthoPartsForAnOrthoRestorativePlanIncludingEstimatedToothMassLossOrthoParts);
-            s = ToothPartTypeCollection.RestorativeToothModelsBeforeAdaptation;
-            ToothPartTypeCollection stcs = m.Minus(
-                s);
-            ToothPartTypeCollection m1 = GetModifiedParts();
-            ToothPartTypeCollection z = stcs.Minus(
-                m1);
+            restorativeModelsBeforeAdaptation = ToothPartTypeCollection.RestorativeToothModelsBeforeAdaptation;
+            ToothPartTypeCollection withoutRestorativeModels = reconstructionAndOrthoParts.Minus(
+                restorativeModelsBeforeAdaptation);
+            ToothPartTypeCollection modifiedParts = GetModifiedParts();
+            ToothPartTypeCollection indirectlyModifiedParts = withoutRestorativeModels.Minus(
+                modifiedParts);
             GC.KeepAlive(this);
-            return z;
+            return indirectlyModifiedParts;
         }
 
         public override ToothPartTypeCollection GetRequiredParts()
@@ -333,12 +333,12 @@ namespace DentalProcessors
                     // GlobalToothScan is always in the literal list above, so IndexOf finds it.
                     // With GlobalToothScan at index 6, the four types go to indices 6 to 9 and
                     // GlobalToothScan moves to 10, which puts them ahead of it in the list.
-                    int v = 0;
-                    v = inputParts.IndexOf(ToothPartType.GlobalToothScan);
-                    inputParts.Insert(v++, ToothPartType.UnreactivatedScanMeshData);
-                    inputParts.Insert(v++, ToothPartType.FreeFormUnreactivatedScanMeshData);
-                    inputParts.Insert(v, ToothPartType.SegmentedTooth);
-                    inputParts.Insert(v + 1, ToothPartType.SegmentedMockupTooth);
+                    int insertIndex = 0;
+                    insertIndex = inputParts.IndexOf(ToothPartType.GlobalToothScan);
+                    inputParts.Insert(insertIndex++, ToothPartType.UnreactivatedScanMeshData);
+                    inputParts.Insert(insertIndex++, ToothPartType.FreeFormUnreactivatedScanMeshData);
+                    inputParts.Insert(insertIndex, ToothPartType.SegmentedTooth);
+                    inputParts.Insert(insertIndex + 1, ToothPartType.SegmentedMockupTooth);
                 }
             }
             GC.KeepAlive(this);
@@ -454,15 +454,15 @@ namespace DentalProcessors
             {
                 if (!libraryToothModel.IsDisposedViewerObject)
                 {
-                    var fp =
+                    var freeformPart =
                         t.GetPartByType(ToothPartType.ToothMergedTopAndBottomFreeForm);
-                    if (fp == null)
+                    if (freeformPart == null)
                         return null;
                     if (currentFreeformPartsOrNullptrForDefault != null &&
-                        object.ReferenceEquals(fp, currentFreeformPartsOrNullptrForDefault))
+                        object.ReferenceEquals(freeformPart, currentFreeformPartsOrNullptrForDefault))
                         return null;
-                    var l = new List<ToothPart>();
-                    l.Add(fp);
+                    var freeformParts = new List<ToothPart>();
+                    freeformParts.Add(freeformPart);
                     Matrix4 partMatrix =
                             libraryToothModel.MatrixToWorld;
                     Matrix4 initialModelMatrix =
@@ -474,24 +474,24 @@ namespace DentalProcessors
                     Matrix4 initialLibraryModelMatrix = initialModelMatrix * partMatrix;
                     if (!(initialLibraryModelMatrix.isZero) && !(initialLibraryModelMatrix.isNaN_Or_Infinity))
                     {
-                        foreach (ToothPart o in l)
+                        foreach (ToothPart part in freeformParts)
                         {
                             Matrix4 initialObjectMatrix =
-                                        o.GetMeshData_Matrix4("ToothModelInitialMatrix")
+                                        part.GetMeshData_Matrix4("ToothModelInitialMatrix")
                                         ?? Matrix4.Identity;
                             // The freeform part is first set to the inverse of its own initial
                             // matrix and then combined with the library placement. With an
                             // identity initial matrix it simply follows the library model.
-                            o.MatrixToWorld = initialObjectMatrix.Inverse();
+                            part.MatrixToWorld = initialObjectMatrix.Inverse();
                             Matrix4 resultMatrix =
-                                o.MatrixToWorld * initialLibraryModelMatrix;
-                            o.MatrixToWorld = resultMatrix;
+                                part.MatrixToWorld * initialLibraryModelMatrix;
+                            part.MatrixToWorld = resultMatrix;
                             if (applyTransformationToMesh)
-                                o.ApplyTransformationToMeshUsingJawMatrix();
+                                part.ApplyTransformationToMeshUsingJawMatrix();
 
                         }
                     }
-                    return l;
+                    return freeformParts;
                 }
             }
             // When the library model is missing or already disposed, the merged freeform part is
@@ -506,15 +506,15 @@ namespace DentalProcessors
         /// </summary>
         public static List<ToothPart>? LoadLibraryModelRelativeParts(Tooth t)
         {
-            var p = new List<ToothPart>();
+            var loadedParts = new List<ToothPart>();
 
             var part = LoadPreReducedToothLibraryPartForTooth(t, null);
             if (part != null)
             {
-                p.Add(part);
+                loadedParts.Add(part);
             }
 
-            return p;
+            return loadedParts;
         }
 
         /// <summary>
@@ -918,10 +918,9 @@ namespace DentalProcessors
                     }
                     catch (Exception e)
                     {
-                        string val1 = allowParam.ToString();
                         DentalConfig.ErrorReporting.HandleException(
                             new Exception(
-                                "Invalid regex for " + val1, e));
+                                "Invalid regex for " + allowParam.ToString(), e));
                     }
                 }
             }
@@ -968,11 +967,11 @@ namespace DentalProcessors
             }
             catch (Exception e)
             {
-                var str = "Invalid regex for " + 
+                var message = "Invalid regex for " + 
                     "PreReducedToothLibraryIsThimbleRegex";
                 DentalConfig.ErrorReporting.HandleException(
                     new Exception(
-                        str, 
+                        message, 
                         e)
                     );
                 DentalData.Config.ApplicationSettings.
@@ -997,11 +996,11 @@ namespace DentalProcessors
             }
             catch (Exception e)
             {
-                var str = "Invalid regex for " +
+                var message = "Invalid regex for " +
                     "PreReducedToothLibraryIsRetentionRegex ";
                 DentalConfig.ErrorReporting.HandleException(
                     new Exception(
-                        str,
+                        message,
                         e)
                     );
                 DentalData.Config.ApplicationSettings.
@@ -1091,11 +1090,11 @@ namespace DentalProcessors
                 }
                 catch (Exception e)
                 {
-                    var str = "Invalid regex for " +
+                    var message = "Invalid regex for " +
                         "PreReducedToothLibraryIsRetentionRegex";
                     DentalConfig.ErrorReporting.HandleException(
                         new Exception(
-                            str,
+                            message,
                             e)
                         );
                     DentalData.Config.ApplicationSettings.
@@ -1478,43 +1477,43 @@ namespace DentalProcessors
             if (t.ReconstructionType != ReconstructionType.Overpress &&
                 t.ReconstructionType != ReconstructionType.Reduced)
             {
-                ToothPartTypeCollection list = new ToothPartTypeCollection(
+                ToothPartTypeCollection partTypesToRemove = new ToothPartTypeCollection(
                     ToothPartTypeCollection.Reconstructions.CreateListWithDuplicatesRemoved()
                     );
-                list.Remove(ToothPartType.Abutment);
-                list.Remove(ToothPartType.AbutmentBase);
-                list.Remove(ToothPartType.MergedToothParts);
-                list.Remove(ToothPartType.VirtualWaxupToothModel);
-                list.Remove(ToothPartType.VirtualWaxupBottom);
-                list.Remove(ToothPartType.Bar);
-                list.Remove(ToothPartType.Attachment);
-                list.Remove(ToothPartType.ThimbleCrownBase);
-                list.Remove(ToothPartType.ToothAsRetentionOnlyRetention);
-                list.Remove(ToothPartType.SecondaryStructure);
-                list.Remove(ToothPartType.TertiaryStructure);
-                list.Remove(ToothPartType.DrillGuide);
-                list.Remove(ToothPartType.DrillGuideSleeve);
-                list.Remove(ToothPartType.ScrewChannel);
-                list.Remove(ToothPartType.BiteSplintModel);
-                list.Remove(ToothPartType.ModelBase);
-                list.Remove(ToothPartType.ImplantSleeve);
+                partTypesToRemove.Remove(ToothPartType.Abutment);
+                partTypesToRemove.Remove(ToothPartType.AbutmentBase);
+                partTypesToRemove.Remove(ToothPartType.MergedToothParts);
+                partTypesToRemove.Remove(ToothPartType.VirtualWaxupToothModel);
+                partTypesToRemove.Remove(ToothPartType.VirtualWaxupBottom);
+                partTypesToRemove.Remove(ToothPartType.Bar);
+                partTypesToRemove.Remove(ToothPartType.Attachment);
+                partTypesToRemove.Remove(ToothPartType.ThimbleCrownBase);
+                partTypesToRemove.Remove(ToothPartType.ToothAsRetentionOnlyRetention);
+                partTypesToRemove.Remove(ToothPartType.SecondaryStructure);
+                partTypesToRemove.Remove(ToothPartType.TertiaryStructure);
+                partTypesToRemove.Remove(ToothPartType.DrillGuide);
+                partTypesToRemove.Remove(ToothPartType.DrillGuideSleeve);
+                partTypesToRemove.Remove(ToothPartType.ScrewChannel);
+                partTypesToRemove.Remove(ToothPartType.BiteSplintModel);
+                partTypesToRemove.Remove(ToothPartType.ModelBase);
+                partTypesToRemove.Remove(ToothPartType.ImplantSleeve);
 
                 // When OrthoPlanningMode is false, the ortho plan models are kept and the two
                 // restorative support structures are cleared in addition. When it is true, only
                 // the ortho plan models and the two freeform calculation parts are cleared.
                 if (OrthoPlanningMode != null)
                 {
-                    var ll = ToothPartTypeCollection.OrthoPlanRestorativeToothModels.Join(ToothPartType.UnreactivatedScanMeshDataFreeformCalculationPart).Join(ToothPartType.FreeFormReactivatedConvexScanMeshData);
+                    var orthoPlanParts = ToothPartTypeCollection.OrthoPlanRestorativeToothModels.Join(ToothPartType.UnreactivatedScanMeshDataFreeformCalculationPart).Join(ToothPartType.FreeFormReactivatedConvexScanMeshData);
                     if (OrthoPlanningMode.Value == false)
                     {
-                        list.RemoveCollection(ll);
-                        list.Add(ToothPartType.RestorativeExternalReactivatedConvexScanSupportStructurePlacedOnSeperateCalculationPart);
-                        list.Add(ToothPartType.RestorativeSupportStructureForReactivatedScanBaseNodeModelPlacedOnSeperateCalculationPart);
+                        partTypesToRemove.RemoveCollection(orthoPlanParts);
+                        partTypesToRemove.Add(ToothPartType.RestorativeExternalReactivatedConvexScanSupportStructurePlacedOnSeperateCalculationPart);
+                        partTypesToRemove.Add(ToothPartType.RestorativeSupportStructureForReactivatedScanBaseNodeModelPlacedOnSeperateCalculationPart);
                     }
                     else
                     {
-                        list.Clear();
-                        list.AddRange(ll);
+                        partTypesToRemove.Clear();
+                        partTypesToRemove.AddRange(orthoPlanParts);
                     }
                 }
 
@@ -1522,11 +1521,11 @@ namespace DentalProcessors
                 // delete the instance that is about to receive the new mesh.
                 if (toothPartToModify != null)
                 {
-                    list.Remove(toothPartToModify.PartType);
+                    partTypesToRemove.Remove(toothPartToModify.PartType);
                 }
-                list.RemoveCollection(
+                partTypesToRemove.RemoveCollection(
                     DentalData.ToothPartTypeCollection.GingivasSegmentedOrOrthoPlanSegmentedOrGingivaDesign);
-                t.RemoveParts(list);
+                t.RemoveParts(partTypesToRemove);
             }
             // These derived parts are removed for every reconstruction type, because they were
             // computed from the model that is being replaced.
@@ -1720,15 +1719,15 @@ namespace DentalProcessors
                             "ToothModelInitialOBox3",
                             localToothPart.BoundingBoxO_XY);
                         {
-                            var a232 =
+                            var initialBox =
                                 localToothPart.BoundingBox;
 
-                            var b232 =
-                                a232.Extends;
+                            var initialExtends =
+                                initialBox.Extends;
 
                             localToothPart.SetMeshData_Double(
                                 "ToothModelInitialExtendsX",
-                                b232.GetX());
+                                initialExtends.GetX());
 
                             localToothPart.SetMeshData_Double(
                               "ToothModelInitialExtendsY",
@@ -1900,8 +1899,7 @@ namespace DentalProcessors
 			{
 				if (m_UpperToothBow == null)
 				{
-					string text = "upperjaw.xml";
-					m_UpperToothBow = ToothBow.LoadFromFile(GetBowDirectory(t) + text);
+					m_UpperToothBow = ToothBow.LoadFromFile(GetBowDirectory(t) + "upperjaw.xml");
 				}
 				Console.WriteLine("Load bow: " + GetBowDirectory(t) + "\\upperjaw.xml");
 				toothBow = m_UpperToothBow;
@@ -1910,8 +1908,7 @@ namespace DentalProcessors
 			{
 				if (m_LowerToothBow == null)
 				{
-					string text2 = "lowerjaw.xml";
-					m_LowerToothBow = ToothBow.LoadFromFile(GetBowDirectory(t) + text2);
+					m_LowerToothBow = ToothBow.LoadFromFile(GetBowDirectory(t) + "lowerjaw.xml");
 				}
 				Console.WriteLine("Load bow: " + GetBowDirectory(t) + "\\lowerjaw.xml");
 				toothBow = m_LowerToothBow;
@@ -2939,31 +2936,31 @@ namespace DentalProcessors
             {
                 return 1;
             }
-            double val = 1.8;
-            if (desiredScaleFactor > val)
+            double maxScaleFactor = 1.8;
+            if (desiredScaleFactor > maxScaleFactor)
             {
-                return val;
+                return maxScaleFactor;
             }
-            double val1 = 0.5555555555555556;
+            double minScaleFactor = 0.5555555555555556;
             if (desiredScaleFactor >= 0.5555555555555556)
             {
                 return desiredScaleFactor;
             }
-            return val1;
+            return minScaleFactor;
         }
         public static double GetValidScaleFactor(int placementStep,
             ToothPart p, double desiredScaleFactor, double maxScaleFactor)
         {
-            bool b = false;
+            bool limited = false;
             return
-                GetValidScaleFactor(placementStep, p, desiredScaleFactor, ref b, maxScaleFactor);
+                GetValidScaleFactor(placementStep, p, desiredScaleFactor, ref limited, maxScaleFactor);
         }
         public static double GetValidScaleFactor(int placementStep,
             ToothPart p, double desiredScaleFactor)
         {
-            bool b = false;
+            bool limited = false;
             return
-                GetValidScaleFactor(placementStep, p, desiredScaleFactor, ref b, DentalData.Config.ApplicationSettings.ToothMaxRelativeScaleFactor);
+                GetValidScaleFactor(placementStep, p, desiredScaleFactor, ref limited, DentalData.Config.ApplicationSettings.ToothMaxRelativeScaleFactor);
         }
         /// <summary>
         /// Returns 0 when there is no model or mesh.
@@ -3239,17 +3236,17 @@ namespace DentalProcessors
             {
                 if (ReconstructionTypeCollection.HealthyToothOrPreviouslyReconstructedTooth.Contains(anterior.ReconstructionType))
                 {
-                    var temp =
+                    var anteriorToothPart =
                         anterior.GetPartByType(ToothPartType.Tooth) ??
                         anterior.GetPartByType(ToothPartType.GlobalToothScanPartial) ??
                         anterior.GetPartByType(ToothPartType.GlobalToothScan);
-                    if (temp == null)
+                    if (anteriorToothPart == null)
                     {
                         GC.KeepAlive(this);
                         return contactPoint;
                     }
 
-                    var retval = temp.findNearestPoint(contactPoint, 3);
+                    var retval = anteriorToothPart.findNearestPoint(contactPoint, 3);
 
                     if (retval == null)
                     {
@@ -3643,55 +3640,55 @@ namespace DentalProcessors
 		{
 			using JawMovementLock jawMovementLock = new JawMovementLock();
 			ToothSorter.SortTeethAlongJaw(processTeeth);
-			Vec3 vec = Vec3.NaN;
-			Vec3 vec2 = Vec3.NaN;
+			Vec3 oldAxisMesial = Vec3.NaN;
+			Vec3 oldAxisOcclusal = Vec3.NaN;
 			// The old orientation is only captured for a single tooth that already has an anatomic
 			// part. It is restored after registration, so a reload keeps the previous rotation
 			// instead of the bow default.
 			if (processTeeth.Count == 1 && processTeeth[0].GetPartByType(ToothPartTypeCollection.AnatomicParts) != null)
 			{
-				vec2 = processTeeth[0].AxisOcclusal;
-				vec = new CPlane(vec2, 0.0).projectVector(processTeeth[0].AxisMesial).GetNormalized();
+				oldAxisOcclusal = processTeeth[0].AxisOcclusal;
+				oldAxisMesial = new CPlane(oldAxisOcclusal, 0.0).projectVector(processTeeth[0].AxisMesial).GetNormalized();
 			}
-			int num = 0;
-			List<Tooth> list = new List<Tooth>();
-			foreach (Tooth processTeeth2 in processTeeth)
+			int multidieCount = 0;
+			List<Tooth> failedTeeth = new List<Tooth>();
+			foreach (Tooth tooth in processTeeth)
 			{
-				if (processTeeth2.IsMultidie)
+				if (tooth.IsMultidie)
 				{
-					num++;
+					multidieCount++;
 				}
 				try
 				{
-					FinalizeActionForTooth(processTeeth2);
+					FinalizeActionForTooth(tooth);
 				}
 				catch (ToothProcessorException)
 				{
-					list.Add(processTeeth2);
+					failedTeeth.Add(tooth);
 				}
 				catch (Exception ex)
 				{
-					list.Add(processTeeth2);
-					ProcessorException.AddError(ex.ToString(), processTeeth2);
+					failedTeeth.Add(tooth);
+					ProcessorException.AddError(ex.ToString(), tooth);
 				}
 			}
 			// Failed teeth are dropped and the rest go on. If none remain, the collected processor
 			// error is thrown, or a generic one when nothing was recorded.
-			if (list.Count > 0)
+			if (failedTeeth.Count > 0)
 			{
-				List<Tooth> list2 = new List<Tooth>();
-				foreach (Tooth item in processTeeth)
+				List<Tooth> remainingTeeth = new List<Tooth>();
+				foreach (Tooth tooth in processTeeth)
 				{
-					if (!list.Contains(item))
+					if (!failedTeeth.Contains(tooth))
 					{
-						list2.Add(item);
+						remainingTeeth.Add(tooth);
 					}
 					else
 					{
-						Trace.WriteLine("LoadToothModelProcessor continue without Tooth " + item.ToothNumber);
+						Trace.WriteLine("LoadToothModelProcessor continue without Tooth " + tooth.ToothNumber);
 					}
 				}
-				if (list2.Count == 0)
+				if (remainingTeeth.Count == 0)
 				{
 					if (ProcessorException.Error)
 					{
@@ -3699,9 +3696,9 @@ namespace DentalProcessors
 					}
 					throw new ToothProcessorException("ProcessTeeth got empty");
 				}
-				processTeeth = list2;
+				processTeeth = remainingTeeth;
 			}
-			bool flag2 = false;
+			bool runBowPlacement = false;
 			// Only true and null are supported. An explicit false is rejected here before any
 			// placement work.
 			if (DisableBowPlacementButAssumeModelsInScanDataCoordinateSystem.HasValue && !DisableBowPlacementButAssumeModelsInScanDataCoordinateSystem.Value)
@@ -3710,39 +3707,39 @@ namespace DentalProcessors
 			}
 			if (!DisableBowPlacementButAssumeModelsInScanDataCoordinateSystem.GetValueOrDefault())
 			{
-				bool flag3 = false;
-				Vec3 vec3 = new Vec3(0.0, 0.0, 0.0);
-				foreach (Tooth processTeeth3 in processTeeth)
+				bool bowNeedsFlip = false;
+				Vec3 segmentationAxisSum = new Vec3(0.0, 0.0, 0.0);
+				foreach (Tooth tooth in processTeeth)
 				{
-					Vec3 axisOcclusal = processTeeth3.AxisOcclusal;
+					Vec3 axisOcclusal = tooth.AxisOcclusal;
 					if (!axisOcclusal.isNaN)
 					{
-						Vec3 axisOcclusalForSegmentation = processTeeth3.AxisOcclusalForSegmentation;
+						Vec3 axisOcclusalForSegmentation = tooth.AxisOcclusalForSegmentation;
 						// Only teeth with a valid occlusal axis contribute. The summed
 						// segmentation axes decide below whether the bow is flipped after loading.
-						vec3 = vec3 + axisOcclusalForSegmentation;
+						segmentationAxisSum = segmentationAxisSum + axisOcclusalForSegmentation;
 					}
 				}
 				// A negative z sum means the segmentation axes point mostly downwards in scene
 				// space, so the loaded bow is flipped to match. With no usable axes the sum stays
 				// zero and no flip happens.
-				if (vec3.z < 0.0)
+				if (segmentationAxisSum.z < 0.0)
 				{
-					flag3 = true;
+					bowNeedsFlip = true;
 				}
 				// The return value decides later whether BowPlacement runs per bridge. It is false
 				// when every tooth has reconstruction type 13 or bow placement is disabled.
-				flag2 = LoadBow(processTeeth);
-				if (flag3)
+				runBowPlacement = LoadBow(processTeeth);
+				if (bowNeedsFlip)
 				{
 					FlipBow(processTeeth);
 				}
 			}
 			if (Config.ApplicationSettings.LoadToothmodelCorrectCenterOfBottom)
 			{
-				foreach (Tooth processTeeth4 in processTeeth)
+				foreach (Tooth tooth in processTeeth)
 				{
-					ToothPart libraryModel = GetLibraryModel(processTeeth4);
+					ToothPart libraryModel = GetLibraryModel(tooth);
 					if (libraryModel == null)
 					{
 						continue;
@@ -3762,9 +3759,9 @@ namespace DentalProcessors
 				// every processed tooth is multidie.
 				if (!RegisterBowWithPreparations(processTeeth, true))
 				{
-					// Example: with 3 teeth all multidie, num is 3, which equals Count, so the
+					// Example: with 3 teeth all multidie, multidieCount is 3, which equals Count, so the
 					// models are treated as pack-to-arch models.
-					if (num > 0 && num == processTeeth.Count)
+					if (multidieCount > 0 && multidieCount == processTeeth.Count)
 					{
 						allTeethArePackToArchModels = true;
 					}
@@ -3774,7 +3771,7 @@ namespace DentalProcessors
 						Trace.WriteLine("Warning: tooth placement could not register with existing preparations or teeth" + text);
 					}
 				}
-				if (!vec.isNaN && !vec2.isNaN)
+				if (!oldAxisMesial.isNaN && !oldAxisOcclusal.isNaN)
 				{
 					ToothPart libraryModel2 = GetLibraryModel(processTeeth[0]);
 					if (libraryModel2 != null)
@@ -3783,43 +3780,42 @@ namespace DentalProcessors
 						// If the occlusal axis now points against the captured one, restoring the
 						// old rotation would turn the model upside down, so the model is left as
 						// registered and only an error is reported.
-						if (vec2.Dot(axisOcclusal2) < 0.0)
+						if (oldAxisOcclusal.Dot(axisOcclusal2) < 0.0)
 						{
 							ErrorReporting.HandleException(new Exception("A tooth model axis got flipped here for some reason, therefore its too dangerous to continue trying to use old placement"), true);
 						}
 						else
 						{
 							CPlane cPlane = new CPlane(axisOcclusal2, 0.0);
-							Vec3 b = cPlane.projectVector(processTeeth[0].AxisMesial);
-							Vec3 vec5 = b.GetNormalized();
+							Vec3 newMesialInPlane = cPlane.projectVector(processTeeth[0].AxisMesial);
+							Vec3 newAxisMesial = newMesialInPlane.GetNormalized();
 							Vec3 center = libraryModel2.GetCenter();
-							Vec3 vec6 = vec2.GetNormalized();
-							Vec3 a = vec.Cross(vec2);
-							Vec3 vec7 = a.GetNormalized();
-							Matrix4 m = Matrix4.TransformationToCoordinateSystem(vec.GetNormalized(), vec7, vec6, center);
+							Vec3 oldAxisOcclusalUnit = oldAxisOcclusal.GetNormalized();
+							Vec3 oldBuccalDir = oldAxisMesial.Cross(oldAxisOcclusal);
+							Vec3 oldAxisBuccal = oldBuccalDir.GetNormalized();
+							Matrix4 toOldFrame = Matrix4.TransformationToCoordinateSystem(oldAxisMesial.GetNormalized(), oldAxisBuccal, oldAxisOcclusalUnit, center);
 							Vec3 center2 = libraryModel2.GetCenter();
-							Vec3 vec9 = axisOcclusal2.GetNormalized();
-							Vec3 a2 = vec5.Cross(axisOcclusal2);
-							Vec3 vec10 = a2.GetNormalized();
+							Vec3 newAxisOcclusal = axisOcclusal2.GetNormalized();
+							Vec3 newBuccalDir = newAxisMesial.Cross(axisOcclusal2);
+							Vec3 newAxisBuccal = newBuccalDir.GetNormalized();
 							// Maps the new mesial/buccal/occlusal frame back onto the old frame
 							// around the model centre. Both frames are orthonormal, so the result
 							// should be a pure rotation.
-							Matrix4 m2 = Matrix4.TransformationFromCoordinateSystem(vec5.GetNormalized(), vec10, vec9, center2) * m;
+							Matrix4 oldRotation = Matrix4.TransformationFromCoordinateSystem(newAxisMesial.GetNormalized(), newAxisBuccal, newAxisOcclusal, center2) * toOldFrame;
 							// The Det3 check within 0.0001 of 1 rejects any result that scales or
 							// mirrors. For example, a reflection gives a determinant of -1 and is
 							// refused.
-							if (!m2.isNaN_Or_Infinity && !m2.isZero && !(Math.Abs(m2.Det4 - 1.0) > 0.0001))
+							if (!oldRotation.isNaN_Or_Infinity && !oldRotation.isZero && !(Math.Abs(oldRotation.Det4 - 1.0) > 0.0001))
 							{
-								Matrix4 m3 = m2;
 								Matrix4 matrixToWorld = libraryModel2.MatrixToWorld;
-								Matrix4 right = matrixToWorld * m3;
-								libraryModel2.MatrixToWorld = right;
+								Matrix4 newMatrixToWorld = matrixToWorld * oldRotation;
+								libraryModel2.MatrixToWorld = newMatrixToWorld;
 								// The axes are rotated with the same matrix so that they stay
 								// consistent with the moved mesh.
-								Vec3 vec8 = m2.MultDirMatrix(libraryModel2.AxisOcclusal);
-								libraryModel2.AxisOcclusal = vec8;
-								Vec3 vec11 = m2.MultDirMatrix(libraryModel2.AxisMesial);
-								libraryModel2.AxisMesial = vec11;
+								Vec3 rotatedAxisOcclusal = oldRotation.MultDirMatrix(libraryModel2.AxisOcclusal);
+								libraryModel2.AxisOcclusal = rotatedAxisOcclusal;
+								Vec3 rotatedAxisMesial = oldRotation.MultDirMatrix(libraryModel2.AxisMesial);
+								libraryModel2.AxisMesial = rotatedAxisMesial;
 							}
 							else
 							{
@@ -3834,22 +3830,22 @@ namespace DentalProcessors
 				}
 				try
 				{
-					foreach (List<Tooth> item2 in ToothSorter.FindPossibleBridgesIgnoringAnyConnectorFlagsOrReconstructionTypes(processTeeth, true))
+					foreach (List<Tooth> bridge in ToothSorter.FindPossibleBridgesIgnoringAnyConnectorFlagsOrReconstructionTypes(processTeeth, true))
 					{
-						if (flag2)
+						if (runBowPlacement)
 						{
-							BowPlacement(item2);
+							BowPlacement(bridge);
 						}
 					}
 				}
-				catch (Exception ex3)
+				catch (Exception ex)
 				{
-					ProcessorException.AddErrorException("FindPossibleBridgesIgnoringAnyConnectorFlagsOrReconstructionTypes error", ex3);
+					ProcessorException.AddErrorException("FindPossibleBridgesIgnoringAnyConnectorFlagsOrReconstructionTypes error", ex);
 				}
 			}
-			foreach (Tooth processTeeth5 in processTeeth)
+			foreach (Tooth tooth in processTeeth)
 			{
-				ToothPart partToModify = GetPartToModify(processTeeth5);
+				ToothPart partToModify = GetPartToModify(tooth);
 				if (partToModify == null)
 				{
 					continue;
@@ -3862,25 +3858,25 @@ namespace DentalProcessors
 					// The order matters. The premanufactured part is synchronised from the library
 					// tooth, enlarged to contain the minimum thickness parts, and then the library
 					// tooth is resynchronised from the enlarged part.
-					if (ReconstructionTypeCollection.PreManufactured.Contains(processTeeth5.ReconstructionType))
+					if (ReconstructionTypeCollection.PreManufactured.Contains(tooth.ReconstructionType))
 					{
-						UpdatePreManufacturedToothFromLibraryTooth(processTeeth5, true);
-						EnlargePreManufacturedModelToContainMinThicknessParts(processTeeth5, true);
-						UpdatePreManufacturedToothToLibraryTooth(processTeeth5, true);
+						UpdatePreManufacturedToothFromLibraryTooth(tooth, true);
+						EnlargePreManufacturedModelToContainMinThicknessParts(tooth, true);
+						UpdatePreManufacturedToothToLibraryTooth(tooth, true);
 					}
 					else
 					{
 						// For non-premanufactured teeth a pre-reduced variant is loaded and then
 						// aligned to the library model's initial matrix.
-						LoadLibraryModelRelativeParts(processTeeth5);
-						UpdateLibraryModelRelativeParts(processTeeth5, true, null);
+						LoadLibraryModelRelativeParts(tooth);
+						UpdateLibraryModelRelativeParts(tooth, true, null);
 					}
 				}
-				Vec3 axisOcclusal3 = processTeeth5.AxisOcclusal;
+				Vec3 axisOcclusal3 = tooth.AxisOcclusal;
 				// The final tooth axes are stored in the mesh data so they survive after the part
 				// is saved.
 				partToModify.SetMeshData_Direction("OcclusalDirection", axisOcclusal3, true, true);
-				Vec3 axisMesial = processTeeth5.AxisMesial;
+				Vec3 axisMesial = tooth.AxisMesial;
 				partToModify.SetMeshData_Direction("MesialDirection", axisMesial, true, true);
 			}
 			if (ProcessorException.Error)
@@ -3892,23 +3888,23 @@ namespace DentalProcessors
 		public override void FinalizeAction()
 		{
 			using JawMovementLock jawMovementLock = new JawMovementLock();
-			List<Tooth> list = new List<Tooth>();
+			List<Tooth> keptTeeth = new List<Tooth>();
 			if (m_ShowWarningOnLoadExisting)
 			{
-				bool flag = true;
-				bool flag2 = false;
+				bool allTeethHaveExisting = true;
+				bool anyToothHasExisting = false;
 				foreach (Tooth applicableTooth in ApplicableTeeth)
 				{
-					flag = flag && applicableTooth.GetPartsOfTypes(ReconstructionTypesToConsiderAsExisting(applicableTooth)).Count > 0;
+					allTeethHaveExisting = allTeethHaveExisting && applicableTooth.GetPartsOfTypes(ReconstructionTypesToConsiderAsExisting(applicableTooth)).Count > 0;
 					if (applicableTooth.GetPartsOfTypes(ReconstructionTypesToConsiderAsExisting(applicableTooth)).Count > 0)
 					{
-						flag2 = true;
-						list.Add(applicableTooth);
+						anyToothHasExisting = true;
+						keptTeeth.Add(applicableTooth);
 					}
 				}
 				// The plain yes/no question appears only when every tooth already has a
 				// reconstruction. Yes reloads them all, and No leaves the scene untouched.
-				if (flag)
+				if (allTeethHaveExisting)
 				{
 					MessageBoxResult questionKind_Type = SolverenMessageBox.Show(ConfigBase.Translation["ReallyLoadToothmodelsQuestion"], ConfigBase.Translation["DentalProcessors.LoadToothmodelProcessor.Title"], MessageBoxButton.YesNo);
 					if (questionKind_Type == MessageBoxResult.No)
@@ -3916,54 +3912,54 @@ namespace DentalProcessors
 						GC.KeepAlive(this);
 						return;
 					}
-					list.Clear();
+					keptTeeth.Clear();
 				}
-				else if (flag2)
+				else if (anyToothHasExisting)
 				{
-					List<MultiMessageBoxItemData> list2 = new List<MultiMessageBoxItemData>();
-					list2.Add(new MultiMessageBoxItemData(ConfigBase.Translation["LoadToothmodelProcessor.ModelsExisting.AddMissing.Caption"], ConfigBase.Translation["LoadToothmodelProcessor.ModelsExisting.AddMissing.Description"], (ImageSource)ConfigBase.Icon["AddTeethIcon"]));
-					list2.Add(new MultiMessageBoxItemData(ConfigBase.Translation["LoadToothmodelProcessor.ModelsExisting.Reload.Caption"], ConfigBase.Translation["LoadToothmodelProcessor.ModelsExisting.Reload.Description"], (ImageSource)ConfigBase.Icon["ClearTeethIcon"]));
-					list2.Add(new MultiMessageBoxItemData(ConfigBase.Translation["Cancel"], ConfigBase.Translation["LoadToothmodelProcessor.ModelsExisting.Cancel.Description"], (ImageSource)ConfigBase.Icon["Cancel.Icon"]));
-					string toothNumbers = ToothList.ToothNumbersForDisplay(list, true);
+					List<MultiMessageBoxItemData> choices = new List<MultiMessageBoxItemData>();
+					choices.Add(new MultiMessageBoxItemData(ConfigBase.Translation["LoadToothmodelProcessor.ModelsExisting.AddMissing.Caption"], ConfigBase.Translation["LoadToothmodelProcessor.ModelsExisting.AddMissing.Description"], (ImageSource)ConfigBase.Icon["AddTeethIcon"]));
+					choices.Add(new MultiMessageBoxItemData(ConfigBase.Translation["LoadToothmodelProcessor.ModelsExisting.Reload.Caption"], ConfigBase.Translation["LoadToothmodelProcessor.ModelsExisting.Reload.Description"], (ImageSource)ConfigBase.Icon["ClearTeethIcon"]));
+					choices.Add(new MultiMessageBoxItemData(ConfigBase.Translation["Cancel"], ConfigBase.Translation["LoadToothmodelProcessor.ModelsExisting.Cancel.Description"], (ImageSource)ConfigBase.Icon["Cancel.Icon"]));
+					string toothNumbers = ToothList.ToothNumbersForDisplay(keptTeeth, true);
 					string sourceMessage = ConfigBase.Translation["LoadToothmodelProcessor.ModelsExisting.Description"];
 					string text = ConfigBase.Translation.StringFormat(sourceMessage, new object[] { toothNumbers });
 					string caption = ConfigBase.Translation["LoadToothmodelProcessor.ModelsExisting.Title"];
 					// The chosen index is 0 to add only the missing teeth (keep list stays), 1 to
 					// reload all (keep list cleared) and 2 to cancel.
-					int num = MultiMessageBox.Show(caption, text, list2);
-					if (num == 1)
+					int chosenIndex = MultiMessageBox.Show(caption, text, choices);
+					if (chosenIndex == 1)
 					{
-						list.Clear();
+						keptTeeth.Clear();
 					}
-					else if (num == 2)
+					else if (chosenIndex == 2)
 					{
 						GC.KeepAlive(this);
 						return;
 					}
 				}
 			}
-			List<Tooth> list3 = new List<Tooth>();
-			List<Tooth> list4 = new List<Tooth>();
-			List<Tooth> list5 = new List<Tooth>();
-			List<Tooth> list6 = new List<Tooth>();
+			List<Tooth> multidieTeeth = new List<Tooth>();
+			List<Tooth> teethNumberedAbove30 = new List<Tooth>();
+			List<Tooth> otherTeeth = new List<Tooth>();
+			List<Tooth> teethToPlace = new List<Tooth>();
 			// Teeth the user chose to keep are skipped. The rest are split into multidie teeth,
 			// teeth numbered above 30 and all others, so each group is placed with its own bow.
-			foreach (Tooth current in ApplicableTeeth)
+			foreach (Tooth tooth in ApplicableTeeth)
 			{
-				if (!list.Contains(current))
+				if (!keptTeeth.Contains(tooth))
 				{
-					list6.Add(current);
-					if (current.IsMultidie)
+					teethToPlace.Add(tooth);
+					if (tooth.IsMultidie)
 					{
-						list3.Add(current);
+						multidieTeeth.Add(tooth);
 					}
-					else if (current.ToothNumber > 30)
+					else if (tooth.ToothNumber > 30)
 					{
-						list4.Add(current);
+						teethNumberedAbove30.Add(tooth);
 					}
 					else
 					{
-						list5.Add(current);
+						otherTeeth.Add(tooth);
 					}
 				}
 			}
@@ -3975,34 +3971,33 @@ namespace DentalProcessors
 			// passes, so undo covers part instances that were replaced.
 			if (Config.ApplicationSettings.LoadCustomToothModelPreserveToothPartInstance)
 			{
-				StoreMeshBackupAndSynchronizePossiblyReplacedToothModelParts(list6, true);
+				StoreMeshBackupAndSynchronizePossiblyReplacedToothModelParts(teethToPlace, true);
 			}
 			// Each group goes through its own FinalizeActionForJaw call. Multidie teeth are placed
 			// one at a time, so none of them registers against another.
-			if (list4.Count > 0)
+			if (teethNumberedAbove30.Count > 0)
 			{
-				FinalizeActionForJaw(list4);
+				FinalizeActionForJaw(teethNumberedAbove30);
 			}
-			if (list5.Count > 0)
+			if (otherTeeth.Count > 0)
 			{
-				FinalizeActionForJaw(list5);
+				FinalizeActionForJaw(otherTeeth);
 			}
-			if (list3.Count > 0)
+			if (multidieTeeth.Count > 0)
 			{
-				foreach (Tooth current3 in list3)
+				foreach (Tooth multidieTooth in multidieTeeth)
 				{
-					List<Tooth> list9 = new List<Tooth>();
-					list9.Add(current3);
-					FinalizeActionForJaw(list9);
+					List<Tooth> singleTooth = new List<Tooth>();
+					singleTooth.Add(multidieTooth);
+					FinalizeActionForJaw(singleTooth);
 				}
 			}
 			if (Config.ApplicationSettings.LoadCustomToothModelPreserveToothPartInstance)
 			{
-				StoreMeshBackupAndSynchronizePossiblyReplacedToothModelParts(list6, false);
+				StoreMeshBackupAndSynchronizePossiblyReplacedToothModelParts(teethToPlace, false);
 			}
-			Type type = typeof(LoadBridgeModelsProcessor);
 			// Derived bridge processors skip the automatic distance-to-antagonist display.
-			if (GetType() != type)
+			if (GetType() != typeof(LoadBridgeModelsProcessor))
 			{
 				AutoShowDistanceToAntagonistsIfRequired();
 			}
