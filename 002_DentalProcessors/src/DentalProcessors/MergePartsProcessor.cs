@@ -607,17 +607,17 @@ namespace DentalProcessors
 
                 if (!this.AllowPonticsWithVirtualGingivaBase.GetValueOrDefault(false) || (t[ToothPartType.Preparation] == null))
                 {
-                    bool flag = false;
+                    bool isDirectCutCase = false;
                     AdaptToGingivaHardDirectCutMode prostheticBridgeMode = t.GetConstructionParamAsEnum<AdaptToGingivaHardDirectCutMode>(ConstructionParam.BridgeGingivaAdaptContourAppliance_ForTooth, AdaptToGingivaHardDirectCutMode.OnlyAroundPreparations);
                     // Direct cut counts when the mode is AllAroundGingiva, or when a mockup tooth
                     // uses the default OnlyAroundPreparations.
                     if ((prostheticBridgeMode == AdaptToGingivaHardDirectCutMode.AllAroundGingiva) || ((t.ReconstructionType == ReconstructionType.MockupTooth) && (prostheticBridgeMode == AdaptToGingivaHardDirectCutMode.OnlyAroundPreparations)))
-                        flag = true;
+                        isDirectCutCase = true;
 
                     // If single pontics are allowed in general, or the direct cut case applies,
                     // none of the branches return and the method falls through to true at 551.
                     if (!DentalData.Config.ApplicationSettings.MergePartsAllowMergingSinglePontics)
-                        if (!DentalData.Config.ApplicationSettings.MergePartsAllowMergingSinglePonticsInAdaptToGingivaHardDirectCutMode || !flag)
+                        if (!DentalData.Config.ApplicationSettings.MergePartsAllowMergingSinglePonticsInAdaptToGingivaHardDirectCutMode || !isDirectCutCase)
                             if (DentalData.Config.ApplicationSettings.MergePartsAllowMergingSinglePonticsWhenPartialFrameworkExists && t.Jaw != null)
                             {
                                 bool hasPartialDenture = false;
@@ -650,13 +650,14 @@ namespace DentalProcessors
 
         /// <summary>
         /// Returns false to exclude the tooth. Returns null to accept it, with toothPriority set to
-        /// HighPriority or 0. It never returns true. flag marks a thimble crown substructure. flag2
-        /// marks a single pontic, meaning both a pontic model and a bridge tiles bottom.
+        /// HighPriority or 0. It never returns true. hasThimbleCrownSubstructure marks a thimble
+        /// crown substructure. isSinglePontic marks a single pontic, meaning both a pontic model
+        /// and a bridge tiles bottom.
         /// </summary>
         public override bool? IsApplicableTooth(Tooth t, List<Tooth> tryTeeth, ref int toothPriority)
         {
-            int flag = (t[ToothPartType.ThimbleCrownSubstructure] != null) ? 1 : 0;
-            bool flag2 = (t[ToothPartType.PonticModel] != null) && (t[ToothPartType.BridgeTilesBottom] != null);
+            int hasThimbleCrownSubstructure = (t[ToothPartType.ThimbleCrownSubstructure] != null) ? 1 : 0;
+            bool isSinglePontic = (t[ToothPartType.PonticModel] != null) && (t[ToothPartType.BridgeTilesBottom] != null);
             if (ReconstructionTypeCollection.TeethWithoutReconstruction.Contains(t.ReconstructionType))
             {
                 GC.KeepAlive(this);
@@ -668,7 +669,7 @@ namespace DentalProcessors
                 // connector are only merged when RequireProcessPonticModelToMergedToothAlways says
                 // true. It cannot return null here, because that only happens when a connector
                 // exists.
-                if (!flag2 && ((t.ReconstructionType == ReconstructionType.Inlay) || (t.ReconstructionType == ReconstructionType.Onlay) || (t.ReconstructionType == ReconstructionType.SinglePartialCrown) || (t.ReconstructionType == ReconstructionType.ComplexApproximalCaries) || (t.ReconstructionType == ReconstructionType.DentureTooth) || (t.ReconstructionType == ReconstructionType.PartialDenture)) && (((t[ToothPartType.ProstheticToothGingivaSide] == null) && (t[ToothPartType.ProstheticToothBridgePontic] == null)) && (t[ToothPartType.Connector] == null)))
+                if (!isSinglePontic && ((t.ReconstructionType == ReconstructionType.Inlay) || (t.ReconstructionType == ReconstructionType.Onlay) || (t.ReconstructionType == ReconstructionType.SinglePartialCrown) || (t.ReconstructionType == ReconstructionType.ComplexApproximalCaries) || (t.ReconstructionType == ReconstructionType.DentureTooth) || (t.ReconstructionType == ReconstructionType.PartialDenture)) && (((t[ToothPartType.ProstheticToothGingivaSide] == null) && (t[ToothPartType.ProstheticToothBridgePontic] == null)) && (t[ToothPartType.Connector] == null)))
                 {
                     bool? retVal = RequireProcessPonticModelToMergedToothAlways(t);
                     if (!retVal.GetValueOrDefault(false))
@@ -684,7 +685,7 @@ namespace DentalProcessors
                 }
 
                 var bridgeList = DentalData.ToothSorter.FindBridges(tryTeeth, false);
-                if (!(t.ImplantTypeHasAbutment || flag2))
+                if (!(t.ImplantTypeHasAbutment || isSinglePontic))
                 {
                     // A tooth with no abutment that is not a single pontic is dropped if any tooth
                     // in its bridge has a waxup top, or a telescope secondary part made by
@@ -820,7 +821,7 @@ namespace DentalProcessors
                 }
                 else
                 {
-                    if (t.ReconstructionType == ReconstructionType.VirtualWaxup && !flag2)
+                    if (t.ReconstructionType == ReconstructionType.VirtualWaxup && !isSinglePontic)
                     {
                         toothPriority = 0;
                     }
@@ -857,9 +858,9 @@ namespace DentalProcessors
                         var neededParts = t.GetAllPartsByType(final_Parts);
                         if (neededParts.Count > 0)
                         {
-                            bool singlePonticMode = flag2 && (t[ToothPartType.Attachment] == null) && (t.GetAllPartsByType(ToothPartTypeCollection.MergedBridgesOrWaxupsExcludingSubstructuresAndOtherAppliances).Count == 0);
+                            bool singlePonticMode = isSinglePontic && (t[ToothPartType.Attachment] == null) && (t.GetAllPartsByType(ToothPartTypeCollection.MergedBridgesOrWaxupsExcludingSubstructuresAndOtherAppliances).Count == 0);
 
-                            if ((t[ToothPartType.ImplantModelPartAboveAbutment] == null) && !flag2)
+                            if ((t[ToothPartType.ImplantModelPartAboveAbutment] == null) && !isSinglePontic)
                             {
                                 toothPriority = 0;
                             }
@@ -890,7 +891,7 @@ namespace DentalProcessors
                 }
                 // This runs last, so a thimble crown substructure without a preparation gets
                 // priority 0 even if HighPriority was set above.
-                if (!MergeSubstructuresLikeAbutmentsOnlyCase.GetValueOrDefault(false) && flag != 0 && (t[ToothPartType.Preparation] == null))
+                if (!MergeSubstructuresLikeAbutmentsOnlyCase.GetValueOrDefault(false) && hasThimbleCrownSubstructure != 0 && (t[ToothPartType.Preparation] == null))
                 {
                     toothPriority = 0;
                 }
@@ -1107,24 +1108,24 @@ namespace DentalProcessors
         /// </summary>
         public bool GetIgnoreAbutmentsForTooth(Tooth t)
         {
-            bool flag;
+            bool ignoreAbutments;
             if ((t.ReconstructionType != ReconstructionType.DentureAbutmentTooth) && (t.ReconstructionType != ReconstructionType.DentureAttachmentTooth))
             {
                 if ((t[ToothPartType.Waxup] != null) || (t[ToothPartType.AbutmentPartNotClickableByUser] != null) || (t[ToothPartType.AttachmentBottomPart] != null))
                 {
-                    flag = true;
+                    ignoreAbutments = true;
                 }
                 else
                 {
-                    flag = false;
+                    ignoreAbutments = false;
                 }
             }
             else
             {
-                flag = false;
+                ignoreAbutments = false;
             }
             GC.KeepAlive(this);
-            return flag;
+            return ignoreAbutments;
         }
 
         /// <summary>
@@ -1312,8 +1313,7 @@ namespace DentalProcessors
                                             if (cpart != null && cpart.Name != null && !containedConnectorPartNames.Contains(cpart.Name))
                                             {
                                                 containedConnectorPartNames.Add(cpart.Name);
-                                                string str5 = "eoff";
-                                                OutputForAutoTestSystemHelper.SaveMeshOfToothPartoFile(cpart, MeshFileFormat.PlyBinary, jaw.ProjectDir, "Connector" + ii.ToString(), str5);
+                                                OutputForAutoTestSystemHelper.SaveMeshOfToothPartoFile(cpart, MeshFileFormat.PlyBinary, jaw.ProjectDir, "Connector" + ii.ToString(), "eoff");
                                                 ii++;
                                             }
                                         }
@@ -1534,7 +1534,7 @@ namespace DentalProcessors
                         count.GetValueOrDefault(0);
                         if ((toothList != null) && (toothList.Count != 0))
                         {
-                            bool flag = false;
+                            bool screwChannelCutTried = false;
                             foreach (Tooth tooth in toothList)
                             {
                                 // Cancellation is checked before each tooth and again after each
@@ -1567,7 +1567,7 @@ namespace DentalProcessors
 
                                         // This is set before the cut, so a failed attempt still
                                         // raises the run count and relabels the surfaces.
-                                        flag = true;
+                                        screwChannelCutTried = true;
                                         ErrorReporting.AddSessionEvent("AbutmentCutScrewChannelAlsoThroughSuperstructure(Tooth=" + tooth.ToothNumber + ", CP=" + level.ToString() + ")");
 
                                         RetVal rv = AbutmentBottomProcessor.CutOutScrewChannelForPartAboveAbutment(tooth, mergedPart, channelRadiusOffset, channelMinDiameter, wd);
@@ -1596,7 +1596,7 @@ namespace DentalProcessors
                                     }
                                 }
                             }
-                            if (flag)
+                            if (screwChannelCutTried)
                             {
                                 count = mergedPart.GetMeshData_Int("CutOutScrewChannelsIfRequiredForAbutmentCutScrewChannelAlsoThroughSuperstructureRunCount");
                                 // The counter starts from 0 when missing. For example, a stored
