@@ -1951,10 +1951,10 @@ namespace DentalProcessors
                 foreach (SurgicalGuideData.SurgicalGuideLayerInformation tempLayer in forTheseLayers)
                 {
                     //
-                    bool tempBool = false;
+                    bool tempChanged = false;
                     // The flag UpdateModelBase returns is ignored. Validity is updated once, after
                     // all layers.
-                    this.UpdateModelBase(tempLayer, ref tempBool);
+                    this.UpdateModelBase(tempLayer, ref tempChanged);
                 }
 
                 //
@@ -2259,8 +2259,8 @@ namespace DentalProcessors
                 // Text is built in global coordinates with the post-alignment transform.
                 // GetPersistentSurgicalGuideTextAttachment maps it back with the inverse when
                 // saving.
-                Matrix4 tempForUseMat222 = this.PostAlignmentTransform;
-                tempTextAttachment = new SurgicalGuideTextAttachment(this.GetScene(), tempForUseMat222, str, (float)size, (float)thickness, font);
+                Matrix4 tempForUseMat = this.PostAlignmentTransform;
+                tempTextAttachment = new SurgicalGuideTextAttachment(this.GetScene(), tempForUseMat, str, (float)size, (float)thickness, font);
                 Vec3 up = this.GetJaw().ImplantPlanningData.JawAxisTop;
                 tempTextAttachment.SetAnchorPoint(attachTo, up);
                 tempTextAttachment.IsSubtractive = isSubtractive;
@@ -5248,11 +5248,11 @@ namespace DentalProcessors
 
                                 //
                                 Matrix4 tempForUseMat = this.PostAlignmentTransform;
-                                double tempDouble = tempTextSettings.Thickness;
-                                double tempDouble2 = tempTextSettings.Size;
+                                double tempThickness = tempTextSettings.Thickness;
+                                double tempSize = tempTextSettings.Size;
                                 string tempFont = tempTextSettings.Font;
                                 string tempString = tempTextSettings.Text;
-                                SurgicalGuideTextAttachment tempTextAttachment = new SurgicalGuideTextAttachment(this.GetScene(), tempForUseMat, tempString, (float)tempDouble2, (float)tempDouble, tempFont);
+                                SurgicalGuideTextAttachment tempTextAttachment = new SurgicalGuideTextAttachment(this.GetScene(), tempForUseMat, tempString, (float)tempSize, (float)tempThickness, tempFont);
 
 
                                 Matrix4? texalign = this.PostAlignmentTransform;
