@@ -66,8 +66,8 @@ namespace DentalProcessors
 			public void InitMatrixToWorld(ViewerObject otherObject)
 		{
 			// Without the 3D edit object nothing is moved, resized or measured.
-			SurgicalGuideSleeveEditObject* ptr = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
-			if (ptr != null)
+			SurgicalGuideSleeveEditObject* editObject = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
+			if (editObject != null)
 			{
 				// When the sleeve is the movable part, positions are refreshed before the matrix
 				// is built. Otherwise they are refreshed after it, so they see the new
@@ -78,16 +78,16 @@ namespace DentalProcessors
 				}
 				Matrix4 matrix = Matrix4.Identity;
 				base.MatrixToWorld = matrix;
-				Matrix4? matrix2;
+				Matrix4? implantMatrix;
 				if (this._sleeveMovableElseImplant)
 				{
 					// The implant matrix comes from the dragged object when the sleeve is movable,
 					// and from otherObject otherwise.
-					matrix2 = this._draggObject.GetMeshData_Matrix4("ImplantMatrixLibrary");
+					implantMatrix = this._draggObject.GetMeshData_Matrix4("ImplantMatrixLibrary");
 				}
 				else
 				{
-					matrix2 = otherObject.GetMeshData_Matrix4("ImplantMatrixLibrary");
+					implantMatrix = otherObject.GetMeshData_Matrix4("ImplantMatrixLibrary");
 				}
 				if (this._sleeveMovableElseImplant)
 				{
@@ -112,7 +112,7 @@ namespace DentalProcessors
 				}
 				// With no implant matrix, identity is used and the sleeve keeps the local
 				// transform built above.
-				matrix = base.MatrixToWorld * matrix2.GetValueOrDefault(Matrix4.Identity);
+				matrix = base.MatrixToWorld * implantMatrix.GetValueOrDefault(Matrix4.Identity);
 				base.MatrixToWorld = matrix;
 				if (!this._sleeveMovableElseImplant)
 				{
@@ -127,7 +127,7 @@ namespace DentalProcessors
 					OBox3 boundingBox = otherObject.GetBoundingBoxO_XY(base.MatrixToWorld.MultDirMatrix(Vec3.AxisZ));
 					double extentY = boundingBox.AxisLengths[1];
 					double extentX = boundingBox.AxisLengths[0];
-					SurgicalGuideSleeveEditObject.SetReferenceSize(ptr, (float)((extentX > extentY) ? extentX : extentY));
+					SurgicalGuideSleeveEditObject.SetReferenceSize(editObject, (float)((extentX > extentY) ? extentX : extentY));
 				}
 				this.SetMeasurementPoints();
 			}
@@ -144,17 +144,14 @@ namespace DentalProcessors
 			ViewerObject draggObject = this._draggObject;
 			if (draggObject != null)
 			{
-				ViewerObject viewerObject = draggObject;
 				// A new delegate still removes the earlier subscription, because delegate equality
 				// compares target and method.
 				OnMouseMoveOverObjectEvent mouseMoveHandler = new OnMouseMoveOverObjectEvent(this.OnOnMouseMoveOverObject);
-				viewerObject.OnMouseMoveOverObject -= mouseMoveHandler;
-				ViewerObject draggObject2 = this._draggObject;
+				draggObject.OnMouseMoveOverObject -= mouseMoveHandler;
 				OnMouseLeaveObjectEvent mouseLeaveHandler = new OnMouseLeaveObjectEvent(this.OnOnMouseLeaveObject);
-				draggObject2.OnMouseLeaveObject -= mouseLeaveHandler;
-				ViewerObject draggObject3 = this._draggObject;
+				this._draggObject.OnMouseLeaveObject -= mouseLeaveHandler;
 				OnVisibilityChangedEvent visibilityChangedHandler = new OnVisibilityChangedEvent(this.OnVisibilityChangedHandler);
-				draggObject3.OnVisibilityChanged -= visibilityChangedHandler;
+				this._draggObject.OnVisibilityChanged -= visibilityChangedHandler;
 			}
 			base.EditActionStepEvent -= new EditActionEventHandler(this.OnEditActionStepEvent);
 			base.EditActionFinishedEvent -= new EditActionEventHandler(this.OnEditActionFinished);
@@ -162,9 +159,8 @@ namespace DentalProcessors
 			Sleeve sleeve = this._sleeve;
 			if (sleeve != null)
 			{
-				Sleeve sleeve2 = sleeve;
 				PropertyChangedEventHandler sleeveChangedHandler = new PropertyChangedEventHandler(this.OnSleeveChanged);
-				sleeve2.PropertyChanged -= sleeveChangedHandler;
+				sleeve.PropertyChanged -= sleeveChangedHandler;
 				if (this._sleeve.Tooth != null)
 				{
 					Tooth tooth = this._sleeve.Tooth;
@@ -181,8 +177,8 @@ namespace DentalProcessors
 		{
 			if (pos != null)
 			{
-				SurgicalGuideSleeveEditObject* ptr = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
-				if (ptr != null)
+				SurgicalGuideSleeveEditObject* editObject = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
+				if (editObject != null)
 				{
 					// A requested position is matched by drill length and handle keyword. The
 					// index passed to the edit object is its index in this list.
@@ -192,7 +188,7 @@ namespace DentalProcessors
 						PositionProperty positionProperty = possiblePositions[i];
 						if (positionProperty != null && positionProperty.DrillLengthKeyword == pos.DrillLengthKeyword && positionProperty.DrillHandleKeyword == pos.DrillHandleKeyword)
 						{
-							SurgicalGuideSleeveEditObject.SetPositionIndex(ptr, i);
+							SurgicalGuideSleeveEditObject.SetPositionIndex(editObject, i);
 							base.raise_EditActionFinishedEvent(this);
 							GC.KeepAlive(this);
 							return;
@@ -236,15 +232,15 @@ namespace DentalProcessors
 
 		public bool AreMeasurementsVisible()
 		{
-			SurgicalGuideSleeveEditObject* ptr = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
+			SurgicalGuideSleeveEditObject* editObject = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
 			bool result;
-			if (ptr == null)
+			if (editObject == null)
 			{
 				result = false;
 			}
 			else
 			{
-				result = SurgicalGuideSleeveEditObject.AreMeasurementsVisible(ptr, true);
+				result = SurgicalGuideSleeveEditObject.AreMeasurementsVisible(editObject, true);
 			}
 			return result;
 		}
@@ -281,9 +277,9 @@ namespace DentalProcessors
 		{
 			get
 			{
-				SurgicalGuideSleeveEditObject* ptr = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
+				SurgicalGuideSleeveEditObject* editObject = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
 				float result;
-				if (ptr == null)
+				if (editObject == null)
 				{
 					result = float.NaN;
 				}
@@ -297,7 +293,7 @@ namespace DentalProcessors
 					}
 					else
 					{
-						result = SurgicalGuideSleeveEditObject.GetMeasurementValue(ptr, boneLevelMeasurementIndex, false);
+						result = SurgicalGuideSleeveEditObject.GetMeasurementValue(editObject, boneLevelMeasurementIndex, false);
 					}
 				}
 				return result;
@@ -308,9 +304,9 @@ namespace DentalProcessors
 		{
 			get
 			{
-				SurgicalGuideSleeveEditObject* ptr = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
+				SurgicalGuideSleeveEditObject* editObject = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
 				float result;
-				if (ptr == null)
+				if (editObject == null)
 				{
 					result = float.NaN;
 				}
@@ -323,7 +319,7 @@ namespace DentalProcessors
 					}
 					else
 					{
-						result = SurgicalGuideSleeveEditObject.GetMeasurementValue(ptr, drillHeightMeasurementIndex, false);
+						result = SurgicalGuideSleeveEditObject.GetMeasurementValue(editObject, drillHeightMeasurementIndex, false);
 					}
 				}
 				return result;
@@ -352,8 +348,8 @@ namespace DentalProcessors
 		{
 			get
 			{
-				SurgicalGuideSleeveEditObject* ptr = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
-				if (ptr == null)
+				SurgicalGuideSleeveEditObject* editObject = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
+				if (editObject == null)
 				{
 					return float.NaN;
 				}
@@ -370,13 +366,13 @@ namespace DentalProcessors
 				float result;
 				if (measurementIndex == this._boneLevelMeasurementIndex)
 				{
-					result = SurgicalGuideSleeveEditObject.GetMeasurementValue(ptr, measurementIndex, true);
+					result = SurgicalGuideSleeveEditObject.GetMeasurementValue(editObject, measurementIndex, true);
 				}
 				else
 				{
 					// The connection measurement is added to the bone-level height. For example,
 					// 3.5 plus 1.2 gives 4.7.
-					double connectionHeight = (double)SurgicalGuideSleeveEditObject.GetMeasurementValue(ptr, measurementIndex, true);
+					double connectionHeight = (double)SurgicalGuideSleeveEditObject.GetMeasurementValue(editObject, measurementIndex, true);
 					result = (float)((double)this.HeightFromBoneLevel + connectionHeight);
 				}
 				return result;
@@ -387,12 +383,12 @@ namespace DentalProcessors
 		{
 			set
 			{
-				SurgicalGuideSleeveEditObject* ptr = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
-				if (ptr != null && this.CanBeRotated)
+				SurgicalGuideSleeveEditObject* editObject = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
+				if (editObject != null && this.CanBeRotated)
 				{
 					// Degrees are converted to radians, so 90 becomes about 1.5708. The value is
 					// ignored when rotation is not allowed.
-					AngleEditObject.SetAngle((AngleEditObject*)ptr, (float)(value / 180.0 * 3.1415927410125732));
+					AngleEditObject.SetAngle((AngleEditObject*)editObject, (float)(value / 180.0 * 3.1415927410125732));
 					base.raise_EditActionFinishedEvent(this);
 				}
 			}
@@ -416,13 +412,13 @@ namespace DentalProcessors
 
 				private void FocusedTagChangedHandler(BasicEditInterface sender)
 		{
-			SurgicalGuideSleeveEditObject* ptr = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
-			if (ptr != null)
+			SurgicalGuideSleeveEditObject* editObject = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
+			if (editObject != null)
 			{
-				bool draggingOrFocused = SurgicalGuideSleeveEditObject.IsDragging(ptr);
+				bool draggingOrFocused = SurgicalGuideSleeveEditObject.IsDragging(editObject);
 				if (!draggingOrFocused)
 				{
-					draggingOrFocused = SurgicalGuideSleeveEditObject.IsFocused(ptr);
+					draggingOrFocused = SurgicalGuideSleeveEditObject.IsFocused(editObject);
 				}
 				// Once the sleeve is neither dragged nor focused, all disappear locks are released
 				// and any changed opacity is restored.
@@ -462,7 +458,7 @@ namespace DentalProcessors
 				}
 				// The opacity backup is taken once, while dragging, so repeated events cannot
 				// overwrite it with 0.5.
-				if (SurgicalGuideSleeveEditObject.IsDragging(ptr) && !this._OpacityChanged)
+				if (SurgicalGuideSleeveEditObject.IsDragging(editObject) && !this._OpacityChanged)
 				{
 					this._opacityBackup = this._draggObject.Opacity;
 					this._draggObject.Opacity = 0.5;
@@ -475,14 +471,14 @@ namespace DentalProcessors
 		{
 			if (base.Visible)
 			{
-				SurgicalGuideSleeveEditObject* ptr = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
-				if (ptr != null)
+				SurgicalGuideSleeveEditObject* editObject = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
+				if (editObject != null)
 				{
 					// Hover focus is set only when not dragging and neither the left nor the right
 					// button is held.
-					if (!SurgicalGuideSleeveEditObject.IsDragging(ptr) && (argsMayBeNull == null || (argsMayBeNull.Button != System.Windows.Forms.MouseButtons.Left && argsMayBeNull.Button != System.Windows.Forms.MouseButtons.Right)))
+					if (!SurgicalGuideSleeveEditObject.IsDragging(editObject) && (argsMayBeNull == null || (argsMayBeNull.Button != System.Windows.Forms.MouseButtons.Left && argsMayBeNull.Button != System.Windows.Forms.MouseButtons.Right)))
 					{
-						SurgicalGuideSleeveEditObject.SetFocused(ptr);
+						SurgicalGuideSleeveEditObject.SetFocused(editObject);
 						base.raise_FocusedTagChanged(this);
 						return;
 					}
@@ -493,10 +489,10 @@ namespace DentalProcessors
 
 		private void OnOnMouseLeaveObject(ViewerMouseEventArgs argsMayBeNull)
 		{
-			SurgicalGuideSleeveEditObject* ptr = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
-			if (ptr != null)
+			SurgicalGuideSleeveEditObject* editObject = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
+			if (editObject != null)
 			{
-				SurgicalGuideSleeveEditObject.ClearFocus(ptr);
+				SurgicalGuideSleeveEditObject.ClearFocus(editObject);
 				base.raise_FocusedTagChanged(this);
 			}
 		}
@@ -510,10 +506,10 @@ namespace DentalProcessors
 		{
 			if (e.Part != null && e.WasAdded != null)
 			{
-				int? meshData_Int = e.Part.GetMeshData_Int("DrillHandlePart");
+				int? drillHandlePart = e.Part.GetMeshData_Int("DrillHandlePart");
 				// Only parts with a positive DrillHandlePart value are tracked. The Contains
 				// checks keep the list free of duplicates.
-				if (meshData_Int.GetValueOrDefault(0) > 0)
+				if (drillHandlePart.GetValueOrDefault(0) > 0)
 				{
 					if (e.WasAdded.Value)
 					{

@@ -23,18 +23,18 @@ namespace DentalProcessors
 		/// </summary>
 		private void UpdatePositions()
 		{
-			SurgicalGuideSleeveEditObject* ptr = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
-			if (ptr == null || this._sleeve == null)
+			SurgicalGuideSleeveEditObject* editObject = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
+			if (editObject == null || this._sleeve == null)
 				return;
 			IList<PositionProperty> possiblePositions = this._sleeve.GetPossiblePositions((this._kit != null) ? this._kit.KitKeyword : null, this._implantConfig);
-			int index = SurgicalGuideSleeveEditObject.GetPositionIndex(ptr);
+			int index = SurgicalGuideSleeveEditObject.GetPositionIndex(editObject);
 			if (possiblePositions != null && index >= 0 && index < possiblePositions.Count && possiblePositions[index] != null)
 			{
 				this.cachedLocation = index;
 				this._sleeve.SetSleevePositionForBackupOrEditorOnly(possiblePositions[index]);
 				this.cachedHeight = possiblePositions[index].OffsetSleeveReferenceToImplantBoneLevel.GetValueOrDefault(0f);
 			}
-			this.cachedRotation = (float)((AngleEditObject*)ptr)->Angle;
+			this.cachedRotation = (float)((AngleEditObject*)editObject)->Angle;
 		}
 
 		/// <summary>
@@ -68,16 +68,16 @@ namespace DentalProcessors
 		/// </summary>
 		private void SetMeasurementPoints()
 		{
-			SurgicalGuideSleeveEditObject* ptr = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
-			if (ptr == null)
+			SurgicalGuideSleeveEditObject* editObject = (SurgicalGuideSleeveEditObject*)base.GetObject3D();
+			if (editObject == null)
 				return;
 			this._boneLevelMeasurementIndex = 0;
 			this._connectionMeasurementIndex = -1;
 			this._drillHeightMeasurementIndex = -1;
 			if (this._sleeveMovableElseImplant)
-				SurgicalGuideSleeveEditObject.SetMeasurement(ptr, 0, 0f, this.cachedHeight, this.ShowMeasurements);
+				SurgicalGuideSleeveEditObject.SetMeasurement(editObject, 0, 0f, this.cachedHeight, this.ShowMeasurements);
 			else
-				SurgicalGuideSleeveEditObject.SetMeasurement(ptr, 0, -this.cachedHeight, 0f, this.ShowMeasurements);
+				SurgicalGuideSleeveEditObject.SetMeasurement(editObject, 0, -this.cachedHeight, 0f, this.ShowMeasurements);
 		}
 
 		/// <summary>While the user drags, the objects follow the editor.</summary>
