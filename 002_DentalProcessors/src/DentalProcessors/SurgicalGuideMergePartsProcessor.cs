@@ -392,14 +392,14 @@ public partial class SurgicalGuideMergePartsProcessor : MergePartsProcessor, IMo
         {
             return;
         }
-        using List<ToothPart>.Enumerator enumerator2 = AllMergedGuides.GetEnumerator();
-        if (enumerator2.MoveNext())
+        using List<ToothPart>.Enumerator enumerator = AllMergedGuides.GetEnumerator();
+        if (enumerator.MoveNext())
         {
             do
             {
-                enumerator2.Current.OnVisibilityChanged -= OnVisibilityChanged;
+                enumerator.Current.OnVisibilityChanged -= OnVisibilityChanged;
             }
-            while (enumerator2.MoveNext());
+            while (enumerator.MoveNext());
         }
         GC.KeepAlive(this);
     }
@@ -569,9 +569,9 @@ public partial class SurgicalGuideMergePartsProcessor : MergePartsProcessor, IMo
             {
                 if (GetJaw().SurgicalGuideData.CutTargetForStackableGuideIntersectionsDuringMerging != null)
                 {
-                    SurgicalGuideData.CutTargetTypeForStackableGuideIntersections result2 = GetJaw().SurgicalGuideData.CutTargetForStackableGuideIntersectionsDuringMerging;
+                    SurgicalGuideData.CutTargetTypeForStackableGuideIntersections cutTargetDuringMerging = GetJaw().SurgicalGuideData.CutTargetForStackableGuideIntersectionsDuringMerging;
                     GC.KeepAlive(this);
-                    return result2;
+                    return cutTargetDuringMerging;
                 }
                 // Fallback: the first listed target type whose TargetType equals the application
                 // default. If the default is not a defined enum value, nothing matches and null is
@@ -707,14 +707,14 @@ public partial class SurgicalGuideMergePartsProcessor : MergePartsProcessor, IMo
         OBox3 totalBox = OBox3.EmptyBox;
         if (baseMeshUpper != null)
         {
-            OBox3 boundingBoxO = ((ViewerObject)baseMeshUpper).BoundingBoxO;
-            totalBox.ExtendBy(boundingBoxO, false);
+            OBox3 upperBox = ((ViewerObject)baseMeshUpper).BoundingBoxO;
+            totalBox.ExtendBy(upperBox, false);
         }
         ToothPart baseMeshLower = GetJaw().SurgicalGuideData.SurgicalGuideDesignInformation.GetBaseMeshForJaw(JawType.Lower);
         if (baseMeshLower != null)
         {
-            OBox3 boundingBoxO2 = ((ViewerObject)baseMeshLower).BoundingBoxO;
-            totalBox.ExtendBy(boundingBoxO2, false);
+            OBox3 lowerBox = ((ViewerObject)baseMeshLower).BoundingBoxO;
+            totalBox.ExtendBy(lowerBox, false);
         }
         if (!totalBox.IsEmpty)
         {
@@ -887,8 +887,7 @@ public partial class SurgicalGuideMergePartsProcessor : MergePartsProcessor, IMo
                 SurgicalGuideTextAttachment restoredAttachment = new SurgicalGuideTextAttachment(GetScene(), layer.PostAlignmentTransformForModelAttachments, text, size, thickness, font);
                 // The restored label starts hidden. The caller decides when it is shown.
                 restoredAttachment.SetVisible(visible: false);
-                Matrix4? matrix = layer.PostAlignmentTransformForModelAttachments;
-                restoredAttachment.Restore(closestPartInfo, attachment, matrix);
+                restoredAttachment.Restore(closestPartInfo, attachment, layer.PostAlignmentTransformForModelAttachments);
                 restoredAttachment.UpdateTextPosition(closestPartInfo, GetJaw().ModelBuilderSettings);
                 GC.KeepAlive(this);
                 return restoredAttachment;
@@ -957,9 +956,9 @@ public partial class SurgicalGuideMergePartsProcessor : MergePartsProcessor, IMo
         // used.
         if (sgdiFixationGuide == null)
         {
-            ToothPartType result2 = sgdi.PartUsedForGuideDesign.PartType;
+            ToothPartType designPartType = sgdi.PartUsedForGuideDesign.PartType;
             GC.KeepAlive(this);
-            return result2;
+            return designPartType;
         }
         bool containsAnySurgicaGuideDesignedPart = layer.HasAnySurgicalGuideDesignedPart();
         bool containsAnyFixationGuideDesignedPart = layer.HasAnyFixationGuideDesignedPart();
@@ -970,26 +969,26 @@ public partial class SurgicalGuideMergePartsProcessor : MergePartsProcessor, IMo
         if (containsAnyFixationGuideDesignedPart || (layer.HasOnlyPartsOfDentureBasedFixationGuide() && layerContainsAnyPartFromDenturePreparation))
         {
             mergeForFixationGuide = true;
-            ToothPartType result4 = sgdiFixationGuide.PartUsedForGuideDesign.PartType;
+            ToothPartType fixationDesignPartType = sgdiFixationGuide.PartUsedForGuideDesign.PartType;
             GC.KeepAlive(this);
-            return result4;
+            return fixationDesignPartType;
         }
         // Every remaining case uses the surgical guide's design part.
         if (layerContainsAnyPartFromDenturePreparation && containsAnySurgicaGuideDesignedPart)
         {
-            ToothPartType result3 = sgdi.PartUsedForGuideDesign.PartType;
+            ToothPartType designPartType = sgdi.PartUsedForGuideDesign.PartType;
             GC.KeepAlive(this);
-            return result3;
+            return designPartType;
         }
         if (containsAnySurgicaGuideDesignedPart || layerContainsAnyPartFromDenturePreparation)
         {
-            ToothPartType result5 = sgdi.PartUsedForGuideDesign.PartType;
+            ToothPartType designPartType = sgdi.PartUsedForGuideDesign.PartType;
             GC.KeepAlive(this);
-            return result5;
+            return designPartType;
         }
-        ToothPartType result6 = sgdi.PartUsedForGuideDesign.PartType;
+        ToothPartType fallbackDesignPartType = sgdi.PartUsedForGuideDesign.PartType;
         GC.KeepAlive(this);
-        return result6;
+        return fallbackDesignPartType;
     }
 
     protected void CreateBackupInformation()
