@@ -237,22 +237,22 @@ namespace DentalProcessors
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe static bool ToothConnectedToMesialNeighborByGingiva(Tooth t, [MarshalAs(UnmanagedType.U1)] bool connectedbysamepart)
         {
-            Tooth tooth = t.MesialNeighbor;
-            if (tooth == null)
+            Tooth mesialTooth = t.MesialNeighbor;
+            if (mesialTooth == null)
             {
                 return false;
             }
 
-            ToothPart gingiva1 = t[ToothPartType.VirtualGingiva];
-            if (gingiva1 == null)
+            ToothPart gingiva = t[ToothPartType.VirtualGingiva];
+            if (gingiva == null)
             {
-                gingiva1 = t[ToothPartType.Gingiva];
+                gingiva = t[ToothPartType.Gingiva];
             }
 
-            ToothPart gingiva2 = tooth[ToothPartType.VirtualGingiva];
-            if (gingiva2 == null)
+            ToothPart mesialGingiva = mesialTooth[ToothPartType.VirtualGingiva];
+            if (mesialGingiva == null)
             {
-                gingiva2 = tooth[ToothPartType.Gingiva];
+                mesialGingiva = mesialTooth[ToothPartType.Gingiva];
             }
 
             // Applies only when t carries a resin prosthetic tooth and the delete-in-gingiva
@@ -260,36 +260,36 @@ namespace DentalProcessors
             // prosthetic tooth set.
             if (Config.ApplicationSettings.TotalProsthesisBridgeConnectorAllowDeleteInGingivaShapeFeature && t[ToothPartType.TotalProsthesisProstheticMonoblock_ProstheticToothFromResin] != null)
             {
-                if (gingiva1 == null)
+                if (gingiva == null)
                 {
-                    gingiva1 = t[ToothPartType.TotalProsthesisProstheticMonoblock_ProstheticToothSet];
+                    gingiva = t[ToothPartType.TotalProsthesisProstheticMonoblock_ProstheticToothSet];
                 }
 
-                if (gingiva2 == null)
+                if (mesialGingiva == null)
                 {
-                    gingiva2 = tooth[ToothPartType.TotalProsthesisProstheticMonoblock_ProstheticToothSet];
+                    mesialGingiva = mesialTooth[ToothPartType.TotalProsthesisProstheticMonoblock_ProstheticToothSet];
                 }
             }
 
             bool result = false;
             ToothPart toBeConnected = ConnectorPart.GetToothPartToBeConnected(t);
-            ToothPart toBeConnected2 = ConnectorPart.GetToothPartToBeConnected(tooth);
+            ToothPart mesialToBeConnected = ConnectorPart.GetToothPartToBeConnected(mesialTooth);
             // Without a gingiva on either side, the result stays false.
-            if (gingiva1 != null && gingiva2 != null && toBeConnected != null && toBeConnected2 != null)
+            if (gingiva != null && mesialGingiva != null && toBeConnected != null && mesialToBeConnected != null)
             {
-                if (!connectedbysamepart || gingiva1.Equals((object)gingiva2))
+                if (!connectedbysamepart || gingiva.Equals(mesialGingiva))
                 {
                     // All four meshes have the jaw matrix applied before any mesh pointer is taken
                     // for the nearness tests. The second test runs only when the first one passes.
-                    gingiva1.ApplyTransformationToMeshUsingJawMatrix();
-                    gingiva2.ApplyTransformationToMeshUsingJawMatrix();
+                    gingiva.ApplyTransformationToMeshUsingJawMatrix();
+                    mesialGingiva.ApplyTransformationToMeshUsingJawMatrix();
                     toBeConnected.ApplyTransformationToMeshUsingJawMatrix();
-                    toBeConnected2.ApplyTransformationToMeshUsingJawMatrix();
-                    IMesh* constPtr = (IMesh*)((ViewerObject)gingiva1).GetMesh();
-                    if (GingivaPartHelper.IsPointNearGingiva((IMesh*)((ViewerObject)toBeConnected).GetMesh(), constPtr, 0L, 0.5f))
+                    mesialToBeConnected.ApplyTransformationToMeshUsingJawMatrix();
+                    IMesh* gingivaMesh = (IMesh*)((ViewerObject)gingiva).GetMesh();
+                    if (GingivaPartHelper.IsPointNearGingiva((IMesh*)((ViewerObject)toBeConnected).GetMesh(), gingivaMesh, 0L, 0.5f))
                     {
-                        IMesh* constPtr2 = (IMesh*)((ViewerObject)gingiva2).GetMesh();
-                        result = GingivaPartHelper.IsPointNearGingiva((IMesh*)((ViewerObject)toBeConnected2).GetMesh(), constPtr2, 0L, 0.5f);
+                        IMesh* mesialGingivaMesh = (IMesh*)((ViewerObject)mesialGingiva).GetMesh();
+                        result = GingivaPartHelper.IsPointNearGingiva((IMesh*)((ViewerObject)mesialToBeConnected).GetMesh(), mesialGingivaMesh, 0L, 0.5f);
                     }
                 }
             }
@@ -1007,20 +1007,20 @@ namespace DentalProcessors
                 // message and icon. A result of 1, the position of the cancel entry in choices,
                 // makes the method return false; any other result proceeds.
                 List<MultiMessageBoxItemData> choices = new List<MultiMessageBoxItemData>();
-                string imageKey = "Ok.Icon";
-                string key = "BridgeConstraints.AxisMillingBridgeWithDifferentDirections.ProceedAnyway.Message";
-                string key2 = "BridgeConstraints.AxisMillingBridgeWithDifferentDirections.ProceedAnyway.Title";
-                choices.Add(new MultiMessageBoxItemData(ConfigBase.Translation[key2], ConfigBase.Translation[key], (ImageSource)ConfigBase.Icon[imageKey]));
-                string imageKey2 = "Cancel.Icon";
-                string key3 = "BridgeConstraints.AxisMillingBridgeWithDifferentDirections.Cancel.Message";
-                string key4 = "BridgeConstraints.AxisMillingBridgeWithDifferentDirections.Cancel.Title";
-                choices.Add(new MultiMessageBoxItemData(ConfigBase.Translation[key4], ConfigBase.Translation[key3], (ImageSource)ConfigBase.Icon[imageKey2]));
+                string proceedImageKey = "Ok.Icon";
+                string proceedMessageKey = "BridgeConstraints.AxisMillingBridgeWithDifferentDirections.ProceedAnyway.Message";
+                string proceedTitleKey = "BridgeConstraints.AxisMillingBridgeWithDifferentDirections.ProceedAnyway.Title";
+                choices.Add(new MultiMessageBoxItemData(ConfigBase.Translation[proceedTitleKey], ConfigBase.Translation[proceedMessageKey], (ImageSource)ConfigBase.Icon[proceedImageKey]));
+                string cancelImageKey = "Cancel.Icon";
+                string cancelMessageKey = "BridgeConstraints.AxisMillingBridgeWithDifferentDirections.Cancel.Message";
+                string cancelTitleKey = "BridgeConstraints.AxisMillingBridgeWithDifferentDirections.Cancel.Title";
+                choices.Add(new MultiMessageBoxItemData(ConfigBase.Translation[cancelTitleKey], ConfigBase.Translation[cancelMessageKey], (ImageSource)ConfigBase.Icon[cancelImageKey]));
                 string message = ConfigBase.Translation.StringFormat("BridgeConstraints.AxisMillingBridgeWithDifferentDirections.Message", new object[1]
                 {
                 bridgeNumbers
                 });
-                string key5 = "BridgeConstraints.AxisMillingBridgeWithDifferentDirections.Title";
-                if (MultiMessageBox.Show(ConfigBase.Translation[key5], message, choices) == 1)
+                string titleKey = "BridgeConstraints.AxisMillingBridgeWithDifferentDirections.Title";
+                if (MultiMessageBox.Show(ConfigBase.Translation[titleKey], message, choices) == 1)
                 {
                     return false;
                 }
@@ -1101,8 +1101,8 @@ namespace DentalProcessors
 
                     if (segment.Value == BridgeType.ExtensionBridge && extensionLimit.HasValue)
                     {
-                        double unitCount2 = units.Count;
-                        if (unitCount2 > extensionLimit.GetValueOrDefault())
+                        double unitCount = units.Count;
+                        if (unitCount > extensionLimit.GetValueOrDefault())
                         {
                             errors.Add(new KeyValuePair<List<Tooth>, ConnectorConstraintError>(units, new ConnectorConstraintError(ConstructionParam.ImplantLibraryConstraint_UnitCountExtensionBridge, true, null, extensionLimit.GetValueOrDefault())));
                         }
@@ -1773,18 +1773,18 @@ namespace DentalProcessors
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                int num;
+                int isInside;
                 if (_insideConnectorProcessorControl && !Config.ApplicationSettings.BridgeConnectorUseOldBackupBehavior)
                 {
-                    num = 1;
+                    isInside = 1;
                 }
                 else
                 {
-                    num = 0;
+                    isInside = 0;
                 }
 
                 GC.KeepAlive(this);
-                return num != 0;
+                return isInside != 0;
             }
             [param: MarshalAs(UnmanagedType.U1)]
             set
@@ -2075,18 +2075,18 @@ namespace DentalProcessors
             {
                 if (t[ToothPartType.Stump] == null && t[ToothPartType.Retention] == null)
                 {
-                    int result49;
+                    int applicability;
                     if (!ReconstructionTypeCollection.Anatomic.Contains(t.ReconstructionType))
                     {
-                        result49 = prioIfAnatomicButShrinkingPlanned;
+                        applicability = prioIfAnatomicButShrinkingPlanned;
                     }
                     else
                     {
-                        result49 = 1;
+                        applicability = 1;
                     }
 
                     GC.KeepAlive(this);
-                    return result49;
+                    return applicability;
                 }
 
                 GC.KeepAlive(this);
@@ -2106,14 +2106,14 @@ namespace DentalProcessors
                         // is off.
                         if (t[ToothPartType.PrimaryTelescope] != null)
                         {
-                            int result50 = 1;
+                            int applicability = 1;
                             if (!Config.ApplicationSettings.WizardConnectPrimaryTelescopes)
                             {
-                                result50 = -result50;
+                                applicability = -applicability;
                             }
 
                             GC.KeepAlive(this);
-                            return result50;
+                            return applicability;
                         }
 
                         if (t[ToothPartType.PrimaryRetainerTooth] != null)
@@ -2132,36 +2132,36 @@ namespace DentalProcessors
                         // planned-shrink value otherwise.
                         if (t[ToothPartType.Abutment] != null)
                         {
-                            int result43;
+                            int applicability;
                             if (!ReconstructionTypeCollection.Anatomic.Contains(t.ReconstructionType) && t.ReconstructionType != ReconstructionType.AnatomicFullContour)
                             {
-                                result43 = prioIfAnatomicButShrinkingPlanned;
+                                applicability = prioIfAnatomicButShrinkingPlanned;
                             }
                             else
                             {
-                                result43 = 1;
+                                applicability = 1;
                             }
 
                             GC.KeepAlive(this);
-                            return result43;
+                            return applicability;
                         }
 
                         // A pontic extension gives 1 for distal and bridge extension types, and
                         // the planned-shrink value otherwise.
                         if (t[ToothPartType.PontictoothExtension] != null)
                         {
-                            int result44;
+                            int applicability;
                             if (t.ReconstructionType != ReconstructionType.DistalExtension && t.ReconstructionType != ReconstructionType.BridgeExtension)
                             {
-                                result44 = prioIfAnatomicButShrinkingPlanned;
+                                applicability = prioIfAnatomicButShrinkingPlanned;
                             }
                             else
                             {
-                                result44 = 1;
+                                applicability = 1;
                             }
 
                             GC.KeepAlive(this);
-                            return result44;
+                            return applicability;
                         }
 
                         // Retainer teeth of the two postpone-shrink prosthetic types need the
@@ -2174,18 +2174,18 @@ namespace DentalProcessors
                         {
                             if (t.ReconstructionType != ReconstructionType.ProstheticPostPoneShrink && t.ReconstructionType != ReconstructionType.ProstheticNoFlaps_HasEffectOnBridgeConnectorAboveImplantStillBeingPostponed)
                             {
-                                int result45;
+                                int applicability;
                                 if (!ReconstructionTypeCollection.Anatomic.Contains(t.ReconstructionType))
                                 {
-                                    result45 = prioIfAnatomicButShrinkingPlanned;
+                                    applicability = prioIfAnatomicButShrinkingPlanned;
                                 }
                                 else
                                 {
-                                    result45 = 1;
+                                    applicability = 1;
                                 }
 
                                 GC.KeepAlive(this);
-                                return result45;
+                                return applicability;
                             }
 
                             if (!Config.ApplicationSettings.VirtualWaxupUsedForPrettauAndTorontoMakeConnectors)
@@ -2200,18 +2200,18 @@ namespace DentalProcessors
                                 return -1;
                             }
 
-                            int result46;
+                            int postponeShrinkApplicability;
                             if (t.ReconstructionType != ReconstructionType.ProstheticPostPoneShrink)
                             {
-                                result46 = prioIfAnatomicButShrinkingPlanned;
+                                postponeShrinkApplicability = prioIfAnatomicButShrinkingPlanned;
                             }
                             else
                             {
-                                result46 = 1;
+                                postponeShrinkApplicability = 1;
                             }
 
                             GC.KeepAlive(this);
-                            return result46;
+                            return postponeShrinkApplicability;
                         }
 
                         // The teeth implant part is preferred over the implant. If the tooth is on
@@ -2219,36 +2219,36 @@ namespace DentalProcessors
                         // part. A part spanning several teeth gives -3, a single-tooth implant
                         // gives 1 or the planned-shrink value for non-anatomic types, and a
                         // single-tooth teeth implant gives 1. Otherwise the result is 0.
-                        ToothPart toothPart2 = t[ToothPartType.TeethImplant];
-                        if (toothPart2 == null)
+                        ToothPart implantPart = t[ToothPartType.TeethImplant];
+                        if (implantPart == null)
                         {
-                            toothPart2 = t[ToothPartType.Implant];
+                            implantPart = t[ToothPartType.Implant];
                         }
 
-                        if (toothPart2 != null)
+                        if (implantPart != null)
                         {
-                            if (toothPart2.Teeth.Contains(t) && ((t.MesialNeighbor != null && !toothPart2.Teeth.Contains(t.MesialNeighbor)) || (t.DistalNeighbor != null && !toothPart2.Teeth.Contains(t.DistalNeighbor))))
+                            if (implantPart.Teeth.Contains(t) && ((t.MesialNeighbor != null && !implantPart.Teeth.Contains(t.MesialNeighbor)) || (t.DistalNeighbor != null && !implantPart.Teeth.Contains(t.DistalNeighbor))))
                             {
-                                if (toothPart2.Teeth.Count > 1)
+                                if (implantPart.Teeth.Count > 1)
                                 {
                                     GC.KeepAlive(this);
                                     return -3;
                                 }
 
-                                if (toothPart2.PartType == ToothPartType.Implant)
+                                if (implantPart.PartType == ToothPartType.Implant)
                                 {
-                                    int result47;
+                                    int applicability;
                                     if (!ReconstructionTypeCollection.Anatomic.Contains(t.ReconstructionType))
                                     {
-                                        result47 = prioIfAnatomicButShrinkingPlanned;
+                                        applicability = prioIfAnatomicButShrinkingPlanned;
                                     }
                                     else
                                     {
-                                        result47 = 1;
+                                        applicability = 1;
                                     }
 
                                     GC.KeepAlive(this);
-                                    return result47;
+                                    return applicability;
                                 }
 
                                 GC.KeepAlive(this);
@@ -2482,13 +2482,13 @@ namespace DentalProcessors
                         }
                     }
 
-                    Tooth t = bridge[0];
+                    Tooth jawFirstTooth = bridge[0];
                     List<Tooth> list = bridge;
-                    Tooth t2 = list[list.Count - 1];
-                    ToothSorter.SortTeethAlongJaw(ref t, ref t2);
+                    Tooth jawLastTooth = list[list.Count - 1];
+                    ToothSorter.SortTeethAlongJaw(ref jawFirstTooth, ref jawLastTooth);
                     if (!noCrownTopInBridge)
                     {
-                        params_from_bridgelength(t);
+                        params_from_bridgelength(jawFirstTooth);
                         continue;
                     }
 
@@ -2510,9 +2510,9 @@ namespace DentalProcessors
 
             public void tooth_params_from_bridgelength()
             {
-                Tooth tooth = null;
-                Tooth t = null;
-                Tooth tooth2 = null;
+                Tooth jawFirstTooth = null;
+                Tooth neighborPairFirst = null;
+                Tooth neighborPairSecond = null;
                 // Bridges with a crown-top tooth set limits only on the jaw-first end tooth.
                 // Otherwise every tooth gets them, plus one outside tooth. For a single tooth that
                 // is a connected neighbour after sorting, as shown below. Else it is the connected
@@ -2529,13 +2529,13 @@ namespace DentalProcessors
                         }
                     }
 
-                    tooth = bridge[0];
+                    jawFirstTooth = bridge[0];
                     List<Tooth> list = bridge;
-                    Tooth t3 = list[list.Count - 1];
-                    ToothSorter.SortTeethAlongJaw(ref tooth, ref t3);
+                    Tooth jawLastTooth = list[list.Count - 1];
+                    ToothSorter.SortTeethAlongJaw(ref jawFirstTooth, ref jawLastTooth);
                     if (!noCrownTopInBridge)
                     {
-                        params_from_bridgelength(tooth);
+                        params_from_bridgelength(jawFirstTooth);
                     }
                     else
                     {
@@ -2549,22 +2549,20 @@ namespace DentalProcessors
                             // Example: a one-tooth bridge whose tooth connects distally to D and
                             // mesially to M sorts D and M along the jaw and sets the limits on the
                             // first of the two. An unconnected side uses the tooth itself.
-                            t = ((tooth.DistalNeighbor != null && tooth.ConnectToDistalNeighbor) ? tooth.DistalNeighbor : tooth);
-                            tooth2 = ((tooth.MesialNeighbor != null && tooth.ConnectToMesialNeighbor) ? tooth.MesialNeighbor : tooth);
-                            ToothSorter.SortTeethAlongJaw(ref t, ref tooth2);
-                            params_from_bridgelength(t);
+                            neighborPairFirst = ((jawFirstTooth.DistalNeighbor != null && jawFirstTooth.ConnectToDistalNeighbor) ? jawFirstTooth.DistalNeighbor : jawFirstTooth);
+                            neighborPairSecond = ((jawFirstTooth.MesialNeighbor != null && jawFirstTooth.ConnectToMesialNeighbor) ? jawFirstTooth.MesialNeighbor : jawFirstTooth);
+                            ToothSorter.SortTeethAlongJaw(ref neighborPairFirst, ref neighborPairSecond);
+                            params_from_bridgelength(neighborPairFirst);
                         }
-                        else if (!bridge.Contains(tooth.MesialNeighbor) && tooth.ConnectToMesialNeighbor)
+                        else if (!bridge.Contains(jawFirstTooth.MesialNeighbor) && jawFirstTooth.ConnectToMesialNeighbor)
                         {
-                            params_from_bridgelength(tooth.MesialNeighbor);
+                            params_from_bridgelength(jawFirstTooth.MesialNeighbor);
                         }
-                        else if (tooth.ConnectToDistalNeighbor)
+                        else if (jawFirstTooth.ConnectToDistalNeighbor)
                         {
-                            List<Tooth> list2 = bridge;
-                            t3 = tooth.DistalNeighbor;
-                            if (!list2.Contains(t3))
+                            if (!bridge.Contains(jawFirstTooth.DistalNeighbor))
                             {
-                                params_from_bridgelength(tooth.DistalNeighbor);
+                                params_from_bridgelength(jawFirstTooth.DistalNeighbor);
                             }
                         }
                     }
@@ -2589,20 +2587,20 @@ namespace DentalProcessors
                     {
                         if (!double.IsNaN(tooth.GetConstructionParam(ConstructionParam.ImplantLibraryConstraint_AreaFreehangingBridgeConnector, false)))
                         {
-                            double? constructionParam = tooth.GetConstructionParam(ConstructionParam.ImplantLibraryConstraint_AreaFreehangingBridgeConnector, false);
-                            tooth.SetConstructionParamMinimum(ConstructionParam.Bridge_AreaMaximum, constructionParam);
+                            double? freehangingArea = tooth.GetConstructionParam(ConstructionParam.ImplantLibraryConstraint_AreaFreehangingBridgeConnector, false);
+                            tooth.SetConstructionParamMinimum(ConstructionParam.Bridge_AreaMaximum, freehangingArea);
                         }
 
                         if (!double.IsNaN(tooth.GetConstructionParam(ConstructionParam.ImplantLibraryConstraint_HeightFreehangingBridgeConnector, false)))
                         {
-                            double? constructionParam2 = tooth.GetConstructionParam(ConstructionParam.ImplantLibraryConstraint_HeightFreehangingBridgeConnector, false);
-                            tooth.SetConstructionParamMinimum(ConstructionParam.Bridge_HeightMaximum, constructionParam2);
+                            double? freehangingHeight = tooth.GetConstructionParam(ConstructionParam.ImplantLibraryConstraint_HeightFreehangingBridgeConnector, false);
+                            tooth.SetConstructionParamMinimum(ConstructionParam.Bridge_HeightMaximum, freehangingHeight);
                         }
 
                         if (!double.IsNaN(tooth.GetConstructionParam(ConstructionParam.ImplantLibraryConstraint_WidthFreehangingBridgeConnector, false)))
                         {
-                            double? constructionParam3 = tooth.GetConstructionParam(ConstructionParam.ImplantLibraryConstraint_WidthFreehangingBridgeConnector, false);
-                            tooth.SetConstructionParamMinimum(ConstructionParam.Bridge_WidthMaximum, constructionParam3);
+                            double? freehangingWidth = tooth.GetConstructionParam(ConstructionParam.ImplantLibraryConstraint_WidthFreehangingBridgeConnector, false);
+                            tooth.SetConstructionParamMinimum(ConstructionParam.Bridge_WidthMaximum, freehangingWidth);
                         }
                     }
                     else
@@ -2614,20 +2612,20 @@ namespace DentalProcessors
                         {
                             if (!double.IsNaN(tooth.GetConstructionParam(ConstructionParam.ImplantLibraryConstraint_AreaExtensionBridge, false)))
                             {
-                                double? constructionParam4 = tooth.GetConstructionParam(ConstructionParam.ImplantLibraryConstraint_AreaExtensionBridge, false);
-                                tooth.SetConstructionParamMinimum(ConstructionParam.Bridge_AreaMaximum, constructionParam4);
+                                double? extensionArea = tooth.GetConstructionParam(ConstructionParam.ImplantLibraryConstraint_AreaExtensionBridge, false);
+                                tooth.SetConstructionParamMinimum(ConstructionParam.Bridge_AreaMaximum, extensionArea);
                             }
 
                             if (!double.IsNaN(tooth.GetConstructionParam(ConstructionParam.ImplantLibraryConstraint_HeightExtensionBridge, false)))
                             {
-                                double? constructionParam5 = tooth.GetConstructionParam(ConstructionParam.ImplantLibraryConstraint_HeightExtensionBridge, false);
-                                tooth.SetConstructionParamMinimum(ConstructionParam.Bridge_HeightMaximum, constructionParam5);
+                                double? extensionHeight = tooth.GetConstructionParam(ConstructionParam.ImplantLibraryConstraint_HeightExtensionBridge, false);
+                                tooth.SetConstructionParamMinimum(ConstructionParam.Bridge_HeightMaximum, extensionHeight);
                             }
 
                             if (!double.IsNaN(tooth.GetConstructionParam(ConstructionParam.ImplantLibraryConstraint_WidthExtensionBridge, false)))
                             {
-                                double? constructionParam6 = tooth.GetConstructionParam(ConstructionParam.ImplantLibraryConstraint_WidthExtensionBridge, false);
-                                tooth.SetConstructionParamMinimum(ConstructionParam.Bridge_WidthMaximum, constructionParam6);
+                                double? extensionWidth = tooth.GetConstructionParam(ConstructionParam.ImplantLibraryConstraint_WidthExtensionBridge, false);
+                                tooth.SetConstructionParamMinimum(ConstructionParam.Bridge_WidthMaximum, extensionWidth);
                             }
                         }
                     }
