@@ -257,18 +257,18 @@ namespace DentalProcessors
                 ModelBuilderSettings modelBuilderSettings = GetJaw().ModelBuilderSettings;
                 // The prototype warning is due only on the run that first creates LabAnalogs for
                 // this jaw, and only when the setting does not hide it.
-                bool flag = false;
+                bool showPrototypeWarning = false;
                 if (modelBuilderSettings.LabAnalogs == null)
                 {
                     modelBuilderSettings.LabAnalogs = new List<ModelBuilderSettings.LabAnalogInfo>();
-                    flag = !ApplicationSettings.ModelCreatorHidePrototypeWarningImplants;
+                    showPrototypeWarning = !ApplicationSettings.ModelCreatorHidePrototypeWarningImplants;
                 }
                 base.FinalizeAction();
                 // With no failed teeth the step is done. If the user declines the prototype
                 // warning, the processor's exception is thrown.
                 if (m_teethWithFailedImplantLoading.Count <= 0)
                 {
-                    if (flag)
+                    if (showPrototypeWarning)
                     {
                         if (!ToothProcessorException.ShowPrototypeWarningMessage("ModelImplantProcessor.Description", true))
                         {
@@ -279,37 +279,34 @@ namespace DentalProcessors
                 }
                 // Display tooth numbers joined with ", ". For example, two failed teeth give
                 // "first, second".
-                string text = "";
-                foreach (int item2 in m_teethWithFailedImplantLoading)
+                string failedToothNumbers = "";
+                foreach (int toothNumber in m_teethWithFailedImplantLoading)
                 {
-                    int num = item2;
-                    if (!string.IsNullOrEmpty(text))
+                    if (!string.IsNullOrEmpty(failedToothNumbers))
                     {
-                        text += ", ";
+                        failedToothNumbers += ", ";
                     }
-                    text += I18nProvider.GetToothNumberForDisplay(num);
+                    failedToothNumbers += I18nProvider.GetToothNumberForDisplay(toothNumber);
                 }
-                string text2 = "";
+                string missingKeywordItems = "";
                 // Each missing keyword is formatted with the item template and appended. No
                 // separator is added here.
-                foreach (string item3 in m_missingImplantKeywords)
+                foreach (string missingKeyword in m_missingImplantKeywords)
                 {
-                    string text3 = item3;
-                    text2 += ConfigBase.Translation.StringFormat("ModelImplantProcessor.WarningFailedLoad.Item", new object[1] { text3 });
+                    missingKeywordItems += ConfigBase.Translation.StringFormat("ModelImplantProcessor.WarningFailedLoad.Item", new object[1] { missingKeyword });
                 }
-                List<MultiMessageBoxItemData> val = new List<MultiMessageBoxItemData>();
-                MultiMessageBoxItemData multiMessageBoxItemData = new MultiMessageBoxItemData(ConfigBase.Translation["LibraryFavoritesControl.DownloadMore"], ConfigBase.Translation["LibraryFavoritesControl.DownloadMore.RestartRequired"], (ImageSource)ConfigBase.Icon["DownloadIcon"]);
-                val.Add(multiMessageBoxItemData);
-                MultiMessageBoxItemData val2 = new MultiMessageBoxItemData(ConfigBase.Translation["NoCompatibleLabAnalog.Ignore"], ConfigBase.Translation["NoCompatibleLabAnalog.Ignore.Description"], (ImageSource)ConfigBase.Icon["ModelImplantProcessor.Warning.Icon"]);
-                val.Add(val2);
-                MultiMessageBoxItemData val3 = new MultiMessageBoxItemData("Cancel", null, (ImageSource)ConfigBase.Icon["ModelImplantProcessor.Cancel.Icon"]);
-                val.Add(val3);
+                List<MultiMessageBoxItemData> choices = new List<MultiMessageBoxItemData>();
+                MultiMessageBoxItemData downloadChoice = new MultiMessageBoxItemData(ConfigBase.Translation["LibraryFavoritesControl.DownloadMore"], ConfigBase.Translation["LibraryFavoritesControl.DownloadMore.RestartRequired"], (ImageSource)ConfigBase.Icon["DownloadIcon"]);
+                choices.Add(downloadChoice);
+                MultiMessageBoxItemData ignoreChoice = new MultiMessageBoxItemData(ConfigBase.Translation["NoCompatibleLabAnalog.Ignore"], ConfigBase.Translation["NoCompatibleLabAnalog.Ignore.Description"], (ImageSource)ConfigBase.Icon["ModelImplantProcessor.Warning.Icon"]);
+                choices.Add(ignoreChoice);
+                MultiMessageBoxItemData cancelChoice = new MultiMessageBoxItemData("Cancel", null, (ImageSource)ConfigBase.Icon["ModelImplantProcessor.Cancel.Icon"]);
+                choices.Add(cancelChoice);
                 string title = ConfigBase.Translation["ModelImplantProcessor.WarningFailedLoad.Title"];
-                string message = ConfigBase.Translation.StringFormat("ModelImplantProcessor.WarningFailedLoad.Body", new object[2] { text, text2 });
+                string message = ConfigBase.Translation.StringFormat("ModelImplantProcessor.WarningFailedLoad.Body", new object[2] { failedToothNumbers, missingKeywordItems });
                 // The order of the buttons sets the returned index: 0 for download, 1 for ignore,
                 // 2 for cancel.
-                int num2 = MultiMessageBox.Show(title, message, (Window)null, val);
-                switch (num2)
+                switch (MultiMessageBox.Show(title, message, (Window)null, choices))
                 {
                     // Returns false with DownloadNowRequested set, so the step is not accepted.
                     case 0:
