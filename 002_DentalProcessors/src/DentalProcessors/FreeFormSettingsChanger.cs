@@ -544,8 +544,7 @@ namespace DentalProcessors
             {
                 while (enumerator.MoveNext())
                 {
-                    ViewerObject current = enumerator.Current;
-                    this.Set(current, settings);
+                    this.Set(enumerator.Current, settings);
                 }
             }
             finally
@@ -570,8 +569,7 @@ namespace DentalProcessors
             {
                 while (enumerator.MoveNext())
                 {
-                    ViewerObject current = enumerator.Current;
-                    this.Set(current, noModifierKey, ctrlKey);
+                    this.Set(enumerator.Current, noModifierKey, ctrlKey);
                 }
             }
             finally
@@ -594,8 +592,7 @@ namespace DentalProcessors
             {
                 while (enumerator.MoveNext())
                 {
-                    ViewerObject current = enumerator.Current;
-                    this.Set(current, settings);
+                    this.Set(enumerator.Current, settings);
                 }
             }
             finally
