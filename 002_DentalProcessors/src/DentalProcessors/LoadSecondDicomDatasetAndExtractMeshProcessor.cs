@@ -517,9 +517,9 @@ public partial class LoadSecondDicomDatasetAndExtractMeshProcessor : ImplantPlan
 		if (prosthesisBottoms.Count > 0)
 		{
 			Viewer viewer = GetScene().Viewer;
-			Scene secondaryScene2 = GetSecondaryScene();
+			Scene secondaryScene = GetSecondaryScene();
 			ToothPart extractedProsthesisBottom = prosthesisBottoms[0];
-			MoveExtractedProsthesisBottomMeshBetweenViews(extractedProsthesisBottom, secondaryScene2, viewer);
+			MoveExtractedProsthesisBottomMeshBetweenViews(extractedProsthesisBottom, secondaryScene, viewer);
 		}
 		GC.KeepAlive(this);
 	}
@@ -830,12 +830,12 @@ public partial class LoadSecondDicomDatasetAndExtractMeshProcessor : ImplantPlan
 							Vec3 spacing = DicomScanInSecondaryScene.LoadedSeries.Images[0].Spacing;
 							double z = spacing.z;
 							double min = Math.Min(spacing.x, spacing.y);
-							float num = (float)Math.Min(min, z);
-							solveren.threading.ProgressTracker* ptr = NativeModule.CreateProgressTracker((solveren.threading.Supervisor*)watchDog.getNative());
+							float simplificationTolerance = (float)Math.Min(min, z);
+							solveren.threading.ProgressTracker* progressTracker = NativeModule.CreateProgressTracker((solveren.threading.Supervisor*)watchDog.getNative());
 							int minimumTriangleCountForMeshSimplificationOfExtractedProsthesisMesh = ApplicationSettingsProviderImplantPlanning.Instance.MinimumTriangleCountForMeshSimplificationOfExtractedProsthesisMesh;
 							// A nonzero simplifier result returns null without changing the
 							// processor state.
-							if (NativeModule.SimplifyMesh(toothPart.GetMesh(), num, minimumTriangleCountForMeshSimplificationOfExtractedProsthesisMesh, (solveren.threading.IProgressTracker*)ptr) != 0)
+							if (NativeModule.SimplifyMesh(toothPart.GetMesh(), simplificationTolerance, minimumTriangleCountForMeshSimplificationOfExtractedProsthesisMesh, (solveren.threading.IProgressTracker*)progressTracker) != 0)
 							{
 								return null;
 							}
@@ -861,10 +861,10 @@ public partial class LoadSecondDicomDatasetAndExtractMeshProcessor : ImplantPlan
 				CurrentProcessorState = LoadSecondaryDicomDatasetAndExtractMeshState.FailedMeshExtraction;
 				throw ex;
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
 				CurrentProcessorState = LoadSecondaryDicomDatasetAndExtractMeshState.FailedMeshExtraction;
-				throw ex2;
+				throw ex;
 			}
 			finally
 			{
@@ -1001,17 +1001,17 @@ public partial class LoadSecondDicomDatasetAndExtractMeshProcessor : ImplantPlan
 			visualizationModes.Add(VoxelationObject.VisualizationMode.SolidResult);
 			visualizationModes.Add(VoxelationObject.VisualizationMode.XRayColorHighlighting);
 			DicomScan dicomScanInSecondaryScene = DicomScanInSecondaryScene;
-			Color colorFromXamlOrConfig = Config.ColorParams.GetColor("Dicom.ProsthesisSegmentationWhite.Color");
-			Color colorFromXamlOrConfig2 = Config.ColorParams.GetColor("Dicom.ProsthesisSegmentation.Color");
-			Color colorFromXamlOrConfig3 = Config.ColorParams.GetColor("XRayHighlightBlackColor");
-			dicomScanInSecondaryScene.SetXRayHighlightColorScheme(colorFromXamlOrConfig3, colorFromXamlOrConfig2, colorFromXamlOrConfig);
+			Color sceneWhiteColor = Config.ColorParams.GetColor("Dicom.ProsthesisSegmentationWhite.Color");
+			Color sceneSegmentationColor = Config.ColorParams.GetColor("Dicom.ProsthesisSegmentation.Color");
+			Color sceneBlackColor = Config.ColorParams.GetColor("XRayHighlightBlackColor");
+			dicomScanInSecondaryScene.SetXRayHighlightColorScheme(sceneBlackColor, sceneSegmentationColor, sceneWhiteColor);
 			DicomScanInSecondaryScene.InvokeVisualizationParameterChangedEvent();
 			ipv.SetVisualizationModes(visualizationModes);
 			DicomScan dicomObject = ipv.DicomObject;
-			Color colorFromXamlOrConfig4 = Config.ColorParams.GetColor("Dicom.ProsthesisSegmentationWhite.Color");
-			Color colorFromXamlOrConfig5 = Config.ColorParams.GetColor("Dicom.ProsthesisSegmentation.Color");
-			Color colorFromXamlOrConfig6 = Config.ColorParams.GetColor("XRayHighlightBlackColor");
-			dicomObject.SetXRayHighlightColorScheme(colorFromXamlOrConfig6, colorFromXamlOrConfig5, colorFromXamlOrConfig4);
+			Color viewWhiteColor = Config.ColorParams.GetColor("Dicom.ProsthesisSegmentationWhite.Color");
+			Color viewSegmentationColor = Config.ColorParams.GetColor("Dicom.ProsthesisSegmentation.Color");
+			Color viewBlackColor = Config.ColorParams.GetColor("XRayHighlightBlackColor");
+			dicomObject.SetXRayHighlightColorScheme(viewBlackColor, viewSegmentationColor, viewWhiteColor);
 			ipv.DicomObject.InvokeVisualizationParameterChangedEvent();
 			GC.KeepAlive(this);
 		}
