@@ -987,8 +987,8 @@ namespace DentalProcessors
                   // AxisOcclusal as returned.
                   if (!(da.isNaN_Or_Infinity || (da.isZeroVector)))
                   {
-                    var unitAxis2 = da.GetNormalized();
-                    newDefaultInsertionAxis += unitAxis2;
+                    var unitBarAxis = da.GetNormalized();
+                    newDefaultInsertionAxis += unitBarAxis;
 
                     continue;
                   }
