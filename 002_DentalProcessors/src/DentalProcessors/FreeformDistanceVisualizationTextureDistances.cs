@@ -16,11 +16,11 @@ namespace DentalProcessors
         {
             foreach (var item in m_parts)
             {
-                ViewerObject obj = item.Item1;
-                if (obj != null && obj.IsDisposedViewerObject == false)
+                ViewerObject firstObject = item.Item1;
+                if (firstObject != null && firstObject.IsDisposedViewerObject == false)
                 {
-                    RemoveTexture(obj, false);
-                    InitTexture(obj);
+                    RemoveTexture(firstObject, false);
+                    InitTexture(firstObject);
                 }
             }
         }
