@@ -94,14 +94,14 @@ public partial class MandibularCanalDefinitionProcessor : ImplantPlanningProcess
         if (undoRedoControlInformationRight != null)
             undoRedoControlInformationRight.OnUndoRedoActionSuccessEvent -=
                 UndoRedoControlInformation_OnUndoRedoActionSuccessEvent;
-        var undoRedoControlInformation1 = m_UndoRedoControlInformationLeft;
+        var leftInformationToDispose = m_UndoRedoControlInformationLeft;
         m_UndoRedoControlInformationLeft = null;
-        undoRedoControlInformation1?.RemoveBackupsAfterUndoRedoControlInformationUsage();
-        undoRedoControlInformation1?.Dispose();
-        var undoRedoControlInformation2 = m_UndoRedoControlInformationRight;
+        leftInformationToDispose?.RemoveBackupsAfterUndoRedoControlInformationUsage();
+        leftInformationToDispose?.Dispose();
+        var rightInformationToDispose = m_UndoRedoControlInformationRight;
         m_UndoRedoControlInformationRight = null;
-        undoRedoControlInformation2?.RemoveBackupsAfterUndoRedoControlInformationUsage();
-        undoRedoControlInformation2?.Dispose();
+        rightInformationToDispose?.RemoveBackupsAfterUndoRedoControlInformationUsage();
+        rightInformationToDispose?.Dispose();
         // GC.KeepAlive(this) keeps the instance reachable up to this point, so its finalizer
         // cannot run while the method still uses it.
         GC.KeepAlive(this);
@@ -343,19 +343,19 @@ public partial class MandibularCanalDefinitionProcessor : ImplantPlanningProcess
 
     public override List<Tooth> GetApplicableTeeth(List<Tooth> tryTeeth, ref int priority)
     {
-        var list = base.GetApplicableTeeth(tryTeeth, ref priority);
+        var candidateTeeth = base.GetApplicableTeeth(tryTeeth, ref priority);
         var teeth = new List<Tooth>();
 
         // An empty result means the processor does not apply. Priority drops to 0 in inspection
         // mode, when every tooth's nerve definition is optional, or when no tooth requires one.
-        if (list.Count == 0 || list[0].Jaw == null || list[0].Jaw.ImplantPlanningData == null)
+        if (candidateTeeth.Count == 0 || candidateTeeth[0].Jaw == null || candidateTeeth[0].Jaw.ImplantPlanningData == null)
         {
             GC.KeepAlive(this);
             return teeth;
         }
 
-        var jawPlane = list[0].Jaw.ImplantPlanningData.JawPlane;
-        if (!(jawPlane.IsValid && list[0].Jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve != null &&
+        var jawPlane = candidateTeeth[0].Jaw.ImplantPlanningData.JawPlane;
+        if (!(jawPlane.IsValid && candidateTeeth[0].Jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve != null &&
               DentalData.Config.ApplicationSettings.ImplantPlanningMode &&
               ImplantPlanningHelper.AnyDicomObjectsAvailableAndLoaded()))
         {
@@ -363,12 +363,12 @@ public partial class MandibularCanalDefinitionProcessor : ImplantPlanningProcess
             return teeth;
         }
 
-        if (GetCurrentInspectionModeState(list[0].Jaw) == InspectionModeState.Inspection)
+        if (GetCurrentInspectionModeState(candidateTeeth[0].Jaw) == InspectionModeState.Inspection)
             priority = 0;
 
         var nerveDefinitionOptionalForAll = true;
 
-        foreach (var tooth in list)
+        foreach (var tooth in candidateTeeth)
         {
             if (DentalData.Config.ApplicationSettings.SetMandibularCanalDefinitionProcessorToTestMode &&
                 DentalData.Config.ApplicationSettings.ImplantPlanningDebugMode)
@@ -396,7 +396,7 @@ public partial class MandibularCanalDefinitionProcessor : ImplantPlanningProcess
         // processor entirely.
         foreach (var currentlyPlannedTooth in ImplantPlanningHelper.TeethOfJawThatIsCurrentlyPlannedOn)
         {
-            if (list.Contains(currentlyPlannedTooth))
+            if (candidateTeeth.Contains(currentlyPlannedTooth))
                 continue;
 
             GC.KeepAlive(this);
