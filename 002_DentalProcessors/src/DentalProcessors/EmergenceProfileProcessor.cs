@@ -15,7 +15,7 @@ namespace DentalProcessors
 	{
 		public EmergenceProfileProcessor()
 		{
-			bool flag = false;
+			bool constructed = false;
 			try
 			{
 				ControlTypeName = "DentalProcessorControls.EmergenceProfileProcessorControl";
@@ -24,11 +24,11 @@ namespace DentalProcessors
 				m_ModifiedParts.Clear();
 				m_ModifiedParts.Add(ToothPartType.EmergenceProfile);
 				m_DongleModuleID = 2;
-				flag = true;
+				constructed = true;
 			}
 			finally
 			{
-				if (!flag)
+				if (!constructed)
 				{
 					base.Dispose(true);
 				}

@@ -57,12 +57,12 @@ namespace DentalProcessors
 		}
 
 		/// <summary>
-		/// If any setup step throws, setupSucceeded stays false and the base object is disposed before the
+		/// If any setup step throws, constructed stays false and the base object is disposed before the
 		/// exception leaves the constructor.
 		/// </summary>
 		public SurgicalGuideManufacturingParametersProcessor()
 		{
-			bool setupSucceeded = false;
+			bool constructed = false;
 			try
 			{
 				// Must match the module id passed to the dongle checks below.
@@ -70,11 +70,11 @@ namespace DentalProcessors
 				base.ControlTypeName = "DentalProcessorControls.SurgicalGuide.SurgicalGuideManufacturingParametersProcessorControl";
 				base.JawMovementAllowed = false;
 				base.MultithreadAction = false;
-				setupSucceeded = true;
+				constructed = true;
 			}
 			finally
 			{
-				if (!setupSucceeded)
+				if (!constructed)
 				{
                     base.Dispose(true);
                 }

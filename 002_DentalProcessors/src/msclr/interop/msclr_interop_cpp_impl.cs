@@ -30,8 +30,7 @@ namespace msclr.interop
             // Every IDisposable entry is disposed in insertion order. Other entries are skipped.
             for (LinkedList<object>.Enumerator enumerator = this._clean_up_list.GetEnumerator(); enumerator.MoveNext();)
             {
-                object current = enumerator.Current;
-                IDisposable disposable = current as IDisposable;
+                IDisposable disposable = enumerator.Current as IDisposable;
                 if (disposable != null)
                 {
                     disposable.Dispose();
