@@ -50,7 +50,7 @@ namespace HelperOnTheFlyFreeforming
 								// Every selected tooth gets the same delta, narrowed to float.
 								tpi.NewAbrasionRatio = (float)newRatioDelta;
 
-								if ((bool)(tp.Tooth.IsUpper ?? false))
+								if (tp.Tooth.IsUpper ?? false)
 								{
 									tpis_UJ.Add(tpi);
 								}
@@ -87,28 +87,28 @@ namespace HelperOnTheFlyFreeforming
 
 							IProcessor.RunFunctionOnObjects(tpis_UJ, lambda);
 
-							foreach (TPInfoForOnTheFlyFreeforming tpi2 in tpis_UJ)
+							foreach (TPInfoForOnTheFlyFreeforming upperTPI in tpis_UJ)
 							{
 								// Viewer refresh runs after the whole parallel batch, one part at
 								// a time. Only upper-jaw parts are refreshed here, and only when a
 								// single jaw is affected.
 								if (onlyOneJaw)
 								{
-									tpi2.UpdateTPInViewer(false);
+									upperTPI.UpdateTPInViewer(false);
 								}
 							}
 						}
 						else
 						{
-							foreach (TPInfoForOnTheFlyFreeforming tpi2 in tpis_UJ)
+							foreach (TPInfoForOnTheFlyFreeforming upperTPI in tpis_UJ)
 							{
-								if (tpi2 != null)
+								if (upperTPI != null)
 								{
-									tpi2.UpdateToothAbrasion();
+									upperTPI.UpdateToothAbrasion();
 								}
 								if (onlyOneJaw)
 								{
-									tpi2.UpdateTPInViewer(false);
+									upperTPI.UpdateTPInViewer(false);
 								}
 							}
 						}
@@ -122,25 +122,25 @@ namespace HelperOnTheFlyFreeforming
 
 							IProcessor.RunFunctionOnObjects(tpis_LJ, lambda);
 
-							foreach (TPInfoForOnTheFlyFreeforming tpi2 in tpis_LJ)
+							foreach (TPInfoForOnTheFlyFreeforming lowerTPI in tpis_LJ)
 							{
 								if (onlyOneJaw)
 								{
-									tpi2.UpdateTPInViewer(false);
+									lowerTPI.UpdateTPInViewer(false);
 								}
 							}
 						}
 						else
 						{
-							foreach (TPInfoForOnTheFlyFreeforming tpi2 in tpis_LJ)
+							foreach (TPInfoForOnTheFlyFreeforming lowerTPI in tpis_LJ)
 							{
-								if (tpi2 != null)
+								if (lowerTPI != null)
 								{
-									tpi2.UpdateToothAbrasion();
+									lowerTPI.UpdateToothAbrasion();
 								}
 								if (onlyOneJaw)
 								{
-									tpi2.UpdateTPInViewer(false);
+									lowerTPI.UpdateTPInViewer(false);
 								}
 							}
 						}
@@ -535,9 +535,9 @@ namespace HelperOnTheFlyFreeforming
 				{
 					// All pairings are cleared first so links left from an earlier set of reacting
 					// parts do not survive.
-					foreach (TPInfoForOnTheFlyFreeforming tpi1 in m_ReactingTPsInfo)
+					foreach (TPInfoForOnTheFlyFreeforming reactingTPI in m_ReactingTPsInfo)
 					{
-						tpi1.SymmetricalTPI = null;
+						reactingTPI.SymmetricalTPI = null;
 					}
 					foreach (ToothPart tp in m_ReactingTPs)
 					{
@@ -547,37 +547,37 @@ namespace HelperOnTheFlyFreeforming
 							// on the left take 10 off and the others add 10; lower-jaw teeth do
 							// the reverse. For example, upper 12 (not left) gives 22, and lower 43
 							// (not left) gives 33. A null IsLeft counts as not left.
-							int send = tp.Tooth.ToothNumber;
+							int contraToothNumber = tp.Tooth.ToothNumber;
 							if (Tooth.TOOTH_NUMBER_IS_UPPER_JAW(tp.Tooth.ToothNumber))
 							{
-								if ((bool)(tp.Tooth.IsLeft ?? false))
+								if (tp.Tooth.IsLeft ?? false)
 								{
-									send -= 10;
+									contraToothNumber -= 10;
 								}
 								else
 								{
-									send += 10;
+									contraToothNumber += 10;
 								}
 							}
 							else
 							{
-								if ((bool)(tp.Tooth.IsLeft ?? false))
+								if (tp.Tooth.IsLeft ?? false)
 								{
-									send += 10;
+									contraToothNumber += 10;
 								}
 								else
 								{
-									send -= 10;
+									contraToothNumber -= 10;
 								}
 							}
-							if (Tooth.VALID_TOOTH_NUMBER(send))
+							if (Tooth.VALID_TOOTH_NUMBER(contraToothNumber))
 							{
 								ToothPart tpContra = null;
-								foreach (ToothPart tp1 in m_ReactingTPs)
+								foreach (ToothPart candidateTP in m_ReactingTPs)
 								{
-									if (tp1.Tooth.ToothNumber == send)
+									if (candidateTP.Tooth.ToothNumber == contraToothNumber)
 									{
-										tpContra = tp1;
+										tpContra = candidateTP;
 										break;
 									}
 								}
@@ -647,14 +647,14 @@ namespace HelperOnTheFlyFreeforming
 							// tested before IsUpper, and a part with neither set is left out.
 							if (!DentalData.Config.ApplicationSettings.IATM_Symmetry_ApplyToFrontOnly || ((tp.Tooth.ToothNumber % 10) <= 3))
 							{
-								if ((bool)(tp.IsLower ?? false))
+								if (tp.IsLower ?? false)
 								{
 									if (!symmetricalTPs_list_JI1000.Contains(tp))
 									{
 										symmetricalTPs_list_JI1000.Add(tp);
 									}
 								}
-								else if ((bool)(tp.IsUpper ?? false))
+								else if (tp.IsUpper ?? false)
 								{
 									if (!symmetricalTPs_list_JS1000.Contains(tp))
 									{
@@ -696,9 +696,9 @@ namespace HelperOnTheFlyFreeforming
 					{
 						m_SymmetryTPs_UJ = new List<ToothPart>();
 						m_SymmetryTPs_UJ.AddRange(symmetricalTPs_list_JS1000);
-						foreach (ToothPart tp4 in m_SymmetryTPs_UJ)
+						foreach (ToothPart symmetryTP in m_SymmetryTPs_UJ)
 						{
-							m_SymmetryTPIs_UJ.Add(m_ReactingTPsInfo[m_ReactingTPs.IndexOf(tp4)]);
+							m_SymmetryTPIs_UJ.Add(m_ReactingTPsInfo[m_ReactingTPs.IndexOf(symmetryTP)]);
 						}
 					}
 
@@ -706,9 +706,9 @@ namespace HelperOnTheFlyFreeforming
 					{
 						m_SymmetryTPs_LJ = new List<ToothPart>();
 						m_SymmetryTPs_LJ.AddRange(symmetricalTPs_list_JI1000);
-						foreach (ToothPart tp4 in m_SymmetryTPs_LJ)
+						foreach (ToothPart symmetryTP in m_SymmetryTPs_LJ)
 						{
-							m_SymmetryTPIs_LJ.Add(m_ReactingTPsInfo[m_ReactingTPs.IndexOf(tp4)]);
+							m_SymmetryTPIs_LJ.Add(m_ReactingTPsInfo[m_ReactingTPs.IndexOf(symmetryTP)]);
 						}
 					}
 

@@ -55,12 +55,12 @@ namespace HelperOnTheFlyFreeforming
                     // gives 1, Control alone gives 2, and both give 3. The value is cast straight
                     // to OnTheFlyMode_FeatureDeform, so that enum's numbering must keep following
                     // this encoding.
-                    newlySetMode = ((currentlyControlKeyPressed == true) ? (int)1 : (int)0) * 2 + ((currentlyShiftKeyPressed == true) ? (int)1 : (int)0);
+                    newlySetMode = ((currentlyControlKeyPressed == true) ? 1 : 0) * 2 + ((currentlyShiftKeyPressed == true) ? 1 : 0);
                 }
 
                 if (newlySetMode != (int)m_OnTheFly_FeatureDeformation_Mode)
                 {
-                    m_OnTheFly_FeatureDeformation_Mode = (OnTheFlyMode_FeatureDeform)(int)newlySetMode;
+                    m_OnTheFly_FeatureDeformation_Mode = (OnTheFlyMode_FeatureDeform)newlySetMode;
                     // A mode switch only flags the current part's info for a delayed
                     // re-initialisation of the deformation. Nothing is rebuilt inside the key
                     // handler itself.
