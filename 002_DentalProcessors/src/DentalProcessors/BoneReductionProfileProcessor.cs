@@ -111,7 +111,7 @@ public partial class BoneReductionProfileProcessor : ImplantPlanningProcessorBas
 			GC.KeepAlive(this);
 			return new List<Tooth>();
 		}
-		if (applicableTeeth.Count != 0 && (object)applicableTeeth[0].Jaw != null && (object)applicableTeeth[0].Jaw.ImplantPlanningData != null && ImplantPlanningHelper.AnyDicomObjectsAvailableAndLoaded() && base.GetCurrentInspectionModeState(applicableTeeth[0].Jaw) != InspectionModeState.InspectionModeIsCurrentlyActive)
+		if (applicableTeeth.Count != 0 && applicableTeeth[0].Jaw != null && applicableTeeth[0].Jaw.ImplantPlanningData != null && ImplantPlanningHelper.AnyDicomObjectsAvailableAndLoaded() && base.GetCurrentInspectionModeState(applicableTeeth[0].Jaw) != InspectionModeState.InspectionModeIsCurrentlyActive)
 		{
 			DentalData.Jaw jaw = applicableTeeth[0].Jaw;
 			ImplantPlanningData implantPlanningData = jaw.ImplantPlanningData;

@@ -106,13 +106,13 @@ namespace DentalProcessors
                     // Unmodified parameters go into the map too, so the base class reads them
                     // under the plate names as well.
                     ConstructionParamCollection paramsToPrefixReplace = modifiedParameters.Join(GetUnmodifiedConstructionParameters());
-                    Dictionary<ConstructionParam, ConstructionParam> dic1 = ConstructionParamCollection.GenerateDerivedConstructionParameterDictionaryWithPrefix(
+                    Dictionary<ConstructionParam, ConstructionParam> bottomPrefixMap = ConstructionParamCollection.GenerateDerivedConstructionParameterDictionaryWithPrefix(
                         paramsToPrefixReplace, "ProstheticBasePlateBottom", "ProstheticBaseBottom");
-                    Dictionary<ConstructionParam, ConstructionParam> dic2 = ConstructionParamCollection.GenerateDerivedConstructionParameterDictionaryWithPrefix(
+                    Dictionary<ConstructionParam, ConstructionParam> basePrefixMap = ConstructionParamCollection.GenerateDerivedConstructionParameterDictionaryWithPrefix(
                         paramsToPrefixReplace, "ProstheticBasePlate", "ProstheticBase");
                     // Union drops pairs equal in both key and value. A key sent to two different
                     // targets by the two prefix pairs would make the Dictionary constructor throw.
-                    m_ParametersConvertedToBaseParameters = dic1.Union(dic2).ToDictionary(p => p.Key, p => p.Value);
+                    m_ParametersConvertedToBaseParameters = bottomPrefixMap.Union(basePrefixMap).ToDictionary(p => p.Key, p => p.Value);
                 }
                 GC.KeepAlive(this);
                 return m_ParametersConvertedToBaseParameters;
