@@ -169,12 +169,12 @@ namespace DentalProcessors
             {
                 if (m_TargetJawScanRef == null || !object.ReferenceEquals(m_TargetJawScanRef.Target, value))
                 {
-                    var tmp_old = m_TargetJawScanRef?.Target;
+                    var previousTarget = m_TargetJawScanRef?.Target;
                     // Unhooks the mesh-modified handler from the previous target only; nothing is
                     // attached to the new value here, since PrepareAction does that.
-                    if (tmp_old != null && Config.ApplicationSettings.TransferSurfaceProcessorInteractiveButDangerousVisualizationWhileCalculating)
+                    if (previousTarget != null && Config.ApplicationSettings.TransferSurfaceProcessorInteractiveButDangerousVisualizationWhileCalculating)
                     {
-                        tmp_old.OnToothPartMeshModified -= this.part_MeshModified;
+                        previousTarget.OnToothPartMeshModified -= this.part_MeshModified;
                     }
                     m_TargetJawScanRef = new WeakReferenceT<ToothPart>(value);
                 }
@@ -346,7 +346,7 @@ namespace DentalProcessors
             }
         }
 
-        private void UpdateVisualization(ToothPart tmp)
+        private void UpdateVisualization(ToothPart updatedPart)
         {
             // The part passed in is ignored; it is always the current target scan that is redrawn.
             DoRaiseOnToothPartMeshModifiedEventInUIThread(this.TargetJawScan);
