@@ -476,9 +476,9 @@ public partial class SurgicalGuideMergePartsProcessor : MergePartsProcessor, IMo
         get
         {
             // An unknown creator counts as false.
-            bool lHS = _WizardManagerCreatedThisProcessor ?? false;
+            bool createdByWizardManager = _WizardManagerCreatedThisProcessor ?? false;
             GC.KeepAlive(this);
-            return lHS;
+            return createdByWizardManager;
         }
     }
 
