@@ -77,7 +77,7 @@ namespace DentalProcessors
                         ImplantPlanningProcessorBase.RestrictDicomVisualizationMode(ds, DicomVisualizationRestrictions.CorrectPlacementForBackwardPlanningProcessorRestrictions, DentalBaseDotNet.VoxelationObject.VisualizationMode.vmShade, ref this._priorDicomVisualizationMode);
                         // The DICOM scan is shown only while the teeth still lack the tooth parts
                         // that backward planning requires.
-                        ds.Visible = (byte)(!ImplantPlanningHelper.HasRequiredToothPartsForBackwardPlanningExceptDicomObject(ApplicableTeeth) ? 1 : 0) != 0;
+                        ds.Visible = !ImplantPlanningHelper.HasRequiredToothPartsForBackwardPlanningExceptDicomObject(ApplicableTeeth);
                     }
                 }
             }

@@ -70,7 +70,7 @@ namespace DentalProcessors
             {
                 unsafe
                 {
-                    return (!is_valid() ? 1 : 0) != 0;
+                    return !is_valid();
                 }
             }
         }
@@ -126,7 +126,7 @@ namespace DentalProcessors
                 unsafe
                 {
                     // Reports false once cleanup has removed the shape, instead of failing.
-                    return (shape != null && shape.Visible ? 1 : 0) != 0;
+                    return shape != null && shape.Visible;
                 }
             }
             [param: MarshalAs(UnmanagedType.U1)]

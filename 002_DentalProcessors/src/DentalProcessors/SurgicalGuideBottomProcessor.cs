@@ -279,7 +279,7 @@ namespace DentalProcessors
 				// holder.
 				bool allowed = disappearLock != null && !disappearLock.HasDisappearLock();
 				System.GC.KeepAlive(this);
-				return (byte)(allowed ? 1 : 0) != 0;
+				return allowed;
 			}
 			[param: MarshalAs(UnmanagedType.U1)]
 			set
