@@ -62,14 +62,14 @@ namespace DentalProcessors
 				Vec3? axisInsertionFromMeshData = CurrentBridge.GetMeshData_Direction("BridgeSplitterLastAxis", true);
 				if (axisInsertionFromMeshData.HasValue)
 				{
-					var argResult = axisInsertionFromMeshData.Value;
+					var lastAxisInsertion = axisInsertionFromMeshData.Value;
 					GC.KeepAlive(this);
-					return argResult;
+					return lastAxisInsertion;
 				}
  
-				var argResult1 = Tooth.AxisInsertionForBridge(CurrentBridge.Teeth);
+				var axisInsertionFromTeeth = Tooth.AxisInsertionForBridge(CurrentBridge.Teeth);
 				GC.KeepAlive(this);
-				return argResult1;
+				return axisInsertionFromTeeth;
 			}
 		}
 
@@ -150,36 +150,36 @@ namespace DentalProcessors
 
 		public override ToothPartTypeCollection GetModifiedParts()
 		{
-			var argResult = new ToothPartTypeCollection(ToothPartType.CrownSiO2, ToothPartType.Rete);
+			var modifiedParts = new ToothPartTypeCollection(ToothPartType.CrownSiO2, ToothPartType.Rete);
 			if (Config.ApplicationSettings.BridgeSplitCanSplitBars)
 			{
-				argResult.Add(ToothPartType.CrownPMMAMillingBar);
+				modifiedParts.Add(ToothPartType.CrownPMMAMillingBar);
 			}
 
 			GC.KeepAlive(this);
-			return argResult;
+			return modifiedParts;
 		}
 
 		public override ToothPartTypeCollection GetInputParts()
 		{
-			var argResult = new ToothPartTypeCollection(ToothPartType.CrownSiO2, ToothPartType.Rete);
+			var inputParts = new ToothPartTypeCollection(ToothPartType.CrownSiO2, ToothPartType.Rete);
 			if (bool.Equals(AcceptsNonSLMPart, true))
 			{
-				argResult.Add(ToothPartType.CrownPMMA);
-				argResult.Add(ToothPartType.CrownZirconia);
+				inputParts.Add(ToothPartType.CrownPMMA);
+				inputParts.Add(ToothPartType.CrownZirconia);
 			}
 
 			if (Config.ApplicationSettings.BridgeSplitCanSplitBars)
 			{
-				argResult.Add(ToothPartType.CrownPMMAMillingBar);
+				inputParts.Add(ToothPartType.CrownPMMAMillingBar);
 				if (bool.Equals(AcceptsNonSLMPart, true))
 				{
-					argResult.Add(ToothPartType.CrownMillingBar);
+					inputParts.Add(ToothPartType.CrownMillingBar);
 				}
 			}
 
 			GC.KeepAlive(this);
-			return argResult;
+			return inputParts;
 		}
 
 		public override ToothPartTypeCollection GetModifiedPartsIndirectly()
@@ -233,9 +233,9 @@ namespace DentalProcessors
 				return new ReconstructionTypeCollection(ReconstructionType.Denture);
 			}
 
-			var argResult = ReconstructionTypeCollection.None;
+			var forbiddenTypes = ReconstructionTypeCollection.None;
 			GC.KeepAlive(this);
-			return argResult;
+			return forbiddenTypes;
 		}
 
 		public override void PrepareAction()
@@ -246,17 +246,16 @@ namespace DentalProcessors
 			// Snapshot the inputs before anything changes, so UndoAction can restore them even if
 			// the user cancels right after preparing.
 			currentTooth = ApplicableTeeth[0];
-			var argpreselectedBridge = determineCurrentBridge();
-			currentBridge = argpreselectedBridge;
+			currentBridge = determineCurrentBridge();
 			// For bridges of three or more teeth, the middle tooth starts out as the current
 			// tooth. For example, with 5 teeth the index is 5 / 2 = 2, the third tooth. Bridges of
 			// two teeth keep the first applicable tooth and are handled by the two-tooth branch
 			// when the splitter is placed.
 			if (currentBridge.Teeth.Count > 2)
 			{
-				var argparam = CurrentBridge.Teeth;
+				var bridgeTeeth = CurrentBridge.Teeth;
 				var i = currentBridge.Teeth.Count / 2;
-				currentTooth = argparam[(int)i];
+				currentTooth = bridgeTeeth[i];
 			}
 
 			InteractivityRequired = true;
@@ -347,25 +346,24 @@ namespace DentalProcessors
 				float spy;
 				float spx;
 				float spz;
-				var argv = BridgeSplitter.Location;
-				spx = (float)argv.x;
-				spy = (float)argv.y;
-				spz = (float)argv.z;
+				var splitterLocation = BridgeSplitter.Location;
+				spx = (float)splitterLocation.x;
+				spy = (float)splitterLocation.y;
+				spz = (float)splitterLocation.z;
 				mindist = float.MaxValue;
 				assignedTooth = null;
-				var argpVar_0 = CurrentBridge.Teeth;
-				foreach (var pToothInternal in argpVar_0)
+				foreach (var pToothInternal in CurrentBridge.Teeth)
 				{
-					var argn0 = ApproximateCenterForTooth(pToothInternal);
-					if (argn0.HasValue)
+					var approximateCenter = ApproximateCenterForTooth(pToothInternal);
+					if (approximateCenter.HasValue)
 					{
-						var argresult = argn0.Value;
-						locX = (float)argresult.x;
-						locY = (float)argresult.y;
-						locZ = (float)argresult.z;
-						diffX = (float)(locX - spx);
-						diffY = (float)(locY - spy);
-						diffZ = (float)(locZ - spz);
+						var toothCenter = approximateCenter.Value;
+						locX = (float)toothCenter.x;
+						locY = (float)toothCenter.y;
+						locZ = (float)toothCenter.z;
+						diffX = locX - spx;
+						diffY = locY - spy;
+						diffZ = locZ - spz;
 						u = diffX;
 						v = diffY;
 						w = diffZ;
@@ -398,52 +396,36 @@ namespace DentalProcessors
 		// The mesial axis is only overwritten when the candidate is finite and non-zero.
 		private void determineSplitterLocation(ref Vec3 splitterLocation, ref Vec3 mesialAxis)
 		{
-			var argv = CurrentBridge.Location;
-			splitterLocation = argv;
-			var argcompareExchange = CurrentBridge.AxisMesial;
-			if (!argcompareExchange.isNaN_Or_Infinity)
+			splitterLocation = CurrentBridge.Location;
+			if (!CurrentBridge.AxisMesial.isNaN_Or_Infinity)
 			{
-				var argconnector = CurrentBridge.AxisMesial;
-				if (!argconnector.isZeroVector)
+				if (!CurrentBridge.AxisMesial.isZeroVector)
 				{
-					var argaxis = CurrentBridge.AxisMesial;
-					mesialAxis = argaxis;
+					mesialAxis = CurrentBridge.AxisMesial;
 				}
 			}
 
 			if (CurrentBridge.Teeth.Count == 2)
 			{
-				var argviewerObject = CurrentBridge.Teeth[0].Center;
-				if (argviewerObject.HasValue)
+				if (CurrentBridge.Teeth[0].Center.HasValue)
 				{
-					var argviewerObject1 = CurrentBridge.Teeth[1].Center;
-					if (argviewerObject1.HasValue)
+					if (CurrentBridge.Teeth[1].Center.HasValue)
 					{
-						var argv1 = CurrentBridge.Teeth[0].Center;
-						var argnVec3 = argv1.Value;
-						splitterLocation = argnVec3;
-                        var argn = CurrentBridge.Teeth[1].Center;
-						var argv2 = argn.Value;
-						splitterLocation += argv2;
+						splitterLocation = CurrentBridge.Teeth[0].Center.Value;
+                        splitterLocation += CurrentBridge.Teeth[1].Center.Value;
 						// The midpoint of the two centers, for example (0,0,0) and (10,0,0) give
 						// (5,0,0).
 						splitterLocation *= 0.5f;
-						var axisMesial = CurrentBridge.Teeth[0].AxisMesial;
-						if (!axisMesial.isNaN_Or_Infinity)
+						if (!CurrentBridge.Teeth[0].AxisMesial.isNaN_Or_Infinity)
 						{
-							var axisMesial1 = CurrentBridge.Teeth[0].AxisMesial;
-							if (!axisMesial1.isZeroVector)
+							if (!CurrentBridge.Teeth[0].AxisMesial.isZeroVector)
 							{
-								var axisMesial2 = CurrentBridge.Teeth[1].AxisMesial;
-								if (!axisMesial2.isNaN_Or_Infinity)
+								if (!CurrentBridge.Teeth[1].AxisMesial.isNaN_Or_Infinity)
 								{
-									var axisMesial3 = CurrentBridge.Teeth[1].AxisMesial;
-									if (!axisMesial3.isZeroVector)
+									if (!CurrentBridge.Teeth[1].AxisMesial.isZeroVector)
 									{
-										var argaxis1 = CurrentBridge.Teeth[0].AxisMesial;
-										mesialAxis = argaxis1;
-										var argv3 = CurrentBridge.Teeth[1].AxisMesial;
-										mesialAxis += argv3;
+										mesialAxis = CurrentBridge.Teeth[0].AxisMesial;
+										mesialAxis += CurrentBridge.Teeth[1].AxisMesial;
 										mesialAxis *= 0.5f;
 										// In quadrants 1 and 4 the mesial axis is flipped so that
 										// it points the same way on both sides of the arch.
@@ -464,20 +446,14 @@ namespace DentalProcessors
 
 			if (!ReferenceEquals(CurrentTooth, null))
 			{
-				var argviewerObject2 = CurrentTooth.Center;
-				if (argviewerObject2.HasValue)
+				if (CurrentTooth.Center.HasValue)
 				{
-					var argn1 = CurrentTooth.Center;
-					var argconnector2 = argn1.Value;
-					splitterLocation = argconnector2;
-					var argcompareExchange1 = CurrentTooth.AxisMesial;
-					if (!argcompareExchange1.isNaN_Or_Infinity)
+					splitterLocation = CurrentTooth.Center.Value;
+					if (!CurrentTooth.AxisMesial.isNaN_Or_Infinity)
 					{
-						var argconnector1 = CurrentTooth.AxisMesial;
-						if (!argconnector1.isZeroVector)
+						if (!CurrentTooth.AxisMesial.isZeroVector)
 						{
-							var argaxis2 = CurrentTooth.AxisMesial;
-							mesialAxis = argaxis2;
+							mesialAxis = CurrentTooth.AxisMesial;
 							if (CurrentTooth.Quadrant == 1 || CurrentTooth.Quadrant == 4)
 							{
 								mesialAxis *= -1;
@@ -490,26 +466,19 @@ namespace DentalProcessors
 				}
 			}
 
-			var argpVar_0 = CurrentBridge.Teeth;
-			foreach (var pToothInternal in argpVar_0)
+			foreach (var pToothInternal in CurrentBridge.Teeth)
 			{
-				var argnVec3_ = pToothInternal.Center;
-				if (!argnVec3_.HasValue)
+				if (!pToothInternal.Center.HasValue)
 				{
 					continue;
 				}
 
-				var argconnector3 = pToothInternal.Center;
-				var argTeethInternal = argconnector3.Value;
-				splitterLocation = argTeethInternal;
-				var argcompareExchange2 = pToothInternal.AxisMesial;
-				if (!argcompareExchange2.isNaN_Or_Infinity)
+				splitterLocation = pToothInternal.Center.Value;
+				if (!pToothInternal.AxisMesial.isNaN_Or_Infinity)
 				{
-					var argviewerObject3 = pToothInternal.AxisMesial;
-					if (!argviewerObject3.isZeroVector)
+					if (!pToothInternal.AxisMesial.isZeroVector)
 					{
-						var argaxis3 = pToothInternal.AxisMesial;
-						mesialAxis = argaxis3;
+						mesialAxis = pToothInternal.AxisMesial;
 						if (pToothInternal.Quadrant == 1 || pToothInternal.Quadrant == 4)
 						{
 							mesialAxis *= -1;
@@ -527,8 +496,7 @@ namespace DentalProcessors
 		private ToothPart determineCurrentBridge()
 		{
 			var pCur = CurrentTooth;
-			var argparam = GetInputParts();
-			foreach (var partOfTeeth in pCur.GetPartsOfTypes(argparam))
+			foreach (var partOfTeeth in pCur.GetPartsOfTypes(GetInputParts()))
 			{
 				var isRightOne = true;
 				var i = 0;
@@ -542,9 +510,8 @@ namespace DentalProcessors
 
 				do
 				{
-					var argexpression = partOfTeeth.Teeth;
 					bool retValue;
-					if (argexpression.Contains(ApplicableTeeth[i]))
+					if (partOfTeeth.Teeth.Contains(ApplicableTeeth[i]))
 					{
 						retValue = isRightOne;
 					}
@@ -566,35 +533,30 @@ namespace DentalProcessors
 				return partOfTeeth;
 			}
 
-			var argparam1 = GetInputParts();
-			var argresult = pCur.GetPartByType(argparam1);
+			var anyInputPart = pCur.GetPartByType(GetInputParts());
 			GC.KeepAlive(this);
-			return argresult;
+			return anyInputPart;
 		}
 
 		// A tooth without its own center uses the midpoint of its mesial and distal neighbors'
 		// centers. The result stays null if either neighbor has no center.
 		private Vec3? ApproximateCenterForTooth(Tooth t)
 		{
-			var argresult = t.Center;
-			if (!argresult.HasValue)
+			var center = t.Center;
+			if (!center.HasValue)
 			{
-				var argviewerObject = t.MesialNeighbor.Center;
-				if (argviewerObject.HasValue)
+				if (t.MesialNeighbor.Center.HasValue)
 				{
-					var argviewerObject1 = t.DistalNeighbor.Center;
-					if (argviewerObject1.HasValue)
+					if (t.DistalNeighbor.Center.HasValue)
 					{
-						var argconnector = t.DistalNeighbor.Center;
-						var bupperCenter = argconnector.Value;
-						var argconnector1 = t.MesialNeighbor.Center;
-						argresult = (argconnector1.Value + bupperCenter) * 0.5;
+						var distalCenter = t.DistalNeighbor.Center.Value;
+						center = (t.MesialNeighbor.Center.Value + distalCenter) * 0.5;
 					}
 				}
 			}
 
 			GC.KeepAlive(this);
-			return argresult;
+			return center;
 		}
 
 		// The checks run in order, and each later rule overrides earlier ones. A pontic
@@ -605,9 +567,7 @@ namespace DentalProcessors
 		private bool ConsiderAsPontic(Tooth t)
 		{
 			bool answer;
-			var argcollection = ReconstructionTypeCollection.Pontics;
-			var argexpression = t.ReconstructionType;
-			answer = argcollection.Contains(argexpression);
+			answer = ReconstructionTypeCollection.Pontics.Contains(t.ReconstructionType);
 			if (answer && t.ImplantType != ImplantType.CementedImplant)
 			{
 				bool consImplantAnswer;
@@ -634,14 +594,11 @@ namespace DentalProcessors
 			}
 
 			answer = tpredic;
-			var argcollection1 = ReconstructionTypeCollection.Waxups;
-			var argexpression1 = t.ReconstructionType;
-			if (argcollection1.Contains(argexpression1))
+			if (ReconstructionTypeCollection.Waxups.Contains(t.ReconstructionType))
 			{
-				var argparam = ToothPartTypeCollection.Preparations;
-				var argresult = t.GetPartByType(argparam);
+				var preparationPart = t.GetPartByType(ToothPartTypeCollection.Preparations);
 				bool tmpfpredic;
-				if (ReferenceEquals(argresult, null))
+				if (ReferenceEquals(preparationPart, null))
 				{
 					if (t.ImplantType == ImplantType.CementedImplant || t.ImplantType == ImplantType.CompleteImplant)
 					{
@@ -683,7 +640,7 @@ namespace DentalProcessors
 		{
 			Tooth result = null;
 			// Starts at float.MaxValue written as a double, so any finite distance replaces it.
-			var argd = 3.4028234663852886E+38;
+			var minDistance = 3.4028234663852886E+38;
 			foreach (var iPartTooth in CurrentBridge.Teeth)
 			{
 				// A null filter allows every tooth of the bridge.
@@ -692,17 +649,12 @@ namespace DentalProcessors
 					continue;
 				}
 
-				var argnVec3 = ApproximateCenterForTooth(iPartTooth);
-				if (argnVec3.HasValue)
+				if (ApproximateCenterForTooth(iPartTooth).HasValue)
 				{
-					var argconnector = ApproximateCenterForTooth(iPartTooth);
-					var argconnector1 = argconnector.Value;
-					var argVec = argconnector1;
-					var argv = v;
-					var dist = argVec.distanceTo(argv);
-					if (dist < argd)
+					var dist = ApproximateCenterForTooth(iPartTooth).Value.distanceTo(v);
+					if (dist < minDistance)
 					{
-						argd = dist;
+						minDistance = dist;
 						result = iPartTooth;
 					}
 				}
@@ -714,9 +666,7 @@ namespace DentalProcessors
 
 		private Tooth nearestToothInBridge(Vec3 v)
 		{
-			var argonlyAllowTheseTeeth = (List<Tooth>)null;
-			var argresult = nearestToothInBridge(v, argonlyAllowTheseTeeth);
-			return argresult;
+			return nearestToothInBridge(v, null);
 		}
 
 		// Release the splitter before the base disposal, and run base disposal even if the release
