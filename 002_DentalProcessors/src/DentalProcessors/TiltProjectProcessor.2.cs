@@ -56,8 +56,7 @@ namespace DentalProcessors
 			// so a repeated prepare keeps the state from before the first start.
 			if (_jawTiltProjectMatrixBeforeProcessorStart.isNaN_Or_Infinity || _jawTiltProjectMatrixBeforeProcessorStart.isZero)
 			{
-				var TiltProjectMatrix = GetJaw().TiltProjectMatrix;
-				_jawTiltProjectMatrixBeforeProcessorStart = TiltProjectMatrix;
+				_jawTiltProjectMatrixBeforeProcessorStart = GetJaw().TiltProjectMatrix;
 			}
 
 			// The flag is likewise taken only on the first prepare; later it feeds the priority
