@@ -58,16 +58,16 @@ public class ArticulatorDecorationViewerObjects : IDisposable
     /// </summary>
     public void RemoveDecorationPartsFromViewer(Scene processorScene)
     {
-	    foreach (var deglitch1 in decoMeshes)
+	    foreach (var meshEntry in decoMeshes)
 	    {
-	        var thisList = deglitch1.Value;
+	        var thisList = meshEntry.Value;
             // Count is read once, so thisList must not change while its objects are removed from
             // the scene.
-            Int32 deglitch2 = thisList.Count;
+            Int32 objectCount = thisList.Count;
 
-	       for (Int32 deglitch3 = 0; deglitch3 < deglitch2; deglitch3++)
+	       for (Int32 index = 0; index < objectCount; index++)
 		    {
-                var current = thisList[deglitch3];
+                var current = thisList[index];
                 processorScene.RemoveObject(current, true);
 		    }
 
@@ -77,37 +77,37 @@ public class ArticulatorDecorationViewerObjects : IDisposable
         }
         decoMeshes.Clear();
 
-        foreach (var deglitch1 in bennettInsertsDecosLeft.Values)
+        foreach (var decoList in bennettInsertsDecosLeft.Values)
 	    {
-            foreach (ArticulatorPartObject deglitch2 in deglitch1)
+            foreach (ArticulatorPartObject deco in decoList)
             {
-                processorScene.RemoveObject(deglitch2, true);
+                processorScene.RemoveObject(deco, true);
             }
 
-            deglitch1.Clear();
+            decoList.Clear();
         }
         bennettInsertsDecosLeft.Clear();
 
-        foreach (var deglitch1 in bennettInsertsDecosRight.Values)
+        foreach (var decoList in bennettInsertsDecosRight.Values)
 	    {
-            foreach (ArticulatorPartObject deglitch2 in deglitch1)
+            foreach (ArticulatorPartObject deco in decoList)
             {
-                processorScene.RemoveObject(deglitch2, true);
+                processorScene.RemoveObject(deco, true);
             }
 
-            deglitch1.Clear();
+            decoList.Clear();
         }
         bennettInsertsDecosRight.Clear();
 
-        foreach (var deglitch1 in condylarInsertsDeco)
+        foreach (var insertEntry in condylarInsertsDeco)
         {
-            var deglitch2 = deglitch1.Value;
+            var sideDecos = insertEntry.Value;
 
-            foreach (var deglitch3 in deglitch2)
+            foreach (var sideEntry in sideDecos)
             {
-                processorScene.RemoveObject(deglitch3.Value, true);                
+                processorScene.RemoveObject(sideEntry.Value, true);                
             }
-            deglitch2.Clear();
+            sideDecos.Clear();
         }
 
         condylarInsertsDeco.Clear();
@@ -139,19 +139,19 @@ public class ArticulatorDecorationViewerObjects : IDisposable
             aList.Add(currentCondylarInsertRightDeco);
             aList.Add(currentCondylarInsertLeftDeco);
 
-            foreach (var deglitch1 in decoMeshes.Values)
+            foreach (var decoList in decoMeshes.Values)
             {
-                aList.AddRange(deglitch1);
+                aList.AddRange(decoList);
             }
 
-            foreach (var deglitch1 in bennettInsertsDecosLeft.Values)
+            foreach (var decoList in bennettInsertsDecosLeft.Values)
             {
-                aList.AddRange(deglitch1);
+                aList.AddRange(decoList);
             }
 
-            foreach (var deglitch1 in bennettInsertsDecosRight.Values)
+            foreach (var decoList in bennettInsertsDecosRight.Values)
             {
-                aList.AddRange(deglitch1);
+                aList.AddRange(decoList);
             }
 
             GC.KeepAlive(this);
