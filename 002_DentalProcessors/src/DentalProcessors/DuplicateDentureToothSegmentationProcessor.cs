@@ -209,14 +209,14 @@ namespace DentalProcessors
 		{
 			var segmentedparttypes = GetSegmentedToothPartTypes();
 
-			var segmentedparttypes2 = new ToothPartTypeCollection(
+			var additionalparttypes = new ToothPartTypeCollection(
 				ToothPartType.GeneratorMeshForTooth,
 				ToothPartType.FirstImage,
 				// dynamic gingiva also for concave areas
 				ToothPartType.CombinedGingiva
 				);
 
-			var returnlist = segmentedparttypes.Join(segmentedparttypes2);
+			var returnlist = segmentedparttypes.Join(additionalparttypes);
 
 			return returnlist;
 		}
@@ -262,15 +262,15 @@ namespace DentalProcessors
 		public static int GetDuplicateDentureToothGenerationMode(Tooth t)
 		{
 			int	retValue = Config.ApplicationSettings.DuplicateDentureToothGenerationMode,
-				retValue2;
+				toothParamValue;
 
-			retValue2 = t.GetConstructionParamAsInteger(ConstructionParam.DuplicateDentureToothGenerationMode, int.MaxValue);
+			toothParamValue = t.GetConstructionParamAsInteger(ConstructionParam.DuplicateDentureToothGenerationMode, int.MaxValue);
 			// The tooth's own construction parameter overrides the application setting.
 			// int.MaxValue is the default passed in and means "not set on this tooth". Example:
 			// setting 1 with tooth parameter 2 gives 2, and setting 1 with no tooth parameter
 			// gives 1. A stored value of exactly int.MaxValue cannot be told apart from unset. t
 			// must not be null.
-			retValue = (retValue2 != int.MaxValue)? retValue2: retValue;
+			retValue = (toothParamValue != int.MaxValue)? toothParamValue: retValue;
 
 			return retValue;
 		}
