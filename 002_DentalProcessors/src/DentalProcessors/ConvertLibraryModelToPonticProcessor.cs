@@ -310,8 +310,8 @@ namespace DentalProcessors
             // Passes the retyping decision as the override so the helper does not need to
             // re-derive pontic status from the new type.
             var partResult = AutoOpenOrCloseHoleForPonticOrAnatomicCrownToMatchCurrentPartType(t, tp, pontic, jaw, processorOrNullptr);
-            var res2 = new KeyValuePair<ToothPart, bool?>(tp, partResult);
-            res.Add(res2);
+            var partResultEntry = new KeyValuePair<ToothPart, bool?>(tp, partResult);
+            res.Add(partResultEntry);
           }
 
           return res;
