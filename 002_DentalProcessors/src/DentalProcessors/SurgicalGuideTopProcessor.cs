@@ -171,14 +171,14 @@ namespace DentalProcessors
         {
             List<Tooth> ret = base.GetApplicableTeeth(tryTeeth, ref priority);
 
-            if (ret.Count == (int)0)
+            if (ret.Count == 0)
             {
                 GC.KeepAlive(this);
                 return new List<Tooth>();
             }
 
             // The first returned tooth decides which jaw the bone reduction request is read from.
-            Jaw argOfTeethInList = ret[(int)0].Jaw;
+            Jaw firstToothJaw = ret[0].Jaw;
 
             if (Dongle.DongleModuleActivePermanently(m_DongleModuleID) == false)
             {
@@ -188,7 +188,7 @@ namespace DentalProcessors
 
             // This processor never serves bone reduction, so it applies only to jaws where none
             // was requested.
-            if (IsUsedForBoneReductionGuideDesign != GetIsBoneReductionRequested(argOfTeethInList))
+            if (IsUsedForBoneReductionGuideDesign != GetIsBoneReductionRequested(firstToothJaw))
                 return new List<Tooth>();
 
             return ret;
@@ -526,8 +526,8 @@ namespace DentalProcessors
                 {
                     // A missing count is read as 0 and restores no margins. A margin that fails to
                     // restore is skipped, so list positions can differ from the stored indices.
-                    int anzMargins = tp.GetMeshData_Int(MetaDataKeyForMarginCount) ?? 0;
-                    for (int i = 0; i < anzMargins; ++i)
+                    int marginCount = tp.GetMeshData_Int(MetaDataKeyForMarginCount) ?? 0;
+                    for (int i = 0; i < marginCount; ++i)
                     {
                         SplineCurveDrawingInterface margin = SplineCurveDrawingInterface.RestoreSplineCurveFromMeshMetaData(tp, MetaDataKeyPrefixForMargins + i, true);
                         if (margin != null)
@@ -558,7 +558,7 @@ namespace DentalProcessors
                     // A margin with fewer than 3 control points cannot enclose an area and stays
                     // open. In that case a double click creates no new margin.
                     if (margin.ClosedSpline == false &&
-                        margin.ControlPointCount >= (int)3
+                        margin.ControlPointCount >= 3
                         )
                     {
                         margin.ClosedSpline = true;
@@ -573,10 +573,10 @@ namespace DentalProcessors
             ClearConstraintSpheres();
             // m_Margins is set to null afterward. Callers must use RestoreMargins or
             // CreateNewMargin before using the list again.
-            var marg = m_Margins;
-            if (marg != null)
+            var margins = m_Margins;
+            if (margins != null)
             {
-                foreach (var margin in marg)
+                foreach (var margin in margins)
                 {
                     if (margin != null) margin.Dispose();
                 }
@@ -593,13 +593,11 @@ namespace DentalProcessors
                 margin.ControlPointRadius = 0.2f;
                 margin.ControlPointRadiusNearMouse = 0.25;
 
-                var col = Config.ColorParams.GetColor("SurgicalGuideMargin");
-                margin.ColorOfLine = col;
+                margin.ColorOfLine = Config.ColorParams.GetColor("SurgicalGuideMargin");
                 // Errors are drawn in the line color, so they do not stand out.
                 margin.ColorOfErrors = margin.ColorOfLine;
 
-                var col2 = Config.ColorParams.GetColor("SurgicalGuideMarginControlPoints");
-                margin.ColorOfControlPoints = col2;
+                margin.ColorOfControlPoints = Config.ColorParams.GetColor("SurgicalGuideMarginControlPoints");
 
                 margin.IgnoreMouseEventsOnHiddenControlPoints = true;
                 margin.DisallowRemovingPointsByClickingBothButtonsWithoutHoveringOverAControlPoint = true;
@@ -656,35 +654,33 @@ namespace DentalProcessors
         public void SetViewFromInsertionDirection()
         {
             Scene scene = GetScene();
-            ToothPart tp1 = this.GuideDesignResultCounterPartForWorkingJaw;
+            ToothPart counterPart = this.GuideDesignResultCounterPartForWorkingJaw;
 
-            if (scene != null && GetJaw() != null && tp1 != null)
+            if (scene != null && GetJaw() != null && counterPart != null)
             {
                 // A NaN, infinite or zero occlusal axis gives no usable view direction, so the
                 // view stays unchanged.
-                if (tp1.AxisOcclusal.isNaN_Or_Infinity == false && tp1.AxisOcclusal.isZeroVector == false)
+                if (counterPart.AxisOcclusal.isNaN_Or_Infinity == false && counterPart.AxisOcclusal.isZeroVector == false)
                 {
-                    ABox3 aBox3_1 = new ABox3();
+                    ABox3 partsBoundingBox = new ABox3();
 
                     List<ToothPart> partsForBox = GetJaw().AllPartsOfTypes(GetInputParts());
                     partsForBox.AddRange(GetAllPartsToModify(false));
 
                     foreach (ToothPart tp2 in partsForBox)
                     {
-                        ABox3 box3 = tp2.BoundingBox;
-                        aBox3_1.ExtendBy(box3);
+                        partsBoundingBox.ExtendBy(tp2.BoundingBox);
                     }
 
                     // The view is not changed when none of the input or modified parts contribute
                     // a bounding box.
-                    if (aBox3_1.IsEmpty == false)
+                    if (partsBoundingBox.IsEmpty == false)
                     {
                         // The camera looks against the occlusal axis, so the guide is seen along
                         // its insertion direction.
-                        scene.ViewDirection = -tp1.AxisOcclusal;
-                        Vec3 aVec3 = aBox3_1.Center;
-                        scene.SetRotationCenter(aVec3, false);
-                        scene.ZoomToBox(aBox3_1);
+                        scene.ViewDirection = -counterPart.AxisOcclusal;
+                        scene.SetRotationCenter(partsBoundingBox.Center, false);
+                        scene.ZoomToBox(partsBoundingBox);
                         scene.EnforceDrawNow();
                     }
 
@@ -701,13 +697,13 @@ namespace DentalProcessors
 
         public void SetShowHideMargins(bool trueForActiveOrFalseForInactive)
         {
-            var marg = m_Margins;
-            if (marg != null)
+            var margins = m_Margins;
+            if (margins != null)
             {
-                foreach (var d in marg)
+                foreach (var margin in margins)
                 {
-                    d.IsActive = trueForActiveOrFalseForInactive;
-                    d.Visible = trueForActiveOrFalseForInactive;
+                    margin.IsActive = trueForActiveOrFalseForInactive;
+                    margin.Visible = trueForActiveOrFalseForInactive;
                 }
 
                 GC.KeepAlive(this);
@@ -783,10 +779,10 @@ namespace DentalProcessors
         /// </summary>
         public bool HasAnyMarginChangedSinceLastUpdate()
         {
-            string s = m_HashOfAllMarginChangeTIMEVALUES;
-            bool r = (ComputeHashOfAllMarginLastChangeTIMEVALUES()) != s;
+            string storedHash = m_HashOfAllMarginChangeTIMEVALUES;
+            bool changed = (ComputeHashOfAllMarginLastChangeTIMEVALUES()) != storedHash;
             GC.KeepAlive(this);
-            return r;
+            return changed;
         }
 
 
@@ -821,7 +817,7 @@ namespace DentalProcessors
                     // Drawing is only possible while the first margin is active, since
                     // SetShowHideMargins(false) deactivates all of them, and only while no run is
                     // in progress.
-                    if (m_Margins != null && m_Margins.Count > 0 && m_Margins[(int)0].IsActive && m_Running == false)
+                    if (m_Margins != null && m_Margins.Count > 0 && m_Margins[0].IsActive && m_Running == false)
                     {
                         // A double click closes every open margin that has at least 3 points, then
                         // starts a new one once none is open.
@@ -840,7 +836,7 @@ namespace DentalProcessors
             {
                 if (e.Button == MouseButtons.Left)
                 {
-                    if (m_Margins != null && m_Margins.Count > 0 && m_Margins[(int)0].IsActive && m_Running == false)
+                    if (m_Margins != null && m_Margins.Count > 0 && m_Margins[0].IsActive && m_Running == false)
                     {
                         // A single click only adds a margin when none is open, for example after
                         // the spline closed itself.
