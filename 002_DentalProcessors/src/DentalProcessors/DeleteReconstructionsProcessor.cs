@@ -183,11 +183,11 @@ namespace DentalProcessors
                // abutment part is kept, or the abutment base if there is no reduced part.
                if (t.ReconstructionType != ReconstructionType.ThimbleCrown)
                {
-                   var tg = t[ToothPartType.AbutmentReducedPart];
-                   if (tg == null)
-                       tg = t[ToothPartType.AbutmentBase];
-                   if (tg != null)
-                       retval.Remove(tg);
+                   var keptAbutmentPart = t[ToothPartType.AbutmentReducedPart];
+                   if (keptAbutmentPart == null)
+                       keptAbutmentPart = t[ToothPartType.AbutmentBase];
+                   if (keptAbutmentPart != null)
+                       retval.Remove(keptAbutmentPart);
                }
 
                // Both secondary abutment markers are always taken out of the result, even when the
@@ -404,8 +404,8 @@ namespace DentalProcessors
            // workflow applies. Because of the != true test, a null answer counts as not applying.
            if (tTypes.Contains(ToothPartType.ProstheticFrame) || tTypes.Contains(ToothPartType.ToothDependentBypassPart))
            {
-               var bs = ProstheticToothSet.UseDuplicateDentureToothWorkflow(t);
-               if (bs != true)
+               var useDuplicateDentureWorkflow = ProstheticToothSet.UseDuplicateDentureToothWorkflow(t);
+               if (useDuplicateDentureWorkflow != true)
                {
                    tTypes.Add(ToothPartType.SplintPart);
                }
@@ -565,16 +565,16 @@ namespace DentalProcessors
                         // type; a base with any other stored marker type survives.
                         if (tp.PartType == ToothPartType.MinThicknessMarkerBottom || tp.PartType == ToothPartType.ThimbleCrownAnatomicPart)
                          {
-                            ToothPart? q = t[ToothPartType.Base];
+                            ToothPart? basePart = t[ToothPartType.Base];
                             thimbleBottomPartDetected = true; //at least one MinThicknessMarkerBottom part was found --> remove min thickness marker bottom part from base for the case when bridge building must keep the base
-                            if (q != null)
+                            if (basePart != null)
                             {
-                                //Note: ToothPart q might have been already deleted by the above tp.PartType (since sometimes the processors mark multiple parts as the one corresponding to ToothPartType.MinThicknessMarkerBottom)
-                                int? markerType = q.GetMeshData_Int("MinThicknessMarkerBottomType");
+                                //Note: ToothPart basePart might have been already deleted by the above tp.PartType (since sometimes the processors mark multiple parts as the one corresponding to ToothPartType.MinThicknessMarkerBottom)
+                                int? markerType = basePart.GetMeshData_Int("MinThicknessMarkerBottomType");
                                 if(markerType == null || markerType == (int)ToothPartType.ThimbleCrownAnatomicPart)
                                 {
-                                    if (!unbindedParts.Contains(q)) //Mark for removal at the end
-                                    unbindedParts.Add(q);
+                                    if (!unbindedParts.Contains(basePart)) //Mark for removal at the end
+                                    unbindedParts.Add(basePart);
                                 }
                             }
                          }
@@ -613,11 +613,11 @@ namespace DentalProcessors
                         // tooth's primary crown part.
                         if(tp.PartType==ToothPartType.ProstheticAttachmentBasalSegment || tp.PartType == ToothPartType.BridgeModelBuilderBase)
                         {
-                            ToothPart l = t[ToothPartType.VirtualDenturePrimaryCrownParts];
-                            if(l!=null)
+                            ToothPart primaryCrownPart = t[ToothPartType.VirtualDenturePrimaryCrownParts];
+                            if(primaryCrownPart!=null)
                             {
-                                if(!unbindedParts.Contains(l))
-                                    unbindedParts.Add(l);
+                                if(!unbindedParts.Contains(primaryCrownPart))
+                                    unbindedParts.Add(primaryCrownPart);
                             }
                         }
                      }
@@ -627,12 +627,12 @@ namespace DentalProcessors
                 // but only if there is no base or the base is already queued for removal.
                 if(thimbleBottomPartDetected && Config.ApplicationSettings.ThimbleCrownDeletePartsRevertToStandardReducedPart)
                 {
-                    ToothPart c = t[ToothPartType.MinThicknessMarkerBottomOpposite];
-                    if(c!=null && !unbindedParts.Contains(c))
+                    ToothPart oppositeMarker = t[ToothPartType.MinThicknessMarkerBottomOpposite];
+                    if(oppositeMarker!=null && !unbindedParts.Contains(oppositeMarker))
                     {
                         //Revert opposite marker to base
                         if (t[ToothPartType.Base] == null || unbindedParts.Contains(t[ToothPartType.Base])) //<-- do not convert if a base exists, it might have been marked as not to destroy in repair workflow
-                            c.PartType = ToothPartType.Base;
+                            oppositeMarker.PartType = ToothPartType.Base;
                     }
                 }    
                 // Deleting a function simulation scan clears the virtual waxup bottom processor
