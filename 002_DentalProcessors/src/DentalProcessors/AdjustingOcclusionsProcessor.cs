@@ -443,7 +443,7 @@ namespace DentalProcessors
                 float sum = 0f;
                 foreach (Tooth t in p.Teeth)
                 {
-                    sum = (float)(((float)t.GetConstructionParam(ConstructionParam.AdjustingOcclusions_RetainDistanceToNeighbor, false)) + sum);
+                    sum = ((float)t.GetConstructionParam(ConstructionParam.AdjustingOcclusions_RetainDistanceToNeighbor, false)) + sum;
                 }
 
                 return sum / (float)p.Teeth.Count;
@@ -855,9 +855,9 @@ namespace DentalProcessors
             {
                 if (t.ReconstructionType == ReconstructionType.UnfinishedRestorationOrEditByUser)
                 {
-                    ToothPart partf = this.GetPartToModify(t);
+                    ToothPart partToModify = this.GetPartToModify(t);
 
-                    if ((partf != null) && (partf.PartType == ToothPartType.ProstheticTooth))
+                    if ((partToModify != null) && (partToModify.PartType == ToothPartType.ProstheticTooth))
                     {
                         allArtificialTeeth.Add(t);
                     }
@@ -899,13 +899,13 @@ namespace DentalProcessors
                     return null;
                 }
 
-                ToothPart pm = this.AttachedFreeformProcessorToRestrictPartToModify.GetPartToModify(t);
+                ToothPart freeformPartToModify = this.AttachedFreeformProcessorToRestrictPartToModify.GetPartToModify(t);
 
-                if (pm != null)
+                if (freeformPartToModify != null)
                 {
-                    if (this.GetModifiedParts().Contains(pm.PartType))
+                    if (this.GetModifiedParts().Contains(freeformPartToModify.PartType))
                     {
-                        return pm;
+                        return freeformPartToModify;
                     }
                 }
 
@@ -943,13 +943,13 @@ namespace DentalProcessors
         /// </summary>
         public virtual List<Tooth> AdjustingToNeighborsIsExecutableForTeeth(List<Tooth> tryTeeth)
         {
-            List<Tooth> a = new List<Tooth>();
+            List<Tooth> executableTeeth = new List<Tooth>();
 
             if ((tryTeeth != null) && (tryTeeth.Count != 0))
             {
                 // Merged-only mode never offers neighbour adaptation.
                 if (this.RestrictToMergedPartsOnly)
-                    return a;
+                    return executableTeeth;
 
                 Jaw jaw = tryTeeth[0].Jaw;
 
@@ -974,12 +974,12 @@ namespace DentalProcessors
 
                             // Non-prosthetic parts also accept natural, endo and pontic
                             // neighbours, and they qualify at once when their own tooth carries
-                            // such a part.
+                            // such executableTeeth part.
                             if (tp.PartType != ToothPartType.ProstheticTooth)
                             {
                                 if (tooth.GetPartByType(aprptypes) != null)
                                 {
-                                    a.Add(tooth);
+                                    executableTeeth.Add(tooth);
                                     continue;
                                 }
 
@@ -988,18 +988,18 @@ namespace DentalProcessors
 
                             for (int v = 0; v <= 1; ++v)
                             {
-                                Tooth neig;
+                                Tooth neighbor;
 
                                 if (v == 0)
-                                    neig = tooth.MesialNeighbor;
+                                    neighbor = tooth.MesialNeighbor;
                                 else
-                                    neig = tooth.DistalNeighbor;
+                                    neighbor = tooth.DistalNeighbor;
 
                                 // The first qualifying neighbour adds the tooth once; break stops
-                                // a second add for the other side.
-                                if ((neig != null) && (neig.GetPartByType(col) != null))
+                                // executableTeeth second add for the other side.
+                                if ((neighbor != null) && (neighbor.GetPartByType(col) != null))
                                 {
-                                    a.Add(tooth);
+                                    executableTeeth.Add(tooth);
                                     break;
                                 }
                             }
@@ -1007,10 +1007,10 @@ namespace DentalProcessors
                     }
                 }
 
-                return a;
+                return executableTeeth;
             }
 
-            return a;
+            return executableTeeth;
         }
 
         public static bool IsProstheticToothFreeformable(ToothPart pm, bool? approx_or_occlusal)
@@ -1058,8 +1058,7 @@ namespace DentalProcessors
 
                 // A missing alignment matrix becomes a zero matrix, so it fails the not-zero tests
                 // below.
-                Matrix4? alignmentMatrixv = tp.GetMeshData_Matrix4("ProstheticToothBlankHolderAlignmentMatrix");
-                Matrix4 alignmentMatrix = alignmentMatrixv ?? Matrix4.Zero;
+                Matrix4 alignmentMatrix = tp.GetMeshData_Matrix4("ProstheticToothBlankHolderAlignmentMatrix") ?? Matrix4.Zero;
 
                 // With this setting on, a valid alignment matrix blocks approximal adaptation.
                 // When the identifier check is also required, the matrix blocks only if the part
@@ -1455,9 +1454,9 @@ namespace DentalProcessors
         {
             if (tp != null)
             {
-                int? ou = tp.GetMeshData_Int("AdjustingOcclusionsExecutedByUser");
+                int? executedByUserFlag = tp.GetMeshData_Int("AdjustingOcclusionsExecutedByUser");
 
-                if ((ou ?? 0) > 0)
+                if ((executedByUserFlag ?? 0) > 0)
                     return true;
 
                 if (tp.GetProcessorsUsedCount(typeof(AdjustingOcclusionsProcessor)) > 0)
@@ -1474,9 +1473,9 @@ namespace DentalProcessors
         {
             if (tp != null)
             {
-                int? ou = tp.GetMeshData_Int("AdjustingOcclusionsDynamicExecutedByUser");
+                int? executedByUserFlag = tp.GetMeshData_Int("AdjustingOcclusionsDynamicExecutedByUser");
 
-                if ((ou ?? 0) > 0)
+                if ((executedByUserFlag ?? 0) > 0)
                     return true;
 
                 if (tp.GetProcessorsUsedCount(typeof(AdjustingOcclusionsProcessor)) > 0)
@@ -1493,9 +1492,9 @@ namespace DentalProcessors
         {
             if (tp != null)
             {
-                int? ou = tp.GetMeshData_Int("AdjustingNeighboringTeethExecutedByUser");
+                int? executedByUserFlag = tp.GetMeshData_Int("AdjustingNeighboringTeethExecutedByUser");
 
-                if ((ou ?? 0) > 0)
+                if ((executedByUserFlag ?? 0) > 0)
                     return true;
 
                 if (tp.GetProcessorsUsedCount(typeof(AdjustingOcclusionsProcessor)) > 0)
