@@ -444,8 +444,7 @@ namespace DentalProcessors
                             {
                                 tpw.Opacity = 1;
                                 tpw.SetRenderEffect("IntersectionLine");
-                                var c = DentalData.Config.ColorParams.GetColor("ImplantPlanningCollidingToothPartsColor");
-                                tpw.SetColorDiffuseAndSpecular(c);
+                                tpw.SetColorDiffuseAndSpecular(DentalData.Config.ColorParams.GetColor("ImplantPlanningCollidingToothPartsColor"));
                             }
                             else
                             {
@@ -890,10 +889,10 @@ namespace DentalProcessors
                 {
                     if (colPart is ImplantPlanningToothPart)
                     {
-                        var ipwtp = (ImplantPlanningToothPart)colPart;
+                        var planningPart = (ImplantPlanningToothPart)colPart;
                         // Only the sinus object itself is checked here. The invasive parts in the
                         // same list are handled by the other loops or stay acceptable.
-                        if (ipwtp.PartType == ToothPartType.ImplantPlanningSinusSegmentationObject && ipwtp.HasAcceptedIntersectionsWithInvasiveParts == false)
+                        if (planningPart.PartType == ToothPartType.ImplantPlanningSinusSegmentationObject && planningPart.HasAcceptedIntersectionsWithInvasiveParts == false)
                         {
                             if (!unacceptableCollisions.Contains(colPart))
                             {
@@ -907,8 +906,8 @@ namespace DentalProcessors
                 {
                     if (colPart is ImplantPlanningToothPart)
                     {
-                        var ipwtp = (ImplantPlanningToothPart)colPart;
-                        if (ToothPartTypeCollection.ImplantPlanningNerveToothParts.Contains(ipwtp.PartType) && ipwtp.HasAcceptedIntersectionsWithInvasiveParts == false)
+                        var planningPart = (ImplantPlanningToothPart)colPart;
+                        if (ToothPartTypeCollection.ImplantPlanningNerveToothParts.Contains(planningPart.PartType) && planningPart.HasAcceptedIntersectionsWithInvasiveParts == false)
                         {
                             if (!unacceptableCollisions.Contains(colPart))
                             {
@@ -926,10 +925,10 @@ namespace DentalProcessors
                 {
                     if (colPart is ImplantPlanningToothPart)
                     {
-                        var ipwtp = (ImplantPlanningToothPart)colPart;
+                        var planningPart = (ImplantPlanningToothPart)colPart;
                         // Checks the invasive parts' own accepted flag, set via
                         // UpdateInvasivePartsFromDifferentJawsCollisions.
-                        if (ipwtp.HasAcceptedIntersectionsWithInvasiveParts == false)
+                        if (planningPart.HasAcceptedIntersectionsWithInvasiveParts == false)
                         {
                             if (!unacceptableCollisions.Contains(colPart))
                             {
@@ -1477,22 +1476,22 @@ namespace DentalProcessors
                     {
                         // Relies on every part of type Implant being a PlanningImplant, and every
                         // AnchorPin type being an AnchorPin. Otherwise the cast throws.
-                        var ipwPi = (PlanningImplant)part;
-                        if (ipwPi != null && ipwPi.SafetyDistanceObject != null && !ipwPi.SafetyDistanceObject.Visible)
+                        var planningImplant = (PlanningImplant)part;
+                        if (planningImplant != null && planningImplant.SafetyDistanceObject != null && !planningImplant.SafetyDistanceObject.Visible)
                         {
-                            madeVisible.Add(ipwPi.SafetyDistanceObject);
-                            ipwPi.SafetyDistanceObject.Visible = true;
+                            madeVisible.Add(planningImplant.SafetyDistanceObject);
+                            planningImplant.SafetyDistanceObject.Visible = true;
                         }
                     }
                     else
                     {
                         if (part.PartType == ToothPartType.AnchorPin)
                         {
-                            var ipwPi = (AnchorPin)part;
-                            if (ipwPi != null && ipwPi.SafetyDistanceObject != null && !ipwPi.SafetyDistanceObject.Visible)
+                            var anchorPin = (AnchorPin)part;
+                            if (anchorPin != null && anchorPin.SafetyDistanceObject != null && !anchorPin.SafetyDistanceObject.Visible)
                             {
-                                madeVisible.Add(ipwPi.SafetyDistanceObject);
-                                ipwPi.SafetyDistanceObject.Visible = true;
+                                madeVisible.Add(anchorPin.SafetyDistanceObject);
+                                anchorPin.SafetyDistanceObject.Visible = true;
                             }
                         }
                     }
@@ -1641,9 +1640,9 @@ namespace DentalProcessors
                 {
                     //if the user does not accept to leave this available as dental content
                     //we have to color it, otherwise not! Notice that this has to be validated later again, because of that
-                    var mi1 = ImplantPlanningHelper.GetChecksumOfMesh(tp);
+                    var meshChecksum = ImplantPlanningHelper.GetChecksumOfMesh(tp);
                     if (jaw.ImplantPlanningData.SleeveHasCollisionWithPossibleBaseMeshButUserProceeds == null ||
-                    !jaw.ImplantPlanningData.SleeveHasCollisionWithPossibleBaseMeshButUserProceeds.Contains(mi1))
+                    !jaw.ImplantPlanningData.SleeveHasCollisionWithPossibleBaseMeshButUserProceeds.Contains(meshChecksum))
                     {
                         colorNonInvasivePartsDentalContentWarningAfterUserDecission = false;
                     }
@@ -1735,7 +1734,7 @@ namespace DentalProcessors
                     {
                         if (ToothPartTypeCollection.ImplantPlanningNonInvasivePartCollisionPossibleBaseMeshCollision.Contains(tp.PartType))
                         {
-                            var mi1 = ImplantPlanningHelper.GetChecksumOfMesh(tp);
+                            var meshChecksum = ImplantPlanningHelper.GetChecksumOfMesh(tp);
                             // The list is created lazily. A null list means nothing has been
                             // accepted yet.
                             if (jaw.ImplantPlanningData.SleeveHasCollisionWithPossibleBaseMeshButUserProceeds == null)
@@ -1743,9 +1742,9 @@ namespace DentalProcessors
                                 jaw.ImplantPlanningData.SleeveHasCollisionWithPossibleBaseMeshButUserProceeds = new List<string>();
                             }
 
-                            if (!jaw.ImplantPlanningData.SleeveHasCollisionWithPossibleBaseMeshButUserProceeds.Contains(mi1))
+                            if (!jaw.ImplantPlanningData.SleeveHasCollisionWithPossibleBaseMeshButUserProceeds.Contains(meshChecksum))
                             {
-                                jaw.ImplantPlanningData.SleeveHasCollisionWithPossibleBaseMeshButUserProceeds.Add(mi1);
+                                jaw.ImplantPlanningData.SleeveHasCollisionWithPossibleBaseMeshButUserProceeds.Add(meshChecksum);
                             }
                         }
                     }
