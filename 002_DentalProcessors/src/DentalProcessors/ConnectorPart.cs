@@ -465,11 +465,11 @@ namespace DentalProcessors
         /// </summary>
         public double DetermineTangentialFactorForTooth(Tooth t)
         {
-            double val = Config.ApplicationSettings.BridgeConnectorTangentialFitting;
+            double tangentialFitting = Config.ApplicationSettings.BridgeConnectorTangentialFitting;
             var p = GetToothPartToBeConnected(t);
-            if (p == null) { GC.KeepAlive(this); return val; }
+            if (p == null) { GC.KeepAlive(this); return tangentialFitting; }
             if (p.PartType == ToothPartType.ProvisionalPrereducedCrown) return 0;
-            return val;
+            return tangentialFitting;
         }
 
         /// <summary>
@@ -477,11 +477,11 @@ namespace DentalProcessors
         /// </summary>
         public double DetermineTangentialRadiusForTooth(Tooth t)
         {
-            double val = Config.ApplicationSettings.BridgeConnectorTangentialRadius;
+            double tangentialRadius = Config.ApplicationSettings.BridgeConnectorTangentialRadius;
             var p = GetToothPartToBeConnected(t);
-            if (p == null) { GC.KeepAlive(this); return val; }
+            if (p == null) { GC.KeepAlive(this); return tangentialRadius; }
             if (p.PartType == ToothPartType.ProvisionalPrereducedCrown) return 0;
-            return val;
+            return tangentialRadius;
         }
         /// <summary>
         /// Averages both teeth's axis tops into one unit direction for the connector.
@@ -1012,8 +1012,8 @@ namespace DentalProcessors
         {
             get
             {
-                int? var = GetMeshData_Int("ConnectorPart_ModifiedByUser");
-                GC.KeepAlive(this); return (var != null ? var.Value != 0 : false);
+                int? modifiedByUserFlag = GetMeshData_Int("ConnectorPart_ModifiedByUser");
+                GC.KeepAlive(this); return (modifiedByUserFlag != null ? modifiedByUserFlag.Value != 0 : false);
             }
             set
             {
@@ -1032,13 +1032,13 @@ namespace DentalProcessors
         {
             get
             {
-                var var = new ConnectorSize();
-                var.attachmentDistance = GetMeshData_Double("ConnectorPart_ConnectorSizeReachedDist") ?? double.NaN;
-                var.minArea = GetMeshData_Double("ConnectorPart_ConnectorSizeReachedArea") ?? double.NaN;
-                var.minHeight = GetMeshData_Double("ConnectorPart_ConnectorSizeReachedHeight") ?? double.NaN;
-                var.minWidth = GetMeshData_Double("ConnectorPart_ConnectorSizeReachedWidth") ?? double.NaN;
+                var sizeReached = new ConnectorSize();
+                sizeReached.attachmentDistance = GetMeshData_Double("ConnectorPart_ConnectorSizeReachedDist") ?? double.NaN;
+                sizeReached.minArea = GetMeshData_Double("ConnectorPart_ConnectorSizeReachedArea") ?? double.NaN;
+                sizeReached.minHeight = GetMeshData_Double("ConnectorPart_ConnectorSizeReachedHeight") ?? double.NaN;
+                sizeReached.minWidth = GetMeshData_Double("ConnectorPart_ConnectorSizeReachedWidth") ?? double.NaN;
                 GC.KeepAlive(this);
-                return var;
+                return sizeReached;
             }
         }
         /// <summary>
@@ -1081,9 +1081,9 @@ namespace DentalProcessors
         {
             get
             {
-                int? var = GetMeshData_Int("ConnectorPart_BadConnector");
+                int? badConnectorFlag = GetMeshData_Int("ConnectorPart_BadConnector");
                 GC.KeepAlive(this);
-                return ((var ?? 0) != 0);
+                return ((badConnectorFlag ?? 0) != 0);
             }
             set
             {
@@ -1163,15 +1163,13 @@ namespace DentalProcessors
                 if (IsBadConnector)
                 {
                     UseVertexColoring = true;
-                    var c = Config.ColorParams.GetColor("ConnectorProcessor.BadConnector");
-                    SetVertexColors(c);
+                    SetVertexColors(Config.ColorParams.GetColor("ConnectorProcessor.BadConnector"));
                     Opacity = oldOpacity;
                 }
                 else if (this.SizeConstraintViolated)
                 {
                     UseVertexColoring = true;
-                    var c = Config.ColorParams.GetColor("ConnectorProcessor.SizeConstraintViolated");
-                    SetVertexColors(c);
+                    SetVertexColors(Config.ColorParams.GetColor("ConnectorProcessor.SizeConstraintViolated"));
                     Opacity = oldOpacity;
                 }
                 else if (UseVertexColoring)
