@@ -1138,8 +1138,7 @@ namespace DentalProcessors
                         default:
                             if (Debugger.IsAttached)
                             {
-                                string pivotPointParameter2 = pivotPointParameter.ToString();
-                                throw new Exception("Unsupported alignment parameter when parallelizing implant axis to axis of other implant: " + pivotPointParameter2);
+                                throw new Exception("Unsupported alignment parameter when parallelizing implant axis to axis of other implant: " + pivotPointParameter.ToString());
                             }
                             // Matrix4.Zero is returned for an unsupported pivot parameter when no
                             // debugger is attached.
@@ -1392,13 +1391,13 @@ namespace DentalProcessors
                             // space.
                             Matrix4? implantMatrix = ((ViewerObject)implantToBeAligned).GetMeshData_Matrix4("ImplantMatrixOnFileLoad");
                             Matrix4 implantMatrixOnLoad = implantMatrix.GetValueOrDefault();
-                            Matrix4 implantMatrix2 = ((ViewerObject)implantToBeAligned).MatrixToWorld;
-                            Matrix4 implantMatrix3 = implantMatrixOnLoad * implantMatrix2;
+                            Matrix4 implantMatrixToWorld = ((ViewerObject)implantToBeAligned).MatrixToWorld;
+                            Matrix4 combinedImplantMatrix = implantMatrixOnLoad * implantMatrixToWorld;
                             double? selectedBoneHeightOffset = implantToBeAligned.Tooth.ImplantConfigs.ImplantForImplantPlanningConfig.SelectedBoneHeightOffset;
                             // A missing bone height offset counts as 0.
                             double boneHeightOffset = selectedBoneHeightOffset ?? 0;
                             Vec3 localOffset = (implantToBeAligned.Tooth.ImplantConfigs.ImplantForImplantPlanningConfig.SelectedAxisOcclusal * boneHeightOffset);
-                            Vec3 worldOffset = implantMatrix3 * localOffset;
+                            Vec3 worldOffset = combinedImplantMatrix * localOffset;
                             // Moves the offset point onto the plane along the shortest path,
                             // keeping the orientation.
                             Matrix4 transformation = Matrix4.Translation(plane.projectPoint(worldOffset) - worldOffset);
@@ -1739,15 +1738,15 @@ namespace DentalProcessors
             {
                 // update the implant directions of existing implants and collect the ones whose implant no longer exists
                 List<PlanningImplant> keysToRemove = new List<PlanningImplant>(new List<PlanningImplant>());
-                foreach (var peek in GetJaw().ImplantPlanningData.ImplantDirectionObjects.Keys)
+                foreach (var plannedImplant in GetJaw().ImplantPlanningData.ImplantDirectionObjects.Keys)
                 {
-                    if (ImplantPlanningHelper.PlanningImplants.Contains(peek))
+                    if (ImplantPlanningHelper.PlanningImplants.Contains(plannedImplant))
                     {
-                        ImplantPlanningHelper.UpdateImplantDirectionInPrimaryCanvasObject(peek);
+                        ImplantPlanningHelper.UpdateImplantDirectionInPrimaryCanvasObject(plannedImplant);
                     }
                     else
                     {
-                        keysToRemove.Add(peek);
+                        keysToRemove.Add(plannedImplant);
                     }
                 }
                 foreach (PlanningImplant keyToRemove in keysToRemove)
