@@ -354,8 +354,7 @@ namespace DentalProcessors
       {
         // Visibility is read from the first component only. The list must be non-empty and its
         // items must be ModelParts.
-        var result = ((ModelAttachmentsDotNet.ModelPart)components[0]).Object.Visible;
-        return (bool)result;
+        return ((ModelAttachmentsDotNet.ModelPart)components[0]).Object.Visible;
       }
       [param: MarshalAs(UnmanagedType.U1)]
       set
@@ -536,11 +535,10 @@ namespace DentalProcessors
 
         if (libentry.Location != null)
         {
-          var lp = libentry.Location.Value;
+          var libraryLocation = libentry.Location.Value;
           // The library location is taken through Q and stored in that space. The Location
           // property converts it back.
-          var Qlp = Q * lp;
-          this.location = Qlp;
+          this.location = Q * libraryLocation;
         }
         // A ball is drawn only when the library entry defines a colour. Neither helper object is
         // serialized.
@@ -557,8 +555,8 @@ namespace DentalProcessors
 
         if (libentry.ArrowColor != null)
         {
-          var dirO5 = this.direction * libentry.Radius * 2.5;
-          var endpoint = this.location + dirO5;
+          var arrowVector = this.direction * libentry.Radius * 2.5;
+          var endpoint = this.location + arrowVector;
           var lineseg = new LineSegment(this.location, endpoint);
 
           this.vobj_arrow = new ArrowObject(manager.Viewer, lineseg);
