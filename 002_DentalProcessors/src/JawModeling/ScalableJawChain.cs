@@ -245,13 +245,13 @@ namespace JawModeling
                                 // Cord IDs are counted in the snapshot taken at InitChain, not in
                                 // the current m_CachedIDsInCords, so the bows match the cord
                                 // layout of the saved positions.
-                                int maxid = CordCountIn(m_CachedIDsInCordsForPinnedBow);
-                                int n = 0;
-                                if (n < maxid)
+                                int cordCount = CordCountIn(m_CachedIDsInCordsForPinnedBow);
+                                int cordID = 0;
+                                if (cordID < cordCount)
                                 {
                                     do // go through all cords
                                     {
-                                        List<FeatureToothPart> ftpsForThisCord = GetFTPsForThisCordIDIn(n, m_CachedIDsInCordsForPinnedBow);
+                                        List<FeatureToothPart> ftpsForThisCord = GetFTPsForThisCordIDIn(cordID, m_CachedIDsInCordsForPinnedBow);
                                         
                                         List<DentalBaseDotNet.Matrix4> current = new List<DentalBaseDotNet.Matrix4>();
                                         foreach (FeatureToothPart ftp in ftpsForThisCord)
@@ -268,8 +268,8 @@ namespace JawModeling
                                             ftp.BaseToothPart.MatrixToWorld = tp.MatrixToWorld * (tp.MatrixToWorld.Inverse());
 
                                             // go to reset
-                                            int ii = m_JawFTPsInChain.IndexOf(ftp);
-                                            ftp.BaseToothPart.MatrixToWorld = tp.MatrixToWorld * m_resetMatrices[ii];
+                                            int chainIndex = m_JawFTPsInChain.IndexOf(ftp);
+                                            ftp.BaseToothPart.MatrixToWorld = tp.MatrixToWorld * m_resetMatrices[chainIndex];
                                         }
                                         // The bow is generated while the teeth stand at their
                                         // reset poses, so its spline describes the saved arch and
@@ -290,10 +290,10 @@ namespace JawModeling
                                             ftpsForThisCord[i].BaseToothPart.MatrixToWorld = ttp.MatrixToWorld * current[i];
                                         }
 
-                                        n = n + 1;
+                                        cordID = cordID + 1;
 
                                     }
-                                    while (n < maxid);
+                                    while (cordID < cordCount);
 
                                 }
 
@@ -496,46 +496,46 @@ namespace JawModeling
             {
                 // Chain activity is switched off while fixation changes, and the previous value is
                 // restored afterwards. This applies even if it was already off.
-                bool bo = m_ChainActive;
+                bool wasChainActive = m_ChainActive;
                 m_ChainActive = false;
 
                 for (int counter = 0; counter < m_JawFTPsInChain.Count; counter++)
                 {
                     FeatureToothPart f1p = m_JawFTPsInChain[counter];
-                    bool fixed1 = false;
+                    bool isPinned = false;
                     // A missing ChainLockedToothPart value counts as 0, so the tooth is unpinped.
                     // Any positive value pins it.
                     int? chainLockedToothPart = f1p.BaseToothPart.GetMeshData_Int("ChainLockedToothPart");
-                    int i = chainLockedToothPart.GetValueOrDefault(0);
+                    int lockedValue = chainLockedToothPart.GetValueOrDefault(0);
                     if(f1p.BaseToothPart.PartType == DentalData.ToothPartType.virtualToothInChain)
                     {
                         if (f1p.m_UFOrefTP != null)
                         {
                             int? sideMeshData = f1p.BaseToothPart.GetMeshData_Int("ChainMode_VirtualToothOnSide");
-                            int evalint = sideMeshData.GetValueOrDefault(0);
+                            int side = sideMeshData.GetValueOrDefault(0);
                             // Side value 1 reads the left pin flag of the disc, 2 reads the right
                             // one. Any other value, or a missing disc, leaves the virtual tooth
                             // free.
-                            if (evalint == 1)
+                            if (side == 1)
                             {
                                 int? pinnedMeshData = f1p.m_UFOrefTP.GetMeshData_Int("ChainMode_UFOPinnedLeft");
                                 int pinnedValue = pinnedMeshData.GetValueOrDefault(0);
                                 if (pinnedValue == 1)
                                 {
-                                    fixed1 = true;
+                                    isPinned = true;
                                 }
                             }
-                            else if (evalint == 2)
+                            else if (side == 2)
                             {
                                 int? pinnedMeshData = f1p.m_UFOrefTP.GetMeshData_Int("ChainMode_UFOPinnedRight");
                                 int pinnedValue = pinnedMeshData.GetValueOrDefault(0);
                                 if (pinnedValue == 1)
                                 {
-                                    fixed1 = true;
+                                    isPinned = true;
                                 }
                             }
                         }
-                        if (fixed1)
+                        if (isPinned)
                         {
                             f1p.AllFeatureControlSpheresSelected = true;
                             f1p.IsFixed = true;
@@ -548,7 +548,7 @@ namespace JawModeling
                             f1p.StoreIsFixedInMetaData(false);
                         }
                     }
-                    else if (i > 0)
+                    else if (lockedValue > 0)
                     {
                         f1p.AllFeatureControlSpheresSelected = true;
                         f1p.IsFixed = true;
@@ -561,7 +561,7 @@ namespace JawModeling
                         f1p.StoreIsFixedInMetaData(false);
                     }
                 }
-                m_ChainActive = bo;
+                m_ChainActive = wasChainActive;
             }
 
         }
@@ -593,7 +593,7 @@ namespace JawModeling
                             // all teeth. Every virtual tooth, and its disc flag, is set to the
                             // opposite of that state, whatever its own state was.
                             bool pinstatechange = m_JawFTPsInChain[m_JawTPsInChain.IndexOf(tp)].IsFixed;
-                            bool bo = m_ChainActive;
+                            bool wasChainActive = m_ChainActive;
                             m_ChainActive = false;
                             foreach (FeatureToothPart ftp in m_JawFTPsInChain)
                             {
@@ -606,11 +606,11 @@ namespace JawModeling
                                             if (ftp.m_UFOrefTP != null)
                                             {
                                                 int? sideMeshData = ftp.BaseToothPart.GetMeshData_Int("ChainMode_VirtualToothOnSide");
-                                                int evalint = sideMeshData.GetValueOrDefault(0);
+                                                int side = sideMeshData.GetValueOrDefault(0);
                                                 // Only side values 1 and 2 write a disc flag. With
                                                 // other values the tooth itself is still toggled,
                                                 // but its disc is not.
-                                                if (evalint == 1)
+                                                if (side == 1)
                                                 {
                                                     if (!pinstatechange)
                                                     {
@@ -621,7 +621,7 @@ namespace JawModeling
                                                         ftp.m_UFOrefTP.SetMeshData_Int("ChainMode_UFOPinnedLeft", 0);
                                                     }
                                                 }
-                                                else if (evalint == 2)
+                                                else if (side == 2)
                                                 {
                                                     if (!pinstatechange)
                                                     {
@@ -647,7 +647,7 @@ namespace JawModeling
                                     }
                                 }
                             }
-                            m_ChainActive = bo;
+                            m_ChainActive = wasChainActive;
 
                             // After the pin change the cords are rebuilt. The pinned bow variant
                             // is used when the arch is pinned.
@@ -689,7 +689,7 @@ namespace JawModeling
         {
             if (m_JawFTPsInChain != null)
             {
-                bool bo = m_ChainActive;
+                bool wasChainActive = m_ChainActive;
                 m_ChainActive = false;
                 foreach (FeatureToothPart ftp in m_JawFTPsInChain)
                 {
@@ -702,12 +702,12 @@ namespace JawModeling
                                 if (ftp.m_UFOrefTP != null)
                                 {
                                     int? sideMeshData = ftp.BaseToothPart.GetMeshData_Int("ChainMode_VirtualToothOnSide");
-                                    int evalint = sideMeshData.GetValueOrDefault(0);
-                                    if (evalint == 1)
+                                    int side = sideMeshData.GetValueOrDefault(0);
+                                    if (side == 1)
                                     {
                                         ftp.m_UFOrefTP.SetMeshData_Int("ChainMode_UFOPinnedLeft", 1);
                                     }
-                                    else if (evalint == 2)
+                                    else if (side == 2)
                                     {
                                         ftp.m_UFOrefTP.SetMeshData_Int("ChainMode_UFOPinnedRight", 1);
                                     }
@@ -719,7 +719,7 @@ namespace JawModeling
                         }
                     }
                 }
-                m_ChainActive = bo;
+                m_ChainActive = wasChainActive;
             }
         }
 
@@ -734,7 +734,7 @@ namespace JawModeling
         {
             if (m_JawFTPsInChain != null)
             {
-                bool bo = m_ChainActive;
+                bool wasChainActive = m_ChainActive;
                 m_ChainActive = false;
 
                 for (int counter = 0; counter < m_JawFTPsInChain.Count; counter++)
@@ -765,7 +765,7 @@ namespace JawModeling
                     }
 
                 }
-                m_ChainActive = bo;
+                m_ChainActive = wasChainActive;
             }
         }
 
