@@ -651,11 +651,11 @@ namespace JawModeling
         public bool ScaleToothFree(Vec3 scaleVec)
         {
             FeatureToothPart jawFtPsInCord = m_JawFTPsInCord[m_actingID];
-            Vec3 vec = jawFtPsInCord.AxisMesialInChain;
-            vec.Normalize();
+            Vec3 axisMesialInChain = jawFtPsInCord.AxisMesialInChain;
+            axisMesialInChain.Normalize();
             Vec3 axisOcclusalInChain = jawFtPsInCord.AxisOcclusalInChain;
             axisOcclusalInChain.Normalize();
-            Vec3 axisBuccalFirstDraft = jawFtPsInCord.BaseToothPart.Tooth.CalculateAxisBuccal(vec, axisOcclusalInChain);
+            Vec3 axisBuccalFirstDraft = jawFtPsInCord.BaseToothPart.Tooth.CalculateAxisBuccal(axisMesialInChain, axisOcclusalInChain);
             Vec3 axisMesial = axisBuccalFirstDraft.Cross(axisOcclusalInChain);
             axisMesial.Normalize();
             Vec3 controlPoint = m_ControlSplineCenter.GetControlPoint(m_actingID);
@@ -707,11 +707,11 @@ namespace JawModeling
                 if (MesialOrDistalScaling(scaleVec))
                 {
                     FeatureToothPart jawFtPsInCord = m_JawFTPsInCord[m_actingID];
-                    Vec3 vec = jawFtPsInCord.AxisMesialInChain;
-                    vec.Normalize();
+                    Vec3 axisMesialInChain = jawFtPsInCord.AxisMesialInChain;
+                    axisMesialInChain.Normalize();
                     Vec3 axisOcclusalInChain = jawFtPsInCord.AxisOcclusalInChain;
                     axisOcclusalInChain.Normalize();
-                    Vec3 axisBuccalFirstDraft = jawFtPsInCord.BaseToothPart.Tooth.CalculateAxisBuccal(vec, axisOcclusalInChain);
+                    Vec3 axisBuccalFirstDraft = jawFtPsInCord.BaseToothPart.Tooth.CalculateAxisBuccal(axisMesialInChain, axisOcclusalInChain);
                     Vec3 axisMesial = axisBuccalFirstDraft.Cross(axisOcclusalInChain);
                     axisMesial.Normalize();
                     Vec3 controlPoint = m_ControlSplineCenter.GetControlPoint(m_actingID);
@@ -788,11 +788,11 @@ namespace JawModeling
             else
             {
                 FeatureToothPart jawFtPsInCord = m_JawFTPsInCord[m_actingID];
-                Vec3 vec = jawFtPsInCord.AxisMesialInChain;
-                vec.Normalize();
+                Vec3 axisMesialInChain = jawFtPsInCord.AxisMesialInChain;
+                axisMesialInChain.Normalize();
                 Vec3 axisOcclusalInChain = jawFtPsInCord.AxisOcclusalInChain;
                 axisOcclusalInChain.Normalize();
-                Vec3 axisBuccalFirstDraft = jawFtPsInCord.BaseToothPart.Tooth.CalculateAxisBuccal(vec, axisOcclusalInChain);
+                Vec3 axisBuccalFirstDraft = jawFtPsInCord.BaseToothPart.Tooth.CalculateAxisBuccal(axisMesialInChain, axisOcclusalInChain);
                 Vec3 axisMesial = axisBuccalFirstDraft.Cross(axisOcclusalInChain);
                 axisMesial.Normalize();
                 Vec3 controlPoint = m_ControlSplineCenter.GetControlPoint(m_actingID);
@@ -850,11 +850,11 @@ namespace JawModeling
             if (!m_JawFTPsInCord[m_actingID].IsFixed)
             {
                 FeatureToothPart jawFtPsInCord = m_JawFTPsInCord[m_actingID];
-                Vec3 vec = jawFtPsInCord.AxisMesialInChain;
-                vec.Normalize();
+                Vec3 axisMesialInChain = jawFtPsInCord.AxisMesialInChain;
+                axisMesialInChain.Normalize();
                 Vec3 axisOcclusalInChain = jawFtPsInCord.AxisOcclusalInChain;
                 axisOcclusalInChain.Normalize();
-                Vec3 axisBuccalFirstDraft = jawFtPsInCord.BaseToothPart.Tooth.CalculateAxisBuccal(vec, axisOcclusalInChain);
+                Vec3 axisBuccalFirstDraft = jawFtPsInCord.BaseToothPart.Tooth.CalculateAxisBuccal(axisMesialInChain, axisOcclusalInChain);
                 Vec3 axisMesial = axisBuccalFirstDraft.Cross(axisOcclusalInChain);
                 axisMesial.Normalize();
                 Vec3 controlPoint = m_ControlSplineCenter.GetControlPoint(m_actingID);
@@ -889,11 +889,11 @@ namespace JawModeling
             else
             {
                 FeatureToothPart jawFtPsInCord = m_JawFTPsInCord[m_actingID];
-                Vec3 vec = jawFtPsInCord.AxisMesialInChain;
-                vec.Normalize();
+                Vec3 axisMesialInChain = jawFtPsInCord.AxisMesialInChain;
+                axisMesialInChain.Normalize();
                 Vec3 axisOcclusalInChain = jawFtPsInCord.AxisOcclusalInChain;
                 axisOcclusalInChain.Normalize();
-                Vec3 axisBuccalFirstDraft = jawFtPsInCord.BaseToothPart.Tooth.CalculateAxisBuccal(vec, axisOcclusalInChain);
+                Vec3 axisBuccalFirstDraft = jawFtPsInCord.BaseToothPart.Tooth.CalculateAxisBuccal(axisMesialInChain, axisOcclusalInChain);
                 Vec3 axisMesial = axisBuccalFirstDraft.Cross(axisOcclusalInChain);
                 axisMesial.Normalize();
                 Vec3 controlPoint = m_ControlSplineCenter.GetControlPoint(m_actingID);
@@ -2052,11 +2052,11 @@ namespace JawModeling
         public bool ReactToToothScalingOnPinnedBow([MarshalAs(UnmanagedType.U1)] bool onlyInMainDirection)
         {
             FeatureToothPart jawFtPsInCord = m_JawFTPsInCord[m_actingID];
-            Vec3 vec = jawFtPsInCord.AxisMesialInChain;
-            vec.Normalize();
+            Vec3 axisMesialInChain = jawFtPsInCord.AxisMesialInChain;
+            axisMesialInChain.Normalize();
             Vec3 axisOcclusalInChain = jawFtPsInCord.AxisOcclusalInChain;
             axisOcclusalInChain.Normalize();
-            Vec3 axisBuccalFirstDraft = jawFtPsInCord.BaseToothPart.Tooth.CalculateAxisBuccal(vec, axisOcclusalInChain);
+            Vec3 axisBuccalFirstDraft = jawFtPsInCord.BaseToothPart.Tooth.CalculateAxisBuccal(axisMesialInChain, axisOcclusalInChain);
             Vec3 axisMesial = axisBuccalFirstDraft.Cross(axisOcclusalInChain);
             axisMesial.Normalize();
             Vec3 translate1 = default(Vec3);
@@ -2140,11 +2140,11 @@ namespace JawModeling
                     List<FeatureToothPart> jawFtPsInCord = m_JawFTPsInCord;
                     int index2 = block[index1];
                     FeatureToothPart jawFtPsIn = jawFtPsInCord[index2];
-                    Vec3 vec = jawFtPsIn.AxisMesialInChain;
-                    vec.Normalize();
+                    Vec3 axisMesialInChain = jawFtPsIn.AxisMesialInChain;
+                    axisMesialInChain.Normalize();
                     Vec3 axisOcclusalInChain = jawFtPsIn.AxisOcclusalInChain;
                     axisOcclusalInChain.Normalize();
-                    Vec3 axisBuccalFirstDraft = jawFtPsIn.BaseToothPart.Tooth.CalculateAxisBuccal(vec, axisOcclusalInChain);
+                    Vec3 axisBuccalFirstDraft = jawFtPsIn.BaseToothPart.Tooth.CalculateAxisBuccal(axisMesialInChain, axisOcclusalInChain);
                     Vec3 axisMesial = axisBuccalFirstDraft.Cross(axisOcclusalInChain);
                     axisMesial.Normalize();
                     SplineCurveDrawingInterface controlSplineCenter = m_ControlSplineCenter;
@@ -2245,11 +2245,11 @@ namespace JawModeling
         {
             int pinnedBoundID = -10;
             int nextToPinnedID = -10;
-            bool rightBound1 = false;
+            bool rightBound = false;
             bool leftBound = false;
             int rightBoundID = -10;
             int leftBoundID = -10;
-            AnyRightOrLeftBound(startAtID, ref rightBound1, ref rightBoundID, ref leftBound, ref leftBoundID);
+            AnyRightOrLeftBound(startAtID, ref rightBound, ref rightBoundID, ref leftBound, ref leftBoundID);
             // The lower-index pinned bound is preferred. If both neighbours of the pinned tooth
             // are in the free block, the higher one wins.
             if (rightBoundID >= 0)
@@ -2262,10 +2262,10 @@ namespace JawModeling
             }
             if (pinnedBoundID >= 0)
             {
-                List<int> freeTpsBlock1 = m_freeTPsBlock;
-                if (freeTpsBlock1 != null)
+                List<int> freeTPsBlock = m_freeTPsBlock;
+                if (freeTPsBlock != null)
                 {
-                    if (freeTpsBlock1.Contains(pinnedBoundID - 1))
+                    if (freeTPsBlock.Contains(pinnedBoundID - 1))
                         nextToPinnedID = pinnedBoundID - 1;
                     if (m_freeTPsBlock.Contains(pinnedBoundID + 1))
                         nextToPinnedID = pinnedBoundID + 1;
@@ -2276,8 +2276,7 @@ namespace JawModeling
                 List<FeatureToothPart> jawFtPsInCord = m_JawFTPsInCord;
                 if (jawFtPsInCord != null && jawFtPsInCord.Count > 0)
                 {
-                    List<FeatureToothPart> jawFtPsInCord1 = m_JawFTPsInCord;
-                    Vec3 referenceCenterInChain = jawFtPsInCord1[0].ComputeReferenceCenterInChain();
+                    Vec3 referenceCenterInChain = m_JawFTPsInCord[0].ComputeReferenceCenterInChain();
                     GC.KeepAlive(this);
                     return referenceCenterInChain;
                 }
@@ -2290,30 +2289,26 @@ namespace JawModeling
                 // With no pinned bound, the centre is the mean of the free run's control points.
                 // Example: points at x = 0, 8 and 16 give x = 8. m_freeTPsBlock is overwritten
                 // with that run.
-                if (!rightBound1 && !leftBound)
+                if (!rightBound && !leftBound)
                 {
                     List<int> inAblock = GetIDsOfFreeTeethInABlock(startAtID);
                     m_freeTPsBlock = inAblock;
                     if (inAblock != null)
                     {
-                        Vec3 vec = new Vec3(0.0, 0.0, 0.0);
-                        Vec3 n1 = vec;
+                        Vec3 center = new Vec3(0.0, 0.0, 0.0);
                         int index = 0;
                         if (0 < m_freeTPsBlock.Count)
                         {
                             do
                             {
-                                SplineCurveDrawingInterface controlSplineCenter = m_ControlSplineCenter;
-                                int freeTpsBlock = m_freeTPsBlock[index];
-                                Vec3 controlPoint = controlSplineCenter.GetControlPoint(freeTpsBlock);
-                                n1.op_AdditionAssignment(controlPoint);
+                                center.op_AdditionAssignment(m_ControlSplineCenter.GetControlPoint(m_freeTPsBlock[index]));
                                 ++index;
                             }
                             while (index < m_freeTPsBlock.Count);
                         }
-                        n1.op_DivisionAssignment(m_freeTPsBlock.Count);
+                        center.op_DivisionAssignment(m_freeTPsBlock.Count);
                         GC.KeepAlive(this);
-                        return n1;
+                        return center;
                     }
                     else
                     {
