@@ -1269,15 +1269,15 @@ namespace JawModelingHelper
                 }
                 else
                 {
-                    DentalData.ToothPart pres= m_Scene.ObjectsUnderCursor[0].obj as DentalData.ToothPart;
-                    if (pres != null)
+                    DentalData.ToothPart partUnderCursor= m_Scene.ObjectsUnderCursor[0].obj as DentalData.ToothPart;
+                    if (partUnderCursor != null)
                     { 
-                        if (pres.FreeformingAllowed)
+                        if (partUnderCursor.FreeformingAllowed)
                         {
                             // A part picked from under the cursor has no pivot of its own, so it
                             // will be translated rather than rotated.
                             keepActingPivotPointFreeOnSimulatedG = false;
-                            referenceTP = pres;
+                            referenceTP = partUnderCursor;
                         }
                     }
                 }
