@@ -421,9 +421,9 @@ namespace HelperOnTheFlyFreeforming
                 return false;
             }
 
-            var wl = m_SymmetryPlaneWithControls_UJ;
+            var upperJawSymmetryPlane = m_SymmetryPlaneWithControls_UJ;
 
-            if (wl == null) return false;
+            if (upperJawSymmetryPlane == null) return false;
 
             // Only the first half is walked, because each pair is reached once through
             // SymmetricalTPI.
@@ -438,7 +438,7 @@ namespace HelperOnTheFlyFreeforming
                     {
                         var tpi2 = tpi1.SymmetricalTPI;
 
-                        EnforceExactFrontSymmetryOnBothSides(tpi1, tpi2, wl.SymmetryPlane);
+                        EnforceExactFrontSymmetryOnBothSides(tpi1, tpi2, upperJawSymmetryPlane.SymmetryPlane);
 
                         if (tpi1.TPMeshData() != null)
                             Module1.awlk(tpi1.TPMeshData(), false);
@@ -518,22 +518,22 @@ namespace HelperOnTheFlyFreeforming
             if (ShouldMirrorFromLeftToRight(symmetryTPs, m_ReactingTPs))
                 pointsToDeform = halfOfList1;
 
-            List<ToothPart> list = new List<ToothPart>();
+            List<ToothPart> partsToMirror = new List<ToothPart>();
             foreach (var symmetricToothpart in pointsToDeform)
             {
                 // True keeps only front teeth; false keeps every other tooth in the half.
                 if (frontOrPreMolars)
                 {
-                    if (TPInfoForOnTheFlyFreeforming.ConsiderAsFrontTooth(symmetricToothpart)) list.Add(symmetricToothpart);
+                    if (TPInfoForOnTheFlyFreeforming.ConsiderAsFrontTooth(symmetricToothpart)) partsToMirror.Add(symmetricToothpart);
                 }
                 else
                 {
-                    if (!TPInfoForOnTheFlyFreeforming.ConsiderAsFrontTooth(symmetricToothpart)) list.Add(symmetricToothpart);
+                    if (!TPInfoForOnTheFlyFreeforming.ConsiderAsFrontTooth(symmetricToothpart)) partsToMirror.Add(symmetricToothpart);
                 }
 
             }
 
-            if (list.Count == 0)
+            if (partsToMirror.Count == 0)
             {
                 return;
             }
@@ -545,11 +545,11 @@ namespace HelperOnTheFlyFreeforming
                 {
                     if (m_ReactingTPsInfo.Count == m_ReactingTPs.Count)
                     {
-                        foreach (var item in list)
+                        foreach (var partToMirror in partsToMirror)
                         {
-                            if (m_ReactingTPs.Contains(item))
+                            if (m_ReactingTPs.Contains(partToMirror))
                             {
-                                var idx = m_ReactingTPs.IndexOf(item);
+                                var idx = m_ReactingTPs.IndexOf(partToMirror);
                                 var tpi = m_ReactingTPsInfo[idx];
                                 var identity = Matrix4.Identity;
                                 // Identity is passed so that no extra relative transformation is
