@@ -418,16 +418,16 @@ namespace DentalProcessors
                 bool scalingIsAllowed = IsScalingAllowed(preset, scaleOptionallyScalableTeeth);
 
                 // only do scaling if allowed
-                Matrix4 mat2 = Matrix4.Identity;
+                Matrix4 scalingMatrix = Matrix4.Identity;
                 if (scalingIsAllowed && !double.IsNaN(scaleFactor))
-                    mat2 = Matrix4.Scaling(scaleFactor, scaleFactorPlacementCenter);
+                    scalingMatrix = Matrix4.Scaling(scaleFactor, scaleFactorPlacementCenter);
 
                 var sl1 = modelAnalysis.StopLineRight.Value;
                 var sl2 = modelAnalysis.StopLineLeft.Value;
 
                 // Alignment is applied first and scaling about the placement centre second, as
                 // given by the multiplication order.
-                var matOverall = occlusalPlaneAxes * mat2;
+                var matOverall = occlusalPlaneAxes * scalingMatrix;
 
                 var diff = preset.GetMaxBowWidthDifferenceFromModelAnalysis(matOverall, sl2, sl1, secondMolarWillBePlaced);
                  return diff;
