@@ -639,8 +639,8 @@ namespace DentalProcessors
 		private Tooth nearestToothInBridge(Vec3 v, List<Tooth> onlyAllowTheseTeeth)
 		{
 			Tooth result = null;
-			// Starts at float.MaxValue written as a double, so any finite distance replaces it.
-			var minDistance = 3.4028234663852886E+38;
+			// Starts at float.MaxValue, so any finite distance replaces it.
+			double minDistance = float.MaxValue;
 			foreach (var iPartTooth in CurrentBridge.Teeth)
 			{
 				// A null filter allows every tooth of the bridge.
