@@ -162,7 +162,7 @@ namespace DentalProcessors
                     double rotationalSymmetrycasted = (double)rotationalSymmetry;
                     // Fraction of a full turn measured in symmetry steps. For rotationalSymmetry 4
                     // and an angle of 1.0 rad: 4 * 1.0 / 2π ≈ 0.637 steps.
-                    double times = rotationalSymmetrycasted * innerAngleRightHandedSigned / 6.283185307179586;
+                    double times = rotationalSymmetrycasted * innerAngleRightHandedSigned / (2 * Math.PI);
                     double targetTimeUp = Math.Ceiling(times);
                     double targetTimeDown = Math.Floor(times);
                     double targetTime;
@@ -178,7 +178,7 @@ namespace DentalProcessors
                     }
                     // Snapped angle is 2π / symmetry times the step count. For 4-fold symmetry and
                     // step 1 that is π/2 about the axis through pointOnAxis.
-                    Matrix4 vobjMatrixCombinedRotated = Matrix4.Rotation(rotationAxis, 6.283185307179586 / rotationalSymmetrycasted * targetTime, pointOnAxis);
+                    Matrix4 vobjMatrixCombinedRotated = Matrix4.Rotation(rotationAxis, 2 * Math.PI / rotationalSymmetrycasted * targetTime, pointOnAxis);
                     // The snapped rotation is always composed onto the start pose, not onto the
                     // current pose. Snapping therefore never accumulates rounding from earlier
                     // mouse moves.

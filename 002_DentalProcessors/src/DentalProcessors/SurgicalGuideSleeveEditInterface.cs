@@ -106,7 +106,7 @@ namespace DentalProcessors
 					// minus the sleeve marker angle. For example, 30 + 0 - 90 gives -60°, and the
 					// inverse turns the sleeve by +60°.
 					double markerAngleDegrees = this._implantConfig.SelectedRotationMarkerToReferenceOffset + this._implantConfig.SelectedReferenceRotationOffset - (double)this._sleeve.RotationMarkerAngle.Value;
-					Matrix4 markerRotation = Matrix4.Rotation(Vec3.AxisZ, markerAngleDegrees / 180.0 * 3.1415926535897931).Inverse();
+					Matrix4 markerRotation = Matrix4.Rotation(Vec3.AxisZ, markerAngleDegrees / 180.0 * Math.PI).Inverse();
 					matrix = base.MatrixToWorld * markerRotation;
 					base.MatrixToWorld = matrix;
 				}
@@ -388,7 +388,7 @@ namespace DentalProcessors
 				{
 					// Degrees are converted to radians, so 90 becomes about 1.5708. The value is
 					// ignored when rotation is not allowed.
-					AngleEditObject.SetAngle((AngleEditObject*)editObject, (float)(value / 180.0 * 3.1415927410125732));
+					AngleEditObject.SetAngle((AngleEditObject*)editObject, (float)(value / 180.0 * (float)Math.PI));
 					base.raise_EditActionFinishedEvent(this);
 				}
 			}
