@@ -17,16 +17,16 @@ public class ChangeReconstructionTypeProcessor : IProcessor
 {
     public ChangeReconstructionTypeProcessor()
     {
-        bool constructorSucceeded = false;
+        bool constructed = false;
         try
         {
             ControlTypeName = null;
             ControlTypeName = "DentalProcessorControls.ChangeReconstructionTypeProcessorControl";
-            constructorSucceeded = true;
+            constructed = true;
         }
         finally
         {
-            if (!constructorSucceeded)
+            if (!constructed)
             {
                 base.Dispose(true);
             }

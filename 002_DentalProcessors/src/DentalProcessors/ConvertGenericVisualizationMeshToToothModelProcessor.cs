@@ -39,8 +39,8 @@ namespace DentalProcessors
 
         public ConvertGenericVisualizationMeshToToothModelProcessor()
         {
-            bool constructorSucceeded = false;
-            // If any assignment throws, constructorSucceeded stays false and the base is disposed before the
+            bool constructed = false;
+            // If any assignment throws, constructed stays false and the base is disposed before the
             // exception propagates.
             try
             {
@@ -48,11 +48,11 @@ namespace DentalProcessors
                 ModifiesOnlyOnePart = false;
                 MultithreadAction = false;
                 JawMovementAllowed = false;
-                constructorSucceeded = true;
+                constructed = true;
             }
             finally
             {
-                if (!constructorSucceeded)
+                if (!constructed)
                 {
                     base.Dispose(true);
                 }

@@ -12,20 +12,20 @@ namespace DentalProcessors
     public class FreeformModelProcessor : FreeformProcessor, IFreeformModelProcessor
     {
         /// <summary>
-        /// If the body throws before constructorSucceeded is set, the base is disposed before the exception leaves
+        /// If the body throws before constructed is set, the base is disposed before the exception leaves
         /// the constructor.
         /// </summary>
         public FreeformModelProcessor()
         {
-            bool constructorSucceeded = false;
+            bool constructed = false;
             try
             {
                 m_assureMinThickness = false;
-                constructorSucceeded = true;
+                constructed = true;
             }
             finally
             {
-                if (constructorSucceeded == false)
+                if (constructed == false)
                 {
                     base.Dispose(true);
                 }

@@ -16,16 +16,16 @@ namespace DentalProcessors
         /// </summary>
         public ModelSegmentationCutController(Viewer viewer, Jaw jaw, IJawCurve jawCurve) : base(viewer, jawCurve)
         {
-            bool constructorSucceeded = false;
+            bool constructed = false;
             try
             {
                 _jaw = jaw;
                 hcuts = new List<HCut>();
-                constructorSucceeded = true;
+                constructed = true;
             }
             finally
             {
-                if (constructorSucceeded == false)
+                if (constructed == false)
                 {
                     Dispose(true);
                 }

@@ -9,16 +9,16 @@ public class SaveToothBowProcessor : DentalHelperLib.IProcessor
 
 	public SaveToothBowProcessor()
 	{
-		bool constructorSucceeded = false;
+		bool constructed = false;
 		try
 		{
 			m_overrideFilename = null;
 			ControlTypeName = "DentalProcessorControls.SaveToothBowProcessorControl";
-			constructorSucceeded = true;
+			constructed = true;
 		}
 		finally
 		{
-			if (!constructorSucceeded)
+			if (!constructed)
 			{
 				base.Dispose(true);
 			}
