@@ -45,9 +45,9 @@ public partial class BoneReductionProfileProcessor : ImplantPlanningProcessorBas
 		}
 	}
 
-	protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+	protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 	{
-		if (A_0)
+		if (disposing)
 		{
 			try
 			{

@@ -126,9 +126,9 @@ namespace DentalProcessors
             favoredProcessor = typeof(SelectNextStepProcessor);
             disfavoredProcessor = typeof(MergePartsProcessor);
         }
-        protected override void Dispose(bool A_0)
+        protected override void Dispose(bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 try
                 {

@@ -62,7 +62,7 @@ namespace DentalProcessors
         /// <summary>
         ///     Dispose implementation
         /// </summary>
-        /// <param name = "A_0" >true to dispose managed resources</param>
+        /// <param name = "disposing" >true to dispose managed resources</param>
         protected override void Dispose(bool disposing)
         {
             // With disposing true, the finally block still runs base.Dispose(true) after the local
