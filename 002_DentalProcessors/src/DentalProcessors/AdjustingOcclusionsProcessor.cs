@@ -974,7 +974,7 @@ namespace DentalProcessors
 
                             // Non-prosthetic parts also accept natural, endo and pontic
                             // neighbours, and they qualify at once when their own tooth carries
-                            // such executableTeeth part.
+                            // such a part.
                             if (tp.PartType != ToothPartType.ProstheticTooth)
                             {
                                 if (tooth.GetPartByType(aprptypes) != null)
@@ -996,7 +996,7 @@ namespace DentalProcessors
                                     neighbor = tooth.DistalNeighbor;
 
                                 // The first qualifying neighbour adds the tooth once; break stops
-                                // executableTeeth second add for the other side.
+                                // a second add for the other side.
                                 if ((neighbor != null) && (neighbor.GetPartByType(col) != null))
                                 {
                                     executableTeeth.Add(tooth);

@@ -379,10 +379,9 @@ namespace DentalProcessors
         /// </summary>
         public static List<List<ToothPart>> GetBridgeSegments(List<Tooth> teeth, List<KeyValuePair<List<Tooth>, BridgeType>> actualbridge, List<List<Tooth>> pillars, [MarshalAs(UnmanagedType.U1)] bool ignore_connectors)
         {
-            // previousToothHadNoCrownTop is true when the previous tooth had no crown top. segmentBeganAtFreeEnd is true when the open
-            // segment began on such a tooth at the start of the bridge. center stays NaN until a
-            // start point is found. previousTooth is the previous tooth, segmentTeeth collects the teeth without a
-            // crown top in the open segment, and pillarTeeth collects that segment's pillar teeth.
+            // segmentBeganAtFreeEnd is true when the open segment began on a tooth without a crown top at the start
+            // of the bridge. center stays NaN until a start point is found. segmentTeeth collects the
+            // teeth without a crown top in the open segment, and pillarTeeth that segment's pillar teeth.
             bool previousToothHadNoCrownTop = false;
             ToothPart bridgebegin = null;
             bool segmentBeganAtFreeEnd = false;
