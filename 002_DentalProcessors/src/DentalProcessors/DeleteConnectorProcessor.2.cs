@@ -37,8 +37,9 @@ namespace DentalProcessors
 		{
 			var forbiddenParts = new ToothPartTypeCollection();
 			var bridgeAndWaxup = ToothPartTypeCollection.MergedBridgesOrWaxups;
-			// Teeth with a merged bridge or merged waxup may not have their connector deleted.
-			forbiddenParts.AddRange(bridgeAndWaxup.Join(ToothPartType.MergedBridge));
+			// Teeth with a merged bridge, merged waxup or simple representation may not have their
+			// connector deleted.
+			forbiddenParts.AddRange(bridgeAndWaxup.Join(ToothPartType.SimpleRepresentation));
 			GC.KeepAlive(this);
 			return forbiddenParts;
 		}

@@ -142,8 +142,8 @@ namespace DentalProcessors
 
         protected virtual void Dispose(bool disposing)
         {
-            // Only the finalizer path (disposing false) releases the sphere and label here.
-            if (!disposing)
+            // Dispose() (disposing true) releases the sphere and label here.
+            if (disposing)
             {
                 this.DisposeNative();
             }
