@@ -1,5 +1,5 @@
 /*
- * Turns opposing-jaw situation scans into protrusion-suggestion parts shared by the remaining
+ * Turns opposing-jaw situation scans into situation-model (SITU) parts shared by the remaining
  * teeth of the jaw, after asking the user twice. The first question can abort; the second either
  * keeps or inverts the mesh orientation, or cancels. Nothing is changed before both answers are
  * given. The processor applies only when every tried tooth is a skeletal primary coping, and those
@@ -64,7 +64,7 @@ namespace DentalProcessors
                 {
                     situAntagonistPart.InvertMeshOrientation();
                 }
-                situAntagonistPart.PartType = ToothPartType.PART_PROTRUSION_SUGGESTION;
+                situAntagonistPart.PartType = ToothPartType.SITU;
             }
 
             foreach (Tooth t in jaw.Teeth)
