@@ -282,6 +282,7 @@ namespace DentalProcessors
             }
 
             List<Tooth> accordingBarPriorityTeeth = null;
+            int localPriority = 0;
 
             // The priority is rebuilt here as the maximum of the per-tooth priorities. The
             // branches below may force it back to 0.
@@ -427,7 +428,6 @@ namespace DentalProcessors
                     {
                         if (m_MergePartsToWaxupProcessorForCheckingWorkflow == null) { m_MergePartsToWaxupProcessorForCheckingWorkflow = new MergePartsToWaxupProcessor(); }
 
-                        int localPriority = 0;
                         // The merge-to-waxup processor is asked once per call. If its first answer
                         // is empty or has no positive priority, it is asked again with the
                         // filtered list.
