@@ -135,6 +135,15 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
+        public void APonticMissingFromTheScanIsNotAmongTheTeethProbablyPresent()
+        {
+            Scene scene = Load("multisegmentation");
+            MultiToothSegmentationProcessor processor = PreparedSegmentation(scene);
+            scene.Jaw[35].ReconstructionType = ReconstructionType.Pontic;
+            Assert.Equal(new[] { 34, 36 }, processor.ApplicableTeethAndProbablyPresent.Select(t => t.ToothNumber));
+        }
+
+        [Fact]
         public void WaxupSegmentationUndoGivesTheWaxupScansBack()
         {
             var (exit, output) = Start.Run("WaxupMultiToothSegmentationProcessor", Case("waxupsegmentation"), "--undo");

@@ -844,10 +844,10 @@ namespace DentalProcessors
 					foreach (Tooth tooth in array)
 					{
 						ToothPart partForInput = GetPartForInput(tooth);
-						// Keeps only teeth with an input part whose marker is true or null. This
+						// Keeps only teeth with an input part whose marker is false or null. This
 						// removes entries from the list returned by
 						// ApplicableTeethConsideringWorksOnUpperJaw itself.
-						if (partForInput == null || ToothShapeMissingInInputMeshMarker_GetOrGuess(tooth, partForInput) == false)
+						if (partForInput == null || ToothShapeMissingInInputMeshMarker_GetOrGuess(tooth, partForInput) == true)
 						{
 							applicableTeethConsideringWorksOnUpperJaw.Remove(tooth);
 						}

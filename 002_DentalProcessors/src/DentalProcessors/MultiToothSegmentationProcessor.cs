@@ -1152,7 +1152,7 @@ namespace DentalProcessors
                             if (tp is not null)
                             {
                                 bool? mt = ToothShapeMissingInInputMeshMarker_GetOrGuess(tt, tp);
-                                keep = mt.GetValueOrDefault(true) == true;
+                                keep = mt.GetValueOrDefault(false) == false;
                             }
                             if (!keep)
                                 t.Remove(tt);
