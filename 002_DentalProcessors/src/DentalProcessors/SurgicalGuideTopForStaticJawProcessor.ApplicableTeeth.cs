@@ -36,7 +36,7 @@ namespace DentalProcessors
 				return new List<Tooth>();
 			}
 			Jaw jaw = result[0].Jaw;
-			if (jaw.ImplantPlanningData.SelectedJawForPlanning != JawType.StaticJaw)
+			if (jaw.ImplantPlanningData.SelectedJawForPlanning != JawType.Both)
 			{
 				GC.KeepAlive(this);
 				return new List<Tooth>();
