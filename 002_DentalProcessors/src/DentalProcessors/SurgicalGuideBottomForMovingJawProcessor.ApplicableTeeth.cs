@@ -32,8 +32,8 @@ namespace DentalProcessors
 			if (result.Count > 0 && result [0].Jaw?.ImplantPlanningData != null) {
 				var jaw = result [0].Jaw;
 				
-				// Teeth are returned only when planning is done on the moving jaw.
-				if (jaw.ImplantPlanningData.SelectedJawForPlanning != JawType.MOVING_JAW) {
+				// Teeth are returned only when both jaws are planned.
+				if (jaw.ImplantPlanningData.SelectedJawForPlanning != JawType.Both) {
 					return new List<Tooth> ();	
 				}
 				

@@ -43,7 +43,7 @@ namespace DentalProcessors
 				&& applicableTeeth[0].Jaw.ImplantPlanningData != null)
 			{
 				var jaw = applicableTeeth[0].Jaw;
-				if (jaw.ImplantPlanningData.SelectedJawForPlanning != JawType.Lower)
+				if (jaw.ImplantPlanningData.SelectedJawForPlanning != JawType.Both)
 				{
 					return new List<Tooth>();
 				}
