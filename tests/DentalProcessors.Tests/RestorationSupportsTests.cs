@@ -262,6 +262,37 @@ namespace DentalProcessors.Tests
         }
 
         [Fact]
+        public void EndoCoreStepStartsAgainFromTheFinishedCoreAndKeepsOneCore()
+        {
+            bool permitted = Config.ApplicationSettings.PermitEndoCrownDesign;
+            try
+            {
+                Config.ApplicationSettings.PermitEndoCrownDesign = true;
+                Tooth t = ProcessorHost.CaseFile.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cases", "margin", "margin.case")).Jaw.Teeth.Single();
+                ToothPart scan = t[ToothPartType.Prep];
+                scan.PartType = ToothPartType.Preparation;
+                var core = new ToothPart(ToothPartType.PartAbutment, scan.Scene);
+                core.SetMeshFrom(scan, false);
+                core.SetMeshData_Int("AbutmentEditInformationTypeFlags", 3);
+                t.AddPart(core);
+                using (var endo = new EndoCoreProcessor())
+                {
+                    endo.ApplicableTeeth = new List<Tooth> { t };
+                    endo.PrepareAction();
+                    var edit = (EndoCoreEditInterface)t[ToothPartType.EndoCoreEditInterface];
+                    Assert.Equal(core.TriangleCount, edit.TriangleCount);
+                    Assert.Equal(3, edit.TypeFlags);
+                    endo.FinalizeAction();
+                    Assert.Single(t.GetAllPartsByType(ToothPartType.PartAbutment));
+                }
+            }
+            finally
+            {
+                Config.ApplicationSettings.PermitEndoCrownDesign = permitted;
+            }
+        }
+
+        [Fact]
         public void PrimaryTelescopeForbidsEveryPartWithoutItsLicence()
         {
             var (exit, output) = Start.Run("PrimaryTelescopeProcessor", Start.CrownCase);

@@ -43,7 +43,7 @@ namespace DentalProcessors
 
         public new static ToothPartType GetAbutmentToothPartType()
         {
-            return ToothPartType.ABUTMENT_POST_OR_CORE;
+            return ToothPartType.PartAbutment;
         }
 
 		/// <summary>

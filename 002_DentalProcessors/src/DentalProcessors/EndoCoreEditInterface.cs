@@ -37,7 +37,7 @@ namespace DentalProcessors
 		}
         public static ToothPartType GetAbutmentToothPartType()
         {
-            return ToothPartType.EndoCorePart;
+            return ToothPartType.PartAbutment;
         }
 		/// <summary>
 		/// Endo cores always use the tooth insertion axis, regardless of margin or screw channel.
