@@ -9,7 +9,7 @@ namespace DentalProcessors
 {
     /// <summary>
     /// Registers the patient CT volume to a surface mesh for the static jaw. It is offered only
-    /// while planning is set to the upper jaw and the user has not marked upper-jaw registration as
+    /// while both jaws are planned and the user has not marked upper-jaw registration as
     /// unnecessary.
     /// </summary>
     public class RegisterDicomToMeshForStaticJawProcessor : RegisterDicomProcessor
@@ -60,7 +60,7 @@ namespace DentalProcessors
             {
                 Jaw jaw = apTeeth[0].Jaw;
 
-                if (jaw.ImplantPlanningData.SelectedJawForPlanning != JawType.Upper)
+                if (jaw.ImplantPlanningData.SelectedJawForPlanning != JawType.Both)
                 {
                     GC.KeepAlive(this);
                     return new List<Tooth>();
