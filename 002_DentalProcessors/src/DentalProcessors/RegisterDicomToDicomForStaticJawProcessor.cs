@@ -103,7 +103,7 @@ namespace DentalProcessors
             {
                 Jaw jaw = apTeeth[0].Jaw;
 
-                if (jaw.ImplantPlanningData.SelectedJawForPlanning != JawType.Upper)
+                if (jaw.ImplantPlanningData.SelectedJawForPlanning != JawType.Both)
                 {
                     GC.KeepAlive(this);
                     return new List<Tooth>();
