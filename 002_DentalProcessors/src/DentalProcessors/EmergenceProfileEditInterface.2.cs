@@ -182,6 +182,19 @@ namespace DentalProcessors
         /// </summary>
         unsafe public int ActivePointID
         {
+            get
+            {
+                var editObject = GetEmergenceProfileObject();
+                if ((IntPtr)editObject != IntPtr.Zero)
+                {
+                    var ret = Construction.GetActivePoint(editObject);
+                    GC.KeepAlive(this);
+                    return ret;
+                }
+                GC.KeepAlive(this);
+                return -1;
+            }
+
             set
             {
                 var editObject = GetEmergenceProfileObject();
